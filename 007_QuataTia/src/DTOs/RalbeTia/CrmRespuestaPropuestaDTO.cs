@@ -1,0 +1,18 @@
+namespace QuataTia.DTOs.RalbeTia;
+
+/// <summary>Circuito de respuestas del CRM: los textos guardados de una cuenta y lo que dijo el que responde.</summary>
+public sealed class CrmRespuestaPropuestaDTO
+{
+    /// <summary>
+    /// Ticket the proposed reply belongs to, for the account given by CuentaNumint.
+    /// </summary>
+    public int TicketNumero { get; set; }
+
+    public int CuentaNumint { get; set; }
+
+    public string CuentaNombre { get; set; }
+
+    public string Texto { get; set; } = string.Empty;
+
+    public List<CrmRespuestaAccionDTO> Acciones { get; set; } = new();
+}

@@ -1,0 +1,3 @@
+using QuataTia.DTOs.DTOModels;
+
+namespace QuataTia.DTOs.Tesoreria;

@@ -1,0 +1,34 @@
+using QuataTia.DTOs.CRM;
+
+namespace SabioAPI.Interfaces.CRM;
+
+/// <summary>
+/// Escritura de las relaciones del CRM, replicando las ramas sabias del
+/// frontend marketing: crear, editar e informar, con su delegación automática.
+/// </summary>
+public interface ICRMTicketsService
+{
+    /// <summary>
+    /// A note with notaInterna true is stored and never sent; a closed ticket refuses the message.
+    /// </summary>
+    Task<CrmEnvioMensajeResultado> EnviarMensajeAsync(
+        int ticketNumero, int agenteNumero, string texto, bool notaInterna,
+        string? aliasForzado = null, string? replyToPlatformMessageId = null);
+
+    /// <summary>
+    /// Envía por WhatsApp un archivo que ya está en el disco de attachments.
+    /// Si el canal rechaza el envío, el archivo queda guardado igual y se
+    /// manda su descripción en texto: el histórico no depende de la entrega.
+    /// Una nota interna sólo se guarda.
+    /// </summary>
+    Task<CrmEnvioMensajeResultado> EnviarArchivoAsync(
+        int ticketNumero,
+        int agenteNumero,
+        byte[] mediaBytes,
+        string fileName,
+        string? texto,
+        string? tipomediaNombre,
+        bool notaInterna,
+        string? aliasForzado = null,
+        string? replyToPlatformMessageId = null);
+}

@@ -1,0 +1,156 @@
+using System.Text;
+using Microsoft.EntityFrameworkCore;
+using RalbeTia.Sdk.Tools;
+using SabioAPI.Interfaces.CRM;
+using QuataTia.DTOs.CRM;
+using SabioDbContext;
+
+namespace SabioAPI.RalbeTia.Tools;
+
+/// <summary>
+/// Lectura del historial de un cliente desde CRM. Lo usan las tools que buscan por
+/// historial: localizan las empresas del grupo, los tickets de soporte y los presupuestos.
+/// </summary>
+internal static class CrmHistoria
+{
+    /// <summary>
+    /// Cuenta 9999 = empresa indefinida. Si un contacto cae ahí no pertenece a ningún grupo.
+    /// </summary>
+    private const int EmpresaIndefinida = 9999;
+
+    public static async Task<int?> CuentaAsync(
+        System.Text.Json.JsonElement arguments,
+        ToolExecutionContext context,
+        ICRMTicketsService tickets)
+    {
+        // An explicit or on-screen account wins; the ticket lookup only runs when none is given,
+        // and null comes back when neither is positive.
+        var directa = CrmAgentContexto.CuentaDe(arguments, context.Screen);
+        if (directa is > 0)
+        {
+            return directa;
+        }
+
+        var ticket = CrmAgentContexto.TicketDe(arguments, context.Screen);
+        return ticket is > 0
+            ? await tickets.ObtenerCuentaDelTicketAsync(context.Principal.Alias, ticket.Value)
+            : null;
+    }
+
+    /// <summary>
+    /// Todas las empresas vinculadas al mismo alias: la casa y sus similares.
+    /// </summary>
+    public static async Task<List<int>> CuentasDeLaEmpresaAsync(
+        SabioDbContext.SabioDbContext db,
+        int cuenta,
+        CancellationToken ct)
+    {
+        const int maximoDeAlias = 200;
+
+        // A contact row pointing to a different account names the parent company; rows pointing to
+        // itself or to the undefined company 9999 are skipped so they never become the root.
+        var empresa = await db.Crm_Contactos
+            .AsNoTracking()
+            .Where(c => c.Contacto == cuenta && c.Cuenta != cuenta && c.Cuenta != EmpresaIndefinida)
+            .Select(c => c.Cuenta)
+            .FirstOrDefaultAsync(ct);
+
+        // With no linking row, the account is treated as its own root.
+        var raiz = empresa ?? cuenta;
+
+        // Every contact of the root counts as a similar account, capped at 200 so one large group
+        // cannot flood later queries.
+        var similares = await db.Crm_Contactos
+            .AsNoTracking()
+            .Where(c => c.Cuenta == raiz)
+            .Select(c => c.Contacto)
+            .Distinct()
+            .Take(maximoDeAlias)
+            .ToListAsync(ct);
+
+        // The account list always contains both the root and the original account, even when the
+        // root has no contacts; duplicates are removed, so the list may exceed 200 by at most two.
+        return [.. similares.Append(raiz).Append(cuenta).Distinct()];
+    }
+
+    /// <summary>
+    /// Resumen de negociación de cada ticket: el detalle interno que agrega la base.
+    /// </summary>
+    public static async Task<Dictionary<int, string>> ResumenesAsync(
+        SabioDbContext.SabioDbContext db,
+        List<int> tickets,
+        CancellationToken ct)
+    {
+        // Only internal movements whose detail text starts with the summary prefix are kept;
+        // tickets without one are simply absent from the dictionary.
+        var resumenes = await db.Crm_Mov_Relaciones
+            .AsNoTracking()
+            .Join(
+                db.Crm_Det_Mov_Relaciones.AsNoTracking(),
+                m => m.Numero,
+                d => d.Movrelacion,
+                (m, d) => new { m, d })
+            .Where(x => tickets.Contains(x.m.Relacion)
+                     && x.m.Interno == 1
+                     && x.d.Texto != null
+                     && EF.Functions.Like(x.d.Texto, "[Resumen] %"))
+            .OrderByDescending(x => x.m.Numero)
+            .Select(x => new { x.m.Relacion, x.d.Texto })
+            .ToListAsync(ct);
+
+        return resumenes
+            // Varios resúmenes por ticket: nos quedamos con el más reciente.
+            .GroupBy(f => f.Relacion)
+            .ToDictionary(
+                g => g.Key,
+                g =>
+                {
+                    // Rows were ordered by descending movement number, so the first in each group
+                    // is the latest summary; the Like filter guarantees the prefix, so slicing
+                    // past it cannot fail.
+                    var texto = g.First().Texto!;
+                    return texto["[Resumen] ".Length..].Trim();
+                });
+    }
+
+    /// <summary>
+    /// Null or empty text gives an empty list; otherwise at most 12 distinct normalized words
+    /// longer than three characters, in order of first appearance.
+    /// </summary>
+    public static List<string> Palabras(string texto)
+    {
+        return
+        [
+            .. Normalizar(texto ?? string.Empty)
+                .Split([' ', ',', '.', ';', ':', '\n', '"', '\'', '(', ')', '/', '-'], StringSplitOptions.RemoveEmptyEntries)
+                .Where(p => p.Length > 3)
+                .Distinct()
+                .Take(12)
+        ];
+    }
+
+    /// <summary>
+    /// Minúsculas + sin acentos. "Garantía" pasa a "garantia".
+    /// </summary>
+    /// <remarks>
+    /// Compara y busca sobre la misma forma, para que ni un acento ni una mayúscula
+    /// escondan una coincidencia.
+    /// </remarks>
+    public static string Normalizar(string texto)
+    {
+        // Lowercasing happens before FormD decomposition, so accents split into separate marks
+        // that the loop then drops.
+        var descompuesto = texto.ToLowerInvariant().Normalize(NormalizationForm.FormD);
+        var sb = new StringBuilder(descompuesto.Length);
+
+        foreach (var c in descompuesto)
+        {
+            if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+            {
+                sb.Append(c);
+            }
+        }
+
+        return sb.ToString();
+    }
+}

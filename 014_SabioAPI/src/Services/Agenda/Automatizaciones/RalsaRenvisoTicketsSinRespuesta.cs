@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using SabioAPI.Services.CRM;
+using SabioAPI.Services.WhatsApp;
+using QuataTia.DTOs.Agenda;
+using QuataTia.DTOs.CRM;
+using SabioDbContext;
+using SabioDbContext.Context.SabioDb;
+using SabioDbContext.Context.SabioDb.Agenda;
+
+namespace SabioAPI.Services.Agenda.Automatizaciones;
+
+/// <summary>
+/// Avisa qué tickets abiertos llevan sin respuesta más tiempo del que se decida.
+///
+/// "Sin respuesta" no es "sin mirar": alcanza con que el último mensaje sea del contacto.
+/// </summary>
+public sealed class RalsaRenvisoTicketsSinRespuesta : RalsaRenvisoListado
+{
+    private readonly ICrmServicioConfig servicio;
+    private readonly Microsoft.Extensions.Configuration.IConfiguration configuration;
+
+    /// <summary>Si la plantilla no trae horizonte, se avisa de los de más de cuatro horas.</summary>
+    private const int HorasPorDefecto = 4;
+
+    public RalsaRenvisoTicketsSinRespuesta(ISabioDbContextFactory dbFactory, ICrmServicioConfig servicio,
+        Microsoft.Extensions.Configuration.IConfiguration configuration)
+        : base(dbFactory)
+    {
+        this.servicio = servicio;
+        this.configuration = configuration;
+    }
+
+    public override string Plantilla => "CRMSINRESP";
+    protected override string Nombre => "Tickets del CRM sin respuesta";
+    protected override string Descripcion => "Te avisa qué tickets abiertos esperan respuesta hace más de unas horas: lo que se está quedando sin atender en la mesa de ayuda.";
+    protected override string Icono => "headphones";
+    protected override string[] Formularios => ["CrmChat", "CrmDashBoard"];
+    protected override string NombrePantallas => "el CRM";
+    protected override string EtiquetaHorizonte => "Sin respuesta hace más de (horas)";
+    protected override string Detalle(AutomatizacionConfigDTO config) => $"Tickets abiertos cuyo último mensaje es del contacto hace más de {Horas(config)} h";
+
+    protected override Task<string?> NoAplicaEnEmpresaAsync(string alias)
+        => Task.FromResult(CrmWhatsAppCanal.Canales?.UsaCrm(alias) == false ? "La empresa no usa el CRM." : null);
+
+    /// <summary>
+    /// A zero or negative horizon falls back to HorasPorDefecto, so the threshold is always at
+    /// least one hour.
+    /// </summary>
+    private static int Horas(AutomatizacionConfigDTO config) => config.Horizonte > 0 ? config.Horizonte : HorasPorDefecto;
+
+    protected override async Task<AvisoListado> ConsultarAsync(string alias, AutomatizacionConfigDTO config,
+        DateTime hoy, CancellationToken ct)
+    {
+        int horas = Horas(config);
+        var reglas = await servicio.ObtenerAsync(alias, ct);
+
+        using var db = Db(alias);
+        var estados = await db.TicketEstados.AsNoTracking()
+            .Select(e => new { e.Numero, e.Nombre })
+            .ToListAsync(ct);
+        // Which states count as closed is decided by the company's CRM rules, by number and name,
+        // not by a fixed list; only the closed numbers travel into the SQL filter.
+        var cerrados = estados.Where(e => reglas.EsCierre(e.Numero, e.Nombre))
+            .Select(e => e.Numero).ToList();
+
+        // La condición va en la consulta: en un soporte grande los abiertos son miles.
+        var agenteCanal = Volatile.Read(ref CrmCanalIntegracion.IdAgenteCanal);
+        // Tickets whose last customer message is at or before this instant qualify; with horas = 4
+        // at 15:00, a message from 11:00 counts and one from 11:01 does not.
+        var corte = DateTime.Now.AddHours(-horas);
+        var ahora = DateTime.Now;
+
+        // Agent and account names are fetched as subqueries in the same round trip; ordering by
+        // waiting time happens in memory after the fetch, oldest first.
+        var tickets = (await db.Tickets.AsNoTracking()
+            .Where(t => !cerrados.Contains(t.Estado) && t.UltimoMensajeAt != null
+                     && t.UltimoMensajeAt <= corte && t.UltimoMensajeDesde == TicketOrigen.Contacto)
+            .Select(t => new
+            {
+                t.Numero, t.Titulo, t.Prioridad, t.Agente,
+                AgenteNombre = db.PersonalCrm.Where(pc => pc.Codigo == t.Agente).Select(pc => pc.Nombre).FirstOrDefault(),
+                Cliente = db.CuentasCrm.Where(c => c.Numero == t.Numero).Select(c => c.Nombre).FirstOrDefault(),
+                Desde = t.UltimoMensajeAt
+            })
+            .ToListAsync(ct))
+            .OrderBy(x => x.Desde)
+            .ToList();
+
+        var columnas = new List<AvisoColumna>
+        {
+            new("Ticket", AvisoTipoColumna.Numero),
+            new("Cliente", AvisoTipoColumna.Texto),
+            new("Agente", AvisoTipoColumna.Texto),
+            new("Prioridad", AvisoTipoColumna.Texto),
+            new("Sin respuesta (h)", AvisoTipoColumna.Numero),
+            new("Asunto", AvisoTipoColumna.Texto),
+        };
+        // Tickets held by the channel agent are shown as unassigned; missing names become empty
+        // strings so the row never carries null text.
+        var filas = tickets.Select(x => new object[]
+        {
+            x.Numero, (x.Cliente ?? "").Trim(), x.Agente == agenteCanal ? "sin asignar" : (x.AgenteNombre ?? "").Trim(),
+            reglas.Prioridad(x.Prioridad).Nombre, (int)(ahora - x.Desde!.Value).TotalHours, (x.Titulo ?? "").Trim(),
+        }).ToList();
+
+        // Three wordings so that zero and one read naturally instead of "1 tickets".
+        string resumen = tickets.Count == 0
+            ? $"Ningún ticket abierto lleva más de {horas} h sin respuesta"
+            : tickets.Count == 1 ? $"1 ticket abierto lleva más de {horas} h sin respuesta"
+            : $"{tickets.Count} tickets abiertos llevan más de {horas} h sin respuesta";
+        return new AvisoListado(columnas, filas, resumen);
+    }
+}

@@ -1,0 +1,88 @@
+using Microsoft.EntityFrameworkCore;
+using SabioDbContext;
+
+namespace SabioAPI.Services.Comprobantes;
+
+/// <summary>
+/// Cálculo del saldo origen de los renglones de comprobantes.
+/// </summary>
+public static class SaldoOrigenReglaHelper
+{
+    private const int Tanda = 500;
+
+    /// <summary>Indicador DESCPR del comprobante (false si no existe o es nulo).</summary>
+    private static async Task<bool> DescprAsync(SabioDbContext.SabioDbContext db, string codigo)
+    {
+        var cod = (codigo ?? string.Empty).Trim();
+        bool? l = await db.Comprobantes.AsNoTracking()
+            .Where(c => c.Codigo == cod).Select(c => c.Descpr).FirstOrDefaultAsync();
+        return l.GetValueOrDefault();
+    }
+
+    public sealed record SaldoRenglonNoContable(
+        int Cabecera, int Renglon, short? Orden, string CodArt, string Descripcion,
+        decimal Cantidad, decimal Saldo);
+
+    /// <summary>
+    /// Saldo de cada renglón contable (detmovcontables) de los asientos: cantidad del renglón
+    /// menos lo consumido por renglones contables de otros asientos (ctrasi/ctrreg) con el mismo
+    /// DESCPR del comprobante destino, y menos lo consumido por renglones no contables
+    /// (detconxnoconxart con oricon = 0 unido a detmovnoconart con el mismo DESCPR).
+    /// Se procesa en tandas.
+    /// </summary>
+    public static async Task<Dictionary<(int Asient, short Reglon), decimal>> SaldosContablesAsync(
+        SabioDbContext.SabioDbContext db, string codigoDestino, IReadOnlyCollection<int> asientos)
+    {
+        // The flag is turned into 1 or 0 so it can be compared with the short DESCPR columns. A
+        // missing voucher code counts as 0.
+        short descpr = (short)(await DescprAsync(db, codigoDestino) ? 1 : 0);
+
+        var resultado = new Dictionary<(int, short), decimal>();
+        // Non-positive and repeated entries are dropped, so each voucher is queried once. Batches
+        // of 500 keep the Contains list bounded.
+        foreach (var tanda in asientos.Where(a => a > 0).Distinct().Chunk(Tanda))
+        {
+            var ids = tanda.ToList();
+
+            var cants = await db.Detmovcontables.AsNoTracking()
+                .Where(d => ids.Contains(d.Asient))
+                .Select(d => new { d.Asient, d.Reglon, d.Cantid })
+                .ToListAsync();
+
+            // Lines that point back at their own voucher are not counted as consumption.
+            var porMov = await db.Detmovcontables.AsNoTracking()
+                .Where(d => ids.Contains(d.Ctrasi) && d.Ctrasi != d.Asient
+                    && d.Ctrreg != d.Reglon
+                    && d.Descpr == descpr)
+                .GroupBy(d => new { d.Ctrasi, d.Ctrreg })
+                .Select(g => new { g.Key.Ctrasi, g.Key.Ctrreg, Cant = g.Sum(x => x.Cantid) })
+                .ToListAsync();
+
+            var porCon = await (
+                from cxn in db.Detconxnoconxart.AsNoTracking()
+                join dn in db.Detmovnoconart.AsNoTracking()
+                    on cxn.Numint equals dn.Numint
+                where ids.Contains(cxn.Asient)
+                   && cxn.Oricon == 0
+                   && dn.Descpr == descpr
+                group dn by new { cxn.Asient, cxn.Reglon } into g
+                select new { g.Key.Asient, g.Key.Reglon, Cant = g.Sum(x => x.Cantid ?? 0) }
+            ).ToListAsync();
+
+            // Both queries group by the lookup key, so ToDictionary never meets a duplicate key.
+            var kvMov = porMov.ToDictionary(x => (x.Ctrasi, x.Ctrreg), x => x.Cant);
+            var kvCon = porCon.ToDictionary(x => (x.Asient, x.Reglon), x => x.Cant);
+
+            foreach (var m in cants)
+            {
+                // Missing consumption defaults to zero, so an untouched line keeps its full
+                // quantity: 10 units less 3 consumed by accounting lines and 2 by non-accounting
+                // lines leaves a balance of 5.
+                resultado[(m.Asient, m.Reglon)] = m.Cantid
+                    - kvMov.GetValueOrDefault((m.Asient, m.Reglon))
+                    - kvCon.GetValueOrDefault((m.Asient, m.Reglon));
+            }
+        }
+        return resultado;
+    }
+}

@@ -1,0 +1,137 @@
+using Microsoft.EntityFrameworkCore;
+using QuataTia.DTOs;
+using QuataTia.DTOs.Configuration;
+using QuataTia.DTOs.Generics;
+using QuataTia.DTOs.Parameters;
+using QuataTia.Enumerated;
+using SabioDbContext;
+using SabioAPI.Interfaces;
+using System.IdentityModel.Tokens.Jwt;
+using System.Security.Claims;
+
+namespace SabioAPI.Services
+{
+    public sealed partial class ComprobantesAdminService : ServiceErrorBase, IComprobantesAdminService
+
+    {
+        /// <summary>
+        /// Builds the export of one voucher: header, automatic entries grouped per business unit,
+        /// and linked receipt books. Returns null when the token carries no alias or the code
+        /// matches no voucher.
+        /// </summary>
+        public async Task<ComprobanteExportDTO?> ExportAsync(string codigo, CancellationToken cancellationToken = default)
+        {
+            var alias = TryGetAliasFromJwt();
+            if (string.IsNullOrEmpty(alias)) return null;
+            // The code is trimmed and upper-cased before every lookup below, so " fa " and "FA"
+            // find the same voucher; a null code becomes an empty string.
+            codigo = (codigo ?? "").Trim().ToUpperInvariant();
+            await using var context = _sabioDbContextFactory.CreateDbContext(alias);
+            var comprobante = await context.Comprobantes.AsNoTracking().FirstOrDefaultAsync(c => c.Codigo == codigo, cancellationToken);
+            if (comprobante == null) return null;
+            var autoasientos = await context.Autoasiento.AsNoTracking().Where(a => a.Compro == codigo).ToListAsync(cancellationToken);
+            var talonLinks = await context.Comproxtal.AsNoTracking().Where(x => x.Compro == codigo).ToListAsync(cancellationToken);
+            var numeros = talonLinks.Select(v => v.Talona).ToList();
+            // Receipt books are loaded in one query keyed by number, so the links below resolve
+            // names without a query per link.
+            var talonMap = await context.Talonarios.AsNoTracking().Where(t => numeros.Contains(t.Numero)).ToDictionaryAsync(t => t.Numero, t => t, cancellationToken);
+            // Links whose receipt book no longer exists get an empty name and are then dropped by
+            // the Where, so the export holds only resolvable books. Entry groups come out ordered
+            // by business unit.
+            var dto = new ComprobanteExportDTO
+            {
+                Cabecera = MapToDto(comprobante),
+                Autoasientos = autoasientos.GroupBy(a => a.Unineg).Select(g => new AutoasientoSaveDTO
+                {
+                    Compro = codigo,
+                    Unineg = g.Key,
+                    Items = g.Select(a => MapToItemDTO(a)).ToList()
+                }).OrderBy(x => x.Unineg).ToList(),
+                Talonarios = talonLinks.Select(v => new ComprobanteExportTalonarioDTO
+                {
+                    Numero = v.Talona,
+                    Nombre = talonMap.TryGetValue(v.Talona, out var t) ? t.Nombre : string.Empty,
+                    Letra = v.Letra,
+                    Formatofiscal = v.FormatoFiscal,
+                    Cohabilitada = v.Cohabilitada
+                }).Where(x => !string.IsNullOrWhiteSpace(x.Nombre)).ToList()
+            };
+            return dto;
+        }
+
+        public async Task<List<AutoasientoItemDTO>> GetAutoasientoItemsAsync(string compro, short unineg, CancellationToken cancellationToken = default)
+        {
+            var alias = TryGetAliasFromJwt();
+            if (string.IsNullOrEmpty(alias)) return new();
+            await using var context = _sabioDbContextFactory.CreateDbContext(alias);
+            // Unlike ExportAsync, compro is used as given, without trimming or upper-casing.
+            return await context.Autoasiento.AsNoTracking().Where(a => a.Compro == compro && a.Unineg == unineg).Select(a => MapToItemDTO(a)).ToListAsync(cancellationToken);
+        }
+
+        /// <summary>
+        /// Returns at most max entries, newest first by Hora.
+        /// </summary>
+        public async Task<List<ComprobanteLogDTO>> GetComprobanteLogsAsync(string codigo, int max = 100, CancellationToken cancellationToken = default)
+        {
+            var alias = TryGetAliasFromJwt();
+            if (string.IsNullOrEmpty(alias)) return new();
+            await using var context = _sabioDbContextFactory.CreateDbContext(alias);
+            var logs = await context.Logs.AsNoTracking().Where(l => l.Compro == codigo).OrderByDescending(l => l.Hora).Take(max).ToListAsync(cancellationToken);
+            // Loads every user once so each log row's name is resolved in memory.
+            var usuarios = await context.Usuarios.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.Usuario, cancellationToken);
+            // A user id of zero or less, or one missing from the user table, shows as an empty
+            // user name.
+            return logs.Select(l => new ComprobanteLogDTO { Hora = l.Hora, Datos = l.Datos, Usuario = l.Usuario > 0 && usuarios.TryGetValue(l.Usuario, out var usr) ? usr : string.Empty, Tipo = l.Tipo.ToString() }).ToList();
+        }
+
+        public async Task<List<ComprobanteTipoListDTO>> GetComprobanteTiposAsync(string? search, CancellationToken cancellationToken = default)
+        {
+            var alias = TryGetAliasFromJwt();
+            if (string.IsNullOrEmpty(alias)) return new();
+            await using var context = _sabioDbContextFactory.CreateDbContext(alias);
+            var query = context.Tahasta.AsNoTracking().AsQueryable();
+            if (!string.IsNullOrWhiteSpace(search))
+            {
+                // Search is case-insensitive because both the term and each column are
+                // lower-cased; a blank search returns all types.
+                var s = search.Trim().ToLower();
+                query = query.Where(t => t.TipoComprobante.ToLower().Contains(s) || t.Descri.ToLower().Contains(s) || t.Tipi.ToLower().Contains(s));
+            }
+            return await query.Select(t => new ComprobanteTipoListDTO { TipoComprobante = t.TipoComprobante, Tipi = t.Tipi, Descri = t.Descri, LbaseInstrume = t.LbaseInstrume, TransferenciaConActivos = t.Htransfactivos }).OrderBy(t => t.TipoComprobante).ThenBy(t => t.Tipi).ToListAsync(cancellationToken);
+        }
+
+        public async Task<List<TalonarioListDTO>> GetTalonariosForComproConfigAsync(string compro, bool todos, CancellationToken cancellationToken = default)
+        {
+            var alias = TryGetAliasFromJwt();
+            if (string.IsNullOrEmpty(alias)) return new();
+            await using var context = _sabioDbContextFactory.CreateDbContext(alias);
+            var query = context.Talonarios.AsNoTracking().AsQueryable();
+            if (!todos)
+            {
+                var supported = await _taleproc.GetSupportedNumerosForComproAsync(compro, cancellationToken);
+                query = query.Where(t => supported.Contains(t.Numero));
+            }
+            var talonarios = await query.ToListAsync(cancellationToken);
+            var moneda = await context.Monedas.AsNoTracking().ToDictionaryAsync(m => m.Numero, m => m.Simbolo, cancellationToken);
+            var paisTalona = await context.PaisTalona.AsNoTracking().ToDictionaryAsync(p => p.Id, p => p.Descri, cancellationToken);
+            // Currency symbol and document class fall back to an empty string when the lookup has
+            // no entry. Disponibles is clamped at zero, so Hasta 500 and Usados 520 gives 0, not
+            // -20; with Hasta 500 and Usados 120 it gives 380.
+            return talonarios.Select(t => new TalonarioListDTO
+            {
+                Numero = t.Numero,
+                Nombre = t.Nombre,
+                Tipo = t.Tipo.ToString(),
+                Moneda = moneda.TryGetValue(t.Moneda, out var me) ? me : string.Empty,
+                Letra = t.Letra,
+                Reemplazable = t.Reemplazable,
+                Classdoc = paisTalona.TryGetValue(t.Classdoc, out var p) ? p : string.Empty,
+                Origen = string.Empty,
+                Desde = t.Desde,
+                Hasta = t.Hasta,
+                Usados = t.Usados,
+                Disponibles = Math.Max(0, t.Hasta - t.Usados)
+            }).OrderBy(t => t.Nombre).ToList();
+        }
+    }
+}

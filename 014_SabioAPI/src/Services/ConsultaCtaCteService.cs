@@ -1,0 +1,353 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Claims;
+using System.Threading.Tasks;
+using Comunes;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using SabioAPI.Interfaces;
+using SabioAPI.Services.Domain;
+using QuataTia.DTOs.Cuentas;
+using SabioDbContext;
+
+namespace SabioAPI.Services;
+
+/// <summary>
+/// Navegador de cuentas corrientes de clientes, con permisos y alcance aplicados en el backend.
+/// </summary>
+public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteService
+{
+    private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor aegl;
+    private readonly SabioDbContext.ISabioDbContextFactory aegm;
+    private readonly ISistemaConfigService aegn;
+    private readonly ICuentasService aego;
+    private readonly IReportesSistemaService aegp;
+    private readonly IAlcanceCuentaService aegq;
+
+    private const short TodosDeudores = -2;
+    private const short TodosAcreedores = -3;
+    private const int MaxSucursalesExcluidas = 10;
+    private const int TamanoTanda = 500;
+
+    public ConsultaCtaCteService(
+        IHttpContextAccessor httpContextAccessor,
+        ISabioDbContextFactory sabioDbContextFactory,
+        ISistemaConfigService sistemaConfigService,
+        ICuentasService cuentasService,
+        IReportesSistemaService reportes,
+        IAlcanceCuentaService alcanceCuenta)
+    {
+        aegl = httpContextAccessor;
+        aegm = sabioDbContextFactory;
+        aegn = sistemaConfigService;
+        aego = cuentasService;
+        aegp = reportes;
+        aegq = alcanceCuenta;
+    }
+
+    private string GetAlias() =>
+        aegl.HttpContext?.User?.Claims
+            .FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLowerInvariant();
+
+    private string Claim(string tipo) =>
+        aegl.HttpContext?.User?.Claims
+            .FirstOrDefault(c => c.Type == tipo)?.Value;
+
+    private bool EsRoot() => aegl.HttpContext?.User?.IsInRole("InternoRoot") == true;
+
+    public async Task<ConsultaCtaCteConfigDTO> ObtenerConfigAsync(short monedaOpcional)
+    {
+        string alias = GetAlias();
+        using var db = aegm.CreateDbContext(alias);
+
+        var propia = aegq.CuentaPropia();
+        var vendedor = aegq.VendedorLogueado();
+        // A user tied to an own account or a salesperson is restricted; only unrestricted users
+        // are shown as administrators and may change the currency.
+        bool restringido = propia.HasValue || vendedor.HasValue;
+
+        var sucursales = (await aego.GetAllSucursalsAsync()).Select(s => (s.Codsuc, s.Nomsuc)).ToList();
+        var vendedores = (await aego.SelAllVendedoresAsync()).Select(v => (v.Codven, v.Nomven)).ToList();
+        var transportes = (await aego.SelTransportesAsync()).Select(t => (t.Codtra, t.Nomtra)).ToList();
+        var zonas = (await aego.SelAllZonasAsync()).Select(z => (z.Codzon, z.Nomzon)).ToList();
+        var clientes = await db.Clientes.AsNoTracking()
+            .Select(c => new { c.Codcli, c.Nomcli }).ToListAsync();
+        var clientesCupo = await db.Clientes.AsNoTracking()
+            .Select(c => new { c.Codcli, c.Nomcli, c.Ventot, c.Credit }).ToListAsync();
+        var condicionesVenta = new List<(int, string)>();
+
+        return new ConsultaCtaCteConfigDTO
+        {
+            EsAdministrador = !restringido,
+            MonedaVigente = aegq.MonedaPorDefecto(monedaOpcional),
+            MonedaEditable = !restringido && monedaOpcional <= 0,
+            Monedas = aegn.GetMonedas().Select(m => new MovimientosCtaCteLookupDTO { Numero = m.monnum, Nombre = m.monnom }).ToList(),
+            Sucursales = Lookup(sucursales),
+            Vendedores = Lookup(vendedores),
+            Transportes = Lookup(transportes),
+            Zonas = Lookup(zonas),
+            Clientes = Lookup(clientes.Select(c => ((int)c.Codcli, c.Nomcli))),
+            ClientesCupo = clientesCupo
+                .Select(c => new CtaCteClienteCupoDTO(c.Codcli, c.Nomcli, c.Credit, c.Ventot))
+                .ToList(),
+            CondicionesVenta = Lookup(condicionesVenta),
+            SucursalActual = await SucursalDelUsuarioAsync(db),
+            CupoActivo = aegq.ControlCupoActivo()
+        };
+    }
+
+    /// <summary>
+    /// Lookups are sorted by name ignoring case, and a null name is sent as an empty string.
+    /// </summary>
+    private static List<MovimientosCtaCteLookupDTO> Lookup(IEnumerable<(int Numero, string Nombre)> items) =>
+        items.OrderBy(i => i.Nombre, StringComparer.OrdinalIgnoreCase)
+             .Select(i => new MovimientosCtaCteLookupDTO { Numero = i.Numero, Nombre = i.Nombre ?? "" })
+             .ToList();
+
+    private async Task<short> SucursalDelUsuarioAsync(SabioDbContext.SabioDbContext db)
+    {
+        string codpais = Claim(ClaimTypes.Country);
+        string codsuc = Claim("CODSUC");
+        // Without a country claim or a numeric branch claim the user branch is reported as 0; a
+        // branch with no matching user also yields 0.
+        if (string.IsNullOrWhiteSpace(codpais) || !short.TryParse(codsuc, out short suc)) return 0;
+        return await db.Usuarios.AsNoTracking()
+            .Where(u => u.Codpai == codpais && u.Codsuc == suc)
+            .Select(u => u.Codsuc).FirstOrDefaultAsync();
+    }
+
+    public async Task<ConsultaCtaCteResponseDTO> ConsultarAsync(ConsultaCtaCteFiltrosDTO filtros)
+    {
+        // A null request is treated as an empty filter set so validation and the profile rules
+        // still run.
+        filtros ??= new ConsultaCtaCteFiltrosDTO();
+        var preparado = Preparar(filtros);
+        // Validation failures return an error response of the requested kind without opening a
+        // database context.
+        if (preparado != null) return Fallo(preparado, filtros.VerSaldos);
+
+        try
+        {
+            using var db = aegm.CreateDbContext(GetAlias());
+            return filtros.VerSaldos
+                ? await ConsultarSaldosAsync(db, filtros)
+                : await ConsultarPendientesAsync(db, filtros);
+        }
+        catch (Exception ex)
+        {
+            MyLogger.logger.Error(ex, "ConsultaCtaCteService.ConsultarAsync");
+            return Fallo("No se pudo consultar las cuentas corrientes.", filtros.VerSaldos);
+        }
+    }
+
+    // ---- Validaciones y alcance ----
+
+    private string Preparar(ConsultaCtaCteFiltrosDTO filtros)
+    {
+        if (string.IsNullOrEmpty(GetAlias()))
+            return "No se pudo identificar la empresa.";
+        // Zero on either bound means that bound is open, so the order is only checked when both
+        // are set.
+        if (filtros.SaldoDesde != 0 && filtros.SaldoHasta != 0 && filtros.SaldoDesde > filtros.SaldoHasta)
+            return "¡El saldo Desde no puede ser mayor al saldo Hasta!";
+
+        // Profile narrowing runs after the input checks and rewrites the filters in place, so
+        // every later query sees the forced account or salesperson.
+        if (!RestringirAlPerfil(filtros)) return "No tiene acceso a las cuentas corrientes.";
+        return null;
+    }
+
+    /// <summary>Pisa los filtros del perfil. false = sin acceso.</summary>
+    private bool RestringirAlPerfil(ConsultaCtaCteFiltrosDTO filtros)
+    {
+        // An own account takes priority over a salesperson; the filter is overwritten whatever the
+        // client sent, and a value of zero or less means the profile exists but has no access.
+        int? propia = aegq.CuentaPropia();
+        if (propia.HasValue)
+        {
+            filtros.Cuenta = propia.Value;
+            return propia.Value > 0;
+        }
+        short? vendedor = aegq.VendedorLogueado();
+        if (vendedor.HasValue)
+        {
+            filtros.Vendedor = vendedor.Value;
+            // Salespeople cannot use the attention view, so it is turned off regardless of the
+            // request.
+            filtros.PorAtencion = false;
+            return vendedor.Value > 0;
+        }
+        return true;
+    }
+
+    // ---- Saldos ----
+
+    private async Task<ConsultaCtaCteResponseDTO> ConsultarSaldosAsync(
+        SabioDbContext.SabioDbContext db,
+        ConsultaCtaCteFiltrosDTO filtros)
+    {
+        var response = new ConsultaCtaCteResponseDTO { VerSaldos = true };
+        decimal cotiz = await aego.GetCotizAsync(filtros.Moneda, filtros.Fecha);
+
+        bool saldoDeTodo = filtros.ApTodoMenorA != 0 || filtros.ApTodoMayorA != 0;
+
+        var filas = new List<FilaCartera>();
+
+        if (saldoDeTodo)
+        {
+            // With closing at the end, no closing pointer is passed and the top amount goes to the
+            // database function instead; otherwise the pointer is computed first and the top goes
+            // as zero.
+            int? ptrClausura = filtros.ApClasurarAlFinal ? (int?)null : await AlctaEliminarMovPtroAsync(db, filtros);
+
+            var universo = db.Database.SqlQuery<CapSaldoUniverso>(
+                $"SELECT * FROM cap_saldouniverso(MyLoginEmpresa(), MyLoginSucursal(), {filtros.Moneda}, {filtros.Fecha}, {filtros.MovDeCierre}, {ptrClausura}, {(filtros.ApClasurarAlFinal ? (decimal)filtros.ApClasurarAlFinalTope : 0m)}, {filtros.ApTodoMenorA}, {filtros.ApTodoMayorA}, {filtros.DesdeCliente}, {(filtros.TodosLosClientes0 ? 1 : 0)}) AS \"CodCli\", 0.00::numeric(12,2) AS \"SaldoCtaCte\"");
+            var primera = await universo.FirstOrDefaultAsync();
+            // An empty universe returns with Cantidad and SaldoTotal left at their defaults and no
+            // rows.
+            if (primera == null) return response;
+            // The first row of the universe query carries the overall count and total balance, so
+            // both are read before paging.
+            response.Cantidad = primera.total;
+            response.SaldoTotal = primera.saldoCtacte;
+
+            // Pages are walked from the first up to the requested one, and only the last page
+            // builds rows; stopping early on an empty page leaves the rows empty when the
+            // requested page lies past the end.
+            for (int nropag = 1; nropag <= filtros.NroPagina; nropag++)
+            {
+                List<int> ctesPagina = await IdsDePaginaAsync(universo, nropag - 1, filtros);
+                if (ctesPagina.Count <= 0) break;
+                // A page with a single customer gets a row with zero balance and no movement
+                // instead of running the batched balance query.
+                if (nropag == filtros.NroPagina)
+                    filas = ctesPagina.Count == 1
+                        ? new List<FilaCartera> { new FilaCartera((short)ctesPagina[0], 0m, 0m) }
+                        : await FilasApDeTodoTandadasAsync(db, filtros, cotiz, ctesPagina, ptrClausura);
+            }
+        }
+        else
+        {
+            // A single customer is forced only when the range collapses to one code and the
+            // zero-customer option is off; any other case queries all customers in range.
+            int? codcli = filtros.SoloUnCliente && filtros.DesdeCliente == filtros.HastaCliente && !filtros.TodosLosClientes0
+                ? filtros.DesdeCliente
+                : null;
+            IQueryable<Movimiento> ArmarPagina() => CarteraAbiertaAlAsync(
+                Filtrados(db.Set<Movimiento>().AsNoTracking(), filtros, todoElPasado: true), filtros, codcli);
+
+            // The count is of distinct customers with open movements, not of movements, so paging
+            // below is by customer.
+            int cantidad = await ArmarPagina().AsNoTracking().Select(m => m.Codcli).Distinct().CountAsync();
+            response.Cantidad = cantidad;
+            if (cantidad <= 0) return response;
+
+            for (int nropag = 1; nropag <= filtros.NroPagina; nropag++)
+            {
+                // Skip and Take apply to movement rows ordered by customer, not to distinct
+                // customers, so one page can hold fewer than RegxPag customers; with RegxPag 50
+                // and a customer owning 30 rows, that page yields at most 21 distinct codes.
+                var paginaDb = await ArmarPagina().AsNoTracking().OrderBy(m => m.Codcli)
+                    .Select(m => m.Codcli).Skip(filtros.RegxPag * (nropag - 1)).Take(filtros.RegxPag).ToListAsync();
+                List<short> ctesPagina = paginaDb.Distinct().ToList();
+                // An empty page skips to the next one rather than stopping, unlike the
+                // all-balances branch.
+                if (ctesPagina.Count <= 0) continue;
+
+                var cur = Filtrados(db.Set<Movimiento>().AsNoTracking(), filtros, todoElPasado: false)
+                    .Where(m => m.Tipmov == 0 && ctesPagina.Contains(m.Codcli));
+                // The customer join is added only when a salesperson, zone or due-day text is set,
+                // so the plain case avoids the extra join.
+                if (filtros.Vendedor > 0 || filtros.Zona > 0 || !string.IsNullOrWhiteSpace(filtros.CliDatoVto))
+                {
+                    cur = cur.Join(db.Set<Cliente>().AsNoTracking(),
+                            m => m.Codcli, c => c.Codcli,
+                            (m, c) => new { m, c })
+                        .Where(x => (filtros.Vendedor == 0 || x.c.Codven == filtros.Vendedor)
+                                 && (filtros.Zona == 0 || x.c.Codzon == filtros.Zona)
+                                 && (string.IsNullOrWhiteSpace(filtros.CliDatoVto)
+                                     || x.c.Diavto1.Contains(filtros.CliDatoVto)
+                                     || x.c.Diavto2.Contains(filtros.CliDatoVto)
+                                     || x.c.Diavto3.Contains(filtros.CliDatoVto)
+                                     || x.c.Diavto4.Contains(filtros.CliDatoVto)
+                                     || x.c.Diavto5.Contains(filtros.CliDatoVto)))
+                        .Select(x => x.m);
+                }
+                var movs = await CarteraAbiertaAlAsync(cur, filtros).AsNoTracking()
+                    .OrderBy(CarteraAbiertaOrderBy(filtros).Keys)
+                    .Select(m => new FilaCartera(m.Codcli, m.Saldo, m.Movcan)).ToListAsync();
+
+                if (nropag == filtros.NroPagina)
+                    filas = await ColapsarPorClienteAsync(db, movs, cotiz, filtros);
+            }
+        }
+
+        foreach (var fila in filas)
+        {
+            response.Saldos.Add(new ConsultaCtaCteSaldoDTO
+            {
+                CtaCte = fila.Ctacte,
+                Nombre = fila.Nombre,
+                SaldoCtaCte = fila.Saldo,
+                UltimoMov = fila.UltMov
+            });
+        }
+        return response;
+    }
+
+    // ---- Pendientes ----
+
+    private async Task<ConsultaCtaCteResponseDTO> ConsultarPendientesAsync(
+        SabioDbContext.SabioDbContext db,
+        ConsultaCtaCteFiltrosDTO filtros)
+    {
+        var response = new ConsultaCtaCteResponseDTO { VerSaldos = false };
+        List<FilaPendiente> filas = await CalcularPendientesAsync(db, filtros);
+
+        foreach (var fila in filas)
+        {
+            response.Pendientes.Add(new ConsultaCtaCtePendienteDTO
+            {
+                CtaCte = fila.Ctacte,
+                Nombre = fila.Nombre,
+                Telefono = fila.Telefono,
+                Asient = fila.Asient,
+                Fecha = fila.Fecha,
+                FecVen = fila.Fecven,
+                Dias = fila.Dias,
+                Concepto = fila.Concep,
+                Compro = fila.Compro,
+                Tipcom = fila.Tipcom,
+                Total = fila.Total,
+                SaldoComprobante = fila.Saltot,
+                SaldoAcumulado = fila.Saldo
+            });
+        }
+
+        // The quantity is the number of distinct accounts among the pending documents, and the
+        // total is the sum of each document balance, not the running balance.
+        response.Cantidad = response.Pendientes.Select(p => p.CtaCte).Distinct().Count();
+        response.SaldoTotal = response.Pendientes.Sum(p => p.SaldoComprobante);
+        return response;
+    }
+
+    private Task<List<FilaPendiente>> CalcularPendientesAsync(SabioDbContext.SabioDbContext db, ConsultaCtaCteFiltrosDTO filtros)
+    {
+        // Pending documents are computed in the requested currency, optionally in pesos, starting
+        // from the default branch of the company alias.
+        return CarteraPorMonedaAsync(db, filtros, filtros.Moneda, filtros.CtaCteEnPesos, aegn.GetSucursalDefecto(GetAlias()));
+    }
+
+    // ---- Nombre y concepto con la convención del nombrado automático de movctacte ----
+
+    private static string NombreComoMovCtaCte(string nombre, string telefono, string movil)
+    {
+        // The text is cut to 125 characters, so a long name can lose the phone and mobile parts.
+        string completo = $"{nombre} TE:{telefono} {movil}";
+        return completo.Length > 125 ? completo.Substring(0, 125) : completo;
+    }
+
+    private static string ConceptoComoMovCtaCte(string compro, string nrocom) =>
+        ((compro ?? "").Trim() + "   " + (nrocom ?? "").Trim()).TrimEnd();
+}

@@ -1,0 +1,17 @@
+using SabioAPI.Services.Api;
+using SabioAPI.Services.Comprobantes;
+using QuataTia.DTOs.Cubos;
+using System.Text.Json;
+
+namespace SabioAPI.Services.Cubos;
+
+/// <summary>
+/// Column data types for a cube.
+/// </summary>
+public enum CuboTipoColumna
+{
+    Texto,
+    Entero,
+    Numero,
+    Fecha
+}

@@ -1,0 +1,125 @@
+using Microsoft.EntityFrameworkCore;
+using QuataTia.DTOs.DTOModels;
+using QuataTia.DTOs.Reportes;
+using QuataTia.DTOs.Tesoreria;
+using SabioDbContext;
+using System.IO.Compression;
+using System.Text.Json;
+
+namespace SabioAPI.Services.Domain
+{
+    public partial class CajasService : ServiceErrorBase, ICajasService
+    {
+        /// <summary>
+        /// Genera en PDF la conciliación de billetes de un turno de caja.
+        /// </summary>
+        public async Task<QuataTia.DTOs.Reportes.ReporteArchivoDTO> ImprimirBilletesAsync(CajasBilletesRequestDTO request)
+        {
+            // Default file name; only the error paths return it, since the report service builds
+            // its own result on success.
+            QuataTia.DTOs.Reportes.ReporteArchivoDTO resultado = new QuataTia.DTOs.Reportes.ReporteArchivoDTO();
+            resultado.NombreArchivo = "conciliacion-caja";
+
+            string alias = GetAlias();
+            if (string.IsNullOrEmpty(alias))
+            {
+                resultado.Success = false;
+                resultado.Error = ServiceErrorBase.CreateUnauthorizedError("No se pudo identificar la empresa.");
+                return resultado;
+            }
+
+            // The company-level print permission is checked before any database access, so a user
+            // without it never learns whether the shift exists.
+            bool permiso = await _authorizationService.TienePermisoAsync(alias, PermisoImprConcil);
+            if (!permiso)
+            {
+                resultado.Success = false;
+                resultado.Error = ServiceErrorBase.CreateUnauthorizedError("No tiene permiso para imprimir la conciliación.");
+                return resultado;
+            }
+
+            try
+            {
+                using SabioDbContext.SabioDbContext db = _dbContextFactory.CreateDbContext(alias);
+                // The shift-to-register join is inner, so a shift whose register row is missing is
+                // reported as not found.
+                var datos = await (from mc in db.Movcajas.AsNoTracking()
+                                   join c in db.Cajas.AsNoTracking() on mc.Nrocaj equals c.Numero
+                                   where mc.Nromov == request.NroTurno
+                                   select new
+                                   {
+                                       Nrocaj = mc.Nrocaj,
+                                       Fecape = mc.Fecape,
+                                       Horape = mc.Horape,
+                                       Feccie = mc.Feccie,
+                                       Horcie = mc.Horcie,
+                                       NomCaj = c.Nombre ?? string.Empty
+                                   }).FirstOrDefaultAsync();
+                if (datos == null)
+                {
+                    resultado.Success = false;
+                    resultado.Error = ServiceErrorBase.CreateNotFoundError("No se encontró el turno de caja.");
+                    return resultado;
+                }
+
+                // The per-register check needs Nrocaj from the shift, so it has to run after the
+                // lookup. A denied user therefore gets "not found" for unknown shifts and
+                // "unauthorized" for existing ones.
+                bool permisoCaja = await _authorizationService.TienePermisoCajaAsync(alias, datos.Nrocaj);
+                if (!permisoCaja)
+                {
+                    resultado.Success = false;
+                    resultado.Error = ServiceErrorBase.CreateUnauthorizedError("No tiene permiso para dicha caja.");
+                    return resultado;
+                }
+
+                // An unknown currency gives an empty label and does not stop the report.
+                string nomMon = await db.Monedas.AsNoTracking().Where(m => m.Numero == (int)request.Moneda).Select(m => (string?)m.Nombre).FirstOrDefaultAsync() ?? string.Empty;
+
+                System.Data.DataTable dt = new System.Data.DataTable("dt");
+                dt.Columns.Add("NOMTIP", typeof(string));
+                dt.Columns.Add("VALOR", typeof(decimal));
+                dt.Columns.Add("CANTID", typeof(decimal));
+                dt.Columns.Add("SUBTOT", typeof(decimal));
+                // Null Filas renders an empty table instead of throwing.
+                foreach (CajasBilleteFilaDTO f in request.Filas ?? new List<CajasBilleteFilaDTO>())
+                {
+                    // The subtotal is computed here, not taken from the client. For example, 12
+                    // notes of 500 give 6000.
+                    dt.Rows.Add(f.NomTip, f.Valor, f.Cantid, (decimal)f.Cantid * f.Valor);
+                }
+
+                // Value and quantity are marked not to be summed. Only SUBTOT gets a total, and
+                // that total is the counted cash.
+                List<ColumnaReporteTabular> columnas = new List<ColumnaReporteTabular>
+                {
+                    new ColumnaReporteTabular { Nombre = "NOMTIP", Etiqueta = "Tipo", Ancho = 20 },
+                    new ColumnaReporteTabular { Nombre = "VALOR", Etiqueta = "Valor", Ancho = 40, Formato = "c", NoSumar = true },
+                    new ColumnaReporteTabular { Nombre = "CANTID", Etiqueta = "Cantidad", Ancho = 20, NoSumar = true },
+                    new ColumnaReporteTabular { Nombre = "SUBTOT", Etiqueta = "Subtotal", Ancho = 20, Formato = "c" },
+                };
+                QuataTia.DTOs.Reportes.OpcionesReporteTabular opciones = new QuataTia.DTOs.Reportes.OpcionesReporteTabular
+                {
+                    Titulo = "Conciliación de Caja " + datos.NomCaj.Trim(),
+                    Subtitulo = "Abierta " + FormatearFechaHora(datos.Fecape, datos.Horape) + " Cerrada " + FormatearFechaHora(datos.Feccie, datos.Horcie),
+                    Filtros = new List<KeyValuePair<string, string>>
+                    {
+                        new KeyValuePair<string, string>("Moneda", (nomMon ?? string.Empty).Trim()),
+                    },
+                };
+                // From here on, the result, including its own Success and Error, comes from the
+                // report service.
+                return await _reporteService.RenderizarTabularAsync(dt, columnas, opciones, "pdf", "conciliacion-caja");
+            }
+            catch (Exception ex)
+            {
+                // Only the shift number is logged, next to the exception. The caller gets a
+                // generic message.
+                Comunes.MyLogger.logger.Error(ex, "CajasService.ImprimirBilletesAsync turno {Turno}", request.NroTurno);
+                resultado.Success = false;
+                resultado.Error = ServiceErrorBase.CreateGenericError("No se pudo imprimir la conciliación.");
+                return resultado;
+            }
+        }
+    }
+}

@@ -1,0 +1,195 @@
+using Comunes.Extensions;
+using Comunes.Logging;
+using Microsoft.EntityFrameworkCore;
+using SabioAPI.Services.Interfaces.DomainInterfaces;
+using QuataTia.DTOs.RalbeTia;
+using SabioDbContext;
+
+namespace SabioAPI.Services.Domain;
+
+/// <summary>
+/// Normaliza lo leído por la IA antes de proponer: cruza el renglón con el catálogo
+/// de artículos con reglas determinísticas.
+///
+/// La IA lee, este servicio decide. Si un renglón no tiene coincidencia clara, va al
+/// artículo GENÉRICO.
+///
+/// Los catálogos se traen en vivo de la base.
+/// </summary>
+public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFacturaIAService
+{
+    // =============================================================
+    // 1) MONEDA + COTIZACIÓN
+    // =============================================================
+    public async Task ResolverCotizacionAsync(CargaFacturaLecturaDTO lectura, SabioDbContext.SabioDbContext db, CancellationToken ct)
+    {
+        // Clear the flag first so a value from an earlier pass never survives; only the final
+        // fallback sets it back to true.
+        lectura.SinCotizacion = false;
+
+        if (!lectura.EsExtranjera)
+        {
+            lectura.MonedaErp = 1;
+            lectura.Cotizacion = 1m;
+            lectura.OrigenCotizacion = string.Empty;
+            return;
+        }
+
+        var monedas = await db.Monedas.AsNoTracking()
+            .Select(m => new { m.Numero, m.Codiva, m.Nombre })
+            .ToListAsync(ct)
+            .ConfigureAwait(false);
+
+        // Dollars are checked first; any other foreign invoice is looked up as euros, by currency
+        // code or by name.
+        var moneda = lectura.EsDolares
+            ? monedas.FirstOrDefault(m => EsUno(m.Codiva, m.Nombre, "DOL", "USD", "002", "DOLAR"))
+            : monedas.FirstOrDefault(m => EsUno(m.Codiva, m.Nombre, "060", "EUR", "EURO"));
+
+        // Number 1 is the local currency used for non-foreign invoices, so a match at 1 or below
+        // counts as not found; the rate fields are left as they were.
+        if (moneda is null || moneda.Numero <= 1)
+        {
+            lectura.FueraDeAlcance = true;
+            lectura.MotivoAlcance =
+                $"El comprobante está en {(lectura.EsEuros ? "euros" : "dólares")} y esa moneda no está en MONEDAS de esta base.";
+            return;
+        }
+
+        lectura.MonedaErp = moneda.Numero;
+
+        // Prioridad: 1) la cotización que trae la PROPIA factura (QR ARCA si vino, si no la
+        // impresa); 2) el tipo de cambio impreso; 3) la última cotización cargada en el
+        // sistema; y recién al final: SIN cotización, se carga 1 y se avisa, para que nunca
+        // bloquee la carga.
+        if (lectura.Cotizacion > 1m)
+        {
+            lectura.OrigenCotizacion = lectura.QrPresente ? "QR de ARCA" : "impresa en la factura";
+            return;
+        }
+
+        if (lectura.TipoCambioPapel > 1m)
+        {
+            lectura.Cotizacion = lectura.TipoCambioPapel;
+            lectura.OrigenCotizacion = "tipo de cambio impreso en la factura";
+            return;
+        }
+
+        // Without an issue date, the newest rate up to today is used.
+        var fecha = lectura.FechaEmision ?? DateTime.Today;
+
+        // Última cotización cargada en el sistema a la fecha del comprobante.
+        // Convención: COT.MONEDA = la moneda extranjera y COT.RESPEC = 1.
+        var cot = await db.Cotizaciones.AsNoTracking()
+            .Where(c => c.Respec == 1 && c.Moneda == moneda.Numero && c.Fecha <= fecha)
+            .OrderByDescending(c => c.Fecha)
+            .Select(c => new { c.Fecha, c.Tasa })
+            .FirstOrDefaultAsync(ct)
+            .ConfigureAwait(false);
+
+        // A stored rate of 1 or less is ignored, because 1 is the marker for "no rate" and cannot
+        // be told apart from it.
+        if (cot is not null && cot.Tasa > 1m)
+        {
+            lectura.Cotizacion = cot.Tasa;
+            lectura.OrigenCotizacion = $"cotización del sistema al {cot.Fecha:dd/MM/yyyy}";
+            // Only the direct convention warns about age: a stored rate more than 7 days older
+            // than the invoice date adds a warning but is still used.
+            if ((fecha - cot.Fecha).TotalDays > 7)
+            {
+                lectura.Advertencias.Add($"La última cotización cargada es del {cot.Fecha:dd/MM/yyyy}: revisá la tasa.");
+            }
+            return;
+        }
+
+        // Convención alternativa: la cotización cargada al revés (COT.MONEDA = 1 y
+        // COT.RESPEC = la moneda extranjera). Se prueba la inversa antes de rendirse.
+        var cotInversa = await db.Cotizaciones.AsNoTracking()
+            .Where(c => c.Moneda == 1 && c.Respec == moneda.Numero && c.Fecha <= fecha)
+            .OrderByDescending(c => c.Fecha)
+            .Select(c => new { c.Fecha, c.Tasa })
+            .FirstOrDefaultAsync(ct)
+            .ConfigureAwait(false);
+
+        if (cotInversa is not null && cotInversa.Tasa > 0m)
+        {
+            // The stored rate is local per foreign unit here, so it is inverted: a rate of 0.001
+            // gives 1000. A result of 1 or less is dropped and falls through to "no rate".
+            var invertida = 1m / cotInversa.Tasa;
+            if (invertida > 1m)
+            {
+                lectura.Cotizacion = Math.Round(invertida, 6);
+                lectura.OrigenCotizacion = $"cotización del sistema al {cotInversa.Fecha:dd/MM/yyyy}";
+                return;
+            }
+        }
+
+        // Sin ninguna cotización cargada se CARGA la factura igual con 1 (moneda extranjera)
+        // y se avisa para que se convierta después. No bloqueamos.
+        lectura.Cotizacion = 1m;
+        lectura.SinCotizacion = true;
+        lectura.OrigenCotizacion = "sin cotización";
+    }
+
+    // =============================================================
+    // 2) IMPUTACIÓN POR RENGLÓN (catálogo o genérico)
+    // =============================================================
+    public async Task<List<CargaFacturaImputacionDTO>> ImputarUsoCostoAsync(
+        CargaFacturaLecturaDTO lectura, SabioDbContext.SabioDbContext db, (string Codigo, string Descripcion) generico, CancellationToken ct)
+    {
+        // The whole catalogue is loaded once per call, before the loop, and every line is matched
+        // against this in-memory list.
+        var articulos = await db.Articulos.AsNoTracking()
+            .Select(a => new ArtCat(
+                a.Codigo.Trim(),
+                (a.Descri ?? string.Empty).Trim(),
+                a.Codpro,
+                a.Codbar,
+                (a.Muestk == true)))
+            .ToListAsync(ct);
+
+        var resultado = new List<CargaFacturaImputacionDTO>();
+
+        foreach (var r in lectura.Renglones)
+        {
+            // Net falls back to unit price times quantity, treating a quantity of zero or less as
+            // 1: a price of 50 with quantity 0 gives 50, and with quantity 3 gives 150.
+            var neto = r.ImporteNeto > 0 ? r.ImporteNeto : r.PrecioUnitario * (r.Cantidad <= 0 ? 1 : r.Cantidad);
+            var match = MatchArticulo(r, articulos);
+
+            if (match is null)
+            {
+                // With no match the line goes to the generic item but keeps its own description
+                // when it has one. A tax rate of zero or less defaults to 21, and a quantity of
+                // zero or less becomes 1.
+                resultado.Add(new CargaFacturaImputacionDTO
+                {
+                    Codart = generico.Codigo,
+                    Descripcion = string.IsNullOrWhiteSpace(r.Descripcion) ? generico.Descripcion : r.Descripcion,
+                    Neto = neto,
+                    Alicuota = r.AlicuotaIva > 0 ? r.AlicuotaIva : 21m,
+                    Origen = "generico",
+                    Motivo = "Sin match claro en el catálogo; va al genérico.",
+                    Cantidad = r.Cantidad > 0 ? r.Cantidad : 1m
+                });
+                continue;
+            }
+
+            // Catalogue matches take the same defaults and also carry the article's stock-movement
+            // flag.
+            resultado.Add(new CargaFacturaImputacionDTO
+            {
+                Codart = match.Value.Codart,
+                Descripcion = string.IsNullOrWhiteSpace(r.Descripcion) ? match.Value.Descripcion : r.Descripcion,
+                Neto = neto,
+                Alicuota = r.AlicuotaIva > 0 ? r.AlicuotaIva : 21m,
+                Origen = "catalogo",
+                Motivo = match.Value.Motivo,
+                Cantidad = r.Cantidad > 0 ? r.Cantidad : 1m,
+                MueveStock = match.Value.MueveStock
+            });
+        }
+
+        return resultado;
+    }
+}

@@ -1,0 +1,1053 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Security.Claims;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using SabioAPI.Common;
+using SabioAPI.Interfaces;
+using QuataTia.DTOs.Accounting;
+using QuataTia.DTOs.Configuration;
+using QuataTia.DTOs.Contabilidad;
+using SabioDbContext;
+using Comunes;
+
+namespace SabioAPI.Services.Domain
+{
+    /// <summary>
+    /// Servicio de consultas contables: lookups para la pantalla Consulta de Asientos.
+    /// </summary>
+    public partial class ContabilidadConsultasService : ServiceErrorBase, IContabilidadConsultasService
+    {
+        private ISabioDbContextFactory _factory;
+        private IHttpContextAccessor _httpContextAccessor;
+        private ISistemaConfigService _sistemaConfigService;
+        private IPkSequenceService _pkSequenceService;
+        private IUseCaseEventLogService _useCaseEventLogService;
+
+        private const string PermisoAlta = "ALTAASIENT";
+        private const string PermisoModificar = "MODIASIENT";
+        private const string PermisoEliminar = "ELIMASIENT";
+        private const string PermisoContaPresu = "CONTAPRESU";
+        private const string PermisoCambiaSucu = "CAMBIASUCU";
+        private const string PermisoVerDetalle = "VERDETACOM";
+
+        /// <summary>
+        /// The two constants are compared against ComprobanteTipo when deciding whether an
+        /// adjustment account feeds the prior balance.
+        /// </summary>
+        private const short TipoAsientoAutomatico = 1;
+        private const short TipoAsientoManual = 2;
+        private const int LargoConcepto = 250;
+        private const int LargoObservRenglon = 50;
+        private const string PrefijoTraspaso = "Traspaso";
+
+        public ContabilidadConsultasService(
+            ISabioDbContextFactory sabioDbContextFactory,
+            IHttpContextAccessor httpContextAccessor,
+            ISistemaConfigService sistemaConfigService,
+            IPkSequenceService pkSequenceService,
+            IUseCaseEventLogService useCaseEventLogService)
+        {
+            _factory = sabioDbContextFactory;
+            _httpContextAccessor = httpContextAccessor;
+            _sistemaConfigService = sistemaConfigService;
+            _pkSequenceService = pkSequenceService;
+            _useCaseEventLogService = useCaseEventLogService;
+        }
+
+        public async Task<ContabilidadLookupsDTO> ObtenerLookupsAsync()
+        {
+            ContabilidadLookupsDTO dto = new ContabilidadLookupsDTO();
+            string alias = ObtenerAlias();
+            if (string.IsNullOrEmpty(alias))
+            {
+                return dto;
+            }
+
+            try
+            {
+                using SabioDbContext.SabioDbContext db = _factory.CreateDbContext(alias);
+
+                dto.TiposAsiento = await db.Tipoasientos.AsNoTracking().OrderBy(t => t.Numero).Select(t => new FiltroOpcionDTO
+                {
+                    Numero = t.Numero,
+                    Nombre = t.Nombre,
+                }).ToListAsync();
+                dto.CentrosCosto = await db.Centros_Costo.AsNoTracking().Where(c => c.Deshab != true).OrderBy(c => c.Numero).Select(c => new FiltroOpcionDTO
+                {
+                    Numero = c.Numero,
+                    Nombre = c.Nombre ?? string.Empty,
+                }).ToListAsync();
+                dto.Sucursales = await db.Sucursales.AsNoTracking().OrderBy(s => s.Numero).Select(s => new FiltroOpcionDTO
+                {
+                    Numero = s.Numero,
+                    Nombre = s.Nombre ?? string.Empty,
+                }).ToListAsync();
+                dto.UnidadesNegocio = await db.Unidadnegocio.AsNoTracking().OrderBy(u => u.Numero).Select(u => new FiltroOpcionDTO
+                {
+                    Numero = u.Numero,
+                    Nombre = u.Nombre,
+                }).ToListAsync();
+            }
+            catch (Exception ex)
+            {
+                MyLogger.logger.Error(ex, "ContabilidadConsultasService.ObtenerLookupsAsync");
+            }
+
+            return dto;
+        }
+
+        /// <summary>
+        /// Returns at most top accounts, ordered by code, never including deleted ones. An
+        /// all-digit text matches a code prefix or the name. Other text matches the name only.
+        /// Empty text returns the first accounts.
+        /// </summary>
+        public async Task<List<CuentaPlanItemDTO>> BuscarCuentasAsync(string texto, bool soloImputables, int top = 50)
+        {
+            List<CuentaPlanItemDTO> lista = new List<CuentaPlanItemDTO>();
+            string alias = ObtenerAlias();
+            if (string.IsNullOrEmpty(alias))
+            {
+                return lista;
+            }
+
+            string filtro = texto?.Trim() ?? string.Empty;
+            try
+            {
+                using SabioDbContext.SabioDbContext db = _factory.CreateDbContext(alias);
+
+                IQueryable<Cuenta_PlanModel> query = db.Cuenta_Plan
+                    .AsNoTracking()
+                    .Where(c => c.Baja != true);
+
+                if (soloImputables)
+                {
+                    query = query.Where(c => c.Titulo != true);
+                }
+
+                if (!string.IsNullOrEmpty(filtro))
+                {
+                    if (filtro.All(ch => char.IsDigit(ch)))
+                    {
+                        query = query.Where(c => c.Cuenta.StartsWith(filtro) || c.Nombre_Cta.Contains(filtro));
+                    }
+                    else
+                    {
+                        query = query.Where(c => c.Nombre_Cta.Contains(filtro));
+                    }
+                }
+
+                List<Cuenta_PlanModel> cuentas = await query.OrderBy(c => c.Cuenta).Take(top).ToListAsync();
+                foreach (Cuenta_PlanModel cuenta in cuentas)
+                {
+                    lista.Add(new CuentaPlanItemDTO
+                    {
+                        Cuenta = cuenta.Cuenta,
+                        Nombre = cuenta.Nombre_Cta ?? string.Empty,
+                        Titulo = cuenta.Titulo == true,
+                        Imputable = cuenta.Imputable == true,
+                        Nivel = CalcularNivel(cuenta.Cuenta),
+                    });
+                }
+            }
+            catch (Exception ex)
+            {
+                MyLogger.logger.Error(ex, "ContabilidadConsultasService.BuscarCuentasAsync");
+            }
+
+            return lista;
+        }
+
+        public async Task<ContabilidadPantallaConfigDTO> ObtenerConfiguracionPantallaAsync()
+        {
+            ContabilidadPantallaConfigDTO dto = new ContabilidadPantallaConfigDTO();
+            string alias = ObtenerAlias();
+            if (string.IsNullOrEmpty(alias))
+            {
+                return dto;
+            }
+
+            try
+            {
+                // A permission code absent from the result reads as false through
+                // GetValueOrDefault.
+                Dictionary<string, bool> permisos = await _sistemaConfigService.CheckPermisosAsync(alias,
+                    new[] { PermisoAlta, PermisoModificar, PermisoEliminar, PermisoContaPresu, PermisoCambiaSucu, PermisoVerDetalle });
+                dto.PuedeAltaAsiento = permisos.GetValueOrDefault(PermisoAlta);
+                dto.PuedeModificarAsiento = permisos.GetValueOrDefault(PermisoModificar);
+                dto.PuedeEliminarAsiento = permisos.GetValueOrDefault(PermisoEliminar);
+                dto.PermisoContaPresu = permisos.GetValueOrDefault(PermisoContaPresu);
+                dto.PuedeCambiarSucursal = permisos.GetValueOrDefault(PermisoCambiaSucu);
+                dto.PuedeVerDetalleComprobante = permisos.GetValueOrDefault(PermisoVerDetalle);
+                dto.VerAsientosOcultos = await _sistemaConfigService.EsUsuarioSupervisorAsync(alias);
+
+                Dictionary<string, ParametrosModel> parametros = await _sistemaConfigService.GetParametrosAsync(alias);
+                if (parametros.TryGetValue(PermisoContaPresu, out ParametrosModel pPresu))
+                {
+                    dto.ContabilidadPresupuestaria = pPresu.Boole1 ?? false;
+                }
+                if (parametros.TryGetValue("FECASIENTO", out ParametrosModel pFec))
+                {
+                    dto.ConSubTiposAsiento = pFec.Boole1 ?? false;
+                    dto.FechaInicioEjercicio = pFec.Fecha1;
+                    dto.FechaCierreEjercicio = pFec.Fecha2;
+                }
+                if (parametros.TryGetValue("CENTROCOST", out ParametrosModel pCc) && pCc.Numer1.HasValue)
+                {
+                    dto.CentroCostoPorDefecto = (short)pCc.Numer1.Value;
+                }
+
+                string userIdStr = _httpContextAccessor.HttpContext?.User
+                    ?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
+                // A missing or non-numeric UserId claim becomes 0, and the user's business unit is
+                // then left unset.
+                int userId = int.TryParse(userIdStr, out int uid) ? uid : 0;
+                if (userId > 0)
+                {
+                    using SabioDbContext.SabioDbContext db = _factory.CreateDbContext(alias);
+                    dto.UniNegUsuario = await db.Usuarios.AsNoTracking()
+                        .Where(u => u.Numero == userId)
+                        .Select(u => u.Unineg)
+                        .FirstOrDefaultAsync();
+                }
+            }
+            catch (Exception ex)
+            {
+                MyLogger.logger.Error(ex, "ContabilidadConsultasService.ObtenerConfiguracionPantallaAsync");
+            }
+
+            return dto;
+        }
+
+        public async Task<MayorResponseDTO> ConsultarMayorAsync(MayorFiltrosDTO filtros)
+        {
+            MayorResponseDTO response = new MayorResponseDTO();
+            string alias = ObtenerAlias();
+            if (string.IsNullOrEmpty(alias))
+            {
+                return response;
+            }
+
+            try
+            {
+                using SabioDbContext.SabioDbContext db = _factory.CreateDbContext(alias);
+
+                bool esRoot = await _sistemaConfigService.EsUsuarioRootAsync(alias);
+                // Both flags must hold: the caller's request and the user's role. A supervisor who
+                // does not ask sees no hidden entries, and a plain user who asks is refused
+                // silently.
+                bool verOcultos = filtros.VerAsientosOcultos && (await _sistemaConfigService.EsUsuarioSupervisorAsync(alias) || await _sistemaConfigService.EsUsuarioRootAsync(alias));
+
+                IQueryable<V_AsientosModel> query = ConstruirQueryMayor(db, filtros, esRoot, filtros.Presupuesto);
+                query = AplicarRangoFechasMayor(query, filtros);
+                query = FiltrarAsientosOcultos(query, verOcultos);
+
+                List<V_AsientosModel> registros = await query.ToListAsync();
+
+                // Every voucher type is loaded once and indexed by trimmed code, so each movement
+                // can resolve its type without another query. When codes repeat after trimming,
+                // the first row read wins, and blank codes are dropped.
+                Dictionary<string, ComprobantesModel> comprobantes = (await db.Comprobantes.AsNoTracking().ToListAsync())
+                    .Where(c => !string.IsNullOrEmpty(c.Compro))
+                    .GroupBy(c => c.Compro.Trim())
+                    .ToDictionary(g => g.Key, g => g.First());
+
+                string cuentaRaiz = null;
+                // CuentaDesde takes priority over Cuenta, in line with how ConstruirQueryMayor
+                // chooses its account filter.
+                string cuentaInicial = filtros.CuentaDesde?.Trim() ?? filtros.Cuenta?.Trim();
+                if (!string.IsNullOrEmpty(cuentaInicial))
+                {
+                    // An all-digit input is an account code. The root label is then the configured
+                    // chart name, or "Plan de Cuentas" when the parameter is missing or null.
+                    if (cuentaInicial.All(ch => char.IsDigit(ch)))
+                    {
+                        using IDbConnection connPlan = db.Database.GetDbConnection();
+                        if (connPlan.State != ConnectionState.Open)
+                        {
+                            connPlan.Open();
+                        }
+                        try
+                        {
+                            using IDbCommand cmdPlan = connPlan.CreateCommand();
+                            cmdPlan.CommandText = "SELECT COALESCE(PLANCTACONF,'Plan de Cuentas') FROM Parametros WHERE NOMPARAM='PLANCTACONF'";
+                            object plan = cmdPlan.ExecuteScalar();
+                            cuentaRaiz = plan != null && plan != DBNull.Value ? (string)plan : "Plan de Cuentas";
+                        }
+                        finally
+                        {
+                            connPlan.Close();
+                        }
+                    }
+                    else
+                    {
+                        using IDbConnection connRaiz = db.Database.GetDbConnection();
+                        if (connRaiz.State != ConnectionState.Open)
+                        {
+                            connRaiz.Open();
+                        }
+                        try
+                        {
+                            using IDbCommand cmdRaiz = connRaiz.CreateCommand();
+                            // Any other input is taken as an account name and matched
+                            // case-insensitively to get its code. When nothing matches, the raw
+                            // input becomes the root.
+                            cmdRaiz.CommandText = "SELECT Cuenta FROM Cuenta_Plan_VW WHERE UPPER(Nombre_Cta) = UPPER(:nombre) FETCH FIRST 1 ROWS ONLY";
+                            IDbDataParameter pRaiz = cmdRaiz.CreateParameter();
+                            pRaiz.ParameterName = "nombre";
+                            pRaiz.Value = cuentaInicial;
+                            cmdRaiz.Parameters.Add(pRaiz);
+                            object raiz = cmdRaiz.ExecuteScalar();
+                            cuentaRaiz = raiz != null && raiz != DBNull.Value ? raiz.ToString() : cuentaInicial;
+                        }
+                        finally
+                        {
+                            connRaiz.Close();
+                        }
+                    }
+                }
+
+                foreach (V_AsientosModel a in registros)
+                {
+                    string concepto = a.Concepto;
+                    // The traspaso exclusion runs in memory on the already-loaded rows. An entry
+                    // counts as a traspaso only by its concept prefix.
+                    if (filtros.ExcluirTraspasos && (concepto ?? string.Empty).StartsWith(PrefijoTraspaso))
+                    {
+                        continue;
+                    }
+                    // A movement with Excluirsucs set is kept only when an ExcluirSucursal pair
+                    // links it to the requested branch, in either direction. Movements with 0 or
+                    // null always pass. This issues one query per flagged row.
+                    if (filtros.ExcluirSucursales)
+                    {
+                        int excluirSucMov = a.Excluirsucs ?? 0;
+                        if (excluirSucMov > 0)
+                        {
+                            bool tieneRelacionSuc = await db.ExcluirSucursal
+                                .AsNoTracking()
+                                .AnyAsync(e =>
+                                    (e.NumeroSucursal == filtros.Sucursal && e.NumeroSucursalExcluir == excluirSucMov) ||
+                                    (e.NumeroSucursalExcluir == filtros.Sucursal && e.NumeroSucursal == excluirSucMov));
+                            if (!tieneRelacionSuc)
+                            {
+                                continue;
+                            }
+                        }
+                    }
+
+                    response.Registros.Add(new MayorRegistroDTO
+                    {
+                        CuentaSucursal = a.Numsuc,
+                        CuentaUniNeg = a.Unineg,
+                        CuentaCenCos = a.Cencos,
+                        CuentaMoneda = a.MonedaLocal ? 1 : 2,
+                        Compro = a.Compro ?? string.Empty,
+                        Numero = a.Numero,
+                        ComprobanteTipo = ResolverTipoComprobante(comprobantes, a.Compro),
+                        AsientosOculto = a.Asientosoculto,
+                        CuentaCuentaRaiz = cuentaRaiz,
+                        CuentaFecha = (a.Fecing ?? a.Fecha).ToString("yyyy-MM-dd") + "T00:00:00",
+                        Debe = (double?)a.Debe ?? 0d,
+                        Haber = (double?)a.Haber ?? 0d,
+                        Concepto = concepto ?? string.Empty,
+                        Observ = a.Observ ?? string.Empty,
+                    });
+                }
+
+                // The count is taken after in-memory filtering, so it matches the rows returned
+                // and not the database query.
+                response.CantidadTotalItems = response.Registros.Count;
+            }
+            catch (Exception ex)
+            {
+                MyLogger.logger.Error(ex, "ContabilidadConsultasService.ConsultarMayorAsync");
+                // On any failure the response is emptied, so a caller never receives a partial
+                // ledger.
+                response.Registros.Clear();
+                response.CantidadTotalItems = 0;
+            }
+
+            return response;
+        }
+
+        /// <summary>
+        /// Returns 0 for a blank code or one missing from the voucher table, so unknown vouchers
+        /// still produce a row.
+        /// </summary>
+        private static short ResolverTipoComprobante(IReadOnlyDictionary<string, ComprobantesModel> comprobantes, string compro)
+        {
+            string codigo = compro?.Trim();
+            if (string.IsNullOrEmpty(codigo))
+            {
+                return 0;
+            }
+
+            if (!comprobantes.TryGetValue(codigo, out ComprobantesModel comp))
+            {
+                return 0;
+            }
+            return comp.Tipo;
+        }
+
+        /// <summary>
+        /// Builds the account and dimension filters shared by the ledger and by the prior-balance
+        /// query of the trial balance. A range wins over a single account. With only a start, the
+        /// range is that single account compared as strings.
+        /// </summary>
+        private static IQueryable<V_AsientosModel> ConstruirQueryMayor(
+            SabioDbContext.SabioDbContext db,
+            MayorFiltrosDTO filtros,
+            bool esRoot,
+            bool? presupuesto)
+        {
+            IQueryable<V_AsientosModel> query = db.V_Asientos.AsNoTracking();
+
+            if (!string.IsNullOrWhiteSpace(filtros.CuentaDesde))
+            {
+                string desde = filtros.CuentaDesde.Trim();
+                string hasta = string.IsNullOrWhiteSpace(filtros.CuentaHasta)
+                    ? desde
+                    : filtros.CuentaHasta.Trim();
+                query = query.Where(v =>
+                    string.Compare(v.Cuenta, desde) >= 0 &&
+                    string.Compare(v.Cuenta, hasta) <= 0);
+            }
+            else if (!string.IsNullOrWhiteSpace(filtros.Cuenta))
+            {
+                string cuenta = filtros.Cuenta.Trim();
+                // A single account ending in grouping zeros becomes a prefix match, so asking for
+                // a header account returns all of its sub-accounts.
+                string prefijo = ObtenerPrefijoCuentaAgrupada(cuenta);
+                query = prefijo == null
+                    ? query.Where(v => v.Cuenta == cuenta)
+                    : query.Where(v => v.Cuenta.StartsWith(prefijo));
+            }
+
+            // A dimension value of 0 or less means "all".
+            if (filtros.Sucursal > 0)
+            {
+                query = query.Where(v => v.Numsuc == filtros.Sucursal);
+            }
+            if (filtros.UniNeg > 0)
+            {
+                query = query.Where(v => v.Unineg == filtros.UniNeg);
+            }
+            if (filtros.CenCos > 0)
+            {
+                query = query.Where(v => v.Cencos == filtros.CenCos);
+            }
+
+            query = AplicarFiltrosComunes(db, query, esRoot, presupuesto, filtros.ExcluirSucursales);
+
+            return query;
+        }
+
+        /// <summary>
+        /// Filtering by entry date uses an exclusive next-day bound so timestamps later in the
+        /// final day are kept. Filtering by accounting date compares against midnight of the last
+        /// day. Example: hasta 2024-03-31 gives entry dates &lt; 2024-04-01.
+        /// </summary>
+        private static IQueryable<V_AsientosModel> AplicarRangoFechasMayor(
+            IQueryable<V_AsientosModel> query,
+            MayorFiltrosDTO filtros)
+        {
+            if (filtros.FechaDesde.HasValue)
+            {
+                DateTime desde = filtros.FechaDesde.Value.Date;
+                query = filtros.UsarFechaIngreso
+                    ? query.Where(v => (v.Fecing ?? v.Fecha) >= desde)
+                    : query.Where(v => v.Fecha >= desde);
+            }
+            if (filtros.FechaHasta.HasValue)
+            {
+                DateTime hasta = filtros.FechaHasta.Value.Date;
+                DateTime hastaExclusivo = hasta.AddDays(1);
+                query = filtros.UsarFechaIngreso
+                    ? query.Where(v => (v.Fecing ?? v.Fecha) < hastaExclusivo)
+                    : query.Where(v => v.Fecha <= hasta);
+            }
+            return query;
+        }
+
+        /// <summary>
+        /// Strips trailing zero groups of 4, 3, 2 and 2 digits, stopping at the first group that is
+        /// not all zeros. Example: "10100000000000" becomes "1010000000", then "1010000", then
+        /// "10100", then "101". Returns null when the code does not end in "0000", which means an
+        /// exact match.
+        /// </summary>
+        private static string ObtenerPrefijoCuentaAgrupada(string cuenta)
+        {
+            if (!cuenta.EndsWith("0000"))
+            {
+                return null;
+            }
+
+            string prefijo = cuenta[..^4];
+            if (prefijo.EndsWith("000"))
+            {
+                prefijo = prefijo[..^3];
+                if (prefijo.EndsWith("00"))
+                {
+                    prefijo = prefijo[..^2];
+                    if (prefijo.EndsWith("00"))
+                    {
+                        prefijo = prefijo[..^2];
+                    }
+                }
+            }
+
+            return prefijo;
+        }
+
+        public async Task<BalanceResponseDTO> ConsultarBalanceAsync(BalanceFiltrosDTO filtros)
+        {
+            BalanceResponseDTO response = new BalanceResponseDTO();
+            string alias = ObtenerAlias();
+            if (string.IsNullOrEmpty(alias))
+            {
+                return response;
+            }
+
+            try
+            {
+                using SabioDbContext.SabioDbContext db = _factory.CreateDbContext(alias);
+
+                bool esRoot = await _sistemaConfigService.EsUsuarioRootAsync(alias);
+                bool verOcultos = filtros.VerAsientosOcultos && (await _sistemaConfigService.EsUsuarioSupervisorAsync(alias) || await _sistemaConfigService.EsUsuarioRootAsync(alias));
+
+                IQueryable<V_AsientosModel> query = db.V_Asientos.AsNoTracking();
+
+                // Both bounds are cut to the date. The entry-date branch uses the day after hasta
+                // as an exclusive limit, the same way as in AplicarRangoFechasMayor.
+                DateTime desde = filtros.FechaDesde.Date;
+                DateTime hasta = filtros.FechaHasta.Date;
+                DateTime hastaExclusivo = hasta.AddDays(1);
+
+                if (filtros.UsarFechaIngreso)
+                {
+                    query = query.Where(v => (v.Fecing ?? v.Fecha) >= desde && (v.Fecing ?? v.Fecha) < hastaExclusivo);
+                }
+                else
+                {
+                    query = query.Where(v => v.Fecha >= desde && v.Fecha <= hasta);
+                }
+
+                if (filtros.Presupuesto.HasValue)
+                {
+                    query = query.Where(v => v.Presupuesto == filtros.Presupuesto.Value);
+                }
+
+                if (filtros.Sucursal > 0)
+                {
+                    query = query.Where(v => v.Numsuc == filtros.Sucursal);
+                }
+                if (filtros.UniNeg > 0)
+                {
+                    query = query.Where(v => v.Unineg == filtros.UniNeg);
+                }
+                if (filtros.CenCos > 0)
+                {
+                    query = query.Where(v => v.Cencos == filtros.CenCos);
+                }
+
+                query = AplicarFiltrosComunes(db, query, esRoot, filtros.Presupuesto, filtros.ExcluirSucursales);
+                query = FiltrarAsientosOcultos(query, verOcultos);
+
+                if (filtros.ExcluirTraspasos)
+                {
+                    query = query.Where(v => v.Concepto == null || !v.Concepto.StartsWith(PrefijoTraspaso));
+                }
+
+                List<V_AsientosModel> datos = await query.ToListAsync();
+
+                // In the balance, flagged branch codes that are linked to the requested branch are
+                // collected once. Rows carrying them are removed, and rows with 0 or null are
+                // kept.
+                if (filtros.ExcluirSucursales)
+                {
+                    HashSet<int> excluibles = new HashSet<int>();
+                    using IDbConnection connExcSuc = db.Database.GetDbConnection();
+                    if (connExcSuc.State != ConnectionState.Open)
+                    {
+                        connExcSuc.Open();
+                    }
+                    try
+                    {
+                        using IDbCommand cmdExcSuc = connExcSuc.CreateCommand();
+                        cmdExcSuc.CommandText = "SELECT DISTINCT Excluirsucs FROM V_Asientos WHERE Excluirsucs IS NOT NULL AND Excluirsucs <> 0";
+                        List<int> candidatas = new List<int>();
+                        using (IDataReader r = cmdExcSuc.ExecuteReader())
+                        {
+                            while (r.Read())
+                            {
+                                if (r.IsDBNull(0))
+                                {
+                                    continue;
+                                }
+
+                                candidatas.Add(Convert.ToInt32(r.GetValue(0)));
+                            }
+                        }
+
+                        foreach (int v in candidatas)
+                        {
+                            bool relacionada = await db.ExcluirSucursal.AsNoTracking().AnyAsync(e =>
+                                (e.NumeroSucursal == filtros.Sucursal && e.NumeroSucursalExcluir == v) ||
+                                (e.NumeroSucursalExcluir == filtros.Sucursal && e.NumeroSucursal == v));
+                            if (relacionada)
+                            {
+                                excluibles.Add(v);
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        connExcSuc.Close();
+                    }
+
+                    datos = datos.Where(v =>
+                    {
+                        int ef = v.Excluirsucs ?? 0;
+                        return ef <= 0 || !excluibles.Contains(ef);
+                    }).ToList();
+                }
+
+                // Movements are collapsed to one row per account. Date, sequence and currency come
+                // from the first movement in the group, and debit and credit are summed with null
+                // treated as 0.
+                List<V_AsientosModel> agrupados = new List<V_AsientosModel>();
+                foreach (IGrouping<string, V_AsientosModel> gr in datos.GroupBy(v => v.Cuenta))
+                {
+                    V_AsientosModel base0 = gr.First();
+                    V_AsientosModel nuevo = new V_AsientosModel
+                    {
+                        Cuenta = gr.Key,
+                        Fecha = base0.Fecha,
+                        Secuencia = base0.Secuencia,
+                        MonedaLocal = base0.MonedaLocal,
+                        Debe = gr.Sum(v => v.Debe ?? 0),
+                        Haber = gr.Sum(v => v.Haber ?? 0),
+                    };
+                    agrupados.Add(nuevo);
+                }
+
+                using IDbConnection balConn = db.Database.GetDbConnection();
+                if (balConn.State != ConnectionState.Open)
+                {
+                    balConn.Open();
+                }
+
+                foreach (V_AsientosModel a in agrupados)
+                {
+                    string cuenta = a.Cuenta;
+                    // The level is kept as text because later steps compare it against "1" and "2"
+                    // and against the strings in tiposResultado.
+                    string nivelStr = CalcularNivel(cuenta).ToString();
+
+                    using IDbCommand cmdN = balConn.CreateCommand();
+                    cmdN.CommandText = "SELECT COALESCE(NOMBRE_CTA,CUENTA) FROM CUENTA_PLAN WHERE CUENTA=:cta";
+                    IDbDataParameter pC1 = cmdN.CreateParameter();
+                    pC1.ParameterName = "cta";
+                    pC1.Value = cuenta;
+                    cmdN.Parameters.Add(pC1);
+                    object nm = cmdN.ExecuteScalar();
+                    string nombreCta = nm != null && nm != DBNull.Value ? (string)nm : cuenta;
+
+                    using IDbCommand cmdAj = balConn.CreateCommand();
+                    cmdAj.CommandText = "SELECT AJUSTE FROM CUENTA_PLAN WHERE CUENTA=:cta";
+                    IDbDataParameter pC2 = cmdAj.CreateParameter();
+                    pC2.ParameterName = "cta";
+                    pC2.Value = cuenta;
+                    cmdAj.Parameters.Add(pC2);
+                    object ajObj = cmdAj.ExecuteScalar();
+                    // An adjustment account is recorded only when the column holds a string. Null
+                    // or other values leave it null.
+                    string cuentaAjuste = ajObj is string ajStr ? ajStr : null;
+
+                    response.Registros.Add(new BalanceRegistroDTO
+                    {
+                        CuentaSucursal = a.Numsuc,
+                        CuentaUniNeg = a.Unineg,
+                        CuentaCenCos = a.Cencos,
+                        CuentaMoneda = a.MonedaLocal ? 1 : 2,
+                        CuentaCuenta = cuenta,
+                        CuentaCuentaRaiz = cuenta,
+                        CuentaNombre = nombreCta,
+                        CuentaNivel = nivelStr,
+                        CuentaAjuste = cuentaAjuste,
+                        Debe = a.Debe > 0 ? (double?)a.Debe : null,
+                        Haber = a.Haber > 0 ? (double?)a.Haber : null,
+                    });
+                }
+
+                response.CantidadTotalItems = response.Registros.Count;
+
+                if (filtros.Reporte && response.Registros.Count > 0)
+                {
+                    // Report ordering must be assigned before the rows are reclassified and sorted
+                    // below.
+                    AsignarOrdenBalancePorBalcontable(db, response.Registros);
+                }
+
+                if (response.Registros.Count > 0)
+                {
+                    // The prior balance runs from 1900-01-01 through the same end date, under the
+                    // same dimension and exclusion filters, and uses the verOcultos value already
+                    // resolved.
+                    MayorFiltrosDTO mayorFiltros = new MayorFiltrosDTO
+                    {
+                        FechaDesde = new DateTime(1900, 1, 1),
+                        FechaHasta = filtros.FechaHasta,
+                        Presupuesto = filtros.Presupuesto,
+                        Sucursal = filtros.Sucursal,
+                        UniNeg = filtros.UniNeg,
+                        CenCos = filtros.CenCos,
+                        ExcluirSucursales = filtros.ExcluirSucursales,
+                        ExcluirTraspasos = filtros.ExcluirTraspasos,
+                        VerAsientosOcultos = verOcultos,
+                    };
+                    IQueryable<V_AsientosModel> queryAcumPrevio = ConstruirQueryMayor(db, mayorFiltros, esRoot, filtros.Presupuesto);
+                    List<V_AsientosModel> acumPrevios = await queryAcumPrevio.ToListAsync();
+
+                    foreach (BalanceRegistroDTO item in response.Registros)
+                    {
+                        string cuenta = item.CuentaCuentaRaiz;
+                        string cuentaAj = item.CuentaAjuste;
+
+                        List<V_AsientosModel> otrosRegistros;
+                        // Level 1 and 2 accounts take their prior balance from every movement
+                        // sharing the first three digits. Deeper levels match the exact account
+                        // only.
+                        if (item.CuentaNivel == "1" || item.CuentaNivel == "2")
+                        {
+                            string prefijoRubro = cuenta.Length >= 3 ? cuenta[..3] : cuenta;
+                            otrosRegistros = acumPrevios.Where(v => !string.IsNullOrEmpty(v.Cuenta) && v.Cuenta.StartsWith(prefijoRubro)).ToList();
+                        }
+                        else
+                        {
+                            otrosRegistros = acumPrevios.Where(v => v.Cuenta == cuenta).ToList();
+                        }
+
+                        // The adjustment account's movements are added only for items whose
+                        // ComprobanteTipo equals the automatic or manual constant.
+                        if ((item.ComprobanteTipo == TipoAsientoAutomatico || item.ComprobanteTipo == TipoAsientoManual) &&
+                            !string.IsNullOrEmpty(cuentaAj))
+                        {
+                            otrosRegistros.AddRange(acumPrevios.Where(v => v.Cuenta == cuentaAj));
+                        }
+
+                        // Anterior is debit minus credit. Example: 1,500 debit and 400 credit give
+                        // 1,100.
+                        item.Anterior = otrosRegistros.Sum(v => v.Debe ?? 0) - otrosRegistros.Sum(v => v.Haber ?? 0);
+                    }
+                }
+
+                HashSet<string> tiposResultado = new HashSet<string> { "7", "8", "9" };
+                // Outside report mode the list is walked backwards. A row whose level is in
+                // tiposResultado adds its debit and credit into the first row sharing its account
+                // or root, unless that row is itself a result level.
+                if (!filtros.Reporte)
+                {
+                    for (int i = response.Registros.Count - 1; i >= 0; i--)
+                    {
+                        BalanceRegistroDTO registroActual = response.Registros[i];
+                        string nivelActual = registroActual.CuentaNivel ?? "1";
+                        if (tiposResultado.Contains(nivelActual))
+                        {
+                            string cuentaRaizActual = registroActual.CuentaCuentaRaiz;
+                            string viejaRaizActual = registroActual.CuentaCuenta;
+                            BalanceRegistroDTO registroSup = response.Registros.FirstOrDefault(r =>
+                                (r.CuentaCuentaRaiz == cuentaRaizActual || r.CuentaCuenta == viejaRaizActual));
+                            if (registroSup != null)
+                            {
+                                if (!tiposResultado.Contains(registroSup.CuentaNivel ?? "1"))
+                                {
+                                    registroSup.Debe = registroSup.Debe + registroActual.Debe;
+                                    registroSup.Haber = registroSup.Haber + registroActual.Haber;
+                                }
+                            }
+                        }
+                    }
+                }
+
+                // Each row gets a report group from its root or full code. The order of the checks
+                // decides the outcome: the first match wins, so a root starting with 1, 5, 6 or 9
+                // is type 0 before any later rule is tried.
+                foreach (BalanceRegistroDTO r in response.Registros)
+                {
+                    string raiz = r.CuentaCuentaRaiz;
+                    string cuentaCompleta = r.CuentaCuenta;
+                    string prefijo1 = raiz.Length >= 1 ? raiz[..1] : raiz;
+                    string prefijo3 = raiz.Length >= 3 ? raiz[..3] : raiz;
+
+                    if (prefijo1 == "1" || prefijo1 == "5" || prefijo1 == "6" || prefijo1 == "9")
+                    {
+                        r.CuentaTipo = 0;
+                    }
+                    else if (prefijo1 == "8")
+                    {
+                        r.CuentaTipo = 1;
+                    }
+                    else if (raiz == "304")
+                    {
+                        r.CuentaTipo = 4;
+                    }
+                    else if (raiz == "303" || raiz == "707" || raiz == "708" || raiz == "708")
+                    {
+                        r.CuentaTipo = 3;
+                    }
+                    else if (cuentaCompleta == "30302000000000" || cuentaCompleta == "30302000000+" || raiz == "307" || raiz == "708a")
+                    {
+                        r.CuentaTipo = 2;
+                    }
+                    else if ((cuentaCompleta ?? "").StartsWith("4"))
+                    {
+                        r.CuentaTipo = 5;
+                    }
+                    else if (prefijo3 == "604" || prefijo3 == "602" || raiz == "605")
+                    {
+                        r.CuentaTipo = 6;
+                    }
+                    else if ((cuentaCompleta ?? "").StartsWith("7"))
+                    {
+                        r.CuentaTipo = 7;
+                    }
+                    else
+                    {
+                        r.CuentaTipo = -1;
+                    }
+                }
+
+                // Rows sort by report group and then by account code with ordinal comparison, so
+                // digit codes order character by character.
+                response.Registros.Sort((a, b) =>
+                {
+                    if (a.CuentaTipo != b.CuentaTipo)
+                    {
+                        return a.CuentaTipo.CompareTo(b.CuentaTipo);
+                    }
+                    return string.CompareOrdinal(a.CuentaCuenta, b.CuentaCuenta);
+                });
+
+                // Report totals are built from the sorted rows, so the running subtractions and
+                // additions depend on the group order set above.
+                if (filtros.Reporte)
+                {
+                    decimal acumDebeRepTotal = 0;
+                    decimal acumHaberRepTotal = 0;
+                    decimal totalDebe = 0;
+                    decimal totalHaber = 0;
+                    foreach (BalanceRegistroDTO reg in response.Registros)
+                    {
+                        int tipoReg = reg.CuentaTipo;
+                        // Types 0, 1, 3, 4, 5, 6 and 7 count toward the report accumulators. Type
+                        // -1 rows are left out of the subtraction step.
+                        HashSet<int> tiposOrdenRpt = new HashSet<int> { 0, 1, 3, 4, 5, 6, 7 };
+                        if (tipoReg == 2)
+                        {
+                            totalDebe = totalDebe - (decimal)(reg.Debe ?? 0);
+                            totalHaber = totalHaber - (decimal)(reg.Haber ?? 0);
+                            break;
+                        }
+                        if (tipoReg != -1 && !tiposOrdenRpt.Contains(tipoReg))
+                        {
+                            totalDebe = totalDebe - (decimal)(reg.Debe ?? 0);
+                            totalHaber = totalHaber - (decimal)(reg.Haber ?? 0);
+                        }
+                        if (tiposOrdenRpt.Contains(tipoReg) && !tiposResultado.Contains(tipoReg.ToString()))
+                        {
+                            acumDebeRepTotal = acumDebeRepTotal - (decimal)(reg.Debe ?? 0);
+                            acumHaberRepTotal = acumHaberRepTotal - (decimal)(reg.Haber ?? 0);
+                        }
+                        if (tipoReg == 5)
+                        {
+                            totalDebe = totalDebe + (decimal)((reg.Debe ?? 0) - (reg.Haber ?? 0));
+                        }
+                        else if (tipoReg == 3)
+                        {
+                            totalHaber = totalHaber + acumDebeRepTotal - acumHaberRepTotal;
+                        }
+                        totalDebe = totalDebe + (decimal)(reg.Debe ?? 0);
+                        totalHaber = totalHaber + (decimal)(reg.Haber ?? 0);
+                    }
+                    // The smaller side is raised by the difference, so the reported totals always
+                    // balance. Example: debit 1,000 and credit 970 raise credit to 1,000.
+                    decimal difRep = totalDebe - totalHaber;
+                    if (difRep > 0)
+                    {
+                        totalHaber = totalHaber + difRep;
+                    }
+                    else if (difRep < 0)
+                    {
+                        totalDebe = totalDebe - difRep;
+                    }
+                    response.TotalDebe = totalDebe;
+                    response.TotalHaber = totalHaber;
+
+                    // Types 2, 3, 4 and -1 still affect the totals above but are removed from the
+                    // returned rows. The count is then recomputed.
+                    response.Registros = response.Registros.Where(r =>
+                        r.CuentaTipo != 2 &&
+                        r.CuentaTipo != 3 &&
+                        r.CuentaTipo != 4 &&
+                        r.CuentaTipo != -1).ToList();
+                    response.CantidadTotalItems = response.Registros.Count;
+                }
+            }
+            catch (Exception ex)
+            {
+                MyLogger.logger.Error(ex, "ContabilidadConsultasService.ConsultarBalanceAsync");
+                response.Registros.Clear();
+                response.CantidadTotalItems = 0;
+            }
+
+            return response;
+        }
+
+        /// <summary>
+        /// Level comes from trailing zeros, checked longest first. Codes under 12 characters count
+        /// as level 5. Example: "10000000000000" is level 1, and "10101000000000" ends in seven
+        /// zeros, so it is level 3.
+        /// </summary>
+        private static int CalcularNivel(string cuenta)
+        {
+            if (cuenta.Length < 12)
+            {
+                return 5;
+            }
+            if (cuenta.EndsWith("00000000000"))
+            {
+                return 1;
+            }
+            if (cuenta.EndsWith("000000000"))
+            {
+                return 2;
+            }
+            if (cuenta.EndsWith("0000000"))
+            {
+                return 3;
+            }
+            if (cuenta.EndsWith("0000"))
+            {
+                return 4;
+            }
+            return 5;
+        }
+
+        /// <summary>
+        /// Runs the ledger query with the same filters and groups its movements into vouchers keyed
+        /// by code and number. A ledger failure therefore yields an empty list, not an error.
+        /// </summary>
+        public async Task<AsientosConsultaResponseDTO> ConsultarAsientosAsync(AsientosConsultaFiltrosDTO filtros)
+        {
+            AsientosConsultaResponseDTO response = new AsientosConsultaResponseDTO();
+            string alias = ObtenerAlias();
+            if (string.IsNullOrEmpty(alias))
+            {
+                return response;
+            }
+
+            // CuentaDesde overwrites Cuenta on the caller's DTO itself, not just on the copy.
+            if (!string.IsNullOrWhiteSpace(filtros.CuentaDesde)) filtros.Cuenta = filtros.CuentaDesde;
+            MayorFiltrosDTO mayorFiltros = new MayorFiltrosDTO
+            {
+                FechaDesde = filtros.FechaDesde,
+                FechaHasta = filtros.FechaHasta,
+                Cuenta = filtros.Cuenta,
+                CuentaDesde = filtros.CuentaDesde,
+                CuentaHasta = filtros.CuentaHasta,
+                TipoAsiento = filtros.TipoAsiento,
+                Comprobante = filtros.Comprobante,
+                Presupuesto = filtros.Presupuesto,
+                Sucursal = filtros.Sucursal,
+                UniNeg = filtros.UniNeg,
+                CenCos = filtros.CenCos,
+                ExcluirSucursales = filtros.ExcluirSucursales,
+                ExcluirTraspasos = filtros.ExcluirTraspasos,
+                VerAsientosOcultos = filtros.VerAsientosOcultos,
+                UsarFechaIngreso = filtros.UsarFechaIngreso,
+            };
+
+            MayorResponseDTO respuestaMayor = await ConsultarMayorAsync(mayorFiltros);
+
+            Dictionary<(string compro, int? numero), AsientosAgrupadoDTO> dicAgrupados = new Dictionary<(string compro, int? numero), AsientosAgrupadoDTO>();
+
+            foreach (MayorRegistroDTO reg in respuestaMayor.Registros)
+            {
+                (string compro, int? numero) clave = (reg.Compro, reg.Numero);
+
+                if (!dicAgrupados.TryGetValue(clave, out AsientosAgrupadoDTO grupo))
+                {
+                    grupo = new AsientosAgrupadoDTO
+                    {
+                        Compro = reg.Compro,
+                        Numero = reg.Numero,
+                        Codigo = reg.Compro + "-" + reg.Numero?.ToString()
+                    };
+                    dicAgrupados[clave] = grupo;
+                }
+
+                if (reg.CuentaFecha != null)
+                {
+                    DateTime fecha;
+                    // Each movement overwrites the voucher date, so the date of the last parsed
+                    // row is kept, shown as dd-MM-yyyy.
+                    if (DateTime.TryParse(reg.CuentaFecha, out fecha))
+                    {
+                        grupo.Fecha = fecha.ToString("dd-MM-yyyy");
+                    }
+                }
+
+                // The dimension collections are filled once per movement. Whether they drop
+                // duplicates depends on the DTO's collection type.
+                if (reg.CuentaSucursal != null) grupo.Sucursales.Add(reg.CuentaSucursal);
+                if (reg.CuentaUniNeg != null) grupo.UnidadesNegocio.Add(reg.CuentaUniNeg);
+                if (reg.CuentaCenCos != null) grupo.CentrosCosto.Add(reg.CuentaCenCos);
+                if (reg.CuentaMoneda != null) grupo.Monedas.Add(reg.CuentaMoneda);
+
+                string concepto = reg.Concepto ?? "";
+                if (concepto.StartsWith("Traspaso")) grupo.HayTraspasos = true;
+
+                // The adjustment-account set is fetched only until the first match for the
+                // voucher, then skipped for its remaining rows.
+                if (!grupo.HayAjustesPositivos)
+                {
+                    HashSet<string> cuentasAjuste = ObtenerCuentasAjuste();
+                    if (cuentasAjuste.Contains(reg.CuentaCuentaRaiz))
+                    {
+                        grupo.HayAjustesPositivos = true;
+                    }
+                }
+
+                if (reg.ComprobanteTipo == 3) grupo.HayComprobantesManuales = true;
+
+                // The first non-empty observation and concept are kept. Later rows never replace
+                // them.
+                if (!string.IsNullOrEmpty(reg.Observ) && string.IsNullOrEmpty(grupo.Observ))
+                {
+                    grupo.Observ = reg.Observ;
+                }
+
+                if (!string.IsNullOrEmpty(reg.Concepto) && string.IsNullOrEmpty(grupo.Concepto))
+                {
+                    grupo.Concepto = reg.Concepto;
+                }
+
+                // Totals add every movement's debit and credit, with null counted as 0.
+                // TotalRenglones counts the movements that survived the ledger filters.
+                grupo.TotalDebe += (decimal?)reg.Debe ?? 0;
+                grupo.TotalHaber += (decimal?)reg.Haber ?? 0;
+                grupo.TotalRenglones++;
+            }
+
+            response.Asientos = dicAgrupados.Values.ToList();
+            response.CantidadTotalItems = response.Asientos.Count;
+            return response;
+        }
+
+    }
+}

@@ -1,0 +1,15 @@
+namespace SabioAPI.Services.Domain;
+
+/// <summary>
+/// Resultado de la operación de recupero.
+/// Inmutable.
+/// </summary>
+public sealed record RechazoChequeResultado(
+    bool Ok,
+    string? Error,
+    // Asiento de ventas generado
+    int? AsientoVta,
+    string? NroComVta,
+    // Asiento de compras generado
+    int? AsientoCom,
+    string? NroComCom);

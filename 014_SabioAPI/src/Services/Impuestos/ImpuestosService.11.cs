@@ -1,0 +1,124 @@
+using Microsoft.EntityFrameworkCore;
+using Comunes;
+using QuataTia.DTOs.Contabilidad;
+using QuataTia.DTOs.Impuestos;
+
+namespace SabioAPI.Services.Impuestos
+{
+    public partial class ImpuestosService : ServiceErrorBase, IImpuestosService
+    {
+        /// <summary>
+        /// Only the date part of both bounds is sent to the query, so any time of day is ignored.
+        /// </summary>
+        public async Task<ImpuestosRetencionesDTO> RetencionesAsync(DateTime desde, DateTime hasta, CancellationToken ct)
+        {
+            ImpuestosRetencionesDTO respuesta = new ImpuestosRetencionesDTO();
+            try
+            {
+                RetencionesResponseDTO leido = await this.afnp.ConsultarAsync(new RetencionesFiltrosDTO
+                {
+                    Tipo = 7,
+                    FechaDesde = desde.Date,
+                    FechaHasta = hasta.Date
+                });
+
+                // On a failed query the error is passed on as it is, and no database context is
+                // opened.
+                if (!leido.Success)
+                {
+                    respuesta.Success = false;
+                    respuesta.Error = leido.Error;
+                    return respuesta;
+                }
+
+                await using SabioDbContext.SabioDbContext db = this.afnn.CreateDbContext(this.Alias);
+
+                List<ImpuestosObligacionDTO> obligaciones = await LeerObligacionesAsync(db, ct, null);
+
+                List<int> numints = leido.Filas.Select(f => f.Numint).ToList();
+                // ToDictionaryAsync throws if the same Numint appears twice in Detretenciones.
+                // That exception lands in the catch, and the whole report comes back as an error.
+                var certificados = await db.Detretenciones
+                    .AsNoTracking()
+                    .Where(d => numints.Contains(d.Numint))
+                    .Select(d => new { d.Numint, d.Certif, d.Cercod, d.Cerest, d.Cerfec, d.Cerdet })
+                    .ToDictionaryAsync(d => d.Numint, ct);
+
+                // Rows are listed newest first, with Numint as the tie-breaker so the order is
+                // stable within a day.
+                foreach (RetencionFilaDTO f in leido.Filas.OrderByDescending(x => x.Fecha).ThenByDescending(x => x.Numint))
+                {
+                    // A regime missing from the obligations leaves Via null, so the certificate
+                    // type comes from TipoCertificado(null). Name, Via and RegimenSire then fall
+                    // back as shown.
+                    ImpuestosObligacionDTO obligacion = obligaciones.FirstOrDefault(x => x.Clave == "RET:" + f.ComproRetencion.Trim());
+                    certificados.TryGetValue(f.Numint, out var certificado);
+                    string certificadoTipo = TipoCertificado(obligacion?.Via);
+                    bool certificadoPropio = certificadoTipo == "F.2005";
+
+                    respuesta.Filas.Add(new ImpuestosRetencionFilaDTO
+                    {
+                        Numint = f.Numint,
+                        Asiento = f.Asiento,
+                        Fecha = f.Fecha,
+                        Compro = f.Compro,
+                        Nrocom = f.Nrocom,
+                        Proveedor = f.Titular,
+                        Cuit = f.Cuit,
+                        ComproRetencion = f.ComproRetencion,
+                        //Todas las filas de un régimen presentan el mismo nombre: se toma el
+                        //de la plantilla, y solo si no hay, el que traía el pago.
+                        Regimen = obligacion?.Nombre ?? f.NombreRetencion ?? f.ComproRetencion,
+                        Via = obligacion?.Via,
+                        Base = f.Base,
+                        Alicuota = f.Alicuota != 0 || f.Base == 0 ? f.Alicuota : Math.Round((f.Total / f.Base) * 100M, 2),
+                        Retenido = f.Total,
+                        Minimo = f.Minimo,
+                        YaRetenido = f.YaRetenido,
+                        PagadoMes = f.PagadoMes,
+                        Constancia = f.NumeroConstancia,
+                        CertificadoTipo = certificadoTipo,
+                        TotalPago = f.Monto,
+                        RegimenSire = obligacion?.RegimenSire,
+                        CertificadoEstado = certificadoTipo == "A-122R" ? "Organismo"
+                            : !certificadoPropio ? "Propio"
+                            : string.IsNullOrWhiteSpace(certificado?.Cerest) ? "Pendiente"
+                            : certificado.Cerest,
+                        CertificadoNumero = certificado?.Certif,
+                        CertificadoCodigo = certificado?.Cercod,
+                        CertificadoFecha = certificado?.Cerfec,
+                        CertificadoDetalle = certificado?.Cerdet
+                    });
+                }
+
+                // Totals are grouped by the trimmed withholding voucher, the same key used to
+                // match the template, so rows that differ only in padding count as one regime.
+                // Name and Via come from the first row, which is safe because every row of a
+                // regime already carries the template's name.
+                respuesta.Totales = respuesta.Filas
+                    .GroupBy(f => f.ComproRetencion.Trim())
+                    .Select(g => new ImpuestosRegimenTotalDTO
+                    {
+                        Clave = "RET:" + g.Key,
+                        Nombre = g.First().Regimen,
+                        Via = g.First().Via,
+                        Cantidad = g.Count(),
+                        Importe = g.Sum(x => x.Retenido)
+                    })
+                    .OrderByDescending(t => t.Importe)
+                    .ToList();
+
+                // Only certificates of type "F.2005" are counted as outstanding. The "A-122R" type
+                // and any other type never count, because their status is never "Emitido".
+                respuesta.SinCertificado = respuesta.Filas.Count(f => f.CertificadoTipo == "F.2005" && f.CertificadoEstado != "Emitido");
+            }
+            catch (Exception e)
+            {
+                MyLogger.logger.Error(e, "ImpuestosService.RetencionesAsync");
+                return Mal<ImpuestosRetencionesDTO>(respuesta, "No se pudieron leer las retenciones.");
+            }
+
+            return respuesta;
+        }
+    }
+}

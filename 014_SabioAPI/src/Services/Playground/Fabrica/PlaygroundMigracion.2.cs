@@ -1,0 +1,166 @@
+using SabioAPI.Services.Consola.Estructura;
+using SabioAPI.Services.Consola.Estructura.Modelo;
+using SabioAPI.Services.Esquema;
+using QuataTia.DTOs.Consola;
+using QuataTia.DTOs.EntregaDatos;
+using QuataTia.DTOs.Playground;
+using SabioDbContext.Esquema;
+
+namespace SabioAPI.Services.Playground.Fabrica;
+
+public sealed partial class PlaygroundMigracion : IProcesoLargo
+{
+    private async Task ObjetosPropiosAsync(Datos c, PostgresCrudo pg, PlaygroundMigracionResultadoDTO r, HashSet<string> delAnexo, HashSet<string> triggers, CancellationToken ct)
+    {
+        // The standard schema model, not the client's copy, decides which names belong to the
+        // product.
+        DbSchemaModel modelo = new SchemaModelLoader(affj).Cargar();
+        // Nombres que ya están en Postgres por el estándar portado; si un objeto
+        // nuestro se llama igual (Ayuda, por ejemplo), no se crea encima.
+        HashSet<string> delProducto = modelo.Procedures.Select(x => x.Name).Concat(modelo.Views.Select(x => x.Name)).Concat(modelo.Functions.Select(x => x.Name)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+        // Los objetos propios y triggers se leen de la copia restaurada.
+        DbSchemaModel copia = await LiveSchemaReader.LeerCadenaAsync(
+            new FirebirdCrudo(c.Servidor, c.Copia).Cadena, c.Cliente, ct);
+        Dictionary<string, IReadOnlyList<FuncionArgumentoInfo>> args = copia.FunctionArguments
+            .GroupBy(a => a.Function).ToDictionary(g => g.Key, g => (IReadOnlyList<FuncionArgumentoInfo>)g.ToList());
+        Dictionary<string, IReadOnlyList<ProcedimientoParametroInfo>> pars = copia.ProcedureParameters
+            .GroupBy(a => a.Procedure).ToDictionary(g => g.Key, g => (IReadOnlyList<ProcedimientoParametroInfo>)g.ToList());
+        Dictionary<string, IReadOnlyList<VistaColumnaInfo>> cols = copia.ViewColumns
+            .GroupBy(a => a.View).ToDictionary(g => g.Key, g => (IReadOnlyList<VistaColumnaInfo>)g.ToList());
+        CatalogoFirebird contexto = TraductorFirebird.Modelo(copia);
+
+        // Lo que no entra se explica al final: el nombre y por qué.
+        Dictionary<string, string> errores = new(StringComparer.OrdinalIgnoreCase);
+        // Cleared first so a repeated run of this step does not accumulate names from an earlier
+        // run.
+        r.ObjetosPropios.Clear();
+
+        // Las funciones externas (UDF): en Postgres las hay de varias (SUBSTR,
+        // SUBSTRING, GETTIMESTAMP, ISDIGIT, EXP, LEFT…) y sus firmas siguen
+        // el catálogo de Firebird, así que la que está se toma por nombre y,
+        // si no está, se explica.
+        foreach (FuncionInfo udf in copia.Functions.Where(f => f.IsExternal || f.Language.ToUpperInvariant().Contains("UDF")))
+        {
+            // The name is lowercased because Postgres keeps unquoted function names in lowercase;
+            // any overload with that name counts as present.
+            long existe = await pg.NumeroAsync("SELECT count(*) FROM pg_proc WHERE proname = " + PostgresCrudo.Literal(udf.Name.ToLowerInvariant()), ct);
+            if (existe > 0) r.ObjetosPropios.Add(udf.Name + " (UDF: la de Postgres)");
+            else errores[udf.Name] = "función externa (UDF) de Firebird sin una igual en Postgres";
+        }
+
+        // Del anexo: los que traen código se instalan; el resto se explica.
+        List<string> fuentes = copia.Functions.Where(f => !f.IsExternal && !delProducto.Contains(f.Name) && Mayusculas(args, f))
+            .Select(f => DdlScriptBuilder.CrearOModificarFuncion(f, args.GetValueOrDefault(f.Name) ?? []))
+            .Concat(copia.Procedures.Where(p => !p.IsExternal && !delProducto.Contains(p.Name) && Mayusculas(args, p) && delAnexo.Contains(p.Name) == false && !MayusculasSalida(pars, p))
+                .Select(p => DdlScriptBuilder.CrearOModificarProcedimiento(p, pars.GetValueOrDefault(p.Name) ?? [])))
+            .Concat(copia.Views.Where(v => !delProducto.Contains(v.Name) && Mayusculas(cols, v) && delAnexo.Contains(v.Name))
+                .Select(v => DdlScriptBuilder.CrearOModificarVista(v, cols.GetValueOrDefault(v.Name) ?? [])))
+            .ToList();
+        List<TraductorFirebird.Objeto> faltan = new();
+        foreach (TraductorFirebird.Objeto objeto in fuentes.Select(s => TraductorFirebird.Traducir(s, contexto)))
+        {
+            // An empty Sql means the translator gave up; its warnings become the reason the object
+            // was not ported, and it is never sent to Postgres.
+            if (objeto.Sql.Length == 0) { errores[objeto.Nombre] = string.Join("; ", objeto.Avisos); continue; }
+            faltan.Add(objeto);
+            foreach (string aviso in objeto.Avisos) Avisar(r, objeto.Nombre + " (propio, traducido): " + aviso);
+        }
+        // Si el orden de aparición deja alguno antes de lo que usa, se reintenta
+        // después de los que sí entraron (hasta que no avance).
+        for (int pasada = 0; pasada < 3 && faltan.Count > 0; pasada++)
+        {
+            List<TraductorFirebird.Objeto> siguen = new();
+            foreach (TraductorFirebird.Objeto objeto in faltan)
+            {
+                var falla = await pg.IntentarAsync(objeto.Sql, ct);
+                if (falla is not null) { siguen.Add(objeto); errores[objeto.Nombre] = falla; }
+                else { r.ObjetosPropios.Add(objeto.Nombre); errores.Remove(objeto.Nombre); }
+            }
+            if (siguen.Count == faltan.Count) break;
+            faltan = siguen;
+        }
+
+        // Un objeto que de plano dejó de estar en la base estándar (más el
+        // anexo) solo sobreviviría en esta copia: se explica, para que una
+        // actualización próxima se dé cuenta.
+        foreach (string nombre in errores.Keys.Where(SabioDbContext.Esquema.Retirados.Objetos.Contains).ToList())
+        {
+            Avisar(r, nombre + ": salió de la base estándar y no entra en Postgres (" + errores[nombre] + "); no se porta.");
+            errores.Remove(nombre);
+        }
+        r.ObjetosSinPortar = errores.Select(e => e.Key + ": " + e.Value).ToList();
+
+        // Los triggers propios se traducen con las mismas reglas que los del anexo.
+        foreach (TriggerInfo triggerInfo in copia.Triggers.Where(t => t.Sql.Length > 0 && triggers.Add(t.Name)))
+        {
+            string cual = triggerInfo.Name + " (" + triggerInfo.Table + ")";
+            // relkind 'r' limits the match to ordinary tables; the name is lowercased to match
+            // unquoted Postgres identifiers.
+            long tabla = await pg.NumeroAsync("SELECT count(*) FROM pg_class WHERE relname = " + PostgresCrudo.Literal(triggerInfo.Table.ToLowerInvariant()) + " AND relkind = 'r'", ct);
+            if (tabla == 0)
+            {
+                // La tabla del trigger no trae datos, así que Postgres
+                // no la creó.
+                r.SinPortar.Remove(cual);
+                Avisar(r, triggerInfo.Name + ": su tabla " + triggerInfo.Table + " no está en Postgres (vacía en esta base); no se porta.");
+                continue;
+            }
+            TraductorFirebird.Objeto objeto = TraductorFirebird.Traducir(DdlScriptBuilder.CrearOModificarTrigger(triggerInfo), contexto);
+            string? falla = objeto.Sql.Length == 0 ? string.Join("; ", objeto.Avisos) : await pg.IntentarAsync(objeto.Sql, ct);
+            if (falla is null)
+            {
+                r.TriggersPropios.Add(triggerInfo.Name + " (traducido)");
+                r.SinPortar.Remove(cual);
+                foreach (string aviso in objeto.Avisos) Avisar(r, triggerInfo.Name + " (trigger propio, traducido): " + aviso);
+            }
+            else
+            {
+                // The failure reason is appended to the existing SinPortar entry only when the
+                // trigger is already listed there; otherwise nothing is recorded.
+                int pos = r.SinPortar.IndexOf(cual);
+                if (pos >= 0) r.SinPortar[pos] = cual + " — " + falla;
+            }
+        }
+    }
+
+    // Firebird dispara por posición y Postgres por nombre: si el orden de
+    // los triggers de una tabla cambia, se avisa.
+    private static async Task AvisarOrdenAsync(PostgresCrudo pg, Catalogo cat, PlaygroundMigracionResultadoDTO r, CancellationToken ct)
+    {
+        // tgisinternal excludes triggers Postgres creates itself, such as those backing foreign
+        // keys.
+        HashSet<string> enPg = (await pg.FilasAsync("SELECT tgname FROM pg_trigger WHERE NOT tgisinternal", ct)).Select(f => f[0]).ToHashSet();
+        // Only active triggers that exist in Postgres and share a table and type with another are
+        // compared; a lone trigger has no order to lose.
+        foreach (IGrouping<(string, int), Disparador> grupo in cat.Disparadores
+            .Where(d => !d.Inactivo && d.Tabla != null && enPg.Contains(d.Nombre.ToLowerInvariant()))
+            .GroupBy(d => (d.Tabla!, d.Tipo)).Where(g => g.Count() > 1))
+        {
+            // Firebird order is by position, with the name as tie-breaker for equal positions.
+            List<string> enFb = grupo.OrderBy(d => d.Posicion).ThenBy(d => d.Nombre, StringComparer.Ordinal).Select(d => d.Nombre).ToList();
+            // Postgres fires triggers of the same event alphabetically by name, so the expected
+            // order is the lowercased names compared ordinally.
+            List<string> enPgOrden = grupo.OrderBy(d => d.Nombre.ToLowerInvariant(), StringComparer.Ordinal).Select(d => d.Nombre).ToList();
+            if (!enFb.SequenceEqual(enPgOrden))
+                Avisar(r, $"Triggers de {grupo.Key.Item1}: en Firebird corren {string.Join(", ", enFb)} y en Postgres {string.Join(", ", enPgOrden)}.");
+        }
+    }
+
+    private async Task EntregaAsync(Datos c, ContextoPaso ctx, CancellationToken ct)
+    {
+        PlaygroundMigracionResultadoDTO r = Resultado(ctx)!;
+        PostgresCrudo pg = new(c.Pg, c.Destino);
+        // Bytes to whole megabytes with integer division; for example 1,610,612,736 bytes gives
+        // 1536 MB.
+        r.TamanoPostgresMb = await pg.NumeroAsync("SELECT pg_database_size(current_database())", ct) / (1024 * 1024);
+        ctx.Avance("borrando la copia de trabajo", 50);
+        // The size is read before the working copy and directory are deleted, so a failure during
+        // cleanup still leaves the size in the result.
+        await BorrarCopiaAsync(c.Servidor, c.Copia);
+        if (Directory.Exists(c.Dir)) Directory.Delete(c.Dir, recursive: true);
+        await pg.EjecutarAsync(Marcar(), ct);
+        ctx.Bitacora($"{c.Destino}: {r.TamanoPostgresMb:N0} MB en Postgres (el origen tenía {r.TamanoOrigenMb:N0} MB).");
+        ctx.Avance(c.Destino + " lista en el Postgres del Playground (" + r.TamanoPostgresMb.ToString("N0") + " MB)", 100);
+    }
+}

@@ -1,0 +1,48 @@
+using Comunes.Models;
+using Interfaces.SCAR;
+using SabioAPI.Controllers;
+using SabioAPI.Interfaces;
+using QuataTia.DTOs;
+using QuataTia.DTOs.Versiones;
+using QuataTia.DTOs.DTOModels;
+using SabioDbContext;
+using Microsoft.EntityFrameworkCore;
+
+
+namespace SabioAPI.Services.Versiones;
+
+public sealed partial class VersionesService : ServiceErrorBase, IVersionesService
+{
+
+    /// <summary>
+    /// Maps each normalized (table, key) pair to a revision number from the given list. An empty
+    /// list returns an empty map without querying.
+    /// </summary>
+    private static async Task<Dictionary<(string Tabla, string Clave), int>> ConsultarUltimasReversionesAsync(
+		List<int> reversiones, SabioDbContext.SabioDbContext db, CancellationToken ct)
+	{
+		var dict = new Dictionary<(string, string), int>();
+
+		if (reversiones.Count == 0) return dict;
+
+		var lista = await db.Versiones_Det
+			.AsNoTracking()
+			.Where(d => reversiones.Contains(d.Numver))
+			.Select(d => new { d.Numver, d.Tabla, d.Clave })   
+			.ToListAsync(ct);
+
+		foreach (var i in lista)
+		{
+			// Table is trimmed and upper-cased, but the key is only trimmed, so lookups must
+			// normalize the same way.
+			var tabla = (i.Tabla ?? "").Trim().ToUpperInvariant();
+			var clave = (i.Clave ?? "").Trim();
+			// TryAdd keeps the first row seen for a pair. The query has no ordering, so which
+			// revision wins among duplicates is not fixed here.
+			dict.TryAdd((tabla, clave), i.Numver);
+		}
+
+		return dict;
+	}
+
+}
