@@ -120,7 +120,7 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
 		string? claveClara = null;
 		if (!enmascarada && !string.IsNullOrWhiteSpace(usuario.Url))
 		{
-			try { claveClara = EncriptadorWS.DesencriptarCadena(usuario.Url); }
+			try { claveClara = EncriptadorWS.DesEncriptarCadena(usuario.Url); }
 			catch { claveClara = usuario.Url; } // compat con registros viejos sin encriptar
 		}
 
