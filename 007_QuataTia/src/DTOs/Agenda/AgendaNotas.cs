@@ -6,16 +6,6 @@ using System.Text.RegularExpressions;
 
 namespace QuataTia.DTOs.Agenda
 {
-    public enum AgendaNotaBloque
-    {
-        Parrafo,
-        Titulo,
-        Punto,
-        Numero,
-        Tarea,
-        Vacio
-    }
-
     // Una línea del bloc ya limpia de marcadores. Numero lleva su número
     // en Marca, Tarea si se hizo en Hecha.
     public sealed record AgendaNotaLinea(
@@ -24,15 +14,6 @@ namespace QuataTia.DTOs.Agenda
         int Linea,
         bool Hecha = false,
         string Marca = null);
-
-    public enum AgendaNotaEstilo
-    {
-        Texto,
-        Negrita,
-        Cursiva,
-        Codigo,
-        Link
-    }
 
     // Un tramo de una línea del bloc: texto corrido, en negrita, cursiva o
     // código, o un enlace si traía uno en markdown [título](https://...) o
