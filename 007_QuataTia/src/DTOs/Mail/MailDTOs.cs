@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using QuataTia.DTOs.DTOModels;
 
-namespace QuataTia.DTOs.Mail;
+namespace QuataTia.DTOs.Agenda;
 
 public class MailBuzonDTO
 {

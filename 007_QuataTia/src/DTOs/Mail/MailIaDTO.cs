@@ -1,6 +1,6 @@
 using QuataTia.DTOs.DTOModels;
 
-namespace QuataTia.DTOs.Mail;
+namespace QuataTia.DTOs.Agenda;
 
 public class MailBuscarIaRequestDTO
 {

@@ -1,6 +1,7 @@
 namespace QuataTia.DTOs.RalbeTia;
 
 using System.Text.Json.Serialization;
+using QuataTia.DTOs.Consola;
 
 /// <summary>Un empujón de Selrovik hacia el panel.</summary>
 public sealed class SelrovikEnVivoDTO

@@ -1,3 +1,5 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Tiendanube
 {
     /// <summary>

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Agenda;
+
+public class AgendaVinculoItemDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.ComprobantesNoCon;
+
+public class ReglaLineaDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Cuentas;
+
+public class MovimientosCtaCteLookupDTO
+{
+}

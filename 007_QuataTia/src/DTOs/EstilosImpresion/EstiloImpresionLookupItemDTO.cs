@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.EstilosImpresion;
+
+public class EstiloImpresionLookupItemDTO
+{
+}

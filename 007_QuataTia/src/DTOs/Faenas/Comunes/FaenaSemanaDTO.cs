@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Faenas.Comunes;
+
+public class FaenaSemanaDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Faenas.Costeo;
+
+public class HaciendaResultadosInsumosDTO
+{
+}

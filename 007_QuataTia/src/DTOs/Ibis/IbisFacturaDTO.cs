@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Ibis;
+
+public class IbisFacturaDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Implementaciones;
+
+public class ImplementacionFaltaDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Login;
+
+public enum MfaPendingTipo
+{
+}

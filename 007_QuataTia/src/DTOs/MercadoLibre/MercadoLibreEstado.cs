@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.MercadoLibre;
+
+public enum MercadoLibreEstado
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.OBJ;
+
+public class EntityMetadataDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.PlanFac;
+
+public class EventoAfipComprobanteDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Playground;
+
+public class PlaygroundPasoDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Tiendanube;
+
+public class TiendanubeOpcionDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Versiones;
+
+public class VersionArchivoDTO
+{
+}

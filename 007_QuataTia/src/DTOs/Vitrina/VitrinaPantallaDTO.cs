@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Vitrina;
+
+public class VitrinaPantallaDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.WhatsApp;
+
+public class ZernioWebhookCuentaDTO
+{
+}

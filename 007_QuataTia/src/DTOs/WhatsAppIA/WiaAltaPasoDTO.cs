@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.WhatsAppIA;
+
+public class WiaAltaPasoDTO
+{
+}

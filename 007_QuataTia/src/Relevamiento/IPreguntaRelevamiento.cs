@@ -1,0 +1,5 @@
+namespace QuataTia.Relevamiento;
+
+public interface IPreguntaRelevamiento
+{
+}
