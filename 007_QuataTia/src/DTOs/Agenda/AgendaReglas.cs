@@ -253,7 +253,7 @@ public static class AgendaReglas
     public static string? TextoVinculos(System.Collections.Generic.IEnumerable<AgendaVinculoItemDTO> vinculos)
     {
         var partes = (vinculos ?? Array.Empty<AgendaVinculoItemDTO>())
-            .Where(v => v.Tipo != AgendaVinculo.Nada && v.Id > 0)
+            .Where(v => v.Tipo != AgendaVinculo.Ninguno && v.Id > 0)
             .Select(v => NombreVinculo(v.Tipo) + " " + (v.Texto ?? v.Id.ToString()))
             .ToList();
         return partes.Count == 0 ? null : string.Join(", ", partes);
@@ -289,7 +289,7 @@ public static class AgendaReglas
         Link = i.Link,
         MailPersonas = i.MailPersonas,
         Insistir = i.Insistir,
-        Vinculos = i.Vinculos.Where(v => v.Tipo != AgendaVinculo.Nada && v.Id > 0).Take(MaxVinculos)
+        Vinculos = i.Vinculos.Where(v => v.Tipo != AgendaVinculo.Ninguno && v.Id > 0).Take(MaxVinculos)
             .Select(v => new AgendaVinculoItemDTO { Tipo = v.Tipo, Id = v.Id, Extra = v.Extra, TipoCom = v.TipoCom })
             .ToList(),
     };
@@ -313,7 +313,7 @@ public static class AgendaReglas
             return "La duración tiene que ser de 15 minutos a 12 horas.";
         // The largest allowed value is 10080 minutes, which is one week.
         if (r.AvisoPrevio is < 0 or > 7 * 24 * 60) return "El aviso previo no es válido.";
-        var vs = (r.Vinculos ?? new List<AgendaVinculoItemDTO>()).Where(v => v.Tipo != AgendaVinculo.Nada && v.Id > 0).ToList();
+        var vs = (r.Vinculos ?? new List<AgendaVinculoItemDTO>()).Where(v => v.Tipo != AgendaVinculo.Ninguno && v.Id > 0).ToList();
         if (vs.Count > MaxVinculos) return $"Podés atar un cliente, un vendedor, un usuario, un comprobante y un ticket.";
         // Only one link is allowed per type.
         if (vs.GroupBy(v => v.Tipo).Any(g => g.Count() > 1))

@@ -23,7 +23,7 @@ public static class AgendaResumen
     /// creado yo o no (la vista por persona ya trae a ayudas y delegadas).
     /// </summary>
     public static bool EsMio(AgendaItemDTO i, int yo) =>
-        i.Origen != AgendaOrigen.Personal || i.Para == yo;
+        i.Origen != AgendaOrigen.Recordatorio || i.Para == yo;
 
     /// <summary>
     /// Lo que le encargué a alguien: es mío pero adelegado.
@@ -31,7 +31,7 @@ public static class AgendaResumen
     /// (el padre), que no soy yo — esas son "mías" igual, y mi hilo delegado es la columna Lo mío.
     /// </summary>
     public static bool LoMandeAOtros(AgendaItemDTO i, int yo) =>
-        i.Origen == AgendaOrigen.Personal && i.CreadoPor == yo &&
+        i.Origen == AgendaOrigen.Recordatorio && i.CreadoPor == yo &&
         (i.Para != yo || i.Equipo.Any(d => d.Usuario != yo));
 
     /// <param name="items">Items ya ACOTADOS a [desde, hasta] — la pasada de recurrencias depende de la ventana.</param>

@@ -47,6 +47,8 @@ public enum AutomatizacionValorEntrada
 public enum AutomatizacionAudiencia
 {
     Mails = 0,
+    // Sin audiencia masiva: sólo los mails escritos.
+    Ninguna = Mails,
     Clientes = 1,
     Proveedores = 2,
     Vendedores = 3,

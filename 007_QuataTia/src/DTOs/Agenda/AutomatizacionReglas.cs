@@ -248,7 +248,7 @@ public static class AutomatizacionReglas
 
     /// <summary>El valor de un campo que cada destinatario completa con su propio dato.</summary>
     public static bool AtadaAlDestinatario(AutomatizacionEntradaDTO e)
-        => e.Valor is AutomatizacionValorEntrada.DestinatarioId or AutomatizacionValorEntrada.DestinatarioCodigo;
+        => e.Valor is AutomatizacionValorEntrada.Destinatario or AutomatizacionValorEntrada.DestinatarioCodigo;
 
     /// <summary>Si esta automatización usa un período.</summary>
     public static bool UsaPeriodo(AutomatizacionConfigDTO c)
@@ -258,7 +258,7 @@ public static class AutomatizacionReglas
               && (c.Items ?? []).Any(i => i.Tipo == "CUBO" || (i.Entradas ?? []).Any(AtadaAlPeriodo));
 
     static bool AtadaAlPeriodo(AutomatizacionEntradaDTO e)
-        => e.Valor is AutomatizacionValorEntrada.Desde or AutomatizacionValorEntrada.Hasta;
+        => e.Valor is AutomatizacionValorEntrada.DesdePeriodo or AutomatizacionValorEntrada.HastaPeriodo;
 
     /// <summary>Recetas que se pueden mandar a cada destinatario.</summary>
     public static readonly string[] PlantillasPorDestinatario = ["INFORME", "LIBRE", "ESTADOCTA"];

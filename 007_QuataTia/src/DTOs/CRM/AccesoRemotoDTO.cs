@@ -2,4 +2,5 @@ namespace QuataTia.DTOs.CRM;
 
 public class AccesoRemotoDTO
 {
+
 }

@@ -2,4 +2,5 @@ namespace QuataTia.DTOs.Cubos;
 
 public class CuboEnvioEstadoDTO
 {
+
 }

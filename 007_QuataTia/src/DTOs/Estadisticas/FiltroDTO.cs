@@ -2,4 +2,5 @@ namespace QuataTia.DTOs.Estadisticas;
 
 public class FiltroDTO
 {
+
 }

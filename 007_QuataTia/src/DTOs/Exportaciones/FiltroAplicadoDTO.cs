@@ -2,4 +2,5 @@ namespace QuataTia.DTOs.Exportaciones;
 
 public class FiltroAplicadoDTO
 {
+    public string? Etiqueta { get; set; }
 }

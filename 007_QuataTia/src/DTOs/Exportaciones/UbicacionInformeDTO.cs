@@ -2,4 +2,5 @@ namespace QuataTia.DTOs.Exportaciones;
 
 public class UbicacionInformeDTO
 {
+
 }

@@ -2,4 +2,5 @@ namespace QuataTia.DTOs.FacturacionQuincena;
 
 public class FacturacionQuincenaArticuloDTO
 {
+
 }

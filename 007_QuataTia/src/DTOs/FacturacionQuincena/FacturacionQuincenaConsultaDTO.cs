@@ -2,4 +2,9 @@ namespace QuataTia.DTOs.FacturacionQuincena;
 
 public class FacturacionQuincenaConsultaDTO
 {
+    public string CodOcc { get; set; } = string.Empty;
+    public int Cuenta { get; set; }
+    public DateTime Desde { get; set; }
+    public DateTime Hasta { get; set; }
+    public int Obra { get; set; }
 }

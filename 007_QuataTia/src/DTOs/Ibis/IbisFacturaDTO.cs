@@ -2,4 +2,5 @@ namespace QuataTia.DTOs.Ibis;
 
 public class IbisFacturaDTO
 {
+
 }

@@ -2,4 +2,7 @@ namespace QuataTia.DTOs.Login;
 
 public enum MfaPendingTipo
 {
+    None = 0,
+    Enroll = 1,
+    Verify = 2
 }

@@ -2,4 +2,5 @@ namespace QuataTia.DTOs.PlanFac;
 
 public class EventoAfipComprobanteDTO
 {
+
 }

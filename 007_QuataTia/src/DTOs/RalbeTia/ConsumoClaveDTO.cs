@@ -2,4 +2,5 @@ namespace QuataTia.DTOs.RalbeTia;
 
 public class ConsumoClaveDTO
 {
+
 }

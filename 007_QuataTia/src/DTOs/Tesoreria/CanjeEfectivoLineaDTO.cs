@@ -2,4 +2,5 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class CanjeEfectivoLineaDTO
 {
+    public decimal Monto { get; set; }
 }

@@ -2,4 +2,5 @@ namespace QuataTia.DTOs.Vitrina;
 
 public class VitrinaPantallaDTO
 {
+
 }

@@ -2,4 +2,5 @@ namespace QuataTia.DTOs.WhatsAppIA;
 
 public class WiaHerramientaDTO
 {
+
 }

@@ -1,0 +1,9 @@
+namespace QuataTia.DTOs.Agenda;
+
+public class AgendaPersonaDTO
+{
+    public bool Hecho { get; set; }
+    public string? Mail { get; set; }
+    public string Nombre { get; set; } = string.Empty;
+    public int Usuario { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.FacturacionQuincena;
+
+public class FacturacionQuincenaAplicacionDTO
+{
+
+}
