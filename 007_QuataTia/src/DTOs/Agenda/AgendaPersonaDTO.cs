@@ -6,4 +6,5 @@ public class AgendaPersonaDTO
     public string? Mail { get; set; }
     public string Nombre { get; set; } = string.Empty;
     public int Usuario { get; set; }
+    public int Numero { get; set; }
 }

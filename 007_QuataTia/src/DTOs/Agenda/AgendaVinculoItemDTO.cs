@@ -7,4 +7,7 @@ public class AgendaVinculoItemDTO
     public string? Texto { get; set; }
     public AgendaVinculo Tipo { get; set; }
     public short TipoCom { get; set; }
+    public string? Clave { get; set; }
+    public string? Nombre { get; set; }
+    public int Numero { get; set; }
 }

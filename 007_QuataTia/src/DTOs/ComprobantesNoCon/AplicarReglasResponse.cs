@@ -7,7 +7,7 @@ public class AplicarReglasResponse
     public decimal DescuentoGeneralPorcentaje { get; set; }
     public string Error { get; set; } = string.Empty;
     public DateTime? Fecven { get; set; }
-    public List<ReglaLineaDTO> Lineas { get; set; } = new();
+    public List<LineaCarritoConArticuloDTO> Lineas { get; set; } = new();
     public string? NroDespacho { get; set; }
     public string ObsolmedornPrefijo { get; set; } = string.Empty;
     public string? StrdesGeneral { get; set; }

@@ -9,4 +9,13 @@ public class ZernioCuentaDTO
 
     [JsonPropertyName("platform")]
     public string? Platform { get; set; }
+
+    [JsonPropertyName("displayName")]
+    public string? DisplayName { get; set; }
+
+    [JsonPropertyName("profilePictureUrl")]
+    public string? ProfilePictureUrl { get; set; }
+
+    [JsonPropertyName("username")]
+    public string? Username { get; set; }
 }

@@ -6,4 +6,7 @@ public class ZernioPlantillaDTO
 {
     [JsonPropertyName("name")]
     public string? Name { get; set; }
+
+    [JsonPropertyName("components")]
+    public List<ZernioPlantillaComponenteDTO> Components { get; set; } = new();
 }
