@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.CRM;
+
+public class AccesoRemotoDTO
+{
+
+}

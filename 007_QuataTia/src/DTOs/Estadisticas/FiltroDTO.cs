@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Estadisticas;
+
+public class FiltroDTO
+{
+
+}

@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Exportaciones;
+
+public class UbicacionInformeDTO
+{
+
+}

@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Ibis;
+
+public class IbisFacturaDTO
+{
+
+}

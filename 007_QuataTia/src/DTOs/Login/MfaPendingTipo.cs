@@ -1,0 +1,8 @@
+namespace QuataTia.DTOs.Login;
+
+public enum MfaPendingTipo
+{
+    None = 0,
+    Enroll = 1,
+    Verify = 2
+}

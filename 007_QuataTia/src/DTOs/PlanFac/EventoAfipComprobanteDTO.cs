@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.PlanFac;
+
+public class EventoAfipComprobanteDTO
+{
+
+}

@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.RalbeTia;
+
+public class ConsumoClaveDTO
+{
+
+}

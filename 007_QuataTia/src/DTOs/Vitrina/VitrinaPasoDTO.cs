@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Vitrina;
+
+public class VitrinaPasoDTO
+{
+
+}

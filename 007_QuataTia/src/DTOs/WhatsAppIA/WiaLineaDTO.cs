@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.WhatsAppIA;
+
+public class WiaLineaDTO
+{
+
+}
