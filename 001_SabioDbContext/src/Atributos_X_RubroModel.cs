@@ -1,4 +1,3 @@
-using Comunes.Entidades;
 using Comunes.Models;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;

@@ -1,4 +1,3 @@
-using Comunes.Entidades;
 using Comunes.Models;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
@@ -11,7 +10,7 @@ namespace SabioDbContext
     /// </summary>
     [Table("ATRIBUTOS_X_TIPO_PRODUCTO")]
     [Descripcion("Define que atributos son los apropiados para cada tipo de producto.")]
-    [Comunes.Models.ClavePrimaria("PK_ATRIBUTOS_X_TIPO_PRODUCTO")]
+    [ClavePrimaria("PK_ATRIBUTOS_X_TIPO_PRODUCTO")]
     [ClaveForanea("FK_ATRIBUTOS_X_TIPO_PRODUCTO_1", "TIPPRO", "TIPO_PRODUCTO", "NUMERO")]
     [ClaveForanea("FK_ATRIBUTOS_X_TIPO_PRODUCTO_2", "ATRIBUTO", "ATRIBUTOS", "NUMERO")]
     public class Atributos_X_Tipo_ProductoModel

@@ -11,7 +11,7 @@ namespace SabioDbContext
         /// The type is stored as raw SQL text with no check, so it must already be valid for the
         /// database.
         /// </summary>
-        public FirebirdAttribute(string tipo) => Tipo = tipo;
+        public FirebirdAttribute(string nombreTipo) => Tipo = nombreTipo;
     }
 
     // Valor por defecto en la columna al crear.

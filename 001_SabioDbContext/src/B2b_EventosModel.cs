@@ -1,4 +1,3 @@
-using Comunes.Entidades;
 using Comunes.Models;
 using System;
 using System.ComponentModel.DataAnnotations;

@@ -1,4 +1,3 @@
-using Comunes.Entidades;
 using Comunes.Models;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
@@ -10,7 +9,7 @@ namespace SabioDbContext
     /// </summary>
     [Table("BANCOS")]
     [Descripcion("Maestros de bancos del sistema")]
-    [Comunes.Models.ClavePrimaria("PK_BANCOS")]
+    [ClavePrimaria("PK_BANCOS")]
     [ClaveForanea("FK_BANCOS_CUENTA", "CUENTA", "CUENTAS", "NUMINT")]
     public class BancosModel
     {

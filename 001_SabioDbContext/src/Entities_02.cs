@@ -3,7 +3,6 @@ using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Text.Json.Serialization;
 using Comunes.Models;
-using Comunes.Lib;
 
 namespace SabioDbContext
 {

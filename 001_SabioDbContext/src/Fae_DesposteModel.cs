@@ -1,8 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using Comunes.filterObjects;
 using Comunes.Models;
-using Comunes.Helpers;
 using System.Text.Json.Serialization;
 
 namespace SabioDbContext;

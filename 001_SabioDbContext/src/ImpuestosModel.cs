@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Comunes.Models;
-using Comunes.Services;
 
 namespace SabioDbContext;
 

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Comunes.Models;
-using Comunes.Services;
 
 namespace SabioDbContext;
 

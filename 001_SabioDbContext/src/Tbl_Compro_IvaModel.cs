@@ -1,8 +1,6 @@
 using Comunes.Models;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.ComponentModel.DataAnnotations;
-using Firebird = Comunes.Models.Firebird;
-using Descripcion = Comunes.Models.Descripcion;
 
 namespace SabioDbContext
 {
@@ -24,7 +22,7 @@ namespace SabioDbContext
         [MaxLength(3)]
         [Display(Name = "Comprobante")]
         [Column("CODCOM")]
-        [Comunes.Models.Firebird(@"CHAR(3)")]
+        [Firebird(@"CHAR(3)")]
         public string Codcom { get; set; }
 
         /// <summary>
@@ -36,7 +34,7 @@ namespace SabioDbContext
         [MaxLength(1)]
         [Display(Name = "Letra")]
         [Column("LETRA")]
-        [Comunes.Models.Firebird(@"CHAR(1)")]
+        [Firebird(@"CHAR(1)")]
         public string Letra { get; set; }
 
         /// <summary>

@@ -1,8 +1,6 @@
 using Comunes.Models;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.ComponentModel.DataAnnotations;
-using Firebird = Comunes.Models.Firebird;
-using Descripcion = Comunes.Models.Descripcion;
 
 namespace SabioDbContext
 {

@@ -2,8 +2,6 @@ using Comunes.Models;
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.ComponentModel.DataAnnotations;
-using Firebird = Comunes.Models.Firebird;
-using Descripcion = Comunes.Models.Descripcion;
 
 namespace SabioDbContext
 {
