@@ -1,0 +1,66 @@
+using Comunes.Models;
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace SabioDbContext
+{
+    /// <summary>
+    /// Renglones de los asientos contables.
+    /// </summary>
+    [Table("DETASIENTOS")]
+    [ClavePrimaria("PK_DETASIENTOS")]
+    public class DetasientosModel
+    {
+        [IsPrimaryKey]
+        [Required]
+        [Display(Name = "Número")]
+        [Column("NUMERO")]
+        public int Numero { get; set; }
+
+        [IsPrimaryKey]
+        [Required]
+        [Display(Name = "Renglón")]
+        [Column("REGLON")]
+        public short Reglon { get; set; }
+
+        [MaxLength(12)]
+        [Display(Name = "Cuenta")]
+        [Column("CUENTA")]
+        public string Cuenta { get; set; }
+
+        [MaxLength(1)]
+        [Display(Name = "Tipo")]
+        [Column("TIPO")]
+        public string Tipo { get; set; }
+
+        [Display(Name = "Monto")]
+        [Column("MONTO")]
+        public decimal? Monto { get; set; }
+
+        [Display(Name = "Centro de Costo")]
+        [Column("CENCOS")]
+        public short? Cencos { get; set; }
+
+        [Display(Name = "Observaciones")]
+        [Column("OBSERV")]
+        public string Observ { get; set; }
+
+        [Display(Name = "Tasa")]
+        [Column("TASA")]
+        public decimal? Tasa { get; set; }
+
+        [Required]
+        [Display(Name = "Acuenta")]
+        [Column("ACUENTA")]
+        public bool Acuenta { get; set; }
+
+        [Display(Name = "CodAsi")]
+        [Column("CODASI")]
+        public int? CodAsi { get; set; }
+
+        [Display(Name = "Tercero")]
+        [Column("TERCERO")]
+        public int? Tercero { get; set; }
+    }
+}

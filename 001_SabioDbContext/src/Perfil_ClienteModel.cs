@@ -1,0 +1,21 @@
+using Comunes.Models;
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace SabioDbContext
+{
+    /// <summary>
+    /// Perfil de los clientes.
+    /// </summary>
+    [Table("PERFIL_CLIENTE")]
+    [ClavePrimaria("PK_PERFIL_CLIENTE")]
+    public class Perfil_ClienteModel
+    {
+        [IsPrimaryKey]
+        [Required]
+        [Display(Name = "Cuenta")]
+        [Column("CUENTA")]
+        public int Cuenta { get; set; }
+    }
+}

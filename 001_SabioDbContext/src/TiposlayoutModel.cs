@@ -1,0 +1,29 @@
+using Comunes.Models;
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace SabioDbContext
+{
+    /// <summary>
+    /// Tipos de layout.
+    /// </summary>
+    [Table("TIPOSLAYOUT")]
+    [ClavePrimaria("PK_TIPOSLAYOUT")]
+    public class TiposlayoutModel
+    {
+        [IsPrimaryKey]
+        [Required]
+        [Display(Name = "Número")]
+        [Column("NUMERO")]
+        public short Numero { get; set; }
+
+        [Display(Name = "Nombre")]
+        [Column("NOMBRE")]
+        public string Nombre { get; set; }
+
+        [Display(Name = "Tabla")]
+        [Column("TABLA")]
+        public string Tabla { get; set; }
+    }
+}
