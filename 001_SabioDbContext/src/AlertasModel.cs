@@ -71,6 +71,7 @@ namespace SabioDbContext
 
         [Display(Name = "Comple")]
         [Column("COMPLE")]
+        [Firebird("PORCENTAJES")]
         public decimal? Comple { get; set; }
 
         [Display(Name = "Respue")]

@@ -34,6 +34,7 @@ namespace SabioDbContext
 
         [Display(Name = "Monto")]
         [Column("MONTO")]
+        [Firebird("MONTOS")]
         public decimal? Monto { get; set; }
 
         [Display(Name = "Titula")]

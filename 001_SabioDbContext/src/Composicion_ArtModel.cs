@@ -30,6 +30,7 @@ namespace SabioDbContext
 
         [Display(Name = "Cantidad")]
         [Column("CANTID")]
+        [Firebird("MONTOS")]
         public decimal? Cantid { get; set; }
     }
 }

@@ -90,6 +90,7 @@ namespace SabioDbContext
 
         [Display(Name = "Aliibr")]
         [Column("ALIIBR")]
+        [Firebird("PORCENTAJES")]
         public decimal? Aliibr { get; set; }
 
         [Display(Name = "Ingbru")]
@@ -148,18 +149,22 @@ namespace SabioDbContext
 
         [Display(Name = "Limcta")]
         [Column("LIMCTA")]
+        [Firebird("MONTOS")]
         public decimal? Limcta { get; set; }
 
         [Display(Name = "Minimocompra")]
         [Column("MINIMOCOMPRA")]
+        [Firebird("MONTOS")]
         public decimal? Minimocompra { get; set; }
 
         [Display(Name = "Costoflete")]
         [Column("COSTOFLETE")]
+        [Firebird("MONTOS")]
         public decimal? Costoflete { get; set; }
 
         [Display(Name = "Saldo")]
         [Column("SALDO")]
+        [Firebird("MONTOS")]
         public decimal? Saldo { get; set; }
 
         [Display(Name = "Numer1")]
@@ -172,10 +177,12 @@ namespace SabioDbContext
 
         [Display(Name = "Monto1")]
         [Column("MONTO1")]
+        [Firebird("MONTOS")]
         public decimal? Monto1 { get; set; }
 
         [Display(Name = "Monto2")]
         [Column("MONTO2")]
+        [Firebird("MONTOS")]
         public decimal? Monto2 { get; set; }
 
         [Display(Name = "Texto1")]

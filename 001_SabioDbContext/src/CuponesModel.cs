@@ -44,6 +44,7 @@ namespace SabioDbContext
 
         [Display(Name = "Monto")]
         [Column("MONTO")]
+        [Firebird("MONTOS")]
         public decimal? Monto { get; set; }
 
         [Display(Name = "Comprobante")]

@@ -36,6 +36,7 @@ namespace SabioDbContext
 
         [Display(Name = "Monto")]
         [Column("MONTO")]
+        [Firebird("MONTOS")]
         public decimal? Monto { get; set; }
 
         [Display(Name = "Centro de Costo")]
@@ -48,6 +49,7 @@ namespace SabioDbContext
 
         [Display(Name = "Tasa")]
         [Column("TASA")]
+        [Firebird("TASAS")]
         public decimal? Tasa { get; set; }
 
         [Required]

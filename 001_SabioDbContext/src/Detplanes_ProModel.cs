@@ -28,10 +28,12 @@ namespace SabioDbContext
 
         [Display(Name = "Canpla")]
         [Column("CANPLA")]
+        [Firebird("MONTOS")]
         public decimal? Canpla { get; set; }
 
         [Display(Name = "Canifa")]
         [Column("CANIFA")]
+        [Firebird("MONTOS")]
         public decimal? Canifa { get; set; }
 
         [Display(Name = "Esexte")]

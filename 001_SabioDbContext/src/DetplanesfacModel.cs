@@ -33,10 +33,12 @@ namespace SabioDbContext
 
         [Display(Name = "Cantidad")]
         [Column("CANTID")]
+        [Firebird("MONTOS")]
         public decimal? Cantid { get; set; }
 
         [Display(Name = "Monto")]
         [Column("MONTO")]
+        [Firebird("MONTOS")]
         public decimal? Monto { get; set; }
 
         [Display(Name = "Facsol")]

@@ -37,6 +37,7 @@ namespace SabioDbContext
 
         [Display(Name = "Porcen")]
         [Column("PORCEN")]
+        [Firebird("PORCENTAJES")]
         public decimal? Porcen { get; set; }
     }
 }

@@ -32,6 +32,7 @@ namespace SabioDbContext
 
         [Display(Name = "Precio")]
         [Column("PRECIO")]
+        [Firebird("MONTOS")]
         public decimal? Precio { get; set; }
 
         [Display(Name = "Nomart")]

@@ -47,6 +47,7 @@ namespace SabioDbContext
         [Required]
         [Display(Name = "Monto")]
         [Column("MONTO")]
+        [Firebird("MONTOS")]
         public decimal Monto { get; set; }
 
         [Display(Name = "Nº Comprobante")]
@@ -59,6 +60,7 @@ namespace SabioDbContext
 
         [Display(Name = "Alicuo")]
         [Column("ALICUO")]
+        [Firebird("PORCENTAJES")]
         public decimal? Alicuo { get; set; }
 
         [Display(Name = "Feccon")]

@@ -60,10 +60,12 @@ namespace SabioDbContext
 
         [Display(Name = "Importe")]
         [Column("IMPORTE")]
+        [Firebird("MONTOS")]
         public decimal? Importe { get; set; }
 
         [Display(Name = "ImportePesos")]
         [Column("IMPORTEPESOS")]
+        [Firebird("MONTOS")]
         public decimal? ImportePesos { get; set; }
 
         [Display(Name = "MonedaCaj")]
@@ -84,26 +86,32 @@ namespace SabioDbContext
 
         [Display(Name = "Cmone1")]
         [Column("CMONE1")]
+        [Firebird("MONTOS")]
         public decimal? Cmone1 { get; set; }
 
         [Display(Name = "Cmone2")]
         [Column("CMONE2")]
+        [Firebird("MONTOS")]
         public decimal? Cmone2 { get; set; }
 
         [Display(Name = "Cmone1x2")]
         [Column("CMONE1X2")]
+        [Firebird("MONTOS")]
         public decimal? Cmone1x2 { get; set; }
 
         [Display(Name = "Cmone2x2")]
         [Column("CMONE2X2")]
+        [Firebird("MONTOS")]
         public decimal? Cmone2x2 { get; set; }
 
         [Display(Name = "Cotras")]
         [Column("COTRAS")]
+        [Firebird("MONTOS")]
         public decimal? Cotras { get; set; }
 
         [Display(Name = "Cotrasx2")]
         [Column("COTRASX2")]
+        [Firebird("MONTOS")]
         public decimal? Cotrasx2 { get; set; }
     }
 }

@@ -54,10 +54,12 @@ namespace SabioDbContext
 
         [Display(Name = "Numer1")]
         [Column("NUMER1")]
+        [Firebird("MONTOS")]
         public decimal? Numer1 { get; set; }
 
         [Display(Name = "Numer2")]
         [Column("NUMER2")]
+        [Firebird("MONTOS")]
         public decimal? Numer2 { get; set; }
 
         [Display(Name = "Fecha1")]

@@ -64,6 +64,7 @@ namespace SabioDbContext
 
         [Display(Name = "Bruto")]
         [Column("BRUTO")]
+        [Firebird("MONTOS")]
         public decimal? Bruto { get; set; }
 
         [Display(Name = "Fectar")]
@@ -76,6 +77,7 @@ namespace SabioDbContext
 
         [Display(Name = "Tara")]
         [Column("TARA")]
+        [Firebird("MONTOS")]
         public decimal? Tara { get; set; }
 
         [Display(Name = "Observaciones")]

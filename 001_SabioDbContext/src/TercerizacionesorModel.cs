@@ -36,6 +36,7 @@ namespace SabioDbContext
 
         [Display(Name = "Costo")]
         [Column("COSTO")]
+        [Firebird("MONTOS")]
         public decimal? Costo { get; set; }
 
         [Display(Name = "Observaciones")]

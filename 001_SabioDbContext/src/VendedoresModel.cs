@@ -65,6 +65,7 @@ namespace SabioDbContext
 
         [Display(Name = "Factor")]
         [Column("FACTOR")]
+        [Firebird("TASAS")]
         public decimal? Factor { get; set; }
 
         [Display(Name = "Fecing")]
