@@ -74,7 +74,7 @@ public sealed class CodigoLeerTool : IAgentTool
         Category = ToolCategory.Lectura,
         RequiredCapability = "agent.codigo.leer",
 
-        Limits = new ToolLimits(MaxResultCharacters: 40_000, TimeoutSeconds: 30)
+        Limits = new ToolLimits(MaxResultChars: 40_000, TimeoutSeconds: 30)
     };
 
     /// <summary>

@@ -45,7 +45,7 @@ public sealed class SkillTool : IAgentTool
                 ["required"] = new JsonArray("nombre")
             },
             Category = ToolCategory.Lectura,
-            Limits = new ToolLimits(MaxResultChars: 30000, MaxCallsPerConversation: 5)
+            Limits = new ToolLimits(MaxResultChars: 30000, TimeoutSeconds: 5)
         };
     }
 

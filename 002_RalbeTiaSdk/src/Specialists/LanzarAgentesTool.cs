@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using RalbeTia.Sdk.Configuration;
 using RalbeTia.Sdk.Codigo;
-using RalbeTia.Sdk.Runtime;
+//TMP using RalbeTia.Sdk.Runtime;
 using RalbeTia.Sdk.Skills;
 using RalbeTia.Sdk.Tools;
 
@@ -122,8 +122,8 @@ public sealed class LanzarAgentesTool : IAgentTool
             },
             Category = ToolCategory.Lectura,
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(ProfundidadPorResultado: 40000,
-                SegundosPorLlamada: SegundosDeRed),
+            Limits = new ToolLimits(MaxResultChars: 40000,
+                TimeoutSeconds: SegundosDeRed),
         };
         _services = services;
         _options = options.Current;

@@ -204,7 +204,7 @@ public sealed class LlamarSpecialistTool : IAgentTool
 			},
 			Category = ToolCategory.Lectura,
 			RequiredCapability = "agent.usar",
-			Limits = new ToolLimits(SegundosDeRed: SegundosDeRed(oficios)),
+			Limits = new ToolLimits(MaxResultChars: 12000, TimeoutSeconds: SegundosDeRed(oficios)),
 		};
 		return descriptor;
 	}

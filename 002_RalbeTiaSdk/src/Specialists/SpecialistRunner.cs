@@ -133,7 +133,7 @@ public sealed class SpecialistRunner
                 AgentEventAudience.User)
             .ConfigureAwait(false);
 
-        // Prompt caching is turned off for specialist runs.
+        // Specialist runs do not stream their text: the parent integrates the report.
         var perfil = new InvestigationProfile(
             claveHilo,
             SpecialistPromptBuilder.Build(
@@ -148,7 +148,7 @@ public sealed class SpecialistRunner
                 : _options.Modelos.MaxOutputTokens,
             _options.Modelos.ThinkingBudgetTokens,
             razonamiento,
-            UsePromptCaching: false);
+            StreamearTexto: false);
 
         // The second argument depends only on whether the office has its own token pool: 0.1 if it
         // does, 1.0 if not.

@@ -1,5 +1,3 @@
-using RalbeTia.Sdk.Agents;
-
 namespace RalbeTia.Sdk.Tools;
 
 public sealed class AgentToolRegistry

@@ -10,7 +10,7 @@ namespace RalbeTia.Sdk.Tools;
 public static class ToolArguments
 {
     /// <summary>Devuelve el string del argumento <paramref name="name"/>, o nulo si no existe / no es string.</summary>
-    public static string? GetString(JsonElement arguments, string name)
+    public static string? GetString(this JsonElement arguments, string name)
     {
         // Numbers and booleans come back as their text, so a tool that expects a string still
         // accepts 5 or true.

@@ -108,7 +108,7 @@ public sealed class ElegirTool : IAgentTool
 			},
 			Category = ToolCategory.Lectura,
 			RequiredCapability = "agent.usar",
-			Limits = new ToolLimits(MaxOutputChars: 4000, TimeoutSeconds: 315),
+			Limits = new ToolLimits(MaxResultChars: 4000, TimeoutSeconds: 315),
 		};
 
 		_elecciones = elecciones;
@@ -200,7 +200,7 @@ public sealed class ElegirTool : IAgentTool
 
 		return ToolResult.Ok(
 			sb.ToString(),
-			data: new Dictionary<string, object?> { ["opciones"] = string.Join(",", elegidas) });
+			facts: new Dictionary<string, object?> { ["opciones"] = string.Join(",", elegidas) });
 	}
 
 	/// <summary>

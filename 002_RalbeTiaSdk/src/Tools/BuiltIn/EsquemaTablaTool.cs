@@ -49,7 +49,7 @@ public sealed class EsquemaTablaTool : IAgentTool
 			Category = ToolCategory.Lectura,
 			RequiredCapability = "agent.sql.libre",
 			RequiereAlcanceEmpresa = true,
-			Limits = new ToolLimits(MaxOutputChars: 20_000, TimeoutSeconds: 20),
+			Limits = new ToolLimits(MaxResultChars: 20_000, TimeoutSeconds: 20),
 		};
 
 		_executor = executor;
@@ -107,6 +107,6 @@ public sealed class EsquemaTablaTool : IAgentTool
 
 		return ToolResult.Ok(
 			sb.ToString(),
-			data: new Dictionary<string, object?> { ["tabla"] = tabla, ["columnas"] = result.Rows.Count });
+			facts: new Dictionary<string, object?> { ["tabla"] = tabla, ["columnas"] = result.Rows.Count });
 	}
 }

@@ -89,7 +89,7 @@ public sealed class GrepDocsTool : IAgentTool
             Category = ToolCategory.Lectura,
             RequiredCapability = "agent.doc.leer",
             Limits = new ToolLimits(
-                MaxResponseChars: 12000,
+                MaxResultChars: 12000,
                 TimeoutSeconds: 20)
         };
     }
@@ -271,14 +271,14 @@ public sealed class GrepDocsTool : IAgentTool
                 $"Sin coincidencias para '{patronCrudo}' en el corpus documental" +
                 (string.IsNullOrWhiteSpace(filtroRuta) ? "." : $" (filtrando rutas que contengan '{filtroRuta}').") +
                 "\nProbá con otro término, o con doc_map para ver qué documentos existen.",
-                data: data));
+                facts: data));
         }
 
         return Task.FromResult(ToolResult.Ok(
             $"{totalMatches} coincidencia(s) en {archivosConMatch} archivo(s)." +
             (truncado ? $" Se alcanzó el tope de {topeMatches}: hay más coincidencias sin mostrar.\n" : "\n") +
             sb,
-            truncado: truncado,
-            data: data));
+            truncated: truncado,
+            facts: data));
     }
 }

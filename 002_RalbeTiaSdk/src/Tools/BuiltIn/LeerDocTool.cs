@@ -72,7 +72,7 @@ public sealed class LeerDocTool : IAgentTool
             Category = ToolCategory.Lectura,
             RequiredCapability = "agent.doc.leer",
             Limits = new ToolLimits(
-                MaxResponseChars: 24000,
+                MaxResultChars: 24000,
                 TimeoutSeconds: 15)
         };
     }
@@ -200,7 +200,7 @@ public sealed class LeerDocTool : IAgentTool
 
         return Task.FromResult(ToolResult.Ok(
             sb.ToString(),
-            data: new Dictionary<string, object?>
+            facts: new Dictionary<string, object?>
             {
                 ["ruta"] = ruta,
                 ["desdeLinea"] = offset,

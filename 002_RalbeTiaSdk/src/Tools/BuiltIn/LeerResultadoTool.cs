@@ -170,7 +170,7 @@ public sealed class LeerResultadoTool : IAgentTool
             Category = ToolCategory.Lectura,
             RequiredCapability = "agent.usar",
             Limits = new ToolLimits(
-                MaxResponseChars: TramoMaximo + 1000,
+                MaxResultChars: TramoMaximo + 1000,
                 TimeoutSeconds: 5)
         };
     }

@@ -1,7 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using RalbeTia.Sdk.Core.TurnTaskList;
+using static RalbeTia.Sdk.Core.TurnTaskList;
 using RalbeTia.Sdk.Events;
 
 namespace RalbeTia.Sdk.Tools.BuiltIn;
@@ -186,6 +186,6 @@ public sealed class TareasTool : IAgentTool
                 ["abiertas"] = abiertas,
                 ["total"] = tareas.Count
             },
-            markdown: false);
+            truncated: false);
     }
 }

@@ -1,0 +1,5 @@
+namespace RalbeTia.Sdk.Codigo;
+
+public sealed class LogicaDeLaBase
+{
+}

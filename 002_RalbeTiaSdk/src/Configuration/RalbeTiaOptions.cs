@@ -1,0 +1,5 @@
+namespace RalbeTia.Sdk.Configuration;
+
+public sealed class RalbeTiaOptions
+{
+}

@@ -1,0 +1,5 @@
+namespace RalbeTia.Sdk.Core;
+
+public sealed class AgentTurnRunner
+{
+}

@@ -1,0 +1,5 @@
+namespace RalbeTia.Sdk.Multimodal;
+
+public sealed class TurnAttachmentReader
+{
+}

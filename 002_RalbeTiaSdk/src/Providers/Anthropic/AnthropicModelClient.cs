@@ -1,0 +1,5 @@
+namespace RalbeTia.Sdk.Providers.Anthropic;
+
+public sealed class AnthropicModelClient
+{
+}

@@ -1,0 +1,5 @@
+namespace RalbeTia.Sdk.Providers.OpenAICompatible;
+
+public sealed class OpenAICompatibleOptions
+{
+}
