@@ -504,7 +504,7 @@ public static class EvidenceVerifier
         string completa = BusquedaDeCodigo.Plano(linea.Replace("/", string.Empty));
         string soloArchivo = BusquedaDeCodigo.Plano(archivo);
         var sobreArchivo = fuentes
-            .Where(f => f.Entrada.Kind is ToolLogKind.DocRead or ToolLogKind.CodeRead)
+            .Where(f => f.Entrada.Kind is ToolLogKind.Documentacion or ToolLogKind.Codigo)
             .ToList();
         // Precedence goes from the full path read by a doc or code tool, to the file name alone
         // read the same way, to a specialist naming the file.
@@ -827,7 +827,7 @@ public static class EvidenceVerifier
         /// Una tool exitosa o un reporte de especialista: sólo estos orígenes validan un
         /// chequeo de valores.
         /// </summary>
-        public bool EsFuenteDeValores => !Entrada.IsError && Entrada.Kind is ToolLogKind.Php or ToolLogKind.Especialista;
+        public bool EsFuenteDeValores => !Entrada.IsError && Entrada.Kind is ToolLogKind.Datos or ToolLogKind.Especialista;
 
         /// <summary>Forma plana de argumentos y resultado sin barras (se calcula una vez por fuente).</summary>
         public string SinSeparadores =>

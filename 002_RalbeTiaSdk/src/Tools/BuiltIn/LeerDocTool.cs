@@ -209,6 +209,6 @@ public sealed class LeerDocTool : IAgentTool
                 ["durationMs"] = stopwatch.ElapsedMilliseconds,
                 ["truncado"] = hayMas
             },
-            truncado: hayMas));
+            truncated: hayMas));
     }
 }
