@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using RalbeTia.Sdk.Configuration;
 using RalbeTia.Sdk.Codigo;
-//TMP using RalbeTia.Sdk.Runtime;
 using RalbeTia.Sdk.Skills;
 using RalbeTia.Sdk.Tools;
 

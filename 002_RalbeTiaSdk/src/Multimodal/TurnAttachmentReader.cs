@@ -1,5 +1,0 @@
-namespace RalbeTia.Sdk.Multimodal;
-
-public sealed class TurnAttachmentReader
-{
-}

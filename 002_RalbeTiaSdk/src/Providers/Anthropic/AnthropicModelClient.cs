@@ -1,5 +1,0 @@
-namespace RalbeTia.Sdk.Providers.Anthropic;
-
-public sealed class AnthropicModelClient
-{
-}
