@@ -42,9 +42,9 @@ public sealed class RoutingModelClient : IModelClient
                     TimeoutSeconds = anthropicOptions.Value.TimeoutSeconds
                 })));
         _xai = new(() => new OpenAICompatibleModelClient(
-            httpFactory.CreateClient("ralbetia-xai"), settings.ToCompatibleOptions("xai")));
+            httpFactory.CreateClient("brimetro-agents-xai"), settings.ToCompatibleOptions("xai")));
         _openai = new(() => new OpenAICompatibleModelClient(
-            httpFactory.CreateClient("ralbetia-openai"), settings.ToCompatibleOptions("openai")));
+            httpFactory.CreateClient("brimetro-agents-openai"), settings.ToCompatibleOptions("openai")));
     }
 
     /// <summary>El proveedor que resuelven los ajustes.</summary>
