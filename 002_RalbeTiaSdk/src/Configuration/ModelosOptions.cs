@@ -30,5 +30,8 @@ public sealed class ModelosOptions
     /// <summary>Si se permite la búsqueda web hospedada por el proveedor.</summary>
     public bool BusquedaWeb { get; set; }
 
+    /// <summary>Usos máximos de la búsqueda web en una llamada al modelo (Settings:SabioIA:Agents:Modelos:BusquedaWebMaxUsos).</summary>
+    public int BusquedaWebMaxUsos { get; set; } = 15;
+
     public ModelosOptions Copiar() => (ModelosOptions)MemberwiseClone();
 }
