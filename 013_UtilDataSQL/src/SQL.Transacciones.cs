@@ -561,7 +561,7 @@ namespace UtilData.SQL
 
         public bool SetGenerator(string gen, int i)
         {
-            string strSQL = Sql.QryGenSet + gen + "," + i.ToString() + ")";
+            string strSQL = Sql.QryGenSet + gen + " TO " + i.ToString();
             return Execute(strSQL);
         }
 

@@ -11,7 +11,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Reflection;
 using System.Threading.Tasks;
-using UtilData.Entities;
+
 
 namespace UtilData.SQL
 {

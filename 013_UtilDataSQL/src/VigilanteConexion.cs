@@ -56,7 +56,7 @@ namespace UtilData.SQL
         /// <summary>
         /// logger de la dll
         /// </summary>
-        static readonly Lazy<ILogger> registro = new Lazy<ILogger>(() => MyLogger.logger);
+        static readonly Lazy<Serilog.ILogger> registro = new Lazy<Serilog.ILogger>(() => MyLogger.logger);
 
         /// <summary>
         /// Hilo que revisa si alguna operacion paso su maxima tolerancia sin avances
