@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using SylaVel;
 using Comunes;
+using d = SylaVel.TextosTablas;
 
 // Clase programada para la tabla de base de datos:  [CRM_DOCUMENTOS]
 

@@ -3,6 +3,7 @@ using Comunes;
 
 using System;
 using System.Data;
+using d = SylaVel.TextosTablas;
 
 /// <summary>
 /// Single-row table for one change-log entry; the properties mirror the columns and are copied into

@@ -2,6 +2,7 @@ using SylaVel;
 using Comunes;
 using System;
 using System.Data;
+using d = SylaVel.TextosTablas;
 
 /// <summary>
 /// Single-row table for a file attached to a change-log entry, keyed by entry number and order.

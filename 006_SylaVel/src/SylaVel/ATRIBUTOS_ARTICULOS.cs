@@ -2,6 +2,7 @@ using SylaVel;
 using Comunes;
 using System;
 using System.Data;
+using d = SylaVel.TextosTablas;
 namespace SylaVel
 {
     #region Public Classes

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using Comunes;
+using d = SylaVel.TextosTablas;
 
 namespace SylaVel;
 

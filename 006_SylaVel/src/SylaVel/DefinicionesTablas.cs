@@ -1,0 +1,124 @@
+namespace SylaVel
+{
+    /// <summary>
+    /// Textos ocultos de las tablas (nombres de tabla y columna, títulos, tipos, valores por defecto), que leen con
+    /// el alias d: GUIAS.cs, IBIS_CUENTAS.cs, IDENTIFICADORES.cs, IMAGENES.cs, IMG_ART.cs, IMG_CUENTAS.cs, IMG_MOVCONTA.cs, IMG_MOVNOCONTA.cs.
+    /// Se declaran sin su texto: sus valores no forman parte del código, así que estas tablas no arman sus columnas
+    /// hasta que se carguen.
+    /// </summary>
+    public static class DefinicionesTablas
+    {
+        public static readonly string ALIAS;
+        public static readonly string ALIAS_;
+        public static readonly string ALT;
+        public static readonly string ALT_;
+        public static readonly string ASIENTO;
+        public static readonly string BINARYTYPE;
+        public static readonly string BULTOS;
+        public static readonly string BULTOS_;
+        public static readonly string CHILDREN;
+        public static readonly string CHOFER;
+        public static readonly string CHOFER_;
+        public static readonly string CLAVE;
+        public static readonly string CODART;
+        public static readonly string CODART_;
+        public static readonly string CODIGO;
+        public static readonly string CODIVA;
+        public static readonly string CODIVA_;
+        public static readonly string CONTA;
+        public static readonly string CONTAC;
+        public static readonly string CONTAC_;
+        public static readonly string CONTA_;
+        public static readonly string CTACTE;
+        public static readonly string CUENTA;
+        public static readonly string CUENTA_;
+        public static readonly string DATETYPE;
+        public static readonly string DECIMALTYPE;
+        public static readonly string DESCRI;
+        public static readonly string DESCRI_;
+        public static readonly string DESPAG;
+        public static readonly string DESPAG_;
+        public static readonly string DESTIN;
+        public static readonly string DESTIN_;
+        public static readonly string ENVASE;
+        public static readonly string ENVASE_;
+        public static readonly string FACTUR;
+        public static readonly string FACTUR_;
+        public static readonly string FECALT;
+        public static readonly string FECALT_;
+        public static readonly string FECBAJ;
+        public static readonly string FECBAJ_;
+        public static readonly string FECCAR;
+        public static readonly string FECCAR_;
+        public static readonly string FECCON;
+        public static readonly string FECCON_;
+        public static readonly string FICHA;
+        public static readonly string FICHA_;
+        public static readonly string FICVEN;
+        public static readonly string FICVEN_;
+        public static readonly string FK_CHOFER;
+        public static readonly string FK_CODART;
+        public static readonly string FK_CONTA;
+        public static readonly string FK_CUENTA;
+        public static readonly string FK_IMAGEN;
+        public static readonly string FK_NCONTA;
+        public static readonly string FK_NUMRUT;
+        public static readonly string FK_ORIGEN;
+        public static readonly string FK_TIPO;
+        public static readonly string FK_TRANSP;
+        public static readonly string FK_VEHICU;
+        public static readonly string FLOATTYPE;
+        public static readonly string GUIAS;
+        public static readonly string IBIS_CUENTAS;
+        public static readonly string IDENTIFICADORES;
+        public static readonly string IMAGEN;
+        public static readonly string IMAGENES;
+        public static readonly string IMAGEN_;
+        public static readonly string IMG_ART;
+        public static readonly string IMG_ARTICULO;
+        public static readonly string IMG_CUENTAS;
+        public static readonly string IMG_MOVCONTA;
+        public static readonly string IMG_MOVNOCONTA;
+        public static readonly string KILOS;
+        public static readonly string KILOS_;
+        public static readonly string MONTO;
+        public static readonly string MONTO_;
+        public static readonly string NCONTA;
+        public static readonly string NCONTA_;
+        public static readonly string NOMBRE;
+        public static readonly string NOMBRE_;
+        public static readonly string NULLSTRING;
+        public static readonly string NUMERO;
+        public static readonly string NUMERO_;
+        public static readonly string NUMRUT;
+        public static readonly string NUMRUT_;
+        public static readonly string ORDEN;
+        public static readonly string ORDEN_;
+        public static readonly string ORIGEN;
+        public static readonly string ORIGEN_;
+        public static readonly string PATORI;
+        public static readonly string PATORI_;
+        public static readonly string PRUHAS;
+        public static readonly string PRUHAS_;
+        public static readonly string REMITO;
+        public static readonly string REMITO_;
+        public static readonly string SERVID;
+        public static readonly string SERVID_;
+        public static readonly string SHORTTYPE;
+        public static readonly string STRINGTYPE;
+        public static readonly string TICKET;
+        public static readonly string TICKET_;
+        public static readonly string TIPO;
+        public static readonly string TIPO_;
+        public static readonly string TRANSP;
+        public static readonly string TRANSP_;
+        public static readonly string URL;
+        public static readonly string URL_;
+        public static readonly string VALIDA;
+        public static readonly string VALIDA_;
+        public static readonly string VEHICU;
+        public static readonly string VEHICU_;
+        public static readonly string WOOID;
+        public static readonly string WOOID_;
+    }
+}
