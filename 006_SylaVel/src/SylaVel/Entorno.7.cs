@@ -18,7 +18,7 @@ namespace SylaVel
 	{
 		private static int Port_ = 3050;
 
-		private static FuncionesComunes.EMotores Motor_ = FuncionesComunes.EMotores.firebird;
+		private static FuncionesComunes.EMotores Motor_ = FuncionesComunes.EMotores.Firebird_3;
 		
 		private static string Version_ = "";
 		

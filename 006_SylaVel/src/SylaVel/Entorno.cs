@@ -83,7 +83,7 @@ namespace SylaVel
         static string UseCase_;
         bool disposedValue;
 
-        public Entorno(FuncionesComunes.EMotores RDBMS = FuncionesComunes.EMotores.Firebird)
+        public Entorno(FuncionesComunes.EMotores RDBMS = FuncionesComunes.EMotores.Firebird_3)
         {
             Motor = RDBMS;
         }
@@ -118,13 +118,13 @@ namespace SylaVel
                     else
                         Motor_ = value;
 
-                    if (value == FuncionesComunes.EMotores.FirebirdLite)
+                    if (value == FuncionesComunes.EMotores.Firebird_DBContextLite)
                     {
                         DB = new SQLFBDbContextLite();
                         DB.ConPool = true;
                         MyLogger.logger.Information(@"Motor => Firebird Lite");
                     }
-                    else if (value == FuncionesComunes.EMotores.PostgreSQL)
+                    else if (value == FuncionesComunes.EMotores.PostgreSQL_16)
                     {
                         DB = new SQLPostgreSQL();
                         DB.ConPool = false;
@@ -132,7 +132,7 @@ namespace SylaVel
                     else
                     {
                         DB = new SQL();
-                        DB.Compress = (value == FuncionesComunes.EMotores.FirebirdPLUS); // Modo compresion de conexion, SOLO FIREBIRD PLUS
+                        DB.Compress = (value == FuncionesComunes.EMotores.Firebird_3_Compress); // Modo compresion de conexion, SOLO FIREBIRD PLUS
                         if (ConexionesEfimeras)
                         {
                             AplicarPerfilConexionEfimera();
@@ -215,7 +215,7 @@ namespace SylaVel
             {
                 if (BEQueries_ is null)
                 {
-                    if (Motor == FuncionesComunes.EMotores.PostgreSQL)
+                    if (Motor == FuncionesComunes.EMotores.PostgreSQL_16)
                     {
                         BEQueries_ = new BEQueries(new PostgresCompiler());
                     }
