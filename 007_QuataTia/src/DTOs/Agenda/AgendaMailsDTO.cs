@@ -1,0 +1,15 @@
+namespace QuataTia.DTOs.Agenda;
+
+public class AgendaMailsDTO
+{
+    public bool ActividadCorreoMail { get; set; }
+    public string ActividadesEstadoMail { get; set; } = string.Empty;
+    public string ActividadesHorasMail { get; set; } = string.Empty;
+    public int AgendaId { get; set; }
+    public bool AumentarHorasMail { get; set; }
+    public string Aviso { get; set; } = string.Empty;
+    public string Opciones { get; set; } = string.Empty;
+    public bool PrioridadCorreoMail { get; set; }
+    public string PrioridadMail { get; set; } = string.Empty;
+    public bool Success { get; set; }
+}

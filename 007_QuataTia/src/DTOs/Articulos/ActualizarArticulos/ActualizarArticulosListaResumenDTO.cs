@@ -1,0 +1,10 @@
+using QuataTia.DTOs.DTOModels;
+
+namespace QuataTia.DTOs.Articulos.ActualizarArticulos;
+
+public class ActualizarArticulosListaResumenDTO : ResponseModelDTO
+{
+    public int EnCero { get; set; }
+    public int SinFila { get; set; }
+    public List<object> Vigentes { get; set; } = new();
+}

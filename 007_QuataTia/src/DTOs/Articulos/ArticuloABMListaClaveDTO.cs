@@ -1,0 +1,7 @@
+namespace QuataTia.DTOs.Articulos;
+
+public class ArticuloABMListaClaveDTO
+{
+    public DateTime Fecvig { get; set; }
+    public short Lista { get; set; }
+}

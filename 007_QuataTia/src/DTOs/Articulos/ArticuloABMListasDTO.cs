@@ -1,0 +1,8 @@
+namespace QuataTia.DTOs.Articulos;
+
+public class ArticuloABMListasDTO
+{
+    public string Listas { get; set; } = string.Empty;
+    public string Nomtas { get; set; } = string.Empty;
+    public decimal Precios { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Articulos;
+
+public class ArticuloABMModificacionDTO
+{
+    public int Articulo { get; set; }
+}

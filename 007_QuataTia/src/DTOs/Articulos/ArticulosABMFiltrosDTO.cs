@@ -1,0 +1,7 @@
+namespace QuataTia.DTOs.Articulos;
+
+public class ArticulosABMFiltrosDTO
+{
+    public byte PageSize { get; set; }
+    public byte Pagina { get; set; }
+}
