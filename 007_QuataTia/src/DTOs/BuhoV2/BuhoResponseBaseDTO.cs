@@ -1,0 +1,9 @@
+using QuataTia.DTOs.DTOModels;
+
+namespace QuataTia.DTOs.BuhoV2;
+
+public record BuhoResponseBaseDTO
+{
+    public ErrorModelDTO Error { get; set; }
+    public bool Success { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Tesoreria;
+
+public class AnularDepositoRequestDTO
+{
+    public int Numint { get; set; }
+}

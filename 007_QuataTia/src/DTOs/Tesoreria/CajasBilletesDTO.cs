@@ -1,0 +1,7 @@
+namespace QuataTia.DTOs.Tesoreria;
+
+public class CajasBilletesDTO
+{
+    public string? Error { get; set; }
+    public bool Success { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Tesoreria;
+
+public class CajasCerrarRequestDTO
+{
+    public int NroTurno { get; set; }
+}
