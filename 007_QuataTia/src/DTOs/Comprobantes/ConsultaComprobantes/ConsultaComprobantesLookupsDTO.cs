@@ -1,0 +1,21 @@
+using QuataTia.DTOs.Configuration;
+
+namespace QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
+
+public class ConsultaComprobantesLookupsDTO
+{
+    public List<FiltroOpcionDTO>? Actividades { get; set; }
+    public List<FiltroOpcionDTO>? Categorias { get; set; }
+    public List<FiltroOpcionDTO>? CentrosCosto { get; set; }
+    public List<object> Comprobantes { get; set; } = new();
+    public List<FiltroOpcionDTO>? Depositos { get; set; }
+    public List<FiltroOpcionDTO>? Estados { get; set; }
+    public List<FiltroOpcionDTO>? FormasPago { get; set; }
+    public List<FiltroOpcionDTO>? Monedas { get; set; }
+    public List<FiltroOpcionDTO>? Provincias { get; set; }
+    public List<FiltroOpcionDTO>? Sucursales { get; set; }
+    public List<FiltroOpcionDTO>? Tipos { get; set; }
+    public List<FiltroOpcionDTO>? Transportes { get; set; }
+    public List<FiltroOpcionDTO>? UnidadesNegocio { get; set; }
+    public List<FiltroOpcionDTO>? Vendedores { get; set; }
+}

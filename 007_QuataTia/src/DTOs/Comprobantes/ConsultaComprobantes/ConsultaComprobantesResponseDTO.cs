@@ -1,0 +1,13 @@
+using QuataTia.DTOs.DTOModels;
+
+namespace QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
+
+public class ConsultaComprobantesResponseDTO : ResponseModelDTO
+{
+    public List<object> Items { get; set; } = new();
+    public int PageSize { get; set; }
+    public int Pagina { get; set; }
+    public int TotalCount { get; set; }
+    public int TotalPaginas { get; set; }
+    public decimal Totales { get; set; }
+}

@@ -1,0 +1,25 @@
+namespace QuataTia.DTOs.ComprobantesCon;
+
+public class CalcularPercepcionesResponse
+{
+    public bool ConGrilla { get; set; }
+    public decimal DedAl2 { get; set; }
+    public decimal DedAli { get; set; }
+    public int DedNe2 { get; set; }
+    public int DedNet { get; set; }
+    public decimal DedNog { get; set; }
+    public decimal DedPer { get; set; }
+    public string Detalle { get; set; } = string.Empty;
+    public bool EditaPerIbr { get; set; }
+    public string LabelPerGan { get; set; } = string.Empty;
+    public string LabelPerIbr { get; set; } = string.Empty;
+    public string LabelPerIva { get; set; } = string.Empty;
+    public bool LlevaPercepciones { get; set; }
+    public bool MuestraPerGan { get; set; }
+    public bool MuestraPerIbr { get; set; }
+    public bool MuestraPerIva { get; set; }
+    public int RetDgr { get; set; }
+    public int RetGan { get; set; }
+    public int RetIva { get; set; }
+    public bool Success { get; set; }
+}

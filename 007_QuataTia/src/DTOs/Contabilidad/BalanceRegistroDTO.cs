@@ -1,0 +1,19 @@
+namespace QuataTia.DTOs.Contabilidad;
+
+public class BalanceRegistroDTO
+{
+    public string Anterior { get; set; } = string.Empty;
+    public short ComprobanteTipo { get; set; }
+    public string CuentaAjuste { get; set; } = string.Empty;
+    public short CuentaCenCos { get; set; }
+    public string CuentaCuenta { get; set; } = string.Empty;
+    public string CuentaCuentaRaiz { get; set; } = string.Empty;
+    public int CuentaMoneda { get; set; }
+    public string CuentaNivel { get; set; } = string.Empty;
+    public string CuentaNombre { get; set; } = string.Empty;
+    public short CuentaSucursal { get; set; }
+    public int CuentaTipo { get; set; }
+    public short CuentaUniNeg { get; set; }
+    public double? Debe { get; set; }
+    public double? Haber { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Contabilidad;
+
+public class BalanceSeccionDTO
+{
+}

@@ -1,0 +1,19 @@
+using QuataTia.DTOs.DTOModels;
+
+namespace QuataTia.DTOs.Contabilidad;
+
+public class CierreEjercicioConfigDTO : ResponseModelDTO
+{
+    public string CuentaResultadoEjercicio { get; set; } = string.Empty;
+    public bool CuentaResultadoEjercicioExiste { get; set; }
+    public int CuentasActivo { get; set; }
+    public int CuentasPasivo { get; set; }
+    public int CuentasPatrimonioNeto { get; set; }
+    public string CuentasResultado { get; set; } = string.Empty;
+    public int EjercicioDesde { get; set; }
+    public int EjercicioHasta { get; set; }
+    public bool HayPeriodoConfigurado { get; set; }
+    public string NombreCuentaResultadoEjercicio { get; set; } = string.Empty;
+    public int UniNegUsuario { get; set; }
+    public string UnidadesNegocio { get; set; } = string.Empty;
+}
