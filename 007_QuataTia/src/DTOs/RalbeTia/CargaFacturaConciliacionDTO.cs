@@ -1,0 +1,14 @@
+namespace QuataTia.DTOs.RalbeTia;
+
+public class CargaFacturaConciliacionDTO
+{
+    public decimal Aplicado { get; set; }
+    public decimal Cantidad { get; set; }
+    public string Detalle { get; set; } = string.Empty;
+    public string Estado { get; set; } = string.Empty;
+    public bool Origen { get; set; }
+    public string Papel { get; set; } = string.Empty;
+    public decimal? PrecioOc { get; set; }
+    public decimal PrecioPapel { get; set; }
+    public bool RenglonOrigen { get; set; }
+}

@@ -1,0 +1,13 @@
+namespace QuataTia.DTOs.RalbeTia;
+
+public class CargaFacturaHojaImportesDTO
+{
+    public decimal Descuento { get; set; }
+    public decimal Iva { get; set; }
+    public string Moneda { get; set; } = string.Empty;
+    public decimal Neto { get; set; }
+    public decimal PercepcionIibb { get; set; }
+    public decimal PercepcionIva { get; set; }
+    public decimal PorAlicuota { get; set; }
+    public decimal Total { get; set; }
+}

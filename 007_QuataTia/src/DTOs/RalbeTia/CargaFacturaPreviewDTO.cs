@@ -1,0 +1,24 @@
+using QuataTia.DTOs.ComprobantesNoCon;
+
+namespace QuataTia.DTOs.RalbeTia;
+
+public class CargaFacturaPreviewDTO
+{
+    public List<object> Advertencias { get; set; } = new();
+    public int AsientoGrabado { get; set; }
+    public List<CargaFacturaConciliacionDTO> Conciliacion { get; set; } = new();
+    public int DiferenciaConElPapel { get; set; }
+    public string Draft { get; set; } = string.Empty;
+    public NoConDraftSnapshot DraftRemito { get; set; }
+    public string Error { get; set; } = string.Empty;
+    public bool Grabada { get; set; }
+    public List<CargaFacturaImputacionDTO> Imputaciones { get; set; } = new();
+    public CargaFacturaLecturaDTO Lectura { get; set; }
+    public int NrocomGrabado { get; set; }
+    public List<CargaFacturaOmitidaDTO> Omitidas { get; set; } = new();
+    public IEnumerable<CargaFacturaPreviewDTO> Otras { get; set; }
+    public List<string> PendientesSinFacturar { get; set; } = new();
+    public bool Success { get; set; }
+    public decimal TotalGrabado { get; set; }
+    public int VersionHoja { get; set; }
+}

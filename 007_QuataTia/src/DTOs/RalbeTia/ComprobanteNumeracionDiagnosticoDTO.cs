@@ -1,0 +1,16 @@
+namespace QuataTia.DTOs.RalbeTia;
+
+public class ComprobanteNumeracionDiagnosticoDTO
+{
+    public string Alias { get; set; } = string.Empty;
+    public IEnumerable<object> Avisos { get; set; }
+    public string Codigo { get; set; } = string.Empty;
+    public bool Descripcion { get; set; }
+    public bool Existe { get; set; }
+    public List<object> Fallas { get; set; } = new();
+    public bool Generado { get; set; }
+    public List<object> Grupos { get; set; } = new();
+    public string Principal { get; set; } = string.Empty;
+    public List<ComprobanteTalonarioVinculoDTO> Talonarios { get; set; } = new();
+    public string Unineg { get; set; } = string.Empty;
+}
