@@ -1,0 +1,8 @@
+namespace QuataTia.DTOs.CRM;
+
+public class CrmLogProductoNodoDTO
+{
+    public CrmLogConteoDTO Conteo { get; set; }
+    public string Producto { get; set; } = string.Empty;
+    public DateTime? Ultimo { get; set; }
+}

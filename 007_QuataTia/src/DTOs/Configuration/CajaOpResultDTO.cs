@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Configuration;
+
+public class CajaOpResultDTO
+{
+}

@@ -1,0 +1,9 @@
+namespace QuataTia.DTOs.Configuration;
+
+public class CajaSaveDTO
+{
+    public string Cuenta { get; set; } = string.Empty;
+    public string Nombre { get; set; } = string.Empty;
+    public int Numero { get; set; }
+    public short Unineg { get; set; }
+}

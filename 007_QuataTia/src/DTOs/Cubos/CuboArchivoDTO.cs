@@ -1,0 +1,9 @@
+namespace QuataTia.DTOs.Cubos;
+
+public class CuboArchivoDTO
+{
+    public string ContenidoBase64 { get; set; } = string.Empty;
+    public string ContentType { get; set; } = string.Empty;
+    public string NombreArchivo { get; set; } = string.Empty;
+    public bool Success { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Cubos;
+
+public class CuboCorregirDTO
+{
+    public bool Success { get; set; }
+}

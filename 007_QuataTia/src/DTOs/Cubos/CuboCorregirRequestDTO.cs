@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Cubos;
+
+public class CuboCorregirRequestDTO
+{
+}

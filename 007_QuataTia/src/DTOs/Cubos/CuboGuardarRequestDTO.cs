@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Cubos;
+
+public class CuboGuardarRequestDTO
+{
+    public CuboConfigDTO Cubo { get; set; }
+}

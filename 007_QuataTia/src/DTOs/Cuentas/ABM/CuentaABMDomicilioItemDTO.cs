@@ -1,0 +1,26 @@
+namespace QuataTia.DTOs.Cuentas.ABM;
+
+public class CuentaABMDomicilioItemDTO
+{
+    public short AFIP_IdProvincia { get; set; }
+    public string BARRIO { get; set; } = string.Empty;
+    public string CALLE { get; set; } = string.Empty;
+    public string CIUDAD { get; set; } = string.Empty;
+    public string CODPOS { get; set; } = string.Empty;
+    public short CODPRO { get; set; }
+    public string CUENTA { get; set; } = string.Empty;
+    public string DOMICI { get; set; } = string.Empty;
+    public int LOCALI { get; set; }
+    public string LOCALI_NOMBRE { get; set; } = string.Empty;
+    public string METROS { get; set; } = string.Empty;
+    public int MOSFAF { get; set; }
+    public int MOSFAJ { get; set; }
+    public string NOMBRE { get; set; } = string.Empty;
+    public string NUMERO { get; set; } = string.Empty;
+    public string OBSERV { get; set; } = string.Empty;
+    public string PISODTO { get; set; } = string.Empty;
+    public int PRINCI { get; set; }
+    public string TELEFO { get; set; } = string.Empty;
+    public byte TIPO2 { get; set; }
+    public string TRANSP { get; set; } = string.Empty;
+}

@@ -1,0 +1,10 @@
+using QuataTia.DTOs.DTOModels;
+
+namespace QuataTia.DTOs.Cuentas.ABM;
+
+public class CuentaAltaRapidaDniDTO : ResponseModelDTO
+{
+    public List<object> Encontrados { get; set; } = new();
+    public string Mensaje { get; set; } = string.Empty;
+    public List<object> Probados { get; set; } = new();
+}

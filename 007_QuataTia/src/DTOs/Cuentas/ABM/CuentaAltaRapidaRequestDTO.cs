@@ -1,0 +1,51 @@
+namespace QuataTia.DTOs.Cuentas.ABM;
+
+public class CuentaAltaRapidaRequestDTO
+{
+    public int AFIP_IdProvincia { get; set; }
+    public short Activi { get; set; }
+    public int AliIbr { get; set; }
+    public string? CALLE { get; set; }
+    public string? CIUDAD { get; set; }
+    public string? CODPOS { get; set; }
+    public short CODPRO { get; set; }
+    public string CUIT { get; set; } = string.Empty;
+    public short Catego { get; set; }
+    public string Clave { get; set; } = string.Empty;
+    public string CodPos { get; set; } = string.Empty;
+    public short ConGan { get; set; }
+    public string Cuit { get; set; } = string.Empty;
+    public string Denomi { get; set; } = string.Empty;
+    public string Domici { get; set; } = string.Empty;
+    public bool DuplicarCuit { get; set; }
+    public string EMAIL { get; set; } = string.Empty;
+    public string EMAILPER { get; set; } = string.Empty;
+    public short IDENTI { get; set; }
+    public short Identi { get; set; }
+    public string IngBru { get; set; } = string.Empty;
+    public decimal LimCta { get; set; }
+    public int Locali { get; set; }
+    public string? METROS { get; set; }
+    public string Mail { get; set; } = string.Empty;
+    public string Movil { get; set; } = string.Empty;
+    public string? NOMAPEPER { get; set; }
+    public string? NOMBRE { get; set; }
+    public string? NUMERO { get; set; }
+    public string Nombre { get; set; } = string.Empty;
+    public string? OBSERV { get; set; }
+    public string Observ { get; set; } = string.Empty;
+    public string? PISODTO { get; set; }
+    public string PRINCI { get; set; } = string.Empty;
+    public string RAZESO { get; set; } = string.Empty;
+    public short REGIVA { get; set; }
+    public short RegGan { get; set; }
+    public short RegIbr { get; set; }
+    public short RegIva { get; set; }
+    public string TELEPER { get; set; } = string.Empty;
+    public int TIPO2 { get; set; }
+    public string TIPREFPER { get; set; } = string.Empty;
+    public string Telefo { get; set; } = string.Empty;
+    public short Tipo { get; set; }
+    public short Vended { get; set; }
+    public short Zona { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace QuataTia.DTOs.Faenas.Pedidos;
+
+public class CronogramaBocasPantallaResponseDTO
+{
+    public string Bocas { get; set; } = string.Empty;
+    public string Calidades { get; set; } = string.Empty;
+    public string Formas { get; set; } = string.Empty;
+    public bool PuedeGrabar { get; set; }
+    public bool Success { get; set; }
+}
