@@ -7,7 +7,7 @@ public class CrmPlannerExtraDTO
     public List<object> Checklist { get; set; } = new();
     public List<object> Comentarios { get; set; } = new();
     public List<string> Etiquetas { get; set; } = new();
-    public List<object> Grabaciones { get; set; } = new();
+    public List<CrmPlannerGrabacionDTO> Grabaciones { get; set; } = new();
     public CrmPlannerOrigenMailDTO Mail { get; set; }
     public int Prioridad { get; set; }
 }

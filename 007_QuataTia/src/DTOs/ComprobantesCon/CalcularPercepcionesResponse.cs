@@ -7,7 +7,7 @@ public class CalcularPercepcionesResponse
     public decimal DedAli { get; set; }
     public int DedNe2 { get; set; }
     public int DedNet { get; set; }
-    public decimal DedNog { get; set; }
+    public int DedNog { get; set; }
     public decimal DedPer { get; set; }
     public string Detalle { get; set; } = string.Empty;
     public bool EditaPerIbr { get; set; }
@@ -20,6 +20,6 @@ public class CalcularPercepcionesResponse
     public bool MuestraPerIva { get; set; }
     public int RetDgr { get; set; }
     public int RetGan { get; set; }
-    public int RetIva { get; set; }
+    public decimal RetIva { get; set; }
     public bool Success { get; set; }
 }

@@ -10,7 +10,7 @@ public class CasoUsoDetalleDTO
     public string Config { get; set; } = string.Empty;
     public string? Descri { get; set; }
     public bool EsNodo { get; set; }
-    public string Formul { get; set; } = string.Empty;
+    public string? Formul { get; set; }
     public bool Grupos { get; set; }
     public bool Hijos { get; set; }
     public List<object> HijosMuestra { get; set; } = new();

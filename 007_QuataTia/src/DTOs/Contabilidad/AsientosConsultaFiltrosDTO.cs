@@ -10,8 +10,8 @@ public class AsientosConsultaFiltrosDTO
     public List<object> CentrosCosto { get; set; } = new();
     public string Comprobante { get; set; } = string.Empty;
     public string? Concepto { get; set; }
-    public string Cuenta { get; set; } = string.Empty;
-    public int CuentaDesde { get; set; }
+    public int Cuenta { get; set; }
+    public string CuentaDesde { get; set; } = string.Empty;
     public string CuentaHasta { get; set; } = string.Empty;
     public string? CuentaIncluida { get; set; }
     public List<short> ExcluirSucursales { get; set; } = new();

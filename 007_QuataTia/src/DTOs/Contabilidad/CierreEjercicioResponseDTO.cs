@@ -4,7 +4,7 @@ namespace QuataTia.DTOs.Contabilidad;
 
 public class CierreEjercicioResponseDTO : ResponseModelDTO
 {
-    public List<object> Advertencias { get; set; } = new();
+    public List<string> Advertencias { get; set; } = new();
     public string AsientoApertura { get; set; } = string.Empty;
     public string AsientoAperturaPresupuesto { get; set; } = string.Empty;
     public string AsientoPresupuesto { get; set; } = string.Empty;

@@ -7,7 +7,7 @@ public class ConciliacionArcaResultadoDTO : ResponseModelDTO
     public int CantidadArca { get; set; }
     public decimal CantidadCoinciden { get; set; }
     public int CantidadSabio { get; set; }
-    public List<object> Difieren { get; set; } = new();
-    public List<object> FaltanEnArca { get; set; } = new();
-    public List<object> FaltanEnSabio { get; set; } = new();
+    public List<ConciliacionArcaFilaDTO> Difieren { get; set; } = new();
+    public List<ConciliacionArcaFilaDTO> FaltanEnArca { get; set; } = new();
+    public List<ConciliacionArcaFilaDTO> FaltanEnSabio { get; set; } = new();
 }

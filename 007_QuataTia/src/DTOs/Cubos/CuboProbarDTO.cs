@@ -4,7 +4,7 @@ public class CuboProbarDTO
 {
     public List<object> Columnas { get; set; } = new();
     public string ErrorSql { get; set; } = string.Empty;
-    public List<object> Filas { get; set; } = new();
+    public List<List<string>> Filas { get; set; } = new();
     public long MsPrimeraFila { get; set; }
     public long MsTotal { get; set; }
     public string Plan { get; set; } = string.Empty;

@@ -10,10 +10,10 @@ public class CargaFacturaAltaProveedoresDTO
     public int Fallidos { get; set; }
     public string Mensaje { get; set; } = string.Empty;
     public bool Ok { get; set; }
-    public List<object> Omitidos { get; set; } = new();
+    public List<CargaFacturaAltaProveedorItemDTO> Omitidos { get; set; } = new();
     public int ProveedoresAnalizados { get; set; }
     public int SinProveedor { get; set; }
     public bool Success { get; set; }
     public int TotalComprobantes { get; set; }
-    public List<object> YaExistian { get; set; } = new();
+    public List<CargaFacturaAltaProveedorItemDTO> YaExistian { get; set; } = new();
 }

@@ -8,7 +8,7 @@ public class CargaFacturaGrabarResponse
     public string Estado { get; set; } = string.Empty;
     public string Motivo { get; set; } = string.Empty;
     public int Nrocom { get; set; }
-    public string NumeroAsiento { get; set; } = string.Empty;
+    public int NumeroAsiento { get; set; }
     public bool ResultadoIncierto { get; set; }
     public decimal Total { get; set; }
 }

@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.RalbeTia;
 public class CargaFacturaLecturaDTO
 {
     public string AdvertenciaAritmetica { get; set; } = string.Empty;
-    public List<object> Advertencias { get; set; } = new();
+    public List<string> Advertencias { get; set; } = new();
     public bool AritmeticaOk { get; set; }
     public int AsientoAsociado { get; set; }
     public int AsientoExistente { get; set; }

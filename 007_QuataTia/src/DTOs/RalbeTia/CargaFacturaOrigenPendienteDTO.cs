@@ -4,12 +4,12 @@ public class CargaFacturaOrigenPendienteDTO
 {
     public string Compro { get; set; } = string.Empty;
     public DateTime Fecha { get; set; }
-    public int Moneda { get; set; }
+    public string Moneda { get; set; } = string.Empty;
     public int NroOcRaiz { get; set; }
     public int Nrocom { get; set; }
     public string NrocomCrudo { get; set; } = string.Empty;
     public int Numero { get; set; }
     public string OcRaiz { get; set; } = string.Empty;
     public string OtrosCompro { get; set; } = string.Empty;
-    public List<object> Renglones { get; set; } = new();
+    public List<CargaFacturaOrigenRenglonDTO> Renglones { get; set; } = new();
 }

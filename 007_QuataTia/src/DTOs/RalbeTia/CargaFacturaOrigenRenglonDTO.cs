@@ -9,7 +9,7 @@ public class CargaFacturaOrigenRenglonDTO
     public string Descri { get; set; } = string.Empty;
     public decimal Descue { get; set; }
     public decimal Iva { get; set; }
-    public string MonedaOc { get; set; } = string.Empty;
+    public int MonedaOc { get; set; }
     public int Numint { get; set; }
     public decimal PrecioOc { get; set; }
     public decimal Preuni { get; set; }

@@ -5,7 +5,7 @@ namespace QuataTia.DTOs.RalbeTia;
 public class CargaFacturaPreviewDTO
 {
     public List<object> Advertencias { get; set; } = new();
-    public int AsientoGrabado { get; set; }
+    public string AsientoGrabado { get; set; } = string.Empty;
     public List<CargaFacturaConciliacionDTO> Conciliacion { get; set; } = new();
     public int DiferenciaConElPapel { get; set; }
     public string Draft { get; set; } = string.Empty;

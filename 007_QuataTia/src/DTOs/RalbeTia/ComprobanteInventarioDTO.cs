@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.RalbeTia;
 public class ComprobanteInventarioDTO
 {
     public bool Alias { get; set; }
-    public List<object> Avisos { get; set; } = new();
+    public List<string> Avisos { get; set; } = new();
     public bool Cajas { get; set; }
     public string Circuito { get; set; } = string.Empty;
     public List<object> CircuitoCodigosFaltantes { get; set; } = new();
@@ -18,7 +18,7 @@ public class ComprobanteInventarioDTO
     public bool Tipos { get; set; }
     public IEnumerable<object> TiposMalRotulados { get; set; }
     public List<object> TiposPorClase { get; set; } = new();
-    public List<object> TiposSinTalonario { get; set; } = new();
+    public List<string> TiposSinTalonario { get; set; } = new();
     public bool UnidadesNegocio { get; set; }
     public bool Vinculos { get; set; }
 }

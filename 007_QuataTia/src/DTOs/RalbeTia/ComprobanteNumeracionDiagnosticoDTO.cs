@@ -7,7 +7,7 @@ public class ComprobanteNumeracionDiagnosticoDTO
     public string Codigo { get; set; } = string.Empty;
     public bool Descripcion { get; set; }
     public bool Existe { get; set; }
-    public List<object> Fallas { get; set; } = new();
+    public List<string> Fallas { get; set; } = new();
     public bool Generado { get; set; }
     public List<object> Grupos { get; set; } = new();
     public string Principal { get; set; } = string.Empty;

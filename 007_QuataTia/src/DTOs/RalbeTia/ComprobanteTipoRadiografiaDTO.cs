@@ -5,7 +5,7 @@ public class ComprobanteTipoRadiografiaDTO
     public bool AfectaSaldo { get; set; }
     public bool AfectaStock { get; set; }
     public string Alias { get; set; } = string.Empty;
-    public List<object> Avisos { get; set; } = new();
+    public List<string> Avisos { get; set; } = new();
     public bool Codigo { get; set; }
     public List<object> Comportamientos { get; set; } = new();
     public bool ComprometeStock { get; set; }

@@ -4,7 +4,7 @@ public class CuentaRadiografiaDTO
 {
     public int AsignadoAId { get; set; }
     public string AsignadoANombre { get; set; } = string.Empty;
-    public List<object> Avisos { get; set; } = new();
+    public List<string> Avisos { get; set; } = new();
     public List<object> Choques { get; set; } = new();
     public int ClienteId { get; set; }
     public string Codigo { get; set; } = string.Empty;

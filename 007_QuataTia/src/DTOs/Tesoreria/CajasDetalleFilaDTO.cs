@@ -1,5 +1,3 @@
-using System.Data;
-
 namespace QuataTia.DTOs.Tesoreria;
 
 public class CajasDetalleFilaDTO
@@ -8,7 +6,7 @@ public class CajasDetalleFilaDTO
     public string Cheque { get; set; } = string.Empty;
     public string Concepto { get; set; } = string.Empty;
     public string CtaCte { get; set; } = string.Empty;
-    public DataRow Fecha { get; set; }
+    public DateTime Fecha { get; set; }
     public string Mone1 { get; set; } = string.Empty;
     public string Mone2 { get; set; } = string.Empty;
     public string Otras { get; set; } = string.Empty;

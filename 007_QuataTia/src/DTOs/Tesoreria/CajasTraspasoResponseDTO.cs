@@ -4,5 +4,5 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class CajasTraspasoResponseDTO : ResponseModelDTO
 {
-    public List<object> Asientos { get; set; } = new();
+    public List<int> Asientos { get; set; } = new();
 }

@@ -11,7 +11,7 @@ public class ComprobanteDetalleRenglonDTO
     public string Divisa { get; set; } = string.Empty;
     public decimal Haber { get; set; }
     public decimal? Importe2 { get; set; }
-    public int Monto { get; set; }
+    public decimal Monto { get; set; }
     public decimal MontoDivisaLinea { get; set; }
     public decimal Montolinea { get; set; }
     public decimal Montolineafin { get; set; }

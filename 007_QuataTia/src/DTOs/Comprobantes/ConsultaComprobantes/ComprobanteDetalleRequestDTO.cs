@@ -2,9 +2,9 @@ namespace QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 
 public class ComprobanteDetalleRequestDTO
 {
-    public int Aplica { get; set; }
+    public string Aplica { get; set; } = string.Empty;
     public int Asient { get; set; }
-    public int Ctacte { get; set; }
+    public string Ctacte { get; set; } = string.Empty;
     public int EjercicioId { get; set; }
     public DateTime FecharegistracionHastaEti { get; set; }
     public string Tabla { get; set; } = string.Empty;

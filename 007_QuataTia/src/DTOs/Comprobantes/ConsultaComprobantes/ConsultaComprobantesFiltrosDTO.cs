@@ -35,12 +35,12 @@ public class ConsultaComprobantesFiltrosDTO
     public int? NumAsiento { get; set; }
     public int NumDespacho { get; set; }
     public string Numero { get; set; } = string.Empty;
-    public string NumeroCtacteDesde { get; set; } = string.Empty;
-    public string NumeroCtacteHasta { get; set; } = string.Empty;
+    public int NumeroCtacteDesde { get; set; }
+    public int NumeroCtacteHasta { get; set; }
     public string NumeroCuentaDesde { get; set; } = string.Empty;
     public string NumeroCuentaHasta { get; set; } = string.Empty;
-    public string NumeroRegistroDesde { get; set; } = string.Empty;
-    public string NumeroRegistroHasta { get; set; } = string.Empty;
+    public int NumeroRegistroDesde { get; set; }
+    public int NumeroRegistroHasta { get; set; }
     public string? Obsolmedorn { get; set; }
     public int PageSize { get; set; }
     public int Pagina { get; set; }

@@ -19,7 +19,7 @@ public class CuentaABMDomicilioItemDTO
     public string NUMERO { get; set; } = string.Empty;
     public string OBSERV { get; set; } = string.Empty;
     public string PISODTO { get; set; } = string.Empty;
-    public int PRINCI { get; set; }
+    public string PRINCI { get; set; } = string.Empty;
     public string TELEFO { get; set; } = string.Empty;
     public byte TIPO2 { get; set; }
     public string TRANSP { get; set; } = string.Empty;

@@ -6,5 +6,5 @@ public class CuentaAltaRapidaDniDTO : ResponseModelDTO
 {
     public List<object> Encontrados { get; set; } = new();
     public string Mensaje { get; set; } = string.Empty;
-    public List<object> Probados { get; set; } = new();
+    public List<string> Probados { get; set; } = new();
 }

@@ -35,7 +35,7 @@ public class CuentaAltaRapidaRequestDTO
     public string? OBSERV { get; set; }
     public string Observ { get; set; } = string.Empty;
     public string? PISODTO { get; set; }
-    public string PRINCI { get; set; } = string.Empty;
+    public int PRINCI { get; set; }
     public string RAZESO { get; set; } = string.Empty;
     public short REGIVA { get; set; }
     public short RegGan { get; set; }
