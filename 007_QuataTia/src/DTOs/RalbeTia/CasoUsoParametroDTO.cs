@@ -1,7 +1,3 @@
 namespace QuataTia.DTOs.RalbeTia;
 
-public class CasoUsoParametroDTO
-{
-    public string? Clave { get; set; }
-    public bool Valor { get; set; }
-}
+public record CasoUsoParametroDTO(string Clave, string Valor);
