@@ -1,0 +1,3 @@
+namespace QuataTia.DTOs.RalbeTia;
+
+public record CasoUsoParametroDTO(string Clave, string Valor);
