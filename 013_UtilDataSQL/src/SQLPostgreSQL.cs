@@ -562,11 +562,13 @@ namespace UtilData.SQL
             // Only a FIRST or SKIP directly after the leading SELECT is matched, so subqueries
             // keep theirs. A statement that does not start with SELECT is left alone by this step.
             Match firstSkipMatch = Regex.Match(result, firstSkipPattern, RegexOptions.IgnoreCase);
-            if (firstSkipMatch.Success)
+            if (firstSkipMatch.Groups[1].Success || firstSkipMatch.Groups[2].Success)
             {
-                string firstClause = firstSkipMatch.Groups[1].Value;
+                string firstClause = Regex.Match(firstSkipMatch.Groups[1].Value, @"\d+").Value;
+                string skipClause = Regex.Match(firstSkipMatch.Groups[2].Value, @"\d+").Value;
                 result = Regex.Replace(result, firstSkipPattern, "SELECT\n", RegexOptions.IgnoreCase);
-                result += $" OFFSET {firstClause}";
+                result += firstClause.Length > 0 ? $" LIMIT {firstClause}" : "";
+                result += skipClause.Length > 0 ? $" OFFSET {skipClause}" : "";
             }
 
             // Paso 3: Convertir backticks (`) a comillas dobles (") para los nombres de campos
@@ -582,7 +584,7 @@ namespace UtilData.SQL
                 else
                 {
                     // Convertir backticks a comillas dobles para los campos y valores
-                    return $" \"{value.Substring(1, value.Length - 2)}\" ";
+                    return $" \"{value}\" ";
                 }
             }, RegexOptions.IgnoreCase);
 
