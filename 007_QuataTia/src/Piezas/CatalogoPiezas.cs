@@ -370,7 +370,7 @@ public static class CatalogoPiezas
 
     /// <summary>Todas las piezas conocidas, sin repetirse por id: primero las
     /// del rubro dado y después las de todos los rubros.</summary>
-    public static IReadOnlyList<Pieza> Todas(RubroPiezas? rubro) =>
+    public static IReadOnlyList<Pieza> Todas(RubroPiezas? rubro = null) =>
         (rubro?.Piezas ?? Array.Empty<Pieza>())
             .Concat(Rubros.SelectMany(r => r.Piezas))
             .GroupBy(p => p.Id, StringComparer.OrdinalIgnoreCase)

@@ -18,4 +18,16 @@ public sealed record Pieza(
     string[]? DependeDe = null,
     string? Opcion = null)
 {
+    /// <summary>Como la escribe el catálogo: quiere es la pregunta, rutas las pantallas,
+    /// aparece el paso del flujo y etiquetaSolicitud la opción que la prende.</summary>
+    public Pieza(string id, string nombre, string resumen, string? quiere, string[] rutas, string recomendacion,
+        string sinPieza, string? aparece = null, string? detalle = null, string? etiquetaSolicitud = null)
+        : this(id, nombre, resumen, quiere, rutas, recomendacion, sinPieza, aparece, detalle, null, etiquetaSolicitud) { }
+
+    /// <summary>La clave con que se guarda la pieza: su id.</summary>
+    public string Clave => Id;
+    public string Descripcion => Resumen;
+
+    /// <summary>La clave sin espacios; null si viene vacía.</summary>
+    public static string? Limpio(string? clave) => string.IsNullOrWhiteSpace(clave) ? null : clave.Trim();
 }

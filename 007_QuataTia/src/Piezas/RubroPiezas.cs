@@ -21,4 +21,9 @@ public sealed record RubroPiezas(
     string[] Preguntas,
     string FueraDeLaWeb)
 {
+    /// <summary>Como lo escribe el catálogo (columnaDefault va antes que pantallasBase para
+    /// que la firma no choque con la del registro).</summary>
+    public RubroPiezas(string id, string nombre, string modelo, string descripcion, string textoFlujo, string columnaDefault,
+        string[] pantallasBase, Pieza[] piezas, string[] piezasVitrina, PasoFlujo[] flujo, string[] preguntasSugeridas, string? aclaracion = null)
+        : this(id, nombre, modelo, descripcion, textoFlujo, pantallasBase, columnaDefault, piezas, piezasVitrina, flujo, preguntasSugeridas, aclaracion) { }
 }
