@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using QuataTia.DTOs.Stock;
+using Comunes.Models.ZENRIVEX;
 using SabioDbContext;
 
 namespace SabioAPI.Services

@@ -14,7 +14,7 @@ public class TiposDescuentosMinimalController
             var tipos = await tiposDescuentosService.ObtenerTiposDescuentoAsync(enGrupo);
             // Both branches answer 200, so an empty result reaches the client as an empty JSON
             // array, never 404.
-            return tipos.Count != 0 ? Results.Ok(tipos) : Results.Ok(new List<QuataTia.DTOs.Stock.TipoDescuentoDTO>());
+            return tipos.Count != 0 ? Results.Ok(tipos) : Results.Ok(new List<Comunes.Models.ZENRIVEX.TipoDescuentoDTO>());
         });
     }
 }
