@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Contabilidad;
+
+public class LibroIvaAlicuotaDTO
+{
+    public decimal Alicuota { get; set; }
+}

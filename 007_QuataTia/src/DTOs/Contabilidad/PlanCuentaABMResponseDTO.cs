@@ -1,0 +1,9 @@
+using QuataTia.DTOs.DTOModels;
+
+namespace QuataTia.DTOs.Contabilidad;
+
+public class PlanCuentaABMResponseDTO : ResponseModelDTO
+{
+    public string Mensaje { get; set; } = string.Empty;
+    public string Uso { get; set; } = string.Empty;
+}

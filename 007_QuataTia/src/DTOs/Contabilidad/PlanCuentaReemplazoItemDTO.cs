@@ -1,0 +1,8 @@
+namespace QuataTia.DTOs.Contabilidad;
+
+public class PlanCuentaReemplazoItemDTO
+{
+    public string Cuenta { get; set; } = string.Empty;
+    public string CuentaFormateada { get; set; } = string.Empty;
+    public string Descri { get; set; } = string.Empty;
+}

@@ -1,0 +1,9 @@
+using QuataTia.DTOs.DTOModels;
+
+namespace QuataTia.DTOs.Contabilidad;
+
+public class PlanCuentaUsoResponseDTO : ResponseModelDTO
+{
+    public List<PlanCuentaUsoItemDTO> Items { get; set; } = new();
+    public decimal Total { get; set; }
+}
