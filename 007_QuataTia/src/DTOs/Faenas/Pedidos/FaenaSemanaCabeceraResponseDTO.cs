@@ -1,0 +1,13 @@
+namespace QuataTia.DTOs.Faenas.Pedidos;
+
+public class FaenaSemanaCabeceraResponseDTO
+{
+    public List<FaenaSemanaBocaMediasDTO> BocasAlta { get; set; } = new();
+    public List<short> DiasFaena { get; set; } = new();
+    public bool Estado { get; set; }
+    public DateTime FechaDesde { get; set; }
+    public DateTime FechaHasta { get; set; }
+    public List<FaenaSemanaBocaMediasDTO> MediasPorBoca { get; set; } = new();
+    public int Numero { get; set; }
+    public bool Success { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace QuataTia.DTOs.Faenas.Pedidos;
+
+public class PedidoInformeFaenaGrupoDTO
+{
+    public short DiaFaena { get; set; }
+    public List<PedidoInformeFilaDTO> Formas { get; set; } = new();
+    public decimal Medias { get; set; }
+    public string MediasPorBoca { get; set; } = string.Empty;
+    public string Nombre { get; set; } = string.Empty;
+}

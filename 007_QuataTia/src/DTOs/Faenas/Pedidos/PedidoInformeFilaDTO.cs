@@ -1,0 +1,13 @@
+namespace QuataTia.DTOs.Faenas.Pedidos;
+
+public class PedidoInformeFilaDTO
+{
+    public decimal Cantidades { get; set; }
+    public int Cuenta { get; set; }
+    public bool Cupo { get; set; }
+    public string Detalle { get; set; } = string.Empty;
+    public short DiaSemana { get; set; }
+    public string Sigla { get; set; } = string.Empty;
+    public string Titulo { get; set; } = string.Empty;
+    public decimal Total { get; set; }
+}

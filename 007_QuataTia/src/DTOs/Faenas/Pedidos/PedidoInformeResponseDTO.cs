@@ -1,0 +1,18 @@
+namespace QuataTia.DTOs.Faenas.Pedidos;
+
+public class PedidoInformeResponseDTO
+{
+    public List<short> DiasFaena { get; set; } = new();
+    public string OrigenesPendientes { get; set; } = string.Empty;
+    public List<string> PlantaColumnasFaena { get; set; } = new();
+    public List<PedidoInformeFilaDTO> PlantaPorCalidad { get; set; } = new();
+    public List<PedidoInformeProduccionDTO> PlantaProduccion { get; set; } = new();
+    public List<PedidoInformeFilaDTO> PorBoca { get; set; } = new();
+    public List<PedidoInformeFilaDTO> PorBocaFaena { get; set; } = new();
+    public List<PedidoInformeFilaDTO> PorDia { get; set; } = new();
+    public List<PedidoInformeFilaDTO> PorForma { get; set; } = new();
+    public List<PedidoInformeFilaDTO> PorFormaDia { get; set; } = new();
+    public List<PedidoInformeFaenaGrupoDTO> PorFormaFaena { get; set; } = new();
+    public DateTime Semana { get; set; }
+    public bool Success { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Faenas.Planificacion;
+
+public class StockSemanalFilaDTO
+{
+}

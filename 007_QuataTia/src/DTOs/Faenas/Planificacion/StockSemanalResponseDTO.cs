@@ -1,0 +1,12 @@
+using QuataTia.DTOs.Faenas.Comunes;
+
+namespace QuataTia.DTOs.Faenas.Planificacion;
+
+public class StockSemanalResponseDTO
+{
+    public bool Advertencias { get; set; }
+    public List<StockSemanalFilaDTO> Articulos { get; set; } = new();
+    public List<StockSemanalFilaDTO> Colgadas { get; set; } = new();
+    public bool Editable { get; set; }
+    public FaenaSemanaDTO Semana { get; set; }
+}
