@@ -1,0 +1,7 @@
+namespace QuataTia.DTOs.GestionUsuarios;
+
+public class GuardarUsuarioMatrizDTO
+{
+    public string Alias { get; set; } = string.Empty;
+    public short Numero { get; set; }
+}

@@ -1,0 +1,11 @@
+namespace QuataTia.DTOs.RalbeTia;
+
+public class MaestroPreviaPropuestaDTO
+{
+    public string AliasDatos { get; set; } = string.Empty;
+    public bool Aplicado { get; set; }
+    public string Id { get; set; } = string.Empty;
+    public List<MaestroPreviaItemVistaDTO> Items { get; set; } = new();
+    public string Operador { get; set; } = string.Empty;
+    public int Revision { get; set; }
+}

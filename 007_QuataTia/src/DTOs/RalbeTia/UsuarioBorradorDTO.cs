@@ -1,0 +1,10 @@
+namespace QuataTia.DTOs.RalbeTia;
+
+public class UsuarioBorradorDTO
+{
+    public int Cantidad { get; set; }
+    public string Mensaje { get; set; } = string.Empty;
+    public string Renglones { get; set; } = string.Empty;
+    public List<string> Sacados { get; set; } = new();
+    public bool Success { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.RalbeTia;
+
+public class UsuarioIdentidadHalladaDTO
+{
+}
