@@ -1,0 +1,7 @@
+namespace QuataTia.DTOs.Consola.Estructura;
+
+public class EstructuraAplicarRequestDTO
+{
+    public string Alias { get; set; } = string.Empty;
+    public IReadOnlyList<EstructuraDiffItemDTO> Items { get; set; }
+}

@@ -1,0 +1,9 @@
+namespace QuataTia.DTOs.Consola;
+
+public class SqlForeignKeyDTO
+{
+    public string Name { get; set; } = string.Empty;
+    public string OnDelete { get; set; } = string.Empty;
+    public string OnUpdate { get; set; } = string.Empty;
+    public string RefTable { get; set; } = string.Empty;
+}

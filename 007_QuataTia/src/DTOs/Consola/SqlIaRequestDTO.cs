@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Consola;
+
+public class SqlIaRequestDTO
+{
+}

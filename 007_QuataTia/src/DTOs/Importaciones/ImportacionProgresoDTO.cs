@@ -1,0 +1,10 @@
+namespace QuataTia.DTOs.Importaciones;
+
+public class ImportacionProgresoDTO
+{
+    public string Fase { get; set; } = string.Empty;
+    public int Filas { get; set; }
+    public int FilasConError { get; set; }
+    public string Mensaje { get; set; } = string.Empty;
+    public string Resultado { get; set; } = string.Empty;
+}

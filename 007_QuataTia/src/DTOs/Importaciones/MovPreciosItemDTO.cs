@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Importaciones;
+
+public class MovPreciosItemDTO
+{
+}

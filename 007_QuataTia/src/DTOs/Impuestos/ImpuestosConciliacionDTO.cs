@@ -1,0 +1,11 @@
+namespace QuataTia.DTOs.Impuestos;
+
+public class ImpuestosConciliacionDTO
+{
+    public List<ImpuestosConciliadaFilaDTO> Coincide { get; set; } = new();
+    public List<ImpuestosConciliadaFilaDTO> Difiere { get; set; } = new();
+    public List<ImpuestosConciliadaFilaDTO> FaltaEnErp { get; set; } = new();
+    public string FaltaEnFisco { get; set; } = string.Empty;
+    public int FilasLeidas { get; set; }
+    public int FilasMalas { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace QuataTia.DTOs.Impuestos;
+
+public class ImpuestosConstatacionDTO
+{
+    public bool Autorizado { get; set; }
+    public string Mensaje { get; set; } = string.Empty;
+    public bool Respondio { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Impuestos;
+
+public class ImpuestosPadronConsultaDTO
+{
+}

@@ -1,0 +1,8 @@
+namespace QuataTia.DTOs.Impuestos;
+
+public class ImpuestosPadronesDTO
+{
+    public bool ArbaConectado { get; set; }
+    public string Filas { get; set; } = string.Empty;
+    public string Importaciones { get; set; } = string.Empty;
+}

@@ -1,0 +1,8 @@
+namespace QuataTia.DTOs.Impuestos;
+
+public class ImpuestosSufridasDTO
+{
+    public List<ImpuestosSufridaFilaDTO> Filas { get; set; } = new();
+    public int Total { get; set; }
+    public List<ImpuestosRegimenTotalDTO> Totales { get; set; } = new();
+}
