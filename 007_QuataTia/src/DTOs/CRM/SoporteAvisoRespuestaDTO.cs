@@ -1,0 +1,7 @@
+namespace QuataTia.DTOs.CRM;
+
+public class SoporteAvisoRespuestaDTO
+{
+    public string Cliente { get; set; } = string.Empty;
+    public bool Ok { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.CRM;
+
+public class SoporteBrimetroResultadoDTO
+{
+}

@@ -1,0 +1,9 @@
+using QuataTia.DTOs.DTOModels;
+
+namespace QuataTia.DTOs.CRM;
+
+public class SoporteSabioResultadoDTO : ResponseModelDTO
+{
+    public int Cuenta { get; set; }
+    public string TicketNumero { get; set; } = string.Empty;
+}

@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.CobrosPagos;
+
+public class CobPagDraftRetencionDTO
+{
+    public decimal Total { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.CobrosPagos;
+
+public class PercepcionCuentaDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Comprobantes;
+
+public class ListaPrecioOpcionDTO
+{
+}

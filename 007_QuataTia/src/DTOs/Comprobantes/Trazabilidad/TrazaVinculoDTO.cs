@@ -1,0 +1,13 @@
+namespace QuataTia.DTOs.Comprobantes.Trazabilidad;
+
+public class TrazaVinculoDTO
+{
+    public DateTime DesdeAsient { get; set; }
+    public string DesdeTabla { get; set; } = string.Empty;
+    public int HastaAsient { get; set; }
+    public string HastaTabla { get; set; } = string.Empty;
+    public decimal Monto { get; set; }
+    public bool Parcial { get; set; }
+    public string Renglones { get; set; } = string.Empty;
+    public string Tipo { get; set; } = string.Empty;
+}

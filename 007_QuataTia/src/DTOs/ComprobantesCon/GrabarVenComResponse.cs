@@ -1,0 +1,17 @@
+namespace QuataTia.DTOs.ComprobantesCon;
+
+public class GrabarVenComResponse
+{
+    public string Cae { get; set; } = string.Empty;
+    public bool CaeAutorizadoSinGrabar { get; set; }
+    public string Confirmacion { get; set; } = string.Empty;
+    public string ContraComprobante { get; set; } = string.Empty;
+    public string Error { get; set; } = string.Empty;
+    public List<GrabarVenComErrorCampoDTO> ErroresCampos { get; set; } = new();
+    public List<string> ErroresValidacion { get; set; } = new();
+    public string Nrocom { get; set; } = string.Empty;
+    public int? NumeroAsiento { get; set; }
+    public bool ResultadoIncierto { get; set; }
+    public bool Success { get; set; }
+    public decimal Total { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.ComprobantesCon;
+
+public class LocalidadEntregaDTO
+{
+}

@@ -1,0 +1,10 @@
+using QuataTia.DTOs.CobrosPagos;
+
+namespace QuataTia.DTOs.ComprobantesCon;
+
+public class TalonariosVenComResponse
+{
+    public string? Letra { get; set; }
+    public int TalonarioSugerido { get; set; }
+    public List<TalonarioOpcionDTO> Talonarios { get; set; } = new();
+}

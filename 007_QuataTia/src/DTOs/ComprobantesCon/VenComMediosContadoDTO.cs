@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.ComprobantesCon;
+
+public class VenComMediosContadoDTO
+{
+    public bool AdmiteTransferencias { get; set; }
+}

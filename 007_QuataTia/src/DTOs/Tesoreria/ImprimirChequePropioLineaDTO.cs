@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Tesoreria;
+
+public class ImprimirChequePropioLineaDTO
+{
+}

@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Tesoreria;
+
+public class ImprimirChequesPropiosRequestDTO
+{
+    public List<ImprimirChequePropioLineaDTO> Lineas { get; set; } = new();
+}

@@ -1,0 +1,12 @@
+namespace QuataTia.DTOs.Tesoreria;
+
+public class RechazarChequePropioRequestDTO
+{
+    public short Cheque { get; set; }
+    public string? CodigoArticuloRechazo { get; set; }
+    public string? CodigoComproCom { get; set; }
+    public bool ConGastoCom { get; set; }
+    public string GastoCom { get; set; } = string.Empty;
+    public string NroComCom { get; set; } = string.Empty;
+    public int Numero { get; set; }
+}

@@ -1,0 +1,9 @@
+using QuataTia.DTOs.DTOModels;
+
+namespace QuataTia.DTOs.Tesoreria;
+
+public class RechazarChequePropioResponseDTO : ResponseModelDTO
+{
+    public int AsientoCom { get; set; }
+    public int NroComCom { get; set; }
+}

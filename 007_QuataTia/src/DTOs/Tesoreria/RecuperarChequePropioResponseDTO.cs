@@ -1,0 +1,7 @@
+using QuataTia.DTOs.DTOModels;
+
+namespace QuataTia.DTOs.Tesoreria;
+
+public class RecuperarChequePropioResponseDTO : ResponseModelDTO
+{
+}
