@@ -87,4 +87,14 @@ namespace QuataTia.DTOs.BuhoV2
         public string Estado { get; set; } = string.Empty;
         public ComprobanteBuhoDTO? Comprobante { get; set; }
     }
+
+    public class MovimientosBuhoDTO : DTOModels.ResponseModelDTO
+    {
+        public string Codigo { get; set; } = string.Empty;
+        public string Nombre { get; set; } = string.Empty;
+        public DateTime Desde { get; set; }
+        public decimal SaldoInicial { get; set; }
+        public List<MovimientoBuhoDTO> Movimientos { get; set; } = new();
+        public bool Recortado { get; set; }
+    }
 }

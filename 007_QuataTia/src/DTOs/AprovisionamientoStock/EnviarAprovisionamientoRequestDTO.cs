@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.AprovisionamientoStock;
+
+public class EnviarAprovisionamientoRequestDTO
+{
+    public string aprovision { get; set; } = string.Empty;
+}

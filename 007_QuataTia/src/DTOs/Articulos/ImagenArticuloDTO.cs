@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Articulos;
+
+public class ImagenArticuloDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Balanza;
+
+public class EntregaObraResponse
+{
+}

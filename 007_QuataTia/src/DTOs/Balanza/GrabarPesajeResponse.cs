@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Balanza;
+
+public class GrabarPesajeResponse
+{
+    public PesajeDTO Pesaje { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Balanza;
+
+public class VincularRemitoRequest
+{
+    public int Numrem { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.BuhoV2;
+
+public class SeguimientoPedidoBuhoDTO
+{
+}

@@ -1,0 +1,8 @@
+namespace QuataTia.DTOs.CatalogosWeb;
+
+public class EditarCatalogoWebRequestDTO
+{
+    public string? Archivo { get; set; }
+    public string NuevoTitulo { get; set; } = string.Empty;
+    public bool? NumeroMarca { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace QuataTia.DTOs.Escritorio;
+
+public class EscritorioSesionResponse
+{
+    public Dictionary<string, object?> Empresa { get; set; } = new();
+    public Dictionary<string, object?> Usuario { get; set; } = new();
+}

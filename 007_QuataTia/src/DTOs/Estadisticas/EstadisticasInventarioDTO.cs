@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Estadisticas;
+
+public class EstadisticasInventarioDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Exportaciones;
+
+public class GrabarFilaCambioDTO
+{
+}

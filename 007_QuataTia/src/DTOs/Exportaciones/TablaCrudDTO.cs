@@ -1,0 +1,10 @@
+namespace QuataTia.DTOs.Exportaciones;
+
+public class TablaCrudDTO
+{
+    public string Clave { get; set; } = string.Empty;
+    public List<string> Columnas { get; set; } = new();
+    public bool Existe { get; set; }
+    public List<string> Requeridas { get; set; } = new();
+    public string Tabla { get; set; } = string.Empty;
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.FacturacionQuincena;
+
+public class FacturacionQuincenaLookupsDTO
+{
+}

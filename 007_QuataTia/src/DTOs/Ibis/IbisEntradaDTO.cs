@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Ibis;
+
+public class IbisEntradaDTO
+{
+    public string? Codigo { get; set; }
+}

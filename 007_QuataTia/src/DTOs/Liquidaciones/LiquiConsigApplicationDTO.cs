@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.Liquidaciones;
+
+public class LiquiConsigApplicationDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.NoCon;
+
+public class GrabarNoConDatoItemDTO
+{
+}

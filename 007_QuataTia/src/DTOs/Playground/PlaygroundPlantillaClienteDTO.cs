@@ -1,0 +1,14 @@
+namespace QuataTia.DTOs.Playground;
+
+public class PlaygroundPlantillaClienteDTO
+{
+    public string Archivo { get; set; } = string.Empty;
+    public int Articulos { get; set; }
+    public int Comprobantes { get; set; }
+    public string ConFoto { get; set; } = string.Empty;
+    public bool Copia { get; set; }
+    public string Creada { get; set; } = string.Empty;
+    public string Id { get; set; } = string.Empty;
+    public string Perfil { get; set; } = string.Empty;
+    public Dictionary<string, string> Relevamiento { get; set; } = new();
+}

@@ -1,0 +1,12 @@
+using QuataTia.DTOs.DTOModels;
+
+namespace QuataTia.DTOs.Repartos;
+
+public class ObtenerCabeceraRepartosResponseDTO : ResponseModelDTO
+{
+    public int PageSize { get; set; }
+    public int Pagina { get; set; }
+    public string Repartos { get; set; } = string.Empty;
+    public decimal TotalCount { get; set; }
+    public int TotalPages { get; set; }
+}

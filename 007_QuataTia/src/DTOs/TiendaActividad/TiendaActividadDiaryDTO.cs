@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.TiendaActividad;
+
+public class TiendaActividadDiaryDTO
+{
+}

@@ -1,0 +1,5 @@
+namespace QuataTia.DTOs.TiendaAgent;
+
+public class VendedorDiaryDTO
+{
+}
