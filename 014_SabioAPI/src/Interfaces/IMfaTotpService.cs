@@ -9,7 +9,7 @@ public interface IMfaTotpService
     /// Secreto nuevo (bytes en claro y texto Base32) y los datos para darlo de alta en una
     /// app autenticadora.
     /// </summary>
-    (byte[] secretBytes, string secretBase32, byte[] otpAuthUri) GenerarSecretoYUri(string accountName, string issuer);
+    (byte[] Secreto, string Uri, byte[] PngQR) GenerarSecretoYUri(string accountName, string issuer);
 
     /// <summary>
     /// Verifica un código contra el secreto. <paramref name="ultimoContadorAceptado"/> y

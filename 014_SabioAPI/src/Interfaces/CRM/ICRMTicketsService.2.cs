@@ -6,7 +6,7 @@ namespace SabioAPI.Interfaces.CRM;
 /// Most methods use the session's tenant. Overloads that take alias, or an aliasForzado, serve code
 /// that runs without a session, such as background processes.
 /// </summary>
-public interface ICRMTicketsService
+public partial interface ICRMTicketsService
 {
     /// <summary>
     /// Lista los tickets. Filtros opcionales: <paramref name="numero"/> = búsqueda exacta por

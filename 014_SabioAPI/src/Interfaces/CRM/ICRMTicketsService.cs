@@ -6,7 +6,7 @@ namespace SabioAPI.Interfaces.CRM;
 /// Escritura de las relaciones del CRM, replicando las ramas sabias del
 /// frontend marketing: crear, editar e informar, con su delegación automática.
 /// </summary>
-public interface ICRMTicketsService
+public partial interface ICRMTicketsService
 {
     /// <summary>
     /// A note with notaInterna true is stored and never sent; a closed ticket refuses the message.

@@ -3,22 +3,6 @@ using QuataTia.DTOs.CRM;
 namespace SabioAPI.Interfaces.CRM;
 
 /// <summary>
-/// Estado de entrega de un mensaje saliente:
-/// "sent" = aceptado por la plataforma, "delivered" = en el celular, "read" = visto,
-/// "played" = audio/video reproducido, "failed" = rechazado. "" = sin dato.
-/// </summary>
-public readonly record struct EstadoMensajeCrm(string Estado, string Error, string Reaccion);
-
-/// <summary>
-/// Archivo de media recibido sin ticket que le corresponde todavia. Se guarda junto al
-/// IdMensaje y se recoge al abrirse el ticket.
-/// </summary>
-/// <param name="IdMensaje">la clave con la que se recoge</param>
-/// <param name="MediaId">id en la API de la plataforma, o URL</param>
-/// <param name="Data">contenido del archivo</param>
-public record MediaPendienteCrm(string IdMensaje, string MediaId, string From, string Texto, byte[]? Data, string? Extension, string? Tipomedia, string? NombreArchivo);
-
-/// <summary>
 /// Per-tenant storage keyed by alias and detail number. It holds media files, transcripts, WhatsApp
 /// quotes and edits, ticket openings, message-id indexes, pending media for messages that have no
 /// ticket yet, and delivery states. Read methods signal missing data with null or a missing

@@ -1,4 +1,3 @@
-using SabioAPI.Services.Sistema;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using SabioAPI.Models.DTO;
 using SabioDbContext;
 using Serilog;
 using Typesense;
@@ -548,7 +547,7 @@ namespace SabioAPI.Services.Search
                 {
                     // Usar el set de candidatos como filtro por ID (IN) para verificar pertenencia
                     // Dividir en lotes de 100 para evitar URLs demasiado largas
-                    var ids = candidates.Select(c => Models.DTO.ArticuloTypesenseDoc.SanitizarId(c)).ToList();
+                    var ids = candidates.Select(c => ArticuloTypesenseDoc.SanitizarId(c)).ToList();
                     var allVerified = new List<string>();
                     // For example, 250 candidates give three requests of 100, 100 and 50 Ids.
                     for (int j = 0; j < ids.Count; j += 100)
