@@ -1,6 +1,4 @@
 global using Comunes;
-global using DateServices;
-global using DbContextManager;
 global using System;
 global using System.Collections.Concurrent;
 global using System.Net.WebSockets;

@@ -1,5 +1,4 @@
 using System;
-using Comunes.Constants;
 using SabioAPI.Services;
 
 namespace SabioAPI.Interfaces.CRM;

@@ -9,6 +9,9 @@ namespace SabioAPI.Services.Docs;
 /// </summary>
 public static partial class DocsRutas
 {
+    /// <summary>Prefijo con que el texto nombra un archivo subido («archivos/nombre»).</summary>
+    public const string CarpetaArchivos = "archivos/";
+
     /// <summary>
     /// Each getter except Publicado creates its folder on every access, so callers can enumerate or
     /// write without checking that it exists.
