@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
-using SabioComunes.Logging;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Articulos;
 using SabioDbContext;

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Articulos;
-using QuataTia.DTOs.Comunes;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain;

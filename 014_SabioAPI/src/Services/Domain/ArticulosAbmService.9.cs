@@ -1,6 +1,5 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Common;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Articulos;
 using SabioDbContext;
@@ -11,58 +10,6 @@ namespace SabioAPI.Services.Domain
 {
     public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmService
     {
-        public async Task<List<ArticuloABMBusquedaItemDTO>> BuscarArticulosAsync(string texto, int take)
-        {
-            var alias = TryGetAlias();
-            // A missing alias or a blank text returns an empty list without opening a context.
-            if (string.IsNullOrEmpty(alias) || string.IsNullOrWhiteSpace(texto))
-                return new List<ArticuloABMBusquedaItemDTO>();
-
-            try
-            {
-                using var db = _dbFactory.CreateDbContext(alias);
-
-                var query = db.Articulos.AsNoTracking().AsQueryable();
-
-                // Each space-separated word narrows the query, so every word must match at least
-                // one of code, description or either barcode. Case is ignored by upper-casing both
-                // sides.
-                var terminos = texto.Trim().ToUpperInvariant()
-                    .Split(' ', StringSplitOptions.RemoveEmptyEntries);
-
-                foreach (var termino in terminos)
-                {
-                    // Words are put into the LIKE pattern as typed. A % or _ inside a word
-                    // therefore acts as a wildcard.
-                    var patron = $"%{termino}%";
-                    query = query.Where(a =>
-                        EF.Functions.Like(a.Codigo.ToUpper(), patron) ||
-                        EF.Functions.Like(a.Descri.ToUpper(), patron) ||
-                        (a.Codbar != null && EF.Functions.Like(a.Codbar.ToUpper(), patron)) ||
-                        (a.Codabr != null && EF.Functions.Like(a.Codabr.ToUpper(), patron)));
-                }
-
-                var resultados = await query
-                    .OrderBy(a => a.Codigo)
-                    .Take(Math.Clamp(take, 1, 100))
-                    .Select(a => new ArticuloABMBusquedaItemDTO
-                    {
-                        Codigo = a.Codigo,
-                        Descri = a.Descri,
-                        Cosrep = a.Cosrep ?? 0,
-                        Prelis = a.Prelis ?? 0,
-                        Escomp = a.Escomp == true,
-                    })
-                    .ToListAsync();
-
-                return resultados;
-            }
-            catch (Exception ex)
-            {
-                MyLogger.logger.Error(ex, "ArticulosAbmService.BuscarArticulosAsync");
-                return new List<ArticuloABMBusquedaItemDTO>();
-            }
-        }
 
         public async Task<List<ArticuloABMAplicacionEdicionDTO>> CargarAplicacionesAsync(string codart)
         {

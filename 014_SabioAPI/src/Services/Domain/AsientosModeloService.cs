@@ -1,5 +1,4 @@
 using Comunes;
-using Comunes.Application.Admin;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;

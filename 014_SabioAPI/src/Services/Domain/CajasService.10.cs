@@ -5,11 +5,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Interfaces;
-using QuataTia.DTOs.A_Config;
 using QuataTia.DTOs.Tableros;
 using QuataTia.DTOs.Tesoreria;
-using QuataTia.Paging;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain

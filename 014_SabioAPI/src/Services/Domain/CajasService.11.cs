@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Tesoreria;
-using QuataTia.DTOs.Combinados;
 
 namespace SabioAPI.Services.Domain
 {
@@ -9,7 +8,7 @@ namespace SabioAPI.Services.Domain
         /// <summary>
         /// Lists the ledger accounts a cash desk can transfer to.
         /// </summary>
-        public async Task<List<CtaDestinoCaja>> GetCtasDestinoByCajaAsync(SabioDbContext.SabioDbContext db, short nroCaja)
+        private async Task<List<CtaDestinoCaja>> GetCtasDestinoByCajaAsync(SabioDbContext.SabioDbContext db, short nroCaja)
         {
             // An inner join drops Ctacaja rows whose account is missing from Plancuentas. A null
             // Descri becomes an empty string.

@@ -2,8 +2,6 @@ using Comunes;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Tesoreria;
-using QuataTia.IValidators;
-using QuataTia.Services.AuthSession;
 using SabioDbContext;
 using System.Data.Common;
 

@@ -1,4 +1,3 @@
-using SabioAPI.Services.Interfaces;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Tesoreria;
 using Comunes;

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Tesoreria;
-using QuataTia.Interfaces.DTOInterfaces.Tenancy;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain
@@ -79,76 +78,6 @@ namespace SabioAPI.Services.Domain
                 MyLogger.logger.Error(ex, "CajasService.CerrarTurnoAsync turno {Turno}", request.NroTurno);
                 response.Success = false;
                 response.Error = CreateGenericError("No se pudo cerrar el turno de la caja.");
-                return response;
-            }
-        }
-
-        /// <summary>
-        /// Reabrir el turno (quitar cierre).
-        /// </summary>
-        public async Task<ResponseModelDTO> ReabrirTurnoAsync(CajasReabrirRequestDTO request)
-        {
-            var response = new ResponseModelDTO();
-            var alias = GetAlias();
-            if (string.IsNullOrEmpty(alias))
-            {
-                response.Success = false;
-                response.Error = CreateUnauthorizedError("No se pudo identificar la empresa.");
-                return response;
-            }
-
-            // Only internal user 1 may reopen a shift. No permission code is consulted.
-            if (GetUsuarioInternoAsShort() != 1)
-            {
-                response.Success = false;
-                response.Error = CreateUnauthorizedError("Solo ADMIN puede reabrir un turno.");
-                return response;
-            }
-
-            try
-            {
-                using var db = afsd.CreateDbContext(alias);
-                var turno = await db.Movcajas.FirstOrDefaultAsync(m => m.Nromov == request.NroTurno);
-                if (turno == null)
-                {
-                    response.Success = false;
-                    response.Error = CreateNotFoundError("No se encontró el turno de caja.");
-                    return response;
-                }
-
-                // Reopening needs an existing close date, which mirrors the check in
-                // CerrarTurnoAsync.
-                if (turno.Feccie == null)
-                {
-                    response.Success = false;
-                    response.Error = CreateParameterError("El turno no se encuentra cerrado.");
-                    return response;
-                }
-
-                var permisoCaja = await afse.TienePermisoCajaAsync(alias, turno.Nrocaj);
-                if (!permisoCaja)
-                {
-                    response.Success = false;
-                    response.Error = CreateUnauthorizedError("No tiene permiso para dicha caja.");
-                    return response;
-                }
-
-                // Both the close date and the close time are cleared, because an open shift is
-                // recognised by a null Feccie.
-                turno.Feccie = null;
-                turno.Horcie = null;
-                await db.SaveChangesAsync();
-
-                await afsg.AppendLogWithUseCaseCodeAsync(db, GetUsuarioInterno(), "SISMODPARAMSTE",
-                    $"Se reabrió el turno {turno.Nromov} de la caja {turno.Nrocaj}");
-
-                return response;
-            }
-            catch (Exception ex)
-            {
-                MyLogger.logger.Error(ex, "CajasService.ReabrirTurnoAsync turno {Turno}", request.NroTurno);
-                response.Success = false;
-                response.Error = CreateGenericError("No se pudo reabrir el turno.");
                 return response;
             }
         }

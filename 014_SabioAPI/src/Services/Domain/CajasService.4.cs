@@ -3,14 +3,9 @@ using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.DTOs.Documentos;
-using QuataTia.DTOs.Financiaciones;
-using QuataTia.DTOs.Pagos;
 using QuataTia.DTOs.Reportes;
 using QuataTia.DTOs.Tesoreria;
 using System.Data;
-using QuataTia.Interfaces;
-using QuataTia.Interfaces.Servicios;
 using SabioDbContext;
 using static SabioAPI.Services.Domain.CajasService;
 
@@ -270,7 +265,6 @@ namespace SabioAPI.Services.Domain
                 "detalle-caja");
         }
 
-        private static readonly System.Globalization.CultureInfo CulturaAr = System.Globalization.CultureInfo.GetCultureInfo("es-AR");
 
         // Duración del caché en memoria.
         private static readonly TimeSpan CatalogoCache = TimeSpan.FromMinutes(1);
@@ -300,145 +294,6 @@ namespace SabioAPI.Services.Domain
         /// <summary>Formatea una fecha junto con su hora (dd/MM/yyyy HH:mm).</summary>
         internal static string FormatearFechaHora(DateTime? fecha, TimeSpan? hora) =>
             fecha.HasValue ? (fecha.Value.Date + (hora ?? TimeSpan.Zero)).ToString("dd/MM/yyyy HH:mm", CulturaAr) : string.Empty;
-
-        public async Task<CajasAbrirResponseDTO> AgregarMovimientoAsync(CajasAgregarMovimientoRequestDTO request)
-        {
-            CajasAbrirResponseDTO respuesta = new() { Cajas = new CajasInicialDTO() };
-
-            string alias = GetAlias();
-            if (string.IsNullOrEmpty(alias))
-            {
-                respuesta.Success = false;
-                respuesta.Error = CreateUnauthorizedError("No se pudo identificar la empresa activa.");
-                return respuesta;
-            }
-
-            if (request.Filtros is null)
-            {
-                respuesta.Success = false;
-                respuesta.Error = CreateParameterError("Cargue los parámetros de caja antes de grabar movimientos.");
-                return respuesta;
-            }
-
-            CajasFiltrosDTO filtros = request.Filtros;
-            CajasOperacionDTO operacion = request.Operacion ?? new CajasOperacionDTO();
-
-            try
-            {
-                using var db = dbf.CreateDbContext(alias);
-                try
-                {
-                    TraspasoCajasOperacionDTO op = await ReconstruirOperacionAsync(db, filtros, operacion);
-                    if (op.Renglones.Count == 0)
-                    {
-                        respuesta.Success = false;
-                        respuesta.Error = CreateParameterError("No hay movimientos seleccionados para grabar.");
-                        return respuesta;
-                    }
-                    if (op.Diferencia != 0)
-                    {
-                        respuesta.Success = false;
-                        respuesta.Error = CreateParameterError("El traspaso de caja no balancea (Debe = Haber).");
-                        return respuesta;
-                    }
-
-                    short logusu = GetUsuarioInterno();
-
-                    respuesta.Cajas = await GrabarTraspasoCajaAsync(db, op.Renglones,
-                        op.CuentaContable, op.Fecha, op.Turno, filtros.Caja,
-                        filtros.Presup == 0, op.Concepto, request.LoadID, "Ingreso", logusu);
-
-                    // The exchange entry is posted only when the shift changed from a real
-                    // previous shift and the traspaso was saved (Caj00 -1 means it failed). It
-                    // runs before the failure check below so that it sees the new shift number.
-                    if (filtros.TurnoAnterior != 0 && filtros.TurnoAnterior != op.Turno && respuesta.Cajas.Caj00 != -1)
-                    {
-                        // With no currency selected, the previous shift's row for currency 1 is
-                        // used.
-                        int turnoMoneda = operacion.SelIdMoneda > 0 ? operacion.SelIdMoneda : 1;
-                        var anterior = await db.Movcajas.AsNoTracking()
-                            .FirstOrDefaultAsync(c => c.Nromov == filtros.TurnoAnterior && c.Nrocaj != 0 && c.Moneda == (short)turnoMoneda);
-                        if (anterior != null)
-                        {
-                            await GrabarIngresoDeCambioAsync(db, alias, anterior, filtros.Caja,
-                                op.Turno, logusu, filtros.Presup == 0);
-                        }
-                    }
-
-                    // The caller's filters are moved to the shift that was actually used, so the
-                    // refreshed response reads the new shift.
-                    if (filtros.Turno != op.Turno)
-                        filtros.Turno = op.Turno;
-
-                    if (respuesta.Cajas.Caj00 == -1)
-                    {
-                        respuesta.Success = false;
-                        respuesta.Error = CreateGenericError(respuesta.Cajas.Dat00 ?? "No se pudo grabar el movimiento.");
-                        return respuesta;
-                    }
-
-                    return await ConstruirRespuestaRefrescoAsync(db, filtros, respuesta);
-                }
-                finally
-                {
-                    // The connection is closed by hand on every path, including the early returns
-                    // and the exceptions, before the context is disposed.
-                    db.Database.GetDbConnection().Close();
-                }
-            }
-            catch (CajasNegocioException ex)
-            {
-                respuesta.Success = false;
-                respuesta.Error = CreateParameterError(ex.Message);
-                return respuesta;
-            }
-            catch (Exception ex)
-            {
-                MyLogger.logger.Error(ex, "CajasService.AgregarMovimientoAsync caja {Caja}", filtros.Caja);
-                respuesta.Success = false;
-                respuesta.Error = CreateGenericError("No se pudo grabar el movimiento de caja.");
-                return respuesta;
-            }
-        }
-
-        public async Task<ResponseModelDTO> EliminarMovimientoAsync(CajasEliminarMovimientoRequestDTO request)
-        {
-            ResponseModelDTO respuesta = new();
-            string @alias = GetAlias();
-            if (string.IsNullOrEmpty(alias))
-            {
-                respuesta.Success = false;
-                respuesta.Error = CreateUnauthorizedError("No se pudo identificar la empresa activa.");
-                return respuesta;
-            }
-
-            try
-            {
-                using var db = dbf.CreateDbContext(alias);
-                try
-                {
-                    EliminacionTraspasoResultadoDTO res = await EliminarTraspasoCajaAsync(
-                        db, request.Numero, GetUsuarioInterno());
-                    if (!res.HayError)
-                        return respuesta;
-
-                    respuesta.Success = false;
-                    respuesta.Error = CreateGenericError(res.Mensaje);
-                    return respuesta;
-                }
-                finally
-                {
-                    db.Database.GetDbConnection().Close();
-                }
-            }
-            catch (Exception ex)
-            {
-                MyLogger.logger.Error(ex, "CajasService.EliminarMovimientoAsync nro {Nro}", request.Numero);
-                respuesta.Success = false;
-                respuesta.Error = CreateGenericError("No se pudo eliminar el movimiento de caja.");
-                return respuesta;
-            }
-        }
 
         public async Task<CajasCobrarMasivoResponseDTO> CobrarMasivoAsync(CajasCobrarMasivoRequestDTO request)
         {
@@ -739,15 +594,5 @@ namespace SabioAPI.Services.Domain
                 return respuesta;
             }
         }
-
-        private readonly record struct RenglonCaja(
-            int Nromov,
-            int Asient,
-            RubroCaja Rubro,
-            short Moneda,
-            decimal Monto,
-            bool Presup,
-            short Respon,
-            short? Forpag);
     }
 }

@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Interfaces;
 using QuataTia.DTOs.Tesoreria;
 using SabioDbContext;
 

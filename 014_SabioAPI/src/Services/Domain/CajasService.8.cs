@@ -2,7 +2,6 @@ using Comunes;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Tesoreria;
-using QuataTia.Interfaces.Base;
 using SabioDbContext;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,10 +1,7 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Services;
-using QuataTia.DTOs.ContratosIA;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Services;
-using SabioDbContext.Contracts;
 using System.Text.Json;
 using UglyToad.PdfPig;
 

@@ -4,12 +4,10 @@ using Dapper;
 using SabioAPI.Extensions;
 using SabioAPI.Services.Comprobantes;
 using QuataTia.DTOs;
-using QuataTia.DTOs.Clientes;
 using QuataTia.DTOs.Comprobantes;
 using QuataTia.DTOs.ComprobantesNoCon;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.RalbeTia;
-using SabioDbContext.Utilities;
 
 namespace SabioAPI.Services.Domain;
 

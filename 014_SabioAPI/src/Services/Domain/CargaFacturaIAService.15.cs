@@ -1,20 +1,8 @@
-using CodigoComprobanteService.CodigoComprobanteService.Interfaces;
-using common.Comprobantes;
 using Microsoft.EntityFrameworkCore;
 using RalbeTia.Sdk;
 using SabioAPI.Services.Domain;
-using QuataTia.Models.Domain;
-using QuataTia.Models.Domain.Requests.Asientos;
-using QuataTia.Models.Domain.Requests.Comprobante;
-using QuataTia.Models.Domain.Requests.OrdenCompra;
-using QuataTia.Models.Domain.Responses.AI;
-using QuataTia.Models.Domain.Responses.Comprobante;
 using SabioDbContext;
-using SabioDbContext.Interfaces;
 using System.Text.Json;
-using SabioFE.Common.Contracts.Services.Domain;
-using SabioFE.Common.Services.Domain;
-using QuataTia.Models.Domain.Responses.Jalrorio;
 
 
 namespace SabioAPI.Services.Domain

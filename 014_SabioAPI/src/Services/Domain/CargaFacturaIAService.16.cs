@@ -1,7 +1,4 @@
 using System.Threading;
-using SabioAPI.Controllers;
-using SabioAPI.Exceptions;
-using SabioAPI.Services.Interfaces;
 using QuataTia.DTOs.RalbeTia;
 using Microsoft.EntityFrameworkCore;
 using SabioDbContext;

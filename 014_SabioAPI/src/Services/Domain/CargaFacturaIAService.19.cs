@@ -1,7 +1,4 @@
-using Comunes.Extensions;
-using Comunes.Logging;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Interfaces.DomainInterfaces;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;
 

@@ -9,7 +9,6 @@ using SabioAPI.SabioIA.Services;
 using SabioAPI.SabioIA.Services.Multimodal;
 using QuataTia.DTOs;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Models;
 
 namespace SabioAPI.Services.Domain
 {

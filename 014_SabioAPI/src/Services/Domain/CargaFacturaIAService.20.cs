@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Security;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.DTOs.RalbeTia.Preparacion;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Caching.Memory;
 using RalbeTia.Sdk;
 using RalbeTia.Sdk.Configuration;
 using RalbeTia.Sdk.Events;
-using RalbeTia.Sdk.Messages;
 using RalbeTia.Sdk.Providers;
 using RalbeTia.Sdk.Tools;
 using SabioAPI.SabioIA.Services;

@@ -3,8 +3,6 @@ using Newtonsoft.Json;
 using Npgsql;
 using RalbeTia.Sdk;
 using RalbeTia.Sdk.Configuration;
-using RalbeTia.Sdk.LLM;
-using SabioAPI.Middleware;
 using SabioAPI.SabioIA.Services.Multimodal;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;

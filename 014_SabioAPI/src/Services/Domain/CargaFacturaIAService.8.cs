@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using Comunes.CustomExceptions;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
@@ -10,9 +9,7 @@ using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using RalbeTia.Sdk;
 using RalbeTia.Sdk.Events;
-using RalbeTia.Sdk.ModelProviders.OllamaNative;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Services.RalbeTia;
 using SabioDbContext;
 using Serilog;
 
@@ -160,7 +157,6 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
             }, _ct);
         }
     }
-    private sealed record CodigoBarrasAfip(string Cuit, short TipoAfip, int PuntoVenta, string Cae, DateTime VtoCae);
     // El payload del QR fiscal de AFIP/ARCA.
     private sealed record AfipQrPayload
     {
@@ -179,5 +175,4 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
         public string CodAut { get; init; } = string.Empty;
         public DateTime? Fecha { get; init; }
     }
-    private sealed partial record PriorArt(string Codart, string Descri, int Veces);
 }

@@ -1,10 +1,6 @@
 using Comunes;
-using SabioAPI.Services.Agents;
-using QuataTia.Codes;
 using QuataTia.DTOs.ComprobantesNoCon;
-using QuataTia.DTOs.Ecommerce;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.DTOs.Shared;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;

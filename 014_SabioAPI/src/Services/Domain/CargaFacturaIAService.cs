@@ -10,13 +10,9 @@ using RalbeTia.Sdk.Tools;
 using SabioAPI.Interfaces;
 using SabioAPI.SabioIA.Services;
 using SabioAPI.SabioIA.Services.Multimodal;
-using SabioComprobantes;
-using SabioComprobs.Static;
 using QuataTia.DTOs.Comprobantes;
 using QuataTia.DTOs.ComprobantesNoCon;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Models;
-using SabioCore.Interfaces;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain;

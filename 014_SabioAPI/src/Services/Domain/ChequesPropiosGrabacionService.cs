@@ -4,7 +4,6 @@ using SabioAPI.Interfaces;
 using QuataTia.DTOs;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.Tesoreria;
-using QuataTia.Interfaces;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain;

@@ -1,7 +1,6 @@
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Domain.Interfaces;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Contabilidad;
 using QuataTia.DTOs.DTOModels;

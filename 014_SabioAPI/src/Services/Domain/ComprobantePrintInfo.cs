@@ -1,6 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Utils;
-using QuataTia.DTOs.Print;
 
 namespace SabioAPI.Services.Domain
 {

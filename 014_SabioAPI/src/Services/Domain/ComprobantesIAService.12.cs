@@ -1,9 +1,6 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Actions;
 using SabioAPI.Interfaces;
-using QuataTia.DTOs.Base;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Utilities;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain;
@@ -16,7 +13,7 @@ namespace SabioAPI.Services.Domain;
 /// comprobante a un talonario exige saber si la letra que corresponde usar tiene un
 /// talonario que la emita.
 /// </summary>
-public sealed class ComprobantesIAService : ServiceErrorBase, IComprobantesIAService
+public sealed partial class ComprobantesIAService : ServiceErrorBase, IComprobantesIAService
 {
     public async Task<List<ComprobanteLetraNecesariaDTO>> GetComprobantesLetrasNecesariasAsync(
         SabioDbContext.SabioDbContext db,

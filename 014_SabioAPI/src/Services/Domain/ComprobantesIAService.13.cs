@@ -4,12 +4,10 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Comunes.Data;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using SabioAPI.RalbeTia;
 using QuataTia.DTOs.Configuration;
-using QuataTia.DTOs.Documents;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;
 

@@ -1,16 +1,12 @@
 using System.ComponentModel.DataAnnotations;
 using System.Data;
-using Contracts.Globals;
 using SabioAPI.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using NpgsqlTypes;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.DTOs.RalbeTia.Cierres;
-using QuataTia.DTOs.RalbeTia.Comprobantes;
 using SabioDbContext;
-using SabioDbContext.DTOs;
 
 namespace SabioAPI.Services.Domain;
 

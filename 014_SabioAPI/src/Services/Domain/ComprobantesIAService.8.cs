@@ -1,10 +1,7 @@
 using SabioAPI.Interfaces;
 using SabioAPI.RalbeTia;
-using SabioAPI.RalbeTia.Herramientas;
-using QuataTia.Base;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Enums.RalbeTia;
 using System.Text.RegularExpressions;
 
 namespace SabioAPI.Services.Domain

@@ -1,19 +1,11 @@
 using System.Text.Json;
-using Comunes.Entities;
 using RalbeTia.Sdk.Tools;
 using SabioAPI.Interfaces;
 using SabioAPI.RalbeTia;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Models.Code;
-using QuataTia.Models.Configuration;
-using QuataTia.Models.RalbeTia;
-using QuataTia.Tools.ComportamientoCatalog;
-using QuataTia.Tools.ComprobanteTipoCatalog;
+using static QuataTia.Tools.ComportamientoCatalog;
 using SabioDbContext;
-using SabioDbContext.Configuration;
-using SabioI18N;
-using Utilities;
 
 namespace SabioAPI.Services.Domain;
 

@@ -55,27 +55,6 @@ namespace SabioAPI.Services.Domain
         private readonly ISistemaConfigService _sistema;
         private readonly PlanIAStore _planes;
 
-        /// <summary>
-        /// Las columnas que esta rúbrica sabe escribir. Las mismas que dice la
-        /// herramienta del agente: una sola fuente, para que el texto que ve el
-        /// modelo y lo que la escritura acepta no se aparten.
-        /// </summary>
-        private static readonly IReadOnlyDictionary<string, CampoEditable> CamposEditables =
-            new Dictionary<string, CampoEditable>(StringComparer.OrdinalIgnoreCase)
-            {
-                ["compor"] = new(s => s.Compor ?? string.Empty, (s, v) => s.Compor = v.Length == 0 ? null : v,
-                    "Comportamientos del documento, con forma <clave>=<valor> separadas por ';' (ej: CLIREL=compras;GENENC=cliprov). " +
-                    "Se FUSIONAN sobre los que ya tiene, no se reemplazan. Para apagar uno que está encendido, mandá su clave en apagar_claves " +
-                    "(compor=\"CLAVE\") indicando también el valor con el que está."),
-                ["acepta_ncxd"] = new(s => s.AceptaNcxd ?? "0", (s, v) => s.AceptaNcxd = v.Length == 0 ? null : v,
-                    "Con qué merca acepta cambios en sus renglones cuando nace desde una N/D o una N/C: al emitirla se fijan los campos; al " +
-                    "cargar una N/D o N/C aplicada el sistema verifica que el comprobante origen lo tenga prendido, si no rechaza el vínculo. " +
-                    "Valores: " + Join(TipoComprobanteRules.ValoresConocidos(TipoComprobanteRules.AceptaNcxd)) + "."),
-                ["descrip1"] = new(s => s.Descrip1 ?? string.Empty, DescripCampo, DescripDescripcion()),
-                ["descrip2"] = new(s => s.Descrip2 ?? string.Empty, DescripCampo, DescripDescripcion()),
-                ["descrip3"] = new(s => s.Descrip3 ?? string.Empty, DescripCampo, DescripDescripcion()),
-            };
-
         public async Task<ComprobanteBorradorResultDTO> ProponerTramosAsync(
             string alias,
             ComprobanteTramosRequestDTO pedido,

@@ -1,17 +1,11 @@
 using System.Net.Http;
-using Comunes.DTOs;
-using Comunes.Helpers;
-using Comunes.Respuestas;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Services.Comprobantes;
 using QuataTia.DTOs;
 using QuataTia.DTOs.ComprobantesNoCon;
 using QuataTia.DTOs.Configuration;
-using QuataTia.DTOs.Responses;
-using QuataTia.Interfaces;
 using SabioDbContext;
-using SabioDbContext.Enums;
 using Serilog;
 using System;
 using System.Collections.Generic;

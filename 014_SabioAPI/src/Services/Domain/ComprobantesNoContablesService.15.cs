@@ -6,8 +6,6 @@ using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.Calculators;
 using SabioAPI.Services.Comprobantes;
-using QuataTia.Constants;
-using QuataTia.DTOs.Mantenimientos;
 using System.Security.Claims;
 using Npgsql;
 using SabioDbContext;

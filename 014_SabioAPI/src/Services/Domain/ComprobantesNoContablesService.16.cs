@@ -2,7 +2,6 @@ using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.ComprobantesNoCon;
-using QuataTia.Services;
 using SabioDbContext;
 using System.Data;
 

@@ -1,11 +1,8 @@
-using Comunes.Extensions;
 using Comunes.Interfaces;
 using Comunes.Models;
 using Microsoft.EntityFrameworkCore;
-using QuataTia.DTOs.Catalogs;
 using QuataTia.DTOs.ComprobantesNoCon;
 using QuataTia.DTOs.Configuration;
-using QuataTia.Services.Domain;
 using SabioDbContext;
 using System;
 using System.Collections.Generic;

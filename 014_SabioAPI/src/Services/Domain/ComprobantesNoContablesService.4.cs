@@ -1,14 +1,10 @@
 using Comunes;
-using Comunes.Models.Common;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs;
 using QuataTia.DTOs.CobrosPagos;
-using QuataTia.DTOs.CommonDTOs;
 using QuataTia.DTOs.ComprobantesNoCon;
-using QuataTia.Services;
 using SabioDbContext;
-using SabioDbContext.Helpers;
 using System.Data;
 using System.IO;
 using System.Security.Claims;
@@ -24,8 +20,6 @@ namespace SabioAPI.Services.Domain
 {
     public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprobantesNoContablesService
     {
-        private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor _contextAccessor;
-        private readonly ISabioDbContextFactory _sabioDbContextFactory;
 
         private sealed record NumeracionNoCon(string Nrocom, short Talonario, string Error);
 

@@ -1,17 +1,11 @@
-using Comunes.Strings;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Npgsql;
-using SabioAPI.Utils;
 using QuataTia.DTOs;
-using QuataTia.DTOs.Administracion;
 using QuataTia.DTOs.Articulos;
-using QuataTia.DTOs.Common;
 using QuataTia.DTOs.Comprobantes;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.ComprobantesNoCon;
-using QuataTia.DTOs.Facturador;
-using QuataTia.Interfaces;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain

@@ -1,8 +1,5 @@
 using Comunes;
-using Comunes.Clases;
 using Microsoft.EntityFrameworkCore;
-using SabioApi.DB;
-using SabioAPI.Services.Interfaces;
 using QuataTia.DTOs;
 using QuataTia.DTOs.ComprobantesNoCon;
 using QuataTia.DTOs.Configuration;

@@ -1,14 +1,10 @@
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Services.Comprobantes;
-using SabioAPI.Services.Domain.Utils;
 using QuataTia.DTOs;
 using QuataTia.DTOs.CobrosPagos;
 using QuataTia.DTOs.Comprobantes;
 using QuataTia.DTOs.ComprobantesNoCon;
 using QuataTia.DTOs.Configuration;
-using QuataTia.Requests.ComprobantesNoCon;
-using QuataTia.Responses;
-using QuataTia.Responses.Comprobantes;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain

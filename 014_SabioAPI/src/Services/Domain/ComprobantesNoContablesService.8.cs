@@ -3,13 +3,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Comunes;
-using SabioAPI.Services.Domain.Articulos;
-using SabioAPI.Services.Domain.Configuration;
 using QuataTia.Calculators;
 using QuataTia.DTOs.Articulos;
 using QuataTia.DTOs.ComprobantesNoCon;
 using QuataTia.DTOs.Configuration;
-using QuataTia.DTOs.Utilidades;
 
 namespace SabioAPI.Services.Domain;
 

@@ -1,6 +1,4 @@
 using Comunes;
-using Comunes.Constants;
-using Comunes.Extentions;
 using Comunes.Models.Cuentas;
 using Comunes.Models.Stock;
 using System.Runtime.CompilerServices;
@@ -267,7 +265,7 @@ public class ComprobantesService : IComprobantesService
     /// <summary>
     /// Obtiene los datos necesarios de un comprobante contable por asiento para navegar
     /// </summary>
-    public async Task<(string Compro, string Nrocom, short Talona, int Asient)?> ObtenerMovContableAsync(string alias, int asiento)
+    public async Task<(string Compro, string CodigoCom, short Numcom, int Asi)?> ObtenerMovContableAsync(string alias, int asiento)
     {
         try
         {
@@ -308,7 +306,7 @@ public class ComprobantesService : IComprobantesService
     /// <summary>
     /// Obtiene los datos necesarios de un comprobante no contable por número interno para navegar
     /// </summary>
-    public async Task<(string Compro, string Nrocom, short Talona, int Asient)?> ObtenerMovNoContableAsync(string alias, int numint)
+    public async Task<(string Compro, string CodigoCom, short Numcom, int Asi)?> ObtenerMovNoContableAsync(string alias, int numint)
     {
         try
         {

@@ -1,14 +1,9 @@
-using Comunes.Entities;
-using Comunes.Helpers;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SabioAPI.Interfaces;
-using SabioAPI.Mcp;
-using SabioAPI.SabioDbContext;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.RalbeTia;
-using SabioAPI.Agents;
 using SabioAPI.Services.Comprobantes;
 using SabioAPI.RalbeTia;
 

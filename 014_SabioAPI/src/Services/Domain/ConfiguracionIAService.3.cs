@@ -15,10 +15,8 @@ using Npgsql;
 using SabioAPI.Interfaces;
 using SabioAPI.RalbeTia;
 using QuataTia.DTOs.Configuration;
-using QuataTia.DTOs.Sabios;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;
-using Tablero.Comandos;
 
 namespace SabioAPI.Services.Domain
 {

@@ -5,7 +5,6 @@ using SabioAPI.Interfaces;
 using QuataTia.DTOs.Articulos;
 using QuataTia.DTOs.ComprobantesNoCon;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.Interfaces.Domain;
 using System.Security.Claims;
 using System.Text.Json;
 using SabioDbContext;

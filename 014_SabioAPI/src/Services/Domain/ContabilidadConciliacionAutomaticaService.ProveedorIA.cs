@@ -1,10 +1,5 @@
 using System.Security.Cryptography;
-using QuataTia.DTOs.AgenteIA;
 using QuataTia.DTOs.Tesoreria;
-using QuataTia.Enumeradores;
-using QuataTia.Interfaces.Business.AgenteIA;
-using QuataTia.Interfaces.Business.Tesoreria;
-using SabioAPI.Services.Domain.Logging;
 
 namespace SabioAPI.Services.Domain
 {

@@ -3,7 +3,6 @@ using SabioAPI.Interfaces;
 using QuataTia.DTOs.Contabilidad;
 using SabioDbContext;
 using System.Data;
-using SabioAPI.Services.Infrastructure.Cache;
 using Microsoft.EntityFrameworkCore;
 
 namespace SabioAPI.Services.Domain;

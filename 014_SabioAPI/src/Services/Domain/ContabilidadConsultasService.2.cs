@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Contabilidad;
-using QuataTia.DTOs.General;
 using SabioAPI.Interfaces;
 using SabioDbContext;
 using Serilog;

@@ -18,58 +18,6 @@ namespace SabioAPI.Services.Domain;
 /// </summary>
 public partial class ContabilidadConsultasService : ServiceErrorBase, IContabilidadConsultasService
 {
-    /// <summary>
-    /// Busca cuentas habilitadas del plan de cuentas por código o descripción.
-    /// </summary>
-    public async Task<List<CuentaPlanItemDTO>> BuscarCuentasAsync(string texto, bool soloImputables, int top)
-    {
-        var alias = ObtenerAlias();
-        if (string.IsNullOrEmpty(alias))
-            return new List<CuentaPlanItemDTO>();
-
-        try
-        {
-            using var db = afvy.CreateDbContext(alias);
-
-            var query = db.Plancuentas.AsNoTracking().Where(p => p.Habili == true);
-
-            if (soloImputables)
-                query = query.Where(p => !p.Cuenta.EndsWith("0000"));
-
-            if (!string.IsNullOrWhiteSpace(texto))
-            {
-                var buscado = texto.Trim().ToUpper();
-                // The search text is upper-cased, but Cuenta is matched as stored while Descri is
-                // upper-cased before comparing.
-                query = query.Where(p => p.Cuenta.Contains(buscado) || p.Descri.ToUpper().Contains(buscado));
-            }
-
-            // A value of zero or less falls back to LargoObservRenglon. Larger values are capped,
-            // so top = 5000 returns at most 2000 rows.
-            int limite = top <= 0 ? LargoObservRenglon : Math.Min(top, 2000);
-
-            var cuentas = await query
-                .OrderBy(p => p.Cuenta)
-                .Take(limite)
-                .Select(p => new { p.Cuenta, p.Descri })
-                .ToListAsync();
-
-            // Trimming, formatting and the Imputable flag run in memory after ToListAsync, so EF
-            // never has to translate them to SQL.
-            return cuentas.Select(c => new CuentaPlanItemDTO
-            {
-                Cuenta = c.Cuenta.Trim(),
-                CuentaFormateada = FormatearCuenta(c.Cuenta),
-                Descri = c.Descri?.Trim() ?? "",
-                Imputable = !c.Cuenta.Trim().EndsWith("0000")
-            }).ToList();
-        }
-        catch (Exception ex)
-        {
-            MyLogger.logger.Error(ex, "ContabilidadConsultasService.BuscarCuentasAsync");
-            return new List<CuentaPlanItemDTO>();
-        }
-    }
 
     /// <summary>
     /// Modifica los renglones existentes de un asiento conservando el Reglon

@@ -1,9 +1,5 @@
-using Comunes.Models.Atributos;
 using Comunes.Models.Cuentas;
-using Comunes.Models.General;
-using QuataTia.DTOs.Adjunto;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Infrastructure.Cache;
 
 namespace SabioAPI.Services.Domain;
 

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using System.Data.Common;
-using SabioAPI.Services.Infrastructure.Cache;
 
 namespace SabioAPI.Services.Domain;
 

@@ -2,7 +2,6 @@ using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
-using SabioAPI.Interfaces.Domain;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.EstilosImpresion;
 using SabioDbContext;

@@ -7,22 +7,15 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Comunes;
 using SabioAPI.Interfaces;
-using SabioAPI.Interfaces.Afip;
 using SabioAPI.Services.Afip;
 using SabioAPI.Services.Mail;
 using QuataTia.DTOs.CobrosPagos;
-using QuataTia.DTOs.Comun;
-using QuataTia.DTOs.Comunes;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.DTOs.FacturacionHibrida;
 using QuataTia.DTOs.FacturacionQuincena;
-using QuataTia.DTOs.Hibrido;
 using QuataTia.DTOs.Stock;
-using QuataTia.DTOs.Ventas;
 using QuataTia.Tools;
 using SabioDbContext;
-using SabioDbContext.DbModels;
 
 namespace SabioAPI.Services.Domain
 {

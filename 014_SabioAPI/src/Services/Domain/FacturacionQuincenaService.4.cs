@@ -1,14 +1,11 @@
 using Comunes;
-using Comunes.DTOs.Responses;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Configuration;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Mail;
-using QuataTia.DTOs.Backup;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.FacturacionQuincena;
-using QuataTia.DTOs.PdfToExcel;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain

@@ -5,10 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using QuataTia.DTOs.FacturacionQuincena;
-using QuataTia.Interfaces.Domain;
-using QuataTia.Interfaces.Services;
 using SabioAPI.Services.Afip;
-using SabioAPI.Services.Interfaces;
 using Microsoft.EntityFrameworkCore;
 
 namespace SabioAPI.Services.Domain;

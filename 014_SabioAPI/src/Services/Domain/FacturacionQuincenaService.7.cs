@@ -1,17 +1,9 @@
 using Comunes;
-using Comunes.Interfaces.Session;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Interfaces;
-using QuataTia.DTOs.Comprobante;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.FacturacionQuincena;
 using QuataTia.DTOs.Productos;
-using QuataTia.Handlers;
-using QuataTia.Interfaces.Configuration;
-using QuataTia.Interfaces.DI;
-using QuataTia.Interfaces.Domain;
-using QuataTia.Interfaces.Stock;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -14,7 +14,6 @@ using SabioAPI.Services.Afip;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.FacturacionQuincena;
 using SabioDbContext;
-using SabioDbContext.Sabio_EF;
 
 namespace SabioAPI.Services.Domain
 {

@@ -1,10 +1,8 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Api;
 using SabioAPI.Services.Comprobantes;
 using QuataTia.DTOs.Comprobantes.Buscador;
 using QuataTia.DTOs.Contabilidad;
 using SabioDbContext;
-using SabioDbContext.Models;
 
 namespace SabioAPI.Services.Domain;
 

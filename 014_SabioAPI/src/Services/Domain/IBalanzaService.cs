@@ -1,13 +1,6 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Api;
-using SabioAPI.Services.Aplicacion;
-using SabioAPI.Services.Storage;
-using QuataTia.DTOs.ArmadoDeCarga;
 using QuataTia.DTOs.Balanza;
-using QuataTia.DTOs.Plantillas;
-using QuataTia.DTOs.Remitos;
 using SabioDbContext;
-using SabioDbContext.Models;
 using System.Text.Json;
 
 namespace SabioAPI.Services.Domain;

@@ -51,7 +51,7 @@ public interface IComprobantesNoContablesService
     /// Graba el comprobante a partir del carrito WEB.
     /// Retorna (idPedido grabado, mensajes de detalles no válidos).
     /// </summary>
-    Task<(int nroPedido, string mensajes)> GrabarComprobanteNoContableDesdeCarritoAsync(
+    Task<(int nroComprobante, string error)> GrabarComprobanteNoContableDesdeCarritoAsync(
         string codigoComprobante,
         int nroCuenta,
         string obsolmedornes = "",

@@ -17,8 +17,8 @@ public interface IComprobantesService
     Task<ComprobantePrintInfo> ObtenerDatosImpresionAsync(string alias, string codigoComprobante, string letra = "", short puntoVenta = 0, short idTalonario = 0, int numero = 0);
 
     /// <summary>Trae los datos de cabecera del movimiento contable que generó un comprobante (CodigoComprobante, NumeroComprobante) desde MOV. Devuelve null si no existe.</summary>
-    Task<(string CodigoComprobante, string NumeroComprobante, short Sucursal, int Asiento)?> ObtenerMovContableAsync(string alias, int asiento);
+    Task<(string Compro, string CodigoCom, short Numcom, int Asi)?> ObtenerMovContableAsync(string alias, int asiento);
 
     /// <summary>Trae los datos de cabecera del comprobante no contable que generó un comprobante (CodigoComprobante, NumeroComprobante). Devuelve null si no existe.</summary>
-    Task<(string CodigoComprobante, string NumeroComprobante, short Sucursal, int Asiento)?> ObtenerMovNoContableAsync(string alias, int numint);
+    Task<(string Compro, string CodigoCom, short Numcom, int Asi)?> ObtenerMovNoContableAsync(string alias, int numint);
 }

@@ -1,5 +1,4 @@
 using Npgsql;
-using QuataTia.DTOs.Precios;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain
@@ -105,13 +104,13 @@ namespace SabioAPI.Services.Domain
         /// Calcula los descuentos normales para múltiples artículos
         /// </summary>
         /// <param name="db">Contexto de base de datos</param>
-        /// <param name="articulosInfo">Lista de tuplas (codigo, valu, nlis, categoriaArticulo, monedaVta, costo)</param>
+        /// <param name="articulosInfo">Lista de tuplas (Codart, Rubro, Subrub, Marca, SinDto, Cantidad)</param>
         /// <param name="tipoDescuentoFiltro">Filtro de tipo de descuento (0=TODOS, 1=DESCUENTO, 2=RECARGO, 3=AMBOS)</param>
         /// <param name="nroCliente">Nro de cliente para obtener la categoría de descuento</param>
         /// <returns>Diccionario con resultado del descuento por cada artículo</returns>
         Task<Dictionary<string, ResultadoDescuento>> CalcularDescuentosArticulosAsync(
             SabioDbContext.SabioDbContext db,
-            List<(string codigo, short valu, short nlis, int categoriaArticulo, short monedaVta, decimal costo)> articulosInfo,
+            List<(string Codart, short Rubro, short Subrub, int Marca, short SinDto, decimal Cantidad)> articulosInfo,
             int nroCliente,
             short tipoDescuentoFiltro = 0);
 
@@ -119,13 +118,13 @@ namespace SabioAPI.Services.Domain
         /// Calcula los descuentos por categoría para múltiples artículos
         /// </summary>
         /// <param name="db">Contexto de base de datos</param>
-        /// <param name="articulosInfo">Lista de tuplas (codigo, valu, nlis, categoriaArticulo, monedaVta, costo)</param>
+        /// <param name="articulosInfo">Lista de tuplas (Codart, Rubro, Subrub, Marca, SinDto, Cantidad)</param>
         /// <param name="categoriaLista">Código de categoría de lista</param>
         /// <param name="tipoDescuentoFiltro">Filtro de tipo de descuento (0=TODOS, 1=DESCUENTO, 2=RECARGO, 3=AMBOS)</param>
         /// <returns>Diccionario con resultado del descuento por cada artículo</returns>
         Task<Dictionary<string, ResultadoDescuento>> CalcularDtoArticulosXCategoriaAsync(
             SabioDbContext.SabioDbContext db,
-            List<(string codigo, short valu, short nlis, int categoriaArticulo, short monedaVta, decimal costo)> articulosInfo,
+            List<(string Codart, short Rubro, short Subrub, int Marca, short SinDto, decimal Cantidad)> articulosInfo,
             short categoriaLista,
             short tipoDescuentoFiltro = 0);
     }

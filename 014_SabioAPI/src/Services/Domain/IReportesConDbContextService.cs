@@ -27,7 +27,7 @@ namespace SabioAPI.Services.Domain
             string formato,
             Dictionary<string, object>? filtros,
             string? fastreOverride,
-            List<(string nomdet, string lineaSql)>? detalleOverride);
+            List<(string Nombre, string Sql)>? detalleOverride);
 
         /// <summary>Genera el comprobante (factura/nota de venta) en formato PDF usando el DataSet de la DB del <paramref name="alias"/>.</summary>
         Task<byte[]> ImprimirComprobante(string alias, int idComprobante, bool esContable, short idtal = 0);
@@ -39,10 +39,10 @@ namespace SabioAPI.Services.Domain
         Task<byte[]> ImprimirComprobanteExcelAsync(string alias, int idComprobante, bool esContable, short idtal = 0);
 
         /// <summary>Arma la plantilla y el DataSet del comprobante para la DB del <paramref name="alias"/>, sin renderizar.</summary>
-        Task<(string plantilla, System.Data.DataSet datos)> ArmarDatosComprobanteAsync(string alias, int idComprobante, bool esContable, short idtal = 0);
+        Task<(string Reporte, System.Data.DataSet Data)> ArmarDatosComprobanteAsync(string alias, int idComprobante, bool esContable, short idtal = 0);
 
         /// <summary>Arma la plantilla y el DataSet del reporte para la DB del <paramref name="alias"/>, sin renderizar.</summary>
-        Task<(string plantilla, System.Data.DataSet datos)> ArmarDatosReporteAsync(string alias, int nroReporte, Dictionary<string, object> filtros);
+        Task<(string Fastre, System.Data.DataSet Datos)> ArmarDatosReporteAsync(string alias, int nroReporte, Dictionary<string, object> filtros);
 
         /// <summary>
         /// Variante exportación: devuelve el archivo + el conteo de filas del resultado
@@ -58,7 +58,7 @@ namespace SabioAPI.Services.Domain
         /// <para><paramref name="logo"/>: bytes PNG del logo de la empresa (ya cargados por el
         /// caller). Si se pasa null se usa el fallback estático <c>reports/exportacion/logo_default.png</c>.</para>
         /// </summary>
-        Task<(byte[] archivo, int conteoFilas)> ImprimirExportacionAsync(
+        Task<(byte[] Archivo, int Paginas)> ImprimirExportacionAsync(
             string alias,
             int nroReporte,
             string formato,

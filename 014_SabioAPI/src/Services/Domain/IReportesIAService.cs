@@ -18,12 +18,12 @@ namespace SabioAPI.Services.Domain
         /// Reads the schema of report numero. Alternatives come back with it, so the caller can
         /// choose another candidate when the detail is null.
         /// </summary>
-        Task<(ExportacionDetalleDTO? Detalle, IReadOnlyList<QuataTia.DTOs.RalbeTia.InformeBaseCandidatoDTO> Alternativas)> LeerEsquemaAsync(string alias, int numero, CancellationToken ct);
+        Task<(ExportacionDetalleDTO? Detalle, IReadOnlyList<QuataTia.DTOs.RalbeTia.InformeBaseCandidatoDTO> Nodos)> LeerEsquemaAsync(string alias, int numero, CancellationToken ct);
         /// <summary>
         /// Returns the adjusted request together with a text reply; permitirLegal has the same
         /// meaning as in BuscarInformeBaseAsync.
         /// </summary>
-        Task<(QuataTia.DTOs.RalbeTia.InformePropuestaDTO Pedido, string Respuesta)> ArmarPropuestaAsync(string alias, QuataTia.DTOs.RalbeTia.InformePropuestaDTO pedido, CancellationToken ct, bool permitirLegal = false);
+        Task<(QuataTia.DTOs.RalbeTia.InformePropuestaDTO Propuesta, string Error)> ArmarPropuestaAsync(string alias, QuataTia.DTOs.RalbeTia.InformePropuestaDTO pedido, CancellationToken ct, bool permitirLegal = false);
         /// <summary>
         /// Publishes the proposal in the branch database named by alias.
         /// </summary>

@@ -143,16 +143,4 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
         public Dictionary<string, Union> PorCodigo { get; } = new(StringComparer.OrdinalIgnoreCase);
         public List<string> Equivalencias { get; } = new();
     }
-
-    private sealed partial record Pareja
-    {
-        public Pareja(string Codigo, string De, string A, ArticuloLite Articulo, decimal? Relacion)
-        {
-            this.Codigo = Codigo;
-            this.De = De;
-            this.A = A;
-            this.Articulo = Articulo;
-            this.Relacion = Relacion;
-        }
-    }
 }

@@ -14,7 +14,7 @@ namespace SabioAPI.Services.Domain
 {
     public sealed partial class ImportacionesListaService : ServiceErrorBase
     {
-        public async Task<CreacionNuevos> CrearNuevos(string @alias, ListaPreciosPropuestaDTO dto, short usuari, CancellationToken ct)
+        private async Task<CreacionNuevos> CrearNuevos(string @alias, ListaPreciosPropuestaDTO dto, short usuari, CancellationToken ct)
         {
             CreacionNuevos result = new();
             List<(ListaPreciosFilaDTO fila, ListaPreciosGrupoDTO grupo)> nuevos = NuevosACrear(dto);

@@ -15,7 +15,7 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
     /// "Tabla=1" con campo "PRECIO" y campo "CODIGO" con "Espk = 1" (clave del cruce), y proveedor
     /// reconocido por nombre o descripción.
     /// </summary>
-    public static async Task<List<Curada>> ListarCuradasAsync(SabioDbContext.SabioDbContext db, CancellationToken cancellationToken = default)
+    private static async Task<List<Curada>> ListarCuradasAsync(SabioDbContext.SabioDbContext db, CancellationToken cancellationToken = default)
     {
         var imp = await db.Importaciones.AsNoTracking()
             .Where(i => i.Sistema != 1 && i.Descri.StartsWith(MarcaCurada))

@@ -1,12 +1,8 @@
-using Comunes.Extensions;
-using Comunes.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
-using SabioAPI.Services.Interfaces;
 using QuataTia.DTOs;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Search;
 using SabioDbContext;
 using Serilog;
 using System.Net.Http.Json;

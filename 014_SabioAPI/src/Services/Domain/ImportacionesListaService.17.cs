@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Integrations;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;
 
@@ -57,7 +56,7 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
     /// Precio vivo por código y campo, leído de Articulos por lotes de códigos.
     /// Los códigos sin artículo no aparecen, para que el caller deje el precio stale.
     /// </summary>
-    public static async Task<Dictionary<string, PrecioVivo>> GetPreciosPorCodigoAsync(IEnumerable<string> codigos, SabioDbContext.SabioDbContext db, CancellationToken cancellationToken, string campo)
+    private static async Task<Dictionary<string, PrecioVivo>> GetPreciosPorCodigoAsync(IEnumerable<string> codigos, SabioDbContext.SabioDbContext db, CancellationToken cancellationToken, string campo)
     {
         var resultado = new Dictionary<string, PrecioVivo>(StringComparer.Ordinal);
         // Blank codes are dropped and duplicates removed before batching, so an empty input runs

@@ -8,7 +8,6 @@ using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using SabioAPI.Interfaces;
-using SabioAPI.Models;
 using SabioAPI.Services.Versiones;
 using QuataTia.DTOs.Articulos;
 using QuataTia.DTOs.RalbeTia;

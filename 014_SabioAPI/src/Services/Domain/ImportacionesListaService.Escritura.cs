@@ -2,12 +2,10 @@ using System.Text;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;
-using SabioAPI.Entities;
 using SabioAPI.Interfaces;
 using SabioAPI.RalbeTia;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;
-using SabioDbContext.Interfaces;
 
 namespace SabioAPI.Services.Domain;
 

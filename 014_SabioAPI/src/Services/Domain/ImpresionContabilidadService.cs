@@ -1,6 +1,5 @@
 using System.Data;
-using Comunes.Entities;
-using Comunes.FuncionesComunes;
+using static Comunes.FuncionesComunes;
 using Comunes.Models.Menu;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;

@@ -1,4 +1,4 @@
-using Comunes.FuncionesComunes;
+using static Comunes.FuncionesComunes;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Reportes;
 using QuataTia.DTOs.Tesoreria;

@@ -1,6 +1,4 @@
 using QuataTia.DTOs.Tesoreria;
-using QuataTia.ApiResponses;
-using QuataTia.Interfaces.Tesoreria;
 using SabioDbContext;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;

@@ -5,9 +5,7 @@ using System.Threading.Tasks;
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Interfaces;
 using QuataTia.DTOs.Contabilidad;
-using QuataTia.DTOs.Supervision;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Enums;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain;

@@ -3,7 +3,6 @@ using SabioAPI.Interfaces;
 using SabioAPI.RalbeTia;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;
-using SabioDbContext.Helper;
 
 namespace SabioAPI.Services.Domain;
 
@@ -379,31 +378,6 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
         var ultima = _propuestas.UltimaId(aliasClaims, usuario, "maestros");
         // Without a recorded last id, there is no card to return.
         return string.IsNullOrWhiteSpace(ultima) ? null : ObtenerDraft(aliasClaims, usuario, ultima!);
-    }
-
-    /// <summary>
-    /// Recorre los renglones en orden (padre → hijas, fiducial #398) y los aplica con la
-    /// escritura de siempre: contra la base de datos, con el mismo cupo y el mismo
-    /// rechazo por esquema vencido —los propose_* jamás escriben— y SIN repetir los que
-    /// ya están tildados (#937).
-    /// </summary>
-    public async Task<MaestroAplicarResultadoDTO> AplicarDraftAsync(
-        string aliasClaims, string usuario, string id, CancellationToken ct = default)
-    {
-        // El borrador VIGENTE —el de la sesión— es el que manda: un "aplicar" seco
-        // (endpoint HTTP, sin pasar por aplicar_maestros) y la re-lectura de "aplicarlos"
-        // usan el mismo, igual que el agente de golondrina.
-        if (_previa.CargarSesion(new MaestroWriteSesion(id, "", usuario), aliasClaims).Items.Count > 0)
-        {
-            return await _previa.AplicarAsync(new MaestroWriteSesion(id, "", usuario), aliasClaims, ct);
-        }
-
-        // Después de un reinicio no queda nada en la sesión: se rehidrata de la propuesta
-        // guardada con el id del turno, y se aplica igual (#937).
-        var rehidratado = RetomarDraft(aliasClaims, usuario, id);
-        return rehidratado is null
-            ? new MaestroAplicarResultadoDTO("La propuesta seleccionada no tiene items aplicables para este operador/tenant.")
-            : await _previa.AplicarAsync(new MaestroWriteSesion(id, "", usuario), aliasClaims, ct);
     }
 
     /// <summary>

@@ -1,9 +1,6 @@
 using System.Text.RegularExpressions;
-using Sabio.AI.Agentes.RalbeTia;
-using Sabio.AI.Agentes.Voz;
 using QuataTia.DTOs;
 using SabioAPI.Interfaces;
-using QuataTia.DTOs.Salidas;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;
 using Microsoft.EntityFrameworkCore;
@@ -15,7 +12,7 @@ namespace SabioAPI.Services.Domain
     /// Builds the account catalog for the assistant: accounts assigned to administrators first,
     /// executive accounts only when that set is empty.
     /// </summary>
-    public sealed class MaestrosIAService : ServiceErrorBase, IMaestrosIAService
+    public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIAService
     {
         /// <summary>
         /// Loads up to tope accounts from consulta, ordered by CuentaId so the same input gives the

@@ -1,7 +1,6 @@
 using SabioAPI.Interfaces;
 using SabioAPI.RalbeTia;
 using QuataTia.DTOs.RalbeTia;
-using SabioDbContext.Clases;
 using System.Globalization;
 using System.Text;
 using LiqAdmin = QuataTia.DTOs.RalbeTia;

@@ -2,7 +2,6 @@ using Comunes;
 using SabioAPI.Interfaces;
 using SabioAPI.RalbeTia;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Domain;
 using QuataTia.Tools;
 using System.Globalization;
 using System.Text;
@@ -384,5 +383,4 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
         public List<CuentaGrabarRequestDTO> Filas { get; set; } = new();
     }
 
-    private sealed partial record UsuarioInterno(short Numero, string Login, string Nombre, string Email);
 }

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Text;
 using Comunes;
 using Dapper;
-using FunMemory;
 using Npgsql;
 using SabioAPI.Interfaces;
 using SabioAPI.RalbeTia;

@@ -1,9 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Settings;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Contabilidad;
-using QuataTia.Services.Domain;
 using SabioDbContext;
 using System.Security.Claims;
 

@@ -1,7 +1,6 @@
 using System.Data;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Escritorio;
-using QuataTia.DTOs.Ofertas;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain

@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using QuataTia.DTOs.Exportaciones;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Infra;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain;

@@ -1,7 +1,6 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using RalbeTia.Sdk.Disenador;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Exportaciones;
 using QuataTia.DTOs.RalbeTia;

@@ -2,15 +2,9 @@ using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Domain.Comunicaciones.Automaticas;
-using SabioAPI.Services.Domain.Exportaciones;
-using SabioAPI.Services.Grillas;
-using SabioAPI.Services.Integrations.Ai;
 using QuataTia;
 using QuataTia.DTOs.Exportaciones;
-using QuataTia.DTOs.Informacion.Biblioteca;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Grillas;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain;

@@ -2,9 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Primitives;
 using SabioDbContext;
-using QuataTia.Common;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Models.Input;
 using System.Text.Json;
 using ExcelHelper = Comunes.Utils.ExcelHelper;
 

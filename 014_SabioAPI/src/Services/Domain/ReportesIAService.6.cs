@@ -1,9 +1,8 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Interfaces.Domain;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;
 namespace SabioAPI.Services.Domain;
-public sealed class ReportesIAService:
+public sealed partial class ReportesIAService:
     ServiceErrorBase,
     IReportesIAService
 {

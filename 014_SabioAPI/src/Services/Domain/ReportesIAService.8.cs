@@ -1,9 +1,7 @@
 using Comunes;
-using Comunes.Entidades;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.RalbeTia;
 using QuataTia.DTOs.Exportaciones;
-using QuataTia.Entidades.Diccionario;
 using System.Linq.Expressions;
 using System.Text.Json;
 using ModelContextProtocol.Protocol;
@@ -13,7 +11,6 @@ using Microsoft.SemanticKernel.ChatCompletion;
 using Microsoft.Extensions.AI;
 using Microsoft.SemanticKernel;
 using Microsoft.Extensions.DependencyInjection;
-using SabioAPI.MCPs;
 using Microsoft.Extensions.Options;
 
 #pragma warning disable SKEXP0050, SKEXP0001

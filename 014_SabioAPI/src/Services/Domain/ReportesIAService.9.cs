@@ -2,10 +2,7 @@ namespace SabioAPI.Services.Domain
 {
     using System.Runtime.CompilerServices;
     using Comunes;
-    using Comunes.Logging;
-    using Comunes.Services;
     using Microsoft.EntityFrameworkCore;
-    using SabioAPI.Domain.DAL;
     using QuataTia.DTOs.Exportaciones;
     using QuataTia.DTOs.RalbeTia;
     using System;

@@ -1,4 +1,3 @@
-using SabioAPI.Models.Requests.Generales;
 
 namespace SabioAPI.Services.Domain
 {

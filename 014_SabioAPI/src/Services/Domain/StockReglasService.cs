@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Cache;
 using QuataTia;
 using SabioDbContext;
 

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using QuataTia.Constants;
 using QuataTia.DTOs.Tesoreria;
-using QuataTia.Interfaces;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain

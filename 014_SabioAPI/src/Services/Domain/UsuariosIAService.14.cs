@@ -1,7 +1,5 @@
 using System.Net.WebSockets;
 using System.Text.Json;
-using Comunes.Enumeradores.Ia;
-using Comunes.ExtensionMethods;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using SabioAPI.Interfaces;

@@ -3,10 +3,7 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 
-using QuataTia.Constants;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.Interfaces.RalbeTia;
-using QuataTia.IRepositories;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain;

@@ -1,11 +1,9 @@
 using System.Text;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.RalbeTia;
-using SabioAPI.Utilidades;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;
 using SabioAPI.Interfaces;
-using SabioAPI.Services.ServiceBase;
 
 namespace SabioAPI.Services.Domain;
 

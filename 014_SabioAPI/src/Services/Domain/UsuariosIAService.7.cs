@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Comunes;
 using SabioAPI.Interfaces;
-using QuataTia.DTOs.Base;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;
 

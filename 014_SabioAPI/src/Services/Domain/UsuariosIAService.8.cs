@@ -14,15 +14,6 @@ namespace SabioAPI.Services.Domain
 {
     public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIAService
     {
-        private sealed class IdentidadExterna
-        {
-            public string? Tipo { get; set; }
-            public string? Etiqueta { get; set; }
-            public short Permiso { get; set; }
-            public string? LoginInterno { get; set; }
-            public string? Mail { get; set; }
-        }
-
         /// <summary>
         /// Customers come first in the result, then salespeople, up to 30 in all.
         /// </summary>
