@@ -271,31 +271,6 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
         return rutas;
     }
 
-    /// <summary>Elige una carpeta existente del menú, entre las que ya tienen informes. <c>null</c>: no hay carpetas con
-    /// informes.</summary>
-    private static async Task<(string RamaPreferida, string RamaEntorno)?> ElegirRamaExistenteAsync(SabioDbContext.SabioDbContext db, CancellationToken ct)
-    {
-        var menu = await db.exportacionesmenu.AsNoTracking()
-            .Where(m => m.Activo == null || m.Activo.ToLower() == "s")
-            .Select(m => new { m.Id, m.Label, m.Parent })
-            .ToListAsync(ct);
-        // Only rows with a non-empty Nombre are counted, grouped by folder.
-        var carpetas = await db.exportacionesram.AsNoTracking()
-            .Where(r => r.Nombre != null && r.Nombre != "")
-            .GroupBy(r => r.Rama)
-            .Select(g => new { Rama = g.Key, Cuenta = g.Count() })
-            .ToListAsync(ct);
-        // Without counted folders, the menu query result is not used.
-        if (carpetas.Count == 0) return null;
-        Dictionary<string, string> rutas = RutasDeArbol(menu.Select(m => ValueTuple.Create(m.Id ?? string.Empty, m.Label ?? string.Empty, m.Parent ?? string.Empty)));
-        // Folder ids are matched after trimming spaces and '/' on both ends. Paths containing '⬡'
-        // are dropped. A '★' in the path is passed on as a flag to the chooser.
-        var candidatas = carpetas.Select(c => new { c.Rama, c.Cuenta, Ruta = rutas.TryGetValue(c.Rama.Trim().Trim('/'), out string? ruta) ? ruta : null })
-            .Where(c => c.Ruta != null && !c.Ruta!.Contains('⬡')).ToList()
-            .Select(c => new ArbolDeInformes.Opción(c.Rama, c.Cuenta, c.Ruta!, c.Ruta!.Contains('★'))).ToList();
-        return ArbolDeInformes.ElegirCarpeta(candidatas);
-    }
-
     private static readonly Regex TokenSql = new("@([A-Za-z_][A-Za-z0-9_]*)", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>Los informes «pack legal», que el chat deriva a soporte: el texto (en minúscula, con y sin tildes) que
