@@ -25,9 +25,9 @@ public interface IMaestrosIAService
     /// tope caps how many cuentas come back. soloConPortal limits the search to cuentas with portal
     /// access.
     /// </summary>
-    Task<(List<CuentaRadiografiaDTO> lista, string selector)> BuscarCuentasAsync(string alias, string? pista, short? tipo, bool soloConPortal, int tope, CancellationToken ct = default, bool operadorSupervisor = false);
-    Task<(VendedorRadiografiaDTO v, string selector, List<string> avisos)> RadiografiaVendedorAsync(string alias, string pista, CancellationToken ct = default, bool operadorSupervisor = false);
-    Task<(List<VendedorRadiografiaDTO> lista, string selector)> ListarVendedoresAsync(string alias, CancellationToken ct = default, bool operadorSupervisor = false);
+    Task<(List<CuentaRadiografiaDTO> Cuentas, string Error)> BuscarCuentasAsync(string alias, string? pista, short? tipo, bool soloConPortal, int tope, CancellationToken ct = default, bool operadorSupervisor = false);
+    Task<(VendedorRadiografiaDTO Vendedor, string Error, List<string> Parecidos)> RadiografiaVendedorAsync(string alias, string pista, CancellationToken ct = default, bool operadorSupervisor = false);
+    Task<(List<VendedorRadiografiaDTO> Vendedores, string Error)> ListarVendedoresAsync(string alias, CancellationToken ct = default, bool operadorSupervisor = false);
 
     /// <summary>
     /// Propone UNA cuenta. El borrador se guarda por usuario+alias; el grabar real ocurre

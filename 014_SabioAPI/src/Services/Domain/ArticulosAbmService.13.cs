@@ -6,7 +6,7 @@ using System.Text;
 
 namespace SabioAPI.Services.Domain;
 
-public partial class ArticulosAbmService(IConfiguration configuration, IAuditLogService logService, IArticulosAbmImagenPortadaService imagenPortada) : ServiceErrorBase, IArticulosAbmService
+public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmService
 {
     /// <summary>
     /// Saves an article's price-list entries keyed by list and effective date: removes dropped

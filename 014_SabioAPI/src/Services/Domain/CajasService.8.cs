@@ -15,7 +15,7 @@ namespace SabioAPI.Services.Domain
         /// Builds every filter list for the register reports in one pass; all queries run without
         /// tracking since the results are read-only.
         /// </summary>
-        private async Task<CajasCatalogoCache> CargarCatalogoFiltrosAsync(SabioDbContext.Sabio db)
+        private async Task<CajasCatalogoCache> CargarCatalogoFiltrosAsync(SabioDbContext.SabioDbContext db)
         {
             CajasCatalogoCache cache = new();
 

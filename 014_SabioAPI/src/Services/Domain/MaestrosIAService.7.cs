@@ -12,7 +12,7 @@ namespace SabioAPI.Services.Domain;
 
 public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIAService
 {
-    public async Task<List<CuentaRadiografiaDTO>> RadiografiarCuentasAsync(MaestrosIADbContext db, string?[]? terminos, int tope, CancellationToken ct)
+    public async Task<List<CuentaRadiografiaDTO>> RadiografiarCuentasAsync(SabioDbContext.SabioDbContext db, string?[]? terminos, int tope, CancellationToken ct)
     {
         // Filters compose with AND: every non-blank term must match at least one of the six
         // columns, so adding terms narrows the result. Null, empty or all-blank terms leave the
