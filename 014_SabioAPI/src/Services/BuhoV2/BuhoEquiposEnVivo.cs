@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Threading.Channels;
 using SabioAPI.Services.BuhoV2;
-using SabioAPI.Services.Interfaces;
 using QuataTia.DTOs.BuhoV2;
 
 namespace SabioAPI.Services.BuhoV2;

@@ -1,8 +1,5 @@
-using RalbeTia.Sdk.DyamicAPI;
 using SabioAPI.Interfaces.BuhoV2;
-using Comunes.Entities;
 using QuataTia.DTOs.BuhoV2;
-using QuataTia.DTOs.BuhoV2.Requests;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;

@@ -1,5 +1,3 @@
-using Comunes.Infraestructura;
-using Comunes.Logica;
 using SabioAPI.Interfaces.BuhoV2;
 using QuataTia.DTOs.BuhoV2;
 using SabioDbContext;

@@ -1,20 +1,14 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using RalbeTia.Agents;
-using RalbeTia.Sdk.Client;
 using SabioAPI.Interfaces.BuhoV2;
 using QuataTia.DTOs.BuhoV2;
-using QuataTia.DTOs.Productividad;
 using SabioDbContext;
-using SabioDbContext.Models.StoreSql;
 using System.Linq;
 
 namespace SabioAPI.Services.BuhoV2;
 
 public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
 {
-    private sealed record Faltante(int Pedido, short Usuario, string EquipoId, string Codart, string Descri, int Ubicar, DateTime Momento);
-
     /// <summary>
     /// Holds the loaded data for all teams.
     /// </summary>

@@ -2,8 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using SabioAPI.Interfaces.BuhoV2;
 using QuataTia.DTOs.BuhoV2;
-using QuataTia.DTOs.BuhoV2.Performance;
-using QuataTia.Models.SGL;
 using SabioDbContext;
 
 namespace SabioAPI.Services.BuhoV2

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using Garlador.global;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces.BuhoV2;
 using QuataTia;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Globalization;
-using Comunes.Servicios;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using SabioAPI.Interfaces.BuhoV2;

@@ -7,7 +7,6 @@ using QuataTia.DTOs;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Implementaciones;
 using QuataTia.DTOs.Playground;
-using QuataTia.DTOs.Toolbox;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Implementaciones;

@@ -8,9 +8,7 @@ using SabioAPI.Services.Versiones;
 using QuataTia.DTOs.Implementaciones;
 using QuataTia.DTOs.Playground;
 using QuataTia.Implementaciones;
-using QuataTia.Planner;
 using QuataTia.Piezas;
-using QuataTia.Restaurante;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Implementaciones;

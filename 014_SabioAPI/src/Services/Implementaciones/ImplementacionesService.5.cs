@@ -9,7 +9,6 @@ using SabioAPI.Services.Playground;
 using QuataTia.DTOs.Implementaciones;
 using QuataTia.DTOs.Playground;
 using QuataTia.Implementaciones;
-using QuataTia.Responses;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Implementaciones

@@ -1,10 +1,8 @@
-using Comunes.LogsSistema;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Implementaciones;
-using QuataTia.Estudios;
 using QuataTia.Implementaciones;
 using QuataTia.Piezas;
 using SabioDbContext;

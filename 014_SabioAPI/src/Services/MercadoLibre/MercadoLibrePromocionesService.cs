@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.MercadoLibre;
-using QuataTia.Services.MercadoLibre;
 using SabioDbContext;
 
 namespace SabioAPI.Services.MercadoLibre

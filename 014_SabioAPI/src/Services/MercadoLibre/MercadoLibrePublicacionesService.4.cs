@@ -10,7 +10,7 @@ namespace SabioAPI.Services.MercadoLibre
     {
         public async Task ObtenerCatalogosAsync(
             MercadoLibreCatalogosDTO dto,
-            SabioDbContext db,
+            SabioDbContext.SabioDbContext db,
             CancellationToken ct = default)
         {
             // Read before dto is filled. The configured final-consumer account is checked after

@@ -1,11 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
-using QuataTia.DTOs.Common.Responses;
 using QuataTia.DTOs.MercadoLibre;
-using QuataTia.Services.MercadoLibre;
 using SabioDbContext;
-using SabioDbContext.Factories;
 
 namespace SabioAPI.Services.MercadoLibre;
 

@@ -2,8 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.MercadoLibre;
-using QuataTia.Services;
-using QuataTia.Services.Comercializacion;
 using SabioDbContext;
 using SabioAPI.Services.Domain;
 

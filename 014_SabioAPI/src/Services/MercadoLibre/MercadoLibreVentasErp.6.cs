@@ -1,6 +1,4 @@
-using Comunes.Exceptions;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Configuracion;
 using SabioAPI.Services.Domain;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.Configuration;

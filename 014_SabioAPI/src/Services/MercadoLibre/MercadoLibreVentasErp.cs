@@ -1,10 +1,8 @@
-using Comunes.Validacion;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Comprobantes;
 using SabioAPI.Services.Domain;
-using QuataTia.DTOs.Cobranzas;
 using QuataTia.DTOs.Comprobantes;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.ComprobantesNoCon;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Comunes.Helper.MercadoLibre;
 using QuataTia.DTOs.MercadoLibre;
 
 namespace SabioAPI.Services.MercadoLibre

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static SabioAPI.GlobalUsings;
+using SabioAPI.GlobalUsings;
 
 namespace SabioAPI.Services.Playground
 {

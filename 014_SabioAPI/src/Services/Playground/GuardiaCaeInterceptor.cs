@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore.Diagnostics;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using static SabioAPI.GlobalUsings;
+using SabioAPI.GlobalUsings;
 
 namespace SabioAPI.Services.Playground
 {

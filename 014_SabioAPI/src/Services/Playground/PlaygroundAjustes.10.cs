@@ -27,7 +27,7 @@ namespace SabioAPI.Services.Playground
                 return new PlaygroundResumenDTO { Success = false, Error = new ErrorModelDTO { Detail = $"No hay una demo «{alias}»." } };
             try
             {
-                await using DBSABIOEntities db = _dbFactory.CreateDbContext(demo.Alias);
+                await using var db = dbFactory.CreateDbContext(demo.Alias);
                 var resumen = new PlaygroundResumenDTO
                 {
                     Success = true,

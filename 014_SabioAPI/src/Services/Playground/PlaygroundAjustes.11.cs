@@ -98,7 +98,7 @@ public sealed partial class PlaygroundAjustes
     // `Parejos` si todos coinciden; null si no hay ninguno.
     private async Task<VistaStock?> VistaStockAsync(string alias, List<string> casos, CancellationToken ct)
     {
-        await using var db = fabricaContextos.CreateDbContext(alias);
+        await using var db = dbFactory.CreateDbContext(alias);
         var parames = await db.Usecase.AsNoTracking()
             .Where(u => casos.Contains(u.Codigo))
             .Select(u => u.Parame)

@@ -62,7 +62,4 @@ public sealed partial class PlaygroundAjustes
         });
         return $"Se corrieron las fechas {dias} días: el último comprobante quedó de ayer.";
     }
-
-    private sealed record VistaStock(
-        int Artcodigos, decimal VolVentas, decimal VolNovta, decimal StockActual, decimal EnPedidos);
 }

@@ -16,7 +16,7 @@ public sealed partial class PlaygroundAjustes
     private async Task AgregarAjustesDeLaBaseAsync(StringBuilder sb, PlaygroundDemo demo, CancellationToken ct)
     {
         var alias = demo.Alias;
-        await using var ctx = _dbFactory.CreateDbContext(alias);
+        await using var ctx = dbFactory.CreateDbContext(alias);
         sb.Append("\n### Tienda\n");
         var ramas = await ctx.Arbol.AsNoTracking().Where(a => a.Edicio == EdicionTienda)
             .Select(a => new { a.Codigo, a.Oculta }).ToListAsync(ct);

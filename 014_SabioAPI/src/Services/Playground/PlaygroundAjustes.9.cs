@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace SabioAPI.Services.Playground;
 
-public sealed partial class PlaygroundAjustes(IDbContextFactory<SabioDbContext.SabioDbContext> dbFactory)
+public sealed partial class PlaygroundAjustes
 {
     /// <summary>
     /// Resolves each request to a catalogue code in request order; duplicates are kept. Throws on

@@ -2,15 +2,9 @@ using SabioAPI.Interfaces;
 using Comunes.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using SabioAPI.Auth;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.DTOs.Escritura.Articulos;
-using QuataTia.DTOs.Listas;
-using QuataTia.DTOs.Parametros;
 using QuataTia.DTOs.Playground;
-using QuataTia.DTOs.Usuarios;
-using QuataTia.DTOs.Vendedores;
 using SabioDbContext;
 using SabioAPI.Services.Playground.Fabrica;
 

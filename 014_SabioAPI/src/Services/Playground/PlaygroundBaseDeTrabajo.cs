@@ -1,3 +1,4 @@
+using SabioAPI.GlobalUsings;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;

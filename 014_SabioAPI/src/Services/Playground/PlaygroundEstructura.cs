@@ -1,3 +1,4 @@
+using SabioAPI.GlobalUsings;
 using System.Text.Json;
 using Comunes;
 using FirebirdSql.Data.FirebirdClient;

@@ -3,7 +3,6 @@ using Comunes;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.WS;
 using SabioDbContext;
 using SabioAPI.Interfaces;
 

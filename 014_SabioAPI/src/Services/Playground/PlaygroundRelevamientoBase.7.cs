@@ -1,4 +1,3 @@
-using Comunes.Extensions;
 using Comunes.Models;
 using Microsoft.EntityFrameworkCore;
 using RalbeTia.Sdk;

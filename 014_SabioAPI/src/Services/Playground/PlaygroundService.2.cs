@@ -1,6 +1,6 @@
+using SabioAPI.GlobalUsings;
 using Comunes;
 using Comunes.Models;
-using Comunes.Modules;
 using FirebirdSql.Data.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;

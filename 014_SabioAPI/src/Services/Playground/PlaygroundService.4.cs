@@ -1,3 +1,4 @@
+using SabioAPI.GlobalUsings;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Comunes;

@@ -2,7 +2,6 @@ using Comunes;
 using Microsoft.EntityFrameworkCore;
 using RalbeTia.Sdk;
 using SabioAPI.Interfaces;
-using QuataTia.DTOs.Actividades;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Playground;
 using SabioDbContext;

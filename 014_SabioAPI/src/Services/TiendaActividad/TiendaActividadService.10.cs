@@ -1,10 +1,6 @@
 using System.Collections.Concurrent;
-using SabioAPI.Data;
-using QuataTia.DTOs.Agents.Identity;
 using QuataTia.DTOs.TiendaActividad;
 using QuataTia.DTOs.TiendaAgent;
-using QuataTia.Services.TiendaAgent;
-using QuataTia.Services.TiendaActividad;
 
 namespace SabioAPI.Services.TiendaActividad;
 

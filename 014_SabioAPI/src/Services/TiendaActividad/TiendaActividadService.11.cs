@@ -1,11 +1,6 @@
-using Comunes.BaseDb;
-using Comunes.ServiceError;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.B2bRegistros;
-using QuataTia.DTOs.GerencialReportes;
 using QuataTia.DTOs.TiendaActividad;
 using SabioDbContext;
-using SabioDbContext.Modulos;
 
 using System.Data.Common;
 using System.Linq.Expressions;

@@ -1,8 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Services;
-using QuataTia.DTOs.Common;
 using QuataTia.DTOs.TiendaActividad;
-using QuataTia.Interfaces.TiendaActividad;
 using SabioDbContext;
 
 

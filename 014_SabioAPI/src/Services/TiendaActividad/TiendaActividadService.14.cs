@@ -1,14 +1,9 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
-using SabioAPI.Integracion;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Catalogo;
-using QuataTia.DTOs.MasterData;
 using QuataTia.DTOs.TiendaActividad;
-using QuataTia.Interfaces.Catalogo;
-using QuataTia.Interfaces.MasterData;
-using QuataTia.Interfaces.TiendaActividad;
 using SabioDbContext;
 
 

@@ -1,6 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Interfaces.TiendaActividad;
-using QuataTia.DTOs.Comunes;
 using QuataTia.DTOs.TiendaActividad;
 using SabioDbContext;
 using System;

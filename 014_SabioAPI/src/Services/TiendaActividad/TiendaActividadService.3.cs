@@ -1,7 +1,5 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Factories;
-using SabioAPI.Helpers.Auth;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Mail;
 using QuataTia.DTOs.DTOModels;

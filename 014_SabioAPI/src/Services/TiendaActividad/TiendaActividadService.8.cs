@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using Comunes.Constantes;
-using Comunes.Listas;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.TiendaActividad;
 using SabioDbContext;

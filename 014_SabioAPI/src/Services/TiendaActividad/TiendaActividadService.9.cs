@@ -25,8 +25,6 @@ namespace SabioAPI.Services.TiendaActividad
             public bool Activo => Cuentas != null || Articulos != null || Tipusu != null || Dispositivos != null;
         }
 
-        // Renglon es lo unico que se necesita por documento vendido.
-        private sealed record Renglon(int Numint, string Codart, decimal Cantidad, decimal Importe);
 
         #endregion
     }

@@ -1,4 +1,3 @@
-using Comunes.Extensions;
 using QuataTia.DTOs.TiendaActividad;
 using SabioDbContext;
 using Microsoft.EntityFrameworkCore;

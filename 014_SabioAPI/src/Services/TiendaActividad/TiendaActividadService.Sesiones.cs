@@ -1,4 +1,3 @@
-using SabioAPI.Data;
 using QuataTia.DTOs.TiendaActividad;
 using global::SabioDbContext.TiendaActividad;
 

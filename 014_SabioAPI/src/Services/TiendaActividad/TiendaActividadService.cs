@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Http;
 using SabioAPI.Interfaces;
-using SabioAPI.Services.Comunes;
 using SabioAPI.Services.Domain;
 using QuataTia.DTOs.TiendaActividad;
 using SabioDbContext;

@@ -1,4 +1,3 @@
-using SabioDbContext.TiendaActividad;
 using QuataTia.DTOs.TiendaActividad;
 using QuataTia.DTOs.TiendaAgent;
 

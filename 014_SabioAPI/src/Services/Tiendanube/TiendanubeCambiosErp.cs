@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore.Diagnostics;
 
 using QuataTia;
 
-using static SabioDbContext;
+using static SabioDbContext.SabioDbContext;
 
 namespace SabioAPI.Services.Tiendanube;
 

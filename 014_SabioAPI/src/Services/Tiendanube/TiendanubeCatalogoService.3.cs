@@ -7,9 +7,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Articulos; 
-using QuataTia.DTOs.ArticulosFotos;
 using QuataTia.DTOs.Tiendanube; 
-using QuataTia.DTOs.Ventas;
 using SabioDbContext; 
 using Serilog; 
 using SkiaSharp;
@@ -159,9 +157,6 @@ namespace SabioAPI.Services.Tiendanube{
 		/// input becomes an empty string.
 		/// </summary>
 		private static string Recortar(string? texto, int largo) => string.IsNullOrWhiteSpace(texto) ? string.Empty : (texto.Trim().Length <= largo ? texto.Trim() : texto.Trim()[..largo]);
-
-		// El resultado del armado compartido por la vitrina y el informe de lo que falta subir.
-		private sealed record Armado(List<TiendanubeArticuloVenta> Universo, Dictionary<string, (TiendanubeProductoMapa Producto, TiendanubeVarianteMapa Variante)> Indice, Dictionary<string, TiendanubeGrupoErp> GrupoDe, Dictionary<string, TiendanubeSugerencia> SugerenciaDe);
 
 		// Una fila de lo que falta subir: lo que el ERP aporta y lo que seria el producto en la tienda si se arma, con el codigo 
 		// que se cruza contra lo que la tienda ya tiene.

@@ -1,9 +1,6 @@
 using Comunes;
-using Comunes.Utilities;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Agent;
 using QuataTia.DTOs.Articulos;
-using QuataTia.DTOs.Models;
 using QuataTia.DTOs.Tiendanube;
 using SabioDbContext;
 using static Comunes.MyLogger;

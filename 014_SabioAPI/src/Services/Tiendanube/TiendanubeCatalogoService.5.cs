@@ -1,10 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
-using SabioAPI.Common;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Tiendanube;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.Interfaces;
 using SabioDbContext;
 using System.Data;
 using System.Data.Common;

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using SabioAPI.Services;
 using QuataTia.DTOs.Tiendanube;
-using QuataTia.Interfaces.Services;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;
 

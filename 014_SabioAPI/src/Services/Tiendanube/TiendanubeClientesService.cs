@@ -1,4 +1,3 @@
-using Comunes.Security;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Tiendanube;
 using System;
@@ -15,7 +14,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using SabioAPI.Services.Agenda;
 using SabioDbContext;
-using Comunes.Email;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 

@@ -5,7 +5,6 @@ using SabioAPI.Services.Domain;
 using SabioAPI.Services.Stock;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.Tiendanube;
-using QuataTia.Models;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Tiendanube;

@@ -1,13 +1,8 @@
-using Comunes.Domain;
-using Comunes.Domain.Interfaces;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using RalbeTia.Contracts;
 using RalbeTia.Sdk;
 using SabioAPI.Services.Domain;
-using SabioAPI.Services.Tiendanube.Models;
 using QuataTia.DTOs;
-using QuataTia.DTOs.Clientes;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.Tiendanube;

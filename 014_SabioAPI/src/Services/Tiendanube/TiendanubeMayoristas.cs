@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Comunes;
-using Comunes.ErrorHandling;
 using QuataTia.DTOs.Tiendanube;
 using SabioDbContext;
 using Microsoft.EntityFrameworkCore;

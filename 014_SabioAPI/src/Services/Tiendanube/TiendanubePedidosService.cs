@@ -6,7 +6,6 @@ using Microsoft.Extensions.Primitives;
 using SabioAPI.Extensions;
 using QuataTia.DTOs.Tiendanube;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.Interfaces.Tiendanube;
 using SabioDbContext;
 using System.Text.Json.Nodes;
 

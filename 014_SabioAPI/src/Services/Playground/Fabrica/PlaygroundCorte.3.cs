@@ -2,11 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using Npgsql;
 using SabioAPI.Interfaces;
-using SabioAPI.Services.Playground.Motores;
-using SabioAPI.SistemaAdmin.Negocio.Auditor;
-using SabioAPI.SistemaAdmin.Negocio.Contadores;
-using SabioAPI.Tools.Authentication;
-using SabioAPI.Tools.MSagentes.Datos;
 using QuataTia.DTOs.Playground;
 using SabioDbContext;
 

@@ -1,9 +1,7 @@
 using System.Globalization;
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Utiles;
 using QuataTia.DTOs.Playground;
-using QuataTia.Models.ApiRespuesta;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Playground.Fabrica

@@ -1,10 +1,6 @@
-using Comunes.Entidades;
-using Comunes.Helpers.Html;
-using Comunes.Infra;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Domain;
-using SabioAPI.Services.Playground.Ia;
 using SabioDbContext;
 using static QuataTia.ListadosEntities.Query;
 using QuataTia.DTOs.ComprobantesCon;

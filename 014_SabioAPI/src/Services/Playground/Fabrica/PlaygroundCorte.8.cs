@@ -9,7 +9,7 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
     // el lado de la cuenta, si es presupuesto y el signo del saldo.
 
     private async Task<int> CuentasCorrientesAsync(
-        SabioDbContext db, IServiceProvider servicios,
+        SabioDbContext.SabioDbContext db, IServiceProvider servicios,
         ContextoPaso ctx, FotoCorte foto, Datos c, CancellationToken ct)
     {
         var codigos = await db.Parametros.AsNoTracking()

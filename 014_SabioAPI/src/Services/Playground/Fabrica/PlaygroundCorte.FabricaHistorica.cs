@@ -1,7 +1,5 @@
 using System.Text.Json;
 using QuataTia.DTOs.Playground;
-using QuataTia.Shared;
-using SabioDbContext.Services.Generics;
 
 namespace SabioAPI.Services.Playground.Fabrica;
 

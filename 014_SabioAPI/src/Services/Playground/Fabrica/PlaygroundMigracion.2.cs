@@ -2,7 +2,6 @@ using SabioAPI.Services.Consola.Estructura;
 using SabioAPI.Services.Consola.Estructura.Modelo;
 using SabioAPI.Services.Esquema;
 using QuataTia.DTOs.Consola;
-using QuataTia.DTOs.EntregaDatos;
 using QuataTia.DTOs.Playground;
 using SabioDbContext.Esquema;
 

@@ -5,9 +5,7 @@ using FirebirdSql.Data.FirebirdClient;
 using Npgsql;
 using NpgsqlTypes;
 using SabioAPI.Services.Esquema;
-using SabioAPI.Services.Trabajos;
 using QuataTia.DTOs.Playground;
-using QuataTia.DTOs.Trabajos;
 
 namespace SabioAPI.Services.Playground.Fabrica;
 

@@ -2,8 +2,6 @@ using Comunes.Models;
 using SabioAPI.GlobalUsings;
 using SabioAPI.Services.Esquema;
 using SabioAPI.Services.Consola.Estructura.Modelo;
-using SabioAPI.Services.Consola.Estructura.Postgres;
-using SabioAPI.Services.NumeroPalabras;
 using QuataTia.DTOs.Playground;
 using SabioDbContext.Esquema;
 using Serilog;
@@ -17,7 +15,6 @@ namespace SabioAPI.Services.Playground.Fabrica;
 
 public sealed partial class PlaygroundMigracion:IProcesoLargo
 {
-	private static readonly JsonSerializerOptions Json=new() { WriteIndented=false };
 	/// <summary>
 	/// Bundled migration scripts under the "migracion-postgres/" prefix, read once on first use.
 	/// Ordinal sort fixes the run order, so a script name decides when it runs.

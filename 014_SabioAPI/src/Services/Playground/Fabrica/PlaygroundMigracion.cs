@@ -1,3 +1,4 @@
+using SabioAPI.GlobalUsings;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Esquema;
 using QuataTia.DTOs.Playground;
