@@ -112,7 +112,7 @@ public interface IPlaygroundService
     /// Returns the structure together with a message, so the caller gets text even when the
     /// structure says little.
     /// </summary>
-    Task<(PlaygroundEstructuraDTO Estructura, string Mensaje)> AnalizarEstructuraAsync(string cual, CancellationToken ct);
+    Task<(PlaygroundEstructuraDTO? Resultado, string? Error)> AnalizarEstructuraAsync(string cual, CancellationToken ct);
 
     /// <summary>
     /// Starts a job that applies the survey to the demo alias.
@@ -158,7 +158,7 @@ public interface IPlaygroundService
     /// Reserves the alias, database name and base file before anything is registered, so
     /// RegistrarBaseAsync can record them afterwards.
     /// </summary>
-    Task<(string Alias, string BaseDatos, string ArchivoBase)> ReservarBaseAsync(
+    Task<(string? Alias, string? Archivo, string? Error)> ReservarBaseAsync(
         string nombre, CancellationToken ct);
 
     /// <summary>

@@ -9,7 +9,7 @@ namespace SabioAPI.Interfaces.BuhoV2;
 public interface IBuhoEnVivo
 {
     /// <summary>Canal donde llegan los eventos de un deposito. El id permite sacarlo luego.</summary>
-    (Guid Id, ChannelReader<EventoPedidoBuhoDTO> Canal) Suscribir(string alias);
+    (Guid Id, ChannelReader<EventoPedidoBuhoDTO> Lector) Suscribir(string alias);
     /// <summary>
     /// Pass the id returned by Suscribir for the same alias.
     /// </summary>

@@ -26,7 +26,7 @@ public interface IBuhoEquiposEnVivo
     /// <summary>
     /// Un celular leyó una etiqueta: anota de que equipo y que operario fue esa linea del pedido.
     /// </summary>
-    (string Equipo, string Operario) Linea(string alias, string id, int pedido, int linea);
+    (string? Donde, string? Detalle) Linea(string alias, string id, int pedido, int linea);
 
     /// <summary>
     /// Cierra la tarea en curso SOLO si el tipo dado es el que la abrio (no pisa otra accion).
@@ -113,7 +113,7 @@ public interface IBuhoEquiposEnVivo
     List<EventoEquipoBuhoDTO> Ultimos(string alias);
 
     /// <summary>Canal donde llegan los cambios de los equipos de un deposito. El id permite sacarlo luego.</summary>
-    (Guid Id, ChannelReader<EquiposStreamBuhoDTO> Canal) Suscribir(string alias);
+    (Guid Id, ChannelReader<EquiposStreamBuhoDTO> Lector) Suscribir(string alias);
 
     /// <summary>
     /// Pass the id returned by Suscribir on the same alias.

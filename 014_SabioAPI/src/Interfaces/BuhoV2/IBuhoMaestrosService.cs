@@ -20,5 +20,5 @@ public interface IBuhoMaestrosService
     /// <summary>
     /// Una foto del producto: el archivo, o la razón por la que no está.
     /// </summary>
-    Task<(string? Archivo, ErrorModelDTO? Error)> FotoAsync(int numero);
+    Task<(string Foto, ErrorModelDTO Error)> FotoAsync(int numero);
 }

@@ -11,7 +11,7 @@ public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
     /// Groups missing-article records by article, most frequent first, ties by article code,
     /// keeping at most cuantos groups; cuantos of zero or less yields an empty list.
     /// </summary>
-    public async Task<List<FaltanteRepetidoBuhoDTO>> FaltantesRepetidosAsync(List<Faltante> faltantes, int cuantos)
+    private async Task<List<FaltanteRepetidoBuhoDTO>> FaltantesRepetidosAsync(List<Faltante> faltantes, int cuantos)
     {
         if (faltantes.Count is 0) return [];
         // Ties in count fall back to Codart so the order is stable between calls.

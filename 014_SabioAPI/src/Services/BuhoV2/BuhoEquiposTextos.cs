@@ -1,3 +1,4 @@
+using QuataTia.DTOs.BuhoV2;
 using System.Globalization;
 
 namespace SabioAPI.Services.BuhoV2;

@@ -43,7 +43,7 @@ public interface IMercadoLibrePosventaService
     /// <summary>
     /// Baja un adjunto de una conversación.
     /// </summary>
-    Task<(byte[] bytes, string contentType, string nombre)> BajarAdjuntoAsync(string tipo, string id,
+    Task<(byte[]? Archivo, string Nombre, string? Error)> BajarAdjuntoAsync(string tipo, string id,
         string adjunto, CancellationToken ct = default);
 
     /// <summary>

@@ -25,7 +25,7 @@ public interface IMercadoLibreVentasService
     /// <summary>
     /// Las etiquetas de envío de varias ventas en el formato pedido.
     /// </summary>
-    Task<(byte[] bytes, string extension, string contentType)> EtiquetasAsync(List<string> ids,
+    Task<(byte[]? Archivo, string ContentType, string? Error)> EtiquetasAsync(List<string> ids,
         string formato, CancellationToken ct = default);
 
     /// <summary>

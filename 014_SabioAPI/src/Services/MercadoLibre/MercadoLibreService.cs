@@ -8,6 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using SabioAPI.Extensions;
 using SabioAPI.Services.Agenda;
 using QuataTia.DTOs.MercadoLibre;
+using QuataTia.DTOs.DTOModels;
 using SabioDbContext;
 
 namespace SabioAPI.Services.MercadoLibre;

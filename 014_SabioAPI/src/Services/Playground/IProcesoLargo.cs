@@ -13,7 +13,7 @@ namespace SabioAPI.Services.Playground
         string Tipo { get; }
 
         /// <summary>Los pasos, cada uno con su camino de interfaz.</summary>
-        IReadOnlyList<(string Paso, string Formulario)> Pasos { get; }
+        IReadOnlyList<(string Id, string Nombre)> Pasos { get; }
 
         /// <summary>Hace un paso. A partir del segundo lee los datos del anterior y los suyos quedan registrados.</summary>
         Task EjecutarPasoAsync(string paso, ContextoPaso contexto, CancellationToken ct);

@@ -1,3 +1,5 @@
+using QuataTia.DTOs.Tiendanube;
+using SabioAPI.Interfaces;
 namespace SabioAPI.Services.Tiendanube;
 
 // Ajustes de la tienda: las reglas, las opciones del ERP para elegirlas, las ubicaciones

@@ -45,7 +45,7 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
 
     public string Tipo => "corte";
 
-    public IReadOnlyList<(string Id, string Titulo)> Pasos { get; } =
+    public IReadOnlyList<(string Id, string Nombre)> Pasos { get; } =
     [
         ("diagnostico", "Diagnóstico previo"),
         ("copias", "Foto del origen y dos copias"),

@@ -14,7 +14,7 @@ namespace SabioAPI.Services.Playground.Fabrica;
 /// </summary>
 public sealed partial class PlaygroundMigracion : IProcesoLargo
 {
-    public async Task ImportarAsync(ContextoPaso ctx, Datos c, CancellationToken ct)
+    private async Task ImportarAsync(ContextoPaso ctx, Datos c, CancellationToken ct)
     {
         var catalogo = LeerCatalogo(ctx);
         var firebird = new FirebirdCrudo(c.Servidor, c.Copia);
