@@ -8,7 +8,7 @@ namespace SylaVel
     /// One planning line held as a single-row table; the typed properties and row zero are copied
     /// into each other by SetTable and SetProperty.
     /// </summary>
-    public class DETPLANES_PRO : Tabla
+    public partial class DETPLANES_PRO : Tabla
     {
         #region Propiedades
         public int NUMINT_ { get; set; }

@@ -8,7 +8,7 @@ namespace SylaVel
     /// One allocation line held as a single-row table, giving the percentage of CUENTA_ and CENCOS_
     /// between FECDES_ and FECHAS_.
     /// </summary>
-    public class DETPRORRATEOS : Tabla
+    public partial class DETPRORRATEOS : Tabla
     {
         #region Propiedades
         public int NUMINT_ { get; set; }

@@ -8,7 +8,7 @@ namespace SylaVel
     /// One spare-part line of a repair order held as a single-row table; ORDREP_ links it to its
     /// order and ARTICU_ to its article.
     /// </summary>
-    public class DETREPUESTOSOR : Tabla
+    public partial class DETREPUESTOSOR : Tabla
     {
         #region Propiedades
         public int NUMERO_ { get; set; }

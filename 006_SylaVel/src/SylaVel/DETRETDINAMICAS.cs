@@ -8,7 +8,7 @@ namespace SylaVel
     /// One formula line of a withholding held as a single-row table; ORDEN_ gives its position and
     /// FORMUL_ holds up to 10240 characters.
     /// </summary>
-    public class DETRETDINAMICAS : Tabla
+    public partial class DETRETDINAMICAS : Tabla
     {
         #region Propiedades
         public int NUMERO_ { get; set; }

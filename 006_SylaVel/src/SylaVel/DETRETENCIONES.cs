@@ -8,7 +8,7 @@ namespace SylaVel
     /// One withholding certificate line held as a single-row table, tied to an accounting entry by
     /// ASIENT_ and REGLON_.
     /// </summary>
-    public class DETRETENCIONES : Tabla
+    public partial class DETRETENCIONES : Tabla
     {
         #region Propiedades
         public int NUMINT_ { get; set; }

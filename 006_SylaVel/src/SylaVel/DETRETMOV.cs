@@ -8,7 +8,7 @@ namespace SylaVel
     /// One computed formula value of a withholding held as a single-row table; NUMRET_ points to
     /// the withholding and VALOR_ holds the result as text.
     /// </summary>
-    public class DETRETMOV : Tabla
+    public partial class DETRETMOV : Tabla
     {
         #region Propiedades
         public int NUMINT_ { get; set; }

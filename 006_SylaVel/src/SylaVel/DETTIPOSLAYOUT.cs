@@ -8,7 +8,7 @@ namespace SylaVel
     /// One field of a screen layout held as a single-row table: TIPLAY_ picks the layout, with
     /// CONTRO_, FIELD_ and LABEL_ describing the field.
     /// </summary>
-    public class DETTIPOSLAYOUT : Tabla
+    public partial class DETTIPOSLAYOUT : Tabla
     {
         #region Propiedades
         public int NUMINT_ { get; set; }
