@@ -149,10 +149,10 @@ namespace SylaVel
                 {
                     switch (key)
                     {
-                        case StringRes.CC_ASI:
+                        case var _ when key == StringRes.CC_ASI:
                             EN.DB.AddParameter(StringRes.SENTENCE_CC_ASI, filtros[key]);
                             break;
-                        case StringRes.CC_FECHA:
+                        case var _ when key == StringRes.CC_FECHA:
                             EN.DB.AddParameter(StringRes.SENTENCE_CC_FECHA, filtros[key]);
                             break;
                     }
@@ -176,10 +176,10 @@ namespace SylaVel
                 {
                     switch (key)
                     {
-                        case StringRes.CC_ASI:
+                        case var _ when key == StringRes.CC_ASI:
                             parameters.Add(StringRes.SENTENCE_CC_ASI, filtros[key]);
                             break;
-                        case StringRes.CC_FECHA:
+                        case var _ when key == StringRes.CC_FECHA:
                             parameters.Add(StringRes.SENTENCE_CC_FECHA, filtros[key]);
                             break;
                     }
@@ -195,7 +195,7 @@ namespace SylaVel
         {
             switch (sTabla)
             {
-                case StringRes.NOTASCRE:
+                case var _ when sTabla == StringRes.NOTASCRE:
                     BuscadorHelper ph = new BuscadorHelper(EN) // usamos como variable a ph, basados en los antiguos PROCESADORES, asi se entiende mas o menos
                     {
                         CampoPK = StringRes.NOTASCRE_PK,
@@ -223,7 +223,7 @@ namespace SylaVel
                     }
 
                     return ph;
-                case StringRes.FACTURA:
+                case var _ when sTabla == StringRes.FACTURA:
                     BuscadorHelper ph1 = new BuscadorHelper(EN)
                     {
                         CampoPK = StringRes.FACTURA_PK,
@@ -272,7 +272,7 @@ namespace SylaVel
                         }
                     }
                     return ph1;
-                case StringRes.REMITO:
+                case var _ when sTabla == StringRes.REMITO:
                     BuscadorHelper ph2 = new BuscadorHelper(EN)
                     {
                         CampoPK = StringRes.FACTURA_PK,
@@ -323,7 +323,7 @@ namespace SylaVel
                     }
                     return ph2;
 
-                case StringRes.PREFACTURA:
+                case var _ when sTabla == StringRes.PREFACTURA:
                     BuscadorHelper ph3 = new BuscadorHelper(EN)
                     {
                         CampoPK = StringRes.FACTURA_PK,
@@ -359,7 +359,7 @@ namespace SylaVel
                         }
                     }
                     return ph3;
-                case StringRes.PRESUPUESTO:
+                case var _ when sTabla == StringRes.PRESUPUESTO:
                     BuscadorHelper ph4 = new BuscadorHelper(EN)
                     {
                         CampoPK = StringRes.FACTURA_PK,
@@ -397,7 +397,7 @@ namespace SylaVel
                     return ph4;
 
 
-                case StringRes.COMPRORDEN:
+                case var _ when sTabla == StringRes.COMPRORDEN:
                     BuscadorHelper ph5 = new BuscadorHelper(EN)
                     {
                         CampoPK = StringRes.FACTURA_PK,
@@ -434,7 +434,7 @@ namespace SylaVel
                     }
                     return ph5;
 
-                case StringRes.COMPROVENTA:
+                case var _ when sTabla == StringRes.COMPROVENTA:
                     BuscadorHelper ph6 = new BuscadorHelper(EN)
                     {
                         CampoPK = StringRes.FACTURA_PK,
@@ -471,7 +471,7 @@ namespace SylaVel
                     }
                     return ph6;
 
-                case StringRes.COMPROVENT2:
+                case var _ when sTabla == StringRes.COMPROVENT2:
                     BuscadorHelper ph7 = new BuscadorHelper(EN)
                     {
                         CampoPK = StringRes.FACTURA_PK,
@@ -509,7 +509,7 @@ namespace SylaVel
                     }
                     return ph7;
 
-                case StringRes.COMPROCOMPRA:
+                case var _ when sTabla == StringRes.COMPROCOMPRA:
                     BuscadorHelper ph8 = new BuscadorHelper(EN)
                     {
                         CampoPK = StringRes.FACTURA_PK,
@@ -547,7 +547,7 @@ namespace SylaVel
                     }
                     return ph8;
 
-                case StringRes.CUENTAS:
+                case var _ when sTabla == StringRes.CUENTAS:
                     BuscadorHelper ph9 = new BuscadorHelper(EN)
                     {
                         CampoPK = StringRes.FACTURA_PK,
@@ -584,7 +584,7 @@ namespace SylaVel
                     }
                     return ph9;
 
-                case StringRes.COMPROCONTROL:
+                case var _ when sTabla == StringRes.COMPROCONTROL:
                     BuscadorHelper ph10 = new BuscadorHelper(EN)
                     {
                         CampoPK = StringRes.FACTURA_PK,
@@ -621,7 +621,7 @@ namespace SylaVel
                     }
                     return ph10;
 
-                case StringRes.COMPROCORTE:
+                case var _ when sTabla == StringRes.COMPROCORTE:
 
                     string strFiltros = StringRes.EMPTY;
                     if (Filtros != null)
@@ -630,10 +630,10 @@ namespace SylaVel
                         {
                             switch (key)
                             {
-                                case StringRes.BUS_CORTE_ASI:
+                                case var _ when key == StringRes.BUS_CORTE_ASI:
                                         strFiltros += StringRes.BUS_CORTE_AND_ASI + FuncionesComunes.NNString(Filtros[key]);
                                     break;
-                                case StringRes.BUS_CORTE_FECHA:
+                                case var _ when key == StringRes.BUS_CORTE_FECHA:
                                     strFiltros += StringRes.BUS_CORTE_AND_FECHA + FuncionesComunes.NNString(Filtros[key]);
                                     break;
                             }
@@ -667,7 +667,7 @@ namespace SylaVel
                     ph11.CampoAMostrar = StringRes.NUMERO;
                     ph11.MuestraPK_ = false;
                     return ph11;
-                case StringRes.BUSCADOR_NEW1:
+                case var _ when sTabla == StringRes.BUSCADOR_NEW1:
                     BuscadorHelper ph12 = new BuscadorHelper(EN)
                     {
                         CampoPK = StringRes.FACTURA_PK,
@@ -705,7 +705,7 @@ namespace SylaVel
                     }
                     return ph12;
 
-                case StringRes.EJERCICIOS:
+                case var _ when sTabla == StringRes.EJERCICIOS:
                     BuscadorHelper ph13 = new BuscadorHelper(EN)
                     {
                         CampoPK = StringRes.FACTURA_PK,
@@ -733,7 +733,7 @@ namespace SylaVel
                     ph13.MuestraPK_ = false;
                     return ph13;
 
-                case StringRes.CLIENTESXLOCAL:
+                case var _ when sTabla == StringRes.CLIENTESXLOCAL:
                     BuscadorHelper ph14 = new BuscadorHelper(EN);
                     ph14.CampoPK = StringRes.NUMERO; // A donde hace referencia el campo PK (el buscador no le da valor)
                     ph14.Campos_ = new List<DataColumn>();
@@ -763,7 +763,7 @@ namespace SylaVel
                         }
                     }
                     return ph14;
-                case StringRes.PROVXLOCAL:
+                case var _ when sTabla == StringRes.PROVXLOCAL:
                     BuscadorHelper ph15 = new BuscadorHelper(EN);
                     ph15.CampoPK = "NUMERO"; // A donde hace referencia el campo PK (el buscador no le da valor)
                     ph15.Campos_ = new List<DataColumn>();
@@ -809,7 +809,7 @@ namespace SylaVel
                         }
                     }
                     return ph15;
-                case StringRes.PROVXCOMPRA: // buscador para la regla
+                case var _ when sTabla == StringRes.PROVXCOMPRA: // buscador para la regla
                     string SQLW = StringRes.EMPTY;
 
                     if (Filtros != null)
@@ -819,7 +819,7 @@ namespace SylaVel
                         {
                             switch (key)
                             {
-                                    case StringRes.REGLA_FACTURA_ASI:
+                                    case var _ when key == StringRes.REGLA_FACTURA_ASI:
                                     // agregado para regla de cartas de porte, en el cual utiliza FACTURA_ASI para filtrar solo proveedores que tengan el pto de vta con clave pfx
                                         SQLW += StringRes.REGLA_FACTURA_ASI_WHERE + FuncionesComunes.NNString(Filtros[key]);
                                     break;
@@ -842,7 +842,7 @@ namespace SylaVel
                     ph16.CampoAMostrar = StringRes.NOMBRE;
                     ph16.MuestraPK_ = false;
                     return ph16;
-                case StringRes.REGLA_CORTESORIGEN:
+                case var _ when sTabla == StringRes.REGLA_CORTESORIGEN:
                     string SQLW2 = StringRes.EMPTY;
 
                     if (Filtros != null)
@@ -852,10 +852,10 @@ namespace SylaVel
                         {
                             switch (key)
                             {
-                                case StringRes.REGLA_CORTESORIGEN_EJER:
+                                case var _ when key == StringRes.REGLA_CORTESORIGEN_EJER:
                                         SQLW2 += StringRes.REGLA_CORTESORIGEN_EJER_WHERE + FuncionesComunes.NNString(Filtros[key]);
                                     break;
-                                case StringRes.REGLA_CORTESORIGEN_ASI:
+                                case var _ when key == StringRes.REGLA_CORTESORIGEN_ASI:
                                         SQLW2 += StringRes.REGLA_CORTESORIGEN_EJER_ASI + FuncionesComunes.NNString(Filtros[key]);
                                     break;
                             }
@@ -876,7 +876,7 @@ namespace SylaVel
 
                     return ph17;
 
-                case StringRes.ART:
+                case var _ when sTabla == StringRes.ART:
                     BuscadorHelper ph18 = new BuscadorHelper(EN);
                     ph18.CampoPK = StringRes.CODART;
                     ph18.Campos_ = new List<DataColumn>();
@@ -916,7 +916,7 @@ namespace SylaVel
 
                     return ph18;
 
-                case StringRes.ART2:
+                case var _ when sTabla == StringRes.ART2:
                     BuscadorHelper gr1b = new BuscadorHelper(EN);
                     gr1b.CampoPK = StringRes.CODART;
                     gr1b.Campos_ = new List<DataColumn>();
@@ -939,7 +939,7 @@ namespace SylaVel
                     gr1b.MuestraPK_ = false; // si muestra la PK en un textbox al lado del pk_ visible.
                     return gr1b;
 
-                case StringRes.NOKWIKAR:
+                case var _ when sTabla == StringRes.NOKWIKAR:
                     string filtroCom = StringRes.EMPTY;
                     if (Filtros != null)
                     {
@@ -977,7 +977,7 @@ namespace SylaVel
                     UCString.MuestraPK_ = false;
                     return UCString;
 
-                case StringRes.PERFILES_CONS:
+                case var _ when sTabla == StringRes.PERFILES_CONS:
                     BuscadorHelper ph20 = new BuscadorHelper(EN);
                     ph20.CampoPK = StringRes.NUMERO;
 
@@ -997,7 +997,7 @@ namespace SylaVel
 
                     return ph20;
 
-                case StringRes.NO_BUSSIC:
+                case var _ when sTabla == StringRes.NO_BUSSIC:
                     BuscadorHelper ph21 = new BuscadorHelper(EN);
                     ph21.CampoPK = StringRes.UF;
                     ph21.Campos_ = new List<DataColumn>();
@@ -1015,7 +1015,7 @@ namespace SylaVel
 
                     return ph21;
 
-                case StringRes.DEPOXART:
+                case var _ when sTabla == StringRes.DEPOXART:
                     BuscadorHelper ph22 = new BuscadorHelper(EN);
                     ph22.CampoPK = StringRes.NUMERO;
 
@@ -1766,7 +1766,7 @@ namespace SylaVel
                     EN.DB.AddParameter(StringRes.STRESTIL_APOST3, sCodCom);
                     switch (sTabla)
                     {
-                        case StringRes.FACTURA:
+                        case var _ when sTabla == StringRes.FACTURA:
                             if (NumEstilo == 0)
                             {
                                 sSQL = StringRes.SQL_DAO1 + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(sCodCom), StringRes.SQL_DAO2, StringRes.EMPTY));
@@ -1799,15 +1799,15 @@ namespace SylaVel
                             }
                             id = EN.DB.GetNumber(sSQL);
                             break;
-                        case StringRes.NOTASCRE:
+                        case var _ when sTabla == StringRes.NOTASCRE:
                             sSQL = StringRes.SQL_DAO6 + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(sCodCom), StringRes.SQL_DAO2, StringRes.EMPTY)) + StringRes.SQL_DAO7;
                             id = EN.DB.GetNumber(sSQL);
                             break;
-                        case StringRes.NOTASDEB:
+                        case var _ when sTabla == StringRes.NOTASDEB:
                             sSQL = StringRes.SQL_DAO8 + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(sCodCom), StringRes.SQL_DAO2, StringRes.EMPTY)) + StringRes.SQL_DAO9;
                             id = EN.DB.GetNumber(sSQL);
                             break;
-                        case StringRes.REMITO:
+                        case var _ when sTabla == StringRes.REMITO:
                             sSQL = StringRes.SQL_DAO10 + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(sCodCom), StringRes.SQL_DAO5, StringRes.EMPTY)) + StringRes.SQL_DAO11;
                             id = EN.DB.GetNumber(sSQL);
                             break;
@@ -1917,14 +1917,14 @@ namespace SylaVel
         {
             switch (sTabla)
             {
-                case StringRes.FACTURA:
+                case var _ when sTabla == StringRes.FACTURA:
                     return FuncionesComunes.NNString(EN.DB.GetString(StringRes.SQL_DAO14, true));
-                case StringRes.NOTASCRE:
+                case var _ when sTabla == StringRes.NOTASCRE:
                     return FuncionesComunes.NNString(EN.DB.GetString(StringRes.SQL_DAO15, true));
-                case StringRes.NOTASDEB:
-                case StringRes.ORDEN:
+                case var _ when sTabla == StringRes.NOTASDEB:
+                case var _ when sTabla == StringRes.ORDEN:
                     return FuncionesComunes.NNString(EN.DB.GetString(StringRes.SQL_DAO16, true));
-                case StringRes.REMITO:
+                case var _ when sTabla == StringRes.REMITO:
                     return FuncionesComunes.NNString(EN.DB.GetString(StringRes.SQL_DAO17, true));
                 default:
                     return StringRes.EMPTY;
@@ -2598,69 +2598,69 @@ namespace SylaVel
                 }
                 switch (sTabla)
                 {
-                    case StringRes.FACTURA:
+                    case var _ when sTabla == StringRes.FACTURA:
                         switch (sNombreTipo)
                         {
-                            case StringRes.GENERAR_TLYT_D:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_D:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_D_1;
                                 break;
-                            case StringRes.GENERAR_TLYT_ND:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_ND:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_ND_1;
                                 break;
-                            case StringRes.GENERAR_TLYT_IND:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_IND:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_IND_1;
                                 break;
-                            case StringRes.GENERAR_TLYT_GR:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_GR:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_GR_1;
                                 break;
-                            case StringRes.GENERAR_TLYT_INFO:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_INFO:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_INFO_1;
                                 break;
-                            case StringRes.GENERAR_TLYT_TOTS:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_TOTS:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_TOTS_1;
                                 break;
-                            case StringRes.GENERAR_TLYT_IBRU:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_IBRU:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_IBRU_1;
                                 break;
-                            case StringRes.GENERAR_TLYT_FECHAS:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_FECHAS:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_FECHAS_1;
                                 break;
                         }
                         break;
-                    case StringRes.NOTASCRE:
+                    case var _ when sTabla == StringRes.NOTASCRE:
                         switch (sNombreTipo)
                         {
-                            case StringRes.GENERAR_TLYT_D:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_D:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_D_2;
                                 break;
-                            case StringRes.GENERAR_TLYT_NDC:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_NDC:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_ND_2;
                                 break;
                         }
                         break;
 
-                    case StringRes.REMITO:
+                    case var _ when sTabla == StringRes.REMITO:
                         switch (sNombreTipo)
                         {
-                            case StringRes.GENERAR_TLYT_D:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_D:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_D_4;
                                 break;
-                            case StringRes.GENERAR_TLYT_INFO:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_INFO:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_ND_4;
                                 break;
-                            case StringRes.GENERAR_TLYT_REM:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_REM:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_IND_2;
                                 break;
                         }
                         break;
 
-                    case StringRes.NOTASDEB:
+                    case var _ when sTabla == StringRes.NOTASDEB:
                         switch (sNombreTipo)
                         {
-                            case StringRes.GENERAR_TLYT_D:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_D:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_D_3;
                                 break;
-                            case StringRes.GENERAR_TLYT_NDD:
+                            case var _ when sNombreTipo == StringRes.GENERAR_TLYT_NDD:
                                 tipoLayout.SENSQL_ = StringRes.GENERAR_TLYT_ND_3;
                                 break;
                         }
@@ -2697,7 +2697,7 @@ namespace SylaVel
             DataRow drGenerar = dtRetorno.NewRow();
             switch (sTabla)
             {
-                case StringRes.FACTURA:
+                case var _ when sTabla == StringRes.FACTURA:
                     drGenerar = dtRetorno.NewRow();
                     drGenerar[StringRes.TABLASSISTEMA_NOMBRE] = StringRes.FACTURA;
                     drGenerar[StringRes.FIELD_CUENTAS_NOMBRE] = StringRes.GENERAR_TLYT_D;
@@ -2732,7 +2732,7 @@ namespace SylaVel
                     dtRetorno.Rows.Add(drGenerar);
                     break;
 
-                case StringRes.NOTASCRE:
+                case var _ when sTabla == StringRes.NOTASCRE:
                     drGenerar = dtRetorno.NewRow();
                     drGenerar[StringRes.TABLASSISTEMA_NOMBRE] = StringRes.NOTASCRE;
                     drGenerar[StringRes.FIELD_CUENTAS_NOMBRE] = StringRes.GENERAR_TLYT_D;
@@ -2743,7 +2743,7 @@ namespace SylaVel
                     dtRetorno.Rows.Add(drGenerar);
                     break;
 
-                case StringRes.REMITO:
+                case var _ when sTabla == StringRes.REMITO:
                     drGenerar = dtRetorno.NewRow();
                     drGenerar[StringRes.TABLASSISTEMA_NOMBRE] = StringRes.REMITO;
                     drGenerar[StringRes.FIELD_CUENTAS_NOMBRE] = StringRes.GENERAR_TLYT_D;
@@ -2758,7 +2758,7 @@ namespace SylaVel
                     dtRetorno.Rows.Add(drGenerar);
                     break;
 
-                case StringRes.NOTASDEB:
+                case var _ when sTabla == StringRes.NOTASDEB:
                     drGenerar = dtRetorno.NewRow();
                     drGenerar[StringRes.TABLASSISTEMA_NOMBRE] = StringRes.NOTASDEB;
                     drGenerar[StringRes.FIELD_CUENTAS_NOMBRE] = StringRes.GENERAR_TLYT_D;
@@ -3778,11 +3778,11 @@ namespace SylaVel
                 {
                     switch (key)
                     {
-                        case StringRes.ENUMDESDE:
+                        case var _ when key == StringRes.ENUMDESDE:
                             string strWhere1 = strWhere + StringRes.CGUIAS_AND_ASI + key;
                             strWhere = strWhere1;
                             break;
-                        case StringRes.ENUMHASTA:
+                        case var _ when key == StringRes.ENUMHASTA:
                             string strWhere2 = strWhere + StringRes.CGUIAS_AND_ASI2 + key;
                             strWhere = strWhere2;
                             break;

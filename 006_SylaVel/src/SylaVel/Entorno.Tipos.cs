@@ -1,0 +1,17 @@
+using System;
+
+namespace SylaVel
+{
+    /// <summary>
+    /// Nombres de los tipos de columna que las tablas pasan a Type.GetType al armar sus columnas
+    /// (COMPROBANTES, COMPROXTAL, CONCEPTOS_CASH, CONFIGS_CODIGOSBARRA).
+    /// </summary>
+    public partial class Entorno
+    {
+        public string XSSTRING => typeof(string).FullName;
+        public string XSINT32 => typeof(int).FullName;
+        public string XSINT64 => typeof(long).FullName;
+        public string XSBOOLEAN => typeof(bool).FullName;
+        public string XSDATETIME => typeof(DateTime).FullName;
+    }
+}
