@@ -5,7 +5,8 @@ using Comunes;
 namespace SylaVel;
 
 /// <summary>
-/// Layout type table keyed by NUMERO_; its lines are in DETTIPOSLAYOUT.
+/// Layout type table keyed by NUMERO_; its lines are in DETTIPOSLAYOUT. SENSQL_ holds the layout's query
+/// (Sistema reads and writes it).
 /// </summary>
 public class TIPOSLAYOUT : Tabla
 {
@@ -15,6 +16,8 @@ public class TIPOSLAYOUT : Tabla
 
 	public string TABLA_ { get; set; }
 
+	public string SENSQL_ { get; set; }
+
 	public override void SetTable()
 	{
 		base.Rows.Clear();
@@ -22,6 +25,7 @@ public class TIPOSLAYOUT : Tabla
 		row["NUMERO_"] = NUMERO_;
 		row["NOMBRE_"] = NOMBRE_ ?? string.Empty;
 		row["TABLA_"] = TABLA_ ?? string.Empty;
+		row["SENSQL_"] = SENSQL_ ?? string.Empty;
 		base.Rows.Add(row);
 	}
 
@@ -39,6 +43,7 @@ public class TIPOSLAYOUT : Tabla
 			NUMERO_ = FuncionesComunes.NNInt16(r["NUMERO_"]);
 			NOMBRE_ = FuncionesComunes.NNString(r["NOMBRE_"]);
 			TABLA_ = FuncionesComunes.NNString(r["TABLA_"]);
+			SENSQL_ = FuncionesComunes.NNString(r["SENSQL_"]);
 		}
 		catch (Exception)
 		{
@@ -60,6 +65,8 @@ public class TIPOSLAYOUT : Tabla
 		NOMBRE_ = string.Empty;
 		DataColumn dataColumn3 = base.Columns.Add("TABLA_", typeof(string));
 		TABLA_ = string.Empty;
+		base.Columns.Add("SENSQL_", typeof(string));
+		SENSQL_ = string.Empty;
 		base.PrimaryKey = new DataColumn[1] { base.Columns["NUMERO_"] };
 	}
 }
