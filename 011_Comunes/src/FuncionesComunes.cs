@@ -662,6 +662,15 @@ namespace Comunes
       return dataTable;
     }
 
+    /// <summary>Valor inicial de las propiedades de texto de las tablas: vacío, como en las tablas que lo escriben.</summary>
+    public const string STR_DEFAULT = "";
+
+    /// <summary>
+    /// Separador entre las partes de un nombre (BEArchivosTransacc, BEAsistente). Su texto no forma parte del
+    /// código: se declara sin él.
+    /// </summary>
+    public static readonly string SEP;
+
     public static string SB
     {
       get
@@ -3393,7 +3402,15 @@ namespace Comunes
       eMovCtaCteDeudorFormasPago = 180,
       eMovCtaCteAcreedorFormasPago = 190,
       eListadoComprobantes = 200,
-      eListadoComprobantesStock = 210
+      eListadoComprobantesStock = 210,
+      ElementosDetalle = 220,
+      ControlesStock = 230,
+      Stock = 240,
+      Acopios = 250,
+      GdePortesClientes = 260,
+      CCCompras = 270,
+      GdePortesPeriodos = 280,
+      Cortes = 290
     }
 
     public enum ESujetoImpuesto : short
@@ -3485,29 +3502,32 @@ namespace Comunes
     public enum ETiposConfigERP
     {
       Comprobantes = 10,
-      Autoasientos = 20,
+      AutoAsiento = 20,
       Talonarios = 30,
       ComproXTal = 40,
       Impuestos = 50,
-      ComproIVA = 60,
+      TBL_COMPRO_IVA = 60,
       Arbol = 70,
-      CasosUso = 71,
+      UsosDefinidos = 71,
       Parametros = 80,
       Exportaciones = 90,
-      DetExportaciones,
-      EntExportaciones,
-      DiseñosImpresion = 100,
-      Cubos = 110,
+      DExportaciones,
+      EntradaExportaciones,
+      EstiloImpresion = 100,
+      DetCubo = 110,
       XMLServicios = 120,
       DestinosTran = 130,
-      PlanTran
+      PlanTran,
+      ContadorPortal = 140
     }
 
     public enum ETiposDeUsuarios : short
     {
       Interno = 0,
       Cliente = 10,
-      Vendedor = 20
+      Vendedor = 20,
+      Root = 30,
+      Administrador = 40
     }
 
     public enum EnEstiloImpresion

@@ -496,7 +496,7 @@ namespace SylaVel
 					codigo = 100000 + (int)(BitConverter.ToUInt32(buffer, 0) % 899999u);
 				}
 
-				if (QueTipoSoy == FuncionesComunes.ETiposDeUsuarios.instalador)
+				if (QueTipoSoy == FuncionesComunes.ETiposDeUsuarios.Interno)
 				{
 					if (!Usuario.Validar())
 					{
@@ -509,7 +509,7 @@ namespace SylaVel
 					}
 				}
 
-				if (QueTipoSoy == FuncionesComunes.ETiposDeUsuarios.clientebsecom)
+				if (QueTipoSoy == FuncionesComunes.ETiposDeUsuarios.Cliente)
 				{
 					if (!CuentaB2B.Validar())
 					{
@@ -528,7 +528,7 @@ namespace SylaVel
 					}
 				}
 
-				if (QueTipoSoy == FuncionesComunes.ETiposDeUsuarios.vendedorWeb)
+				if (QueTipoSoy == FuncionesComunes.ETiposDeUsuarios.Vendedor)
 				{
 					if (!VendedorB2B.Validar())
 					{
@@ -555,7 +555,7 @@ namespace SylaVel
 		{
 			try
 			{
-				if (QueTipoSoy == FuncionesComunes.ETiposDeUsuarios.instalador)
+				if (QueTipoSoy == FuncionesComunes.ETiposDeUsuarios.Interno)
 				{
 					if (!Usuario.Validar() || Usuario.CLAVE_ != cod.ToString())
 					{
@@ -571,7 +571,7 @@ namespace SylaVel
 					}
 				}
 
-				if (QueTipoSoy == FuncionesComunes.ETiposDeUsuarios.clientebsecom)
+				if (QueTipoSoy == FuncionesComunes.ETiposDeUsuarios.Cliente)
 				{
 
 					if (!CuentaB2B.Validar() || CuentaB2B.PASSWD_ != cod.ToString())
@@ -588,7 +588,7 @@ namespace SylaVel
 					}
 				}
 
-				if (QueTipoSoy == FuncionesComunes.ETiposDeUsuarios.vendedorWeb)
+				if (QueTipoSoy == FuncionesComunes.ETiposDeUsuarios.Vendedor)
 				{
 
 					if (!VendedorB2B.Validar() || VendedorB2B.PASSWD_ != cod.ToString())
