@@ -8,7 +8,7 @@ using static Comunes.FuncionesComunes;
 
 namespace SylaVel
 {    
-    public class BEAsistente : IDisposable
+    public partial class BEAsistente : IDisposable
     {
         public BEAsistente()
         {

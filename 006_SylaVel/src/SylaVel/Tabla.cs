@@ -255,7 +255,7 @@ namespace SylaVel
             foreach (DataColumn c in this.PrimaryKey)
             {
                 sWhere += c.ColumnName + "=@" + c.ColumnName + " AND ";
-                EN.DB.AddParameter("@" + c.ColumnName, FuncionesComunes.CallByName(this, c.ColumnName + "__"));
+                EN.DB.AddParameter("@" + c.ColumnName, FuncionesComunes.CallByName(this, c.ColumnName + "__", FuncionesComunes.CallType.Get));
             }
             sWhere = FuncionesComunes.Mid(sWhere, 1, FuncionesComunes.Len(sWhere) - 4);
             return EN.DB.GetNumber("SELECT COUNT(*) FROM " + this.TableName + " WHERE " + sWhere) > 0;
