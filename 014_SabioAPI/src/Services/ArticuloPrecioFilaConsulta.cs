@@ -1,5 +1,4 @@
 using BE_Gravados;
-using Comunes.Listas;
 using FirebirdSql.Data.FirebirdClient;
 
 namespace SabioAPI.Services

@@ -1,12 +1,10 @@
 using Comunes;
-using Comunes.Helpers;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Articulos;
 using SabioAPI.Interfaces;
 using SabioDbContext;
 using System.Data.Common;
 using System.Text.Json;
-using SabioDbContext.Data.Extensions.Relations;
 
 namespace SabioAPI.Services
 {

@@ -1,23 +1,17 @@
-using Comunes.ListasPrecios;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using ModelContextProtocol.Server;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Domain;
-using SabioAPI.Utilidades;
-using SabioAPI.Utilidades.Helpers;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Articulos;
-using QuataTia.DTOs.Common;
 using QuataTia.DTOs.Comprobantes;
 using QuataTia.DTOs.Reportes;
-using QuataTia.DTOs.Site;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using static ExtensionesModels.Sabio.Models.JSON_PedidosCanal;
 
 namespace SabioAPI.Services
 {

@@ -3,11 +3,9 @@ using Comunes.Models.Stock;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Domain;
-using SabioAPI.Services.Helpers;
 using QuataTia.DTOs.Articulos;
 using System.Linq.Expressions;
 using System.Security.Claims;
-using SistemaSabio.BLL;
 
 namespace SabioAPI.Services
 {

@@ -1,14 +1,9 @@
-using Comunes.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Domain;
 using QuataTia.DTOs.Stock.ConsultaElementos;
-using QuataTia.Models.Common;
 using SabioDbContext;
-using ConsultaElementosCatalogoItem = QuataTia.DTOs.Stock.ConsultaElementos.CatalogoItem;
-using QuataTia.DTOs.Configuraciones;
-using SabioDbContext.Clases.Common;
 using System.Linq.Expressions;
 using Serilog;
 

@@ -1,9 +1,6 @@
 using Comunes;
-using Comunes.Logs;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
-using SabioAPI.Interfaces.Services;
-using SabioAPI.Util.Querys;
 using QuataTia.DTOs.Stock.ConsultaElementos;
 using SabioDbContext;
 using System;

@@ -1,12 +1,7 @@
-using Comunes.Exceptions;
-using Comunes.Helpers;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Exceptions;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Domain;
-using SabioAPI.Services.Stock.Domain;
 using QuataTia.DTOs.Articulos;
-using QuataTia.DTOs.Comun;
 using QuataTia.DTOs.Stock.ConsultaElementos;
 using SabioDbContext;
 using System.Data;

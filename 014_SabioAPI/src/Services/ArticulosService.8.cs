@@ -1,9 +1,7 @@
-using Comunes.Base;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Articulos;
-using QuataTia.DTOs.Global;
 using QuataTia.DTOs.Stock;
 using SabioDbContext;
 

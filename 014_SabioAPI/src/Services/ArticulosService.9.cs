@@ -3,7 +3,6 @@ using SabioAPI.Services.Domain;
 using CsvHelper;
 using CsvHelper.Configuration;
 using Comunes.Models;
-using Comunes.Models.Lookup;
 using Comunes.Models.Stock;
 using Microsoft.EntityFrameworkCore;
 using SabioDbContext;

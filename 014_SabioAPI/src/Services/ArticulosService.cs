@@ -21,11 +21,7 @@ using QuataTia.DTOs.Stock;
 using QuataTia.DTOs.Stock.ConsultaElementos;
 using QuataTia.DTOs.Articulos;
 using QuataTia.DTOs.Catalogo;
-using SabioAPI.Helpers.Config;
-using QuataTia.Helpers;
-using SabioData.Interfaces;
 using System.Text.Json;
-using QuataTia.Helpers.Pdf;
 using ProductoResponseDTO = Comunes.Models.Stock.StockDtos.ProductoResponseDTO;
 
 namespace SabioAPI.Services

@@ -2,12 +2,10 @@ using System.Net.Mime;
 using System.Text.RegularExpressions;
 using Comunes;
 using Comunes.Models.AtributosArticulos;
-using Comunes.Models.Descuentos;
 using Comunes.Models.Stock;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using SabioDbContext;
-using JoinModels = SabioDbContext.JoinModels;
 using AtributosArticulosModel = SabioDbContext.Atributos_ArticulosModel;
 using AtributosModel = SabioDbContext.AtributosModel;
 

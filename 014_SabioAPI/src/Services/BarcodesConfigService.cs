@@ -2,14 +2,12 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.IdentityModel.Tokens;
 using QuataTia.DTOs.ConfigCodigosBarra;
-using QuataTia.Dtos;
 using System.Data.Common;
 using Comunes;
 using Comunes.Models;
 using Microsoft.EntityFrameworkCore;
 using SabioDbContext;
 using Serilog;
-using Comunes.Classes;
 using QuataTia.DTOs.DTOModels;
 using SabioAPI.Interfaces;
 

@@ -1,5 +1,4 @@
 using Comunes;
-using Comunes.Modelos.Configuracion;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Services.Domain;

@@ -3,8 +3,6 @@ using QuataTia.DTOs.Configuration;
 using SabioAPI.Interfaces;
 using SabioDbContext;
 using RalbeTia.Sdk;
-using RalbeTia.Sdk.Fiscal;
-using RalbeTia.Sdk.Fiscal.Abstractions;
 
 namespace SabioAPI.Services;
 

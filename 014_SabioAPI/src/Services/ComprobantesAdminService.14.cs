@@ -1,18 +1,8 @@
 using System.Collections.Generic;
 using SabioAPI.Interfaces;
-using QuataTia.Display;
-using QuataTia.DTOs.Accounts;
 using QuataTia.DTOs.Configuration;
-using QuataTia.DTOs.MaintenanceTables;
-using QuataTia.DTOs.SerieTalonarios;
 using Microsoft.EntityFrameworkCore;
-using QuataTia.Invoicing;
-using SabioDbContext.DbInterfaces;
-using SabioDbContext.Entities.Accounting;
-using SeriesTalonario = SabioDbContext.Entities.SerieTalonarios;
 using QuataTia.Tools;
-using SabioDbContext.Context;
-using SabioDbContext.Entities.RegionalMaintenaceTables;
 
 namespace SabioAPI.Services;
 

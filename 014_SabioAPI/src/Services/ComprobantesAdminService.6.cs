@@ -4,8 +4,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Caching.Memory;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Configuration;
-using QuataTia.DTOs.Messaging;
-using QuataTia.DTOs.Paging;
 using SabioDbContext;
 using System;
 using System.Collections.Generic;
@@ -17,7 +15,7 @@ namespace SabioAPI.Services;
 
 public sealed partial class ComprobantesAdminService : ServiceErrorBase, IComprobantesAdminService
 {
-    private async Task<ComprobanteOpResultDTO> GrabarTalonarioAsync(SabioContext db, string alias, TalonarioSaveDTO dto, CancellationToken cancellationToken)
+    private async Task<ComprobanteOpResultDTO> GrabarTalonarioAsync(SabioDbContext.SabioDbContext db, string alias, TalonarioSaveDTO dto, CancellationToken cancellationToken)
     {
         await using var t = await db.Database.BeginTransactionAsync(cancellationToken);
         try

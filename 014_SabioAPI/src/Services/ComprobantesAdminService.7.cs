@@ -1,5 +1,4 @@
 using Comunes;
-using Comunes.Extensions;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
@@ -7,7 +6,6 @@ using SabioAPI.Interfaces;
 using QuataTia.DTOs.Configuration;
 using SabioDbContext;
 using static System.Net.WebRequestMethods;
-using static Comunes.UtilSC;
 using static SabioAPI.Services.SistemaConfigService;
 
 namespace SabioAPI.Services;

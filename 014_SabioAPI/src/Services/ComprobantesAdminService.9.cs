@@ -1,9 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Configuration;
-using QuataTia.DTOs.Generics;
-using QuataTia.DTOs.Parameters;
-using QuataTia.Enumerated;
 using SabioDbContext;
 using SabioAPI.Interfaces;
 using System.IdentityModel.Tokens.Jwt;

@@ -1,11 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using QuataTia.DTOs.Cuentas;
-using QuataTia.DTOs.Identificacion;
 using QuataTia.DTOs.Reportes;
-using QuataTia.Interfaces.Cuentas;
 using SabioDbContext;
-using QuataTia.Helpers;
 using Serilog;
 using System.Data;
 using System.Linq.Expressions;

@@ -1,11 +1,8 @@
 using System.Runtime.CompilerServices;
-using Comunes.Errors;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Consultas.Saleweb;
 using SabioAPI.Services.Domain;
 using QuataTia.DTOs.Cuentas;
 using QuataTia;
-using SabioAPI.Services.Interfaces;
 using SabioDbContext;
 
 namespace SabioAPI.Services;
@@ -16,7 +13,7 @@ namespace SabioAPI.Services;
 // cada cuenta.
 public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteService
 {
-    public async Task<ConsultaCtaCteResponseDTO> ConsultarAsync(UnerpDbContext db, ConsultaCtaCteDTO filtros)
+    public async Task<ConsultaCtaCteResponseDTO> ConsultarAsync(SabioDbContext.SabioDbContext db, ConsultaCtaCteDTO filtros)
     {
         var query = Movimientos(db, filtros, EsRoot());
 

@@ -1,7 +1,6 @@
 using SabioAPI.Services.Domain;
 using QuataTia.DTOs.Cuentas;
 using QuataTia.DTOs.Reportes;
-using QuataTia.Interfaces.Cuentas;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,12 +1,8 @@
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Utility;
 using QuataTia.DTOs.Cuentas;
 using QuataTia.DTOs.Cuentas.ABM;
-using QuataTia.DTOs.Cuentas.Sales;
-using QuataTia.Mappers;
-using QuataTia.Services;
 using SabioDbContext;
 using System;
 using System.Collections.Concurrent;

@@ -4,11 +4,8 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Controllers;
 using QuataTia;
 using SabioDbContext;
-using SabioModels;
-using SabioModels.Requests;
 using Serilog;
 namespace SabioAPI.Services;
 /// <summary>Permite consultar la cta cte de un determinado dómino</summary>

@@ -19,7 +19,7 @@ namespace SabioAPI.Services;
 public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteService
 {
     private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor aegl;
-    private readonly SabioDbContext.ISabioDbContextFactory aegm;
+    private readonly ISabioDbContextFactory aegm;
     private readonly ISistemaConfigService aegn;
     private readonly ICuentasService aego;
     private readonly IReportesSistemaService aegp;
@@ -55,47 +55,6 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
             .FirstOrDefault(c => c.Type == tipo)?.Value;
 
     private bool EsRoot() => aegl.HttpContext?.User?.IsInRole("InternoRoot") == true;
-
-    public async Task<ConsultaCtaCteConfigDTO> ObtenerConfigAsync(short monedaOpcional)
-    {
-        string alias = GetAlias();
-        using var db = aegm.CreateDbContext(alias);
-
-        var propia = aegq.CuentaPropia();
-        var vendedor = aegq.VendedorLogueado();
-        // A user tied to an own account or a salesperson is restricted; only unrestricted users
-        // are shown as administrators and may change the currency.
-        bool restringido = propia.HasValue || vendedor.HasValue;
-
-        var sucursales = (await aego.GetAllSucursalsAsync()).Select(s => (s.Codsuc, s.Nomsuc)).ToList();
-        var vendedores = (await aego.SelAllVendedoresAsync()).Select(v => (v.Codven, v.Nomven)).ToList();
-        var transportes = (await aego.SelTransportesAsync()).Select(t => (t.Codtra, t.Nomtra)).ToList();
-        var zonas = (await aego.SelAllZonasAsync()).Select(z => (z.Codzon, z.Nomzon)).ToList();
-        var clientes = await db.Clientes.AsNoTracking()
-            .Select(c => new { c.Codcli, c.Nomcli }).ToListAsync();
-        var clientesCupo = await db.Clientes.AsNoTracking()
-            .Select(c => new { c.Codcli, c.Nomcli, c.Ventot, c.Credit }).ToListAsync();
-        var condicionesVenta = new List<(int, string)>();
-
-        return new ConsultaCtaCteConfigDTO
-        {
-            EsAdministrador = !restringido,
-            MonedaVigente = aegq.MonedaPorDefecto(monedaOpcional),
-            MonedaEditable = !restringido && monedaOpcional <= 0,
-            Monedas = aegn.GetMonedas().Select(m => new MovimientosCtaCteLookupDTO { Numero = m.monnum, Nombre = m.monnom }).ToList(),
-            Sucursales = Lookup(sucursales),
-            Vendedores = Lookup(vendedores),
-            Transportes = Lookup(transportes),
-            Zonas = Lookup(zonas),
-            Clientes = Lookup(clientes.Select(c => ((int)c.Codcli, c.Nomcli))),
-            ClientesCupo = clientesCupo
-                .Select(c => new CtaCteClienteCupoDTO(c.Codcli, c.Nomcli, c.Credit, c.Ventot))
-                .ToList(),
-            CondicionesVenta = Lookup(condicionesVenta),
-            SucursalActual = await SucursalDelUsuarioAsync(db),
-            CupoActivo = aegq.ControlCupoActivo()
-        };
-    }
 
     /// <summary>
     /// Lookups are sorted by name ignoring case, and a null name is sent as an empty string.

@@ -7,9 +7,7 @@
   using QuataTia.DTOs;
   using QuataTia.DTOs.Cuentas;
   using QuataTia.DTOs.Cuentas.ABM;
-  using QuataTia.DTOs.Cuentas.Lista;
   using QuataTia.DTOs.DTOModels;
-  using QuataTia.DTOs.Permisos;
   using QuataTia.Tools;
   using SabioDbContext;
   using System;
@@ -234,26 +232,6 @@
       }
 
       /// <summary>
-      /// Valores por defecto para el alta rápida: el que tiene número 1; si no hay, el más chico que exista.
-      /// </summary>
-      public async Task<CuentaAltaRapidaDatosDTO> ObtenerDatosAltaRapidaAsync(short tipcue)
-      {
-          string aliasEmpresa = TryGetAliasFromJwt();
-          if (string.IsNullOrEmpty(aliasEmpresa))
-          {
-              return new CuentaAltaRapidaDatosDTO { Success = false, Error = CreateUnauthorizedError("No se pudo identificar la empresa.") };
-          }
-          var dto = new CuentaAltaRapidaDatosDTO();
-          using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(aliasEmpresa);
-
-          dto.RegivaDefault = await ValorOPrimeroAsync(1, db.Regimeniva.Select(r => r.Codigo));
-          dto.IdentiDefault = await ValorOPrimeroAsync(1, db.Identificadores.Select(i => i.Numero));
-
-          (dto.CdestinoDefault, dto.CcondicDefault, dto.PuntaInfoAdicDefault) = await ParametrosAbmDelTipoAsync(db, tipcue);
-          return dto;
-      }
-
-      /// <summary>
       /// Returns the requested value if it exists, otherwise 1 if it exists, otherwise the smallest
       /// value. On an empty table this is 0.
       /// </summary>
@@ -395,46 +373,6 @@
               if (!noLaTiene) { dto.Mensaje = msg; break; } // falla del servicio: no seguir
           }
           return dto;
-      }
-
-      /// <summary>
-      /// Alta rápida de cuenta + domicilio fiscal y persona vinculada.
-      /// </summary>
-      public Task<QuataTia.DTOs.Cuentas.ABM.CuentaAltaRapidaResponseDTO> AltaRapidaAsync(
-          QuataTia.DTOs.Cuentas.ABM.CuentaAltaRapidaRequestDTO request)
-      {
-          var response = new QuataTia.DTOs.Cuentas.ABM.CuentaAltaRapidaResponseDTO();
-          string aliasEmpresa = TryGetAliasFromJwt();
-          if (string.IsNullOrEmpty(aliasEmpresa))
-              return Task.FromResult(Rechazo(response, "No se pudo identificar la empresa."));
-
-          var r = request;
-          if (string.IsNullOrWhiteSpace(r.RAZESO))
-              return Task.FromResult(Rechazo(response, "Ingresá la razón social."));
-          var nombre = UnCaracter(r.NOMBRE);
-          if (string.IsNullOrWhiteSpace(nombre))
-              return Task.FromResult(Rechazo(response, "Ingresá el nombre de fantasía."));
-
-          // Dirección obligatoria y completa.
-          string falta = null;
-          // The first missing item in this order determines the message, so only one problem is
-          // reported at a time.
-          var faltantes = new (bool falta, string msg)[] {
-          (nombre.Trim().Length < 3, "el nombre de fantasía"),
-          (string.IsNullOrWhiteSpace(r.CALLE), "la calle del domicilio fiscal"),
-          (string.IsNullOrWhiteSpace(r.CIUDAD), "la localidad del domicilio fiscal"),
-          (QuataTia.Tools.Provincias.DesdeCodigo(r.CODPRO) == null, "la provincia del domicilio fiscal"),
-          (string.IsNullOrWhiteSpace(r.CODPOS), "el código postal del domicilio fiscal"),
-              (r.PRINCI != 1, "Debés indicar un domicilio principal") };
-          // When nothing is missing, FirstOrDefault returns a default tuple whose msg is null,
-          // which lets the request through.
-          falta = faltantes.FirstOrDefault(f => f.falta).msg;
-
-          if (falta != null) return Task.FromResult(Rechazo(response, $"Falta {falta}."));
-
-          // Validation runs synchronously and returns completed tasks. Only a valid request
-          // reaches the async overload, which opens the database.
-          return AltaRapidaAsync(aliasEmpresa, r, response);
       }
 
       private async Task<QuataTia.DTOs.Cuentas.ABM.CuentaAltaRapidaResponseDTO> AltaRapidaAsync(string aliasEmpresa,
@@ -582,18 +520,5 @@
           return Task.WhenAll(
               _cacheService.RemoveByPrefixAsync(CACHE_PREFIX_CLIENTES + clave),
               _cacheService.RemoveByPrefixAsync("cuentas:clientes:byid:" + clave));
-      }
-
-      public async Task<ObtenerCuentasResponseDTO> ObtenerCuentaAsync(int id)
-      {
-          return await ObtenerCuentasPaginadoAsync(1, 2, true);
-      }
-
-      /// <summary>
-      /// Obtiene la lista completa de cuentas del alias. Devuelve un ObtenerCuentasResponseDTO con Success=false y el Error informado si hubo fallo.
-      /// </summary>
-      public async Task<ObtenerCuentasResponseDTO> ObtenerCuentasAsync()
-      {
-          return await ObtenerCuentasPaginadoAsync(1, 1, true);
       }
   }

@@ -1,15 +1,8 @@
-using Comunes.Email;
-using Comunes.Filters;
-using Comunes.Helpers;
 using Comunes.Interfaces;
 using Comunes.Models.Cuentas;
-using Comunes.Utils;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Data.Connection;
-using SabioAPI.Helpers.Mappers;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Domain;
-using SabioAPI.ViewModels;
 using QuataTia.DTOs.Cuentas;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;
@@ -19,7 +12,6 @@ using System.Data;
 using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using static Comunes.Constants.AppConstants;
 
 namespace SabioAPI.Services
 {
@@ -276,16 +268,6 @@ namespace SabioAPI.Services
                 Comunes.MyLogger.logger.Error("Error al obtener movimientos de cuenta corriente: " + ex.Message, ex);
                 return new List<MovimientoCtaCte>();
             }
-        }
-
-        /// <summary>
-        /// Obtiene todas las cuentas clientes (tipcue = 1).
-        /// USA CACHE para optimizar performance.
-        /// </summary>
-        /// <returns>Lista de cuentas clientes con su información completa</returns>
-        public async Task<List<CuentaClienteDTO>> ObtenerClientesAsync()
-        {
-            return await ObtenerCuentasPorTipoAsync(1);
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System.Collections;
 using QuataTia.DTOs.Cuentas;
 using QuataTia.DTOs.Cuentas.ABM;
-using QuataTia.DTOs.Facturas;
 using SabioDbContext;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;

@@ -1,20 +1,14 @@
 using Comunes;
-using ComunesServices;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Newtonsoft.Json;
 using SabioAPI.Interfaces;
-using SabioAPI.Mappers;
 using SabioAPI.Services.Afip;
 using SabioAPI.Services.Domain;
-using SabioAPI.Services.Healper;
-using SabioAPI.Services.IA;
 using QuataTia.DTOs.Cuentas;
 using QuataTia.DTOs.Cuentas.ABM;
-using QuataTia.DTOs.SistemaOpcFacturacion;
-using QuataTia.DTOs.Ventas;
 using SabioDbContext;
 using System.Collections.Concurrent;
 using System.Linq.Expressions;
@@ -48,9 +42,6 @@ namespace SabioAPI.Services
         private const short RegIvaResponsableInscripto = 1;
         private const short RegIvaConsumidorFinal = 3;
         private const string CACHE_PREFIX_CLIENTES = "cuentas:clientes:";
-
-        /// <summary>Semáforo de altas por empresa (alias).</summary>
-        private static readonly ConcurrentDictionary<string, SemaphoreSlim> AltasPorEmpresa = new();
 
         #region ABM Cuenta
 
@@ -128,55 +119,6 @@ namespace SabioAPI.Services
             {
                 MyLogger.logger.Error(ex, "Error en ObtenerDetalleABMAsync para NUMINT {NumInt}", numInt);
                 return null;
-            }
-        }
-
-        public async Task<CuentaABMLookupsDTO> ObtenerLookupsABMAsync()
-        {
-            var alias = TryGetAliasFromJwt();
-            if (string.IsNullOrEmpty(alias)) return new CuentaABMLookupsDTO();
-
-            var cacheKey = $"{CachePrefixAbmLookups}{alias}";
-            try
-            {
-                // Cache read errors are only logged. The method then falls through to building the
-                // lookups from the database.
-                var cached = await _cacheService.GetAsync<string>(cacheKey);
-                if (!string.IsNullOrEmpty(cached))
-                {
-                    var cachedDto = JsonConvert.DeserializeObject<CuentaABMLookupsDTO>(cached);
-                    // A cached value that deserialises to null is ignored and the lookups are
-                    // rebuilt.
-                    if (cachedDto is not null) return cachedDto;
-                }
-            }
-            catch (Exception cacheEx)
-            {
-                MyLogger.logger.Warning(cacheEx, "ObtenerLookupsABMAsync: fallo lectura de cache para {Alias}", alias);
-            }
-
-            try
-            {
-                await using var db = _sabioDbContextFactory.CreateDbContext(alias);
-                var dto = await BuildCuentaAbmLookupsDtoAsync(db);
-                try
-                {
-                    // Lookups are cached as JSON for one hour per alias. A failed cache write
-                    // still returns the freshly built data.
-                    await _cacheService.SetAsync(cacheKey, JsonConvert.SerializeObject(dto), TimeSpan.FromHours(1));
-                }
-                catch (Exception cacheEx)
-                {
-                    MyLogger.logger.Warning(cacheEx, "ObtenerLookupsABMAsync: fallo escritura de cache para {Alias}", alias);
-                }
-
-                return dto;
-            }
-            catch (Exception ex)
-            {
-                MyLogger.logger.Error(ex, "Error en ObtenerLookupsABMAsync");
-                // On database errors the caller gets an empty lookup set, never an exception.
-                return new CuentaABMLookupsDTO();
             }
         }
 
@@ -466,34 +408,6 @@ namespace SabioAPI.Services
         #endregion
 
         #region Imagen cuenta (IMG_CUENTAS / IMAGENES)
-
-        public async Task<CuentaABMImagenResponseDTO?> ObtenerImagenCuentaABMAsync(int numInt)
-        {
-            var alias = TryGetAliasFromJwt();
-            if (string.IsNullOrEmpty(alias)) return null;
-
-            try
-            {
-                await using var db = _sabioDbContextFactory.CreateDbContext(alias);
-                var link = await db.Img_Cuentas.FirstOrDefaultAsync(x => x.Cuenta == numInt);
-                if (link == null) return null;
-
-                var img = await db.Imagenes.FirstOrDefaultAsync(i => i.Numero == link.Imagen);
-                // A stored image with no bytes is reported the same as having no image.
-                if (img?.Imagen == null || img.Imagen.Length == 0) return null;
-
-                return new CuentaABMImagenResponseDTO
-                {
-                    ImagenBase64 = Convert.ToBase64String(img.Imagen),
-                    NombreArchivo = img.Nombre
-                };
-            }
-            catch (Exception ex)
-            {
-                MyLogger.logger.Error(ex, "Error en ObtenerImagenCuentaABMAsync para NUMINT {NumInt}", numInt);
-                return null;
-            }
-        }
 
         /// <summary>
         /// Stores or replaces the single picture linked to an account. The image and its link are

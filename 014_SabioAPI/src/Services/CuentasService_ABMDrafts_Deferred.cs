@@ -1,24 +1,10 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using RalbeTia.Sdk.Models;
 using QuataTia.DTOs;
-using QuataTia.DTOs.Auditoria;
-using QuataTia.DTOs.Borrado;
-using QuataTia.DTOs.Cotizacion;
 using QuataTia.DTOs.Cuentas;
 using QuataTia.DTOs.Cuentas.ABM;
-using QuataTia.DTOs.CuentasBancarias;
-using QuataTia.DTOs.Domicilios;
-using QuataTia.DTOs.Empresas;
-using QuataTia.DTOs.Facturas;
-using QuataTia.DTOs.IA;
-using QuataTia.DTOs.Importes;
-using QuataTia.DTOs.Localidades;
-using QuataTia.DTOs.Menu;
-using QuataTia.DTOs.Saldos;
 using SabioDbContext;
 using System.Text.Json;
-using static Comunes.Builder.SearchValidatorUtils;
 
 namespace SabioAPI.Services
 {

@@ -5,7 +5,6 @@ using SabioAPI.Services.Domain;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Estadisticas;
-using QuataTia.Enums;
 using SabioDbContext;
 using SabioAPI.Interfaces;
 

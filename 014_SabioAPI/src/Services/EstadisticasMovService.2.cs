@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Npgsql;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Estadisticas.Mov;
-using QuataTia.Responses.Common;
 using SabioDbContext;
 using System.Data;
 
@@ -86,20 +85,5 @@ namespace SabioAPI.Services
 
             return query;
         }
-
-        /// <summary>
-        /// Drops rows whose display name for the chosen grouping is null. Any other grouping is
-        /// returned unchanged.
-        /// </summary>
-        private static IQueryable<V_Estadismov_1Model> AplicarFiltroNombreNoNulo(IQueryable<V_Estadismov_1Model> query, EstadisticasMovDimension dim) => dim switch
-        {
-            EstadisticasMovDimension.VendedorCodigo => query.Where(v => v.Nomven != null),
-            EstadisticasMovDimension.VendepeCodigo => query.Where(v => v.Nomvpe != null),
-            EstadisticasMovDimension.ArticuloCodigo => query.Where(v => v.Desart != null),
-            EstadisticasMovDimension.RubroNro => query.Where(v => v.Nomrub != null),
-            EstadisticasMovDimension.SubrubroNro => query.Where(v => v.Nomsub != null),
-            EstadisticasMovDimension.TipoMovimientoCodigo => query.Where(v => v.Nomtim != null),
-            _ => query,
-        };
     }
 }

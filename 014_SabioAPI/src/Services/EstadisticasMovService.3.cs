@@ -6,11 +6,8 @@ using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using SabioAPI.Interfaces;
-using SabioAPI.Movil;
-using QuataTia.DTOs.Estadisticas.Exportacion;
 using QuataTia.DTOs.Estadisticas.Mov;
 using SabioDbContext;
-using SabioDbContext.Models;
 namespace SabioAPI.Services;
 
 public partial class EstadisticasMovService : ServiceErrorBase, IEstadisticasMovService
@@ -71,18 +68,6 @@ public partial class EstadisticasMovService : ServiceErrorBase, IEstadisticasMov
     }
 
     /// <summary>
-    /// Returns null rather than an empty string when neither date is set. With only a start date
-    /// the result is "Desde: 01/03/2024" with no separator.
-    /// </summary>
-    private static string? ArmarSubtitulo(EstadisticasMovFiltrosDTO f)
-    {
-        var partes = new List<string>();
-        if (f.FilFechaDesde is { } desde) partes.Add($"Desde: {desde:dd/MM/yyyy}");
-        if (f.FilFechaHasta is { } hasta) partes.Add($"Hasta: {hasta:dd/MM/yyyy}");
-        return partes.Count > 0 ? string.Join(" - ", partes) : null;
-    }
-
-    /// <summary>
     /// One helper for both failure kinds. Passing unauthorized picks the authorization error;
     /// otherwise the detail is reported as a parameter error.
     /// </summary>
@@ -117,62 +102,6 @@ public partial class EstadisticasMovService : ServiceErrorBase, IEstadisticasMov
     /// </summary>
     private static decimal ObtenerImporte(MovProjection x)
         => (decimal)((x.Total ?? 0) != 0 ? x.Total ?? 0 : (double)(x.Monto ?? 0));
-
-    /// <summary>
-    /// Flat projection of the view row. Most keys are nullable because the related entity may be
-    /// absent.
-    /// </summary>
-    private sealed class MovProjection
-    {
-        public int? Numcta { get; init; }
-        public string Nomcta { get; init; }
-        public int? Numcat { get; init; }
-        public string Nomcat { get; init; }
-        public int? Numloc { get; init; }
-        public string Nomloc { get; init; }
-        public int Numpro { get; init; }
-        public string Nompro { get; init; }
-        public int? Numzon { get; init; }
-        public string Nomzon { get; init; }
-        public int? Numact { get; init; }
-        public string Nomact { get; init; }
-        public int? Numfor { get; init; }
-        public string Nomfor { get; init; }
-        public int Nummon { get; init; }
-        public string Nommon { get; init; }
-        public int? Numven { get; init; }
-        public string Nomven { get; init; }
-        public int? Numvpe { get; init; }
-        public string Nomvpe { get; init; }
-        public string Desart { get; init; }
-        public short? Numrub { get; init; }
-        public string Nomrub { get; init; }
-        public short? Numsub { get; init; }
-        public string Nomsub { get; init; }
-        public short? Numtim { get; init; }
-        public string Nomtim { get; init; }
-        public short? Numres { get; init; }
-        public string Nomres { get; init; }
-        public string? Signo { get; init; }
-        public string Descom { get; init; }
-        public short Numsuc { get; init; }
-        public string Nomsuc { get; init; }
-        public short? Numdep { get; init; }
-        public string Nomdep { get; init; }
-        public int? Nummar { get; init; }
-        public string Nommar { get; init; }
-        public int? Nummod { get; init; }
-        public string Nommod { get; init; }
-        public int Asient { get; init; }
-        public double? Cantid { get; init; }
-        public double? Neto { get; init; }
-        public double? Total { get; init; }
-        public decimal? Monto { get; init; }
-        public double? Totcos { get; init; }
-        public string Codart { get; init; } = string.Empty;
-        public string Codcom { get; init; } = string.Empty;
-        public DateTime Fecha { get; init; }
-    }
 
     /// <summary>
     /// Grouping key for aggregated rows. It is a class with value equality rather than an anonymous

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
-using QuataTia.DTOs.Comunes;
 using QuataTia.DTOs.Estadisticas.Mov;
 using SabioDbContext;
 

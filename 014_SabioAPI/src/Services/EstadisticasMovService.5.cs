@@ -7,7 +7,6 @@ using SabioAPI.Interfaces;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Estadisticas.Mov;
 using SabioDbContext;
-using SabioDbContext.Factories;
 
 namespace SabioAPI.Services;
 

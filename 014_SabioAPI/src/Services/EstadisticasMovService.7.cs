@@ -7,7 +7,6 @@ using SabioAPI.Helpers;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Estadisticas;
 using QuataTia.DTOs.Estadisticas.Mov;
-using static Comunes.enumSA;
 
 namespace SabioAPI.Services
 {

@@ -12,39 +12,6 @@ public partial class EstadisticasMovService
     #region Agrupación en memoria
 
     /// <summary>
-    /// Builds one row per dimension key. With movement detail, the row total is the sum of the
-    /// nonzero movement amounts instead of the metric aggregate.
-    /// </summary>
-    private static List<EstadisticasMovFilaDTO> AgruparTotalizado(
-        List<MovProjection> movs,
-        EstadisticasMovDimension dimension,
-        EstadisticasMovValorMetrica valorMetrica,
-        bool conMovimientos)
-    {
-        var grupos = AgruparPorClave(movs, dimension, valorMetrica);
-        return grupos.Select(grupo =>
-        {
-            var fila = new EstadisticasMovFilaDTO
-            {
-                Id = grupo.Key,
-                Nombre = grupo.Nombre,
-                CanCom = ContarComprobantesUnicos(grupo.Movs),
-                CanArt = grupo.Movs.Sum(m => ValorGestor(m, valorMetrica))
-            };
-
-            if (conMovimientos)
-            {
-                fila.Movimientos = AgruparMovimientos(grupo.Movs, dimension, valorMetrica);
-                fila.Total = fila.Movimientos.Sum(m => m.Monto);
-                return fila;
-            }
-
-            fila.Total = MontoAgregado(grupo.Movs, valorMetrica);
-            return fila;
-        }).ToList();
-    }
-
-    /// <summary>
     /// Cells are built for every period from the filters, and empty cells are dropped, so rows can
     /// have different numbers of Periodos. The client must match cells to Columnas by Anio and Mes,
     /// not by position.

@@ -1,5 +1,3 @@
-using Comunes.Helpers;
-using Comunes.Specificas;
 using Microsoft.EntityFrameworkCore;
 using QuataTia;
 using SabioDbContext;

@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
-using SabioAPI.Utils;
 using Comunes;
 using QuataTia.DTOs.Exportaciones;
 using System.Data.Common;

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Exportaciones;
-using QuataTia.Interfaces;
 using SabioDbContext;
 using System;
 using System.Collections.Generic;

@@ -1,17 +1,12 @@
-using QuataTia.Models;
 using Microsoft.Extensions.Logging;
 using RalbeTia.Sdk;
-using QuataTia.DTOs.Agentes;
 using SabioAPI.Services.Versiones;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Exportaciones;
 using Comunes.Interfaces;
-using Comunes.Utils;
-using SabioAPI.Controllers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using SabioDbContext;
-using QuataTia.DTOs.AgentesV2;
 
 namespace SabioAPI.Services
 {

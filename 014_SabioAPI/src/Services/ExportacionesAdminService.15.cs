@@ -1,7 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Domain.Contracts.General;
-using SabioAPI.Infrastructure.BdAdmin;
-using SabioAPI.Infrastructure.ControllersConn;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Exportaciones;
 using System;

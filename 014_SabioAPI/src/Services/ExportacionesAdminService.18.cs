@@ -1,9 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using QuataTia.DTOs.Admin;
 using QuataTia.DTOs.Exportaciones;
 using QuataTia.DTOs.Reportes;
-using QuataTia.Interfaces;
 using SabioDbContext;
 using Serilog;
 using System.Data;

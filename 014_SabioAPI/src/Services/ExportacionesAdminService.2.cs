@@ -14,10 +14,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Domain;
-using QuataTia.DTOs.AiAgents;
 using QuataTia.DTOs.Exportaciones;
-using QuataTia.Exceptions;
-using QuataTia.Responses;
 using SabioDbContext;
 using RalbeTia.Sdk;
 

@@ -6,7 +6,6 @@ namespace SabioAPI.Services;
 
 public partial class ExportacionesAdminService : IExportacionesAdminService
 {
-    private readonly ISabioDbContextFactory _dbFactory;
 
     /// <summary>
     /// Creates a schema with its inputs, files and the outputs of each file, and returns the schema

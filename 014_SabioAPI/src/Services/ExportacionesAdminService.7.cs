@@ -1,8 +1,6 @@
 using Comunes;
-using QuataTia.Models;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Exportaciones;
-using QuataTia.Interfaces.Admin;
 using SabioDbContext;
 using System.Collections.Generic;
 using System.Data;

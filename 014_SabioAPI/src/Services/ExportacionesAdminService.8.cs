@@ -1,8 +1,6 @@
 using System.Data;
-using Comunes.Servicios;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Services.Domain;
-using SabioAPI.Services.Plataforma;
 using SabioAPI.Services.Versiones;
 using QuataTia.DTOs.Exportaciones;
 using SabioDbContext;

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Comunes;
 using Microsoft.AspNetCore.Http;
-using SabioAPI.Data;
 using SabioAPI.Extensions;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Versiones;

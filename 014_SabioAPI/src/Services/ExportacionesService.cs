@@ -6,9 +6,7 @@ using System.Text.RegularExpressions;
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using QuataTia.Agents;
 using QuataTia.DTOs.Exportaciones;
-using QuataTia.Interface.Exportaciones;
 using SabioDbContext;
 
 namespace SabioAPI.Services;

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.GestionUsuarios;
 using SabioDbContext;
-using SabioDbContext.Constantes;
 using System.Linq.Expressions;
 
 namespace SabioAPI.Services;

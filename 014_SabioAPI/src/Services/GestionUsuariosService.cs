@@ -390,35 +390,6 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
 		return OkUsuario(numero);
 	}
 
-	public async Task<UsuarioOperacionResultDTO> EliminarUsuarioAsync(string? alias, short numero,
-		CancellationToken ct = default)
-	{
-		await using var db = _dbFactory.CreateDbContext(alias);
-
-		var u = await db.Usuarios.AsNoTracking().FirstOrDefaultAsync(x => x.Numero == numero, ct);
-		if (u is null) return FalloUsuario("No se encontró el usuario.", esNoEncontrado: true);
-
-		// Borrar no es eliminar la fila: baja lógica con fecha centinela.
-		var porActivo = await db.Usuarios
-			.Where(x => x.Numero == numero)
-			.ExecuteUpdateAsync(s => s
-				.SetProperty(x => x.Clave, GestionUsuariosConstantes.ValorCampoClaveCuandoHayContrasenia)
-				.SetProperty(x => x.Url, GestionUsuariosConstantes.ValorCampoClaveCuandoHayContrasenia)
-				.SetProperty(x => x.Activo, GestionUsuariosConstantes.FechaBajaLogica),
-				ct);
-
-		if (porActivo == 0) return FalloUsuario("No se encontró el usuario.", esNoEncontrado: true);
-
-		// La rutina, en borrado y exento="No":
-		// MBUSUARIO.MFACONFIGURED "","False" · MBUSUARIO.SECRET_KEY "" · VALORSDEF VALOR1 "SI".
-		SincronizarExentoMfa(u.Login, GestionUsuariosConstantes.LoginBajaLogica, exento: false);
-
-		await AuditarAsync(db, GestionUsuariosConstantes.OperacionBajaUsuario, $"Se dio de baja al usuario {u.Login}.", numero, u.Login, ct);
-		await InvalidateCachesAsync(alias);
-
-		return OkUsuario(numero);
-	}
-
 	public async Task<UsuarioOperacionResultDTO> CopiarUsuarioAsync(string? alias, short origen,
 		UsuarioCopiarDTO dto, CancellationToken ct = default)
 	{

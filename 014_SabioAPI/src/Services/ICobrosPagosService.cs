@@ -1,4 +1,3 @@
-using QuataTia.DTOs.Cargos;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.CobrosPagos;
 using QuataTia.DTOs.Tesoreria;

@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.SemanticKernel.ChatCompletion;
 using Comunes;
 using SabioAPI.Interfaces;
-using SabioAPI.Mcp.Interfaces;
 using SabioAPI.Services.Domain;
 using QuataTia.DTOs.Catalogo;
 using SabioAPI.SabioIA.Services;

@@ -3,7 +3,7 @@ namespace SabioAPI.Services
     using System.Data;
     using System.Globalization;
     using System.Security.Claims;
-    using Comunes.FuncionesComunes;
+    using static Comunes.FuncionesComunes;
     using Microsoft.AspNetCore.Http;
     using Microsoft.EntityFrameworkCore;
     using SabioAPI.Services.Domain;

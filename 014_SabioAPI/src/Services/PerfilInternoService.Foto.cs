@@ -2,7 +2,6 @@ namespace SabioAPI.Services;
 
 using System.Security.Claims;
 using Microsoft.EntityFrameworkCore;
-using SabioApi.Helpers;
 using SabioAPI.Services.Agenda.Mail;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.GestionUsuarios;

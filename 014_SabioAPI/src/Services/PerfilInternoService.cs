@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using SabioApi.Helpers;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Agenda.Mail;
 using QuataTia.DTOs.Agenda;

@@ -2,7 +2,6 @@ using Comunes;
 using Comunes.Models.Stock;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using QuataTia.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,6 @@
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.interfaces;
 using QuataTia;
 using SabioDbContext;
 using System;

@@ -2,14 +2,10 @@ using Comunes;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Configuration;
-using QuataTia.DTOs.Lotes;
-using QuataTia.DTOs.Seriales;
-using QuataTia.Services;
 using SabioDbContext;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using static QuataTia.DTOs.Seriales.SerialModosDTO;
 
 namespace SabioAPI.Services
 {

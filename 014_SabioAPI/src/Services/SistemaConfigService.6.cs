@@ -1,8 +1,6 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Caching;
 using SabioAPI.Configuration;
-using SabioAPI.Invocacion;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Configuration;
 using SabioDbContext;
@@ -12,24 +10,12 @@ namespace SabioAPI.Services
 {
     public partial class SistemaConfigService : ISistemaConfigService
     {
-        private readonly SabioDbContextFactory _sabioDbContextFactory;
-
-        /// <summary>Códigos de pantalla sin alta, por empresa — para no consultar los casos de uso a cada pedido.</summary>
-        private static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, byte>> _sinPantalla = new(StringComparer.OrdinalIgnoreCase);
-
-        /// <summary>Empresas donde ya se verificaron o sembraron las pantallas de la API (ITKEY + código).</summary>
-        private static readonly ConcurrentDictionary<string, byte> _pantallasAseguradas = new(StringComparer.OrdinalIgnoreCase);
-
-        public SistemaConfigService(SabioDbContextFactory sabioDbContextFactory)
-        {
-            _sabioDbContextFactory = sabioDbContextFactory;
-        }
         // ✅ 🔵 Métodos principales 🔵 //
         /// <summary>
         /// Da de alta los permisos de las pantallas de ABM que faltan entre los códigos pedidos.
         /// Devuelve true si agregó alguno.
         /// </summary>
-        public async Task<bool> AutorizarPantallasDeAbmAsync(PermisosDelUsuario propios, string? alias, IEnumerable<string> codigos)
+        private async Task<bool> AutorizarPantallasDeAbmAsync(PermisosDelUsuario propios, string? alias, IEnumerable<string> codigos)
         {
             // Without a company alias there is nothing to look up or cache, so the call reports
             // that nothing was added.

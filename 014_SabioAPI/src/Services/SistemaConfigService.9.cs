@@ -2,15 +2,9 @@ using Comunes.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Configuration;
-using SabioAPI.Data;
-using SabioAPI.Models.Configuracion;
-using Sabio_API.Converters;
-using QuataTia.Services;
-using SabioCore.Service;
 using SabioDbContext;
 using System.Security.Claims;
 using System.Text.Json;
-using QuataTia.Interfaces;
 
 namespace SabioAPI.Services;
 

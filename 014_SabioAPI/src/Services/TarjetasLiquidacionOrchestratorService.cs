@@ -1,4 +1,3 @@
-using Comunes.Middleware;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Domain;

@@ -1,7 +1,6 @@
 using QuataTia.DTOs.CobrosPagos;
 using QuataTia.DTOs.ComprobantesCon;
 using SabioDbContext;
-using Comunes.Models.Contabilidad;
 
 namespace SabioAPI.Services.Domain;
 

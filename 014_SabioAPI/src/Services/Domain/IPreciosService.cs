@@ -1,5 +1,4 @@
 using Npgsql;
-using QuataTia.DTOs.Precios;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Domain

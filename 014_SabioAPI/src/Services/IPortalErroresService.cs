@@ -1,0 +1,12 @@
+using Comunes;
+using QuataTia.DTOs.DTOModels;
+
+namespace SabioAPI.Services;
+
+/// <summary>
+/// Contrato de <see cref="PortalErroresService"/>.
+/// </summary>
+public interface IPortalErroresService
+{
+    void Registrar(PortalErrorClienteDTO error);
+}
