@@ -49,7 +49,7 @@ namespace SabioAPI.Interfaces
         /// <summary>
         /// Bytes de una imagen sin autenticación, con las mismas reglas de visibilidad pública.
         /// </summary>
-        Task<(byte[] contenido, long tamanio)> LoadObtenerImagenConTamanioAsync(string alias, int nroImagen);
+        Task<(byte[] ImageBytes, long Size)> LoadObtenerImagenConTamanioAsync(string alias, int nroImagen);
 
         /// <summary>
         /// Catálogo paginado del ABM de artículos con filtros compuestos, contadores por sección
@@ -114,7 +114,7 @@ namespace SabioAPI.Interfaces
         /// filtra arts inhabilitados del interlav) y aplica un post-filtro opcional por atributo de
         /// maestra v5 (<c>ATR_art_getAtribArray</c>) cuando <paramref name="marcaNumero"/> no es nulo.
         /// </summary>
-        Task<(List<ArticuloPublicoDTO> Items, int Total)> ObtenerCatalogoPublicoAsync(
+        Task<(List<ArticuloPublicoDTO> Articulos, int TotalRegistros)> ObtenerCatalogoPublicoAsync(
             string alias,
             List<string> codarts,
             int page,

@@ -25,7 +25,7 @@ public interface IImagenesService
         string alias,
         string codart,
         short tipo,
-        IReadOnlyList<(byte[] data, string fileName)> archivos);
+        IReadOnlyList<(byte[] Bytes, string Nombre)> archivos);
 
     /// <summary>
     /// Elimina una imagen de un artículo.

@@ -12,7 +12,7 @@ public interface IMaestrosAdminService
     /// <summary>
     /// Grabar una cuenta del maestro. Devuelve el JSON resultante y el código grabado.
     /// </summary>
-    Task<(string json, int id)> GrabarCuentaAsync(string alias, CuentaGrabarRequestDTO dto, CancellationToken ct = default);
+    Task<(string? errorMensaje, int numIntGenerado)> GrabarCuentaAsync(string alias, CuentaGrabarRequestDTO dto, CancellationToken ct = default);
 
     /// <summary>
     /// Carga masiva de cuentas. <paramref name="estado"/> recibe el avance;
@@ -31,7 +31,7 @@ public interface IMaestrosAdminService
     /// <summary>
     /// Grabar un vendedor. Devuelve el JSON resultante y el vendedor grabado.
     /// </summary>
-    Task<(string json, short vendedor)> GrabarVendedorAsync(string alias, VendedorGrabarRequestDTO dto, CancellationToken ct = default);
+    Task<(string? errorMensaje, short numeroGenerado)> GrabarVendedorAsync(string alias, VendedorGrabarRequestDTO dto, CancellationToken ct = default);
 
     /// <summary>
     /// Dar / retomar / quitar el acceso al portal de un vendedor.

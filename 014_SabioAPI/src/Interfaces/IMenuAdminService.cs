@@ -14,12 +14,12 @@ public interface IMenuAdminService
     /// <summary>
     /// Devuelve el árbol del menú del sistema.
     /// </summary>
-    Task<(MenuAdminDTO? Datos, string? Error)> ObtenerAsync(CancellationToken cancellationToken = default);
+    Task<(MenuAdminDTO? model, string? error)> ObtenerAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Accesos a casos de uso. Solo lectura.
     /// </summary>
-    Task<(CasoUsoAccesosDTO? Datos, string? Error)> ObtenerAccesosAsync(System.Collections.Generic.IReadOnlyList<string> codigos, CancellationToken cancellationToken = default);
+    Task<(CasoUsoAccesosDTO? model, string? error)> ObtenerAccesosAsync(System.Collections.Generic.IReadOnlyList<string> codigos, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Cambia un acceso a un caso de uso.

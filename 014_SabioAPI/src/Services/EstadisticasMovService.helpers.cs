@@ -11,68 +11,6 @@ public partial class EstadisticasMovService
 {
     #region Agrupación en memoria
 
-    /// <summary>
-    /// Cells are built for every period from the filters, and empty cells are dropped, so rows can
-    /// have different numbers of Periodos. The client must match cells to Columnas by Anio and Mes,
-    /// not by position.
-    /// </summary>
-    private static EstadisticasMovConsultaResponseDTO ConstruirRespuestaMensualizado(
-        EstadisticasMovConsultaRequestDTO request,
-        List<MovProjection> movs,
-        string subtitulo)
-    {
-        var grupos = AgruparPorClave(movs, request.Dimension, request.ValorMetrica);
-
-        var rows = grupos.Select(grupo =>
-        {
-            var celdas = EstadisticasMovPeriodo.CeldasPorPeriodo(request.Filtros)
-                .Select(celda =>
-                {
-                    var subset = grupo.Movs.Where(m => celda.IncluyeFecha(m.Fecha)).ToList();
-                    return new EstadisticasMovPeriodoCeldaDTO
-                    {
-                        Anio = celda.Anio,
-                        Mes = celda.Mes,
-                        CanCom = ContarComprobantesUnicos(subset),
-                        CanArt = subset.Sum(m => ValorGestor(m, request.ValorMetrica)),
-                        Total = MontoAgregado(subset, request.ValorMetrica)
-                    };
-                })
-                .Where(c => c.CanCom > 0 || c.CanArt != 0 || c.Total != 0)
-                .ToList();
-
-            return new EstadisticasMovRowPeriodoDTO
-            {
-                Id = grupo.Key,
-                Nombre = grupo.Nombre,
-                Periodos = celdas
-            };
-        }).ToList();
-
-        return new EstadisticasMovConsultaResponseDTO
-        {
-            Success = true,
-            RowsPeriodo = rows,
-            Columnas = EstadisticasMovPeriodo.EtiquetasColumnas(request.Filtros),
-            Subtitulo = subtitulo
-        };
-    }
-
-    private static List<EstadisticasMovFilaDTO> OrdenarYLimitar(
-        List<EstadisticasMovFilaDTO> filas,
-        EstadisticasMovModoFilas modo,
-        int cantidad)
-    {
-        // Without a best or worst mode, every row is returned, sorted by total from highest to
-        // lowest.
-        return modo switch
-        {
-            EstadisticasMovModoFilas.Mejores => [.. filas.OrderByDescending(f => f.Total).Take(cantidad)],
-            EstadisticasMovModoFilas.Peores => [.. filas.OrderBy(f => f.Total).Take(cantidad)],
-            _ => [.. filas.OrderByDescending(f => f.Total)]
-        };
-    }
-
     private static List<(string? Key, string Nombre, List<MovProjection> Movs)> AgruparPorClave(
         List<MovProjection> movs,
         EstadisticasMovDimension dimension,

@@ -8,7 +8,7 @@ namespace SabioAPI.Services;
 
 public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionUsuariosService
 {
-    public async Task<IReadOnlyList<GrupoDTO>> SearchGruposAsync(short numUsu, string? alias, CancellationToken ct)
+    public async Task<IReadOnlyList<GrupoDTO>> ConsultarGruposUsuarioAsync(string? alias, short numUsu, CancellationToken ct)
     {
         // Each call opens its own context for the given alias and disposes it on return.
         await using var _db = _dbFactory.CreateDbContext(alias);
@@ -27,7 +27,7 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
         return await query.ToListAsync(ct);
     }
 
-    public async Task<LogsPaginadoDTO> ConsultasLog(LogFiltroDTO filtros, string? alias, CancellationToken ct)
+    public async Task<LogsPaginadoDTO> ConsultarLogsPaginadoAsync(string? alias, LogFiltroDTO filtros, CancellationToken ct)
     {
         await using var _db = _dbFactory.CreateDbContext(alias);
 

@@ -11,7 +11,7 @@ namespace SabioAPI.Services
         /// Graba la matriz de permisos del usuario: solo se guarda en PERUSUARIOS la fila de un código
         /// cuyo valor pedido difiere del que resultaría sin ella; si coincide, la fila sobra y se borra.
         /// </summary>
-        public async Task GrabarPermisosMatrizAsync(GrabarPermisosMatrizDTO request, string? alias, CancellationToken ct)
+        public async Task GrabarPermisosUsuarioAsync(string? alias, GrabarPermisosMatrizDTO request, CancellationToken ct)
         {
             await using var db = _dbFactory.CreateDbContext(alias);
 

@@ -34,7 +34,7 @@ public interface IExportacionesAdminService
     Task<List<int>> BuscarEnSqlAsync(string texto);
 
     /// <summary>Graba el ESTUDIO (definiciones, entradas y salidas) de un informe. Lo usa el editor de informes.</summary>
-    Task<(int? Numero, string? Endpoint)> GrabarEstudioAsync(ExportacionDetalleDTO dto);
+    Task<(int? Numero, string? Error)> GrabarEstudioAsync(ExportacionDetalleDTO dto);
 
     /// <summary>Historial del estudio de un informe: las versiones guardadas por cada grabar, más reciente primero. ADMIN.</summary>
     Task<List<VersionInformeDTO>> HistorialAsync(int numero);
@@ -57,7 +57,7 @@ public interface IExportacionesAdminService
     Task<List<RamaMenuDTO>> RamasAsync();
 
     /// <summary>Cuelga un informe del menú. Devuelve la ruta final y el target.</summary>
-    Task<(string RutaFinal, string Target)> ColgarDelMenuAsync(int numero, ColgarInformeRequestDTO req);
+    Task<(string? Codigo, string? Error)> ColgarDelMenuAsync(int numero, ColgarInformeRequestDTO req);
 
     /// <summary>
     /// Unlike most members, this takes the alias explicitly and returns the raw Excel bytes.
