@@ -1,12 +1,9 @@
 using System.Globalization;
 using System.Security.Claims;
 using BE_Ws_Afip;
-using Comunes.DTOs;
 using Comunes.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.DataModels;
-using SabioAPI.Services.Afip.Models;
 using QuataTia.DTOs.Cuentas.ABM;
 using QuataTia.DTOs.DTOModels;
 using WSPCI;

@@ -4,7 +4,6 @@ using System.Xml.Linq;
 using BE_Ws_Afip;
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using QuataTia.Services;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Afip

@@ -4,7 +4,6 @@ using System.Text;
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Playground;
 using QuataTia.DTOs.Afip;
 using SabioDbContext;
 using Serilog;

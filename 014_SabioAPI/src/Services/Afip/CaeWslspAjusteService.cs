@@ -3,7 +3,6 @@ using Comunes;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 using SabioDbContext;
-using SabioDbContext.Factory;
 using static Comunes.DataUtils.DataUtils;
 
 namespace SabioAPI.Services.Afip;

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Playground;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Afip;
 using SabioDbContext;

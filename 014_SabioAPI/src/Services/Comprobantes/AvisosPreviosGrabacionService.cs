@@ -1,3 +1,4 @@
+using SabioAPI.Services.Domain;
 using System.Globalization;
 using System.Linq;
 
@@ -14,7 +15,6 @@ using Microsoft.EntityFrameworkCore;
 using IConfigService = SabioAPI.Services.Configuration.ISistemaConfigService;
 using IDomainCuentasService = SabioAPI.Services.Domain.ICuentasCorrientesService;
 using IDomainTesoreriaService = SabioAPI.Services.Domain.ITesoreriaService;
-using SabioAPI.Services.Domain;
 using SabioAPI.Services.Configuration;
 
 namespace SabioAPI.Services.Comprobantes

@@ -1,14 +1,12 @@
+using SabioAPI.Services.Domain;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Comunes.Extensions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Services.Afip;
-using SabioAPI.Services.Domain;
-using SabioAPI.Services.DTOs;
 using SabioAPI.Services.Mail;
 using QuataTia.DTOs.ComprobantesCon;
 using SabioDbContext;

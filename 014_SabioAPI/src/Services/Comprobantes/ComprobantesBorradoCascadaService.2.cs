@@ -1,7 +1,6 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
-using static SabioAPI.Utilidades.UtilidadesRiesgo;
 
 namespace SabioAPI.Services.Comprobantes
 {

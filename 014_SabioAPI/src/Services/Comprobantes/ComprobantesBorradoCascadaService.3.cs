@@ -1,13 +1,6 @@
-using Comunes.TiposyConstantes;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using SabioAPI.Interfaces;
-using QuataTia.CajaBanco;
-using QuataTia.CompraVentas;
-using QuataTia.CompraVentas.CompraVentas;
-using QuataTia.Contabilidad;
-using QuataTia.Gestion;
-using QuataTia.M_2026.TesoreriaContable.Movcontables;
 using System.Linq;
 
 namespace SabioAPI.Services.Comprobantes
@@ -23,7 +16,7 @@ namespace SabioAPI.Services.Comprobantes
         /// Anula o desanula el asiento contable de un comprobante.
         /// Devuelve un mensaje de error o null si la operación se realizó.
         /// </summary>
-        private static async Task<string?> AnularContableAsync(SabioDbContext db, int asient, bool anular)
+        private static async Task<string?> AnularContableAsync(SabioDbContext.SabioDbContext db, int asient, bool anular)
         {
             // 1. Obtener cabecera
             var mov = await db.Movcontables

@@ -414,33 +414,6 @@ END $$;");
             return null;
         }
 
-        private static async Task<string> EliminarCancelatorioAsync(SabioDbContext.SabioDbContext db, int numcan)
-        {
-            // Partial rows are marked with Contrachque 999999; FirstOrDefault yields 0 when none
-            // exists, which skips the block.
-            var parcial = await db.Mov_Chequepro.Where(m => m.Particheq == numcan && m.Contrachque == 999999)
-                .Select(m => m.Nroint).FirstOrDefaultAsync();
-
-            if (parcial > 0)
-            {
-                var cp = await db.Chequespro.Where(c => c.Parii == parcial).ToListAsync();
-                foreach (var f in cp)
-                {
-                    // A partial cheque is removed only when no other non-partial movement still
-                    // applies it.
-                    var asi = await db.Mov_Chequepro.FirstOrDefaultAsync(m =>
-                        m.Asiaplica == f.Asiaplica && m.Nroint != parcial && m.Contrachque != 999999);
-                    if (asi == null)
-                        db.Chequespro.Remove(f);
-                }
-            }
-
-            await db.Impronetos.Where(i => i.Canint == numcan).ExecuteDeleteAsync();
-            await db.Mov_Chequepro.Where(m => m.Particheq == numcan).ExecuteDeleteAsync();
-            await db.Retencmovi.Where(r => r.Asiento == numcan).ExecuteDeleteAsync();
-            return null;
-        }
-
         /// <summary>
         /// This deletes the header before its details and currency lines, the reverse of the order
         /// used in EliminarContableAsync.

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Http;
-using SabioAPI.Services.Authorization;
 using SabioDbContext;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
-using SabioAPI.Models.Dtos;
-using SabioAPI.Models.Response;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Comprobantes

@@ -8,12 +8,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
 using SabioAPI.Interfaces;
-using QuataTia.DataBase.BaseQueries;
 using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
-using QuataTia.DTOs.Comprobantes.pedido;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.ComprobantesNoCon;
-using QuataTia.DTOs.Documentos;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Comprobantes

@@ -1,14 +1,11 @@
 #nullable enable
-using Comunes.Helper;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
-using QuataTia.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Sistema;
 
 namespace SabioAPI.Services.Comprobantes;
 

@@ -2,11 +2,8 @@ using System.Text.RegularExpressions;
 using Comunes;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
-using QuataTia.Common.DataAccess;
 using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 using QuataTia.DTOs.Comprobantes.Trazabilidad;
-using QuataTia.Interfaces;
-using SabioDbContext.DbContexts;
 
 namespace SabioAPI.Services.Comprobantes;
 

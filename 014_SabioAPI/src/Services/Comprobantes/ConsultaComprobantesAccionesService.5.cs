@@ -1,8 +1,8 @@
+using SabioAPI.Services.Domain;
 using System.Data;
 using System.Globalization;
 using Comunes;
 using SabioAPI.Interfaces;
-using SabioAPI.Services.Domain;
 using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 using QuataTia.DTOs.ComprobantesNoCon;
 using QuataTia.DTOs.DTOModels;

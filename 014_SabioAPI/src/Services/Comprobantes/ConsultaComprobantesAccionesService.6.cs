@@ -1,13 +1,9 @@
+using SabioAPI.Services.Domain;
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Compras;
-using SabioAPI.Services.Domain;
-using SabioAPI.Services.Canal;
 using SabioAPI.Services.Liquidaciones;
-using SabioAPI.Services.Reportes;
 using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.Models;
 using SabioDbContext;
 using System.Net.Http;
 using System.Text.Json;

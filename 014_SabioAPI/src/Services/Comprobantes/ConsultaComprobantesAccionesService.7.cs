@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using SabioAPI.Interfaces;
-using SabioAPI.Util;
 using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;

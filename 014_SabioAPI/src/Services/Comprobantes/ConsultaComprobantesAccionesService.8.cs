@@ -1,15 +1,8 @@
-using Comunes.Extensiones;
-using Comunes.Funciones;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
-using QuataTia.DTOs.__Externos;
 using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
-using QuataTia.DTOs.Comprobantes.Tuplas;
 using QuataTia.DTOs.ComprobantesNoCon;
-using QuataTia.DTOs.Forms;
 using SabioDbContext;
-using SabioDbContext.Entities.AfipWSFE.Logs;
-using SabioDbContext.Entities.Comprobantes;
 using System;
 using System.Collections.Generic;
 using System.Linq;

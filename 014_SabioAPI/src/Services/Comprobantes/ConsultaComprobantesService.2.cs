@@ -1,9 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
-using QuataTia.APIResponse;
-using QuataTia.DTOs.AuditLog;
 using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
-using QuataTia.DTOs.Paginacion;
 using SabioDbContext;
 using System.Data;
 using System.Text.Json;

@@ -1,4 +1,3 @@
-using Comunes.LINQ;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;

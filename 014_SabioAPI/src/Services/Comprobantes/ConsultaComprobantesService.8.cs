@@ -18,7 +18,7 @@ public partial class ConsultaComprobantesService : IConsultaComprobantesService
     /// Asient, non-accounting items from internal movement rows keyed by Numint. Items with no
     /// matching row keep their values.
     /// </summary>
-    public async Task EnriquecerConDbAsync(SabioContext db, List<ConsultaComprobantesItemDTO> items)
+    public async Task EnriquecerConDbAsync(SabioDbContext.SabioDbContext db, List<ConsultaComprobantesItemDTO> items)
     {
         if (items.Count == 0)
             return;

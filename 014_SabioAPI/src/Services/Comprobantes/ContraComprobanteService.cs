@@ -1,7 +1,7 @@
+using SabioAPI.Services.Domain;
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Domain;
 using QuataTia.DTOs.Comprobantes;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.ComprobantesNoCon;

@@ -1,5 +1,5 @@
-using SabioAPI.Interfaces;
 using SabioAPI.Services.Domain;
+using SabioAPI.Interfaces;
 using QuataTia.DTOs.Comprobantes;
 using QuataTia.DTOs.ComprobantesCon;
 using Comunes;

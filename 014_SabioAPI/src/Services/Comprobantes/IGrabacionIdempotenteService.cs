@@ -18,5 +18,5 @@ public interface IGrabacionIdempotenteService
     /// </summary>
     Task<T> EjecutarAsync<T>(string clave, Func<Task<T>> grabar, Func<T, bool> esExito, Func<T> enCurso) where T : class;
 
-    (EstadoGrabacionIdempotente Estado, object? RespuestaPrevia) Consultar(string clave);
+    (EstadoGrabacionIdempotente Estado, object? Resultado) Consultar(string clave);
 }

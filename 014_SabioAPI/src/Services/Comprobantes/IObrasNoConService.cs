@@ -1,6 +1,5 @@
 using QuataTia.DTOs.Comprobantes;
 using QuataTia.DTOs.ComprobantesNoCon;
-using QuataTia.DTOs.ComprobantesPV;
 using QuataTia.DTOs.Configuration;
 
 using SabioDbContext;

@@ -1,6 +1,6 @@
+using SabioAPI.Services.Domain;
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Domain;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Comprobantes;

@@ -11,7 +11,6 @@ using SabioAPI.Services.Mail;
 
 using QuataTia.DTOs.Comprobantes;
 using QuataTia.DTOs.ComprobantesNoCon;
-using QuataTia.DTOs.ComprobantesPV;
 using QuataTia.DTOs.Configuration;
 
 using SabioDbContext;

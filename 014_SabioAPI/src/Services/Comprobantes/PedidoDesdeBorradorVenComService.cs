@@ -1,8 +1,8 @@
+using SabioAPI.Services.Domain;
 using Comunes.Models.Menu;
 using Microsoft.AspNetCore.Http;
 using ModelContextProtocol.Server;
 using SabioAPI.Interfaces;
-using SabioAPI.Services.Domain;
 using QuataTia.DTOs.CobrosPagos;
 using QuataTia.DTOs.Comprobantes;
 using QuataTia.DTOs.ComprobantesCon;

@@ -1,10 +1,9 @@
+using SabioAPI.Services.Domain;
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Claims;
 using SabioAPI.Interfaces;
-using SabioAPI.Services.Domain;
-using QuataTia.Common.Errors;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.Pedidos;
 

@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Comprobantes.Trazabilidad;
-using QuataTia.Filters.Comprobantes.Trazabilidad;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Comprobantes;

@@ -5,7 +5,6 @@ using SabioAPI.Configuration;
 using SabioAPI.Extensions;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Consola.Executors;
-using SabioAPI.Services.Playground;
 using SabioAPI.Services;
 using QuataTia.DTOs.Consola;
 using QuataTia.DTOs.DTOModels;

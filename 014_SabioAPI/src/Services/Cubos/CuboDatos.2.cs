@@ -6,8 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using QuataTia.Tableros;
-using SabioDbContext.Auth.Data;
 
 namespace SabioAPI.Services.Cubos {
     public sealed class CuboProgreso {

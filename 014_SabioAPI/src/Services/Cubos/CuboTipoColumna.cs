@@ -1,4 +1,3 @@
-using SabioAPI.Services.Api;
 using SabioAPI.Services.Comprobantes;
 using QuataTia.DTOs.Cubos;
 using System.Text.Json;

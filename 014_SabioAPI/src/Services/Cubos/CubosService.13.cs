@@ -1,6 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Controllers;
-using SabioAPI.Crypto;
 using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.DTOModels;
 using System.Data;

@@ -1,13 +1,9 @@
 using System.Diagnostics;
 using Comunes;
-using Comunes.Exceptions;
-using Comunes.Utils;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SabioAPI.Interfaces;
-using SabioAPI.Services.Agenda.Automatizaciones;
-using SabioAPI.Services.WhatsApp;
 using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;

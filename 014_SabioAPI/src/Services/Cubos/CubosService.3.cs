@@ -15,8 +15,6 @@ using CsvHelper.Configuration;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
-using SabioAPI.Options;
-using QuataTia.DTOs.BOController;
 using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Configuration;
-using QuataTia.Contracts.Cubos;
 using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.DTOModels;
 using System.Collections.Concurrent;

@@ -6,12 +6,10 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Comunes;
-using Comunes.DTOs;
 using Npgsql;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.Models.Cubos;
 
 namespace SabioAPI.Services.Cubos;
 

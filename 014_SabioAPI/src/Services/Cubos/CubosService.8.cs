@@ -1,19 +1,11 @@
 using Comunes;
-using Comunes.Extensiones;
-using Comunes.Helpers;
 using Microsoft.Extensions.Options;
 using SabioDbContext;
 using QuataTia.DTOs;
-using QuataTia.DTOs.Accesos;
 using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.DTOs.Dev;
-using QuataTia.Managers.Cubos;
-using QuataTia.Managers.Dev;
-using QuataTia.Services;
 using Serilog;
 using System.Text.Json;
-using SabioAPI.Metricas;
 
 namespace SabioAPI.Services.Cubos;
 

@@ -1,4 +1,3 @@
-using Comunes.Logging;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Extensions;
 using QuataTia.DTOs.Cubos;

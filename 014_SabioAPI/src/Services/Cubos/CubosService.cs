@@ -7,12 +7,8 @@ using Microsoft.Extensions.DependencyInjection;
 using SabioAPI.Extensions;
 using SabioAPI.Interfaces;
 using SabioDbContext;
-using SabioAPI.Services.Agenda.Automatizaciones;
-using QuataTia.DTOs.AgendaAutomatizaciones;
-using SabioAPI.Services.WhatsApp;
 using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.DTOs.Observabilidad;
 
 namespace SabioAPI.Services.Cubos;
 

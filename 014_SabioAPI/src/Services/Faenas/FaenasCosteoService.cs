@@ -7,7 +7,6 @@ using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Faenas;
 using QuataTia.DTOs.Faenas.Comunes;
 using QuataTia.DTOs.Faenas.Costeo;
-using QuataTia.Interfaces.Faenas;
 using SabioDbContext;
 using System.Text.Json;
 

@@ -1,6 +1,5 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.SabioDbContextFactory;
 using QuataTia.DTOs.Faenas.Pedidos;
 using SabioDbContext;
 

@@ -2,7 +2,6 @@ using Comunes;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.Calculators.Faenas;
 using QuataTia.DTOs.Faenas.Pedidos;
-using QuataTia.IServices.Faenas;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Faenas;

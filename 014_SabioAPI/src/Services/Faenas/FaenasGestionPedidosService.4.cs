@@ -1,8 +1,5 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using Sabio.Servicios;
-using Sabio.Servicios.Faenas;
-using SabioAPI.Models.AppSettings;
 using QuataTia.Calculators.Faenas;
 using QuataTia.DTOs.Faenas.Pedidos;
 using SabioDbContext;

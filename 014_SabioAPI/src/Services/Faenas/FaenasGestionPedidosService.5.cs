@@ -1,6 +1,5 @@
 using QuataTia.Calculators.Faenas;
 using QuataTia.DTOs.Faenas.Pedidos;
-using QuataTia.Interfaces.Faenas;
 using SabioDbContext;
 using Microsoft.EntityFrameworkCore;
 using System;

@@ -3,13 +3,8 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.Calculators.Faenas;
-using QuataTia.Calculators.Faenas.MediasReales;
 using QuataTia.DTOs.Faenas.Pedidos;
-using QuataTia.DTOs.Faenas.Pedidos.Analiticas;
-using QuataTia.Enums.Faenas;
-using QuataTia.Models.Faenas;
 using SabioDbContext;
-using SabioDbContext.Enums.Faenas;
 
 namespace SabioAPI.Services.Faenas;
 

@@ -1,11 +1,8 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Data;
-using SabioAPI.Integrations.Faenas;
 using QuataTia.Calculators.Faenas;
 using QuataTia.DTOs.Faenas.Pedidos;
 using SabioDbContext;
-using SabioDbContext.Models;
 using DbQuery = Microsoft.EntityFrameworkCore.Query;
 
 namespace SabioAPI.Services.Faenas

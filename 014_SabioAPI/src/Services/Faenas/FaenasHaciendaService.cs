@@ -1,5 +1,4 @@
 using SabioAPI.Interfaces;
-using SabioAPI.Services.Core;
 using QuataTia.DTOs.Faenas;
 using QuataTia.DTOs.Faenas.Comunes;
 using QuataTia.DTOs.Faenas.Planificacion;

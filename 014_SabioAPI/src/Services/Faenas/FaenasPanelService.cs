@@ -4,8 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using QuataTia.Calculators.Faenas;
 using QuataTia.DTOs.Faenas;
 using QuataTia.DTOs.Faenas.Costeo;
-using SabioDbContext.Data;
-using SabioDbContext.Data.Faenas;
 
 namespace SabioAPI.Services.Faenas;
 

@@ -1,6 +1,5 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Base;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Faenas;
 using QuataTia.DTOs.Faenas.Comunes;

@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Comunes;
 using Microsoft.AspNetCore.Http;
-using SabioAPI.MinimalControllers.CRM;
 using SabioAPI.Services.Configuration;
 using QuataTia.DTOs.DTOModels;
 

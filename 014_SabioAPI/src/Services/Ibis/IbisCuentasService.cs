@@ -9,8 +9,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using SabioAPI.Interfaces;
 using SabioAPI.Interfaces.CRM;
-using SabioAPI.RalbeTia.Tools;
-using SabioAPI.Services.CRM;
 using QuataTia.DTOs;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.Ibis;

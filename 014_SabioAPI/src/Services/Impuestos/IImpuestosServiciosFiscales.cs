@@ -19,7 +19,7 @@ public interface IImpuestosServiciosFiscales
     /// <summary>
     /// ConsultaApocrifos: true apócrifo, false no apócrifo, null sin respuesta.
     /// </summary>
-    Task<(bool? apocrifo, string mensaje)> ConsultarApocrifoAsync(SabioDbContext.SabioDbContext db, string alias, string cuit, CancellationToken ct = default);
+    Task<(bool? Apocrifo, string Detalle)> ConsultarApocrifoAsync(SabioDbContext.SabioDbContext db, string alias, string cuit, CancellationToken ct = default);
 
     /// <summary>Las notificaciones SER/SIRE, por página.</summary>
     Task<ImpuestosComunicacionesDTO> ComunicacionesAsync(SabioDbContext.SabioDbContext db, string alias, DateTime desde, DateTime hasta, int pagina, CancellationToken ct = default);
@@ -31,5 +31,5 @@ public interface IImpuestosServiciosFiscales
     Task<ImpuestosCertificadoDTO> AnularF2005Async(SabioDbContext.SabioDbContext db, string alias, string certificado, string codigo, CancellationToken ct = default);
 
     /// <summary>Las alícuotas de ARBA de un CUIT a una fecha.</summary>
-    Task<(List<ImpuestosAlicuotaDTO> alicuotas, string mensaje)> ArbaAlicuotasAsync(string cit, string cuitAgente, string cuitConsultado, DateTime fecha, bool testing, CancellationToken ct = default);
+    Task<(List<ImpuestosAlicuotaDTO> Alicuotas, string Aviso)> ArbaAlicuotasAsync(string cit, string cuitAgente, string cuitConsultado, DateTime fecha, bool testing, CancellationToken ct = default);
 }

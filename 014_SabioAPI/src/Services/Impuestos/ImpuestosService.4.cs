@@ -1,8 +1,6 @@
-using Comunes.LogicaNegocio;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Exportaciones;
 using QuataTia.DTOs.Impuestos;
-using QuataTia.Enumeradores;
 using SabioDbContext;
 using System.Text;
 

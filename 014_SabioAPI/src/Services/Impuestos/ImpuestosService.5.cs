@@ -2,8 +2,6 @@ using System.Text.Json;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Exportaciones;
 using QuataTia.DTOs.Impuestos;
-using QuataTia.ServiceInterface.Exportaciones;
-using QuataTia.ServiceInterface.Impuestos;
 
 namespace SabioAPI.Services.Impuestos;
 

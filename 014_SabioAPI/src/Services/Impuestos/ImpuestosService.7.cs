@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using System.Text.RegularExpressions;
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Infrastructure;
 using QuataTia.DTOs.Contabilidad;
 using QuataTia.DTOs.Exportaciones;
 using QuataTia.DTOs.Impuestos;

@@ -2,7 +2,6 @@ using Comunes;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using QuataTia.DTOs.Impuestos;
-using QuataTia.Interfaces.Impuestos;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Impuestos

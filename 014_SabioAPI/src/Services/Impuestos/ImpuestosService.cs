@@ -1,13 +1,11 @@
+using SabioAPI.Services.Domain;
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Extensions;
 using SabioAPI.Services.Afip;
-using SabioAPI.Services.Agenda;
-using SabioAPI.Services.Domain;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Impuestos;
-using QuataTia.DTOs.Sys;
 using SabioDbContext;
 using System.Globalization;
 using System.Text.Json;

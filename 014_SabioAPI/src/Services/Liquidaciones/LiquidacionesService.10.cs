@@ -1,10 +1,10 @@
+using SabioAPI.Services.Domain;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Domain;
 using QuataTia.DTOs.Liquidaciones;
 using QuataTia.DTOs.Reportes;
 

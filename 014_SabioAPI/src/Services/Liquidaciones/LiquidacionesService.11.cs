@@ -2,13 +2,8 @@ using System.Collections.Concurrent;
 using Comunes;
 using Comunes.Interfaces;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Agents;
-using QuataTia.DTOs.Clientes;
-using QuataTia.DTOs.Common;
-using QuataTia.DTOs.CuentasCorrientes;
 using QuataTia.DTOs.Liquidaciones;
 using QuataTia.DTOs.Reportes;
-using QuataTia.DTOs.Varios;
 using SabioDbContext;
 using System.Data;
 

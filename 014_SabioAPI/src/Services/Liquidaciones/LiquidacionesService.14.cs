@@ -1,8 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using SabioDbContext;
-using QuataTia.Enums.LiquiLCR;
-using QuataTia.Errors;
-using QuataTia.DTOs.LiquiLCR;
 using QuataTia.DTOs.Liquidaciones;
 using System.Linq;
 using System.Linq.Expressions;

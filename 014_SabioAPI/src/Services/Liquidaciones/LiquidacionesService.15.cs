@@ -1,17 +1,9 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using SabioAPI.Services;
-using SabioAPI.Services.Compras;
 using QuataTia;
 using QuataTia.DTOs;
-using QuataTia.DTOs.Comun;
-using QuataTia.DTOs.Compras;
 using QuataTia.DTOs.Liquidaciones;
-using QuataTia.DTOs.Ventas;
-using QuataTia.Interfaces.Comun;
-using QuataTia.Interfaces.Comun.Autorizacion;
-using QuataTia.Interfaces.Utiles.Archivos;
-using QuataTia.Interfaces.Utiles.Seguridad;
 using SabioDbContext;
 using System;
 using System.Collections.Generic;

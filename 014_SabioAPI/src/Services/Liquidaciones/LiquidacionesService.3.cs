@@ -1,10 +1,7 @@
-using Comunes;
-using SabioAPI.Contracts.Liquidaciones;
 using SabioAPI.Services.Domain;
-using SabioAPI.Services.Emitidos;
+using Comunes;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.Configuration;
-using QuataTia.DTOs.DatabaseModels;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Liquidaciones;
 using QuataTia.DTOs.Reportes;

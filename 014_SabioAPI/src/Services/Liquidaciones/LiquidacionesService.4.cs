@@ -1,20 +1,15 @@
+using SabioAPI.Services.Domain;
 using Comunes;
 
 using Microsoft.EntityFrameworkCore;
 
-using SabioAPI.Services.Domain;
-using SabioAPI.Services.Usuarios;
 
-using QuataTia.DTOs.Arca;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.Configuration;
-using QuataTia.DTOs.Consig2;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Liquidaciones;
 
 using SabioDbContext;
-using SabioDbContext.Consig2;
-using SabioDbContext.Empresas;
 
 namespace SabioAPI.Services.Liquidaciones;
 

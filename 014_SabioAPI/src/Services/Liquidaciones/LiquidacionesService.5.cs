@@ -1,11 +1,8 @@
-using QuataTia.Constantes;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Liquidaciones;
 using SabioDbContext;
-using SabioDbContext.ModelsNet;
-using QuataTia.Exceptions;
 using Microsoft.EntityFrameworkCore;
 
 namespace SabioAPI.Services.Liquidaciones

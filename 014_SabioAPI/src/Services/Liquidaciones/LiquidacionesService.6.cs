@@ -1,7 +1,6 @@
 using System.Globalization;
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using QuataTia.DTOs.Comercio;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.Contabilidad;

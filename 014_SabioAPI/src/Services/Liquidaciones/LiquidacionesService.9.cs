@@ -1,11 +1,9 @@
+using SabioAPI.Services.Domain;
 using Microsoft.EntityFrameworkCore;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
-using SabioAPI.Services.Agent;
-using SabioAPI.Services.Domain;
 using QuataTia.DTOs.Liquidaciones;
 using QuataTia.DTOs.Reportes;
-using QuataTia.Reportes;
 using SabioDbContext;
 using System.Data;
 using System.Linq.Expressions;

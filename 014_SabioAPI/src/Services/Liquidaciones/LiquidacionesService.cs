@@ -1,12 +1,10 @@
+using SabioAPI.Services.Domain;
 using Comunes;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Comprobantes;
-using SabioAPI.Services.Domain;
-using QuataTia.DTOs.ComprobantesContables;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Liquidaciones;
 using SabioDbContext;
-using SabioDbContext.config;
 using System.Globalization;
 
 namespace SabioAPI.Services.Liquidaciones

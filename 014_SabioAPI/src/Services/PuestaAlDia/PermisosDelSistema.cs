@@ -1,7 +1,7 @@
 using Comunes;
 using SabioAPI.Interfaces;
 using System.Collections.Generic;
-using static SabioAPI.GlobalUsings;
+using SabioAPI.GlobalUsings;
 
 namespace SabioAPI.Services.PuestaAlDia
 {

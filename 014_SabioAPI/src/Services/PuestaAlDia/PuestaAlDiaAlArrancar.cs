@@ -5,7 +5,7 @@ using SabioAPI.Interfaces;
 using SabioAPI.Services.Despliegue;
 using SabioAPI.Services.Esquema;
 using static Comunes.FuncionesComunes;
-using static SabioAPI.GlobalUsings;
+using SabioAPI.GlobalUsings;
 
 namespace SabioAPI.Services.PuestaAlDia;
 

@@ -1,9 +1,7 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using QuataTia.DTOs.Sistema.Rentividad;
 using QuataTia.DTOs.Stock.MovimientosStock;
 using SabioDbContext;
-using SabioUtilidades.Helpers;
 using SabioAPI.Helpers;
 using SabioAPI.Interfaces;
 

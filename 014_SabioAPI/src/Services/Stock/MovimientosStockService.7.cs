@@ -1,9 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
-using QuataTia.DTOs.Despacho;
 using QuataTia.DTOs.Stock.MovimientosStock;
-using QuataTia.Enums;
 using SabioDbContext;
 
 

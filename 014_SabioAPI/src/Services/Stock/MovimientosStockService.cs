@@ -1,18 +1,14 @@
+using SabioAPI.Services.Domain;
 using Comunes;
-using Comunes.Infrastructure;
-using Comunes.Infrastructure.Base;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Npgsql;
-using SabioAPI.Common;
 using SabioAPI.Interfaces;
-using SabioAPI.Services.Domain;
 using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.Stock.MovimientosStock;
 using System.Security.Claims;
-using SabioAPI.Services.Base;
 
 namespace SabioAPI.Services.Stock;
 

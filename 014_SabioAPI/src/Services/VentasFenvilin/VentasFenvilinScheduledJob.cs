@@ -1,7 +1,6 @@
 using Comunes;
 using Comunes.Models;
 using QuataTia.DTOs.VentasFenvilin;
-using SabioAPI.Services.ScheduledJobs;
 using System.Linq;
 
 namespace SabioAPI.Services.VentasFenvilin

@@ -1,4 +1,3 @@
-using QuataTia.Versiones;
 
 namespace SabioAPI.Services.Versiones
 {

@@ -1,6 +1,4 @@
 using Comunes.Models;
-using Interfaces.SCAR;
-using SabioAPI.Controllers;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Versiones;

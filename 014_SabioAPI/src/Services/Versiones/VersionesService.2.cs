@@ -8,7 +8,6 @@ using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
 using Comunes;
-using Comunes.DTOs;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
@@ -21,7 +20,6 @@ using QuataTia.DTOs;
 using QuataTia.DTOs.Versiones;
 using SabioDbContext;
 using Npgsql;
-using SabioDbContext.Queries;
 
 namespace SabioAPI.Services.Versiones;
 

@@ -1,10 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using QuataTia;
-using QuataTia.Models;
-using QuataTia.Models.Versiones;
 using SabioDbContext;
-using SabioDbContext.Repositories;
 
 namespace SabioAPI.Services.Versiones
 {
