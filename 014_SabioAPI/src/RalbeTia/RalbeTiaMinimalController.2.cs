@@ -9,7 +9,6 @@ using RalbeTia.Sdk.Tools;
 using RalbeTia.Sdk.UseCases;
 using SabioAPI.Services;
 using SabioAPI.Services.Diagnostics;
-using QuataTia.DTOs.ComprobantesIA;
 using QuataTia.DTOs.RalbeTia;
 
 namespace SabioAPI.RalbeTia;

@@ -31,7 +31,7 @@ public static partial class RalbeTiaMinimalController
         [FromServices] RalbeTiaSessionStore sessions,
         [FromServices] RalbeTiaRunStore runs,
         [FromServices] PlanIAStore planes,
-        [FromServices] RalbeTia.Sdk.Configuration.IAgentOptionsResolver options,
+        [FromServices] global::RalbeTia.Sdk.Configuration.IAgentOptionsResolver options,
         [FromServices] SabioAPI.Services.IConfiguracionEmpresasService empresas,
         [FromServices] ImportacionesExcelStore excels,
         [FromServices] AdjuntosSubidosStore subidos,

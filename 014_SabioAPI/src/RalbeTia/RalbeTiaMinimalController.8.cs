@@ -262,7 +262,7 @@ public static partial class RalbeTiaMinimalController
     }
 
     [Microsoft.AspNetCore.Authorization.Authorize(AuthenticationSchemes = JwtBearerDefaults.AuthenticationScheme)]
-    internal static Microsoft.AspNetCore.Http.IResult ObtenerConfig([FromServices] IOptions<RalbeTia.Sdk.Configuration.RalbeTiaOptions> options, Microsoft.AspNetCore.Http.HttpContext context)
+    internal static Microsoft.AspNetCore.Http.IResult ObtenerConfig([FromServices] IOptions<global::RalbeTia.Sdk.Configuration.RalbeTiaOptions> options, Microsoft.AspNetCore.Http.HttpContext context)
     {
         return Results.Ok(new QuataTia.DTOs.RalbeTia.AgentConfigDTO
         {

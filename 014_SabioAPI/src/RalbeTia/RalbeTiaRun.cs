@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using RalbeTia.Sdk.Core;
 using RalbeTia.Sdk.Events;
 
 namespace SabioAPI.RalbeTia;
@@ -77,7 +78,7 @@ public sealed partial class RalbeTiaRun : IAgentEventSink
                         continue;
                     if (e.Type == AgentEventType.ToolCall && !string.IsNullOrWhiteSpace(e.Text))
                         return e.Text;
-                    if (e.Type == AgentEventType.ToolPacket && e.Facts?.GetValueOrDefault("descripcion") is { } d && d.ToString() is { Length: > 0 } texto)
+                    if (e.Type == AgentEventType.ToolStart && e.Facts?.GetValueOrDefault("descripcion") is { } d && d.ToString() is { Length: > 0 } texto)
                         return texto;
                 }
                 return null;

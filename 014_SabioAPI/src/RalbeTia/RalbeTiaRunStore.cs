@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Http;
+using RalbeTia.Sdk.Core;
 using RalbeTia.Sdk.Events;
 using SabioAPI.Services.Diagnostics;
 

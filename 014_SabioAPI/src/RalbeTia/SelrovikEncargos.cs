@@ -471,7 +471,7 @@ public sealed class SelrovikEncargos : IAutomatizacionEncargos
         // Por su id: la que vuelve a salir igual cuenta una sola vez y gana su última versión.
         var porId = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         var orden = new List<string>();
-        foreach (var evento in eventos.Where(e => e.Type == RalbeTia.Sdk.Events.AgentEventType.ToolCompleted && e.Facts is not null))
+        foreach (var evento in eventos.Where(e => e.Type == RalbeTia.Sdk.Events.AgentEventType.ToolEnd && e.Facts is not null))
         {
             var f = evento.Facts!;
             if (Texto(f, "propuesta") is not { Length: > 0 } id)

@@ -57,7 +57,7 @@ public sealed class TextoDeAdjuntosStore : ITextoDeAdjuntos
     /// Newest first by write time; the count is the .txt file size in bytes, which equals
     /// characters only for ASCII text, and is capped at int.MaxValue.
     /// </summary>
-    public IReadOnlyList<(string Archivo, int CaracteresReales)> Archivos(string alias, string usuario, string sessionId)
+    public IReadOnlyList<(string Nombre, int Caracteres)> Archivos(string alias, string usuario, string sessionId)
     {
         string carpeta = Carpeta(alias, usuario, sessionId);
         if (!Directory.Exists(carpeta)) return Array.Empty<(string, int)>();

@@ -233,7 +233,7 @@ public sealed class CupoIa
     /// <remarks>
     /// Solo mira el mes en curso: es el cupo que se gasta ahora, y es lo que renueva el calendario.
     /// </remarks>
-    public async Task<string?> MotivoDeCorteAsync(RalbeTia.Sdk.Permissions.AgentPrincipal principal, int numero, CancellationToken ct = default)
+    public async Task<string?> MotivoDeCorteAsync(global::RalbeTia.Sdk.Permissions.AgentPrincipal principal, int numero, CancellationToken ct = default)
     {
         // El equipo no tiene cupo.
         if (principal.EsEmpresaEquipo)
@@ -269,7 +269,7 @@ public sealed class CupoIa
                 + "; si lo necesitás antes, pedile a tu administrador que lo amplíe.";
     }
 
-    private void AnotarEnLogs(RalbeTia.Sdk.Permissions.AgentPrincipal principal, int numero, Estado estado)
+    private void AnotarEnLogs(global::RalbeTia.Sdk.Permissions.AgentPrincipal principal, int numero, Estado estado)
     {
         string mes = estado.Mes.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
         string renueva = estado.SeRenueva.ToString("d/M", System.Globalization.CultureInfo.InvariantCulture);

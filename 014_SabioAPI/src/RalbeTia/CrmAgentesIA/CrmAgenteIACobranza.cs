@@ -73,9 +73,9 @@ namespace SabioAPI.RalbeTia.CrmAgentesIA
         }
 
         public override string Clave => "saldo_vencido";
-        public override RalbeTia.Sdk.Tools.ToolDescriptor Descriptor { get; }
+        public override global::RalbeTia.Sdk.Tools.ToolDescriptor Descriptor { get; }
 
-        protected override async Task<RalbeTia.Sdk.Tools.ToolResult> EjecutarAsync(System.Text.Json.JsonElement arguments, CancellationToken ct)
+        protected override async Task<global::RalbeTia.Sdk.Tools.ToolResult> EjecutarAsync(System.Text.Json.JsonElement arguments, CancellationToken ct)
         {
             var (empresa, falla) = await EmpresaAsync(ct);
             if (falla is not null)
@@ -146,9 +146,9 @@ namespace SabioAPI.RalbeTia.CrmAgentesIA
         }
 
         public override string Clave => "link_de_saldo";
-        public override RalbeTia.Sdk.Tools.ToolDescriptor Descriptor { get; }
+        public override global::RalbeTia.Sdk.Tools.ToolDescriptor Descriptor { get; }
 
-        protected override async Task<RalbeTia.Sdk.Tools.ToolResult> EjecutarAsync(System.Text.Json.JsonElement arguments, CancellationToken ct)
+        protected override async Task<global::RalbeTia.Sdk.Tools.ToolResult> EjecutarAsync(System.Text.Json.JsonElement arguments, CancellationToken ct)
         {
             var (empresa, falla) = await EmpresaAsync(ct);
             if (falla is not null)

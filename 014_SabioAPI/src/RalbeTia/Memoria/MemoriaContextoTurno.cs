@@ -3,8 +3,8 @@ namespace SabioAPI.RalbeTia.Memoria;
 
 using Microsoft.AspNetCore.Http;
 
-using RalbeTia.Sdk.Core;
-using RalbeTia.Sdk.Permissions;
+using global::RalbeTia.Sdk.Core;
+using global::RalbeTia.Sdk.Permissions;
 
 /// <summary>Lo que el agente Selrovik se acuerda de quien le habla, metido en cada turno
 /// por el contexto de la plataforma.</summary>

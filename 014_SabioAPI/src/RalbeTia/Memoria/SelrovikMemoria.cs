@@ -80,7 +80,7 @@ public sealed class SelrovikMemoria
     /// (HKMC, numerador PEDCLI_PED), por vendedor (HKMV, VENDEDOR), por proveedor
     /// (HKMP, PROVIMAE_COD) y personal de quien pregunta, para el resto (HKMI+nro).
     /// </summary>
-    public static string? Codigo(RalbeTia.Sdk.Permissions.AgentPrincipal principal, int numeroUsuario, string alcance)
+    public static string? Codigo(global::RalbeTia.Sdk.Permissions.AgentPrincipal principal, int numeroUsuario, string alcance)
     {
         if (alcance == AlcanceEmpresa)
             return CodigoEmpresa;
@@ -237,7 +237,7 @@ public sealed class SelrovikMemoria
     /// Leídos del lado servidor, por el Usuario dueño de la conexión (nunca por el habla).
     /// </summary>
     public async Task<List<GrupoDePermisos>> GruposDelUsuarioAsync(
-        string alias, RalbeTia.Sdk.Permissions.AgentPrincipal principal,
+        string alias, global::RalbeTia.Sdk.Permissions.AgentPrincipal principal,
         int numeroUsuario, CancellationToken ct)
     {
         // Clientes, vendedores y proveedores (TipoUsuario 1, 2 y 3) no toman la memoria

@@ -1,5 +1,4 @@
 using SabioAPI.Interfaces;
-using RalbeTia.Sdk.Context;
 using RalbeTia.Sdk.Tools;
 using QuataTia.DTOs.RalbeTia;
 

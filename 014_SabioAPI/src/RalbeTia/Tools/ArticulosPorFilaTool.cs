@@ -1,15 +1,12 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using RalbeTia.Knowledge;
-using RalbeTia.Provider;
 using RalbeTia.Sdk;
 using RalbeTia.Sdk.Events;
 using RalbeTia.Sdk.Multimodal;
 using RalbeTia.Sdk.Permissions;
 using RalbeTia.Sdk.Tools;
 using Microsoft.EntityFrameworkCore;
-using RalbeTia.Tools;
 using SabioAPI.Interfaces;
 using SabioAPI.Services;
 using QuataTia.DTOs.Articulos;

@@ -11,7 +11,7 @@ namespace SabioAPI.RalbeTia.Tools;
 /// muchas bases las tienen declaradas sin usar. El agente no debe proponerlas por su
 /// cuenta ni meterlas en ningún circuito de venta.
 /// </summary>
-public sealed class CajasComprobantesTool : RalbeTia.Sdk.Tools.IAgentTool
+public sealed class CajasComprobantesTool : global::RalbeTia.Sdk.Tools.IAgentTool
 {
     public const string ToolName = "cajas_comprobantes";
 
@@ -26,7 +26,7 @@ public sealed class CajasComprobantesTool : RalbeTia.Sdk.Tools.IAgentTool
     /// The category is Read because alta, editar and baja only leave a draft. Recording it takes
     /// aplicar_comprobantes or the card's button.
     /// </summary>
-    public RalbeTia.Sdk.Tools.ToolDescriptor Descriptor { get; } = new()
+    public global::RalbeTia.Sdk.Tools.ToolDescriptor Descriptor { get; } = new()
     {
         Name = ToolName,
         Description =
@@ -98,9 +98,9 @@ public sealed class CajasComprobantesTool : RalbeTia.Sdk.Tools.IAgentTool
         };
     }
 
-    public async Task<RalbeTia.Sdk.Tools.ToolResult> ExecuteAsync(
+    public async Task<global::RalbeTia.Sdk.Tools.ToolResult> ExecuteAsync(
         JsonElement arguments,
-        RalbeTia.Sdk.Tools.ToolExecutionContext context,
+        global::RalbeTia.Sdk.Tools.ToolExecutionContext context,
         CancellationToken cancellationToken)
     {
         var alias = context.Principal.AliasDatos;

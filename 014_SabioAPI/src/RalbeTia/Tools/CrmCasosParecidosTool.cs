@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 using Microsoft.Extensions.Configuration;
 using RalbeTia.Sdk.Tools;
 using SabioAPI.Services;
-using static SabioAPI.RalbeTia.Tools.CrmHistoria.Host;
+using static SabioAPI.RalbeTia.Tools.CrmHistoria;
 
 namespace SabioAPI.RalbeTia.Tools;
 /// <summary>Los casos ya resueltos que se parecen al que se describe</summary>

@@ -5,7 +5,7 @@ using Microsoft.Extensions.Configuration;
 using RalbeTia.Sdk.Tools;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services;
-using static SabioAPI.RalbeTia.Tools.CrmHistoria.Host;
+using static SabioAPI.RalbeTia.Tools.CrmHistoria;
 
 namespace SabioAPI.RalbeTia.Tools;
 /// <summary>El historial de tickets de la misma empresa.</summary>

@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using RalbeTia.Sdk.Sql;
 using RalbeTia.Sdk.Tools;
-using SabioAPI.Models.RalbeTia;
 
 namespace SabioAPI.RalbeTia.Tools
 {

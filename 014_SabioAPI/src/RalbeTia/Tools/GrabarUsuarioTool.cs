@@ -1,5 +1,4 @@
 using System.Text;
-using RalbeTia.Sdk.Payloads;
 using RalbeTia.Sdk.Tools;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.RalbeTia;

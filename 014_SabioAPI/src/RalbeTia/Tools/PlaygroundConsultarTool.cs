@@ -116,7 +116,7 @@ public sealed class PlaygroundConsultarTool : IAgentTool
         }
 
         public Task<SqlReadResult> ExecuteAsync(
-            RalbeTia.Sdk.Permissions.AgentPrincipal principal, string sql, SqlReadLimits limits,
+            global::RalbeTia.Sdk.Permissions.AgentPrincipal principal, string sql, SqlReadLimits limits,
             CancellationToken cancellationToken)
             => _interno.ExecuteAsync(principal, sql, limits with { TimeoutSeconds = Math.Min(limits.TimeoutSeconds, _segundos) }, cancellationToken);
 
@@ -125,9 +125,9 @@ public sealed class PlaygroundConsultarTool : IAgentTool
         /// time-capped.
         /// </summary>
         public Task<ReadOnlyProbeResult> ProbeReadOnlyAsync(
-            RalbeTia.Sdk.Permissions.AgentPrincipal principal, CancellationToken cancellationToken)
+            global::RalbeTia.Sdk.Permissions.AgentPrincipal principal, CancellationToken cancellationToken)
             => _interno.ProbeReadOnlyAsync(principal, cancellationToken);
 
-        public string MotorDe(RalbeTia.Sdk.Permissions.AgentPrincipal principal) => _interno.MotorDe(principal);
+        public string MotorDe(global::RalbeTia.Sdk.Permissions.AgentPrincipal principal) => _interno.MotorDe(principal);
     }
 }

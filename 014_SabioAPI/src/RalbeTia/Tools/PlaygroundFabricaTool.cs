@@ -459,7 +459,7 @@ public sealed class PlaygroundFabricaTool : IAgentTool
             new Dictionary<string, object?> { ["trabajo"] = arranque.Trabajo });
     }
 
-    private RalbeTia.Sdk.Tools.ToolResult? Freno(JsonElement arguments, ToolExecutionContext context, string que, string estimacion, bool subido = false)
+    private global::RalbeTia.Sdk.Tools.ToolResult? Freno(JsonElement arguments, ToolExecutionContext context, string que, string estimacion, bool subido = false)
     {
         // Subir un backup en el chat ES la aprobación. Fuera de eso, `pedido_explicito` sigue siendo el freno.
         if (!subido && !Bool(arguments, "pedido_explicito"))

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Text.Json;
-using RalbeTia.Sdk.Diagnostics;
 using RalbeTia.Sdk.Tools;
 using SabioAPI.RalbeTia.Documentos;
 

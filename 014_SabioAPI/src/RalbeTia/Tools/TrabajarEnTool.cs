@@ -67,7 +67,7 @@ public sealed class TrabajarEnTool(
         Category = ToolCategory.AgentContext,
         RequiredCapability = "agent.playground",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxChars: 3000, TimeoutSeconds: 20),
+        Limits = new ToolLimits(MaxResultChars: 3000, TimeoutSeconds: 20),
     };
 
     public string DescribeCall(JsonElement arguments)

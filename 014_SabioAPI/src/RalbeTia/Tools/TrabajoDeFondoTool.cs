@@ -18,7 +18,7 @@ namespace SabioAPI.RalbeTia.Tools;
 /// despierta la charla que lo lanzó con el resultado para que se lo cuente
 /// al usuario.
 /// </summary>
-public sealed class TrabajoDeFondoTool : RalbeTia.Sdk.Tools.IAgentTool
+public sealed class TrabajoDeFondoTool : global::RalbeTia.Sdk.Tools.IAgentTool
 {
   public const string ToolName = "trabajo_de_fondo";
 
@@ -234,7 +234,7 @@ ToolArguments.GetString(arguments, "accion") switch
     long ultimoAviso = 0;
     run.AlEvento = (corrida, evento) =>
     {
-      if (evento.Type != AgentEventType.ModelRequestStarted && evento.Type != AgentEventType.ToolCallStarted)
+      if (evento.Type != AgentEventType.ModelRequestStarted && evento.Type != AgentEventType.ToolStart)
       {
         return;
       }

@@ -158,10 +158,10 @@ public sealed class WiaBuscarArticulos : WiaHerramienta
         };
     }
     public override string Clave => "buscar_articulos";
-    public override RalbeTia.Sdk.Tools.ToolDescriptor Descriptor { get; }
+    public override global::RalbeTia.Sdk.Tools.ToolDescriptor Descriptor { get; }
 
-    protected override async Task<(RalbeTia.Sdk.Tools.ToolResult Result, string? Politica)> EjecutarAsync(
-        System.Text.Json.JsonElement arguments, RalbeTia.Sdk.Tools.ToolExecutionContext context, CancellationToken ct)
+    protected override async Task<(global::RalbeTia.Sdk.Tools.ToolResult Result, string? Politica)> EjecutarAsync(
+        System.Text.Json.JsonElement arguments, global::RalbeTia.Sdk.Tools.ToolExecutionContext context, CancellationToken ct)
     {
         var texto = RalbeTia.Sdk.Tools.ToolArguments.GetString(arguments, "texto")?.Trim();
         if (string.IsNullOrWhiteSpace(texto))
@@ -240,10 +240,10 @@ public sealed class WiaVerArticulo : WiaHerramienta
     }
     public override string Clave => "ver_articulo";
     protected override bool EnSerie => true;
-    public override RalbeTia.Sdk.Tools.ToolDescriptor Descriptor { get; }
+    public override global::RalbeTia.Sdk.Tools.ToolDescriptor Descriptor { get; }
 
-    protected override async Task<(RalbeTia.Sdk.Tools.ToolResult Result, string? Politica)> EjecutarAsync(
-        System.Text.Json.JsonElement arguments, RalbeTia.Sdk.Tools.ToolExecutionContext context, CancellationToken ct)
+    protected override async Task<(global::RalbeTia.Sdk.Tools.ToolResult Result, string? Politica)> EjecutarAsync(
+        System.Text.Json.JsonElement arguments, global::RalbeTia.Sdk.Tools.ToolExecutionContext context, CancellationToken ct)
     {
         var codigo = RalbeTia.Sdk.Tools.ToolArguments.GetString(arguments, "codigo")?.Trim();
         if (string.IsNullOrWhiteSpace(codigo))

@@ -2,7 +2,7 @@ namespace SabioAPI.RalbeTia.WhatsAppIA;
 
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
-using RalbeTia.Sdk.Tools;
+using global::RalbeTia.Sdk.Tools;
 using SabioAPI.Interfaces;
 using SabioAPI.RalbeTia.Tools;
 

@@ -1,7 +1,7 @@
 namespace SabioAPI.RalbeTia.WhatsAppIA;
 
 using System.Globalization;
-using RalbeTia.Sdk.Tools;
+using global::RalbeTia.Sdk.Tools;
 using SabioAPI.Services;
 using SabioAPI.Services.WhatsAppIA;
 using QuataTia.Calculators;

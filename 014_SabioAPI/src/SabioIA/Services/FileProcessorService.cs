@@ -11,7 +11,6 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using Newtonsoft.Json;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
-using RalbeTia.Common.Inputs;
 using Table = DocumentFormat.OpenXml.Wordprocessing.Table;
 
 namespace SabioAPI.SabioIA.Services;

@@ -1,5 +1,3 @@
-using RalbeTia.Common.Inputs;
-using RalbeTia.Engine.Pipeline;
 
 namespace SabioAPI.SabioIA.Services;
 
