@@ -9,13 +9,6 @@ namespace SabioAPI.Interfaces.CRM;
 public partial interface ICRMTicketsService
 {
     /// <summary>
-    /// A note with notaInterna true is stored and never sent; a closed ticket refuses the message.
-    /// </summary>
-    Task<CrmEnvioMensajeResultado> EnviarMensajeAsync(
-        int ticketNumero, int agenteNumero, string texto, bool notaInterna,
-        string? aliasForzado = null, string? replyToPlatformMessageId = null);
-
-    /// <summary>
     /// Envía por WhatsApp un archivo que ya está en el disco de attachments.
     /// Si el canal rechaza el envío, el archivo queda guardado igual y se
     /// manda su descripción en texto: el histórico no depende de la entrega.

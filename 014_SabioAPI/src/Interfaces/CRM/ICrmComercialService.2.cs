@@ -17,7 +17,7 @@ public interface ICrmComercialService
     Task<CrmOportunidadDTO?> ObtenerAsync(string alias, int numero, CancellationToken ct = default);
 
     /// <summary>Catalogos, una tarea y las tareas relacionadas a ella, sin sesion.</summary>
-    Task<(CrmComercialCatalogosDTO Catalogos, CrmOportunidadDTO? Tarea, List<CrmOportunidadDTO> Relacionadas)> ContextoSinSesionAsync(
+    Task<(CrmComercialCatalogosDTO Catalogos, CrmOportunidadDTO? Tarea, List<CrmOportunidadDTO> HistorialComercial)> ContextoSinSesionAsync(
         string alias, int numero, int max, CancellationToken ct = default);
 
     /// <summary>

@@ -1,14 +1,5 @@
-using Comunes.Extensions;
-using Comunes.ServicesErrorBase;
 using QuataTia.DTOs.Agenda;
-using QuataTia.DTOs.Cloud;
-using QuataTia.DTOs.Correos;
-using QuataTia.DTOs.Util;
-using QuataTia.Services.Agenda.Interfaces;
 using SabioDbContext;
-using SabioDbContext.AgendaDbContext.Agendas.ExceptionsDbContext.Models;
-using SabioDbContext.AgendaDbContext.Agendas.HistorialDbContext.Models;
-using SabioDbContext.AgendasDbContext.Agendas.Models;
 using System.IO.Compression;
 using SkiaSharp;
 using DocumentFormat.OpenXml;

@@ -1,9 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Services.Search;
 using QuataTia.DTOs.Agenda;
-using QuataTia.Enums;
-using QuataTia.Exceptions.Domain;
-using QuataTia.Interfaces;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Agenda;

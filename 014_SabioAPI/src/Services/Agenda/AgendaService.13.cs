@@ -1,6 +1,5 @@
 #region using
 using Comunes.Interfaces;
-using Comunes.LOGS;
 using QuataTia.DTOs.Agenda;
 using SabioDbContext;
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Exceptions;
 using QuataTia.DTOs.Agenda;
 using SabioDbContext;
 

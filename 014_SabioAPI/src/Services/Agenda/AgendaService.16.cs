@@ -8,7 +8,7 @@ namespace SabioAPI.Services.Agenda;
 #nullable disable
 public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 {
-    public async Task<AgendaContactoDTO> PorCorreo(string mail, CancellationToken ct = default)
+    public async Task<AgendaContactoDTO> EventosDeContactoAsync(string mail, CancellationToken ct = default)
     {
         AgendaContactoDTO resultado = new AgendaContactoDTO();
         try

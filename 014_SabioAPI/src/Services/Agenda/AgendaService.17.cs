@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using SabioAPI.Services.SabioServer;
 using QuataTia.DTOs.Agenda;
 using SabioDbContext;
 using Serilog;
@@ -9,7 +8,7 @@ namespace SabioAPI.Services.Agenda;
 
 public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 {
-    public async Task<AgendaContactoDTO> BuscarEventos(AgendaVinculo tipo, int id, CancellationToken ct)
+    public async Task<AgendaContactoDTO> EventosDeVinculoAsync(AgendaVinculo tipo, int id, CancellationToken ct)
     {
         var respuesta = new AgendaContactoDTO();
 

@@ -6,9 +6,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Helpers;
-using SabioAPI.Services.File;
-using SabioAPI.Services.Soporte;
-using QuataTia.Common;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.Tableros;
@@ -19,7 +16,7 @@ namespace SabioAPI.Services.Agenda
     public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
     {
         /// <summary>Crea o cambia el evento: una fila por destinatario.</summary>
-        public async Task<AgendaRespuestaDTO> GuardarAsync(AgendaGuardarRequestDTO request, AgendaGuardarOpcionesDTO opciones = null)
+        public async Task<AgendaRespuestaDTO> GuardarAsync(AgendaGuardarRequestDTO request, AgendaGuardarOpciones opciones = null)
         {
             var respuesta = new AgendaRespuestaDTO();
             try

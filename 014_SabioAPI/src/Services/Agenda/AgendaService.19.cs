@@ -15,7 +15,7 @@ namespace SabioAPI.Services.Agenda
         /// Builds the feed for one user. Returns null on any bad input, wrong key, disabled user or
         /// failure, so callers can't tell the cases apart.
         /// </summary>
-        public async Task<string> Calendario(int usuario, string alias, string clave, string urlPortal)
+        public async Task<string> IcsAsync(string alias, int usuario, string clave, string urlPortal)
         {
             // The user number must fit in a short because it is later cast to short and compared
             // with the Numero column.

@@ -1,15 +1,9 @@
 using System.Globalization;
 using System.Text.Json;
-using Comunes.Configuracion;
-using Comunes.Serilog;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using QuataTia.DTOs.Agenda;
 using SabioDbContext;
-using QuataTia.Interfaces.Agenda;
-using QuataTia.Interfaces.Seguridad;
-using QuataTia.Services;
-using QuataTia.Services.Seguridad;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.WhatsApp;
 using SabioAPI.RalbeTia.WhatsApp;
@@ -48,7 +42,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
     /// <summary>Enlace del calendario. La clave es un HMAC del usuario con una llave que nunca
     /// viaja: adivinar la URL de otro da lo mismo, y el link deja de servir solo cuando el
     /// parametro AGICS cambia de valor.</summary>
-    public async Task<AgendaCalendarioDTO> CalendarioAsync(string urlApi, bool regenerar)
+    public async Task<AgendaCalendarioDTO> CalendarioAsync(string urlApi, bool regenerar = false)
     {
         var dto = new AgendaCalendarioDTO();
         try

@@ -9,7 +9,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
     /// Builds the agenda for the signed-in user of the current company. Any exception is logged and
     /// returned as a generic 500 error on the DTO instead of being thrown.
     /// </summary>
-    public async Task<AgendaDTO> Abrir()
+    public async Task<AgendaDTO> ObtenerAsync()
     {
         var dto = new AgendaDTO();
 

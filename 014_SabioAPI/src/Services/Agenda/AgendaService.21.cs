@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Middleware;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.CRM;
 using SabioDbContext;
@@ -64,7 +63,7 @@ namespace SabioAPI.Services.Agenda
         }
 
         /// <summary>El contador del menú de la agenda: cuántos pendientes tiene quien mira la agenda del planner. Arranca en cero: si el parámetro está apagado o la consulta falla, el resto de la agenda sigue.</summary>
-        public async Task<AgendaPendientesDTO> ContarPendientesAsync(CancellationToken ct = default)
+        public async Task<AgendaPendientesDTO> PendientesAsync(CancellationToken ct = default)
         {
             var (bd, idUsuario) = Contexto();
             var resumen = new AgendaPendientesDTO { Habilitada = Habilitada(_parametros, bd) };

@@ -1,12 +1,7 @@
 using System.Text.Json;
-using SabioAPI.Services.Base;
-using SabioAPI.IServices;
-using SabioAPI.IServices.Agenda;
 using QuataTia;
 using SabioDbContext;
 using SabioAPI.Services.Cubos;
-using QuataTia.Agenda;
-using Comunes.Hashid;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -57,7 +52,7 @@ namespace SabioAPI.Services.Agenda
             return filas == 1;
         }
 
-        public async Task<System.DateTime?> SiguienteAsync(string alias, System.DateTime ahoraUtc, CancellationToken ct)
+        public async Task<System.DateTime?> RevisarAsync(string alias, System.DateTime ahoraUtc, CancellationToken ct)
         {
             var ahora = SabioAPI.Services.Cubos.CubosService.AhoraArgentina(ahoraUtc);
             // One-off alerts are loaded only up to 8 days ahead. Repeating alerts (payload
@@ -165,24 +160,5 @@ namespace SabioAPI.Services.Agenda
             return proxima;
         }
 
-        public async Task<List<SeguimientoAbierto>> SeguimientosAbiertosAsync(string alias, int usuario, CancellationToken ct)
-        {
-            // The limit is 30 days before the current Argentina time, written as yyyy-MM-dd. This
-            // format sorts as text in date order, for example "2024-03-09" < "2024-03-10".
-            string desde = CubosService.AhoraArgentina().AddDays(-30).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-            await using var cx = ahar.CreateDbContext(alias);
-            List<SabioDbContext.AlertasModel> filas;
-            filas = await cx.Alertas.AsNoTracking()
-                .Where(a => a.Priori == Marca && (a.Usuari == usuario || a.Propie == usuario)
-                    && a.Detall != null && a.Detall.Contains("\"Cu\"") && (a.Leido ?? 0) < 1 && a.Fecha != null
-                    && a.Fecha.Value.CompareTo(desde) >= 0)
-                .ToListAsync(ct);
-            return filas.Select(a => new SeguimientoAbierto
-            {
-                Alias = alias, Numero = a.Numero, De = a.De, Usuari = a.Usuari, Propie = a.Propie, Soytitu = (a.Usuari == usuario),
-                Motivo = ExtraerCu(a.Detall!),
-                Fecha = a.Fecha, Vencim = a.Vencim
-            }).ToList();
-        }
     }
 }

@@ -1,9 +1,5 @@
-using SabioAPI.Data;
-using SabioAPI.Services.Bot;
 using SabioAPI.Services.Mcp;
-using QuataTia.Respuestas.Mcp.Selrovik;
 using SabioDbContext;
-using SabioDbContext.Custom;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 

@@ -1,12 +1,7 @@
 using System.Security.Cryptography;
 using Newtonsoft.Json;
-using SabioAPI.Common.Base;
-using SabioAPI.Ia.GestoraDatos;
 using SabioDbContext;
 using QuataTia.DTOs.Agenda;
-using QuataTia.Requests.Agenda;
-using QuataTia.Responses;
-using QuataTia.Responses.Agenda;
 
 namespace SabioAPI.Services.Agenda;
 

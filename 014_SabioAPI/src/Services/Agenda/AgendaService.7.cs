@@ -1,12 +1,8 @@
 using System.Net.Mail;
 using System.Text;
 using Comunes;
-using Comunes.Constants;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
-using SabioAPI.Services.Productos;
-using SabioAPI.Utils;
-using QuataTia.Contracts.Server.Agenda;
 using QuataTia.DTOs.Agenda;
 using SabioDbContext;
 

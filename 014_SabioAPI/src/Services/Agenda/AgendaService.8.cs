@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Infrastructure.Configuration;
 using QuataTia.DTOs.Agenda;
 using SabioDbContext;
 

@@ -6,9 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.Cubos;
-using QuataTia.Interfaces.Agenda;
 using SabioDbContext;
-using SabioDbContext.Context;
 using Serilog;
 
 namespace SabioAPI.Services.Agenda

@@ -6,11 +6,9 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Channels;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Infrastructure;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;
-using SabioDbContext.Contexts;
 
 namespace SabioAPI.Services.Agenda;
 

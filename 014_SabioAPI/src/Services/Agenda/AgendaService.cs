@@ -10,13 +10,10 @@ using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces.CRM;
-using SabioAPI.Interfaces.Configuracion;
-using SabioAPI.Interfaces.WhatsApp;
 using SabioAPI.Services.Cubos;
 using SabioAPI.Services.WhatsApp;
 using SabioAPI.RalbeTia.WhatsApp;
 using QuataTia.DTOs.Agenda;
-using QuataTia.DTOs.Envios;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Agenda

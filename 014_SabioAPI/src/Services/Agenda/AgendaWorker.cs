@@ -2,7 +2,6 @@ using Comunes;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using SabioAPI.SabioIA.Services.Empresas;
 using SabioAPI.Services.Agenda.Automatizaciones;
 using SabioAPI.Services.Agenda.Mail;
 using SabioAPI.Services.Despliegue;

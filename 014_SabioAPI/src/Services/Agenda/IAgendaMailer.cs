@@ -11,6 +11,21 @@ public sealed record AgendaAdjunto(string Nombre, byte[] Contenido, string Tipo 
 /// desde la cuenta del usuario.</summary>
 public sealed record AgendaEnvio(string Error, bool DesdeSuCuenta);
 
+/// <summary>El correo de los avisos: desde la cuenta de la empresa o desde la del usuario.</summary>
+public interface IAgendaMailer
+{
+	/// <summary>El aviso de que falta el correo de la empresa, o nulo si está cargado.</summary>
+	Task<string> AvisoConfiguracionAsync(string alias);
+
+	/// <summary>Manda un mail desde la cuenta de la empresa con adjuntos; nulo si salió, si no el motivo.</summary>
+	Task<string> EnviarComoEmpresaAsync(string alias, string para, string responderA, string asunto, string html,
+		IReadOnlyList<AgendaAdjunto> adjuntos, CancellationToken ct);
+
+	/// <summary>Manda un mail desde la cuenta del usuario (o la de la empresa si no tiene).</summary>
+	Task<AgendaEnvio> EnviarDeAsync(string alias, int usuario, IReadOnlyList<string> para, string responderA, string asunto, string html,
+		IReadOnlyList<AgendaAdjunto> adjuntos, CancellationToken ct);
+}
+
 /// <summary>
 /// El aviso de recordatorios por mail, con la cuenta de correo de la empresa o la cuenta
 /// de Microsoft del usuario.

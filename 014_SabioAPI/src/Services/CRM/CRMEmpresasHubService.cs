@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using SabioAPI.Interfaces.CRM;
 using QuataTia.DTOs.CRM;
-using QuataTia.DTOs.Enums.Operaciones;
 
 namespace SabioAPI.Services.CRM
 {

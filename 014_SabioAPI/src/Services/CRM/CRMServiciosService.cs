@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using SabioAPI.Extensions;
 using SabioAPI.Interfaces.CRM;
 using QuataTia.DTOs.CRM;
-using QuataTia.QueryDTOs;
 using SabioDbContext;
 
 namespace SabioAPI.Services.CRM

@@ -1,6 +1,5 @@
 using SabioAPI.Interfaces.CRM;
 using Comunes;
-using Comunes.Helpers;
 using QuataTia.DTOs.CRM;
 using SabioDbContext;
 using Microsoft.AspNetCore.WebUtilities;

@@ -10,7 +10,7 @@ namespace SabioAPI.Services.CRM
     /// <summary>
     /// Implementación del servicio de tickets de CRM.
     /// </summary>
-    public class CRMTicketsService : ICRMTicketsService
+    public partial class CRMTicketsService : ICRMTicketsService
     {
         // GET /api/crm/dashboard
         public async Task<CrmDashboardOverviewDTO?> GetDashboardOverviewAsync(string alias)

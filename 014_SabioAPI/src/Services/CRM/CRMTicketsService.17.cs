@@ -49,9 +49,5 @@ namespace SabioAPI.Services.CRM
             // happen before this call.
             return (tipoRelacion, await AsegurarMotivoSinAsignarAsync(db, tipoRelacion));
         }
-        private static Task<int> RolPorDefectoAsync(SabioDbContext.SabioDbContext db)
-        {
-            return db.Crm_Roles.AsNoTracking().Where(rol => rol.Default_ == true).Select(rol => rol.Numero).FirstOrDefaultAsync();
-        }
     }
 }

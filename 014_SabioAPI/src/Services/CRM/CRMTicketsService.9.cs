@@ -4,8 +4,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.WhatsApp;
-using QuataTia.CRM;
-using QuataTia.Crud.Crm;
 using SabioDbContext;
 using System;
 using System.Collections.Generic;

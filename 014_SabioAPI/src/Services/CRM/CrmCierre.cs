@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.Diagnostics;
 using SabioAPI.Services.WhatsApp;
-using SabioAPI.SabioIA.Services.Empresas;
 using QuataTia.DTOs.CRM;
 
 namespace SabioAPI.Services.CRM;

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using SabioAPI.Interfaces.CRM;
-using SabioAPI.Services.Facturacion;
 using SabioAPI.Services.Domain;
 using SabioAPI.Services.MercadoLibre;
 using SabioDbContext;

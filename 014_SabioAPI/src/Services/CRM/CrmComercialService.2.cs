@@ -1,10 +1,8 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Interfaces.Agenda;
 using SabioAPI.Interfaces.CRM;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.Reportes;
-using QuataTia.Models.Shared;
 using SabioDbContext;
 using System.Text.Json;
 

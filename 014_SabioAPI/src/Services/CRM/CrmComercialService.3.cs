@@ -3,7 +3,6 @@ using System.Text;
 using Comunes;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.CRM;
-using QuataTia.Models;
 using SabioDbContext;
 using SabioAPI.Interfaces.CRM;
 
@@ -165,24 +164,6 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
         }).ToList();
     }
 
-    private static async Task<Catalogos> LeerCatalogosAsync(SabioDbContext.SabioDbContext db, CancellationToken ct)
-    {
-        var c = new Catalogos();
-        // A null name is stored as "", so the row shows an empty name rather than null.
-        foreach (var r in await db.CrmEstadosRelacion.AsNoTracking().Where(x => x.Idsc188 != null).Select(x => new { x.Idsc188, x.Sc188n }).ToListAsync(ct))
-            c.Estados[r.Idsc188!.Value] = r.Sc188n ?? "";
-        foreach (var r in await db.CrmUsuarios.AsNoTracking().Where(x => x.Idsc002 != null).Select(x => new { x.Idsc002, x.Sc002n }).ToListAsync(ct))
-        {
-            // Both maps get the same names; a repeated id keeps the last name read.
-            c.Responsables[r.Idsc002!.Value] = r.Sc002n ?? "";
-            c.Usuarios[r.Idsc002!.Value] = r.Sc002n ?? "";
-        }
-        foreach (var r in await db.CrmMotivos.AsNoTracking().Where(x => x.SmotraId != null).Select(x => new { x.SmotraId, x.SmotraN }).ToListAsync(ct))
-            c.Motivos[r.SmotraId!.Value] = r.SmotraN ?? "";
-        foreach (var r in await db.CrmTiposPago.AsNoTracking().Where(x => x.Id != null).Select(x => new { x.Id, x.Descri }).ToListAsync(ct))
-            c.Pagos[r.Id!.Value] = r.Descri ?? "";
-        return c;
-    }
 
     /// <summary>
     /// Clave comparable de un nombre para resolver atribución por nombre contra

@@ -4,8 +4,6 @@ using System.Data;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces.CRM;
 using QuataTia.DTOs.CRM;
-using QuataTia.Exceptions;
-using QuataTia.Filters.CRM;
 
 /// <summary>
 /// CRM — Oportunidades comerciales.

@@ -1,4 +1,3 @@
-using Comunes.DTOs;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces.CRM;
 using QuataTia.DTOs.CRM;

@@ -1,10 +1,8 @@
 using Comunes;
-using Comunes.Services;
 using Microsoft.EntityFrameworkCore;
 using RalbeTia.Sdk;
 using SabioAPI.Interfaces.CRM;
 using QuataTia.DTOs.CRM;
-using QuataTia.DTOs.Management;
 using SabioDbContext;
 using Serilog;
 using System;
@@ -21,7 +19,7 @@ namespace SabioAPI.Services.CRM
         public const int BusquedaCuentasTopDefault = 12;
 
         /// <inheritdoc/>
-        public async Task<List<CuentaAgendaItemDTO>> BuscarCuentas(string alias, string texto, CancellationToken ct = default)
+        public async Task<List<CuentaAgendaItemDTO>> BuscarCuentasAsync(string alias, string texto, CancellationToken ct = default)
         {
             // Access to the alias's data source is checked before any query runs.
             await agdv.ExigirUsarAsync(alias, ct);

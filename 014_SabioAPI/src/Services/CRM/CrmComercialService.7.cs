@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces.CRM;
-using Comunes.Data;
-using Comunes.Logic;
 using QuataTia.DTOs.CRM;
 using SabioDbContext;
 using System.Runtime.CompilerServices;

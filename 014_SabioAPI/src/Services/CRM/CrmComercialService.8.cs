@@ -1,8 +1,6 @@
 using System.Data.Common;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces.CRM;
-using SabioAPI.Servicios.Comunes;
-using SabioAPI.Servicios.Fuentes;
 using QuataTia.DTOs.CRM;
 using SabioDbContext;
 
@@ -14,7 +12,7 @@ namespace SabioAPI.Services.CRM;
 /// </summary>
 public partial class CrmComercialService : ServiceErrorBase, ICrmComercialService
 {
-    public async Task<CrmComercialResumenDTO> LeerResumenAsync(string alias, CrmOportunidadesFiltroDTO filtro, CancellationToken ct)
+    public async Task<CrmComercialResumenDTO> ObtenerResumenAsync(string alias, CrmOportunidadesFiltroDTO filtro, CancellationToken ct)
     {
         await _accesoAlias.ExigirUsarAsync(alias, ct);
 

@@ -10,7 +10,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using SabioAPI.Interfaces.CRM;
 using QuataTia.DTOs.CRM;
 using SabioDbContext;
-using SabioDbContext.CRM;
 
 namespace SabioAPI.Services.CRM
 {

@@ -4,7 +4,6 @@ using RalbeTia.Sdk.Configuration;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.MercadoLibre;
 using SabioAPI.Services.WhatsApp;
-using SabioAPI.SabioIA.Services.Empresas;
 using SabioAPI.SabioIA.Services.Multimodal;
 using System.Text.Json;
 using System.Threading.Channels;

@@ -1,9 +1,7 @@
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.MercadoLibre;
 using Microsoft.EntityFrameworkCore;
-using QuataTia.DTOs.AIAgents;
 using QuataTia.DTOs.CRM;
-using QuataTia.DTOs.Sistema;
 
 namespace SabioAPI.Services.CRM;
 

@@ -1,7 +1,6 @@
 using Comunes;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using SabioAPI.SabioIA.Services.Empresas;
 using SabioAPI.SabioIA.Services.Multimodal;
 using QuataTia.DTOs.CRM;
 using System.Threading.Channels;

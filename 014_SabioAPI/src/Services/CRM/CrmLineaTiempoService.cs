@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using Comunes.Models.Cuentas;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.CRM;
-using QuataTia.DTOs.Domain;
 using SabioDbContext;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Services.Agenda;

@@ -303,7 +303,7 @@ public partial class CrmPlannerService : ServiceErrorBase, ICrmPlannerService
 
     /// <summary>El adjunto crudo, para sacarlo del CRM —los bytes, el nombre y el tipo con
     /// los que se subió. Sale de la tarea, así que sólo se atiende a quien puede usar la cuenta.</summary>
-    public async Task<(byte[] bytes, string nombre, string tipo)?> BajarAdjuntoAsync(
+    public async Task<(byte[] Contenido, string Nombre, string Tipo)?> BajarAdjuntoAsync(
         string alias, int numero, int adjunto, CancellationToken ct = default)
     {
         await _acceso.ExigirUsarAsync(alias, ct);

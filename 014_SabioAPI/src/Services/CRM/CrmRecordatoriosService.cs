@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Comunes.Error;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Extensions;

@@ -1,7 +1,6 @@
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using SabioAPI.Interfaces.CRM;
-using SabioAPI.Interfaces.Database;
 using SabioAPI.Services.WhatsApp;
 using QuataTia.DTOs.CRM;
 

@@ -3,7 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using RalbeTia.Sdk.Configuration;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.WhatsApp;
-using SabioAPI.SabioIA.Services.Empresas;
 using SabioAPI.SabioIA.Services.Multimodal;
 using System.Threading.Channels;
 

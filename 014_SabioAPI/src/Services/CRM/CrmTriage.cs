@@ -2,7 +2,6 @@ using Comunes;
 using Microsoft.Extensions.DependencyInjection;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.WhatsApp;
-using SabioAPI.SabioIA.Services.Empresas;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.WhatsApp;
 using System.Collections.Concurrent;

@@ -10,7 +10,6 @@ using QuataTia.DTOs.Comprobantes.Buscador;
 using QuataTia.DTOs.ComprobantesNoCon;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.Configuration;
-using QuataTia.Paths;
 using SabioDbContext;
 
 namespace SabioAPI.Services.CRM;

@@ -26,7 +26,7 @@ namespace SabioAPI.Services.CRM
         /// <summary>
         /// Returns a number alongside the list of stages.
         /// </summary>
-        Task<(int, List<CrmEmbudoEtapaDTO>)> EtapasAsync(string alias, CancellationToken ct = default);
+        Task<(int Tipo, List<CrmEmbudoEtapaDTO> Etapas)> EtapasAsync(string alias, CancellationToken ct = default);
         /// <summary>
         /// Returns the subset of the given tickets that are in progress.
         /// </summary>

@@ -7,7 +7,7 @@ namespace SabioAPI.Services.CRM
         /// <summary>
         /// Each pair is two strings describing a new message; synchronous and returns at once.
         /// </summary>
-        void Nuevos(string alias, int usuario, IReadOnlyList<(string, string)> nuevos);
+        void Nuevos(string alias, int usuario, IReadOnlyList<(string Buzon, string MensajeId)> nuevos);
 
         /// <summary>
         /// usuarioManual is set only when a user brings the mail in by hand.
@@ -23,9 +23,9 @@ namespace SabioAPI.Services.CRM
         /// <summary>
         /// The bool tells success and the string carries the detail.
         /// </summary>
-        Task<(bool, string)> ResponderAsync(string alias, int ticketNumero, string texto, string firma, CancellationToken ct = default);
+        Task<(bool Ok, string Error)> ResponderAsync(string alias, int ticketNumero, string texto, string firma, CancellationToken ct = default);
 
-        Task<(bool, string)> EscribirAsync(string alias, int ticketNumero, string para, string texto, string firma,
+        Task<(bool Ok, string Error)> EscribirAsync(string alias, int ticketNumero, string para, string texto, string firma,
             string? asunto = null, CancellationToken ct = default);
 
         Task<string> DireccionDeRespuestaAsync(string alias);

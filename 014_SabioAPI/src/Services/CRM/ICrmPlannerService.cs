@@ -36,13 +36,13 @@ public interface ICrmPlannerService
     /// Null when there is nothing to return; otherwise the tuple is the content bytes followed by
     /// two strings.
     /// </summary>
-    Task<(byte[], string, string)?> BajarAdjuntoAsync(string alias, int numero, int adjunto, CancellationToken ct = default);
+    Task<(byte[] Contenido, string Nombre, string Tipo)?> BajarAdjuntoAsync(string alias, int numero, int adjunto, CancellationToken ct = default);
     Task<CrmPlannerExtraDTO> QuitarAdjuntoAsync(string alias, int numero, int adjunto, CancellationToken ct = default);
     Task<CrmPlannerExtraDTO> SumarGrabacionAsync(string alias, int numero, CrmPlannerGrabacionDTO grabacion, CancellationToken ct = default);
     /// <summary>
     /// Returns the removed recording together with the updated view.
     /// </summary>
-    Task<(CrmPlannerExtraDTO, CrmPlannerGrabacionDTO)> QuitarGrabacionAsync(string alias, int numero, string id, CancellationToken ct = default);
+    Task<(CrmPlannerExtraDTO extra, CrmPlannerGrabacionDTO grabacion)> QuitarGrabacionAsync(string alias, int numero, string id, CancellationToken ct = default);
     /// <summary>
     /// The change callback receives the stored recording and returns a string or null; the bool is
     /// the call's outcome.

@@ -8,7 +8,7 @@ namespace SabioAPI.Services.CRM
         /// <summary>
         /// Every filter is optional and null means no filter; paging starts at page 1 with 50 rows.
         /// </summary>
-        Task<(List<V_Crm_EquiposModel> items, int total)>
+        Task<(List<V_Crm_EquiposModel> equipos, int totalCuits)>
             ObtenerAsync(
                 string? nombre = null,
                 string? cuit = null,

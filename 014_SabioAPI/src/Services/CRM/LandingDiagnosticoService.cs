@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using SabioAPI.Interfaces;
 using SabioAPI.Interfaces.CRM;
-using SabioAPI.RalbeTia.Tools;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.DTOModels;
 

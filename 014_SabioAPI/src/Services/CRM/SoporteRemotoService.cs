@@ -3,14 +3,10 @@ using System.Text.RegularExpressions;
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using Sabio.Auditoria;
 using SabioAPI.Extensions;
 using SabioAPI.Interfaces.CRM;
-using SabioAPI.Middleware;
-using SabioAPI.Parameters.CRM;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.Parameters;
 using SabioDbContext;
 
 namespace SabioAPI.Services.CRM;

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.CRM;
-using SabioAPI.RalbeTia.Tools;
 using QuataTia.DTOs.CRM;
 using RalbeTia.Sdk.Multimodal;
 using RalbeTia.Sdk.Tools;

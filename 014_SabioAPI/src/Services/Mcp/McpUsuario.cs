@@ -1,4 +1,3 @@
-using Comunes.Security.Abstractions;
 
 namespace SabioAPI.Services.Mcp;
 

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using RalbeTia.Sdk.Tools;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.CRM;
-using SabioAPI.RalbeTia.Tools;
 using QuataTia.DTOs.CRM;
 
 namespace SabioAPI.Services.Mcp

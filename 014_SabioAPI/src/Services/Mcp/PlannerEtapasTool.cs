@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using QuataTia.DTOs.CRM;
 using SabioAPI.Interfaces.CRM;
 using RalbeTia.Sdk.Tools;
-using static SabioAPI.RalbeTia.Tools.CrmComercialToolComun;
 
 namespace SabioAPI.Services.Mcp;
 

@@ -8,7 +8,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using SabioAPI.Interfaces.CRM;
-using SabioAPI.RalbeTia.Tools;
 using RalbeTia.Sdk.Tools;
 using QuataTia.DTOs.CRM;
 

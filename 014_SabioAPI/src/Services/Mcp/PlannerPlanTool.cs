@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.CRM;
-using SabioAPI.RalbeTia.Tools;
 using QuataTia.DTOs.CRM;
 using RalbeTia.Sdk.Tools;
 

@@ -12,7 +12,6 @@ using SabioAPI.Extensions;
 using SabioAPI.RalbeTia;
 using SabioAPI.RalbeTia.Tools;
 using SabioAPI.Services.CRM;
-using SabioAPI.Services.Versiones;
 
 namespace SabioAPI.Services.Mcp;
 

@@ -7,7 +7,6 @@ using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.WhatsApp;
 using SabioAPI.Services.CRM;
 using SabioAPI.Services.CRM.AgentesIA;
-using SabioAPI.Services.Observabilidad;
 
 namespace SabioAPI.Services.WhatsApp
 {

@@ -1,12 +1,9 @@
 using Comunes;
-using Comunes.Compare.Strings;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Interfaces.Agentes;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.CRM;
 using QuataTia;
-using QuataTia.DTOs.Agentes;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.WhatsApp;
 using SabioDbContext;

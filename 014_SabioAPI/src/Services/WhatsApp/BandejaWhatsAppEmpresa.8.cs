@@ -124,7 +124,7 @@ internal sealed partial class BandejaWhatsAppEmpresa : IBandejaWhatsAppService
     /// pierde eventos no pasa nada, porque los chats siempre se leen completos
     /// por REST y estos eventos solo se usan para refrescar la pantalla.
     /// </summary>
-    public async IAsyncEnumerable<BandejaEventoDTO> SuscribirseAsync([EnumeratorCancellation] CancellationToken ct)
+    public async IAsyncEnumerable<BandejaEventoDTO> SuscribirseAsync(string alias, [EnumeratorCancellation] CancellationToken ct)
     {
         Guid id = Guid.NewGuid();
         // The buffer holds MensajesTimeline events. When it is full, the oldest event is dropped

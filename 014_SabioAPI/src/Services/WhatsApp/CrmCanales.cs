@@ -4,7 +4,6 @@ using System.Text.Json;
 using Comunes;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using QuataTia.Services.Empresas;
 using SabioDbContext;
 
 namespace SabioAPI.Services.WhatsApp;

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Comunes;
-using QuataTia.CRM;
 using QuataTia.DTOs.CRM;
 
 namespace SabioAPI.Services.WhatsApp

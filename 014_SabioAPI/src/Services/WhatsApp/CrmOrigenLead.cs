@@ -1,4 +1,3 @@
-using QuataTia.CRM;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.WhatsApp;
 

@@ -4,8 +4,6 @@ using Comunes;
 using Lib.Net.Http.WebPush;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.CRM;
-using QuataTia.Interfaces.CRM;
-using QuataTia.SabioIA.CRM;
 using SabioDbContext;
 
 namespace SabioAPI.Services.WhatsApp

@@ -1,6 +1,5 @@
 using SabioAPI.Extensions;
 using QuataTia.DTOs.CRM;
-using QuataTia.Interfaces.CRM;
 
 namespace SabioAPI.Services.WhatsApp
 {

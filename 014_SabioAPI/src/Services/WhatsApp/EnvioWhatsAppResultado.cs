@@ -2,8 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Comunes;
 using Microsoft.Extensions.Options;
-using QuataTia.Interfaces.CRM;
-using QuataTia.Models.WhatsApp;
 
 namespace SabioAPI.Services.WhatsApp
 {

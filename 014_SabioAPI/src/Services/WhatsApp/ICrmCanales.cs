@@ -1,4 +1,3 @@
-using QuataTia.DTOs.Seguridad;
 
 namespace SabioAPI.Services.WhatsApp;
 

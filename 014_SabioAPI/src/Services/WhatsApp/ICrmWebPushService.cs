@@ -48,7 +48,7 @@ public interface ICrmWebPushService
     /// </summary>
     Task NotificarUsuarioAsync(string alias, int usuario, string titulo, string cuerpo,
         string url, string tag, CancellationToken ct = default,
-        IReadOnlyList<(string Accion, string Titulo)> acciones = null, int? insignia = null);
+        IReadOnlyList<(string Action, string Title)> acciones = null, int? insignia = null);
 
     /// <summary>
     /// Si ese PerId tiene algún dispositivo suscripto. El panel CRM lo usa para mostrar el aviso

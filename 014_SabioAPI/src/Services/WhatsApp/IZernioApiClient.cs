@@ -91,13 +91,13 @@ namespace SabioAPI.Services.WhatsApp
         /// Results of this shape report success plus a readable detail string, which also covers
         /// failures, instead of throwing.
         /// </summary>
-        Task<(bool Ok, string Detalle)> AsegurarDatasetAsync(CancellationToken ct = default);
+        Task<(bool Ok, string Error)> AsegurarDatasetAsync(CancellationToken ct = default);
 
         /// <summary>
         /// momentoUnix is the event time in Unix seconds; valor and moneda may be left empty for
         /// events without an amount.
         /// </summary>
-        Task<(bool Ok, string Detalle)> EnviarConversionAsync(string conversacionId, string evento, string eventoId,
+        Task<(bool Ok, string Error)> EnviarConversionAsync(string conversacionId, string evento, string eventoId,
             decimal? valor, string moneda, long momentoUnix, string codigoPrueba, CancellationToken ct = default);
 
         Task<EnvioWhatsAppResultado> ReralsarenrAsync(string conversacionId, string mensajeId, string emoji, CancellationToken ct = default);
@@ -105,15 +105,15 @@ namespace SabioAPI.Services.WhatsApp
         /// <summary>
         /// Registers the webhook when needed; WebhookRegistradoAsync only checks whether it exists.
         /// </summary>
-        Task<(bool Ok, string Detalle)> AsegurarWebhookAsync(CancellationToken ct = default);
+        Task<(bool Ok, string Error)> AsegurarWebhookAsync(CancellationToken ct = default);
 
         Task<bool> WebhookRegistradoAsync(CancellationToken ct = default);
 
         Task<List<SandboxSesionDTO>> ListarSesionesSandboxAsync(CancellationToken ct = default);
 
-        Task<(bool Ok, string Alerta, SandboxSesionDTO Sesion)> ActivarSandboxAsync(string telefono, CancellationToken ct = default);
+        Task<(bool Ok, string Error, SandboxSesionDTO Sesion)> ActivarSandboxAsync(string telefono, CancellationToken ct = default);
 
-        Task<(bool Ok, string Alerta)> RevocarSandboxAsync(string sesionId, CancellationToken ct = default);
+        Task<(bool Ok, string Error)> RevocarSandboxAsync(string sesionId, CancellationToken ct = default);
 
     }
 }

@@ -1,6 +1,5 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using RalbeTia.Sdk.McpCore.Services;
 using SabioAPI.Services.Agenda;
 using QuataTia.DTOs.WhatsAppIA;
 using SabioDbContext;

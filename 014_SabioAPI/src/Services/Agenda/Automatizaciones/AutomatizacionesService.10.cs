@@ -1,5 +1,3 @@
-using Comunes.Logueo;
-using SabioAPI.Infra.Data;
 using QuataTia.DTOs.Agenda;
 using SabioDbContext;
 using Microsoft.EntityFrameworkCore;

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.Cubos;
-using SabioDbContext.Logic;
 
 namespace SabioAPI.Services.Agenda.Automatizaciones;
 

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.Cubos;
-using QuataTia.DTOs.Generales;
 using SabioDbContext;
 
 namespace SabioAPI.Services.Agenda.Automatizaciones;

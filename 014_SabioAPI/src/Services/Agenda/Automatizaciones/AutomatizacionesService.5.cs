@@ -7,10 +7,6 @@ using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.GestionUsuarios;
-using QuataTia.Interfaces.Agenda;
-using QuataTia.Interfaces.Cubos;
-using QuataTia.Interfaces.GestionUsuarios;
-using QuataTia.Interfaces.Sistema;
 using SabioDbContext;
 using Serilog;
 
@@ -254,7 +250,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
             return (null, CreateNotFoundError($"La automatización '{codigo}' no existe."));
         }
 
-        if (!fila.DeCubos)
+        if (fila.DeCubos)
         {
             return (null, CreateForbiddenError("Este código de ejecución no pertenece al sistema de automatizaciones."));
         }

@@ -767,13 +767,4 @@ public sealed partial class AutomatizacionesService
                 .ToString();
     }
 
-    /// <summary>Una automatización leída de la base: su config, su estado y su reserva.</summary>
-    internal sealed partial record Fila
-        (
-            short Empres,
-            string Codigo,
-            AutomatizacionConfigDTO Config,
-            AutomatizacionEstadoDTO Estado,
-            string Texto2
-        );
 }

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Agenda;
-using SabioDbContext.Context;
 
 namespace SabioAPI.Services.Agenda.Automatizaciones;
 

@@ -96,30 +96,5 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
             }
         }
 
-        /// <summary>
-        ///   La fila de una automatización, solo si el usuario puede verla; si no, el error que corresponde.
-        /// </summary>
-        private async Task<(Fila? Fila, ErrorModelDTO? Error)> FilaVisibleAsync(string alias, AutomatizacionUsuario usuario, string codigo)
-        {
-            var cod = codigo?.Trim() ?? string.Empty;
-            await using var db = dbFactory.CreateDbContext(alias);
-
-            // An empty or blank code skips the query and ends as not found.
-            var parametro = cod.Length == 0
-                ? null
-                : await db.Parametros.AsNoTracking().FirstOrDefaultAsync(x => x.Codigo == cod);
-
-            var fila = parametro is null ? null : LeerFila(parametro);
-            // Rows marked DeCubos get the same not-found answer as missing ones.
-            if (fila is null || fila.DeCubos)
-                return (null, ServiceErrorBase.CreateNotFoundError("Esa automatización ya no existe: puede que la hayan borrado."));
-
-            // Access is granted by PuedeVer, or by a menu automation whose code the user holds a
-            // permission for.
-            if (!PuedeVer(usuario, fila.Config) && (!fila.Config.Menu || !usuario.Puede(fila.Codigo)))
-                return (null, ServiceErrorBase.CreateUnauthorizedError("No tenés permiso para ver esta automatización. Pedíselo a quien administra la Seguridad."));
-
-            return (fila, null);
-        }
     }
 }

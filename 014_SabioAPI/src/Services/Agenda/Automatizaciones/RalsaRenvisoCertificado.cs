@@ -2,7 +2,6 @@ using System.Security.Cryptography.X509Certificates;
 using BE_Ws_Afip;
 using Comunes;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Utiles.Seguridad;
 using QuataTia.DTOs.Agenda;
 
 namespace SabioAPI.Services.Agenda.Automatizaciones;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Agenda;
 using SabioDbContext;
-using SabioDbContext.Context.SabioDb;
 
 namespace SabioAPI.Services.Agenda.Automatizaciones;
 

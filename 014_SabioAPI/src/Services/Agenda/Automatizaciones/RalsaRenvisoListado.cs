@@ -1,5 +1,4 @@
 using QuataTia.DTOs.Agenda;
-using QuataTia.Interfaces;
 using SabioDbContext;
 using System.Globalization;
 using System.IO;

@@ -9,8 +9,6 @@ using SabioAPI.Services.WhatsApp;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.CRM;
 using SabioDbContext;
-using SabioDbContext.Context.SabioDb;
-using SabioDbContext.Context.SabioDb.Agenda;
 
 namespace SabioAPI.Services.Agenda.Automatizaciones;
 

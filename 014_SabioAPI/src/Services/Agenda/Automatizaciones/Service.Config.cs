@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Comunes.Agenda.Automatizaciones;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Agenda;
 using SabioDbContext;

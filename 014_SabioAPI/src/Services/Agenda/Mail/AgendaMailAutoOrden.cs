@@ -8,7 +8,6 @@ using RalbeTia.Sdk.Persistence;
 using RalbeTia.Sdk.Providers;
 using SabioAPI.RalbeTia;
 using SabioAPI.Services.WhatsApp;
-using SabioDbContext.Database;
 
 namespace SabioAPI.Services.Agenda.Mail;
 

@@ -2,9 +2,7 @@ using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using Comunes;
-using SabioAPI.SabioIA.Services.Empresas;
 using QuataTia.DTOs.Agenda;
-using SabioDbContext.DbModels;
 
 namespace SabioAPI.Services.Agenda.Mail;
 

@@ -8,7 +8,6 @@ using SabioAPI.Extensions;
 using SabioAPI.RalbeTia;
 using SabioAPI.RalbeTia.Tools;
 using SabioAPI.Services.Cubos;
-using QuataTia.Contracts;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;

@@ -11,8 +11,6 @@ using Microsoft.IdentityModel.Tokens;
 using RalbeTia.Sdk;
 using UglyToad.PdfPig;
 using QuataTia.DTOs.Agenda;
-using QuataTia.Exceptions;
-using QuataTia.Responses.Agenda;
 using ILoggerFactory = Microsoft.Extensions.Logging.ILoggerFactory;
 using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Extensions.Options;

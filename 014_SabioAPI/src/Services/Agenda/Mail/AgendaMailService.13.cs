@@ -2,10 +2,6 @@ using System.Net.Http.Headers;
 using Microsoft.Extensions.Options;
 using MimeKit;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.DTOs.DTOModels.PaginationExtensions;
-using QuataTia.DTOs.DTORequests.Agenda.Mail;
-using QuataTia.DTOs.DTOResult;
-using QuataTia.Interfaces.Agenda.Mail;
 
 namespace SabioAPI.Services.Agenda.Mail;
 

@@ -8,7 +8,6 @@ using MailKit.Net.Imap;
 using MailKit.Net.Pop3;
 using MailKit.Security;
 using MimeKit;
-using QuataTia.Agenda.Mail;
 using QuataTia.DTOs.Agenda;
 using System.IO.Compression;
 using System.Net.Http;

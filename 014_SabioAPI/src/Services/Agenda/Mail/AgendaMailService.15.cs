@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using QuataTia;
 using QuataTia.DTOs.Agenda;
-using QuataTia.Interfaces;
 using Serilog;
 using MimeKit;
 

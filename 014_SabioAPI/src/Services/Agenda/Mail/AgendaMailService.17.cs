@@ -1,7 +1,6 @@
 using Comunes;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.DTOs.Queries;
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net.Http;

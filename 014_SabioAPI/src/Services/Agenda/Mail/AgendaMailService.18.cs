@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Sabio.Agenda;
-using QuataTia.Agenda;
 using QuataTia.DTOs.Agenda;
 using SabioDbContext;
 using System;
@@ -55,7 +54,7 @@ namespace SabioAPI.Services.Agenda.Mail
             }
         }
 
-        private async Task<MemoriaOrden> LeerMemoriaAsync(string alias, int usuario, bool fresca)
+        private async Task<MemoriaOrden> LeerMemoriaAsync(string alias, int usuario, bool fresca = false)
         {
             var clave = $"{alias}|{usuario}";
             if (!fresca && Memorias.TryGetValue(clave, out var memoria) && memoria.Item2 > DateTime.UtcNow)

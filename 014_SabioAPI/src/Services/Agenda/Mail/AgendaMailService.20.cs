@@ -4,7 +4,6 @@ using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Responses;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
-using QuataTia.Agenda.Mail;
 using SabioDbContext;
 using Comunes;
 

@@ -3,12 +3,9 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using SabioAPI.Settings.Agenda;
-using SabioAPI.Services.Agenda.Mail.Borradores;
 using Comunes;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.DTOModels;
-using SabioDbContext.Models;
 
 namespace SabioAPI.Services.Agenda.Mail
 {

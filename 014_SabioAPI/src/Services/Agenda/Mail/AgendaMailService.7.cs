@@ -6,15 +6,9 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Utilidades.Agenda;
-using Comunes.Configuracion.OAuth;
-using SabioAPI.Utilidades.Configuracion;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.DTOModels;
-using QuataTia.Enumeradores;
-using QuataTia.Exceptions;
 using SabioDbContext;
-using SabioDbContext.Context;
 
 namespace SabioAPI.Services.Agenda.Mail;
 public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailService

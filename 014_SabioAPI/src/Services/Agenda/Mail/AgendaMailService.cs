@@ -93,24 +93,6 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
     private static string AtaduraMemoria(string alias, int usuario) => alias.Trim().ToLowerInvariant()
         + "|" + usuario + "|" + CodigoMemoria(usuario);
 
-    private async Task<MemoriaOrden> LeerMemoriaAsync(string alias, int usuario, bool fresca = false)
-    {
-        string clave = alias + "|" + usuario;
-        // A cached entry is used only while its expiry time is in the future. Passing `fresca`
-        // skips the cache entirely.
-        if (!fresca && Memorias.TryGetValue(clave, out var cache)
-            && cache.Item2 > DateTime.UtcNow) return MemoriaDe(cache.Item1, null);
-
-        // The row is read from company parameters. Its content stays encrypted until it is
-        // decrypted below with the same use and binding that were used when saving.
-        var (json, _, _, _) = await ConfigLeerAsync(alias, CodigoMemoria(usuario));
-        if (string.IsNullOrWhiteSpace(json)) return new MemoriaOrden();
-        // Decryption is bound to the alias and the user. A row copied to another user or company
-        // will not decrypt with this binding.
-        string texto = json.Length == 0 ? string.Empty : oauth.Descifrar(json, UsoMemoria, AtaduraMemoria(alias, usuario));
-        Memorias[clave] = (texto, DateTime.UtcNow + VidaFila);
-        return MemoriaDe(texto, null);
-    }
 
     /// <summary>Si la memoria guardada ya es del formato nuevo (con su versión). Si no, es la de la fila antigua, una sola para todos los buzones de un usuario.</summary>
     private static bool EsMemoriaNueva(string json) =>

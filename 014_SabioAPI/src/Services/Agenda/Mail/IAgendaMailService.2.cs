@@ -7,7 +7,7 @@ namespace SabioAPI.Services.Agenda.Mail
     /// <summary>
     /// Connects mail accounts, reads and acts on mailboxes, and sends mail on behalf of users.
     /// </summary>
-    public interface IAgendaMailService
+    public partial interface IAgendaMailService
     {
         Task<MailCuentasDTO> CuentasAsync();
         /// <summary>
@@ -44,7 +44,7 @@ namespace SabioAPI.Services.Agenda.Mail
         /// </summary>
         Task<(byte[] Contenido, string Tipo, string Nombre)?> AdjuntoAsync(string buzon, string mensaje, string adjunto, CancellationToken ct);
         Task<ResponseModelDTO> RalsaRensync(MailAccionRequestDTO request, CancellationToken ct);
-        Task<(MailRemitentes Remitentes, ErrorModelDTO Error)> RemitentesAsync(string buzon, CancellationToken ct);
+        Task<(MailRemitentes Datos, ErrorModelDTO Error)> RemitentesAsync(string buzon, CancellationToken ct);
         Task<MailListaDTO> BuscarKqlAsync(string buzon, string kql, CancellationToken ct);
         Task<MailContactosDTO> ContactosAsync(string texto, CancellationToken ct);
         Task<MailContactosDTO> SugerenciasAsync(string texto, bool sinBuzon, CancellationToken ct);

@@ -9,7 +9,7 @@ namespace SabioAPI.Services.Agenda.Mail
     /// <summary>
     /// Contract for the agenda mail service; it declares no members.
     /// </summary>
-    public interface IAgendaMailService
+    public partial interface IAgendaMailService
     {
 
     }
