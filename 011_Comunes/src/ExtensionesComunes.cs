@@ -15,5 +15,7 @@ namespace Comunes
         public static System.DateTime NNDateTime(this object obj) => FuncionesComunes.NNDateTime(obj);
         public static System.DateTime NNDate(this object obj) => FuncionesComunes.NNDate(obj);
         public static string Left(this string texto, int largo) => FuncionesComunes.Left(texto, largo);
+        public static int Len(this string texto) => FuncionesComunes.Len(texto);
+        public static string SQLTexto(this string texto) => FuncionesComunes.SQLTexto(texto);
     }
 }

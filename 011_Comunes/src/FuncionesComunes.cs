@@ -3456,7 +3456,13 @@ namespace Comunes
       taDiariosManuales,
       taInicioEjercicio,
       taCierreEjercicio,
-      taAjusteXInflacion
+      taAjusteXInflacion,
+      // Names BE_Contabilidad and BE_Comprobantes use: an entry made from a voucher is automatic, the
+      // result-closing entry is the year's closing (its query leaves out TIPO_ 4), its reversal the opening.
+      Normal = taDiariosAutomaticos,
+      NORMALES = taDiariosAutomaticos,
+      Ajuste = taCierreEjercicio,
+      Apertura = taInicioEjercicio
     }
 
     public enum ETipoComp : short

@@ -7,6 +7,7 @@ namespace BE_Ventas
     using SqlKata;
     using SqlKata.Compilers;
     using Comunes;
+    using SylaVel;
     using StringTable = Strings.StringTable;
     public class BEVentas
     {

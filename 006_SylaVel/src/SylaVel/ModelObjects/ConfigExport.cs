@@ -6,5 +6,8 @@ namespace SylaVel.ModelObjects
     public class ConfigExport
     {
         public DatosFTP DatosFtp { get; set; }
+
+        /// <summary>1: the tasks that read this configuration log each step.</summary>
+        public int Debug { get; set; }
     }
 }

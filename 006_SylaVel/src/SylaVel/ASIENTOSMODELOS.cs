@@ -1,0 +1,61 @@
+using System;
+using System.Data;
+using Comunes;
+
+namespace SylaVel;
+
+/// <summary>
+/// Keyed by NUMERO_.
+/// </summary>
+public class ASIENTOSMODELOS : Tabla
+{
+	public int NUMERO_ { get; set; }
+
+	public string NOMBRE_ { get; set; }
+
+	public override void SetTable()
+	{
+		base.Rows.Clear();
+		DataRow row = NewRow();
+		row["NUMERO_"] = NUMERO_;
+		row["NOMBRE_"] = FuncionesComunes.Left(NOMBRE_, 60);
+		base.Rows.Add(row);
+	}
+
+	/// <summary>
+	/// A null row means the first row. Errors are swallowed and leave earlier values in place.
+	/// </summary>
+	public override void SetProperty(DataRow r)
+	{
+		try
+		{
+			if (r == null)
+			{
+				r = base.Rows[0];
+			}
+			NUMERO_ = FuncionesComunes.NNInt32(r["NUMERO_"]);
+			NOMBRE_ = FuncionesComunes.NNString(r["NOMBRE_"]);
+		}
+		catch (Exception)
+		{
+		}
+	}
+
+	public ASIENTOSMODELOS(Entorno ENr)
+		: base(ENr)
+	{
+		Nueva();
+	}
+
+	private void Nueva()
+	{
+		base.TableName = "ASIENTOSMODELOS";
+		DataColumn dataColumn = base.Columns.Add("NUMERO_", typeof(int));
+		dataColumn.AllowDBNull = false;
+		DataColumn dataColumn2 = base.Columns.Add("NOMBRE_", typeof(string));
+		dataColumn2.MaxLength = 60;
+		NOMBRE_ = string.Empty;
+		dataColumn2.AllowDBNull = false;
+		base.PrimaryKey = new DataColumn[1] { base.Columns["NUMERO_"] };
+	}
+}

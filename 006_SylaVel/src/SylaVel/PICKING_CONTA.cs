@@ -1,0 +1,59 @@
+using System;
+using System.Data;
+using Comunes;
+
+namespace SylaVel;
+
+/// <summary>
+/// Keyed by NROPIC_, ASIENT_.
+/// </summary>
+public class PICKING_CONTA : Tabla
+{
+	public int NROPIC_ { get; set; }
+
+	public int ASIENT_ { get; set; }
+
+	public override void SetTable()
+	{
+		base.Rows.Clear();
+		DataRow row = NewRow();
+		row["NROPIC_"] = NROPIC_;
+		row["ASIENT_"] = ASIENT_;
+		base.Rows.Add(row);
+	}
+
+	/// <summary>
+	/// A null row means the first row. Errors are swallowed and leave earlier values in place.
+	/// </summary>
+	public override void SetProperty(DataRow r)
+	{
+		try
+		{
+			if (r == null)
+			{
+				r = base.Rows[0];
+			}
+			NROPIC_ = FuncionesComunes.NNInt32(r["NROPIC_"]);
+			ASIENT_ = FuncionesComunes.NNInt32(r["ASIENT_"]);
+		}
+		catch (Exception)
+		{
+		}
+	}
+
+	public PICKING_CONTA(Entorno ENr)
+		: base(ENr)
+	{
+		Nueva();
+	}
+
+	private void Nueva()
+	{
+		base.TableName = "PICKING_CONTA";
+		DataColumn dataColumn = base.Columns.Add("NROPIC_", typeof(int));
+		dataColumn.AllowDBNull = false;
+		DataColumn dataColumn2 = base.Columns.Add("ASIENT_", typeof(int));
+		dataColumn2.AllowDBNull = false;
+		base.PrimaryKey = new DataColumn[2] { base.Columns["NROPIC_"], base.Columns["ASIENT_"] };
+	}
+}

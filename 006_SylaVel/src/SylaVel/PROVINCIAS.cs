@@ -1,0 +1,66 @@
+using System;
+using System.Data;
+using Comunes;
+
+namespace SylaVel;
+
+/// <summary>
+/// Keyed by NUMERO_.
+/// </summary>
+public class PROVINCIAS : Tabla
+{
+	public short NUMERO_ { get; set; }
+
+	public string NOMBRE_ { get; set; }
+
+	public short CODGAL_ { get; set; }
+
+	public override void SetTable()
+	{
+		base.Rows.Clear();
+		DataRow row = NewRow();
+		row["NUMERO_"] = NUMERO_;
+		row["NOMBRE_"] = FuncionesComunes.Left(NOMBRE_, 40);
+		row["CODGAL_"] = CODGAL_;
+		base.Rows.Add(row);
+	}
+
+	/// <summary>
+	/// A null row means the first row. Errors are swallowed and leave earlier values in place.
+	/// </summary>
+	public override void SetProperty(DataRow r)
+	{
+		try
+		{
+			if (r == null)
+			{
+				r = base.Rows[0];
+			}
+			NUMERO_ = FuncionesComunes.NNInt16(r["NUMERO_"]);
+			NOMBRE_ = FuncionesComunes.NNString(r["NOMBRE_"]);
+			CODGAL_ = FuncionesComunes.NNInt16(r["CODGAL_"]);
+		}
+		catch (Exception)
+		{
+		}
+	}
+
+	public PROVINCIAS(Entorno ENr)
+		: base(ENr)
+	{
+		Nueva();
+	}
+
+	private void Nueva()
+	{
+		base.TableName = "PROVINCIAS";
+		DataColumn dataColumn = base.Columns.Add("NUMERO_", typeof(short));
+		dataColumn.AllowDBNull = false;
+		DataColumn dataColumn2 = base.Columns.Add("NOMBRE_", typeof(string));
+		dataColumn2.MaxLength = 40;
+		NOMBRE_ = string.Empty;
+		dataColumn2.AllowDBNull = false;
+		DataColumn dataColumn3 = base.Columns.Add("CODGAL_", typeof(short));
+		base.PrimaryKey = new DataColumn[1] { base.Columns["NUMERO_"] };
+	}
+}

@@ -1,0 +1,72 @@
+using System;
+using System.Data;
+using Comunes;
+
+namespace SylaVel;
+
+/// <summary>
+/// Keyed by NUMERO_.
+/// </summary>
+public class TIPO_PRODUCTO : Tabla
+{
+	public short NUMERO_ { get; set; }
+
+	public string NOMBRE_ { get; set; }
+
+	public string CODIGO_ { get; set; }
+
+	public short CODAFI_ { get; set; }
+
+	public override void SetTable()
+	{
+		base.Rows.Clear();
+		DataRow row = NewRow();
+		row["NUMERO_"] = NUMERO_;
+		row["NOMBRE_"] = FuncionesComunes.Left(NOMBRE_, 40);
+		row["CODIGO_"] = FuncionesComunes.Left(CODIGO_, 10);
+		row["CODAFI_"] = CODAFI_;
+		base.Rows.Add(row);
+	}
+
+	/// <summary>
+	/// A null row means the first row. Errors are swallowed and leave earlier values in place.
+	/// </summary>
+	public override void SetProperty(DataRow r)
+	{
+		try
+		{
+			if (r == null)
+			{
+				r = base.Rows[0];
+			}
+			NUMERO_ = FuncionesComunes.NNInt16(r["NUMERO_"]);
+			NOMBRE_ = FuncionesComunes.NNString(r["NOMBRE_"]);
+			CODIGO_ = FuncionesComunes.NNString(r["CODIGO_"]);
+			CODAFI_ = FuncionesComunes.NNInt16(r["CODAFI_"]);
+		}
+		catch (Exception)
+		{
+		}
+	}
+
+	public TIPO_PRODUCTO(Entorno ENr)
+		: base(ENr)
+	{
+		Nueva();
+	}
+
+	private void Nueva()
+	{
+		base.TableName = "TIPO_PRODUCTO";
+		DataColumn dataColumn = base.Columns.Add("NUMERO_", typeof(short));
+		dataColumn.AllowDBNull = false;
+		DataColumn dataColumn2 = base.Columns.Add("NOMBRE_", typeof(string));
+		dataColumn2.MaxLength = 40;
+		NOMBRE_ = string.Empty;
+		DataColumn dataColumn3 = base.Columns.Add("CODIGO_", typeof(string));
+		dataColumn3.MaxLength = 10;
+		CODIGO_ = string.Empty;
+		DataColumn dataColumn4 = base.Columns.Add("CODAFI_", typeof(short));
+		base.PrimaryKey = new DataColumn[1] { base.Columns["NUMERO_"] };
+	}
+}
