@@ -1,4 +1,3 @@
-using BE_Gravados;
 using FirebirdSql.Data.FirebirdClient;
 
 namespace SabioAPI.Services

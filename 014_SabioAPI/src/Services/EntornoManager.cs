@@ -128,10 +128,10 @@ namespace SabioAPI.Services
             // InvalidOperationException and nothing is cached or counted.
             FrenarSiEsPostgres(config);
 
-            var entorno = new SylaVel.Entorno(Comunes.FuncionesComunes.EMotores.FIREBIRD)
+            var entorno = new SylaVel.Entorno(Comunes.FuncionesComunes.EMotores.Firebird_3)
             {
                 EntornoUnico = true,
-                Motor = Comunes.FuncionesComunes.EMotores.FIREBIRD,
+                Motor = Comunes.FuncionesComunes.EMotores.Firebird_3,
                 ModoServer = true,
                 Logueado = false,
                 Server = config.Server,
@@ -152,22 +152,22 @@ namespace SabioAPI.Services
             Comunes.FuncionesComunes.Version = entorno.Version;
             Comunes.FuncionesComunes.StreamActivo = "MelvaZaAPI";
 
-            // "0"-style matching compares against the numeric value of DelSistema as text. Types
-            // "1" and "3" both map to DeLaEmpresa and "2" maps to DeVentas. Any other value leaves
+            // "0"-style matching compares against the numeric value of Interno as text. Types
+            // "1" and "3" both map to Cliente and "2" maps to Vendedor. Any other value leaves
             // no user set on the Entorno.
-            if (tipoUsuario == ((int)Comunes.FuncionesComunes.ETiposDeUsuarios.DelSistema).ToString())
+            if (tipoUsuario == ((int)Comunes.FuncionesComunes.ETiposDeUsuarios.Interno).ToString())
             {
-                entorno.QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.DelSistema;
+                entorno.QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.Interno;
                 entorno.SetUser(usuario, "", true);
             }
             else if (tipoUsuario == "1" || tipoUsuario == "3")
             {
-                entorno.QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.DeLaEmpresa;
+                entorno.QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.Cliente;
                 entorno.SetCliente(usuario, "", true);
             }
             else if (tipoUsuario == "2")
             {
-                entorno.QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.DeVentas;
+                entorno.QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.Vendedor;
                 entorno.SetVendedor(usuario, "", true);
             }
 
@@ -212,11 +212,11 @@ namespace SabioAPI.Services
 
             FrenarSiEsPostgres(config);
 
-            var entorno = new SylaVel.Entorno(Comunes.FuncionesComunes.EMotores.FIREBIRD)
+            var entorno = new SylaVel.Entorno(Comunes.FuncionesComunes.EMotores.Firebird_3)
             {
                 EntornoUnico = true,
-                QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.DelSistema,
-                Motor = Comunes.FuncionesComunes.EMotores.FIREBIRD,
+                QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.Interno,
+                Motor = Comunes.FuncionesComunes.EMotores.Firebird_3,
                 ModoServer = true,
                 Logueado = true,
                 Server = config.Server,
@@ -235,19 +235,19 @@ namespace SabioAPI.Services
             Comunes.FuncionesComunes.Version = entorno.Version;
             Comunes.FuncionesComunes.StreamActivo = "MelvaZaAPI";
 
-            if (tipoUsuarioClaim == ((int)Comunes.FuncionesComunes.ETiposDeUsuarios.DelSistema).ToString())
+            if (tipoUsuarioClaim == ((int)Comunes.FuncionesComunes.ETiposDeUsuarios.Interno).ToString())
             {
-                entorno.QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.DelSistema;
+                entorno.QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.Interno;
                 entorno.SetUser(usuarioClaim, "", true);
             }
             else if (tipoUsuarioClaim == "1" || tipoUsuarioClaim == "3")
             {
-                entorno.QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.DeLaEmpresa;
+                entorno.QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.Cliente;
                 entorno.SetCliente(usuarioClaim, "", true);
             }
             else if (tipoUsuarioClaim == "2")
             {
-                entorno.QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.DeVentas;
+                entorno.QueTipoSoy = Comunes.FuncionesComunes.ETiposDeUsuarios.Vendedor;
                 entorno.SetVendedor(usuarioClaim, "", true);
             }
 
