@@ -149,7 +149,7 @@ namespace SabioAPI.RalbeTia.CrmAgentesIA
             }, "texto"),
             Category = ToolCategory.ReadOnly,
             RequiredCapability = "agent.crm-agente",
-            Limits = new ToolLimits(MaxOutputCharacters: 4000, TimeoutSeconds: 40),
+            Limits = new ToolLimits(MaxResultChars: 4000, TimeoutSeconds: 40),
         };
 
         /// <summary>
@@ -352,7 +352,7 @@ namespace SabioAPI.RalbeTia.CrmAgentesIA
             }, "resumen"),
             Category = ToolCategory.Mutation,
             RequiredCapability = "agent.crm-agente",
-            Limits = new ToolLimits(MaxOutputCharacters: 500, TimeoutSeconds: 30),
+            Limits = new ToolLimits(MaxResultChars: 500, TimeoutSeconds: 30),
         };
 
         protected override async Task<ToolResult> EjecutarAsync(JsonElement arguments, CancellationToken ct)

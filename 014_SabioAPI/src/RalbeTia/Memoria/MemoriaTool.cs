@@ -92,7 +92,7 @@ public sealed class MemoriaTool(SelrovikMemoria memoria, IHttpContextAccessor ht
         },
         Category = ToolCategory.Query,
         RequiredCapability = "agent.usar",
-        Limits = new ToolLimits(MaxOutputChars: 12_000, MaxExecutionSeconds: 20),
+        Limits = new ToolLimits(MaxResultChars: 12_000, TimeoutSeconds: 20),
     };
 
     public string DescribeCall(JsonElement arguments) =>

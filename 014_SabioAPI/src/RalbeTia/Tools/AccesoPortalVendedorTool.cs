@@ -64,7 +64,7 @@ public sealed class AccesoPortalVendedorTool : IAgentTool
         Category = ToolCategory.Write,
         RequiredCapability = "agent.vendedores",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxResultCharacters: 8000, TimeoutSeconds: 60),
+        Limits = new ToolLimits(MaxResultChars: 8000, TimeoutSeconds: 60),
     };
 
     public string DescribeCall(JsonElement arguments) => "Preparando el acceso al portal de un vendedor";

@@ -72,7 +72,7 @@ public sealed class CambioMasivoArticulosTool : IAgentTool
             Category = ToolCategory.Read,
             RequiredCapability = "agent.usar",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(MaxResultChars: 6000, MaxExecutionSeconds: 60),
+            Limits = new ToolLimits(MaxResultChars: 6000, TimeoutSeconds: 60),
         };
     }
 
@@ -223,7 +223,7 @@ public sealed class AplicarCambioMasivoArticulosTool : IAgentTool
             Category = ToolCategory.MutatingCriticalConfirm,
             RequiredCapability = "agent.usar",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(MaxResultChars: 3000, MaxExecutionSeconds: 300),
+            Limits = new ToolLimits(MaxResultChars: 3000, TimeoutSeconds: 300),
         };
     }
 

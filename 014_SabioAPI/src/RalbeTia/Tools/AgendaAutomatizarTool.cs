@@ -228,7 +228,7 @@ public sealed class AgendaAutomatizarTool(IAutomatizacionesService autos, IElecc
         RequiredCapability = "agent.usar",
         Grupo = GruposDeTools.Automatizaciones,
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxInputChars: 8_000, MaxOutputTokens: 170)
+        Limits = new ToolLimits(MaxResultChars: 8_000, TimeoutSeconds: 170)
     };
 
     public string DescribeCall(JsonElement arguments)

@@ -67,7 +67,7 @@ public sealed class AgendaBuscarTool : IAgentTool
             RequiredCapability = "agent.agenda",
             Grupo = GruposDeTools.Agenda,
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(MaxOutputTokens: 9_000, TimeoutSeconds: 30),
+            Limits = new ToolLimits(MaxResultChars: 9_000, TimeoutSeconds: 30),
         };
     }
 

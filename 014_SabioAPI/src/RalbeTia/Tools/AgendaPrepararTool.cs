@@ -65,7 +65,7 @@ public sealed class AgendaPrepararTool : IAgentTool
          Grupo = GruposDeTools.Agenda,
          RequiereAlcanceEmpresa = true,
          // Junta cuatro fuentes: holgura para que no quede a la mitad.
-         Limits = new ToolLimits(MaxCharacters: 7000, TimeoutSeconds: 30),
+         Limits = new ToolLimits(MaxResultChars: 7000, TimeoutSeconds: 30),
       };
    }
 

@@ -82,7 +82,7 @@ namespace SabioAPI.RalbeTia.Tools
 				RequiredCapability = "agent.usar",
 				Grupo = GruposDeTools.ApiErp,
 				RequiereAlcanceEmpresa = true,
-				Limits = new ToolLimits(MaxOutputChars: 24_000, TimeoutSeconds: 75),
+				Limits = new ToolLimits(MaxResultChars: 24_000, TimeoutSeconds: 75),
 			};
 		}
 		public string DescribeCall(JsonElement arguments)

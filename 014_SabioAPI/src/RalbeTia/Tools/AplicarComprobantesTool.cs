@@ -54,7 +54,7 @@ public sealed class AplicarComprobantesTool : IAgentTool
         Category = ToolCategory.WriteProposal,
         RequiredCapability = "agent.comprobantes.gestion",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxOutputChars: 10_000, TimeoutSeconds: 120),
+        Limits = new ToolLimits(MaxResultChars: 10_000, TimeoutSeconds: 120),
     };
 
     public string DescribeCall(System.Text.Json.JsonElement arguments) =>

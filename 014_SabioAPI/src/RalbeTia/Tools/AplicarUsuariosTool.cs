@@ -42,7 +42,7 @@ public sealed class AplicarUsuariosTool : IAgentTool
         Category = ToolCategory.WriteProposal,
         RequiredCapability = "agent.usuarios",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxOutputChars: 12_000, TimeoutSeconds: 60),
+        Limits = new ToolLimits(MaxResultChars: 12_000, TimeoutSeconds: 60),
     };
 
     public string DescribeCall(System.Text.Json.JsonElement arguments) =>

@@ -60,7 +60,7 @@ public sealed class BuscarCuentasTool : IAgentTool
         Category = ToolCategory.Datos,
         RequiredCapability = "agent.cuentas",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxOutputChars: 12000, TimeoutSeconds: 60),
+        Limits = new ToolLimits(MaxResultChars: 12000, TimeoutSeconds: 60),
     };
 
     public string DescribeCall(JsonElement arguments) => "Listando cuentas";

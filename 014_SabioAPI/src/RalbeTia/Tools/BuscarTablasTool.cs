@@ -67,7 +67,7 @@ public sealed class BuscarTablasTool(
         Category = ToolCategory.Orchestrator,
         RequiredCapability = "agent.consola.sql",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxBytes: 6_000, TimeoutSeconds: 30)
+        Limits = new ToolLimits(MaxResultChars: 6_000, TimeoutSeconds: 30)
     };
 
     public string? DescribeCall(JsonElement arguments) =>

@@ -49,7 +49,7 @@ public sealed class CatalogoCuentasTool : IAgentTool
         // Desde la ficha hay que resolver la base de la empresa de esa ficha igual que en el
         // resto de las tools que pegan en una base de datos.
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxOutputChars: 12000, TimeoutSeconds: 60),
+        Limits = new ToolLimits(MaxResultChars: 12000, TimeoutSeconds: 60),
     };
 
     public string DescribeCall(JsonElement arguments) => "Leyendo los maestros de cuentas de la base";

@@ -60,7 +60,7 @@ public sealed class CatalogoPantallasEmpresaTool : IAgentTool
             // Solo manda la empresa del token: X_PantallaU es compartida.
             RequiereAlcanceEmpresa = true,
             // Cota: el catálogo entero no cabe en contexto ajeno.
-            Limits = new ToolLimits(MaxOutputChars: 8000, MaxCallsPerTurn: 20),
+            Limits = new ToolLimits(MaxResultChars: 8000, TimeoutSeconds: 20),
         };
 
         _usuarios = usuarios;

@@ -103,7 +103,7 @@ public sealed class ConciliarExtractoTool : IAgentTool
         Category = ToolCategory.Catalog,
         RequiredCapability = "agent.conciliacion.bancaria",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxResultChars: 30000, MaxSeconds: 300),
+        Limits = new ToolLimits(MaxResultChars: 30000, TimeoutSeconds: 300),
     };
 
     private readonly IConciliacionIAService _conciliacion;

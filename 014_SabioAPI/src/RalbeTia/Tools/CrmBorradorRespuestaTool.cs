@@ -44,7 +44,7 @@ namespace SabioAPI.RalbeTia.Tools
                 Category = ToolCategory.Read,
                 RequiredCapability = "agent.crm.soporte",
                 RequiereAlcanceEmpresa = true,
-                Limits = new ToolLimits(MaxOutputChars: 4000, TimeoutSeconds: 20),
+                Limits = new ToolLimits(MaxResultChars: 4000, TimeoutSeconds: 20),
                 ParametersSchema = new JsonObject
                 {
                     ["type"] = "object",

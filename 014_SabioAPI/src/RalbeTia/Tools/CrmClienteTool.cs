@@ -43,7 +43,7 @@ namespace SabioAPI.RalbeTia.Tools
                 Category = ToolCategory.Read,
                 RequiredCapability = "agent.crm.soporte",
                 RequiereAlcanceEmpresa = true,
-                Limits = new ToolLimits(MaxOutputChars: 8000, TimeoutSeconds: 45),
+                Limits = new ToolLimits(MaxResultChars: 8000, TimeoutSeconds: 45),
                 ParametersSchema = new JsonObject
                 {
                     ["type"] = "object",

@@ -46,7 +46,7 @@ public sealed class CrmTicketTool : IAgentTool
         Category = ToolCategory.ReadOnly,
         RequiredCapability = "agent.crm.soporte",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxOutputChars: 14_000, MaxExecutionSeconds: 45)
+        Limits = new ToolLimits(MaxResultChars: 14_000, TimeoutSeconds: 45)
     };
 
     private readonly ICRMTicketsService _tickets;

@@ -46,7 +46,7 @@ public sealed class CrmTranscribirAudioTool : IAgentTool
         Category = ToolCategory.ReadOnly,
         RequiredCapability = "agent.crm.soporte",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxOutputChars: 8_000, MaxExecutionSeconds: 120)
+        Limits = new ToolLimits(MaxResultChars: 8_000, TimeoutSeconds: 120)
     };
 
     private readonly ICRMTicketsService _tickets;

@@ -60,7 +60,7 @@ public sealed class CuentasDesdeArchivoTool : IAgentTool
         Category           = ToolCategory.Read,
         RequiredCapability = "agent.cuentas",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxArgumentsBytes: 9_000, MaxResultBytes: 300),
+        Limits = new ToolLimits(MaxResultChars: 9_000, TimeoutSeconds: 300),
     };
 
     public string DescribeCall(JsonElement arguments) => "Preparando las cuentas de la planilla";

@@ -44,7 +44,7 @@ public sealed class DiagnosticarCaeTool : IAgentTool
         Grupo = GruposDeTools.Diagnostico,
         RequiereAlcanceEmpresa = true,
         Transversal = true,
-        Limits = new ToolLimits(MaxOutputChars: 12000, MaxDurationSeconds: 60),
+        Limits = new ToolLimits(MaxResultChars: 12000, TimeoutSeconds: 60),
         ParametersSchema = new JsonObject
         {
             ["type"] = "object",

@@ -41,7 +41,7 @@ public sealed class DiagnosticarNumeracionTool : IAgentTool
         Grupo = GruposDeTools.Diagnostico,
         RequiereAlcanceEmpresa = true,
         Transversal = true,
-        Limits = new ToolLimits(MaxOutputChars: 12000, MaxDurationSeconds: 30),
+        Limits = new ToolLimits(MaxResultChars: 12000, TimeoutSeconds: 30),
         ParametersSchema = new JsonObject
         {
             ["type"] = "object",

@@ -67,7 +67,7 @@ namespace SabioAPI.RalbeTia.Tools
                 Category = ToolCategory.Write,
                 RequiredCapability = "agent.docs",
                 Grupo = GruposDeTools.Docs,
-                Limits = new ToolLimits(maxResultChars: 4_000, timeoutSeconds: 30),
+                Limits = new ToolLimits(MaxResultChars: 4_000, TimeoutSeconds: 30),
             };
         }
 

@@ -56,7 +56,7 @@ public sealed class DocsEscribirTool : IAgentTool
             Category = ToolCategory.WriteAction,
             RequiredCapability = "agent.docs",
             Grupo = GruposDeTools.Docs,
-            Limits = new ToolLimits(MaxOutputChars: 4_000, TimeoutSeconds: 30),
+            Limits = new ToolLimits(MaxResultChars: 4_000, TimeoutSeconds: 30),
         };
     }
 

@@ -49,7 +49,7 @@ public sealed class DocsVerTool : IAgentTool
             Category = ToolCategory.Function,
             RequiredCapability = "agent.docs",
             Grupo = GruposDeTools.Docs,
-            Limits = new ToolLimits(MaxOutputChars: 60_000, TimeoutSeconds: 20),
+            Limits = new ToolLimits(MaxResultChars: 60_000, TimeoutSeconds: 20),
         };
     }
 

@@ -101,7 +101,7 @@ namespace SabioAPI.RalbeTia.Tools
                 // El circuito va armado con códigos de cliente: solo vale con la empresa de
                 // la sesión. Si el agente no tiene acceso a esa empresa, no la ve.
                 RequiereAlcanceEmpresa = true,
-                Limits = new ToolLimits(MaxTokens: 12000, MaxDegreesOfParallelism: 40)
+                Limits = new ToolLimits(MaxResultChars: 12000, TimeoutSeconds: 40)
             };
         }
 

@@ -78,7 +78,7 @@ public sealed class GrabarVendedorTool : IAgentTool
         Category = ToolCategory.Write,
         RequiredCapability = "agent.vendedores",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxResultCharacters: 8000, TimeoutSeconds: 60),
+        Limits = new ToolLimits(MaxResultChars: 8000, TimeoutSeconds: 60),
     };
 
     /// <summary>

@@ -46,7 +46,7 @@ public sealed class InventarioCasosUsoTool : IAgentTool
             Category = ToolCategory.Read,
             RequiredCapability = "agent.configuracion",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(MaxResultChars: 10000, Timeout: TimeSpan.FromSeconds(60))
+            Limits = new ToolLimits(MaxResultChars: 10000, TimeoutSeconds: 60)
         };
     }
 

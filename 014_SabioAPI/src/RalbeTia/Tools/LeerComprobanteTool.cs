@@ -41,7 +41,7 @@ public sealed class LeerComprobanteTool : IAgentTool
             Category = ToolCategory.Read,
             RequiredCapability = "agent.carga.facturas",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(TimeoutMs: 20000, MaxResultChars: 300),
+            Limits = new ToolLimits(MaxResultChars: 20000, TimeoutSeconds: 300),
         };
 
         _carga = carga;

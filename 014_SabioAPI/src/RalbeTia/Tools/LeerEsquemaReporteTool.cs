@@ -42,7 +42,7 @@ public sealed class LeerEsquemaReporteTool : IAgentTool
             Category = ToolCategory.Read,
             RequiredCapability = "agent.reportes",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(ResultBudgetTokens: 16_000, MaxSeconds: 30)
+            Limits = new ToolLimits(MaxResultChars: 16_000, TimeoutSeconds: 30)
         };
     }
 

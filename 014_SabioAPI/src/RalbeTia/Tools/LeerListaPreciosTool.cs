@@ -42,7 +42,7 @@ public sealed class LeerListaPreciosTool : IAgentTool
             Category = ToolCategory.Read,
             RequiredCapability = "agent.importaciones",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(ResultBudgetTokens: 8_000, MaxSeconds: 60)
+            Limits = new ToolLimits(MaxResultChars: 8_000, TimeoutSeconds: 60)
         };
     }
 

@@ -44,7 +44,7 @@ public sealed class LeerScriptUsuariosTool : IAgentTool
             Category = ToolCategory.Read,
             RequiredCapability = "agent.usuarios",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(ResultBudgetTokens: 10_000, MaxSeconds: 30)
+            Limits = new ToolLimits(MaxResultChars: 10_000, TimeoutSeconds: 30)
         };
     }
 

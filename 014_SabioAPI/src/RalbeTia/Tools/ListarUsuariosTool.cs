@@ -82,7 +82,7 @@ public sealed class ListarUsuariosTool : IAgentTool
             Category = ToolCategory.Query,
             RequiredCapability = "agent.usuarios",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(outputMaxChars: 12000, outputMaxSeconds: 90)
+            Limits = new ToolLimits(MaxResultChars: 12000, TimeoutSeconds: 90)
         };
     }
 

@@ -40,7 +40,7 @@ public sealed class ListarVendedoresTool : IAgentTool
             Category = ToolCategory.Read,
             RequiredCapability = "agent.vendedores",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(MaxOutputChars: 10_000, TimeoutSeconds: 60)
+            Limits = new ToolLimits(MaxResultChars: 10_000, TimeoutSeconds: 60)
         };
     }
 
@@ -144,7 +144,7 @@ public sealed class RadiografiaVendedorTool : IAgentTool
             Category = ToolCategory.Read,
             RequiredCapability = "agent.vendedores",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(MaxOutputChars: 6_000, TimeoutSeconds: 60)
+            Limits = new ToolLimits(MaxResultChars: 6_000, TimeoutSeconds: 60)
         };
     }
 

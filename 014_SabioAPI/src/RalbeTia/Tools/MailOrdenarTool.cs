@@ -59,7 +59,7 @@ public sealed class MailOrdenarTool(IAgendaMailService mail, AgendaSelrovikServi
         RequiredCapability = "agent.agenda",
         Grupo = GruposDeTools.Mail,
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxOutputChars: 4_000, TimeoutSeconds: 60)
+        Limits = new ToolLimits(MaxResultChars: 4_000, TimeoutSeconds: 60)
     };
 
     public string DescribeCall(JsonElement arguments)

@@ -108,7 +108,7 @@ public sealed class MercadoLibreTool : IAgentTool
         Grupo = GruposDeTools.MercadoLibre,
         RequiereAlcanceEmpresa = true,
 
-        Limits = new ToolLimits(MaxOutputChars: 30_000, HardTimeoutSeconds: 180)
+        Limits = new ToolLimits(MaxResultChars: 30_000, TimeoutSeconds: 180)
     };
 
     /// <summary>

@@ -45,7 +45,7 @@ public sealed class MisEstadisticasTool : IAgentTool
             Category = ToolCategory.ReadOnly,
             RequiredCapability = "agent.usar",
             RequiereAlcanceAcotado = true,
-            Limits = new ToolLimits(MaxOutputCharacters: 8_000, MaxExecutionSeconds: 45),
+            Limits = new ToolLimits(MaxResultChars: 8_000, TimeoutSeconds: 45),
         };
     }
 

@@ -60,7 +60,7 @@ public sealed class MisPedidosTool : IAgentTool
             Category = ToolCategory.ReadOnly,
             RequiredCapability = "agent.usar",
             RequiereAlcanceAcotado = true,
-            Limits = new ToolLimits(MaxOutputCharacters: 10_000, MaxExecutionSeconds: 45),
+            Limits = new ToolLimits(MaxResultChars: 10_000, TimeoutSeconds: 45),
         };
     }
 

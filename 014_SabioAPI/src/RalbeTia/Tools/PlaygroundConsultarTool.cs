@@ -69,7 +69,7 @@ public sealed class PlaygroundConsultarTool : IAgentTool
         Category = ToolCategory.Leer,
         RequiredCapability = "agent.playground",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxOutputChars: 30_000, TimeoutSeconds: 25)
+        Limits = new ToolLimits(MaxResultChars: 30_000, TimeoutSeconds: 25)
     };
 
     /// <summary>

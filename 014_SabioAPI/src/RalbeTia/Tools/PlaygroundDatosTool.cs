@@ -66,7 +66,7 @@ namespace SabioAPI.RalbeTia.Tools
             Category = ToolCategory.Auto,
             RequiredCapability = "agent.playground",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(timeoutMs: 2000, maxCalls: 30)
+            Limits = new ToolLimits(MaxResultChars: 2000, TimeoutSeconds: 30)
         };
 
         public string DescribeCall(JsonElement arguments) =>

@@ -64,7 +64,7 @@ namespace SabioAPI.RalbeTia.Tools
                 Category = ToolCategory.ReadOnly,
                 RequiredCapability = "agent.playground",
                 RequiereAlcanceEmpresa = true,
-                Limits = new ToolLimits(MaxOutputChars: 12_000, TimeoutSeconds: 600),
+                Limits = new ToolLimits(MaxResultChars: 12_000, TimeoutSeconds: 600),
             };
         }
 

@@ -64,7 +64,7 @@ public sealed class PlaygroundEsperarTool : IAgentTool
         RequiredCapability = "agent.playground",
         RequiereAlcanceEmpresa = true,
         Sondeo = true,
-        Limits = new ToolLimits(MaxOutputChars: 6000, TimeoutSeconds: MaxMinutos * 60 + 60)
+        Limits = new ToolLimits(MaxResultChars: 6000, TimeoutSeconds: MaxMinutos * 60 + 60)
     };
 
     public string DescribeCall(JsonElement arguments)

@@ -54,7 +54,7 @@ namespace SabioAPI.RalbeTia.Tools
                 Category = ToolCategory.Read,
                 RequiredCapability = "agent.playground",
                 RequiereAlcanceEmpresa = true,
-                Limits = new ToolLimits(TimeoutMs: 6000, MaxResponseItems: 20)
+                Limits = new ToolLimits(MaxResultChars: 6000, TimeoutSeconds: 20)
             };
         }
 
@@ -252,7 +252,7 @@ namespace SabioAPI.RalbeTia.Tools
                 Category = ToolCategory.Write,
                 RequiredCapability = "agent.playground",
                 RequiereAlcanceEmpresa = true,
-                Limits = new ToolLimits(TimeoutMs: 2000, MaxResponseItems: 20)
+                Limits = new ToolLimits(MaxResultChars: 2000, TimeoutSeconds: 20)
             };
         }
 

@@ -52,7 +52,7 @@ namespace SabioAPI.RalbeTia.Tools
             RequiredCapability = "agent.playground",
             RequiereAlcanceEmpresa = true,
             Sondeo = true,
-            Limits = new ToolLimits(timeoutMs: 5_000, maxCalls: 10)
+            Limits = new ToolLimits(MaxResultChars: 5_000, TimeoutSeconds: 10)
         };
 
         /// <summary>

@@ -89,7 +89,7 @@ namespace SabioAPI.RalbeTia.Tools
             RequiredCapability = "agent.reportes",
             RequiereAlcanceEmpresa = true,
 
-            Limits = new ToolLimits(MaxResultChars: 14_000, MaxRowsInResult: 40)
+            Limits = new ToolLimits(MaxResultChars: 14_000, TimeoutSeconds: 40)
         };
 
         /// <summary>

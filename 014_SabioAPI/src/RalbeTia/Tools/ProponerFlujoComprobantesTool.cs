@@ -105,7 +105,7 @@ namespace SabioAPI.RalbeTia.Tools
             RequiredCapability = "agent.comprobantes.gestion",
             RequiereAlcanceEmpresa = true,
 
-            Limits = new ToolLimits(MaxResultChars: 12_000, MaxRowsInResult: 60)
+            Limits = new ToolLimits(MaxResultChars: 12_000, TimeoutSeconds: 60)
         };
 
         public string DescribeCall(JsonElement arguments) => "Armando el circuito en el borrador";

@@ -104,7 +104,7 @@ public sealed class ProponerListaPreciosTool : IAgentTool
             RequiredCapability = "agent.importaciones",
             RequiereAlcanceEmpresa = true,
 
-            Limits = new ToolLimits(outputMaxChars: 4000, outputMaxSeconds: 120)
+            Limits = new ToolLimits(MaxResultChars: 4000, TimeoutSeconds: 120)
         };
     }
 

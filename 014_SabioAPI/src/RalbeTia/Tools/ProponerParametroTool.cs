@@ -111,7 +111,7 @@ public sealed class ProponerParametroTool : IAgentTool
             Category = ToolCategory.Agentic,
             RequiredCapability = "agent.configuracion",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(MaxOutputChars: 8000, TimeoutSeconds: 60),
+            Limits = new ToolLimits(MaxResultChars: 8000, TimeoutSeconds: 60),
         };
     }
 

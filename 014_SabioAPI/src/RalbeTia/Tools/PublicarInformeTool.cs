@@ -49,7 +49,7 @@ public sealed class PublicarInformeTool : IAgentTool
             Category = ToolCategory.Finance,
             RequiredCapability = "agent.reportes",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(MaxOutputCharacters: 6_000, TimeoutSeconds: 45),
+            Limits = new ToolLimits(MaxResultChars: 6_000, TimeoutSeconds: 45),
             Description =
                 "Graba el informe que quedó preparado en la tarjeta. Llamala SOLO cuando el usuario\r\n"
                 + "ya vio la tarjeta y dijo que sí (sí, publicalo, dale). Si en el mismo mensaje pide\r\n"

@@ -26,7 +26,7 @@ public sealed class QueFaltaTool : IAgentTool
             RequiredCapability = "agent.comprobantes",
             RequiereAlcanceEmpresa = true,
             Transversal = true,
-            Limits = new ToolLimits(MaxOutputCharacters: 14_000, TimeoutSeconds: 60),
+            Limits = new ToolLimits(MaxResultChars: 14_000, TimeoutSeconds: 60),
             Description =
                 "Qué le falta a esta base para operar un circuito: `ventas`, `compras`, `cobros`,\r\n"
                 + "`pagos`, `stock` o `todos`. Revisa lo que el sistema exige al grabar: comprobantes\r\n"

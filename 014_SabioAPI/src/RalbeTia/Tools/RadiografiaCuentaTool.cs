@@ -68,7 +68,7 @@ public sealed class RadiografiaCuentaTool : IAgentTool
         // Desde la ficha tiene que resolver qué empresa es la de esa ficha: la información de
         // la cuenta pertenece a ésa.
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxOutputChars: 8000, TimeoutSeconds: 60),
+        Limits = new ToolLimits(MaxResultChars: 8000, TimeoutSeconds: 60),
     };
 
     public string DescribeCall(JsonElement arguments)

@@ -98,7 +98,7 @@ public sealed class RedactarPlanTool(
 		},
 		Category = ToolCategory.Business,
 		RequiredCapability = "agent.usar",
-		Limits = new ToolLimits(MaxResultChars: 6000, MaxDurationSeconds: 30)
+		Limits = new ToolLimits(MaxResultChars: 6000, TimeoutSeconds: 30)
 	};
 
 	public string DescribeCall(JsonElement arguments) => "Cerrando el plan";

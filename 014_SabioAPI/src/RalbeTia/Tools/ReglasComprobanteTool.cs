@@ -49,7 +49,7 @@ public sealed class ReglasComprobanteTool(
 		Category = ToolCategory.Business,
 		RequiredCapability = "agent.carga.facturas",
 		RequiereAlcanceEmpresa = true,
-		Limits = new ToolLimits(MaxResultChars: 12000, MaxDurationSeconds: 30)
+		Limits = new ToolLimits(MaxResultChars: 12000, TimeoutSeconds: 30)
 	};
 
 	private static readonly CultureInfo Cultura = CultureInfo.GetCultureInfo("es-AR");

@@ -81,7 +81,7 @@ public sealed class RevertirVersionTool : IAgentTool
         Category = ToolCategory.Read,
         RequiredCapability = "agent.usar",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxOutputChars: 4000, TimeoutSeconds: 120)
+        Limits = new ToolLimits(MaxResultChars: 4000, TimeoutSeconds: 120)
     };
 
     public string DescribeCall(JsonElement arguments) =>

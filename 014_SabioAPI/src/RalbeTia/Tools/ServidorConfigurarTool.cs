@@ -78,7 +78,7 @@ public sealed class ServidorConfigurarTool : IAgentTool
       Category = ToolCategory.External,
       RequiredCapability = "agent.servidores",
       Grupo = GruposDeTools.Servidores,
-      Limits = new ToolLimits(MaxOutputChars: 8000, MaxExecutionSeconds: 150)
+      Limits = new ToolLimits(MaxResultChars: 8000, TimeoutSeconds: 150)
    };
 
    public string DescribeCall(JsonElement arguments)

@@ -46,7 +46,7 @@ public sealed class ServidorVerTool(ConfiguracionServidorService local, Configur
                 ["historial"] = new JsonObject { ["type"] = "boolean", ["description"] = "true: los últimos cambios de la configuración de ese servidor." }
             }
         },
-        Limits = new ToolLimits(MaxCharacters: 40_000, MaxEntries: 70)
+        Limits = new ToolLimits(MaxResultChars: 40_000, TimeoutSeconds: 70)
     };
 
     public string DescribeCall(System.Text.Json.JsonElement arguments)

@@ -63,7 +63,7 @@ public sealed class SvgPaqueteTool : IAgentTool
             },
             Category = ToolCategory.Local,
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(TimeoutMs: 4000, OutputMax: 90),
+            Limits = new ToolLimits(MaxResultChars: 4000, TimeoutSeconds: 90),
         };
     }
 

@@ -28,7 +28,7 @@ public sealed class TiendanubeAplicarTool(
         RequiredCapability = "agent.usar",
         Grupo = GruposDeTools.Tiendanube,
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxChars: 8000, TimeoutSeconds: 300),
+        Limits = new ToolLimits(MaxResultChars: 8000, TimeoutSeconds: 300),
     };
 
     public string DescribeCall(JsonElement arguments) => "Haciéndolo en la tienda";

@@ -85,7 +85,7 @@ consultas lo hacés vos, y para juntar varias investigaciones en esta misma resp
     Category = ToolCategory.Read,
     RequiredCapability = "agent.usar",
     RequiereAlcanceEmpresa = true,
-    Limits = new ToolLimits(MaxResponseChars: 6000, TimeoutSeconds: 20)
+    Limits = new ToolLimits(MaxResultChars: 6000, TimeoutSeconds: 20)
   };
 
   /// <summary>

@@ -53,7 +53,7 @@ public sealed partial class VerOrdenCompraTool : IAgentTool
             Category = ToolCategory.Read,
             RequiredCapability = "agent.carga.facturas",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(MaxResultChars: 12000, Timeout: TimeSpan.FromSeconds(30))
+            Limits = new ToolLimits(MaxResultChars: 12000, TimeoutSeconds: 30)
         };
     }
 

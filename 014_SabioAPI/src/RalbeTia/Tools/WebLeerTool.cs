@@ -64,7 +64,7 @@ public sealed class WebLeerTool : IAgentTool
         },
         Category = ToolCategory.Read,
         Grupo = GruposDeTools.Web,
-        Limits = new ToolLimits(MaxOutputChars: 30000, TimeoutSeconds: 40)
+        Limits = new ToolLimits(MaxResultChars: 30000, TimeoutSeconds: 40)
     };
 
     public string DescribeCall(JsonElement arguments)

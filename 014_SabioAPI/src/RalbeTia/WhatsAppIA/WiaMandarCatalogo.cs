@@ -37,7 +37,7 @@ public sealed class WiaMandarCatalogo : WiaHerramienta
                 }),
             Category = ToolCategory.Herramienta,
             RequiredCapability = "agent.whatsapp-ia",
-            Limits = new ToolLimits(TimeoutMs: 3_000, MaxObservationBytes: 30),
+            Limits = new ToolLimits(MaxResultChars: 3_000, TimeoutSeconds: 30),
         };
     }
 

@@ -68,7 +68,7 @@ namespace DorleLix.RalbeTia.Tools
             Category = ToolCategory.Write,
             RequiereAlcanceEmpresa = true,
             Transversal = true, 
-            Limits = new ToolLimits(TimeoutMs: 2000, MaxCharsReturned: 120)
+            Limits = new ToolLimits(MaxResultChars: 2000, TimeoutSeconds: 120)
         };
 
         public string DescribeCall(JsonElement arguments) => "Armando el pedido para Sabio";
