@@ -1,3 +1,4 @@
+using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.ComprobantesNoCon;
 
 namespace QuataTia.DTOs.RalbeTia;
@@ -8,7 +9,7 @@ public class CargaFacturaPreviewDTO
     public string AsientoGrabado { get; set; } = string.Empty;
     public List<CargaFacturaConciliacionDTO> Conciliacion { get; set; } = new();
     public int DiferenciaConElPapel { get; set; }
-    public string Draft { get; set; } = string.Empty;
+    public VenComDraftSnapshot Draft { get; set; }
     public NoConDraftSnapshot DraftRemito { get; set; }
     public string Error { get; set; } = string.Empty;
     public bool Grabada { get; set; }

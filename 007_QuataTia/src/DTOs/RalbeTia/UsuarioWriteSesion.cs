@@ -1,0 +1,13 @@
+namespace QuataTia.DTOs.RalbeTia;
+
+/// <summary>
+/// La sesión y el turno activos del circuito de Usuarios (alta, cambios y pantallas),
+/// juntos en un solo valor en lugar de parámetros sueltos por método.
+/// </summary>
+/// <param name="SessionId">El id de la conversación, del lado de la pantalla.</param>
+/// <param name="TurnId">El turno que va con este pedido.</param>
+/// <param name="Usuario">Quién lo pide.</param>
+public readonly record struct UsuarioWriteSesion(
+    string SessionId,
+    string TurnId,
+    string Usuario);
