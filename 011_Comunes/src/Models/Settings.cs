@@ -20,6 +20,7 @@ namespace Comunes.Models
         public ConnectionPoolConfig ConnectionPool { get; set; } = new ConnectionPoolConfig();
         public EnviosProgramadosConfig EnviosProgramados { get; set; } = new EnviosProgramadosConfig();
         public FcmConfig Fcm { get; set; } = new FcmConfig();
+        public FenriTecConfig FenriTec { get; set; } = new FenriTecConfig();
         public GrabacionesConfig Grabaciones { get; set; } = new GrabacionesConfig();
         public IbisConfig Ibis { get; set; } = new IbisConfig();
         public KestrelConfig KestrelAPI { get; set; } = new KestrelConfig();

@@ -1,8 +1,8 @@
 namespace QuataTia.DTOs.RalbeTia;
 
 /// <summary>
-/// La sesión y el turno activos del circuito de Usuarios (alta, cambios y pantallas),
-/// juntos en un solo valor en lugar de parámetros sueltos por método.
+/// La sesión y el turno activos del circuito de usuarios y sus pantallas, juntos en un solo valor
+/// (como <see cref="MaestroWriteSesion"/>).
 /// </summary>
 /// <param name="SessionId">El id de la conversación, del lado de la pantalla.</param>
 /// <param name="TurnId">El turno que va con este pedido.</param>

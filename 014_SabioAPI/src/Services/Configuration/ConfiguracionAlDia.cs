@@ -112,7 +112,7 @@ public static class ConfiguracionAlDia
             cambios.Add(new CambioConfig(clave, null));
         }
 
-        long version = cambios.Count > 0 ? viva.Grabar(cambios, origen: Origen) : viva.Version();
+        long version = cambios.Count > 0 ? viva.Grabar(cambios, null, Origen, null) : viva.Version();
         if (marcas.Count > 0)
         {
             viva.Marcar(marcas);
@@ -603,7 +603,7 @@ public static class ConfiguracionAlDia
 
     private static JToken Tipado(string clave, string valor)
         => ConfiguracionEsquema.Describir(clave).EnEsquema
-            ? ConfiguracionEsquema.Tipar(clave, valor)
+            ? ConfiguracionEsquema.Tipar(clave, valor, null)
             : valor == bool.TrueString || valor == bool.FalseString ? new JValue(valor == bool.TrueString) : new JValue(valor);
 
     /// <summary>

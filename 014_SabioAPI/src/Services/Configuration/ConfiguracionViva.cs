@@ -73,11 +73,11 @@ public sealed class ConfiguracionViva
                Environment.GetEnvironmentVariable(VariableLlaveAnterior))
     { }
 
-    public ConfiguracionViva(string carpeta, string? llave, string? llaveAnterior)
+    public ConfiguracionViva(string carpeta, string? llaveConfigurada, string? llaveAnterior = null)
     {
         Carpeta = carpeta;
         _ruta = Path.Combine(carpeta, Archivo);
-        _llave = Derivar(llave);
+        _llave = Derivar(llaveConfigurada);
         _llaveAnterior = Derivar(llaveAnterior);
     }
 

@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using SabioAPI.SabioIA;
 using SabioAPI.SabioIA.Services;
 using QuataTia;
-using QuataTia.Search;
 using SabioDbContext;
 using System;
 using System.Collections.Generic;
