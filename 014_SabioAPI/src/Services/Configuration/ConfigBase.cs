@@ -22,7 +22,7 @@ public sealed class ConfigValor
     public DateTime Fecha { get; set; }
 
     /// <summary>Quién lo guardó por última vez.</summary>
-    public string Usuario { get; set; }
+    public string? Usuario { get; set; }
 }
 
 /// <summary>Una entrada del registro de cambios.</summary>
@@ -38,16 +38,16 @@ public sealed class ConfigCambio
     public string Clave { get; set; } = string.Empty;
 
     /// <summary>El valor anterior.</summary>
-    public string Antes { get; set; }
+    public string? Antes { get; set; }
 
     /// <summary>El valor nuevo.</summary>
-    public string Despues { get; set; }
+    public string? Despues { get; set; }
 
     /// <summary>De dónde vino el cambio.</summary>
     public string Origen { get; set; } = string.Empty;
 
     /// <summary>Quién lo cambió.</summary>
-    public string Usuario { get; set; }
+    public string? Usuario { get; set; }
 
     /// <summary>Cuándo.</summary>
     public DateTime Fecha { get; set; }
