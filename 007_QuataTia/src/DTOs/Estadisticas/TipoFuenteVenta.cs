@@ -1,9 +1,9 @@
 namespace QuataTia.DTOs.Estadisticas
 {
     /// <summary>
-    /// Which table the sales statistics read: Facturacion (issued invoices) or Movimientos
-    /// (orders and movements). Any value other than Facturacion reads Movimientos.
-    /// FacturasReales and Pedidos are the portal's names for the same two sources.
+    /// Fuente de las ventas de las estadísticas: movimientos no contables (pedidos),
+    /// facturación emitida, o ambas. Pedidos, FacturasReales y Todos son los nombres del
+    /// portal y de la web para las mismas tres.
     /// </summary>
     public enum TipoFuenteVenta
     {
