@@ -90,7 +90,7 @@ namespace BE_Stock
                     {
                         switch (key)
                         {
-                            case Param.at1:
+                            case var _ when key == Param.at1:
                                 string[] p = Comunes.FuncionesComunes.NNString(cp[key]).Replace("'", "´").Split('+');
 
                                 A01 = "'" + p[0] + "'";
@@ -106,39 +106,39 @@ namespace BE_Stock
 
                                 break;
 
-                            case Param.marca:
+                            case var _ when key == Param.marca:
                                 Marca = Comunes.FuncionesComunes.NNString(cp[Param.marca]).Replace("'", "''");
                                 break;
 
-                            case Param.modelo:
+                            case var _ when key == Param.modelo:
                                 Modelo = Comunes.FuncionesComunes.NNString(cp[Param.modelo]).Replace("'", "''");
                                 break;
 
-                            case Param.Familia:
+                            case var _ when key == Param.Familia:
                                 CodFamilia = Comunes.FuncionesComunes.NNString(cp[key]).Replace("'", "''");
                                 break;
 
-                            case Param.orden:
+                            case var _ when key == Param.orden:
                                 Orden = Comunes.FuncionesComunes.NNString(cp[Param.orden]).Replace("'", "''");
                                 break;
 
-                            case Param.idnromarca:
+                            case var _ when key == Param.idnromarca:
                                 NroMarca = Comunes.FuncionesComunes.NNInt32(cp[key]);
                                 break;
 
-                            case Param.idnromodelo:
+                            case var _ when key == Param.idnromodelo:
                                 NroModelo = Comunes.FuncionesComunes.NNInt32(cp[key]);
                                 break;
 
-                            case Param.Descripcion:
+                            case var _ when key == Param.Descripcion:
                                 A04 = "%" + Comunes.FuncionesComunes.NNString(cp[Param.Descripcion]).Replace("'", "''") + "%";
                                 break;
 
-                            case Param.anulado:
+                            case var _ when key == Param.anulado:
                                 Anulado = Comunes.FuncionesComunes.NNString(cp[key]).Replace("'", "''");
                                 break;
 
-                            case Param.activo:
+                            case var _ when key == Param.activo:
                                 Activo = Comunes.FuncionesComunes.NNString(cp[key]).Replace("'", "''");
                                 break;
                         }
@@ -220,43 +220,43 @@ namespace BE_Stock
                     {
                         switch (key)
                         {
-                            case Param.Codigo:
+                            case var _ when key == Param.Codigo:
                                 Codigo = Comunes.FuncionesComunes.SQLTexto(Comunes.FuncionesComunes.NNString(cp[key]));
                                 break;
 
-                            case Param.Descripcion:
+                            case var _ when key == Param.Descripcion:
                                 Marca = Comunes.FuncionesComunes.NNString(cp[key]).Replace("'", "''");
                                 break;
 
-                            case Param.paramrefoe:
+                            case var _ when key == Param.paramrefoe:
                                 CodBar = Comunes.FuncionesComunes.SQLTexto("%" + Comunes.FuncionesComunes.NNString(cp[key]).ToUpper() + "%");
                                 break;
 
-                            case Param.paramgenuino:
+                            case var _ when key == Param.paramgenuino:
                                 CodGen = Comunes.FuncionesComunes.SQLTexto("%" + Comunes.FuncionesComunes.NNString(cp[key]).ToUpper() + "%");
                                 break;
 
-                            case Param.marca:
+                            case var _ when key == Param.marca:
                                 Modelo = Comunes.FuncionesComunes.NNString(cp[Param.marca]).Replace("'", "''");
                                 break;
 
-                            case Param.modelo:
+                            case var _ when key == Param.modelo:
                                 Anulado = Comunes.FuncionesComunes.NNString(cp[key]).Replace("'", "''");
                                 break;
 
-                            case Param.Familia:
+                            case var _ when key == Param.Familia:
                                 Activo = Comunes.FuncionesComunes.NNString(cp[key]).Replace("'", "''");
                                 break;
 
-                            case Param.orden:
+                            case var _ when key == Param.orden:
                                 Orden = Comunes.FuncionesComunes.NNString(cp[key]).Replace("'", "''");
                                 break;
 
-                            case Param.take:
+                            case var _ when key == Param.take:
                                 TakeRegistros = Comunes.FuncionesComunes.NNInt32(cp[Param.take]);
                                 break;
 
-                            case Param.tecdoc:
+                            case var _ when key == Param.tecdoc:
                                 if (Comunes.FuncionesComunes.NNBoolean(cp[key]))
                                     tecdoc = tecdoc + " or ( exists ( Select 1 from  TECDOC_APLICACIONES A where A.COD_ARTICULO= M.COD_ARTICULO) ) ";
                                 break;
@@ -311,7 +311,7 @@ namespace BE_Stock
                     {
                         switch (key)
                         {
-                            case Param.decoff:
+                            case var _ when key == Param.decoff:
                                 string xdesc = (from d in (cp[Param.decoff] == null ? null : Comunes.FuncionesComunes.NNString(cp[Param.decoff])).Split('+') select d).Aggregate("",
                                     (current, c) => current +
                                         string.Format(
@@ -322,7 +322,7 @@ namespace BE_Stock
                                 CondicSQL = CondicSQL + string.Format(@" {0} (", op) + xdesc.Substring(0, (xdesc.Length - 3)) + " ) ";
                                 break;
 
-                            case Param.autogen:
+                            case var _ when key == Param.autogen:
                                 string codg = (from d in (cp[Param.autogen] == null ? null : Comunes.FuncionesComunes.NNString(cp[Param.autogen])).Split('+') select d).Aggregate("",
                                        (current, c) => current + string.Format(
                                                @" ((COD_ARTICULO = '{1}') OR (COD_GENERICO LIKE '%{1}%') OR (COD_BARRA LIKE '%{1}%') OR
@@ -355,56 +355,56 @@ namespace BE_Stock
                                 CondicSQL = CondicSQL + string.Format(@" {0} (", op) + codg.Substring(0, (codg.Length - 3)) + " ) ";
                                 break;
 
-                            case Param.deccasi:
+                            case var _ when key == Param.deccasi:
                                 break;
 
-                            case Param.codpropx:
+                            case var _ when key == Param.codpropx:
                                 CondicSQL = CondicSQL + string.Format(@" AND (CODPROP1 = '{0}') ", Comunes.FuncionesComunes.NNString(cp[key]).Replace("'", "''"));
                                 break;
 
-                            case Param.codpropg:
+                            case var _ when key == Param.codpropg:
                                 CondicSQL = CondicSQL + string.Format(@" AND (CODPROP2 = '{0}') ", Comunes.FuncionesComunes.NNString(cp[key]).Replace("'", "''"));
                                 break;
 
-                            case Param.codpropz:
+                            case var _ when key == Param.codpropz:
                                 CondicSQL = CondicSQL + string.Format(@" AND (CODPROP3 = '{0}') ", Comunes.FuncionesComunes.NNString(cp[key]).Replace("'", "''"));
                                 break;
 
-                            case Param.decclie:
+                            case var _ when key == Param.decclie:
                                 CondicSQL = CondicSQL + string.Format(@" AND (COD_ARTICULO LIKE '%{0}%' OR COD_GENERICO LIKE '%{1}%') ", Comunes.FuncionesComunes.NNString(cp[key]).ToUpper().Replace("'", "''"),
                                     Comunes.FuncionesComunes.NNString(cp[key]).Replace("'", "''"));
                                 break;
 
-                            case Param.numcli:
+                            case var _ when key == Param.numcli:
                                 if (Comunes.FuncionesComunes.NNInt16(cp[key]) == 2)
                                     break;
                                 else
                                     CondicSQL = CondicSQL + string.Format(@" AND (MAYORISTA = {0} )", Comunes.FuncionesComunes.NNInt16(cp[key]).ToString());
                                 break;
 
-                            case Param.tprod:
+                            case var _ when key == Param.tprod:
                                 if (Comunes.FuncionesComunes.NNInt16(cp[key]) == 2)
                                     break;
                                 else
                                     CondicSQL = CondicSQL + string.Format(@" AND (TPROD = {0} )", Comunes.FuncionesComunes.NNInt16(cp[key]).ToString());
                                 break;
 
-                            case Param.tdesc:
+                            case var _ when key == Param.tdesc:
                                 if (Comunes.FuncionesComunes.NNInt16(cp[key]) == 2)
                                     break;
                                 else
                                     CondicSQL = CondicSQL + string.Format(@" AND (TDESC = {0} )", Comunes.FuncionesComunes.NNInt16(cp[key]).ToString());
                                 break;
 
-                            case Param.orden:
+                            case var _ when key == Param.orden:
                                 CondicSQL = CondicSQL + string.Format(@" AND (PROVEEDOR = {0} )", Comunes.FuncionesComunes.NNInt32(cp[key]).ToString());
                                 break;
 
-                            case Param.codmarca:
+                            case var _ when key == Param.codmarca:
                                 CondicSQL = CondicSQL + string.Format(@" AND (CODMARCA = '{0}' )", Comunes.FuncionesComunes.NNString(cp[key]).Replace("'", "''"));
                                 break;
 
-                            case Param.codfam:
+                            case var _ when key == Param.codfam:
                                 CondicSQL = CondicSQL + string.Format(@" AND (COD_FAMILIA = {0} )", Comunes.FuncionesComunes.NNInt32(cp[key]).ToString());
                                 break;
 
@@ -628,9 +628,9 @@ namespace BE_Stock
             {
                 string SQL =
                     @"SELECT MOVSER.SERIAL FROM MOVSER WHERE MOVSER.ASI = @idmovstock";
-                EN.DB.ClearAllParameters();
-                EN.DB.AddParameter<int>("@idmovstock", asi);
-                retorno = EN.Query(SQL);
+                Environment.DB.ClearAllParameters();
+                Environment.DB.AddParameter<int>("@idmovstock", asi);
+                retorno = Environment.Query(SQL);
             }
             catch (Exception exc)
             {

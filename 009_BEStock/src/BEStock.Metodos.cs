@@ -1,9 +1,8 @@
 using Comunes;
 using Comunes.Models;
 using Comunes.Models.AtributosArticulos;
-using Comunes.Models.Entities;
+using SylaVel;
 using Comunes.Models.Stock;
-using Comunes.Models.StockQueries;
 using Dapper;
 using SqlKata;
 using System;

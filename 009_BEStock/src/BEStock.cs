@@ -9,7 +9,7 @@ using SqlKata.Execution;
 
 namespace BE_Stock
 {
-  public class BEStock
+  public partial class BEStock
   {
     public Entorno Environment;
 

@@ -671,6 +671,18 @@ namespace Comunes
     /// </summary>
     public static readonly string SEP;
 
+    /// <summary>
+    /// Textos que BE_Stock lee de aquí (filtro "todos" de Eliminar/Modificar, las operaciones de ABM, el
+    /// mensaje de resultado, el texto vacío). Sus textos no forman parte del código: se declaran sin ellos.
+    /// </summary>
+    public static readonly string cTodos;
+    public static readonly string cOPERACIONAGREGAR;
+    public static readonly string cOPERACIONMODIFICAR;
+    public static readonly string cOPERACIONELIMINAR;
+    public static readonly string cERRORES;
+    public static string vacio() => null;
+    public static string QTB() => null;
+
     public static string SB
     {
       get
@@ -3279,7 +3291,10 @@ namespace Comunes
       ecPropio_Emitido,
       ecRechazado,
       ecAnulado,
-      ecCancelado
+      ecCancelado,
+      // Names BETesoreria uses: Ninguno is "any state" (no filter on NUMEST); an accepted cheque is one in the portfolio.
+      Ninguno = 0,
+      Aceptado = ecEn_Cartera
     }
 
     public enum EForPag : short

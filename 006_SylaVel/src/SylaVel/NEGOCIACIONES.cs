@@ -11,11 +11,14 @@ public class NEGOCIACIONES : Tabla
 {
 	public int NUMERO_ { get; set; }
 
+	public string CODART_ { get; set; }
+
 	public override void SetTable()
 	{
 		base.Rows.Clear();
 		DataRow row = NewRow();
 		row["NUMERO_"] = NUMERO_;
+		row["CODART_"] = CODART_;
 		base.Rows.Add(row);
 	}
 
@@ -31,6 +34,7 @@ public class NEGOCIACIONES : Tabla
 				r = base.Rows[0];
 			}
 			NUMERO_ = FuncionesComunes.NNInt32(r["NUMERO_"]);
+			CODART_ = FuncionesComunes.NNString(r["CODART_"]);
 		}
 		catch (Exception)
 		{
@@ -48,6 +52,8 @@ public class NEGOCIACIONES : Tabla
 		base.TableName = "NEGOCIACIONES";
 		DataColumn dataColumn = base.Columns.Add("NUMERO_", typeof(int));
 		dataColumn.AllowDBNull = false;
+		DataColumn dataColumn2 = base.Columns.Add("CODART_", typeof(string));
+		CODART_ = string.Empty;
 		base.PrimaryKey = new DataColumn[1] { base.Columns["NUMERO_"] };
 	}
 }
