@@ -1,0 +1,13 @@
+namespace BE_Tesoreria
+{
+    /// <summary>
+    /// Textos ocultos (nombres de parametro y columna, fragmentos SQL y mensajes de tesoreria), que leen: 012_BETesoreria/src/BETesoreria.Caja.cs.
+    /// Se declaran sin su texto: sus valores no forman parte del código, así que lo que los usa no se arma
+    /// hasta que se carguen.
+    /// </summary>
+    public static class Const
+    {
+        public static readonly string MON_IMPORTE;
+        public static readonly string MON_NROMON;
+    }
+}

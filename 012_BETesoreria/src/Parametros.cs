@@ -1,0 +1,110 @@
+namespace BE_Tesoreria
+{
+    /// <summary>
+    /// Textos ocultos (nombres de parametro y columna, fragmentos SQL y mensajes de tesoreria), que leen: 012_BETesoreria/src/BETesoreria.2.cs.
+    /// Se declaran sin su texto: sus valores no forman parte del código, así que lo que los usa no se arma
+    /// hasta que se carguen.
+    /// </summary>
+    public static class Parametros
+    {
+        public static readonly string ANDREG;
+        public static readonly string ASIENT;
+        public static readonly string ASTERISCO;
+        public static readonly string CLOSE;
+        public static readonly string CLOSEAPRE;
+        public static readonly string CLOSECIERRE;
+        public static readonly string COMAB;
+        public static readonly string DELETEFROMDTAss;
+        public static readonly string EMPTY;
+        public static readonly string Electronico;
+        public static readonly string FROM;
+        public static readonly string IGUALch;
+        public static readonly string INFORME;
+        public static readonly string MOVCAJAS;
+        public static readonly string NOTCIERRE;
+        public static readonly string NROMOV;
+        public static readonly string NROTURNO;
+        public static readonly string ORDERNROMOV;
+        public static readonly string PERMISOSPNU;
+        public static readonly string SELCAJA;
+        public static readonly string SELECT;
+        public static readonly string SELECTOPEN;
+        public static readonly string SELECTd;
+        public static readonly string SELECTmovb;
+        public static readonly string SELECTrmda;
+        public static readonly string SI;
+        public static readonly string Transferencia;
+        public static readonly string UPDATEAsiento;
+        public static readonly string WHERE;
+        public static readonly string WHEREINT;
+        public static readonly string WHERERAs;
+        public static readonly string Y;
+        public static readonly string Ynrm;
+        public static readonly string Yymvb;
+        public static readonly string bancocuenta;
+        public static readonly string banconombre;
+        public static readonly string bancotipocta;
+        public static readonly string bnegativos;
+        public static readonly string bpositivos;
+        public static readonly string cajapresupxa;
+        public static readonly string cajapresupxf;
+        public static readonly string cajarealxa;
+        public static readonly string cajarealxf;
+        public static readonly string cdraasiOK;
+        public static readonly string comaespacio;
+        public static readonly string comilla;
+        public static readonly string cuenta;
+        public static readonly string cuentacambio;
+        public static readonly string enter;
+        public static readonly string entsal;
+        public static readonly string espacio;
+        public static readonly string idesdol;
+        public static readonly string nctadesde;
+        public static readonly string nctahasta;
+        public static readonly string nrocaja;
+        public static readonly string nrocta;
+        public static readonly string paramda;
+        public static readonly string pasient;
+        public static readonly string pcaja;
+        public static readonly string pcnumero;
+        public static readonly string pcuenta;
+        public static readonly string pmenu;
+        public static readonly string pmnromov;
+        public static readonly string pnctadesde;
+        public static readonly string pnctahasta;
+        public static readonly string pnrocaja;
+        public static readonly string pnroturno;
+        public static readonly string pnumeroasiento;
+        public static readonly string puntodato;
+        public static readonly string puntodatonumeric;
+        public static readonly string puntodatotexto;
+        public static readonly string pusuario;
+        public static readonly string tarjetanombre;
+        public static readonly string tarjetanroc;
+        public static readonly string tasa;
+        public static readonly string tbimapo;
+        public static readonly string tbimsol;
+        public static readonly string tcontapot;
+        public static readonly string tcuotapo;
+        public static readonly string textsol;
+        public static readonly string ti02mon;
+        public static readonly string ti03pot;
+        public static readonly string ticenlaz;
+        public static readonly string ticsolsol;
+        public static readonly string timpapo;
+        public static readonly string tinintsol;
+        public static readonly string tisolapo;
+        public static readonly string tisolsol;
+        public static readonly string tissolcuot;
+        public static readonly string tissolimp;
+        public static readonly string tissolit;
+        public static readonly string tissolsol;
+        public static readonly string titapo;
+        public static readonly string total02;
+        public static readonly string totalapo;
+        public static readonly string totalapost;
+        public static readonly string totalsap;
+        public static readonly string tssolapo;
+        public static readonly string tssolsol;
+    }
+}
