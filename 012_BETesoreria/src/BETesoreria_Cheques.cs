@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using Comunes;
+using SylaVel;
 
 namespace BE_Tesoreria
 {
