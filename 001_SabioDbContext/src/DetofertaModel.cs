@@ -23,5 +23,17 @@ namespace SabioDbContext
         [Display(Name = "Renglón")]
         [Column("REGLON")]
         public short Reglon { get; set; }
+
+        [Display(Name = "Oferta")]
+        [Column("NUMOFE")]
+        public int Numofe { get; set; }
+
+        [Display(Name = "Artículo")]
+        [Column("CODART")]
+        public string? Codart { get; set; }
+
+        [Display(Name = "Costo de reposición")]
+        [Column("COSREP")]
+        public decimal? Cosrep { get; set; }
     }
 }

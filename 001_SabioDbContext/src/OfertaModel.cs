@@ -17,5 +17,13 @@ namespace SabioDbContext
         [Display(Name = "Número")]
         [Column("NUMERO")]
         public int Numero { get; set; }
+
+        [Display(Name = "Desde")]
+        [Column("DESDE")]
+        public DateTime? Desde { get; set; }
+
+        [Display(Name = "Hasta")]
+        [Column("HASTA")]
+        public DateTime? Hasta { get; set; }
     }
 }

@@ -224,6 +224,12 @@ namespace SabioAPI.Services.MercadoLibre
         public int Estado { get; }
         public string Mensaje { get; }
         public string Codigo { get; }
+        public MercadoLibreApiException(int estado, string mensaje, string codigo) : base(mensaje)
+        {
+            Estado = estado;
+            Mensaje = mensaje;
+            Codigo = codigo;
+        }
         public bool SinPermiso => Estado == 401;
         /// <summary>
         /// 429 and 409 are left out because EsperarSiCorrespondeAsync retries them. 5xx is never
