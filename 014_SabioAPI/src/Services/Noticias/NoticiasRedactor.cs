@@ -124,7 +124,7 @@ encontrás nada nuevo que valga, devolvé {""noticias"": []}.";
         {
             await using var scope = _scopes.CreateAsyncScope();
             var ia = scope.ServiceProvider.UsarEmpresaIA(pedido.Alias);
-            var opciones = ia.GetRequiredService<RalbeTia.Sdk.Configuration.IAgentOptionsResolver>().Current;
+            var opciones = ia.GetRequiredService<global::RalbeTia.Sdk.Configuration.IAgentOptionsResolver>().Current;
             // Without web search the request is dropped rather than retried. The company is
             // flagged so the flag can be cleared once a later run finds search enabled.
             if (!opciones.Modelos.BusquedaWeb)
