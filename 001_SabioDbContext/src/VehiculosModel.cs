@@ -25,5 +25,13 @@ namespace SabioDbContext
         [Display(Name = "Patcha")]
         [Column("PATCHA")]
         public string Patcha { get; set; }
+
+        [Display(Name = "Peso total")]
+        [Column("PESTOT")]
+        public decimal? Pestot { get; set; }
+
+        [Display(Name = "Volumen total")]
+        [Column("VOLTOT")]
+        public decimal? Voltot { get; set; }
     }
 }

@@ -13,7 +13,7 @@ namespace SabioAPI.Extensions
         /// </summary>
         /// <param name="valor">Valor que puede ser JsonElement u otro tipo</param>
         /// <returns>Valor desenvuelto como object</returns>
-        public static object? UnwrapForDb(object? valor)
+        public static object? UnwrapForDb(this object? valor)
         {
             if (valor is JsonElement je)
             {

@@ -50,7 +50,7 @@ namespace SabioAPI.Services
             string json = File.ReadAllText(_filePath);
 
             using var reader = new JsonTextReader(new StringReader(json));
-            var serializer = JsonSerializer.Create(DeserializeSettings);
+            var serializer = Newtonsoft.Json.JsonSerializer.Create(DeserializeSettings);
 
             // An empty or literal null file gives default settings instead of null; a missing file
             // throws from ReadAllText.
@@ -70,7 +70,7 @@ namespace SabioAPI.Services
         /// </summary>
         public Configuration.AtomicConfigWriter.Resultado SaveAppSettingsConRespaldo(AppSettings appSettings, string? versionEsperada)
         {
-            return Configuration.AtomicConfigWriter.Escribir(_filePath, Serializar(appSettings), versionEsperada, hacerRespaldo: true);
+            return Configuration.AtomicConfigWriter.Escribir(_filePath, Serializar(appSettings), versionEsperada, conRespaldo: true);
         }
 
         /// <summary>

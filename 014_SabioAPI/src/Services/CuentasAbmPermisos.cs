@@ -51,7 +51,7 @@ namespace SabioAPI.Services
         {
             var tipo = await db.Cuentas.AsNoTracking()
                 .Where(c => c.Numint == numInt)
-                .Select(c => c.Tipo)
+                .Select(c => (short?)c.Tipo)
                 .FirstOrDefaultAsync(ct);
 
             return tipo.HasValue ? await DeTipoAsync(db, tipo.Value, ct) : null;

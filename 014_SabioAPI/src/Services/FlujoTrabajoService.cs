@@ -175,10 +175,10 @@ public class FlujoTrabajoService : ServiceErrorBase, IFlujoTrabajoService
             Signo = (c.Signo ?? "").Trim(),
             Afestk = c.Afestk,
             Sigstk = (c.Sigstk ?? "").Trim(),
-            Cprstk = c.Cprstk ?? false,
+            Cprstk = c.Cprstk ?? 0,
             Sigcpr = (c.Sigcpr ?? "").Trim(),
             Descpr = c.Descpr ?? false,
-            Presup = c.Presup ?? false,
+            Presup = c.Presup ?? 0,
             Formul = formul,
             UseCase = BuscarUseCase(nodos, formul, codigo),
         };

@@ -24,7 +24,7 @@ public static class FuncionesEmpresaHelper
         if (string.IsNullOrWhiteSpace(alias)) return false;
         // The edition check runs before the configuration is read, so configuration cannot turn on
         // a function that is outside the Ibis list.
-        if (Configuration.Edicion.EsIbis
+        if (Edicion.EsIbis
             && !Edicion.FuncionesDeIbis.Contains(funcion))
             return false;
         // The alias is trimmed so that surrounding spaces do not change the configuration key.

@@ -279,13 +279,13 @@ public sealed class MenuAdminService : ServiceErrorBase, IMenuAdminService
                 else if (bloques.Contains(codigo))
                 {
                     // Bloque ([R]): nunca el tilde ni un grupo.
-                    estados[codigo] = AccesoEstado.Bloque;
+                    estados[codigo] = AccesoEstado.Bloqueado;
                 }
                 else if (tilde != null && tilde.TryGetValue(codigo, out var habili))
                 {
                     // The direct row wins over groups in both directions: a false Habili shows as
                     // denied even when a group grants the code.
-                    estados[codigo] = habili ? AccesoEstado.DirectoConcedido : AccesoEstado.DirectoDenegado;
+                    estados[codigo] = habili ? AccesoEstado.Directo : AccesoEstado.Negado;
                 }
                 else if (grupos.Any(g => otorgadosPorGrupo.TryGetValue(g, out var otorgados) && otorgados.Contains(codigo)))
                 {
@@ -293,7 +293,7 @@ public sealed class MenuAdminService : ServiceErrorBase, IMenuAdminService
                 }
                 else
                 {
-                    estados[codigo] = AccesoEstado.SinPermiso;
+                    estados[codigo] = AccesoEstado.Sin;
                 }
             }
 

@@ -89,7 +89,7 @@ public class StockArticulosService : IStockArticulosService
             }
 
             // Positions are matched by their Numero, not by the Codigo the caller sends.
-            var movimientos = _stockService.QueryMovimientosArticulos(db, null, null, posicionModel: [posicionModel.Numero]);
+            var movimientos = _stockService.QueryMovimientosArticulos(db, null, null, ubicaciones: [posicionModel.Numero]);
 
             // Null quantities count as zero. Articles whose net movement is zero or negative are
             // dropped, so only positive stock is listed.

@@ -76,7 +76,7 @@ public static class StockDisponibleTienda
             return await stockReglasService.ObtenerStockComprometidoConCacheAsync(
                 db,
                 codigos,
-                depositoId: 0,
+                deposito: 0,
                 cacheService);
         }
 
@@ -85,7 +85,7 @@ public static class StockDisponibleTienda
             return await stockReglasService.ObtenerStockComprometidoConCacheAsync(
                 db,
                 codigos,
-                depositoId: depositos[0],
+                deposito: depositos[0],
                 cacheService);
         }
 

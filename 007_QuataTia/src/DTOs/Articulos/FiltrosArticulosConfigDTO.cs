@@ -1,10 +1,12 @@
+using QuataTia.DTOs.Configuration;
+
 namespace QuataTia.DTOs.Articulos;
 
 public class FiltrosArticulosConfigDTO
 {
-    public string Marcas { get; set; } = string.Empty;
-    public string Modelos { get; set; } = string.Empty;
-    public string Rubros { get; set; } = string.Empty;
-    public string SubRubros { get; set; } = string.Empty;
-    public string TiposProducto { get; set; } = string.Empty;
+    public List<FiltroOpcionDTO> Marcas { get; set; } = new();
+    public List<FiltroModeloOpcionDTO> Modelos { get; set; } = new();
+    public List<FiltroOpcionDTO> Rubros { get; set; } = new();
+    public List<FiltroSubRubroOpcionDTO> SubRubros { get; set; } = new();
+    public List<FiltroOpcionDTO> TiposProducto { get; set; } = new();
 }

@@ -7,7 +7,7 @@ public class ImagenMejoraDTO
     public int AnchoAntes { get; set; }
     public int AnchoDespues { get; set; }
     public bool Aplicada { get; set; }
-    public string BytesAntes { get; set; } = string.Empty;
-    public string BytesDespues { get; set; } = string.Empty;
-    public string VistaPrevia { get; set; } = string.Empty;
+    public int BytesAntes { get; set; }
+    public int BytesDespues { get; set; }
+    public string? VistaPrevia { get; set; }
 }

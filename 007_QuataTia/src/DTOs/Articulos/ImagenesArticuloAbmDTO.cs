@@ -2,6 +2,6 @@ namespace QuataTia.DTOs.Articulos;
 
 public class ImagenesArticuloAbmDTO
 {
-    public bool Imagenes { get; set; }
-    public string Tipos { get; set; } = string.Empty;
+    public List<ImagenArticuloDetalleDTO> Imagenes { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Tipos { get; set; } = new();
 }

@@ -7,7 +7,7 @@ public class CajaListDTO
     public int Numero { get; set; }
     public bool TienePermiso { get; set; }
     public int Turnos { get; set; }
-    public string UltimoTurno { get; set; } = string.Empty;
+    public DateTime? UltimoTurno { get; set; }
     public short Unineg { get; set; }
     public string UninegNombre { get; set; } = string.Empty;
 }

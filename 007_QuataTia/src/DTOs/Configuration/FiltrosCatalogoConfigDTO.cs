@@ -21,7 +21,7 @@ public class FiltroSubRubroOpcionDTO : FiltroOpcionDTO
 public class FiltroModeloOpcionDTO : FiltroOpcionDTO
 {
 	//Para que el select de modelos muestre sólo los de la marca elegida
-	public int Marca { get; set; }
+	public int? Marca { get; set; }
 }
 
 //Filtro de tipo de descuento, donde se busca si pertenece a un grupo de descuentos o no

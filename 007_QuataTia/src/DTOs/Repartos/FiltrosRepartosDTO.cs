@@ -2,18 +2,18 @@ namespace QuataTia.DTOs.Repartos;
 
 public class FiltrosRepartosDTO
 {
-    public string? Cliente { get; set; }
-    public bool? Estado { get; set; }
+    public int? Cliente { get; set; }
+    public short? Estado { get; set; }
     public DateTime? FechaDesde { get; set; }
     public DateTime? FechaHasta { get; set; }
-    public string? Hora { get; set; }
-    public string? Localidad { get; set; }
-    public byte PageSize { get; set; }
-    public byte Pagina { get; set; }
-    public string? Provincia { get; set; }
-    public string? Repartidor { get; set; }
-    public string? Transporte { get; set; }
-    public string? Vehiculo { get; set; }
+    public TimeSpan? Hora { get; set; }
+    public int? Localidad { get; set; }
+    public int PageSize { get; set; }
+    public int Pagina { get; set; }
+    public short? Provincia { get; set; }
+    public short? Repartidor { get; set; }
+    public int? Transporte { get; set; }
+    public short? Vehiculo { get; set; }
     public int? Vendedor { get; set; }
-    public string? Zona { get; set; }
+    public short? Zona { get; set; }
 }

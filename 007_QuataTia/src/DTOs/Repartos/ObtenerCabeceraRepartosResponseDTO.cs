@@ -6,7 +6,7 @@ public class ObtenerCabeceraRepartosResponseDTO : ResponseModelDTO
 {
     public int PageSize { get; set; }
     public int Pagina { get; set; }
-    public string Repartos { get; set; } = string.Empty;
+    public List<CabeceraRepartoDTO> Repartos { get; set; } = new();
     public decimal TotalCount { get; set; }
     public int TotalPages { get; set; }
 }

@@ -4,9 +4,9 @@ namespace QuataTia.DTOs.Repartos;
 
 public class ObtenerRemitosPendientesResponseDTO : ResponseModelDTO
 {
-    public string PageSize { get; set; } = string.Empty;
+    public int PageSize { get; set; }
     public int Pagina { get; set; }
-    public string Remitos { get; set; } = string.Empty;
+    public List<CabeceraRemitoPendienteDTO> Remitos { get; set; } = new();
     public decimal TotalCount { get; set; }
     public int TotalPages { get; set; }
 }

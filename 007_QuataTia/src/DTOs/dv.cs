@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs;
+
+/// <summary>
+/// Par número y nombre de una fila de un maestro.
+/// </summary>
+public record dv<TNumero, TNombre>(TNumero Numero, TNombre Nombre);
