@@ -6,7 +6,7 @@ using System.Text;
 using System.Security.Cryptography;
 using System.Text.Json;
 using static Comunes.FuncionesComunes;
-using static SabioAPI.GlobalUsings;
+using SabioAPI.GlobalUsings;
 
 namespace SabioAPI.Services.PuestaAlDia;
 
