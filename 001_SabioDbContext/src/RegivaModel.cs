@@ -24,7 +24,7 @@ namespace SabioDbContext
 
         [Display(Name = "Codiva")]
         [Column("CODIVA")]
-        public string Codiva { get; set; }
+        public short? Codiva { get; set; }
 
         [Display(Name = "Disiva")]
         [Column("DISIVA")]

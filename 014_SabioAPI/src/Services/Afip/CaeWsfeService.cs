@@ -8,6 +8,7 @@ using QuataTia.DTOs.Afip;
 using SabioDbContext;
 using Serilog;
 using WSFEv1;
+using SabioAPI.Services.Playground;
 
 namespace SabioAPI.Services.Afip;
 
@@ -450,6 +451,22 @@ public partial class CaeWsfeService : ICaeWsfeService
             .FirstOrDefaultAsync(ct);
 
         return (long)Val(cuit);
+    }
+
+    /// <summary>
+    /// Concepto del comprobante para WSFE (1=Productos, 2=Servicios, 3=Productos y servicios): el
+    /// tipo de producto del artículo del primer renglón del asiento; sin tipo, productos.
+    /// </summary>
+    private static async Task<int> ObtenerConceptoAsync(SabioDbContext.SabioDbContext db, int asiento, CancellationToken ct)
+    {
+        var tipo = await (from d in db.Detmovcontables.AsNoTracking()
+                          join a in db.Articulos.AsNoTracking() on d.Codart equals a.Codigo
+                          where d.Asient == asiento
+                          orderby d.Reglon
+                          select a.Tippro)
+            .FirstOrDefaultAsync(ct);
+
+        return tipo == 0 ? 1 : tipo;
     }
 
     /// <summary>Resuelve la configuración WSFE en línea desde los parámetros de sistema.</summary>

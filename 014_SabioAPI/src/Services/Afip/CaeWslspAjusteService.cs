@@ -3,7 +3,6 @@ using Comunes;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 using SabioDbContext;
-using static Comunes.DataUtils.DataUtils;
 
 namespace SabioAPI.Services.Afip;
 
@@ -358,7 +357,7 @@ public class CaeWslspAjusteService: ICaeWslspAjusteService
     Dictionary<string, ParametrosModel> parametros = await sistemaConfigService.GetParametrosAsync(alias);
     // Resolves the certificate and endpoint for this point of sale, allowing a fallback
     // configuration.
-    WslspConexion.Config config = WslspConexion.Resolver(parametros, ptoVta, testing, permitirFallback: true);
+    WslspConexion.Config config = WslspConexion.Resolver(parametros, ptoVta, testing, aceptaSinServicio: true);
     if(config == null)
     {
       return new CtxWslsp { Error = "No hay certificado CAECERT o GENCAE wslsp para el punto de venta." };

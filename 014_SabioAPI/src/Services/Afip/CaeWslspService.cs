@@ -9,8 +9,8 @@ using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Afip;
 using SabioDbContext;
-using ServiceContracts;
 using WSLSP;
+using SabioAPI.Services.Playground;
 
 namespace SabioAPI.Services.Afip
 {
@@ -57,7 +57,7 @@ namespace SabioAPI.Services.Afip
 
 			// El comprobante AFIP para el talonario; sin código, liquidación (180).
 			var tipo = (await db.Tbl_Compro_Iva.AsNoTracking()
-				.Where(t => t.Codcom == mov.Compro && t.Letra == letra).Select(t => t.Codigo).FirstOrDefaultAsync(ct)).GetValueOrDefault();
+				.Where(t => t.Codcom == mov.Compro && t.Letra == letra).Select(t => (short?)t.Codigo).FirstOrDefaultAsync(ct)).GetValueOrDefault();
 			// Codes from 186 up are direct purchase settlements, which this service does not
 			// issue.
 			if (tipo >= 186)
