@@ -59,6 +59,9 @@ public sealed class RalbeTiaOptions
     /// <summary>Prompt de sistema en línea; si está, reemplaza al archivo del manual.</summary>
     public string SystemPrompt { get; set; } = string.Empty;
 
+    /// <summary>URL base del central de soporte de Sabio; vacía: los pedidos de ayuda se arman en la base propia.</summary>
+    public string CentralBaseUrl { get; set; } = string.Empty;
+
     /// <summary>Subcarpeta de las métricas por turno (JSONL) dentro de la carpeta pública.</summary>
     public string MetricasSubdirectorio { get; set; } = "ralbetia-metricas";
 

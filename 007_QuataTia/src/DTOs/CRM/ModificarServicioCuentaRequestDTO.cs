@@ -1,6 +1,6 @@
 namespace QuataTia.DTOs.CRM;
 
-public class ModificarServicioCuentaRequestDTO
+public class ModificarServicioCuentaRequestDTO : ServicioCuentaEditableDTO
 {
     public int Cuenta { get; set; }
     public string Nombre { get; set; } = string.Empty;

@@ -5,5 +5,5 @@ public class ModificarSucursalRequestDTO
     public int Cuenta { get; set; }
     public bool? Estado { get; set; }
     public int Numero { get; set; }
-    public string? Test { get; set; }
+    public bool? Test { get; set; }
 }

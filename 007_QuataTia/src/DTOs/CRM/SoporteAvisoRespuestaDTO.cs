@@ -4,4 +4,5 @@ public class SoporteAvisoRespuestaDTO
 {
     public string Cliente { get; set; } = string.Empty;
     public bool Ok { get; set; }
+    public string? Mensaje { get; set; }
 }

@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.CRM;
 
 public class SoporteEquipoDTO
 {
-    public DateTime Alta { get; set; }
+    public DateTime? Alta { get; set; }
     public bool Baja { get; set; }
     public string Base { get; set; } = string.Empty;
     public string Cliente { get; set; } = string.Empty;
@@ -17,7 +17,7 @@ public class SoporteEquipoDTO
     public string Nombre { get; set; } = string.Empty;
     public string NombreSucursal { get; set; } = string.Empty;
     public string RustDeskId { get; set; } = string.Empty;
-    public int Sucursal { get; set; }
-    public string UltimoAviso { get; set; } = string.Empty;
-    public bool Version { get; set; }
+    public int? Sucursal { get; set; }
+    public DateTime? UltimoAviso { get; set; }
+    public string? Version { get; set; }
 }

@@ -4,6 +4,6 @@ public class SoporteOpcionesDTO
 {
     public string Cliente { get; set; } = string.Empty;
     public int Cuenta { get; set; }
-    public string Equipos { get; set; } = string.Empty;
-    public string Sucursales { get; set; } = string.Empty;
+    public List<SoporteOpcionDTO> Equipos { get; set; } = new();
+    public List<SoporteOpcionDTO> Sucursales { get; set; } = new();
 }

@@ -14,4 +14,9 @@ public class SucursalDTO
     public string RazonSocial { get; set; } = string.Empty;
     public bool Test { get; set; }
     public string UltFec { get; set; } = string.Empty;
+    public string? MinVer { get; set; }
+    public string? MaxVer { get; set; }
+    public int AccSem { get; set; }
+    public int AccMes { get; set; }
+    public int CantEquip { get; set; }
 }

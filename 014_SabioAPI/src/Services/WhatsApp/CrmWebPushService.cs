@@ -256,7 +256,7 @@ namespace SabioAPI.Services.WhatsApp
             using var db = _dbFactory.CreateDbContext(alias);
             var usuarios = await db.Crm_Agentes.AsNoTracking()
                 .Where(a => a.Numero != agenteIaId && a.Usuario > 0)
-                .Select(a => a.Usuario)
+                .Select(a => (int)a.Usuario)
                 .ToListAsync(ct);
             return usuarios.ToHashSet();
         }

@@ -219,7 +219,7 @@ public sealed class AccionMiDia : IAutomatizacionAccion
             .ToList();
 
         //  El número del agente en el CRM (Crm_Agentes también lleva el usuario del portal): sin él quedan solo los pospuestos.
-        var agente = await db.Crm_Agentes.AsNoTracking().Where(a => a.Usuario == usuario).Select(a => a.Numero).FirstOrDefaultAsync(ct);
+        var agente = await db.Crm_Agentes.AsNoTracking().Where(a => a.Usuario == usuario).Select(a => (int?)a.Numero).FirstOrDefaultAsync(ct);
         // A user who is not an agent still gets their postponed tickets, but gets no tickets
         // waiting for a reply.
         if (agente is null) return new TicketsDelDia([], pospuestos);

@@ -98,7 +98,7 @@ namespace SabioAPI.Services.CRM.AgentesIA
             {
                 // The new row takes the number of the first company found, or 1 when the table is
                 // empty.
-                var empresa = await db.Empresas.AsNoTracking().Select(e => e.Numero).FirstOrDefaultAsync(ct);
+                var empresa = await db.Empresas.AsNoTracking().Select(e => (short?)e.Numero).FirstOrDefaultAsync(ct);
                 parametro = new ParametrosModel
                 {
                     Empres = empresa ?? (short)1,
