@@ -12,4 +12,7 @@ public sealed class MultimodalOptions
 
     /// <summary>Tope de un adjunto subido por partes al store compartido.</summary>
     public long MaxBytesPorAdjuntoSubido { get; set; } = 100L * 1024 * 1024;
+
+    /// <summary>Tope de bytes descomprimidos de un ZIP adjunto (guarda contra bombas).</summary>
+    public int MaxBytesZipDescomprimido { get; set; } = 30 * 1024 * 1024;
 }

@@ -478,8 +478,8 @@ internal static class PlanillaEdicion
 				return (0, "`valores` trae " + listaJson.GetArrayLength() + " y las filas son " + filas.Count + ": va uno por fila, en orden.");
 
 			var n = 0;
-			foreach (var valor in listaJson.EnumerateArray())
-				Escribir(hoja, filas[n++], celda, Valor(valor));
+			foreach (var uno in listaJson.EnumerateArray())
+				Escribir(hoja, filas[n++], celda, Valor(uno));
 			return (filas.Count, null);
 		}
 

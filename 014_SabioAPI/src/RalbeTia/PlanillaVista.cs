@@ -53,7 +53,7 @@ namespace SabioAPI.RalbeTia
             // `desde` is counted from the first data line: desde 0 starts at the second line.
             resultado.TotalFilas = csv.Lineas.Count - 1;
             resultado.Filas = csv.Lineas.Skip(1 + desde).Take(cantidad)
-                .Select(l => Enumerable.Range(0, ancho).Select(i => i < l.Count && l[i].Length > 0 ? l[i] : null).ToArray()).ToList();
+                .Select(l => Enumerable.Range(0, ancho).Select(i => i < l.Count && l[i].Length > 0 ? l[i] : null).ToArray<object>()).ToList();
             return resultado;
         }
 

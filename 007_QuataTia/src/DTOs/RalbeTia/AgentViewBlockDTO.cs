@@ -4,8 +4,8 @@ namespace QuataTia.DTOs.RalbeTia;
 
 public class AgentViewBlockDTO
 {
-    public string Categories { get; set; } = string.Empty;
-    public string Columns { get; set; } = string.Empty;
+    public List<string> Categories { get; set; } = new();
+    public List<AgentViewColumnDTO> Columns { get; set; } = new();
     public string Format { get; set; } = string.Empty;
     public List<AgentViewItemDTO> Items { get; set; } = new();
     public string Kind { get; set; } = string.Empty;
@@ -14,6 +14,6 @@ public class AgentViewBlockDTO
     public List<Dictionary<string, JsonElement>> Rows { get; set; } = new();
     public List<AgentViewSeriesDTO> Series { get; set; } = new();
     public string Title { get; set; } = string.Empty;
-    public decimal Totals { get; set; }
+    public Dictionary<string, JsonElement>? Totals { get; set; }
     public string Type { get; set; } = string.Empty;
 }

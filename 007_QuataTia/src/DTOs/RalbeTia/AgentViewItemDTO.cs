@@ -8,7 +8,7 @@ public class AgentViewItemDTO
     public string? GoodWhen { get; set; }
     public string Label { get; set; } = string.Empty;
     public string Meta { get; set; } = string.Empty;
-    public decimal Number { get; set; }
+    public decimal? Number { get; set; }
     public string Tone { get; set; } = string.Empty;
     public string? Value { get; set; }
 }

@@ -5,7 +5,7 @@ public class ComprobantePreviaPropuestaDTO
     public string AliasDatos { get; set; } = string.Empty;
     public bool Aplicado { get; set; }
     public string Id { get; set; } = string.Empty;
-    public List<object> Items { get; set; } = new();
+    public List<ComprobantePreviaItemVistaDTO> Items { get; set; } = new();
     public string Operador { get; set; } = string.Empty;
     public string Revision { get; set; } = string.Empty;
 }

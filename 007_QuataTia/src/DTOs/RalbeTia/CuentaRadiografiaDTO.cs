@@ -46,6 +46,6 @@ public class CuentaRadiografiaDTO
     public string TipoCuentaDescripcion { get; set; } = string.Empty;
     public int TipoCuentaId { get; set; }
     public bool TipoNumero { get; set; }
-    public string UltimoMovimiento { get; set; } = string.Empty;
+    public DateTime? UltimoMovimiento { get; set; }
     public string Vendedor { get; set; } = string.Empty;
 }

@@ -107,7 +107,7 @@ namespace SabioAPI.RalbeTia.Consumo
                 // For accounts, Numint goes into Numero and the account Numero goes into Cuenta.
                 // For sellers, the same number fills both. Permiso always becomes Plantilla.
                 var miembros = clientes
-                    .Select(x => new Miembro(x.Cliente ? Cliente : Proveedor, x.Numint, x.Numero, Limpio(x.Nombre), x.Mail.Trim(), x.Permiso))
+                    .Select(x => new Miembro(x.Cliente ? Cliente : Proveedor, x.Numint, x.Numero ?? 0, Limpio(x.Nombre), x.Mail.Trim(), x.Permiso))
                     .Concat(vendedores.Select(v => new Miembro(Vendedor, v.Numero, v.Numero, Limpio(v.Nombre), v.Mail.Trim(), v.Permiso)))
                     .ToList();
 

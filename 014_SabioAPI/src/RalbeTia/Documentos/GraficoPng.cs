@@ -192,14 +192,23 @@ public static class GraficoPng
         return (datos.ToArray(), info.Width, info.Height);
     }
 
-    private static SKPaint Pincel(SKColor color, float tamano = 12f, bool negrita = false, SKTextAlign alineacion = SKTextAlign.Left) =>
-        new() { IsAntialias = true, Color = color, TextSize = tamano, Typeface = negrita ? LetraNegrita : Letra, TextAlign = alineacion };
+    private static Pluma Pincel(SKColor color, float tamano = 12f, bool negrita = false, SKTextAlign alineacion = SKTextAlign.Left) =>
+        new(new SKPaint { IsAntialias = true, Color = color }, new SKFont(negrita ? LetraNegrita : Letra, tamano), alineacion);
+
+    /// <summary>Pincel de texto: SkiaSharp 3+ lleva el tamaño y la letra en SKFont y la alineación al dibujar.</summary>
+    private sealed record Pluma(SKPaint Paint, SKFont Font, SKTextAlign Alineacion) : IDisposable
+    {
+        public float MeasureText(string texto) => Font.MeasureText(texto, Paint);
+        public void Dispose() { Paint.Dispose(); Font.Dispose(); }
+    }
+
+    private static void DrawText(this SKCanvas c, string texto, float x, float y, Pluma p) => c.DrawText(texto, x, y, p.Alineacion, p.Font, p.Paint);
 
     private static SKPaint Relleno(SKColor color) => new() { IsAntialias = true, Color = color, Style = SKPaintStyle.Fill };
 
     private static SKPaint Trazo(SKColor color, float grosor) => new() { IsAntialias = true, Color = color, Style = SKPaintStyle.Stroke, StrokeWidth = grosor };
 
-    private static string Recortar(string texto, SKPaint p, float ancho)
+    private static string Recortar(string texto, Pluma p, float ancho)
     {
         if (p.MeasureText(texto) <= ancho)
         {

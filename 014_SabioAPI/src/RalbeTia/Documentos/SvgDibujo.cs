@@ -395,7 +395,7 @@ namespace SabioAPI.RalbeTia.Documentos
             using var lamina = new SKBitmap(ancho2 + sepMin * 2, alto.Sum() + sepMin * (paneles.Count + 1));
             using var lienzo = new SKCanvas(lamina);
             lienzo.Clear(new SKColor(230, 230, 230));
-            using var paint = new SKPaint { FilterQuality = SKFilterQuality.High, IsAntialias = true };
+            using var paint = new SKPaint { IsAntialias = true };
             using var bordeSkPaint = new SKPaint { Color = new SKColor(0x99, 0x99, 0x99), Style = SKPaintStyle.Stroke, StrokeWidth = 1 };
             var y = sepMin;
             for (var i = 0; i < paneles.Count; i++)
@@ -406,7 +406,8 @@ namespace SabioAPI.RalbeTia.Documentos
                 // panel's colour. The border goes on last so it stays visible.
                 using (var fondoSkPaint = new SKPaint { Color = paneles[i].Fondo })
                     lienzo.DrawRect(destino, fondoSkPaint);
-                lienzo.DrawBitmap(paneles[i].Imagen, destino, paint);
+                using (var imagen = SKImage.FromBitmap(paneles[i].Imagen))
+                    lienzo.DrawImage(imagen, destino, new SKSamplingOptions(SKCubicResampler.Mitchell), paint);
                 lienzo.DrawRect(destino, bordeSkPaint);
                 y += alto[i] + sepMin;
             }

@@ -107,8 +107,8 @@ public sealed class ComportamientosComprobanteTool : IAgentTool
                 sb.Append(d.Key).Append(" — ").Append(d.Label.Trim());
                 sb.Append(d.Kind switch
                 {
-                    ComportamientoCatalog.ComportamientoUiKind.Numero => " [número]",
-                    ComportamientoCatalog.ComportamientoUiKind.SoloTexto => " [texto]",
+                    ComportamientoCatalog.ComportamientoUiKind.Number => " [número]",
+                    ComportamientoCatalog.ComportamientoUiKind.Text => " [texto]",
                     ComportamientoCatalog.ComportamientoUiKind.Color => " [color]",
                     ComportamientoCatalog.ComportamientoUiKind.Buscador =>
                         " [código de " + (ComportamientoCatalog.TablaLookup(d.Key) ?? "tabla").ToLowerInvariant() + "]",

@@ -78,7 +78,7 @@ public sealed class QueFaltaTool : IAgentTool
         {
             // Cantidad de hallazgos de nivel «falla».
             ["fallas"] = resultado.Hallazgos.Count(h => h.Nivel == "falla"),
-        }, summarize: false);
+        }, truncated: false);
     }
 
     private static string Circuito(JsonElement arguments)

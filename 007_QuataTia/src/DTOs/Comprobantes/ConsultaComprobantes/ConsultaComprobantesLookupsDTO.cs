@@ -7,7 +7,7 @@ public class ConsultaComprobantesLookupsDTO
     public List<FiltroOpcionDTO>? Actividades { get; set; }
     public List<FiltroOpcionDTO>? Categorias { get; set; }
     public List<FiltroOpcionDTO>? CentrosCosto { get; set; }
-    public List<object> Comprobantes { get; set; } = new();
+    public List<FiltroComprobanteOpcionDTO> Comprobantes { get; set; } = new();
     public List<FiltroOpcionDTO>? Depositos { get; set; }
     public List<FiltroOpcionDTO>? Estados { get; set; }
     public List<FiltroOpcionDTO>? FormasPago { get; set; }

@@ -163,7 +163,7 @@ public sealed class IaEmpresaConfig
       foreach (var (alias, empresa) in settings.Empresas ?? [])
       {
          empresa.OpenAIApiKey = CifrarSiHace(alias, nameof(empresa.OpenAIApiKey), empresa.OpenAIApiKey);
-         (empresa.Agents ??= new()).XaiApiKey = CifrarSiHace(alias, $"Agents:{nameof(IaEmpresaAgentsSettings.XaiApiKey)}", empresa.Agents.XaiApiKey);
+         (empresa.Agents ??= new()).XaiApiKey = CifrarSiHace(alias, $"Agents:{nameof(RalbeTiaOptions.XaiApiKey)}", empresa.Agents.XaiApiKey);
       }
    }
 

@@ -1,0 +1,12 @@
+namespace OfficeOpenXml
+{
+    /// <summary>
+    /// Uso declarado de la biblioteca de Excel (PlanillaSelrovik y GenerarArchivoTool lo fijan en Commercial antes de
+    /// abrir un libro). EPPlus 4.5.3.3, la versión que usa el proyecto, no pide licencia, así que no lee este valor.
+    /// </summary>
+    public enum LicenseContext
+    {
+        NonCommercial,
+        Commercial
+    }
+}
