@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using SabioAPI.Services.Domain.REPS_Previa;
 using QuataTia.DTOs.Exportaciones;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;
