@@ -216,6 +216,51 @@ namespace SabioAPI.Services.Domain
             }
             return sb.ToString().TrimEnd();
         }
+        /// <summary>Auditoria: los cambios de Seguridad, usuarios y menú de los últimos
+        /// días (LOGS de los códigos auditables), del más nuevo al más viejo, con fecha,
+        /// quién lo hizo y el detalle. Con quien, sólo lo que hizo o recibió esa persona.</summary>
+        public async Task<string> AuditoriaAsync(string alias, int dias, string quien, bool operadorSupervisor, CancellationToken ct)
+        {
+            string? falta = await FaltaPermisoAsync(alias, CodigosAuditables[2], operadorSupervisor);
+            if (falta != null) return falta;
+
+            await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
+
+            UsuariosModel? persona = null;
+            if (!string.IsNullOrWhiteSpace(quien))
+            {
+                PersonaResuelta resuelta = await ResolverPersonaAsync(db, quien, ct);
+                if (resuelta.Persona == null) return resuelta.Motivo!;
+                persona = resuelta.Persona;
+            }
+
+            DateTime desde = DateTime.Today.AddDays(-Math.Max(dias, 1));
+            var logs = await db.Logs.AsNoTracking()
+                .Where(l => l.Fecha >= desde && CodigosAuditables.Contains(l.Casous))
+                .OrderByDescending(l => l.Fecha).ThenByDescending(l => l.Hora).ThenByDescending(l => l.Numero)
+                .ToListAsync(ct);
+            // "Lo que hizo o recibió": quien lo grabó, o el usuario sobre el que se grabó.
+            if (persona != null)
+                logs = logs.Where(l => l.Usuari == persona.Numero || l.Pknume == persona.Numero).ToList();
+
+            Dictionary<short, UsuariosModel> porNumero = (await db.Usuarios.AsNoTracking().ToListAsync(ct))
+                .GroupBy(u => u.Numero).ToDictionary(g => g.Key, g => g.First());
+
+            var sb = new StringBuilder();
+            sb.Append("## Cambios de seguridad de los últimos ").Append(Math.Max(dias, 1)).Append(" días");
+            if (persona != null) sb.Append(" (").Append(Nombre(persona)).Append(')');
+            sb.Append(": ").Append(logs.Count).Append('\n');
+            if (logs.Count == 0) return sb.Append("- nada").ToString();
+            // At most 60 entries are written; the rest show only as a count.
+            foreach (LogsModel l in logs.Take(60))
+                sb.Append("- ").Append(l.Fecha.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture)).Append(' ').Append((l.Hora ?? "").Trim())
+                  .Append(" · ").Append(NombreDe(porNumero, l.Usuari)).Append(" · ").Append(QueEs(l.Casous))
+                  .Append(": ").Append((l.Observ ?? "").Trim()).Append('\n');
+            if (logs.Count > 60)
+                sb.Append("- y ").Append(logs.Count - 60).Append(" más\n");
+            return sb.ToString().TrimEnd();
+        }
+
         /// <summary>Arma el dictamen de una persona sobre un caso: si lo ve, y si no
         /// por qué, en orden de arriba hacia abajo.</summary>
         private static void Diagnosticar(StringBuilder sb, UsuariosModel persona, UsecaseModel caso, Dictionary<string, bool> permisos, OrigenPermisos origen, System.Collections.Generic.List<ArbolModel> ramas, List<UsecaseModel> todos)
