@@ -14,7 +14,7 @@ namespace SabioAPI.Services.Domain
         /// Mensaje explain the outcome even when nothing is found.
         /// </summary>
         public async Task<UsuarioDiagnosticoDTO> DiagnosticarAsync(
-            bool operadorSupervisor, string alias, string? login, short? numero, CancellationToken ct)
+            string alias, string? login, short? numero, CancellationToken ct, bool operadorSupervisor)
         {
             // Supervisor operators skip the ABMUSUARIO check; anyone else gets back only the
             // missing-permission message, with no database work done.

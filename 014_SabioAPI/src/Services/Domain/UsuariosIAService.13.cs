@@ -14,11 +14,11 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
     // ===========================================================
 
     public async Task<UsuarioGrabarResultDTO> GrabarAsync(
-        UsuarioWriteSesion sesion,
         string alias,
         UsuarioGrabarRequestDTO request,
-        bool aplicarDirecto,
-        CancellationToken ct)
+        UsuarioWriteSesion sesion,
+        CancellationToken ct,
+        bool aplicarDirecto)
     {
         // 1) Permisos del operador: alta o modificación, y grupos si el pedido los toca.
         var tocaGrupos = request.Grupos is { Count: > 0 } || request.QuitarGrupos is { Count: > 0 };

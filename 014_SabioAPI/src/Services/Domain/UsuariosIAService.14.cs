@@ -23,9 +23,9 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
   /// Sin `aplicarDirecto` el pedido queda como borrador para confirmar; con él se
   /// graba la forma del grupo y se ajusta a cada persona.
   /// </summary>
-  public async Task<UsuarioGrabarGrupoResultDTO> UsuarioGrabarGrupoAsync(
-    string? sesion, string alias, UsuarioGrabarGrupoRequestDTO request, bool aplicarDirecto,
-    CancellationToken ct = default)
+  public async Task<UsuarioGrabarGrupoResultDTO> GrabarGrupoAsync(
+    string alias, UsuarioGrabarGrupoRequestDTO request, UsuarioWriteSesion sesion,
+    CancellationToken ct = default, bool aplicarDirecto = false)
   {
     // tocar los miembros del grupo pide además el permiso de grupos
     var tocaMiembros = !string.IsNullOrWhiteSpace(request.Quien) || request.Quienes.Count > 0;

@@ -14,7 +14,7 @@ namespace SabioAPI.Services.Domain
         //  Validación de guion
         // ------------------------------------------------------------------
 
-        public async Task<ScriptLecturaDTO> AnalizarScriptAsync(string texto, string alias,
+        public async Task<ScriptLecturaDTO> LeerScriptAsync(string alias, string? texto,
             CancellationToken ct = default)
         {
             ScriptLecturaDTO r = new ScriptLecturaDTO();

@@ -18,7 +18,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
     /// Lists internal users for the agent after the permission check, applying every requested
     /// filter in turn and then capping the result.
     /// </summary>
-    public async Task<UsuarioListadoResultDTO> ListarAsync(UsuarioListarRequestDTO request, string alias, bool operadorSupervisor, CancellationToken ct)
+    public async Task<UsuarioListadoResultDTO> ListarAsync(string alias, UsuarioListarRequestDTO request, CancellationToken ct, bool operadorSupervisor)
     {
         // El operador supervisor (modo operador) no consulta permisos contra la base del tenant.
         string? denegado = operadorSupervisor ? null : await FaltaPermisoAsync(alias, "ABMUSUARIO");

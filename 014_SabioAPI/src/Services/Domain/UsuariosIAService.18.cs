@@ -12,7 +12,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
     // Resuelve las pistas contra las pantallas de SOLO esa empresa.
     public async Task<UsuarioOtorgarPantallasResultDTO> OtorgarPantallasAsync(
         string alias, UsuarioOtorgarPantallasRequestDTO request,
-        UsuarioWriteSesion sesion, bool aplicarDirecto, CancellationToken ct)
+        UsuarioWriteSesion sesion, CancellationToken ct, bool aplicarDirecto)
     {
         string? error = await FaltaPermisoAsync(alias, "ABMSEGURI");
         if (error is not null) return new UsuarioOtorgarPantallasResultDTO { Success = false, Mensaje = error };

@@ -16,7 +16,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
     /// solo anota la previa.
     /// </summary>
     public async Task<UsuarioPrepararWebResultDTO> PrepararWebAsync(string alias,
-        UsuarioPrepararWebRequestDTO request, bool aplicarDirecto, UsuarioWriteSesion sesion, CancellationToken ct)
+        UsuarioPrepararWebRequestDTO request, UsuarioWriteSesion sesion, CancellationToken ct, bool aplicarDirecto)
     {
         // Reiniciar el MFA de otro usuario además pide supervisor.
         var falta = await FaltaPermisoAsync(alias, "MODIUSUARI");

@@ -7,8 +7,8 @@ namespace SabioAPI.Services.Domain
 {
     public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIAService
     {
-        public async Task<UsuarioQuitarRootResultDTO> QuitarRootAsync(
-            string alias, UsuarioQuitarRootRequestDTO request, UsuarioWriteSesion? sesion, bool aplicarDirecto, CancellationToken ct)
+        public async Task<UsuarioQuitarRootResultDTO> QuitarRootConTodosAsync(
+            string alias, UsuarioQuitarRootRequestDTO request, UsuarioWriteSesion sesion, CancellationToken ct, bool aplicarDirecto)
         {
             var q=await FaltaPermisoAsync(alias, "MODIUSUARI", "ABMSEGURI"); if(q!=null) return new UsuarioQuitarRootResultDTO { Success=false, Mensaje=q };
             await using var db=_dbFactory.CreateDbContext(alias);
