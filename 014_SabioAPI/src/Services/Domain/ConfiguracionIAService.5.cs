@@ -17,7 +17,7 @@ namespace SabioAPI.Services.Domain
         /// Turns one assistant request into a pending change card; every rejection returns through
         /// Fallo so the question goes back to the chat instead of throwing.
         /// </summary>
-        public async Task<ConfiguracionBorradorResultDTO> SugerirCasoUsoDesdeVistasAsync(string alias, CasoUsoPedidoDTO pedido, ConfiguracionWriteSesion sesion, CancellationToken ct)
+        public async Task<ConfiguracionBorradorResultDTO> ProponerCasoUsoAsync(string alias, CasoUsoPedidoDTO pedido, ConfiguracionWriteSesion sesion, CancellationToken ct)
         {
             if (pedido == null) return Fallo(alias, sesion, "Falta el pedido.");
             if (!await _config.TienePermisoAsync(alias, PermisoVerCasosUso))

@@ -8,7 +8,7 @@ namespace SabioAPI.Services.Domain
     public sealed partial class ConfiguracionIAService : ServiceErrorBase, IConfiguracionIAService
     {
         /// <inheritdoc />
-        public async Task<ConfiguracionBorradorResultDTO> MostrarEnWebAsync(string? alias, ConfiguracionWriteSesion sesion, string[]? codigos, bool ocultar, CancellationToken ct = default)
+        public async Task<ConfiguracionBorradorResultDTO> ProponerVisibilidadWebAsync(string? alias, IReadOnlyList<string>? codigos, bool ocultar, ConfiguracionWriteSesion sesion, CancellationToken ct = default)
         {
             // The read permission is checked before any database work, so a caller without it gets
             // a failure draft and no query runs.

@@ -12,7 +12,7 @@ namespace SabioAPI.Services.Domain;
 
 public sealed partial class ConfiguracionIAService : ServiceErrorBase, IConfiguracionIAService
 {
-    public async Task<CasoUsoDetalleDTO?> ObtenerCasoUsoDetalleAsync(
+    public async Task<CasoUsoDetalleDTO?> RadiografiaCasoUsoAsync(
         string alias, string codigo, CancellationToken ct)
     {
         // The code is trimmed and upper-cased before any lookup, so every query below matches on

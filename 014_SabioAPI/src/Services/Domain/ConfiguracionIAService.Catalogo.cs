@@ -14,7 +14,7 @@ public sealed partial class ConfiguracionIAService : ServiceErrorBase, IConfigur
     /// Builds a read-only inventory of use cases and menu branches. Without read permission, the
     /// result has zero counts and carries a single warning.
     /// </summary>
-    public async Task<CasoUsoInventarioDTO> InventarioUsecasesAsync(string alias, CancellationToken ct = default)
+    public async Task<CasoUsoInventarioDTO> InventarioAsync(string alias, CancellationToken ct = default)
     {
         CasoUsoInventarioDTO resultado = new();
 
