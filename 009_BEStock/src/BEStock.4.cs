@@ -243,7 +243,7 @@ namespace BE_Stock
             try
             {
                 var p = Environment.Queries.Familias.SConsultarAplicacionesArticulo(CodArt);
-                var res = await Environment.DB.connection.QueryAsync<AplicacionXArticulo>(p.Query);
+                var res = await Environment.DB.connection.QueryAsync<AplicacionXArticulo>(p.Query, p.Parametros);
                 return res.ToList();
             }
             catch (Exception ex)

@@ -94,6 +94,30 @@ namespace BE_Stock
             return mensaje;
         }
 
+        /// <summary>
+        /// Borra los bultos ya grabados para las lineas de dtDetalle (su detalle, y el bulto que queda
+        /// sin detalle), para que GrabarBultos los vuelva a armar sin duplicarlos.
+        /// </summary>
+        private void LimpiarBultos(DataTable dtDetalle)
+        {
+            foreach (DataRow item in dtDetalle.Rows)
+            {
+                Environment.DB.ClearAllParameters();
+                Environment.DB.AddParameter("@NUMDET", item[StringTable.꽼꽮()].NNInt32());
+                DataTable bultos = Environment.Query("SELECT DISTINCT NUMBUL FROM DETBULTOS WHERE NUMDET = @NUMDET");
+                if (!Environment.Execute("DELETE FROM DETBULTOS WHERE NUMDET = @NUMDET"))
+                    throw new Exception("Error al borrar Detalle Bulto");
+                foreach (DataRow bulto in bultos.Rows)
+                {
+                    Environment.DB.ClearAllParameters();
+                    Environment.DB.AddParameter("@NUMBUL", bulto[0].NNInt32());
+                    if (!Environment.Execute("DELETE FROM BULTOS WHERE NUMINT = @NUMBUL AND NOT EXISTS (SELECT 1 FROM DETBULTOS WHERE NUMBUL = @NUMBUL)"))
+                        throw new Exception("Error al borrar Bulto");
+                }
+            }
+            Environment.DB.ClearAllParameters();
+        }
+
 
 
         public void VerificaSiPasaAYaPreparado(ref MOVNOCONTABLES Noc, ref DETMOVNOCONART Det)

@@ -156,6 +156,15 @@ namespace BE_Stock
         }
 
         /// <summary>
+        /// El numero de serie listo para ir entre comillas en la consulta: sin espacios a los lados y
+        /// con sus comillas duplicadas.
+        /// </summary>
+        private static string PrepararSerial(string serial)
+        {
+            return EscaparComillas(serial?.Trim());
+        }
+
+        /// <summary>
         /// Agrega EUNTAB_ (precio unitario) y EIMPO_ (precio x cantidad) a cada fila
         /// según el tipo de valuación:
         ///   1 = COSPRO_ de la fila

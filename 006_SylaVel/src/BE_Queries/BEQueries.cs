@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using SqlKata;
 using SqlKata.Compilers;
 
@@ -16,10 +18,16 @@ namespace BE_Queries
             Compilador = compilador;
             Permisos = new QueryPermisos(this);
             Imagenes = new QueryImagenes(this);
+            Articulos = new QueryArticulos(this);
+            NoContables = new QueryNoContables(this);
+            Familias = new QueryFamilias(this);
         }
 
         public QueryPermisos Permisos { get; }
         public QueryImagenes Imagenes { get; }
+        public QueryArticulos Articulos { get; }
+        public QueryNoContables NoContables { get; }
+        public QueryFamilias Familias { get; }
 
         /// <summary>
         /// Compila la consulta: los valores quedan como parametros (@p0, @p1...), nunca en el texto.
@@ -36,6 +44,27 @@ namespace BE_Queries
         public static Query Paginar(Query query, int nroPagina, int nRegistros)
         {
             return nRegistros > 0 ? query.ForPage(nroPagina < 1 ? 1 : nroPagina, nRegistros) : query;
+        }
+
+        /// <summary>
+        /// Agrega a la consulta un filtro por cada clave de filtros que nombre una columna de columnas
+        /// (sin distinguir mayusculas; los "_" del final de la clave no cuentan). El valor va como parametro:
+        /// igualdad, o LIKE si es un texto con '%'. Las claves nulas o que no nombran columna no filtran.
+        /// </summary>
+        public static Query Filtrar(Query query, Dictionary<string, object> filtros, IReadOnlyDictionary<string, string> columnas)
+        {
+            if (filtros == null)
+                return query;
+            foreach (KeyValuePair<string, object> f in filtros)
+            {
+                if (f.Value == null || !columnas.TryGetValue(f.Key.TrimEnd('_'), out string columna))
+                    continue;
+                if (f.Value is string texto && texto.Contains('%'))
+                    query.WhereLike(columna, texto);
+                else
+                    query.Where(columna, f.Value);
+            }
+            return query;
         }
     }
 }
