@@ -1,5 +1,4 @@
 using SabioAPI.Interfaces;
-using RalbeTia.Sdk.Context;
 using RalbeTia.Sdk.Tools;
 
 namespace SabioAPI.RalbeTia.Tools;
@@ -43,7 +42,7 @@ public sealed class AplicarUsuariosTool : IAgentTool
         Category = ToolCategory.WriteProposal,
         RequiredCapability = "agent.usuarios",
         RequiereAlcanceEmpresa = true,
-        Limits = new ToolLimits(MaxOutputChars: 12_000, TimeoutSeconds: 60),
+        Limits = new ToolLimits(MaxResultChars: 12_000, TimeoutSeconds: 60),
     };
 
     public string DescribeCall(System.Text.Json.JsonElement arguments) =>
