@@ -234,10 +234,10 @@ public static class ComprobanteLetraTalonarioHelper
                 .Where(d => d.Numero == (int)depositoUsuario)
                 .Select(d => new { d.Boca, d.Bocfac })
                 .FirstOrDefaultAsync();
-            // The warehouse stores its point of sale as text, with a separate one for accounting
-            // vouchers; text that is blank or not a number skips this step.
-            string? bocaTxt = !esContable ? dep?.Boca : dep?.Bocfac;
-            if (short.TryParse((bocaTxt ?? string.Empty).Trim(), out short bocaDep) && bocaDep != 0)
+            // The warehouse stores its point of sale as a number, with a separate one for accounting
+            // vouchers; an empty or zero value skips this step.
+            short bocaDep = (!esContable ? dep?.Boca : dep?.Bocfac) ?? 0;
+            if (bocaDep != 0)
             {
                 TalonarioCandidato? hit = talonarios.FirstOrDefault(x => x.Boca == bocaDep);
                 if (hit != null) return hit.Numero;

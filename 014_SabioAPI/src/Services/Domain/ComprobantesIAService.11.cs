@@ -13,7 +13,7 @@ public sealed partial class ComprobantesIAService : ServiceErrorBase, IComproban
     /// Busca la boca por defecto:
     ///  1) registro de Comproxtal que tenga Talonarios con Boca>0 y Compro en los códigos solicitados,
     ///     agrupado por Boca y con más uso (Cuantos) gana;
-    ///  2) si no hay, el primer Depositos.Boca numérico mayor que cero ordenado por Numero;
+    ///  2) si no hay, el primer Depositos.Boca mayor que cero ordenado por Numero;
     ///  3) si tampoco, la boca de Talonarios con Boca>0 de más uso;
     ///  4) si no aparece nada, la boca 1.
     /// </summary>
@@ -36,12 +36,11 @@ public sealed partial class ComprobantesIAService : ServiceErrorBase, IComproban
         }
 
         // Ordering by Numero makes the lowest-numbered warehouse with a usable Boca win.
-        List<string> bocas = await db.Depositos.AsNoTracking().OrderBy(d => d.Numero)
+        List<short?> bocas = await db.Depositos.AsNoTracking().OrderBy(d => d.Numero)
             .Select(d => d.Boca).ToListAsync(ct).ConfigureAwait(false);
-        foreach (string boca in bocas) {
-            // Null, blank, non-numeric, out-of-range and non-positive values are skipped rather
-            // than failing.
-            if (short.TryParse((boca ?? string.Empty).Trim(), out short bocaDeposito) && bocaDeposito > 0) {
+        foreach (short? boca in bocas) {
+            // Null and non-positive values are skipped rather than failing.
+            if (boca is short bocaDeposito && bocaDeposito > 0) {
                 return bocaDeposito;
             }
         }
