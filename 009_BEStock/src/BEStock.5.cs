@@ -104,14 +104,14 @@ namespace BE_Stock
             {
                 Environment.DB.ClearAllParameters();
                 Environment.DB.AddParameter("@NUMDET", item[StringTable.꽼꽮()].NNInt32());
-                DataTable bultos = Environment.Query("SELECT DISTINCT NUMBUL FROM DETBULTOS WHERE NUMDET = @NUMDET");
-                if (!Environment.Execute("DELETE FROM DETBULTOS WHERE NUMDET = @NUMDET"))
+                DataTable bultos = Environment.Query("SELECT DISTINCT NUMBUL_ FROM DETBULTOS WHERE NUMDET_ = @NUMDET");
+                if (!Environment.Execute("DELETE FROM DETBULTOS WHERE NUMDET_ = @NUMDET"))
                     throw new Exception("Error al borrar Detalle Bulto");
                 foreach (DataRow bulto in bultos.Rows)
                 {
                     Environment.DB.ClearAllParameters();
                     Environment.DB.AddParameter("@NUMBUL", bulto[0].NNInt32());
-                    if (!Environment.Execute("DELETE FROM BULTOS WHERE NUMINT = @NUMBUL AND NOT EXISTS (SELECT 1 FROM DETBULTOS WHERE NUMBUL = @NUMBUL)"))
+                    if (!Environment.Execute("DELETE FROM BULTOS WHERE NUMINT_ = @NUMBUL AND NOT EXISTS (SELECT 1 FROM DETBULTOS WHERE NUMBUL_ = @NUMBUL)"))
                         throw new Exception("Error al borrar Bulto");
                 }
             }

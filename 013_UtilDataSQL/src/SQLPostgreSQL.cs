@@ -375,6 +375,9 @@ namespace UtilData.SQL
             // DateTime is sent as PostgreSQL date, so only the day part reaches the server.
             if (type == typeof(DateTime) || type == typeof(DateTime?))
                 return NpgsqlDbType.Date;
+            // A DBNull value (a Tabla column with no value) goes untyped, so the server takes the column's type.
+            if (type == typeof(DBNull))
+                return NpgsqlDbType.Unknown;
             // Default or unhandled types
             return NpgsqlDbType.Text;
         }
