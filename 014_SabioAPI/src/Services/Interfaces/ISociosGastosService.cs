@@ -1,0 +1,9 @@
+namespace SabioAPI.Services.Interfaces;
+
+/// <summary>
+/// Dependencia del controlador de liquidaciones de gestión de comprobantes
+/// (ControllerGestionComprobantesLiquidacionesApiController), que sólo la guarda: no le pide nada.
+/// </summary>
+public interface ISociosGastosService
+{
+}
