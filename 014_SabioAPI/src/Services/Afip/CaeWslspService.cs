@@ -117,7 +117,7 @@ namespace SabioAPI.Services.Afip
 				// when the cache asks for it.
 				var ticket = await _tokenCache.GetAsync(alias, cuit, "wslsp",
 					() => WslspConexion.PedirTicketAsync(config, cuit, testing));
-				var auth = new Auth { cuit = cuit, token = ticket.Token, sign = ticket.Sign };
+				var auth = new WSLSP.Auth { cuit = cuit, token = ticket.Token, sign = ticket.Sign };
 				var ws = new LspPortTypeClient(LspPortTypeClient.EndpointConfiguration.LSP, config.UrlService);
 
 				// WSLSP no acepta reintento en falla (#10236): correlativo estricto con
@@ -284,7 +284,7 @@ namespace SabioAPI.Services.Afip
 		/// Null si falta el CUIT o la configuración para el entorno
 		/// (el que llama decide qué mensaje dar porque cada método nota errores distintos).
 		/// </summary>
-		private async Task<(LspPortTypeClient ws, Auth auth)?> ConectarAsync(
+		private async Task<(LspPortTypeClient ws, WSLSP.Auth auth)?> ConectarAsync(
 			SabioDbContext.SabioDbContext db, string alias, int ptoVta, bool testing, CancellationToken ct)
 		{
 			// Demo databases always use homologation, as in the request path.
@@ -303,7 +303,7 @@ namespace SabioAPI.Services.Afip
 			var auth = await _tokenCache.GetAsync(alias, cuit, "wslsp",
 				() => WslspConexion.PedirTicketAsync(config, cuit, testing));
 			return (new LspPortTypeClient(LspPortTypeClient.EndpointConfiguration.LSP, config.UrlService),
-				new Auth { cuit = cuit, token = auth.Token, sign = auth.Sign });
+				new WSLSP.Auth { cuit = cuit, token = auth.Token, sign = auth.Sign });
 		}
 
 		private static GenerarLiquidacionSolicitud ArmarGanadera(Dictionary<string, ParametrosModel> parametros, MovcontablesModel mov, string cuitCuenta, int rucaCuenta, int ptoVta, int numero, long nroRuca, List<string> remitos, List<V_Cortes_LiquidadosModel> cortes, bool esCerdo, bool testing)
@@ -494,7 +494,7 @@ namespace SabioAPI.Services.Afip
 			mov.Cae_Id = int.TryParse(cabecera.nroCodigoBarras, NumberStyles.Integer, CultureInfo.InvariantCulture, out var cai) ? cai : 0;
 		}
 
-		private static async Task<int> UltimoAsync(LspPortTypeClient ws, Auth auth, int ptoVta, short codCom)
+		private static async Task<int> UltimoAsync(LspPortTypeClient ws, WSLSP.Auth auth, int ptoVta, short codCom)
 		{
 			var r = (await ws.consultarUltimoNroComprobantePorPtoVtaAsync(auth, new ConsultarUltNroComprobantePorPtoVtaSolicitud { puntoVenta = ptoVta, tipoComprobante = codCom })).respuesta;
 			// An error reply with number 0 is read as unknown (-1); an error reply with a nonzero
@@ -502,7 +502,7 @@ namespace SabioAPI.Services.Afip
 			return r == null || (r.errores != null && r.errores.Length > 0 && r.nroComprobante == 0) ? -1 : (int)r.nroComprobante;
 		}
 
-		private static async Task<Autorizada> ConsultarAsync(LspPortTypeClient ws, Auth auth, int ptoVta, short codCom, int numero, bool esAvicola)
+		private static async Task<Autorizada> ConsultarAsync(LspPortTypeClient ws, WSLSP.Auth auth, int ptoVta, short codCom, int numero, bool esAvicola)
 		{
 			var solicitud = new ConsultarLiquidacionPorNroComprobanteSolicitud { puntoVenta = ptoVta, tipoComprobante = codCom, nroComprobante = numero };
 			if (esAvicola)

@@ -6,7 +6,7 @@ using System.Text;
 
 namespace SabioAPI.Services.CRM
 {
-    public class CRMDocumentosService : Interfaces.CRM.ICRMDocumentosService
+    public class CRMDocumentosService : SabioAPI.Interfaces.CRM.ICRMDocumentosService
     {
         private readonly ISabioDbContextFactory _dbContextFactory;
         private readonly IHttpContextAccessor _httpContextAccessor;
