@@ -4,5 +4,5 @@ namespace QuataTia.DTOs.Importaciones;
 
 public class ImportacionColumnasArchivoDTO : ResponseModelDTO
 {
-    public List<string> Columnas { get; set; } = new();
+    public List<ImportacionLookupItemDTO> Columnas { get; set; } = new();
 }

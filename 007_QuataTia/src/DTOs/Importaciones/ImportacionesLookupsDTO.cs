@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Importaciones;
 
 public class ImportacionesLookupsDTO
 {
-    public string Archivos { get; set; } = string.Empty;
-    public string Tablas { get; set; } = string.Empty;
-    public string VarTipos { get; set; } = string.Empty;
+    public List<ImportacionArchivoDTO> Archivos { get; set; } = new();
+    public List<ImportacionLookupItemDTO> Tablas { get; set; } = new();
+    public List<ImportacionLookupItemDTO> VarTipos { get; set; } = new();
 }

@@ -2,6 +2,7 @@ using Comunes;
 using FirebirdSql.Data.FirebirdClient;
 using FirebirdSql.Data.Isql;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using Npgsql;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;

@@ -195,7 +195,7 @@ namespace SabioAPI.Services.Domain
                     await db.SaveChangesAsync();
 
                     await _useCaseEventLogService.AppendLogWithUseCaseCodeAsync(db, UserId, "ELIMTRANP",
-                        "Se eliminó TRANSPORTES", cuenta: cuenta);
+                        "Se eliminó TRANSPORTES", pknume: cuenta);
 
                     await tx.CommitAsync();
                     return true;
@@ -318,7 +318,7 @@ namespace SabioAPI.Services.Domain
                         + "\r\nVEHXTRA: " + string.Join(", ", vehiculos)
                         + "\r\nCHOXTRA: " + string.Join(", ", choferes);
                     await _useCaseEventLogService.AppendLogWithUseCaseCodeAsync(db, UserId,
-                        esAlta ? "ALTATRANSP" : "MODITRANSP", texto, cuenta: transporte.Cuenta);
+                        esAlta ? "ALTATRANSP" : "MODITRANSP", texto, pknume: transporte.Cuenta);
 
                     await tx.CommitAsync();
                     return transporte.Cuenta;
