@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.RalbeTia;
 public class ComprobanteNumeracionDiagnosticoDTO
 {
     public string Alias { get; set; } = string.Empty;
-    public IEnumerable<object> Avisos { get; set; }
+    public List<string> Avisos { get; set; } = new();
     public string Codigo { get; set; } = string.Empty;
     public bool Descripcion { get; set; }
     public bool Existe { get; set; }

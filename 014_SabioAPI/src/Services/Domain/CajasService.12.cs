@@ -77,7 +77,7 @@ namespace SabioAPI.Services.Domain
             return resultado;
         }
 
-        public async Task<CajasDetalleConsultaDTO> GetDetalleAsync( CajasDetalleFiltrosDTO filtros)
+        public async Task<CajasDetalleConsultaDTO> ConsultarDetalleAsync( CajasDetalleFiltrosDTO filtros)
         {
             using (var db = new SabioDbContext.SabioDbContext())
             {

@@ -7,7 +7,7 @@ namespace SabioAPI.Services.Domain
     public sealed partial class ImportacionesListaService : ServiceErrorBase
     {
         private static async Task CompletarGruposAsync(
-            SabioDbContext.SabioDbContext db, ListaPreciosDTO dto, CancellationToken ct)
+            SabioDbContext.SabioDbContext db, ListaPreciosPropuestaDTO dto, CancellationToken ct)
         {
             // 3.  Los datos del molde de cada línea, a partir del artículo de igual
             //     código que ya está en la base.
