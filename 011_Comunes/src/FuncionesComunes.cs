@@ -3425,7 +3425,13 @@ namespace Comunes
       GdePortesClientes = 260,
       CCCompras = 270,
       GdePortesPeriodos = 280,
-      Cortes = 290
+      Cortes = 290,
+      // Names the API's account-movement reports use for the same designs.
+      CtaCte_Deu = eMovCtaCteDeudor,
+      CtaCte_Acr = eMovCtaCteAcreedor,
+      CtaCte_Deu_FPag = eMovCtaCteDeudorFormasPago,
+      CtaCte_Acr_FPag = eMovCtaCteAcreedorFormasPago,
+      CtaCtePendientes = 300
     }
 
     public enum ESujetoImpuesto : short

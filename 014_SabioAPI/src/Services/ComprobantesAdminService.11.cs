@@ -8,7 +8,7 @@ namespace SabioAPI.Services;
 
 public sealed partial class ComprobantesAdminService : ServiceErrorBase, IComprobantesAdminService
 {
-    public async Task<CaeCertMetaDTO> GetCaeCertMetaAsync(CancellationToken cancellationToken)
+    public async Task<CaeCertMetaDTO> ObtenerCaeCertAsync(CancellationToken cancellationToken = default)
     {
         var alias = TryGetAliasFromJwt();
         if (string.IsNullOrEmpty(alias))

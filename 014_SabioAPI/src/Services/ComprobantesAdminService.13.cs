@@ -8,7 +8,7 @@ namespace SabioAPI.Services;
 public sealed partial class ComprobantesAdminService : ServiceErrorBase, IComprobantesAdminService
 {
     /// <inheritdoc />
-    public async Task<List<ComprobanteValidacionDTO>> ValidarComprobanteAsync(
+    public async Task<List<ComprobanteValidacionDTO>> ValidarAsync(
         string? codigo,
         CancellationToken cancellationToken = default)
     {

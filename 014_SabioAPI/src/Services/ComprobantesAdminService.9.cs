@@ -16,7 +16,7 @@ namespace SabioAPI.Services
         /// and linked receipt books. Returns null when the token carries no alias or the code
         /// matches no voucher.
         /// </summary>
-        public async Task<ComprobanteExportDTO?> ExportAsync(string codigo, CancellationToken cancellationToken = default)
+        public async Task<ComprobanteExportDTO?> ExportarAsync(string codigo, CancellationToken cancellationToken = default)
         {
             var alias = TryGetAliasFromJwt();
             if (string.IsNullOrEmpty(alias)) return null;
@@ -61,14 +61,14 @@ namespace SabioAPI.Services
             var alias = TryGetAliasFromJwt();
             if (string.IsNullOrEmpty(alias)) return new();
             await using var context = _sabioDbContextFactory.CreateDbContext(alias);
-            // Unlike ExportAsync, compro is used as given, without trimming or upper-casing.
+            // Unlike ExportarAsync, compro is used as given, without trimming or upper-casing.
             return await context.Autoasiento.AsNoTracking().Where(a => a.Compro == compro && a.Unineg == unineg).Select(a => MapToItemDTO(a)).ToListAsync(cancellationToken);
         }
 
         /// <summary>
         /// Returns at most max entries, newest first by Hora.
         /// </summary>
-        public async Task<List<ComprobanteLogDTO>> GetComprobanteLogsAsync(string codigo, int max = 100, CancellationToken cancellationToken = default)
+        public async Task<List<ComprobanteLogDTO>> ListarHistorialAsync(string codigo, int max = 100, CancellationToken cancellationToken = default)
         {
             var alias = TryGetAliasFromJwt();
             if (string.IsNullOrEmpty(alias)) return new();
@@ -81,7 +81,7 @@ namespace SabioAPI.Services
             return logs.Select(l => new ComprobanteLogDTO { Hora = l.Hora, Datos = l.Datos, Usuario = l.Usuario > 0 && usuarios.TryGetValue(l.Usuario, out var usr) ? usr : string.Empty, Tipo = l.Tipo.ToString() }).ToList();
         }
 
-        public async Task<List<ComprobanteTipoListDTO>> GetComprobanteTiposAsync(string? search, CancellationToken cancellationToken = default)
+        public async Task<List<ComprobanteTipoListDTO>> ListarAsync(string? search, CancellationToken cancellationToken = default)
         {
             var alias = TryGetAliasFromJwt();
             if (string.IsNullOrEmpty(alias)) return new();

@@ -56,11 +56,11 @@ namespace SabioAPI.Services
                 var alto = Math.Max(1, (int)Math.Round(enderezada.Height * ladoMaximo_));
                 using var escalada = new SKBitmap(ancho, alto);
                 using (var pincel = new SKCanvas(escalada))
-                using (var paint = new SKPaint { FilterQuality = SKFilterQuality.High, IsAntialias = true })
+                using (var paint = new SKPaint { IsAntialias = true })
                 {
                     // JPEG has no alpha, so transparent areas come out white instead of black.
                     pincel.Clear(SKColors.White);
-                    pincel.DrawBitmap(enderezada, new SKRect(0, 0, ancho, alto), paint);
+                    using (var fuente = SKImage.FromBitmap(enderezada)) pincel.DrawImage(fuente, new SKRect(0, 0, ancho, alto), new SKSamplingOptions(SKCubicResampler.Mitchell), paint);
                 }
                 using var imagen = SKImage.FromBitmap(escalada);
                 using var jpg = imagen.Encode(SKEncodedImageFormat.Jpeg, calidad);
@@ -96,14 +96,14 @@ namespace SabioAPI.Services
                 var alto = Math.Max(1, (int)Math.Round(enderezada.Height * escala));
                 using var cuadrada = new SKBitmap(lado, lado);
                 using (var pincel = new SKCanvas(cuadrada))
-                using (var paint = new SKPaint { FilterQuality = SKFilterQuality.High, IsAntialias = true })
+                using (var paint = new SKPaint { IsAntialias = true })
                 {
                     pincel.Clear(SKColors.White);
                     // The offsets are halves, so an odd leftover splits into fractional positions
                     // instead of shifting the photo by a pixel.
                     var x = (lado - ancho) / 2f;
                     var y = (lado - alto) / 2f;
-                    pincel.DrawBitmap(enderezada, new SKRect(x, y, x + ancho, y + alto), paint);
+                    using (var fuente = SKImage.FromBitmap(enderezada)) pincel.DrawImage(fuente, new SKRect(x, y, x + ancho, y + alto), new SKSamplingOptions(SKCubicResampler.Mitchell), paint);
                 }
                 using var imagen = SKImage.FromBitmap(cuadrada);
                 using var jpg = imagen.Encode(SKEncodedImageFormat.Jpeg, calidad);
@@ -211,9 +211,9 @@ namespace SabioAPI.Services
             var alto = Math.Max(1, (int)Math.Round(origen.Height * escala));
             var destino = new SKBitmap(ancho, alto);
             using var pincel = new SKCanvas(destino);
-            using var paint = new SKPaint { FilterQuality = SKFilterQuality.High, IsAntialias = true };
+            using var paint = new SKPaint { IsAntialias = true };
             pincel.Clear(SKColors.White);
-            pincel.DrawBitmap(origen, new SKRect(0, 0, ancho, alto), paint);
+            using (var fuente = SKImage.FromBitmap(origen)) pincel.DrawImage(fuente, new SKRect(0, 0, ancho, alto), new SKSamplingOptions(SKCubicResampler.Mitchell), paint);
             return destino;
         }
 

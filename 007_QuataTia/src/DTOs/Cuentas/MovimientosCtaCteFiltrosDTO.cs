@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Cuentas;
 
 public class MovimientosCtaCteFiltrosDTO
 {
-    public object? CenCos { get; set; }
+    public short CenCos { get; set; }
     public bool ConNetos { get; set; }
     public int CtaCte { get; set; }
     public int DiasVence { get; set; }
@@ -12,11 +12,11 @@ public class MovimientosCtaCteFiltrosDTO
     public bool ForPag { get; set; }
     public bool InviertoSigno { get; set; }
     public bool MonOri { get; set; }
-    public object? Moneda { get; set; }
+    public short Moneda { get; set; }
     public bool PorFechaComprobante { get; set; }
     public bool Presup { get; set; }
     public bool Reales { get; set; }
     public bool SoloPendientes { get; set; }
     public string? SubTit { get; set; }
-    public object? Sucurs { get; set; }
+    public short Sucurs { get; set; }
 }
