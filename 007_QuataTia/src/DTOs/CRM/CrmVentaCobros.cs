@@ -434,6 +434,13 @@ public class CrmCobrosListaDTO
 /// </summary>
 public class CuentaAgendaItemDTO
 {
+    public CuentaAgendaItemDTO() { }
+
+    public CuentaAgendaItemDTO(int numint, string nombre, string? cuit, int? tipo, string? tipoNombre, string? movil)
+    {
+        Numint = numint; Nombre = nombre; Cuit = cuit; Tipo = tipo ?? 0; TipoNombre = tipoNombre; Movil = movil;
+    }
+
     /// <summary>
     /// Numint is the account number; for EsContacto items it may point to no account at all.
     /// </summary>

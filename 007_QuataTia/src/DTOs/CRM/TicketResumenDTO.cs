@@ -7,6 +7,8 @@ public class TicketResumenDTO
     public string? CaracteristicaEqual { get; set; }
     public string? Carrier { get; set; }
     public bool Cerrado { get; set; }
+    /// <summary>El último mensaje es del cliente y nadie lo contestó todavía.</summary>
+    public bool EsperaRespuesta { get; set; }
     public string? CuentaNombre { get; set; }
     public string? Direccion { get; set; }
     public string? Estado { get; set; }
@@ -17,7 +19,7 @@ public class TicketResumenDTO
     public DateTime FechaUltimoMov { get; set; }
     public string? Iccid { get; set; }
     public string? Imei { get; set; }
-    public bool Numero { get; set; }
+    public int Numero { get; set; }
     public string? Obsolmedorn { get; set; }
     public string? Precarga { get; set; }
     public string? Telefono { get; set; }

@@ -14,7 +14,7 @@ public partial class CRMTicketsService : ICRMTicketsService
     /// Dispara las plantillas configuradas para <paramref name="disparador"/>
     /// sobre el ticket.
     /// </summary>
-    public async Task DispararPlantillaSegunConfigAsync(string alias, string disparador, int ticketNumero,
+    public async Task DispararPlantillasAsync(string alias, string disparador, int ticketNumero,
         int? agenteNumero = null, bool soloSugeridas = false)
     {
         // Any failure in this method is only logged, so callers never see an exception from firing
@@ -128,7 +128,7 @@ public partial class CRMTicketsService : ICRMTicketsService
                 // Antes del borrado, para saber a quién avisarle que la
                 // grilla cambió.
                 usuariosAvisar = await db.Usuarios
-                    .Select(u => u.UsuId)
+                    .Select(u => (int)u.Numero)
                     .ToListAsync();
 
                 // A set-based delete skips the change tracker. It still joins the open

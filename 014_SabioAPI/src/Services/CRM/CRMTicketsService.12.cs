@@ -10,7 +10,7 @@ namespace SabioAPI.Services.CRM
 {
     public partial class CRMTicketsService : ICRMTicketsService
     {
-        public async Task<CrmEnvioMensajeResultado> RegistrarMensajeAgenteWhatsAppAsync(int ticketNumero, string? alias, string texto, int agenteCrm, bool notaInterna)
+        public async Task<CrmEnvioMensajeResultado> EnviarMensajeDeAgenteIAAsync(string? alias, int ticketNumero, string texto, int agenteCrm, bool notaInterna)
         {
             // A blank alias throws instead of returning a result, because it selects the database.
             if (string.IsNullOrWhiteSpace(alias)) throw new InvalidOperationException("Falta el alias para el mensaje del agente");

@@ -12,10 +12,10 @@ namespace SabioAPI.Services.CRM;
 public partial class CRMTicketsService : ICRMTicketsService
 {
 
-    public async Task<CrmEnvioMensajeResultado> EnviarMensajeEnTicketAsync(
+    public async Task<CrmEnvioMensajeResultado> EnviarMensajeInternoAsync(
         string @alias, int ticketNumero, string texto,
-        bool comoAgenteHumano, int agenteNumero, int? replyToPlatformMessageId = null,
-        bool firmar = false, bool notaInterna = false)
+        int agenteNumero, bool notaInterna, string? replyToPlatformMessageId = null,
+        bool firmar = false, bool comoAgenteHumano = true)
     {
         using var db = _dbContextFactory.CreateDbContext(@alias);
 

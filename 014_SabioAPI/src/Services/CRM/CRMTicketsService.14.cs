@@ -16,7 +16,7 @@ namespace SabioAPI.Services.CRM
     /// Company counts, the billing total and the rankings are computed after deduplicating by CUIT.
     /// A plan total of 2 items × 1500 plus 1 × 800 gives a TotalMensual of 3800.
     /// </summary>
-    public async Task<CrmDashboardOverviewDTO> ObtenerDashboardOverview(int top = 10)
+    public async Task<CrmDashboardOverviewDTO> ObtenerDashboardOverviewAsync(int top = 10)
     {
       // The alias identifies the user and is also passed to the context factory, so without it no
       // database context can be created.
@@ -25,7 +25,7 @@ namespace SabioAPI.Services.CRM
       {
         // A missing alias yields an empty DTO rather than an exception, so the dashboard renders
         // with default values.
-        MyLogger.logger.Warning("CRMTicketsService.ObtenerDashboardOverview: no se pudo obtener el alias");
+        MyLogger.logger.Warning("CRMTicketsService.ObtenerDashboardOverviewAsync: no se pudo obtener el alias");
         return new CrmDashboardOverviewDTO();
       }
 

@@ -18,7 +18,7 @@ namespace SabioAPI.Services.CRM
 {
     public partial class CRMTicketsService : ICRMTicketsService
     {
-        public async Task<List<TicketResumenDTO>> ObtenerTodos(int? numero, string? texto, int? diasCerrados)
+        public async Task<List<TicketResumenDTO>> ObtenerTodosAsync(int? numero, int? diasCerrados, string? texto)
         {
             try
             {
@@ -27,7 +27,7 @@ namespace SabioAPI.Services.CRM
                 string? alias = _httpContextAccessor.HttpContext?.User.GetAlias();
                 if (string.IsNullOrEmpty(alias))
                 {
-                    MyLogger.logger.Warning("CRMTicketsService.ObtenerTodos: no se pudo obtener el alias");
+                    MyLogger.logger.Warning("CRMTicketsService.ObtenerTodosAsync: no se pudo obtener el alias");
                     return new List<TicketResumenDTO>();
                 }
 
@@ -96,7 +96,7 @@ namespace SabioAPI.Services.CRM
                         {
                             continue;
                         }
-                        if (!citasPorDetalle.TryGetValue(detalle, out CrmWhatsAppSidecar? sidecar))
+                        if (!citasPorDetalle.TryGetValue(detalle, out CrmWhatsAppSidecar sidecar))
                         {
                             continue;
                         }
@@ -121,7 +121,7 @@ namespace SabioAPI.Services.CRM
             }
         }
 
-        private async Task EnviarMensajeAutomaticoTicketIncorrectoEmailAsync(string alias, int detalleNumero, string motivo)
+        public async Task RegistrarFalloEntregaAsync(string alias, int detalleNumero, string motivo)
         {
             using SabioDbContext.SabioDbContext dbAviso = _dbContextFactory.CreateDbContext(alias);
             int? idRelacion = await (

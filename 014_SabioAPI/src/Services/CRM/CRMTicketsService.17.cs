@@ -9,7 +9,7 @@ namespace SabioAPI.Services.CRM
     public partial class CRMTicketsService : ICRMTicketsService
     {
         /// <summary>Cuenta y contacto de la relación de una cuenta. Sin relación, la crea con la cuenta como su propio contacto y el rol por defecto.</summary>
-        public async Task<(int cuentaId, int contactoId)> ResolverAsync(SabioDbContext.SabioDbContext db, int cuentaId)
+        public static async Task<(int cuentaId, int contactoId)> ResolverAsync(SabioDbContext.SabioDbContext db, int cuentaId)
         {
             // The match is on either column, so an account already linked as someone's contact
             // reuses that link instead of getting a second row.
@@ -25,7 +25,7 @@ namespace SabioAPI.Services.CRM
             return (cuentaId, cuentaId);
         }
         /// <summary>Motivo y tipo de relación de un ticket según su clasificación: el motivo sugerido con su tipo. Sin él, el motivo sin asignar y el tipo de soporte, o el que nombre "venta" si la clasificación o el origen lo indican.</summary>
-        public async Task<(int tipoRelacion, int motivo)> ClasificarAsync(SabioDbContext.SabioDbContext db, QuataTia.DTOs.CRM.CrmTriageDTO? clasificacion, string origen)
+        public async Task<(int tipoRelacion, int motivo)> TipoYMotivoDeChatAsync(SabioDbContext.SabioDbContext db, QuataTia.DTOs.CRM.CrmTriageDTO? clasificacion, string origen)
         {
             // A suggested reason only counts when its row exists with a positive relationship
             // type; otherwise the fallback below runs.

@@ -263,13 +263,13 @@ namespace SabioAPI.Services.CRM
         {
             // Valida/crea el tipo CONTACTO (idempotente). Si no se pudiera garantizar, fallamos con
             // mensaje claro en vez de crear un valor huérfano.
-            int? codigo = await TipoContacto.ObtenerODefinirCodigoAsync(db);
+            int? codigo = await AsegurarTipoContacto(db);
             // The method fails loudly here instead of returning a code that TIPOCONTACTO does not
             // hold.
             if (codigo == null)
             {
                 throw new InvalidOperationException(
-                    $"No se pudo resolver el tipo de contacto \"{ModoAgenteWhatsAppAutomatico.TipoContacto}\": " +
+                    $"No se pudo resolver el tipo de contacto \"{NombreTipoContacto}\": " +
                     "plan B (Sp_Tipo_Contacto_Get / Sp_Tipo_Contacto_Put) caído o sin lectura.");
             }
             // The narrowing cast assumes the code fits in a smallint.
@@ -306,7 +306,7 @@ namespace SabioAPI.Services.CRM
             }
 
             // 2. Sin vínculo previo: prospecto 9999 + vínculo automático.
-            return await CrmContactoAutoVinculacion.ResolverPersonaPerteneciente(db, cuentaId);
+            return await ResolverAsync(db, cuentaId);
         }
 
         /// <summary>
@@ -748,7 +748,7 @@ CROSS JOIN (
             var estado = await db.Crm_Relaciones
                 .AsNoTracking()
                 .Where(r => r.Numero == ticketNumero)
-                .Select(r => r.Estado)
+                .Select(r => (int?)r.Estado)
                 .FirstOrDefaultAsync();
 
             // A missing ticket or a state that does not close it returns the list unchanged.

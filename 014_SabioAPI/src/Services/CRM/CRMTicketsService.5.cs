@@ -79,7 +79,7 @@ namespace SabioAPI.Services.CRM
         /// <summary>
         /// Chat CRM: devuelve el ticket abierto de la cuenta o crea uno.
         /// </summary>
-        public async Task<(int ticket, bool creado)> ObtenerOCrearTicketDeChatAsync(string alias, int cuentaId, int agenteNumero, string nombreContacto,
+        public async Task<(int TicketNumero, bool Creado)> ObtenerOCrearTicketDeChatAsync(string alias, int cuentaId, int agenteNumero, string nombreContacto,
             string? canal = null, string? origen = null, CrmTriageDTO? clasificacion = null,
             string? conversacionId = null, string? contactoRed = null)
         {
@@ -265,8 +265,8 @@ namespace SabioAPI.Services.CRM
                                     Relacion = ticketNumero,
                                     Fechahora = fecha,
                                     Estado = estado,
-                                    Cuenta = contactoInfo.cuenta,
-                                    Contacto = contactoInfo.contacto,
+                                    Cuenta = contactoInfo.Cuenta,
+                                    Contacto = contactoInfo.Contacto,
                                     Agente = agente,
                                     Origen = nextMov
                                 });
@@ -444,7 +444,7 @@ namespace SabioAPI.Services.CRM
             try
             {
                 var tipoContacto = await AsegurarTipoContactoExisteAsync(db);
-                return await CrearCuentaPersonaContactoAsync(db, telefono, nombre, tipoContacto, visiblePublico: true);
+                return await CrearCuentaPersonaContactoAsync(db, telefono, nombre, tipoContacto, true);
             }
             finally
             {
@@ -491,7 +491,7 @@ namespace SabioAPI.Services.CRM
                     persona = await BuscarCuentaContactoPorTelefonoAsync(db, telefono, tipoContacto);
 
                 if (persona == 0)
-                    persona = await CrearCuentaPersonaContactoAsync(db, telefono, nombreContacto, tipoContacto, visiblePublico: false);
+                    persona = await CrearCuentaPersonaContactoAsync(db, telefono, nombreContacto, tipoContacto, false);
 
                 if (persona <= 0)
                     throw new InvalidOperationException("No se pudo resolver la cuenta-persona del contacto. Hace falta el teléfono.");

@@ -11,7 +11,7 @@ namespace SabioAPI.Services.CRM
         /// Returns the Numero of the support-contact account type, creating it first if no
         /// Tipocuenta row has that name.
         /// </summary>
-        async Task<short> AsegurarTipoContacto(SabioDbContext.SabioDbContext db)
+        static async Task<short> AsegurarTipoContacto(SabioDbContext.SabioDbContext db)
         {
             var tipos = await db.Tipocuenta.AsNoTracking()
                 .Select(t => new { t.Numero, t.Nombre }).ToListAsync();

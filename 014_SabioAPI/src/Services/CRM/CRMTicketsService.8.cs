@@ -21,7 +21,7 @@ namespace SabioAPI.Services.CRM
             return CrmCanalClave.DeTicket(canal?.Canal, canal?.Titulo);
         }
 
-        public async Task<List<CuentaAgendaItemDTO>> ObtenerCuentasAgendaAsync(int empresa)
+        public async Task<List<CuentaAgendaItemDTO>> ContactosDeEmpresaAsync(int empresa)
         {
             var alias = _httpContextAccessor.HttpContext?.User.GetAlias();
             // No alias, a non-positive id or the undefined-company id returns an empty list

@@ -47,7 +47,7 @@ namespace SabioAPI.Services.CRM
         }
 
         // Busca cuentas por nombre (LIKE %q%) y por CUIT (coincidencia exacta o sub-string con mínimo 3 dígitos).
-        public async Task<List<CuentaAgendaItemDTO>> BuscarCuentasWhatsappAsync(string? texto)
+        public async Task<List<CuentaAgendaItemDTO>> BuscarCuentasParaAgendarAsync(string? texto)
         {
             var alias = _httpContextAccessor.HttpContext?.User.GetAlias();
             if (string.IsNullOrEmpty(alias)) return new List<CuentaAgendaItemDTO>();
@@ -77,6 +77,40 @@ namespace SabioAPI.Services.CRM
                 .Select(t => new { t.Numero, t.Nombre })
                 .ToListAsync();
             // Account types missing from Tipocuenta get an empty type name instead of failing.
+            var nombreTipo = tipos.ToDictionary(t => (int)t.Numero, t => t.Nombre ?? string.Empty);
+            return matches.Select(c => new CuentaAgendaItemDTO(c.Numint, c.Nombre ?? string.Empty,
+                c.Cuit ?? string.Empty, (int?)c.Tipo,
+                nombreTipo.TryGetValue(c.Tipo, out var np) ? np : string.Empty,
+                c.Movil ?? string.Empty)).ToList();
+        }
+    
+
+        // Para abrir un ticket: cuentas y contactos por nombre, CUIT o teléfono.
+        public async Task<List<CuentaAgendaItemDTO>> BuscarParaTicketAsync(string texto)
+        {
+            var alias = _httpContextAccessor.HttpContext?.User.GetAlias();
+            if (string.IsNullOrEmpty(alias)) return new List<CuentaAgendaItemDTO>();
+
+            var q = (texto ?? string.Empty).Trim();
+            if (q.Length < 2) return new List<CuentaAgendaItemDTO>();
+
+            using var db = _dbContextFactory.CreateDbContext(alias);
+            var qUpper = q.ToUpperInvariant();
+            var qDigitos = new string(q.Where(char.IsDigit).ToArray());
+
+            var matches = await db.Cuentas.AsNoTracking()
+                .Where(c => c.Numint != EmpresaIndefinidaId)
+                .Where(c => (c.Nombre != null && c.Nombre.ToUpper().Contains(qUpper)) ||
+                            (qDigitos.Length >= 3 && c.Cuit != null && c.Cuit.Contains(qDigitos)) ||
+                            (qDigitos.Length >= 3 && c.Movil != null && c.Movil.Contains(qDigitos)))
+                .OrderBy(c => c.Nombre)
+                .Take(12)
+                .Select(c => new { c.Numint, c.Nombre, c.Cuit, c.Tipo, c.Movil })
+                .ToListAsync();
+
+            var tipos = await db.Tipocuenta.AsNoTracking()
+                .Select(t => new { t.Numero, t.Nombre })
+                .ToListAsync();
             var nombreTipo = tipos.ToDictionary(t => (int)t.Numero, t => t.Nombre ?? string.Empty);
             return matches.Select(c => new CuentaAgendaItemDTO(c.Numint, c.Nombre ?? string.Empty,
                 c.Cuit ?? string.Empty, (int?)c.Tipo,

@@ -127,7 +127,7 @@ namespace SabioAPI.Services.CRM
             return await CrearTicketInternoAsync(db, dto, alias);
         }
 
-        public async Task<(int Numero, CrmEnvioMensajeResultado Envio)> CrearTicketYEscribirPorWhatsAppAsync(CrearTicketRequestDTO dto)
+        public async Task<(int TicketNumero, CrmEnvioMensajeResultado Envio)> CrearTicketYEscribirPorWhatsAppAsync(CrearTicketRequestDTO dto)
         {
             var alias = _httpContextAccessor.HttpContext?.User.GetAlias();
             if (string.IsNullOrEmpty(alias))
@@ -179,8 +179,7 @@ namespace SabioAPI.Services.CRM
             var (_, sidecar) = FirebirdIso88591Text.SepararSidecar(dto.MensajeInicial);
             var envio = await MandarAlContactoAsync(
                 db, alias, numero, personaNumero, dto.Agente, responsable, dto.MensajeInicial, detalle,
-                sidecar,
-                mensajesVinculados: true, resolverVinculo: false);
+                sidecar, null, null, comoAgenteHumano: true);
 
             return (numero, envio);
         }
@@ -283,7 +282,7 @@ namespace SabioAPI.Services.CRM
                 var existenteConCandado = await BuscarCuentaContactoPorTelefonoAsync(db, telefono, tipoContacto);
                 if (existenteConCandado != 0) return existenteConCandado;
 
-                return await CrearCuentaPersonaContactoAsync(db, telefono, nombreContacto, tipoContacto, esContactoBot: true);
+                return await CrearCuentaPersonaContactoAsync(db, telefono, nombreContacto, tipoContacto, true);
             }
         }
 
@@ -333,7 +332,7 @@ namespace SabioAPI.Services.CRM
 
             // If no substring matches, the same variants are passed to the normalized comparison
             // as a fallback.
-            return await BuscarCuentaPorTelefonoNormalizadoAsync(db, variantes, tipoContacto);
+            return await BuscarNumintPorVariantesTelefonoAsync(tipoContacto, db, variantes);
         }
 
         /// <summary>
