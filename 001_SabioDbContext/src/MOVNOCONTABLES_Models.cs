@@ -246,6 +246,14 @@ namespace SabioDbContext
         [Display(Name = "Titula")]
         [Column("TITULA")]
         public string Titula { get; set; }
+
+        [Display(Name = "Saldo")]
+        [Column("SALDO")]
+        public decimal? Saldo { get; set; }
+
+        [Display(Name = "Codcli")]
+        [Column("CODCLI")]
+        public string Codcli { get; set; }
     }
 
     /// <summary>

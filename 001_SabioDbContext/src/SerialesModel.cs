@@ -99,6 +99,10 @@ namespace SabioDbContext
         [Column("SERART")]
         public string Serart { get; set; }
 
+        [Display(Name = "Nummov")]
+        [Column("NUMMOV")]
+        public Int32? Nummov { get; set; }
+
         #endregion Properties
     }
 }

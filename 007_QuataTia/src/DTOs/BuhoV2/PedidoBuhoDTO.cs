@@ -28,6 +28,8 @@ namespace QuataTia.DTOs.BuhoV2
         public string Compro { get; set; } = string.Empty;
         public string Nrocom { get; set; } = string.Empty;
         public string? Cliente { get; set; }
+        public DateTime? Fecha { get; set; }
+        public string? Obsolmedorn { get; set; }
         public bool TomadoPorMi { get; set; }
         /// <summary>Cuantas lineas quedaron aparte.</summary>
         public int PendientesAparte { get; set; }

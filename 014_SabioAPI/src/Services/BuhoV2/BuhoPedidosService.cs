@@ -9,7 +9,6 @@ using QuataTia.DTOs.BuhoV2;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;
 using Comunes;
-using static Comunes.MetodosComunes;
 
 namespace SabioAPI.Services.BuhoV2
 {
@@ -71,8 +70,8 @@ namespace SabioAPI.Services.BuhoV2
 
             List<string> codigos = cfg.Comprobantes;
             // With Dias 3, the window starts three days before today at midnight.
-            DateTime desde = now().Date.AddDays(-cfg.Dias);
-            DateTime hasta = now().Date;
+            DateTime desde = FuncionesComunes.Now().Date.AddDays(-cfg.Dias);
+            DateTime hasta = FuncionesComunes.Now().Date;
 
             SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(Alias);
             try
@@ -791,7 +790,7 @@ namespace SabioAPI.Services.BuhoV2
                                     d.Numint,
                                     d.Codart,
                                     d.Descri,
-                                    d.Codbar,
+                                    Codbar = a != null ? a.Codbar : null,
                                     Conser = a != null && a.Conser == true,
                                     Cantid = d.Cantid ?? 0,
                                     Prepar = d.Prepar ?? 0,
@@ -801,7 +800,7 @@ namespace SabioAPI.Services.BuhoV2
                                     Ubicacion = d.Ubicar,
                                     u.Codigo,
                                     u.Nombre,
-                                    d.Hilo
+                                    Hilo = u.Hilo ?? 0
                                 }).ToListAsync();
             if (lineas.Count == 0)
             {

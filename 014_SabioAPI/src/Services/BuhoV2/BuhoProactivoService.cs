@@ -553,5 +553,100 @@ public partial class BuhoProactivoService : BuhoServiceBase, IBuhoProactivoServi
             r => r.Success,
             () => Falla<FaltanteBuhoDTO>("GRABACION_EN_CURSO", "Se está grabando el faltante; esperá unos segundos.", 409));
 
+    /// <summary>
+    /// Las líneas sin terminar (pendientes o en proceso) de los pedidos que hoy lista el picking:
+    /// los comprobantes de la familia, en el estado disponible, no anulados y dentro de los días
+    /// configurados, en ubicaciones de picking que no son manuales.
+    /// </summary>
+    private static async Task<List<LineaPendiente>> LineasPendientesAsync(SabioDbContext.SabioDbContext db, BuhoPedidosService.Config cfg)
+    {
+        List<string> codigos = cfg.Comprobantes;
+        DateTime desde = DateTime.Now.Date.AddDays(-cfg.Dias);
+        DateTime hasta = DateTime.Now.Date;
+        var filas = await (from d in db.Detmovnoconart.AsNoTracking()
+                           join v in db.Movnocontables.AsNoTracking() on d.Numero equals v.Numint
+                           join u in db.Ubicaciones_Art.AsNoTracking() on d.Ubicar equals u.Numero
+                           where codigos.Contains((v.Compro ?? string.Empty).Trim())
+                               && v.Estado == cfg.EstadoDisponible
+                               && v.Fecanu == null
+                               && v.Fecha >= desde && v.Fecha <= hasta
+                               && u.Picking == true && u.Manual != true
+                               && d.Codart != null
+                               && (d.Estado == null || d.Estado == BuhoPedidosService.Pendiente || d.Estado == BuhoPedidosService.EnProceso)
+                           select new
+                           {
+                               Pedido = v.Numint, Linea = d.Numint, d.Ubicar, d.Codart,
+                               Cantid = d.Cantid ?? 0, Prepar = d.Prepar ?? 0, d.Fecent,
+                               Estado = d.Estado ?? BuhoPedidosService.Pendiente, d.Usuari,
+                               Hilo = u.Hilo ?? 0, Posicion = u.Codigo, d.Deposi,
+                               v.Fecha, v.Hora, v.Nrocom, v.Ctacte
+                           }).ToListAsync();
+        return filas.Select(f => new LineaPendiente(
+            f.Pedido, f.Linea, f.Ubicar, f.Codart.Trim(), cfg.UsaPrepar ? f.Prepar : f.Cantid,
+            f.Fecent, f.Estado, f.Usuari, f.Hilo, (f.Posicion ?? string.Empty).Trim(),
+            f.Deposi, f.Fecha ?? DateTime.MinValue, f.Hora, f.Nrocom ?? string.Empty, f.Ctacte)).ToList();
+    }
+
+    /// <summary>
+    /// Faltante en la línea: con <see cref="FaltanteBuhoRequest.Origen"/> trae lo que falta de esa
+    /// posición (reaprovisionamiento a la de la línea) y lo suma a lo leído; sin él, la deja corta
+    /// con lo leído. Queda en LOGS y se avisa en vivo.
+    /// </summary>
+    private async Task<FaltanteBuhoDTO> FaltanteGrabarAsync(int pedido, int linea, FaltanteBuhoRequest req)
+    {
+        if (SinSesion(out var noSession)) return new FaltanteBuhoDTO { Success = false, Error = noSession };
+        req ??= new FaltanteBuhoRequest();
+        try
+        {
+            var cfg = await BuhoPedidosService.LeerConfigAsync(_sistemaConfig, Alias);
+            if (cfg is null) return Falla<FaltanteBuhoDTO>("SIN_CONFIG_PICKING", "La empresa no tiene configurado el picking de pedidos.", 422);
+
+            await using var db = _dbFactory.CreateDbContext(Alias);
+            var l = await (from d in db.Detmovnoconart.AsNoTracking()
+                           join u in db.Ubicaciones_Art.AsNoTracking() on d.Ubicar equals u.Numero
+                           where d.Numero == pedido && d.Numint == linea
+                           select new { d.Codart, Cantid = d.Cantid ?? 0, Prepar = d.Prepar ?? 0, u.Codigo }).FirstOrDefaultAsync();
+            if (l is null || l.Codart is null)
+                return Falla<FaltanteBuhoDTO>("LINEA_INEXISTENTE", "La línea no existe en el pedido.", 404);
+
+            decimal pedida = cfg.UsaPrepar ? l.Prepar : l.Cantid;
+            decimal preparada = Math.Max(0, req.Leida);
+            ComprobanteBuhoDTO? movimiento = null;
+            if (!string.IsNullOrWhiteSpace(req.Origen) && req.CantidadOrigen > 0)
+            {
+                movimiento = await _movimientos.ReaprovisionamientoAsync(new ReaproBuhoRequest
+                {
+                    IdempotencyKey = req.IdempotencyKey,
+                    Origen = req.Origen.Trim(),
+                    Destino = (l.Codigo ?? string.Empty).Trim(),
+                    Obsolmedorn = $"Faltante del pedido {pedido}",
+                    Lineas = [new LineaMovimientoBuhoDTO { Codigo = l.Codart.Trim(), Cantidad = req.CantidadOrigen }]
+                });
+                if (!movimiento.Success) return new FaltanteBuhoDTO { Success = false, Error = movimiento.Error, Movimiento = movimiento };
+                preparada += req.CantidadOrigen;
+            }
+            preparada = Math.Min(preparada, pedida);
+
+            var cambio = await _pedidos.CambiarLineaAsync(pedido, linea, new LineaCambioBuhoRequest
+            {
+                Cantidad = preparada,
+                Estado = preparada >= pedida ? "completo" : preparada > 0 ? "parcial" : "nostock",
+                Seriales = req.Seriales ?? new()
+            });
+            if (!cambio.Success) return new FaltanteBuhoDTO { Success = false, Error = cambio.Error, Movimiento = movimiento };
+
+            await _logs.AppendLogWithUseCaseCodeAsync(db, Usuario, CasoUsoFaltante,
+                Corto($"Faltante de {l.Codart.Trim()} en el pedido {pedido}: {preparada:0.##} de {pedida:0.##}"
+                    + (movimiento is null ? "." : $", {req.CantidadOrigen:0.##} traídas de {req.Origen!.Trim()}."), 200),
+                pedido, l.Codart.Trim());
+            Avisar("faltante");
+            return new FaltanteBuhoDTO { Success = true, Preparada = preparada, Movimiento = movimiento };
+        }
+        catch (Exception ex)
+        {
+            return FallaInesperada<FaltanteBuhoDTO>(ex, "Faltante", "grabar el faltante");
+        }
+    }
+
     private static string Corto(string texto, int largo) => texto.Length > largo ? texto[..largo] : texto;
 }

@@ -96,12 +96,12 @@ public sealed class MercadoLibreActividad
         if (actividad.Resultado == MercadoLibreResultado.Error)
         {
             eventos.AnotarDelSistema(
-                comercio: alias,
-                tipo: "PROCESOMAL",
-                evento: "Mercado Libre: " + actividad.Que + ": " + actividad.Detalle
+                alias: alias,
+                caso: "PROCESOMAL",
+                obsolmedorn: "Mercado Libre: " + actividad.Que + ": " + actividad.Detalle
                     + (string.IsNullOrWhiteSpace(actividad.QueHacer) ? string.Empty : " Qué hacer: " + actividad.QueHacer),
-                opcion: "mercadolibre",
-                idUsuario: null);
+                pktext: "mercadolibre",
+                pknume: null);
         }
     }
 

@@ -131,6 +131,20 @@ public sealed class TiendanubeAjustesService(
         return dto;
     }
 
+    // Graba las reglas de la tienda, deja constancia y vuelve a empujar todo con ellas.
+    public async Task<TiendanubeAjustesDTO> GuardarAsync(TiendanubeReglasDTO reglas, CancellationToken ct = default)
+    {
+        string? alias = Alias();
+        if (alias is null)
+        {
+            return Fallar(new TiendanubeAjustesDTO(), ServiceErrorBase.CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
+        }
+        await Conexiones.GuardarReglasAsync(alias, reglas, ct);
+        await AuditarAsync(dbFactory, logs, alias, "Tiendanube: ajustes de la tienda grabados", ct);
+        salida.EncolarTodo(alias);
+        return await LeerAsync(ct);
+    }
+
     // Lo que una tienda recién enlazada trae propuesto: los comprobantes del pedido y de la
     // factura por su nombre, y la tarjeta según lo que ya cobra la tienda. Todo queda dicho
     // en `Tomado` para que el dueño lo revise antes de grabar.

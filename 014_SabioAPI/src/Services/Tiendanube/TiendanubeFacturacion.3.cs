@@ -18,7 +18,7 @@ public sealed partial class TiendanubeFacturacion
     /// reembolso parcial que no cambió los productos, se acredita con una nota aparte. Acepta varias
     /// notas sobre la misma factura.
     /// </summary>
-    public async Task<string?> AjustarFacturaAsync(string alias, TiendanubeConexion conexion, TiendanubeReglas reglas, long pedidoId, string motivo, bool todo, CancellationToken ct)
+    public async Task<string?> AjustarFacturaAsync(string alias, TiendanubeConexion conexion, TiendanubeReglasDTO reglas, long pedidoId, string motivo, bool todo, CancellationToken ct)
     {
         var registro = _registros.Leer(alias, pedidoId);
         // Orders with no invoice, or already closed with a final note, are not adjusted; closing
