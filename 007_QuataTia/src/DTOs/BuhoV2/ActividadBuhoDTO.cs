@@ -4,6 +4,7 @@ namespace QuataTia.DTOs.BuhoV2;
 
 public class ActividadBuhoDTO : ResponseModelDTO
 {
-    public string Eventos { get; set; } = string.Empty;
-    public string Siguiente { get; set; } = string.Empty;
+    public List<ActividadItemBuhoDTO> Eventos { get; set; } = new();
+    /// <summary>El cursor de la página siguiente; null cuando no hay más.</summary>
+    public string? Siguiente { get; set; }
 }

@@ -133,6 +133,144 @@ public partial class BuhoSeguimientoService(
     }
 
     #endregion
+    #region Pedidos
+
+    /// <inheritdoc />
+    public async Task<PedidosSeguimientoBuhoDTO> PedidosAsync(string? buscar)
+    {
+        if (SinSesion(out var error))
+            return new PedidosSeguimientoBuhoDTO { Success = false, Error = error };
+
+        try
+        {
+            await using var db = _dbFactory.CreateDbContext(Alias);
+            var codigos = await ComprobantesPedidoAsync();
+            var desde = Desde;
+            var texto = string.IsNullOrWhiteSpace(buscar) ? null : buscar.Trim().ToUpperInvariant();
+
+            // Los pedidos de la ventana de Dias días, no anulados, del más nuevo al más viejo.
+            var consulta = db.Movnocontables.AsNoTracking()
+                .Where(v => codigos.Contains((v.Compro ?? string.Empty).Trim()) && v.Fecanu == null && v.Fecha >= desde);
+            if (texto is not null)
+                consulta = consulta.Where(v => (v.Nrocom ?? string.Empty).ToUpper().Contains(texto)
+                    || db.Cuentas.Any(c => c.Numint == v.Ctacte && (c.Nombre ?? string.Empty).ToUpper().Contains(texto)));
+
+            var pedidos = await consulta
+                .OrderByDescending(v => v.Fecha).ThenByDescending(v => v.Numint)
+                .Take(PorPagina)
+                .Select(v => new { v.Numint, v.Compro, v.Nrocom, v.Fecha, v.Ctacte, v.Estado })
+                .ToListAsync();
+
+            var cuentas = await NombresCuentasAsync(db, pedidos.Select(p => p.Ctacte));
+            var estados = await NombresEstadosAsync(db, pedidos.Select(p => p.Estado));
+
+            return new PedidosSeguimientoBuhoDTO
+            {
+                Pedidos = pedidos.Select(p => new PedidoSeguimientoItemBuhoDTO
+                {
+                    Numint = p.Numint,
+                    Compro = (p.Compro ?? string.Empty).Trim(),
+                    Nrocom = BuhoPedidosService.NumeroParaMostrar(p.Nrocom),
+                    Fecha = p.Fecha ?? DateTime.MinValue,
+                    Cliente = cuentas.GetValueOrDefault(p.Ctacte),
+                    Estado = estados.GetValueOrDefault(p.Estado) ?? p.Estado.ToString(),
+                }).ToList()
+            };
+        }
+        catch (Exception ex)
+        {
+            return FallaInesperada<PedidosSeguimientoBuhoDTO>(ex, "Seguimiento de pedidos", "leer los pedidos");
+        }
+    }
+
+    /// <inheritdoc />
+    public async Task<SeguimientoPedidoBuhoDTO?> PedidoAsync(int pedido)
+    {
+        if (SinSesion(out var error))
+            return new SeguimientoPedidoBuhoDTO { Success = false, Error = error };
+
+        try
+        {
+            await using var db = _dbFactory.CreateDbContext(Alias);
+            var cab = await db.Movnocontables.AsNoTracking()
+                .Where(v => v.Numint == pedido)
+                .Select(v => new { v.Numint, v.Compro, v.Nrocom, v.Fecha, v.Ctacte, v.Estado })
+                .FirstOrDefaultAsync();
+            // Un pedido que no existe no tiene seguimiento.
+            if (cab is null)
+                return null;
+
+            // Los eventos de LOGS que apuntan al pedido, en orden.
+            var logs = (await db.Logs.AsNoTracking()
+                    .Where(l => l.Pknume == pedido)
+                    .Select(l => new { l.Numero, l.Casous, l.Fecha, l.Hora, l.Usuari, l.Pktext, l.Observ })
+                    .ToListAsync())
+                .Where(l => EsDePedido(l.Casous))
+                .OrderBy(l => l.Fecha).ThenBy(l => l.Numero)
+                .ToList();
+
+            var nombresCasos = await NombresCasosAsync(db, logs.Select(l => l.Casous));
+            var nombresUsuarios = await NombresAsync(db, logs.Select(l => l.Usuari));
+            var cuentas = await NombresCuentasAsync(db, [cab.Ctacte]);
+            var estados = await NombresEstadosAsync(db, [cab.Estado]);
+
+            return new SeguimientoPedidoBuhoDTO
+            {
+                Numint = cab.Numint,
+                Compro = (cab.Compro ?? string.Empty).Trim(),
+                Nrocom = BuhoPedidosService.NumeroParaMostrar(cab.Nrocom),
+                Fecha = cab.Fecha ?? DateTime.MinValue,
+                Cliente = cuentas.GetValueOrDefault(cab.Ctacte),
+                Estado = estados.GetValueOrDefault(cab.Estado) ?? cab.Estado.ToString(),
+                Eventos = logs.Select(l =>
+                {
+                    var (momento, sinHora) = Momento(l.Fecha, l.Hora);
+                    var grabacion = GrabacionDeLaApp(l.Observ);
+                    return new ActividadItemBuhoDTO
+                    {
+                        Numero = l.Numero,
+                        Momento = momento,
+                        SinHora = sinHora,
+                        Categoria = "pedidos",
+                        Tipo = TipoEvento(l.Casous),
+                        Titulo = grabacion?.Titulo ?? TituloEvento(l.Casous, nombresCasos),
+                        Detalle = grabacion is { } g ? g.Detalle : Limpiar(l.Observ),
+                        Usuario = nombresUsuarios.GetValueOrDefault(l.Usuari) ?? $"Usuario {l.Usuari}",
+                        Pedido = pedido,
+                        Referencia = string.IsNullOrWhiteSpace(l.Pktext) ? null : l.Pktext.Trim(),
+                    };
+                }).ToList()
+            };
+        }
+        catch (Exception ex)
+        {
+            return FallaInesperada<SeguimientoPedidoBuhoDTO>(ex, "Seguimiento del pedido", "leer el pedido");
+        }
+    }
+
+    private static async Task<Dictionary<int, string>> NombresCuentasAsync(SabioDbContext.SabioDbContext db, IEnumerable<int> cuentas)
+    {
+        var numeros = cuentas.Distinct().ToList();
+        return numeros.Count == 0
+            ? new Dictionary<int, string>()
+            : await db.Cuentas.AsNoTracking()
+                .Where(c => numeros.Contains(c.Numint))
+                .Select(c => new { c.Numint, Nombre = (c.Nombre ?? string.Empty).Trim() })
+                .ToDictionaryAsync(c => c.Numint, c => c.Nombre);
+    }
+
+    private static async Task<Dictionary<short, string>> NombresEstadosAsync(SabioDbContext.SabioDbContext db, IEnumerable<short> estados)
+    {
+        var numeros = estados.Distinct().ToList();
+        return numeros.Count == 0
+            ? new Dictionary<short, string>()
+            : await db.Estadosnocon.AsNoTracking()
+                .Where(e => numeros.Contains(e.Numero))
+                .Select(e => new { e.Numero, Nombre = (e.Nombre ?? string.Empty).Trim() })
+                .ToDictionaryAsync(e => e.Numero, e => e.Nombre);
+    }
+
+    #endregion
     #region Movimientos por artículo / por ubicación
 
     /// <inheritdoc />
@@ -502,6 +640,46 @@ public partial class BuhoSeguimientoService(
 
     private sealed record Fila(short Deposi, int Ubicar, DateTime Fecha, string Codart,
         decimal Cantid, string TipoMov, int Id);
+
+    /// <summary>
+    /// Los movimientos a mostrar, en el orden de las filas: por artículo cada uno dice su
+    /// posición; por posición, su artículo.
+    /// </summary>
+    private static async Task<List<MovimientoBuhoDTO>> ArmarMovimientosAsync(SabioDbContext.SabioDbContext db, List<Fila> filas, bool porPosicion)
+    {
+        var nombres = new Dictionary<string, (string Codigo, string? Nombre)>(StringComparer.OrdinalIgnoreCase);
+        if (porPosicion)
+        {
+            var codigos = filas.Select(f => f.Codart).Where(c => c != null).Distinct().ToList();
+            foreach (var a in await db.Articulos.AsNoTracking().Where(a => codigos.Contains(a.Codigo))
+                         .Select(a => new { a.Codigo, a.Descri }).ToListAsync())
+                nombres[a.Codigo.Trim()] = (a.Codigo.Trim(), a.Descri?.Trim());
+        }
+        else
+        {
+            var ubicaciones = filas.Select(f => f.Ubicar).Distinct().ToList();
+            foreach (var u in await db.Ubicaciones_Art.AsNoTracking().Where(u => ubicaciones.Contains(u.Numero))
+                         .Select(u => new { u.Numero, u.Codigo, u.Nombre }).ToListAsync())
+                nombres[u.Numero.ToString()] = ((u.Codigo ?? u.Numero.ToString()).Trim(), u.Nombre?.Trim());
+        }
+
+        return filas.Select(f =>
+        {
+            var clave = porPosicion ? (f.Codart ?? string.Empty).Trim() : f.Ubicar.ToString();
+            var (codigo, nombre) = nombres.TryGetValue(clave, out var n) ? n : (clave, null);
+            return new MovimientoBuhoDTO
+            {
+                Id = f.Id,
+                Momento = f.Fecha,
+                Tipo = f.TipoMov.Trim(),
+                Cantidad = f.Cantid,
+                Deposito = f.Deposi,
+                Ubicacion = f.Ubicar,
+                Codigo = codigo,
+                Nombre = nombre,
+            };
+        }).ToList();
+    }
     #endregion
 
     #region Casos
