@@ -42,6 +42,9 @@ namespace Comunes
 {
   public class FuncionesComunes
   {
+    /// <summary>The whole number a value holds (BETesoreria passes the company number for Cuentas.CJEMPRESA).</summary>
+    public static int EnteroEntreguemos(object valor) => NNInt32(valor);
+
     private static Dictionary<string, Exception> LastErrors_;
     private const string FenriTecUrl    = "https://mailapi.example/mail/enviar";
     private const string FenriTecApiKey = "<mail-api-key>";
@@ -3294,7 +3297,20 @@ namespace Comunes
       ecCancelado,
       // Names BETesoreria uses: Ninguno is "any state" (no filter on NUMEST); an accepted cheque is one in the portfolio.
       Ninguno = 0,
-      Aceptado = ecEn_Cartera
+      Aceptado = ecEn_Cartera,
+      // Names BETesoreria uses for a cheque's movements in a cash box (read from the names: a cheque taken
+      // into the box is in the portfolio, one deposited is deposited, one passed on a current account is delivered).
+      Caja_Ingresado = ecEn_Cartera,
+      Caja_Depositado = ecDepositado,
+      Cuentas_Corrientes = ecEntregado,
+      // TIPMOV 5: cash ("5 - Efectivo").
+      Efectivo = 5
+    }
+
+    /// <summary>Kinds of listing; ASIENTOS.TIPO_ of an ordinary entry is asiento. No file gives its number.</summary>
+    public enum EListados : short
+    {
+      asiento
     }
 
     public enum EForPag : short

@@ -25,7 +25,7 @@ namespace BE_Tesoreria
                 ASI.FECHA_ = FecDep;
                 ASI.CONCEP_ = "DEP. CHEQUE - COMP. " + Compro + " BANCO " + NumBan.ToString() + " - " + Observ;
                 ASI.PRESUP_ = APresup;
-                ASI.TIPO_ = (short)SASI.ACCION;
+                ASI.TIPO_ = (short)FuncionesComunes.EListados.asiento;
                 ASI.UNINEG_ = Environment.Usuario.UNINEG_;
                 ASI.ASIDEP_ = Environment.Usuario.DEPOSI_;
                 ASI.ASINUM_ = ASI.NUMERO_;
@@ -53,13 +53,13 @@ namespace BE_Tesoreria
                 DAS.NUMERO_ = ASI.NUMERO_;
                 DAS.REGLON_ = 1;
                 DAS.CUENTA_ = CueBan;
-                DAS.TIPO_ = (short)SASI.DEBE;
+                DAS.TIPO_ = Entorno.DebeHaber[0];
                 DAS.MONTO_ = MonTot;
                 DAS.OBSERV_ = ASI.CONCEP_;
                 DAS.CENCOS_ = 1;
                 // The same debit/credit tally is used for every line, so the balance check covers
                 // all of them.
-                if (DAS.TIPO_ == (short)SASI.DEBE)
+                if (DAS.TIPO_ == Entorno.DebeHaber[0])
                     MonDeb += DAS.MONTO_;
                 else
                     MonHab += DAS.MONTO_;
@@ -73,13 +73,13 @@ namespace BE_Tesoreria
                     // row order.
                     DAS.REGLON_ = FuncionesComunes.NNInt16(DAS.REGLON_ + 1);
                     DAS.CUENTA_ = FuncionesComunes.NNString(oRow["CODCUE"]);
-                    DAS.TIPO_ = (short)SASI.HABER;
+                    DAS.TIPO_ = Entorno.DebeHaber[1];
                     DAS.MONTO_ = FuncionesComunes.NNDecimal(oRow["MONTO"]);
                     DAS.OBSERV_ = "CHEQUE NRO:" + FuncionesComunes.NNString(oRow["NUMCHEQUE"]);
                     
                     if (!DAS.Agregar(false, ref vMensaje))
                         throw new Exception("Grabar Ingreso Cheque:" + vMensaje);
-                    if (DAS.TIPO_ == (short)SASI.DEBE)
+                    if (DAS.TIPO_ == Entorno.DebeHaber[0])
                         MonDeb += DAS.MONTO_;
                     else
                         MonHab += DAS.MONTO_;

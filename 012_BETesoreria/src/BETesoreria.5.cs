@@ -639,8 +639,8 @@ namespace BE_Tesoreria
                 Asiento = 0;
                 Environment.DB.InicioTransaccion();
 
-                Beass.Asi.CONCEP_ = MovBanco.OBSERV_;
-                Beass.Asi.FECHA_ = MovBanco.FECHA_;
+                Beass.CurrentEntry.CONCEP_ = MovBanco.OBSERV_;
+                Beass.CurrentEntry.FECHA_ = MovBanco.FECHA_;
 
                 CodBanco.NUMERO_ = MovBanco.TIPMOV_;
                 if (!CodBanco.Validar()) throw new Exception("Error al validar el código bancario asociado.");
@@ -648,9 +648,9 @@ namespace BE_Tesoreria
                 {
                     if (!helper.Setear("MERCADO")) throw new Exception("Error el configurar el parámetro fecha de mercado.");
                     if (MovBanco.FECHA_ < helper.FECHA1_)
-                        Beass.Asi.FECHA_ = helper.FECHA1_;
+                        Beass.CurrentEntry.FECHA_ = helper.FECHA1_;
                     if (MovBanco.FECHA_ > helper.FECHA2_)
-                        Beass.Asi.FECHA_ = helper.FECHA2_;
+                        Beass.CurrentEntry.FECHA_ = helper.FECHA2_;
                 }
 
                 Asiento = NNInt32(Beass.GrabarAsiento(dtLocal, ref strErr));

@@ -400,8 +400,8 @@ namespace BE_Tesoreria
                             {
                                 // Genero tambien el de conversion de divisa.
                                 // Obtengo cuenta de diferencia de cambio de la cuenta de tabla Cuentas a la direccion Cuentas(CJCUECAM) de la tabla EmpParms
-                                string CDifVta = Environment.DB.GetString(@"SELECT Cuentas.CJCUECAM FROM Cuentas",
-                                    " WHERE Cuentas.CJUNINEG = " + FuncionesComunes.NNString(UniNeg) + " AND Cuentas.CJEMPRESA = " + FuncionesComunes.NNString(FuncionesComunes.EnteroEntreguemos(Environment.Empre._RAZSOCCS0_)),
+                                string CDifVta = Environment.DB.GetString(@"SELECT Cuentas.CJCUECAM FROM Cuentas" +
+                                    " WHERE Cuentas.CJUNINEG = " + FuncionesComunes.NNString(UniNeg) + " AND Cuentas.CJEMPRESA = " + FuncionesComunes.NNString(FuncionesComunes.EnteroEntreguemos(Environment.Empresa.NUMERO_)) +
                                     " GROUP BY Cuentas.CJCUECAM");
                                 // Missing exchange-difference account aborts the whole exchange.
                                 if (string.IsNullOrEmpty(CDifVta))
@@ -506,8 +506,8 @@ namespace BE_Tesoreria
                             {
                                 // Genero tambien el de conversion de divisa.
                                 // Obtengo cuenta de diferencia de cambio de la cuenta de tabla Cuentas a la direccion Cuentas(CJCUEACR) de la tabla EmpParms
-                                string CDifVta = Environment.DB.GetString(@"SELECT Cuentas.CJCUEACR FROM Cuentas",
-                                    " WHERE Cuentas.CJUNINEG = " + FuncionesComunes.NNString(UniNeg) + " AND Cuentas.CJEMPRESA = " + FuncionesComunes.NNString(FuncionesComunes.EnteroEntreguemos(Environment.Empre._RAZSOCCS0_)),
+                                string CDifVta = Environment.DB.GetString(@"SELECT Cuentas.CJCUEACR FROM Cuentas" +
+                                    " WHERE Cuentas.CJUNINEG = " + FuncionesComunes.NNString(UniNeg) + " AND Cuentas.CJEMPRESA = " + FuncionesComunes.NNString(FuncionesComunes.EnteroEntreguemos(Environment.Empresa.NUMERO_)) +
                                     " GROUP BY Cuentas.CJCUEACR");
                                 if (string.IsNullOrEmpty(CDifVta))
                                     throw new Exception("No se pudo obtener cuenta para generar la operación.");

@@ -9,6 +9,19 @@ namespace SylaVel;
 /// </summary>
 public class CHEQUES3 : Tabla
 {
+	// Nombres de columna de una fila de cheque que lee BETesoreria.GrabarCanjeCheques: ningún archivo da su texto, se declaran sin él.
+	public static readonly string _BANCO;
+	public static readonly string _DOCBLOQ;
+	public static readonly string _DOCUME;
+	public static readonly string _FECHA;
+	public static readonly string _FECVEN;
+	public static readonly string _MONTO;
+	public static readonly string _NOALAO;
+	public static readonly string _NUMERO;
+	public static readonly string _PROPIO;
+	public static readonly string _TERCER;
+	public static readonly string _TITULA;
+
 	public int NUMINT_ { get; set; }
 
 	public short BANCO_ { get; set; }
