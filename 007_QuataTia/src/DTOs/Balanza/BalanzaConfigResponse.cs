@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Balanza;
 
-public class BalanzaConfigResponse
+public class BalanzaConfigResponse : ResponseModelDTO
 {
     public string CodCompro { get; set; } = string.Empty;
     public string CodOcc { get; set; } = string.Empty;

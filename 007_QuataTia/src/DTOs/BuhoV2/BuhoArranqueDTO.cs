@@ -1,5 +1,7 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.BuhoV2;
 
-public class BuhoArranqueDTO
+public class BuhoArranqueDTO : ResponseModelDTO
 {
 }

@@ -1,11 +1,12 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Impuestos;
 
-public class ImpuestosCertificadoDTO
+public class ImpuestosCertificadoDTO : ResponseModelDTO
 {
     public string Codigo { get; set; } = string.Empty;
     public ImpuestosCertificadoEl El { get; set; }
     public bool Emitido { get; set; }
-    public string Error { get; set; } = string.Empty;
     public bool Exitoso { get; set; }
     public bool Incierto { get; set; }
     public string? Mensaje { get; set; }

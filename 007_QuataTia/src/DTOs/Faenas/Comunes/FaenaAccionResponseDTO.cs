@@ -1,8 +1,9 @@
+using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Faenas.Pedidos;
 
 namespace QuataTia.DTOs.Faenas.Comunes;
 
-public class FaenaAccionResponseDTO
+public class FaenaAccionResponseDTO : ResponseModelDTO
 {
     public List<string> Advertencias { get; set; } = new();
     public bool Exito { get; set; }
@@ -11,5 +12,4 @@ public class FaenaAccionResponseDTO
     public int Numero { get; set; }
     public List<FaenaOrigenHuecoDTO> OrigenesPendientes { get; set; } = new();
     public List<string> Pasos { get; set; } = new();
-    public bool Success { get; set; }
 }

@@ -1,15 +1,15 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Faenas.Comunes;
 
-public class FaenaContextoUsuarioDTO
+public class FaenaContextoUsuarioDTO : ResponseModelDTO
 {
     public short DepositoPropio { get; set; }
-    public string Error { get; set; } = string.Empty;
     public bool EsRoot { get; set; }
     public bool NombreDepositoPropio { get; set; }
     public string NombreUsuario { get; set; } = string.Empty;
     public bool PuedeElegirSucursal { get; set; }
     public bool PuedeGrabar { get; set; }
-    public bool Success { get; set; }
     public List<FaenaSucursalDTO> SucursalesHabilitadas { get; set; } = new();
     public bool TienePermisoConsolidado { get; set; }
     public int Usuario { get; set; }

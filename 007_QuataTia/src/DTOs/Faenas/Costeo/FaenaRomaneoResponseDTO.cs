@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Faenas.Costeo;
 
-public class FaenaRomaneoResponseDTO
+public class FaenaRomaneoResponseDTO : ResponseModelDTO
 {
     public FaenaCabeceraDTO Faena { get; set; }
     public string Medias { get; set; } = string.Empty;

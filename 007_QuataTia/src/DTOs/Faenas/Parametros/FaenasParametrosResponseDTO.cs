@@ -1,8 +1,9 @@
+using QuataTia.DTOs.DTOModels;
 using QuataTia.Calculators.Faenas;
 
 namespace QuataTia.DTOs.Faenas.Parametros;
 
-public class FaenasParametrosResponseDTO
+public class FaenasParametrosResponseDTO : ResponseModelDTO
 {
     public FaenaParametrosCosteoDTO Actual { get; set; }
     public string Bolsas { get; set; } = string.Empty;

@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Faenas.Pedidos;
 
-public class PedidoPantallaResponseDTO
+public class PedidoPantallaResponseDTO : ResponseModelDTO
 {
     public List<string> Advertencias { get; set; } = new();
     public string? Boca { get; set; }
@@ -10,7 +12,6 @@ public class PedidoPantallaResponseDTO
     public List<PedidoCalidadDTO> Calidades { get; set; } = new();
     public string Complementos { get; set; } = string.Empty;
     public List<short> DiasFaena { get; set; } = new();
-    public string Error { get; set; } = string.Empty;
     public List<string> Errores { get; set; } = new();
     public bool EsAdmin { get; set; }
     public List<PedidoFormaDTO> Formas { get; set; } = new();
@@ -25,6 +26,5 @@ public class PedidoPantallaResponseDTO
     public bool PuedeGrabar { get; set; }
     public DateTime Semana { get; set; }
     public bool SemanaAbierta { get; set; }
-    public bool Success { get; set; }
     public decimal TotalMedias { get; set; }
 }

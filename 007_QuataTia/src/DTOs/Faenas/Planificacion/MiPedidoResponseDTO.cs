@@ -1,17 +1,16 @@
+using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Faenas.Comunes;
 
 namespace QuataTia.DTOs.Faenas.Planificacion;
 
-public class MiPedidoResponseDTO
+public class MiPedidoResponseDTO : ResponseModelDTO
 {
     public bool Editable { get; set; }
     public List<MiPedidoEntregaResumenDTO> Entregas { get; set; } = new();
-    public string Error { get; set; } = string.Empty;
     public List<MiPedidoFaenaDTO> Faenas { get; set; } = new();
     public bool PuedeElegirSucursal { get; set; }
     public FaenaSemanaDTO Semana { get; set; }
     public List<MiPedidoStockItemDTO> Stock { get; set; } = new();
-    public bool Success { get; set; }
     public bool Sucursal { get; set; }
     public string SucursalesHabilitadas { get; set; } = string.Empty;
 }
