@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Balanza;
 
-public class BalanzaObrasResponse
+public class BalanzaObrasResponse : ResponseModelDTO
 {
     public bool TieneObras { get; set; }
     public string Vigentes { get; set; } = string.Empty;

@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Balanza;
 
-public class GrabarPesajeResponse
+public class GrabarPesajeResponse : ResponseModelDTO
 {
     public PesajeDTO Pesaje { get; set; }
 }

@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Balanza;
 
-public class PesajeResponse
+public class PesajeResponse : ResponseModelDTO
 {
     public PesajeDTO Pesaje { get; set; }
 }

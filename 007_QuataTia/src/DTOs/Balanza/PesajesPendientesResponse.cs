@@ -1,5 +1,7 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Balanza;
 
-public class PesajesPendientesResponse
+public class PesajesPendientesResponse : ResponseModelDTO
 {
 }

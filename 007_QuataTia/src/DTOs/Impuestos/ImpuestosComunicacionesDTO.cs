@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Impuestos;
 
-public class ImpuestosComunicacionesDTO
+public class ImpuestosComunicacionesDTO : ResponseModelDTO
 {
     public string Aviso { get; set; } = string.Empty;
     public bool Disponible { get; set; }

@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Impuestos;
 
-public class ImpuestosConciliacionDTO
+public class ImpuestosConciliacionDTO : ResponseModelDTO
 {
     public List<ImpuestosConciliadaFilaDTO> Coincide { get; set; } = new();
     public List<ImpuestosConciliadaFilaDTO> Difiere { get; set; } = new();

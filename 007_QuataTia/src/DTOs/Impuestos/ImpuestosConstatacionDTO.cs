@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Impuestos;
 
-public class ImpuestosConstatacionDTO
+public class ImpuestosConstatacionDTO : ResponseModelDTO
 {
     public bool Autorizado { get; set; }
     public string Mensaje { get; set; } = string.Empty;

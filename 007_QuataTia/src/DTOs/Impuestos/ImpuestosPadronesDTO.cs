@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Impuestos;
 
-public class ImpuestosPadronesDTO
+public class ImpuestosPadronesDTO : ResponseModelDTO
 {
     public bool ArbaConectado { get; set; }
     public string Filas { get; set; } = string.Empty;

@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Impuestos;
 
-public class ImpuestosProveedorControlDTO
+public class ImpuestosProveedorControlDTO : ResponseModelDTO
 {
     public string Apocrifo { get; set; } = string.Empty;
     public string Cuit { get; set; } = string.Empty;

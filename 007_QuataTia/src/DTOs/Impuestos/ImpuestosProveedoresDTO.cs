@@ -1,5 +1,7 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Impuestos;
 
-public class ImpuestosProveedoresDTO
+public class ImpuestosProveedoresDTO : ResponseModelDTO
 {
 }

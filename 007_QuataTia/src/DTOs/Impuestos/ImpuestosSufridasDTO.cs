@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Impuestos;
 
-public class ImpuestosSufridasDTO
+public class ImpuestosSufridasDTO : ResponseModelDTO
 {
     public List<ImpuestosSufridaFilaDTO> Filas { get; set; } = new();
     public int Total { get; set; }

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using QuataTia.DTOs.DTOModels;
 
 namespace SabioAPI.MinimalControllers.CRM
 {
@@ -54,7 +55,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 if (string.IsNullOrEmpty(alias)) return Results.Unauthorized();
 
                 if (!await sistemaConfig.EsUsuarioSupervisorAsync(alias))
-                    return Results.Json(new ao<string>("Sólo un supervisor puede configurar el canal del CRM."), statusCode: 403);
+                    return Results.Json(new MensajeRespuestaGenericoDTO<string>("Sólo un supervisor puede configurar el canal del CRM."), statusCode: 403);
 
                 // A blank URL becomes null and is not validated; it then falls back to the
                 // resolved URL when the company saved none yet.
@@ -63,7 +64,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 // anything is stored.
                 if (webhookUrl != null
                     && (!Uri.TryCreate(webhookUrl, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps))
-                    return Results.BadRequest(new ao<string>("La URL del webhook tiene que ser https."));
+                    return Results.BadRequest(new MensajeRespuestaGenericoDTO<string>("La URL del webhook tiene que ser https."));
 
                 // Lo que se guarda y lo resuelto hoy; la diferencia entre los dos dice
                 // qué clave ya había guardada y cuál falta cargar.
@@ -78,7 +79,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 // The key is required only to switch the channel on; a disabled channel may be
                 // saved without one.
                 if (pedido.Habilitado && string.IsNullOrWhiteSpace(apiKey))
-                    return Results.BadRequest(new ao<string>("Para prender el canal hace falta la clave de la API de Zernio."));
+                    return Results.BadRequest(new MensajeRespuestaGenericoDTO<string>("Para prender el canal hace falta la clave de la API de Zernio."));
 
                 try
                 {
@@ -105,7 +106,7 @@ namespace SabioAPI.MinimalControllers.CRM
                     // Any failure while saving, including the duplicate-key case above, is logged
                     // with the alias and answered as a plain 400 without details.
                     MyLogger.logger.Error(ex, "[CRM-Canal] No se pudo guardar el canal de {Alias}", alias);
-                    return Results.BadRequest(new ao<string>("No se pudo guardar el canal."));
+                    return Results.BadRequest(new MensajeRespuestaGenericoDTO<string>("No se pudo guardar el canal."));
                 }
 
                 // Prender el canal conecta también el webhook: sin eso las respuestas
@@ -164,13 +165,13 @@ namespace SabioAPI.MinimalControllers.CRM
                 if (string.IsNullOrEmpty(alias)) return Results.Unauthorized();
 
                 if (!await sistemaConfig.EsUsuarioSupervisorAsync(alias))
-                    return Results.Json(new ao<string>("Sólo un supervisor puede configurar el canal del CRM."), statusCode: 403);
+                    return Results.Json(new MensajeRespuestaGenericoDTO<string>("Sólo un supervisor puede configurar el canal del CRM."), statusCode: 403);
 
                 // The accounts are listed with the configuration values, so a supervisor can pick
                 // accounts before the channel is enabled; only a missing configuration is refused.
                 var conexion = canales.ObtenerParaConfigurar(alias);
                 if (conexion == null)
-                    return Results.BadRequest(new ao<string>("Primero guardá la clave de la API de Zernio."));
+                    return Results.BadRequest(new MensajeRespuestaGenericoDTO<string>("Primero guardá la clave de la API de Zernio."));
 
                 var cuentas = await zernio.ParaCanal(conexion).ListarCuentasAsync(ct);
                 return Results.Ok(cuentas.Select(c => new CuentaZernioDTO

@@ -10,6 +10,7 @@ using SabioAPI.Extensions;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.CRM;
 using QuataTia.DTOs.CRM;
+using QuataTia.DTOs.DTOModels;
 
 namespace SabioAPI.MinimalControllers.CRM;
 

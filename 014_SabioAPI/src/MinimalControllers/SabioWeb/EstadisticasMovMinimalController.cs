@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using SabioAPI.Interfaces;
 using SabioAPI.Services;
 using QuataTia.DTOs.Estadisticas.Mov;
+using QuataTia.DTOs.DTOModels;
 
 namespace SabioAPI.MinimalControllers.SabioWeb;
 
@@ -82,7 +83,7 @@ public class EstadisticasMovMinimalController
             {
                 var puedeVer = await alcanceCuentaService.PuedeVerCuentaAsync(clienteId.Value);
                 if (!puedeVer)
-                    return Results.BadRequest(new ErrorResponse<string>("No tenés acceso a esa cuenta."));
+                    return Results.BadRequest(new MensajeRespuestaGenericoDTO<string>("No tenés acceso a esa cuenta."));
             }
             else if (ctx.User?.Claims.FirstOrDefault(c => c.Type == "TipoUsuario")?.Value == "2" &&
                 int.TryParse(ctx.User?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value, out var vid))

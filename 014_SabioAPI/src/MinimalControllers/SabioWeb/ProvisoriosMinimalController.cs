@@ -85,7 +85,7 @@ namespace SabioAPI.MinimalControllers.SabioWeb
                 // service never receives an empty reason.
                 if (string.IsNullOrWhiteSpace(body?.Motivo))
                 {
-                    return Results.BadRequest(new cm<string>("Debe indicar un motivo para anular el provisorio."));
+                    return Results.BadRequest(new MensajeRespuestaGenericoDTO<string>("Debe indicar un motivo para anular el provisorio."));
                 }
 
                 var anulado = await service.AnularAsync(id, body.Motivo);

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using SabioAPI.Services;
 using QuataTia.DTOs.Tesoreria;
+using QuataTia.DTOs.DTOModels;
 
 namespace SabioAPI.MinimalControllers.SabioWeb
 {
@@ -87,7 +88,7 @@ namespace SabioAPI.MinimalControllers.SabioWeb
                 var pdfBytes = await service.ImprimirChequesAsync(dto);
                 // An empty byte array is the only failure signal from the print service; any
                 // non-empty result is streamed as a PDF download named cheques-propios.pdf.
-                return pdfBytes.Length == 0 ? Results.BadRequest(new cm<string>("No se pudo generar el PDF del cheque.")) : Results.File(pdfBytes, "application/pdf", "cheques-propios.pdf");
+                return pdfBytes.Length == 0 ? Results.BadRequest(new MensajeRespuestaGenericoDTO<string>("No se pudo generar el PDF del cheque.")) : Results.File(pdfBytes, "application/pdf", "cheques-propios.pdf");
             });
         }
     }

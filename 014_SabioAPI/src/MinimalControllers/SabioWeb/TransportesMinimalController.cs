@@ -90,7 +90,7 @@ public static class TransportesMinimalController
             // A missing or empty alias is refused with 403 without querying permissions, the same
             // as a denied permission.
             if (string.IsNullOrEmpty(alias) || !await sistemaConfig.TienePermisoAsync(alias, permisoAccion))
-                return Results.Json(new Model<string>("No tiene permiso para esta acción (" + permisoAccion + ")."), statusCode: StatusCodes.Status403Forbidden);
+                return Results.Json(new MensajeRespuestaGenericoDTO<string>("No tiene permiso para esta acción (" + permisoAccion + ")."), statusCode: StatusCodes.Status403Forbidden);
         }
 
         var response = await accion();

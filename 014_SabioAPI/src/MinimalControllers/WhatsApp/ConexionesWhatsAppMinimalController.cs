@@ -12,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.AspNetCore.Http.HttpResults;
+using QuataTia.DTOs.DTOModels;
 
 namespace SabioAPI.MinimalControllers.WhatsApp
 {
@@ -33,7 +34,7 @@ namespace SabioAPI.MinimalControllers.WhatsApp
                 if (string.IsNullOrEmpty(alias)) return Results.Unauthorized();
                 if (!CrmWhatsAppCanal.EsAliasDelCanal(configuration, alias))
                     return Results.Json(
-                        new RespuestaError<string>("Esta empresa no tiene configurado el canal del CRM (Zernio). Se configura en CRM → Canales."),
+                        new MensajeRespuestaGenericoDTO<string>("Esta empresa no tiene configurado el canal del CRM (Zernio). Se configura en CRM → Canales."),
                         statusCode: StatusCodes.Status403Forbidden);
 
                 var conexion = await zernio.ObtenerConexionAsync(ct);
@@ -68,7 +69,7 @@ namespace SabioAPI.MinimalControllers.WhatsApp
                 if (string.IsNullOrEmpty(alias)) return Results.Unauthorized();
                 if (!CrmWhatsAppCanal.EsAliasDelCanal(configuration, alias))
                     return Results.Json(
-                        new RespuestaError<string>("Esta empresa no tiene configurado el canal del CRM (Zernio). Se configura en CRM → Canales."),
+                        new MensajeRespuestaGenericoDTO<string>("Esta empresa no tiene configurado el canal del CRM (Zernio). Se configura en CRM → Canales."),
                         statusCode: StatusCodes.Status403Forbidden);
 
                 // Safe to call repeatedly; a failure returns Zernio's info text as a 400 body
@@ -94,7 +95,7 @@ namespace SabioAPI.MinimalControllers.WhatsApp
                 if (string.IsNullOrEmpty(alias)) return Results.Unauthorized();
                 if (!CrmWhatsAppCanal.EsAliasDelCanal(configuration, alias))
                     return Results.Json(
-                        new RespuestaError<string>("Esta empresa no tiene configurado el canal del CRM (Zernio). Se configura en CRM → Canales."),
+                        new MensajeRespuestaGenericoDTO<string>("Esta empresa no tiene configurado el canal del CRM (Zernio). Se configura en CRM → Canales."),
                         statusCode: StatusCodes.Status403Forbidden);
 
                 // The list comes straight from Zernio and is returned as is, with no filtering by
@@ -120,7 +121,7 @@ namespace SabioAPI.MinimalControllers.WhatsApp
                 if (string.IsNullOrEmpty(alias)) return Results.Unauthorized();
                 if (!CrmWhatsAppCanal.EsAliasDelCanal(configuration, alias))
                     return Results.Json(
-                        new RespuestaError<string>("Esta empresa no tiene configurado el canal del CRM (Zernio). Se configura en CRM → Canales."),
+                        new MensajeRespuestaGenericoDTO<string>("Esta empresa no tiene configurado el canal del CRM (Zernio). Se configura en CRM → Canales."),
                         statusCode: StatusCodes.Status403Forbidden);
 
                 // The phone number is passed through without validation here; a rejected number
@@ -147,7 +148,7 @@ namespace SabioAPI.MinimalControllers.WhatsApp
                 if (string.IsNullOrEmpty(alias)) return Results.Unauthorized();
                 if (!CrmWhatsAppCanal.EsAliasDelCanal(configuration, alias))
                     return Results.Json(
-                        new RespuestaError<string>("Esta empresa no tiene configurado el canal del CRM (Zernio). Se configura en CRM → Canales."),
+                        new MensajeRespuestaGenericoDTO<string>("Esta empresa no tiene configurado el canal del CRM (Zernio). Se configura en CRM → Canales."),
                         statusCode: StatusCodes.Status403Forbidden);
 
                 // The session id from the route goes straight to Zernio, and this handler never

@@ -91,7 +91,7 @@ public sealed class IbisCentralCliente
             // 503 rather than throwing.
             MyLogger.logger.Error(excepcion, "Ibis: la central no contestó {Ruta}", ruta);
             return (StatusCodes.Status503ServiceUnavailable,
-                JsonSerializer.Serialize(new RespuestaError<string>("No pudimos completar el pedido. Probá de nuevo en un rato.")));
+                JsonSerializer.Serialize(new MensajeRespuestaGenericoDTO<string>("No pudimos completar el pedido. Probá de nuevo en un rato.")));
         }
     }
 

@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Faenas.Comunes;
 
-public class FaenasLookupsResponseDTO
+public class FaenasLookupsResponseDTO : ResponseModelDTO
 {
     public string Articulos { get; set; } = string.Empty;
     public string Ayudantes { get; set; } = string.Empty;

@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Faenas.Costeo;
 
-public class FaenaAuditoriaResponseDTO
+public class FaenaAuditoriaResponseDTO : ResponseModelDTO
 {
     public List<ConciliacionLineaDTO> Conciliacion { get; set; } = new();
     public string Facturas { get; set; } = string.Empty;

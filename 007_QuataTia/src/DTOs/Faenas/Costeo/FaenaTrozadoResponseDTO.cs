@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Faenas.Costeo;
 
-public class FaenaTrozadoResponseDTO
+public class FaenaTrozadoResponseDTO : ResponseModelDTO
 {
     public string BaseCuarteo { get; set; } = string.Empty;
     public FaenaCabeceraDTO Faena { get; set; }

@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Faenas.Costeo;
 
-public class SimulacionCalcularResponseDTO
+public class SimulacionCalcularResponseDTO : ResponseModelDTO
 {
     public SimulacionResultadoDTO Resultado { get; set; }
 }

@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Faenas.Costeo;
 
-public class SimulacionResponseDTO
+public class SimulacionResponseDTO : ResponseModelDTO
 {
     public int FaenasHistorial { get; set; }
     public string Simulaciones { get; set; } = string.Empty;

@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Faenas.Pedidos;
 
-public class CronogramaBocaResponseDTO
+public class CronogramaBocaResponseDTO : ResponseModelDTO
 {
     public string Calidad { get; set; } = string.Empty;
     public string Celdas { get; set; } = string.Empty;
@@ -8,5 +10,4 @@ public class CronogramaBocaResponseDTO
     public bool EsPropio { get; set; }
     public string FormasObligatorias { get; set; } = string.Empty;
     public string Nombre { get; set; } = string.Empty;
-    public bool Success { get; set; }
 }

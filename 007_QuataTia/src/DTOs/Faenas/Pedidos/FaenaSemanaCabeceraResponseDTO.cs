@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Faenas.Pedidos;
 
-public class FaenaSemanaCabeceraResponseDTO
+public class FaenaSemanaCabeceraResponseDTO : ResponseModelDTO
 {
     public List<FaenaSemanaBocaMediasDTO> BocasAlta { get; set; } = new();
     public List<short> DiasFaena { get; set; } = new();
@@ -9,5 +11,4 @@ public class FaenaSemanaCabeceraResponseDTO
     public DateTime FechaHasta { get; set; }
     public List<FaenaSemanaBocaMediasDTO> MediasPorBoca { get; set; } = new();
     public int Numero { get; set; }
-    public bool Success { get; set; }
 }

@@ -1,8 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Faenas.Pedidos;
 
-public class PedidoAccionResponseDTO
+public class PedidoAccionResponseDTO : ResponseModelDTO
 {
-    public string Error { get; set; } = string.Empty;
     public int Id { get; set; }
-    public bool Success { get; set; }
 }

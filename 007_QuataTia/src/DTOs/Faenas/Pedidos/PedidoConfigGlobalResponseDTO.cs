@@ -1,8 +1,9 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Faenas.Pedidos;
 
-public class PedidoConfigGlobalResponseDTO
+public class PedidoConfigGlobalResponseDTO : ResponseModelDTO
 {
     public bool Clientes { get; set; }
     public string Config { get; set; } = string.Empty;
-    public bool Success { get; set; }
 }

@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Faenas.Pedidos;
 
-public class PedidoInformeResponseDTO
+public class PedidoInformeResponseDTO : ResponseModelDTO
 {
     public List<short> DiasFaena { get; set; } = new();
     public string OrigenesPendientes { get; set; } = string.Empty;
@@ -14,5 +16,4 @@ public class PedidoInformeResponseDTO
     public List<PedidoInformeFilaDTO> PorFormaDia { get; set; } = new();
     public List<PedidoInformeFaenaGrupoDTO> PorFormaFaena { get; set; } = new();
     public DateTime Semana { get; set; }
-    public bool Success { get; set; }
 }

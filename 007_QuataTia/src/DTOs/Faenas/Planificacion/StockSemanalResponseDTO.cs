@@ -1,8 +1,9 @@
+using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Faenas.Comunes;
 
 namespace QuataTia.DTOs.Faenas.Planificacion;
 
-public class StockSemanalResponseDTO
+public class StockSemanalResponseDTO : ResponseModelDTO
 {
     public bool Advertencias { get; set; }
     public List<StockSemanalFilaDTO> Articulos { get; set; } = new();
