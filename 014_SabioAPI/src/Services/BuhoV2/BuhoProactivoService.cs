@@ -630,7 +630,7 @@ public partial class BuhoProactivoService : BuhoServiceBase, IBuhoProactivoServi
             var cambio = await _pedidos.CambiarLineaAsync(pedido, linea, new LineaCambioBuhoRequest
             {
                 Cantidad = preparada,
-                Estado = preparada >= pedida ? "completo" : preparada > 0 ? "parcial" : "nostock",
+                Estado = preparada > 0 ? "preparada" : "sinstock",
                 Seriales = req.Seriales ?? new()
             });
             if (!cambio.Success) return new FaltanteBuhoDTO { Success = false, Error = cambio.Error, Movimiento = movimiento };
