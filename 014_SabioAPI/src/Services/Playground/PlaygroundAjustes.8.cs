@@ -13,7 +13,7 @@ namespace SabioAPI.Services.Playground;
 public sealed partial class PlaygroundAjustes
 {
     /// <summary>Los ajustes de la tienda de las demos que quedaron en la base.</summary>
-    private async Task AgregarAjustesDeLaBaseAsync(StringBuilder sb, PlaygroundDemo demo, CancellationToken ct)
+    private async Task AgregarAjustesDeLaBaseAsync(StringBuilder sb, QuataTia.DTOs.Playground.PlaygroundDemoDTO demo, CancellationToken ct)
     {
         var alias = demo.Alias;
         await using var ctx = dbFactory.CreateDbContext(alias);

@@ -13,7 +13,7 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
     /// Pasa de Firebird a PostgreSQL las claves, los índices y las secuencias.
     /// Al relanzarse retoma donde quedó y no repite lo ya hecho.
     /// </summary>
-    private static async Task CrearClavesAsync(ContextoProceso ctx, ConfiguracionPlayground c, CancellationToken ct)
+    private static async Task CrearClavesAsync(ContextoPaso ctx, Datos c, CancellationToken ct)
     {
         var catalogo = LeerCatalogo(ctx);
         var destino = new PostgresCrudo(c.Pg, c.Destino);
