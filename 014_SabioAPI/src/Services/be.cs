@@ -1,0 +1,16 @@
+namespace SabioAPI.Services
+{
+    /// <summary>
+    /// Cuerpo de una respuesta de error: el mensaje para el usuario, como "message" en el JSON
+    /// (igual que las compuertas de ApiUseCaseAuthorization).
+    /// </summary>
+    public sealed class be<T>
+    {
+        public be(T message)
+        {
+            Message = message;
+        }
+
+        public T Message { get; }
+    }
+}
