@@ -109,4 +109,137 @@ public class FamiliasService : IFamiliasService
             return new List<Comunes.Models.Stock.Tipo_Familia>();
         }
     }
+
+    /// <summary>
+    /// Consulta las aplicaciones (modelos y su marca) de un artículo, por ORDEN
+    /// </summary>
+    public async Task<List<AplicacionXArticulo>> ConsultarAplicacionesXArticuloAsync(string codArt)
+    {
+        try
+        {
+            var alias = _contextAccessor.HttpContext?.User?.Claims
+                .FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLower();
+            if (string.IsNullOrEmpty(alias))
+            {
+                Comunes.MyLogger.logger.Error("No se pudo identificar la empresa del usuario en ConsultarAplicacionesXArticuloAsync");
+                return new List<AplicacionXArticulo>();
+            }
+
+            var cacheKey = CACHE_PREFIX_APLICACIONES + alias + ":" + codArt;
+            var cachedData = await _cacheService.GetAsync<List<AplicacionXArticulo>>(cacheKey);
+            if (cachedData != null)
+            {
+                return cachedData;
+            }
+
+            using var db = _sabioDbContextFactory.CreateDbContext(alias);
+            var filas = await (from ap in db.Articulos_Aplicaciones.AsNoTracking()
+                               join m in db.Modelo.AsNoTracking() on ap.Modelo equals m.Numero
+                               join ma in db.Marca.AsNoTracking() on m.Marca equals (int?)ma.Numero into marcas
+                               from ma in marcas.DefaultIfEmpty()
+                               where ap.Codart == codArt
+                               orderby ap.Orden
+                               select new { m.Numero, m.Nombre, m.Marca, NombreMarca = ma != null ? ma.Nombre : null, ap.Orden })
+                .ToListAsync();
+
+            var result = filas.Select(f => new AplicacionXArticulo
+            {
+                NUMMOD = f.Numero.ToString(),
+                MODELO = f.Nombre ?? string.Empty,
+                NUMMAR = f.Marca?.ToString() ?? string.Empty,
+                MARCA = f.NombreMarca ?? string.Empty,
+                ORDEN = f.Orden?.ToString() ?? string.Empty
+            }).ToList();
+
+            if (result.Count > 0)
+            {
+                await _cacheService.SetAsync(cacheKey, result, CACHE_EXPIRATION_APLICACIONES);
+            }
+
+            return result;
+        }
+        catch (Exception ex)
+        {
+            Comunes.MyLogger.logger.Error(ex, "Error al consultar aplicaciones del artículo con EF Core");
+            return new List<AplicacionXArticulo>();
+        }
+    }
+
+    /// <summary>
+    /// Consulta los artículos de la familia tipoFamilia del artículo codArt (FAMILIAS_ARTICULOS con
+    /// ORIGEN codArt), con los datos del artículo DESTINO y su stock físico en el depósito, por ORDEN
+    /// </summary>
+    public async Task<List<FamiliaXTipoXArticulo>> ConsultarFamiliasXTipoXArticuloAsync(string codArt, string tipoFamilia, string depo = "1")
+    {
+        try
+        {
+            var alias = _contextAccessor.HttpContext?.User?.Claims
+                .FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLower();
+            if (string.IsNullOrEmpty(alias))
+            {
+                Comunes.MyLogger.logger.Error("No se pudo identificar la empresa del usuario en ConsultarFamiliasXTipoXArticuloAsync");
+                return new List<FamiliaXTipoXArticulo>();
+            }
+
+            var cacheKey = CACHE_PREFIX_FAMILIAS_TIPO + alias + ":" + codArt + ":" + tipoFamilia + ":" + depo;
+            var cachedData = await _cacheService.GetAsync<List<FamiliaXTipoXArticulo>>(cacheKey);
+            if (cachedData != null)
+            {
+                return cachedData;
+            }
+
+            short tipo = short.TryParse(tipoFamilia, out var t) ? t : (short)0;
+            using var db = _sabioDbContextFactory.CreateDbContext(alias);
+            var filas = await (from f in db.Familias_Articulos.AsNoTracking()
+                               join a in db.Articulos.AsNoTracking() on f.Destino equals a.Codigo
+                               join s in db.Subrubros_Art.AsNoTracking() on a.Subrub equals s.Numero into subrubros
+                               from s in subrubros.DefaultIfEmpty()
+                               join m in db.Modelo.AsNoTracking() on a.Modelo equals m.Numero into modelos
+                               from m in modelos.DefaultIfEmpty()
+                               join ma in db.Marca.AsNoTracking() on (m != null ? m.Marca : null) equals (int?)ma.Numero into marcas
+                               from ma in marcas.DefaultIfEmpty()
+                               where f.Origen == codArt && f.Tipo == tipo
+                               orderby f.Orden
+                               select new
+                               {
+                                   f.Tipo, f.Orden, a.Tippro, Marca = ma != null ? ma.Nombre : null, a.Prelis,
+                                   f.Origen, f.Destino, a.Descri, DescriManual = f.Descri, NomSub = s != null ? s.Nombre : null
+                               })
+                .ToListAsync();
+
+            // Depósito 0 o inválido: stock de todos los depósitos.
+            var depositos = short.TryParse(depo, out var d) && d > 0 ? new List<short> { d } : null;
+            var stock = await _stockService.ObtenerStockFisicoConCacheAsync(
+                db, filas.Select(f => f.Destino).Distinct().ToList(), depositos, _cacheService);
+
+            var result = filas.Select(f => new FamiliaXTipoXArticulo
+            {
+                TIPO = f.Tipo.ToString(),
+                ORDEN = f.Orden.ToString(),
+                TIPPRO = f.Tippro.ToString(),
+                MARCA = f.Marca ?? string.Empty,
+                PRELIS = f.Prelis ?? 0m,
+                PRECIO = f.Prelis ?? 0m,
+                ORIGEN = f.Origen,
+                DESTINO = f.Destino,
+                DESCRI = f.Descri ?? string.Empty,
+                DESCRIMANUAL = f.DescriManual ?? string.Empty,
+                NOMSUB = f.NomSub ?? string.Empty,
+                STKDIS = (stock.TryGetValue(f.Destino, out var disponible) ? disponible : 0m)
+                    .ToString(System.Globalization.CultureInfo.InvariantCulture)
+            }).ToList();
+
+            if (result.Count > 0)
+            {
+                await _cacheService.SetAsync(cacheKey, result, CACHE_EXPIRATION_FAMILIAS_TIPO);
+            }
+
+            return result;
+        }
+        catch (Exception ex)
+        {
+            Comunes.MyLogger.logger.Error(ex, "Error al consultar familias por tipo del artículo con EF Core");
+            return new List<FamiliaXTipoXArticulo>();
+        }
+    }
 }
