@@ -626,7 +626,7 @@ namespace SabioAPI.Services
         private async Task<Dictionary<int, string>> ObtenerMarcasAptasWebAsync()
         {
             var filtros = await _filtrosCatalogoService.ObtenerFiltrosCatalogoAsync(
-                deshabilitado: false, unitarios: false, usaFiltroAptoCatalogoWeb: true);
+                rubros: false, subrubros: false, marcas: true);
             // ToDictionary throws if the filter service returns two brands with the same Numero.
             // That fails the whole list, upload or edit request.
             return (filtros.Marcas ?? new List<FiltroOpcionDTO>())

@@ -4,5 +4,5 @@ public class EditarCatalogoWebRequestDTO
 {
     public string? Archivo { get; set; }
     public string NuevoTitulo { get; set; } = string.Empty;
-    public bool? NumeroMarca { get; set; }
+    public int? NumeroMarca { get; set; }
 }
