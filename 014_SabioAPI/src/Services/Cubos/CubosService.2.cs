@@ -7,6 +7,8 @@ using SabioAPI.Interfaces;
 using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;
+using SabioAPI.Services.Agenda.Automatizaciones;
+using SabioAPI.Services.WhatsApp;
 
 namespace SabioAPI.Services.Cubos
 {

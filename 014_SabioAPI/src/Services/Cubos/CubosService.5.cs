@@ -13,6 +13,8 @@ using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;
+using SabioAPI.Services.Agenda;
+using SabioAPI.Services.Agenda.Automatizaciones;
 
 namespace SabioAPI.Services.Cubos
 {

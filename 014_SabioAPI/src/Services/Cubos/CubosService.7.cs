@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Cubos;
+using SabioDbContext;
 
 namespace SabioAPI.Services.Cubos
 {
@@ -89,7 +90,7 @@ namespace SabioAPI.Services.Cubos
         private sealed class FiltroClave
         {
             public string clave;
-            public bool Coincide(afx<string,string,string> p) { return (CubosService.ClaveSql(p.Memo1) == clave); }
+            public bool Coincide(ParametrosModel p) { return (CubosService.ClaveSql(p.Memo1) == clave); }
         }
 
         private sealed class ResumenDisenos
@@ -102,10 +103,10 @@ namespace SabioAPI.Services.Cubos
             public bool EsCuboFijo(CuboResumenDTO c)
             { return (c.Codigo == ctx.CuboFijo); }
 
-            public bool EsVista(aga<int,string,string> d)
+            public bool EsVista(DetcubosModel d)
             { return (d.Numero == vista); }
 
-            public CuboDisenoResumenDTO Resumen(aga<int,string,string> d)
+            public CuboDisenoResumenDTO Resumen(DetcubosModel d)
             { 
                 return (new CuboDisenoResumenDTO{ Numero = d.Numero, Cubo = d.Cubo.Trim(), Nombre = d.Nombre.Trim(), TieneAccesoDirecto = conAcceso.Contains(CubosService.CodigoAcceso(d.Numero)), EnvioProgramado = envios.Contains(CubosService.CodigoEnvio(d.Numero)) }); 
             }

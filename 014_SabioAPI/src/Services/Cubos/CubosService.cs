@@ -9,6 +9,8 @@ using SabioAPI.Interfaces;
 using SabioDbContext;
 using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.DTOModels;
+using SabioAPI.Services.Agenda.Automatizaciones;
+using SabioAPI.Services.WhatsApp;
 
 namespace SabioAPI.Services.Cubos;
 

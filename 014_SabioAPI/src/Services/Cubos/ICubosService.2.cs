@@ -8,6 +8,8 @@ using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;
 using System.Text.Json;
+using SabioAPI.Services.Agenda;
+using SabioAPI.Services.Agenda.Automatizaciones;
 
 namespace SabioAPI.Services.Cubos;
 

@@ -194,6 +194,39 @@ namespace SabioAPI.Services.Versiones {
             };
         }
 
+        // Lo apuntado (número o texto, como lo deja 'Guardable'/'Texto') vuelto al tipo del campo; un valor
+        // que no se lee en ese tipo, o un nulo en un campo que no lo admite, no se convierte
+        public static bool Convertir(IProperty propiedad, decimal? numero, string texto, out object valor) {
+            valor = null;
+            Type tipo = Tipo(propiedad);
+            System.Globalization.CultureInfo ic = System.Globalization.CultureInfo.InvariantCulture;
+            if (numero == null && texto == null)
+                return !tipo.IsValueType || Nullable.GetUnderlyingType(propiedad.ClrType) != null;
+            try {
+                if (tipo == typeof(string)) { valor = texto ?? numero.Value.ToString(ic); return true; }
+                if (EsNumerico(tipo)) {
+                    decimal n;
+                    if (numero != null) n = numero.Value;
+                    else if (!decimal.TryParse(texto.Trim(), System.Globalization.NumberStyles.Number, ic, out n)) return false;
+                    valor = Convert.ChangeType(n, tipo, ic);
+                    return true;
+                }
+                string t = (texto ?? numero.Value.ToString(ic)).Trim();
+                if (tipo == typeof(bool)) { valor = t == "1" || t.Equals("true", StringComparison.OrdinalIgnoreCase); return t is "0" or "1" || bool.TryParse(t, out _); }
+                if (tipo == typeof(DateTime)) { bool ok = DateTime.TryParse(t, ic, System.Globalization.DateTimeStyles.None, out DateTime d); valor = d; return ok; }
+                if (tipo == typeof(DateOnly)) { bool ok = DateOnly.TryParse(t, ic, System.Globalization.DateTimeStyles.None, out DateOnly d); valor = d; return ok; }
+                if (tipo == typeof(TimeSpan)) { bool ok = TimeSpan.TryParse(t, ic, out TimeSpan d); valor = d; return ok; }
+                if (tipo == typeof(TimeOnly)) { bool ok = TimeOnly.TryParse(t, ic, System.Globalization.DateTimeStyles.None, out TimeOnly d); valor = d; return ok; }
+                if (tipo == typeof(Guid)) { bool ok = Guid.TryParse(t, out Guid g); valor = g; return ok; }
+                if (tipo.IsEnum) { bool ok = Enum.TryParse(tipo, t, out object e); valor = e; return ok; }
+                valor = Convert.ChangeType(t, tipo, ic);
+                return true;
+            } catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException) {
+                valor = null;
+                return false;
+            }
+        }
+
         //*********************************************************************************
         // LA FOTO: el registro como JSON
 

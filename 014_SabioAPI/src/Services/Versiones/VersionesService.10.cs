@@ -14,7 +14,7 @@ public sealed partial class VersionesService : ServiceErrorBase, IVersionesServi
     /// al numero mas alto. Cada base se copia una sola vez; devuelve cuantas
     /// filas se copiaron.
     /// </summary>
-    public async Task<int> CopiarPreciosAsync(string alias, CancellationToken cancellationToken)
+    public async Task<int> MigrarPreciosAsync(string? alias, CancellationToken cancellationToken = default)
     {
         // This fast path skips the lock for bases already copied.
         if (string.IsNullOrWhiteSpace(alias) || PreciosCopiados.ContainsKey(alias))

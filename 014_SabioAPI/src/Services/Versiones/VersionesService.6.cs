@@ -7,7 +7,7 @@ namespace SabioAPI.Services.Versiones
 {
     public sealed partial class VersionesService : ServiceErrorBase, IVersionesService
     {
-        public static async Task<Datos> ObtenerDatosAsync(SabioDbContext.SabioDbContext db, List<VersionesModel> versiones, CancellationToken ct)
+        private static async Task<Datos> ObtenerDatosAsync(SabioDbContext.SabioDbContext db, List<VersionesModel> versiones, CancellationToken ct)
         {
             var ids = versiones.Select(v => v.Numero).Distinct().ToList();
             // Nothing is queried for an empty list, and an empty Datos is returned instead.

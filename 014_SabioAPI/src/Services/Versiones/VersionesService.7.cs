@@ -12,7 +12,7 @@ namespace SabioAPI.Services.Versiones
         /// Un archivo adjunto de una versión visible (en VERSIONES_ARC), con su nombre y su
         /// tipo de contenido, para servirlo en la descarga.
         /// </summary>
-        public async Task<(string Nombre, string TipoContenido, byte[] Bytes)?> AdjuntoVersionAsync(int numero, short orden, CancellationToken cancellationToken)
+        public async Task<(string Nombre, string Mime, byte[] Bytes)?> DescargarAsync(int numero, short orden, CancellationToken cancellationToken = default)
         {
             var alias = Alias();
             // With no alias there is no database to read, and the result is null.

@@ -8,7 +8,7 @@ namespace SabioAPI.Services.Versiones;
 
 public sealed partial class VersionesService : ServiceErrorBase, IVersionesService
 {
-    public async Task<VersionesListadoDTO> ObtenerAsync(VersionesFiltroDTO filtro, CancellationToken cancellationToken)
+    public async Task<VersionesListadoDTO> ListarAsync(VersionesFiltroDTO filtro, CancellationToken cancellationToken = default)
     {
         var salida = new VersionesListadoDTO();
         var alias = Alias();
