@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.Cubos;
 public class CuboColumnaConfigDTO
 {
     public PivotAgregado Agregado { get; set; }
-    public string Anteriores { get; set; } = string.Empty;
+    public List<string> Anteriores { get; set; } = [];
     public string Columna { get; set; } = string.Empty;
     public string Descripcion { get; set; } = string.Empty;
     public CuboFormatoColumna Formato { get; set; }

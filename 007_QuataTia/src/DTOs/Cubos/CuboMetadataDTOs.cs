@@ -13,15 +13,16 @@ public enum CuboRolColumna
     /// New roles must keep Auto at 0 so existing columns keep their behaviour.
     /// </summary>
     Auto = 0,
-    Dimension = 1,
-    Oculta = 2
+    Referencia = 1,
+    Oculta = 2,
+    Clave = Referencia, Ignorar = Oculta
 }
 
 public enum CuboFormatoColumna
 {
     Auto = 0,
     Entero = 1,
-    Decimal = 2,
+    Numero = 2,
     Moneda = 3,
     Porcentaje = 4
 }
@@ -29,11 +30,12 @@ public enum CuboFormatoColumna
 /// <summary>Tipo de campo abstracto del cubo, decidido por la columna de la fuente (rol Auto).</summary>
 public enum CuboTipoCampo
 {
-    Texto = 0,
-    Entero = 1,
-    Numero = 2,
+    Dimension = 0,
+    Concepto = 1,
+    Medida = 2,
     Fecha = 3,
-    FechaNivel = 4
+    NivelFecha = 4,
+    SoloFecha = Fecha
 }
 
 public enum PivotAgregado
@@ -48,7 +50,12 @@ public enum PivotAgregado
     /// <summary>
     /// Calculada takes no aggregate over the source; it is computed.
     /// </summary>
-    Calculada = 7
+    Calculada = 7,
+    // Nombres con que lo leen el esquema, el motor y el formato de diseño guardado
+    Sum = Suma, Count = Cantidad, CantidadRegistros = Cantidad, Contar = Cantidad,
+    CountDisticts = Distintos, CantidadDistintos = Distintos,
+    Min = Minimo, Max = Maximo, Average = Promedio, Median = Mediana,
+    StoredFormula = Calculada, Formula = Calculada
 }
 
 /// <summary>Cómo mostrar un valor calculado ("mostrar como").</summary>
@@ -68,7 +75,15 @@ public enum PivotMostrarComo
     Ranking = 8,
     AnioAnterior = 9,
     DiferenciaAnioAnterior = 10,
-    PctAnioAnterior = 11
+    PctAnioAnterior = 11,
+    MovingAverage = 12,
+    MovingSum = 13,
+    // Nombres con que lo leen el esquema y el motor del pivot
+    Default = Valor, Normal = Valor, Ninguno = Valor,
+    PorcentajeTotal = PctTotalGeneral, PorcentajeValorColumna = PctTotalFila, PorcentajeValorFila = PctTotalColumna,
+    PorcentajeValorNodoColumna = PctPadre, VarMesActualVsAnterior = DiferenciaAnterior, DifferenceOf = DiferenciaAnterior,
+    VarMesActualVsAnteriorPorcentaje = PctDiferenciaAnterior, RunningTotal = Acumulado, Rank = Ranking, RankComp = Ranking,
+    AnioAnteriorValor = AnioAnterior, AnioAnteriorDiferencia = DiferenciaAnioAnterior
 }
 
 public enum PivotFormatoValor
@@ -89,9 +104,10 @@ public enum PivotTipoFormato
 
 public enum PivotTipoColumna
 {
-    Miembro = 0,
+    Hoja = 0,
     Subtotal = 1,
-    Total = 2
+    Total = 2,
+    Normal = Hoja, Dimension = Hoja
 }
 
 /// <summary>
@@ -123,5 +139,6 @@ public enum CuboPeriodoSugerido
     Ultimos30Dias = 4,
     AnioEnCurso = 5,
     Ultimos12Meses = 6,
-    AnioAnterior = 7
+    AnioAnterior = 7,
+    Todo = Ninguno, SinSugerencia = Ninguno, AñoEnCurso = AnioEnCurso, AñoAnterior = AnioAnterior
 }

@@ -21,6 +21,8 @@ namespace SabioAPI.Services.Cubos {
     }
     public sealed class CuboDemasiadoGrandeException : Exception {
         public int MaxFilas { get; }
+        public CuboDemasiadoGrandeException(int maxFilas)
+            : base($"El cubo trae más de {maxFilas:N0} filas: achicá el período o filtrá la consulta.") { MaxFilas = maxFilas; }
     }
 
     public abstract class CuboColumna { public abstract CuboTipoColumna Tipo { get; } public string Nombre { get; } protected CuboColumna(string nombre) { Nombre = nombre; } }

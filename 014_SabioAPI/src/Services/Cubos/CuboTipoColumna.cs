@@ -12,5 +12,6 @@ public enum CuboTipoColumna
     Texto,
     Entero,
     Numero,
-    Fecha
+    Fecha,
+    Boolean
 }
