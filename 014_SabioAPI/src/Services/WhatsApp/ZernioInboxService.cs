@@ -387,7 +387,7 @@ public const string EventoAutomatico = "whatsapp.automatic_event";
             // whether this is the first failure.
             var falloPrevio = _media.LeerEstadosMensajes(alias, ids)
                 .Values.Any(e => e.Estado == "fallido");
-            var registro = _media.GuardarEstadoMensaje(alias, ids, estado, error);
+            var registro = _media.GuardarEstadoMensaje(alias, ids, estado, error, null);
             _bandeja.AvisarEstadoMensaje(alias, ids, registro);
             // Only the first failure for these ids reaches the ticket. Repeated failed events only
             // refresh the inbox.
