@@ -245,6 +245,71 @@ namespace SabioAPI.Services.CRM
 			};
 		}
 
+		/// <summary>
+		/// Las personas que llegaron por un anuncio en el período, una por conversación (su primer
+		/// clic), con el estado que dejó su ticket: compró si se le avisó la compra a Meta,
+		/// calificado si el lead; y todos los anuncios y campañas del período para los desplegables.
+		/// </summary>
+		public async Task<CrmAnunciosPersonasDTO> PersonasAsync(string alias, CrmAnunciosFiltroDTO filtro, CancellationToken ct = default)
+		{
+			filtro ??= new CrmAnunciosFiltroDTO();
+			await using var db = _dbFactory.CreateDbContext(alias);
+			var consulta = db.Crm_Clics_Anuncios.AsNoTracking();
+			if (filtro.Desde is DateTime desde)
+				consulta = consulta.Where(c => c.Fecha >= desde.Date);
+			if (filtro.Hasta is DateTime hasta)
+			{
+				DateTime fin = hasta.Date.AddDays(1);
+				consulta = consulta.Where(c => c.Fecha < fin);
+			}
+			var clics = await consulta.OrderBy(c => c.Fecha).ThenBy(c => c.Numero).ToListAsync(ct);
+
+			var resultado = new CrmAnunciosPersonasDTO
+			{
+				Anuncios = clics.Where(c => Texto(c.Anuncio) != null).GroupBy(c => Texto(c.Anuncio)!)
+					.Select(g => new CrmAnuncioOpcionDTO { Id = g.Key, Nombre = g.Select(c => Texto(c.Anuncionombre) ?? Texto(c.Titulo)).FirstOrDefault(n => n != null) ?? "#" + g.Key })
+					.OrderBy(o => o.Nombre).ToList(),
+				Campanas = clics.Where(c => Texto(c.Campana) != null).GroupBy(c => Texto(c.Campana)!)
+					.Select(g => new CrmAnuncioOpcionDTO { Id = g.Key, Nombre = g.Select(c => Texto(c.Campananombre)).FirstOrDefault(n => n != null) ?? "#" + g.Key })
+					.OrderBy(o => o.Nombre).ToList(),
+			};
+
+			string? canal = Texto(filtro.Canal)?.ToLowerInvariant();
+			string? anuncio = Texto(filtro.Anuncio);
+			string? campana = Texto(filtro.Campana);
+			var elegidos = clics
+				.Where(c => canal == null || string.Equals(Texto(c.Canal), canal, StringComparison.OrdinalIgnoreCase))
+				.Where(c => anuncio == null || Texto(c.Anuncio) == anuncio)
+				.Where(c => campana == null || Texto(c.Campana) == campana)
+				.GroupBy(c => Texto(c.Conversacion) ?? Texto(c.Contacto) ?? "#" + c.Numero)
+				.Select(g => g.First())
+				.ToList();
+
+			var cuentasIds = elegidos.Where(c => c.Cuenta is > 0).Select(c => c.Cuenta!.Value).Distinct().ToList();
+			var cuentas = await db.Cuentas.AsNoTracking().Where(c => cuentasIds.Contains(c.Numint))
+				.Select(c => new { c.Numint, c.Nombre, c.Movil, c.Mail }).ToDictionaryAsync(c => c.Numint, ct);
+			var ticketsIds = elegidos.Where(c => c.Ticket is > 0).Select(c => c.Ticket!.Value).Distinct().ToList();
+			var tickets = await db.Crm_Relaciones.AsNoTracking().Where(r => ticketsIds.Contains(r.Numero))
+				.Select(r => new { r.Numero, r.Metalead, r.Metacompra }).ToDictionaryAsync(r => r.Numero, ct);
+
+			foreach (var clic in elegidos)
+			{
+				var cuenta = clic.Cuenta is int nc && cuentas.TryGetValue(nc, out var cu) ? cu : null;
+				var ticket = clic.Ticket is int nt && tickets.TryGetValue(nt, out var ti) ? ti : null;
+				var persona = Persona(Texto(cuenta?.Nombre) ?? Texto(clic.Nombre) ?? string.Empty,
+					Texto(clic.Canal)?.ToLowerInvariant() ?? string.Empty, Texto(clic.Contacto), cuenta?.Movil, cuenta?.Mail, clic, clic.Fecha);
+				persona.Ticket = clic.Ticket;
+				persona.Origen = Texto(clic.Tipo);
+				persona.Estado = ticket?.Metacompra != null ? CrmAnuncioEstado.Compro
+					: ticket?.Metalead != null ? CrmAnuncioEstado.Calificado : CrmAnuncioEstado.Escribio;
+				persona.CompraAvisadaMeta = ticket?.Metacompra;
+				if (Texto(filtro.Estado) is { } estado && !string.Equals(persona.Estado, estado, StringComparison.OrdinalIgnoreCase))
+					continue;
+				resultado.Personas.Add(persona);
+			}
+			return resultado;
+		}
+
 		private static CrmPersonaAnuncioDTO Persona(
 			string nombre, string red, string? idRed, string? movil, string? mail, Crm_Clics_AnunciosModel? clic, DateTime primerMensaje)
 		{

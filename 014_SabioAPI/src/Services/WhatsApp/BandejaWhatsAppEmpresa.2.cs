@@ -533,9 +533,9 @@ namespace SabioAPI.Services.WhatsApp
                     await crm.AgregarMensajeClienteAsync(
                         alias, ticketNumero, contenido.Texto, cuentaId,
                         medio?.Data, medio?.Extension, medio?.Tipomedia, mensaje.Id, mensaje.Metadata?.QuotedMessageId,
-                        PlatformMessageId: mensaje.Id,
-                        FechaEnvio: HoraLocal(mensaje.CreatedAt),
-                        NombreArchivo: contenido.NombreArchivo ?? medio?.NombreArchivo);
+                        idProveedor: mensaje.Id,
+                        fechaHora: HoraLocal(mensaje.CreatedAt),
+                        nombreArchivo: contenido.NombreArchivo ?? medio?.NombreArchivo);
 
                     // Adjuntos extra del mismo mensaje (varias imágenes a la vez): cada uno
                     // va como un mensaje aparte del ticket.
@@ -552,9 +552,9 @@ namespace SabioAPI.Services.WhatsApp
                         await crm.AgregarMensajeClienteAsync(
                             alias, ticketNumero, extras[i].Texto, cuentaId,
                             medioExtra?.Data, medioExtra?.Extension, medioExtra?.Tipomedia,
-                            idExtra, null, PlatformMessageId: idExtra,
-                            FechaEnvio: HoraLocal(mensaje.CreatedAt),
-                            NombreArchivo: extras[i].NombreArchivo ?? medioExtra?.NombreArchivo);
+                            idExtra, null, idProveedor: idExtra,
+                            fechaHora: HoraLocal(mensaje.CreatedAt),
+                            nombreArchivo: extras[i].NombreArchivo ?? medioExtra?.NombreArchivo);
                     }
                 }
             }

@@ -38,7 +38,7 @@ internal sealed partial class BandejaWhatsAppEmpresa : IBandejaWhatsAppService
             // is looked up or created from the channel phone. It is linked again every time, so
             // the next reply skips the lookup.
             var cuentaId = _vinculos.ObtenerCuenta(alias, estado.Clave)
-                ?? (actual.CuentaNumint > 0 ? actual.CuentaNumint : null)
+                ?? (actual.CuentaNumint > 0 ? (int?)actual.CuentaNumint : null)
                 ?? await crm.BuscarOCrearCuentaContactoAsync(alias, TelefonoWhatsApp.DelCanal(estado.Telefono), estado.Nombre);
             _vinculos.Vincular(alias, estado.Clave, cuentaId);
 
@@ -46,7 +46,7 @@ internal sealed partial class BandejaWhatsAppEmpresa : IBandejaWhatsAppService
             var (ticketNumero, ticketNuevo) = await crm.ObtenerOCrearTicketDeChatAsync(
                 alias, cuentaId, agenteCanal, estado.Nombre, NombrePlataforma(estado.Plataforma), estado.Origen,
                 ClasificacionDe(scope.ServiceProvider, estado),
-                conversacionId: estado.ConversacionId, idEnLaRed: IdEnLaRed(estado));
+                conversacionId: estado.ConversacionId, contactoRed: IdEnLaRed(estado));
 
             // The earlier unanswered customer messages are carried only into a freshly opened
             // ticket. A reused ticket already holds them.

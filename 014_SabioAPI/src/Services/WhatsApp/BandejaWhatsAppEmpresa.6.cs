@@ -14,7 +14,7 @@ namespace SabioAPI.Services.WhatsApp
         /// Returns a DTO in every case and reports setup problems through EstadoConexion and Error,
         /// not exceptions.
         /// </summary>
-        public async Task<BandejaRespuestaDTO> ObtenerBandejaAsync(string alias, bool forzarRefresco, bool refrescarIndice, CancellationToken ct)
+        public async Task<BandejaRespuestaDTO> ObtenerAsync(string alias, bool forzarRefresco = false, CancellationToken ct = default, bool refrescarIndice = false)
         {
             BandejaRespuestaDTO respuesta = new();
 

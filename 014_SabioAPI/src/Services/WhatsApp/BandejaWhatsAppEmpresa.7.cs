@@ -10,7 +10,7 @@ namespace SabioAPI.Services.WhatsApp
 {
     internal sealed partial class BandejaWhatsAppEmpresa : IBandejaWhatsAppService
     {
-        private async Task<IndiceCrm> ObtenerIndiceCrm(string alias, bool forzar, CancellationToken ct)
+        private async Task<IndiceCrm> ObtenerIndiceAsync(string alias, bool forzar = false, CancellationToken ct = default)
         {
             // A cached index is reused until its expiry unless a reload is forced; expiry is fixed
             // when the build starts, not when it ends.
@@ -74,9 +74,9 @@ namespace SabioAPI.Services.WhatsApp
                     .Select(e => new { e.Numero, e.Nombre })
                     .ToListAsync(ct);
                 Dictionary<int, string> nombresEstado = estados.ToDictionary(e => e.Numero, e => (e.Nombre ?? string.Empty).Trim());
-                // Closed states are chosen by name for this alias; relations in those states are
-                // left out of the open tickets.
-                List<int> cerrado = estados.Where(e => EsEstadoCerrado(alias, e.Nombre))
+                // Closed states are chosen by this alias's CRM config (number or name); relations in
+                // those states are left out of the open tickets.
+                List<int> cerrado = estados.Where(e => SabioAPI.Services.CRM.CrmServicioConfig.EsCierre(alias, e.Numero, e.Nombre))
                     .Select(e => e.Numero)
                     .ToHashSet()
                     .ToList();

@@ -28,9 +28,9 @@ internal sealed partial class BandejaWhatsAppEmpresa : IBandejaWhatsAppService
     /// respuesta por la cuenta del chat. Las dos operaciones comparten el
     /// candado del chat, así que no se pisan.
     /// </summary>
-    public async Task<ResponderChatResultDTO> ResponderChatAsync(
-        string alias, string chatId, int agenteNumero, string texto,
-        string? replyToPlatformMessageId, CancellationToken ct)
+    public async Task<ResponderChatResultDTO> ResponderAsync(
+        string alias, string chatId, string texto, int agenteNumero,
+        string? replyToPlatformMessageId = null, CancellationToken ct = default)
     {
         if (!CrmWhatsAppCanal.EsAliasDelCanal(_configuration, alias))
             return new ResponderChatResultDTO { Error = "Esta empresa no tiene configurado el canal del CRM (Zernio). Se configura en CRM → Canales." };
@@ -50,11 +50,11 @@ internal sealed partial class BandejaWhatsAppEmpresa : IBandejaWhatsAppService
 
         // The index is refreshed here so a phone number the channel just learned can resolve its
         // account.
-        var indice = await ObtenerIndiceAsync(alias, forzarRefresh: true, ct);
+        var indice = await ObtenerIndiceAsync(alias, forzar: true, ct);
         var cuentaChat = _vinculos.ObtenerCuenta(alias, chat.Clave);
         if (cuentaChat == null && chat.Telefono != null
             && indice.CuentasPorTelefono.TryGetValue(TelefonoWhatsApp.CanonizarDelCanal(chat.Telefono), out var porTel))
-            cuentaChat = porTel.CuentaId;
+            cuentaChat = porTel.Item1;
 
         // The chat lock is taken only after hydration and the index refresh, so those slow reads
         // don't hold it. Everything from here to the return runs under the lock, which the same

@@ -41,7 +41,7 @@ internal sealed partial class BandejaWhatsAppEmpresa : IBandejaWhatsAppService
 
         // The index is refreshed so a phone number already tied to an account in the CRM is found
         // before any new account is created.
-        var indiceCrm = await ObtenerIndiceAsync(alias, refrescar: true, ct);
+        var indiceCrm = await ObtenerIndiceAsync(alias, forzar: true, ct);
         var numeroExistente = _vinculos.ObtenerCuenta(alias, chat.Clave);
         if (numeroExistente == null
             && chat.Telefono != null

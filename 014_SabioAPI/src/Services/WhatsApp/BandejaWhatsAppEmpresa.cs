@@ -14,7 +14,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using SabioData.CRM.Interfaces;
 
 namespace SabioAPI.Services.WhatsApp
 {
