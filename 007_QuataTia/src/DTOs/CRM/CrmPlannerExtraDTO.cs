@@ -2,10 +2,10 @@ namespace QuataTia.DTOs.CRM;
 
 public class CrmPlannerExtraDTO
 {
-    public List<object> Actividad { get; set; } = new();
-    public List<object> Adjuntos { get; set; } = new();
-    public List<object> Checklist { get; set; } = new();
-    public List<object> Comentarios { get; set; } = new();
+    public List<CrmPlannerActividadDTO> Actividad { get; set; } = new();
+    public List<CrmPlannerAdjuntoDTO> Adjuntos { get; set; } = new();
+    public List<CrmPlannerItemDTO> Checklist { get; set; } = new();
+    public List<CrmPlannerComentarioDTO> Comentarios { get; set; } = new();
     public List<string> Etiquetas { get; set; } = new();
     public List<CrmPlannerGrabacionDTO> Grabaciones { get; set; } = new();
     public CrmPlannerOrigenMailDTO Mail { get; set; }

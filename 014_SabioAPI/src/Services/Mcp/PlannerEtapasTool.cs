@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using QuataTia.DTOs.CRM;
 using SabioAPI.Interfaces.CRM;
+using static SabioAPI.Services.CRM.CrmComercialToolComun;
 using RalbeTia.Sdk.Tools;
 
 namespace SabioAPI.Services.Mcp;
@@ -68,7 +69,7 @@ public sealed class PlannerEtapasTool : IAgentTool
             Category = ToolCategory.Write,
             RequiredCapability = "agent.planner",
             RequiereAlcanceEmpresa = true,
-            Limits = new ToolLimits(MaxCaracteres: 20000, MaxSegundos: 90)
+            Limits = new ToolLimits(MaxResultChars: 20000, TimeoutSeconds: 90)
         };
     }
 

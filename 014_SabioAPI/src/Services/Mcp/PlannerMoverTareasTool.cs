@@ -8,6 +8,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using SabioAPI.Interfaces.CRM;
+using SabioAPI.Services.CRM;
 using RalbeTia.Sdk.Tools;
 using QuataTia.DTOs.CRM;
 
