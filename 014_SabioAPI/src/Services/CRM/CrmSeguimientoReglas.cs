@@ -187,7 +187,7 @@ namespace SabioAPI.Services.CRM
 
                     return new CrmSeguimientoDTO
                     {
-                        Motivo = CrmSeguimientoMotivo.Cerrado,
+                        Motivo = CrmSeguimientoMotivo.ParaCerrar,
                         Desde = ultimo.Fecha,
                         UltimoTexto = Recortar(ultimo.Texto),
                         Cantidad = respuestas.Count,
@@ -208,7 +208,7 @@ namespace SabioAPI.Services.CRM
 
                 return new CrmSeguimientoDTO
                 {
-                    Motivo = CrmSeguimientoMotivo.DeberiaResponder,
+                    Motivo = CrmSeguimientoMotivo.TeEspera,
                     Desde = desde,
                     UltimoTexto = Recortar(ultimo.Texto),
                     Cantidad = respuestas.Count,
@@ -231,7 +231,7 @@ namespace SabioAPI.Services.CRM
                 {
                     return new CrmSeguimientoDTO
                     {
-                        Motivo = CrmSeguimientoMotivo.Cerrado,
+                        Motivo = CrmSeguimientoMotivo.ParaCerrar,
                         Desde = ultimo.Fecha,
                         UltimoTexto = Recortar(delCliente.Texto),
                         Cantidad = 1,
@@ -245,7 +245,7 @@ namespace SabioAPI.Services.CRM
             {
                 return new CrmSeguimientoDTO
                 {
-                    Motivo = CrmSeguimientoMotivo.Cerrado,
+                    Motivo = CrmSeguimientoMotivo.ParaCerrar,
                     Desde = ultimo.Fecha,
                     UltimoTexto = Recortar(ultimo.Texto),
                     UltimoEsNuestro = true,
@@ -281,7 +281,7 @@ namespace SabioAPI.Services.CRM
 
             return new CrmSeguimientoDTO
             {
-                Motivo = CrmSeguimientoMotivo.EsperaCliente,
+                Motivo = CrmSeguimientoMotivo.SinRespuesta,
                 Desde = ultimo.Fecha,
                 UltimoTexto = Recortar(ultimo.Texto),
                 UltimoEsNuestro = true,
