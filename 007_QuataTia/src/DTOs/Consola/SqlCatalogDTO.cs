@@ -2,10 +2,10 @@ namespace QuataTia.DTOs.Consola;
 
 public class SqlCatalogDTO
 {
-    public string Functions { get; set; } = string.Empty;
-    public string Generators { get; set; } = string.Empty;
-    public string Procedures { get; set; } = string.Empty;
-    public string Tables { get; set; } = string.Empty;
-    public string Triggers { get; set; } = string.Empty;
-    public string Views { get; set; } = string.Empty;
+    public List<SqlObjectDTO> Functions { get; set; } = new();
+    public List<SqlObjectDTO> Generators { get; set; } = new();
+    public List<SqlObjectDTO> Procedures { get; set; } = new();
+    public List<SqlObjectDTO> Tables { get; set; } = new();
+    public List<SqlObjectDTO> Triggers { get; set; } = new();
+    public List<SqlObjectDTO> Views { get; set; } = new();
 }

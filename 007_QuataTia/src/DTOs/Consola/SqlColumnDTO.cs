@@ -9,4 +9,7 @@ public class SqlColumnDTO
     public string Name { get; set; } = string.Empty;
     public bool Nullable { get; set; }
     public string Type { get; set; } = string.Empty;
+    public bool PrimaryKey { get; set; }
+    public string? ForeignTable { get; set; }
+    public string? ForeignColumn { get; set; }
 }

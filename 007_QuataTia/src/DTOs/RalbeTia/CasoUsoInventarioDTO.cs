@@ -8,6 +8,6 @@ public class CasoUsoInventarioDTO
     public int Pantallas { get; set; }
     public int Permisos { get; set; }
     public int Ramas { get; set; }
-    public List<object> RamasDelMenu { get; set; } = new();
-    public bool Total { get; set; }
+    public List<CasoUsoRamaDTO> RamasDelMenu { get; set; } = new();
+    public int Total { get; set; }
 }

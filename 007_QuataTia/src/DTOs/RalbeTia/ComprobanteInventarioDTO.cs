@@ -2,23 +2,25 @@ namespace QuataTia.DTOs.RalbeTia;
 
 public class ComprobanteInventarioDTO
 {
-    public bool Alias { get; set; }
+    public string Alias { get; set; } = string.Empty;
     public List<string> Avisos { get; set; } = new();
-    public bool Cajas { get; set; }
+    public int Cajas { get; set; }
     public string Circuito { get; set; } = string.Empty;
-    public List<object> CircuitoCodigosFaltantes { get; set; } = new();
+    public List<string> CircuitoCodigosFaltantes { get; set; } = new();
     public int CircuitoLargo { get; set; }
     public int CircuitoTramos { get; set; }
-    public bool Depositos { get; set; }
-    public bool Empresa { get; set; }
-    public bool Letras { get; set; }
-    public List<object> LetrasNecesarias { get; set; } = new();
-    public bool Sucursales { get; set; }
-    public bool Talonarios { get; set; }
-    public bool Tipos { get; set; }
-    public IEnumerable<object> TiposMalRotulados { get; set; }
-    public List<object> TiposPorClase { get; set; } = new();
+    public int Depositos { get; set; }
+    public string Empresa { get; set; } = string.Empty;
+    public int Letras { get; set; }
+    public List<ComprobanteLetraNecesariaDTO> LetrasNecesarias { get; set; } = new();
+    public int Sucursales { get; set; }
+    public int Talonarios { get; set; }
+    public int Tipos { get; set; }
+    public List<string> TiposMalRotulados { get; set; } = new();
+
+    /// <summary>Voucher types per class ("1 Ventas" → count).</summary>
+    public Dictionary<string, int> TiposPorClase { get; set; } = new();
     public List<string> TiposSinTalonario { get; set; } = new();
-    public bool UnidadesNegocio { get; set; }
-    public bool Vinculos { get; set; }
+    public int UnidadesNegocio { get; set; }
+    public int Vinculos { get; set; }
 }

@@ -9,7 +9,7 @@ public class ComprobanteNumeracionDiagnosticoDTO
     public bool Existe { get; set; }
     public List<string> Fallas { get; set; } = new();
     public bool Generado { get; set; }
-    public List<object> Grupos { get; set; } = new();
+    public List<RetencionGrupoDiagnosticoDTO> Grupos { get; set; } = new();
     public string Principal { get; set; } = string.Empty;
     public List<ComprobanteTalonarioVinculoDTO> Talonarios { get; set; } = new();
     public string Unineg { get; set; } = string.Empty;

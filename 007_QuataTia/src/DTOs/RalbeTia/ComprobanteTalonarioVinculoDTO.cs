@@ -10,4 +10,10 @@ public class ComprobanteTalonarioVinculoDTO
     public string Nombre { get; set; } = string.Empty;
     public short Numero { get; set; }
     public int Ultimit { get; set; }
+
+    /// <summary>Last number issued from the book.</summary>
+    public int UltimoNumero { get; set; }
+
+    /// <summary>The book asks AFIP for a CAE.</summary>
+    public bool ConCae { get; set; }
 }

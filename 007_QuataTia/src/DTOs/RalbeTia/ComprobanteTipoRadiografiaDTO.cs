@@ -7,7 +7,7 @@ public class ComprobanteTipoRadiografiaDTO
     public string Alias { get; set; } = string.Empty;
     public List<string> Avisos { get; set; } = new();
     public bool Codigo { get; set; }
-    public List<object> Comportamientos { get; set; } = new();
+    public List<ComprobanteComportamientoDTO> Comportamientos { get; set; } = new();
     public bool ComprometeStock { get; set; }
     public List<string> ContinuaHacia { get; set; } = new();
     public string Contra { get; set; } = string.Empty;
@@ -22,7 +22,7 @@ public class ComprobanteTipoRadiografiaDTO
     public string SignoStock { get; set; } = string.Empty;
     public string TablaDeclarada { get; set; } = string.Empty;
     public bool TablaInconsistente { get; set; }
-    public List<object> Talonarios { get; set; } = new();
+    public List<ComprobanteTalonarioVinculoDTO> Talonarios { get; set; } = new();
     public short Tipo { get; set; }
     public short TipoCuenta { get; set; }
     public bool TipoNombre { get; set; }

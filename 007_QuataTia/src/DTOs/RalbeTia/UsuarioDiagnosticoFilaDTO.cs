@@ -6,7 +6,7 @@ public class UsuarioDiagnosticoFilaDTO
     public string Area { get; set; } = string.Empty;
     public bool Bloqueado { get; set; }
     public bool ClaveVencidaPortal { get; set; }
-    public bool CuentasQueHeredan { get; set; }
+    public int CuentasQueHeredan { get; set; }
     public string Deposi { get; set; } = string.Empty;
     public string? DeposiNombre { get; set; }
     public bool DepositoOk { get; set; }
@@ -21,9 +21,9 @@ public class UsuarioDiagnosticoFilaDTO
     public string Nombre { get; set; } = string.Empty;
     public int Numero { get; set; }
     public List<string> PantallasSeguridad { get; set; } = new();
-    public bool PermisosParticulares { get; set; }
+    public int PermisosParticulares { get; set; }
     public string Ptovta { get; set; } = string.Empty;
     public bool TieneClaveUrl { get; set; }
     public string Unineg { get; set; } = string.Empty;
-    public bool VendedoresQueHeredan { get; set; }
+    public int VendedoresQueHeredan { get; set; }
 }

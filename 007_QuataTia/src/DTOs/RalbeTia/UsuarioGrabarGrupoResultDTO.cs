@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.RalbeTia;
 
 public class UsuarioGrabarGrupoResultDTO
 {
-    public string Agrega { get; set; } = string.Empty;
+    public List<string> Agrega { get; set; } = new();
     public bool Aplicado { get; set; }
     public bool EsAlta { get; set; }
     public bool HayBorrador { get; set; }
@@ -11,7 +11,7 @@ public class UsuarioGrabarGrupoResultDTO
     public string Nombre { get; set; } = string.Empty;
     public short Numero { get; set; }
     public List<UsuarioPantallaFilaDTO> Pantallas { get; set; } = new();
-    public string Quita { get; set; } = string.Empty;
+    public List<string> Quita { get; set; } = new();
     public List<string> SinPersona { get; set; } = new();
     public bool Success { get; set; }
 }

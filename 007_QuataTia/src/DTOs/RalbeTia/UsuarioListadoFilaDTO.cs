@@ -2,16 +2,21 @@ namespace QuataTia.DTOs.RalbeTia;
 
 public class UsuarioListadoFilaDTO
 {
-    public string Bloqueado { get; set; } = string.Empty;
+    public bool Bloqueado { get; set; }
     public bool ClaveEnBD { get; set; }
-    public string ComprobantesGenerados { get; set; } = string.Empty;
+    public int? ComprobantesGenerados { get; set; }
     public bool DobleDeNumero { get; set; }
     public string Email { get; set; } = string.Empty;
-    public string Grupos { get; set; } = string.Empty;
+    public List<string> Grupos { get; set; } = new();
     public string Login { get; set; } = string.Empty;
-    public bool MailCompartido { get; set; }
+    public int MailCompartido { get; set; }
     public string Nombre { get; set; } = string.Empty;
     public int Numero { get; set; }
-    public string Supervisor { get; set; } = string.Empty;
-    public string UltimoComprobante { get; set; } = string.Empty;
+    public bool Supervisor { get; set; }
+    public DateTime? UltimoComprobante { get; set; }
+    public bool EsRoot { get; set; }
+    public bool SinClave { get; set; }
+
+    /// <summary>Rows sharing this row's mail, this one included.</summary>
+    public int CompartenElMail { get; set; }
 }

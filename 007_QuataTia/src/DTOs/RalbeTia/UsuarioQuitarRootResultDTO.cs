@@ -7,7 +7,7 @@ public class UsuarioQuitarRootResultDTO
     public string GrupoNombre { get; set; } = string.Empty;
     public bool HayBorrador { get; set; }
     public string Mensaje { get; set; } = string.Empty;
-    public string RootsQueQuedan { get; set; } = string.Empty;
+    public List<string> RootsQueQuedan { get; set; } = new();
     public bool Success { get; set; }
     public int UseCasesBloqueadosOmitidos { get; set; }
     public int UseCasesOtorgados { get; set; }

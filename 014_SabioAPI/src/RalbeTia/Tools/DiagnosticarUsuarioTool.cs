@@ -89,7 +89,7 @@ public sealed class DiagnosticarUsuarioTool : IAgentTool
             UsuarioToolJson.Pista(arguments, "quien", "login"),
             UsuarioToolJson.Entero16(arguments, "numero"),
             cancellationToken,
-            esRoot: context.Principal.EsRoot).ConfigureAwait(false);
+            operadorSupervisor: context.Principal.EsRoot).ConfigureAwait(false);
 
         // The tool only fails outright when nothing was found and the service left a message; an
         // empty base with a found user, or a message alongside results, still produces the report

@@ -174,7 +174,7 @@ public sealed class GrabarUsuarioTool : IAgentTool
         var pedido = Pedido(arguments, arguments, esFila: false);
         var dto = await _usuarios.GrabarAsync(
             context.Principal.AliasDatos, pedido, UsuarioToolJson.Sesion(context), cancellationToken,
-            aplicarAlInstante: false).ConfigureAwait(false);
+            aplicarDirecto: false).ConfigureAwait(false);
 
         // Service errors are returned with the draft state attached, so the agent still sees what
         // the draft holds after the rejection.
@@ -242,7 +242,7 @@ public sealed class GrabarUsuarioTool : IAgentTool
             var nombre = pedido.Nombre ?? pedido.Quien ?? "(sin nombre)";
             var dto = await _usuarios.GrabarAsync(
                 context.Principal.AliasDatos, pedido, sesion, cancellationToken,
-                aplicarAlInstante: false).ConfigureAwait(false);
+                aplicarDirecto: false).ConfigureAwait(false);
             if (dto.Success)
             {
                 ok++;

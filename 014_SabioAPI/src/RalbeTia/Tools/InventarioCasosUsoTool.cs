@@ -97,7 +97,7 @@ public sealed class InventarioCasosUsoTool : IAgentTool
             // limit.
             foreach (QuataTia.DTOs.RalbeTia.CasoUsoRamaDTO r in inventario.RamasDelMenu.Take(20))
             {
-                sb.Append("- ").Append(r.Codigo).Append(" — ").Append(r.Label)
+                sb.Append("- ").Append(r.Codigo).Append(" — ").Append(r.Etiqueta)
                   .Append(" (").Append(r.Nodos).Append(" pantalla(s))\n");
             }
 

@@ -21,8 +21,8 @@ public class ConsultaComprobantesFiltrosDTO
     public int EjercicioIdHasta { get; set; }
     public int? Estado { get; set; }
     public string? ExcluSucu { get; set; }
-    public DateTime FechaDesde { get; set; }
-    public DateTime FechaHasta { get; set; }
+    public DateTime? FechaDesde { get; set; }
+    public DateTime? FechaHasta { get; set; }
     public DateTime? FechaIngreso { get; set; }
     public bool FiltraTitular { get; set; }
     public short FiltroCae { get; set; }
@@ -50,7 +50,7 @@ public class ConsultaComprobantesFiltrosDTO
     public string SearchText { get; set; } = string.Empty;
     public int? Sucursal { get; set; }
     public short TablaGrupo { get; set; }
-    public short TipoCom { get; set; }
+    public short? TipoCom { get; set; }
     public short TipoFecha { get; set; }
     public int? Transporte { get; set; }
     public int? UnidadNegocio { get; set; }

@@ -8,5 +8,8 @@ public class TrazaRenglonDTO
     public List<TrazaRenglonDestinoDTO> Destinos { get; set; } = new();
     public int Id { get; set; }
     public int Orden { get; set; }
-    public decimal Precio { get; set; }
+    public decimal? Precio { get; set; }
+
+    /// <summary>A line nothing continued: no delivery or invoice points at it.</summary>
+    public bool SinContinuar => Destinos.Count == 0;
 }
