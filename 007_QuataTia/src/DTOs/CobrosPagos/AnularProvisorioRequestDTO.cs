@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.CobrosPagos;
+
+public class AnularProvisorioRequestDTO
+{
+    public string Motivo { get; set; } = string.Empty;
+}

@@ -1,0 +1,6 @@
+namespace QuataTia.DTOs.Configuration;
+
+public class OcultarRamaEnWebDTO
+{
+    public bool Ocultar { get; set; }
+}
