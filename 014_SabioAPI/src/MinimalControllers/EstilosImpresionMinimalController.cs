@@ -44,7 +44,7 @@ public static class EstilosImpresionMinimalController
             var resp = await svc.GrabarAsync(body);
             // Failures return the response body as JSON with the error's own status code, falling
             // back to 400 when the error or its code is null.
-            return resp.Success ? Results.Ok(resp) : Results.Json(resp, null, null, resp.Error?.StatusCode ?? 400);
+            return resp.Success ? Results.Ok(resp) : Results.Json(resp, statusCode: resp.Error?.StatusCode ?? 400);
         });
 
         app.MapPut("/estilos-impresion/{numero:int}", [Authorize(AuthenticationSchemes = JwtAuthenticationDefaults.Scheme, Roles = IRoles.Interno)] async (short numero, [FromBody] EstiloImpresionGrabarRequestDTO body, [FromServices] IEstilosImpresionService svc) =>
@@ -54,19 +54,19 @@ public static class EstilosImpresionMinimalController
             // The number was overwritten from the route just above, so a mismatched number in the
             // body never reaches the service.
             var resp = await svc.ModificarAsync(body);
-            return resp.Success ? Results.Ok(resp) : Results.Json(resp, null, null, resp.Error?.StatusCode ?? 400);
+            return resp.Success ? Results.Ok(resp) : Results.Json(resp, statusCode: resp.Error?.StatusCode ?? 400);
         });
 
         app.MapDelete("/estilos-impresion/{numero:int}", [Authorize(AuthenticationSchemes = JwtAuthenticationDefaults.Scheme, Roles = IRoles.Interno)] async (short numero, [FromServices] IEstilosImpresionService svc) =>
         {
             var resp = await svc.EliminarAsync(numero);
-            return resp.Success ? Results.Ok(resp) : Results.Json(resp, null, null, resp.Error?.StatusCode ?? 400);
+            return resp.Success ? Results.Ok(resp) : Results.Json(resp, statusCode: resp.Error?.StatusCode ?? 400);
         });
 
         app.MapPost("/estilos-impresion/copiar", [Authorize(AuthenticationSchemes = JwtAuthenticationDefaults.Scheme, Roles = IRoles.Interno)] async ([FromBody] EstiloImpresionCopiarRequestDTO body, [FromServices] IEstilosImpresionService svc) =>
         {
             var resp = await svc.CopiarAsync(body);
-            return resp.Success ? Results.Ok(resp) : Results.Json(resp, null, null, resp.Error?.StatusCode ?? 400);
+            return resp.Success ? Results.Ok(resp) : Results.Json(resp, statusCode: resp.Error?.StatusCode ?? 400);
         });
 
         // El rptxml es texto crudo (XML), no JSON: se lee del body directamente como string,
@@ -96,7 +96,7 @@ public static class EstilosImpresionMinimalController
         app.MapPost("/estilos-impresion/{numero:int}/importar-modelo", [Authorize(AuthenticationSchemes = JwtAuthenticationDefaults.Scheme, Roles = IRoles.Interno)] async (short numero, [FromServices] IEstilosImpresionService svc) =>
         {
             var resp = await svc.ImportarModeloAsync(numero);
-            return resp.Success ? Results.Ok(resp) : Results.Json(resp, null, null, resp.Error?.StatusCode ?? 400);
+            return resp.Success ? Results.Ok(resp) : Results.Json(resp, statusCode: resp.Error?.StatusCode ?? 400);
         });
     }
 }

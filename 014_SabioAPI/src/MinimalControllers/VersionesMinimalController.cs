@@ -52,7 +52,7 @@ namespace SabioAPI.MinimalControllers
                     // A null attachment answers 404 with no body; otherwise the bytes go out with
                     // the stored content type and file name.
                     return archivo is { } a
-                        ? Results.File(a.Bytes, a.ContentType, a.FileName)
+                        ? Results.File(a.Bytes, a.Mime, a.Nombre)
                         : Results.NotFound();
                 });
 

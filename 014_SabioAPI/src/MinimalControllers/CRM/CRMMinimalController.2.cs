@@ -1,4 +1,3 @@
-using Comunes.Security;
 using SabioAPI.Extensions;
 using SabioAPI.Services.WhatsApp;
 using SabioAPI.Interfaces;
@@ -8,9 +7,6 @@ using SabioAPI.Services; // v3 ETAPA 7.3c — ISistemaConfigService
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;
-using SabioDbContext.DTOs.CRM;
-using SabioDbContext.Services;
-using SabioDbContext.SP.CRM;
 using Microsoft.AspNetCore.Mvc; // v3 ETAPA 7.3c — [FromBody]
 using System;
 using System.Collections.Generic;

@@ -1,13 +1,6 @@
-using Comunes.Request;
-using Comunes.Response;
 using Microsoft.AspNetCore.Http;
-using QuataTia.ApiStructure;
-using QuataTia.Clients;
-using QuataTia.CRM;
 using System.Linq;
 using System.Security.Claims;
-using Users.Controllers.APIControllers;
-using Users.Dictionaries;
 
 namespace SabioAPI.MinimalControllers.CRM
 {

@@ -1,16 +1,11 @@
 using SabioAPI.Services.CRM.AgentesIA;
 using Microsoft.AspNetCore.Http;
-using SabioAPI.Utils;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Articulos;
-using QuataTia.DTOs.Auth;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.Reportes;
-using QuataTia.DTOs.SofiAgenda;
-using QuataTia.DTOs.Z;
-using QuataTia.Enums;
 
 namespace SabioAPI.MinimalControllers.CRM;
 

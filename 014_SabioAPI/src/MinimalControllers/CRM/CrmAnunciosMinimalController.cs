@@ -1,22 +1,12 @@
-using SabioAPI.Models;
 using SabioAPI.Services.CRM;
 using SabioAPI.Services.CRM.AgentesIA;
-using SabioAPI.Services.CRM.Integraciones;
-using SabioAPI.Services.CRM.Meta;
-using SabioAPI.Services.Procesar;
-using SabioAPI.Utils;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Articulos;
-using QuataTia.DTOs.Auth;
 using QuataTia.DTOs.CRM;
-using QuataTia.DTOs.Puppeteer;
 using QuataTia.DTOs.Reportes;
-using QuataTia.DTOs.SofiAgenda;
-using QuataTia.DTOs.Z;
-using QuataTia.Enums;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 

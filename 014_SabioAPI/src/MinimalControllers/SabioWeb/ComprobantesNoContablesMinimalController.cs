@@ -1,4 +1,3 @@
-using Comunes.Helpers;
 using SabioAPI.Interfaces;
 using SabioAPI.Services;
 using SabioAPI.Services.Comprobantes;

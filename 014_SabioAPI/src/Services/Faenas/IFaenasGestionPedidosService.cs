@@ -6,7 +6,12 @@ namespace SabioAPI.Services.Faenas
     /// <summary>
     /// A generated PDF paired with its file name, as returned for an order.
     /// </summary>
-    public record PedidoPdfArchivo(string Nombre, byte[] Bytes);
+    public record PedidoPdfArchivo
+    {
+        public byte[] Contenido { get; init; }
+        public string NombreArchivo { get; init; }
+        public PedidoAccionResponseDTO Respuesta { get; init; } = new();
+    }
 
     /// <summary>
     /// Servicio de pantallas operativas de Pedidos y Cronogramas de Bocas.

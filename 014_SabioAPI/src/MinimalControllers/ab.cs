@@ -1,0 +1,18 @@
+namespace SabioAPI.MinimalControllers
+{
+    /// <summary>
+    /// Body of the ABM endpoints' answers: whether the operation went through and the message
+    /// that tells it (e.g. (true, "Registro creado exitosamente") or (false, the refusal)).
+    /// </summary>
+    public class ab<TExito, TMensaje>
+    {
+        public ab(TExito success, TMensaje mensaje)
+        {
+            Success = success;
+            Mensaje = mensaje;
+        }
+
+        public TExito Success { get; set; }
+        public TMensaje Mensaje { get; set; }
+    }
+}
