@@ -17,5 +17,9 @@ namespace SabioDbContext
         [Display(Name = "Número")]
         [Column("NUMERO")]
         public short Numero { get; set; }
+
+        [Display(Name = "Nombre")]
+        [Column("NOMBRE")]
+        public string? Nombre { get; set; }
     }
 }

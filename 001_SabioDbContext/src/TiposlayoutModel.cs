@@ -25,5 +25,13 @@ namespace SabioDbContext
         [Display(Name = "Tabla")]
         [Column("TABLA")]
         public string Tabla { get; set; }
+
+        [Display(Name = "Sentencia SQL")]
+        [Column("SENSQL")]
+        public string? Sensql { get; set; }
+
+        [Display(Name = "Comprobantes")]
+        [Column("COMPROBANTES")]
+        public string? Comprobantes { get; set; }
     }
 }

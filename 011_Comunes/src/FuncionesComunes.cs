@@ -3447,7 +3447,17 @@ namespace Comunes
       CtaCte_Acr = eMovCtaCteAcreedor,
       CtaCte_Deu_FPag = eMovCtaCteDeudorFormasPago,
       CtaCte_Acr_FPag = eMovCtaCteAcreedorFormasPago,
-      CtaCtePendientes = 300
+      CtaCtePendientes = 300,
+      // Names the API's system-report templates and treasury prints use for the same designs.
+      Asientos = eAsientos,
+      Percepciones = ePercepciones,
+      Retenciones = eRetenciones,
+      Balance = eBalance,
+      LibroDiario = eLibroDiario,
+      Cuentas = eCuentas,
+      ResumenIva = eResumenIVA,
+      TraspasoCaja = eTraspasoCajas,
+      TESORER_LibroBanco = eLibroBanco
     }
 
     public enum ESujetoImpuesto : short

@@ -2,13 +2,13 @@ namespace QuataTia.DTOs.CobrosPagos;
 
 public class ProvisorioListItemDTO
 {
-    public decimal CantImagenes { get; set; }
+    public int CantImagenes { get; set; }
     public string Compro { get; set; } = string.Empty;
     public DateTime FecCar { get; set; }
     public int Id { get; set; }
-    public string ImpTot { get; set; } = string.Empty;
+    public decimal ImpTot { get; set; }
     public string MediosResumen { get; set; } = string.Empty;
-    public string Moneda { get; set; } = string.Empty;
+    public short Moneda { get; set; }
     public string ObsolmedornResumen { get; set; } = string.Empty;
     public int Vendedor { get; set; }
     public string VendedorNombre { get; set; } = string.Empty;

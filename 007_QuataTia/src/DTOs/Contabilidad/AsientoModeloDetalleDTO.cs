@@ -5,6 +5,6 @@ public class AsientoModeloDetalleDTO
     public string Error { get; set; } = string.Empty;
     public string Nombre { get; set; } = string.Empty;
     public int Numero { get; set; }
-    public string Renglones { get; set; } = string.Empty;
+    public List<AsientoModeloRenglonDTO> Renglones { get; set; } = new();
     public bool Success { get; set; }
 }

@@ -4,7 +4,7 @@ namespace QuataTia.DTOs.Contabilidad;
 
 public class AsientosModeloListadoResponseDTO : ResponseModelDTO
 {
-    public string Items { get; set; } = string.Empty;
+    public List<AsientoModeloItemDTO> Items { get; set; } = new();
     public int Pagina { get; set; }
     public int TotalPaginas { get; set; }
     public double TotalRegistros { get; set; }

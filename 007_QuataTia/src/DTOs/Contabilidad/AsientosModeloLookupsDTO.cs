@@ -2,6 +2,6 @@ namespace QuataTia.DTOs.Contabilidad;
 
 public class AsientosModeloLookupsDTO
 {
-    public decimal CentrosCosto { get; set; }
+    public List<ContabilidadLookupItemDTO> CentrosCosto { get; set; } = new();
     public bool Success { get; set; }
 }

@@ -10,10 +10,10 @@ public class CierreEjercicioConfigDTO : ResponseModelDTO
     public int CuentasPasivo { get; set; }
     public int CuentasPatrimonioNeto { get; set; }
     public string CuentasResultado { get; set; } = string.Empty;
-    public int EjercicioDesde { get; set; }
-    public int EjercicioHasta { get; set; }
+    public DateTime? EjercicioDesde { get; set; }
+    public DateTime? EjercicioHasta { get; set; }
     public bool HayPeriodoConfigurado { get; set; }
     public string NombreCuentaResultadoEjercicio { get; set; } = string.Empty;
-    public int UniNegUsuario { get; set; }
-    public string UnidadesNegocio { get; set; } = string.Empty;
+    public short? UniNegUsuario { get; set; }
+    public List<OpcionCierreDTO> UnidadesNegocio { get; set; } = new();
 }

@@ -9,8 +9,8 @@ public class CierreEjercicioRequestDTO
     public bool GrabarApertura { get; set; }
     public bool GrabarNuevasFechas { get; set; }
     public ModoCierreEjercicio Modo { get; set; }
-    public int? NuevaFechaDesde { get; set; }
-    public int? NuevaFechaHasta { get; set; }
+    public DateTime? NuevaFechaDesde { get; set; }
+    public DateTime? NuevaFechaHasta { get; set; }
     public bool SoloPrevisualizar { get; set; }
     public short UniNeg { get; set; }
 }

@@ -6,6 +6,6 @@ public class LibroDiarioResponseDTO : ResponseModelDTO
 {
     public List<LibroDiarioFilaDTO> Filas { get; set; } = new();
     public int TotalAsientos { get; set; }
-    public int TotalDebe { get; set; }
-    public int TotalHaber { get; set; }
+    public decimal TotalDebe { get; set; }
+    public decimal TotalHaber { get; set; }
 }

@@ -10,5 +10,8 @@ public enum ModoCierreEjercicio
     Resultado = 1,
 
     /// <summary>Distribuye las utilidades en el impuesto a las ganancias.</summary>
-    Cierre = 2
+    Cierre = 2,
+
+    /// <summary>The name the closing service uses for <see cref="Cierre"/>.</summary>
+    Completo = Cierre
 }

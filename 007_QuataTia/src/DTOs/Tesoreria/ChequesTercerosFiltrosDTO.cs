@@ -8,8 +8,8 @@ public class ChequesTercerosFiltrosDTO
     public int Cliente { get; set; }
     public short ECheque { get; set; }
     public short Estado { get; set; }
-    public DateTime FechaDesde { get; set; }
-    public DateTime FechaHasta { get; set; }
+    public DateTime? FechaDesde { get; set; }
+    public DateTime? FechaHasta { get; set; }
     public bool IncluirALaOrden { get; set; }
     public bool IncluirCheques { get; set; }
     public bool IncluirDocumentos { get; set; }

@@ -150,6 +150,86 @@ namespace SabioAPI.Services.Domain
         }
 
         /// <summary>
+        /// Renglones de los asientos del rango, con la cuenta, el centro de costo y el titular.
+        /// Filtra por unidad de negocio y centro de costo (0 = todos) y por real/presupuesto;
+        /// un usuario que no es root no ve los asientos cargados por usuarios root.
+        /// </summary>
+        private static async Task<List<RenglonDiario>> LeerRenglonesAsync(
+            SabioDbContext.SabioDbContext db,
+            LibroDiarioFiltrosDTO filtros,
+            DateTime desde,
+            DateTime hasta,
+            bool esRoot)
+        {
+            var hastaExcl = hasta.AddDays(1);
+            var query = db.Asientos.AsNoTracking()
+                .Where(a => a.Fecha >= desde && a.Fecha < hastaExcl)
+                .Join(db.Detasientos.AsNoTracking(), a => a.Numero, d => d.Numero, (a, d) => new { a, d });
+
+            if (filtros.Unineg > 0)
+                query = query.Where(x => x.a.Unineg == filtros.Unineg);
+            if (filtros.CentroCosto > 0)
+                query = query.Where(x => x.d.Cencos == filtros.CentroCosto);
+            if (filtros.Reales && !filtros.Presupuesto)
+                query = query.Where(x => x.a.Presup != true);
+            else if (filtros.Presupuesto && !filtros.Reales)
+                query = query.Where(x => x.a.Presup == true);
+            if (!esRoot)
+            {
+                var usuariosRoot = db.Usuarios.Where(u => u.Esroot == true).Select(u => (short?)u.Numero);
+                query = query.Where(x => !usuariosRoot.Contains(x.a.Respon));
+            }
+
+            var filas = await query
+                .Select(x => new
+                {
+                    x.a.Numero, x.a.Fecha, x.a.Concep, x.a.Tipo, x.a.Subtip, x.a.Presup, x.a.Oculta,
+                    x.a.Compro, x.a.Nroint, x.d.Reglon, x.d.Cuenta, TipoRenglon = x.d.Tipo, x.d.Monto,
+                    x.d.Cencos, x.d.Tercero
+                })
+                .ToListAsync();
+            if (filas.Count == 0)
+                return new List<RenglonDiario>();
+
+            var cuentas = filas.Select(f => f.Cuenta).Distinct().ToList();
+            var descri = await db.Plancuentas.AsNoTracking().Where(p => cuentas.Contains(p.Cuenta))
+                .Select(p => new { p.Cuenta, p.Descri }).ToListAsync();
+            var descriPorCuenta = descri.GroupBy(p => p.Cuenta).ToDictionary(g => g.Key, g => g.First().Descri);
+            var centros = await db.Centros_Costo.AsNoTracking().Select(c => new { c.Numero, c.Nombre }).ToListAsync();
+            var nombreCentro = centros.GroupBy(c => c.Numero).ToDictionary(g => g.Key, g => g.First().Nombre);
+            var terceros = filas.Where(f => f.Tercero != null).Select(f => f.Tercero!.Value).Distinct().ToList();
+            var titulares = terceros.Count == 0
+                ? new Dictionary<int, string>()
+                : (await db.Cuentas.AsNoTracking().Where(c => terceros.Contains(c.Numint))
+                    .Select(c => new { c.Numint, c.Nombre }).ToListAsync())
+                    .ToDictionary(c => c.Numint, c => c.Nombre);
+
+            return filas
+                .OrderBy(f => f.Fecha).ThenBy(f => f.Numero).ThenBy(f => f.Reglon)
+                .Select(f => new RenglonDiario
+                {
+                    Asiento = f.Numero,
+                    Fecha = f.Fecha.Date,
+                    Concepto = (f.Concep ?? string.Empty).Trim(),
+                    TipoAsiento = f.Tipo ?? 0,
+                    Reglon = f.Reglon,
+                    Cuenta = (f.Cuenta ?? string.Empty).Trim(),
+                    Descri = (descriPorCuenta.GetValueOrDefault(f.Cuenta ?? string.Empty) ?? string.Empty).Trim(),
+                    Tipo = (f.TipoRenglon ?? string.Empty).Trim(),
+                    Monto = f.Monto ?? 0m,
+                    Cencos = f.Cencos ?? 0,
+                    NombreCentro = f.Cencos != null ? nombreCentro.GetValueOrDefault(f.Cencos.Value)?.Trim() : null,
+                    Presupuesto = f.Presup == true,
+                    Oculta = f.Oculta == true,
+                    Subtipo = f.Subtip ?? 0,
+                    Compro = f.Compro?.Trim(),
+                    Nrocom = f.Nroint?.ToString(),
+                    Titular = f.Tercero != null ? titulares.GetValueOrDefault(f.Tercero.Value)?.Trim() : null
+                })
+                .ToList();
+        }
+
+        /// <summary>
         /// Asientos de la lista que tienen algún renglón en una cuenta marcada como resumible.
         /// </summary>
         private static async Task<HashSet<int>> LeerAsientosResumiblesAsync(
