@@ -218,15 +218,15 @@ namespace BE_Comprobantes
 													//Solo si es venta, cuando quito stock, le setco lo frralsarendo.se asume que tambien en remitos
 													if (Com.SIGNO_ == EN.dl.CSIGNOPOSITIVO() || EN.PH.BOOLE2_)
 													{
-														StockHelper.Art.CODIGO_ = FuncionesComunes.NNString(vFila[EN.dl.CXCODART()]);
+														StockHelper.Article.CODIGO_ = FuncionesComunes.NNString(vFila[EN.dl.CXCODART()]);
 
-														if (StockHelper.Art.Validar() && StockHelper.Art.CALCAN_ && StockHelper.Art.CANTID_ > 0)
+														if (StockHelper.Article.Validar() && StockHelper.Article.CALCAN_ && StockHelper.Article.CANTID_ > 0)
 														{
 															// Example: 2 packs of 12 store PRESEN_ 2, CANTID_ 24
 															// and the price divided by 12.
 															det.PRESEN_ = det.CANTID_;
-															det.CANTID_ = det.CANTID_ * StockHelper.Art.CANTID_;
-															det.PREUNI_ = det.PREUNI_ / StockHelper.Art.CANTID_;
+															det.CANTID_ = det.CANTID_ * StockHelper.Article.CANTID_;
+															det.PREUNI_ = det.PREUNI_ / StockHelper.Article.CANTID_;
 														}
 													}
 												}
@@ -252,14 +252,14 @@ namespace BE_Comprobantes
 												// typed on the row, only when it differs.
 												if (CargaPrecioXBulto)
 												{
-													StockHelper.Art.CODIGO_ = FuncionesComunes.NNString(vFila[EN.dl.CXCODART()]);
+													StockHelper.Article.CODIGO_ = FuncionesComunes.NNString(vFila[EN.dl.CXCODART()]);
 
-													if (StockHelper.Art.Validar())
+													if (StockHelper.Article.Validar())
 													{
-														if (StockHelper.Art.CANTID_ != FuncionesComunes.NNDecimal(vFila[EN.dl.CBULTO()]))
+														if (StockHelper.Article.CANTID_ != FuncionesComunes.NNDecimal(vFila[EN.dl.CBULTO()]))
 														{
-															StockHelper.Art.CANTID_ = FuncionesComunes.NNDecimal(vFila[EN.dl.CBULTO()]);
-															StockHelper.Art.Modificar();
+															StockHelper.Article.CANTID_ = FuncionesComunes.NNDecimal(vFila[EN.dl.CBULTO()]);
+															StockHelper.Article.Modificar();
 														}
 													}
 												}
@@ -442,7 +442,7 @@ namespace BE_Comprobantes
 															// The observation uses whatever article
 															// StockHelper.Art currently holds, not the
 															// component.
-															detAsi.OBSERV_ = StockHelper.Art.CODIGO_ + EN.dl.CSTRSEPARADOR() + StockHelper.Art.DESCRI_;
+															detAsi.OBSERV_ = StockHelper.Article.CODIGO_ + EN.dl.CSTRSEPARADOR() + StockHelper.Article.DESCRI_;
 
 															if (!detAsi.Agregar(false, ref vError))
 															{
@@ -485,11 +485,11 @@ namespace BE_Comprobantes
 												}
 												////////////////////////////////////////
 
-												StockHelper.Art.CODIGO_ = FuncionesComunes.NNString(vFila[EN.dl.CCO1_CODART()]);
+												StockHelper.Article.CODIGO_ = FuncionesComunes.NNString(vFila[EN.dl.CCO1_CODART()]);
 
-												if (StockHelper.Art.CODIGO_ != EN.dl.CVACIO() && StockHelper.Art.Validar() && vDescu != 0)//Agrego el art en la cuenta descuento
+												if (StockHelper.Article.CODIGO_ != EN.dl.CVACIO() && StockHelper.Article.Validar() && vDescu != 0)//Agrego el art en la cuenta descuento
 												{
-													string ctaAseteseria = GetArtCta(StockHelper.Art.CODIGO_);
+													string ctaAseteseria = GetArtCta(StockHelper.Article.CODIGO_);
 
 													// A discount article without an imputable account
 													// aborts the entry instead of posting to nowhere.
@@ -506,7 +506,7 @@ namespace BE_Comprobantes
 													// discount × quantity × (1 − header %) × rate.
 													detAsi.MONTO_ = Round((vDescu * FuncionesComunes.NNDecimal(vFila[EN.dl.CLF_CANTID()])) * (1 - pDesc / 100) * Cab.TASA_, 4);
 
-													detAsi.OBSERV_ = Asi.CONCEP_ + EN.dl.CSTRSEPARADOR() + StockHelper.Art.CODIGO_ + EN.dl.CSTRSEPARADOR() + StockHelper.Art.DESCRI_;
+													detAsi.OBSERV_ = Asi.CONCEP_ + EN.dl.CSTRSEPARADOR() + StockHelper.Article.CODIGO_ + EN.dl.CSTRSEPARADOR() + StockHelper.Article.DESCRI_;
 													detAsi.CENCOS_ = FuncionesComunes.NNInt16(CentroDeCostoGral == 0 ? FuncionesComunes.NNInt16(vFila[EN.dl.CXCENCOS()]) : CentroDeCostoGral);
 
 													if (detAsi.CENCOS_ == 0)
@@ -543,9 +543,9 @@ namespace BE_Comprobantes
 													// linked to its own line.
 													det.PREUNI_ = vDescu * Cab.TASA_;
 													det.COMISI_ = 0;
-													det.COSREP_ = StockHelper.Art.COSREP_;
-													det.CODART_ = StockHelper.Art.CODIGO_;
-													det.DESCRI_ = StockHelper.Art.DESCRI_;
+													det.COSREP_ = StockHelper.Article.COSREP_;
+													det.CODART_ = StockHelper.Article.CODIGO_;
+													det.DESCRI_ = StockHelper.Article.DESCRI_;
 													det.ASIENT_ = Asi.NUMERO_;
 													det.REGLON_ = detAsi.REGLON_;
 													det.CTRASI_ = Asi.NUMERO_;

@@ -24,9 +24,9 @@ namespace BE_Comprobantes
                 // Only when TipPro is 0 is the article looked up here. With a caller-supplied
                 // TipPro, StockHelper.Art may still hold a previous article, and UBICAC_ and the
                 // -1 IVA lookup below read from it.
-                StockHelper.Art.CODIGO_ = codart;
-                StockHelper.Art.Validar();
-                TipPro = StockHelper.Art.TIPPRO_;
+                StockHelper.Article.CODIGO_ = codart;
+                StockHelper.Article.Validar();
+                TipPro = StockHelper.Article.TIPPRO_;
             }
 
             // An iva of -1 means "take the rate from context": zero for quotes or book type 3,
@@ -39,7 +39,7 @@ namespace BE_Comprobantes
                 }
                 else
                 {
-                    iva = StockHelper.Art.IVA_;
+                    iva = StockHelper.Article.IVA_;
                 }
 
                 // If a -1 price arrives VAT-included while VAT is shown separately, it is brought
@@ -84,7 +84,7 @@ namespace BE_Comprobantes
             string Imi = IMPIMP_;
             row[Imi] = 0;
             string Ubi = UBICAC_;
-            row[Ubi] = StockHelper.Art.UBICAC_;
+            row[Ubi] = StockHelper.Article.UBICAC_;
             if (ConNrosSerie)
             {
                 string cSe = SERIE;

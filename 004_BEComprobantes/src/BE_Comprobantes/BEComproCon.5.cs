@@ -29,8 +29,8 @@ namespace BE_Comprobantes
         /// </summary>
         public bool SetArticulo(DataRow row)
         {
-            StockHelper.Art.CODIGO_ = NNString(row[基.꿝()]);
-            if (!StockHelper.Art.Validar())
+            StockHelper.Article.CODIGO_ = NNString(row[基.꿝()]);
+            if (!StockHelper.Article.Validar())
             {
                 return false;
             }
@@ -39,12 +39,12 @@ namespace BE_Comprobantes
             {
                 // A zero package quantity on the article is stored as 1, so the multiplication
                 // below never turns the unit quantity into zero.
-                row[基.꾔꿙()] = StockHelper.Art.CANTID_ == 0 ? 1 : StockHelper.Art.CANTID_;
-                row[基.꾔꾗()] = StockHelper.Art.UNIDAD_;
+                row[基.꾔꿙()] = StockHelper.Article.CANTID_ == 0 ? 1 : StockHelper.Article.CANTID_;
+                row[基.꾔꾗()] = StockHelper.Article.UNIDAD_;
                 // The quantity is converted only when one was already entered and the article's
                 // unit differs from the shown unit. For example, 3 entered with a package quantity
                 // of 12 gives 36 in unit terms.
-                if (NNDecimal(row[基.꾢꿀()]) != 0 && MuestraColumnaEnUnidad != StockHelper.Art.UNIDAD_)
+                if (NNDecimal(row[基.꾢꿀()]) != 0 && MuestraColumnaEnUnidad != StockHelper.Article.UNIDAD_)
                 {
                     row[基.꾔꾣()] = NNDecimal(row[基.꾔꿙()]) * NNDecimal(row[基.꾢꿀()]);
                     row[基.꾔꽱()] = row[基.꾔꾣()];
@@ -53,12 +53,12 @@ namespace BE_Comprobantes
             }
             else if (AceptaCantidadDePresentacion)
             {
-                row[基.꾔꿙()] = StockHelper.Art.CANTID_ == 0 ? 1 : StockHelper.Art.CANTID_;
-                row[基.꽫꿊()] = StockHelper.Art.PRESEN_;
+                row[基.꾔꿙()] = StockHelper.Article.CANTID_ == 0 ? 1 : StockHelper.Article.CANTID_;
+                row[基.꽫꿊()] = StockHelper.Article.PRESEN_;
             }
-            row[基.꽼꾮()] = GetCenCos(StockHelper.Art.CODIGO_);
+            row[基.꽼꾮()] = GetCenCos(StockHelper.Article.CODIGO_);
             row[基.꾔꾝()] = CEN.NOMBRE_;
-            row[基.꾔꾪()] = StockHelper.Art.IMPINT_;
+            row[基.꾔꾪()] = StockHelper.Article.IMPINT_;
             // A default quantity of 1 is set only when none was entered, so a quantity the user
             // typed is never overwritten.
             if (ConCantid1 && NNDecimal(row[基.꾢꿀()]) == 0)
@@ -76,16 +76,16 @@ namespace BE_Comprobantes
                 }
 
             }
-            row[基.꾔꿌()] = StockHelper.Art.TIPPRO_;
-            row[基.꽫꿟()] = StockHelper.Art.PERCEP_;
-            row[基.꽫꿋()] = StockHelper.Art.MUESTK_;
+            row[基.꾔꿌()] = StockHelper.Article.TIPPRO_;
+            row[基.꽫꿟()] = StockHelper.Article.PERCEP_;
+            row[基.꽫꿋()] = StockHelper.Article.MUESTK_;
             if (VerUbicacionXLinea)
             {
                 // The depot falls back from the entry's depot, to the configured default, to the
                 // user's depot. The first non-zero value wins.
                 short nDepo = Asi.DEPOSI_ != 0 ? Asi.DEPOSI_ : NNInt16(DepositoXDef);
                 nDepo = nDepo == 0 ? EN.Usuario.DEPOSI_ : nDepo;
-                row[基.꽲꿅()] = StockHelper.ObtenerPosicionXDefecto(StockHelper.Art.CODIGO_, EsVentas, nDepo);
+                row[基.꽲꿅()] = StockHelper.ObtenerPosicionXDefecto(StockHelper.Article.CODIGO_, EsVentas, nDepo);
                 BE.UBICACIONES_ART rUbi = new BE.UBICACIONES_ART(EN) { NUMERO_ = NNInt32(row[基.꽲꿅()]) };
                 // The location name is written only when the default position validates. Otherwise
                 // the name column keeps its previous value.
@@ -96,18 +96,18 @@ namespace BE_Comprobantes
             }
             else
             {
-                row[基.꽲꿅()] = StockHelper.Art.UBICAC_;
+                row[基.꽲꿅()] = StockHelper.Article.UBICAC_;
             }
 
-            row[基.꾔꿗()] = StockHelper.Art.CONSER_;
-            row[基.꾔꾲()] = StockHelper.Art.CONLOTE_;
-            if (ConNrosSerie && StockHelper.Art.CONSER_)
+            row[基.꾔꿗()] = StockHelper.Article.CONSER_;
+            row[基.꾔꾲()] = StockHelper.Article.CONLOTE_;
+            if (ConNrosSerie && StockHelper.Article.CONSER_)
             {
                 row[基.꾢꾇()] = StockHelper.Serial.NUMINT_;
             }
             // Rate that converts the article's currency into the header's currency at the header
             // date. Every cost and price below is multiplied by it.
-            decimal nTasa = TesoreriaHelper.ObtenerTasa(StockHelper.Art.MONEDA_, Cab.MONEDA_, Cab.FECHA_);
+            decimal nTasa = TesoreriaHelper.ObtenerTasa(StockHelper.Article.MONEDA_, Cab.MONEDA_, Cab.FECHA_);
             // List 1 is the fallback when lists are not shown.
             short nLis = 1;
             if (MuestraListas)
@@ -131,8 +131,8 @@ namespace BE_Comprobantes
                     }
                 }
             }
-            row[基.꾔꾊()] = StockHelper.Art.ESCOMP_;
-            if (SolapaHijos && StockHelper.Art.ESCOMP_)
+            row[基.꾔꾊()] = StockHelper.Article.ESCOMP_;
+            if (SolapaHijos && StockHelper.Article.ESCOMP_)
             {
                 // Must run before the cost or price loops below, which read the composition table
                 // keyed by this row's identifier.
@@ -145,7 +145,7 @@ namespace BE_Comprobantes
             // must be set before the price is read.
             if (StockHelper.SetOferta(EN.FechaServer(), EsCompras))
             {
-                row[基.꾔꽫()] = StockHelper.Art.DESCRI_;
+                row[基.꾔꽫()] = StockHelper.Article.DESCRI_;
             }
             decimal nCosto = 0;
             if (EsCompras)
@@ -158,16 +158,16 @@ namespace BE_Comprobantes
                 }
                 else
                 {
-                    row[基.꾔꾂()] = StockHelper.Art.IVA_;
+                    row[基.꾔꾂()] = StockHelper.Article.IVA_;
                 }
-                if (SolapaHijos && StockHelper.Art.ESCOMP_)
+                if (SolapaHijos && StockHelper.Article.ESCOMP_)
                 {
-                    nTipcom = (ETipoComp)StockHelper.Art.TIPCOM_;
+                    nTipcom = (ETipoComp)StockHelper.Article.TIPCOM_;
                     switch (nTipcom)
                     {
                         case ETipoComp.Combo:
                         case ETipoComp.CodigosBarraGS1:
-                            nCosto = StockHelper.Art.COSREP_ * nTasa;
+                            nCosto = StockHelper.Article.COSREP_ * nTasa;
                             break;
                         case ETipoComp.Receta:
                         case ETipoComp.Recetax100:
@@ -186,7 +186,7 @@ namespace BE_Comprobantes
                 }
                 else
                 {
-                    nCosto = StockHelper.Art.COSREP_ * nTasa;
+                    nCosto = StockHelper.Article.COSREP_ * nTasa;
                 }
                 row[基.꾔꽻()] = nCosto;
                 row[基.꾔꿂()] = nCosto;
@@ -194,19 +194,19 @@ namespace BE_Comprobantes
                 // that disables it.
                 if (!EN.PH.Setear(基.꽫꾳()) || EN.PH.TEXTO1_ != 基.꽫꽣())
                 {
-                    row[基.꾢꽤()] = StockHelper.Art.BONIFI_;
-                    row[基.꾢꾜()] = StockHelper.Art.BONIFI_;
+                    row[基.꾢꽤()] = StockHelper.Article.BONIFI_;
+                    row[基.꾢꾜()] = StockHelper.Article.BONIFI_;
                 }
                 // When tax is not itemized, the unit price already includes tax, so the price and
                 // the total are the same. For example, a cost of 100 at 21 gives 121.
                 if (!DiscrIVA() || Com.LIBIVA_ == 3 || EsPresupuesto)
                 {
-                    row[基.꾔꿂()] =Math.Round(nCosto * (1 + StockHelper.Art.IVA_ / 100), 4);
+                    row[基.꾔꿂()] =Math.Round(nCosto * (1 + StockHelper.Article.IVA_ / 100), 4);
                     row[基.꾔꿔()] = row[基.꾔꿂()];
                 }
                 else
                 {
-                    row[基.꾔꿔()] = Math.Round(nCosto * (1 + StockHelper.Art.IVA_ / 100), 4);
+                    row[基.꾔꿔()] = Math.Round(nCosto * (1 + StockHelper.Article.IVA_ / 100), 4);
                 }
                 // For quotes, a parameter can force net prices, and this overrides the
                 // tax-inclusive price set above.
@@ -217,10 +217,10 @@ namespace BE_Comprobantes
                 }
                 // Internal tax is a percentage of the cost. For example, a cost of 200 at 8 gives
                 // 16, which is added to the total when non-zero.
-                row[基.꾔꽿()] = Math.Round(NNDecimal(row[基.꾔꽻()]) / 100 * StockHelper.Art.IMPINT_, 4);
-                if (StockHelper.Art.IMPINT_ != 0)
+                row[基.꾔꽿()] = Math.Round(NNDecimal(row[基.꾔꽻()]) / 100 * StockHelper.Article.IMPINT_, 4);
+                if (StockHelper.Article.IMPINT_ != 0)
                 {
-                    row[基.꾔꿔()] = NNDecimal(row[基.꾔꿔()]) + NNDecimal(row[基.꾔꽻()]) / 100 * StockHelper.Art.IMPINT_;
+                    row[基.꾔꿔()] = NNDecimal(row[基.꾔꿔()]) + NNDecimal(row[基.꾔꽻()]) / 100 * StockHelper.Article.IMPINT_;
                 }
             }
             else
@@ -233,7 +233,7 @@ namespace BE_Comprobantes
                 }
                 else
                 {
-                    row[基.꾔꾂()] = StockHelper.Art.IVA_;
+                    row[基.꾔꾂()] = StockHelper.Article.IVA_;
                 }
 
                 // The commission and negotiation reference are reset first, so a line reused for
@@ -250,7 +250,7 @@ namespace BE_Comprobantes
                     row[基.꽫꾃()] = StockHelper.Negoci.NUMERO_;
                     if (MuestraColumnaEnUnidad > 0)
                     {
-                        if (StockHelper.Art.UNIDAD_ == MuestraColumnaEnUnidad)
+                        if (StockHelper.Article.UNIDAD_ == MuestraColumnaEnUnidad)
                         {
                             // The quantity still pending on the negotiation is the negotiated
                             // amount minus what is already delivered. It goes into the shown-unit
@@ -274,9 +274,9 @@ namespace BE_Comprobantes
                 }
                 else
                 {
-                    if (SolapaHijos && StockHelper.Art.ESCOMP_)
+                    if (SolapaHijos && StockHelper.Article.ESCOMP_)
                     {
-                        nTipcom = (ETipoComp)StockHelper.Art.TIPCOM_;
+                        nTipcom = (ETipoComp)StockHelper.Article.TIPCOM_;
                         switch (nTipcom)
                         {
                             case ETipoComp.Combo:
@@ -311,8 +311,8 @@ namespace BE_Comprobantes
                 {
                     // Additional values can change the price by reference, so this must run before
                     // the price is written to the row.
-                    StockHelper.AgregarValoresAdicionales(row, ref nPrecio, StockHelper.Art.SUBRUB_, StockHelper.Art.MODELO_, StockHelper.Art.CODIGO_, nLis,
-                                            StockHelper.Art.TIPPRO_, Cta.NUMINT_, Cta.CATEGO_, Cta.ZONA_, MV.VENDED_);
+                    StockHelper.AgregarValoresAdicionales(row, ref nPrecio, StockHelper.Article.SUBRUB_, StockHelper.Article.MODELO_, StockHelper.Article.CODIGO_, nLis,
+                                            StockHelper.Article.TIPPRO_, Cta.NUMINT_, Cta.CATEGO_, Cta.ZONA_, MV.VENDED_);
                 }
 
                 row[基.꾔꿂()] = nPrecio;
@@ -321,14 +321,14 @@ namespace BE_Comprobantes
                 row[基.꾔꾫()] = nMaxDto;
                 // Sales cost is replacement cost less the article discount, converted by the rate.
                 // For example, 100 with a discount of 10 at a rate of 1 gives 90.
-                row[基.꾔꽻()] = (StockHelper.Art.COSREP_ - StockHelper.Art.COSREP_ / 100 * StockHelper.Art.BONIFI_) * nTasa;
-                if (StockHelper.Art.ESCOMP_)
+                row[基.꾔꽻()] = (StockHelper.Article.COSREP_ - StockHelper.Article.COSREP_ / 100 * StockHelper.Article.BONIFI_) * nTasa;
+                if (StockHelper.Article.ESCOMP_)
                 {
-                    nTipcom = (ETipoComp)StockHelper.Art.TIPCOM_;
+                    nTipcom = (ETipoComp)StockHelper.Article.TIPCOM_;
                     if (nTipcom == ETipoComp.Receta || nTipcom == ETipoComp.Recetax100)
                     {
                         //Recalcular Costo por componente
-                        DataTable dtC = StockHelper.ConsultarComposicion(StockHelper.Art.CODIGO_, 0, 基.꽻(), 1);
+                        DataTable dtC = StockHelper.ConsultarComposicion(StockHelper.Article.CODIGO_, 0, 基.꽻(), 1);
                         if (dtC.Rows.Count > 0)
                         {
                             decimal nCostoXComp = 0;
@@ -352,22 +352,22 @@ namespace BE_Comprobantes
 
                 if (!DiscrIVA() || Com.LIBIVA_ == 3 || EsPresupuesto)
                 {
-                    row[基.꾔꿂()] = Math.Round(nPrecio * (1 + StockHelper.Art.IVA_ / 100), 4);
+                    row[基.꾔꿂()] = Math.Round(nPrecio * (1 + StockHelper.Article.IVA_ / 100), 4);
                     row[基.꾔꿔()] = row[基.꾔꿂()];
                 }
                 else
                 {
-                    row[基.꾔꿔()] = Math.Round(nPrecio * (1 + StockHelper.Art.IVA_ / 100), 4);
+                    row[基.꾔꿔()] = Math.Round(nPrecio * (1 + StockHelper.Article.IVA_ / 100), 4);
                 }
                 if (EsPresupuesto && EN.PH.Setear(基.꽫꿍()) && EN.PH.BOOLE2_)
                 {
                     row[基.꾔꿂()] = Math.Round(nPrecio, 4);
                     row[基.꾔꿔()] = row[基.꾔꿂()];
                 }
-                row[基.꾔꽿()] = Math.Round(NNDecimal(row[基.꾔꽻()]) / 100 * StockHelper.Art.IMPINT_, 4);
-                if (StockHelper.Art.IMPINT_ != 0)
+                row[基.꾔꽿()] = Math.Round(NNDecimal(row[基.꾔꽻()]) / 100 * StockHelper.Article.IMPINT_, 4);
+                if (StockHelper.Article.IMPINT_ != 0)
                 {
-                    row[基.꾔꿔()] = NNDecimal(row[基.꾔꿔()]) + NNDecimal(row[基.꾔꽻()]) / 100 * StockHelper.Art.IMPINT_;
+                    row[基.꾔꿔()] = NNDecimal(row[基.꾔꿔()]) + NNDecimal(row[基.꾔꽻()]) / 100 * StockHelper.Article.IMPINT_;
                 }
             }
 

@@ -84,32 +84,32 @@ namespace BE_Comprobantes
             // cash left out when no shift is open.
             switch ((FuncionesComunes.EForPagos)Com.FORPAG_)
             {
-                case FuncionesComunes.EForPagos.Efectivo:
+                case FuncionesComunes.EForPagos.fpContado:
                     if (CajaHabilitada)
                     {
                         DataRow dr1 = Forpagos.dt.NewRow();
-                        dr1["CODIGO"] = (int)FuncionesComunes.EForPagos.Efectivo;
-                        dr1["NOMBRE"] = FuncionesComunes.EForPagos.Efectivo.ToString();
+                        dr1["CODIGO"] = (int)FuncionesComunes.EForPagos.fpContado;
+                        dr1["NOMBRE"] = FuncionesComunes.EForPagos.fpContado.ToString();
                         Forpagos.dt.Rows.Add(dr1);
                     }
                     break;
-                case FuncionesComunes.EForPagos.Cuenta_Corriente:
+                case FuncionesComunes.EForPagos.fpCtaCte:
                     DataRow dr2 = Forpagos.dt.NewRow();
-                    dr2["CODIGO"] = (int)FuncionesComunes.EForPagos.Cuenta_Corriente;
-                    dr2["NOMBRE"] = FuncionesComunes.EForPagos.Cuenta_Corriente.ToString();
+                    dr2["CODIGO"] = (int)FuncionesComunes.EForPagos.fpCtaCte;
+                    dr2["NOMBRE"] = FuncionesComunes.EForPagos.fpCtaCte.ToString();
                     Forpagos.dt.Rows.Add(dr2);
                     break;
                 default:
                     if (CajaHabilitada)
                     {
                         DataRow dr1 = Forpagos.dt.NewRow();
-                        dr1["CODIGO"] = (int)FuncionesComunes.EForPagos.Efectivo;
-                        dr1["NOMBRE"] = FuncionesComunes.EForPagos.Efectivo.ToString();
+                        dr1["CODIGO"] = (int)FuncionesComunes.EForPagos.fpContado;
+                        dr1["NOMBRE"] = FuncionesComunes.EForPagos.fpContado.ToString();
                         Forpagos.dt.Rows.Add(dr1);
                     }
                     DataRow dr2_ = Forpagos.dt.NewRow();
-                    dr2_["CODIGO"] = (int)FuncionesComunes.EForPagos.Cuenta_Corriente;
-                    dr2_["NOMBRE"] = FuncionesComunes.EForPagos.Cuenta_Corriente.ToString();
+                    dr2_["CODIGO"] = (int)FuncionesComunes.EForPagos.fpCtaCte;
+                    dr2_["NOMBRE"] = FuncionesComunes.EForPagos.fpCtaCte.ToString();
                     Forpagos.dt.Rows.Add(dr2_);
                     break;
             }
@@ -363,12 +363,12 @@ namespace BE_Comprobantes
                                 mcAnterior.ASIENT_ = FuncionesComunes.NNInt32(dr["ASIENT_"]);
                                 if (mcAnterior.Validar())
                                 {
-                                    if(mcAnterior.FORPAG_ == (int)FuncionesComunes.EForPagos.Efectivo)
+                                    if(mcAnterior.FORPAG_ == (int)FuncionesComunes.EForPagos.fpContado)
                                     {
-                                        mcAnterior.FORPAG_ = FuncionesComunes.NNInt16(FuncionesComunes.EForPagos.Cuenta_Corriente);
+                                        mcAnterior.FORPAG_ = FuncionesComunes.NNInt16(FuncionesComunes.EForPagos.fpCtaCte);
                                         if (!mcAnterior.Modificar())
                                         {
-                                            throw new Exception("Error al Intentar Volver a la Forma de Pago " + FuncionesComunes.EForPagos.Cuenta_Corriente.ToString());
+                                            throw new Exception("Error al Intentar Volver a la Forma de Pago " + FuncionesComunes.EForPagos.fpCtaCte.ToString());
                                         }
                                     }
                                 }
@@ -563,7 +563,7 @@ namespace BE_Comprobantes
                     // Series, cheques, cassettes, stock and payment links are undone only for
                     // collections, for payments, or for cash vouchers paid by card (TARCRE_
                     // greater than 0). These cases require a void date.
-                    if (CompHepLocal.EsCobros || CompHepLocal.EsPagos || (CompHepLocal.Cab.FORPAG_ == (int)EForPagos.Efectivo && CompHepLocal.Cab.TARCRE_ > 0))
+                    if (CompHepLocal.EsCobros || CompHepLocal.EsPagos || (CompHepLocal.Cab.FORPAG_ == (int)EForPagos.fpContado && CompHepLocal.Cab.TARCRE_ > 0))
                     {
                         if (CompHepLocal.Cab.FECANU_ == default)
                         {
@@ -716,12 +716,12 @@ namespace BE_Comprobantes
                                     mcAnterior.ASIENT_ = FuncionesComunes.NNInt32(dr["ASIENT_"]);
                                     if (mcAnterior.Validar())
                                     {
-                                        if(mcAnterior.FORPAG_ == (int)FuncionesComunes.EForPagos.Efectivo)
+                                        if(mcAnterior.FORPAG_ == (int)FuncionesComunes.EForPagos.fpContado)
                                         {
-                                            mcAnterior.FORPAG_ = FuncionesComunes.NNInt16(FuncionesComunes.EForPagos.Cuenta_Corriente);
+                                            mcAnterior.FORPAG_ = FuncionesComunes.NNInt16(FuncionesComunes.EForPagos.fpCtaCte);
                                             if (!mcAnterior.Modificar())
                                             {
-                                                throw new Exception("Error al Intentar Volver a la Forma de Pago " + FuncionesComunes.EForPagos.Cuenta_Corriente.ToString());
+                                                throw new Exception("Error al Intentar Volver a la Forma de Pago " + FuncionesComunes.EForPagos.fpCtaCte.ToString());
                                             }
                                         }
                                     }

@@ -974,7 +974,7 @@ namespace BE_Comprobantes
             dr[ConstantesDB.CONOCO] = 0;
             dr[ConstantesDB.IMPUES] = ImpInt;
             dr[ConstantesDB.IMPRESION] = iva;
-            dr[ConstantesDB.VCGDE] = StockHelper.Art.UBICAC_;
+            dr[ConstantesDB.VCGDE] = StockHelper.Article.UBICAC_;
             // -999 means "use the header list". 0 is a valid argument and is stored as is.
             if (idLista == -999)
             {
@@ -1877,7 +1877,7 @@ namespace BE_Comprobantes
                         det = new DETMOVNOCONART(EN);
                         det.SetProperty(dr);
                         decimal valor = NNDecimal(dr[ConstantesDB.PREUNIVALOR]);
-                        StockHelper.Art.CODIGO_ = NNString(dr[ConstantesDB.CODART]);
+                        StockHelper.Article.CODIGO_ = NNString(dr[ConstantesDB.CODART]);
                         if (!string.IsNullOrEmpty(ValoresAdicionalesTitulo) && valor != 0)
                             det.PREUNI_ = det.PREUNI_ - valor;
                         // Si la linea no tiene numero interno es un nuevo registro
@@ -2248,7 +2248,7 @@ namespace BE_Comprobantes
         }
         public decimal GetPrecioProveedor(int prov)
         {
-            EN.DB.AddParameter<string>(ConstantesDB.Columna_ARTI, StockHelper.Art.CODIGO_);
+            EN.DB.AddParameter<string>(ConstantesDB.Columna_ARTI, StockHelper.Article.CODIGO_);
             EN.DB.AddParameter<int>(ConstantesDB.Columna_NUMINT, prov);
             return EN.DB.GetDecimal(Queries.GetPUNITIProveedor);
         }
@@ -2259,20 +2259,20 @@ namespace BE_Comprobantes
         public bool SetArticulo(DataRow row, bool planchaDescri = false, bool SoloPrecios = false)
         {
             string artStr = "DOSPOCODART";
-            StockHelper.Art.CODIGO_ = NNString(row[artStr]);
-            if (StockHelper.Art.Validar())
+            StockHelper.Article.CODIGO_ = NNString(row[artStr]);
+            if (StockHelper.Article.Validar())
             {
                 if (planchaDescri)
                 {
-                    row["DESCRI"] = StockHelper.Art.DESCRI_;
+                    row["DESCRI"] = StockHelper.Article.DESCRI_;
                 }
                 if (MuestraColumnaEnUnidad > 0)
                 {
-                    row["COLOREO"] = (StockHelper.Art.CANTID_ == 0 ? 1 : StockHelper.Art.CANTID_);
-                    row["DOSPOLISTA2"] = StockHelper.Art.UNIDAD_;
+                    row["COLOREO"] = (StockHelper.Article.CANTID_ == 0 ? 1 : StockHelper.Article.CANTID_);
+                    row["DOSPOLISTA2"] = StockHelper.Article.UNIDAD_;
                     // When the article's unit differs from the shown column, the entered packs are
                     // turned into units. Example: 3 packs × 12 = 36.
-                    if (NNDecimal(row[ConstantesDB.CANTI]) != 0 && MuestraColumnaEnUnidad != StockHelper.Art.UNIDAD_)
+                    if (NNDecimal(row[ConstantesDB.CANTI]) != 0 && MuestraColumnaEnUnidad != StockHelper.Article.UNIDAD_)
                     {
                         row["CANTI"] = (NNDecimal(row["COLOREO"]) * NNDecimal(row[ConstantesDB.CANTI]));
                         row["KILOS"] = row["CANTI"];
@@ -2281,8 +2281,8 @@ namespace BE_Comprobantes
                 }
                 else if (AceptaCantidadDePresentacion)
                 {
-                    row["COLOREO"] = (StockHelper.Art.CANTID_ == 0 ? 1 : StockHelper.Art.CANTID_);
-                    row["VCGDE"] = StockHelper.Art.PRESEN_;
+                    row["COLOREO"] = (StockHelper.Article.CANTID_ == 0 ? 1 : StockHelper.Article.CANTID_);
+                    row["VCGDE"] = StockHelper.Article.PRESEN_;
                 }
                 if (EsPresupuesto)
                 {
@@ -2290,9 +2290,9 @@ namespace BE_Comprobantes
                 }
                 else
                 {
-                    row[ConstantesDB.IMPUES] = StockHelper.Art.IVA_;
+                    row[ConstantesDB.IMPUES] = StockHelper.Article.IVA_;
                 }
-                row["IMPRESION"] = StockHelper.Art.IMPINT_;
+                row["IMPRESION"] = StockHelper.Article.IMPINT_;
                 if (ConCantid1 && NNDecimal(row[ConstantesDB.CANTI]) == 0)
                 {
                     if (AceptaCantidadDePresentacion)
@@ -2305,15 +2305,15 @@ namespace BE_Comprobantes
                         row[ConstantesDB.CANTI] = 1;
                     }
                 }
-                row["OBSPAR"] = StockHelper.Art.MUESTK_;
-                row["INTERNO"] = StockHelper.Art.PESO_;
+                row["OBSPAR"] = StockHelper.Article.MUESTK_;
+                row["INTERNO"] = StockHelper.Article.PESO_;
                 if (!SoloPrecios || NNInt32(row[ConstantesDB.SC]) == 0)
                 {
                     if (VerUbicacionXLinea)
                     {
                         Int16 Deposito = (Cab.DEPOSI_ != 0 ? Cab.DEPOSI_ : NNInt16(DepositoXDef));
                         Deposito = Deposito == 0 ? EN.Usuario.DEPOSI_ : Deposito;
-                        row[ConstantesDB.SC] = StockHelper.ObtenerPosicionXDefecto(StockHelper.Art.CODIGO_, EsVentas, Deposito);
+                        row[ConstantesDB.SC] = StockHelper.ObtenerPosicionXDefecto(StockHelper.Article.CODIGO_, EsVentas, Deposito);
                         UBICACIONES_ART Ubi = new UBICACIONES_ART(EN) { NUMERO_ = NNInt32(row[ConstantesDB.SC]) };
                         if (Ubi.Validar())
                         {
@@ -2322,15 +2322,15 @@ namespace BE_Comprobantes
                     }
                     else
                     {
-                        row[ConstantesDB.SC] = StockHelper.Art.UBICAC_;
+                        row[ConstantesDB.SC] = StockHelper.Article.UBICAC_;
                     }
                 }
-                row["CONSER"] = StockHelper.Art.CONSER_;
-                if (ConNrosSerie && StockHelper.Art.CONSER_)
+                row["CONSER"] = StockHelper.Article.CONSER_;
+                if (ConNrosSerie && StockHelper.Article.CONSER_)
                 {
                     row["PRENOESTALIZA"] = StockHelper.Serial.NUMINT_;
                 }
-                decimal Tasa = TesoreriaHelper.ObtenerTasa(StockHelper.Art.MONEDA_, Cab.MONEDA_, Cab.FECHA_);
+                decimal Tasa = TesoreriaHelper.ObtenerTasa(StockHelper.Article.MONEDA_, Cab.MONEDA_, Cab.FECHA_);
                 Int16 Lista = 1;
                 // For a work site linked to an account, the header list is always used, ignoring
                 // any per-line list.
@@ -2349,25 +2349,25 @@ namespace BE_Comprobantes
                     }
 
                 }
-                row["ESCOMP"] = StockHelper.Art.ESCOMP_;
-                if (SolapaHijos && StockHelper.Art.ESCOMP_)
+                row["ESCOMP"] = StockHelper.Article.ESCOMP_;
+                if (SolapaHijos && StockHelper.Article.ESCOMP_)
                 {
                     SetComposicion(row, Lista, NNDecimal(row[ConstantesDB.CANTI]));
                 }
                 if (StockHelper.SetOferta(EN.FechaServer(), EsCompras))
                 {
-                    row["DESCRI"] = StockHelper.Art.DESCRI_;
+                    row["DESCRI"] = StockHelper.Article.DESCRI_;
                 }
                 decimal preUnit = 0;
                 if (EsCompras)
                 {
-                    if (SolapaHijos && StockHelper.Art.ESCOMP_)
+                    if (SolapaHijos && StockHelper.Article.ESCOMP_)
                     {
-                        switch ((FuncionesComunes.ETipoComp)StockHelper.Art.TIPCOM_)
+                        switch ((FuncionesComunes.ETipoComp)StockHelper.Article.TIPCOM_)
                         {
                             case FuncionesComunes.ETipoComp.composicion:
                             case FuncionesComunes.ETipoComp.composicionstock:
-                                preUnit = StockHelper.Art.COSREP_ * Tasa;
+                                preUnit = StockHelper.Article.COSREP_ * Tasa;
                                 break;
                             case FuncionesComunes.ETipoComp.menuwm:
                             case FuncionesComunes.ETipoComp.menuwmstock:
@@ -2384,7 +2384,7 @@ namespace BE_Comprobantes
                     }
                     else
                     {
-                        preUnit = StockHelper.Art.COSREP_ * Tasa;
+                        preUnit = StockHelper.Article.COSREP_ * Tasa;
                     }
                     row[ConstantesDB.PRECIOAUX] = preUnit;
                     row[ConstantesDB.PRECIOINI] = preUnit;
@@ -2392,31 +2392,31 @@ namespace BE_Comprobantes
                     // setting is on.
                     if (!EN.PH.Setear("VALORESVENTASARTICULOXXCUENTA") || !(EN.PH.TEXTO1_ == ConstantesGenerales.TEXTOSI))
                     {
-                        row[ConstantesDB.PUNTOR] = StockHelper.Art.BONIFI_;
-                        row["BONOTA"] = StockHelper.Art.BONIFI_;
+                        row[ConstantesDB.PUNTOR] = StockHelper.Article.BONIFI_;
+                        row["BONOTA"] = StockHelper.Article.BONIFI_;
                     }
                     if (!GetDiscrIVA())
                     {
-                        row[ConstantesDB.PRECIOINI] = Math.Round(preUnit * (1 + (StockHelper.Art.IVA_ / 100)), 4);
+                        row[ConstantesDB.PRECIOINI] = Math.Round(preUnit * (1 + (StockHelper.Article.IVA_ / 100)), 4);
                         row[ConstantesDB.PRECIOSINIVA] = row[ConstantesDB.PRECIOINI];
                     }
                     else
                     {
-                        row[ConstantesDB.PRECIOSINIVA] = Math.Round((preUnit * (1 + (StockHelper.Art.IVA_ / 100))), 4);
+                        row[ConstantesDB.PRECIOSINIVA] = Math.Round((preUnit * (1 + (StockHelper.Article.IVA_ / 100))), 4);
                     }
-                    row[ConstantesDB.IMPUES] = Math.Round(NNDecimal(row[ConstantesDB.PRECIOAUX]) / 100 * StockHelper.Art.IMPINT_, 4);
-                    if (StockHelper.Art.IMPINT_ != 0)
+                    row[ConstantesDB.IMPUES] = Math.Round(NNDecimal(row[ConstantesDB.PRECIOAUX]) / 100 * StockHelper.Article.IMPINT_, 4);
+                    if (StockHelper.Article.IMPINT_ != 0)
                     {
-                        row[ConstantesDB.PRECIOSINIVA] = NNDecimal(row[ConstantesDB.PRECIOSINIVA]) + (NNDecimal(row[ConstantesDB.PRECIOAUX]) / 100 * StockHelper.Art.IMPINT_);
+                        row[ConstantesDB.PRECIOSINIVA] = NNDecimal(row[ConstantesDB.PRECIOSINIVA]) + (NNDecimal(row[ConstantesDB.PRECIOAUX]) / 100 * StockHelper.Article.IMPINT_);
                     }
                 }
                 else
                 {
                     decimal minDto = 0;
                     decimal dtoLista = 0;
-                    if (SolapaHijos && StockHelper.Art.ESCOMP_)
+                    if (SolapaHijos && StockHelper.Article.ESCOMP_)
                     {
-                        switch ((FuncionesComunes.ETipoComp)StockHelper.Art.TIPCOM_)
+                        switch ((FuncionesComunes.ETipoComp)StockHelper.Article.TIPCOM_)
                         {
                             case FuncionesComunes.ETipoComp.composicion:
                             case FuncionesComunes.ETipoComp.composicionstock:
@@ -2440,7 +2440,7 @@ namespace BE_Comprobantes
                         preUnit = StockHelper.GetPrecio(Lista, Tasa, ref minDto, ref dtoLista);
                     }
                     if (!string.IsNullOrEmpty(ValoresAdicionalesTitulo))
-                        StockHelper.AgregarValoresAdicionales(row, ref preUnit, StockHelper.Art.SUBRUB_, StockHelper.Art.MODELO_, StockHelper.Art.CODIGO_, Lista, StockHelper.Art.TIPPRO_, Cuenta.NUMINT_, Cuenta.CATEGO_, Cuenta.ZONA_, Cab.VENDED_);
+                        StockHelper.AgregarValoresAdicionales(row, ref preUnit, StockHelper.Article.SUBRUB_, StockHelper.Article.MODELO_, StockHelper.Article.CODIGO_, Lista, StockHelper.Article.TIPPRO_, Cuenta.NUMINT_, Cuenta.CATEGO_, Cuenta.ZONA_, Cab.VENDED_);
                     row[ConstantesDB.PRECIOAUX] = preUnit;
                     row[ConstantesDB.PRECIOINI] = preUnit;
                     row[ConstantesDB.LISPRE] = Lista;
@@ -2463,22 +2463,22 @@ namespace BE_Comprobantes
                     }
                     if (!GetDiscrIVA())
                     {
-                        row[ConstantesDB.PRECIOINI] = Math.Round(preUnit * (1 + (StockHelper.Art.IVA_ / 100)), 4);
+                        row[ConstantesDB.PRECIOINI] = Math.Round(preUnit * (1 + (StockHelper.Article.IVA_ / 100)), 4);
                         row[ConstantesDB.PRECIOSINIVA] = row[ConstantesDB.PRECIOINI];
                     }
                     else
                     {
-                        row[ConstantesDB.PRECIOSINIVA] = Math.Round((preUnit * (1 + (StockHelper.Art.IVA_ / 100))), 4);
+                        row[ConstantesDB.PRECIOSINIVA] = Math.Round((preUnit * (1 + (StockHelper.Article.IVA_ / 100))), 4);
                     }
                     // IMPRESION holds the cost after the article discount, in document currency.
-                    row["IMPRESION"] = (StockHelper.Art.COSREP_ - StockHelper.Art.COSREP_ / 100 * StockHelper.Art.BONIFI_) * Tasa;
-                    if (StockHelper.Art.ESCOMP_)
+                    row["IMPRESION"] = (StockHelper.Article.COSREP_ - StockHelper.Article.COSREP_ / 100 * StockHelper.Article.BONIFI_) * Tasa;
+                    if (StockHelper.Article.ESCOMP_)
                     {
-                        switch ((FuncionesComunes.ETipoComp)StockHelper.Art.TIPCOM_)
+                        switch ((FuncionesComunes.ETipoComp)StockHelper.Article.TIPCOM_)
                         {
                             case FuncionesComunes.ETipoComp.menuwm:
                             case FuncionesComunes.ETipoComp.menuwmstock:
-                                DataTable dtEntradas = StockHelper.ConsultarComposicion(StockHelper.Art.CODIGO_, SoloCantidadesDelEvento: ConstantesDB.SeaVacioWhere);
+                                DataTable dtEntradas = StockHelper.ConsultarComposicion(StockHelper.Article.CODIGO_, SoloCantidadesDelEvento: ConstantesDB.SeaVacioWhere);
                                 if (dtEntradas.Rows.Count > 0)
                                 {
                                     decimal impres = 0;
@@ -2492,14 +2492,14 @@ namespace BE_Comprobantes
                                 break;
                         }
                     }
-                    row["INTERNOP"] = Math.Round(NNDecimal(row["IMPRESION"]) / 100 * StockHelper.Art.IMPINT_, 4);
-                    if (StockHelper.Art.IMPINT_ != 0)
+                    row["INTERNOP"] = Math.Round(NNDecimal(row["IMPRESION"]) / 100 * StockHelper.Article.IMPINT_, 4);
+                    if (StockHelper.Article.IMPINT_ != 0)
                     {
                         row[ConstantesDB.PRECIOSINIVA] = NNDecimal(row[ConstantesDB.PRECIOSINIVA]) + NNDecimal(row["INTERNOP"]);
                     }
                     if (BotonStkDep)
                     {
-                        row["DOSCERO"] = StockHelper.ConsultarStockDisponible(StockHelper.Art.CODIGO_, DepositoXDef);
+                        row["DOSCERO"] = StockHelper.ConsultarStockDisponible(StockHelper.Article.CODIGO_, DepositoXDef);
                     }
                 }
             }
@@ -2735,16 +2735,16 @@ namespace BE_Comprobantes
                         }
                         else
                         {
-                            StockHelper.Art.CODIGO_ = NNString(dr[ConstantesDB.CODART]);
-                            if (!StockHelper.Art.YaExiste())
+                            StockHelper.Article.CODIGO_ = NNString(dr[ConstantesDB.CODART]);
+                            if (!StockHelper.Article.YaExiste())
                             {
-                                strErr = "El código " + StockHelper.Art.CODIGO_ + " No es válido.";
+                                strErr = "El código " + StockHelper.Article.CODIGO_ + " No es válido.";
                                 return false;
                             }
                             if (NNString(dr[ConstantesDB.DESCRI]) == string.Empty)
                             {
-                                StockHelper.Art.Validar();
-                                dr[ConstantesDB.DESCRI] = StockHelper.Art.DESCRI_;
+                                StockHelper.Article.Validar();
+                                dr[ConstantesDB.DESCRI] = StockHelper.Article.DESCRI_;
                             }
                             if (NNInt16(dr[ConstantesDB.LISPRE]) == 0) // Me aseguro que tenga una lista valida
                             {
@@ -2771,19 +2771,19 @@ namespace BE_Comprobantes
                             }
                             if (!AceptarCero && NNDecimal(dr[ConstantesDB.CANTI]) == 0)
                             {
-                                strErr = "La Cantidad del artículo " + StockHelper.Art.CODIGO_ + " no puede ser igual a cero.";
+                                strErr = "La Cantidad del artículo " + StockHelper.Article.CODIGO_ + " no puede ser igual a cero.";
                                 return false;
                             }
                             if (!OcultaPrecios && BloqueaLineaEnCero)
                             {
                                 if (NNDecimal(dr[ConstantesDB.PRECIO2]) == 0)
                                 {
-                                    strErr = "El Precio del artículo " + StockHelper.Art.CODIGO_ + " no puede ser igual a cero.";
+                                    strErr = "El Precio del artículo " + StockHelper.Article.CODIGO_ + " no puede ser igual a cero.";
                                     return false;
                                 }
-                                if (EsVentas && NNDecimal(dr[ConstantesDB.PRECIO]) == 0 && EstaEnRangoBloqueado(StockHelper.Art.CODIGO_))
+                                if (EsVentas && NNDecimal(dr[ConstantesDB.PRECIO]) == 0 && EstaEnRangoBloqueado(StockHelper.Article.CODIGO_))
                                 {
-                                    strErr = "El Artículo " + NNString(dr[ConstantesDB.CODART]) + " del rubro " + StockHelper.Art.CODIGO_ + " no puede tener PRECIO en CERO";
+                                    strErr = "El Artículo " + NNString(dr[ConstantesDB.CODART]) + " del rubro " + StockHelper.Article.CODIGO_ + " no puede tener PRECIO en CERO";
                                     return false;
                                 }
                             }
@@ -2792,10 +2792,10 @@ namespace BE_Comprobantes
                                 // Articles on electronically authorized documents must map to a
                                 // code of the form "product.extra", and both parts must be
                                 // non-zero.
-                                string Aux = StockHelper.GetCodigoRemitoCarnico(StockHelper.Art.CODIGO_);
+                                string Aux = StockHelper.GetCodigoRemitoCarnico(StockHelper.Article.CODIGO_);
                                 if (!Aux.Contains("."))
                                 {
-                                    strErr = "El artículo " + StockHelper.Art.CODIGO_ + " no es un artículo de los permitidos.";
+                                    strErr = "El artículo " + StockHelper.Article.CODIGO_ + " no es un artículo de los permitidos.";
                                     return false;
                                 }
                                 // Valido el interno y el rg1359 del articulo
@@ -2803,7 +2803,7 @@ namespace BE_Comprobantes
                                 int IDEX = NNInt32(Aux.Split('.')[1]);
                                 if (IDProducto == 0 || IDEX == 0)
                                 {
-                                    strErr = "El código " + Aux.Trim() + " del artículo " + StockHelper.Art.CODIGO_ + " no es válido.";
+                                    strErr = "El código " + Aux.Trim() + " del artículo " + StockHelper.Article.CODIGO_ + " no es válido.";
                                     return false;
                                 }
                             }
@@ -3054,11 +3054,11 @@ namespace BE_Comprobantes
                     }
                     if (CargaPrecioXBulto)
                     {
-                        StockHelper.Art.CODIGO_ = NNString(dr[ConstantesDB.CODART]);
-                        if (StockHelper.Art.Validar() && StockHelper.Art.CANTID_ != NNDecimal(dr["UJACA"]))
+                        StockHelper.Article.CODIGO_ = NNString(dr[ConstantesDB.CODART]);
+                        if (StockHelper.Article.Validar() && StockHelper.Article.CANTID_ != NNDecimal(dr["UJACA"]))
                         {
-                            StockHelper.Art.CANTID_ = NNDecimal(dr["UJACA"]);
-                            StockHelper.Art.Modificar();
+                            StockHelper.Article.CANTID_ = NNDecimal(dr["UJACA"]);
+                            StockHelper.Article.Modificar();
                         }
                     }
                     if (NNInt32(dr[ConstantesDB.FICHETO]) > 0 && NNInt16(dr[ConstantesDB.DESCUEN]) > 0)
@@ -3129,7 +3129,7 @@ namespace BE_Comprobantes
                             }
                         }
                     }
-                    if (MuestraCheckActCosto && NNBoolean(dr["DOSPU30R"]) && Tipo == Comunes.FuncionesComunes.ETipo.venta)
+                    if (MuestraCheckActCosto && NNBoolean(dr["DOSPU30R"]) && Tipo == Comunes.FuncionesComunes.ETipo.tcVentas)
                     {
                         if (!StockHelper.ActualizarPrecioCosto(dr, Cab.MONEDA_, Cab.FECHA_, ref strError))
                         {
@@ -3156,10 +3156,10 @@ namespace BE_Comprobantes
                         } //Fin IF
                     }// Fin Composicion si hay y se mostraban
                     // Agrego los valores adicionales
-                    StockHelper.Art.CODIGO_ = NNString(dr[ConstantesDB.CODART]);
+                    StockHelper.Article.CODIGO_ = NNString(dr[ConstantesDB.CODART]);
                     // An additional value is saved as its own line with that price, and it is
                     // taken out of the main line price above.
-                    if (!string.IsNullOrEmpty(ValoresAdicionalesTitulo) && valor != 0 && StockHelper.Art.Validar())
+                    if (!string.IsNullOrEmpty(ValoresAdicionalesTitulo) && valor != 0 && StockHelper.Article.Validar())
                     {
                         det.SetProperty(dr);
                         det.NUMINT_ = 0;
@@ -3167,9 +3167,9 @@ namespace BE_Comprobantes
                         det.PREUNI_ = valor;
                         det.PREUNI_ = Math.Round(det.PREUNI_ * Cab.TASA_, 4);
                         det.COMISI_ = 0;
-                        det.COSREP_ = StockHelper.Art.COSREP_;
-                        det.CODART_ = StockHelper.Art.CODIGO_;
-                        det.DESCRI_ = StockHelper.Art.DESCRI_;
+                        det.COSREP_ = StockHelper.Article.COSREP_;
+                        det.CODART_ = StockHelper.Article.CODIGO_;
+                        det.DESCRI_ = StockHelper.Article.DESCRI_;
                         det.NOIMPR_ = NNInt16(dr["INTERNO_OSADO"]);
                         det.VALADI_ = decimal.Zero;
 
@@ -3615,10 +3615,10 @@ namespace BE_Comprobantes
                         ComproNoCon.DtDet(0).Rows.Clear();
                         foreach (JToken o2 in (JArray)o1["detalle"])
                         {
-                            ComproNoCon.StockHelper.Art.CODIGO_ = NNString(o2["codArticulo"]);
-                            if (ComproNoCon.StockHelper.Art.Validar())
+                            ComproNoCon.StockHelper.Article.CODIGO_ = NNString(o2["codArticulo"]);
+                            if (ComproNoCon.StockHelper.Article.Validar())
                             {
-                                ComproNoCon.AddArt(ComproNoCon.StockHelper.Art.CODIGO_, NNDecimal(o2["Cantidad"].ToString().Replace(",", ".")), NNDecimal(o2["Precio"].ToString().Replace(",", ".")), ComproNoCon.StockHelper.Art.IVA_, 0, string.Empty);
+                                ComproNoCon.AddArt(ComproNoCon.StockHelper.Article.CODIGO_, NNDecimal(o2["Cantidad"].ToString().Replace(",", ".")), NNDecimal(o2["Precio"].ToString().Replace(",", ".")), ComproNoCon.StockHelper.Article.IVA_, 0, string.Empty);
                                 postRespondeModif = postRespondeModif + "{ \"idmovnocontableitem\": \"" + System.Guid.NewGuid().ToString() + "\",";
                                 postRespondeModif = postRespondeModif + "\"idmovnocontable\": \"" + NNString(o2["idmovnocontable"]) + "\" },";
                             }

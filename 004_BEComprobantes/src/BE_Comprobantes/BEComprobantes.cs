@@ -409,13 +409,13 @@ namespace BE_Comprobantes
 
         public bool EsVentas {
             get {
-                return Tipo == FuncionesComunes.ETipo.Venta;                
+                return Tipo == FuncionesComunes.ETipo.tcVentas;                
             }
         }
 
         public bool EsCompras {
             get {
-                return Tipo == FuncionesComunes.ETipo.Compra;
+                return Tipo == FuncionesComunes.ETipo.tcCompras;
             }
         }
 
@@ -435,13 +435,13 @@ namespace BE_Comprobantes
 
         public bool EsCobros {
             get {
-                return Tipo == FuncionesComunes.ETipo.Cobro;
+                return Tipo == FuncionesComunes.ETipo.tcCobros;
             }
         }
 
         public bool EsPagos {
             get {
-                return Tipo == FuncionesComunes.ETipo.Pago;
+                return Tipo == FuncionesComunes.ETipo.tcPagos;
             }
         }
 
@@ -449,14 +449,14 @@ namespace BE_Comprobantes
         {
             get
             {
-                return Tipo == FuncionesComunes.ETipo.Stock;
+                return Tipo == FuncionesComunes.ETipo.tcStock;
             }
         }
 
         public bool EsInterno {
             get
             {
-                return Tipo == FuncionesComunes.ETipo.Interno;
+                return Tipo == FuncionesComunes.ETipo.tcInternos;
             }
         }
 
@@ -464,7 +464,7 @@ namespace BE_Comprobantes
         {
             get
             {
-                return Tipo == FuncionesComunes.ETipo.RCobros;
+                return Tipo == FuncionesComunes.ETipo.tcRetencionesCobros;
             }
         }
 
@@ -472,7 +472,7 @@ namespace BE_Comprobantes
         {
             get
             {
-                return Tipo == FuncionesComunes.ETipo.RPagos;
+                return Tipo == FuncionesComunes.ETipo.tcRetencionesPagos;
             }
         }
 
@@ -2228,7 +2228,7 @@ namespace BE_Comprobantes
                         MCO.UNINEG_ = EN.Usuario.UNINEG_;
                         MCO.COMPRO_ = Codigo;
                         MCO.CTACTE_ = ConsultarPrimerCtaCte();
-                        MCO.FORPAG_ = FuncionesComunes.NNInt16(FuncionesComunes.EForPag.CtaCte);
+                        MCO.FORPAG_ = FuncionesComunes.NNInt16(FuncionesComunes.EForPag.fpCtaCte);
                         MCO.NUMTIT_ = MCO.CTACTE_;
                         MCO.MONEDA_ = 1;
                         MCO.LISPRE_ = 1;
@@ -2262,7 +2262,7 @@ namespace BE_Comprobantes
                         MNC.DEPOSI_ = EN.Usuario.DEPOSI_;
                         MNC.DEPORI_ = EN.Usuario.DEPOSI_;
                         MNC.ESTADO_ = 1;
-                        MNC.FORPAG_ = FuncionesComunes.NNInt16(FuncionesComunes.EForPag.CtaCte);
+                        MNC.FORPAG_ = FuncionesComunes.NNInt16(FuncionesComunes.EForPag.fpCtaCte);
                         MNC.MONEDA_ = 1;
                         MNC.LISPRE_ = 1;
                         MNC.OBSERV_ = "";

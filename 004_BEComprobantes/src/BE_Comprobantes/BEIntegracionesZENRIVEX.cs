@@ -230,7 +230,7 @@ namespace BE_Comprobantes
                     // CODIGO_ found there is what the document uses.
                     string codArt = EN.DB.GetString("SELECT CODIGO_ FROM ARTICULOS WHERE BARRA3_ = @CODIGO_");
 
-                    compro.StockHelper.Art.CODIGO_ = codArt;
+                    compro.StockHelper.Article.CODIGO_ = codArt;
 
                     // Observations are built once, on the first article. A note with no articles
                     // never sets OBSERV_ on the header.
@@ -252,12 +252,12 @@ namespace BE_Comprobantes
 
                     // An article that fails validation is replaced by the one configured in the
                     // import parameter (TEXTO2_), so the line is still added under that code.
-                    if (!compro.StockHelper.Art.Validar())
+                    if (!compro.StockHelper.Article.Validar())
                     {
-                        compro.StockHelper.Art.CODIGO_ = articuloEnvConfigurado;
-                        if (!compro.StockHelper.Art.Validar())
+                        compro.StockHelper.Article.CODIGO_ = articuloEnvConfigurado;
+                        if (!compro.StockHelper.Article.Validar())
                         {
-                            stError = $"El articulo {compro.StockHelper.Art.CODIGO_} no se puede utilizar, verifique.. ";
+                            stError = $"El articulo {compro.StockHelper.Article.CODIGO_} no se puede utilizar, verifique.. ";
                         }
                     }
                     
@@ -266,7 +266,7 @@ namespace BE_Comprobantes
                     // AddArt and CalcSubTot to work from.
                     decimal precioConIva = 0;
 
-                    DataRow dr = compro.AddArt(compro.StockHelper.Art.CODIGO_, precio, precioConIva, compro.StockHelper.Art.IVA_, 0, "", 0, 0, 0, false,
+                    DataRow dr = compro.AddArt(compro.StockHelper.Article.CODIGO_, precio, precioConIva, compro.StockHelper.Article.IVA_, 0, "", 0, 0, 0, false,
                                     0, -999, 0, 0, 0, 0, 0, 0, 0, "", "");
                     compro.SetArticulo(dr, false, false);
 
@@ -304,7 +304,7 @@ namespace BE_Comprobantes
                 // GRABA COMPROBANTE
                 if (compro.Grabar() == 0)
                 {
-                    stError = $"El comprobante del artículo {compro.StockHelper.Art.CODIGO_} no se pudo grabar, verifique.. ";
+                    stError = $"El comprobante del artículo {compro.StockHelper.Article.CODIGO_} no se pudo grabar, verifique.. ";
                 }
             }
             catch (Exception e)

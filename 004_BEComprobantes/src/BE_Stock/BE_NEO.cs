@@ -191,8 +191,8 @@ namespace BE_Stock
                     Comunes.Models.Stock.Producto miProducto = Stock.FirstOrDefault(x => x.CODART == codiNEO);
                     if (miProducto != null) 
                     {
-                        stock.Art.CODIGO_ = miProducto.CODART;
-                        if (stock.Art.Validar())
+                        stock.Article.CODIGO_ = miProducto.CODART;
+                        if (stock.Article.Validar())
                         {
                             int StockSabio = FuncionesComunes.NNInt32(miProducto.STKFIS);
                             if (StockNeo != StockSabio)

@@ -1,0 +1,144 @@
+namespace BE_Comprobantes
+{
+    public partial class BEComproCon
+    {
+        // Textos ocultos (nombres de columna y consultas SQL que leen BEComproCon.2.cs, BEComproCon.9.cs):
+        // se declaran sin su texto.
+        private static readonly string APE;
+        private static readonly string AUTORI;
+        private static readonly string BANCO_;
+        private static readonly string BANTAR;
+        private static readonly string CAJA_;
+        private static readonly string CANMOV;
+        private static readonly string CANTID;
+        private static readonly string CANTIDAD;
+        private static readonly string CANTIDAD_;
+        private static readonly string CCOSTO;
+        private static readonly string CCOSTO_NOMB;
+        private static readonly string CENCOS;
+        private static readonly string COD;
+        private static readonly string CODIGO;
+        private static readonly string CODIGO_;
+        private static readonly string CODREG;
+        private static readonly string COLUMNA__EXPTO_NETO_1;
+        private static readonly string COSTO_;
+        private static readonly string CTACON;
+        private static readonly string CTALIQFEC_;
+        private static readonly string CTA_CONT;
+        private static readonly string CUENTA;
+        private static readonly string CUPON;
+        private static readonly string CUSTO;
+        private static readonly string CUSTOID_;
+        private static readonly string CUSTOREG;
+        private static readonly string CUSTO_SF;
+        private static readonly string DEPOS_;
+        private static readonly string DESADI_;
+        private static readonly string DESCRI;
+        private static readonly string DESCRIP;
+        private static readonly string DIAPAG_;
+        private static readonly string DIGITA_;
+        private static readonly string ESOFERTA;
+        private static readonly string EXTRA1_;
+        private static readonly string FCH_VEN;
+        private static readonly string FLF_REGPAD;
+        private static readonly string IMPIMP_;
+        private static readonly string IMPINT;
+        private static readonly string IMPORTE;
+        private static readonly string IMPORTES_AUX;
+        private static readonly string IMPORT_IVA;
+        private static readonly string IMPPESOS;
+        private static readonly string IMPPOR;
+        private static readonly string IMPUINT2;
+        private static readonly string IMPUINT_;
+        private static readonly string INGB_;
+        private static readonly string IVAUNI_;
+        private static readonly string LISPRE;
+        private static readonly string LIS_NUM;
+        private static readonly string LIS_RUBRO;
+        private static readonly string MODENT_Q;
+        private static readonly string MODFAC_Q;
+        private static readonly string MODSTK_Q;
+        private static readonly string MONE;
+        private static readonly string MONEDA_;
+        private static readonly string MONTO;
+        private static readonly string MONTO_;
+        private static readonly string NOM;
+        private static readonly string NOMCCOSTO;
+        private static readonly string NOMMONE;
+        private static readonly string NROAUTO_;
+        private static readonly string NROTAR_;
+        private static readonly string NUMART;
+        private static readonly string NUMINT__MOVNOCONTABLES;
+        private static readonly string NUMTAB;
+        private static readonly string NUMTAR_;
+        private static readonly string ORIGEN;
+        private static readonly string P1CO_FV_EXTERNO;
+        private static readonly string PESOS;
+        private static readonly string PORDTO3;
+        private static readonly string PORDTO32;
+        private static readonly string PORDTO_;
+        private static readonly string PORIVA;
+        private static readonly string POR_COMISION;
+        private static readonly string POR_RETENCION;
+        private static readonly string PRECIOIDMIN;
+        private static readonly string PRECIOID_;
+        private static readonly string PRECIOS_UNI;
+        private static readonly string PRECIO_ORIGINAL;
+        private static readonly string PRECIO_UNI;
+        private static readonly string PRENET_;
+        private static readonly string PRESEN_;
+        private static readonly string PREUNG_;
+        private static readonly string PREUNI;
+        private static readonly string RECGAN_;
+        private static readonly string RENTAB_;
+        private static readonly string SECCI_;
+        private static readonly string SERIE;
+        private static readonly string SERIE_;
+        private static readonly string SIMMON;
+        private static readonly string STKACT_;
+        private static readonly string STK_NIS;
+        private static readonly string SUBTOT;
+        private static readonly string TABLA;
+        private static readonly string TARNUM;
+        private static readonly string TASA;
+        private static readonly string TASAMON;
+        private static readonly string TELEFUTO_;
+        private static readonly string TIPOCTA_;
+        private static readonly string TIPOTAR_;
+        private static readonly string TIPO_PROD;
+        private static readonly string TIPPAGO_;
+        private static readonly string TIPPAG_;
+        private static readonly string TIPPAG_N;
+        private static readonly string TIPTAR_;
+        private static readonly string TITULA;
+        private static readonly string TITULAUTO_;
+        private static readonly string UBICACION;
+        private static readonly string UBICAC_;
+        private static readonly string UNIAUX_;
+        private static readonly string UNIDADES_;
+        private static readonly string UNIDAD_;
+        private static readonly string VALORADICIONAL_;
+        private static readonly string RptN;
+        private static readonly string RenInterno;
+
+        // Textos ocultos (consultas SQL y nombres de columna que BEComproCon.cs lee como BE_Queries.X): se declaran sin su texto.
+        private static class BE_Queries
+        {
+            public static readonly string COL_Cantidad;
+            public static readonly string COL_Codigo;
+            public static readonly string COL_Precio;
+            public static readonly string COL_PrecioConIva;
+            public static readonly string COL_Total;
+            public static readonly string SQL_APLICACIONES_ASI;
+            public static readonly string SQL_CantFactConsignacion;
+            public static readonly string SQL_DevDatoApli;
+            public static readonly string SQL_DevDatoApli2;
+            public static readonly string SQL_DevDatoDetCVe;
+            public static readonly string SQL_DevDatoDetImp;
+            public static readonly string SQL_DevDatoDetImp2;
+            public static readonly string SQL_Recibos1Consignac;
+            public static readonly string SQL_Recibos1ConsignacAves;
+            public static readonly string SQL_Recibos1ConsignacCarne;
+        }
+    }
+}
