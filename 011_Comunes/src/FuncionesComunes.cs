@@ -42,6 +42,9 @@ namespace Comunes
 {
   public class FuncionesComunes
   {
+    /// <summary>Salto de línea (como vbCrLf), que usan los comprobantes al armar textos.</summary>
+    public const string vbCrLf = "\r\n";
+
     /// <summary>The whole number a value holds (BETesoreria passes the company number for Cuentas.CJEMPRESA).</summary>
     public static int EnteroEntreguemos(object valor) => NNInt32(valor);
 

@@ -5,21 +5,17 @@ using MySql.Data.MySqlClient;
 using BE_Stock;
 using BE_Ws_Afip.Afip;
 using SylaVel;
-using StorageSystem;
 using System.Linq;
 using UtilData;
 using SqlKata;
 using BE_Tesoreria;
-using Comprobantes = BE_Ventas.Fiscales.RemitosRecibos.Comprobantes;
 using Comunes;
 using static Comunes.FuncionesComunes;
 using static System.Math;
-using static BE_Comprobantes.Comprobantes;
 using MySqlX.XDevAPI.Relational;
 using BE_Contabilidad;
 using System.Data.SqlClient;
 using System.ServiceModel;
-using BE_Comprobantes.PuntoVenta;
 
 namespace BE_Comprobantes
 {
@@ -422,7 +418,7 @@ namespace BE_Comprobantes
 												#endregion
 
 												//si La acción al cumplir el objetivo es igual al costo de reposición
-												if (MuestraCheckActCosto && FuncionesComunes.NNBoolean(vFila[EN.dl.CXACTCOSREP()]) && Tipo == FuncionesComunes.ETipo.COMPRAS)
+												if (MuestraCheckActCosto && FuncionesComunes.NNBoolean(vFila[EN.dl.CXACTCOSREP()]) && Tipo == FuncionesComunes.ETipo.tcCompras)
 												{
 													if (!StockHelper.ActualizarPrecioCosto(vFila, (int)Cab.MONEDA_, Cab.FECHA_, ref vError))
 													{
@@ -982,7 +978,7 @@ namespace BE_Comprobantes
 							break;
 						#endregion
 						#region CUPONES
-						case FuncionesComunes.EImputaciones.TARJETAS:
+						case FuncionesComunes.EImputaciones.iTarjetas:
 							// Card lines need both a coupon table and a non-zero card total.
 							if (FuncionesComunes.ValidarDataTable(DtCup()) && (Cab.TARCRE_ + Cab.TARDEB_) != 0)
 							{
@@ -1073,7 +1069,7 @@ namespace BE_Comprobantes
 											else
 											{
 												movCupones.NUMINT_ = FuncionesComunes.NNInt32(vFila[EN.dl.CXTARJETA()]);
-												movCupones.ESTADO_ = FuncionesComunes.NNInt16(FuncionesComunes.EstadosTarjeta.ENTREGADO);
+												movCupones.ESTADO_ = FuncionesComunes.NNInt16(FuncionesComunes.EstadosTarjeta.etEntregado);
 											}
 
 											movCupones.ASIENT_ = Asi.NUMERO_;
@@ -1381,7 +1377,7 @@ namespace BE_Comprobantes
 							break;
 						#endregion
 						#region IMPUESTOS INTERNOS
-						case FuncionesComunes.EImputaciones.IMPINT:
+						case FuncionesComunes.EImputaciones.iImpuestosInternos:
 							// The non-short-circuit & evaluates both sides. The result is the same
 							// as &&.
 							if ((Cab.IMPINT_ != 0) & Esimputable(FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()])))
@@ -1704,7 +1700,7 @@ namespace BE_Comprobantes
 										else
 										{
 											movCheque3ro.NUMINT_ = FuncionesComunes.NNInt32(vFila[EN.dl.CXNOC_NUMINT()]);
-											movCheque3ro.ESTADO_ = FuncionesComunes.NNInt16(FuncionesComunes.EEstadosCheques.ENTREGADO);
+											movCheque3ro.ESTADO_ = FuncionesComunes.NNInt16(FuncionesComunes.EEstadosCheques.ecEntregado);
 										}
 
 										movCheque3ro.FECHA_ = Cab.FECHA_;

@@ -89,7 +89,7 @@ namespace BE_Comprobantes
                 switch ((FuncionesComunes.ETipoImpuesto)imp.TIPO_)
                 {
 
-                    case FuncionesComunes.ETipoImpuesto.IVA:
+                    case FuncionesComunes.ETipoImpuesto.Nacional:
                         if (CalculaPercepIVA && monto != 0)
                         {
                             Cab.RETIVA_ += monTot;
@@ -101,7 +101,7 @@ namespace BE_Comprobantes
                             Cab.DEDPER_ = Math.Round((Cab.RETIVA_ / Cab.DEDNOG_) * 100, 2);
                         }
                         break;
-                    case FuncionesComunes.ETipoImpuesto.IIBB:
+                    case FuncionesComunes.ETipoImpuesto.Provincial:
                         if (CalculaPercepIIBB && monto != 0)
                         {
                             Cab.RETDGR_ += monTot;
@@ -109,7 +109,7 @@ namespace BE_Comprobantes
                             Cab.DEDALI_ = Math.Round((Cab.RETDGR_ / Cab.DEDNET_) * 100, 2);
                         }
                         break;
-                    case FuncionesComunes.ETipoImpuesto.IIBBMUNICIPAL:
+                    case FuncionesComunes.ETipoImpuesto.Municipal:
                         if (CalculaPercepMunicipal && monto != 0)
                         {
                             Cab.RETGAN_ += monTot;
@@ -239,7 +239,7 @@ namespace BE_Comprobantes
                     switch ((FuncionesComunes.ETipoImpuesto)imp.TIPO_)
                     {
 
-                        case FuncionesComunes.ETipoImpuesto.IVA:
+                        case FuncionesComunes.ETipoImpuesto.Nacional:
                             if (CalculaPercepIVA && EsProductoDePercepcion(dr[$"{Det.Tabla()}_TIDE"].NNInt16(), imp.TIPPRO_) &&
                                 EsArticuloDePercepcion(imp.NUMERO_, dr[$"{Det.Tabla()}_CODIGO"].NNString()) &&
                                 dr[$"{Det.Tabla()}_IVA"].NNDecimal() == imp.IVA_)
@@ -259,7 +259,7 @@ namespace BE_Comprobantes
                             }
 
                             break;
-                        case FuncionesComunes.ETipoImpuesto.IIBB:
+                        case FuncionesComunes.ETipoImpuesto.Provincial:
                             if (CalculaPercepIIBB && EsProductoDePercepcion(dr[$"{Det.Tabla()}_TIDE"].NNInt16(), drimp[$"{ImpRetencion.Tabla()}_TIPPRO"].NNString()) && EsArticuloDePercepcion(imp.NUMERO_, dr[$"{Det.Tabla()}_CODIGO"].NNString()))
                             {
                                 if (drimp[$"{ImpRetencion.Tabla()}_METBAS"].NNInt16() == 2  && discrIVA)
@@ -272,7 +272,7 @@ namespace BE_Comprobantes
                                 }
                             }
                             break;
-                        case FuncionesComunes.ETipoImpuesto.IIBBMUNICIPAL:
+                        case FuncionesComunes.ETipoImpuesto.Municipal:
                             if (CalculaPercepMunicipal && EsProductoDePercepcion(dr[$"{Det.Tabla()}_TIDE"].NNInt16(), drimp[$"{ImpRetencion.Tabla()}_TIPPRO"].NNString()) && EsArticuloDePercepcion(imp.NUMERO_, dr[$"{Det.Tabla()}_CODIGO"].NNString()))
                             {
                                 if (drimp[$"{ImpRetencion.Tabla()}_METBAS"].NNInt16() == 2 && discrIVA)
@@ -312,7 +312,7 @@ namespace BE_Comprobantes
 
                 switch ((FuncionesComunes.ETipoImpuesto)imp.TIPO_)
                 {
-                    case FuncionesComunes.ETipoImpuesto.IVA:
+                    case FuncionesComunes.ETipoImpuesto.Nacional:
                         if (CalculaPercepIVA && monto != 0)
                         {
                             // Holders flagged NOPERC_ skip VAT perception entirely, including
@@ -341,7 +341,7 @@ namespace BE_Comprobantes
                             }
                         }
                         break;
-                    case FuncionesComunes.ETipoImpuesto.IIBB:
+                    case FuncionesComunes.ETipoImpuesto.Provincial:
                         if (CalculaPercepIIBB && monto != 0)
                         {
                             bool? aplicaProvincia = AplicaProvincialPorEntrega(imp, locEntrega);
@@ -431,7 +431,7 @@ namespace BE_Comprobantes
                             Cab.DEDALI_ = Math.Round((Cab.RETDGR_ / Cab.DEDNET_) * 100, 2);
                         }
                         break;
-                    case FuncionesComunes.ETipoImpuesto.IIBBMUNICIPAL:
+                    case FuncionesComunes.ETipoImpuesto.Municipal:
                         if (CalculaPercepMunicipal && monto != 0)
                         {
                             bool? aplicaMunicipio = AplicaMunicipalPorEntrega(imp, locEntrega);

@@ -2,12 +2,10 @@ using System;
 using System.Data;
 using System.Text;
 using System.Threading.Tasks;
-using BE_Comprobantes.Properties;
 using BE_Queries;
 using SylaVel;
 using BE_Tesoreria;
 using BE_Ventas;
-using BEContabilidad;
 using Comunes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -32,7 +30,7 @@ namespace BE_Comprobantes
 
                 // Only deposited or endorsed cheques get a reversing entry and a bank movement. A
                 // cheque in any other state only gets the rejected-status movement below.
-                if ((iTipo == FuncionesComunes.EEstadosCheques.Depositado ||
+                if ((iTipo == FuncionesComunes.EEstadosCheques.ecDepositado ||
                      iTipo == FuncionesComunes.EEstadosCheques.Endosado))
                 {
                     // Asi.NUMERO_ first holds the cheque's original entry number, so Validar below
@@ -131,7 +129,7 @@ namespace BE_Comprobantes
                 var MCHE = new MOVCHEQUES3(EN)
                 {
                     NUMINT_ = FuncionesComunes.NNInt32(DrCheRec["NUMINT_"]),
-                    ESTADO_ = FuncionesComunes.NNInt16(FuncionesComunes.EEstadosCheques.Rechazado),
+                    ESTADO_ = FuncionesComunes.NNInt16(FuncionesComunes.EEstadosCheques.ecRechazado),
                     FECHA_ = Cab.FECHA_,
                     ASIENT_ = Cab.ASIENT_,
                     REGLON_ = 1,
@@ -169,7 +167,7 @@ namespace BE_Comprobantes
                 {
                     NUMERO_ = FuncionesComunes.NNInt32(DrCheRec["NUMERO_"]),
                     CHEQUE_ = FuncionesComunes.NNInt16(DrCheRec["CHEQUE_"]),
-                    ESTADO_ = FuncionesComunes.NNInt16(FuncionesComunes.EEstadosCheques.Rechazado),
+                    ESTADO_ = FuncionesComunes.NNInt16(FuncionesComunes.EEstadosCheques.ecRechazado),
                     FECHA_ = Cab.FECHA_,
                     ASIENT_ = Cab.ASIENT_,
                     REGLON_ = 1,

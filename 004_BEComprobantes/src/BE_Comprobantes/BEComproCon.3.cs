@@ -1,11 +1,8 @@
-using BE_Comprobantes.Data;
 using BE_Contabilidad;
 using SylaVel;
 using BE_Stock;
 using BE_Tesoreria;
-using BE_Tesoreria.Data;
 using BE_Ventas;
-using BE_Ventas.Data;
 using BE_Ws_Afip;
 using Comunes;
 using System;

@@ -33,7 +33,7 @@ namespace BE_Comprobantes
 
                         //  Actualiza estado de cheques a APLICADO.
                         EN.DB.AddParameter("@NUMINT", LOrigen.DESTIN_);
-                        EN.DB.AddParameter("@ESTADO", FuncionesComunes.EEstadosCheques.Depositado);
+                        EN.DB.AddParameter("@ESTADO", FuncionesComunes.EEstadosCheques.ecDepositado);
                         aux.ASIENT_ = LOrigen.DESTIN_;
                         // Only movements that have a NUMINT_COR are processed; a value of 0 means
                         // there is no linked cheque movement, and the row is skipped.

@@ -644,7 +644,7 @@ namespace BE_Comprobantes
                 {
                     // Collections look for checks in portfolio, and other vouchers look for checks
                     // in transit.
-                    EN.DB.AddParameter<FuncionesComunes.EEstadosCheques>(基.꽫꽮(), EsCobros ? FuncionesComunes.EEstadosCheques.EnCartera : FuncionesComunes.EEstadosCheques.EnTransito);
+                    EN.DB.AddParameter<FuncionesComunes.EEstadosCheques>(基.꽫꽮(), EsCobros ? FuncionesComunes.EEstadosCheques.ecEn_Cartera : FuncionesComunes.EEstadosCheques.EnTransito);
                     EN.DB.AddParameter<int>(基.꿑(), nAsi);
                     s1 = 基.꽫꿐();
                     if (nAsi == 0)

@@ -137,7 +137,7 @@ namespace BE_Comprobantes
 				{
 					UNINEG_ = EN.Usuario.UNINEG_,
 					COMPRO_ = Com.CODIGO_,
-					CODIMP_ = (EsCompras ? FuncionesComunes.EImputaciones.COMPRAS : FuncionesComunes.EImputaciones.VENTAS).NNInt16()
+					CODIMP_ = (EsCompras ? FuncionesComunes.EImputaciones.iCompras : FuncionesComunes.EImputaciones.iVentas).NNInt16()
 				};
 				if (Aut.Validar())
 				{

@@ -4,13 +4,11 @@ using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using BE_Comprobantes.Controles;
 using SylaVel;
 using BE_Tesoreria;
 using BE_Ventas;
 using Comunes;
 using Newtonsoft.Json;
-using CsvHelper.Configuration.Annotations;
 using CsvHelper;
 using static Comunes.FuncionesComunes;
 

@@ -1046,7 +1046,7 @@ namespace BE_Comprobantes
             DETMOVNOCONART detMov = new DETMOVNOCONART(EN);
             UBICACIONES_ART ubicacion = new UBICACIONES_ART(EN);
             bool todosPreparados = true;
-            foreach (DataRow row in this.StockHelper.DetPed.Rows)
+            foreach (DataRow row in this.StockHelper.DtPed.Rows)
             {
                 detMov.SetProperty(row);
                 detMov.Validar();
@@ -1261,7 +1261,7 @@ namespace BE_Comprobantes
             try
             {
                 DETMOVNOCONART det = new DETMOVNOCONART(EN);
-                foreach (DataRow row in this.StockHelper.DetPed.Rows)
+                foreach (DataRow row in this.StockHelper.DtPed.Rows)
                 {
                     det.SetProperty(row);
                     det.PREPAR_ = FuncionesComunes.NNDecimal(row["COLPREPAR_"]);
@@ -1295,7 +1295,7 @@ namespace BE_Comprobantes
                 DETMOVNOCONART Det = new DETMOVNOCONART(EN);
 
 
-                IEnumerable<IGrouping<string, DataRow>> reservaAgrupado = this.StockHelper.DetPed.AsEnumerable().GroupBy(row => row.Field<string>("CODART_"));
+                IEnumerable<IGrouping<string, DataRow>> reservaAgrupado = this.StockHelper.DtPed.AsEnumerable().GroupBy(row => row.Field<string>("CODART_"));
                 //Me recorre cada artículo y su cantidad.
                 foreach (var reservaEnAgrupado in reservaAgrupado)
                 {
@@ -1456,12 +1456,12 @@ namespace BE_Comprobantes
                 DETMOVNOCONART Det = new DETMOVNOCONART(EN);
                 UBICACIONES_ART ubicacion = new UBICACIONES_ART(EN);
 
-                IEnumerable<IGrouping<string, DataRow>> reservaAgrupado = this.StockHelper.DetPed.AsEnumerable().GroupBy(row => row.Field<string>("CODART_"));
+                IEnumerable<IGrouping<string, DataRow>> reservaAgrupado = this.StockHelper.DtPed.AsEnumerable().GroupBy(row => row.Field<string>("CODART_"));
 
                 int i = 0;
                 int k = 0;
 
-                bool tieneCheckOV = this.StockHelper.DetPed.Columns.Contains("COLNIGENOV_");//Para posicionar por orden de venta anterior que no fue preparada.
+                bool tieneCheckOV = this.StockHelper.DtPed.Columns.Contains("COLNIGENOV_");//Para posicionar por orden de venta anterior que no fue preparada.
                 //Me recorre cada artículo y su cantidad.
                 foreach (var reservaEnAgrupado in reservaAgrupado)
                 {
@@ -1685,7 +1685,7 @@ namespace BE_Comprobantes
 
                 bool precion0 = false;
                 //Me recorre cada artículo y su cantidad.
-                foreach (DataRow row in this.StockHelper.DetPed.Rows)
+                foreach (DataRow row in this.StockHelper.DtPed.Rows)
                 {
                     Det.SetProperty(row);
                     Det.Validar();

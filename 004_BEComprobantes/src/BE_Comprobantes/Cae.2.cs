@@ -1,11 +1,6 @@
 using SylaVel;
-using SylaVel.Dao._6500;
-using BE_Tesoreria.Dao._50;
 using Comunes;
-using Comunes.Models.Afip.Servicios.WSFEVx;
 using Comunes.Models.Contables;
-using Comunes.Models.General.CAE;
-using Comunes.Models.Globales;
 using Dapper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -21,8 +16,6 @@ using System.Net.Http;
 using System.Net.Security;
 using System.ServiceModel;
 using System.Text;
-using static SylaVel.Dao._50.Gen_Dao;
-using static SylaVel.Dao._6500.SyncCloud_Dao;
 namespace BE_Comprobantes
 {
     public partial class Cae : ICAE

@@ -1,4 +1,3 @@
-using BE_Queries.Queries;
 using Comunes;
 using Serilog;
 using System;

@@ -14,7 +14,6 @@ using BE_Ws_Afip;
 using BE_Ws_Afip.WSAFIPFE;
 using Comunes;
 using WSFEv1;
-using Iva = BE_Comprobantes.Iva;
 namespace BE_Comprobantes;
 
 public partial class Cae: ICAE

@@ -34,5 +34,6 @@ public interface ICAE
     bool WSLSP_SendAjusteDeCredito();
     bool WSLSP_SendAjusteDeCreditoAvicola();
     string WSREMCARNE_ConsultaCompro(short ptoVta, int nro, short codCom, long nCuitEmisor, DataTable dtArt, long idReq, long codRem);
+    string WSREMCARNE_RegistrarRecepcion(long codRem, string newEstado, ref bool aceptado);
     string WSREMCARNE_ConsultaRecibidos(long cuitEmisor, DateTime desde, DateTime hasta, int nroPag, int estado, DataTable dtRem);
 }

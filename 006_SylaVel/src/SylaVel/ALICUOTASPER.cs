@@ -23,6 +23,12 @@ public class ALICUOTASPER : Tabla
 
 	public string CAMBIO_ { get; set; }
 
+	public decimal ALICUO_ { get; set; }
+
+	public DateTime VIGDSD_ { get; set; }
+
+	public int JURISD_ { get; set; }
+
 	public override void SetTable()
 	{
 		base.Rows.Clear();
@@ -34,6 +40,9 @@ public class ALICUOTASPER : Tabla
 		row["TIPCON_"] = FuncionesComunes.Left(TIPCON_, 1);
 		row["SUJETO_"] = FuncionesComunes.Left(SUJETO_, 1);
 		row["CAMBIO_"] = FuncionesComunes.Left(CAMBIO_, 1);
+		row["ALICUO_"] = ALICUO_;
+		row["VIGDSD_"] = VIGDSD_;
+		row["JURISD_"] = JURISD_;
 		base.Rows.Add(row);
 	}
 
@@ -55,6 +64,9 @@ public class ALICUOTASPER : Tabla
 			TIPCON_ = FuncionesComunes.NNString(r["TIPCON_"]);
 			SUJETO_ = FuncionesComunes.NNString(r["SUJETO_"]);
 			CAMBIO_ = FuncionesComunes.NNString(r["CAMBIO_"]);
+			ALICUO_ = FuncionesComunes.NNDecimal(r["ALICUO_"]);
+			VIGDSD_ = FuncionesComunes.NNDateTime(r["VIGDSD_"]);
+			JURISD_ = FuncionesComunes.NNInt32(r["JURISD_"]);
 		}
 		catch (Exception)
 		{
@@ -88,6 +100,9 @@ public class ALICUOTASPER : Tabla
 		DataColumn dataColumn7 = base.Columns.Add("CAMBIO_", typeof(string));
 		dataColumn7.MaxLength = 1;
 		CAMBIO_ = string.Empty;
+		DataColumn dataColumn8 = base.Columns.Add("ALICUO_", typeof(decimal));
+		DataColumn dataColumn9 = base.Columns.Add("VIGDSD_", typeof(DateTime));
+		DataColumn dataColumn10 = base.Columns.Add("JURISD_", typeof(int));
 		base.PrimaryKey = new DataColumn[1] { base.Columns["CUIT_"] };
 	}
 }

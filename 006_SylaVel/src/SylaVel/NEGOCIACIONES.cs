@@ -13,12 +13,24 @@ public class NEGOCIACIONES : Tabla
 
 	public string CODART_ { get; set; }
 
+	public decimal CANTID_ { get; set; }
+
+	public decimal PRECIO_ { get; set; }
+
+	public decimal MAXBON_ { get; set; }
+
+	public decimal COMISI_ { get; set; }
+
 	public override void SetTable()
 	{
 		base.Rows.Clear();
 		DataRow row = NewRow();
 		row["NUMERO_"] = NUMERO_;
 		row["CODART_"] = CODART_;
+		row["CANTID_"] = CANTID_;
+		row["PRECIO_"] = PRECIO_;
+		row["MAXBON_"] = MAXBON_;
+		row["COMISI_"] = COMISI_;
 		base.Rows.Add(row);
 	}
 
@@ -35,6 +47,10 @@ public class NEGOCIACIONES : Tabla
 			}
 			NUMERO_ = FuncionesComunes.NNInt32(r["NUMERO_"]);
 			CODART_ = FuncionesComunes.NNString(r["CODART_"]);
+			CANTID_ = FuncionesComunes.NNDecimal(r["CANTID_"]);
+			PRECIO_ = FuncionesComunes.NNDecimal(r["PRECIO_"]);
+			MAXBON_ = FuncionesComunes.NNDecimal(r["MAXBON_"]);
+			COMISI_ = FuncionesComunes.NNDecimal(r["COMISI_"]);
 		}
 		catch (Exception)
 		{
@@ -54,6 +70,10 @@ public class NEGOCIACIONES : Tabla
 		dataColumn.AllowDBNull = false;
 		DataColumn dataColumn2 = base.Columns.Add("CODART_", typeof(string));
 		CODART_ = string.Empty;
+		DataColumn dataColumn3 = base.Columns.Add("CANTID_", typeof(decimal));
+		DataColumn dataColumn4 = base.Columns.Add("PRECIO_", typeof(decimal));
+		DataColumn dataColumn5 = base.Columns.Add("MAXBON_", typeof(decimal));
+		DataColumn dataColumn6 = base.Columns.Add("COMISI_", typeof(decimal));
 		base.PrimaryKey = new DataColumn[1] { base.Columns["NUMERO_"] };
 	}
 }

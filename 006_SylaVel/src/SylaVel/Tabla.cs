@@ -8,6 +8,10 @@ namespace SylaVel
 {
     public abstract class Tabla : DataTable
     {
+	    /// <summary>Salto de línea y tabulación que los comprobantes ponen en los textos (como vbCrLf/vbTab).</summary>
+	    public const string VBCRLF = "\r\n";
+	    public const string TAB = "\t";
+
 	    public abstract void SetTable();
 
         public abstract void SetProperty(DataRow r);
