@@ -45,6 +45,11 @@ namespace Comunes
     /// <summary>Salto de línea (como vbCrLf), que usan los comprobantes al armar textos.</summary>
     public const string vbCrLf = "\r\n";
 
+    // Textos ocultos (mensaje de proceso cancelado y formato de fecha de los parámetros, que leen BEComproCon.8.cs y BEComproCon.12.cs):
+    // se declaran sin su texto.
+    public static readonly string gsPROCESO_CANCELADO;
+    public static readonly string FormatoFecha;
+
     /// <summary>The whole number a value holds (BETesoreria passes the company number for Cuentas.CJEMPRESA).</summary>
     public static int EnteroEntreguemos(object valor) => NNInt32(valor);
 

@@ -346,7 +346,7 @@ namespace BE_Comprobantes
 
 																if (ControlarSerialesNegativos)
 																{
-																	int stkAct = StockHelper.ObtenerStockFisPorIDSerial(movSeCont.NROSER_);
+																	int stkAct = (int)StockHelper.ObtenerStockFisicoPorSerial(movSeCont.NROSER_);
 
 																	if (serRequeridos)//si ES blanda
 																	{
@@ -394,7 +394,7 @@ namespace BE_Comprobantes
 														throw new Exception(EN.dl.CNOSEPUDOGRABARNROSERIE() + messeCont.NROSER_ + EN.dl.CPARAARTEN() + det.CODART_);
 													}
 
-													int stkAct = StockHelper.ObtenerStockFisPorIDSerial(messeCont.NROSER_);
+													int stkAct = (int)StockHelper.ObtenerStockFisicoPorSerial(messeCont.NROSER_);
 
 													if ((stkAct < 0) || (stkAct > 1))
 													{

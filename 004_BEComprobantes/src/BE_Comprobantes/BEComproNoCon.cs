@@ -3089,7 +3089,7 @@ namespace BE_Comprobantes
                             {
                                 throw new Exception("Error al Agregar el serial Nro:" + NNString(dr["PRENOESTALIZA"]) + " del artículo " + det.CODART_);
                             }
-                            int FsiSerial = StockHelper.ObtenerStockFisPorIDSerial(ser.NROSER_);
+                            int FsiSerial = (int)StockHelper.ObtenerStockFisicoPorSerial(ser.NROSER_);
                             // After a serial is attached, its physical stock must be 0 or 1.
                             // Anything else aborts the save.
                             if (FsiSerial < 0 || FsiSerial > 1)
@@ -3119,7 +3119,7 @@ namespace BE_Comprobantes
                                         {
                                             throw new Exception("Error al Multiplicar el serial Nro:" + NNString(drs["NROSER_"]) + " del artículo " + det.CODART_);
                                         }
-                                        int FsiSerialDesdeComprobante = StockHelper.ObtenerStockFisPorIDSerial(ser.NROSER_);
+                                        int FsiSerialDesdeComprobante = (int)StockHelper.ObtenerStockFisicoPorSerial(ser.NROSER_);
                                         if (FsiSerialDesdeComprobante < 0 || FsiSerialDesdeComprobante > 1)
                                         {
                                             throw new Exception("Error ajustar stock fisico serial:" + FsiSerialDesdeComprobante.ToString());

@@ -492,7 +492,7 @@ namespace BE_Comprobantes
                                     throw new Exception("Error al querer grabar el serial " + Convert.ToString(MovSeriales.NROSER_));
                                 }
 
-                                decimal stkFisico = (decimal)StockHelper.ObtenerStockFisPorIDSerial(MovSeriales.NROSER_);
+                                decimal stkFisico = StockHelper.ObtenerStockFisicoPorSerial(MovSeriales.NROSER_);
                                 // Operator precedence groups this as (stkFisico < 0 && (...)) ||
                                 // (stkFisico > 1 && (...)). A serial's physical stock must stay
                                 // within 0..1, except that a transfer may go below 0 on its "+"
@@ -575,7 +575,7 @@ namespace BE_Comprobantes
                     retval = MovArticulos.NROINT_;
 
                     string sObs = (Com.CODIGO_ + '|' + Com.LABEL_ + '|' + this.NroComMostrar + '@' + MovArticulos.OBSERV_ + '$');
-                    EN.GraboTran(Com.TABLA_, "", MovArticulos.NRODEP_, MovArticulos.NROINT_, Com.CODIGO_, 2, sObs, (int)PtoVta, 0);
+                    EN.GraboTran(Com.TABLA_, "", (short)MovArticulos.NRODEP_, MovArticulos.NROINT_, Com.CODIGO_, 2, sObs, (int)PtoVta, 0);
                     string sDatos = "COMPRO_:" + MovArticulos.COMPRO_ + "-NROINT_: " + retval.ToString() +
                         "-DEPOSI_: " + MovArticulos.DEPOSI_.ToString() + "-OBSERV_: " + MovArticulos.OBSERV_ + "-CONTRA_: " + NroContraCom;
 
@@ -661,7 +661,7 @@ namespace BE_Comprobantes
                 compro.CODIGO_ = MovArticulos.COMPRO_;
                 compro.Validar();
 
-                EN.GraboTran(compro.TABLA_, "ELI_", MovArticulos.NRODEP_, MovArticulos.NROINT_,
+                EN.GraboTran(compro.TABLA_, "ELI_", (short)MovArticulos.NRODEP_, MovArticulos.NROINT_,
                     MovArticulos.COMPRO_, FuncionesComunes.NNInt32(compro.PRESUP_ == 0 ? 1 : 2),
                     "ELIMINACION DE: " + MovArticulos.COMPRO_ + '|' + MovArticulos.NROCOM_ + '|' + FuncionesComunes.NNString(MovArticulos.OBSERV_).Trim(' '),
                     FuncionesComunes.NNInt32(FuncionesComunes.Val(FuncionesComunes.Left(MovArticulos.NROCOM_, 4))), 0);

@@ -27,6 +27,9 @@ public class DET_MOV_ARTICULOS : Tabla
 
 	public decimal PREPAR_ { get; set; }
 
+	/// <summary>Nombre de la tabla, como lo arman las consultas de BEComproStock.</summary>
+	public const string TABLA = "DET_MOV_ARTICULOS";
+
 	public override void SetTable()
 	{
 		base.Rows.Clear();

@@ -35,6 +35,9 @@ public class MOV_ARTICULOS : Tabla
 
 	public short USUARIO_ { get; set; }
 
+	/// <summary>Nombre de la tabla, como lo arman las consultas de BEComproStock.</summary>
+	public string TABLA_ => base.TableName;
+
 	public override void SetTable()
 	{
 		base.Rows.Clear();
