@@ -199,7 +199,7 @@ namespace SabioAPI.Services
                 {
                     var registro = new CarritoModel
                     {
-                        Cliente = clienteId,
+                        Cliente = clienteId.Value,
                         Idsession = idsession,
                         Codart = codart,
                         Cantid = cantidad,
@@ -217,7 +217,7 @@ namespace SabioAPI.Services
                 _tienda.Registrar(_contextAccessor.HttpContext, new TiendaEventoNuevo(
                     "AGREGA",
                     clienteId.Value,
-                    Codigo: codart,
+                    Codart: codart,
                     Cantidad: cantidad));
 
                 return CarritoCambio.Hecho;
@@ -488,7 +488,7 @@ namespace SabioAPI.Services
                 _tienda.Registrar(_contextAccessor.HttpContext, new TiendaEventoNuevo(
                     "QUITA",
                     clienteId.Value,
-                    Codigo: string.IsNullOrEmpty(codart) ? null : codart));
+                    Codart: string.IsNullOrEmpty(codart) ? null : codart));
                 return true;
             }
             catch (Exception ex)
@@ -569,7 +569,7 @@ namespace SabioAPI.Services
                 else if (resultado.Error?.StatusCode == 400)
                 {
                     _tienda.Registrar(http, new TiendaEventoNuevo(
-                        "RECHAZO", cuenta, Motivo: resultado.Error.ErrorTitle, Datos: datos));
+                        "RECHAZO", cuenta, Texto: resultado.Error.ErrorTitle, Datos: datos));
                 }
             }
             catch (Exception ex)
@@ -710,7 +710,6 @@ namespace SabioAPI.Services
 
                 var (numint, errorMessage) = await _comprobantesNoContablesService.GrabarComprobanteNoContableDesdeCarritoAsync(
                     compro, nroCuenta, Observ, Titula,
-                    determinaIva: true,
                     entrega: entrega,
                     retiraXMostrador: retiraXMostrador ?? false);
 
@@ -1006,7 +1005,7 @@ namespace SabioAPI.Services
                 {
                     var registro = new CarritoModel
                     {
-                        Cliente = clienteId,
+                        Cliente = clienteId.Value,
                         Idsession = idsession,
                         Codart = codart,
                         Cantid = cantidad,
@@ -1022,7 +1021,7 @@ namespace SabioAPI.Services
                 _tienda.Registrar(_contextAccessor.HttpContext, new TiendaEventoNuevo(
                     item != null ? "CANTIDAD" : "AGREGA",
                     clienteId.Value,
-                    Codigo: codart,
+                    Codart: codart,
                     Cantidad: cantidad));
 
                 return CarritoCambio.Hecho;

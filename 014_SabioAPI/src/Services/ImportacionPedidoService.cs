@@ -173,7 +173,7 @@ namespace SabioAPI.Services
 
                 var codigoBuscado = codigo.Trim();
 
-                var articuloMatch = await _articulosService.BuscarArticuloCatalogoPorCodigoAsync(codigoBuscado, incluirStock: true);
+                var articuloMatch = await _articulosService.BuscarArticuloCatalogoPorCodigoAsync(codigoBuscado);
 
                 if (articuloMatch == null)
                 {
@@ -226,26 +226,26 @@ namespace SabioAPI.Services
 
                 if (!agregado.Ok)
                 {
-                    resultado.Estado = EstadoImportacion.Error;
+                    resultado.Estado = EstadoImportacion.ErrorCarrito;
                     resultado.Mensaje = agregado.Motivo ?? "Error al agregar al carrito";
                     return resultado;
                 }
 
                 if (esParcial)
                 {
-                    resultado.Estado = EstadoImportacion.ParcialStock;
+                    resultado.Estado = EstadoImportacion.AgregadoParcial;
                     resultado.Mensaje = $"Se agregaron {cantidadAAgregar} de {cantidad} solicitados.";
                 }
                 else
                 {
-                    resultado.Estado = EstadoImportacion.Ok;
+                    resultado.Estado = EstadoImportacion.Agregado;
                     resultado.Mensaje = "Agregado al carrito";
                 }
             }
             catch (Exception ex)
             {
                 MyLogger.logger.Error(ex, "Error al procesar item de importación: {Codigo}", codigo);
-                resultado.Estado = EstadoImportacion.Error;
+                resultado.Estado = EstadoImportacion.ErrorCarrito;
                 resultado.Mensaje = "Error al procesar";
             }
 

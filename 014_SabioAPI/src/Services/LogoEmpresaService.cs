@@ -184,7 +184,7 @@ namespace SabioAPI.Services
             var tipo = await db.Tipoimagenes
                 .AsNoTracking()
                 .Where(t => t.Nombre == NombreTipoVectorial)
-                .Select(t => t.Numero)
+                .Select(t => (short?)t.Numero)
                 .FirstOrDefaultAsync(ct);
 
             // Without an SVG to store there is nothing to hang on a new type, so a delete request
@@ -197,12 +197,60 @@ namespace SabioAPI.Services
             // If the table is empty, MaxAsync yields null, so the first type gets number 1;
             // otherwise it is the largest number plus one, e.g. 7 becomes 8. The short cast wraps
             // past 32767.
-            var numero = (short)((await db.Tipoimagenes.MaxAsync(t => t.Numero, ct) ?? (short)0) + 1);
+            var numero = (short)((await db.Tipoimagenes.MaxAsync(t => (short?)t.Numero, ct) ?? (short)0) + 1);
             db.Tipoimagenes.Add(new TipoimagenesModel { Numero = numero, Nombre = NombreTipoVectorial });
             // Saved here rather than with the image, because the LOGO record needs this number to
             // exist as a foreign value before it is added.
             await db.SaveChangesAsync(ct);
             return numero;
+        }
+
+        /// <summary>
+        /// El logo de la empresa: el SVG del registro LOGO del tipo vectorial y la imagen raster
+        /// del primer parámetro de <see cref="ParametrosLogo"/> con nombre, buscada en IMAGENES
+        /// con tipo 3 como el logo de los informes.
+        /// </summary>
+        private async Task<Logo> LeerAsync(string alias, CancellationToken ct)
+        {
+            await using var db = _dbFactory.CreateDbContext(alias);
+
+            string? svg = null;
+            var tipo = await TipoVectorialAsync(db, false, ct);
+            if (tipo != null)
+            {
+                var bytes = await db.Imagenes.AsNoTracking()
+                    .Where(i => i.Tipo == tipo && i.Nombre == NombreLogo)
+                    .Select(i => i.Imagen)
+                    .FirstOrDefaultAsync(ct);
+                svg = bytes == null ? null : Encoding.UTF8.GetString(bytes);
+            }
+
+            var nombres = await db.Parametros.AsNoTracking()
+                .Where(p => ParametrosLogo.Contains(p.Codigo))
+                .Select(p => new { p.Codigo, p.Texto1 })
+                .ToListAsync(ct);
+
+            byte[]? imagen = null;
+            foreach (var parametro in ParametrosLogo)
+            {
+                var nombre = nombres.FirstOrDefault(n => n.Codigo == parametro)?.Texto1;
+                if (string.IsNullOrWhiteSpace(nombre))
+                {
+                    continue;
+                }
+
+                var clave = nombre.ToUpperInvariant().Trim().Replace(".JPG", string.Empty);
+                imagen = await db.Imagenes.AsNoTracking()
+                    .Where(i => i.Tipo == TipoImagenLogo && i.Nombre != null && i.Nombre.ToUpper().StartsWith(clave))
+                    .Select(i => i.Imagen)
+                    .FirstOrDefaultAsync(ct);
+                if (imagen != null)
+                {
+                    break;
+                }
+            }
+
+            return new Logo(svg, imagen, Mime(imagen));
         }
 
         /// <summary>Tipo MIME de una imagen por su firma: PNG, JPG, GIF o BMP.</summary>

@@ -6,6 +6,7 @@ using SabioAPI.Interfaces;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.RalbeTia;
 using QuataTia.DTOs.CRM;
+using QuataTia.DTOs.GestionUsuarios;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;
 

@@ -277,7 +277,7 @@ namespace SabioAPI.Services
                 .AsNoTracking()
                 .Where(e => e.Equipo_Id == hardId)
                 .OrderByDescending(e => e.Numero)
-                .Select(e => e.Cuenta)
+                .Select(e => (int?)e.Cuenta)
                 .FirstOrDefaultAsync();
 
             // A machine with no previous events counts as belonging to the current account, so its

@@ -9,5 +9,5 @@ public class ItemPedidoImportadoDTO
     public EstadoImportacion Estado { get; set; }
     public string Mensaje { get; set; } = string.Empty;
     public string MetodoBusqueda { get; set; } = string.Empty;
-    public string StockDisponible { get; set; } = string.Empty;
+    public decimal StockDisponible { get; set; }
 }
