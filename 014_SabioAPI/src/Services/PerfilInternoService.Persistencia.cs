@@ -91,13 +91,14 @@ public sealed partial class PerfilInternoService
 
             using var achicada = new SKBitmap(192, 192);
             using var lienzo = new SKCanvas(achicada);
-            using var calidad = new SKPaint { FilterQuality = SKFilterQuality.High, IsAntialias = true };
+            using var calidad = new SKPaint { IsAntialias = true };
 
             // The white background fills transparent areas, which JPEG cannot store.
             lienzo.Clear(SKColors.White);
-            lienzo.DrawBitmap(enderezada,
+            using var fuente = SKImage.FromBitmap(enderezada);
+            lienzo.DrawImage(fuente,
                 recorte,
-                new SKRect(0, 0, 192, 192), calidad);
+                new SKRect(0, 0, 192, 192), new SKSamplingOptions(SKCubicResampler.Mitchell), calidad);
 
             // Primero la mejor calidad, y se baja hasta que entre en 30 KB:
             // si no entra ni con la peor, se queda sin foto.

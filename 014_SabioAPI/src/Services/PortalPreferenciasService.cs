@@ -199,7 +199,7 @@ public sealed class PortalPreferenciasService : ServiceErrorBase, IPortalPrefere
         {
             // When the row is new it takes the first company number found in Empresas, or 1 if
             // that table yields none.
-            var empresa = (await db.Empresas.AsNoTracking().Select(e => e.Numero).FirstOrDefaultAsync(ct)).GetValueOrDefault((short)1);
+            var empresa = (await db.Empresas.AsNoTracking().Select(e => (short?)e.Numero).FirstOrDefaultAsync(ct)).GetValueOrDefault((short)1);
             fila = new SabioDbContext.ParametrosModel { Empres = empresa, Codigo = codigo, Descri = descripcion };
             db.Parametros.Add(fila);
         }
