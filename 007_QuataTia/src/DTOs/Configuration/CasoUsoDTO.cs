@@ -12,7 +12,7 @@ public class CasoUsoDTO
     public string? Image2 { get; set; }
     public string? Label { get; set; }
     public string? Nodo { get; set; }
-    public bool Oculta { get; set; }
+    public bool? Oculta { get; set; }
     public string? Parame { get; set; }
     public string? Rama { get; set; }
     public string? Webmnu { get; set; }

@@ -6,7 +6,7 @@ public class RamaMenuCambioDTO
     public string Edicio { get; set; } = string.Empty;
     public string Image1 { get; set; } = string.Empty;
     public string Label { get; set; } = string.Empty;
-    public bool Oculta { get; set; }
+    public bool? Oculta { get; set; }
     public short? Orden { get; set; }
     public RamaMenuDTO Original { get; set; }
     public string Padre { get; set; } = string.Empty;

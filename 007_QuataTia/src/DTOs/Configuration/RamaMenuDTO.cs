@@ -7,7 +7,7 @@ public class RamaMenuDTO
     public string? Image1 { get; set; }
     public string? Label { get; set; }
     public int Nodos { get; set; }
-    public bool Oculta { get; set; }
+    public bool? Oculta { get; set; }
     public short? Orden { get; set; }
     public string? Padre { get; set; }
 }
