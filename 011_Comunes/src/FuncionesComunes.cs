@@ -42,6 +42,14 @@ namespace Comunes
 {
   public class FuncionesComunes
   {
+    /// <summary>Salto de línea (como vbCrLf), que usan los comprobantes al armar textos.</summary>
+    public const string vbCrLf = "\r\n";
+
+    // Textos ocultos (mensaje de proceso cancelado y formato de fecha de los parámetros, que leen BEComproCon.8.cs y BEComproCon.12.cs):
+    // se declaran sin su texto.
+    public static readonly string gsPROCESO_CANCELADO;
+    public static readonly string FormatoFecha;
+
     /// <summary>The whole number a value holds (BETesoreria passes the company number for Cuentas.CJEMPRESA).</summary>
     public static int EnteroEntreguemos(object valor) => NNInt32(valor);
 
@@ -3447,7 +3455,17 @@ namespace Comunes
       CtaCte_Acr = eMovCtaCteAcreedor,
       CtaCte_Deu_FPag = eMovCtaCteDeudorFormasPago,
       CtaCte_Acr_FPag = eMovCtaCteAcreedorFormasPago,
-      CtaCtePendientes = 300
+      CtaCtePendientes = 300,
+      // Names the API's system-report templates and treasury prints use for the same designs.
+      Asientos = eAsientos,
+      Percepciones = ePercepciones,
+      Retenciones = eRetenciones,
+      Balance = eBalance,
+      LibroDiario = eLibroDiario,
+      Cuentas = eCuentas,
+      ResumenIva = eResumenIVA,
+      TraspasoCaja = eTraspasoCajas,
+      TESORER_LibroBanco = eLibroBanco
     }
 
     public enum ESujetoImpuesto : short

@@ -5,21 +5,17 @@ using MySql.Data.MySqlClient;
 using BE_Stock;
 using BE_Ws_Afip.Afip;
 using SylaVel;
-using StorageSystem;
 using System.Linq;
 using UtilData;
 using SqlKata;
 using BE_Tesoreria;
-using Comprobantes = BE_Ventas.Fiscales.RemitosRecibos.Comprobantes;
 using Comunes;
 using static Comunes.FuncionesComunes;
 using static System.Math;
-using static BE_Comprobantes.Comprobantes;
 using MySqlX.XDevAPI.Relational;
 using BE_Contabilidad;
 using System.Data.SqlClient;
 using System.ServiceModel;
-using BE_Comprobantes.PuntoVenta;
 
 namespace BE_Comprobantes
 {
@@ -218,15 +214,15 @@ namespace BE_Comprobantes
 													//Solo si es venta, cuando quito stock, le setco lo frralsarendo.se asume que tambien en remitos
 													if (Com.SIGNO_ == EN.dl.CSIGNOPOSITIVO() || EN.PH.BOOLE2_)
 													{
-														StockHelper.Art.CODIGO_ = FuncionesComunes.NNString(vFila[EN.dl.CXCODART()]);
+														StockHelper.Article.CODIGO_ = FuncionesComunes.NNString(vFila[EN.dl.CXCODART()]);
 
-														if (StockHelper.Art.Validar() && StockHelper.Art.CALCAN_ && StockHelper.Art.CANTID_ > 0)
+														if (StockHelper.Article.Validar() && StockHelper.Article.CALCAN_ && StockHelper.Article.CANTID_ > 0)
 														{
 															// Example: 2 packs of 12 store PRESEN_ 2, CANTID_ 24
 															// and the price divided by 12.
 															det.PRESEN_ = det.CANTID_;
-															det.CANTID_ = det.CANTID_ * StockHelper.Art.CANTID_;
-															det.PREUNI_ = det.PREUNI_ / StockHelper.Art.CANTID_;
+															det.CANTID_ = det.CANTID_ * StockHelper.Article.CANTID_;
+															det.PREUNI_ = det.PREUNI_ / StockHelper.Article.CANTID_;
 														}
 													}
 												}
@@ -252,14 +248,14 @@ namespace BE_Comprobantes
 												// typed on the row, only when it differs.
 												if (CargaPrecioXBulto)
 												{
-													StockHelper.Art.CODIGO_ = FuncionesComunes.NNString(vFila[EN.dl.CXCODART()]);
+													StockHelper.Article.CODIGO_ = FuncionesComunes.NNString(vFila[EN.dl.CXCODART()]);
 
-													if (StockHelper.Art.Validar())
+													if (StockHelper.Article.Validar())
 													{
-														if (StockHelper.Art.CANTID_ != FuncionesComunes.NNDecimal(vFila[EN.dl.CBULTO()]))
+														if (StockHelper.Article.CANTID_ != FuncionesComunes.NNDecimal(vFila[EN.dl.CBULTO()]))
 														{
-															StockHelper.Art.CANTID_ = FuncionesComunes.NNDecimal(vFila[EN.dl.CBULTO()]);
-															StockHelper.Art.Modificar();
+															StockHelper.Article.CANTID_ = FuncionesComunes.NNDecimal(vFila[EN.dl.CBULTO()]);
+															StockHelper.Article.Modificar();
 														}
 													}
 												}
@@ -350,7 +346,7 @@ namespace BE_Comprobantes
 
 																if (ControlarSerialesNegativos)
 																{
-																	int stkAct = StockHelper.ObtenerStockFisPorIDSerial(movSeCont.NROSER_);
+																	int stkAct = (int)StockHelper.ObtenerStockFisicoPorSerial(movSeCont.NROSER_);
 
 																	if (serRequeridos)//si ES blanda
 																	{
@@ -398,7 +394,7 @@ namespace BE_Comprobantes
 														throw new Exception(EN.dl.CNOSEPUDOGRABARNROSERIE() + messeCont.NROSER_ + EN.dl.CPARAARTEN() + det.CODART_);
 													}
 
-													int stkAct = StockHelper.ObtenerStockFisPorIDSerial(messeCont.NROSER_);
+													int stkAct = (int)StockHelper.ObtenerStockFisicoPorSerial(messeCont.NROSER_);
 
 													if ((stkAct < 0) || (stkAct > 1))
 													{
@@ -422,7 +418,7 @@ namespace BE_Comprobantes
 												#endregion
 
 												//si La acción al cumplir el objetivo es igual al costo de reposición
-												if (MuestraCheckActCosto && FuncionesComunes.NNBoolean(vFila[EN.dl.CXACTCOSREP()]) && Tipo == FuncionesComunes.ETipo.COMPRAS)
+												if (MuestraCheckActCosto && FuncionesComunes.NNBoolean(vFila[EN.dl.CXACTCOSREP()]) && Tipo == FuncionesComunes.ETipo.tcCompras)
 												{
 													if (!StockHelper.ActualizarPrecioCosto(vFila, (int)Cab.MONEDA_, Cab.FECHA_, ref vError))
 													{
@@ -442,7 +438,7 @@ namespace BE_Comprobantes
 															// The observation uses whatever article
 															// StockHelper.Art currently holds, not the
 															// component.
-															detAsi.OBSERV_ = StockHelper.Art.CODIGO_ + EN.dl.CSTRSEPARADOR() + StockHelper.Art.DESCRI_;
+															detAsi.OBSERV_ = StockHelper.Article.CODIGO_ + EN.dl.CSTRSEPARADOR() + StockHelper.Article.DESCRI_;
 
 															if (!detAsi.Agregar(false, ref vError))
 															{
@@ -485,11 +481,11 @@ namespace BE_Comprobantes
 												}
 												////////////////////////////////////////
 
-												StockHelper.Art.CODIGO_ = FuncionesComunes.NNString(vFila[EN.dl.CCO1_CODART()]);
+												StockHelper.Article.CODIGO_ = FuncionesComunes.NNString(vFila[EN.dl.CCO1_CODART()]);
 
-												if (StockHelper.Art.CODIGO_ != EN.dl.CVACIO() && StockHelper.Art.Validar() && vDescu != 0)//Agrego el art en la cuenta descuento
+												if (StockHelper.Article.CODIGO_ != EN.dl.CVACIO() && StockHelper.Article.Validar() && vDescu != 0)//Agrego el art en la cuenta descuento
 												{
-													string ctaAseteseria = GetArtCta(StockHelper.Art.CODIGO_);
+													string ctaAseteseria = GetArtCta(StockHelper.Article.CODIGO_);
 
 													// A discount article without an imputable account
 													// aborts the entry instead of posting to nowhere.
@@ -506,7 +502,7 @@ namespace BE_Comprobantes
 													// discount × quantity × (1 − header %) × rate.
 													detAsi.MONTO_ = Round((vDescu * FuncionesComunes.NNDecimal(vFila[EN.dl.CLF_CANTID()])) * (1 - pDesc / 100) * Cab.TASA_, 4);
 
-													detAsi.OBSERV_ = Asi.CONCEP_ + EN.dl.CSTRSEPARADOR() + StockHelper.Art.CODIGO_ + EN.dl.CSTRSEPARADOR() + StockHelper.Art.DESCRI_;
+													detAsi.OBSERV_ = Asi.CONCEP_ + EN.dl.CSTRSEPARADOR() + StockHelper.Article.CODIGO_ + EN.dl.CSTRSEPARADOR() + StockHelper.Article.DESCRI_;
 													detAsi.CENCOS_ = FuncionesComunes.NNInt16(CentroDeCostoGral == 0 ? FuncionesComunes.NNInt16(vFila[EN.dl.CXCENCOS()]) : CentroDeCostoGral);
 
 													if (detAsi.CENCOS_ == 0)
@@ -543,9 +539,9 @@ namespace BE_Comprobantes
 													// linked to its own line.
 													det.PREUNI_ = vDescu * Cab.TASA_;
 													det.COMISI_ = 0;
-													det.COSREP_ = StockHelper.Art.COSREP_;
-													det.CODART_ = StockHelper.Art.CODIGO_;
-													det.DESCRI_ = StockHelper.Art.DESCRI_;
+													det.COSREP_ = StockHelper.Article.COSREP_;
+													det.CODART_ = StockHelper.Article.CODIGO_;
+													det.DESCRI_ = StockHelper.Article.DESCRI_;
 													det.ASIENT_ = Asi.NUMERO_;
 													det.REGLON_ = detAsi.REGLON_;
 													det.CTRASI_ = Asi.NUMERO_;
@@ -982,7 +978,7 @@ namespace BE_Comprobantes
 							break;
 						#endregion
 						#region CUPONES
-						case FuncionesComunes.EImputaciones.TARJETAS:
+						case FuncionesComunes.EImputaciones.iTarjetas:
 							// Card lines need both a coupon table and a non-zero card total.
 							if (FuncionesComunes.ValidarDataTable(DtCup()) && (Cab.TARCRE_ + Cab.TARDEB_) != 0)
 							{
@@ -1073,7 +1069,7 @@ namespace BE_Comprobantes
 											else
 											{
 												movCupones.NUMINT_ = FuncionesComunes.NNInt32(vFila[EN.dl.CXTARJETA()]);
-												movCupones.ESTADO_ = FuncionesComunes.NNInt16(FuncionesComunes.EstadosTarjeta.ENTREGADO);
+												movCupones.ESTADO_ = FuncionesComunes.NNInt16(FuncionesComunes.EstadosTarjeta.etEntregado);
 											}
 
 											movCupones.ASIENT_ = Asi.NUMERO_;
@@ -1381,7 +1377,7 @@ namespace BE_Comprobantes
 							break;
 						#endregion
 						#region IMPUESTOS INTERNOS
-						case FuncionesComunes.EImputaciones.IMPINT:
+						case FuncionesComunes.EImputaciones.iImpuestosInternos:
 							// The non-short-circuit & evaluates both sides. The result is the same
 							// as &&.
 							if ((Cab.IMPINT_ != 0) & Esimputable(FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()])))
@@ -1704,7 +1700,7 @@ namespace BE_Comprobantes
 										else
 										{
 											movCheque3ro.NUMINT_ = FuncionesComunes.NNInt32(vFila[EN.dl.CXNOC_NUMINT()]);
-											movCheque3ro.ESTADO_ = FuncionesComunes.NNInt16(FuncionesComunes.EEstadosCheques.ENTREGADO);
+											movCheque3ro.ESTADO_ = FuncionesComunes.NNInt16(FuncionesComunes.EEstadosCheques.ecEntregado);
 										}
 
 										movCheque3ro.FECHA_ = Cab.FECHA_;
