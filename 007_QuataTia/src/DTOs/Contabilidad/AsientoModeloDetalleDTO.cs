@@ -6,5 +6,5 @@ public class AsientoModeloDetalleDTO : ResponseModelDTO
 {
     public string Nombre { get; set; } = string.Empty;
     public int Numero { get; set; }
-    public string Renglones { get; set; } = string.Empty;
+    public List<AsientoModeloRenglonDTO> Renglones { get; set; } = new();
 }
