@@ -6,5 +6,5 @@ public class ImportacionProgresoDTO
     public int Filas { get; set; }
     public int FilasConError { get; set; }
     public string Mensaje { get; set; } = string.Empty;
-    public string Resultado { get; set; } = string.Empty;
+    public ImportacionEjecutarResponseDTO? Resultado { get; set; }
 }

@@ -60,7 +60,7 @@ public static class ConsolaEstructuraMinimalController
                 await EscribirLineaAsync(http, new EstructuraEventoDTO
                 {
                     Hora = DateTime.Now.ToString("HH:mm:ss"),
-                    Tipo = EstructuraEventoTipo.FalloControlado,
+                    Tipo = EstructuraEventoTipo.Error,
                     Nivel = EstructuraNivel.Error,
                     Mensaje = "Error inesperado durante el análisis."
                 }, ct);

@@ -402,7 +402,7 @@ namespace SabioAPI.MinimalControllers.SabioWeb
                 // An unwrapped value that comes out null is stored as an empty string, so no
                 // parameter entry is ever null. A missing Filtros is treated as an empty set.
                 foreach (var f in req.Filtros ?? new Dictionary<string, object>())
-                    parametros[f.Key] = UnwrapForDb(f.Value) ?? string.Empty; // no-null
+                    parametros[f.Key] = f.Value.UnwrapForDb() ?? string.Empty; // no-null
 
                 try
                 {
@@ -468,7 +468,7 @@ namespace SabioAPI.MinimalControllers.SabioWeb
                 // strings.
                 var parametros = new Dictionary<string, object>();
                 foreach (var f in req.Filtros ?? new Dictionary<string, object>())
-                    parametros[f.Key] = UnwrapForDb(f.Value) ?? string.Empty; // no-null
+                    parametros[f.Key] = f.Value.UnwrapForDb() ?? string.Empty; // no-null
 
                 var pdf = await reportes.ImprimirReporte(alias, numero, "pdf", parametros);
                 // An empty PDF is taken to mean nothing could be printed, and the endpoint answers

@@ -379,7 +379,7 @@ public static class ZernioWebhookMinimalController
             // bounded.
             eventos.AnotarDelSistema(alias, "WAMENSAJE",
                 $"Entró un mensaje de {canal} de {(quien.Length > 0 ? quien : "un contacto")}: «{(texto.Length <= 2000 ? texto : texto[..2000] + "...")}».{(mensaje.Attachments.Count > 0 ? $" Trae {mensaje.Attachments.Count} adjunto(s)." : string.Empty)} Conversación {mensaje.ConversationId}.",
-                detalle: mensaje.Sender?.PhoneNumber ?? canal);
+                pktext: mensaje.Sender?.PhoneNumber ?? canal);
 
             return;
         }
@@ -394,7 +394,7 @@ public static class ZernioWebhookMinimalController
 
             eventos.AnotarDelSistema(alias, "WAFALLA",
                 $"No llegó un mensaje de {canal}{(quien.Length > 0 ? " a " + quien : string.Empty)}: {motivo}. Conversación {mensaje.ConversationId}.",
-                detalle: mensaje.Sender?.PhoneNumber ?? "rebotado");
+                pktext: mensaje.Sender?.PhoneNumber ?? "rebotado");
         }
     }
 
