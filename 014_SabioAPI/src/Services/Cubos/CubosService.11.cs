@@ -108,7 +108,7 @@ namespace SabioAPI.Services.Cubos
         /// Lists every design with its cube's display name, sorted by design name, together with
         /// the full cube list. Direct links are refused just as for the agenda.
         /// </summary>
-        public async Task<CubosCatalogoDTO?> CatalogoAsync()
+        public async Task<CubosCatalogoDTO?> ObtenerCatalogoAsync()
         {
             CubosCatalogoDTO salida = new();
             try

@@ -11,7 +11,7 @@ namespace SabioAPI.Services.Cubos
     public sealed partial class CubosService : ServiceErrorBase, ICubosService
     {
         /// <summary>Prueba el SQL de un cubo en una transacción de solo lectura: devuelve una muestra de filas, las columnas, el plan, los tiempos y las revisiones.</summary>
-        public async Task<CuboProbarDTO> ProbarSqlAsync(CuboProbarRequestDTO request, CancellationToken ct)
+        public async Task<CuboProbarDTO> ProbarCuboAsync(CuboProbarRequestDTO request, CancellationToken ct)
         {
             var respuesta = new CuboProbarDTO();
             var sql = (request?.Sql ?? string.Empty).Trim();

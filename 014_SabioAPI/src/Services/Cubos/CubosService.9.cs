@@ -84,7 +84,7 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
 
     #region Exportación a Excel
 
-    public async Task<CuboArchivoDTO> ExportarExcelAsync(
+    public async Task<CuboArchivoDTO> ExcelAsync(
         CuboExcelRequestDTO request, CancellationToken cancellationToken = default)
     {
         var resultado = new CuboArchivoDTO();

@@ -17,7 +17,7 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
     // Importar: leer un archivo .cubodef y dejarlo listo como cubo nuevo, avisando si
     // en la empresa ya hay otro con la misma consulta.
 
-    public async Task<CuboImportadoDTO> ImportarCubo(CuboImportarRequestDTO request)
+    public async Task<CuboImportadoDTO> ImportarCuboAsync(CuboImportarRequestDTO request)
     {
         CuboImportadoDTO model = new();
 
