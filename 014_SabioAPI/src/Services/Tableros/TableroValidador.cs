@@ -5,6 +5,9 @@ namespace SabioAPI.Services.Tableros
 {
   internal static partial class TableroValidador
   {
+    /// <summary>Anota un error o un aviso; la página y la visual son optativas, como en los de Validar.</summary>
+    internal delegate void Anotar(string texto, string pagina = null, string visual = null);
+
     /// <summary>
     /// Ids are 1 to 30 characters and must start with a letter or digit. "_x" fails; "x_" passes.
     /// IgnoreCase lets capitals through.
@@ -54,7 +57,7 @@ namespace SabioAPI.Services.Tableros
     }
 
     /// <summary>Revisa paleta, colores propios, acento, tarjetas y fondo.</summary>
-    private static void RevisarAspecto(TableroAspectoDTO a, Action<string, string, string> error)
+    private static void RevisarAspecto(TableroAspectoDTO a, Anotar error)
     {
       if (!string.IsNullOrWhiteSpace(a.Paleta) && !TableroPaletas.Todas.Contains(a.Paleta))
         error($"«{a.Paleta}» no es una paleta. Se usan: {string.Join(", ", TableroPaletas.Todas)}.", null, null);
@@ -68,7 +71,7 @@ namespace SabioAPI.Services.Tableros
         error($"«{a.Fondo}» no es un fondo. Se usan: {string.Join(", ", TableroFondos.Todos)}.", null, null);
     }
 
-    private static string Color(string texto, string que, Action<string, string, string> error, string pagina = null, string visual = null)
+    private static string Color(string texto, string que, Anotar error, string pagina = null, string visual = null)
     {
       string c = TableroColores.Normalizar(texto);
       if (c == null) error(que + ": «" + texto + "» no es un color. Se escribe #rrggbb (por ejemplo #2a78d6).", pagina, visual);
@@ -80,7 +83,7 @@ namespace SabioAPI.Services.Tableros
       => avisos.Any(a => a.Nivel == "error");
 
     private static void RevisarPagina(TableroDefinicionDTO t, TableroPaginaDTO p,
-                                      Action<string, string, string> error, Action<string, string, string> aviso)
+                                      Anotar error, Anotar aviso)
     {
       TableroConsultaDTO c = p.Consulta;
       // Exactly one of SELECT, another page or Cubo must be set. Zero and two or more are separate
@@ -155,7 +158,7 @@ namespace SabioAPI.Services.Tableros
     }
 
     private static void RevisarVisual(TableroDefinicionDTO t, TableroPaginaDTO p, TableroVisualDTO v,
-                                      Action<string, string, string> error, Action<string, string, string> aviso)
+                                      Anotar error, Anotar aviso)
     {
       string que = "«" + (v.Titulo ?? v.Id) + "»";
       if (!TableroVisualTipos.Todos.Contains(v.Tipo))
@@ -225,7 +228,7 @@ namespace SabioAPI.Services.Tableros
     /// <summary>Deja el escritorio válido: cada visual una sola vez, dentro de
     /// los 12 columnas y al menos una posición. Lo que falte se acomoda solo;
     /// lo que se superpone, advierte. Toca los DTO en sitio.</summary>
-    public static void Acomodar(TableroPaginaDTO p, Action<string, string, string> aviso = null)
+    public static void Acomodar(TableroPaginaDTO p, Anotar aviso = null)
     {
       HashSet<string> ids = p.Visuales.Select(v => v.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
       // Cells that point to visuals no longer on the page are dropped. Then only the first cell of
