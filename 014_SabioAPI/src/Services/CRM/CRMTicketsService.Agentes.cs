@@ -23,7 +23,13 @@ namespace SabioAPI.Services.CRM
             using var db = _dbContextFactory.CreateDbContext(alias);
             var relacion = await db.Crm_Relaciones.FirstOrDefaultAsync(r => r.Numero == ticketNumero)
                            ?? throw new InvalidOperationException($"Ticket #{ticketNumero} no encontrado");
-            await AsegurarAtencionAsync(db, ticketNumero, relacion.Agente, agenteNumero, alias);
+            if (relacion.Agente == agenteNumero)
+                return;
+            relacion.Agente = agenteNumero;
+            await db.SaveChangesAsync();
+            AvisarBandejaCuenta(alias, relacion.Cuenta, ticketNumero);
+            if (!EsAgenteCanal(agenteNumero))
+                await DispararPlantillasAsync(alias, "AgenteTomaTicket", ticketNumero, agenteNumero);
         }
 
         /// <summary>Pasa el ticket a otro agente; la nota queda como nota interna. Devuelve el nombre del agente destino.</summary>
