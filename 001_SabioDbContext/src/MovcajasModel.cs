@@ -20,7 +20,7 @@ namespace SabioDbContext
 
         [Display(Name = "Nrocaj")]
         [Column("NROCAJ")]
-        public short? Nrocaj { get; set; }
+        public short Nrocaj { get; set; }
 
         [Display(Name = "Tipcaj")]
         [Column("TIPCAJ")]

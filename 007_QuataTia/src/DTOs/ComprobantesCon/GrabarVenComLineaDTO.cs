@@ -19,7 +19,7 @@ public class GrabarVenComLineaDTO
     public int Costo { get; set; }
     public string CtrAsi { get; set; } = string.Empty;
     public string CtrReg { get; set; } = string.Empty;
-    public int Cuenta { get; set; }
+    public string? Cuenta { get; set; }
     public int Cuentain { get; set; }
     public int Debe { get; set; }
     public string Deposi { get; set; } = string.Empty;
@@ -49,7 +49,7 @@ public class GrabarVenComLineaDTO
     public decimal Precio { get; set; }
     public decimal PrecioOriginal { get; set; }
     public decimal PrecioUnitario { get; set; }
-    public bool Presen { get; set; }
+    public decimal Presen { get; set; }
     public decimal Preuni { get; set; }
     public string Recargo { get; set; } = string.Empty;
     public int Sector { get; set; }

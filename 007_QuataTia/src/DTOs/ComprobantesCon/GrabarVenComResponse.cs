@@ -1,3 +1,5 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.ComprobantesCon;
 
 public class GrabarVenComResponse
@@ -6,11 +8,12 @@ public class GrabarVenComResponse
     public bool CaeAutorizadoSinGrabar { get; set; }
     public string Confirmacion { get; set; } = string.Empty;
     public string ContraComprobante { get; set; } = string.Empty;
-    public string Error { get; set; } = string.Empty;
+    public ErrorModelDTO? Error { get; set; }
+    public bool EsCaea { get; set; }
     public List<GrabarVenComErrorCampoDTO> ErroresCampos { get; set; } = new();
     public List<string> ErroresValidacion { get; set; } = new();
     public string Nrocom { get; set; } = string.Empty;
-    public int? NumeroAsiento { get; set; }
+    public int NumeroAsiento { get; set; }
     public bool ResultadoIncierto { get; set; }
     public bool Success { get; set; }
     public decimal Total { get; set; }

@@ -2,6 +2,6 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class AnularChequePropioRequestDTO
 {
-    public string Cheque { get; set; } = string.Empty;
-    public int? Numero { get; set; }
+    public short Cheque { get; set; }
+    public int Numero { get; set; }
 }

@@ -221,7 +221,7 @@ public class ChequesPropiosGrabacionService
         // whatever its account is.
         var cuentaBanco = await db.Chequeras.AsNoTracking()
             .Where(c => c.Numero == cheque.Cheque)
-            .Select(c => c.Cuenta)
+            .Select(c => (short?)c.Cuenta)
             .FirstOrDefaultAsync(ct);
 
         var movBanco = db.Movbancos.AsNoTracking()

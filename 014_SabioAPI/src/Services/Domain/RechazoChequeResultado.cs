@@ -8,8 +8,8 @@ public sealed record RechazoChequeResultado(
     bool Ok,
     string? Error,
     // Asiento de ventas generado
-    int? AsientoVta,
-    string? NroComVta,
+    int? AsientoVta = null,
+    string? NroComVta = null,
     // Asiento de compras generado
-    int? AsientoCom,
-    string? NroComCom);
+    int? AsientoCom = null,
+    string? NroComCom = null);
