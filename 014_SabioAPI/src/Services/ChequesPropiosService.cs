@@ -125,7 +125,7 @@ public class ChequesPropiosService : ServiceErrorBase, IChequesPropiosService
             return ErrorRechazo("Alias no disponible.");
 
         // Bloqueo compartido con el módulo Comprobantes para que no se rechace el mismo cheque dos veces a la vez.
-        using var bloqueo = await Comprobantes.BloqueoAplicacionesHelper.TomarAsync(alias, $"chequepro:{dto.Cheque}:{dto.Numero}");
+        using var bloqueo = await Comprobantes.BloqueoAplicacionesHelper.TomarAsync(alias, [$"chequepro:{dto.Cheque}:{dto.Numero}"]);
         if (bloqueo == null)
             return ErrorRechazo("Otro usuario está rechazando este cheque. Esperá unos segundos y actualizá la consulta.");
 

@@ -2,6 +2,6 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class ChequesPropiosCatalogosDTO
 {
-    public string Chequeras { get; set; } = string.Empty;
-    public bool Estados { get; set; }
+    public List<ChequeraItemDTO> Chequeras { get; set; } = new();
+    public List<EstadoChequeItemDTO> Estados { get; set; } = new();
 }

@@ -4,5 +4,5 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class MovimientosChequePropioResponseDTO : ResponseModelDTO
 {
-    public string Items { get; set; } = string.Empty;
+    public List<MovimientoChequeDTO> Items { get; set; } = new();
 }

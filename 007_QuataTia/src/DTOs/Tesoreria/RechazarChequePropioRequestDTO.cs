@@ -1,3 +1,4 @@
+using QuataTia.DTOs.ComprobantesCon;
 namespace QuataTia.DTOs.Tesoreria;
 
 public class RechazarChequePropioRequestDTO
@@ -6,7 +7,7 @@ public class RechazarChequePropioRequestDTO
     public string? CodigoArticuloRechazo { get; set; }
     public string? CodigoComproCom { get; set; }
     public bool ConGastoCom { get; set; }
-    public string GastoCom { get; set; } = string.Empty;
+    public RechazoGastoDTO? GastoCom { get; set; }
     public string NroComCom { get; set; } = string.Empty;
     public int Numero { get; set; }
 }

@@ -4,6 +4,6 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class RechazarChequePropioResponseDTO : ResponseModelDTO
 {
-    public int AsientoCom { get; set; }
-    public int NroComCom { get; set; }
+    public int? AsientoCom { get; set; }
+    public string? NroComCom { get; set; }
 }

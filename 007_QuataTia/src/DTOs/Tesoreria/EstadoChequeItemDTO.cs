@@ -1,0 +1,7 @@
+namespace QuataTia.DTOs.Tesoreria;
+
+public class EstadoChequeItemDTO
+{
+    public short Numero { get; set; }
+    public string Nombre { get; set; } = string.Empty;
+}
