@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class ChequeDepositoLineaDTO
 {
-    public int Cuenta { get; set; }
+    public string Cuenta { get; set; } = string.Empty;
     public decimal Monto { get; set; }
     public int Nromov { get; set; }
     public int Numero { get; set; }

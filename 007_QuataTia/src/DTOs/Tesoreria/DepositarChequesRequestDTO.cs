@@ -6,8 +6,8 @@ public class DepositarChequesRequestDTO
     public short CueBan { get; set; }
     public bool? EsPresup { get; set; }
     public DateTime? FecAcreditacion { get; set; }
-    public DateTime? Fecha { get; set; }
-    public decimal? MontoTotal { get; set; }
+    public DateTime Fecha { get; set; }
+    public decimal MontoTotal { get; set; }
     public string Numints { get; set; } = string.Empty;
     public string Obsolmedornes { get; set; } = string.Empty;
 }

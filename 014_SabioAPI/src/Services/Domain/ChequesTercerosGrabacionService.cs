@@ -491,8 +491,8 @@ public class ChequesTercerosGrabacionService
         var transferencias = new List<(short CueBan, string Cuenta, decimal Monto, short Moneda, decimal Tasa, string Referencia)>();
         foreach (var tr in (dto.Transferencias ?? new List<CanjeTransferenciaLineaDTO>()).Where(t => t.Monto != decimal.Zero))
         {
-            // The transfer's account number is cast to short before the lookup.
-            var nroCueBanTr = (short)tr.Numero;
+            // The transfer's bank account (CueBan) is looked up by its number.
+            var nroCueBanTr = tr.CueBan;
             var cueBanTr = await db.Cuebancos.AsNoTracking()
                 .FirstOrDefaultAsync(c => c.Numero == nroCueBanTr, ct);
             if (cueBanTr == null || string.IsNullOrWhiteSpace(cueBanTr.Cuenta))
@@ -501,7 +501,7 @@ public class ChequesTercerosGrabacionService
             var tasa = await ObtenerTasaAsync(db, moneda, hoy, ct);
             if (tasa == null)
                 return (false, 0, $"No hay cotización cargada para la moneda {moneda}.");
-            transferencias.Add((cueBanTr.Numero, cueBanTr.Cuenta.Trim(), tr.Monto, moneda, tasa.Value, tr.Concepto ?? string.Empty));
+            transferencias.Add((cueBanTr.Numero, cueBanTr.Cuenta.Trim(), tr.Monto, moneda, tasa.Value, tr.Observ ?? string.Empty));
         }
 
         // Lo que no cubren las entradas (en pesos) respecto de los cheques salientes.
@@ -857,7 +857,7 @@ public class ChequesTercerosGrabacionService
                            orderby m.Asient descending
                            select new { d.Tipo, d.Cuenta, d.Cencos })
             .FirstOrDefaultAsync(ct);
-        return datos == null ? null : (datos.Tipo.Trim(), datos.Cuenta.Trim(), datos.Cencos);
+        return datos == null ? null : (datos.Tipo.Trim(), datos.Cuenta.Trim(), datos.Cencos.GetValueOrDefault());
     }
 
     private static async Task<decimal?> ObtenerTasaAsync(SabioDbContext.SabioDbContext db, short moneda, DateTime fecha, CancellationToken ct)
