@@ -74,10 +74,10 @@ namespace BE_Comprobantes
             string error_ = I.꽻();
             try 
             {
-                if (base.DtDetImp() != null && base.DtDetImp().Rows.Count > 0)
+                if (DtDetImp() != null && DtDetImp().Rows.Count > 0)
                 {
                     DETIMPUESTOS objCL = new DETIMPUESTOS(EN);
-                    foreach (DataRow oR in base.DtDetImp().Rows)
+                    foreach (DataRow oR in DtDetImp().Rows)
                     {
                         // Zero-amount perceptions are not stored, so a row with amount 0 produces
                         // no tax detail.

@@ -258,7 +258,7 @@ namespace BE_Comprobantes
             {
                 if (!string.IsNullOrEmpty(url))
                 {
-                    var localidad = new LOCALIDADES(EN) { NUMERO_ = EN.Empresa.LOCALI_ };
+                    var localidad = new LOCALIDADES(EN) { NUMERO_ = FuncionesComunes.NNInt32(EN.Empresa.LOCALI_) };
                     localidad.Validar();
                     // The request path is base url + company province number + "/" + CUIT. The url
                     // is expected to end with a separator.

@@ -724,7 +724,7 @@ namespace BE_Comprobantes
             {
                 RIV.NUMERO_ = Tit.REGIVA_;
                 RIV.Validar();
-                IDE.NUMERO_ = Tit.IDENTI_;
+                IDE.NUMERO_ = (short)Tit.IDENTI_;
                 IDE.Validar();
                 ret = RIV.NOMBRE_ + ";" + IDE.NOMBRE_.Trim().ToUpper() + ";" + Tit.CUIT_.Trim() + ";" + Tit.OBSERV_;
             }
@@ -732,7 +732,7 @@ namespace BE_Comprobantes
             {
                 RIV.NUMERO_ = Cta.REGIVA_;
                 RIV.Validar();
-                IDE.NUMERO_ = Cta.IDENTI_;
+                IDE.NUMERO_ = (short)Cta.IDENTI_;
                 IDE.Validar();
                 ret = RIV.NOMBRE_ + ";" + IDE.NOMBRE_.Trim().ToUpper() + ";" + Cta.CUIT_.Trim() + ";" + Cta.OBSERV_;
             }

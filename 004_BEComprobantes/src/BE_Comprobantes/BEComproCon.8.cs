@@ -729,8 +729,8 @@ namespace BE_Comprobantes
 								throw new Exception("Error al eliminar el detalle del comprobante");
 							}
 							var Asi = new BE_Contabilidad.BEContabilidad(EN);
-							Asi.Asi.NUMERO_ = Fila["ASIENT_"].NNInt32();
-							if (!Asi.Asi.Validar())
+							Asi.CurrentEntry.NUMERO_ = Fila["ASIENT_"].NNInt32();
+							if (!Asi.CurrentEntry.Validar())
 							{
 								throw new Exception("El comprobante es inválido");
 							}
