@@ -7,7 +7,7 @@ namespace SabioAPI.Services
         /// both optional.
         /// </summary>
         Task<T> GetOrCreateAsync<T>(string cacheKey, Func<Task<T>> createItem,
-                                   TimeSpan? absoluteExpireTime = null,
+                                   TimeSpan? absoluteExpiration = null,
                                    TimeSpan? slidingExpireTime = null);
 
         /// <summary>

@@ -4,7 +4,7 @@ public class ImpuestosF2005RequestDTO
 {
     public decimal Base { get; set; }
     public string Comprobante { get; set; } = string.Empty;
-    public string Condicion { get; set; } = string.Empty;
+    public long? Condicion { get; set; }
     public string CuitAgente { get; set; } = string.Empty;
     public string CuitRetenido { get; set; } = string.Empty;
     public DateTime Fecha { get; set; }

@@ -98,7 +98,7 @@ public static class ComprobanteLetraTalonarioHelper
         return result;
     }
 
-    public static async Task<(short Numero, string Letra, short Boca)?> ResolverTalonarioAsync(
+    public static async Task<(short Talonario, string Letra, short Boca)?> ResolverTalonarioAsync(
         SabioDbContext.SabioDbContext db, string codigoComprobante,
         string letra = "", short puntoVenta = 0, short idTalonario = 0)
     {

@@ -74,7 +74,7 @@ public class VentasFenvilinConfigService : ServiceErrorBase, IVentasFenvilinConf
 
             // Company comes from the first parameter row, which is read before the old rows are
             // removed. It defaults to 1 when the table yields no value.
-            var empres = await db.Parametros.AsNoTracking().Select(p => p.Empres).FirstOrDefaultAsync() ?? 1;
+            var empres = await db.Parametros.AsNoTracking().Select(p => (short?)p.Empres).FirstOrDefaultAsync() ?? (short)1;
 
             // Every VTADINO row is deleted and the whole map is rewritten. Saving an empty or null
             // list clears the map.

@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Comprobantes.Trazabilidad;
 
 public class TrazaVinculoDTO
 {
-    public DateTime DesdeAsient { get; set; }
+    public int DesdeAsient { get; set; }
     public string DesdeTabla { get; set; } = string.Empty;
     public int HastaAsient { get; set; }
     public string HastaTabla { get; set; } = string.Empty;
