@@ -272,7 +272,7 @@ namespace SabioAPI.Services.Faenas
             var canal = await db.Fae_Medias.AsNoTracking()
                 .Where(m => numeros.Contains(m.Faena))
                 .GroupBy(m => 1)
-                .Select(g => new { Kilos = g.Sum(m => m.Kilos) ?? 0, Importe = g.Sum(m => m.Subtot) ?? 0 })
+                .Select(g => new { Kilos = g.Sum(m => (decimal?)m.Kilos) ?? 0, Importe = g.Sum(m => m.Subtot) ?? 0 })
                 .FirstOrDefaultAsync();
             var kilosCanal = canal?.Kilos ?? 0;
 

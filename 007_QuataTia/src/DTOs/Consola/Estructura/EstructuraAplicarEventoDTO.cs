@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Consola.Estructura;
 
 public class EstructuraAplicarEventoDTO
 {
-    public string Categoria { get; set; } = string.Empty;
+    public EstructuraCategoria Categoria { get; set; }
     public long DurationMs { get; set; }
     public string Error { get; set; } = string.Empty;
     public int Exitosos { get; set; }

@@ -5,6 +5,6 @@ namespace QuataTia.DTOs.Faenas.Costeo;
 public class SimulacionResponseDTO : ResponseModelDTO
 {
     public int FaenasHistorial { get; set; }
-    public string Simulaciones { get; set; } = string.Empty;
+    public List<SimulacionItemDTO> Simulaciones { get; set; } = [];
     public SimulacionParametrosDTO Sugerido { get; set; }
 }
