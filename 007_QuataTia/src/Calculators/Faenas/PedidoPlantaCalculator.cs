@@ -54,6 +54,11 @@ public static class PedidoPlantaCalculator
         return null;
     }
 
+    /// <summary>Medias de faena de una boca, por día de faena y calidad, con la parte de cuarteo
+    /// (el mismo agrupado que <see cref="PedidoMediasCalculator.PorFaena"/>).</summary>
+    public static List<PedidoFaenaMedias> AgruparPorDiaFaena(IReadOnlyList<PedidoCantidadDia> lineas, IReadOnlyList<PedidoFormaRegla> formas)
+        => PedidoMediasCalculator.PorFaena(lineas, formas);
+
     /// <summary>
     /// Monday=1 … Friday=5; every day in this calculator stays inside this range and wraps from 5
     /// back to 1.
