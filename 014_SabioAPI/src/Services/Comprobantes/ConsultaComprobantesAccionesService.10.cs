@@ -16,7 +16,7 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
     /// el total. Importe = neto renglones + IVA + percepciones; tiene que dar el Total de la nota (tolerancia 0,05).
     /// </summary>
     /// <returns>Los impuestos armados / error de negocio.</returns>
-    public async Task<(List<ImpuestoNotaLiquidoRalmevan> Impuestos, decimal NetoIva, string? Error)> ArmarImpuestosNotaLiquidadaAsync(SabioDbContext.SabioDbContext db,
+    private async Task<(List<ImpuestoNotaLiquidoRalmevan> Impuestos, decimal NetoIva, string? Error)> ArmarImpuestosNotaLiquidadaAsync(SabioDbContext.SabioDbContext db,
         ConfigRalmevanApi cfg, MovcontablesModel cab, int asiento, decimal netoRenglones)
     {
         List<ImpuestoNotaLiquidoRalmevan> impuestos = new();

@@ -17,7 +17,7 @@ namespace SabioAPI.Services.Comprobantes
 {
     public partial class ConsultaComprobantesAccionesService : IConsultaComprobantesAccionesService
     {
-        public async Task<string> EnviarPedidoNoConRalmevan(
+        private async Task<string> EnviarPedidoNoConRalmevan(
             string alias,
             int numint,
             ConfigRalmevanApi cfg)

@@ -13,7 +13,7 @@ namespace SabioAPI.Services.Liquidaciones
         /// Builds the settlement document without saving it; on failure returns a null result and a
         /// user-facing message, on success a null message.
         /// </summary>
-        public async Task<(ArmadoLiquidacion? armado, string? error)> ArmarLiquidacionAsync(
+        private async Task<(ArmadoLiquidacion? armado, string? error)> ArmarLiquidacionAsync(
             SabioDbContext.SabioDbContext db, string alias,
             LiquiConsigLiquidarRequestDTO request, LiquiCasoDeUso caso, int userId)
         {

@@ -19,7 +19,7 @@ namespace SabioAPI.Services.Liquidaciones
         /// Liq Consignación → Consulta. Calcula la liquidación (no la graba): ventas y remitos
         /// del período, grilla de cálculo y percepciones informadas.
         /// </summary>
-        public async Task<(LiquiConsigConsultaResponseDTO Response, List<PercepcionALiquidar> PercepcionesALiquidar)>
+        private async Task<(LiquiConsigConsultaResponseDTO Response, List<PercepcionALiquidar> PercepcionesALiquidar)>
         LiquiConsigConsultaAsync(SabioDbContext.SabioDbContext db, LiquiCasoDeUso caso, LiquiConsigConsultaRequestDTO request)
         {
             // Validación de impuestos del caso.

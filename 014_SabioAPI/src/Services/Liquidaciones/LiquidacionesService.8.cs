@@ -11,7 +11,7 @@ namespace SabioAPI.Services.Liquidaciones
         /// Returns the response together with the tax collections found; the list is empty unless
         /// the period query runs, so callers must not count on it being filled.
         /// </summary>
-        public async Task<(LiquiNoConsigConsultaResponseDTO response,
+        private async Task<(LiquiNoConsigConsultaResponseDTO response,
             List<PercepcionALiquidar> percepcionesEncontradas)>
             ConsultarNoConsigAsync(
                 SabioDbContext.SabioDbContext db,

@@ -11,7 +11,7 @@ public partial class MovimientosStockService : IMovimientosStockService
 {
     // Transacción atómica línea por línea. NROINT se reserva con la secuencia compartida
     // dentro de la misma transacción.
-    public async Task<ResultadoGrabado> GrabarEnTransralsaRensync(
+    private async Task<ResultadoGrabado> GrabarEnTransralsaRensync(
         SabioDbContext.SabioDbContext db,
         GrabarMovStockRequest request,
         ComprobanteConfigDTO config,
