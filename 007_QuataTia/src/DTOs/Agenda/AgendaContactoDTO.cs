@@ -2,6 +2,6 @@ namespace QuataTia.DTOs.Agenda;
 
 public class AgendaContactoDTO
 {
-    public string Eventos { get; set; } = string.Empty;
+    public List<AgendaItemDTO> Eventos { get; set; } = new();
     public bool Success { get; set; }
 }

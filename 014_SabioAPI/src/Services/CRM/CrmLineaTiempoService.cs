@@ -63,7 +63,7 @@ public class CrmLineaTiempoService : ServiceErrorBase, ICrmLineaTiempoService
         var empresa = await db.Crm_Contactos
             .AsNoTracking()
             .Where(c => c.Contacto == cuenta && c.Cuenta != cuenta && c.Cuenta != EmpresaIndefinida)
-            .Select(c => c.Cuenta)
+            .Select(c => (int?)c.Cuenta)
             .FirstOrDefaultAsync(ct) ?? cuenta;
 
         // Se busca por todos los números que comparten la empresa, más la empresa y

@@ -173,12 +173,12 @@ public sealed class AccionEnvioInforme : IAutomatizacionAccion, IAutomatizacionP
             // unconverted, and any other choice ("Preguntar") leaves the input unset.
             object? valor = elegida.Valor switch
             {
-                DTOsAgenda.AutomatizacionValorEntrada.Desde      => desde,
-                DTOsAgenda.AutomatizacionValorEntrada.Hasta      => hasta,
+                DTOsAgenda.AutomatizacionValorEntrada.DesdePeriodo => desde,
+                DTOsAgenda.AutomatizacionValorEntrada.HastaPeriodo => hasta,
                 DTOsAgenda.AutomatizacionValorEntrada.Fijo       => Convertir(elegida.Fijo, entrada.Item2),
                 // El id o el código del destinatario, convertidos según el tipo del dato.
                 DTOsAgenda.AutomatizacionValorEntrada.Destinatario => Convertir(destinatario!.Id.ToString(CultureInfo.InvariantCulture), entrada.Item2),
-                DTOsAgenda.AutomatizacionValorEntrada.Codigo       => Convertir(destinatario!.Codigo.ToString(CultureInfo.InvariantCulture), entrada.Item2),
+                DTOsAgenda.AutomatizacionValorEntrada.DestinatarioCodigo => Convertir(destinatario!.Codigo.ToString(CultureInfo.InvariantCulture), entrada.Item2),
                 _                                                  => null // Preguntar
             };
             // A null result here means the typed fixed value could not be parsed for the input's

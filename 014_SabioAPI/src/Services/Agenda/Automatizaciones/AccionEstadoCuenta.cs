@@ -113,7 +113,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                     DiasVence = 1,
                     FecDsd = desde,
                     FecHst = hasta,
-                    Moneda = c.Moneda > 0 ? c.Moneda : (short)1,
+                    Moneda = c.Moneda > 0 ? c.Moneda.Value : (short)1,
                     Reales = true,
                     SoloPendientes = config.SoloPendientes
                 };
