@@ -18,7 +18,8 @@ public enum CrmLogNivel
     Info = 0,
     Warning = 1,
     Error = 2,
-    Critical = 3
+    Critical = 3,
+    Desconocido = 4
 }
 
 /// <summary>Tipo de una notificación generada por una Alerta CRM (dedupe).</summary>

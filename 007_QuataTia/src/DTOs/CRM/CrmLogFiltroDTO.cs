@@ -3,8 +3,8 @@ namespace QuataTia.DTOs.CRM;
 public class CrmLogFiltroDTO
 {
     public string Cliente { get; set; } = string.Empty;
-    public DateTime Desde { get; set; }
-    public DateTime Hasta { get; set; }
+    public DateTime? Desde { get; set; }
+    public DateTime? Hasta { get; set; }
     public int Limit { get; set; }
     public CrmLogNivel? Nivel { get; set; }
     public int Offset { get; set; }

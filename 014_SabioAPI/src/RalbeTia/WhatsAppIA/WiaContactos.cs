@@ -47,7 +47,7 @@ public sealed class WiaContactos
         await using var db = dbFactory.CreateDbContext(alias);
         return await db.Cuentas.AsNoTracking()
             .Where(c => c.Numint == numint && c.Tipo == TipoCliente)
-            .Select(c => new WiaCliente(c.Numint, c.Numero, c.Nombre ?? "", c.Catego, c.Mail))
+            .Select(c => new WiaCliente(c.Numint, c.Numero ?? 0, c.Nombre ?? "", c.Catego ?? 0, c.Mail))
             .FirstOrDefaultAsync(ct);
     }
 
@@ -81,7 +81,7 @@ public sealed class WiaContactos
 
             foreach (var fila in filas)
             {
-                var cliente = new WiaCliente(fila.Numint, fila.Numero, fila.Nombre ?? "", fila.Catego, fila.Mail);
+                var cliente = new WiaCliente(fila.Numint, fila.Numero ?? 0, fila.Nombre ?? "", fila.Catego ?? 0, fila.Mail);
                 // Both mobile and landline point to the same client; a null number is passed
                 // through Canonizar and dropped by the length check.
                 foreach (var numero in new[] { fila.Movil, fila.Telefo })

@@ -265,9 +265,9 @@ public class GraylogSearchService : IGraylogSearchService
         {
             switch (item.Nivel)
             {
-                case CrmLogNivel.Critico: conteo.Critical++; break;
+                case CrmLogNivel.Critical: conteo.Critical++; break;
                 case CrmLogNivel.Error: conteo.Error++; break;
-                case CrmLogNivel.Advertencia: conteo.Warning++; break;
+                case CrmLogNivel.Warning: conteo.Warning++; break;
                 default: conteo.Info++; break;
             }
         }
@@ -679,9 +679,9 @@ public class GraylogSearchService : IGraylogSearchService
     {
         switch (nivel)
         {
-            case CrmLogNivel.Critico: conteo.Critical += cantidad; break;
+            case CrmLogNivel.Critical: conteo.Critical += cantidad; break;
             case CrmLogNivel.Error: conteo.Error += cantidad; break;
-            case CrmLogNivel.Advertencia: conteo.Warning += cantidad; break;
+            case CrmLogNivel.Warning: conteo.Warning += cantidad; break;
             default: conteo.Info += cantidad; break;
         }
     }
@@ -740,9 +740,9 @@ public class GraylogSearchService : IGraylogSearchService
     /// </summary>
     private static CrmLogNivel NivelDesdeSyslog(int? level) => level switch
     {
-        <= 2 => CrmLogNivel.Critico,
+        <= 2 => CrmLogNivel.Critical,
         3 => CrmLogNivel.Error,
-        4 or 5 => CrmLogNivel.Advertencia,
+        4 or 5 => CrmLogNivel.Warning,
         _ => CrmLogNivel.Desconocido
     };
 
@@ -860,9 +860,9 @@ public class GraylogSearchService : IGraylogSearchService
 
     private static string RangoNivel(CrmLogNivel nivel) => nivel switch
     {
-        CrmLogNivel.Critico => "level:[0 TO 2]",
+        CrmLogNivel.Critical => "level:[0 TO 2]",
         CrmLogNivel.Error => "level:3",
-        CrmLogNivel.Advertencia => "level:[4 TO 5]",
+        CrmLogNivel.Warning => "level:[4 TO 5]",
         _ => "level:[6 TO 7]"
     };
 
