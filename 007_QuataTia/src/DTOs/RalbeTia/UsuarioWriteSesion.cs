@@ -7,7 +7,7 @@ namespace QuataTia.DTOs.RalbeTia;
 /// <param name="SessionId">El id de la conversación, del lado de la pantalla.</param>
 /// <param name="TurnId">El turno que va con este pedido.</param>
 /// <param name="Usuario">Quién lo pide.</param>
-public readonly record struct UsuarioWriteSesion(
+public record struct UsuarioWriteSesion(
     string SessionId,
     string TurnId,
     string Usuario);

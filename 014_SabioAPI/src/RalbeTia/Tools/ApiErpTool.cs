@@ -227,7 +227,7 @@ namespace SabioAPI.RalbeTia.Tools
 			}
 
 			// The word search is limited to endpoints that read, at most 10.
-			var buscados = admp.Buscar(que, soloLectura: true, 10);
+			var buscados = admp.Buscar(que, incluirEscritura: false, 10);
 			if (buscados.Count == 0)
 				return ToolResult.Error("No encontré endpoints para «" + que + "». Probá con otras palabras (la entidad: cuentas, comprobantes, articulos, stock, precios, cheques…) o con el comienzo de la ruta.");
 

@@ -52,7 +52,7 @@ internal static class CrmHistoria
         var empresa = await db.Crm_Contactos
             .AsNoTracking()
             .Where(c => c.Contacto == cuenta && c.Cuenta != cuenta && c.Cuenta != EmpresaIndefinida)
-            .Select(c => c.Cuenta)
+            .Select(c => (int?)c.Cuenta)
             .FirstOrDefaultAsync(ct);
 
         // With no linking row, the account is treated as its own root.
