@@ -160,6 +160,35 @@ public partial class ChequesTercerosService : ServiceErrorBase, IChequesTerceros
         return response;
     }
 
+    public async Task<List<ChequeDepositoLineaDTO>> PrepararDepositoAsync(IReadOnlyList<int> numints)
+    {
+        var lineas = new List<ChequeDepositoLineaDTO>();
+        string alias = GetAlias();
+        if (string.IsNullOrEmpty(alias) || numints == null)
+            return lineas;
+
+        using var db = _sabioDbContextFactory.CreateDbContext(alias);
+        foreach (int numint in numints.Distinct())
+        {
+            // Sólo los cheques en cartera (NUMEST = 1), que no son documento ni están anulados.
+            var cheque = await _tesoreriaService.ObtenerChequeTerceroAsync(db, numint);
+            if (cheque == null || cheque.Numest != 1 || cheque.Docume == 1 || cheque.Noalao != 0)
+                continue;
+
+            lineas.Add(new ChequeDepositoLineaDTO
+            {
+                Numint = cheque.Numint,
+                Numero = cheque.Numero,
+                Monto = cheque.Monto,
+                Titula = cheque.Titula ?? string.Empty,
+                Cuenta = cheque.Cuenta ?? string.Empty,
+                Nromov = cheque.Nromov,
+                Numcaj = cheque.Numcaj
+            });
+        }
+        return lineas;
+    }
+
     public async Task<AnularDepositoResponseDTO> AnularDepositoAsync(AnularDepositoRequestDTO dto)
     {
         var response = new AnularDepositoResponseDTO();
@@ -482,7 +511,7 @@ public partial class ChequesTercerosService : ServiceErrorBase, IChequesTerceros
 
         return (
             row != null && row.Deposi > 0 ? row.Deposi : (short)1,
-            row != null && row.Unineg > 0 ? row.Unineg : (short)1);
+            row != null && row.Unineg > 0 ? row.Unineg.Value : (short)1);
     }
 
     private static RechazarChequeResponseDTO ErrorRechazo(string msg)

@@ -8,6 +8,6 @@ public class DepositarChequesRequestDTO
     public DateTime? FecAcreditacion { get; set; }
     public DateTime Fecha { get; set; }
     public decimal MontoTotal { get; set; }
-    public string Numints { get; set; } = string.Empty;
+    public List<int> Numints { get; set; } = [];
     public string Obsolmedornes { get; set; } = string.Empty;
 }

@@ -2,14 +2,14 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class ModificarChequeRequestDTO
 {
-    public string Banco { get; set; } = string.Empty;
-    public string Docume { get; set; } = string.Empty;
-    public string E_Cheq { get; set; } = string.Empty;
+    public short Banco { get; set; }
+    public bool? Docume { get; set; }
+    public bool? E_Cheq { get; set; }
     public DateTime Fecha { get; set; }
     public DateTime Fecven { get; set; }
-    public string Noalao { get; set; } = string.Empty;
+    public bool? Noalao { get; set; }
     public int Numero { get; set; }
-    public string Numint { get; set; } = string.Empty;
-    public string Tercer { get; set; } = string.Empty;
+    public int Numint { get; set; }
+    public bool? Tercer { get; set; }
     public string Titula { get; set; } = string.Empty;
 }

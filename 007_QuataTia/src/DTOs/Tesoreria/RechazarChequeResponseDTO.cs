@@ -4,8 +4,8 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class RechazarChequeResponseDTO : ResponseModelDTO
 {
-    public int AsientoCom { get; set; }
-    public int AsientoVta { get; set; }
-    public int NroComCom { get; set; }
-    public int NroComVta { get; set; }
+    public int? AsientoCom { get; set; }
+    public int? AsientoVta { get; set; }
+    public string? NroComCom { get; set; }
+    public string? NroComVta { get; set; }
 }
