@@ -8,7 +8,7 @@ public class ChequePropioItemDTO
     public string Estado { get; set; } = string.Empty;
     public DateTime? Feccon { get; set; }
     public DateTime? Fecest { get; set; }
-    public DateTime Fecha { get; set; }
+    public DateTime? Fecha { get; set; }
     public DateTime? Fecven { get; set; }
     public decimal? Monto { get; set; }
     public short Noalao { get; set; }
