@@ -8,7 +8,7 @@ namespace SabioAPI.Services.Domain;
 public sealed partial class ComprobantesIAService : ServiceErrorBase, IComprobantesIAService
 {
     /// <summary>Graba el borrador pedido desde el portal.</summary>
-    public async Task<ComprobanteBorradorResultDTO> AplicarAsync(string aliasClaims, string usuario, string id, CancellationToken ct)
+    public async Task<ComprobanteBorradorResultDTO> AplicarDraftAsync(string aliasClaims, string usuario, string id, CancellationToken ct)
     {
         // A missing draft fails, but a draft already applied returns success with its preview, so
         // confirming twice never writes the lines a second time.
