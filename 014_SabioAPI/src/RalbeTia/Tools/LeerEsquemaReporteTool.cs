@@ -81,8 +81,8 @@ public sealed class LeerEsquemaReporteTool : IAgentTool
             sb.Append(esquema.Descri).Append('\n');
         // Null SISTEMA and CONCHK print as 0, so the output cannot tell an unset value from an
         // explicit zero.
-        sb.Append("SISTEMA=").Append(esquema.Sistema ?? 0)
-          .Append(" CONCHK=").Append(esquema.Conchk ?? 0)
+        sb.Append("SISTEMA=").Append(esquema.Sistema == true ? 1 : 0)
+          .Append(" CONCHK=").Append(esquema.Conchk == true ? 1 : 0)
           .Append(" FASTRE=").Append(esquema.TieneFastre ? "sí (no se toca)" : "no").Append('\n');
 
         sb.Append("\n### Entradas\n");
