@@ -1,9 +1,10 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Comprobantes;
 
-public class ListasPreciosComprobanteDTO
+public class ListasPreciosComprobanteDTO : ResponseModelDTO
 {
     public List<ListaPrecioOpcionDTO> Cabecera { get; set; } = new();
-    public bool PorDefecto { get; set; }
+    public short PorDefecto { get; set; }
     public List<ListaPrecioOpcionDTO> Renglon { get; set; } = new();
-    public bool Success { get; set; }
 }

@@ -2,6 +2,7 @@ namespace QuataTia.DTOs.Consola;
 
 public class SqlTableMutationResultDTO
 {
-    public string RowsAffected { get; set; } = string.Empty;
+    public int RowsAffected { get; set; }
     public bool Success { get; set; }
+    public string? Error { get; set; }
 }

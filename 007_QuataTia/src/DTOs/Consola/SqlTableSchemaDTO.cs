@@ -3,6 +3,6 @@ namespace QuataTia.DTOs.Consola;
 public class SqlTableSchemaDTO
 {
     public List<SqlColumnDTO> Columns { get; set; } = new();
-    public string IsView { get; set; } = string.Empty;
+    public bool IsView { get; set; }
     public string TableName { get; set; } = string.Empty;
 }
