@@ -5,9 +5,9 @@ public enum EstructuraCategoria
     Dominio = 0,
     Tabla = 1,
     Columna = 2,
-    ClavePrimaria = 3,
-    ClaveForanea = 4,
-    ClaveUnica = 5,
+    PrimaryKey = 3,
+    ForeignKey = 4,
+    UniqueKey = 5,
     Indice = 6,
     Generador = 7,
     Funcion = 8,
@@ -29,8 +29,8 @@ public enum EstructuraAccion
 public enum EstructuraNivel
 {
     Info = 0,
-    Crear = 1,
-    Modificar = 2,
+    Falta = 1,
+    Alerta = 2,
     Advertencia = 3,
     Error = 4
 }
