@@ -107,7 +107,7 @@ public sealed class EstructuraDbService : IEstructuraDbService
         {
             Hora = DateTime.Now.ToString("HH:mm:ss"),
             Tipo = EstructuraEventoTipo.Fin,
-            Nivel = EstructuraNivel.Informacion,
+            Nivel = EstructuraNivel.Info,
             Mensaje = items.Count == 0
                 ? "La base está actualizada: no se encontraron diferencias."
                 : $"Análisis finalizado: {items.Count} cambio(s) detectado(s).",
@@ -140,7 +140,7 @@ public sealed class EstructuraDbService : IEstructuraDbService
     {
         Hora = DateTime.Now.ToString("HH:mm:ss"),
         Tipo = EstructuraEventoTipo.Progreso,
-        Nivel = EstructuraNivel.Informacion,
+        Nivel = EstructuraNivel.Info,
         Mensaje = mensaje
     };
 
