@@ -6,9 +6,9 @@ public class FaenaTrozadoResponseDTO : ResponseModelDTO
 {
     public string BaseCuarteo { get; set; } = string.Empty;
     public FaenaCabeceraDTO Faena { get; set; }
-    public bool Items { get; set; }
-    public bool MediasSinTrozado { get; set; }
-    public string TarifaCuarteo { get; set; } = string.Empty;
+    public List<FaenaTrozadoItemDTO> Items { get; set; } = new();
+    public int MediasSinTrozado { get; set; }
+    public decimal TarifaCuarteo { get; set; }
     public decimal TotalCostoCuarteo { get; set; }
     public int TotalItems { get; set; }
     public decimal TotalKgEntrada { get; set; }
