@@ -5,12 +5,12 @@ namespace QuataTia.DTOs.Faenas.Costeo;
 public class FaenaRomaneoResponseDTO : ResponseModelDTO
 {
     public FaenaCabeceraDTO Faena { get; set; }
-    public string Medias { get; set; } = string.Empty;
+    public List<FaenaMediaDTO> Medias { get; set; } = new();
     public int MediasCuarteo { get; set; }
-    public string MediasEnteras { get; set; } = string.Empty;
-    public bool PesoPromedio { get; set; }
+    public int MediasEnteras { get; set; }
+    public decimal PesoPromedio { get; set; }
     public decimal TotalCanal { get; set; }
     public decimal TotalKilos { get; set; }
     public int TotalMedias { get; set; }
-    public string Tropas { get; set; } = string.Empty;
+    public List<FaenaTropaDTO> Tropas { get; set; } = new();
 }
