@@ -3,6 +3,6 @@ namespace QuataTia.DTOs.Faenas.Pedidos;
 public class PedidoDisponibleDTO
 {
     public short? DiaFaena { get; set; }
-    public int DiaSemana { get; set; }
-    public string Forma { get; set; } = string.Empty;
+    public short DiaSemana { get; set; }
+    public int Forma { get; set; }
 }
