@@ -5,6 +5,6 @@ namespace QuataTia.DTOs.Faenas.Pedidos;
 public class FaenaOrigenesResponseDTO : ResponseModelDTO
 {
     public List<short> DiasFaena { get; set; } = new();
-    public string OrigenesPendientes { get; set; } = string.Empty;
+    public List<FaenaOrigenHuecoDTO> OrigenesPendientes { get; set; } = new();
     public int Semana { get; set; }
 }

@@ -2,9 +2,9 @@ namespace QuataTia.DTOs.Faenas.Pedidos;
 
 public class FaenaSemanaBocaMediasDTO
 {
-    public bool Calidad { get; set; }
-    public string Calidades { get; set; } = string.Empty;
+    public int Calidad { get; set; }
+    public List<int> Calidades { get; set; } = new();
     public int Cuenta { get; set; }
     public int MediasPedidas { get; set; }
-    public bool Nombre { get; set; }
+    public string Nombre { get; set; } = string.Empty;
 }

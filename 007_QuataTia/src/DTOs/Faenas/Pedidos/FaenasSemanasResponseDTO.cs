@@ -5,9 +5,9 @@ namespace QuataTia.DTOs.Faenas.Pedidos;
 
 public class FaenasSemanasResponseDTO : ResponseModelDTO
 {
-    public string BocasAlta { get; set; } = string.Empty;
-    public string Calidades { get; set; } = string.Empty;
+    public List<FaenaSemanaBocaMediasDTO> BocasAlta { get; set; } = new();
+    public List<PedidoCalidadDTO> Calidades { get; set; } = new();
     public bool PuedeGrabar { get; set; }
-    public bool SemanaVigente { get; set; }
+    public int SemanaVigente { get; set; }
     public List<FaenaSemanaDTO> Semanas { get; set; } = new();
 }
