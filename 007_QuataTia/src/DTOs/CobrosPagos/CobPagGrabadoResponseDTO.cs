@@ -4,4 +4,5 @@ namespace QuataTia.DTOs.CobrosPagos;
 
 public class CobPagGrabadoResponseDTO : ResponseModelDTO
 {
+    public ComprobanteContableRequestDTO? Datos { get; set; }
 }
