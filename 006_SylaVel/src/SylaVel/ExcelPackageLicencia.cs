@@ -1,6 +1,6 @@
 using OfficeOpenXml;
 
-namespace SylaVel
+namespace OfficeOpenXml
 {
     /// <summary>
     /// ExcelPackage.LicenseContext, que las versiones de EPPlus posteriores a la 4 piden fijar antes de abrir un
