@@ -335,7 +335,7 @@ public static partial class ImportacionModelo
     {
         // When the column type is a domain, the domain's underlying type decides the C# type;
         // otherwise the column type is used directly.
-        string tipo = EsquemaFirebird.Dominios.FirstOrDefault(d => string.Equals(d.Nombre, c.Tipo, StringComparison.OrdinalIgnoreCase)).TipoCuerpo ?? c.Tipo;
+        string tipo = EsquemaFirebird.Dominios.FirstOrDefault(d => string.Equals(d.Nombre, c.Tipo, StringComparison.OrdinalIgnoreCase)).Definicion ?? c.Tipo;
         tipo = tipo.ToUpperInvariant();
         if (tipo.StartsWith("VARCHAR", StringComparison.Ordinal) || tipo.StartsWith("CHAR", StringComparison.Ordinal) || tipo.StartsWith("BLOB SUB_TYPE 1", StringComparison.Ordinal)) return "string";
         if (tipo.StartsWith("NUMERIC", StringComparison.Ordinal) || tipo.StartsWith("DECIMAL", StringComparison.Ordinal)) return "decimal";
