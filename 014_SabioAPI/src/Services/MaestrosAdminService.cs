@@ -117,6 +117,99 @@ public sealed partial class MaestrosAdminService : ServiceErrorBase, IMaestrosAd
         }
     }
 
+    public async Task<(LoteResultado resultado, List<CuentaGrabarRequestDTO> agregadas)> GrabarLoteCuentasAsync(
+        string alias, IReadOnlyList<CuentaGrabarRequestDTO> filas, LoteEstado estado,
+        Action<int>? avance = null, CancellationToken ct = default)
+    {
+        LoteResultado resultado = new LoteResultado();
+        // Las filas que no llegaron a grabarse (la tanda se frenó o se canceló): vuelven al llamador
+        // para seguir el mismo lote en otra pasada.
+        List<CuentaGrabarRequestDTO> pendientes = [];
+        int procesadas = 0;
+
+        SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
+        try
+        {
+            Dictionary<short, string> useCasePorTipo = [];
+            Dictionary<(string, string), string?> motivoPorPermiso = [];
+            for (int desde = 0; desde < filas.Count; desde += FilasPorTanda)
+            {
+                List<CuentaGrabarRequestDTO> parte = filas.Skip(desde).Take(FilasPorTanda).ToList();
+                if (resultado.Error is not null || ct.IsCancellationRequested)
+                {
+                    pendientes.AddRange(parte);
+                    continue;
+                }
+
+                List<CuentaLoteFila> tanda = [];
+                List<CuentaGrabarRequestDTO> enTanda = [];
+                for (int i = 0; i < parte.Count; i++)
+                {
+                    CuentaGrabarRequestDTO dto = parte[i];
+                    bool esAlta = dto.NumInt <= 0;
+                    string clave = !esAlta
+                        ? dto.NumInt.ToString()
+                        : string.IsNullOrWhiteSpace(dto.Nombre) ? $"fila {desde + i + 1}" : dto.Nombre.Trim();
+
+                    short tipo = dto.Tipo ?? (esAlta
+                        ? (short)0
+                        : await db.Cuentas.AsNoTracking().Where(c => c.Numint == dto.NumInt).Select(c => c.Tipo).FirstOrDefaultAsync(ct));
+                    if (tipo <= 0)
+                    {
+                        resultado.Fallas.Add(clave + ": falta el tipo de cuenta");
+                        continue;
+                    }
+
+                    if (!useCasePorTipo.TryGetValue(tipo, out string? useCase))
+                    {
+                        useCase = await CuentasAbmPermisos.DeTipoAsync(db, tipo, ct);
+                        useCasePorTipo[tipo] = useCase;
+                    }
+
+                    string prefijo = esAlta ? "ALTA" : "MODI";
+                    if (!motivoPorPermiso.TryGetValue((useCase, prefijo), out string? motivo))
+                    {
+                        motivo = await VerificarAsync(alias, useCase, prefijo,
+                            esAlta ? "dar de alta cuentas" : "modificar cuentas");
+                        motivoPorPermiso[(useCase, prefijo)] = motivo;
+                    }
+                    if (motivo is not null)
+                    {
+                        resultado.Fallas.Add(clave + ": " + motivo);
+                        continue;
+                    }
+
+                    tanda.Add(new CuentaLoteFila(clave, dto.NumInt, tipo, ObjAbmPermisos.DerivarCodigo(prefijo, useCase),
+                        detalle => AplicarCambios(detalle, dto, tipo, esAlta)));
+                    enTanda.Add(dto);
+                }
+
+                if (tanda.Count > 0)
+                {
+                    LoteResultado parcial = await _cuentasService.GrabarTandaAsync(tanda, estado, ct);
+                    resultado.Grabados.AddRange(parcial.Grabados);
+                    resultado.Fallas.AddRange(parcial.Fallas);
+                    if (parcial.Error is not null)
+                    {
+                        // La tanda se revierte entera: sus filas quedan pendientes.
+                        resultado.Error = parcial.Error;
+                        pendientes.AddRange(enTanda);
+                        continue;
+                    }
+                }
+
+                procesadas += parte.Count;
+                avance?.Invoke(procesadas);
+            }
+        }
+        finally
+        {
+            await db.DisposeAsync();
+        }
+
+        return (resultado, pendientes);
+    }
+
     // ---------- acceso al portal, cuenta ----------
 
     public async Task<string?> AccesoCuentaAsync(
