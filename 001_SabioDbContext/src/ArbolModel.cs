@@ -34,6 +34,10 @@ namespace SabioDbContext
         [Column("IMAGE1")]
         public string Image1 { get; set; }
 
+        [Display(Name = "Image2")]
+        [Column("IMAGE2")]
+        public string Image2 { get; set; }
+
         [Display(Name = "Orden")]
         [Column("ORDEN")]
         public short? Orden { get; set; }

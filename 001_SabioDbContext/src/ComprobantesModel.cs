@@ -260,5 +260,12 @@ namespace SabioDbContext
         [Column("DESCPR")]
         [Descripcion("TIP:BOOLEAN\nDES:Define si descompromente a otro que se aplica por regla de comprobantes.")]
         public bool? Descpr { get; set; }
+
+        /// <summary>
+        /// Fecha de la última actualización, modificación o desarrollo del comprobante.
+        /// </summary>
+        [Display(Name = "Collage")]
+        [Column("COLLAGE")]
+        public DateTime? Collage { get; set; }
     }
 }

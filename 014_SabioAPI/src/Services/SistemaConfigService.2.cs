@@ -166,7 +166,7 @@ namespace SabioAPI.Services
                 var propios = await PermisosDelPedidoAsync(alias);
                 // Ensuring the permissions can add rows, so the cached map is loaded again only
                 // when it reports a change, and later lookups see the new codes.
-                if (await AsegurarPermisosDeAbmAsync(alias, propios, codigosList))
+                if (await AutorizarPantallasDeAbmAsync(propios, alias, codigosList))
                 {
                     propios = await PermisosDelPedidoAsync(alias);
                 }
@@ -222,7 +222,7 @@ namespace SabioAPI.Services
             var propios = await PermisosDelPedidoAsync(alias);
             // A null code is passed as an empty string so the ensure step always gets a non-null
             // entry.
-            if (await AsegurarPermisosDeAbmAsync(alias, propios, new[]
+            if (await AutorizarPantallasDeAbmAsync(propios, alias, new[]
             {
                 codigoCasoUso ?? string.Empty,
             }))

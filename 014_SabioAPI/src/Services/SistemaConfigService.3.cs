@@ -49,7 +49,7 @@ namespace SabioAPI.Services
                     db,
                     _pkSequenceService,
                     codigoComprobante,
-                    await TalonarioSugeridoUsuarioAsync(db, codigoComprobante, dto.TalonarioPorDefecto),
+                    await ObtenerTalonarioSugeridoAsync(db, codigoComprobante, dto.TalonarioPorDefecto, esContable: false),
                     dto.EsGenerado);
             }
 
@@ -102,7 +102,7 @@ namespace SabioAPI.Services
             await using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
             // Unlike the non-accounting path, fiscal booklets are included when choosing the
             // suggested booklet, which the fiscal check below relies on.
-            short talSugerido = await TalonarioSugeridoUsuarioAsync(db, codigoComprobante, dto.TalonarioPorDefecto, concatenarFiscales: true);
+            short talSugerido = await ObtenerTalonarioSugeridoAsync(db, codigoComprobante, dto.TalonarioPorDefecto, esContable: true);
 
             // Number, booklet name and the electronic and CAEA flags all come from this single
             // lookup, so they describe the same suggested booklet.

@@ -28,7 +28,7 @@ public partial class SistemaConfigService : ISistemaConfigService
     private static readonly ConcurrentDictionary<string, ConcurrentBag<string>> _permisosCacheKeysByAlias = new();
 
     /// <summary>Permisos que componen cada formulario de "lista con ABM", resueltos por prefijo.</summary>
-    private static readonly (string Sufijo, string Descri)[] PermisosDeAbm =
+    private static readonly (string Prefijo, string Botones)[] PermisosDeAbm =
     [
         ("ALTA", "Agregar"),
         ("MODI", "Modificar"),

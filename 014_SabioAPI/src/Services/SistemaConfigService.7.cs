@@ -48,7 +48,7 @@ namespace SabioAPI.Services
                         if (usuarioDepositoUnidad != null)
                         {
                             dto.DepositoUsuario = usuarioDepositoUnidad.Deposi;
-                            dto.UnidadNegocioUsuario = usuarioDepositoUnidad.Unineg;
+                            dto.UnidadNegocioUsuario = usuarioDepositoUnidad.Unineg ?? 0;
                         }
                     }
                 }

@@ -179,6 +179,14 @@ public class ComprobanteConfigDTO
     public bool PideTara { get; set; }
     public bool ConCtaMadreN1 { get; set; }
     public short TalonarioPorDefecto { get; set; }
+    /// <summary>Fecha de la última actualización, modificación o desarrollo del comprobante.</summary>
+    public DateTime? Collage { get; set; }
+    public ComprobantePantallaPrincipalDTO PantallaPrincipal { get; set; } = new();
+    /// <summary>Si el vendedor del comprobante sale del usuario (parámetro DETVENDEXUSUARIO).</summary>
+    public bool DetVendedorUsuariosXAgenci { get; set; }
+    /// <summary>Plan.Usuario1 y Plan.Usuario4 del usuario del vendedor, para grabar el comprobante.</summary>
+    public string Usuario1 { get; set; } = string.Empty;
+    public string Usuario4 { get; set; } = string.Empty;
     /// <summary>
     /// No initializer, so this is null until assigned. Callers must not assume an empty string
     /// here, unlike most string properties in this class.

@@ -13,7 +13,9 @@ namespace QuataTia.DTOs.SistemaConfig
         /// <summary>Mueve stock y nunca asienta: remitos, devoluciones, transferencias, recetas, fabricación.</summary>
         NoContable,
         /// <summary>Todo lo demás.</summary>
-        Otro
+        Otro,
+        /// <summary>Nota de crédito: su signo en el aspecto sale de si afecta stock.</summary>
+        NotaCredito
     }
 
     public static class ComprobanteFamilias
