@@ -38,7 +38,7 @@ namespace SabioAPI.Services {
         }
 
         /// <summary>Números de exportación cuyo SQL de detalle coincide con el texto buscado.</summary>
-        public async Task<List<int>> ExportacionesPorIds(IEnumerable<int> nros, string texto) {
+        public async Task<List<int>> BuscarEnSqlAsync(string texto) {
             string buscado = (texto ?? string.Empty).Trim();
             if (buscado.Length == 0) return new List<int>();
             using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(GetAlias());

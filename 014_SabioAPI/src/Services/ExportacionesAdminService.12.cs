@@ -22,7 +22,7 @@ namespace SabioAPI.Services
         /// </summary>
         /// <param name="alias">Alias de la cadena de conexión de la base.</param>
         /// <returns>Exportaciones programadas y su periodo de Cron.</returns>
-        public async Task<List<(int Numero, int Periodo)>> ExportacionesProgramadasAsync(string alias)
+        public async Task<List<(int Numero, int Periodo)>> EsquemasConReconsultaAsync(string alias)
         {
             using var db = _dbFactory.CreateDbContext(alias);
             var filas = await db.Exportaciones
@@ -55,7 +55,7 @@ namespace SabioAPI.Services
         /// <param name="tipo">Tipo de archivo de la exportación.</param>
         /// <param name="codificacion">Codificación de texto/csv.</param>
         /// <param name="aplicados">Filtros aplicados, que van embebidos en el Excel con título.</param>
-        public async Task<ArchivoGenerado> GenerarArchivoAsync(
+        private async Task<ArchivoGenerado> GenerarArchivoAsync(
             SabioDbContext.SabioDbContext db,
             DbConnection connection,
             DetexportacionesModel archivo,

@@ -52,7 +52,7 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
         return lista!;
     }
 
-    public async Task<List<VersionInformeDTO>> ObtenerVersionesInformeAsync(int numero)
+    public async Task<List<VersionInformeDTO>> HistorialAsync(int numero)
     {
         using var db = _dbFactory.CreateDbContext(GetAlias());
 

@@ -10,7 +10,7 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
     /// Loads one export with its inputs, output files, their columns and web settings; returns null
     /// when no export has this number, before any other table is read.
     /// </summary>
-    public async Task<ExportacionDetalleDTO?> ObtenerAsync(int numero)
+    public async Task<ExportacionDetalleDTO?> ObtenerDetalleAsync(int numero)
     {
         using var db = _dbFactory.CreateDbContext(GetAlias());
 

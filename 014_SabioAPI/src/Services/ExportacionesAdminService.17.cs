@@ -7,7 +7,7 @@ namespace SabioAPI.Services;
 
 public partial class ExportacionesAdminService : IExportacionesAdminService
 {
-    public async Task<PrecargaComprobanteDTO> PrepararPrecargaAsync(int numero, AccionFilasRequestDTO request, bool contable)
+    public async Task<PrecargaComprobanteDTO> PrepararPrecargaAsync(int numero, bool contable, AccionFilasRequestDTO request)
     {
         // This is built before the try so that every failure response still carries the number,
         // the filters and the file. Null filters become an empty list.
@@ -69,7 +69,7 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
         }
     }
 
-    public async Task<List<RamaMenuDTO>> ObtenerPackagingMenuAsync()
+    public async Task<List<RamaMenuDTO>> RamasAsync()
     {
         await using var dbContext = _dbFactory.CreateDbContext(GetAlias());
         var menu = await dbContext.Arbol.AsNoTracking().OrderBy(a => a.Label)

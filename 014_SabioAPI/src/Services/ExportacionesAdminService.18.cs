@@ -12,10 +12,10 @@ namespace SabioAPI.Services;
 public partial class ExportacionesAdminService : IExportacionesAdminService
 {
     /// <summary>
-    /// Method named Eliminar but it runs the export's first SQL file and uploads the result; errors
-    /// come back in ErrorMessage rather than as exceptions.
+    /// Runs the export's first SQL file again and uploads the result; errors come back in
+    /// ErrorMessage rather than as exceptions.
     /// </summary>
-    public async Task<AccionFilasResponseDTO?> EliminarAsync(string alias, int numero)
+    public async Task<AccionFilasResponseDTO?> ReconsultarYSubirAsync(string alias, int numero)
     {
         using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
 

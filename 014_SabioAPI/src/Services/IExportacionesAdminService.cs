@@ -179,7 +179,7 @@ public interface IExportacionesAdminService
     Task<(bool Exito, string Mensaje, int? Numero)> ImportarXmlAsync(System.IO.Stream xmlStream, int? reemplazar = null, string? resumen = null);
 
     /// <summary>Esquemas del alias con reconsulta, como pares de números; lo filtra el caller.</summary>
-    Task<List<(int Numero, int Campfo)>> EsquemasConReconsultaAsync(string alias);
+    Task<List<(int Numero, int Periodo)>> EsquemasConReconsultaAsync(string alias);
 
     /// <summary>Hace la reconsulta entera sobre la conexión del usuario y la deja en la grilla para que suba en el momento.</summary>
     Task<AccionFilasResponseDTO> ReconsultarYSubirAsync(string alias, int numero);
