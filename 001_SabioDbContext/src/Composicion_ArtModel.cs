@@ -32,5 +32,24 @@ namespace SabioDbContext
         [Column("CANTID")]
         [Firebird("MONTOS")]
         public decimal? Cantid { get; set; }
+
+        /// <summary>
+        /// Insumo optativo: su costo se suma al del artículo solo si lleva SUMPRE.
+        /// </summary>
+        [Display(Name = "Opcion")]
+        [Column("OPCION")]
+        public bool? Opcion { get; set; }
+
+        [Display(Name = "Sumpre")]
+        [Column("SUMPRE")]
+        public bool? Sumpre { get; set; }
+
+        /// <summary>
+        /// Porcentaje del costo del artículo que vale el insumo; cero toma el costo del insumo.
+        /// </summary>
+        [Display(Name = "Porcen")]
+        [Column("PORCEN")]
+        [Firebird("MONTOS")]
+        public decimal? Porcen { get; set; }
     }
 }

@@ -3,6 +3,6 @@ namespace QuataTia.DTOs.Articulos;
 public class ConsultaListaPreciosArticuloListasDTO
 {
     public string CodArt { get; set; } = string.Empty;
-    public List<object> Listas { get; set; } = new();
+    public List<ConsultaListaPreciosListaItemDTO> Listas { get; set; } = new();
     public short Moneda { get; set; }
 }

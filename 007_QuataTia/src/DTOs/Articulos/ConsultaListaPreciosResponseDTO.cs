@@ -4,8 +4,8 @@ namespace QuataTia.DTOs.Articulos;
 
 public class ConsultaListaPreciosResponseDTO : ResponseModelDTO
 {
-    public List<object> Items { get; set; } = new();
+    public List<ConsultaListaPreciosItemDTO> Items { get; set; } = new();
     public int PageSize { get; set; }
     public int Pagina { get; set; }
-    public decimal TotalCount { get; set; }
+    public int TotalCount { get; set; }
 }

@@ -697,6 +697,59 @@ public sealed partial class ActualizarArticulosService : ServiceErrorBase, IActu
             || c.AplicarGarantiaProveedor || c.AplicarGarantiaCliente;
     }
 
+    /// <summary>
+    /// Los artículos que cumplen el filtro, con su rubro y su marca para la grilla. Cada criterio
+    /// en cero o vacío no filtra (el mismo criterio que <see cref="HayFiltro"/>); cada palabra del
+    /// texto tiene que estar en el código o en la descripción. La marca sale del modelo.
+    /// </summary>
+    private static IQueryable<ArticuloFiltrado> Filtrar(SabioDbContext.SabioDbContext db, ActualizarArticulosFiltrosDTO f)
+    {
+        IQueryable<ArticulosModel> q = db.Articulos.AsNoTracking();
+
+        if ((f.Subrubro ?? 0) > 0) { q = q.Where(a => a.Subrub == f.Subrubro); }
+        if ((f.Rubro ?? 0) > 0) { q = q.Where(a => db.Subrubros_Art.Any(s => s.Numero == a.Subrub && s.Rubro == f.Rubro)); }
+        if ((f.Modelo ?? 0) > 0) { q = q.Where(a => a.Modelo == f.Modelo); }
+        if ((f.Marca ?? 0) > 0) { q = q.Where(a => db.Modelo.Any(m => m.Numero == a.Modelo && m.Marca == f.Marca)); }
+        if ((f.Perfil ?? 0) > 0) { q = q.Where(a => a.Perfil == f.Perfil); }
+        if ((f.TipoProducto ?? 0) > 0) { q = q.Where(a => a.Tippro == f.TipoProducto); }
+        if ((f.TipoMovimiento ?? 0) > 0) { q = q.Where(a => a.Tipmov == f.TipoMovimiento); }
+        if ((f.Ubicacion ?? 0) > 0) { q = q.Where(a => a.Ubicac == f.Ubicacion); }
+        if ((f.Proveedor ?? 0) > 0) { q = q.Where(a => db.Articulos_X_Proveedor.Any(p => p.Articu == a.Codigo && p.Provee == f.Proveedor)); }
+
+        foreach (var palabra in (f.Texto ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var patron = $"%{palabra.ToUpperInvariant()}%";
+            q = q.Where(a => EF.Functions.Like(a.Codigo!.ToUpper(), patron)
+                || (a.Descri != null && EF.Functions.Like(a.Descri.ToUpper(), patron)));
+        }
+
+        return from a in q
+               join s in db.Subrubros_Art.AsNoTracking() on a.Subrub equals s.Numero into sj
+               from s in sj.DefaultIfEmpty()
+               join r in db.Rubros_Art.AsNoTracking() on s.Rubro equals r.Numero into rj
+               from r in rj.DefaultIfEmpty()
+               join m in db.Modelo.AsNoTracking() on a.Modelo equals m.Numero into mj
+               from m in mj.DefaultIfEmpty()
+               join ma in db.Marca.AsNoTracking() on m.Marca equals (int?)ma.Numero into maj
+               from ma in maj.DefaultIfEmpty()
+               select new ArticuloFiltrado
+               {
+                   Codigo = a.Codigo!,
+                   Descri = a.Descri ?? "",
+                   Rubro = r.Nombre ?? "",
+                   Marca = ma.Nombre
+               };
+    }
+
+    /// <summary>Fila de <see cref="Filtrar"/>.</summary>
+    private sealed class ArticuloFiltrado
+    {
+        public string Codigo { get; set; } = "";
+        public string Descri { get; set; } = "";
+        public string Rubro { get; set; } = "";
+        public string? Marca { get; set; }
+    }
+
     private static bool HayFiltro(ActualizarArticulosFiltrosDTO f)
     {
         // Zero or negative numbers count as no filter, and so does text made only of spaces.

@@ -83,9 +83,9 @@ namespace SabioAPI.Services.Domain
 					db,
 					filtros.CuentaBancaria,
 					concil,
-					fechaPeriodo: 0,
-					tipoMovimiento: filtros.TipoMovimiento,
-					origenMovimiento: 0);
+					operadorMovimiento: 0,
+					movimiento: filtros.TipoMovimiento,
+					centroCosto: 0);
 
 				if (filtros.FecContableDesde.HasValue)
 				{

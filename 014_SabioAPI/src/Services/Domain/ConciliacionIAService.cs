@@ -804,6 +804,37 @@ CRITERIO:
             return !string.IsNullOrWhiteSpace(f.ExtCon) && f.ExtCon.Trim().Equals(extDefault, StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// Saca de lo pendiente del banco cada movimiento que ya figura conciliado en el ERP: una
+        /// fila conciliada del mismo tipo e importe exacto, marcada con este extracto o conciliada
+        /// desde el inicio del extracto. Cada fila del ERP descarta un solo movimiento.
+        /// </summary>
+        private static void DescartarYaEnErp(
+            List<MovimientoExtractoDTO> sinMatchExtracto,
+            List<LibroBancoFilaDTO> erpConciliado,
+            DateTime? inicioExtracto,
+            string? extDefault)
+        {
+            var disponibles = erpConciliado
+                .Where(f => MismoExtracto(f, extDefault)
+                            || (inicioExtracto.HasValue && f.FecCon.HasValue && f.FecCon.Value.Date >= inicioExtracto.Value.Date))
+                .ToList();
+
+            foreach (var mov in sinMatchExtracto.ToList())
+            {
+                var esDebito = mov.Debito > 0;
+                var importe = Math.Round(esDebito ? mov.Debito : mov.Credito, 2);
+                var fila = disponibles.FirstOrDefault(f => MismoTipoEImporte(f, esDebito, importe));
+                if (fila is null)
+                {
+                    continue;
+                }
+
+                sinMatchExtracto.Remove(mov);
+                disponibles.Remove(fila);
+            }
+        }
+
         private static int DiasEntre(MovimientoExtractoDTO mov, LibroBancoFilaDTO f)
         {
             // A missing date yields int.MaxValue, so such a row always falls outside any day

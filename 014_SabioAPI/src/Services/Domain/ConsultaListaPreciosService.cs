@@ -599,6 +599,38 @@ namespace SabioAPI.Services.Domain
 
         #region Helpers
 
+        /// <summary>
+        /// Artículos del catálogo que cumplen los filtros: cada palabra del texto libre debe estar
+        /// en el código, el código de barras o la descripción; rubro, subrubro, marca, modelo y
+        /// tipo en cero o nulos no filtran.
+        /// </summary>
+        private static IQueryable<V_CatalogoModel> AplicarFiltros(SabioDbContext.SabioDbContext db, ConsultaListaPreciosFiltrosDTO filtros)
+        {
+            IQueryable<V_CatalogoModel> query = db.V_Catalogo.AsNoTracking();
+
+            foreach (var termino in (filtros.SearchText ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var patron = $"%{termino.ToUpperInvariant()}%";
+                query = query.Where(x =>
+                    EF.Functions.Like(x.Codart.ToUpper(), patron) ||
+                    (x.Codbar != null && EF.Functions.Like(x.Codbar.ToUpper(), patron)) ||
+                    (x.Descri != null && EF.Functions.Like(x.Descri.ToUpper(), patron)));
+            }
+
+            if (filtros.Rubro > 0)
+                query = query.Where(x => x.Rubro == filtros.Rubro.Value);
+            if (filtros.Subrubro > 0)
+                query = query.Where(x => x.Subrub == filtros.Subrubro.Value);
+            if (filtros.Marca > 0)
+                query = query.Where(x => x.Marca == filtros.Marca.Value);
+            if (filtros.Modelo > 0)
+                query = query.Where(x => x.Modelo == filtros.Modelo.Value);
+            if (filtros.TipoProducto > 0)
+                query = query.Where(x => x.Tippro == filtros.TipoProducto.Value);
+
+            return query;
+        }
+
         private static bool CumpleOperadorStock(decimal stockDisponible, string operador, decimal cantidad)
         {
             return operador switch

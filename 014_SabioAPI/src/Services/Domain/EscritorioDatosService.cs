@@ -22,7 +22,7 @@ namespace SabioAPI.Services.Domain
     /// Lecturas crudas para el módulo "escritorio".
     /// Cada lectura devuelve la tabla como viene y filtra solo por columnas reales del DbContext.
     /// </summary>
-    public class EscritorioDatosService : ServiceErrorBase, IEscritorioDatosService
+    public partial class EscritorioDatosService : ServiceErrorBase, IEscritorioDatosService
     {
         // El alias sale del claim de la sesión.
         private readonly IHttpContextAccessor _httpContextAccessor;
@@ -208,6 +208,54 @@ namespace SabioAPI.Services.Domain
             {
                 MyLogger.logger.Error(ex, "Error en Escritorio.ParametrosAsync");
                 Fallar(response, CreateGenericError("No se pudieron leer los parámetros.", ex));
+            }
+            return response;
+        }
+
+        #endregion
+
+        #region Descuentos de venta
+
+        /// <summary>
+        /// Descuentos que se le aplican al cliente en el artículo, con la cantidad pedida
+        /// (-1: sin cantidad, no se miran volumen ni máximo).
+        /// </summary>
+        public async Task<EscritorioDescuentosVentaResponse> DescuentosVentaAsync(EscritorioDescuentosVentaRequest request)
+        {
+            var response = new EscritorioDescuentosVentaResponse();
+            if (string.IsNullOrEmpty(Alias))
+                return Fallar(response, CreateUnauthorizedError());
+            var codart = request?.Articulo?.Trim() ?? "";
+            if (request is null || request.Cliente <= 0 || codart.Length == 0)
+                return Fallar(response, CreateParameterError("Faltan el cliente o el artículo."));
+
+            try
+            {
+                using var db = _sabioDbContextFactory.CreateDbContext(Alias);
+                var articulo = await db.V_Catalogo.AsNoTracking()
+                    .Where(x => x.Codart == codart)
+                    .Select(x => new { x.Codart, x.Rubro, x.Subrub, x.Marca, x.Sindto })
+                    .FirstOrDefaultAsync();
+                if (articulo is null)
+                    return Fallar(response, CreateNotFoundError($"No existe el artículo {codart}."));
+
+                var descuentos = await _preciosService.CalcularDescuentosArticulosAsync(
+                    db,
+                    new List<(string Codart, short Rubro, short Subrub, int Marca, short SinDto, decimal Cantidad)>
+                    {
+                        (articulo.Codart!, articulo.Rubro, articulo.Subrub, articulo.Marca, articulo.Sindto ?? 0, request.Cantidad)
+                    },
+                    request.Cliente);
+                if (descuentos.TryGetValue(articulo.Codart!, out var resultado))
+                {
+                    response.Strdes = resultado.Strdes;
+                    response.Descuentos = resultado.Aplicados;
+                }
+            }
+            catch (Exception ex)
+            {
+                MyLogger.logger.Error(ex, "Error en Escritorio.DescuentosVentaAsync");
+                Fallar(response, CreateGenericError("No se pudieron leer los descuentos del artículo.", ex));
             }
             return response;
         }

@@ -4,7 +4,7 @@ namespace QuataTia.DTOs.Articulos.ActualizarArticulos;
 
 public class ActualizarArticulosAplicarDTO : ResponseModelDTO
 {
-    public List<object> FilasDeLista { get; set; } = new();
+    public List<ActualizarArticulosFilasPorVigenciaDTO> FilasDeLista { get; set; } = new();
     public string Mensaje { get; set; } = string.Empty;
     public int Modificados { get; set; }
     public int Omitidos { get; set; }

@@ -27,7 +27,7 @@ public class ActualizarArticulosCambiosDTO
     public bool AplicarTipoProducto { get; set; }
     public bool AplicarUbicacion { get; set; }
     public bool AplicarUnidad { get; set; }
-    public int AptoWeb { get; set; }
+    public int? AptoWeb { get; set; }
     public decimal? Bonificacion { get; set; }
     public string Clave { get; set; } = string.Empty;
     public decimal? Comision { get; set; }
@@ -37,30 +37,30 @@ public class ActualizarArticulosCambiosDTO
     public DateTime? FechaAlta { get; set; }
     public short? GarantiaCliente { get; set; }
     public short? GarantiaProveedor { get; set; }
-    public short Lista { get; set; }
-    public int Modelo { get; set; }
-    public int Moneda { get; set; }
+    public short? Lista { get; set; }
+    public int? Modelo { get; set; }
+    public short? Moneda { get; set; }
     public decimal? MontoCosto { get; set; }
-    public int MueveStock { get; set; }
+    public int? MueveStock { get; set; }
     public decimal? NivelMinimo { get; set; }
     public decimal? NivelOptimo { get; set; }
     public decimal? NivelReposicion { get; set; }
     public string? Obsolmedorn { get; set; }
-    public int OcultarLista { get; set; }
-    public int Perfil { get; set; }
+    public int? OcultarLista { get; set; }
+    public short? Perfil { get; set; }
     public decimal? PorcentajeCosto { get; set; }
     public decimal? PorcentajeLista { get; set; }
     public decimal? PorcentajePrecio { get; set; }
     public bool PrecioRecalculaCosto { get; set; }
     public bool PrecioRecalculaUtilidad { get; set; }
-    public int Presentacion { get; set; }
-    public int Seriales { get; set; }
-    public int Subrubro { get; set; }
-    public int TipoMovimiento { get; set; }
-    public int TipoProducto { get; set; }
+    public short? Presentacion { get; set; }
+    public int? Seriales { get; set; }
+    public short? Subrubro { get; set; }
+    public short? TipoMovimiento { get; set; }
+    public short? TipoProducto { get; set; }
     public int TipoValor { get; set; }
-    public int Ubicacion { get; set; }
-    public int Unidad { get; set; }
+    public int? Ubicacion { get; set; }
+    public short? Unidad { get; set; }
     public decimal? Utilidad { get; set; }
     public bool UtilidadRecalculaCosto { get; set; }
     public bool UtilidadRecalculaPrecio { get; set; }

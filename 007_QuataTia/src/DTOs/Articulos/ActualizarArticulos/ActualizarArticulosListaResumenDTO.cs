@@ -6,5 +6,5 @@ public class ActualizarArticulosListaResumenDTO : ResponseModelDTO
 {
     public int EnCero { get; set; }
     public int SinFila { get; set; }
-    public List<object> Vigentes { get; set; } = new();
+    public List<ActualizarArticulosFilasPorVigenciaDTO> Vigentes { get; set; } = new();
 }

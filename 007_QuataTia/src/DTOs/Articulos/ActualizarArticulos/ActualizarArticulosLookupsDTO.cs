@@ -1,22 +1,23 @@
+using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.DTOModels;
 
 namespace QuataTia.DTOs.Articulos.ActualizarArticulos;
 
 public class ActualizarArticulosLookupsDTO : ResponseModelDTO
 {
-    public decimal Alicuotas { get; set; }
+    public List<decimal> Alicuotas { get; set; } = new();
     public bool BloqueoActivo { get; set; }
     public long BloqueoDesde { get; set; }
     public long BloqueoHasta { get; set; }
     public bool BloqueoPideClave { get; set; }
-    public string Filtros { get; set; } = string.Empty;
+    public FiltrosArticulosConfigDTO Filtros { get; set; } = new();
     public decimal IvaPorDefecto { get; set; }
-    public string Listas { get; set; } = string.Empty;
-    public string Monedas { get; set; } = string.Empty;
-    public string Perfiles { get; set; } = string.Empty;
-    public string Presentaciones { get; set; } = string.Empty;
-    public string Proveedores { get; set; } = string.Empty;
-    public string TiposMovimiento { get; set; } = string.Empty;
-    public string Ubicaciones { get; set; } = string.Empty;
-    public string Unidades { get; set; } = string.Empty;
+    public List<FiltroOpcionDTO> Listas { get; set; } = new();
+    public List<FiltroOpcionDTO> Monedas { get; set; } = new();
+    public List<FiltroOpcionDTO> Perfiles { get; set; } = new();
+    public List<FiltroOpcionDTO> Presentaciones { get; set; } = new();
+    public List<FiltroOpcionDTO> Proveedores { get; set; } = new();
+    public List<FiltroOpcionDTO> TiposMovimiento { get; set; } = new();
+    public List<FiltroOpcionDTO> Ubicaciones { get; set; } = new();
+    public List<FiltroOpcionDTO> Unidades { get; set; } = new();
 }
