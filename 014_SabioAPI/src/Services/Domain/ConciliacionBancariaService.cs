@@ -162,6 +162,79 @@ namespace SabioAPI.Services.Domain
 		}
 
 		// -------------------------------------------------------------------
+		// Totales de la barra inferior: lo ya conciliado en la base (con el
+		// mismo filtro de fecha de la grilla) y, de las filas que manda la
+		// pantalla, las marcadas (conciliadas ahora, sin grabar) y las no
+		// marcadas. El total general suma los tres bloques.
+		// -------------------------------------------------------------------
+		public async Task<ConciliacionTotalesResponseDTO> CalcularTotalesAsync(ConciliacionTotalesRequestDTO request)
+		{
+			var response = new ConciliacionTotalesResponseDTO();
+
+			string alias = GetAlias();
+			if (string.IsNullOrEmpty(alias))
+				return FallarUnauthorized(response, "Alias de empresa no disponible.");
+
+			if (request.CuentaBancaria <= 0)
+				return FallarParametro(response, "Debe seleccionar una cuenta bancaria.");
+
+			try
+			{
+				using var db = _sabioDbContextFactory.CreateDbContext(alias);
+
+				var query = LibroBancoQuery.CrearQueryBase(db, request.CuentaBancaria, 1,
+					operadorMovimiento: 0, movimiento: 0, centroCosto: 0);
+				if (request.FecContableDesde.HasValue)
+				{
+					DateTime d = request.FecContableDesde.Value.Date;
+					query = query.Where(r => r.A.Fecha >= d);
+				}
+
+				var permisos = await _sistemaConfigService.CheckPermisosAsync(alias, ["CONTAPRESU"]);
+				var parametros = await _sistemaConfigService.GetParametrosAsync(alias);
+				if (!(permisos.GetValueOrDefault("CONTAPRESU") && LibroBancoService.GetParametroBool(parametros, "CONTAPRESU")))
+					query = query.Where(r => r.A.Presup != true);
+
+				var conciliados = (await LibroBancoQuery.Proyectar(db, query).ToListAsync())
+					.Select(LibroBancoQuery.MapearFila)
+					.Select(f => (f.Debe, f.Haber))
+					.ToList();
+
+				response.YaConciliados = Bloque(conciliados);
+				response.ConciliadosAhora = Bloque(request.Filas.Where(f => f.Concil).Select(f => (f.Debe, f.Haber)));
+				response.NoConciliados = Bloque(request.Filas.Where(f => !f.Concil).Select(f => (f.Debe, f.Haber)));
+				response.TotalGeneral = new ConciliacionTotalesBloqueDTO
+				{
+					Cantidad = response.YaConciliados.Cantidad + response.ConciliadosAhora.Cantidad + response.NoConciliados.Cantidad,
+					Debitos = response.YaConciliados.Debitos + response.ConciliadosAhora.Debitos + response.NoConciliados.Debitos,
+					Creditos = response.YaConciliados.Creditos + response.ConciliadosAhora.Creditos + response.NoConciliados.Creditos,
+				};
+				response.TotalGeneral.Saldo = response.TotalGeneral.Debitos - response.TotalGeneral.Creditos;
+				return response;
+			}
+			catch (Exception ex)
+			{
+				MyLogger.logger.Error(ex,
+					"Error en ConciliacionBancariaService.CalcularTotalesAsync cuenta {Cuenta}",
+					request.CuentaBancaria);
+				return FallarGenerico(response, "No se pudieron calcular los totales de la conciliación.");
+			}
+		}
+
+		private static ConciliacionTotalesBloqueDTO Bloque(IEnumerable<(decimal Debe, decimal Haber)> filas)
+		{
+			var bloque = new ConciliacionTotalesBloqueDTO();
+			foreach (var (debe, haber) in filas)
+			{
+				bloque.Cantidad++;
+				bloque.Debitos += debe;
+				bloque.Creditos += haber;
+			}
+			bloque.Saldo = bloque.Debitos - bloque.Creditos;
+			return bloque;
+		}
+
+		// -------------------------------------------------------------------
 		// Conciliar: marca o desmarca los movimientos y, con el parámetro
 		// CONCIFECHA activo, al conciliar crea el asiento automático:
 		//   1) asiento nuevo con el concepto del movimiento y la fecha de
