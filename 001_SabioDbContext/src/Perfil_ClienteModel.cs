@@ -17,5 +17,10 @@ namespace SabioDbContext
         [Display(Name = "Cuenta")]
         [Column("CUENTA")]
         public int Cuenta { get; set; }
+
+        [Display(Name = "Benefi_Gral")]
+        [Column("BENEFI_GRAL")]
+        [Firebird("MONTOS")]
+        public decimal? Benefi_Gral { get; set; }
     }
 }

@@ -229,6 +229,48 @@ namespace SabioAPI.Services.Domain
                 .Select(c => c.Codigo).FirstOrDefaultAsync(cancellationToken);
         }
 
+        // Movimientos de la cuenta que afectan saldo (comprobantes con Afesal, no anulados), en orden
+        // de fecha y asiento; el saldo acumulado se arma sobre todos, y el rango se aplica al listar.
+        // Tipo es 1 para los de signo "+" (van al debe en deudores) y 2 para los de signo "-";
+        // Tipcom es el tipo del comprobante (1 Ventas, 2 Compras, 4 Cobros, 5 Pagos, ...).
+        private static async Task<List<MovimientoRaw>> CargarMovimientosRawAsync(SabioDbContext.SabioDbContext db, MovimientosCtaCteFiltrosDTO filtros, CancellationToken cancellationToken)
+        {
+            DateTime hasta = filtros.FecHst.Date.AddDays(1);
+            var query = from m in db.Movcontables.AsNoTracking()
+                        join c in db.Comprobantes.AsNoTracking() on m.Compro equals c.Codigo
+                        join a in db.Asientos.AsNoTracking() on m.Asient equals a.Numero into asientos
+                        from a in asientos.DefaultIfEmpty()
+                        where m.Ctacte == filtros.CtaCte && c.Afesal && m.Fecanu == null && m.Fecha < hasta
+                        select new { m, c.Tipo, c.Signo, FecAsi = a != null ? (DateTime?)a.Fecha : null, Concep = a != null ? a.Concep : null, Presup = a != null ? a.Presup : null };
+            // Same toggles as the cheque queries: only one of Presup/Reales on filters, both or none shows all.
+            if (filtros.Presup && !filtros.Reales) query = query.Where(x => x.Presup == true);
+            else if (filtros.Reales && !filtros.Presup) query = query.Where(x => x.Presup != true);
+            var filas = await query.OrderBy(x => x.m.Fecha).ThenBy(x => x.m.Asient).ToListAsync(cancellationToken);
+            return filas.Select(x => new MovimientoRaw
+            {
+                Asient = x.m.Asient, FecAsi = x.FecAsi, FechaOperacion = x.m.Fecha, Concepto = (x.Concep ?? "").Trim(),
+                Compro = $"{x.m.Compro?.Trim()} {x.m.Nrocom}".Trim(), Observ = x.m.Observ, Tipo = (short)(x.Signo == "-" ? 2 : 1), Tipcom = x.Tipo,
+                Signo = x.Signo ?? "+", Moneda = x.m.Moneda, Tasa = x.m.Tasa ?? 0, Fecven = x.m.Fecven,
+                Neto1 = x.m.Neto1 ?? 0, Neto2 = x.m.Neto2 ?? 0, Nograb = x.m.Nograb ?? 0, MontoBase = x.m.Total,
+                Efecti = x.m.Efecti ?? 0, Cheque = x.m.Cheque ?? 0, Tarcre = x.m.Tarcre ?? 0, Tardeb = x.m.Tardeb ?? 0, Tranfe = x.m.Tranfe ?? 0, Totret = x.m.Totret ?? 0
+            }).ToList();
+        }
+
+        // Cheques de la cuenta en cartera (estado 1) que vencen desde hoy menos "dias", propios o de
+        // terceros (Tercer 1); una fila por cheque, la de mayor asiento.
+        private static async Task<decimal> ObtenerChequesPendientesInternalAsync(SabioDbContext.SabioDbContext db, int ctaCte, bool terceros, int dias, CancellationToken cancellationToken)
+        {
+            DateTime fechaLimite = DateTime.Today.AddDays(-dias);
+            short tercer = (short)(terceros ? 1 : 0);
+            var asientosCuenta = db.Movcontables.AsNoTracking().Where(m => m.Ctacte == ctaCte).Select(m => m.Asient);
+            var filas = await db.V_Cheques3_1.AsNoTracking()
+                .Where(v => asientosCuenta.Contains(v.Asient) && v.Numest == 1 && v.Fecven >= fechaLimite && (v.Tercer ?? 0) == tercer)
+                .GroupBy(v => v.Numint)
+                .Select(g => g.OrderByDescending(v => v.Asient).ThenByDescending(v => v.Fecest).First())
+                .ToListAsync(cancellationToken);
+            return filas.Sum(v => v.Monto ?? 0);
+        }
+
         private async Task<decimal> ConvertirMonedaAsync(SabioDbContext.SabioDbContext db, decimal monto, short monMov, short amon, decimal tasa, DateTime fecha, CancellationToken cancellationToken)
         {
             // No conversion happens when the target currency is 1 or below, or when it equals the

@@ -40,9 +40,14 @@ namespace SabioAPI.Services.Domain
             if (codigos.Count == 0)
                 return resultado;
 
-            var listaArticulos = await db.Articulos
-                .Where(a => codigos.Contains(a.Codart))
-                .Select(a => new { Codigo = a.Codart, a.Rubro, a.Subrub, a.Marca })
+            // Rubro comes from the article's subrubro and Marca from its modelo.
+            var listaArticulos = await (from a in db.Articulos
+                                        where codigos.Contains(a.Codigo)
+                                        join s in db.Subrubros_Art on a.Subrub equals s.Numero into subrubros
+                                        from s in subrubros.DefaultIfEmpty()
+                                        join m in db.Modelo on a.Modelo equals m.Numero into modelos
+                                        from m in modelos.DefaultIfEmpty()
+                                        select new { a.Codigo, Rubro = s != null ? s.Rubro : (short)0, a.Subrub, Marca = m != null ? m.Marca ?? 0 : 0, a.Sindto })
                 .ToListAsync();
 
             // Keeps the first match per code, ignoring case, so codes differing only in case do
@@ -58,25 +63,20 @@ namespace SabioAPI.Services.Domain
                 .GroupBy(l => l.Codart.Trim(), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.Last().CantPedi, StringComparer.OrdinalIgnoreCase);
 
-            var items = new List<object>();
+            var items = new List<(string Codart, short Rubro, short Subrub, int Marca, short SinDto, decimal Cantidad)>();
             foreach (var kv in cantidades)
             {
                 articulos.TryGetValue(kv.Key, out var art);
-                items.Add(new
-                {
-                    Codart = kv.Key,
-                    CantPedi = kv.Value,
-                    Rubro = art?.Rubro ?? (short)0,
-                    Subrub = art?.Subrub ?? (short)0,
-                    Marca = art?.Marca ?? (short)0
-                });
+                items.Add((
+                    kv.Key,
+                    art?.Rubro ?? (short)0,
+                    art?.Subrub ?? (short)0,
+                    art?.Marca ?? 0,
+                    (short)(art?.Sindto == true ? 1 : 0),
+                    kv.Value));
             }
 
-            var decisiones = await preciosService.EvaluarDescuentosAsync(new
-            {
-                Numcue = nroCuenta,
-                Items = items
-            });
+            var decisiones = await preciosService.CalcularDescuentosArticulosAsync(db, items, nroCuenta);
 
             foreach (var kv in decisiones)
             {

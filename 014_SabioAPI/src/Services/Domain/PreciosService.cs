@@ -409,6 +409,55 @@ namespace SabioAPI.Services.Domain
             return precio ?? 0;
         }
 
+        /// <summary>
+        /// Precio unitario de la última compra del artículo (comprobante de tipo 2, Compras, no
+        /// anulado), llevado a moneda 1 con la tasa del comprobante; 0 si nunca se compró.
+        /// </summary>
+        private static async Task<decimal> ObtenerPrecioUltimaCompraAsync(
+            SabioDbContext.SabioDbContext db,
+            string codart)
+        {
+            var ultima = await (from d in db.Detmovcontables.AsNoTracking()
+                                join m in db.Movcontables.AsNoTracking() on d.Asient equals m.Asient
+                                join c in db.Comprobantes.AsNoTracking() on m.Compro equals c.Codigo
+                                where d.Codart == codart && c.Tipo == 2 && m.Fecanu == null
+                                orderby m.Fecha descending, m.Asient descending
+                                select new { d.Preuni, m.Moneda, m.Tasa })
+                .FirstOrDefaultAsync();
+
+            if (ultima == null)
+            {
+                return 0;
+            }
+
+            return (ultima.Preuni ?? 0) * (ultima.Moneda > 1 && ultima.Tasa > 0 ? ultima.Tasa.Value : 1);
+        }
+
+        /// <summary>
+        /// Precio promedio ponderado (PPP) de las compras del artículo: Σ(cantidad × unitario) /
+        /// Σ cantidad sobre los comprobantes de tipo 2 no anulados, en moneda 1; 0 sin compras.
+        /// </summary>
+        private static async Task<decimal> ObtenerPrecioPPPAsync(
+            SabioDbContext.SabioDbContext db,
+            string codart)
+        {
+            var compras = await (from d in db.Detmovcontables.AsNoTracking()
+                                 join m in db.Movcontables.AsNoTracking() on d.Asient equals m.Asient
+                                 join c in db.Comprobantes.AsNoTracking() on m.Compro equals c.Codigo
+                                 where d.Codart == codart && c.Tipo == 2 && m.Fecanu == null && d.Cantid > 0
+                                 select new { d.Cantid, d.Preuni, m.Moneda, m.Tasa })
+                .ToListAsync();
+
+            decimal cantidad = compras.Sum(x => x.Cantid);
+            if (cantidad == 0)
+            {
+                return 0;
+            }
+
+            decimal importe = compras.Sum(x => x.Cantid * (x.Preuni ?? 0) * (x.Moneda > 1 && x.Tasa > 0 ? x.Tasa.Value : 1));
+            return importe / cantidad;
+        }
+
         private async Task<decimal> CalcularPrecioConFactorListaAsync(
             SabioDbContext.SabioDbContext db,
             short numeroLista,
@@ -468,7 +517,7 @@ namespace SabioAPI.Services.Domain
                 return resultado;
             }
 
-            short categoriaCliente = clienteInfo.Catego;
+            short categoriaCliente = clienteInfo.Catego ?? 0;
 
             string diaSemana = ObtenerDiaSemanaFormato();
 
