@@ -33,5 +33,12 @@ namespace SabioDbContext
         [Display(Name = "Comprobantes")]
         [Column("COMPROBANTES")]
         public string? Comprobantes { get; set; }
+
+        /// <summary>
+        /// Marks the layout offered first (principal) among those of the same table.
+        /// </summary>
+        [Display(Name = "Principal")]
+        [Column("PRINCI")]
+        public bool? Princi { get; set; }
     }
 }

@@ -11,5 +11,5 @@ public class ImportacionEjecutarResponseDTO : ResponseModelDTO
     public List<ImportacionPreviewFilaDTO> Filas { get; set; } = new();
     public int FilasProcesadas { get; set; }
     public string Mensaje { get; set; } = string.Empty;
-    public bool Version { get; set; }
+    public int? Version { get; set; }
 }
