@@ -36,10 +36,18 @@ namespace SabioDbContext
 
         [Display(Name = "Localidad")]
         [Column("LOCALI")]
-        public string Locali { get; set; }
+        public int Locali { get; set; }
 
         [Display(Name = "Regiva")]
         [Column("REGIVA")]
         public short? Regiva { get; set; }
+
+        [Display(Name = "Domicilio")]
+        [Column("DOMICI")]
+        public string Domici { get; set; }
+
+        [Display(Name = "Ingbru")]
+        [Column("INGBRU")]
+        public string Ingbru { get; set; }
     }
 }

@@ -3465,7 +3465,15 @@ namespace Comunes
       Cuentas = eCuentas,
       ResumenIva = eResumenIVA,
       TraspasoCaja = eTraspasoCajas,
-      TESORER_LibroBanco = eLibroBanco
+      TESORER_LibroBanco = eLibroBanco,
+      // Names the accounting prints (ImpresionContabilidadService) use for the same designs.
+      LibroDiarioConsulta = eLibroDiario,
+      MovimientosLibroDiario = eAsientos,
+      BalanceLibroDiario = eBalance,
+      MayorLibroDiario = eMayor,
+      ConsultasViejasPrecep = ePercepciones,
+      ConsultaRetenciones = eRetenciones,
+      LibroBancoPrecep = eLibroIva
     }
 
     public enum ESujetoImpuesto : short

@@ -8,8 +8,8 @@ public class LibroIvaFiltrosDTO
     public DateTime? FechaHasta { get; set; }
     public int HojaInicial { get; set; }
     public string PtoVta { get; set; } = string.Empty;
-    public object? TipMov { get; set; }
+    public short TipMov { get; set; }
     public int TipoLibro { get; set; }
     public bool Totalizado { get; set; }
-    public object? Unineg { get; set; }
+    public short Unineg { get; set; }
 }

@@ -15,7 +15,7 @@ public class MayorResponseDTO : ResponseModelDTO
     public string PageSize { get; set; } = string.Empty;
     public int Pagina { get; set; }
     public List<MayorRegistroDTO> Registros { get; set; } = new();
-    public decimal? Saldo { get; set; }
+    public decimal Saldo { get; set; }
     public decimal SaldoAnterior { get; set; }
     public decimal SaldoAnteriorPeriodos { get; set; }
     public decimal SaldoFinal { get; set; }

@@ -8,5 +8,5 @@ public class RetencionesFiltrosDTO
     public int CtaCte { get; set; }
     public DateTime? FechaDesde { get; set; }
     public DateTime? FechaHasta { get; set; }
-    public int? Tipo { get; set; }
+    public short? Tipo { get; set; }
 }
