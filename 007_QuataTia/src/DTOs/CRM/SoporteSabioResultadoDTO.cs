@@ -5,5 +5,5 @@ namespace QuataTia.DTOs.CRM;
 public class SoporteSabioResultadoDTO : ResponseModelDTO
 {
     public int Cuenta { get; set; }
-    public string TicketNumero { get; set; } = string.Empty;
+    public int TicketNumero { get; set; }
 }

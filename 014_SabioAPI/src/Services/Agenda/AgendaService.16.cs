@@ -1,7 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Agenda;
 using SabioDbContext;
-using SabioServices.Services;
+
 
 namespace SabioAPI.Services.Agenda;
 

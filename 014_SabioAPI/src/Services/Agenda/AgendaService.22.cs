@@ -33,7 +33,7 @@ namespace SabioAPI.Services.Agenda
             return ok;
         }
 
-        public async Task<bool> ReencolarRepetitiva(string alias, SabioDbContext.AlertasModel fila, Payload p, DateTime ahora, CancellationToken ct)
+        internal async Task<bool> ReencolarRepetitiva(string alias, SabioDbContext.AlertasModel fila, Payload p, DateTime ahora, CancellationToken ct)
         {
             var q = AgendaService.CopiaPayload(p);
             // The repeat counter goes up by one each time the alert is re-queued.

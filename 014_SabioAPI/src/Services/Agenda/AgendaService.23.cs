@@ -7,7 +7,7 @@ namespace SabioAPI.Services.Agenda;
 
 public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 {
-    public async Task<List<SeguimientoAbierto>> SeguimientosAbiertosAsync(string alias, int usuario, CancellationToken ct = default)
+    private async Task<List<SeguimientoAbierto>> SeguimientosAbiertosAsync(string alias, int usuario, CancellationToken ct = default)
     {
         // Si no hay copia viva en memoria se reconstruye de las alertas no completadas.
         string clave = ClaveUsuario(alias, usuario);

@@ -6,6 +6,7 @@ using SabioAPI.Services.Agenda.Automatizaciones;
 using SabioAPI.Services.Agenda.Mail;
 using SabioAPI.Services.Despliegue;
 using System.Collections.Concurrent;
+using SabioAPI.SabioIA.Services.Empresas;
 
 namespace SabioAPI.Services.Agenda
 {

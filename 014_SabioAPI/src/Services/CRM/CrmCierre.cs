@@ -6,6 +6,7 @@ using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.Diagnostics;
 using SabioAPI.Services.WhatsApp;
 using QuataTia.DTOs.CRM;
+using SabioAPI.SabioIA.Services.Empresas;
 
 namespace SabioAPI.Services.CRM;
 

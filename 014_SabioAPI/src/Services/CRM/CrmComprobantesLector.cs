@@ -8,6 +8,7 @@ using SabioAPI.SabioIA.Services.Multimodal;
 using System.Text.Json;
 using System.Threading.Channels;
 using QuataTia.DTOs.CRM;
+using SabioAPI.SabioIA.Services.Empresas;
 
 namespace SabioAPI.Services.CRM;
 

@@ -4,6 +4,7 @@ using Microsoft.Extensions.Hosting;
 using SabioAPI.SabioIA.Services.Multimodal;
 using QuataTia.DTOs.CRM;
 using System.Threading.Channels;
+using SabioAPI.SabioIA.Services.Empresas;
 
 namespace SabioAPI.Services.CRM;
 

@@ -5,6 +5,7 @@ using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.WhatsApp;
 using SabioAPI.SabioIA.Services.Multimodal;
 using System.Threading.Channels;
+using SabioAPI.SabioIA.Services.Empresas;
 
 namespace SabioAPI.Services.CRM;
 

@@ -6,6 +6,7 @@ using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.WhatsApp;
 using System.Collections.Concurrent;
 using System.Text.Json;
+using SabioAPI.SabioIA.Services.Empresas;
 
 namespace SabioAPI.Services.CRM;
 

@@ -680,7 +680,7 @@ public sealed class LandingEntrevistaService(
         // Only a hint of the key is logged, not the key itself.
         hechos["clave"] = options.PistaDeClave(options.ProveedorPara(modelo));
         hechos["pregunta"] = pregunta;
-        await emitter.EmitFactAsync(AgentEventType.TurnStarted, hechos);
+        await emitter.EmitFactAsync(AgentEventType.TurnStarted, hechos, CancellationToken.None);
 
         string? texto = null;
 
@@ -714,10 +714,10 @@ public sealed class LandingEntrevistaService(
             await emitter.EmitFactAsync(AgentEventType.Failed, new Dictionary<string, object?>
             {
                 ["mensaje"] = e.Message,
-            });
+            }, CancellationToken.None);
         }
 
-        await emitter.EmitFactAsync(AgentEventType.TurnCompleted, presupuesto.ToFacts());
+        await emitter.EmitFactAsync(AgentEventType.TurnCompleted, presupuesto.ToFacts(), CancellationToken.None);
         await emitter.CompleteAsync(CancellationToken.None);
 
         return texto;

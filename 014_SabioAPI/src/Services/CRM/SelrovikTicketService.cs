@@ -241,7 +241,7 @@ public sealed class SelrovikTicketService : ServiceErrorBase
 
         // La descripción se cortó: no se pierde, va completa aparte como nota.
         if (cortada)
-            await _crm.EnviarMensajeAgenteAsync(numero, "Descripción completa:\n\n" + descripcion, autor, nota: true);
+            await _crm.EnviarMensajeAgenteAsync(numero, "Descripción completa:\n\n" + descripcion, autor, notaInterna: true);
 
         // Los adjuntos: cada archivo va como mensaje propio en el ticket; la apertura se
         // guarda con los detalles de los adjuntos.
@@ -249,7 +249,7 @@ public sealed class SelrovikTicketService : ServiceErrorBase
         {
             var resultado = await _crm.EnviarMensajeAgenteConMediaAsync(
                 numero, null, autor, Convert.FromBase64String(b64),
-                nom, TipomediaDe(tipo), nota: true);
+                nom, TipomediaDe(tipo), notaInterna: true);
             // Only media messages that return a detail number are linked to the opening record.
             // The opening is saved only if at least one was linked and the opening carries a
             // detail.

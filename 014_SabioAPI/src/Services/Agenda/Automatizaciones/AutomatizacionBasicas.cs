@@ -48,13 +48,13 @@ public sealed record AutomatizacionArmado
     public string? Huella { get; init; }
 
     /// <summary>
-    /// Set only through the initializer; neither factory fills it.
+    /// Lo que se le pasa a Selrovik para que lo trabaje; una falla marcada para él lleva su motivo.
     /// </summary>
     public string? ParaSelrovik { get; init; }
 
     /// <summary>Un envío que no se pudo armar.</summary>
-    public static AutomatizacionArmado Falla(string motivo, bool apagar = false)
-        => new() { Motivo = motivo, Apagar = apagar };
+    public static AutomatizacionArmado Falla(string motivo, bool apagar = false, bool paraSelrovik = false)
+        => new() { Motivo = motivo, Apagar = apagar, ParaSelrovik = paraSelrovik ? motivo : null };
 
     /// <summary>Un cubo en proceso: sólo el progreso.</summary>
     public static AutomatizacionArmado EnProceso(CuboProgresoDTO progreso)

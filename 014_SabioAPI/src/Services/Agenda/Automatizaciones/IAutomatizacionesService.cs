@@ -30,6 +30,6 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
         /// <summary>
         /// Each tuple is a user number followed by two strings.
         /// </summary>
-        Task<IReadOnlyList<(int, string, string)>> UsuariosAsync();
+        Task<IReadOnlyList<(int NUMERO, string NOMBRE, string LOGIN)>> UsuariosAsync();
     }
 }

@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using Comunes;
 using QuataTia.DTOs.Agenda;
+using SabioAPI.SabioIA.Services.Empresas;
 
 namespace SabioAPI.Services.Agenda.Mail;
 

@@ -48,7 +48,7 @@ public sealed class SelrovikMailService : ServiceErrorBase
             return Fallar(dto, CreateParameterError(r.Estado switch
             {
                 SelrovikMailEstado.Enviado => "Este mail ya salió.",
-                SelrovikMailEstado.Borrador => "Este mail quedó en Borradores: seguilo desde la Agenda → Mail.",
+                SelrovikMailEstado.EnBorradores => "Este mail quedó en Borradores: seguilo desde la Agenda → Mail.",
                 _ => "Este mail se descartó: pedile a Selrovik que lo vuelva a armar.",
             }));
         // Ordinal set of attachment ids the user removed; a null list means nothing is removed.
@@ -81,7 +81,7 @@ public sealed class SelrovikMailService : ServiceErrorBase
         // Content is dropped after sending, so every later send filter skips these files because
         // their Base64 is empty.
         foreach (var a in r.Archivos) a.Base64 = string.Empty;   //SELROVIK MAIL) Los archivos ya quedaron en el archivo: acá pesan de más.
-        r.Estado = pedido.Borrador ? SelrovikMailEstado.Borrador : SelrovikMailEstado.Enviado;
+        r.Estado = pedido.Borrador ? SelrovikMailEstado.EnBorradores : SelrovikMailEstado.Enviado;
         r.Cuando = DateTime.UtcNow;
         // Only a draft keeps the id returned by the mail service; a sent mail links back to the
         // original message instead.

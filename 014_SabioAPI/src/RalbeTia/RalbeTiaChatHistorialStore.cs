@@ -1,0 +1,6 @@
+namespace SabioAPI.RalbeTia;
+
+/// <summary>Las charlas guardadas del asistente, por empresa y usuario.</summary>
+public sealed class RalbeTiaChatHistorialStore
+{
+}
