@@ -13,7 +13,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones;
 /// <param name="Detalle">La descripción en prosa.</param>
 /// <param name="Cubo">El cubo que la evalúa, si aplica.</param>
 /// <param name="NoAplica">Con qué <em>no</em> tiene nada que ver.</param>
-public sealed record AutomatizacionDescripcion(string Titulo, string Detalle, string Cubo, string NoAplica);
+public sealed record AutomatizacionDescripcion(string Titulo, string Detalle, string Cubo = null, string NoAplica = null);
 
 /// <summary>
 /// Lo que se entrega al armar un envío: asunto, HTML terminado y adjuntos, o el motivo por el que
