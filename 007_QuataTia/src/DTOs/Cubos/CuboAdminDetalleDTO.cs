@@ -1,10 +1,10 @@
+using QuataTia.DTOs.DTOModels;
 namespace QuataTia.DTOs.Cubos;
 
-public class CuboAdminDetalleDTO
+public class CuboAdminDetalleDTO : ResponseModelDTO
 {
     public CuboConfigDTO Cubo { get; set; }
-    public string Disenos { get; set; } = string.Empty;
+    public List<CuboDisenoAdminDTO> Disenos { get; set; } = new();
     public bool ExitOk { get; set; }
     public List<CuboRevisionDTO> Revisiones { get; set; } = new();
-    public bool Success { get; set; }
 }

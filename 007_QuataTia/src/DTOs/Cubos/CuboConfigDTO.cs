@@ -7,7 +7,7 @@ public class CuboConfigDTO
     public string Descripcion { get; set; } = string.Empty;
     public int? DisenoPorDefecto { get; set; }
     public string Disenos { get; set; } = string.Empty;
-    public string Historial { get; set; } = string.Empty;
+    public List<CuboVersionDTO> Historial { get; set; } = new();
     public DateTime? Modificado { get; set; }
     public string ModificadoPor { get; set; } = string.Empty;
     public string Nombre { get; set; } = string.Empty;

@@ -1,6 +1,9 @@
+using QuataTia.DTOs.DTOModels;
 namespace QuataTia.DTOs.Cubos;
 
-public class CuboCorregirDTO
+// El SQL corregido y sus avisos de nuevo.
+public class CuboCorregirDTO : ResponseModelDTO
 {
-    public bool Success { get; set; }
+    public string Sql { get; set; } = string.Empty;
+    public List<CuboRevisionDTO> Revisiones { get; set; } = new();
 }

@@ -1,6 +1,7 @@
+using QuataTia.DTOs.DTOModels;
 namespace QuataTia.DTOs.Cubos;
 
-public class CuboDisenoDTO
+public class CuboDisenoDTO : ResponseModelDTO
 {
     public List<string> Avisos { get; set; } = new();
     public string Cubo { get; set; } = string.Empty;
@@ -8,5 +9,4 @@ public class CuboDisenoDTO
     public string Nombre { get; set; } = string.Empty;
     public string NombreCubo { get; set; } = string.Empty;
     public int Numero { get; set; }
-    public bool Success { get; set; }
 }

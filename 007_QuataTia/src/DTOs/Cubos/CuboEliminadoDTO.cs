@@ -1,9 +1,9 @@
+using QuataTia.DTOs.DTOModels;
 namespace QuataTia.DTOs.Cubos;
 
-public class CuboEliminadoDTO
+public class CuboEliminadoDTO : ResponseModelDTO
 {
     public int Accesos { get; set; }
-    public string Disenos { get; set; } = string.Empty;
+    public int Disenos { get; set; }
     public int Envios { get; set; }
-    public bool Success { get; set; }
 }

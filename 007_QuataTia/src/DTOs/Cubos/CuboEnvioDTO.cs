@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Cubos;
 
 public class CuboEnvioDTO
 {
-    public string Config { get; set; } = string.Empty;
+    public CuboEnvioConfigDTO Config { get; set; } = new();
     public int Diseno { get; set; }
-    public bool Estado { get; set; }
+    public CuboEnvioEstadoDTO Estado { get; set; } = new();
 }

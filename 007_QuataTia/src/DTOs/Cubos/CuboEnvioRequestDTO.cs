@@ -2,6 +2,6 @@ namespace QuataTia.DTOs.Cubos;
 
 public class CuboEnvioRequestDTO
 {
-    public string Config { get; set; } = string.Empty;
+    public CuboEnvioConfigDTO Config { get; set; } = new();
     public int Diseno { get; set; }
 }

@@ -1,8 +1,8 @@
+using QuataTia.DTOs.DTOModels;
 namespace QuataTia.DTOs.Cubos;
 
-public class CuboEnviosAgendaDTO
+public class CuboEnviosAgendaDTO : ResponseModelDTO
 {
-    public List<object> Envios { get; set; } = new();
+    public List<CuboEnvioAgendaItemDTO> Envios { get; set; } = new();
     public bool PuedeEditar { get; set; }
-    public bool Success { get; set; }
 }

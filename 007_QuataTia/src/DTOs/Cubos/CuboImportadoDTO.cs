@@ -1,8 +1,8 @@
+using QuataTia.DTOs.DTOModels;
 namespace QuataTia.DTOs.Cubos;
 
-public class CuboImportadoDTO
+public class CuboImportadoDTO : ResponseModelDTO
 {
     public CuboConfigDTO Cubo { get; set; }
-    public bool Success { get; set; }
     public string YaExisteEn { get; set; } = string.Empty;
 }

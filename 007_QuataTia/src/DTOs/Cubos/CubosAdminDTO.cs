@@ -1,10 +1,10 @@
+using QuataTia.DTOs.DTOModels;
 namespace QuataTia.DTOs.Cubos;
 
-public class CubosAdminDTO
+public class CubosAdminDTO : ResponseModelDTO
 {
-    public List<object> Cubos { get; set; } = new();
+    public List<CuboAdminResumenDTO> Cubos { get; set; } = new();
     public bool ExitOk { get; set; }
     public string Mensaje { get; set; } = string.Empty;
     public List<CuboPlantillaDTO> Plantillas { get; set; } = new();
-    public bool Success { get; set; }
 }

@@ -62,6 +62,8 @@ public class CuboDisenoResumenDTO
     /// </summary>
     public int Numero { get; set; }
     public string Nombre { get; set; } = string.Empty;
+    /// <summary>Descripción del cubo del aspecto.</summary>
+    public string NombreCubo { get; set; } = string.Empty;
     public bool EsEscritorio { get; set; }
 
     public bool TieneAccesoDirecto { get; set; }

@@ -23,7 +23,7 @@ public class PivotLayoutDTO
 }
 
 // Los «superiores»/«inferiores» del Excel: los N miembros de arriba (o de abajo) de una fila por una medida.
-public class PivotTopNDTO
+public record PivotTopNDTO
 {
     public int Nivel { get; set; }                    // a qué fila del layout se le aplica
     public bool Menores { get; set; }                 // false: los mayores (top); true: los menores (bottom)
@@ -39,7 +39,7 @@ public class PivotTopNDTO
     public bool AgruparResto { get; set; } = true;    // los que no entran se agrupan en un «Resto»
 }
 
-public class PivotFormatoCondicionalDTO
+public record PivotFormatoCondicionalDTO
 {
     /// <summary>
     /// An index into the layout's Medidas list, like the one in PivotTopNDTO.
@@ -49,6 +49,8 @@ public class PivotFormatoCondicionalDTO
     public double? Bajo { get; set; }   // por debajo
     public double? Alto { get; set; }   // por encima (en escala de color: el 100% que pintamos)
     public bool MayorEsMejor { get; set; } = true;
+    // El color del fondo que pinta la regla; "none" o vacío = no pinta.
+    public string? Color { get; set; }
 }
 
 // El «diseño» de información de un cubo: el armado de la tabla, con un número de versión.

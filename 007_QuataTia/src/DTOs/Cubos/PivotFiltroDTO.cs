@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.Cubos;
 /// <summary>
 /// Un filtro del pivot guardado: una selección de valores de un campo, a excluir o a incluir.
 /// </summary>
-public class PivotFiltroDTO
+public record PivotFiltroDTO
 {
     /// <summary>
     /// Field whose values are compared against Valores.

@@ -139,7 +139,7 @@ public sealed class CuboDatos
         return resultado;
     }
 
-    private static DbCommand Comando(
+    internal static DbCommand Comando(
         DbConnection conexion, DbTransaction? tx,
         string sql, DateTime? desde, DateTime? hasta)
     {

@@ -184,6 +184,11 @@ internal sealed class CuboEsquema
 
     public string NombreNivel(string nivel) => _nombresNivel.GetValueOrDefault(nivel, nivel);
 
+    // Un campo que puede ir en filas, columnas o filtros: todo lo que no es una medida.
+    public bool EsCampoAgrupador(string id) => Campo(id) is not { Tipo: CuboTipoCampo.Medida };
+
+    public IReadOnlyList<CuboMedidaDTO> Medidas => Dto.Medidas;
+
     public CuboMedidaDTO? Resolver(PivotMedidaDTO m)
         => Resolver(m, out _);
 

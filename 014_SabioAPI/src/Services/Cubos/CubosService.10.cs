@@ -12,7 +12,7 @@ namespace SabioAPI.Services.Cubos
     /// </summary>
     public sealed partial class CubosService : ServiceErrorBase, ICubosService
     {
-        public async Task<CubosAdminDTO> ConsultarAdminAsync()
+        public async Task<CubosAdminDTO> ListarCubosAdminAsync()
         {
             var response = new CubosAdminDTO();
             try
@@ -21,7 +21,7 @@ namespace SabioAPI.Services.Cubos
                 if (ctxApp is null)
                     return Fallar(response, error!);
 
-                using var db = _contexto.CreateDbContext(ctxApp.Alias);
+                using var db = contextFactory.CreateDbContext(ctxApp.Alias);
 
                 var parametros = await db.Parametros.AsNoTracking()
                     .Where(p => p.Codigo.StartsWith(PrefijoCubo) || p.Codigo.StartsWith(PrefijoMeta))

@@ -11,7 +11,7 @@ namespace SabioAPI.Services.Cubos
         /// Lists one agenda entry for each parameter row carrying the delivery prefix. An error
         /// result comes back through Fallar instead of an exception.
         /// </summary>
-        public async Task<CuboEnviosAgendaDTO?> EnviosAsync()
+        public async Task<CuboEnviosAgendaDTO> ListarEnviosAsync()
         {
             CuboEnviosAgendaDTO salida = new();
             try
@@ -34,7 +34,7 @@ namespace SabioAPI.Services.Cubos
                 // even when no schedules exist.
                 salida.PuedeEditar = await PuedeProgramarAsync(ctx.Alias);
 
-                using SabioDbContext.SabioDbContext db = agbt.CreateDbContext(ctx.Alias);
+                using SabioDbContext.SabioDbContext db = contextFactory.CreateDbContext(ctx.Alias);
                 List<ParametrosModel> seteados = await db.Parametros
                     .AsNoTracking()
                     .Where(p => p.Codigo.StartsWith(PrefijoEnvio))
@@ -108,7 +108,7 @@ namespace SabioAPI.Services.Cubos
         /// Lists every design with its cube's display name, sorted by design name, together with
         /// the full cube list. Direct links are refused just as for the agenda.
         /// </summary>
-        public async Task<CubosCatalogoDTO?> ObtenerCatalogoAsync()
+        public async Task<CubosCatalogoDTO> ObtenerCatalogoAsync()
         {
             CubosCatalogoDTO salida = new();
             try
@@ -125,9 +125,9 @@ namespace SabioAPI.Services.Cubos
                         "El cubo se ve en la opcion del menu, no desde un link directo."));
                 }
 
-                salida.PuedeEditar = await PuedeProgramarAsync(ctx.Alias);
+                salida.PuedeProgramarEnvios = await PuedeProgramarAsync(ctx.Alias);
 
-                using SabioDbContext.SabioDbContext db = agbt.CreateDbContext(ctx.Alias);
+                using SabioDbContext.SabioDbContext db = contextFactory.CreateDbContext(ctx.Alias);
                 List<CuboResumenDTO> cubos = await CubosAsync(ctx.Alias);
                 Dictionary<string, string> nombres = cubos
                     .ToDictionary(c => c.Codigo, c => c.Descripcion, StringComparer.OrdinalIgnoreCase);
@@ -140,7 +140,7 @@ namespace SabioAPI.Services.Cubos
                 foreach (var fila in crudos.OrderBy(f => f.Nombre, StringComparer.CurrentCultureIgnoreCase))
                 {
                     string cuboCodigo = fila.Cubo.Trim();
-                    salida.Disenos.Add(new CuboDisenoDTO
+                    salida.Disenos.Add(new CuboDisenoResumenDTO
                     {
                         Numero = fila.Numero,
                         Nombre = fila.Nombre.Trim(),

@@ -49,7 +49,7 @@ namespace SabioAPI.Services.Cubos
                 // MaxFilasPrueba.
                 var top = Math.Clamp(request.Top <= 0 ? 100 : request.Top, 1, MaxFilasPrueba);
 
-                using var db = _dbFactory.CreateDbContext(contexto.Alias);
+                using var db = contextFactory.CreateDbContext(contexto.Alias);
                 var conexion = db.Database.GetDbConnection();
 
                 if (conexion.State != ConnectionState.Open)
@@ -58,7 +58,7 @@ namespace SabioAPI.Services.Cubos
                 }
 
                 await using var transaccion = SqlConsultaHelper.AbrirLecturaSola(conexion);
-                await using var comando = Comando(conexion, transaccion, CuboSql.Normalizar(sql), desde, hasta);
+                await using var comando = CuboDatos.Comando(conexion, transaccion, CuboSql.Normalizar(sql), desde, hasta);
                 using var corte = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
                 corte.CancelAfter(TimeSpan.FromSeconds(120));
@@ -205,6 +205,34 @@ namespace SabioAPI.Services.Cubos
                 Registrar(ex, "configurar cubos", $"probar un SQL ({Recortar(sql, 2000)})");
                 return Fallar(respuesta, CreateGenericError("No se pudo probar el SQL. Si vuelve a pasar, avisale al administrador del sistema: el detalle quedó registrado.", ex, MaxFilasPrueba));
             }
+        }
+
+        /// <summary>El tipo de la columna como lo muestra la prueba (y como lo revisa CuboSql.RevisarColumnas).</summary>
+        private static string TipoLindo(Type tipo)
+        {
+            if (tipo == typeof(decimal) || tipo == typeof(double) || tipo == typeof(float)) return "Número";
+            if (tipo == typeof(DateTime) || tipo == typeof(DateOnly) || tipo == typeof(DateTimeOffset)) return "Fecha";
+            if (tipo == typeof(short) || tipo == typeof(int) || tipo == typeof(long) || tipo == typeof(byte)) return "Entero";
+            if (tipo == typeof(bool)) return "Sí/No";
+            return "Texto";
+        }
+
+        /// <summary>Un valor de la muestra, como texto.</summary>
+        private static string Texto(object valor) => valor switch
+        {
+            DateTime f => f.TimeOfDay == TimeSpan.Zero ? f.ToString("dd/MM/yyyy") : f.ToString("dd/MM/yyyy HH:mm:ss"),
+            byte[] b => $"({b.Length} bytes)",
+            IFormattable v => v.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
+            _ => valor?.ToString() ?? string.Empty,
+        };
+
+        /// <summary>Cómo toma el cubo la columna, según su tipo y su configuración (como CuboEsquema.Desde).</summary>
+        private static string Uso(string tipo, CuboColumnaConfigDTO? config)
+        {
+            if (config?.Rol == CuboRolColumna.Oculta) return "Oculta: no va al cubo";
+            if (tipo == "Número" && config?.Rol != CuboRolColumna.Clave) return "Medida: se suma, promedia, etc.";
+            if (tipo == "Fecha") return "Fecha: año, trimestre, mes, semana y día";
+            return "Dimensión: para agrupar y filtrar";
         }
     }
 }

@@ -10,7 +10,7 @@ namespace SabioAPI.Services.Cubos
         // Contexto del Caso de Uso 10, resuelto por request desde el JWT y los headers.
         private async Task<(Contexto? Contexto, ErrorModelDTO? Error)> ResolverContextoAsync()
         {
-            HttpContext http = _httpContextAccessor.HttpContext;
+            HttpContext http = httpContextAccessor.HttpContext;
             string alias = ApiUseCaseAuthorization.GetAliasFromClaims(http);
             // Without a company alias there is no database to open, so the request stops here as
             // unauthorized.
@@ -23,7 +23,7 @@ namespace SabioAPI.Services.Cubos
             string? codigo = ApiUseCaseAuthorization.NormalizeCodigoUseCase10(
                 UseCaseHeaderReader.GetUseCaseContextCode(http));
 
-            using SabioDbContext.SabioDbContext ctx = _contextFactory.CreateDbContext(alias);
+            using SabioDbContext.SabioDbContext ctx = contextFactory.CreateDbContext(alias);
             var usecase = await ctx.Usecase.AsNoTracking()
                 .Where(u => u.Codigo == codigo)
                 .Select(u => new { u.Formul, u.Parame, u.Rama })

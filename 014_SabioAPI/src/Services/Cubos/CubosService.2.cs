@@ -21,14 +21,14 @@ namespace SabioAPI.Services.Cubos
             ISistemaConfigService sistemaConfigService, CuboDatosCache cache, IServiceScopeFactory scopeFactory,
             ICrmWebPushService webPush, IUseCaseEventLogService auditoria, IAutomatizacionEnvio envio)
         {
-            agbt = sabioDbContextFactory;
-            agbu = httpContextAccessor;
-            agbv = sistemaConfigService;
-            agbw = cache;
-            agbx = scopeFactory;
-            agby = webPush;
-            agbz = auditoria;
-            agca = envio;
+            contextFactory = sabioDbContextFactory;
+            this.httpContextAccessor = httpContextAccessor;
+            sistemaConfig = sistemaConfigService;
+            datosCache = cache;
+            this.scopeFactory = scopeFactory;
+            this.webPush = webPush;
+            eventLog = auditoria;
+            automatizacionEnvio = envio;
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace SabioAPI.Services.Cubos
             {
                 var (ctx, error) = await ContextoAdminAsync();
                 if (ctx == null) return Fallar(detalle, error!);
-                using var db = agbt.CreateDbContext(ctx.Alias);
+                using var db = contextFactory.CreateDbContext(ctx.Alias);
                 var estrategia = db.Database.CreateExecutionStrategy();
                 // The execution strategy may rerun the whole lambda on a transient failure, so the
                 // transaction is opened inside it and every retry starts from a fresh read of the
@@ -146,8 +146,8 @@ namespace SabioAPI.Services.Cubos
                 if (menu)
                 {
                     // El acceso directo aparece o se va al refrescar el menú, con los permisos frescos.
-                    await agbv.InvalidateNodosCacheAsync(ctx.Alias);
-                    await agbv.InvalidatePermisosCacheAsync(ctx.Alias);
+                    await sistemaConfig.InvalidateNodosCacheAsync(ctx.Alias);
+                    await sistemaConfig.InvalidatePermisosCacheAsync(ctx.Alias);
                 }
                 await AuditarAsync(ctx.Alias, "Cubos OLAP: " + texto + ".", numero, cubo);
                 return await DetalleAdminAsync(ctx.Alias, cubo, detalle);
@@ -329,7 +329,7 @@ namespace SabioAPI.Services.Cubos
 
             // Cancelling is keyed by the same cube and period key that the load uses, so the
             // request must repeat the same range it queried.
-            agbw.Cancelar(clave);
+            datosCache.Cancelar(clave);
             return dto;
         }
 
@@ -353,14 +353,14 @@ namespace SabioAPI.Services.Cubos
             var (clave, _, errorClave) = await ClaveAsync(ctx.Alias, codigo, consulta.Desde, consulta.Hasta);
             if (errorClave != null) return Fallar(dto, errorClave);
 
-            var idUsuario = agbu.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
+            var idUsuario = httpContextAccessor.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
             // The user id claim must be a positive integer, otherwise no notification can be
             // addressed to anyone.
             if (!int.TryParse(idUsuario, out var usuario) || usuario <= 0)
                 return Fallar(dto, CreateUnauthorizedError("No se pudo identificar tu usuario. Volvé a iniciar sesión y probá de nuevo."));
 
-            dto.Suscripto = agby.TieneSuscripciones(ctx.Alias, usuario);
-            var entrada = agbw.Existente(clave);
+            dto.Suscripto = webPush.TieneSuscripciones(ctx.Alias, usuario);
+            var entrada = datosCache.Existente(clave);
             // When there is no load in progress, or it has already finished, there is nothing to
             // wait for, and the screen is told it is done.
             if (entrada == null || entrada.Carga.IsCompleted)
@@ -389,7 +389,7 @@ namespace SabioAPI.Services.Cubos
                 if (t.IsCanceled || entrada.Cancelacion.IsCancellationRequested) return;
                 try
                 {
-                    using var scope = agbx.CreateScope();
+                    using var scope = scopeFactory.CreateScope();
                     var push = scope.ServiceProvider.GetRequiredService<ICrmWebPushService>();
                     // The elapsed seconds are counted from the start of the load, not from when
                     // the user subscribed.

@@ -82,7 +82,7 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
 
     private string Origen()
     {
-        var context = agbu.HttpContext;
+        var context = httpContextAccessor.HttpContext;
         // Each missing piece of the context shows as "?", so logging an error never fails for lack
         // of a request.
         var alias = ApiUseCaseAuthorization.GetAliasFromClaims(context) ?? "?";
@@ -122,7 +122,7 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
 
     private short UsuarioActual()
     {
-        var id = agbu.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
+        var id = httpContextAccessor.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
         // A missing, unparsable, zero or negative UserId is recorded as user 1, so the audit
         // always gets a positive user number.
         return !short.TryParse(id, out var v) || v <= 0 ? (short)1 : v;
@@ -136,9 +136,9 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
     {
         try
         {
-            using var db = agbt.CreateDbContext(alias);
+            using var db = contextFactory.CreateDbContext(alias);
             // The observation is cut to MaxFilasPrueba characters before it is written to LOGS.
-            await agbz.AppendLogForCurrentRequestAsync(db, UsuarioActual(), Recortar(obsolmedorn, MaxFilasPrueba), numero, texto);
+            await eventLog.AppendLogForCurrentRequestAsync(db, UsuarioActual(), Recortar(obsolmedorn, MaxFilasPrueba), numero, texto);
         }
         catch (Exception ex)
         {
@@ -176,7 +176,7 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
     /// </summary>
     private async Task<List<CuboResumenDTO>> CubosAsync(string alias)
     {
-        var parametros = await agbv.GetParametrosAsync(alias);
+        var parametros = await sistemaConfig.GetParametrosAsync(alias);
 
         return parametros.Values
             .Where(p => p.Codigo.StartsWith(PrefijoCubo, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(p.Memo1))
@@ -201,7 +201,7 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
     /// <summary>Busca en la tabla DETCUBOS por número.</summary>
     private async Task<DetcubosInfo> DisenoAsync(string alias, int numero)
     {
-        using var db = agbt.CreateDbContext(alias);
+        using var db = contextFactory.CreateDbContext(alias);
         var fila = await db.Detcubos.AsNoTracking().FirstOrDefaultAsync(x => x.Numero == numero);
         return fila == null ? null : new DetcubosInfo(fila.Numero, fila.Cubo.Trim(), fila.Nombre.Trim(), fila.Diseno);
     }
@@ -212,7 +212,7 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
     /// </summary>
     private async Task<(string Clave, string Sql, ErrorModelDTO Error)> ClaveAsync(string alias, string codigo, DateTime? desde, DateTime? hasta)
     {
-        var parametros = await agbv.GetParametrosAsync(alias);
+        var parametros = await sistemaConfig.GetParametrosAsync(alias);
         // The code is matched without regard to case or surrounding spaces, and only among entries
         // that carry the cube prefix. If several match, the first in the dictionary's order wins.
         var parametro = parametros.Values.FirstOrDefault(p => string.Equals(p.Codigo.Trim(), codigo?.Trim(), StringComparison.OrdinalIgnoreCase) && p.Codigo.StartsWith(PrefijoCubo, StringComparison.OrdinalIgnoreCase));
@@ -240,10 +240,10 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
             return new Carga(null, false, error, null);
         // The cache decides from the key whether to start the loader or reuse an entry. existia
         // reports which happened, and it is passed on with the data.
-        var entrada = agbw.Obtener(clave, recargar,
+        var entrada = datosCache.Obtener(clave, recargar,
             async (progreso, token) =>
             {
-                await using var db = agbt.CreateDbContext(alias);
+                await using var db = contextFactory.CreateDbContext(alias);
                 // The connection comes from a context that belongs to this loader and is disposed
                 // when the load ends, not when the request ends.
                 return await CuboDatos.CargarAsync(db.Database.GetDbConnection(), sql, desde, hasta, MaxFilasCubo, progreso, token);

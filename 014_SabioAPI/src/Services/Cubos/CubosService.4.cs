@@ -37,8 +37,8 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
 		PivotResultadoDTO resumen;
 		try
 		{
-			var nf = layout.Filas.Sum(id => esquema.NivelCamino(id));
-			var nc = layout.Columnas.Sum(id => esquema.NivelCamino(id));
+			var nf = layout.Filas.Sum(id => esquema.NivelesDe(id).Count);
+			var nc = layout.Columnas.Sum(id => esquema.NivelesDe(id).Count);
 			// Opening every level (0 to nf-1) makes the next Resumen produce the full detail, so
 			// the Excel can carry collapsible levels. With two row fields of path depth 2 and 1,
 			// nf is 3 and NivelesTodos is [0, 1, 2].
@@ -102,6 +102,13 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
 	// ==================== Motor: referencia contra el mismo periodo del anio anterior ====================
 	// El cubo del anio anterior se calcula con el mismo pedido sobre los datos corridos un anio; las filas se cruzan por su
 	// ruta y las columnas por ruta y tipo.
+
+	/// <summary>El pivote del pedido (con la referencia del año anterior si la lleva).</summary>
+	private static PivotResultadoDTO Resumen(string codigo, CuboDatos datos, CuboEsquema esquema, PivotLayoutDTO layout, DateTime? desde, DateTime? hasta, CuboDatos anteriores) =>
+		new CalculoPivot { codigo = codigo, datos = datos, esquema = esquema, layout = layout, desde = desde, hasta = hasta, anteriores = anteriores }.Calcular();
+
+	/// <summary>La clave de una fila o columna por su ruta, para cruzarla con la del año anterior.</summary>
+	private static string Ruta(List<string> ruta) => string.Join(CuboEsquema.Separador, ruta ?? []);
 
 	private static bool UsaAnioAnterior(PivotLayoutDTO layout) =>
 		layout.Medidas.Any(m => PivotMostrarComoTextos.EsAnioAnterior(m.MostrarComo));
@@ -245,7 +252,7 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
 			posicion = [];
 		}
 
-		var nivelesFilas = layout.Filas.Sum(id => esquema.NivelCamino(id));
+		var nivelesFilas = layout.Filas.Sum(id => esquema.NivelesDe(id).Count);
 		layout.TopN = (layout.TopN ?? [])
 			.Where(t => t.Medida >= 0 && t.Medida < posicion.Length && t.Medida < esquema.Medidas.Count && posicion[t.Medida] != null)
 			.GroupBy(t => t.Nivel) // si mandan dos reglas del mismo nivel, gana la ultima (como en medidas duplicadas)

@@ -74,9 +74,9 @@ namespace SabioAPI.Services.Cubos
                 // Editing is offered only when not coming from a shortcut view and the user holds
                 // the permission; the save and remove methods repeat both checks.
                 dto.PuedeEditar = ctx.NroVista is null && await PuedeProgramarAsync(ctx.Alias);
-                dto.AvisoMail = await agca.AvisoConfiguracionAsync(ctx.Alias);
+                dto.AvisoMail = await automatizacionEnvio.AvisoConfiguracionAsync(ctx.Alias);
 
-                using var db = agbt.CreateDbContext(ctx.Alias);
+                using var db = contextFactory.CreateDbContext(ctx.Alias);
                 var codigo = CodigoEnvio(diseno);
                 // No tracking: this read never writes back.
                 var fila = await db.Parametros.AsNoTracking().FirstOrDefaultAsync(p => p.Codigo == codigo);
@@ -108,13 +108,13 @@ namespace SabioAPI.Services.Cubos
 
                 var config = request.Config ?? new CuboEnvioConfigDTO();
                 // A one-time frequency is refused here before the general validation runs.
-                if (config.Frecuencia == CuboEnvioFrecuencia.Una)
+                if (config.Frecuencia == CuboEnvioFrecuencia.UnaVez)
                     return Fallar(dto, CreateParameterError(
                         "Los envíos de Cubos OLAP se repiten: para mandarlo una sola vez, usá una automatización de la Agenda."));
 
                 // La misma validación que la agenda, pero siempre con destinatarios: el envío del cubo no
                 // tiene sentido sin para quién.
-                var error2 = CuboEnvioAgenda.Validar(config, validarDestinatarios: true);
+                var error2 = CuboEnvioAgenda.Validar(config, conPara: true);
                 if (error2 is not null) return Fallar(dto, CreateParameterError(error2));
 
                 var info = await DisenoAsync(ctx.Alias, request.Diseno);
@@ -124,7 +124,7 @@ namespace SabioAPI.Services.Cubos
 
                 // Recipients are rewritten in the normalised form returned by Destinatarios,
                 // joined by ", ", so what is stored is what gets sent.
-                config.Para = string.Join(", ", CuboEnvioAgenda.Destinatarios(config.Para).direcciones);
+                config.Para = string.Join(", ", CuboEnvioAgenda.Destinatarios(config.Para).Validos);
                 // Days outside 0 to 6 are dropped, duplicates removed and the rest sorted: [6, 1,
                 // 1, 9] becomes [1, 6].
                 config.Dias = (config.Dias ?? new List<int>()).Where(d => d is >= 0 and <= 6).Distinct().OrderBy(d => d).ToList();
@@ -133,7 +133,7 @@ namespace SabioAPI.Services.Cubos
                 config.Asunto = string.IsNullOrWhiteSpace(config.Asunto) ? null : config.Asunto.Trim();
                 config.Mensaje = string.IsNullOrWhiteSpace(config.Mensaje) ? null : config.Mensaje.Trim();
 
-                using var db = agbt.CreateDbContext(ctx.Alias);
+                using var db = contextFactory.CreateDbContext(ctx.Alias);
                 var codigo = CodigoEnvio(request.Diseno);
                 // Tracked read, because the same row is changed and saved below.
                 var fila = await db.Parametros.FirstOrDefaultAsync(p => p.Codigo == codigo);
@@ -176,11 +176,11 @@ namespace SabioAPI.Services.Cubos
 
                 await AuditarAsync(ctx.Alias,
                     $"Cubos OLAP: {(nuevo ? "programó" : "modificó")} el envío por mail del diseño «{info.Nombre}» (N° {request.Diseno}) a " +
-                    $"{CuboEnvioAgenda.Destinatarios(config.Para).direcciones.Count} destinatario(s){(config.Activo ? string.Empty : " (apagado)")}.",
+                    $"{CuboEnvioAgenda.Destinatarios(config.Para).Validos.Count} destinatario(s){(config.Activo ? string.Empty : " (apagado)")}.",
                     request.Diseno, codigo);
 
                 dto.Envio = LeerEnvio(fila, request.Diseno);
-                dto.AvisoMail = await agca.AvisoConfiguracionAsync(ctx.Alias);
+                dto.AvisoMail = await automatizacionEnvio.AvisoConfiguracionAsync(ctx.Alias);
                 // The next run is computed in Argentina time, the same clock the agenda calendar
                 // uses.
                 var proximo = config.Activo ? CuboEnvioAgenda.ProximoTurno(config, AhoraArgentina(DateTime.UtcNow)) : null;
@@ -213,7 +213,7 @@ namespace SabioAPI.Services.Cubos
                     return Fallar(dto, CreateUnauthorizedError(
                         "No tenés permiso para quitar envíos de Cubos OLAP."));
 
-                using var db = agbt.CreateDbContext(ctx.Alias);
+                using var db = contextFactory.CreateDbContext(ctx.Alias);
                 var codigo = CodigoEnvio(diseno);
                 var fila = await db.Parametros.FirstOrDefaultAsync(p => p.Codigo == codigo);
                 // Removing a schedule that does not exist counts as success, so repeated calls are
@@ -253,7 +253,7 @@ namespace SabioAPI.Services.Cubos
                         "No tenés permiso para programar envíos de Cubos OLAP."));
 
                 var config = request.Config ?? new CuboEnvioConfigDTO();
-                var mensajeConfig = CuboEnvioAgenda.Validar(config, validarDestinatarios: true);
+                var mensajeConfig = CuboEnvioAgenda.Validar(config, conPara: true);
                 if (mensajeConfig is not null) return Fallar(dto, CreateParameterError(mensajeConfig));
 
                 // The test builds the same automation a real run would use, with the current user
@@ -278,7 +278,7 @@ namespace SabioAPI.Services.Cubos
                     catch (OperationCanceledException) when (!ct.IsCancellationRequested)
                     {
                         // El que cortó fue el tope, no el usuario;
-                        armado = AutomatizacionArmado.Falla(MsgSigueLeyendo, incompleto: false);
+                        armado = AutomatizacionArmado.Falla(MsgSigueLeyendo, apagar: false);
                     }
                 }
 
@@ -289,7 +289,7 @@ namespace SabioAPI.Services.Cubos
 
                 // The sending step gets the caller's token only, not the time limit used for
                 // building.
-                var resultado = await agca.EnviarAsync(ctx.Alias, automatizacion, armado, prueba: true, ct);
+                var resultado = await automatizacionEnvio.EnviarAsync(ctx.Alias, automatizacion, armado, prueba: true, ct);
                 if (resultado.Motivo is not null)
                     return Fallar(dto, CreateParameterError("No salió la prueba: " + resultado.Motivo));
 
@@ -307,49 +307,13 @@ namespace SabioAPI.Services.Cubos
                     "No se pudo mandar la prueba. Si vuelve a pasar, avisale al administrador del sistema: el detalle quedó registrado.", ex, MaxFilasPrueba));
             }
         }
-
-        public async Task<CuboEnviosAgendaDTO> ListarEnviosAsync()
-        {
-            var (ctx, error) = await ResolverContextoAsync();
-            var dto = new CuboEnviosAgendaDTO();
-            if (ctx is null) return Fallar(dto, error!);
-
-            using var db = agbt.CreateDbContext(ctx.Alias);
-            var filas = await db.Parametros.AsNoTracking()
-                .Where(p => p.Codigo.StartsWith(PrefijoEnvio))
-                .Select(p => new { p.Codigo, p.Descri, p.Boole1, p.Memo1 }).ToListAsync();
-            dto.Envios = filas.Select(fila =>
-            {
-                // A code with no number after the prefix leaves numero at 0 instead of throwing,
-                // so one odd row does not break the whole list.
-                int.TryParse(fila.Codigo.Substring(PrefijoEnvio.Length), out var numero);
-                // An empty or unreadable JSON gives a default configuration instead of failing the
-                // listing.
-                var config = LeerConfig(fila.Memo1) ?? new CuboEnvioConfigDTO();
-                // Boole1 overrides the Activo stored in the JSON, so the column is the one source
-                // of truth for on and off.
-                config.Activo = fila.Boole1.GetValueOrDefault();
-                return new CuboEnvioAgendaDTO
-                {
-                    Diseno = numero,
-                    Nombre = fila.Descri,
-                    Config = config,
-                    Proximo = CuboEnvioAgenda.ProximoTurno(config, AhoraArgentina(DateTime.UtcNow)),
-                    CreadoPor = (int?)config.CreadoPor ?? 0,
-                    CreadoPorNombre = config.CreadoPorNombre,
-                    UltimaEjecucion = EnvioAutomatizacion.UltimaEjecucion(db, fila.Memo1 ?? string.Empty)
-                };
-            }).ToList();
-            return dto;
-        }
-
         /// <summary>Da de alta el permiso para programar envíos si falta y mira si el usuario lo tiene.</summary>
         private async Task<bool> PuedeProgramarAsync(string alias)
         {
             // The permission is registered before checking, so it exists for administrators to
             // grant even if the first user lacks it.
-            await agbv.EnsureApiPermisoUsecaseExistsAsync(alias, PermisoEnvios, DescripcionPermisoEnvios);
-            return await agbv.TienePermisoAsync(alias, PermisoEnvios);
+            await sistemaConfig.EnsureApiPermisoUsecaseExistsAsync(alias, PermisoEnvios, DescripcionPermisoEnvios);
+            return await sistemaConfig.TienePermisoAsync(alias, PermisoEnvios);
         }
 
         /// <summary>El permiso y su descripción, para darlo de alta en los datos de inicio.</summary>
@@ -361,7 +325,7 @@ namespace SabioAPI.Services.Cubos
         /// </summary>
         private string NombreUsuarioActual()
         {
-            var claim = agbu.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "User");
+            var claim = httpContextAccessor.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "User");
             // A missing claim or a missing value falls back to "un usuario"; a present value is
             // trimmed.
             return claim?.Value?.Trim() ?? "un usuario";
@@ -400,18 +364,18 @@ namespace SabioAPI.Services.Cubos
         {
             var info = await DisenoAsync(alias, numero);
             if (info is null)
-                return AutomatizacionArmado.Falla($"El diseño N° {numero} ya no existe.", incompleto: true);
+                return AutomatizacionArmado.Falla($"El diseño N° {numero} ya no existe.", apagar: true);
 
             // The report period is derived from the configuration and the run time, not from the
             // current moment.
             var (desde, hasta) = CuboEnvioAgenda.Rango(config, turno);
 
-            var carga = await DatosAsync(alias, info.Cubo, desde, hasta, false, ct, soloResumen: true);
+            var carga = await DatosAsync(alias, info.Cubo, desde, hasta, false, ct);
             // Data still being read from the server is reported as in progress rather than as a
             // failure, so the run can be retried later.
             if (carga.EnProceso is not null) return AutomatizacionArmado.EnProceso(carga.EnProceso);
             if (carga.Datos is null)
-                return AutomatizacionArmado.Falla(carga.Error?.Detail ?? "No se pudieron leer los datos del cubo.", incompleto: false);
+                return AutomatizacionArmado.Falla(carga.Error?.Detail ?? "No se pudieron leer los datos del cubo.", apagar: false);
 
             var esquema = await EsquemaAsync(alias, info.Cubo, carga.Datos);
             var esquemaModel = esquema;
@@ -427,23 +391,23 @@ namespace SabioAPI.Services.Cubos
             try
             {
                 (archivo, resultado, errorExcel) = await ArmarExcelAsync(alias, info.Cubo, carga.Datos, esquemaModel, layout, desde, hasta,
-                    config.TodoAbierto, info.Nombre, guardarEnCola: true, ct, maxBytes: MaxBytesAdjunto);
+                    config.TodoAbierto, info.Nombre, esperarCarga: true, ct, maxBytes: MaxBytesAdjunto);
             }
             catch (PivotDemasiadoGrandeException exGrande)
             {
                 return AutomatizacionArmado.Falla(
                     exGrande.Message + (config.TodoAbierto ? " Destildá «abrir todo desplegado» o acotá" : " Acotá")
-                    + " el período.", incompleto: false);
+                    + " el período.", apagar: false);
             }
 
             if (archivo is null || resultado is null)
-                return AutomatizacionArmado.Falla(errorExcel?.Detail ?? "No se pudo armar el Excel.", incompleto: false);
+                return AutomatizacionArmado.Falla(errorExcel?.Detail ?? "No se pudo armar el Excel.", apagar: false);
 
             // The size is checked again on the decoded bytes: 5,242,880 bytes shows as 5.0 MB.
             var adjuntos = Convert.FromBase64String(archivo.ContenidoBase64);
             if (adjuntos.Length > MaxBytesAdjunto)
                 return AutomatizacionArmado.Falla(
-                    $"El Excel pesa {adjuntos.Length / 1024.0 / 1024:N1} MB y el máximo para mandar por mail es {MaxBytesAdjunto / 1024 / 1024} MB. Acotá el período o cerrá niveles del diseño.", incompleto: false);
+                    $"El Excel pesa {adjuntos.Length / 1024.0 / 1024:N1} MB y el máximo para mandar por mail es {MaxBytesAdjunto / 1024 / 1024} MB. Acotá el período o cerrá niveles del diseño.", apagar: false);
 
             // A single-day period shows one date; otherwise "desde al hasta".
             var rango = desde == hasta ? $"{desde:dd/MM/yyyy}" : $"{desde:dd/MM/yyyy} al {hasta:dd/MM/yyyy}";
@@ -459,73 +423,6 @@ namespace SabioAPI.Services.Cubos
                 SinNovedades = carga.Datos.Filas == 0 || SinTotales(resultado)
             };
         }
-
-        /// <summary>
-        /// Los datos del mismo diseño en el año anterior, para la columna "Variación" del mail. Es el
-        /// mismo calendario un año atrás. Si ese período todavía se está leyendo del servidor, la
-        /// comparación aparece en la próxima vuelta.
-        /// </summary>
-        public async Task<CuboComparacion> CompararConAnioAnteriorAsync(string alias, int diseno, DateTime desde, DateTime hasta, bool esperarCarga, CancellationToken ct)
-        {
-            // The comparison period is the same calendar one year back.
-            var anterior = CuboEnvioAgenda.AnioAnterior(desde, hasta);
-
-            // Un período de un año entero puede no tener la totalización todavía: entonces se le da el
-            // turno entero de la programación para completarse; en el "Probar" se avisa y la cola
-            // sigue leyendo sola.
-            var carga = await DatosAsync(alias, (await DisenoAsync(alias, diseno))!.Cubo, anterior.desde, anterior.hasta, false, ct, soloResumen: true, esperarCorte: esperarCarga);
-            if (carga.EnProceso is not null) return CuboComparacion.SinDatos("Los datos del " + anterior.desde.Year + " se siguen leyendo; el detalle por " + DimensionAnio(null!, null!) + "se arma recién cuando estén completos.");
-            // No data for last year gives an unavailable comparison with an empty message.
-            if (carga.Datos is null || carga.Datos.Filas == 0) return CuboComparacion.SinDatos("");
-
-            // El mismo diseño y los mismos filtros, en el año anterior.
-            var info = await DisenoAsync(alias, diseno);
-            var esquema = await EsquemaAsync(alias, info!.Cubo, carga.Datos);
-            var esquemaModel = esquema;
-            var advertencias = new List<string>();
-            var layout = CuboDisenoFormato.Leer(info.Diseno, esquemaModel, carga.Datos, advertencias) ?? esquemaModel.LayoutInicial();
-            Normalizar(layout, esquemaModel, advertencias);
-
-            PivotResultadoDTO? resultado;
-            ErrorModelDTO? errorExcel;
-            try
-            {
-                (_, resultado, errorExcel) = await ArmarExcelAsync(alias, info.Cubo, carga.Datos, esquemaModel, layout, anterior.desde, anterior.hasta,
-                    todoAbierto: false, info.Nombre, guardarEnCola: false, ct, maxBytes: 2 * 1024 * 1024);
-            }
-            catch (PivotDemasiadoGrandeException exGrande)
-            {
-                // Si el año anterior no entra, no se traba la comparación entera y se avisa.
-                return CuboComparacion.SinDatos(exGrande.Message + " Achicá el período.");
-            }
-
-            if (resultado is null) return CuboComparacion.SinDatos(errorExcel?.Detail ?? "No se pudo reconstruir el año anterior.");
-
-            var medidas = Enumerable.Range(0, resultado.Medidas.Count).ToList();
-            // The total row is looked up only to know whether to fill Total; the values come from
-            // the last row.
-            var total = resultado.Filas.FirstOrDefault(f => f.Tipo == PivotTipoFila.Total);
-            return new CuboComparacion
-            {
-                Disponible = true,
-                PeriodoDesde = anterior.desde.ToString("dd/MM/yyyy"),
-                PeriodoHasta = anterior.hasta.ToString("dd/MM/yyyy"),
-                Medidas = resultado.Medidas.ToList(),
-                Total = total is null ? new List<double?>() : medidas.Select(m => Total(resultado, m)).ToList(),
-                Grupos = resultado.Filas.Where(f => f.Tipo == PivotTipoFila.Grupo).Select(f =>
-                    new CuboComparacionGrupo
-                    {
-                        Grupo = f.NombreCampo,
-                        Valor = f.Valor,
-                        Etiqueta = f.EtiquetaFila,
-                        Valores = medidas.Select(m => Total(resultado, m)).ToList()
-                    }).ToList(),
-                Aviso = carga.Proceso?.Incompleto == true
-                    ? "Los datos de ese período se siguen leyendo y los totales pueden haber quedado corridos. La lectura sigue sola."
-                    : null
-            };
-        }
-
         /// <summary>
         /// El valor de una medida en la última fila y la columna de total, o <c>null</c> si no está.
         /// </summary>

@@ -15,7 +15,7 @@ namespace SabioAPI.Services.Cubos
         /// any failure before commit leaves nothing changed. Returns the trimmed cube description
         /// and how many shortcuts were hidden rather than deleted.
         /// </summary>
-        private async Task<(string Meta, int Accesos)> EliminarCuboAsync(string cod, CuboEliminadoDTO dto)
+        private async Task<(string Meta, int Accesos)> EliminarCuboAsync(SabioDbContext.SabioDbContext db, string cod, CuboEliminadoDTO dto)
         {
             // The transaction opens before the existence check so the check and every removal
             // belong to the same unit of work.

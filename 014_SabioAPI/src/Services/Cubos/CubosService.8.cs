@@ -13,28 +13,28 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
 {
     // Comparación año-a-año de un diseño: reutiliza el layout y muestra,
     // por medida, su valor año actual vs año anterior.
-    public async Task<CuboComparacion> CompararAnoAnteriorAsync(
+    public async Task<CuboComparacion> CompararConAnioAnteriorAsync(
         string? alias, int diseno, DateTime desde, DateTime hasta,
-        CancellationToken ct, bool esperarCarga = false)
+        bool esperarCarga, CancellationToken ct)
     {
         DetcubosInfo? info = await DisenoAsync(alias, diseno);
         // A missing design is flagged as expired.
         if (info == null)
-            return new CuboComparacion([], $"El diseño N° {diseno} ya no existe.", Caducado: true);
+            return new CuboComparacion([], $"El diseño N° {diseno} ya no existe.", SinDiseno: true, Progreso: null);
 
-        Carga actual = await DatosAsync(alias, info.Cubo, desde, hasta, ct: ct, esperarCarga: esperarCarga);
+        Carga actual = await DatosAsync(alias, info.Cubo, desde, hasta, false, ct, esperarCarga);
         if (actual.EnProceso != null)
-            return new CuboComparacion([], EnProceso: actual.EnProceso);
+            return new CuboComparacion([], null, false, Progreso: actual.EnProceso);
 
         // AddYears shifts both ends one year back. A bound on 29 February lands on 28 February.
-        Carga anterior = await DatosAsync(alias, info.Cubo, desde.AddYears(-1), hasta.AddYears(-1), ct: ct, esperarCarga: esperarCarga);
+        Carga anterior = await DatosAsync(alias, info.Cubo, desde.AddYears(-1), hasta.AddYears(-1), false, ct, esperarCarga);
         if (anterior.EnProceso != null)
-            return new CuboComparacion([], EnProceso: anterior.EnProceso);
+            return new CuboComparacion([], null, false, Progreso: anterior.EnProceso);
 
         // The current year's error detail is preferred over the prior year's, with a generic
         // message when neither gives one.
         if (actual.Datos == null || anterior.Datos == null)
-            return new CuboComparacion([], (actual.Error ?? anterior.Error)?.Detail ?? "No se pudieron leer los datos del cubo.");
+            return new CuboComparacion([], (actual.Error ?? anterior.Error)?.Detail ?? "No se pudieron leer los datos del cubo.", false, null);
 
         CuboEsquema esquema = await EsquemaAsync(alias, info.Cubo, actual.Datos);
         // An unreadable stored design falls back to the schema's initial layout instead of
@@ -51,21 +51,19 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
         // Copia independiente para el año anterior: como el pivote modifica el layout,
         // el cálculo del año anterior lleva el suyo.
         PivotLayoutDTO layoutAnterior = System.Text.Json.JsonSerializer.Deserialize<PivotLayoutDTO>(JsonSerializer.Serialize(layout))!;
-        PivotConsulta consultaActual = new PivotMotor(actual.Datos, esquema, layout, MaxFilasPivot, MaxCeldasPivot, Dia(desde), Dia(hasta)).Calcular();
+        PivotResultadoDTO consultaActual = new PivotMotor(actual.Datos, esquema, layout, MaxFilasPivot, MaxCeldasPivot, Dia(desde), Dia(hasta)).Calcular();
         // The prior-year schema is built from that year's own data, reusing the current
         // configuration. This lets fields present in only one year still resolve.
-        PivotConsulta consultaAnterior = new PivotMotor(anterior.Datos, CuboEsquema.Desde(anterior.Datos, esquema.Config), layoutAnterior, MaxFilasPivot, MaxCeldasPivot, Dia(desde.AddYears(-1)), Dia(hasta.AddYears(-1))).Calcular();
+        PivotResultadoDTO consultaAnterior = new PivotMotor(anterior.Datos, CuboEsquema.Desde(anterior.Datos, esquema.Config), layoutAnterior, MaxFilasPivot, MaxCeldasPivot, Dia(desde.AddYears(-1)), Dia(hasta.AddYears(-1))).Calcular();
 
         List<CuboComparacionMedida> filas = consultaActual.Medidas.Select((m, i) =>
         {
             // Measures are paired by position, so both layouts must keep the same measure order.
-            // When the prior year has fewer measures, its label falls back to the current one and
-            // its value is null.
-            string etiqueta = i < consultaAnterior.Medidas.Count ? consultaAnterior.Medidas[i].Etiqueta : m.Etiqueta;
-            return new CuboComparacionMedida(m.Indice, m.Etiqueta, m.Campo, m.Agregado, m.Formula, m.Valor?.DbValue,
-                etiqueta, m.Cobertura, i < consultaAnterior.Medidas.Count ? consultaAnterior.Medidas[i].Valor?.DbValue : null);
+            // When the prior year has fewer measures, its value is null.
+            return new CuboComparacionMedida(m.Nombre, m.Formato, Total(consultaActual, i),
+                i < consultaAnterior.Medidas.Count ? Total(consultaAnterior, i) : null);
         }).ToList();
 
-        return new CuboComparacion(filas);
+        return new CuboComparacion(filas, null, false, null);
     }
 }

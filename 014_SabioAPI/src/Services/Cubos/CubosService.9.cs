@@ -10,7 +10,7 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
 {
     #region Administración
 
-    private async Task<CuboAdminDetalleDTO> CompletarDetalleAdminAsync(string alias, string codigo, CuboAdminDetalleDTO dto)
+    private async Task<CuboAdminDetalleDTO> DetalleAdminAsync(string alias, string codigo, CuboAdminDetalleDTO dto)
     {
         using var db = contextFactory.CreateDbContext(alias);
 
@@ -101,7 +101,7 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
             string usuario = ApiUseCaseAuthorization.GetAliasFromClaims(httpContextAccessor.HttpContext);
             (CuboArchivoDTO? archivo, _, ErrorModelDTO? errorExcel) = await ArmarExcelAsync(
                 usuario, aliasRemoto, datos, esquema, layout, consulta.Desde, consulta.Hasta,
-                request.TodoAbierto, request.Titulo, cancellationToken: cancellationToken);
+                request.TodoAbierto, request.Titulo, false, cancellationToken);
             if (archivo is null)
                 return Fallar(resultado, errorExcel);
 

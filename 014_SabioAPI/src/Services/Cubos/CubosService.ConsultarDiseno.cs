@@ -43,7 +43,7 @@ public sealed partial class CubosService
             if (request.Layout is null)
                 return Fallar(dto, CreateParameterError("No hay nada para guardar: consultá el cubo y armá el diseño primero."));
 
-            await using var db = agbt.CreateDbContext(ctx.Alias);
+            await using var db = contextFactory.CreateDbContext(ctx.Alias);
 
             var nombreMayus = nombre.ToUpper();
             // The duplicate check ignores case and surrounding blanks on stored names. When
@@ -150,8 +150,8 @@ public sealed partial class CubosService
             {
                 // Solo si cambió el Usecase (alta o título): el resto del sistema y otros usuarios
                 // no pisan sus cachés con cada guardado.
-                await agbv.InvalidateNodosCacheAsync(ctx.Alias);
-                await agbv.InvalidatePermisosCacheAsync(ctx.Alias);
+                await sistemaConfig.InvalidateNodosCacheAsync(ctx.Alias);
+                await sistemaConfig.InvalidatePermisosCacheAsync(ctx.Alias);
             }
 
             // accesoNuevo tells apart creating a shortcut from updating an existing one; when no
@@ -161,7 +161,7 @@ public sealed partial class CubosService
             await AuditarAsync(ctx.Alias,
                 $"Cubos OLAP: {(request.Reemplazar is not null ? "modificó" : "creó")} el diseño «{nombre}» " +
                 $"(N° {numero}) del cubo {request.Cubo}.{parteAcceso}",
-                nroVista: numero, cubo: request.Cubo);
+                numero, request.Cubo);
 
             dto.Diseno = new CuboDisenoResumenDTO
             {
@@ -193,12 +193,12 @@ public sealed partial class CubosService
     private async Task HabilitarAlUsuarioAsync(SabioDbContext.SabioDbContext db, string alias, string codigo)
     {
         // The supervisor is never added to Perusuarios.
-        if (await agbv.EsUsuarioSupervisorAsync(alias))
+        if (await sistemaConfig.EsUsuarioSupervisorAsync(alias))
             return;
 
         // Without a numeric, positive UserId claim nobody is granted access; the shortcut is still
         // created and the save goes on.
-        var idStr = agbu.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
+        var idStr = httpContextAccessor.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
         if (!short.TryParse(idStr, out short usuario) || usuario <= 0)
             return;
 
@@ -223,7 +223,7 @@ public sealed partial class CubosService
                 return Fallar(dto, CreateUnauthorizedError(
                     "Desde un acceso directo no se pueden eliminar diseños. Entrá por Cubos OLAP en el menú."));
 
-            await using var db = agbt.CreateDbContext(ctx.Alias);
+            await using var db = contextFactory.CreateDbContext(ctx.Alias);
             var strategy = db.Database.CreateExecutionStrategy();
             var (hayAcceso, borrado) = await strategy.ExecuteAsync(async () =>
             {
@@ -279,11 +279,11 @@ public sealed partial class CubosService
 
             if (hayAcceso)
             {
-                await agbv.InvalidateNodosCacheAsync(ctx.Alias);
-                await agbv.InvalidatePermisosCacheAsync(ctx.Alias);
+                await sistemaConfig.InvalidateNodosCacheAsync(ctx.Alias);
+                await sistemaConfig.InvalidatePermisosCacheAsync(ctx.Alias);
             }
 
-            await AuditarAsync(ctx.Alias, $"Cubos OLAP: eliminó el diseño {borrado}", nroVista: numero);
+            await AuditarAsync(ctx.Alias, $"Cubos OLAP: eliminó el diseño {borrado}", numero, null);
             return dto;
         }
         catch (InvalidOperationException ex)
@@ -335,7 +335,7 @@ public sealed partial class CubosService
                 return Fallar(dto, errorClave);
             // Importing needs the cube data already loaded for that key; nothing is loaded from
             // here, so the user has to consult the cube first.
-            var datos = agbw.Buscar(codigo!);
+            var datos = datosCache.Buscar(codigo!);
             if (datos is null)
                 return Fallar(dto, CreateParameterError(
                     "Primero consultá el cubo (con el período que quieras) y después importá el diseño: " +

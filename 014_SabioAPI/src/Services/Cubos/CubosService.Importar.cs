@@ -65,7 +65,7 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
             cubo.Nombre = Recortar((cubo.Nombre ?? string.Empty).Trim(), MaxDescri);
             model.Cubo = cubo;
 
-            using SabioDbContext.SabioDbContext context = dbContextFactory.CreateDbContext(contexto.Alias);
+            using SabioDbContext.SabioDbContext context = contextFactory.CreateDbContext(contexto.Alias);
 
             // ¿Ya hay un cubo con la misma consulta en esta empresa? Solo se avisa, no se impide.
             string clave = ClaveSql(cubo.Sql);
@@ -75,12 +75,11 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
                 .Select(p => new { p.Codigo, p.Descri, p.Memo1 })
                 .ToListAsync();
 
-            // Every cubo's stored Memo1 is deserialized in memory; only the first match by
+            // Every cubo's stored Memo1 (its SQL) is compared in memory; only the first match by
             // normalized SQL key is reported.
             var igual = candidatos.FirstOrDefault(c =>
                 c.Memo1 != null
-                && Cubo_Deserializar(c.Memo1) is { } viejo
-                && ClaveSql(viejo.Sql) == clave);
+                && ClaveSql(c.Memo1) == clave);
 
             // Shown as "Descri (Codigo)", falling back to the code when there is no description.
             if (igual != null)

@@ -143,50 +143,6 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
         return (ctx, null);
     }
 
-    /// <summary>Cubos configurados en la web: filas de Parametros con código CUBO-NNNNN (cubos relacionales a medida).</summary>
-    public async Task<CubosAdminDTO> ListarCubosAdminAsync()
-    {
-        var dto = new CubosAdminDTO();
-        try
-        {
-            var (ctx, error) = await ContextoAdminAsync();
-            if (ctx == null) return Fallar(dto, error!);
-
-            var parametros = await sistemaConfig.GetParametrosAsync(ctx.Alias);
-            // The prefix is matched case-sensitively here, while GuardarCuboAsync matches codes
-            // ignoring case.
-            foreach (var fila in parametros.Values
-                         .Where(p => p.Codigo.Trim().StartsWith(PrefijoCubo))
-                         .OrderBy(p => p.Descri))
-            {
-                var meta = LeerMeta(parametros.TryGetValue(CodigoMeta(fila.Codigo.Trim()), out var f) ? f.Memo1 : null);
-                dto.Cubos.Add(new CuboAdminItemDTO
-                {
-                    Codigo = fila.Codigo.Trim(),
-                    Nombre = (fila.Descri ?? string.Empty).Trim(),
-                    TieneSql = CuboSql.Normalizar(fila.Memo1).Length > 0,
-                    CantidadColumnas = CuboEsquema.Desde(null, meta?.Columnas).Columnas.Count,
-                    CantidadDisenos = meta?.Plantilla?.Renglones.Count ?? 0,
-                    Memo1 = fila.Memo1 ?? string.Empty,
-                    Historial = meta?.Historial ?? new List<CuboVersionDTO>(),
-                    Modificado = meta?.Modificado,
-                    ModificadoPor = meta?.ModificadoPor ?? string.Empty,
-                });
-            }
-            dto.ExitOk = true;
-            dto.Mensaje = dto.Cubos.Count == 0
-                ? "Todavía no hay cubos configurados en la web. Creá el primero."
-                : null;
-            return dto;
-        }
-        catch (Exception ex)
-        {
-            Registrar(ex, "configurar cubos", "listar los cubos configurados");
-            return Fallar(dto, CreateGenericError(
-                "No se pudieron leer los cubos configurados. " + MsgAvisarAdmin, ex, MaxFilasPrueba));
-        }
-    }
-
     private static string ClaveSql(string? sql) =>
         Regex.Replace(CuboSql.Normalizar(sql ?? string.Empty), @"\s+", " ").Trim().ToLowerInvariant();
 
@@ -206,36 +162,6 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
             return Fallar(dto, CreateGenericError(
                 $"No se pudo abrir el cubo {codigo}. {MsgAvisarAdmin}", ex, MaxFilasPrueba));
         }
-    }
-
-    private async Task<CuboAdminDetalleDTO> DetalleAdminAsync(string alias, string codigo, CuboAdminDetalleDTO dto)
-    {
-        var parametros = await sistemaConfig.GetParametrosAsync(alias);
-        // The code must be an exact key in Parametros and must carry the CUBO- prefix, so a CMETA
-        // row cannot be opened as a cube.
-        if (!parametros.TryGetValue(codigo, out var fila)
-            || !fila.Codigo.Trim().StartsWith(PrefijoCubo))
-            return Fallar(dto, CreateNotFoundError(
-                $"El cubo {codigo} no existe (lo movieron o lo eliminaron mientras lo mirabas)."));
-
-        var meta = LeerMeta(parametros.TryGetValue(CodigoMeta(fila.Codigo.Trim()), out var f) ? f.Memo1 : null);
-        dto.Cubo = new CuboConfigDTO
-        {
-            Codigo = fila.Codigo.Trim(),
-            Nombre = (fila.Descri ?? string.Empty).Trim(),
-            Sql = fila.Memo1 ?? string.Empty,
-            Descripcion = meta?.Descripcion,
-            Columnas = meta?.Columnas ?? new List<CuboColumnaDTO>(),
-            Periodo = meta?.Periodo ?? CuboPeriodoSugerido.SinSugerencia,
-            DisenoPorDefecto = meta?.DisenoPorDefecto,
-            Disenos = RendererRelacional.DisenosDesde(meta?.Plantilla,
-                RendererRelacional.DisenoComun(meta?.Columnas)),
-            Historial = meta?.Historial ?? new List<CuboVersionDTO>(),
-            Modificado = meta?.Modificado,
-            ModificadoPor = meta?.ModificadoPor ?? string.Empty,
-        };
-        dto.ExitOk = true;
-        return dto;
     }
 
     /// <summary>
@@ -411,5 +337,72 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
             return Fallar(dto, CreateGenericError(
                 "No se pudo guardar el cubo; no se cambió nada. Probá de nuevo. " + MsgAvisarAdmin, ex, MaxFilasPrueba));
         }
+    }
+
+    /// <summary>
+    /// Firebird (o Postgres) prepara el SQL sin traer filas, en una transacción de solo lectura que
+    /// se deshace: null si lo acepta, si no el mensaje del motor.
+    /// </summary>
+    private async Task<string?> CompilarAsync(string alias, string sql)
+    {
+        using var db = contextFactory.CreateDbContext(alias);
+        var conexion = db.Database.GetDbConnection();
+        if (conexion.State != System.Data.ConnectionState.Open) await conexion.OpenAsync();
+        await using var tx = SqlConsultaHelper.AbrirLecturaSola(conexion);
+        try
+        {
+            await using var cmd = CuboDatos.Comando(conexion, tx, CuboSql.Normalizar(sql), DateTime.Today, DateTime.Today);
+            await using var lector = await cmd.ExecuteReaderAsync(System.Data.CommandBehavior.SchemaOnly);
+            return null;
+        }
+        catch (System.Data.Common.DbException ex)
+        {
+            return ObtenerMensajeUsuario(ex);
+        }
+        finally
+        {
+            if (tx != null) await tx.RollbackAsync(CancellationToken.None);
+        }
+    }
+
+    /// <summary>
+    /// La configuración de columnas a guardar: sin columnas en blanco ni repetidas (vale la primera),
+    /// recortada; si una columna cambió de nombre, el nombre anterior pasa a Anteriores para que los
+    /// diseños guardados con él sigan encontrándola.
+    /// </summary>
+    private static List<CuboColumnaConfigDTO> ColumnasLimpias(IReadOnlyList<CuboColumnaConfigDTO>? nuevas, IReadOnlyList<CuboColumnaConfigDTO>? previas)
+    {
+        var antes = (previas ?? [])
+            .Where(c => !string.IsNullOrWhiteSpace(c?.Columna))
+            .GroupBy(c => c.Columna.Trim(), StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+        return (nuevas ?? [])
+            .Where(c => !string.IsNullOrWhiteSpace(c?.Columna))
+            .GroupBy(c => c.Columna.Trim(), StringComparer.OrdinalIgnoreCase)
+            .Select(g =>
+            {
+                var c = g.First();
+                var nombre = (c.Nombre ?? string.Empty).Trim();
+                var anteriores = (c.Anteriores ?? []).ToList();
+                if (antes.TryGetValue(g.Key, out var previa))
+                {
+                    anteriores.AddRange(previa.Anteriores ?? []);
+                    anteriores.Add(previa.Nombre);
+                }
+                return new CuboColumnaConfigDTO
+                {
+                    Columna = g.Key,
+                    Nombre = nombre,
+                    Descripcion = (c.Descripcion ?? string.Empty).Trim(),
+                    Agregado = c.Agregado,
+                    Formato = c.Formato,
+                    Rol = c.Rol,
+                    Anteriores = anteriores
+                        .Where(n => !string.IsNullOrWhiteSpace(n)).Select(n => n.Trim())
+                        .Where(n => !n.Equals(nombre, StringComparison.OrdinalIgnoreCase))
+                        .Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
+                };
+            })
+            .ToList();
     }
 }
