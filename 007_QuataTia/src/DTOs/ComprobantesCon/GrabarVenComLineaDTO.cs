@@ -10,7 +10,7 @@ public class GrabarVenComLineaDTO
     public string Bonifica { get; set; } = string.Empty;
     public decimal Cantid { get; set; }
     public decimal Cantidad { get; set; }
-    public bool Cencos { get; set; }
+    public short Cencos { get; set; }
     public string Codart { get; set; } = string.Empty;
     public string Codigo { get; set; } = string.Empty;
     public string Comproasoc { get; set; } = string.Empty;
@@ -35,13 +35,13 @@ public class GrabarVenComLineaDTO
     public decimal Iva { get; set; }
     public bool IvaDiscrimina { get; set; }
     public bool Lineabonif { get; set; }
-    public bool Lispre { get; set; }
+    public short Lispre { get; set; }
     public bool Master { get; set; }
     public bool MueveStock { get; set; }
     public bool Mueveme { get; set; }
     public int Neto { get; set; }
     public string NoImprime { get; set; } = string.Empty;
-    public string NumintOrigen { get; set; } = string.Empty;
+    public int NumintOrigen { get; set; }
     public int Numinv { get; set; }
     public short Orden { get; set; }
     public string Origen { get; set; } = string.Empty;
@@ -64,6 +64,6 @@ public class GrabarVenComLineaDTO
     public string TipoDinora { get; set; } = string.Empty;
     public short Tipoes { get; set; }
     public decimal TotalLinea { get; set; }
-    public bool Ubicar { get; set; }
+    public int Ubicar { get; set; }
     public bool Unipre { get; set; }
 }

@@ -1,4 +1,5 @@
 using QuataTia.DTOs.DTOModels;
+using QuataTia.DTOs.Comprobantes;
 
 namespace QuataTia.DTOs.ComprobantesCon;
 
@@ -6,8 +7,8 @@ public class GrabarVenComResponse
 {
     public string Cae { get; set; } = string.Empty;
     public bool CaeAutorizadoSinGrabar { get; set; }
-    public string Confirmacion { get; set; } = string.Empty;
-    public string ContraComprobante { get; set; } = string.Empty;
+    public ConfirmacionRequeridaDTO? Confirmacion { get; set; }
+    public ContraComprobanteResultadoDTO? ContraComprobante { get; set; }
     public ErrorModelDTO? Error { get; set; }
     public bool EsCaea { get; set; }
     public List<GrabarVenComErrorCampoDTO> ErroresCampos { get; set; } = new();

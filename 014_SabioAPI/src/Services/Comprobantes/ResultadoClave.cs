@@ -4,4 +4,4 @@ namespace SabioAPI.Services.Comprobantes;
 /// Resultado de validar una caja y clave de operador contra sysusers, el padrón de usuarios
 /// del escritorio.
 /// </summary>
-public sealed record ResultadoClave(bool Valida, string Mensaje);
+public sealed record ResultadoClave(bool Valida, string? Mensaje = null);
