@@ -14,7 +14,7 @@ public interface IArticulosAbmService
     /// Lo consume el dispatcher <c>artDispatcher</c> (ver <c>ArticulosAbmApiClient.ObtenerConfigAsync</c>
     /// y <c>Frontend/wwwroot/js/sabio-articulos-abm-dispatcher.js</c>).
     /// </remarks>
-    Task<ArticuloABMConfigDTO> ObtenerConfigAsync(string useCaseCodigo);
+    Task<ArticuloABMConfigDTO> ObtenerConfigAsync(string useCaseCodigo = null);
 
     /// <summary>
     /// Combos del ABM (rubros, marcas, unidades, ivas, etc.) usando los parámetros configurados para frralsarendos y depósito por defecto.

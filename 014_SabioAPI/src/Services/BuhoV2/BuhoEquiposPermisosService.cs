@@ -157,7 +157,7 @@ public partial class BuhoEquiposPermisosService : BuhoServiceBase, IBuhoEquiposP
             await _gestionUsuarios.GrabarPermisosUsuarioAsync(Alias, new GrabarPermisosMatrizDTO
             {
                 Numero = usuario,
-                Items = BuhoPermisos.AGrabar(pedido).Select(p => new PermisoMatrizLineaDTO { Codigo = p.Codigo, Habili = p.Habili }).ToList()
+                Items = BuhoPermisos.AGrabar(pedido).Select(p => new PermisoMatrizLineaDTO { Codigo = p.Codigo, Habili = p.Estado }).ToList()
             });
 
             // Aviso en vivo: la app del operario recarga sus permisos.
@@ -169,6 +169,19 @@ public partial class BuhoEquiposPermisosService : BuhoServiceBase, IBuhoEquiposP
         {
             return FallaInesperada<ResponseModelDTO>(ex, "Permisos",
                 "grabar los permisos de Búho del operario");
+        }
+    }
+
+    /// <summary>Da de alta, en los casos de uso de la empresa, los permisos de Búho que todavía no están.</summary>
+    private async Task AsegurarPermisosAsync(SabioDbContext.SabioDbContext db)
+    {
+        var existentes = await db.Usecase.AsNoTracking()
+            .Where(u => BuhoPermisos.Codigos.Contains(u.Codigo))
+            .Select(u => u.Codigo.Trim())
+            .ToListAsync();
+        foreach (var codigo in BuhoPermisos.Codigos.Where(c => !existentes.Contains(c)))
+        {
+            await _sistemaConfig.EnsureApiPermisoUsecaseExistsAsync(Alias, codigo, BuhoPermisos.Descripciones[codigo]);
         }
     }
 }

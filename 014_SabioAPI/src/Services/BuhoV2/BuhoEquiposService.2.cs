@@ -40,7 +40,7 @@ public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
 		try
 		{
 			DateTime ahora = BuhoEquiposTextos.Ahora;
-			await using var db = agwz.CreateDbContext(Alias);
+			await using var db = _dbFactory.CreateDbContext(Alias);
 
 			Datos datos = await LeerAsync(db, inicio, fin);
 			int largo = (fin - inicio).Days + 1;
@@ -48,7 +48,7 @@ public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
 			// March compares with 25 Feb–3 Mar (largo 7).
 			Datos anterior = await LeerAsync(db, inicio.AddDays(-largo), inicio.AddDays(-1));
 			Dictionary<short, string> nombres = await NombresAsync(db, datos.Registros.Select(r => r.Usuari));
-			Dictionary<string, EquipoVivoBuhoDTO> vivos = agxa.Todos(Alias).ToDictionary(v => v.Id);
+			Dictionary<string, EquipoVivoBuhoDTO> vivos = _enVivo.Todos(Alias).ToDictionary(v => v.Id);
 			Dictionary<string, string> nombresEquipo = datos.Registros
 				.GroupBy(r => r.EquipoId)
 				.ToDictionary(g => g.Key, g => vivos.GetValueOrDefault(g.Key)?.Nombre ?? g.Last().EquipoNombre);
@@ -160,7 +160,7 @@ public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
 
 		try
 		{
-			await using var db = agwz.CreateDbContext(Alias);
+			await using var db = _dbFactory.CreateDbContext(Alias);
 
 			Dictionary<string, string> uniones = await UnionesAsync(db, false);
 			// The id is mapped to its canonical key before any lookup, so merged devices read as
@@ -172,7 +172,7 @@ public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
 			Datos semana = await LeerAsync(db, dia.AddDays(-6), dia.AddDays(-1));
 			Datos semanaPropia = semana.De(clave);
 			// Live state exists only for today, so past days rely on stored records alone.
-			EquipoVivoBuhoDTO vivo = dia == hoy ? agxa.Vivo(Alias, clave) : null;
+			EquipoVivoBuhoDTO vivo = dia == hoy ? _enVivo.Vivo(Alias, clave) : null;
 
 			// With no activity this week and no live state, the last 30 days are checked before
 			// reporting the device as unknown with 404.

@@ -25,14 +25,14 @@ public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
 
 		try
 		{
-			var equipoVivo = agxa.Vivo(Alias, clave);
+			var equipoVivo = _enVivo.Vivo(Alias, clave);
 			// A connected device would reappear at once, so removal is refused.
 			if (equipoVivo?.Conectado == true)
 				return Falla<ResponseModelDTO>("EQUIPO_CONECTADO", $"{equipoVivo.Nombre ?? clave} está conectado ahora. Si no se usa más, cerrá la sesión de Búho en ese equipo y después quitalo del panel.", 422);
 
 			// Only the date part is used, both as the cache key and as the range boundary.
 			DateTime hoy = BuhoEquiposTextos.Ahora.Date;
-			SabioDbContext.SabioDbContext db = agwz.CreateDbContext(Alias);
+			SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(Alias);
 			try
 			{
 				var datosHoy = await LeerAsync(db, hoy, hoy);
@@ -47,10 +47,10 @@ public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
 
 				// The removal is saved before the cached device is dropped. A failed save leaves
 				// the panel unchanged.
-				await agxc.AgregarPendientesAsync(db, Usuario, CasoUsoQuitado, [new($"Equipo {equipo.Nombre} quitado del panel de Equipos Búho", null, null, equipo.Winnet, equipo.Winuse)]);
+				await _logs.AgregarPendientesAsync(db, Usuario, CasoUsoQuitado, [new($"Equipo {equipo.Nombre} quitado del panel de Equipos Búho", null, null, equipo.Winnet, equipo.Winuse)]);
 				await db.SaveChangesAsync();
-				agxa.Quitar(Alias, clave);
-				agxa.Recargar(Alias);
+				_enVivo.Quitar(Alias, clave);
+				_enVivo.Recargar(Alias);
 				return new();
 			}
 			finally { if (db != null) await db.DisposeAsync(); }
@@ -66,7 +66,7 @@ public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
 		if (equipo.Antes == null || SinSesion(out _)) return;
 		try
 		{
-			SabioDbContext.SabioDbContext db = agwz.CreateDbContext(Alias);
+			SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(Alias);
 			try
 			{
 				var uniones = await UnionesAsync(db, true);
@@ -75,14 +75,14 @@ public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
 				if (!uniones.ContainsKey(equipo.Antes))
 				{
 					var anterior = new BuhoEquipoCabecera(equipo.Antes, equipo.Nombre, equipo.Modelo, equipo.Version, null, null, null, null, null, null, null);
-					await agxc.AgregarPendientesAsync(db, Usuario, CasoUsoUnion, [new($"El equipo {equipo.Nombre} de Búho pasó a identificarse por el aparato: lo hecho con el id {equipo.Antes} sigue con el {equipo.Id}.", null, equipo.Id, anterior.Winnet, CasoUsoUnion)]);
+					await _logs.AgregarPendientesAsync(db, Usuario, CasoUsoUnion, [new($"El equipo {equipo.Nombre} de Búho pasó a identificarse por el aparato: lo hecho con el id {equipo.Antes} sigue con el {equipo.Id}.", null, equipo.Id, anterior.Winnet, CasoUsoUnion)]);
 					await db.SaveChangesAsync();
 					await UnionesAsync(db, true);
 				}
 				// The cached history is dropped so the old id's records are regrouped under the
 				// new one.
 				Historias.TryRemove(Alias, out _);
-				agxa.Recargar(Alias);
+				_enVivo.Recargar(Alias);
 			}
 			finally { if (db != null) await db.DisposeAsync(); }
 		}

@@ -186,7 +186,7 @@ namespace SabioAPI.Services.BuhoV2
 				.Select(m => MovimientoDe(m, detalle, nombres)));
 
 			// Los últimos eventos en vivo de hoy.
-			marcas.AddRange(agxa.Ultimos(Alias)
+			marcas.AddRange(_enVivo.Ultimos(Alias)
 				.Where(e => e.Momento.Date == hoy));
 
 			// All sources are merged before the cut, so the 80 kept are the newest overall. Live

@@ -37,7 +37,7 @@ public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
         if (DondeHayCache.TryGetValue(clave, out var cacheado) && BuhoEquiposTextos.Ahora - cacheado.Pregunto < VidaDondeHay)
             return cacheado.Donde;
 
-        var r = await agxb.DondeHayAsync(codart);
+        var r = await _stock.DondeHayAsync(codart);
         string? donde = null;
         if (r.Success)
         {

@@ -8,7 +8,7 @@ namespace SabioAPI.Services.BuhoV2
 {
     public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
     {
-        private async Task<Dictionary<int, (int Bultos, decimal Unidades, string Ubicacion, string Usuario)>> AnalizarMovimientosLASAsync(List<Movimiento> movimientos, SabioDbContext.SabioDbContext db)
+        private static async Task<Dictionary<int, (int Bultos, decimal Unidades, string Ubicacion, string Usuario)>> DetalleMovimientosAsync(SabioDbContext.SabioDbContext db, List<Movimiento> movimientos)
         {
             var resultado = new Dictionary<int, (int Bultos, decimal Unidades, string Ubicacion, string Usuario)>();
             var pknumes = movimientos.Where(m => m.Log.Pknume.HasValue).Select(m => m.Log.Pknume!.Value).ToList();

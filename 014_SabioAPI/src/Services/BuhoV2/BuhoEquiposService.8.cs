@@ -11,13 +11,13 @@ public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
     /// Groups missing-article records by article, most frequent first, ties by article code,
     /// keeping at most cuantos groups; cuantos of zero or less yields an empty list.
     /// </summary>
-    private async Task<List<FaltanteRepetidoBuhoDTO>> FaltantesRepetidosAsync(List<Faltante> faltantes, int cuantos)
+    private async Task<List<FaltanteRepetidoBuhoDTO>> FaltantesAsync(List<Faltante> faltantes, int cuantos)
     {
         if (faltantes.Count is 0) return [];
         // Ties in count fall back to Codart so the order is stable between calls.
         var grupos = faltantes.GroupBy(f => f.Codart).OrderByDescending(g => g.Count()).ThenBy(g => g.Key).Take(cuantos).ToList();
         var resultado = new List<FaltanteRepetidoBuhoDTO>();
-        await using var db = _dbService.CreateDbContext(Alias);
+        await using var db = _dbFactory.CreateDbContext(Alias);
         var ubicaciones = grupos.SelectMany(g => g.Select(f => f.Ubicar)).Distinct().ToList();
         // One query for all location numbers avoids a lookup per article; the code is preferred
         // over the name, blank when both are null.

@@ -13,7 +13,7 @@ public partial class BuhoEquiposService : BuhoServiceBase, IBuhoEquiposService
     /// Rebuilds device activity for the inclusive date range: removal times per device, ordered log
     /// records, order episodes, stock shortages and other movements, then attaches order lines.
     /// </summary>
-    private async Task<Datos> DatosAsync(SabioDbContext.SabioDbContext db, DateTime desde, DateTime hasta)
+    private async Task<Datos> LeerAsync(SabioDbContext.SabioDbContext db, DateTime desde, DateTime hasta)
     {
         Dictionary<string, string> unidos = await UnionesAsync(db);
 
