@@ -119,6 +119,99 @@ public sealed class MercadoLibreCalculo
         return (int)stock;
     }
 
+    /// <summary>
+    /// Lo que se publica de cada artículo pedido: el precio de la lista de las reglas (pasado a la
+    /// moneda 1) con su recargo —el propio del artículo, si no el de la excepción, si no el de las
+    /// reglas— redondeado; el stock de los depósitos de las reglas, y si el artículo se sincroniza.
+    /// </summary>
+    public async Task<Dictionary<string, MercadoLibrePublicable>> CalcularAsync(
+        SabioDbContext.SabioDbContext db, MercadoLibreReglasDTO reglas, List<string> codigos, CancellationToken ct,
+        bool desglose = false)
+    {
+        var resultado = new Dictionary<string, MercadoLibrePublicable>(StringComparer.OrdinalIgnoreCase);
+        var hoy = DateTime.Today;
+        var tasas = new Dictionary<short, decimal?>();
+
+        foreach (var lote in codigos.Select(c => c.Trim()).Where(c => c.Length > 0)
+                     .Distinct(StringComparer.OrdinalIgnoreCase).Chunk(Lote))
+        {
+            var del = lote.ToList();
+            var articulos = await (
+                from a in db.Articulos.AsNoTracking()
+                where del.Contains(a.Codigo)
+                from s in db.Subrubros_Art.AsNoTracking().Where(s => s.Numero == a.Subrub).DefaultIfEmpty()
+                from m in db.Modelo.AsNoTracking().Where(m => m.Numero == a.Modelo).DefaultIfEmpty()
+                select new { a.Codigo, a.Muestk, a.Subrub, Rubro = (short?)s.Rubro, Marca = m.Marca, a.Moneda, a.Cosrep })
+                .ToListAsync(ct);
+
+            var propios = (await db.Articulos_Meli.AsNoTracking()
+                    .Where(m => del.Contains(m.Codart))
+                    .Select(m => new { m.Codart, m.Poruti, m.Sync_Stop })
+                    .ToListAsync(ct))
+                .GroupBy(m => m.Codart.Trim(), StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+
+            var lista = new Dictionary<string, decimal>(reglas.Lista is short numeroLista
+                ? await _precios.ObtenerPreciosListaVigentesAsync(db, del, numeroLista, DateTime.Now)
+                : new Dictionary<string, decimal>(), StringComparer.OrdinalIgnoreCase);
+
+            // Sin depósitos en las reglas no hay nada disponible.
+            var fisico = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+            var comprometido = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+            if (reglas.Depositos.Count > 0)
+            {
+                foreach (var f in await _stock.QueryStockFisicoDepositos(db, reglas.Depositos, del).ToListAsync(ct))
+                    fisico[f.Codart.Trim()] = fisico.GetValueOrDefault(f.Codart.Trim()) + f.Cantidad;
+                if (reglas.DescontarComprometido)
+                    foreach (var c in await _stockReglas.QueryStockComprometidoDepositos(db, reglas.Depositos, del).ToListAsync(ct))
+                        comprometido[c.Codart.Trim()] = comprometido.GetValueOrDefault(c.Codart.Trim()) + c.Cantidad;
+            }
+
+            foreach (var a in articulos)
+            {
+                var codigo = a.Codigo.Trim();
+                var sinControl = a.Muestk != true;
+                var excepcion = Excepcion(reglas, a.Rubro ?? 0, a.Subrub, a.Marca ?? 0);
+                var propio = propios.GetValueOrDefault(codigo);
+                var recargo = propio?.Poruti is decimal p && p != 0m ? p : excepcion?.Recargo ?? reglas.Recargo;
+
+                decimal? antes = lista.TryGetValue(codigo, out var enLista) && enLista > 0m ? enLista : null;
+                if (antes.HasValue && a.Moneda > 1)
+                {
+                    if (!tasas.TryGetValue(a.Moneda, out var tasa))
+                        tasas[a.Moneda] = tasa = await TasaAsync(db, a.Moneda, hoy, ct);
+                    antes = tasa is decimal t ? antes * t : null;
+                }
+                decimal? precio = antes is decimal b ? Redondear(b * (1m + recargo / 100m), reglas.Redondeo, reglas.TerminaEn) : null;
+
+                var f = fisico.GetValueOrDefault(codigo);
+                var c = comprometido.GetValueOrDefault(codigo);
+                var resguardo = excepcion?.Resguardo ?? reglas.Resguardo;
+                var stock = Stock(reglas, excepcion, sinControl, f - c, resguardo);
+
+                MercadoLibreDesgloseDTO? detalle = desglose
+                    ? new MercadoLibreDesgloseDTO
+                    {
+                        Origen = reglas.Lista is short l ? $"lista {l}" : string.Empty,
+                        Excepcion = excepcion?.Nombre,
+                        Base = antes,
+                        Recargo = recargo,
+                        AntesDelRecargo = antes,
+                        Precio = precio,
+                        Fisico = f,
+                        Comprometido = c,
+                        Resguardo = resguardo,
+                        Stock = stock,
+                        SinControlDeStock = sinControl,
+                        Costo = a.Cosrep,
+                    }
+                    : null;
+                resultado[codigo] = new MercadoLibrePublicable(precio, stock, propio?.Sync_Stop == true, detalle);
+            }
+        }
+        return resultado;
+    }
+
     /// La cotización vigente de la moneda contra la moneda 1: la directa si hay, y si
     /// no, la inversa de la que está cargada al revés.
     private static async Task<decimal?> TasaAsync(SabioDbContext.SabioDbContext db, short moneda, DateTime hoy, CancellationToken ct)

@@ -34,8 +34,8 @@ public sealed partial class MercadoLibreVentasErp : IMercadoLibreVentasErp
 
         var letraExistente = await db.Comprobantes.AsNoTracking()
             .Where(c => c.Codigo == yaHayComprobante.Compro).Select(c => c.Tipo).FirstOrDefaultAsync(ct);
-        return await borradoCascada.AnularRecuperarAsync(alias, venta.PedidoNumint.Value,
-            "MOVNOCONTABLES", yaHayComprobante.Compro.Trim(), letraExistente, soloRecuperar: true);
+        return await borrado.AnularRecuperarAsync(alias, venta.PedidoNumint.Value,
+            "MOVNOCONTABLES", yaHayComprobante.Compro.Trim(), letraExistente, anular: false);
     }
 
     // El RECIBO del cobro del comprobante: los renglones del pedido no se cobran uno por
@@ -62,7 +62,7 @@ public sealed partial class MercadoLibreVentasErp : IMercadoLibreVentasErp
             return null;
 
         var turnoCaja = reglas.CajaCobro is short cajaCobro
-            ? await cobrosPagos.ObtenerTurnoCajaAbiertaAsync(cajaCobro)
+            ? await cobros.ObtenerTurnoCajaAbiertaAsync(cajaCobro)
             : 0;
         // A zero shift means no open register for the user, or no register configured; the reason
         // is returned as a message, without recording anything.
@@ -78,7 +78,7 @@ public sealed partial class MercadoLibreVentasErp : IMercadoLibreVentasErp
         var comprobanteCobro = reglas.ComprobanteCobro.Trim();
         // The idempotency key is built from the alias and the sale id, so a retry of the same sale
         // reuses the same key.
-        var cobro = await cobrosPagos.GrabarComprobanteCobroPagoAsync(new ComprobanteContableRequestDTO
+        var cobro = await cobros.GrabarComprobanteCobroPagoAsync(new ComprobanteContableRequestDTO
         {
             CodigoComprobante = comprobanteCobro,
             TurnoCaja = turnoCaja,

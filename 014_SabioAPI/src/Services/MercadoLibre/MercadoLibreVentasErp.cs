@@ -612,7 +612,26 @@ public sealed partial class MercadoLibreVentasErp
         return new MercadoLibreGrabado(compro, grabado.Nrodoc);
     }
 
-    public partial Task<string> AnularPedidoAsync(string alias, MercadoLibreVentaDTO venta, CancellationToken ct = default);
+    public async Task<string> AnularPedidoAsync(string alias, MercadoLibreVentaDTO venta, CancellationToken ct = default)
+    {
+        if (venta.PedidoNumint is not > 0)
+            return "La venta no entró al ERP como pedido.";
+
+        await using var db = dbFactory.CreateDbContext(alias);
+        var cab = await db.Movnocontables.AsNoTracking()
+            .Where(m => m.Numint == venta.PedidoNumint)
+            .Select(m => new { m.Compro, m.Fecanu })
+            .FirstOrDefaultAsync(ct);
+        if (cab is null)
+            return "El pedido de la venta no está en el ERP.";
+        // Ya anulado: no hay nada que deshacer.
+        if (cab.Fecanu != null)
+            return null;
+
+        var tipo = await db.Comprobantes.AsNoTracking()
+            .Where(c => c.Codigo == cab.Compro).Select(c => c.Tipo).FirstOrDefaultAsync(ct);
+        return await borrado.AnularRecuperarAsync(alias, venta.PedidoNumint.Value, "MOVNOCONTABLES", cab.Compro.Trim(), tipo, true);
+    }
 
     /// <summary>
     /// ¿Tiene CAE el comprobante de ese asiento?

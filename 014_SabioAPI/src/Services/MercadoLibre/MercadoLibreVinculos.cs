@@ -30,7 +30,7 @@ namespace SabioAPI.Services.MercadoLibre
             destinos.Add(destino);
         }
 
-        public Dictionary<string, (string?, MercadoLibreVinculo)> PorItem { get; } = new(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<string, (string? Codart, MercadoLibreVinculo Vinculo)> PorItem { get; } = new(StringComparer.OrdinalIgnoreCase);
 
         public Dictionary<string, string> PorVariante { get; } = new(StringComparer.OrdinalIgnoreCase);
 
@@ -123,6 +123,25 @@ namespace SabioAPI.Services.MercadoLibre
             }
 
             return vinculos;
+        }
+
+        /// <summary>
+        /// De los códigos dados, los que son artículos del ERP: el código recortado apunta al
+        /// código del artículo, sin distinguir mayúsculas.
+        /// </summary>
+        public static async Task<Dictionary<string, string>> ExistentesAsync(
+            SabioDbContext.SabioDbContext db, List<string> codigos, CancellationToken ct = default)
+        {
+            var existentes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var lote in codigos.Select(c => c.Trim()).Where(c => c.Length > 0)
+                         .Distinct(StringComparer.OrdinalIgnoreCase).Chunk(400))
+            {
+                var del = lote.ToList();
+                foreach (var codigo in await db.Articulos.AsNoTracking()
+                             .Where(a => del.Contains(a.Codigo)).Select(a => a.Codigo).ToListAsync(ct))
+                    existentes.TryAdd(codigo.Trim(), codigo.Trim());
+            }
+            return existentes;
         }
 
         /// <summary>Las reglas de la conexión, de forma tolerante.</summary>

@@ -502,4 +502,39 @@ public sealed partial class TiendanubePublicador
     }
 
     private sealed record Envio(TiendanubeProductoMapa Producto, TiendanubeVarianteMapa Variante, string Sku, TiendanubePublicable Valor, bool Precio, List<string> Ubicaciones);
+
+    /// <summary>
+    /// Los códigos de artículo de lo anotado: los códigos tal cual y, por cada referencia
+    /// «~tipo:número» a un comprobante modificado, los artículos de sus renglones (A: contable,
+    /// N: no contable, M: movimiento de artículos).
+    /// </summary>
+    private static async Task<HashSet<string>> ResolverAsync(SabioDbContext.SabioDbContext db, IEnumerable<string> anotados, CancellationToken ct)
+    {
+        var codigos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var contables = new List<int>();
+        var noContables = new List<int>();
+        var movimientos = new List<int>();
+        foreach (var anotado in anotados)
+        {
+            if (!anotado.StartsWith(PrefijoReferencia, StringComparison.Ordinal))
+            {
+                codigos.Add(anotado.Trim());
+                continue;
+            }
+            var partes = anotado.Substring(PrefijoReferencia.Length).Split(':');
+            if (partes.Length != 2 || partes[0].Length != 1 || !int.TryParse(partes[1], out int numero)) continue;
+            (partes[0][0] switch { 'A' => contables, 'N' => noContables, 'M' => movimientos, _ => null })?.Add(numero);
+        }
+
+        foreach (var lote in contables.Distinct().Chunk(400))
+            codigos.UnionWith((await db.Detmovcontables.AsNoTracking().Where(d => lote.Contains(d.Asient)).Select(d => d.Codart).ToListAsync(ct))
+                .Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c.Trim()));
+        foreach (var lote in noContables.Distinct().Chunk(400))
+            codigos.UnionWith((await db.Detmovnoconart.AsNoTracking().Where(d => lote.Contains(d.Numero)).Select(d => d.Codart).ToListAsync(ct))
+                .Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c.Trim()));
+        foreach (var lote in movimientos.Distinct().Chunk(400))
+            codigos.UnionWith((await db.Det_Mov_Articulos.AsNoTracking().Where(d => lote.Contains(d.Nroint)).Select(d => d.Articu).ToListAsync(ct))
+                .Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c.Trim()));
+        return codigos;
+    }
 }
