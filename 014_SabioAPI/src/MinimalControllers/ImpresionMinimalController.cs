@@ -1,16 +1,11 @@
-using Comunes.ModeloTableros.Impresion;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Net.Http.Headers;
 using Microsoft.AspNetCore.Mvc;
-using SabioAPI.Data.DAOs.Impresion;
-using SabioAPI.Infrastructure.Cache;
-using SabioAPI.Infrastructure.Security;
 using SabioAPI.Services;
 using QuataTia.DTOs.Impresion;
 using System.Security.Claims;
 using System.Text.Json;
-using static QuataTia.DTOs.DTOModels.DTOsDB;
 
 
 namespace SabioAPI.MinimalControllers

@@ -9,4 +9,7 @@ namespace SabioAPI.Services;
 public interface IImpresionSesionService
 {
     Task<TablerosSesionResponseDTO> ListarTablerosAsync();
+
+    Task<(byte[] Contenido, bool DeCache, QuataTia.DTOs.DTOModels.ErrorModelDTO? Error)> ImprimirReporteSesionAsync(
+        int nroReporte, string formato, Dictionary<string, object?>? filtros, bool sinCache);
 }

@@ -119,4 +119,7 @@ public interface IBuhoEquiposEnVivo
     /// Pass the id returned by Suscribir on the same alias.
     /// </summary>
     void Desuscribir(string alias, Guid id);
+
+    /// <summary>Da por desconectados los equipos de la empresa que dejaron de dar señales.</summary>
+    void Vigilar(string alias);
 }

@@ -1,5 +1,4 @@
 using Comunes;
-using Comunes.Helpers;
 using Comunes.Interfaces;
 using Comunes.Models.Stock;
 using Comunes.Models.Stock.StockDtos;
@@ -9,7 +8,6 @@ using NetStandard.Comunes.Models;
 using SabioAPI.Configuration;
 using SabioAPI.Helpers;
 using SabioAPI.Interfaces;
-using SabioAPI.Middlerares;
 using SabioAPI.Services;
 using SabioAPI.Services.Search;
 using SabioAPI.Services.TiendaActividad;
@@ -246,15 +244,15 @@ namespace SabioAPI.MinimalControllers.Articulos
                     if (codArticulos.Count == 0)
                         return Results.Ok(new { data = Array.Empty<object>(), count = 0 });
                     var (items, count) = await articulosService.ObtenerCatalogoPublicoAsync(
-                        aliasClean, codArticulos, page, pageSize, marcaId: marcaNum);
+                        aliasClean, codArticulos, page, pageSize, marcaNumero: marcaNum);
                     return Results.Ok(new { data = items, count });
                 }
                 else
                 {
                     var (items, count) = await articulosService.ObtenerCatalogoPublicoAsync(
                         aliasClean, null, page, pageSize,
-                        nomarchoTexto: hasText ? q : null,
-                        marcaId: marcaNum);
+                        queryFallback: hasText ? q : null,
+                        marcaNumero: marcaNum);
                     return Results.Ok(new { data = items, count });
                 }
             }); 
@@ -441,15 +439,14 @@ namespace SabioAPI.MinimalControllers.Articulos
             {
                 var registro = httpContext.RequestServices.GetRequiredService<ITiendaActividadRegistro>();
                 registro.Registrar(httpContext, new TiendaEventoNuevo(
-                    TipoEvento: "BUSQUEDA",
-                    CodCli: request.CliDtos > 0 ? request.CliDtos : null,
-                    CodArt: null,
-                    PrecUni: null,
-                    ImpTotal: null,
+                    Tipo: "BUSQUEDA",
+                    Cuenta: request.CliDtos > 0 ? request.CliDtos : null,
+                    Codart: null,
+                    Importe: null,
                     Cantidad: null,
-                    Busqueda: request.Query.Trim(),
-                    Resultados: resultado?.TotalCount ?? 0,
-                    Filtros: FiltrosDeLaBusqueda(request)));
+                    Texto: request.Query.Trim(),
+                    Resultado: resultado?.TotalCount ?? 0,
+                    Datos: FiltrosDeLaBusqueda(request)));
             }
 
             return Results.Ok(resultado ?? new ProductoResponseDTO { TotalCount = 0 });

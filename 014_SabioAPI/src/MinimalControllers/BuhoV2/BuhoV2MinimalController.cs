@@ -168,14 +168,14 @@ public static class BuhoV2MinimalController
             Responder(await s.ReaprovisionamientoAsync(req)))
             .WithDescription("Mueve de una posición a otra (salida y entrada).");
 
-        // This route and the next one share ConteoAsync. The ajustar flag decides whether the
+        // This route and the next one share ConteoAsync. The grabar flag decides whether the
         // differences are only computed or also saved.
         g.MapPost("movimientos/conteo/diferencias", async (ConteoBuhoRequest req, IBuhoMovimientosService s) =>
-            Responder(await s.ConteoAsync(req, ajustar: false)))
+            Responder(await s.ConteoAsync(req, grabar: false)))
             .WithDescription("Diferencias de un conteo contra el sistema, sin grabar.");
 
         g.MapPost("movimientos/conteo", async (ConteoBuhoRequest req, IBuhoMovimientosService s) =>
-            Responder(await s.ConteoAsync(req, ajustar: true)))
+            Responder(await s.ConteoAsync(req, grabar: true)))
             .WithDescription("Graba el ajuste por las diferencias del conteo.");
 
         // This returns 200 with whatever Consultar reports, including the unknown state, and does
@@ -246,6 +246,11 @@ public static class BuhoV2MinimalController
             .WithDescription("Quita una foto del artículo.");
     }
 
+    private static IResult Responder(BuhoResponseBaseDTO r) =>
+        !r.Success || r.Error != null
+            ? Results.Json(r.Error!, statusCode: r.Error?.StatusCode >= 400 ? r.Error!.StatusCode : 400)
+            : Results.Ok(r);
+
     private static IResult Responder(ResponseModelDTO r)
     {
         // Any failure whose status is missing or below 400 goes out as 400, so the client never
@@ -293,8 +298,7 @@ public static class BuhoV2MinimalController
         await ctx.Response.Body.FlushAsync();
 
         string alias = Alias(ctx);
-        Guid id = vivo.Suscribir(alias);
-        var canal = vivo.Reader(id);
+        var (id, canal) = vivo.Suscribir(alias);
         CancellationToken parar = ctx.RequestAborted;
         DateTime proximaVigilancia = DateTime.UtcNow.Add(SinRespuesta);
 
@@ -321,7 +325,7 @@ public static class BuhoV2MinimalController
                     while (canal.TryRead(out var evento))
                     {
                         string data = System.Text.Json.JsonSerializer.Serialize(evento, Json);
-                        await ctx.Response.WriteAsync($"event: {evento.Evento}\ndata: {data}\n\n", parar);
+                        await ctx.Response.WriteAsync($"event: {evento.Tipo}\ndata: {data}\n\n", parar);
                     }
                     await ctx.Response.Body.FlushAsync(parar);
                     leer = canal.WaitToReadAsync(parar).AsTask();
@@ -351,7 +355,7 @@ public static class BuhoV2MinimalController
             // Always unsubscribe, whether the client disconnected, the channel closed or a write
             // failed. Otherwise the subscription would keep its channel for a connection that is
             // gone.
-            vivo.Quitar(id);
+            vivo.Desuscribir(alias, id);
         }
     }
 

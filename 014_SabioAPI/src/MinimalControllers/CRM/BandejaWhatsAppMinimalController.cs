@@ -37,7 +37,7 @@ namespace SabioAPI.MinimalControllers.CRM
 
                 try
                 {
-                    var resultado = await bandeja.ObtenerAsync(alias, refrescar == true, ct, soloIndice: soloIndice == true);
+                    var resultado = await bandeja.ObtenerAsync(alias, refrescar == true, ct, refrescarIndice: soloIndice == true);
                     return Results.Ok(resultado);
                 }
                 catch (Exception ex)

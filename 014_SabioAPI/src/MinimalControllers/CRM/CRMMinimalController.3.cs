@@ -20,7 +20,7 @@ public partial class CRMMinimalController
 {
     #region ==================== CRM SUCURSALES ====================
 
-    public async Task<IResult> ObtenerSucursalesPorCuenta(int cuenta, ICRMSucursalesService service)
+    public async Task<IResult> ObtenerSucursalesDelPlan(int cuenta, ICRMSucursalesService service)
     {
         try
         {

@@ -1,6 +1,5 @@
 using System.Security.Claims;
 using Comunes;
-using Comunes.Models.Ecommerce;
 using Comunes.Models.Cuentas;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;

@@ -532,6 +532,26 @@ public sealed class BuhoEquiposEnVivo : SabioAPI.Interfaces.BuhoV2.IBuhoEquiposE
         AnotarEnLogs(alias, eq.Dato.Usuario ?? 0, $"El equipo {eq.Dato.Nombre} de Búho se desconectó ({(eq.Dato.EnSegundoPlano ? "la app quedó en segundo plano" : "sin señal")}).", "desconectado");
     }
 
+    /// <summary>
+    /// Pasa lista: un equipo que figura conectado y no dio señales en <see cref="SinContacto"/> se da por
+    /// desconectado (se fue sin cerrar la conexión).
+    /// </summary>
+    public void Vigilar(string alias)
+    {
+        var ahora = BuhoEquiposTextos.Ahora;
+        foreach (var eq in De(alias).Equipos.Values)
+        {
+            lock (eq.Cerrojo)
+            {
+                if (eq.Conexiones == 0 || eq.Dato.UltimoContacto is not { } ultimo || ahora - ultimo <= SinContacto) continue;
+                eq.Conexiones = 1; // Desconectar cierra la última
+            }
+            Desconectar(alias, eq.Dato.Id);
+        }
+    }
+
+    private static readonly TimeSpan SinContacto = TimeSpan.FromSeconds(50);
+
     public DateTime? UltimoContacto(string alias, string id)
     {
         var eq = Buscar(alias, id);
