@@ -380,7 +380,7 @@ public class Program
 
             SabioAPI.SabioIA.Controllers.SabioIAAppSettingsController.Map(app);
 
-            SabioAPI.RalbeTia.RalbeTiaMinimalController.Map(app);
+            SabioAPI.RalbeTia.RalbeTiaMinimalController.MapRalbeTiaMinimalController(app);
             SabioAPI.RalbeTia.SelrovikRemotoMinimalController.Map(app);
             SabioAPI.RalbeTia.Consumo.ConsumoIaMinimalController.Map(app);
             SabioAPI.RalbeTia.Consumo.IaEmpresaMinimalController.Map(app);

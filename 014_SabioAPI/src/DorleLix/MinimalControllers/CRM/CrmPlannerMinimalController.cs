@@ -1,16 +1,16 @@
 using Comunes;
-using DorleLix.Extensions;
-using DorleLix.Interfaces.CRM;
-using DorleLix.Services.CRM;
+using SabioAPI.Extensions;
+using SabioAPI.Interfaces.CRM;
+using SabioAPI.Services.CRM;
+using ICrmPlannerGrabacionesService = SabioAPI.Services.CRM.ICrmPlannerGrabacionesService;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.DTOModels;
 using System.Text.Json;
 using static System.Net.Mime.MediaTypeNames;
-using QuataTia.DTOs.Communications.StreamHub;
 using Microsoft.AspNetCore.Mvc;
 using System.Net.Mime;
 
-namespace DorleLix.MinimalControllers.CRM
+namespace SabioAPI.MinimalControllers.CRM
 {
     // Planner de CRM, el del antiguo `crm/planner.php`. Es el planificador de la empresa:
     // las tareas agrupadas por cliente dentro de cada plan (Cierres, Prospectos, Salida,
@@ -124,17 +124,17 @@ namespace DorleLix.MinimalControllers.CRM
                 // Requests that are not form-encoded get rejected before ReadFormAsync, which
                 // would throw on them.
                 if (!http.Request.HasFormContentType)
-                    return Results.BadRequest(new Output<string>("Falta el archivo."));
+                    return Results.BadRequest(new MensajeRespuestaGenericoDTO<string>("Falta el archivo."));
 
                 var form = await http.Request.ReadFormAsync(ct);
                 // Only the first file of the form is taken; any others are ignored.
                 var archivo = form.Files.FirstOrDefault();
-                if (archivo is null) return Results.BadRequest(new Output<string>("Falta el archivo."));
+                if (archivo is null) return Results.BadRequest(new MensajeRespuestaGenericoDTO<string>("Falta el archivo."));
                 // Size is checked from the declared length before copying, so a file over 15 MB is
                 // never copied into memory; 15L keeps the product a long, 15 × 1024 × 1024 = 15
                 // 728 640 bytes.
                 if (archivo.Length > 15L * 1024 * 1024)
-                    return Results.BadRequest(new Output<string>("El archivo pasa de 15 MB."));
+                    return Results.BadRequest(new MensajeRespuestaGenericoDTO<string>("El archivo pasa de 15 MB."));
 
                 // The whole file is held in memory, which the 15 MB limit keeps bounded.
                 using var ms = new MemoryStream();
@@ -163,8 +163,8 @@ namespace DorleLix.MinimalControllers.CRM
                 // 404.
                 var archivo = await planner.BajarAdjuntoAsync(alias, numero, adjunto, ct);
                 return archivo is null
-                    ? Results.NotFound(new Output<string>("El adjunto ya no está."))
-                    : Results.File(archivo.Value.Archivo, archivo.Value.Tipo, archivo.Value.Nombre);
+                    ? Results.NotFound(new MensajeRespuestaGenericoDTO<string>("El adjunto ya no está."))
+                    : Results.File(archivo.Value.Contenido, archivo.Value.Tipo, archivo.Value.Nombre);
             })
             .WithName("CrmPlannerBajarAdjunto")
             .WithSummary("Baja un adjunto de la tarea");
@@ -464,7 +464,7 @@ namespace DorleLix.MinimalControllers.CRM
                 // The lookup is static and takes the code from the signature, not a logged-in
                 // user; null becomes a 404.
                 var archivo = CrmPlannerGrabacionesService.Archivo(codigo, numero, id);
-                if (archivo is null) return Results.NotFound(new Output<string>("La grabación ya no está."));
+                if (archivo is null) return Results.NotFound(new MensajeRespuestaGenericoDTO<string>("La grabación ya no está."));
 
                 // An hour of browser cache lets it replay without asking for the file again.
                 http.Response.Headers.CacheControl = "private, max-age=3600";
@@ -489,16 +489,16 @@ namespace DorleLix.MinimalControllers.CRM
                 var resultado = await operacion(alias);
                 return Results.Ok(resultado);
             }
-            catch (InvalidOperationException ex) { return Results.BadRequest(new Output<string>(ex.Message)); }
-            catch (UnauthorizedAccessException ex) { return Results.Json(new Output<string>(ex.Message), statusCode: 403); }
-            catch (KeyNotFoundException ex) { return Results.NotFound(new Output<string>(ex.Message)); }
+            catch (InvalidOperationException ex) { return Results.BadRequest(new MensajeRespuestaGenericoDTO<string>(ex.Message)); }
+            catch (UnauthorizedAccessException ex) { return Results.Json(new MensajeRespuestaGenericoDTO<string>(ex.Message), statusCode: 403); }
+            catch (KeyNotFoundException ex) { return Results.NotFound(new MensajeRespuestaGenericoDTO<string>(ex.Message)); }
             catch (OperationCanceledException) when (http.RequestAborted.IsCancellationRequested) { return Results.StatusCode(499); }
             catch (Exception ex)
             {
                 // Que el log de la API diga qué pasó.
                 MyLogger.logger.Error(ex, "CRM Planner: no se pudo {Accion} ({Alias})", accion, alias);
                 // The response carries only the action name, while the details stay in the log.
-                return Results.Json(new Output<string>("No se pudo " + accion + "."), statusCode: 500);
+                return Results.Json(new MensajeRespuestaGenericoDTO<string>("No se pudo " + accion + "."), statusCode: 500);
             }
         }
 

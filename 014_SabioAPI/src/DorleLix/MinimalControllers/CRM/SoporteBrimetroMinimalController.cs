@@ -6,18 +6,18 @@ using Comunes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using DorleLix.Services.CRM;
+using SabioAPI.Services.CRM;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.DTOModels;
 
-namespace DorleLix.MinimalControllers.CRM;
+namespace SabioAPI.MinimalControllers.CRM;
 
 /// <summary>
 /// El pedido de soporte del instalador de Brimetro (Brimetro Go Soporte): abre
 /// el ticket en el CRM. Anónimo por diseño, como el de soporte remoto,
 /// pero con una clave de cabecera y un tope de pedidos por hora.
 /// </summary>
-public static class SoporteBrimetroMinimalController
+public static class SoporteSabioMinimalController
 {
     // Los pedidos permitidos por hora a cada clave. Para el CUÍT es de
     // sobra para el cliente que se equivoca al tipearlo, y corta al que
@@ -43,12 +43,12 @@ public static class SoporteBrimetroMinimalController
                 claveSoporte,
                 async (
                     HttpContext http,
-                    [FromBody] SoporteBrimetroPedidoDTO pedido,
-                    [FromServices] SoporteBrimetroService soporte) =>
+                    [FromBody] SoporteSabioPedidoDTO pedido,
+                    [FromServices] SoporteSabioService soporte) =>
                 {
                     // Sin la clave de cabecera, no se abre el ticket.
-                    string? claveCabecera = http.Request.Headers["X-Brimetro-Soporte"].ToString();
-                    if (!SoporteBrimetroCentral.ClaveValida(claveCabecera))
+                    string? claveCabecera = http.Request.Headers[SoporteSabioCentral.Encabezado].ToString();
+                    if (!SoporteSabioCentral.ClaveValida(claveCabecera))
                     {
                         return Results.Unauthorized();
                     }
@@ -129,7 +129,7 @@ public static class SoporteBrimetroMinimalController
         }
     }
 
-    private static SoporteBrimetroResultadoDTO Fallo(string mensaje) =>
+    private static SoporteSabioResultadoDTO Fallo(string mensaje) =>
         new()
         {
             Success = false,

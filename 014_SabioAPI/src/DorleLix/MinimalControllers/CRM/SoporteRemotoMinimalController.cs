@@ -3,11 +3,11 @@ using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using DorleLix.Interfaces.CRM;
+using SabioAPI.Interfaces.CRM;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.DTOModels;
 
-namespace DorleLix.MinimalControllers.CRM;
+namespace SabioAPI.MinimalControllers.CRM;
 
 /// <summary>
 /// El directorio de soporte remoto del CRM para Brimetro: el instalador

@@ -6,10 +6,10 @@ using Comunes;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using DorleLix.Interfaces;
+using SabioAPI.Interfaces;
 using QuataTia.DTOs.Suscripcion;
 
-namespace DorleLix.MinimalControllers.CRM;
+namespace SabioAPI.MinimalControllers.CRM;
 
 public class SuscripcionMinimalController
 {
