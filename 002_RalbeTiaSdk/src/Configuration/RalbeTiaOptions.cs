@@ -103,6 +103,14 @@ public sealed class RalbeTiaOptions
         return "openai";
     }
 
+    /// <summary>El proveedor que sirve un modelo por su nombre, sin mirar claves; null si no
+    /// viene modelo.</summary>
+    public static string? ProveedorDelModelo(string? modelo)
+        => string.IsNullOrWhiteSpace(modelo) ? null
+            : modelo.Trim().StartsWith("claude", StringComparison.OrdinalIgnoreCase) ? "anthropic"
+            : modelo.Trim().StartsWith("grok", StringComparison.OrdinalIgnoreCase) ? "xai"
+            : "openai";
+
     /// <summary>El proveedor del modelo del agente.</summary>
     public string ResolveProvider() => ProveedorPara(Modelos.Agente);
 

@@ -41,6 +41,12 @@ public sealed class ToolResult
     public bool Truncated { get; init; }
 
     /// <summary>
+    /// False when the loop must hand <see cref="ModelContent"/> to the model whole instead of
+    /// cutting it at the tool's <see cref="ToolLimits.MaxResultChars"/>. True by default.
+    /// </summary>
+    public bool ClipToLimit { get; init; } = true;
+
+    /// <summary>
     /// Optional handle for re-reading a result too large to inline. Null by default.
     /// </summary>
     public string? Huella { get; init; }
@@ -48,15 +54,19 @@ public sealed class ToolResult
     /// <summary>
     /// Use for a normal outcome. A null facts argument becomes a fresh empty dictionary, so the
     /// loop can read Facts without a null check. Pass truncated as true when the content was cut,
-    /// so the loop knows there is more.
+    /// so the loop knows there is more. Pass clipToLimit (or summarize) as false when the content
+    /// must reach the model whole, past the tool's MaxResultChars: a list of options to choose
+    /// from, a record number.
     /// </summary>
-    public static ToolResult Ok(string content, Dictionary<string, object>? facts = null, bool truncated = false)
+    public static ToolResult Ok(string content, Dictionary<string, object>? facts = null, bool truncated = false,
+        bool clipToLimit = true, bool summarize = true)
     {
         return new ToolResult
         {
             ModelContent = content,
             Facts = facts ?? new Dictionary<string, object>(),
             Truncated = truncated,
+            ClipToLimit = clipToLimit && summarize,
         };
     }
 

@@ -99,6 +99,9 @@ public sealed partial class RalbeTiaRun : IAgentEventSink
     /// <summary>Cuándo se cerró la corrida. Nulo mientras sigue.</summary>
     public DateTimeOffset? Fin { get; private set; }
 
+    /// <summary>Si la corrida ya se cerró.</summary>
+    public bool Terminado => Fin.HasValue;
+
     /// <summary>Si se pidió cancelar la corrida.</summary>
     public bool Cancelado { get; private set; }
 

@@ -74,7 +74,7 @@ public sealed class RalbeTiaRunStore
             sessionId, turnId, pregunta)
         {
             // El origen lleva su propio clon del contexto.
-            Origen = origen is null ? null : origen.Value with { Contexto = Clonar(contexto) },
+            Origen = origen is null ? null : origen with { Contexto = Clonar(contexto) },
             Bandeja = bandeja,
         };
         // The run is registered before the task starts, so Obtener and VivoDeSesion find it even
@@ -198,7 +198,7 @@ public sealed class RalbeTiaRunStore
 
     /// <summary>Los RECIENTES de una sesión (o de todas, sin <paramref name="sessionId"/>),
     /// vivos y ya terminados, en orden de inicio.</summary>
-    public IReadOnlyList<RalbeTiaRun> Recientes(string aliasEmpresa, string usuario, string sessionId)
+    public IReadOnlyList<RalbeTiaRun> Recientes(string aliasEmpresa, string usuario, string sessionId = null)
     {
         Purgar();
         // An empty sessionId returns the user's runs from every session.

@@ -59,7 +59,7 @@ public sealed class WiaCarrito : WiaHerramienta
   protected override bool EnSerie => true;
   public override ToolDescriptor Descriptor { get; }
 
-  protected override async Task<(ToolResult Resultado, string? Detalle)> EjecutarAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken ct)
+  protected override async Task<(ToolResult, string?)> EjecutarAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken ct)
   {
     // Sólo al cliente reconocido por su teléfono.
     if (Turno.Cliente is not { } cliente)

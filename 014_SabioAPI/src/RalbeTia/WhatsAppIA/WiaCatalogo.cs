@@ -160,7 +160,7 @@ public sealed class WiaBuscarArticulos : WiaHerramienta
     public override string Clave => "buscar_articulos";
     public override global::RalbeTia.Sdk.Tools.ToolDescriptor Descriptor { get; }
 
-    protected override async Task<(global::RalbeTia.Sdk.Tools.ToolResult Result, string? Politica)> EjecutarAsync(
+    protected override async Task<(global::RalbeTia.Sdk.Tools.ToolResult, string?)> EjecutarAsync(
         System.Text.Json.JsonElement arguments, global::RalbeTia.Sdk.Tools.ToolExecutionContext context, CancellationToken ct)
     {
         var texto = RalbeTia.Sdk.Tools.ToolArguments.GetString(arguments, "texto")?.Trim();
@@ -242,7 +242,7 @@ public sealed class WiaVerArticulo : WiaHerramienta
     protected override bool EnSerie => true;
     public override global::RalbeTia.Sdk.Tools.ToolDescriptor Descriptor { get; }
 
-    protected override async Task<(global::RalbeTia.Sdk.Tools.ToolResult Result, string? Politica)> EjecutarAsync(
+    protected override async Task<(global::RalbeTia.Sdk.Tools.ToolResult, string?)> EjecutarAsync(
         System.Text.Json.JsonElement arguments, global::RalbeTia.Sdk.Tools.ToolExecutionContext context, CancellationToken ct)
     {
         var codigo = RalbeTia.Sdk.Tools.ToolArguments.GetString(arguments, "codigo")?.Trim();

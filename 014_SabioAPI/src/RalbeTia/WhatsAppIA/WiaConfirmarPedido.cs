@@ -42,7 +42,7 @@ public sealed class WiaConfirmarPedido : WiaHerramienta
     protected override bool EnSerie => true;
     public override ToolDescriptor Descriptor { get; }
 
-    protected override async Task<(ToolResult Resultado, string? Detalle)> EjecutarAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken ct)
+    protected override async Task<(ToolResult, string?)> EjecutarAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken ct)
     {
         var cliente = Turno.Cliente;
         if (cliente == null)

@@ -40,7 +40,7 @@ public sealed class WiaDeLaCuenta : WiaHerramienta
         Limits = _interna.Descriptor.Limits
     };
 
-    protected override async Task<(ToolResult Resultado, string? Detalle)> EjecutarAsync(JsonElement arguments,
+    protected override async Task<(ToolResult, string?)> EjecutarAsync(JsonElement arguments,
         ToolExecutionContext context, CancellationToken ct)
     {
         // Checked before delegating, so the portal tool never runs for a number that matched no

@@ -30,7 +30,7 @@ public sealed class WiaMandarFotos(WiaTurno turno, IArticulosService articulos, 
         Limits = new ToolLimits(1500, 30),
     };
 
-    protected override async Task<(ToolResult Resultado, string? Diagnostico)> EjecutarAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken ct)
+    protected override async Task<(ToolResult, string?)> EjecutarAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken ct)
     {
         var codigo = ToolArguments.GetString(arguments, "codigo")?.Trim();
         if (string.IsNullOrWhiteSpace(codigo))
@@ -109,7 +109,7 @@ public sealed class WiaOfertas(WiaTurno turno, ICatalogoSearchService buscador, 
         Limits = new ToolLimits(5000, 40),
     };
 
-    protected override async Task<(ToolResult Resultado, string? Diagnostico)> EjecutarAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken ct)
+    protected override async Task<(ToolResult, string?)> EjecutarAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken ct)
     {
         // A null offer discount type means the store publishes no offers; the non-null value is
         // passed to the search as the offer filter.

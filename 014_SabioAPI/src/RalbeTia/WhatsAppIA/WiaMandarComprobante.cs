@@ -33,7 +33,7 @@ public sealed class WiaMandarComprobante : WiaHerramienta
         Limits = _pdf.Descriptor.Limits
     };
 
-    protected override async Task<(ToolResult Resultado, string? Detalle)> EjecutarAsync(JsonElement arguments,
+    protected override async Task<(ToolResult, string?)> EjecutarAsync(JsonElement arguments,
         ToolExecutionContext context, CancellationToken ct)
     {
         if (Turno.Cliente == null)
