@@ -752,6 +752,45 @@ public partial class ActualizarPreciosService : ServiceErrorBase, IActualizarPre
     }
 
     /// <summary>
+    /// El catálogo ARTICULOS como filas de precio: el rubro sale del subrubro, la marca del modelo y el
+    /// símbolo de la moneda del artículo; sin subrubro, modelo o moneda quedan en 0 o vacíos.
+    /// </summary>
+    private static IQueryable<CatalogoPrecioRow> ConstruirQueryBase(SabioDbContext.SabioDbContext db)
+    {
+        return from a in db.Articulos.AsNoTracking()
+               join s in db.Subrubros_Art.AsNoTracking() on a.Subrub equals s.Numero into sj
+               from s in sj.DefaultIfEmpty()
+               join m in db.Modelo.AsNoTracking() on a.Modelo equals m.Numero into mj
+               from m in mj.DefaultIfEmpty()
+               join mo in db.Monedas.AsNoTracking() on a.Moneda equals mo.Numero into moj
+               from mo in moj.DefaultIfEmpty()
+               select new CatalogoPrecioRow
+               {
+                   Codart = a.Codigo ?? string.Empty,
+                   Descri = a.Descri,
+                   Simbol = mo != null ? mo.Simbol : null,
+                   Cosrep = a.Cosrep,
+                   Strbon = a.Strbon,
+                   Bonifi = a.Bonifi,
+                   Struti = a.Struti,
+                   Poruti = a.Poruti,
+                   Iva = a.Iva,
+                   Impint = a.Impint,
+                   Prelis = a.Prelis,
+                   Escomp = a.Escomp,
+                   Muelis = a.Muelis == null ? null : a.Muelis == true ? (short?)1 : (short?)0,
+                   Muestk = a.Muestk,
+                   Sinpre = a.Sinpre,
+                   Perfil = a.Perfil,
+                   Tippro = a.Tippro,
+                   Rubro = s != null ? s.Rubro : (short)0,
+                   Subrub = a.Subrub,
+                   Marca = m != null && m.Marca != null ? m.Marca.Value : 0,
+                   Modelo = a.Modelo,
+               };
+    }
+
+    /// <summary>
     /// Construye el query del catálogo ARTICULOS con los filtros de la pantalla. Si hay lista
     /// de LECTURA y esa lista está marcada como excluida, además se restringe a los artículos
     /// que tienen precio en esa lista (PRECIOS_X_LISTAPRE).

@@ -8,7 +8,7 @@ public class ActualizarPreciosFiltrosDTO
     public string? Codigo { get; set; }
     public string? Descripcion { get; set; }
     public bool Exacta { get; set; }
-    public int ListaGrabacion { get; set; }
+    public short? ListaGrabacion { get; set; }
     public short? ListaLectura { get; set; }
     public int? Marca { get; set; }
     public int? Modelo { get; set; }
@@ -16,11 +16,11 @@ public class ActualizarPreciosFiltrosDTO
     public int MuestraStock { get; set; }
     public int PageSize { get; set; }
     public int Pagina { get; set; }
-    public int? Perfil { get; set; }
+    public short? Perfil { get; set; }
     public int? Proveedor { get; set; }
-    public int? Rubro { get; set; }
-    public int? Subrubro { get; set; }
-    public int SubrubroDesde { get; set; }
-    public int SubrubroHasta { get; set; }
+    public short? Rubro { get; set; }
+    public short? Subrubro { get; set; }
+    public int? SubrubroDesde { get; set; }
+    public int? SubrubroHasta { get; set; }
     public short? TipoProducto { get; set; }
 }

@@ -5,9 +5,9 @@ namespace QuataTia.DTOs.Articulos.ActualizarPrecios;
 public class ActualizarPreciosResponseDTO : ResponseModelDTO
 {
     public ActualizarPreciosConfigDTO Config { get; set; }
-    public string Items { get; set; } = string.Empty;
+    public List<ArticuloPrecioItemDTO> Items { get; set; } = new();
     public int TotalCount { get; set; }
-    public decimal Totales { get; set; }
+    public ActualizarPreciosTotalesDTO Totales { get; set; } = new();
     public bool UsaListaGrabacion { get; set; }
     public bool UsaListaLectura { get; set; }
 }

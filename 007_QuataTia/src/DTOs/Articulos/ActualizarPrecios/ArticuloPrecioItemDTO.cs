@@ -8,7 +8,7 @@ public class ArticuloPrecioItemDTO
     public decimal Cosrep { get; set; }
     public string Descripcion { get; set; } = string.Empty;
     public bool Escomp { get; set; }
-    public DateTime Fecvig { get; set; }
+    public DateTime? Fecvig { get; set; }
     public decimal Impint { get; set; }
     public decimal Iva { get; set; }
     public decimal LBonifi { get; set; }
