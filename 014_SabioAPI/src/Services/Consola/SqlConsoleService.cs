@@ -5,6 +5,7 @@ using SabioAPI.Configuration;
 using SabioAPI.Extensions;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Consola.Executors;
+using SabioAPI.Services.Playground;
 using SabioAPI.Services;
 using QuataTia.DTOs.Consola;
 using QuataTia.DTOs.DTOModels;
@@ -75,7 +76,7 @@ public sealed class SqlConsoleService : ServiceErrorBase, ISqlConsoleService
     {
         if (string.IsNullOrWhiteSpace(request.Alias))
             return Fail(CreateParameterError("Alias requerido."));
-        if (request.Engine == SqlConsoleEngine.PostgreSQL)
+        if (request.Engine == SqlConsoleEngine.PostgreSql)
             return Fail(CreateParameterError("Motor PostgreSQL no implementado."));
 
         var esScript = request.Statements is { Count: > 0 };
