@@ -142,7 +142,7 @@ encontrás nada nuevo que valga, devolvé {""noticias"": []}.";
             var respuesta = await MailIaModelo.CompletarAsync(ia.GetRequiredService<IModelClient>(),
                 ia.GetRequiredService<IAgentTurnMetricsStore>(), opciones, modelo, "redactar", pedido.Alias,
                 0, Sistema, Pedido(pedido.Nombre, anterior), 12000, Espera, ct,
-                maximoIteraciones: BusquedasPorTema, aplicacion: "Noticias");
+                busquedaWeb: BusquedasPorTema, area: "Noticias");
             // An unreadable reply throws, so it goes through the same retry path as a failed call.
             var recibidas = Leer(respuesta, pedido.Clave, pedido.Nombre)
                 ?? throw new InvalidOperationException("La IA respondió algo que no se entiende: " + Recorte(respuesta));
