@@ -2,9 +2,9 @@ namespace QuataTia.DTOs.Configuration;
 
 public class CajaListDTO
 {
-    public IEnumerable<object> Cuentas { get; set; }
+    public List<string> Cuentas { get; set; } = new();
     public string? Nombre { get; set; }
-    public int Numero { get; set; }
+    public short Numero { get; set; }
     public bool TienePermiso { get; set; }
     public int Turnos { get; set; }
     public DateTime? UltimoTurno { get; set; }

@@ -4,6 +4,6 @@ public class CajaSaveDTO
 {
     public string Cuenta { get; set; } = string.Empty;
     public string Nombre { get; set; } = string.Empty;
-    public int Numero { get; set; }
+    public short Numero { get; set; }
     public short Unineg { get; set; }
 }

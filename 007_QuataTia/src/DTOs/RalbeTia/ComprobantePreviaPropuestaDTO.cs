@@ -7,5 +7,5 @@ public class ComprobantePreviaPropuestaDTO
     public string Id { get; set; } = string.Empty;
     public List<ComprobantePreviaItemVistaDTO> Items { get; set; } = new();
     public string Operador { get; set; } = string.Empty;
-    public string Revision { get; set; } = string.Empty;
+    public int Revision { get; set; }
 }

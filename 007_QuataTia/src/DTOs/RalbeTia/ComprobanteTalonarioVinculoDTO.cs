@@ -6,7 +6,7 @@ public class ComprobanteTalonarioVinculoDTO
     public int Desde { get; set; }
     public int Hasta { get; set; }
     public string Letra { get; set; } = string.Empty;
-    public string Libre { get; set; } = string.Empty;
+    public bool Libre { get; set; }
     public string Nombre { get; set; } = string.Empty;
     public short Numero { get; set; }
     public int Ultimit { get; set; }

@@ -6,7 +6,7 @@ public class ComprobanteTipoRadiografiaDTO
     public bool AfectaStock { get; set; }
     public string Alias { get; set; } = string.Empty;
     public List<string> Avisos { get; set; } = new();
-    public bool Codigo { get; set; }
+    public string Codigo { get; set; } = string.Empty;
     public List<ComprobanteComportamientoDTO> Comportamientos { get; set; } = new();
     public bool ComprometeStock { get; set; }
     public List<string> ContinuaHacia { get; set; } = new();
@@ -25,6 +25,6 @@ public class ComprobanteTipoRadiografiaDTO
     public List<ComprobanteTalonarioVinculoDTO> Talonarios { get; set; } = new();
     public short Tipo { get; set; }
     public short TipoCuenta { get; set; }
-    public bool TipoNombre { get; set; }
+    public string? TipoNombre { get; set; }
     public List<string> VieneDesde { get; set; } = new();
 }

@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.RalbeTia;
 public class RetencionPasoDiagnosticoDTO
 {
     public short BocaBuscada { get; set; }
-    public int? BocaElegida { get; set; }
+    public short? BocaElegida { get; set; }
     public string Codigo { get; set; } = string.Empty;
     public string Descripcion { get; set; } = string.Empty;
     public bool Falla { get; set; }

@@ -83,7 +83,7 @@ public sealed partial class ComprobantesIAService : ServiceErrorBase, IComproban
                         "baja" => await _cajas.EliminarAsync(caja.Numero, ct).ConfigureAwait(false),
                         _ => await _cajas.ModificarAsync(caja, ct).ConfigureAwait(false)
                     };
-                    return r.Success ? (Error: null, Aviso: r.Aviso) : (Error: r.Error ?? "No se pudo grabar la caja.", Aviso: null);
+                    return r.Exito ? (Error: null, Aviso: r.Aviso) : (Error: r.Mensaje ?? "No se pudo grabar la caja.", Aviso: null);
                 }
                 default:
                     // Unknown line types are reported as errors instead of being skipped silently.
@@ -91,5 +91,31 @@ public sealed partial class ComprobantesIAService : ServiceErrorBase, IComproban
             }
         }
         catch (Exception ex) { return (Error: ex.Message, Aviso: null); }
+    }
+
+    /// <summary>Graba un parche de comportamientos sobre lo que el tipo tiene hoy.</summary>
+    private async Task<(string? Error, string? Aviso)> AplicarComportamientosAsync(ComprobanteComportamientoPayload payload, CancellationToken ct)
+    {
+        var dto = await _admin.ObtenerComportamientosAsync(payload.Codigo, ct).ConfigureAwait(false);
+        if (dto == null) return (Error: $"{payload.Codigo} ya no existe.", Aviso: null);
+        var nuevo = FusionarComportamientos(dto.Compor, payload.Cambios);
+        dto.Compor = nuevo.Length == 0 ? null : nuevo;
+        var r = await _admin.GrabarComportamientosAsync(dto, ct).ConfigureAwait(false);
+        return r.Success ? (Error: null, Aviso: r.Aviso) : (Error: r.Error?.Detail ?? "No se pudieron grabar los comportamientos.", Aviso: null);
+    }
+
+    /// <summary>Graba la edición de un tipo: los campos pedidos sobre el tipo como está hoy.</summary>
+    private async Task<(string? Error, string? Aviso)> AplicarEdicionAsync(ComprobanteEdicionPayload payload, CancellationToken ct)
+    {
+        var dto = await _admin.ObtenerAsync(payload.Codigo, ct).ConfigureAwait(false);
+        if (dto == null) return (Error: $"{payload.Codigo} ya no existe.", Aviso: null);
+        foreach (var (clave, valor) in payload.Cambios)
+        {
+            if (!CamposEditables.TryGetValue(clave, out var campo)) return (Error: $"No conozco el campo '{clave}'.", Aviso: null);
+            var error = campo.Escribir(dto, valor);
+            if (error != null) return (Error: $"{campo.Nombre}: {error}", Aviso: null);
+        }
+        var r = await _admin.ModificarAsync(dto, ct).ConfigureAwait(false);
+        return r.Success ? (Error: null, Aviso: r.Aviso) : (Error: r.Error?.Detail ?? "No se pudo modificar.", Aviso: null);
     }
 }

@@ -17,7 +17,7 @@ public sealed partial class ComprobantesIAService : ServiceErrorBase, IComproban
     ///  3) si tampoco, la boca de Talonarios con Boca>0 de más uso;
     ///  4) si no aparece nada, la boca 1.
     /// </summary>
-    public static async Task<short> BuscarBocaPorDefectoAsync(IReadOnlyCollection<string> codigos, SabioDbContext.SabioDbContext db, CancellationToken ct) {
+    public static async Task<short> BocaPorDefectoAsync(SabioDbContext.SabioDbContext db, IReadOnlyCollection<string> codigos, CancellationToken ct) {
         // Each joined Comproxtal row counts once, so a receipt book linked to several requested
         // codes adds to its Boca's count each time. An empty code list matches nothing and falls
         // through.

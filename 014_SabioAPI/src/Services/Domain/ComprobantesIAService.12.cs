@@ -15,7 +15,7 @@ namespace SabioAPI.Services.Domain;
 /// </summary>
 public sealed partial class ComprobantesIAService : ServiceErrorBase, IComprobantesIAService
 {
-    public async Task<List<ComprobanteLetraNecesariaDTO>> GetComprobantesLetrasNecesariasAsync(
+    public async Task<List<ComprobanteLetraNecesariaDTO>> LetrasNecesariasAsync(
         SabioDbContext.SabioDbContext db,
         CancellationToken ct)
     {
@@ -72,7 +72,7 @@ public sealed partial class ComprobantesIAService : ServiceErrorBase, IComproban
         return porLetra.Values.OrderByDescending(l => l.Clientes).ThenBy(l => l.Letra, StringComparer.Ordinal).ToList();
     }
 
-    public async Task<List<ComprobanteTalonarioVinculoDTO>> GetComprobantesTalonariosVinculosAsync(
+    public async Task<List<ComprobanteTalonarioVinculoDTO>> TalonariosDeAsync(
         SabioDbContext.SabioDbContext db,
         string codigo,
         CancellationToken ct)
@@ -80,7 +80,7 @@ public sealed partial class ComprobantesIAService : ServiceErrorBase, IComproban
         // The stored code is trimmed and compared ignoring case. The codigo argument is not
         // trimmed, so surrounding spaces in it match nothing.
         List<ComproxtalModel> vinculos = (await db.Comproxtal.AsNoTracking().ToListAsync(ct))
-            .Where(v => string.Equals((v.CodigoComp ?? string.Empty).Trim(), codigo, StringComparison.OrdinalIgnoreCase))
+            .Where(v => string.Equals((v.Compro ?? string.Empty).Trim(), codigo, StringComparison.OrdinalIgnoreCase))
             .ToList();
 
         if (vinculos.Count == 0)
@@ -118,7 +118,7 @@ public sealed partial class ComprobantesIAService : ServiceErrorBase, IComproban
         var venta = await (from v in db.Comproxtal.AsNoTracking()
                            join t in db.Talonarios.AsNoTracking() on v.Talona equals t.Numero
                            where (todasLasBocas || t.Boca == boca) && t.Ultimit < t.Hasta
-                           select new { Letra = v.Letra, Codigo = v.CodigoComp }).ToListAsync(ct).ConfigureAwait(false);
+                           select new { Letra = v.Letra, Codigo = v.Compro }).ToListAsync(ct).ConfigureAwait(false);
 
         HashSet<string> letras = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var v in venta)

@@ -20,7 +20,7 @@ public sealed partial class ComprobantesIAService : ServiceErrorBase, IComproban
     /// indicada, o de todas las bocas si <paramref name="todasLasBocas"/> es verdadero.
     /// El join Talonarios se hace sin filtrar Serie.
     /// </summary>
-    private static async Task<HashSet<string>> ClavesBocaSucursalAsync(SabioDbContext.SabioDbContext db, short boca, bool todasLasBocas, CancellationToken ct)
+    private static async Task<HashSet<string>> TalonariosDeLaBocaAsync(SabioDbContext.SabioDbContext db, short boca, bool todasLasBocas, CancellationToken ct)
     {
         // Rows whose Talona matches no Talonarios.Numero are dropped by the inner join; a
         // talonario row per Serie can repeat a key, which the set absorbs.
@@ -38,7 +38,7 @@ public sealed partial class ComprobantesIAService : ServiceErrorBase, IComproban
     /// Tipo previo de cada Codigo: primero el que ya existe en Comprobantes; encima, el de las previas
     /// de alta pendientes de la sesión (lo que ya se comprometió y aún no se aplicó).
     /// </summary>
-    private async Task<Dictionary<string, short>> PrevioCodigoATipoAsync(SabioDbContext.SabioDbContext db, ComprobanteWriteSesion sesion, string alias, CancellationToken ct)
+    private async Task<Dictionary<string, short>> TiposConocidosAsync(SabioDbContext.SabioDbContext db, ComprobanteWriteSesion sesion, string alias, CancellationToken ct)
     {
         var comprobantes = await db.Comprobantes.AsNoTracking()
             .Select(c => new { c.Codigo, c.Tipo })

@@ -356,7 +356,7 @@ namespace SabioAPI.Services.Domain
                 // The error is captured from inside the callback because Retocar returns nothing
                 // the caller inspects.
                 string? error = null;
-                _previa.Retocar(sesion, alias, items => RetocarAlta(codigo, dto =>
+                _previa.Retocar(sesion, alias, items => RetocarAlta(items, codigo, dto =>
                 {
                     foreach (var (clave, valor) in cambios)
                     {
@@ -456,6 +456,24 @@ namespace SabioAPI.Services.Domain
                 Ok = true, Mensaje = $"Edición de {codigo} en el borrador: {string.Join(" · ", detalles)}.",
                 Previa = PublicarDraft(sesion, alias, alias),
             };
+        }
+    
+        /// <summary>
+        /// Retoca el alta pendiente de este código con <paramref name="editar"/> (que devuelve el
+        /// error o null) y le vuelve a armar título, resumen y detalles. Null si no hay alta o si
+        /// el retoque falló: entonces el borrador no se guarda.
+        /// </summary>
+        private static string? RetocarAlta(List<RalbeTia.ComprobantesIAPreviaStore.Item> items, string codigo, Func<ComprobanteTipoDTO, string?> editar)
+        {
+            var alta = items.FirstOrDefault(i => i.Tipo == RenglonTipo && i.Accion == "alta"
+                && string.Equals(i.Destino, codigo, StringComparison.OrdinalIgnoreCase));
+            var dto = alta is null ? null : RalbeTia.ComprobantesIAPreviaStore.Desempaquetar<ComprobanteTipoDTO>(alta.PayloadJson);
+            if (alta is null || dto is null || editar(dto) is not null) return null;
+            Reempaquetar(alta, dto);
+            alta.Titulo = $"{codigo} — {dto.Descri}";
+            alta.Resumen = ResumenDe(dto);
+            alta.Detalles = DetallesDe(dto);
+            return "ok";
         }
     }
 }

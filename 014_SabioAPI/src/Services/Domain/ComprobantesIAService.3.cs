@@ -318,7 +318,7 @@ namespace SabioAPI.Services.Domain
             {
                 // Each line is awaited and recorded before the next one starts, so a failure
                 // leaves earlier lines applied and marked, and the failed line keeps its reason.
-                var (err, aviso) = await AplicarItemAsync(alias, item, ct);
+                var (err, aviso) = await AplicarRenglonAsync(item, ct);
                 _previa.AnotarResultado(sesion, alias, item, err is null, err);
                 if (err is null) hechos++; else fallados.Add(item.Destino + ": " + err);
                 if (!string.IsNullOrWhiteSpace(aviso)) avisos.Add(item.Destino + ": " + aviso.Trim());
@@ -363,5 +363,20 @@ namespace SabioAPI.Services.Domain
             var sesion = new ComprobanteWriteSesion(id, "retomar", usuario);
             return PonerVigente(sesion, aliasDatos, aliasClaims, prop);
         }
+    
+        /// <summary>
+        /// Orden en que se graban los renglones: primero las altas de tipos (los demás las
+        /// nombran), después sus ediciones y comportamientos, los talonarios, las cajas y al final
+        /// el circuito, que enlaza códigos que ya tienen que existir.
+        /// </summary>
+        private static int PrioridadDeAplicacion(ComprobantesIAPreviaStore.Item item) => item.Tipo switch
+        {
+            RenglonTipo => item.Accion == "alta" ? 0 : 1,
+            RenglonComportamientos => 2,
+            "talonario" => 3,
+            "caja" => 4,
+            RenglonCircuito => 5,
+            _ => 6
+        };
     }
 }

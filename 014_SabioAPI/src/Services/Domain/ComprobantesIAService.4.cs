@@ -435,7 +435,7 @@ public sealed partial class ComprobantesIAService : ServiceErrorBase, IComproban
     {
         // The data alias is passed as the claims alias too, so the card is stored under the data
         // alias.
-        string vista = PublicarDraft(sesion, alias, alias);
+        ComprobantePreviaPropuestaDTO? vista = PublicarDraft(sesion, alias, alias);
 
         return new ComprobanteBorradorResultDTO
         {

@@ -356,12 +356,12 @@ public sealed partial class ComprobantesIAService : ServiceErrorBase, IComproban
         string codigo)
     {
         return vinculos
-            .Where(v => Norm(v.Codigo) == codigo)
+            .Where(v => Norm(v.Compro) == codigo)
             .Select(v => new ComprobanteTalonarioVinculoDTO
             {
-                Numero = v.Numero,
-                Nombre = talonarios.TryGetValue(v.Numero, out var tal) ? tal.Nombre?.Trim() : null,
-                Boca = v.Boca ?? 0,
+                Numero = v.Talona,
+                Nombre = talonarios.TryGetValue(v.Talona, out var tal) ? tal.Nombre?.Trim() : null,
+                Boca = tal?.Boca ?? (short)0,
                 Letra = Norm(v.Letra),
             })
             .ToList();

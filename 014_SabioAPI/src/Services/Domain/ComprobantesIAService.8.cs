@@ -217,5 +217,28 @@ namespace SabioAPI.Services.Domain
             List<string> SinLetra,
             List<string> YaTenian,
             List<ComprobanteLetraNecesariaDTO> Letras);
+    
+        private static string SiNo(bool valor) => valor ? "SI" : "NO";
+
+        /// <summary>Un sí/no escrito como SI, S, TRUE, 1 o NO, N, FALSE, 0.</summary>
+        private static string Bandera(string valor, Action<bool> poner)
+        {
+            var v = (valor ?? string.Empty).Trim().ToUpperInvariant();
+            if (v is "SI" or "SÍ" or "S" or "TRUE" or "1" or "-1") { poner(true); return null; }
+            if (v is "NO" or "N" or "FALSE" or "0") { poner(false); return null; }
+            return "Va SI o NO.";
+        }
+
+        private static string Signo(string valor, Action<string> poner)
+        {
+            var v = (valor ?? string.Empty).Trim();
+            if (v is not ("+" or "-")) return "El signo es + o -.";
+            poner(v);
+            return null;
+        }
+
+        /// <summary>Cada campo editable como se lee del tipo, para comparar y mostrar.</summary>
+        private static Dictionary<string, string> camposSql(ComprobanteTipoDTO dto)
+            => CamposEditables.ToDictionary(c => c.Key, c => c.Value.Leer(dto), StringComparer.OrdinalIgnoreCase);
     }
 }

@@ -427,5 +427,109 @@ namespace SabioAPI.Services.Domain
                 Previa = PublicarDraft(sesion, alias, alias)
             };
         }
+    
+        /// <summary>
+        /// El código de un tipo nuevo: sin espacios a los costados y en mayúsculas.
+        /// </summary>
+        private static string CodigoNuevo(string? codigo) => (codigo ?? string.Empty).Trim().ToUpperInvariant();
+
+        /// <summary>
+        /// El renglón de alta todavía sin aplicar de este código en el borrador, o null.
+        /// </summary>
+        private ComprobantesIAPreviaStore.Item? AltaPendiente(ComprobanteWriteSesion sesion, string alias, string codigo)
+            => _previa.Items(sesion, alias).FirstOrDefault(i => !i.Hecho && i.Tipo == RenglonTipo && i.Accion == "alta"
+                && string.Equals(i.Destino, codigo, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>
+        /// Tramos con la forma ORI->DES: sin espacios, en mayúsculas, cada código de 3 letras o
+        /// números; los repetidos van una vez. El primero que no tiene la forma es el error.
+        /// </summary>
+        private static (List<string> Tramos, string? Error) NormalizarTramos(IEnumerable<string>? tramos)
+        {
+            var lista = new List<string>();
+            foreach (var bruto in tramos ?? [])
+            {
+                var tramo = string.Concat((bruto ?? string.Empty).Where(c => !char.IsWhiteSpace(c))).ToUpperInvariant();
+                if (tramo.Length == 0) continue;
+                var partes = tramo.Split("->", StringSplitOptions.None);
+                if (partes.Length != 2 || partes.Any(p => p.Length != 3 || !p.All(char.IsLetterOrDigit)))
+                    return (lista, $"'{bruto}' no es un tramo: va ORI->DES, con códigos de 3 letras o números.");
+                if (!lista.Contains(tramo, StringComparer.OrdinalIgnoreCase)) lista.Add(tramo);
+            }
+            return (lista, null);
+        }
+
+        private static string NoEstanEnCatalogo(IEnumerable<string> claves)
+            => "No están en el catálogo de comportamientos, no se tocan: " + string.Join(", ", claves) + ".";
+
+        /// <summary>
+        /// Lo que prende (clave=valor) y lo que apaga un parche de comportamientos.
+        /// </summary>
+        private static string Describir(IReadOnlyDictionary<string, string?> cambios)
+        {
+            var prende = cambios.Where(c => c.Value is not null).Select(c => c.Key + "=" + c.Value).ToList();
+            var apaga = cambios.Where(c => c.Value is null).Select(c => c.Key).ToList();
+            var partes = new List<string>();
+            if (prende.Count > 0) partes.Add("prende " + string.Join(", ", prende));
+            if (apaga.Count > 0) partes.Add("apaga " + string.Join(", ", apaga));
+            return string.Join(" y ", partes);
+        }
+
+        /// <summary>
+        /// Los comportamientos guardados con el parche encima, en el formato KEY=valor;KEY2: cada
+        /// clave del parche reemplaza a la guardada (null la saca) y las nuevas van al final; lo
+        /// que el parche no nombra queda como estaba, fuera del catálogo incluido.
+        /// </summary>
+        private static string FusionarComportamientos(string? actual, IReadOnlyDictionary<string, string?> cambios)
+        {
+            var entradas = new List<string>();
+            var usadas = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var leido in ComportamientoCatalog.Decodificar(actual))
+            {
+                if (!cambios.TryGetValue(leido.Clave, out var valor))
+                {
+                    entradas.Add(leido.Valor.Length == 0 ? leido.Clave : leido.Clave + "=" + leido.Valor);
+                    continue;
+                }
+                // Una clave repetida en lo guardado queda una sola vez, con el valor del parche.
+                if (valor is not null && usadas.Add(leido.Clave)) entradas.Add(leido.Clave + "=" + valor);
+                usadas.Add(leido.Clave);
+            }
+            foreach (var (clave, valor) in cambios)
+            {
+                if (valor is not null && !usadas.Contains(clave)) entradas.Add(clave + "=" + valor);
+            }
+            return string.Join(";", entradas);
+        }
+
+        /// <summary>
+        /// El valor con que se prende un comportamiento según su tipo: un sí/no queda en SI, un
+        /// número pide un entero, un color un número ARGB y un texto o buscador el texto dado.
+        /// </summary>
+        private static Task<(string? Aplica, string? Error)> ValorComportamientoAsync(
+            ComportamientoCatalog.ComportamientoDef def, string valor, CancellationToken ct)
+        {
+            (string? Aplica, string? Error) resultado = def.Kind switch
+            {
+                ComportamientoCatalog.ComportamientoUiKind.Checkbox =>
+                    valor.Length == 0 || ComportamientoCatalog.EsVerdadero(valor)
+                        ? ("SI", null)
+                        : (null, "es un sí o no: para apagarlo, va en apagar."),
+                ComportamientoCatalog.ComportamientoUiKind.Number =>
+                    int.TryParse(valor, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var n)
+                        ? (n.ToString(System.Globalization.CultureInfo.InvariantCulture), null)
+                        : (null, "lleva un número entero."),
+                ComportamientoCatalog.ComportamientoUiKind.Color =>
+                    uint.TryParse(valor, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var color)
+                        ? (color.ToString(System.Globalization.CultureInfo.InvariantCulture), null)
+                        : (null, "lleva un color como número ARGB."),
+                _ => valor.Length == 0
+                        ? (null, "lleva un valor.")
+                        : valor.Contains(';')
+                            ? (null, "el valor no puede llevar ';'.")
+                            : (valor, null),
+            };
+            return Task.FromResult(resultado);
+        }
     }
 }
