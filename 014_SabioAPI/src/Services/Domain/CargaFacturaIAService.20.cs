@@ -41,7 +41,7 @@ namespace SabioAPI.Services.Domain
         /// </summary>
         public async Task ValidarConOcAsync(
             CargaFacturaLecturaDTO lectura,
-            SabioDbContext.SW21_SABIOContext db,
+            SabioDbContext.SabioDbContext db,
             CancellationToken ct)
         {
             CtxFactura ctx = new() { lectura = lectura };

@@ -118,6 +118,12 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
         }
         return new List<(byte[] Bytes, string MimeType)>();
     }
+    /// <summary>Un archivo adjunto: su extensión (con el punto, en minúsculas) y su contenido.</summary>
+    private struct Adjunto
+    {
+        public string ext;
+        public byte[] contenido;
+    }
     private sealed record ResultadoConciliacion(List<CargaFacturaImputacionDTO> Aplicadas,
         List<CargaFacturaRenglonDTO> SinAplicar,
         List<CargaFacturaConciliacionDTO> Conciliacion,

@@ -112,7 +112,7 @@ namespace SabioAPI.Services.Domain
                 return (false, "No pude reconstruir el permiso al grupo.", null);
             var usuarios = _services.GetRequiredService<IUsuariosIAService>();
             var res = await usuarios.GrabarGrupoAsync(alias, pedido,
-                new UsuarioWriteSesion(sesion.SessionId, sesion.TurnId, sesion.Usuario), ct, autorizado: true);
+                new UsuarioWriteSesion(sesion.SessionId, sesion.TurnId, sesion.Usuario), ct, aplicarDirecto: true);
             // «No cambia nada» es estar los casos de uso en el grupo: el grupo ya tenia (o
             // recibio antes) exactamente todo. No es un fallo de lo que se pidio.
             if (!res.Success && (res.Mensaje ?? "").Contains("no cambia nada", StringComparison.OrdinalIgnoreCase))
@@ -231,7 +231,18 @@ namespace SabioAPI.Services.Domain
 
         private static string DestinoVisibilidadWeb(bool ocultar) => ocultar ? "ocultar-en-web" : "mostrar-en-web";
 
-        private sealed record PantallaWeb(string Codigo, string Label, string Rama, bool Oculta, bool WebmnuSabio, string Weburl, string Edicio);
+        private sealed record PantallaWeb
+        {
+            public string Codigo { get; init; } = "";
+            public string Label { get; init; } = "";
+            public string Rama { get; init; } = "";
+            public bool Oculta { get; init; }
+            public string? Webmnu { get; init; }
+            public string? Weburl { get; init; }
+            public string? Edicio { get; init; }
+            public bool WebmnuSabio => (Webmnu ?? string.Empty).StartsWith("SABIO", StringComparison.OrdinalIgnoreCase);
+            public bool OcultaEnWeb => UseCaseVisibilidadWeb.OcultaEnWeb(Weburl);
+        }
 
         private static string Ruta(IReadOnlyDictionary<string, (string Codigo, string WebUrl, string Codigo2, string Webmenu)> arbol, string rama)
         {

@@ -54,10 +54,10 @@ public sealed partial class ConfiguracionIAService : ServiceErrorBase, IConfigur
                 : "permiso de acción, no aparece en el menú";
             destino.Add(new Candidato(
                 new HallazgoConfiguracionDTO(
-                    Agrupacion: FamiliaCasoUso,
+                    Familia: FamiliaCasoUso,
                     Codigo: codigo,
-                    Texto: string.IsNullOrEmpty(descri) ? label : descri,
-                    EnAlcance: true,
+                    Descripcion: string.IsNullOrEmpty(descri) ? label : descri,
+                    EnEstaBase: true,
                     Detalle: detalle),
                 haystackU));
         }
@@ -124,10 +124,10 @@ public sealed partial class ConfiguracionIAService : ServiceErrorBase, IConfigur
             }
             destino.Add(new Candidato(
                 new HallazgoConfiguracionDTO(
-                    Agrupacion: FamiliaComportamiento,
+                    Familia: FamiliaComportamiento,
                     Codigo: codigo,
-                    Texto: nombre,
-                    EnAlcance: true,
+                    Descripcion: nombre,
+                    EnEstaBase: true,
                     Detalle: $"puesto en {string.Join(", ", cuentas.Take(6))}{(cuentas.Count > 6 ? "…" : "")}"),
                 haystack));
         }
@@ -190,4 +190,100 @@ public sealed partial class ConfiguracionIAService : ServiceErrorBase, IConfigur
                 haystack));
         }
     }
+
+    /// <summary>
+    /// Busca en la configuración de esta base (casos de uso, comportamientos y parámetros) y en el
+    /// catálogo del producto lo que esta base no tiene cargado; con las páginas públicas del
+    /// portal, también las páginas que coinciden. Devuelve hasta <paramref name="tope"/>
+    /// hallazgos, los de más puntaje primero.
+    /// </summary>
+    public async Task<BusquedaConfiguracionDTO> BuscarAsync(string alias, string texto, int tope, CancellationToken ct,
+        IReadOnlyList<(string Nombre, IReadOnlyList<string> Paginas)>? paginasWeb = null)
+    {
+        var resultado = new BusquedaConfiguracionDTO { Busqueda = (texto ?? string.Empty).Trim() };
+        string buscado = Normalizar(resultado.Busqueda).Trim();
+        if (buscado.Length == 0)
+        {
+            resultado.Avisos.Add("Decime qué buscar.");
+            return resultado;
+        }
+        List<string> palabras = buscado.Split(' ', StringSplitOptions.RemoveEmptyEntries).Distinct().ToList();
+
+        var presentes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var candidatos = new List<Candidato>();
+        await using (SabioDbContext.SabioDbContext db = _db.CreateDbContext(alias))
+        {
+            if (await PuedeLeerAsync(alias, PermisoVerCasosUso))
+                await BuscarCasosUsoAsync(db, buscado, palabras, presentes, candidatos, ct);
+            else
+                resultado.Avisos.Add(SinLectura(PermisoVerCasosUso, "la configuración de casos de uso"));
+            await BuscarComportamientosAsync(db, buscado, palabras, presentes, candidatos, ct);
+            if (await PuedeLeerAsync(alias, PermisoVerParametros))
+                await BuscarParametrosAsync(db, buscado, palabras, presentes, candidatos, ct);
+            else
+                resultado.Avisos.Add(SinLectura(PermisoVerParametros, "los parámetros generales"));
+        }
+
+        // Lo que el producto conoce y esta base no tiene cargado.
+        foreach (ConfiguracionCatalogo.Entrada e in ConfiguracionCatalogo.Entradas)
+        {
+            string familia = e.Grupo switch
+            {
+                ConfiguracionCatalogo.Familia.ParametroGeneral => FamiliaParametro,
+                ConfiguracionCatalogo.Familia.Comportamiento => FamiliaComportamiento,
+                _ => FamiliaCasoUso
+            };
+            if (presentes.Contains(Clave(familia, e.Codigo))) continue;
+            string heno = Heno(e.Codigo, e.Nombre);
+            if (!Coincide(buscado, palabras, heno)) continue;
+            candidatos.Add(new Candidato(
+                new HallazgoConfiguracionDTO(familia, e.Codigo, e.Nombre, false, "del catálogo del producto; en esta base no está cargado"),
+                heno));
+        }
+
+        foreach (var (nombre, paginas) in paginasWeb ?? [])
+        {
+            string heno = Heno([nombre, .. paginas]);
+            if (!Coincide(buscado, palabras, heno)) continue;
+            var abren = paginas.Where(p => presentes.Contains(Clave(ClaveFormul, p))).ToList();
+            candidatos.Add(new Candidato(
+                new HallazgoConfiguracionDTO(FamiliaPaginaWeb, nombre, nombre, abren.Count > 0,
+                    abren.Count > 0 ? $"la abre {string.Join(", ", abren)}" : "ninguna pantalla de esta base la abre"),
+                heno));
+        }
+
+        foreach (Candidato c in candidatos)
+        {
+            c.Puntaje = (string.Equals(Normalizar(c.Hallazgo.Codigo), buscado, StringComparison.Ordinal) ? 2 : 0)
+                + (c.Heno.Contains(buscado, StringComparison.Ordinal) ? 1 : 0)
+                + palabras.Count(p => c.Heno.Contains(p, StringComparison.Ordinal)) / (double)palabras.Count;
+        }
+
+        List<Candidato> ordenados = OrdenarCandidatos(candidatos).ToList();
+        int cuantos = Math.Max(1, tope);
+        resultado.Hallazgos = ordenados.Take(cuantos).Select(c => c.Hallazgo).ToList();
+        resultado.Recortados = Math.Max(0, ordenados.Count - cuantos);
+        return resultado;
+    }
+
+    private const string FamiliaPaginaWeb = "página web";
+
+    /// <summary>Código y nombre de cada entrada del catálogo del producto de esa familia.</summary>
+    private static Dictionary<string, string> NombresDelCatalogo(ConfiguracionCatalogo.Familia familia)
+        => ConfiguracionCatalogo.Entradas
+            .Where(e => e.Grupo == familia)
+            .GroupBy(e => e.Codigo, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First().Nombre, StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>La clave con que se anota lo presente: familia y código.</summary>
+    private static string Clave(string familia, string codigo) => familia + "|" + (codigo ?? string.Empty).Trim();
+
+    /// <summary>El texto donde se busca: las partes con texto, normalizadas.</summary>
+    private static string Heno(params string?[] partes)
+        => Normalizar(string.Join(" ", partes.Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => p!.Trim())));
+
+    /// <summary>Coincide si el texto buscado está entero o están todas sus palabras.</summary>
+    private static bool Coincide(string buscado, IReadOnlyList<string> palabras, string heno)
+        => heno.Contains(buscado, StringComparison.Ordinal)
+           || (palabras.Count > 0 && palabras.All(p => heno.Contains(p, StringComparison.Ordinal)));
 }

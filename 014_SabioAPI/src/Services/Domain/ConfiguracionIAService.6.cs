@@ -61,6 +61,7 @@ namespace SabioAPI.Services.Domain
                     Oculta = fila.Oculta == true,
                     Webmnu = fila.Webmnu,
                     Weburl = fila.Weburl,
+                    Edicio = arbol.TryGetValue((fila.Rama ?? "").Trim(), out var rama) ? rama.Edicio : null,
                 };
             }
 
@@ -212,5 +213,17 @@ namespace SabioAPI.Services.Domain
             if (notas.Count > 0) lectura += " " + string.Join(" ", notas);
             return Ok(alias, sesion, lectura);
         }
+
+        /// <summary>Las pantallas que cuelgan de una rama de la Tienda B2B (EDICIO B2BWeb).</summary>
+        private static bool IncluidaLaTiendaB2b(PantallaWeb p)
+            => string.Equals((p.Edicio ?? string.Empty).Trim(), "B2BWeb", StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>Las aperturas de comprobante: se entra a ellas desde un documento.</summary>
+        private static bool EntraPorAperturaDeDocumento(PantallaWeb p)
+            => UseCaseVisibilidadWeb.EsAperturaDeComprobante(p.Codigo);
+
+        /// <summary>WEBURL ya tiene otro valor, que ocultar reemplaza.</summary>
+        private static bool TieneOtroValorDeApertura(string? weburl)
+            => !string.IsNullOrWhiteSpace(weburl) && !UseCaseVisibilidadWeb.OcultaEnWeb(weburl);
     }
 }

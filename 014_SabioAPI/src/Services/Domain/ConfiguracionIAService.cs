@@ -315,7 +315,7 @@ public sealed partial class ConfiguracionIAService : ServiceErrorBase, IConfigur
         if (!string.IsNullOrWhiteSpace(dto.Formul)) d.Add("Abre: " + dto.Formul);
         if (!string.IsNullOrWhiteSpace(dto.Rama)) d.Add("Rama: " + dto.Rama);
         if (!string.IsNullOrWhiteSpace(dto.Nodo)) d.Add("Padre: " + dto.Nodo);
-        if (dto.Oculta) d.Add("Oculto del menú");
+        if (dto.Oculta == true) d.Add("Oculto del menú");
         if (dto.Bloque) d.Add("Bloqueado para no supervisores");
         // The length is shown against 2048 so the reviewer can see how close the PARAME text is to
         // that limit.
@@ -342,5 +342,127 @@ public sealed partial class ConfiguracionIAService : ServiceErrorBase, IConfigur
         // When no field differs, a single line says so, keeping the detail list non-empty.
         if (d.Count == 0) d.Add("Sin cambios en los casilleros.");
         return d;
+    }
+
+    private ConfiguracionBorradorResultDTO Fallo(string? alias, ConfiguracionWriteSesion? sesion, string mensaje)
+        => new ConfiguracionBorradorResultDTO { Ok = false, Mensaje = mensaje, Previa = Vista(alias, sesion) };
+
+    private ConfiguracionBorradorResultDTO Ok(string? alias, ConfiguracionWriteSesion? sesion, string mensaje)
+        => new ConfiguracionBorradorResultDTO { Ok = true, Mensaje = mensaje, Previa = Vista(alias, sesion) };
+
+    /// <summary>
+    /// La tarjeta del borrador como la ve el humano, renglón por renglón; null sin sesión o sin
+    /// renglones.
+    /// </summary>
+    private ConfiguracionPreviaPropuestaDTO? Vista(string? alias, ConfiguracionWriteSesion? sesion)
+    {
+        if (sesion is null || string.IsNullOrWhiteSpace(alias)) return null;
+        var borrador = _previa.CargarSesion(sesion, alias);
+        if (borrador.Items.Count == 0) return null;
+        return new ConfiguracionPreviaPropuestaDTO
+        {
+            Id = borrador.PropuestaId ?? string.Empty,
+            Revision = borrador.Revision,
+            Operador = sesion.Usuario,
+            Aplicado = borrador.Aplicado,
+            AliasDatos = alias,
+            Items = borrador.Items.Select(i => new ConfiguracionPreviaItemVistaDTO
+            {
+                Tipo = i.Tipo, Destino = i.Destino, Accion = i.Accion, Titulo = i.Titulo, Resumen = i.Resumen,
+                Advertencias = new List<string>(i.Advertencias), Detalles = new List<string>(i.Detalles),
+                PayloadJson = i.PayloadJson, Hecho = i.Hecho, Error = i.Error
+            }).ToList()
+        };
+    }
+
+    /// <summary>Suma (o reemplaza, por tipo y destino) el renglón en el borrador.</summary>
+    private void Guardar(string? alias, ConfiguracionWriteSesion? sesion, ConfiguracionIAPreviaStore.Item item)
+        => _previa.Upsert(sesion!, alias!, item);
+
+    /// <summary>La huella de un renglón: sus partes unidas, para reconocer un pedido repetido.</summary>
+    private static string Huella(params string?[] partes)
+        => string.Join("|", partes.Select(p => (p ?? string.Empty).Trim()));
+
+    /// <summary>alta, baja o editar (lo que no es alta ni baja es editar).</summary>
+    private static string Accion(string? accion)
+    {
+        var a = (accion ?? string.Empty).Trim().ToLowerInvariant();
+        return a is "alta" or "baja" ? a : "editar";
+    }
+
+    /// <summary>El primero con texto, sin espacios a los costados; vacío si ninguno tiene.</summary>
+    private static string Preferir(string? primero, string? segundo)
+        => (string.IsNullOrWhiteSpace(primero) ? segundo : primero)?.Trim() ?? string.Empty;
+
+    /// <summary>
+    /// Los casilleros de texto que el pedido manda en blanco y la fila guardada tiene con valor.
+    /// </summary>
+    private static List<string> CasillerosVaciados(ParametroGeneralDTO campos, ParametroGeneralDetalleDTO? actual)
+    {
+        var vaciados = new List<string>();
+        if (actual is null) return vaciados;
+        void Ver(string nombre, string? pedido, string? guardado)
+        {
+            if (pedido is not null && pedido.Trim().Length == 0 && !string.IsNullOrWhiteSpace(guardado)) vaciados.Add(nombre);
+        }
+        Ver("TEXTO1", campos.Texto1, actual.Texto1);
+        Ver("TEXTO2", campos.Texto2, actual.Texto2);
+        Ver("MEMO1", campos.Memo1, actual.Memo1);
+        Ver("MEMO2", campos.Memo2, actual.Memo2);
+        Ver("CONFIG", campos.Config, actual.Config);
+        return vaciados;
+    }
+
+    /// <summary>Si algún casillero del parámetro armado difiere del guardado.</summary>
+    private static bool HayCambios(ParametroGeneralDTO dto, ParametroGeneralDetalleDTO actual)
+        => TextoDistinto(dto.Descri, actual.Descri)
+           || dto.Numer1 != actual.Numer1 || dto.Numer2 != actual.Numer2
+           || dto.Fecha1 != actual.Fecha1 || dto.Fecha2 != actual.Fecha2
+           || dto.Boole1 != actual.Boole1 || dto.Boole2 != actual.Boole2
+           || TextoDistinto(dto.Texto1, actual.Texto1) || TextoDistinto(dto.Texto2, actual.Texto2)
+           || TextoDistinto(dto.Memo1, actual.Memo1) || TextoDistinto(dto.Memo2, actual.Memo2)
+           || TextoDistinto(dto.Config, actual.Config);
+
+    /// <summary>Anota el casillero si cambia: «CAMPO: antes → después» (o solo el valor nuevo).</summary>
+    private static void Comparar(List<string> detalles, string campo, string? antes, string? despues)
+    {
+        if (!TextoDistinto(antes, despues)) return;
+        detalles.Add(string.IsNullOrWhiteSpace(antes)
+            ? $"{campo}: {despues}"
+            : $"{campo}: {antes} → {(string.IsNullOrWhiteSpace(despues) ? "(vacío)" : despues)}");
+    }
+
+    /// <summary>Como <see cref="Comparar"/>, pero un casillero que guarda una clave no muestra su valor.</summary>
+    private static void CompararTexto(List<string> detalles, string campo, string? antes, string? despues, HashSet<string> secretos)
+    {
+        if (!TextoDistinto(antes, despues)) return;
+        if (secretos.Contains(campo))
+        {
+            detalles.Add($"{campo}: cambia (es una clave, no se muestra)");
+            return;
+        }
+        Comparar(detalles, campo, antes, despues);
+    }
+
+    private static string? Num(decimal? numero)
+        => numero?.ToString("0.##########", System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>Un texto largo cortado a <see cref="LargoTexto"/> caracteres para la tarjeta.</summary>
+    private static string? Recorte(string? texto)
+    {
+        if (texto is null) return null;
+        var t = texto.Trim();
+        return t.Length > LargoTexto ? t[..LargoTexto].TrimEnd() + "…" : t;
+    }
+
+    /// <summary>En minúsculas y sin tildes, para buscar sin que importen.</summary>
+    private static string Normalizar(string? texto)
+    {
+        var descompuesto = (texto ?? string.Empty).Normalize(NormalizationForm.FormD);
+        var sb = new StringBuilder(descompuesto.Length);
+        foreach (var c in descompuesto)
+            if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                sb.Append(char.ToLowerInvariant(c));
+        return sb.ToString().Normalize(NormalizationForm.FormC);
     }
 }
