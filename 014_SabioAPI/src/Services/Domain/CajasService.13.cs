@@ -34,7 +34,7 @@ namespace SabioAPI.Services.Domain
 
             try
             {
-                using SabioDbContext.SabioDbContext db = _dbContextService.CreateDbContext(alias);
+                using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
 
                 AsientosModel? cabecera = await db.Asientos.FirstOrDefaultAsync(a => a.Numero == request.Asiento);
                 if (cabecera == null)
@@ -75,7 +75,7 @@ namespace SabioAPI.Services.Domain
                 // deletion.
                 foreach (short nrocaj in cajasAsiento)
                 {
-                    if (!await _methodsPermisoService.TienePermisoCajaAsync(alias, nrocaj))
+                    if (!await _sistemaConfigService.TienePermisoCajaAsync(alias, nrocaj))
                     {
                         rsp.Success = false;
                         rsp.Error = CreateUnauthorizedError("No tiene permiso para dicha caja.");

@@ -30,7 +30,7 @@ namespace SabioAPI.Services.Domain
 
             // The company-level print permission is checked before any database access, so a user
             // without it never learns whether the shift exists.
-            bool permiso = await _authorizationService.TienePermisoAsync(alias, PermisoImprConcil);
+            bool permiso = await _sistemaConfigService.TienePermisoAsync(alias, PermisoImprConcil);
             if (!permiso)
             {
                 resultado.Success = false;
@@ -40,7 +40,7 @@ namespace SabioAPI.Services.Domain
 
             try
             {
-                using SabioDbContext.SabioDbContext db = _dbContextFactory.CreateDbContext(alias);
+                using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
                 // The shift-to-register join is inner, so a shift whose register row is missing is
                 // reported as not found.
                 var datos = await (from mc in db.Movcajas.AsNoTracking()
@@ -65,7 +65,7 @@ namespace SabioAPI.Services.Domain
                 // The per-register check needs Nrocaj from the shift, so it has to run after the
                 // lookup. A denied user therefore gets "not found" for unknown shifts and
                 // "unauthorized" for existing ones.
-                bool permisoCaja = await _authorizationService.TienePermisoCajaAsync(alias, datos.Nrocaj);
+                bool permisoCaja = await _sistemaConfigService.TienePermisoCajaAsync(alias, datos.Nrocaj);
                 if (!permisoCaja)
                 {
                     resultado.Success = false;
@@ -109,7 +109,7 @@ namespace SabioAPI.Services.Domain
                 };
                 // From here on, the result, including its own Success and Error, comes from the
                 // report service.
-                return await _reporteService.RenderizarTabularAsync(dt, columnas, opciones, "pdf", "conciliacion-caja");
+                return await _reportesSistemaService.RenderizarTabularAsync(dt, columnas, opciones, "pdf", "conciliacion-caja");
             }
             catch (Exception ex)
             {

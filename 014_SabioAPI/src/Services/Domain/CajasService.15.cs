@@ -29,16 +29,16 @@ namespace SabioAPI.Services.Domain
 
             try
             {
-                using var db = _aliasFactory.CreateDbContext(Alias);
-                bool esRoot = await _permisos.EsUsuarioSupervisorAsync(Alias);
-                Dictionary<string, bool> permisos = await _permisos.GetPermisosUsuarioAsync(Alias);
+                using var db = _sabioDbContextFactory.CreateDbContext(Alias);
+                bool esRoot = await _sistemaConfigService.EsUsuarioSupervisorAsync(Alias);
+                Dictionary<string, bool> permisos = await _sistemaConfigService.GetPermisosUsuarioAsync(Alias);
                 var usuario = GetUsuarioInterno();
                 response.UsuarioActual = usuario;
 
                 // The reference lists are cached per company under a lowercased alias, so aliases
                 // differing only in case share one entry. The cached lists are user-independent;
                 // permission filtering is applied afterwards on every call.
-                CajasCatalogoCache catalogo = await _memoryCache.GetOrCreateAsync(
+                CajasCatalogoCache catalogo = await _cacheService.GetOrCreateAsync(
                     "cajas_catalogo_" + Alias.ToLowerInvariant(),
                     async () =>
                     {
@@ -137,12 +137,12 @@ namespace SabioAPI.Services.Domain
                 // Desk permissions use a five-digit zero-padded key, e.g. desk 12 checks
                 // "CAJA_00012". Supervisors see every desk.
                 response.Cajas = (catalogo.Cajas ?? new List<CajasOpcionDTO>())
-                    .Where(c => esRoot || _permisos.TienePermiso(permisos, $"CAJA_{c.Numero:00000}"))
+                    .Where(c => esRoot || _sistemaConfigService.TienePermiso(permisos, $"CAJA_{c.Numero:00000}"))
                     .ToList();
 
                 // Fetches, per user, the permissions over every desk key, enabled or not; the
                 // result is looked up by desk number below.
-                var permisosCajeros = await _permisos.GetPermisosDeUsuariosAsync(
+                var permisosCajeros = await _sistemaConfigService.GetPermisosDeUsuariosAsync(
                     Alias,
                     (catalogo.Cajas ?? new List<CajasOpcionDTO>())
                         .Select(c => $"CAJA_{c.Numero:00000}")
@@ -150,7 +150,7 @@ namespace SabioAPI.Services.Domain
                 // A cashier is kept only if the permissions lookup has an entry for its number,
                 // even for supervisors; the permission itself is then waived for supervisors.
                 response.Cajeros = (catalogo.Cajeros ?? new List<CajasOpcionDTO>())
-                    .Where(c => permisosCajeros.TryGetValue(c.Numero, out var p) && (esRoot || _permisos.TienePermiso(p, $"CAJA_{c.Numero:00000}")))
+                    .Where(c => permisosCajeros.TryGetValue(c.Numero, out var p) && (esRoot || _sistemaConfigService.TienePermiso(p, $"CAJA_{c.Numero:00000}")))
                     .ToList();
 
                 response.Monedas = catalogo.Monedas ?? new List<CajasOpcionDTO>();
@@ -223,7 +223,7 @@ namespace SabioAPI.Services.Domain
 
                 // Cada caja en movimiento (Feccie == null) con el Nromov del turno abierto y nombre de la caja.
                 response.CajasAbiertas = abiertasMasRecientes
-                    .Where(x => esRoot || _permisos.TienePermiso(permisos, $"CAJA_{x.Nrocaj:00000}"))
+                    .Where(x => esRoot || _sistemaConfigService.TienePermiso(permisos, $"CAJA_{x.Nrocaj:00000}"))
                     .OrderBy(x => x.Nombre)
                     .Select(x => new CajasOpcionDTO
                     {
@@ -244,7 +244,7 @@ namespace SabioAPI.Services.Domain
                     })
                     .ToList();
 
-                var parametros = await _permisos.GetParametrosAsync(Alias);
+                var parametros = await _sistemaConfigService.GetParametrosAsync(Alias);
                 // Defaults that apply when the ParamContCaja parameter is absent: destination
                 // choice allowed, no exchange control and no forced count.
                 response.PermiteElegirDestino = true;

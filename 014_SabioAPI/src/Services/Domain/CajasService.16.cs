@@ -23,7 +23,7 @@ namespace SabioAPI.Services.Domain
                 return response;
             }
 
-            if (!await ActividadesService.TienePermisoAsync(alias, PermisoCerrar))
+            if (!await _sistemaConfigService.TienePermisoAsync(alias, PermisoCerrar))
             {
                 response.Success = false;
                 response.Error = ServiceErrorBase.CreateUnauthorizedError("No tiene permiso para cerrar cajas.");
@@ -32,8 +32,8 @@ namespace SabioAPI.Services.Domain
 
             // A supervisor passes without PermisoAbrirOtro; anyone else needs it. The close
             // permission above is still required for both.
-            if (!await ActividadesService.EsUsuarioSupervisorAsync(alias)
-                && !await ActividadesService.TienePermisoAsync(alias, PermisoAbrirOtro))
+            if (!await _sistemaConfigService.EsUsuarioSupervisorAsync(alias)
+                && !await _sistemaConfigService.TienePermisoAsync(alias, PermisoAbrirOtro))
             {
                 response.Success = false;
                 response.Error = ServiceErrorBase.CreateUnauthorizedError("No tiene permiso para reabrir cajas.");
@@ -56,7 +56,7 @@ namespace SabioAPI.Services.Domain
 
                     // Register access can only be checked after loading the turn, because the
                     // register number comes from it.
-                    if (!await ActividadesService.TienePermisoCajaAsync(alias, turno.Nrocaj))
+                    if (!await _sistemaConfigService.TienePermisoCajaAsync(alias, turno.Nrocaj))
                     {
                         response.Success = false;
                         response.Error = ServiceErrorBase.CreateUnauthorizedError("No tiene permiso para dicha caja.");
@@ -100,7 +100,7 @@ namespace SabioAPI.Services.Domain
 
                     // The action is logged under PermisoAbrir. nombreCaja may be null if no
                     // register row matches, and the message then has empty parentheses.
-                    await LogsService.AppendLogWithUseCaseCodeAsync(
+                    await _useCaseEventLogService.AppendLogWithUseCaseCodeAsync(
                         context,
                         GetUsuarioInterno(),
                         PermisoAbrir,

@@ -23,7 +23,7 @@ namespace SabioAPI.Services.Domain
                 return response;
             }
 
-            var tienePermiso = await afse.TienePermisoAsync(alias, PermisoCerrar);
+            var tienePermiso = await _sistemaConfigService.TienePermisoAsync(alias, PermisoCerrar);
             if (!tienePermiso)
             {
                 response.Success = false;
@@ -33,7 +33,7 @@ namespace SabioAPI.Services.Domain
 
             try
             {
-                using var db = afsd.CreateDbContext(alias);
+                using var db = _sabioDbContextFactory.CreateDbContext(alias);
                 var turno = await db.Movcajas.FirstOrDefaultAsync(m => m.Nromov == request.NroTurno);
                 if (turno == null)
                 {
@@ -44,7 +44,7 @@ namespace SabioAPI.Services.Domain
 
                 // The general close permission is not enough on its own. The user also needs
                 // permission for the shift's own register.
-                var permisoCaja = await afse.TienePermisoCajaAsync(alias, turno.Nrocaj);
+                var permisoCaja = await _sistemaConfigService.TienePermisoCajaAsync(alias, turno.Nrocaj);
                 if (!permisoCaja)
                 {
                     response.Success = false;
@@ -68,7 +68,7 @@ namespace SabioAPI.Services.Domain
 
                 // The log entry is written only after the close has been saved. If logging throws,
                 // the caller gets an error even though the shift stays closed.
-                await afsg.AppendLogWithUseCaseCodeAsync(db, GetUsuarioInterno(), PermisoCerrar,
+                await _useCaseEventLogService.AppendLogWithUseCaseCodeAsync(db, GetUsuarioInterno(), PermisoCerrar,
                     $"Caja ({turno.Nrocaj}) - Turno ({turno.Nromov}) cerrada", turno.Nromov);
 
                 return response;
@@ -103,7 +103,7 @@ namespace SabioAPI.Services.Domain
 
             try
             {
-                using var db = afsd.CreateDbContext(alias);
+                using var db = _sabioDbContextFactory.CreateDbContext(alias);
                 var ids = request.Items.Select(i => i.NroTurno).ToList();
                 // Shifts are loaded in one query. Requested numbers that match no shift are
                 // skipped without error.
@@ -116,7 +116,7 @@ namespace SabioAPI.Services.Domain
                     var turno = turnos.FirstOrDefault(t => t.Nromov == item.NroTurno);
                     if (turno != null)
                     {
-                        var permisoCaja = await afse.TienePermisoCajaAsync(alias, turno.Nrocaj);
+                        var permisoCaja = await _sistemaConfigService.TienePermisoCajaAsync(alias, turno.Nrocaj);
                         // Nothing has been saved yet at this point, so a denied register aborts
                         // the whole batch, including items already processed.
                         if (!permisoCaja)
@@ -155,7 +155,7 @@ namespace SabioAPI.Services.Domain
                 return response;
             }
 
-            var tienePermiso = await afse.TienePermisoAsync(alias, PermisoTrasRap);
+            var tienePermiso = await _sistemaConfigService.TienePermisoAsync(alias, PermisoTrasRap);
             if (!tienePermiso)
             {
                 response.Success = false;
@@ -165,7 +165,7 @@ namespace SabioAPI.Services.Domain
 
             // The close permission is checked before any database work, and only when the transfer
             // also closes the shift.
-            if (request.CerrarCaja == true && !await afse.TienePermisoAsync(alias, PermisoCerrar))
+            if (request.CerrarCaja == true && !await _sistemaConfigService.TienePermisoAsync(alias, PermisoCerrar))
             {
                 response.Success = false;
                 response.Error = CreateUnauthorizedError("No tiene permiso para cerrar cajas.");
@@ -174,7 +174,7 @@ namespace SabioAPI.Services.Domain
 
             try
             {
-                using var db = afsd.CreateDbContext(alias);
+                using var db = _sabioDbContextFactory.CreateDbContext(alias);
                 var turno = await db.Movcajas.FirstOrDefaultAsync(m => m.Nromov == request.NroTurno);
                 if (turno == null)
                 {
@@ -183,7 +183,7 @@ namespace SabioAPI.Services.Domain
                     return response;
                 }
 
-                var permisoCaja = await afse.TienePermisoCajaAsync(alias, turno.Nrocaj);
+                var permisoCaja = await _sistemaConfigService.TienePermisoCajaAsync(alias, turno.Nrocaj);
                 if (!permisoCaja)
                 {
                     response.Success = false;

@@ -19,14 +19,14 @@ namespace SabioAPI.Services.Domain
                 response.Error = CreateUnauthorizedError("No se pudo identificar la empresa.");
                 return response;
             }
-            if (!await afse.TienePermisoAsync(alias, PermisoTrasDet))
+            if (!await _sistemaConfigService.TienePermisoAsync(alias, PermisoTrasDet))
             {
                 response.Success = false;
                 response.Error = CreateUnauthorizedError("No tiene permiso para el traspaso detallado.");
                 return response;
             }
             // The permission to close is required only when closing is requested.
-            if (request.CerrarCaja == true && !await afse.TienePermisoAsync(alias, PermisoCerrar))
+            if (request.CerrarCaja == true && !await _sistemaConfigService.TienePermisoAsync(alias, PermisoCerrar))
             {
                 response.Success = false;
                 response.Error = CreateUnauthorizedError("No tiene permiso para cerrar cajas.");
@@ -36,7 +36,7 @@ namespace SabioAPI.Services.Domain
             var destinosReq = request.Destinos ?? new List<CajasTraspasoLineaDTO>();
             try
             {
-                using var db = afsd.CreateDbContext(alias);
+                using var db = _sabioDbContextFactory.CreateDbContext(alias);
                 // AsNoTracking is used because this read only serves to check that the shift
                 // exists and to get its register. The closing step reads the shift again with
                 // tracking.
@@ -47,13 +47,13 @@ namespace SabioAPI.Services.Domain
                     response.Error = CreateNotFoundError("No se encontró el turno de origen.");
                     return response;
                 }
-                if (!await afse.TienePermisoCajaAsync(alias, turno.Nrocaj))
+                if (!await _sistemaConfigService.TienePermisoCajaAsync(alias, turno.Nrocaj))
                 {
                     response.Success = false;
                     response.Error = CreateUnauthorizedError("No tiene permiso para dicha caja.");
                     return response;
                 }
-                var parametros = await afse.GetParametrosAsync(alias);
+                var parametros = await _sistemaConfigService.GetParametrosAsync(alias);
                 // Budget mode applies only when the request asks for it and the CONTAPRESU
                 // parameter has Boole1 set to true. If the parameter is missing, the transfer runs
                 // in normal mode. From here on, presup and !presup are passed together to choose
@@ -200,7 +200,7 @@ namespace SabioAPI.Services.Domain
             turno.Feccie = DateTime.Today;
             turno.Horcie = DateTime.Now.TimeOfDay;
             await db.SaveChangesAsync();
-            await afsg.AppendLogWithUseCaseCodeAsync(db, GetUsuarioInterno(), PermisoCerrar, $"Caja ({turno.Nrocaj}) - Turno ({turno.Nromov}) cerrada", turno.Nromov);
+            await _useCaseEventLogService.AppendLogWithUseCaseCodeAsync(db, GetUsuarioInterno(), PermisoCerrar, $"Caja ({turno.Nrocaj}) - Turno ({turno.Nromov}) cerrada", turno.Nromov);
         }
 
         // Un marcado de la lista es válido sólo si todavía está en cartera en el turno.
@@ -237,7 +237,7 @@ namespace SabioAPI.Services.Domain
                 response.Error = CreateParameterError("Debe indicar el turno.");
                 return response;
             }
-            if (!await afse.TienePermisoAsync(alias, PermisoTrasDet))
+            if (!await _sistemaConfigService.TienePermisoAsync(alias, PermisoTrasDet))
             {
                 response.Success = false;
                 response.Error = CreateUnauthorizedError("No tiene permiso para el traspaso detallado.");
@@ -245,7 +245,7 @@ namespace SabioAPI.Services.Domain
             }
             try
             {
-                using var db = afsd.CreateDbContext(alias);
+                using var db = _sabioDbContextFactory.CreateDbContext(alias);
                 var nroCaja = await db.Movcajas.AsNoTracking()
                     .Where(m => m.Nromov == nroTurno)
                     .Select(m => m.Nrocaj)
@@ -258,7 +258,7 @@ namespace SabioAPI.Services.Domain
                     response.Error = CreateNotFoundError("No se encontró el turno de caja.");
                     return response;
                 }
-                if (!await afse.TienePermisoCajaAsync(alias, nroCaja))
+                if (!await _sistemaConfigService.TienePermisoCajaAsync(alias, nroCaja))
                 {
                     response.Success = false;
                     response.Error = CreateUnauthorizedError("No tiene permiso para dicha caja.");
@@ -307,7 +307,7 @@ namespace SabioAPI.Services.Domain
                 response.Error = CreateUnauthorizedError("No se pudo identificar la empresa.");
                 return response;
             }
-            if (!await afse.TienePermisoAsync(alias, PermisoConcil))
+            if (!await _sistemaConfigService.TienePermisoAsync(alias, PermisoConcil))
             {
                 response.Success = false;
                 response.Error = CreateUnauthorizedError("No tiene permiso para conciliar cajas.");
@@ -321,13 +321,13 @@ namespace SabioAPI.Services.Domain
             }
             try
             {
-                using var db = afsd.CreateDbContext(alias);
+                using var db = _sabioDbContextFactory.CreateDbContext(alias);
                 var nroCaja = await db.Movcajas.AsNoTracking()
                     .Where(m => m.Nromov == request.NroTurno)
                     .Select(m => m.Nrocaj)
                     .FirstOrDefaultAsync();
                 // A shift that does not exist is reported as a permission error, not as not found.
-                if (nroCaja == 0 || !await afse.TienePermisoCajaAsync(alias, nroCaja))
+                if (nroCaja == 0 || !await _sistemaConfigService.TienePermisoCajaAsync(alias, nroCaja))
                 {
                     response.Success = false;
                     response.Error = CreateUnauthorizedError("No tiene permiso para dicha caja.");
@@ -346,7 +346,7 @@ namespace SabioAPI.Services.Domain
                     db.Billetes.Add(new BilletesModel { Caja = request.NroTurno, Tipo = fila.Numero, Cantid = fila.Cantid });
                 }
                 await db.SaveChangesAsync();
-                await afsg.AppendLogWithUseCaseCodeAsync(db, GetUsuarioInterno(), PermisoConcil, request.NroTurno.ToString(), request.NroTurno);
+                await _useCaseEventLogService.AppendLogWithUseCaseCodeAsync(db, GetUsuarioInterno(), PermisoConcil, request.NroTurno.ToString(), request.NroTurno);
                 return response;
             }
             catch (Exception ex)

@@ -22,7 +22,7 @@ namespace SabioAPI.Services.Domain
             int nroTurnoNuevo, short usuario, bool esPresup)
         {
             // Cuenta contable "de cambio" (PARAMETROS.Memo1).
-            Dictionary<string, SabioDbContext.ParametrosModel> p = await afse.GetParametrosAsync(alias);
+            Dictionary<string, SabioDbContext.ParametrosModel> p = await _sistemaConfigService.GetParametrosAsync(alias);
             if (!p.TryGetValue(ParamContCaja, out var pc) || string.IsNullOrWhiteSpace(pc.Memo1))
                 throw new CajasNegocioException("El parámetro para control de cajas no se encuentra configurado correctamente.");
             var ctaCambio = pc.Memo1.Trim();
@@ -76,7 +76,7 @@ namespace SabioAPI.Services.Domain
                 throw new CajasNegocioException("Asiento desbalanceado.");
 
             short responsable = GetUsuarioInterno();
-            int numAsi = await afsf.GetNextAsync<SabioDbContext.AsientosModel>(db);
+            int numAsi = await _pkSequenceService.GetNextAsync<SabioDbContext.AsientosModel>(db);
             short deposiAg = await db.Usuarios.AsNoTracking()
                 .Where(u => u.Numero == responsable)
                 .Select(u => u.Deposi)
@@ -252,7 +252,7 @@ namespace SabioAPI.Services.Domain
             }
 
             // An empty or blank format defaults to PDF.
-            return await afsh.RenderizarTabularAsync(dt, cols,
+            return await _reportesSistemaService.RenderizarTabularAsync(dt, cols,
                 new OpcionesReporteTabular
                 {
                     Titulo = turno == null ? "Detalle de Cajas" : "Detalle de la Caja: " + turno.NomCaj,
@@ -319,7 +319,7 @@ namespace SabioAPI.Services.Domain
 
             try
             {
-                using var db = dbf.CreateDbContext(alias);
+                using var db = _sabioDbContextFactory.CreateDbContext(alias);
                 try
                 {
                     // Entry number 0 is dropped. Duplicate numbers are kept as separate invoices,
@@ -558,7 +558,7 @@ namespace SabioAPI.Services.Domain
 
                 // A null or empty document is reported as a report that is not defined or has no
                 // detail.
-                byte[]? documento = await afsk.ImprimirReporte(alias, request.Numero, formato, filtros);
+                byte[]? documento = await _reportesConDbContextService.ImprimirReporte(alias, request.Numero, formato, filtros);
                 if (documento is null || documento.Length == 0)
                 {
                     respuesta.Success = false;
@@ -577,7 +577,7 @@ namespace SabioAPI.Services.Domain
 
                 // The file is stored and only its id is returned. An empty id marks the call as
                 // failed, but the rest of the response is still filled in.
-                respuesta.ArchivoId = await afsl.GuardarAsync(alias, documento, respuesta.ContentType, respuesta.NombreArchivo);
+                respuesta.ArchivoId = await _archivoTemporalService.GuardarAsync(alias, documento, respuesta.ContentType, respuesta.NombreArchivo);
                 if (string.IsNullOrEmpty(respuesta.ArchivoId))
                 {
                     respuesta.Success = false;

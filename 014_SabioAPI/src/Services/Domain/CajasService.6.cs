@@ -22,7 +22,7 @@ namespace SabioAPI.Services.Domain
                 return response;
             }
 
-            if (!await _permisoService.TienePermisoAsync(alias, PermisoIngEgr))
+            if (!await _sistemaConfigService.TienePermisoAsync(alias, PermisoIngEgr))
             {
                 response.Success = false;
                 response.Error = CreateUnauthorizedError("No tiene permisos para dicha caja.");
@@ -53,7 +53,7 @@ namespace SabioAPI.Services.Domain
             {
                 // Crea el scope contra la empresa del usuario: la caja, el centro de costo por
                 // defecto y los datos del usuario son de ella.
-                using var db = _factory.CreateDbContext(alias);
+                using var db = _sabioDbContextFactory.CreateDbContext(alias);
 
                 // Turno de caja y caja del movimiento.
                 var turno = await db.Movcajas.AsNoTracking()
@@ -73,7 +73,7 @@ namespace SabioAPI.Services.Domain
                 }
 
                 // Permiso del usuario sobre dicha caja.
-                if (!await _permisoService.TienePermisoCajaAsync(alias, turno.Nrocaj))
+                if (!await _sistemaConfigService.TienePermisoCajaAsync(alias, turno.Nrocaj))
                 {
                     response.Success = false;
                     response.Error = CreateUnauthorizedError("No tiene permiso para dicha caja.");
@@ -81,7 +81,7 @@ namespace SabioAPI.Services.Domain
                 }
 
                 // Centro de costo por defecto (lembas.params: CENTROCOST).
-                var parametros = await _permisoService.GetParametrosAsync(alias);
+                var parametros = await _sistemaConfigService.GetParametrosAsync(alias);
                 if (!parametros.TryGetValue("CENTROCOST", out var centroCosto))
                 {
                     response.Success = false;

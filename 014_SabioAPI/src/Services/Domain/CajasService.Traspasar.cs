@@ -102,7 +102,7 @@ public partial class CajasService
             filtros.Add(new KeyValuePair<string, string>("Con Histórico (Arqueadas)", "Sí"));
         }
 
-        return await afsh.RenderizarTabularAsync(dt, columnas,
+        return await _reportesSistemaService.RenderizarTabularAsync(dt, columnas,
             new OpcionesReporteTabular
             {
                 Titulo = "Planilla de Caja",
@@ -238,7 +238,7 @@ public partial class CajasService
             return 0;
         }
 
-        var numAsi = await afsf.GetNextAsync<AsientosModel>(db);
+        var numAsi = await _pkSequenceService.GetNextAsync<AsientosModel>(db);
         var depo = await db.Usuarios.AsNoTracking().Where(u => u.Numero == usuario).Select(u => u.Deposi)
             .FirstOrDefaultAsync();
         // A user without a depot, or a missing user, books to depot 1.
@@ -271,7 +271,7 @@ public partial class CajasService
         db.Asixcaja.Add(new AsixcajaModel { Asient = numAsi, Nromov = nroTurnoOrig });
         await db.SaveChangesAsync();
 
-        var parametros = await afse.GetParametrosAsync(alias);
+        var parametros = await _sistemaConfigService.GetParametrosAsync(alias);
         // The permission check applies only when the parameter exists and the destination differs
         // from the register number stored in it.
         var controlPermiso = parametros.TryGetValue(ParamContCaja, out var cont) && nroCajaDest != (short)(cont.Numer1 ?? 0);
@@ -288,7 +288,7 @@ public partial class CajasService
         {
             throw new CajasNegocioException("La caja destino no tiene turno abierto. Abrila o elegí otra caja.");
         }
-        if (controlPermiso && !await afse.TienePermisoCajaAsync(alias, nroCajaDest))
+        if (controlPermiso && !await _sistemaConfigService.TienePermisoCajaAsync(alias, nroCajaDest))
         {
             throw new CajasNegocioException("No tenés permiso para la caja destino. Elegí otra caja.");
         }
