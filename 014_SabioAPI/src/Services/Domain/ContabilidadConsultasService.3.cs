@@ -20,7 +20,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
 
         try
         {
-            var tienePermiso = await afwa.TienePermisoAsync(alias, PermisoAlta);
+            var tienePermiso = await _sistemaConfigService.TienePermisoAsync(alias, PermisoAlta);
             if (!tienePermiso)
                 return Fallo(response, CreateUnauthorizedError("No tiene permiso para dar de alta asientos."));
 
@@ -32,7 +32,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
             if (request.Tipo == 1)
                 return Fallo(response, CreateParameterError("No se puede crear manualmente un asiento de tipo automático."));
 
-            using var db = afvy.CreateDbContext(alias);
+            using var db = _factory.CreateDbContext(alias);
 
             // Shared validation runs before any write and also returns the lines that are stored.
             var (erVal, renglones) = await ValidarAsientoComunAsync(db, request);
@@ -74,7 +74,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                 {
                     // The number is taken inside the transaction. The same value is used as both
                     // Numero and Asinum of the header and as Numero of every line.
-                    var numero = await afwb.GetNextAsync<AsientosModel>(db);
+                    var numero = await _pkSequenceService.GetNextAsync<AsientosModel>(db);
 
                     db.Asientos.Add(new AsientosModel
                     {
@@ -116,7 +116,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                     await db.SaveChangesAsync();
                     // The log is written on the same context after the save and before the commit,
                     // so it is committed or rolled back together with the entry.
-                    await afwc.AppendLogWithUseCaseCodeAsync(db, respon, PermisoAlta, concepto, numero);
+                    await _useCaseEventLogService.AppendLogWithUseCaseCodeAsync(db, respon, PermisoAlta, concepto, numero);
                     await transaction.CommitAsync();
 
                     response.Numero = numero;
@@ -150,13 +150,13 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
 
         try
         {
-            var tienePermiso = await afwa.TienePermisoAsync(alias, PermisoModificar);
+            var tienePermiso = await _sistemaConfigService.TienePermisoAsync(alias, PermisoModificar);
             if (!tienePermiso)
                 return Fallo(response, CreateUnauthorizedError("No tiene permiso para modificar asientos (MODIASIENT)."));
 
             request ??= new AsientoModificarRequestDTO();
 
-            using var db = afvy.CreateDbContext(alias);
+            using var db = _factory.CreateDbContext(alias);
 
             // Tracked query: the header is changed in place and saved inside the transaction.
             var cabecera = await db.Asientos.FirstOrDefaultAsync(a => a.Numero == request.Numero);
@@ -236,7 +236,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                     }
 
                     await db.SaveChangesAsync();
-                    await afwc.AppendLogWithUseCaseCodeAsync(db, respon, PermisoModificar, concepto, request.Numero);
+                    await _useCaseEventLogService.AppendLogWithUseCaseCodeAsync(db, respon, PermisoModificar, concepto, request.Numero);
                     await transaction.CommitAsync();
 
                     response.Numero = request.Numero;
@@ -267,11 +267,11 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
 
         try
         {
-            var tienePermiso = await afwa.TienePermisoAsync(alias, PermisoEliminar);
+            var tienePermiso = await _sistemaConfigService.TienePermisoAsync(alias, PermisoEliminar);
             if (!tienePermiso)
                 return Fallo(response, CreateUnauthorizedError("No tiene permiso para eliminar asientos (ELIMASIENT)."));
 
-            using var db = afvy.CreateDbContext(alias);
+            using var db = _factory.CreateDbContext(alias);
 
             // Tracked query, so Remove can delete this same instance later.
             var cabecera = await db.Asientos.FirstOrDefaultAsync(a => a.Numero == numero);
@@ -317,7 +317,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                     db.Asientos.Remove(cabecera);
 
                     await db.SaveChangesAsync();
-                    await afwc.AppendLogWithUseCaseCodeAsync(db, respon, PermisoEliminar, concepto, numero);
+                    await _useCaseEventLogService.AppendLogWithUseCaseCodeAsync(db, respon, PermisoEliminar, concepto, numero);
                     await transaction.CommitAsync();
 
                     response.Mensaje = $"Asiento {numero} eliminado correctamente.";

@@ -22,12 +22,12 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
 
         try
         {
-            if (!await afwa.TienePermisoAsync(alias, PermisoAlta))
+            if (!await _sistemaConfigService.TienePermisoAsync(alias, PermisoAlta))
             {
                 return Fallo(response, CreateUnauthorizedError("No tiene permiso para dar de alta asientos (ALTAASIENT)."));
             }
 
-            using SabioDbContext.SabioDbContext db = afvy.CreateDbContext(alias);
+            using SabioDbContext.SabioDbContext db = _factory.CreateDbContext(alias);
             // Header and lines are read without tracking because they are only copied into new
             // rows. The original entry is never modified.
             AsientosModel? original = await db.Asientos.AsNoTracking().FirstOrDefaultAsync(a => a.Numero == numero);
@@ -80,7 +80,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                 {
                     // The new number is taken inside the transaction, so a rollback also discards
                     // the header and lines that use it.
-                    int nuevoNumero = await afwb.GetNextAsync<AsientosModel>(db);
+                    int nuevoNumero = await _pkSequenceService.GetNextAsync<AsientosModel>(db);
                     db.Asientos.Add(new AsientosModel
                     {
                         Numero = nuevoNumero,
@@ -118,7 +118,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                     await db.SaveChangesAsync();
                     // The log is written before the commit and shares the transaction, so a failed
                     // log rolls back the reversal as well.
-                    await afwc.AppendLogWithUseCaseCodeAsync(db, respon, PermisoAlta,
+                    await _useCaseEventLogService.AppendLogWithUseCaseCodeAsync(db, respon, PermisoAlta,
                         conceptoReverso, nuevoNumero);
                     await transaction.CommitAsync();
 
@@ -159,7 +159,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
 
         try
         {
-            if (!await afwa.TienePermisoAsync(alias, PermisoModificar))
+            if (!await _sistemaConfigService.TienePermisoAsync(alias, PermisoModificar))
             {
                 return Fallo(response, CreateUnauthorizedError("No tiene permiso para modificar asientos (MODIASIENT)."));
             }
@@ -168,7 +168,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                 return Fallo(response, CreateParameterError("La contabilidad presupuestaria (CONTAPRESU) no está activa."));
             }
 
-            using SabioDbContext.SabioDbContext db = afvy.CreateDbContext(alias);
+            using SabioDbContext.SabioDbContext db = _factory.CreateDbContext(alias);
             AsientosModel? cabecera = await db.Asientos.FirstOrDefaultAsync(a => a.Numero == numero);
             if (cabecera == null)
             {
@@ -190,7 +190,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
             await db.SaveChangesAsync();
 
             string resumenLog = $"Asiento {numero} cambiado a {(nuevoValor ? "presupuesto" : "real")}";
-            await afwc.AppendLogWithUseCaseCodeAsync(db, respon, PermisoModificar, resumenLog, numero);
+            await _useCaseEventLogService.AppendLogWithUseCaseCodeAsync(db, respon, PermisoModificar, resumenLog, numero);
             response.Mensaje = nuevoValor
                 ? $"El asiento {numero} ahora es de presupuesto."
                 : $"El asiento {numero} ahora es real.";
@@ -348,14 +348,14 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
 
     private async Task<bool> EsContaPresuActivoAsync(string alias)
     {
-        Dictionary<string, ParametrosModel> parametros = await afwa.GetParametrosAsync(alias);
+        Dictionary<string, ParametrosModel> parametros = await _sistemaConfigService.GetParametrosAsync(alias);
         // A missing parameter or a null Boole1 counts as inactive.
         return parametros.TryGetValue(PermisoContaPresu, out ParametrosModel? bandera) && bandera.Boole1.GetValueOrDefault();
     }
 
     private async Task<(short, ErrorModelDTO?)> ObtenerResponAsync(SabioDbContext.SabioDbContext db)
     {
-        IEnumerable<Claim>? claims = afvz.HttpContext?.User?.Claims;
+        IEnumerable<Claim>? claims = _httpContextAccessor.HttpContext?.User?.Claims;
         // Both claims must parse as integers, and TipoUsuario must be 0. Missing claims or a
         // missing HttpContext lead to the unauthorized error.
         bool esUsuarioInterno = int.TryParse(claims?.FirstOrDefault(c => c.Type == "TipoUsuario")?.Value, out int tipoUsuario);
@@ -378,7 +378,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
 
     private string? ObtenerAlias()
     {
-        HttpContext? context = afvz.HttpContext;
+        HttpContext? context = _httpContextAccessor.HttpContext;
         // The alias is lowercased. It comes back null when there is no context or no Alias claim,
         // and callers treat null and empty alike.
         return context?.User?.Claims.FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLower();

@@ -92,7 +92,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
     /// </summary>
     private async Task<ErrorModelDTO> ValidarFechaEjercicioAsync(string alias, DateTime fecha)
     {
-        var parametros = await this.afwa.GetParametrosAsync(alias);
+        var parametros = await this._sistemaConfigService.GetParametrosAsync(alias);
         // If FECASIENTO is missing, or either of its dates is null, the date is not checked.
         if (!parametros.TryGetValue("FECASIENTO", out var fechas))
             return null;

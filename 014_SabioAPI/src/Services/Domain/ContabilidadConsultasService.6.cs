@@ -34,12 +34,12 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
 
         try
         {
-            var esSupervisor = await _sistemaSupervisoresService.EsUsuarioSupervisorAsync(alias);
+            var esSupervisor = await _sistemaConfigService.EsUsuarioSupervisorAsync(alias);
             var tienePresu = await EsContaPresuActivoAsync(alias);
 
             filtros.Alias = alias;
 
-            using var factory = _dbFactory.CreateDbContext(alias);
+            using var factory = _factory.CreateDbContext(alias);
             var query = ConstruirQueryAsientos(factory, filtros, esSupervisor, tienePresu);
 
             var pagina = Math.Max(1, filtros.Pagina);
@@ -189,7 +189,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                 ? DefaultPageSize
                 : Math.Clamp(filtros.PageSize, 1, MaxPageSize);
 
-            using var factory = _dbFactory.CreateDbContext(alias);
+            using var factory = _factory.CreateDbContext(alias);
 
             var query = factory.Ctacte.AsNoTracking()
                 .Where(x => tiposCtacte.Contains(x.Tipo!));

@@ -29,7 +29,7 @@ namespace SabioAPI.Services.Domain
 
             try
             {
-                bool esSupervisor = await _supervisorService.EsUsuarioSupervisorAsync(alias);
+                bool esSupervisor = await _sistemaConfigService.EsUsuarioSupervisorAsync(alias);
 
                 bool? flagSeleccionado = null;
                 // Both budget and actual figures together need no flag filter only when the
@@ -41,7 +41,7 @@ namespace SabioAPI.Services.Domain
                 if (!contaPresuActivo)
                     flagSeleccionado = await ResolverFiltroPresupuestoAsync(alias, filtros.Presupuesto);
 
-                using (SabioBDContext db = _dbFactory.CreateDbContext(alias))
+                using (SabioBDContext db = _factory.CreateDbContext(alias))
                 {
                     IQueryable<V_AsientosModel> query = ConstruirQueryMayor(db, filtros, esSupervisor, flagSeleccionado);
                     decimal saldoInicial = 0m;
@@ -156,7 +156,7 @@ namespace SabioAPI.Services.Domain
                             .ThenBy(f => f.Reglon)
                             .ToList();
 
-                        Dictionary<string, ComprobantesModel> comprobantes = await _supervisorService.GetComprobantesAsync(alias);
+                        Dictionary<string, ComprobantesModel> comprobantes = await _sistemaConfigService.GetComprobantesAsync(alias);
 
                         // Saldo restarts at zero for the selected range while Acumulado starts
                         // from the opening balance; both are computed over every row before
