@@ -48,7 +48,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
             ct: ct))
         {
             // The context is opened per call for the alias and disposed when the step ends.
-            await using SabioDbContext.SabioDbContext db = afsr.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
             // The company with the lowest Numero supplies the CUIT, names, locality and postal
             // code used for every issuer.
             var empresa = await db.Empresas
@@ -140,7 +140,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
                             : "Ya estaba en CUENTAS."));
                     continue;
                 }
-                CuentaABMResponseDTO respuesta = await afst.GrabarABMAsync(new CuentaABMGrabarRequestDTO
+                CuentaABMResponseDTO respuesta = await _cuentas.GrabarABMAsync(new CuentaABMGrabarRequestDTO
                 {
                     Estado = "A",
                     UseCaseCodigo = RalbeTiaCapabilityCodes.Resolver("agent.carga.facturas")?.Codigo

@@ -122,7 +122,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
         // or text fallbacks.
         if (Path.GetExtension(nombreArchivo).ToLowerInvariant() == ".pdf" && contenido.Length > 500)
         {
-            analisis = await _sabioAiImageService.AnalyzeImageAsync(new SabioAIImageAnalysisRequest
+            analisis = await _vision.AnalyzeImageAsync(new SabioAIImageAnalysisRequest
             {
                 ImageBytes = contenido,
                 MimeType = "application/pdf",
@@ -141,7 +141,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
         // additional list to avoid sending it twice.
         if ((analisis is null || !analisis.Success) && figs.Count > 0)
         {
-            analisis = await _sabioAiImageService.AnalyzeImageAsync(new SabioAIImageAnalysisRequest
+            analisis = await _vision.AnalyzeImageAsync(new SabioAIImageAnalysisRequest
             {
                 ImageBytes = figs[0].figBytes,
                 MimeType = figs[0].figMime,
@@ -209,7 +209,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
 
     private async System.Threading.Tasks.Task CompletarNombreDesdeLogoAsync(SabioDbContext.SabioDbContext db, QuataTia.DTOs.RalbeTia.CargaFacturaLecturaDTO lectura, (byte[] figBytes, string figMime) figura, CancellationToken ct)
     {
-        var analisis = await _sabioAiImageService.AnalyzeImageAsync(new SabioAIImageAnalysisRequest
+        var analisis = await _vision.AnalyzeImageAsync(new SabioAIImageAnalysisRequest
         {
             ImageBytes = figura.figBytes,
             MimeType = figura.figMime,

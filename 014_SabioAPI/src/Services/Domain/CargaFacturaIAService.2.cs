@@ -287,12 +287,12 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
 
         public CargaFacturaIAService(FileProcessorService fileProcessor, ISabioAIVisionAnalysisService vision, IModelClient modelClient, IAgentOptionsResolver agentsOptions, ISabioDbContextFactory dbFactory, IMemoryCache cache, ICuentasService cuentas, ISistemaConfigService sistemaConfig, IStockReglasService stockReglas, System.IServiceProvider servicios)
         {
-            afso = fileProcessor;
-            afsp = vision;
-            afsq = modelClient;
-            afsr = dbFactory;
-            afss = cache;
-            afst = cuentas;
+            _fileProcessor = fileProcessor;
+            _vision = vision;
+            _modelClient = modelClient;
+            _dbFactory = dbFactory;
+            _cache = cache;
+            _cuentas = cuentas;
             _agents = agentsOptions.Current;
             _sistemaConfig = sistemaConfig;
             _stockReglas = stockReglas;

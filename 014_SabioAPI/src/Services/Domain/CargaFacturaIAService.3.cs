@@ -26,7 +26,7 @@ namespace SabioAPI.Services.Domain
             string firma = FirmaDelLote(archivos);
             // The signature covers each file's name and bytes in arrival order. Sending the same
             // files in a different order gives a different signature and forces a full read.
-            if (!releer && afss.TryGetValue(CacheKeyFirma(alias, usuario), out string? firmaGuardada) && firmaGuardada == firma)
+            if (!releer && _cache.TryGetValue(CacheKeyFirma(alias, usuario), out string? firmaGuardada) && firmaGuardada == firma)
             {
                 List<CargaFacturaLecturaDTO> guardadas = LeerLecturasCache(alias, usuario);
                 // An empty cached list falls through to a full read, even when the signature
@@ -129,7 +129,7 @@ namespace SabioAPI.Services.Domain
             // The signature is saved last. A batch that is cancelled or throws leaves no signature
             // behind, so the next call reads everything again. Size = 1 is required whenever the
             // cache has a size limit.
-            afss.Set(CacheKeyFirma(alias, usuario), firma, new MemoryCacheEntryOptions { AbsoluteExpirationRelativeToNow = TimeSpan.FromDays(7), Size = 1 });
+            _cache.Set(CacheKeyFirma(alias, usuario), firma, new MemoryCacheEntryOptions { AbsoluteExpirationRelativeToNow = TimeSpan.FromDays(7), Size = 1 });
             return lecturas;
         }
 
@@ -159,7 +159,7 @@ namespace SabioAPI.Services.Domain
         /// </summary>
         private async Task RevalidarYaCargadosAsync(string alias, List<CargaFacturaLecturaDTO> lecturas, CancellationToken ct)
         {
-            await using SabioDbContext.SabioDbContext db = afsr.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
             // Only vouchers and delivery notes that have a known supplier account and were not
             // already loaded are checked again.
             foreach (CargaFacturaLecturaDTO lectura in lecturas.Where(l => (l.EsComprobante || l.EsRemito) && !l.YaCargado && l.CuentaProveedor > 0))
@@ -199,7 +199,7 @@ namespace SabioAPI.Services.Domain
                 int cuenta = cargables[0].CuentaProveedor;
                 if (cuenta > 0)
                 {
-                    await using SabioDbContext.SabioDbContext db = afsr.CreateDbContext(alias);
+                    await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
                     foreach (string codigo in cargables.Select(l => l.CodigoComprobante).Distinct())
                     {
                         CargaFacturaReglasDTO reglas = await ConsultarPendientesAsync(db, alias, codigo, cuenta, ct).ConfigureAwait(false);
@@ -292,7 +292,7 @@ namespace SabioAPI.Services.Domain
 
             // The database context is opened only for files that turned out to be a voucher or a
             // delivery note.
-            await using SabioDbContext.SabioDbContext db = afsr.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
 
             // Un remito no pasa por moneda, tipo de comprobante ni duplicado: se valida aparte.
             if (lectura.EsRemito)
@@ -378,7 +378,7 @@ namespace SabioAPI.Services.Domain
             {
                 await using (await PasoAsync(emitter, "carga_imputar", "Eligiendo artículos y aplicando orígenes", ct))
                 {
-                    await using SabioDbContext.SabioDbContext db = afsr.CreateDbContext(alias);
+                    await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
                     // Lo consumido de cada origen en este lote, para que el comprobante siguiente
                     // no cuente con lo ya imputado.
                     Dictionary<int, decimal> consumido = new Dictionary<int, decimal>();
@@ -420,7 +420,7 @@ namespace SabioAPI.Services.Domain
             if (string.IsNullOrWhiteSpace(comproDestino) || cuenta <= 0)
                 return reglas;
 
-            await using SabioDbContext.SabioDbContext db = afsr.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
             return await ConsultarPendientesAsync(db, alias, comproDestino, cuenta, ct);
         }
 
@@ -433,7 +433,7 @@ namespace SabioAPI.Services.Domain
                 return await TranscribirImagenAsync(bytes, fileName, extension, ct);
             // Any extension that is neither a zip nor an image, PDF included, goes to text
             // extraction as base64.
-            return afso.ExtractText(Convert.ToBase64String(bytes), fileName);
+            return _fileProcessor.ExtractText(Convert.ToBase64String(bytes), fileName);
         }
     }
 }

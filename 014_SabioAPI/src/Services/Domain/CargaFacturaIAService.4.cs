@@ -81,7 +81,7 @@ namespace SabioAPI.Services.Domain
         /// </summary>
         private async Task<string> TranscribirPdfAsync(byte[] bytes, string fileName, CancellationToken ct)
         {
-            var r = await afsp.AnalyzeImageAsync(new SabioAIImageAnalysisRequest
+            var r = await _vision.AnalyzeImageAsync(new SabioAIImageAnalysisRequest
             {
                 ImageBytes = bytes,
                 MimeType = "application/pdf",
@@ -105,7 +105,7 @@ namespace SabioAPI.Services.Domain
         /// </summary>
         private async Task<string> TranscribirImagenAsync(byte[] bytes, string fileName, string ext, CancellationToken ct)
         {
-            var r = await afsp.AnalyzeImageAsync(new SabioAIImageAnalysisRequest
+            var r = await _vision.AnalyzeImageAsync(new SabioAIImageAnalysisRequest
             {
                 ImageBytes = bytes,
                 MimeType = MimeDeImagen(ext),

@@ -231,7 +231,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
     {
         // Every save replaces the whole list stored under the key; it does not append. Size = 1 is
         // set, which a size-limited MemoryCache requires.
-        afss.Set(
+        _cache.Set(
             CacheKey(alias, usuario),
             lecturas,
             new MemoryCacheEntryOptions { AbsoluteExpirationRelativeToNow = TimeSpan.FromDays(7), Size = 1 });
@@ -242,13 +242,13 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
     {
         // The list form is tried first. The single-reading form is accepted for entries stored
         // before batches existed under the same key.
-        if (afss.TryGetValue(CacheKey(alias, usuario), out List<CargaFacturaLecturaDTO> varios) &&
+        if (_cache.TryGetValue(CacheKey(alias, usuario), out List<CargaFacturaLecturaDTO> varios) &&
             varios != null && varios.Count > 0)
         {
             return varios;
         }
 
-        if (afss.TryGetValue(CacheKey(alias, usuario), out CargaFacturaLecturaDTO una) && una != null)
+        if (_cache.TryGetValue(CacheKey(alias, usuario), out CargaFacturaLecturaDTO una) && una != null)
         {
             return new List<CargaFacturaLecturaDTO> { una };
         }
@@ -361,7 +361,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
     /// </summary>
     private async System.Threading.Tasks.Task<string> InvocarIAAsync(string modelo, string system, string user, CancellationToken ct)
     {
-        ModelOneShotResult analisis = await ModelOneShot.CompleteAsync(afsq, new ModelRequest
+        ModelOneShotResult analisis = await ModelOneShot.CompleteAsync(_modelClient, new ModelRequest
         {
             Model = modelo,
             System = system,
@@ -627,7 +627,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
             return;
         }
 
-        await afst.GrabarDomicilioCuentaABMAsync(numint, new CuentaABMDomicilioItemDTO
+        await _cuentas.GrabarDomicilioCuentaABMAsync(numint, new CuentaABMDomicilioItemDTO
         {
             NOMBRE = "Fiscal",
             DOMICI = RecortarCampo(lectura.DomicilioEmisor, 100),
@@ -707,7 +707,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
             return String.IsNullOrWhiteSpace(actual) ? nombrePapel : actual;
         }
 
-        CuentaABMDetalleDTO det = await afst.ObtenerDetalleABMAsync(numint);
+        CuentaABMDetalleDTO det = await _cuentas.ObtenerDetalleABMAsync(numint);
         if (det is null)
         {
             return actual;
@@ -745,7 +745,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
             det.CBU = CbuParaCuenta(muestra.CbuEmisor);
         }
 
-        CuentaABMResponseDTO rg = await afst.GrabarABMAsync(new CuentaABMGrabarRequestDTO
+        CuentaABMResponseDTO rg = await _cuentas.GrabarABMAsync(new CuentaABMGrabarRequestDTO
         {
             Estado = "M",
             UseCaseCodigo = RalbeTiaCapabilityCodes.Resolver("agent.carga.facturas")?.Codigo ?? "IACARGAFAC",
