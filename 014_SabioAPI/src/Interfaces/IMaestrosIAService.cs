@@ -38,7 +38,7 @@ public interface IMaestrosIAService
     /// Receives both the source file name and its parsed rows. Like the other proponer_* calls, it
     /// only stages a draft.
     /// </summary>
-    Task<string> ProponerLoteCuentasAsync(string alias, MaestroWriteSesion sesion, string archivo, List<CuentaGrabarRequestDTO> filas, CancellationToken ct = default);
+    Task<string> ProponerLoteCuentasAsync(string alias, MaestroWriteSesion? sesion, string archivo, List<CuentaGrabarRequestDTO> filas, CancellationToken ct = default);
     Task<string> ProponerAccesoCuentaAsync(string alias, MaestroWriteSesion sesion, AccesoPortalRequestDTO dto, CancellationToken ct = default);
     Task<string> ProponerVendedorAsync(string alias, MaestroWriteSesion sesion, VendedorGrabarRequestDTO dto, CancellationToken ct = default);
     Task<string> ProponerAccesoVendedorAsync(string alias, MaestroWriteSesion sesion, AccesoPortalRequestDTO dto, CancellationToken ct = default);

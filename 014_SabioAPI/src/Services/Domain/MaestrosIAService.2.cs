@@ -95,6 +95,50 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
     }
 
     /// <summary>
+    /// Radiografía de una cuenta: por número interno si viene (ese registro exacto), si no por la
+    /// pista (número, nombre, denominación, mail o CUIT), acotada a deudores o acreedores si se
+    /// pide. Si la pista matchea más de una, no se adivina: vuelven las candidatas para preguntar.
+    /// </summary>
+    public async Task<(CuentaRadiografiaDTO c, string selector, List<string> avisos)> RadiografiaCuentaAsync(
+        string alias, string? pista, int? numInt = null, bool? deudor = null,
+        CancellationToken ct = default, bool operadorSupervisor = false)
+    {
+        if (numInt is > 0)
+        {
+            var (cuenta, error) = await FichaPorNumIntAsync(alias, numInt.Value, ct, operadorSupervisor);
+            return (cuenta, error, []);
+        }
+
+        var texto = (pista ?? string.Empty).Trim();
+        if (texto.Length == 0)
+        {
+            return (null, "Decime a qué cuenta.", []);
+        }
+
+        var (cuentas, errorLectura) = await BuscarCuentasAsync(alias, texto, null, false, TopeParecidos + 1, ct, operadorSupervisor);
+        if (errorLectura is not null)
+        {
+            return (null, errorLectura, []);
+        }
+
+        if (deudor.HasValue)
+        {
+            cuentas = cuentas.Where(c => c.EsDeudor == deudor.Value).ToList();
+        }
+
+        if (cuentas.Count == 0)
+        {
+            return (null, $"No encontré ninguna cuenta con «{pista}».", []);
+        }
+
+        return cuentas.Count > 1
+            ? (null,
+                $"Hay {cuentas.Count} cuentas que matchean «{pista}». Preguntá cuál.",
+                cuentas.Take(TopeParecidos).Select(c => $"#{c.Numint} {c.Nombre}").ToList())
+            : (cuentas[0], null, []);
+    }
+
+    /// <summary>
     /// La cuenta puntual, por su número interno del ERP, igual por el alias del tenant.
     /// </summary>
     private async Task<(CuentaRadiografiaDTO? Cuenta, string? Error)> FichaPorNumIntAsync(

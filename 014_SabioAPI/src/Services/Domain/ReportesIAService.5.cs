@@ -4,7 +4,6 @@ using Microsoft.Extensions.Primitives;
 using SabioDbContext;
 using QuataTia.DTOs.RalbeTia;
 using System.Text.Json;
-using ExcelHelper = Comunes.Utils.ExcelHelper;
 
 namespace SabioAPI.Services.Domain
 {

@@ -10,7 +10,7 @@ namespace SabioAPI.Services.Domain
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
-    using static Sabio.SDKs.Domain.Enums;
+
 
     public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIAService
     {
