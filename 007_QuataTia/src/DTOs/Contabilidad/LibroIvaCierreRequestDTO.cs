@@ -3,6 +3,6 @@ namespace QuataTia.DTOs.Contabilidad;
 public class LibroIvaCierreRequestDTO
 {
     public DateTime FechaDesde { get; set; }
-    public string HojaInicial { get; set; } = string.Empty;
-    public byte Paginas { get; set; }
+    public int HojaInicial { get; set; }
+    public int Paginas { get; set; }
 }

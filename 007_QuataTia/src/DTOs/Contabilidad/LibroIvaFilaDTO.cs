@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.Contabilidad;
 public class LibroIvaFilaDTO
 {
     public decimal Alicuota { get; set; }
-    public bool Anulado { get; set; }
+    public string Anulado { get; set; } = " ";
     public int Asiento { get; set; }
     public int AsientoContable { get; set; }
     public string CodCom { get; set; } = string.Empty;

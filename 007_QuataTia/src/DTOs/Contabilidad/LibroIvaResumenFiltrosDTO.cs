@@ -1,9 +1,7 @@
 namespace QuataTia.DTOs.Contabilidad;
 
-public class LibroIvaResumenFiltrosDTO
+public class LibroIvaResumenFiltrosDTO : LibroIvaFiltrosDTO
 {
-    public DateTime? FechaDesde { get; set; }
-    public DateTime? FechaHasta { get; set; }
     public bool Sumarizado { get; set; }
     public string VCompro { get; set; } = string.Empty;
 }

@@ -311,6 +311,122 @@ namespace SabioAPI.Services.Domain
         #region Lectura del libro
 
         /// <summary>
+        /// Renglones del libro: los comprobantes de MOVCONTABLES cuyo tipo va al libro pedido
+        /// (Comprobantes.Libiva del libro, o 4, todos) en el rango de fechas, con los filtros de
+        /// unidad de negocio, cuenta y código de comprobante (<paramref name="vcompro"/> es un patrón
+        /// LIKE de tres caracteres, "___" todos). Los importes van con el signo del comprobante en
+        /// el libro (en ventas resta el de signo "-", en compras el de signo "+"); los anulados
+        /// quedan en cero. Con tipo de movimiento, el renglón se prorratea por las líneas de
+        /// detalle de ese tipo (o de los demás si se lo excluye).
+        /// </summary>
+        private static async Task<List<RenglonIva>> LeerLibroAsync(SabioDbContext.SabioDbContext db, LibroIvaFiltrosDTO filtros, string? vcompro)
+        {
+            short tipoLibro = TipoLibro(filtros);
+            var query = from m in db.Movcontables.AsNoTracking()
+                        join c in db.Comprobantes.AsNoTracking() on m.Compro equals c.Codigo
+                        where c.Libiva == tipoLibro || c.Libiva == 4
+                        select new { m, c.Tipo, c.Etique, c.Signo };
+            if (filtros.FechaDesde.HasValue)
+            {
+                DateTime desde = filtros.FechaDesde.Value.Date;
+                query = query.Where(x => x.m.Fecha >= desde);
+            }
+            if (filtros.FechaHasta.HasValue)
+            {
+                DateTime hasta = filtros.FechaHasta.Value.Date.AddDays(1);
+                query = query.Where(x => x.m.Fecha < hasta);
+            }
+            if (filtros.Unineg > 0) query = query.Where(x => x.m.Unineg == filtros.Unineg);
+            if (filtros.Cuenta > 0) query = query.Where(x => x.m.Ctacte == filtros.Cuenta);
+            if (!string.IsNullOrEmpty(vcompro) && vcompro != VComproVacio) query = query.Where(x => EF.Functions.Like(x.m.Compro, vcompro));
+
+            var filas = await query.OrderBy(x => x.m.Fecha).ThenBy(x => x.m.Asient).ToListAsync();
+            if (filas.Count == 0) return [];
+
+            List<int> asientos = filas.Select(x => x.m.Asient).Distinct().ToList();
+            List<int> cuentas = filas.Select(x => x.m.Ctacte).Distinct().ToList();
+            var datosCuentas = await (from cta in db.Cuentas.AsNoTracking()
+                                      where cuentas.Contains(cta.Numint)
+                                      join r in db.Regiva.AsNoTracking() on cta.Regiva equals r.Numero into regs
+                                      from r in regs.DefaultIfEmpty()
+                                      select new { cta.Numint, cta.Nombre, cta.Cuit, cta.Regiva, NomIva = r != null ? r.Nombre : null })
+                .ToDictionaryAsync(x => x.Numint);
+            HashSet<int> ocultos = (await db.Asientos.AsNoTracking()
+                .Where(a => asientos.Contains(a.Numero) && a.Oculta == true)
+                .Select(a => a.Numero).ToListAsync()).ToHashSet();
+
+            Dictionary<int, List<LineaDetalle>> detalles = new();
+            if (filtros.TipMov != 0)
+            {
+                detalles = (await (from d in db.Detmovcontables.AsNoTracking()
+                                   where asientos.Contains(d.Asient)
+                                   join a in db.Articulos.AsNoTracking() on d.Codart equals a.Codigo into arts
+                                   from a in arts.DefaultIfEmpty()
+                                   select new LineaDetalle
+                                   {
+                                       Asiento = d.Asient,
+                                       TipMov = a != null ? a.Tipmov : (short)0,
+                                       Cantid = d.Cantid,
+                                       Preuni = d.Preuni ?? 0,
+                                       Descue = d.Descue ?? 0,
+                                       Iva = d.Iva ?? 0,
+                                   }).ToListAsync())
+                    .GroupBy(l => l.Asiento).ToDictionary(g => g.Key, g => g.ToList());
+            }
+
+            var renglones = new List<RenglonIva>(filas.Count);
+            foreach (var x in filas)
+            {
+                MovcontablesModel m = x.m;
+                datosCuentas.TryGetValue(m.Ctacte, out var cta);
+                decimal signo = tipoLibro == TipoVentas ? (x.Signo == "-" ? -1m : 1m) : (x.Signo == "+" ? -1m : 1m);
+                short numIva = cta?.Regiva ?? 0;
+                var r = new RenglonIva
+                {
+                    Anulado = m.Fecanu != null ? "A" : " ",
+                    Fecha = m.Fecha,
+                    Etique = (x.Etique ?? "").Trim(),
+                    Nrocom = FormatearNrocom(m.Nrocom, m.Nrocai, tipoLibro, x.Tipo),
+                    // The name and CUIT on the voucher (consumidor final) win over the account's.
+                    Titular = Left(string.IsNullOrWhiteSpace(m.Titula) ? cta?.Nombre : m.Titula, 40),
+                    Cuit = (string.IsNullOrWhiteSpace(m.Cuit) ? cta?.Cuit : m.Cuit)?.Trim() ?? "",
+                    Condicion = CondicionIva(null, numIva),
+                    Alicu1 = m.Alicu1 ?? 0,
+                    Alicu2 = m.Alicu2 ?? 0,
+                    Neto1 = signo * Math.Abs(m.Neto1 ?? 0),
+                    Neto2 = signo * Math.Abs(m.Neto2 ?? 0),
+                    NoGravado = signo * Math.Abs(m.Nograb ?? 0),
+                    Iva1 = signo * Math.Abs(m.Iva1 ?? 0),
+                    Iva2 = signo * Math.Abs(m.Iva2 ?? 0),
+                    RetPer = signo * Math.Abs((m.Retiva ?? 0) + (m.Retdgr ?? 0) + (m.Retgan ?? 0) + (m.Impint ?? 0)),
+                    OtrasRet = signo * Math.Abs(m.Totret ?? 0),
+                    Total = signo * Math.Abs(m.Total),
+                    Asiento = m.Asient,
+                    CodCom = (m.Compro ?? "").Trim(),
+                    TipoComprobante = x.Tipo,
+                    Tabla = "MOVCONTABLES",
+                    NumIva = numIva,
+                    NomIva = (cta?.NomIva ?? "").Trim(),
+                    Oculta = ocultos.Contains(m.Asient),
+                    Pordes = m.Pordes ?? 0,
+                    Signo = signo,
+                };
+                if (r.Anulado != " ")
+                {
+                    PonerCeros(r);
+                }
+                else if (filtros.TipMov != 0)
+                {
+                    ProrratearPorTipMov(r, detalles.TryGetValue(m.Asient, out var dets) ? dets : [], filtros.TipMov, filtros.ExcluirTipMov);
+                    // A voucher with nothing of the asked movement type does not enter the book.
+                    if (r.Total == 0m) continue;
+                }
+                renglones.Add(r);
+            }
+            return renglones;
+        }
+
+        /// <summary>
         /// Reparte los importes del renglón según las líneas de detalle: las del tipo de
         /// movimiento indicado, o las de los demás si <paramref name="dist"/> es verdadero.
         /// </summary>
