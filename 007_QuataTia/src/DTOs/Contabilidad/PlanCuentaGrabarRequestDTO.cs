@@ -8,12 +8,12 @@ public class PlanCuentaGrabarRequestDTO
     public string Descri { get; set; } = string.Empty;
     public bool? Gencta { get; set; }
     public bool? Habili { get; set; }
-    public int Moneda { get; set; }
+    public short Moneda { get; set; }
     public short NumCaja { get; set; }
     public bool? Percep { get; set; }
     public bool? Presup { get; set; }
     public bool? Prorra { get; set; }
     public bool? Resumi { get; set; }
     public short Tipcue { get; set; }
-    public int Unineg { get; set; }
+    public short Unineg { get; set; }
 }

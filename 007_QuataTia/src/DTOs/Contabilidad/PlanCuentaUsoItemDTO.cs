@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Contabilidad;
 
 public class PlanCuentaUsoItemDTO
 {
-    public bool Cantidad { get; set; }
+    public int Cantidad { get; set; }
     public string Descripcion { get; set; } = string.Empty;
     public string Tabla { get; set; } = string.Empty;
 }

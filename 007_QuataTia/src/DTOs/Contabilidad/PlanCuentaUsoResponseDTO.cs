@@ -5,5 +5,5 @@ namespace QuataTia.DTOs.Contabilidad;
 public class PlanCuentaUsoResponseDTO : ResponseModelDTO
 {
     public List<PlanCuentaUsoItemDTO> Items { get; set; } = new();
-    public decimal Total { get; set; }
+    public int Total { get; set; }
 }

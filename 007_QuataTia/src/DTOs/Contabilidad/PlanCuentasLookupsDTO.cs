@@ -2,9 +2,9 @@ namespace QuataTia.DTOs.Contabilidad;
 
 public class PlanCuentasLookupsDTO
 {
-    public string Cajas { get; set; } = string.Empty;
-    public string Monedas { get; set; } = string.Empty;
+    public List<PlanCuentaCajaLookupDTO> Cajas { get; set; } = new();
+    public List<ContabilidadLookupItemDTO> Monedas { get; set; } = new();
     public bool Success { get; set; }
-    public string TiposPlanCuenta { get; set; } = string.Empty;
-    public string UnidadesNegocio { get; set; } = string.Empty;
+    public List<ContabilidadLookupItemDTO> TiposPlanCuenta { get; set; } = new();
+    public List<ContabilidadLookupItemDTO> UnidadesNegocio { get; set; } = new();
 }

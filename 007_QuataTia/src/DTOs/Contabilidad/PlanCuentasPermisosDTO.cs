@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Contabilidad;
 
 public class PlanCuentasPermisosDTO
 {
-    public DateTime AltaPlancu { get; set; }
-    public string ElimPlancu { get; set; } = string.Empty;
-    public string ModiPlancu { get; set; } = string.Empty;
+    public bool AltaPlancu { get; set; }
+    public bool ElimPlancu { get; set; }
+    public bool ModiPlancu { get; set; }
 }
