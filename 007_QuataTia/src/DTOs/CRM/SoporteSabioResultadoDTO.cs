@@ -4,6 +4,6 @@ namespace QuataTia.DTOs.CRM;
 
 public class SoporteSabioResultadoDTO : ResponseModelDTO
 {
-    public int Cuenta { get; set; }
+    public string Cuenta { get; set; } = string.Empty;
     public int TicketNumero { get; set; }
 }

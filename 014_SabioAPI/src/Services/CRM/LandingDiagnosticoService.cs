@@ -8,6 +8,7 @@ using SabioAPI.Interfaces;
 using SabioAPI.Interfaces.CRM;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.DTOModels;
+using SabioAPI.RalbeTia.Tools;
 
 namespace SabioAPI.Services.CRM;
 

@@ -161,22 +161,22 @@ public sealed class SoporteSabioService : ServiceErrorBase
 
         // Context goes first so it appears before the full description, conversation and review in
         // the ticket.
-        await _tickets.EnviarMensajeAutomaticoAsync(alias, numero, contexto.ToString(), esInterno: true);
+        await _tickets.EnviarMensajeAutomaticoAsync(alias, numero, contexto.ToString(), notaInterna: true);
 
         if (cortada)
             await _tickets.EnviarMensajeAutomaticoAsync(alias, numero,
-                "Descripción completa:\n\n" + descripcion, esInterno: true);
+                "Descripción completa:\n\n" + descripcion, notaInterna: true);
 
         // Conversation and review keep their last characters, where the most recent exchange is.
         var charla = Recortar(pedido.Charla, MaxCharla);
         if (charla != null)
             await _tickets.EnviarMensajeAutomaticoAsync(alias, numero,
-                "Lo que hablaron con Selrovik:\n\n" + charla, esInterno: true);
+                "Lo que hablaron con Selrovik:\n\n" + charla, notaInterna: true);
 
         var revision = Recortar(pedido.Revision, MaxRevision);
         if (revision != null)
             await _tickets.EnviarMensajeAutomaticoAsync(alias, numero,
-                "Lo que revisó Selrovik:\n\n" + revision, esInterno: true);
+                "Lo que revisó Selrovik:\n\n" + revision, notaInterna: true);
 
         // Cada archivo va como mensaje interno y su detalle queda anotado en la apertura.
         var canalWhatsApp = _tickets.ObtenerAgenteCanalWhatsAppId();
@@ -185,14 +185,14 @@ public sealed class SoporteSabioService : ServiceErrorBase
         foreach (var (nombreOriginal, tipoMime, base64) in archivos)
         {
             var envio = await _tickets.EnviarMensajeAgenteConMediaAsync(
-                numero: numero,
-                telefonoDestino: null,
-                agenteCanalIDconfig: canalWhatsApp,
+                ticketNumero: numero,
+                texto: null,
+                agenteNumero: canalWhatsApp,
                 mediaBytes: Convert.FromBase64String(base64),
-                nombreArchivo: nombreOriginal,
-                tipomedia: SelrovikTicketService.TipomediaDe(tipoMime),
-                esInterno: true,
-                config: alias);
+                fileName: nombreOriginal,
+                tipomediaNombre: SelrovikTicketService.TipomediaDe(tipoMime),
+                notaInterna: true,
+                aliasForzado: alias);
             // Only attachments that got a positive detail id are recorded in the opening.
             if (envio.Detalle > 0) apertura.Adjuntos.Add(envio.Detalle);
         }
