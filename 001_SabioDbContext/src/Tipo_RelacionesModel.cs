@@ -18,6 +18,10 @@ namespace SabioDbContext
         [Column("NUMERO")]
         public short Numero { get; set; }
 
+        [Display(Name = "Nombre")]
+        [Column("NOMBRE")]
+        public string? Nombre { get; set; }
+
         [Display(Name = "Ordtab")]
         [Column("ORDTAB")]
         public short? Ordtab { get; set; }

@@ -9,6 +9,8 @@ public class CrmPlannerComentarioDTO
     public string? Autor { get; set; }
     public string Texto { get; set; } = string.Empty;
     public DateTime Fecha { get; set; }
+    /// <summary>Si quien lo escribió lo cambió después.</summary>
+    public bool Editado { get; set; }
     /// <summary>El asistente que lo escribió en nombre del usuario, si fue uno.</summary>
     public string? Asistente { get; set; }
 }

@@ -542,6 +542,54 @@ public partial class CrmPlannerService : ServiceErrorBase, ICrmPlannerService
     /* Planes                                                              */
     /* ------------------------------------------------------------------ */
 
+    /// <summary>Los planes: las cuentas con tareas abiertas, o cerradas en los últimos
+    /// <see cref="DiasPlanReciente"/> días, con su avance; de un tipo, si viene.</summary>
+    public async Task<List<CrmPlannerPlanDTO>> PlanesAsync(string alias, int? tipo, CancellationToken ct = default)
+    {
+        await _acceso.ExigirUsarAsync(alias, ct);
+        await using var db = _dbFactory.CreateDbContext(alias);
+        var query = db.Mov_Relaciones.AsNoTracking();
+        // Tipo 0 or null means every type.
+        if (tipo is > 0) { var t = (short)tipo.Value; query = query.Where(m => m.Tiprel == t); }
+
+        var desde = DateTime.Today.AddDays(-DiasPlanReciente);
+        var cuentas = await query.Where(m => m.Fecrea == null || m.Fecrea >= desde)
+            .Select(m => m.Cuenta).Distinct().ToListAsync(ct);
+        if (cuentas.Count == 0) return [];
+
+        var tareas = await query.Where(m => cuentas.Contains(m.Cuenta))
+            .Select(m => new { m.Cuenta, m.Tiprel, m.Respon, m.Fecalt, m.Fecven, m.Fecrea })
+            .ToListAsync(ct);
+        var nombres = await db.Cuentas.AsNoTracking().Where(c => cuentas.Contains(c.Numint))
+            .Select(c => new { c.Numint, c.Nombre }).ToDictionaryAsync(c => c.Numint, c => c.Nombre, ct);
+        var tipos = await db.Tipo_Relaciones.AsNoTracking()
+            .Select(t => new { t.Numero, t.Nombre }).ToDictionaryAsync(t => (int)t.Numero, t => t.Nombre, ct);
+        var responsables = await db.Responsables_Relaciones.AsNoTracking()
+            .Select(r => new { r.Numero, r.Nombre }).ToDictionaryAsync(r => (int)r.Numero, r => r.Nombre, ct);
+
+        var hoy = DateTime.Today;
+        return tareas.GroupBy(m => m.Cuenta)
+            .Select(g =>
+            {
+                var abiertas = g.Where(m => m.Fecrea == null).ToList();
+                return new CrmPlannerPlanDTO
+                {
+                    Cuenta = g.Key,
+                    CuentaNombre = nombres.GetValueOrDefault(g.Key)?.Trim() is { Length: > 0 } n ? n : $"Cuenta {g.Key}",
+                    Abiertas = abiertas.Count,
+                    Completadas = g.Count(m => m.Fecrea != null),
+                    Vencidas = abiertas.Count(m => m.Fecven != null && m.Fecven < hoy),
+                    UltimaAlta = g.Max(m => m.Fecalt),
+                    Tipos = abiertas.Select(m => tipos.GetValueOrDefault(m.Tiprel)?.Trim())
+                        .Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList()!,
+                    Responsables = abiertas.Select(m => responsables.GetValueOrDefault(m.Respon)?.Trim())
+                        .Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList()!,
+                };
+            })
+            .OrderByDescending(p => p.Abiertas > 0).ThenByDescending(p => p.UltimaAlta).ThenBy(p => p.CuentaNombre)
+            .ToList();
+    }
+
     /// <summary>La configuración del Planner de la cuenta: las etiquetas con su nombre y color.</summary>
     public CrmPlannerConfigDTO LeerConfig(string alias) => CrmPlannerConfigStore.Leer(_dbFactory, alias);
 
@@ -813,6 +861,24 @@ public partial class CrmPlannerService : ServiceErrorBase, ICrmPlannerService
     }
 
     private static string Nombre(int numero) => $"planner:{numero}";
+
+    /// <summary>Borra las tareas y lo que el Planner guarda de cada una: su documento, sus
+    /// adjuntos y sus grabaciones.</summary>
+    private async Task BorrarTareasAsync(SabioDbContext.SabioDbContext db, string alias, List<int> numeros, CancellationToken ct)
+    {
+        foreach (var numero in numeros)
+        {
+            var nombre = Nombre(numero);
+            var prefijo = nombre + ":";
+            await db.Crm_Documentos
+                .Where(d => d.Nombre != null && (d.Nombre == nombre || d.Nombre.StartsWith(prefijo)))
+                .ExecuteDeleteAsync(ct);
+        }
+        await db.Mov_Relaciones.Where(m => numeros.Contains(m.Numero)).ExecuteDeleteAsync(ct);
+        foreach (var numero in numeros)
+            CrmPlannerGrabacionesService.BorrarDeTarea(alias, numero);
+        Avisar(alias, 0);
+    }
 
     private (int Numero, string Login) UsuarioActual()
     {
