@@ -16,8 +16,8 @@ public sealed partial class VersionesService : ServiceErrorBase, IVersionesServi
     /// Maps each normalized (table, key) pair to a revision number from the given list. An empty
     /// list returns an empty map without querying.
     /// </summary>
-    private static async Task<Dictionary<(string Tabla, string Clave), int>> ConsultarUltimasReversionesAsync(
-		List<int> reversiones, SabioDbContext.SabioDbContext db, CancellationToken ct)
+    private static async Task<Dictionary<(string Tabla, string Clave), int>> RevertidosEnAsync(
+		SabioDbContext.SabioDbContext db, List<int> reversiones, CancellationToken ct)
 	{
 		var dict = new Dictionary<(string, string), int>();
 

@@ -7,7 +7,7 @@ namespace SabioAPI.Services.Versiones
 {
     public sealed partial class VersionesService : ServiceErrorBase, IVersionesService
     {
-        private static async Task<Datos> ObtenerDatosAsync(SabioDbContext.SabioDbContext db, List<VersionesModel> versiones, CancellationToken ct)
+        private static async Task<Datos> DatosAsync(SabioDbContext.SabioDbContext db, List<VersionesModel> versiones, CancellationToken ct)
         {
             var ids = versiones.Select(v => v.Numero).Distinct().ToList();
             // Nothing is queried for an empty list, and an empty Datos is returned instead.
@@ -74,8 +74,8 @@ namespace SabioAPI.Services.Versiones
             var d = new Datos
             {
                 EntidadDeTipo = tipo => EntidadVersionableDeTipo(db, tipo),
-                Usuarios = await NombresUsuarioAsync(db, versiones.Select(v => v.Usuari), ct),
-                Rubros = await NombresRubroAsync(db, versiones.Select(v => v.Rubro), ct),
+                Usuarios = await NombresDeUsuariosAsync(versiones.Select(v => v.Usuari), db, ct),
+                Rubros = await NombresDeRubrosAsync(versiones.Select(v => v.Rubro), db, ct),
                 Archivos = archivos,
                 RevertidasEnParte = [.. revert],
                 ImportacionesConScript = [.. conScript],

@@ -89,7 +89,7 @@ public sealed partial class VersionesService : ServiceErrorBase, IVersionesServi
         if (salida.Recortado)
             orden.RemoveAt(orden.Count - 1);
         var datos = await DatosAsync(migasDb, orden, cancellationToken);
-        salida.Items = orden.Select(v => Mapear(v, datos)).ToList();
+        salida.Items = orden.Select(v => Item(v, datos)).ToList();
 
         salida.Tipos = (await consultaActiva.GroupBy(v => v.Tipo)
                 .Select(g => new { Tipo = g.Key, Cantidad = g.Count() })
@@ -107,11 +107,11 @@ public sealed partial class VersionesService : ServiceErrorBase, IVersionesServi
             .ToListAsync(cancellationToken);
         // Users without a name fall back to their number as text, so every user id still appears
         // as a filter choice.
-        var nombres = await NombresUsuarioAsync(migasDb, usuarios, cancellationToken);
+        var nombres = await NombresDeUsuariosAsync(usuarios, migasDb, cancellationToken);
         salida.Usuarios = usuarios
             .Select(u => new VersionUsuarioDTO
             {
-                Usuario = u,
+                Numero = u,
                 Nombre = nombres.GetValueOrDefault(u, u.ToString(CultureInfo.InvariantCulture)),
             })
             .OrderBy(u => u.Nombre, StringComparer.CurrentCultureIgnoreCase)

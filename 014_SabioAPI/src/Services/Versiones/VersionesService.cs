@@ -75,7 +75,7 @@ public sealed partial class VersionesService(
         var grupos = Agrupar(renglones);
         // Descriptions are fetched only for the records that will be returned, which keeps the
         // lookup within TopeRegistros.
-        var descripciones = await DescripcionesAsync(db, grupos.Take(TopeRegistros).ToList(), cancellationToken);
+        var descripciones = await ResolverDescripcionesAsync(grupos.Take(TopeRegistros).ToList(), db, cancellationToken);
 
         var cabecera = Item(v, datos);
         var principal = TablaPrincipal(grupos, v.Tipo);
