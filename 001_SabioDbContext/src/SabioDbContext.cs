@@ -261,6 +261,7 @@ namespace SabioDbContext
         public virtual DbSet<MovpreciosModel> Movprecios { get; set; }
         public virtual DbSet<Movprecios_ArcModel> Movprecios_Arc { get; set; }
         public virtual DbSet<MovproyectoscontablesModel> Movproyectoscontables { get; set; }
+        public virtual DbSet<MovserialesModel> Movseriales { get; set; }
         public virtual DbSet<MovserialesartModel> Movserialesart { get; set; }
         public virtual DbSet<MovserialescontablesModel> Movserialescontables { get; set; }
         public virtual DbSet<MovserialesnoconModel> Movserialesnocon { get; set; }

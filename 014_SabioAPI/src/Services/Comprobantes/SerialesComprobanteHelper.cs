@@ -5,6 +5,7 @@ using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs.Configuration;
 using SabioDbContext;
 using System.Globalization;
+using DorleLix.Services.Comprobantes;
 
 namespace SabioAPI.Services.Comprobantes
 {
