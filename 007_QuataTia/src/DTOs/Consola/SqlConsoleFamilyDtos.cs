@@ -8,7 +8,8 @@ public enum SqlConsoleEngine
     /// Engine values travel as numbers; keep them fixed.
     /// </summary>
     Firebird = 0,
-    PostgreSql = 1
+    PostgreSql = 1,
+    PostgreSQL = PostgreSql
 }
 
 public enum SqlObjectKind

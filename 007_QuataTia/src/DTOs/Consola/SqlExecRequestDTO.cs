@@ -14,5 +14,5 @@ public class SqlExecRequestDTO
     public string? Sql { get; set; }
     public List<SqlStatementDTO>? Statements { get; set; } = new();
     public bool StopOnError { get; set; }
-    public string? TransactionSessionId { get; set; }
+    public Guid? TransactionSessionId { get; set; }
 }

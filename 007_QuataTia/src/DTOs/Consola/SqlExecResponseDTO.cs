@@ -6,17 +6,25 @@ public class SqlExecResponseDTO : ResponseModelDTO
 {
     public bool Cancelled { get; set; }
     public bool DryRun { get; set; }
-    public string DurationMs { get; set; } = string.Empty;
-    public string ExecutionId { get; set; } = string.Empty;
+    public long DurationMs { get; set; }
+    public Guid ExecutionId { get; set; }
     public bool HasMore { get; set; }
     public bool HitTimeout { get; set; }
     public List<SqlExecResponseDTO> Results { get; set; } = new();
-    public bool RowsAffected { get; set; }
+    public int RowsAffected { get; set; }
     public string SqlPreview { get; set; } = string.Empty;
     public int StatementIndex { get; set; }
     public string StatementKind { get; set; } = string.Empty;
-    public string StatementStartColumn { get; set; } = string.Empty;
-    public string StatementStartLine { get; set; } = string.Empty;
+    public int StatementStartColumn { get; set; }
+    public int StatementStartLine { get; set; }
     public bool TransactionOpen { get; set; }
-    public string TransactionPendingStatements { get; set; } = string.Empty;
+    public int TransactionPendingStatements { get; set; }
+    public List<SqlColumnMetaDTO> Columns { get; set; } = new();
+    public List<object[]> Rows { get; set; } = new();
+    public bool HitRowCap { get; set; }
+    public bool HitByteCap { get; set; }
+    public string? Warning { get; set; }
+    public string? Plan { get; set; }
+    public List<string> PlanWarnings { get; set; } = new();
+    public List<SqlBlobTokenDTO> BlobTokens { get; set; } = new();
 }

@@ -3,6 +3,6 @@ namespace QuataTia.DTOs.Consola;
 public class SqlStatementDTO
 {
     public string Sql { get; set; } = string.Empty;
-    public byte StartColumn { get; set; }
-    public byte StartLine { get; set; }
+    public int StartColumn { get; set; }
+    public int StartLine { get; set; }
 }

@@ -6,6 +6,7 @@ using SabioAPI.Extensions;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Consola.Executors;
 using SabioAPI.Services;
+using SabioAPI.Services.Playground;
 using QuataTia.DTOs.Consola;
 using QuataTia.DTOs.DTOModels;
 
