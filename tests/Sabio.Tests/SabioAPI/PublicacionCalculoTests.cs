@@ -1,3 +1,4 @@
+using System.Reflection;
 using QuataTia.DTOs.MercadoLibre;
 using SabioAPI.Services.MercadoLibre;
 using SabioAPI.Services.Tiendanube;
@@ -102,5 +103,111 @@ public class PublicacionCalculoTests
         Assert.Null(TiendanubeCalculo.Promocional(100m, 120m));
         Assert.Null(TiendanubeCalculo.Promocional(null, 80m));
         Assert.Null(TiendanubeCalculo.Promocional(100m, null));
+    }
+}
+
+/// <summary>
+/// Lo que el publicador de Mercado Libre decide mandar de cada publicación vinculada: stock que cambió
+/// (no a las de Full), precio solo con la regla de stock y precio, retenido si cambia más del tope o si
+/// sube en una promoción, nada de las cerradas ni de los artículos que no se sincronizan, y un solo
+/// precio (el mayor) para las publicaciones con variantes.
+/// </summary>
+public class MercadoLibreEnvioTests
+{
+    private static readonly MethodInfo Armar = typeof(MercadoLibrePublicador)
+        .GetMethod("Armar", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+    private static MercadoLibreItemMapa Item(string id, int stock, decimal precio, string? logistica = null) =>
+        new() { Id = id, Titulo = "Publicación " + id, Estado = "active", Stock = stock, Precio = precio, Logistica = logistica };
+
+    // Una cuenta con las publicaciones dadas, cada una vinculada a un artículo por su código.
+    private static List<Dictionary<string, object?>> Mandar(MercadoLibreReglasDTO reglas,
+        Dictionary<string, MercadoLibrePublicable> publicables, params (MercadoLibreItemMapa Item, string Codart)[] items)
+    {
+        var cuenta = new MercadoLibreMapaCuenta { Vendedor = 1, LeidaEl = DateTime.Now };
+        var vinculos = new MercadoLibreVinculosCuenta();
+        foreach (var (item, codart) in items)
+        {
+            cuenta.Items[item.Id] = item;
+            vinculos.PorItem[item.Id] = (codart, MercadoLibreVinculo.PorTabla);
+            vinculos.PorCodart[codart] = [new MercadoLibreDestinoPublicacion(item.Id, null)];
+        }
+        var publicador = new MercadoLibrePublicador(null!, null!, null!, null!, new MercadoLibreActividad(null!));
+        var envios = (System.Collections.IEnumerable)Armar.Invoke(publicador,
+            new object?[] { "test-envios", reglas, cuenta, vinculos, publicables, null, false, false })!;
+        return envios.Cast<object>()
+            .Select(e => (Dictionary<string, object?>)e.GetType().GetProperty("Cuerpo")!.GetValue(e)!).ToList();
+    }
+
+    [Fact]
+    public void Stock_que_cambio_se_manda_salvo_en_Full_y_el_precio_solo_con_la_regla_de_precio()
+    {
+        var publicables = new Dictionary<string, MercadoLibrePublicable>
+        {
+            ["A"] = new(120m, 7, false), ["B"] = new(120m, 7, false), ["C"] = new(120m, 5, false),
+        };
+        var soloStock = Mandar(new MercadoLibreReglasDTO { Manda = MercadoLibreManda.Stock, TopeCambio = 30 }, publicables,
+            (Item("MLA1", 5, 100m), "A"), (Item("MLA2", 5, 100m, "fulfillment"), "B"), (Item("MLA3", 5, 100m), "C"));
+        var cuerpo = Assert.Single(soloStock);
+        Assert.Equal(7, cuerpo["available_quantity"]);
+        Assert.False(cuerpo.ContainsKey("price"));
+
+        var conPrecio = Mandar(new MercadoLibreReglasDTO { Manda = MercadoLibreManda.SoloStockYPrecio, TopeCambio = 30 }, publicables,
+            (Item("MLA2", 5, 100m, "fulfillment"), "B"));
+        Assert.Equal(new Dictionary<string, object?> { ["price"] = 120m }, Assert.Single(conPrecio));
+    }
+
+    [Fact]
+    public void Un_precio_que_cambia_mas_del_tope_no_se_manda()
+    {
+        var envios = Mandar(new MercadoLibreReglasDTO { Manda = MercadoLibreManda.SoloStockYPrecio, TopeCambio = 25 },
+            new() { ["A"] = new(130m, 5, false) }, (Item("MLA4", 5, 100m), "A"));
+        Assert.Empty(envios);
+    }
+
+    [Fact]
+    public void En_promocion_el_precio_baja_pero_no_sube()
+    {
+        var reglas = new MercadoLibreReglasDTO { Manda = MercadoLibreManda.SoloStockYPrecio, TopeCambio = 30 };
+        MercadoLibreItemMapa EnPromo(string id) { var i = Item(id, 5, 100m); i.PrecioOriginal = 110m; return i; }
+
+        Assert.Empty(Mandar(reglas, new() { ["A"] = new(105m, 5, false) }, (EnPromo("MLA5"), "A")));
+        Assert.Equal(95m, Assert.Single(Mandar(reglas, new() { ["A"] = new(95m, 5, false) }, (EnPromo("MLA6"), "A")))["price"]);
+    }
+
+    [Fact]
+    public void Nada_de_publicaciones_cerradas_ni_de_articulos_que_no_se_sincronizan()
+    {
+        var cerrada = Item("MLA7", 5, 100m);
+        cerrada.Estado = "closed";
+        var envios = Mandar(new MercadoLibreReglasDTO { Manda = MercadoLibreManda.SoloStockYPrecio, TopeCambio = 30 },
+            new() { ["A"] = new(110m, 9, false), ["B"] = new(110m, 9, true) },
+            (cerrada, "A"), (Item("MLA8", 5, 100m), "B"));
+        Assert.Empty(envios);
+    }
+
+    [Fact]
+    public void Con_variantes_va_el_stock_de_cada_una_y_el_mayor_precio_para_todas()
+    {
+        var item = Item("MLA9", 0, 100m);
+        item.Variantes = [new() { Id = 1, Stock = 2 }, new() { Id = 2, Stock = 4 }];
+        var cuenta = new MercadoLibreMapaCuenta { Vendedor = 1, LeidaEl = DateTime.Now };
+        cuenta.Items[item.Id] = item;
+        var vinculos = new MercadoLibreVinculosCuenta();
+        vinculos.PorVariante[MercadoLibreVinculosCuenta.Clave(item.Id, 1)] = "V1";
+        vinculos.PorVariante[MercadoLibreVinculosCuenta.Clave(item.Id, 2)] = "V2";
+        vinculos.PorCodart["V1"] = [new MercadoLibreDestinoPublicacion(item.Id, 1)];
+        vinculos.PorCodart["V2"] = [new MercadoLibreDestinoPublicacion(item.Id, 2)];
+        var publicables = new Dictionary<string, MercadoLibrePublicable> { ["V1"] = new(110m, 3, false), ["V2"] = new(120m, 4, false) };
+
+        var envios = (System.Collections.IEnumerable)Armar.Invoke(
+            new MercadoLibrePublicador(null!, null!, null!, null!, new MercadoLibreActividad(null!)),
+            new object?[] { "test-envios", new MercadoLibreReglasDTO { Manda = MercadoLibreManda.SoloStockYPrecio, TopeCambio = 30 },
+                cuenta, vinculos, publicables, null, false, false })!;
+        var cuerpo = (Dictionary<string, object?>)envios.Cast<object>().Single().GetType().GetProperty("Cuerpo")!.GetValue(envios.Cast<object>().Single())!;
+        var variantes = (List<Dictionary<string, object?>>)cuerpo["variations"]!;
+        Assert.Equal(3, variantes[0]["available_quantity"]);
+        Assert.False(variantes[1].ContainsKey("available_quantity"));
+        Assert.All(variantes, v => Assert.Equal(120m, v["price"]));
     }
 }
