@@ -13,7 +13,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones;
 /// <param name="Detalle">La descripción en prosa.</param>
 /// <param name="Cubo">El cubo que la evalúa, si aplica.</param>
 /// <param name="NoAplica">Con qué <em>no</em> tiene nada que ver.</param>
-public sealed record AutomatizacionDescripcion(string Titulo, string Detalle, string Cubo, string NoAplica);
+public sealed record AutomatizacionDescripcion(string Titulo, string Detalle, string Cubo = null, string NoAplica = null);
 
 /// <summary>
 /// Lo que se entrega al armar un envío: asunto, HTML terminado y adjuntos, o el motivo por el que
@@ -48,13 +48,13 @@ public sealed record AutomatizacionArmado
     public string? Huella { get; init; }
 
     /// <summary>
-    /// Set only through the initializer; neither factory fills it.
+    /// Lo que se le pasa a Selrovik para que lo trabaje; una falla marcada para él lleva su motivo.
     /// </summary>
     public string? ParaSelrovik { get; init; }
 
     /// <summary>Un envío que no se pudo armar.</summary>
-    public static AutomatizacionArmado Falla(string motivo, bool apagar = false)
-        => new() { Motivo = motivo, Apagar = apagar };
+    public static AutomatizacionArmado Falla(string motivo, bool apagar = false, bool paraSelrovik = false)
+        => new() { Motivo = motivo, Apagar = apagar, ParaSelrovik = paraSelrovik ? motivo : null };
 
     /// <summary>Un cubo en proceso: sólo el progreso.</summary>
     public static AutomatizacionArmado EnProceso(CuboProgresoDTO progreso)
