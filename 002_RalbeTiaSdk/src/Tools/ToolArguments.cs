@@ -44,6 +44,24 @@ public static class ToolArguments
         };
     }
 
+    /// <summary>Devuelve el decimal del argumento, o nulo si no existe o no es un número válido.
+    /// El texto se lee con punto decimal (cultura invariante), como viaja en el JSON.</summary>
+    public static decimal? GetDecimal(JsonElement arguments, string name)
+    {
+        if (!TryGet(arguments, name, out var element))
+        {
+            return null;
+        }
+
+        return element.ValueKind switch
+        {
+            JsonValueKind.Number when element.TryGetDecimal(out var d) => d,
+            JsonValueKind.String when decimal.TryParse(element.GetString(), System.Globalization.NumberStyles.Number,
+                System.Globalization.CultureInfo.InvariantCulture, out var d) => d,
+            _ => null,
+        };
+    }
+
     /// <summary>Devuelve el booleano del argumento, o nulo si no existe o no es un bool.</summary>
     public static bool? GetBool(JsonElement arguments, string name)
     {

@@ -471,7 +471,7 @@ public sealed class SelrovikEncargos : IAutomatizacionEncargos
         // Por su id: la que vuelve a salir igual cuenta una sola vez y gana su última versión.
         var porId = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         var orden = new List<string>();
-        foreach (var evento in eventos.Where(e => e.Type == RalbeTia.Sdk.Events.AgentEventType.ToolEnd && e.Facts is not null))
+        foreach (var evento in eventos.Where(e => e.Type == global::RalbeTia.Sdk.Events.AgentEventType.ToolEnd && e.Facts is not null))
         {
             var f = evento.Facts!;
             if (Texto(f, "propuesta") is not { Length: > 0 } id)
@@ -526,7 +526,7 @@ public sealed class SelrovikEncargos : IAutomatizacionEncargos
     // mostrar es el estado al que llegó el turno.
     private static JsonObject? Plan(IReadOnlyList<AgentEvent> eventos)
     {
-        var evento = eventos.LastOrDefault(x => x.Type == RalbeTia.Sdk.Events.AgentEventType.WorkflowStarted && x.Facts is not null);
+        var evento = eventos.LastOrDefault(x => x.Type == global::RalbeTia.Sdk.Events.AgentEventType.WorkflowStarted && x.Facts is not null);
         if (evento is null || Texto(evento.Facts!, "plan") is not { Length: > 0 } id)
         {
             return null;

@@ -36,7 +36,7 @@ public class CuentaClienteDTO
     public string MONEDA { get; set; } = string.Empty;
     public string MOVIL { get; set; } = string.Empty;
     public string MSG_PEDIDOS_BLOQ { get; set; } = string.Empty;
-    public List<string> NOMBRE { get; set; } = new();
+    public string NOMBRE { get; set; } = string.Empty;
     public string NOPERC { get; set; } = string.Empty;
     public string NROCAI { get; set; } = string.Empty;
     public string NROPRO { get; set; } = string.Empty;

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Primitives;
-using SabioAPI.Controllers.Helpers;
 using SabioAPI.Services;
 using QuataTia.DTOs.RalbeTia;
 

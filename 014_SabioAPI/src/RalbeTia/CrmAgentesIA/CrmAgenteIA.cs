@@ -207,7 +207,7 @@ public sealed class CrmAgenteIA
             RespuestaConversacional resultado = await TurnoConversacional.CorrerAsync(sp,
                 new PedidoConversacional("crm-agente-" + agente.Clave + "-" + chat.ChatId, principal,
                     modelo, MaxVueltas, prompt, historial, nuevo,
-                    Array.Empty<RalbeTia.Sdk.Multimodal.AgentAttachment>(),
+                    Array.Empty<global::RalbeTia.Sdk.Multimodal.AgentAttachment>(),
                     herramientas, new HashSet<String>(StringComparer.Ordinal)
                     {
                         "agent.crm-agente",

@@ -61,14 +61,14 @@ namespace SabioAPI.RalbeTia.CrmAgentesIA
             : base(turno, dbFactory)
         {
             _cobros = cobros;
-            Descriptor = new RalbeTia.Sdk.Tools.ToolDescriptor
+            Descriptor = new global::RalbeTia.Sdk.Tools.ToolDescriptor
             {
                 Name = "saldo_vencido",
                 Description = "Lo que debe vencido la empresa del contacto (comprobante, vencimiento y saldo de cada uno, los más viejos primero)\r\ny el saldo total de la cuenta corriente. Usalo antes de hablar de lo que debe: nunca inventes ni redondees.",
                 ParametersSchema = Esquema(new System.Text.Json.Nodes.JsonObject()),
-                Category = RalbeTia.Sdk.Tools.ToolCategory.Read,
+                Category = global::RalbeTia.Sdk.Tools.ToolCategory.Read,
                 RequiredCapability = "agent.crm-agente",
-                Limits = new RalbeTia.Sdk.Tools.ToolLimits(2000, 60)
+                Limits = new global::RalbeTia.Sdk.Tools.ToolLimits(2000, 60)
             };
         }
 
@@ -80,7 +80,7 @@ namespace SabioAPI.RalbeTia.CrmAgentesIA
             var (empresa, falla) = await EmpresaAsync(ct);
             if (falla is not null)
             {
-                return RalbeTia.Sdk.Tools.ToolResult.Error(falla);
+                return global::RalbeTia.Sdk.Tools.ToolResult.Error(falla);
             }
 
             var saldo = await _cobros.SaldoAsync(Turno.Alias, empresa, ct);
@@ -113,7 +113,7 @@ namespace SabioAPI.RalbeTia.CrmAgentesIA
                 // steered to send a link for a current account.
                 sb.Append(saldo.PuedeCobrar ? " Le podés mandar el link de pago (link_de_saldo)." : " No se puede mandar link de pago: decile que una persona le pasa cómo pagar.");
             }
-            return RalbeTia.Sdk.Tools.ToolResult.Ok(sb.ToString());
+            return global::RalbeTia.Sdk.Tools.ToolResult.Ok(sb.ToString());
         }
     }
 
@@ -127,7 +127,7 @@ namespace SabioAPI.RalbeTia.CrmAgentesIA
             : base(turno, dbFactory)
         {
             _cobros = cobros;
-            Descriptor = new RalbeTia.Sdk.Tools.ToolDescriptor
+            Descriptor = new global::RalbeTia.Sdk.Tools.ToolDescriptor
             {
                 Name = "link_de_saldo",
                 Description = "Le manda al contacto, por la charla, el link de pago de Mercado Pago de lo vencido de su empresa. Si quiere\r\npagar sólo una parte, pasá el importe. El link le llega solo: no lo pegues en tu respuesta.",
@@ -139,9 +139,9 @@ namespace SabioAPI.RalbeTia.CrmAgentesIA
                         ["description"] = "Sólo si paga una parte: cuánto. Sin importe, todo lo vencido."
                     }
                 }),
-                Category = RalbeTia.Sdk.Tools.ToolCategory.Action,
+                Category = global::RalbeTia.Sdk.Tools.ToolCategory.Action,
                 RequiredCapability = "agent.crm-agente",
-                Limits = new RalbeTia.Sdk.Tools.ToolLimits(500, 60)
+                Limits = new global::RalbeTia.Sdk.Tools.ToolLimits(500, 60)
             };
         }
 
@@ -153,7 +153,7 @@ namespace SabioAPI.RalbeTia.CrmAgentesIA
             var (empresa, falla) = await EmpresaAsync(ct);
             if (falla is not null)
             {
-                return RalbeTia.Sdk.Tools.ToolResult.Error(falla);
+                return global::RalbeTia.Sdk.Tools.ToolResult.Error(falla);
             }
 
             // A missing, non-numeric or non-decimal importe is treated as no amount, meaning the
@@ -169,7 +169,7 @@ namespace SabioAPI.RalbeTia.CrmAgentesIA
                 // 3000 allows up to 5000. Zero and negative amounts are always rejected.
                 if (importe is { } p && (p <= 0 || p > Math.Max(antes.Total, antes.Vencido)))
                 {
-                    return RalbeTia.Sdk.Tools.ToolResult.Error($"El importe tiene que ser mayor a cero y no pasar el saldo de la cuenta ({WiaTexto.Plata(Math.Max(antes.Total, antes.Vencido))}).");
+                    return global::RalbeTia.Sdk.Tools.ToolResult.Error($"El importe tiene que ser mayor a cero y no pasar el saldo de la cuenta ({WiaTexto.Plata(Math.Max(antes.Total, antes.Vencido))}).");
                 }
                 // The cap is checked on the amount actually charged, including the full overdue
                 // when no amount was given.
@@ -177,7 +177,7 @@ namespace SabioAPI.RalbeTia.CrmAgentesIA
                 // A cap of zero or less means no per-link limit.
                 if (Turno.Agente.MontoMaximoLink > 0 && aCobrar > Turno.Agente.MontoMaximoLink)
                 {
-                    return RalbeTia.Sdk.Tools.ToolResult.Error("El importe pasa el tope para que mandes el link: pasale la charla a una persona.");
+                    return global::RalbeTia.Sdk.Tools.ToolResult.Error("El importe pasa el tope para que mandes el link: pasale la charla a una persona.");
                 }
 
                 // The requested amount is passed as-is (possibly null); the service decides the
@@ -188,8 +188,8 @@ namespace SabioAPI.RalbeTia.CrmAgentesIA
                     Importe = importe
                 }, ct);
                 return link.Enviado
-                    ? RalbeTia.Sdk.Tools.ToolResult.Ok($"Listo: le llegó el link de pago por {WiaTexto.Plata(link.Importe)}, vence el {link.Vence:dd/MM 'a las' HH:mm}. No pegues el link.")
-                    : RalbeTia.Sdk.Tools.ToolResult.Error("El link no le llegó: decile que una persona se lo manda y pasale la charla a una persona.");
+                    ? global::RalbeTia.Sdk.Tools.ToolResult.Ok($"Listo: le llegó el link de pago por {WiaTexto.Plata(link.Importe)}, vence el {link.Vence:dd/MM 'a las' HH:mm}. No pegues el link.")
+                    : global::RalbeTia.Sdk.Tools.ToolResult.Error("El link no le llegó: decile que una persona se lo manda y pasale la charla a una persona.");
             }
             catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException)
             {

@@ -67,7 +67,7 @@ public sealed class BorradorMaestrosTool : IAgentTool
     /// "ver".
     /// </summary>
     public string DescribeCall(JsonElement arguments) =>
-        RalbeTia.Sdk.Tools.ToolArguments.GetString(arguments, "accion") switch
+        global::RalbeTia.Sdk.Tools.ToolArguments.GetString(arguments, "accion") switch
         {
             "sacar" => "Sacando renglones del borrador",
             "limpiar" => "Vaciando el borrador",

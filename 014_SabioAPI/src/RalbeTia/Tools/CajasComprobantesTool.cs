@@ -79,10 +79,10 @@ public sealed class CajasComprobantesTool : global::RalbeTia.Sdk.Tools.IAgentToo
             },
             ["required"] = new JsonArray("accion"),
         },
-        Category = RalbeTia.Sdk.Tools.ToolCategory.Read,
+        Category = global::RalbeTia.Sdk.Tools.ToolCategory.Read,
         RequiredCapability = "agent.comprobantes.gestion",
         RequiereAlcanceEmpresa = true,
-        Limits = new RalbeTia.Sdk.Tools.ToolLimits(MaxResultChars: 8000, MaxCallsPerTurn: 30),
+        Limits = new global::RalbeTia.Sdk.Tools.ToolLimits(MaxResultChars: 8000, MaxCallsPerTurn: 30),
     };
 
     public string DescribeCall(JsonElement arguments)
@@ -113,7 +113,7 @@ public sealed class CajasComprobantesTool : global::RalbeTia.Sdk.Tools.IAgentToo
             // Root principals get verTodos, so their listing may include cajas that other users
             // don't see.
             var listado = await _comprobantes.ListarCajasAsync(alias, cancellationToken, verTodos: context.Principal.EsRoot).ConfigureAwait(false);
-            return RalbeTia.Sdk.Tools.ToolResult.Ok(
+            return global::RalbeTia.Sdk.Tools.ToolResult.Ok(
                 Describir(listado),
                 new Dictionary<string, object> { ["cajas"] = listado.Cajas.Count });
         }
@@ -141,7 +141,7 @@ public sealed class CajasComprobantesTool : global::RalbeTia.Sdk.Tools.IAgentToo
         if (!resultado.Ok)
         {
             // Para el agente: el mensaje con la corrección, junto con el estado del borrador.
-            return RalbeTia.Sdk.Tools.ToolResult.Error(
+            return global::RalbeTia.Sdk.Tools.ToolResult.Error(
                 ComprobanteToolJson.ConEstadoDelBorrador(_comprobantes, context, resultado.Mensaje));
         }
 
@@ -155,7 +155,7 @@ public sealed class CajasComprobantesTool : global::RalbeTia.Sdk.Tools.IAgentToo
 
         // Previa may be null even on success, and then the metadata reports 0 renglones and a null
         // propuesta.
-        return RalbeTia.Sdk.Tools.ToolResult.Ok(
+        return global::RalbeTia.Sdk.Tools.ToolResult.Ok(
             texto,
             new Dictionary<string, object>
             {

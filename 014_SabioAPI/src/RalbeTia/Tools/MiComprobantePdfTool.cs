@@ -185,7 +185,7 @@ public sealed class MiComprobantePdfTool : IAgentTool
         string api, string token)
     {
         (int? cuenta, _, ToolResult? error) =
-            await PortalPropioAgente.CuentaAsync(identidad, _cuentas, ToolArguments.GetString(arguments, "cliente"), vendedorPermitido: true);
+            await PortalPropioAgente.CuentaAsync(identidad, _cuentas, ToolArguments.GetString(arguments, "cliente"), obligatoria: true);
         // When no error comes back, `cuenta` is expected to hold a value. The `!` below depends on
         // that.
         if (error is not null) return error;
@@ -240,7 +240,7 @@ public sealed class MiComprobantePdfTool : IAgentTool
         string api, string token)
     {
         (int? cuenta, _, ToolResult? error) =
-            await PortalPropioAgente.CuentaAsync(identidad, _cuentas, ToolArguments.GetString(arguments, "cliente"), vendedorPermitido: true);
+            await PortalPropioAgente.CuentaAsync(identidad, _cuentas, ToolArguments.GetString(arguments, "cliente"), obligatoria: true);
         if (error is not null) return error;
 
         Dictionary<string, string?> datosPantalla = await PortalPropioAgente.ParametrosDePantallaAsync(_sistema, PortalPropioAgente.FormulCtaCte);

@@ -17,8 +17,6 @@ using SabioAPI.Services;
 using SabioAPI.Services.Domain;
 using QuataTia.DTOs.Cuentas;
 using QuataTia.DTOs.RalbeTia;
-using QuataTia.DTOs.Viajantes;
-using QuataTia.Enums.Agents;
 
 namespace SabioAPI.RalbeTia.Tools;
 
@@ -58,7 +56,7 @@ public static class PortalPropioAgente
         return alcance.Kind switch
         {
             AgentScopeKind.Cuenta when alcance.Cuenta is > 0 =>
-                new IdentidadPortal(context.Principal.TipoUsuario == TipoUsuario.CLIENTE.ToString()
+                new IdentidadPortal(context.Principal.TipoUsuario == ((int)TipoUsuario.Cliente).ToString()
                     ? RolPortal.Cliente : RolPortal.Proveedor, alcance.Cuenta!.Value),
             AgentScopeKind.Vendedor when alcance.Vendedor is > 0 =>
                 new IdentidadPortal(RolPortal.Vendedor, alcance.Vendedor!.Value),
@@ -72,7 +70,7 @@ public static class PortalPropioAgente
     ///     Si el nombre coincide con varios, que elija entre los que tiene.
     /// </summary>
     public static async Task<(int? Cuenta, string? Nombre, ToolResult? Error)> CuentaAsync(
-        IdentidadPortal identidad, ICuentasService cuentas, string? pistaCliente, bool obligatoria)
+        IdentidadPortal identidad, ICuentasService cuentas, string? pistaCliente, bool obligatoria = false)
     {
         // Clients and suppliers always get their own account, and any client hint they send is
         // ignored.
@@ -147,7 +145,7 @@ public static class PortalPropioAgente
         {
             // Hidden nodes are left out on purpose, and a failed read gives an empty dictionary,
             // so callers fall back to their built-in defaults.
-            nodos = await sistema.LoadNodosAsync(incluirOcultos: false) ?? [];
+            nodos = await sistema.LoadNodosAsync(false) ?? [];
         }
         catch (Exception ex)
         {

@@ -162,7 +162,7 @@ internal static class TablerosSelrovik
       tarjeta.Codigo);
     propuestas.AnotarTurno(principal.Alias, principal.Usuario, "tablero", id, context.Emitter.TurnId);
     await context.Emitter.EmitFactAsync(
-      RalbeTia.Sdk.Events.AgentEventType.AccountCard,
+      global::RalbeTia.Sdk.Events.AgentEventType.AccountCard,
       new Dictionary<string, object>
       {
         ["tipo"] = "tablero",

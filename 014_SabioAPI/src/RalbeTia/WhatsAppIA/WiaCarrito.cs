@@ -67,10 +67,10 @@ public sealed class WiaCarrito : WiaHerramienta
 
     // The action is trimmed and lowercased. A missing action becomes null and ends in the error
     // below.
-    string? accion = GetString(arguments, "accion")?.Trim().ToLowerInvariant();
+    string? accion = ToolArguments.GetString(arguments, "accion")?.Trim().ToLowerInvariant();
     if (accion == "poner")
     {
-      string? codigo = GetString(arguments, "codigo")?.Trim();
+      string? codigo = ToolArguments.GetString(arguments, "codigo")?.Trim();
       // A missing `cantidad` turns into -1, so it fails the check below with the same message as
       // an explicit negative number.
       int cantidad = GetInt(arguments, "cantidad") ?? -1;

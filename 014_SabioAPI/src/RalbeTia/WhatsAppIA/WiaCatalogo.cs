@@ -137,7 +137,7 @@ public sealed class WiaBuscarArticulos : WiaHerramienta
         _buscador = buscador;
         _articulos = articulos;
         _configuration = configuration;
-        Descriptor = new RalbeTia.Sdk.Tools.ToolDescriptor
+        Descriptor = new global::RalbeTia.Sdk.Tools.ToolDescriptor
         {
             Name = "buscar_articulos",
             Description = """
@@ -152,9 +152,9 @@ public sealed class WiaBuscarArticulos : WiaHerramienta
                 ["solo_con_stock"] = new System.Text.Json.Nodes.JsonObject { ["type"] = "boolean", ["description"] = "Sólo artículos con stock." },
                 ["max"] = new System.Text.Json.Nodes.JsonObject { ["type"] = "integer", ["description"] = "Cuántos devolver (1 a 10, por defecto 6)." },
             }, "texto"),
-            Category = RalbeTia.Sdk.Tools.ToolCategory.ReadOnly,
+            Category = global::RalbeTia.Sdk.Tools.ToolCategory.ReadOnly,
             RequiredCapability = "agent.whatsapp-ia",
-            Limits = new RalbeTia.Sdk.Tools.ToolLimits(6000, 40),
+            Limits = new global::RalbeTia.Sdk.Tools.ToolLimits(6000, 40),
         };
     }
     public override string Clave => "buscar_articulos";
@@ -163,14 +163,14 @@ public sealed class WiaBuscarArticulos : WiaHerramienta
     protected override async Task<(global::RalbeTia.Sdk.Tools.ToolResult, string?)> EjecutarAsync(
         System.Text.Json.JsonElement arguments, global::RalbeTia.Sdk.Tools.ToolExecutionContext context, CancellationToken ct)
     {
-        var texto = RalbeTia.Sdk.Tools.ToolArguments.GetString(arguments, "texto")?.Trim();
+        var texto = global::RalbeTia.Sdk.Tools.ToolArguments.GetString(arguments, "texto")?.Trim();
         if (string.IsNullOrWhiteSpace(texto))
-            return (RalbeTia.Sdk.Tools.ToolResult.Error("Falta `texto`: qué busca el contacto."), null);
+            return (global::RalbeTia.Sdk.Tools.ToolResult.Error("Falta `texto`: qué busca el contacto."), null);
 
         // max defaults to 6 and is clamped to 1..10; a request for 0 shows one item and one for 50
         // shows ten.
-        var max = Math.Clamp(RalbeTia.Sdk.Tools.ToolArguments.GetInt(arguments, "max") ?? 6, 1, 10);
-        var soloConStock = RalbeTia.Sdk.Tools.ToolArguments.GetBool(arguments, "solo_con_stock") ?? false;
+        var max = Math.Clamp(global::RalbeTia.Sdk.Tools.ToolArguments.GetInt(arguments, "max") ?? 6, 1, 10);
+        var soloConStock = global::RalbeTia.Sdk.Tools.ToolArguments.GetBool(arguments, "solo_con_stock") ?? false;
         var buscado = WiaCatalogo.ConSinonimos(texto, Turno.Politica);
 
         // The search asks for 40 results although at most 10 are shown, because the line's filters
@@ -198,11 +198,11 @@ public sealed class WiaBuscarArticulos : WiaHerramienta
         // An empty result may be due to the line's filters; the aviso in politica tells the
         // assistant how many were dropped.
         if (mostrados.Count == 0)
-            return (RalbeTia.Sdk.Tools.ToolResult.Ok($"No encontré artículos para «{texto}» en lo que ofrece esta línea. Probá con otras palabras o preguntá qué necesita."), politica);
+            return (global::RalbeTia.Sdk.Tools.ToolResult.Ok($"No encontré artículos para «{texto}» en lo que ofrece esta línea. Probá con otras palabras o preguntá qué necesita."), politica);
 
         var sb = new System.Text.StringBuilder($"{mostrados.Count} artículo(s) para «{texto}»:\n");
         foreach (var p in mostrados) sb.Append(WiaCatalogo.Renglon(p, Turno)).Append('\n');
-        return (RalbeTia.Sdk.Tools.ToolResult.Ok(sb.ToString().TrimEnd()), politica);
+        return (global::RalbeTia.Sdk.Tools.ToolResult.Ok(sb.ToString().TrimEnd()), politica);
     }
 }
 
@@ -220,7 +220,7 @@ public sealed class WiaVerArticulo : WiaHerramienta
     {
         _articulos = articulos;
         _nocon = nocon;
-        Descriptor = new RalbeTia.Sdk.Tools.ToolDescriptor
+        Descriptor = new global::RalbeTia.Sdk.Tools.ToolDescriptor
         {
             Name = "ver_articulo",
             Description = """
@@ -233,9 +233,9 @@ public sealed class WiaVerArticulo : WiaHerramienta
                 ["codigo"] = new System.Text.Json.Nodes.JsonObject { ["type"] = "string", ["description"] = "Código del artículo." },
                 ["cantidad"] = new System.Text.Json.Nodes.JsonObject { ["type"] = "number", ["description"] = "Cantidad a cotizar (por defecto 1)." },
             }, "codigo"),
-            Category = RalbeTia.Sdk.Tools.ToolCategory.ReadOnly,
+            Category = global::RalbeTia.Sdk.Tools.ToolCategory.ReadOnly,
             RequiredCapability = "agent.whatsapp-ia",
-            Limits = new RalbeTia.Sdk.Tools.ToolLimits(4000, 40),
+            Limits = new global::RalbeTia.Sdk.Tools.ToolLimits(4000, 40),
         };
     }
     public override string Clave => "ver_articulo";
@@ -245,9 +245,9 @@ public sealed class WiaVerArticulo : WiaHerramienta
     protected override async Task<(global::RalbeTia.Sdk.Tools.ToolResult, string?)> EjecutarAsync(
         System.Text.Json.JsonElement arguments, global::RalbeTia.Sdk.Tools.ToolExecutionContext context, CancellationToken ct)
     {
-        var codigo = RalbeTia.Sdk.Tools.ToolArguments.GetString(arguments, "codigo")?.Trim();
+        var codigo = global::RalbeTia.Sdk.Tools.ToolArguments.GetString(arguments, "codigo")?.Trim();
         if (string.IsNullOrWhiteSpace(codigo))
-            return (RalbeTia.Sdk.Tools.ToolResult.Error("Falta `codigo` (sale de `buscar_articulos`)."), null);
+            return (global::RalbeTia.Sdk.Tools.ToolResult.Error("Falta `codigo` (sale de `buscar_articulos`)."), null);
 
         // A missing, non-numeric, zero or negative cantidad quotes one unit instead of failing, so
         // the total is never zero or negative from the quantity alone.
@@ -256,12 +256,12 @@ public sealed class WiaVerArticulo : WiaHerramienta
             : c;
 
         var p = await WiaCatalogo.FichaAsync(_articulos, Turno, codigo);
-        if (p is null) return (RalbeTia.Sdk.Tools.ToolResult.Error($"El artículo {codigo} no está en el catálogo de la tienda. Buscalo con `buscar_articulos`."), null);
+        if (p is null) return (global::RalbeTia.Sdk.Tools.ToolResult.Error($"El artículo {codigo} no está en el catálogo de la tienda. Buscalo con `buscar_articulos`."), null);
 
         // A code obtained outside buscar_articulos still goes through the line's filters, so the
         // detail view never shows an item the search would hide.
         if (WiaCatalogo.Excluido(p, Turno.Politica) is { } excluido)
-            return (RalbeTia.Sdk.Tools.ToolResult.Error($"El artículo {codigo} no se ofrece por esta línea ({excluido})."), $"artículo fuera de la línea: {excluido}");
+            return (global::RalbeTia.Sdk.Tools.ToolResult.Error($"El artículo {codigo} no se ofrece por esta línea ({excluido})."), $"artículo fuera de la línea: {excluido}");
 
         var sb = new System.Text.StringBuilder();
         sb.Append(p.CODART?.Trim()).Append(" · ").Append(p.DESCRI?.Trim()).Append('\n');
@@ -277,7 +277,7 @@ public sealed class WiaVerArticulo : WiaHerramienta
         // For non-customers the answer stops here, before the price engine is called, so no quote
         // is computed for them.
         if (Turno.Tienda.Lista is null)
-            return (RalbeTia.Sdk.Tools.ToolResult.Ok(sb.Append("Precio: no se le dan precios a quien no es cliente.").ToString()), "a un contacto que no es cliente no se le dan precios");
+            return (global::RalbeTia.Sdk.Tools.ToolResult.Ok(sb.Append("Precio: no se le dan precios a quien no es cliente.").ToString()), "a un contacto que no es cliente no se le dan precios");
 
         // Los precios salen del motor de comprobantes, con la misma cuenta que un presupuesto
         // para este cliente, lista y depósito.
@@ -312,6 +312,6 @@ public sealed class WiaVerArticulo : WiaHerramienta
 
         // Only the hidden-stock notice goes back as policy, since the non-customer case returned
         // earlier.
-        return (RalbeTia.Sdk.Tools.ToolResult.Ok(sb.ToString()), cantidadOculta);
+        return (global::RalbeTia.Sdk.Tools.ToolResult.Ok(sb.ToString()), cantidadOculta);
     }
 }

@@ -30,7 +30,7 @@ public static class WiaSesion
         {
             new Claim("Alias", alias),
             new Claim("User", string.IsNullOrWhiteSpace(cliente.Mail) ? cliente.Nombre : cliente.Mail.Trim()),
-            new Claim("TipoUsuario", ((int)TipoUsuarioEnum.Cliente).ToString(),
+            new Claim("TipoUsuario", ((int)SabioAPI.Services.TipoUsuario.Cliente).ToString(),
                 "http://www.w3.org/2001/XMLSchema#integer32"),
             new Claim("UserId", cliente.Numint.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 "http://www.w3.org/2001/XMLSchema#integer32"),
@@ -49,7 +49,7 @@ public static class WiaSesion
         {
             new Claim("Alias", alias),
             new Claim("User", login),
-            new Claim("TipoUsuario", ((int)TipoUsuarioEnum.Interno).ToString(),
+            new Claim("TipoUsuario", ((int)SabioAPI.Services.TipoUsuario.Interno).ToString(),
                 "http://www.w3.org/2001/XMLSchema#integer32"),
             new Claim("UserId", numero.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 "http://www.w3.org/2001/XMLSchema#integer32"),
