@@ -178,14 +178,14 @@ public sealed class WiaAgente
             Principal: surco,
             Modelo: modelo,
             MaxVueltas: maxVueltas,
-            Instrucciones: instrucciones,
+            System: instrucciones,
             Historial: pedido.Historial,
             Mensaje: pedido.Mensaje,
             Adjuntos: pedido.Adjuntos,
             Herramientas: herramientas,
-            Permisos: new HashSet<string>(StringComparer.Ordinal) { "agent.whatsapp-ia", "agent.usar" },
-            AuditoriaId: $"la línea {pedido.Linea.Id} ({pedido.Alias})",
-            MensajeFallback: "Perdón, se me complicó responder recién. ¿Me lo escribís de nuevo en un ratito?"), this.metricas, ct);
+            Capacidades: new HashSet<string>(StringComparer.Ordinal) { "agent.whatsapp-ia", "agent.usar" },
+            Etiqueta: $"la línea {pedido.Linea.Id} ({pedido.Alias})",
+            TextoSiFalla: "Perdón, se me complicó responder recién. ¿Me lo escribís de nuevo en un ratito?"), this.metricas, ct);
 
         // Envios and Trazas are copied from the WiaTurno the tools filled during the run, after
         // the turn has finished.
