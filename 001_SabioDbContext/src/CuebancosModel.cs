@@ -20,7 +20,7 @@ namespace SabioDbContext
 
         [Display(Name = "Banco")]
         [Column("BANCO")]
-        public short? Banco { get; set; }
+        public short Banco { get; set; }
 
         [Display(Name = "Ctaban")]
         [Column("CTABAN")]

@@ -4,7 +4,7 @@ namespace QuataTia.DTOs.Cuentas.ABM;
 
 public class CuentaAltaRapidaDniDTO : ResponseModelDTO
 {
-    public List<object> Encontrados { get; set; } = new();
+    public List<CuentaABMInscripcionAfipDTO> Encontrados { get; set; } = new();
     public string Mensaje { get; set; } = string.Empty;
     public List<string> Probados { get; set; } = new();
 }
