@@ -148,7 +148,7 @@ public class Program
             // The text adapter is installed only in the Ibis edition; other editions leave
             // ModelRequest.AdaptarTexto as it is.
             if (Configuration.Edicion.EsIbis)
-                RalbeTia.Sdk.Providers.ModelRequest.AdaptarTexto = Configuration.Edicion.Adaptar;
+                global::RalbeTia.Sdk.Providers.ModelRequest.AdaptarTexto = Configuration.Edicion.Adaptar;
 
             // When two-factor is mandatory, a MFA key problem stops startup. The exception is
             // caught below and logged as Fatal. Otherwise the problem is only logged as a warning
