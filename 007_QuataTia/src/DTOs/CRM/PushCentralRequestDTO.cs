@@ -1,8 +1,8 @@
 namespace QuataTia.DTOs.CRM;
 
 /// <summary>
-/// El aviso para la app del teléfono que un servidor le pasa a la central, con su identidad
-/// (id y llave) y el token FCM del destino.
+/// Pedido de un servidor a la central para que mande un push de FCM: quién lo pide (su id y su llave
+/// ante la central), el token del dispositivo y los datos del mensaje.
 /// </summary>
 public class PushCentralRequestDTO
 {

@@ -1,6 +1,6 @@
 namespace QuataTia.DTOs.CRM;
 
-/// <summary>Lo que contesta la central al mandar un aviso por FCM.</summary>
+/// <summary>Lo que contesta la central a un pedido de push: si se entregó, si el token venció y el detalle.</summary>
 public class PushCentralResultDTO
 {
     public bool Entregado { get; set; }
