@@ -1,8 +1,6 @@
 namespace QuataTia.DTOs.Consola;
 
-/// <summary>
-/// Un BLOB del resultado que no viaja en la fila: su token de descarga, la celda (fila y columna) y su tamaño.
-/// </summary>
+// Un BLOB que no viajó en la grilla: el token para pedirlo aparte, su celda y su tamaño.
 public class SqlBlobTokenDTO
 {
     public string Token { get; set; } = string.Empty;
