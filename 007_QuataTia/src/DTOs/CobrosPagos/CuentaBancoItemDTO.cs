@@ -2,8 +2,8 @@ namespace QuataTia.DTOs.CobrosPagos;
 
 public class CuentaBancoItemDTO
 {
-    public string Banco { get; set; } = string.Empty;
-    public string Moneda { get; set; } = string.Empty;
+    public short Banco { get; set; }
+    public short Moneda { get; set; }
     public string Nombre { get; set; } = string.Empty;
     public int Numero { get; set; }
 }

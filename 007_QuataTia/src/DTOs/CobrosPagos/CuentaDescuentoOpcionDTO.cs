@@ -2,6 +2,6 @@ namespace QuataTia.DTOs.CobrosPagos;
 
 public class CuentaDescuentoOpcionDTO
 {
-    public int Cuenta { get; set; }
+    public string Cuenta { get; set; } = string.Empty;
     public string Descripcion { get; set; } = string.Empty;
 }

@@ -4,5 +4,5 @@ namespace QuataTia.DTOs.CobrosPagos;
 
 public class RetencionCalculoResponseDTO : ResponseModelDTO
 {
-    public string Retenciones { get; set; } = string.Empty;
+    public List<RetencionCalculadaDTO> Retenciones { get; set; } = new();
 }

@@ -2,8 +2,8 @@ namespace QuataTia.DTOs.CobrosPagos;
 
 public class TarjetaOpcionDTO
 {
-    public int CuentaContable { get; set; }
+    public string? CuentaContable { get; set; }
     public string Descripcion { get; set; } = string.Empty;
     public int Numero { get; set; }
-    public string Tipo { get; set; } = string.Empty;
+    public short Tipo { get; set; }
 }
