@@ -10,4 +10,8 @@ namespace QuataTia.DTOs.RalbeTia;
 public sealed record ConfiguracionWriteSesion(
     string SessionId,
     string TurnId,
-    string Usuario);
+    string Usuario)
+{
+    /// <summary>Al aplicar se le pone el turno que corresponde a la aplicación.</summary>
+    public string TurnId { get; set; } = TurnId;
+}

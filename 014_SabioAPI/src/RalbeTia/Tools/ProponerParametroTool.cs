@@ -186,7 +186,7 @@ public sealed class ProponerParametroTool : IAgentTool
         if (resultado.Ok)
         {
             await ConfiguracionToolJson.EmitirDraftAsync(
-                _draft, context, cancellationToken, grilla: false).ConfigureAwait(false);
+                _draft, context, cancellationToken, reemplazar: false).ConfigureAwait(false);
         }
 
         var mensaje = ConfiguracionToolJson.ConEstadoDelBorrador(_draft, context, resultado.Mensaje);
