@@ -72,10 +72,10 @@ internal static class ArticulosMasivo
         await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
         foreach (string[] lote in lotes)
         {
-            foreach (string codigo in await db.ArticleUpdateFields
+            foreach (string codigo in await db.Articulos
                 .AsNoTracking()
-                .Where(r => lote.Contains(r.Code))
-                .Select(r => r.Code)
+                .Where(r => lote.Contains(r.Codigo))
+                .Select(r => r.Codigo)
                 .ToListAsync(ct)
                 .ConfigureAwait(false))
             {
