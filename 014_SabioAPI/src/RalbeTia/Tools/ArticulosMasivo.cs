@@ -190,6 +190,38 @@ internal static class ArticulosMasivo
     }
 
     /// <summary>
+    /// Pone en la propiedad de la ficha (sin mirar mayúsculas) el valor de la fila, convertido al
+    /// tipo de la propiedad: texto tal cual, números con <see cref="Numero"/>, sí/no desde 1, true,
+    /// sí o s. Un campo que la ficha no tiene, o un número que no se lee, no toca nada.
+    /// </summary>
+    internal static void Poner(ArticuloABMFichaDTO ficha, string campo, JsonElement valor)
+    {
+        PropertyInfo? propiedad = typeof(ArticuloABMFichaDTO).GetProperty(campo,
+            BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+        if (propiedad is null || !propiedad.CanWrite)
+        {
+            return;
+        }
+        string texto = Texto(valor).Trim();
+        Type tipo = Nullable.GetUnderlyingType(propiedad.PropertyType) ?? propiedad.PropertyType;
+        if (tipo == typeof(string))
+        {
+            propiedad.SetValue(ficha, texto);
+            return;
+        }
+        if (tipo == typeof(bool))
+        {
+            propiedad.SetValue(ficha, texto.ToLowerInvariant() is "1" or "true" or "si" or "sí" or "s");
+            return;
+        }
+        if (Numero(texto) is not decimal numero)
+        {
+            return;
+        }
+        propiedad.SetValue(ficha, Convert.ChangeType(tipo == typeof(decimal) ? numero : Math.Round(numero), tipo, CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>
     /// Si la fila toca costo, bonificación, utilidad, precio de lista o IVA,
     /// vuelve a calcular los precios de la ficha con las fórmulas de la pantalla:
     /// lo que la fila cambió queda fijo y el resto se recalcula.
