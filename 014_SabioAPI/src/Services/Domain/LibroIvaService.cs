@@ -325,7 +325,15 @@ namespace SabioAPI.Services.Domain
             var query = from m in db.Movcontables.AsNoTracking()
                         join c in db.Comprobantes.AsNoTracking() on m.Compro equals c.Codigo
                         where c.Libiva == tipoLibro || c.Libiva == 4
-                        select new { m, c.Tipo, c.Etique, c.Signo };
+                        select new
+                        {
+                            m = new
+                            {
+                                m.Asient, m.Fecha, m.Compro, m.Nrocom, m.Nrocai, m.Ctacte, m.Unineg, m.Fecanu, m.Titula, m.Cuit, m.Pordes,
+                                m.Neto1, m.Neto2, m.Nograb, m.Iva1, m.Iva2, m.Alicu1, m.Alicu2, m.Retiva, m.Retdgr, m.Retgan, m.Impint, m.Totret, m.Total
+                            },
+                            c.Tipo, c.Etique, c.Signo
+                        };
             if (filtros.FechaDesde.HasValue)
             {
                 DateTime desde = filtros.FechaDesde.Value.Date;
@@ -377,7 +385,7 @@ namespace SabioAPI.Services.Domain
             var renglones = new List<RenglonIva>(filas.Count);
             foreach (var x in filas)
             {
-                MovcontablesModel m = x.m;
+                var m = x.m;
                 datosCuentas.TryGetValue(m.Ctacte, out var cta);
                 decimal signo = tipoLibro == TipoVentas ? (x.Signo == "-" ? -1m : 1m) : (x.Signo == "+" ? -1m : 1m);
                 short numIva = cta?.Regiva ?? 0;

@@ -241,7 +241,11 @@ namespace SabioAPI.Services.Domain
                         join a in db.Asientos.AsNoTracking() on m.Asient equals a.Numero into asientos
                         from a in asientos.DefaultIfEmpty()
                         where m.Ctacte == filtros.CtaCte && c.Afesal && m.Fecanu == null && m.Fecha < hasta
-                        select new { m, c.Tipo, c.Signo, FecAsi = a != null ? (DateTime?)a.Fecha : null, Concep = a != null ? a.Concep : null, Presup = a != null ? a.Presup : null };
+                        select new
+                        {
+                            m = new { m.Asient, m.Fecha, m.Compro, m.Nrocom, m.Observ, m.Moneda, m.Tasa, m.Fecven, m.Neto1, m.Neto2, m.Nograb, m.Total, m.Efecti, m.Cheque, m.Tarcre, m.Tardeb, m.Tranfe, m.Totret },
+                            c.Tipo, c.Signo, FecAsi = a != null ? (DateTime?)a.Fecha : null, Concep = a != null ? a.Concep : null, Presup = a != null ? a.Presup : null
+                        };
             // Same toggles as the cheque queries: only one of Presup/Reales on filters, both or none shows all.
             if (filtros.Presup && !filtros.Reales) query = query.Where(x => x.Presup == true);
             else if (filtros.Reales && !filtros.Presup) query = query.Where(x => x.Presup != true);
