@@ -4,7 +4,7 @@ namespace QuataTia.DTOs.ComprobantesCon;
 
 public class GrabarVenComCabeceraDTO
 {
-    public decimal Canti1 { get; set; }
+    public decimal? Canti1 { get; set; }
     public int Cencos { get; set; }
     public int Cuenta { get; set; }
     public short Deposito { get; set; }

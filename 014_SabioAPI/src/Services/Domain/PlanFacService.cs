@@ -187,6 +187,141 @@ public partial class PlanFacService : ServiceErrorBase, IPlanFacService
     }
 
     // ---------------------------------------------------------------------
+    // Clientes candidatos del período
+    // ---------------------------------------------------------------------
+
+    /// <summary>
+    /// Los clientes con plan (DETPLANESFAC) para el período, con los filtros de cuenta, categoría,
+    /// actividad y zona (0 = todos). Sin <c>Todos</c> quedan solo los que todavía no tienen
+    /// facturado el período (la misma regla que <c>SoloPendientes</c> al generar). Mensual es el
+    /// total del plan sin las líneas paradas; Saldo, el de la cuenta corriente.
+    /// </summary>
+    public async Task<PlanFacConsultarResponse> ConsultarClientesAsync(PlanFacConsultarRequest request)
+    {
+        var response = new PlanFacConsultarResponse();
+        var alias = Alias;
+        if (string.IsNullOrEmpty(alias))
+        {
+            response.Success = false;
+            response.Error = CreateUnauthorizedError();
+            return response;
+        }
+
+        try
+        {
+            var p = NormalizarParametros(request.Parametros);
+            var hoy = DateTime.Today;
+            var ano = request.AnoFac > 0 ? request.AnoFac : hoy.Year;
+            var mes = request.MesFac is >= 1 and <= 12 ? request.MesFac : hoy.Month;
+            CompletarFechasPanel(response, p, ano, mes);
+            var nrodes = ArmarNrodes(ano, mes);
+
+            var config = await _sistemaConfigService.GetConfigComprobanteContableAsync(alias, p.Compro);
+            using var db = _sabioDbContextFactory.CreateDbContext(alias);
+
+            var consulta = db.Cuentas.AsNoTracking()
+                .Where(c => db.Detplanesfac.Any(d => d.Ctacte == c.Numint));
+            if (request.Cuenta > 0) consulta = consulta.Where(c => c.Numint == request.Cuenta);
+            if (request.Catego > 0) consulta = consulta.Where(c => c.Catego == request.Catego);
+            if (request.Activi > 0) consulta = consulta.Where(c => c.Activi == request.Activi);
+            if (request.Zona > 0) consulta = consulta.Where(c => c.Zona == request.Zona);
+            var cuentas = await consulta
+                .OrderBy(c => c.Nombre)
+                .Select(c => new { c.Numint, c.Nombre, c.Cuit, c.Regiva, c.Catego, c.Activi, c.Zona })
+                .ToListAsync();
+            if (cuentas.Count == 0) return response;
+
+            var ids = cuentas.Select(c => c.Numint).ToList();
+            var lineas = await CargarLineasPorCuentasAsync(db, ids, config.EsPresupuesto);
+            var facturado = await db.Movcontables.AsNoTracking()
+                .Where(m => m.Compro == p.Compro && m.Nrodes == nrodes && m.Fecanu == null && ids.Contains(m.Ctacte))
+                .GroupBy(m => m.Ctacte)
+                .Select(g => new { g.Key, Total = g.Sum(x => x.Total) })
+                .ToDictionaryAsync(x => x.Key, x => x.Total);
+            var saldos = await (from m in db.Movcontables.AsNoTracking()
+                                join c in db.Comprobantes.AsNoTracking() on m.Compro equals c.Codigo
+                                where ids.Contains(m.Ctacte) && c.Afesal && m.Fecanu == null
+                                group new { m.Total, c.Signo } by m.Ctacte into g
+                                select new { g.Key, Saldo = g.Sum(x => x.Signo == "-" ? -x.Total : x.Total) })
+                .ToDictionaryAsync(x => x.Key, x => x.Saldo);
+            var letras = await ComprobanteLetraTalonarioHelper.ResolverLetrasPorCuentasAsync(db, p.Compro, config.Tipo, ids);
+            var regimenes = await db.Regiva.AsNoTracking().ToDictionaryAsync(r => r.Numero, r => r.Nombre);
+            var categorias = await db.Categorias.AsNoTracking().ToDictionaryAsync(x => x.Numero, x => x.Nombre);
+            var actividades = await db.Actividades.AsNoTracking().ToDictionaryAsync(x => x.Numero, x => x.Nombre);
+            var zonas = await db.Zonas.AsNoTracking().ToDictionaryAsync(x => x.Numero, x => x.Nombre);
+
+            foreach (var c in cuentas)
+            {
+                var yaFacturado = facturado.GetValueOrDefault(c.Numint);
+                if (!request.Todos && yaFacturado != 0) continue;
+                var plan = lineas.GetValueOrDefault(c.Numint) ?? new List<PlanFacLineaDTO>();
+                response.Clientes.Add(new PlanFacClienteDTO
+                {
+                    Numint = c.Numint,
+                    Nombre = (c.Nombre ?? string.Empty).Trim(),
+                    Cuit = FormatearCuit(c.Cuit),
+                    Regiva = (regimenes.GetValueOrDefault(c.Regiva) ?? string.Empty).Trim(),
+                    Catego = c.Catego is short ca ? (categorias.GetValueOrDefault(ca) ?? string.Empty).Trim() : string.Empty,
+                    Activi = c.Activi is short ac ? (actividades.GetValueOrDefault(ac) ?? string.Empty).Trim() : string.Empty,
+                    Zona = c.Zona is short zo ? (zonas.GetValueOrDefault(zo) ?? string.Empty).Trim() : string.Empty,
+                    Letra = letras.GetValueOrDefault(c.Numint) ?? string.Empty,
+                    Saldo = Math.Round(saldos.GetValueOrDefault(c.Numint), 2),
+                    YaFacturado = Math.Round(yaFacturado, 2),
+                    Mensual = plan.Where(l => !l.Parado).Sum(l => l.Subtot)
+                });
+            }
+            response.TotalMensual = response.Clientes.Sum(c => c.Mensual);
+            return response;
+        }
+        catch (Exception ex)
+        {
+            MyLogger.logger.Error(ex, "Error en PlanFac.ConsultarClientesAsync");
+            response.Success = false;
+            response.Error = CreateGenericError("No se pudieron consultar los clientes del plan.", ex);
+            return response;
+        }
+    }
+
+    /// <summary>CUIT de 11 dígitos como 20-12345678-9; otro texto queda como viene.</summary>
+    private static string FormatearCuit(string? cuit)
+    {
+        var d = new string((cuit ?? string.Empty).Where(char.IsDigit).ToArray());
+        return d.Length == 11 ? $"{d[..2]}-{d[2..10]}-{d[10..]}" : (cuit ?? string.Empty).Trim();
+    }
+
+    /// <summary>Las líneas del plan de una cuenta.</summary>
+    private static async Task<List<PlanFacLineaDTO>> CargarLineasAsync(SabioDbContext.SabioDbContext db, int cuenta, bool esPresupuesto)
+        => (await CargarLineasPorCuentasAsync(db, new List<int> { cuenta }, esPresupuesto)).GetValueOrDefault(cuenta) ?? new List<PlanFacLineaDTO>();
+
+    /// <summary>
+    /// Las líneas del plan (DETPLANESFAC) de varias cuentas, por cuenta, en el orden en que se
+    /// grabaron. El IVA es la alícuota del artículo (cero en presupuestos, que no llevan IVA) y el
+    /// subtotal, cantidad por monto.
+    /// </summary>
+    private static async Task<Dictionary<int, List<PlanFacLineaDTO>>> CargarLineasPorCuentasAsync(
+        SabioDbContext.SabioDbContext db, List<int> cuentas, bool esPresupuesto)
+    {
+        var filas = await (from d in db.Detplanesfac.AsNoTracking()
+                           where cuentas.Contains(d.Ctacte)
+                           join a in db.Articulos.AsNoTracking() on d.Codart equals a.Codigo into arts
+                           from a in arts.DefaultIfEmpty()
+                           orderby d.Ctacte, d.Numint
+                           select new { d.Ctacte, d.Codart, d.Concep, d.Cantid, d.Monto, d.Parado, Iva = a != null ? a.Iva : null })
+            .ToListAsync();
+
+        return filas.GroupBy(f => f.Ctacte).ToDictionary(g => g.Key, g => g.Select(f => new PlanFacLineaDTO
+        {
+            Codart = (f.Codart ?? string.Empty).Trim(),
+            Descri = (f.Concep ?? string.Empty).Trim(),
+            Cantid = f.Cantid ?? 0,
+            Monto = f.Monto ?? 0,
+            Iva = esPresupuesto ? 0 : f.Iva ?? 0,
+            Subtot = Math.Round((f.Cantid ?? 0) * (f.Monto ?? 0), 2),
+            Parado = f.Parado == 1
+        }).ToList());
+    }
+
+    // ---------------------------------------------------------------------
     // Plantilla de artículos del cliente
     // ---------------------------------------------------------------------
 
