@@ -329,10 +329,10 @@ namespace SabioAPI.Services.Domain
                         {
                             m = new
                             {
-                                m.Asient, m.Fecha, m.Compro, m.Nrocom, m.Nrocai, m.Ctacte, m.Unineg, m.Fecanu, m.Titula, m.Cuit, m.Pordes,
+                                m.Asient, m.Fecha, Compro = m.Compro ?? "", Nrocom = m.Nrocom ?? "", Nrocai = m.Nrocai ?? "", m.Ctacte, m.Unineg, m.Fecanu, Titula = m.Titula ?? "", Cuit = m.Cuit ?? "", m.Pordes,
                                 m.Neto1, m.Neto2, m.Nograb, m.Iva1, m.Iva2, m.Alicu1, m.Alicu2, m.Retiva, m.Retdgr, m.Retgan, m.Impint, m.Totret, m.Total
                             },
-                            c.Tipo, c.Etique, c.Signo
+                            c.Tipo, Etique = c.Etique ?? "", Signo = c.Signo ?? ""
                         };
             if (filtros.FechaDesde.HasValue)
             {
@@ -357,7 +357,7 @@ namespace SabioAPI.Services.Domain
                                       where cuentas.Contains(cta.Numint)
                                       join r in db.Regiva.AsNoTracking() on cta.Regiva equals r.Numero into regs
                                       from r in regs.DefaultIfEmpty()
-                                      select new { cta.Numint, cta.Nombre, cta.Cuit, cta.Regiva, NomIva = r != null ? r.Nombre : null })
+                                      select new { cta.Numint, Nombre = cta.Nombre ?? "", Cuit = cta.Cuit ?? "", cta.Regiva, NomIva = r != null ? r.Nombre ?? "" : "" })
                 .ToDictionaryAsync(x => x.Numint);
             HashSet<int> ocultos = (await db.Asientos.AsNoTracking()
                 .Where(a => asientos.Contains(a.Numero) && a.Oculta == true)

@@ -243,8 +243,8 @@ namespace SabioAPI.Services.Domain
                         where m.Ctacte == filtros.CtaCte && c.Afesal && m.Fecanu == null && m.Fecha < hasta
                         select new
                         {
-                            m = new { m.Asient, m.Fecha, m.Compro, m.Nrocom, m.Observ, m.Moneda, m.Tasa, m.Fecven, m.Neto1, m.Neto2, m.Nograb, m.Total, m.Efecti, m.Cheque, m.Tarcre, m.Tardeb, m.Tranfe, m.Totret },
-                            c.Tipo, c.Signo, FecAsi = a != null ? (DateTime?)a.Fecha : null, Concep = a != null ? a.Concep : null, Presup = a != null ? a.Presup : null
+                            m = new { m.Asient, m.Fecha, Compro = m.Compro ?? "", Nrocom = m.Nrocom ?? "", Observ = m.Observ ?? "", m.Moneda, m.Tasa, m.Fecven, m.Neto1, m.Neto2, m.Nograb, m.Total, m.Efecti, m.Cheque, m.Tarcre, m.Tardeb, m.Tranfe, m.Totret },
+                            c.Tipo, Signo = c.Signo ?? "+", FecAsi = a != null ? (DateTime?)a.Fecha : null, Concep = a != null ? a.Concep ?? "" : "", Presup = a != null ? a.Presup : null
                         };
             // Same toggles as the cheque queries: only one of Presup/Reales on filters, both or none shows all.
             if (filtros.Presup && !filtros.Reales) query = query.Where(x => x.Presup == true);
