@@ -1,7 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Agenda;
 
-public class AgendaContactoDTO
+public class AgendaContactoDTO : ResponseModelDTO
 {
     public List<AgendaItemDTO> Eventos { get; set; } = new();
-    public bool Success { get; set; }
 }

@@ -1,6 +1,8 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Agenda;
 
-public class AgendaMailsDTO
+public class AgendaMailsDTO : ResponseModelDTO
 {
     public bool ActividadCorreoMail { get; set; }
     public string ActividadesEstadoMail { get; set; } = string.Empty;
@@ -11,5 +13,4 @@ public class AgendaMailsDTO
     public string Opciones { get; set; } = string.Empty;
     public bool PrioridadCorreoMail { get; set; }
     public string PrioridadMail { get; set; } = string.Empty;
-    public bool Success { get; set; }
 }

@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.Agenda;
 public class AgendaVinculosDTO
 {
     public List<int> ActingDtIds { get; set; } = new();
-    public List<it<int, string>> ActingUserIds { get; set; } = new();
+    public string ActingUserIds { get; set; } = string.Empty;
     public string MailMessageID { get; set; } = string.Empty;
     public bool Success { get; set; }
     public bool TrackingActivo { get; set; }
