@@ -68,7 +68,7 @@ namespace SabioAPI.Services.Agenda
                 var numeros = abiertos.Select(s => s.Numero).ToList();
 
                 int actualizados;
-                await using (var db = _dbContextFactory.CreateDbContext(alias))
+                await using (var db = ahar.CreateDbContext(alias))
                 {
                     // The Comple < 100 condition makes a repeated close a no-op; a null Comple
                     // counts as 0, so it is still open.

@@ -26,7 +26,7 @@ namespace SabioAPI.Services.Agenda
                 if (request == null) return Fallar<AgendaRespuestaDTO>(respuesta, CreateParameterError("Faltan los datos del evento."));
                 var errorGuardar = AgendaReglas.Validar(request);
                 if (errorGuardar != null) return Fallar<AgendaRespuestaDTO>(respuesta, CreateParameterError(errorGuardar));
-                using var context = _tenant.CreateDbContext(recordatoriData);
+                using var context = ahar.CreateDbContext(recordatoriData);
                 var puedeDelegar = await PuedeDelegarAsync(recordatoriData);
                 var abanicoLibre = request.PorMail ? CuboEnvioAgenda.Destinatarios(request.Mails).Mails : new List<string>();
                 // The single Grupo/Para fields are merged into the lists. Ids outside
@@ -200,7 +200,7 @@ namespace SabioAPI.Services.Agenda
                     // La reunión ya hecha: si cambió la fecha, el nombre o la duración, se mueve también en el proveedor
                     if (actualizaReunion)
                     {
-                        var movido = await _buildAi.MoverReunionAsync(sigueReunion.Rp ?? string.Empty, sigueReunion.Ri!, request.Titulo, cuando, payload.Du > 0 ? payload.Du : 30);
+                        var movido = await ahay.MoverReunionAsync(sigueReunion.Rp ?? string.Empty, sigueReunion.Ri!, request.Titulo, cuando, payload.Du > 0 ? payload.Du : 30);
                         // A failed move does not undo the save. It only adds a warning to the
                         // message.
                         if (movido != null) respuesta.Mensaje += " Ojo: la reunión no se movió (" + movido + "): avisá el cambio o creá otra.";

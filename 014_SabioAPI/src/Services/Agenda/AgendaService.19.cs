@@ -28,7 +28,7 @@ namespace SabioAPI.Services.Agenda
                 // followed by "00042".
                 string codigo = $"{PrefijoIcs}{usuario:00000}";
 
-                using SabioDbContext.SabioDbContext db = _contextoPorEmpresa.CreateDbContext(alias);
+                using SabioDbContext.SabioDbContext db = ahar.CreateDbContext(alias);
 
                 // A missing parameter row gives a master value of 0, and the expected key is still
                 // computed from it.

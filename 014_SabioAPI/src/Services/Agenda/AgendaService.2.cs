@@ -12,6 +12,17 @@ namespace SabioAPI.Services.Agenda;
 
 public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 {
+    private readonly ISabioDbContextFactory ahar;
+    private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor ahas;
+    private readonly ISistemaConfigService ahat;
+    private readonly ICrmWebPushService ahau;
+    private readonly IAgendaMailer ahav;
+    private readonly ISelrovikWhatsAppAvisos ahaw;
+    private readonly IAgendaRedactor ahax;
+    private readonly IAgendaVideollamadasService ahay;
+    private readonly IConfiguration ahaz;
+    private readonly ICrmPlannerAccesoService ahba;
+
     public AgendaService(ISabioDbContextFactory dbFactory
         , Microsoft.AspNetCore.Http.IHttpContextAccessor httpContextAccessor
         , ISistemaConfigService sistemaConfig

@@ -35,7 +35,7 @@ namespace SabioAPI.Services.Agenda
                 // than cast with overflow; duplicates are removed before building the IN list.
                 var numeros = usuarios.Where(u => u is > 0 and <= short.MaxValue).Select(u => (short)u).Distinct().ToList();
                 var crm = UsaCrm(bd);
-                using var context = _dbFactory.CreateDbContext(bd);
+                using var context = ahar.CreateDbContext(bd);
                 // Completion below 100 means still open; a null completion counts as zero, so it
                 // is included.
                 var alertas = await context.Alertas.AsNoTracking().Where(a =>
@@ -76,7 +76,7 @@ namespace SabioAPI.Services.Agenda
                 var hoy = Ahora().Date;
                 var manana = hoy.AddDays(1);
                 var crm = UsaCrm(bd);
-                using var context = _dbFactory.CreateDbContext(bd);
+                using var context = ahar.CreateDbContext(bd);
                 resumen.Pendientes = await context.Alertas.AsNoTracking().CountAsync(a =>
                     a.Usuari == usuario &&
                     (a.Priori == Marca || (crm && (a.Priori == MarcaCrmTicket || a.Priori == MarcaCrmAlerta))) &&
@@ -93,16 +93,16 @@ namespace SabioAPI.Services.Agenda
             // The cache is keyed by link type, so each type is checked once per cache instance.
             if (cache.TryGetValue(tipo, out var tiene)) return tiene;
             tiene = false;
-            if (tipo == AgendaVinculo.CrmTicket) tiene = (await _crmPlanner.PermisosAsync(alias)).Usar;
+            if (tipo == AgendaVinculo.CrmTicket) tiene = (await ahba.PermisosAsync(alias)).Usar;
             else if (PantallasVinculo.TryGetValue(tipo, out var pantallas) && (tipo != AgendaVinculo.DS || UsaCrm(alias)))
             {
                 // A supervisor skips the per-screen lookup; otherwise the first screen with
                 // permission ends the loop.
-                if ((await _permisos.EsUsuarioSupervisorAsync(alias)))
+                if ((await ahat.EsUsuarioSupervisorAsync(alias)))
                     tiene = true;
                 else foreach (var codigo in (await db.Usecase.AsNoTracking().Where(u => u.Formul != null).Select(u => new { u.Codigo, u.Formul }).ToListAsync())
                     .Where(u => pantallas(u.Codigo)).Select(u => u.Codigo.Trim()))
-                    if (await _permisos.TienePermisoAsync(alias, codigo)) { tiene = true; break; }
+                    if (await ahat.TienePermisoAsync(alias, codigo)) { tiene = true; break; }
             }
             // Negative results are cached too, so a denied type is not queried again.
             return cache[tipo] = tiene;

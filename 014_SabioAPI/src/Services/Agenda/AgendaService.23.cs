@@ -17,7 +17,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
             return vivo.Lista;
         // The user column is compared as a short, so the id is narrowed before the query.
         var usuarioCorto = (short)usuario;
-        await using var db = fabricaDb.CreateDbContext(alias);
+        await using var db = ahar.CreateDbContext(alias);
         List<AlertasModel> alertas = await db.Alertas
             .AsNoTracking()
             .Where(a => a.Usuari == usuarioCorto && a.Priori == Marca && (a.Comple ?? 0) < 100 && a.Detall != null && a.Detall.Contains("\"Sc\""))

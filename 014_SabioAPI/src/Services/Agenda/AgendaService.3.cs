@@ -33,7 +33,7 @@ namespace SabioAPI.Services.Agenda
                     return Fallar(dto, CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
                 }
 
-                using var db = _contexts.CreateDbContext(alias);
+                using var db = ahar.CreateDbContext(alias);
                 var fila = await db.Alertas.FirstOrDefaultAsync(a => a.Numero == numero);
 
                 // El filtro es el mismo que el del listado: se borra sólo lo que el listado muestra.
@@ -112,7 +112,7 @@ namespace SabioAPI.Services.Agenda
                 // doesn't turn the result into an error. It only adds a warning to the message.
                 foreach (var (plataforma, codigo) in reuniones)
                 {
-                    var error = await _videollamadas.BorrarReunionAsync(plataforma, codigo);
+                    var error = await ahay.BorrarReunionAsync(plataforma, codigo);
                     if (error != null)
                     {
                         // El borrado de la fila ya se hizo: que el calendario no miente diciendo "borrado" si la sala
@@ -146,7 +146,7 @@ namespace SabioAPI.Services.Agenda
                 }
 
                 AlertasModel? fila;
-                using (var db = _contexts.CreateDbContext(alias))
+                using (var db = ahar.CreateDbContext(alias))
                 {
                     // The row is read without tracking and the context is disposed before
                     // notifying. Sending a test therefore never saves changes to the row.
@@ -180,7 +180,7 @@ namespace SabioAPI.Services.Agenda
         // -----------------------------------------------------------------------------------------------------
         private (string Alias, int Usuario) Contexto()
         {
-            ClaimsPrincipal? claims = _http.HttpContext?.User;
+            ClaimsPrincipal? claims = ahas.HttpContext?.User;
             string? alias = claims?.GetAlias();
             string? id = claims?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
             // The id must parse as a short and be positive. Larger values, zero, negatives or a
@@ -203,8 +203,8 @@ namespace SabioAPI.Services.Agenda
         {
             // The permission is created in the company if it doesn't exist yet, before it is
             // checked.
-            await _permisos.EnsureApiPermisoUsecaseExistsAsync(alias, PermisoDelegar, DescripcionPermisoDelegar);
-            return await _permisos.TienePermisoAsync(alias, PermisoDelegar);
+            await ahat.EnsureApiPermisoUsecaseExistsAsync(alias, PermisoDelegar, DescripcionPermisoDelegar);
+            return await ahat.TienePermisoAsync(alias, PermisoDelegar);
         }
 
         /// <summary>Las filas de la Agenda y, si la empresa usa el CRM, también los vencimientos del CRM.</summary>

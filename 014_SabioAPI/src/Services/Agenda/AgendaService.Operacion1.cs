@@ -31,7 +31,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
                 return Fallar(salida, CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
 
             // The context belongs to this call alone and is disposed when the method returns.
-            using var db = _factory.CreateDbContext(alias);
+            using var db = ahar.CreateDbContext(alias);
 
             // The row is read again from the database. This call also decides whether the caller
             // may untie it, and it returns the error to give back when the row is missing or

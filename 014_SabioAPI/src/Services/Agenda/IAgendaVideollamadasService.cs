@@ -24,6 +24,8 @@ public interface IAgendaVideollamadasService
     /// <summary>Borra la reunión en la plataforma; nulo si se borró, si no el motivo.</summary>
     Task<string> BorrarReunionAsync(string clave, string codigo);
 
+    Task<string> MoverReunionAsync(string clave, string codigo, string titulo, DateTime inicio, int duracion);
+
     /// <summary>La vuelta de la autorización de la plataforma (el código o el error que manda).</summary>
     Task<AgendaVideoVuelta> VolverAsync(string clave, string code, string state, string error, string urlApi);
 
