@@ -53,7 +53,7 @@ namespace SabioAPI.Services.Agenda
         {
             // An empty conversation list returns nothing, even if the mailbox alone would match.
             if (conversaciones.Count == 0 || usuario <= 0
-                || !Habilitada(_opcionesAgenda, alias))
+                || !Habilitada(ahaz, alias))
                 return Array.Empty<AgendaSeguimientoCerrado>();
 
             try

@@ -66,7 +66,7 @@ namespace SabioAPI.Services.Agenda
         public async Task<AgendaPendientesDTO> PendientesAsync(CancellationToken ct = default)
         {
             var (bd, idUsuario) = Contexto();
-            var resumen = new AgendaPendientesDTO { Habilitada = Habilitada(_parametros, bd) };
+            var resumen = new AgendaPendientesDTO { Habilitada = Habilitada(ahaz, bd) };
             try
             {
                 if (bd is null || !resumen.Habilitada) return resumen;

@@ -215,7 +215,7 @@ namespace SabioAPI.Services.Agenda
 
         private bool UsaCrm(string alias)
         {
-            return CrmWhatsAppCanal.EsAliasDelCanal(_configuration, alias);
+            return CrmWhatsAppCanal.EsAliasDelCanal(ahaz, alias);
         }
 
         private static DateTime Ahora()
