@@ -12,5 +12,5 @@ public interface IPedidoDesdeBorradorVenComService
     /// name.
     /// </summary>
     Task<PedidoDesdeBorradorVenCom> ArmarAsync(VenComDraftSnapshot borrador,
-        string nombreCuenta, IReadOnlyDictionary<string, string> clavesAutorizacion);
+        string nombreCuenta, IReadOnlyDictionary<string, string> clavesAutorizacion = null);
 }

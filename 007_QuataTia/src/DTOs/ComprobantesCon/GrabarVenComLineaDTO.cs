@@ -17,8 +17,8 @@ public class GrabarVenComLineaDTO
     public string Controlaso { get; set; } = string.Empty;
     public decimal Cosrep { get; set; }
     public int Costo { get; set; }
-    public string CtrAsi { get; set; } = string.Empty;
-    public string CtrReg { get; set; } = string.Empty;
+    public int CtrAsi { get; set; }
+    public short CtrReg { get; set; }
     public string? Cuenta { get; set; }
     public int Cuentain { get; set; }
     public int Debe { get; set; }
@@ -40,7 +40,7 @@ public class GrabarVenComLineaDTO
     public bool MueveStock { get; set; }
     public bool Mueveme { get; set; }
     public int Neto { get; set; }
-    public string NoImprime { get; set; } = string.Empty;
+    public bool NoImprime { get; set; }
     public int NumintOrigen { get; set; }
     public int Numinv { get; set; }
     public short Orden { get; set; }
@@ -65,5 +65,5 @@ public class GrabarVenComLineaDTO
     public short Tipoes { get; set; }
     public decimal TotalLinea { get; set; }
     public int Ubicar { get; set; }
-    public bool Unipre { get; set; }
+    public decimal Unipre { get; set; }
 }

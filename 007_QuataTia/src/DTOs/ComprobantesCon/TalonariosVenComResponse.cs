@@ -5,6 +5,6 @@ namespace QuataTia.DTOs.ComprobantesCon;
 public class TalonariosVenComResponse
 {
     public string? Letra { get; set; }
-    public int TalonarioSugerido { get; set; }
+    public short TalonarioSugerido { get; set; }
     public List<TalonarioOpcionDTO> Talonarios { get; set; } = new();
 }

@@ -19,7 +19,7 @@ public class CuentaClienteDTO
     public string CONGAN { get; set; } = string.Empty;
     public string CUENTA1 { get; set; } = string.Empty;
     public string CUIT { get; set; } = string.Empty;
-    public List<object> DENOMI { get; set; } = new();
+    public string? DENOMI { get; set; }
     public string DOMICI { get; set; } = string.Empty;
     public string FAX { get; set; } = string.Empty;
     public string FECALT { get; set; } = string.Empty;
@@ -36,7 +36,7 @@ public class CuentaClienteDTO
     public string MONEDA { get; set; } = string.Empty;
     public string MOVIL { get; set; } = string.Empty;
     public string MSG_PEDIDOS_BLOQ { get; set; } = string.Empty;
-    public List<string> NOMBRE { get; set; } = new();
+    public string? NOMBRE { get; set; }
     public string NOPERC { get; set; } = string.Empty;
     public string NROCAI { get; set; } = string.Empty;
     public string NROPRO { get; set; } = string.Empty;

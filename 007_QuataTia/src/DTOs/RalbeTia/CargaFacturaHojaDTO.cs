@@ -3,8 +3,8 @@ namespace QuataTia.DTOs.RalbeTia;
 public class CargaFacturaHojaDTO
 {
     public string AgregarRenglon { get; set; } = string.Empty;
-    public int AltaCuenta { get; set; }
-    public List<object> Cabecera { get; set; } = new();
+    public CargaFacturaHojaAltaCuentaDTO? AltaCuenta { get; set; }
+    public List<CargaFacturaHojaCampoDTO> Cabecera { get; set; } = new();
     public string Clave { get; set; } = string.Empty;
     public string Comprobante { get; set; } = string.Empty;
     public string ComprobanteDescripcion { get; set; } = string.Empty;

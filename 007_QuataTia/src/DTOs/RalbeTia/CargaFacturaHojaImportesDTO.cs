@@ -8,6 +8,6 @@ public class CargaFacturaHojaImportesDTO
     public decimal Neto { get; set; }
     public decimal PercepcionIibb { get; set; }
     public decimal PercepcionIva { get; set; }
-    public decimal PorAlicuota { get; set; }
+    public List<CargaFacturaAlicuotaDTO> PorAlicuota { get; set; } = new();
     public decimal Total { get; set; }
 }

@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.RalbeTia;
 
 public class CargaFacturaHojaRenglonDTO
 {
-    public List<object> Campos { get; set; } = new();
+    public List<CargaFacturaHojaCampoDTO> Campos { get; set; } = new();
     public string Codart { get; set; } = string.Empty;
     public int Indice { get; set; }
     public decimal Iva { get; set; }

@@ -137,7 +137,7 @@ public sealed class PedidoDesdeBorradorVenComService : ServiceErrorBase, IPedido
         // back to the menu's NroTalonario.
         short talonarioElegido = talonarios.Talonarios.Any(t => t.Numero == talonarios.TalonarioSugerido)
             ? talonarios.TalonarioSugerido
-            : talonarios.Talonarios.FirstOrDefault()?.Numero ?? (short)0;
+            : (short)(talonarios.Talonarios.FirstOrDefault()?.Numero ?? 0);
         // An empty book list is only blocking when the number is not typed in by hand; with a
         // hand-typed number the request goes ahead with book 0 or the menu's book.
         if (talonarios.Talonarios.Count == 0 && !config.EsTipnumIngresado)
@@ -546,6 +546,6 @@ public sealed class PedidoDesdeBorradorVenComService : ServiceErrorBase, IPedido
         // The default register is used only when it is among the enabled registers; otherwise the
         // first enabled one. What is returned is that register's open-shift movement number, not
         // the register number.
-        return (elegida ?? cajas[0]).NromovTurnoAbierto;
+        return (elegida ?? cajas[0]).NromovTurnoAbierto ?? 0;
     }
 }
