@@ -59,7 +59,7 @@ public sealed class WiaCarrito : WiaHerramienta
   protected override bool EnSerie => true;
   public override ToolDescriptor Descriptor { get; }
 
-  protected override async Task<(ToolResult Resultado, string? Detalle)> EjecutarAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken ct)
+  protected override async Task<(ToolResult, string?)> EjecutarAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken ct)
   {
     // Sólo al cliente reconocido por su teléfono.
     if (Turno.Cliente is not { } cliente)
@@ -67,10 +67,10 @@ public sealed class WiaCarrito : WiaHerramienta
 
     // The action is trimmed and lowercased. A missing action becomes null and ends in the error
     // below.
-    string? accion = GetString(arguments, "accion")?.Trim().ToLowerInvariant();
+    string? accion = ToolArguments.GetString(arguments, "accion")?.Trim().ToLowerInvariant();
     if (accion == "poner")
     {
-      string? codigo = GetString(arguments, "codigo")?.Trim();
+      string? codigo = ToolArguments.GetString(arguments, "codigo")?.Trim();
       // A missing `cantidad` turns into -1, so it fails the check below with the same message as
       // an explicit negative number.
       int cantidad = GetInt(arguments, "cantidad") ?? -1;
