@@ -18,30 +18,6 @@ namespace SabioAPI.Services.Comprobantes
     /// </summary>
     public partial class TrazabilidadComprobantesService : ServiceErrorBase, ITrazabilidadComprobantesService
     {
-        public async Task<TrazabilidadRenglonesDTO?> ObtenerRenglonesAsync(
-            int asient,
-            string? tabla = null,
-            string? aliasEmpresa = null,
-            CancellationToken cancellationToken = default)
-        {
-            string alias = ResolverAlias(aliasEmpresa);
-            // An unresolved company alias gives null instead of opening a context.
-            if (string.IsNullOrEmpty(alias))
-            {
-                return null;
-            }
-
-            using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
-            // Blank or missing table defaults to accounting vouchers. Any other code, even an
-            // unknown one, goes to the non-accounting query.
-            string codigo = string.IsNullOrWhiteSpace(tabla) ? TablaContables : tabla.Trim().ToUpperInvariant();
-            TrazabilidadRenglonesDTO? resultado = await (codigo == TablaContables
-                ? ConsultarContablesAsync(db, asient, cancellationToken)
-                : ConsultarNoContablesAsync(db, asient, cancellationToken)).ConfigureAwait(false);
-
-            return resultado;
-        }
-
         public async Task<List<TrazaNodoDTO>> BuscarPorNumeroAsync(
             string numero,
             string? compro = null,

@@ -20,7 +20,7 @@ namespace SabioAPI.Services.Comprobantes
         /// Never throws for data problems: an unknown company, a missing document or any exception
         /// all come back as a DTO with Error set.
         /// </summary>
-        public async Task<TrazabilidadRenglonesDTO?> ObtenerRenglonesAsync(string aliasEmpresa, int asient, string tabla, CancellationToken cancellationToken)
+        public async Task<TrazabilidadRenglonesDTO?> ObtenerRenglonesAsync(int asient, string? tabla = null, string? aliasEmpresa = null, CancellationToken cancellationToken = default)
         {
             string? alias = ResolverAlias(aliasEmpresa);
             // A null or empty alias means no DbContext can be built, so the method answers with an

@@ -11,8 +11,8 @@ namespace SabioAPI.Services.Comprobantes
         /// Returns each link with its target id and table so the caller can keep walking the trace
         /// from that node.
         /// </summary>
-        private async Task<List<(TrazaVinculoDTO Vinculo, int Recibo, string Tabla)>> ObtenerDestinosAsync(
-            TrazaNodoDTO nodo, SabioDbContext.SabioDbContext db, CancellationToken cancellationToken)
+        private async Task<List<(TrazaVinculoDTO Vinculo, int Recibo, string Tabla)>> VecinosAdelanteAsync(
+            SabioDbContext.SabioDbContext db, TrazaNodoDTO nodo, CancellationToken cancellationToken)
         {
             var destinos = new List<(TrazaVinculoDTO Vinculo, int Recibo, string Tabla)>();
 

@@ -12,9 +12,9 @@ namespace SabioAPI.Services.Comprobantes
         /// the DTO.
         /// </summary>
         private static async Task<List<(
-            TrazaVinculoDTO v,
-            int otroAsient,
-            string otraTabla)>> ConsultarVinculosAsync(SabioDbContext.SabioDbContext db,
+            TrazaVinculoDTO vinculo,
+            int asient,
+            string tabla)>> VecinosAtrasAsync(SabioDbContext.SabioDbContext db,
             TrazaNodoDTO nodo,
             CancellationToken cancellationToken)
         {

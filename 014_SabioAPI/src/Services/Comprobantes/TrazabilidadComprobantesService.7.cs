@@ -12,7 +12,7 @@ namespace SabioAPI.Services.Comprobantes
         /// to, plus up to 20 vouchers whose Contra points back to it. Each entry also carries the
         /// anchor's Asient and normalized Tabla.
         /// </summary>
-        private static async Task<List<(TrazaVinculoDTO Vinculo, int Asient, string Tabla)>> ObtenerVinculosRelacionadosPorContraAsync(
+        private static async Task<List<(TrazaVinculoDTO Vinculo, int Asient, string Tabla)>> VecinosContraAsync(
             SabioDbContext.SabioDbContext db,
             TrazaNodoDTO nodo,
             bool haciaAdelante,

@@ -8,6 +8,6 @@ public class TrazaVinculoDTO
     public string HastaTabla { get; set; } = string.Empty;
     public decimal Monto { get; set; }
     public bool Parcial { get; set; }
-    public string Renglones { get; set; } = string.Empty;
+    public int Renglones { get; set; }
     public string Tipo { get; set; } = string.Empty;
 }
