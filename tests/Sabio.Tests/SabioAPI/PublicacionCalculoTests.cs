@@ -1,4 +1,8 @@
 using System.Reflection;
+using Microsoft.EntityFrameworkCore;
+using SabioAPI.Services.Domain;
+using SabioDbContext;
+using Contexto = SabioDbContext.SabioDbContext;
 using QuataTia.DTOs.MercadoLibre;
 using SabioAPI.Services.MercadoLibre;
 using SabioAPI.Services.Tiendanube;
@@ -209,5 +213,121 @@ public class MercadoLibreEnvioTests
         Assert.Equal(3, variantes[0]["available_quantity"]);
         Assert.False(variantes[1].ContainsKey("available_quantity"));
         Assert.All(variantes, v => Assert.Equal(120m, v["price"]));
+    }
+}
+
+/// <summary>
+/// Lo que Mercado Libre publica de cada artículo, calculado sobre PostgreSQL (pg_ctlcluster 15 main start):
+/// precio de lista con el recargo (propio del artículo, si no el de la regla), pasado a la moneda 1 y
+/// redondeado; stock de los depósitos menos lo comprometido y el resguardo, la excepción de la marca y el
+/// fijo de los que no controlan stock; y los artículos marcados para no sincronizar.
+/// </summary>
+public class MercadoLibreCalculoBaseTests : IClassFixture<MercadoLibreCalculoBaseTests.Base>
+{
+    public sealed class Base
+    {
+        private const string Servidor = "Host=127.0.0.1;Username=postgres;Password=postgres";
+        public const string Cadena = Servidor + ";Database=sabio_test_mlcalculo";
+        private static readonly string[] Tablas = { "ARTICULOS", "ARTICULOS_MELI", "SUBRUBROS_ART", "MODELO", "COTIZACIONES" };
+
+        public Base()
+        {
+            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+            using (var con = new Npgsql.NpgsqlConnection(Servidor + ";Database=postgres"))
+            {
+                con.Open();
+                using var drop = new Npgsql.NpgsqlCommand("DROP DATABASE IF EXISTS sabio_test_mlcalculo WITH (FORCE)", con);
+                drop.ExecuteNonQuery();
+                using var create = new Npgsql.NpgsqlCommand("CREATE DATABASE sabio_test_mlcalculo", con);
+                create.ExecuteNonQuery();
+            }
+            using var db = Nuevo();
+            foreach (var sentencia in db.Database.GenerateCreateScript().Split(";\n"))
+            {
+                var s = sentencia.Trim();
+                if (s.StartsWith("CREATE TABLE") && Tablas.Any(t => s.StartsWith($"CREATE TABLE \"{t}\" ", StringComparison.OrdinalIgnoreCase)))
+                    db.Database.ExecuteSqlRaw(s.Replace("{", "{{").Replace("}", "}}"));
+            }
+            db.Database.ExecuteSqlRaw(@"DO $$ DECLARE c record; BEGIN
+                FOR c IN SELECT table_name, column_name FROM information_schema.columns k WHERE table_schema = 'public' AND is_nullable = 'NO'
+                    AND NOT EXISTS (SELECT 1 FROM information_schema.key_column_usage u WHERE u.table_name = k.table_name AND u.column_name = k.column_name) LOOP
+                    EXECUTE format('ALTER TABLE %I ALTER COLUMN %I DROP NOT NULL', c.table_name, c.column_name);
+                END LOOP; END $$;");
+            db.Subrubros_Art.Add(new Subrubros_ArtModel { Numero = 1, Nombre = "SUB 1", Rubro = 5 });
+            db.Subrubros_Art.Add(new Subrubros_ArtModel { Numero = 2, Nombre = "SUB 2", Rubro = 6 });
+            db.Modelo.Add(new ModeloModel { Numero = 1, Nombre = "MOD 1", Marca = 7 });
+            db.Modelo.Add(new ModeloModel { Numero = 2, Nombre = "MOD 2", Marca = 8 });
+            db.Articulos.Add(new ArticulosModel { Codigo = "A", Descri = "A", Muestk = true, Subrub = 1, Modelo = 1, Moneda = 1 });
+            db.Articulos.Add(new ArticulosModel { Codigo = "B", Descri = "B", Muestk = true, Subrub = 2, Modelo = 2, Moneda = 1 });
+            db.Articulos.Add(new ArticulosModel { Codigo = "C", Descri = "C", Muestk = false, Subrub = 1, Modelo = 1, Moneda = 1 });
+            db.Articulos.Add(new ArticulosModel { Codigo = "D", Descri = "D", Muestk = true, Subrub = 1, Modelo = 1, Moneda = 2 });
+            db.Articulos_Meli.Add(new Articulos_MeliModel { Codart = "A", Poruti = 20m });
+            db.Articulos_Meli.Add(new Articulos_MeliModel { Codart = "C", Sync_Stop = true });
+            db.Cotizaciones.Add(new CotizacionesModel { Moneda = 2, Respec = 1, Fecha = DateTime.Today.AddDays(-3), Tasa = 900m });
+            db.SaveChanges();
+            db.Database.ExecuteSqlRaw(@"DO $$ DECLARE c record; BEGIN
+                FOR c IN SELECT table_name, column_name FROM information_schema.columns WHERE table_schema = 'public'
+                    AND data_type IN ('character varying', 'text', 'character') LOOP
+                    EXECUTE format('UPDATE %I SET %I = '''' WHERE %I IS NULL', c.table_name, c.column_name, c.column_name);
+                END LOOP; END $$;");
+        }
+
+        public static Contexto Nuevo() => new(new DbContextOptionsBuilder<Contexto>().UseNpgsql(Cadena).Options);
+    }
+
+    private readonly Dictionary<string, MercadoLibrePublicable> calculados;
+
+    public MercadoLibreCalculoBaseTests(Base _)
+    {
+        // Stock: A 17.6 físico y 2 comprometido, B 9, C y D nada; lista 1: A y B 1000 y 1234, D 10 (en moneda 2).
+        var stock = ContabilidadAsientosTests.Doble<IStockService>.Con(new()
+        {
+            ["QueryStockFisicoDepositos"] = a => ((Contexto)a![0]!).Articulos.Where(x => x.Codigo == "A" || x.Codigo == "B")
+                .Select(x => new StockPorArticuloDto { Codart = x.Codigo, Cantidad = x.Codigo == "A" ? 17.6m : 9m }),
+        });
+        var comprometido = ContabilidadAsientosTests.Doble<IStockReglasService>.Con(new()
+        {
+            ["QueryStockComprometidoDepositos"] = a => ((Contexto)a![0]!).Articulos.Where(x => x.Codigo == "A")
+                .Select(x => new StockPorArticuloDto { Codart = x.Codigo, Cantidad = 2m }),
+        });
+        var precios = ContabilidadAsientosTests.Doble<IPreciosService>.Con(new()
+        {
+            ["ObtenerPreciosListaVigentesAsync"] = _ => Task.FromResult(new Dictionary<string, decimal> { ["A"] = 1000m, ["B"] = 1234m, ["D"] = 10m }),
+        });
+        var reglas = new MercadoLibreReglasDTO
+        {
+            Lista = 1, Recargo = 10m, Redondeo = 10m, Depositos = [1], Resguardo = 2,
+            Excepciones = [new MercadoLibreExcepcionDTO { Tipo = "marca", Numero = 8, SinStock = true }],
+        };
+        using var db = Base.Nuevo();
+        calculados = new MercadoLibreCalculo(stock, comprometido, precios)
+            .CalcularAsync(db, reglas, ["A", "B", "C", "D"], CancellationToken.None).GetAwaiter().GetResult();
+    }
+
+    [Fact]
+    public void El_precio_es_el_de_lista_con_el_recargo_propio_o_el_de_la_regla_redondeado()
+    {
+        Assert.Equal(1200m, calculados["A"].Precio);   // 1000 + 20 % propio
+        Assert.Equal(1360m, calculados["B"].Precio);   // 1234 + 10 % = 1357,4 → múltiplo de 10
+        Assert.Null(calculados["C"].Precio);           // sin precio en la lista
+    }
+
+    [Fact]
+    public void El_precio_en_otra_moneda_se_pasa_con_la_cotizacion()
+        => Assert.Equal(9900m, calculados["D"].Precio); // 10 × 900 + 10 %
+
+    [Fact]
+    public void El_stock_es_lo_disponible_menos_el_resguardo_salvo_excepcion_o_sin_control()
+    {
+        Assert.Equal(13, calculados["A"].Stock);   // 17,6 − 2 comprometido → 15 − 2 de resguardo
+        Assert.Equal(0, calculados["B"].Stock);    // la marca 8 va sin stock
+        Assert.Equal(10, calculados["C"].Stock);   // no controla stock: el fijo de la regla
+    }
+
+    [Fact]
+    public void Los_marcados_para_no_sincronizar_lo_dicen()
+    {
+        Assert.True(calculados["C"].SinSincronizar);
+        Assert.False(calculados["A"].SinSincronizar);
     }
 }
