@@ -1,0 +1,131 @@
+using System.Reflection;
+using System.Text.Json;
+using QuataTia.DTOs.Cuentas;
+using RalbeTia.Sdk.Permissions;
+using RalbeTia.Sdk.Tools;
+using SabioAPI.Interfaces;
+using SabioAPI.RalbeTia.Consumo;
+using SabioAPI.RalbeTia.Tools;
+
+namespace Sabio.Tests.SabioAPI;
+
+/// <summary>The assistant's tools: how a tool validates its arguments, whose account a portal user
+/// (client, supplier, salesperson) may reach, and when the monthly AI quota cuts the assistant.</summary>
+public class AsistenteHerramientasTests
+{
+    private static ToolExecutionContext Contexto(string tipoUsuario, AgentDataScope alcance) =>
+        new(new AgentPrincipal("demo", "usuario", tipoUsuario) { Alcance = alcance }, null!, new HashSet<string>());
+
+    [Fact]
+    public void Fecha_de_una_tool_iso_o_es_ar_el_defecto_si_falta_y_error_si_no_se_lee()
+    {
+        var args = JsonDocument.Parse("""{"iso":"2024-03-05","ar":"05/03/2024","mal":"ayer"}""").RootElement;
+        var defecto = new DateTime(2020, 1, 1);
+
+        Assert.True(PortalPropioAgente.LeerFecha(args, "iso", defecto, out var iso, out _));
+        Assert.Equal(new DateTime(2024, 3, 5), iso);
+        Assert.True(PortalPropioAgente.LeerFecha(args, "ar", defecto, out var ar, out _));
+        Assert.Equal(new DateTime(2024, 3, 5), ar);
+        Assert.True(PortalPropioAgente.LeerFecha(args, "falta", defecto, out var falta, out var sinError));
+        Assert.Equal(defecto, falta);
+        Assert.Null(sinError);
+        Assert.False(PortalPropioAgente.LeerFecha(args, "mal", defecto, out _, out var error));
+        Assert.Contains("`mal`", error);
+    }
+
+    [Fact]
+    public void Identidad_del_portal_sale_del_alcance_y_del_tipo_de_usuario_del_claim()
+    {
+        Assert.Equal(new IdentidadPortal(RolPortal.Cliente, 7), PortalPropioAgente.Resolver(Contexto("1", AgentDataScope.DeCuenta(7))));
+        Assert.Equal(new IdentidadPortal(RolPortal.Proveedor, 7), PortalPropioAgente.Resolver(Contexto("3", AgentDataScope.DeCuenta(7))));
+        Assert.Equal(new IdentidadPortal(RolPortal.Vendedor, 4), PortalPropioAgente.Resolver(Contexto("2", AgentDataScope.DeVendedor(4))));
+        Assert.Null(PortalPropioAgente.Resolver(Contexto("0", AgentDataScope.Empresa)));
+        Assert.Null(PortalPropioAgente.Resolver(Contexto("1", AgentDataScope.DeCuenta(0))));
+    }
+
+    [Fact]
+    public async Task El_vendedor_solo_llega_a_clientes_de_su_cartera_y_el_cliente_a_su_cuenta()
+    {
+        var cartera = CarteraDe(new CuentaClienteDTO { NUMINT = 10, NOMBRE = "Ferreteria Norte" },
+            new CuentaClienteDTO { NUMINT = 11, NOMBRE = "Ferreteria Sur" });
+        var vendedor = new IdentidadPortal(RolPortal.Vendedor, 4);
+
+        var ajeno = await PortalPropioAgente.CuentaAsync(vendedor, cartera, "99", obligatoria: true);
+        Assert.Null(ajeno.Cuenta);
+        Assert.True(ajeno.Error!.IsError);
+
+        var propio = await PortalPropioAgente.CuentaAsync(vendedor, cartera, "norte ferreteria", obligatoria: true);
+        Assert.Equal((int?)10, propio.Cuenta);
+
+        var varios = await PortalPropioAgente.CuentaAsync(vendedor, cartera, "ferreteria", obligatoria: true);
+        Assert.Null(varios.Cuenta);
+        Assert.False(varios.Error!.IsError);
+
+        var sinPista = await PortalPropioAgente.CuentaAsync(vendedor, cartera, null, obligatoria: true);
+        Assert.True(sinPista.Error!.IsError);
+
+        // El cliente siempre consulta su propia cuenta, nombre lo que nombre.
+        var cliente = await PortalPropioAgente.CuentaAsync(new IdentidadPortal(RolPortal.Cliente, 7), cartera, "10", obligatoria: true);
+        Assert.Equal((int?)7, cliente.Cuenta);
+        Assert.Null(cliente.Error);
+    }
+
+    [Fact]
+    public void El_cupo_corta_al_llegar_al_tope_del_usuario_de_la_empresa_o_de_la_plantilla_salvo_al_exento()
+    {
+        var mes = new DateOnly(2024, 5, 1);
+        CupoIa.Estado Estado(decimal usdUsuario, decimal usdEmpresa, bool exento = false, decimal? tope = null, decimal usdPlantilla = 0) =>
+            new(mes, new CupoIa.Topes(Empresa: 100m, Usuario: 10m),
+                new ConsumoIaMensual.ConsumoUsuario("ana", usdUsuario, 3, 0m, 0, new decimal[31], null),
+                usdEmpresa, exento, tope, usdPlantilla);
+
+        Assert.False(Estado(9.99m, 50m).Agotado);
+        Assert.True(Estado(10m, 50m).Agotado);
+        Assert.True(Estado(1m, 100m).Agotado);
+        Assert.True(Estado(1m, 50m, tope: 20m, usdPlantilla: 20m).Agotado);
+        Assert.False(Estado(50m, 500m, exento: true).Agotado);
+        Assert.Equal(new DateOnly(2024, 6, 1), Estado(0m, 0m).SeRenueva);
+    }
+
+    [Fact]
+    public void El_reparto_da_a_cada_usuario_su_porcentaje_del_cupo_de_la_empresa()
+    {
+        var reparto = new RepartoCupoIa.Reparto { Todos = 10m };
+        reparto.Usuarios[RepartoCupoIa.Clave("0", 5)] = 25m;
+        reparto.Usuarios[RepartoCupoIa.Clave("0", 6)] = -1m;
+
+        Assert.Equal(20m, RepartoCupoIa.TopeUsd(reparto, 80m, 3m, RepartoCupoIa.Clave("0", 5)));
+        Assert.Equal(8m, RepartoCupoIa.TopeUsd(reparto, 80m, 3m, RepartoCupoIa.Clave("0", 9)));
+        Assert.Null(RepartoCupoIa.TopeUsd(reparto, 80m, 3m, RepartoCupoIa.Clave("0", 6)));
+        Assert.Equal(3m, RepartoCupoIa.TopeUsd(reparto, null, 3m, RepartoCupoIa.Clave("0", 5)));
+    }
+
+    [Fact]
+    public void El_tablero_de_uso_solo_acepta_el_mes_actual_y_los_doce_anteriores()
+    {
+        var actual = CupoIa.MesActual();
+        Assert.Equal(actual, ConsumoIaMinimalController.Mes(""));
+        Assert.Equal(actual.AddMonths(-12), ConsumoIaMinimalController.Mes(actual.AddMonths(-12).ToString("yyyy-MM")));
+        Assert.Null(ConsumoIaMinimalController.Mes(actual.AddMonths(-13).ToString("yyyy-MM")));
+        Assert.Null(ConsumoIaMinimalController.Mes(actual.AddMonths(1).ToString("yyyy-MM")));
+        Assert.Null(ConsumoIaMinimalController.Mes("mayo"));
+    }
+
+    /// <summary>Un ICuentasService que sólo responde la cartera de clientes.</summary>
+    private static ICuentasService CarteraDe(params CuentaClienteDTO[] clientes)
+    {
+        var servicio = DispatchProxy.Create<ICuentasService, SoloCartera>();
+        ((SoloCartera)(object)servicio).Clientes = clientes.ToList();
+        return servicio;
+    }
+
+    public class SoloCartera : DispatchProxy
+    {
+        public List<CuentaClienteDTO> Clientes { get; set; } = new();
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+            => targetMethod?.Name == nameof(ICuentasService.ObtenerClientesAsync)
+                ? Task.FromResult(Clientes)
+                : throw new NotSupportedException(targetMethod?.Name);
+    }
+}
