@@ -546,6 +546,6 @@ public sealed class PedidoDesdeBorradorVenComService : ServiceErrorBase, IPedido
         // The default register is used only when it is among the enabled registers; otherwise the
         // first enabled one. What is returned is that register's open-shift movement number, not
         // the register number.
-        return (elegida ?? cajas[0]).NromovTurnoAbierto ?? 0;
+        return (elegida ?? cajas[0]).NromovTurnoAbierto;
     }
 }
