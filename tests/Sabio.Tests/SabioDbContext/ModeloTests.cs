@@ -31,4 +31,12 @@ public class ModeloTests
         Assert.Equal((short)0, conversor.ConvertToProvider(false));
         Assert.Equal(true, conversor.ConvertFromProvider((short)2));
     }
+
+    [Fact]
+    public void Texto_sin_Required_admite_null_al_leer()
+    {
+        // MOVCONTABLES.CUIT may be empty in the base: the model reads it as optional.
+        var cuit = Modelo().FindEntityType(typeof(global::SabioDbContext.MovcontablesModel))!.FindProperty("Cuit")!;
+        Assert.True(cuit.IsNullable);
+    }
 }
