@@ -53,7 +53,7 @@ namespace SabioAPI.Services.Agenda
         {
             // An empty conversation list returns nothing, even if the mailbox alone would match.
             if (conversaciones.Count == 0 || usuario <= 0
-                || !Habilitada(_opcionesAgenda, alias))
+                || !Habilitada(ahaz, alias))
                 return Array.Empty<AgendaSeguimientoCerrado>();
 
             try
@@ -68,7 +68,7 @@ namespace SabioAPI.Services.Agenda
                 var numeros = abiertos.Select(s => s.Numero).ToList();
 
                 int actualizados;
-                await using (var db = _dbContextFactory.CreateDbContext(alias))
+                await using (var db = ahar.CreateDbContext(alias))
                 {
                     // The Comple < 100 condition makes a repeated close a no-op; a null Comple
                     // counts as 0, so it is still open.
