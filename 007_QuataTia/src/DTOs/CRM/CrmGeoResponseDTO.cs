@@ -4,7 +4,7 @@ namespace QuataTia.DTOs.CRM;
 
 public class CrmGeoResponseDTO : ResponseModelDTO
 {
-    public string Puntos { get; set; } = string.Empty;
-    public bool SinGeo { get; set; }
+    public List<CrmGeoPuntoDTO> Puntos { get; set; } = new();
+    public int SinGeo { get; set; }
     public int Total { get; set; }
 }

@@ -46,7 +46,7 @@ public class CRMGeoService : ServiceErrorBase, ICRMGeoService
 
         try
         {
-            using SabioDbContext.SabioDbContext dbContext = _dbContextFactory.CreateDbContext(alias);
+            using global::SabioDbContext.SabioDbContext dbContext = _dbContextFactory.CreateDbContext(alias);
 
             var query = dbContext.Crm_Sucursales
                 .AsNoTracking()
