@@ -65,13 +65,13 @@ namespace SabioAPI.Services.Agenda.Mail
 
             internal string DireccionParaOrdenar(MailParaOrdenar m) => m.Direccion;
 
-            internal IEnumerable<MailDireccionDTO> DireccionesDeUsuario(il<string, string> u) => MailsDe(u.Email).Select(d => new MailDireccionDTO
+            internal IEnumerable<MailDireccionDTO> DireccionesDeUsuario((string Email, string Nombre) u) => MailsDe(u.Email).Select(d => new MailDireccionDTO
             {
                 Direccion = d,
                 Nombre = u.Nombre,
             });
 
-            internal IEnumerable<MailDireccionDTO> DireccionesDeContacto(kr<string, string, short> c) => MailsDe(c.Mail).Select(d => new MailDireccionDTO
+            internal IEnumerable<MailDireccionDTO> DireccionesDeContacto((string Mail, string Nombre, short) c) => MailsDe(c.Mail).Select(d => new MailDireccionDTO
             {
                 Direccion = d,
                 Nombre = c.Nombre,

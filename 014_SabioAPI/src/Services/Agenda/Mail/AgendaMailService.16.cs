@@ -79,7 +79,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
     {
         public string dir;
 
-        internal bool Coincide(Fila<int, short, string, string, string, string> x)
+        internal bool Coincide((int, short, string, string, string Mail, string) x)
             => MailsDe(x.Mail).Contains(dir, StringComparer.OrdinalIgnoreCase);
     }
 

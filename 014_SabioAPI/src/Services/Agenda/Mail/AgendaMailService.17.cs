@@ -21,7 +21,7 @@ namespace SabioAPI.Services.Agenda.Mail
         /// Outlook path leaves the count at zero. Returns 0 when the mailbox cannot be opened or
         /// the list is empty.
         /// </summary>
-        private async Task<int> AplicarDecisionesAsync(string alias, int usuario, string buzon, IReadOnlyList<MailDecision> decisiones, CancellationToken ct)
+        public async Task<int> AplicarDecisionesAsync(string alias, int usuario, string buzon, IReadOnlyList<MailDecision> decisiones, CancellationToken ct)
         {
             var orden = new Orden { ct = ct, servicio = this, buzon = buzon };
             (orden.abierto, _) = await AbrirAsync(alias, usuario, orden.buzon, default, true);

@@ -1,5 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using Sabio.Agenda;
+
 using QuataTia.DTOs.Agenda;
 using SabioDbContext;
 using System;
