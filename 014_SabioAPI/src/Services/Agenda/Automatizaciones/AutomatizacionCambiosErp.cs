@@ -173,8 +173,8 @@ public sealed class AutomatizacionCambiosErp : SaveChangesInterceptor
         return new(alias, fecha,
             falla ? "falla" : "grabacion", log.Usuari,
             falla ? log.Pktext?.Trim() : casous,
-            ClavePk: $"LOG{log.Numero}",
-            Titulo: observ.Length <= MaxTexto ? observ : observ[..MaxTexto],
+            Clave: $"LOG{log.Numero}",
+            Texto: observ.Length <= MaxTexto ? observ : observ[..MaxTexto],
             Datos: datos);
     }
 
@@ -234,8 +234,8 @@ public sealed class AutomatizacionCambiosErp : SaveChangesInterceptor
             usuarioSesion,
             Tabla: tabla,
             Operacion: operacionTexto,
-            ClavePk: $"{tabla}:{clavePk}",
-            Titulo: titulo,
+            Clave: $"{tabla}:{clavePk}",
+            Texto: titulo,
             Datos: datos);
     }
 }

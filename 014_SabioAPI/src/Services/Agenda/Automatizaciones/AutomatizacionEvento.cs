@@ -22,9 +22,9 @@ public sealed record AutomatizacionEvento(
     DateTime Cuando,
     string Oido,
     short Usuario,
-    string Caso,
-    string Tabla,
-    string Operacion,
-    string Clave,
-    string Texto,
-    IReadOnlyDictionary<string, object>? Datos);
+    string Caso = null,
+    string Tabla = null,
+    string Operacion = null,
+    string Clave = null,
+    string Texto = null,
+    IReadOnlyDictionary<string, object>? Datos = null);
