@@ -129,6 +129,47 @@ namespace SabioAPI.Services.Comprobantes
                 .ToList();
         }
 
+        /// <summary>
+        /// Cada término tiene que aparecer, en cualquier orden, en la descripción o en alguno de los
+        /// códigos; ordena por descripción y trae la página pedida con el total.
+        /// </summary>
+        private static async Task<BuscadorArticulosComprobanteResponseDTO> BuscarContainingAsync(
+            SabioDbContext db,
+            IQueryable<ArticulosModel> query,
+            List<string> terminos,
+            int pagina,
+            int pageSize,
+            BuscadorArticulosComprobanteRequestDTO request)
+        {
+            foreach (string termino in terminos)
+            {
+                string patron = "%" + EscapeLike(termino) + "%";
+                query = query.Where(a => (a.Descri != null && EF.Functions.Like(a.Descri.ToUpper(), patron, "\\"))
+                    || EF.Functions.Like(a.Codigo.ToUpper(), patron, "\\")
+                    || (a.Codbar != null && EF.Functions.Like(a.Codbar.ToUpper(), patron, "\\"))
+                    || (a.Codabr != null && EF.Functions.Like(a.Codabr.ToUpper(), patron, "\\")));
+            }
+
+            int total = await query.CountAsync();
+            List<FilaArt> filas = await query
+                .OrderBy(a => a.Descri).ThenBy(a => a.Codigo)
+                .Skip((pagina - 1) * pageSize)
+                .Take(pageSize)
+                .Select(a => new FilaArt
+                {
+                    Codigo = a.Codigo,
+                    Descri = a.Descri,
+                    Codbar = a.Codbar,
+                    Codabr = a.Codabr,
+                    Subrub = a.Subrub,
+                    Modelo = a.Modelo,
+                    Tippro = a.Tippro
+                })
+                .ToListAsync();
+
+            return await CompletarAsync(db, filas, pagina, pageSize, total, request);
+        }
+
         private static async Task<BuscadorArticulosComprobanteResponseDTO> CompletarAsync(
             SabioDbContext db,
             List<FilaArt> filas,
