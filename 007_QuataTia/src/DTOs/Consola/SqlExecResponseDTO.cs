@@ -11,7 +11,7 @@ public class SqlExecResponseDTO : ResponseModelDTO
     public bool HasMore { get; set; }
     public bool HitTimeout { get; set; }
     public List<SqlExecResponseDTO> Results { get; set; } = new();
-    public bool RowsAffected { get; set; }
+    public int RowsAffected { get; set; }
     public string SqlPreview { get; set; } = string.Empty;
     public int StatementIndex { get; set; }
     public string StatementKind { get; set; } = string.Empty;

@@ -74,7 +74,7 @@ public static class PlaygroundBases
 /// <summary>
 /// Lo que hizo una sentencia: si corrió, cuántas filas tocó y el error, si lo hubo.
 /// </summary>
-public sealed record SentenciaDeTrabajo(string Sentencia, bool Ok, int Filas, string? Error);
+public sealed record SentenciaDeTrabajo(string Sentencia, bool Ok, int Filas, string? Error = null);
 
 
 /// <summary>El punto al que se vuelve cuando algo sale mal.</summary>
@@ -96,8 +96,8 @@ public sealed record ResultadoSqlDeTrabajo(
     bool Ok,
     bool Aplicado,
     IReadOnlyList<SentenciaDeTrabajo> Sentencias,
-    PuntoDeRestauracion? Punto,
-    string? Motivo)
+    PuntoDeRestauracion? Punto = null,
+    string? Motivo = null)
 {
     /// <summary>
     /// A failure is never applied, lists no statements and leaves no restore point.

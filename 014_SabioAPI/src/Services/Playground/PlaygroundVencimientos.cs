@@ -44,7 +44,7 @@ namespace SabioAPI.Services.Playground
         {
             // The setting is read on every call, so turning the area off takes effect without a
             // restart.
-            if (!PlaygroundAcceso.Habilitado(_configuracion))
+            if (!PlaygroundAcceso.Habilitado(_configuracion, PlaygroundAcceso.AliasHabilitado))
                 return;
 
             // A failure here only logs a warning: the daily cleanup still starts.
@@ -61,7 +61,7 @@ namespace SabioAPI.Services.Playground
 
         private async Task RevisarAsync(CancellationToken ct)
         {
-            if (!PlaygroundAcceso.Habilitado(_configuracion))
+            if (!PlaygroundAcceso.Habilitado(_configuracion, PlaygroundAcceso.AliasHabilitado))
                 return;
 
             try
