@@ -251,3 +251,103 @@ public class BuhoPickingEstadosTests : IClassFixture<BuhoPickingEstadosTests.Bas
         Assert.Equal((short?)0, lineas[3002].Estado);
     }
 }
+
+/// <summary>
+/// Búho, productividad de los equipos sobre PostgreSQL: de lo que el log dice que un equipo tomó y terminó,
+/// las líneas de picking de ese pedido cuentan por su estado y su operario (preparadas con sus unidades,
+/// salteadas, sin stock como faltante); las de otro operario o fuera de picking no cuentan.
+/// </summary>
+public class BuhoEquiposProductividadTests : IClassFixture<BuhoEquiposProductividadTests.Base>
+{
+    public sealed class Base
+    {
+        private const string Servidor = "Host=127.0.0.1;Username=postgres;Password=postgres";
+        public const string Cadena = Servidor + ";Database=sabio_test_equipos";
+        private static readonly string[] Tablas =
+            { "LOGS", "MOVNOCONTABLES", "DETMOVNOCONART", "UBICACIONES_ART", "USUARIOS", "CUENTAS" };
+
+        public Base()
+        {
+            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+            using (var con = new Npgsql.NpgsqlConnection(Servidor + ";Database=postgres"))
+            {
+                con.Open();
+                using var drop = new Npgsql.NpgsqlCommand("DROP DATABASE IF EXISTS sabio_test_equipos WITH (FORCE)", con);
+                drop.ExecuteNonQuery();
+                using var create = new Npgsql.NpgsqlCommand("CREATE DATABASE sabio_test_equipos", con);
+                create.ExecuteNonQuery();
+            }
+            using var db = Nuevo();
+            foreach (var sentencia in db.Database.GenerateCreateScript().Split(";\n"))
+            {
+                var s = sentencia.Trim();
+                if (s.StartsWith("CREATE TABLE") && Tablas.Any(t => s.StartsWith($"CREATE TABLE \"{t}\" ", StringComparison.OrdinalIgnoreCase)))
+                    db.Database.ExecuteSqlRaw(s.Replace("{", "{{").Replace("}", "}}"));
+            }
+            db.Database.ExecuteSqlRaw(@"DO $$ DECLARE c record; BEGIN
+                FOR c IN SELECT table_name, column_name FROM information_schema.columns k WHERE table_schema = 'public' AND is_nullable = 'NO'
+                    AND NOT EXISTS (SELECT 1 FROM information_schema.key_column_usage u WHERE u.table_name = k.table_name AND u.column_name = k.column_name) LOOP
+                    EXECUTE format('ALTER TABLE %I ALTER COLUMN %I DROP NOT NULL', c.table_name, c.column_name);
+                END LOOP; END $$;");
+            db.Usuarios.Add(new UsuariosModel { Numero = 5, Nombre = "OPERARIO", Deposi = 1 });
+            db.Usuarios.Add(new UsuariosModel { Numero = 6, Nombre = "OTRO", Deposi = 1 });
+            db.Ubicaciones_Art.Add(new Ubicaciones_ArtModel { Numero = 1, Codigo = "A-01", Deposi = 1, Picking = true, Manual = false });
+            db.Ubicaciones_Art.Add(new Ubicaciones_ArtModel { Numero = 2, Codigo = "DEP", Deposi = 1, Picking = false });
+            db.Movnocontables.Add(new MovnocontablesModel { Numint = 100, Compro = "PED", Nrocom = "000100000123A", Estado = 2, Fecha = Ayer });
+            // Preparada, salteada y sin stock por el operario 5; otra preparada por el 6; una fuera de picking.
+            db.Detmovnoconart.Add(new DetmovnoconartModel { Numint = 1001, Numero = 100, Codart = "A", Descri = "ARTICULO A", Cantid = 3, Prepar = 3, Ubicar = 1, Estado = 2, Usuari = 5 });
+            db.Detmovnoconart.Add(new DetmovnoconartModel { Numint = 1002, Numero = 100, Codart = "B", Descri = "ARTICULO B", Cantid = 2, Ubicar = 1, Estado = 3, Usuari = 5 });
+            db.Detmovnoconart.Add(new DetmovnoconartModel { Numint = 1003, Numero = 100, Codart = "C", Descri = "ARTICULO C", Cantid = 1, Prepar = 0, Ubicar = 1, Estado = 4, Usuari = 5 });
+            db.Detmovnoconart.Add(new DetmovnoconartModel { Numint = 1004, Numero = 100, Codart = "D", Descri = "ARTICULO D", Cantid = 4, Prepar = 4, Ubicar = 1, Estado = 2, Usuari = 6 });
+            db.Detmovnoconart.Add(new DetmovnoconartModel { Numint = 1005, Numero = 100, Codart = "E", Descri = "ARTICULO E", Cantid = 5, Prepar = 5, Ubicar = 2, Estado = 2, Usuari = 5 });
+            var equipo = new BuhoEquipoCabecera("abc123", "Tablet 1", "Pixel", "1.0", null, null, null, null, null, null, null);
+            db.Logs.Add(new LogsModel { Numero = 1, Usuari = 5, Fecha = Ayer, Hora = "09:00:00", Casous = "BUHOTOMADO", Pknume = 100, Observ = "PED 0001-00000123: tomó 3 líneas", Winuse = equipo.Winuse, Winnet = equipo.Winnet });
+            db.Logs.Add(new LogsModel { Numero = 2, Usuari = 5, Fecha = Ayer, Hora = "09:30:00", Casous = "BUHOPEDIDO", Pknume = 100, Observ = "PED 0001-00000123", Winuse = equipo.Winuse, Winnet = equipo.Winnet });
+            db.SaveChanges();
+            db.Database.ExecuteSqlRaw(@"DO $$ DECLARE c record; BEGIN
+                FOR c IN SELECT table_name, column_name FROM information_schema.columns WHERE table_schema = 'public'
+                    AND data_type IN ('character varying', 'text', 'character') LOOP
+                    EXECUTE format('UPDATE %I SET %I = '''' WHERE %I IS NULL', c.table_name, c.column_name, c.column_name);
+                END LOOP; END $$;");
+        }
+
+        public static DateTime Ayer => DateTime.Today.AddDays(-1);
+
+        public static Contexto Nuevo() => new(new DbContextOptionsBuilder<Contexto>().UseNpgsql(Cadena).Options);
+    }
+
+    private sealed class Fabrica : ISabioDbContextFactory
+    {
+        public Contexto CreateDbContext(string alias) => Base.Nuevo();
+    }
+
+    public BuhoEquiposProductividadTests(Base _) { }
+
+    private static BuhoEquiposService Servicio() => new(
+        new HttpContextAccessor
+        {
+            HttpContext = new DefaultHttpContext
+            {
+                User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("Alias", "equipos"), new Claim("UserId", "5") }, "test"))
+            }
+        },
+        new Fabrica(),
+        ContabilidadAsientosTests.Doble<IBuhoEquiposEnVivo>.Con(new() { ["Todos"] = _ => new List<EquipoVivoBuhoDTO>() }),
+        ContabilidadAsientosTests.Doble<IBuhoStockService>.Con(new() { ["DondeHayAsync"] = _ => Task.FromResult(new DondeHayBuhoDTO { Success = false }) }),
+        ContabilidadAsientosTests.Doble<IUseCaseEventLogService>.Con(new()));
+
+    [Fact]
+    public async Task Cuentan_las_lineas_de_picking_del_operario_por_su_estado()
+    {
+        var r = await Servicio().ProductividadAsync(Base.Ayer, Base.Ayer, "equipo");
+
+        Assert.True(r.Success, r.Error?.Detail);
+        Assert.Equal(1, r.Total.Pedidos);
+        Assert.Equal(1, r.Total.Lineas);        // sólo la A: la D es de otro operario y la E no es de picking
+        Assert.Equal(3m, r.Total.Unidades);
+        Assert.Equal(1, r.Total.Salteadas);
+        Assert.Equal(1, r.Total.SinStock);
+        var faltante = Assert.Single(r.Faltantes);
+        Assert.Equal(("C", 1), (faltante.Codart, faltante.Veces));
+    }
+}
