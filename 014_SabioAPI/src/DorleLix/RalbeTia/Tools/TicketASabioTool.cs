@@ -1,17 +1,17 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using DorleLix.RalbeTia.WhatsApp;
+using SabioAPI.RalbeTia.WhatsApp;
 using RalbeTia.Sdk.Tools;
-using DorleLix.Services;
-using DorleLix.Services.CRM;
+using SabioAPI.Services;
+using SabioAPI.Services.CRM;
 using RalbeTia.Sdk.Evaluation;
 using RalbeTia.Sdk.Providers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-namespace DorleLix.RalbeTia.Tools
+namespace SabioAPI.RalbeTia.Tools
 {
     /// <summary>
     /// Avisos al equipo de Sabio desde Selrovik: la charla completa, lo que se revisó, la pantalla y las fotos. Para
@@ -95,7 +95,7 @@ namespace DorleLix.RalbeTia.Tools
 
             await using var db = _dbFactory.CreateDbContext(alias);
             // Demo databases never send requests to Sabio.
-            if (DorleLix.Services.Playground.BasesDemo.EsDemo(db)) return ToolResult.Error("Es una demo: desde acá no se le mandan pedidos a Sabio.");
+            if (SabioAPI.Services.Playground.BasesDemo.EsDemo(db)) return ToolResult.Error("Es una demo: desde acá no se le mandan pedidos a Sabio.");
             var empresa = await db.Empresas.AsNoTracking().OrderBy(e => e.Numero).Select(e => new { e.Nombre, e.Cuit }).FirstOrDefaultAsync(cancellationToken);
             // Only digits count, so a formatted CUIT with dashes still passes the 11-digit check;
             // the DTO still gets the original CUIT, only trimmed.
@@ -111,7 +111,7 @@ namespace DorleLix.RalbeTia.Tools
             // Links carry no file content, so only attachments with base64 data become files; each
             // gets an 8-char id from a new GUID.
             var archivos = context.Attachments
-                .Where(a => a.Kind != RalbeTia.Sdk.Multimodal.AgentAttachmentKind.Enlace && !string.IsNullOrEmpty(a.Base64Content))
+                .Where(a => a.Kind != global::RalbeTia.Sdk.Multimodal.AgentAttachmentKind.Enlace && !string.IsNullOrEmpty(a.Base64Content))
                 .Select(a => new SelrovikTicketArchivo { Id = Guid.NewGuid().ToString("N")[..8], Nombre = a.FileName, Tipo = a.MimeType, Base64 = a.Base64Content, Bytes = SelrovikTicketService.Bytes(a.Base64Content) })
                 .ToList();
             // A non-null value is an error message describing the rejected files, returned to the
@@ -160,7 +160,7 @@ namespace DorleLix.RalbeTia.Tools
             }
             // In the chat the request is only prepared: the card is emitted as an ActionPrepared
             // event and the user sends it, so the result must say it was not sent yet.
-            await context.Emitter.EmitFactAsync(RalbeTia.Sdk.Events.AgentEventType.ActionPrepared,
+            await context.Emitter.EmitFactAsync(global::RalbeTia.Sdk.Events.AgentEventType.ActionPrepared,
                 new Dictionary<string, object?> { ["tipo"] = "ticket", ["preparado"] = true, ["propuesta"] = tarjeta, ["cuentaDescripcion"] = registro.Titulo, ["cantidad"] = 1 },
                 cancellationToken: cancellationToken);
             return ToolResult.Ok($"Listo: el pedido para Sabio («{registro.Titulo}») quedó en una tarjeta en el chat, con la charla y lo que revisaste; el usuario lo revisa, le suma fotos si quiere y lo manda con «Mandar a Sabio». NO se mandó todavía.\nTu respuesta: una línea que diga que lo tiene abajo para revisar y mandar. No copies el texto: está en la tarjeta.",

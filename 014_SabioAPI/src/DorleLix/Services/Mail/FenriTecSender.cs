@@ -16,13 +16,13 @@ using System.Threading.Tasks;
 using Comunes;
 using Comunes.Models;
 using Microsoft.Extensions.Options;
-using DorleLix.Interfaces;
+using SabioAPI.Interfaces;
 using QuataTia.DTOs;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Mail;
 using static Comunes.MyLogger;
 
-namespace DorleLix.Services.Mail
+namespace SabioAPI.Services.Mail
 {
   public class FenriTecSender : ServiceErrorBase, IFenriTecSender
   {

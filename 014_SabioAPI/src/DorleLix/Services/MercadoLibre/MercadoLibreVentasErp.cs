@@ -3,9 +3,9 @@ using QuataTia.Calculators;
 using QuataTia.DTOs.Comprobantes;
 using QuataTia.DTOs.ComprobantesNoCon;
 using QuataTia.DTOs.MercadoLibre;
-using BrimetroDbContext;
+using SabioDbContext;
 
-namespace DorleLix.Services.MercadoLibre;
+namespace SabioAPI.Services.MercadoLibre;
 
 public sealed partial class MercadoLibreVentasErp
 {
