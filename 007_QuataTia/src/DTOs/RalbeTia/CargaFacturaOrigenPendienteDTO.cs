@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.RalbeTia;
 public class CargaFacturaOrigenPendienteDTO
 {
     public string Compro { get; set; } = string.Empty;
-    public DateTime Fecha { get; set; }
+    public DateTime? Fecha { get; set; }
     public string Moneda { get; set; } = string.Empty;
     public int NroOcRaiz { get; set; }
     public int Nrocom { get; set; }

@@ -5,5 +5,5 @@ public class CargaFacturaReglasDTO
     public string ComproDestino { get; set; } = string.Empty;
     public bool HaySaldo { get; set; }
     public List<CargaFacturaOrigenPendienteDTO> Origenes { get; set; } = new();
-    public IEnumerable<object> ReglasDeclaradas { get; set; }
+    public List<string> ReglasDeclaradas { get; set; } = new();
 }
