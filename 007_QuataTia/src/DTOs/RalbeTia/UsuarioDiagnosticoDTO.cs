@@ -12,7 +12,7 @@ public class UsuarioDiagnosticoDTO
     public List<UsuarioDiagnosticoFilaDTO> MismoMail { get; set; } = new();
     public List<UsuarioDiagnosticoFilaDTO> OtrosConLaPista { get; set; } = new();
     public List<UsuarioDiagnosticoFilaDTO> Roots { get; set; } = new();
-    public string Tienda { get; set; } = string.Empty;
+    public List<UsuarioDiagnosticoFilaDTO> Tienda { get; set; } = new();
     public int UseCasesBloqueados { get; set; }
     public int UseCasesEnBase { get; set; }
     public UsuarioDiagnosticoFilaDTO? Usuario { get; set; }

@@ -56,7 +56,7 @@ public sealed class CatalogoPantallasEmpresaTool : IAgentTool
                 },
             },
             Category = ToolCategory.Guarded,
-            RequiredCapability = AgentCapabilities.Usuarios,
+            RequiredCapability = RalbeTiaCapabilityCodes.Usuarios,
             // Solo manda la empresa del token: X_PantallaU es compartida.
             RequiereAlcanceEmpresa = true,
             // Cota: el catálogo entero no cabe en contexto ajeno.
