@@ -3,6 +3,6 @@ namespace QuataTia.DTOs.RalbeTia;
 public class CargaFacturaAsociadoDTO
 {
     public int Numero { get; set; }
-    public string PuntoVenta { get; set; } = string.Empty;
+    public int PuntoVenta { get; set; }
     public short TipoAfip { get; set; }
 }

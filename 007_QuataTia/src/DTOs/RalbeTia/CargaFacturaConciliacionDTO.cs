@@ -6,9 +6,9 @@ public class CargaFacturaConciliacionDTO
     public decimal Cantidad { get; set; }
     public string Detalle { get; set; } = string.Empty;
     public string Estado { get; set; } = string.Empty;
-    public bool Origen { get; set; }
+    public string Origen { get; set; } = string.Empty;
     public string Papel { get; set; } = string.Empty;
     public decimal? PrecioOc { get; set; }
     public decimal PrecioPapel { get; set; }
-    public bool RenglonOrigen { get; set; }
+    public string RenglonOrigen { get; set; } = string.Empty;
 }

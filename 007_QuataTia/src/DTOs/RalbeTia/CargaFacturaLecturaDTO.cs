@@ -8,7 +8,7 @@ public class CargaFacturaLecturaDTO
     public int AsientoAsociado { get; set; }
     public int AsientoExistente { get; set; }
     public string Cae { get; set; } = string.Empty;
-    public List<object> CandidatasAsociado { get; set; } = new();
+    public List<CargaFacturaCandidataAsociadoDTO> CandidatasAsociado { get; set; } = new();
     public string CbuEmisor { get; set; } = string.Empty;
     public string CodigoComprobante { get; set; } = string.Empty;
     public List<CargaFacturaAsociadoDTO> ComprobantesAsociados { get; set; } = new();
@@ -76,7 +76,23 @@ public class CargaFacturaLecturaDTO
     public decimal Total { get; set; }
     public decimal TotalAsociado { get; set; }
     public decimal TotalExistente { get; set; }
-    public bool? ValidacionOc { get; set; }
+    public CargaFacturaValidacionOcDTO ValidacionOc { get; set; }
     public string WwwEmisor { get; set; } = string.Empty;
     public bool YaCargado { get; set; }
+
+    /// <summary>
+    /// Un importe de este comprobante con el símbolo de su moneda, en formato es-AR. En una factura
+    /// en moneda extranjera, con <paramref name="conVenta"/> se agrega su equivalente en pesos a la
+    /// cotización (vendedor) leída, si la hay.
+    /// </summary>
+    public string FormatearImporte(decimal importe, bool conVenta = true)
+    {
+        var cultura = System.Globalization.CultureInfo.GetCultureInfo("es-AR");
+        var simbolo = EsDolares ? "US$" : EsEuros ? "€" : EsExtranjera && !string.IsNullOrWhiteSpace(Moneda) ? Moneda.Trim() : "$";
+        var texto = simbolo + " " + importe.ToString("N2", cultura);
+        if (conVenta && EsExtranjera && !SinCotizacion && Cotizacion > 0)
+            texto += " (≈ $ " + decimal.Round(importe * Cotizacion, 2).ToString("N2", cultura)
+                + " a " + Cotizacion.ToString("0.####", cultura) + ")";
+        return texto;
+    }
 }

@@ -17,7 +17,7 @@ public class CargaFacturaPreviewDTO
     public CargaFacturaLecturaDTO Lectura { get; set; }
     public int NrocomGrabado { get; set; }
     public List<CargaFacturaOmitidaDTO> Omitidas { get; set; } = new();
-    public IEnumerable<CargaFacturaPreviewDTO> Otras { get; set; }
+    public List<CargaFacturaPreviewDTO> Otras { get; set; } = new();
     public List<string> PendientesSinFacturar { get; set; } = new();
     public bool Success { get; set; }
     public decimal TotalGrabado { get; set; }
