@@ -14,6 +14,50 @@ internal static class PlanillaEdicion
 {
 	internal sealed record Resultado(byte[] Datos, IReadOnlyList<string> Hechos, string Hoja, int Filas, List<string> Columnas, string Muestra);
 
+	/// <summary>
+	/// Aplica los cambios, en orden, a la hoja elegida (o la primera con datos) del Excel o CSV. O se
+	/// aplican todos, o vuelve null con el motivo del primero que falló: nunca queda a medias. Las
+	/// fórmulas se calculan una sola vez, al final; un CSV vuelve como CSV, con su separador.
+	/// </summary>
+	internal static (Resultado? Resultado, string? Motivo) Aplicar(byte[] datos, string nombre, string? hoja, JsonElement cambios)
+	{
+		if (cambios.ValueKind != JsonValueKind.Array || cambios.GetArrayLength() == 0)
+			return (null, "`cambios` es una lista con al menos un cambio, cada uno con su `op`.");
+
+		var esCsv = nombre.EndsWith(".csv", StringComparison.OrdinalIgnoreCase) || nombre.EndsWith(".txt", StringComparison.OrdinalIgnoreCase);
+		ExcelPackage.LicenseContext = LicenseContext.Commercial;
+		var csv = esCsv ? PlanillaSelrovik.LeerLineasCsv(datos) : null;
+		using var paquete = csv is not null ? DesdeCsv(csv) : new ExcelPackage(new MemoryStream(datos));
+
+		var elegida = string.IsNullOrWhiteSpace(hoja) || csv is not null
+			? paquete.Workbook.Worksheets.FirstOrDefault(w => w.Dimension is not null)
+			: paquete.Workbook.Worksheets.FirstOrDefault(w => w.Name.Contains(hoja.Trim(), StringComparison.OrdinalIgnoreCase));
+		if (elegida?.Dimension is null)
+			return (null, string.IsNullOrWhiteSpace(hoja) || csv is not null
+				? "la planilla está vacía."
+				: $"no hay una hoja «{hoja}» con datos. Hojas: {string.Join(", ", paquete.Workbook.Worksheets.Select(w => w.Name))}.");
+
+		var hechos = new List<string>();
+		var conFormulas = false;
+		var numero = 0;
+		foreach (var cambio in cambios.EnumerateArray())
+		{
+			numero++;
+			// Cada cambio mide la hoja de nuevo: el anterior pudo quitar o sumar columnas y filas.
+			var marco = PlanillaSelrovik.Medir(elegida);
+			if (marco is null) return (null, $"cambio {numero}: la hoja quedó sin datos.");
+			if (Uno(elegida, marco, cambio, hechos, ref conFormulas) is { } error)
+				return (null, $"cambio {numero}: {error}");
+		}
+
+		if (conFormulas && Calcular(elegida) is { } falla) return (null, falla);
+
+		var final = PlanillaSelrovik.Medir(elegida);
+		if (final is null) return (null, "la hoja quedó sin datos.");
+		var bytes = csv is not null ? ACsv(elegida, final, csv) : paquete.GetAsByteArray();
+		return (new Resultado(bytes, hechos, elegida.Name, final.Filas, final.Columnas, Muestra(elegida, final)), null);
+	}
+
 	private static readonly CultureInfo Ar = CultureInfo.GetCultureInfo("es-AR");
 	private const CompareOptions Flojo = CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace;
 

@@ -111,6 +111,24 @@ public class AsistenteHerramientasTests
         Assert.Null(ConsumoIaMinimalController.Mes("mayo"));
     }
 
+    [Fact]
+    public void Editar_planilla_aplica_todos_los_cambios_o_ninguno_y_el_csv_vuelve_como_csv()
+    {
+        var csv = System.Text.Encoding.UTF8.GetBytes("codigo;nombre;precio\r\nA1;Tornillo;10\r\nA2;Tuerca;5\r\n");
+        var bien = JsonDocument.Parse("""[{"op":"quitar_columnas","columnas":["precio"]}]""").RootElement;
+        var (resultado, motivo) = global::SabioAPI.RalbeTia.PlanillaEdicion.Aplicar(csv, "lista.csv", null, bien);
+        Assert.Null(motivo);
+        Assert.Equal(["codigo", "nombre"], resultado!.Columnas);
+        Assert.Equal(2, resultado.Filas);
+        Assert.StartsWith("codigo;nombre\r\nA1;Tornillo", System.Text.Encoding.UTF8.GetString(resultado.Datos));
+
+        // El segundo cambio no se entiende: el primero tampoco queda.
+        var mal = JsonDocument.Parse("""[{"op":"quitar_columnas","columnas":["precio"]},{"op":"volar"}]""").RootElement;
+        var (nada, porQue) = global::SabioAPI.RalbeTia.PlanillaEdicion.Aplicar(csv, "lista.csv", null, mal);
+        Assert.Null(nada);
+        Assert.StartsWith("cambio 2:", porQue);
+    }
+
     /// <summary>Un ICuentasService que sólo responde la cartera de clientes.</summary>
     private static ICuentasService CarteraDe(params CuentaClienteDTO[] clientes)
     {
