@@ -186,6 +186,15 @@ namespace BE_Stock
         }
 
         /// <summary>
+        /// Composition read by its id (a line's IDComposicion) rather than by the article: the same
+        /// query, narrowed to that reactxml.
+        /// </summary>
+        public DataTable ConsultarComposicion(string codArt, int listaPrecios, int idComposicion, decimal can = 1)
+        {
+            return ConsultarComposicion(codArt, listaPrecios, "reactxml = " + FuncionesComunes.SQLNumero(idComposicion), can);
+        }
+
+        /// <summary>
         /// Trae el historico del articulo en venta o compra.
         /// </summary>
         /// <param name="codArt"></param>
@@ -701,6 +710,66 @@ namespace BE_Stock
             catch (Exception ex)
             {
                 throw new Exception("Error al obtener stock fisico por serial", ex);
+            }
+        }
+
+        /// <summary>
+        /// Physical stock (units) of one serial (SERIALES NUMINT_) in one warehouse: the sum of its SEGMOVSE
+        /// movements there, as ObtenerStockFisicoPorSerial over all warehouses.
+        /// </summary>
+        public int ObtenerStkFisPorIDSerial(int nroser, int deposi)
+        {
+            try
+            {
+                Environment.DB.ClearAllParameters();
+                Environment.DB.AddParameter<int>("@nroser", nroser);
+                Environment.DB.AddParameter<int>("@deposi", deposi);
+                return (int)Environment.DB.GetDecimal("SELECT COALESCE(SUM(CANSER_), 0) FROM SEGMOVSE WHERE NROSER_ = @nroser AND DEPOSI_ = @deposi");
+            }
+            catch (Exception ex)
+            {
+                throw new Exception("Error al obtener stock fisico por serial y deposito", ex);
+            }
+        }
+
+        /// <summary>
+        /// Serials recorded on one non-accounting voucher line (MOVSERIALESNOCON NOCONT_), with
+        /// their quantity: columns NROSER_ and CANTID_.
+        /// </summary>
+        public DataTable ConsultarIDSerialesPorLineaNoCon(int nocont)
+        {
+            try
+            {
+                Environment.DB.ClearAllParameters();
+                Environment.DB.AddParameter<int>("@nocont", nocont);
+                return Environment.Query("SELECT NROSER_, CANTID_ FROM MOVSERIALESNOCON WHERE NOCONT_ = @nocont");
+            }
+            catch (Exception ex)
+            {
+                throw new Exception("Error al consultar los seriales de la linea", ex);
+            }
+        }
+
+        /// <summary>
+        /// A serial of an article (SERIALES by article, serial and supplier) with its physical stock
+        /// in one warehouse (FISICO, the sum of its SEGMOVSE movements there); no row when the serial
+        /// has never moved in that warehouse.
+        /// </summary>
+        public DataTable ConsultarStockSerialArticulo(string codart, string serial, int provee, int deposi)
+        {
+            try
+            {
+                Environment.DB.ClearAllParameters();
+                Environment.DB.AddParameter<string>("@codart", codart);
+                Environment.DB.AddParameter<string>("@serial", serial);
+                Environment.DB.AddParameter<int>("@provee", provee);
+                Environment.DB.AddParameter<int>("@deposi", deposi);
+                return Environment.Query("SELECT S.NUMINT_, COALESCE(SUM(M.CANSER_), 0) AS FISICO FROM SERIALES S JOIN SEGMOVSE M ON M.NROSER_ = S.NUMINT_ AND M.DEPOSI_ = @deposi"
+                    + " WHERE S.CODART_ = @codart AND S.SERIAL_ = @serial AND S.PROVEE_ = @provee GROUP BY S.NUMINT_");
+            }
+            catch (Exception ex)
+            {
+                throw new Exception("Error al consultar el stock del serial en el deposito", ex);
             }
         }
 

@@ -3169,6 +3169,26 @@ namespace Comunes
 
     public static string StreamActivo;
 
+    /// <summary>Side of an entry line (DETASIENTOS TIPO_): debit "D", credit "H", as Entorno.DebeHaber.</summary>
+    public const string DebitoCeditoParaSetDeb = "D";
+    public const string DebitoCeditoParaSetHab = "H";
+
+    /// <summary>Starting text of the message a table's Agregar(..., ref msg) fills in: empty.</summary>
+    public static string MensajeAuxiliar() => string.Empty;
+
+    /// <summary>Actions written to the transaction log (Entorno.GraboTran's sAccion); no file gives their text, so the name stands for it.</summary>
+    public static class ETransacciones
+    {
+      public const string ALTAS_V1 = nameof(ALTAS_V1);
+    }
+
+    /// <summary>Voucher codes of the cancellation forms (CANCELATORIOS COMPRO_, written by name).</summary>
+    public enum ETipoComprobante
+    {
+      FORMACANCOBRO,
+      FORMACANCPAGO
+    }
+
     public enum CallType
     {
       Get = 0,
@@ -3312,7 +3332,14 @@ namespace Comunes
       Caja_Depositado = ecDepositado,
       Cuentas_Corrientes = ecEntregado,
       // TIPMOV 5: cash ("5 - Efectivo").
-      Efectivo = 5
+      Efectivo = 5,
+      // Names BEComproCon uses for cheque states (no file gives their numbers; the code compares them by name).
+      Aplicado = 20,
+      EnTransito,
+      ANULADOECHEQ,
+      Endosado,
+      PEND_ENTREGAR,
+      ENTER_STOCK
     }
 
     /// <summary>Kinds of listing; ASIENTOS.TIPO_ of an ordinary entry is asiento. No file gives its number.</summary>
@@ -3393,7 +3420,35 @@ namespace Comunes
       iRetenciones_Varias_Pagos,
       iPercepciones_Ganancias,
       iPercepciones_Varias,
-      iImpuestosInternos
+      iImpuestosInternos,
+      // Imputation kinds the automatic-entry rules (AUTOASIENTOS CODIMP) name in BEComproCon.9/.11; no file
+      // gives their numbers (the code compares them by name), so they follow the ones above without clashing.
+      ARTICULOS = 101,
+      PrecioFinal,
+      TOTAL,
+      TOTALCLIENTES,
+      EFECTIVO,
+      CCNONEDITABLE,
+      CCEDITABLE,
+      RETDRG,
+      RETIVA,
+      RETGAN,
+      TRANSFERENCIAS,
+      CHEQUES3,
+      DESCUENTOS,
+      RETENCIONES1,
+      RETENCIONES2,
+      RETENCIONES3,
+      RETENCIONES4,
+      RETENCIONES5,
+      RETENCIONES6,
+      RETENCIONESA,
+      RETENCIONESB,
+      RETENCIONESC,
+      RETENCIONESD,
+      CUPONESENLIQ,
+      PERCEPCIONES_1,
+      DESCUENTO_EN_FACTURA
     }
 
     public enum ELibIVA : short
@@ -3537,7 +3592,17 @@ namespace Comunes
       tcCosIndep_PreIndep = 11,
       tcCosIndep_PreSumar = 21,
       tcCosSumar_PreIndep = 12,
-      tcCosSumar_PreSumar = 22
+      tcCosSumar_PreSumar = 22,
+      // Composition kinds (ARTICLE TIPCOM_) BEComproCon.5 and BEComproNoCon switch on; no file gives their
+      // numbers (the code compares them by name), so they take values that don't clash with the ones above.
+      Combo = 30,
+      CodigosBarraGS1,
+      Receta,
+      Recetax100,
+      composicion,
+      composicionstock,
+      menuwm,
+      menuwmstock
     }
 
     public enum ETipoImpuesto : short
@@ -3652,7 +3717,10 @@ namespace Comunes
       etCartera = 1,
       etPresentado,
       etLiquidado,
-      etEntregado
+      etEntregado,
+      // Coupon states BEComproCon.11 writes; no file gives their numbers.
+      PENDIENTE = 10,
+      COBRADO
     }
 
     public enum TipoTransaccionPosNet

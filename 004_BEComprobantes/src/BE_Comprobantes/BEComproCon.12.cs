@@ -140,7 +140,7 @@ namespace BE_Comprobantes
                 return false;
 
             // Esta regla solo aplica a percepciones de compras
-            if (!string.IsNullOrEmpty(EsApartirDe) && Com.SIGNO_==ETipCom.C && TomaPercepOriginal)
+            if (!string.IsNullOrEmpty(EsApartirDe) && Com.SIGNO_==Cons.ComSig && TomaPercepOriginal)
                 return false;
 
             // A perception under the minimum is cancelled for sales. For purchases it is kept only

@@ -116,7 +116,7 @@ namespace BE_Comprobantes
                         MB.FECHA_ = Asi.FECHA_;
                         MB.FECVEN_ = Asi.FECHA_;
                         MB.MONTO_ = FuncionesComunes.NNDecimal(DrCheRec["MONTO_"]);
-                        MB.NROCOM_ = EN.Si.USUARIO_;
+                        MB.NROCOM_ = EN.Usuario.LOGIN_;
                         MB.OBSERV_ = "Contra-Asiento " + FuncionesComunes.NNString(DrCheRec["CONCEP_"]);
                         // 8 is written as a bank movement type, marked as an egress.
                         MB.TIPMOV_ = 8; // EGRESO
@@ -201,7 +201,7 @@ namespace BE_Comprobantes
                     MB.FECHA_ = Asi.FECHA_;
                     MB.FECVEN_ = Asi.FECHA_;
                     MB.MONTO_ = FuncionesComunes.NNDecimal(DrCheRec["MONTO_"]);
-                    MB.NROCOM_ = EN.Si.USUARIO_;
+                    MB.NROCOM_ = EN.Usuario.LOGIN_;
                     MB.OBSERV_ = "Contra-Asiento " + FuncionesComunes.NNString(DrCheRec["CONCEP_"]);
                     // The movement type number is looked up by the code 'CHR' in TIPMOVBAN instead
                     // of being hardcoded.

@@ -37,7 +37,7 @@ namespace BE_Comprobantes
                 // Only vouchers that affect the balance and carry a positive sign are checked. For
                 // example, a balance of 800, cheques of 150 and a total of 100 give 1050, which
                 // exceeds a limit of 1000.
-                if (Saldo(System.DateTime.Now, -2) + ChequesPendientes(2, 0, -2, -2) + Cab.TOTAL_ > Cta.LIMCTA_ && Cta.LIMCTA_ != decimal.Zero && Com.AFESAL_ && (Com.SIGNO_ == (int)BE_Ventas.BEVentas.ESignoCom.POSITIVO))
+                if (Saldo(System.DateTime.Now, -2) + ChequesPendientes(2, 0, -2, -2) + Cab.TOTAL_ > Cta.LIMCTA_ && Cta.LIMCTA_ != decimal.Zero && Com.AFESAL_ && (Com.SIGNO_ == EN.dl.CSIGNOPOSITIVO()))
                 {
                     // Even over the limit, only INICIAL or FINAL voucher types report true; every
                     // other type returns false.
@@ -381,7 +381,7 @@ namespace BE_Comprobantes
                     }
 
                     //INICIO CONSULTAS ADICIONALES EN GRUPO
-                    if ((Com.TIPO_ == (int)EIniFiMov.INICIAL) || ((Com.TIPO_ == (int)EIniFiMov.FINAL) && (Com.SIGSTK_ == (int)ESiNo.SI)))
+                    if ((Com.TIPO_ == (int)EIniFiMov.INICIAL) || ((Com.TIPO_ == (int)EIniFiMov.FINAL) && (Com.SIGSTK_ == EN.dl.CSIGNOPOSITIVO())))
                     {
                         DataTable dtTMP = new DataTable();
                         EN.DB.AddParameter("@ASIENT_", CompHepLocal.Cab.ASIENT_);

@@ -16,6 +16,15 @@ namespace BE_Comprobantes
 {
     public partial class BEComproCon : BEComprobantes
     {
+        /// <summary>
+        /// Generator of a table's numbers for one branch: the table name followed by the branch
+        /// (deposit) number, as BETesoreria takes ASIENTOS1.
+        /// </summary>
+        private static string GetGeneratorName(string tabla, int deposito)
+        {
+            return tabla + deposito.ToString();
+        }
+
 
         public int GrabarCancelado()
         {
@@ -26,7 +35,7 @@ namespace BE_Comprobantes
                 EN.DB.InicioTransaccion();
                 // The entry number comes from the branch-specific generator inside the
                 // transaction, so a rollback can still leave a gap in the sequence.
-                Asi.NUMERO_ = EN.DB.Gen_ID(GetGeneratorName(TABLA.ASIENTOS, (int)EN.Usuario.DEPOSI_), 1);
+                Asi.NUMERO_ = EN.DB.Gen_ID(GetGeneratorName(TABLAS.ASIENTOS, (int)EN.Usuario.DEPOSI_), 1);
                 Asi.FECHA_ = FechaValida(Cab.FECHA_);
                 Asi.CONCEP_ = "CANCCTACTE-" + Cab.COMPRO_ + " " + Com.LABEL_ + " " + NroComMostrar + " " + Cab.TITULA_ + " " + Cab.OBSERV_;
                 Asi.TIPO_ = NNInt16((int)ETipoAsientos.Normal);

@@ -5,6 +5,8 @@ namespace BE_Comprobantes
         // Textos ocultos (nombres de columna y consultas SQL que leen BEComproCon.2.cs, BEComproCon.9.cs):
         // se declaran sin su texto.
         private static readonly string APE;
+        private static readonly string OFERTA;
+        private static readonly string RentabilidadSobreCosto;
         private static readonly string AUTORI;
         private static readonly string BANCO_;
         private static readonly string BANTAR;
@@ -98,7 +100,6 @@ namespace BE_Comprobantes
         private static readonly string STKACT_;
         private static readonly string STK_NIS;
         private static readonly string SUBTOT;
-        private static readonly string TABLA;
         private static readonly string TARNUM;
         private static readonly string TASA;
         private static readonly string TASAMON;

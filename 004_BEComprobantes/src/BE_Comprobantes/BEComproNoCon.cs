@@ -2478,7 +2478,7 @@ namespace BE_Comprobantes
                         {
                             case FuncionesComunes.ETipoComp.menuwm:
                             case FuncionesComunes.ETipoComp.menuwmstock:
-                                DataTable dtEntradas = StockHelper.ConsultarComposicion(StockHelper.Article.CODIGO_, SoloCantidadesDelEvento: ConstantesDB.SeaVacioWhere);
+                                DataTable dtEntradas = StockHelper.ConsultarComposicion(StockHelper.Article.CODIGO_, strWhere: ConstantesDB.SeaVacioWhere);
                                 if (dtEntradas.Rows.Count > 0)
                                 {
                                     decimal impres = 0;

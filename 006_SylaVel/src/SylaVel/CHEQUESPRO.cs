@@ -27,7 +27,7 @@ public class CHEQUESPRO : Tabla
 
 	public string PARII_ { get; set; }
 
-	public short NOALAO_ { get; set; }
+	public bool NOALAO_ { get; set; }
 
 	public override void SetTable()
 	{
@@ -66,7 +66,7 @@ public class CHEQUESPRO : Tabla
 			ASIENT_ = FuncionesComunes.NNInt32(r["ASIENT_"]);
 			NROSER_ = FuncionesComunes.NNString(r["NROSER_"]);
 			PARII_ = FuncionesComunes.NNString(r["PARII_"]);
-			NOALAO_ = FuncionesComunes.NNInt16(r["NOALAO_"]);
+			NOALAO_ = FuncionesComunes.NNBoolean(r["NOALAO_"]);
 		}
 		catch (Exception)
 		{
@@ -96,7 +96,7 @@ public class CHEQUESPRO : Tabla
 		NROSER_ = string.Empty;
 		DataColumn dataColumn9 = base.Columns.Add("PARII_", typeof(string));
 		PARII_ = string.Empty;
-		DataColumn dataColumn10 = base.Columns.Add("NOALAO_", typeof(short));
+		DataColumn dataColumn10 = base.Columns.Add("NOALAO_", typeof(bool));
 		base.PrimaryKey = new DataColumn[2] { base.Columns["NUMERO_"], base.Columns["CHEQUE_"] };
 	}
 }

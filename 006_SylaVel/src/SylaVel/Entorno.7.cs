@@ -271,6 +271,19 @@ namespace SylaVel
 			
 		}
 
+		/// <summary>
+		/// Select of the purchases check the vouchers run on an entry (@ASIENT_) before and after
+		/// deleting it; the caller appends the column alias. Its text (a database function) is in no
+		/// file: declared without text.
+		/// </summary>
+		public string GetFuncionCompras() => null;
+
+		/// <summary>
+		/// Name of the id parameter ("ID" + this) a voucher's custom SQL (PH.MEMO1_) reads the new
+		/// internal number from. Its text is in no file: declared without text.
+		/// </summary>
+		public string IdGViewCentralPara { get; }
+
 		public void GraboTran(string sTabla, string sAccion, short nSuc, int nPK, string sCodigo = "", int nPresup = 0, string sDescri = "", int nPtoVta = 0, int nZona = 0)
 		{
 			PLANTRAN trs = new PLANTRAN(this);
