@@ -325,7 +325,15 @@ namespace SabioAPI.Services.Domain
             var query = from m in db.Movcontables.AsNoTracking()
                         join c in db.Comprobantes.AsNoTracking() on m.Compro equals c.Codigo
                         where c.Libiva == tipoLibro || c.Libiva == 4
-                        select new { m, c.Tipo, c.Etique, c.Signo };
+                        select new
+                        {
+                            m = new
+                            {
+                                m.Asient, m.Fecha, Compro = m.Compro ?? "", Nrocom = m.Nrocom ?? "", Nrocai = m.Nrocai ?? "", m.Ctacte, m.Unineg, m.Fecanu, Titula = m.Titula ?? "", Cuit = m.Cuit ?? "", m.Pordes,
+                                m.Neto1, m.Neto2, m.Nograb, m.Iva1, m.Iva2, m.Alicu1, m.Alicu2, m.Retiva, m.Retdgr, m.Retgan, m.Impint, m.Totret, m.Total
+                            },
+                            c.Tipo, Etique = c.Etique ?? "", Signo = c.Signo ?? ""
+                        };
             if (filtros.FechaDesde.HasValue)
             {
                 DateTime desde = filtros.FechaDesde.Value.Date;
@@ -349,7 +357,7 @@ namespace SabioAPI.Services.Domain
                                       where cuentas.Contains(cta.Numint)
                                       join r in db.Regiva.AsNoTracking() on cta.Regiva equals r.Numero into regs
                                       from r in regs.DefaultIfEmpty()
-                                      select new { cta.Numint, cta.Nombre, cta.Cuit, cta.Regiva, NomIva = r != null ? r.Nombre : null })
+                                      select new { cta.Numint, Nombre = cta.Nombre ?? "", Cuit = cta.Cuit ?? "", cta.Regiva, NomIva = r != null ? r.Nombre ?? "" : "" })
                 .ToDictionaryAsync(x => x.Numint);
             HashSet<int> ocultos = (await db.Asientos.AsNoTracking()
                 .Where(a => asientos.Contains(a.Numero) && a.Oculta == true)
@@ -377,7 +385,7 @@ namespace SabioAPI.Services.Domain
             var renglones = new List<RenglonIva>(filas.Count);
             foreach (var x in filas)
             {
-                MovcontablesModel m = x.m;
+                var m = x.m;
                 datosCuentas.TryGetValue(m.Ctacte, out var cta);
                 decimal signo = tipoLibro == TipoVentas ? (x.Signo == "-" ? -1m : 1m) : (x.Signo == "+" ? -1m : 1m);
                 short numIva = cta?.Regiva ?? 0;
