@@ -1,6 +1,6 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
-using Comunes;
 using Comunes.Models;
 using FirebirdSql.Data.FirebirdClient;
 using FirebirdSql.Data.Services;
@@ -9,20 +9,15 @@ using SabioAPI.GlobalUsings;
 namespace SabioAPI.Services.ScheduledJobs
 {
     /// <summary>
-    /// El job "Backup", como el Servicio de Backup del escritorio: respalda la base del Alias y la sube al FTP
-    /// del job en <c>BACKUP-{TAREA}/{TAREA}_{Día}.zip</c> (un zip por día de la semana, con el .FBK adentro), con
-    /// la configuración de la API en <c>BACKUP-{TAREA}/conf</c>. Cada horario marca desde cuándo lo intenta: si no
-    /// pudo, reintenta hasta que el backup del día queda en el FTP (o se termina el día).
+    /// El job "Backup": respalda la base del Alias y la sube al FTP en BACKUP-{TAREA}/{TAREA}_{Día}.zip, como el
+    /// Servicio de Backup del escritorio, con la configuración de la API en BACKUP-{TAREA}/conf. Cada horario es
+    /// desde cuándo lo intenta: si no pudo, reintenta hasta que el backup del día queda en el FTP.
     /// </summary>
     public sealed class BackupNocturnoJob : IScheduledJob
     {
-        private static readonly TimeSpan EntreIntentos = TimeSpan.FromMinutes(10);
+        private static readonly TimeSpan EntreIntentos = TimeSpan.FromMinutes(15);
 
-        /// <summary>El día en el nombre del zip, sin tildes, en el orden de DayOfWeek (domingo = 0).</summary>
         private static readonly string[] Dias = ["Domingo", "Lunes", "Martes", "Miercoles", "Jueves", "Viernes", "Sabado"];
-
-        /// <summary>Los archivos de configuración de la API que van a la carpeta conf.</summary>
-        private static readonly string[] Configuracion = ["appsettings.json", "sabioai-appsettings.json"];
 
         private readonly IConfiguracionEmpresasService _empresas;
 
@@ -37,33 +32,21 @@ namespace SabioAPI.Services.ScheduledJobs
         {
             if (string.IsNullOrWhiteSpace(config.Alias) || string.IsNullOrWhiteSpace(config.FtpHost))
             {
-                MyLogger.logger.Warning("Backup: el job necesita Alias y FtpHost");
-                return;
-            }
-            EmpresaConfig empresa = _empresas.ObtenerConfigPorAlias(config.Alias);
-            if (empresa == null || empresa.EsPostgres)
-            {
-                MyLogger.logger.Warning("Backup: {Alias} no es una base Firebird configurada", config.Alias);
+                MyLogger.logger.Warning("Backup: falta el Alias o el FTP en Settings:ScheduledJobs:Jobs:Backup");
                 return;
             }
 
-            // La carpeta del FTP es la tarea: el alias en mayúsculas.
             string tarea = config.Alias.Trim().ToUpperInvariant();
-            DateTime hoy = ScheduledJobsWorker.AhoraArgentina(DateTime.UtcNow).Date;
+            DateTime hoy = HoyArgentina();
             string zip = $"{tarea}_{Dias[(int)hoy.DayOfWeek]}.zip";
-            var ftp = new Ftp(config);
-
             while (true)
             {
-                cancellationToken.ThrowIfCancellationRequested();
                 try
                 {
-                    // El zip de este día de la semana ya se subió hoy: no hay nada que hacer.
-                    if (await ftp.FechaAsync($"BACKUP-{tarea}/{zip}") is { } subido && subido.Date >= hoy)
+                    if (await SubidoHoyAsync(config, tarea, zip, hoy, cancellationToken))
                         return;
-
-                    await RespaldarYSubirAsync(empresa, ftp, tarea, zip, cancellationToken);
-                    MyLogger.logger.Warning("Backup: la base de {Alias} quedó en el FTP como BACKUP-{Tarea}/{Zip}", config.Alias, tarea, zip);
+                    await RespaldarYSubirAsync(config, tarea, zip, cancellationToken);
+                    MyLogger.logger.Information("Backup: {Alias} quedó en el FTP como BACKUP-{Tarea}/{Zip}", config.Alias, tarea, zip);
                     return;
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
@@ -71,136 +54,144 @@ namespace SabioAPI.Services.ScheduledJobs
                     MyLogger.logger.Error(ex, "Backup: no se pudo respaldar {Alias}; se reintenta en {Minutos} minutos", config.Alias, EntreIntentos.TotalMinutes);
                 }
 
-                // Pasado el día, el backup de hoy ya no se busca: lo intenta el horario de mañana.
-                if (ScheduledJobsWorker.AhoraArgentina(DateTime.UtcNow).Date != hoy) return;
+                // Se reintenta mientras sea el mismo día: el de mañana es otro backup.
                 await Task.Delay(EntreIntentos, cancellationToken);
+                if (HoyArgentina() != hoy)
+                    return;
             }
         }
 
-        private static async Task RespaldarYSubirAsync(EmpresaConfig empresa, Ftp ftp, string tarea, string zip, CancellationToken ct)
+        private async Task RespaldarYSubirAsync(ScheduledJobItemConfig config, string tarea, string zip, CancellationToken ct)
         {
-            string carpeta = Directory.CreateTempSubdirectory("sabio-backup-").FullName;
+            EmpresaConfig empresa = _empresas.ObtenerConfigPorAlias(config.Alias.Trim());
+            string carpeta = Path.Combine(Path.GetTempPath(), $"backup-{tarea}-{Guid.NewGuid():N}");
+            Directory.CreateDirectory(carpeta);
             try
             {
-                // El backup viaja por el servicio de Firebird a un archivo local, esté donde esté el servidor.
-                string fbk = Path.Combine(carpeta, tarea + ".FBK");
-                await using (var salida = File.Create(fbk))
-                {
-                    var backup = new FbStreamingBackup
-                    {
-                        ConnectionString = new FbConnectionStringBuilder
-                        {
-                            DataSource = empresa.Server,
-                            Port = empresa.Port,
-                            UserID = empresa.User,
-                            Password = empresa.Pass,
-                            Database = empresa.Database,
-                            Charset = "ISO8859_1",
-                            Pooling = false
-                        }.ToString(),
-                        OutputStream = salida,
-                    };
-                    await backup.ExecuteAsync(ct);
-                }
+                string respaldo = Path.Combine(carpeta, empresa.EsPostgres ? $"{tarea}.backup" : $"{tarea}.fbk");
+                if (empresa.EsPostgres)
+                    await RespaldarPostgresAsync(empresa, respaldo, ct);
+                else
+                    await RespaldarFirebirdAsync(empresa, respaldo, ct);
 
-                string rutaZip = Path.Combine(carpeta, zip);
-                using (var archivo = ZipFile.Open(rutaZip, ZipArchiveMode.Create))
-                    archivo.CreateEntryFromFile(fbk, Path.GetFileName(fbk), CompressionLevel.Optimal);
+                string archivoZip = Path.Combine(carpeta, zip);
+                using (ZipArchive archivo = ZipFile.Open(archivoZip, ZipArchiveMode.Create))
+                    archivo.CreateEntryFromFile(respaldo, Path.GetFileName(respaldo), CompressionLevel.Optimal);
 
-                await ftp.CrearCarpetaAsync($"BACKUP-{tarea}");
-                await ftp.CrearCarpetaAsync($"BACKUP-{tarea}/conf");
-                // Se sube con otro nombre y se renombra: el zip del día aparece entero o no aparece.
-                await ftp.SubirAsync(rutaZip, $"BACKUP-{tarea}/{zip}.subiendo", ct);
-                await ftp.BorrarAsync($"BACKUP-{tarea}/{zip}"); // el de la semana pasada
-                await ftp.RenombrarAsync($"BACKUP-{tarea}/{zip}.subiendo", zip);
+                string destino = $"BACKUP-{tarea}";
+                await CrearCarpetaAsync(config, destino);
+                await SubirAsync(config, $"{destino}/{zip}", archivoZip, ct);
 
-                foreach (string conf in Configuracion)
-                {
-                    string ruta = Path.Combine(FuncionesComunes.PUBLIC_PATH, conf);
-                    if (File.Exists(ruta))
-                        await ftp.SubirAsync(ruta, $"BACKUP-{tarea}/conf/{conf}", ct);
-                }
+                // La configuración de la API, al lado del backup.
+                await CrearCarpetaAsync(config, $"{destino}/conf");
+                foreach (string json in Directory.GetFiles(AppContext.BaseDirectory, "appsettings*.json"))
+                    await SubirAsync(config, $"{destino}/conf/{Path.GetFileName(json)}", json, ct);
             }
             finally
             {
-                try { Directory.Delete(carpeta, recursive: true); } catch (IOException) { }
+                try { Directory.Delete(carpeta, true); } catch (IOException) { }
             }
         }
 
-        /// <summary>Lo poco de FTP que usa el job, sobre el host, usuario y carpeta del job.</summary>
-        private sealed class Ftp(ScheduledJobItemConfig config)
+        private static async Task RespaldarFirebirdAsync(EmpresaConfig empresa, string archivo, CancellationToken ct)
         {
-            private string Url(string ruta)
+            string cadena = new FbConnectionStringBuilder
             {
-                string carpeta = (config.FtpPath ?? string.Empty).Trim('/');
-                return $"ftp://{config.FtpHost.Trim()}:{config.FtpPort}/" + (carpeta.Length == 0 ? ruta : carpeta + "/" + ruta);
-            }
+                DataSource = empresa.Server,
+                Port = empresa.Port,
+                UserID = empresa.User,
+                Password = empresa.Pass,
+                Database = empresa.Database,
+                Pooling = false
+            }.ToString();
 
-#pragma warning disable SYSLIB0014 // FtpWebRequest: el FTP plano de los backups
-            private FtpWebRequest Pedido(string ruta, string metodo)
+            await using FileStream salida = File.Create(archivo);
+            var backup = new FbStreamingBackup(cadena)
             {
-                var pedido = (FtpWebRequest)WebRequest.Create(Url(ruta));
-                pedido.Method = metodo;
-                pedido.Credentials = new NetworkCredential(config.FtpUser, config.FtpPassword);
-                pedido.UseBinary = true;
-                pedido.UsePassive = true;
-                return pedido;
+                OutputStream = salida,
+                Options = FbBackupFlags.IgnoreLimbo
+            };
+            await backup.ExecuteAsync(ct);
+        }
+
+        private static async Task RespaldarPostgresAsync(EmpresaConfig empresa, string archivo, CancellationToken ct)
+        {
+            var inicio = new ProcessStartInfo("pg_dump")
+            {
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            foreach (string arg in new[] { "-h", empresa.Server, "-p", empresa.Port.ToString(), "-U", empresa.User, "-F", "c", "-f", archivo, empresa.Database })
+                inicio.ArgumentList.Add(arg);
+            inicio.Environment["PGPASSWORD"] = empresa.Pass;
+
+            using Process proceso = Process.Start(inicio) ?? throw new InvalidOperationException("No se pudo iniciar pg_dump.");
+            string errores = await proceso.StandardError.ReadToEndAsync(ct);
+            await proceso.WaitForExitAsync(ct);
+            if (proceso.ExitCode != 0)
+                throw new InvalidOperationException($"pg_dump terminó con {proceso.ExitCode}: {errores}");
+        }
+
+        /// <summary>Si el zip del día ya está en el FTP con fecha de hoy.</summary>
+        private static async Task<bool> SubidoHoyAsync(ScheduledJobItemConfig config, string tarea, string zip, DateTime hoy, CancellationToken ct)
+        {
+            FtpWebRequest pedido = Pedido(config, $"BACKUP-{tarea}/{zip}", WebRequestMethods.Ftp.GetDateTimestamp);
+            try
+            {
+                using var respuesta = (FtpWebResponse)await pedido.GetResponseAsync().WaitAsync(ct);
+                return ArgentinaDe(respuesta.LastModified.ToUniversalTime()).Date == hoy;
             }
+            catch (WebException ex) when (ex.Response is FtpWebResponse r && r.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable)
+            {
+                return false;
+            }
+        }
+
+        private static async Task CrearCarpetaAsync(ScheduledJobItemConfig config, string carpeta)
+        {
+            try
+            {
+                using var respuesta = (FtpWebResponse)await Pedido(config, carpeta, WebRequestMethods.Ftp.MakeDirectory).GetResponseAsync();
+            }
+            catch (WebException ex) when (ex.Response is FtpWebResponse r && r.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable)
+            {
+                // La carpeta ya estaba.
+            }
+        }
+
+        private static async Task SubirAsync(ScheduledJobItemConfig config, string ruta, string archivo, CancellationToken ct)
+        {
+            FtpWebRequest pedido = Pedido(config, ruta, WebRequestMethods.Ftp.UploadFile);
+            await using (Stream destino = await pedido.GetRequestStreamAsync())
+            await using (FileStream origen = File.OpenRead(archivo))
+                await origen.CopyToAsync(destino, ct);
+            using var respuesta = (FtpWebResponse)await pedido.GetResponseAsync();
+        }
+
+        private static FtpWebRequest Pedido(ScheduledJobItemConfig config, string ruta, string metodo)
+        {
+            string baseRemota = (config.FtpPath ?? "/").Trim().Trim('/');
+            string camino = baseRemota.Length == 0 ? ruta : $"{baseRemota}/{ruta}";
+#pragma warning disable SYSLIB0014 // FtpWebRequest: el FTP de los backups es el mismo que lee la fábrica de demos
+            var pedido = (FtpWebRequest)WebRequest.Create($"ftp://{config.FtpHost.Trim()}:{config.FtpPort}/{camino}");
 #pragma warning restore SYSLIB0014
+            pedido.Method = metodo;
+            pedido.Credentials = new NetworkCredential(config.FtpUser, config.FtpPassword);
+            pedido.UseBinary = true;
+            return pedido;
+        }
 
-            /// <summary>La fecha del archivo en el FTP, o null si no está.</summary>
-            public async Task<DateTime?> FechaAsync(string ruta)
-            {
-                try
-                {
-                    using var respuesta = (FtpWebResponse)await Pedido(ruta, WebRequestMethods.Ftp.GetDateTimestamp).GetResponseAsync();
-                    return respuesta.LastModified;
-                }
-                catch (WebException ex) when (ex.Response is FtpWebResponse { StatusCode: FtpStatusCode.ActionNotTakenFileUnavailable })
-                {
-                    return null;
-                }
-            }
+        private static DateTime HoyArgentina() => ArgentinaDe(DateTime.UtcNow).Date;
 
-            public async Task CrearCarpetaAsync(string ruta)
+        /// <summary>La hora de Argentina: el huso por su código IANA o el de Windows; si no está ninguno, UTC-3 fijo.</summary>
+        private static DateTime ArgentinaDe(DateTime utc)
+        {
+            foreach (string id in new[] { "America/Argentina/Buenos_Aires", "Argentina Standard Time" })
             {
-                try
-                {
-                    using var _ = await Pedido(ruta, WebRequestMethods.Ftp.MakeDirectory).GetResponseAsync();
-                }
-                catch (WebException ex) when (ex.Response is FtpWebResponse { StatusCode: FtpStatusCode.ActionNotTakenFileUnavailable })
-                {
-                    // Ya existe.
-                }
+                try { return TimeZoneInfo.ConvertTimeFromUtc(utc, TimeZoneInfo.FindSystemTimeZoneById(id)); }
+                catch (TimeZoneNotFoundException) { }
             }
-
-            public async Task SubirAsync(string local, string ruta, CancellationToken ct)
-            {
-                var pedido = Pedido(ruta, WebRequestMethods.Ftp.UploadFile);
-                await using (var destino = await pedido.GetRequestStreamAsync())
-                await using (var origen = File.OpenRead(local))
-                    await origen.CopyToAsync(destino, ct);
-                using var _ = await pedido.GetResponseAsync();
-            }
-
-            public async Task BorrarAsync(string ruta)
-            {
-                try
-                {
-                    using var _ = await Pedido(ruta, WebRequestMethods.Ftp.DeleteFile).GetResponseAsync();
-                }
-                catch (WebException ex) when (ex.Response is FtpWebResponse { StatusCode: FtpStatusCode.ActionNotTakenFileUnavailable })
-                {
-                    // No estaba.
-                }
-            }
-
-            public async Task RenombrarAsync(string ruta, string nuevoNombre)
-            {
-                var pedido = Pedido(ruta, WebRequestMethods.Ftp.Rename);
-                pedido.RenameTo = nuevoNombre;
-                using var _ = await pedido.GetResponseAsync();
-            }
+            return utc.AddHours(-3);
         }
     }
 }
