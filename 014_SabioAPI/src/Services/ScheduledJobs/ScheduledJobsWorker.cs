@@ -90,7 +90,7 @@ namespace SabioAPI.Services.ScheduledJobs
         }
 
         /// <summary>La hora de Argentina: el huso por su código IANA o el de Windows; si no está ninguno, UTC-3 fijo.</summary>
-        private static DateTime AhoraArgentina(DateTime utc)
+        internal static DateTime AhoraArgentina(DateTime utc)
         {
             foreach (string id in new[] { "America/Argentina/Buenos_Aires", "Argentina Standard Time" })
             {
