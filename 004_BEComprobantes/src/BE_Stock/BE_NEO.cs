@@ -506,7 +506,7 @@ namespace BE_Stock
             {
                 // Uses its own Entorno and transaction, separate from the EN field, and disposes
                 // it when finished.
-                using (SylaVel.Entorno valEN = SylaVel.Entorno.GetInstance(Logueo: false))
+                using (SylaVel.Entorno valEN = SylaVel.Entorno.GetInstance(force: false))
                 {
                     try
                     {
