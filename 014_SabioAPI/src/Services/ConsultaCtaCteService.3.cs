@@ -100,6 +100,33 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
         return cuentasATraerDatos.ToDictionary(c => c.Numint);
     }
 
+    /// <summary>
+    /// Tabla del reporte legacy de pendientes: una columna por dato escalar del renglón y de su
+    /// cuenta (nombres repetidos con sufijo, ver <see cref="AgregarColumna"/>); con marca, una
+    /// columna MARCA vacía al final.
+    /// </summary>
+    private static async Task<DataTable> TablaPendientesAsync(SabioDbContext.SabioDbContext db, List<FilaPendiente> pendientes, bool conMarca)
+    {
+        var dt = new DataTable("dt");
+        var columnasFila = ColumnasDe<FilaPendiente>().Select(c => (Nombre: AgregarColumna(dt, c.Caption, c.Prop.PropertyType), c.Prop)).ToList();
+        var columnasCuenta = ColumnasDe<DatosCuenta>().Select(c => (Nombre: AgregarColumna(dt, c.Caption, c.Prop.PropertyType), c.Prop)).ToList();
+        if (conMarca)
+            AgregarColumna(dt, "MARCA", typeof(string));
+
+        var datos = await DatosDeCuentasAsync(db, pendientes.Select(p => p.Ctacte).Distinct().ToList());
+        foreach (var p in pendientes)
+        {
+            var row = dt.NewRow();
+            foreach (var (nombre, prop) in columnasFila)
+                row[nombre] = prop.GetValue(p) ?? DBNull.Value;
+            if (datos.TryGetValue(p.Ctacte, out var dc))
+                foreach (var (nombre, prop) in columnasCuenta)
+                    row[nombre] = prop.GetValue(dc) ?? DBNull.Value;
+            dt.Rows.Add(row);
+        }
+        return dt;
+    }
+
     private static ConsultaCtaCteResponseDTO Fallo(string error, bool verSaldos) =>
         new ConsultaCtaCteResponseDTO { Success = false, Error = error, VerSaldos = verSaldos };
 
@@ -123,7 +150,7 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
             if (filtros.VerSaldos)
             {
                 var consulta = await ConsultarSaldosAsync(db, filtros);
-                return await ImprimirSaldosAsync(consulta, filtros, formato);
+                return await ListadoSaldosAsync(consulta, filtros, formato);
             }
 
             var pendientes = await CalcularPendientesAsync(db, filtros);

@@ -13,7 +13,7 @@ namespace SabioAPI.Services;
 // cada cuenta.
 public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteService
 {
-    public async Task<ConsultaCtaCteResponseDTO> ConsultarAsync(SabioDbContext.SabioDbContext db, ConsultaCtaCteDTO filtros)
+    public async Task<ConsultaCtaCteResponseDTO> ConsultarAsync(SabioDbContext.SabioDbContext db, ConsultaCtaCteFiltrosDTO filtros)
     {
         var query = Movimientos(db, filtros, EsRoot());
 
@@ -57,7 +57,7 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
 
         // The balance filter looks at the local-currency total even when the optional currency is
         // shown. Accounts come out in ascending account number order.
-        var cuentas = totales.Keys.Where(c => !filtros.SoloSaldo || SoloSaldo(totales[c])).OrderBy(c => c).ToList();
+        var cuentas = totales.Keys.Where(c => !HayFiltrosDeSaldo(filtros) || CumpleFiltrosDeSaldo(filtros, totales[c])).OrderBy(c => c).ToList();
 
         // Vencimiento más antiguo de los renglones de CxC/CxP que siguen pendientes.
         var pendientes = SaldosCtaCte.Pendientes(db);

@@ -69,7 +69,7 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
             "Total: " + consulta.Saldos.Count.ToString(cultura),
         };
 
-        return await _reportesService.RenderizarTabularAsync(dt, columnas,
+        return await aegp.RenderizarTabularAsync(dt, columnas,
             new OpcionesReporteTabular
             {
                 Titulo = "Listado de Saldos: " + await TituloTipoAsync(filtros.TipCta),

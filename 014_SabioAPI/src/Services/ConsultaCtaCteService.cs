@@ -73,7 +73,7 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
         if (string.IsNullOrWhiteSpace(codpais) || !short.TryParse(codsuc, out short suc)) return 0;
         return await db.Usuarios.AsNoTracking()
             .Where(u => u.Codpai == codpais && u.Codsuc == suc)
-            .Select(u => u.Codsuc).FirstOrDefaultAsync();
+            .Select(u => u.Codsuc ?? (short)0).FirstOrDefaultAsync();
     }
 
     public async Task<ConsultaCtaCteResponseDTO> ConsultarAsync(ConsultaCtaCteFiltrosDTO filtros)
@@ -293,9 +293,9 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
 
     private Task<List<FilaPendiente>> CalcularPendientesAsync(SabioDbContext.SabioDbContext db, ConsultaCtaCteFiltrosDTO filtros)
     {
-        // Pending documents are computed in the requested currency, optionally in pesos, starting
-        // from the default branch of the company alias.
-        return CarteraPorMonedaAsync(db, filtros, filtros.Moneda, filtros.CtaCteEnPesos, aegn.GetSucursalDefecto(GetAlias()));
+        // Pending documents are computed in local currency, or in the optional one when
+        // EnMonedaOpcional is set.
+        return CargarPendientesAsync(db, filtros);
     }
 
     // ---- Nombre y concepto con la convención del nombrado automático de movctacte ----

@@ -11,7 +11,7 @@ public class ConsultaCtaCteConfigDTO
     /// error.
     /// </summary>
     public List<MovimientosCtaCteLookupDTO> TiposCuenta { get; set; } = [];
-    public List<int> TiposDeudores { get; set; } = [];
+    public List<short> TiposDeudores { get; set; } = [];
     public List<MovimientosCtaCteLookupDTO> Zonas { get; set; } = [];
     public List<MovimientosCtaCteLookupDTO> Vendedores { get; set; } = [];
     public List<MovimientosCtaCteLookupDTO> Categorias { get; set; } = [];

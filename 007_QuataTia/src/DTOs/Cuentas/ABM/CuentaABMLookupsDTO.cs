@@ -1,11 +1,13 @@
+using QuataTia.DTOs.RalbeTia;
+
 namespace QuataTia.DTOs.Cuentas.ABM;
 
 public class CuentaABMLookupsDTO
 {
-    public List<object> Actividades { get; set; } = new();
-    public List<object> Categorias { get; set; } = new();
+    public List<MovimientosCtaCteLookupDTO> Actividades { get; set; } = new();
+    public List<MovimientosCtaCteLookupDTO> Categorias { get; set; } = new();
     public string DomiciliosFacturacionOrigen { get; set; } = string.Empty;
-    public List<object> Localidades { get; set; } = new();
+    public List<MovimientosCtaCteLookupDTO> Localidades { get; set; } = new();
     public decimal PlanCuentasIVACompras { get; set; }
     public decimal PlanCuentasIVAVentas { get; set; }
     public decimal PlanCuentasRetencionGanancias { get; set; }
@@ -13,9 +15,9 @@ public class CuentaABMLookupsDTO
     public decimal PlanCuentasRetencionIngBrutos { get; set; }
     public string Rubros { get; set; } = string.Empty;
     public decimal TipoRetenciones { get; set; }
-    public List<object> Tipos { get; set; } = new();
+    public List<CuentaTipoDTO> Tipos { get; set; } = new();
     public string TiposDomiciliosCobranza { get; set; } = string.Empty;
     public string TiposIibb { get; set; } = string.Empty;
     public decimal TiposIva { get; set; }
-    public List<object> Zonas { get; set; } = new();
+    public List<MovimientosCtaCteLookupDTO> Zonas { get; set; } = new();
 }
