@@ -3,6 +3,7 @@ using System.Text.Json;
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using SabioAPI.Services.Configuration;
+using SabioAPI.MinimalControllers.CRM;
 using QuataTia.DTOs.DTOModels;
 
 namespace SabioAPI.Services.Ibis;
