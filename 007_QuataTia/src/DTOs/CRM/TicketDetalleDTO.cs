@@ -16,10 +16,12 @@ public class TicketDetalleDTO
     public string ContactoNombre { get; set; } = string.Empty;
     public string CuentaNombre { get; set; } = string.Empty;
     public int CuentaNumint { get; set; }
+    public string CuentaTelefono { get; set; }
     public string Descripcion { get; set; } = string.Empty;
     public string DevextremeTicketId { get; set; } = string.Empty;
     public string Direccion { get; set; } = string.Empty;
     public int EmpresaCuenta { get; set; }
+    public string EmpresaNombre { get; set; }
     public bool Estado { get; set; }
     public bool EstadoNombre { get; set; }
     public DateTime FechaAlta { get; set; }
