@@ -44,7 +44,8 @@ internal static class ImagenesDeAdjunto
         {
             using var zip = new ZipArchive(new MemoryStream(original), ZipArchiveMode.Read);
             var entradas = zip.Entries.Where(e => Mimes.ContainsKey(Path.GetExtension(e.FullName)))
-                .ToDictionary(e => e.FullName, StringComparer.OrdinalIgnoreCase);
+                .GroupBy(e => e.FullName, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
             // Primero las que el documento ubica (Word por párrafo, PowerPoint por diapositiva).
             foreach (var (ruta, donde) in UbicadasEnWord(zip).Concat(UbicadasEnDiapositivas(zip)))
