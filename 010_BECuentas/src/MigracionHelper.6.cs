@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using BE_Cuentas.MigracionHelperDB;
 using SylaVel;
-using SylaVel.CtaCte;
 using Comunes;
 using UtilData;
 using System.Data;
 using BE_Comprobantes;
-using SylaVel.Stock;
 using BE_Queries;
 using static Comunes.FuncionesComunes;
 
@@ -232,7 +230,7 @@ namespace BE_Cuentas
                     // Each warehouse gets its own voucher with a new number. The number is the
                     // point of sale in 4 digits followed by 8 digits, so point 1 with number 25
                     // gives 000100000025.
-                    objComproStock.GetProximoNro(append: false);
+                    objComproStock.GetProximoNro();
 
                     var nroCom = objComproStock.PtoVta.ToString("0000") + objComproStock.Numero.ToString("00000000") + "";
                     objComproStock.MovArticulos.NROCOM_ = nroCom;

@@ -192,8 +192,8 @@ namespace BE_Cuentas
                         }
                         // The article is checked again on the voucher's own stock helper before
                         // the line is added.
-                        bEComproCon2.StockHelper.Art.CODIGO_ = compPrueba;
-                        if (!bEComproCon2.StockHelper.Art.Validar())
+                        bEComproCon2.StockHelper.Article.CODIGO_ = compPrueba;
+                        if (!bEComproCon2.StockHelper.Article.Validar())
                         {
                             return "El artículo: " + compPrueba + " no existe.";
                         }

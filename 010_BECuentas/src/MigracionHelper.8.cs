@@ -5,19 +5,14 @@ using System.Linq;
 
 using App;
 
-using BEBancos;
 
-using BE_Cobranzas;
 
 using BE_Comprobantes;
 
-using BE_DisenioInformes;
 
-using BE_PuntoVta;
 
 using BE_Queries;
 
-using BE_Stock.BETablas;
 
 using SylaVel;
 
@@ -25,7 +20,6 @@ using BE_Ventas;
 
 using BE_Tesoreria;
 
-using BE_Proveedores;
 
 using Comunes;
 

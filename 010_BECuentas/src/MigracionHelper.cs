@@ -20,6 +20,12 @@ namespace BE_Cuentas
         /// </summary>
         private const string ObservSaldoInicialBanco = "Saldo inicial corte";
 
+        /// <summary>
+        /// NROCOM_ the opening bank balance movement is written with (MigracionHelper.7: empty), which
+        /// YaExisteSaldoInicialBanco looks for so a second run does not write it again.
+        /// </summary>
+        private const string SALDO_INICIAL_BANCO = "";
+
         #region eventos
         /// <summary>
         /// Each migration stage has its own output event, so a subscriber only hears the stage it

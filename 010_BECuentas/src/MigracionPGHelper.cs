@@ -1062,7 +1062,7 @@ namespace BE_Cuentas
                         throw new Exception("Cancelado por el usuario");
 
                     // Obtengo la definición directamente del origen
-                    string view_def = NNString(ENOri.ExecuteScalar(SQLUtils.GetViewDefinition(view_name)));
+                    string view_def = NNString(ENOri.DB.ExecuteScalar(SQLUtils.GetViewDefinition(view_name)));
 
                     // Crear la vista directamente en el destino
                     string SQL2 = view_def;

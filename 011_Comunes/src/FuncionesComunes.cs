@@ -3465,7 +3465,12 @@ namespace Comunes
       MySQL_8 = 1,
       Firebird_DBContextLite = 3,
       Firebird_3_Compress = 11,
-      PostgreSQL_16 = 16
+      PostgreSQL_16 = 16,
+      // Names the migration helpers (BE_Cuentas MigracionHelper, MigracionPGHelper) use: Firebird and
+      // PostgreSQL are the engines above; SQL Server (a migration source only) no file gives a number.
+      Firebird = Firebird_3,
+      POSTGRE_SQL = PostgreSQL_16,
+      SQL_SERVER = 20
     }
 
     public enum EPerfiles
