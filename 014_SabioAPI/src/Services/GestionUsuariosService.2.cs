@@ -38,7 +38,7 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
             "MODIGRUPOS",
             "Cambio de integrantes del grupo #" + numGrupo + ": " +
             string.Join(", ", usuarios.Select(r => "#" + r.Numero + " " + (r.Pergru == 0 ? "sale" : "entra"))),
-            grupo: numGrupo,
+            pkNumero: numGrupo,
             ct: ct);
         // Caches are cleared only after the save and audit succeed, so a failed save leaves them
         // untouched.
@@ -56,7 +56,7 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
         var u = await db.Usuarios.FirstOrDefaultAsync(x => x.Numero == numero, ct);
         if (u is null)
         {
-            return FalloUsuario("No se encontró el usuario.", notFound: true);
+            return FalloUsuario("No se encontró el usuario.", esNoEncontrado: true);
         }
         // A null esroot leaves the supervisor flag as it is, so membership can be saved alone.
         if (esroot.HasValue)
@@ -202,7 +202,7 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
             db,
             "ABMSEGURI",
             $"Cambio de permisos del grupo #{request.Numero}: {request.Items?.Count ?? 0} código(s) tocado(s)",
-            grupo: request.Numero,
+            pkNumero: request.Numero,
             ct: ct);
         await InvalidateCachesAsync(alias);
     }

@@ -24,7 +24,7 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
     {
         // Checked before opening a context, so a non-supervisor never touches the database.
         if (!await _sistemaConfig.EsUsuarioSupervisorAsync(alias))
-            return FalloUsuario("Solo un supervisor puede reiniciar el doble factor.", forbidden: true);
+            return FalloUsuario("Solo un supervisor puede reiniciar el doble factor.", esProhibido: true);
 
         await using var db = _dbFactory.CreateDbContext(alias);
 
@@ -40,7 +40,7 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
             return FalloUsuario("Esta base todavía no tiene doble factor, así que no hay un código que reiniciar.");
         }
 
-        if (fila == null) return FalloUsuario("No se encontró el usuario.", notFound: true);
+        if (fila == null) return FalloUsuario("No se encontró el usuario.", esNoEncontrado: true);
 
         // Computed before the fields are cleared, so the message can tell a user who was already
         // waiting to re-enrol from one just reset. This is true only when there is no secret and
@@ -66,8 +66,8 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
             db,
             "MODIUSUARI",
             $"Reinicio de doble factor de {fila.Login}: se borra el código y al entrar tiene que escanear el QR de nuevo",
-            numero: numero,
-            login: fila.Login,
+            pkNumero: numero,
+            pkTexto: fila.Login,
             ct: ct);
 
         return new UsuarioOperacionResultDTO

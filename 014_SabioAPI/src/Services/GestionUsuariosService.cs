@@ -88,8 +88,8 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
 				Numero = u.Numero,
 				Login = u.Login ?? "",
 				Nombre = u.Nombre ?? "",
-				Area = u.Area ?? "",
-				Deposi = u.Deposi ?? "",
+				Area = u.Area ?? 0,
+				Deposi = u.Deposi,
 				Esroot = u.Esroot ?? false,
 				Habili = u.Habili ?? false,
 				Email = u.Email ?? "",
@@ -131,8 +131,8 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
 			Numero = usuario.Numero,
 			Login = usuario.Login ?? "",
 			Nombre = usuario.Nombre ?? "",
-			Area = usuario.Area ?? "",
-			Deposi = usuario.Deposi ?? "",
+			Area = usuario.Area ?? 0,
+			Deposi = usuario.Deposi,
 			Esroot = usuario.Esroot ?? false,
 			Habili = usuario.Habili ?? false,
 			Email = usuario.Email ?? "",
@@ -140,7 +140,7 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
 			ClaveEnmascarada = enmascarada,
 			ClavePlano = claveClara,
 			Path = usuario.Path ?? "",
-			Unineg = usuario.Unineg ?? "",
+			Unineg = usuario.Unineg ?? 0,
 			Ptovta = usuario.Ptovta ?? 0,
 			EditarDatosPersonales = usuario.Edadi,
 			Sesionmul = usuario.Sesionmul,
@@ -461,6 +461,127 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
 		await InvalidateCachesAsync(alias);
 
 		return OkUsuario(nuevo);
+	}
+
+	#endregion
+
+	#region ayudas
+
+	private static string Left(string? texto, int largo) => FuncionesComunes.Left(texto, largo);
+
+	private static bool EmailValido(string email) => FuncionesComunes.SonMailsValidos(email);
+
+	private static UsuarioOperacionResultDTO OkUsuario(short numero) =>
+		new() { Success = true, StatusCode = 200, Numero = numero };
+
+	private static UsuarioOperacionResultDTO FalloUsuario(string mensaje, bool esNoEncontrado = false,
+		bool esConflicto = false, bool esProhibido = false) =>
+		new()
+		{
+			Success = false,
+			StatusCode = esNoEncontrado ? 404 : esConflicto ? 409 : esProhibido ? 403 : 400,
+			Mensaje = mensaje,
+		};
+
+	// Los permisos se leen por usuario y grupo: tras un cambio se descarta lo cacheado.
+	private Task InvalidateCachesAsync(string? alias) => _sistemaConfig.InvalidatePermisosCacheAsync(alias);
+
+	private static Task<bool> LoginExisteAsync(SabioDbContext.SabioDbContext db, string login, short? excluir = null,
+		CancellationToken ct = default) =>
+		db.Usuarios.AsNoTracking().AnyAsync(u => u.Login == login && (excluir == null || u.Numero != excluir), ct);
+
+	private static async Task<short> ProximoNumeroUsuarioAsync(SabioDbContext.SabioDbContext db, CancellationToken ct)
+	{
+		var max = await db.Usuarios.Select(u => (short?)u.Numero).MaxAsync(ct) ?? 0;
+		return (short)(max + 1);
+	}
+
+	private static async Task<string?> ErrorDepositoAsync(SabioDbContext.SabioDbContext db, short deposi, CancellationToken ct)
+	{
+		if (deposi == 0) return null;
+		return await db.Depositos.AsNoTracking().AnyAsync(d => d.Numero == deposi, ct)
+			? null
+			: $"No existe el depósito {deposi}.";
+	}
+
+	/// <summary>
+	/// Deja en USUXGRU exactamente los grupos pedidos; <c>null</c> no toca la membresía.
+	/// No graba: el que llama hace SaveChanges.
+	/// </summary>
+	private static async Task SincronizarMembresiaGruposAsync(SabioDbContext.SabioDbContext db, short numero,
+		IEnumerable<short>? grupos, CancellationToken ct)
+	{
+		if (grupos is null) return;
+		var pedidos = grupos.ToHashSet();
+		var actuales = await db.Usuxgru.Where(x => x.Usuari == numero).ToListAsync(ct);
+		foreach (var fila in actuales.Where(x => !pedidos.Contains(x.Grupo)))
+			db.Usuxgru.Remove(fila);
+		foreach (var g in pedidos.Except(actuales.Select(x => x.Grupo)))
+			db.Usuxgru.Add(new UsuxgruModel { Usuari = numero, Grupo = g });
+	}
+
+	/// <summary>
+	/// Permiso efectivo (1 sí, 0 no) de un código para un usuario: el supervisor tiene todo;
+	/// un código de bloque solo el supervisor; si no, manda la fila propia del usuario y,
+	/// sin ella, los permisos de sus grupos.
+	/// </summary>
+	private static int EvaluarPermisoUsuario(bool esRoot, bool? bloque, string codigo,
+		IReadOnlyDictionary<string, bool>? propios, ISet<string>? deGrupos)
+	{
+		if (esRoot) return 1;
+		if (bloque == true) return 0;
+		if (propios is not null && propios.TryGetValue(codigo, out var habili)) return habili ? 1 : 0;
+		return deGrupos is not null && deGrupos.Contains(codigo) ? 1 : 0;
+	}
+
+	/// <summary>
+	/// Arma la matriz: una rama por entrada del árbol, sus nodos (casos de uso con ESNODO)
+	/// y, bajo cada nodo, los casos de uso que lo nombran en NODO.
+	/// </summary>
+	private static MatrizSeguridadDTO BuildMatriz(List<ArbolModel> arbol, List<UsecaseModel> usecases, bool esGrupo,
+		ISet<string>? seleccionados, bool? esRoot, IReadOnlyDictionary<string, bool>? propios, ISet<string>? deGrupos,
+		short numero)
+	{
+		bool Habili(UsecaseModel uc)
+		{
+			var codigo = (uc.Codigo ?? "").Trim();
+			return esGrupo
+				? seleccionados is not null && seleccionados.Contains(codigo)
+				: EvaluarPermisoUsuario(esRoot ?? false, uc.Bloque, codigo, propios, deGrupos) == 1;
+		}
+
+		var matriz = new MatrizSeguridadDTO { Numero = numero, Tipo = esGrupo ? "GRUPO" : "USUARIO" };
+		foreach (var rama in arbol.Where(a => a.Oculta != true).OrderBy(a => a.Orden))
+		{
+			var codRam = (rama.Codigo ?? "").Trim();
+			var nodos = usecases
+				.Where(uc => uc.Esnodo == true && uc.Oculta != true
+					&& string.Equals((uc.Rama ?? "").Trim(), codRam, StringComparison.OrdinalIgnoreCase))
+				.Select(uc => new NodoMatrizDTO
+				{
+					Habili = Habili(uc),
+					Label = uc.Label ?? "",
+					Nodo = (uc.Nodo ?? "").Trim(),
+					Codigo = (uc.Codigo ?? "").Trim(),
+					Descri = uc.Descri ?? "",
+					CodRam = codRam,
+					Hijos = usecases
+						.Where(h => h.Esnodo != true && h.Oculta != true
+							&& string.Equals((h.Nodo ?? "").Trim(), (uc.Codigo ?? "").Trim(), StringComparison.OrdinalIgnoreCase))
+						.Select(h => new PermisoMatrizDTO
+						{
+							Habili = Habili(h),
+							Codigo = (h.Codigo ?? "").Trim(),
+							Descri = h.Descri ?? "",
+							CodRam = codRam,
+						})
+						.ToList(),
+				})
+				.ToList();
+			if (nodos.Count > 0)
+				matriz.Ramas.Add(new RamaMatrizDTO { Padre = rama.Label ?? codRam, Nodos = nodos });
+		}
+		return matriz;
 	}
 
 	#endregion

@@ -3,10 +3,10 @@ namespace QuataTia.DTOs.GestionUsuarios;
 public class LogFiltroDTO
 {
     public string Accion { get; set; } = string.Empty;
-    public string? Ano { get; set; }
+    public int? Ano { get; set; }
     public string Casous { get; set; } = string.Empty;
     public DateTime? DesdeFecha { get; set; }
-    public object? Direccion { get; set; }
+    public string? Direccion { get; set; }
     public DateTime? FechaDesde { get; set; }
     public DateTime? FechaHasta { get; set; }
     public DateTime? HastaFecha { get; set; }
@@ -14,7 +14,7 @@ public class LogFiltroDTO
     public string Modulo { get; set; } = string.Empty;
     public string Observ { get; set; } = string.Empty;
     public string? Orden { get; set; }
-    public byte Page { get; set; }
+    public int Page { get; set; }
     public int PageSize { get; set; }
     public int Pagina { get; set; }
     public bool SoloCriticos { get; set; }
@@ -22,5 +22,5 @@ public class LogFiltroDTO
     public string Tabla { get; set; } = string.Empty;
     public int TamanoPagina { get; set; }
     public string Usuari { get; set; } = string.Empty;
-    public string? Usuario { get; set; }
+    public int? Usuario { get; set; }
 }

@@ -30,10 +30,10 @@ public sealed class UsuarioListadoDTO
     /// </summary>
     public bool? Habili { get; set; }
     public short Unineg { get; set; }
-    public string? UninegNombre { get; set; }
+    public string? UnidadNegocioNombre { get; set; }
     public bool? Esroot { get; set; }
     public short Deposi { get; set; }
-    public string? DeposiNombre { get; set; }
+    public string? DepositoNombre { get; set; }
     public string? Email { get; set; }
     public short Ptovta { get; set; }
 
@@ -47,11 +47,11 @@ public sealed class UsuarioListadoDTO
 
     [JsonIgnore]
     public string UninegDisplay =>
-        string.IsNullOrWhiteSpace(UninegNombre) ? Unineg.ToString() : $"{Unineg} — {UninegNombre}";
+        string.IsNullOrWhiteSpace(UnidadNegocioNombre) ? Unineg.ToString() : $"{Unineg} — {UnidadNegocioNombre}";
 
     [JsonIgnore]
     public string DeposiDisplay =>
-        string.IsNullOrWhiteSpace(DeposiNombre) ? Deposi.ToString() : $"{Deposi} — {DeposiNombre}";
+        string.IsNullOrWhiteSpace(DepositoNombre) ? Deposi.ToString() : $"{Deposi} — {DepositoNombre}";
 }
 
 public sealed class UsuarioDetalleDTO
@@ -63,11 +63,11 @@ public sealed class UsuarioDetalleDTO
     public string? AreaNombre { get; set; }
     public bool? Habili { get; set; }
     public short Unineg { get; set; }
-    public string? UninegNombre { get; set; }
+    public string? UnidadNegocioNombre { get; set; }
     public bool? Esroot { get; set; }
     public string? Path { get; set; }
     public short Deposi { get; set; }
-    public string? DeposiNombre { get; set; }
+    public string? DepositoNombre { get; set; }
     public string? Email { get; set; }
     public short Ptovta { get; set; }
     public DateTime? Activo { get; set; }
@@ -78,6 +78,13 @@ public sealed class UsuarioDetalleDTO
     public bool MfaForzarReenrol { get; set; }
     public DateTime? MfaFechaAlta { get; set; }
     public List<GrupoDTO> Grupos { get; set; } = [];
+    public bool ClaveEnmascarada { get; set; }
+    public string? ClavePlano { get; set; }
+    public bool? EditarDatosPersonales { get; set; }
+    public bool? Sesionmul { get; set; }
+    public short Alitici { get; set; }
+    public bool BajaLogica { get; set; }
+    public bool PuedeAltaPorlegajo { get; set; }
 
     /// <summary>
     /// Same display rule as the listing: the code alone when the name is blank, otherwise "code —
@@ -89,11 +96,11 @@ public sealed class UsuarioDetalleDTO
 
     [JsonIgnore]
     public string UninegDisplay =>
-        string.IsNullOrWhiteSpace(UninegNombre) ? Unineg.ToString() : $"{Unineg} — {UninegNombre}";
+        string.IsNullOrWhiteSpace(UnidadNegocioNombre) ? Unineg.ToString() : $"{Unineg} — {UnidadNegocioNombre}";
 
     [JsonIgnore]
     public string DeposiDisplay =>
-        string.IsNullOrWhiteSpace(DeposiNombre) ? Deposi.ToString() : $"{Deposi} — {DeposiNombre}";
+        string.IsNullOrWhiteSpace(DepositoNombre) ? Deposi.ToString() : $"{Deposi} — {DepositoNombre}";
 }
 
 public sealed class UsuarioGuardarDTO
@@ -155,6 +162,8 @@ public sealed class UsuarioGrupoCheckDTO
     public string Login { get; set; } = "";
     public string Nombre { get; set; } = "";
     public short Pergru { get; set; }
+    public bool Esroot { get; set; }
+    public bool Pertenece { get; set; }
 }
 
 public sealed class ModificarUsuariosGrupoDTO
