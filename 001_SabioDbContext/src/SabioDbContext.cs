@@ -181,6 +181,7 @@ namespace SabioDbContext
         public virtual DbSet<EstiloimpresionModel> Estiloimpresion { get; set; }
         public virtual DbSet<Etapas_FacModel> Etapas_Fac { get; set; }
         public virtual DbSet<ExportacionesModel> Exportaciones { get; set; }
+        public virtual DbSet<Fae_Art_GrupModel> Fae_Art_Grup { get; set; }
         public virtual DbSet<Fae_Art_ParamModel> Fae_Art_Param { get; set; }
         public virtual DbSet<Fae_BolsasModel> Fae_Bolsas { get; set; }
         public virtual DbSet<Fae_CajasModel> Fae_Cajas { get; set; }
@@ -203,6 +204,7 @@ namespace SabioDbContext
         public virtual DbSet<Fae_SimulModel> Fae_Simul { get; set; }
         public virtual DbSet<Fae_Stock_SemModel> Fae_Stock_Sem { get; set; }
         public virtual DbSet<Fae_Suc_ParamModel> Fae_Suc_Param { get; set; }
+        public virtual DbSet<Fae_SucursalesModel> Fae_Sucursales { get; set; }
         public virtual DbSet<Fae_TropasModel> Fae_Tropas { get; set; }
         public virtual DbSet<Fae_TrozadoModel> Fae_Trozado { get; set; }
         public virtual DbSet<FallasModel> Fallas { get; set; }

@@ -17,5 +17,7 @@ namespace Comunes
         public static string Left(this string texto, int largo) => FuncionesComunes.Left(texto, largo);
         public static int Len(this string texto) => FuncionesComunes.Len(texto);
         public static string SQLTexto(this string texto) => FuncionesComunes.SQLTexto(texto);
+        /// <summary>Texto sin espacios a los lados y recortado a <paramref name="largo"/> caracteres.</summary>
+        public static string TrWithOut(this string texto, int largo) => FuncionesComunes.Left(FuncionesComunes.Trim(texto), largo);
     }
 }

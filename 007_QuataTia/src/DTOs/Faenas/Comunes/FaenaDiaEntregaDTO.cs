@@ -8,4 +8,5 @@ public class FaenaDiaEntregaDTO
     public int Numero { get; set; }
     public string Presentacion { get; set; } = string.Empty;
     public bool SemanaSiguiente { get; set; }
+    public string EtiquetaDiaEntrega => FaenasEtiquetas.Dia(DiaEntrega);
 }

@@ -1,4 +1,5 @@
 using QuataTia.DTOs.DTOModels;
+using QuataTia.DTOs.Faenas.Comunes;
 using QuataTia.Calculators.Faenas;
 
 namespace QuataTia.DTOs.Faenas.Parametros;
@@ -6,11 +7,11 @@ namespace QuataTia.DTOs.Faenas.Parametros;
 public class FaenasParametrosResponseDTO : ResponseModelDTO
 {
     public FaenaParametrosCosteoDTO Actual { get; set; }
-    public string Bolsas { get; set; } = string.Empty;
-    public string Cajas { get; set; } = string.Empty;
-    public int DiasEntrega { get; set; }
-    public bool Frralsarendos { get; set; }
-    public bool Sucursales { get; set; }
-    public bool SucursalesAltavan { get; set; }
-    public bool Versiones { get; set; }
+    public List<BolsaDTO> Bolsas { get; set; } = new();
+    public List<CajaDTO> Cajas { get; set; } = new();
+    public List<FaenaDiaEntregaDTO> DiasEntrega { get; set; } = new();
+    public List<FrralsarendoDTO> Frralsarendos { get; set; } = new();
+    public List<SucursalParametroDTO> Sucursales { get; set; } = new();
+    public List<FaenaSucursalDTO> SucursalesAltavan { get; set; } = new();
+    public List<ParametroVersionDTO> Versiones { get; set; } = new();
 }

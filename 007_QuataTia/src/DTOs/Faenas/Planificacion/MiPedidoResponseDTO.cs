@@ -11,6 +11,6 @@ public class MiPedidoResponseDTO : ResponseModelDTO
     public bool PuedeElegirSucursal { get; set; }
     public FaenaSemanaDTO Semana { get; set; }
     public List<MiPedidoStockItemDTO> Stock { get; set; } = new();
-    public bool Sucursal { get; set; }
-    public string SucursalesHabilitadas { get; set; } = string.Empty;
+    public FaenaSucursalDTO Sucursal { get; set; }
+    public List<FaenaSucursalDTO> SucursalesHabilitadas { get; set; } = new();
 }

@@ -2,6 +2,6 @@ namespace QuataTia.DTOs.Faenas.Planificacion;
 
 public class StockSemanalGuardarRequestDTO
 {
-    public string Filas { get; set; } = string.Empty;
+    public List<StockSemanalFilaDTO> Filas { get; set; } = new();
     public int Semana { get; set; }
 }

@@ -5,7 +5,7 @@ namespace QuataTia.DTOs.Faenas.Planificacion;
 
 public class StockSemanalResponseDTO : ResponseModelDTO
 {
-    public bool Advertencias { get; set; }
+    public List<string> Advertencias { get; set; } = new();
     public List<StockSemanalFilaDTO> Articulos { get; set; } = new();
     public List<StockSemanalFilaDTO> Colgadas { get; set; } = new();
     public bool Editable { get; set; }
