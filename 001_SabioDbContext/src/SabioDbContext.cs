@@ -13,7 +13,7 @@ namespace SabioDbContext
     /// OnModelCreating from attributes on the model classes in Comunes.Models, with no per-entity
     /// configuration classes.
     /// </summary>
-    public class SabioDbContext : DbContext
+    public partial class SabioDbContext : DbContext
     {
         /// <summary>
         /// The options decide the database provider and connection. Nothing in this class picks

@@ -542,7 +542,7 @@ namespace SabioAPI.Services
 
                 // The node cache is cleared only after screens were copied, so menus show the new
                 // entries.
-                await DiccionarioCampos.InvalidateNodosCacheAsync();
+                await InvalidateNodosCacheAsync(alias);
             }
             catch (Exception ex)
             {

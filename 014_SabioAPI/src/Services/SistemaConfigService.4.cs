@@ -1,5 +1,6 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using QuataTia.DTOs;
 using QuataTia.DTOs.Configuration;
 using SabioDbContext;
@@ -369,6 +370,62 @@ namespace SabioAPI.Services
             {
                 dto.Usuario1 = "";
                 dto.Usuario4 = "";
+            }
+        }
+
+        /// <summary>La fila de PARAMETROS de <paramref name="codigo"/>, como JSON (columnas en minúscula, valores en texto).</summary>
+        private Task<ConsultaJSONResponse> ObtenerParametroRapidoAsync(string alias, string codigo)
+        {
+            return LeerFilaJsonAsync<ParametrosModel>(alias, nameof(ParametrosModel.Codigo), codigo);
+        }
+
+        /// <summary>La fila de USUARIOS cuyo login es <paramref name="login"/>, como JSON (columnas en minúscula, valores en texto).</summary>
+        private Task<ConsultaJSONResponse> ObtenerUsuarioAsync(string alias, string login)
+        {
+            return LeerFilaJsonAsync<UsuariosModel>(alias, nameof(UsuariosModel.Login), login);
+        }
+
+        /// <summary>
+        /// Lee entera (todas sus columnas, estén o no en el modelo) la primera fila de la tabla de <typeparamref name="TModel"/>
+        /// cuya columna <paramref name="propiedad"/> vale <paramref name="valor"/>. Sin fila: exitosa y sin registro; con error: no exitosa.
+        /// </summary>
+        private async Task<ConsultaJSONResponse> LeerFilaJsonAsync<TModel>(string alias, string propiedad, string valor)
+        {
+            try
+            {
+                await using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
+                var entidad = db.Model.FindEntityType(typeof(TModel));
+                var sql = db.GetService<Microsoft.EntityFrameworkCore.Storage.ISqlGenerationHelper>();
+                string tabla = sql.DelimitIdentifier(entidad.GetTableName());
+                string columna = sql.DelimitIdentifier(entidad.FindProperty(propiedad).GetColumnName());
+
+                System.Data.Common.DbConnection cn = db.Database.GetDbConnection();
+                await cn.OpenAsync();
+                using System.Data.Common.DbCommand cmd = cn.CreateCommand();
+                cmd.CommandText = $"SELECT * FROM {tabla} WHERE {columna} = @valor";
+                System.Data.Common.DbParameter par = cmd.CreateParameter();
+                par.ParameterName = "@valor";
+                par.Value = valor;
+                cmd.Parameters.Add(par);
+
+                using System.Data.Common.DbDataReader rd = await cmd.ExecuteReaderAsync();
+                if (!await rd.ReadAsync())
+                {
+                    return new ConsultaJSONResponse { EjecucionExitosa = true };
+                }
+
+                var fila = new Dictionary<string, string?>();
+                for (int i = 0; i < rd.FieldCount; i++)
+                {
+                    fila[rd.GetName(i).Trim().ToLowerInvariant()] = rd.IsDBNull(i) ? null : Convert.ToString(rd.GetValue(i), CultureInfo.InvariantCulture);
+                }
+
+                return new ConsultaJSONResponse { EjecucionExitosa = true, RegistroJSON = JsonSerializer.SerializeToDocument(fila) };
+            }
+            catch (Exception ex)
+            {
+                MyLogger.logger.Warning(ex, "No se pudo leer {Tabla} ({Valor}) en {Alias}", typeof(TModel).Name, valor, alias);
+                return new ConsultaJSONResponse { EjecucionExitosa = false };
             }
         }
 

@@ -187,6 +187,12 @@ public class ComprobanteConfigDTO
     /// <summary>Plan.Usuario1 y Plan.Usuario4 del usuario del vendedor, para grabar el comprobante.</summary>
     public string Usuario1 { get; set; } = string.Empty;
     public string Usuario4 { get; set; } = string.Empty;
+    /// <summary>Id del formulario en que se grabó esta configuración (FORMULARIOS_PARAM).</summary>
+    public short id { get; set; }
+    /// <summary>Valores 1 a 3 del formulario: habilitado, opción de cuentas y opción de proveedores.</summary>
+    public short Habil { get; set; }
+    public short OpciCuen { get; set; }
+    public short OpciProv { get; set; }
     /// <summary>
     /// No initializer, so this is null until assigned. Callers must not assume an empty string
     /// here, unlike most string properties in this class.
