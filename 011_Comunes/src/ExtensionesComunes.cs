@@ -8,6 +8,8 @@ namespace Comunes
     {
         public static string NNString(this object obj) => FuncionesComunes.NNString(obj);
         public static int NNInt32(this object obj) => FuncionesComunes.NNInt32(obj);
+        /// <summary>string.IsNullOrEmpty in the extension form BE_ROWA calls it in.</summary>
+        public static bool IsNullOrEmpty(this string s) => string.IsNullOrEmpty(s);
         public static short NNInt16(this object obj) => FuncionesComunes.NNInt16(obj);
         public static long NNInt64(this object obj) => FuncionesComunes.NNInt64(obj);
         public static bool NNBoolean(this object obj) => FuncionesComunes.NNBoolean(obj);

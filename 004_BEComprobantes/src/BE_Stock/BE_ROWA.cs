@@ -215,14 +215,14 @@ namespace BE_Stock
                     Producto item = items.FirstOrDefault(x => (x.CODBAR == pack.Key) || (x.CODABR == pack.Key));//Según el sistema ROWA el producto puede estar asociado por el codigo de barras o codigo abreviado x ej. 7790587002125
                     if (item != null)
                     {
-                        stock.Art.CODIGO_ = item.CODART;
-                        if (stock.Art.Validar())
+                        stock.Article.CODIGO_ = item.CODART;
+                        if (stock.Article.Validar())
                         {
-                            if (stock.Art.REMCAR_ != stkArt.Id)
+                            if (stock.Article.REMCAR_ != stkArt.Id)
                             {
-                                stock.Art.REMCAR_ = stkArt.Id;
-                                stock.Art.Modificar();
-                                StateChange?.Invoke($"Se agrega REMCAR_ : {stock.Art.CODIGO_}");
+                                stock.Article.REMCAR_ = stkArt.Id;
+                                stock.Article.Modificar();
+                                StateChange?.Invoke($"Se agrega REMCAR_ : {stock.Article.CODIGO_}");
                             }
                             int itemCant = item.STKFIS.NNInt32();
                             // The difference is robot minus system. For example, robot 7 and
