@@ -25,10 +25,10 @@ public static class WiaCatalogo
     public static CatalogoSearchRequest Pedido(WiaTurno turno, string texto, int tamano, bool soloConStock, short? tipoDescuento = null)
     {
         var tienda = turno.Tienda;
-        return new CatalogoSearchRequest(Texto: texto, Pagina: 1, Tamano: tamano,
-            Valuac: tienda.Valuac, Mone: tienda.Moneda, NroLista: tienda.Lista ?? 1, NroCliente: turno.Cliente?.Numint ?? 0,
-            NroDeposito: tienda.Deposito, Depositos: tienda.Depositos,
-            TipoDescuento: tipoDescuento, SoloConStock: soloConStock ? (short)1 : (short)0);
+        return new CatalogoSearchRequest(Query: texto, Page: 1, PageSize: tamano,
+            Valu: tienda.Valuac, Mone: tienda.Moneda, Nlis: tienda.Lista ?? 1, CliDtos: turno.Cliente?.Numint ?? 0,
+            Deposito: tienda.Deposito, Depositos: tienda.Depositos,
+            TDescue: tipoDescuento, VMstk: soloConStock ? (short)1 : (short)0);
     }
 
     /// <summary>Arma los filtros de artículos como los arma la Tienda B2B (<c>FiltroArticulosModel.FromQueryString</c>).</summary>
@@ -55,7 +55,7 @@ public static class WiaCatalogo
     public static async Task<Producto?> FichaAsync(IArticulosService articulos, WiaTurno turno, string codigo)
     {
         var respuesta = await articulos.ObtenerCatalogoAsync(
-            Filtros(turno, [codigo.Trim()]), pagina: 1, tamaño: 5, turno.Cliente?.Numint ?? 0, false);
+            Filtros(turno, [codigo.Trim()]), nroPagina: 1, nRegistros: 5, turno.Cliente?.Numint ?? 0, false);
         // The catalogue query may return up to five rows for one code, so only an exact code
         // match, trimmed and case-insensitive, is returned; no exact match gives null.
         return respuesta?.ListaProductos?.FirstOrDefault(p => string.Equals(p.CODART?.Trim(), codigo.Trim(), StringComparison.OrdinalIgnoreCase));

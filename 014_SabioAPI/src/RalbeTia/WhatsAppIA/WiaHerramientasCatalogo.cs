@@ -125,14 +125,14 @@ public sealed class WiaOfertas(WiaTurno turno, ICatalogoSearchService buscador, 
         {
             // Without text, page 1 of 30 items is fetched, priced for the customer's Numint, or 0
             // when there is no customer.
-            var catalogo = await articulos.ObtenerCatalogoAsync(WiaCatalogo.Filtros(Turno, soloOfertas: tipo), 1, 30, Turno.Cliente?.Numint ?? 0);
+            var catalogo = await articulos.ObtenerCatalogoAsync(WiaCatalogo.Filtros(Turno, tipoDescuento: tipo), 1, 30, Turno.Cliente?.Numint ?? 0);
             todos = catalogo?.ListaProductos ?? [];
         }
         else
         {
             // With text, synonyms from the line policy are added before searching, limited to 30
             // results.
-            var pedido = WiaCatalogo.Pedido(Turno, WiaCatalogo.ConSinonimos(texto, Turno.Politica), 30, soloOfertas: tipo);
+            var pedido = WiaCatalogo.Pedido(Turno, WiaCatalogo.ConSinonimos(texto, Turno.Politica), 30, soloConStock: false, tipoDescuento: tipo);
             var resultado = await SabioAPI.MinimalControllers.Articulos.ArticulosMinimalController.BuscarEnCatalogoAsync(Turno.Alias, pedido, buscador, articulos, configuration);
             todos = resultado?.ListaProductos ?? [];
         }

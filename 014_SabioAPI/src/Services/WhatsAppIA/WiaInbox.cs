@@ -181,12 +181,12 @@ public sealed class WiaInbox
                 Alias: alias,
                 Linea: linea,
                 Telefono: telefono,
-                CarreraLannolixId: null,
-                Soporte: false,
-                Charla: charla,
-                Pedido: pedido,
+                CuentaPrueba: null,
+                Prueba: false,
+                Historial: charla,
+                Mensaje: pedido,
                 Adjuntos: adjuntos,
-                Session: $"linea-{linea.Id}-{contacto}"), ct);
+                Sesion: $"linea-{linea.Id}-{contacto}"), ct);
 
             // Partir el texto: un solo sendText con varios párrafos llega como
             // bomba a la bandeja del espejo y a WhatsApp.

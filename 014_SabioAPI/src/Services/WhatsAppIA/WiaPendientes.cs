@@ -36,7 +36,7 @@ public sealed class WiaPendientes : BackgroundService
         {
             // Only events older than one minute, so ones the endpoint is still handling are not
             // taken twice.
-            foreach (var pendiente in _eventos.Pendientes(umbral: TimeSpan.FromMinutes(1)))
+            foreach (var pendiente in _eventos.Pendientes(antiguedad: TimeSpan.FromMinutes(1)))
             {
                 try
                 {
