@@ -133,15 +133,4 @@ public static partial class RalbeTiaMinimalController
     /// </summary>
     private static readonly TimeSpan LatidoSse = TimeSpan.FromSeconds(15);
 
-    /// <summary>
-    /// Recorta el texto a <paramref name="largo"/> caracteres (agregando "..." si sobra);
-    /// devuelve vacío si no hay texto.
-    /// </summary>
-    internal static string Recortar(string t, int largo)
-    {
-        if (string.IsNullOrWhiteSpace(t)) return string.Empty;
-        var limpio = t.Trim();
-        // The "..." is added after the cut, so the result can be up to largo + 3 characters long.
-        return limpio.Length > largo ? limpio.Substring(0, largo) + "..." : limpio;
-    }
 }

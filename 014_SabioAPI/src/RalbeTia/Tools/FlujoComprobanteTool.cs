@@ -449,7 +449,7 @@ namespace SabioAPI.RalbeTia.Tools
                 var ruta = link.Contains('?') ? link.Substring(link.IndexOf('?') + 1) : null;
                 // pantalla is non-null here because ArmarLinkAsync returns a link only when it
                 // also found a screen; the two values always travel together.
-                var bloque = ComprobantesAgente.BloqueVisual(pantalla!.Codigo, cab.Compro + " " + cab.Nrocom, pantalla.Label, ruta);
+                var bloque = ComprobantesAgente.BloqueVisual(pantalla!.Codigo, cab.Compro + " " + cab.Nrocom, [pantalla.Label], ruta);
 
                 if (bloque != null)
                 {

@@ -7,8 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Comunes.Api.V1.Agents;
-using Comunes.Api.V1.Cargas;
 using RalbeTia.Sdk.Events;
 using RalbeTia.Sdk.Tools;
 using SabioAPI.Interfaces;

@@ -3,5 +3,5 @@ namespace QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 public class ComprobanteDetalleDTO
 {
     public ConsultaComprobantesItemDTO Cabecera { get; set; }
-    public List<object> Renglones { get; set; } = new();
+    public List<ComprobanteDetalleRenglonDTO> Renglones { get; set; } = new();
 }
