@@ -1,6 +1,7 @@
 using Comunes;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using SabioAPI.Configuration;
 using SabioDbContext;
 
 namespace SabioAPI.Services
@@ -75,13 +76,17 @@ namespace SabioAPI.Services
         }
 
         /// <summary>
-        /// La cuenta está completa cuando tiene en USECASE algún caso de uso de cada prefijo de las pantallas de la API.
+        /// La cuenta tiene el mínimo cuando tiene en USECASE todas las pantallas de la API que van a cualquier empresa (las
+        /// que no piden la tienda B2B ni son de un solo alias).
         /// </summary>
         public static async Task<bool> CuentaMinimaCompletaAsync(SabioDbContext.SabioDbContext db)
         {
-            List<string> codigos = await db.Usecase.AsNoTracking().Where(u => u.Codigo != null).Select(u => u.Codigo).ToListAsync();
-            return ApplicationConstants.PrefijosPantallasLDExport
-                .All(prefijo => codigos.Any(c => c.Trim().StartsWith(prefijo, StringComparison.OrdinalIgnoreCase)));
+            var codigos = (await db.Usecase.AsNoTracking().Where(u => u.Codigo != null).Select(u => u.Codigo).ToListAsync())
+                .Select(c => c.Trim())
+                .ToHashSet(StringComparer.OrdinalIgnoreCase);
+            return PantallasDeLaApi.Todas
+                .Where(p => !p.ConTiendaB2B && p.SoloAlias == null)
+                .All(p => codigos.Contains(p.Codigo));
         }
 
         /// <summary>
@@ -112,7 +117,8 @@ namespace SabioAPI.Services
 
         /// <summary>
         /// Copia a <paramref name="db"/> los casos de uso del temporal cuyo código empieza con alguno de
-        /// <paramref name="prefijos"/> y que la cuenta no tiene (comparando el código sin blancos).
+        /// <paramref name="prefijos"/> y que la cuenta no tiene (comparando el código sin blancos). El temporal se revierte
+        /// después de leerlo y antes de grabar en la cuenta, para que sus altas sin confirmar no traben las de la cuenta.
         /// </summary>
         public static async Task ReplicarPantallasFaltantesDesdeScratchAsync(
             SabioDbContext.SabioDbContext db,
@@ -128,6 +134,11 @@ namespace SabioAPI.Services
                 .Where(u => prefijos.Any(p => u.Codigo.Trim().StartsWith(p, StringComparison.OrdinalIgnoreCase))
                             && !propios.Contains(u.Codigo.Trim()))
                 .ToList();
+            if (scratch.Database.CurrentTransaction != null)
+            {
+                await scratch.Database.RollbackTransactionAsync();
+            }
+
             if (faltantes.Count == 0)
             {
                 return;

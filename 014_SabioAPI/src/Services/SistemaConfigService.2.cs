@@ -537,6 +537,7 @@ namespace SabioAPI.Services
                     buildProvider: (_, provider) => provider,
                     ct: CancellationToken.None))
                 {
+                    await SembrarPantallasDeApiAsync(alias, scratch);
                     await PermisosHelper.ReplicarPantallasFaltantesDesdeScratchAsync(db, scratch, ApplicationConstants.PrefijosPantallasLDExport, alias);
                 }
 
