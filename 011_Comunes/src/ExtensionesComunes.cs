@@ -8,6 +8,8 @@ namespace Comunes
     {
         public static string NNString(this object obj) => FuncionesComunes.NNString(obj);
         public static int NNInt32(this object obj) => FuncionesComunes.NNInt32(obj);
+        /// <summary>string.IsNullOrEmpty in the extension form BE_ROWA calls it in.</summary>
+        public static bool IsNullOrEmpty(this string s) => string.IsNullOrEmpty(s);
         public static short NNInt16(this object obj) => FuncionesComunes.NNInt16(obj);
         public static long NNInt64(this object obj) => FuncionesComunes.NNInt64(obj);
         public static bool NNBoolean(this object obj) => FuncionesComunes.NNBoolean(obj);
@@ -17,5 +19,7 @@ namespace Comunes
         public static string Left(this string texto, int largo) => FuncionesComunes.Left(texto, largo);
         public static int Len(this string texto) => FuncionesComunes.Len(texto);
         public static string SQLTexto(this string texto) => FuncionesComunes.SQLTexto(texto);
+        /// <summary>Texto sin espacios a los lados y recortado a <paramref name="largo"/> caracteres.</summary>
+        public static string TrWithOut(this string texto, int largo) => FuncionesComunes.Left(FuncionesComunes.Trim(texto), largo);
     }
 }
