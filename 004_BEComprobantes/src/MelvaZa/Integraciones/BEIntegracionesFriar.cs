@@ -872,13 +872,13 @@ namespace MelvaZa.Integraciones
             NoConHelper.DtDet().Rows.Clear();
             foreach (RemitoProducto rp in Remito.remitoProductos)
             {
-                NoConHelper.StockHelper.Art.CODIGO_ = rp.producto.ToString();
-                if (NoConHelper.StockHelper.Art.Validar())
+                NoConHelper.StockHelper.Article.CODIGO_ = rp.producto.ToString();
+                if (NoConHelper.StockHelper.Article.Validar())
                 {
                     // The price is grossed up by the article's VAT before being added: 100 at 21%
                     // becomes 121.
-                    decimal neto = (rp.precio.GetValueOrDefault() * (decimal.One + (NoConHelper.StockHelper.Art.IVA_ / 100)));
-                    var row = NoConHelper.AddArt(rp.producto.ToString(), rp.cantidad, neto, NoConHelper.StockHelper.Art.IVA_, decimal.Zero, rp.nombre, decimal.Zero, decimal.Zero, decimal.Zero);
+                    decimal neto = (rp.precio.GetValueOrDefault() * (decimal.One + (NoConHelper.StockHelper.Article.IVA_ / 100)));
+                    var row = NoConHelper.AddArt(rp.producto.ToString(), rp.cantidad, neto, NoConHelper.StockHelper.Article.IVA_, decimal.Zero, rp.nombre, decimal.Zero, decimal.Zero, decimal.Zero);
                     // The supplier's line id is stored in TRANID_ so that ModificoRemito can match
                     // this line on later downloads.
                     row[T._("TRANID_")] = rp.idlinea;

@@ -1,0 +1,14 @@
+namespace MelvaZa.Integraciones
+{
+    /// <summary>The "X" counterpart of SalesConditionsInItem, with the update flag.</summary>
+    public class SalesConditionsInXItem
+    {
+        public string UPDATEFLAG { get; set; }
+        public string ITM_NUMBER { get; set; }
+        public string COND_TYPE { get; set; }
+        public decimal COND_VALUE { get; set; }
+        public string CURRENCY { get; set; }
+        public string COND_UNIT { get; set; }
+        public int COND_P_UNT { get; set; }
+    }
+}
