@@ -8,5 +8,6 @@ public class FaenaDiaEntregaDTO
     public int Numero { get; set; }
     public string Presentacion { get; set; } = string.Empty;
     public bool SemanaSiguiente { get; set; }
-    public string EtiquetaDiaEntrega => FaenasEtiquetas.Dia(DiaEntrega);
+    /// <summary>Dia de entrega como lo rotula el consolidado: "(sem. sig.)" cuando cae en la semana siguiente.</summary>
+    public string EtiquetaDiaEntrega => FaenasEtiquetas.Dia(DiaEntrega) + (SemanaSiguiente ? " (sem. sig.)" : string.Empty);
 }
