@@ -523,7 +523,7 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
 	/// <summary>
 	/// Permiso efectivo (1 sí, 0 no) de un código para un usuario: el supervisor tiene todo;
 	/// un código de bloque solo el supervisor; si no, manda la fila propia del usuario y,
-	/// sin ella, los permisos de sus grupos.
+	/// sin ella, los permisos de sus grupos (el mismo orden que SistemaConfigService.CalcularPermiso).
 	/// </summary>
 	private static int EvaluarPermisoUsuario(bool esRoot, bool? bloque, string codigo,
 		IReadOnlyDictionary<string, bool>? propios, ISet<string>? deGrupos)
