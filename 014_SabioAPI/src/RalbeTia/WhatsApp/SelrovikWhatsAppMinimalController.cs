@@ -6,7 +6,7 @@ using QuataTia.DTOs.RalbeTia;
 using SabioAPI.Services;
 using SabioAPI.Services.Agenda;
 using SabioAPI.Services.WhatsApp;
-using QuataTia.Response;
+using QuataTia.DTOs.DTOModels;
 
 namespace SabioAPI.RalbeTia.WhatsApp;
 
@@ -80,7 +80,7 @@ public static class SelrovikWhatsAppMinimalController
 		{
 			var (alias, usuarioId, motivo) = Quien(http, config, zernio);
 			if (motivo is not null)
-				return Results.BadRequest(new Album<string>(motivo));
+				return Results.BadRequest(new MensajeRespuestaGenericoDTO<string>(motivo));
 
 			// The link is removed first, then the Agenda alerts for the same alias and user.
 			vinculos.Desvincular(alias!, usuarioId);
@@ -103,7 +103,7 @@ public static class SelrovikWhatsAppMinimalController
 		// A UserId that is missing or does not fit in a short counts as no identified user.
 		if (string.IsNullOrWhiteSpace(alias) || !short.TryParse(http.User.FindFirst("UserId")?.Value, out var usuarioId))
 			return (null, 0, "No se identificó el usuario de la sesión.");
-		if (tipo != ((int)QuataTia.Models.Usuarios.TipoUsuario.Interno).ToString())
+		if (tipo != ((int)TipoUsuario.Interno).ToString())
 			return (null, 0, "Selrovik por WhatsApp es para usuarios internos.");
 		if (!CrmWhatsAppCanal.EsAliasDelCanal(config, alias) || !zernio.Habilitado)
 			return (null, 0, "Esta empresa no tiene WhatsApp conectado (se configura en el CRM, con Zernio).");

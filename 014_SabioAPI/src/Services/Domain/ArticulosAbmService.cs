@@ -12,7 +12,6 @@ using static SabioAPI.Utils.EmpresaAliasHelper;
 using System.Data;
 using System.Linq.Expressions;
 using static Comunes.Extensions.MapperExtensions;
-using static QuataTia.DTOs.Agent.AgentToolCallEnvelopeDTO;
 
 namespace SabioAPI.Services.Domain
 {

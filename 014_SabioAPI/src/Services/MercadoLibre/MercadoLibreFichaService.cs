@@ -16,7 +16,6 @@ namespace SabioAPI.Services.MercadoLibre
     using QuataTia.DTOs;
     using QuataTia.DTOs.DTOModels;
     using QuataTia.DTOs.MercadoLibre;
-    using QuataTia.Interfaces.MercadoLibre;
     using SabioDbContext;
 
     using SabioAPI.Extensions;

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Domain;
 using SabioDbContext;
-using static QuataTia.ListadosEntities.Query;
 using QuataTia.DTOs.ComprobantesCon;
 using System;
 using System.Linq;
