@@ -148,7 +148,7 @@ namespace BE_Stock
         /// </summary>
         /// <param name="codArt"></param>
         /// <returns></returns>
-        public DataTable ConsultarComposicion(string codArt, int listaPrecios = 0, string strWhere = "", decimal can = 1)
+        public DataTable ConsultarComposicion(string codArt, int listaPrecios = 0, string strWhere = "", decimal can = 1, int? idComposicion = null)
         {
             try
             {
@@ -176,6 +176,7 @@ namespace BE_Stock
                 Environment.DB.AddParameter<string>(nameof(Article.CODIGO_), codArt);
                 Environment.DB.AddParameter(nameof(listaPrecios), listaPrecios);
                 Environment.DB.AddParameter<decimal>(nameof(can), can);
+                if (idComposicion.HasValue) Environment.DB.AddParameter<int>(nameof(idComposicion), idComposicion.Value);
                 return Environment.Query(Query);
             }
             catch (Exception)
@@ -191,7 +192,7 @@ namespace BE_Stock
         /// </summary>
         public DataTable ConsultarComposicion(string codArt, int listaPrecios, int idComposicion, decimal can = 1)
         {
-            return ConsultarComposicion(codArt, listaPrecios, "reactxml = " + FuncionesComunes.SQLNumero(idComposicion), can);
+            return ConsultarComposicion(codArt, listaPrecios, "reactxml = @idComposicion", can, idComposicion);
         }
 
         /// <summary>
