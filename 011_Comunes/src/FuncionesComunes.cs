@@ -3470,7 +3470,10 @@ namespace Comunes
       // PostgreSQL are the engines above; SQL Server (a migration source only) no file gives a number.
       Firebird = Firebird_3,
       POSTGRE_SQL = PostgreSQL_16,
-      SQL_SERVER = 20
+      SQL_SERVER = 20,
+      // Names ImpresionService uses (an engine to open the environment with, and "not set yet"); no file gives their numbers.
+      MariaDb = 2,
+      NoDefinido = -1
     }
 
     public enum EPerfiles
@@ -3666,7 +3669,9 @@ namespace Comunes
       Cliente = 10,
       Vendedor = 20,
       Root = 30,
-      Administrador = 40
+      Administrador = 40,
+      // Name ImpresionService sets before the user logs in; no file gives its number.
+      NoIdentificado = -1
     }
 
     public enum EnEstiloImpresion

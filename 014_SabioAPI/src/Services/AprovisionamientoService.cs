@@ -7,7 +7,6 @@ using QuataTia.DTOs.DTOModels;
 
 namespace SabioAPI.Services
 {
-    using BE_Talonarios;
     /// <summary>
     /// Generador de aprovisionamiento de stock.
     /// </summary>

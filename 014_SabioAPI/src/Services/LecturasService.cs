@@ -1,7 +1,5 @@
 using System.Text.Json;
-using BE_Clases;
 using BE_Comprobantes;
-using BE_Master;
 using SylaVel;
 using Comunes;
 using Microsoft.AspNetCore.Http;
@@ -205,12 +203,12 @@ namespace SabioAPI.Services
                     {
                         // Validar loads the article by PRODUCTID so that its unit can be compared
                         // below.
-                        comproNoCon.StockHelper.Art.CODIGO_ = item.PRODUCTID;
-                        comproNoCon.StockHelper.Art.Validar();
+                        comproNoCon.StockHelper.Article.CODIGO_ = item.PRODUCTID;
+                        comproNoCon.StockHelper.Article.Validar();
                         decimal? cantidadArticulo = 0.0m;
                         // Articles measured in the display unit take the reading's weight as their
                         // quantity. All others take the count.
-                        if (comproNoCon.StockHelper.Art.UNIDAD_ == comproNoCon.MuestraColumnaEnUnidad)
+                        if (comproNoCon.StockHelper.Article.UNIDAD_ == comproNoCon.MuestraColumnaEnUnidad)
                         {
                             cantidadArticulo = item.WEIGHT;
                         }

@@ -2,5 +2,5 @@ namespace QuataTia.DTOs.AprovisionamientoStock;
 
 public class EnviarAprovisionamientoRequestDTO
 {
-    public string aprovision { get; set; } = string.Empty;
+    public AprovisionamientoDTO aprovision { get; set; } = new();
 }
