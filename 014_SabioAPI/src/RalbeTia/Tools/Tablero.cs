@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using RalbeTia.Sdk.Tools;
-using SabioAPI.Common;
 using SabioAPI.Interfaces;
 using SabioAPI.Services;
 using SabioAPI.Services.Tableros;

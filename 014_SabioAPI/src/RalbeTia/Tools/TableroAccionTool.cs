@@ -141,7 +141,7 @@ namespace SabioAPI.RalbeTia.Tools
                     // Y el sí: se publica desde una orden con pie propio (en la tarjeta) o desde que
                     // el usuario lo dijo en su mensaje.
                     ToolResult sinSiPublicar = DemoDirecta.ExigirSi(context, $"publicar el tablero «{nombre}»",
-                        autorizado: nombre);
+                        loPropuesto: [nombre]);
 
                     if (sinSiPublicar != null)
                     {
@@ -195,7 +195,7 @@ namespace SabioAPI.RalbeTia.Tools
                 case "archivar":
                     // The action word goes verbatim into the confirmation text. Both cases share
                     // one prompt shape, so that text reads "descartar …" or "archivar …".
-                    ToolResult sinSi1 = DemoDirecta.ExigirSi(context, $"{accion} el tablero «{nombre}»", autorizado: nombre);
+                    ToolResult sinSi1 = DemoDirecta.ExigirSi(context, $"{accion} el tablero «{nombre}»", loPropuesto: [nombre]);
 
                     if (sinSi1 != null)
                     {
@@ -219,7 +219,7 @@ namespace SabioAPI.RalbeTia.Tools
                 case "eliminar":
                     // Permanent deletion has its own wording in the confirmation prompt, so the
                     // yes is asked for "para siempre" and not for a plain delete.
-                    ToolResult sinSi2 = DemoDirecta.ExigirSi(context, $"eliminar para siempre el tablero «{nombre}»", autorizado: nombre);
+                    ToolResult sinSi2 = DemoDirecta.ExigirSi(context, $"eliminar para siempre el tablero «{nombre}»", loPropuesto: [nombre]);
 
                     if (sinSi2 != null)
                     {
