@@ -2,9 +2,9 @@ namespace QuataTia.DTOs.Importaciones;
 
 public class MovPreciosDetalleDTO
 {
-    public string Archivos { get; set; } = string.Empty;
+    public List<MovPreciosArchivoDTO> Archivos { get; set; } = new();
     public MovPreciosItemDTO Cabecera { get; set; }
-    public string Lineas { get; set; } = string.Empty;
+    public List<MovPreciosLineaDTO> Lineas { get; set; } = new();
     public string Origen { get; set; } = string.Empty;
-    public string Pedido { get; set; } = string.Empty;
+    public string? Pedido { get; set; }
 }

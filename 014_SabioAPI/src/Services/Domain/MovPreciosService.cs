@@ -76,7 +76,7 @@ namespace SabioAPI.Services.Domain
                 {
                     // Lo de otro campo: una línea propia del mismo artículo, sin números.
                     en.Cambio("ARTICULOS", clave, c == "PORUTI" ? "STRUTI" : "STRBON",
-                        textoAnterior: l.TextoAnterior, textoNuevo: l.TextoNuevo);
+                        null, null, l.TextoAnterior, l.TextoNuevo);
                 }
             }
             // Empty files are dropped; a blank name or type falls back to "lista.xlsx" and
@@ -130,7 +130,7 @@ namespace SabioAPI.Services.Domain
             // into the version part.
             var d = await _versiones.DescargarAsync(
                 numeroArchivo / ArchivosPorVersion, (short)(numeroArchivo % ArchivosPorVersion), cancellationToken);
-            return d is null ? null : new MovPreciosDescarga { Nombre = d.Value.Nombre, Contenido = d.Value.Contenido, ContentType = d.Value.ContentType };
+            return d is null ? null : new MovPreciosDescarga { Nombre = d.Value.Nombre, Contenido = d.Value.Bytes, ContentType = d.Value.Mime };
         }
         public async Task<MovPreciosRevertirDTO> RevertirAsync(int numero, CancellationToken cancellationToken = default)
         {
