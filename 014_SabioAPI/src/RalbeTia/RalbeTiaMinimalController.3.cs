@@ -25,6 +25,7 @@ using SabioAPI.Services.Playground;
 using SabioAPI.Services.Tableros;
 using QuataTia.DTOs.ComprobantesCon;
 using QuataTia.DTOs;
+using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.RalbeTia;
 
 namespace SabioAPI.RalbeTia;
@@ -290,7 +291,7 @@ public static partial class RalbeTiaMinimalController
             await EscrituraCruzada.ParaGrabarAsync(d.Alias, aliasDestino, ct);
         // If cross access fails, the destination alias is still returned together with the error,
         // but no loan is returned.
-        return error is not null ? (codigo, aliasDestino, null, Results.BadRequest(new BEMensajeCapacidad<string>(error))) : (codigo, aliasDestino, prestamo, null);
+        return error is not null ? (codigo, aliasDestino, null, Results.BadRequest(new MensajeRespuestaGenericoDTO<string>(error))) : (codigo, aliasDestino, prestamo, null);
     }
 
     private static async Task<(TableroQuien? Quien, IResult? Error)> QuienDeLaTarjetaAsync(DuenoTarjeta d, string? aliasDestino)
@@ -307,7 +308,7 @@ public static partial class RalbeTiaMinimalController
         }
         if (!FuncionesEmpresaHelper.Habilitada(d.Servicios.GetRequiredService<IConfiguration>(), "Tableros", quien.Alias))
         {
-            return (null, Results.BadRequest(new BEMensajeCapacidad<string>("Los tableros no están habilitados para esta empresa.")));
+            return (null, Results.BadRequest(new MensajeRespuestaGenericoDTO<string>("Los tableros no están habilitados para esta empresa.")));
         }
         // Diseñar un tablero: del supervisor o de quien tiene la capacidad.
         if (!quien.PuedeDisenar)
@@ -320,7 +321,7 @@ public static partial class RalbeTiaMinimalController
             }
         }
         return quien.PuedeDisenar ? (quien, null) : (null,
-            Results.BadRequest(new BEMensajeCapacidad<string>("Publicar un tablero es de quien los diseña (supervisor o «Diseñar tableros»).")));
+            Results.BadRequest(new MensajeRespuestaGenericoDTO<string>("Publicar un tablero es de quien los diseña (supervisor o «Diseñar tableros»).")));
     }
 
     // Sin demo, la tarjeta se maneja con el usuario que llama; armada en una
@@ -353,17 +354,17 @@ public static partial class RalbeTiaMinimalController
         IPlaygroundService sesiones = context.RequestServices.GetRequiredService<IPlaygroundService>();
         if (sesiones.Obtener(demo).Demo is null)
         {
-            return Results.NotFound(new BEMensajeCapacidad<string>("La demo «" + demo + "» ya no está: el borrador se armó ahí."));
+            return Results.NotFound(new MensajeRespuestaGenericoDTO<string>("La demo «" + demo + "» ya no está: el borrador se armó ahí."));
         }
         PlaygroundOperador operador = context.RequestServices.GetRequiredService<PlaygroundOperador>();
         DefaultHttpContext? sysamos = await operador.ContextoAsync(demo, context.RequestAborted);
         if (sysamos is null)
         {
-            return Results.NotFound(new BEMensajeCapacidad<string>("La demo «" + demo + "» no tiene el usuario sysamos: no hay con quién abrir el borrador."));
+            return Results.NotFound(new MensajeRespuestaGenericoDTO<string>("La demo «" + demo + "» no tiene el usuario sysamos: no hay con quién abrir el borrador."));
         }
         // The body runs under the demo's own service provider and HttpContext, with the demo name
         // as alias and "sysamos" as user.
-        return await operador.ComoSysamosAsync(demo, sp =>
+        return await operador.ComoSeldetiaAsync(demo, sp =>
             cuerpo(new DuenoTarjeta(demo, "sysamos", sp.GetRequiredService<IHttpContextAccessor>().HttpContext, sp, true)),
             context.RequestAborted);
     }

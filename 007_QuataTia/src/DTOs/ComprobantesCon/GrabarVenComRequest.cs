@@ -8,7 +8,7 @@ public class GrabarVenComRequest
     public string AvisosConfirmados { get; set; } = string.Empty;
     public GrabarVenComCabeceraDTO Cabecera { get; set; }
     public string Clave { get; set; } = string.Empty;
-    public string ClavesAutorizacion { get; set; } = string.Empty;
+    public IReadOnlyDictionary<string, string>? ClavesAutorizacion { get; set; }
     public string CodigoComprobante { get; set; } = string.Empty;
     public string Comen1 { get; set; } = string.Empty;
     public string Compro { get; set; } = string.Empty;

@@ -1,13 +1,15 @@
+using QuataTia.DTOs.Comprobantes;
+
 namespace QuataTia.DTOs.RalbeTia;
 
 public class CargaFacturaGrabarResponse
 {
-    public string Confirmacion { get; set; } = string.Empty;
-    public string ContraComprobante { get; set; } = string.Empty;
+    public ConfirmacionRequeridaDTO? Confirmacion { get; set; }
+    public ContraComprobanteResultadoDTO? ContraComprobante { get; set; }
     public string Detalle { get; set; } = string.Empty;
     public string Estado { get; set; } = string.Empty;
     public string Motivo { get; set; } = string.Empty;
-    public int Nrocom { get; set; }
+    public string Nrocom { get; set; } = string.Empty;
     public int NumeroAsiento { get; set; }
     public bool ResultadoIncierto { get; set; }
     public decimal Total { get; set; }

@@ -6,7 +6,7 @@ namespace QuataTia.DTOs.RalbeTia;
 public class CargaFacturaPreviewDTO
 {
     public List<object> Advertencias { get; set; } = new();
-    public string AsientoGrabado { get; set; } = string.Empty;
+    public int AsientoGrabado { get; set; }
     public List<CargaFacturaConciliacionDTO> Conciliacion { get; set; } = new();
     public int DiferenciaConElPapel { get; set; }
     public VenComDraftSnapshot Draft { get; set; }
@@ -15,7 +15,7 @@ public class CargaFacturaPreviewDTO
     public bool Grabada { get; set; }
     public List<CargaFacturaImputacionDTO> Imputaciones { get; set; } = new();
     public CargaFacturaLecturaDTO Lectura { get; set; }
-    public int NrocomGrabado { get; set; }
+    public string NrocomGrabado { get; set; } = string.Empty;
     public List<CargaFacturaOmitidaDTO> Omitidas { get; set; } = new();
     public List<CargaFacturaPreviewDTO> Otras { get; set; } = new();
     public List<string> PendientesSinFacturar { get; set; } = new();
