@@ -161,7 +161,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
         }
     }
 
-    private async Task InsertUseCaseLogSafeAsync(
+    private async Task TryInsertLogAsync(
         SabioDbContext.SabioDbContext db,
         string casous,
         string observ,

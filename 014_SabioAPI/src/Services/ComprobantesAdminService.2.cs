@@ -200,7 +200,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
                                     : null);
                             if (journal != null)
                             {
-                                await TryRollbackAsync(tx, cancellationToken);
+                                await SafeRollbackAsync(tx, cancellationToken);
                                 return new ComprobanteImportResultDTO
                                 {
                                     Success = false,
@@ -219,7 +219,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
                     {
                         if (!sobrescribir)
                         {
-                            await TryRollbackAsync(tx, cancellationToken);
+                            await SafeRollbackAsync(tx, cancellationToken);
                             return new ComprobanteImportResultDTO
                             {
                                 Success = false,
@@ -231,7 +231,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
                         // a voucher with movements cannot be edited.
                         if (await TieneMovimientosAsync(db, existente.Tabla, codigo, cancellationToken))
                         {
-                            await TryRollbackAsync(tx, cancellationToken);
+                            await SafeRollbackAsync(tx, cancellationToken);
                             return new ComprobanteImportResultDTO
                             {
                                 Success = false,
@@ -246,7 +246,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
                         int total = await db.Comprobantes.CountAsync(cancellationToken);
                         if (total >= 999)
                         {
-                            await TryRollbackAsync(tx, cancellationToken);
+                            await SafeRollbackAsync(tx, cancellationToken);
                             return new ComprobanteImportResultDTO
                             {
                                 Success = false,
@@ -324,7 +324,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
                     // Every failure inside the transaction is rolled back, logged, and returned as
                     // a result rather than thrown. An exception caught here is not rethrown, so
                     // the execution strategy will not retry it.
-                    await TryRollbackAsync(tx, cancellationToken);
+                    await SafeRollbackAsync(tx, cancellationToken);
                     Serilog.Log.Error(ex, "Error al importar el comprobante {Codigo}.", codigo);
                     return new ComprobanteImportResultDTO { Success = false, Error = CreateErrorFromException(ex) };
                 }

@@ -17,7 +17,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
     /// no other document type still links to it; any exception rolls back and returns a failure
     /// result instead of throwing.
     /// </summary>
-    async Task<ComprobanteOpResultDTO> IComprobantesAdminService.EliminarTalonarioAsync(string clave, short emp, string compro, short numero, CancellationToken cancellationToken)
+    private async Task<ComprobanteOpResultDTO> EliminarTalonarioAsync(string clave, short emp, string compro, short numero, CancellationToken cancellationToken)
     {
         await using var db = dbContextFactory.CreateDbContext();
 

@@ -1,0 +1,251 @@
+using Comunes;
+using Microsoft.EntityFrameworkCore;
+using SabioAPI.Interfaces;
+using QuataTia.DTOs.Configuration;
+using SabioDbContext;
+using SabioAPI.RalbeTia.Tools;
+
+namespace SabioAPI.Services;
+
+public sealed partial class ComprobantesAdminService : ServiceErrorBase, IComprobantesAdminService
+{
+  private readonly ISabioDbContextFactory _sabioDbContextFactory;
+  private readonly IHttpContextAccessor _contextAccessor;
+  private readonly ISistemaConfigService _sistemaConfigService;
+  private readonly IUseCaseEventLogService _useCaseEventLog;
+
+  /// <summary>Largo máximo del circuito de aprobación (el mismo tope que el circuito comprobantes↔IA).</summary>
+  private const int TopeCircuito = ComprobantesIaLimites.TopeCircuito;
+
+  public ComprobantesAdminService(
+    ISabioDbContextFactory sabioDbContextFactory,
+    IHttpContextAccessor contextAccessor,
+    ISistemaConfigService sistemaConfigService,
+    IUseCaseEventLogService useCaseEventLog)
+  {
+    _sabioDbContextFactory = sabioDbContextFactory;
+    _contextAccessor = contextAccessor;
+    _sistemaConfigService = sistemaConfigService;
+    _useCaseEventLog = useCaseEventLog;
+  }
+
+  /// <summary>Alias de la empresa (claim "Alias", en minúsculas); null sin usuario o sin claim.</summary>
+  private string? TryGetAliasFromJwt()
+    => _contextAccessor.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLowerInvariant();
+
+  /// <summary>Número de usuario (claim "UserId"); 0 si falta o no es numérico.</summary>
+  private short TryGetUsuarioFromJwt()
+    => short.TryParse(_contextAccessor.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value, out short u) ? u : (short)0;
+  // -------------------------------------------------------------------------
+  // ABM de tipos de comprobante
+  // -------------------------------------------------------------------------
+
+  /// <inheritdoc />
+  public async Task<ComprobanteTipoDTO?> ObtenerAsync(string codigo, CancellationToken cancellationToken = default)
+  {
+    string alias = TryGetAliasFromJwt();
+    if (string.IsNullOrEmpty(alias))
+    {
+      return null;
+    }
+
+    await using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
+    ComprobantesModel c = await db.Comprobantes.AsNoTracking().FirstOrDefaultAsync(x => x.Codigo == codigo, cancellationToken);
+    if (c == null)
+    {
+      return null;
+    }
+
+    return new ComprobanteTipoDTO
+    {
+      Codigo = c.Codigo, Descri = c.Descri, Signo = c.Signo, Tipo = c.Tipo, Afesal = c.Afesal, Afestk = c.Afestk,
+      Etique = c.Etique, Titulo = c.Titulo, Captio = c.Captio, Label = c.Label, Libiva = c.Libiva, Deducc = c.Deducc,
+      Sigstk = c.Sigstk, Tipcue = c.Tipcue, Detall = c.Detall, Aplica = c.Aplica, Forpag = c.Forpag, Compor = c.Compor,
+      Obser1 = c.Obser1, Obser2 = c.Obser2, Obser3 = c.Obser3, Percep = c.Percep, Retenc = c.Retenc, Tipnum = c.Tipnum,
+      Letra = c.Letra, Contra = c.Contra, Tabla = c.Tabla, Estilo = c.Estilo, Cprstk = c.Cprstk, Sigcpr = c.Sigcpr,
+      Presup = c.Presup, Aferea = c.Aferea, Sigrea = c.Sigrea, Descpr = c.Descpr
+    };
+  }
+
+  /// <inheritdoc />
+  public Task<ComprobanteOpResultDTO> CrearAsync(ComprobanteTipoDTO dto, CancellationToken cancellationToken = default)
+    => GrabarCabeceraAsync(dto, true, cancellationToken);
+
+  /// <inheritdoc />
+  public Task<ComprobanteOpResultDTO> ModificarAsync(ComprobanteTipoDTO dto, CancellationToken cancellationToken = default)
+    => GrabarCabeceraAsync(dto, false, cancellationToken);
+
+  /// <summary>Alta (<paramref name="alta"/>) o modificación de la cabecera en COMPROBANTES.</summary>
+  private async Task<ComprobanteOpResultDTO> GrabarCabeceraAsync(ComprobanteTipoDTO dto, bool alta, CancellationToken cancellationToken)
+  {
+    string alias = TryGetAliasFromJwt();
+    if (string.IsNullOrEmpty(alias))
+    {
+      return Fallo(CreateUnauthorizedError());
+    }
+
+    string permiso = alta ? PermisoAltaComprobante : PermisoModiComprobante;
+    if (!await _sistemaConfigService.TienePermisoAsync(alias, permiso))
+    {
+      return Fallo(SinPermiso(permiso, alta ? "dar de alta comprobantes" : "modificar comprobantes"));
+    }
+
+    string codigo = (dto.Codigo ?? "").Trim().ToUpperInvariant();
+    string? invalido = ValidarDatosCabecera(dto, codigo);
+    if (invalido != null)
+    {
+      return Fallo(CreateParameterError(invalido));
+    }
+
+    await using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
+    try
+    {
+      ComprobantesModel entity = await db.Comprobantes.FirstOrDefaultAsync(c => c.Codigo == codigo, cancellationToken);
+      string? aviso = null;
+      if (alta)
+      {
+        if (entity != null)
+        {
+          return Fallo(CreateParameterError($"Ya existe el comprobante {codigo}."));
+        }
+
+        entity = new ComprobantesModel { Codigo = codigo };
+        db.Comprobantes.Add(entity);
+        VolcarCabecera(entity, dto, codigo);
+        aviso = await CreateIfMissingAsync(entity, db, cancellationToken);
+      }
+      else
+      {
+        if (entity == null)
+        {
+          return Fallo(CreateNotFoundError($"No existe el comprobante {codigo}."));
+        }
+
+        string tablaAnterior = entity.Tabla;
+        VolcarCabecera(entity, dto, codigo);
+        aviso = await RenombrarUsecaseAsync(db, tablaAnterior, entity, cancellationToken);
+      }
+
+      await db.SaveChangesAsync(cancellationToken);
+      await _sistemaConfigService.InvalidarConfiguracionAsync(alias);
+      await TryInsertLogAsync(db, permiso, $"{(alta ? "Alta" : "Modificación")} del comprobante: {entity.Codigo} - {entity.Descri}", codigo, cancellationToken);
+
+      return ComprobanteOpResultDTO.Ok(aviso);
+    }
+    catch (Exception ex)
+    {
+      MyLogger.logger.Error(ex, "GrabarCabeceraAsync {Codigo}", codigo);
+      return Fallo(CreateGenericError($"No se pudo grabar el comprobante {codigo}.", ex));
+    }
+  }
+
+  /// <inheritdoc />
+  public async Task<ComprobanteOpResultDTO> EliminarAsync(string codigo, CancellationToken cancellationToken = default)
+  {
+    string alias = TryGetAliasFromJwt();
+    if (string.IsNullOrEmpty(alias))
+    {
+      return Fallo(CreateUnauthorizedError());
+    }
+
+    if (!await _sistemaConfigService.TienePermisoAsync(alias, PermisoElimComprobante))
+    {
+      return Fallo(SinPermiso(PermisoElimComprobante, "eliminar comprobantes"));
+    }
+
+    await using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
+    try
+    {
+      ComprobantesModel entity = await db.Comprobantes.FirstOrDefaultAsync(c => c.Codigo == codigo, cancellationToken);
+      if (entity == null)
+      {
+        return Fallo(CreateNotFoundError($"No existe el comprobante {codigo}."));
+      }
+
+      if (await TieneMovimientosAsync(db, entity.Tabla, codigo, cancellationToken))
+      {
+        return Fallo(CreateParameterError($"El comprobante {codigo} tiene movimientos y no se puede borrar."));
+      }
+
+      db.Comprobantes.Remove(entity);
+      await db.SaveChangesAsync(cancellationToken);
+      await _sistemaConfigService.InvalidarConfiguracionAsync(alias);
+      await TryInsertLogAsync(db, PermisoElimComprobante, $"Baja del comprobante: {entity.Codigo} - {entity.Descri}", codigo, cancellationToken);
+
+      return ComprobanteOpResultDTO.Ok((string)null);
+    }
+    catch (Exception ex)
+    {
+      MyLogger.logger.Error(ex, "EliminarAsync {Codigo}", codigo);
+      return Fallo(CreateGenericError($"No se pudo eliminar el comprobante {codigo}.", ex));
+    }
+  }
+
+  /// <inheritdoc />
+  public async Task<ComprobanteOpResultDTO> CopiarAsync(ComprobanteTipoCopiarDTO dto, CancellationToken cancellationToken = default)
+  {
+    ComprobanteTipoDTO origen = await ObtenerAsync(dto.CodigoOrigen, cancellationToken);
+    if (origen == null)
+    {
+      return Fallo(CreateNotFoundError($"No existe el comprobante {dto.CodigoOrigen}."));
+    }
+
+    // La copia lleva la cabecera entera, comportamientos (Compor) incluidos.
+    origen.Codigo = dto.CodigoNuevo;
+    return await CrearAsync(origen, cancellationToken);
+  }
+
+  /// <inheritdoc />
+  public async Task<ComprobantePermisosDTO> ObtenerPermisosAsync(CancellationToken cancellationToken = default)
+  {
+    string alias = TryGetAliasFromJwt();
+    if (string.IsNullOrEmpty(alias))
+    {
+      return new ComprobantePermisosDTO();
+    }
+
+    Dictionary<string, bool> p = await _sistemaConfigService.CheckPermisosAsync(alias,
+      [PermisoAltaComprobante, PermisoElimComprobante, PermisoModiParametros, PermisoModiComprobante,
+       PermisoAltaTalonario, PermisoModiTalonario, PermisoElimTalonario, PermisoModiAutoasiento]);
+    bool Tiene(string codigo) => p.TryGetValue(codigo, out bool v) && v;
+
+    return new ComprobantePermisosDTO
+    {
+      AltaComprobante = Tiene(PermisoAltaComprobante),
+      ElimComprobante = Tiene(PermisoElimComprobante),
+      ModiParametros = Tiene(PermisoModiParametros),
+      ModiComprobante = Tiene(PermisoModiComprobante),
+      AltaTalonario = Tiene(PermisoAltaTalonario),
+      ModiTalonario = Tiene(PermisoModiTalonario),
+      ElimTalonario = Tiene(PermisoElimTalonario),
+      ModiAutoasiento = Tiene(PermisoModiAutoasiento),
+      EsSupervisor = await _sistemaConfigService.EsUsuarioSupervisorAsync(alias)
+    };
+  }
+
+  /// <inheritdoc />
+  public Task<List<ComboItemDTO>> ListarTiposComAsync(CancellationToken cancellationToken = default)
+    => Task.FromResult(ComboDeEnum<FuncionesComunes.ETipo>());
+
+  /// <inheritdoc />
+  public Task<List<ComboItemDTO>> ListarTiposCuentaAsync(CancellationToken cancellationToken = default)
+    => Task.FromResult(ComboDeEnum<FuncionesComunes.ETipCue>());
+
+  /// <summary>Lista fija: el valor numérico del enum y su nombre.</summary>
+  private static List<ComboItemDTO> ComboDeEnum<T>() where T : struct, Enum
+    => Enum.GetValues<T>().Select(e => new ComboItemDTO { Value = Convert.ToInt16(e).ToString(), Display = e.ToString() }).ToList();
+
+  private static async Task<bool> TieneMovimientosAsync(SabioDbContext.SabioDbContext db, string? tabla, string codigo, CancellationToken cancellationToken)
+    => await ContarMovimientosAsync(db, tabla, codigo, cancellationToken) > 0;
+
+  /// <summary>Copia la cabecera del DTO sobre la fila de COMPROBANTES.</summary>
+  private static void VolcarCabecera(ComprobantesModel c, ComprobanteTipoDTO d, string codigo)
+  {
+    c.Codigo = codigo; c.Descri = d.Descri; c.Signo = d.Signo; c.Tipo = d.Tipo; c.Afesal = d.Afesal; c.Afestk = d.Afestk;
+    c.Etique = d.Etique; c.Titulo = d.Titulo; c.Captio = d.Captio; c.Label = d.Label; c.Libiva = d.Libiva; c.Deducc = d.Deducc;
+    c.Sigstk = d.Sigstk; c.Tipcue = d.Tipcue; c.Detall = d.Detall; c.Aplica = d.Aplica; c.Forpag = d.Forpag; c.Compor = d.Compor;
+    c.Obser1 = d.Obser1; c.Obser2 = d.Obser2; c.Obser3 = d.Obser3; c.Percep = d.Percep; c.Retenc = d.Retenc; c.Tipnum = d.Tipnum;
+    c.Letra = d.Letra; c.Contra = d.Contra; c.Tabla = d.Tabla; c.Estilo = d.Estilo; c.Cprstk = d.Cprstk; c.Sigcpr = d.Sigcpr;
+    c.Presup = d.Presup; c.Aferea = d.Aferea; c.Sigrea = d.Sigrea; c.Descpr = d.Descpr;
+  }
+}
