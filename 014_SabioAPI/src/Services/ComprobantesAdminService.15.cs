@@ -233,7 +233,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
 
   /// <summary>Lista fija: el valor numérico del enum y su nombre.</summary>
   private static List<ComboItemDTO> ComboDeEnum<T>() where T : struct, Enum
-    => Enum.GetValues<T>().Select(e => new ComboItemDTO { Value = Convert.ToInt16(e).ToString(), Display = e.ToString() }).ToList();
+    => Enum.GetValues<T>().Select(e => new ComboItemDTO { Codigo = Convert.ToInt16(e).ToString(), Nombre = e.ToString() }).ToList();
 
   private static async Task<bool> TieneMovimientosAsync(SabioDbContext.SabioDbContext db, string? tabla, string codigo, CancellationToken cancellationToken)
     => await ContarMovimientosAsync(db, tabla, codigo, cancellationToken) > 0;
