@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.CobrosPagos;
 
 public class RetencionCalculoRequestDTO
 {
-    public bool? Aplicaciones { get; set; }
+    public List<AplicacionLineaDTO>? Aplicaciones { get; set; }
     public string CodigoComprobante { get; set; } = string.Empty;
     public int Cuenta { get; set; }
     public decimal DescuentoNeto { get; set; }

@@ -141,7 +141,7 @@ namespace SabioAPI.Services.Domain
                 .AsNoTracking()
                 .Where(i => i.Numero == impuesto)
                 .Select(i => i.Provin)
-                .FirstOrDefaultAsync(ct)).GetValueOrDefault();
+                .FirstOrDefaultAsync(ct));
             if (provincia <= 0)
             {
                 return contexto;
@@ -161,6 +161,43 @@ namespace SabioAPI.Services.Domain
             nuevo["TOTPAGIVA"] = Math.Round(Math.Abs(request.IvaAplicado - iva), 2);
             nuevo["TOTPAGO"] = Math.Round(Math.Abs(request.TotalAplicado - total), 2);
             return nuevo;
+        }
+
+        /// <summary>
+        /// Sums the bases of the applied vouchers whose delivery locality (LOCENT) lies outside the
+        /// tax's province, each in the share the application pays of the voucher total. A voucher
+        /// without a delivery locality counts as inside the province, so it is taxed as usual. Neto
+        /// includes the non-taxed part, as in the pending vouchers the payment screen applies.
+        /// </summary>
+        private static async Task<(decimal Neto, decimal NoGravado, decimal Iva, decimal Total)> BasesFueraDeLaProvinciaAsync(
+            SabioDbContext.SabioDbContext db,
+            RetencionCalculoRequestDTO request,
+            ComprobanteConfigDTO config,
+            short provincia,
+            CancellationToken ct)
+        {
+            List<AplicacionLineaDTO> aplicadas = request.Aplicaciones.Where(a => a.Aplica != 0).ToList();
+            List<int> asientos = aplicadas.Select(a => a.Asient).Distinct().ToList();
+            var fuera = await (from m in db.Movcontables.AsNoTracking()
+                               join l in db.Localidades.AsNoTracking() on m.Locent equals (int?)l.Numero
+                               where asientos.Contains(m.Asient) && l.Provin != provincia
+                               select new { m.Asient, m.Neto1, m.Neto2, m.Nograb, m.Iva1, m.Iva2, m.Total })
+                              .ToListAsync(ct);
+            decimal neto = 0, noGravado = 0, iva = 0, total = 0;
+            foreach (AplicacionLineaDTO a in aplicadas)
+            {
+                var m = fuera.FirstOrDefault(f => f.Asient == a.Asient);
+                if (m == null || m.Total == 0)
+                {
+                    continue;
+                }
+                decimal parte = a.Aplica / m.Total;
+                neto += ((m.Neto1 ?? 0) + (m.Neto2 ?? 0) + (m.Nograb ?? 0)) * parte;
+                noGravado += (m.Nograb ?? 0) * parte;
+                iva += ((m.Iva1 ?? 0) + (m.Iva2 ?? 0)) * parte;
+                total += a.Aplica;
+            }
+            return (neto, noGravado, iva, total);
         }
 
         /// <summary>
@@ -449,7 +486,7 @@ namespace SabioAPI.Services.Domain
             int diasMes = DateTime.DaysInMonth(fecha.Year, fecha.Month);
             // Only the first company row is read. Missing values become 0.
             short regivaEmpresa = (await db.Empresas.AsNoTracking().Select(e => e.Regiva).FirstOrDefaultAsync(ct)).GetValueOrDefault();
-            short regivaClie = (await db.Cuentas.AsNoTracking().Where(c => c.Numint == request.Cuenta).Select(c => c.Regiva).FirstOrDefaultAsync(ct)).GetValueOrDefault();
+            short regivaClie = (await db.Cuentas.AsNoTracking().Where(c => c.Numint == request.Cuenta).Select(c => c.Regiva).FirstOrDefaultAsync(ct));
 
             Dictionary<string, object> contexto = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
             {
