@@ -32,6 +32,12 @@ namespace SabioAPI.RalbeTia;
 
 public static partial class RalbeTiaMinimalController
 {
+    // El historial armado del RAG: cuántos mensajes entran enteros (los más
+    // recientes), cuántos se resumen en un solo bloque, y el techo de
+    // caracteres del resumen anterior.
+    private const int MensajesEnteros = 24;
+    private const int BloqueDeResumen = 16;
+    private const int MaxResumenAnterior = 6000;
     // Cuando lo vigente supera MensajesEnteros, los mensajes más viejos se
     // pliegan, en bloques enteros de BloqueDeResumen, a un resumen de una
     // línea por mensaje.

@@ -16,12 +16,6 @@ namespace SabioAPI.RalbeTia
         // Tope de caracteres de la bitácora que entra al historial armado.
         // ------------------------------------------------------------
         private const int MaxBitacoraEnHistorial = 8000;
-        // El historial armado del RAG: cuántos mensajes entran enteros (los más
-        // recientes), cuántos se resumen en un solo bloque, y el techo de
-        // caracteres del resumen anterior.
-        private const int MensajesEnteros = 24;
-        private const int BloqueDeResumen = 16;
-        private const int MaxResumenAnterior = 6000;
 
         /// <summary>
         /// Decide si el usuario puede consultar a Selrovik sobre OTRO REPO (alias_contexto).
