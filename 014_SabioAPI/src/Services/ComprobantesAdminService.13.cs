@@ -224,7 +224,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
 
         // Behaviour findings are added exactly as they come back and are sorted together with
         // everything else.
-        foreach (var item in ValidarComportamientos(com.Compor))
+        foreach (var item in ValidarCompor(com.Compor))
         {
             resultados.Add(item);
         }

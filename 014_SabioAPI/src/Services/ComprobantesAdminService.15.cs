@@ -225,18 +225,38 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
 
   /// <inheritdoc />
   public Task<List<ComboItemDTO>> ListarTiposComAsync(CancellationToken cancellationToken = default)
-    => Task.FromResult(ComboDeEnum<FuncionesComunes.ETipo>());
+  {
+    return ListComboAsync(db => db.Tipocom.AsNoTracking()
+      .OrderBy(t => t.Numero)
+      .Select(t => new ComboItemDTO { Codigo = t.Numero.ToString(), Nombre = t.Nombre }), cancellationToken);
+  }
 
   /// <inheritdoc />
   public Task<List<ComboItemDTO>> ListarTiposCuentaAsync(CancellationToken cancellationToken = default)
-    => Task.FromResult(ComboDeEnum<FuncionesComunes.ETipCue>());
-
-  /// <summary>Lista fija: el valor numérico del enum y su nombre.</summary>
-  private static List<ComboItemDTO> ComboDeEnum<T>() where T : struct, Enum
-    => Enum.GetValues<T>().Select(e => new ComboItemDTO { Codigo = Convert.ToInt16(e).ToString(), Nombre = e.ToString() }).ToList();
+  {
+    return ListComboAsync(db => db.Tipocuenta.AsNoTracking()
+      .OrderBy(t => t.Numero)
+      .Select(t => new ComboItemDTO { Codigo = t.Numero.ToString(), Nombre = t.Nombre }), cancellationToken);
+  }
 
   private static async Task<bool> TieneMovimientosAsync(SabioDbContext.SabioDbContext db, string? tabla, string codigo, CancellationToken cancellationToken)
     => await ContarMovimientosAsync(db, tabla, codigo, cancellationToken) > 0;
+
+  /// <summary>Suma un hallazgo de la validación transversal.</summary>
+  private static void Anadir(List<ComprobanteValidacionDTO> resultados, ComprobanteValidacionNivel nivel, string titulo, string detalle, string ambito)
+    => resultados.Add(new ComprobanteValidacionDTO { Nivel = nivel, Titulo = titulo, Detalle = detalle, Ambito = ambito });
+
+  /// <summary>Hallazgo bloqueante de las reglas de comportamientos.</summary>
+  private static ComprobanteValidacionDTO Error(string titulo, string detalle)
+    => new() { Nivel = ComprobanteValidacionNivel.Error, Titulo = titulo, Detalle = detalle, Ambito = "Comportamientos" };
+
+  /// <summary>Un comportamiento está prendido salvo que su valor diga lo contrario (vacío, NO, N, 0, FALSE).</summary>
+  private static bool EstaPrendida(string valor)
+    => (valor ?? "").Trim().ToUpperInvariant() is not ("" or "NO" or "N" or "0" or "FALSE");
+
+  /// <summary>La boca tiene tipo de CAE (parámetro GENCAE) cargado.</summary>
+  private static bool TieneTipoCaeConfigurado(IReadOnlyDictionary<short, string> tiposCae, short boca)
+    => tiposCae.TryGetValue(boca, out string? tipo) && !string.IsNullOrWhiteSpace(tipo);
 
   /// <summary>Copia la cabecera del DTO sobre la fila de COMPROBANTES.</summary>
   private static void VolcarCabecera(ComprobantesModel c, ComprobanteTipoDTO d, string codigo)
