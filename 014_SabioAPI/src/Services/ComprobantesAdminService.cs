@@ -54,8 +54,8 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
   /// <inheritdoc />
   public Task<List<ComboItemDTO>> ListarEstilosImpresionAsync(CancellationToken cancellationToken = default)
   {
-    return ListComboAsync(db => db.EstiloImpresions.AsNoTracking()
-      .Select(e => new ComboItemDTO { Codigo = e.Codigo.ToString(), Nombre = e.Descri }), cancellationToken);
+    return ListComboAsync(db => db.Estiloimpresion.AsNoTracking()
+      .Select(e => new ComboItemDTO { Codigo = e.Numero.ToString(), Nombre = e.Nombre }), cancellationToken);
   }
 
   /// <inheritdoc />
@@ -170,7 +170,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
 
     // Rows with a null Unineg are the shared ones and are returned together with the rows of the
     // requested unit.
-    List<AutoasientoModel> filas = await db.Autoasiens.AsNoTracking()
+    List<AutoasientoModel> filas = await db.Autoasiento.AsNoTracking()
       .Where(a => a.Compro == comproNorm && (a.Unineg == null || a.Unineg == unineg))
       .ToListAsync(cancellationToken);
 
@@ -305,11 +305,11 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
 
         // Every existing line of this document type and unit is removed first, so the save
         // replaces the whole set. An empty item list leaves the unit with no lines.
-        await db.Autoasiens
+        await db.Autoasiento
           .Where(a => a.Compro == compro && a.Unineg == (esMasterMod ? (short?)null : unidad))
           .ExecuteDeleteAsync(cancellationToken);
 
-        db.Autoasiens.AddRange(dto.Items.Select(i => new AutoasientoModel
+        db.Autoasiento.AddRange(dto.Items.Select(i => new AutoasientoModel
         {
           Compro = compro,
           Tipo = i.Tipo,
@@ -371,7 +371,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
       {
         // Only rows stored under the exact origin unit are read. Copying from origin 0 compares
         // against 0, not null.
-        List<AutoasientoModel> origenLineas = await db.Autoasiens.AsNoTracking()
+        List<AutoasientoModel> origenLineas = await db.Autoasiento.AsNoTracking()
           .Where(a => a.Compro == compro && a.Unineg == origen)
           .ToListAsync(cancellationToken);
 
@@ -412,12 +412,12 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
 
         // Destination 0 deletes the shared null-unit rows; any other destination deletes the rows
         // of that unit.
-        await db.Autoasiens
+        await db.Autoasiento
           .Where(a => a.Compro == compro && a.Unineg == (destino == (short)0 ? (short?)null : destino))
           .ExecuteDeleteAsync(cancellationToken);
 
         // The copies always carry the destination number as their Unineg.
-        db.Autoasiens.AddRange(nuevas);
+        db.Autoasiento.AddRange(nuevas);
         await db.SaveChangesAsync(cancellationToken);
 
         return ComprobanteOpResultDTO.Ok((string)null);
