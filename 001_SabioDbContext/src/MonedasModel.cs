@@ -37,5 +37,9 @@ namespace SabioDbContext
         [Display(Name = "Simbol")]
         [Column("SIMBOL")]
         public string Simbol { get; set; }
+
+        [Display(Name = "Esdivisa")]
+        [Column("ESDIVISA")]
+        public bool? Esdivisa { get; set; }
     }
 }

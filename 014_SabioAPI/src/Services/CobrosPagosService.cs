@@ -636,7 +636,7 @@ ORDER BY all_cte.fecha";
 
             // A configured list restricts the rows to those voucher codes, compared trimmed and
             // ignoring case. An empty setting or "SI" keeps every row.
-            HashSet<string> filtroListaCobPag = ParseListaCobPag(await _configService.GetFiltroListaCobPagAsync(alias)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> filtroListaCobPag = ParseListaCobPag(config.ListaCobPag).ToHashSet(StringComparer.OrdinalIgnoreCase);
             if (filtroListaCobPag.Count > 0)
                 rows = rows.Where(r => filtroListaCobPag.Contains((r.Compro ?? string.Empty).Trim())).ToList();
 
@@ -929,8 +929,8 @@ ORDER BY all_cte.fecha";
             var chequeras = await db.Chequeras
                 .AsNoTracking()
                 .Join(db.Cuebancos.AsNoTracking(),
-                    c => new { Banco = c.Banco, Cuenta = c.Cuenta },
-                    cb => new { Banco = cb.Banco, Cuenta = cb.Numero },
+                    c => c.Cuenta,
+                    cb => cb.Numero,
                     (c, cb) => new { c, cb })
                 .Join(db.Bancos.AsNoTracking(),
                     cb_pair => cb_pair.cb.Banco,
