@@ -11,6 +11,8 @@ namespace Sabio.Tests.BE;
 /// el numero que se graba), por Entorno sobre el PostgreSQL que .ci/run arranca. Las tablas
 /// se crean con las columnas de las clases de SylaVel que las leen.
 /// </summary>
+// These clear Npgsql's pools when they end: not run beside one another.
+[Collection("Pools de Npgsql")]
 public class BEComprobantesLecturasTests : IDisposable
 {
     private static readonly string Host = Environment.GetEnvironmentVariable("SABIO_PG_HOST") ?? "127.0.0.1";

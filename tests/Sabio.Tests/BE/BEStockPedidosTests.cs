@@ -10,6 +10,8 @@ namespace Sabio.Tests.BE;
 /// Los metodos de pedidos de BEStock que llama PedidosService, por Entorno sobre el PostgreSQL que
 /// .ci/run arranca (SABIO_PG_HOST, usuario y clave postgres). Cada clase de pruebas arma su base.
 /// </summary>
+// These clear Npgsql's pools when they end: not run beside one another.
+[Collection("Pools de Npgsql")]
 public class BEStockPedidosTests : IDisposable
 {
     private static readonly string Host = Environment.GetEnvironmentVariable("SABIO_PG_HOST") ?? "127.0.0.1";

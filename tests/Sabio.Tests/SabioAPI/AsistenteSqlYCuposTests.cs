@@ -18,6 +18,8 @@ namespace Sabio.Tests.SabioAPI;
 /// user and password postgres) and the consumption caps read from Anthropic's admin API (a fake
 /// handler stands in for the server).
 /// </summary>
+// These clear Npgsql's pools when they end: not run beside one another.
+[Collection("Pools de Npgsql")]
 public class AsistenteSqlYCuposTests
 {
     private static string Host => Environment.GetEnvironmentVariable("SABIO_PG_HOST") ?? "127.0.0.1";
