@@ -192,33 +192,35 @@ internal static class ArticulosMasivo
     /// <summary>
     /// Pone en la propiedad de la ficha (sin mirar mayúsculas) el valor de la fila, convertido al
     /// tipo de la propiedad: texto tal cual, números con <see cref="Numero"/>, sí/no desde 1, true,
-    /// sí o s. Un campo que la ficha no tiene, o un número que no se lee, no toca nada.
+    /// sí o s. Un campo que la ficha no tiene, o un número que no se lee, no toca nada y vuelve
+    /// con el problema (null si lo puso).
     /// </summary>
-    internal static void Poner(ArticuloABMFichaDTO ficha, string campo, JsonElement valor)
+    internal static string? Poner(ArticuloABMFichaDTO ficha, string campo, JsonElement valor)
     {
         PropertyInfo? propiedad = typeof(ArticuloABMFichaDTO).GetProperty(campo,
             BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
         if (propiedad is null || !propiedad.CanWrite)
         {
-            return;
+            return $"`{campo}` no es un campo del artículo";
         }
         string texto = Texto(valor).Trim();
         Type tipo = Nullable.GetUnderlyingType(propiedad.PropertyType) ?? propiedad.PropertyType;
         if (tipo == typeof(string))
         {
             propiedad.SetValue(ficha, texto);
-            return;
+            return null;
         }
         if (tipo == typeof(bool))
         {
             propiedad.SetValue(ficha, texto.ToLowerInvariant() is "1" or "true" or "si" or "sí" or "s");
-            return;
+            return null;
         }
         if (Numero(texto) is not decimal numero)
         {
-            return;
+            return $"`{campo}`: «{texto}» no es un número";
         }
         propiedad.SetValue(ficha, Convert.ChangeType(tipo == typeof(decimal) ? numero : Math.Round(numero), tipo, CultureInfo.InvariantCulture));
+        return null;
     }
 
     /// <summary>

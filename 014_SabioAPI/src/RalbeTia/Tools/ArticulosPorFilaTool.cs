@@ -263,14 +263,14 @@ public sealed class ArticulosPorFilaTool : IAgentTool
                 var codigo = (fila.TryGetProperty("codigo", out var c) ? ArticulosMasivo.Texto(c) : "").Trim();
                 // A grid row without `accion` is a modification. A spreadsheet without `accion`
                 // uses segun_exista instead.
-                var accion = fila.TryGetProperty("accion", out var a) ? ArticulosMasivo.Texto(a).Trim().ToLowerInvariant() : "modificar";
-                var modelo = fila.TryGetProperty("modelo", out var m) ? ArticulosMasivo.Texto(m).Trim() : null;
+                var accionFila = fila.TryGetProperty("accion", out var a) ? ArticulosMasivo.Texto(a).Trim().ToLowerInvariant() : "modificar";
+                var modeloFila = fila.TryGetProperty("modelo", out var m) ? ArticulosMasivo.Texto(m).Trim() : null;
                 // Clone keeps the values valid after the arguments document that holds them is
                 // gone. Field names match regardless of case.
                 var campos = fila.TryGetProperty("campos", out var cs) && cs.ValueKind == JsonValueKind.Object
                     ? cs.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.Clone(), StringComparer.OrdinalIgnoreCase)
                     : new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase);
-                filas.Add((codigo, accion, modelo, campos));
+                filas.Add((codigo, accionFila, modeloFila, campos));
             }
             // When `filas` is an array, it takes precedence and any `mapa` or spreadsheet is
             // ignored. An empty array yields no rows, which ends in the "no row left" error.
