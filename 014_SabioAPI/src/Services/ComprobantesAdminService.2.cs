@@ -78,7 +78,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
             dto.ReferenciadoPor = await db.Comprobantes.AsNoTracking()
                 .Where(c => c.Contra == codigo && c.Codigo != codigo)
                 .OrderBy(c => c.Codigo)
-                .Select(c => new ComboItemDTO { Codigo = c.Codigo, Nombre = c.Descri })
+                .Select(c => new ComboItemDTO { Value = c.Codigo, Display = c.Descri })
                 .ToListAsync(cancellationToken);
 
             // Movements are checked before counter-voucher references, so only one reason is
@@ -92,7 +92,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
             {
                 dto.PuedeEliminar = false;
                 dto.MotivoNoEliminable =
-                    "Lo usan como contracomprobante: " + string.Join(", ", dto.ReferenciadoPor.Select(r => r.Codigo)) + ".";
+                    "Lo usan como contracomprobante: " + string.Join(", ", dto.ReferenciadoPor.Select(r => r.Value)) + ".";
             }
             else
             {

@@ -533,12 +533,15 @@ public class ComportamientosDTO
     public string Compor { get; set; }
 }
 
-// Ítem desplegable: el "Codigo" viaja al servidor y el "Nombre" es el texto que ve y elige el usuario.
+// Ítem desplegable: el "value" viaja al servidor y el "display" es el texto que ve y elige el usuario.
 public class ComboItemDTO
 {
     /// <summary>
-    /// Codigo travels as a string even for numeric codes. The receiver must parse it.
+    /// Value travels as a string even for numeric codes. The receiver must parse it.
     /// </summary>
+    public string Value { get; set; } = string.Empty;
+    public string Display { get; set; } = string.Empty;
+    // Los nombres con que ComprobantesAdminService arma y lee sus listas.
     public string Codigo { get; set; } = string.Empty;
     public string Nombre { get; set; } = string.Empty;
     /// <summary>Dato adicional de la fila (unidad de negocio del centro de costo, número de la tabla genérica).</summary>

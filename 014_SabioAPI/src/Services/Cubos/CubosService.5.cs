@@ -9,12 +9,12 @@ using NPOI.SS.Util;
 using NPOI.XSSF.UserModel;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
+using SabioAPI.Services.Agenda;
+using SabioAPI.Services.Agenda.Automatizaciones;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.Cubos;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;
-using SabioAPI.Services.Agenda;
-using SabioAPI.Services.Agenda.Automatizaciones;
 
 namespace SabioAPI.Services.Cubos
 {
