@@ -43,7 +43,7 @@ public static class CrmMailMinimalController
 
                 try
                 {
-                    var usuarioId = SabioAPI.Services.Agenda.Mail.AgendaMailService.Usuario(http.User).UsuarioId;
+                    var usuarioId = SabioAPI.Services.Agenda.Mail.AgendaMailService.Usuario(http.User).Usuario;
                     // Only a positive user id goes to IngresarAsync; zero or negative is passed as
                     // null.
                     var resultado = await canalMail.IngresarAsync(alias, pedido.Buzon, pedido.MensajeId, agente.AgenteNumero, pedido.Link, ct, usuarioId > 0

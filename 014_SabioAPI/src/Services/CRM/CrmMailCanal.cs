@@ -214,7 +214,7 @@ namespace SabioAPI.Services.CRM
                     await tickets.ActualizarTicketInfoAsync(alias, ticket, ("Mail: " + hilo.Asunto).Trim(), null, null);
 
                 // El cuerpo va primero, y los adjuntos uno por mensaje del ticket.
-                var cuerpo = AutomatizacionEnvio.HtmlATexto(mensaje.Html);
+                var cuerpo = MailToolComun.HtmlATexto(mensaje.Html);
                 // Example: a 5000-character body keeps its first 4000 characters plus "…".
                 if (cuerpo.Length > TopeTexto)
                     cuerpo = cuerpo[..TopeTexto] + "…";
@@ -231,14 +231,14 @@ namespace SabioAPI.Services.CRM
                     if (bajado == null) continue;
 
                     // A name without an extension is stored as "bin".
-                    var ext = Path.GetExtension(bajado.Value.nombre).TrimStart('.');
-                    await tickets.AgregarMensajeClienteAsync(alias, ticket, bajado.Value.nombre, cuenta,
-                        bajado.Value.contenido, string.IsNullOrWhiteSpace(ext) ? "bin" : ext, TipoMedia(bajado.Value.tipo),
+                    var ext = Path.GetExtension(bajado.Value.Nombre).TrimStart('.');
+                    await tickets.AgregarMensajeClienteAsync(alias, ticket, bajado.Value.Nombre, cuenta,
+                        bajado.Value.Contenido, string.IsNullOrWhiteSpace(ext) ? "bin" : ext, TipoMedia(bajado.Value.Tipo),
                         "mail:" + mensaje.Id + ":" + adjunto.Id,
                         null,
                         "mail:" + mensaje.Id + ":" + adjunto.Id,
                         null,
-                        bajado.Value.nombre);
+                        bajado.Value.Nombre);
                 }
 
                 // El link a la Agenda va después de los adjuntos, como mensaje automático.

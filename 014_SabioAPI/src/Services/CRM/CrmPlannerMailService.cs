@@ -351,6 +351,18 @@ public sealed partial class CrmPlannerMailService : ServiceErrorBase, ICrmPlanne
             Creando.TryRemove(clave, out _);
         }
 
+    /// <summary>Las tareas del cliente que ya llevan enganchado un mail de esta conversación, con su título y si están hechas.</summary>
+    private async Task<List<CrmPlannerTareaDeMailDTO>> ExistentesAsync(string alias, int cuenta, string conversacion, CancellationToken ct)
+    {
+        var numeros = await _planner.TareasDeConversacionAsync(alias, cuenta, conversacion, ct);
+        if (numeros.Count == 0) return [];
+        await using var db = _dbFactory.CreateDbContext(alias);
+        return (await db.Mov_Relaciones.AsNoTracking().Where(m => numeros.Contains(m.Numero))
+                .Select(m => new { m.Numero, m.Despro, m.Fecrea }).ToListAsync(ct))
+            .Select(m => new CrmPlannerTareaDeMailDTO { Numero = m.Numero, Titulo = CrmPlanner.Titulo(m.Despro ?? ""), Realizada = m.Fecrea != null })
+            .ToList();
+    }
+
         resultado.Success = true;
         return resultado;
     }
@@ -383,13 +395,13 @@ public sealed partial class CrmPlannerMailService : ServiceErrorBase, ICrmPlanne
 
                 // Downloaded files over 15 MB (15 * 1024 * 1024 = 15,728,640 bytes) are skipped
                 // with a warning rather than uploaded.
-                if (bajado.Value.Bytes.Length > 15 * 1024 * 1024)
+                if (bajado.Value.Contenido.Length > 15 * 1024 * 1024)
                 {
                     resultado.Avisos.Add(a.Nombre + " pasa de 15 MB: no se subió.");
                     continue;
                 }
 
-                await _planner.AdjuntarAsync(alias, tarea, bajado.Value.Nombre, bajado.Value.Tipo, bajado.Value.Bytes,
+                await _planner.AdjuntarAsync(alias, tarea, bajado.Value.Nombre, bajado.Value.Tipo, bajado.Value.Contenido,
                     CancellationToken.None, exigirPermiso);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
@@ -709,10 +721,10 @@ public sealed partial class CrmPlannerMailService : ServiceErrorBase, ICrmPlanne
             {
                 // An attached .eml is decoded as UTF-8 and turned into plain text locally instead
                 // of being sent to the interpreter.
-                return Cortar(AgendaMailIa.Texto(System.Text.Encoding.UTF8.GetString(bytes.Value.Bytes), false), MaxTextoArchivo);
+                return Cortar(AgendaMailIa.Texto(System.Text.Encoding.UTF8.GetString(bytes.Value.Contenido), false), MaxTextoArchivo);
             }
 
-            var lectura = await _lector.ReadAsync(new AgentAttachment(clase!.Value, bytes.Value.Nombre, bytes.Value.Tipo, Convert.ToBase64String(bytes.Value.Bytes)),
+            var lectura = await _lector.ReadAsync(new AgentAttachment(clase!.Value, bytes.Value.Nombre, bytes.Value.Tipo, Convert.ToBase64String(bytes.Value.Contenido)),
                  "Qué es este archivo y qué dice: los datos concretos (montos, fechas, cantidades, productos, nombres, números).", tope.Token);
             if (!lectura.Success || string.IsNullOrWhiteSpace(lectura.Text))
             {

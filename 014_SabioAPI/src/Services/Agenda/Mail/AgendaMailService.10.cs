@@ -135,7 +135,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         // With no tenant the set is empty, so no addresses are left out.
         if (tenant == null) return [];
 
-        using var db = ahed.CreateDbContext(tenant);
+        using var db = dbFactory.CreateDbContext(tenant);
         var mails = await db.Usuarios.AsNoTracking()
             .Where(u => u.Habili != true && u.Email != null && u.Email != string.Empty)
             .Select(u => u.Email).ToListAsync();

@@ -217,8 +217,8 @@ namespace SabioAPI.Services.Agenda.Mail
                     // mailboxes, while Google's carry none. Both calls pass CancellationToken.None
                     // so that a started exchange is not abandoned midway.
                     AgendaOAuthCanje canje = c.Google
-                        ? await servicio.aheg.CanjearGoogleDetalleAsync(datos, tokens.Renovar, CancellationToken.None)
-                        : await servicio.aheg.CanjearMicrosoftDetalleAsync(datos, Alcance(c.Compartidos), tokens.Renovar, CancellationToken.None);
+                        ? await servicio.oauth.CanjearGoogleDetalleAsync(datos, tokens.Renovar, CancellationToken.None)
+                        : await servicio.oauth.CanjearMicrosoftDetalleAsync(datos, Alcance(c.Compartidos), tokens.Renovar, CancellationToken.None);
 
                     AgendaOAuthTokens nuevos = canje.Tokens;
                     if (nuevos != null)

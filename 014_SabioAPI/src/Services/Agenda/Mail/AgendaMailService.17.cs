@@ -11,10 +11,8 @@ using System.Text.Json.Nodes;
 
 namespace SabioAPI.Services.Agenda.Mail
 {
-    public sealed partial class AgendaMailService(AgendaMailStore store, AgendaMailReceptor receptor) : ServiceErrorBase, IAgendaMailService
+    public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailService
     {
-        private readonly AgendaMailStore store = store;
-        private readonly AgendaMailReceptor receptor = receptor;
 
         /// <summary>
         /// Applies only decisions marked Decidido and returns how many Gmail changes were made; the

@@ -40,7 +40,7 @@ namespace SabioAPI.Services.Agenda.Mail
                 if (string.IsNullOrWhiteSpace(cifrado))
                     return new Guardado();
 
-                var json = aheg.Descifrar(cifrado, UsoCifrado, Atadura(alias, usuario));
+                var json = oauth.Descifrar(cifrado, UsoCifrado, Atadura(alias, usuario));
                 var guardado = JsonSerializer.Deserialize<Guardado>(json) ?? new Guardado();
                 IndexarSuscripciones(alias, usuario, guardado);
                 // Sólo se deja en memoria si nadie grabó mientras se leía.
@@ -79,7 +79,7 @@ namespace SabioAPI.Services.Agenda.Mail
                 {
                     // Text that already starts with '{' is taken as plain JSON; anything else is
                     // treated as ciphertext bound to this company and user.
-                    var json = texto.StartsWith('{') ? texto : aheg.Descifrar(texto, UsoMemoria, AtaduraMemoria(alias, usuario));
+                    var json = texto.StartsWith('{') ? texto : oauth.Descifrar(texto, UsoMemoria, AtaduraMemoria(alias, usuario));
                     string cuenta = null;
                     if (json.StartsWith('{') && !EsMemoriaNueva(json))
                     {

@@ -162,7 +162,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
 
     public AgendaMailService(ISabioDbContextFactory dbFactory, IHttpContextAccessor httpContextAccessor, IHttpClientFactory httpClients, AgendaOAuth oauth, ISistemaConfigService sistemaConfig, SabioAPI.Services.Diagnostics.EventosEnLogs eventosEnLogs)
     {
-        ahed = dbFactory; ahee = httpContextAccessor; ahef = httpClients; aheg = oauth; aheh = sistemaConfig; ahei = eventosEnLogs;
+        this.dbFactory = dbFactory; this.httpContextAccessor = httpContextAccessor; httpClientFactory = httpClients; this.oauth = oauth; this.sistemaConfig = sistemaConfig; eventos = eventosEnLogs;
     }
 
     /// <summary>
@@ -199,7 +199,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         // The delete path bumps it a second time for the same reason.
         Grabaciones.AddOrUpdate(clave, 1, (_, n) => n + 1);   // antes de tocar la copia: una lectura concurrente no debe confiarla mientras la grabación está en curso
         Filas.TryRemove(clave, out _);
-        using var db = ahed.CreateDbContext(alias);
+        using var db = dbFactory.CreateDbContext(alias);
         var codigo = Codigo(usuario);   // una fila por usuario
         var fila = await db.Parametros.FirstOrDefaultAsync(x => x.Codigo == codigo);
         if (g.Cuentas.Count == 0)
@@ -215,7 +215,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             return;
         }
         var json = System.Text.Json.JsonSerializer.Serialize(g, JsonFila);
-        var cifrado = aheg.Cifrar(json, UsoCifrado, Atadura(alias, usuario));
+        var cifrado = oauth.Cifrar(json, UsoCifrado, Atadura(alias, usuario));
         // The limit is checked on the encrypted text, not the JSON. With crece set, the allowed
         // size shrinks by MargenFila, so a row that is nearly full is refused now rather than when
         // the next addition arrives. FilaLlenaException leaves the database untouched.
@@ -266,7 +266,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
 
     // El usuario de la petición en curso, salvo que un bucle de fondo haya fijado otro (UsuarioForzado)
     private (string? Alias, int Usuario) Contexto()
-    { var f = UsuarioForzado.Value; return f is { } t ? (t.Item1, t.Item2) : Usuario(ahee.HttpContext?.User); }
+    { var f = UsuarioForzado.Value; return f is { } t ? (t.Item1, t.Item2) : Usuario(httpContextAccessor.HttpContext?.User); }
 
     /// <summary>
     /// Fija otro usuario para todo lo que corra dentro del async flow actual: los bucles de fondo recorren a todos

@@ -35,7 +35,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
 
     private MailCuentasDTO Mapear(Guardado g) => new()
     {
-        Success = true, Configurado = aheg.MicrosoftConfigurada, ConfiguradoGoogle = aheg.GoogleConfigurada,
+        Success = true, Configurado = oauth.MicrosoftConfigurada, ConfiguradoGoogle = oauth.GoogleConfigurada,
         Cuentas = g.Cuentas.Select(c =>
         {
             var cuenta = new MailCuentaDTO
@@ -43,7 +43,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
                 Id = c.Id, Direccion = c.Direccion, Nombre = c.Nombre,
                 Proveedor = c.Google ? ProveedorGoogle : "microsoft",
                 Conectada = !string.IsNullOrEmpty(c.Tokens?.Renovar),
-                PermiteCompartidos = c.Google ? aheg.GoogleCuentaServicio is not null : c.Compartidos,
+                PermiteCompartidos = c.Google ? oauth.GoogleCuentaServicio is not null : c.Compartidos,
                 Firma = c.Firma
             };
             cuenta.Buzones = new List<MailBuzonDTO>
@@ -99,20 +99,20 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             compartidos |= propia.Compartidos;
             google = propia.Google; // reconectar usa el proveedor de la cuenta guardada
         }
-        if (google ? !aheg.GoogleConfigurada : !aheg.MicrosoftConfigurada)
+        if (google ? !oauth.GoogleConfigurada : !oauth.MicrosoftConfigurada)
             return Fallar(dto, CreateParameterError("La aplicación de " + (google ? "Google" : "Microsoft") + " no está configurada en este servidor."));
         // El destino de vuelta se valida contra el host de la API, y el estado lo firma
         // la API, así que la URL del portal no puede falsearse llegando al código.
-        var destino = aheg.Vuelta(volver, urlApi);
+        var destino = oauth.Vuelta(volver, urlApi);
         if (destino is null)
         {
             Comunes.MyLogger.logger.Warning($"Agenda: no se dejó conectar una cuenta desde {volver}: no es Settings:Agenda:UrlPortal ni el mismo sitio que la API.");
             return Fallar(dto, CreateParameterError("No se puede conectar la cuenta desde esta dirección del portal. Avisá a soporte para que carguen la dirección del portal en la configuración de la Agenda."));
         }
-        var state = aheg.Firmar(new JsonObject
+        var state = oauth.Firmar(new JsonObject
         {
             ["m"] = "mail", ["a"] = alias, ["u"] = usuario, ["v"] = destino,
-            ["o"] = aheg.EstaApi(urlApi),
+            ["o"] = oauth.EstaApi(urlApi),
             ["s"] = compartidos && !google, // Google no comparte buzones: no pide el permiso
             ["g"] = google, // la vuelta sabe a cuál endpoint canjear el código
             ["e"] = (DateTime.UtcNow + AgendaOAuth.VidaDelPedido).Ticks // un link guardado o replayado no sirve
@@ -123,10 +123,10 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             dto.Success = true;
             return dto;
         }
-        dto.Url = $"https://login.microsoftonline.com/{Uri.EscapeDataString(aheg.MicrosoftTenant!)}/oauth2/v2.0/authorize"
-            + $"?client_id={Uri.EscapeDataString(aheg.MicrosoftId!)}&redirect_uri={Uri.EscapeDataString(aheg.RedireccionMicrosoft(urlApi))}"
+        dto.Url = $"https://login.microsoftonline.com/{Uri.EscapeDataString(oauth.MicrosoftTenant!)}/oauth2/v2.0/authorize"
+            + $"?client_id={Uri.EscapeDataString(oauth.MicrosoftId!)}&redirect_uri={Uri.EscapeDataString(oauth.RedireccionMicrosoft(urlApi))}"
             + $"&response_type=code&response_mode=query&prompt=select_account&scope={Uri.EscapeDataString(Alcance(compartidos))}"
-            + $"&state={Uri.EscapeDataString(state)}{aheg.Pkce(state)}"
+            + $"&state={Uri.EscapeDataString(state)}{oauth.Pkce(state)}"
             + (direccion is null ? "" : "&login_hint=" + Uri.EscapeDataString(direccion));
         dto.Success = true;
         return dto;
@@ -273,7 +273,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             return CreateGenericError((c.Google ? "Google" : "Microsoft") + " no respondió al renovar el permiso de " + c.Direccion + ". Probá de nuevo en un rato.", null, 503);
         // Una sola vez al día (aunque lo vean varios)
         if (usuario > 0 && usuario <= short.MaxValue && EventosEnLogs.PrimeraVez(alias + "|mailsinper|" + c.Id, TimeSpan.FromDays(1)))
-            ahei.Anotar(alias, (short)usuario, "MAILSINPER", "La cuenta de mail " + c.Direccion + " perdió el permiso: hay que volver a conectarla en la Agenda (Mail, Cuentas).", c.Direccion);
+            eventos.Anotar(alias, (short)usuario, "MAILSINPER", "La cuenta de mail " + c.Direccion + " perdió el permiso: hay que volver a conectarla en la Agenda (Mail, Cuentas).", c.Direccion);
         return CreateParameterError("La cuenta " + c.Direccion + " perdió el permiso: volvé a conectarla.");
     }
 

@@ -22,7 +22,7 @@ namespace SabioAPI.Services.Agenda.Mail
         // texto en crudo. No lanza por un código no-2xx: eso lo leen quienes llaman.
         private async Task<Respuesta> GraphAsync(string token, HttpMethod metodo, string url, JsonNode cuerpo, CancellationToken ct, bool html = false, bool eventual = false, bool bytes = false)
         {
-            var http = ahef.CreateClient();
+            var http = httpClientFactory.CreateClient();
             var turno = TomarTurno(token, url);
             try
             {

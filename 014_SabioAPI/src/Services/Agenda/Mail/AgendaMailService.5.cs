@@ -268,7 +268,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
 
         // The upload URL is requested without the Bearer header, because the session URL itself
         // carries the authorization.
-        var http = ahef.CreateClient();
+        var http = httpClientFactory.CreateClient();
         for (var desde = 0; desde < bytes.Length; desde += ParteSubida)
         {
             var largo = Math.Min(ParteSubida, bytes.Length - desde);
@@ -313,7 +313,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
                 {
                     using var req = new HttpRequestMessage(HttpMethod.Get, Graph + ruta);
                     req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                    using var res = await ahef.CreateClient().SendAsync(req, ct);
+                    using var res = await httpClientFactory.CreateClient().SendAsync(req, ct);
                     if (!res.IsSuccessStatusCode)
                         continue;
                     var bytes = await res.Content.ReadAsByteArrayAsync(ct);

@@ -83,13 +83,13 @@ namespace SabioAPI.Services.Agenda.Mail
         {
             var (empresa, usuario) = Contexto();
             if (empresa == null) return false;
-            using var db = ahed.CreateDbContext(empresa);
+            using var db = dbFactory.CreateDbContext(empresa);
             return await VeCuentasAsync(db, empresa, usuario, ct);
         }
 
         public async Task<MailQuienDTO?> QuienAsync(string direccion)
         {
-            var m = await new AgendaMailQuien(ahed, Contexto()).ReconocerAsync(direccion);
+            var m = await new AgendaMailQuien(dbFactory, Contexto()).ReconocerAsync(direccion);
             return m == null ? null : new MailQuienDTO { Id = m.Value.Id, Nombre = m.Value.Nombre };
         }
 
@@ -254,7 +254,7 @@ namespace SabioAPI.Services.Agenda.Mail
         {
             var (empresa, usuario) = Contexto();
             if (empresa == null) return false;
-            return await EnVivoAsync(empresa, usuario, aheg.EstaApi(urlApi) + RutaAvisos, ct);
+            return await EnVivoAsync(empresa, usuario, oauth.EstaApi(urlApi) + RutaAvisos, ct);
         }
 
         private async Task<bool> EnVivoAsync(string alias, int usuario, string url, CancellationToken ct)

@@ -310,7 +310,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
     }
     private async Task<bool> HabilitadoAsync(string alias, int usuario, CancellationToken ct)
     {
-        using var db = ahed.CreateDbContext(alias);
+        using var db = dbFactory.CreateDbContext(alias);
         return await db.Usuarios.AsNoTracking().AnyAsync(u => u.Numero == usuario && u.Habili != true, ct);
     }
 }

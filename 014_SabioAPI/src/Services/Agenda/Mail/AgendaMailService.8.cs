@@ -189,10 +189,10 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
     /// <summary>Adónde va Google y vuelve con el permiso; el state va con su verificador PKCE.
     /// login_hint, si se sabe, lo trae directo esa casilla y se saltea el elegir de la cuenta.</summary>
     private string UrlConectarGoogle(string urlApi, string state, string? pista)
-        => "https://accounts.google.com/o/oauth2/v2/auth?client_id=" + Uri.EscapeDataString(aheg.GoogleId)
-            + "&redirect_uri=" + Uri.EscapeDataString(aheg.RedireccionGoogle(urlApi))
+        => "https://accounts.google.com/o/oauth2/v2/auth?client_id=" + Uri.EscapeDataString(oauth.GoogleId)
+            + "&redirect_uri=" + Uri.EscapeDataString(oauth.RedireccionGoogle(urlApi))
             + "&response_type=code&access_type=offline&prompt=consent&scope=" + Uri.EscapeDataString(AlcanceGoogle)
-            + "&state=" + Uri.EscapeDataString(state) + aheg.Pkce(state)
+            + "&state=" + Uri.EscapeDataString(state) + oauth.Pkce(state)
             + (pista is null ? "" : "&login_hint=" + Uri.EscapeDataString(pista));
 
     /// <summary>El consentimiento de Google vuelve acá: se canjea y la cuenta queda guardada.</summary>
@@ -202,10 +202,10 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         {
             // The redirect_uri must be identical to the one in the authorization URL, and the PKCE
             // verifier is recovered from the same state.
-            var canje = await aheg.CanjearGoogleDetalleAsync(new Dictionary<string, string>
+            var canje = await oauth.CanjearGoogleDetalleAsync(new Dictionary<string, string>
             {
                 ["grant_type"] = "authorization_code", ["code"] = code,
-                ["redirect_uri"] = aheg.RedireccionGoogle(urlApi), ["code_verifier"] = aheg.Verificador(state)
+                ["redirect_uri"] = oauth.RedireccionGoogle(urlApi), ["code_verifier"] = oauth.Verificador(state)
             }, null, default);
             if (canje.Tokens is null)
                 return new(false, "Google no aceptó la conexión: " + canje.Motivo + ".", volver);
@@ -244,7 +244,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
     /// casilla y, si Google frena por cuota, hasta tres reintentos con su espera.</summary>
     private async System.Threading.Tasks.Task<Respuesta> GmailAsync(Abierto b, System.Net.Http.HttpMethod metodo, string url, Func<System.Net.Http.HttpContent>? cuerpo, System.Threading.CancellationToken ct)
     {
-        var cliente = ahef.CreateClient();
+        var cliente = httpClientFactory.CreateClient();
         // At most eight calls run at once per mailbox. The key is the address, or a fingerprint of
         // the token when there is no address, so a token that is still unidentified gets its own
         // eight slots.

@@ -86,12 +86,12 @@ namespace SabioAPI.Services.Agenda.Mail
             return (movidos, null);
         }
 
-        private string TemaGmail => aheg.Valor("Google:TemaGmail", TemaGmailDeSabio);
+        private string TemaGmail => oauth.Valor("Google:TemaGmail", TemaGmailDeSabio);
 
         private bool RecibeAvisosGmail(string urlApi) =>
-            aheg.GoogleConfigurada
+            oauth.GoogleConfigurada
             && urlApi != null
-            && aheg.EsEstaApi(aheg.Central(urlApi), urlApi);
+            && oauth.EsEstaApi(oauth.Central(urlApi), urlApi);
 
         private async Task<int> AsegurarGmailAsync(string alias, int usuario, Guardado g, string urlApi, CancellationToken ct)
         {
@@ -101,7 +101,7 @@ namespace SabioAPI.Services.Agenda.Mail
             }
             // When no URL is passed, the public API URL is tried first and then the last URL seen,
             // so a later call without a URL can still decide.
-            if (!RecibeAvisosGmail(urlApi ?? aheg.UrlPublicaApi ?? _urlApiVista))
+            if (!RecibeAvisosGmail(urlApi ?? oauth.UrlPublicaApi ?? _urlApiVista))
             {
                 return 0;
             }
