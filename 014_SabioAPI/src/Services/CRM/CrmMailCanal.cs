@@ -15,6 +15,7 @@ using SabioAPI.Interfaces;
 using SabioAPI.Interfaces.CRM;
 using SabioAPI.Services.Agenda.Automatizaciones;
 using SabioAPI.Services.Agenda.Mail;
+using SabioAPI.RalbeTia.Tools;
 using SabioAPI.Services.WhatsApp;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.CRM;

@@ -351,6 +351,10 @@ public sealed partial class CrmPlannerMailService : ServiceErrorBase, ICrmPlanne
             Creando.TryRemove(clave, out _);
         }
 
+        resultado.Success = true;
+        return resultado;
+    }
+
     /// <summary>Las tareas del cliente que ya llevan enganchado un mail de esta conversación, con su título y si están hechas.</summary>
     private async Task<List<CrmPlannerTareaDeMailDTO>> ExistentesAsync(string alias, int cuenta, string conversacion, CancellationToken ct)
     {
@@ -361,10 +365,6 @@ public sealed partial class CrmPlannerMailService : ServiceErrorBase, ICrmPlanne
                 .Select(m => new { m.Numero, m.Despro, m.Fecrea }).ToListAsync(ct))
             .Select(m => new CrmPlannerTareaDeMailDTO { Numero = m.Numero, Titulo = CrmPlanner.Titulo(m.Despro ?? ""), Realizada = m.Fecrea != null })
             .ToList();
-    }
-
-        resultado.Success = true;
-        return resultado;
     }
     private static CrmPlannerOrigenMailDTO Origen(string buzon, string mensajeId, string? conversacion,
         string asunto, string? remitente)
@@ -571,7 +571,7 @@ public sealed partial class CrmPlannerMailService : ServiceErrorBase, ICrmPlanne
         // A row pointing back to the same account is ignored; with no parent, the account itself
         // is the client.
         return await db.Crm_Contactos.AsNoTracking().Where(c => c.Contacto == cuenta && c.Cuenta > 0 && c.Cuenta != cuenta)
-            .Select(c => c.Cuenta).FirstOrDefaultAsync(ct) ?? cuenta;
+            .Select(c => (int?)c.Cuenta).FirstOrDefaultAsync(ct) ?? cuenta;
     }
 
     private static async Task<CuentaAgendaItemDTO?> CuentaAsync(SabioDbContext.SabioDbContext db, int numero, CancellationToken ct)

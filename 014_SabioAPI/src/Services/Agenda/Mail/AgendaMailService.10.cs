@@ -222,7 +222,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
                     if (envio.Ok)
                     {
                         dto.Hecho = true;
-                        dto.Como = MailBajaComo.Correo;
+                        dto.Como = MailBajaComo.Mail;
                         dto.Success = true;
                         return dto;
                     }
@@ -234,7 +234,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             if (baja.Https != null)
             {
                 dto.Url = baja.Https;
-                dto.Como = MailBajaComo.Enlace;
+                dto.Como = MailBajaComo.Link;
                 dto.Success = true;
                 return dto;
             }

@@ -236,7 +236,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
 
     private static readonly ConcurrentDictionary<string, byte> Avisados = new(StringComparer.OrdinalIgnoreCase);
 
-    private static readonly ConcurrentDictionary<string, (string Codigo, int Id, string Direccion, DateTime Cuando)> Vigentes = new(StringComparer.Ordinal);
+    private static readonly ConcurrentDictionary<string, (string Alias, int Usuario, string Secreto, DateTime Expira)> Vigentes = new(StringComparer.Ordinal);
 
     private static readonly ConcurrentDictionary<string, SemaphoreSlim> TurnosGmail = new(StringComparer.OrdinalIgnoreCase);
 

@@ -27,15 +27,15 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         internal (HttpMethod, string, JsonNode) Operacion(MailAccion a) =>
             a switch
             {
-                MailAccion.MarcarLeido => (HttpMethod.Patch, "", new JsonObject { ["isRead"] = true }),
-                MailAccion.MarcarNoLeido => (HttpMethod.Patch, "", new JsonObject { ["isRead"] = false }),
-                MailAccion.Destacar => (HttpMethod.Patch, "", new JsonObject { ["flag"] = new JsonObject { ["flagStatus"] = "flagged" } }),
-                MailAccion.FijarDestacado => (HttpMethod.Patch, "", new JsonObject { ["flag"] = new JsonObject { ["flagStatus"] = "notFlagged" } }),
+                MailAccion.Leido => (HttpMethod.Patch, "", new JsonObject { ["isRead"] = true }),
+                MailAccion.NoLeido => (HttpMethod.Patch, "", new JsonObject { ["isRead"] = false }),
+                MailAccion.Marcar => (HttpMethod.Patch, "", new JsonObject { ["flag"] = new JsonObject { ["flagStatus"] = "flagged" } }),
+                MailAccion.Desmarcar => (HttpMethod.Patch, "", new JsonObject { ["flag"] = new JsonObject { ["flagStatus"] = "notFlagged" } }),
                 MailAccion.Archivar => (HttpMethod.Post, "/move", new JsonObject { ["destinationId"] = "archive" }),
                 MailAccion.Eliminar => (HttpMethod.Post, "/move", new JsonObject { ["destinationId"] = "deleteditems" }),
-                MailAccion.EliminarPermanente => (HttpMethod.Delete, "", (JsonObject)null),
+                MailAccion.EliminarDefinitivo => (HttpMethod.Delete, "", (JsonObject)null),
                 MailAccion.Mover => (HttpMethod.Post, "/move", new JsonObject { ["destinationId"] = request.Carpeta }),
-                MailAccion.MarcarSpam => (HttpMethod.Post, "/move", new JsonObject { ["destinationId"] = "junkemail" }),
+                MailAccion.NoDeseado => (HttpMethod.Post, "/move", new JsonObject { ["destinationId"] = "junkemail" }),
                 _ => (HttpMethod.Post, "/move", new JsonObject { ["destinationId"] = "inbox" })
             };
     }
@@ -189,7 +189,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         public List<short> numeros;
 
         internal bool EsHuerfana(string c)
-            => c.StartsWith("AGMO", StringComparison.Ordinal) && !conCuentas.Contains(NumeroCuenta(c));
+            => c.StartsWith("AGMO", StringComparison.Ordinal) && !conCuentas.Contains(IdDeCodigo(c));
     }
 
     private sealed class PapeleraGmail

@@ -14,7 +14,7 @@ namespace SabioAPI.Services.Agenda.Mail
 {
     public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailService
     {
-        private async Task<Guardado> LeerAsync(string alias, int usuario, bool fresca)
+        private async Task<Guardado> LeerAsync(string alias, int usuario, bool fresca = false)
         {
             var clave = $"{alias}|{usuario}";
             try
@@ -27,7 +27,7 @@ namespace SabioAPI.Services.Agenda.Mail
                 // The write marker is taken before reading so that a write racing with this read
                 // keeps its result out of the cache below.
                 var grabacion = Grabaciones.GetValueOrDefault(clave);
-                using var contexto = ixsanix.CreateDbContext(alias);
+                using var contexto = dbFactory.CreateDbContext(alias);
                 var codigo = Codigo(usuario);
                 var parametro = await contexto.Parametros.AsNoTracking()
                     .Where(x => x.Codigo == codigo)
@@ -63,7 +63,7 @@ namespace SabioAPI.Services.Agenda.Mail
             MemoriaOrden orden;
             try
             {
-                using var contexto = ixsanix.CreateDbContext(alias);
+                using var contexto = dbFactory.CreateDbContext(alias);
                 var codigo = CodigoMemoria(usuario);
                 var parametro = await contexto.Parametros.AsNoTracking()
                     .Where(x => x.Codigo == codigo)
@@ -102,7 +102,7 @@ namespace SabioAPI.Services.Agenda.Mail
             return orden;
         }
 
-        public async Task<MailQuienDTO> QuienDirAsync(string direccion)
+        public async Task<MailQuienDTO> QuienAsync(string direccion)
         {
             var dto = new MailQuienDTO() { Success = true };
             var (alias, usuario) = Contexto();
@@ -115,7 +115,7 @@ namespace SabioAPI.Services.Agenda.Mail
             if (!MailReglas.DireccionValida(dir) || dir.Length > 120)
                 return dto;
 
-            using var context = ixsanix.CreateDbContext(alias);
+            using var context = dbFactory.CreateDbContext(alias);
             // A user without access to accounts gets the same empty reply as an unknown address.
             if (!await VeCuentasAsync(context, alias, usuario, CancellationToken.None))
                 return dto;

@@ -31,7 +31,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
     private async Task<MailListaDTO> BuscarEnAsync(string buzon, string kql, CancellationToken ct)
     {
         var dto = new MailListaDTO();
-        var (abierto, error) = await AbrirAsync(buzon, ct, soloLectura: true);
+        var (abierto, error) = await AbrirAsync(buzon, ct, admiteGoogle: true);
         if (abierto is null) return Fallar(dto, error!);
         // Las cuentas de Google no pasan por Graph: buscan por la API de Gmail
         if (abierto.Google) return await GmailBuscarAsync(abierto, buzon, kql, ct);
@@ -223,7 +223,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         if (fila is null)
         {
             // La fila nueva va a la primera empresa; si no hay ninguna, a la 1
-            var empresa = await db.Empresas.AsNoTracking().Select(e => e.Numero).FirstOrDefaultAsync() ?? (short)1;
+            var empresa = await db.Empresas.AsNoTracking().Select(e => (short?)e.Numero).FirstOrDefaultAsync() ?? (short)1;
             fila = new() { Empres = empresa, Codigo = codigo, Descri = "Agenda: cuentas de mail" };
             db.Parametros.Add(fila);
         }

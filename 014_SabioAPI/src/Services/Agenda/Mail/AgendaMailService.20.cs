@@ -91,14 +91,14 @@ namespace SabioAPI.Services.Agenda.Mail
         /// <summary>Borra los parámetros de mail que quedaron sin cuenta, deja sin aviso a los usuarios que ya no corresponden y devuelve los usuarios con cuentas que se renuevan solas.</summary>
         private async Task<List<int>> UsuariosConRenovacionAsync(string @alias, CancellationToken ct)
         {
-            using var db = _dbFactory.CreateDbContext(@alias);
+            using var db = dbFactory.CreateDbContext(@alias);
             var codigos = await db.Parametros.AsNoTracking()
                 .Where(x => x.Codigo.StartsWith("AGML") && x.Memo1 != null || x.Codigo.StartsWith("AGMO"))
                 .Select(x => x.Codigo).ToListAsync(ct);
-            var conCuentas = codigos.Where(c => c.StartsWith("AGML", StringComparison.Ordinal)).Select(CuentaDeCodigo).Where(u => u > 0).ToHashSet();
+            var conCuentas = codigos.Where(c => c.StartsWith("AGML", StringComparison.Ordinal)).Select(IdDeCodigo).Where(u => u > 0).ToHashSet();
             // An AGMO row is orphaned when no AGML row with Memo1 exists for the same account
             // number.
-            var huerfanas = codigos.Where(c => c.StartsWith("AGMO", StringComparison.Ordinal) && !conCuentas.Contains(CuentaDeCodigo(c))).ToList();
+            var huerfanas = codigos.Where(c => c.StartsWith("AGMO", StringComparison.Ordinal) && !conCuentas.Contains(IdDeCodigo(c))).ToList();
             if (huerfanas.Count > 0)
             {
                 var parametros = db.Parametros;
@@ -107,7 +107,7 @@ namespace SabioAPI.Services.Agenda.Mail
                 // The in-memory entries for the removed accounts are dropped so later reads do not
                 // use the deleted settings.
                 foreach (string codigo in huerfanas)
-                    Memorias.TryRemove($"{@alias}|{CuentaDeCodigo(codigo)}", out _);
+                    Memorias.TryRemove($"{@alias}|{IdDeCodigo(codigo)}", out _);
             }
             // Numeros are stored as short, so larger values are left out of the lookup and never
             // counted as renewable.

@@ -98,7 +98,7 @@ namespace SabioAPI.Services.Agenda.Mail
             // The split is limited to two parts, so everything after the first '|' is kept as the
             // shared address.
             var partes = (buzon ?? string.Empty).Split('|', 2);
-            var guardado = await LeerAsync(alias, usuario, actualizar: false);
+            var guardado = await LeerAsync(alias, usuario, fresca: false);
             var cuenta = guardado.Cuentas.FirstOrDefault(g => g.Id == partes[0]);
             if (cuenta == null) return (null, CreateNotFoundError("Esa cuenta ya no está conectada."));
             if (cuenta.Google && !admiteGoogle)

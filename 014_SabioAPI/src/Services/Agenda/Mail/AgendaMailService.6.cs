@@ -87,12 +87,6 @@ namespace SabioAPI.Services.Agenda.Mail
             return await VeCuentasAsync(db, empresa, usuario, ct);
         }
 
-        public async Task<MailQuienDTO?> QuienAsync(string direccion)
-        {
-            var m = await new AgendaMailQuien(dbFactory, Contexto()).ReconocerAsync(direccion);
-            return m == null ? null : new MailQuienDTO { Id = m.Value.Id, Nombre = m.Value.Nombre };
-        }
-
         private static string ConTextoArriba(string citado, string texto)
         {
             // The text goes right after the opening body tag so it appears above the quoted

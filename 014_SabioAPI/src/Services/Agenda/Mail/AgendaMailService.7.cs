@@ -105,14 +105,14 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             switch (aviso["lifecycleEvent"]?.GetValue<string>())
             {
                 case "missed":
-                    eventos.Add(new MailEventoDTO { Tipo = MailEventoTipo.Cuenta, Buzon = buzon });
+                    eventos.Add(new MailEventoDTO { Tipo = MailEventoTipo.Resincronizar, Buzon = buzon });
                     continue;
                 case "reauthorizationRequired":
                     renovar.Add((cuenta, sus));
                     continue;
                 case "subscriptionRemoved":
                     rehacer.Add((cuenta, sus));
-                    eventos.Add(new MailEventoDTO { Tipo = MailEventoTipo.Cuenta, Buzon = buzon });
+                    eventos.Add(new MailEventoDTO { Tipo = MailEventoTipo.Resincronizar, Buzon = buzon });
                     continue;
                 // Any other lifecycle event is ignored. A missing one means an ordinary change
                 // notification.
@@ -178,7 +178,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         {
             try
             {
-                var (abierto, error) = await AbrirAsync(alias, usuario, buzon, ct, reintentar: false);
+                var (abierto, error) = await AbrirAsync(alias, usuario, buzon, ct);
                 if (abierto is null) continue;
                 // Several notifications for one message collapse into one request. A trailing
                 // delete wins, otherwise any create makes it "created". For example created,
@@ -189,12 +189,11 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
                     .ToList();
                 // Over MaxPorAviso messages also emits a whole-mailbox event. Only the first
                 // MaxPorAviso messages are fetched individually.
-                if (pedidos.Count > MaxPorAviso) eventos.Add(new MailEventoDTO { Tipo = MailEventoTipo.Cuenta, Buzon = buzon });
+                if (pedidos.Count > MaxPorAviso) eventos.Add(new MailEventoDTO { Tipo = MailEventoTipo.Resincronizar, Buzon = buzon });
                 foreach (var (id, tipo) in pedidos.Take(MaxPorAviso))
                 {
                     var respuesta = tipo == "deleted" ? null : await GraphAsync(abierto.Token, HttpMethod.Get,
-                        $"{abierto.Base}/messages/{Uri.EscapeDataString(id)}?$select={CamposLista}", null, ct,
-                        reintentar: false, controlar: false);
+                        $"{abierto.Base}/messages/{Uri.EscapeDataString(id)}?$select={CamposLista}", null, ct);
                     // A message that was deleted, or that can no longer be found, is reported as
                     // deleted.
                     if (respuesta is null || respuesta.Codigo == HttpStatusCode.NotFound)
@@ -206,15 +205,14 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
                     var recibido = respuesta.Json["receivedDateTime"]?.GetValue<DateTime>().ToUniversalTime();
                     eventos.Add(new MailEventoDTO
                     {
-                        Tipo = tipo == "created" ? MailEventoTipo.Nuevo : MailEventoTipo.Cambiado,
+                        Tipo = tipo == "created" ? MailEventoTipo.Nuevo : MailEventoTipo.Cambio,
                         Buzon = buzon, Id = id,
                         Mensaje = Resumen<MailResumenDTO>(respuesta.Json, buzon),
                         Reciente = tipo == "created" && recibido > DateTime.UtcNow - Reciente
                     });
                 }
                 var raiz = await GraphAsync(abierto.Token, HttpMethod.Get,
-                    abierto.Base + "/mailFolders/inbox?$select=unreadItemCount", null, ct, reintentar: false,
-                    controlar: false);
+                    abierto.Base + "/mailFolders/inbox?$select=unreadItemCount", null, ct);
                 // The inbox unread count is applied to every event already gathered for this
                 // mailbox, including those from lifecycle notifications.
                 if (raiz.Json?["unreadItemCount"]?.GetValue<int>() is { } noLeidos)
@@ -225,7 +223,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             {
                 // On failure the caller gets one whole-mailbox event in place of per-message
                 // events.
-                eventos.Add(new MailEventoDTO { Tipo = MailEventoTipo.Cuenta, Buzon = buzon });
+                eventos.Add(new MailEventoDTO { Tipo = MailEventoTipo.Resincronizar, Buzon = buzon });
             }
         }
         return eventos;
@@ -241,8 +239,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             // Renewal is skipped while the expiry is more than RenovarAntes away.
             if (actual.VenceUtc > DateTime.UtcNow.Add(RenovarAntes)) return actual;
             var renovada = await GraphAsync(token, HttpMethod.Patch, "subscriptions/" + Uri.EscapeDataString(actual.Id),
-                new JsonObject { ["expirationDateTime"] = vence.ToString("o") }, ct,
-                reintentar: false, controlar: false);
+                new JsonObject { ["expirationDateTime"] = vence.ToString("o") }, ct);
             if (renovada.Ok)
             {
                 var cambiada = new Suscripcion
@@ -275,7 +272,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             ["expirationDateTime"] = vence.ToString("o"),
             ["clientState"] = $"{alias}|{usuario}|{secreto}",
             ["latestSupportedTlsVersion"] = "v1_2"
-        }, ct, reintentar: false, controlar: false);
+        }, ct);
         var id = nueva.Ok ? nueva.Json?["id"]?.GetValue<string>() : null;
         if (string.IsNullOrEmpty(id))
         {

@@ -38,10 +38,10 @@ namespace SabioAPI.Services.Agenda.Mail
 
         private static string ColorGmail(string preset)
         {
-            var (r, g, b) = Rgb(MailOrdenReglas.Hex(preset));
+            var (r, g, b) = ColorRgb(MailOrdenReglas.Hex(preset));
             // This picks the palette entry with the smallest squared RGB distance to the preset's
             // hex. MinBy returns null if ColoresGmail is empty.
-            return ColoresGmail.MinBy(c => { var (r2, g2, b2) = Rgb(c); return (r2 - r) * (r2 - r) + (g2 - g) * (g2 - g) + (b2 - b) * (b2 - b); })!;
+            return ColoresGmail.MinBy(c => { var (r2, g2, b2) = ColorRgb(c); return (r2 - r) * (r2 - r) + (g2 - g) * (g2 - g) + (b2 - b) * (b2 - b); })!;
         }
 
         // "Otros": el mensaje lleva alguna de las pestañas nativas de Gmail fuera de Principal.

@@ -119,7 +119,7 @@ namespace SabioAPI.Services.Agenda.Mail
                         vivos++;
                         continue;
                     }
-                    var (b, error) = await AbrirAsync(alias, usuario, buzon, ct, escribir: true);
+                    var (b, error) = await AbrirAsync(alias, usuario, buzon, ct, admiteGoogle: true);
                     if (b == null) continue;
                     var pedido = new JsonObject
                     {
@@ -180,7 +180,7 @@ namespace SabioAPI.Services.Agenda.Mail
                 if (vigilado == null || (compartido != null && !string.Equals(direccion, compartido, StringComparison.OrdinalIgnoreCase))) continue;
                 try
                 {
-                    var (b, _) = await AbrirAsync(alias, usuario, buzon, CancellationToken.None, escribir: true);
+                    var (b, _) = await AbrirAsync(alias, usuario, buzon, CancellationToken.None, admiteGoogle: true);
                     if (b != null) await GmailAsync(b, HttpMethod.Post, "stop", null, CancellationToken.None);
                 }
                 catch (Exception miErr) when (miErr is HttpRequestException || miErr is TaskCanceledException) { }
@@ -197,7 +197,7 @@ namespace SabioAPI.Services.Agenda.Mail
             var este = cuenta == null ? default : BuzonesGmail(cuenta).FirstOrDefault(x => x.Item1 == buzon);
             if (cuenta == null || este.Item1 == null) return eventos;
             if (!conOyentes && !BuzonesConAuto(cuenta).Contains(buzon)) return eventos;
-            var (b, _) = await AbrirAsync(alias, usuario, buzon, ct, escribir: true);
+            var (b, _) = await AbrirAsync(alias, usuario, buzon, ct, admiteGoogle: true);
             if (b == null) return eventos;
             var clave = $"{alias}|{usuario}|{buzon}";
             // The stored point comes first from the in-memory map, then from the saved watch, and
@@ -265,12 +265,12 @@ namespace SabioAPI.Services.Agenda.Mail
                     // reported as removed even if its history said created or updated.
                     if (como == "deleted" || !meta.TryGetValue(id, out var m) || !EtiquetasDe(m).Contains("INBOX"))
                     {
-                        if (conOyentes) eventos.Add(new MailEventoDTO { Tipo = MailEventoTipo.Quitar, Buzon = buzon, Id = id });
+                        if (conOyentes) eventos.Add(new MailEventoDTO { Tipo = MailEventoTipo.Borrado, Buzon = buzon, Id = id });
                         continue;
                     }
                     eventos.Add(new MailEventoDTO
                     {
-                        Tipo = como == "created" ? MailEventoTipo.Anadir : MailEventoTipo.Actualizar,
+                        Tipo = como == "created" ? MailEventoTipo.Nuevo : MailEventoTipo.Cambio,
                         Buzon = buzon, Id = id,
                         Mensaje = ResumenGmail<MailResumenDTO>(m, buzon, nombres),
                         Reciente = como == "created" && LlegoGmail(m) > DateTime.UtcNow - Reciente,

@@ -17,7 +17,7 @@ namespace SabioAPI.Services.Agenda.Mail
                 return (null, CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
             }
 
-            (Abierto? b, QuataTia.DTOs.DTOModels.ErrorModelDTO? error) = await AbrirAsync(buzon, default, soloLeer: true);
+            (Abierto? b, QuataTia.DTOs.DTOModels.ErrorModelDTO? error) = await AbrirAsync(buzon, default, admiteGoogle: true);
             if (b == null)
             {
                 return (null, error);
@@ -126,7 +126,7 @@ namespace SabioAPI.Services.Agenda.Mail
 
             List<MailEtiquetaDTO> etiquetas = Etiquetas(request.Etiquetas);
 
-            (Abierto? b, QuataTia.DTOs.DTOModels.ErrorModelDTO? error) = await AbrirAsync(request.Buzon, default, soloLeer: true);
+            (Abierto? b, QuataTia.DTOs.DTOModels.ErrorModelDTO? error) = await AbrirAsync(request.Buzon, default, admiteGoogle: true);
             if (b == null)
             {
                 return Fallar(dto, error);
