@@ -7,10 +7,6 @@ namespace SabioAPI.Services.Agenda.Mail;
 
 public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailService
 {
-    private sealed partial record OriginalGmail
-    {
-        public required ErrorModelDTO Error { get; init; }
-    }
     private sealed class VigiaGmail
     {
         public string? Historial { get; set; }

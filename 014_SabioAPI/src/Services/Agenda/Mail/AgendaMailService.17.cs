@@ -111,6 +111,16 @@ namespace SabioAPI.Services.Agenda.Mail
 
         private sealed partial class Etiquetado
         {
+            public AgendaMailService servicio;
+            public Abierto abierto;
+            public MailEtiquetarRequestDTO request;
+            public string etiqueta;
+            public HashSet<string> deSelrovik;
+            public MailOrdenEstado? estado;
+            public SemaphoreSlim turno;
+            public int fallas;
+            public CancellationToken ct;
+
             internal List<string> Categorias(MailParaOrdenar m)
             {
                 // Drops the target label, and when adding one of our labels also drops our other

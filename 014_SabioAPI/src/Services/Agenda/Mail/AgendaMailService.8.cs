@@ -134,9 +134,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
                 .Select(v => (v, c: v["conversationId"]?.GetValue<string>(), sent: v["sentDateTime"]?.GetValue<DateTime>().ToUniversalTime()))
                 .Where(x => x.sent is not null && !string.IsNullOrEmpty(x.c))
                 .GroupBy(x => x.c!).Select(g => g.MaxBy(x => x.sent)!)
-                .Select(x => new Envio(
-                    x.c!, x.sent!.Value, (x.v?["id"]?.ToString() ?? "") + "|" + (x.v?["subject"]?.ToString() ?? ""),
-                    Mails.Resumen(x.v!, buzon, MailNombre.Enviados)))
+                .Select(x => new Envio(Resumen<MailResumenDTO>(x.v!, buzon), x.c!, x.sent!.Value))
                 .Where(e => !EsAutomatico(e.Mensaje)
                     && !string.Equals(EmailDe(e.Mensaje.De), propia, StringComparison.OrdinalIgnoreCase))
                 .ToList();
@@ -162,7 +160,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
                 .ToHashSet(StringComparer.Ordinal);
             // A null cubiertoDesde means the received search covered everything, so no send is
             // cut.
-            dto.Mensajes = candidatos.Where(e => e.Enviado >= (cubiertoDesde ?? DateTime.MinValue))
+            dto.Mensajes = sueltos.Where(e => !descartar.Contains(e.Conversacion) && e.Enviado >= (cubiertoDesde ?? DateTime.MinValue))
                 .Select(e => e.Mensaje).OrderBy(m => m.Fecha).ToList();
             dto.Success = true;
             return dto;
