@@ -141,7 +141,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             => cubiertoDesde.HasValue && e.Enviado < cubiertoDesde && !Respondida(e);
 
         internal async Task<(Envio, bool?)> ConRespuestaAsync(Envio e)
-            => (e, await origen.servicio.RespondidoAsync(origen.b, e, propia, origen.ct));
+            => (e, await origen.servicio.EnEntrantesAsync(e, propia, origen.b, origen.ct));
 
         internal bool Pendiente(Envio e)
             => !descartar.Contains(e.Conversacion) && !Respondida(e);

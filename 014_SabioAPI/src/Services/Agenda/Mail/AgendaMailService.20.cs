@@ -14,7 +14,7 @@ namespace SabioAPI.Services.Agenda.Mail
         /// <summary>Token de la cuenta de servicio actuando como el buzón (delegación de todo el dominio). Se reusa mientras le queden más de 5 minutos; devuelve el token o el motivo por el que no se pudo.</summary>
         private async Task<(string? Token, string? Error)> TokenDelegadoAsync(string buzon, string alcance, CancellationToken ct)
         {
-            string? json = _opciones.GoogleCuentaServicio;
+            string? json = oauth.GoogleCuentaServicio;
             if (json == null)
                 return (null, "Para los buzones compartidos de Gmail falta la cuenta de servicio en la configuración (Videollamadas → Gmail · Cuenta de servicio).");
             // Tokens are cached per mailbox and scope together, so the same mailbox under another

@@ -144,7 +144,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             // the list.
             var desdeHilo = candidatos.Min(e => e.Enviado);
             // El último recibido de cada hilo, desde el envío más viejo.
-            var (ultimas, cubiertoDesde, fuera) = await UltimasRespuestasAsync(b,
+            var (ultimas, cubiertoDesde, fuera) = await UltimosPorConversacionAsync(b,
                 desdeHilo.ToString("yyyy-MM-ddTHH:mm:ssZ"), propia, ct);
             if (fuera is not null) return Fallar(dto, ErrorGraph(fuera, "leer los mensajes recibidos"));
             // Los más nuevos primero y hasta cierto número: cada
@@ -154,7 +154,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             // Only the newest MaxConversacionesSueltas are checked, each one with its own
             // concurrent search.
             var rtas = await System.Threading.Tasks.Task.WhenAll(sueltos.Take(MaxConversacionesSueltas)
-                .Select(async e => (e, await RespondidoAsync(b, e, propia, ct))));
+                .Select(async e => (e, await EnEntrantesAsync(e, propia, b, ct))));
             var descartar = sueltos.Skip(MaxConversacionesSueltas).Select(e => e.Conversacion)
                 .Concat(rtas.Where(x => x.Item2 != false).Select(x => x.e.Conversacion))
                 .ToHashSet(StringComparer.Ordinal);

@@ -1,4 +1,6 @@
 using System.Net.Http;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.WebUtilities;
 using System.Text.Json.Nodes;
 using MimeKit;
 using QuataTia.DTOs.Agenda;
@@ -57,42 +59,53 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             v["receivedDateTime"]?.GetValue<DateTime>().ToUniversalTime() ?? default,
             otros));
 
-    /// <summary>Si la conversación de un envío tuvo después una respuesta de otro; null si Graph no contestó.</summary>
-    private async Task<bool?> RespondidoAsync(Abierto b, Envio e, string propia, CancellationToken ct)
-    {
-        var r = await GraphAsync(b.Token, HttpMethod.Get, $"{b.Base}/messages?$filter={Uri.EscapeDataString("conversationId eq '" + e.Conversacion.Replace("'", "''") + "'")}"
-            + "&$select=receivedDateTime,isDraft,from&$top=50", null, ct);
-        if (!r.Ok) return null;
-        var posterior = new RespuestaPosterior { e = e, propia = propia };
-        return ((r.Json?["value"] as JsonArray) ?? []).Any(v => v is not null && posterior.EsRespuesta(v));
-    }
+    /// <summary>El filtro de Graph por remitente, ya escapado para la URL.</summary>
+    private static string FiltroRemitente(string direccion)
+        => Uri.EscapeDataString("from/emailAddress/address eq '" + direccion.Replace("'", "''") + "'");
 
     /// <summary>
-    /// El último recibido de otros en cada conversación desde <paramref name="desde"/>. Se leen hasta MaxPaginasNovedades
-    /// páginas: si quedan más, cubiertoDesde es la fecha más vieja que se llegó a ver. Si Graph falla, su respuesta vuelve en fuera.
+    /// La baja que ofrece un mail según sus encabezados: List-Unsubscribe trae los enlaces entre &lt;&gt; (https y/o mailto)
+    /// y List-Unsubscribe-Post con List-Unsubscribe=One-Click dice que el https se hace a un clic.
     /// </summary>
-    private async Task<(Dictionary<string, DateTime> Ultimas, DateTime? CubiertoDesde, Respuesta? Fuera)> UltimasRespuestasAsync(Abierto b, string desde, string propia, CancellationToken ct)
+    private static Desuscripcion BajaDe(Func<string, string> encabezado)
     {
-        var ultimas = new Dictionary<string, DateTime>(StringComparer.Ordinal);
-        string? url = $"{b.Base}/messages?$filter={Uri.EscapeDataString("receivedDateTime ge " + desde)}&$orderby=receivedDateTime desc&$top=100&$select=conversationId,receivedDateTime,from,isDraft";
-        DateTime? masVieja = null;
-        for (var pagina = 0; url != null; pagina++)
+        var enlaces = Regex.Matches(encabezado("List-Unsubscribe") ?? string.Empty, "<([^>]+)>").Select(m => m.Groups[1].Value.Trim()).ToList();
+        var https = enlaces.FirstOrDefault(e => e.StartsWith("https://", StringComparison.OrdinalIgnoreCase));
+        var mailto = enlaces.FirstOrDefault(e => e.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase));
+        var unClic = https != null && (encabezado("List-Unsubscribe-Post") ?? string.Empty).Contains("List-Unsubscribe=One-Click", StringComparison.OrdinalIgnoreCase);
+        return new Desuscripcion(https, mailto, unClic);
+    }
+
+    /// <summary>La baja de un mail de Outlook, de sus encabezados de internet; null si Graph no los dio.</summary>
+    private static async Task<Desuscripcion?> LeerBajaAsync(Abierto b, string id, Func<string, Task<Respuesta>> pedir)
+    {
+        var r = await pedir($"{b.Base}/messages/{Uri.EscapeDataString(id)}?$select=internetMessageHeaders");
+        if (!r.Ok) return null;
+        var encabezados = (r.Json?["internetMessageHeaders"] as JsonArray) ?? [];
+        return BajaDe(nombre => encabezados.FirstOrDefault(h => string.Equals(h?["name"]?.GetValue<string>(), nombre, StringComparison.OrdinalIgnoreCase))?["value"]?.GetValue<string>() ?? string.Empty);
+    }
+
+    /// <summary>La baja a un clic (RFC 8058): un POST con List-Unsubscribe=One-Click al enlace; true si el remitente la aceptó.</summary>
+    private async Task<bool> UnClicAsync(string url, CancellationToken ct)
+    {
+        try
         {
-            if (pagina == MaxPaginasNovedades) return (ultimas, masVieja, null);
-            var r = await GraphAsync(b.Token, HttpMethod.Get, url, null, ct);
-            if (!r.Ok) return (ultimas, null, r);
-            foreach (var v in (r.Json?["value"] as JsonArray) ?? [])
-            {
-                var conversacion = v?["conversationId"]?.GetValue<string>();
-                var fecha = v?["receivedDateTime"]?.GetValue<DateTime>().ToUniversalTime();
-                if (conversacion is null || fecha is null) continue;
-                masVieja = fecha;
-                if (v!["isDraft"]?.GetValue<bool>() == true
-                    || string.Equals(v["from"]?["emailAddress"]?["address"]?.GetValue<string>()?.Trim(), propia, StringComparison.OrdinalIgnoreCase)) continue;
-                if (!ultimas.TryGetValue(conversacion, out var ultima) || fecha > ultima) ultimas[conversacion] = fecha.Value;
-            }
-            url = r.Json?["@odata.nextLink"]?.GetValue<string>();
+            using var res = await httpClientFactory.CreateClient().PostAsync(url,
+                new FormUrlEncodedContent([new KeyValuePair<string, string>("List-Unsubscribe", "One-Click")]), ct);
+            return res.IsSuccessStatusCode;
         }
-        return (ultimas, null, null);
+        catch (HttpRequestException) { return false; }
+    }
+
+    /// <summary>El destinatario y el asunto de un enlace mailto de baja; sin asunto, "unsubscribe". Null si la dirección no sirve.</summary>
+    private static (string Para, string Asunto)? MailDeBaja(string mailto)
+    {
+        var resto = mailto.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase) ? mailto[7..] : mailto;
+        var signo = resto.IndexOf('?');
+        var para = Uri.UnescapeDataString(signo < 0 ? resto : resto[..signo]).Trim();
+        if (!MailReglas.DireccionValida(para)) return null;
+        var asunto = signo < 0 ? null : QueryHelpers.ParseQuery(resto[signo..])
+            .FirstOrDefault(x => x.Key.Equals("subject", StringComparison.OrdinalIgnoreCase)).Value.ToString();
+        return (para, string.IsNullOrWhiteSpace(asunto) ? "unsubscribe" : asunto);
     }
 }

@@ -252,10 +252,9 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
 
     public async Task<List<int>> UsuariosConOrdenAutoAsync(string alias, CancellationToken ct)
     {
-        var st = await LeerAsync(alias, 0, false);
         // This returns the users who have any account with a refresh token, once each, whether or
-        // not automatic sorting is on.
-        return st.Cuentas.Where(c => !string.IsNullOrEmpty(c.Tokens?.Renovar)).Select(c => c.Usuario).Distinct().ToList();
+        // not automatic sorting is on: each user's accounts are in their own row.
+        return await UsuariosConRenovacionAsync(alias, ct);
     }
 
     /// <summary>Los buzones de un usuario en que la orden automática está encendida.</summary>
