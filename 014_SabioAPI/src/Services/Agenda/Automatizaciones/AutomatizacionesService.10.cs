@@ -62,7 +62,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
 
         public async Task<List<AutomatizacionRamaDTO>> ListarOpcionesRamas(string alias)
         {
-            await using var db = this.fabricaContextos.CreateDbContext(alias);
+            await using var db = _dbFactory.CreateDbContext(alias);
             var ramas = await db.Arbol
                 .AsNoTracking()
                 .Select(a => new { a.Codigo, a.Label, a.Padre, a.Oculta })

@@ -21,7 +21,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         await candado.WaitAsync();
         try
         {
-        await using var ctx = ahkk.CreateDbContext(alias);
+        await using var ctx = _dbFactory.CreateDbContext(alias);
 
         var config = await ctx.Parametros
             .FirstOrDefaultAsync(p => p.Empres == fila.Empres && p.Codigo == fila.Codigo);
@@ -67,9 +67,9 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
     /// Usuario para las acciones de una automatización (enviar mail, cambiar fila):
     /// datos, habilitación y permisos concedidos. Un root no necesita permisos.
     /// </summary>
-    public async Task<AutomatizacionUsuario> ObtenerUsuarioAhkkAsync(string? alias, short numero)
+    public async Task<AutomatizacionUsuario> UsuarioAsync(string? alias, short numero)
     {
-        using var ctx = ahkk.CreateDbContext(alias);
+        using var ctx = _dbFactory.CreateDbContext(alias);
         var usuario = await ctx.Usuarios
             .AsNoTracking()
             .Where(x => x.Numero == numero)
@@ -82,7 +82,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
 
         var permisos = esRoot || usuario == null
             ? new Dictionary<string, bool>()
-            : await ahkm.GetPermisosDeUsuarioAsync(alias, numero);
+            : await _sistemaConfig.GetPermisosDeUsuarioAsync(alias, numero);
 
         // Habili true means disabled, so a missing user is never enabled. Only the first address
         // from Email is used.
@@ -111,7 +111,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         if (tenant is null)
             return [];
 
-        await using var ctx = ahkk.CreateDbContext(tenant);
+        await using var ctx = _dbFactory.CreateDbContext(tenant);
 
         var usuarios = await ctx.Usuarios
             .AsNoTracking()

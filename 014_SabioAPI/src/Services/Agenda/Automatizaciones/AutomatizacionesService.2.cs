@@ -34,7 +34,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
 
             AutomatizacionUsuario usuario = await UsuarioAsync(alias, idUsuario);
 
-            using var db = ahkk.CreateDbContext(alias);
+            using var db = _dbFactory.CreateDbContext(alias);
 
             // A missing request or code becomes an empty code, which finds no row and takes the
             // not-found reply.
@@ -141,7 +141,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
 
             AutomatizacionUsuario usuario = await UsuarioAsync(alias, idUsuario);
 
-            using var db = ahkk.CreateDbContext(alias);
+            using var db = _dbFactory.CreateDbContext(alias);
 
             string cod = codigo?.Trim() ?? string.Empty;
             ParametrosModel? fila = await db.Parametros.FirstOrDefaultAsync(p => p.Codigo == cod);
@@ -305,7 +305,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
             }
 
             // The true flag marks this as a test send, the same as in ArmarAsync.
-            AutomatizacionEnvioResultado envio = await ahko.EnviarAsync(alias, config, armado, true, ct);
+            AutomatizacionEnvioResultado envio = await _envio.EnviarAsync(alias, config, armado, true, ct);
             if (envio.Motivo != null)
             {
                 return Fallar(dto, CreateParameterError("No salió la prueba: " + envio.Motivo));
@@ -362,7 +362,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         string? guardada = null;
         if (!string.IsNullOrWhiteSpace(codigo))
         {
-            await using var db = ahkk.CreateDbContext(alias);
+            await using var db = _dbFactory.CreateDbContext(alias);
 
             string cod = codigo.Trim();
             // This is a read-only lookup, so it is not tracked and nothing here is saved.
@@ -380,7 +380,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         }
 
         string titulo = AccionEncargoSelrovik.Titulo(config);
-        AutomatizacionCorridaInicio inicio = await ahku.IniciarAsync(alias,
+        AutomatizacionCorridaInicio inicio = await _encargos.IniciarAsync(alias,
             new AutomatizacionCorrida(guardada, titulo, (int)usuario.Numero, config.Encargo, pendiente, "«Correr ahora»", true),
             ct);
         // A null ChatId means the run did not start. The Motivo that came back is shown if there
@@ -418,7 +418,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         await candado.WaitAsync(CancellationToken.None);
         try
         {
-            await using var db = ahkk.CreateDbContext(alias);
+            await using var db = _dbFactory.CreateDbContext(alias);
 
             ParametrosModel? fila = await db.Parametros.FirstOrDefaultAsync(p => p.Codigo == codigo, CancellationToken.None);
             AutomatizacionesService.Fila? leida = fila == null ? null : LeerFila(fila);
@@ -497,7 +497,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
             return Fallar(dto, CreateParameterError("Esta receta no se manda a cada destinatario."));
         }
 
-        AutomatizacionAudienciaResuelta audiencia = await ahkp.ResolverAsync(alias, config, ct);
+        AutomatizacionAudienciaResuelta audiencia = await _audiencias.ResolverAsync(alias, config, ct);
         if (audiencia.Falla != null)
         {
             return Fallar(dto, CreateParameterError(audiencia.Falla));
@@ -531,7 +531,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
             return Fallar(dto, CreateParameterError($"Con {destinatario.Nombre}: {armado.Motivo}"));
         }
 
-        string? noSalio = await ahko.EnviarADestinatarioAsync(alias, config, armado, destinatario,
+        string? noSalio = await _envio.EnviarADestinatarioAsync(alias, config, armado, destinatario,
             usuario.Email, ct);
         if (noSalio != null)
         {

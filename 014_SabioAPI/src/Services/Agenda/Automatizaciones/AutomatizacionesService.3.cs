@@ -50,7 +50,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                     return Fallar(dto, ServiceErrorBase.CreateUnauthorizedError(falla));
                 }
 
-                var resuelta = await ahkp.ResolverAsync(alias, config, CancellationToken.None);
+                var resuelta = await _audiencias.ResolverAsync(alias, config, CancellationToken.None);
                 if (resuelta.Falla != null)
                 {
                     return Fallar(dto, ServiceErrorBase.CreateParameterError(resuelta.Falla));
@@ -77,7 +77,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
 
         private async Task<List<Fila>> FilasAsync(string alias, CancellationToken ct)
         {
-            using var db = ahkk.CreateDbContext(alias);
+            using var db = _dbFactory.CreateDbContext(alias);
             var filas = await db.Parametros.AsNoTracking()
                 .Where(p => p.Codigo.StartsWith(PrefijoAutomatizacion) || p.Codigo.StartsWith(PrefijoCubos))
                 .ToListAsync(ct);
@@ -215,7 +215,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                 return null;
             }
             // The query is actually run once to prove it works before it is accepted.
-            var probada = await ahkq.EjecutarAsync(alias, config.Consulta, CancellationToken.None);
+            var probada = await _consultas.EjecutarAsync(alias, config.Consulta, CancellationToken.None);
             if (probada.Error != null)
             {
                 return $"La consulta no corre: {probada.Error}";
@@ -275,14 +275,14 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
         private async Task DeclararPermisosAsync(string alias)
         {
             // Registers all three permissions so they can be granted even before anyone uses them.
-            await ahkm.EnsureApiPermisoUsecaseExistsAsync(alias, "AGENDADEL", "Agenda: recordar a otros y otros mails");
+            await _sistemaConfig.EnsureApiPermisoUsecaseExistsAsync(alias, "AGENDADEL", "Agenda: recordar a otros y otros mails");
             var envios = CubosService.PermisoDeEnvios;
-            await ahkm.EnsureApiPermisoUsecaseExistsAsync(alias, envios.Item1, envios.Item2);
-            await ahkm.EnsureApiPermisoUsecaseExistsAsync(alias, PermisoMasivo, DescripcionPermisoMasivo);
+            await _sistemaConfig.EnsureApiPermisoUsecaseExistsAsync(alias, envios.Item1, envios.Item2);
+            await _sistemaConfig.EnsureApiPermisoUsecaseExistsAsync(alias, PermisoMasivo, DescripcionPermisoMasivo);
         }
 
         private IAutomatizacionAccion Accion(string plantilla)
-            => ahkn.FirstOrDefault(a => a.Plantilla == plantilla);
+            => _acciones.FirstOrDefault(a => a.Plantilla == plantilla);
 
         /// <summary>Los días van ordenados y sin los que no existen; lo que la plantilla no usa se vacía, para que si después
         /// se cambia la plantilla no quede con datos de la otra.</summary>

@@ -95,7 +95,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
     // ¿Quién pregunta? El alias de la empresa y el número de usuario, tomados de los claims.
     private (string Empres, short Usuario) Contexto()
     {
-        var usuario = httpContext.HttpContext?.User;
+        var usuario = _httpContextAccessor.HttpContext?.User;
         var empres = usuario?.GetAlias();
         var numero = usuario?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
 
@@ -110,9 +110,9 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
     {
         try
         {
-            using var db = dbFactory.CreateDbContext(alias);
+            using var db = _dbFactory.CreateDbContext(alias);
             // Observations are cut to 500 characters before they reach the log table.
-            await useCaseEventLog.AppendLogWithUseCaseCodeAsync(db, usuario, CasoAuditoria,
+            await _auditoria.AppendLogWithUseCaseCodeAsync(db, usuario, CasoAuditoria,
                 Recortar(obsolmedorn, 500), null, codigo);
         }
         catch (Exception ex)
@@ -163,7 +163,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         if (filas.Count == 0)
             return;
 
-        var nombres = new NombresDelEvento(dbFactory, alias);
+        var nombres = new NombresDelEvento(_dbFactory, alias);
 
         foreach (var ev in eventos)
         {
@@ -285,7 +285,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
 
             // The warning uses CancellationToken.None so that it is sent even if the batch is
             // being cancelled.
-            await avisador.AvisarProblemaAsync(alias, fila.Codigo, config.CreadoPor,
+            await _envio.AvisarProblemaAsync(alias, fila.Codigo, config.CreadoPor,
                 config.Nombre ?? fila.Codigo, "Se apagó: " + noPuede, CancellationToken.None);
 
             return;
@@ -315,7 +315,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
                 return;
             }
 
-            condicion = await consultas.EjecutarAsync(alias, sql, ct);
+            condicion = await _consultas.EjecutarAsync(alias, sql, ct);
 
             if (condicion.Error is not null)
             {
@@ -350,7 +350,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         // Selrovik no avisa: trabaja. Se le encarga la corrida y se anota el chat en que quedó.
         if (config.Plantilla == "SELROVIK")
         {
-            var iniciar = await encargos.IniciarAsync(alias, new AutomatizacionCorrida(
+            var iniciar = await _encargos.IniciarAsync(alias, new AutomatizacionCorrida(
                 fila.Codigo, nombre, Corredor(config), config.Encargo!,
                 hallazgo, await nombres.DescribirAsync(ev, false),
                 false, config.DecideSolo), ct);
@@ -369,7 +369,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         // The condition result can also decide who gets notified.
         var (usuarios, roles) = Destinatarios(config, creador, condicion);
 
-        var resultado = await avisador.AvisarEventoAsync(alias, fila.Codigo, config, aviso, usuarios, roles, ct);
+        var resultado = await _envio.AvisarEventoAsync(alias, fila.Codigo, config, aviso, usuarios, roles, ct);
         await AnotarSaltoAsync(alias, fila, ok: resultado.Motivo is null,
             texto: resultado.Motivo is null
                 ? $"El {hora:dd/MM HH:mm} saltó: {Recortar(descripcion, 140).TrimEnd('.')}. {resultado.Resumen}"
@@ -395,7 +395,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
             return null;
         }
 
-        // «Cuando se graba» lee tablas: pide el permiso de las consultas.
+        // «Cuando se graba» lee tablas: pide el permiso de las _consultas.
         return creador.Puede(AutomatizacionConsultas.Permiso)
             ? null
             : $"Escuchar lo que se graba pide el permiso «IA: ejecutar consultas SQL de solo lectura», que {creador.Nombre} no tiene.";
@@ -463,7 +463,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
 
         try
         {
-            await using var db = dbFactory.CreateDbContext(alias);
+            await using var db = _dbFactory.CreateDbContext(alias);
 
             var modelo = await db.Parametros.FirstOrDefaultAsync(
                 p => p.Empres == fila.Empres && p.Codigo == fila.Codigo, CancellationToken.None);
@@ -535,7 +535,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         if (string.IsNullOrWhiteSpace(config.TerminaCuando))
             return false;
 
-        var resultado = await consultas.EjecutarAsync(alias, config.TerminaCuando, ct);
+        var resultado = await _consultas.EjecutarAsync(alias, config.TerminaCuando, ct);
 
         if (resultado.Error is not null)
         {
@@ -555,7 +555,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         // Records success and switches off in one write; the run then ends without notifying
         // through the normal path.
         await AnotarSaltoAsync(alias, fila, true, texto, null, true);
-        await avisador.AvisarTerminoAsync(alias, fila.Codigo, Corredor(config),
+        await _envio.AvisarTerminoAsync(alias, fila.Codigo, Corredor(config),
             string.IsNullOrWhiteSpace(config.Nombre) ? fila.Codigo : config.Nombre.Trim(), texto, CancellationToken.None);
 
         return true;

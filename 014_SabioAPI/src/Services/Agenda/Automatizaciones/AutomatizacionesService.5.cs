@@ -44,7 +44,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
             return "Ya no está en el menú.";
         }
 
-        await using var db = ahkk.CreateDbContext(alias);
+        await using var db = _dbFactory.CreateDbContext(alias);
         var uc = await db.Usecase.FirstOrDefaultAsync(u => u.Codigo == codigo);
         // With no branch chosen, the branch with the lowest code is used; that throws when no
         // branches exist.
@@ -83,7 +83,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
                 // A permission is granted only when the user does not already have it enabled.
                 if (!yaTiene)
                 {
-                    await ahkv.GrabarPermisosUsuarioAsync(alias, new GrabarPermisosMatrizDTO
+                    await _gestionUsuarios.GrabarPermisosUsuarioAsync(alias, new GrabarPermisosMatrizDTO
                     {
                         Numero = n,
                         Items = new List<PermisoMatrizLineaDTO> { new() { Codigo = codigo, Habili = true } },
@@ -100,7 +100,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
                     .AnyAsync(p => p.Usuari == n && p.Casous == codigo);
                 if (estaba)
                 {
-                    await ahkv.GrabarPermisosUsuarioAsync(alias, new GrabarPermisosMatrizDTO
+                    await _gestionUsuarios.GrabarPermisosUsuarioAsync(alias, new GrabarPermisosMatrizDTO
                     {
                         Numero = n,
                         Items = new List<PermisoMatrizLineaDTO> { new() { Codigo = codigo, Habili = false } },
@@ -127,7 +127,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
     /// </summary>
     private async Task OcultarDelMenuAsync(string alias, string codigo)
     {
-        await using var db0 = ahkk.CreateDbContext(alias);
+        await using var db0 = _dbFactory.CreateDbContext(alias);
         // Only rows that use the menu form are hidden, but user and group permissions for the code
         // are removed whatever the form.
         var uc = await db0.Usecase.FirstOrDefaultAsync(u => u.Codigo == codigo && u.Formul == FormularioMenu);
@@ -256,7 +256,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         }
 
         // Sin el modo libre, Cubos todavía no abandonó el menú y la hoja sigue siendo suya.
-        if (!AgendaService.Habilitada(ahkt, alias) && fila.Config.Plantilla != "SELROVIK")
+        if (!AgendaService.Habilitada(_configuration, alias) && fila.Config.Plantilla != "SELROVIK")
         {
             return (null, CreateForbiddenError("Este código de ejecución no pertenece al sistema de automatizaciones."));
         }
@@ -352,9 +352,9 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
 
     private async Task InvalidarMenuAsync(string alias)
     {
-        await ahkm.InvalidateArbolCacheAsync(alias);
-        await ahkm.InvalidateNodosCacheAsync(alias);
-        await ahkm.InvalidatePermisosCacheAsync(alias);
+        await _sistemaConfig.InvalidateArbolCacheAsync(alias);
+        await _sistemaConfig.InvalidateNodosCacheAsync(alias);
+        await _sistemaConfig.InvalidatePermisosCacheAsync(alias);
     }
 
     /// <summary>Puesta al día de las escuchas de eventos de la empresa.</summary>
@@ -363,14 +363,14 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
 
     private async Task<List<Fila>> FilasDelMotorAsync(string alias, CancellationToken ct)
     {
-        var selrovik = AgendaService.Habilitada(ahkt, alias);
+        var selrovik = AgendaService.Habilitada(_configuration, alias);
         // Without the free mode, only Cubos rows and SELROVIK rows reach the engine.
         return (await FilasAsync(alias, ct))
             .Where(f => selrovik || f.DeCubos || f.Config.Plantilla == "SELROVIK").ToList();
     }
 
     private void ActualizarEscuchas(string alias, IEnumerable<Fila> filas)
-        => ahky.Actualizar(alias, filas.Select(f => f.Config)
+        => _escuchas.Actualizar(alias, filas.Select(f => f.Config)
             .Where(c => c.Evento != null && c.Activo && AutomatizacionReglas.Validar(c) == null));
 
     /// <summary>
@@ -379,7 +379,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
     /// </summary>
     public async Task<DateTime?> RevisarAsync(string alias, DateTime ahoraUtc, CancellationToken ct)
     {
-        var selrovik = AgendaService.Habilitada(ahkt, alias);
+        var selrovik = AgendaService.Habilitada(_configuration, alias);
         var filas = (await FilasAsync(alias, ct))
             .Where(f => selrovik || f.DeCubos || f.Config.Plantilla == "SELROVIK").ToList();
         ActualizarEscuchas(alias, filas);

@@ -75,7 +75,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                 // the 9 MB cap, and each one goes out in its own send.
                 foreach (TurnoArmado a in paraMandar)
                 {
-                    a.Envio = await ahko.EnviarAsync(alias, a.Fila.Config, a.Armado!, false, ct);
+                    a.Envio = await _envio.EnviarAsync(alias, a.Fila.Config, a.Armado!, false, ct);
                     a.Motivo = a.Envio!.Motivo;
                     await CerrarTurnoAsync(alias, a);
                     if (a.Motivo != null && a.Intento < 3)
@@ -88,7 +88,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
             List<(AutomatizacionConfigDTO Config, AutomatizacionArmado Armado, string Codigo)> tandas = [.. paraMandar.Select(a => (a.Fila.Config, a.Armado!, a.Fila.Codigo))];
             // Every turn in the bundle gets the same result, so a single failure reason marks all
             // of them and schedules a retry for each one still under attempt 3.
-            AutomatizacionEnvioResultado juntas = await ahko.EnviarJuntasAsync(alias, tandas, ct);
+            AutomatizacionEnvioResultado juntas = await _envio.EnviarJuntasAsync(alias, tandas, ct);
             string? motivo = juntas.Motivo;
             List<string> titulos = [.. paraMandar.Select(a => a.Titulo)];
             foreach (TurnoArmado a in paraMandar)
@@ -214,7 +214,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
             TurnoArmado hecho = await ArmarTurnoAsync(alias, fila, turno, clave, intento, ct);
             if (hecho.Listo)
             {
-                hecho.Envio = await ahko.EnviarAsync(alias, fila.Config, hecho.Armado!, false, ct);
+                hecho.Envio = await _envio.EnviarAsync(alias, fila.Config, hecho.Armado!, false, ct);
                 hecho.Motivo = hecho.Envio!.Motivo;
             }
             await CerrarTurnoAsync(alias, hecho);
@@ -241,7 +241,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                     try
                     {
                         string cuando = "su horario (" + AutomatizacionReglas.Descripcion(fila.Config).TrimEnd('.').ToLowerInvariant() + ")";
-                        AutomatizacionCorridaInicio arranque = await ahku.IniciarAsync(
+                        AutomatizacionCorridaInicio arranque = await _encargos.IniciarAsync(
                             alias,
                             new AutomatizacionCorrida(fila.Codigo, hecho.Titulo, corredor, fila.Config.Encargo, hecho.Armado!.ParaSelrovik, cuando, false, fila.Config.DecideSolo),
                             ct);
@@ -308,7 +308,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                 Fila fila;
                 try
                 {
-                    await using SabioDbContext.SabioDbContext db = ahkk.CreateDbContext(alias);
+                    await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
                     ParametrosModel? parametro = await db.Parametros.FirstOrDefaultAsync(p => p.Codigo == codigo, CancellationToken.None);
                     if (parametro == null)
                     {
@@ -361,7 +361,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                 {
                     foreach (int quien in QuienesSeEnteran(fila.Config))
                     {
-                        await ahko.AvisarProblemaAsync(alias, codigo, quien, titulo, detalle, CancellationToken.None);
+                        await _envio.AvisarProblemaAsync(alias, codigo, quien, titulo, detalle, CancellationToken.None);
                     }
                 }
                 else
@@ -381,7 +381,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
         private async Task AvisarResultadoAsync(string alias, AutomatizacionConfigDTO config, string titulo, string resumen, AutomatizacionCorridaFin fin)
         {
             List<string> nombres = CuboEnvioAgenda.Destinatarios(config.Para).Item1;
-            string? portal = ahkt["Settings:Agenda:UrlPortal"]?.Trim().TrimEnd('/');
+            string? portal = _configuration["Settings:Agenda:UrlPortal"]?.Trim().TrimEnd('/');
             // The link exists only when the portal setting is non-empty; the chat id is
             // URL-escaped.
             string? link = portal != null && portal.Length > 0 ? portal + "/sabio-ia?chat=" + Uri.EscapeDataString(fin.ChatId) : null;
@@ -391,7 +391,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                 // something is pending confirmation.
                 if (fin.PorConfirmar > 0)
                 {
-                    await ahko.AvisarParaConfirmarAsync(alias, Corredor(config), titulo, resumen, link, CancellationToken.None);
+                    await _envio.AvisarParaConfirmarAsync(alias, Corredor(config), titulo, resumen, link, CancellationToken.None);
                 }
                 return;
             }
@@ -404,7 +404,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                 // Una copia de la configuración sin WhatsApp: el mail va solo por mail.
                 AutomatizacionConfigDTO parael = AutomatizacionJson.Leer<AutomatizacionConfigDTO>(AutomatizacionJson.Escribir(config));
                 parael.PorWhatsApp = false;
-                AutomatizacionEnvioResultado envio = await ahko.EnviarAsync(alias, parael, new AutomatizacionArmado { Asunto = asunto, Html = html }, false, CancellationToken.None);
+                AutomatizacionEnvioResultado envio = await _envio.EnviarAsync(alias, parael, new AutomatizacionArmado { Asunto = asunto, Html = html }, false, CancellationToken.None);
                 if (envio.Motivo != null)
                 {
                     MyLogger.logger.Warning("Agenda · encargo a Selrovik «{Titulo}» (empresa {Alias}): no salió el mail con el resultado: {Motivo}", titulo, alias, envio.Motivo);
@@ -416,7 +416,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
             }
             string detalle = asunto + "\n\n" + TextoPlano(fin.Respuesta ?? resumen) + (link == null ? "\n\nLa corrida está en tus charlas de Selrovik." : "\n\n" + link);
             // The WhatsApp text is capped at 3500 characters and goes to the runner.
-            string? mal = await ahks.AvisarAsync(alias, Corredor(config), Recortar(detalle, 3500), null, 0, CancellationToken.None, titulo);
+            string? mal = await _whatsApp.AvisarAsync(alias, Corredor(config), Recortar(detalle, 3500), null, 0, CancellationToken.None, titulo);
             if (mal != null)
             {
                 MyLogger.logger.Warning("Agenda · encargo a Selrovik «{Titulo}» (empresa {Alias}): no salió el WhatsApp con el resultado: {Motivo}", titulo, alias, mal);

@@ -122,7 +122,7 @@ public sealed partial class AutomatizacionesService
                 await CerrarTurnoAsync(alias, hecho);
                 return false;
             }
-            AutomatizacionAudienciaResuelta resuelta = await ahkp.ResolverAsync(alias, config, ct);
+            AutomatizacionAudienciaResuelta resuelta = await _audiencias.ResolverAsync(alias, config, ct);
             if (resuelta.Falla is not null)
             {
                 hecho.Motivo = resuelta.Falla;
@@ -290,7 +290,7 @@ public sealed partial class AutomatizacionesService
         // mandar, el turno igual ya quedó registrado en el Memo2.
         try 
         {
-            await ahko.AvisarTandaAsync
+            await _envio.AvisarTandaAsync
             (
                 alias,
                 config,
@@ -357,7 +357,7 @@ public sealed partial class AutomatizacionesService
             {
                 return ((string?)null, true, false);
             }
-            string? error = await ahko.EnviarADestinatarioAsync(alias, config, armado, destinatario, null, ct);
+            string? error = await _envio.EnviarADestinatarioAsync(alias, config, armado, destinatario, null, ct);
             return (error, false, false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) 
@@ -424,7 +424,7 @@ public sealed partial class AutomatizacionesService
             Historial = fila.Estado.Historial,
             Tanda = tanda
         };
-        await using SabioDbContext.SabioDbContext db = ahkk.CreateDbContext(alias);
+        await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
         // Unlike CerrarTurnoAsync, this write takes no per-automation lock and keeps the history
         // read at the start of the run.
         SabioDbContext.ParametrosModel? dbFila =
@@ -533,7 +533,7 @@ public sealed partial class AutomatizacionesService
         await candado.WaitAsync(CancellationToken.None);
         try
         {
-            await using SabioDbContext.SabioDbContext db = ahkk.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
             SabioDbContext.ParametrosModel? dbFila =
                 await db.Parametros.FirstOrDefaultAsync(p => p.Empres == fila.Empres && p.Codigo == fila.Codigo);
             if (dbFila is not null)
@@ -624,7 +624,7 @@ public sealed partial class AutomatizacionesService
                 : [fila.Config.CreadoPor];
             foreach (int id in avisados)
             {
-                await ahko.AvisarProblemaAsync(alias, fila.Codigo, id, hecho.Titulo, resultado, CancellationToken.None);
+                await _envio.AvisarProblemaAsync(alias, fila.Codigo, id, hecho.Titulo, resultado, CancellationToken.None);
             }
         }
         catch (Exception e)
@@ -649,14 +649,14 @@ public sealed partial class AutomatizacionesService
         string? contenido = hecho.Armado?.ParaSelrovik;
         // Nothing happens when there is no wake service, nothing new was found, there is no Selrovik
         // config or content, or no creator to act as.
-        if (ahkz is null || hecho.SinNovedades || vigia is null || contenido is null
+        if (_selrovik is null || hecho.SinNovedades || vigia is null || contenido is null
             || hecho.Fila.Config.CreadoPor <= 0)
         {
             return;
         }
         try 
         {
-            await ahkz.DespertarAsync
+            await _selrovik.DespertarAsync
             (
                 alias,
                 hecho.Fila.Config.CreadoPor,
@@ -720,7 +720,7 @@ public sealed partial class AutomatizacionesService
             CancellationToken ct
         )
     {
-        await using SabioDbContext.SabioDbContext db = ahkk.CreateDbContext(alias);
+        await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
         // Sólo si la reserva sigue siendo la leída (o no había ninguna).
         System.Linq.IQueryable<SabioDbContext.ParametrosModel> actual =
             db.Parametros.Where(p => p.Empres == empres && p.Codigo == codigo);

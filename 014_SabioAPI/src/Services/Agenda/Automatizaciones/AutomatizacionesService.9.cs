@@ -45,7 +45,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                     .Distinct()
                     .ToList();
 
-                var db = dbFactory.CreateDbContext(alias);
+                var db = _dbFactory.CreateDbContext(alias);
                 try
                 {
                     // Only numbers from 1 to short.MaxValue reach this query; zero or larger
@@ -68,7 +68,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                         // chat, so the search moves on.
                         if (string.IsNullOrWhiteSpace(per?.Login)) continue;
 
-                        var ch = agentChats.Obtener(alias, numero, per.Login.Trim(), chat);
+                        var ch = _chats.Obtener(alias, numero, per.Login.Trim(), chat);
                         if (ch is not null)
                         {
                             resultado.Titulo = ch.Resumen.Title;

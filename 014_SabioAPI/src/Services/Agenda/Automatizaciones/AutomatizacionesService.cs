@@ -137,7 +137,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                         continue;
                     }
 
-                    // Sin Agenda sólo queda la de los encargos.
+                    // Sin Agenda sólo queda la de los _encargos.
                     if (accion is not AccionEncargoSelrovik && !conAgenda)
                     {
                         continue;

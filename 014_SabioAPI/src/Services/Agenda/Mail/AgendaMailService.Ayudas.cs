@@ -108,4 +108,17 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             .FirstOrDefault(x => x.Key.Equals("subject", StringComparison.OrdinalIgnoreCase)).Value.ToString();
         return (para, string.IsNullOrWhiteSpace(asunto) ? "unsubscribe" : asunto);
     }
+
+    /// <summary>Si el usuario puede ver el maestro de cuentas (ABMCUENTAS o ABMCLIENTE): sólo entonces se le dice de quién es una dirección.</summary>
+    private async Task<bool> VeCuentasAsync(SabioDbContext.SabioDbContext db, string alias, int usuario, CancellationToken ct)
+        => usuario is > 0 and <= short.MaxValue
+            && (await sistemaConfig.TienePermisoDeUsuarioAsync(alias, (short)usuario, "ABMCUENTAS")
+                || await sistemaConfig.TienePermisoDeUsuarioAsync(alias, (short)usuario, "ABMCLIENTE"));
+
+    /// <summary>El id de cliente de la cuenta de servicio de Google (client_id de su clave JSON), para el mensaje de delegación; "?" si no se lee.</summary>
+    private static string TryClienteDe(string json)
+    {
+        try { return JsonNode.Parse(json)?["client_id"]?.GetValue<string>() ?? "?"; }
+        catch (System.Text.Json.JsonException) { return "?"; }
+    }
 }
