@@ -46,6 +46,22 @@ namespace SabioAPI.Services
         }
 
         /// <summary>
+        /// Creates a standardized forbidden error response: the user is known but may not do this.
+        /// </summary>
+        protected static ErrorModelDTO CreateForbiddenError(string message)
+        {
+            return CreateErrorModel(message, 403, "Forbidden");
+        }
+
+        /// <summary>
+        /// Creates a standardized conflict error response: the request clashes with the current state.
+        /// </summary>
+        protected static ErrorModelDTO CreateConflictError(string message)
+        {
+            return CreateErrorModel(message, 409, "Conflict");
+        }
+
+        /// <summary>
         /// Creates a standardized error response based on status code.
         /// </summary>
         /// <param name="message">Error message.</param>

@@ -63,10 +63,10 @@ public sealed class AutomatizacionAudiencias
         // candidates.
         var fichas = config.Audiencia switch
         {
-            AutomatizacionAudiencia.CLIENTE or AutomatizacionAudiencia.PROVEEDOR =>
+            AutomatizacionAudiencia.Clientes or AutomatizacionAudiencia.Proveedores =>
                 await CuentasAsync(alias, config, ct),
-            AutomatizacionAudiencia.VENDEDOR => await VendedoresFichasAsync(alias, ct),
-            AutomatizacionAudiencia.USUARIO => await UsuariosAsync(alias, ct),
+            AutomatizacionAudiencia.Vendedores => await VendedoresFichasAsync(alias, ct),
+            AutomatizacionAudiencia.Usuarios => await UsuariosAsync(alias, ct),
             _ => new List<Ficha>()
         };
 
@@ -93,7 +93,7 @@ public sealed class AutomatizacionAudiencias
         {
             // Invalid addresses are discarded before the cap, so the five kept are the first five
             // valid ones, not the first five written.
-            var mails = CuboEnvioAgenda.Destinatarios(f.Mail).Mails
+            var mails = CuboEnvioAgenda.Destinatarios(f.Mail).Validos
                 .Where(CuboEnvioAgenda.EsMailValido).Take(MaxMailsPorDestinatario).ToList();
             // Sin un mail válido no hay a quién mandarle: queda afuera con el motivo.
             if (mails.Count > 0)
@@ -203,7 +203,7 @@ public sealed class AutomatizacionAudiencias
     private async Task<List<Ficha>> CuentasAsync(string alias, AutomatizacionConfigDTO config, CancellationToken ct)
     {
         await using var db = _dbFactory.CreateDbContext(alias);
-        var clientes = config.Audiencia == AutomatizacionAudiencia.CLIENTE;
+        var clientes = config.Audiencia == AutomatizacionAudiencia.Clientes;
 
         var q = db.Cuentas.AsNoTracking()
             .Where(c => c.Habili != true);
@@ -226,7 +226,7 @@ public sealed class AutomatizacionAudiencias
             .ToDictionary(s => s.Ctacte, s => clientes ? s.Saldo : -s.Saldo);
 
         return cuentas
-            .Select(c => new Ficha(c.Numint, c.Numero, c.Nombre?.Trim() ?? $"Cuenta {c.Numero}", c.Mail,
+            .Select(c => new Ficha(c.Numint, c.Numero ?? 0, c.Nombre?.Trim() ?? $"Cuenta {c.Numero}", c.Mail,
                 saldos.TryGetValue(c.Numint, out var s) ? s : 0m))
             .Where(f => !config.SoloConSaldo || Math.Abs(f.Saldo ?? 0) >= SaldoCero)
             .ToList();

@@ -43,7 +43,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
             var siguienteOrden = ramas
                 .Where(h => string.Equals((h.Padre ?? string.Empty).Trim(), raiz, StringComparison.OrdinalIgnoreCase))
                 .Select(h => h.Orden ?? 0)
-                .DefaultIfEmpty(0)
+                .DefaultIfEmpty((short)0)
                 .Max() + AnotarCada;
 
             // Orden is clamped to short.MaxValue; once siblings reach it, new branches share that

@@ -193,8 +193,8 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                 : $"Quien la creó ({creador.Nombre}) ya no está habilitado como usuario.";
 
         private static bool MismosMails(string a, string b)
-            => CuboEnvioAgenda.Destinatarios(a).Mails.Select(m => m.ToLowerInvariant())
-                .OrderBy(m => m).SequenceEqual(CuboEnvioAgenda.Destinatarios(b).Mails.Select(m => m.ToLowerInvariant()).OrderBy(m => m));
+            => CuboEnvioAgenda.Destinatarios(a).Validos.Select(m => m.ToLowerInvariant())
+                .OrderBy(m => m).SequenceEqual(CuboEnvioAgenda.Destinatarios(b).Validos.Select(m => m.ToLowerInvariant()).OrderBy(m => m));
 
         private static string ValidarConsulta(AutomatizacionUsuario usuario, AutomatizacionConfigDTO config)
         {
@@ -247,7 +247,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
             {
                 return null;
             }
-            var mails = CuboEnvioAgenda.Destinatarios(config.Para).Mails;
+            var mails = CuboEnvioAgenda.Destinatarios(config.Para).Validos;
             // Passes when every address is the user's own, compared without regard to case. An
             // empty address list also passes.
             if (mails.All(d => string.Equals(d, usuario.Email, StringComparison.OrdinalIgnoreCase)))
@@ -291,7 +291,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
             var config = entrada ?? new AutomatizacionConfigDTO();
             // The recipients are rewritten as a comma-separated list of the addresses
             // Destinatarios extracts.
-            config.Para = string.Join(", ", CuboEnvioAgenda.Destinatarios(config.Para).Mails);
+            config.Para = string.Join(", ", CuboEnvioAgenda.Destinatarios(config.Para).Validos);
             if (config.Evento is { } evento)
             {
                 evento.Oido = (evento.Oido ?? string.Empty).Trim().ToLowerInvariant();
@@ -380,7 +380,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
             config.Elegidos = masiva ? (config.Elegidos ?? new List<int>()).Where(n => n > 0).Distinct().Order().ToList() : new List<int>();
             config.Excluidos = masiva ? (config.Excluidos ?? new List<int>()).Where(n => n > 0).Distinct().Order().ToList() : new List<int>();
             // A date is kept only for the on-date frequency, and its time of day is dropped.
-            config.Fecha = config.Frecuencia != CuboEnvioFrecuencia.EnFecha ? null : config.Fecha?.Date;
+            config.Fecha = config.Frecuencia != CuboEnvioFrecuencia.UnaVez ? null : config.Fecha?.Date;
             return config;
         }
     }

@@ -23,7 +23,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         // A null list becomes empty. Entries without a key or with no value source are dropped
         // instead of failing the save.
         return (entradas ?? new System.Collections.Generic.List<AutomatizacionEntradaDTO>())
-            .Where(e => !string.IsNullOrWhiteSpace(e.Key) && e.Valor != AutomatizacionValorEntrada.Ninguno)
+            .Where(e => !string.IsNullOrWhiteSpace(e.Key) && e.Valor != AutomatizacionValorEntrada.PorDefecto)
             .Select(e => new AutomatizacionEntradaDTO
             {
                 Key = e.Key.Trim(),

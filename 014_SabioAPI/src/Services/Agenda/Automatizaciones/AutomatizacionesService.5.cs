@@ -48,7 +48,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         var uc = await db.Usecase.FirstOrDefaultAsync(u => u.Codigo == codigo);
         // With no branch chosen, the branch with the lowest code is used; that throws when no
         // branches exist.
-        rama = config.Rama ?? await RamaPorDefectoAsync(db);
+        rama = config.Rama ?? await AsegurarRamaSitios(db);
         var expuesto = Recortar(titulo, ConsultasDePrueba);
         if (uc == null)
         {
@@ -115,7 +115,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         // branch is not found.
         var hacia = string.Equals(rama, RamaPorDefecto, StringComparison.OrdinalIgnoreCase)
             ? EtiquetaRamaPorDefecto
-            : (await RamasAsync(alias)).FirstOrDefault(r => string.Equals(r.Codigo, rama, StringComparison.OrdinalIgnoreCase))
+            : (await ListarOpcionesRamas(alias)).FirstOrDefault(r => string.Equals(r.Codigo, rama, StringComparison.OrdinalIgnoreCase))
                 ?.Ruta ?? EtiquetaRamaPorDefecto;
         return $"Está en el menú, en «{hacia}».";
     }
@@ -140,13 +140,6 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         db0.Pergrupo.RemoveRange(await db0.Pergrupo.Where(p => p.Casous == codigo).ToListAsync());
         await db0.SaveChangesAsync();
         await InvalidarMenuAsync(alias);
-    }
-
-    private static async Task<string> RamaPorDefectoAsync(SabioDbContext.SabioDbContext db)
-    {
-        var r = await db.Ramas.AsNoTracking().OrderBy(x => x.Codigo).FirstOrDefaultAsync()
-            ?? throw new InvalidOperationException("No hay ramas cargadas.");
-        return r.Codigo;
     }
 
     /// <summary>Lo que muestra su hoja.</summary>
@@ -244,7 +237,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
 
     private async Task<(AutomatizacionesService.Fila? Fila, ErrorModelDTO Error)> FilaVisibleAsync(string alias, AutomatizacionUsuario usuario, string codigo)
     {
-        var fila = (await FilasAsync(alias)).FirstOrDefault(f => f.Codigo == codigo);
+        var fila = (await FilasAsync(alias, CancellationToken.None)).FirstOrDefault(f => f.Codigo == codigo);
         if (fila == null)
         {
             return (null, CreateNotFoundError($"La automatización '{codigo}' no existe."));
@@ -528,7 +521,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         }
 
         // Los destinatarios en minúsculas y ordenados, para que no importe cómo se cargaron.
-        var quienes = string.Join(",", CuboEnvioAgenda.Destinatarios(fila.Config.Para).Emails
+        var quienes = string.Join(",", CuboEnvioAgenda.Destinatarios(fila.Config.Para).Validos
             .Select(m => m.ToLowerInvariant()).OrderBy(m => m, StringComparer.Ordinal));
         // Grouping needs the same creator and the same WhatsApp flag as well as the same turn and
         // recipients; "w" marks sends by WhatsApp.

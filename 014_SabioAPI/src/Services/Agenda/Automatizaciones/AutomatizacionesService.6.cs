@@ -56,10 +56,10 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
             {
                 armados.Add(await ArmarTurnoAsync(alias, p.Fila, p.Turno, p.Clave, p.Intento, ct));
             }
-            List<TurnoArmado> paraMandar = [.. armados.Where(a => a.Terminado)];
+            List<TurnoArmado> paraMandar = [.. armados.Where(a => a.Listo)];
             // Turns with nothing to send (a reason, no news, or a repeat) are closed right away,
             // and only the finished ones take part in the send.
-            foreach (TurnoArmado a in armados.Where(a => !a.Terminado))
+            foreach (TurnoArmado a in armados.Where(a => !a.Listo))
             {
                 await CerrarTurnoAsync(alias, a);
             }
@@ -68,7 +68,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                 return;
             }
             // Si juntas pasan el tope de tamaño, cada una sale por su lado.
-            if (paraMandar.Count == 1 || paraMandar.Sum(a => a.Fila.Config.Soporte.Length * 4L / 3) > 9L * 1024 * 1024)
+            if (paraMandar.Count == 1 || paraMandar.Sum(a => a.Armado!.Adjuntos.Sum(x => x.Contenido.Length * 4L / 3)) > 9L * 1024 * 1024)
             {
                 // The size check estimates each attachment's base64 size as 4/3 of its raw length.
                 // For example, a 6 MB attachment counts as 8 MB, so two of those (16 MB) exceed

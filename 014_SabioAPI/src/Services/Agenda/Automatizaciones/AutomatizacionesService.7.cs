@@ -455,7 +455,7 @@ public sealed partial class AutomatizacionesService
         // A one-off automation counts as finished when it succeeded, was switched off, or used its
         // third attempt. Before the third failed attempt it stays on so it can be retried.
         bool terminoUnaVez =
-            fila.Config.Frecuencia == CuboEnvioFrecuencia.Una 
+            fila.Config.Frecuencia == CuboEnvioFrecuencia.UnaVez
             && (ok || hecho.Apagar || hecho.Intento >= 3);
         // This note is added only when the one-off ended by itself. A switch-off already explains
         // itself in the result text.

@@ -169,7 +169,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                 if (dto.PuedeAsignar)
                 {
                     dto.Usuarios = await UsuariosParaAsignarAsync(alias);
-                    dto.Ramas = await RamasAsync(alias);
+                    dto.Ramas = await ListarOpcionesRamas(alias);
                 }
 
                 // Las apagadas después de las que andan.
@@ -482,7 +482,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
 
                 // A mass send describes its audience; otherwise the recipient count comes from
                 // parsing Para.
-                string mas = AutomatizacionReglas.EsMasiva(config) ? $"a cada {AutomatizacionReglas.NombreAudiencia(config.Audiencia, false)}" : $"a {CuboEnvioAgenda.Destinatarios(config.Para).Lista.Count} destinatario(s)";
+                string mas = AutomatizacionReglas.EsMasiva(config) ? $"a cada {AutomatizacionReglas.NombreAudiencia(config.Audiencia, false)}" : $"a {CuboEnvioAgenda.Destinatarios(config.Para).Validos.Count} destinatario(s)";
                 await AuditarAsync(alias, usuario.Numero, $"Agenda: {(nueva ? "creó" : "modificó")} la automatización «{descripcion.Titulo}» ({descripcion.Detalle}) {mas}{(config.Activo ? string.Empty : " (apagada)")}.", fila.Codigo.Trim());
 
                 Fila guardada = LeerFila(fila);
