@@ -1,4 +1,5 @@
 using QuataTia.DTOs.Agenda;
+using QuataTia.DTOs.Cubos;
 
 namespace Sabio.Tests.SabioAPI;
 
@@ -81,5 +82,31 @@ public class AgendaMailTests
 
         r.Adjuntos = [new() { Nombre = "vacio.txt", Base64 = "" }];
         Assert.Equal("Uno de los adjuntos está vacío.", MailReglas.ValidarEnvio(r));
+    }
+
+    [Fact]
+    public void Destinatarios_de_una_automatizacion_se_separan_sin_repetir_y_lo_que_no_es_mail_queda_aparte()
+    {
+        // Coma, punto y coma, salto de línea o espacio separan; el repetido (sin mirar mayúsculas)
+        // se deja con la primera escritura; lo que no es mail va a los inválidos tal cual.
+        var (validos, invalidos) = CuboEnvioAgenda.Destinatarios("Ana@Empresa.com; pepe@x.com.ar,ana@empresa.com\nsin-arroba  juan@empresa");
+        Assert.Equal(["Ana@Empresa.com", "pepe@x.com.ar"], validos);
+        Assert.Equal(["sin-arroba", "juan@empresa"], invalidos);
+    }
+
+    [Fact]
+    public void Una_automatizacion_dispara_solo_su_ultimo_turno_vencido_y_el_proximo_es_estrictamente_despues()
+    {
+        var semanal = new CuboEnvioConfigDTO { Frecuencia = CuboEnvioFrecuencia.Semanal, Dias = [1, 4], Hora = "08:00" };
+        var jueves = new DateTime(2024, 2, 8, 8, 0, 0);
+        // A la hora justa el turno ya venció y no es el próximo; del lunes atrasado no se acuerda.
+        Assert.Equal(jueves, CuboEnvioAgenda.UltimoTurno(semanal, jueves));
+        Assert.Equal(new DateTime(2024, 2, 12, 8, 0, 0), CuboEnvioAgenda.ProximoTurno(semanal, jueves));
+        Assert.Equal(new DateTime(2024, 2, 5, 8, 0, 0), CuboEnvioAgenda.UltimoTurno(semanal, jueves.AddMinutes(-1)));
+
+        // Una sola vez: antes de su hora no venció; después no hay próximo.
+        var unaVez = new CuboEnvioConfigDTO { Frecuencia = CuboEnvioFrecuencia.UnaVez, Fecha = jueves.Date, Hora = "08:00" };
+        Assert.Null(CuboEnvioAgenda.UltimoTurno(unaVez, jueves.AddMinutes(-1)));
+        Assert.Null(CuboEnvioAgenda.ProximoTurno(unaVez, jueves));
     }
 }
