@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Text;
 
 namespace BE_Comprobantes
 {
@@ -694,5 +695,60 @@ namespace BE_Comprobantes
             }
         }
         #endregion
+            /// <summary>
+        /// Asks WSLSP for the last settlement number of the point of sale and voucher type and
+        /// leaves it in UltimoNroConsultado (0 when the query fails). Returns the report text.
+        /// </summary>
+        public string WSLSP_ConsultaUltimo(int ptoVta, short codCom)
+        {
+            try
+            {
+                var sb = new StringBuilder();
+                sb.Append(ConectoConsultas());
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidarCertificado;
+                var o = new WSLSP.LspPortTypeClient(WSLSP.LspPortTypeClient.EndpointConfiguration.LspHttpsPort, this.UrlService);
+                var auth = new WSLSP.Auth { cuit = CUIT, token = this.StrTokenAut, sign = this.StrSignAut };
+                var resp = o.consultarUltimoNroComprobantePorPtoVtaAsync(auth, new WSLSP.ConsultarUltNroComprobantePorPtoVtaSolicitud { puntoVenta = ptoVta, tipoComprobante = codCom })
+                            .GetAwaiter().GetResult().respuesta;
+                if (resp.errores != null)
+                    foreach (var a in resp.errores)
+                        sb.AppendLine(a.codigo + "-" + a.descripcion);
+                UltimoNroConsultado = resp.nroComprobante;
+                sb.AppendLine($"Ultimo Nro: {UltimoNroConsultado}");
+                return sb.ToString();
+            }
+            catch (Exception ex)
+            {
+                UltimoNroConsultado = 0;
+                return ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// Queries one settlement and keeps the answer in _respLsp, which the adjustment methods
+        /// read afterwards. Errors come back as text starting with "_".
+        /// </summary>
+        public string WSLSP_ConsultaCompro(short ptoVta, int nro, short codCom)
+        {
+            try
+            {
+                var sb = new StringBuilder();
+                sb.Append(ConectoConsultas());
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidarCertificado;
+                var o = new WSLSP.LspPortTypeClient(WSLSP.LspPortTypeClient.EndpointConfiguration.LspHttpsPort, this.UrlService);
+                var auth = new WSLSP.Auth { cuit = CUIT, token = this.StrTokenAut, sign = this.StrSignAut };
+                _respLsp = o.consultarLiquidacionPorNroComprobanteAsync(auth, new WSLSP.ConsultarLiquidacionPorNroComprobanteSolicitud { puntoVenta = ptoVta, tipoComprobante = codCom, nroComprobante = nro })
+                            .GetAwaiter().GetResult().respuesta;
+                if (_respLsp.errores != null && _respLsp.errores.Length > 0)
+                    return "_" + string.Join("\r\n", _respLsp.errores.Select(a => a.codigo + "-" + a.descripcion));
+                if (_respLsp.cabecera != null)
+                    sb.AppendLine($"CAE: {_respLsp.cabecera.cae}");
+                return sb.ToString();
+            }
+            catch (Exception ex)
+            {
+                return "_" + ex.Message;
+            }
+        }
     }
 }
