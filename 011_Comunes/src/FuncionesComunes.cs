@@ -3161,6 +3161,8 @@ namespace Comunes
 
     public static bool SoyModoLite;
 
+    public static bool esProduccion;
+
     public static string BaseDeDatosActiva;
 
     public static string EmpresaActiva;

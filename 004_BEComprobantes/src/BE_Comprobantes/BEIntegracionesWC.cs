@@ -15,9 +15,7 @@ using Newtonsoft.Json;
 using UtilData;
 using WooCommerceNET;
 using WooCommerceNET.Base;
-using WooCommerceNET.QueryParameters;
 using WooCommerceNET.WooCommerce.v3;
-using WooCommerceNET.WooCommerce.v3.Extension;
 
 namespace BE_Comprobantes
 {
@@ -94,12 +92,12 @@ namespace BE_Comprobantes
                     ComproNoCon.DtDet().Rows.Clear();
                     foreach (OrderLineItem l in o.line_items)
                     {
-                        ComproNoCon.StockHelper.Art.CODIGO_ = l.sku;
+                        ComproNoCon.StockHelper.Article.CODIGO_ = l.sku;
                         // Lines whose SKU has no local article are dropped without notice, and the
                         // document is saved without them.
-                        if (ComproNoCon.StockHelper.Art.Validar())
+                        if (ComproNoCon.StockHelper.Article.Validar())
                         {
-                            ComproNoCon.AddArt(l.sku, l.quantity.GetValueOrDefault(), l.price.GetValueOrDefault(), ComproNoCon.StockHelper.Art.IVA_, 0, "", 0, 0, 0, false, 0, -999, 0, 0, 0, 0, 0, 0, 0, "", "");
+                            ComproNoCon.AddArt(l.sku, l.quantity.GetValueOrDefault(), l.price.GetValueOrDefault(), ComproNoCon.StockHelper.Article.IVA_, 0, "", 0, 0, 0, false, 0, -999, 0, 0, 0, 0, 0, 0, 0, "", "");
                         }
                     }
                     if (ComproNoCon.Grabar() == 0)
@@ -196,10 +194,10 @@ namespace BE_Comprobantes
                         ComproNoCon.DtDet().Rows.Clear();
                         foreach (OrderLineItem l in pedido.line_items)
                         {
-                            ComproNoCon.StockHelper.Art.CODIGO_ = l.sku;
-                            if (ComproNoCon.StockHelper.Art.Validar())
+                            ComproNoCon.StockHelper.Article.CODIGO_ = l.sku;
+                            if (ComproNoCon.StockHelper.Article.Validar())
                             {
-                                ComproNoCon.AddArt(l.sku, l.quantity.GetValueOrDefault(), l.price.GetValueOrDefault(), ComproNoCon.StockHelper.Art.IVA_, 0, "", 0, 0, 0, false, 0, -999, 0, 0, 0, 0, 0, 0, 0, "", "");
+                                ComproNoCon.AddArt(l.sku, l.quantity.GetValueOrDefault(), l.price.GetValueOrDefault(), ComproNoCon.StockHelper.Article.IVA_, 0, "", 0, 0, 0, false, 0, -999, 0, 0, 0, 0, 0, 0, 0, "", "");
                             }
                         }
                         // When enabled, prices are taken again from the local price list (list 1)

@@ -133,7 +133,7 @@ public class CUENTAS : Tabla
 
 	public string PATH_ { get; set; }
 
-	public string WOOID_ { get; set; }
+	public int WOOID_ { get; set; }
 
 	public override void SetTable()
 	{
@@ -201,7 +201,7 @@ public class CUENTAS : Tabla
 		row["PASSWD_"] = PASSWD_ ?? string.Empty;
 		row["PERMISO_"] = PERMISO_;
 		row["PATH_"] = PATH_ ?? string.Empty;
-		row["WOOID_"] = WOOID_ ?? string.Empty;
+		row["WOOID_"] = WOOID_;
 		base.Rows.Add(row);
 	}
 
@@ -278,7 +278,7 @@ public class CUENTAS : Tabla
 			PASSWD_ = FuncionesComunes.NNString(r["PASSWD_"]);
 			PERMISO_ = FuncionesComunes.NNInt16(r["PERMISO_"]);
 			PATH_ = FuncionesComunes.NNString(r["PATH_"]);
-			WOOID_ = FuncionesComunes.NNString(r["WOOID_"]);
+			WOOID_ = FuncionesComunes.NNInt32(r["WOOID_"]);
 		}
 		catch (Exception)
 		{
@@ -388,8 +388,8 @@ public class CUENTAS : Tabla
 		dataColumn61.AllowDBNull = false;
 		DataColumn dataColumn62 = base.Columns.Add("PATH_", typeof(string));
 		PATH_ = string.Empty;
-		DataColumn dataColumn63 = base.Columns.Add("WOOID_", typeof(string));
-		WOOID_ = string.Empty;
+		DataColumn dataColumn63 = base.Columns.Add("WOOID_", typeof(int));
+		WOOID_ = 0;
 		base.PrimaryKey = new DataColumn[1] { base.Columns["NUMINT_"] };
 	}
 }
