@@ -82,7 +82,7 @@ public sealed class CajasComprobantesTool : global::RalbeTia.Sdk.Tools.IAgentToo
         Category = global::RalbeTia.Sdk.Tools.ToolCategory.Read,
         RequiredCapability = "agent.comprobantes.gestion",
         RequiereAlcanceEmpresa = true,
-        Limits = new global::RalbeTia.Sdk.Tools.ToolLimits(MaxResultChars: 8000, MaxCallsPerTurn: 30),
+        Limits = new global::RalbeTia.Sdk.Tools.ToolLimits(MaxResultChars: 8000, TimeoutSeconds: 30),
     };
 
     public string DescribeCall(JsonElement arguments)
@@ -112,7 +112,7 @@ public sealed class CajasComprobantesTool : global::RalbeTia.Sdk.Tools.IAgentToo
         {
             // Root principals get verTodos, so their listing may include cajas that other users
             // don't see.
-            var listado = await _comprobantes.ListarCajasAsync(alias, cancellationToken, verTodos: context.Principal.EsRoot).ConfigureAwait(false);
+            var listado = await _comprobantes.ListarCajasAsync(alias, cancellationToken, operadorSupervisor: context.Principal.EsRoot).ConfigureAwait(false);
             return global::RalbeTia.Sdk.Tools.ToolResult.Ok(
                 Describir(listado),
                 new Dictionary<string, object> { ["cajas"] = listado.Cajas.Count });

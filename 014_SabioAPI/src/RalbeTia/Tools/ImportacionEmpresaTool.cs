@@ -155,7 +155,7 @@ public sealed class ImportacionEmpresaTool : IAgentTool
         // The preview reads at most 30 rows; only the first 12 are shown below, so the counts come
         // from the service, not the table.
         var response = await adpj.PrevisualizarAsync(
-            numero, 0, stream, adjunto.FileName, 30, porUltimo: null, fechaHora: null)
+            numero, 0, stream, adjunto.FileName, 30, pedidos: null, filtro: null)
             .ConfigureAwait(false);
         if (!response.Success)
             return ToolResult.Error($"No se pudo leer «{adjunto.FileName}» con «{config2.Cabecera.Nombre}»: " +

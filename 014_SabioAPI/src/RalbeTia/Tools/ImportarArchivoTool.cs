@@ -94,8 +94,8 @@ public sealed class ImportarArchivoTool : IAgentTool
         var stream = new MemoryStream(bytes);
         await using var _ = stream.ConfigureAwait(false);
         var response = await adpn.EjecutarMasivoAsync(
-            previa.Numero, stream, adjunto.FileName, bdDestino: null,
-            previa.VarTemp, queryString: null, deshacer: 0, idUsuarioWeb: null).ConfigureAwait(false);
+            previa.Numero, stream, adjunto.FileName, parametros: null,
+            previa.VarTemp, pedidos: null, numArchivo: 0, filtro: null).ConfigureAwait(false);
 
         // A failure may leave partial writes made by the script, so the message asks to check the
         // database before retrying.
