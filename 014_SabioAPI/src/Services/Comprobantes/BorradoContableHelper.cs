@@ -22,7 +22,7 @@ namespace SabioAPI.Services.Comprobantes
                 .FirstOrDefaultAsync();
             if (string.IsNullOrWhiteSpace(sql)) return null;
 
-            var r = await DbHelper.ExecStoredProcedureSingleAsync(
+            var r = await DbHelper.ExecStoredProcedureSingleAsync(db,
                 "Controlar_Comprobantes_X_Nro_Interno",
                 ("Asient_Input", asient),
                 ("Tr_Integridad", sql.Trim()));
