@@ -200,10 +200,10 @@ namespace BaseForms
         {
             try
             {
-                if (Operators.CompareString(xml, TextResources.꽭꾲()) == 0 && PermiteGuardarDiseno)
+                if (Operators.CompareString(xml, TextResources.꽭꾲(), false) == 0 && PermiteGuardarDiseno)
                 {
                     string disenoGuardado = LeerDisenoGuardado();
-                    if (Operators.CompareString(disenoGuardado, TextResources.꽭꾲()) != 0)
+                    if (Operators.CompareString(disenoGuardado, TextResources.꽭꾲(), false) != 0)
                     {
                         // The saved layout expects the data as a named table inside DSource, so
                         // the view is copied into a fresh DataSet each time.
@@ -232,7 +232,7 @@ namespace BaseForms
                     Archivo = Archivo,
                     Body = Body
                 };
-                if (Operators.CompareString(xml, TextResources.꽭꾲()) == 0)
+                if (Operators.CompareString(xml, TextResources.꽭꾲(), false) == 0)
                 {
                     TiposDeReportes tipos = Tipo;
                     switch (tipos)
@@ -293,7 +293,7 @@ namespace BaseForms
         public Stream GetStreamPDF()
         {
             Report _Rep;
-            if (Operators.CompareString(xml, TextResources.꽭꾲()) == 0)
+            if (Operators.CompareString(xml, TextResources.꽭꾲(), false) == 0)
             {
                 switch (Tipo)
                 {
@@ -331,7 +331,7 @@ namespace BaseForms
         public void ExportPDF(string sPath)
         {
             Report report;
-            if (Operators.CompareString(xml, TextResources.꽭꾲()) == 0)
+            if (Operators.CompareString(xml, TextResources.꽭꾲(), false) == 0)
             {
                 switch (Tipo)
                 {
@@ -434,7 +434,7 @@ namespace BaseForms
             // When no subtitle is given, one is built from the filters: one entry per filter, each
             // followed by a separator. The final separator is cut off with Remove. If that
             // separator text is missing, LastIndexOf returns -1 and Remove throws.
-            if (Operators.CompareString(Subtitulo, TextResources.꽭꾲()) == 0 && Filtros != null && Filtros.Count > 0)
+            if (Operators.CompareString(Subtitulo, TextResources.꽭꾲(), false) == 0 && Filtros != null && Filtros.Count > 0)
             {
                 using (Dictionary<string, string>.Enumerator enumerator = Filtros.GetEnumerator())
                 {
@@ -443,7 +443,7 @@ namespace BaseForms
                         KeyValuePair<string, string> keyValuePair = enumerator.Current;
                         ref string reference = ref Subtitulo;
                         string text = reference;
-                        reference = Conversions.ToString(Operators.ConcatenateObject(text, Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(TextResources.꾔꽿() + keyValuePair.Key, FuncionesComunes.IIf(Operators.CompareString(keyValuePair.Value, TextResources.꽭꾲()) != 0, TextResources.꾔꾋(), TextResources.꽭꾲())), TextResources.꾔꾌()), keyValuePair.Value), TextResources.꾔꿕())));
+                        reference = Conversions.ToString(Operators.ConcatenateObject(text, Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(TextResources.꾔꽿() + keyValuePair.Key, FuncionesComunes.IIf(Operators.CompareString(keyValuePair.Value, TextResources.꽭꾲(), false) != 0, TextResources.꾔꾋(), TextResources.꽭꾲())), TextResources.꾔꾌()), keyValuePair.Value), TextResources.꾔꿕())));
                     }
                 }
                 Subtitulo = Subtitulo.Remove(Subtitulo.LastIndexOf(TextResources.꾔꽵()));
@@ -451,7 +451,7 @@ namespace BaseForms
             // posY is the top of the column captions. It is 1 without a subtitle and 2 with one,
             // and is passed as a raw value rather than converted to centimetres.
             decimal posY = 1M;
-            if (Operators.CompareString(Subtitulo, TextResources.꽭꾲()) != 0)
+            if (Operators.CompareString(Subtitulo, TextResources.꽭꾲(), false) != 0)
             {
                 posY = 2M;
                 TextObject textObject2 = new TextObject();
@@ -615,7 +615,7 @@ namespace BaseForms
                                 textObject7.Format = new FastReport.Format.DateFormat();
                                 break;
                             default:
-                                if (Operators.CompareString(dataItem.Formato, TextResources.꽭꾲()) != 0)
+                                if (Operators.CompareString(dataItem.Formato, TextResources.꽭꾲(), false) != 0)
                                 {
                                     textObject7.Format = new NumberFormat();
                                 }
@@ -624,12 +624,12 @@ namespace BaseForms
                         // Totals are added only when totals are on, the column is not the excluded
                         // name, its Namespace is not the excluded value, and its type is one of
                         // the two summed numeric types.
-                        if (!SinTotales && Operators.CompareString(dataItem.Nombre, TextResources.꾔꾕()) != 0 && Operators.CompareString(dv.ToTable().Columns[dataItem.Nombre].Namespace, TextResources.꾔꾥()) != 0 && (Operators.CompareString(dv.ToTable().Columns[dataItem.Nombre].DataType.ToString(), TextResources.꾔꽧()) == 0 | Operators.CompareString(dv.ToTable().Columns[dataItem.Nombre].DataType.ToString(), TextResources.꾔꾍()) == 0))
+                        if (!SinTotales && Operators.CompareString(dataItem.Nombre, TextResources.꾔꾕(), false) != 0 && Operators.CompareString(dv.ToTable().Columns[dataItem.Nombre].Namespace, TextResources.꾔꾥(), false) != 0 && (Operators.CompareString(dv.ToTable().Columns[dataItem.Nombre].DataType.ToString(), TextResources.꾔꽧(), false) == 0 | Operators.CompareString(dv.ToTable().Columns[dataItem.Nombre].DataType.ToString(), TextResources.꾔꾍(), false) == 0))
                         {
                             string text;
                             // The balance column gets a fixed expression instead of a sum of its
                             // values, since summing a running balance gives a meaningless figure.
-                            if (!string.IsNullOrEmpty(ColumnaSaldo) && Operators.CompareString(dataItem.Nombre, ColumnaSaldo) == 0)
+                            if (!string.IsNullOrEmpty(ColumnaSaldo) && Operators.CompareString(dataItem.Nombre, ColumnaSaldo, false) == 0)
                             {
                                 text = ExpresionTotalSaldo();
                             }
@@ -697,7 +697,7 @@ namespace BaseForms
             }
             // An empty footer text is replaced by the current date and time, unless SinPie is set.
             // The value is written back to PieDePagina, so a later build keeps the same timestamp.
-            if (Operators.CompareString(PieDePagina, TextResources.꽭꾲()) == 0 && !SinPie)
+            if (Operators.CompareString(PieDePagina, TextResources.꽭꾲(), false) == 0 && !SinPie)
             {
                 PieDePagina = FuncionesComunes.Now().ToShortDateString() + TextResources.꽭꾤() + FuncionesComunes.Now().ToShortTimeString();
             }
@@ -968,7 +968,7 @@ namespace BaseForms
             {
                 Subtitulo = TextResources.꽭꾲();
             }
-            if (Operators.CompareString(Subtitulo, TextResources.꽭꾲()) == 0 && Filtros != null && Filtros.Count > 0)
+            if (Operators.CompareString(Subtitulo, TextResources.꽭꾲(), false) == 0 && Filtros != null && Filtros.Count > 0)
             {
                 using (Dictionary<string, string>.Enumerator enumerator = Filtros.GetEnumerator())
                 {
@@ -977,12 +977,12 @@ namespace BaseForms
                         KeyValuePair<string, string> keyValuePair = enumerator.Current;
                         ref string reference = ref Subtitulo;
                         string text = reference;
-                        reference = Conversions.ToString(Operators.ConcatenateObject(text, Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(TextResources.꾔꽿() + keyValuePair.Key, FuncionesComunes.IIf(Operators.CompareString(keyValuePair.Value, TextResources.꽭꾲()) != 0, TextResources.꾔꾋(), TextResources.꽭꾲())), TextResources.꾔꾌()), keyValuePair.Value), TextResources.꾔꿕())));
+                        reference = Conversions.ToString(Operators.ConcatenateObject(text, Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(TextResources.꾔꽿() + keyValuePair.Key, FuncionesComunes.IIf(Operators.CompareString(keyValuePair.Value, TextResources.꽭꾲(), false) != 0, TextResources.꾔꾋(), TextResources.꽭꾲())), TextResources.꾔꾌()), keyValuePair.Value), TextResources.꾔꿕())));
                     }
                 }
                 Subtitulo = Subtitulo.Remove(Subtitulo.LastIndexOf(TextResources.꾔꽵()));
             }
-            if (Operators.CompareString(Subtitulo, TextResources.꽭꾲()) != 0)
+            if (Operators.CompareString(Subtitulo, TextResources.꽭꾲(), false) != 0)
             {
                 TextObject textObject2 = new TextObject();
                 textObject2.CreateUniqueName();
@@ -1016,7 +1016,7 @@ namespace BaseForms
                 while (enumerator2.MoveNext())
                 {
                     DataItem dataItem = enumerator2.Current;
-                    if (Operators.CompareString(dataItem.Grupo, TextResources.꽭꾲()) != 0)
+                    if (Operators.CompareString(dataItem.Grupo, TextResources.꽭꾲(), false) != 0)
                     {
                         // Group fields are joined into one condition in Items order, so the group
                         // key is their combined text.
@@ -1064,7 +1064,7 @@ namespace BaseForms
                 while (enumerator2.MoveNext())
                 {
                     DataItem dataItem2 = enumerator2.Current;
-                    if (Operators.CompareString(dataItem2.Grupo, TextResources.꽭꾲()) == 0)
+                    if (Operators.CompareString(dataItem2.Grupo, TextResources.꽭꾲(), false) == 0)
                     {
                         sort.Expression = TextResources.꾔꾴() + dataItem2.Nombre + TextResources.꾔꿚();
                         break;
@@ -1094,7 +1094,7 @@ namespace BaseForms
                         textObject4.CanShrink = true;
                         textObject4.VertAlign = VertAlign.Center;
                         textObject4.Text = dataItem3.Etiqueta;
-                        if (Operators.CompareString(dataItem3.Grupo, TextResources.꽭꾲()) == 0)
+                        if (Operators.CompareString(dataItem3.Grupo, TextResources.꽭꾲(), false) == 0)
                         {
                             anchoColumna = 0.01m * d2 * new decimal(dataItem3.Ancho);
                             if (decimal.Compare(posX + anchoColumna, d2) > 0)
@@ -1136,7 +1136,7 @@ namespace BaseForms
                         textObject5.CanGrow = true;
                         textObject5.CanShrink = true;
                         textObject5.VertAlign = VertAlign.Center;
-                        if (Operators.CompareString(dataItem3.Grupo, TextResources.꽭꾲()) == 0)
+                        if (Operators.CompareString(dataItem3.Grupo, TextResources.꽭꾲(), false) == 0)
                         {
                             anchoColumna = 0.01m * d2 * new decimal(dataItem3.Ancho);
                             if (decimal.Compare(posX + anchoColumna, d2) > 0)
@@ -1184,7 +1184,7 @@ namespace BaseForms
                                 textObject5.Format = new FastReport.Format.DateFormat();
                                 break;
                             default:
-                                if (Operators.CompareString(dataItem3.Formato, TextResources.꽭꾲()) != 0)
+                                if (Operators.CompareString(dataItem3.Formato, TextResources.꽭꾲(), false) != 0)
                                 {
                                     textObject5.Format = new NumberFormat();
                                 }
@@ -1192,7 +1192,7 @@ namespace BaseForms
                         }
                         // Only detail columns of the two numeric types get totals, evaluated per
                         // data row.
-                        if (!SinTotales && Operators.CompareString(dataItem3.Nombre, TextResources.꾔꾕()) != 0 && Operators.CompareString(dataItem3.Grupo, TextResources.꽭꾲()) == 0 && (Operators.CompareString(dv.ToTable().Columns[dataItem3.Nombre].DataType.ToString(), TextResources.꾔꽧()) == 0 | Operators.CompareString(dv.ToTable().Columns[dataItem3.Nombre].DataType.ToString(), TextResources.꾔꾍()) == 0))
+                        if (!SinTotales && Operators.CompareString(dataItem3.Nombre, TextResources.꾔꾕(), false) != 0 && Operators.CompareString(dataItem3.Grupo, TextResources.꽭꾲(), false) == 0 && (Operators.CompareString(dv.ToTable().Columns[dataItem3.Nombre].DataType.ToString(), TextResources.꾔꽧(), false) == 0 | Operators.CompareString(dv.ToTable().Columns[dataItem3.Nombre].DataType.ToString(), TextResources.꾔꾍(), false) == 0))
                         {
                             Total total = new Total();
                             total.Name = TextResources.꾔꾿() + dataItem3.Nombre;
@@ -1243,7 +1243,7 @@ namespace BaseForms
                 reportPage3.Height = Units.Centimeters * 1f;
                 reportPage.PageFooter = (PageFooterBand)base2;
             }
-            if (Operators.CompareString(PieDePagina, TextResources.꽭꾲()) == 0)
+            if (Operators.CompareString(PieDePagina, TextResources.꽭꾲(), false) == 0)
             {
                 PieDePagina = FuncionesComunes.Now().ToShortDateString() + TextResources.꽭꾤() + FuncionesComunes.Now().ToShortTimeString();
             }
@@ -1321,7 +1321,7 @@ namespace BaseForms
             {
                 Subtitulo = TextResources.꽭꾲();
             }
-            if (Operators.CompareString(Subtitulo, TextResources.꽭꾲()) == 0 && Filtros != null && Filtros.Count > 0)
+            if (Operators.CompareString(Subtitulo, TextResources.꽭꾲(), false) == 0 && Filtros != null && Filtros.Count > 0)
             {
                 using (Dictionary<string, string>.Enumerator enumerator = Filtros.GetEnumerator())
                 {
@@ -1330,12 +1330,12 @@ namespace BaseForms
                         KeyValuePair<string, string> keyValuePair = enumerator.Current;
                         ref string reference = ref Subtitulo;
                         string text = reference;
-                        reference = Conversions.ToString(Operators.ConcatenateObject(text, Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(TextResources.꾔꽿() + keyValuePair.Key, FuncionesComunes.IIf(Operators.CompareString(keyValuePair.Value, TextResources.꽭꾲()) != 0, TextResources.꾔꾋(), TextResources.꽭꾲())), TextResources.꾔꾌()), keyValuePair.Value), TextResources.꾔꿕())));
+                        reference = Conversions.ToString(Operators.ConcatenateObject(text, Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(TextResources.꾔꽿() + keyValuePair.Key, FuncionesComunes.IIf(Operators.CompareString(keyValuePair.Value, TextResources.꽭꾲(), false) != 0, TextResources.꾔꾋(), TextResources.꽭꾲())), TextResources.꾔꾌()), keyValuePair.Value), TextResources.꾔꿕())));
                     }
                 }
                 Subtitulo = Subtitulo.Remove(Subtitulo.LastIndexOf(TextResources.꾔꽵()));
             }
-            if (Operators.CompareString(Subtitulo, TextResources.꽭꾲()) != 0)
+            if (Operators.CompareString(Subtitulo, TextResources.꽭꾲(), false) != 0)
             {
                 TextObject textObject2 = new TextObject();
                 textObject2.CreateUniqueName();
@@ -1399,7 +1399,7 @@ namespace BaseForms
                 while (enumerator2.MoveNext())
                 {
                     IGrouping<string, DataItem> current = enumerator2.Current;
-                    IEnumerable<DataItem> dataItems = Items.Where((DataItem x) => Operators.CompareString(x.Grupo, current.Key) == 0);
+                    IEnumerable<DataItem> dataItems = Items.Where((DataItem x) => Operators.CompareString(x.Grupo, current.Key, false) == 0);
                     // With stacked series, every group shares the first area and legend; otherwise
                     // each group gets its own. The chartArea and legend names are then taken from
                     // whichever area was created last.
@@ -1448,7 +1448,7 @@ namespace BaseForms
                     enumerator2.Dispose();
                 }
             }
-            if (Operators.CompareString(PieDePagina, TextResources.꽭꾲()) == 0)
+            if (Operators.CompareString(PieDePagina, TextResources.꽭꾲(), false) == 0)
             {
                 PieDePagina = FuncionesComunes.Now().ToShortDateString() + TextResources.꽭꾤() + FuncionesComunes.Now().ToShortTimeString();
             }
@@ -1573,7 +1573,7 @@ namespace BaseForms
             // while it is being walked.
             foreach (XElement total in diseno.Descendants(TextResources.꾔꾡()).ToList())
             {
-                if (Operators.CompareString((string)total.Attribute(TextResources.꾔꾇()), TextResources.꽭꾲()) == 0) total.SetAttributeValue(TextResources.꾔꾇(), basename);
+                if (Operators.CompareString((string)total.Attribute(TextResources.꾔꾇()), TextResources.꽭꾲(), false) == 0) total.SetAttributeValue(TextResources.꾔꾇(), basename);
             }
 
             // ToString drops the XML declaration, so it is written back by hand; a default
@@ -1669,7 +1669,7 @@ namespace BaseForms
                         KeyValuePair<string, string> current = enumerator.Current;
                         TextObject textObject2 = textObject;
                         TextObject textObject3 = textObject2;
-                        textObject2.Text = Conversions.ToString(Operators.ConcatenateObject(textObject3.Text, Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(TextResources.꾔꽿() + current.Key, FuncionesComunes.IIf(Operators.CompareString(current.Value, TextResources.꽭꾲()) != 0, TextResources.꾔꾋(), TextResources.꽭꾲())), TextResources.꾔꾌()), current.Value), TextResources.꾔꿕())));
+                        textObject2.Text = Conversions.ToString(Operators.ConcatenateObject(textObject3.Text, Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(TextResources.꾔꽿() + current.Key, FuncionesComunes.IIf(Operators.CompareString(current.Value, TextResources.꽭꾲(), false) != 0, TextResources.꾔꾋(), TextResources.꽭꾲())), TextResources.꾔꾌()), current.Value), TextResources.꾔꿕())));
                     }
                 }
                 textObject.Text = textObject.Text.Remove(textObject.Text.LastIndexOf(TextResources.꾔꽵()));
@@ -1702,14 +1702,14 @@ namespace BaseForms
                     {
                         current = (DataColumn)enumerator.Current;
                         text = current.ColumnName;
-                        if (Items.Any((DataItem woDr) => Operators.CompareString(woDr.Nombre.ToLower(), text.ToLower()) == 0))
+                        if (Items.Any((DataItem woDr) => Operators.CompareString(woDr.Nombre.ToLower(), text.ToLower(), false) == 0))
                         {
                             Column obj = new Column
                             {
-                                Alias = Items.FirstOrDefault((DataItem woDr) => Operators.CompareString(woDr.Nombre.ToLower(), text.ToLower()) == 0).Etiqueta,
+                                Alias = Items.FirstOrDefault((DataItem woDr) => Operators.CompareString(woDr.Nombre.ToLower(), text.ToLower(), false) == 0).Etiqueta,
                                 DataType = current.DataType,
                                 Name = text,
-                                Expression = FuncionesComunes.NNString(RuntimeHelpers.GetObjectValue(FuncionesComunes.IIf(Items.FirstOrDefault((DataItem woDr) => Operators.CompareString(woDr.Nombre.ToLower(), text.ToLower()) == 0).SubTotal, TextResources.꾔꿞(), TextResources.꽭꾲())))
+                                Expression = FuncionesComunes.NNString(RuntimeHelpers.GetObjectValue(FuncionesComunes.IIf(Items.FirstOrDefault((DataItem woDr) => Operators.CompareString(woDr.Nombre.ToLower(), text.ToLower(), false) == 0).SubTotal, TextResources.꾔꿞(), TextResources.꽭꾲())))
                             };
                             poReport.Dictionary.DataSources[0].Columns.Add(obj);
                         }
@@ -1935,7 +1935,7 @@ namespace BaseForms
 
             // A filter with an empty value is listed by key alone; the others are written as key,
             // separator, value.
-            var partes = fp.FiltrosAplicados.Select(f => Operators.CompareString(f.Value, TextResources.꽭꾲()) == 0 ? f.Key : f.Key + TextResources.꾆꿑() + f.Value);
+            var partes = fp.FiltrosAplicados.Select(f => Operators.CompareString(f.Value, TextResources.꽭꾲(), false) == 0 ? f.Key : f.Key + TextResources.꾆꿑() + f.Value);
             AgregarParametro(TextResources.꾔꾈(), string.Join(TextResources.꾔꿓(), partes), TextResources.꾔꾨());
         }
 
@@ -1957,7 +1957,7 @@ namespace BaseForms
                 parametro.DataType = par.Value.Valor.GetType();
                 parametro.Value = RuntimeHelpers.GetObjectValue(par.Value.Valor);
                 parametro.Expression = TextResources.꽭꾲();
-                if (Operators.CompareString(par.Value.Descripcion, TextResources.꽭꾲()) != 0) parametro.Description = par.Value.Descripcion;
+                if (Operators.CompareString(par.Value.Descripcion, TextResources.꽭꾲(), false) != 0) parametro.Description = par.Value.Descripcion;
             }
         }
     }
