@@ -5,13 +5,13 @@ namespace QuataTia.DTOs.Agenda;
 public class AgendaDTO : ResponseModelDTO
 {
     public string AvisoMail { get; set; } = string.Empty;
-    public List<object> Grupos { get; set; } = new();
-    public List<object> Items { get; set; } = new();
+    public List<AgendaOpcionDTO> Grupos { get; set; } = new();
+    public List<AgendaItemDTO> Items { get; set; } = new();
     public string MiMail { get; set; } = string.Empty;
     public bool PuedeDelegar { get; set; }
     public bool UsaCrm { get; set; }
     public int Usuario { get; set; }
-    public List<object> Usuarios { get; set; } = new();
-    public string WhatsAppDisponible { get; set; } = string.Empty;
-    public string WhatsAppVinculado { get; set; } = string.Empty;
+    public List<AgendaOpcionDTO> Usuarios { get; set; } = new();
+    public bool WhatsAppDisponible { get; set; }
+    public bool WhatsAppVinculado { get; set; }
 }

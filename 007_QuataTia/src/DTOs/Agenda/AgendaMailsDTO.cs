@@ -9,8 +9,8 @@ public class AgendaMailsDTO : ResponseModelDTO
     public string ActividadesHorasMail { get; set; } = string.Empty;
     public int AgendaId { get; set; }
     public bool AumentarHorasMail { get; set; }
-    public string Aviso { get; set; } = string.Empty;
-    public string Opciones { get; set; } = string.Empty;
+    public string? Aviso { get; set; }
+    public List<AgendaMailOpcionDTO> Opciones { get; set; } = new();
     public bool PrioridadCorreoMail { get; set; }
     public string PrioridadMail { get; set; } = string.Empty;
 }

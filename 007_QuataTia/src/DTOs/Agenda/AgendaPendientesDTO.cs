@@ -3,5 +3,5 @@ namespace QuataTia.DTOs.Agenda;
 public class AgendaPendientesDTO
 {
     public bool Habilitada { get; set; }
-    public string Pendientes { get; set; } = string.Empty;
+    public int Pendientes { get; set; }
 }

@@ -7,4 +7,6 @@ public class AgendaPersonaDTO
     public string Nombre { get; set; } = string.Empty;
     public int Usuario { get; set; }
     public int Numero { get; set; }
+    public string? Respuesta { get; set; }
+    public AgendaAsistencia Asistencia { get; set; }
 }

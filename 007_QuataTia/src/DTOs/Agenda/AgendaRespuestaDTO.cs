@@ -5,8 +5,8 @@ namespace QuataTia.DTOs.Agenda;
 public class AgendaRespuestaDTO : ResponseModelDTO
 {
     public string Agenda { get; set; } = string.Empty;
-    public string Item { get; set; } = string.Empty;
+    public AgendaItemDTO? Item { get; set; }
     public string Mensaje { get; set; } = string.Empty;
-    public int Numeros { get; set; }
+    public List<int> Numeros { get; set; } = new();
     public bool Ok { get; set; }
 }

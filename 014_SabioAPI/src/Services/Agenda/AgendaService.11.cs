@@ -53,7 +53,7 @@ namespace SabioAPI.Services.Agenda
         {
             // An empty conversation list returns nothing, even if the mailbox alone would match.
             if (conversaciones.Count == 0 || usuario <= 0
-                || !Habilitada(ahaz, alias))
+                || !Habilitada(configuration, alias))
                 return Array.Empty<AgendaSeguimientoCerrado>();
 
             try
@@ -68,7 +68,7 @@ namespace SabioAPI.Services.Agenda
                 var numeros = abiertos.Select(s => s.Numero).ToList();
 
                 int actualizados;
-                await using (var db = ahar.CreateDbContext(alias))
+                await using (var db = dbFactory.CreateDbContext(alias))
                 {
                     // The Comple < 100 condition makes a repeated close a no-op; a null Comple
                     // counts as 0, so it is still open.
@@ -109,8 +109,8 @@ namespace SabioAPI.Services.Agenda
             global::SabioDbContext.SabioDbContext db, CancellationToken ct)
         {
             var clave = $"{alias}|{dir}";
-            if (ClientesContacto.TryGetValue(clave, out var cacheado) && cacheado.Caduca > DateTime.UtcNow)
-                return cacheado.Carpetas;
+            if (ClientesContacto.TryGetValue(clave, out var cacheado) && cacheado.Cuando > DateTime.UtcNow)
+                return cacheado.Clientes;
 
             var carpetas = await db.Cuentas.AsNoTracking()
                 .Where(x => x.Tipo == 1 && x.Mail != null && x.Mail.ToLower().Contains(dir))
@@ -131,7 +131,7 @@ namespace SabioAPI.Services.Agenda
             if (ClientesContacto.Count > MaxClientesContactoEnMemoria)
             {
                 var ahora = DateTime.UtcNow;
-                foreach (var caducada in ClientesContacto.Where(kv => kv.Value.Caduca <= ahora).ToList())
+                foreach (var caducada in ClientesContacto.Where(kv => kv.Value.Cuando <= ahora).ToList())
                     ClientesContacto.TryRemove(caducada);
                 if (ClientesContacto.Count > MaxClientesContactoEnMemoria)
                     ClientesContacto.Clear();

@@ -13,8 +13,8 @@ namespace SabioAPI.Services.Agenda
         /// <summary>
         /// Mutates the DTOs in place; items and each Vinculos list must be non-null.
         /// </summary>
-        public async Task ResolverTextosVinculosAsync(
-            List<AgendaItemDTO> items)
+        public async Task ResolverTextosVinculosAsync(SabioDbContext.SabioDbContext db,
+            IReadOnlyList<AgendaItemDTO> items)
         {
             // Links with no type or a non-positive id are left untouched, keeping whatever Texto
             // they already had.
@@ -37,7 +37,7 @@ namespace SabioAPI.Services.Agenda
 
             var usuarioIds = vinculos
                 .Where(v =>
-                    v.Tipo == AgendaVinculo.UsuarioSistema
+                    v.Tipo == AgendaVinculo.Usuario
                     && v.Id <= 32767)
                 .Select(v => (short)v.Id)
                 .Distinct().ToList();
@@ -142,7 +142,7 @@ namespace SabioAPI.Services.Agenda
                             ?.Nombre.Trim()
                         ?? $"Cliente #{v.Id}",
 
-                    AgendaVinculo.UsuarioSistema =>
+                    AgendaVinculo.Usuario =>
                         usuarios.FirstOrDefault(
                             u => u.Numero == v.Id)
                             ?.Nombre.Trim()
@@ -154,7 +154,7 @@ namespace SabioAPI.Services.Agenda
                             ?.Nombre.Trim()
                         ?? $"Vendedor #{v.Id}",
 
-                    AgendaVinculo.Contacto =>
+                    AgendaVinculo.Comprobante =>
                         $"{v.Extra} #{v.Id}",
 
                     AgendaVinculo.Ticket =>
@@ -173,5 +173,8 @@ namespace SabioAPI.Services.Agenda
                 };
             }
         }
+
+        private Task CompletarVinculosAsync(SabioDbContext.SabioDbContext db, IEnumerable<AgendaItemDTO> items) =>
+            ResolverTextosVinculosAsync(db, items.ToList());
     }
 }

@@ -10,7 +10,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
         short usuario,
         string alias)
     {
-        using (SabioDbContext.SabioDbContext db = this.ahar.CreateDbContext(alias))
+        using (SabioDbContext.SabioDbContext db = this.dbFactory.CreateDbContext(alias))
         {
             var yo = await db.Usuarios.AsNoTracking()
                 .Where(x => x.Numero == usuario)
@@ -94,4 +94,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
         // 3, 5] with usuario 5 becomes [5, 7, 3].
         return (personasFinal.OrderBy((short x) => x == usuario ? 0 : 1).ToList(), null);
     }
+
+    private Task<(List<short> personas, string? error)> DestinosAsync(SabioDbContext.SabioDbContext db, IReadOnlyList<int> grupos, IReadOnlyList<int> personas, int usuario) =>
+        PersonasAsync(usuario, grupos, personas, db);
 }

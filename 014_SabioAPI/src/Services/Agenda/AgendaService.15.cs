@@ -41,7 +41,7 @@ namespace SabioAPI.Services.Agenda
                     // Rows that Mapear rejects are dropped, so lote may be shorter than filas.
                     List<AgendaItemDTO> lote = filas.Select(f => Mapear(f, usuario, alias)).OfType<AgendaItemDTO>().ToList();
                     item.Equipo = lote
-                        .Select(i => new AgendaDestinoDTO { Usuario = i.Para, Nombre = NombreDe(i.Para), Hecho = i.Hecho })
+                        .Select(i => new AgendaPersonaDTO { Usuario = i.Para, Nombre = NombreDe(i.Para), Hecho = i.Hecho })
                         .OrderBy(d => d.Usuario == usuario ? 0 : 1)
                         .ThenBy(d => d.Nombre, StringComparer.CurrentCultureIgnoreCase)
                         .ToList();

@@ -21,8 +21,8 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
             string dir = origen.ToLowerInvariant();
             if (!MailReglas.DireccionValida(dir) || dir.Length > 120)
                 return resultado;
-            using SabioDbContext.SabioDbContext db = ahar.CreateDbContext(Alias);
-            List<int> hijos = await AgendaService.ClientesDeDireccionAsync(db, Alias, dir, ct);
+            using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(Alias);
+            List<int> hijos = await AgendaService.ClientesRecientesAsync(dir, Alias, db, ct);
             // The stored detail text is searched for these client-link fragments, so their shape
             // has to match how the detail payload writes the link type and id.
             List<string> marcas = hijos.Select(n => $"\"T\":{(int)AgendaVinculo.Cliente},\"I\":{n}").ToList();
@@ -52,9 +52,9 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
             List<AgendaItemDTO> reales = candidatas
                 .Select(f => (Fila: f, P: AgendaService.LeerPayload(f.Detall)))
                 .Where(r => AgendaService.DelContacto(r.P, hijos, dir))
-                .Select(AgendaService.ComoItem)
+                .Select(r => Mapear(r.Fila, usuario, Alias))
                 .OfType<AgendaItemDTO>()
-                .OrderBy(i => i.Quien == dir ? 0 : 1)
+                .OrderBy(i => i.Mails.Contains(dir, StringComparer.OrdinalIgnoreCase) ? 0 : 1)
                 .ThenBy(i => i.Numero)
                 .DistinctBy(i => i.Lote > 0 ? i.Lote : i.Numero)
                 .ToList();
@@ -74,4 +74,9 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
                 "No se pudieron leer los eventos con ese contacto. Si vuelve a pasar, avisale al administrador.", ex, 500));
         }
     }
+
+    /// <summary>El evento es del contacto si lo tiene entre sus mails o está atado a uno de sus clientes.</summary>
+    private static bool DelContacto(Payload p, List<int> clientes, string dir) =>
+        p != null && ((p.M?.Any(m => string.Equals(m.Trim(), dir, StringComparison.OrdinalIgnoreCase)) ?? false)
+            || (p.V?.Any(v => v.T == (int)AgendaVinculo.Cliente && clientes.Contains(v.I)) ?? false));
 }

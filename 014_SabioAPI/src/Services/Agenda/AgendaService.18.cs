@@ -26,9 +26,9 @@ namespace SabioAPI.Services.Agenda
                 if (request == null) return Fallar<AgendaRespuestaDTO>(respuesta, CreateParameterError("Faltan los datos del evento."));
                 var errorGuardar = AgendaReglas.Validar(request);
                 if (errorGuardar != null) return Fallar<AgendaRespuestaDTO>(respuesta, CreateParameterError(errorGuardar));
-                using var context = ahar.CreateDbContext(recordatoriData);
+                using var context = dbFactory.CreateDbContext(recordatoriData);
                 var puedeDelegar = await PuedeDelegarAsync(recordatoriData);
-                var abanicoLibre = request.PorMail ? CuboEnvioAgenda.Destinatarios(request.Mails).Mails : new List<string>();
+                var abanicoLibre = request.PorMail ? CuboEnvioAgenda.Destinatarios(request.Mails).Validos : new List<string>();
                 // The single Grupo/Para fields are merged into the lists. Ids outside
                 // 1..short.MaxValue are dropped because recipients are stored as short, and
                 // duplicates are removed.
@@ -49,7 +49,7 @@ namespace SabioAPI.Services.Agenda
                 }
                 // Du 30 is stored as 0, which keeps the payload short. Later readers treat 0 as
                 // 30, for example when moving a meeting.
-                var payload = new Payload { R = request.Repeticion, D = request.Repeticion == AgendaRepeticion.DiasDeLaSemana ? request.Dias.Where(d => d >= 0 && d <= 6).Distinct().OrderBy(d => d).ToList() : null,
+                var payload = new Payload { R = request.Repeticion, D = request.Repeticion == AgendaRepeticion.Semanal ? request.Dias.Where(d => d >= 0 && d <= 6).Distinct().OrderBy(d => d).ToList() : null,
                     A = SinSegundos(request.FechaHora), Av = request.AvisoPrevio, Pm = request.PorMail && (abanicoLibre.Count > 0 || request.MailPersonas), M = abanicoLibre.Count > 0 ? abanicoLibre : null, Pw = request.PorWhatsApp, N = Limpiar(request.Notas, 400), V = VinculosJson(request.Vinculos), Du = request.Duracion == 30 ? 0 : request.Duracion, C = AgendaColores.Valido(request.Color),
                     W = AgendaReglas.LinkValido(request.Link) ? request.Link.Trim() : null, Mu = request.PorMail && request.MailPersonas, In = request.Insistir, Ia = opciones?.PorSelrovik ?? false };
                 var lugar = IdExterno(request.ReunionId);
@@ -73,10 +73,10 @@ namespace SabioAPI.Services.Agenda
                 var cuando = payload.A;
                 // A repeating event whose start does not fall on a valid day, or is already past,
                 // is moved to its next occurrence. If none is found, the given time is kept.
-                if (payload.R != AgendaRepeticion.Unica && (!AgendaReglas.TocaElDia(payload.R, payload.D, payload.A, cuando.Date) || cuando <= Ahora())) cuando = AgendaReglas.Proxima(payload.R, payload.D, payload.A, Ahora()) ?? cuando;
+                if (payload.R != AgendaRepeticion.Nunca && (!AgendaReglas.TocaElDia(payload.R, payload.D, payload.A, cuando.Date) || cuando <= Ahora())) cuando = AgendaReglas.Proxima(payload.R, payload.D, payload.A, Ahora()) ?? cuando;
                 // Only new one-time events are rejected for a past time, with one minute of
                 // tolerance. Edits may keep a past time.
-                if (request.Numero <= 0 && payload.R == AgendaRepeticion.Unica && cuando <= Ahora().AddMinutes(-1)) return Fallar<AgendaRespuestaDTO>(respuesta, CreateParameterError("Esa fecha y hora ya pasaron. Elegí un momento más adelante."));
+                if (request.Numero <= 0 && payload.R == AgendaRepeticion.Nunca && cuando <= Ahora().AddMinutes(-1)) return Fallar<AgendaRespuestaDTO>(respuesta, CreateParameterError("Esa fecha y hora ya pasaron. Elegí un momento más adelante."));
                 // Every payload is stored as serialized text and must fit in 1024 characters.
                 if (Serializar(payload).Length > 1024) return Fallar<AgendaRespuestaDTO>(respuesta, CreateParameterError(MsgNoEntra(payload)));
                 if (request.Numero > 0)
@@ -168,14 +168,10 @@ namespace SabioAPI.Services.Agenda
                     {
                         var nuevos = await InsertarAsync(context, agregar, (short)usuariosAux, (uid, f) => {
                             // Idprod 736 means no group, so it is stored as 0.
-                            var p = new Payload { R = payload.R, D = payload.D, A = payload.A, Av = payload.Av, N = payload.N, V = payload.V, Du = payload.Du, C = payload.C, W = payload.W, Sr = payload.Sr, Mu = payload.Mu, In = payload.In, G = f.Idprod != 736 ? f.Idprod : 0, U = f.Ipuser != null ? Limpiar(f.Ipuser, 45) : null, Lo = lote, Ia = payload.Ia };
+                            var p = new Payload { R = payload.R, D = payload.D, A = payload.A, Av = payload.Av, N = payload.N, V = payload.V, Du = payload.Du, C = payload.C, W = payload.W, Mu = payload.Mu, In = payload.In, G = f.Idprod != 736 ? f.Idprod : 0, U = f.Ipuser != null ? Limpiar(f.Ipuser, 45) : null, Lo = lote, Ia = payload.Ia, Pm = payload.Pm, M = payload.M, Pw = payload.Pw };
                             var invitar = f.Usuari != usuariosAux;
                             if (invitar) { p.Ri = payload.Ri; p.Rp = payload.Rp; }
-                            if (invitar) ReunionEncubierta.Marcar(f, payload.Sr); f.Pm = payload.Pm ? "X" : "N"; f.M = payload.M == null ? null : Limpiar(string.Join(" ", payload.M), 400); f.Pw = payload.Pw ? "X" : "N"; f.Lo = lote;
-                            // Tipo 30 marks invitations that are not a simple one-time event.
-                            if (invitar) f.Tipo = payload.R == AgendaRepeticion.Unica && payload.Sr == null ? (short)0 : (short)30;
-                            f.Dettel = Limpiar(ResumenAvisos(request, payload, new List<AlertasModel> { f }), 400);
-                            f.Detall = Serializar(p);
+                            Escribir(f, request.Titulo, p, cuando);
                         });
                         primero = nuevos;
                     }
@@ -200,7 +196,7 @@ namespace SabioAPI.Services.Agenda
                     // La reunión ya hecha: si cambió la fecha, el nombre o la duración, se mueve también en el proveedor
                     if (actualizaReunion)
                     {
-                        var movido = await ahay.MoverReunionAsync(sigueReunion.Rp ?? string.Empty, sigueReunion.Ri!, request.Titulo, cuando, payload.Du > 0 ? payload.Du : 30);
+                        var movido = await videollamadas.MoverReunionAsync(sigueReunion.Rp ?? string.Empty, sigueReunion.Ri!, request.Titulo, cuando, payload.Du > 0 ? payload.Du : 30);
                         // A failed move does not undo the save. It only adds a warning to the
                         // message.
                         if (movido != null) respuesta.Mensaje += " Ojo: la reunión no se movió (" + movido + "): avisá el cambio o creá otra.";
@@ -215,13 +211,7 @@ namespace SabioAPI.Services.Agenda
                     var diferirCreado = diferir > 0 && destinos.Any(d => d != usuariosAux);
                     if (diferirCreado) { payload.Pa = Ahora().AddSeconds(diferir); payload.Pv = 1; }
                     var invitacionDiferida = diferir > 0 && SaleInvitacion(payload, null, false);
-                    var primero = await InsertarAsync(context, destinos, (short)usuariosAux, (uid, f) => {
-                        var p = new Payload { R = payload.R, D = payload.D, A = payload.A, Av = payload.Av, N = payload.N, V = payload.V, Du = payload.Du, C = payload.C, W = payload.W, Sr = payload.Sr, Pa = payload.Pa, Pv = payload.Pv, Mu = payload.Mu, In = payload.In, G = f.Idprod != 736 ? f.Idprod : 0, U = f.Ipuser != null ? Limpiar(f.Ipuser, 45) : null, Ia = payload.Ia, Sb = payload.Sb, Sc = payload.Sc };
-                        if (invitacionDiferida) { p.Ri = payload.Ri; p.Rp = payload.Rp; }
-                        if (invitacionDiferida) ReunionEncubierta.Marcar(f, payload.Sr); f.Pm = payload.Pm ? "X" : "N"; f.M = payload.M == null ? null : Limpiar(string.Join(" ", payload.M), 400); f.Pw = payload.Pw ? "X" : "N";
-                        if (invitacionDiferida) f.Tipo = payload.R == AgendaRepeticion.Unica && payload.Sr == null ? (short)0 : (short)30;
-                        f.Dettel = Limpiar(ResumenAvisos(request, payload, new List<AlertasModel> { f }), 400);
-                        f.Detall = Serializar(p); });
+                    var primero = await InsertarAsync(context, destinos, (short)usuariosAux, (uid, f) => EscribirDestino(uid, f, destinos, payload, usuariosAux, invitacionDiferida, diferir, request, cuando));
                     respuesta.Item = Mapear(primero[0], usuariosAux, recordatoriData);
                     if (respuesta.Item != null) await CompletarVinculosAsync(context, new[] { respuesta.Item });
                     if (!diferirCreado && opciones?.Silencioso != true) await AvisarDestinosAsync(recordatoriData, primero, usuariosAux, false);

@@ -28,7 +28,7 @@ namespace SabioAPI.Services.Agenda
                 // followed by "00042".
                 string codigo = $"{PrefijoIcs}{usuario:00000}";
 
-                using SabioDbContext.SabioDbContext db = ahar.CreateDbContext(alias);
+                using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
 
                 // A missing parameter row gives a master value of 0, and the expected key is still
                 // computed from it.
@@ -75,7 +75,7 @@ namespace SabioAPI.Services.Agenda
                 var creadoresModels = await db.Usuarios.AsNoTracking().Where(x => creadores.Contains(x.Numero)).Select(x => new { x.Numero, x.Nombre }).ToListAsync();
 
                 // OfType drops items that Mapear returns as null.
-                var items = alertas.Select(Mapear).OfType<AgendaItemDTO>().ToList();
+                var items = alertas.Select(a => Mapear(a, usuario, alias)).OfType<AgendaItemDTO>().ToList();
 
                 foreach (var i in items)
                 {

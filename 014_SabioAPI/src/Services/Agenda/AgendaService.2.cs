@@ -12,16 +12,6 @@ namespace SabioAPI.Services.Agenda;
 
 public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 {
-    private readonly ISabioDbContextFactory ahar;
-    private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor ahas;
-    private readonly ISistemaConfigService ahat;
-    private readonly ICrmWebPushService ahau;
-    private readonly IAgendaMailer ahav;
-    private readonly ISelrovikWhatsAppAvisos ahaw;
-    private readonly IAgendaRedactor ahax;
-    private readonly IAgendaVideollamadasService ahay;
-    private readonly IConfiguration ahaz;
-    private readonly ICrmPlannerAccesoService ahba;
 
     public AgendaService(ISabioDbContextFactory dbFactory
         , Microsoft.AspNetCore.Http.IHttpContextAccessor httpContextAccessor
@@ -34,16 +24,16 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
         , IConfiguration configuration
         , ICrmPlannerAccesoService plannerAcceso)
     {
-        ahar = dbFactory;
-        ahas = httpContextAccessor;
-        ahat = sistemaConfig;
-        ahau = webPush;
-        ahav = mailer;
-        ahaw = whatsApp;
-        ahax = redactor;
-        ahay = videollamadas;
-        ahaz = configuration;
-        ahba = plannerAcceso;
+        this.dbFactory = dbFactory;
+        this.httpContextAccessor = httpContextAccessor;
+        config = sistemaConfig;
+        this.webPush = webPush;
+        this.mailer = mailer;
+        selrovik = whatsApp;
+        this.redactor = redactor;
+        this.videollamadas = videollamadas;
+        this.configuration = configuration;
+        this.plannerAcceso = plannerAcceso;
     }
 
     /// <summary>La agenda corre solo si esta encendida en la configuracion y habilitada para la empresa.</summary>
@@ -61,7 +51,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
             var (alias, usuario) = Contexto();
             if (alias == null) return Fallar(dto, CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
 
-            using var db = ahar.CreateDbContext(alias);
+            using var db = dbFactory.CreateDbContext(alias);
             var codigo = PrefijoIcs + usuario.ToString("00000");
             var fila = await db.Parametros.FirstOrDefaultAsync(p => p.Codigo == codigo);
 
@@ -70,7 +60,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
                 if (fila == null)
                 {
                     // When no company row exists, the company number falls back to 1.
-                    var empres = await db.Empresas.AsNoTracking().Select(e => e.Numero).FirstOrDefaultAsync() ?? 1;
+                    var empres = await db.Empresas.AsNoTracking().Select(e => (short?)e.Numero).FirstOrDefaultAsync() ?? 1;
                     fila = new ParametrosModel { Empres = empres, Codigo = codigo, Descri = "Agenda: link del calendario", Numer1 = 0 };
                     db.Parametros.Add(fila);
                 }
@@ -101,7 +91,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
     {
         // The key is derived from the Settings:Llave configuration value, so changing that value
         // invalidates every calendar link already handed out, for all users and companies.
-        var llave = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("sabio-agenda-ical|" + (ahaz["Settings:Llave"] ?? string.Empty)));
+        var llave = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("sabio-agenda-ical|" + (configuration["Settings:Llave"] ?? string.Empty)));
         // The alias is lowercased before signing, so a link still validates when the company alias
         // arrives in a different case; the version is part of the message, so bumping it yields a
         // new key.
@@ -139,7 +129,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
             var grupo = g.OrderBy(i => i.Numero).ToList();
             var aMi = grupo.FirstOrDefault(i => i.Para == usuario);
             var primero = aMi ?? grupo[0];
-            primero.Equipo = grupo.Select(i => new QuataTia.DTOs.Agenda.AgendaDestinoDTO { Numero = i.Numero, Usuario = i.Para, Nombre = i.Para == usuario ? "Vos" : (i.ParaNombre ?? $"Usuario {i.Para}"), Mail = i.ParaMail, Hecho = i.Hecho, Respuesta = i.Respuesta, Asistencia = i.Asistencia })
+            primero.Equipo = grupo.Select(i => new QuataTia.DTOs.Agenda.AgendaPersonaDTO { Numero = i.Numero, Usuario = i.Para, Nombre = i.Para == usuario ? "Vos" : (i.ParaNombre ?? $"Usuario {i.Para}"), Mail = i.ParaMail, Hecho = i.Hecho, Respuesta = i.Respuesta, Asistencia = i.Asistencia })
                 .OrderBy(d => d.Usuario == usuario ? 0 : 1).ThenBy(d => d.Nombre, StringComparer.CurrentCultureIgnoreCase).ToList();
             // When the user is not a recipient, the representative stands for the whole group: it
             // counts as done only when everyone is done, and no single reply is shown.
@@ -162,7 +152,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
         {
             var (alias, usuario) = Contexto();
             if (alias == null) return Fallar(dto, CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
-            using var db = ahar.CreateDbContext(alias);
+            using var db = dbFactory.CreateDbContext(alias);
             var fila = await db.Alertas.FirstOrDefaultAsync(f => f.Numero == numero);
             // Rows outside the agenda are reported as not found, not as forbidden.
             if (fila == null || !EsDeLaAgenda(fila.Priori, UsaCrm(alias))) return Fallar(dto, CreateNotFoundError("Ese evento ya no existe."));
@@ -180,7 +170,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
                 {
                     // A repeating event that has a next occurrence is moved forward instead of
                     // being closed, so it never reaches Comple 100 while it still recurs.
-                    if (payload != null && payload.R != AgendaRepeticion.Ninguna
+                    if (payload != null && payload.R != AgendaRepeticion.Nunca
                         && AgendaReglas.Proxima(payload.R, payload.D, payload.A, FechaHora(fila)) is DateTime proxima)
                     {
                         MoverA(fila, proxima);
@@ -195,7 +185,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
                     avisarCreador = "lo marcó hecho";
                     break;
                 }
-                case AgendaAccion.Pendiente:
+                case AgendaAccion.Reabrir:
                 {
                     fila.Comple = 0;
                     dto.Mensaje = "Vuelve a estar pendiente.";
@@ -315,7 +305,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
                     };
                     break;
                 }
-                case AgendaAccion.Tarea:
+                case AgendaAccion.Tildar:
                 {
                     var notas = payload != null && int.TryParse(request.Texto, out var linea) ? AgendaReglas.AlternarTarea(payload.N, linea) : null;
                     if (notas == null) return Fallar(dto, CreateParameterError("Esa línea ya no es una tarea: recargá la agenda."));
@@ -342,7 +332,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
                 {
                     // When the linked meeting cannot be moved, the action still succeeds and the
                     // message warns the user instead.
-                    var error = await ahay.MoverReunionAsync(conReunion.Rp ?? string.Empty, conReunion.Ri, fila.Asunto?.Trim() ?? string.Empty, FechaHora(fila), conReunion.Du > 0 ? conReunion.Du : 30);
+                    var error = await videollamadas.MoverReunionAsync(conReunion.Rp ?? string.Empty, conReunion.Ri, fila.Asunto?.Trim() ?? string.Empty, FechaHora(fila), conReunion.Du > 0 ? conReunion.Du : 30);
                     if (error != null) dto.Mensaje += " Ojo: la reunión no se movió (" + error + "): avisá el cambio o creá otra.";
                 }
                 foreach (var f in tocadas) await InvitacionesAsync(alias, f, LeerPayload(f.Detall), !invitacionDeshecha, true);

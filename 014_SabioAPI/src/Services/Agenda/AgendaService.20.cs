@@ -23,7 +23,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
             dto.UsaCrm = UsaCrm(empresa);
             dto.PuedeDelegar = await PuedeDelegarAsync(empresa);
 
-            using var db = ahar.CreateDbContext(empresa);
+            using var db = dbFactory.CreateDbContext(empresa);
 
             var desde = Ahora().Date.AddDays(-60);
 
@@ -123,9 +123,9 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
                     .ToList();
             }
 
-            dto.AvisoMail = await ahav.AvisoConfiguracionAsync(empresa);
-            dto.WhatsAppDisponible = ahaw.Disponible(empresa);
-            dto.WhatsAppVinculado = ahaw.Vinculado(empresa, usuario);
+            dto.AvisoMail = await mailer.AvisoConfiguracionAsync(empresa);
+            dto.WhatsAppDisponible = selrovik.Disponible(empresa);
+            dto.WhatsAppVinculado = selrovik.Vinculado(empresa, usuario);
 
             return dto;
         }

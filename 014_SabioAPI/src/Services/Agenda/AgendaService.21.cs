@@ -35,7 +35,7 @@ namespace SabioAPI.Services.Agenda
                 // than cast with overflow; duplicates are removed before building the IN list.
                 var numeros = usuarios.Where(u => u is > 0 and <= short.MaxValue).Select(u => (short)u).Distinct().ToList();
                 var crm = UsaCrm(bd);
-                using var context = ahar.CreateDbContext(bd);
+                using var context = dbFactory.CreateDbContext(bd);
                 // Completion below 100 means still open; a null completion counts as zero, so it
                 // is included.
                 var alertas = await context.Alertas.AsNoTracking().Where(a =>
@@ -66,7 +66,7 @@ namespace SabioAPI.Services.Agenda
         public async Task<AgendaPendientesDTO> PendientesAsync(CancellationToken ct = default)
         {
             var (bd, idUsuario) = Contexto();
-            var resumen = new AgendaPendientesDTO { Habilitada = Habilitada(ahaz, bd) };
+            var resumen = new AgendaPendientesDTO { Habilitada = Habilitada(configuration, bd) };
             try
             {
                 if (bd is null || !resumen.Habilitada) return resumen;
@@ -76,7 +76,7 @@ namespace SabioAPI.Services.Agenda
                 var hoy = Ahora().Date;
                 var manana = hoy.AddDays(1);
                 var crm = UsaCrm(bd);
-                using var context = ahar.CreateDbContext(bd);
+                using var context = dbFactory.CreateDbContext(bd);
                 resumen.Pendientes = await context.Alertas.AsNoTracking().CountAsync(a =>
                     a.Usuari == usuario &&
                     (a.Priori == Marca || (crm && (a.Priori == MarcaCrmTicket || a.Priori == MarcaCrmAlerta))) &&
@@ -87,22 +87,25 @@ namespace SabioAPI.Services.Agenda
             return resumen;
         }
 
+        private Task<bool> PuedeVincularAsync(SabioDbContext.SabioDbContext db, string alias, AgendaVinculo tipo, Dictionary<AgendaVinculo, bool> cache) =>
+            TienePermisoVinculoAsync(tipo, alias, db, cache, CancellationToken.None);
+
         /// <summary>Si el usuario tiene la pantalla asociada al tipo: el CRM vive aparte, el DS pide CRM y el resto alcanza con ser supervisor o tener permiso en una de sus pantallas.</summary>
         private async Task<bool> TienePermisoVinculoAsync(AgendaVinculo tipo, string alias, SabioDbContext.SabioDbContext db, Dictionary<AgendaVinculo, bool> cache, CancellationToken ct)
         {
             // The cache is keyed by link type, so each type is checked once per cache instance.
             if (cache.TryGetValue(tipo, out var tiene)) return tiene;
             tiene = false;
-            if (tipo == AgendaVinculo.CrmTicket) tiene = (await ahba.PermisosAsync(alias)).Usar;
-            else if (PantallasVinculo.TryGetValue(tipo, out var pantallas) && (tipo != AgendaVinculo.DS || UsaCrm(alias)))
+            if (tipo == AgendaVinculo.Tarea) tiene = (await plannerAcceso.PermisosAsync(alias)).Usar;
+            else if (PantallasVinculo.TryGetValue(tipo, out var pantallas) && (tipo != AgendaVinculo.Ticket || UsaCrm(alias)))
             {
                 // A supervisor skips the per-screen lookup; otherwise the first screen with
                 // permission ends the loop.
-                if ((await ahat.EsUsuarioSupervisorAsync(alias)))
+                if ((await config.EsUsuarioSupervisorAsync(alias)))
                     tiene = true;
                 else foreach (var codigo in (await db.Usecase.AsNoTracking().Where(u => u.Formul != null).Select(u => new { u.Codigo, u.Formul }).ToListAsync())
-                    .Where(u => pantallas(u.Codigo)).Select(u => u.Codigo.Trim()))
-                    if (await ahat.TienePermisoAsync(alias, codigo)) { tiene = true; break; }
+                    .Where(u => pantallas.Contains(u.Codigo.Trim())).Select(u => u.Codigo.Trim()))
+                    if (await config.TienePermisoAsync(alias, codigo)) { tiene = true; break; }
             }
             // Negative results are cached too, so a denied type is not queried again.
             return cache[tipo] = tiene;

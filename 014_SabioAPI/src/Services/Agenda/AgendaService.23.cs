@@ -17,7 +17,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
             return vivo.Lista;
         // The user column is compared as a short, so the id is narrowed before the query.
         var usuarioCorto = (short)usuario;
-        await using var db = ahar.CreateDbContext(alias);
+        await using var db = dbFactory.CreateDbContext(alias);
         List<AlertasModel> alertas = await db.Alertas
             .AsNoTracking()
             .Where(a => a.Usuari == usuarioCorto && a.Priori == Marca && (a.Comple ?? 0) < 100 && a.Detall != null && a.Detall.Contains("\"Sc\""))
@@ -25,9 +25,9 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
         // The text match in the query only narrows the rows. Alerts whose detail does not parse
         // into a payload with Sc are dropped here.
         List<SeguimientoAbierto> reconstruido = alertas
-            .Select(a => (Alerta: a, Payload: a.Detall!.ADesdeJson<Payload>(new Func<Payload>(() => new Payload()))))
+            .Select(a => (Alerta: a, Payload: LeerPayload(a.Detall) ?? new Payload()))
             .Where(x => x.Payload.Sc is not null)
-            .Select(x => new SeguimientoAbierto(x.Alerta.Oid, x.Payload.Sc!))
+            .Select(x => new SeguimientoAbierto(x.Alerta.Numero, x.Alerta.Asunto?.Trim() ?? string.Empty, x.Payload.Sb ?? string.Empty, x.Payload.Sc!))
             .ToList();
         // Expired entries are purged only when the cache is over its cap. Live entries stay even
         // then.

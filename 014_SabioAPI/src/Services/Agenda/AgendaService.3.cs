@@ -33,7 +33,7 @@ namespace SabioAPI.Services.Agenda
                     return Fallar(dto, CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
                 }
 
-                using var db = ahar.CreateDbContext(alias);
+                using var db = dbFactory.CreateDbContext(alias);
                 var fila = await db.Alertas.FirstOrDefaultAsync(a => a.Numero == numero);
 
                 // El filtro es el mismo que el del listado: se borra sólo lo que el listado muestra.
@@ -90,7 +90,7 @@ namespace SabioAPI.Services.Agenda
                 foreach (var carpeta in carpetas)
                 {
                     // La carpeta no se borra si todavía la usa otro recordatorio.
-                    if (!await CarpetaEnUsoAsync(db, carpeta))
+                    if (!await ExisteSeguimientoAbiertoEnCarpetaAsync(carpeta, db))
                     {
                         AgendaArchivos.BorrarCarpeta(alias, carpeta);
                     }
@@ -112,7 +112,7 @@ namespace SabioAPI.Services.Agenda
                 // doesn't turn the result into an error. It only adds a warning to the message.
                 foreach (var (plataforma, codigo) in reuniones)
                 {
-                    var error = await ahay.BorrarReunionAsync(plataforma, codigo);
+                    var error = await videollamadas.BorrarReunionAsync(plataforma, codigo);
                     if (error != null)
                     {
                         // El borrado de la fila ya se hizo: que el calendario no miente diciendo "borrado" si la sala
@@ -146,7 +146,7 @@ namespace SabioAPI.Services.Agenda
                 }
 
                 AlertasModel? fila;
-                using (var db = ahar.CreateDbContext(alias))
+                using (var db = dbFactory.CreateDbContext(alias))
                 {
                     // The row is read without tracking and the context is disposed before
                     // notifying. Sending a test therefore never saves changes to the row.
@@ -180,7 +180,7 @@ namespace SabioAPI.Services.Agenda
         // -----------------------------------------------------------------------------------------------------
         private (string Alias, int Usuario) Contexto()
         {
-            ClaimsPrincipal? claims = ahas.HttpContext?.User;
+            ClaimsPrincipal? claims = httpContextAccessor.HttpContext?.User;
             string? alias = claims?.GetAlias();
             string? id = claims?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
             // The id must parse as a short and be positive. Larger values, zero, negatives or a
@@ -203,8 +203,8 @@ namespace SabioAPI.Services.Agenda
         {
             // The permission is created in the company if it doesn't exist yet, before it is
             // checked.
-            await ahat.EnsureApiPermisoUsecaseExistsAsync(alias, PermisoDelegar, DescripcionPermisoDelegar);
-            return await ahat.TienePermisoAsync(alias, PermisoDelegar);
+            await config.EnsureApiPermisoUsecaseExistsAsync(alias, PermisoDelegar, DescripcionPermisoDelegar);
+            return await config.TienePermisoAsync(alias, PermisoDelegar);
         }
 
         /// <summary>Las filas de la Agenda y, si la empresa usa el CRM, también los vencimientos del CRM.</summary>
@@ -215,7 +215,7 @@ namespace SabioAPI.Services.Agenda
 
         private bool UsaCrm(string alias)
         {
-            return CrmWhatsAppCanal.EsAliasDelCanal(ahaz, alias);
+            return CrmWhatsAppCanal.EsAliasDelCanal(configuration, alias);
         }
 
         private static DateTime Ahora()
@@ -352,7 +352,7 @@ namespace SabioAPI.Services.Agenda
                     // An Agenda row whose payload can't be read produces no item at all.
                     return null;
                 }
-                item.Origen = AgendaOrigen.Agenda;
+                item.Origen = AgendaOrigen.Recordatorio;
                 item.Repeticion = p.R;
                 item.Dias = p.D ?? new List<int>();
                 item.AvisoPrevio = p.Av;

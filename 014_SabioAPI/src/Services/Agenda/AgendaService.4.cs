@@ -127,12 +127,12 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
     {
         // Leaves out the person who saved and anyone with no device subscription; with nobody left
         // there is no database query at all.
-        var otros = filas.Where(f => f.Usuari != usuario && ahau.TieneSuscripciones(alias, f.Usuari)).ToList();
+        var otros = filas.Where(f => f.Usuari != usuario && webPush.TieneSuscripciones(alias, f.Usuari)).ToList();
         if (otros.Count == 0)
             return;
 
         string nombre;
-        using (var db = ahar.CreateDbContext(alias))
+        using (var db = dbFactory.CreateDbContext(alias))
         {
             var raw = await db.Usuarios.AsNoTracking().Where(x => x.Numero == usuario).Select(x => x.Nombre).FirstOrDefaultAsync();
             // A missing user name shows as "Alguien" in the alert.
@@ -149,7 +149,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
             var cuando = FechaHora(f).ToString("dddd d/M 'a las' HH:mm", Ar);
             try
             {
-                await ahau.NotificarUsuarioAsync(alias, f.Usuari,
+                await webPush.NotificarUsuarioAsync(alias, f.Usuari,
                     cambio ? $"{nombre} cambió «{asunto}»" : $"{nombre} te agendó algo",
                     cambio ? $"Ahora es el {cuando}." : $"{asunto} · {cuando}",
                     $"/agenda?item={f.Numero}",
@@ -176,11 +176,11 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
         {
             // Everything, including this check and the name lookup, sits inside the try, so no
             // error here reaches the caller.
-            if (!ahau.TieneSuscripciones(alias, fila.Propie))
+            if (!webPush.TieneSuscripciones(alias, fila.Propie))
                 return;
 
             string nombre;
-            using (var db = ahar.CreateDbContext(alias))
+            using (var db = dbFactory.CreateDbContext(alias))
             {
                 var raw = await db.Usuarios.AsNoTracking().Where(x => x.Numero == usuario).Select(x => x.Nombre).FirstOrDefaultAsync();
                 nombre = raw?.Trim() ?? "Alguien";
@@ -191,7 +191,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
             // El aviso abre el evento fuente (Lo del Detall) si lo hay; si no, esta fila.
             var fuente = LeerPayload(fila.Detall)?.Lo ?? 0;
 
-            await ahau.NotificarUsuarioAsync(alias, fila.Propie,
+            await webPush.NotificarUsuarioAsync(alias, fila.Propie,
                 $"{nombre} {(que.StartsWith("respondió") ? "respondió" : que)}",
                 $"«{asunto}»{(que.StartsWith("respondió") ? $": {que["respondió: ".Length..]}" : string.Empty)}",
                 $"/agenda?item={(fuente > 0 ? fuente : fila.Numero)}",
@@ -218,7 +218,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
             if (alias is null)
                 return Fallar(respuesta, CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
 
-            using var db = ahar.CreateDbContext(alias);
+            using var db = dbFactory.CreateDbContext(alias);
             var fila = await db.Alertas.FirstOrDefaultAsync(a => a.Numero == numero, ct);
             // Only rows with the Marca priority and a readable payload count as events; anything
             // else is reported as gone.
@@ -279,7 +279,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
             if (alias is null)
                 return Fallar(respuesta, CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
 
-            using var db = ahar.CreateDbContext(alias);
+            using var db = dbFactory.CreateDbContext(alias);
             // Read without tracking because removing a file changes no row.
             var fila = await db.Alertas.AsNoTracking().FirstOrDefaultAsync(a => a.Numero == numero);
             if (fila is not { Priori: Marca } || LeerPayload(fila.Detall) is not { } payload)
@@ -313,7 +313,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
         if (alias is null)
             return null;
 
-        using var db = ahar.CreateDbContext(alias);
+        using var db = dbFactory.CreateDbContext(alias);
         var fila = await db.Alertas.AsNoTracking().FirstOrDefaultAsync(a => a.Numero == numero);
         // Missing event, no access and unreadable payload all return null, so the caller cannot
         // tell them apart.

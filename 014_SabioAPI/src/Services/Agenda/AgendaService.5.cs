@@ -18,8 +18,8 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
     {
         if (Contexto() is ({ } alias, var usuario))
         {
-            using var db = ahar.CreateDbContext(alias);
-            return (await OcupadoAsync(db, usuarios, desde, hasta, usuario), alias);
+            using var db = dbFactory.CreateDbContext(alias);
+            return ((await OcupadosAsync(usuarios, desde, hasta)).ocupados, alias);
         }
         return ([], null);
     }
@@ -32,9 +32,9 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
     {
         if (Contexto() is ({ } alias, var usuario))
         {
-            using var db = ahar.CreateDbContext(alias);
+            using var db = dbFactory.CreateDbContext(alias);
             var fila = await db.Alertas.AsNoTracking().FirstOrDefaultAsync(a => a.Numero == numero);
-            return fila is not null && Mio(fila, usuario) ? Mapear(fila, usuario, alias) : null;
+            return fila is not null && (fila.Usuari == usuario || fila.Propie == usuario) ? Mapear(fila, usuario, alias) : null;
         }
         return null;
     }
@@ -45,7 +45,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
     {
         try
         {
-            using var db = ahar.CreateDbContext(alias);
+            using var db = dbFactory.CreateDbContext(alias);
             // The parameter code is the prefix followed by the user number padded to five digits,
             // so user 42 maps to prefix + "00042"; the save path builds the same key.
             var codigo = $"{PrefijoInstrucciones}{usuario:00000}";
@@ -71,7 +71,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
         // delegation key, so the caller offers no coworkers. Users flagged Habili are excluded, as
         // are non-positive numbers and the caller.
         if (Contexto() is not ({ } alias, var usuario) || !await PuedeDelegarAsync(alias)) return [];
-        using var db = ahar.CreateDbContext(alias);
+        using var db = dbFactory.CreateDbContext(alias);
         var nombres = await db.Usuarios.AsNoTracking()
             .Where(x => x.Habili != true && x.Numero > 0 && x.Numero != usuario)
             .Select(x => x.Nombre).ToListAsync();
@@ -104,7 +104,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
             // needs MaxInstruccion to be at least 40, or a shorter over-limit entry would throw.
             if (lista.FirstOrDefault(i => i.Length > MaxInstruccion) is { } larga)
                 return $"Cada una puede tener hasta {MaxInstruccion} caracteres («{larga[..40]}…» se pasa).";
-            using var db = ahar.CreateDbContext(alias);
+            using var db = dbFactory.CreateDbContext(alias);
             var codigo = $"{PrefijoInstrucciones}{usuario:00000}";
             var fila = await db.Parametros.FirstOrDefaultAsync(p => p.Codigo == codigo);
             if (fila is null)
@@ -149,7 +149,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
     {
         try
         {
-            using var db = ahar.CreateDbContext(alias);
+            using var db = dbFactory.CreateDbContext(alias);
             // Only a positive, enabled user counts as organizer. Any other case, and any database
             // error, yields (null, null), and the caller then sends nothing.
             var fila = await db.Usuarios.AsNoTracking().FirstOrDefaultAsync(u => u.Numero == usuario && u.Numero > 0 && u.Habili != true);
@@ -187,7 +187,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
                 var titulo = evento.Titulo.Length > 0 ? evento.Titulo : "Evento";
 
                 // Invitación a los nuevos, si el evento se repite o todavía no pasó.
-                if (nuevos.Count > 0 && p.Pi == 0 && (p.R != AgendaRepeticion.No || evento.FechaHora > Ahora()))
+                if (nuevos.Count > 0 && p.Pi == 0 && (p.R != AgendaRepeticion.Nunca || evento.FechaHora > Ahora()))
                 {
                     var ics = AgendaIcs.Invitacion(evento, mailOrg, nombreOrg, invitados);
                     var adjunto = new AgendaAdjunto("invitacion.ics", Encoding.UTF8.GetBytes(ics),
@@ -195,7 +195,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
                     // The subject and body say "Cambió" only when the event changed and the
                     // previous version had been invited.
                     var actualiza = cambio && sacadosColaba.Count > 0;
-                    var envio = await ahav.EnviarDeAsync(alias, fila.Propie, nuevos, mailOrg,
+                    var envio = await mailer.EnviarDeAsync(alias, fila.Propie, nuevos, mailOrg,
                         (actualiza ? "Cambió" : "Invitación") + ": " + titulo,
                         CuerpoInvitacion(titulo, evento.FechaHora, p, nombreOrg, actualiza), [adjunto], CancellationToken.None);
                     if (envio.Error is not null)
@@ -213,7 +213,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
                     var adjunto = new AgendaAdjunto("cancelado.ics",
                         Encoding.UTF8.GetBytes(AgendaIcs.Cancelacion(evento, mailOrg)),
                         "text/calendar; method=CANCEL; charset=UTF-8");
-                    var envio = await ahav.EnviarDeAsync(alias, fila.Propie, sacados, mailOrg,
+                    var envio = await mailer.EnviarDeAsync(alias, fila.Propie, sacados, mailOrg,
                         "Cancelado: " + titulo, CuerpoCancelado(titulo, evento.FechaHora, nombreOrg, true), [adjunto], CancellationToken.None);
                     if (envio.Error is not null)
                         MyLogger.logger.Warning("Agenda · no salió la cancelación a los mails que se sacaron del evento {Numero} (empresa {Alias}): {Motivo}",
@@ -228,7 +228,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 
     private async Task MarcarInvitadoAsync(string alias, int numero)
     {
-        await using var db = ahar.CreateDbContext(alias);
+        await using var db = dbFactory.CreateDbContext(alias);
         var fila = await db.Alertas.FirstOrDefaultAsync(a => a.Numero == numero);
         // A missing row and a row that is not an agenda event both stop here, because a null row
         // fails the comparison.
@@ -247,20 +247,20 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
         // The end time uses the duration in minutes, or 30 minutes when it is zero or negative.
         // For example, 10:00 with Du 0 shows 10:00 to 10:30.
         var hasta = cuando.AddMinutes(p.Du > 0 ? p.Du : 30);
-        var repite = p.R == AgendaRepeticion.No ? null : AgendaReglas.Descripcion(p.R, p.D, p.A);
+        var repite = p.R == AgendaRepeticion.Nunca ? null : AgendaReglas.Descripcion(p.R, p.D, p.A);
         var link = AgendaReglas.LinkValido(p.W) ? p.W.Trim() : null;
         var tipo = AgendaReglas.Reunion(link);
         var enlace = link is null ? "" :
-            $"<p style=\"margin:14px 0;\"><a href=\"{Html(link)}\" style=\"display:inline-block;padding:10px 18px;background:#4f46e5;color:#fff;text-decoration:none;border-radius:8px;font-weight:600;\">{(tipo is null ? "Abrir el link" : "Unirse a " + Html(tipo))}</a><br/><span style=\"font-size:12px;color:#6b7280;\">{Html(link)}</span></p>";
+            $"<p style=\"margin:14px 0;\"><a href=\"{HtmlDeTexto(link)}\" style=\"display:inline-block;padding:10px 18px;background:#4f46e5;color:#fff;text-decoration:none;border-radius:8px;font-weight:600;\">{(tipo is null ? "Abrir el link" : "Unirse a " + HtmlDeTexto(tipo))}</a><br/><span style=\"font-size:12px;color:#6b7280;\">{HtmlDeTexto(link)}</span></p>";
         return $"""
             <div style="font-family:Segoe UI,Roboto,Helvetica,Arial,sans-serif;font-size:14px;color:#1f2937;max-width:560px;">
               <p style="margin:0 0 4px;color:#6b7280;font-size:12px;text-transform:uppercase;letter-spacing:.04em;">{(actualiza ? "Cambió la invitación" : "Invitación")}</p>
-              <h2 style="margin:0 0 10px;font-size:20px;">{Html(titulo)}</h2>
-              <p style="margin:0 0 6px;"><strong>{Html(char.ToUpper(dia[0]) + dia[1..])}</strong> de <strong>{cuando:HH:mm}</strong> a <strong>{hasta:HH:mm}</strong> (hora de Argentina)</p>
-              {(repite is null ? "" : $"<p style=\"margin:0 0 6px;color:#6b7280;\">Se repite: {Html(repite.ToLower(Ar))}.</p>")}
+              <h2 style="margin:0 0 10px;font-size:20px;">{HtmlDeTexto(titulo)}</h2>
+              <p style="margin:0 0 6px;"><strong>{HtmlDeTexto(char.ToUpper(dia[0]) + dia[1..])}</strong> de <strong>{cuando:HH:mm}</strong> a <strong>{hasta:HH:mm}</strong> (hora de Argentina)</p>
+              {(repite is null ? "" : $"<p style=\"margin:0 0 6px;color:#6b7280;\">Se repite: {HtmlDeTexto(repite.ToLower(Ar))}.</p>")}
               {(string.IsNullOrWhiteSpace(p.N) ? "" : $"<div style=\"margin:12px 0;padding:10px 12px;background:#f3f4f6;border-radius:8px;line-height:1.5;\">{AgendaNotas.Html(p.N)}</div>")}
               {enlace}
-              <p style="margin:12px 0 0;">Te invita <strong>{Html(organizador)}</strong>. Aceptala o rechazala desde tu calendario (el archivo invitacion.ics adjunto); si respondés este mail, le llega a esa persona.</p>
+              <p style="margin:12px 0 0;">Te invita <strong>{HtmlDeTexto(organizador)}</strong>. Aceptala o rechazala desde tu calendario (el archivo invitacion.ics adjunto); si respondés este mail, le llega a esa persona.</p>
               <p style="margin:18px 0 0;color:#9ca3af;font-size:12px;">Lo mandó la Agenda de MelvaZa.</p>
             </div>
             """;
@@ -269,19 +269,6 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
     // =========================================================================
     // Gestión de vínculos (atar un evento / sacarlo al ver la cosa)
     // =========================================================================
-
-    /// <summary>Los números de los clientes de la empresa cuya dirección coincide EXACTO con alguna
-    /// de las que trae dir (separadas por '/' o por renglón).</summary>
-    private static async Task<List<int>> ClientesDeDireccionAsync(
-        SabioDbContext.SabioDbContext db, string alias, string dir, CancellationToken ct)
-    {
-        // Empty segments are discarded. Segments are not trimmed, so " Calle 1" only matches an
-        // Iden1 stored with that same leading space.
-        var dirs = dir.Split(new[] { '/', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-        return await db.Clientes.AsNoTracking()
-            .Where(c => c.Alias == alias && dirs.Contains(c.Iden1))
-            .Select(c => c.Numero).ToListAsync(ct);
-    }
 
     /// Atajo: los eventos que tienen a este cliente en su lista de vínculos.
     public Task<AgendaContactoDTO> EventosDeClienteAsync(int cliente, CancellationToken ct)
@@ -297,7 +284,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
                 return Fallar(dto, CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
             if (vinculo.Tipo == AgendaVinculo.Ninguno || vinculo.Id <= 0)
                 return Fallar(dto, CreateParameterError("Elegí a qué atar el evento."));
-            using var db = ahar.CreateDbContext(alias);
+            using var db = dbFactory.CreateDbContext(alias);
             var (fila, error) = await EventoPropioAsync(db, numero, usuario, ct);
             if (fila is null) return Fallar(dto, error);
             var invalido = await VinculoInvalidoAsync(db, alias, new AgendaGuardarRequestDTO { Vinculos = [vinculo] }, []);

@@ -8,7 +8,8 @@ namespace SabioAPI.Services.Agenda;
 /// <summary>Sigue y avisa por turno lo que ya pasó y nadie atendió o avisó todavía.</summary>
 public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 {
-	private async ValueTask Procesar(string alias, SabioDbContext.AlertasModel fila)
+	private async ValueTask Procesar(string alias, SabioDbContext.AlertasModel fila, DateTime AhoraLocal, DateTime HastaLocal,
+		Func<DateTime, short, bool, DateTime> DemoraDb, Action<DateTime> Aplazar, CancellationToken _ct)
 	{
 		Payload? payload = LeerPayload(fila.Detall);
 		if (payload == null) return;
@@ -31,15 +32,15 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 			}
 			else
 			{
-				if (await _data.ReservarPendienteAsync(alias, fila, payload, _ct))
+				if (await ReservarPendienteAsync(alias, fila, payload, _ct))
 				{
 					if (pv > 0)
 					{
-						await _data.AvisarDestinosAsync(alias, [fila], fila.Propie, pv == 2);
+						await AvisarDestinosAsync(alias, [fila], fila.Propie, pv == 2);
 					}
 					if (pi > 0)
 					{
-						await _data.InvitacionesAsync(alias, fila, pi == 2 ? payload : null, pi == 2, true);
+						await InvitacionesAsync(alias, fila, pi == 2 ? payload : null, pi == 2, true);
 					}
 				}
 			}
@@ -62,7 +63,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 			// If the entry is already due, the reservation jumps straight to state 2, so the
 			// on-time notice is skipped and the entry counts as pending.
 			bool aEnHoraReservado = cuando <= AhoraLocal;
-			if (!await _data.ReservarAsync(alias, fila, 0, aEnHoraReservado ? (short)2 : (short)1, _ct))
+			if (!await DispararAhora(alias, fila, 0, aEnHoraReservado ? (short)2 : (short)1, _ct))
 			{
 				return;
 			}
@@ -70,12 +71,12 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 			// does not flood late notices.
 			if (AhoraLocal - previo > VentanaAviso)
 			{
-				await _data.AnotarResultadoAsync(alias, fila.Numero, $"No se avisó el {previo:dd/MM HH:mm}: el servidor estuvo apagado.", _ct);
+				await AnotarResultadoAsync(alias, fila.Numero, $"No se avisó el {previo:dd/MM HH:mm}: el servidor estuvo apagado.", _ct);
 			}
 			else
 			{
-				var resultado = await _data.AvisarAsync(alias, fila, false, _ct);
-				await _data.AnotarResultadoAsync(alias, fila.Numero, resultado.Item2, _ct);
+				var resultado = await AvisarAsync(alias, fila, false, _ct);
+				await AnotarResultadoAsync(alias, fila.Numero, resultado.Item2, _ct);
 			}
 			pendiente = aEnHoraReservado;
 			atendido = true;
@@ -88,19 +89,19 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 				Aplazar(cuandoH);
 				return;
 			}
-			if (!await _data.ReservarAsync(alias, fila, (short)1, (short)2, _ct))
+			if (!await DispararAhora(alias, fila, (short)1, (short)2, _ct))
 			{
 				return;
 			}
 			if (AhoraLocal - cuando <= VentanaAviso)
 			{
-				await _data.AvisarEnHoraAsync(alias, fila, payload, _ct);
+				await AvisarEnHoraAsync(alias, fila, payload, _ct);
 			}
 			pendiente = true;
 		}
 		// Reminders run only for non-recurring entries and stop after 5. With Ic = 4, the last one
 		// is sent and nothing more is scheduled.
-		if (pendiente && payload.R == AgendaRepeticion.Ninguna && payload.In > 0 && cuando <= AhoraLocal && payload.Ic < 5)
+		if (pendiente && payload.R == AgendaRepeticion.Nunca && payload.In > 0 && cuando <= AhoraLocal && payload.Ic < 5)
 		{
 			DateTime? ultima = payload.It;
 			// The next reminder counts from the last one, or from the entry time: with In = 10 and
@@ -113,13 +114,13 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 				return;
 			}
 			bool corta = AhoraLocal - siguiente <= VentanaAviso;
-			if (corta && !await _data.ReservarInsistenciaAsync(alias, fila, payload, AhoraLocal, _ct))
+			if (corta && !await ReencolarRepetitiva(alias, fila, payload, AhoraLocal, _ct))
 			{
 				corta = false;
 			}
 			if (corta)
 			{
-				await _data.InsistirAsync(alias, fila, payload, _ct);
+				await InsistirAsync(alias, fila, payload, _ct);
 				if (payload.Ic + 1 < 5)
 				{
 					Aplazar(AhoraLocal.AddMinutes(payload.In));
@@ -127,7 +128,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 			}
 			return;
 		}
-		if (pendiente && payload.R != AgendaRepeticion.Ninguna)
+		if (pendiente && payload.R != AgendaRepeticion.Nunca)
 		{
 			if (cuando > AhoraLocal)
 			{
@@ -137,7 +138,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
 			// The next occurrence is computed from now when the entry is overdue, so missed
 			// occurrences are skipped, not replayed.
 			DateTime? proxima = AgendaReglas.Proxima(payload.R, payload.D, payload.A, cuando < AhoraLocal ? AhoraLocal : cuando);
-			if (proxima != null && await _data.PasarAlProximoAsync(alias, fila, proxima.Value, _ct))
+			if (proxima != null && await PasarAlProximoAsync(alias, fila, proxima.Value, _ct))
 			{
 				Aplazar(proxima.Value.AddMinutes(-payload.Av));
 			}

@@ -23,7 +23,7 @@ namespace SabioAPI.Services.Agenda
             if (leidas.Count == 0) return;
 
             List<(short Numero, string Nombre, string? Email)> datos;
-            using (var db = ahar.CreateDbContext(alias))
+            using (var db = dbFactory.CreateDbContext(alias))
             {
                 // The acting user is added to the lookup so the sender's name and address come
                 // from the same query as the row owners.
@@ -35,6 +35,16 @@ namespace SabioAPI.Services.Agenda
             var quien = datos.Where(x => x.Numero == usuario).Select(x => x.Nombre).FirstOrDefault() ?? "Alguien";
             var suMail = datos.Where(x => x.Numero == usuario).Select(x => x.Email).FirstOrDefault();
 
+            // A row that still exists no longer counts its invitation as sent.
+            async Task CancelarEnviados((AlertasModel fila, Payload? pl) x)
+            {
+                await using var db = dbFactory.CreateDbContext(alias);
+                var fila = await db.Alertas.FirstOrDefaultAsync(a => a.Numero == x.fila.Numero && a.Priori == Marca);
+                if (LeerPayload(fila?.Detall) is not { Iv: true } p) return;
+                p.Iv = false;
+                fila!.Detall = Serializar(p);
+                await db.SaveChangesAsync();
+            }
             // Sent invitations are cancelled once, in parallel, before any mail goes out.
             await Task.WhenAll(leidas.Where(x => x.pl!.Iv).Select(CancelarEnviados));
             foreach (var (fila, pl) in leidas)
@@ -65,7 +75,7 @@ namespace SabioAPI.Services.Agenda
                 {
                     // CancellationToken.None lets a send already started finish even if ct is
                     // cancelled.
-                    var nota = await ahav.EnviarDeAsync(alias, usuario, new btg<string>(c), suMail, $"Cancelado: {titulo}", cuerpo, new btg<AgendaAdjunto>(ics), CancellationToken.None);
+                    var nota = await mailer.EnviarDeAsync(alias, usuario, [c], suMail, $"Cancelado: {titulo}", cuerpo, [ics], CancellationToken.None);
                     if (nota.Error != null) MyLogger.logger.Warning("Agenda · no salió la cancelación del evento {Numero} a {Mail} (empresa {Alias}): {Motivo}", fila.Numero, c, alias, nota.Error);
                 }
             }

@@ -31,7 +31,7 @@ namespace SabioAPI.Services.Agenda
                 if (!await PuedeDelegarAsync(empresa))
                     return salida; // cubo cerrado: no hay adónde ir ni qué decir
 
-                using DalviriaDbContext ctx = _contextFactory.CreateDbContext(empresa);
+                using SabioDbContext.SabioDbContext ctx = dbFactory.CreateDbContext(empresa);
 
                 // Null text becomes empty, and the search is capped at 60 characters to keep the
                 // LIKE queries bounded.
@@ -45,7 +45,7 @@ namespace SabioAPI.Services.Agenda
                 var opciones = new List<AgendaMailOpcionDTO>();
 
                 if (cliente > 0 && await PuedeVincularAsync(
-                    ctx, empresa, AgendaVinculo.Cuenta, ya))
+                    ctx, empresa, AgendaVinculo.Cliente, ya))
                 {
                     var c = await ctx.Cuentas.AsNoTracking()
                         .Where(x => x.Numint == cliente && x.Tipo == 1)
@@ -77,7 +77,7 @@ namespace SabioAPI.Services.Agenda
                         .Select(u => new { u.Nombre, u.Email }).ToListAsync();
                     foreach (var x in ups) AgregarOpcion(opciones, x.Email, x.Nombre, "Usuario");
 
-                    if (await PuedeVincularAsync(ctx, empresa, AgendaVinculo.Cuenta, ya))
+                    if (await PuedeVincularAsync(ctx, empresa, AgendaVinculo.Cliente, ya))
                     {
                         var cs = await ctx.Cuentas.AsNoTracking()
                             .Where(c => c.Tipo == 1 && c.Habili != true && c.Mail != null
@@ -129,6 +129,13 @@ namespace SabioAPI.Services.Agenda
                     "No se pudieron buscar los mails. Si vuelve a pasar, avisale al administrador.",
                     exc));
             }
+        }
+
+        /// <summary>Suma la opción si el mail es válido y no está ya en la lista.</summary>
+        private static void AgregarOpcion(List<AgendaMailOpcionDTO> opciones, string? mail, string? nombre, string tipo)
+        {
+            if (MailValido(mail) is { } valido && !opciones.Any(o => string.Equals(o.Mail, valido, StringComparison.OrdinalIgnoreCase)))
+                opciones.Add(new AgendaMailOpcionDTO { Mail = valido, Nombre = nombre?.Trim() ?? valido, Tipo = tipo });
         }
     }
 }

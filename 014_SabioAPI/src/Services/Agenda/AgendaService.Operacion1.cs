@@ -31,7 +31,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
                 return Fallar(salida, CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
 
             // The context belongs to this call alone and is disposed when the method returns.
-            using var db = ahar.CreateDbContext(alias);
+            using var db = dbFactory.CreateDbContext(alias);
 
             // The row is read again from the database. This call also decides whether the caller
             // may untie it, and it returns the error to give back when the row is missing or
@@ -131,11 +131,11 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
     /// <summary>Por qué pantallas se entra a cada vínculo.</summary>
     private static readonly Dictionary<AgendaVinculo, string[]> PantallasVinculo = new()
     {
-        [AgendaVinculo.VentaPendiente] = AgendaPantallas.CuentaCorriente,
+        [AgendaVinculo.Cliente] = AgendaPantallas.CuentaCorriente,
         [AgendaVinculo.Comprobante] = ["ConsultaComprobantes"],
         [AgendaVinculo.Usuario] = ["GestionUsuarios"],
-        [AgendaVinculo.Firme] = ["ConsultaComprobantes", "FrmVenCom", "FrmCobPag", "MovimientosDeStock"],
-        [AgendaVinculo.Cuenta] = ["CrmChat"]
+        [AgendaVinculo.Vendedor] = ["ConsultaComprobantes", "FrmVenCom", "FrmCobPag", "MovimientosDeStock"],
+        [AgendaVinculo.Ticket] = ["CrmChat"]
     };
 
     /// <summary>

@@ -219,7 +219,7 @@ namespace SabioAPI.Services.Agenda
                 reunion,
                 deParte,
                 sobre,
-                p.R == AgendaRepeticion.Ninguna ? null : AgendaReglas.Descripcion(p.R, p.D, p.A));
+                p.R == AgendaRepeticion.Nunca ? null : AgendaReglas.Descripcion(p.R, p.D, p.A));
             return await this.redactor.RedactarAsync(alias, fila.Usuari, datos, ct);
         }
 
@@ -345,6 +345,80 @@ namespace SabioAPI.Services.Agenda
         }
 
         /// <summary>
+        /// El aviso previo del evento, o su prueba: en la app, por WhatsApp y por mail, según lo que
+        /// pide el evento. Devuelve si salió por algún lado y el resultado que queda anotado.
+        /// </summary>
+        private async Task<(bool Ok, string Mensaje)> AvisarAsync(string alias, AlertasModel fila, bool prueba, CancellationToken ct)
+        {
+            Payload? p = LeerPayload(fila.Detall);
+            if (p == null) return (false, "No se pudo leer el evento.");
+            string? asunto = fila.Asunto?.Trim();
+            string titulo = string.IsNullOrEmpty(asunto) ? "Evento" : asunto;
+            DateTime cuando = FechaHora(fila);
+            AgendaItemDTO? item = Mapear(fila, fila.Usuari, alias);
+            await using (SabioDbContext.SabioDbContext db = this.dbFactory.CreateDbContext(alias))
+                if (item != null) await CompletarVinculosAsync(db, [item]);
+            string? sobre = item == null ? null : AgendaReglas.TextoVinculos(item.Vinculos);
+            (string Nombre, string Mail) creador = await CreadorAsync(alias, fila.Propie);
+            string? deParte = fila.Propie != fila.Usuari ? creador.Nombre?.Trim() : null;
+            List<string> salio = new List<string>();
+            AgendaAvisoRedactado? redactado = await RedactarAsync(alias, fila, p, AgendaMomentoAviso.Previo, deParte, sobre, ct);
+            if (this.webPush.TieneSuscripciones(alias, fila.Usuari))
+            {
+                try
+                {
+                    await this.webPush.NotificarUsuarioAsync(alias, fila.Usuari, (prueba ? "Prueba: " : string.Empty) + titulo,
+                        redactado?.Celular ?? "Es el " + cuando.ToString("dddd d/M 'a las' HH:mm", Ar) + ".",
+                        $"/agenda?item={fila.Numero}", $"agenda-{fila.Numero}", ct, AccionesAviso, null);
+                    salio.Add("en la app");
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    MyLogger.logger.Warning(ex, "Agenda · no salió en la app el aviso del evento {Numero} (empresa {Alias})", fila.Numero, alias);
+                }
+            }
+            if (p.Pw)
+            {
+                string? motivo = await this.selrovik.AvisarAsync(alias, fila.Usuari, redactado?.WhatsApp ?? TextoWhatsApp(titulo, cuando, p, deParte, sobre, prueba), null, fila.Numero, ct);
+                if (motivo == null) salio.Add("por WhatsApp");
+                else MyLogger.logger.Warning("Agenda · no salió por WhatsApp el aviso del evento {Numero} (empresa {Alias}): {Motivo}", fila.Numero, alias, motivo);
+            }
+            List<string> para = p.Pm ? (p.M ?? new List<string>()).Select(MailValido).OfType<string>().ToList() : new List<string>();
+            if (p.Pm && p.Mu && (await CreadorAsync(alias, fila.Usuari)).Mail is { } suyo && MailValido(suyo) is { } suyoValido
+                && !para.Contains(suyoValido, StringComparer.OrdinalIgnoreCase))
+                para.Add(suyoValido);
+            if (para.Count > 0)
+            {
+                List<string> archivos = p.F > 0 ? AgendaArchivos.Listar(alias, p.F).Select(a => a.Nombre).ToList() : new List<string>();
+                List<AgendaAdjunto> adjuntos = p.F > 0 ? await AgendaArchivos.ParaMailAsync(alias, p.F, MaxBytesAdjuntosMail, ct) : new List<AgendaAdjunto>();
+                bool llevaArchivos = adjuntos.Count > 0;
+                string? google = item == null ? null : AgendaIcs.Google(item, null);
+                if (item != null) adjuntos.Add(new AgendaAdjunto("evento.ics", Encoding.UTF8.GetBytes(AgendaIcs.UnEvento(item, null)), "text/calendar; charset=UTF-8"));
+                List<string> enviados = new List<string>();
+                foreach (string mail in para)
+                {
+                    List<string> otros = para.Where(x => x != mail).ToList();
+                    string html = CuerpoMail(titulo, cuando, p, deParte, mail, prueba, sobre, archivos, llevaArchivos, google)
+                        + (otros.Count > 0 ? NotaTambienA(otros) : string.Empty);
+                    AgendaEnvio envio = await this.mailer.EnviarDeAsync(alias, fila.Propie, [mail], MailValido(creador.Mail), (prueba ? "Prueba: " : string.Empty) + titulo, html, adjuntos, ct);
+                    if (envio.Error == null) enviados.Add(mail);
+                    else MyLogger.logger.Warning("Agenda · no salió el mail del evento {Numero} a {Mail} (empresa {Alias}): {Motivo}", fila.Numero, mail, alias, envio.Error);
+                }
+                if (enviados.Count > 0)
+                {
+                    salio.Add("por mail a " + string.Join(", ", enviados));
+                    // The creator gets the list of addresses it went to, unless it only went to them.
+                    if (MailValido(creador.Mail) is { } suMail && enviados.Any(x => !string.Equals(x, suMail, StringComparison.OrdinalIgnoreCase)))
+                        await this.mailer.EnviarComoEmpresaAsync(alias, suMail, null, (prueba ? "Prueba: " : "Enviado: ") + titulo,
+                            CuerpoAvisoCreador(titulo, cuando, enviados, prueba), new List<AgendaAdjunto>(), ct);
+                }
+            }
+            return salio.Count == 0
+                ? (false, "No salió el aviso: no hay dónde mandarlo o falló el envío.")
+                : (true, $"Avisado {string.Join(", ", salio)} ({Ahora():dd/MM HH:mm}).");
+        }
+
+        /// <summary>
         /// El texto del aviso por WhatsApp.
         /// </summary>
         private static string TextoWhatsApp(string titulo, DateTime cuando, Payload p, string? deParte, string? sobre, bool prueba)
@@ -360,7 +434,7 @@ namespace SabioAPI.Services.Agenda
              .Append(char.ToUpper(fecha[0])).Append(fecha[1..])
              .Append(" a las ").Append(cuando.ToString("HH:mm"))
              .Append(" (hasta las ").Append(hasta.ToString("HH:mm")).Append(')');
-            if (p.R != AgendaRepeticion.Ninguna)
+            if (p.R != AgendaRepeticion.Nunca)
             {
                 c.Append(" · ").Append(AgendaReglas.Descripcion(p.R, p.D, p.A).ToLower(Ar));
             }
@@ -393,7 +467,7 @@ namespace SabioAPI.Services.Agenda
         private static string CuerpoMail(string titulo, DateTime cuando, Payload p, string? deParte, string para, bool prueba, string? sobre, IReadOnlyList<string> archivos, bool adjuntos, string? google)
         {
             // A non-repeating event gets no repetition line in the mail.
-            string? frase = p.R == AgendaRepeticion.Ninguna
+            string? frase = p.R == AgendaRepeticion.Nunca
                 ? null
                 : AgendaReglas.Descripcion(p.R, p.D, p.A);
             string? link = AgendaReglas.LinkValido(p.W) ? p.W!.Trim() : null;
@@ -402,27 +476,27 @@ namespace SabioAPI.Services.Agenda
             // visible text.
             string boton = link is null
                 ? string.Empty
-                : $"<p style=\"margin:14px 0;\"><a href=\"{Eh(link)}\" style=\"display:inline-block;padding:10px 18px;background:#4f46e5;color:#fff;text-decoration:none;border-radius:8px;font-weight:600;\">{(botonEncuentro is null ? "Abrir el link" : $"Unirse a {Eh(botonEncuentro)}")}</a><br/><span style=\"font-size:12px;color:#6b7280;\">{Eh(link)}</span></p>";
+                : $"<p style=\"margin:14px 0;\"><a href=\"{HtmlDeTexto(link)}\" style=\"display:inline-block;padding:10px 18px;background:#4f46e5;color:#fff;text-decoration:none;border-radius:8px;font-weight:600;\">{(botonEncuentro is null ? "Abrir el link" : $"Unirse a {HtmlDeTexto(botonEncuentro)}")}</a><br/><span style=\"font-size:12px;color:#6b7280;\">{HtmlDeTexto(link)}</span></p>";
             string altaGoogle = google is null
                 ? string.Empty
-                : "<p style=\"margin:10px 0 0;font-size:12px;color:#6b7280;\"><a href=\"" + Eh(google) + "\" style=\"color:#4f46e5;font-weight:600;\">Agregar a Google Calendar</a> · para Apple u Outlook, abrí el archivo evento.ics adjunto.</p>";
+                : "<p style=\"margin:10px 0 0;font-size:12px;color:#6b7280;\"><a href=\"" + HtmlDeTexto(google) + "\" style=\"color:#4f46e5;font-weight:600;\">Agregar a Google Calendar</a> · para Apple u Outlook, abrí el archivo evento.ics adjunto.</p>";
             // Whether the files are attached or only listed depends on the adjuntos flag. An empty
             // file list leaves out the note.
             string nota = archivos.Count == 0 ? string.Empty
-                : $"<p style=\"margin:0 0 6px;\">{(adjuntos ? "Van adjuntos" : "Tiene archivos: los bajás desde la Agenda")}: {Eh(string.Join(", ", archivos))}.</p>";
+                : $"<p style=\"margin:0 0 6px;\">{(adjuntos ? "Van adjuntos" : "Tiene archivos: los bajás desde la Agenda")}: {HtmlDeTexto(string.Join(", ", archivos))}.</p>";
             return
                 "<div style=\"font-family:Segoe UI,Roboto,Helvetica,Arial,sans-serif;font-size:14px;color:#1f2937;max-width:560px;\">\r\n"
               + $"  {(prueba ? "<p style=\"color:#b45309;font-size:12px;margin:0 0 10px;\">Esto es una prueba: el evento no cambió.</p>" : string.Empty)}\r\n"
-              + $"  <p style=\"margin:0 0 4px;color:#6b7280;font-size:12px;text-transform:uppercase;letter-spacing:.04em;\">Evento</p>\r\n  <h2 style=\"margin:0 0 10px;font-size:20px;\">{Eh(titulo)}</h2>\r\n"
-              + $"  <p style=\"margin:0 0 6px;\"><strong>{Eh(char.ToUpper(cuando.ToString("dddd d 'de' MMMM", Ar)[0]) + cuando.ToString("dddd d 'de' MMMM", Ar)[1..])}</strong> a las <strong>{cuando:HH:mm}</strong></p>\r\n"
-              + $"  {(frase == null ? string.Empty : "<p style=\"margin:0 0 6px;color:#6b7280;\">Se repite: " + Eh(frase.ToLower(Ar)) + ".</p>")}\r\n"
-              + $"  {(string.IsNullOrWhiteSpace(sobre) ? string.Empty : "<p style=\"margin:0 0 6px;\">Es sobre <strong>" + Eh(sobre) + "</strong>. Lo abrís desde la Agenda.</p>")}\r\n"
+              + $"  <p style=\"margin:0 0 4px;color:#6b7280;font-size:12px;text-transform:uppercase;letter-spacing:.04em;\">Evento</p>\r\n  <h2 style=\"margin:0 0 10px;font-size:20px;\">{HtmlDeTexto(titulo)}</h2>\r\n"
+              + $"  <p style=\"margin:0 0 6px;\"><strong>{HtmlDeTexto(char.ToUpper(cuando.ToString("dddd d 'de' MMMM", Ar)[0]) + cuando.ToString("dddd d 'de' MMMM", Ar)[1..])}</strong> a las <strong>{cuando:HH:mm}</strong></p>\r\n"
+              + $"  {(frase == null ? string.Empty : "<p style=\"margin:0 0 6px;color:#6b7280;\">Se repite: " + HtmlDeTexto(frase.ToLower(Ar)) + ".</p>")}\r\n"
+              + $"  {(string.IsNullOrWhiteSpace(sobre) ? string.Empty : "<p style=\"margin:0 0 6px;\">Es sobre <strong>" + HtmlDeTexto(sobre) + "</strong>. Lo abrís desde la Agenda.</p>")}\r\n"
               + $"  {(string.IsNullOrWhiteSpace(p.N) ? string.Empty : "<div style=\"margin:12px 0;padding:10px 12px;background:#f3f4f6;border-radius:8px;line-height:1.5;\">" + AgendaNotas.Html(p.N!) + "</div>")}\r\n"
               + $"  {boton}\r\n"
               + $"  {nota}\r\n"
               + $"  {altaGoogle}\r\n"
-              + $"  {(deParte == null ? string.Empty : "<p style=\"margin:12px 0 0;\">Te lo manda <strong>" + Eh(deParte) + "</strong>. Si respondés este mail, le llega a esa persona.</p>")}\r\n"
-              + $"  <p style=\"margin:18px 0 0;color:#9ca3af;font-size:12px;\">Lo mandó la Agenda de MelvaZa para {Eh(para)}. Lo podés marcar como hecho o posponerlo desde la Agenda del portal.</p>\r\n"
+              + $"  {(deParte == null ? string.Empty : "<p style=\"margin:12px 0 0;\">Te lo manda <strong>" + HtmlDeTexto(deParte) + "</strong>. Si respondés este mail, le llega a esa persona.</p>")}\r\n"
+              + $"  <p style=\"margin:18px 0 0;color:#9ca3af;font-size:12px;\">Lo mandó la Agenda de MelvaZa para {HtmlDeTexto(para)}. Lo podés marcar como hecho o posponerlo desde la Agenda del portal.</p>\r\n"
               + "</div>";
         }
 
@@ -435,7 +509,7 @@ namespace SabioAPI.Services.Agenda
             // the cancellation itself.
             try
             {
-                await AvisarBajaEnAsync(alias, filas, usuario, sacado, soloInvitados);
+                await NotificarInvitados(alias, soloInvitados, usuario, sacado, filas, CancellationToken.None);
             }
             catch (Exception ex)
             {
@@ -454,9 +528,9 @@ namespace SabioAPI.Services.Agenda
             return
                 "<div style=\"font-family:Segoe UI,Roboto,Helvetica,Arial,sans-serif;font-size:14px;color:#1f2937;max-width:560px;\">\r\n"
               + $"  <p style=\"margin:0 0 4px;color:#b91c1c;font-size:12px;text-transform:uppercase;letter-spacing:.04em;\">{(sacado ? "Ya no estás en el evento" : "Evento cancelado")}</p>\r\n"
-              + $"  <h2 style=\"margin:0 0 10px;font-size:20px;text-decoration:line-through;\">{EhCancelado(titulo)}</h2>\r\n"
-              + $"  <p style=\"margin:0 0 6px;\">Era el <strong>{EhCancelado(char.ToUpper(fecha[0]) + fecha[1..])}</strong> a las <strong>{cuando:HH:mm}</strong>.</p>\r\n"
-              + $"  <p style=\"margin:0 0 6px;\">{EhCancelado(quien)} {(sacado ? "te sacó del evento" : "lo canceló")}. Si lo agregaste a tu calendario, abrí el archivo cancelado.ics adjunto para sacarlo.</p>\r\n"
+              + $"  <h2 style=\"margin:0 0 10px;font-size:20px;text-decoration:line-through;\">{HtmlDeTexto(titulo)}</h2>\r\n"
+              + $"  <p style=\"margin:0 0 6px;\">Era el <strong>{HtmlDeTexto(char.ToUpper(fecha[0]) + fecha[1..])}</strong> a las <strong>{cuando:HH:mm}</strong>.</p>\r\n"
+              + $"  <p style=\"margin:0 0 6px;\">{HtmlDeTexto(quien)} {(sacado ? "te sacó del evento" : "lo canceló")}. Si lo agregaste a tu calendario, abrí el archivo cancelado.ics adjunto para sacarlo.</p>\r\n"
               + "  <p style=\"margin:18px 0 0;color:#9ca3af;font-size:12px;\">Lo mandó la Agenda de MelvaZa.</p>\r\n"
               + "</div>";
         }
@@ -478,10 +552,10 @@ namespace SabioAPI.Services.Agenda
         private static string CuerpoAvisoCreador(string titulo, DateTime cuando, List<string> destinatarios, bool prueba)
         {
             // Each recipient is encoded separately and becomes one list item.
-            string lista = string.Concat(destinatarios.Select(d => "<li>" + EhCreador(d) + "</li>"));
+            string lista = string.Concat(destinatarios.Select(d => "<li>" + HtmlDeTexto(d) + "</li>"));
             return
                 "<div style=\"font-family:Segoe UI,Roboto,Helvetica,Arial,sans-serif;font-size:14px;color:#1f2937;max-width:560px;\">\r\n"
-              + $"  <p style=\"margin:0 0 10px;\">Sabio {(prueba ? "mandó una prueba de" : "mandó")} tu evento <strong>{EhCreador(titulo)}</strong> ({cuando.ToString("dd/MM HH:mm", Ar)}) a:</p>\r\n"
+              + $"  <p style=\"margin:0 0 10px;\">Sabio {(prueba ? "mandó una prueba de" : "mandó")} tu evento <strong>{HtmlDeTexto(titulo)}</strong> ({cuando.ToString("dd/MM HH:mm", Ar)}) a:</p>\r\n"
               + $"  <ul style=\"margin:0 0 12px;padding-left:18px;\">{lista}</ul>\r\n"
               + "  <p style=\"margin:0;color:#6b7280;font-size:12px;\">Si alguien responde, la respuesta te llega a vos.</p>\r\n"
               + "</div>";
