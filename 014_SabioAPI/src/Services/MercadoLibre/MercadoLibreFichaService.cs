@@ -1425,5 +1425,84 @@ namespace SabioAPI.Services.MercadoLibre
             "not_specified" => "«a convenir con el comprador»",
             _ => modo,
         };
+
+        /// <summary>
+        /// Guarda la ficha: lo que el pedido trae (lo que viene en null no se toca) va a la publicación de Mercado
+        /// Libre; el recargo propio y el «sin sincronizar», al vínculo del artículo. Devuelve la ficha como queda.
+        /// </summary>
+        public async Task<MercadoLibreFichaDTO> GuardarFichaAsync(string id, MercadoLibreGuardarFichaRequestDTO pedido, CancellationToken ct = default)
+        {
+            var alias = Alias();
+            if (alias is null)
+            {
+                return Fallar(new MercadoLibreFichaDTO(), ServiceErrorBase.CreateUnauthorizedError("No se pudo identificar la empresa."));
+            }
+
+            try
+            {
+                var (api, _) = await _conexiones.ApiAsync(alias, ct);
+                var ruta = "items/" + Uri.EscapeDataString(id);
+                var cuerpo = new Dictionary<string, object?>();
+                if (!string.IsNullOrWhiteSpace(pedido.Titulo)) cuerpo["title"] = pedido.Titulo.Trim();
+                if (!string.IsNullOrWhiteSpace(pedido.Condicion)) cuerpo["condition"] = pedido.Condicion;
+
+                // Los atributos cargados y las medidas del embalaje (en cm y g, como se leen).
+                var atributos = pedido.Atributos.Where(a => !string.IsNullOrWhiteSpace(a.Texto))
+                    .Select(a => new { id = a.Clave, value_name = a.Texto.Trim() }).ToList();
+                if (pedido.Paquete is { } paquete)
+                {
+                    foreach (var (clave, valor, unidad) in new[] { ("SELLER_PACKAGE_HEIGHT", paquete.Alto, "cm"), ("SELLER_PACKAGE_WIDTH", paquete.Ancho, "cm"), ("SELLER_PACKAGE_LENGTH", paquete.Largo, "cm"), ("SELLER_PACKAGE_WEIGHT", paquete.Peso, "g") })
+                        if (valor is > 0) atributos.Add(new { id = clave, value_name = $"{valor.Value.ToString(CultureInfo.InvariantCulture)} {unidad}" });
+                }
+                if (atributos.Count > 0) cuerpo["attributes"] = atributos;
+
+                var envio = new Dictionary<string, object?>();
+                if (!string.IsNullOrWhiteSpace(pedido.ModoEnvio)) envio["mode"] = pedido.ModoEnvio;
+                if (pedido.EnvioGratis is { } gratis) envio["free_shipping"] = gratis;
+                if (pedido.RetiroEnPersona is { } retiro) envio["local_pick_up"] = retiro;
+                if (envio.Count > 0) cuerpo["shipping"] = envio;
+
+                // La garantía («Sin garantía», o sin tiempo, va solo con el tipo) y los días de despacho.
+                var terminos = new List<object>();
+                if (!string.IsNullOrWhiteSpace(pedido.GarantiaTipo))
+                {
+                    terminos.Add(new { id = "WARRANTY_TYPE", value_name = pedido.GarantiaTipo });
+                    if (pedido.GarantiaTipo != "Sin garantía" && !string.IsNullOrWhiteSpace(pedido.GarantiaTiempo))
+                        terminos.Add(new { id = "WARRANTY_TIME", value_name = pedido.GarantiaTiempo.Trim() });
+                }
+                if (pedido.DiasDespacho is > 0) terminos.Add(new { id = "MANUFACTURING_TIME", value_name = $"{pedido.DiasDespacho} días" });
+                if (terminos.Count > 0) cuerpo["sale_terms"] = terminos;
+
+                if (cuerpo.Count > 0) await api.CambiarAsync(ruta, cuerpo, ct);
+                if (!string.IsNullOrWhiteSpace(pedido.Tipo)) await api.CrearAsync(ruta + "/listing_type", new { id = pedido.Tipo }, ct);
+                if (pedido.Descripcion is not null) await api.CambiarAsync(ruta + "/description", new { plain_text = pedido.Descripcion.Trim() }, ct);
+
+                if (pedido.RecargoPropio.HasValue || pedido.SinSincronizar.HasValue)
+                {
+                    await using var db = _dbFactory.CreateDbContext(alias);
+                    foreach (var vinculo in await db.Articulos_Meli.Where(m => m.Ml_Item_Id == id).ToListAsync(ct))
+                    {
+                        // Un recargo 0 borra el propio (la ficha lo muestra igual que sin recargo).
+                        if (pedido.RecargoPropio.HasValue) vinculo.Poruti = pedido.RecargoPropio.Value == 0 ? null : pedido.RecargoPropio;
+                        if (pedido.SinSincronizar.HasValue) vinculo.Sync_Stop = pedido.SinSincronizar;
+                    }
+                    await db.SaveChangesAsync(ct);
+                }
+            }
+            catch (MercadoLibreSinConexionException ex)
+            {
+                return Fallar(new MercadoLibreFichaDTO(), ServiceErrorBase.CreateParameterError(ex.Message));
+            }
+            catch (MercadoLibreApiException ex)
+            {
+                return Fallar(new MercadoLibreFichaDTO(), ServiceErrorBase.CreateParameterError("Mercado Libre no aceptó el cambio: " + ex.Message));
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            {
+                return Fallar(new MercadoLibreFichaDTO(), ServiceErrorBase.CreateParameterError("Mercado Libre no respondió. Probá de nuevo en un rato."));
+            }
+
+            return await FichaAsync(id, ct);
+        }
     }
 }

@@ -21,7 +21,7 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
     /// Detail for one salesperson over the period: their activity row, the accounts they worked or
     /// ordered for ranked by amount, and their latest 30 sessions as salesperson.
     /// </summary>
-    public async Task<TiendaVendedorDetalleDTO> VendedorAsync(DateTime? desde, DateTime? hasta, short vendedor, CancellationToken ct)
+    public async Task<TiendaVendedorDetalleDTO> VendedorAsync(short vendedor, DateTime? desde, DateTime? hasta, CancellationToken ct = default)
     {
         return await ConDbAsync(async (SabioDbContext.SabioDbContext db, string _) =>
         {

@@ -144,7 +144,7 @@ namespace SabioAPI.Services.TiendaActividad
 
             try
             {
-                ComprobanteNoContableEnCarritoDTO comprobante = await aeyk.ObtenerComprobanteNoContableEnCarritoAsync(compro, cuenta, false);
+                ComprobanteNoContableEnCarritoDTO comprobante = await _comprobantesNoContables.ObtenerComprobanteNoContableEnCarritoAsync(compro, cuenta, false);
                 if (!comprobante.Success || comprobante.Cabecera == null)
                 {
                     return null;
@@ -186,7 +186,7 @@ namespace SabioAPI.Services.TiendaActividad
                 return new TiendaCarritosDTO
                 {
                     Carritos = lista.OrderByDescending((TiendaCarritoFilaDTO f) => f.UltimoCambio ?? DateTime.MinValue).ToList(),
-                    PuedeMandarMail = aeyl.IsConfigured
+                    PuedeMandarMail = _mailSender.IsConfigured
                 };
             }, "los carritos de la tienda");
         }
@@ -269,7 +269,7 @@ namespace SabioAPI.Services.TiendaActividad
             }
 
             var descripciones = await TiendaActividadTextos.ArticulosAsync(db, carrito.Item2.Select(r => r.Codart), ct);
-            TiendaAjustesDTO ajustes = await aeyh.LeerAsync(db, alias, ct);
+            TiendaAjustesDTO ajustes = await _ajustes.LeerAsync(db, alias, ct);
             TiendaCarritoDetalleDTO tiendaCarritoDetalleDTO = new TiendaCarritoDetalleDTO
             {
                 Carrito = carrito.Item1

@@ -24,7 +24,7 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
         {
             // Checked before touching the cart so an API without mail fails fast with a
             // configuration error.
-            if (!aeyl.IsConfigured)
+            if (!_mailSender.IsConfigured)
                 return new ResponseModelDTO { Error = ServiceErrorBase.CreateParameterError("Esta API no tiene el correo configurado (Sabio Mail).") };
 
             // Only the first cart for the account is read; an empty result leaves the row null and
@@ -36,7 +36,7 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
             if (string.IsNullOrWhiteSpace(carrito.Fila.Mail) || !carrito.Fila.Mail.Contains('@'))
                 return new ResponseModelDTO { Error = ServiceErrorBase.CreateParameterError("La cuenta no tiene un mail cargado.") };
 
-            var parametros = await aeyj.GetParametrosAsync(alias);
+            var parametros = await _sistemaConfig.GetParametrosAsync(alias);
             parametros.TryGetValue("SMTPSERVER", out var smtp);
             var replyTo = FenriTecRemitenteHelper.ResolverReplyTo(smtp);
             // Without a reply-to address derived from SMTPSERVER nothing is sent, so the
@@ -44,7 +44,7 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
             if (string.IsNullOrWhiteSpace(replyTo))
                 return new ResponseModelDTO { Error = ServiceErrorBase.CreateParameterError("Configurá la dirección de respuesta del correo de la empresa (parámetro SMTPSERVER).") };
 
-            var ajustes = await aeyh.LeerAsync(db, alias, ct);
+            var ajustes = await _ajustes.LeerAsync(db, alias, ct);
 
             // An empty or blank message from the request falls back to the text built from the
             // stored settings and the cart row; a given message is used trimmed.
@@ -69,7 +69,7 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
                     .Append("</tr>");
             html.Append("</table></div>");
 
-            var res = await aeyl.SendAsync(new FenriTecEnviarRequestDTO
+            var res = await _mailSender.SendAsync(new FenriTecEnviarRequestDTO
             {
                 Para = carrito.Fila.Mail.Trim(),
                 Asunto = "Te quedó un pedido sin confirmar en " + nombreArt,
@@ -85,7 +85,7 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
 
             // The reminder is logged only after the mail was accepted; a failed send returns early
             // and leaves no record.
-            aeyi.RegistrarAviso(alias, cuenta, "mail", JsonSerializer.Serialize(new
+            _registro.RegistrarAviso(alias, cuenta, "mail", JsonSerializer.Serialize(new
             {
                 mail = carrito.Fila.Mail.Trim(),
                 renglones = carrito.Fila.Renglones,

@@ -126,18 +126,18 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
         ITiendaActividadRegistro registro, ISistemaConfigService sistemaConfig,
         IComprobantesNoContablesService comprobantesNoContables, IFenriTecSender mail)
     {
-        aeyf = http;
-        aeyg = dbFactory;
-        aeyh = ajustes;
-        aeyi = registro;
-        aeyj = sistemaConfig;
-        aeyk = comprobantesNoContables;
-        aeyl = mail;
+        _httpContextAccessor = http;
+        _dbFactory = dbFactory;
+        _ajustes = ajustes;
+        _registro = registro;
+        _sistemaConfig = sistemaConfig;
+        _comprobantesNoContables = comprobantesNoContables;
+        _mailSender = mail;
         _alcance = new Alcance();
     }
 
     /// <summary>El alias del usuario de la solicitud, en minúsculas; vacío si no hay.</summary>
-    private string Alias => aeyf.HttpContext?.User.GetAlias()?.Trim().ToLowerInvariant() ?? string.Empty;
+    private string Alias => _httpContextAccessor.HttpContext?.User.GetAlias()?.Trim().ToLowerInvariant() ?? string.Empty;
 
     /// <summary>
     /// El período pedido, por días enteros: hasta hoy y los 30 días anteriores si no se dice; invertido si vino
@@ -176,7 +176,7 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
 
         try
         {
-            using var db = aeyg.CreateDbContext(alias);
+            using var db = _dbFactory.CreateDbContext(alias);
             var resultado = await consulta(db, alias);
             // Success is derived only from Error, so the query reports a failure by setting Error
             // and nothing else.

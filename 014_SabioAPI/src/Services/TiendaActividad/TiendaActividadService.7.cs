@@ -111,12 +111,12 @@ namespace SabioAPI.Services.TiendaActividad
             => ConBaseAsync(async (db, alias) =>
                 await TiendaActividadLector.LeerAsync(db, alias, desde, hasta, tipo, cuenta, visita, texto,
                                                       pagina, tamanio, ObtenerTenantId(), filtros,
-                                                      aeyh.Filas ?? 100, ct),
+                                                      _ajustes.Filas ?? 100, ct),
                 "el registro de la tienda");
 
         public Task<TiendaAjustesDTO> AjustesAsync(CancellationToken ct = default)
             => ConBaseAsync(async (db, alias) =>
-                await ConConteosAsync(db, await aeyh.LeerAsync(db, alias, ct), ct),
+                await ConConteosAsync(db, await _ajustes.LeerAsync(db, alias, ct), ct),
                 "los ajustes del registro");
 
     }

@@ -16,7 +16,7 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
     {
         return ConBaseAsync<TiendaAjustesDTO>(async (db, alias) =>
         {
-            TiendaAjustesDTO guardado = await aeyh.GrabarAsync(db, alias, nuevos, ct);
+            TiendaAjustesDTO guardado = await _ajustes.GrabarAsync(db, alias, nuevos, ct);
             return await ConConteosAsync(db, guardado, ct);
         }, "los ajustes del registro");
     }
@@ -69,12 +69,12 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
     private static readonly string[] TiposDeNegocio =
         ["BUSQUEDA", "FICHA", "AGREGA", "QUITA", "RECHAZO", "PEDIDO", "FALLIDO", "CANTIDAD"];
 
-    private static TiendaArticuloFilaDTO Fila(string codart, ref Acumulador a)
+    private static TiendaArticuloFilaDTO Fila(Dictionary<string, TiendaArticuloFilaDTO> porArticulo, string codart)
     {
         // Creates the row on first sight of an article, so every later event for that codart
         // accumulates into the same row.
-        if (!a.porArticulo.TryGetValue(codart, out TiendaArticuloFilaDTO? f))
-            a.porArticulo[codart] = f = new TiendaArticuloFilaDTO { Codart = codart };
+        if (!porArticulo.TryGetValue(codart, out TiendaArticuloFilaDTO? f))
+            porArticulo[codart] = f = new TiendaArticuloFilaDTO { Codart = codart };
         return f;
     }
 
