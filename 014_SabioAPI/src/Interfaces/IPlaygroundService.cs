@@ -137,7 +137,7 @@ public interface IPlaygroundService
     /// <summary>
     /// Access for a client of the demo, built around the given portal address.
     /// </summary>
-    Task<PlaygroundAccesoClienteDTO> AccesoDelClienteAsync(string alias, string nombre, string urlPortal, CancellationToken ct);
+    Task<PlaygroundAccesoClienteDTO> CrearAccesoClienteAsync(string alias, string? nombre, string? urlPortal, CancellationToken ct = default);
 
     /// <summary>
     /// Returns the aliases of the expired demos it removed.

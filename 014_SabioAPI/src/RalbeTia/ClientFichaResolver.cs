@@ -45,6 +45,18 @@ public static class ClientFichaResolver
             .ToList();
     }
 
+    /// <summary>La clave con que se comparan un nombre de ficha y lo que se busca: minúsculas, sin tildes y
+    /// sólo letras y dígitos; null si no queda nada.</summary>
+    public static string? Clave(string? texto)
+    {
+        var clave = new string((texto ?? string.Empty).Normalize(System.Text.NormalizationForm.FormD)
+            .Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+        return clave.Length == 0 ? null : clave;
+    }
+
+    /// <summary>Los dígitos del CUIT que declara la cabecera de la ficha (vacío si no lo declara).</summary>
+    public static string Cuit(string ruta) => Digitos(CuitDeCabecera(ruta));
+
     /// <summary>El valor de <c>cuit:</c> del bloque de cabecera, o null si no lo declara.</summary>
     private static string? CuitDeCabecera(string ruta)
     {

@@ -6,5 +6,5 @@ public class ImplementacionAccesoDTO : ResponseModelDTO
 {
     public string Ficha { get; set; } = string.Empty;
     public string Mensaje { get; set; } = string.Empty;
-    public int Usuario { get; set; }
+    public string Usuario { get; set; } = string.Empty;
 }

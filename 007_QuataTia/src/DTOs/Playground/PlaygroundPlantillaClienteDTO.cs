@@ -11,4 +11,8 @@ public class PlaygroundPlantillaClienteDTO
     public string Id { get; set; } = string.Empty;
     public string Perfil { get; set; } = string.Empty;
     public Dictionary<string, string> Relevamiento { get; set; } = new();
+    public string? Origen { get; set; }
+    public string? Ficha { get; set; }
+    public string? Resumen { get; set; }
+    public List<string> DeLaFicha { get; set; } = new();
 }

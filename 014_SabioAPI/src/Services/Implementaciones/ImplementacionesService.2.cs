@@ -314,7 +314,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
                 return AccesoFalla(ServiceErrorBase.CreateParameterError(
                     "Todavía no tiene una demo en el Playground a la que darle acceso."));
 
-            var acceso = await afnz.AccesoDelClienteAsync(aliasDemo, fila.Nombre.Trim(), urlPortal, ct);
+            var acceso = await afnz.CrearAccesoClienteAsync(aliasDemo, fila.Nombre.Trim(), urlPortal, ct);
             if (!acceso.Success)
                 return AccesoFalla(acceso.Error ?? ServiceErrorBase.CreateGenericError(
                     "No se pudo armar el acceso del cliente."));
