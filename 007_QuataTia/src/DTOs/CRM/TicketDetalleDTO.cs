@@ -23,7 +23,17 @@ public class TicketDetalleDTO
     public int EmpresaCuenta { get; set; }
     public string EmpresaNombre { get; set; }
     public bool Estado { get; set; }
-    public bool EstadoNombre { get; set; }
+    public string EstadoNombre { get; set; } = string.Empty;
+    public int EstadoNumero { get; set; }
+    public int MotivoNumero { get; set; }
+    public string MotivoNombre { get; set; } = string.Empty;
+    public int Tiporelacion { get; set; }
+    public string TiporelacionNombre { get; set; } = string.Empty;
+    public int? EmpresaNumint { get; set; }
+    public bool ContactoAgendado { get; set; }
+    public int AgenteNumero { get; set; }
+    public string AgenteNombre { get; set; } = string.Empty;
+    public string UltimoAgenteNombre { get; set; } = string.Empty;
     public DateTime FechaAlta { get; set; }
     public DateTime FechaApertura { get; set; }
     public DateTime FechaCerrado { get; set; }

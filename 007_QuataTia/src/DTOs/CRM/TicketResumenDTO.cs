@@ -16,7 +16,7 @@ public class TicketResumenDTO
     public int EstadoNumero { get; set; }
     public DateTime? FechaAlta { get; set; }
     public DateTime? FechaCerrado { get; set; }
-    public DateTime FechaUltimoMov { get; set; }
+    public DateTime? FechaUltimoMov { get; set; }
     public string? Iccid { get; set; }
     public string? Imei { get; set; }
     public int Numero { get; set; }

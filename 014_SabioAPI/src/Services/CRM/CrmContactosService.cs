@@ -238,8 +238,11 @@ public sealed class CrmContactosService(ISabioDbContextFactory dbFactory, ICRMTi
         // The catch-all account is filtered both on the link column and through the joined
         // account. Either way it never appears among a contact's companies.
         var filas = await (from r in db.Crm_Contactos.AsNoTracking()
-                           where contactos.Contains(r.Contacto) && r.Cuenta != EmpresaIndefinida && r.Cuentas!.Numint != EmpresaIndefinida
-                           select new { r.Contacto, r.Cuenta, r.Cuentas!.Nombre, r.Rol })
+                           join cu in db.Cuentas.AsNoTracking() on r.Cuenta equals cu.Numint
+                           join ro in db.Crm_Roles.AsNoTracking() on r.Rol equals ro.Numero into roles
+                           from ro in roles.DefaultIfEmpty()
+                           where contactos.Contains(r.Contacto) && r.Cuenta != EmpresaIndefinida && cu.Numint != EmpresaIndefinida
+                           select new { r.Contacto, r.Cuenta, cu.Nombre, Rol = ro == null ? null : ro.Nombre })
             .OrderBy(f => f.Nombre)
             .ToListAsync(ct);
         // Contacts with no real company get no key here. Callers turn a missing key into an empty
