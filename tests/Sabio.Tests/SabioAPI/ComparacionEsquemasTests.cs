@@ -69,4 +69,52 @@ public class ComparacionEsquemasTests
         Assert.Empty(ComparacionEsquemas.Comparar(a, b));
         Assert.Equal(2, ComparacionEsquemas.Comparar(a, c).Count);
     }
+
+    // Traducción de Firebird a Postgres (--esquema traducir).
+    [Fact]
+    public void Traductor_Sql_y_objeto_que_no_se_puede_traducir()
+    {
+        var c = new TraductorFirebird.Contexto();
+        c.Seleccionables.Add("SALDOS");
+        c.Excepciones["E_SIN_SALDO"] = "No hay saldo";
+
+        Assert.Equal("SELECT * FROM SALDOS () WHERE X = 1 LIMIT 5 OFFSET 2", TraductorFirebird.Sql("SELECT FIRST 5 SKIP 2 * FROM SALDOS WHERE X = 1", c));
+        Assert.Contains("RAISE EXCEPTION '%', 'No hay saldo';",
+            TraductorFirebird.Traducir("CREATE PROCEDURE P AS BEGIN EXCEPTION E_SIN_SALDO; END", c).Sql);
+        var o = TraductorFirebird.Traducir("CREATE PROCEDURE P AS DECLARE S VARCHAR(10); BEGIN FOR EXECUTE STATEMENT 'x' INTO :S DO EXIT; END", c);
+        Assert.Equal(("PROCEDURE", "P", ""), (o.Clase, o.Nombre, o.Sql));
+        Assert.NotEmpty(o.Avisos);
+    }
+
+    [Fact]
+    public void Traductor_procedimiento_con_SUSPEND_da_filas_en_Postgres()
+    {
+        const string fuente = """
+            SET TERM ^ ;
+            CREATE OR ALTER PROCEDURE SALDOS (CUENTA INTEGER) RETURNS (ASIENT INTEGER, SALDO NUMERIC(15,2))
+            AS
+            DECLARE VARIABLE ACUM NUMERIC(15,2) = 0;
+            BEGIN
+              FOR SELECT ASIENT, TOTAL FROM MOVS WHERE CUENTA = :CUENTA ORDER BY ASIENT INTO :ASIENT, :SALDO DO
+              BEGIN
+                ACUM = ACUM + SALDO;
+                SALDO = ACUM;
+                SUSPEND;
+              END
+            END^
+            SET TERM ; ^
+            """;
+        var o = TraductorFirebird.Traducir(fuente, new TraductorFirebird.Contexto());
+
+        using var cn = new Npgsql.NpgsqlConnection("Host=127.0.0.1;Username=postgres;Password=postgres;Database=postgres");
+        cn.Open();
+        using var tx = cn.BeginTransaction();
+        new Npgsql.NpgsqlCommand("CREATE TEMP TABLE movs (asient int, cuenta int, total numeric(15,2)); INSERT INTO movs VALUES (1, 1, 5), (2, 2, 100), (3, 1, 7);", cn, tx).ExecuteNonQuery();
+        new Npgsql.NpgsqlCommand(o.Sql.Replace("FUNCTION saldos", "FUNCTION pg_temp.saldos"), cn, tx).ExecuteNonQuery();
+        var filas = new List<(int, decimal)>();
+        using (var r = new Npgsql.NpgsqlCommand("SELECT * FROM pg_temp.saldos(1)", cn, tx).ExecuteReader())
+            while (r.Read()) filas.Add((r.GetInt32(0), r.GetDecimal(1)));
+
+        Assert.Equal([(1, 5m), (3, 12m)], filas);
+    }
 }

@@ -128,7 +128,7 @@ public static class EsquemaCli
 
     // Recompilations are worked out from the changes already planned. --recompilar adds more of
     // them.
-    items.AddRange(SchemaDiffEngine.Recompilaciones(destino, items, forzar: op.Tiene("recompilar")));
+    items.AddRange(SchemaDiffEngine.Recompilaciones(destino, items, todos: op.Tiene("recompilar")));
 
     // Line breaks inside a script become ⏎ so each change stays on one tab-separated line. Ordinal
     // sorting makes two plans of the same state match byte for byte.
@@ -674,7 +674,7 @@ public static class EsquemaCli
   /// <summary>Vuelca el modelo que arma EF Core sobre el contexto, con Firebird o, con --motor postgres, con Postgres. No se conecta a nada.</summary>
   private static int ModeloEf(Opciones op)
   {
-    DbContextOptionsBuilder<SabioDbContext.SabioDbContext> b = new();
+    DbContextOptionsBuilder<global::SabioDbContext.SabioDbContext> b = new();
 
     // These connection strings only choose the provider. Building the model never opens them.
     if (string.Equals(op.Valor("motor"), "postgres", StringComparison.OrdinalIgnoreCase))
@@ -685,7 +685,7 @@ public static class EsquemaCli
     // The model is built with SabioModelCustomizer in place of the default customizer.
     b.ReplaceService<Microsoft.EntityFrameworkCore.Infrastructure.IModelCustomizer, SabioModelCustomizer>();
 
-    using SabioDbContext.SabioDbContext ctx = new(b.Options);
+    using global::SabioDbContext.SabioDbContext ctx = new(b.Options);
     string modelo = ctx.Model.ToDebugString(Microsoft.EntityFrameworkCore.Infrastructure.MetadataDebugStringOptions.IncludeAnnotations);
     File.WriteAllText(op.Pedir("salida"), modelo);
 
