@@ -18,6 +18,8 @@ namespace Comunes
         public static System.DateTime NNDate(this object obj) => FuncionesComunes.NNDate(obj);
         public static string Left(this string texto, int largo) => FuncionesComunes.Left(texto, largo);
         public static int Len(this string texto) => FuncionesComunes.Len(texto);
+        public static string Right(this string texto, int largo) => FuncionesComunes.Right(texto, largo);
+        public static string Mid(this string texto, int start, int largo) => FuncionesComunes.Mid(texto, start, largo);
         public static string SQLTexto(this string texto) => FuncionesComunes.SQLTexto(texto);
         /// <summary>Texto sin espacios a los lados y recortado a <paramref name="largo"/> caracteres.</summary>
         public static string TrWithOut(this string texto, int largo) => FuncionesComunes.Left(FuncionesComunes.Trim(texto), largo);

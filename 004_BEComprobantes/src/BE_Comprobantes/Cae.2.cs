@@ -365,7 +365,7 @@ namespace BE_Comprobantes
                 return false;
             }
 
-            if (comprobante.estado == 0)
+            if (FuncionesComunes.NNInt32(comprobante.estado) == 0)
             {
                 return true;
             }
@@ -373,7 +373,7 @@ namespace BE_Comprobantes
             string obsolmedornes = (comprobante.observ ?? string.Empty).TrimStart();
             // A pending invoice is either unsent (estado 0) or has estado 2 with a note starting
             // with "R-", so rejected invoices are picked up again for the next batch.
-            return comprobante.estado == 2 && obsolmedornes.StartsWith("R-", StringComparison.OrdinalIgnoreCase);
+            return FuncionesComunes.NNInt32(comprobante.estado) == 2 && obsolmedornes.StartsWith("R-", StringComparison.OrdinalIgnoreCase);
         }
 
         private static long NumeroComprobanteCAEA(ComprobanteCAEA comprobante)

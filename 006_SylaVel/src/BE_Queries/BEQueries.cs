@@ -21,6 +21,7 @@ namespace BE_Queries
             Articulos = new QueryArticulos(this);
             NoContables = new QueryNoContables(this);
             Familias = new QueryFamilias(this);
+            Contables = new QueryContables(this);
         }
 
         public QueryPermisos Permisos { get; }
@@ -28,6 +29,7 @@ namespace BE_Queries
         public QueryArticulos Articulos { get; }
         public QueryNoContables NoContables { get; }
         public QueryFamilias Familias { get; }
+        public QueryContables Contables { get; }
 
         /// <summary>
         /// Compila la consulta: los valores quedan como parametros (@p0, @p1...), nunca en el texto.

@@ -71,7 +71,7 @@ public class CUENTAS : Tabla
 
 	public int TRANSP_ { get; set; }
 
-	public int IDENTI_ { get; set; }
+	public short IDENTI_ { get; set; }
 
 	public decimal LIMCTA_ { get; set; }
 
@@ -247,7 +247,7 @@ public class CUENTAS : Tabla
 			MONEDA_ = FuncionesComunes.NNInt16(r["MONEDA_"]);
 			VENDED_ = FuncionesComunes.NNInt16(r["VENDED_"]);
 			TRANSP_ = FuncionesComunes.NNInt32(r["TRANSP_"]);
-			IDENTI_ = FuncionesComunes.NNInt32(r["IDENTI_"]);
+			IDENTI_ = FuncionesComunes.NNInt16(r["IDENTI_"]);
 			LIMCTA_ = FuncionesComunes.NNDecimal(r["LIMCTA_"]);
 			MINIMOCOMPRA_ = FuncionesComunes.NNDecimal(r["MINIMOCOMPRA_"]);
 			COSTOFLETE_ = FuncionesComunes.NNDecimal(r["COSTOFLETE_"]);
@@ -345,7 +345,7 @@ public class CUENTAS : Tabla
 		DataColumn dataColumn30 = base.Columns.Add("VENDED_", typeof(short));
 		dataColumn30.AllowDBNull = false;
 		DataColumn dataColumn31 = base.Columns.Add("TRANSP_", typeof(int));
-		DataColumn dataColumn32 = base.Columns.Add("IDENTI_", typeof(int));
+		DataColumn dataColumn32 = base.Columns.Add("IDENTI_", typeof(short));
 		DataColumn dataColumn33 = base.Columns.Add("LIMCTA_", typeof(decimal));
 		DataColumn dataColumn34 = base.Columns.Add("MINIMOCOMPRA_", typeof(decimal));
 		DataColumn dataColumn35 = base.Columns.Add("COSTOFLETE_", typeof(decimal));

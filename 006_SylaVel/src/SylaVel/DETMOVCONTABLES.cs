@@ -19,6 +19,12 @@ public class DETMOVCONTABLES : Tabla
 
 	public string DESCRI_ { get; set; }
 
+	/// <summary>
+	/// Texto oculto: el nombre de la columna del importe en las filas de Sistema.GetProductosLiquidadosXCorte
+	/// (su SQL es un texto oculto), que lee Cae.5. Se declara sin su texto.
+	/// </summary>
+	public string ENUMERO_ { get; }
+
 	public decimal PREUNI_ { get; set; }
 
 	public decimal DESCUE_ { get; set; }

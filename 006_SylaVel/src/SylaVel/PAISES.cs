@@ -11,11 +11,17 @@ public class PAISES : Tabla
 {
 	public short NUMERO_ { get; set; }
 
+	public string NOMBRE_ { get; set; }
+
+	public short CODAFI_ { get; set; }
+
 	public override void SetTable()
 	{
 		base.Rows.Clear();
 		DataRow row = NewRow();
 		row["NUMERO_"] = NUMERO_;
+		row["NOMBRE_"] = NOMBRE_;
+		row["CODAFI_"] = CODAFI_;
 		base.Rows.Add(row);
 	}
 
@@ -31,6 +37,8 @@ public class PAISES : Tabla
 				r = base.Rows[0];
 			}
 			NUMERO_ = FuncionesComunes.NNInt16(r["NUMERO_"]);
+			NOMBRE_ = FuncionesComunes.NNString(r["NOMBRE_"]);
+			CODAFI_ = FuncionesComunes.NNInt16(r["CODAFI_"]);
 		}
 		catch (Exception)
 		{
@@ -48,6 +56,9 @@ public class PAISES : Tabla
 		base.TableName = "PAISES";
 		DataColumn dataColumn = base.Columns.Add("NUMERO_", typeof(short));
 		dataColumn.AllowDBNull = false;
+		base.Columns.Add("NOMBRE_", typeof(string));
+		NOMBRE_ = string.Empty;
+		base.Columns.Add("CODAFI_", typeof(short));
 		base.PrimaryKey = new DataColumn[1] { base.Columns["NUMERO_"] };
 	}
 }

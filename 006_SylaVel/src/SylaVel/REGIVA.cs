@@ -13,7 +13,7 @@ public class REGIVA : Tabla
 
 	public string NOMBRE_ { get; set; }
 
-	public string CODIVA_ { get; set; }
+	public short CODIVA_ { get; set; }
 
 	public bool DISIVA_ { get; set; }
 
@@ -41,7 +41,7 @@ public class REGIVA : Tabla
 			}
 			NUMERO_ = FuncionesComunes.NNInt16(r["NUMERO_"]);
 			NOMBRE_ = FuncionesComunes.NNString(r["NOMBRE_"]);
-			CODIVA_ = FuncionesComunes.NNString(r["CODIVA_"]);
+			CODIVA_ = FuncionesComunes.NNInt16(r["CODIVA_"]);
 			DISIVA_ = FuncionesComunes.NNBoolean(r["DISIVA_"]);
 		}
 		catch (Exception)
@@ -62,8 +62,7 @@ public class REGIVA : Tabla
 		dataColumn.AllowDBNull = false;
 		DataColumn dataColumn2 = base.Columns.Add("NOMBRE_", typeof(string));
 		NOMBRE_ = string.Empty;
-		DataColumn dataColumn3 = base.Columns.Add("CODIVA_", typeof(string));
-		CODIVA_ = string.Empty;
+		DataColumn dataColumn3 = base.Columns.Add("CODIVA_", typeof(short));
 		DataColumn dataColumn4 = base.Columns.Add("DISIVA_", typeof(bool));
 		base.PrimaryKey = new DataColumn[1] { base.Columns["NUMERO_"] };
 	}

@@ -15,6 +15,8 @@ public class VEHICULOS : Tabla
 
 	public string PATCHA_ { get; set; }
 
+	public string PATALO_ { get; set; }
+
 	public override void SetTable()
 	{
 		base.Rows.Clear();
@@ -22,6 +24,7 @@ public class VEHICULOS : Tabla
 		row["NUMERO_"] = NUMERO_;
 		row["DESCRI_"] = DESCRI_;
 		row["PATCHA_"] = PATCHA_;
+		row["PATALO_"] = PATALO_;
 		base.Rows.Add(row);
 	}
 
@@ -39,6 +42,7 @@ public class VEHICULOS : Tabla
 			NUMERO_ = FuncionesComunes.NNInt16(r["NUMERO_"]);
 			DESCRI_ = FuncionesComunes.NNString(r["DESCRI_"]);
 			PATCHA_ = FuncionesComunes.NNString(r["PATCHA_"]);
+			PATALO_ = FuncionesComunes.NNString(r["PATALO_"]);
 		}
 		catch (Exception)
 		{
@@ -60,6 +64,8 @@ public class VEHICULOS : Tabla
 		DESCRI_ = string.Empty;
 		DataColumn dataColumn3 = base.Columns.Add("PATCHA_", typeof(string));
 		PATCHA_ = string.Empty;
+		base.Columns.Add("PATALO_", typeof(string));
+		PATALO_ = string.Empty;
 		base.PrimaryKey = new DataColumn[1] { base.Columns["NUMERO_"] };
 	}
 }
