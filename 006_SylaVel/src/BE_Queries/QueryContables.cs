@@ -28,7 +28,7 @@ namespace BE_Queries
         /// Un comprobante queda pendiente de informar sin enviar (estado 0) o rechazado (estado 2 con una
         /// observación que empieza con "R-"), como lo cuenta Cae.EsPendienteInformativo; informado, con estado 1.
         /// </summary>
-        private const string Pendiente = "(X.ESTADO = 0 OR (X.ESTADO = 2 AND X.OBSERV LIKE 'R-%'))";
+        private const string Pendiente = "([X].[ESTADO] = 0 OR ([X].[ESTADO] = 2 AND [X].[OBSERV] LIKE 'R-%'))";
 
         /// <summary>
         /// Los CAEA con las columnas de Comunes.Models.Contables.EstadoCAEA y la cantidad de comprobantes
