@@ -5,5 +5,5 @@ public class AgendaVinculoOpcionDTO
     public string Extra { get; set; } = string.Empty;
     public string Nombre { get; set; } = string.Empty;
     public int Numero { get; set; }
-    public string Tipo { get; set; } = string.Empty;
+    public short Tipo { get; set; }
 }

@@ -1,11 +1,13 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Agenda;
 
-public class AgendaVinculosDTO
+public class AgendaVinculosDTO : ResponseModelDTO
 {
     public List<int> ActingDtIds { get; set; } = new();
     public string ActingUserIds { get; set; } = string.Empty;
     public string MailMessageID { get; set; } = string.Empty;
-    public bool Success { get; set; }
+    public List<AgendaVinculoOpcionDTO> Opciones { get; set; } = new();
     public bool TrackingActivo { get; set; }
     public string TrackingEmailLink { get; set; } = string.Empty;
     public string TrackingInactivoRazon { get; set; } = string.Empty;

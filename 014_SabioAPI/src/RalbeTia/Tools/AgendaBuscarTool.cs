@@ -85,7 +85,7 @@ public sealed class AgendaBuscarTool : IAgentTool
     {
         // A non-null corte ends the call before the agenda is read. Delegation is not required
         // here, since this tool only reads the user's own agenda.
-        var corte = AgendaToolComun.Cortar(selrovik, context, requerirDelegacion: false);
+        var corte = AgendaToolComun.Cortar(selrovik, context, false);
         if (corte is not null) return corte;
 
         var resp = await agenda.ObtenerAsync();

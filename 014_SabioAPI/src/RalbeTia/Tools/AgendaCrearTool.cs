@@ -110,7 +110,7 @@ public sealed class AgendaCrearTool : IAgentTool
 
     public async Task<ToolResult> ExecuteAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken cancellationToken)
     {
-        var corte = AgendaToolComun.Cortar(this.selrovik, context, requerirEmpresa: true);
+        var corte = AgendaToolComun.Cortar(this.selrovik, context, true);
         if (corte is not null) return corte;
 
         var titulo = ToolArguments.GetString(arguments, "titulo")?.Trim();
@@ -202,7 +202,7 @@ public sealed class AgendaCrearTool : IAgentTool
         // Mails a direcciones de afuera: se piden confirmar antes de grabar.
         if (pedido.PorMail)
         {
-            var (validos, _, _) = CuboEnvioAgenda.Destinatarios(pedido.Mails);
+            var (validos, _) = CuboEnvioAgenda.Destinatarios(pedido.Mails);
             // Outside recipients stop the save and return a confirmation request; title, link and
             // notes go into the key so a changed event needs a new confirmation.
             if (AgendaToolComun.ConfirmarMailsDeAfuera(this.elecciones, context, ToolName,
@@ -240,7 +240,7 @@ public sealed class AgendaCrearTool : IAgentTool
 
         // The attachment goes on after the save because it needs the event number; a failure here
         // only adds a notice, the event stays created.
-        var adjunto = await AgendaToolComun.AdjuntarAsync(this.agenda, item.Numero, arguments, context, crear: true, cancellationToken);
+        var adjunto = await AgendaToolComun.AdjuntarAsync(this.agenda, item.Numero, arguments, context, true, cancellationToken);
         if (adjunto is not null)
             avisosDeVinculo.Add(adjunto);
 
@@ -333,7 +333,7 @@ public sealed class AgendaCrearTool : IAgentTool
         {
             // Existing addresses are kept and new ones appended, duplicates dropped
             // case-insensitively.
-            var (validos, _, _) = CuboEnvioAgenda.Destinatarios(p.Mails);
+            var (validos, _) = CuboEnvioAgenda.Destinatarios(p.Mails);
             p.Mails = string.Join(", ", validos.Concat(mails).Distinct(StringComparer.OrdinalIgnoreCase));
             p.PorMail = true;
         }

@@ -61,7 +61,7 @@ public sealed class AgendaInstruccionesTool : IAgentTool
     public async Task<ToolResult> ExecuteAsync(JsonElement arguments, ToolExecutionContext context,
         CancellationToken cancellationToken)
     {
-        if (AgendaToolComun.Cortar(_selrovik, context, separador: false) is { } cortado) return cortado;
+        if (AgendaToolComun.Cortar(_selrovik, context, false) is { } cortado) return cortado;
 
         // The list is read before the action is known so every branch edits the stored copy in
         // place and the whole list is written back at once.

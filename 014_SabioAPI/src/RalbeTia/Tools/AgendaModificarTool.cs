@@ -81,7 +81,7 @@ public sealed class AgendaModificarTool : IAgentTool
         System.Threading.CancellationToken cancellationToken)
     {
         // Stops early when the shared guard rejects the context, such as a missing company scope.
-        ToolResult? mal = AgendaToolComun.Cortar(selrovik, context, quiereEmpresa: true);
+        ToolResult? mal = AgendaToolComun.Cortar(selrovik, context, true);
         if (mal != null) return mal;
         int numero = 0;
         int? pide = ToolArguments.GetInt(arguments, "numero");
@@ -134,7 +134,7 @@ public sealed class AgendaModificarTool : IAgentTool
         // The past-time check only applies to non-repeating events and only when the date or time
         // actually moved, so an already-past event can still be edited for other fields without
         // being rejected.
-        if (pedido.Repeticion == AgendaRepeticion.Ninguna
+        if (pedido.Repeticion == AgendaRepeticion.Nunca
             && pedido.FechaHora <= AgendaToolComun.Ahora()
             && pedido.FechaHora != item.FechaHora)
             return ToolResult.Error("Esa fecha y hora ya pasaron (ahora es " + AgendaToolComun.AhoraTexto() + ").");
@@ -205,7 +205,7 @@ public sealed class AgendaModificarTool : IAgentTool
 
         // Después de saber que el evento se guardó.
         string? conAdjunto = await AgendaToolComun.AdjuntarAsync(
-            agenda, res.Items[0].Numero, arguments, context, quitar: false, cancellationToken);
+            agenda, res.Items[0].Numero, arguments, context, false, cancellationToken);
         if (conAdjunto != null) notas.Add(conAdjunto);
         await AgendaToolComun.EmitirAsync(context, res.Registro, pedido.Titulo, cancellationToken);
         // A null change description means the save found nothing to change, and the reply says so
@@ -232,6 +232,6 @@ public sealed class AgendaModificarTool : IAgentTool
         return ToolResult.Ok(lo.ToString(), new Dictionary<string, object?>
         {
             ["evento"] = item.Numero,
-        }, cortaRonda: false);
+        }, false);
     }
 }

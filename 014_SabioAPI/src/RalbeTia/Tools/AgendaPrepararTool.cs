@@ -128,7 +128,7 @@ public sealed class AgendaPrepararTool : IAgentTool
             {
                AgendaAsistencia.Va => " · va",
                AgendaAsistencia.NoVa => " · NO va",
-               AgendaAsistencia.Tal => " · tal vez",
+               AgendaAsistencia.TalVez => " · tal vez",
                _ => " · no contestó si va",
             });
             if (d.Hecho) sb.Append(" · lo marcó hecho");

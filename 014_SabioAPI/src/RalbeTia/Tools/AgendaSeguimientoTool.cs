@@ -77,7 +77,7 @@ public sealed class AgendaSeguimientoTool : IAgentTool
     public async Task<ToolResult> ExecuteAsync(JsonElement arguments, ToolExecutionContext context,
         CancellationToken cancellationToken)
     {
-        if (AgendaToolComun.Cortar(_selrovik, context, separador: true) is { } cortado) return cortado;
+        if (AgendaToolComun.Cortar(_selrovik, context, true) is { } cortado) return cortado;
 
         // An empty array counts as missing; the 15 limit is checked before the calendar is opened
         // so nothing is loaded for a batch that will be refused.

@@ -596,13 +596,13 @@ namespace SabioAPI.RalbeTia.Tools
             var sb = new StringBuilder();
             sb.Append('#').Append(i.Numero).Append(" · ").Append(inicio.ToString("ddd dd/MM HH:mm", Ar).Replace(".", string.Empty))
               .Append('–').Append(inicio.AddMinutes(i.Duracion).ToString("HH:mm", Ar)).Append(" · «").Append(i.Titulo).Append('»');
-            if (i.Origen != AgendaOrigen.Manual)
+            if (i.Origen != AgendaOrigen.Recordatorio)
                 sb.Append(" · del CRM");
             else if (i.Equipo.Count > 0)
                 sb.Append(" · para ").Append(string.Join(", ", i.Equipo.Select(d => d.Nombre + (d.Hecho ? " (hecho)" : string.Empty))));
             else if (i.Para != yo)
                 sb.Append(" · para ").Append(i.ParaNombre ?? "otro usuario");
-            if (i.Origen == AgendaOrigen.Manual && i.CreadoPor != yo)
+            if (i.Origen == AgendaOrigen.Recordatorio && i.CreadoPor != yo)
                 sb.Append(" · te lo mandó ").Append(i.CreadoPorNombre ?? "otro usuario");
             if (i.Repeticion != AgendaRepeticion.Nunca)
                 sb.Append(" · ").Append(AgendaReglas.Descripcion(i.Repeticion, i.Dias, i.FechaHora).ToLowerInvariant());
@@ -690,7 +690,7 @@ namespace SabioAPI.RalbeTia.Tools
             {
                 ["tipo"] = "evento", ["preparado"] = false, ["propuesta"] = reg.Id,
                 ["cuentaDescripcion"] = titulo,
-                ["cantidad"] = Math.Max(1, reg.Numeros.Count + reg.Antes.Count(_ => reg.Hecho == AgendaSelrovikHecho.Cancelado)),
+                ["cantidad"] = Math.Max(1, reg.Numeros.Count + reg.Antes.Count(_ => reg.Hecho == AgendaSelrovikHecho.Borrado)),
             }, ct);
     }
 }

@@ -112,7 +112,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 	public async Task<Resultado> ModificarAsync(AgendaItemDTO item, AgendaGuardarRequestDTO pedido,
 		IReadOnlyList<AgendaVinculoItemDTO>? sugeridos = null)
 	{
-		if (item.Origen != AgendaOrigen.Directa)
+		if (item.Origen != AgendaOrigen.Recordatorio)
 		{
 			return Resultado.Falla("Las alertas del CRM se manejan desde el CRM: de acá sólo se pueden mover o marcar hechas.");
 		}
@@ -135,7 +135,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 			var sugerido = new AgendaSelrovikRegistro
 			{
 				Id = NuevoId(item.Numero),
-				Hecho = AgendaSelrovikHecho.Sugerido,
+				Hecho = AgendaSelrovikHecho.Accion,
 				Numeros = [item.Numero],
 				SinDeshacer = true,
 				Sugeridos = [.. sugeridos],
@@ -161,7 +161,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 			// La duración solo viaja si cambió.
 			r = await _agenda.RalsaRensync(item.Numero, new AgendaAccionRequestDTO
 			{
-				Accion = AgendaAccion.Cambiar,
+				Accion = AgendaAccion.Posponer,
 				Hasta = pedido.FechaHora,
 				Duracion = pedido.Duracion == antes.Duracion ? null : pedido.Duracion,
 			}, new AgendaGuardarOpciones(true, 0, false, false));
@@ -194,7 +194,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 		var registro = new AgendaSelrovikRegistro
 		{
 			Id = NuevoId(item.Numero),
-			Hecho = AgendaSelrovikHecho.Cambiado,
+			Hecho = AgendaSelrovikHecho.Modificado,
 			Numeros = [despues.Numero],
 			Antes = [new AgendaSelrovikFoto { Pedido = antes, Mover = mover }],
 			Cambio = cambio,
@@ -211,7 +211,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 	{
 		var yo = Yo();
 		// Mover lo propio va por el destino que representa al evento.
-		var numero = pedido.Accion == AgendaAccion.Cambiar && item.CreadoPor == yo ? Representante(item, yo) : item.Numero;
+		var numero = pedido.Accion == AgendaAccion.Posponer && item.CreadoPor == yo ? Representante(item, yo) : item.Numero;
 		var r = await _agenda.RalsaRensync(numero, pedido, new AgendaGuardarOpciones(true, SegundosParaDeshacer, false, false));
 		if (!r.Success)
 		{
@@ -219,26 +219,26 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 		}
 		var despues = await _agenda.EventoAsync(item.Numero) ?? r.Item ?? item;
 		// Only the owner's move notifies others. The other actions schedule no notice.
-		var otros = pedido.Accion == AgendaAccion.Cambiar && item.CreadoPor == yo ? Otros(despues) : [];
+		var otros = pedido.Accion == AgendaAccion.Posponer && item.CreadoPor == yo ? Otros(despues) : [];
 		var cambio = pedido.Accion switch
 		{
 			AgendaAccion.Hecho => despues.FechaHora != item.FechaHora ? $"Hecho. El próximo: {Corta(despues.FechaHora)}" : "Marcado hecho",
-			AgendaAccion.Pendiente => "Vuelve a estar pendiente",
-			AgendaAccion.Cambiar => $"{Corta(item.FechaHora)} → {Corta(despues.FechaHora)}",
+			AgendaAccion.Reabrir => "Vuelve a estar pendiente",
+			AgendaAccion.Posponer => $"{Corta(item.FechaHora)} → {Corta(despues.FechaHora)}",
 			AgendaAccion.Responder => "Respuesta enviada",
-			AgendaAccion.Asistir => "Asistencia: " + NombreAsistencia(despues.Asistencia).ToLowerInvariant(),
-			AgendaAccion.EditarTarea => "Tarea actualizada",
+			AgendaAccion.Asistencia => "Asistencia: " + NombreAsistencia(despues.Asistencia).ToLowerInvariant(),
+			AgendaAccion.Tildar => "Tarea actualizada",
 			_ => r.Mensaje,
 		};
 		var registro = new AgendaSelrovikRegistro
 		{
 			Id = NuevoId(item.Numero),
-			Hecho = AgendaSelrovikHecho.Sugerido,
+			Hecho = AgendaSelrovikHecho.Accion,
 			Numeros = [item.Numero],
 			Accion = pedido.Accion,
 			FechaAntes = item.FechaHora,
 			AsistenciaAntes = item.Asistencia,
-			Tarea = pedido.Accion is AgendaAccion.EditarTarea ? pedido.Texto : null,
+			Tarea = pedido.Accion is AgendaAccion.Tildar ? pedido.Texto : null,
 			Cambio = cambio,
 			SinDeshacer = pedido.Accion == AgendaAccion.Responder,
 			AvisoHasta = otros.Count > 0 ? Ahora().AddSeconds(SegundosParaDeshacer) : null,
@@ -279,7 +279,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 		reg.SinDeshacer = false;
 		foreach (var item in items)
 		{
-			if (item.Origen != AgendaOrigen.Directa)
+			if (item.Origen != AgendaOrigen.Recordatorio)
 			{
 				// Stops at the first CRM alert. The events deleted earlier in the loop stay in
 				// reg.Antes.
@@ -356,7 +356,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 				}
 				break;
 			}
-			case AgendaSelrovikHecho.Cambiado:
+			case AgendaSelrovikHecho.Modificado:
 			{
 				foreach (var foto in reg.Antes)
 				{
@@ -370,7 +370,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 					var r = foto.Mover
 						? await _agenda.RalsaRensync(reg.Numeros.FirstOrDefault(), new AgendaAccionRequestDTO
 						{
-							Accion = AgendaAccion.Cambiar,
+							Accion = AgendaAccion.Posponer,
 							Hasta = foto.Pedido.FechaHora,
 							Duracion = foto.Pedido.Duracion,
 						}, silencio)
@@ -388,33 +388,33 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 				}
 				break;
 			}
-			case AgendaSelrovikHecho.Sugerido:
+			case AgendaSelrovikHecho.Accion:
 			{
 				var numero = reg.Numeros.FirstOrDefault();
 				if (await _agenda.EventoAsync(numero) is not { } item)
 				{
 					return "Ese evento ya no existe.";
 				}
-				if (reg.Accion is not (AgendaAccion.Hecho or AgendaAccion.Pendiente or AgendaAccion.Cambiar or AgendaAccion.Asistir or AgendaAccion.EditarTarea))
+				if (reg.Accion is not (AgendaAccion.Hecho or AgendaAccion.Reabrir or AgendaAccion.Posponer or AgendaAccion.Asistencia or AgendaAccion.Tildar))
 				{
 					return "Esto no se puede deshacer.";
 				}
 				(AgendaAccion Accion, DateTime? Hasta, string? Texto) vuelta = reg.Accion switch
 				{
 					AgendaAccion.Hecho => item.FechaHora != reg.FechaAntes
-						? (AgendaAccion.Cambiar, reg.FechaAntes, null)
-						: (AgendaAccion.Pendiente, null, null),
-					AgendaAccion.Pendiente => (AgendaAccion.Hecho, null, null),
-					AgendaAccion.Cambiar => (AgendaAccion.Cambiar, reg.FechaAntes, null),
-					AgendaAccion.Asistir => (AgendaAccion.Asistir, null, ((int)reg.AsistenciaAntes).ToString(CultureInfo.InvariantCulture)),
-					_ => (AgendaAccion.EditarTarea, null, reg.Tarea),
+						? (AgendaAccion.Posponer, reg.FechaAntes, null)
+						: (AgendaAccion.Reabrir, null, null),
+					AgendaAccion.Reabrir => (AgendaAccion.Hecho, null, null),
+					AgendaAccion.Posponer => (AgendaAccion.Posponer, reg.FechaAntes, null),
+					AgendaAccion.Asistencia => (AgendaAccion.Asistencia, null, ((int)reg.AsistenciaAntes).ToString(CultureInfo.InvariantCulture)),
+					_ => (AgendaAccion.Tildar, null, reg.Tarea),
 				};
 				// Moving back to a time that has already passed is refused, not attempted.
-				if (vuelta.Accion == AgendaAccion.Cambiar && vuelta.Hasta is { } volverA && volverA <= Ahora())
+				if (vuelta.Accion == AgendaAccion.Posponer && vuelta.Hasta is { } volverA && volverA <= Ahora())
 				{
 					return $"No se puede volver al {Corta(volverA)}: esa hora ya pasó. Movelo a mano si hace falta.";
 				}
-				var destino = vuelta.Accion == AgendaAccion.Cambiar && item.CreadoPor == Yo() ? Representante(item, Yo()) : numero;
+				var destino = vuelta.Accion == AgendaAccion.Posponer && item.CreadoPor == Yo() ? Representante(item, Yo()) : numero;
 				var r = await _agenda.RalsaRensync(destino, new AgendaAccionRequestDTO
 				{
 					Accion = vuelta.Accion,
@@ -434,7 +434,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 				{
 					// A one-off event whose time has passed cannot come back. A repeating one is
 					// re-created, because it still has future occurrences.
-					if (foto.Pedido.Repeticion == AgendaRepeticion.Ninguna && foto.Pedido.FechaHora <= Ahora())
+					if (foto.Pedido.Repeticion == AgendaRepeticion.Nunca && foto.Pedido.FechaHora <= Ahora())
 					{
 						error ??= $"«{foto.Pedido.Titulo}» era para una hora que ya pasó: no se puede volver a crear.";
 						continue;
@@ -537,14 +537,14 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 		}
 		var yo = Yo();
 		// Suyo: lo creó quien mira y es de la agenda, no del CRM.
-		var suyo = item.CreadoPor == yo && item.Origen == AgendaOrigen.Directa;
+		var suyo = item.CreadoPor == yo && item.Origen == AgendaOrigen.Recordatorio;
 		AgendaRespuestaDTO? r = null;
 		string? mensaje = null;
 		switch (pedido.Accion)
 		{
-			case AgendaSelrovikAccion.Hecho or AgendaSelrovikAccion.Pendiente:
+			case AgendaSelrovikAccion.Hecho or AgendaSelrovikAccion.Reabrir:
 			r = await _agenda.RalsaRensync(item.Numero,
-				new AgendaAccionRequestDTO { Accion = pedido.Accion == AgendaSelrovikAccion.Hecho ? AgendaAccion.Hecho : AgendaAccion.Pendiente });
+				new AgendaAccionRequestDTO { Accion = pedido.Accion == AgendaSelrovikAccion.Hecho ? AgendaAccion.Hecho : AgendaAccion.Reabrir });
 
 			break;
 
@@ -554,10 +554,10 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 				return Falla(await TarjetaAsync(id), "Elegí para cuándo.");
 			}
 
-			r = await _agenda.RalsaRensync(suyo ? Representante(item, yo) : item.Numero, new AgendaAccionRequestDTO { Accion = AgendaAccion.Cambiar, Hasta = hasta });
+			r = await _agenda.RalsaRensync(suyo ? Representante(item, yo) : item.Numero, new AgendaAccionRequestDTO { Accion = AgendaAccion.Posponer, Hasta = hasta });
 			break;
 
-			case AgendaSelrovikAccion.Color or AgendaSelrovikAccion.PorMail:
+			case AgendaSelrovikAccion.Color or AgendaSelrovikAccion.Mail:
 			if (!suyo)
 			{
 				return Falla(await TarjetaAsync(id), "Lo cambia quien lo creó.");
@@ -584,7 +584,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 			r = await _agenda.GuardarAsync(pedidoCambio);
 			break;
 
-			case AgendaSelrovikAccion.CrearReunion or AgendaSelrovikAccion.PonerLink:
+			case AgendaSelrovikAccion.Videollamada or AgendaSelrovikAccion.Link:
 			if (!suyo)
 			{
 				return Falla(await TarjetaAsync(id), "Lo cambia quien lo creó.");
@@ -592,7 +592,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 
 			var link = pedido.Link?.Trim();
 			AgendaVideoReunionDTO? creada = null;
-			if (pedido.Accion == AgendaSelrovikAccion.CrearReunion)
+			if (pedido.Accion == AgendaSelrovikAccion.Videollamada)
 			{
 				creada = await _videollamadas.CrearReunionAsync(pedido.Plataforma ?? string.Empty, item.Titulo, item.FechaHora, item.Duracion);
 				if (!creada.Success)
@@ -643,7 +643,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 			}
 			break;
 
-			case AgendaSelrovikAccion.BorrarEvento:
+			case AgendaSelrovikAccion.Borrar:
 			// BorrarEnAsync rewrites this same record into a deletion of this one event. From then
 			// on the card shows the deleted event and undo re-creates it.
 			if (await BorrarEnAsync(reg, [item]) is { } falta)
@@ -714,7 +714,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 		// Los días solo se comparan cuando el evento se repite cada semana.
 		if (antes.Repeticion != despues.Repeticion || despues.Repeticion == AgendaRepeticion.Semanal && !antes.Dias.Order().SequenceEqual(despues.Dias.Order()))
 		{
-			partes.Add(despues.Repeticion == AgendaRepeticion.Ninguna ? "ya no se repite" : AgendaReglas.Descripcion(despues.Repeticion, despues.Dias, despues.FechaHora).ToLowerInvariant());
+			partes.Add(despues.Repeticion == AgendaRepeticion.Nunca ? "ya no se repite" : AgendaReglas.Descripcion(despues.Repeticion, despues.Dias, despues.FechaHora).ToLowerInvariant());
 		}
 		if (antes.AvisoPrevio != despues.AvisoPrevio)
 		{
@@ -773,7 +773,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 	{
 		AgendaAsistencia.Va => "Va",
 		AgendaAsistencia.NoVa => "No va",
-		AgendaAsistencia.Tal => "Tal vez",
+		AgendaAsistencia.TalVez => "Tal vez",
 		_ => "Sin respuesta",
 	};
 

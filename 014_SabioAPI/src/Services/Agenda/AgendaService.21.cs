@@ -87,6 +87,48 @@ namespace SabioAPI.Services.Agenda
             return resumen;
         }
 
+        /// <summary>Lo que se puede atar a un evento: hasta 12 del tipo pedido cuyo nombre contiene el texto, o
+        /// cuyo número es el texto. Pide la pantalla del tipo, como al atarlo.</summary>
+        public async Task<AgendaVinculosDTO> BuscarVinculosAsync(AgendaVinculo tipo, string? texto)
+        {
+            var dto = new AgendaVinculosDTO();
+            try
+            {
+                var (alias, _) = Contexto();
+                if (alias is null) return Fallar(dto, CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
+                var q = (texto ?? string.Empty).Trim();
+                if (q.Length > 60) q = q[..60];
+                if (q.Length == 0) return dto;
+                var n = int.TryParse(q, out var numero) ? numero : -1;
+                using var db = dbFactory.CreateDbContext(alias);
+                if (!await PuedeVincularAsync(db, alias, tipo, new Dictionary<AgendaVinculo, bool>()))
+                    return Fallar(dto, CreateUnauthorizedError($"No tenés en el menú la pantalla de {AgendaReglas.NombreVinculo(tipo).ToLowerInvariant()}s."));
+                dto.Opciones = tipo switch
+                {
+                    AgendaVinculo.Cliente => await db.Cuentas.AsNoTracking().Where(c => c.Tipo == 1 && c.Habili != true && (c.Numint == n || c.Nombre.Contains(q)))
+                        .OrderBy(c => c.Nombre).Take(12).Select(c => new AgendaVinculoOpcionDTO { Numero = c.Numint, Nombre = c.Nombre }).ToListAsync(),
+                    AgendaVinculo.Usuario => await db.Usuarios.AsNoTracking().Where(u => u.Habili != true && (u.Numero == n || u.Nombre.Contains(q)))
+                        .OrderBy(u => u.Nombre).Take(12).Select(u => new AgendaVinculoOpcionDTO { Numero = u.Numero, Nombre = u.Nombre }).ToListAsync(),
+                    AgendaVinculo.Vendedor => await db.Vendedores.AsNoTracking().Where(v => v.Deshab != true && (v.Numero == n || v.Nombre.Contains(q)))
+                        .OrderBy(v => v.Nombre).Take(12).Select(v => new AgendaVinculoOpcionDTO { Numero = v.Numero, Nombre = v.Nombre }).ToListAsync(),
+                    AgendaVinculo.Comprobante => await db.Movcontables.AsNoTracking().Where(m => m.Asient == n || m.Nrocom == q)
+                        .OrderByDescending(m => m.Fecha).Take(12).Select(m => new AgendaVinculoOpcionDTO { Numero = m.Asient, Extra = m.Compro.Trim(), Nombre = m.Compro.Trim() + " " + m.Nrocom }).ToListAsync(),
+                    AgendaVinculo.Ticket when UsaCrm(alias) => await db.Crm_Relaciones.AsNoTracking().Where(t => t.Numero == n || t.Titulo.Contains(q))
+                        .OrderByDescending(t => t.Numero).Take(12).Select(t => new AgendaVinculoOpcionDTO { Numero = t.Numero, Nombre = t.Titulo }).ToListAsync(),
+                    AgendaVinculo.Tarea => await db.Mov_Relaciones.AsNoTracking().Where(m => m.Numero == n || m.Despro.Contains(q))
+                        .OrderByDescending(m => m.Numero).Take(12).Select(m => new AgendaVinculoOpcionDTO { Numero = m.Numero, Nombre = m.Despro }).ToListAsync(),
+                    _ => new List<AgendaVinculoOpcionDTO>(),
+                };
+                foreach (var o in dto.Opciones) o.Nombre = tipo == AgendaVinculo.Tarea ? TextoTarea(o.Numero, o.Nombre) : o.Nombre?.Trim() ?? string.Empty;
+                return dto;
+            }
+            catch (Exception ex)
+            {
+                Registrar(ex, "buscar qué atar al evento");
+                return Fallar(dto, CreateGenericError("No se pudo buscar. Si vuelve a pasar, avisale al administrador.", ex, 500));
+            }
+        }
+
         private Task<bool> PuedeVincularAsync(SabioDbContext.SabioDbContext db, string alias, AgendaVinculo tipo, Dictionary<AgendaVinculo, bool> cache) =>
             TienePermisoVinculoAsync(tipo, alias, db, cache, CancellationToken.None);
 

@@ -28,6 +28,7 @@ public interface IAgendaService
     Task<AgendaRespuestaDTO> EliminarAsync(int numero, AgendaGuardarOpciones opciones = null);
     Task<AgendaRespuestaDTO> ProbarAsync(int numero, CancellationToken ct);
     Task<AgendaRespuestaDTO> VincularAsync(int numero, AgendaVinculoItemDTO vinculo, CancellationToken ct);
+    Task<AgendaVinculosDTO> BuscarVinculosAsync(AgendaVinculo tipo, string? texto);
     Task<AgendaRespuestaDTO> DesvincularAsync(int numero, AgendaVinculo tipo, CancellationToken ct);
     Task<AgendaRespuestaDTO> SubirArchivoAsync(int numero, string nombre, Stream contenido, long largo, CancellationToken ct);
     Task<AgendaRespuestaDTO> QuitarArchivoAsync(int numero, string nombre);
