@@ -97,6 +97,10 @@ namespace SabioAPI.Services.Agenda
             }
         }
 
+        public Task<IReadOnlyList<AgendaSeguimientoCerrado>> CerrarSeguimientosAsync(string alias, int usuario, string buzon,
+            IReadOnlyCollection<string> conversaciones, CancellationToken ct) =>
+            CerrarSeguimientosAsync(buzon, conversaciones, usuario, alias, ct);
+
         #endregion
 
         #region ClientesRecientesAsync

@@ -44,5 +44,7 @@ public interface IAgendaService
     Task<string> GuardarInstruccionesAsync(IReadOnlyList<string> instrucciones);
 
     /// <summary>Revisa los recordatorios de la empresa y devuelve cuándo conviene la próxima revisión.</summary>
+    Task<IReadOnlyList<AgendaSeguimientoCerrado>> CerrarSeguimientosAsync(string alias, int usuario, string buzon, IReadOnlyCollection<string> conversaciones, CancellationToken ct);
+
     Task<DateTime?> RevisarAsync(string alias, DateTime ahora, CancellationToken ct);
 }
