@@ -50,7 +50,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                     return Fallar(dto, ServiceErrorBase.CreateUnauthorizedError(falla));
                 }
 
-                var resuelta = await ahkp.ResolverAsync(alias, config, CancellationToken.None);
+                var resuelta = await _audiencias.ResolverAsync(alias, config, CancellationToken.None);
                 if (resuelta.Falla != null)
                 {
                     return Fallar(dto, ServiceErrorBase.CreateParameterError(resuelta.Falla));
@@ -77,7 +77,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
 
         private async Task<List<Fila>> FilasAsync(string alias, CancellationToken ct)
         {
-            using var db = ahkk.CreateDbContext(alias);
+            using var db = _dbFactory.CreateDbContext(alias);
             var filas = await db.Parametros.AsNoTracking()
                 .Where(p => p.Codigo.StartsWith(PrefijoAutomatizacion) || p.Codigo.StartsWith(PrefijoCubos))
                 .ToListAsync(ct);
@@ -193,8 +193,8 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                 : $"Quien la creó ({creador.Nombre}) ya no está habilitado como usuario.";
 
         private static bool MismosMails(string a, string b)
-            => CuboEnvioAgenda.Destinatarios(a).Mails.Select(m => m.ToLowerInvariant())
-                .OrderBy(m => m).SequenceEqual(CuboEnvioAgenda.Destinatarios(b).Mails.Select(m => m.ToLowerInvariant()).OrderBy(m => m));
+            => CuboEnvioAgenda.Destinatarios(a).Validos.Select(m => m.ToLowerInvariant())
+                .OrderBy(m => m).SequenceEqual(CuboEnvioAgenda.Destinatarios(b).Validos.Select(m => m.ToLowerInvariant()).OrderBy(m => m));
 
         private static string ValidarConsulta(AutomatizacionUsuario usuario, AutomatizacionConfigDTO config)
         {
@@ -215,7 +215,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                 return null;
             }
             // The query is actually run once to prove it works before it is accepted.
-            var probada = await ahkq.EjecutarAsync(alias, config.Consulta, CancellationToken.None);
+            var probada = await _consultas.EjecutarAsync(alias, config.Consulta, CancellationToken.None);
             if (probada.Error != null)
             {
                 return $"La consulta no corre: {probada.Error}";
@@ -247,7 +247,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
             {
                 return null;
             }
-            var mails = CuboEnvioAgenda.Destinatarios(config.Para).Mails;
+            var mails = CuboEnvioAgenda.Destinatarios(config.Para).Validos;
             // Passes when every address is the user's own, compared without regard to case. An
             // empty address list also passes.
             if (mails.All(d => string.Equals(d, usuario.Email, StringComparison.OrdinalIgnoreCase)))
@@ -275,14 +275,14 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
         private async Task DeclararPermisosAsync(string alias)
         {
             // Registers all three permissions so they can be granted even before anyone uses them.
-            await ahkm.EnsureApiPermisoUsecaseExistsAsync(alias, "AGENDADEL", "Agenda: recordar a otros y otros mails");
+            await _sistemaConfig.EnsureApiPermisoUsecaseExistsAsync(alias, "AGENDADEL", "Agenda: recordar a otros y otros mails");
             var envios = CubosService.PermisoDeEnvios;
-            await ahkm.EnsureApiPermisoUsecaseExistsAsync(alias, envios.Item1, envios.Item2);
-            await ahkm.EnsureApiPermisoUsecaseExistsAsync(alias, PermisoMasivo, DescripcionPermisoMasivo);
+            await _sistemaConfig.EnsureApiPermisoUsecaseExistsAsync(alias, envios.Item1, envios.Item2);
+            await _sistemaConfig.EnsureApiPermisoUsecaseExistsAsync(alias, PermisoMasivo, DescripcionPermisoMasivo);
         }
 
         private IAutomatizacionAccion Accion(string plantilla)
-            => ahkn.FirstOrDefault(a => a.Plantilla == plantilla);
+            => _acciones.FirstOrDefault(a => a.Plantilla == plantilla);
 
         /// <summary>Los días van ordenados y sin los que no existen; lo que la plantilla no usa se vacía, para que si después
         /// se cambia la plantilla no quede con datos de la otra.</summary>
@@ -291,7 +291,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
             var config = entrada ?? new AutomatizacionConfigDTO();
             // The recipients are rewritten as a comma-separated list of the addresses
             // Destinatarios extracts.
-            config.Para = string.Join(", ", CuboEnvioAgenda.Destinatarios(config.Para).Mails);
+            config.Para = string.Join(", ", CuboEnvioAgenda.Destinatarios(config.Para).Validos);
             if (config.Evento is { } evento)
             {
                 evento.Oido = (evento.Oido ?? string.Empty).Trim().ToLowerInvariant();
@@ -380,7 +380,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
             config.Elegidos = masiva ? (config.Elegidos ?? new List<int>()).Where(n => n > 0).Distinct().Order().ToList() : new List<int>();
             config.Excluidos = masiva ? (config.Excluidos ?? new List<int>()).Where(n => n > 0).Distinct().Order().ToList() : new List<int>();
             // A date is kept only for the on-date frequency, and its time of day is dropped.
-            config.Fecha = config.Frecuencia != CuboEnvioFrecuencia.EnFecha ? null : config.Fecha?.Date;
+            config.Fecha = config.Frecuencia != CuboEnvioFrecuencia.UnaVez ? null : config.Fecha?.Date;
             return config;
         }
     }
