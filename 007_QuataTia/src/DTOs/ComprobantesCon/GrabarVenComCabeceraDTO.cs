@@ -8,7 +8,7 @@ public class GrabarVenComCabeceraDTO
     public int Cencos { get; set; }
     public int Cuenta { get; set; }
     public short Deposito { get; set; }
-    public bool DepositoAsiento { get; set; }
+    public short? DepositoAsiento { get; set; }
     public DateTime Feccan { get; set; }
     public DateTime Feccbu { get; set; }
     public DateTime Fecha { get; set; }

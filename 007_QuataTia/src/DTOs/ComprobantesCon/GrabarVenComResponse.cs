@@ -4,14 +4,14 @@ using QuataTia.DTOs.PlanFac;
 
 namespace QuataTia.DTOs.ComprobantesCon;
 
-public class GrabarVenComResponse
+public class GrabarVenComResponse : ResponseModelDTO
 {
     public string Cae { get; set; } = string.Empty;
     public bool CaeAutorizadoSinGrabar { get; set; }
     public DateTime? CaeVencimiento { get; set; }
     public ConfirmacionRequeridaDTO? Confirmacion { get; set; }
     public ContraComprobanteResultadoDTO? ContraComprobante { get; set; }
-    public ErrorModelDTO? Error { get; set; }
+    public override ErrorModelDTO? Error { get; set; }
     public bool EsCaea { get; set; }
     public List<GrabarVenComErrorCampoDTO> ErroresCampos { get; set; } = new();
     public List<string> ErroresValidacion { get; set; } = new();
@@ -19,6 +19,6 @@ public class GrabarVenComResponse
     public string Nrocom { get; set; } = string.Empty;
     public int NumeroAsiento { get; set; }
     public bool ResultadoIncierto { get; set; }
-    public bool Success { get; set; }
+    public override bool Success { get; set; }
     public decimal Total { get; set; }
 }

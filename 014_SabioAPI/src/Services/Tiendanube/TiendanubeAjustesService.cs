@@ -1,6 +1,11 @@
+using Microsoft.EntityFrameworkCore;
+using QuataTia.DTOs.Articulos;
 using QuataTia.DTOs.Tiendanube;
 using SabioAPI.Interfaces;
+using System.Text.Json.Nodes;
 namespace SabioAPI.Services.Tiendanube;
+
+using SabioDbContext;
 
 // Ajustes de la tienda: las reglas, las opciones del ERP para elegirlas, las ubicaciones
 // de la tienda y las etiquetas de los artículos.

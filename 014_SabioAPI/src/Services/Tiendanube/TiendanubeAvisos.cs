@@ -282,6 +282,42 @@ namespace SabioAPI.Services.Tiendanube
 
         #region Atención
 
+        /// <summary>Atiende un aviso de la cola, de a uno por dirección: lo pasa a en curso (<c>.proc</c>), lo atiende y lo
+        /// borra. Si Tiendanube no respondió, vuelve a la cola con <see cref="Reintentar"/>.</summary>
+        private async Task ProcesarAsync(string @alias, string archivo)
+        {
+            SemaphoreSlim turno = _turnos.GetOrAdd(@alias, _ => new SemaphoreSlim(1, 1));
+            await turno.WaitAsync();
+            string proc = Path.ChangeExtension(archivo, ".proc");
+            Aviso? aviso = null;
+            try
+            {
+                lock (_lock)
+                {
+                    if (_enProceso.ContainsKey(proc) || !File.Exists(archivo)) return;
+                    File.Move(archivo, proc, true);
+                    _enProceso[proc] = true;
+                }
+                aviso = JsonSerializer.Deserialize<Aviso>(File.ReadAllText(proc), Json);
+                if (aviso is not null) await AtenderAsync(@alias, aviso);
+                TryBorrar(proc);
+            }
+            catch (Exception excepcion) when (aviso is not null && excepcion is HttpRequestException or TaskCanceledException or TiendanubeApiException { Definitivo: false })
+            {
+                Reintentar(@alias, archivo, proc, aviso, excepcion);
+            }
+            catch (Exception excepcion)
+            {
+                MyLogger.logger.Error(excepcion, "Tiendanube: no se pudo atender el aviso {Archivo} de {Alias}", Path.GetFileName(archivo), @alias);
+                TryBorrar(proc);
+            }
+            finally
+            {
+                _enProceso.TryRemove(proc, out _);
+                turno.Release();
+            }
+        }
+
         /// <summary>Anota un intento fallido. Agotados los intentos, el aviso se descarta; si no, vuelve a la cola y se
         /// reintenta después de la espera que le toca.</summary>
         private void Reintentar(string @alias, string archivo, string proc, Aviso aviso, Exception excepcion)
@@ -569,7 +605,7 @@ namespace SabioAPI.Services.Tiendanube
                     // rule asks for it; otherwise it is annulled, even if invoiced.
                     if (facturado && reglas.NotaCreditoAlCancelar)
                     {
-                        string? problema = await facturacion.NotaCreditoAsync(@alias, conexion, reglas, id, default);
+                        string? problema = await facturacion.AnularConNotaDeCreditoAsync(@alias, id, reglas, conexion, default);
                         if (problema is not null)
                         {
                             _actividad.Registrar(@alias, DelPedido(id, $"Pedido #{numero} cancelado", "No se pudo hacer la nota de crédito: " + problema,
@@ -616,7 +652,7 @@ namespace SabioAPI.Services.Tiendanube
         {
             // A failure is reported through the returned text rather than an exception, so the
             // notice does not go into retry.
-            string? problema = await facturacion.AjustarAsync(@alias, conexion, reglas, id, motivo, false, default);
+            string? problema = await facturacion.AjustarFacturaAsync(@alias, conexion, reglas, id, motivo, false, default);
             if (problema is not null)
             {
                 _actividad.Registrar(@alias, DelPedido(id, $"Pedido #{numero}: {motivo} después de facturar", "No se pudo ajustar la factura: " + problema,

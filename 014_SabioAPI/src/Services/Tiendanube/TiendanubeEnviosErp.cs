@@ -112,7 +112,7 @@ namespace SabioAPI.Services.Tiendanube
 
                 if (paso != null)
                 {
-                    await envios.MoverAsync(alias, api, id, paso.Value.Envio, "desde el ERP: " + paso.Value.Motivo);
+                    await envios.MoverAsync(alias, api, id, paso.Value.Envio, "desde el ERP: " + paso.Value.Motivo, default);
                 }
             }
         }

@@ -32,14 +32,18 @@ public static class TiendanubeErp
   private static string? Limpio( string? texto ) =>
       string.IsNullOrWhiteSpace( texto ) ? null : texto.Trim( );
 
+  /// <summary>Cuántos artículos a la venta tienen «Venta web» en su ficha (<c>Vtaweb</c>).</summary>
+  public static Task<int> AptosWebAsync( SabioDbContext.SabioDbContext db, CancellationToken ct = default ) =>
+      db.Articulos.AsNoTracking( ).CountAsync( a => a.Vtaweb == true && PerfilesDeVenta.Contains( a.Perfil ), ct );
+
   /// <summary>
   /// Los códigos de los artículos de la tienda según el origen de sus reglas.
   /// </summary>
   public static async Task<HashSet<string>> CodigosDeLaTiendaAsync( SabioDbContext.SabioDbContext db, TiendanubeReglasDTO reglas, CancellationToken ct = default ) =>
       new HashSet<string>(
-          reglas.Origen == TiendanubeReglas.OrigenEtiqueta
-              ? await CodigosConEtiquetaAsync( db, reglas.Valor, ct )
-              : TiendanubeVariantes.CodigosDeMadre( reglas.Valor ),
+          !string.IsNullOrWhiteSpace( reglas.Etiqueta )
+              ? await CodigosConEtiquetaAsync( db, reglas.Etiqueta, ct )
+              : (IEnumerable<string>) await db.Articulos.AsNoTracking( ).Where( a => a.Vtaweb == true ).Select( a => a.Codigo.Trim( ) ).ToListAsync( ct ),
           StringComparer.OrdinalIgnoreCase );
 
   /// <summary>
@@ -277,19 +281,20 @@ public static class TiendanubeErp
     var articulos = await (
         from a in db.Articulos.AsNoTracking( )
         where PerfilesDeVenta.Contains( a.Perfil )
-        from r in db.ArticulosRubros.AsNoTracking( ).Where( r => r.Codigo == a.Rubro ).DefaultIfEmpty( )
-        from s in db.ArticulosSubrubros.AsNoTracking( ).Where( s => s.Rubro == a.Rubro && s.Codigo == a.Subrub ).DefaultIfEmpty( )
-        from m in db.ArticulosMarcas.AsNoTracking( ).Where( m => m.Codigo == a.Marca ).DefaultIfEmpty( )
+        from s in db.Subrubros_Art.AsNoTracking( ).Where( s => s.Numero == a.Subrub ).DefaultIfEmpty( )
+        from r in db.Rubros_Art.AsNoTracking( ).Where( r => r.Numero == s.Rubro ).DefaultIfEmpty( )
+        from o in db.Modelo.AsNoTracking( ).Where( o => o.Numero == a.Modelo ).DefaultIfEmpty( )
+        from m in db.Marca.AsNoTracking( ).Where( m => m.Numero == o.Marca ).DefaultIfEmpty( )
         select new
         {
           Codart = a.Codigo,
           a.Descri,
           a.Codabr,
-          a.Rubro,
+          Rubro = s != null ? s.Rubro : (short) 0,
           Nomrub = r.Nombre,
           a.Subrub,
           Nomsub = s.Nombre,
-          a.Marca,
+          Marca = m != null ? m.Numero : 0,
           Nommar = m.Nombre,
         } )
         .ToListAsync( ct );
@@ -297,7 +302,7 @@ public static class TiendanubeErp
     return articulos
           .Select( a => new TiendanubeArticuloVenta(
               a.Codart.Trim( ),
-              TiendanubeVariantes.Limpio( a.Descri ) is { Length: > 0 } desc ? desc : a.Codart.Trim( ),
+              Limpio( a.Descri ) is { Length: > 0 } desc ? desc : a.Codart.Trim( ),
               Limpio( a.Codabr ),
               a.Rubro,
               Limpio( a.Nomrub ),

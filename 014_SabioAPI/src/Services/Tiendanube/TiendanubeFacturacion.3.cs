@@ -20,12 +20,12 @@ public sealed partial class TiendanubeFacturacion
     /// </summary>
     public async Task<string?> AjustarFacturaAsync(string alias, TiendanubeConexion conexion, TiendanubeReglasDTO reglas, long pedidoId, string motivo, bool todo, CancellationToken ct)
     {
-        var registro = _registros.Leer(alias, pedidoId);
+        var registro = _pedidos.Leer(alias, pedidoId);
         // Orders with no invoice, or already closed with a final note, are not adjusted; closing
         // sets NotaCreditoAsiento, so later calls return here.
         if (registro is null || registro.FacturaAsiento <= 0 || registro.NotaCreditoAsiento > 0) return null;
 
-        var api = _tiendanube.Api(conexion.TiendaId, conexion.Token);
+        var api = _app.Api(conexion.TiendaId, conexion.Token);
 
         var pedido = await api.LeerAsync($"orders/{pedidoId}", ct);
         if (pedido is not JsonObject order)
@@ -37,7 +37,7 @@ public sealed partial class TiendanubeFacturacion
 
         await TiendanubeEnvio.CompletarAsync(api, order, ct);
 
-        await using var context = _contextos.CreateDbContext(alias);
+        await using var context = _dbFactory.CreateDbContext(alias);
 
         // --- Lo que hay hoy sobre la factura, en el ERP ---
         var asientos = registro.Ajustes.Select(a => a.Asiento).Append(registro.FacturaAsiento).ToList();
@@ -64,7 +64,7 @@ public sealed partial class TiendanubeFacturacion
         // taken once and passed to every new line.
         var discrimina = (await LecturaVentaGrabadaHelper.DiscriminaIvaAsync(context, [titular]))
             .GetValueOrDefault(titular);
-        var lecturas = cabeceras.Values.ToDictionary(c => c.Asient, c => new LecturaVentaGrabadaHelper.Lectura(c, renglones, discrimina));
+        var lecturas = cabeceras.Values.ToDictionary(c => c.Asient, c => LecturaVentaGrabadaHelper.Armar(c, renglones, discrimina));
 
         // Lo de cada nota vigente resta de lo de la factura; los demás ajustes vigentes suman.
         var signos = new Dictionary<int, decimal> { [registro.FacturaAsiento] = 1m };
@@ -87,11 +87,11 @@ public sealed partial class TiendanubeFacturacion
         var facturado = renglonesVigentes
             .Where(d => !string.Equals(d.Codart.Trim(), flete, StringComparison.OrdinalIgnoreCase))
             .GroupBy(d => d.Codart.Trim(), StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.Sum(d => signos[d.Asient] * (d.Cantid ?? 0m)), StringComparer.OrdinalIgnoreCase);
+            .ToDictionary(g => g.Key, g => g.Sum(d => signos[d.Asient] * d.Cantid), StringComparer.OrdinalIgnoreCase);
 
         var costoFacturado = renglonesVigentes
             .Where(d => flete is not null && string.Equals(d.Codart.Trim(), flete, StringComparison.OrdinalIgnoreCase))
-            .Sum(d => signos[d.Asient] * lecturas[d.Asient].PrecioPantalla(d) * (d.Cantid ?? 0m));
+            .Sum(d => signos[d.Asient] * lecturas[d.Asient].PrecioPantalla(d) * d.Cantid);
 
         // ¿En qué quedó todo en la tienda? Del pago se lee si hubo reembolso.
         var estadoPago = TiendanubeApp.Texto(order["payment_status"]);
@@ -99,7 +99,7 @@ public sealed partial class TiendanubeFacturacion
         // current, so everything billed is credited.
         var total = todo || estadoPago == "refunded";
 
-        var skus = _mapas.Leer(alias).Productos.Values
+        var skus = _mapa.Leer(alias).Productos.Values
             .SelectMany(p => p.Variantes)
             .ToDictionary(v => v.Id, v => v.Sku);
 
@@ -239,13 +239,13 @@ public sealed partial class TiendanubeFacturacion
             var ediciones = await api.LeerAsync($"orders/{pedidoId}/history/editions", ct);
 
             var editado = ediciones is JsonArray lista
-                ? lista.OfType<JsonObject>().Sum(e => ImporteDe(e["transaction_information"]))
+                ? lista.OfType<JsonObject>().Sum(e => DiferenciaPagoNegativa(e["transaction_information"]))
                 : 0m;
 
             // The history values give the paid amount after refunds, and edits in the store change
             // that total too, so their sum is taken out and only the remainder counts as refunded.
             // Example: values -120, edits -20, already credited 30 gives 70 to credit now.
-            reembolso = Math.Round(-(ImporteDe(valores) - editado) - registro.ReembolsoAcreditado, 2);
+            reembolso = Math.Round(-(DiferenciaPagoNegativa(valores) - editado) - registro.ReembolsoAcreditado, 2);
 
             if (reembolso >= 0.01m)
             {
@@ -290,7 +290,7 @@ public sealed partial class TiendanubeFacturacion
             registro.NotaCreditoAsiento = cambioPago.Asiento;
             registro.NotaCredito = cambioPago.Comprobante;
             registro.Estado = TiendanubePedidoEnErp.Facturado;
-            await _registros.GuardarAsync(alias, registro, ct);
+            await _pedidos.GuardarAsync(alias, registro, ct);
             return null;
         }
 
@@ -336,7 +336,7 @@ public sealed partial class TiendanubeFacturacion
             registro.Estado = TiendanubePedidoEnErp.Facturado;
         }
 
-        await _registros.GuardarAsync(alias, registro, ct);
+        await _pedidos.GuardarAsync(alias, registro, ct);
 
         _actividad.Registrar(alias, new TiendanubeActividadDTO
         {
@@ -353,4 +353,10 @@ public sealed partial class TiendanubeFacturacion
 
         return null;
     }
+
+    /// <summary>
+    /// El precio de un renglón nuevo a partir de lo que cobra la tienda, que ya trae el IVA (a la alícuota
+    /// <paramref name="iva"/>): va tal cual, a 4 decimales como los precios que graba el ERP.
+    /// </summary>
+    private static decimal PrecioConIva(decimal precio, decimal iva) => Math.Round(precio, 4, MidpointRounding.AwayFromZero);
 }

@@ -24,7 +24,7 @@ public sealed partial class TiendanubeFacturacion
 
         // The payment status is read fresh from the store rather than taken from the stored
         // record, so only orders the store reports as "paid" are collected.
-        var orden = await _api.Api(conexion.TiendaId, conexion.Token).LeerAsync($"orders/{registro.Id}", ct) as JsonObject;
+        var orden = await _app.Api(conexion.TiendaId, conexion.Token).LeerAsync($"orders/{registro.Id}", ct) as JsonObject;
         if (orden is null || TiendanubeApp.Texto(orden["payment_status"]) != "paid")
             return null;
 
@@ -62,7 +62,7 @@ public sealed partial class TiendanubeFacturacion
             Recurso = registro.Id.ToString(CultureInfo.InvariantCulture),
         });
 
-        await AnotarEnLaTiendaAsync(_api.Api(conexion.TiendaId, conexion.Token), registro.Id, Anotacion(registro), ct);
+        await AnotarEnLaTiendaAsync(_app.Api(conexion.TiendaId, conexion.Token), registro.Id, Anotacion(registro), ct);
         // Null means either collected or skipped; only failures return a message.
         return null;
     }

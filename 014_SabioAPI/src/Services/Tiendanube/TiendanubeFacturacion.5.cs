@@ -15,23 +15,23 @@ public sealed partial class TiendanubeFacturacion
     public async Task<string?> FacturarAsync(string alias, TiendanubeConexion conexion, TiendanubeReglasDTO reglas,
         long pedidoId, CancellationToken ct)
     {
-        var registro = pedidosErp.Leer(alias, pedidoId);
+        var registro = _pedidos.Leer(alias, pedidoId);
         // An invoice already recorded for this order means only the collection step is pending, so
         // it resumes there rather than invoicing twice.
         if (registro is { FacturaAsiento: > 0 })
-            return await CompletarCobroAsync(alias, conexion, reglas, registro, ct);
+            return await FacturarAsync(alias, conexion, registro, reglas, ct);
         if (registro == null || registro.Numint <= 0 || registro.Estado != TiendanubePedidoEnErp.EnErp)
             return "El pedido todavía no entró al ERP: pasalo primero.";
         if (string.IsNullOrWhiteSpace(reglas.ComprobanteFactura))
             return "Falta elegir el comprobante de la factura en Ajustes › Pedidos y facturas.";
 
-        var api = tiendanubeApi.Api(conexion.TiendaId, conexion.Token);
+        var api = _app.Api(conexion.TiendaId, conexion.Token);
         var pedido = await api.LeerAsync($"orders/{pedidoId}", ct);
         JsonObject? orden = pedido as JsonObject;
         if (orden != null && TiendanubeApp.Texto(orden["status"]) == "cancelled")
             return "El pedido está cancelado en la tienda.";
 
-        await using var bd = dbFactory.CreateDbContext(alias);
+        await using var bd = _dbFactory.CreateDbContext(alias);
         var cab = await bd.Movnocontables.AsNoTracking().FirstOrDefaultAsync(m => m.Numint == registro.Numint, ct);
         if (cab == null || cab.Fecanu is { })
             return "El comprobante del pedido ya no está vigente en el ERP.";
@@ -42,7 +42,7 @@ public sealed partial class TiendanubeFacturacion
         if (!TiendanubeFacturacion.HayRegla(reglasComp, cab.Compro, reglas.ComprobanteFactura))
             return $"Falta la regla {cab.Compro.Trim()}→{reglas.ComprobanteFactura} entre comprobantes: sin ella la factura no da por cumplido el pedido.";
         string comp = reglas.ComprobanteFactura!;
-        ComprobanteConfigDTO config = await configuracion.GetConfigComprobanteContableAsync(alias, comp);
+        ComprobanteConfigDTO config = await _config.GetConfigComprobanteContableAsync(alias, comp);
         // Child lines (Eshijo) are left out; the remaining lines are renumbered from 1 in ERP
         // order.
         List<DetmovnoconartModel> renglones = await bd.Detmovnoconart.AsNoTracking()
@@ -59,23 +59,22 @@ public sealed partial class TiendanubeFacturacion
         var mueve = muestra.ToDictionary(a => a.Codigo.Trim(), a => a.Muestk == true, StringComparer.OrdinalIgnoreCase);
         var detalles = renglones.Select((d, j) => new GrabarVenComLineaDTO
         {
-            Orden = j + 1,
-            Codigo = d.Codart.Trim(),
-            Descripci = d.Descri,
-            Cantidad = d.Cantped,
-            Precio = d.Preuni,
-            Tasaiva = d.Tasaiva,
-            Deposi = cab.Deposi,
-            Descue = d.Descue,
-            Tasadescue = d.Tasadescue,
-            Recargo = d.Recargo,
-            Tasarecargo = d.Tasarecargo,
+            Orden = (short)(j + 1),
+            Codart = d.Codart.Trim(),
+            Descri = d.Descri,
+            Cantid = d.Cantid ?? 0m,
+            Preuni = d.Preuni ?? 0m,
+            Iva = d.Iva ?? 0m,
+            Descue = d.Descue ?? 0m,
+            Strdes = d.Strdes,
             Lispre = d.Lispre,
-            Lineabonif = d.Lineabonif == true,
-            Master = d.Master == true,
-            Theman = d.Theman,
+            Cosrep = d.Cosrep ?? 0m,
+            Impint = d.Impint ?? 0m,
+            Ubicar = d.Ubicar > 0 ? d.Ubicar : 1,
+            Presen = d.Presen is > 0 ? d.Presen.Value : 1m,
             Cencos = d.Cencos,
-            IvaDiscrimina = discrimina,
+            DiscriminaIva = discrimina,
+            MueveStock = mueve.GetValueOrDefault(d.Codart.Trim()),
             Serie = null,
         }).ToList();
         (short talonario, string? letra, string? errorT) =
@@ -134,7 +133,7 @@ public sealed partial class TiendanubeFacturacion
                 porQueNoContado = "en Ajustes › Pedidos falta elegir la caja";
             else
             {
-                turnoCaja = await cajas.ObtenerTurnoCajaAbiertaAsync(cajaPago);
+                turnoCaja = await _cobros.ObtenerTurnoCajaAbiertaAsync(cajaPago);
                 if (turnoCaja == 0)
                     porQueNoContado = $"la caja {cajaPago} no tenía un turno abierto en ese momento (o el usuario que conectó la tienda no la puede usar)";
             }
@@ -153,7 +152,7 @@ public sealed partial class TiendanubeFacturacion
             // The coupon carries the total the sale engine computes for this request, so card
             // payment closes against the invoice total; the local total is only the fallback when
             // that calculation gives nothing.
-            cupon.Monto = await ventas.CalcularTotalVentaAsync(request) ?? total;
+            cupon.Monto = await _ventas.CalcularTotalVentaAsync(request) ?? total;
             request.CuponesTarjeta = [cupon];
         }
         else if (reglas.CuentaBancariaCobro is { } banco
@@ -165,7 +164,7 @@ public sealed partial class TiendanubeFacturacion
             contado = true;
             request.Cabecera.Forpag = 1;
             request.Cabecera.TurnoCaja = turnoCaja;
-            decimal totalPrecalculado = await ventas.CalcularTotalVentaAsync(request) ?? total;
+            decimal totalPrecalculado = await _ventas.CalcularTotalVentaAsync(request) ?? total;
             request.Transferencias =
             [
                 new TransferenciaLineaDTO
@@ -188,7 +187,7 @@ public sealed partial class TiendanubeFacturacion
         if (pagado && obligaContado && !contado)
             return $"tiene que salir de contado y {porQueNoContado}. Resolvelo y tocá Facturar.";
 
-        GrabarVenComResponse venta = await ventas.GrabarComprobanteVentaAsync(request);
+        GrabarVenComResponse venta = await _ventas.GrabarComprobanteVentaAsync(request);
         // Only a payment-tab error triggers the fallback; any other failure falls through to the
         // error messages below without retrying.
         if (!venta.Success && contado
@@ -207,7 +206,7 @@ public sealed partial class TiendanubeFacturacion
             // The on-account retry needs its own key: reusing the cash key would make the ERP
             // treat this second save as the failed one already seen.
             request.IdempotencyKey = $"tiendanube-factura-{pedidoId}-ctacte";
-            venta = await ventas.GrabarComprobanteVentaAsync(request);
+            venta = await _ventas.GrabarComprobanteVentaAsync(request);
         }
 
         if (!venta.Success || venta.NumeroAsiento <= 0)
@@ -225,7 +224,7 @@ public sealed partial class TiendanubeFacturacion
         registro.FacturaContado = contado;
         registro.Estado = TiendanubePedidoEnErp.Facturado;
         registro.Problema = registro.QueHacer = null;
-        await pedidosErp.GuardarAsync(alias, registro, ct);
+        await _pedidos.GuardarAsync(alias, registro, ct);
 
         // Tells card from transfer for the log text; both set contado.
         bool cuponCargado = contado && request.CuponesTarjeta is { Count: > 0 };
@@ -247,7 +246,7 @@ public sealed partial class TiendanubeFacturacion
             ? venta.Total - cobrado : 0m;
         // A difference over 1 peso or an uncollected paid order marks the entry Parcial; smaller
         // differences of at least 0.01 are still mentioned in the detail.
-        actividad.Registrar(alias, new TiendanubeActividadDTO
+        _actividad.Registrar(alias, new TiendanubeActividadDTO
         {
             Sentido = TiendanubeSentido.ErpATienda,
             Resultado = sinCobrar || Math.Abs(diferencia) > 1m ? TiendanubeResultado.Parcial : TiendanubeResultado.Ok,

@@ -14,11 +14,11 @@ public sealed partial class TiendanubeFacturacion
     /// Graba en el ERP el comprobante de ajuste de un pedido ya facturado, lo aplica a los saldos abiertos
     /// del pedido y lo agrega al registro. Devuelve el ajuste grabado o el error para mostrar.
     /// </summary>
-    private async Task<(TiendanubeAjusteErp? Ajuste, string? Error)> FactAsync(string alias, TiendanubePedidoErp registro, long pedidoId,
-        string comprobante, string tipo, string motivo, SabioDbContext.SabioDbContext db, MovcontablesModel factura,
-        List<GrabarVenComLineaDTO> lineas, CancellationToken ct)
+    private async Task<(TiendanubeAjusteErp? Ajuste, string? Error)> GrabarAjusteAsync(string alias, SabioDbContext.SabioDbContext db,
+        TiendanubePedidoErp registro, MovcontablesModel factura, string comprobante, string tipo, string motivo,
+        List<GrabarVenComLineaDTO> lineas, long pedidoId, CancellationToken ct)
     {
-        ComprobanteConfigDTO config = await _configuracion.GetConfigComprobanteContableAsync(alias, comprobante);
+        ComprobanteConfigDTO config = await _config.GetConfigComprobanteContableAsync(alias, comprobante);
         (short talonario, string talonarioLetra, string? resultado) = await TalonarioAsync(db, comprobante, config, factura.Ctacte, ct);
 
         // Stops before anything is sent to the ERP.
@@ -77,7 +77,7 @@ public sealed partial class TiendanubeFacturacion
         Dictionary<int, decimal> aplicaciones = [];
         // Invoices are never applied to balances. A null total leaves no applications and nothing
         // on account.
-        decimal? total = tipo != "factura" ? await _sabiocontract.CalcularTotalVentaAsync(request) : null;
+        decimal? total = tipo != "factura" ? await _ventas.CalcularTotalVentaAsync(request) : null;
         if (total.HasValue)
         {
             List<TiendanubeAjusteErp> notas = registro.Ajustes.Where(a => a.Tipo != "factura").ToList();
@@ -119,7 +119,7 @@ public sealed partial class TiendanubeFacturacion
 
         decimal aCuenta = aplicaciones.Values.Sum();
 
-        GrabarVenComResponse response = await _sabiocontract.GrabarComprobanteVentaAsync(request);
+        GrabarVenComResponse response = await _ventas.GrabarComprobanteVentaAsync(request);
         // Retry only when applications were sent and nothing was left recorded. This means no CAE
         // was authorized and the result is not uncertain. Otherwise a second voucher could be
         // duplicated.
@@ -133,7 +133,7 @@ public sealed partial class TiendanubeFacturacion
             // The rejected attempt used the original key, so the retry needs a different one to be
             // recorded separately.
             request.IdempotencyKey += "-a-cuenta";
-            response = await _sabiocontract.GrabarComprobanteVentaAsync(request);
+            response = await _ventas.GrabarComprobanteVentaAsync(request);
         }
         // A success with no positive entry number is also treated as a failure.
         if (!((ResponseModelDTO)response).Success || response.NumeroAsiento <= 0)
@@ -155,7 +155,7 @@ public sealed partial class TiendanubeFacturacion
         // Adding the adjustment changes the count used in the next key. Its applications also
         // reduce the balances seen by later adjustments.
         registro.Ajustes.Add(ajuste);
-        await _repositorioErp.GuardarAsync(alias, registro, ct);
+        await _pedidos.GuardarAsync(alias, registro, ct);
         return (ajuste, null);
     }
 }

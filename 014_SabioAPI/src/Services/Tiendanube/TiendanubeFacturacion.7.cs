@@ -20,7 +20,7 @@ public sealed partial class TiendanubeFacturacion
         TiendanubeConexion conexion,
         CancellationToken ct)
     {
-        var registro = _registro.Leer(alias, pedidoId);
+        var registro = _pedidos.Leer(alias, pedidoId);
         // Without an invoice entry there is nothing to credit.
         if (registro is null || registro.FacturaAsiento <= 0)
         {
@@ -42,11 +42,11 @@ public sealed partial class TiendanubeFacturacion
         // from the original invoice lines.
         if (registro.Ajustes.Count > 0)
         {
-            return await AjustarAsync(alias, conexion, reglas, pedidoId, "cancelación", true, ct);
+            return await AjustarFacturaAsync(alias, conexion, reglas, pedidoId, "cancelación", true, ct);
         }
 
         // Los renglones de artículos del asiento de la factura.
-        await using var db = _contextos.CreateDbContext(alias);
+        await using var db = _dbFactory.CreateDbContext(alias);
 
         var asiento = await db.Movcontables.AsNoTracking()
             .FirstOrDefaultAsync(m => m.Asient == registro.FacturaAsiento, ct);
@@ -57,7 +57,7 @@ public sealed partial class TiendanubeFacturacion
         }
 
         var comprobanteNC = reglas.ComprobanteNotaCredito!;
-        var configuracion = await _comprobantes.GetConfigComprobanteContableAsync(alias, comprobanteNC);
+        var configuracion = await _config.GetConfigComprobanteContableAsync(alias, comprobanteNC);
 
         // Only lines with an item code are copied, which leaves out child lines and non-item lines
         // such as the invoice's own charges.
@@ -133,7 +133,7 @@ public sealed partial class TiendanubeFacturacion
 
         // The idempotency key is built only from the order id, so repeated cancellation notices
         // for one order map to a single credit note in the ERP.
-        var grabado = await _remoto.GrabarComprobanteVentaAsync(requerido);
+        var grabado = await _ventas.GrabarComprobanteVentaAsync(requerido);
 
         if (!grabado.Success || grabado.NumeroAsiento <= 0)
         {
@@ -158,7 +158,7 @@ public sealed partial class TiendanubeFacturacion
         registro.Estado = TiendanubePedidoEnErp.Anulado;
         registro.Problema = null;
         registro.QueHacer = null;
-        await _registro.GuardarAsync(alias, registro, ct);
+        await _pedidos.GuardarAsync(alias, registro, ct);
 
         _actividad.Registrar(alias, new TiendanubeActividadDTO
         {
@@ -173,11 +173,35 @@ public sealed partial class TiendanubeFacturacion
             Recurso = pedidoId.ToString(CultureInfo.InvariantCulture),
         });
 
-        var api = _api.Api(conexion.TiendaId, conexion.Token);
+        var api = _app.Api(conexion.TiendaId, conexion.Token);
         // The store note is written after the record is saved, so a failure here does not lose the
         // credit note already recorded.
         await AnotarEnLaTiendaAsync(api, pedidoId, Anotacion(registro), ct);
 
         return null;
     }
+
+    /// <summary>
+    /// El renglón de la nota de crédito que devuelve el renglón <paramref name="renglon"/> de la factura tal como se grabó:
+    /// el precio que se ve en pantalla, su IVA, descuento e impuesto interno.
+    /// </summary>
+    private static GrabarVenComLineaDTO LineaDeNota(DetmovcontablesModel d, int renglon, LecturaVentaGrabadaHelper.Lectura lectura,
+        Dictionary<string, bool> mueve, bool discrimina) => new()
+    {
+        Orden = (short)(renglon + 1),
+        Codart = d.Codart.Trim(),
+        Descri = d.Descri,
+        Cantid = d.Cantid,
+        Preuni = lectura.PrecioPantalla(d),
+        Iva = d.Iva ?? 0m,
+        Descue = d.Descue ?? 0m,
+        Strdes = d.Strdes,
+        Lispre = d.Lispre > 0 ? d.Lispre : (short)1,
+        Cosrep = d.Cosrep ?? 0m,
+        Impint = lectura.Impint(d),
+        Ubicar = d.Ubicar > 0 ? d.Ubicar : 1,
+        Presen = d.Presen is > 0 ? d.Presen.Value : 1m,
+        DiscriminaIva = discrimina,
+        MueveStock = mueve.GetValueOrDefault(d.Codart.Trim()),
+    };
 }

@@ -15,6 +15,10 @@ namespace SabioAPI.Services.Tiendanube
 {
     public sealed partial class TiendanubeFacturacion
     {
+        /// <summary>El talonario y la letra de <paramref name="compro"/> para la cuenta (ver <see cref="ResolverTalonarioBoletaAsync"/>).</summary>
+        Task<(short talonario, string letra, string? error)> TalonarioAsync(SabioDbContext.SabioDbContext db, string compro,
+            ComprobanteConfigDTO configuracion, int cuenta, CancellationToken ct) => ResolverTalonarioBoletaAsync(configuracion, compro, db, cuenta, ct);
+
         /// <summary>
         /// Returns either a usable (talonario, letra) with a null error, or talonario 0 with a
         /// user-facing message; callers should treat a non-null error as "do not invoice".
@@ -33,7 +37,7 @@ namespace SabioAPI.Services.Tiendanube
             var talonarios = await ComprobanteLetraTalonarioHelper.ListarTalonariosAsync(db, compro, letra, false);
 
             // El puesto del acceso que dispara la factura.
-            var ctx = _accesor.HttpContext;
+            var ctx = _httpContextAccessor.HttpContext;
             var claim = ctx?.User.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
             // A missing or non-numeric claim leaves usuario at 0; the lookup then usually finds no
             // user and point of sale and warehouse fall back to 0.

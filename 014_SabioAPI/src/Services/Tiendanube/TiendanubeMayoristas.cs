@@ -116,7 +116,7 @@ public sealed class TiendanubeMayoristas
             .OrderBy(c => c.Nombre)
             .Select(c => new CuentaMayorista
             {
-                Numero = c.Numero,
+                Numero = (int)c.Numero,
                 Nombre = c.Nombre.Trim(),
                 Cuit = c.Cuit?.Trim(),
                 Mail = c.Mail?.Trim(),

@@ -54,7 +54,7 @@ public sealed class TiendanubePedidosErp
     public sealed record Resultado(TiendanubePedidoErp Pedido, bool Nuevo);
 
     /// <summary>La cuenta con que entró el pedido, y si la acaba de generar.</summary>
-    private sealed record CuentaPedido(int Numint, int Numero, string Nombre, short Regiva, short Vended, bool EsConsumidorFinalGenerico, bool Nueva, string? Error);
+    private sealed record CuentaPedido(int Numint, int? Numero, string Nombre, short Regiva, short Vended, bool EsConsumidorFinalGenerico, bool Nueva, string? Error);
 
     public TiendanubePedidosErp(ISabioDbContextFactory dbFactory, ISistemaConfigService config, IComprobantesNoContablesService nocon,
         ICuentasService cuentas, IAfipConstanciaService arca, IConsultaComprobantesAccionesService acciones, ICrmWebPushService push,

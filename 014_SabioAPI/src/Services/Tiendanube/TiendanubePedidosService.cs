@@ -294,7 +294,7 @@ public sealed class TiendanubePedidosService : TiendanubeServicioBase, ITiendanu
         try
         {
             TiendanubeReglasDTO reglas = await Conexiones.LeerReglasAsync(alias, ct);
-            var resultado = await facturacion.NotaCreditoAsync(alias, conexion, reglas, id, ct);
+            var resultado = await facturacion.AnularConNotaDeCreditoAsync(alias, id, reglas, conexion, ct);
             if (resultado is not null) return Fallar(dto, CreateParameterError(resultado));
 
             return await FichaAsync(id, ct);
