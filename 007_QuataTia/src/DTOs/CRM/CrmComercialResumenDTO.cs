@@ -25,6 +25,7 @@ namespace QuataTia.DTOs.CRM
         public List<string> Origenes { get; set; } = new();
         public decimal Abierto { get; set; }
         public decimal Ganado { get; set; }
+        public decimal Total { get; set; }
     }
 
     /// <summary>Lo mínimo para armar una tarjeta; el detalle se pide aparte al abrirla.</summary>

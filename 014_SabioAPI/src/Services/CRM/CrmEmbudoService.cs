@@ -105,10 +105,10 @@ public sealed class CrmEmbudoService(
                 r.Origen,
                 r.Importe,
                 r.Agente,
-                AgenteNombre = r.AgenteNavigation != null ? r.AgenteNavigation.Nombre : null,
+                AgenteNombre = db.Crm_Agentes.Where(a => a.Numero == r.Agente).Select(a => a.Nombre).FirstOrDefault(),
                 Contacto = db.Cuentas.Where(c => c.Numint == r.Cuenta).Select(c => c.Nombre).FirstOrDefault(),
-                Alta = r.Creado,
-                Ultimo = r.Fechacierre,
+                Alta = db.Crm_Mov_Relaciones.Where(m => m.Relacion == r.Numero).Min(m => m.Fechahora),
+                Ultimo = db.Crm_Mov_Relaciones.Where(m => m.Relacion == r.Numero).Max(m => m.Fechahora),
             })
             .ToListAsync(ct);
 
@@ -157,7 +157,7 @@ public sealed class CrmEmbudoService(
 
         foreach (var etapa in etapas)
         {
-            etapa.Tarjetas = [.. vigentes
+            etapa.Tickets = [.. vigentes
                 .Where(f => f.Estado == etapa.Numero)
                 .OrderByDescending(f => f.Ultimo)
                 .Select(f => new CrmEmbudoTarjetaDTO
@@ -173,7 +173,7 @@ public sealed class CrmEmbudoService(
                     Alta = f.Alta,
                     UltimoMovimiento = f.Ultimo,
                 })];
-            etapa.Importe = etapa.Tarjetas.Sum(t => t.Importe ?? 0);
+            etapa.Importe = etapa.Tickets.Sum(t => t.Importe ?? 0);
         }
 
         // Agent and origin options come from every sale of the type, before any filter, so
@@ -192,7 +192,7 @@ public sealed class CrmEmbudoService(
 
         return new CrmEmbudoDTO
         {
-            TipoRelacion = tipo,
+            Tipo = tipo,
             Etapas = etapas,
             Total = etapas.Sum(e => e.Importe),
             Ganado = etapas.Where(e => CrmVenta.Facturada(e.Nombre)).Sum(e => e.Importe),

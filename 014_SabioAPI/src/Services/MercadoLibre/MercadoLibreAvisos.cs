@@ -193,6 +193,47 @@ namespace SabioAPI.Services.MercadoLibre
         // Procesar: tomar el turno de la cuenta, leer el cambio y anotarlo
         // =====================================================================================
 
+        /// <summary>
+        /// Procesa un aviso guardado: con el turno de la cuenta lo pasa de pendiente a en curso, lo atiende y lo
+        /// borra; si Mercado Libre no responde, lo deja para reintentar.
+        /// </summary>
+        private async Task ProcesarAsync(string alias, string archivo)
+        {
+            SemaphoreSlim turno = _turnos.GetOrAdd(alias, _ => new SemaphoreSlim(1, 1));
+            await turno.WaitAsync();
+            try
+            {
+                string proc = Path.ChangeExtension(archivo, ".proc");
+                lock (_lock)
+                {
+                    // Otro proceso ya lo tomó (o lo terminó).
+                    if (!File.Exists(archivo)) { return; }
+                    File.Move(archivo, proc, true);
+                }
+
+                MercadoLibreAviso? aviso = JsonSerializer.Deserialize<MercadoLibreAviso>(File.ReadAllText(proc), Json);
+                if (aviso is null) { TryBorrar(proc); return; }
+                try
+                {
+                    await AtenderAsync(alias, aviso);
+                    TryBorrar(proc);
+                }
+                catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or MercadoLibreApiException)
+                {
+                    Reintentar(alias, archivo, proc, aviso, ex);
+                }
+                catch (Exception ex)
+                {
+                    MyLogger.logger.Error(ex, "Mercado Libre: no se pudo procesar el aviso {Archivo} de {Alias}", archivo, alias);
+                    TryBorrar(proc);
+                }
+            }
+            finally
+            {
+                turno.Release();
+            }
+        }
+
         private void Reintentar(string alias, string archivo, string proc, MercadoLibreAviso aviso, Exception ex)
         {
             aviso.Intentos++;

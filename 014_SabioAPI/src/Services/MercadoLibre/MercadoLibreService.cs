@@ -806,7 +806,7 @@ public sealed class MercadoLibreService : ServiceErrorBase, IMercadoLibreService
         if (fila == null)
         {
             // A new record takes the company number from Empresas, and 1 if there is none.
-            short empresa = (await db.Empresas.AsNoTracking().Select(e => e.Numero).FirstOrDefaultAsync(ct)) ?? 1;
+            short empresa = (await db.Empresas.AsNoTracking().Select(e => (short?)e.Numero).FirstOrDefaultAsync(ct)) ?? (short)1;
 
             fila = new ParametrosModel { Empres = empresa, Codigo = CodigoPruebas, Descri = "Mercado Libre: usuarios de prueba" };
             db.Parametros.Add(fila);

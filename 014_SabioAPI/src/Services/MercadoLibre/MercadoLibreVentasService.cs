@@ -582,6 +582,44 @@ public sealed class MercadoLibreVentasService : ServiceErrorBase, IMercadoLibreV
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return Fallar(dto, CreateParameterError("Mercado Libre no respondió. Probá de nuevo en un rato.")); }
     }
 
+    /// <summary>
+    /// Califica al comprador en cada orden del carrito de la venta: concretada, con su calificación y mensaje; no
+    /// concretada, con el motivo y si el stock vuelve a la publicación.
+    /// </summary>
+    public async Task<MercadoLibreCalificacionesDTO> CalificarAsync(string id, MercadoLibreCalificarRequestDTO pedido, CancellationToken ct = default)
+    {
+        var alias = Alias();
+        if (alias is null) return Fallar(new MercadoLibreCalificacionesDTO(), CreateUnauthorizedError("No se pudo identificar la empresa."));
+        var mensaje = (pedido.Mensaje ?? string.Empty).Trim();
+        if (mensaje.Length == 0 || mensaje.Length >= LargoCalificacion)
+            return Fallar(new MercadoLibreCalificacionesDTO(), CreateParameterError($"El mensaje tiene que tener menos de {LargoCalificacion} caracteres."));
+        if (!pedido.Concretada && !MotivosNoConcretada.Any(m => m.Clave == pedido.Motivo))
+            return Fallar(new MercadoLibreCalificacionesDTO(), CreateParameterError("Elegí por qué la venta no se concretó."));
+
+        try
+        {
+            var (api, _) = await _conexiones.ApiAsync(alias, ct);
+            object cuerpo = pedido.Concretada
+                ? new { fulfilled = true, rating = pedido.Calificacion, message = mensaje }
+                : new { fulfilled = false, rating = pedido.Calificacion, message = mensaje, reason = pedido.Motivo, restock_item = pedido.Reponer };
+            foreach (var orden in Ordenes(alias, id))
+                await api.CrearAsync($"orders/{Uri.EscapeDataString(orden)}/feedback", cuerpo, ct);
+            _actividad.Registrar(alias, new MercadoLibreActividadDTO
+            {
+                Sentido = MercadoLibreSentido.Accion,
+                Resultado = MercadoLibreResultado.Hecho,
+                Que = $"Venta {id}",
+                Detalle = $"{Usuario() ?? "Un usuario"} calificó al comprador: «{MercadoLibreDescriptor.Recortar(mensaje, 120)}».",
+                Evento = "orders_feedback",
+                Recurso = $"/orders/{id}",
+            });
+            return await CalificacionesAsync(id, ct);
+        }
+        catch (MercadoLibreSinConexionException ex) { return Fallar(new MercadoLibreCalificacionesDTO(), CreateParameterError(ex.Message)); }
+        catch (MercadoLibreApiException ex) { return Fallar(new MercadoLibreCalificacionesDTO(), CreateParameterError($"Mercado Libre no aceptó la calificación: {ex.ParaElUsuario}")); }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return Fallar(new MercadoLibreCalificacionesDTO(), CreateParameterError("Mercado Libre no respondió. Probá de nuevo en un rato.")); }
+    }
+
     /// <summary>Responde la calificación que dejó el comprador.</summary>
     public async Task<MercadoLibreCalificacionesDTO> ResponderCalificacionAsync(string id, string respuesta, CancellationToken ct = default)
     {
