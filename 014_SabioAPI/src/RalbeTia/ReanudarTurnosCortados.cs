@@ -67,11 +67,11 @@ public sealed class ReanudarTurnosCortados : BackgroundService
 
                 _despertador.Despertar(origen, cortado.SessionId,
                     motivo: "se cortó por un reinicio del servidor",
-                    explicacion: "Tu turno anterior en esta charla se cortó porque se reinició el servidor mientras trabajabas. " +
+                    aviso: "Tu turno anterior en esta charla se cortó porque se reinició el servidor mientras trabajabas. " +
                         "Lo que te había pedido el usuario:\n" + pregunta +
                         "\n\nRevisá primero qué alcanzaste a hacer (si grababas algo, fijate cómo quedó en la base " +
                         "antes de repetirlo) y terminá lo que faltaba. Contale al usuario que se cortó y qué quedó hecho.",
-                    gracia: null,
+                    sigueHaciendoFalta: null,
                     historial: Historial(cortado));
             }
             catch (Exception ex)

@@ -145,14 +145,14 @@ namespace SabioAPI.MinimalControllers.Admin
             // Prueba cambios sin grabarlos.
             _ = grp.MapPost("probar",
                 async ([FromBody] ConfiguracionGrabarDTO pedido, HttpContext http, [FromServices] ConfiguracionServidorService svc, CancellationToken ct)
-                    => Resultado(await svc.GrabarAsync(pedido, false, Usuario(http), ct, probarEnVivo: true)))
+                    => Resultado(await svc.GrabarAsync(pedido, false, Usuario(http), ct, probarClaves: true)))
                 .WithName("ConfiguracionServidor_Probar")
                 .WithDescription("Prueba cambios sin grabarlos: el tipo de cada dato y las claves de Anthropic contra Anthropic.");
 
             // Prueba y graba los cambios en una versión nueva.
             _ = grp.MapPut("",
                 async ([FromBody] ConfiguracionGrabarDTO pedido, HttpContext http, [FromServices] ConfiguracionServidorService svc, CancellationToken ct)
-                    => Resultado(await svc.GrabarAsync(pedido, true, Usuario(http), ct, probarEnVivo: true)))
+                    => Resultado(await svc.GrabarAsync(pedido, true, Usuario(http), ct, probarClaves: true)))
                 .WithName("ConfiguracionServidor_Grabar")
                 .WithDescription("Prueba y graba cambios en una versión (409 si otro grabó en el medio). Se aplican sin reiniciar.");
 

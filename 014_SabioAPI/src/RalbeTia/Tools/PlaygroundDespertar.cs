@@ -1,4 +1,3 @@
-using SabioAPI.Agents;
 using SabioAPI.Services.Playground;
 using RalbeTia.Sdk.Tools;
 using QuataTia.DTOs.Playground;
@@ -87,7 +86,7 @@ public sealed class PlaygroundDespertar
                     "Seguí desde ahí como lo haría una persona del equipo: si hay que revisar o corregir (una demo, por ejemplo), "
                     + "delegalo en el especialista que corresponde; después contale al usuario en qué quedó y qué falta. "
                     + "No repitas lo que ya le dijiste.",
-                    estaVivo: () => terminados.Any(t => !_trabajos.FueVisto(t.Id)));
+                    sigueHaciendoFalta: () => terminados.Any(t => !_trabajos.FueVisto(t.Id)));
                 return Task.CompletedTask;
             });
         }

@@ -104,7 +104,7 @@ public sealed class PlaygroundEstructuraTool : IAgentTool
             return ToolResult.Error(error ?? "No se pudo comparar la estructura.");
         }
 
-        var sb = new StringBuilder(PlaygroundEstructura.Resumen(analisis, aplico: false)).Append('\n');
+        var sb = new StringBuilder(PlaygroundEstructura.Resumen(analisis, aplicado: false)).Append('\n');
         foreach (var linea in analisis.Muestra)
         {
             sb.Append("- ").Append(linea).Append('\n');

@@ -464,7 +464,7 @@ public sealed class PlaygroundFabricaTool : IAgentTool
         // Subir un backup en el chat ES la aprobación. Fuera de eso, `pedido_explicito` sigue siendo el freno.
         if (!subido && !Bool(arguments, "pedido_explicito"))
         {
-            return RalbeTia.Sdk.Tools.ToolResult.Error(
+            return global::RalbeTia.Sdk.Tools.ToolResult.Error(
                 $"No lo lancé. {estimacion}\nEs una operación pesada: va sólo si el usuario pidió con sus palabras {que} (una demo " +
                 "«como la de» ese cliente, desde su backup o una copia de trabajo ya lo son); entonces, la misma llamada con `pedido_explicito: true`. " +
                 "Si pidió sólo una demo de un rubro, no la lances: usá una receta lista (`recetas`) o un modelo por rubro (`playground_modelos` y `playground_crear_demo`) y decí en el cierre cuánto tardaría armarla y que necesita su OK.");
@@ -474,7 +474,7 @@ public sealed class PlaygroundFabricaTool : IAgentTool
         var pendiente = _playground.Trabajos().Trabajos.FirstOrDefault(t => t.Corriendo && t.Tipo == "plantilla");
         if (pendiente is not null)
         {
-            return RalbeTia.Sdk.Tools.ToolResult.Error(
+            return global::RalbeTia.Sdk.Tools.ToolResult.Error(
                 $"No lo lancé: ya hay una operación pesada {(pendiente.EnCola ? "en cola" : "corriendo")} en el servidor («{pendiente.Titulo}», " +
                 $"trabajo `{pendiente.Id}`, de {pendiente.Creador}). Van de a una para no tener el Firebird a full horas seguidas. Si es la " +
                 $"misma base que necesitás, esperala (`playground_esperar` con ese trabajo) y volvé a iniciar: con la base lista, la demo se clona en segundos. Si es otra, no la encoles detrás ni la cambies por un modelo de rubro: decí en el cierre que se puede lanzar cuando termine esa. {estimacion}");
@@ -482,7 +482,7 @@ public sealed class PlaygroundFabricaTool : IAgentTool
         // Una por turno: el servidor sólo rechaza la de la cola, y dos pesadas seguidas igual queman horas.
         if (!Pesadas.Reservar(Turno(context), que, out var previa))
         {
-            return RalbeTia.Sdk.Tools.ToolResult.Error($"No lo lancé: en este turno ya se lanzó una operación pesada ({previa}). Va una por turno para no tener el Firebird " +
+            return global::RalbeTia.Sdk.Tools.ToolResult.Error($"No lo lancé: en este turno ya se lanzó una operación pesada ({previa}). Va una por turno para no tener el Firebird " +
                 $"a full: lo demás, en otro pedido del usuario (decilo en el cierre). {estimacion}");
         }
         return null;
