@@ -25,5 +25,11 @@ namespace SabioDbContext
         [Display(Name = "Deshab")]
         [Column("DESHAB")]
         public short? Deshab { get; set; }
+
+        /// <summary>El nombre normalizado (sin tildes, en mayúsculas), para no dar de alta dos veces al mismo.</summary>
+        [MaxLength(40)]
+        [Display(Name = "Clave")]
+        [Column("CLAVE")]
+        public string? Clave { get; set; }
     }
 }

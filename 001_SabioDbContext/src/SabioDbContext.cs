@@ -310,6 +310,7 @@ namespace SabioDbContext
         public virtual DbSet<Reglas_WmsModel> Reglas_Wms { get; set; }
         public virtual DbSet<ReportesModel> Reportes { get; set; }
         public virtual DbSet<Responsables_RelacionesModel> Responsables_Relaciones { get; set; }
+        public virtual DbSet<CrmUsuariosModel> CrmUsuarios { get; set; }
         public virtual DbSet<RmaModel> Rma { get; set; }
         public virtual DbSet<RubrosModel> Rubros { get; set; }
         public virtual DbSet<Rubros_ArtModel> Rubros_Art { get; set; }

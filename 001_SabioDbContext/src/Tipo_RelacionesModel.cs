@@ -25,5 +25,25 @@ namespace SabioDbContext
         [Display(Name = "Ordtab")]
         [Column("ORDTAB")]
         public short? Ordtab { get; set; }
+
+        /// <summary>Rótulo del problema en este tipo.</summary>
+        [Display(Name = "Cappro")]
+        [Column("CAPPRO")]
+        public string? Cappro { get; set; }
+
+        /// <summary>Rótulo de la solución en este tipo.</summary>
+        [Display(Name = "Capsol")]
+        [Column("CAPSOL")]
+        public string? Capsol { get; set; }
+
+        /// <summary>Rótulo del resultado (realizada) en este tipo.</summary>
+        [Display(Name = "Capres")]
+        [Column("CAPRES")]
+        public string? Capres { get; set; }
+
+        /// <summary>Tipo de cuenta del contacto de este tipo (cuentas.Tipo); null si no aplica.</summary>
+        [Display(Name = "Tipcue")]
+        [Column("TIPCUE")]
+        public short? Tipcue { get; set; }
     }
 }

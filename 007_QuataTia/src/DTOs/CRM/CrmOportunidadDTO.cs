@@ -17,6 +17,12 @@ namespace QuataTia.DTOs.CRM
         public bool? IncluirRealizadas { get; set; }
         public bool? MostrarVencidas { get; set; }
         public int? Max { get; set; }
+        /// <summary>El responsable por su nombre, además del número (se traduce a sus alias).</summary>
+        public string? ResponsableNombre { get; set; }
+        /// <summary>Los números de responsable que cuentan para el filtro (el pedido y sus alias).</summary>
+        public List<int>? Responsables { get; set; }
+        /// <summary>El número que marca «sin responsable» en la columna heredada, que es un short.</summary>
+        public const int SinResponsable = short.MaxValue;
     }
 
     public class CrmOportunidadDTO

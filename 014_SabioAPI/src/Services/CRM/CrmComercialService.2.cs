@@ -17,8 +17,8 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
     public async Task<CrmOportunidadDTO> CambiarEstadoAsync(string alias, int numero, int estado, CancellationToken ct = default)
     {
         await ExigirPermisoAsync(alias, PermisoModificacion, "mover oportunidades de estado");
-        await agdv.ExigirEditarAsync(alias, numero, ct);
-        await using var db = agds.CreateDbContext(alias);
+        await _acceso.ExigirEditarAsync(alias, numero, ct);
+        await using var db = _dbFactory.CreateDbContext(alias);
 
         var nuevo = await ValidarEstadoAsync(db, estado, ct);
 
@@ -69,8 +69,8 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
     public async Task<CrmOportunidadDTO> MarcarRealizadaAsync(string alias, int numero, CrmOportunidadRealizarDTO dto, CancellationToken ct = default)
     {
         await ExigirPermisoAsync(alias, PermisoModificacion, "cerrar oportunidades");
-        await agdv.ExigirEditarAsync(alias, numero, ct);
-        await using var db = agds.CreateDbContext(alias);
+        await _acceso.ExigirEditarAsync(alias, numero, ct);
+        await using var db = _dbFactory.CreateDbContext(alias);
 
         var actual = await Base(db).FirstOrDefaultAsync(f => f.Numero == numero, ct)
             ?? throw new KeyNotFoundException($"No existe la oportunidad {numero}.");
@@ -109,8 +109,8 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
 
     public async Task<CrmComercialCatalogosDTO> GuardarEtapasAsync(string alias, int tipo, CrmPlannerEtapasGuardarDTO pedido, CancellationToken ct = default)
     {
-        await agdv.ExigirDirigirTodoAsync(alias, "cambiar las etapas", ct);
-        await using var db = agds.CreateDbContext(alias);
+        await _acceso.ExigirDirigirTodoAsync(alias, "cambiar las etapas", ct);
+        await using var db = _dbFactory.CreateDbContext(alias);
 
         var catalogos = await ArmarCatalogosAsync(db, alias, ct);
         var tipoEl = catalogos.Tipos.FirstOrDefault(t => t.Numero == tipo)
@@ -184,12 +184,12 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
         var fuera = borradas.Select(b => b.Numero).ToHashSet();
         // Planner configuration is adjusted after the database write, with the new numbers and the
         // removed ones.
-        await CrmPlannerConfigStore.CambiarAsync(agds, alias, cfg => AjustarConfigEtapas(cfg, tipo, numeros, fuera), ct);
+        await CrmPlannerConfigStore.CambiarAsync(_dbFactory, alias, cfg => AjustarConfigEtapas(cfg, tipo, numeros, fuera), ct);
 
-        var usuario = int.TryParse(agdt.HttpContext?.User.FindFirst("UserId")?.Value, out var id) ? id : 0;
+        var usuario = int.TryParse(_http.HttpContext?.User.FindFirst("UserId")?.Value, out var id) ? id : 0;
         // Numero 0 signals a stage change rather than a single opportunity, so other boards reload
         // everything.
-        agdw.Publicar(alias, new CrmPlannerEventoDTO { Numero = 0, Usuario = usuario });
+        _enVivo.Publicar(alias, new CrmPlannerEventoDTO { Numero = 0, Usuario = usuario });
 
         return await ArmarCatalogosAsync(db, alias, ct);
     }

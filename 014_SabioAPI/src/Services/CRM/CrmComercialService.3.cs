@@ -133,7 +133,7 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
         return filas.Select(f => new CrmOportunidadDTO
         {
             Numero = f.Numero,
-            Tipo = f.Tipo,
+            Tipo = f.Tipo ?? 0,
             // 1 Consulta, 2 Oportunidad, 3 Incidencia, 4 Acompañamiento.
             // Cualquier otro valor es bandera visible, no se reinterpreta.
             TipoNombre = f.Tipo switch
@@ -144,23 +144,23 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
                 4 => "Acompañamiento",
                 _ => "Sin tipo"
             },
-            Cuenta = f.Cuenta,
+            Cuenta = f.Cuenta ?? 0,
             CuentaNombre = f.CuentaNombre,
-            Estado = f.Estado,
+            Estado = f.Estado ?? 0,
             EstadoNombre = cat.Estados.TryGetValue(f.Estado ?? -1, out var ne) ? ne : null,
-            Responsable = f.Responsable,
-            ResponsableNombre = cat.Responsables.TryGetValue(f.Responsable ?? -1, out var nr) ? nr : null,
-            Motivo = f.Motivo,
+            Responsable = f.Responsable ?? 0,
+            ResponsableNombre = cat.Responsables.TryGetValue(f.Responsable ?? -1, out var nr) ? nr.Nombre : null,
+            Motivo = f.Motivo ?? 0,
             MotivoNombre = cat.Motivos.TryGetValue(f.Motivo ?? -1, out var nm) ? nm : null,
-            Usuario = f.Usuario,
-            UsuarioNombre = cat.Responsables.TryGetValue(f.Usuario ?? -1, out var nu) ? nu : null,
+            Usuario = f.Usuario ?? 0,
+            UsuarioNombre = cat.Responsables.TryGetValue(f.Usuario ?? -1, out var nu) ? nu.Nombre : null,
             Problema = f.Problema,
             Solucion = f.Solucion,
-            FechaCreacion = HidratarUtc(f.Fecrea).Add(f.Horrea ?? TimeSpan.Zero),
-            FechaVencimiento = HidratarUtc(f.Fecven).Add(f.Horven ?? TimeSpan.Zero),
-            UltimoContacto = HidratarUtc(f.Fecalt).Add(f.Horalt ?? TimeSpan.Zero),
-            Pago = f.Pago,
-            PagoNombre = cat.Pagos.TryGetValue(f.Pago ?? -1, out var np) ? np : null
+            Realizada = Combinar(f.Fecrea, f.Horrea),
+            Vencimiento = Combinar(f.Fecven, f.Horven),
+            FechaAlta = Combinar(f.Fecalt, f.Horalt),
+            Pago = f.Pago > 0,
+            Vencida = EstaVencida(f.Fecven, f.Horven, f.Fecrea, DateTime.Now)
         }).ToList();
     }
 

@@ -11,18 +11,18 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
     /// Catálogos del módulo comercial: lo del compromiso (tipos, etapas,
     /// responsables) más lo del planner (estados, motivos).
     /// </summary>
-    public async Task<CrmComercialCatalogosDTO> ObtenerCatalogosAsync(SabioDbContext.SabioDbContext db, string? alias, CancellationToken ct)
+    public async Task<CrmComercialCatalogosDTO> ArmarCatalogosAsync(SabioDbContext.SabioDbContext db, string? alias, CancellationToken ct)
     {
         Catalogos cats = await LeerCatalogosAsync(db, ct);
 
         List<CrmOpcionDTO> responsables = cats.Responsables
-            .Where(x => !CrmPlannerCompromiso.EsComodin(x.Value.Usuario))
-            .Select(x => new CrmOpcionDTO(x.Key, Etiqueta(x.Value.Usuario, x.Key)))
+            .Where(x => !CrmPlannerCompromiso.EsComodin(x.Value.Nombre))
+            .Select(x => new CrmOpcionDTO(x.Key, Etiqueta(x.Value.Nombre, x.Key)))
             .ToList();
 
         // The set is built from every responsible, wildcard entries included, so a user whose name
         // matches even a hidden wildcard is never added below.
-        HashSet<string> yaEstan = [.. cats.Responsables.Values.Select(x => x.Usuario)];
+        HashSet<string> yaEstan = [.. cats.Responsables.Values.Select(x => x.Nombre)];
         // Habili != true also keeps users whose flag is null; only Numero above zero qualifies.
         var usuarios = await db.Usuarios.AsNoTracking()
             .Where(u => u.Habili != true && u.Numero > 0)
@@ -42,9 +42,9 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
         // The group for a null state is dropped; keys stay unique because each state forms one
         // group.
         Dictionary<int, int> porEstado = conteos
-            .Where(x => x.Estado != null).ToDictionary(x => (int)x.Estado!.Value, x => x.Cantidad);
+            .Where(x => x.Estado != null).ToDictionary(x => (int)x.Estado, x => x.Cantidad);
 
-        CrmPlannerConfigDTO config = CrmPlannerConfigStore.Leer(agds, alias);
+        CrmPlannerConfigDTO config = CrmPlannerConfigStore.Leer(_dbFactory, alias);
         // porEstado counts every record in every state, not only those shown on screen.
         List<CrmEtapaDTO> etapas = CrmEtapas.Resolver(cats.Tipos, estados, config.Etapas, porEstado);
 

@@ -22,7 +22,7 @@ namespace SabioAPI.Services.CRM
         public async Task<List<CuentaAgendaItemDTO>> BuscarCuentasAsync(string alias, string texto, CancellationToken ct = default)
         {
             // Access to the alias's data source is checked before any query runs.
-            await agdv.ExigirUsarAsync(alias, ct);
+            await _acceso.ExigirUsarAsync(alias, ct);
 
             var q = (texto ?? string.Empty).Trim();
             // Fewer than two characters after trimming (including null or blank) returns an empty
@@ -30,7 +30,7 @@ namespace SabioAPI.Services.CRM
             if (q.Length < 2)
                 return new List<CuentaAgendaItemDTO>();
 
-            await using var db = agds.CreateDbContext(alias);
+            await using var db = _dbFactory.CreateDbContext(alias);
 
             // Both sides are upper-cased so the LIKE match ignores case; "ana" becomes "%ANA%".
             var patron = $"%{q.ToUpperInvariant()}%";
@@ -57,10 +57,10 @@ namespace SabioAPI.Services.CRM
 
             return cuentas.Select(c => new CuentaAgendaItemDTO
             {
-                Cuenta = c.Numint,
-                CuentaNombre = c.Nombre,
-                CuentaCuit = c.Cuit,
-                CuentaTipoNombre = tipos.TryGetValue(c.Tipo, out var tn) ? tn : string.Empty,
+                Numint = c.Numint,
+                Nombre = c.Nombre,
+                Cuit = c.Cuit,
+                TipoNombre = tipos.TryGetValue(c.Tipo, out var tn) ? tn : string.Empty,
             }).ToList();
         }
     }

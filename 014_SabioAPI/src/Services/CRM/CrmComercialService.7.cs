@@ -14,46 +14,6 @@ namespace SabioAPI.Services.CRM
     {
 
         // ========================================================================
-        // Catalogos (combos del listado): tipos de registro + estados + responsables + motivos.
-        // ========================================================================
-        private static async Task<Catalogos> LeerCatalogosAsync(SabioDbContext.SabioDbContext db, CancellationToken ct)
-        {
-            // TIPO_RELACIONES (Numero, Nombre, Cappro, Capsol, Capres, Tipcue)
-            var rt = await db.Tipo_Relaciones.AsNoTracking()
-                .OrderBy(t => t.Ordtab).ThenBy(t => t.Numero)
-                .Select(t => new { t.Numero, t.Nombre, t.Cappro, t.Capsol, t.Capres, t.Tipcue }).ToListAsync(ct);
-
-            // ESTADOS_RELACIONES (Numero, Nombre).
-            var re = await db.Estados_Relaciones.AsNoTracking().OrderBy(e => e.Numero)
-                .Select(e => new { e.Numero, e.Nombre }).ToListAsync(ct);
-
-            // RESPONSABLES_RELACIONES (Numero, Nombre, Deshab).
-            var rr = await db.Responsables_Relaciones.AsNoTracking()
-                .Select(r => new { r.Numero, r.Nombre, r.Deshab }).ToListAsync(ct);
-
-            // MOTIVOS (Numero, Nombre).
-            var rm = await db.Motivos.AsNoTracking().OrderBy(m => m.Numero)
-                .Select(m => new { m.Numero, m.Nombre }).ToListAsync(ct);
-
-            // Each catalog entry falls back to generated or fixed text when its name or caption
-            // column gives nothing, so the screens always get a label. ToDictionary throws if two
-            // rows share the same Numero.
-            return new Catalogos(
-                rt.Select(t => new CrmComercialTipoDTO
-                {
-                    Numero = t.Numero,
-                    Nombre = Nombre(t.Nombre, $"Tipo {t.Numero}"),
-                    RotuloProblema = Nombre(t.Cappro, "Problema"),
-                    RotuloSolucion = Nombre(t.Capsol, "Solución"),
-                    RotuloResultado = Nombre(t.Capres, "Realizada"),
-                    TipoCuenta = t.Tipcue.HasValue ? (int?)t.Tipcue.Value : null
-                }).ToList(),
-                re.ToDictionary(e => (int)e.Numero, e => Nombre(e.Nombre, $"Estado {e.Numero}")),
-                rr.ToDictionary(r => (int)r.Numero, r => (n: Nombre(r.Nombre, $"Responsable {r.Numero}"), deshabilitado: r.Deshab != null && r.Deshab.Value > 0)),
-                rm.ToDictionary(m => (int)m.Numero, m => Nombre(m.Nombre, $"Motivo {m.Numero}")));
-        }
-
-        // ========================================================================
         // Ensamblado compartido del listado: resuelve nombre de tipo, usuario
         // y deshabilitado de cada fila.
         // ========================================================================

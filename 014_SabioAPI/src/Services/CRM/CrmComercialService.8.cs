@@ -14,9 +14,9 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
 {
     public async Task<CrmComercialResumenDTO> ObtenerResumenAsync(string alias, CrmOportunidadesFiltroDTO filtro, CancellationToken ct)
     {
-        await _accesoAlias.ExigirUsarAsync(alias, ct);
+        await _acceso.ExigirUsarAsync(alias, ct);
 
-        await using SabioDbContext.SabioDbContext db = _fabricaDb.CreateDbContext(alias);
+        await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
         Catalogos catalogos = await LeerCatalogosAsync(db, ct);
         CrmOportunidadesFiltroDTO filtrado = new()
         {
@@ -45,7 +45,7 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
         var agendadas = filas.Select(f => new
         {
             Estado = f.Estado ?? 0, Responsable = f.Responsable ?? 0,
-            Vencida = Agenda.Vence(f.Fecven, f.Horven) < ahora
+            Vencida = EstaVencida(f.Fecven, f.Horven, null, ahora)
         }).ToList();
 
         var porEstado = catalogos.Estados.Select(e => new CrmComercialConteoDTO { Numero = e.Key, Nombre = e.Value, Cantidad = agendadas.Count(f => f.Estado == e.Key), Vencidas = agendadas.Count(f => f.Estado == e.Key && f.Vencida) }).ToList();
@@ -56,7 +56,7 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
         // Owner numbers missing from the catalog fall under "Sin responsable"; the largest groups
         // come first, with ties ordered by name.
         var porResponsable = agendadas.GroupBy(f => f.Responsable)
-            .Select(g => new CrmComercialConteoDTO { Numero = g.Key, Nombre = catalogos.Responsables.GetValueOrDefault(g.Key, "Sin responsable"), Cantidad = g.Count(), Vencidas = g.Count(f => f.Vencida) })
+            .Select(g => new CrmComercialConteoDTO { Numero = g.Key, Nombre = catalogos.Responsables.TryGetValue(g.Key, out var r) ? r.Nombre : "Sin responsable", Cantidad = g.Count(), Vencidas = g.Count(f => f.Vencida) })
             .OrderByDescending(c => c.Cantidad).ThenBy(c => c.Nombre).ToList();
 
         return new CrmComercialResumenDTO { Abiertas = agendadas.Count, Vencidas = agendadas.Count(f => f.Vencida), PorEstado = porEstado, PorResponsable = porResponsable };

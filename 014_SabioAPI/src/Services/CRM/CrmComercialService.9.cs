@@ -26,7 +26,7 @@ namespace SabioAPI.Services.CRM
             // be translated to SQL.
             var clave = ClaveNombre(nombreUsuario);
             var responsables = await db.Responsables_Relaciones.AsNoTracking()
-                .Select(r => new dv<short, string>(r.Numero, r.Nombre))
+                .Select(r => new { r.Numero, r.Nombre })
                 .ToListAsync(ct);
             // An empty key never matches, so a missing user or a blank name falls through to
             // SinResponsable instead of matching a representative whose name key is also empty.
@@ -39,7 +39,7 @@ namespace SabioAPI.Services.CRM
         }
 
         private static async Task<DatosValidos> ValidarAsync(
-            CrmOportunidadGuardarDTO dto, SabioDbContext.SabioDbContext db,
+            SabioDbContext.SabioDbContext db, CrmOportunidadGuardarDTO dto,
             short? responsableActual, CancellationToken ct)
         {
             // The upper bound keeps the short cast below from overflowing.
