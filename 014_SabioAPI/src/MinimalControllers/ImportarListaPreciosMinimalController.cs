@@ -26,8 +26,8 @@ namespace SabioAPI.MinimalControllers
                     // is.
                     IResult? denegado = await ImportacionesPermisos.ExigirAsync(
                         http, config,
-                        permiso: "ACTUARAPID",
-                        accion: "importar listas de precios");
+                        codigo: "ACTUARAPID",
+                        queHace: "importar listas de precios");
                     if (denegado is not null) return denegado;
 
                     // Both the alias and the "User" claim must be present, or the request is
@@ -36,7 +36,7 @@ namespace SabioAPI.MinimalControllers
                         return Results.Unauthorized();
 
                     return Results.Ok(
-                        await svc.ListasGuardadasAsync(alias, http.RequestAborted));
+                        await svc.GetParaAliasAsync(alias, http.RequestAborted));
                 });
 
             app.MapGet("/importaciones/lista-precios/tablas",
@@ -47,15 +47,15 @@ namespace SabioAPI.MinimalControllers
                 {
                     IResult? denegado = await ImportacionesPermisos.ExigirAsync(
                         http, config,
-                        permiso: "ACTUARAPID",
-                        accion: "importar listas de precios");
+                        codigo: "ACTUARAPID",
+                        queHace: "importar listas de precios");
                     if (denegado is not null) return denegado;
 
                     if (Quien(http) is not (string alias, string ingreso))
                         return Results.Unauthorized();
 
                     return Results.Ok(
-                        await svc.TablasAsync(alias, http.RequestAborted));
+                        await svc.GetTablasAsync(alias, http.RequestAborted));
                 });
 
             app.MapPost("/importaciones/lista-precios/proponer",
@@ -68,8 +68,8 @@ namespace SabioAPI.MinimalControllers
 
                     IResult? denegado = await ImportacionesPermisos.ExigirAsync(
                         http, config,
-                        permiso: "ACTUARAPID",
-                        accion: "importar listas de precios");
+                        codigo: "ACTUARAPID",
+                        queHace: "importar listas de precios");
                     if (denegado is not null) return denegado;
 
                     if (Quien(http) is not (string alias, string ingreso))
@@ -160,8 +160,8 @@ namespace SabioAPI.MinimalControllers
                 {
                     IResult? denegado = await ImportacionesPermisos.ExigirAsync(
                         http, config,
-                        permiso: "ACTUARAPID",
-                        accion: "importar listas de precios");
+                        codigo: "ACTUARAPID",
+                        queHace: "importar listas de precios");
                     if (denegado is not null) return denegado;
 
                     if (Quien(http) is not (string alias, string ingreso))
@@ -187,8 +187,8 @@ namespace SabioAPI.MinimalControllers
                     // action "cambiar precios" in the check.
                     IResult? denegado = await ImportacionesPermisos.ExigirAsync(
                         http, config,
-                        permiso: "ACTUARAPID",
-                        accion: "cambiar precios");
+                        codigo: "ACTUARAPID",
+                        queHace: "cambiar precios");
                     if (denegado is not null) return denegado;
 
                     if (Quien(http) is not (string alias, string ingreso))

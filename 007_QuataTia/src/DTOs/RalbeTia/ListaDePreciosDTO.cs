@@ -186,6 +186,12 @@ public class ListaPreciosFilaDTO
     /// Included by default; the user removes rows instead of adding them.
     /// </summary>
     public bool Incluida { get; set; } = true;
+    /// <summary>Subrubro that the new article opens with, when none was suggested.</summary>
+    public short? Abre { get; set; }
+    /// <summary>Code of the article the new one copies its record from.</summary>
+    public string Molde { get; set; }
+    /// <summary>Most used values of the subrubro for the new article (unit, profile, ...).</summary>
+    public List<ListaPreciosPropiedadDTO> Propiedades { get; set; }
 }
 
 /// <summary>

@@ -22,7 +22,7 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
 
     private sealed class Lectura
     {
-        public Dictionary<(string, short), int> Tabla { get; set; } = new();
+        public Dictionary<(string Clave, short Rubro), int> Tabla { get; set; } = new();
 
         public Lectura(string hoja, Deteccion det)
         {
@@ -106,7 +106,7 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
             _ => Codabr,
         };
 
-        public List<(short, string)> Rubros { get; set; } = new();
+        public List<(short Rubro, string Nombre)> Rubros { get; set; } = new();
 
         /// <summary>
         /// All three indexes compare codes ignoring case, so "ab1" and "AB1" share one bucket; a

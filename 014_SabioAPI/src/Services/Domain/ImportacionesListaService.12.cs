@@ -28,7 +28,7 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
             .ToListAsync(cancellationToken);
 
         var marcas = await db.Modelo.AsNoTracking()
-            .Select(m => new { m.Numero, m.Nombre, m.Marca })
+            .Select(m => new { m.Numero, m.Nombre, Marca = m.Marca ?? 0 })
             .ToListAsync(cancellationToken);
 
         var marcasN  = await db.Marca.AsNoTracking()

@@ -6,6 +6,14 @@ namespace SabioAPI.Services.Domain
 {
     public sealed partial class ImportacionesListaService : ServiceErrorBase
     {
+        // A name from the base as it reads in Windows-1252, the code page of the legacy tables:
+        // trimmed, null as empty, characters the page lacks shown as '?'.
+        private static string A1252(string? texto)
+        {
+            var cp = System.Text.Encoding.GetEncoding(1252);
+            return cp.GetString(cp.GetBytes((texto ?? "").Trim()));
+        }
+
         private static async Task CompletarGruposAsync(
             SabioDbContext.SabioDbContext db, ListaPreciosPropuestaDTO dto, CancellationToken ct)
         {

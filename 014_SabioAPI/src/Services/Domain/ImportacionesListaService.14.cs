@@ -60,18 +60,23 @@ namespace SabioAPI.Services.Domain
             for (int i = 0; i < nuevos.Count; i += AltasPorTanda)
             {
                 var tanda = nuevos.Skip(i).Take(AltasPorTanda).ToList();
-                var filas = tanda.Select(x => new ArticuloLoteFila
-                {
-                    CodigoInterno = x.fila.CodigoNuevo!,
-                    Titular = false,
-                    TablaDestino = x.grupo.Jerarquia ?? x.grupo.Tabla,
-                    Descripcion = x.fila.Descripcion,
-                    Linea = x.grupo.Linea,
-                    Rubro = x.grupo.Subrubro,
-                    UnidadMedida = x.fila.UnidadMedida,
-                    Precio = campo != "GERENCIA" ? (x.fila.Precio ?? 0m) : 0,
-                    Obsoleto = false
-                }).ToList();
+                var filas = tanda.Select(x => new ArticuloLoteFila(
+                    x.fila.CodigoNuevo!,
+                    x.grupo.Molde,
+                    ficha =>
+                    {
+                        ficha.Descri = x.fila.Descripcion;
+                        ficha.Subrub = x.grupo.SubrubroNumero ?? ficha.Subrub;
+                        ficha.Rubro = x.grupo.RubroNumero ?? ficha.Rubro;
+                        decimal precio = campo != "GERENCIA" ? (x.fila.Despues ?? 0m) : 0;
+                        switch (campo)
+                        {
+                            case "PRELIS": ficha.Prelis = precio; break;
+                            case "BONIFI": ficha.Bonifi = precio; break;
+                            case "PORUTI": ficha.Poruti = precio; break;
+                            default: ficha.Cosrep = precio; break;
+                        }
+                    })).ToList();
                 LoteResultado tandaResult = await _abm.GrabarTandaAsync(filas, estado, ct);
                 if (tandaResult.Error != null)
                 {

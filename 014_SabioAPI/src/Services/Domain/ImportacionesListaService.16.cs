@@ -76,7 +76,7 @@ namespace SabioAPI.Services.Domain
             {
                 // Groups are matched by their Crear value and that same value is written back, so
                 // it never changes here. If several groups share it, only the first is updated.
-                var grupo = propuesta.Grupos.FirstOrDefault(g => g.Crear == decision.Crear);
+                var grupo = propuesta.Grupos.FirstOrDefault(g => string.Equals(g.Linea, decision.Linea, StringComparison.OrdinalIgnoreCase));
                 if (grupo is null) continue;
                 grupo.Crear = decision.Crear;
 
@@ -114,7 +114,7 @@ namespace SabioAPI.Services.Domain
                 if (!string.Equals(prefijo, grupo.PrefijoCodigo, StringComparison.Ordinal))
                 {
                     grupo.PrefijoCodigo = prefijo;
-                    foreach (var f in propuesta.Filas.Where(f => f.CodigoProveedor.Equals(grupo.CodigoProveedor, StringComparison.OrdinalIgnoreCase) && f.Estado != estadoAmbiguo))
+                    foreach (var f in propuesta.Filas.Where(f => GrupoDe(f.Linea).Equals(grupo.Linea, StringComparison.OrdinalIgnoreCase) && f.Estado != ListaPreciosFilaDTO.Ambiguo))
                         f.CodigoNuevo = null;
                 }
             }

@@ -14,7 +14,7 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
     {
         await using var db = _dbFactory.CreateDbContext(alias);
 
-        var curadas = await CuradasAsync(db, ct);
+        var curadas = await ListarCuradasAsync(db, ct);
         // Returns early with no curated lists, so the version and category queries never run.
         if (curadas.Count == 0) return [];
 
@@ -37,15 +37,14 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
         // supplier name ignoring case.
         return curadas.Select(c => new ListaPreciosGuardadaDTO
             {
-                Rubro       = rubros.FirstOrDefault(r => r.Numero == c.Subrubro)?.Nombre ?? "",
-                Secciones   = c.Secciones,
-                Numeroweb   = c.Numeroweb ?? "",
-                Docimp      = c.Docimp,
-                Proveedor   = c.Nomprov,
-                Original    = c.Numimp,
+                Numero      = c.Numero,
+                Proveedor   = c.Proveedor,
+                Campo       = c.Campo,
+                Cruce       = c.Cruce is { } cruce
+                    ? "rubro " + (rubros.FirstOrDefault(r => r.Numero == cruce.Rubro)?.Nombre ?? cruce.Rubro.ToString()).Trim()
+                      + ", unión por " + EtiquetaClave(cruce.Clave) + (cruce.Factor != 1m ? ", factor " + cruce.Factor.ToString(EsAr) : "")
+                    : null,
                 Ultima      = ultimas.FirstOrDefault(u => u.Numimp == c.Numero)?.Fecha,
-                Codigopotus = c.Codigopotus,
-                Folderpath  = c.Folderpath ?? "",
             })
             .OrderByDescending(c => c.Ultima ?? DateTime.MinValue)
             .ThenBy(c => c.Proveedor, StringComparer.OrdinalIgnoreCase)

@@ -19,11 +19,15 @@ namespace SabioAPI.Services.Domain;
 
 public sealed partial class ImportacionesListaService : ServiceErrorBase
 {
-    public async Task<ListaPreciosTablasDTO> GetTablasAsync(int @alias, CancellationToken ct)
+    // One option of a table: number, trimmed name and, for subrubros and models, the parent.
+    private static ArticuloABMOpcionDTO V(int numero, string? nombre, int? padre = null) =>
+        new() { Numero = numero, Nombre = (nombre ?? "").Trim(), Padre = padre };
+
+    public async Task<ListaPreciosTablasDTO> GetTablasAsync(string @alias, CancellationToken ct)
     {
         // The context is created per company alias and disposed when the method returns, so
         // nothing read here stays tracked.
-        await using SabioModel ctxLocal = _dbFactory.CreateDbContext(@alias);
+        await using SabioDbContext.SabioDbContext ctxLocal = _dbFactory.CreateDbContext(@alias);
 
         var dto = new ListaPreciosTablasDTO();
 

@@ -27,7 +27,7 @@ namespace SabioAPI.Services.Domain
             {
                 return null;
             }
-            List<Curada> curadas = await CuradasAsync(db, cancellationToken);
+            List<Curada> curadas = await ListarCuradasAsync(db, cancellationToken);
             List<Curada> delProveedor = curadas
                 .Where(c => tokens.Any(t => MismoProveedor(c.Proveedor, t)))
                 .ToList();

@@ -351,12 +351,12 @@ namespace SabioAPI.Services.Domain
             int umbral = System.Math.Max(15, did / 3);
             // Sheets whose own detected category differs from the chosen one are left out even if
             // they pass the threshold.
-            var usadas = lecturas.Where(l => l.Validas >= umbral && (l.Detectado == null || l.Detectado == rubro.Numero))
+            var usadas = lecturas.Where(l => Hits(l, clave, rubro.Numero ?? short.MinValue) >= umbral && (Detectado(l, clave) is not { } propio || propio == rubro.Numero))
                               .ToList();
             if (usadas.Count == 0)
             {
                 // Si ninguna hoja pasa el umbral, la hoja que más aporta se toma igual.
-                usadas.Add(lecturas.OrderByDescending(l => l.Validas).First());
+                usadas.Add(lecturas.OrderByDescending(l => Hits(l, clave, rubro.Numero ?? short.MinValue)).First());
             }
 
             var filas = new List<FilaOrigen>();
@@ -364,7 +364,7 @@ namespace SabioAPI.Services.Domain
             // from the strongest sheet is kept. This check ignores case, unlike the ordinal check
             // in `Armar`.
             var vistos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var hoja in usadas.OrderByDescending(l => l.Validas))
+            foreach (var hoja in usadas.OrderByDescending(l => Hits(l, clave, rubro.Numero ?? short.MinValue)))
                 foreach (var f in hoja.Det.Filas)
                     if (vistos.Add(f.Codigo)) filas.Add(f);
 
@@ -386,6 +386,8 @@ namespace SabioAPI.Services.Domain
             string detalleHojas = "Leí " + otrasHojas.Count + " hojas. Precios de " + string.Join(" y ", secciones) + ".";
             // Unused sheets that look like price sheets are reported as repeating codes. The rest
             // are reported as having no matching price.
+            // A sheet that gave no reading had no code-and-price rows.
+            bool NoEsPrecios(string hoja) => !lecturas.Any(l => string.Equals(l.Hoja.Trim(), hoja, StringComparison.OrdinalIgnoreCase));
             var repetidas = ignoradas.Where(h => !NoEsPrecios(h)).ToList();
             if (repetidas.Count > 0)
                 detalleHojas += " " + string.Join(", ", repetidas) + (repetidas.Count == 1 ? " repite" : " repiten") + " códigos que ya están en la otra.";

@@ -99,6 +99,14 @@ namespace SabioAPI.Services.Domain
             return lecturas.Count == 0 ? 0 : lecturas.Max(l => Hits(l, clave, rubro));
         }
 
+        // The rubro where the sheet's codes cross best under this key; null when they cross nowhere.
+        private static short? Detectado(Lectura lectura, string clave)
+        {
+            var mejor = lectura.Tabla.Where(c => c.Key.Clave == clave && c.Key.Rubro != short.MinValue && c.Value > 0)
+                .OrderByDescending(c => c.Value).FirstOrDefault();
+            return mejor.Value > 0 ? mejor.Key.Rubro : null;
+        }
+
         private static int Hits(Lectura lectura, string clave, short rubro)
         {
             return lectura.Tabla.GetValueOrDefault((clave, rubro));

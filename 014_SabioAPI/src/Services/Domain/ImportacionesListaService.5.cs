@@ -279,6 +279,14 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
     private static string GrupoDe(string? linea) =>
         string.IsNullOrWhiteSpace(linea) ? SinLinea : linea.Trim();
 
+    // The catalogue articles whose code under this key is the row's supplier code.
+    private static IEnumerable<ArticuloLite> CoincidenciasPorClave(Catalogo catalogo, ListaPreciosFilaDTO fila, string clave) =>
+        catalogo.Indice(clave).TryGetValue(fila.CodigoProveedor.Trim(), out var arts) ? arts : [];
+
+    // The row's line with the one article its internal code names (null when none or several).
+    private static (string Linea, ArticuloLite? Art) ArticuloConLinea(Catalogo catalogo, ListaPreciosFilaDTO fila) =>
+        (GrupoDe(fila.Linea), fila.CodigoInterno != null && catalogo.Codigo.TryGetValue(fila.CodigoInterno.Trim(), out var arts) && arts.Count == 1 ? arts[0] : null);
+
     private static async Task ArmarNuevosAsync(SabioDbContext.SabioDbContext db, ListaPreciosPropuestaDTO dto, Catalogo catalogo, CancellationToken ct)
     {
         dto.Grupos = new List<ListaPreciosGrupoDTO>();

@@ -70,7 +70,7 @@ namespace SabioAPI.Services.Domain
             var buscado = codigo.Trim().ToUpperInvariant();
             // The first item of the highest score wins. The sequence must not be empty, since
             // First throws on an empty one.
-            return arts.OrderByDescending(a => Afinidad(
+            return arts.OrderByDescending(a => LargoPrefijoComun(
                     (a.Codabr ?? a.Codigo).Trim().ToUpperInvariant(), buscado))
                 .First();
         }
@@ -87,7 +87,7 @@ namespace SabioAPI.Services.Domain
         {
             var muestra = await db.Articulos.AsNoTracking()
                 .Where(a => a.Subrub == subrubro && a.Codigo != null && a.Codabr != null)
-                .OrderByDescending(a => a.Fecha)
+                .OrderByDescending(a => a.Fecalt)
                 .Take(300).Select(a => new { a.Codigo, a.Codabr })
                 .ToListAsync(ct);
             return PrefijoDe(muestra.Select(a => (a.Codigo!, a.Codabr!)));
@@ -159,8 +159,8 @@ namespace SabioAPI.Services.Domain
                 // The template search falls back in order: the newest item of this subcategory,
                 // then the newest item anywhere, then an item whose Tipmov is the most used one.
                 var molde = MoldeDe(await db.Articulos.Where(a => a.Tipmov > 0).Where(a => a.Subrub == existe.Numero)
-                        .OrderByDescending(a => a.Fecha).FirstOrDefaultAsync(ct))
-                    ?? MoldeDe(await db.Articulos.Where(a => a.Tipmov > 0).OrderByDescending(a => a.Fecha)
+                        .OrderByDescending(a => a.Fecalt).FirstOrDefaultAsync(ct))
+                    ?? MoldeDe(await db.Articulos.Where(a => a.Tipmov > 0).OrderByDescending(a => a.Fecalt)
                         .FirstOrDefaultAsync(ct))
                     ?? (plantilla is not null
                         ? MoldeDe(await db.Articulos.FirstOrDefaultAsync(a => a.Tipmov == plantilla, ct))
@@ -186,15 +186,32 @@ namespace SabioAPI.Services.Domain
                         Nombre = nombre,
                         Valor = valor,
                         Descripcion = (valor <= short.MaxValue
-                            ? await db.PropiedadesArt.AsNoTracking()
-                                .Where(x => x.PropiedadDe == campo
-                                    && x.Numero == (short)valor.Value)
-                                .Select(x => x.Nombre).FirstOrDefaultAsync(ct)
+                            ? await NombrePropiedadAsync(db, campo, (short)valor.Value, ct)
                             : null) ?? valor.Value.ToString(CultureInfo.InvariantCulture)
                     });
                 }
             }
         }
+
+        // The rows that get a new code: not in the catalogue, kept in the proposal, with no problem.
+        private static bool ParaCodificar(ListaPreciosFilaDTO fila) =>
+            fila.Estado == ListaPreciosFilaDTO.NoEsta && fila.Incluida && fila.Problema is null;
+
+        // The code of the article taken as template, or null when there is none.
+        private static string? MoldeDe(ArticulosModel? articulo) =>
+            string.IsNullOrWhiteSpace(articulo?.Codigo) ? null : articulo.Codigo.Trim();
+
+        // The name of a number in the table each article field points to.
+        private static async Task<string?> NombrePropiedadAsync(
+            SabioDbContext.SabioDbContext db, string campo, short numero, CancellationToken ct) => campo switch
+        {
+            "UBICAC" => await db.Ubicaciones_Art.AsNoTracking().Where(x => x.Numero == numero).Select(x => x.Nombre).FirstOrDefaultAsync(ct),
+            "PERFIL" => await db.Perfiles.AsNoTracking().Where(x => x.Numero == numero).Select(x => x.Nombre).FirstOrDefaultAsync(ct),
+            "UNIDAD" => await db.Unidades.AsNoTracking().Where(x => x.Numero == numero).Select(x => x.Nombre).FirstOrDefaultAsync(ct),
+            "TIPPRO" => await db.Tipo_Producto.AsNoTracking().Where(x => x.Numero == numero).Select(x => x.Nombre).FirstOrDefaultAsync(ct),
+            "PRESEN" => await db.Presentaciones.AsNoTracking().Where(x => x.Numero == numero).Select(x => x.Nombre).FirstOrDefaultAsync(ct),
+            _ => null
+        };
 
         private static async Task<int?> MasUsadoAsync(
             SabioDbContext.SabioDbContext db, string campo,
@@ -223,11 +240,11 @@ namespace SabioAPI.Services.Domain
                 var ids = campo switch
                 {
                     "UBICAC" => q.Where(a => a.Ubicac > 0).Select(a => a.Ubicac),
-                    "PERFIL" => q.Where(a => a.Perfil > 0).Select(a => a.Perfil),
-                    "UNIDAD" => q.Where(a => a.Unidad > 0).Select(a => a.Unidad),
-                    "TIPPRO" => q.Where(a => a.Tippro > 0).Select(a => a.Tippro),
-                    "PRESEN" => q.Where(a => a.Presen > 0).Select(a => a.Presen),
-                    _ => q.Where(a => a.Tipmov > 0).Select(a => a.Tipmov)
+                    "PERFIL" => q.Where(a => a.Perfil > 0).Select(a => (int)a.Perfil),
+                    "UNIDAD" => q.Where(a => a.Unidad > 0).Select(a => (int)a.Unidad),
+                    "TIPPRO" => q.Where(a => a.Tippro > 0).Select(a => (int)a.Tippro),
+                    "PRESEN" => q.Where(a => a.Presen > 0).Select(a => (int)a.Presen),
+                    _ => q.Where(a => a.Tipmov > 0).Select(a => (int)a.Tipmov)
                 };
                 // Zero is treated as "unset" and is filtered out above. A null result therefore
                 // means no item has a value for that field.

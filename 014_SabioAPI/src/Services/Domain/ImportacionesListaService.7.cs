@@ -218,12 +218,19 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
         // The chosen key is tried first and the other code keys follow. An exact hit through
         // another key is recorded with the reason it matched there instead.
         claves.AddRange(ClavesCodigo.Where(c => c != clave));
-        var indices = claves.Select(c => (Clave: c, Mapa: catalogo.PorCodigo(c))).ToList();
+        var indices = claves.Select(c => (Clave: c, Mapa: catalogo.Indice(c))).ToList();
         var uniones = new Uniones();
         var cuenta = new Dictionary<string, int>(StringComparer.Ordinal);
         var queda = new List<FilaOrigen>();
         var vistos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var fondo = PorFinDelInterno(catalogo, rubro);
+        // Joins the code to its articles under the short reason the row shows, and counts the
+        // longer one for the list of equivalences (an exact hit on the chosen key counts nothing).
+        void Contar(string codigo, List<ArticuloLite> arts, string motivo, string? equivalencia)
+        {
+            uniones.PorCodigo[codigo] = new(arts, motivo);
+            if (equivalencia != null) cuenta[equivalencia] = cuenta.GetValueOrDefault(equivalencia) + 1;
+        }
         foreach (var f in filas)
         {
             var cod = f.Codigo.Trim().ToUpperInvariant();

@@ -4,18 +4,6 @@ namespace SabioAPI.Services.Domain;
 
 public sealed partial class ImportacionesListaService : ServiceErrorBase
 {
-    // Hoja leída del archivo: nombre y filas de celdas.
-    private sealed partial record HojaExcel
-    {
-        public List<Celda[]> Filas
-        {
-            get => dciu;
-            // Init-only, so the list reference is fixed once the sheet is built, but its rows can
-            // still be added or replaced.
-            init => dciu = value;
-        }
-    }
-
     // Celda normalizada: texto visible, número si se pudo leer, y el valor crudo.
     private readonly record struct Celda(string Texto, decimal? Numero, bool EsTexto = false, string Crudo = "");
 

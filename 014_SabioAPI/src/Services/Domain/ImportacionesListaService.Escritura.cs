@@ -67,7 +67,7 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
             return new ListaPreciosAccionDTO { Ok = false, Mensaje = "Esta base todavía no tiene las tablas del historial de precios (MOVPRECIOS). Actualizá la estructura de la base antes de aplicar: sin historial no se podría revertir. No se escribió nada." };
 
         // Los artículos nuevos se crean antes que los precios.
-        CreacionNuevos creacion = await CrearNuevosAsync(alias, dto, usuari, cancellationToken);
+        CreacionNuevos creacion = await CrearNuevos(alias, dto, usuari, cancellationToken);
         // Creation errors stop the apply only when not a single item was created; partial creation
         // still goes on to write prices and reports the failures.
         if (creacion.Error != null && creacion.Creados == 0)
@@ -93,7 +93,7 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
             await using IDbContextTransaction tx = await db.Database.BeginTransactionAsync(cancellationToken);
             // Se cuentan las filas que ya no están, las que ya tenían el
             // valor y las que se movieron desde el borrador.
-            Dictionary<String, PrecioVivo> vivos = await LeerPreciosAsync(db, campo, candidatas.Select(f => f.CodigoInterno), cancellationToken);
+            Dictionary<String, PrecioVivo> vivos = await GetPreciosPorCodigoAsync(candidatas.Select(f => f.CodigoInterno), db, cancellationToken, campo);
             foreach (ListaPreciosFilaDTO f in candidatas)
             {
                 if (!vivos.TryGetValue(f.CodigoInterno, out PrecioVivo? vivo))
@@ -347,7 +347,7 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
         if (campo.Length == 0) return null;
         // Only definitions for the same destination field, compared case-insensitively, are
         // considered.
-        List<Curada> curadas = (await CuradasAsync(db, cancellationToken)).Where(c => String.Equals(c.Campo, campo, StringComparison.OrdinalIgnoreCase)).ToList();
+        List<Curada> curadas = (await ListarCuradasAsync(db, cancellationToken)).Where(c => String.Equals(c.Campo, campo, StringComparison.OrdinalIgnoreCase)).ToList();
 
         String proveedor = NombreProveedor(dto.Archivo, dto.Rubro);
 

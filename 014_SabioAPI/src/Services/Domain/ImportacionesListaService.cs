@@ -125,7 +125,7 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
 
         await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
 
-        Catalogo catalogo = await CargarCatalogoAsync(db, cancellationToken);
+        Catalogo catalogo = await CargarCatalogoCompletoAsync(db, cancellationToken);
         // Acotar changes the shared catalogue in place. Every later lookup sees only the requested
         // scope until it is widened again.
         catalogo.Acotar(pedido.Alcance);
@@ -436,8 +436,8 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
         if (campo == "PRELIS")
         {
             // A row counts here when it drops by more than 15 % and lands near the current
-            // replacement cost, as judged by afxa.
-            if (Mayoria(casos.Count(c => c.Despues < c.Antes * 0.85m && afxa(c.Despues, c.Art.Cosrep)), casos.Count))
+            // replacement cost, as judged by Cercano.
+            if (Mayoria(casos.Count(c => c.Despues < c.Antes * 0.85m && Cercano(c.Despues, c.Art.Cosrep)), casos.Count))
             {
                 return "Ojo: casi todos los valores nuevos quedan cerca del costo de reposición actual; ¿no es una lista de costos?";
             }
@@ -456,7 +456,7 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
         }
         // A row counts here when it rises by more than 60 %, that is above 1.6 times the old
         // value, and lands near the current list price.
-        int subidas = casos.Count(c => c.Despues > c.Antes * 1.6m && afxa(c.Despues, c.Art.Prelis));
+        int subidas = casos.Count(c => c.Despues > c.Antes * 1.6m && Cercano(c.Despues, c.Art.Prelis));
         if (!Mayoria(subidas, casos.Count))
         {
             return null;
