@@ -71,21 +71,21 @@ namespace SabioAPI.Services
                     var beneficios = await db.Beneficio_X_Marca
                         .Where(x => x.Cuenta == cuenta && x.Benefi < 100)
                         .Join(
-                            db.Marcas_X_Proveedor,
+                            db.Marca,
                             bm => bm.Marca,
-                            m => m.CODOPER,
+                            m => m.Numero,
                             (bm, m) => new BeneficioXMarcaModel
                             {
                                 MARCA = bm.Marca,
-                                NOM_MARCA = m.MARCA,
+                                NOMMAR = m.Nombre,
                                 CUENTA = bm.Cuenta,
-                                BENEFI = bm.Benefi
+                                BENEFI = bm.Benefi ?? 0
                             }
                         )
                         .Join(
                             db.Cuentas,
                             b => b.CUENTA,
-                            c => c.COD_CTA,
+                            c => c.Numint,
                             (b, c) => b
                         )
                         .OrderBy(x => x.MARCA)
@@ -228,21 +228,21 @@ namespace SabioAPI.Services
                     var beneficios = await db.Beneficio_X_Rubro
                         .Where(x => x.Cuenta == cuenta && x.Benefi < 100)
                         .Join(
-                            db.Rubros_X_Proveedor,
+                            db.Rubros_Art,
                             bm => bm.Rubro,
-                            m => (short)m.CODOPER,
+                            m => m.Numero,
                             (bm, m) => new BeneficioXRubroModel
                             {
                                 RUBRO = bm.Rubro,
-                                NOM_RUBRO = m.RUBRO,
+                                NOMRUBRO = m.Nombre,
                                 CUENTA = bm.Cuenta,
-                                BENEFI = bm.Benefi
+                                BENEFI = bm.Benefi ?? 0
                             }
                         )
                         .Join(
                             db.Cuentas,
                             b => b.CUENTA,
-                            c => c.COD_CTA,
+                            c => c.Numint,
                             (b, c) => b
                         )
                         .OrderBy(x => x.RUBRO)

@@ -9,6 +9,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using SabioAPI.Interfaces;
 using SabioAPI.Interfaces.CRM;
+using SabioAPI.RalbeTia.Tools;
+using SabioAPI.Services.CRM;
 using QuataTia.DTOs;
 using QuataTia.DTOs.CRM;
 using QuataTia.DTOs.Ibis;
@@ -953,6 +955,17 @@ public sealed partial class IbisCuentasService : ServiceErrorBase
         // The expiry must still be in the future, so a link is dead exactly 48 hours after it was
         // issued.
         return await db.Ibis_Cuentas.FirstOrDefaultAsync(i => i.Ficha == huella && i.Feccon == null && i.Fecbaj == null && i.Ficven > ahora, ct);
+    }
+
+    /// <summary>Quién es la cuenta: el contacto que la registró (nombre y mail) y su empresa (razón social, CUIT y domicilio).</summary>
+    private static async Task<((string, string) Titular, (string, string, string) Empresa)> QuienesAsync(SabioDbContext.SabioDbContext db, Ibis_CuentasModel fila, CancellationToken ct)
+    {
+        var titular = await db.Cuentas.AsNoTracking().Where(c => c.Numint == fila.Contac)
+            .Select(c => new { c.Nombre, c.Mail }).FirstOrDefaultAsync(ct);
+        var empresa = await db.Cuentas.AsNoTracking().Where(c => c.Numint == fila.Ctacte)
+            .Select(c => new { c.Nombre, c.Cuit, c.Domici }).FirstOrDefaultAsync(ct);
+        return (((titular?.Nombre ?? "").Trim(), (titular?.Mail ?? "").Trim()),
+            ((empresa?.Nombre ?? "").Trim(), (empresa?.Cuit ?? "").Trim(), (empresa?.Domici ?? "").Trim()));
     }
 
     private static Task<bool> AliasTomadoAsync(SabioDbContext.SabioDbContext db, string alias, int salvo, CancellationToken ct)
