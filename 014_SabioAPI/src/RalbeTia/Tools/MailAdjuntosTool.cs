@@ -80,7 +80,7 @@ public sealed class MailAdjuntosTool : IAgentTool
     {
         // Stops early when the agenda capability check returns a result. Only read access is
         // required.
-        ToolResult sinCapacidad = AgendaToolComun.Cortar(selrovik, context, exigeEscritura: false);
+        ToolResult sinCapacidad = AgendaToolComun.Cortar(selrovik, context, graba: false);
         if (sinCapacidad is not null)
         {
             return sinCapacidad;
@@ -94,7 +94,7 @@ public sealed class MailAdjuntosTool : IAgentTool
         string buzon = link.Item1;
         string mensaje = link.Item2;
         MailHiloDTO hilo = await mail.HiloAsync(buzon, mensaje, cancellationToken,
-            incluirAdentroDeAdjuntos: false, abrirAdjuntos: true);
+            marcarLeido: false, conImagenes: false, bajarIncrustadas: true);
         if (!hilo.Success)
         {
             return ToolResult.Error(hilo.Error?.Detail ?? "No se pudo abrir el mail.");

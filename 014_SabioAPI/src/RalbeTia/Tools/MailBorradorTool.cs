@@ -84,7 +84,7 @@ public sealed class MailBorradorTool(IAgendaMailService mail, AgendaSelrovikServ
         JsonElement arguments, ToolExecutionContext context, CancellationToken cancellationToken)
     {
         // Cut-off checks come first, so a blocked call never reaches the mail service.
-        var cortado = AgendaToolComun.Cortar(selrovik, context, negocio: true);
+        var cortado = AgendaToolComun.Cortar(selrovik, context, graba: true);
         if (cortado is not null)
         {
             return cortado;
@@ -166,7 +166,7 @@ public sealed class MailBorradorTool(IAgendaMailService mail, AgendaSelrovikServ
         {
             // When answering, the sending account is always the one holding the original message,
             // and "desde" is ignored.
-            elegido = buzones.FirstOrDefault(b => b.Id == r.buzon);
+            elegido = buzones.FirstOrDefault(b => b.Id == r.Buzon);
             if (elegido is null)
             {
                 return ToolResult.Error(
@@ -198,7 +198,7 @@ public sealed class MailBorradorTool(IAgendaMailService mail, AgendaSelrovikServ
         {
             Buzon = elegido.Id,
             Modo = modo.Value,
-            MensajeId = referencia?.mensaje,
+            MensajeId = referencia?.Mensaje,
             Para = destinatarios,
             Cc = copia,
             Asunto = asunto,
@@ -481,14 +481,14 @@ public sealed class MailBorradorTool(IAgendaMailService mail, AgendaSelrovikServ
             }
             // A generated file matches on its stored name exactly as sent, or by substring like
             // the message's files. When nothing matches, the default tuple leaves archivo null.
-            var generado = generados.FirstOrDefault(g => g.nombre == pedido.Trim()
-                || (AgendaToolComun.Normal(g.archivo.Nombre) ?? string.Empty).Contains(buscado, StringComparison.Ordinal)).archivo;
+            var generado = generados.FirstOrDefault(g => g.Id == pedido.Trim()
+                || (AgendaToolComun.Normal(g.Archivo.Nombre) ?? string.Empty).Contains(buscado, StringComparison.Ordinal)).Archivo;
             if (generado is not null)
             {
                 Sumar(generado.Nombre, generado.ContentType, generado.Datos, null, lista);
                 continue;
             }
-            var sugeridos = mensaje.Select(a => a.FileName).Concat(generados.Select(g => g.archivo.Nombre)).ToList();
+            var sugeridos = mensaje.Select(a => a.FileName).Concat(generados.Select(g => g.Archivo.Nombre)).ToList();
             return (null, "No encontré «" + pedido + "» entre los archivos de esta charla" +
                 (sugeridos.Count > 0 ? ": " + string.Join(", ", sugeridos.Take(10)) + "." : " (los que mandó el usuario en este mensaje o los que generaste).")
                 );

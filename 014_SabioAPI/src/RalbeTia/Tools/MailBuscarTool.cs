@@ -84,7 +84,7 @@ public sealed class MailBuscarTool(IAgendaMailService mail, AgendaSelrovikServic
 
     public async Task<ToolResult> ExecuteAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken cancellationToken)
     {
-        if (AgendaToolComun.Cortar(selrovik, context) is { } fueraDeServicio) { return fueraDeServicio; }
+        if (AgendaToolComun.Cortar(selrovik, context, false) is { } fueraDeServicio) { return fueraDeServicio; }
 
         (List<MailBuzonDTO>? buzones, string? aviso, ToolResult? perdido) = await MailToolComun.BuzonesAsync(mail);
         if (perdido is not null) { return perdido; }
@@ -143,7 +143,7 @@ public sealed class MailBuscarTool(IAgendaMailService mail, AgendaSelrovikServic
             // The KQL search covers the whole mailbox, but the junk folder is read on its own with
             // the same filters. Both reads start together and are awaited as a pair.
             Task<MailListaDTO> enTodo = mail.BuscarKqlAsync(buzon, Kql(texto, conAdjuntos, desde, soloNoLeidos), cancellationToken);
-            Task<MailListaDTO> enSpam = mail.MensajesAsync(buzon, "junkemail", busqueda: buscar, filtro: filtro, cancellationToken: cancellationToken);
+            Task<MailListaDTO> enSpam = mail.MensajesAsync(buzon, "junkemail", null, buscar, filtro, null, cancellationToken);
             await Task.WhenAll(enTodo, enSpam);
             lecturas.Add(enTodo.Result);
             lecturas.Add(enSpam.Result);
@@ -157,14 +157,14 @@ public sealed class MailBuscarTool(IAgendaMailService mail, AgendaSelrovikServic
         }
         else if (carpeta is not null)
         {
-            MailListaDTO lectura = await mail.MensajesAsync(buzon, carpeta, busqueda: buscar, filtro: filtro, cancellationToken: cancellationToken);
+            MailListaDTO lectura = await mail.MensajesAsync(buzon, carpeta, null, buscar, filtro, null, cancellationToken);
             lecturas.Add(lectura);
             hayMas = lectura.Siguiente is not null;
         }
         else
         {
             MailListaDTO[] enPropias = await Task.WhenAll(propias.Select(p =>
-                mail.MensajesAsync(p.Buzon, p.Id, busqueda: buscar, filtro: filtro, cancellationToken: cancellationToken)));
+                mail.MensajesAsync(p.Buzon, p.Id, null, buscar, filtro, null, cancellationToken)));
             lecturas.AddRange(enPropias);
             hayMas = enPropias.Any(r => r.Siguiente is not null);
         }
@@ -235,7 +235,7 @@ public sealed class MailBuscarTool(IAgendaMailService mail, AgendaSelrovikServic
 
             // The count in the metadata is 0 here. The hint to try «todas» is left out when
             // «todas» was already searched.
-            return ToolResult.Ok(sb.ToString(), new Dictionary<string, object?> { ["mails"] = 0 }, includeInConversation: false);
+            return ToolResult.Ok(sb.ToString(), new Dictionary<string, object?> { ["mails"] = 0 });
         }
 
         // En enviados y borradores importa a quién va, no de quién viene.
@@ -274,7 +274,7 @@ public sealed class MailBuscarTool(IAgendaMailService mail, AgendaSelrovikServic
         }
 
         sb.Append("\nPara leer uno entero o responderlo, pasá su link como `mail`; para lo que dicen sus archivos, a mail_adjuntos. Si los mostrás, lista corta, sin los links salvo que pida abrirlos.");
-        return ToolResult.Ok(sb.ToString(), new Dictionary<string, object?> { ["mails"] = resumenes.Count }, includeInConversation: false);
+        return ToolResult.Ok(sb.ToString(), new Dictionary<string, object?> { ["mails"] = resumenes.Count });
     }
 
     /// <summary>

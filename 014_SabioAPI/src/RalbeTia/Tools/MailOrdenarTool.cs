@@ -66,7 +66,7 @@ public sealed class MailOrdenarTool(IAgendaMailService mail, AgendaSelrovikServi
     {
         // Only some actions have their own label. Any other valid action, or an unrecognised one,
         // falls back to the generic text.
-        if (Accion(RalbeTia.Sdk.Tools.ToolArguments.GetString(arguments, "accion")) is { } a)
+        if (Accion(ToolArguments.GetString(arguments, "accion")) is { } a)
             return a switch
             {
                 MailAccion.Leido => "Marcando leído en tu mail",
@@ -86,7 +86,7 @@ public sealed class MailOrdenarTool(IAgendaMailService mail, AgendaSelrovikServi
         if (Cortar(selrovik, context, true) is { } corte)
             return corte;
 
-        if (Accion(RalbeTia.Sdk.Tools.ToolArguments.GetString(arguments, "accion")) is not { } accion)
+        if (Accion(ToolArguments.GetString(arguments, "accion")) is not { } accion)
             return ToolResult.Error("`accion`: leido, no_leido, marcar, desmarcar, archivar, mover, no_deseado, no_es_no_deseado o eliminar.");
 
         var mails = Lista(arguments, "mails");
@@ -101,12 +101,12 @@ public sealed class MailOrdenarTool(IAgendaMailService mail, AgendaSelrovikServi
 
         // Each mailbox gets its own request. The `!` holds because any null reference already
         // returned at the check above.
-        var porBuzon = referencias.Select(r => r!.Value).GroupBy(r => r.buzonId).ToList();
+        var porBuzon = referencias.Select(r => r!.Value).GroupBy(r => r.Buzon).ToList();
         // La carpeta por casilla: la conocida vale igual en todas; la pedida por nombre se busca entre
         // las del usuario en esa casilla, y si no está se corta acá, antes de mover nada.
         var destino = new Dictionary<string, string>();
         // The folder is read for every action, but it is only used when the action is mover.
-        var pedidoCarpeta = RalbeTia.Sdk.Tools.ToolArguments.GetString(arguments, "carpeta")?.Trim();
+        var pedidoCarpeta = ToolArguments.GetString(arguments, "carpeta")?.Trim();
         if (accion == MailAccion.Mover)
         {
             if (string.IsNullOrWhiteSpace(pedidoCarpeta))
@@ -132,7 +132,7 @@ public sealed class MailOrdenarTool(IAgendaMailService mail, AgendaSelrovikServi
                 var (propias, error) = await CarpetaPropiaAsync(mail, buzones.Where(b => b.Id == grupo.Key), pedidoCarpeta!, cancellationToken);
                 if (error is not null) return ToolResult.Error(error);
                 // If several folders match, the first one returned is used.
-                destino[grupo.Key] = propias[0].token;
+                destino[grupo.Key] = propias[0].Carpeta;
             }
         }
 
@@ -144,12 +144,12 @@ public sealed class MailOrdenarTool(IAgendaMailService mail, AgendaSelrovikServi
             // failed mailbox does not stop the loop, and the rest are still processed.
             var lote = await mail.RalsaRensync(new MailAccionRequestDTO
             {
-                Buzon = grupo.Key, Ids = grupo.Select(x => x.id).Distinct().ToList(),
+                Buzon = grupo.Key, Ids = grupo.Select(x => x.Mensaje).Distinct().ToList(),
                 Accion = accion, Carpeta = destino.GetValueOrDefault(grupo.Key)
             }, cancellationToken);
             // Only distinct ids are counted. For example, links to a, a and b in one mailbox add
             // 2. A failed batch adds nothing, even if the service applied part of it.
-            if (lote.Success) hechos += grupo.Select(x => x.id).Distinct().Count();
+            if (lote.Success) hechos += grupo.Select(x => x.Mensaje).Distinct().Count();
             else errores.Add(lote.Error?.Detail ?? "No se pudo.");
         }
 
