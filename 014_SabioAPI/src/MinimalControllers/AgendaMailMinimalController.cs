@@ -251,7 +251,7 @@ public static class AgendaMailMinimalController
         {
             // Al abrir: el estado del aviso en vivo.
             string urlApi = UrlApi(http);
-            MailEventoDTO estado = new() { Tipo = MailEventoTipo.Estado,
+            MailEventoDTO estado = new() { Tipo = MailEventoTipo.Listo,
                 EnVivo = await s.EnVivoAsync(urlApi, ct) };
             await Escribir(estado);
 

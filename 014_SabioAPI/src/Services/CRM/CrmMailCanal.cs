@@ -221,8 +221,8 @@ namespace SabioAPI.Services.CRM
                     cuerpo = cuerpo[..TopeTexto] + "…";
                 await tickets.AgregarMensajeClienteAsync(alias, ticket,
                     ("*" + hilo.Asunto + "*\n" + cuerpo).Trim(), cuenta,
-                    externalMessageId: "mail:" + mensaje.Id,
-                    externalUniqueKey: "mail:" + mensaje.Id);
+                    platformMessageId: "mail:" + mensaje.Id,
+                    idProveedor: "mail:" + mensaje.Id);
 
                 foreach (var adjunto in mensaje.Archivos)
                 {

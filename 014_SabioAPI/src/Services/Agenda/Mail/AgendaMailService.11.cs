@@ -262,7 +262,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
 
     private static readonly ConcurrentDictionary<string, (Dictionary<string, string> Etiquetas, DateTime Cuando)> EtiquetasGmailVistas = new(StringComparer.OrdinalIgnoreCase);
 
-    private static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, (string Codigo, int Id, string Carpeta, DateTime Desde)>> Vigilados = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, (string Alias, int Usuario, string Buzon, DateTime Vence)>> Vigilados = new(StringComparer.OrdinalIgnoreCase);
 
     private static readonly ConcurrentDictionary<string, ulong> HistorialesGmail = new(StringComparer.OrdinalIgnoreCase);
 

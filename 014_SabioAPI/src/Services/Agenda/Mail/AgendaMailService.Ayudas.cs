@@ -121,4 +121,29 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         try { return JsonNode.Parse(json)?["client_id"]?.GetValue<string>() ?? "?"; }
         catch (System.Text.Json.JsonException) { return "?"; }
     }
+
+    /// <summary>Los buzones de Gmail de una cuenta: el propio (clave: el id de la cuenta) y los compartidos ("id|dirección"), con su dirección y su vigía.</summary>
+    private static IEnumerable<(string Buzon, string Direccion, VigiaGmail? Vigia)> BuzonesGmail(Cuenta c)
+        => c.Buzones.Select(b => (c.Id + "|" + b.Direccion, b.Direccion, b.Gmail)).Prepend((c.Id, c.Direccion, c.Gmail));
+
+    /// <summary>Deja el vigía de un buzón de Gmail en la cuenta: en la propia o en el compartido de ese buzón.</summary>
+    private static void PonerVigia(Cuenta c, string buzon, VigiaGmail vigia)
+    {
+        if (buzon == c.Id) { c.Gmail = vigia; return; }
+        var compartido = c.Buzones.FirstOrDefault(b => string.Equals(c.Id + "|" + b.Direccion, buzon, StringComparison.OrdinalIgnoreCase));
+        if (compartido != null) compartido.Gmail = vigia;
+    }
+
+    /// <summary>Anota por dirección qué empresa, usuario y buzón vigila cada buzón de Gmail de la cuenta, para repartir los avisos que llegan.</summary>
+    private static void IndexarGmail(string alias, int usuario, Cuenta c)
+    {
+        foreach (var (buzon, direccion, vigia) in BuzonesGmail(c).Where(x => x.Vigia != null))
+            Vigilados.GetOrAdd(direccion.Trim(), _ => new(StringComparer.OrdinalIgnoreCase))[$"{alias}|{usuario}|{buzon}"] = (alias, usuario, buzon, vigia!.VenceUtc);
+    }
+
+    /// <summary>Quiénes vigilan una dirección de Gmail (empresa, usuario y buzón) con el vigía todavía vigente.</summary>
+    public static List<(string Alias, int Usuario, string Buzon)> VigiladosGmail(string direccion)
+        => Vigilados.TryGetValue(direccion.Trim(), out var d)
+            ? d.Values.Where(v => v.Vence > DateTime.UtcNow).Select(v => (v.Alias, v.Usuario, v.Buzon)).ToList()
+            : [];
 }
