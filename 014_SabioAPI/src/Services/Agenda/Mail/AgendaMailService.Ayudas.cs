@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.WebUtilities;
 using System.Text.Json.Nodes;
 using MimeKit;
 using QuataTia.DTOs.Agenda;
+using SabioAPI.Services.Cubos;
 
 namespace SabioAPI.Services.Agenda.Mail;
 
@@ -146,4 +147,51 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         => Vigilados.TryGetValue(direccion.Trim(), out var d)
             ? d.Values.Where(v => v.Vence > DateTime.UtcNow).Select(v => (v.Alias, v.Usuario, v.Buzon)).ToList()
             : [];
+
+    /// <summary>Las etiquetas de la cuenta de Gmail (id → nombre), guardadas por VidaEtiquetasGmail; <paramref name="refrescar"/> las vuelve a pedir.</summary>
+    private async Task<Dictionary<string, string>> EtiquetasGmailAsync(Abierto b, CancellationToken ct, bool refrescar = false)
+    {
+        if (!refrescar && EtiquetasGmailVistas.TryGetValue(b.Direccion, out var vistas) && vistas.Cuando + VidaEtiquetasGmail > DateTime.UtcNow)
+            return vistas.Etiquetas;
+        var r = await GmailAsync(b, HttpMethod.Get, "labels", null, ct);
+        var etiquetas = ((r.Ok ? r.Json?["labels"] as JsonArray : null) ?? [])
+            .Where(e => e?["id"] is not null)
+            .ToDictionary(e => e!["id"]!.GetValue<string>(), e => e!["name"]?.GetValue<string>() ?? string.Empty, StringComparer.Ordinal);
+        // Only a good answer is kept, so a failed read is asked again next time.
+        if (r.Ok) EtiquetasGmailVistas[b.Direccion] = (etiquetas, DateTime.UtcNow);
+        return etiquetas;
+    }
+
+    /// <summary>
+    /// Lo que tienen en común la fila de la lista y el mensaje entero, de un mensaje de Gmail: los encabezados del payload,
+    /// las etiquetas del sistema (UNREAD, STARRED, IMPORTANT, DRAFT, las pestañas de Otros) y las propias, por su nombre.
+    /// </summary>
+    private static T ResumenGmail<T>(JsonNode m, string buzon, IReadOnlyDictionary<string, string> nombres) where T : MailResumenDTO, new()
+    {
+        var carga = m["payload"];
+        var etiquetas = EtiquetasDe(m);
+        var asunto = Encabezado(carga, "Subject");
+        return new T
+        {
+            Id = m["id"]!.GetValue<string>(),
+            Buzon = buzon,
+            ConversacionId = m["threadId"]?.GetValue<string>(),
+            Asunto = !string.IsNullOrEmpty(asunto) ? asunto : "(sin asunto)",
+            De = DireccionesGmail(Encabezado(carga, "From")).FirstOrDefault(),
+            Para = DireccionesGmail(Encabezado(carga, "To")),
+            Vista = System.Net.WebUtility.HtmlDecode(m["snippet"]?.GetValue<string>() ?? string.Empty),
+            Fecha = CubosService.AhoraArgentina(LlegoGmail(m)),
+            Leido = !etiquetas.Contains("UNREAD"),
+            Marcado = etiquetas.Contains("STARRED"),
+            Adjuntos = ConArchivo(carga),
+            Importante = etiquetas.Contains("IMPORTANT"),
+            Borrador = etiquetas.Contains("DRAFT"),
+            Otros = EsOtrosGmail(etiquetas),
+            // Only the user's own labels (ids Label_…) are categories; system labels are read above.
+            Categorias = etiquetas.Where(e => e.StartsWith("Label_", StringComparison.Ordinal) && nombres.ContainsKey(e)).Select(e => nombres[e]).ToList()
+        };
+
+        static bool ConArchivo(JsonNode? parte)
+            => !string.IsNullOrEmpty(parte?["filename"]?.GetValue<string>()) || (parte?["parts"]?.AsArray() ?? []).Any(ConArchivo);
+    }
 }
