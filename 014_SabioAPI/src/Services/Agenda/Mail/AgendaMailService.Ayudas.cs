@@ -194,4 +194,43 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         static bool ConArchivo(JsonNode? parte)
             => !string.IsNullOrEmpty(parte?["filename"]?.GetValue<string>()) || (parte?["parts"]?.AsArray() ?? []).Any(ConArchivo);
     }
+
+    /// <summary>Los bytes de un mensaje MIME, tal como se sube a Gmail.</summary>
+    private static byte[] Bytes(MimeMessage mensaje)
+    {
+        using var ms = new MemoryStream();
+        mensaje.WriteTo(ms);
+        return ms.ToArray();
+    }
+
+    /// <summary>El cuerpo de una subida multipart a Gmail (uploadType=multipart): los metadatos JSON y después el mensaje en bruto.</summary>
+    private static Func<HttpContent> Multiparte(JsonNode metadatos, byte[] mime)
+        => () => new MultipartContent("related")
+        {
+            new StringContent(metadatos.ToJsonString(), System.Text.Encoding.UTF8, "application/json"),
+            new ByteArrayContent(mime) { Headers = { ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("message/rfc822") } }
+        };
+
+    /// <summary>Renueva el acceso de la cuenta con su refresh, bajo la fila del usuario: RenovacionDeToken hace el canje y deja grabado lo nuevo.</summary>
+    private Task<string?> RenovarAccesoAsync(string alias, int usuario, string cuenta, CancellationToken ct)
+        => ConFilaAsync<string?>(alias, usuario, new RenovacionDeToken { cuenta = cuenta, ct = ct, servicio = this }.RenovarAsync, false, ct);
+
+    /// <summary>Suma un buzón compartido a la cuenta; la dirección va recortada y en minúsculas, y una repetida no cambia nada.</summary>
+    public async Task<MailCuentasDTO> AgregarCompartidoAsync(string cuenta, string direccion)
+    {
+        var (alias, usuario) = Contexto();
+        if (alias is null)
+            return Fallar(new MailCuentasDTO(), CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
+        direccion = (direccion ?? string.Empty).Trim().ToLowerInvariant();
+        if (!MailReglas.DireccionValida(direccion))
+            return Fallar(new MailCuentasDTO(), CreateParameterError("Revisá la dirección del buzón compartido."));
+        try
+        {
+            return Mapear(await ConFilaAsync(alias, usuario, new AltaDeBuzon { cuenta = cuenta, direccion = direccion }.AnadirBuzon, true));
+        }
+        catch (FilaLlenaException e)
+        {
+            return Fallar(new MailCuentasDTO(), CreateParameterError(e.Message));
+        }
+    }
 }
