@@ -233,4 +233,19 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             return Fallar(new MailCuentasDTO(), CreateParameterError(e.Message));
         }
     }
+
+    /// <summary>Busca el id de una carpeta conocida de Outlook (inbox, sentitems, …) y lo anota en <paramref name="halladas"/> con su clave.</summary>
+    private Task BuscarConocidaAsync(Abierto abierto, string clave, System.Collections.Concurrent.ConcurrentDictionary<string, string> halladas, CancellationToken ct)
+        => new BusquedaDeCarpeta { halladas = halladas, lector = new LectorDeCarpetas { servicio = this, abierto = abierto, ct = ct } }.BuscarAsync(clave);
+
+    /// <summary>El árbol de carpetas de Outlook desde un nivel, con la clave de las conocidas (LectorDeCarpetas baja por las hijas).</summary>
+    private Task<List<MailCarpetaDTO>> CarpetasAsync(Abierto abierto, IReadOnlyDictionary<string, string> conocidas, JsonArray? valores, int nivel, CancellationToken ct)
+        => new LectorDeCarpetas { servicio = this, abierto = abierto, ct = ct, conocidas = conocidas }.LeerAsync(valores, nivel);
+
+    /// <summary>Un buzón compartido de Gmail se abre con la cuenta de servicio actuando como él (delegación de todo el dominio).</summary>
+    private async Task<(Abierto Abierto, QuataTia.DTOs.DTOModels.ErrorModelDTO Error)> AbrirCompartidoGmailAsync(Cuenta cuenta, string compartido, CancellationToken ct)
+    {
+        var (token, error) = await TokenDelegadoAsync(compartido, AlcanceDelegado, ct);
+        return token == null ? (null, CreateParameterError(error!)) : (new Abierto(token, "me", true, compartido, null), null);
+    }
 }
