@@ -248,4 +248,21 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         var (token, error) = await TokenDelegadoAsync(compartido, AlcanceDelegado, ct);
         return token == null ? (null, CreateParameterError(error!)) : (new Abierto(token, "me", true, compartido, null), null);
     }
+
+    /// <summary>Busca con KQL en un buzón, o con "*" en todos los del usuario, juntos y los más nuevos primero.</summary>
+    public async Task<MailListaDTO> BuscarKqlAsync(string buzon, string kql, CancellationToken ct)
+    {
+        if (buzon != "*") return await BuscarEnAsync(buzon, kql, ct);
+        var (alias, usuario) = Contexto();
+        if (alias is null)
+            return Fallar(new MailListaDTO(), CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
+        var buzones = await TodosAsync(alias, usuario);
+        return Juntar(buzones, await Task.WhenAll(buzones.Select(b => BuscarEnAsync(b, kql, ct))), true);
+    }
+
+    /// <summary>Desde los trabajos de fondo, sin pedido: renueva los avisos al instante del usuario hacia la dirección pública de la API (sin ella, Microsoft no tiene adónde avisar).</summary>
+    public async Task MantenerEnVivoAsync(string alias, int usuario, CancellationToken ct)
+    {
+        if (oauth.UrlPublicaApi is { } publica) await EnVivoAsync(alias, usuario, publica.TrimEnd('/') + RutaAvisos, ct);
+    }
 }
