@@ -30,14 +30,14 @@ namespace SabioAPI.Services.MercadoLibre
         /// <returns>Cuántos se fijaron y cuántos quedaron afuera, o null si el precio no lo manda esta empresa.</returns>
         private async Task<(int Fijados, int Afuera)?> MantenerAsync(string alias, List<MercadoLibrePrecioMasivoDTO> precios, CancellationToken ct)
         {
-            var (api, conexion) = await afja.ApiAsync(alias, ct);
-            var reglas = MercadoLibreVinculos.Reglas(await afja.LeerReglasAsync(alias, ct));
+            var (api, conexion) = await conexiones.ApiAsync(alias, ct);
+            var reglas = MercadoLibreVinculos.Reglas(await conexiones.LeerReglasAsync(alias, ct));
 
             // Sin el precio en manos no hay nada que guardar.
             if (reglas.Manda != MercadoLibreManda.Nosotros) return null;
 
-            var cuenta = afjb.Leer(alias, conexion.VendedorId);
-            var db = afiz.CreateDbContext(alias);
+            var cuenta = mapa.Leer(alias, conexion.VendedorId);
+            var db = dbFactory.CreateDbContext(alias);
             try
             {
                 var vinculos = await MercadoLibreVinculos.ResolverAsync(db, cuenta, ct);
@@ -46,7 +46,7 @@ namespace SabioAPI.Services.MercadoLibre
                 var conArticulo = precios.Select(p => (p, codart: vinculos.PorItem.GetValueOrDefault(p.Id).Item1)).Where(x => x.codart is not null).ToList();
                 var codigos = conArticulo.Select(x => x.codart!).Distinct().ToList();
                 // Skips the cost calculation entirely when no price has an article.
-                var publicables = codigos.Count == 0 ? [] : await afjc.CalcularAsync(db, reglas, codigos, ct, todosLosDeudores: true);
+                var publicables = codigos.Count == 0 ? [] : await calculo.CalcularAsync(db, reglas, codigos, ct, desglose: true);
 
                 var movidos = await db.Articulos_Meli.Where(m => codigos.Contains(m.Codart)).ToListAsync(ct);
                 var fijados = 0;
@@ -157,6 +157,39 @@ namespace SabioAPI.Services.MercadoLibre
             return fila;
         }
 
+        /// <summary>Simula, para cada publicación pedida, el precio (o el que deja el margen pedido), lo que cobra
+        /// Mercado Libre y lo que queda. No escribe nada.</summary>
+        public async Task<MercadoLibrePreciosSimuladosDTO> SimularPreciosAsync(MercadoLibreSimularPreciosRequestDTO pedido, CancellationToken ct = default)
+        {
+            var dto = new MercadoLibrePreciosSimuladosDTO();
+            var alias = Alias();
+            if (alias is null) return Fallar(dto, CreateUnauthorizedError("No se pudo identificar la empresa."));
+            try
+            {
+                var (api, conexion) = await conexiones.ApiAsync(alias, ct);
+                var reglas = MercadoLibreVinculos.Reglas(await conexiones.LeerReglasAsync(alias, ct));
+                dto.MargenMinimo = reglas.MargenMinimo;
+                var cuenta = mapa.Leer(alias, conexion.VendedorId);
+                await using var db = dbFactory.CreateDbContext(alias);
+                var vinculos = await MercadoLibreVinculos.ResolverAsync(db, cuenta, ct);
+                var codigos = pedido.Items.Select(p => vinculos.PorItem.GetValueOrDefault(p.Id).Codart).OfType<string>().Distinct().ToList();
+                var publicables = codigos.Count == 0 ? [] : await calculo.CalcularAsync(db, reglas, codigos, ct, desglose: true);
+                foreach (var p in pedido.Items)
+                {
+                    // El costo es el del artículo vinculado antes del recargo; sin vínculo se simula sin margen.
+                    var codart = vinculos.PorItem.GetValueOrDefault(p.Id).Codart;
+                    var costo = codart is null ? null : publicables.GetValueOrDefault(codart)?.Desglose?.AntesDelRecargo;
+                    dto.Items.Add(await SimularAsync(api, cuenta.Items.GetValueOrDefault(p.Id), p, costo, pedido, ct));
+                }
+                return dto;
+            }
+            catch (MercadoLibreSinConexionException ex) { return Fallar(dto, CreateParameterError(ex.Message)); }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or MercadoLibreApiException)
+            {
+                return Fallar(dto, CreateParameterError("Mercado Libre no respondió. Probá de nuevo en un rato."));
+            }
+        }
+
         /// <summary>
         /// Pausar, activar, finalizar o volver a mandar. Las primeras tres cambian el estado y la cuarta manda de nuevo
         /// los artículos vinculados. Cada una acierta o falla sola — una no existe y las demás igual — y el resumen
@@ -182,7 +215,7 @@ namespace SabioAPI.Services.MercadoLibre
 
             MercadoLibreApi api;
             MercadoLibreConexion conexion;
-            try { (api, conexion) = await afja.ApiAsync(alias, ct); }
+            try { (api, conexion) = await conexiones.ApiAsync(alias, ct); }
             catch (MercadoLibreSinConexionException ex) { return Fallar(dto, CreateParameterError(ex.Message)); }
 
             var codigos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -198,7 +231,7 @@ namespace SabioAPI.Services.MercadoLibre
                     // Libre reports, not what was asked for.
                     var leido = await api.LeerAsync($"items/{Uri.EscapeDataString(id)}", ct);
                     if (leido is not null)
-                        afjb.Guardar(alias, conexion.VendedorId, MercadoLibreMapa.DesdeItem(leido));
+                        mapa.Guardar(alias, conexion.VendedorId, MercadoLibreMapa.DesdeItem(leido));
                     dto.Hechos++;
                 }
                 catch (MercadoLibreApiException ex) { dto.Fallas.Add(new() { Clave = id, Texto = ex.ParaElUsuario }); }
@@ -209,24 +242,24 @@ namespace SabioAPI.Services.MercadoLibre
             if (pedido.Accion == "reenviar")
             {
                 // El código de cada una sale de los vínculos guardados, no de la pantalla.
-                var db = afiz.CreateDbContext(alias);
+                var db = dbFactory.CreateDbContext(alias);
                 try
                 {
-                    var vinculos = await MercadoLibreVinculos.ResolverAsync(db, afjb.Leer(alias, conexion.VendedorId), ct);
+                    var vinculos = await MercadoLibreVinculos.ResolverAsync(db, mapa.Leer(alias, conexion.VendedorId), ct);
                     foreach (var (cod, vs) in vinculos.PorCodart)
                         if (vs.Any(d => pedido.Ids.Contains(d.ItemId, StringComparer.OrdinalIgnoreCase))) codigos.Add(cod);
 
-                    using var scope = afjg.CreateScope();
+                    using var scope = scopes.CreateScope();
                     var pub = scope.ServiceProvider.GetRequiredService<MercadoLibrePublicador>();
                     // If sending now fails, the codes are queued to go out later rather than lost.
-                    var enviado = await pub.MandarAsync(alias, forzar: false, codigos.ToList(), ct);
-                    if (!enviado) afjf.Encolar(alias, codigos);
+                    var enviado = await pub.MandarAsync(alias, todo: false, codigos.ToList(), ct);
+                    if (!enviado) salida.Encolar(alias, codigos);
                 }
                 finally { await db.DisposeAsync(); }
             }
 
             var verbo = pedido.Accion switch { "pausar" => "pausó", "activar" => "activó", "finalizar" => "finalizó", _ => "volvió a mandar" };
-            afjd.Registrar(alias, new MercadoLibreActividadDTO
+            actividad.Registrar(alias, new MercadoLibreActividadDTO
             {
                 Sentido = MercadoLibreSentido.HaciaMercadoLibre,
                 Resultado = dto.Fallas.Count == 0 ? MercadoLibreResultado.Hecho : MercadoLibreResultado.ConError,

@@ -39,7 +39,7 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
 
         if (reglas.CuentaBancariaCobro is { } nroBanco)
         {
-            await using SabioDbContext.SabioDbContext banco = erp.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext banco = dbFactory.CreateDbContext(alias);
 
             bool existeBanco = await banco.Cuebancos.AsNoTracking().AnyAsync(b => b.Numero == nroBanco, ct);
 
@@ -77,7 +77,7 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
 
         if (!string.IsNullOrWhiteSpace(reglas.ComprobanteFactura))
         {
-            await using SabioDbContext.SabioDbContext otro = erp.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext otro = dbFactory.CreateDbContext(alias);
 
             // When no order table is resolved for the invoice receipt, the rule check is skipped
             // and saving proceeds.
@@ -102,7 +102,7 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
         await conexiones.GuardarReglasAsync(alias, JsonSerializer.Serialize(reglas, Json), ct);
         // The cursor is marked active only when rules send something to the marketplace; with
         // Manda set to Nada the ERP only pulls sales.
-        cursor.Marcar(alias, reglas.Manda != MercadoLibreManda.Nada);
+        activas.Marcar(alias, reglas.Manda != MercadoLibreManda.Nada);
 
         // Only the listing-related part of the rules (DePublicar) is compared, so changing
         // receipt, cash box or invoice settings alone does not requeue every listing.
@@ -110,7 +110,7 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
 
         if (cambio && reglas.Manda != MercadoLibreManda.Nada)
         {
-            lotes.EncolarTodo(alias);
+            salida.EncolarTodo(alias);
         }
 
         actividad.Registrar(alias, new MercadoLibreActividadDTO
@@ -125,7 +125,7 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
         dto.Reglas = reglas;
         // The response is filled with the ERP options after saving, so the caller sees the stored
         // rules with current choices.
-        await using SabioDbContext.SabioDbContext db = erp.CreateDbContext(alias);
+        await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
         await OpcionesAsync(db, dto, ct);
 
         dto.Mensaje = reglas.Manda == MercadoLibreManda.Nada

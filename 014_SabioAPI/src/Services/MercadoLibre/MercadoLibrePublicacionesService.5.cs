@@ -13,7 +13,7 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
     /// first, then whole-listing links. Failures are collected in the result, not thrown, so one
     /// rejected listing does not stop the rest.
     /// </summary>
-    public async Task<MercadoLibreResultadoDTO> VincularAsync(MercadoLibreVincularRequest pedido, CancellationToken ct)
+    public async Task<MercadoLibreResultadoDTO> VincularAsync(MercadoLibreVincularRequestDTO pedido, CancellationToken ct)
     {
         var mal = new MercadoLibreResultadoDTO();
         var alias = this.Alias();
@@ -30,8 +30,8 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
             return Fallar(mal, ServiceErrorBase.CreateParameterError("Conectá primero la cuenta de Mercado Libre."));
         }
 
-        var catalogo = this.catalogos.Leer(alias, conexion.VendedorId);
-        await using var dbContext = this.dbContextFactory.CreateDbContext(alias);
+        var catalogo = this.mapa.Leer(alias, conexion.VendedorId);
+        await using var dbContext = this.dbFactory.CreateDbContext(alias);
 
         // Codes are trimmed and deduplicated case-insensitively before the lookup. Later lookups
         // trim again so they match the same keys.
@@ -94,7 +94,7 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
                     }
                 }
 
-                this.catalogos.Guardar(alias, conexion.VendedorId, publicacion);
+                this.mapa.Guardar(alias, conexion.VendedorId, publicacion);
 
                 mal.Hechos += nuevos.Count;
                 sincronizadas.UnionWith(nuevos.Values.OfType<string>());
@@ -171,7 +171,7 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
 
                 // El SKU lo tiene Mercado Libre recién ahora: en el catálogo se anota recién cuando él lo confirma.
                 publicacion.Sku = codart;
-                this.catalogos.Guardar(alias, conexion.VendedorId, publicacion);
+                this.mapa.Guardar(alias, conexion.VendedorId, publicacion);
             }
             else
             {
@@ -216,18 +216,18 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
             reglas.Manda = manda;
             await this.conexiones.GuardarReglasAsync(alias, JsonSerializer.Serialize(reglas, Json), ct);
 
-            this.sincronizacion.Marcar(alias, manda != MercadoLibreManda.Ninguno);
+            this.activas.Marcar(alias, manda != MercadoLibreManda.Ninguno);
 
             // Pasar a sincronizar, también, encola de entrada todos los artículos.
             if (manda != MercadoLibreManda.Ninguno)
             {
-                this.cola.EncolarTodo(alias);
+                this.salida.EncolarTodo(alias);
             }
         }
         // Solo vincular (sin decir quién manda) refleja de entrada las publicaciones recién vinculadas.
-        else if (sincronizadas.Count > 0 && this.sincronizacion.Activa(alias))
+        else if (sincronizadas.Count > 0 && this.activas.Activa(alias))
         {
-            this.cola.Encolar(alias, sincronizadas);
+            this.salida.Encolar(alias, sincronizadas);
         }
 
         // The log reads as an unlink only when every requested link has a null code. A mixed
