@@ -43,7 +43,7 @@ public sealed partial class MercadoLibreVentasErp
             .FirstOrDefaultAsync(ct);
         if (encontrada is > 0) return (encontrada.Value, null);
 
-        var datos = await this.abm.ObtenerDatosAltaRapidaAsync(-2);
+        var datos = await this.cuentas.ObtenerDatosAltaRapidaAsync(-2);
         if (!datos.Success || datos.TipoSugerido == 0)
             return (0, $"No se pudo dar de alta al comprador: {datos.Error?.Detail ?? "no hay un tipo de cuenta de clientes."}");
 
@@ -58,10 +58,10 @@ public sealed partial class MercadoLibreVentasErp
             : 1;
         // If the quick-create data has no VAT regime for that AFIP code, the fallback is regime 1
         // for code 1 and regime 3 for any other code.
-        var regIva = datos.RegIva.FirstOrDefault(r => r.AfipId == afip)?.Numero
+        var regIva = datos.RegIva.FirstOrDefault(r => r.CodigoAfip == afip)?.Numero
             ?? (short)(afip == 1 ? 1 : 3);
 
-        var alta = await this.abm.AltaRapidaAsync(new CuentaAltaRapidaRequestDTO
+        var alta = await this.cuentas.AltaRapidaAsync(new CuentaAltaRapidaRequestDTO
         {
             Clave = $"mercadolibre-{venta.CompradorId}-{documento}",
             Tipo = datos.TipoSugerido,

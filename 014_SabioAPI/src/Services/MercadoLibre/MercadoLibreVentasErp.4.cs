@@ -28,7 +28,7 @@ public sealed partial class MercadoLibreVentasErp
         string factura = reglas.ComprobanteFactura.Trim();
         string marca = Marca(venta.Id);
 
-        await using SabioDbContext.SabioDbContext context = _contextFactory.CreateDbContext(alias);
+        await using SabioDbContext.SabioDbContext context = dbFactory.CreateDbContext(alias);
 
         // Ya facturada: la factura lleva la marca de la venta y no está anulada.
         var yaGrabada = await context.Movcontables.AsNoTracking()
@@ -46,14 +46,14 @@ public sealed partial class MercadoLibreVentasErp
             return new MercadoLibreGrabado(null, null,
                 "El pedido de la venta no está (o está anulado).");
 
-        ComprobanteConfigDTO plan = await _comprobantes.GetConfigComprobanteContableAsync(alias, factura);
+        ComprobanteConfigDTO plan = await sistema.GetConfigComprobanteContableAsync(alias, factura);
         // A type whose number is typed in from the paper form cannot be saved without a user, so
         // it is refused before any other work.
         if (plan.EsTipnumIngresado)
             return new MercadoLibreGrabado(null, null,
                 $"{factura} lleva el número del papel: no se puede facturar solo. Elegí otro comprobante en Ajustes.");
 
-        Dictionary<string, ComprobantesModel> comprobantes = await _comprobantes.GetComprobantesAsync(alias);
+        Dictionary<string, ComprobantesModel> comprobantes = await sistema.GetComprobantesAsync(alias);
         int? clase = comprobantes.GetValueOrDefault(factura)?.Libiva;
 
         // Class 3 on the invoice type forces split VAT. Otherwise it depends on the customer
@@ -113,7 +113,7 @@ public sealed partial class MercadoLibreVentasErp
 
         // El talonario se sugiere con el punto de venta y el depósito del usuario que apretó el botón.
         int userId = int.TryParse(
-            _httpContextAccessor.HttpContext?.User.Claims
+            http.HttpContext?.User.Claims
                 .FirstOrDefault(c => c.Type == "UserId")?.Value, out int uid) ? uid : 0;
         var usuario = await context.Usuarios.AsNoTracking()
             .Where(u => u.Numero == userId)
@@ -154,7 +154,7 @@ public sealed partial class MercadoLibreVentasErp
                 Obsolmedorn = $"Venta de Mercado Libre {venta.Id} de {venta.Comprador}.",
                 Talonario = talonario,
                 TalonarioLetra = talonarios
-                    .FirstOrDefault(t => t.Talonario == talonario)?.Letra ?? letra,
+                    .FirstOrDefault(t => t.Numero == talonario)?.Letra ?? letra,
                 Nrodes = marca,
                 NombreConsumidorFinal = venta.Fiscal?.Letra == "B"
                     ? venta.Fiscal.Nombre
@@ -168,7 +168,7 @@ public sealed partial class MercadoLibreVentasErp
         // Si la venta se cobró, el cobro va con la caja de este turno.
         int idTurnoCaja = venta.Estado == "paid" && reglas.CuentaBancariaCobro.HasValue
                                                  && reglas.CajaCobro is short cajaCobro
-            ? await _reposicionCaja.ObtenerTurnoCajaAbiertaAsync(cajaCobro)
+            ? await cobros.ObtenerTurnoCajaAbiertaAsync(cajaCobro)
             : 0;
 
         if (venta.Estado == "paid" && reglas.CuentaBancariaCobro is short cuentaCobro && idTurnoCaja > 0)
@@ -200,7 +200,7 @@ public sealed partial class MercadoLibreVentasErp
             }
         }
 
-        GrabarVenComResponse respuesta = await _grabarVentas.GrabarComprobanteVentaAsync(request);
+        GrabarVenComResponse respuesta = await contables.GrabarComprobanteVentaAsync(request);
 
         // A rejection on the payment tab is retried once as credit with no cash shift and no
         // transfers. Any other failure, or a failure on the retry, is reported as is.
@@ -213,7 +213,7 @@ public sealed partial class MercadoLibreVentasErp
             // The retry changes the sale's terms, so it gets its own idempotency key. Reusing the
             // first key could hand back the rejected result instead of saving again.
             request.IdempotencyKey = $"mercadolibre-factura-{alias}-{venta.Id}-ctacte";
-            respuesta = await _grabarVentas.GrabarComprobanteVentaAsync(request);
+            respuesta = await contables.GrabarComprobanteVentaAsync(request);
         }
 
         // A save counts only with a positive entry number. Later outcomes are checked in order,

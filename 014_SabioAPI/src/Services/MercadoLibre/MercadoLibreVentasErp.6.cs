@@ -20,7 +20,7 @@ public sealed partial class MercadoLibreVentasErp
         decimal? importe,
         string? porque,
         string? alias,
-        MercadoLibreReglasGrabado reglas,
+        MercadoLibreReglasDTO reglas,
         CancellationToken ct,
         string? clave = null,
         Dictionary<string, decimal>? cantidades = null)
@@ -57,7 +57,7 @@ public sealed partial class MercadoLibreVentasErp
         if (fac is null || fac.Fecanu is not null)
             return new MercadoLibreGrabado(null, null, "La factura de la venta no está (o está anulada).", null);
 
-        var config = await config_.GetConfigComprobanteContableAsync(alias, nota);
+        var config = await sistema.GetConfigComprobanteContableAsync(alias, nota);
         // Books numbered from paper need a number typed by hand and can't be emitted
         // automatically.
         if (config.EsTipnumIngresado)
@@ -65,7 +65,7 @@ public sealed partial class MercadoLibreVentasErp
                 $"{nota} lleva el número del papel: no se puede hacer sola. Elegí otra nota de crédito en Ajustes.",
                 null);
 
-        var comprobantes = await config_.GetComprobantesAsync(alias);
+        var comprobantes = await sistema.GetComprobantesAsync(alias);
         var libiva = comprobantes.GetValueOrDefault(nota)?.Libiva;
         // Libiva 3 or a customer that itemizes tax takes the net unit price; otherwise the line
         // total goes in as the price.
@@ -133,7 +133,7 @@ public sealed partial class MercadoLibreVentasErp
         var talonarios = await ComprobanteLetraTalonarioHelper.ListarTalonariosAsync(dal, nota, letra, false);
 
         // El talonario se elige según el punto de venta y el depósito del usuario.
-        var usuario = httpContextAccessor.HttpContext?.User.Claims
+        var usuario = http.HttpContext?.User.Claims
             .FirstOrDefault(c => c.Type == "UserId")?.Value;
         // If the claim is missing or not numeric, userId stays 0 and no user row matches, so point
         // of sale and warehouse fall back to 0.
@@ -174,7 +174,7 @@ public sealed partial class MercadoLibreVentasErp
                 .FirstOrDefaultAsync(ct))
             : (reglas.Vendedor ?? 0);
 
-        var grabado = await comprobantes_.GrabarComprobanteVentaAsync(new GrabarVenComRequest
+        var grabado = await contables.GrabarComprobanteVentaAsync(new GrabarVenComRequest
         {
             IdempotencyKey = $"mercadolibre-nota-{alias}-{venta.Id}{(clave is null ? "" : $"-{clave}")}",
             CodigoComprobante = nota,
@@ -192,7 +192,7 @@ public sealed partial class MercadoLibreVentasErp
                               $"{porque ?? "cancelada"}: " +
                               (clave is null ? $"anula la factura {venta.Factura}." : $"sobre la factura {venta.Factura}."),
                 Talonario = talonario,
-                TalonarioLetra = talonarios.FirstOrDefault(t => t.Talonario == talonario)?.Letra ?? letra,
+                TalonarioLetra = talonarios.FirstOrDefault(t => t.Numero == talonario)?.Letra ?? letra,
                 Nrodes = marca,
                 // Una B va con el nombre del comprador.
                 NombreConsumidorFinal = venta.Fiscal?.Letra == "B" ? venta.Fiscal.Nombre : null

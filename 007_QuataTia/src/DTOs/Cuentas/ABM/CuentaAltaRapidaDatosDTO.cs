@@ -13,7 +13,7 @@ public class CuentaAltaRapidaDatosDTO : ResponseModelDTO
     public bool PuedeCargarLimite { get; set; }
     public bool PuedeDuplicarCuit { get; set; }
     public string PuntaInfoAdicDefault { get; set; } = string.Empty;
-    public List<object> RegIva { get; set; } = new();
+    public List<CuentaAltaRapidaRegIvaDTO> RegIva { get; set; } = new();
     public decimal RegivaDefault { get; set; }
     public short TipoSugerido { get; set; }
     public List<object> Tipos { get; set; } = new();

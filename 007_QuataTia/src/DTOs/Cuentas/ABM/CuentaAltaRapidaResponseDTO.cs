@@ -9,6 +9,6 @@ public class CuentaAltaRapidaResponseDTO : ResponseModelDTO
     public string Nombre { get; set; } = string.Empty;
     public string NombreExistente { get; set; } = string.Empty;
     public int NumInt { get; set; }
-    public int NumIntExistente { get; set; }
+    public int? NumIntExistente { get; set; }
     public int Numero { get; set; }
 }
