@@ -13,7 +13,7 @@ public sealed partial class MercadoLibreVentasErp
     /// Grabá el pedido de la venta. Si ya hay un pedido vigente con la <see cref="Marca"/> de la venta devuelve su
     /// número; si no, arma el carrito, lo calcula y lo graba.
     /// </summary>
-    public async Task<MercadoLibreGrabado> GrabarAsync(string alias, MercadoLibreVenta venta, MercadoLibreReglas reglas, CancellationToken ct)
+    public async Task<MercadoLibreGrabado> GrabarAsync(string alias, MercadoLibreVentaDTO venta, MercadoLibreReglasDTO reglas, CancellationToken ct)
     {
         // Any unlinked line rejects the whole sale before a database context is opened, so nothing
         // is read or written for it.
@@ -25,7 +25,7 @@ public sealed partial class MercadoLibreVentasErp
                 + $"{(sinCodart.Combinacion is null ? "" : $" · {sinCodart.Combinacion}")}) no está vinculada a ningún artículo. Vinculala y la venta entra sola.", null);
         }
 
-        await using var db = afkl.CreateDbContext(alias);
+        await using var db = dbFactory.CreateDbContext(alias);
 
         var compro = await ComprobantePedidoAsync(db, reglas, ct);
         if (compro is null)
@@ -66,7 +66,7 @@ public sealed partial class MercadoLibreVentasErp
         var porCodigo = articulos.ToDictionary(a => a.Codigo.Trim(), StringComparer.OrdinalIgnoreCase);
 
         var elegible = reglas.Lista;
-        var vendedor = await afks.ObtenerAsync(compro, ctacte, false);
+        var vendedor = await listasComprobante.ObtenerAsync(compro, ctacte, false);
         var lista = ListaDelPedido(elegible, vendedor);
 
         var estado = await EstadoDelPedidoAsync(alias, compro, reglas);
@@ -146,7 +146,7 @@ public sealed partial class MercadoLibreVentasErp
             Lineas = lineas,
         };
 
-        var grabado = await afkm.GrabarContraComprobanteSilenciosoAsync(req);
+        var grabado = await nocon.GrabarContraComprobanteSilenciosoAsync(req);
         // A missing internal number is treated as failure even when Success is set.
         if (!grabado.Success || grabado.Numint <= 0)
         {
