@@ -22,6 +22,7 @@ namespace BE_Queries
             NoContables = new QueryNoContables(this);
             Familias = new QueryFamilias(this);
             Contables = new QueryContables(this);
+            Cuentas = new QueryCuentas(this);
         }
 
         public QueryPermisos Permisos { get; }
@@ -30,6 +31,7 @@ namespace BE_Queries
         public QueryNoContables NoContables { get; }
         public QueryFamilias Familias { get; }
         public QueryContables Contables { get; }
+        public QueryCuentas Cuentas { get; }
 
         /// <summary>
         /// Compila la consulta: los valores quedan como parametros (@p0, @p1...), nunca en el texto.
