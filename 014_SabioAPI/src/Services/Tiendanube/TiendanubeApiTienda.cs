@@ -13,9 +13,15 @@ public sealed class TiendanubeApiTienda
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private static readonly TimeSpan Espera = TimeSpan.FromSeconds(30);
 
+    /// <summary>Lo último que dijo la API de cada tienda sobre su ritmo: los pedidos que le quedan libres y el tope.</summary>
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<long, (int Libre, int Tope)> Ritmos = new();
+
     private readonly HttpClient _http;
     private readonly string _base;
     private readonly string _token;
+
+    /// <summary>El ritmo de la tienda según la última respuesta de la API, o null si todavía no hubo ninguna.</summary>
+    public static (int Libre, int Tope)? Ritmo(long tiendaId) => Ritmos.TryGetValue(tiendaId, out var ritmo) ? ritmo : null;
 
     public TiendanubeApiTienda(HttpClient http, string baseTienda, string token)
     {
@@ -101,6 +107,10 @@ public sealed class TiendanubeApiTienda
             corte.CancelAfter(Espera);
             using var res = await _http.SendAsync(req, corte.Token);
             string texto = await res.Content.ReadAsStringAsync(corte.Token);
+            if (long.TryParse(_base[(_base.LastIndexOf('/') + 1)..], out long tienda)
+                && res.Headers.TryGetValues("x-rate-limit-remaining", out var libres) && int.TryParse(libres.FirstOrDefault(), out int libre)
+                && res.Headers.TryGetValues("x-rate-limit-limit", out var topes) && int.TryParse(topes.FirstOrDefault(), out int tope))
+                Ritmos[tienda] = (libre, tope);
             if (res.IsSuccessStatusCode)
             {
                 int? total = res.Headers.TryGetValues("x-total-count", out var v) && int.TryParse(v.FirstOrDefault(), out int n) ? n : null;

@@ -451,7 +451,7 @@ public sealed class TiendanubePedidosService : TiendanubeServicioBase, ITiendanu
         {
             try
             {
-                var falla = await envios.MoverAsync(alias, api, id, pedido, quien, ct);
+                var falla = await envios.MoverAsync(alias, api, id, new TiendanubeEnvioRequestDTO { Accion = pedido.Accion }, quien, ct);
                 if (falla is not null) resultado.Fallidos.Add($"#{pedidos.Leer(alias, id)?.Numero ?? id}: {falla}");
                 else resultado.Hechos++;
             }
