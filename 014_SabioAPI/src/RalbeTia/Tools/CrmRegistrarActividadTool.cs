@@ -84,11 +84,11 @@ public sealed partial class CrmRegistrarActividadTool : IAgentTool
                     ["adjuntar_archivos"] = new JsonObject { ["type"] = "boolean", ["description"] = "Adjuntar los archivos de este mensaje (alta: sí por defecto; edición: sólo con true)." },
                 },
             },
+            Category = ToolCategory.Semantic,
+            RequiredCapability = "agent.planner",
+            RequiereAlcanceEmpresa = true,
+            Limits = new ToolLimits(4000, 90),
         };
-        Descriptor.Category = ToolCategory.Semantic;
-        Descriptor.RequiredCapability = "agent.planner";
-        Descriptor.RequiereAlcanceEmpresa = true;
-        Descriptor.Limits = new ToolLimits(4000, 90);
     }
 
     public ToolDescriptor Descriptor { get; }
@@ -219,6 +219,93 @@ public sealed partial class CrmRegistrarActividadTool : IAgentTool
         // its own leading separator.
         return ToolResult.Ok($"Tarea #{creada.Numero} creada: «{creada.Titulo}», {creada.CuentaNombre}, {CrmEtapas.SinPrefijo(creada.EstadoNombre)}, " +
             $"responsable {creada.ResponsableNombre}, vence {creada.Vencimiento:dd/MM/yyyy}.{aplicar}");
+    }
+
+    /// <summary>
+    /// Edición: cambia sólo lo que se pasó (cliente, título/descripción, solución, tipo, etapa, responsable, motivo,
+    /// vencimiento), la cierra (realizada) o la reabre, y suma los extras del Planner. Contesta qué cambió.
+    /// </summary>
+    private async Task<ToolResult> ActualizarAsync(string alias, int numero, JsonElement arguments, CrmComercialCatalogosDTO catalogos, DateTime? vencimiento, CrmPlannerToolComun.ExtrasPedidos extras, ToolExecutionContext context, CancellationToken ct)
+    {
+        var actual = await comercial.ObtenerAsync(alias, numero, ct);
+        if (actual is null)
+        {
+            return ToolResult.Error($"No existe la tarea {numero}.");
+        }
+        var cambios = new List<string>();
+        var dto = new CrmOportunidadGuardarDTO
+        {
+            Tipo = actual.Tipo, Cuenta = actual.Cuenta, Estado = actual.Estado, Responsable = actual.Responsable,
+            Motivo = actual.Motivo, Problema = actual.Problema, Solucion = actual.Solucion, FechaAlta = actual.FechaAlta,
+            Vencimiento = actual.Vencimiento, Realizada = actual.Realizada, Pago = actual.Pago,
+        };
+
+        if (ToolArguments.GetString(arguments, "cliente")?.Trim() is { Length: > 0 } cliente)
+        {
+            var (cuenta, cuentaNombre, errorCuenta) = await CrmComercialToolComun.CuentaAsync(comercial, alias, cliente, ct);
+            if (errorCuenta is not null)
+            {
+                return ToolResult.Error(errorCuenta);
+            }
+            if (cuenta != dto.Cuenta) { dto.Cuenta = cuenta; cambios.Add("cliente " + cuentaNombre); }
+        }
+        var tipos = catalogos.Tipos.Select(t => (t.Numero, CrmEtapas.SinPrefijo(t.Nombre))).ToList();
+        var (tipo, errorTipo) = CrmComercialToolComun.Resolver("tipo", ToolArguments.GetString(arguments, "tipo"), tipos);
+        var responsables = catalogos.Responsables.Select(r => (r.Numero, r.Nombre)).ToList();
+        var (responsable, errorResp) = CrmComercialToolComun.Resolver("responsable", ToolArguments.GetString(arguments, "responsable"), responsables);
+        var motivos = catalogos.Motivos.Select(m => (m.Numero, m.Nombre)).ToList();
+        var (motivo, errorMotivo) = CrmComercialToolComun.Resolver("motivo", ToolArguments.GetString(arguments, "motivo"), motivos);
+        var etapas = Etapas(catalogos, tipo ?? dto.Tipo);
+        var (estado, errorEtapa) = CrmComercialToolComun.Resolver("etapa", ToolArguments.GetString(arguments, "estado"), etapas);
+        if ((errorTipo ?? errorResp ?? errorEtapa ?? errorMotivo) is { } error)
+        {
+            return ToolResult.Error(error);
+        }
+        if (tipo is int t && t != dto.Tipo) { dto.Tipo = t; cambios.Add("tipo " + Nombre(tipos, t)); }
+        if (responsable is int r && r != dto.Responsable) { dto.Responsable = r; cambios.Add("responsable " + Nombre(responsables, r)); }
+        if (estado is int e && e != dto.Estado) { dto.Estado = e; cambios.Add("etapa " + Nombre(etapas, e)); }
+        if (motivo is int m && m != dto.Motivo) { dto.Motivo = m; cambios.Add("motivo " + Nombre(motivos, m)); }
+
+        var problema = Problema(arguments, actual);
+        if (new[] { "titulo", "descripcion", "problema" }.Any(a => ToolArguments.GetString(arguments, a) is not null)
+            && problema != actual.Problema)
+        {
+            dto.Problema = problema;
+            cambios.Add("título «" + Corto(CrmPlanner.Titulo(problema)) + "»");
+        }
+        if (ToolArguments.GetString(arguments, "solucion")?.Trim() is { Length: > 0 } solucion)
+        {
+            dto.Solucion = solucion;
+            cambios.Add("solución «" + Corto(solucion) + "»");
+        }
+        if (vencimiento is { } vence && vence != dto.Vencimiento)
+        {
+            dto.Vencimiento = vence;
+            cambios.Add("vence " + vence.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));
+        }
+        if (ToolArguments.GetBool(arguments, "reabrir") is true && dto.Realizada is not null)
+        {
+            dto.Realizada = null;
+            cambios.Add("reabierta");
+        }
+
+        if (cambios.Count > 0)
+        {
+            actual = await comercial.ModificarAsync(alias, numero, dto, ct) ?? actual;
+        }
+        if (ToolArguments.GetBool(arguments, "realizada") is true && actual.Realizada is null)
+        {
+            actual = await comercial.MarcarRealizadaAsync(alias, numero, new CrmOportunidadRealizarDTO(), ct) ?? actual;
+            cambios.Add("cerrada");
+        }
+        if (cambios.Count > 0)
+        {
+            await planner.AnotarAsync(alias, numero, "editó la tarea con Selrovik: " + string.Join(", ", cambios), ct);
+        }
+        var aplicar = await CrmPlannerToolComun.AplicarAsync(planner, alias, numero, extras, CrmPlannerToolComun.Archivos(arguments, context, false), ct);
+        return ToolResult.Ok(cambios.Count == 0 && string.IsNullOrEmpty(aplicar)
+            ? $"La tarea #{numero} quedó como estaba: no se pidió ningún cambio."
+            : $"Tarea #{numero} «{actual.Titulo}»: {(cambios.Count == 0 ? "sin cambios en los datos" : string.Join(", ", cambios))}.{aplicar}");
     }
 
     /// <summary>Título y descripción: los pasados o, si faltan, los de la tarea actual; "problema" por compatibilidad.</summary>
