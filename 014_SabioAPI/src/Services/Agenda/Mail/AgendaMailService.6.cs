@@ -83,14 +83,8 @@ namespace SabioAPI.Services.Agenda.Mail
         {
             var (empresa, usuario) = Contexto();
             if (empresa == null) return false;
-            using var db = ahed.CreateDbContext(empresa);
+            using var db = dbFactory.CreateDbContext(empresa);
             return await VeCuentasAsync(db, empresa, usuario, ct);
-        }
-
-        public async Task<MailQuienDTO?> QuienAsync(string direccion)
-        {
-            var m = await new AgendaMailQuien(ahed, Contexto()).ReconocerAsync(direccion);
-            return m == null ? null : new MailQuienDTO { Id = m.Value.Id, Nombre = m.Value.Nombre };
         }
 
         private static string ConTextoArriba(string citado, string texto)
@@ -254,7 +248,7 @@ namespace SabioAPI.Services.Agenda.Mail
         {
             var (empresa, usuario) = Contexto();
             if (empresa == null) return false;
-            return await EnVivoAsync(empresa, usuario, aheg.EstaApi(urlApi) + RutaAvisos, ct);
+            return await EnVivoAsync(empresa, usuario, oauth.EstaApi(urlApi) + RutaAvisos, ct);
         }
 
         private async Task<bool> EnVivoAsync(string alias, int usuario, string url, CancellationToken ct)

@@ -134,9 +134,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
                 .Select(v => (v, c: v["conversationId"]?.GetValue<string>(), sent: v["sentDateTime"]?.GetValue<DateTime>().ToUniversalTime()))
                 .Where(x => x.sent is not null && !string.IsNullOrEmpty(x.c))
                 .GroupBy(x => x.c!).Select(g => g.MaxBy(x => x.sent)!)
-                .Select(x => new Envio(
-                    x.c!, x.sent!.Value, (x.v?["id"]?.ToString() ?? "") + "|" + (x.v?["subject"]?.ToString() ?? ""),
-                    Mails.Resumen(x.v!, buzon, MailNombre.Enviados)))
+                .Select(x => new Envio(Resumen<MailResumenDTO>(x.v!, buzon), x.c!, x.sent!.Value))
                 .Where(e => !EsAutomatico(e.Mensaje)
                     && !string.Equals(EmailDe(e.Mensaje.De), propia, StringComparison.OrdinalIgnoreCase))
                 .ToList();
@@ -146,7 +144,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             // the list.
             var desdeHilo = candidatos.Min(e => e.Enviado);
             // El último recibido de cada hilo, desde el envío más viejo.
-            var (ultimas, cubiertoDesde, fuera) = await UltimasRespuestasAsync(b,
+            var (ultimas, cubiertoDesde, fuera) = await UltimosPorConversacionAsync(b,
                 desdeHilo.ToString("yyyy-MM-ddTHH:mm:ssZ"), propia, ct);
             if (fuera is not null) return Fallar(dto, ErrorGraph(fuera, "leer los mensajes recibidos"));
             // Los más nuevos primero y hasta cierto número: cada
@@ -156,13 +154,13 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             // Only the newest MaxConversacionesSueltas are checked, each one with its own
             // concurrent search.
             var rtas = await System.Threading.Tasks.Task.WhenAll(sueltos.Take(MaxConversacionesSueltas)
-                .Select(async e => (e, await RespondidoAsync(b, e, propia, ct))));
+                .Select(async e => (e, await EnEntrantesAsync(e, propia, b, ct))));
             var descartar = sueltos.Skip(MaxConversacionesSueltas).Select(e => e.Conversacion)
                 .Concat(rtas.Where(x => x.Item2 != false).Select(x => x.e.Conversacion))
                 .ToHashSet(StringComparer.Ordinal);
             // A null cubiertoDesde means the received search covered everything, so no send is
             // cut.
-            dto.Mensajes = candidatos.Where(e => e.Enviado >= (cubiertoDesde ?? DateTime.MinValue))
+            dto.Mensajes = sueltos.Where(e => !descartar.Contains(e.Conversacion) && e.Enviado >= (cubiertoDesde ?? DateTime.MinValue))
                 .Select(e => e.Mensaje).OrderBy(m => m.Fecha).ToList();
             dto.Success = true;
             return dto;
@@ -189,10 +187,10 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
     /// <summary>Adónde va Google y vuelve con el permiso; el state va con su verificador PKCE.
     /// login_hint, si se sabe, lo trae directo esa casilla y se saltea el elegir de la cuenta.</summary>
     private string UrlConectarGoogle(string urlApi, string state, string? pista)
-        => "https://accounts.google.com/o/oauth2/v2/auth?client_id=" + Uri.EscapeDataString(aheg.GoogleId)
-            + "&redirect_uri=" + Uri.EscapeDataString(aheg.RedireccionGoogle(urlApi))
+        => "https://accounts.google.com/o/oauth2/v2/auth?client_id=" + Uri.EscapeDataString(oauth.GoogleId)
+            + "&redirect_uri=" + Uri.EscapeDataString(oauth.RedireccionGoogle(urlApi))
             + "&response_type=code&access_type=offline&prompt=consent&scope=" + Uri.EscapeDataString(AlcanceGoogle)
-            + "&state=" + Uri.EscapeDataString(state) + aheg.Pkce(state)
+            + "&state=" + Uri.EscapeDataString(state) + oauth.Pkce(state)
             + (pista is null ? "" : "&login_hint=" + Uri.EscapeDataString(pista));
 
     /// <summary>El consentimiento de Google vuelve acá: se canjea y la cuenta queda guardada.</summary>
@@ -202,10 +200,10 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         {
             // The redirect_uri must be identical to the one in the authorization URL, and the PKCE
             // verifier is recovered from the same state.
-            var canje = await aheg.CanjearGoogleDetalleAsync(new Dictionary<string, string>
+            var canje = await oauth.CanjearGoogleDetalleAsync(new Dictionary<string, string>
             {
                 ["grant_type"] = "authorization_code", ["code"] = code,
-                ["redirect_uri"] = aheg.RedireccionGoogle(urlApi), ["code_verifier"] = aheg.Verificador(state)
+                ["redirect_uri"] = oauth.RedireccionGoogle(urlApi), ["code_verifier"] = oauth.Verificador(state)
             }, null, default);
             if (canje.Tokens is null)
                 return new(false, "Google no aceptó la conexión: " + canje.Motivo + ".", volver);
@@ -244,7 +242,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
     /// casilla y, si Google frena por cuota, hasta tres reintentos con su espera.</summary>
     private async System.Threading.Tasks.Task<Respuesta> GmailAsync(Abierto b, System.Net.Http.HttpMethod metodo, string url, Func<System.Net.Http.HttpContent>? cuerpo, System.Threading.CancellationToken ct)
     {
-        var cliente = ahef.CreateClient();
+        var cliente = httpClientFactory.CreateClient();
         // At most eight calls run at once per mailbox. The key is the address, or a fingerprint of
         // the token when there is no address, so a token that is still unidentified gets its own
         // eight slots.

@@ -1,0 +1,124 @@
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.WebUtilities;
+using System.Text.Json.Nodes;
+using MimeKit;
+using QuataTia.DTOs.Agenda;
+
+namespace SabioAPI.Services.Agenda.Mail;
+
+public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailService
+{
+    /// <summary>El dominio de una dirección (lo que sigue a la arroba), en minúsculas; vacío si no tiene.</summary>
+    private static string Dominio(string direccion)
+    {
+        var arroba = (direccion ?? string.Empty).LastIndexOf('@');
+        return arroba < 0 ? string.Empty : direccion[(arroba + 1)..].Trim().ToLowerInvariant();
+    }
+
+    /// <summary>El valor de un encabezado de una parte de Gmail (payload.headers), sin distinguir mayúsculas; null si no está.</summary>
+    private static string? Encabezado(JsonNode? parte, string nombre)
+        => (parte?["headers"]?.AsArray() ?? [])
+            .FirstOrDefault(h => string.Equals(h?["name"]?.GetValue<string>(), nombre, StringComparison.OrdinalIgnoreCase))?["value"]?.GetValue<string>();
+
+    /// <summary>Las direcciones de un encabezado From/To/Cc de Gmail; las que no se pueden leer se dejan afuera.</summary>
+    private static List<MailDireccionDTO> DireccionesGmail(string? encabezado)
+        => !string.IsNullOrWhiteSpace(encabezado) && InternetAddressList.TryParse(encabezado, out var lista)
+            ? lista.Mailboxes.Select(x => new MailDireccionDTO { Direccion = x.Address, Nombre = x.Name }).ToList()
+            : [];
+
+    /// <summary>La dirección de un remitente, recortada; vacía si no hay.</summary>
+    private static string EmailDe(MailDireccionDTO? de) => de?.Direccion?.Trim() ?? string.Empty;
+
+    /// <summary>La dirección del buzón: la del compartido si es "cuenta|dirección"; si no, la de la cuenta conectada.</summary>
+    private async Task<string> DireccionAsync(string buzon)
+    {
+        var partes = (buzon ?? string.Empty).Split('|', 2);
+        if (partes.Length == 2) return partes[1];
+        var (alias, usuario) = Contexto();
+        return alias == null ? string.Empty
+            : (await LeerAsync(alias, usuario)).Cuentas.FirstOrDefault(c => c.Id == partes[0])?.Direccion ?? string.Empty;
+    }
+
+    /// <summary>Una llamada a Graph que espera su lugar en <paramref name="turno"/>, para no pasar de tantas a la vez.</summary>
+    private async Task<Respuesta> PedirEnTurnoAsync(SemaphoreSlim turno, Abierto b, HttpMethod metodo, string url, JsonNode? cuerpo, CancellationToken ct)
+    {
+        await turno.WaitAsync(ct);
+        try { return await GraphAsync(b.Token, metodo, url, cuerpo, ct); }
+        finally { turno.Release(); }
+    }
+
+    /// <summary>Los mensajes de una página de Graph, con el remitente en minúsculas; <paramref name="otros"/> dice si vienen de la bandeja Otros.</summary>
+    private static IEnumerable<Revisado> Revisados(Respuesta r, bool otros)
+        => ((r.Json?["value"] as JsonArray) ?? []).Where(v => v is not null).Select(v => new Revisado(
+            v!["id"]?.GetValue<string>() ?? string.Empty,
+            (v["from"]?["emailAddress"]?["address"]?.GetValue<string>() ?? string.Empty).Trim().ToLowerInvariant(),
+            v["from"]?["emailAddress"]?["name"]?.GetValue<string>() ?? string.Empty,
+            v["subject"]?.GetValue<string>() ?? string.Empty,
+            v["isRead"]?.GetValue<bool>() ?? false,
+            v["receivedDateTime"]?.GetValue<DateTime>().ToUniversalTime() ?? default,
+            otros));
+
+    /// <summary>El filtro de Graph por remitente, ya escapado para la URL.</summary>
+    private static string FiltroRemitente(string direccion)
+        => Uri.EscapeDataString("from/emailAddress/address eq '" + direccion.Replace("'", "''") + "'");
+
+    /// <summary>
+    /// La baja que ofrece un mail según sus encabezados: List-Unsubscribe trae los enlaces entre &lt;&gt; (https y/o mailto)
+    /// y List-Unsubscribe-Post con List-Unsubscribe=One-Click dice que el https se hace a un clic.
+    /// </summary>
+    private static Desuscripcion BajaDe(Func<string, string> encabezado)
+    {
+        var enlaces = Regex.Matches(encabezado("List-Unsubscribe") ?? string.Empty, "<([^>]+)>").Select(m => m.Groups[1].Value.Trim()).ToList();
+        var https = enlaces.FirstOrDefault(e => e.StartsWith("https://", StringComparison.OrdinalIgnoreCase));
+        var mailto = enlaces.FirstOrDefault(e => e.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase));
+        var unClic = https != null && (encabezado("List-Unsubscribe-Post") ?? string.Empty).Contains("List-Unsubscribe=One-Click", StringComparison.OrdinalIgnoreCase);
+        return new Desuscripcion(https, mailto, unClic);
+    }
+
+    /// <summary>La baja de un mail de Outlook, de sus encabezados de internet; null si Graph no los dio.</summary>
+    private static async Task<Desuscripcion?> LeerBajaAsync(Abierto b, string id, Func<string, Task<Respuesta>> pedir)
+    {
+        var r = await pedir($"{b.Base}/messages/{Uri.EscapeDataString(id)}?$select=internetMessageHeaders");
+        if (!r.Ok) return null;
+        var encabezados = (r.Json?["internetMessageHeaders"] as JsonArray) ?? [];
+        return BajaDe(nombre => encabezados.FirstOrDefault(h => string.Equals(h?["name"]?.GetValue<string>(), nombre, StringComparison.OrdinalIgnoreCase))?["value"]?.GetValue<string>() ?? string.Empty);
+    }
+
+    /// <summary>La baja a un clic (RFC 8058): un POST con List-Unsubscribe=One-Click al enlace; true si el remitente la aceptó.</summary>
+    private async Task<bool> UnClicAsync(string url, CancellationToken ct)
+    {
+        try
+        {
+            using var res = await httpClientFactory.CreateClient().PostAsync(url,
+                new FormUrlEncodedContent([new KeyValuePair<string, string>("List-Unsubscribe", "One-Click")]), ct);
+            return res.IsSuccessStatusCode;
+        }
+        catch (HttpRequestException) { return false; }
+    }
+
+    /// <summary>El destinatario y el asunto de un enlace mailto de baja; sin asunto, "unsubscribe". Null si la dirección no sirve.</summary>
+    private static (string Para, string Asunto)? MailDeBaja(string mailto)
+    {
+        var resto = mailto.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase) ? mailto[7..] : mailto;
+        var signo = resto.IndexOf('?');
+        var para = Uri.UnescapeDataString(signo < 0 ? resto : resto[..signo]).Trim();
+        if (!MailReglas.DireccionValida(para)) return null;
+        var asunto = signo < 0 ? null : QueryHelpers.ParseQuery(resto[signo..])
+            .FirstOrDefault(x => x.Key.Equals("subject", StringComparison.OrdinalIgnoreCase)).Value.ToString();
+        return (para, string.IsNullOrWhiteSpace(asunto) ? "unsubscribe" : asunto);
+    }
+
+    /// <summary>Si el usuario puede ver el maestro de cuentas (ABMCUENTAS o ABMCLIENTE): sólo entonces se le dice de quién es una dirección.</summary>
+    private async Task<bool> VeCuentasAsync(SabioDbContext.SabioDbContext db, string alias, int usuario, CancellationToken ct)
+        => usuario is > 0 and <= short.MaxValue
+            && (await sistemaConfig.TienePermisoDeUsuarioAsync(alias, (short)usuario, "ABMCUENTAS")
+                || await sistemaConfig.TienePermisoDeUsuarioAsync(alias, (short)usuario, "ABMCLIENTE"));
+
+    /// <summary>El id de cliente de la cuenta de servicio de Google (client_id de su clave JSON), para el mensaje de delegación; "?" si no se lee.</summary>
+    private static string TryClienteDe(string json)
+    {
+        try { return JsonNode.Parse(json)?["client_id"]?.GetValue<string>() ?? "?"; }
+        catch (System.Text.Json.JsonException) { return "?"; }
+    }
+}
