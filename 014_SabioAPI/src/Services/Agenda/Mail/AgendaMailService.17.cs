@@ -11,10 +11,8 @@ using System.Text.Json.Nodes;
 
 namespace SabioAPI.Services.Agenda.Mail
 {
-    public sealed partial class AgendaMailService(AgendaMailStore store, AgendaMailReceptor receptor) : ServiceErrorBase, IAgendaMailService
+    public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailService
     {
-        private readonly AgendaMailStore store = store;
-        private readonly AgendaMailReceptor receptor = receptor;
 
         /// <summary>
         /// Applies only decisions marked Decidido and returns how many Gmail changes were made; the
@@ -113,6 +111,16 @@ namespace SabioAPI.Services.Agenda.Mail
 
         private sealed partial class Etiquetado
         {
+            public AgendaMailService servicio;
+            public Abierto abierto;
+            public MailEtiquetarRequestDTO request;
+            public string etiqueta;
+            public HashSet<string> deSelrovik;
+            public MailOrdenEstado? estado;
+            public SemaphoreSlim turno;
+            public int fallas;
+            public CancellationToken ct;
+
             internal List<string> Categorias(MailParaOrdenar m)
             {
                 // Drops the target label, and when adding one of our labels also drops our other
