@@ -49,7 +49,7 @@ public sealed class PlaygroundVitrinaTool(
 		Category = ToolCategory.Execution,
 		RequiredCapability = "agent.playground",
 		RequiereAlcanceEmpresa = true,
-		Limits = new ToolLimits(MaxOutputChars: 6000, TimeoutSeconds: 120),
+		Limits = new ToolLimits(MaxResultChars: 6000, TimeoutSeconds: 120),
 		ParametersSchema = new JsonObject
 		{
 			["type"] = "object",
@@ -124,7 +124,8 @@ public sealed class PlaygroundVitrinaTool(
 					$"{que} de demo-vitrina.example (la va a poder abrir cualquiera)");
 				if (confirmacion is not null) return confirmacion;
 
-				PlaygroundTrabajoResponseDTO respuesta = playground.CargarVitrina(datos, context.Principal.Usuario);
+				PlaygroundTrabajoResponseDTO respuesta = playground.CargarVitrina(datos, context.Principal.Usuario,
+					int.TryParse(http.HttpContext?.User.FindFirst("UserId")?.Value, out int numeroUsuario) ? numeroUsuario : 0);
 				// Loading runs as a background job; success only means the job started, and its id
 				// is reported for playground_trabajos.
 				return respuesta.Success

@@ -12,6 +12,7 @@ using SabioAPI.Extensions;
 using SabioAPI.RalbeTia;
 using SabioAPI.RalbeTia.Tools;
 using SabioAPI.Services.CRM;
+using SabioAPI.Services.Versiones;
 
 namespace SabioAPI.Services.Mcp;
 
@@ -165,7 +166,7 @@ public static class SabioMcpServidor
         var origen = $"mcp:{principal.Alias.ToLowerInvariant()}:{principal.Usuario}";
         // The toolset is the same filtered list used for the lookup, so whatever the tool can
         // reach through the context stays within what this user may see.
-        var contexto = new ToolExecutionContext(principal, new AgentEventEmitter(origen, Guid.NewGuid().ToString("N")), granted)
+        var contexto = new ToolExecutionContext(principal, new AgentEventEmitter(origen, Guid.NewGuid().ToString("N"), []), granted)
         {
             Toolset         = visibles,
         };
@@ -275,7 +276,7 @@ public static class SabioMcpServidor
         // precedence over ||.
         var visibles = registry.BuildTurnToolset(granted)
             .Where(t => !t.Descriptor.RequiereAlcanceAcotado
-                        && (t.Descriptor.Grupo is GruposDeTools.Agenda or GruposDeTools.Mail
+                        && (t.Descriptor.Grupo == GruposDeTools.Agenda || t.Descriptor.Grupo == GruposDeTools.Mail
                             || DelPlanner.Contains(t.Descriptor.Name)
                                 || t.Descriptor.Grupo == GruposDeTools.Tiendanube
                                 || DelPlayground.Contains(t.Descriptor.Name)
@@ -398,7 +399,7 @@ public static class SabioMcpServidor
 
         try
         {
-            var planes = await sp.GetRequiredService<ICrmPlannerService>().PlanesAsync(principal.AliasDatos, ct: ct);
+            var planes = await sp.GetRequiredService<ICrmPlannerService>().PlanesAsync(principal.AliasDatos, null, ct);
             return new ListResourcesResult
             {
                 Resources = planes.Take(100).Select(p => new Resource
@@ -446,7 +447,7 @@ public static class SabioMcpServidor
     {
         var (principal, visibles, granted) = await ArmarAsync(sp, ct);
         var contexto = new ToolExecutionContext(principal, new AgentEventEmitter(
-            $"mcp:{principal.Alias.ToLowerInvariant()}:{principal.Usuario}", Guid.NewGuid().ToString("N")), granted)
+            $"mcp:{principal.Alias.ToLowerInvariant()}:{principal.Usuario}", Guid.NewGuid().ToString("N"), []), granted)
         { Toolset = visibles };
         return await EjecutarAsync(tool, argumentos, contexto, ct);
     }
