@@ -174,7 +174,7 @@ public static class AgendaMinimalController
                 // Always sent as application/octet-stream with the stored original name as the
                 // download name, so the browser downloads the file instead of rendering it. A null
                 // result from the service becomes 404.
-                return archivo is { } a ? Results.File(a.Ruta, "application/octet-stream", a.NombreOriginal) : Results.NotFound();
+                return archivo is { } a ? Results.File(a.ruta, "application/octet-stream", a.nombre) : Results.NotFound();
             });
 
         group.MapGet("eventos/contacto",
