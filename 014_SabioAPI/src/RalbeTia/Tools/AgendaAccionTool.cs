@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using SabioAPI.Controllers.Sabio;
 using SabioAPI.Services.Agenda;
 using SabioAPI.RalbeTia.Tools;
 using RalbeTia.Sdk.Tools;
@@ -209,7 +208,7 @@ public sealed class AgendaAccionTool : IAgentTool
                 break;
 
             case "tildar":
-                pedido.Accion = AgendaAccion.CambiarTarea;
+                pedido.Accion = AgendaAccion.Tildar;
 
                 int? linea = Linea(evento.Notas, ToolArguments.GetString(arguments, "tarea"));
 
@@ -239,7 +238,7 @@ public sealed class AgendaAccionTool : IAgentTool
         await AgendaToolComun.EmitirAsync(context, resultado.Registro, evento.Titulo, cancellationToken);
 
         return ToolResult.Ok(
-            $"Hecho y guardado: {resultado.Registro.Cambio}. {AgendaToolComun.Linea(resultado.Items[0], adlt.Yo(), null, mails: false)}." +
+            $"Hecho y guardado: {resultado.Registro.Cambio}. {AgendaToolComun.Linea(resultado.Items[0], adlt.Yo(), null, false)}." +
             "\n\nLa tarjeta del portal ya muestra el evento completo, con Deshacer. Tu respuesta: UNA oración en negrita que diga qué quedó hecho, con el día y la hora como los devolvió esta tool (\"mañana, viernes 3/10, a las 10:00\"), y lo que no se pudo, si algo. Sin listas de fecha, hora ni personas, y sin bloques sabio-view.",
             new Dictionary<string, object> { ["evento"] = evento.Numero });
     }
@@ -261,7 +260,7 @@ public sealed class AgendaAccionTool : IAgentTool
         {
             // `EsTarea` reports through `tildada` and `texto`. Both are shared across iterations,
             // so only their values right after a true return are meaningful.
-            if (!AgendaReglas.EsTarea(lineas[i], ref tildada, ref texto))
+            if (!AgendaReglas.EsTarea(lineas[i], out tildada, out texto))
             {
                 continue;
             }
