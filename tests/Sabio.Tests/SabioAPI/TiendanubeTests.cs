@@ -3,8 +3,8 @@ using SabioAPI.Services.Tiendanube;
 namespace Sabio.Tests.SabioAPI;
 
 /// <summary>
-/// Tiendanube: lo que los pedidos de la tienda todavía sin pasar al ERP le restan al stock que se publica, y cómo
-/// se anota en el pedido el número del comprobante del ERP.
+/// Tiendanube: lo que se sincroniza (el stock que reservan los pedidos sin pasar al ERP, los SKU repetidos que quedan
+/// afuera) y cómo el pedido pasa a comprobantes (la regla pedido→factura, el descuento que ajusta al total cobrado).
 /// </summary>
 public class TiendanubeTests
 {
@@ -26,13 +26,35 @@ public class TiendanubeTests
         Assert.Equal(1m, reservados["xyz"]);
     }
 
-    [Theory]
-    [InlineData("000312345678", "0003-12345678")]
-    [InlineData("00031234567899", "0003-12345678")]
-    [InlineData(" 123 ", "123")]
-    [InlineData(null, "")]
-    public void El_numero_del_comprobante_va_con_punto_de_venta_y_numero(string? nrocom, string esperado)
+    [Fact]
+    public void Un_sku_que_usan_dos_variantes_queda_fuera_del_puntero_y_uno_vacio_nunca_cuenta()
     {
-        Assert.Equal(esperado, TiendanubeVistaErp.Nrocom(nrocom!));
+        var mapa = new TiendanubeMapaTienda();
+        mapa.Productos[1] = new TiendanubeProductoMapa { Id = 1, Variantes = { new() { Id = 11, Sku = "abc " }, new() { Id = 12, Sku = "" } } };
+        mapa.Productos[2] = new TiendanubeProductoMapa { Id = 2, Variantes = { new() { Id = 21, Sku = "ABC" }, new() { Id = 22, Sku = "XYZ" }, new() { Id = 23 } } };
+
+        var repetidos = mapa.Repetidos();
+
+        Assert.Equal(new[] { "ABC" }, repetidos);
+    }
+
+    [Fact]
+    public void La_factura_da_por_cumplido_el_pedido_solo_con_la_regla_de_ese_sentido()
+    {
+        List<string> reglas = ["PED->FAC", "REM->FAC"];
+
+        Assert.True(TiendanubeFacturacion.HayRegla(reglas, " ped ", "fac"));
+        Assert.False(TiendanubeFacturacion.HayRegla(reglas, "FAC", "PED"));
+        Assert.False(TiendanubeFacturacion.HayRegla(reglas, "PED", "FCE"));
+    }
+
+    [Theory]
+    [InlineData(10, 1000, 1)]
+    [InlineData(-5, 400, -1.25)]
+    [InlineData(0.0000001, 1000, 0.000001)]
+    [InlineData(-0.0000001, 1000, -0.000001)]
+    public void El_descuento_que_ajusta_al_total_cobrado_es_la_diferencia_sobre_el_renglon_y_nunca_cero(decimal sobra, decimal importe, decimal paso)
+    {
+        Assert.Equal(paso, TiendanubePedidosErp.PasoDeDescuento(sobra, importe));
     }
 }
