@@ -21,6 +21,8 @@ namespace BE_Queries
             Articulos = new QueryArticulos(this);
             NoContables = new QueryNoContables(this);
             Familias = new QueryFamilias(this);
+            Contables = new QueryContables(this);
+            Cuentas = new QueryCuentas(this);
         }
 
         public QueryPermisos Permisos { get; }
@@ -28,6 +30,8 @@ namespace BE_Queries
         public QueryArticulos Articulos { get; }
         public QueryNoContables NoContables { get; }
         public QueryFamilias Familias { get; }
+        public QueryContables Contables { get; }
+        public QueryCuentas Cuentas { get; }
 
         /// <summary>
         /// Compila la consulta: los valores quedan como parametros (@p0, @p1...), nunca en el texto.

@@ -44,11 +44,11 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
             return "Ya no está en el menú.";
         }
 
-        await using var db = ahkk.CreateDbContext(alias);
+        await using var db = _dbFactory.CreateDbContext(alias);
         var uc = await db.Usecase.FirstOrDefaultAsync(u => u.Codigo == codigo);
         // With no branch chosen, the branch with the lowest code is used; that throws when no
         // branches exist.
-        rama = config.Rama ?? await RamaPorDefectoAsync(db);
+        rama = config.Rama ?? await AsegurarRamaSitios(db);
         var expuesto = Recortar(titulo, ConsultasDePrueba);
         if (uc == null)
         {
@@ -83,7 +83,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
                 // A permission is granted only when the user does not already have it enabled.
                 if (!yaTiene)
                 {
-                    await ahkv.GrabarPermisosUsuarioAsync(alias, new GrabarPermisosMatrizDTO
+                    await _gestionUsuarios.GrabarPermisosUsuarioAsync(alias, new GrabarPermisosMatrizDTO
                     {
                         Numero = n,
                         Items = new List<PermisoMatrizLineaDTO> { new() { Codigo = codigo, Habili = true } },
@@ -100,7 +100,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
                     .AnyAsync(p => p.Usuari == n && p.Casous == codigo);
                 if (estaba)
                 {
-                    await ahkv.GrabarPermisosUsuarioAsync(alias, new GrabarPermisosMatrizDTO
+                    await _gestionUsuarios.GrabarPermisosUsuarioAsync(alias, new GrabarPermisosMatrizDTO
                     {
                         Numero = n,
                         Items = new List<PermisoMatrizLineaDTO> { new() { Codigo = codigo, Habili = false } },
@@ -115,7 +115,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         // branch is not found.
         var hacia = string.Equals(rama, RamaPorDefecto, StringComparison.OrdinalIgnoreCase)
             ? EtiquetaRamaPorDefecto
-            : (await RamasAsync(alias)).FirstOrDefault(r => string.Equals(r.Codigo, rama, StringComparison.OrdinalIgnoreCase))
+            : (await ListarOpcionesRamas(alias)).FirstOrDefault(r => string.Equals(r.Codigo, rama, StringComparison.OrdinalIgnoreCase))
                 ?.Ruta ?? EtiquetaRamaPorDefecto;
         return $"Está en el menú, en «{hacia}».";
     }
@@ -127,7 +127,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
     /// </summary>
     private async Task OcultarDelMenuAsync(string alias, string codigo)
     {
-        await using var db0 = ahkk.CreateDbContext(alias);
+        await using var db0 = _dbFactory.CreateDbContext(alias);
         // Only rows that use the menu form are hidden, but user and group permissions for the code
         // are removed whatever the form.
         var uc = await db0.Usecase.FirstOrDefaultAsync(u => u.Codigo == codigo && u.Formul == FormularioMenu);
@@ -140,13 +140,6 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         db0.Pergrupo.RemoveRange(await db0.Pergrupo.Where(p => p.Casous == codigo).ToListAsync());
         await db0.SaveChangesAsync();
         await InvalidarMenuAsync(alias);
-    }
-
-    private static async Task<string> RamaPorDefectoAsync(SabioDbContext.SabioDbContext db)
-    {
-        var r = await db.Ramas.AsNoTracking().OrderBy(x => x.Codigo).FirstOrDefaultAsync()
-            ?? throw new InvalidOperationException("No hay ramas cargadas.");
-        return r.Codigo;
     }
 
     /// <summary>Lo que muestra su hoja.</summary>
@@ -244,7 +237,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
 
     private async Task<(AutomatizacionesService.Fila? Fila, ErrorModelDTO Error)> FilaVisibleAsync(string alias, AutomatizacionUsuario usuario, string codigo)
     {
-        var fila = (await FilasAsync(alias)).FirstOrDefault(f => f.Codigo == codigo);
+        var fila = (await FilasAsync(alias, CancellationToken.None)).FirstOrDefault(f => f.Codigo == codigo);
         if (fila == null)
         {
             return (null, CreateNotFoundError($"La automatización '{codigo}' no existe."));
@@ -256,7 +249,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         }
 
         // Sin el modo libre, Cubos todavía no abandonó el menú y la hoja sigue siendo suya.
-        if (!AgendaService.Habilitada(ahkt, alias) && fila.Config.Plantilla != "SELROVIK")
+        if (!AgendaService.Habilitada(_configuration, alias) && fila.Config.Plantilla != "SELROVIK")
         {
             return (null, CreateForbiddenError("Este código de ejecución no pertenece al sistema de automatizaciones."));
         }
@@ -352,9 +345,9 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
 
     private async Task InvalidarMenuAsync(string alias)
     {
-        await ahkm.InvalidateArbolCacheAsync(alias);
-        await ahkm.InvalidateNodosCacheAsync(alias);
-        await ahkm.InvalidatePermisosCacheAsync(alias);
+        await _sistemaConfig.InvalidateArbolCacheAsync(alias);
+        await _sistemaConfig.InvalidateNodosCacheAsync(alias);
+        await _sistemaConfig.InvalidatePermisosCacheAsync(alias);
     }
 
     /// <summary>Puesta al día de las escuchas de eventos de la empresa.</summary>
@@ -363,14 +356,14 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
 
     private async Task<List<Fila>> FilasDelMotorAsync(string alias, CancellationToken ct)
     {
-        var selrovik = AgendaService.Habilitada(ahkt, alias);
+        var selrovik = AgendaService.Habilitada(_configuration, alias);
         // Without the free mode, only Cubos rows and SELROVIK rows reach the engine.
         return (await FilasAsync(alias, ct))
             .Where(f => selrovik || f.DeCubos || f.Config.Plantilla == "SELROVIK").ToList();
     }
 
     private void ActualizarEscuchas(string alias, IEnumerable<Fila> filas)
-        => ahky.Actualizar(alias, filas.Select(f => f.Config)
+        => _escuchas.Actualizar(alias, filas.Select(f => f.Config)
             .Where(c => c.Evento != null && c.Activo && AutomatizacionReglas.Validar(c) == null));
 
     /// <summary>
@@ -379,7 +372,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
     /// </summary>
     public async Task<DateTime?> RevisarAsync(string alias, DateTime ahoraUtc, CancellationToken ct)
     {
-        var selrovik = AgendaService.Habilitada(ahkt, alias);
+        var selrovik = AgendaService.Habilitada(_configuration, alias);
         var filas = (await FilasAsync(alias, ct))
             .Where(f => selrovik || f.DeCubos || f.Config.Plantilla == "SELROVIK").ToList();
         ActualizarEscuchas(alias, filas);
@@ -528,7 +521,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         }
 
         // Los destinatarios en minúsculas y ordenados, para que no importe cómo se cargaron.
-        var quienes = string.Join(",", CuboEnvioAgenda.Destinatarios(fila.Config.Para).Emails
+        var quienes = string.Join(",", CuboEnvioAgenda.Destinatarios(fila.Config.Para).Validos
             .Select(m => m.ToLowerInvariant()).OrderBy(m => m, StringComparer.Ordinal));
         // Grouping needs the same creator and the same WhatsApp flag as well as the same turn and
         // recipients; "w" marks sends by WhatsApp.
