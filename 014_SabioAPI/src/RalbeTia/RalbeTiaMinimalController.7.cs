@@ -80,7 +80,7 @@ public static partial class RalbeTiaMinimalController
                 return Results.Json(new { mensaje = "Selrovik todavía está trabajando. Grabá cuando terminen todos los especialistas." }, statusCode: 409);
             // This is checked before ConTarjetaAsync, so it uses the alias and user from the
             // claims, not the card owner's.
-            if (TieneDecisionesPendientes(planes, alias, usuario, id))
+            if (PuertaDeAplicar.TieneDecisionesSinResponder(planes, alias, usuario, id))
                 return Results.Json(new { mensaje = "El plan tiene decisiones sin responder. Contestalas en la tarjeta antes de grabar." }, statusCode: 409);
             return await ConTarjetaAsync(context, "comprobantes", id,
                 (async (DuenoTarjeta d) =>
@@ -141,7 +141,7 @@ public static partial class RalbeTiaMinimalController
             if (string.IsNullOrEmpty(alias) || string.IsNullOrEmpty(usuario)) return Results.Unauthorized();
             if (runs.Vivos(alias, usuario) > 0)
                 return Results.Json(new { mensaje = "Selrovik todavía está trabajando. Grabá cuando terminen todos los especialistas." }, statusCode: 409);
-            if (TieneDecisionesPendientes(planes, alias, usuario, id))
+            if (PuertaDeAplicar.TieneDecisionesSinResponder(planes, alias, usuario, id))
                 return Results.Json(new {
                     mensaje = "El plan tiene decisiones sin responder. Contestalas en la tarjeta antes de grabar." }, statusCode: 409);
             return await ConTarjetaAsync(context, "configuracion", id,
@@ -205,7 +205,7 @@ public static partial class RalbeTiaMinimalController
             if (string.IsNullOrEmpty(alias) || string.IsNullOrEmpty(usuario)) return Results.Unauthorized();
             if (runs.Vivos(alias, usuario) > 0)
                 return Results.Json(new { mensaje = "Selrovik todavía está trabajando. Grabá cuando terminen todos los especialistas." }, statusCode: 409);
-            if (TieneDecisionesPendientes(planes, alias, usuario, id))
+            if (PuertaDeAplicar.TieneDecisionesSinResponder(planes, alias, usuario, id))
                 return Results.Json(new { mensaje = "El plan tiene decisiones sin responder. Contestalas en la tarjeta antes de grabar." }, statusCode: 409);
             return await ConTarjetaAsync(context, "maestros", id,
                 (async (DuenoTarjeta d) =>

@@ -69,7 +69,7 @@ public static partial class RalbeTiaMinimalController
 
         // Con una decisión del plan aún sin responder, aplicar es saltearse el plan
         // que le quedó al usuario delante.
-        if (RalbeTiaMinimalController.TieneDecisionesPendientes(planes, alias, usuario, id))
+        if (PuertaDeAplicar.TieneDecisionesSinResponder(planes, alias, usuario, id))
         {
             return Results.Json(new { error = "El plan tiene decisiones sin responder. Contestalas en la tarjeta antes de grabar." }, statusCode: 409);
         }
@@ -241,7 +241,7 @@ public static partial class RalbeTiaMinimalController
             : planes.PorSesion(principal.Alias, principal.Usuario, sesion!);
         // A record without a plan is treated like no record at all and answers 404.
         return registro?.Plan != null
-            ? Results.Ok(RalbeTiaMinimalController.Componer(composer, planes, registro, principal))
+            ? Results.Ok(composer.Componer(registro))
             : Results.NotFound();
     }
 
@@ -257,7 +257,7 @@ public static partial class RalbeTiaMinimalController
 
         var registro = planes.PorId(principal.Alias, principal.Usuario, id);
         return registro?.Plan != null
-            ? Results.Ok(RalbeTiaMinimalController.Componer(composer, planes, registro, principal))
+            ? Results.Ok(composer.Componer(registro))
             : Results.NotFound();
     }
 

@@ -29,6 +29,45 @@ namespace SabioAPI.RalbeTia
                 .GetRequiredService<IConfiguration>(), aliasSesion);
         }
 
+        /// <summary>
+        /// La identidad del turno, del token: empresa, usuario, tipo y alcance. Otra empresa a consultar
+        /// sólo la pide quien puede consultar otras y tiene que estar configurada; si no, o si el token no
+        /// trae empresa o usuario, null.
+        /// </summary>
+        private static AgentPrincipal? ResolverPrincipal(HttpContext context, string? aliasConsulta, SabioAPI.Services.IConfiguracionEmpresasService empresas)
+        {
+            var alias = SabioAPI.Extensions.ClaimsPrincipalExtensions.GetAlias(context.User);
+            var usuario = context.User.FindFirst("User")?.Value;
+            if (string.IsNullOrWhiteSpace(alias) || string.IsNullOrWhiteSpace(usuario)) return null;
+            var consulta = string.IsNullOrWhiteSpace(aliasConsulta) ? null : aliasConsulta.Trim();
+            if (consulta != null && !string.Equals(consulta, alias, StringComparison.OrdinalIgnoreCase)
+                && (!PuedeConsultarOtraEmpresa(context, alias) || !empresas.ListarAliases().Contains(consulta, StringComparer.OrdinalIgnoreCase)))
+                return null;
+            return new AgentPrincipal(alias, usuario, context.User.FindFirst("TipoUsuario")?.Value ?? "", consulta)
+            {
+                Alcance = ResolverAlcance(context),
+                EsRoot = context.User.IsInRole("InternoRoot"),
+                EsEmpresaEquipo = PuedeConsultarOtraEmpresa(context, alias),
+            };
+        }
+
+        /// <summary>
+        /// Qué datos ve el usuario del token: el interno, toda la empresa; el cliente, su cuenta; el
+        /// vendedor, su cartera (el número es su UserId). Sin tipo o sin número, nada.
+        /// </summary>
+        private static AgentDataScope ResolverAlcance(HttpContext context)
+        {
+            if (!int.TryParse(context.User.FindFirst("TipoUsuario")?.Value, out var tipo)) return AgentDataScope.Indeterminado;
+            int.TryParse(context.User.FindFirst("UserId")?.Value, out var numero);
+            return (SabioAPI.Services.TipoUsuario)tipo switch
+            {
+                SabioAPI.Services.TipoUsuario.Interno => AgentDataScope.Empresa,
+                SabioAPI.Services.TipoUsuario.Cliente when numero > 0 => AgentDataScope.DeCuenta(numero),
+                SabioAPI.Services.TipoUsuario.Vendedor when numero > 0 => AgentDataScope.DeVendedor(numero),
+                _ => AgentDataScope.Indeterminado,
+            };
+        }
+
         public static async ValueTask<object> SoloConPermisoDeSelrovikAsync(EndpointFilterInvocationContext context, EndpointFilterDelegate next)
         {
             // Si el pedido trae el pase de la central, se valida PRIMERO,
