@@ -71,7 +71,7 @@ public class CUENTAS : Tabla
 
 	public int TRANSP_ { get; set; }
 
-	public int IDENTI_ { get; set; }
+	public short IDENTI_ { get; set; }
 
 	public decimal LIMCTA_ { get; set; }
 
@@ -133,7 +133,7 @@ public class CUENTAS : Tabla
 
 	public string PATH_ { get; set; }
 
-	public string WOOID_ { get; set; }
+	public int WOOID_ { get; set; }
 
 	public override void SetTable()
 	{
@@ -201,7 +201,7 @@ public class CUENTAS : Tabla
 		row["PASSWD_"] = PASSWD_ ?? string.Empty;
 		row["PERMISO_"] = PERMISO_;
 		row["PATH_"] = PATH_ ?? string.Empty;
-		row["WOOID_"] = WOOID_ ?? string.Empty;
+		row["WOOID_"] = WOOID_;
 		base.Rows.Add(row);
 	}
 
@@ -247,7 +247,7 @@ public class CUENTAS : Tabla
 			MONEDA_ = FuncionesComunes.NNInt16(r["MONEDA_"]);
 			VENDED_ = FuncionesComunes.NNInt16(r["VENDED_"]);
 			TRANSP_ = FuncionesComunes.NNInt32(r["TRANSP_"]);
-			IDENTI_ = FuncionesComunes.NNInt32(r["IDENTI_"]);
+			IDENTI_ = FuncionesComunes.NNInt16(r["IDENTI_"]);
 			LIMCTA_ = FuncionesComunes.NNDecimal(r["LIMCTA_"]);
 			MINIMOCOMPRA_ = FuncionesComunes.NNDecimal(r["MINIMOCOMPRA_"]);
 			COSTOFLETE_ = FuncionesComunes.NNDecimal(r["COSTOFLETE_"]);
@@ -278,7 +278,7 @@ public class CUENTAS : Tabla
 			PASSWD_ = FuncionesComunes.NNString(r["PASSWD_"]);
 			PERMISO_ = FuncionesComunes.NNInt16(r["PERMISO_"]);
 			PATH_ = FuncionesComunes.NNString(r["PATH_"]);
-			WOOID_ = FuncionesComunes.NNString(r["WOOID_"]);
+			WOOID_ = FuncionesComunes.NNInt32(r["WOOID_"]);
 		}
 		catch (Exception)
 		{
@@ -345,7 +345,7 @@ public class CUENTAS : Tabla
 		DataColumn dataColumn30 = base.Columns.Add("VENDED_", typeof(short));
 		dataColumn30.AllowDBNull = false;
 		DataColumn dataColumn31 = base.Columns.Add("TRANSP_", typeof(int));
-		DataColumn dataColumn32 = base.Columns.Add("IDENTI_", typeof(int));
+		DataColumn dataColumn32 = base.Columns.Add("IDENTI_", typeof(short));
 		DataColumn dataColumn33 = base.Columns.Add("LIMCTA_", typeof(decimal));
 		DataColumn dataColumn34 = base.Columns.Add("MINIMOCOMPRA_", typeof(decimal));
 		DataColumn dataColumn35 = base.Columns.Add("COSTOFLETE_", typeof(decimal));
@@ -388,8 +388,8 @@ public class CUENTAS : Tabla
 		dataColumn61.AllowDBNull = false;
 		DataColumn dataColumn62 = base.Columns.Add("PATH_", typeof(string));
 		PATH_ = string.Empty;
-		DataColumn dataColumn63 = base.Columns.Add("WOOID_", typeof(string));
-		WOOID_ = string.Empty;
+		DataColumn dataColumn63 = base.Columns.Add("WOOID_", typeof(int));
+		WOOID_ = 0;
 		base.PrimaryKey = new DataColumn[1] { base.Columns["NUMINT_"] };
 	}
 }

@@ -135,7 +135,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         // With no tenant the set is empty, so no addresses are left out.
         if (tenant == null) return [];
 
-        using var db = ahed.CreateDbContext(tenant);
+        using var db = dbFactory.CreateDbContext(tenant);
         var mails = await db.Usuarios.AsNoTracking()
             .Where(u => u.Habili != true && u.Email != null && u.Email != string.Empty)
             .Select(u => u.Email).ToListAsync();
@@ -222,7 +222,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
                     if (envio.Ok)
                     {
                         dto.Hecho = true;
-                        dto.Como = MailBajaComo.Correo;
+                        dto.Como = MailBajaComo.Mail;
                         dto.Success = true;
                         return dto;
                     }
@@ -234,7 +234,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             if (baja.Https != null)
             {
                 dto.Url = baja.Https;
-                dto.Como = MailBajaComo.Enlace;
+                dto.Como = MailBajaComo.Link;
                 dto.Success = true;
                 return dto;
             }

@@ -14,7 +14,7 @@ namespace SabioAPI.Services.Agenda.Mail
         /// <summary>Token de la cuenta de servicio actuando como el buzón (delegación de todo el dominio). Se reusa mientras le queden más de 5 minutos; devuelve el token o el motivo por el que no se pudo.</summary>
         private async Task<(string? Token, string? Error)> TokenDelegadoAsync(string buzon, string alcance, CancellationToken ct)
         {
-            string? json = _opciones.GoogleCuentaServicio;
+            string? json = oauth.GoogleCuentaServicio;
             if (json == null)
                 return (null, "Para los buzones compartidos de Gmail falta la cuenta de servicio en la configuración (Videollamadas → Gmail · Cuenta de servicio).");
             // Tokens are cached per mailbox and scope together, so the same mailbox under another
@@ -91,14 +91,14 @@ namespace SabioAPI.Services.Agenda.Mail
         /// <summary>Borra los parámetros de mail que quedaron sin cuenta, deja sin aviso a los usuarios que ya no corresponden y devuelve los usuarios con cuentas que se renuevan solas.</summary>
         private async Task<List<int>> UsuariosConRenovacionAsync(string @alias, CancellationToken ct)
         {
-            using var db = _dbFactory.CreateDbContext(@alias);
+            using var db = dbFactory.CreateDbContext(@alias);
             var codigos = await db.Parametros.AsNoTracking()
                 .Where(x => x.Codigo.StartsWith("AGML") && x.Memo1 != null || x.Codigo.StartsWith("AGMO"))
                 .Select(x => x.Codigo).ToListAsync(ct);
-            var conCuentas = codigos.Where(c => c.StartsWith("AGML", StringComparison.Ordinal)).Select(CuentaDeCodigo).Where(u => u > 0).ToHashSet();
+            var conCuentas = codigos.Where(c => c.StartsWith("AGML", StringComparison.Ordinal)).Select(IdDeCodigo).Where(u => u > 0).ToHashSet();
             // An AGMO row is orphaned when no AGML row with Memo1 exists for the same account
             // number.
-            var huerfanas = codigos.Where(c => c.StartsWith("AGMO", StringComparison.Ordinal) && !conCuentas.Contains(CuentaDeCodigo(c))).ToList();
+            var huerfanas = codigos.Where(c => c.StartsWith("AGMO", StringComparison.Ordinal) && !conCuentas.Contains(IdDeCodigo(c))).ToList();
             if (huerfanas.Count > 0)
             {
                 var parametros = db.Parametros;
@@ -107,7 +107,7 @@ namespace SabioAPI.Services.Agenda.Mail
                 // The in-memory entries for the removed accounts are dropped so later reads do not
                 // use the deleted settings.
                 foreach (string codigo in huerfanas)
-                    Memorias.TryRemove($"{@alias}|{CuentaDeCodigo(codigo)}", out _);
+                    Memorias.TryRemove($"{@alias}|{IdDeCodigo(codigo)}", out _);
             }
             // Numeros are stored as short, so larger values are left out of the lookup and never
             // counted as renewable.

@@ -22,7 +22,7 @@ namespace SabioAPI.Services.Agenda.Mail
         // texto en crudo. No lanza por un código no-2xx: eso lo leen quienes llaman.
         private async Task<Respuesta> GraphAsync(string token, HttpMethod metodo, string url, JsonNode cuerpo, CancellationToken ct, bool html = false, bool eventual = false, bool bytes = false)
         {
-            var http = ahef.CreateClient();
+            var http = httpClientFactory.CreateClient();
             var turno = TomarTurno(token, url);
             try
             {
@@ -98,7 +98,7 @@ namespace SabioAPI.Services.Agenda.Mail
             // The split is limited to two parts, so everything after the first '|' is kept as the
             // shared address.
             var partes = (buzon ?? string.Empty).Split('|', 2);
-            var guardado = await LeerAsync(alias, usuario, actualizar: false);
+            var guardado = await LeerAsync(alias, usuario, fresca: false);
             var cuenta = guardado.Cuentas.FirstOrDefault(g => g.Id == partes[0]);
             if (cuenta == null) return (null, CreateNotFoundError("Esa cuenta ya no está conectada."));
             if (cuenta.Google && !admiteGoogle)
