@@ -529,7 +529,7 @@ public sealed partial class SelrovikWhatsAppService
         contexto.RequestServices = scope.ServiceProvider;
         scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = contexto;
         var agenda = scope.ServiceProvider.GetRequiredService<AgendaSelrovikService>();
-        var tarjeta = await agenda.TarjetaRalsaRensync(ultima.Id, new AgendaSelrovikAccionRequestDTO { Accion = AgendaSelrovikAccion.Cancelar });
+        var tarjeta = await agenda.TarjetaRalsaRensync(ultima.Id, new AgendaSelrovikAccionRequestDTO { Accion = AgendaSelrovikAccion.Deshacer });
         // The card is forgotten only when the cancel succeeded, so a failed undo can be tried
         // again.
         if (tarjeta.Success) _ultimaTarjeta.TryRemove(chat, out _);
