@@ -11,6 +11,9 @@ namespace QuataTia.DTOs.CRM
     /// </summary>
     public static class CrmEtapas
     {
+        /// <summary>El momento de una etapa: la de arranque de un plan y la que lo cierra (las demás, 1).</summary>
+        public const int MomentoArranque = 0, MomentoCierre = 2;
+
         /// <summary>Lo que va antes del primer punto, si es una sola palabra; si no, null.</summary>
         public static string? Prefijo(string? nombre)
         {

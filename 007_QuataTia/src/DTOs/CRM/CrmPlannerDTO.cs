@@ -496,6 +496,14 @@ public class CrmPlannerGrabacionDTO
     public int PropuestasPendientes { get; set; }
 }
 
+/// <summary>En qué está el análisis de una grabación (<see cref="CrmPlannerGrabacionDTO.Analisis"/>; 0 sin analizar).</summary>
+public static class CrmPlannerAnalisisDTO
+{
+    public const int Analizando = 1;
+    public const int Propuesto = 2;
+    public const int Fallo = 3;
+}
+
 /// <summary>Qué dijo la grabación trozo a trozo, con la marca de cada minuto.</summary>
 public class CrmGrabacionTranscripcionDTO
 {
@@ -557,6 +565,10 @@ public class CrmGrabacionMencionDTO
 /// </summary>
 public class CrmGrabacionPropuestaDTO
 {
+    /// <summary>El tipo de la propuesta que crea una tarea (las otras cambian la etapa, el vencimiento o el responsable de una).</summary>
+    public const string Nueva = "nueva";
+    /// <summary>El estado de la propuesta que nadie aprobó ni descartó todavía.</summary>
+    public const int Pendiente = 0;
     public string Id { get; set; } = string.Empty;
     public string Tipo { get; set; } = string.Empty;
     /// <summary>0 si la grabación no nombró a nadie claramente.</summary>

@@ -132,8 +132,8 @@ public partial class CRMTicketsService : ICRMTicketsService
         // assigned.
         if (nextDet > 0)
             await _mediaStorage.GuardarCitaWhatsAppAsync(alias, nextDet,
-                replyToWamid: null, replyToWabid: replyToPlatformMessageId,
-                replyToMensajeExplicito: quotedFb);
+                null, replyToPlatformMessageId,
+                quotedFb);
 
         // Despertar al outbox YA.
         AvisarTicket(alias, ticketNumero);

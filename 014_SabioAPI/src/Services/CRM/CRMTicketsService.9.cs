@@ -52,12 +52,12 @@ namespace SabioAPI.Services.CRM
                     .ToListAsync();
                 // Ids come newest first and only the latest 30 are read. An older thread id beyond
                 // those 30 is never found.
-                IDictionary<int, QuataTia.CRM.CrmCitaWhatsApp> sidecars =
+                IDictionary<int, CrmWhatsAppSidecar> sidecars =
                     _mediaStorage.LeerCitasWhatsApp(alias, movRelaciones);
                 // The newest detail with a non-blank mail id wins. Blank or missing sidecars are
                 // skipped, not treated as a match.
-                citaId = movRelaciones.Select(id => sidecars.TryGetValue(id, out QuataTia.CRM.CrmCitaWhatsApp? c)
-                    ? c.CitaMailId?.Trim() : null)
+                citaId = movRelaciones.Select(id => sidecars.TryGetValue(id, out CrmWhatsAppSidecar c)
+                    ? c.Wamid?.Trim() : null)
                     .FirstOrDefault(v => !string.IsNullOrWhiteSpace(v));
                 // A conversation exists but no mailed message does. Without an id to thread onto,
                 // no mail is sent.

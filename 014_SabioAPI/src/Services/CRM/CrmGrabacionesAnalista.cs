@@ -423,7 +423,7 @@ namespace SabioAPI.Services.CRM
                         .Append( $"Cliente: {origen.CuentaNombre.Trim()}. Plan: {origen.TipoNombre.Trim()}.\n" )
                         .Append( $"La grabación está en la tarea #{origen.Numero} «{origen.Titulo}».\n\n" )
                         .Append( "Etapas del plan: " )
-                        .Append( string.Join( "; " , etapas.Select( e => $"{e.Numero} = {e.Etiqueta}{( e.Momento == CrmEtapa.MomentoCierre ? " (cierre)" : e.Momento == CrmEtapa.MomentoArranque ? " (arranque)" : "" )}" ) ) )
+                        .Append( string.Join( "; " , etapas.Select( e => $"{e.Numero} = {e.Etiqueta}{( e.Momento == CrmEtapas.MomentoCierre ? " (cierre)" : e.Momento == CrmEtapas.MomentoArranque ? " (arranque)" : "" )}" ) ) )
                         .Append( "\nResponsables: " )
                         .Append( string.Join( "; " , catalogos.Responsables.Take( MaxResponsables ).Select( r => $"{r.Numero} = {r.Nombre.Trim()}" ) ) )
                         .Append( "\n\nTareas abiertas del plan:\n" );
@@ -562,7 +562,7 @@ namespace SabioAPI.Services.CRM
                         propuesta.ResponsableNombre = responsable?.Nombre.Trim();
                         propuesta.Vencimiento = vence;
                         break;
-                    case CrmGrabacionPropuestaDTO.Etapa:
+                    case "etapa":
                         // A stage change must cite a plan task and a listed stage, and it is
                         // dropped when the stage is already the task's current one.
                         if ( tarea is null || Numero( o[ "etapa" ] ) is not { } ne || !etapasPorNumero.TryGetValue( ne , out CrmEtapaDTO ? ete ) || ne == tarea.Estado )
@@ -574,7 +574,7 @@ namespace SabioAPI.Services.CRM
                         propuesta.Etapa = ete.Numero;
                         propuesta.EtapaNombre = ete.Etiqueta;
                         break;
-                    case CrmGrabacionPropuestaDTO.Vencimiento:
+                    case "vencimiento":
                         // A due-date change is dropped when the date equals the task's current due
                         // date. A task with no due date accepts any valid date.
                         if ( tarea is null || vence is null || vence.Value.Date == tarea.Vencimiento?.Date )
@@ -585,7 +585,7 @@ namespace SabioAPI.Services.CRM
                         propuesta.TareaTitulo = tarea.Titulo;
                         propuesta.Vencimiento = vence;
                         break;
-                    case CrmGrabacionPropuestaDTO.Responsable:
+                    case "responsable":
                         // A change of responsible is dropped when it names the person already
                         // assigned.
                         if ( tarea is null || responsable is null || responsable.Numero == tarea.Responsable )
