@@ -242,6 +242,9 @@ public class CrmFacturaResultadoDTO
 /// <summary>El saldo de la cuenta y si se le puede cobrar.</summary>
 public class CrmSaldoCuentaDTO
 {
+    /// <summary>La cuenta y su nombre.</summary>
+    public int Cuenta { get; set; }
+    public string Nombre { get; set; } = string.Empty;
     /// <summary>El saldo con la deuda vencida al día de hoy.</summary>
     public decimal Vencido { get; set; }
     /// <summary>

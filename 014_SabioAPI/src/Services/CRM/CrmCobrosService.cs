@@ -216,7 +216,7 @@ public sealed class CrmCobrosService : ServiceErrorBase, ICrmCobrosService
         });
 
         // Cobrar es la etapa siguiente.
-        await _ventas.AvanzarAsync(alias, ticket, null, CrmVenta.Paso.Cobrar, ct);
+        await _ventas.AvanzarAsync(alias, ticket, null, CrmVenta.Paso.EsperandoPago, ct);
 
         string texto = string.IsNullOrWhiteSpace(pedido.Mensaje)
             ? $"Podés pagar {CrmVenta.Plata(importe)} con Mercado Pago acá: {orden.CheckoutUrl}\n" +
@@ -312,7 +312,7 @@ public sealed class CrmCobrosService : ServiceErrorBase, ICrmCobrosService
                 // the sale and flagged as a problem, but the sale stays at its current stage.
                 if (venta is { EsVenta: true, Cerrada: false, Cobrada: false } && coincide)
                 {
-                    await ventasComo.AvanzarAsync(alias, ticket, null, CrmVenta.Paso.Cobrada, ct);
+                    await ventasComo.AvanzarAsync(alias, ticket, null, CrmVenta.Paso.Pagado, ct);
                 }
 
                 await ventasComo.AnotarAsync(alias, ticket,
@@ -577,7 +577,7 @@ public sealed class CrmCobrosService : ServiceErrorBase, ICrmCobrosService
         }
 
         // Terminar de facturar es la última etapa: se cierra ahí.
-        await _ventas.AvanzarAsync(alias, ticket, null, CrmVenta.Paso.Facturar, ct);
+        await _ventas.AvanzarAsync(alias, ticket, null, CrmVenta.Paso.Facturado, ct);
         resultado.Venta = await _embudo.VentaAsync(alias, ticket, ct);
         return resultado;
     }
@@ -1063,7 +1063,7 @@ public sealed class CrmCobrosService : ServiceErrorBase, ICrmCobrosService
         if (cobro.Venta is int venta && await _embudo.EnCursoAsync(alias, [venta], ct) is var vivos
             && vivos.Contains(venta))
         {
-            await _ventas.AvanzarAsync(alias, venta, null, CrmVenta.Paso.Cobrada, ct);
+            await _ventas.AvanzarAsync(alias, venta, null, CrmVenta.Paso.Pagado, ct);
             await _ventas.AnotarAsync(alias, venta,
                 $"Cobró {CrmVenta.Plata(importe)} por transferencia ({pago.Operacion}), confirmada por {quien}.");
             // Si la empresa definió la factura, se factura al confirmar el cobro.
