@@ -77,4 +77,18 @@ public class CrmTests
         // Before the 48 hours we are still waiting for the customer.
         Assert.Null(Evaluar(pasos, Ahora.AddDays(-2), Normal, config, huboRespuesta: true));
     }
+
+    [Fact]
+    public void LosEstadosDeCierreConfiguradosMandanSobreElNombreDelEstado()
+    {
+        // Without configured closing states only the closing names count, whole and ignoring case.
+        var sinLista = new CrmServicioConfigDTO();
+        Assert.True(sinLista.EsCierre(7, " finalizado "));
+        Assert.False(sinLista.EsCierre(7, "Finalizado parcial"));
+
+        // With a list, the state number decides and the name no longer does.
+        var conLista = new CrmServicioConfigDTO { EstadosCierre = [9] };
+        Assert.True(conLista.EsCierre(9, "En espera"));
+        Assert.False(conLista.EsCierre(7, "Finalizado"));
+    }
 }
