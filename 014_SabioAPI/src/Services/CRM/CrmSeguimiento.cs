@@ -93,7 +93,7 @@ public sealed class CrmSeguimiento : ServiceErrorBase, ICrmSeguimiento
                     var estado = cita.Wamid != null ? estadosMsj.GetValueOrDefault(cita.Wamid) : null;
                     var quien = m.Interno == 1 ? CrmSeguimientoReglas.Autor.Nota
                         : m.Agente == agenteCanal ? CrmSeguimientoReglas.Autor.Contacto : CrmSeguimientoReglas.Autor.Nuestro;
-                    return new CrmSeguimientoReglas.Paso(m.Fecha, quien, cita.TextoUtf8 ?? m.Texto ?? string.Empty, m.Texto ?? string.Empty,
+                    return new CrmSeguimientoReglas.Paso(m.Fecha, quien, cita.TextoDe(m.Texto ?? string.Empty) ?? m.Texto ?? string.Empty, m.Texto ?? string.Empty,
                         estado?.Reaccion ?? string.Empty, string.Equals(estado?.Estado, "leido", StringComparison.OrdinalIgnoreCase));
                 }).ToList();
                 var prioridad = config.Prioridad(t.Prioridad);
