@@ -1,13 +1,62 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Caching.Memory;
+using Npgsql;
 using OfficeOpenXml;
+using QuataTia.DTOs.RalbeTia;
+using SabioAPI.RalbeTia;
+using SabioAPI.Services;
 using SabioAPI.Services.Domain;
+using SabioDbContext;
+using Contexto = SabioDbContext.SabioDbContext;
 
 namespace Sabio.Tests.SabioAPI;
 
 // Supplier price lists (ImportacionesListaService): a sheet is read as a list only where a title row
 // names a code column and a price column, and a proposal is refused before anything is read when the
-// factor would wipe out or blow up every price.
-public class DomainTests
+// factor would wipe out or blow up every price; the codes of the list are crossed with the catalogue
+// and each row says whether its price changes, stays or names an article that is not loaded.
+public class DomainTests : IClassFixture<DomainTests.Base>
 {
+    public sealed class Base : ISabioDbContextFactory
+    {
+        private const string Servidor = "Host=127.0.0.1;Username=postgres;Password=postgres";
+        private const string Cadena = Servidor + ";Database=sabio_test_domain_listas";
+
+        public Base()
+        {
+            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+            using (var con = new NpgsqlConnection(Servidor + ";Database=postgres"))
+            {
+                con.Open();
+                new NpgsqlCommand("DROP DATABASE IF EXISTS sabio_test_domain_listas WITH (FORCE)", con).ExecuteNonQuery();
+                new NpgsqlCommand("CREATE DATABASE sabio_test_domain_listas", con).ExecuteNonQuery();
+            }
+            using var db = CreateDbContext("");
+            foreach (var sentencia in db.Database.GenerateCreateScript().Split(";\n"))
+            {
+                var s = sentencia.Trim();
+                if (s.StartsWith("CREATE TABLE"))
+                    db.Database.ExecuteSqlRaw(s.Replace("{", "{{").Replace("}", "}}"));
+            }
+            db.Database.ExecuteSqlRaw(@"DO $$ DECLARE c record; BEGIN
+                FOR c IN SELECT table_name, column_name FROM information_schema.columns k WHERE table_schema = 'public' AND is_nullable = 'NO'
+                    AND NOT EXISTS (SELECT 1 FROM information_schema.key_column_usage u WHERE u.table_name = k.table_name AND u.column_name = k.column_name) LOOP
+                    EXECUTE format('ALTER TABLE %I ALTER COLUMN %I DROP NOT NULL', c.table_name, c.column_name);
+                END LOOP; END $$;");
+            db.Rubros_Art.Add(new Rubros_ArtModel { Numero = 1, Nombre = "FERRETERIA" });
+            db.Subrubros_Art.Add(new Subrubros_ArtModel { Numero = 10, Nombre = "TORNILLOS", Rubro = 1 });
+            db.Articulos.Add(new ArticulosModel { Codigo = "TOR0AB-100", Codabr = "AB-100", Descri = "Tornillo 6mm", Subrub = 10, Cosrep = 50, Prelis = 100 });
+            db.Articulos.Add(new ArticulosModel { Codigo = "TOR0AB-200", Codabr = "AB-200", Descri = "Tornillo 8mm", Subrub = 10, Cosrep = 20, Prelis = 40 });
+            db.SaveChanges();
+        }
+
+        public Contexto CreateDbContext(string alias) => new(new DbContextOptionsBuilder<Contexto>().UseNpgsql(Cadena).Options);
+    }
+
+    private readonly Base _base;
+
+    public DomainTests(Base b) => _base = b;
+
     private static ImportacionesListaService Servicio() => new(null!, null!, null!, null!, null!, null!, null!, null!);
 
     private static byte[] Libro(params (string Hoja, object[][] Filas)[] hojas)
@@ -69,5 +118,38 @@ public class DomainTests
         Assert.StartsWith("El factor tiene que ser mayor que cero", texto);
         Assert.Null(id);
         Assert.Null(propuesta);
+    }
+
+    [Fact]
+    public async Task ListaPrecios_cruza_los_codigos_y_marca_cambia_igual_y_no_esta()
+    {
+        var cache = new MemoryCache(new MemoryCacheOptions());
+        var servicio = new ImportacionesListaService(_base, new RalbeTiaPropuestaStore(cache), null!, null!,
+            new ImportacionesExcelStore(cache, null!), null!, null!, null!);
+        var bytes = Libro(("Lista", new[]
+        {
+            new object[] { "Código", "Precio" },
+            new object[] { "AB-100", 120m },
+            new object[] { "AB-200", 40m },
+            new object[] { "ZZ-999", 10m },
+            new object[] { "ZZ-901", 11m },
+            new object[] { "ZZ-902", 12m },
+            new object[] { "ZZ-903", 13m },
+            new object[] { "ZZ-904", 14m },
+            new object[] { "ZZ-905", 15m },
+        }));
+
+        var (texto, id, propuesta) = await servicio.ProponerAsync(bytes, "lista.xlsx",
+            new ListaPreciosPedido { CampoDestino = "PRELIS", Rubro = "1" }, "demo", "ana", "", CancellationToken.None);
+
+        Assert.True(propuesta != null, texto);
+        Assert.NotNull(id);
+        var filas = propuesta!.Filas.ToDictionary(f => f.CodigoProveedor);
+        Assert.Equal(ListaPreciosFilaDTO.Cambia, filas["AB-100"].Estado);
+        Assert.Equal("TOR0AB-100", filas["AB-100"].CodigoInterno);
+        Assert.Equal(100m, filas["AB-100"].Antes);
+        Assert.Equal(120m, filas["AB-100"].Despues);
+        Assert.Equal(ListaPreciosFilaDTO.Igual, filas["AB-200"].Estado);
+        Assert.Equal(ListaPreciosFilaDTO.NoEsta, filas["ZZ-999"].Estado);
     }
 }
