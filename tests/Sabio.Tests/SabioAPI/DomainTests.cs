@@ -25,6 +25,7 @@ public class DomainTests : IClassFixture<DomainTests.Base>
         public Base()
         {
             AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             using (var con = new NpgsqlConnection(Servidor + ";Database=postgres"))
             {
                 con.Open();
@@ -151,5 +152,7 @@ public class DomainTests : IClassFixture<DomainTests.Base>
         Assert.Equal(120m, filas["AB-100"].Despues);
         Assert.Equal(ListaPreciosFilaDTO.Igual, filas["AB-200"].Estado);
         Assert.Equal(ListaPreciosFilaDTO.NoEsta, filas["ZZ-999"].Estado);
+        // The new article takes the code prefix its subrubro's articles carry.
+        Assert.Equal("TOR0ZZ-999", filas["ZZ-999"].CodigoNuevo);
     }
 }

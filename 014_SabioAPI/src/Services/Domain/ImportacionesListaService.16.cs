@@ -74,8 +74,7 @@ namespace SabioAPI.Services.Domain
             // … y después lo de cada grupo: subrubro, rubro, datos del molde, molde y prefijo
             foreach (var decision in decisiones.Grupos)
             {
-                // Groups are matched by their Crear value and that same value is written back, so
-                // it never changes here. If several groups share it, only the first is updated.
+                // Groups are matched by their line, ignoring case, and take the user's Crear.
                 var grupo = propuesta.Grupos.FirstOrDefault(g => string.Equals(g.Linea, decision.Linea, StringComparison.OrdinalIgnoreCase));
                 if (grupo is null) continue;
                 grupo.Crear = decision.Crear;
@@ -121,6 +120,7 @@ namespace SabioAPI.Services.Domain
 
             // This runs after every row and group change, so filled-in values see the final
             // subcategory, template and prefix.
+            await CompletarGruposAsync(db, propuesta, ct);
             await CompletarNuevosAsync(db, propuesta, ct);
 
             _propuestas.Guardar(alias, usuario, "lista_precios", propuesta, id);

@@ -368,8 +368,10 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
             dto.Grupos.Add(nuevoGrupo);
         }
 
-        // Family suggestions run after every group is built, and the rows are completed last.
+        // Family suggestions run after every group is built, then the groups' template data and
+        // the prefixed codes, and the rows are completed last.
         SugerirPorFamilia(dto, catalogo);
+        await CompletarGruposAsync(db, dto, ct);
         await CompletarNuevosAsync(db, dto, ct);
     }
 }
