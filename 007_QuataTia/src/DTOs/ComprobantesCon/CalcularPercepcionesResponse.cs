@@ -5,11 +5,11 @@ public class CalcularPercepcionesResponse
     public bool ConGrilla { get; set; }
     public decimal DedAl2 { get; set; }
     public decimal DedAli { get; set; }
-    public int DedNe2 { get; set; }
-    public int DedNet { get; set; }
-    public int DedNog { get; set; }
+    public decimal DedNe2 { get; set; }
+    public decimal DedNet { get; set; }
+    public decimal DedNog { get; set; }
     public decimal DedPer { get; set; }
-    public string Detalle { get; set; } = string.Empty;
+    public List<PercepcionLineaDTO> Detalle { get; set; } = new();
     public bool EditaPerIbr { get; set; }
     public string LabelPerGan { get; set; } = string.Empty;
     public string LabelPerIbr { get; set; } = string.Empty;
@@ -18,8 +18,8 @@ public class CalcularPercepcionesResponse
     public bool MuestraPerGan { get; set; }
     public bool MuestraPerIbr { get; set; }
     public bool MuestraPerIva { get; set; }
-    public int RetDgr { get; set; }
-    public int RetGan { get; set; }
+    public decimal RetDgr { get; set; }
+    public decimal RetGan { get; set; }
     public decimal RetIva { get; set; }
     public bool Success { get; set; }
 }

@@ -72,6 +72,21 @@ public partial class PercepcionesService(
         return await CalcularAsync(db, request, config);
     }
 
+    /// <summary>
+    /// Perceptions go in a grid when the voucher's PERCEPCIONES_1 account in its autoasiento (unit 1)
+    /// is a grouping account, not a postable one, and the voucher carries perceptions. In purchases
+    /// without the NLP calculation the IIBB perceptions are typed in, not calculated.
+    /// </summary>
+    private static async Task CompletarCamposAsync(SabioDbContext.SabioDbContext db, ComprobanteConfigDTO config, bool esCompras, CalcularPercepcionesResponse resp)
+    {
+        string? cuenta = await db.Autoasiento.AsNoTracking()
+            .Where(a => a.Compro == config.Codigo && a.Unineg == 1 && a.Codimp == (short)FuncionesComunes.EImputaciones.PERCEPCIONES_1)
+            .Select(a => a.Cuenta)
+            .FirstOrDefaultAsync();
+        resp.ConGrilla = config.LlevaPercepciones && !string.IsNullOrWhiteSpace(cuenta) && !RechazoChequeNotaDebitoHelper.EsImputable(cuenta);
+        resp.EditaPerIbr = esCompras && !config.CalculaPercepIIBBNLP;
+    }
+
     private static bool AplicaPercepciones(ComprobanteConfigDTO config) =>
         config.CalculaPercepIVA ||
         config.CalculaPercepIIBB ||
@@ -125,7 +140,7 @@ public partial class PercepcionesService(
         // Provincia de la cuenta; la localidad de entrega, si la hay, manda sobre ella
         var provinciaCliente = await db.Localidades.AsNoTracking()
             .Where(l => l.Numero == cuenta.Locali)
-            .Select(l => l.Provin)
+            .Select(l => (short?)l.Provin)
             .FirstOrDefaultAsync();
         var entrega = await ResolverEntregaAsync(db, config, request);
 
@@ -133,12 +148,12 @@ public partial class PercepcionesService(
 
         if (request.EsCompras)
         {
-            await CalcPorComprasAsync(db, calc, config, request, cuenta.Regibr, provinciaCliente, entrega, resp);
+            await CalcPorComprasAsync(db, calc, config, request, cuenta.Regibr ?? 0, provinciaCliente, entrega, resp);
         }
         else
         {
             await CalcPorVentasAsync(db, calc, config, request,
-                cuenta.Regiva, cuenta.Locali, cuenta.Cuit, cuenta.Regibr, cuenta.Reggan, cuenta.Noperc == true,
+                cuenta.Regiva, cuenta.Locali ?? 0, cuenta.Cuit, cuenta.Regibr ?? 0, cuenta.Reggan ?? 0, cuenta.Noperc == true,
                 provinciaCliente, entrega, resp);
         }
 
@@ -190,7 +205,7 @@ public partial class PercepcionesService(
         var localidad = request.LocalidadEntrega.Value;
         var provincia = await db.Localidades.AsNoTracking()
             .Where(l => l.Numero == localidad)
-            .Select(l => l.Provin)
+            .Select(l => (short?)l.Provin)
             .FirstOrDefaultAsync();
 
         // An unknown locality yields null, so the account's own location is used instead.
@@ -237,19 +252,19 @@ public partial class PercepcionesService(
 
                 switch (tipo)
                 {
-                    case ETipoImpuesto.IVA:
+                    case ETipoImpuesto.Nacional:
                         // IVA perception also requires the line's IVA rate to equal the tax's
                         // rate.
                         if (config.CalculaPercepIVA && productoOk && l.Iva == (imp.Iva ?? 0))
                             baseIm = BaseLinea(l, dtogral, imp.Valsuj, nodiscrimino);
                         break;
 
-                    case ETipoImpuesto.B:
+                    case ETipoImpuesto.Provincial:
                         if (config.CalculaPercepIIBB && productoOk)
                             baseIm = BaseLinea(l, dtogral, imp.Valsuj, nodiscrimino);
                         break;
 
-                    case ETipoImpuesto.C:
+                    case ETipoImpuesto.Municipal:
                         if (config.CalculaPercepMunicipal && productoOk)
                             baseIm = BaseLinea(l, dtogral, imp.Valsuj, nodiscrimino);
                         break;
@@ -275,7 +290,7 @@ public partial class PercepcionesService(
 
             switch ((ETipoImpuesto)(imp.Tipo ?? 0))
             {
-                case ETipoImpuesto.IVA:
+                case ETipoImpuesto.Nacional:
                     if (config.CalculaPercepIVA && !noperc)
                     {
                         // Outside Ptodos and the client's locality the amount stays 0, but the
@@ -294,7 +309,7 @@ public partial class PercepcionesService(
                     }
                     break;
 
-                case ETipoImpuesto.B:
+                case ETipoImpuesto.Provincial:
                     if (config.CalculaPercepIIBB)
                     {
                         // La provincia de entrega manda; si no, padrón por CUIT o provincia de la cuenta
@@ -368,7 +383,7 @@ public partial class PercepcionesService(
                     }
                     break;
 
-                case ETipoImpuesto.C:
+                case ETipoImpuesto.Municipal:
                     if (config.CalculaPercepMunicipal)
                     {
                         // La localidad de entrega manda; si no, Ptodos o la localidad de la cuenta
@@ -423,7 +438,7 @@ public partial class PercepcionesService(
         {
             // In purchases the base comes only from the voucher discount, and only for type B
             // taxes with Valsuj 3. All other taxes keep a zero base and are skipped.
-            if ((ETipoImpuesto)(c.Imp.Tipo ?? 0) == ETipoImpuesto.B && (short)(c.Imp.Valsuj ?? 0) == 3)
+            if ((ETipoImpuesto)(c.Imp.Tipo ?? 0) == ETipoImpuesto.Provincial && (short)(c.Imp.Valsuj ?? 0) == 3)
                 c.BaseIm += req.Descuento;
         }
 
@@ -438,7 +453,7 @@ public partial class PercepcionesService(
             decimal monto = 0;
             decimal alicu = 0;
 
-            if ((ETipoImpuesto)(imp.Tipo ?? 0) == ETipoImpuesto.B)
+            if ((ETipoImpuesto)(imp.Tipo ?? 0) == ETipoImpuesto.Provincial)
             {
                 // La provincia de entrega manda; si no, Ptodos o la provincia de la cuenta
                 bool aplica = AplicaProvincialPorEntrega(imp, entrega) ??
