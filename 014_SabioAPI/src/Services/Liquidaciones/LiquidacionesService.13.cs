@@ -141,35 +141,3 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
         return (preview, errImpuestos);
     }
 }
-
-/// <summary>
-/// Settlement settings read from the positional PARAME string of a USECASE row.
-/// </summary>
-internal sealed class LiquiCasoDeUso
-{
-    public int ConPerIBr { get; init; }     // PARAME pos.44
-    public int ConPerIBr2 { get; init; }    // PARAME pos.46
-    public int ConPerMun { get; init; }     // PARAME pos.55
-    public bool EsConsig { get; init; }     // Formul = frmLiquiConsig — si no, es una liquidación no consignada
-
-    // Pos.46 = 904 (CONSIG_IVA_9): en consigs el IVA del consignado (cod. 10203913) aplica al 9%.
-    public decimal? IvaConsigOverride { get; init; }
-
-    /// <summary>Resuelve el caso de uso de liquidaciones a partir de sus campos USECASE.</summary>
-    public static LiquiCasoDeUso Desde(string codigo, string? formul, string? parame)
-    {
-        string form = formul?.Trim() ?? string.Empty;
-        bool esConsig = string.Equals(form, "frmLiquiConsig", StringComparison.OrdinalIgnoreCase);
-        // Non-consigned cases never get an IVA override, whatever position 46 holds.
-        return new LiquiCasoDeUso
-        {
-            ConPerIBr = PositionalParamHelper.GetInt(parame, 44),
-            ConPerIBr2 = PositionalParamHelper.GetInt(parame, 46),
-            ConPerMun = PositionalParamHelper.GetInt(parame, 55),
-            EsConsig = esConsig,
-            IvaConsigOverride = esConsig && PositionalParamHelper.GetInt(parame, 46) == 904
-                ? (decimal)IvaCalculationHelper.TasaIvaConsig
-                : (decimal?)null
-        };
-    }
-}

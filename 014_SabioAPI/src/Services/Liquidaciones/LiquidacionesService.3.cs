@@ -17,8 +17,6 @@ namespace SabioAPI.Services.Liquidaciones
     public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesService
     {
         #region Listados PDF
-        private static readonly System.Globalization.CultureInfo EsAr =
-    System.Globalization.CultureInfo.GetCultureInfo("es-AR");
 
         // ===== Impresión de los listados (PDF) =====
 

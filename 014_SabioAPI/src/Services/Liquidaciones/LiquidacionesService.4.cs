@@ -20,7 +20,7 @@ public partial class LiquidacionesService:ServiceErrorBase,ILiquidacionesService
     /// se llegó a confirmar).</summary>
     private sealed class IntentoGrabacion
     {
-        public CarriersDbContext db = null!;
+        public SabioDbContext.SabioDbContext db = null!;
         public string useCase = string.Empty;
         public Func<SabioDbContext.SabioDbContext, LiquiCasoDeUso, string, Task<(ArmadoLiquidacion? Armado, string Motivo)>> armar = null!;
         public LiquiCasoDeUso caso = LiquiCasoDeUso.Nacional;

@@ -89,7 +89,7 @@ namespace SabioAPI.Services.Liquidaciones
             return (armado, null);
         }
 
-        async Task<LiquiGrabadasResponseDTO> ILiquidacionesService.BuscarLiquidacionesGrabadasAsync(string useCase, string? texto)
+        async Task<LiquiGrabadasResponseDTO> ILiquidacionesService.BuscarGrabadasAsync(string useCase, string? texto)
         {
             try
             {
