@@ -294,7 +294,7 @@ public sealed class TiendanubePedidosService : TiendanubeServicioBase, ITiendanu
         try
         {
             TiendanubeReglasDTO reglas = await Conexiones.LeerReglasAsync(alias, ct);
-            var resultado = await facturacion.NotaCreditoAsync(alias, conexion, reglas, id, ct);
+            var resultado = await facturacion.AnularConNotaDeCreditoAsync(alias, id, reglas, conexion, ct);
             if (resultado is not null) return Fallar(dto, CreateParameterError(resultado));
 
             return await FichaAsync(id, ct);
@@ -451,7 +451,7 @@ public sealed class TiendanubePedidosService : TiendanubeServicioBase, ITiendanu
         {
             try
             {
-                var falla = await envios.MoverAsync(alias, api, id, pedido, quien, ct);
+                var falla = await envios.MoverAsync(alias, api, id, new TiendanubeEnvioRequestDTO { Accion = pedido.Accion }, quien, ct);
                 if (falla is not null) resultado.Fallidos.Add($"#{pedidos.Leer(alias, id)?.Numero ?? id}: {falla}");
                 else resultado.Hechos++;
             }
