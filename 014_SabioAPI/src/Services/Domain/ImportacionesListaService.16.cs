@@ -74,9 +74,8 @@ namespace SabioAPI.Services.Domain
             // … y después lo de cada grupo: subrubro, rubro, datos del molde, molde y prefijo
             foreach (var decision in decisiones.Grupos)
             {
-                // Groups are matched by their Crear value and that same value is written back, so
-                // it never changes here. If several groups share it, only the first is updated.
-                var grupo = propuesta.Grupos.FirstOrDefault(g => g.Crear == decision.Crear);
+                // Groups are matched by their line, ignoring case, and take the user's Crear.
+                var grupo = propuesta.Grupos.FirstOrDefault(g => string.Equals(g.Linea, decision.Linea, StringComparison.OrdinalIgnoreCase));
                 if (grupo is null) continue;
                 grupo.Crear = decision.Crear;
 
@@ -114,13 +113,14 @@ namespace SabioAPI.Services.Domain
                 if (!string.Equals(prefijo, grupo.PrefijoCodigo, StringComparison.Ordinal))
                 {
                     grupo.PrefijoCodigo = prefijo;
-                    foreach (var f in propuesta.Filas.Where(f => f.CodigoProveedor.Equals(grupo.CodigoProveedor, StringComparison.OrdinalIgnoreCase) && f.Estado != estadoAmbiguo))
+                    foreach (var f in propuesta.Filas.Where(f => GrupoDe(f.Linea).Equals(grupo.Linea, StringComparison.OrdinalIgnoreCase) && f.Estado != ListaPreciosFilaDTO.Ambiguo))
                         f.CodigoNuevo = null;
                 }
             }
 
             // This runs after every row and group change, so filled-in values see the final
             // subcategory, template and prefix.
+            await CompletarGruposAsync(db, propuesta, ct);
             await CompletarNuevosAsync(db, propuesta, ct);
 
             _propuestas.Guardar(alias, usuario, "lista_precios", propuesta, id);

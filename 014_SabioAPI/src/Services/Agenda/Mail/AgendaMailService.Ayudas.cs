@@ -1,7 +1,10 @@
 using System.Net.Http;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.WebUtilities;
 using System.Text.Json.Nodes;
 using MimeKit;
 using QuataTia.DTOs.Agenda;
+using SabioAPI.Services.Cubos;
 
 namespace SabioAPI.Services.Agenda.Mail;
 
@@ -57,42 +60,138 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
             v["receivedDateTime"]?.GetValue<DateTime>().ToUniversalTime() ?? default,
             otros));
 
-    /// <summary>Si la conversación de un envío tuvo después una respuesta de otro; null si Graph no contestó.</summary>
-    private async Task<bool?> RespondidoAsync(Abierto b, Envio e, string propia, CancellationToken ct)
+    /// <summary>El filtro de Graph por remitente, ya escapado para la URL.</summary>
+    private static string FiltroRemitente(string direccion)
+        => Uri.EscapeDataString("from/emailAddress/address eq '" + direccion.Replace("'", "''") + "'");
+
+    /// <summary>
+    /// La baja que ofrece un mail según sus encabezados: List-Unsubscribe trae los enlaces entre &lt;&gt; (https y/o mailto)
+    /// y List-Unsubscribe-Post con List-Unsubscribe=One-Click dice que el https se hace a un clic.
+    /// </summary>
+    private static Desuscripcion BajaDe(Func<string, string> encabezado)
     {
-        var r = await GraphAsync(b.Token, HttpMethod.Get, $"{b.Base}/messages?$filter={Uri.EscapeDataString("conversationId eq '" + e.Conversacion.Replace("'", "''") + "'")}"
-            + "&$select=receivedDateTime,isDraft,from&$top=50", null, ct);
+        var enlaces = Regex.Matches(encabezado("List-Unsubscribe") ?? string.Empty, "<([^>]+)>").Select(m => m.Groups[1].Value.Trim()).ToList();
+        var https = enlaces.FirstOrDefault(e => e.StartsWith("https://", StringComparison.OrdinalIgnoreCase));
+        var mailto = enlaces.FirstOrDefault(e => e.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase));
+        var unClic = https != null && (encabezado("List-Unsubscribe-Post") ?? string.Empty).Contains("List-Unsubscribe=One-Click", StringComparison.OrdinalIgnoreCase);
+        return new Desuscripcion(https, mailto, unClic);
+    }
+
+    /// <summary>La baja de un mail de Outlook, de sus encabezados de internet; null si Graph no los dio.</summary>
+    private static async Task<Desuscripcion?> LeerBajaAsync(Abierto b, string id, Func<string, Task<Respuesta>> pedir)
+    {
+        var r = await pedir($"{b.Base}/messages/{Uri.EscapeDataString(id)}?$select=internetMessageHeaders");
         if (!r.Ok) return null;
-        var posterior = new RespuestaPosterior { e = e, propia = propia };
-        return ((r.Json?["value"] as JsonArray) ?? []).Any(v => v is not null && posterior.EsRespuesta(v));
+        var encabezados = (r.Json?["internetMessageHeaders"] as JsonArray) ?? [];
+        return BajaDe(nombre => encabezados.FirstOrDefault(h => string.Equals(h?["name"]?.GetValue<string>(), nombre, StringComparison.OrdinalIgnoreCase))?["value"]?.GetValue<string>() ?? string.Empty);
+    }
+
+    /// <summary>La baja a un clic (RFC 8058): un POST con List-Unsubscribe=One-Click al enlace; true si el remitente la aceptó.</summary>
+    private async Task<bool> UnClicAsync(string url, CancellationToken ct)
+    {
+        try
+        {
+            using var res = await httpClientFactory.CreateClient().PostAsync(url,
+                new FormUrlEncodedContent([new KeyValuePair<string, string>("List-Unsubscribe", "One-Click")]), ct);
+            return res.IsSuccessStatusCode;
+        }
+        catch (HttpRequestException) { return false; }
+    }
+
+    /// <summary>El destinatario y el asunto de un enlace mailto de baja; sin asunto, "unsubscribe". Null si la dirección no sirve.</summary>
+    private static (string Para, string Asunto)? MailDeBaja(string mailto)
+    {
+        var resto = mailto.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase) ? mailto[7..] : mailto;
+        var signo = resto.IndexOf('?');
+        var para = Uri.UnescapeDataString(signo < 0 ? resto : resto[..signo]).Trim();
+        if (!MailReglas.DireccionValida(para)) return null;
+        var asunto = signo < 0 ? null : QueryHelpers.ParseQuery(resto[signo..])
+            .FirstOrDefault(x => x.Key.Equals("subject", StringComparison.OrdinalIgnoreCase)).Value.ToString();
+        return (para, string.IsNullOrWhiteSpace(asunto) ? "unsubscribe" : asunto);
+    }
+
+    /// <summary>Si el usuario puede ver el maestro de cuentas (ABMCUENTAS o ABMCLIENTE): sólo entonces se le dice de quién es una dirección.</summary>
+    private async Task<bool> VeCuentasAsync(SabioDbContext.SabioDbContext db, string alias, int usuario, CancellationToken ct)
+        => usuario is > 0 and <= short.MaxValue
+            && (await sistemaConfig.TienePermisoDeUsuarioAsync(alias, (short)usuario, "ABMCUENTAS")
+                || await sistemaConfig.TienePermisoDeUsuarioAsync(alias, (short)usuario, "ABMCLIENTE"));
+
+    /// <summary>El id de cliente de la cuenta de servicio de Google (client_id de su clave JSON), para el mensaje de delegación; "?" si no se lee.</summary>
+    private static string TryClienteDe(string json)
+    {
+        try { return JsonNode.Parse(json)?["client_id"]?.GetValue<string>() ?? "?"; }
+        catch (System.Text.Json.JsonException) { return "?"; }
+    }
+
+    /// <summary>Los buzones de Gmail de una cuenta: el propio (clave: el id de la cuenta) y los compartidos ("id|dirección"), con su dirección y su vigía.</summary>
+    private static IEnumerable<(string Buzon, string Direccion, VigiaGmail? Vigia)> BuzonesGmail(Cuenta c)
+        => c.Buzones.Select(b => (c.Id + "|" + b.Direccion, b.Direccion, b.Gmail)).Prepend((c.Id, c.Direccion, c.Gmail));
+
+    /// <summary>Deja el vigía de un buzón de Gmail en la cuenta: en la propia o en el compartido de ese buzón.</summary>
+    private static void PonerVigia(Cuenta c, string buzon, VigiaGmail vigia)
+    {
+        if (buzon == c.Id) { c.Gmail = vigia; return; }
+        var compartido = c.Buzones.FirstOrDefault(b => string.Equals(c.Id + "|" + b.Direccion, buzon, StringComparison.OrdinalIgnoreCase));
+        if (compartido != null) compartido.Gmail = vigia;
+    }
+
+    /// <summary>Anota por dirección qué empresa, usuario y buzón vigila cada buzón de Gmail de la cuenta, para repartir los avisos que llegan.</summary>
+    private static void IndexarGmail(string alias, int usuario, Cuenta c)
+    {
+        foreach (var (buzon, direccion, vigia) in BuzonesGmail(c).Where(x => x.Vigia != null))
+            Vigilados.GetOrAdd(direccion.Trim(), _ => new(StringComparer.OrdinalIgnoreCase))[$"{alias}|{usuario}|{buzon}"] = (alias, usuario, buzon, vigia!.VenceUtc);
+    }
+
+    /// <summary>Quiénes vigilan una dirección de Gmail (empresa, usuario y buzón) con el vigía todavía vigente.</summary>
+    public static List<(string Alias, int Usuario, string Buzon)> VigiladosGmail(string direccion)
+        => Vigilados.TryGetValue(direccion.Trim(), out var d)
+            ? d.Values.Where(v => v.Vence > DateTime.UtcNow).Select(v => (v.Alias, v.Usuario, v.Buzon)).ToList()
+            : [];
+
+    /// <summary>Las etiquetas de la cuenta de Gmail (id → nombre), guardadas por VidaEtiquetasGmail; <paramref name="refrescar"/> las vuelve a pedir.</summary>
+    private async Task<Dictionary<string, string>> EtiquetasGmailAsync(Abierto b, CancellationToken ct, bool refrescar = false)
+    {
+        if (!refrescar && EtiquetasGmailVistas.TryGetValue(b.Direccion, out var vistas) && vistas.Cuando + VidaEtiquetasGmail > DateTime.UtcNow)
+            return vistas.Etiquetas;
+        var r = await GmailAsync(b, HttpMethod.Get, "labels", null, ct);
+        var etiquetas = ((r.Ok ? r.Json?["labels"] as JsonArray : null) ?? [])
+            .Where(e => e?["id"] is not null)
+            .ToDictionary(e => e!["id"]!.GetValue<string>(), e => e!["name"]?.GetValue<string>() ?? string.Empty, StringComparer.Ordinal);
+        // Only a good answer is kept, so a failed read is asked again next time.
+        if (r.Ok) EtiquetasGmailVistas[b.Direccion] = (etiquetas, DateTime.UtcNow);
+        return etiquetas;
     }
 
     /// <summary>
-    /// El último recibido de otros en cada conversación desde <paramref name="desde"/>. Se leen hasta MaxPaginasNovedades
-    /// páginas: si quedan más, cubiertoDesde es la fecha más vieja que se llegó a ver. Si Graph falla, su respuesta vuelve en fuera.
+    /// Lo que tienen en común la fila de la lista y el mensaje entero, de un mensaje de Gmail: los encabezados del payload,
+    /// las etiquetas del sistema (UNREAD, STARRED, IMPORTANT, DRAFT, las pestañas de Otros) y las propias, por su nombre.
     /// </summary>
-    private async Task<(Dictionary<string, DateTime> Ultimas, DateTime? CubiertoDesde, Respuesta? Fuera)> UltimasRespuestasAsync(Abierto b, string desde, string propia, CancellationToken ct)
+    private static T ResumenGmail<T>(JsonNode m, string buzon, IReadOnlyDictionary<string, string> nombres) where T : MailResumenDTO, new()
     {
-        var ultimas = new Dictionary<string, DateTime>(StringComparer.Ordinal);
-        string? url = $"{b.Base}/messages?$filter={Uri.EscapeDataString("receivedDateTime ge " + desde)}&$orderby=receivedDateTime desc&$top=100&$select=conversationId,receivedDateTime,from,isDraft";
-        DateTime? masVieja = null;
-        for (var pagina = 0; url != null; pagina++)
+        var carga = m["payload"];
+        var etiquetas = EtiquetasDe(m);
+        var asunto = Encabezado(carga, "Subject");
+        return new T
         {
-            if (pagina == MaxPaginasNovedades) return (ultimas, masVieja, null);
-            var r = await GraphAsync(b.Token, HttpMethod.Get, url, null, ct);
-            if (!r.Ok) return (ultimas, null, r);
-            foreach (var v in (r.Json?["value"] as JsonArray) ?? [])
-            {
-                var conversacion = v?["conversationId"]?.GetValue<string>();
-                var fecha = v?["receivedDateTime"]?.GetValue<DateTime>().ToUniversalTime();
-                if (conversacion is null || fecha is null) continue;
-                masVieja = fecha;
-                if (v!["isDraft"]?.GetValue<bool>() == true
-                    || string.Equals(v["from"]?["emailAddress"]?["address"]?.GetValue<string>()?.Trim(), propia, StringComparison.OrdinalIgnoreCase)) continue;
-                if (!ultimas.TryGetValue(conversacion, out var ultima) || fecha > ultima) ultimas[conversacion] = fecha.Value;
-            }
-            url = r.Json?["@odata.nextLink"]?.GetValue<string>();
-        }
-        return (ultimas, null, null);
+            Id = m["id"]!.GetValue<string>(),
+            Buzon = buzon,
+            ConversacionId = m["threadId"]?.GetValue<string>(),
+            Asunto = !string.IsNullOrEmpty(asunto) ? asunto : "(sin asunto)",
+            De = DireccionesGmail(Encabezado(carga, "From")).FirstOrDefault(),
+            Para = DireccionesGmail(Encabezado(carga, "To")),
+            Vista = System.Net.WebUtility.HtmlDecode(m["snippet"]?.GetValue<string>() ?? string.Empty),
+            Fecha = CubosService.AhoraArgentina(LlegoGmail(m)),
+            Leido = !etiquetas.Contains("UNREAD"),
+            Marcado = etiquetas.Contains("STARRED"),
+            Adjuntos = ConArchivo(carga),
+            Importante = etiquetas.Contains("IMPORTANT"),
+            Borrador = etiquetas.Contains("DRAFT"),
+            Otros = EsOtrosGmail(etiquetas),
+            // Only the user's own labels (ids Label_…) are categories; system labels are read above.
+            Categorias = etiquetas.Where(e => e.StartsWith("Label_", StringComparison.Ordinal) && nombres.ContainsKey(e)).Select(e => nombres[e]).ToList()
+        };
+
+        static bool ConArchivo(JsonNode? parte)
+            => !string.IsNullOrEmpty(parte?["filename"]?.GetValue<string>()) || (parte?["parts"]?.AsArray() ?? []).Any(ConArchivo);
     }
 }
