@@ -647,7 +647,7 @@ public static class TiendanubeMinimalController
             if (string.IsNullOrEmpty(por)) por = http.Connection.RemoteIpAddress?.ToString() ?? "?";
             var alcanza = await central.ProbarAsync(
                 TiendanubeApp.Texto(pedido["url"]), TiendanubeApp.Texto(pedido["prueba"]), por, ct);
-            return Results.Ok(new cz<bool>(alcanza));
+            return Results.Ok(new { alcanza });
         }).AllowAnonymous().AddEndpointFilter(GuardiaSinSesion).WithTags("Tiendanube")
         .WithSummary("Central: prueba si llega a un servidor por su dirección (para mandarle los avisos directo)");
 

@@ -77,11 +77,4 @@ namespace SabioAPI.Services.Tiendanube
             return resultado;
         }
     }
-
-    public sealed class TiendanubeBuzon
-    {
-        public string Id { get; set; } = string.Empty;
-        public bool PorLaCentral { get; set; }
-        public long Desde { get; set; }
-    }
 }
