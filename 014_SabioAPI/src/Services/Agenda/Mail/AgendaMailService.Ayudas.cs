@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.WebUtilities;
 using System.Text.Json.Nodes;
 using MimeKit;
 using QuataTia.DTOs.Agenda;
+using SabioAPI.Services.Cubos;
 
 namespace SabioAPI.Services.Agenda.Mail;
 
@@ -120,5 +121,77 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
     {
         try { return JsonNode.Parse(json)?["client_id"]?.GetValue<string>() ?? "?"; }
         catch (System.Text.Json.JsonException) { return "?"; }
+    }
+
+    /// <summary>Los buzones de Gmail de una cuenta: el propio (clave: el id de la cuenta) y los compartidos ("id|dirección"), con su dirección y su vigía.</summary>
+    private static IEnumerable<(string Buzon, string Direccion, VigiaGmail? Vigia)> BuzonesGmail(Cuenta c)
+        => c.Buzones.Select(b => (c.Id + "|" + b.Direccion, b.Direccion, b.Gmail)).Prepend((c.Id, c.Direccion, c.Gmail));
+
+    /// <summary>Deja el vigía de un buzón de Gmail en la cuenta: en la propia o en el compartido de ese buzón.</summary>
+    private static void PonerVigia(Cuenta c, string buzon, VigiaGmail vigia)
+    {
+        if (buzon == c.Id) { c.Gmail = vigia; return; }
+        var compartido = c.Buzones.FirstOrDefault(b => string.Equals(c.Id + "|" + b.Direccion, buzon, StringComparison.OrdinalIgnoreCase));
+        if (compartido != null) compartido.Gmail = vigia;
+    }
+
+    /// <summary>Anota por dirección qué empresa, usuario y buzón vigila cada buzón de Gmail de la cuenta, para repartir los avisos que llegan.</summary>
+    private static void IndexarGmail(string alias, int usuario, Cuenta c)
+    {
+        foreach (var (buzon, direccion, vigia) in BuzonesGmail(c).Where(x => x.Vigia != null))
+            Vigilados.GetOrAdd(direccion.Trim(), _ => new(StringComparer.OrdinalIgnoreCase))[$"{alias}|{usuario}|{buzon}"] = (alias, usuario, buzon, vigia!.VenceUtc);
+    }
+
+    /// <summary>Quiénes vigilan una dirección de Gmail (empresa, usuario y buzón) con el vigía todavía vigente.</summary>
+    public static List<(string Alias, int Usuario, string Buzon)> VigiladosGmail(string direccion)
+        => Vigilados.TryGetValue(direccion.Trim(), out var d)
+            ? d.Values.Where(v => v.Vence > DateTime.UtcNow).Select(v => (v.Alias, v.Usuario, v.Buzon)).ToList()
+            : [];
+
+    /// <summary>Las etiquetas de la cuenta de Gmail (id → nombre), guardadas por VidaEtiquetasGmail; <paramref name="refrescar"/> las vuelve a pedir.</summary>
+    private async Task<Dictionary<string, string>> EtiquetasGmailAsync(Abierto b, CancellationToken ct, bool refrescar = false)
+    {
+        if (!refrescar && EtiquetasGmailVistas.TryGetValue(b.Direccion, out var vistas) && vistas.Cuando + VidaEtiquetasGmail > DateTime.UtcNow)
+            return vistas.Etiquetas;
+        var r = await GmailAsync(b, HttpMethod.Get, "labels", null, ct);
+        var etiquetas = ((r.Ok ? r.Json?["labels"] as JsonArray : null) ?? [])
+            .Where(e => e?["id"] is not null)
+            .ToDictionary(e => e!["id"]!.GetValue<string>(), e => e!["name"]?.GetValue<string>() ?? string.Empty, StringComparer.Ordinal);
+        // Only a good answer is kept, so a failed read is asked again next time.
+        if (r.Ok) EtiquetasGmailVistas[b.Direccion] = (etiquetas, DateTime.UtcNow);
+        return etiquetas;
+    }
+
+    /// <summary>
+    /// Lo que tienen en común la fila de la lista y el mensaje entero, de un mensaje de Gmail: los encabezados del payload,
+    /// las etiquetas del sistema (UNREAD, STARRED, IMPORTANT, DRAFT, las pestañas de Otros) y las propias, por su nombre.
+    /// </summary>
+    private static T ResumenGmail<T>(JsonNode m, string buzon, IReadOnlyDictionary<string, string> nombres) where T : MailResumenDTO, new()
+    {
+        var carga = m["payload"];
+        var etiquetas = EtiquetasDe(m);
+        var asunto = Encabezado(carga, "Subject");
+        return new T
+        {
+            Id = m["id"]!.GetValue<string>(),
+            Buzon = buzon,
+            ConversacionId = m["threadId"]?.GetValue<string>(),
+            Asunto = !string.IsNullOrEmpty(asunto) ? asunto : "(sin asunto)",
+            De = DireccionesGmail(Encabezado(carga, "From")).FirstOrDefault(),
+            Para = DireccionesGmail(Encabezado(carga, "To")),
+            Vista = System.Net.WebUtility.HtmlDecode(m["snippet"]?.GetValue<string>() ?? string.Empty),
+            Fecha = CubosService.AhoraArgentina(LlegoGmail(m)),
+            Leido = !etiquetas.Contains("UNREAD"),
+            Marcado = etiquetas.Contains("STARRED"),
+            Adjuntos = ConArchivo(carga),
+            Importante = etiquetas.Contains("IMPORTANT"),
+            Borrador = etiquetas.Contains("DRAFT"),
+            Otros = EsOtrosGmail(etiquetas),
+            // Only the user's own labels (ids Label_…) are categories; system labels are read above.
+            Categorias = etiquetas.Where(e => e.StartsWith("Label_", StringComparison.Ordinal) && nombres.ContainsKey(e)).Select(e => nombres[e]).ToList()
+        };
+
+        static bool ConArchivo(JsonNode? parte)
+            => !string.IsNullOrEmpty(parte?["filename"]?.GetValue<string>()) || (parte?["parts"]?.AsArray() ?? []).Any(ConArchivo);
     }
 }
