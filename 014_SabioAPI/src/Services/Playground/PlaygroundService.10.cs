@@ -24,7 +24,7 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
         // True only when the demo has an origin client and its Copia flag is false. This gates the
         // origin-data checks below.
         var copia = ficha.Origen != null && !ficha.Copia;                     // base traída de un cliente (no del molde)
-        await using var ctx = _tenants.CreateDbContext(ficha.Alias);
+        await using var ctx = dbFactory.CreateDbContext(ficha.Alias);
 
         // The three movement tables stop counting at 10001. A value of 10001 means "more than
         // 10000", so a full count of a large table is avoided.

@@ -52,7 +52,7 @@ namespace SabioAPI.Services.Playground
                     $"Falta la plantilla {modelo.Plantilla} en {carpeta}. Se arma con la skill erp-demo-rubros."));
             }
 
-            var servidor = PlaygroundRutas.Servidor(afdi, afdj, out error);
+            var servidor = PlaygroundRutas.Servidor(configuracion, empresas, out error);
             if (servidor == null)
             {
                 return Falla(ServiceErrorBase.CreateParameterError(error!));
@@ -183,7 +183,7 @@ namespace SabioAPI.Services.Playground
                 }
 
                 GrabarFicha(ficha);
-                afdl.Avisar("creada", alias);
+                _enVivo.Avisar("creada", alias);
 
                 EncolarPreparacion(ficha, modelo, plantilla, usuario, numeroUsuario);
 
@@ -231,7 +231,7 @@ namespace SabioAPI.Services.Playground
         public async Task<PlaygroundDemoDTO?> RegistrarBaseAsync(string alias, string nombre, string archivo,
             string tipo, string? origen, string? trabajo, string? rol, string creador, CancellationToken ct)
         {
-            var servidor = PlaygroundRutas.Servidor(afdi, afdj, out _);
+            var servidor = PlaygroundRutas.Servidor(configuracion, empresas, out _);
             if (servidor == null) return null;
 
             await Escritura.WaitAsync(ct);
@@ -252,7 +252,7 @@ namespace SabioAPI.Services.Playground
                     Copia = true, Tipo = PlaygroundTipos.Normalizar(tipo), Origen = origen, Trabajo = trabajo, Rol = rol
                 };
                 GrabarFicha(ficha);
-                afdl.Avisar("creada", alias);
+                _enVivo.Avisar("creada", alias);
                 return ADto(ficha);
             }
             finally
@@ -273,7 +273,7 @@ namespace SabioAPI.Services.Playground
             // twice on the same day gives the same date.
             ficha.Vence = DateTime.Today.AddDays(DiasDeVigencia(TipoDe(ficha)));
             GrabarFicha(ficha);
-            afdl.Avisar("cambio", ficha.Alias);
+            _enVivo.Avisar("cambio", ficha.Alias);
             return new PlaygroundDemoResponseDTO { Success = true, Demo = ADto(ficha) };
         }
 
@@ -329,12 +329,12 @@ namespace SabioAPI.Services.Playground
 
             // The old base is deleted after the lock is released. If no server is configured, the
             // old file is left in place but the demo still reports success.
-            var servidor = PlaygroundRutas.Servidor(afdi, afdj, out _);
+            var servidor = PlaygroundRutas.Servidor(configuracion, empresas, out _);
             if (servidor != null)
             {
                 await BorrarBaseAsync(servidor, vieja);
             }
-            afdl.Avisar("cambio", ficha.Alias);
+            _enVivo.Avisar("cambio", ficha.Alias);
             return null;
         }
 
@@ -356,7 +356,7 @@ namespace SabioAPI.Services.Playground
             {
                 Escritura.Release();
             }
-            afdl.Avisar("borrada", ficha.Alias);
+            _enVivo.Avisar("borrada", ficha.Alias);
         }
 
         /// <summary>Borra la demo entera: su base, su ficha, su estructura y sus puntos. Sólo bases del Playground.</summary>
@@ -389,7 +389,7 @@ namespace SabioAPI.Services.Playground
             {
                 // The demo is removed even when its base could not be dropped, for example because
                 // it is still in use. That case is only logged as a warning below.
-                var baseBorrada = await DeshacerAsync(ficha.Alias, ficha.Base, PlaygroundRutas.Servidor(afdi, afdj, out _));
+                var baseBorrada = await DeshacerAsync(ficha.Alias, ficha.Base, PlaygroundRutas.Servidor(configuracion, empresas, out _));
                 QuitarIaDeLaDemo(ficha.Alias);
                 Directory.Delete(DirFicha(ficha.Alias), true);
                 var estructura = Path.ChangeExtension(ficha.Base, ".estructura.json");
@@ -404,7 +404,7 @@ namespace SabioAPI.Services.Playground
                 {
                     Directory.Delete(puntos, true);
                 }
-                afdl.Avisar("borrada", ficha.Alias);
+                _enVivo.Avisar("borrada", ficha.Alias);
                 if (!baseBorrada)
                 {
                     MyLogger.logger.Warning("Playground: la demo {Alias} se sacó pero su base quedó en uso", ficha.Alias);
@@ -513,7 +513,7 @@ namespace SabioAPI.Services.Playground
             }
             if (cambiadas.Count > 0)
             {
-                afdl.Avisar("cambio", ficha.Alias, cambiadas);
+                _enVivo.Avisar("cambio", ficha.Alias, cambiadas);
             }
             if (espejar)
             {
@@ -630,10 +630,10 @@ namespace SabioAPI.Services.Playground
                 }
             }
 
-            var settings = afdh.GetAppSettings();
+            var settings = appSettings.GetAppSettings();
             if (cambio(settings.Settings.Empresas, PlaygroundRutas.HayStack))
             {
-                afdh.SaveAppSettingsConRespaldo(settings, afdh.GetVersion());
+                appSettings.SaveAppSettingsConRespaldo(settings, appSettings.GetVersion());
                 Recargar();
             }
         }
@@ -700,7 +700,7 @@ namespace SabioAPI.Services.Playground
         /// <summary>Le pone el nombre a la empresa de la base armada.</summary>
         private async Task RenombrarEmpresaAsync(string alias, string nombre, CancellationToken ct)
         {
-            await using var db = afdk.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             // The company with the lowest Numero is renamed. An empty table leaves the base
             // untouched.
             var empresa = await db.Empresas.OrderBy(e => e.Numero).FirstOrDefaultAsync(ct);

@@ -76,8 +76,8 @@ public sealed partial class PlaygroundService : ServiceErrorBase, SabioAPI.Inter
         // Generated names are reused round-robin: with 30 filler clients and 12 generated names,
         // client 12 gets name 0 again. If the generator returned none, the current name and phone
         // are kept and only trimmed to the column length.
-        for (int c2 = 0; c2 < clientes.Count; c2++) { var (nom, tel) = r.Clientes.Count > 0 ? (r.Clientes[c2 % r.Clientes.Count].Nombre, r.Clientes[c2 % r.Clientes.Count].Telefono) : (clientes[c2].Nombre, clientes[c2].Telefono1 ?? ""); clientes[c2].Nombre = Recortar<CuentasModel>(db, nameof(CuentasModel.Nombre), nom); if (!string.IsNullOrWhiteSpace(tel)) clientes[c2].Telefono1 = Recortar<CuentasModel>(db, nameof(CuentasModel.Telefono1), tel); }
-        for (int c2 = 0; c2 < otras.Count; c2++) { var (nom, tel) = r.Proveedores.Count > 0 ? (r.Proveedores[c2 % r.Proveedores.Count].Nombre, r.Proveedores[c2 % r.Proveedores.Count].Telefono) : (otras[c2].Nombre, otras[c2].Telefono1 ?? ""); otras[c2].Nombre = Recortar<CuentasModel>(db, nameof(CuentasModel.Nombre), nom); if (!string.IsNullOrWhiteSpace(tel)) otras[c2].Telefono1 = Recortar<CuentasModel>(db, nameof(CuentasModel.Telefono1), tel); }
+        for (int c2 = 0; c2 < clientes.Count; c2++) { var (nom, tel) = r.Clientes.Count > 0 ? (r.Clientes[c2 % r.Clientes.Count].Nombre, r.Clientes[c2 % r.Clientes.Count].Telefono) : (clientes[c2].Nombre, clientes[c2].Telefo ?? ""); clientes[c2].Nombre = Recortar<CuentasModel>(db, nameof(CuentasModel.Nombre), nom); if (!string.IsNullOrWhiteSpace(tel)) clientes[c2].Telefo = Recortar<CuentasModel>(db, nameof(CuentasModel.Telefo), tel); }
+        for (int c2 = 0; c2 < otras.Count; c2++) { var (nom, tel) = r.Proveedores.Count > 0 ? (r.Proveedores[c2 % r.Proveedores.Count].Nombre, r.Proveedores[c2 % r.Proveedores.Count].Telefono) : (otras[c2].Nombre, otras[c2].Telefo ?? ""); otras[c2].Nombre = Recortar<CuentasModel>(db, nameof(CuentasModel.Nombre), nom); if (!string.IsNullOrWhiteSpace(tel)) otras[c2].Telefo = Recortar<CuentasModel>(db, nameof(CuentasModel.Telefo), tel); }
         // Clients without a CUIT continue the same rotation after the filler clients: with 10
         // filler clients, the first one without a CUIT takes the CUIT of generated client 10
         // (modulo the list size). They were counted into the request together with the filler
@@ -100,7 +100,7 @@ public sealed partial class PlaygroundService : ServiceErrorBase, SabioAPI.Inter
     /// non-positive one, the value is returned whole. A 60-character name in a 50-length column
     /// keeps its first 50 characters.
     /// </summary>
-    private static string Recortar<T>(SabioDbContext.SabioDbContext db, string propiedad, string valor)
+    private static string Recortar<T>(Microsoft.EntityFrameworkCore.DbContext db, string propiedad, string valor)
     {
         var max = db.Model.FindEntityType(typeof(T))?.FindProperty(propiedad)?.GetMaxLength();
         return max is > 0 && valor.Length > max ? valor[..(int)max] : valor;
@@ -166,7 +166,7 @@ public sealed partial class PlaygroundService : ServiceErrorBase, SabioAPI.Inter
             foreach (var archivo in archivos)
             {
                 var r = await _estructura.PonerAlDiaAsync(archivo, aplicar: true, avance, ct, casiIgual: false);
-                resumenes.Add(PlaygroundEstructura.Resumen(r));
+                resumenes.Add(PlaygroundEstructura.Resumen(r, true));
             }
             return string.Join(" ", resumenes);
         });
@@ -270,13 +270,13 @@ public sealed partial class PlaygroundService : ServiceErrorBase, SabioAPI.Inter
                 foreach (var archivo in new[] { plantilla, ficha.Base })
                 {
                     var r = await _estructura.PonerAlDiaAsync(archivo, aplicar: true, avance, ct);
-                    partes.Add(PlaygroundEstructura.Resumen(r));
+                    partes.Add(PlaygroundEstructura.Resumen(r, true));
                 }
             if (conDatos)
             {
                 // Creation always loads 80 articles and 25 clients, without the limits applied in
                 // CargarDatos.
-                partes.Add(await DatosEImagenesAsync(ficha.Alias, rubro, notas, articulos: 80, clientes: 25, excel: null, crearDemo: true, avance, ct));
+                partes.Add(await DatosEImagenesAsync(ficha.Alias, rubro, notas, articulos: 80, clientes: 25, excel: null, soloSiFaltan: true, avance, ct));
             }
             return string.Join(" ", partes);
         });

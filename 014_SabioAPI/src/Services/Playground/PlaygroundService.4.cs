@@ -98,11 +98,11 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 		var carpeta = Carpeta(out _);
 		// If there is no folder or no demo server configuration, the entry and company are still
 		// removed; only the database file is left behind.
-		if (carpeta is { } && PlaygroundRutas.Servidor(afdi, afdj, out _) is { } servidor)
+		if (carpeta is { } && PlaygroundRutas.Servidor(configuracion, empresas, out _) is { } servidor)
 		{
 			await BorrarBaseDeVitrinaAsync(servidor, Path.Combine(carpeta, ficha.Base));
 		}
-		afdl.Avisar("vitrina", alias, null);
+		_enVivo.Avisar("vitrina", alias, null);
 
 		return Vitrina();
 	}
@@ -124,7 +124,7 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 		{
 			Escritura.Release();
 		}
-		afdl.Avisar("vitrina", "vitrina_");
+		_enVivo.Avisar("vitrina", "vitrina_");
 
 		return Vitrina();
 	}
@@ -244,7 +244,7 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 			{
 				Escritura.Release();
 			}
-			afdl.Avisar("vitrina", c.Alias);
+			_enVivo.Avisar("vitrina", c.Alias);
 			// The old database is deleted only after the new entry is saved and announced, so the
 			// showcase never points at a missing file. A reload that ends up with the same path is
 			// not deleted.
@@ -413,7 +413,7 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 	{
 		var service = PlaygroundRutas.HayStack
 			? AppSettingsService.DeArchivo(PlaygroundRutas.AppSettingsDelStack)
-			: afdh;
+			: appSettings;
 		var ajustes = service.GetAppSettings();
 		// The showcase section can be missing from the file; it is created before the predicates
 		// read it.
@@ -449,7 +449,7 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 		{
 			// Without a stack this reads the live configuration, which is current because
 			// CambiarLaQueSirve reloads after every save.
-			return afdi.GetValue("Settings:Vitrina:Habilitada", false);
+			return configuracion.GetValue("Settings:Vitrina:Habilitada", false);
 		}
 		try
 		{
@@ -476,7 +476,7 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 		{
 			var service = PlaygroundRutas.HayStack
 				? AppSettingsService.DeArchivo(PlaygroundRutas.AppSettingsDelStack)
-				: afdh;
+				: appSettings;
 			var ajustes = service.GetAppSettings();
 			foreach (var (alias, empresa) in ajustes.Settings.Empresas.Where(e => CatalogoPiezas.EsAliasVitrina(e.Key)))
 			{
@@ -536,6 +536,8 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 
 	private static PlaygroundVitrinaResponseDTO FallaVitrina(ErrorModelDTO error) => new() { Success = false, Error = error };
 
+	private static PlaygroundDemoResponseDTO Falla(ErrorModelDTO error) => new() { Success = false, Error = error };
+
 	/// <summary>
 	/// El nombre de la cuenta que le toca a la posición <paramref name="i"/>, dando la vuelta a
 	/// la lista: desde la segunda vuelta lleva el número de vuelta entre paréntesis. Vacío si
@@ -579,6 +581,33 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 			cuenta.Cuit = c.Cuit;
 		}
 	}
+
+	private const string ArchivoFicha = "ficha.json";
+
+	private static readonly JsonSerializerOptions JsonFicha = new() { PreferredObjectCreationHandling = System.Text.Json.Serialization.JsonObjectCreationHandling.Populate };
+
+	/// <summary>La carpeta de una demo entre los archivos del playground: su ficha y sus diarios.</summary>
+	private static string DirFicha(string alias) => Path.Combine(PlaygroundRutas.Archivos, alias.Trim().ToLowerInvariant());
+
+	/// <summary>La ficha de la demo, o null si no hay una con ese alias.</summary>
+	private static Ficha? LeerFicha(string? alias)
+	{
+		if (string.IsNullOrWhiteSpace(alias)) return null;
+		var ruta = Path.Combine(DirFicha(alias), ArchivoFicha);
+		return File.Exists(ruta) ? JsonSerializer.Deserialize<Ficha>(File.ReadAllText(ruta), JsonFicha) : null;
+	}
+
+	private static void GrabarFicha(Ficha ficha)
+	{
+		Directory.CreateDirectory(DirFicha(ficha.Alias));
+		File.WriteAllText(Path.Combine(DirFicha(ficha.Alias), ArchivoFicha), JsonSerializer.Serialize(ficha, JsonFicha));
+	}
+
+	/// <summary>Las fichas de todas las demos.</summary>
+	private static List<Ficha> Fichas() => !Directory.Exists(PlaygroundRutas.Archivos) ? new()
+		: Directory.EnumerateDirectories(PlaygroundRutas.Archivos).Select(d => LeerFicha(Path.GetFileName(d))).OfType<Ficha>().ToList();
+
+	private static string TipoDe(Ficha ficha) => PlaygroundTipos.Normalizar(ficha.Tipo);
 
 	private sealed class Ficha
 	{

@@ -17,7 +17,7 @@ public sealed partial class PlaygroundService
 
         // Both checks must pass: a known entry and a live connection config for its alias; either
         // missing reads as "demo not found".
-        if (ficha == null || _dbConfig.ObtenerConfigPorAlias(ficha.Alias) == null)
+        if (ficha == null || empresas.ObtenerConfigPorAlias(ficha.Alias) == null)
         {
             return new()
             {
@@ -41,7 +41,7 @@ public sealed partial class PlaygroundService
         {
             using var scope = _scopes.CreateScope();
             var usuarios = scope.ServiceProvider.GetRequiredService<IGestionUsuariosService>();
-            await using var db = _dbFactory.CreateDbContext(ficha.Alias);
+            await using var db = dbFactory.CreateDbContext(ficha.Alias);
 
             // The support user is the template. Without it there are no area, unit, warehouse or
             // point-of-sale values, so the method stops instead of creating a half-configured
@@ -82,8 +82,8 @@ public sealed partial class PlaygroundService
                 ClavePlano = clave,
                 Habili = false,
                 Esroot = true,
-                Area = soporte.Area,
-                Unineg = soporte.Unineg,
+                Area = soporte.Area.GetValueOrDefault(),
+                Unineg = soporte.Unineg.GetValueOrDefault(),
                 Deposi = soporte.Deposi,
                 Ptovta = soporte.Ptovta.GetValueOrDefault(),
                 Email = string.IsNullOrWhiteSpace(soporte.Email) ? null : soporte.Email.Trim(),

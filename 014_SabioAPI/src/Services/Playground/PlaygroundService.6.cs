@@ -12,7 +12,7 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
         try
         {
             // The context is bound to the alias's database and disposed at the end.
-            await using SabioDbContext.SabioDbContext context = this.dbContextFactory.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext context = dbFactory.CreateDbContext(alias);
 
             // Lo que la demo ya tiene cargado.
             var actual = await context.Cuentas.AsNoTracking()

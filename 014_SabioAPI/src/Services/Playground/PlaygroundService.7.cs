@@ -23,7 +23,7 @@ namespace SabioAPI.Services.Playground
                 // The context is created for this alias's schema, so every query and update below
                 // touches only this store.
                 await using SabioDbContext.SabioDbContext datos =
-                    _fabricaContexto.CreateDbContext(alias);
+                    dbFactory.CreateDbContext(alias);
 
                 var vendedoresDemo = await datos.Vendedores
                     .AsNoTracking()

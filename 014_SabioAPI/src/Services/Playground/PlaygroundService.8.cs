@@ -58,7 +58,7 @@ namespace SabioAPI.Services.Playground
 
             try
             {
-                await using var db = _dbFactory.CreateDbContext(ficha.Alias);
+                await using var db = dbFactory.CreateDbContext(ficha.Alias);
 
                 // A missing rule becomes an empty string, which yields no pairs and no flows.
                 var regla = await db.Parametros.AsNoTracking()

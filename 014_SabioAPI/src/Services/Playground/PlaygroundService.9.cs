@@ -46,7 +46,7 @@ namespace SabioAPI.Services.Playground
                 };
 
             var r = new PlaygroundPulidoDTO { Success = true };
-            await using var db = _ctxFactory.CreateDbContext(ficha.Alias);
+            await using var db = dbFactory.CreateDbContext(ficha.Alias);
 
             if (hacer.Contains(PulirClaves))
             {

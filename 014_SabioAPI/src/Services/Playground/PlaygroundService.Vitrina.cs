@@ -39,7 +39,7 @@ public sealed partial class PlaygroundService
 
         if (soloSiFaltan)
         {
-            await using var db = afdk.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             // Loading is skipped only when the demo already has at least ArticulosSuficientes
             // articles, so an existing catalog is never loaded twice.
             cargar = await db.Articulos.CountAsync(ct) < ArticulosSuficientes;
@@ -72,7 +72,7 @@ public sealed partial class PlaygroundService
         {
             // el catalogo ya esta: si a la demo le faltan clientes/proveedores se
             // los sumamos sin repetir el catalogo (los articulos quedan vacios)
-            await using var db = afdk.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             var cuentas = await db.Cuentas.CountAsync(ct);
             // The account count is compared with the same ArticulosSuficientes threshold that is
             // used for articles.
@@ -186,7 +186,7 @@ public sealed partial class PlaygroundService
         var ficha = LeerFicha(alias);
         // Both the ficha and a connection config for its alias must exist. Otherwise the demo
         // counts as not found.
-        if (ficha == null || afdj.ObtenerConfigPorAlias(ficha.Alias) == null)
+        if (ficha == null || empresas.ObtenerConfigPorAlias(ficha.Alias) == null)
         {
             return new PlaygroundAccesoDTO { Success = false,
                 Error = CreateNotFoundError($"No hay una demo «{alias}» conectada.") };
@@ -340,7 +340,7 @@ public sealed partial class PlaygroundService
         {
             return FallaTrabajo(CreateParameterError(razon));
         }
-        var config = PlaygroundRutas.Servidor(afdi, afdj, out razon);
+        var config = PlaygroundRutas.Servidor(configuracion, empresas, out razon);
         if (config == null)
         {
             return FallaTrabajo(CreateParameterError(razon));
@@ -454,7 +454,7 @@ public sealed partial class PlaygroundService
         ficha.Orden = pedido.Orden ?? ficha.Orden;
         VitrinaDemos.Grabar(fichas);
         // Notifies listeners with this demo's showcase alias after the list has been saved.
-        afdl.Avisar("vitrina", VitrinaDemos.Alias(ficha.Id), null, null);
+        _enVivo.Avisar("vitrina", VitrinaDemos.Alias(ficha.Id), null, null);
         return Vitrina();
     }
 
@@ -474,7 +474,7 @@ public sealed partial class PlaygroundService
             ficha.Orden = ++n;
         }
         VitrinaDemos.Grabar(fichas);
-        afdl.Avisar("vitrina", "vitrina_", null, null);
+        _enVivo.Avisar("vitrina", "vitrina_", null, null);
         return Vitrina();
     }
 }

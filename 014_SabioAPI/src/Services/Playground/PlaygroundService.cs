@@ -55,6 +55,16 @@ internal const string MailVendedorDemo = "demo.vendedor@melvaza.test";
 private const short UsuarioWebVendedores = -100;
 internal const string ClaveDemo = "Demo.2026";
 
+/// <summary>Una clave nueva para el acceso del cliente: ocho letras de <see cref="LetrasClave"/> (sin las que se confunden), al azar.</summary>
+private static string ClaveNueva() =>
+    string.Concat(Enumerable.Range(0, 8).Select(_ => LetrasClave[System.Security.Cryptography.RandomNumberGenerator.GetInt32(LetrasClave.Length)]));
+
+/// <summary>La configuración del playground (<c>Settings:Playground</c>).</summary>
+private PlaygroundConfig Config() => PlaygroundRutas.Config(configuracion);
+
+/// <summary>La carpeta de las plantillas y bases de las demos; null, con la razón, si no se puede usar.</summary>
+private string? Carpeta(out string? error) => PlaygroundRutas.Carpeta(configuracion, empresas, out error);
+
 /// <summary>Cambia una función (`Funciones.Selrovik`) o un atributo (`ColorMarca`) de la configuración de una demo y lo deja guardado.</summary>
 public string ConfigurarEmpresa(string alias, string clave, string valor)
 {
