@@ -59,6 +59,9 @@ internal const string ClaveDemo = "Demo.2026";
 private static string ClaveNueva() =>
     string.Concat(Enumerable.Range(0, 8).Select(_ => LetrasClave[System.Security.Cryptography.RandomNumberGenerator.GetInt32(LetrasClave.Length)]));
 
+/// <summary>Los días que dura una base desde que se crea o se extiende: las de clientes, los suyos; las demos, los de siempre.</summary>
+private int DiasDeVigencia(string? tipo) => PlaygroundTipos.EsDeCliente(tipo ?? "") ? Config().DiasVigenciaClientes : Config().DiasVigencia;
+
 /// <summary>La configuración del playground (<c>Settings:Playground</c>).</summary>
 private PlaygroundConfig Config() => PlaygroundRutas.Config(configuracion);
 
