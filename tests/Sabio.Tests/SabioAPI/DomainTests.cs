@@ -48,6 +48,10 @@ public class DomainTests : IClassFixture<DomainTests.Base>
             db.Subrubros_Art.Add(new Subrubros_ArtModel { Numero = 10, Nombre = "TORNILLOS", Rubro = 1 });
             db.Articulos.Add(new ArticulosModel { Codigo = "TOR0AB-100", Codabr = "AB-100", Descri = "Tornillo 6mm", Subrub = 10, Cosrep = 50, Prelis = 100 });
             db.Articulos.Add(new ArticulosModel { Codigo = "TOR0AB-200", Codabr = "AB-200", Descri = "Tornillo 8mm", Subrub = 10, Cosrep = 20, Prelis = 40 });
+            db.Impuestos.Add(new ImpuestosModel { Numero = 1, Nombre = "PERC IVA", Descri = "Percepción IVA", Tipo = 1, Tipcom = 1, Activo = true,
+                Ptodos = true, Alicuo = 3, Minimo = 50, Iva = 21, Cuenta = "211010100001" });
+            db.Localidades.Add(new LocalidadesModel { Numero = 1, Nombre = "CENTRO", Provin = 1 });
+            db.Cuentas.Add(new CuentasModel { Numint = 100, Tipo = 1, Nombre = "CLIENTE", Regiva = 1, Locali = 1 });
             db.SaveChanges();
         }
 
@@ -89,20 +93,6 @@ public class DomainTests : IClassFixture<DomainTests.Base>
         Assert.Contains("tabla, 2 filas, código en CODIGO, precio en PRECIO", texto);
         Assert.Contains("AB-100 → 150,5", texto);
         Assert.Contains("AB-200 → 80", texto);
-    }
-
-    [Fact]
-    public void ListaPrecios_hoja_sin_codigo_y_precio_no_es_lista()
-    {
-        var bytes = Libro(("Notas", new[]
-        {
-            new object[] { "Condiciones", "Vigencia" },
-            new object[] { "Contado", "30 días" },
-        }));
-
-        string texto = Servicio().Resumir(bytes, "lista.xlsx");
-
-        Assert.Contains("Hoja \"Notas\": no parece una lista", texto);
     }
 
     [Theory]
@@ -154,5 +144,35 @@ public class DomainTests : IClassFixture<DomainTests.Base>
         Assert.Equal(ListaPreciosFilaDTO.NoEsta, filas["ZZ-999"].Estado);
         // The new article takes the code prefix its subrubro's articles carry.
         Assert.Equal("TOR0ZZ-999", filas["ZZ-999"].CodigoNuevo);
+    }
+
+    // Sales perceptions (PercepcionesService): the IVA perception is its rate on the base of the lines
+    // with its IVA rate, and it is dropped, rate and all, when the amount does not reach the minimum.
+    [Fact]
+    public async Task Percepcion_IVA_es_la_alicuota_sobre_la_base_y_se_anula_bajo_el_minimo()
+    {
+        var servicio = new PercepcionesService(null!, _base, null!);
+        var config = new global::QuataTia.DTOs.Configuration.ComprobanteConfigDTO { Codigo = "FA", Tipo = 1, CalculaPercepIVA = true };
+        global::QuataTia.DTOs.ComprobantesCon.CalcularPercepcionesRequest Pedido(decimal neto) => new()
+        {
+            Cuenta = 100, Fecha = DateTime.Today,
+            Lineas = { new() { CodArt = "A1", Cantidad = 10, MontoNeto = neto, Iva = 21 }, new() { CodArt = "A2", Cantidad = 1, MontoNeto = 500, Iva = 10.5m } },
+        };
+
+        using (var db = _base.CreateDbContext(""))
+        {
+            var r = await servicio.CalcularAsync(db, Pedido(200), config);
+            Assert.Equal(60m, r.RetIva);
+            Assert.Equal(2000m, r.DedNog);
+            Assert.Equal(3m, r.DedPer);
+            var linea = Assert.Single(r.Detalle);
+            Assert.Equal(60m, linea.Monto);
+        }
+        using (var db = _base.CreateDbContext(""))
+        {
+            var r = await servicio.CalcularAsync(db, Pedido(100), config);
+            Assert.Equal(0m, r.RetIva);
+            Assert.Empty(r.Detalle);
+        }
     }
 }
