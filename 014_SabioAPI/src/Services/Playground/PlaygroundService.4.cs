@@ -609,6 +609,45 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 
 	private static string TipoDe(Ficha ficha) => PlaygroundTipos.Normalizar(ficha.Tipo);
 
+	/// <summary>El archivo de la base de una demo en la carpeta de las bases: <c>PLAY_ALIAS.FDB</c>.</summary>
+	private static string RutaBase(string carpeta, string alias) => Path.Combine(carpeta, PrefijoBase + alias.ToUpperInvariant() + ".FDB");
+
+	/// <summary>El alias de una base de demo por su archivo (<c>PLAY_ALIAS.FDB</c> da <c>alias</c>); null si no es de demo.</summary>
+	private static string? AliasDeBase(string archivo)
+	{
+		var nombre = Path.GetFileNameWithoutExtension(archivo);
+		return nombre.StartsWith(PrefijoBase, StringComparison.OrdinalIgnoreCase) ? nombre[PrefijoBase.Length..].ToLowerInvariant() : null;
+	}
+
+	/// <summary>Si el alias ya lo usa una demo, una base de la carpeta o una empresa configurada.</summary>
+	private bool Ocupado(string alias, string carpeta) =>
+		LeerFicha(alias) != null || File.Exists(RutaBase(carpeta, alias))
+		|| empresas.ListarAliases().Contains(alias, StringComparer.OrdinalIgnoreCase);
+
+	/// <summary>Un alias libre sacado del nombre: letras y números sin tildes, en minúsculas, empezando con
+	/// letra, de 3 a <see cref="MaxAlias"/>; si está ocupado, se numera.</summary>
+	private string AliasLibre(string nombre, string carpeta)
+	{
+		var raiz = new string(LimpiezaBaseCliente.SinTildes(nombre).ToLowerInvariant().Where(char.IsAsciiLetterOrDigit).SkipWhile(char.IsDigit).ToArray());
+		if (raiz.Length < 3) raiz += "demo";
+		raiz = raiz[..Math.Min(raiz.Length, MaxAlias)];
+		for (int n = 1; ; n++)
+		{
+			var sufijo = n == 1 ? "" : n.ToString(System.Globalization.CultureInfo.InvariantCulture);
+			var alias = raiz[..Math.Min(raiz.Length, MaxAlias - sufijo.Length)] + sufijo;
+			if (!Ocupado(alias, carpeta)) return alias;
+		}
+	}
+
+	/// <summary>El nombre, numerado si otra demo ya se llama así («Ferretería 2»).</summary>
+	private static string NombreLibre(string nombre)
+	{
+		var usados = Fichas().Select(f => f.Nombre.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+		var libre = nombre;
+		for (int n = 2; usados.Contains(libre); n++) libre = nombre + " " + n.ToString(System.Globalization.CultureInfo.InvariantCulture);
+		return libre;
+	}
+
 	private sealed class Ficha
 	{
 		public string Alias { get; set; } = "";
