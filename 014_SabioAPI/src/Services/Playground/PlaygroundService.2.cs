@@ -556,7 +556,7 @@ namespace SabioAPI.Services.Playground
             var fbk = Path.ChangeExtension(destino, ".fbk");
             try
             {
-                var backup = new FbBackup(CadenaServicio(servidor, plantilla))
+                var backup = new FbBackup(PlaygroundFabricaService.Cadena(servidor, plantilla))
                 {
                     Verbose = true, Options = FbBackupFlags.IgnoreLimbo
                 };
@@ -565,7 +565,7 @@ namespace SabioAPI.Services.Playground
                 backup.ServiceOutput += (_, _) => { };
                 await backup.ExecuteAsync(ct);
 
-                var restore = new FbRestore(CadenaServicio(servidor, destino))
+                var restore = new FbRestore(PlaygroundFabricaService.Cadena(servidor, destino))
                 {
                     Verbose = true, Options = FbRestoreFlags.Create
                 };

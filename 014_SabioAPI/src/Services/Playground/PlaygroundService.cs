@@ -62,6 +62,9 @@ private static string ClaveNueva() =>
 /// <summary>Los días que dura una base desde que se crea o se extiende: las de clientes, los suyos; las demos, los de siempre.</summary>
 private int DiasDeVigencia(string? tipo) => PlaygroundTipos.EsDeCliente(tipo ?? "") ? Config().DiasVigenciaClientes : Config().DiasVigencia;
 
+/// <summary>Relee la configuración después de grabar el appsettings, sin esperar al aviso del archivo.</summary>
+private void Recargar() => (configuracion as IConfigurationRoot)?.Reload();
+
 /// <summary>La configuración del playground (<c>Settings:Playground</c>).</summary>
 private PlaygroundConfig Config() => PlaygroundRutas.Config(configuracion);
 
