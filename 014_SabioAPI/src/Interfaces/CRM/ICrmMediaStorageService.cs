@@ -25,6 +25,11 @@ public interface ICrmMediaStorageService
     (Stream Stream, string ContentType, string NombreArchivo)? ObtenerArchivo(string alias, int detalleNumero);
 
     /// <summary>
+    /// Los bytes del archivo guardado. null si no existe.
+    /// </summary>
+    byte[]? LeerAdjunto(string alias, int detalleNumero);
+
+    /// <summary>
     /// True si el archivo existe. Para evitar leer el stream si solo queremos chequear.
     /// </summary>
     bool ExisteArchivo(string alias, int detalleNumero);

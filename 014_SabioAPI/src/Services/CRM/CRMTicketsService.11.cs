@@ -81,49 +81,35 @@ public partial class CRMTicketsService : ICRMTicketsService
         using (await CrmNumeracionCandado.TomarAsync(alias))
         await strategy.ExecuteAsync(async () =>
         {
-            // Numbering is max+1 per ticket, e.g. existing 1,2,5 gives 6; the lock per alias keeps
-            // two concurrent sends from taking the same number.
-            nextDet = (db.CrmRelacionesDet
-                .Where(d => d.Relnum == ticketNumero)
-                .Max(d => (int?)d.Numero) ?? 0) + 1;
-
-            string mimetype = ResolverMimeType(extension);
-
-            var newDet = new CrmRelacionesDetModel
+            // Movement and detail numbers are MAX+1 under the per-alias lock, as
+            // RegistrarMensajeHistoricoAsync numbers them; the file is stored under the detail number.
+            int nextMov = (await db.Crm_Mov_Relaciones.MaxAsync(m => (int?)m.Numero) ?? 0) + 1;
+            db.Crm_Mov_Relaciones.Add(new SabioDbContext.Crm_Mov_RelacionesModel
             {
-                Relnum = ticketNumero,
-                Numero = nextDet,
-                Entidad = relacion.Cuenta,
-                Agente = agenteNumero,
+                Numero = nextMov,
+                Relacion = ticketNumero,
                 Fechahora = DateTime.Now,
-                Texto = textoFb,
-                Email = false,
-                Reenviarpendiente = false,
-                UsoInterno = notaInterna, // una nota no alimenta la autonomía de la IA
-                Pcuent = pcuent,
-                Ppcont = ppcont,
+                Estado = relacion.Estado,
+                Cuenta = pcuent,
+                Contacto = ppcont,
+                Agente = agenteNumero,
+                Origen = nextMov,
+                Interno = (short)(notaInterna ? 1 : 0) // una nota no alimenta la autonomía de la IA
+            });
+            await db.SaveChangesAsync();
+            nextDet = (await db.Crm_Det_Mov_Relaciones.MaxAsync(d => (int?)d.Numero) ?? 0) + 1;
+            db.Crm_Det_Mov_Relaciones.Add(new SabioDbContext.Crm_Det_Mov_RelacionesModel
+            {
+                Numero = nextDet,
+                Movrelacion = nextMov,
                 Tipomedia = tipomediaId,
-                Size = (int)mediaBytes.LongLength,
-                NombreArchivo = fileName,
-                Mimetype = mimetype,
-                Extension = extension
-            };
-
-            db.CrmRelacionesDet.Add(newDet);
+                Texto = textoFb,
+                Archivo = NombreDeArchivo(fileName)
+            });
             // Saved before any channel call, so the history entry exists even when WhatsApp later
             // fails or throws.
             await db.SaveChangesAsync();
-
-            // Repuntar el ticket al último mensaje, como hace el front.
-            await db.Crm_Relaciones
-                .Where(r => r.Numero == ticketNumero)
-                .ExecuteUpdateAsync(setters => setters
-                    .SetProperty(r => r.UltimoAdvertised, DateTime.Now)
-                    .SetProperty(r => r.Adjuntos, newDet.HasAttachments == true)
-                    .SetProperty(r => r.Modalidad, r =>
-                        r.Modalidad.HasValue
-                            ? (int)CrmUiConstants.Modalidades.MensajeSalienteAgente
-                            : r.Modalidad));
+            await _mediaStorage.GuardarArchivoAsync(alias, nextDet, mediaBytes, extension);
         });
 
         // First store of the quote and sidecar with no platform id yet; it runs for notes too.
@@ -153,7 +139,7 @@ public partial class CRMTicketsService : ICRMTicketsService
             var destino = await ResolverDestinoWhatsAppAsync(db, alias, relacion.Cuenta);
 
             // Without either destination nothing is sent, and the stored detail remains.
-            if (destino.ConversationId is null && destino.Telefono is null)
+            if (destino.AccountId is null && destino.Telefono is null)
             {
                 return CrmEnvioMensajeResultado.NoEntregado(
                     "El contacto no tiene una conversación ni un teléfono de WhatsApp.");
@@ -172,11 +158,11 @@ public partial class CRMTicketsService : ICRMTicketsService
             EnvioWhatsAppResultado resultado;
             // Media only goes through an open conversation; with only a phone the result is a
             // failure so the template and text fallbacks can run.
-            if (destino.ConversationId is not null)
+            if (destino.AccountId is not null)
             {
                 resultado = await zernio.EnviarMediaAsync(
-                    destino.ConversationId, mediaBytes, fileName, mimeType,
-                    texto: textoSalida, replyToPlatformMessageId: replyToPlatformMessageId);
+                    destino.AccountId, mediaBytes, fileName, mimeType,
+                    texto: textoSalida, replyTo: replyToPlatformMessageId);
             }
             else
             {
@@ -239,8 +225,8 @@ public partial class CRMTicketsService : ICRMTicketsService
                 : aliasConEmpresa;
 
             EnvioWhatsAppResultado respaldo = await zernio.EnviarTextoAsync(
-                destino.ConversationId, destino.Telefono, textoAlternativo,
-                replyToPlatformMessageId: replyToPlatformMessageId);
+                destino.AccountId, destino.Telefono, textoAlternativo,
+                replyTo: replyToPlatformMessageId);
 
             // Even when the text arrives the result is not delivered, since the file itself did
             // not reach the customer.

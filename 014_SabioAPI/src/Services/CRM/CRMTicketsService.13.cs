@@ -72,57 +72,30 @@ public partial class CRMTicketsService : ICRMTicketsService
             // transaction rather than a half-committed one.
             await using var tx = await db.Database.BeginTransactionAsync();
 
-            // The update takes the row lock before reading, so under the per-alias lock and this
-            // transaction the number read next is the one just reserved; the affected-row count is
-            // not the number.
-            int nextMsg = await db.Database.ExecuteSqlInterpolatedAsync(
-                $"update crm_mensajes_numeros set numero = numero + 1 where tipo = 2");
-            int nextMsgNumero = await db.Crm_MensajesNumeros
-                .Where(mn => mn.Tipo == 2).Select(mn => mn.Numero)
-                .SingleAsync();
-            // The detail number is one below the message number, e.g. counter 500 gives message
-            // 500 and detail 499; it stays 0 if the transaction never ran.
-            nextDet = nextMsgNumero - 1;
-
-            await db.Crm_MensajesSalientes.AddAsync(new SabioDbContext.Crm_MensajesSalientesModel
+            // Movement and detail numbers are MAX+1 read inside the transaction, under the per-alias
+            // lock, as RegistrarMensajeHistoricoAsync numbers them.
+            int nextMov = (await db.Crm_Mov_Relaciones.MaxAsync(m => (int?)m.Numero) ?? 0) + 1;
+            db.Crm_Mov_Relaciones.Add(new Crm_Mov_RelacionesModel
             {
-                Numero    = nextMsgNumero,
-                Fecha     = DateTime.Now,
-                Ticket    = ticketNumero,
-                Cuenta    = relacion.Cuenta,
-                Copiados  = 0,
-                SoloLeido = 0,
-                Detalle   = nextDet,
-                NotaInterna = notaInterna ? 1 : 0
+                Numero = nextMov,
+                Relacion = ticketNumero,
+                Fechahora = DateTime.Now,
+                Estado = relacion.Estado,
+                Cuenta = contactoInfo.contactoCuenta,
+                Contacto = contactoInfo.contactoNumero,
+                Agente = agenteNumero,
+                Origen = nextMov,
+                Interno = (short)(notaInterna ? 1 : 0)
             });
-
-            // Internal notes are stored as outgoing messages but never get an outbox row, so
-            // delivery never picks them up.
-            if (!notaInterna)
+            await db.SaveChangesAsync();
+            nextDet = (await db.Crm_Det_Mov_Relaciones.MaxAsync(d => (int?)d.Numero) ?? 0) + 1;
+            db.Crm_Det_Mov_Relaciones.Add(new Crm_Det_Mov_RelacionesModel
             {
-                await db.Crm_MensajesOutbox.AddAsync(new Crm_MensajesOutboxModel
-                {
-                    Numero = unchecked((int)0xFADFADFD),
-                    Canal = 1,
-                    Tipo = 1,
-                    Cuenta = relacion.Cuenta,
-                    Ticket = ticketNumero,
-                    Detalle = nextDet,
-                    Contacto = contactoInfo.contactoCuenta,
-                    ContactoNumero = contactoInfo.contactoNumero,
-                    Mensaje = textoFb,
-                    Menciona = null,
-                    Autor = agenteNumero,
-                    Mensaje2 = "",
-                    Fecha = DateTime.Now,
-                    Enviado = null,
-                    Enviado2 = null,
-                    UltimoReintento = null,
-                    Error = null,
-                    DerivaVoz = 0,
-                    UltimaEntregaPendienteAviso = null
-                });
-            }
+                Numero = nextDet,
+                Movrelacion = nextMov,
+                Tipomedia = 1, // texto
+                Texto = textoFb
+            });
 
             await db.SaveChangesAsync();
             await tx.CommitAsync();

@@ -335,18 +335,16 @@ namespace SabioAPI.Services.CRM
                     .Replace("%", "::%").Replace("_", "::_");
                 string like = $"%{escaped}%";
 
-                // The text is matched against the title, the description, the account name,
-                // details hanging off the ticket's movements, and details linked directly to the
-                // ticket. Nullable columns are coalesced to empty strings.
+                // The text is matched against the title, the description, the account name and
+                // details hanging off the ticket's movements (a detail reaches its ticket only
+                // through its movement). Nullable columns are coalesced to empty strings.
                 q = db.Crm_Relaciones.AsNoTracking().Where(r =>
                     EF.Functions.Like(r.Titulo                              ?? "", like) ||
                     EF.Functions.Like(r.Descripcion                         ?? "", like) ||
                     db.Cuentas.Any(c => c.Numint == r.Cuenta && EF.Functions.Like(c.Nombre ?? "", like)) ||
                     db.Crm_Mov_Relaciones.Any(m => m.Relacion == r.Numero &&
                         db.Crm_Det_Mov_Relaciones.Any(d => d.Movrelacion == m.Numero &&
-                            EF.Functions.Like(FirebirdIso88591Text.BytesATexto(d.Texto) ?? "", like))) ||
-                    db.Crm_Det_Mov_Relaciones.Any(d => d.Relacion == r.Numero &&
-                        EF.Functions.Like(FirebirdIso88591Text.BytesATexto(d.Texto) ?? "", like))
+                            EF.Functions.Like(d.Texto ?? "", like)))
                 );
             }
 
