@@ -194,4 +194,75 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         static bool ConArchivo(JsonNode? parte)
             => !string.IsNullOrEmpty(parte?["filename"]?.GetValue<string>()) || (parte?["parts"]?.AsArray() ?? []).Any(ConArchivo);
     }
+
+    /// <summary>Los bytes de un mensaje MIME, tal como se sube a Gmail.</summary>
+    private static byte[] Bytes(MimeMessage mensaje)
+    {
+        using var ms = new MemoryStream();
+        mensaje.WriteTo(ms);
+        return ms.ToArray();
+    }
+
+    /// <summary>El cuerpo de una subida multipart a Gmail (uploadType=multipart): los metadatos JSON y después el mensaje en bruto.</summary>
+    private static Func<HttpContent> Multiparte(JsonNode metadatos, byte[] mime)
+        => () => new MultipartContent("related")
+        {
+            new StringContent(metadatos.ToJsonString(), System.Text.Encoding.UTF8, "application/json"),
+            new ByteArrayContent(mime) { Headers = { ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("message/rfc822") } }
+        };
+
+    /// <summary>Renueva el acceso de la cuenta con su refresh, bajo la fila del usuario: RenovacionDeToken hace el canje y deja grabado lo nuevo.</summary>
+    private Task<string?> RenovarAccesoAsync(string alias, int usuario, string cuenta, CancellationToken ct)
+        => ConFilaAsync<string?>(alias, usuario, new RenovacionDeToken { cuenta = cuenta, ct = ct, servicio = this }.RenovarAsync, false, ct);
+
+    /// <summary>Suma un buzón compartido a la cuenta; la dirección va recortada y en minúsculas, y una repetida no cambia nada.</summary>
+    public async Task<MailCuentasDTO> AgregarCompartidoAsync(string cuenta, string direccion)
+    {
+        var (alias, usuario) = Contexto();
+        if (alias is null)
+            return Fallar(new MailCuentasDTO(), CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
+        direccion = (direccion ?? string.Empty).Trim().ToLowerInvariant();
+        if (!MailReglas.DireccionValida(direccion))
+            return Fallar(new MailCuentasDTO(), CreateParameterError("Revisá la dirección del buzón compartido."));
+        try
+        {
+            return Mapear(await ConFilaAsync(alias, usuario, new AltaDeBuzon { cuenta = cuenta, direccion = direccion }.AnadirBuzon, true));
+        }
+        catch (FilaLlenaException e)
+        {
+            return Fallar(new MailCuentasDTO(), CreateParameterError(e.Message));
+        }
+    }
+
+    /// <summary>Busca el id de una carpeta conocida de Outlook (inbox, sentitems, …) y lo anota en <paramref name="halladas"/> con su clave.</summary>
+    private Task BuscarConocidaAsync(Abierto abierto, string clave, System.Collections.Concurrent.ConcurrentDictionary<string, string> halladas, CancellationToken ct)
+        => new BusquedaDeCarpeta { halladas = halladas, lector = new LectorDeCarpetas { servicio = this, abierto = abierto, ct = ct } }.BuscarAsync(clave);
+
+    /// <summary>El árbol de carpetas de Outlook desde un nivel, con la clave de las conocidas (LectorDeCarpetas baja por las hijas).</summary>
+    private Task<List<MailCarpetaDTO>> CarpetasAsync(Abierto abierto, IReadOnlyDictionary<string, string> conocidas, JsonArray? valores, int nivel, CancellationToken ct)
+        => new LectorDeCarpetas { servicio = this, abierto = abierto, ct = ct, conocidas = conocidas }.LeerAsync(valores, nivel);
+
+    /// <summary>Un buzón compartido de Gmail se abre con la cuenta de servicio actuando como él (delegación de todo el dominio).</summary>
+    private async Task<(Abierto Abierto, QuataTia.DTOs.DTOModels.ErrorModelDTO Error)> AbrirCompartidoGmailAsync(Cuenta cuenta, string compartido, CancellationToken ct)
+    {
+        var (token, error) = await TokenDelegadoAsync(compartido, AlcanceDelegado, ct);
+        return token == null ? (null, CreateParameterError(error!)) : (new Abierto(token, "me", true, compartido, null), null);
+    }
+
+    /// <summary>Busca con KQL en un buzón, o con "*" en todos los del usuario, juntos y los más nuevos primero.</summary>
+    public async Task<MailListaDTO> BuscarKqlAsync(string buzon, string kql, CancellationToken ct)
+    {
+        if (buzon != "*") return await BuscarEnAsync(buzon, kql, ct);
+        var (alias, usuario) = Contexto();
+        if (alias is null)
+            return Fallar(new MailListaDTO(), CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
+        var buzones = await TodosAsync(alias, usuario);
+        return Juntar(buzones, await Task.WhenAll(buzones.Select(b => BuscarEnAsync(b, kql, ct))), true);
+    }
+
+    /// <summary>Desde los trabajos de fondo, sin pedido: renueva los avisos al instante del usuario hacia la dirección pública de la API (sin ella, Microsoft no tiene adónde avisar).</summary>
+    public async Task MantenerEnVivoAsync(string alias, int usuario, CancellationToken ct)
+    {
+        if (oauth.UrlPublicaApi is { } publica) await EnVivoAsync(alias, usuario, publica.TrimEnd('/') + RutaAvisos, ct);
+    }
 }
