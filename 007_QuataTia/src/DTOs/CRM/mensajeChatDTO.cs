@@ -15,6 +15,8 @@ namespace QuataTia.DTOs.CRM
         public string? TipomediaNombre { get; set; }
         public string? MediaUrl { get; set; }
         public string? NombreArchivo { get; set; }
+        /// <summary>El adjunto (imagen, audio, pdf, documento) en base64, para el front.</summary>
+        public string? Imagenbase64 { get; set; }
         public DateTime? FechaHora { get; set; }
         public int AgenteNumero { get; set; } // 0 = cliente, >0 = operador humano, -1 = agente IA
         public string AgenteNombre { get; set; } = string.Empty;

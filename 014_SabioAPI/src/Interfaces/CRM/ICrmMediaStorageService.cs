@@ -30,6 +30,11 @@ public interface ICrmMediaStorageService
     byte[]? LeerAdjunto(string alias, int detalleNumero);
 
     /// <summary>
+    /// El texto de un detalle guardado en disco (transcripción o archivo de texto). null si no hay.
+    /// </summary>
+    string? LeerTextoMedia(string alias, int detalleNumero);
+
+    /// <summary>
     /// True si el archivo existe. Para evitar leer el stream si solo queremos chequear.
     /// </summary>
     bool ExisteArchivo(string alias, int detalleNumero);

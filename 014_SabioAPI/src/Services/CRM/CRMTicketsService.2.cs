@@ -617,56 +617,72 @@ CROSS JOIN (
         }
 
         /// <summary>
-        /// Cabecera del resumen de ticket usada por iCRM, MCP y el panel.
-        /// Proyecta el ticket con helpers compartidos, toma el último mensaje de la conversación,
-        /// calcula cuánto lleva sin actividad y resuelve entidad/contacto/última actividad.
+        /// Cabecera del ticket usada por iCRM, MCP y el panel: estado, motivo, tipo, cuenta (y la
+        /// empresa a la que está agendado el contacto), agente asignado y último agente que escribió.
         /// </summary>
         public async Task<TicketDetalleDTO> ObtenerDetalleTicketAsync(int ticketNumero)
         {
-            using var db = await SabioDbContext.SabioDbContext.CreateAsync();
-            string sidecarAlias = _httpContextAccessor.HttpContext?.User?.GetAlias();
+            string alias = _httpContextAccessor.HttpContext?.User?.GetAlias();
+            using var db = _dbContextFactory.CreateDbContext(alias);
 
-            var r = await CrmTicketResumenQueryHelper.ObtenerRelacionPorNumeroAsync(db, ticketNumero);
-            if (r == null)
+            var detalle = await (
+                from r in db.Crm_Relaciones.AsNoTracking()
+                where r.Numero == ticketNumero
+                join e in db.Crm_Estados.AsNoTracking() on r.Estado equals e.Numero into ej
+                from e in ej.DefaultIfEmpty()
+                join mo in db.Crm_Motivos.AsNoTracking() on r.Motivo equals mo.Numero into mj
+                from mo in mj.DefaultIfEmpty()
+                join t in db.Crm_Tipo_Relaciones.AsNoTracking() on r.Tiporelacion equals t.Numero into tj
+                from t in tj.DefaultIfEmpty()
+                join c in db.Cuentas.AsNoTracking() on r.Cuenta equals c.Numint into cj
+                from c in cj.DefaultIfEmpty()
+                join a in db.Crm_Agentes.AsNoTracking() on r.Agente equals a.Numero into aj
+                from a in aj.DefaultIfEmpty()
+                select new TicketDetalleDTO
+                {
+                    Numero = r.Numero,
+                    Titulo = r.Titulo ?? "",
+                    Descripcion = r.Descripcion ?? "",
+                    Canal = r.Canal ?? "",
+                    EstadoNumero = r.Estado,
+                    EstadoNombre = e != null ? e.Nombre : "",
+                    MotivoNumero = r.Motivo,
+                    MotivoNombre = mo != null ? mo.Nombre : "",
+                    Tiporelacion = r.Tiporelacion,
+                    TiporelacionNombre = t != null ? t.Nombre : "",
+                    CuentaNumint = r.Cuenta,
+                    CuentaNombre = c != null ? c.Nombre : "",
+                    CuentaTelefono = c != null ? (c.Movil ?? c.Telefo) : null,
+                    AgenteNumero = r.Agente,
+                    AgenteNombre = a != null ? a.Nombre : "",
+                })
+                .FirstOrDefaultAsync();
+            if (detalle == null)
                 return null;
 
-            var historial = await CrmTicketResumenQueryHelper.ProyectarHistorialRelacionAsync(db, r);
-            // El detalle se alimenta del ÚLTIMO mensaje de la conversación; el texto largo cae a la sidecar.
-            var ultimo = (historial != null && historial.Count > 0) ? historial[historial.Count - 1] : null;
-            string textoFinal = ultimo != null ? ultimo.Contenido : SanitizarTextoFirebird(r.FechaEfectivo);
-            string textoSidecar = CrmMediaStorageService.LeerTextoSidecarFirebird(sidecarAlias, r.Numero);
-            // Non-blank sidecar text replaces the last message.
-            if (!string.IsNullOrWhiteSpace(textoSidecar)) textoFinal = textoSidecar;
-            DateTime consultaPeruana = CrmFechaPeru.Now();
+            // La empresa a la que está agendado el contacto (vínculo en CRM_CONTACTOS).
+            var empresa = await (
+                from v in db.Crm_Contactos.AsNoTracking()
+                where v.Contacto == detalle.CuentaNumint && v.Cuenta != detalle.CuentaNumint
+                join c in db.Cuentas.AsNoTracking() on v.Cuenta equals c.Numint
+                select new { c.Numint, c.Nombre })
+                .FirstOrDefaultAsync();
+            detalle.EmpresaNumint = empresa?.Numint;
+            detalle.EmpresaNombre = empresa?.Nombre?.Trim();
+            detalle.ContactoAgendado = empresa != null;
 
-            // Any non-empty agent marks the ticket as taken and sets the stage.
-            bool staffAsignado = !string.IsNullOrEmpty(r.Agente);
-            string stageTicket = staffAsignado ? "interveniendo" : null;
-
-            return new TicketDetalleDTO
-            {
-                TicketNumero = r.Numero,
-                TicketId = r.Numero,
-                Titulo = SanitizarTextoFirebird(r.Titulo) ?? string.Empty,
-                Descripcion = SanitizarTextoFirebird(r.Descripcion),
-                Estado = r.Estado,
-                Motivo = r.Motivo,
-                CanalOrigen = r.Canal,
-                AgenteIAArmo = CrmAgenteEtiqueta.Armar(r.AgenteIAArmo, r.Canal),
-                AgenteTomo = r.Agente,
-                VendedorCuenta = r.Vended,
-                EmpresaCuenta = r.CuentaNombre,
-                ContactoNombre = null,
-                CuentaNombre = r.CuentaNombre,
-                FechaApertura = r.Fechahora,
-                TextoUltimoMensaje = textoFinal,
-                HaceHoras = (int)Math.Floor((consultaPeruana - ObtenerTimestampUltimaActividad(r, historial)).TotalHours * 100) / 100.0,
-                Actualizacion = 0,
-                Historial = historial,
-                StageTicket = stageTicket,
-                StaffAsignado = staffAsignado,
-                DevextremeTicketId = null,
-            };
+            // El último agente que escribió en el ticket, sin contar al agente del canal.
+            int agenteCanal = ObtenerAgenteIAId();
+            detalle.UltimoAgenteNombre = await (
+                from m in db.Crm_Mov_Relaciones.AsNoTracking()
+                where m.Relacion == ticketNumero && m.Agente != agenteCanal
+                orderby m.Fechahora descending, m.Numero descending
+                join a in db.Crm_Agentes.AsNoTracking() on m.Agente equals a.Numero
+                select a.Nombre)
+                .FirstOrDefaultAsync() ?? "";
+            detalle.Titulo = SanitizarTextoFirebird(detalle.Titulo.Trim());
+            detalle.Descripcion = SanitizarTextoFirebird(detalle.Descripcion);
+            return detalle;
         }
 
         /// <summary>
@@ -689,8 +705,8 @@ CROSS JOIN (
         /// </summary>
         public async Task<List<MensajeChatDTO>> ObtenerMensajesAsync(string alias, int ticketNumero)
         {
-            using var db = await SabioDbContext.SabioDbContext.CreateAsync();
-            var mensajes = await CrmTicketResumenQueryHelper.ProyectarHistorialMensajesAsync(db, ticketNumero);
+            using var db = _dbContextFactory.CreateDbContext(alias);
+            var mensajes = await CrmTicketResumenQueryHelper.ProyectarHistorialMensajesAsync(db, ticketNumero, ObtenerAgenteIAId());
 
             // Recortar todos los mensajes posteriores al cierre del ticket
             mensajes = await RecortarMensajesPosterioresAlCierreAsync(db, ticketNumero, mensajes);
@@ -711,7 +727,7 @@ CROSS JOIN (
                     }
 
                     // Para el front, que lee la propiedad Imagenbase64 del DTO.
-                    if (!string.IsNullOrWhiteSpace(mensaje.UrlArchivo) && mensaje.TipomediaNombre != null)
+                    if (!string.IsNullOrWhiteSpace(mensaje.NombreArchivo) && mensaje.TipomediaNombre != null)
                     {
                         // Only these media types are inlined as base64. The comparison ignores
                         // case.
@@ -812,127 +828,6 @@ CROSS JOIN (
                 || ext.Equals(".m4a", StringComparison.OrdinalIgnoreCase)
                 || ext.Equals(".opus", StringComparison.OrdinalIgnoreCase)
                 || ext.Equals(".aac", StringComparison.OrdinalIgnoreCase);
-        }
-
-        /// <summary>
-        /// Envía la contestación de un ticket por mail (plantilla forzada, "dejar mensaje a" o la
-        /// respuesta automática estándar) y, si corresponde, encola el mail al contacto cuando el
-        /// evento no se envió.
-        /// </summary>
-        private async Task<CrmEnvioMensajeResultado?> ContestarPorMailAsync(
-            SabioDbContext.SabioDbContext db,
-            string alias,
-            int ticketNumero,
-            int cuentaContacto,
-            int agenteNumero,
-            string texto,
-            bool comoAgenteHumano)
-        {
-            DateTime fechaHora = CrmFechaPeru.Now();
-            // TRIM defensivo: el picker del front manda codigos del combo.
-            string plantillaForzada = CrmEmailRespuestaAviso.LeerTrim(ModoAgenteMailAutomatico.CodigoPlantillaRespuestaClave);
-            string codigoDestino;
-            string direccionFija;
-            string dejarMensajeA;
-
-            // Read before branching, although only the default branch uses it.
-            string emailHerrAutomatico = CrmServerSetting.Leer(db, ModoAgenteMailAutomatico.ClaveDireccionesDestinoEmailHerramienta);
-
-            if (!string.IsNullOrWhiteSpace(plantillaForzada))
-            {
-                // The comparison ignores case, so any casing of the "leave message" code takes
-                // this branch.
-                if (string.Equals(plantillaForzada, ModoAgenteMailAutomatico.CodigoDejarMensajeA, StringComparison.OrdinalIgnoreCase))
-                {
-                    var dato = await CrmEmailRespuestaAviso.ObtenerDatoRespuestaAsync(db, ModoAgenteMailAutomatico.CodigoDejarMensajeA, ticketNumero);
-                    codigoDestino = ModoAgenteMailAutomatico.CodigoDejarMensajeA;
-                    direccionFija = dato.Email;
-                    dejarMensajeA = dato.Facultad;
-                }
-                else
-                {
-                    // Proceso: respuesta HTML con estilo y link.
-                    texto = AppNotificacionService.ArmarTextoProceso(db, plantillaForzada, ticketNumero, cuentaContacto, agenteNumero, texto);
-                    codigoDestino = plantillaForzada;
-                    direccionFija = "";
-                    dejarMensajeA = null;
-                }
-            }
-            else
-            {
-                // Respuesta del agente de mail: mensaje HTML con el estilo estándar (plantilla en BD).
-                texto = await CrmEmailRespuestaAviso.ArmarCuerpoAutomaticoAsync(db, ticketNumero);
-                codigoDestino = ModoAgenteMailAutomatico.CodigoDestinoMailHerramienta;
-                direccionFija = emailHerrAutomatico;
-                dejarMensajeA = CrmEmailRespuestaAviso.ConBuzonDesde(ModoAgenteMailAutomatico.CodigoDestinoMail, CrmEmailRespuestaAviso.MailHerramientaBuzon);
-            }
-
-            var resultado = await NotificacionEventoService.DispararPorCodigoAsync(db, true, codigoDestino,
-                ticketNumero, cuentaContacto, agenteNumero, texto, ModoAgenteMailAutomatico.DefaultCanal,
-                fechaHora, true, direccionFija, dejarMensajeA);
-
-            // Timbre de esta corrida.
-            await db.Database.ExecuteSqlInterpolatedAsync(
-                $"UPDATE TICKETS_MAIL_ID SET ULTIMA_EJECUCION = 'NOW' WHERE TICKET = {ticketNumero}");
-
-            // A fallback is only tried for a human reply whose event was not sent while the CRM
-            // router is active. It queues a direct mail to the contact.
-            if (comoAgenteHumano && !resultado.EventoEnviado && NotificacionEventoService.EsRouterCrm(db, decimal.Zero))
-            {
-                CrmContactoEmailResultado resultadoContacto = await CrmContactoEmail.ResolverAsync(db, cuentaContacto, false);
-                if (resultadoContacto.EmailValidoYRoutable)
-                {
-                    string nombreEmpresa = await db.Cuentas.AsNoTracking()
-                        .Where(c => c.Numint == ticketNumero)
-                        .Select(c => c.Nombre)
-                        .FirstOrDefaultAsync() ?? string.Empty;
-                    string asunto = ModoAgenteMailAutomatico.ConstruirAsunto(texto);
-
-                    Console.WriteLine($"[mail-crm-inyectado] NO_ENVIADO | relacion={ticketNumero} | mov_origen=nuevo | plantilla=AVISO_RESPUESTA_EMAIL | motivo=mail_no_enviado_usa_humano | cuenta={cuentaContacto} | agente={agenteNumero} | needsMail=false");
-
-                    await NotificacionEventoService.EncolarEmailCaptionadoAsync(db, new EmailCaptionadoOptions
-                    {
-                        To = resultadoContacto.Email,
-                        Subject = asunto,
-                        Body = texto,
-                        Headers = ModoAgenteMailAutomatico.ConstruirHeadersCrm(ticketNumero, null, false, true),
-                        TicketNumero = ticketNumero,
-                        IdHistorial = 996,
-                        Tipo = EmailGestionTipo.RespuestaCrm,
-                        Prioridad = "normal",
-                        MailCopiasJson = ModoAgenteMailAutomatico.AwaitJsonCopias("email: \"" + nombreEmpresa + "\"", false),
-                        MailCopiasString = ModoAgenteMailAutomatico.CopiasString("email: \"" + nombreEmpresa + "\"", false, ""),
-                    }).ConfigureAwait(false);
-
-                    // El mail quedó encolado: ya no hace falta que lo mande un humano.
-                    resultado = resultado with { NeedsMail = false };
-                }
-                else
-                {
-                    string motivo = resultadoContacto.EmailInvalido ? "mail_invalido" : "sin_email_contacto";
-                    Console.WriteLine($"[mail-crm-inyectado] NO_ENVIADO | relacion={ticketNumero} | mov_origen=nuevo | plantilla=AVISO_RESPUESTA_EMAIL | motivo={motivo} | cuenta={cuentaContacto} | agente={agenteNumero} | needsMail=false");
-                }
-            }
-
-            // This only logs. The result is not changed here.
-            if (comoAgenteHumano && !resultado.NeedsMail)
-            {
-                string razonPendienteHumana = NotificacionEventoService.EsRouterCrm(db, decimal.Zero)
-                    ? "difirio_al_humano_mail_no_enviado"
-                    : "barandilla_off_envio_manual_inyectado";
-                Console.WriteLine($"[mail-crm-inyectado] NO_ENVIADO | relacion={ticketNumero} | mov_origen=nuevo | plantilla=AVISO_RESPUESTA_EMAIL | motivo={razonPendienteHumana} | cuenta={cuentaContacto} | agente={agenteNumero} | needsMail=false");
-            }
-
-            // Sin media asociada: el texto se guarda en el storage del detalle creado.
-            if (string.IsNullOrEmpty(resultado.NombreArchivoDetalle)
-                && string.IsNullOrEmpty(resultado.MediaOficial)
-                && string.IsNullOrEmpty(resultado.UrlMedia)
-                && string.IsNullOrEmpty(resultado.RutaArchivo))
-            {
-                _mediaStorage.GuardarMedia(alias, resultado.DetalleCreado, resultado.TipomediaNombre, texto, resultado.EstadoDetalle, null);
-            }
-
-            return resultado;
         }
 
         private void LeerSiEsComprobante(string alias, int ticketNumero, int detalleNumero, string tipomediaNombre, byte[] mediaBytes)

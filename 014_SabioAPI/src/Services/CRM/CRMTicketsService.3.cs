@@ -123,7 +123,7 @@ namespace SabioAPI.Services.CRM
         {
             // A non-null result means the reply was already handled by mail and that result is
             // returned as is; only a null one falls through to the channel choice.
-            var contestarPorMail = await ContestarPorMailAsync(db, alias, ticketNumero, cuentaId, agenteNumero, texto, comoAgenteHumano);
+            var contestarPorMail = await EnviarMensajeMailAsync(db, alias, ticketNumero, cuentaId, agenteNumero, comoAgenteHumano, texto);
             if (contestarPorMail.HasValue)
                 return contestarPorMail.Value;
 

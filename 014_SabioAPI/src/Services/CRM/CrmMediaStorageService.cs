@@ -67,6 +67,12 @@ public class CrmMediaStorageService : ICrmMediaStorageService
     public byte[]? LeerAdjunto(string alias, int detalleNumero)
         => RutaArchivo(alias, detalleNumero) is { } ruta ? File.ReadAllBytes(ruta) : null;
 
+    /// <summary>El texto de un detalle guardado en disco: su transcripción o, si es de texto, el archivo.</summary>
+    public string? LeerTextoMedia(string alias, int detalleNumero)
+        => LeerTranscripcion(alias, detalleNumero)
+           ?? (RutaArchivo(alias, detalleNumero) is { } ruta && Path.GetExtension(ruta).Equals(".txt", StringComparison.OrdinalIgnoreCase)
+               ? File.ReadAllText(ruta) : null);
+
     /// <summary>El texto de búsqueda, saneado como se graba en Firebird, para que el LIKE lo encuentre.</summary>
     public static string SanitizarFirebird(string texto) => FirebirdIso88591Text.Sanear(texto);
 

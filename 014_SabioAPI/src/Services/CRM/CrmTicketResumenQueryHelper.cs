@@ -56,4 +56,44 @@ public static class CrmTicketResumenQueryHelper
             };
         }).ToList();
     }
+
+    /// <summary>
+    /// Los mensajes del ticket como burbujas de chat, en orden: un detalle por burbuja, con su
+    /// movimiento (fecha, agente, nota interna). Los movimientos del agente del canal son los del
+    /// cliente (así los graba RegistrarMensajeHistoricoAsync).
+    /// </summary>
+    public static async Task<List<MensajeChatDTO>> ProyectarHistorialMensajesAsync(
+        SabioDbContext.SabioDbContext db, int ticketNumero, int agenteCanal = 0)
+    {
+        var filas = await (
+            from m in db.Crm_Mov_Relaciones.AsNoTracking()
+            where m.Relacion == ticketNumero
+            join d in db.Crm_Det_Mov_Relaciones.AsNoTracking() on m.Numero equals d.Movrelacion
+            join t in db.Crm_Tipomedia.AsNoTracking() on d.Tipomedia equals t.Numero into tj
+            from t in tj.DefaultIfEmpty()
+            join a in db.Crm_Agentes.AsNoTracking() on m.Agente equals a.Numero into aj
+            from a in aj.DefaultIfEmpty()
+            orderby m.Fechahora, m.Numero, d.Numero
+            select new { m.Agente, m.Fechahora, m.Interno, d.Numero, d.Texto, d.Tipomedia, d.Archivo,
+                TipomediaNombre = t != null ? t.Nombre : null, AgenteNombre = a != null ? a.Nombre : null })
+            .ToListAsync();
+
+        return filas.Select(f =>
+        {
+            bool cliente = f.Agente == agenteCanal && (f.Interno ?? 0) == 0;
+            return new MensajeChatDTO
+            {
+                Numero = f.Numero,
+                Texto = f.Texto,
+                Tipomedia = f.Tipomedia,
+                TipomediaNombre = f.TipomediaNombre?.Trim().ToLowerInvariant(),
+                NombreArchivo = f.Archivo,
+                FechaHora = f.Fechahora,
+                AgenteNumero = cliente ? 0 : f.Agente,
+                AgenteNombre = cliente ? string.Empty : f.AgenteNombre?.Trim() ?? string.Empty,
+                OrigenTipo = cliente ? "cliente" : "operador",
+                EsNotaInterna = (f.Interno ?? 0) == 1,
+            };
+        }).ToList();
+    }
 }
