@@ -25,8 +25,8 @@ namespace SabioAPI.Services
 
             var stockComprometido = _stockReglasService.QueryStockComprometidoPorArticulo(db, 0);
 
-            totales.TotFis = await query.Join(stockFisicoPorDeposito, c => c.Codart, s => s.Codart, (c, s) => s.Cantidad).SumAsync() ?? 0;
-            var totComprometidos = await query.Join(stockComprometido, c => c.Codart, s => s.Codart, (c, s) => s.Cantidad).SumAsync() ?? 0;
+            totales.TotFis = await query.Join(stockFisicoPorDeposito, c => c.Codart, s => s.Codart, (c, s) => (decimal?)s.Cantidad).SumAsync() ?? 0;
+            var totComprometidos = await query.Join(stockComprometido, c => c.Codart, s => s.Codart, (c, s) => (decimal?)s.Cantidad).SumAsync() ?? 0;
 
             // Committed stock is summed across the same filtered items, so available stock can be
             // negative when commitments exceed physical stock.

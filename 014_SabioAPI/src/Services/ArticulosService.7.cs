@@ -129,5 +129,27 @@ namespace SabioAPI.Services
                     r, monto, stockFisicoDict, stockComprometidoDict, unidad, nombreUbicacion);
             }).ToList();
         }
+
+        /// <summary>Maps one catalogue row to its item: stock from the preloaded dictionaries (missing code = 0),
+        /// available = physical - committed, Kg = physical x quantity per unit, Valor = price x physical stock.</summary>
+        private static ConsultaElementoItemDTO MapearConsultaElementoItem(
+            CatalogoBaseRow r, decimal monto, Dictionary<string, decimal> stockFisicoDict,
+            Dictionary<string, decimal> stockComprometidoDict, (short Unidad, decimal Cantid) unidad, string nombreUbicacion)
+        {
+            var fis = stockFisicoDict.GetValueOrDefault(r.Codart, 0m);
+            var comp = stockComprometidoDict.GetValueOrDefault(r.Codart, 0m);
+            return new ConsultaElementoItemDTO
+            {
+                Codart = r.Codart,
+                Descri = r.Descri ?? string.Empty,
+                NomRub = r.Nomrub ?? string.Empty,
+                StkFis = fis,
+                StkEgr = comp,
+                StkDis = fis - comp,
+                Kg = fis * unidad.Cantid,
+                Valor = Math.Round(monto * fis, 2),
+                NomUbi = nombreUbicacion
+            };
+        }
     }
 }

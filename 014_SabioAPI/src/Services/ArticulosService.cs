@@ -844,13 +844,13 @@ namespace SabioAPI.Services
                 var totalPaginas = totalCount == 0 ? 0 : (int)Math.Ceiling((double)totalCount / pageSize);
 
                 // 2) Datos base de la página
-                var baseRows = await CargarBaseRowsAsync(db, codartsPagina);
+                var baseRows = await GetCatalogoBaseRowsAsync(db, codartsPagina);
 
                 // 3) Stock de los artículos de la página
-                var items = await ConstruirItemsConStockAsync(db, filtros, baseRows);
+                var items = await ProcesarFilasConsultaElementosAsync(db, filtros, baseRows);
 
                 // 4) Totales sobre el filtro completo, sin Skip/Take
-                var totales = await CalcularTotalesConsultaElementosAsync(db, query, filtros);
+                var totales = await obtenerTotalesStockValuac(filtros, db, query);
 
                 // The tracker is cleared once all queries have run, before the context is
                 // disposed.
@@ -907,11 +907,11 @@ namespace SabioAPI.Services
                     .Select(x => x.Codart)
                     .ToListAsync();
 
-                var baseRows = await CargarBaseRowsAsync(db, codartsPagina);
-                var items = await ConstruirItemsConStockAsync(db, filtros, baseRows);
+                var baseRows = await GetCatalogoBaseRowsAsync(db, codartsPagina);
+                var items = await ProcesarFilasConsultaElementosAsync(db, filtros, baseRows);
                 // Totals come from the whole filtered query, so they can include rows left out of
                 // items by the cap.
-                var totales = await CalcularTotalesConsultaElementosAsync(db, query, filtros);
+                var totales = await obtenerTotalesStockValuac(filtros, db, query);
 
                 db.ChangeTracker.Clear();
 

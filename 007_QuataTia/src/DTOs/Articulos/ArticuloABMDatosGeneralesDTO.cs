@@ -11,10 +11,10 @@ public class ArticuloABMDatosGeneralesDTO
     public decimal COSTO { get; set; }
     public string CUSTOMER { get; set; } = string.Empty;
     public bool CalculaCantidad { get; set; }
-    public decimal CantidadPack1 { get; set; }
-    public decimal CantidadPack2 { get; set; }
-    public decimal CantidadPack3 { get; set; }
-    public decimal CantidadPorPresentacion { get; set; }
+    public int? CantidadPack1 { get; set; }
+    public int? CantidadPack2 { get; set; }
+    public int? CantidadPack3 { get; set; }
+    public decimal? CantidadPorPresentacion { get; set; }
     public string CodigoPack1 { get; set; } = string.Empty;
     public string CodigoPack2 { get; set; } = string.Empty;
     public string CodigoPack3 { get; set; } = string.Empty;
@@ -24,8 +24,8 @@ public class ArticuloABMDatosGeneralesDTO
     public string DESART { get; set; } = string.Empty;
     public bool ESPADRE { get; set; }
     public bool EsCompuesto { get; set; }
-    public string GarantiaClienteMeses { get; set; } = string.Empty;
-    public string GarantiaProveedorMeses { get; set; } = string.Empty;
+    public short? GarantiaClienteMeses { get; set; }
+    public short? GarantiaProveedorMeses { get; set; }
     public string ID_PVTA { get; set; } = string.Empty;
     public string INACTI { get; set; } = string.Empty;
     public string ITEM { get; set; } = string.Empty;

@@ -5,7 +5,7 @@ public class ArticuloABMDetalleDTO
     public string AtributosCaracteristicas { get; set; } = string.Empty;
     public string Codart { get; set; } = string.Empty;
     public string Competidores { get; set; } = string.Empty;
-    public string DatosGenerales { get; set; } = string.Empty;
+    public ArticuloABMDatosGeneralesDTO DatosGenerales { get; set; } = new();
     public string Descri { get; set; } = string.Empty;
     public string DescriLarga { get; set; } = string.Empty;
     public bool FacturableSinStock { get; set; }
@@ -16,11 +16,11 @@ public class ArticuloABMDetalleDTO
     public string NomMod { get; set; } = string.Empty;
     public string NomRub { get; set; } = string.Empty;
     public string NomSub { get; set; } = string.Empty;
-    public decimal Precios { get; set; }
+    public ArticuloABMPreciosDTO Precios { get; set; } = new();
     public string Proveedor { get; set; } = string.Empty;
-    public string Stock { get; set; } = string.Empty;
+    public ArticuloABMStockDTO Stock { get; set; } = new();
     public string StockConsolidadoCentral { get; set; } = string.Empty;
     public string StockConsolidadoVisualizacion { get; set; } = string.Empty;
-    public int StockPorDepositos { get; set; }
+    public List<ArticuloABMStockDepositoDTO> StockPorDepositos { get; set; } = new();
     public string Ubicacion { get; set; } = string.Empty;
 }

@@ -4,5 +4,5 @@ public class ArticuloABMListasDTO
 {
     public string Listas { get; set; } = string.Empty;
     public string Nomtas { get; set; } = string.Empty;
-    public decimal Precios { get; set; }
+    public string Precios { get; set; } = string.Empty;
 }

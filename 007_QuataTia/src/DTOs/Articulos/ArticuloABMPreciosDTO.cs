@@ -12,7 +12,7 @@ public class ArticuloABMPreciosDTO
     public decimal COSTO { get; set; }
     public decimal DDET_BONIFICABLE { get; set; }
     public decimal DEBEENPORCENTAJ { get; set; }
-    public decimal DescuentosProveedor { get; set; }
+    public List<ArticuloABMProveedorPrecioDTO> DescuentosProveedor { get; set; } = new();
     public decimal HABERENPORCENTA { get; set; }
     public string ID_SECTOR { get; set; } = string.Empty;
     public string IGNORADESCPORVOLUM { get; set; } = string.Empty;

@@ -2,6 +2,6 @@ namespace QuataTia.DTOs.Articulos;
 
 public class ArticulosABMFiltrosDTO
 {
-    public byte PageSize { get; set; }
-    public byte Pagina { get; set; }
+    public int PageSize { get; set; }
+    public int Pagina { get; set; }
 }

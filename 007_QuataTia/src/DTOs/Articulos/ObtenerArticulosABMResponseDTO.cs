@@ -4,9 +4,9 @@ namespace QuataTia.DTOs.Articulos;
 
 public class ObtenerArticulosABMResponseDTO : ResponseModelDTO
 {
-    public string Articulos { get; set; } = string.Empty;
-    public string PageSize { get; set; } = string.Empty;
+    public List<ArticuloABMListadoItemDTO> Articulos { get; set; } = new();
+    public int PageSize { get; set; }
     public int Pagina { get; set; }
-    public decimal TotalCount { get; set; }
+    public int TotalCount { get; set; }
     public int TotalPages { get; set; }
 }

@@ -7,7 +7,7 @@ public class ArticuloCatalogoMatchDTO
     public string Codbar { get; set; } = string.Empty;
     public string Codigo { get; set; } = string.Empty;
     public string Descri { get; set; } = string.Empty;
-    public string Lineas { get; set; } = string.Empty;
+    public List<ArticuloCatalogoMatchLineaDTO> Lineas { get; set; } = new();
     public string MetodoBusqueda { get; set; } = string.Empty;
-    public decimal Total { get; set; }
+    public int Total { get; set; }
 }
