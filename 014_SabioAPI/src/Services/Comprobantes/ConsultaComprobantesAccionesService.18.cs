@@ -11,7 +11,7 @@ namespace SabioAPI.Services.Comprobantes;
 
 public partial class ConsultaComprobantesAccionesService : IConsultaComprobantesAccionesService
 {
-	private static async Task<List<ComprobanteAplicacionLineaDTO>> ObtenerComprobantesParaQueAplicanAsync(DB db, int nroint)
+	private static async Task<List<ComprobanteAplicacionLineaDTO>> ObtenerComprobantesParaQueAplicanAsync(SabioDbContext.SabioDbContext db, int nroint)
 	{
 		// Two kinds of movement rows: those whose Nrocon points at this document (they apply to
 		// it), and this document's own rows that point at another document (Nrocon above zero and

@@ -32,35 +32,7 @@ namespace SabioAPI.Services.Comprobantes
             return string.IsNullOrWhiteSpace(cuitCab) ? "0" : cuitCab.Trim();
         }
 
-        /// <summary>
-        /// A context row either carries Tabla, Compro and Tipo, or only Mensaje when the number is
-        /// ambiguous.
-        /// </summary>
-        private class FilaContexto
-        {
-            public string Tabla { get; set; } = string.Empty;
-            public string Compro { get; set; } = string.Empty;
-            public short Tipo { get; set; }
-            public string? Nrocom { get; set; }
-            public string? Observ { get; set; }
-            public int? Ctacte { get; set; }
-            public string? Mensaje { get; set; }
-
-            public FilaContexto() { }
-
-            public FilaContexto(string tabla, string compro, short tipo, string? nrocom, string? observ, int? ctacte, string? mensaje)
-            {
-                Tabla = tabla;
-                Compro = compro;
-                Tipo = tipo;
-                Nrocom = nrocom;
-                Observ = observ;
-                Ctacte = ctacte;
-                Mensaje = mensaje;
-            }
-        }
-
-        private async Task<FilaContexto?> BuscarFilaPorAsientAsync(string @alias, int asient, string? tabla)
+        private async Task<FilaContexto?> ObtenerContextoFilaAsync(string @alias, int asient, string? tabla)
         {
             await using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
 
@@ -97,11 +69,9 @@ namespace SabioAPI.Services.Comprobantes
             if (desempatado is null)
             {
                 string encontrados = string.Join(", ", candidatos.Select(c => $"{c.tabla} ({c.compro.Trim()})"));
-                return new FilaContexto
-                {
-                    Mensaje = $"El número interno {asient} existe en más de un origen ({encontrados}) y el tipo "
-                              + "de comprobante no alcanza para saber a cuál se refiere esta fila. Operalo desde la pantalla del comprobante."
-                };
+                return new FilaContexto(null, null, 0,
+                    Error: $"El número interno {asient} existe en más de un origen ({encontrados}) y el tipo "
+                              + "de comprobante no alcanza para saber a cuál se refiere esta fila. Operalo desde la pantalla del comprobante.");
             }
 
             tablaEncontrada = desempatado.Value.tabla;
@@ -120,15 +90,7 @@ namespace SabioAPI.Services.Comprobantes
                 .ToListAsync())
                 .FirstOrDefault(x => x.Compro == compro);
 
-            return new FilaContexto
-            {
-                Tabla = tablaEncontrada,
-                Compro = compro,
-                Tipo = tipoCpbte,
-                Nrocom = cab?.Nrocom,
-                Observ = cab?.Observ,
-                Ctacte = cab?.Ctacte
-            };
+            return new FilaContexto(compro, tablaEncontrada, tipoCpbte, cab?.Nrocom, cab?.Observ, cab?.Ctacte);
         }
     }
 }

@@ -64,42 +64,6 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
             .ToList();
     }
 
-    public async Task<ConsultaComprobanteRegenerarResponseDTO> RegenerarAsync(ConsultaComprobanteRegenerarRequestDTO request)
-    {
-        var trazabilidad = await new ComprobantesService(_config).ObtenerTrazabilidadAsync(
-            new TrazabilidadComprobanteRequestDTO
-            {
-                Asient = request.Asient,
-                Numint = request.Numint,
-                TablaDiagnostico = request.TablaDiagnostico
-            });
-
-        // On failure the raw traceability is still returned so the caller can show why it stopped.
-        if (!trazabilidad.Success)
-        {
-            return new ConsultaComprobanteRegenerarResponseDTO
-            {
-                Success = false,
-                Error = trazabilidad.Error ?? "No se pudo obtener la trazabilidad.",
-                Trazabilidad = trazabilidad
-            };
-        }
-
-        var historial = new ComprobanteHistorialDTO
-        {
-            Success = true,
-            Pasos = trazabilidad.Historial ?? [],
-            EsStock = trazabilidad.EsStock
-        };
-
-        return new ConsultaComprobanteRegenerarResponseDTO
-        {
-            Success = true,
-            Historial = historial,
-            Trazabilidad = trazabilidad
-        };
-    }
-
 
     #endregion
 

@@ -321,7 +321,7 @@ namespace SabioAPI.Services.Comprobantes
                                 userId,
                                 esEdicion ? "MODIIMAGEN" : "ALTAIMAGEN",
                                 $"Imagen {(esEdicion ? "modificada" : "agregada")} asient={request.Asient} tabla={tabla}",
-                                comprobanteAsient: request.Asient);
+                                pknume: request.Asient);
                         }
 
                         return new ConsultaComprobanteAccionResponseDTO

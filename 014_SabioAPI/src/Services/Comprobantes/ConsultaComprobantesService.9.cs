@@ -45,7 +45,7 @@ namespace SabioAPI.Services.Comprobantes
                 var query = ConstruirQueryFiltrada(sabioDbContext, filtros);
                 // Count and totals run on the unpaged query; running them after Skip/Take would
                 // report only the current page.
-                var totales = await CalcularTotalesYCountAsync(query);
+                var totales = await BuscarTotalesDashboard(sabioDbContext, query);
                 int totalCount = totales.Item1;
                 var totalesDto = totales.Item2;
 
@@ -96,7 +96,7 @@ namespace SabioAPI.Services.Comprobantes
                 var items = filas.Select(MapToItemDto).ToList();
                 // Header data and the liquidation flag are filled only for the page items, keeping
                 // these lookups bounded by pageSize.
-                await CompletarDatosCabeceraAsync(sabioDbContext, items);
+                await EnriquecerConDbAsync(sabioDbContext, items);
                 await CompletarEsLiquidacionAsync(sabioDbContext, alias, items);
 
                 // The weighted discount comes from the page items, unlike the other totals, which
@@ -206,8 +206,8 @@ namespace SabioAPI.Services.Comprobantes
 
                 // The header is wrapped in an array so it reuses the same list-based completion
                 // steps as the search.
-                var cabJoin = new[] { MapToItemDto(soloCabecera) };
-                await CompletarDatosCabeceraAsync(sabioDbContext, cabJoin);
+                var cabJoin = new List<ConsultaComprobantesItemDTO> { MapToItemDto(soloCabecera) };
+                await EnriquecerConDbAsync(sabioDbContext, cabJoin);
                 await CompletarEsLiquidacionAsync(sabioDbContext, alias, cabJoin);
                 var cabecera = cabJoin[0];
 
@@ -244,9 +244,8 @@ namespace SabioAPI.Services.Comprobantes
                 // Enriquecimiento inline: cada renglón recibe costo, precio de reposición y monto en divisa en la misma petición.
                 await EnriquecerRenglonesAsync(sabioDbContext, renglones);
 
-                cabecera.Renglones = renglones;
                 // The header item is returned as the detail DTO with its Renglones attached.
-                ComprobanteDetalleDTO? comprobanteDetalle = cabecera;
+                ComprobanteDetalleDTO? comprobanteDetalle = new ComprobanteDetalleDTO { Cabecera = cabecera, Renglones = renglones };
                 return comprobanteDetalle;
             }
             catch (Exception ex)

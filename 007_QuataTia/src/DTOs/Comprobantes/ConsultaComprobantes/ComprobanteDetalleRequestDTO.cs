@@ -2,11 +2,11 @@ namespace QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 
 public class ComprobanteDetalleRequestDTO
 {
-    public string Aplica { get; set; } = string.Empty;
+    public int Aplica { get; set; }
     public int Asient { get; set; }
-    public string Ctacte { get; set; } = string.Empty;
+    public int Ctacte { get; set; }
     public int EjercicioId { get; set; }
     public DateTime FecharegistracionHastaEti { get; set; }
     public string Tabla { get; set; } = string.Empty;
-    public string Tipcom { get; set; } = string.Empty;
+    public short? Tipcom { get; set; }
 }

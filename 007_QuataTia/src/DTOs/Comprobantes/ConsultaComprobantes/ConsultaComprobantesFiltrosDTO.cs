@@ -28,12 +28,12 @@ public class ConsultaComprobantesFiltrosDTO
     public short FiltroCae { get; set; }
     public string? FiltroCom { get; set; }
     public int? FormaPago { get; set; }
-    public int? HoraDesde { get; set; }
-    public int? HoraHasta { get; set; }
+    public TimeSpan? HoraDesde { get; set; }
+    public TimeSpan? HoraHasta { get; set; }
     public string? Letra { get; set; }
     public int? Moneda { get; set; }
     public int? NumAsiento { get; set; }
-    public int NumDespacho { get; set; }
+    public string NumDespacho { get; set; } = string.Empty;
     public string Numero { get; set; } = string.Empty;
     public int NumeroCtacteDesde { get; set; }
     public int NumeroCtacteHasta { get; set; }

@@ -14,7 +14,7 @@ public class ConsultaComprobantesItemDTO
     public int Ctacte { get; set; }
     public string Cuenta { get; set; } = string.Empty;
     public string Deposi { get; set; } = string.Empty;
-    public int DepositoNum { get; set; }
+    public int? DepositoNum { get; set; }
     public decimal Descues { get; set; }
     public string Detalle { get; set; } = string.Empty;
     public string DetalleCliente { get; set; } = string.Empty;
@@ -23,7 +23,7 @@ public class ConsultaComprobantesItemDTO
     public bool EsContable { get; set; }
     public bool EsLiquidacion { get; set; }
     public string Estado { get; set; } = string.Empty;
-    public DateTime Feccae { get; set; }
+    public DateTime? Feccae { get; set; }
     public DateTime Fecha { get; set; }
     public DateTime? Fecven { get; set; }
     public int IdImpresion { get; set; }
@@ -32,7 +32,7 @@ public class ConsultaComprobantesItemDTO
     public string Nombre { get; set; } = string.Empty;
     public string Nrocae { get; set; } = string.Empty;
     public string Nrocom { get; set; } = string.Empty;
-    public int Nrodes { get; set; }
+    public string Nrodes { get; set; } = string.Empty;
     public int Numero { get; set; }
     public short? Numest { get; set; }
     public string Observ { get; set; } = string.Empty;
