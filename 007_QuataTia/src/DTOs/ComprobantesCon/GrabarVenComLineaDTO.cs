@@ -7,7 +7,7 @@ public class GrabarVenComLineaDTO
     public decimal Alicuota { get; set; }
     public decimal AlicuotaPer { get; set; }
     public string Articulo { get; set; } = string.Empty;
-    public string Bonifica { get; set; } = string.Empty;
+    public decimal Bonifica { get; set; }
     public decimal Cantid { get; set; }
     public decimal Cantidad { get; set; }
     public short Cencos { get; set; }
@@ -44,7 +44,7 @@ public class GrabarVenComLineaDTO
     public int NumintOrigen { get; set; }
     public int Numinv { get; set; }
     public short Orden { get; set; }
-    public string Origen { get; set; } = string.Empty;
+    public int Origen { get; set; }
     public int Pesos { get; set; }
     public decimal Precio { get; set; }
     public decimal PrecioOriginal { get; set; }

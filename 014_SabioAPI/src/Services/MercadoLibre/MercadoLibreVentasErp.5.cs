@@ -13,7 +13,7 @@ namespace SabioAPI.Services.MercadoLibre
         /// Picks the payment method for marketplace sales: first one whose name contains "contado",
         /// else the lowest Numero, else 0 when the table is empty.
         /// </summary>
-        private async Task<short> ObtenerNumeroFormaPagoContadoAsync(SabioDbContext.SabioDbContext db,
+        private static async Task<short> ObtenerNumeroFormaPagoContadoAsync(SabioDbContext.SabioDbContext db,
                                                                      CancellationToken ct)
         {
             var list = await db.Forpagos.AsNoTracking()

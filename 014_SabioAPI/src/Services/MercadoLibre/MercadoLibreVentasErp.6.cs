@@ -67,8 +67,8 @@ public sealed partial class MercadoLibreVentasErp
 
         var comprobantes = await sistema.GetComprobantesAsync(alias);
         var libiva = comprobantes.GetValueOrDefault(nota)?.Libiva;
-        // Libiva 3 or a customer that itemizes tax takes the net unit price; otherwise the line
-        // total goes in as the price.
+        // Libiva 3 or a customer that itemizes tax takes the net unit price; otherwise the unit
+        // price goes in with the line's VAT included.
         var discriminaPorDefecto = libiva == 3 || await DiscriminaAsync(dal, fac.Ctacte, ct);
 
         var detalles = await (from d in dal.Detmovcontables.AsNoTracking()
@@ -80,7 +80,7 @@ public sealed partial class MercadoLibreVentasErp
             {
                 Codart = d.Codart!,
                 Cantid = d.Cantid,
-                Preuni = discriminaPorDefecto ? d.Preuni : d.Total,
+                Preuni = discriminaPorDefecto ? d.Preuni ?? 0 : Math.Round((d.Preuni ?? 0) * (1 + (d.Iva ?? 0) / 100m), 4, MidpointRounding.AwayFromZero),
                 Lispre = d.Lispre,
                 Mueveme = mueveStock,
                 Orden = d.Reglon
