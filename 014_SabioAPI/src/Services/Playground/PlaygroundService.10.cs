@@ -87,7 +87,7 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
             Advertir("menor", "precios en cero", $"{sinPrecio} de {arts} artículos no tienen precio de lista.");
         // The store review runs only when at least one product is marked for the web. enWeb is
         // capped at 10001 like the other counts.
-        if (enWeb > 0) await RevisarTiendaAsync(ctx, enWeb, ficha.Copia, Advertir, ct);
+        if (enWeb > 0) await RevisarTiendaAsync(ctx, enWeb, Advertir, ficha.Copia, ct);
         if (!ficha.Copia) await RevisarRepetidosAsync(ctx, Advertir, ct);     // en una copia hay repetidos a propósito (importó la tabla entera)
         RevisarVendedores(ficha, await ctx.Vendedores.CountAsync(v => v.Numero > 0, ct), Advertir);
         await RevisarLoginsAsync(ctx, ficha, Advertir, ct);
@@ -119,6 +119,6 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
         // This local function captures r, so every check above appends to the same list before it
         // is sorted.
         void Advertir(string gravedad, string titulo, string detalle, string? arreglo = null)
-            => r.Hallazgos.Add(new PlaygroundHallazgoDTO { Gravedad = gravedad, Titulo = titulo, Detalle = detalle, Arreglo = arreglo });
+            => r.Hallazgos.Add(new PlaygroundHallazgoDTO { Gravedad = gravedad, Tema = titulo, Detalle = detalle, Arreglo = arreglo });
     }
 }

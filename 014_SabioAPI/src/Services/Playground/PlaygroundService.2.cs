@@ -697,6 +697,10 @@ namespace SabioAPI.Services.Playground
             }
         }
 
+        /// <summary>El color de la marca que respondió el relevamiento (`demo.color`), como #hex; null si no hay uno válido.</summary>
+        private static string? ColorDe(Ficha ficha) =>
+            ficha.Respuestas.GetValueOrDefault("demo.color")?.Trim() is { } c && Regex.IsMatch(c, "^#?([0-9a-fA-F]{3}){1,2}$") ? "#" + c.TrimStart('#').ToLowerInvariant() : null;
+
         /// <summary>Le pone el nombre a la empresa de la base armada.</summary>
         private async Task RenombrarEmpresaAsync(string alias, string nombre, CancellationToken ct)
         {
