@@ -71,4 +71,27 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
                     + "tienda no tienen stock: con el stock a la vista se ven agotados.",
                 "sin arreglo automático: ocultar el stock de la tienda (playground_ajustar tienda_stock) o decíselo al usuario");
     }
+
+    /// <summary>
+    /// Nombres de cuentas y descripciones de artículos que se repiten (sin contar el sufijo de vuelta
+    /// «(2)» que deja el relleno), con hasta <see cref="EjemplosRepetidos"/> ejemplos.
+    /// </summary>
+    private static async Task RevisarRepetidosAsync(SabioDbContext.SabioDbContext db,
+        Action<string, string, string, string> hallazgo, CancellationToken ct)
+    {
+        var listas = new[]
+        {
+            ("cuentas", await db.Cuentas.AsNoTracking().Select(c => c.Nombre).ToListAsync(ct)),
+            ("artículos", await db.Articulos.AsNoTracking().Select(a => a.Descri).ToListAsync(ct)),
+        };
+        foreach (var (que, nombres) in listas)
+        {
+            var repetidos = nombres.Where(n => !string.IsNullOrWhiteSpace(n))
+                .GroupBy(n => SufijoRepetido.Replace(n!, "").Trim(), StringComparer.OrdinalIgnoreCase)
+                .Where(g => g.Count() > 1).ToList();
+            if (repetidos.Count > 0)
+                hallazgo("menor", "nombres repetidos", $"{repetidos.Count} nombres de {que} se repiten, por ejemplo "
+                    + string.Join(", ", repetidos.Take(EjemplosRepetidos).Select(g => $"«{g.Key}» ({g.Count()} veces)")) + ".", PulirNombres);
+        }
+    }
 }

@@ -204,8 +204,8 @@ public sealed partial class PlaygroundService
         }
         // Makes sure the customer or seller user exists before signing in, so the fixed mail and
         // ClaveDemo can work.
-        if (tipo == 1) await AsegurarClienteDemoAsync(ficha.Alias);
-        else if (tipo == 2) await AsegurarVendedorDemoAsync(ficha.Alias);
+        if (tipo == 1) await AcomodarClienteAsync(ficha.Alias);
+        else if (tipo == 2) await AcomodarUsuariosDemoAsync(ficha.Alias);
         using var scope = _scopes.CreateScope();
         var pedido = new LoginDTO
         {
