@@ -387,6 +387,13 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 		}
 	}
 
+	/// <summary>Borra una base del servidor; antes suelta las conexiones del pool de este proceso, que la tendrían abierta.</summary>
+	private static async Task BorrarBaseAsync(EmpresaConfig servidor, string fdb)
+	{
+		FirebirdSql.Data.FirebirdClient.FbConnection.ClearAllPools();
+		await FirebirdSql.Data.FirebirdClient.FbConnection.DropDatabaseAsync(PlaygroundFabricaService.Cadena(servidor, fdb));
+	}
+
 	private static bool EsBaseDeVitrina(string fdb) =>
 		Path.GetFileName(fdb).StartsWith("DEMO_VITRINA_", StringComparison.OrdinalIgnoreCase);
 
