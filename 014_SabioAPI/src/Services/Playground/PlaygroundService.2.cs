@@ -697,6 +697,20 @@ namespace SabioAPI.Services.Playground
             }
         }
 
+        /// <summary>
+        /// Saca la demo de las empresas (si se pasa el alias) y borra su base del servidor. Los que
+        /// llaman ya tienen <see cref="Escritura"/>. Devuelve si la base ya no está (false: quedó, p. ej. en uso).
+        /// </summary>
+        private async Task<bool> DeshacerAsync(string? alias, string? destino, EmpresaConfig? servidor)
+        {
+            if (alias != null) CambiarEmpresas((lista, _) => lista.Remove(alias));
+            if (destino == null || !File.Exists(destino)) return true;
+            if (servidor == null) return false;
+            try { await BorrarBaseAsync(servidor, destino); }
+            catch (Exception ex) { MyLogger.logger.Warning(ex, "Playground: no se pudo borrar la base {Base}", destino); }
+            return !File.Exists(destino);
+        }
+
         /// <summary>El color de la marca que respondió el relevamiento (`demo.color`), como #hex; null si no hay uno válido.</summary>
         private static string? ColorDe(Ficha ficha) =>
             ficha.Respuestas.GetValueOrDefault("demo.color")?.Trim() is { } c && Regex.IsMatch(c, "^#?([0-9a-fA-F]{3}){1,2}$") ? "#" + c.TrimStart('#').ToLowerInvariant() : null;
