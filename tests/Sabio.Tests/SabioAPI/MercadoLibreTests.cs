@@ -74,4 +74,27 @@ public class MercadoLibreTests
         Assert.Equal("marca", MercadoLibreCalculo.Excepcion(reglas, 3, 0, 9)!.Tipo);
         Assert.Equal("rubro", MercadoLibreCalculo.Excepcion(reglas, 3, 0, 1)!.Tipo);
     }
+
+    [Fact]
+    public void El_pedido_toma_el_primer_estado_que_pide_la_factura_y_que_el_pedido_muestra()
+    {
+        Assert.Equal((short)5, MercadoLibreVentasErp.EstadoDelPedido("2, 5", "9,5,2"));   // manda el orden de la factura
+        Assert.Equal((short)0, MercadoLibreVentasErp.EstadoDelPedido("2,5", "3,x,0"));    // ninguno en común: 0
+    }
+
+    [Fact]
+    public void La_lista_del_pedido_es_la_de_la_regla_si_el_comprobante_la_ofrece_y_si_no_la_marcada_por_defecto()
+    {
+        var ofrecidas = new global::QuataTia.DTOs.Comprobantes.ListasPreciosComprobanteDTO
+        {
+            Cabecera = [new() { Numero = 1 }, new() { Numero = 2 }],
+            PorDefecto = 2,
+        };
+
+        Assert.Equal((short)1, MercadoLibreVentasErp.ListaDelPedido(1, ofrecidas));
+        Assert.Equal((short)2, MercadoLibreVentasErp.ListaDelPedido(3, ofrecidas));      // la 3 no está: la por defecto
+        ofrecidas.PorDefecto = 0;
+        Assert.Equal((short)3, MercadoLibreVentasErp.ListaDelPedido(3, ofrecidas));      // sin defecto queda la de la regla
+        Assert.Equal((short)1, MercadoLibreVentasErp.ListaDelPedido(null, new() { Cabecera = [] }));
+    }
 }
