@@ -1,3 +1,5 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using QuataTia.DTOs.CRM;
 using SabioAPI.Services.CRM;
 using static SabioAPI.Services.CRM.CrmSeguimientoReglas;
@@ -90,5 +92,91 @@ public class CrmTests
         var conLista = new CrmServicioConfigDTO { EstadosCierre = [9] };
         Assert.True(conLista.EsCierre(9, "En espera"));
         Assert.False(conLista.EsCierre(7, "Finalizado"));
+    }
+}
+
+// Who holds a ticket (CRMTicketsService): an IA agent may only take a ticket that the channel agent holds and no
+// person has answered yet (internal notes do not count); releasing it hands it back to the channel agent and raises
+// its priority to 2 at most.
+public class CrmTicketsAgenteTests
+{
+    private const int Canal = 1111, Persona = 7, IA = 50;
+
+    private sealed class Fabrica(Microsoft.Data.Sqlite.SqliteConnection conexion) : global::SabioAPI.Services.ISabioDbContextFactory
+    {
+        public global::SabioDbContext.SabioDbContext CreateDbContext(string alias)
+            => new(new Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<global::SabioDbContext.SabioDbContext>()
+                .UseSqlite(conexion).Options);
+    }
+
+    private static (CRMTicketsService Servicio, Fabrica Db) Armar(string datos)
+    {
+        var conexion = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=:memory:");
+        conexion.Open();
+        using (var cmd = conexion.CreateCommand())
+        {
+            cmd.CommandText = """
+                CREATE TABLE CRM_RELACIONES (NUMERO INTEGER PRIMARY KEY, TITULO TEXT DEFAULT 't', TIPORELACION INTEGER DEFAULT 1, DESCRIPCION TEXT DEFAULT '',
+                    ESTADO INTEGER DEFAULT 1, CUENTA INTEGER, MOTIVO INTEGER DEFAULT 1, PRIORIDAD INTEGER, AGENTE INTEGER, CANAL TEXT DEFAULT 'whatsapp', ORIGEN TEXT DEFAULT '',
+                    IMPORTE NUMERIC, CLICANUNCIO INTEGER, CONTACTORED TEXT, METALEAD TEXT, METACOMPRA TEXT);
+                CREATE TABLE CRM_MOV_RELACIONES (NUMERO INTEGER PRIMARY KEY, RELACION INTEGER, FECHAHORA TEXT, ESTADO INTEGER DEFAULT 1,
+                    CUENTA INTEGER DEFAULT 10, CONTACTO INTEGER DEFAULT 10, AGENTE INTEGER, ORIGEN INTEGER DEFAULT 1, INTERNO INTEGER);
+                """ + datos;
+            cmd.ExecuteNonQuery();
+        }
+        var db = new Fabrica(conexion);
+        return (new CRMTicketsService(db, new Microsoft.AspNetCore.Http.HttpContextAccessor(),
+            new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build(),
+            new Microsoft.Extensions.DependencyInjection.ServiceCollection().BuildServiceProvider(), null, null), db);
+    }
+
+    private static global::SabioDbContext.Crm_RelacionesModel Ticket(Fabrica db, int numero)
+    {
+        using var ctx = db.CreateDbContext("E");
+        return ctx.Crm_Relaciones.Single(r => r.Numero == numero);
+    }
+
+    [Fact]
+    public async Task La_IA_toma_solo_lo_que_tiene_el_canal_y_nunca_el_ticket_de_una_persona()
+    {
+        var (servicio, db) = Armar($"""
+            INSERT INTO CRM_RELACIONES (NUMERO, CUENTA, AGENTE) VALUES (1, 10, {Persona}), (2, 10, {Canal});
+            INSERT INTO CRM_MOV_RELACIONES (NUMERO, RELACION, AGENTE, INTERNO) VALUES (1, 2, {Canal}, 0), (2, 2, {Persona}, 1);
+            """);
+
+        Assert.False(await servicio.TomarComoAgenteIAAsync("E", 1, IA));
+        Assert.Equal(Persona, Ticket(db, 1).Agente);
+
+        // A person's internal note on a ticket the channel holds is no answer: the IA takes it.
+        Assert.True(await servicio.TomarComoAgenteIAAsync("E", 2, IA));
+        Assert.Equal(IA, Ticket(db, 2).Agente);
+    }
+
+    [Fact]
+    public async Task La_IA_no_toma_un_ticket_que_una_persona_ya_contesto()
+    {
+        var (servicio, db) = Armar($"""
+            INSERT INTO CRM_RELACIONES (NUMERO, CUENTA, AGENTE) VALUES (3, 10, {Canal});
+            INSERT INTO CRM_MOV_RELACIONES (NUMERO, RELACION, AGENTE, INTERNO) VALUES (1, 3, {Canal}, 0), (2, 3, {Persona}, NULL);
+            """);
+
+        Assert.False(await servicio.TomarComoAgenteIAAsync("E", 3, IA));
+        Assert.Equal(Canal, Ticket(db, 3).Agente);
+    }
+
+    [Fact]
+    public async Task Soltar_devuelve_el_ticket_al_canal_con_prioridad_dos_como_mucho()
+    {
+        var (servicio, db) = Armar($"""
+            INSERT INTO CRM_RELACIONES (NUMERO, CUENTA, AGENTE, PRIORIDAD) VALUES (4, 10, {IA}, 5), (5, 10, {IA}, 1), (6, 10, {Persona}, 5);
+            """);
+
+        await servicio.SoltarAgenteIAAsync("E", 4, IA);
+        await servicio.SoltarAgenteIAAsync("E", 5, IA);
+        await servicio.SoltarAgenteIAAsync("E", 6, IA); // held by someone else: nothing happens
+
+        Assert.Equal((Canal, (short?)2), (Ticket(db, 4).Agente, Ticket(db, 4).Prioridad));
+        Assert.Equal((Canal, (short?)1), (Ticket(db, 5).Agente, Ticket(db, 5).Prioridad));
+        Assert.Equal((Persona, (short?)5), (Ticket(db, 6).Agente, Ticket(db, 6).Prioridad));
     }
 }
