@@ -80,7 +80,7 @@ namespace SabioAPI.Services.Comprobantes
             // Comprobantes by code; an unknown code gives 0.
             tipoCpbte = await db.Comprobantes.AsNoTracking()
                 .Where(c => c.Codigo == compro)
-                .Select(c => c.Tipo)
+                .Select(c => (short?)c.Tipo)
                 .FirstOrDefaultAsync() ?? (short)0;
 
             // The rows for the asient are loaded first and then matched on compro in memory,

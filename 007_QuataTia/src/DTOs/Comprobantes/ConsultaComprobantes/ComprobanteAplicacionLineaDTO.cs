@@ -8,14 +8,14 @@ public class ComprobanteAplicacionLineaDTO
     public int Asiento { get; set; }
     public string Cancelatorio { get; set; } = string.Empty;
     public string ClaseInterna { get; set; } = string.Empty;
-    public bool Compro { get; set; }
+    public string Compro { get; set; } = string.Empty;
     public string Descripcion { get; set; } = string.Empty;
     public string Destino { get; set; } = string.Empty;
     public bool EsAnterior { get; set; }
     public bool EsConsultado { get; set; }
     public bool? EsParcial { get; set; }
     public bool Estado { get; set; }
-    public DateTime Fecha { get; set; }
+    public DateTime? Fecha { get; set; }
     public decimal Importe { get; set; }
     public string Nombre { get; set; } = string.Empty;
     public string Nro { get; set; } = string.Empty;
@@ -27,11 +27,11 @@ public class ComprobanteAplicacionLineaDTO
     public decimal Saldo { get; set; }
     public int Salto { get; set; }
     public string Tabla { get; set; } = string.Empty;
-    public string Tipcom { get; set; } = string.Empty;
+    public short Tipcom { get; set; }
     public string TipoTransac { get; set; } = string.Empty;
     public string TipoVinculo { get; set; } = string.Empty;
     public string Tipoapl { get; set; } = string.Empty;
     public string Tipodet { get; set; } = string.Empty;
     public string Tipoimp { get; set; } = string.Empty;
-    public decimal Total { get; set; }
+    public decimal? Total { get; set; }
 }

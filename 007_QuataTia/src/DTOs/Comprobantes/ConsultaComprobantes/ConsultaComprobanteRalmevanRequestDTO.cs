@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 
 public class ConsultaComprobanteRalmevanRequestDTO
 {
-    public string Asient { get; set; } = string.Empty;
+    public int Asient { get; set; }
     public long NroDireccion { get; set; }
     public string Tabla { get; set; } = string.Empty;
 }
