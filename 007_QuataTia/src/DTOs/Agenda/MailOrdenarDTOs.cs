@@ -45,6 +45,8 @@ namespace QuataTia.DTOs.Agenda
         /// </summary>
         public bool Otros { get; set; }
         public string Etiqueta { get; set; }
+        /// <summary>Also leaves a rule (Outlook override, Gmail filter) so later mail from the sender goes the same way.</summary>
+        public bool Reglas { get; set; }
     }
 
     public class MailOrdenarRequestDTO

@@ -140,9 +140,9 @@ namespace SabioAPI.Services.Agenda.Mail
                 bool compartido = request.Buzon.Contains('|');
                 // Settings are saved before any remote change, so they persist even if creating
                 // labels or rules fails afterwards.
-                await ConFilaAsync(alias, usuario, async _ =>
+                await ConFilaAsync(alias, usuario, async g =>
                 {
-                    await GuardarOrdenAsync(alias, usuario, request.Buzon, etiquetas, request.Auto);
+                    await GuardarOrdenAsync(g, request.Buzon, etiquetas, request.Auto);
                     return (true, false);
                 });
 
@@ -174,7 +174,7 @@ namespace SabioAPI.Services.Agenda.Mail
 
                 // Outlook's existing rules are read once and shared by all senders; Gmail passes
                 // an empty map because it uses filters instead.
-                Dictionary<string, string> reglas = b.Google ? new() : await ReglasPrioritariosAsync(b, (m, u, j) => SendAsync(b.Token, m, u, j, ct));
+                Dictionary<string, string> reglas = b.Google ? new() : await ReglasPrioritariosAsync(b, (m, u, j) => GraphAsync(b.Token, m, u, j, ct));
                 ConcurrentDictionary<string, bool> conRegla = new(StringComparer.OrdinalIgnoreCase);
                 Dictionary<string, string> colores = ColoresDe(etiquetas);
                 // Gmail filters are created one by one before the parallel phase, and each result
@@ -229,7 +229,7 @@ namespace SabioAPI.Services.Agenda.Mail
                         // A sender counts as labelled only when at least one of its labels is
                         // among this request's labels, matched without regard to case, and it did
                         // not ask for rules.
-                        bool nuevoEtiqueta = r.Etiqueta != null && r.Etiqueta.Count > 0 && r.Etiqueta.Any(et => nuestras.Contains(et.Nombre?.Trim() ?? string.Empty)) && !r.Reglas;
+                        bool nuevoEtiqueta = !string.IsNullOrWhiteSpace(r.Etiqueta) && nuestras.Contains(r.Etiqueta.Trim()) && !r.Reglas;
                         if (nuevoEtiqueta)
                         {
                             Interlocked.Increment(ref etiquetados);
