@@ -14,7 +14,7 @@ public class ComprobanteAplicacionLineaDTO
     public bool EsAnterior { get; set; }
     public bool EsConsultado { get; set; }
     public bool? EsParcial { get; set; }
-    public bool Estado { get; set; }
+    public string Estado { get; set; } = string.Empty;
     public DateTime? Fecha { get; set; }
     public decimal Importe { get; set; }
     public string Nombre { get; set; } = string.Empty;
@@ -24,7 +24,7 @@ public class ComprobanteAplicacionLineaDTO
     public string Origen { get; set; } = string.Empty;
     public string Paso { get; set; } = string.Empty;
     public bool PermiteExpandir { get; set; }
-    public decimal Saldo { get; set; }
+    public decimal? Saldo { get; set; }
     public int Salto { get; set; }
     public string Tabla { get; set; } = string.Empty;
     public short Tipcom { get; set; }

@@ -5,14 +5,14 @@ public class ConsultaComprobanteModificarRequestDTO
     public int Anio { get; set; }
     public bool AplicarModificacionesCae { get; set; }
     public int Asient { get; set; }
-    public int? Chofer { get; set; }
+    public short? Chofer { get; set; }
     public string Compro { get; set; } = string.Empty;
     public string? CuentaNueva { get; set; }
-    public int? Deposito { get; set; }
+    public short? Deposito { get; set; }
     public string Detota { get; set; } = string.Empty;
     public int DiasModificar { get; set; }
     public string Diferencia { get; set; } = string.Empty;
-    public bool? Estado { get; set; }
+    public short? Estado { get; set; }
     public DateTime? Feccae { get; set; }
     public DateTime? Fecha { get; set; }
     public DateTime? Fecven { get; set; }
@@ -27,8 +27,8 @@ public class ConsultaComprobanteModificarRequestDTO
     public string Tabla { get; set; } = string.Empty;
     public string Tipcom { get; set; } = string.Empty;
     public int? Transp { get; set; }
-    public int? Vehicu { get; set; }
+    public short? Vehicu { get; set; }
     public string Vencimien { get; set; } = string.Empty;
     public List<object> VencimientosModificaciones { get; set; } = new();
-    public int? Vended { get; set; }
+    public short? Vended { get; set; }
 }
