@@ -61,7 +61,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
                     .Concat(Revisados(leidas[1], false))
                     .Where(m => m.Direccion != propia).ToList();
                 return await ArmarLimpiezaAsync(dto, mensajes, propia,
-                    grupos => PedirDeDosEnDosAsync(abierto, turno, grupos, y => y.message.id, ct));
+                    grupos => PedirDeDosEnDosAsync(abierto, turno, grupos, propia, ct));
             }
         }
         catch (Exception ex) when (ex is HttpRequestException or JsonException or TaskCanceledException
