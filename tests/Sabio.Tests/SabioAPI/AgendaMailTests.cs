@@ -109,4 +109,27 @@ public class AgendaMailTests
         Assert.Null(CuboEnvioAgenda.UltimoTurno(unaVez, jueves.AddMinutes(-1)));
         Assert.Null(CuboEnvioAgenda.ProximoTurno(unaVez, jueves));
     }
+
+    // Las etiquetas con que AgendaMailService ordena una bandeja (OrdenarAsync): sin "Para responder" (reservada), la primera de
+    // las que sólo difieren en mayúsculas, hasta siete, sin descripción vacía y con "preset7" si el color no es de Outlook.
+    [Fact]
+    public void Ordenar_normaliza_las_etiquetas_pedidas()
+    {
+        List<MailEtiquetaDTO> pedidas =
+        [
+            new() { Nombre = " para responder ", Color = "preset1" },
+            new() { Nombre = " Clientes ", Color = "preset2", Descripcion = "  " },
+            new() { Nombre = "CLIENTES", Color = "preset3" },
+            new() { Nombre = "Bancos", Color = "rojo" },
+            .. Enumerable.Range(1, 8).Select(i => new MailEtiquetaDTO { Nombre = $"E{i}", Color = "preset4" })
+        ];
+        var etiquetas = (List<MailEtiquetaDTO>)typeof(global::SabioAPI.Services.Agenda.Mail.AgendaMailService)
+            .GetMethod("Etiquetas", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .Invoke(null, [pedidas])!;
+
+        Assert.Equal(["Clientes", "Bancos", "E1", "E2", "E3", "E4", "E5"], etiquetas.Select(e => e.Nombre));
+        Assert.Equal("preset2", etiquetas[0].Color);
+        Assert.Null(etiquetas[0].Descripcion);
+        Assert.Equal("preset7", etiquetas[1].Color);
+    }
 }

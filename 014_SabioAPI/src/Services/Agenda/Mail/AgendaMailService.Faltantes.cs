@@ -218,7 +218,8 @@ public sealed partial class AgendaMailService
     public async Task<MailEnviarDTO> EnviarAsync(MailEnviarRequestDTO request, CancellationToken ct)
     {
         var dto = new MailEnviarDTO();
-        if (request == null || (!request.Borrador && request.Para.Count == 0)) return Fallar(dto, CreateParameterError("Poné a quién va."));
+        if (request == null) return Fallar(dto, CreateParameterError("Falta el mensaje."));
+        if (MailReglas.ValidarEnvio(request) is { } invalido) return Fallar(dto, CreateParameterError(invalido));
         var (b, error) = await AbrirAsync(request.Buzon, ct, true);
         if (b == null) return Fallar(dto, error!);
         try
@@ -253,7 +254,9 @@ public sealed partial class AgendaMailService
             }
             foreach (var a in request.Adjuntos)
             {
-                var puesto = await GraphAsync(b.Token, HttpMethod.Post, url + "/attachments", AdjuntoGraph(a), ct);
+                var puesto = MailReglas.Bytes(a) <= MailReglas.MaxBytesDirecto
+                    ? await GraphAsync(b.Token, HttpMethod.Post, url + "/attachments", AdjuntoGraph(a), ct)
+                    : await SubirPorPartesAsync(b, id!, a, ct);
                 if (!puesto.Ok) return Fallar(dto, ErrorGraph(puesto, "adjuntar " + a.Nombre));
             }
             dto.Id = id;
