@@ -62,7 +62,7 @@ public sealed partial class AgendaMailService
                 MailAccion.Desmarcar => (new string[0], new[] { "STARRED" }),
                 MailAccion.Archivar => (new string[0], new[] { "INBOX" }),
                 MailAccion.NoDeseado => (new[] { "SPAM" }, new[] { "INBOX" }),
-                MailAccion.Mover => (new[] { EtiquetaGmail(request.Carpeta ?? string.Empty) ?? request.Carpeta ?? "INBOX" }, new[] { "INBOX" }),
+                MailAccion.Mover => EtiquetaGmail(request.Carpeta ?? string.Empty) is { } destino ? (new[] { destino }, new[] { "INBOX" }) : (new string[0], new[] { "INBOX" }),
                 _ => (new[] { "INBOX" }, new[] { "SPAM", "TRASH" })
             };
             var r = request.Accion == MailAccion.EliminarDefinitivo
@@ -118,7 +118,7 @@ public sealed partial class AgendaMailService
         };
         var mensajes = await ParaOrdenarAsync(alias, usuario, request.Buzon, request.Ids, ct);
         if (b.Google)
-            e.fallas = mensajes.Count - await CambiarGmailAsync(b, [.. mensajes.Select(e.CambioDe)], ColoresDe(estado?.Etiquetas), ct);
+            await CambiarGmailAsync(b, [.. mensajes.Select(e.CambioDe)], ColoresDe(estado?.Etiquetas), ct);
         else
             await Task.WhenAll(mensajes.Select(e.PonerAsync));
         if (request.Poner && e.deSelrovik.Contains(etiqueta) && mensajes.Count > 0)
