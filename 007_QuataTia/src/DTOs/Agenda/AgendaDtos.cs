@@ -122,5 +122,7 @@ public enum AgendaVinculo
     Vendedor = 3,
     Comprobante = 4,
     Ticket = 5,
-    Tarea = 6
+    Tarea = 6,
+    /// <summary>A link to a calendar event; related-item lookups skip it.</summary>
+    Evento = 7
 }

@@ -76,7 +76,7 @@ public sealed class AgendaPrepararTool : IAgentTool
    public async Task<ToolResult> ExecuteAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken cancellationToken)
    {
       // Returns early when the shared guard refuses the call; the company is not required here.
-      if (AgendaToolComun.Cortar(selrovik, context, requerirEmpresa: false) is { } error) return error;
+      if (AgendaToolComun.Cortar(selrovik, context, graba: false) is { } error) return error;
 
       var datos = await agenda.ObtenerAsync();
       if (!datos.Success) return ToolResult.Error(datos.Error?.Detail ?? "No se pudo abrir la agenda.");
@@ -136,7 +136,7 @@ public sealed class AgendaPrepararTool : IAgentTool
             sb.Append('\n');
          }
       }
-      else if (item.CreadoPor != yo && item.Origen == AgendaOrigen.Agendada)
+      else if (item.CreadoPor != yo && item.Origen == AgendaOrigen.Recordatorio)
       {
          sb.Append("Te lo mandó ").Append(item.CreadoPorNombre ?? "otra persona").Append(".\n");
       }
@@ -164,7 +164,7 @@ public sealed class AgendaPrepararTool : IAgentTool
          sb.Append("Archivos: ").Append(string.Join(", ", item.Archivos.Select(a => a.Nombre))).Append('\n');
 
       var pendientes = AgendaNotas.Lineas(item.Notas)
-         .Where(l => l.Tipo == AgendaNotaBloque.ListaTachable && !l.Hecha).Select(l => l.Texto).ToList();
+         .Where(l => l.Tipo == AgendaNotaBloque.Tarea && !l.Hecha).Select(l => l.Texto).ToList();
       if (pendientes.Count > 0)
          sb.Append("Tareas sin tildar: ").Append(string.Join("; ", pendientes)).Append('\n');
 
@@ -185,7 +185,7 @@ public sealed class AgendaPrepararTool : IAgentTool
          foreach (var a in anteriores)
          {
             sb.Append("- ").Append(AgendaToolComun.Linea(a, yo));
-            var tareas = AgendaNotas.Lineas(a.Notas).Count(l => l.Tipo == AgendaNotaBloque.ListaTachable && !l.Hecha);
+            var tareas = AgendaNotas.Lineas(a.Notas).Count(l => l.Tipo == AgendaNotaBloque.Tarea && !l.Hecha);
             if (tareas > 0) sb.Append($" · {tareas} tareas quedaron sin tildar");
             foreach (var d in a.Equipo.Where(d => !string.IsNullOrWhiteSpace(d.Respuesta)))
                sb.Append($" · {d.Nombre} respondió «{d.Respuesta}»");
