@@ -159,9 +159,10 @@ public sealed partial class TablerosService
         definicion.OrigenDashboard = f.Vigente.OrigenDashboard;
         definicion.Modificado = Ahora();
         definicion.ModificadoPor = quien.Usuario;
-        foreach (var p in definicion.Paginas) TableroValidador.Acomodar(p);
+        // La revisión completa lo que falta (ids, colores) en sitio: se graba ya revisado.
+        var avisos = TableroValidador.Revisar(definicion);
         await almacen.GuardarBorradorAsync(quien.Alias, definicion, ct);
-        return new TableroGuardadoDTO { Tablero = definicion, Avisos = TableroValidador.Revisar(definicion) };
+        return new TableroGuardadoDTO { Tablero = definicion, Avisos = avisos };
     }
 
     public async Task<TableroPruebaDTO> ProbarAsync(TableroQuien quien, string codigo, TableroProbarRequestDTO request, CancellationToken ct)
