@@ -99,7 +99,7 @@ public sealed partial class PlaygroundRelevamientoBase
 
     private async System.Threading.Tasks.Task LetrasDeVentaAsync(string alias, PlaygroundRelevamientoBase.Resultado r, System.Threading.CancellationToken ct)
     {
-        await using SabioDbContext.SabioDbContext db = afde.CreateDbContext(alias);
+        await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
         short? cat = await db.Empresas.AsNoTracking()
                                           .OrderBy(e => e.Numero)
                                           .Select(e => e.Regiva)
@@ -190,7 +190,7 @@ public sealed partial class PlaygroundRelevamientoBase
 
     private async System.Threading.Tasks.Task DepositosAsync(string alias, int cantidad, IReadOnlyDictionary<string, string> ventas, string operador, PlaygroundRelevamientoBase.Resultado r, System.Threading.CancellationToken ct)
     {
-        await using SabioDbContext.SabioDbContext db = afde.CreateDbContext(alias);
+        await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
         List<SabioDbContext.DepositosModel> depositos = await db.Depositos.AsNoTracking()
                                                                           .OrderBy(d => d.Numero)
                                                                           .ToListAsync(ct);
@@ -259,7 +259,7 @@ public sealed partial class PlaygroundRelevamientoBase
 
     private async System.Threading.Tasks.Task VerDepositosAsync(string alias, IReadOnlyDictionary<string, string> ventas, string operador, PlaygroundRelevamientoBase.Resultado r, System.Threading.CancellationToken ct)
     {
-        await using SabioDbContext.SabioDbContext db = afde.CreateDbContext(alias);
+        await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
         int cantidad = await db.Depositos.CountAsync(ct);
         // With a single depósito there is nothing to choose, so no document behaviour is changed.
         if (cantidad < 2)
@@ -267,7 +267,7 @@ public sealed partial class PlaygroundRelevamientoBase
             return;
         }
 
-        List<string> comprobantes = await MuevenStockAsync(alias, ventas, ct);
+        List<string> comprobantes = await VentasQueMuevenStockAsync(alias, ventas, ct);
         // The order document from ventas is added even when it does not move stock, and only once,
         // compared case-insensitively.
         if (ventas.TryGetValue("PED", out string pedido) && !comprobantes.Contains(pedido, StringComparer.OrdinalIgnoreCase))
@@ -295,7 +295,7 @@ public sealed partial class PlaygroundRelevamientoBase
             return;
         }
 
-        await using SabioDbContext.SabioDbContext db = afde.CreateDbContext(alias);
+        await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
         List<SabioDbContext.MonedasModel> monedas = await db.Monedas.AsNoTracking()
                                                                         .OrderBy(m => m.Numero)
                                                                         .ToListAsync(ct);
@@ -319,7 +319,7 @@ public sealed partial class PlaygroundRelevamientoBase
             creada = true;
         }
 
-        List<string> mostradas = await afdd.PantallasAsync(
+        List<string> mostradas = await ajustes.PantallasAsync(
                                                     alias,
                                                     PantallasMonedas,
                                                     false,

@@ -42,13 +42,13 @@ public sealed partial class PlaygroundRelevamientoBase
         // A delivery-note type qualifies if it is non-accounting and either leaves stock untouched
         // or adds it ("+" sign).
         var remito = Comprador(tipos, "RCO", c => c.NoContable && (!c.MueveStock || c.Entra));
-        var facturaComprador = Comprador(tipos, "COM", c => EsCompra(c) && c.MueveStock)
-            ?? Comprador(tipos, "COM", EsCompra);
+        var facturaComprador = Comprador(tipos, "COM", c => LlevaLibroIva(c) && c.MueveStock)
+            ?? Comprador(tipos, "COM", LlevaLibroIva);
         // When the chosen delivery note already moves stock, the invoice that follows it must not
         // move stock too, so a non-stock invoice is required; otherwise the same invoice as the
         // direct path is used.
         var facturaRemito = remito is { MueveStock: true }
-            ? Comprador(tipos, "COM", c => EsCompra(c) && !c.MueveStock)
+            ? Comprador(tipos, "COM", c => LlevaLibroIva(c) && !c.MueveStock)
             : facturaComprador;
 
         var tramos = new List<string>();
@@ -123,15 +123,15 @@ public sealed partial class PlaygroundRelevamientoBase
             var sesion = new ComprobanteWriteSesion(SesionBorrador, TurnoPropuesta, operador);
             // The draft is cleared first so the proposal and apply steps act only on the missing
             // links computed here.
-            comprobantesIa.LimpiarBorrador(alias, sesion);
-            var propuesta = await comprobantesIa.ProponerTramosAsync(
+            this.comprobantes.LimpiarBorrador(alias, sesion);
+            var propuesta = await this.comprobantes.ProponerTramosAsync(
                 alias, new ComprobanteTramosRequestDTO { Agregar = faltantes }, sesion, ct);
             if (!propuesta.Ok)
             {
                 r.Fallas.Add($"circuito de compras: {propuesta.Mensaje}");
                 return;
             }
-            var aplicado = await comprobantesIa.AplicarAsync(alias,
+            var aplicado = await this.comprobantes.AplicarAsync(alias,
                 sesion with { TurnId = TurnoAplicar }, ct);
             // A failed apply whose message means nothing was pending is treated as success, so the
             // workflow is still reported as done.
@@ -153,4 +153,11 @@ public sealed partial class PlaygroundRelevamientoBase
         if (pendientes.Count == 0)
             r.Aplicadas.Add("compras.circuito");
     }
+
+    /// <summary>El tipo de compra para un paso: el de código <paramref name="preferido"/> si cumple, si no el primero que cumpla.</summary>
+    private static TipoDeCompra? Comprador(List<TipoDeCompra> tipos, string preferido, Func<TipoDeCompra, bool> cumple)
+        => tipos.FirstOrDefault(t => t.Codigo == preferido && cumple(t)) ?? tipos.FirstOrDefault(cumple);
+
+    private static void AnotarFalta(List<string> pendientes, string opcion, string falta)
+        => pendientes.Add($"compras.circuito: {opcion} (falta {falta})");
 }

@@ -16,7 +16,7 @@ public sealed partial class PlaygroundRelevamientoBase
             r.Fallas.Add($"condición frente al IVA: no conozco «{condicion}»");
             return;
         }
-        await using var context = _contextFactory.CreateDbContext(alias);
+        await using var context = dbFactory.CreateDbContext(alias);
         var c = await context.Regiva.AsNoTracking()
             .Select(x => new { x.Numero, x.Nombre, x.Codiva }).ToListAsync(ct);
         // Several categories can share a Codiva; the one with the lowest Numero wins.
@@ -60,7 +60,7 @@ public sealed partial class PlaygroundRelevamientoBase
     // Un usuario root con el que la base pasa sus filtros.
     private async Task<DefaultHttpContext?> CrearHttpContextUsuarioAsync(string alias, CancellationToken ct)
     {
-        await using var context = _contextFactory.CreateDbContext(alias);
+        await using var context = dbFactory.CreateDbContext(alias);
         var dato = await context.Usuarios.AsNoTracking()
             .Where(u => u.Login == "sysamos")
             .Select(u => new { u.Numero, u.Esroot })
@@ -87,7 +87,7 @@ public sealed partial class PlaygroundRelevamientoBase
     // Completa las listas de precios hasta la cantidad pedida, copiando la categoría de la primera.
     private async Task CompletarListasDePreciosAsync(string alias, int cantidad, Resultado r, CancellationToken ct)
     {
-        await using var context = _contextFactory.CreateDbContext(alias);
+        await using var context = dbFactory.CreateDbContext(alias);
         var listas = await context.Listaprecios.AsNoTracking().OrderBy(l => l.Numero).ToListAsync(ct);
         // Only tops up; when there are already cantidad or more lists, none is removed and nothing
         // is recorded.

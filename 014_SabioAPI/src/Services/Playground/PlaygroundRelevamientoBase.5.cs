@@ -17,7 +17,7 @@ public sealed partial class PlaygroundRelevamientoBase
     // venta según el mapa de ventas de la base.
     private async Task<List<string>> VentasQueMuevenStockAsync(string alias, IReadOnlyDictionary<string, string> ventas, CancellationToken ct)
     {
-        await using var db = _dbContexts.CreateDbContext(alias);
+        await using var db = dbFactory.CreateDbContext(alias);
         var comprobantes = await db.Comprobantes.AsNoTracking()
             .Where(c => c.Afestk)
             .Select(c => new { c.Codigo, c.Tipo, c.Presup })
@@ -48,7 +48,7 @@ public sealed partial class PlaygroundRelevamientoBase
 
         if (opciones.Any(o => o.StartsWith("Un pedido", StringComparison.OrdinalIgnoreCase)))
         {
-            await using var db = _dbContexts.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             var parames = await db.Usecase.AsNoTracking()
                 .Where(u => ramas.Contains(u.Rama))
                 .Select(u => u.Parame)

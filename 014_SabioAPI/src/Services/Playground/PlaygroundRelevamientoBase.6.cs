@@ -12,7 +12,7 @@ public sealed partial class PlaygroundRelevamientoBase
 {
     private async Task AplicarSeriesAsync(string alias, bool usa, IReadOnlyDictionary<string, string> ventas, string operador, Resultado r, CancellationToken ct)
     {
-        await using var db = _contextFactory.CreateDbContext(alias);
+        await using var db = dbFactory.CreateDbContext(alias);
 
         var parametro = await db.Parametros.AsNoTracking()
             .Where(p => p.Codigo == "NROSSERIES")
@@ -45,9 +45,9 @@ public sealed partial class PlaygroundRelevamientoBase
         {
             var sesion = new ConfiguracionWriteSesion(SesionBorrador, TurnoPropuesta, operador);
             // Clears any leftover draft for this alias so only this proposal gets applied.
-            _configuracionIA.LimpiarBorrador(alias, sesion);
+            configuracion.LimpiarBorrador(alias, sesion);
 
-            var propuesta = await _configuracionIA.ProponerParametroAsync(alias, new ParametroPedidoDTO
+            var propuesta = await configuracion.ProponerParametroAsync(alias, new ParametroPedidoDTO
             {
                 Codigo = "NROSSERIES",
                 Accion = existe ? "editar" : "alta",
@@ -61,7 +61,7 @@ public sealed partial class PlaygroundRelevamientoBase
                 return;
             }
 
-            var aplicado = await _configuracionIA.AplicarAsync(alias, sesion with { TurnId = TurnoAplicar }, ct);
+            var aplicado = await configuracion.AplicarAsync(alias, sesion with { TurnId = TurnoAplicar }, ct);
             // A failed apply whose message means nothing was pending counts as success, since the
             // proposal may already match the database.
             if (!aplicado.Ok && !NadaPendiente(aplicado.Mensaje))
@@ -79,8 +79,8 @@ public sealed partial class PlaygroundRelevamientoBase
 
         // When switching on, every stock-moving voucher type is set to ask for serials, even if
         // the parameter was already on.
-        var comprobantes = await MuevenStockAsync(alias, ventas, ct);
-        var cambiados = await ComportamientosAsync(alias, comprobantes, ComporSeries, Array.Empty<string>(), "números de serie y lotes", operador, r, ct);
+        var comprobantes = await VentasQueMuevenStockAsync(alias, ventas, ct);
+        var cambiados = await ComportamientosAsync(alias, comprobantes, [ComporSeries], Array.Empty<string>(), "números de serie y lotes", operador, r, ct);
         // A null result means the behavior update failed and already reported its own failure.
         if (cambiados != null)
         {
@@ -93,7 +93,7 @@ public sealed partial class PlaygroundRelevamientoBase
 
     private async Task AplicarSucursalesAsync(string alias, int cantidad, IReadOnlyDictionary<string, string> ventas, string operador, Resultado r, CancellationToken ct)
     {
-        await using var db = _contextFactory.CreateDbContext(alias);
+        await using var db = dbFactory.CreateDbContext(alias);
 
         var sucursales = await db.Sucursales.AsNoTracking()
             .OrderBy(s => s.Numero)

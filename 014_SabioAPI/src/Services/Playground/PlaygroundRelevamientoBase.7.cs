@@ -17,7 +17,7 @@ public sealed partial class PlaygroundRelevamientoBase
     /// </summary>
     private async Task CrearUsuariosPerfilAsync(string alias, List<string> perfiles, Resultado r, CancellationToken ct)
     {
-        await using var db = fabricaContextos.CreateDbContext(alias);
+        await using var db = dbFactory.CreateDbContext(alias);
         var grupos = await db.Grupos.AsNoTracking()
             .Select(g => new { g.Numero, g.Nombre })
             .ToListAsync(ct);
@@ -42,7 +42,7 @@ public sealed partial class PlaygroundRelevamientoBase
             string palabra = perfil.Split(' ')[0];   // el grupo se busca por las primeras 5 letras de esta palabra
             var grupo = grupos.FirstOrDefault(g => (g.Nombre ?? "").Contains(palabra[..Math.Min(5, palabra.Length)],
                 StringComparison.OrdinalIgnoreCase));
-            var creado = await gestionUsuarios.CrearUsuarioAsync(alias, new UsuarioGuardarDTO
+            var creado = await usuarios.CrearUsuarioAsync(alias, new UsuarioGuardarDTO
             {
                 Login = login, Nombre = "Demo " + perfil, ClavePlano = ClaveDemo, Habili = false,
                 Area = preferidos?.Area ?? 0, Unineg = preferidos?.Unineg ?? 0,

@@ -14,13 +14,13 @@ public sealed partial class PlaygroundRelevamientoBase
         var lista = codigos.Select(c => c.Trim().ToUpperInvariant()).Where(c => c.Length > 0).Distinct(StringComparer.Ordinal).ToList();
         if (lista.Count == 0)
             return new List<string>();
-        await using var db = afde.CreateDbContext(alias);
+        await using var db = dbFactory.CreateDbContext(alias);
         // Stored codes are normalized the same way so lookups match the cleaned list; codes with
         // no stored row are skipped below.
         var compor = (await db.Comprobantes.AsNoTracking().Where(c => lista.Contains(c.Codigo!)).Select(c => new { c.Codigo, c.Compor }).ToListAsync(ct)).ToDictionary(c => c.Codigo!.Trim().ToUpperInvariant(), c => c.Compor, StringComparer.OrdinalIgnoreCase);
         var sesion = new ComprobanteWriteSesion(SesionBorrador, TurnoPropuesta, operador);
         // The draft is cleared first so the apply step only carries proposals made in this run.
-        afda.LimpiarBorrador(alias, sesion);
+        this.comprobantes.LimpiarBorrador(alias, sesion);
         var planificados = new List<string>();
         foreach (var codigo in lista)
         {
@@ -33,18 +33,21 @@ public sealed partial class PlaygroundRelevamientoBase
             var ap = apagar.Where(puestas.Contains).ToList();
             if (pr.Count + ap.Count == 0)
                 continue;
-            var res = await afda.ProponerComportamientosAsync(alias, new ComprobanteComportamientosRequestDTO { Codigo = codigo, Prender = pr.ToDictionary(k => k, _ => "SI", StringComparer.OrdinalIgnoreCase), Apagar = ap }, sesion, ct);
+            var res = await this.comprobantes.ProponerComportamientosAsync(alias, new ComprobanteComportamientosRequestDTO { Codigo = codigo, Prender = pr.ToDictionary(k => k, _ => "SI", StringComparer.OrdinalIgnoreCase), Apagar = ap }, sesion, ct);
             // Any failed proposal stops the whole plan and returns null, so nothing is applied.
             if (!res.Ok) { r.Fallas.Add($"{que}: {codigo}: {res.Mensaje}"); return null; }
             planificados.Add(codigo);
         }
         if (planificados.Count == 0)
             return planificados;
-        var aplica = await afda.AplicarAsync(alias, sesion with { TurnId = TurnoAplicar }, ct);
+        var aplica = await this.comprobantes.AplicarAsync(alias, sesion with { TurnId = TurnoAplicar }, ct);
         // An apply that reports nothing pending is treated as success.
         if (aplica.Ok || NadaPendiente(aplica.Mensaje))
             return planificados;
         r.Fallas.Add(que + ": " + aplica.Mensaje);
         return null;
     }
+
+    private Task<List<string>> ComportamientosAsync(string alias, IEnumerable<string> codigos, IReadOnlyCollection<string> prender, IReadOnlyCollection<string> apagar, string que, string? operador, Resultado r, CancellationToken ct)
+        => PlanificarComportamientosAsync(alias, codigos, prender, apagar, operador, r, ct, que);
 }

@@ -109,7 +109,7 @@ public sealed partial class PlaygroundRelevamientoBase
 
       if (pedido is not null)
       {
-         await PedidoDeLaTiendaAsync(alias, Partes(pedido), ramas, ventas, r, ct);
+         await AjustarPedidoTiendaAsync(alias, ramas, Partes(pedido), ventas, r, ct);
       }
    }
 
@@ -164,7 +164,7 @@ public sealed partial class PlaygroundRelevamientoBase
       string? Resp(string pregunta) => respuestas.TryGetValue(pregunta, out var dato) && !string.IsNullOrWhiteSpace(dato) ? dato : null;
 
       // El contexto tiene que ser el del usuario de sistemas de la demo.
-      DefaultHttpContext? http = await ContextoSeldetiaAsync(alias, ct);
+      DefaultHttpContext? http = await CrearHttpContextUsuarioAsync(alias, ct);
       if (http is null)
       {
          r.Fallas.Add("la demo no tiene el usuario seldetia: no hay con quién aplicar la configuración");
@@ -183,7 +183,7 @@ public sealed partial class PlaygroundRelevamientoBase
          var fallasAntes = r.Fallas.Count;
          await Intentar(r, "condición frente al IVA", async () =>
          {
-            await ajustes.AjustarEmpresaAsync(alias, condicionIva, null, operador, ct);
+            await CambiarCondicionIvaAsync(alias, condicionIva, r, ct);
             r.Hechos.Add($"Empresa frente al IVA: {condicionIva}.");
          });
          // The tax step counts as done only if it added no failure. Intentar catches exceptions
@@ -201,7 +201,7 @@ public sealed partial class PlaygroundRelevamientoBase
       // were named and two can be built, it stays out and the third is reported as pending at the
       // end. If nothing can be built, no question is marked.
       var para = seArman.Count == 0 ? Array.Empty<string>() : new[] { seArman.Count == circuitos.Count ? "ventas.circuito" : null, mueve.Count > 0 ? "stock.mueve" : null }.OfType<string>().ToArray();
-      await Intentar(r, "circuito", () => CircuitoAsync(alias, seArman, mueve, operador, r, ct), para);
+      await Intentar(r, "circuito", () => ConfigurarFlujosAsync(alias, seArman, Resp("stock.mueve") ?? "", operador, Resp("stock.controla"), ct, r), para);
       // Document numbering is realigned only after the tax status has been set here, since the
       // letters each new document uses follow that status. If the status step failed or was not
       // answered, the numbering is left as it was.
@@ -242,7 +242,7 @@ public sealed partial class PlaygroundRelevamientoBase
       string? de = Resp("stock.series"), f = Resp("stock.lotes");
       // Series and lots share one behaviour: it is turned on if either answer is yes. Only the
       // questions that were actually answered are marked as applied.
-      if (conVentas && (de is not null || f is not null)) { var usa = Si(Resp("stock.series")) || Si(Resp("stock.lotes")); var preguntas = new[] { de is null ? null : "stock.series", f is null ? null : "stock.lotes" }.OfType<string>().ToArray(); await Intentar(r, "números de serie y lotes", () => SeriesYLotesAsync(alias, usa, ventas, operador, r, ct), preguntas); }
+      if (conVentas && (de is not null || f is not null)) { var usa = Si(Resp("stock.series")) || Si(Resp("stock.lotes")); var preguntas = new[] { de is null ? null : "stock.series", f is null ? null : "stock.lotes" }.OfType<string>().ToArray(); await Intentar(r, "números de serie y lotes", () => AplicarSeriesAsync(alias, usa, ventas, operador, r, ct), preguntas); }
 
       avance?.Paso("Crédito, precios y percepciones", default);
       string? limite, conIva, percepciones;
@@ -254,27 +254,27 @@ public sealed partial class PlaygroundRelevamientoBase
       avance?.Paso("Sucursales, depósitos y monedas", default);
       // Zero, negative or non-numeric counts skip the step without adding any entry.
       if (int.TryParse(Resp("empresa.sucursales"), out var sucursales) && sucursales > 0)
-         await Intentar(r, "sucursales", () => SucursalesAsync(alias, sucursales, operador, r, ct), "empresa.sucursales");
+         await Intentar(r, "sucursales", () => AplicarSucursalesAsync(alias, sucursales, ventas, operador, r, ct), "empresa.sucursales");
 
       if (int.TryParse(Resp("stock.depositos"), out var depositos) && depositos > 0)
          await Intentar(r, "depósitos", () => DepositosAsync(alias, depositos, ventas, operador, r, ct), "stock.depositos");
 
       var monedas = Resp("precios.monedas");
       if (monedas is not null)
-         await Intentar(r, "monedas", () => MonedasAsync(alias, ParseListaCompleta(monedas), operador, r, ct));
+         await Intentar(r, "monedas", () => MonedasAsync(alias, Partes(monedas), r, ct));
 
       avance?.Paso("Listas de precios", default);
       if (int.TryParse(Resp("precios.listas"), out var listas) && listas > 0)
-         await Intentar(r, "listas de precios", () => ListasDePreciosAsync(alias, listas, ventas, operador, r, ct), "precios.listas");
+         await Intentar(r, "listas de precios", () => CompletarListasDePreciosAsync(alias, listas, r, ct), "precios.listas");
 
       avance?.Paso("Cajas", default);
       if (int.TryParse(Resp("tesoreria.cajas"), out var cajas) && cajas > 0)
-         await Intentar(r, "cajas", () => CajasAsync(alias, cajas, ventas, operador, r, ct));
+         await Intentar(r, "cajas", () => CrearCajasAsync(alias, cajas, operador, ct, r));
 
       avance?.Paso("Circuito de compras", default);
       var compras = Resp("compras.circuito");
       if (compras is not null)
-         await Intentar(r, "circuito de compras", () => ComprasAsync(alias, ParseListaCompleta(compras), operador, r, ct));
+         await Intentar(r, "circuito de compras", () => ResolverComprasAsync(alias, Partes(compras), operador, r, ct));
 
       avance?.Paso("Tienda", default);
       if (Resp("b2b.quiere") is not null || Resp("b2b.stock") is not null || Resp("b2b.pedido") is not null)
@@ -283,7 +283,7 @@ public sealed partial class PlaygroundRelevamientoBase
       avance?.Paso("Usuarios por perfil", default);
       var perfiles = Resp("usuarios.perfiles");
       if (perfiles is not null)
-         await Intentar(r, "usuarios", () => UsuariosPorPerfilAsync(alias, perfiles, operador, r, ct), "usuarios.perfiles");
+         await Intentar(r, "usuarios", () => CrearUsuariosPerfilAsync(alias, Partes(perfiles), r, ct), "usuarios.perfiles");
 
       // Answers in ParaSelrovik are not applied here and are reported as pending. When solo is given,
       // only the ones answered in this round are reported. Blank answers and answers that do not
@@ -384,6 +384,31 @@ public sealed partial class PlaygroundRelevamientoBase
       r.Hechos.Add(conIva
          ? $"Precios con IVA: {string.Join(", ", codigos)} muestran y cargan el precio final{sinCambio}. El sistema sigue guardando el precio sin IVA."
          : $"Precios sin IVA: {string.Join(", ", codigos)} trabajan con el precio neto{sinCambio}.");
+   }
+
+   /// <summary>
+   /// Prende en los comprobantes fiscales de venta las percepciones que dijo (IVA, Ingresos brutos)
+   /// y apaga las otras; una opción que no es ninguna de ellas queda pendiente.
+   /// </summary>
+   private async Task PercepcionesAsync(string alias, List<string> opciones, IReadOnlyDictionary<string, string> ventas, string operador, Resultado r, CancellationToken ct)
+   {
+      var codigos = DeFamilias(ventas, FamiliasFiscales);
+      if (codigos.Count == 0)
+      {
+         r.Fallas.Add("percepciones: la base no tiene comprobantes de venta donde configurarlas");
+         return;
+      }
+      var iva = opciones.Any(o => o.Equals("IVA", StringComparison.OrdinalIgnoreCase));
+      var iibb = opciones.Any(o => o.Equals("Ingresos brutos", StringComparison.OrdinalIgnoreCase));
+      var otras = opciones.Where(o => !o.Equals("IVA", StringComparison.OrdinalIgnoreCase) && !o.Equals("Ingresos brutos", StringComparison.OrdinalIgnoreCase) && !NoAplica(o)).ToList();
+      var prender = new[] { iva ? ComporPercepcionIva : null, iibb ? ComporPercepcionIibb : null }.OfType<string>().ToList();
+      var apagar = new[] { iva ? null : ComporPercepcionIva, iibb ? null : ComporPercepcionIibb }.OfType<string>().ToList();
+      var cambiados = await ComportamientosAsync(alias, codigos, prender, apagar, "percepciones", operador, r, ct);
+      if (cambiados is null) return;
+
+      r.Hechos.Add($"Percepciones: {string.Join(", ", codigos)} " + (prender.Count == 0 ? "no calculan percepciones" : "calculan la de " + string.Join(" y ", new[] { iva ? "IVA" : null, iibb ? "Ingresos brutos" : null }.OfType<string>())) + (cambiados.Count == 0 ? " (ya estaban así)." : "."));
+      r.Pendientes.AddRange(otras.Select(o => "ventas.percepciones: " + o));
+      if (otras.Count == 0) r.Aplicadas.Add("ventas.percepciones");
    }
    #endregion
 

@@ -14,7 +14,7 @@ public sealed partial class PlaygroundRelevamientoBase
     /// </summary>
     private async Task CrearCajasAsync(string alias, int cantidad, string operador, CancellationToken ct, Resultado r)
     {
-        var listado = await _ia.ListarCajasAsync(alias, ct, true);
+        var listado = await this.comprobantes.ListarCajasAsync(alias, ct, true);
         var cajas = listado.Cajas;
 
         if (cajas.Count >= cantidad)
@@ -34,7 +34,7 @@ public sealed partial class PlaygroundRelevamientoBase
             unineg = existente.Unineg;
         else
         {
-            await using var db = _ctx.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             // With no register to copy from, the business unit comes from the "sysamos" user. If
             // that user is missing or has no unit, it defaults to 1.
             unineg = await db.Usuarios.AsNoTracking()
@@ -55,9 +55,9 @@ public sealed partial class PlaygroundRelevamientoBase
 
         var sesion = new ComprobanteWriteSesion(SesionBorrador, TurnoPropuesta, operador);
         // The draft is cleared first, so only this proposal gets applied.
-        _ia.LimpiarBorrador(alias, sesion);
+        this.comprobantes.LimpiarBorrador(alias, sesion);
 
-        var validez = await _ia.ProponerCajaAsync(alias, new ComprobanteCajaRequestDTO
+        var validez = await this.comprobantes.ProponerCajaAsync(alias, new ComprobanteCajaRequestDTO
         {
             Accion = "alta",
             Nombres = nombres,
@@ -71,7 +71,7 @@ public sealed partial class PlaygroundRelevamientoBase
             return;
         }
 
-        var aplicado = await _ia.AplicarAsync(alias, sesion with { TurnId = TurnoAplicar }, ct);
+        var aplicado = await this.comprobantes.AplicarAsync(alias, sesion with { TurnId = TurnoAplicar }, ct);
         // If apply reports nothing pending, the change already exists and this is treated as
         // success.
         if (!aplicado.Ok && !NadaPendiente(aplicado.Mensaje))
@@ -114,9 +114,9 @@ public sealed partial class PlaygroundRelevamientoBase
             // Each circuit gets its own cleared draft, so one circuit's failure does not carry
             // into the next.
             var sesion = new ComprobanteWriteSesion(SesionBorrador, TurnoPropuesta, operador);
-            _ia.LimpiarBorrador(alias, sesion);
+            this.comprobantes.LimpiarBorrador(alias, sesion);
 
-            var propuesta = await _ia.ProponerFlujoAsync(alias, new ComprobanteFlujoRequestDTO
+            var propuesta = await this.comprobantes.ProponerFlujoAsync(alias, new ComprobanteFlujoRequestDTO
             {
                 Pasos = circuito.Familias,
                 MueveStock = mueveStock,
@@ -129,7 +129,7 @@ public sealed partial class PlaygroundRelevamientoBase
                 continue;
             }
 
-            var aplicado = await _ia.AplicarAsync(alias, sesion with { TurnId = TurnoAplicar }, ct);
+            var aplicado = await this.comprobantes.AplicarAsync(alias, sesion with { TurnId = TurnoAplicar }, ct);
 
             if (aplicado.Ok)
                 r.Hechos.Add($"Circuito «{circuito.Texto}», el stock lo mueve {(mueveStock == "remito" ? "el remito" : "la factura")}.");
