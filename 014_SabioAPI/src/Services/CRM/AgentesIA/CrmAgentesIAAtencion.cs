@@ -297,7 +297,7 @@ public sealed class CrmAgentesIAAtencion : ICrmAgentesIAAtencion
                 if (!estado.AvisoTope || (!sugiere && (ticket <= 0 || ticket != estado.TicketPasado)))
                 {
                     estado.AvisoTope = true;
-                    if (sugiere) { await tickets.EnviarMensajeDeAgenteIAAsync(alias, ticket, aviso, agente.AgenteCrm, noticia: true); }
+                    if (sugiere) { await tickets.EnviarMensajeDeAgenteIAAsync(alias, ticket, aviso, agente.AgenteCrm, notaInterna: true); }
                     else { await PasarAPersonaAsync(sp, alias, agente, ticket, aviso, estado); }
                 }
                 // Saved even when no notice is sent, so the AvisoTope flag persists.
@@ -328,7 +328,7 @@ public sealed class CrmAgentesIAAtencion : ICrmAgentesIAAtencion
             // Lo que no salió se le avisa a una persona desde la charla del CRM.
             if (respuesta.Fallas.Count > 0)
             {
-                await tickets.EnviarMensajeDeAgenteIAAsync(alias, ticket, string.Join("\n", respuesta.Fallas), agente.AgenteCrm, noticia: true);
+                await tickets.EnviarMensajeDeAgenteIAAsync(alias, ticket, string.Join("\n", respuesta.Fallas), agente.AgenteCrm, notaInterna: true);
             }
 
             if (respuesta.Fallo || string.IsNullOrWhiteSpace(respuesta.Texto))
@@ -350,7 +350,7 @@ public sealed class CrmAgentesIAAtencion : ICrmAgentesIAAtencion
 
             if (sugiere)
             {
-                await tickets.EnviarMensajeDeAgenteIAAsync(alias, ticket, "Sugerencia para contestarle:\n" + respuesta.Texto.Trim(), agente.AgenteCrm, noticia: true);
+                await tickets.EnviarMensajeDeAgenteIAAsync(alias, ticket, "Sugerencia para contestarle:\n" + respuesta.Texto.Trim(), agente.AgenteCrm, notaInterna: true);
                 return;
             }
 
@@ -364,7 +364,7 @@ public sealed class CrmAgentesIAAtencion : ICrmAgentesIAAtencion
             }
             // When the ticket could not be taken, the text goes only to staff as a note. It is not
             // trimmed to the channel limit.
-            var mensaje = await tickets.EnviarMensajeDeAgenteIAAsync(alias, ticket, sigue ? Recortar(respuesta.Texto.Trim(), chat.Plataforma) : "Iba a contestarle:\n" + respuesta.Texto.Trim(), agente.AgenteCrm, noticia: !sigue);
+            var mensaje = await tickets.EnviarMensajeDeAgenteIAAsync(alias, ticket, sigue ? Recortar(respuesta.Texto.Trim(), chat.Plataforma) : "Iba a contestarle:\n" + respuesta.Texto.Trim(), agente.AgenteCrm, notaInterna: !sigue);
 
             // La respuesta no le llegó al contacto: sigue una persona.
             if (sigue && !mensaje.Entregado && ticket != estado.TicketPasado)
