@@ -91,12 +91,15 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
     {
         try
         {
-            using var res = await httpClientFactory.CreateClient().PostAsync(url,
+            using var res = await httpClientFactory.CreateClient(ClienteBaja).PostAsync(url,
                 new FormUrlEncodedContent([new KeyValuePair<string, string>("List-Unsubscribe", "One-Click")]), ct);
             return res.IsSuccessStatusCode;
         }
         catch (HttpRequestException) { return false; }
     }
+
+    /// <summary>El manejador del cliente de las bajas (ClienteBaja, que StartUp registra): espera a conectar hasta EsperaBaja.</summary>
+    public static HttpMessageHandler ManejadorBaja() => new SocketsHttpHandler { ConnectTimeout = EsperaBaja };
 
     /// <summary>El destinatario y el asunto de un enlace mailto de baja; sin asunto, "unsubscribe". Null si la dirección no sirve.</summary>
     private static (string Para, string Asunto)? MailDeBaja(string mailto)
