@@ -5,5 +5,5 @@ public class PlaygroundFlujoPasoDTO
     public string Codigo { get; set; } = string.Empty;
     public string Descripcion { get; set; } = string.Empty;
     public string Nombre { get; set; } = string.Empty;
-    public int Usos { get; set; }
+    public long Usos { get; set; }
 }

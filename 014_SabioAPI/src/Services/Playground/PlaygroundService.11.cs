@@ -94,4 +94,14 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
                     + string.Join(", ", repetidos.Take(EjemplosRepetidos).Select(g => $"«{g.Key}» ({g.Count()} veces)")) + ".", PulirNombres);
         }
     }
+
+    /// <summary>Revisa que la tienda de la demo tenga con qué entrar: el cliente y, si tiene vendedores, el vendedor de la demo.</summary>
+    private static async Task RevisarLoginsAsync(SabioDbContext.SabioDbContext db, Ficha ficha,
+        Action<string, string, string, string> hallazgo, CancellationToken ct)
+    {
+        if (!await db.Cuentas.AnyAsync(c => c.Mail == "demo.cliente@melvaza.test" && c.Numero > 0, ct))
+            hallazgo("menor", "acceso del cliente", "La tienda no tiene el cliente de la demo (demo.cliente@melvaza.test): se acomoda al entrar como cliente.", null);
+        if (!ficha.TiendaSinVendedores && !await db.Vendedores.AnyAsync(v => v.Mail != null && v.Mail.StartsWith(MailVendedorDemo) && v.Numero > 0, ct))
+            hallazgo("menor", "acceso del vendedor", $"La tienda no tiene el vendedor de la demo ({MailVendedorDemo}): se acomoda al entrar como vendedor.", null);
+    }
 }

@@ -165,7 +165,7 @@ public sealed partial class PlaygroundService : ServiceErrorBase, SabioAPI.Inter
             // rest.
             foreach (var archivo in archivos)
             {
-                var r = await _estructura.PonerAlDiaAsync(archivo, aplicar: true, avance, ct, casiIgual: false);
+                var r = await _estructura.PonerAlDiaAsync(archivo, aplicar: true, avance, ct);
                 resumenes.Add(PlaygroundEstructura.Resumen(r, true));
             }
             return string.Join(" ", resumenes);

@@ -152,7 +152,7 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 			{
 				// Any restore failure is rethrown with a message about gbak and server version;
 				// the original exception is kept as the inner one.
-				await PlaygroundFabricaService.RestaurarAsync(c.Servidor, backup, destino);
+				await PlaygroundFabricaService.RestaurarAsync(c.Servidor, backup, destino, false);
 			}
 			catch (Exception ex)
 			{

@@ -72,15 +72,15 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
             await context.Cuentas
                 .Where(c => c.Numint == real.Numint)
                 .ExecuteUpdateAsync(u =>
-                    u.SetProperty(c => c.Phone, TelefonoDemo)
-                     .SetProperty(c => c.Username, "demo.cliente@melvaza.test")
+                    u.SetProperty(c => c.Movil, TelefonoDemo)
+                     .SetProperty(c => c.Mail, "demo.cliente@melvaza.test")
                      .SetProperty(c => c.BuscarPor, false)
                      .SetProperty(c => c.Busca, false)
                      .SetProperty(c => c.Validar, false)
                      .SetProperty(c => c.Passwd, clave)
                      .SetProperty(c => c.Permiso, permiso)
                      .SetProperty(c => c.Resenna, false)
-                     .SetProperty(c => c.Date_Changed_Passwd_Number, DateTime.Today));
+                     .SetProperty(c => c.Activo, DateTime.Today));
         }
         catch (Exception error)
         {

@@ -107,7 +107,7 @@ namespace SabioAPI.Services.Playground
                     .ExecuteUpdateAsync(u => u
                         .SetProperty(v => v.Mail, MailVendedorDemo + alias + MailVendedorDemoCola)
                         .SetProperty(v => v.Passwd, clave)
-                        .SetProperty(v => v.Vigencia, ACTIVO_DEMO)
+                        .SetProperty(v => v.Activo, ACTIVO_DEMO)
                         .SetProperty(v => v.Permiso, permiso));
             }
             catch (Exception ex)

@@ -7,6 +7,7 @@ using Comunes;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Playground;
 using SabioAPI.Interfaces;
+using SabioAPI.Services.Playground.Fabrica;
 
 namespace SabioAPI.Services.Playground
 {
@@ -22,13 +23,12 @@ namespace SabioAPI.Services.Playground
             var gracia = Math.Max(0, Config().DiasGracia);
             var borradas = new List<string>();
 
-            // Only demos with no system entry for their code are treated as expired; the grace
-            // days read above are not applied in this loop.
-            foreach (var ficha in Fichas().Where(f => Sistema(f.Codigo) is null))
+            // A demo is expired once its Vence plus the grace days has passed.
+            foreach (var ficha in Fichas().Where(f => f.Vence.AddDays(gracia) < DateTime.Now))
             {
                 // A demo whose alias matches a listed job, ignoring case, is skipped and left for
                 // a later run instead of being deleted under a running job.
-                if (_trabajos.Listar().Any(t => t.Codigo?.Equals(ficha.Alias, StringComparison.OrdinalIgnoreCase) == true))
+                if (_trabajos.Listar().Any(t => t.Alias?.Equals(ficha.Alias, StringComparison.OrdinalIgnoreCase) == true))
                     continue;
 
                 var resultado = await BorrarAsync(ficha.Alias, ct);
@@ -42,6 +42,54 @@ namespace SabioAPI.Services.Playground
             }
 
             return borradas;
+        }
+
+        private const string ArchivoParaBorrar = "borrar.txt";
+
+        /// <summary>Anota una base que no se pudo borrar, para que la borre la próxima limpieza
+        /// (<see cref="BorrarPendientesAsync"/>).</summary>
+        internal static async Task AnotarParaBorrarAsync(string archivo)
+        {
+            var lista = Path.Combine(Path.GetDirectoryName(archivo)!, PlaygroundFabricaService.CarpetaClientes, ArchivoParaBorrar);
+            Directory.CreateDirectory(Path.GetDirectoryName(lista)!);
+            await File.AppendAllLinesAsync(lista, [archivo]);
+        }
+
+        /// <summary>Borra las bases anotadas para borrar; las que siguen sin poder borrarse quedan anotadas.</summary>
+        private async Task BorrarPendientesAsync()
+        {
+            var carpeta = Carpeta(out _);
+            var servidor = PlaygroundRutas.Servidor(configuracion, empresas, out _);
+            var lista = carpeta is null ? null : Path.Combine(carpeta, PlaygroundFabricaService.CarpetaClientes, ArchivoParaBorrar);
+            if (servidor is null || lista is null || !File.Exists(lista)) return;
+            var quedan = new List<string>();
+            foreach (var archivo in (await File.ReadAllLinesAsync(lista)).Where(l => l.Trim().Length > 0).Distinct())
+            {
+                try { await PlaygroundFabricaService.BorrarBaseAsync(servidor, archivo); }
+                catch (Exception ex)
+                {
+                    MyLogger.logger.Warning(ex, "Playground: sigue sin poder borrarse la base anotada {Archivo}", archivo);
+                    quedan.Add(archivo);
+                }
+            }
+            if (quedan.Count == 0) File.Delete(lista);
+            else await File.WriteAllLinesAsync(lista, quedan);
+        }
+
+        /// <summary>Los caminos de la regla: desde cada comprobante al que no lleva ningún par,
+        /// siguiendo los pares hasta el último paso, sin volver a pasar por uno.</summary>
+        private static List<List<string>> Caminos(List<(string, string)> pares)
+        {
+            var caminos = new List<List<string>>();
+            void Seguir(List<string> camino)
+            {
+                var siguientes = pares.Where(p => p.Item1 == camino[^1] && !camino.Contains(p.Item2)).Select(p => p.Item2).ToList();
+                if (siguientes.Count == 0) caminos.Add(camino);
+                foreach (var siguiente in siguientes) Seguir([.. camino, siguiente]);
+            }
+            foreach (var inicio in pares.Select(p => p.Item1).Where(a => !pares.Any(p => p.Item2 == a)).Distinct())
+                Seguir([inicio]);
+            return caminos;
         }
 
         /// <summary>Los flujos de comprobantes de una demo, armados con la regla REGLACOMPR,
@@ -85,7 +133,7 @@ namespace SabioAPI.Services.Playground
                     .GroupBy(c => c.Codigo.Trim().ToUpperInvariant())
                     .ToDictionary(g => g.Key, g => g.First());
 
-                var usos = await UsosPorComprobanteAsync(db, ct);
+                var usos = await DictionarioConceptosFrecuentesAsync(db, ct);
 
                 PlaygroundFlujoPasoDTO Paso(string codigo) => new PlaygroundFlujoPasoDTO
                 {

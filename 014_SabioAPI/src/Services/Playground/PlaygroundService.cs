@@ -52,6 +52,12 @@ private const int EjemplosRepetidos = 3;
 private const string ArregloFotos = "sólo si el usuario pide fotos: playground_datos con fuente fotos (bancos libres; no inventa artículos ni clientes)";
 private const int ArticulosSuficientes = 20;
 internal const string MailVendedorDemo = "demo.vendedor@melvaza.test";
+// Lo que sigue al alias en el mail del vendedor de la demo: el login lo busca por el comienzo (MailVendedorDemo).
+private const string MailVendedorDemoCola = "";
+// La clave del vendedor de la demo no vence: su fecha de alta queda lejos.
+private static readonly DateTime ACTIVO_DEMO = new(2099, 12, 31);
+// El celular del cliente de la demo.
+private const string TelefonoDemo = "1100000000";
 private const short UsuarioWebVendedores = -100;
 internal const string ClaveDemo = "Demo.2026";
 
@@ -407,6 +413,25 @@ public PlaygroundDemoResponseDTO Obtener(string alias)
     if (ficha != null)
         return new PlaygroundDemoResponseDTO { Success = true, Demo = ADto(ficha) };
     return new PlaygroundDemoResponseDTO { Success = false, Error = CreateNotFoundError($"No hay una demo «{alias}».") };
+}
+
+/// <summary>Lo que la consola muestra de una demo: su ficha, cuánto del relevamiento respondió, si tiene IA y si un trabajo la está preparando.</summary>
+private PlaygroundDemoDTO ADto(Ficha f)
+{
+    var (preguntas, respondidas) = PlaygroundCatalogo.Avance(f.Respuestas);
+    var trabajando = _trabajos.Listar().Any(t => (t.Corriendo || t.EnCola) && string.Equals(t.Alias, f.Alias, StringComparison.OrdinalIgnoreCase));
+    return new PlaygroundDemoDTO
+    {
+        Alias = f.Alias, Nombre = f.Nombre, Modelo = f.Modelo, Base = f.Base, Creador = f.Creador,
+        Prospecto = f.Prospecto, Cuenta = f.Cuenta, APedido = f.APedido,
+        ConIa = !string.IsNullOrWhiteSpace(configuracion[$"Settings:Empresas:{f.Alias}:ClaveAnthropic"]),
+        Creada = f.Creada, Vence = f.Vence,
+        Lista = File.Exists(f.Base) && !trabajando,
+        Respondidas = respondidas, Preguntas = preguntas, Respuestas = new(f.Respuestas, StringComparer.OrdinalIgnoreCase),
+        Color = configuracion[$"Settings:Empresas:{f.Alias}:ColorMarca"] ?? ColorDe(f),
+        Trabajando = trabajando, Copia = f.Copia, Trabajo = f.Trabajo, Rol = f.Rol,
+        Tipo = PlaygroundTipos.Normalizar(f.Tipo), Origen = f.Origen, ResumenOrigen = f.ResumenOrigen,
+    };
 }
     }
 }
