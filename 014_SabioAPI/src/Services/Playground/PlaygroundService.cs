@@ -355,6 +355,36 @@ private static bool EditarJson(string ruta, string[] camino, string valor)
     return true;
 }
 
+/// <summary>Los sabioai-appsettings que leen las demos: el de esta API y, con stack, antes el de la API de demos.</summary>
+private static IEnumerable<string> ArchivosIa() =>
+    (PlaygroundRutas.HayStack ? new[] { Path.Combine("/app/demo_archivos", "sabioai-appsettings.json") } : Array.Empty<string>())
+        .Append(Path.Combine(FuncionesComunes.PUBLIC_PATH, "sabioai-appsettings.json")).Where(File.Exists);
+
+/// <summary>La IA de las demos en una demo nueva: su cupo mensual (0: sin tope) y su modelo; la clave ya quedó en su empresa. Sin clave de las demos, nace sin IA.</summary>
+private void PonerIaDeDemos(string alias)
+{
+    var ia = Config().IaDemos;
+    if (string.IsNullOrWhiteSpace(ia.ClaveAnthropic)) return;
+    var agentes = new[] { "Settings", "SabioIA", "Empresas", alias, "Agents" };
+    foreach (var archivo in ArchivosIa())
+    {
+        EditarJson(archivo, [.. agentes, "Presupuestos", "CupoMensualUsd"], (ia.CupoMensualUsd > 0 ? ia.CupoMensualUsd : -1).ToString(System.Globalization.CultureInfo.InvariantCulture));
+        if (!string.IsNullOrWhiteSpace(ia.Modelo)) EditarJson(archivo, [.. agentes, "Modelos", "Agente"], ia.Modelo);
+    }
+}
+
+/// <summary>Saca la IA de una demo que se borra (su sección en Settings:SabioIA:Empresas).</summary>
+private static void QuitarIaDeLaDemo(string alias)
+{
+    foreach (var archivo in ArchivosIa())
+    {
+        var raiz = JsonNode.Parse(File.ReadAllText(archivo), documentOptions: new JsonDocumentOptions
+            { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
+        if (raiz?["Settings"]?["SabioIA"]?["Empresas"] is JsonObject empresas && empresas.Remove(alias))
+            AtomicConfigWriter.Escribir(archivo, raiz.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+    }
+}
+
 /// <summary>Los modelos del catálogo, con la plantilla disponible en la carpeta y su tamaño.</summary>
 public PlaygroundModelosResponseDTO Modelos()
 {
