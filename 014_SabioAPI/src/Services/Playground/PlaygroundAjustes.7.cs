@@ -14,12 +14,12 @@ public sealed partial class PlaygroundAjustes
     // Movcontables y AYER, de modo que el último comprobante quede justo de ayer.
     public async Task<string> AlinearAhoraAsync(string alias, CancellationToken ct)
     {
-        await using var db = afam.CreateDbContext(alias);
+        await using var db = dbFactory.CreateDbContext(alias);
         // Only dates up to 31 days past today count, so farther-future entries don't cap the
         // shift. With no rows, the nullable max comes back null.
         var quedo = await db.Movcontables
             .Where(m => m.Fecha <= DateTime.Today.AddDays(31))
-            .MaxAsync(m => m.Fecha, ct);
+            .MaxAsync(m => (DateTime?)m.Fecha, ct);
         if (!quedo.HasValue)
             return "No tiene comprobantes: no hay fechas que correr.";
         // Time of day is dropped. Example: today is the 10th and the newest entry is the 1st, so
@@ -62,4 +62,7 @@ public sealed partial class PlaygroundAjustes
         });
         return $"Se corrieron las fechas {dias} días: el último comprobante quedó de ayer.";
     }
+
+    /// <summary>Una fecha de período como texto para el CAST a DATE del UPDATE (null queda null).</summary>
+    private static string? FechaSql(DateTime? fecha) => fecha?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 }

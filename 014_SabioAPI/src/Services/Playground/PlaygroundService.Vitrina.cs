@@ -145,7 +145,7 @@ public sealed partial class PlaygroundService
                 try
                 {
                     partes.Add(await servicios.GetRequiredService<PlaygroundAjustes>()
-                        .FechasAlDiaAsync(alias, ct));
+                        .AlinearAhoraAsync(alias, ct));
                 }
                 catch (Exception e) when (e is not OperationCanceledException)
                 {
