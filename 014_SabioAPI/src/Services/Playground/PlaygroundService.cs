@@ -54,8 +54,8 @@ private const int ArticulosSuficientes = 20;
 internal const string MailVendedorDemo = "demo.vendedor@melvaza.test";
 // Lo que sigue al alias en el mail del vendedor de la demo: el login lo busca por el comienzo (MailVendedorDemo).
 private const string MailVendedorDemoCola = "";
-// La clave del vendedor de la demo no vence: su fecha de alta queda lejos.
-private static readonly DateTime ACTIVO_DEMO = new(2099, 12, 31);
+// La fecha de la clave del vendedor de la demo: la de hoy, cuando se le pone; vence como cualquier otra.
+private static DateTime ACTIVO_DEMO => DateTime.Today;
 // El celular del cliente de la demo.
 private const string TelefonoDemo = "1100000000";
 private const short UsuarioWebVendedores = -100;
