@@ -66,7 +66,7 @@ public class DomainTests : IClassFixture<DomainTests.Base>
 
     private static byte[] Libro(params (string Hoja, object[][] Filas)[] hojas)
     {
-        ExcelPackage.LicenseContext = LicenseContext.Commercial;
+        ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
         using var paquete = new ExcelPackage();
         foreach (var (nombre, filas) in hojas)
         {
