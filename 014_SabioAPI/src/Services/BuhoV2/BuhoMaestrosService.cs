@@ -65,7 +65,7 @@ public class BuhoMaestrosService : BuhoServiceBase, IBuhoMaestrosService
         ArmarAsync("productos", async () =>
         {
             // The whole master is read unpaged in one call.
-            var result = await _maestroProductos.ObtenerMaestroProductosAsync(paginado: false, usuario: 1);
+            var result = await _maestroProductos.ObtenerMaestroProductosAsync(conPaginacion: false);
             if (result == null || result.Error is not null)
                 throw new InvalidOperationException(result?.Error?.Detail ?? "No se pudo leer el maestro de artículos.");
 
@@ -150,14 +150,21 @@ public class BuhoMaestrosService : BuhoServiceBase, IBuhoMaestrosService
             await using var ctx = _dbFactory.CreateDbContext(Alias);
             // Ordering by bin is done in the database, so the serialized list and its ETag do not
             // depend on table order.
-            return await ctx.Ubicaciones.AsNoTracking()
-                .OrderBy(u => u.Bin)
+            return await ctx.Ubicaciones_Art.AsNoTracking()
+                .OrderBy(u => u.Codigo)
                 .Select(u => new UbicacionBuhoDTO
                 {
-                    Ubicod = u.Ubicod,
-                    Locod = u.Locod,
-                    Bin = u.Bin,
-                    Descri = u.Descri == null ? null : u.Descri.Trim()
+                    Numero = u.Numero,
+                    Nombre = u.Nombre == null ? string.Empty : u.Nombre.Trim(),
+                    Codigo = u.Codigo == null ? null : u.Codigo.Trim(),
+                    Deposito = u.Deposi,
+                    Orden = u.Orden ?? 0,
+                    Capacidad = u.Capaci ?? 0,
+                    Picking = u.Picking ?? false,
+                    Fila = u.Fila,
+                    Columna = u.Columna,
+                    Altura = u.Altura,
+                    Hilo = u.Hilo ?? 0
                 })
                 .ToListAsync();
         });
@@ -244,7 +251,7 @@ public class BuhoMaestrosService : BuhoServiceBase, IBuhoMaestrosService
             // remembered for ten minutes.
             Comunes.MyLogger.logger.Warning(ex, "BuhoV2 foto {Alias}/{Numero}", alias, numero);
         }
-        await _cache.SetAsync(claveSin, "1", absoluteExpiration: SinFoto);
+        await _cache.SetAsync(claveSin, "1", expiration: SinFoto);
         return (null, Error("FOTO_INEXISTENTE", "El artículo no tiene foto.", 404));
     }
 

@@ -73,7 +73,7 @@ public abstract class BuhoServiceBase : ServiceErrorBase
     /// Atajo para devolver una respuesta en falla, con el cajón puesto.
     /// </summary>
     protected static T Falla<T>(string codigo, string mensaje, int status)
-        where T : ResponseModelDTO, new()
+        where T : IResponseModelDTO, new()
     {
         // T needs a parameterless constructor so each caller gets its own response type with
         // Success false and the error filled in.
@@ -103,7 +103,7 @@ public abstract class BuhoServiceBase : ServiceErrorBase
     /// "No se pudo &lt;acción&gt;. Probá de nuevo.".
     /// </param>
     protected static T FallaInesperada<T>(Exception ex, string contexto, string accion)
-        where T : ResponseModelDTO, new()
+        where T : IResponseModelDTO, new()
     {
         // Logged before any mapping, so lock conflicts and timeouts also leave a trace with the
         // context label.

@@ -56,7 +56,7 @@ namespace SabioAPI.Services.BuhoV2
 
                 // Stock (#95) = Mov_Art + Detmovart sin fecha límite, una sola vez
                 // por (depósito, ubicación) — no por cada línea.
-                var stock = await _stock.QueryMovimientosArticulos(db, codigos: new List<string> { articulo.Codigo })
+                var stock = await _stock.QueryMovimientosArticulos(db, codigosArticulos: new List<string> { articulo.Codigo })
                     .GroupBy(v => new { v.Deposi, v.Ubicar })
                     .Select(g => new
                     {
@@ -144,7 +144,7 @@ namespace SabioAPI.Services.BuhoV2
                 // alfanumérico o por número.
                 var ubicacion = await db.Ubicaciones_Art.AsNoTracking()
                     .Where(u => (esNumero && u.Numero == numero) || u.Codigo == c)
-                    .Select(u => new { u.Numero, u.Codigo, u.Nombre, u.Depósito })
+                    .Select(u => new { u.Numero, u.Codigo, u.Nombre, u.Deposi })
                     .FirstOrDefaultAsync();
                 if (ubicacion == null)
                     return new StockUbicacionBuhoDTO
@@ -152,20 +152,19 @@ namespace SabioAPI.Services.BuhoV2
                         Success = false,
                         Error = new()
                         {
-                            Code = "UBICACION_INEXISTENTE",
-                            Message = $"No existe la posición/ubicación «{c}».",
+                            ErrorTitle = "UBICACION_INEXISTENTE",
+                            Detail = $"No existe la posición/ubicación «{c}».",
                             StatusCode = 404
                         }
                     };
 
                 var dep = await db.Depositos.AsNoTracking()
-                    .Where(d => d.Numero == (short?)ubicacion.Depósito)
+                    .Where(d => d.Numero == (short?)ubicacion.Deposi)
                     .Select(d => new { d.Codigo, d.Nombre })
                     .FirstOrDefaultAsync();
 
-                var articulos = await db.Mov_Art.AsNoTracking()
-                    .Where(m => m.Ubicar == ubicacion.Numero)
-                    .Join(db.Detmovart, a => a.Pknume, d => d.Fknume, (a, d) => new { a.Codart, d.Cantid })
+                var articulos = await _stock.QueryMovimientosArticulos(db, ubicaciones: new List<int> { ubicacion.Numero })
+                    .Select(v => new { v.Codart, v.Cantid })
                     .Join(db.Articulos, ac => ac.Codart, a => a.Codigo,
                           (ac, a) => new { a.Codigo, a.Descri, ac.Cantid })
                     .GroupBy(g => new { g.Codigo, g.Descri })
