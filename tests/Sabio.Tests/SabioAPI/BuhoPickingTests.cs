@@ -202,6 +202,16 @@ public class BuhoPickingEstadosTests : IClassFixture<BuhoPickingEstadosTests.Bas
         ContabilidadAsientosTests.Doble<IBuhoEnVivo>.Con(new()));
 
     [Fact]
+    public async Task Una_posicion_que_no_existe_ni_por_codigo_ni_por_numero_da_404()
+    {
+        var sesion = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("Alias", "demo"), new Claim("UserId", "5") }, "test"));
+        var stock = new BuhoStockService(new HttpContextAccessor { HttpContext = new DefaultHttpContext { User = sesion } }, new Fabrica(), null!);
+        var r = await stock.UbicacionAsync("9");
+        Assert.False(r.Success);
+        Assert.Equal(("UBICACION_INEXISTENTE", 404), (r.Error!.ErrorTitle, r.Error.StatusCode));
+    }
+
+    [Fact]
     public async Task Tomar_pasa_a_en_proceso_solo_las_lineas_de_picking_y_bloquea_a_otro_operario()
     {
         Base.Pedido(100);
