@@ -5,7 +5,7 @@ namespace QuataTia.DTOs.ComprobantesCon;
 public class GrabarVenComRequest
 {
     public List<VenComAplicacionDTO> Aplicaciones { get; set; } = new();
-    public string AvisosConfirmados { get; set; } = string.Empty;
+    public List<string>? AvisosConfirmados { get; set; }
     public GrabarVenComCabeceraDTO Cabecera { get; set; }
     public string Clave { get; set; } = string.Empty;
     public IReadOnlyDictionary<string, string>? ClavesAutorizacion { get; set; }

@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.RalbeTia;
 
 public class CargaFacturaGrabarRequest
 {
-    public string AvisosConfirmados { get; set; } = string.Empty;
+    public List<string>? AvisosConfirmados { get; set; }
     public string Clave { get; set; } = string.Empty;
     public IReadOnlyDictionary<string, string> ClavesAutorizacion { get; set; }
 }

@@ -12,7 +12,7 @@ using SabioDbContext;
 
 using Microsoft.EntityFrameworkCore;
 
-using IConfigService = SabioAPI.Services.Configuration.ISistemaConfigService;
+using IConfigService = SabioAPI.Services.ISistemaConfigService;
 using IDomainCuentasService = SabioAPI.Services.Domain.ICuentasCorrientesService;
 using IDomainTesoreriaService = SabioAPI.Services.Domain.ITesoreriaService;
 using SabioAPI.Services.Configuration;
@@ -118,11 +118,11 @@ namespace SabioAPI.Services.Comprobantes
                     {
                         // Saldo actual.
                         var saldoActual = await _cuentasCorrientes.ObtenerSaldoAsync(
-                            dbContext, cab.Cuenta, DateTime.Now, numint: -2);
+                            dbContext, cab.Cuenta, DateTime.Now, nPre: -2);
 
                         // Cheques a favor que siguen en cartera.
                         var chequesEnCartera = await _tesoreria.ObtenerMontoChequesPendientesAsync(
-                            dbContext, cab.Cuenta, micler: 2, estadoDepositado: 0, numintExcluir: -2, chetaExcluir: -2);
+                            dbContext, cab.Cuenta, numDias: 2, numEst: 0, numPre: -2, numTer: -2);
 
                         // Total del comprobante en pesos.
                         var totalEnPesos = await TotalVentaEnPesosAsync(request, calcularTotalEnPesos);
@@ -190,6 +190,55 @@ namespace SabioAPI.Services.Comprobantes
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// Faltante de stock: los renglones que bajan stock se comparan, por artículo, con el stock
+        /// físico del depósito (0 = todos) sin los movimientos del comprobante que se modifica.
+        /// </summary>
+        public async Task<ConfirmacionRequeridaDTO?> ControlarStockAsync(
+            string? alias, string codigoComprobante, ComprobanteConfigDTO config,
+            IReadOnlyList<RenglonControlStock> renglones, short deposito, int numintModificando,
+            IReadOnlyDictionary<string, string>? claves, IReadOnlyCollection<string>? confirmados)
+        {
+            // Como en el carrito: sólo controla el comprobante que baja o compromete stock y no tiene SINCTRLSTK.
+            var bajaStock = (config.AfectaStock && config.SignoStock == "-")
+                            || (config.ComprometeStock && config.SignoCompromisoStock == "-");
+            if (config.SinCtrlStock || !bajaStock || renglones.Count == 0)
+                return null;
+
+            var pedidos = renglones.Where(r => !string.IsNullOrEmpty(r.Codart))
+                .GroupBy(r => r.Codart)
+                .Select(g => new { Codart = g.Key, Descri = g.First().Descri, Cantid = g.Sum(r => r.Cantid) })
+                .ToList();
+            var codarts = pedidos.Select(p => p.Codart).ToList();
+
+            await using var dbContext = _factory.CreateDbContext(alias);
+            // V_MOV_ART: Id es el número interno del comprobante y Tipo_Mov "NC" los no contables, que son los
+            // únicos que llegan aquí modificándose (las ventas nuevas mandan 0).
+            var stocks = await dbContext.V_Mov_Art.AsNoTracking()
+                .Where(v => v.Codart != null && codarts.Contains(v.Codart)
+                         && (deposito <= 0 || v.Deposi == deposito)
+                         && !(numintModificando > 0 && v.Tipo_Mov == "NC" && v.Id == numintModificando))
+                .GroupBy(v => v.Codart)
+                .Select(g => new { Codart = g.Key!, Cantidad = g.Sum(v => (decimal?)v.Cantid) ?? 0m })
+                .ToDictionaryAsync(x => x.Codart, x => x.Cantidad);
+
+            var faltantes = pedidos
+                .Select(p => (p, hay: stocks.GetValueOrDefault(p.Codart, 0m)))
+                .Where(x => x.hay < x.p.Cantid)
+                .Select(x => $"{x.p.Descri?.Trim()} ({x.p.Codart.Trim()}): pide {N(x.p.Cantid)}, hay {N(x.hay)}")
+                .ToList();
+            if (faltantes.Count == 0)
+                return null;
+
+            var mensaje = "Atención: no hay stock suficiente.\n" + string.Join("\n", faltantes);
+            // Como el límite de crédito: la clave del supervisor se pide sólo si CLASTKNEGA tiene Texto1.
+            var parametros = await _parametros.GetParametrosAsync(alias);
+            var tieneClaveStock = parametros.TryGetValue("CLASTKNEGA", out var pClaveStock)
+                && !string.IsNullOrWhiteSpace(pClaveStock.Texto1);
+            return await ResolverAvisoAsync(
+                alias, CodigoStock, "Stock", mensaje, tieneClaveStock ? "CLASTKNEGA" : null, claves, confirmados);
         }
 
         /// <summary>
@@ -265,10 +314,10 @@ namespace SabioAPI.Services.Comprobantes
                 if (limiteCredito <= 0)
                     return new ResultadoLimiteCredito(null, null, null);
 
-                var saldoActual = await _cuentasCorrientes.ObtenerSaldoAsync(dbContext, cuenta, DateTime.Now, numint: -2);
+                var saldoActual = await _cuentasCorrientes.ObtenerSaldoAsync(dbContext, cuenta, DateTime.Now, nPre: -2);
 
                 var chequesEnCartera = await _tesoreria.ObtenerMontoChequesPendientesAsync(
-                    dbContext, cuenta, micler: 2, estadoDepositado: 0, numintExcluir: -2, chetaExcluir: -2);
+                    dbContext, cuenta, numDias: 2, numEst: 0, numPre: -2, numTer: -2);
 
                 // Pedidos pendientes en los estados de ESTADOSWMS de los últimos 60 días.
                 var totalPedidos = 0m;
