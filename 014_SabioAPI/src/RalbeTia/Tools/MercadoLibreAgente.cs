@@ -21,9 +21,6 @@ namespace SabioAPI.RalbeTia.Tools;
 /// </remarks>
 internal static partial class MercadoLibreAgente
 {
-    /// <summary>Elementos por lista en lo que se le muestra al agente.</summary>
-    private const int MaxElementos = 30;
-
     internal static readonly TimeSpan Vigencia = TimeSpan.FromMinutes(30);
 
     internal static readonly ConcurrentDictionary<string, Previa> Previas = new(StringComparer.OrdinalIgnoreCase);
@@ -78,7 +75,7 @@ internal static partial class MercadoLibreAgente
     internal static ToolResult Mostrar(string titulo, object datos, bool hayMas = false)
     {
         var nodo = JsonSerializer.SerializeToNode(datos, datos.GetType(), Muestra);
-        var recortado = nodo is not null && Recortar(nodo);
+        var recortado = nodo is not null && TiendanubeAgente.Recortar(nodo);
         return ToolResult.Ok($"## {titulo}\n\n```json\n{nodo?.ToJsonString(Muestra)}\n```", null, hayMas || recortado);
     }
 
@@ -113,29 +110,6 @@ internal static partial class MercadoLibreAgente
     /// <summary>Datos de contacto o links, que Mercado Libre no deja en la descripción: mails, direcciones web y teléfonos.</summary>
     [GeneratedRegex(@"(https?://\S+|www\.\S+|[\w.+-]+@[\w-]+(\.[\w-]+)+|\+?\d[\d\s().-]{7,}\d)", RegexOptions.IgnoreCase)]
     internal static partial Regex Contacto();
-
-    private static bool Recortar(JsonNode nodo)
-    {
-        var recortado = false;
-        if (nodo is JsonArray lista)
-        {
-            while (lista.Count > MaxElementos + 1)
-            {
-                lista.RemoveAt(lista.Count - 1);
-                recortado = true;
-            }
-            if (recortado)
-                lista[lista.Count - 1] = "… y más (pedí con un filtro o una página)";
-            foreach (var elemento in lista)
-                if (elemento is not null) recortado |= Recortar(elemento);
-        }
-        else if (nodo is JsonObject objeto)
-        {
-            foreach (var (_, hijo) in objeto.ToList())
-                if (hijo is not null) recortado |= Recortar(hijo);
-        }
-        return recortado;
-    }
 
     /// <summary>Lo previsualizado: se aplica en otro turno, dentro de <see cref="Vigencia"/> y con la misma huella.</summary>
     internal sealed record Previa(string TurnId, DateTime Cuando, string Huella, List<Operacion> Operaciones);

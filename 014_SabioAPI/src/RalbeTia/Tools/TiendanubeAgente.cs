@@ -33,7 +33,7 @@ internal static class TiendanubeAgente
     /// Se elige mirando el LARGO, no nombres de propiedades: cualquier lista se recorta cuando
     /// supera UN TOPE.
     /// </remarks>
-    private static bool Recortar(JsonNode nodo)
+    internal static bool Recortar(JsonNode nodo)
     {
         var recortado = false;
 
