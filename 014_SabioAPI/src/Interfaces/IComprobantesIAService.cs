@@ -29,6 +29,10 @@ public interface IComprobantesIAService
     Task<IReadOnlyDictionary<string, string>> ComprobantesDeFamiliasAsync(
         string alias, IReadOnlyCollection<string> familias, CancellationToken ct);
 
+    /// <summary>Arma y graba los talonarios que les faltan a los comprobantes fiscales de venta para las
+    /// letras que emite la empresa (después de cambiar su condición frente al IVA).</summary>
+    Task<(List<string> Ejemplos, string? Error)> AlinearNumeracionAsync(string alias, CancellationToken ct);
+
     /// <summary>TIT#64 — propone el circuito de aprobación al borrador (descamada objetos,
     /// cadena unineg→revisor→autorizador→superior→director, opción 1/2 como supuestos).</summary>
     Task<ComprobanteBorradorResultDTO> ProponerFlujoAsync(string alias, ComprobanteFlujoRequestDTO pedido,

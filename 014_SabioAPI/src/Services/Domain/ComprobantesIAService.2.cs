@@ -230,6 +230,29 @@ namespace SabioAPI.Services.Domain
             return totales with { Cantidad = cantidad, HeredanNumero = heredan };
         }
 
+        /// <summary>
+        /// Después de cambiar la condición frente al IVA de la empresa: arma y graba los talonarios
+        /// que les faltan a los comprobantes fiscales de venta para las letras que la empresa emite
+        /// ahora (<see cref="ArmarTalonariosAsync"/>, en la boca por defecto). Devuelve cómo sale cada
+        /// comprobante nuevo («FAC A»), o el motivo si no se pudo grabar.
+        /// </summary>
+        public async Task<(List<string> Ejemplos, string? Error)> AlinearNumeracionAsync(string alias, CancellationToken ct)
+        {
+            await using var db = _factory.CreateDbContext(alias);
+            var tipos = await db.Comprobantes.AsNoTracking().Where(c => c.Tipo == 1 && c.Libiva == 1)
+                .OrderBy(c => c.Codigo).Select(c => new { c.Codigo, c.Descri }).ToListAsync(ct).ConfigureAwait(false);
+            var sesion = new ComprobanteWriteSesion("alinear-numeracion", "alinear-numeracion", "sistema");
+            LimpiarBorrador(alias, sesion);
+            var armados = await ArmarTalonariosAsync(db, sesion, alias,
+                [.. tipos.Select(t => new TipoAEmitir(t.Codigo.Trim(), true, (t.Descri ?? t.Codigo).Trim()))], 0, ct).ConfigureAwait(false);
+            if (armados.Cantidad > 0)
+            {
+                var aplicado = await AplicarAsync(alias, sesion, exigirTurnoAnterior: false, ct).ConfigureAwait(false);
+                if (!aplicado.Ok) return ([], aplicado.Mensaje);
+            }
+            return ([.. tipos.SelectMany(t => armados.Letras.Select(l => t.Codigo.Trim() + " " + l.Letra))], null);
+        }
+
         private static string DescribirTalonarios(TalonariosArmados t)
         {
             var partes = new List<string>

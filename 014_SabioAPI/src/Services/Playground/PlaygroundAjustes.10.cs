@@ -22,7 +22,7 @@ namespace SabioAPI.Services.Playground
         /// </summary>
         public async Task<PlaygroundResumenDTO> ResumenAsync(string alias, CancellationToken ct)
         {
-            var demo = _demos.Obtener(alias).Demo;
+            var demo = playground.Obtener(alias)?.Demo;
             if (demo == null)
                 return new PlaygroundResumenDTO { Success = false, Error = new ErrorModelDTO { Detail = $"No hay una demo «{alias}»." } };
             try

@@ -28,7 +28,7 @@ public sealed partial class PlaygroundAjustes
             _ => throw new ArgumentException("`quien`: cliente, vendedor o ambos."),
         };
 
-        var casos = await CasosDeLaTiendaAsync(alias, FormulasCatalogo, ct);
+        var casos = await FormulasQueColgamAsync(alias, FormulasCatalogo, ct);
         // Nothing is written unless the store has at least one catalogue.
         if (casos.Count == 0)
         {

@@ -20,7 +20,7 @@ namespace SabioAPI.Services.Playground
         {
             bool activa = c.Activa
                 ?? throw new ArgumentException("Decí si la tienda queda prendida o apagada (`activa`).");
-            await using var db = afam.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             List<ArbolModel> ramas = await db.Arbol
                 .AsNoTracking()
                 .Where(a => a.Edicio == EdicionTienda)
@@ -53,7 +53,7 @@ namespace SabioAPI.Services.Playground
             List<string> resueltos = await ResolverAsync(alias, [c.Codigo ?? c.Valor ?? ""], ct);
             string compro = resueltos.FirstOrDefault()
                 ?? throw new ArgumentException("Decí el comprobante del pedido web (`codigo`: PEW, PED…).");
-            List<string> casos = await CasosDeLaTiendaAsync(alias, null, ct);
+            List<string> casos = await FormulasQueColgamAsync(alias, null, ct);
             if (casos.Count == 0)
             {
                 throw new InvalidOperationException("La demo no tiene casos de uso de la tienda (menú B2BWeb).");
@@ -79,9 +79,9 @@ namespace SabioAPI.Services.Playground
         {
             bool activa = c.Activa
                 ?? throw new ArgumentException("Decí si la tienda tiene vendedores o no (`activa`).");
-            PlaygroundDemoDTO ficha = afak.Obtener(alias).Demo
+            PlaygroundDemoDTO ficha = playground.Obtener(alias)?.Demo
                 ?? throw new InvalidOperationException("No hay una demo «" + alias + "».");
-            await using var db = afam.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             string hecho;
             if (!activa)
             {
@@ -135,7 +135,7 @@ namespace SabioAPI.Services.Playground
             string ahora = string.Join(";", opciones);
             if (ahora != antes)
             {
-                PlaygroundDemoResponseDTO respuesta = await afak.ResponderAsync(
+                PlaygroundDemoResponseDTO respuesta = await playground.ResponderAsync(
                     alias, new Dictionary<string, string> { [PreguntaQuienCompra] = ahora }, true, ct);
                 // The database change is already done at this point, so the error message reports
                 // it together with the failed survey write.
@@ -166,7 +166,7 @@ namespace SabioAPI.Services.Playground
                 throw new ArgumentException("Falta el nombre del parámetro (`parametro`).");
             }
 
-            string caso = await CasoDeUsoAsync(alias, c.Codigo ?? "", ct);
+            string caso = await ResolverCasoAsync(alias, c.Codigo ?? "", ct);
             await ParametrosAsync(
                 alias, [caso], new Dictionary<string, string> { [clave] = c.Valor ?? "" }, ct);
             return $"{caso}: {clave}={c.Valor}.";
@@ -185,7 +185,7 @@ namespace SabioAPI.Services.Playground
                 throw new ArgumentException("Decí qué módulo (`nombre`: el nombre de la rama del menú).");
             }
 
-            await using var db = afam.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             // Shop branches (edition EdicionTienda) are left out so this adjustment cannot hide or
             // show the web menu; those go through the shop adjustment. The close-match search
             // below looks at every branch, so it can suggest shop branches that this adjustment
@@ -234,7 +234,7 @@ namespace SabioAPI.Services.Playground
             // updates. Each call sends the row as read in Original together with the new state.
             // The first failure stops the loop with an exception, so branches already done stay
             // changed.
-            return await afal.ComoSysamosAsync<int>(alias, async sp =>
+            return await operador.ComoSeldetiaAsync<int>(alias, async sp =>
             {
                 ICasosUsoAdminService casos = sp.GetRequiredService<ICasosUsoAdminService>();
                 int n = 0;
@@ -278,7 +278,7 @@ namespace SabioAPI.Services.Playground
         {
             // Every change goes through ModificarAsync as the system user, with the whole case
             // copied from the row and only Parame replaced, and Original holding the row as read.
-            return await afal.ComoSysamosAsync<int>(alias, async sp =>
+            return await operador.ComoSeldetiaAsync<int>(alias, async sp =>
             {
                 ICasosUsoAdminService servicio = sp.GetRequiredService<ICasosUsoAdminService>();
                 ISabioDbContextFactory fabrica = sp.GetRequiredService<ISabioDbContextFactory>();

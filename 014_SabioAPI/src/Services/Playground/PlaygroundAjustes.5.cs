@@ -79,6 +79,13 @@ public sealed partial class PlaygroundAjustes
     }
 
     /// <summary>
+    /// Muestra u oculta las pantallas (casos de uso) pedidas, entrando al sistema de gestión de la
+    /// demo (<see cref="CambiarOcultaAsync"/>). Devuelve los códigos que cambiaron.
+    /// </summary>
+    public Task<List<string>> PantallasAsync(string alias, IEnumerable<string> codigos, bool ocultar, CancellationToken ct)
+        => operador.ComoSeldetiaAsync(alias, sp => CambiarOcultaAsync(sp, alias, [.. codigos], ocultar, ct), ct);
+
+    /// <summary>
     /// El código del caso de uso que se pidió: por código exacto, si no por fórmula o
     /// descripción iguales, y si no por descripción que lo contenga. Tiene que quedar uno solo.
     /// </summary>
@@ -90,7 +97,7 @@ public sealed partial class PlaygroundAjustes
             throw new ArgumentException("Falta el caso de uso (`codigo`).");
         }
 
-        var db = _db.CreateDbContext(alias);
+        var db = dbFactory.CreateDbContext(alias);
         try
         {
             var todos = await db.Usecase.AsNoTracking()
@@ -143,7 +150,7 @@ public sealed partial class PlaygroundAjustes
     /// </summary>
     private async Task<List<string>> FormulasQueColgamAsync(string alias, HashSet<string>? formulas, CancellationToken ct)
     {
-        var db = _db.CreateDbContext(alias);
+        var db = dbFactory.CreateDbContext(alias);
         try
         {
             var ramas = await db.Arbol.AsNoTracking()

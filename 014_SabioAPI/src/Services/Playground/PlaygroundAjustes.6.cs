@@ -32,7 +32,7 @@ namespace SabioAPI.Services.Playground
       // Only the fixed-amount path checks for a negative value. In auto mode limite is never used.
       if (!auto && limite < 0)
         throw new ArgumentException("El límite no puede ser negativo.");
-      await using SabioDbContext.SabioDbContext db = _factory.CreateDbContext(@alias);
+      await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(@alias);
       IQueryable<short> deudores = db.Tipocuenta.Where(t => t.Esdeud == true).Select(t => t.Numero);
       var clientes = await db.Cuentas
         .AsNoTracking().Where(x => x.Numint > 0 && deudores.Contains(x.Tipo))
@@ -113,7 +113,7 @@ namespace SabioAPI.Services.Playground
 
       // If the store has no catalog, the limit is still saved and only the financial summary step
       // is skipped.
-      List<string> formulas = await CasosDeLaTiendaAsync(@alias, FormulasCatalogo, ct);
+      List<string> formulas = await FormulasQueColgamAsync(@alias, FormulasCatalogo, ct);
       if (formulas.Count == 0)
         return linea + " La demo no tiene el catálogo de la tienda: el límite se ve en los comprobantes del sistema.";
       int ajustes = await ParametrosAsync(@alias, formulas,

@@ -68,7 +68,7 @@ public sealed partial class PlaygroundAjustes(IPlaygroundService playground, Pla
         await using var db = dbFactory.CreateDbContext(demo.Alias);
         var sb = new System.Text.StringBuilder($"## {demo.Nombre} (`{demo.Alias}`){(demo.Copia ? " — copia de trabajo" : "")}\n");
 
-        await RadiografiaTiendaAsync(sb, demo, ct);
+        await AgregarAjustesDeLaBaseAsync(sb, demo, ct);
 
         // Los flujos, agrupados.
         var flujos = await playground.FlujosAsync(demo.Alias, ct);
@@ -132,11 +132,11 @@ public sealed partial class PlaygroundAjustes(IPlaygroundService playground, Pla
             {
                 // The operation name is compared without accents and case, so "Tramo", "tramo" and
                 // "TRÁMO" all select the same case.
-                switch (Normal(cambio.Operacion))
+                switch (Normal(cambio.Tipo))
                 {
                     case "CREDITO":
                     {
-                        aplicados.Add(await CreditoAsync(alias, cambio, ct));
+                        aplicados.Add(await AjustarLimiteAsync(alias, cambio, ct));
                         break;
                     }
                     case "UNFLUJO" or "FLUJO":
@@ -154,15 +154,27 @@ public sealed partial class PlaygroundAjustes(IPlaygroundService playground, Pla
                         aplicados.Add(await StockAsync(alias, cambio, ct));
                         break;
                     }
-                    case "COPIAR":
+                    case "COPIAR" or "COPIAR_COMPROBANTE":
                     {
                         aplicados.Add(await CopiarComprobanteAsync(alias, cambio, ct));
                         break;
                     }
+                    // Los demás tipos de «Tipos», cada uno con el paso que lo hace.
+                    case "TIENDA": aplicados.Add(await TiendaAsync(alias, cambio, ct)); break;
+                    case "TIENDA_PEDIDO": aplicados.Add(await TiendaPedidoAsync(alias, cambio, ct)); break;
+                    case "TIENDA_STOCK": aplicados.Add(await AjustarStockAsync(cambio, alias, ct)); break;
+                    case "TIENDA_VENDEDORES": aplicados.Add(await TiendaVendedoresAsync(alias, cambio, ct)); break;
+                    case "PARAMETRO": aplicados.Add(await ParametroAsync(alias, cambio, ct)); break;
+                    case "MODULO": aplicados.Add(await ModuloAsync(alias, cambio, ct)); break;
+                    case "FECHAS_AL_DIA": aplicados.Add(await AlinearAhoraAsync(alias, ct)); break;
+                    case "CONFIG": aplicados.Add(playground.ConfigurarEmpresa(alias, cambio.Clave ?? "", cambio.Valor ?? "")); break;
+                    case "CONFIG_IA": aplicados.Add(playground.ConfigurarIa(alias, cambio.Clave ?? "", cambio.Valor ?? "")); break;
+                    case "CONFIG_FRONT": aplicados.Add(playground.ConfigurarFront(cambio.Clave ?? "", cambio.Valor ?? "")); break;
+                    case "CACHE": aplicados.Add(await playground.LimpiarCachesAsync(alias, ct)); break;
                     default:
                         // An unknown operation is recorded as a failure instead of throwing, so
                         // the remaining changes still run.
-                        noAplicados.Add(new PlaygroundAjusteFallidoDTO { Operacion = cambio.Operacion, Motivo = "No conozco la operación «" + cambio.Operacion + "». Son: 'flujo' (un recorrido entero), 'tramo' (un paso o «quitar»), 'stock' y 'copiar'." });
+                        noAplicados.Add(new PlaygroundAjusteFallidoDTO { Operacion = cambio.Tipo, Motivo = "No conozco la operación «" + cambio.Tipo + "». Son: 'flujo' (un recorrido entero), 'tramo' (un paso o «quitar»), 'stock' y 'copiar'." });
                         break;
                 }
             }
@@ -170,18 +182,24 @@ public sealed partial class PlaygroundAjustes(IPlaygroundService playground, Pla
             {
                 // Each change is isolated: an error here does not undo changes already applied and
                 // does not stop the next ones.
-                noAplicados.Add(new PlaygroundAjusteFallidoDTO { Operacion = cambio.Operacion, Motivo = ex.Message });
+                noAplicados.Add(new PlaygroundAjusteFallidoDTO { Operacion = cambio.Tipo, Motivo = ex.Message });
             }
         }
 
         // Si tocó la regla o el maestro hay que sacar el caché del motor: la pantalla y el
         // simulador vienen leyendo esos datos de ahí.
         if (aplicados.Count > 0 || noAplicados.Count > 0)
-            await playground.OperarAsync(alias, "refrescar", ct);
+            await playground.LimpiarCachesAsync(alias, ct);
 
-        return new PlaygroundAjustesResultDTO { Aplicados = aplicados, NoAplicados = noAplicados };
+        // Hecho y Errores son lo que leen la herramienta y el relevamiento; Success, que no falló ninguno.
+        return new PlaygroundAjustesResultDTO { Aplicados = aplicados, NoAplicados = noAplicados, Hecho = aplicados,
+            Errores = [.. noAplicados.Select(n => n.Operacion + ": " + n.Motivo)], Success = noAplicados.Count == 0 };
     }
 
+#if CREDITO_POR_ESCENARIO
+    // Otro diseño del crédito global: lee el alta de la demo con IPlaygroundService.Demos,
+    // PreguntasAsync y EscenarioAsync y el monto de PlaygroundAjusteDTO.Importe/Quien, que ningún
+    // archivo tiene. «credito» lo hace AjustarLimiteAsync (PlaygroundAjustes.6.cs).
     /// <summary>
     /// Credito global de la demo: las cuentas pasan a tomar el límite de este monto. La
     /// interpretacion del monto depende de si el alta de la demo resta lo ya pedido del
@@ -241,6 +259,7 @@ public sealed partial class PlaygroundAjustes(IPlaygroundService playground, Pla
 
         return $"Crédito global de la demo «{demo.Alias}»: {que2}. Los {clientes} clientes (cuentas) tienen ahora {que3}.";
     }
+#endif
 
     /// <summary>
     /// Pone el monto nuevo como límite de las cuentas, de a tandas: cada tanda es un
@@ -401,7 +420,6 @@ public sealed partial class PlaygroundAjustes(IPlaygroundService playground, Pla
     private async Task<List<string>> ResolverAsync(string alias, IEnumerable<string> pedidos, CancellationToken ct)
     {
         string[] pedidosArr = [.. pedidos];
-        var todos = (await operador.EnDemoAsync(alias, ct)).Piezas.Select(p => p.Codigo).ToList();
         var lista = new List<string>();
 
         foreach (var pedido in pedidosArr)
@@ -410,11 +428,9 @@ public sealed partial class PlaygroundAjustes(IPlaygroundService playground, Pla
             // empty.
             if (string.IsNullOrWhiteSpace(pedido)) continue;
 
-            var codigo = pedido.Trim().ToUpperInvariant();
-            // A code that is not an exact match is resolved by taking the closest name. If that
-            // match is ambiguous, the result is empty and the check below throws.
-            if (!todos.Contains(codigo, StringComparer.OrdinalIgnoreCase))
-                codigo = OperarEnDemoHerramienta.Ambiguo(OperarEnDemoHerramienta.MasParecidos(todos, pedido, 1, cache: false));
+            // The exact code wins; otherwise the description decides (CodigosPorDescripcionAsync),
+            // which throws when none or several match.
+            var codigo = (await CodigosPorDescripcionAsync([pedido], alias, ct))[0];
 
             if (string.IsNullOrEmpty(codigo)) throw new ArgumentException("Nombre ambiguo: «" + pedido + "». Tomá el código de la lista y repetí.");
             // Repeated codes are kept only once, in the order they first appear. A list like AA,

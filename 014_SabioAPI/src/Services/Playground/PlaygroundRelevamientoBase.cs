@@ -225,16 +225,12 @@ public sealed partial class PlaygroundRelevamientoBase
       var fallasAntesDeLeer = r.Fallas.Count;
       await Intentar(r, "comprobantes del circuito", async () =>
       {
-         foreach (var (nombre, familia) in ((string, string)[])[("Compras", Fam.OrdenCompra), ("Ventas", Fam.Pedido), ("Depósitos", Fam.Remito), ("Circuito de stock", Fam.Traslado)])
-         {
-            var codigo = (await BuscarAsync(alias, nombre, tipo: TipoCompras, excluirCarpetasDeSistema: false, ct))
-                     .FirstOrDefault(x => TiposDeFamilia(x.TipoComprobante) is { } t && t.Contains(familia));
+         // De cada familia de venta, el comprobante de la base que ya sirve para ella.
+         foreach (var (familia, codigo) in await comprobantes.ComprobantesDeFamiliasAsync(alias, FamiliasDeVenta, ct))
             // The dictionary is keyed by family and holds one document code each. A family with no
             // document found is simply left out, and each later step checks for the families it
             // needs.
-            if (codigo is not null) ventas[familia] = codigo.Codigo;
-            else r.Fallas.Add(nombre + ": no hay un comprobante creado con el nombre " + nombre);
-         }
+            ventas[familia] = codigo;
       });
       var conVentas = r.Fallas.Count == fallasAntesDeLeer;
 

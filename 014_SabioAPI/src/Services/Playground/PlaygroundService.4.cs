@@ -610,6 +610,18 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 		File.WriteAllText(Path.Combine(DirFicha(ficha.Alias), ArchivoFicha), JsonSerializer.Serialize(ficha, JsonFicha));
 	}
 
+	/// <summary>Anota en la ficha si la tienda de la demo quedó sin vendedores; false si no hay una demo con ese alias.</summary>
+	internal static bool MarcarTiendaSinVendedores(string alias, bool sinVendedores)
+	{
+		if (LeerFicha(alias) is not { } ficha) return false;
+		ficha.TiendaSinVendedores = sinVendedores;
+		GrabarFicha(ficha);
+		return true;
+	}
+
+	/// <summary>Si la tienda de la demo quedó sin vendedores a pedido (lo anotado en su ficha).</summary>
+	internal static bool TiendaSinVendedores(string alias) => LeerFicha(alias)?.TiendaSinVendedores ?? false;
+
 	/// <summary>Las fichas de todas las demos.</summary>
 	private static List<Ficha> Fichas() => !Directory.Exists(PlaygroundRutas.Archivos) ? new()
 		: Directory.EnumerateDirectories(PlaygroundRutas.Archivos).Select(d => LeerFicha(Path.GetFileName(d))).OfType<Ficha>().ToList();
