@@ -42,7 +42,7 @@ namespace SabioAPI.Services.Domain
 
             try
             {
-                using (SabioDbContext.SabioDbContext context = this.DbContextFactory.CreateDbContext(alias))
+                using (SabioDbContext.SabioDbContext context = this._sabioDbContextFactory.CreateDbContext(alias))
                 {
                     MovcajasModel? turno = await context.Movcajas
                         .FirstOrDefaultAsync(m => m.Nromov == request.NroTurno);
