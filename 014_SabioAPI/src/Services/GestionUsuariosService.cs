@@ -490,6 +490,17 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
 		CancellationToken ct = default) =>
 		db.Usuarios.AsNoTracking().AnyAsync(u => u.Login == login && (excluir == null || u.Numero != excluir), ct);
 
+	// El reinicio de MFA que aplica UsuariosIAService: sin secreto, deshabilitado y con
+	// re-enrolamiento forzado (el usuario vuelve a escanear el QR al entrar).
+	private void ReiniciarMfaUsuario(string? alias, UsuariosModel usuario)
+	{
+		using var db = _dbFactory.CreateDbContext(alias);
+		db.Usuarios.Where(x => x.Numero == usuario.Numero).ExecuteUpdate(s => s
+			.SetProperty(x => x.Mfa_Secret, (string)null)
+			.SetProperty(x => x.Mfa_Habilitado, false)
+			.SetProperty(x => x.Mfa_Forzar_Reenrol, true));
+	}
+
 	private static async Task<short> ProximoNumeroUsuarioAsync(SabioDbContext.SabioDbContext db, CancellationToken ct)
 	{
 		var max = await db.Usuarios.Select(u => (short?)u.Numero).MaxAsync(ct) ?? 0;
