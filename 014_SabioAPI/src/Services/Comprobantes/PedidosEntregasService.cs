@@ -260,6 +260,32 @@ public partial class PedidosEntregasService : ServiceErrorBase, IPedidosEntregas
         return (renglon.Cantidad - falta, falta);
     }
 
+    /// <summary>
+    /// Las hojas de ruta (comprobantes no contables sin anular) cuyos renglones salieron de los del pedido (su CTRCOM los apunta), con lo que entregó cada una.
+    /// </summary>
+    private static async Task<List<PedidoEntregaDTO>> EntregasAsync(SabioDbContext.SabioDbContext db, int numint)
+    {
+        IQueryable<int> lineas = db.Detmovnoconart.AsNoTracking().Where(d => d.Numero == numint).Select(d => d.Numint);
+        var entregas = await (
+            from d in db.Detmovnoconart.AsNoTracking()
+            join m in db.Movnocontables.AsNoTracking() on d.Numero equals m.Numint
+            where lineas.Contains(d.Ctrcom) && d.Ctrcom != d.Numint && m.Fecanu == null
+            group d by new { m.Numint, m.Fecha, m.Compro, m.Nrocom } into g
+            select new { g.Key.Fecha, g.Key.Compro, g.Key.Nrocom, Unidades = g.Sum(x => x.Cantid ?? 0) }
+        ).ToListAsync();
+
+        return entregas
+            .OrderBy(e => e.Fecha)
+            .Select(e => new PedidoEntregaDTO
+            {
+                Fecha = e.Fecha ?? DateTime.MinValue,
+                Unidades = e.Unidades,
+                Compro = (e.Compro ?? string.Empty).Trim(),
+                Nrocom = (e.Nrocom ?? string.Empty).Trim()
+            })
+            .ToList();
+    }
+
     private static PedidoEntregaResumenDTO Resumir(int numint, IEnumerable<SaldoOrigenReglaHelper.SaldoRenglonNoContable> renglones)
     {
         var resumen = new PedidoEntregaResumenDTO { Numint = numint };

@@ -85,4 +85,38 @@ public static class SaldoOrigenReglaHelper
         }
         return resultado;
     }
+
+    /// <summary>
+    /// Saldo de cada renglón no contable (detmovnoconart, sin los hijos) de los comprobantes:
+    /// cantidad del renglón menos lo que entregaron los renglones de otros comprobantes no
+    /// contables sin anular que salieron de él (su CTRCOM lo apunta). Se procesa en tandas.
+    /// </summary>
+    public static async Task<List<SaldoRenglonNoContable>> SaldosPorComprobanteAsync(
+        SabioDbContext.SabioDbContext db, IReadOnlyCollection<int> numints)
+    {
+        var resultado = new List<SaldoRenglonNoContable>();
+        foreach (var tanda in numints.Where(n => n > 0).Distinct().Chunk(Tanda))
+        {
+            var ids = tanda.ToList();
+
+            var renglones = await db.Detmovnoconart.AsNoTracking()
+                .Where(d => ids.Contains(d.Numero) && d.Eshijo != true)
+                .Select(d => new { d.Numero, d.Numint, d.Orden, d.Codart, d.Descri, d.Cantid })
+                .ToListAsync();
+            var lineas = renglones.Select(r => r.Numint).ToList();
+
+            var entregado = await (
+                from d in db.Detmovnoconart.AsNoTracking()
+                join m in db.Movnocontables.AsNoTracking() on d.Numero equals m.Numint
+                where lineas.Contains(d.Ctrcom) && d.Ctrcom != d.Numint && m.Fecanu == null
+                group d by d.Ctrcom into g
+                select new { Ctrcom = g.Key, Cant = g.Sum(x => x.Cantid ?? 0) }
+            ).ToDictionaryAsync(x => x.Ctrcom, x => x.Cant);
+
+            resultado.AddRange(renglones.Select(r => new SaldoRenglonNoContable(
+                r.Numero, r.Numint, r.Orden, (r.Codart ?? string.Empty).Trim(), (r.Descri ?? string.Empty).Trim(),
+                r.Cantid ?? 0, (r.Cantid ?? 0) - entregado.GetValueOrDefault(r.Numint))));
+        }
+        return resultado;
+    }
 }
