@@ -4,7 +4,7 @@ namespace QuataTia.DTOs.Implementaciones;
 
 public class ImplementacionAccesoDTO : ResponseModelDTO
 {
-    public string Ficha { get; set; } = string.Empty;
+    public ImplementacionFichaDTO? Ficha { get; set; }
     public string Mensaje { get; set; } = string.Empty;
     public string Usuario { get; set; } = string.Empty;
 }

@@ -7,7 +7,7 @@ public class PlaygroundPlantillaClienteDTO
     public int Comprobantes { get; set; }
     public string ConFoto { get; set; } = string.Empty;
     public bool Copia { get; set; }
-    public string Creada { get; set; } = string.Empty;
+    public DateTime Creada { get; set; }
     public string Id { get; set; } = string.Empty;
     public string Perfil { get; set; } = string.Empty;
     public Dictionary<string, string> Relevamiento { get; set; } = new();

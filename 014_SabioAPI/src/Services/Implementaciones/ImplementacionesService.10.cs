@@ -38,7 +38,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
         // caller's ticket flow never sees an exception.
         try
         {
-            await using SabioDbContext.SabioDbContext ctx = _repositorio.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext ctx = dbFactory.CreateDbContext(alias);
 
             // La vitrina desde la que se pidió, para los textos del evento.
             string vitrina = string.IsNullOrWhiteSpace(rubro) ? "la vitrina" : $"la vitrina de {rubro.Trim()}";
@@ -71,7 +71,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
 
             // The number is taken before the row exists; if the insert later fails that number is
             // not returned to anyone.
-            int numero = await _sequence.GetNextAsync<ImplementacionesModel>(ctx, ct);
+            int numero = await pk.GetNextAsync<ImplementacionesModel>(ctx, ct);
 
             ImplementacionesModel fila = new()
             {
@@ -120,6 +120,11 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
         }
     }
 
+    /// <summary>El pedido de demo de la landing, en el orden de argumentos que usa la interfaz.</summary>
+    public Task<int?> RegistrarPedidoAsync(string alias, string nombre, int cuenta, string contacto, string plantilla, string rubro, int ticket, string pedido,
+        IReadOnlyDictionary<string, bool>? piezas = null, CancellationToken ct = default) =>
+        PedirDemoAsync(alias, rubro, cuenta, nombre, contacto, ticket, plantilla, pedido, piezas, ct);
+
     /// <summary>
     /// Trae los cuestionarios libres a unos números de implementación ya abiertos con el
     /// SAB111: lo que el usuario demo les contestó, que es con lo que entran al directorio por
@@ -133,7 +138,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
     public async Task TraerCuestionarioDeLaDemoAsync(string aliasDemo, SabioDbContext.SabioDbContext db, int numero, CancellationToken ct)
     {
         // If the demo's questionnaire cannot be read, nothing is changed on either side.
-        PlaygroundCuestionarioResponseDTO demo = _cuestionario.Cuestionario(aliasDemo);
+        PlaygroundCuestionarioResponseDTO demo = playground.Cuestionario(aliasDemo);
         if (!demo.Success)
             return;
 
@@ -183,7 +188,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
         if (paraLaDemo.Count == 0)
             return;
 
-        PlaygroundDemoResponseDTO guardadas = await _cuestionario.ResponderAsync(aliasDemo, paraLaDemo, false, ct);
+        PlaygroundDemoResponseDTO guardadas = await playground.ResponderAsync(aliasDemo, paraLaDemo, false, ct);
         // A failed push is only logged: the CRM side stays as it is and the demo keeps its old
         // answers until the next run.
         if (!guardadas.Success)

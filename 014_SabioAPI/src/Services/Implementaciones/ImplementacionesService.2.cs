@@ -40,7 +40,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
 
         try
         {
-            await using var db = afnx.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             var fila = await db.Implementaciones.FirstOrDefaultAsync(i => i.Numero == numero, ct);
             if (fila is null) return Falla(ServiceErrorBase.CreateNotFoundError($"No hay una implementación {numero}."));
 
@@ -133,7 +133,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
 
         try
         {
-            await using var db = afnx.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             var implementacion = await db.Implementaciones.AsNoTracking().FirstOrDefaultAsync(i => i.Numero == numero, ct);
             if (implementacion is null) return Falla(ServiceErrorBase.CreateNotFoundError($"No hay una implementación {numero}."));
             if (!ImplementacionEstados.Abierta(implementacion.Estado))
@@ -213,7 +213,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
 
         try
         {
-            await using var dbCuenta = afnx.CreateDbContext(alias);
+            await using var dbCuenta = dbFactory.CreateDbContext(alias);
             var fila = await dbCuenta.Implementaciones.FirstOrDefaultAsync(i => i.Numero == numero, ct);
             if (fila is null) return Falla(ServiceErrorBase.CreateNotFoundError($"No hay una implementación {numero}."));
 
@@ -273,7 +273,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
 
         try
         {
-            await using var db = afnx.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             if (!await db.Implementaciones.AsNoTracking().AnyAsync(i => i.Numero == numero, ct))
                 return Falla(ServiceErrorBase.CreateNotFoundError($"No hay una implementación {numero}."));
 
@@ -301,22 +301,22 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
     {
         try
         {
-            await using var db = afnx.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             var fila = await db.Implementaciones.AsNoTracking().FirstOrDefaultAsync(i => i.Numero == numero, ct);
-            if (fila is null) return AccesoFalla(ServiceErrorBase.CreateNotFoundError($"No hay una implementación {numero}."));
+            if (fila is null) return FallaAcceso(ServiceErrorBase.CreateNotFoundError($"No hay una implementación {numero}."));
             if (!ImplementacionEstados.Abierta(fila.Estado))
-                return AccesoFalla(ServiceErrorBase.CreateParameterError("La implementación está cerrada."));
+                return FallaAcceso(ServiceErrorBase.CreateParameterError("La implementación está cerrada."));
 
             string? aliasDemo = AliasDe(fila);
             // A demo that is linked but no longer in the catalogue is treated the same as having
             // no demo at all.
             if (aliasDemo is null || !Demos().ContainsKey(aliasDemo))
-                return AccesoFalla(ServiceErrorBase.CreateParameterError(
+                return FallaAcceso(ServiceErrorBase.CreateParameterError(
                     "Todavía no tiene una demo en el Playground a la que darle acceso."));
 
-            var acceso = await afnz.CrearAccesoClienteAsync(aliasDemo, fila.Nombre.Trim(), urlPortal, ct);
+            var acceso = await playground.CrearAccesoClienteAsync(aliasDemo, fila.Nombre.Trim(), urlPortal, ct);
             if (!acceso.Success)
-                return AccesoFalla(acceso.Error ?? ServiceErrorBase.CreateGenericError(
+                return FallaAcceso(acceso.Error ?? ServiceErrorBase.CreateGenericError(
                     "No se pudo armar el acceso del cliente."));
 
             await AgregarEventoAsync(db, numero, "ACCESO",
@@ -335,11 +335,11 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
             };
         }
         catch (Exception ex) when (VersionesService.TablaFalta(ex))
-        { return AccesoFalla(ServiceErrorBase.CreateParameterError(MsgSinTablas)); }
+        { return FallaAcceso(ServiceErrorBase.CreateParameterError(MsgSinTablas)); }
         catch (Exception ex)
         {
             MyLogger.logger.Error(ex, "Implementaciones: no se pudo armar el acceso del cliente de la {Numero} de {Alias}", numero, alias);
-            return AccesoFalla(ServiceErrorBase.CreateGenericError("No se pudo armar el acceso del cliente.", ex));
+            return FallaAcceso(ServiceErrorBase.CreateGenericError("No se pudo armar el acceso del cliente.", ex));
         }
     }
 
@@ -376,7 +376,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
         // Si la consulta falla, se responde «no es un pedido» en silencio.
         try
         {
-            await using var db = afnx.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             var imp = await AbiertaDeCuentaAsync(db, cuenta, ct);
             return string.Equals(imp?.Origen?.Trim(), "LANDING", StringComparison.OrdinalIgnoreCase);
         }
@@ -399,7 +399,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
 
         try
         {
-            await using var db = afnx.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             var demos = Demos();
 
             // Si el Playground todavía no la conoce, se arma lo mínimo desde lo que se sabe de ella.
@@ -431,7 +431,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
 
             // The next number is taken before the insert, and the same number is used afterwards
             // to find the new row again.
-            int numero = await afny.GetNextAsync<ImplementacionesModel>(db, ct);
+            int numero = await pk.GetNextAsync<ImplementacionesModel>(db, ct);
             var fila = new ImplementacionesModel
             {
                 Numero = numero,

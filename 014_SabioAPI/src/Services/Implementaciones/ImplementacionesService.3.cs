@@ -25,7 +25,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
         {
             // Aliases are grouped trimmed and case-insensitively, and the first demo wins on
             // duplicates, so " Foo" and "foo" resolve to one entry.
-            return afnz.Listar().Demos.GroupBy(d => d.Alias.Trim(), StringComparer.OrdinalIgnoreCase)
+            return playground.Listar().Demos.GroupBy(d => d.Alias.Trim(), StringComparer.OrdinalIgnoreCase)
                       .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         }
         catch (Exception ex)
@@ -84,10 +84,10 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
     }
 
     private string MotorDe(string alias)
-        => afoe.ObtenerConfigPorAlias(alias)?.Motor == SabioAPI.GlobalUsings.MotorBase.Postgres ? "POSTGRES" : "FIREBIRD";
+        => empresas.ObtenerConfigPorAlias(alias)?.Motor == SabioAPI.GlobalUsings.MotorBase.Postgres ? "POSTGRES" : "FIREBIRD";
 
     private bool PostgresDisponible()
-        => !string.IsNullOrWhiteSpace(PlaygroundRutas.Config(afod).Postgres.Clave);
+        => !string.IsNullOrWhiteSpace(PlaygroundRutas.Config(configuracion).Postgres.Clave);
 
     /// <summary>El motor pedido, si se lo puede usar: PostgreSQL sólo cuando el
     /// servidor tiene su clave configurada.</summary>
@@ -277,7 +277,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
     {
         // The event number is reserved before the execution strategy runs, so a retried attempt
         // reuses the same number instead of taking a new one from the sequence.
-        int numero = await afny.GetNextAsync<Impl_EventosModel>(db, ct);
+        int numero = await pk.GetNextAsync<Impl_EventosModel>(db, ct);
         int evento = numero;
         IExecutionStrategy strategy = db.Database.CreateExecutionStrategy();
         await strategy.ExecuteAsync(async () =>
@@ -328,7 +328,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
     {
         // The number is taken from the sequence outside any transaction; the event is only added
         // to the tracker and is stored by the caller's next save.
-        int numero = await afny.GetNextAsync<Impl_EventosModel>(db, ct);
+        int numero = await pk.GetNextAsync<Impl_EventosModel>(db, ct);
         int eventoNumero = numero;
         db.Impl_Eventos.Add(new Impl_EventosModel
         {

@@ -56,7 +56,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
     public async Task<ImplementacionRelevamientoDTO> RelevamientoAsync(string alias, int numero, CancellationToken ct = default)
     {
         try {
-            await using SabioDbContext.SabioDbContext db = _fabrica.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
             ImplementacionesModel? implementacion = await db.Implementaciones
                 .AsNoTracking()
                 .FirstOrDefaultAsync(i => i.Numero == numero, ct);
@@ -116,7 +116,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
         }
 
         try {
-            await using SabioDbContext.SabioDbContext db = _fabrica.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
             ImplementacionesModel? implementacion = await db.Implementaciones
                 .AsNoTracking()
                 .FirstOrDefaultAsync(i => i.Numero == numero, ct);
@@ -132,7 +132,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
             // The demo is updated before the rows are saved. If the demo refuses, nothing is
             // recorded. If the save fails afterwards, the demo has already been changed.
             if (enBase is not null) {
-                PlaygroundDemoResponseDTO aplicado = await _playground.ResponderAsync(
+                PlaygroundDemoResponseDTO aplicado = await playground.ResponderAsync(
                     enBase, new Dictionary<string, string?>(cambios), false, ct);
                 if (!aplicado.Success) {
                     return FallaRelevamiento(aplicado.Error ?? ServiceErrorBase.CreateParameterError(
@@ -251,7 +251,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
         }
 
         try {
-            await using SabioDbContext.SabioDbContext db = _fabrica.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
             ImplementacionesModel? implementacion = await db.Implementaciones
                 .AsNoTracking()
                 .FirstOrDefaultAsync(i => i.Numero == numero, ct);
@@ -349,7 +349,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
         }
 
         try {
-            await using SabioDbContext.SabioDbContext db = _fabrica.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
             ImplementacionesModel? implementacion = await db.Implementaciones
                 .AsNoTracking()
                 .FirstOrDefaultAsync(i => i.Numero == numero, ct);

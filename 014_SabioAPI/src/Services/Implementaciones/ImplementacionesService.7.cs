@@ -16,7 +16,7 @@ namespace SabioAPI.Services.Implementaciones
         /// <summary>
         /// Carga al relevamiento lo que ARCA dice del CUIT consultado, solo en las preguntas elegidas y sin pisar las respuestas ya confirmadas; guarda el CUIT, anota el evento y vuelve a traer la ficha.
         /// </summary>
-        public async Task<ImplementacionRelevamientoDTO> ActualizarRelevamientoAsync(string alias, int numero, ImplementacionArcaCargarDTO pedido, int usuario, CancellationToken ct = default)
+        public async Task<ImplementacionRelevamientoDTO> CargarDeArcaAsync(string alias, int numero, ImplementacionArcaCargarDTO pedido, int usuario, CancellationToken ct = default)
         {
             CuentaABMInscripcionAfipDTO? constancia = pedido.Constancia;
             if (constancia is null || !CuitHelper.EsCuitValido(constancia.Cuit))
@@ -29,7 +29,7 @@ namespace SabioAPI.Services.Implementaciones
             HashSet<string> elegidas = (pedido.Preguntas ?? new List<string>()).Select(p => (p ?? string.Empty).Trim()).Where(p => p.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
             try
             {
-                await using (SabioDbContext.SabioDbContext db = _versiones.CreateDbContext(alias))
+                await using (SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias))
                 {
                     SabioDbContext.ImplementacionesModel? impl = await db.Implementaciones.FirstOrDefaultAsync(i => i.Numero == numero, ct);
                     if (impl is null)

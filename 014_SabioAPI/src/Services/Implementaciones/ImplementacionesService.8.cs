@@ -26,7 +26,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
         {
             // A context is opened per alias and disposed on every exit, including the early
             // returns.
-            await using var sab = fabrica.CreateDbContext(alias);
+            await using var sab = dbFactory.CreateDbContext(alias);
             var impl = await sab.Implementaciones
                 .FirstOrDefaultAsync(i => i.Numero == numero, ct);
             if (impl is null)

@@ -27,7 +27,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
             Usuario = usuario,
             PuedeCrearDemos = puedeCrearDemos,
             PostgresDisponible = PostgresDisponible(),
-            IaDeDemosCargada = !string.IsNullOrWhiteSpace(PlaygroundRutas.Config(afod).IaDemos.ClaveAnthropic),
+            IaDeDemosCargada = !string.IsNullOrWhiteSpace(PlaygroundRutas.Config(configuracion).IaDemos.ClaveAnthropic),
         };
         opciones.Plantillas = PlaygroundCatalogo.Modelos.Select(m => new ImplementacionOpcionDTO
         {
@@ -39,7 +39,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
         try
         {
             // Los implementadores son los usuarios que no están marcados como Habili.
-            await using SabioDbContext.SabioDbContext db = afnx.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
             var usuarios = await db.Usuarios
                 .AsNoTracking()
                 .Where(u => u.Habili == null || u.Habili == false)
@@ -98,7 +98,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
         {
             // Only these three exception types are swallowed; any other error from the catalog
             // still escapes to the caller.
-            CrmComercialCatalogosDTO catalogo = await afoa.ObtenerCatalogosAsync(alias, ct);
+            CrmComercialCatalogosDTO catalogo = await comercial.ObtenerCatalogosAsync(alias, ct);
             opciones.TiposPlan = catalogo.Tipos
                 .Select(t => new ImplementacionOpcionDTO { Clave = t.Numero.ToString(CultureInfo.InvariantCulture), Nombre = CrmEtapas.SinPrefijo(t.Nombre) })
                 .ToList();
@@ -120,7 +120,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
     {
         try
         {
-            await using SabioDbContext.SabioDbContext db = afnx.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
 
             // Existence is checked first so an unknown number gets a not-found error rather than
             // failing inside the record load.

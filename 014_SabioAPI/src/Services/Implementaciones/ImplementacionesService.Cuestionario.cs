@@ -27,11 +27,11 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
             return;
         try
         {
-            await using var db = afnx.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             var duena = await DuenaDeLaDemoAsync(db, aliasDemo.Trim(), ct);
             if (duena == null)
                 return;
-            var enDemo = this.afnz.Cuestionario(aliasDemo.Trim());
+            var enDemo = this.playground.Cuestionario(aliasDemo.Trim());
             if (!enDemo.Success)
                 return;
             // Ids are matched without regard to case. Each requested id is trimmed before lookup,
@@ -76,7 +76,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
             return;
         try
         {
-            await using var db = afnx.CreateDbContext(alias);
+            await using var db = dbFactory.CreateDbContext(alias);
             var duena = await DuenaDeLaDemoAsync(db, aliasDemo.Trim(), ct);
             if (duena == null)
                 return;

@@ -126,7 +126,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
     {
         try
         {
-            await using SabioDbContext.SabioDbContext db = afnx.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
 
             ImplementacionesModel fila = await db.Implementaciones.AsNoTracking()
                 .FirstOrDefaultAsync(i => i.Numero == numero, ct);
@@ -182,8 +182,8 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
             string operador = usuario.ToString();
 
             PlaygroundPiezas.Resultado res = conectar
-                ? await afog.ConectarAsync(enBase, def, respuestas, operador, ct)
-                : await afog.DesconectarAsync(enBase, def, rubro, desconectadas, respuestas, operador, ct);
+                ? await piezas.ConectarAsync(enBase, def, respuestas, operador, ct)
+                : await piezas.DesconectarAsync(enBase, def, rubro, desconectadas, respuestas, operador, ct);
 
             // A null Estado leaves the piece row and the event untouched; what was applied in the
             // demo is still recorded below.
@@ -270,7 +270,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
 
         try
         {
-            List<CrmOportunidadDTO> tareas = await afoa.ListarAsync(alias,
+            List<CrmOportunidadDTO> tareas = await comercial.ListarAsync(alias,
                 new CrmOportunidadesFiltroDTO { Cuenta = fila.Cuenta, Tipo = fila.Tipoplan, IncluirRealizadas = true, Max = 2000 }, ct);
 
             List<CrmOportunidadDTO> abiertas = tareas.Where(t => t.Realizada == null).ToList();
@@ -312,7 +312,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
 
         try
         {
-            await using SabioDbContext.SabioDbContext db = afnx.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
 
             ImplementacionesModel fila = await db.Implementaciones.FirstOrDefaultAsync(i => i.Numero == numero, ct);
 
@@ -330,7 +330,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
             if (fila.Tipoplan is > 0)
                 return Falla(CreateParameterError("El plan ya está armado: abrilo en el Planner."));
 
-            CrmComercialCatalogosDTO catalogos = await afoa.ObtenerCatalogosAsync(alias, ct);
+            CrmComercialCatalogosDTO catalogos = await comercial.ObtenerCatalogosAsync(alias, ct);
             CrmComercialTipoDTO tipo = catalogos.Tipos.FirstOrDefault(t => t.Numero == pedido.Tipo);
 
             if (tipo == null)
@@ -346,7 +346,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
                     $"«{nombreTipo}» no tiene etapas cargadas en el Planner: pedile a quien dirige los planes que las arme."));
 
             // Si la cuenta ya tiene tareas en ese tipo, se toman como el plan.
-            List<CrmOportunidadDTO> yaHechas = await afoa.ListarAsync(alias,
+            List<CrmOportunidadDTO> yaHechas = await comercial.ListarAsync(alias,
                 new CrmOportunidadesFiltroDTO { Cuenta = fila.Cuenta, Tipo = tipo.Numero, IncluirRealizadas = true, Max = 2000 }, ct);
 
             // Existing tasks of this type are adopted as the plan instead of creating more, so
@@ -361,7 +361,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
                 return await FichaAsync(alias, numero, ct);
             }
 
-            CrmPlannerPermisosDTO permisos = await afoc.PermisosAsync(alias, ct);
+            CrmPlannerPermisosDTO permisos = await accesoPlanner.PermisosAsync(alias, ct);
             // A positive Responsable is used as is; failing that, the user number is passed
             // negated, and with neither the tasks cannot be assigned, so nothing is created.
             int? responsable = permisos.Responsable > 0 ? permisos.Responsable
@@ -379,7 +379,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
             // que quedó a medias.
             try
             {
-                CrmOportunidadDTO carta = await afoa.CrearAsync(alias, new CrmOportunidadGuardarDTO
+                CrmOportunidadDTO carta = await comercial.CrearAsync(alias, new CrmOportunidadGuardarDTO
                 {
                     Tipo = tipo.Numero,
                     Cuenta = fila.Cuenta.Value,
@@ -392,12 +392,12 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
                     Vencimiento = fila.Fecsalida is null ? null : fila.Fecsalida.Value.Date.AddHours(18)
                 }, ct);
                 creadas++;
-                await afob.AnotarAsync(alias, carta.Numero, "creó la tarea desde Implementaciones", ct);
+                await planner.AnotarAsync(alias, carta.Numero, "creó la tarea desde Implementaciones", ct);
 
                 // Cada tarea cuenta apenas se crea: si se corta, el finally toma las que haya.
                 foreach (ImplementacionesPlantillaPlan.Tarea tarea in ImplementacionesPlantillaPlan.Tareas)
                 {
-                    CrmOportunidadDTO creada = await afoa.CrearAsync(alias, new CrmOportunidadGuardarDTO
+                    CrmOportunidadDTO creada = await comercial.CrearAsync(alias, new CrmOportunidadGuardarDTO
                     {
                         Tipo = tipo.Numero,
                         Cuenta = fila.Cuenta.Value,
@@ -408,10 +408,10 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
                         Vencimiento = ImplementacionesPlantillaPlan.Vence(tarea.Paso, hoy, fila.Fecsalida)
                     }, ct);
                     creadas++;
-                    await afob.AnotarAsync(alias, creada.Numero, "creó la tarea desde Implementaciones", ct);
+                    await planner.AnotarAsync(alias, creada.Numero, "creó la tarea desde Implementaciones", ct);
 
                     foreach (string paso in tarea.Checklist)
-                        await afob.AgregarPasoAsync(alias, creada.Numero, paso, ct);
+                        await planner.AgregarPasoAsync(alias, creada.Numero, paso, ct);
                 }
             }
             finally

@@ -172,6 +172,124 @@ public sealed partial class PlaygroundFabricaService : ServiceErrorBase, IPlaygr
     }
 
     /// <summary>
+    /// La corrida que encola <see cref="Iniciar"/>: toma el backup del origen (la base del alias,
+    /// un backup subido o el del FTP), lo restaura como CLI_ (o COPIA_, si es una copia de trabajo)
+    /// en .playground, lo limpia y compacta, y escribe al lado su ficha (.json). Devuelve los avisos
+    /// y el id del modelo que quedó.
+    /// </summary>
+    private async Task<(string Avisos, string Modelo)> CorrerAsync(string origen, string perfil, string nombre,
+        string carpeta, EmpresaConfig servidor, EmpresaConfig local, FtpBackups ftp, string archivo, string creador,
+        bool copia, bool paraCortar, bool paraInvestigar, PlaygroundTrabajos.Avance avance, CancellationToken ct)
+    {
+        _avance = avance;
+        var avisos = new List<string>();
+        var residuos = new List<string>();
+        var clientes = Path.Combine(carpeta, CarpetaClientes);
+        Directory.CreateDirectory(clientes);
+        var archivoBase = (copia ? PrefijoCopia : FirebirdCrudo.Prefijo) + nombre + ".FDB";
+        var destino = Path.Combine(clientes, archivoBase);
+        var temporal = Path.Combine(clientes, nombre + ".fbk");
+        var modelo = (copia ? PrefijoModeloCopia : PrefijoModelo) + nombre.ToLowerInvariant();
+        string fuente;
+        try
+        {
+            // La base anterior del mismo cliente se reemplaza.
+            if (copia && File.Exists(destino))
+            {
+                FbConnection.ClearAllPools();
+                await Task.Run(() => FbConnection.DropDatabase(Cadena(servidor, destino)), ct);
+            }
+            else await BorrarBaseAsync(servidor, destino);
+
+            void Porcentaje(int p) => _avance?.Paso("Restaurando el backup", p);
+            if (archivo is not null)
+            {
+                fuente = "el backup subido " + Path.GetFileName(archivo);
+                Paso("Restaurando el backup");
+                if (Comprimido(archivo)) await RestaurarComprimidoAsync(servidor, archivo, destino, temporal, Paso, Porcentaje);
+                else await RestaurarAsync(servidor, archivo, destino, false);
+            }
+            else if (local is not null)
+            {
+                fuente = $"la base de {origen}";
+                Paso($"Backup de la base de {origen}");
+                // En el mismo servidor el backup lo escribe su Firebird; si no, viaja por la red.
+                if (Normalizar(local.Server) == Normalizar(servidor.Server)) await RespaldarAsync(local, local.Database, temporal, ct);
+                else await RespaldarPorRedAsync(local, temporal, ct);
+                Paso("Restaurando el backup");
+                await RestaurarAsync(servidor, temporal, destino, false);
+            }
+            else
+            {
+                var tarea = FtpBackups.Tarea(origen);
+                var zip = await ftp.ElegirZipAsync(tarea, ct)
+                          ?? throw new InvalidOperationException($"No hay backups de «{origen}» en el FTP (BACKUP-{tarea}).");
+                fuente = $"{zip} del FTP";
+                var bajado = Path.Combine(clientes, zip);
+                Paso($"Bajando {zip} del FTP");
+                await ftp.BajarAsync(tarea, zip, bajado, _ => { }, ct);
+                Paso("Restaurando el backup");
+                try { await RestaurarComprimidoAsync(servidor, bajado, destino, temporal, Paso, Porcentaje); }
+                finally { Borrar(bajado, residuos); }
+            }
+            Borrar(temporal, residuos);
+
+            var plantilla = new PlaygroundPlantillaClienteDTO
+            {
+                Id = modelo, Archivo = Path.Combine(CarpetaClientes, archivoBase), Copia = copia, Creada = DateTime.Now,
+                Perfil = perfil ?? "", Origen = origen, Ficha = FichasClientes.Buscar(origen)?.Folder,
+                Resumen = $"Armada desde {fuente} el {DateTime.Now:dd/MM/yyyy}."
+            };
+            // Una copia de trabajo queda como vino; la plantilla se limpia, se compacta y se cuenta.
+            if (!copia)
+            {
+                Paso("Limpiando y compactando la base");
+                await CompactarAsync(servidor, destino, ct);
+                var crudo = new FirebirdCrudo(servidor, destino);
+                plantilla.Articulos = (int)await crudo.NumeroAsync("SELECT COUNT(*) FROM ARTICULOS", ct);
+                plantilla.Comprobantes = (int)await crudo.NumeroAsync("SELECT COUNT(*) FROM MOVCONTABLES", ct);
+                plantilla.ConFoto = (await crudo.NumeroAsync("SELECT COUNT(DISTINCT CODART) FROM IMG_ART", ct)).ToString(CultureInfo.InvariantCulture);
+            }
+            File.WriteAllText(Path.Combine(carpeta, Path.ChangeExtension(plantilla.Archivo, ".json")), JsonSerializer.Serialize(plantilla, Json));
+            lock (_candado) _estado.Modelo = modelo;
+            Terminar(true, null, residuos, avisos);
+            avisos.Insert(0, copia ? $"Quedó la copia de {origen} (modelo {modelo})." : $"Quedó la plantilla de {origen} (modelo {modelo}).");
+            return (string.Join(" ", avisos), modelo);
+        }
+        catch (Exception e)
+        {
+            Borrar(temporal, residuos);
+            Terminar(false, e.Message, residuos, avisos);
+            throw;
+        }
+        finally { _avance = null; }
+    }
+
+    /// <summary>
+    /// Compacta una base: un backup que barre las versiones viejas de las filas y un restore encima.
+    /// También lo usa el corte.
+    /// </summary>
+    internal static async Task CompactarAsync(EmpresaConfig servidor, string archivo, CancellationToken ct)
+    {
+        var fbk = Path.ChangeExtension(archivo, ".compactar.fbk");
+        try
+        {
+            var backup = new FbBackup(Cadena(servidor, archivo)) { Options = FbBackupFlags.IgnoreLimbo };
+            backup.BackupFiles.Add(new FbBackupFile(fbk, null));
+            await backup.ExecuteAsync(ct);
+            FbConnection.ClearAllPools();
+            await RestaurarAsync(servidor, fbk, archivo, true);
+        }
+        finally { if (File.Exists(fbk)) File.Delete(fbk); }
+    }
+
+    private static void Borrar(string archivo, List<string> residuos)
+    {
+        try { if (File.Exists(archivo)) File.Delete(archivo); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { residuos.Add(archivo); }
+    }
+
+    /// <summary>
     /// El archivo de una empresa en la carpeta de las bases y que no es demo.
     /// </summary>
     public static string BaseLocal(string carpeta, string origen)
