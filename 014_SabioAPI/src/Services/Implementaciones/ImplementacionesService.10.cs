@@ -84,7 +84,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
                 Plantilla = Limpiar(plantilla, 40),
                 Ticket = ticket > 0 ? ticket : null,
                 Fecalta = DateTime.Now,
-                Pedido = Limpiar(pedido, 1000, recortar: true)
+                Pedido = Limpiar(pedido, 1000)
             };
 
             // The row and its first event are written before the pieces, so a failure while noting

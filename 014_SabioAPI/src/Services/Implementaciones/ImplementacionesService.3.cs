@@ -416,7 +416,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
         Cumplir(pasos.First(p => p.Paso == 1), ahora);
         Empezar(pasos.First(p => p.Paso == 2), ahora);
         await AgregarEventoAsync(db, fila.Numero, "DEMO", detalle, usuario, ct);
-        await SincronizarConLaDemoAsync(db, fila.Numero, fila.Alias, ct);
+        await TraerCuestionarioDeLaDemoAsync(fila.Alias, db, fila.Numero, ct);
     }
 
     /// <summary>La implementación abierta más reciente de una cuenta, si la hay.</summary>

@@ -76,6 +76,52 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
     }
 
     /// <summary>
+    /// Arma el relevamiento de una implementación contra <paramref name="enBase"/>: las secciones
+    /// del cuestionario con sus respuestas, las piezas del rubro y el avance. Todo se lee sin
+    /// seguimiento: nada vuelve a la base.
+    /// </summary>
+    private static async Task<ImplementacionRelevamientoDTO> ArmarRelevamientoAsync(SabioDbContext.SabioDbContext db, ImplementacionesModel fila, string? enBase, CancellationToken ct)
+    {
+        var d = new DetalleImplementacion { fila = fila, enBase = enBase };
+        d.respuestas = (await db.Impl_Respuestas.AsNoTracking().Where(r => r.Implem == fila.Numero).ToListAsync(ct))
+            .ToDictionary(r => r.Pregunta.Trim(), StringComparer.OrdinalIgnoreCase);
+        d.filasPieza = (await db.Impl_Piezas.AsNoTracking().Where(p => p.Implem == fila.Numero).ToListAsync(ct))
+            .ToDictionary(p => p.Pieza.Trim(), StringComparer.OrdinalIgnoreCase);
+        d.rubro = RubroDe(fila.Plantilla);
+        d.catalogo = CatalogoPiezas.Todas(d.rubro);
+        d.usuarios = d.respuestas.Values.Select(r => r.Usuari).Concat(d.filasPieza.Values.Select(p => p.Usuari))
+            .Where(u => u is > 0).Select(u => u!.Value).Distinct().ToList();
+        d.nombres = d.usuarios.Count == 0 ? new Dictionary<short, string>() : (await db.Usuarios.AsNoTracking()
+            .Where(u => d.usuarios.Contains(u.Numero)).Select(u => new { u.Numero, u.Nombre }).ToListAsync(ct))
+            .ToDictionary(u => u.Numero, u => (u.Nombre ?? string.Empty).Trim());
+        d.codigos = d.catalogo.SelectMany(p => p.Pantallas).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        // Label gana; Descri sólo cuando Label está en blanco.
+        d.pantallas = d.codigos.Count == 0 ? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) : (await db.Usecase.AsNoTracking()
+            .Where(u => d.codigos.Contains(u.Codigo)).Select(u => new { u.Codigo, u.Label, u.Descri }).ToListAsync(ct))
+            .GroupBy(u => u.Codigo.Trim(), StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => string.IsNullOrWhiteSpace(g.First().Label) ? (g.First().Descri ?? string.Empty).Trim() : g.First().Label.Trim(), StringComparer.OrdinalIgnoreCase);
+        d.arbol = PlaygroundCatalogo.Arbol(d.respuestas.ToDictionary(r => r.Key, r => Leida(r.Value.Respuesta), StringComparer.OrdinalIgnoreCase));
+        var secciones = PlaygroundCatalogo.Cuestionario().Select(d.SeccionDto).ToList();
+        d.preguntas = secciones.SelectMany(s => s.Preguntas).ToDictionary(p => p.Id, StringComparer.OrdinalIgnoreCase);
+        var piezas = d.catalogo.Select(d.PiezaDto).ToList();
+        // El avance cuenta sólo las preguntas que aplican.
+        var aplicables = d.preguntas.Values.Where(p => p.Aplica).ToList();
+        return new ImplementacionRelevamientoDTO {
+            Success = true, Numero = fila.Numero, Base = enBase, Rubro = d.rubro?.Nombre, Abierta = ImplementacionEstados.Abierta(fila.Estado),
+            Secciones = secciones, Piezas = piezas,
+            Avance = new ImplementacionAvanceDTO {
+                Preguntas = aplicables.Count,
+                Respondidas = aplicables.Count(d.EstaRespondida),
+                SinConfirmar = aplicables.Count(p => p.Respuesta != null && !p.Confirmada),
+                Configurar = aplicables.Count(p => p.PorConfigurar),
+                Configuradas = aplicables.Count(p => p.PorConfigurar && p.Configurada),
+                PiezasLleva = piezas.Count(p => p.Lleva),
+                PiezasConectadas = piezas.Count(p => p.Lleva && p.Estado == "CONECTADA"),
+            },
+        };
+    }
+
+    /// <summary>
     /// Graba respuestas del relevamiento: una clave que no es una pregunta se niega. Quedan con
     /// origen EQUIPO y confirmadas. Si la implementación tiene una demo viva, las respuestas se
     /// aplican primero en ella.

@@ -17,6 +17,7 @@ namespace SabioAPI.Services.Implementaciones
     {
         private sealed partial class EventosConUsuario
         {
+            public Dictionary<short, string> nombres;
             internal ImplementacionEventoDTO ADto(Impl_EventosModel e)
             {
                 ImplementacionEventoDTO d = new ImplementacionEventoDTO { Numero = e.Numero, Fecha = e.Fecha };

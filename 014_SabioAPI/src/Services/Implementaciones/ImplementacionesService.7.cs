@@ -163,7 +163,7 @@ namespace SabioAPI.Services.Implementaciones
             {
                 Numero = e.Numero,
                 Fecha = e.Fecha,
-                Clase = e.Clase,
+                Clase = e.Tipo,
                 Detalle = e.Detalle,
                 Usuario = e.Usuari.HasValue && nombres.TryGetValue(e.Usuari.Value, out string? nombre) ? nombre : null
             }).ToList();

@@ -61,7 +61,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
             var plantilla     = Limpiar(datos.Plantilla, 40);
             var contacto      = Limpiar(datos.Contacto, 120);
             var cuit          = CuitONulo(datos.Cuit);
-            var pedido        = Limpiar(datos.Pedido, nullSiVacio: true);
+            var pedido        = Limpiar(datos.Pedido, 1000);
             var salida        = datos.Salida?.Date;
 
             // Lo que cambió vive y muere acá, no fuera del try/catch.
@@ -72,11 +72,11 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
             Anotar(!string.Equals(impl.Nombre.Trim(), nombre, StringComparison.Ordinal), "el nombre", nombre);
             Anotar(!Nullable.Equals(nueva, impl.Cuenta), "la cuenta del CRM",
                 nueva is { } n ? await NombreCuentaAsync(sab, n, ct) ?? $"cuenta {n}" : null);
-            Anotar(Distinto(impl.Contacto, contacto), "el contacto", contacto);
-            Anotar(Distinto(impl.Cuit, cuit), "el CUIT", cuit is null ? null : CuitHelper.FormatearParaGrabar(cuit));
-            Anotar(Distinto(impl.Plantilla, plantilla), "el punto de partida",
+            Anotar(Cambio(impl.Contacto, contacto), "el contacto", contacto);
+            Anotar(Cambio(impl.Cuit, cuit), "el CUIT", cuit is null ? null : CuitHelper.FormatearParaGrabar(cuit));
+            Anotar(Cambio(impl.Plantilla, plantilla), "el punto de partida",
                 plantilla is null ? null : NombrePlantilla(plantilla));
-            Anotar(Distinto(impl.Motor, motor), "el motor", motor is null ? null : ImplementacionMotores.Nombre(motor));
+            Anotar(Cambio(impl.Motor, motor), "el motor", motor is null ? null : ImplementacionMotores.Nombre(motor));
             Anotar(!Nullable.Equals(implementador, impl.Implementador), "el implementador",
                 implementador is { } u ? await NombreUsuarioAsync(sab, u, ct) ?? $"usuario {u}" : null);
             // Only the date parts are compared, so a stored time of day never shows up as a

@@ -614,6 +614,19 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 	private static List<Ficha> Fichas() => !Directory.Exists(PlaygroundRutas.Archivos) ? new()
 		: Directory.EnumerateDirectories(PlaygroundRutas.Archivos).Select(d => LeerFicha(Path.GetFileName(d))).OfType<Ficha>().ToList();
 
+	/// <summary>Si la tienda de la demo va sin vendedores (a pedido).</summary>
+	internal static bool TiendaSinVendedores(string alias) => LeerFicha(alias)?.TiendaSinVendedores == true;
+
+	/// <summary>Anota en la ficha si la tienda de la demo va sin vendedores; false si no hay una demo con ese alias.</summary>
+	internal static bool MarcarTiendaSinVendedores(string alias, bool sinVendedores)
+	{
+		var ficha = LeerFicha(alias);
+		if (ficha is null) return false;
+		ficha.TiendaSinVendedores = sinVendedores;
+		GrabarFicha(ficha);
+		return true;
+	}
+
 	private static string TipoDe(Ficha ficha) => PlaygroundTipos.Normalizar(ficha.Tipo);
 
 	/// <summary>El archivo de la base de una demo en la carpeta de las bases: <c>PLAY_ALIAS.FDB</c>.</summary>
