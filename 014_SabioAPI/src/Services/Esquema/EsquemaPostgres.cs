@@ -186,7 +186,7 @@ public static partial class EsquemaPostgres
             @"\s+GENERATED\s+BY\s+DEFAULT\s+AS\s+IDENTITY\s*$", "", RegexOptions.IgnoreCase);
         var dominio = EsquemaFirebird.Dominios
             .FirstOrDefault(d => string.Equals(d.Nombre, tipo, StringComparison.OrdinalIgnoreCase));
-        if (dominio.Nombre is not null) tipo = dominio.Tipo;   // un dominio se cambia por su tipo
+        if (dominio.Nombre is not null) tipo = dominio.Definicion;   // un dominio se cambia por su tipo
 
         var equivalente = new PlaygroundMigracion.Columna
         {

@@ -187,6 +187,41 @@ public static partial class PuestaAlDiaPostgres
     }
 
     /// <summary>
+    /// Aplica la biblioteca de objetos, script por script: las columnas de
+    /// <c>PlaygroundMigracion.ColumnasConEscalaDeOrigen</c> conservan la escala que
+    /// tienen hoy, y las vistas y funciones propias que dependen de las vistas de la
+    /// biblioteca se vuelven a crear después.
+    /// </summary>
+    /// <param name="cn">Conexión abierta a la base.</param>
+    /// <param name="ct">Cancelación.</param>
+    /// <returns>Lo que no entró, un renglón por script u objeto.</returns>
+    public static async Task<List<string>> AplicarBibliotecaAsync(NpgsqlConnection cn, CancellationToken ct)
+    {
+        var fallidos = new List<string>();
+        var biblioteca = Biblioteca();
+        var vistas = biblioteca.SelectMany(b => PlaygroundMigracion.Creados(b.Sql, "VIEW")).ToList();
+        var deLaBiblioteca = vistas.Concat(biblioteca.SelectMany(b => PlaygroundMigracion.Creados(b.Sql, "FUNCTION"))).ToHashSet();
+        var escalas = await EscalasActualesAsync(cn, ct);
+        var propios = await PropiosQueDependenAsync(cn, vistas, deLaBiblioteca, ct);
+        foreach (var (nombre, sql) in biblioteca)
+        {
+            var texto = escalas.Aggregate(sql, (s, e) => s.Replace(
+                string.Format(System.Globalization.CultureInfo.InvariantCulture, e.Key, 2),
+                string.Format(System.Globalization.CultureInfo.InvariantCulture, e.Key, e.Value)));
+            try { await EjecutarAsync(cn, texto, ct); }
+            catch (PostgresException pe) { fallidos.Add($"[biblioteca] {nombre}: {pe.MessageText}"); }
+        }
+        foreach (var (objeto, sql) in propios)
+        {
+            // Una vista propia que la biblioteca no tiró sigue en pie.
+            try { await EjecutarAsync(cn, sql, ct); }
+            catch (PostgresException pe) when (pe.SqlState != PostgresErrorCodes.DuplicateTable) { fallidos.Add($"[propio] {objeto}: {pe.MessageText}"); }
+            catch (PostgresException) { }
+        }
+        return fallidos;
+    }
+
+    /// <summary>
     /// Las vistas y funciones que dependen de las vistas dadas y no son de la
     /// biblioteca, ordenadas por nivel de dependencia.
     /// </summary>

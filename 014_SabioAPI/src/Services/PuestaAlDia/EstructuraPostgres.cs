@@ -34,7 +34,7 @@ public sealed class EstructuraPostgres
         foreach (var o in modelo.Objetos.Concat(modelo.Secuencias)) sb.AppendLine(o.Sql);
         // la biblioteca de objetos lleva su propia huella: un cambio que cae sólo sobre
         // ella no cambia la del modelo
-        var biblioteca = string.Concat(PuestaAlDiaPostgres.Biblioteca().Select(b => b.Id + b.Ddl));
+        var biblioteca = string.Concat(PuestaAlDiaPostgres.Biblioteca().Select(b => b.Nombre + b.Sql));
         // The criterion number is appended to the hash, so raising Criterio turns every stored
         // stamp into a mismatch and forces a full recheck.
         return (modelo, $"{Hash(sb.ToString())}:{Criterio}", Hash(biblioteca));

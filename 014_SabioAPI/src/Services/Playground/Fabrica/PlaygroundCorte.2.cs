@@ -128,10 +128,10 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
         var (cuentas, bancos) = await afew.ComoSeldetiaAsync(alias, async servicios =>
         {
             await using var db = afev.CreateDbContext(alias);
-            var enCuentas = await SaldosCuentasAsync(
-                db, servicios, c, foto, ctx, ct);
-            var enBancos = await SaldosBancosAsync(
-                db, servicios.GetRequiredService<IPkSequenceService>(), c, foto, ctx, ct);
+            var enCuentas = await CuentasCorrientesAsync(
+                db, servicios, ctx, foto, c, ct);
+            var enBancos = await GenerarLibroBanco(
+                c, db, ct, servicios.GetRequiredService<IPkSequenceService>(), ctx, foto);
             return (enCuentas, enBancos);
         }, ct);
         (ctx.Trabajo.Resultado ??= new()).SaldosCuentas = cuentas;

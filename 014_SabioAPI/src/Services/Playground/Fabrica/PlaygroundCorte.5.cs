@@ -10,8 +10,8 @@ namespace SabioAPI.Services.Playground.Fabrica
     // de CORTEHISTO (4 de clientes y 4 de proveedores, con + y - real y presupuesto).
     public sealed partial class PlaygroundCorte : IProcesoLargo
     {
-        public async Task<PlaygroundCorteDiagnosticoDTO> CorreEnTrabajoAsync(
-            string alias, DateTime? fecha, TratamientoProduccion trabajo, CancellationToken ct)
+        public async Task<PlaygroundCorteDiagnosticoDTO> DiagnosticarAsync(
+            string alias, DateTime? fecha, CancellationToken ct, string? trabajo = null)
         {
             PlaygroundCorteDiagnosticoDTO diag = new PlaygroundCorteDiagnosticoDTO
             {
@@ -20,7 +20,7 @@ namespace SabioAPI.Services.Playground.Fabrica
                 FechaCorte = fecha?.Date ?? default
             };
 
-            PlaygroundDemoResponseDTO respuesta = this.demos.Obtener(alias);
+            PlaygroundDemoResponseDTO respuesta = this.afeu.Obtener(alias);
             if (!respuesta.Success || respuesta.Demo == null)
             {
                 diag.Problemas.Add(respuesta.Error?.Detail ?? $"No hay una base «{alias}» en el Playground.");
@@ -50,7 +50,7 @@ namespace SabioAPI.Services.Playground.Fabrica
                 return diag;
             }
 
-            GlobalUsings.EmpresaConfig? conexion = this.empresas.ObtenerConfigPorAlias(alias);
+            GlobalUsings.EmpresaConfig? conexion = this.afet.ObtenerConfigPorAlias(alias);
             if (conexion != null && File.Exists(conexion.Database))
             {
                 // Size is in whole megabytes, rounded down; a file under 1 MB gives 0, which skips
@@ -58,10 +58,10 @@ namespace SabioAPI.Services.Playground.Fabrica
                 diag.TamanoMb = new FileInfo(conexion.Database).Length / (1024 * 1024);
             }
 
-            await using ProduccionContexto contextoOrigen = this.abrir.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext contextoOrigen = this.afev.CreateDbContext(alias);
             // Fills the movement range and suggested dates even when no date was given, so the
             // caller can offer one.
-            await RangoYSugeridasAsync(contextoOrigen, diag, ct);
+            await CompletarAsientosAsync(diag, contextoOrigen, ct);
 
             if (fecha.HasValue)
             {
@@ -167,10 +167,9 @@ namespace SabioAPI.Services.Playground.Fabrica
                 diag.Avisos.Add("No hay asientos posteriores al corte: la producción va a arrancar sólo con los saldos iniciales.");
             }
 
-            PlaygroundDemosResponseDTO estado = this.demos.Listar();
-            // Only bases whose type differs from the plain client type count against the client
-            // quota.
-            int bases = estado.Demos.Count(d => d.Tipo != PlaygroundTipos.Cliente);
+            PlaygroundDemosResponseDTO estado = this.afeu.Listar();
+            // Only client bases count against the client quota.
+            int bases = estado.Demos.Count(d => PlaygroundTipos.EsDeCliente(d.Tipo));
             // A production source yields only the historical base as new, any other source yields
             // both historical and production.
             int nuevas = origen.ParaCortar ? 1 : 2;
@@ -178,7 +177,7 @@ namespace SabioAPI.Services.Playground.Fabrica
             {
                 diag.Problemas.Add($"El corte deja {(nuevas == 1 ? "una base nueva" : "dos bases nuevas")} y ya hay {bases} de {estado.MaxBasesClientes} bases de clientes. Borrá alguna antes.");
             }
-            string? raizDatos = PlaygroundRutas.Carpeta(this.configuracion, this.empresas, out string explicacionDatos);
+            string? raizDatos = PlaygroundRutas.Carpeta(this.afes, this.afet, out string explicacionDatos);
             if (raizDatos != null && diag.TamanoMb > 0)
             {
                 // Room is reserved as whole copies of the source file: two for a production

@@ -1,3 +1,6 @@
+using Microsoft.EntityFrameworkCore;
+using QuataTia.DTOs.ComprobantesCon;
+
 namespace SabioAPI.Services.Playground.Fabrica;
 
 public sealed partial class PlaygroundCorte : IProcesoLargo

@@ -112,7 +112,7 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
                 break;
 
             case "compactar":
-                await CompactarAsync(datos, ctx, ct);
+                await EjecutarAsync(ctx, datos, ct);
                 break;
 
             default:

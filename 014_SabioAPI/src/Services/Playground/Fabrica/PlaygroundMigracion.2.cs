@@ -13,7 +13,7 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
     {
         // The standard schema model, not the client's copy, decides which names belong to the
         // product.
-        DbSchemaModel modelo = new SchemaModelLoader(affj).Cargar();
+        DbSchemaModel modelo = new SchemaModelLoader(rutaModelo).Cargar();
         // Nombres que ya están en Postgres por el estándar portado; si un objeto
         // nuestro se llama igual (Ayuda, por ejemplo), no se crea encima.
         HashSet<string> delProducto = modelo.Procedures.Select(x => x.Name).Concat(modelo.Views.Select(x => x.Name)).Concat(modelo.Functions.Select(x => x.Name)).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -27,7 +27,7 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
             .GroupBy(a => a.Procedure).ToDictionary(g => g.Key, g => (IReadOnlyList<ProcedimientoParametroInfo>)g.ToList());
         Dictionary<string, IReadOnlyList<VistaColumnaInfo>> cols = copia.ViewColumns
             .GroupBy(a => a.View).ToDictionary(g => g.Key, g => (IReadOnlyList<VistaColumnaInfo>)g.ToList());
-        CatalogoFirebird contexto = TraductorFirebird.Modelo(copia);
+        TraductorFirebird.Contexto contexto = TraductorFirebird.Modelo(copia);
 
         // Lo que no entra se explica al final: el nombre y por qué.
         Dictionary<string, string> errores = new(StringComparer.OrdinalIgnoreCase);
@@ -39,7 +39,7 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
         // SUBSTRING, GETTIMESTAMP, ISDIGIT, EXP, LEFT…) y sus firmas siguen
         // el catálogo de Firebird, así que la que está se toma por nombre y,
         // si no está, se explica.
-        foreach (FuncionInfo udf in copia.Functions.Where(f => f.IsExternal || f.Language.ToUpperInvariant().Contains("UDF")))
+        foreach (FuncionInfo udf in copia.Functions.Where(f => f.IsExternal))
         {
             // The name is lowercased because Postgres keeps unquoted function names in lowercase;
             // any overload with that name counts as present.
@@ -91,7 +91,7 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
         r.ObjetosSinPortar = errores.Select(e => e.Key + ": " + e.Value).ToList();
 
         // Los triggers propios se traducen con las mismas reglas que los del anexo.
-        foreach (TriggerInfo triggerInfo in copia.Triggers.Where(t => t.Sql.Length > 0 && triggers.Add(t.Name)))
+        foreach (TriggerInfo triggerInfo in copia.Triggers.Where(t => t.Source.Length > 0 && triggers.Add(t.Name)))
         {
             string cual = triggerInfo.Name + " (" + triggerInfo.Table + ")";
             // relkind 'r' limits the match to ordinary tables; the name is lowercased to match
@@ -158,7 +158,7 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
         // cleanup still leaves the size in the result.
         await BorrarCopiaAsync(c.Servidor, c.Copia);
         if (Directory.Exists(c.Dir)) Directory.Delete(c.Dir, recursive: true);
-        await pg.EjecutarAsync(Marcar(), ct);
+        await pg.EjecutarAsync(Marcar(null), ct);
         ctx.Bitacora($"{c.Destino}: {r.TamanoPostgresMb:N0} MB en Postgres (el origen tenía {r.TamanoOrigenMb:N0} MB).");
         ctx.Avance(c.Destino + " lista en el Postgres del Playground (" + r.TamanoPostgresMb.ToString("N0") + " MB)", 100);
     }

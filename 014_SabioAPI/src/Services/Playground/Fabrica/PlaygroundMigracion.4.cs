@@ -510,7 +510,7 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
         // nextval returns Valor + Incremento. For example, Valor 41 and Incremento 1 give 42.
         // MINVALUE is long.MinValue so that a negative current value is still accepted as START
         // WITH.
-        return FormattableString.Invariant($"CREATE SEQUENCE {nombre} AS bigint INCREMENT BY {g.Incremento} MINVALUE {long.MinValue} MAXVALUE {long.MaxValue} START WITH {g.Valor}; " +
+        return FormattableString.Invariant($"CREATE SEQUENCE {nombre} AS bigint INCREMENT BY {g.Incremento} MINVALUE {long.MinValue} MAXVALUE {long.MaxValue} START WITH {g.Valor}; ") + FormattableString.Invariant(
             $"SELECT setval({PostgresCrudo.Literal(nombre)}, {g.Valor}, true)");
     }
 }

@@ -177,4 +177,23 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
         resultado.Secuencias = (int)await Numero(pg, "SELECT count(*) FROM pg_sequences WHERE schemaname = 'public'", ct);
         ctx.Avance($"{resultado.Indices} índices, {resultado.ClavesForaneas} claves foráneas, {resultado.Secuencias} secuencias", 100);
     }
+
+    private static async Task Correr(NpgsqlConnection pg, string sql, CancellationToken ct)
+    {
+        await using var cmd = new NpgsqlCommand(sql, pg);
+        await cmd.ExecuteNonQueryAsync(ct);
+    }
+
+    /* Corre la sentencia; devuelve el error de Postgres, o null si entró. */
+    private static async Task<string?> Intentar(NpgsqlConnection pg, string sql, CancellationToken ct)
+    {
+        try { await Correr(pg, sql, ct); return null; }
+        catch (PostgresException ex) { return ex.MessageText; }
+    }
+
+    private static async Task<long> Numero(NpgsqlConnection pg, string sql, CancellationToken ct)
+    {
+        await using var cmd = new NpgsqlCommand(sql, pg);
+        return Convert.ToInt64(await cmd.ExecuteScalarAsync(ct), CultureInfo.InvariantCulture);
+    }
 }

@@ -33,10 +33,10 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
             // reports 2 * 100 / 8 = 25.
             ctx.Avance($"{tabla.Nombre} ({i + 1} de {catalogo.Tablas.Count})", i * 100 / catalogo.Tablas.Count);
             var copiado = await CopiarTablaAsync(firebird, postgres, tabla, clave, ctx, i * 100 / catalogo.Tablas.Count, ct);
-            if (copiado.sucio > 0) ctx.Bitacora($"{tabla.Nombre}: {copiado.sucio:N0} textos tenían caracteres nulos (\\0), que Postgres no admite: se sacaron.");
+            if (copiado.nulos > 0) ctx.Bitacora($"{tabla.Nombre}: {copiado.nulos:N0} textos tenían caracteres nulos (\\0), que Postgres no admite: se sacaron.");
             // The note is written only after the copy returns, so a table that fails midway has no
             // note and is copied again on the next run.
-            ctx.Anotar($"datos:{tabla.Nombre}", string.Create(CultureInfo.InvariantCulture, $"{copiado.filas}|{copiado.sucio}")); // filas e impurezas por tabla: se totalizan al cerrar
+            ctx.Anotar($"datos:{tabla.Nombre}", string.Create(CultureInfo.InvariantCulture, $"{copiado.filas}|{copiado.nulos}")); // filas e impurezas por tabla: se totalizan al cerrar
         }
 
         var res = Resultado(ctx);

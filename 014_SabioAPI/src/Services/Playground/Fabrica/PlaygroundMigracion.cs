@@ -98,11 +98,11 @@ public sealed partial class PlaygroundMigracion(
                 break;
 
             case "datos":
-                await DatosAsync(c, ctx, ct);
+                await ImportarAsync(ctx, c, ct);
                 break;
 
             case "claves":
-                await ClavesAsync(c, ctx, ct);
+                await CrearClavesAsync(ctx, c, ct);
                 break;
 
             case "objetos":
@@ -172,7 +172,7 @@ public sealed partial class PlaygroundMigracion(
             diag.Problemas.Add(error);
 
         if (origen != null && File.Exists(origen))
-            diag.TamanoMb = new FileInfo(origen).Length / (1024 * 1024);
+            diag.TamanoMb = (int)(new FileInfo(origen).Length / (1024 * 1024));
 
         if (!PostgresCrudo.NombreValido(destino))
             diag.Problemas.Add($"«{destino}» no sirve como nombre de la base en Postgres: letras minúsculas, números y guiones bajos.");
@@ -408,12 +408,67 @@ public sealed partial class PlaygroundMigracion(
         => JsonSerializer.Deserialize<Catalogo>(File.ReadAllText(Path.Combine(ctx.Carpeta, "catalogo.json")), Json)
            ?? throw new InvalidOperationException("No está el catálogo de la copia: repetí el paso «Base y tablas en Postgres».");
 
+    /* Lo propio de la base que dejó el paso esquema. */
+    private static Propio LeerPropio(ContextoPaso ctx)
+        => JsonSerializer.Deserialize<Propio>(File.ReadAllText(Path.Combine(ctx.Carpeta, "propio.json")), Json)
+           ?? throw new InvalidOperationException("No está lo propio de la copia: repetí el paso «Base y tablas en Postgres».");
+
     /* Los nombres de los objetos del tipo dado que un SQL crea. */
     internal static IEnumerable<string> Creados(string sql, string tipo) =>
         Regex.Matches(sql, @"CREATE\s+(?:OR\s+REPLACE\s+)?" + tipo + @"\s+""?([A-Za-z0-9_$]+)", RegexOptions.IgnoreCase)
             .Select(m => m.Groups[1].Value.ToLowerInvariant());
 
     /* ─────────────────────────────── Pasos ───────────────────────────────── */
+
+    /* cli_modelo: se crea si falta y se pone al día con el modelo en código y su biblioteca. */
+    private static async Task AsegurarModeloAsync(Comunes.Models.PlaygroundPostgresConfig pg, EsquemaPostgres.Modelo modelo, CancellationToken ct)
+    {
+        var crudo = new PostgresCrudo(pg, BaseModelo);
+
+        if (!await crudo.ExisteAsync(ct))
+            await crudo.CrearAsync(ct);
+
+        await using var cn = await crudo.AbrirAsync(ct);
+        var r = await PuestaAlDiaPostgres.AplicarAsync(cn, await PuestaAlDiaPostgres.PlanAsync(cn, modelo, ct), ct);
+        var fallidos = r.Fallidos.Concat(await PuestaAlDiaPostgres.AplicarBibliotecaAsync(cn, ct)).ToList();
+
+        if (fallidos.Count > 0)
+            throw new InvalidOperationException($"{BaseModelo} no quedó al día con el modelo: " + string.Join("; ", fallidos));
+    }
+
+    /* Para cargar rápido: los índices que no son de una restricción y las claves foráneas y
+       únicas se sacan y quedan anotados para crearlos en el paso claves; los triggers se apagan
+       y queda anotado cómo volver a prenderlos. Las claves primarias quedan. */
+    private static async Task<Diferido> DiferirAsync(PostgresCrudo pg, CancellationToken ct)
+    {
+        var d = new Diferido();
+        var sql = new StringBuilder();
+
+        foreach (var f in await pg.FilasAsync("SELECT conrelid::regclass::text, conname, pg_get_constraintdef(oid) FROM pg_constraint "
+            + "WHERE connamespace = 'public'::regnamespace AND contype IN ('u', 'f') ORDER BY contype DESC", ct))
+        {
+            d.Restricciones.Add($"ALTER TABLE {f[0]} ADD CONSTRAINT {PostgresCrudo.Id(f[1]!)} {f[2]}");
+            sql.AppendLine($"ALTER TABLE {f[0]} DROP CONSTRAINT IF EXISTS {PostgresCrudo.Id(f[1]!)} CASCADE;");
+        }
+
+        foreach (var f in await pg.FilasAsync("SELECT indexname, indexdef FROM pg_indexes i WHERE schemaname = 'public' "
+            + "AND NOT EXISTS (SELECT 1 FROM pg_constraint c WHERE c.conindid = (quote_ident(i.indexname))::regclass)", ct))
+        {
+            d.Indices.Add(f[1]!);
+            sql.AppendLine($"DROP INDEX IF EXISTS {PostgresCrudo.Id(f[0]!)};");
+        }
+
+        foreach (var f in await pg.FilasAsync("SELECT tgrelid::regclass::text, tgname FROM pg_trigger WHERE NOT tgisinternal AND tgenabled <> 'D'", ct))
+        {
+            d.Triggers.Add($"ALTER TABLE {f[0]} ENABLE TRIGGER {PostgresCrudo.Id(f[1]!)}");
+            sql.AppendLine($"ALTER TABLE {f[0]} DISABLE TRIGGER {PostgresCrudo.Id(f[1]!)};");
+        }
+
+        if (sql.Length > 0)
+            await pg.EjecutarAsync(sql.ToString(), ct);
+
+        return d;
+    }
 
     /* La copia de trabajo del origen: backup y restore. */
     private async Task CopiaAsync(Datos c, ContextoPaso ctx, CancellationToken ct)

@@ -14,7 +14,11 @@ namespace SabioAPI.Services.Consola.Estructura.Modelo
 
     public sealed record FuncionInfo(
         string Name,
-        string Source);
+        string Source)
+    {
+        /// Externa (UDF o de otro motor): Firebird no guarda su código.
+        public bool IsExternal => string.IsNullOrWhiteSpace(Source);
+    }
 
     /// <summary>
     /// Precision, Scale and Size are strings rather than numbers.
@@ -40,5 +44,9 @@ namespace SabioAPI.Services.Consola.Estructura.Modelo
 
     public sealed record ProcedimientoInfo(
         string Name,
-        string Source);
+        string Source)
+    {
+        /// Externo (de otro motor): Firebird no guarda su código.
+        public bool IsExternal => string.IsNullOrWhiteSpace(Source);
+    }
 }
