@@ -9,6 +9,52 @@ namespace SabioAPI.Services.Playground.Fabrica;
 
 public sealed partial class PlaygroundMigracion : IProcesoLargo
 {
+    /* Vistas, rutinas y triggers: los triggers apagados para cargar se prenden otra vez, entra el
+       anexo del cliente (SQL de Postgres escrito a mano, tal cual) y lo propio de la copia se traduce. */
+    private async Task ObjetosAsync(Datos c, ContextoPaso ctx, CancellationToken ct)
+    {
+        Catalogo cat = LeerCatalogo(ctx);
+        Propio propio = LeerPropio(ctx);
+        PostgresCrudo pg = new(c.Pg, c.Destino);
+        PlaygroundMigracionResultadoDTO r = Resultado(ctx);
+
+        ctx.Avance("prendiendo los triggers del modelo", 5);
+        foreach (string sql in propio.Diferido.Triggers)
+            if (await pg.IntentarAsync(sql, ct) is { } falla) Avisar(r, sql + ": " + falla);
+
+        // Los triggers activos de la copia que Postgres no tiene quedan sin portar hasta que se porten.
+        HashSet<string> triggers = (await pg.FilasAsync("SELECT tgname FROM pg_trigger WHERE NOT tgisinternal", ct))
+            .Select(f => f[0]!).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        List<Disparador> activos = cat.Disparadores.Where(d => !d.Inactivo && !d.SinCuerpo && d.Tabla != null).ToList();
+        r.TriggersPropios.Clear();
+        r.SinPortar = activos.Where(d => !triggers.Contains(d.Nombre)).Select(d => d.Nombre + " (" + d.Tabla + ")").ToList();
+
+        HashSet<string> delAnexo = new(StringComparer.OrdinalIgnoreCase);
+        string anexo = RutaAnexo(c.Cliente);
+        if (File.Exists(anexo))
+        {
+            ctx.Avance("anexo del cliente", 20);
+            string sql = File.ReadAllText(anexo);
+            if (await pg.IntentarAsync(sql, ct) is { } falla)
+                Avisar(r, "Anexo " + anexo + ": " + falla);
+            else
+            {
+                foreach (string tipo in new[] { "VIEW", "FUNCTION", "PROCEDURE" }) delAnexo.UnionWith(Creados(sql, tipo));
+                HashSet<string> delAnexoTriggers = Creados(sql, "TRIGGER").ToHashSet(StringComparer.OrdinalIgnoreCase);
+                foreach (Disparador d in activos.Where(d => delAnexoTriggers.Contains(d.Nombre) && triggers.Add(d.Nombre)))
+                {
+                    r.SinPortar.Remove(d.Nombre + " (" + d.Tabla + ")");
+                    r.TriggersPropios.Add(d.Nombre + " (anexo)");
+                }
+            }
+        }
+
+        ctx.Avance("lo propio de la copia", 40);
+        await ObjetosPropiosAsync(c, pg, r, delAnexo, triggers, ct);
+        await AvisarOrdenAsync(pg, cat, r, ct);
+        ctx.Avance($"{r.TriggersPropios.Count} triggers y {r.ObjetosPropios.Count} objetos propios; {r.SinPortar.Count + r.ObjetosSinPortar.Count} sin portar", 100);
+    }
+
     private async Task ObjetosPropiosAsync(Datos c, PostgresCrudo pg, PlaygroundMigracionResultadoDTO r, HashSet<string> delAnexo, HashSet<string> triggers, CancellationToken ct)
     {
         // The standard schema model, not the client's copy, decides which names belong to the
