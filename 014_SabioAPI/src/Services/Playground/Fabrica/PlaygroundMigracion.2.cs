@@ -9,11 +9,57 @@ namespace SabioAPI.Services.Playground.Fabrica;
 
 public sealed partial class PlaygroundMigracion : IProcesoLargo
 {
+    /* Vistas, rutinas y triggers: los triggers apagados para cargar se prenden otra vez, entra el
+       anexo del cliente (SQL de Postgres escrito a mano, tal cual) y lo propio de la copia se traduce. */
+    private async Task ObjetosAsync(Datos c, ContextoPaso ctx, CancellationToken ct)
+    {
+        Catalogo cat = LeerCatalogo(ctx);
+        Propio propio = LeerPropio(ctx);
+        PostgresCrudo pg = new(c.Pg, c.Destino);
+        PlaygroundMigracionResultadoDTO r = Resultado(ctx);
+
+        ctx.Avance("prendiendo los triggers del modelo", 5);
+        foreach (string sql in propio.Diferido.Triggers)
+            if (await pg.IntentarAsync(sql, ct) is { } falla) Avisar(r, sql + ": " + falla);
+
+        // Los triggers activos de la copia que Postgres no tiene quedan sin portar hasta que se porten.
+        HashSet<string> triggers = (await pg.FilasAsync("SELECT tgname FROM pg_trigger WHERE NOT tgisinternal", ct))
+            .Select(f => f[0]!).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        List<Disparador> activos = cat.Disparadores.Where(d => !d.Inactivo && !d.SinCuerpo && d.Tabla != null).ToList();
+        r.TriggersPropios.Clear();
+        r.SinPortar = activos.Where(d => !triggers.Contains(d.Nombre)).Select(d => d.Nombre + " (" + d.Tabla + ")").ToList();
+
+        HashSet<string> delAnexo = new(StringComparer.OrdinalIgnoreCase);
+        string anexo = RutaAnexo(c.Cliente);
+        if (File.Exists(anexo))
+        {
+            ctx.Avance("anexo del cliente", 20);
+            string sql = File.ReadAllText(anexo);
+            if (await pg.IntentarAsync(sql, ct) is { } falla)
+                Avisar(r, "Anexo " + anexo + ": " + falla);
+            else
+            {
+                foreach (string tipo in new[] { "VIEW", "FUNCTION", "PROCEDURE" }) delAnexo.UnionWith(Creados(sql, tipo));
+                HashSet<string> delAnexoTriggers = Creados(sql, "TRIGGER").ToHashSet(StringComparer.OrdinalIgnoreCase);
+                foreach (Disparador d in activos.Where(d => delAnexoTriggers.Contains(d.Nombre) && triggers.Add(d.Nombre)))
+                {
+                    r.SinPortar.Remove(d.Nombre + " (" + d.Tabla + ")");
+                    r.TriggersPropios.Add(d.Nombre + " (anexo)");
+                }
+            }
+        }
+
+        ctx.Avance("lo propio de la copia", 40);
+        await ObjetosPropiosAsync(c, pg, r, delAnexo, triggers, ct);
+        await AvisarOrdenAsync(pg, cat, r, ct);
+        ctx.Avance($"{r.TriggersPropios.Count} triggers y {r.ObjetosPropios.Count} objetos propios; {r.SinPortar.Count + r.ObjetosSinPortar.Count} sin portar", 100);
+    }
+
     private async Task ObjetosPropiosAsync(Datos c, PostgresCrudo pg, PlaygroundMigracionResultadoDTO r, HashSet<string> delAnexo, HashSet<string> triggers, CancellationToken ct)
     {
         // The standard schema model, not the client's copy, decides which names belong to the
         // product.
-        DbSchemaModel modelo = new SchemaModelLoader(affj).Cargar();
+        DbSchemaModel modelo = new SchemaModelLoader(rutaModelo).Cargar();
         // Nombres que ya están en Postgres por el estándar portado; si un objeto
         // nuestro se llama igual (Ayuda, por ejemplo), no se crea encima.
         HashSet<string> delProducto = modelo.Procedures.Select(x => x.Name).Concat(modelo.Views.Select(x => x.Name)).Concat(modelo.Functions.Select(x => x.Name)).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -27,7 +73,7 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
             .GroupBy(a => a.Procedure).ToDictionary(g => g.Key, g => (IReadOnlyList<ProcedimientoParametroInfo>)g.ToList());
         Dictionary<string, IReadOnlyList<VistaColumnaInfo>> cols = copia.ViewColumns
             .GroupBy(a => a.View).ToDictionary(g => g.Key, g => (IReadOnlyList<VistaColumnaInfo>)g.ToList());
-        CatalogoFirebird contexto = TraductorFirebird.Modelo(copia);
+        TraductorFirebird.Contexto contexto = TraductorFirebird.Modelo(copia);
 
         // Lo que no entra se explica al final: el nombre y por qué.
         Dictionary<string, string> errores = new(StringComparer.OrdinalIgnoreCase);
@@ -39,7 +85,7 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
         // SUBSTRING, GETTIMESTAMP, ISDIGIT, EXP, LEFT…) y sus firmas siguen
         // el catálogo de Firebird, así que la que está se toma por nombre y,
         // si no está, se explica.
-        foreach (FuncionInfo udf in copia.Functions.Where(f => f.IsExternal || f.Language.ToUpperInvariant().Contains("UDF")))
+        foreach (FuncionInfo udf in copia.Functions.Where(f => f.IsExternal))
         {
             // The name is lowercased because Postgres keeps unquoted function names in lowercase;
             // any overload with that name counts as present.
@@ -91,7 +137,7 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
         r.ObjetosSinPortar = errores.Select(e => e.Key + ": " + e.Value).ToList();
 
         // Los triggers propios se traducen con las mismas reglas que los del anexo.
-        foreach (TriggerInfo triggerInfo in copia.Triggers.Where(t => t.Sql.Length > 0 && triggers.Add(t.Name)))
+        foreach (TriggerInfo triggerInfo in copia.Triggers.Where(t => t.Source.Length > 0 && triggers.Add(t.Name)))
         {
             string cual = triggerInfo.Name + " (" + triggerInfo.Table + ")";
             // relkind 'r' limits the match to ordinary tables; the name is lowercased to match
@@ -158,7 +204,7 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
         // cleanup still leaves the size in the result.
         await BorrarCopiaAsync(c.Servidor, c.Copia);
         if (Directory.Exists(c.Dir)) Directory.Delete(c.Dir, recursive: true);
-        await pg.EjecutarAsync(Marcar(), ct);
+        await pg.EjecutarAsync(Marcar(null), ct);
         ctx.Bitacora($"{c.Destino}: {r.TamanoPostgresMb:N0} MB en Postgres (el origen tenía {r.TamanoOrigenMb:N0} MB).");
         ctx.Avance(c.Destino + " lista en el Postgres del Playground (" + r.TamanoPostgresMb.ToString("N0") + " MB)", 100);
     }
