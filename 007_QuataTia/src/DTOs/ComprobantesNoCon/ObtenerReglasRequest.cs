@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.ComprobantesNoCon;
 public class ObtenerReglasRequest
 {
     public string CodigoComprobante { get; set; } = string.Empty;
-    public int Deposito { get; set; }
+    public short Deposito { get; set; }
     public string EstadosPermitidos { get; set; } = string.Empty;
     public int NroCuenta { get; set; }
 }

@@ -31,7 +31,7 @@ public class ReglaLineaDTO
     public decimal Iva { get; set; }
     public short Lispre { get; set; }
     public short Moneda { get; set; }
-    public List<int>? Negoci { get; set; }
+    public int? Negoci { get; set; }
     public string Nombre { get; set; } = string.Empty;
     public string? Nrocom { get; set; }
     public string? Nrodes { get; set; }

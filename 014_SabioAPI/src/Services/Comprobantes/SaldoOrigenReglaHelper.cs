@@ -85,4 +85,53 @@ public static class SaldoOrigenReglaHelper
         }
         return resultado;
     }
+
+    /// <summary>
+    /// Saldo de cada renglón no contable (detmovnoconart, por NUMINT): cantidad del renglón menos
+    /// lo consumido por otros renglones no contables que lo apuntan por CTRCOM, y menos lo
+    /// consumido por renglones contables (detconxnoconxart con oricon = 1), en ambos casos con el
+    /// mismo DESCPR del comprobante destino. Se procesa en tandas.
+    /// </summary>
+    public static async Task<Dictionary<int, decimal>> SaldosNoContablesAsync(
+        SabioDbContext.SabioDbContext db, IReadOnlyCollection<int> numints, string? codigoDestino)
+    {
+        short descpr = (short)(await DescprAsync(db, codigoDestino) ? 1 : 0);
+
+        var resultado = new Dictionary<int, decimal>();
+        foreach (var tanda in numints.Where(n => n > 0).Distinct().Chunk(Tanda))
+        {
+            var ids = tanda.ToList();
+
+            var cants = await db.Detmovnoconart.AsNoTracking()
+                .Where(d => ids.Contains(d.Numint))
+                .Select(d => new { d.Numint, d.Cantid })
+                .ToListAsync();
+
+            var porNoc = await db.Detmovnoconart.AsNoTracking()
+                .Where(d => ids.Contains(d.Ctrcom) && d.Ctrcom != d.Numint && d.Descpr == descpr)
+                .GroupBy(d => d.Ctrcom)
+                .Select(g => new { g.Key, Cant = g.Sum(x => x.Cantid ?? 0) })
+                .ToListAsync();
+
+            var porCon = await (
+                from cxn in db.Detconxnoconxart.AsNoTracking()
+                join d in db.Detmovcontables.AsNoTracking()
+                    on new { cxn.Asient, cxn.Reglon } equals new { d.Asient, d.Reglon }
+                where ids.Contains(cxn.Numint)
+                   && cxn.Oricon == 1
+                   && d.Descpr == descpr
+                group d by cxn.Numint into g
+                select new { g.Key, Cant = g.Sum(x => x.Cantid) }
+            ).ToListAsync();
+
+            var kvNoc = porNoc.ToDictionary(x => x.Key, x => x.Cant);
+            var kvCon = porCon.ToDictionary(x => x.Key, x => x.Cant);
+
+            foreach (var m in cants)
+                resultado[m.Numint] = (m.Cantid ?? 0)
+                    - kvNoc.GetValueOrDefault(m.Numint)
+                    - kvCon.GetValueOrDefault(m.Numint);
+        }
+        return resultado;
+    }
 }

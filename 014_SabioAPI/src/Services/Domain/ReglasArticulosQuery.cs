@@ -69,7 +69,101 @@ namespace SabioAPI.Services.Domain
             return (numCentros, cuenta);
         }
 
-        private sealed record DatosLinea(Dictionary<string, (short Unidad, decimal? Unipre, bool? Conser, bool? Conlote, short? Numrub)> Articulos, Dictionary<short, string> Centros, string? NombreCuenta, Dictionary<(int asient, short reglon), int> Negocios);
+        // Renglones no contables pendientes de los comprobantes de origen: cabeceras de la ventana (cuenta, estados, vencimiento), saldo aún no aplicado > 0.
+        private static async Task<List<ReglaLineaDTO>> ConsultarNoContablesAsync(SabioDbContext.SabioDbContext db, ObtenerReglasRequest request, List<string> origenes, List<short> estadosPermitidos, DateTime fechaDesde, bool soloPreparados, bool pasaSoloHijos, bool soloNoVencidos)
+        {
+            var hoy = DateTime.Today;
+            var cabeceras = await db.Movnocontables.AsNoTracking()
+                .Where(m => origenes.Contains(m.Compro) && m.Fecha >= fechaDesde
+                    && (request.NroCuenta <= 0 || m.Ctacte == request.NroCuenta)
+                    && (estadosPermitidos.Count == 0 || estadosPermitidos.Contains(m.Estado))
+                    && (!soloNoVencidos || m.Fecven == null || m.Fecven >= hoy))
+                .ToListAsync();
+            if (cabeceras.Count == 0) return new();
+            var porNumint = cabeceras.ToDictionary(m => m.Numint);
+            var numeros = porNumint.Keys.ToList();
+            // Sin PasaSoloHijos pasan los artículos simples y los padres; con él, los hijos en lugar de sus padres.
+            var renglones = await db.Detmovnoconart.AsNoTracking()
+                .Where(d => numeros.Contains(d.Numero)
+                    && (!soloPreparados || d.Prepar > 0)
+                    && (pasaSoloHijos ? !(d.Numpad > 0 && d.Eshijo != true) : d.Eshijo != true))
+                .ToListAsync();
+            var saldos = await SaldoOrigenReglaHelper.SaldosNoContablesAsync(db, renglones.Select(d => d.Numint).ToList(), request.CodigoComprobante);
+            renglones = renglones.Where(d => saldos.GetValueOrDefault(d.Numint) > 0).ToList();
+            if (renglones.Count == 0) return new();
+
+            var comprobantes = await CargarComprobantesAsync(db, cabeceras.Select(m => m.Compro));
+            var nocont = renglones.Select(d => d.Numint).ToList();
+            var negocios = (await db.Nego_Nocon.AsNoTracking().Where(n => nocont.Contains(n.Nocont)).ToListAsync())
+                .GroupBy(n => (n.Nocont, (short)0)).ToDictionary(g => g.Key, g => g.First().Negoci);
+            var datos = await CargarDatosAsync(db, renglones.Select(d => d.Codart), renglones.Select(d => d.Cencos), cabeceras.Select(m => m.Ctacte), negocios);
+            return renglones
+                .Select(d => (d, m: porNumint[d.Numero]))
+                .OrderBy(x => x.m.Fecha).ThenBy(x => x.m.Numint).ThenBy(x => x.d.Orden)
+                .Select(x => MapNoContable(x.d, x.m, comprobantes.GetValueOrDefault(x.m.Compro ?? ""), x.d.Cantid.GetValueOrDefault(), saldos[x.d.Numint], datos.ConCuenta(x.m.Ctacte)))
+                .ToList();
+        }
+
+        // Renglones contables pendientes de los comprobantes de origen (MOVCONTABLES): ventana, cuenta, vencimiento y saldo > 0.
+        private static async Task<List<ReglaLineaDTO>> ConsultarContablesAsync(SabioDbContext.SabioDbContext db, ObtenerReglasRequest request, List<string> origenes, DateTime fechaDesde, bool soloNoVencidos)
+        {
+            var hoy = DateTime.Today;
+            var cabeceras = await db.Movcontables.AsNoTracking()
+                .Where(m => origenes.Contains(m.Compro) && m.Fecha >= fechaDesde
+                    && (request.NroCuenta <= 0 || m.Ctacte == request.NroCuenta)
+                    && (!soloNoVencidos || m.Fecven == null || m.Fecven >= hoy))
+                .ToListAsync();
+            if (cabeceras.Count == 0) return new();
+            var porAsient = cabeceras.ToDictionary(m => m.Asient);
+            var asientos = porAsient.Keys.ToList();
+            var renglones = await db.Detmovcontables.AsNoTracking().Where(d => asientos.Contains(d.Asient) && d.Codart != null && d.Codart != "").ToListAsync();
+            var saldos = await SaldoOrigenReglaHelper.SaldosContablesAsync(db, request.CodigoComprobante, asientos);
+            var pendientes = renglones.Where(d => saldos.GetValueOrDefault((d.Asient, d.Reglon)) > 0).ToList();
+            if (pendientes.Count == 0) return new();
+
+            var comprobantes = await CargarComprobantesAsync(db, cabeceras.Select(m => m.Compro));
+            var discrimina = await LecturaVentaGrabadaHelper.DiscriminaIvaAsync(db, cabeceras.Select(LecturaVentaGrabadaHelper.Titular));
+            var lecturas = renglones.GroupBy(d => d.Asient).ToDictionary(g => g.Key, g =>
+            {
+                var m = porAsient[g.Key];
+                return LecturaVentaGrabadaHelper.Armar(m, g.ToList(), discrimina.GetValueOrDefault(LecturaVentaGrabadaHelper.Titular(m)));
+            });
+            var asientosPend = pendientes.Select(d => d.Asient).Distinct().ToList();
+            var negocios = (await db.Nego_Contables.AsNoTracking().Where(n => asientosPend.Contains(n.Asient)).ToListAsync())
+                .GroupBy(n => (n.Asient, n.Reglon)).ToDictionary(g => g.Key, g => g.First().Negoci);
+            var datos = await CargarDatosAsync(db, pendientes.Select(d => d.Codart), Array.Empty<short>(), cabeceras.Select(m => m.Ctacte), negocios);
+            return pendientes
+                .Select(d => (d, m: porAsient[d.Asient]))
+                .OrderBy(x => x.m.Fecha).ThenBy(x => x.m.Asient).ThenBy(x => x.d.Reglon)
+                .Select(x => MapContable(saldos[(x.d.Asient, x.d.Reglon)], x.d, x.m, comprobantes.GetValueOrDefault(x.m.Compro ?? ""), lecturas[x.d.Asient], datos.ConCuenta(x.m.Ctacte)))
+                .ToList();
+        }
+
+        // Lookups de las líneas: artículo (unidad, unidades por bulto, servicio, lote, rubro), centro de costo, nombre de cada cuenta y negociación.
+        private static async Task<DatosLinea> CargarDatosAsync(SabioDbContext.SabioDbContext db, IEnumerable<string?> codarts, IEnumerable<short> cencos, IEnumerable<int> cuentas, Dictionary<(int asient, short reglon), int> negocios)
+        {
+            var codigos = codarts.Where(c => !string.IsNullOrEmpty(c)).Distinct().ToList();
+            var arts = await (from a in db.Articulos.AsNoTracking()
+                              join sr in db.Subrubros_Art.AsNoTracking() on a.Subrub equals sr.Numero into srs
+                              from sr in srs.DefaultIfEmpty()
+                              where codigos.Contains(a.Codigo)
+                              select new { a.Codigo, a.Unidad, a.Cantid, a.Conser, a.Conlote, Numrub = sr == null ? (short?)null : sr.Rubro }).ToListAsync();
+            var centrosIds = cencos.Distinct().ToList();
+            var centros = centrosIds.Count == 0 ? new Dictionary<short, string>()
+                : await db.Centros_Costo.AsNoTracking().Where(c => centrosIds.Contains(c.Numero)).ToDictionaryAsync(c => c.Numero, c => c.Nombre ?? "");
+            var ctas = cuentas.Distinct().ToList();
+            var nombres = await db.Cuentas.AsNoTracking().Where(c => ctas.Contains(c.Numint)).ToDictionaryAsync(c => c.Numint, c => c.Nombre);
+            return new DatosLinea(
+                arts.GroupBy(a => a.Codigo!).ToDictionary(g => g.Key, g => { var a = g.First(); return (a.Unidad, a.Cantid, a.Conser, a.Conlote, a.Numrub); }),
+                centros, null, negocios) { Nombres = nombres };
+        }
+
+        private sealed record DatosLinea(Dictionary<string, (short Unidad, decimal? Unipre, bool? Conser, bool? Conlote, short? Numrub)> Articulos, Dictionary<short, string> Centros, string? NombreCuenta, Dictionary<(int asient, short reglon), int> Negocios)
+        {
+            public Dictionary<int, string> Nombres { get; init; } = new();
+            // Los mismos datos con el nombre de la cuenta de la cabecera.
+            public DatosLinea ConCuenta(int ctacte) => this with { NombreCuenta = Nombres.GetValueOrDefault(ctacte) };
+        }
 
         /// <summary>
         /// When the account is "CONSUMIDOR FINAL", in any case, the name from the voucher header is
