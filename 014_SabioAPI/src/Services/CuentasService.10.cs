@@ -64,7 +64,7 @@ namespace SabioAPI.Services
                     .ToListAsync();
 
                 response.Cuentas = cuentas;
-                MyLogger.logger.Info($"ObtenerCuentasAsync: se obtuvieron {response.Cuentas.Count} cuentas (EF).");
+                MyLogger.logger.Information($"ObtenerCuentasAsync: se obtuvieron {response.Cuentas.Count} cuentas (EF).");
                 return response;
             }
             catch (Exception ex)

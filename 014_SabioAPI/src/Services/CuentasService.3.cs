@@ -25,7 +25,7 @@
           IPkSequenceService pkSequenceService, IAfipConstanciaService afipConstanciaService,
           IAlcanceCuentaService alcanceCuenta, IVersionesService versiones)
       {
-          aegr = alcanceCuenta;
+          _alcanceCuentaService = alcanceCuenta;
           _contextAccessor = httpContextAccessor;
           _sabioDbContextFactory = sabioDbContextFactory;
           _cuentasCorrientesService = cuentasCorrientesService;
@@ -302,7 +302,7 @@
 
           // The requested Numero is used only if it is positive and free within the type.
           // Otherwise the number is the type's maximum plus one, or 1 if the type has no accounts.
-          entity.Numero = numeroPedido > 0 && !await NumeroOcupadoAsync(db, entity.Tipo, numeroPedido)
+          entity.Numero = numeroPedido > 0 && !await NumeroOcupadoAsync(db, entity.Tipo, numeroPedido, 0)
               ? numeroPedido
               : (await db.Cuentas.Where(c => c.Tipo == entity.Tipo).MaxAsync(c => (int?)c.Numero) ?? 0) + 1;
       }
@@ -420,7 +420,7 @@
               var alcance = "AXL_00015";
               // The finally block undoes the scope change only if this call actually applied it.
               // It runs on every exit, including rejections and exceptions.
-              bool olvidarAlcance = aegr.OlvidarPorNameLiveAlcanceTemporal(alcance, true);
+              bool olvidarAlcance = _alcanceCuentaService.OlvidarPorNameLiveAlcanceTemporal(alcance, true);
               try
               {
                   CuentaABMResponseDTO guardadoResponse = await AgregarCuentaABMAsync(new CuentaABMDetalleDTO
@@ -481,7 +481,7 @@
               {
                   if (olvidarAlcance)
                   {
-                      aegr.OlvidarPorNameLiveAlcanceTemporal(alcance, false);
+                      _alcanceCuentaService.OlvidarPorNameLiveAlcanceTemporal(alcance, false);
                   }
               }
           }

@@ -227,7 +227,7 @@ namespace SabioAPI.Services
                 }
 
 
-                int? idCliente = aegr.CuentaPropia();
+                int? idCliente = _alcanceCuentaService.CuentaPropia();
                 if (idCliente != null) {
                     numCta = (int)idCliente;
 
@@ -235,7 +235,7 @@ namespace SabioAPI.Services
                 bool fueFiltrado = numCta > 0;
 
                 // Si tiene numCta lo filtro, si no, dejo todos
-                if (fueFiltrado && !await aegr.PuedeVerCuentaAsync(numCta))
+                if (fueFiltrado && !await _alcanceCuentaService.PuedeVerCuentaAsync(numCta))
                 {
                     return new List<MovimientoCtaCte>();
                 }
@@ -246,7 +246,7 @@ namespace SabioAPI.Services
 
                 var movimientos = await _cuentasCorrientesService.ObtenerMovimientosAsync(db, filtros, numCta);
 
-                short? vendido = aegr.VendedorLogueado();
+                short? vendido = _alcanceCuentaService.VendedorLogueado();
 
                 if (numCta <= 0 && vendido != null) {
                     

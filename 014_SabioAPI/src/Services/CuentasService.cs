@@ -192,7 +192,7 @@ namespace SabioAPI.Services
                         return response;
                     }
 
-                    if (await CuitConVerificadorMalAsync(db, request.Cuenta, excluirNumint: null))
+                    if (await CuitConVerificadorMalAsync(db, request.Cuenta, cuitAnterior: null))
                     {
                         response.Success = false;
                         response.Error = CreateParameterError("El CUIT no es válido: revisá el último número.");
