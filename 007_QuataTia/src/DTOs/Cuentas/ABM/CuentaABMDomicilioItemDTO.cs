@@ -8,7 +8,7 @@ public class CuentaABMDomicilioItemDTO
     public string CIUDAD { get; set; } = string.Empty;
     public string CODPOS { get; set; } = string.Empty;
     public short CODPRO { get; set; }
-    public string CUENTA { get; set; } = string.Empty;
+    public int CUENTA { get; set; }
     public string DOMICI { get; set; } = string.Empty;
     public int LOCALI { get; set; }
     public string LOCALI_NOMBRE { get; set; } = string.Empty;
@@ -16,11 +16,11 @@ public class CuentaABMDomicilioItemDTO
     public int MOSFAF { get; set; }
     public int MOSFAJ { get; set; }
     public string NOMBRE { get; set; } = string.Empty;
-    public string NUMERO { get; set; } = string.Empty;
+    public int NUMERO { get; set; }
     public string OBSERV { get; set; } = string.Empty;
     public string PISODTO { get; set; } = string.Empty;
     public string PRINCI { get; set; } = string.Empty;
     public string TELEFO { get; set; } = string.Empty;
     public byte TIPO2 { get; set; }
-    public string TRANSP { get; set; } = string.Empty;
+    public int TRANSP { get; set; }
 }

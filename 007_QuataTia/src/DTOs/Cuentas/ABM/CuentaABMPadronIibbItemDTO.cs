@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.Cuentas.ABM;
 public class CuentaABMPadronIibbItemDTO
 {
     public decimal? ALICUO { get; set; }
-    public decimal ALICUOTA { get; set; }
+    public string ALICUOTA { get; set; } = string.Empty;
     public string ALI_MONOT { get; set; } = string.Empty;
     public string Alic { get; set; } = string.Empty;
     public string? CAMBIO { get; set; }
@@ -23,7 +23,7 @@ public class CuentaABMPadronIibbItemDTO
     public string EXEN_REFE { get; set; } = string.Empty;
     public string FECHADES { get; set; } = string.Empty;
     public string FECHAHST { get; set; } = string.Empty;
-    public DateTime FECPUB { get; set; }
+    public DateTime? FECPUB { get; set; }
     public DateTime FecCoVig { get; set; }
     public int? ID_CAJA { get; set; }
     public int? ID_CENTRAL { get; set; }
@@ -48,6 +48,6 @@ public class CuentaABMPadronIibbItemDTO
     public string TIPO { get; set; } = string.Empty;
     public string TipoIibbDescri { get; set; } = string.Empty;
     public DateTime VIGDSD { get; set; }
-    public DateTime VIGHST { get; set; }
+    public DateTime? VIGHST { get; set; }
     public string ZONA { get; set; } = string.Empty;
 }
