@@ -360,6 +360,8 @@ namespace SabioDbContext
         public virtual DbSet<UsecaseModel> Usecase { get; set; }
         public virtual DbSet<UsuariosModel> Usuarios { get; set; }
         public virtual DbSet<UsuxgruModel> Usuxgru { get; set; }
+        public virtual DbSet<ValorsdefModel> Valorsdef { get; set; }
+        public virtual DbSet<GruposusuariosModel> Gruposusuarios { get; set; }
         public virtual DbSet<Valores_AdicionalesModel> Valores_Adicionales { get; set; }
         public virtual DbSet<Var_TempModel> Var_Temp { get; set; }
         public virtual DbSet<Var_TipoModel> Var_Tipo { get; set; }

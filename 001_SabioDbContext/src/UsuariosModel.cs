@@ -109,5 +109,25 @@ namespace SabioDbContext
         [Display(Name = "Alias")]
         [Column("ALIAS")]
         public string Alias { get; set; }
+
+        [Display(Name = "Editar datos personales")]
+        [Column("EDADI")]
+        public bool? Edadi { get; set; }
+
+        [Display(Name = "Sesión múltiple")]
+        [Column("SESIONMUL")]
+        public bool? Sesionmul { get; set; }
+
+        [Display(Name = "Alitici")]
+        [Column("ALITICI")]
+        public short? Alitici { get; set; }
+
+        [Display(Name = "Inactivo")]
+        [Column("INACTIVO")]
+        public bool? Inactivo { get; set; }
+
+        [Display(Name = "Empleado")]
+        [Column("EMPLEADO")]
+        public int? Empleado { get; set; }
     }
 }

@@ -27,6 +27,10 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
         return await query.ToListAsync(ct);
     }
 
+#if LOGS_OTRO_ESQUEMA
+    // Another design of ConsultarLogsPaginadoAsync, kept out of the build: it reads LOGS as
+    // USUARIO/TABLA/INSTRUCCION/DATO/INFORMATION joined to USECASE.NUMUSECASE, while LogsModel holds
+    // USUARI/CASOUS/OBSERV... and the callers read the shape GestionUsuariosService.5 builds.
     public async Task<LogsPaginadoDTO> ConsultarLogsPaginadoAsync(string? alias, LogFiltroDTO filtros, CancellationToken ct)
     {
         await using var _db = _dbFactory.CreateDbContext(alias);
@@ -128,4 +132,5 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
             Items = items
         };
     }
+#endif
 }

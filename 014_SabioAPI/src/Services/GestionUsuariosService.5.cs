@@ -55,7 +55,9 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
         return todos;
     }
 
-    public async Task<LogsPaginadoDTO> ObtenerLogsPorUsuarioAsync(
+    // The interface's ConsultarLogsPaginadoAsync: its callers (LogsAgenteService, the logs endpoint)
+    // read this shape of LOGS.
+    public async Task<LogsPaginadoDTO> ConsultarLogsPaginadoAsync(
         string? alias,
         LogFiltroDTO filtros,
         CancellationToken ct = default)

@@ -9,6 +9,8 @@ using QuataTia.DTOs.GestionUsuarios;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using IConfiguration = Microsoft.Extensions.Configuration.IConfiguration;
@@ -499,6 +501,40 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
 			.SetProperty(x => x.Mfa_Secret, (string)null)
 			.SetProperty(x => x.Mfa_Habilitado, false)
 			.SetProperty(x => x.Mfa_Forzar_Reenrol, true));
+	}
+
+	/// <summary>
+	/// Deja la exención del doble factor en Settings:Mfa:UsuariosExentos del appsettings, la lista que
+	/// honra el login (LoginService.EstaExentoDeMfa). Sin valor (null) la exención que había sigue al
+	/// login nuevo. Un fallo acá no deshace la operación ya confirmada.
+	/// </summary>
+	private void SincronizarExentoMfa(string? loginAnterior, string login, bool? exento)
+	{
+		try
+		{
+			var ruta = _appSettings.FilePath;
+			var raiz = File.Exists(ruta)
+				? JsonNode.Parse(File.ReadAllText(ruta), documentOptions: new JsonDocumentOptions
+					{ CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }) as JsonObject
+				: new JsonObject();
+			if (raiz is null) return;
+			bool Es(string x, string? l) => l is not null && string.Equals(x, l.Trim(), StringComparison.OrdinalIgnoreCase);
+			var actuales = (raiz["Settings"]?["Mfa"]?["UsuariosExentos"] as JsonArray)?
+				.Select(x => x?.GetValue<string>()?.Trim() ?? "").Where(x => x.Length > 0).ToList() ?? [];
+			var queda = exento ?? actuales.Any(x => Es(x, loginAnterior ?? login));
+			var nuevos = actuales.Where(x => !Es(x, loginAnterior) && !Es(x, login)).ToList();
+			if (queda && login.Trim().Length > 0) nuevos.Add(login.Trim());
+			if (nuevos.Count == actuales.Count && !nuevos.Except(actuales, StringComparer.OrdinalIgnoreCase).Any()) return;
+
+			if (raiz["Settings"] is not JsonObject settings) raiz["Settings"] = settings = new JsonObject();
+			if (settings["Mfa"] is not JsonObject mfa) settings["Mfa"] = mfa = new JsonObject();
+			mfa["UsuariosExentos"] = new JsonArray(nuevos.Select(x => (JsonNode?)JsonValue.Create(x)).ToArray());
+			Configuration.AtomicConfigWriter.Escribir(ruta, raiz.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+		}
+		catch (Exception ex)
+		{
+			MyLogger.logger.Warning(ex, "No se pudo sincronizar la exención de doble factor de {Login}", login);
+		}
 	}
 
 	private static async Task<short> ProximoNumeroUsuarioAsync(SabioDbContext.SabioDbContext db, CancellationToken ct)

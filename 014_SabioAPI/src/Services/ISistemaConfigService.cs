@@ -36,6 +36,10 @@ namespace SabioAPI.Services
         Task<List<Nodo>> LoadNodosAsync(bool paraEscritorio = false);
         Task<List<Rama>> GetArbolAsync();
 
+        /// <summary>
+        /// Código de sistema (kodigo) de la empresa; null cuando no hay ninguno guardado.
+        /// </summary>
+        Task<string?> GetSistemaKodigoAsync(string? alias, CancellationToken ct = default);
         Task InvalidatePermisosCacheAsync(string alias);
         Task InvalidateNodosCacheAsync(string alias);
         Task InvalidateParametrosCacheAsync(string alias);

@@ -89,4 +89,9 @@ public partial class SistemaConfigService : ISistemaConfigService
             return talxdef;
         }
     }
+
+    // LICENCE KEY STORE STAND-IN: no file keeps the company's system key code, so there is none to
+    // give; the licensed options that depend on it stay closed (WsalkodService).
+    public Task<string?> GetSistemaKodigoAsync(string? alias, CancellationToken ct = default) =>
+        Task.FromResult<string?>(null);
 }

@@ -164,6 +164,9 @@ public sealed class UsuarioGrupoCheckDTO
     public short Pergru { get; set; }
     public bool Esroot { get; set; }
     public bool Pertenece { get; set; }
+    public bool? Inactivo { get; set; }
+    public int? Empleado { get; set; }
+    public bool Tiene { get; set; }
 }
 
 public sealed class ModificarUsuariosGrupoDTO
