@@ -254,6 +254,11 @@ namespace SabioDbContext
         [Display(Name = "Codcli")]
         [Column("CODCLI")]
         public string Codcli { get; set; }
+
+        /// <summary>'T' en las operaciones de compra, 'F' en las de venta (EstadisticasService).</summary>
+        [Display(Name = "Compra")]
+        [Column("COMPRA")]
+        public char? Compra { get; set; }
     }
 
     /// <summary>

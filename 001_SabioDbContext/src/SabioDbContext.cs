@@ -181,6 +181,7 @@ namespace SabioDbContext
         public virtual DbSet<EstiloimpresionModel> Estiloimpresion { get; set; }
         public virtual DbSet<Etapas_FacModel> Etapas_Fac { get; set; }
         public virtual DbSet<ExportacionesModel> Exportaciones { get; set; }
+        public virtual DbSet<FacturacionModel> Facturacion { get; set; }
         public virtual DbSet<Fae_Art_GrupModel> Fae_Art_Grup { get; set; }
         public virtual DbSet<Fae_Art_ParamModel> Fae_Art_Param { get; set; }
         public virtual DbSet<Fae_BolsasModel> Fae_Bolsas { get; set; }
@@ -257,6 +258,7 @@ namespace SabioDbContext
         public virtual DbSet<MovchequesproModel> Movchequespro { get; set; }
         public virtual DbSet<MovcontablesModel> Movcontables { get; set; }
         public virtual DbSet<MovcuponesModel> Movcupones { get; set; }
+        public virtual DbSet<MovimientosModel> Movimientos { get; set; }
         public virtual DbSet<MovnocontablesModel> Movnocontables { get; set; }
         public virtual DbSet<Movnocon_DomiciliosModel> Movnocon_Domicilios { get; set; }
         public virtual DbSet<MovobrasModel> Movobras { get; set; }

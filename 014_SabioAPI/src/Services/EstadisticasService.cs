@@ -94,8 +94,8 @@ namespace SabioAPI.Services
                 // The inner join to Movnocontables drops movements whose Operac has no matching
                 // row. The left join to Cuentas keeps movements that have no account.
                 var query = from m in db.Movimientos.AsNoTracking()
-                            join o in db.Movnocontables.AsNoTracking() on m.Operac equals o.Id
-                            join c in db.Cuentas.AsNoTracking() on m.Ctacte equals c.Id into cuentas
+                            join o in db.Movnocontables.AsNoTracking() on m.Operac equals o.Numint
+                            join c in db.Cuentas.AsNoTracking() on m.Ctacte equals (int?)c.Numint into cuentas
                             from cuenta in cuentas.DefaultIfEmpty()
                             where m.Numero != 0
                                   && m.Cancelado == 'F'
