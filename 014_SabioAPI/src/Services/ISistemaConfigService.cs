@@ -16,7 +16,7 @@ namespace SabioAPI.Services
         Task<bool> TienePermisoCajaAsync(string alias, short numeroCaja);
         Task<bool> TienePermisoDeUsuarioAsync(string alias, short numeroUsuario, string codigoCasoUso);
         Task<bool> EsUsuarioSupervisorAsync(string alias);
-        Task<Dictionary<string, bool>> CheckPermisosAsync(string alias, IEnumerable<string> codigos);
+        Task<Dictionary<string, bool>> CheckPermisosAsync(string alias, params IEnumerable<string> codigos);
         Task<Dictionary<string, bool>> GetPermisosUsuarioAsync(string alias);
         Task<Dictionary<string, bool>> GetPermisosDeUsuarioAsync(string alias, short numeroUsuario);
         Task<Dictionary<short, Dictionary<string, bool>>> GetPermisosDeUsuariosAsync(string alias, IReadOnlyCollection<string> codigos);

@@ -140,7 +140,7 @@ namespace SabioAPI.Services
         /// <summary>
         /// Obtiene el estado de permisos de varios casos de uso
         /// </summary>
-        public async Task<Dictionary<string, bool>> CheckPermisosAsync(string alias, IEnumerable<string> codigos)
+        public async Task<Dictionary<string, bool>> CheckPermisosAsync(string alias, params IEnumerable<string> codigos)
         {
             try
             {

@@ -2,5 +2,5 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class CajasArqueoRequestDTO
 {
-    public List<object> Items { get; set; } = new();
+    public List<CajasArqueoItemDTO> Items { get; set; } = new();
 }

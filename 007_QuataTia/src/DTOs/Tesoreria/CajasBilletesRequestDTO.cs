@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class CajasBilletesRequestDTO
 {
-    public List<object> Filas { get; set; } = new();
+    public List<CajasBilleteFilaDTO> Filas { get; set; } = new();
     public int Moneda { get; set; }
     public int NroTurno { get; set; }
 }

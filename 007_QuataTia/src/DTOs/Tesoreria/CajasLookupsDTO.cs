@@ -6,13 +6,13 @@ public class CajasLookupsDTO : ResponseModelDTO
 {
     public bool ArqueoForzadoParametro { get; set; }
     public short CajaTraspasoDef { get; set; }
-    public List<object> Cajas { get; set; } = new();
-    public string CajasAbiertas { get; set; } = string.Empty;
-    public string CajasAbiertasTraspaso { get; set; } = string.Empty;
-    public int CajasAbiertasUsuario { get; set; }
+    public List<CajasOpcionDTO> Cajas { get; set; } = new();
+    public List<CajasOpcionDTO> CajasAbiertas { get; set; } = new();
+    public List<CajasOpcionDTO> CajasAbiertasTraspaso { get; set; } = new();
+    public List<CajasOpcionDTO> CajasAbiertasUsuario { get; set; } = new();
     public string CajasArqueoForzado { get; set; } = string.Empty;
-    public string CajasParaApertura { get; set; } = string.Empty;
-    public string Cajeros { get; set; } = string.Empty;
+    public List<CajasOpcionDTO> CajasParaApertura { get; set; } = new();
+    public List<CajasOpcionDTO> Cajeros { get; set; } = new();
     public List<CajasFiltroOpcionDTO> Choferes { get; set; } = new();
     public bool ContaPresu { get; set; }
     public bool ContaPresuParametro { get; set; }

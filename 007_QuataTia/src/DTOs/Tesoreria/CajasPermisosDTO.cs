@@ -4,14 +4,14 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class CajasPermisosDTO : ResponseModelDTO
 {
-    public string Abrir { get; set; } = string.Empty;
-    public string AbrirOtro { get; set; } = string.Empty;
-    public string Cerrar { get; set; } = string.Empty;
-    public string Conciliar { get; set; } = string.Empty;
+    public bool Abrir { get; set; }
+    public bool AbrirOtro { get; set; }
+    public bool Cerrar { get; set; }
+    public bool Conciliar { get; set; }
     public bool EsSupervisor { get; set; }
-    public string ImprimirConciliacion { get; set; } = string.Empty;
-    public string IngresoEgreso { get; set; } = string.Empty;
-    public string TraspasoDetallado { get; set; } = string.Empty;
-    public string TraspasoRapido { get; set; } = string.Empty;
-    public string VerDetalleComprobante { get; set; } = string.Empty;
+    public bool ImprimirConciliacion { get; set; }
+    public bool IngresoEgreso { get; set; }
+    public bool TraspasoDetallado { get; set; }
+    public bool TraspasoRapido { get; set; }
+    public bool VerDetalleComprobante { get; set; }
 }

@@ -10,7 +10,7 @@ public class CajasTraspasoLineaDTO
     public string Cuenta { get; set; } = string.Empty;
     public string Descri { get; set; } = string.Empty;
     public string Entidad { get; set; } = string.Empty;
-    public DateTime FecVen { get; set; }
+    public DateTime? FecVen { get; set; }
     public DateTime Fecha { get; set; }
     public string Moneda { get; set; } = string.Empty;
     public decimal Monto { get; set; }

@@ -1,7 +1,10 @@
+using QuataTia.DTOs.DTOModels;
+
 namespace QuataTia.DTOs.Tesoreria;
 
-public class CajasTurnoConsultaDTO
+public class CajasTurnoConsultaDTO : ResponseModelDTO
 {
-    public string? Error { get; set; }
-    public bool Success { get; set; }
+    public List<CajasTurnoFilaDTO> Filas { get; set; } = new();
+    public string NombreMoneda1 { get; set; } = string.Empty;
+    public string NombreMoneda2 { get; set; } = string.Empty;
 }

@@ -98,7 +98,7 @@ namespace SabioAPI.Services.Domain
                     new ColumnaReporteTabular { Nombre = "CANTID", Etiqueta = "Cantidad", Ancho = 20, NoSumar = true },
                     new ColumnaReporteTabular { Nombre = "SUBTOT", Etiqueta = "Subtotal", Ancho = 20, Formato = "c" },
                 };
-                QuataTia.DTOs.Reportes.OpcionesReporteTabular opciones = new QuataTia.DTOs.Reportes.OpcionesReporteTabular
+                OpcionesReporteTabular opciones = new OpcionesReporteTabular
                 {
                     Titulo = "Conciliación de Caja " + datos.NomCaj.Trim(),
                     Subtitulo = "Abierta " + FormatearFechaHora(datos.Fecape, datos.Horape) + " Cerrada " + FormatearFechaHora(datos.Feccie, datos.Horcie),

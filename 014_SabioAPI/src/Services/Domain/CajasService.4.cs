@@ -177,14 +177,14 @@ namespace SabioAPI.Services.Domain
             decimal vigente = await db.Cotizaciones.AsNoTracking()
                 .Where(c => c.Moneda == moneda && c.Respec == 1 && c.Fecha <= dia)
                 .OrderByDescending(c => c.Fecha)
-                .Select(c => c.Tasa)
+                .Select(c => (decimal?)c.Tasa)
                 .FirstOrDefaultAsync() ?? 0m;
             if (vigente == 0)
             {
                 decimal inversa = await db.Cotizaciones.AsNoTracking()
                     .Where(c => c.Moneda == 1 && c.Respec == moneda && c.Fecha <= dia)
                     .OrderByDescending(c => c.Fecha)
-                    .Select(c => c.Tasa)
+                    .Select(c => (decimal?)c.Tasa)
                     .FirstOrDefaultAsync() ?? 0m;
                 if (inversa != 0) vigente = 1 / inversa;
             }

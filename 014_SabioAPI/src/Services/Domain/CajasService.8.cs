@@ -12,6 +12,84 @@ namespace SabioAPI.Services.Domain
     public partial class CajasService : ServiceErrorBase, ICajasService
     {
         /// <summary>
+        /// Listas de la forma Caja (catálogo cacheado por empresa), cajas visibles según CAJA_nnnnn,
+        /// turnos abiertos y los parámetros CONTCAJABI / CONTAPRESU.
+        /// </summary>
+        public async Task<CajasLookupsDTO> ObtenerLookupsAsync()
+        {
+            var response = new CajasLookupsDTO();
+            string alias = GetAlias();
+            if (string.IsNullOrEmpty(alias))
+            {
+                response.Success = false;
+                response.Error = CreateUnauthorizedError("No se pudo identificar la empresa.");
+                return response;
+            }
+
+            try
+            {
+                using var db = _sabioDbContextFactory.CreateDbContext(alias);
+                bool esRoot = await _sistemaConfigService.EsUsuarioSupervisorAsync(alias);
+                Dictionary<string, bool> permisos = await _sistemaConfigService.GetPermisosUsuarioAsync(alias);
+                var usuario = GetUsuarioInterno();
+                response.UsuarioActual = usuario;
+                CajasCatalogoCache catalogo = await _cacheService.GetOrCreateAsync(
+                    "cajas_catalogo_" + alias.ToLowerInvariant(), () => CargarCatalogoFiltrosAsync(db), CatalogoCache);
+
+                response.Cajas = catalogo.Cajas.Where(c => esRoot || permisos.GetValueOrDefault($"CAJA_{c.Numero:00000}")).ToList();
+                response.Cajeros = catalogo.Cajeros;
+                response.Monedas = catalogo.Monedas;
+                response.NombreMoneda1 = catalogo.NombreMoneda1;
+                response.NombreMoneda2 = catalogo.NombreMoneda2;
+                response.FormasPago = catalogo.FormasPago;
+                response.Vendedores = catalogo.Vendedores;
+                response.Transportes = catalogo.Transportes;
+                response.Choferes = catalogo.Choferes;
+                response.Vehiculos = catalogo.Vehiculos;
+
+                var aperturas = await db.Movcajas.AsNoTracking()
+                    .Join(db.Cajas.AsNoTracking(), mc => mc.Nrocaj, c => c.Numero, (mc, c) => new { mc, c })
+                    .Where(x => x.mc.Feccie == null)
+                    .Select(x => new { x.mc.Nrocaj, x.mc.Nromov, x.mc.Usuari, Nombre = x.c.Nombre ?? string.Empty })
+                    .ToListAsync();
+                response.CajasAbiertasUsuario = aperturas.Where(x => x.Usuari == usuario).OrderBy(x => x.Nombre)
+                    .Select(x => new CajasOpcionDTO { Numero = x.Nrocaj, Nombre = x.Nombre, NromovTurnoAbierto = x.Nromov }).ToList();
+                // Una fila por caja: el turno abierto de mayor Nromov.
+                var abiertas = aperturas.GroupBy(x => x.Nrocaj).Select(g => g.OrderByDescending(x => x.Nromov).First()).ToList();
+                var abiertasSet = abiertas.Select(x => x.Nrocaj).ToHashSet();
+                bool puedeOtro = esRoot || permisos.GetValueOrDefault(PermisoAbrirOtro);
+                response.CajasParaApertura = response.Cajas.Where(c => puedeOtro || !abiertasSet.Contains((short)c.Numero))
+                    .Select(c => new CajasOpcionDTO { Numero = c.Numero, Nombre = c.Nombre }).ToList();
+                response.CajasAbiertas = abiertas.Where(x => esRoot || permisos.GetValueOrDefault($"CAJA_{x.Nrocaj:00000}")).OrderBy(x => x.Nombre)
+                    .Select(x => new CajasOpcionDTO { Numero = x.Nrocaj, Nombre = x.Nombre, NromovTurnoAbierto = x.Nromov }).ToList();
+                response.CajasAbiertasTraspaso = abiertas.OrderBy(x => x.Nombre)
+                    .Select(x => new CajasOpcionDTO { Numero = x.Nrocaj, Nombre = x.Nombre, NromovTurnoAbierto = x.Nromov }).ToList();
+
+                var parametros = await _sistemaConfigService.GetParametrosAsync(alias);
+                response.PermiteElegirDestino = true;
+                if (parametros.TryGetValue(ParamContCaja, out var paramContCaja))
+                {
+                    response.ControlCambio = paramContCaja.Boole1 == true && !string.IsNullOrWhiteSpace(paramContCaja.Memo1);
+                    response.PermiteElegirDestino = paramContCaja.Boole1 != true || paramContCaja.Boole2 == true;
+                    response.CajaTraspasoDef = paramContCaja.Boole1 == true ? (short)(paramContCaja.Numer1 ?? 0) : (short)0;
+                    response.CuentaCambio = (paramContCaja.Memo1 ?? string.Empty).Trim();
+                    response.ArqueoForzadoParametro = paramContCaja.Boole1 == true && !string.IsNullOrWhiteSpace(paramContCaja.Texto1);
+                    response.CajasArqueoForzado = (paramContCaja.Texto2 ?? string.Empty).Trim();
+                }
+                response.ContaPresuParametro = parametros.TryGetValue("CONTAPRESU", out var paramPendientes) && paramPendientes.Boole1 == true;
+                response.ContaPresu = response.ContaPresuParametro && permisos.GetValueOrDefault("CONTAPRESU");
+                return response;
+            }
+            catch (Exception ex)
+            {
+                MyLogger.logger.Error(ex, "CajasService.ObtenerLookupsAsync");
+                response.Success = false;
+                response.Error = CreateGenericError("No se pudieron obtener los datos de cajas.", null, 500);
+                return response;
+            }
+        }
+
+        /// <summary>
         /// Builds every filter list for the register reports in one pass; all queries run without
         /// tracking since the results are read-only.
         /// </summary>
