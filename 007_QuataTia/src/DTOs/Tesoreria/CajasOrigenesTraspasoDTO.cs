@@ -4,8 +4,8 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class CajasOrigenesTraspasoDTO : ResponseModelDTO
 {
-    public string Cheques { get; set; } = string.Empty;
-    public string Cupones { get; set; } = string.Empty;
-    public string Destinos { get; set; } = string.Empty;
-    public string Efectivo { get; set; } = string.Empty;
+    public List<CajasTraspasoLineaDTO> Cheques { get; set; } = new();
+    public List<CajasTraspasoLineaDTO> Cupones { get; set; } = new();
+    public List<CajasTraspasoLineaDTO> Destinos { get; set; } = new();
+    public List<CajasTraspasoLineaDTO> Efectivo { get; set; } = new();
 }

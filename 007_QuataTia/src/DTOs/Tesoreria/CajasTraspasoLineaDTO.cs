@@ -12,7 +12,7 @@ public class CajasTraspasoLineaDTO
     public string Entidad { get; set; } = string.Empty;
     public DateTime? FecVen { get; set; }
     public DateTime Fecha { get; set; }
-    public string Moneda { get; set; } = string.Empty;
+    public short Moneda { get; set; }
     public decimal Monto { get; set; }
     public string Movi { get; set; } = string.Empty;
     public string NomMon { get; set; } = string.Empty;

@@ -77,5 +77,65 @@ namespace SabioAPI.Services.Domain
                 })
                 .ToList();
         }
+
+        /// <summary>
+        /// Cupones de tarjeta en cartera del turno: su último movimiento en MOVCUPONES (mayor Asient)
+        /// es de este turno con estado 1, como los cheques de LeerChequesPendientesAsync; la cuenta
+        /// sale del renglón del asiento (DETASIENTOS) y lo presupuestario de ASIENTOS.PRESUP.
+        /// </summary>
+        private static async Task<List<CajasTraspasoLineaDTO>> ConsultarCuponesPorTurnoAsync(
+            SabioDbContext.SabioDbContext db, int nroTurno, bool soloReales, bool soloPresup)
+        {
+            var rows = await (from m in db.Movcupones.AsNoTracking()
+                              where m.Caja == nroTurno && m.Estado == 1
+                                  && !db.Movcupones.Any(x => x.Numint == m.Numint && x.Asient > m.Asient)
+                              join c in db.Cupones.AsNoTracking() on m.Numint equals c.Numint
+                              join d in db.Detasientos.AsNoTracking() on new { N = m.Asient, R = m.Reglon } equals new { N = d.Numero, R = d.Reglon }
+                              join a in db.Asientos.AsNoTracking() on m.Asient equals a.Numero
+                              join t in db.Tarjetas.AsNoTracking() on c.Tarjet equals (short?)t.Numero into tj
+                              from t in tj.DefaultIfEmpty()
+                              select new { d.Cuenta, Tarjeta = t != null ? t.Descri : null, c.Numtar, c.Autori, c.Titula, c.Monto, c.Numint, m.Estado, m.Fecha, a.Presup })
+                .ToListAsync();
+
+            // Igual que en los cheques: el filtro sólo corre cuando se pide uno solo de los dos.
+            if (soloReales != soloPresup)
+            {
+                rows = rows.Where(c => soloPresup ? c.Presup == true : c.Presup != true).ToList();
+            }
+
+            return rows
+                .GroupBy(c => c.Numint)
+                .Select(g => g.First())
+                .OrderBy(c => c.Numint)
+                .Select(c => new CajasTraspasoLineaDTO
+                {
+                    TipCon = 3,
+                    Cuenta = c.Cuenta ?? string.Empty,
+                    Descri = $"{c.Tarjeta ?? ""}- Nº {c.Numtar ?? ""}-{c.Titula ?? ""}".Trim(),
+                    Monto = c.Monto.GetValueOrDefault(),
+                    NumInt = c.Numint,
+                    NumEst = c.Estado,
+                    Entidad = (c.Tarjeta ?? string.Empty).Trim(),
+                    Numero = (c.Numtar ?? string.Empty).Trim(),
+                    Autori = (c.Autori ?? string.Empty).Trim(),
+                    Fecha = c.Fecha ?? default,
+                    Titular = (c.Titula ?? string.Empty).Trim()
+                })
+                .ToList();
+        }
+
+        /// <summary>
+        /// Cuentas de la caja (CTACAJA) con su moneda y descripción de PLANCUENTAS; Monto arranca
+        /// en 0 y lo cargan AplicarCambio o el ingreso de cambio.
+        /// </summary>
+        private static async Task<List<CtaDestinoCaja>> ConsultarCtasDestinoAsync(SabioDbContext.SabioDbContext db, short nroCaja)
+        {
+            return await db.Ctacaja.AsNoTracking()
+                .Where(c => c.Caja == nroCaja)
+                .Join(db.Plancuentas.AsNoTracking(), c => c.Ctacaj, p => p.Cuenta,
+                    (c, p) => new CtaDestinoCaja { Cuenta = p.Cuenta, Descri = p.Descri ?? string.Empty, Moneda = p.Moneda })
+                .OrderBy(c => c.Moneda).ThenBy(c => c.Cuenta)
+                .ToListAsync();
+        }
     }
 }

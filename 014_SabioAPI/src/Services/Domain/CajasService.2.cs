@@ -213,8 +213,8 @@ namespace SabioAPI.Services.Domain
                 // results feeds the first posting and the second set feeds the "presup." posting.
                 var efe1 = await ConsultarEfectivoPorTurnoAsync(db, request.NroTurno, turno.Nrocaj, true, false, false);
                 var efe2 = await ConsultarEfectivoPorTurnoAsync(db, request.NroTurno, turno.Nrocaj, false, true, false);
-                var che1 = await ConsultarChequesPorTurnoAsync(db, request.NroTurno, true, false);
-                var che2 = await ConsultarChequesPorTurnoAsync(db, request.NroTurno, false, true);
+                var che1 = await LeerChequesPendientesAsync(db, request.NroTurno, true, false);
+                var che2 = await LeerChequesPendientesAsync(db, request.NroTurno, false, true);
                 var cup1 = await ConsultarCuponesPorTurnoAsync(db, request.NroTurno, true, false);
                 var cup2 = await ConsultarCuponesPorTurnoAsync(db, request.NroTurno, false, true);
 

@@ -76,7 +76,7 @@ namespace SabioAPI.Services.Domain
                     }
                     efe.Add(new EfectivoCaja(e.Cuenta, e.Descri, e.Moneda, e.Total, linea.Monto));
                 }
-                var cheques = FiltrarMarcados(await ConsultarChequesPorTurnoAsync(db, request.NroTurnoOrig, !presup, presup), lineasReq, 2);
+                var cheques = FiltrarMarcados(await LeerChequesPendientesAsync(db, request.NroTurnoOrig, !presup, presup), lineasReq, 2);
                 var cupones = FiltrarMarcados(await ConsultarCuponesPorTurnoAsync(db, request.NroTurnoOrig, !presup, presup), lineasReq, 3);
                 if (cheques == null || cupones == null)
                 {
@@ -271,7 +271,7 @@ namespace SabioAPI.Services.Domain
                 {
                     TipCon = 1, Cuenta = e.Cuenta, Descri = e.Descri, Moneda = e.Moneda, Total = e.Total, Monto = 0
                 }).ToList();
-                response.Cheques = await ConsultarChequesPorTurnoAsync(db, nroTurno, !presup, presup);
+                response.Cheques = await LeerChequesPendientesAsync(db, nroTurno, !presup, presup);
                 response.Cupones = await ConsultarCuponesPorTurnoAsync(db, nroTurno, !presup, presup);
                 // Destination accounts are loaded only when a register number greater than zero is
                 // given. Otherwise Destinos keeps its default value.
