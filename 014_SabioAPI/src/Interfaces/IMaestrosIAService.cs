@@ -16,6 +16,8 @@ public interface IMaestrosIAService
     /// token.
     /// </summary>
     Task<CuentaCatalogoDTO> CatalogoCuentasAsync(string alias, CancellationToken ct = default, bool operadorSupervisor = false);
+    /// <summary>Los combos del maestro de cuentas (tipos con su recuento, vendedores, regímenes...) que leen las tools.</summary>
+    Task<CuentaCatalogoDTO> ObtenerAsync(string? alias, bool operadorSupervisor = false, CancellationToken ct = default);
     /// <summary>
     /// pista, numInt and deudor are all optional filters. The tuple also returns the selector used
     /// and a list of warnings.
@@ -38,7 +40,7 @@ public interface IMaestrosIAService
     /// Receives both the source file name and its parsed rows. Like the other proponer_* calls, it
     /// only stages a draft.
     /// </summary>
-    Task<string> ProponerLoteCuentasAsync(string alias, MaestroWriteSesion? sesion, string archivo, List<CuentaGrabarRequestDTO> filas, CancellationToken ct = default);
+    Task<string> ProponerLoteCuentasAsync(string alias, MaestroWriteSesion sesion, string archivo, List<CuentaGrabarRequestDTO> filas, CancellationToken ct = default);
     Task<string> ProponerAccesoCuentaAsync(string alias, MaestroWriteSesion sesion, AccesoPortalRequestDTO dto, CancellationToken ct = default);
     Task<string> ProponerVendedorAsync(string alias, MaestroWriteSesion sesion, VendedorGrabarRequestDTO dto, CancellationToken ct = default);
     Task<string> ProponerAccesoVendedorAsync(string alias, MaestroWriteSesion sesion, AccesoPortalRequestDTO dto, CancellationToken ct = default);

@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Text.Json;
 using QuataTia.DTOs.Cuentas;
+using QuataTia.DTOs.RalbeTia;
 using RalbeTia.Sdk.Permissions;
 using RalbeTia.Sdk.Tools;
 using SabioAPI.Interfaces;
@@ -135,6 +136,38 @@ public class AsistenteHerramientasTests
         var servicio = DispatchProxy.Create<ICuentasService, SoloCartera>();
         ((SoloCartera)(object)servicio).Clientes = clientes.ToList();
         return servicio;
+    }
+
+    [Fact]
+    public async Task Radiografia_cuenta_sin_pista_ni_numint_no_consulta_y_el_rol_proveedor_busca_acreedores()
+    {
+        var maestros = DispatchProxy.Create<IMaestrosIAService, MaestrosAnotados>();
+        var anotados = (MaestrosAnotados)(object)maestros;
+        var tool = new RadiografiaCuentaTool(maestros);
+        var contexto = Contexto("0", AgentDataScope.Empresa);
+
+        var sinPista = await tool.ExecuteAsync(JsonDocument.Parse("""{"pista":"  ","numint":0}""").RootElement, contexto, default);
+        Assert.True(sinPista.IsError);
+        Assert.Empty(anotados.Deudor);
+
+        var proveedor = await tool.ExecuteAsync(JsonDocument.Parse("""{"pista":"acme","rol":"Proveedor"}""").RootElement, contexto, default);
+        Assert.Equal(new bool?[] { false }, anotados.Deudor);
+        Assert.True(proveedor.IsError);
+        Assert.Contains("- #7 Acme SA", proveedor.ModelContent);
+    }
+
+    public class MaestrosAnotados : DispatchProxy
+    {
+        public List<bool?> Deudor { get; } = new();
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+        {
+            if (targetMethod?.Name != nameof(IMaestrosIAService.RadiografiaCuentaAsync))
+                throw new NotSupportedException(targetMethod?.Name);
+            Deudor.Add((bool?)args![3]);
+            return Task.FromResult<(CuentaRadiografiaDTO c, string selector, List<string> avisos)>(
+                (null!, "Hay 2 cuentas que matchean «acme». Preguntá cuál.", new List<string> { "#7 Acme SA" }));
+        }
     }
 
     public class SoloCartera : DispatchProxy

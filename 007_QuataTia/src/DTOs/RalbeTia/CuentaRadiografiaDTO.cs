@@ -22,14 +22,14 @@ public class CuentaRadiografiaDTO
     public bool Estatus { get; set; }
     public string Facturaciones { get; set; } = string.Empty;
     public bool Inhabilitada { get; set; }
-    public int LimiteCuenta { get; set; }
+    public decimal LimiteCuenta { get; set; }
     public string Localidad { get; set; } = string.Empty;
     public string Mail { get; set; } = string.Empty;
     public string MotivoSinPortal { get; set; } = string.Empty;
-    public bool Movimientos { get; set; }
-    public bool Nombre { get; set; }
-    public bool NumInt { get; set; }
-    public int Numero { get; set; }
+    public int Movimientos { get; set; }
+    public string Nombre { get; set; } = string.Empty;
+    public int NumInt { get; set; }
+    public int? Numero { get; set; }
     public int Numint { get; set; }
     public int OficinaId { get; set; }
     public string Oportunidades { get; set; } = string.Empty;
@@ -39,13 +39,14 @@ public class CuentaRadiografiaDTO
     public int ProductosCuenta { get; set; }
     public double? Rating { get; set; }
     public string RazonSocial { get; set; } = string.Empty;
-    public string SePuedeIngresarPortal { get; set; } = string.Empty;
+    public bool SePuedeIngresarPortal { get; set; }
     public int TerritorioId { get; set; }
-    public bool Tipo { get; set; }
+    public string Tipo { get; set; } = string.Empty;
     public string TipoCampanas { get; set; } = string.Empty;
     public string TipoCuentaDescripcion { get; set; } = string.Empty;
     public int TipoCuentaId { get; set; }
-    public bool TipoNumero { get; set; }
+    public short TipoNumero { get; set; }
+    public int TotalVisto { get; set; }
     public DateTime? UltimoMovimiento { get; set; }
     public string Vendedor { get; set; } = string.Empty;
 }

@@ -34,6 +34,12 @@ public sealed class CuentaCatalogoDTO
     /// entere.
     /// </summary>
     public List<string> Avisos { get; set; } = new();
+    // La lista de cuentas que arma CatalogoCuentasAsync (MaestrosIAService).
+    public bool Success { get; set; }
+    public string? Error { get; set; }
+    public string? Mensaje { get; set; }
+    public int Total { get; set; }
+    public List<CuentaRadiografiaDTO> Cuentas { get; set; } = new();
 }
 
 /// <summary>

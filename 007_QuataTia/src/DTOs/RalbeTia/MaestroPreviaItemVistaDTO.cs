@@ -7,7 +7,7 @@ public class MaestroPreviaItemVistaDTO
     public string Destino { get; set; } = string.Empty;
     public List<string> Detalles { get; set; } = new();
     public string Error { get; set; } = string.Empty;
-    public string Hecho { get; set; } = string.Empty;
+    public bool Hecho { get; set; }
     public string PayloadJson { get; set; } = string.Empty;
     public string Resumen { get; set; } = string.Empty;
     public string Tipo { get; set; } = string.Empty;

@@ -80,7 +80,7 @@ public sealed class AplicarMaestrosTool : IAgentTool
         var sesion = MaestrosToolJson.Sesion(context);
         // The save is tagged with the turn that applies it, so the per-turn correction note added
         // to the reply can refer to it.
-        sesion.TurnId = CorreccionDelTurno.TurnoParaAplicar(context);
+        sesion = sesion with { TurnId = CorreccionDelTurno.TurnoParaAplicar(context) };
         var final = await _maestros.AplicarAsync(
             context.Principal.AliasDatos,
             sesion,

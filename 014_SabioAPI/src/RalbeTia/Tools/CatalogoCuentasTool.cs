@@ -61,8 +61,8 @@ public sealed class CatalogoCuentasTool : IAgentTool
     {
         // Reads the master data of the alias in the principal's data context, so the list always
         // reflects the company resolved for this call and never a shared default.
-        var maestros = await _maestros.CatalogoCuentasAsync(
-            context.Principal.AliasDatos, cancellationToken, context.Principal.EsRoot).ConfigureAwait(false);
+        var maestros = await _maestros.ObtenerAsync(
+            context.Principal.AliasDatos, context.Principal.EsRoot, cancellationToken).ConfigureAwait(false);
 
         var sb = new StringBuilder();
         sb.Append("## Maestros de cuentas en ").Append(context.Principal.AliasDatos).Append("\n\n");

@@ -32,7 +32,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
             // A number with no matching account falls through to the text passes, so "42" can
             // still match a login or name containing "42".
             UsuarioInterno? porNumero = lista.FirstOrDefault(u => u.Numero == numero);
-            if (porNumero is not null) return Elegido(porNumero);
+            if (porNumero is not null) return UsuarioResuelto(porNumero);
         }
 
         // Primera pasada, coincidencia exacta ignorando mayúsculas.
@@ -40,7 +40,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
             t.Equals(u.Login, StringComparison.OrdinalIgnoreCase)
             || t.Equals(u.Nombre, StringComparison.OrdinalIgnoreCase)
             || (u.Email.Length > 0 && t.Equals(u.Email, StringComparison.OrdinalIgnoreCase))).ToList();
-        if (exactos.Count == 1) return Elegido(exactos[0]);
+        if (exactos.Count == 1) return UsuarioResuelto(exactos[0]);
 
         // Segunda pasada, sobre la pista plegada.
         string plegada = Plegar(t);
@@ -50,7 +50,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
             || (u.Email.Length > 0 && plegada == Plegar(u.Email))).ToList();
         // The folded pass is used only when the exact pass found nothing; two exact hits must not
         // be settled by folding.
-        if (exactos.Count == 0 && plegados.Count == 1) return Elegido(plegados[0]);
+        if (exactos.Count == 0 && plegados.Count == 1) return UsuarioResuelto(plegados[0]);
 
         // Tercera pasada, por palabras: todas las de la pista en el login, el nombre o el
         // usuario del correo.
@@ -68,7 +68,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
                 return palabras.All(p => u.Login.Contains(p) || nom.Contains(p)
                     || u.Email.Split('@')[0].Contains(p));
             }).ToList();
-        if (porPalabras.Count == 1) return Elegido(porPalabras[0]);
+        if (porPalabras.Count == 1) return UsuarioResuelto(porPalabras[0]);
         // Sin candidatos por todas las palabras: se prueba con cualquiera de ellas.
         if (porPalabras.Count == 0)
         {

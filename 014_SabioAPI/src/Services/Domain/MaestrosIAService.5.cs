@@ -46,12 +46,11 @@ namespace SabioAPI.Services.Domain
 
             // Sorting happens in memory after loading. Blank or null names become an empty string,
             // and a null Esdeud counts as not a debtor.
-            dto.Tipos = tipos.OrderBy(t => t.Numero).Select(t => new CuentaTipoDTO
-            {
-                Numero = t.Numero,
-                Nombre = (t.Nombre ?? "").Trim(),
-                EsDeudor = t.Esdeud == true
-            }).ToList();
+            dto.Tipos = tipos.OrderBy(t => t.Numero).Select(t => new CuentaTipoDTO(
+                t.Numero,
+                (t.Nombre ?? "").Trim(),
+                t.Esdeud == true,
+                porTipo.FirstOrDefault(p => p.Tipo == t.Numero)?.Cuantas ?? 0)).ToList();
 
             // Each reference table goes through the same helper, so all of them come back as code
             // and name options.
@@ -96,7 +95,7 @@ namespace SabioAPI.Services.Domain
             dto.LocalidadesFrecuentes = usadas
                 .Select(u => {
                     var n = nombres.FirstOrDefault(x => x.Numero == u.Locali);
-                    return new MaestroOpcionDTO(u.Locali, (n?.Nombre ?? "").Trim());
+                    return new MaestroOpcionDTO(u.Locali ?? 0, (n?.Nombre ?? "").Trim());
                 })
                 .Where(o => o.Nombre.Length > 0)
                 .ToList();

@@ -25,7 +25,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
                     // ILike treats % and _ inside the term as wildcards too. A term of "  ana "
                     // becomes "%ana%".
                     string patron = $"%{termino.Trim()}%";
-                    consulta = consulta.Where(c => EF.Functions.ILike(c.Numero, patron) || EF.Functions.ILike(c.Nombre, patron)
+                    consulta = consulta.Where(c => EF.Functions.ILike(c.Numero.ToString(), patron) || EF.Functions.ILike(c.Nombre, patron)
                                                    || EF.Functions.ILike(c.Denomi, patron) || EF.Functions.ILike(c.Comaux, patron)
                                                    || EF.Functions.ILike(c.Cuit, patron) || EF.Functions.ILike(c.Mail, patron));
                 }

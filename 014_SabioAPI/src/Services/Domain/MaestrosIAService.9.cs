@@ -14,7 +14,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
     /// (sin permiso de ver clientes).
     /// </summary>
     public async Task<(CuentaRadiografiaDTO? cuenta, string? error, List<string> candidatas)> CuentaPorPistaAsync(
-        string? alias, string? pista, int? numInt, CancellationToken ct, bool? deudor = null, string? operadorSupervisor = null)
+        string? alias, string? pista, int? numInt, CancellationToken ct, bool? deudor = null, bool operadorSupervisor = false)
     {
         if (!await PuedeVerCuentasAsync(alias, operadorSupervisor))
             return (null, SinLectura(PermisoVerClientes, "el maestro de cuentas"), new List<string>());
@@ -83,7 +83,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
             if (filas.Count == 0 && !t.Contains('@'))
             {
                 // Todavía nada: por parecido (otro sufijo, una letra de más o cómo suena). Un correo no se busca así.
-                var (ids, parecidos) = await CuentasPorNombre.BuscarAsync(q, t, ct: ct);
+                var (ids, parecidos) = await CuentasPorNombre.BuscarAsync(q, t, TopeBusqueda, ct: ct);
                 if (ids.Count > 0)
                 {
                     // The Where returns rows in database order; reordering by position in ids

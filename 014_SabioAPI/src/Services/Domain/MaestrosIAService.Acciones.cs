@@ -59,7 +59,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
         if (esAlta && dto.Tipo is null or 0)
             return "Falta el tipo de cuenta. Miralo con `catalogo_cuentas`: en cada base se llaman distinto.";
         LiqAdmin.CuentaCatalogoDTO? catalogo = esAlta
-            ? await CatalogoCuentasAsync(alias, ct, false) : null;
+            ? await ObtenerAsync(alias, false, ct) : null;
         // An empty type list is treated as a failed read of the catalogue rather than as a base
         // with no types.
         if (catalogo is { Tipos.Count: 0 })
@@ -384,7 +384,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
         AgregarDetalle(detalles, "Correo", dto.Mail);
         if (!string.IsNullOrWhiteSpace(dto.UsuarioInterno))
         {
-            var (usuario, usuarioDetalle, usuarioMensaje) = await ResolverUsuarioInternoAsync(alias, dto.UsuarioInterno, ct);
+            var (usuario, usuarioDetalle, usuarioMensaje) = await UsuarioPorPistaAsync(dto.UsuarioInterno, alias, ct);
             // An unresolved internal user stops the proposal before saving, so no draft is left
             // with a user name that does not exist.
             if (usuarioMensaje is not null) return usuarioMensaje;

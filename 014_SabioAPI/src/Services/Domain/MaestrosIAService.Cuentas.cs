@@ -21,7 +21,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
     /// </summary>
     public async Task<string> ProponerLoteCuentasAsync(
         string alias,
-        MaestroWriteSesion? sesion,
+        MaestroWriteSesion sesion,
         string archivo,
         List<CuentaGrabarRequestDTO> filas,
         CancellationToken ct = default)
@@ -40,7 +40,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
         // y un tipo vacío no tiene de dónde copiarlo.
         if (altas > 0)
         {
-            var catalogo = await CatalogoCuentasAsync(alias, ct);
+            var catalogo = await ObtenerAsync(alias, ct: ct);
             foreach (var tipo in filas.Where(f => f.NumInt <= 0).Select(f => f.Tipo).Distinct())
             {
                 // Returns on the first type not found, so the preview is not stored and later

@@ -131,7 +131,7 @@ namespace SabioAPI.Services.Domain
                 ct.ThrowIfCancellationRequested();
                 if (item.Tipo == TipoLoteCuentas)
                 {
-                    var (linea, versionLote, registros) = await AplicarLoteCuentasAsync(alias, sesion, item, ct);
+                    var (linea, versionLote, registros) = await AplicarLoteCuentasAsync(item, sesion, alias, ct);
                     lineas.Add(linea);
                     lineasDelLote++;
                     // Only the first batch that returns a version number is kept; later batches do
@@ -442,13 +442,13 @@ namespace SabioAPI.Services.Domain
                 filas.Add(new CuentaRadiografiaDTO
                 {
                     NumInt = lector.Int32("NumInt"), Nombre = nombre, Cuit = lector.TrimmedString("CUITCUIL"),
-                    Vendedor = lector.Int32Nullable("Vendedor"), Tipo = TipoDeCuenta(lector)
+                    Vendedor = lector.Int32Nullable("Vendedor")?.ToString(), Tipo = TipoDeCuenta(lector)
                 });
             }
             var catalogo = new CuentaCatalogoDTO { Success = true, Total = total, Cuentas = filas };
             if (filas.Count > 0)
                 catalogo.Mensaje = "Así se escribe cada ficha en el ABM (es lo que graba CANIABMC). Copiala textual y cambiá solo lo que corresponda:\n"
-                    + string.Join("\n", filas.Take(40).Select(f => $"#{f.NumInt} {f.Nombre}" + (string.IsNullOrWhiteSpace(f.Cuit) ? "" : " · " + f.Cuit) + " · vendedor " + (f.Vendedor?.ToString() ?? "—") + " · " + f.Tipo));
+                    + string.Join("\n", filas.Take(40).Select(f => $"#{f.NumInt} {f.Nombre}" + (string.IsNullOrWhiteSpace(f.Cuit) ? "" : " · " + f.Cuit) + " · vendedor " + (f.Vendedor ?? "—") + " · " + f.Tipo));
             return catalogo;
         }
 
