@@ -448,7 +448,7 @@ namespace SabioAPI.Services.Domain
             var catalogo = new CuentaCatalogoDTO { Success = true, Total = total, Cuentas = filas };
             if (filas.Count > 0)
                 catalogo.Mensaje = "Así se escribe cada ficha en el ABM (es lo que graba CANIABMC). Copiala textual y cambiá solo lo que corresponda:\n"
-                    + string.Join("\n", filas.Take(40).Select(f => $"#{f.NumInt} {f.Nombre}" + (string.IsNullOrWhiteSpace(f.Cuit) ? "" : " · " + f.Cuit) + " · vendedor " + (f.Vendedor ?? "—") + " · " + f.Tipo));
+                    + string.Join("\n", filas.Take(40).Select(f => $"#{f.NumInt} {f.Nombre}" + (string.IsNullOrWhiteSpace(f.Cuit) ? "" : " · " + f.Cuit) + " · vendedor " + (f.Vendedor?.ToString() ?? "—") + " · " + f.Tipo));
             return catalogo;
         }
 
