@@ -6,7 +6,7 @@ public class UsuarioGrabarRequestDTO
     public string AreaNombre { get; set; } = string.Empty;
     public string? ClavePlano { get; set; }
     public string? CopiarDe { get; set; }
-    public bool? Crear { get; set; }
+    public bool Crear { get; set; }
     public short? Deposi { get; set; }
     public string DepositoNombre { get; set; } = string.Empty;
     public string? Email { get; set; }

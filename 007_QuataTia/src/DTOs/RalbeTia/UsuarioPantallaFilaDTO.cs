@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.RalbeTia;
 public class UsuarioPantallaFilaDTO
 {
     public string Area { get; set; } = string.Empty;
-    public string Bloque { get; set; } = string.Empty;
+    public bool? Bloque { get; set; }
     public string Carpeta { get; set; } = string.Empty;
     public string Codigo { get; set; } = string.Empty;
     public string Coincidencia { get; set; } = string.Empty;
