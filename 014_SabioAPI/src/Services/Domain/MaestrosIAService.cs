@@ -131,7 +131,7 @@ namespace SabioAPI.Services.Domain
                 ct.ThrowIfCancellationRequested();
                 if (item.Tipo == TipoLoteCuentas)
                 {
-                    var (linea, versionLote, registros) = await AplicarLoteCuentasAsync(alias, sesion, item, ct);
+                    var (linea, versionLote, registros) = await AplicarLoteCuentasAsync(item, sesion, alias, ct);
                     lineas.Add(linea);
                     lineasDelLote++;
                     // Only the first batch that returns a version number is kept; later batches do
@@ -442,7 +442,7 @@ namespace SabioAPI.Services.Domain
                 filas.Add(new CuentaRadiografiaDTO
                 {
                     NumInt = lector.Int32("NumInt"), Nombre = nombre, Cuit = lector.TrimmedString("CUITCUIL"),
-                    Vendedor = lector.Int32Nullable("Vendedor"), Tipo = TipoDeCuenta(lector)
+                    Vendedor = lector.Int32Nullable("Vendedor")?.ToString(), Tipo = TipoDeCuenta(lector)
                 });
             }
             var catalogo = new CuentaCatalogoDTO { Success = true, Total = total, Cuentas = filas };
