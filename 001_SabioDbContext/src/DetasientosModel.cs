@@ -64,5 +64,33 @@ namespace SabioDbContext
         [Display(Name = "Tercero")]
         [Column("TERCERO")]
         public int? Tercero { get; set; }
+
+        [Display(Name = "Id")]
+        [Column("ID")]
+        public int Id { get; set; }
+
+        [Display(Name = "Idcue")]
+        [Column("IDCUE")]
+        public int Idcue { get; set; }
+
+        [Display(Name = "Nrorenglon")]
+        [Column("NRORENGLON")]
+        public int Nrorenglon { get; set; }
+
+        [Display(Name = "DebeHaber")]
+        [Column("DEBEHABER")]
+        public string DebeHaber { get; set; }
+
+        [Display(Name = "Importe")]
+        [Column("IMPORTE")]
+        public decimal? Importe { get; set; }
+
+        [Display(Name = "Observa")]
+        [Column("OBSERVA")]
+        public string Observa { get; set; }
+
+        [Display(Name = "ObservaPla")]
+        [Column("OBSERVAPLA")]
+        public string ObservaPla { get; set; }
     }
 }

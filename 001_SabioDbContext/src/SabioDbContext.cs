@@ -42,10 +42,12 @@ namespace SabioDbContext
         public virtual DbSet<Archivos_Transac_TiposModel> Archivos_Transac_Tipos { get; set; }
         public virtual DbSet<AreasModel> Areas { get; set; }
         public virtual DbSet<ArticulosModel> Articulos { get; set; }
+        public virtual DbSet<Articulos1X1BaseModel> Articulos1X1Base { get; set; }
         public virtual DbSet<Articulos_AplicacionesModel> Articulos_Aplicaciones { get; set; }
         public virtual DbSet<Articulos_MeliModel> Articulos_Meli { get; set; }
         public virtual DbSet<Articulos_Meli_EventsModel> Articulos_Meli_Events { get; set; }
         public virtual DbSet<Articulos_X_ProveedorModel> Articulos_X_Proveedor { get; set; }
+        public virtual DbSet<ArticulosBaseModel> ArticulosBase { get; set; }
         public virtual DbSet<AsientosModel> Asientos { get; set; }
         public virtual DbSet<AsientosmodelosModel> Asientosmodelos { get; set; }
         public virtual DbSet<AsixcajaModel> Asixcaja { get; set; }
@@ -80,6 +82,7 @@ namespace SabioDbContext
         public virtual DbSet<ChoferesModel> Choferes { get; set; }
         public virtual DbSet<ChoxtraModel> Choxtra { get; set; }
         public virtual DbSet<ChoxusuarioModel> Choxusuario { get; set; }
+        public virtual DbSet<CodasModel> Codas { get; set; }
         public virtual DbSet<CodbancosModel> Codbancos { get; set; }
         public virtual DbSet<Codigos_CashModel> Codigos_Cash { get; set; }
         public virtual DbSet<Codigos_RetencionesModel> Codigos_Retenciones { get; set; }
@@ -126,6 +129,7 @@ namespace SabioDbContext
         public virtual DbSet<Descuentos_X_VtaModel> Descuentos_X_Vta { get; set; }
         public virtual DbSet<DespachosModel> Despachos { get; set; }
         public virtual DbSet<Destinos_TranModel> Destinos_Tran { get; set; }
+        public virtual DbSet<DetafcModel> Detafc { get; set; }
         public virtual DbSet<DetaplicacionesModel> Detaplicaciones { get; set; }
         public virtual DbSet<DetasientosModel> Detasientos { get; set; }
         public virtual DbSet<DetasientosmodelosModel> Detasientosmodelos { get; set; }
@@ -136,9 +140,12 @@ namespace SabioDbContext
         public virtual DbSet<DetestadosorModel> Detestadosor { get; set; }
         public virtual DbSet<DetexportacionesModel> Detexportaciones { get; set; }
         public virtual DbSet<DetfallasorModel> Detfallasor { get; set; }
+        public virtual DbSet<DetfcModel> Detfc { get; set; }
         public virtual DbSet<DetimportacionesModel> Detimportaciones { get; set; }
         public virtual DbSet<DetimpuestosModel> Detimpuestos { get; set; }
         public virtual DbSet<DetinformesModel> Detinformes { get; set; }
+        public virtual DbSet<DetmayorModel> Detmayor { get; set; }
+        public virtual DbSet<DetminorModel> Detminor { get; set; }
         public virtual DbSet<DetmovcontablesModel> Detmovcontables { get; set; }
         public virtual DbSet<DetmovnoconartModel> Detmovnoconart { get; set; }
         public virtual DbSet<DetmovpreciosModel> Detmovprecios { get; set; }
@@ -160,6 +167,7 @@ namespace SabioDbContext
         public virtual DbSet<Det_Mov_ArticulosModel> Det_Mov_Articulos { get; set; }
         public virtual DbSet<Det_PrecuoModel> Det_Precuo { get; set; }
         public virtual DbSet<Det_Tipos_ContratosModel> Det_Tipos_Contratos { get; set; }
+        public virtual DbSet<DocModel> Doc { get; set; }
         public virtual DbSet<DocumentosModel> Documentos { get; set; }
         public virtual DbSet<DomiciliosModel> Domicilios { get; set; }
         public virtual DbSet<Dtos_X_ContModel> Dtos_X_Cont { get; set; }
@@ -181,6 +189,7 @@ namespace SabioDbContext
         public virtual DbSet<EstiloimpresionModel> Estiloimpresion { get; set; }
         public virtual DbSet<Etapas_FacModel> Etapas_Fac { get; set; }
         public virtual DbSet<ExportacionesModel> Exportaciones { get; set; }
+        public virtual DbSet<FacturaModel> Factura { get; set; }
         public virtual DbSet<Fae_Art_GrupModel> Fae_Art_Grup { get; set; }
         public virtual DbSet<Fae_Art_ParamModel> Fae_Art_Param { get; set; }
         public virtual DbSet<Fae_BolsasModel> Fae_Bolsas { get; set; }
@@ -294,8 +303,10 @@ namespace SabioDbContext
         public virtual DbSet<Picking_NoconModel> Picking_Nocon { get; set; }
         public virtual DbSet<Picking_UserModel> Picking_User { get; set; }
         public virtual DbSet<PlancomisionModel> Plancomision { get; set; }
+        public virtual DbSet<PlanctasModel> Planctas { get; set; }
         public virtual DbSet<PlancuentasModel> Plancuentas { get; set; }
         public virtual DbSet<Planes_ProModel> Planes_Pro { get; set; }
+        public virtual DbSet<PlanillasModel> Planillas { get; set; }
         public virtual DbSet<PlantillaModel> Plantilla { get; set; }
         public virtual DbSet<PlantranModel> Plantran { get; set; }
         public virtual DbSet<Precios_X_ListapreModel> Precios_X_Listapre { get; set; }

@@ -349,5 +349,64 @@ namespace SabioAPI.Services.Comprobantes
                 MyLogger.logger.Error(ex, "Error al calcular MontoDivisaLinea.");
             }
         }
+
+        /// <summary>
+        /// Renglones de artículos del comprobante: de DETMOVCONTABLES por asiento (tabla "1") o de
+        /// DETMOVNOCONART por número interno de la cabecera (tabla "2"), en su orden, con la divisa
+        /// de la cabecera cuando su moneda es divisa. El resto de la clave ya eligió la cabecera.
+        /// </summary>
+        private static async Task<List<ComprobanteDetalleRenglonDTO>> ObtenerRenglonesAsync(
+            SabioDbContext.SabioDbContext db, string alias, int asient, int aplica, short? tipcom, string tabla,
+            DateTime fechaHastaEti, string compro, string cuenta, string? codart, ConsultaComprobantesFiltrosDTO filtros)
+        {
+            bool contable = tabla == "1";
+            short? moneda = contable
+                ? await db.Movcontables.AsNoTracking().Where(m => m.Asient == asient).Select(m => (short?)m.Moneda).FirstOrDefaultAsync()
+                : await db.Movnocontables.AsNoTracking().Where(m => m.Numint == asient).Select(m => m.Moneda).FirstOrDefaultAsync();
+            string? divisa = await db.Monedas.AsNoTracking()
+                .Where(m => m.Numero == moneda && m.Esdivisa == true).Select(m => m.Codigo).FirstOrDefaultAsync();
+
+            var renglones = contable
+                ? await db.Detmovcontables.AsNoTracking().Where(d => d.Asient == asient).OrderBy(d => d.Reglon)
+                    .Select(d => new ComprobanteDetalleRenglonDTO
+                    {
+                        NumeroLinea = d.Reglon, Codigo = d.Codart, Descripcion = d.Descri ?? string.Empty, Cantidad = d.Cantid,
+                        Monto = d.Cantid * (d.Preuni ?? 0), Pcosto = d.Cosrep ?? 0, Importe2 = d.Preuni
+                    }).ToListAsync()
+                : await db.Detmovnoconart.AsNoTracking().Where(d => d.Numero == asient).OrderBy(d => d.Orden).ThenBy(d => d.Numint)
+                    .Select(d => new ComprobanteDetalleRenglonDTO
+                    {
+                        NumeroLinea = d.Numint, Codigo = d.Codart, Descripcion = d.Descri ?? string.Empty, Cantidad = d.Cantid ?? 0,
+                        Monto = (d.Cantid ?? 0) * (d.Preuni ?? 0), Pcosto = d.Cosrep ?? 0, Importe2 = d.Preuni
+                    }).ToListAsync();
+            renglones.ForEach(r => r.Divisa = divisa);
+            return renglones;
+        }
+
+        /// <summary>
+        /// Texto de una consulta guardada como recurso del proyecto (src/Sql/nombre); null si no está.
+        /// </summary>
+        private static async Task<string?> ObtenerSql(SabioDbContext.SabioDbContext contextoSabio, string nombre)
+        {
+            var ensamblado = typeof(ConsultaComprobantesService).Assembly;
+            string? recurso = ensamblado.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("." + nombre, StringComparison.OrdinalIgnoreCase));
+            if (recurso == null) return null;
+            using var lector = new StreamReader(ensamblado.GetManifestResourceStream(recurso)!);
+            return await lector.ReadToEndAsync();
+        }
+
+        /// <summary>
+        /// Precio de reposición (costo de reposición del artículo) por código de barras principal.
+        /// </summary>
+        private static async Task<Dictionary<string, ReListaPreciosReposicionDTO>> ObtenerArtitemPreciosReposicionAsync(
+            SabioDbContext.SabioDbContext contextoSabio, List<string?> barras)
+        {
+            var codigos = barras.Where(b => !string.IsNullOrWhiteSpace(b)).ToList();
+            var precios = await contextoSabio.Articulos.AsNoTracking()
+                .Where(a => codigos.Contains(a.Codbar))
+                .Select(a => new ReListaPreciosReposicionDTO { Codbar = a.Codbar!, PrecioReposicion = a.Cosrep ?? 0 })
+                .ToListAsync();
+            return precios.GroupBy(p => p.Codbar).ToDictionary(g => g.Key, g => g.First());
+        }
     }
 }

@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 
 public class ComprobanteDetalleRenglonDTO
 {
-    public int ArtItem { get; set; }
+    public int? ArtItem { get; set; }
     public decimal Cantidad { get; set; }
     public string? Codigo { get; set; }
     public string CuentaAlfa { get; set; } = string.Empty;
