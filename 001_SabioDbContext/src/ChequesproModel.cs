@@ -47,7 +47,7 @@ namespace SabioDbContext
 
         [Display(Name = "Nroser")]
         [Column("NROSER")]
-        public string Nroser { get; set; }
+        public int? Nroser { get; set; }
 
         [Display(Name = "Parii")]
         [Column("PARII")]
@@ -56,5 +56,13 @@ namespace SabioDbContext
         [Display(Name = "Noalao")]
         [Column("NOALAO")]
         public short? Noalao { get; set; }
+
+        [Display(Name = "Conser")]
+        [Column("CONSER")]
+        public bool Conser { get; set; }
+
+        [Display(Name = "Estado")]
+        [Column("ESTADO")]
+        public short Estado { get; set; }
     }
 }

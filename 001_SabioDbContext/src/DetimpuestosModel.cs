@@ -54,5 +54,13 @@ namespace SabioDbContext
         [Display(Name = "Liqpro")]
         [Column("LIQPRO")]
         public int? Liqpro { get; set; }
+
+        [Display(Name = "Asiendebcred")]
+        [Column("ASIENDEBCRED")]
+        public int? Asiendebcred { get; set; }
+
+        [Display(Name = "Modulo")]
+        [Column("MODULO")]
+        public short? Modulo { get; set; }
     }
 }

@@ -307,7 +307,29 @@ namespace SabioDbContext
         [Defecto("0")]
         public short Descpr { get; set; } // DESCPR
 
+        [Display(Name = "Numint")]
+        [Column("NUMINT")]
+        public int Numint { get; set; }
 
+        [Display(Name = "Arnused")]
+        [Column("ARNUSED")]
+        public string Arnused { get; set; }
+
+        [Display(Name = "Nrooti")]
+        [Column("NROOTI")]
+        public int? Nrooti { get; set; }
+
+        [Display(Name = "Conemi")]
+        [Column("CONEMI")]
+        public bool Conemi { get; set; }
+
+        [Display(Name = "Nrodoc")]
+        [Column("NRODOC")]
+        public int? Nrodoc { get; set; }
+
+        [Display(Name = "Nroser")]
+        [Column("NROSER")]
+        public int? Nroser { get; set; }
 	}
 
 }

@@ -254,6 +254,22 @@ namespace SabioDbContext
         [Display(Name = "Codcli")]
         [Column("CODCLI")]
         public string Codcli { get; set; }
+
+        [Display(Name = "Valor")]
+        [Column("VALOR")]
+        public decimal? Valor { get; set; }
+
+        [Display(Name = "Cantidad")]
+        [Column("CANTIDAD")]
+        public decimal? Cantidad { get; set; }
+
+        [Display(Name = "Costtot")]
+        [Column("COSTTOT")]
+        public decimal? Costtot { get; set; }
+
+        [Display(Name = "Anular")]
+        [Column("ANULAR")]
+        public bool? Anular { get; set; }
     }
 
     /// <summary>

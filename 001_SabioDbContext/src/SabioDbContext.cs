@@ -29,6 +29,7 @@ namespace SabioDbContext
         /// them. Each one also adds its model type to the model that OnModelCreating walks.
         /// </summary>
         public virtual DbSet<ActividadesModel> Actividades { get; set; }
+        public virtual DbSet<AfectvaloresModel> Afectvalores { get; set; }
         public virtual DbSet<Afip_CortesModel> Afip_Cortes { get; set; }
         public virtual DbSet<Afip_Cortes_RemitosModel> Afip_Cortes_Remitos { get; set; }
         public virtual DbSet<AlertasModel> Alertas { get; set; }
@@ -71,14 +72,17 @@ namespace SabioDbContext
         public virtual DbSet<CaeaModel> Caea { get; set; }
         public virtual DbSet<Caea_X_MovcontablesModel> Caea_X_Movcontables { get; set; }
         public virtual DbSet<CajasModel> Cajas { get; set; }
+        public virtual DbSet<CambechvalasiModel> Cambechvalasi { get; set; }
         public virtual DbSet<CamposimpModel> Camposimp { get; set; }
         public virtual DbSet<CancelatoriosModel> Cancelatorios { get; set; }
         public virtual DbSet<CarritoModel> Carrito { get; set; }
         public virtual DbSet<CategoriasModel> Categorias { get; set; }
         public virtual DbSet<Centros_CostoModel> Centros_Costo { get; set; }
+        public virtual DbSet<ChequepropietariosModel> Chequepropietarios { get; set; }
         public virtual DbSet<ChequerasModel> Chequeras { get; set; }
         public virtual DbSet<Cheques3Model> Cheques3 { get; set; }
         public virtual DbSet<ChequesproModel> Chequespro { get; set; }
+        public virtual DbSet<CheqvaloresModel> Cheqvalores { get; set; }
         public virtual DbSet<ChoferesModel> Choferes { get; set; }
         public virtual DbSet<ChoxtraModel> Choxtra { get; set; }
         public virtual DbSet<ChoxusuarioModel> Choxusuario { get; set; }
@@ -87,6 +91,10 @@ namespace SabioDbContext
         public virtual DbSet<Codigos_CashModel> Codigos_Cash { get; set; }
         public virtual DbSet<Codigos_RetencionesModel> Codigos_Retenciones { get; set; }
         public virtual DbSet<Composicion_ArtModel> Composicion_Art { get; set; }
+        public virtual DbSet<ComprafisiModel> Comprafisi { get; set; }
+        public virtual DbSet<ComprascabModel> Comprascab { get; set; }
+        public virtual DbSet<ComprasmatModel> Comprasmat { get; set; }
+        public virtual DbSet<Comprasmat3Model> Comprasmat3 { get; set; }
         public virtual DbSet<ComprobantesModel> Comprobantes { get; set; }
         public virtual DbSet<ComproxtalModel> Comproxtal { get; set; }
         public virtual DbSet<Conceptos_CashModel> Conceptos_Cash { get; set; }
@@ -128,6 +136,7 @@ namespace SabioDbContext
         public virtual DbSet<Descuentos_CobranzasModel> Descuentos_Cobranzas { get; set; }
         public virtual DbSet<Descuentos_X_VtaModel> Descuentos_X_Vta { get; set; }
         public virtual DbSet<DespachosModel> Despachos { get; set; }
+        public virtual DbSet<DestcheqModel> Destcheq { get; set; }
         public virtual DbSet<Destinos_TranModel> Destinos_Tran { get; set; }
         public virtual DbSet<DetafcModel> Detafc { get; set; }
         public virtual DbSet<DetaplicacionesModel> Detaplicaciones { get; set; }
@@ -141,14 +150,17 @@ namespace SabioDbContext
         public virtual DbSet<DetexportacionesModel> Detexportaciones { get; set; }
         public virtual DbSet<DetfallasorModel> Detfallasor { get; set; }
         public virtual DbSet<DetfcModel> Detfc { get; set; }
+        public virtual DbSet<DetfcontableModel> Detfcontable { get; set; }
         public virtual DbSet<DetimportacionesModel> Detimportaciones { get; set; }
         public virtual DbSet<DetimpuestosModel> Detimpuestos { get; set; }
         public virtual DbSet<DetinformesModel> Detinformes { get; set; }
         public virtual DbSet<DetmayorModel> Detmayor { get; set; }
         public virtual DbSet<DetminorModel> Detminor { get; set; }
         public virtual DbSet<DetmovcontablesModel> Detmovcontables { get; set; }
+        public virtual DbSet<DetmovmonedasModel> Detmovmonedas { get; set; }
         public virtual DbSet<DetmovnoconartModel> Detmovnoconart { get; set; }
         public virtual DbSet<DetmovpreciosModel> Detmovprecios { get; set; }
+        public virtual DbSet<DetmovvaloresModel> Detmovvalores { get; set; }
         public virtual DbSet<DetofertaModel> Detoferta { get; set; }
         public virtual DbSet<DetplanesfacModel> Detplanesfac { get; set; }
         public virtual DbSet<Detplanes_ProModel> Detplanes_Pro { get; set; }
@@ -172,6 +184,7 @@ namespace SabioDbContext
         public virtual DbSet<DomiciliosModel> Domicilios { get; set; }
         public virtual DbSet<Dtos_X_ContModel> Dtos_X_Cont { get; set; }
         public virtual DbSet<Dtos_X_NoconModel> Dtos_X_Nocon { get; set; }
+        public virtual DbSet<EcconsModel> Eccons { get; set; }
         public virtual DbSet<EmpresasModel> Empresas { get; set; }
         public virtual DbSet<EntradaexportacionesModel> Entradaexportaciones { get; set; }
         public virtual DbSet<Equipos_PosnetModel> Equipos_Posnet { get; set; }
@@ -186,6 +199,7 @@ namespace SabioDbContext
         public virtual DbSet<Estados_TarModel> Estados_Tar { get; set; }
         public virtual DbSet<Estados_TranModel> Estados_Tran { get; set; }
         public virtual DbSet<Estados_VisitasModel> Estados_Visitas { get; set; }
+        public virtual DbSet<EstavaloModel> Estavalo { get; set; }
         public virtual DbSet<EstiloimpresionModel> Estiloimpresion { get; set; }
         public virtual DbSet<Etapas_FacModel> Etapas_Fac { get; set; }
         public virtual DbSet<ExportacionesModel> Exportaciones { get; set; }
@@ -219,6 +233,7 @@ namespace SabioDbContext
         public virtual DbSet<FallasModel> Fallas { get; set; }
         public virtual DbSet<Familias_ArticulosModel> Familias_Articulos { get; set; }
         public virtual DbSet<Familias_TipoModel> Familias_Tipo { get; set; }
+        public virtual DbSet<FcontableModel> Fcontable { get; set; }
         public virtual DbSet<ForpagosModel> Forpagos { get; set; }
         public virtual DbSet<GanescModel> Ganesc { get; set; }
         public virtual DbSet<GruposModel> Grupos { get; set; }
@@ -238,6 +253,7 @@ namespace SabioDbContext
         public virtual DbSet<Impl_PiezasModel> Impl_Piezas { get; set; }
         public virtual DbSet<Impl_RespuestasModel> Impl_Respuestas { get; set; }
         public virtual DbSet<ImportacionesModel> Importaciones { get; set; }
+        public virtual DbSet<ImpronetosModel> Impronetos { get; set; }
         public virtual DbSet<ImpuestosModel> Impuestos { get; set; }
         public virtual DbSet<ImputacionesModel> Imputaciones { get; set; }
         public virtual DbSet<IndicadoresModel> Indicadores { get; set; }
@@ -260,12 +276,18 @@ namespace SabioDbContext
         public virtual DbSet<MonedasModel> Monedas { get; set; }
         public virtual DbSet<MotivosModel> Motivos { get; set; }
         public virtual DbSet<Motivos_VisitasModel> Motivos_Visitas { get; set; }
+        public virtual DbSet<Mov_CheqpropieModel> Mov_Cheqpropie { get; set; }
+        public virtual DbSet<Mov_ChequeproModel> Mov_Chequepro { get; set; }
+        public virtual DbSet<Mov_ValsocModel> Mov_Valsoc { get; set; }
+        public virtual DbSet<MovafectacionesModel> Movafectaciones { get; set; }
         public virtual DbSet<MovbancosModel> Movbancos { get; set; }
         public virtual DbSet<MovcajasModel> Movcajas { get; set; }
         public virtual DbSet<Movcheques3Model> Movcheques3 { get; set; }
         public virtual DbSet<MovchequesproModel> Movchequespro { get; set; }
+        public virtual DbSet<Movconta_1_1Model> Movconta_1_1 { get; set; }
         public virtual DbSet<MovcontablesModel> Movcontables { get; set; }
         public virtual DbSet<MovcuponesModel> Movcupones { get; set; }
+        public virtual DbSet<MovimvalorModel> Movimvalor { get; set; }
         public virtual DbSet<MovnocontablesModel> Movnocontables { get; set; }
         public virtual DbSet<Movnocon_DomiciliosModel> Movnocon_Domicilios { get; set; }
         public virtual DbSet<MovobrasModel> Movobras { get; set; }
@@ -277,6 +299,7 @@ namespace SabioDbContext
         public virtual DbSet<MovserialescontablesModel> Movserialescontables { get; set; }
         public virtual DbSet<MovserialesnoconModel> Movserialesnocon { get; set; }
         public virtual DbSet<MovtransporteModel> Movtransporte { get; set; }
+        public virtual DbSet<MovvaloresModel> Movvalores { get; set; }
         public virtual DbSet<MovventasModel> Movventas { get; set; }
         public virtual DbSet<Mov_ArticulosModel> Mov_Articulos { get; set; }
         public virtual DbSet<Mov_RelacionesModel> Mov_Relaciones { get; set; }
@@ -290,6 +313,11 @@ namespace SabioDbContext
         public virtual DbSet<Orden_ReparacionModel> Orden_Reparacion { get; set; }
         public virtual DbSet<OrientacionesModel> Orientaciones { get; set; }
         public virtual DbSet<OrigenesModel> Origenes { get; set; }
+        public virtual DbSet<PagadoantModel> Pagadoant { get; set; }
+        public virtual DbSet<PagosretencivaModel> Pagosretenciva { get; set; }
+        public virtual DbSet<PagosretenigModel> Pagosretenig { get; set; }
+        public virtual DbSet<PagosvalModel> Pagosval { get; set; }
+        public virtual DbSet<PagosvaleModel> Pagosvale { get; set; }
         public virtual DbSet<PaisesModel> Paises { get; set; }
         public virtual DbSet<ParametrosModel> Parametros { get; set; }
         public virtual DbSet<PerfilesModel> Perfiles { get; set; }
@@ -313,10 +341,12 @@ namespace SabioDbContext
         public virtual DbSet<PresentacionesModel> Presentaciones { get; set; }
         public virtual DbSet<Presup_CtasModel> Presup_Ctas { get; set; }
         public virtual DbSet<Procesos_ArtModel> Procesos_Art { get; set; }
+        public virtual DbSet<ProserialesModel> Proseriales { get; set; }
         public virtual DbSet<ProvinciasModel> Provincias { get; set; }
         public virtual DbSet<ProyectosModel> Proyectos { get; set; }
         public virtual DbSet<RegganModel> Reggan { get; set; }
         public virtual DbSet<RegibrModel> Regibr { get; set; }
+        public virtual DbSet<RegistropropiosModel> Registropropios { get; set; }
         public virtual DbSet<RegivaModel> Regiva { get; set; }
         public virtual DbSet<Reglas_WmsModel> Reglas_Wms { get; set; }
         public virtual DbSet<ReportesModel> Reportes { get; set; }
@@ -372,6 +402,7 @@ namespace SabioDbContext
         public virtual DbSet<UsuariosModel> Usuarios { get; set; }
         public virtual DbSet<UsuxgruModel> Usuxgru { get; set; }
         public virtual DbSet<Valores_AdicionalesModel> Valores_Adicionales { get; set; }
+        public virtual DbSet<ValoresdtvModel> Valoresdtv { get; set; }
         public virtual DbSet<Var_TempModel> Var_Temp { get; set; }
         public virtual DbSet<Var_TipoModel> Var_Tipo { get; set; }
         public virtual DbSet<VehiculosModel> Vehiculos { get; set; }

@@ -1,0 +1,20 @@
+using Comunes.Models;
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace SabioDbContext
+{
+    /// <summary>
+    /// Tabla del circuito de valores y cheques que borra la cascada de ComprobantesBorradoCascadaService (columnas de sus consultas).
+    /// </summary>
+    [Table("PAGADOANT")]
+    public class PagadoantModel
+    {
+        [IsPrimaryKey]
+        [Required]
+        [Display(Name = "Asient")]
+        [Column("ASIENT")]
+        public int Asient { get; set; }
+    }
+}
