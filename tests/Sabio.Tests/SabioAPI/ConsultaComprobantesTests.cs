@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 using SabioAPI.Services.Comprobantes;
 using Contexto = SabioDbContext.SabioDbContext;
 
@@ -48,7 +49,7 @@ public class ConsultaComprobantesTests
         await using var db = BaseNueva("sabio_test_consulta_renglones");
         db.Database.ExecuteSqlRaw(@"CREATE TABLE ""PARAMETROS"" (""CODIGO"" text, ""BOOLE1"" boolean);
             INSERT INTO ""PARAMETROS"" VALUES ('PRECIOREPO', FALSE);");
-        var renglon = new QuataTia.DTOs.Comprobantes.ConsultaComprobantes.ComprobanteDetalleRenglonDTO
+        var renglon = new ComprobanteDetalleRenglonDTO
             { Codigo = "A1", Cantidad = 4, Monto = 25, Pcosto = 10, PrecioReposicion = 0.5m, Divisa = null };
 
         await new ConsultaComprobantesService(null!, null!, null!, null!, null!, null!).EnriquecerRenglonesAsync(db, [renglon]);
