@@ -270,6 +270,22 @@ namespace SabioDbContext
         [Display(Name = "Anular")]
         [Column("ANULAR")]
         public bool? Anular { get; set; }
+
+        [Display(Name = "Prefijo")]
+        [Column("PREFIJO")]
+        public string Prefijo { get; set; }
+
+        [Display(Name = "Prenum")]
+        [Column("PRENUM")]
+        public int? Prenum { get; set; }
+
+        [Display(Name = "Asient")]
+        [Column("ASIENT")]
+        public int? Asient { get; set; }
+
+        [Display(Name = "Compor")]
+        [Column("COMPOR")]
+        public string Compor { get; set; }
     }
 
     /// <summary>

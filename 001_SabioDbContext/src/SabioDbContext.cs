@@ -273,6 +273,8 @@ namespace SabioDbContext
         public virtual DbSet<MarcaModel> Marca { get; set; }
         public virtual DbSet<Maximos_X_DepositosModel> Maximos_X_Depositos { get; set; }
         public virtual DbSet<ModeloModel> Modelo { get; set; }
+        public virtual DbSet<MoncmovvigenmpleModel> Moncmovvigenmple { get; set; }
+        public virtual DbSet<MoncmovvigenppleModel> Moncmovvigenpple { get; set; }
         public virtual DbSet<MonedasModel> Monedas { get; set; }
         public virtual DbSet<MotivosModel> Motivos { get; set; }
         public virtual DbSet<Motivos_VisitasModel> Motivos_Visitas { get; set; }
@@ -288,6 +290,7 @@ namespace SabioDbContext
         public virtual DbSet<MovcontablesModel> Movcontables { get; set; }
         public virtual DbSet<MovcuponesModel> Movcupones { get; set; }
         public virtual DbSet<MovimvalorModel> Movimvalor { get; set; }
+        public virtual DbSet<MovnoconamplesModel> Movnoconamples { get; set; }
         public virtual DbSet<MovnocontablesModel> Movnocontables { get; set; }
         public virtual DbSet<Movnocon_DomiciliosModel> Movnocon_Domicilios { get; set; }
         public virtual DbSet<MovobrasModel> Movobras { get; set; }

@@ -357,7 +357,11 @@ public class ComprobanteConfigDTO
 }
 
 // Comprobante no contable: mismos datos que el comprobante base.
-public class ComprobanteNoContableConfigDTO : ComprobanteConfigDTO { }
+public class ComprobanteNoContableConfigDTO : ComprobanteConfigDTO
+{
+    /// <summary>Obra que el comprobante acepta aunque esté vencida (0: ninguna).</summary>
+    public int UnicaObra { get; set; }
+}
 
 // Comprobante de stock: agrega los datos del contracomprobante y la observación por defecto.
 public class ComprobanteStockConfigDTO : ComprobanteConfigDTO

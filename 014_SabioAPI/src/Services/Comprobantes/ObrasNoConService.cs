@@ -62,8 +62,7 @@ public sealed class ObrasNoConService : ServiceErrorBase, IObrasNoConService
     {
         await using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
 
-        ComprobanteNoContableConfigDTO config = await SistemaController.ObtenerConfiguracionComprobanteNoContableAsync(
-            alias, CodigoComprobanteNoContableMapper.Desde(codigoComprobante), _sistemaConfigService);
+        ComprobanteNoContableConfigDTO config = await _sistemaConfigService.GetConfigComprobanteNoContableAsync(alias, codigoComprobante);
 
         DateTime hoy = DateTime.Today;
 
@@ -77,7 +76,7 @@ public sealed class ObrasNoConService : ServiceErrorBase, IObrasNoConService
                 {
                     Numint = o.Numint,
                     Descri = (o.Descri ?? string.Empty).Trim(),
-                    Lispre = o.Lispre,
+                    Lispre = o.Lispre ?? 0,
                     Vigente = o.Fecven == null || o.Fecven.Value.Date >= hoy,
                     ListaDescri = db.Listaprecios.Where(l => l.Numero == o.Lispre)
                         .Select(l => l.Descri).FirstOrDefault()!.Trim(),
@@ -157,7 +156,7 @@ public sealed class ObrasNoConService : ServiceErrorBase, IObrasNoConService
         }
         // The job's price list overrides the header's list from here on, after confirming that it
         // exists.
-        cab.Lispre = obra.Lispre;
+        cab.Lispre = obra.Lispre.Value;
 
         string codOcc = CodigoComprobante(config.ValidaAplicacionXObra);
         // Past this point only new documents are checked (Numint 0), and only when a comparison
@@ -509,7 +508,7 @@ public sealed class ObrasNoConService : ServiceErrorBase, IObrasNoConService
             _ => (short)(cue.Numer2 ?? 0),
         };
         List<ListapreciosModel> permitidas = await ListasPreciosComprobanteService.PermitidasAsync(db,
-            cue.Catego,
+            cue.Catego ?? 0,
             config.SoloSubePrecio,
             config.SoloListasXTipoPresupuesto ? config.EsPresupuesto : null,
             null);

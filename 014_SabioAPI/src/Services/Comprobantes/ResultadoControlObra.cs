@@ -12,7 +12,11 @@ namespace SabioAPI.Services.Comprobantes;
 public sealed record ResultadoControlObra(
     ConfirmacionRequeridaDTO? Confirmacion,
     string? Error,
-    ExcesoObraAutorizado? Exceso);
+    ExcesoObraAutorizado? Exceso)
+{
+    /// <summary>Resultado sin exceso autorizado.</summary>
+    public ResultadoControlObra(ConfirmacionRequeridaDTO? Confirmacion, string? Error) : this(Confirmacion, Error, null) { }
+}
 
 /// <summary>
 /// Datos de un exceso de obra autorizado.
