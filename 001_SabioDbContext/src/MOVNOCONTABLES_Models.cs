@@ -259,6 +259,37 @@ namespace SabioDbContext
         [Display(Name = "Compra")]
         [Column("COMPRA")]
         public char? Compra { get; set; }
+        [Display(Name = "Valor")]
+        [Column("VALOR")]
+        public decimal? Valor { get; set; }
+
+        [Display(Name = "Cantidad")]
+        [Column("CANTIDAD")]
+        public decimal? Cantidad { get; set; }
+
+        [Display(Name = "Costtot")]
+        [Column("COSTTOT")]
+        public decimal? Costtot { get; set; }
+
+        [Display(Name = "Anular")]
+        [Column("ANULAR")]
+        public bool? Anular { get; set; }
+
+        [Display(Name = "Prefijo")]
+        [Column("PREFIJO")]
+        public string Prefijo { get; set; }
+
+        [Display(Name = "Prenum")]
+        [Column("PRENUM")]
+        public int? Prenum { get; set; }
+
+        [Display(Name = "Asient")]
+        [Column("ASIENT")]
+        public int? Asient { get; set; }
+
+        [Display(Name = "Compor")]
+        [Column("COMPOR")]
+        public string Compor { get; set; }
     }
 
     /// <summary>
