@@ -4,6 +4,7 @@ using SabioAPI.Services.Esquema;
 using QuataTia.DTOs.Consola;
 using QuataTia.DTOs.Playground;
 using SabioDbContext.Esquema;
+using System.Text.RegularExpressions;
 
 namespace SabioAPI.Services.Playground.Fabrica;
 
@@ -97,7 +98,7 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
         // Del anexo: los que traen código se instalan; el resto se explica.
         List<string> fuentes = copia.Functions.Where(f => !f.IsExternal && !delProducto.Contains(f.Name) && Mayusculas(args, f))
             .Select(f => DdlScriptBuilder.CrearOModificarFuncion(f, args.GetValueOrDefault(f.Name) ?? []))
-            .Concat(copia.Procedures.Where(p => !p.IsExternal && !delProducto.Contains(p.Name) && Mayusculas(args, p) && delAnexo.Contains(p.Name) == false && !MayusculasSalida(pars, p))
+            .Concat(copia.Procedures.Where(p => !p.IsExternal && !delProducto.Contains(p.Name) && Mayusculas(pars, p) && delAnexo.Contains(p.Name) == false && !MayusculasSalida(pars, p))
                 .Select(p => DdlScriptBuilder.CrearOModificarProcedimiento(p, pars.GetValueOrDefault(p.Name) ?? [])))
             .Concat(copia.Views.Where(v => !delProducto.Contains(v.Name) && Mayusculas(cols, v) && delAnexo.Contains(v.Name))
                 .Select(v => DdlScriptBuilder.CrearOModificarVista(v, cols.GetValueOrDefault(v.Name) ?? [])))
@@ -168,6 +169,28 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
             }
         }
     }
+
+    /* El catálogo leído trae los nombres en mayúsculas y DdlScriptBuilder los escribe sin comillas;
+       el traductor los pasa a minúsculas, como Postgres guarda un nombre sin comillas. Solo un nombre
+       que en Firebird se escribió sin comillas (una palabra: letras, números, _ y $) llega igual:
+       uno entre comillas (espacios, acentos, signos) no se puede reescribir así. */
+    private static bool Mayusculas(string nombre) => Regex.IsMatch(nombre, @"^[A-Z][A-Z0-9_$]*$");
+
+    // El argumento sin nombre de una función es su retorno.
+    internal static bool Mayusculas(Dictionary<string, IReadOnlyList<FuncionArgumentoInfo>> args, FuncionInfo f)
+        => Mayusculas(f.Name) && (args.GetValueOrDefault(f.Name) ?? []).All(a => a.ArgumentName.Length == 0 || Mayusculas(a.ArgumentName));
+
+    // Las entradas se pasan por posición; las salidas las mira MayusculasSalida.
+    internal static bool Mayusculas(Dictionary<string, IReadOnlyList<ProcedimientoParametroInfo>> pars, ProcedimientoInfo p)
+        => Mayusculas(p.Name) && (pars.GetValueOrDefault(p.Name) ?? []).Where(x => x.Direction == "1").All(x => Mayusculas(x.Name));
+
+    internal static bool Mayusculas(Dictionary<string, IReadOnlyList<VistaColumnaInfo>> cols, VistaInfo v)
+        => Mayusculas(v.Name) && (cols.GetValueOrDefault(v.Name) ?? []).All(c => Mayusculas(c.Column));
+
+    // Las salidas (Direction "2") son las columnas que leen quienes llaman: con una escrita entre
+    // comillas, la tabla que devuelve en Postgres ya no se llama igual y el procedimiento queda afuera.
+    internal static bool MayusculasSalida(Dictionary<string, IReadOnlyList<ProcedimientoParametroInfo>> pars, ProcedimientoInfo p)
+        => (pars.GetValueOrDefault(p.Name) ?? []).Any(x => x.Direction == "2" && !Mayusculas(x.Name));
 
     // Firebird dispara por posición y Postgres por nombre: si el orden de
     // los triggers de una tabla cambia, se avisa.
