@@ -69,8 +69,8 @@ namespace SabioAPI.MinimalControllers.Interno
                             Detail = "No hay nada grabado con SQL en esta demo para repetir."
                         });
                     // The script goes out as UTF-8 bytes, under the name the service provides.
-                    return Results.File(System.Text.Encoding.UTF8.GetBytes(script.Value.Sql),
-                        "application/sql", script.Value.Nombre);
+                    return Results.File(System.Text.Encoding.UTF8.GetBytes(script.Value.Contenido),
+                        "application/sql", script.Value.Archivo);
                 });
 
             // El link de la entrega: el navegador baja el backup sin mandar la clave.
@@ -88,7 +88,7 @@ namespace SabioAPI.MinimalControllers.Interno
                     // The stream opens with DeleteOnClose, so the backup file is removed from disk
                     // once the response finishes and the stream is disposed. Together with Tomar,
                     // each delivered backup can be downloaded only once.
-                    var archivo = new FileStream(entregado.Value.Ruta, FileMode.Open, FileAccess.Read,
+                    var archivo = new FileStream(entregado.Value.Archivo, FileMode.Open, FileAccess.Read,
                         FileShare.Read, 81920, FileOptions.DeleteOnClose);
                     return Results.File(archivo, "application/octet-stream", entregado.Value.Nombre);
                 })
@@ -244,7 +244,7 @@ namespace SabioAPI.MinimalControllers.Interno
                        [FromBody] PlaygroundResponderRequestDTO pedido,
                        [FromServices] IPlaygroundService svc, CancellationToken ct) =>
                 {
-                    var respuesta = await svc.ResponderAsync(alias, pedido.Respuestas, desdeInterno: true, ct);
+                    var respuesta = await svc.ResponderAsync(alias, pedido.Respuestas, espejar: true, ct);
                     return Responder(respuesta);
                 });
 
@@ -503,7 +503,7 @@ namespace SabioAPI.MinimalControllers.Interno
                                 Nombre = nombre,
                                 Prospecto = string.IsNullOrWhiteSpace(prospecto) ? null : prospecto.Trim(),
                                 Tipo = esCopia ? tipoBase : null
-                            }, usuario, numero);
+                            }, usuario, numero, CancellationToken.None);
                         // The result is a text line, not an exception, so failure shows up as a
                         // message in the job.
                         return creada.Demo == null

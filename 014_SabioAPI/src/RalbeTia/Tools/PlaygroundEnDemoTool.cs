@@ -304,7 +304,7 @@ public sealed class PlaygroundEnDemoTool : IAgentTool
             // Everything inside runs as sysamos in the demo, and the tools are resolved from the
             // scope it passes in, not from this server's root provider, so each tool sees the
             // demo's services.
-            return await _operador.ComoSysamosAsync(demo.Alias, async sp =>
+            return await _operador.ComoSeldetiaAsync(demo.Alias, async sp =>
             {
                 if (verTodas) return ToolResult.Ok(Firmas(sp.GetServices<IAgentTool>(), conValores: true)
                     + "\nPara la descripción entera de una, `ver` con `herramienta`.");

@@ -105,16 +105,16 @@ namespace SabioAPI.RalbeTia.Tools
                 return ToolResult.Error("No hay nada grabado con playground_sql en esta demo para repetir (o se deshizo todo al volver a un punto).");
             // The script is stored under the caller's alias and user as application/sql; only its
             // returned id goes into the block.
-            var fileId = archivos.Guardar(context.Principal.Alias, context.Principal.Usuario, script.Value.titulo,
-                "application/sql", Encoding.UTF8.GetBytes(script.Value.contenido));
-            var cuantas = script.Value.sentencias == 1 ? "1 sentencia" : $"{script.Value.sentencias} sentencias";
-            var block = Bloque(script.Value.titulo, $"{cuantas} · para correr en una transacción", fileId, "Script listo (" + cuantas + ").");
+            var fileId = archivos.Guardar(context.Principal.Alias, context.Principal.Usuario, script.Value.Archivo,
+                "application/sql", Encoding.UTF8.GetBytes(script.Value.Contenido));
+            var cuantas = script.Value.Sentencias == 1 ? "1 sentencia" : $"{script.Value.Sentencias} sentencias";
+            var block = Bloque(script.Value.Archivo, $"{cuantas} · para correr en una transacción", fileId, "Script listo (" + cuantas + ").");
             // The file always holds the full script; only the text shown to the model is cut at
             // MaxScriptVisible chars, with a marker pointing to the file, so the reply stays under
             // the 12,000-char output limit.
-            var visible = script.Value.contenido.Length <= MaxScriptVisible
-                ? script.Value.contenido
-                : script.Value.contenido[..MaxScriptVisible] + "\n-- … (sigue en el archivo)";
+            var visible = script.Value.Contenido.Length <= MaxScriptVisible
+                ? script.Value.Contenido
+                : script.Value.Contenido[..MaxScriptVisible] + "\n-- … (sigue en el archivo)";
             // The SQL body is appended after the block so the model can review what will run in
             // production before handing it over.
             return ToolResult.Ok(block.ModelContent +

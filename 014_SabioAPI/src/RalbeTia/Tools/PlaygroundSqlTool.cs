@@ -148,7 +148,7 @@ public sealed class PlaygroundSqlTool : IAgentTool
       };
 
       // The full detail goes back on failure too, so the per-statement errors reach the caller.
-      return r.Ok ? ToolResult.Ok(detalle.ToString().Trim(), data: datos) : ToolResult.Error(detalle.ToString().Trim(), data: datos);
+      return r.Ok ? ToolResult.Ok(detalle.ToString().Trim(), facts: datos) : ToolResult.Error(detalle.ToString().Trim(), facts: datos);
    }
 
    /// <summary>Acepta una lista (lo normal) o un texto: suelto, o una lista en JSON metida ahí por quien llama.</summary>

@@ -593,6 +593,24 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
 
 	private static readonly JsonSerializerOptions JsonFicha = new() { PreferredObjectCreationHandling = System.Text.Json.Serialization.JsonObjectCreationHandling.Populate };
 
+	/// <summary>Anota en el registro de la demo lo que una herramienta aplicó en el mismo turno (una línea JSON por vez).</summary>
+	public static void AnotarAplicadoDirecto(string alias, PlaygroundAplicadoDirecto anotado)
+	{
+		try
+		{
+			var archivo = Path.Combine(DirFicha(alias), ArchivoAplicadoDirecto);
+			lock (CandadoAplicadoDirecto)
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(archivo)!);
+				File.AppendAllLines(archivo, [JsonSerializer.Serialize(anotado)]);
+			}
+		}
+		catch (Exception e)
+		{
+			MyLogger.logger.Warning(e, "Playground: no se pudo anotar lo aplicado en {Alias}", alias);
+		}
+	}
+
 	/// <summary>La carpeta de una demo entre los archivos del playground: su ficha y sus diarios.</summary>
 	private static string DirFicha(string alias) => Path.Combine(PlaygroundRutas.Archivos, alias.Trim().ToLowerInvariant());
 
