@@ -29,6 +29,9 @@ namespace QuataTia.DTOs.Agenda
         public int NoRepetirMinutos { get; set; }
         public string NoRepetirPor { get; set; }
         public string Resumen { get; set; }
+        // Las órdenes o consultas del evento cargado a mano, y a quiénes (número de usuario) se les avisa.
+        public List<string> Sentencias { get; set; } = new();
+        public List<int> Destinatarios { get; set; } = new();
     }
 
     public class AutomatizacionItemDTO
@@ -96,6 +99,8 @@ namespace QuataTia.DTOs.Agenda
         public AutomatizacionEventoDTO Evento { get; set; }
         public string DecideSolo { get; set; }
         public string TerminaCuando { get; set; }
+        // Segundos que la prueba espera los datos antes de dejarlos leyendo solos (0: lo de siempre).
+        public int Plazo { get; set; }
     }
 
     // Todo lo que toca Selrovik junto.
@@ -199,6 +204,7 @@ namespace QuataTia.DTOs.Agenda
         public List<AutomatizacionMensajeDTO> Mensajes { get; set; } = new();
         public bool EsMia { get; set; }
         public string De { get; set; }
+        public bool Corriendo { get; set; }
     }
 
     public class AutomatizacionOpcionDTO

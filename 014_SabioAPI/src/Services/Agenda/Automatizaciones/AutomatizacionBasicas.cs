@@ -80,6 +80,10 @@ public sealed class AutomatizacionUsuario
     /// </summary>
     public IReadOnlySet<string> Permisos { get; init; } = new HashSet<string>();
     public bool Habilitado { get; init; }
+    /// <summary>Si administra la Seguridad (reparte permisos); un root también.</summary>
+    public bool Administrador => Puede("ABMSEGURI");
+    /// <summary>Un usuario firmante: sin administrar la Seguridad no abre las hojas de otros.</summary>
+    public bool Firmante { get; init; }
 
     /// <summary>
     /// Only the requested code is trimmed, not the stored permissions, so a permission saved with

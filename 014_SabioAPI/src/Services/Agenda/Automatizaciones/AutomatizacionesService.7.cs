@@ -148,6 +148,17 @@ public sealed partial class AutomatizacionesService
             // Las fallas seguidas: si son muchas seguidas, el problema es del
             // sistema y se corta.
             List<(AutomatizacionDestinatario D, string Motivo)> seguidas = [];
+            // Las fallas seguidas que ya no cortan pasan a la cuenta de la tanda (y a su lista, hasta MaxFallasListadas).
+            void ResetearSeguidas()
+            {
+                foreach ((AutomatizacionDestinatario d, string m) in seguidas)
+                {
+                    tanda.Fallidos++;
+                    if (tanda.Fallas.Count < MaxFallasListadas)
+                        tanda.Fallas.Add($"{d.Nombre}: {m}");
+                }
+                seguidas.Clear();
+            }
             int sinAnotar = 0;
             string? corte = null;
             completa = true;

@@ -168,7 +168,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
 
                 if (dto.PuedeAsignar)
                 {
-                    dto.Usuarios = await UsuariosParaAsignarAsync(alias);
+                    dto.Usuarios = await ObtenerUsuariosDestinoAsync(alias);
                     dto.Ramas = await ListarOpcionesRamas(alias);
                 }
 
@@ -334,7 +334,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                     config.CreadoPorNombre = usuario.Nombre;
                 }
 
-                string? permiso = await ValidarAsignacionAsync(alias, usuario, config, anterior?.Config);
+                string? permiso = await ValidarConfigAsync(config, anterior?.Config, usuario, alias);
 
                 if (permiso != null)
                 {

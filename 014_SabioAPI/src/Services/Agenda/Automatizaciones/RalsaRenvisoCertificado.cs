@@ -1,5 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
 using BE_Ws_Afip;
+using BE_Ws_Afip.WSAFIPFE;
 using Comunes;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Agenda;

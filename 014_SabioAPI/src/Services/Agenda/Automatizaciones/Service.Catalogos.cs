@@ -58,17 +58,5 @@ public sealed partial class AutomatizacionesService
 
     /// <summary>Los usuarios habilitados de la empresa del que pregunta: número, nombre y login.</summary>
     public async Task<IReadOnlyList<(int NUMERO, string NOMBRE, string LOGIN)>> UsuariosAsync()
-    {
-        (string? alias, _) = Contexto();
-        if (alias == null)
-            return [];
-
-        await using SabioDbContext.SabioDbContext dbContext = _dbFactory.CreateDbContext(alias);
-        var usuarios = await dbContext.Usuarios
-            .AsNoTracking()
-            .Where(u => u.Habili == null || u.Habili == false)
-            .Select(u => new { u.Numero, u.Nombre, u.Login })
-            .ToListAsync();
-        return usuarios.Select(u => ((int)u.Numero, u.Nombre ?? string.Empty, u.Login ?? string.Empty)).ToList();
-    }
+        => [.. (await AhkkListarUsuariosAsync()).Select(u => (u.numero, u.nombre, u.login ?? string.Empty))];
 }
