@@ -397,6 +397,8 @@ namespace SabioDbContext
         public virtual DbSet<V_Movcontables_SaldosModel> V_Movcontables_Saldos { get; set; }
         public virtual DbSet<V_MovnocontablesModel> V_Movnocontables { get; set; }
         public virtual DbSet<V_Mov_ArtModel> V_Mov_Art { get; set; }
+        public virtual DbSet<V_MovEgresar_a_entregarAModel> V_MovEgresar_a_entregarAs { get; set; }
+        public virtual DbSet<V_MovIngresar_a_entregarAModel> V_MovIngresar_a_entregarAs { get; set; }
         public virtual DbSet<V_Reglas_ArtModel> V_Reglas_Art { get; set; }
         public virtual DbSet<V_Remitos_Consignados_X_Monto_1Model> V_Remitos_Consignados_X_Monto_1 { get; set; }
         public virtual DbSet<V_RepartosModel> V_Repartos { get; set; }

@@ -58,4 +58,41 @@ public class V_Mov_ArtModel
     [MaxLength(2)]
     [Display(Name = "Tipo_Mov")]
     public string? Tipo_Mov { get; set;}    
+
+    // Datos del comprobante (historial de NoConStockDetalleService)
+    [Column("CUENTA")]
+    [Display(Name = "Cuenta")]
+    public int? Cuenta { get; set;}
+
+    [Column("TIPO")]
+    [Display(Name = "Tipo")]
+    public short? Tipo { get; set;}
+
+    [Column("COMPRO")]
+    [Display(Name = "Comprobante")]
+    public string? Compro { get; set;}
+
+    [Column("NROCOM")]
+    [Display(Name = "Número")]
+    public string? Nrocom { get; set;}
+
+    [Column("TITULA")]
+    [Display(Name = "Titular")]
+    public string? Titula { get; set;}
+
+    [Column("PREUNI")]
+    [Display(Name = "Precio unitario")]
+    public decimal? Preuni { get; set;}
+
+    [Column("TASA")]
+    [Display(Name = "Tasa")]
+    public decimal? Tasa { get; set;}
+
+    [Column("MONEDA")]
+    [Display(Name = "Moneda")]
+    public short? Moneda { get; set;}
+
+    [Column("DESCUE")]
+    [Display(Name = "Descuento")]
+    public decimal? Descue { get; set;}
 }
