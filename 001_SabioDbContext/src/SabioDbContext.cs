@@ -231,6 +231,7 @@ namespace SabioDbContext
         public virtual DbSet<Impl_RespuestasModel> Impl_Respuestas { get; set; }
         public virtual DbSet<ImportacionesModel> Importaciones { get; set; }
         public virtual DbSet<ImpuestosModel> Impuestos { get; set; }
+        public virtual DbSet<IMPRETOTDET9Model> IMPRETOTDET9 { get; set; }
         public virtual DbSet<ImputacionesModel> Imputaciones { get; set; }
         public virtual DbSet<IndicadoresModel> Indicadores { get; set; }
         public virtual DbSet<Indicadores_KpiModel> Indicadores_Kpi { get; set; }
@@ -406,6 +407,7 @@ namespace SabioDbContext
         public virtual DbSet<V_StkingModel> V_Stking { get; set; }
         public virtual DbSet<V_TarjetasModel> V_Tarjetas { get; set; }
         public virtual DbSet<V_Ventas_Consignadas_X_MontoModel> V_Ventas_Consignadas_X_Monto { get; set; }
+        public virtual DbSet<VstRetencionesModel> VstRetenciones { get; set; }
         public virtual DbSet<ZonasModel> Zonas { get; set; }
         /// <summary>
         /// This is the last set. A new table or view is added as another DbSet with a matching

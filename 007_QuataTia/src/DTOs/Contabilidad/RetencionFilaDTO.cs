@@ -20,7 +20,7 @@ public class RetencionFilaDTO
     public string? Nrocom { get; set; }
     public string? NumeroConstancia { get; set; }
     public int Numint { get; set; }
-    public string Numtit { get; set; } = string.Empty;
+    public int Numtit { get; set; }
     public decimal PagadoActual { get; set; }
     public decimal PagadoMes { get; set; }
     public string? RegimenGanancias { get; set; }

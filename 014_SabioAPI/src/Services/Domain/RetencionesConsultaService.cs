@@ -145,7 +145,7 @@ public partial class RetencionesConsultaService : ServiceErrorBase, IRetenciones
         {
             MyLogger.logger.Error(ex, "RetencionesConsultaService.ConsultarAsync");
             response.Success = false;
-            response.Error = CreateGenericError("No se pudo obtener la consulta de retenciones.", httpStatusCode: 500);
+            response.Error = CreateGenericError("No se pudo obtener la consulta de retenciones.", code: 500);
             return response;
         }
     }

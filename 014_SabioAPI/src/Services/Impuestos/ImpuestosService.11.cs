@@ -15,7 +15,7 @@ namespace SabioAPI.Services.Impuestos
             ImpuestosRetencionesDTO respuesta = new ImpuestosRetencionesDTO();
             try
             {
-                RetencionesResponseDTO leido = await this.afnp.ConsultarAsync(new RetencionesFiltrosDTO
+                RetencionesResponseDTO leido = await this.retenciones.ConsultarAsync(new RetencionesFiltrosDTO
                 {
                     Tipo = 7,
                     FechaDesde = desde.Date,
@@ -31,7 +31,7 @@ namespace SabioAPI.Services.Impuestos
                     return respuesta;
                 }
 
-                await using SabioDbContext.SabioDbContext db = this.afnn.CreateDbContext(this.Alias);
+                await using SabioDbContext.SabioDbContext db = this.dbFactory.CreateDbContext(this.Alias);
 
                 List<ImpuestosObligacionDTO> obligaciones = await LeerObligacionesAsync(db, ct, null);
 

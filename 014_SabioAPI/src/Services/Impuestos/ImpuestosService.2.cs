@@ -518,7 +518,7 @@ public partial class ImpuestosService : ServiceErrorBase, IImpuestosService
     private async Task<List<ImpuestosSufridaFilaDTO>> LeerSufridasAsync(DateTime desde, DateTime hasta)
     {
         // The query is fixed to type 8 and to whole days between the two dates.
-        var consulta = await afnp.ConsultarAsync(new RetencionesFiltrosDTO
+        var consulta = await retenciones.ConsultarAsync(new RetencionesFiltrosDTO
         {
             Tipo = 8,
             FechaDesde = desde.Date,
@@ -639,7 +639,7 @@ public partial class ImpuestosService : ServiceErrorBase, IImpuestosService
     private async Task SumarApocrifoAsync(SabioDbContext.SabioDbContext db, ImpuestosProveedorControlDTO r,
                                           CancellationToken ct)
     {
-        var (apocrifo, detalle) = await afns.ConsultarApocrifoAsync(db, Alias, r.Cuit, ct);
+        var (apocrifo, detalle) = await fiscales.ConsultarApocrifoAsync(db, Alias, r.Cuit, ct);
         r.Apocrifo = apocrifo;
         r.DetalleApocrifo = detalle;
         // The apocryphal-supplier notice is inserted first in the list of differences. A null
@@ -653,8 +653,8 @@ public partial class ImpuestosService : ServiceErrorBase, IImpuestosService
     {
         try
         {
-            await using var db = afnn.CreateDbContext(Alias);
-            return await afns.ConstatarAsync(db, Alias, pedido, ct);
+            await using var db = dbFactory.CreateDbContext(Alias);
+            return await fiscales.ConstatarAsync(db, Alias, pedido, ct);
         }
         catch (Exception ex)
         {

@@ -15,7 +15,7 @@ namespace SabioAPI.Services.Impuestos
             var r = new ImpuestosPadronesDTO();
             try
             {
-                await using var db = afnn.CreateDbContext(Alias);
+                await using var db = dbFactory.CreateDbContext(Alias);
                 r.Filas = await LeerPadronesAsync(db, ct);
                 r.Importaciones = await db.Importaciones.AsNoTracking()
                     .Where(i => i.Nombre.ToUpper().Contains("PADRON"))
@@ -44,9 +44,9 @@ namespace SabioAPI.Services.Impuestos
         {
             try
             {
-                await using var db = afnn.CreateDbContext(Alias);
+                await using var db = dbFactory.CreateDbContext(Alias);
                 // The dates are cut to their day part before the query.
-                return await afns.ComunicacionesAsync(db, Alias, desde.Date, hasta.Date,
+                return await fiscales.ComunicacionesAsync(db, Alias, desde.Date, hasta.Date,
                     1, ct);
             }
             catch (Exception ex)
@@ -79,7 +79,7 @@ namespace SabioAPI.Services.Impuestos
             var r = new ImpuestosConexionesDTO();
             try
             {
-                await using var db = afnn.CreateDbContext(Alias);
+                await using var db = dbFactory.CreateDbContext(Alias);
                 r.Ambiente = AfipAmbienteHelper.EsTesting(db) ? "Prueba" : "Real";
                 // Lo que se guardó la última vez, junto con cada conexión
                 var guardadas = await LeerParametroAsync<Dictionary<string, ImpuestosConexionDTO>>(
@@ -120,8 +120,8 @@ namespace SabioAPI.Services.Impuestos
         {
             try
             {
-                await using var db = afnn.CreateDbContext(Alias);
-                var texto = afnt.Cifrar(JsonSerializer.Serialize(credenciales, Json),
+                await using var db = dbFactory.CreateDbContext(Alias);
+                var texto = cifrado.Cifrar(JsonSerializer.Serialize(credenciales, Json),
                     UsoArba, AtaduraArba());
                 await GuardarParametroAsync(db, ParamArba, "Impuestos: clave de ARBA (cifrada)",
                     texto, ct);
@@ -146,7 +146,7 @@ namespace SabioAPI.Services.Impuestos
             try
             {
                 return JsonSerializer.Deserialize<ImpuestosArbaCredencialesDTO>(
-                    afnt.Descifrar(cifrado, UsoArba, AtaduraArba()), Json);
+                    cifrado.Descifrar(cifrado, UsoArba, AtaduraArba()), Json);
             }
             catch (Exception ex)
             {
@@ -203,7 +203,7 @@ namespace SabioAPI.Services.Impuestos
                 // The grid covers 1 to 12 months whatever the caller asks; 0 or a negative count
                 // still yields one month.
                 meses = Math.Clamp(meses, 1, 12);
-                await using var db = afnn.CreateDbContext(Alias);
+                await using var db = dbFactory.CreateDbContext(Alias);
                 // Obligations marked NoAplica get no row in the grid, but MarcarAsync still finds
                 // them because it reads the full list.
                 var obligaciones = (await LeerObligacionesAsync(db, ct)).Where(o => o.Estado != "NoAplica").ToList();
@@ -238,7 +238,7 @@ namespace SabioAPI.Services.Impuestos
                         // is not retried.
                         if (!detalles.TryGetValue(o.Exportacion.Value, out var det))
                             detalles[o.Exportacion.Value] = det =
-                                await afnq.ObtenerDetalleAsync(o.Exportacion.Value);
+                                await exportaciones.ObtenerDetalleAsync(o.Exportacion.Value);
                         if (det != null)
                         {
                             fila.Entradas = EntradasExtra(det);
@@ -300,7 +300,7 @@ namespace SabioAPI.Services.Impuestos
             {
                 if (!LeerPeriodo(pedido.Periodo, out var desde, out var hasta))
                     return Mal(r, "El período no es válido.");
-                await using var db = afnn.CreateDbContext(Alias);
+                await using var db = dbFactory.CreateDbContext(Alias);
                 var obligaciones = await LeerObligacionesAsync(db, ct);
                 var o = obligaciones.FirstOrDefault(x => x.Clave == pedido.Clave);
                 if (o == null) return Mal(r, "No se encontró la obligación.");

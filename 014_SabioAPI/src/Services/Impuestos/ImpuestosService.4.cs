@@ -13,7 +13,7 @@ namespace SabioAPI.Services.Impuestos
             ImpuestosObligacionDTO o, DateTime desde, DateTime hasta,
             Dictionary<string, string> cargados, string? codificacion, bool recordar)
         {
-            var detalle = await afnq.ObtenerDetalleAsync(o.Exportacion!.Value);
+            var detalle = await exportaciones.ObtenerDetalleAsync(o.Exportacion!.Value);
 
             if (detalle == null)
                 return (null, null, "La exportación asociada ya no existe.");
@@ -27,7 +27,7 @@ namespace SabioAPI.Services.Impuestos
 
             PonerPeriodo(detalle, filtros, desde, hasta);
 
-            var resultado = await afnq.ExportarArchivoAsync(o.Exportacion.Value, new ExportarArchivoRequestDTO
+            var resultado = await exportaciones.ExportarArchivoAsync(o.Exportacion.Value, new ExportarArchivoRequestDTO
             {
                 Filtros = filtros,
                 Combinar = detalle.Combexp == true,

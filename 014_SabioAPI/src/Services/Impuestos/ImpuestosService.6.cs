@@ -28,7 +28,7 @@ public partial class ImpuestosService : ServiceErrorBase, IImpuestosService
                 return Mal(resultado, "El período no es válido.");
             }
 
-            await using SabioDbContext.SabioDbContext db = afnn.CreateDbContext(this.Alias);
+            await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(this.Alias);
             List<ImpuestosObligacionDTO> obligaciones = await LeerObligacionesAsync(db, ct, null);
             ImpuestosObligacionDTO? obligacion = obligaciones.FirstOrDefault(x => x.Clave == pedido.Organismo);
             if (obligacion == null || obligacion.Exportacion == null)

@@ -1,4 +1,5 @@
 using SabioAPI.Services.Domain;
+using SabioAPI.Services.Agenda;
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;

@@ -54,7 +54,7 @@ namespace SabioAPI.Services.Liquidaciones
             var opciones = new OpcionesReporteTabular { Titulo = "Ventas NO Consignadas" };
             var nombresNegocios = await NombresNegociosAsync(db, caso);
             opciones.Subtitulo = nombresNegocios;
-            return await reportesSistemaService.RenderizarTabularAsync(dt, columnas, opciones, FormatoPdf, nombre);
+            return await _reportesSistemaService.RenderizarTabularAsync(dt, columnas, opciones, FormatoPdf, nombre);
         }
 
         /// <summary>Ventas no consignadas agrupadas por producto y factor → PDF, con los filtros aplicados.</summary>
@@ -126,7 +126,7 @@ namespace SabioAPI.Services.Liquidaciones
             // The filter summary uses the place name resolved by the same filtering step that
             // built the query.
             var filtros = await FiltrosNoConsigAsync(db, caso, request, nombrePlaza);
-            return await reportesSistemaService.RenderizarTabularAsync(dt, columnas,
+            return await _reportesSistemaService.RenderizarTabularAsync(dt, columnas,
                 new OpcionesReporteTabular { Titulo = "Ventas NO Consignadas", Filtros = filtros }, FormatoPdf, nombre);
         }
     }

@@ -24,7 +24,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
 
             // The context is built for the tenant alias, so each request reads only that tenant's
             // data.
-            using var db = _fabrica.CreateDbContext(alias);
+            using var db = _sabioDbContextFactory.CreateDbContext(alias);
 
             var (caso, error) = await ResolverCasoAsync(db, useCase);
             if (caso == null)

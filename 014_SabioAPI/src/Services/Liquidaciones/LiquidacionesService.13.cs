@@ -71,7 +71,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
     private async Task<(ComprobanteConfigDTO? Config, short Letra, short TloCli, string? ErrNumeracion)> ResolverNumeracionPuntoVentaAsync(
         string alias, string compro, SabioDbContext.SabioDbContext db, bool exigeGenerado, bool conCae)
     {
-        var config = await _businessService.GetConfigComprobanteContableAsync(alias, compro);
+        var config = await _sistemaConfigService.GetConfigComprobanteContableAsync(alias, compro);
         // The talonario is always looked up with letter "A" and zero for both numeric arguments,
         // whatever the voucher.
         var tlo = await ComprobanteLetraTalonarioHelper.ResolverTalonarioAsync(db, compro, "A", 0, 0);

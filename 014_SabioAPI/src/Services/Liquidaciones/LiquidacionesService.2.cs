@@ -25,14 +25,14 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
 
            // Each call opens its own context on the tenant given by the alias and disposes it on
            // return.
-           using var db = afna.CreateDbContext(alias);
+           using var db = _sabioDbContextFactory.CreateDbContext(alias);
            var (caso, error) = await ResolverCasoAsync(db, useCase, form);
            if (caso == null) return new() { Success = false, Error = error };
 
            var (armado, mensaje) = await armar(db, caso, alias);
            if (armado == null) return new() { Success = false, Error = ServiceErrorBase.CreateParameterError(mensaje) };
 
-           var resumen = await afnc.CalcularResumenVentaAsync(armado.Request, db);
+           var resumen = await _comprobantesContablesService.CalcularResumenVentaAsync(armado.Request, db);
            if (resumen == null) return new() { Success = false, Error = ServiceErrorBase.CreateParameterError("No se pudo calcular la liquidación. Revisá la cuenta y el comprobante del caso de uso.") };
 
            string compro = armado.Request.CodigoComprobante;
@@ -44,7 +44,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
            // consumes a number. Example: Boca 3 and next 125 gives "0003-00000125".
            if (!armado.NumeroEditable && armado.Talonario > 0)
            {
-               int siguiente = await afnd.PeekByNameAsync(db, $"GEN_TAL{armado.Talonario}");
+               int siguiente = await _pkSequenceService.PeekByNameAsync(db, $"GEN_TAL{armado.Talonario}");
                numero = $"{armado.Boca:D4}-{siguiente:D8}";
            }
            // Type 2 with a non-zero amount is the only perception shown as the gross income
@@ -88,7 +88,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
        // decides whether that outcome is kept. The last delegate answers a request that arrives
        // while the same key is still being saved, so two vouchers are never recorded for one
        // click.
-       var resultado = await afne.EjecutarAsync(datos.IdempotencyKey,
+       var resultado = await _grabacionIdempotente.EjecutarAsync(datos.IdempotencyKey,
            () => GrabarUnaVezAsync(alias, useCase, form, armar),
            r => r.Success,
            () => new QuataTia.DTOs.Liquidaciones.LiquiGrabacionResponseDTO
@@ -168,7 +168,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
                Talonario = talonario,
                TalonarioLetra = talonario > 0 ? "A" : null,
                NroComprobanteManual = numeroManual,
-               TurnoCaja = await SabioAPI.Services.Domain.RechazoChequeNotaDebitoHelper.ObtenerTurnoCajaAbiertaAsync(db, afnb, alias, 0),
+               TurnoCaja = await SabioAPI.Services.Domain.RechazoChequeNotaDebitoHelper.ObtenerTurnoCajaAbiertaAsync(db, _sistemaConfigService, alias, 0),
                Nrodes = clave.ToString().ToUpperInvariant(),
                Feccbu = desde.Date,
                Feccan = hasta.Date
@@ -223,7 +223,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
            string? alias = ObtenerAlias();
            if (string.IsNullOrEmpty(alias)) return FalloImpresion(ServiceErrorBase.CreateUnauthorizedError(), nombre);
 
-           using var db = afna.CreateDbContext(alias);
+           using var db = _sabioDbContextFactory.CreateDbContext(alias);
            var (caso, error) = await ResolverCasoAsync(db, useCase, "frmLiquiConsig");
            if (caso == null) return FalloImpresion(error, nombre);
 

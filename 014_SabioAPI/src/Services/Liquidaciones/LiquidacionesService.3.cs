@@ -150,7 +150,7 @@ namespace SabioAPI.Services.Liquidaciones
                     v.ALiquidar,
                     consulta.ModoConsulta ? (object)(v.NroRemito ?? string.Empty) : v.Saldo);
 
-            return afnf.RenderizarTabularAsync(
+            return _reportesSistemaService.RenderizarTabularAsync(
                 dt,
                 new List<ColumnaReporteTabular>
                 {
@@ -193,7 +193,7 @@ namespace SabioAPI.Services.Liquidaciones
             foreach (var r in remitos)
                 dt.Rows.Add(r.Fecha ?? (object)DBNull.Value, r.Nrocom, r.Tipo, r.Cantid, r.Codart, r.Descri, r.Preuni, r.Neto);
 
-            return afnf.RenderizarTabularAsync(
+            return _reportesSistemaService.RenderizarTabularAsync(
                 dt,
                 new List<ColumnaReporteTabular>
                 {
@@ -255,7 +255,7 @@ namespace SabioAPI.Services.Liquidaciones
                 // treated as unauthorized.
                 if (string.IsNullOrEmpty(alias)) return FalloImpresion(CreateUnauthorizedError(), nombre);
 
-                using var db = afna.CreateDbContext(alias);
+                using var db = _sabioDbContextFactory.CreateDbContext(alias);
 
                 var (caso, errorCaso) = await ResolverCasoAsync(db, useCase, "frmLiquiNoConsig");
                 // When the case is null, ResolverCasoAsync is expected to return the error

@@ -96,7 +96,7 @@ namespace SabioAPI.Services.Liquidaciones
                 var alias = ObtenerAlias();
                 if (string.IsNullOrEmpty(alias))
                     return new LiquiGrabadasResponseDTO { Success = false, Error = CreateUnauthorizedError() };
-                await using var db = afna.CreateDbContext(alias);
+                await using var db = _sabioDbContextFactory.CreateDbContext(alias);
                 var (caso, caseError) = await ResolverCasoAsync(db, useCase);
                 if (caso == null)
                     return new LiquiGrabadasResponseDTO { Success = false, Error = caseError };
