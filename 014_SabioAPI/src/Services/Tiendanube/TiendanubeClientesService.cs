@@ -454,7 +454,7 @@ namespace SabioAPI.Services.Tiendanube
 			// With no usable documents, the database is not queried and the candidate list is
 			// empty.
 			var candidatas = documentos.Count == 0
-				? Enumerable.Repeat(new { Numero = 0, Nombre = string.Empty, Cuit = string.Empty }, 0).ToList()
+				? Enumerable.Repeat(new { Numero = (int?)0, Nombre = string.Empty, Cuit = string.Empty }, 0).ToList()
 				: await cuentas.Where(c => c.Cuit != null && documentos.Contains(c.Cuit))
 					.Select(c => new { c.Numero, c.Nombre, c.Cuit })
 					.ToListAsync(ct);

@@ -126,6 +126,110 @@ namespace SabioAPI.Services.Tiendanube
             }
         }
 
+        // El link: un borrador de pedido en la tienda con el comprador y los renglones. Si es
+        // directo se pide ya pagado y pasa al ERP; si no, se manda por el canal pedido.
+        public async Task<TiendanubeLinkCreadoDTO> CrearAsync(TiendanubeCrearLinkRequestDTO pedido, CancellationToken ct = default)
+        {
+            var dto = new TiendanubeLinkCreadoDTO();
+
+            var (alias, conexion, error) = await this.TiendaAsync(ct);
+            if (error != null)
+            {
+                return Fallar(dto, error);
+            }
+
+            // El comprador se busca o se crea por mail: sin mail no hay a quién cobrarle.
+            var mail = pedido.Mail?.Trim();
+            if (string.IsNullOrEmpty(mail) || !mail.Contains('@'))
+            {
+                return Fallar(dto, ServiceErrorBase.CreateParameterError("Falta el mail del comprador."));
+            }
+
+            var renglones = pedido.Renglones.Where(r => r.VarianteId > 0 && r.Cantidad > 0).ToList();
+            if (renglones.Count == 0)
+            {
+                return Fallar(dto, ServiceErrorBase.CreateParameterError("El link no tiene productos."));
+            }
+
+            var cuerpo = new Dictionary<string, object>
+            {
+                ["contact_name"] = pedido.Nombre?.Trim(),
+                ["contact_lastname"] = pedido.Apellido?.Trim(),
+                ["contact_email"] = mail,
+                ["contact_phone"] = pedido.Telefono,
+                ["contact_identification"] = pedido.Documento,
+                ["payment_status"] = pedido.Directo ? "paid" : "unpaid",
+                ["products"] = renglones.Select(r => new { variant_id = r.VarianteId, quantity = r.Cantidad }).ToList(),
+                ["note"] = pedido.Nota
+            };
+            if (pedido.Envio is > 0)
+            {
+                cuerpo["shipping"] = new { cost = pedido.Envio.Value };
+            }
+            if (pedido.Descuento is > 0)
+            {
+                cuerpo["discount"] = new { type = "absolute", value = pedido.Descuento.Value };
+            }
+
+            try
+            {
+                var api = _app.Api(conexion.TiendaId, conexion.Token);
+                if (await api.CrearAsync("draft_orders", cuerpo, ct) is not JsonObject borrador)
+                {
+                    return Fallar(dto, ServiceErrorBase.CreateParameterError("La tienda no devolvió el link."));
+                }
+
+                if (pedido.Directo)
+                {
+                    return await PedidoDirectoAsync(alias, api, borrador, dto, ct);
+                }
+
+                dto.Link = Link(borrador, envios: []);
+                if (string.IsNullOrEmpty(dto.Link.Url))
+                {
+                    return Fallar(dto, ServiceErrorBase.CreateParameterError("La tienda no devolvió el link para pagar."));
+                }
+
+                // El texto propio del pedido, o el de siempre.
+                dto.Mensaje = !string.IsNullOrWhiteSpace(pedido.Mensaje)
+                    ? pedido.Mensaje.Trim() + "\n" + dto.Link.Url
+                    : $"Hola {pedido.Nombre?.Trim()}, te paso el link para pagar tu pedido en {conexion.Tienda.Nombre} ({TiendanubeVistaErp.Pesos(dto.Link.Total)}): {dto.Link.Url}";
+
+                if (pedido.Canal == "mail")
+                {
+                    var html = "<p>" + System.Net.WebUtility.HtmlEncode(dto.Mensaje).Replace("\n", "<br>") + "</p>";
+                    var causa = await _mailer.EnviarComoEmpresaAsync(alias, mail, null, "Tu pedido en " + conexion.Tienda.Nombre, html, [], ct);
+                    if (causa != null)
+                    {
+                        dto.Resultado = "No se pudo mandar el mail: " + causa;
+                    }
+                    else
+                    {
+                        dto.Resultado = "Mandado por mail a " + mail;
+                        await GuardarEnvioAsync(alias, dto.Link.Id, new Envio { Fecha = DateTime.Now, Canal = "mail" }, ct);
+                    }
+                }
+
+                _actividad.Registrar(alias, new TiendanubeActividadDTO
+                {
+                    Sentido = TiendanubeSentido.Salida,
+                    Resultado = TiendanubeResultado.Listo,
+                    Que = $"Link de pago para {dto.Link.Comprador}",
+                    Detalle = $"{dto.Link.Productos} · {TiendanubeVistaErp.Pesos(dto.Link.Total)}" + (Quien() is { } quien ? ", " + quien : "") + ".",
+                    Evento = "draft_order/link",
+                    Recurso = dto.Link.Id.ToString(CultureInfo.InvariantCulture)
+                });
+
+                return dto;
+            }
+            catch (Exception ex) when ((ex is HttpRequestException || ex is TaskCanceledException || ex is TiendanubeApiException) && !ct.IsCancellationRequested)
+            {
+                MyLogger.logger.Warning(ex, "Tiendanube: no se pudo crear el link de pago de {Alias}", alias);
+
+                return Fallar(dto, ServiceErrorBase.CreateParameterError("No se pudo crear el link de pago. Probá de nuevo en un rato."));
+            }
+        }
+
         // El pedido directo: el link se pidió ya pagado, así que no hay checkout. El pedido
         // pasa al ERP acá y, si las reglas de la tienda lo piden, se factura.
         private async Task<TiendanubeLinkCreadoDTO> PedidoDirectoAsync(string alias, TiendanubeApiTienda api, JsonObject borrador, TiendanubeLinkCreadoDTO dto, CancellationToken ct)
