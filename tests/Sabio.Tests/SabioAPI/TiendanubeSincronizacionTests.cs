@@ -1,7 +1,15 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Security.Claims;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
+using QuataTia.DTOs.Tiendanube;
+using SabioAPI.Services;
+using SabioAPI.Services.Agenda;
 using SabioAPI.Services.Tiendanube;
 
 namespace Sabio.Tests.SabioAPI;
@@ -146,5 +154,92 @@ public class TiendanubeSincronizacionTests
         Assert.Equal("12345", TiendanubeApp.Texto(n["a"]));
         Assert.Equal("x", TiendanubeApp.Texto(n["b"]));
         Assert.Null(TiendanubeApp.Texto(n["c"]));
+    }
+
+    // --- los links de pago ---
+
+    private sealed class Base(SqliteConnection conexion) : ISabioDbContextFactory
+    {
+        public global::SabioDbContext.SabioDbContext CreateDbContext(string alias)
+            => new(new DbContextOptionsBuilder<global::SabioDbContext.SabioDbContext>().UseSqlite(conexion).Options);
+    }
+
+    // Sin el AsyncLocal de HttpContextAccessor: el pedido armado en el ayudante llega al servicio.
+    private sealed class Contexto(HttpContext http) : IHttpContextAccessor
+    {
+        public HttpContext? HttpContext { get => http; set { } }
+    }
+
+    private sealed class Correo : IAgendaMailer
+    {
+        public List<(string Para, string Html)> Mandados { get; } = [];
+        public Task<string> AvisoConfiguracionAsync(string alias) => Task.FromResult<string>(null!);
+        public Task<string> EnviarComoEmpresaAsync(string alias, string para, string responderA, string asunto, string html, IReadOnlyList<AgendaAdjunto> adjuntos, CancellationToken ct)
+        {
+            Mandados.Add((para, html));
+            return Task.FromResult<string>(null!);
+        }
+        public Task<AgendaEnvio> EnviarDeAsync(string alias, int usuario, IReadOnlyList<string> para, string responderA, string asunto, string html, IReadOnlyList<AgendaAdjunto> adjuntos, CancellationToken ct)
+            => throw new NotSupportedException();
+    }
+
+    private static async Task<(TiendanubeLinksService Links, Correo Correo)> LinksAsync(Respuestas h)
+    {
+        var cn = new SqliteConnection("Data Source=:memory:");
+        cn.Open();
+        using (var cmd = cn.CreateCommand())
+        {
+            cmd.CommandText = """
+                CREATE TABLE EMPRESAS (NUMERO INTEGER PRIMARY KEY);
+                CREATE TABLE PARAMETROS (EMPRES INTEGER, CODIGO TEXT, DESCRI TEXT, TIPO TEXT, CONFIG TEXT, TEXTO1 TEXT, TEXTO2 TEXT,
+                    MEMO1 TEXT, MEMO2 TEXT, NUMER1 NUMERIC, NUMER2 NUMERIC, FECHA1 TEXT, FECHA2 TEXT, BOOLE1 INTEGER, BOOLE2 INTEGER,
+                    PRIMARY KEY (EMPRES, CODIGO));
+                """;
+            cmd.ExecuteNonQuery();
+        }
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Settings:Llave"] = "llave-de-prueba" }).Build();
+        var conexiones = new TiendanubeConexiones(new Base(cn), new AgendaOAuth(config, new Fabrica(h)), new TiendanubeActivas());
+        string alias = "links-" + Guid.NewGuid().ToString("N");
+        await conexiones.GuardarAsync(alias, new TiendanubeConexion { TiendaId = 1, Token = "t", Tienda = { Nombre = "La Tienda" } });
+        var http = new Contexto(new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("Alias", alias)], "prueba")) });
+        var app = App(h, "https://tienda.prueba/v1");
+        var correo = new Correo();
+        return (new TiendanubeLinksService(http, app, conexiones, new TiendanubeMapa(app), new TiendanubeActividad(null!), correo, null!), correo);
+    }
+
+    [Fact]
+    public async Task El_link_de_pago_es_un_borrador_sin_pagar_que_se_manda_por_mail_con_la_direccion_de_pago()
+    {
+        JsonNode? enviado = null;
+        var h = new Respuestas(r =>
+        {
+            enviado = JsonNode.Parse(r.Content!.ReadAsStringAsync().Result);
+            return Json(HttpStatusCode.Created, "{\"id\":55,\"contact_name\":\"Ana\",\"total\":\"1500.00\",\"checkout_url\":\"https://tienda.prueba/pagar/55\",\"products\":[{\"name\":\"Remera\",\"quantity\":2}]}");
+        });
+        var (links, correo) = await LinksAsync(h);
+
+        var dto = await links.CrearAsync(new TiendanubeCrearLinkRequestDTO { Mail = "ana@prueba.com", Nombre = "Ana", Canal = "mail", Renglones = { new() { VarianteId = 7, Cantidad = 2 } } });
+
+        Assert.True(dto.Success, dto.Error?.Detail);
+        Assert.Equal(HttpMethod.Post, Assert.Single(h.Pedidos).Method);
+        Assert.EndsWith("/draft_orders", h.Pedidos[0].RequestUri!.AbsolutePath);
+        Assert.Equal("unpaid", TiendanubeApp.Texto(enviado!["payment_status"]));
+        Assert.Equal("7", TiendanubeApp.Texto(enviado["products"]![0]!["variant_id"]));
+        Assert.Equal("https://tienda.prueba/pagar/55", dto.Link.Url);
+        var (para, html) = Assert.Single(correo.Mandados);
+        Assert.Equal("ana@prueba.com", para);
+        Assert.Contains("https://tienda.prueba/pagar/55", html);
+    }
+
+    [Fact]
+    public async Task Sin_un_mail_valido_no_se_crea_el_link_en_la_tienda()
+    {
+        var h = new Respuestas(_ => Json(HttpStatusCode.Created, "{}"));
+        var (links, _) = await LinksAsync(h);
+
+        var dto = await links.CrearAsync(new TiendanubeCrearLinkRequestDTO { Mail = "ana", Renglones = { new() { VarianteId = 7 } } });
+
+        Assert.False(dto.Success);
+        Assert.Empty(h.Pedidos);
     }
 }
