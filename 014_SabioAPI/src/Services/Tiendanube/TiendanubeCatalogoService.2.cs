@@ -158,11 +158,11 @@ public sealed partial class TiendanubeCatalogoService : TiendanubeServicioBase, 
         {
             // Passing null reads the whole store rather than a subset; the read changes nothing in
             // the store and only refreshes the copy stored under the alias.
-            var catalogo = await aeqh.LeerTiendaAsync(alias!, conexion!, null, ct);
+            var catalogo = await mapa.LeerTiendaAsync(alias!, conexion!, null, ct);
             var variantes = catalogo.Productos.Values.Sum(p => p.Variantes.Count);
             dto.Hechos = catalogo.Productos.Count;
             dto.Mensaje = $"Se leyó la tienda: {catalogo.Productos.Count} productos y {variantes} variantes. No se cambió nada en la tienda.";
-            aeqk.Registrar(alias!, new TiendanubeActividadDTO { Sentido = TiendanubeSentido.Una, Resultado = TiendanubeResultado.Todo, Que = "Catálogo de la tienda", Detalle = dto.Mensaje, Ms = (int)(DateTime.UtcNow - inicio).TotalMilliseconds });
+            actividad.Registrar(alias!, new TiendanubeActividadDTO { Sentido = TiendanubeSentido.Una, Resultado = TiendanubeResultado.Todo, Que = "Catálogo de la tienda", Detalle = dto.Mensaje, Ms = (int)(DateTime.UtcNow - inicio).TotalMilliseconds });
 
             return dto;
         }
@@ -186,7 +186,7 @@ public sealed partial class TiendanubeCatalogoService : TiendanubeServicioBase, 
         }
 
         var visibilidad = Visibilidad(pedido.Visibilidad);
-        var api = aeqg.Api(conexion!.TiendaId, conexion.Token);
+        var api = app.Api(conexion!.TiendaId, conexion.Token);
 
         // Ids are deduplicated and capped at TopePublicar, so any ids past the cap are silently
         // skipped and counted neither as done nor as failed.
@@ -196,11 +196,11 @@ public sealed partial class TiendanubeCatalogoService : TiendanubeServicioBase, 
             {
                 // The change is marked as our own before the call so the store's echo of it is
                 // recognised for EcoDeUnCambio and is not treated as an outside edit.
-                aeqh.MarcarPropio(alias!, $"producto:{id}", EcoDeUnCambio);
+                mapa.MarcarPropio(alias!, $"producto:{id}", EcoDeUnCambio);
 
                 if (await api.CambiarAsync($"products/{id}", new { published = visibilidad }, ct) is JsonObject producto)
                 {
-                    await aeqh.AnotarAsync(alias!, producto, ct);
+                    await mapa.AnotarAsync(alias!, producto, ct);
                 }
 
                 dto.Hechos++;
@@ -236,7 +236,7 @@ public sealed partial class TiendanubeCatalogoService : TiendanubeServicioBase, 
             return Fallar(dto, ServiceErrorBase.CreateParameterError("La integración no está activa: activala en Ajustes (activar no cambia nada en la tienda) y después mandá estas publicaciones."));
         }
 
-        var catalogo = aeqh.Leer(alias!);
+        var catalogo = mapa.Leer(alias!);
         // Ids that are not in the stored copy and variants without a SKU are dropped; SKUs are not
         // deduplicated, so Hechos counts every variant code sent.
         var codigos = pedido.Ids
@@ -250,7 +250,7 @@ public sealed partial class TiendanubeCatalogoService : TiendanubeServicioBase, 
         // everything.
         var que = pedido.Que?.Trim().ToLowerInvariant();
 
-        aeqj.Pedir(alias!, codigos, que);
+        salida.Pedir(alias!, codigos, que);
         dto.Hechos = codigos.Count;
 
         var lo = que switch

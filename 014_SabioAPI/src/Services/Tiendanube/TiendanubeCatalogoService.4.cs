@@ -13,9 +13,9 @@ namespace SabioAPI.Services.Tiendanube
         {
             TiendanubeResultadoDTO resultado = new();
             string? alias = Alias(); if (alias is null) return Fallar(resultado, ServiceErrorBase.CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
-            await using SabioDbContext.SabioDbContext db = aeqf.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
             TiendanubeReglasDTO reglas = await Conexiones.LeerReglasAsync(alias, ct);
-            Armado armado = await ArmarAsync(alias, db, reglas, aeqh.Leer(alias), ct);
+            Armado armado = await ArmarAsync(alias, db, reglas, mapa.Leer(alias), ct);
             string buscado = cabeza.Trim();
             // eleccion del carril: el grupo armado o, si no, lo propuesto.
             List<string>? todas = armado.GrupoDe.TryGetValue(buscado, out TiendanubeGrupoErp? grupo) ? grupo.Variantes.Select(v => v.Codigo).ToList()
@@ -49,7 +49,7 @@ namespace SabioAPI.Services.Tiendanube
             string buscado = AtributoEtiquetas.Normalizar(nombre);
             // The first store product whose normalized name matches is taken; others with the same
             // name are ignored.
-            TiendanubeProductoMapa? producto = aeqh.Leer(alias).Productos.Values.FirstOrDefault(p => string.Equals(AtributoEtiquetas.Normalizar(p.Nombre), buscado, StringComparison.OrdinalIgnoreCase));
+            TiendanubeProductoMapa? producto = mapa.Leer(alias).Productos.Values.FirstOrDefault(p => string.Equals(AtributoEtiquetas.Normalizar(p.Nombre), buscado, StringComparison.OrdinalIgnoreCase));
             if (producto is null) return (propiedades, variantes);
             HashSet<string> vienen = variantes.Select(v => v.Codigo.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Only store SKUs that are also among the incoming codes count; with none, the inputs

@@ -27,10 +27,10 @@ namespace SabioAPI.Services.Tiendanube
 
             var visibilidad = Visibilidad(pedido.Visibilidad);
 
-            await using (var bd = aeqf.CreateDbContext(alias))
+            await using (var bd = dbFactory.CreateDbContext(alias))
             {
                 var reglas = await Conexiones.LeerReglasAsync(alias, ct);
-                var armado = await ArmarAsync(alias, bd, reglas, aeqh.Leer(alias), ct);
+                var armado = await ArmarAsync(alias, bd, reglas, mapa.Leer(alias), ct);
 
                 // Los artículos llegan agrupados: cada sugerencia es un producto de la tienda con sus variantes.
                 foreach (var sugerencia in codigos.Where(c => armado.DelArticulo(c) != null).Select(c => armado.DelArticulo(c)!).Distinct().ToList())
@@ -51,10 +51,10 @@ namespace SabioAPI.Services.Tiendanube
             var titulo = codigos.Count == 1 ? $"Subiendo {codigos[0]} a Tiendanube" : $"Subiendo {codigos.Count} artículos a Tiendanube";
             // Only one upload per store can run at a time; if one is already running, this request
             // fails and nothing is uploaded.
-            if (!aeqk.EmpezarTrabajo(alias, titulo, codigos.Count)) return Fallar(resultado, ServiceErrorBase.CreateParameterError("Ya se están subiendo artículos a la tienda: esperá a que termine."));
+            if (!actividad.EmpezarTrabajo(alias, titulo, codigos.Count)) return Fallar(resultado, ServiceErrorBase.CreateParameterError("Ya se están subiendo artículos a la tienda: esperá a que termine."));
 
             // The upload is not awaited and ignores ct, so the response returns at once and
-            // progress is reported only through aeqk.
+            // progress is reported only through actividad.
             _ = Task.Run(async () =>
             {
                 var hechos = 0;
@@ -66,11 +66,11 @@ namespace SabioAPI.Services.Tiendanube
                         // whose DbContext is already disposed here.
                         var armado = await LeerArmadoAsync(alias);
                         var productoId = await PublicarAsync(alias, codigo, armado, visibilidad);
-                        aeqk.LLevo(alias, ++hechos, $"{productoId}: {codigo}");
+                        actividad.LLevo(alias, ++hechos, $"{productoId}: {codigo}");
                     }
-                    catch (Exception e) { aeqk.LLevo(alias, ++hechos, $"{codigo}: {Mensaje(e)}"); }
+                    catch (Exception e) { actividad.LLevo(alias, ++hechos, $"{codigo}: {Mensaje(e)}"); }
                 }
-                aeqk.Termino(alias);
+                actividad.Termino(alias);
             });
 
             resultado.Mensaje = $"{titulo}: el avance se ve acá y en Actividad." + (resultado.Fallidos.Count > 0 ? " No se subieron: " + string.Join(" ", resultado.Fallidos.Take(3)) : string.Empty);
