@@ -14,7 +14,7 @@ public class ZernioWebhookComentarioDTO
     public string? Id { get; set; }
 
     [JsonPropertyName("isReply")]
-    public bool? IsReply { get; set; }
+    public bool IsReply { get; set; }
 
     [JsonPropertyName("platform")]
     public string? Platform { get; set; }

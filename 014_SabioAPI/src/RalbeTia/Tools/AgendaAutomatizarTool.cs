@@ -802,11 +802,11 @@ public sealed class AgendaAutomatizarTool(IAutomatizacionesService autos, IElecc
             // a fixed value.
             switch (AgendaToolComun.Normal(valor)?.Trim('{', '}').Replace(' ', '_'))
             {
-                case "desde" or "desde_periodo": dicho.Valor = AutomatizacionValorEntrada.Desde; break;
-                case "hasta" or "hasta_periodo": dicho.Valor = AutomatizacionValorEntrada.Hasta; break;
+                case "desde" or "desde_periodo": dicho.Valor = AutomatizacionValorEntrada.DesdePeriodo; break;
+                case "hasta" or "hasta_periodo": dicho.Valor = AutomatizacionValorEntrada.HastaPeriodo; break;
                 case "destinatario" or "numint": dicho.Valor = AutomatizacionValorEntrada.Destinatario; break;
-                case "codigo" or "codigo_destinatario": dicho.Valor = AutomatizacionValorEntrada.CodigoDestinatario; break;
-                case "defecto" or "por_defecto": dicho.Valor = AutomatizacionValorEntrada.Defecto; break;
+                case "codigo" or "codigo_destinatario": dicho.Valor = AutomatizacionValorEntrada.DestinatarioCodigo; break;
+                case "defecto" or "por_defecto": dicho.Valor = AutomatizacionValorEntrada.PorDefecto; break;
                 default:
                     dicho.Valor = AutomatizacionValorEntrada.Fijo;
                     // A fixed value for a date input is normalized to dd/MM/yyyy when it reads as
@@ -903,21 +903,21 @@ public sealed class AgendaAutomatizarTool(IAutomatizacionesService autos, IElecc
             var aud = await autos.AudienciaAsync(new AutomatizacionGuardarRequestDTO { Config = c });
             if (!aud.Success)
                 return ToolResult.Error(aud.Error?.Detail ?? "No se pudo leer a quiénes les llega.");
-            var quien = AutomatizacionReglas.NombreAudiencia(c.Audiencia, masivo: false);
+            var quien = AutomatizacionReglas.NombreAudiencia(c.Audiencia, plural: false);
             var afuera = aud.Afuera.Count > 0 ? $" ({aud.Afuera.Count:N0} quedan afuera por no tener un mail válido)" : string.Empty;
             // sin un mail válido hoy pero con su consulta, se arma y se revisa en cada envío (un cliente nuevo del comercial, o uno que antes no tenía mail)
             if (aud.Reciben == 0 && string.IsNullOrWhiteSpace(c.Consulta))
                 return ToolResult.Error("Con esos filtros no le llega a ningún " + quien + afuera + ": revisá los filtros.");
             descripcion = (aud.Reciben == 0
                 ? $"programar un envío a cada {quien} que traiga la consulta: hoy no le llegaría a nadie{afuera}; se vuelve a calcular en cada envío"
-                : $"programar un envío a cada {quien}: hoy le llegaría a {aud.Reciben:N0} {AutomatizacionReglas.NombreAudiencia(c.Audiencia, masivo: true)}{afuera}") + ", " + AutomatizacionReglas.Descripcion(c).TrimEnd('.').ToLowerInvariant();
+                : $"programar un envío a cada {quien}: hoy le llegaría a {aud.Reciben:N0} {AutomatizacionReglas.NombreAudiencia(c.Audiencia, plural: true)}{afuera}") + ", " + AutomatizacionReglas.Descripcion(c).TrimEnd('.').ToLowerInvariant();
         }
         else
         {
             var propio = cat.MiMail?.Trim();
             // Only addresses other than the user's own need confirmation. With no mail on file,
             // every address counts as someone else.
-            var otros = CuboEnvioAgenda.Destinatarios(c.Para).Direcciones
+            var otros = CuboEnvioAgenda.Destinatarios(c.Para).Validos
                 .Where(d => string.IsNullOrEmpty(propio) || !string.Equals(d, propio, StringComparison.OrdinalIgnoreCase)).ToList();
             if (otros.Count == 0) return null;
             descripcion = "programar un envío automático a " + string.Join(", ", otros) + " (otras personas, no el propio usuario), " + AutomatizacionReglas.Descripcion(c).TrimEnd('.').ToLowerInvariant();
@@ -1028,7 +1028,7 @@ public sealed class AgendaAutomatizarTool(IAutomatizacionesService autos, IElecc
             return (string.IsNullOrWhiteSpace(c.Para) ? "queda en Selrovik cuando trae algo: la charla sin leer y el número en el ícono de Selrovik hasta que la mire; sin nada para avisar, queda callada en sus corridas"
                 : "queda en Selrovik y el resultado va a " + c.Para) + (c.PorWhatsApp ? ", también por WhatsApp" : string.Empty);
         if (!AutomatizacionReglas.EsMasiva(c)) return "a " + c.Para;
-        var sb = new System.Text.StringBuilder("a cada " + AutomatizacionReglas.NombreAudiencia(c.Audiencia, masivo: false));
+        var sb = new System.Text.StringBuilder("a cada " + AutomatizacionReglas.NombreAudiencia(c.Audiencia, plural: false));
         if (c.Vendedor > 0) sb.Append($" del vendedor {c.Vendedor}");
         if (c.SoloConSaldo) sb.Append(" con saldo");
         if (!string.IsNullOrWhiteSpace(c.Consulta)) sb.Append(" que trae la consulta");

@@ -185,7 +185,7 @@ public sealed class ServidorConfigurarTool : IAgentTool
       int fallas = r.Pruebas.Count(p => !p.Ok);
       return ToolResult.Ok(
          (fallas == 0 ? $"Los {cambios.Count} cambio(s) pasan las pruebas en {destino.Nombre}: no se grabó nada todavía." : $"{fallas} cambio(s) no pasan las pruebas en {destino.Nombre}; no se grabó nada.") + Pruebas(r),
-         new Dictionary<string, object?> { ["fallas"] = fallas }, isLive: false);
+         new Dictionary<string, object?> { ["fallas"] = fallas });
    }
 
    private async Task<ToolResult> GrabarAsync(Destino destino, List<ConfiguracionCambioDTO> cambios, ToolExecutionContext context, CancellationToken ct)
@@ -210,7 +210,7 @@ public sealed class ServidorConfigurarTool : IAgentTool
       if (!string.IsNullOrWhiteSpace(r.EnDemos)) texto.AppendLine(r.EnDemos);
       texto.AppendLine($"Para volver atrás: servidor_configurar con deshacer: {r.Version}.");
       // The reply's version, not the one requested, is the number given back for undoing.
-      return ToolResult.Ok(texto.ToString(), new Dictionary<string, object?> { ["version"] = r.Version, ["cambios"] = cambios.Count }, isLive: false);
+      return ToolResult.Ok(texto.ToString(), new Dictionary<string, object?> { ["version"] = r.Version, ["cambios"] = cambios.Count });
    }
 
    private async Task<ToolResult> AltaAsync(Destino destino, string alias, ToolExecutionContext context, CancellationToken ct)
@@ -227,7 +227,7 @@ public sealed class ServidorConfigurarTool : IAgentTool
          $"Di de alta la empresa {alias} en {destino.Nombre}, versión {r.Version}, con los valores de fábrica. Todavía no anda: " +
          $"le falta la conexión a su base y prender sus funciones. Mirá sus datos con servidor_ver (seccion: @empresa:{alias.ToLowerInvariant()}) y " +
          $"cargalos con `cambios`. Para volver atrás: deshacer: {r.Version}.",
-         new Dictionary<string, object?> { ["version"] = r.Version, ["alias"] = alias }, isLive: false);
+         new Dictionary<string, object?> { ["version"] = r.Version, ["alias"] = alias });
    }
 
    private async Task<ToolResult> DeshacerAsync(Destino destino, int version, ToolExecutionContext context, CancellationToken ct)
@@ -240,7 +240,7 @@ public sealed class ServidorConfigurarTool : IAgentTool
       // an error, not as an undo.
       return r.Grabado
          ? ToolResult.Ok($"Deshice la versión {version} en {destino.Nombre}: sus datos volvieron a como estaban, en la versión {r.Version}.{Pruebas(r)}",
-            new Dictionary<string, object?> { ["version"] = r.Version }, isLive: false)
+            new Dictionary<string, object?> { ["version"] = r.Version })
          : ToolResult.Error($"La versión {version} de {destino.Nombre} no tenía nada para deshacer.{Pruebas(r)}");
    }
 

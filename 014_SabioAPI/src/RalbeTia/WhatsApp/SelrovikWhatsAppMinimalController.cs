@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using SabioAPI.Extensions;
-using SabioAPI.Middlewares;
 using QuataTia.DTOs.RalbeTia;
 using SabioAPI.Services;
 using SabioAPI.Services.Agenda;

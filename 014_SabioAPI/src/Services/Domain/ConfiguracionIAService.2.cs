@@ -218,6 +218,22 @@ public sealed partial class ConfiguracionIAService : ServiceErrorBase, IConfigur
         return PonerVigente(new ConfiguracionWriteSesion(id, "retomar", usuario), aliasDatos, aliasClaims, tarjeta);
     }
 
+    /// <summary>Graba la tarjeta pedida desde el portal.</summary>
+    public async Task<ConfiguracionBorradorResultDTO> AplicarDraftAsync(string aliasClaims, string usuario, string id, CancellationToken ct)
+    {
+        var sesion = new ConfiguracionWriteSesion(id, "portal-grabar", usuario);
+        var tarjeta = ObtenerDraft(aliasClaims, usuario, id);
+        if (tarjeta is null) return Fallo(aliasClaims, sesion, "La tarjeta ya no está. Pedila de nuevo en el chat.");
+        if (tarjeta.Aplicado) return new ConfiguracionBorradorResultDTO { Ok = true, Mensaje = "Esa tarjeta ya se grabó." };
+        var aliasDatos = string.IsNullOrWhiteSpace(tarjeta.AliasDatos) ? aliasClaims : tarjeta.AliasDatos;
+        var (prestamo, abrirErr) = await EscrituraCruzada.ParaGrabarAsync(aliasClaims, aliasDatos, ct).ConfigureAwait(false);
+        if (abrirErr != null) return Fallo(aliasDatos, sesion, abrirErr);
+        using var srv = prestamo?.Abrir();
+        var errVigente = PonerVigente(sesion, aliasDatos, aliasClaims, tarjeta);
+        if (errVigente != null) return Fallo(aliasDatos, sesion, errVigente);
+        return await AplicarAsync(aliasDatos, sesion, exigirTurnoAnterior: false, ct).ConfigureAwait(false);
+    }
+
     /// <summary>
     /// Vuelve a cargar los renglones de la tarjeta en el borrador de la sesión,
     /// salvo que haya otro borrador con cambios sin grabar.

@@ -501,6 +501,38 @@ public const string EventoAutomatico = "whatsapp.automatic_event";
         }
 
         /// <summary>
+        /// Un mensaje de la conversación: si es un chat de Selrovik lo atiende él; si no, entra a la bandeja y,
+        /// cuando es del cliente, se toma como respuesta a la encuesta de cierre o avisa a los agentes, dispara la
+        /// plantilla de primer contacto a un chat sin ticket y lo pasa a los agentes IA o al triage.
+        /// </summary>
+        private async Task ProcesarMensajeAsync(
+            string alias, ZernioWebhookEventoDTO evento, ZernioWebhookMensajeDTO mensaje, CancellationToken ct)
+        {
+            if (_selrovik.Atender(alias, evento)) return;
+
+            var chat = await _bandeja.AplicarMensajeAsync(alias, evento, ct);
+            if (chat is null || !mensaje.EsEntrante) return;
+
+            var texto = ContenidoMensajeWhatsApp.Describir(mensaje)?.Texto ?? string.Empty;
+            if (!string.IsNullOrWhiteSpace(chat.ConversacionId) &&
+                await _cierre.TomarRespuestaEncuestaAsync(alias, chat.ConversacionId, texto, mensaje.Metadata?.InteractiveId, ct))
+            {
+                return;
+            }
+
+            await _webPush.NotificarMensajeEntranteAsync(alias, chat, ct);
+            if (chat.TicketNumero is null)
+            {
+                await DispararPlantillasDePrimerContactoAsync(alias, chat, ct);
+            }
+
+            if (!await _agentesIA.EncolarAsync(alias, chat, mensaje.Id ?? mensaje.PlatformMessageId))
+            {
+                _triage.Encolar(alias, chat.ChatId, chat.ConversacionId);
+            }
+        }
+
+        /// <summary>
         /// Dispara la plantilla de primer contacto que configuró la empresa: la de fuera de horario o la
         /// de mensaje entrante sin ticket.
         /// </summary>
