@@ -1,0 +1,77 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using QuataTia.DTOs.WhatsApp;
+using SabioAPI.RalbeTia;
+using SabioAPI.Services;
+using SabioAPI.Services.WhatsApp;
+
+namespace Sabio.Tests.SabioAPI;
+
+// Turnos que nadie pide en el momento (encargos, vigías, turnos cortados) corren como el usuario que los
+// dejó mientras siga habilitado; los eventos de WhatsApp de otra cuenta no entran a la bandeja.
+public class AsistenteOrigenYZernioTests
+{
+    private sealed class Fabrica(SqliteConnection conexion) : ISabioDbContextFactory
+    {
+        public global::SabioDbContext.SabioDbContext CreateDbContext(string alias)
+            => new(new DbContextOptionsBuilder<global::SabioDbContext.SabioDbContext>().UseSqlite(conexion).Options);
+    }
+
+    [Fact]
+    public async Task El_turno_interno_corre_como_quien_lo_dejo_y_no_si_ya_no_esta_habilitado()
+    {
+        using var conexion = new SqliteConnection("Data Source=:memory:");
+        conexion.Open();
+        using (var cmd = conexion.CreateCommand())
+        {
+            cmd.CommandText = """
+                CREATE TABLE USUARIOS (NUMERO INTEGER PRIMARY KEY, LOGIN TEXT, HABILI INTEGER, ESROOT INTEGER);
+                INSERT INTO USUARIOS VALUES (2, 'ANA', NULL, 1), (3, 'BETO', 1, 0);
+                """;
+            cmd.ExecuteNonQuery();
+        }
+        var config = new ConfigurationBuilder().Build();
+
+        var origen = await SelrovikVigias.OrigenInternoAsync(new Fabrica(conexion), config, "EMPRESA", 2, "chat1", "Encargo", "SelrovikEncargo");
+        Assert.NotNull(origen);
+        Assert.Equal("ANA", origen!.Principal.Usuario);
+        Assert.True(origen.Principal.EsRoot);
+        Assert.Equal(2, origen.UsuarioPush);
+        Assert.Equal(OrigenDelTurno.DisparoFondo, origen.Disparo);
+
+        Assert.Null(await SelrovikVigias.OrigenInternoAsync(new Fabrica(conexion), config, "EMPRESA", 3, "chat2", "Encargo", "SelrovikEncargo"));
+    }
+
+    [Fact]
+    public async Task Whatsapp_de_otra_cuenta_se_da_por_procesado_sin_entrar_y_con_el_canal_apagado_queda_pendiente()
+    {
+        var habilitado = true;
+        var alBuzon = 0;
+        IZernioApiClient zernio = null!;
+        zernio = ContabilidadAsientosTests.Doble<IZernioApiClient>.Con(new()
+        {
+            ["get_Habilitado"] = _ => habilitado,
+            ["ParaAlias"] = _ => zernio,
+            ["ResolverCuentaAsync"] = _ => Task.FromResult("cuenta-propia"),
+        });
+        var bandeja = ContabilidadAsientosTests.Doble<IBandejaWhatsAppService>.Con(new()
+        {
+            ["AplicarMensajeAsync"] = _ => { alBuzon++; return Task.FromResult<global::QuataTia.DTOs.CRM.ChatBandejaDTO>(null!); },
+        });
+        var servicio = new ZernioInboxService(null!, zernio, bandeja, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
+        var evento = new ZernioWebhookEventoDTO
+        {
+            Event = "message.received",
+            Account = new ZernioWebhookCuentaDTO { Cuenta = "cuenta-ajena" },
+            Message = new ZernioWebhookMensajeDTO { Id = Guid.NewGuid().ToString(), ConversationId = "conv1", Platform = "whatsapp", Direction = "incoming", Text = "hola" },
+        };
+
+        Assert.True(await servicio.ProcesarEventoAsync("EMPRESA", evento));
+        Assert.Equal(0, alBuzon);
+
+        habilitado = false;
+        Assert.False(await servicio.ProcesarEventoAsync("EMPRESA", evento));
+        Assert.Equal(0, alBuzon);
+    }
+}
