@@ -1,15 +1,20 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
+using System.Text.Json;
 using QuataTia.DTOs.WhatsApp;
+using RalbeTia.Sdk.Permissions;
+using RalbeTia.Sdk.Tools;
 using SabioAPI.RalbeTia;
+using SabioAPI.RalbeTia.Tools;
 using SabioAPI.Services;
 using SabioAPI.Services.WhatsApp;
 
 namespace Sabio.Tests.SabioAPI;
 
 // Turnos que nadie pide en el momento (encargos, vigías, turnos cortados) corren como el usuario que los
-// dejó mientras siga habilitado; los eventos de WhatsApp de otra cuenta no entran a la bandeja.
+// dejó mientras siga habilitado; la configuración de servidores es sólo del root de la central y cada
+// cambio pide valor o borrar; los eventos de WhatsApp de otra cuenta no entran a la bandeja.
 public class AsistenteOrigenYZernioTests
 {
     private sealed class Fabrica(SqliteConnection conexion) : ISabioDbContextFactory
@@ -73,5 +78,29 @@ public class AsistenteOrigenYZernioTests
         habilitado = false;
         Assert.False(await servicio.ProcesarEventoAsync("EMPRESA", evento));
         Assert.Equal(0, alBuzon);
+    }
+
+    [Fact]
+    public async Task Configurar_servidores_solo_el_root_de_la_central_y_cada_cambio_con_valor_o_borrar_y_un_modo_por_llamada()
+    {
+        var tool = new ServidorConfigurarTool(null!, null!, null!);
+        static ToolExecutionContext Contexto(string alias, bool root) =>
+            new(new AgentPrincipal(alias, "usuario", "0") { EsRoot = root, Alcance = AgentDataScope.Empresa }, null!, new HashSet<string>());
+        static JsonElement Args(string json) => JsonDocument.Parse(json).RootElement;
+        var cambio = """{"servidor":"central","cambios":[{"clave":"Settings:X","valor":"1"}],"deshacer":3}""";
+
+        var r = await tool.ExecuteAsync(Args(cambio), Contexto("demo", root: true), default);
+        Assert.True(r.IsError);
+        Assert.Contains("supervisor de Sabio", r.ModelContent);
+        r = await tool.ExecuteAsync(Args(cambio), Contexto("seldetia", root: false), default);
+        Assert.Contains("supervisor de Sabio", r.ModelContent);
+
+        r = await tool.ExecuteAsync(Args("""{"servidor":"central","cambios":[{"clave":"Settings:X"}]}"""), Contexto("seldetia", root: true), default);
+        Assert.True(r.IsError);
+        Assert.Contains("Cambio 1 (Settings:X): falta `valor`", r.ModelContent);
+
+        r = await tool.ExecuteAsync(Args(cambio), Contexto("seldetia", root: true), default);
+        Assert.True(r.IsError);
+        Assert.Contains("una sola cosa por llamada", r.ModelContent);
     }
 }
