@@ -95,4 +95,11 @@ public class CargaFacturaLecturaDTO
                 + " a " + Cotizacion.ToString("0.####", cultura) + ")";
         return texto;
     }
+
+    /// <summary>
+    /// Un código o nombre de moneda en mayúsculas, sin tildes ni espacios alrededor ("Dólar " da "DOLAR"), para compararlo con claves.
+    /// </summary>
+    public static string NormalizarMoneda(string? valor) =>
+        new string((valor ?? string.Empty).Trim().ToUpperInvariant().Normalize(System.Text.NormalizationForm.FormD)
+            .Where(c => System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark).ToArray());
 }

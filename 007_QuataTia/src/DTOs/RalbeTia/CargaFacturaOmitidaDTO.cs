@@ -2,6 +2,6 @@ namespace QuataTia.DTOs.RalbeTia;
 
 public class CargaFacturaOmitidaDTO
 {
-    public bool Etiqueta { get; set; }
-    public bool Motivo { get; set; }
+    public string Etiqueta { get; set; } = string.Empty;
+    public string Motivo { get; set; } = string.Empty;
 }

@@ -10,6 +10,6 @@ public class CargaFacturaOrigenPendienteDTO
     public string NrocomCrudo { get; set; } = string.Empty;
     public int Numero { get; set; }
     public string OcRaiz { get; set; } = string.Empty;
-    public string OtrosCompro { get; set; } = string.Empty;
+    public List<string> OtrosCompro { get; set; } = new();
     public List<CargaFacturaOrigenRenglonDTO> Renglones { get; set; } = new();
 }

@@ -5,7 +5,7 @@ namespace QuataTia.DTOs.RalbeTia;
 
 public class CargaFacturaPreviewDTO
 {
-    public List<object> Advertencias { get; set; } = new();
+    public List<string> Advertencias { get; set; } = new();
     public int AsientoGrabado { get; set; }
     public List<CargaFacturaConciliacionDTO> Conciliacion { get; set; } = new();
     public int DiferenciaConElPapel { get; set; }

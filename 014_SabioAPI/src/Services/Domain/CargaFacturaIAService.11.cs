@@ -9,7 +9,7 @@ namespace SabioAPI.Services.Domain;
 
 public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFacturaIAService
 {
-    public async Task<CargaFacturaAltaProveedoresDTO> AltaProveedoresDesdeLecturasAsync(
+    public async Task<CargaFacturaAltaProveedoresDTO> AltaProveedoresPendientesAsync(
         string? alias, string? usuario, AgentEventEmitter emitter, CancellationToken ct)
     {
         CargaFacturaAltaProveedoresDTO resultado = new();
@@ -44,7 +44,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
         await using (await PasoAsync(
             emitter,
             id: "carga_alta_prov",
-            label: "Dando de alta el proveedor que no estaba",
+            descripcion: "Dando de alta el proveedor que no estaba",
             ct: ct))
         {
             // The context is opened per call for the alias and disposed when the step ends.

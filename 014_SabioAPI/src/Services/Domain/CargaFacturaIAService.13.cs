@@ -207,6 +207,11 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
         }
     }
 
+    // Las figuras del papel: las imágenes que trae un PDF, o la imagen misma; otro archivo no tiene figuras.
+    private static List<(byte[] figBytes, string figMime)> ExtraerFiguras(byte[] contenido, string ext) =>
+        ext == ".pdf" ? ExtraerImagenesDelPdf(contenido).Select(i => (i.Bytes, i.Mime)).ToList()
+        : EsImagen(ext) ? [(contenido, MimeDeImagen(ext))] : [];
+
     private async System.Threading.Tasks.Task CompletarNombreDesdeLogoAsync(SabioDbContext.SabioDbContext db, QuataTia.DTOs.RalbeTia.CargaFacturaLecturaDTO lectura, (byte[] figBytes, string figMime) figura, CancellationToken ct)
     {
         var analisis = await _vision.AnalyzeImageAsync(new SabioAIImageAnalysisRequest

@@ -18,7 +18,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
     // =============================================================
     // 1) MONEDA + COTIZACIÓN
     // =============================================================
-    public async Task ResolverCotizacionAsync(CargaFacturaLecturaDTO lectura, SabioDbContext.SabioDbContext db, CancellationToken ct)
+    public static async Task ResolverCotizacionAsync(CargaFacturaLecturaDTO lectura, SabioDbContext.SabioDbContext db, CancellationToken ct)
     {
         // Clear the flag first so a value from an earlier pass never survives; only the final
         // fallback sets it back to true.
@@ -40,8 +40,8 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
         // Dollars are checked first; any other foreign invoice is looked up as euros, by currency
         // code or by name.
         var moneda = lectura.EsDolares
-            ? monedas.FirstOrDefault(m => EsUno(m.Codiva, m.Nombre, "DOL", "USD", "002", "DOLAR"))
-            : monedas.FirstOrDefault(m => EsUno(m.Codiva, m.Nombre, "060", "EUR", "EURO"));
+            ? monedas.FirstOrDefault(m => CoincideMoneda(m.Codiva, m.Nombre, "DOL", "USD", "002", "DOLAR"))
+            : monedas.FirstOrDefault(m => CoincideMoneda(m.Codiva, m.Nombre, "060", "EUR", "EURO"));
 
         // Number 1 is the local currency used for non-foreign invoices, so a match at 1 or below
         // counts as not found; the rate fields are left as they were.

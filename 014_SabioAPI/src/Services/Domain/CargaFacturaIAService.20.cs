@@ -14,6 +14,15 @@ namespace SabioAPI.Services.Domain
             public int? pv;
             public OcCandidata? oc;
             public string mon = "pesos";
+
+            // Nrocom se buscó con Contains: vale solo la orden cuyo número (los 8 dígitos tras el punto de venta) es el del papel, y del mismo punto de venta si el papel lo trae.
+            public bool EsCandidataValida(OcCandidata o) =>
+                o.Nrocom.Length >= 12 && o.Nrocom.Substring(4, 8) == nro8 && (pv is null || int.TryParse(o.Nrocom[..4], out int p) && p == pv);
+
+            // La orden del mismo proveedor que la factura va primero.
+            public bool EsPreferida(OcCandidata o) => o.Ctacte == lectura.CuentaProveedor;
+
+            public string FormatoImporte(decimal importe) => $"{mon} {importe.ToString("N2", Cultura)}";
         }
 
         private sealed class OcCandidata

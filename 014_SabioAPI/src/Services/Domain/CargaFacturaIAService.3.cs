@@ -165,9 +165,9 @@ namespace SabioAPI.Services.Domain
             foreach (CargaFacturaLecturaDTO lectura in lecturas.Where(l => (l.EsComprobante || l.EsRemito) && !l.YaCargado && l.CuentaProveedor > 0))
             {
                 if (lectura.EsRemito)
-                    await PrepararRemitoAsync(db, lectura, ct).ConfigureAwait(false);
+                    await MarcarYaCargadoAsync(lectura, db, ct).ConfigureAwait(false);
                 else
-                    await DetectarDuplicadoAsync(db, lectura, ct).ConfigureAwait(false);
+                    await MarcarSiYaCargadoAsync(lectura, db, ct).ConfigureAwait(false);
                 // The flag is recomputed because the delivery-note check or the duplicate check
                 // may have changed it.
                 RecalcularPuedeContinuar(lectura);
@@ -299,8 +299,8 @@ namespace SabioAPI.Services.Domain
             {
                 await using (await PasoAsync(emitter, "carga_controles", prefijoPaso + "Validando el remito", ct))
                 {
-                    await AplicarEmpresaYProveedorAsync(db, lectura, contenido, nombreArchivo, ct);
-                    await PrepararRemitoAsync(db, lectura, ct);
+                    await ContratarAgenteLectura(lectura, db, contenido, nombreArchivo, ct);
+                    await MarcarYaCargadoAsync(lectura, db, ct);
                 }
                 ExtraerContactoDelTexto(lectura);
                 RecalcularPuedeContinuar(lectura);
@@ -309,16 +309,16 @@ namespace SabioAPI.Services.Domain
 
             await using (await PasoAsync(emitter, "carga_controles", prefijoPaso + "Validando que sea de la empresa y no esté cargado", ct))
             {
-                await AplicarEmpresaYProveedorAsync(db, lectura, contenido, nombreArchivo, ct);
-                await ResolverMonedaYCotizacionAsync(db, lectura, ct);
-                await MapearComprobanteAsync(db, lectura, ct);
-                await DetectarDuplicadoAsync(db, lectura, ct);
-                await BuscarAsociadoAsync(db, lectura, ct);
+                await ContratarAgenteLectura(lectura, db, contenido, nombreArchivo, ct);
+                await ResolverCotizacionAsync(lectura, db, ct);
+                await NormalizarTipoComprobanteAsync(lectura, db, ct);
+                await MarcarSiYaCargadoAsync(lectura, db, ct);
+                await EnriquecerAplicacionNcAsync(db, lectura, ct);
                 ReconciliarAritmetica(lectura);
 
                 // Con el proveedor resuelto se compara contra lo comprado. Si el cruce cae el
                 // resto de la lectura sigue válido: el comprobante entra igual.
-                try { await ValidarOrdenDeCompraAsync(db, lectura, ct); }
+                try { await ValidarConOcAsync(lectura, db, ct); }
                 catch (Exception ex) when (!(ex is OperationCanceledException))
                 {
                     MyLogger.logger.Warning(ex, "CargaFacturaIAService: no se pudo comparar con la orden de compra de {Archivo}", lectura.NombreArchivo);
@@ -332,7 +332,7 @@ namespace SabioAPI.Services.Domain
             if (NecesitaDatosDelProveedor(lectura))
             {
                 await using (await PasoAsync(emitter, "carga_proveedor_papel", prefijoPaso + "Leyendo los datos del proveedor en la factura", ct))
-                    await CompletarDatosDelProveedorDesdeFacturaAsync(db, lectura, contenido, nombreArchivo, ct);
+                    await DetectarContactoEmisorAsync(db, contenido, nombreArchivo, lectura, ct);
             }
 
             RecalcularPuedeContinuar(lectura);
@@ -384,13 +384,13 @@ namespace SabioAPI.Services.Domain
                     Dictionary<int, decimal> consumido = new Dictionary<int, decimal>();
                     // El remito se imputa aparte.
                     CargaFacturaPreviewDTO principal = viables[0].EsRemito
-                        ? await ImputarRemitoAsync(db, alias, viables[0], origenNumero, consumido, ct)
+                        ? await NormalizarYAplicarAsync(db, alias, viables[0], ct, origenNumero, consumido)
                         : await ImputarUnoAsync(db, alias, viables[0], origenNumero, asientoAsociado, consumido, ct);
                     // All readings share the same consumed dictionary, so a later one sees the
                     // balance already taken by an earlier one.
                     for (int i = 1; i < viables.Count; i++)
                         principal.Otras.Add(viables[i].EsRemito
-                            ? await ImputarRemitoAsync(db, alias, viables[i], null, consumido, ct)
+                            ? await NormalizarYAplicarAsync(db, alias, viables[i], ct, null, consumido)
                             : await ImputarUnoAsync(db, alias, viables[i], null, null, consumido, ct));
                     // This condition is the exact opposite of the viability filter, so every
                     // reading ends up either imputed or omitted.

@@ -120,7 +120,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
         // reading itself, so the lines below see the updated MonedaErp.
         if (lectura.MonedaErp <= 0)
         {
-            await ResolverMonedaYCotizacionAsync(db, lectura, ct);
+            await ResolverCotizacionAsync(lectura, db, ct);
         }
 
         // Currency 1 is the default when nothing was resolved. Currency 1 or less always gets a

@@ -531,8 +531,8 @@ namespace SabioAPI.Services.Domain
                 using SKImage imagen = SKImage.FromBitmap(original);
                 // Sharp mode scales without filtering or antialiasing, so module edges stay crisp
                 // when enlarged.
-                using var pintura = new SKPaint { FilterQuality = nitido ? SKFilterQuality.None : SKFilterQuality.Medium, IsAntialias = !nitido };
-                lienzo.DrawImage(imagen, new SKRect(margen, margen, margen + ancho, margen + alto), pintura);
+                using var pintura = new SKPaint { IsAntialias = !nitido };
+                lienzo.DrawImage(imagen, new SKRect(margen, margen, margen + ancho, margen + alto), nitido ? new SKSamplingOptions(SKFilterMode.Nearest) : new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear), pintura);
                 lienzo.Flush();
                 return fondo;
             }
