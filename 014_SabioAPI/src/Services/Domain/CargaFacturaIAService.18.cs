@@ -17,7 +17,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
             .Select(r => (Origen: r[0].ToUpperInvariant(), Destino: r[1].ToUpperInvariant()))
             .ToList();
 
-        var codigosOc = await CodigosDeOcAsync(db, string.Empty, ct).ConfigureAwait(false);
+        var codigosOc = await CargaFacturaIAComprobantesIgnorados(db, string.Empty, ct).ConfigureAwait(false);
 
         // A rule applies when its origin is the voucher type read from the note or any purchase
         // order code; order follows the REGLACOMPR text, so the first rule listed wins.

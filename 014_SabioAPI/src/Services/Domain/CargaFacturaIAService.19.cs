@@ -189,4 +189,24 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
 
         return resultado;
     }
+
+    // El artículo del catálogo para un renglón: primero por el código del papel (código, del proveedor o de barras),
+    // después por la descripción, que tiene que coincidir o contener a la otra (puntaje 80 o más) para ser un match claro.
+    private static (string Codart, string Descripcion, string Motivo, bool MueveStock)? MatchArticulo(CargaFacturaRenglonDTO r, List<ArtCat> articulos)
+    {
+        var codigo = NormalizarCodigo(r.CodigoProveedor);
+        if (codigo.Length >= 3)
+        {
+            var porCodigo = articulos.FirstOrDefault(a => codigo == NormalizarCodigo(a.Codigo) || codigo == NormalizarCodigo(a.Codpro) || codigo == NormalizarCodigo(a.Codbar));
+            if (porCodigo is not null)
+                return (porCodigo.Codigo, porCodigo.Descri, $"Código {r.CodigoProveedor} del catálogo.", porCodigo.MueveStock);
+        }
+
+        var descripcion = NormalizarTexto(r.Descripcion);
+        var mejor = articulos.Select(a => (Art: a, Puntos: ScoreDescripcion(descripcion, NormalizarTexto(a.Descri))))
+            .OrderByDescending(x => x.Puntos).FirstOrDefault();
+        if (mejor.Art is null || mejor.Puntos < 80)
+            return null;
+        return (mejor.Art.Codigo, mejor.Art.Descri, $"Descripción parecida a {mejor.Art.Descri} ({mejor.Puntos}%).", mejor.Art.MueveStock);
+    }
 }

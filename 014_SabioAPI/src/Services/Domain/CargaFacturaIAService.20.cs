@@ -72,7 +72,7 @@ namespace SabioAPI.Services.Domain
 
             // The order document codes depend on the invoice's voucher code. Both the warning
             // search and the number search are restricted to them.
-            ctx.codigosOc = await CodigosDeOcAsync(db, ctx.lectura.CodigoComprobante, ct);
+            ctx.codigosOc = await CargaFacturaIAComprobantesIgnorados(db, ctx.lectura.CodigoComprobante, ct);
 
             if (numeroOc is null)
             {

@@ -373,6 +373,18 @@ percepcionIibb, nunca dentro de iva ni de netoPorAlicuota.
         return t.Length == 13 && t.Substring(0, 12).All(char.IsDigit) ? $"{t[12]} {t[..4]}-{t[4..12]}" : t;
     }
 
+    // Completa lo que falte de cada alícuota leída con la otra mitad: el IVA desde el neto, o el neto desde el IVA.
+    private static void CompletarAlicuotas(CargaFacturaLecturaDTO lectura)
+    {
+        foreach (var a in lectura.NetoPorAlicuota.Where(a => a.Alicuota > 0))
+        {
+            if (a.Iva == 0 && a.Neto > 0)
+                a.Iva = decimal.Round(a.Neto * a.Alicuota / 100m, 2);
+            else if (a.Neto == 0 && a.Iva > 0)
+                a.Neto = decimal.Round(a.Iva * 100m / a.Alicuota, 2);
+        }
+    }
+
     private static void ReconciliarAritmetica(CargaFacturaLecturaDTO lectura)
     {
         // Rate breakdowns are built from the lines only when the reading brought none. The net of

@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Caching.Memory;
+using Microsoft.EntityFrameworkCore;
 using RalbeTia.Sdk.Configuration;
 using RalbeTia.Sdk.Events;
 using RalbeTia.Sdk.Providers;
@@ -222,6 +223,29 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
     }
 
     /// <summary>Guarda una sola lectura en caché.</summary>
+    // La cuenta a imputar de cada artículo: la fija del autoasiento de compras del comprobante o, sin ella, la de su
+    // tipo de movimiento (egreso antes que ingreso), con su descripción y tipo del plan de cuentas.
+    private static async Task<Dictionary<string, (string codigo, string descripcion, string tipo)>> CuentasImputablesPorArticuloAsync(
+        SabioDbContext.SabioDbContext db, string compro, List<string> codarts, CancellationToken ct)
+    {
+        var cuentas = new Dictionary<string, (string codigo, string descripcion, string tipo)>(StringComparer.OrdinalIgnoreCase);
+        var lista = codarts.Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        if (lista.Count == 0) return cuentas;
+        var fija = await ObtenerCuentaPlanAsync(await CuentaFijaAutoasientoAsync(db, compro, esCompras: true, ct), db, ct);
+        var rows = await (from a in db.Articulos.AsNoTracking()
+                          join t in db.Tipomov.AsNoTracking() on a.Tipmov equals t.Numero
+                          where lista.Contains(a.Codigo)
+                          select new { a.Codigo, t.Ctaegr, t.Ctaing }).ToListAsync(ct);
+        foreach (var c in lista)
+        {
+            var r = rows.FirstOrDefault(x => string.Equals((x.Codigo ?? string.Empty).Trim(), c, StringComparison.OrdinalIgnoreCase));
+            var cuenta = fija ?? (r is null ? null : await ObtenerCuentaPlanAsync(PrimeroImputable(r.Ctaegr, r.Ctaing), db, ct));
+            if (cuenta is not null)
+                cuentas[c] = cuenta.Value;
+        }
+        return cuentas;
+    }
+
     private void GuardarLectura(string alias, string usuario, CargaFacturaLecturaDTO lectura)
     {
         GuardarLecturas(alias, usuario, new List<CargaFacturaLecturaDTO> { lectura });
