@@ -146,9 +146,9 @@ namespace SabioAPI.Services.Domain
             // lot already running.
             try
             {
-            using (var db = afwq.CreateDbContext(Alias))
+            using (var db = _dbContextFactory.CreateDbContext(Alias))
             {
-                var config = await afwr.GetConfigComprobanteContableAsync(Alias, compro);
+                var config = await _sistemaConfigService.GetConfigComprobanteContableAsync(Alias, compro);
                 if (string.IsNullOrWhiteSpace(config.Codigo))
                 {
                     response.Success = false;
@@ -157,7 +157,7 @@ namespace SabioAPI.Services.Domain
                 }
                 // El turno abierto de la primera caja habilitada; va con el mail.
                 var cajas = ComprobanteCobPagGrabacionValidacion.FiltrarCajasHabilitadas(
-                    await afws.ObtenerCajasAsync(), c => c.Numero, config.CajasHabiliStr);
+                    await _cobrosPagosService.ObtenerCajasAsync(), c => c.Numero, config.CajasHabiliStr);
                 // Zero stands for "no enabled cash box"; the mails are sent with that value.
                 var turno = cajas.Count > 0 ? cajas[0].NromovTurnoAbierto : 0;
 
@@ -170,7 +170,7 @@ namespace SabioAPI.Services.Domain
                 FenriTecParametrosHelper mailHelper = null;
                 if (pedido.EnviarMails)
                 {
-                    var parametros = await afwr.GetParametrosAsync(Alias);
+                    var parametros = await _sistemaConfigService.GetParametrosAsync(Alias);
                     parametros.TryGetValue("SMTPSERVER", out var smtp);
                     var reply = FenriTecRemitenteHelper.ResolverReplyTo(smtp);
                     // Without a Reply-To the helper stays null, and EnviarMailFacturaAsync
@@ -241,7 +241,7 @@ namespace SabioAPI.Services.Domain
                 {
                     // A failure to write the lot log is only logged and never turns a lot that did
                     // bill into an error.
-                    await afwu.AppendLogForCurrentRequestAsync(db, UserId,
+                    await _useCaseEventLogService.AppendLogForCurrentRequestAsync(db, UserId,
                         Truncar($"Facturación {pedido.Desde:dd/MM/yyyy} a {pedido.Hasta:dd/MM/yyyy} {compro}{(string.IsNullOrWhiteSpace(pedido.CodArt) ? "" : " artículo " + pedido.CodArt.Trim())}. OK: {response.Ok} (parciales {response.Parciales}). Bloqueados: {response.Bloqueados}. Error: {response.ConError}. Omitidos: {response.Omitidos}. Mails: {response.MailsEnviados}.", 500),
                         null);
                 }
@@ -322,7 +322,7 @@ namespace SabioAPI.Services.Domain
             }
             try
             {
-                using (var db = afwq.CreateDbContext(Alias))
+                using (var db = _dbContextFactory.CreateDbContext(Alias))
                 {
                     var opciones = await OpcionesFacturaAsync(db, pedido);
                     if (opciones.ErrorFac != "")

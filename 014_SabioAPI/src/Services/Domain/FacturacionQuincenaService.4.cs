@@ -207,7 +207,7 @@ namespace SabioAPI.Services.Domain
             if (saldo + 0.0001m >= total)
                 return origen.Numint;
 
-            int nueva = await afww.GetNextAsync<DetmovnoconartModel>(db, default);
+            int nueva = await _pkSequenceService.GetNextAsync<DetmovnoconartModel>(db, default);
 
             decimal? peso = null;
             if (origen.Peso is decimal pesoOrigen && total > 0)

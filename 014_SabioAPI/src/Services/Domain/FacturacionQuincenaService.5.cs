@@ -45,7 +45,7 @@ public partial class FacturacionQuincenaService : ServiceErrorBase, IFacturacion
         // A secondary code equal to the main one is cleared, case-insensitively, so the same
         // voucher is never configured twice.
         if (string.Equals(o.ComproFce, fac, StringComparison.OrdinalIgnoreCase)) o.ComproFce = "";
-        o.ConfigFac = await afwr.GetConfigComprobanteContableAsync(Alias, fac);
+        o.ConfigFac = await _sistemaConfigService.GetConfigComprobanteContableAsync(Alias, fac);
         // An empty Codigo in the returned config is taken as "voucher does not exist", and the
         // method returns early with only ErrorFac set.
         if (string.IsNullOrWhiteSpace(o.ConfigFac.Codigo))
@@ -60,7 +60,7 @@ public partial class FacturacionQuincenaService : ServiceErrorBase, IFacturacion
 
         if (o.ComproFce != "")
         {
-            o.ConfigFce = await afwr.GetConfigComprobanteContableAsync(Alias, o.ComproFce);
+            o.ConfigFce = await _sistemaConfigService.GetConfigComprobanteContableAsync(Alias, o.ComproFce);
             // A missing secondary voucher is kept as a null config, not an error, so callers must
             // check ConfigFce for null. Its outlet map and errors are still filled from BocaFce.
             if (string.IsNullOrWhiteSpace(o.ConfigFce.Codigo)) o.ConfigFce = null;
