@@ -50,7 +50,7 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
             return resultado;
         }
 
-        SabioDbContext.SabioDbContext db = afzl.CreateDbContext(alias);
+        SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
 
         try
         {
@@ -117,8 +117,8 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
             }
 
             //Recién acá, fuera de la unidad de reintento, se invalidan las cachés.
-            await afzn.InvalidateNodosCacheAsync(alias);
-            await afzn.InvalidatePermisosCacheAsync(alias);
+            await sistemaConfig.InvalidateNodosCacheAsync(alias);
+            await sistemaConfig.InvalidatePermisosCacheAsync(alias);
 
             return resultado;
         }
@@ -139,7 +139,7 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
     /// </summary>
     public async Task<InformeEliminado> EliminarAsync(string alias, int numero, CancellationToken ct)
     {
-        SabioDbContext.SabioDbContext db = afzl.CreateDbContext(alias);
+        SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
 
         try
         {
@@ -162,8 +162,8 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
                 // Caches are refreshed only when the deletion reports no error.
                 if (eliminado.Error == null)
                 {
-                    await afzn.InvalidateNodosCacheAsync(alias);
-                    await afzn.InvalidatePermisosCacheAsync(alias);
+                    await sistemaConfig.InvalidateNodosCacheAsync(alias);
+                    await sistemaConfig.InvalidatePermisosCacheAsync(alias);
                 }
 
                 return eliminado;

@@ -196,8 +196,8 @@ namespace SabioAPI.Services.Domain
         /// </summary>
         private async Task<short> ResolverNumeroUsuarioAsync(SabioDbContext.SabioDbContext db, CancellationToken ct)
         {
-            var tipo = afzo.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "TipoUsuario")?.Value;
-            var valor = afzo.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
+            var tipo = httpContext.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "TipoUsuario")?.Value;
+            var valor = httpContext.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
 
             if (string.IsNullOrEmpty(valor)) return 0;
 

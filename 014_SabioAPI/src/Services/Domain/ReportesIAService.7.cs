@@ -20,7 +20,7 @@ namespace SabioAPI.Services.Domain
         if (!permitirLegal) { return res; }
       }
 
-      await using var db = afzl.CreateDbContext(alias);
+      await using var db = dbFactory.CreateDbContext(alias);
 
       List<(int Numero, string Nombre, string Descri)> menu;
       try
