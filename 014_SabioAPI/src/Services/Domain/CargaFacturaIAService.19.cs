@@ -18,7 +18,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
     // =============================================================
     // 1) MONEDA + COTIZACIÓN
     // =============================================================
-    public async Task ResolverCotizacionAsync(CargaFacturaLecturaDTO lectura, SabioDbContext.SabioDbContext db, CancellationToken ct)
+    public static async Task ResolverCotizacionAsync(CargaFacturaLecturaDTO lectura, SabioDbContext.SabioDbContext db, CancellationToken ct)
     {
         // Clear the flag first so a value from an earlier pass never survives; only the final
         // fallback sets it back to true.
@@ -40,8 +40,8 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
         // Dollars are checked first; any other foreign invoice is looked up as euros, by currency
         // code or by name.
         var moneda = lectura.EsDolares
-            ? monedas.FirstOrDefault(m => EsUno(m.Codiva, m.Nombre, "DOL", "USD", "002", "DOLAR"))
-            : monedas.FirstOrDefault(m => EsUno(m.Codiva, m.Nombre, "060", "EUR", "EURO"));
+            ? monedas.FirstOrDefault(m => CoincideMoneda(m.Codiva, m.Nombre, "DOL", "USD", "002", "DOLAR"))
+            : monedas.FirstOrDefault(m => CoincideMoneda(m.Codiva, m.Nombre, "060", "EUR", "EURO"));
 
         // Number 1 is the local currency used for non-foreign invoices, so a match at 1 or below
         // counts as not found; the rate fields are left as they were.
@@ -188,5 +188,25 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
         }
 
         return resultado;
+    }
+
+    // El artículo del catálogo para un renglón: primero por el código del papel (código, del proveedor o de barras),
+    // después por la descripción, que tiene que coincidir o contener a la otra (puntaje 80 o más) para ser un match claro.
+    private static (string Codart, string Descripcion, string Motivo, bool MueveStock)? MatchArticulo(CargaFacturaRenglonDTO r, List<ArtCat> articulos)
+    {
+        var codigo = NormalizarCodigo(r.CodigoProveedor);
+        if (codigo.Length >= 3)
+        {
+            var porCodigo = articulos.FirstOrDefault(a => codigo == NormalizarCodigo(a.Codigo) || codigo == NormalizarCodigo(a.Codpro) || codigo == NormalizarCodigo(a.Codbar));
+            if (porCodigo is not null)
+                return (porCodigo.Codigo, porCodigo.Descri, $"Código {r.CodigoProveedor} del catálogo.", porCodigo.MueveStock);
+        }
+
+        var descripcion = NormalizarTexto(r.Descripcion);
+        var mejor = articulos.Select(a => (Art: a, Puntos: ScoreDescripcion(descripcion, NormalizarTexto(a.Descri))))
+            .OrderByDescending(x => x.Puntos).FirstOrDefault();
+        if (mejor.Art is null || mejor.Puntos < 80)
+            return null;
+        return (mejor.Art.Codigo, mejor.Art.Descri, $"Descripción parecida a {mejor.Art.Descri} ({mejor.Puntos}%).", mejor.Art.MueveStock);
     }
 }
