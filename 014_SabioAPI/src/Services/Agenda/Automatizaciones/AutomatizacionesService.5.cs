@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Agenda;
 using QuataTia.DTOs.Cubos;
+using SabioAPI.Services.Cubos;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.GestionUsuarios;
 using SabioDbContext;
@@ -233,6 +234,28 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
             Registrar(ex, "mandar una automatización", $"código {codigo}");
             return Fallar(dto, CreateGenericError(MensajeFalloInesperado("ejecutar la automatización"), ex));
         }
+    }
+
+    /// <summary>
+    /// Arma y manda ya una automatización, como un turno con la clave dada, y cierra el turno; con el
+    /// chat de su corrida anterior el historial queda con aquel registro.
+    /// </summary>
+    private async Task EjecutarLote(string alias, string codigo, string clave, string? chatId, CancellationToken ct)
+    {
+        var fila = (await FilasAsync(alias, ct)).FirstOrDefault(f => f.Codigo == codigo);
+        if (fila == null)
+        {
+            return;
+        }
+
+        var hecho = await ArmarTurnoAsync(alias, fila, DateTime.UtcNow, clave, 1, ct);
+        hecho.ChatId = chatId;
+        if (hecho.Listo)
+        {
+            hecho.Envio = await _envio.EnviarAsync(alias, fila.Config, hecho.Armado!, false, ct);
+            hecho.Motivo = hecho.Envio!.Motivo;
+        }
+        await CerrarTurnoAsync(alias, hecho);
     }
 
     private async Task<(AutomatizacionesService.Fila? Fila, ErrorModelDTO Error)> FilaVisibleAsync(string alias, AutomatizacionUsuario usuario, string codigo)
