@@ -486,7 +486,7 @@ namespace SabioAPI.Services.Tiendanube
 
 				if (cuenta != null)
 				{
-					comprador.CuentaNumero = cuenta.Numero;
+					comprador.CuentaNumero = cuenta.Numero ?? 0;
 					comprador.CuentaErp = $"{cuenta.Numero} · {cuenta.Nombre.Trim()}";
 				}
 			}
