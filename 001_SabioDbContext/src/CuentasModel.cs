@@ -221,6 +221,22 @@ namespace SabioDbContext
         [Column("ACTIVO")]
         public DateTime? Activo { get; set; }
 
+        [Display(Name = "BuscarPor")]
+        [Column("BUSCARPOR")]
+        public bool? BuscarPor { get; set; }
+
+        [Display(Name = "Busca")]
+        [Column("BUSCA")]
+        public bool? Busca { get; set; }
+
+        [Display(Name = "Validar")]
+        [Column("VALIDAR")]
+        public bool? Validar { get; set; }
+
+        [Display(Name = "Resenna")]
+        [Column("RESENNA")]
+        public bool? Resenna { get; set; }
+
         [Display(Name = "Habilitado")]
         [Column("HABILI")]
         public bool? Habili { get; set; }

@@ -74,9 +74,12 @@ public sealed partial class PlaygroundService : ServiceErrorBase, IPlaygroundSer
                 .ExecuteUpdateAsync(u =>
                     u.SetProperty(c => c.Movil, TelefonoDemo)
                      .SetProperty(c => c.Mail, "demo.cliente@melvaza.test")
-                     // BuscarPor, Busca, Validar y Resenna (en false) no se ponen: ningún modelo ni SQL tiene esas columnas de CUENTAS.
+                     .SetProperty(c => c.BuscarPor, false)
+                     .SetProperty(c => c.Busca, false)
+                     .SetProperty(c => c.Validar, false)
                      .SetProperty(c => c.Passwd, clave)
                      .SetProperty(c => c.Permiso, permiso)
+                     .SetProperty(c => c.Resenna, false)
                      .SetProperty(c => c.Activo, DateTime.Today));
         }
         catch (Exception error)
