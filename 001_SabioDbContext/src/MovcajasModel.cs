@@ -113,5 +113,10 @@ namespace SabioDbContext
         [Column("COTRASX2")]
         [Firebird("MONTOS")]
         public decimal? Cotrasx2 { get; set; }
+
+        /// <summary>Hoja de ruta (número de caja de cierre) del turno, que heredan sus movimientos.</summary>
+        [Display(Name = "Hojaruta")]
+        [Column("HOJARUTA")]
+        public int? Hojaruta { get; set; }
     }
 }

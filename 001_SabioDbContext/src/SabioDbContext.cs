@@ -291,6 +291,7 @@ namespace SabioDbContext
         public virtual DbSet<Movconta_1_1Model> Movconta_1_1 { get; set; }
         public virtual DbSet<MovcontablesModel> Movcontables { get; set; }
         public virtual DbSet<MovcuponesModel> Movcupones { get; set; }
+        public virtual DbSet<MovimContaModel> Movimconta { get; set; }
         public virtual DbSet<MovimientosModel> Movimientos { get; set; }
         public virtual DbSet<MovimvalorModel> Movimvalor { get; set; }
         public virtual DbSet<MovnoconamplesModel> Movnoconamples { get; set; }

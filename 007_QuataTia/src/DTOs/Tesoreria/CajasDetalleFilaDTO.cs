@@ -2,14 +2,14 @@ namespace QuataTia.DTOs.Tesoreria;
 
 public class CajasDetalleFilaDTO
 {
-    public string ChePro { get; set; } = string.Empty;
-    public string Cheque { get; set; } = string.Empty;
+    public decimal ChePro { get; set; }
+    public decimal Cheque { get; set; }
     public string Concepto { get; set; } = string.Empty;
-    public string CtaCte { get; set; } = string.Empty;
+    public decimal CtaCte { get; set; }
     public DateTime Fecha { get; set; }
-    public string Mone1 { get; set; } = string.Empty;
-    public string Mone2 { get; set; } = string.Empty;
-    public string Otras { get; set; } = string.Empty;
-    public string TarCre { get; set; } = string.Empty;
-    public string TraFin { get; set; } = string.Empty;
+    public decimal Mone1 { get; set; }
+    public decimal Mone2 { get; set; }
+    public decimal Otras { get; set; }
+    public decimal TarCre { get; set; }
+    public decimal TraFin { get; set; }
 }

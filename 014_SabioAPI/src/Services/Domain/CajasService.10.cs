@@ -125,6 +125,34 @@ namespace SabioAPI.Services.Domain
         }
 
         /// <summary>
+        /// Efectivo del turno por cuenta de la caja: neto de los renglones (debe menos haber) de los
+        /// asientos del turno en cada cuenta de CTACAJA, con su moneda. Total y Monto arrancan en el
+        /// neto. Con valuada sólo quedan las cuentas con saldo distinto de cero.
+        /// </summary>
+        private static async Task<List<EfectivoCaja>> ConsultarEfectivoPorTurnoAsync(SabioDbContext.SabioDbContext db,
+            int nroTurno, short nroCaja, bool soloReales, bool soloPresup, bool valuada)
+        {
+            List<CtaDestinoCaja> ctas = await ConsultarCtasDestinoAsync(db, nroCaja);
+            var movs = await (from x in db.Asixcaja.AsNoTracking()
+                              where x.Nromov == nroTurno
+                              join a in db.Asientos.AsNoTracking() on x.Asient equals a.Numero
+                              join d in db.Detasientos.AsNoTracking() on a.Numero equals d.Numero
+                              select new { d.Cuenta, d.Tipo, d.Monto, a.Presup }).ToListAsync();
+
+            // Igual que en los cheques: el filtro sólo corre cuando se pide uno solo de los dos.
+            if (soloReales != soloPresup)
+                movs = movs.Where(m => soloPresup ? m.Presup == true : m.Presup != true).ToList();
+
+            List<EfectivoCaja> efectivo = ctas.Select(c =>
+            {
+                decimal total = RedondearMonto(movs.Where(m => (m.Cuenta ?? string.Empty).Trim() == c.Cuenta.Trim())
+                    .Sum(m => m.Tipo == "D" ? m.Monto ?? 0m : -(m.Monto ?? 0m)));
+                return new EfectivoCaja(c.Cuenta, c.Descri, c.Moneda, total, total);
+            }).ToList();
+            return valuada ? efectivo.Where(e => e.Total != 0m).ToList() : efectivo;
+        }
+
+        /// <summary>
         /// Cuentas de la caja (CTACAJA) con su moneda y descripción de PLANCUENTAS; Monto arranca
         /// en 0 y lo cargan AplicarCambio o el ingreso de cambio.
         /// </summary>

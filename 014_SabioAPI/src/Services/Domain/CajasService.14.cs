@@ -11,6 +11,64 @@ namespace SabioAPI.Services.Domain
     public partial class CajasService : ServiceErrorBase, ICajasService
     {
         /// <summary>
+        /// Conciliación de billetes del turno en una moneda: cada billete o moneda de TIPOMONEDAS
+        /// (con el nombre de su tipo en TIPMON) y la cantidad grabada en BILLETES para el turno.
+        /// </summary>
+        public async Task<CajasBilletesDTO> ConsultarBilletesAsync(CajasBilletesRequestDTO request)
+        {
+            CajasBilletesDTO response = new CajasBilletesDTO { Success = true };
+            string alias = GetAlias();
+            if (string.IsNullOrEmpty(alias))
+            {
+                response.Success = false;
+                response.Error = "No se pudo identificar la empresa.";
+                return response;
+            }
+            if (!await _sistemaConfigService.TienePermisoAsync(alias, PermisoConcil))
+            {
+                response.Success = false;
+                response.Error = "No tiene permiso para conciliar cajas.";
+                return response;
+            }
+            try
+            {
+                using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
+                short nroCaja = await db.Movcajas.AsNoTracking()
+                    .Where(m => m.Nromov == request.NroTurno)
+                    .Select(m => m.Nrocaj)
+                    .FirstOrDefaultAsync();
+                if (nroCaja == 0 || !await _sistemaConfigService.TienePermisoCajaAsync(alias, nroCaja))
+                {
+                    response.Success = false;
+                    response.Error = "No tiene permiso para dicha caja.";
+                    return response;
+                }
+                var contados = await db.Billetes.AsNoTracking().Where(b => b.Caja == request.NroTurno).ToListAsync();
+                var tipos = await (from t in db.Tipomonedas.AsNoTracking()
+                                   where t.Nummon == request.Moneda
+                                   join n in db.Tipmon.AsNoTracking() on t.Tipo equals n.Numero into nj
+                                   from n in nj.DefaultIfEmpty()
+                                   orderby t.Tipo, t.Valor descending
+                                   select new { t.Numero, NomTip = n != null ? n.Nombre : null, t.Valor }).ToListAsync();
+                response.Filas = tipos.Select(t => new CajasBilleteFilaDTO
+                {
+                    Numero = t.Numero,
+                    NomTip = (t.NomTip ?? string.Empty).Trim(),
+                    Valor = t.Valor,
+                    Cantid = contados.Where(b => b.Tipo == t.Numero).Select(b => b.Cantid).FirstOrDefault(),
+                }).ToList();
+                return response;
+            }
+            catch (Exception ex)
+            {
+                Comunes.MyLogger.logger.Error(ex, "CajasService.ConsultarBilletesAsync turno {Turno}", request.NroTurno);
+                response.Success = false;
+                response.Error = "No se pudo consultar la conciliación de billetes.";
+                return response;
+            }
+        }
+
+        /// <summary>
         /// Genera en PDF la conciliación de billetes de un turno de caja.
         /// </summary>
         public async Task<QuataTia.DTOs.Reportes.ReporteArchivoDTO> ImprimirBilletesAsync(CajasBilletesRequestDTO request)

@@ -114,6 +114,68 @@ public partial class CajasService
     }
 
     /// <summary>
+    /// Imprime los asientos de un traspaso (los que devuelve el traspaso rápido o detallado):
+    /// cada renglón con su cuenta, observación y el importe al debe o al haber.
+    /// </summary>
+    public async Task<ReporteArchivoDTO> ImprimirTraspasoAsync(CajasImprimirTraspasoRequestDTO request)
+    {
+        var alias = GetAlias();
+        if (string.IsNullOrEmpty(alias))
+        {
+            return new ReporteArchivoDTO { Success = false, Error = CreateUnauthorizedError("No se pudo identificar la empresa."), NombreArchivo = "traspaso-caja" };
+        }
+        var asientos = (request.Asientos ?? new List<int>()).Where(a => a > 0).Distinct().ToList();
+        if (asientos.Count == 0)
+        {
+            return new ReporteArchivoDTO { Success = false, Error = CreateParameterError("No hay traspaso para imprimir."), NombreArchivo = "traspaso-caja" };
+        }
+        try
+        {
+            using var db = _sabioDbContextFactory.CreateDbContext(alias);
+            var renglones = await (from d in db.Detasientos.AsNoTracking()
+                                   where asientos.Contains(d.Numero)
+                                   join a in db.Asientos.AsNoTracking() on d.Numero equals a.Numero
+                                   orderby d.Numero, d.Reglon
+                                   select new { d.Numero, a.Fecha, d.Cuenta, d.Observ, d.Tipo, d.Monto }).ToListAsync();
+            if (renglones.Count == 0)
+            {
+                return new ReporteArchivoDTO { Success = false, Error = CreateNotFoundError("No se encontró el asiento del traspaso."), NombreArchivo = "traspaso-caja" };
+            }
+
+            var dt = new System.Data.DataTable("dt");
+            dt.Columns.Add("ASIENT", typeof(int));
+            dt.Columns.Add("FECHA", typeof(DateTime));
+            dt.Columns.Add("CUENTA", typeof(string));
+            dt.Columns.Add("OBSERV", typeof(string));
+            dt.Columns.Add("DEBE", typeof(decimal));
+            dt.Columns.Add("HABER", typeof(decimal));
+            foreach (var r in renglones)
+            {
+                dt.Rows.Add(r.Numero, r.Fecha, (r.Cuenta ?? string.Empty).Trim(), (r.Observ ?? string.Empty).Trim(),
+                    r.Tipo == "D" ? r.Monto ?? 0m : 0m, r.Tipo == "D" ? 0m : r.Monto ?? 0m);
+            }
+
+            var columnas = new List<ColumnaReporteTabular>
+            {
+                new() { Nombre = "ASIENT", Etiqueta = "Asiento", Ancho = 8, NoSumar = true },
+                new() { Nombre = "FECHA", Etiqueta = "Fecha", Ancho = 10, Formato = "dd/MM/yyyy", NoSumar = true },
+                new() { Nombre = "CUENTA", Etiqueta = "Cuenta", Ancho = 12 },
+                new() { Nombre = "OBSERV", Etiqueta = "Descripción", Ancho = 40 },
+                new() { Nombre = "DEBE", Etiqueta = "Debe", Ancho = 15, Formato = "c" },
+                new() { Nombre = "HABER", Etiqueta = "Haber", Ancho = 15, Formato = "c" }
+            };
+            return await _reportesSistemaService.RenderizarTabularAsync(dt, columnas,
+                new OpcionesReporteTabular { Titulo = "Traspaso de Cajas", Apaisada = false, FontSize = 8f },
+                string.IsNullOrWhiteSpace(request.Formato) ? "pdf" : request.Formato, "traspaso-caja");
+        }
+        catch (Exception ex)
+        {
+            Comunes.MyLogger.logger.Error(ex, "CajasService.ImprimirTraspasoAsync");
+            return new ReporteArchivoDTO { Success = false, Error = CreateGenericError("No se pudo imprimir el traspaso."), NombreArchivo = "traspaso-caja" };
+        }
+    }
+
+    /// <summary>
     /// Rebuilds each cash entry's Monto from its Total and adds it to the first destination account
     /// with the same currency. Currencies other than 1 and 2 all use co and po. With esX1, the
     /// change is round(c*p, 4); otherwise it is the remainder c - round(c*p, 4). For example,

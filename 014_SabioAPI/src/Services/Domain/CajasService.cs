@@ -146,6 +146,222 @@ namespace SabioAPI.Services.Domain
 
         #endregion
 
+        #region Consultas: POST /consultar, POST /detalle
+
+        /// <summary>
+        /// Grilla de turnos de caja: los turnos que pasan los filtros (caja, cajero, estado, fechas
+        /// de apertura, arqueados sólo con histórico) de las cajas que el usuario puede ver, con
+        /// sus totales por rubro.
+        /// </summary>
+        public async Task<CajasTurnoConsultaDTO> ConsultarAsync(CajasTurnoFiltrosDTO filtros)
+        {
+            var response = new CajasTurnoConsultaDTO();
+            var alias = GetAlias();
+            if (string.IsNullOrEmpty(alias))
+            {
+                response.Success = false;
+                response.Error = CreateUnauthorizedError("No se pudo identificar la empresa.");
+                return response;
+            }
+
+            filtros ??= new CajasTurnoFiltrosDTO();
+            try
+            {
+                using var db = _sabioDbContextFactory.CreateDbContext(alias);
+                bool esRoot = await _sistemaConfigService.EsUsuarioSupervisorAsync(alias);
+                Dictionary<string, bool> permisos = await _sistemaConfigService.GetPermisosUsuarioAsync(alias);
+                CajasCatalogoCache catalogo = await _cacheService.GetOrCreateAsync(
+                    "cajas_catalogo_" + alias.ToLowerInvariant(), () => CargarCatalogoFiltrosAsync(db), CatalogoCache);
+                response.NombreMoneda1 = catalogo.NombreMoneda1;
+                response.NombreMoneda2 = catalogo.NombreMoneda2;
+
+                var turnos = db.Movcajas.AsNoTracking().AsQueryable();
+                if (filtros.Caja > 0) turnos = turnos.Where(m => m.Nrocaj == filtros.Caja);
+                if (filtros.Usuario > 0) turnos = turnos.Where(m => m.Usuari == filtros.Usuario);
+                // "Todas" gana sobre "Cerradas"; sin ninguna de las dos quedan las abiertas.
+                if (!filtros.Todas) turnos = filtros.Cerradas ? turnos.Where(m => m.Feccie != null) : turnos.Where(m => m.Feccie == null);
+                if (!filtros.Historico) turnos = turnos.Where(m => m.Arqueo == null || m.Arqueo == 0);
+                if (filtros.Desde.HasValue)
+                {
+                    var desde = filtros.Desde.Value.Date;
+                    turnos = turnos.Where(m => m.Fecape >= desde);
+                }
+                if (filtros.Hasta.HasValue)
+                {
+                    var hasta = filtros.Hasta.Value.Date.AddDays(1);
+                    turnos = turnos.Where(m => m.Fecape < hasta);
+                }
+
+                var filas = (await (from m in turnos
+                                    join c in db.Cajas.AsNoTracking() on m.Nrocaj equals c.Numero into cj
+                                    from c in cj.DefaultIfEmpty()
+                                    join u in db.Usuarios.AsNoTracking() on m.Usuari equals (short?)u.Numero into uj
+                                    from u in uj.DefaultIfEmpty()
+                                    orderby m.Nromov descending
+                                    select new { Turno = m, NomCaj = c != null ? c.Nombre : null, NomUsu = u != null ? u.Nombre : null })
+                        .ToListAsync())
+                    .Where(f => esRoot || permisos.GetValueOrDefault($"CAJA_{f.Turno.Nrocaj:00000}"))
+                    .ToList();
+
+                var totales = await AcumularTotalesPorTurnoAsync(db, filas.Select(f => f.Turno.Nromov).ToList());
+                foreach (var f in filas)
+                {
+                    CajasTurnoFilaDTO fila = FilaDeTurno(f.Turno, f.NomCaj, f.NomUsu, totales[f.Turno.Nromov]);
+                    // Las columnas marcadas en los filtros se informan en cero.
+                    if (filtros.SinMone2 == 1) fila.Mone2 = 0;
+                    if (filtros.SinOtras == 1) fila.Otras = 0;
+                    if (filtros.SinCtaCte == 1) fila.CtaCte = 0;
+                    if (filtros.SinPropios == 1) fila.ChePro = 0;
+                    response.Filas.Add(fila);
+                }
+
+                return response;
+            }
+            catch (Exception ex)
+            {
+                MyLogger.logger.Error(ex, "CajasService.ConsultarAsync");
+                response.Success = false;
+                response.Error = CreateGenericError("No se pudieron consultar las cajas.", null, 500);
+                return response;
+            }
+        }
+
+        /// <summary>
+        /// Detalle de un turno: una fila por asiento del turno con sus importes por rubro, filtrados
+        /// como los totales (reales/presupuestarios, responsable, forma de pago), los totales del
+        /// turno y, si se piden, los saldos iniciales de la caja.
+        /// </summary>
+        public async Task<CajasDetalleConsultaDTO> ConsultarDetalleAsync(CajasDetalleFiltrosDTO filtros)
+        {
+            var response = new CajasDetalleConsultaDTO();
+            var alias = GetAlias();
+            if (string.IsNullOrEmpty(alias))
+            {
+                response.Success = false;
+                response.Error = CreateUnauthorizedError("No se pudo identificar la empresa.");
+                return response;
+            }
+
+            if (filtros == null || filtros.NroTurno <= 0)
+            {
+                response.Success = false;
+                response.Error = CreateParameterError("Debe indicar el turno.");
+                return response;
+            }
+
+            try
+            {
+                using var db = _sabioDbContextFactory.CreateDbContext(alias);
+                var turno = await (from m in db.Movcajas.AsNoTracking()
+                                   where m.Nromov == filtros.NroTurno
+                                   join c in db.Cajas.AsNoTracking() on m.Nrocaj equals c.Numero into cj
+                                   from c in cj.DefaultIfEmpty()
+                                   join u in db.Usuarios.AsNoTracking() on m.Usuari equals (short?)u.Numero into uj
+                                   from u in uj.DefaultIfEmpty()
+                                   select new { Turno = m, NomCaj = c != null ? c.Nombre : null, NomUsu = u != null ? u.Nombre : null })
+                    .FirstOrDefaultAsync();
+                if (turno == null)
+                {
+                    response.Success = false;
+                    response.Error = CreateNotFoundError("No se encontró el turno de caja.");
+                    return response;
+                }
+
+                if (!await _sistemaConfigService.TienePermisoCajaAsync(alias, turno.Turno.Nrocaj))
+                {
+                    response.Success = false;
+                    response.Error = CreateUnauthorizedError("No tiene permiso para dicha caja.");
+                    return response;
+                }
+
+                CajasCatalogoCache catalogo = await _cacheService.GetOrCreateAsync(
+                    "cajas_catalogo_" + alias.ToLowerInvariant(), () => CargarCatalogoFiltrosAsync(db), CatalogoCache);
+                response.NombreMoneda1 = catalogo.NombreMoneda1;
+                response.NombreMoneda2 = catalogo.NombreMoneda2;
+
+                List<RenglonCaja> renglones = (await ConsultarRenglonesCajaAsync(db,
+                        db.Movcajas.AsNoTracking().Where(m => m.Nromov == filtros.NroTurno)))
+                    .Where(r => (filtros.Reales == filtros.Presup || r.Presup == filtros.Presup)
+                        && (filtros.Respon <= 0 || r.Respon == filtros.Respon)
+                        && (!(filtros.ForPag > 0) || r.Forpag == filtros.ForPag))
+                    .ToList();
+                List<int> nros = renglones.Select(r => r.Asient).Distinct().ToList();
+                var cabeceras = await db.Asientos.AsNoTracking().Where(a => nros.Contains(a.Numero))
+                    .Select(a => new { a.Numero, a.Fecha, a.Hora, a.Concep }).ToListAsync();
+
+                CajasTurnoTotalesDTO delTurno = new CajasTurnoTotalesDTO();
+                foreach (var a in cabeceras.OrderBy(a => a.Fecha).ThenBy(a => a.Hora).ThenBy(a => a.Numero))
+                {
+                    CajasTurnoTotalesDTO t = new CajasTurnoTotalesDTO();
+                    foreach (RenglonCaja r in renglones.Where(r => r.Asient == a.Numero))
+                    {
+                        Acumular(t, r);
+                        Acumular(delTurno, r);
+                    }
+                    response.Filas.Add(new CajasDetalleFilaDTO
+                    {
+                        Fecha = a.Fecha,
+                        Concepto = a.Concep ?? string.Empty,
+                        Mone1 = t.Mone1,
+                        Mone2 = filtros.SinMone2 == 1 ? 0 : t.Mone2,
+                        Otras = filtros.SinOtras == 1 ? 0 : t.Otras,
+                        Cheque = t.Cheque,
+                        TarCre = t.TarCre,
+                        TraFin = t.Tranfe,
+                        CtaCte = filtros.SinCtaCte == 1 ? 0 : t.CtaCte,
+                        ChePro = filtros.SinPropios == 1 ? 0 : t.ChePro,
+                    });
+                }
+
+                if (filtros.SinMone2 == 1) delTurno.Mone2 = 0;
+                if (filtros.SinOtras == 1) delTurno.Otras = 0;
+                if (filtros.SinCtaCte == 1) delTurno.CtaCte = 0;
+                if (filtros.SinPropios == 1) delTurno.ChePro = 0;
+                response.Totales = delTurno;
+                response.Turno = FilaDeTurno(turno.Turno, turno.NomCaj, turno.NomUsu, delTurno);
+                if (filtros.CalcularSaldosIniciales)
+                {
+                    response.SaldosIniciales = await ObtenerTurnoTotalesAsync(turno.Turno.Nrocaj, filtros, db);
+                }
+
+                return response;
+            }
+            catch (Exception ex)
+            {
+                MyLogger.logger.Error(ex, "CajasService.ConsultarDetalleAsync turno {Turno}", filtros.NroTurno);
+                response.Success = false;
+                response.Error = CreateGenericError("No se pudo consultar el detalle de la caja.", null, 500);
+                return response;
+            }
+        }
+
+        private static CajasTurnoFilaDTO FilaDeTurno(MovcajasModel m, string? nomCaj, string? nomUsu, CajasTurnoTotalesDTO t)
+        {
+            return new CajasTurnoFilaDTO
+            {
+                NroMov = m.Nromov,
+                NumCaj = m.Nrocaj,
+                NumUsu = m.Usuari ?? 0,
+                NomCaj = (nomCaj ?? string.Empty).Trim(),
+                NomUsu = (nomUsu ?? string.Empty).Trim(),
+                FecApe = m.Fecape ?? default,
+                FecCie = m.Feccie,
+                Mone1 = t.Mone1,
+                Mone2 = t.Mone2,
+                Otras = t.Otras,
+                Cheque = t.Cheque,
+                TarCre = t.TarCre,
+                Tranfe = t.Tranfe,
+                CtaCte = t.CtaCte,
+                ChePro = t.ChePro,
+                Arqueo = m.Arqueo == 1,
+                Apertura = m.Fecape.HasValue ? FormatearAperturaCierre(m.Fecape.Value, m.Horape) : string.Empty,
+                Cierre = m.Feccie.HasValue ? FormatearAperturaCierre(m.Feccie.Value, m.Horcie) : string.Empty,
+            };
+        }
+
+        #endregion
+
         #region Totales por turno
 
         private static async Task<Dictionary<int, CajasTurnoTotalesDTO>> AcumularTotalesPorTurnoAsync(
