@@ -52,6 +52,8 @@ namespace SabioDbContext
         public virtual DbSet<AsientosModel> Asientos { get; set; }
         public virtual DbSet<AsientosmodelosModel> Asientosmodelos { get; set; }
         public virtual DbSet<AsixcajaModel> Asixcaja { get; set; }
+        public virtual DbSet<AsixcobrecModel> Asixcobrec { get; set; }
+        public virtual DbSet<AsixfacrecModel> Asixfacrec { get; set; }
         public virtual DbSet<AsixcancelatoriosModel> Asixcancelatorios { get; set; }
         public virtual DbSet<AsixmovbanModel> Asixmovban { get; set; }
         public virtual DbSet<AtributosModel> Atributos { get; set; }
@@ -163,6 +165,7 @@ namespace SabioDbContext
         public virtual DbSet<DetmovvaloresModel> Detmovvalores { get; set; }
         public virtual DbSet<DetofertaModel> Detoferta { get; set; }
         public virtual DbSet<DetplanesfacModel> Detplanesfac { get; set; }
+        public virtual DbSet<DetpagcajaModel> Detpagcaja { get; set; }
         public virtual DbSet<Detplanes_ProModel> Detplanes_Pro { get; set; }
         public virtual DbSet<DetprorrateosModel> Detprorrateos { get; set; }
         public virtual DbSet<DetrepuestosorModel> Detrepuestosor { get; set; }
@@ -321,6 +324,7 @@ namespace SabioDbContext
         public virtual DbSet<OrientacionesModel> Orientaciones { get; set; }
         public virtual DbSet<OrigenesModel> Origenes { get; set; }
         public virtual DbSet<PagadoantModel> Pagadoant { get; set; }
+        public virtual DbSet<PagoctacteModel> Pagoctacte { get; set; }
         public virtual DbSet<PagosretencivaModel> Pagosretenciva { get; set; }
         public virtual DbSet<PagosretenigModel> Pagosretenig { get; set; }
         public virtual DbSet<PagosvalModel> Pagosval { get; set; }
@@ -420,6 +424,7 @@ namespace SabioDbContext
         public virtual DbSet<VersionesModel> Versiones { get; set; }
         public virtual DbSet<Versiones_ArcModel> Versiones_Arc { get; set; }
         public virtual DbSet<Versiones_DetModel> Versiones_Det { get; set; }
+        public virtual DbSet<VtoctacteModel> Vtoctacte { get; set; }
         public virtual DbSet<VisitasModel> Visitas { get; set; }
         public virtual DbSet<Visitas_MovModel> Visitas_Mov { get; set; }
         public virtual DbSet<Visita_X_TurnosModel> Visita_X_Turnos { get; set; }

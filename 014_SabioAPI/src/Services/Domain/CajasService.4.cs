@@ -508,6 +508,220 @@ namespace SabioAPI.Services.Domain
                         ?? ObtenerDatosAplicacionPago(nro, pagCtCte, astos, dets, reciboCobRec));
         }
 
+        /// <summary>
+        /// Factura del turno: el asiento está vinculado al turno y tiene un renglón a cuenta de un
+        /// tercero; el tercero es el cliente y el importe del renglón lo que se cobra.
+        /// </summary>
+        private static FacturaACobrar? ObtenerDatosFactura(int nro, List<SabioDbContext.AsixcajaModel> asix,
+            List<SabioDbContext.AsientosModel> astos, List<SabioDbContext.DetasientosModel> dets)
+        {
+            SabioDbContext.AsientosModel? asiento = astos.FirstOrDefault(a => a.Numero == nro);
+            SabioDbContext.DetasientosModel? det = dets.FirstOrDefault(d => d.Numero == nro);
+            if (asiento is null || det is null || !asix.Any(a => a.Asient == nro))
+                return null;
+            int cliente = det.Tercero ?? 0;
+            return new FacturaACobrar(cliente, asiento.Compro ?? string.Empty, det.Tipo ?? string.Empty, asiento.Presup == true, det.Monto)
+            {
+                Nro = nro,
+                Cliente = cliente,
+                MontoACobrar = det.Monto ?? 0m,
+                PendienteACobrar = true,
+            };
+        }
+
+        /// <summary>
+        /// Pago en cuenta corriente (PAGOCTACTE) todavía no vinculado a un cobro (ASIXCOBREC): su
+        /// cliente y su monto. Null cuando no es un pago o ya fue cobrado.
+        /// </summary>
+        private static FacturaACobrar? ObtenerDatosAplicacionPago(int nro, List<SabioDbContext.PagoctacteModel> pagCtCte,
+            List<SabioDbContext.AsientosModel> astos, List<SabioDbContext.DetasientosModel> dets, HashSet<int> reciboCobRec)
+        {
+            SabioDbContext.PagoctacteModel? pago = pagCtCte.FirstOrDefault(p => p.Asiento == nro);
+            if (pago is null || reciboCobRec.Contains(nro))
+                return null;
+            SabioDbContext.AsientosModel? asiento = astos.FirstOrDefault(a => a.Numero == nro);
+            SabioDbContext.DetasientosModel? det = dets.FirstOrDefault(d => d.Numero == nro);
+            return new FacturaACobrar(pago.Cliente, asiento?.Compro ?? string.Empty, det?.Tipo ?? string.Empty, asiento?.Presup == true, pago.Monto)
+            {
+                Nro = nro,
+                Cliente = pago.Cliente,
+                MontoACobrar = pago.Monto ?? 0m,
+                PendienteACobrar = true,
+            };
+        }
+
+        /// <summary>
+        /// Operación del cobro tal como se graba: el turno del filtro si sigue abierto (si no, el
+        /// turno abierto de la caja), los medios con monto, la fecha (hoy si no viene) y la
+        /// diferencia entre el total de las facturas y los medios.
+        /// </summary>
+        private static async Task<TraspasoCajasOperacionDTO> ReconstruirOperacionAsync(SabioDbContext.SabioDbContext db,
+            CajasFiltrosDTO filtros, CajasOperacionDTO operacion)
+        {
+            int turno = await db.Movcajas.AsNoTracking().AnyAsync(m => m.Nromov == filtros.Turno && m.Feccie == null)
+                ? filtros.Turno
+                : await db.Movcajas.AsNoTracking()
+                    .Where(m => m.Nrocaj == filtros.Caja && m.Feccie == null)
+                    .OrderByDescending(m => m.Nromov)
+                    .Select(m => m.Nromov)
+                    .FirstOrDefaultAsync();
+            if (turno == 0)
+                throw new CajasNegocioException("La caja no tiene un turno abierto para registrar el cobro.");
+
+            List<CajasTraspasoLineaDTO> renglones = (operacion.Renglones ?? new List<CajasTraspasoLineaDTO>())
+                .Where(r => r.Monto != 0).ToList();
+            return new TraspasoCajasOperacionDTO
+            {
+                Renglones = renglones,
+                Diferencia = Math.Round(operacion.Total - renglones.Sum(r => r.Monto), 2),
+                CuentaContable = (operacion.CuentaContable ?? string.Empty).Trim(),
+                Fecha = operacion.Fecha?.Date ?? DateTime.Today,
+                Turno = turno,
+                Concepto = (operacion.Concepto ?? string.Empty).Trim(),
+                Aclaracion = (operacion.Aclaracion ?? string.Empty).Trim(),
+            };
+        }
+
+        /// <summary>
+        /// Graba el asiento del cobro en el turno: cada medio al debe en su cuenta y el total al
+        /// haber en la cuenta contable del cobro; los cheques y cupones quedan en cartera del
+        /// turno. Caj00 = -1 con el motivo en Dat00 cuando no se puede grabar.
+        /// </summary>
+        private async Task<CajasInicialDTO> GrabarTraspasoCajaAsync(SabioDbContext.SabioDbContext db,
+            List<CajasTraspasoLineaDTO> renglones, string cuentaContable, DateTime fecha, int nroTurno, short nroCaja,
+            bool presup, string concepto, string loadID, string tipo, short usuario)
+        {
+            if (string.IsNullOrWhiteSpace(cuentaContable))
+                return new CajasInicialDTO { Caj00 = -1, Dat00 = "Indique la cuenta contable del cobro." };
+            decimal total = renglones.Sum(r => r.Monto);
+            if (renglones.Count == 0 || total == 0)
+                return new CajasInicialDTO { Caj00 = -1, Dat00 = "No hay medios de cobro para grabar." };
+
+            int numAsi = await _pkSequenceService.GetNextAsync<SabioDbContext.AsientosModel>(db);
+            short depo = await db.Usuarios.AsNoTracking().Where(u => u.Numero == usuario).Select(u => u.Deposi).FirstOrDefaultAsync();
+            if (depo == 0) depo = 1;
+            db.Asientos.Add(new SabioDbContext.AsientosModel
+            {
+                Numero = numAsi,
+                Fecha = fecha,
+                Concep = Truncar(string.IsNullOrWhiteSpace(concepto) ? tipo : tipo + ": " + concepto, 250),
+                Tipo = 1,
+                Oculta = false,
+                Deposi = depo,
+                Asidep = depo,
+                Asinum = numAsi,
+                Respon = usuario,
+                Unineg = 1,
+                Fecing = DateTime.Now,
+                Hora = DateTime.Now.TimeOfDay,
+                Presup = presup,
+                Subtip = 0,
+            });
+            db.Asixcaja.Add(new SabioDbContext.AsixcajaModel { Asient = numAsi, Nromov = nroTurno });
+
+            short reglon = 0;
+            foreach (CajasTraspasoLineaDTO r in renglones)
+            {
+                reglon++;
+                db.Detasientos.Add(new SabioDbContext.DetasientosModel
+                {
+                    Numero = numAsi,
+                    Reglon = reglon,
+                    Cuenta = Truncar(r.Cuenta, 12),
+                    Cencos = 1,
+                    Monto = Math.Abs(r.Monto),
+                    Tipo = r.Monto > 0 ? "D" : "H",
+                    Observ = Truncar(r.Descri, 50),
+                    Tasa = 1,
+                });
+                if (r.NumInt > 0 && r.TipCon == 2)
+                    db.Movcheques3.Add(new SabioDbContext.Movcheques3Model { Numint = r.NumInt, Fecha = DateTime.Now, Asient = numAsi, Reglon = reglon, Estado = 1, Caja = nroTurno });
+                else if (r.NumInt > 0 && r.TipCon == 3)
+                    db.Movcupones.Add(new SabioDbContext.MovcuponesModel { Numint = r.NumInt, Fecha = DateTime.Now, Asient = numAsi, Reglon = reglon, Estado = 1, Caja = nroTurno });
+            }
+            reglon++;
+            db.Detasientos.Add(new SabioDbContext.DetasientosModel
+            {
+                Numero = numAsi,
+                Reglon = reglon,
+                Cuenta = Truncar(cuentaContable, 12),
+                Cencos = 1,
+                Monto = Math.Abs(total),
+                Tipo = total > 0 ? "H" : "D",
+                Observ = Truncar(concepto, 50),
+                Tasa = 1,
+            });
+            await db.SaveChangesAsync();
+            return new CajasInicialDTO { Caj00 = nroCaja, Nro_aco = numAsi };
+        }
+
+        /// <summary>
+        /// Borra el asiento de un cobro ya grabado (sus valores en cartera, vínculos con el turno,
+        /// renglones y cabecera) y deja el log.
+        /// </summary>
+        private async Task EliminarTraspasoCajaAsync(SabioDbContext.SabioDbContext db, int nroAsiento, short usuario)
+        {
+            db.Movcheques3.RemoveRange(await db.Movcheques3.Where(m => m.Asient == nroAsiento).ToListAsync());
+            db.Movcupones.RemoveRange(await db.Movcupones.Where(m => m.Asient == nroAsiento).ToListAsync());
+            db.Detpagcaja.RemoveRange(await db.Detpagcaja.Where(d => d.Asient == nroAsiento).ToListAsync());
+            db.Asixcaja.RemoveRange(await db.Asixcaja.Where(a => a.Asient == nroAsiento).ToListAsync());
+            db.Detasientos.RemoveRange(await db.Detasientos.Where(d => d.Numero == nroAsiento).ToListAsync());
+            db.Asientos.RemoveRange(await db.Asientos.Where(a => a.Numero == nroAsiento).ToListAsync());
+            await db.SaveChangesAsync();
+            await _useCaseEventLogService.AppendLogWithUseCaseCodeAsync(db, usuario, PermisoIngEgr,
+                $"Cobro ({nroAsiento}) eliminado", nroAsiento);
+        }
+
+        /// <summary>
+        /// Aplica el cobro del turno (su último asiento) a las facturas, en orden: una factura ya
+        /// asociada a un recibo, o cuyo monto supera el saldo de sus vencimientos, corta con
+        /// MontoExcedidoException. Cada factura queda en DETPAGCAJA y ASIXFACREC.
+        /// </summary>
+        private static async Task<List<FacturaACobrar>> AsignarCobrosAFacturasAsync(SabioDbContext.SabioDbContext db,
+            CajasFiltrosDTO filtros, List<FacturaACobrar> facturas, string aclaracion,
+            List<CtaCteVencimientoInfo> vencimientos, List<SabioDbContext.AsixfacrecModel> asocCtacte)
+        {
+            int recibo = await db.Asixcaja.AsNoTracking().Where(a => a.Nromov == filtros.Turno)
+                .MaxAsync(a => (int?)a.Asient) ?? 0;
+            bool esPresup = filtros.Presup == 0;
+            foreach (FacturaACobrar f in facturas)
+            {
+                if (asocCtacte.Any(a => a.Asifac == f.Nro))
+                    throw new MontoExcedidoException($"La factura {f.Nro} ya fue cobrada.");
+                List<CtaCteVencimientoInfo> vtos = vencimientos.Where(v => v.Nro_fac == f.Nro).ToList();
+                if (vtos.Count > 0 && f.MontoACobrar > vtos.Sum(v => v.Saldo))
+                    throw new MontoExcedidoException($"El monto a cobrar de la factura {f.Nro} supera su saldo pendiente.");
+
+                db.Detpagcaja.Add(new SabioDbContext.DetpagcajaModel
+                {
+                    Asient = recibo,
+                    Cmpant = f.Nro,
+                    Cmone1 = 0,
+                    Cmone2 = esPresup ? 0 : f.MontoACobrar,
+                    Cmone2x2 = esPresup ? f.MontoACobrar : 0,
+                    Efectua = 1,
+                });
+                db.Asixfacrec.Add(new SabioDbContext.AsixfacrecModel { Asifac = f.Nro, Asirec = recibo });
+                f.Aclaracion = aclaracion;
+                f.PendienteACobrar = false;
+            }
+            await db.SaveChangesAsync();
+            return facturas;
+        }
+
+        /// <summary>Respuesta del cobro: el asiento grabado y cuántas facturas quedaron aplicadas.</summary>
+        private static async Task<CajasCobrarMasivoResponseDTO> ConstruirRespuestaCobroMasivoAsync(SabioDbContext.SabioDbContext db,
+            CajasFiltrosDTO filtros, CajasCobrarMasivoResponseDTO respuesta)
+        {
+            int aplicadas = await db.Detpagcaja.AsNoTracking().CountAsync(d => d.Asient == respuesta.Cajas.Nro_aco);
+            return new CajasCobrarMasivoResponseDTO
+            {
+                Cajas = respuesta.Cajas,
+                Ok = aplicadas,
+                Mensaje = $"Cobro registrado en el asiento {respuesta.Cajas.Nro_aco} del turno {filtros.Turno}.",
+            };
+        }
+
         public async Task<ReporteArchivoDTO> ImprimirExportacionAsync(CajasImprimirExportacionRequestDTO request)
         {
             ReporteArchivoDTO respuesta = new() { NombreArchivo = "reporte-caja" };

@@ -107,6 +107,37 @@ namespace SabioAPI.Services.Domain
         /// <summary>
         /// Saldo is nullable, so an invoice may have no balance value.
         /// </summary>
-        private sealed record FacturaACobrar(int Cuenta, string Compro, string Signo, bool Presup, decimal? Saldo);
+        private sealed record FacturaACobrar(int Cuenta, string Compro, string Signo, bool Presup, decimal? Saldo)
+        {
+            /// <summary>Factura elegida para el cobro masivo, antes de leer sus datos.</summary>
+            public FacturaACobrar() : this(0, string.Empty, string.Empty, false, null)
+            {
+            }
+
+            public int Nro { get; set; }
+            public bool PendienteACobrar { get; set; }
+            public decimal MontoACobrar { get; set; }
+            public int Cliente { get; set; }
+            public string Aclaracion { get; set; } = string.Empty;
+        }
+
+        /// <summary>
+        /// Lo que se cobra a una factura supera su saldo pendiente; el cobro masivo deshace lo grabado.
+        /// </summary>
+        private sealed class MontoExcedidoException : Exception
+        {
+            public MontoExcedidoException(string mensaje) : base(mensaje)
+            {
+            }
+        }
+
+        /// <summary>Un vencimiento pendiente de cuenta corriente de un cliente.</summary>
+        private sealed class CtaCteVencimientoInfo
+        {
+            public int Cliente { get; init; }
+            public DateTime Fecha { get; init; }
+            public decimal Saldo { get; init; }
+            public int Nro_fac { get; init; }
+        }
     }
 }
