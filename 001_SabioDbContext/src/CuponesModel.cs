@@ -54,5 +54,22 @@ namespace SabioDbContext
         [Display(Name = "Id_Web")]
         [Column("ID_WEB")]
         public string Id_Web { get; set; }
+
+        /// <summary>Tipo, punto de venta, número y sucursal del comprobante con que se cobró el cupón (los cruza con COBRANZAS TarjetasLiquidacionService).</summary>
+        [Display(Name = "Tadoct")]
+        [Column("TADOCT")]
+        public string Tadoct { get; set; }
+
+        [Display(Name = "Punven")]
+        [Column("PUNVEN")]
+        public short? Punven { get; set; }
+
+        [Display(Name = "Nrocom")]
+        [Column("NROCOM")]
+        public string Nrocom { get; set; }
+
+        [Display(Name = "Numsuc")]
+        [Column("NUMSUC")]
+        public short? Numsuc { get; set; }
     }
 }

@@ -74,6 +74,7 @@ namespace SabioDbContext
         public virtual DbSet<CaeaModel> Caea { get; set; }
         public virtual DbSet<Caea_X_MovcontablesModel> Caea_X_Movcontables { get; set; }
         public virtual DbSet<CajasModel> Cajas { get; set; }
+        public virtual DbSet<CabcobranzasModel> Cabcobranzas { get; set; }
         public virtual DbSet<CambechvalasiModel> Cambechvalasi { get; set; }
         public virtual DbSet<CamposimpModel> Camposimp { get; set; }
         public virtual DbSet<CancelatoriosModel> Cancelatorios { get; set; }
@@ -85,6 +86,7 @@ namespace SabioDbContext
         public virtual DbSet<Cheques3Model> Cheques3 { get; set; }
         public virtual DbSet<ChequesproModel> Chequespro { get; set; }
         public virtual DbSet<CheqvaloresModel> Cheqvalores { get; set; }
+        public virtual DbSet<CobranzasModel> Cobranzas { get; set; }
         public virtual DbSet<ChoferesModel> Choferes { get; set; }
         public virtual DbSet<ChoxtraModel> Choxtra { get; set; }
         public virtual DbSet<ChoxusuarioModel> Choxusuario { get; set; }
@@ -459,6 +461,7 @@ namespace SabioDbContext
         public virtual DbSet<V_StkegrModel> V_Stkegr { get; set; }
         public virtual DbSet<V_StkingModel> V_Stking { get; set; }
         public virtual DbSet<V_TarjetasModel> V_Tarjetas { get; set; }
+        public virtual DbSet<V_CuponesModel> V_Cupones { get; set; }
         public virtual DbSet<V_Ventas_Consignadas_X_MontoModel> V_Ventas_Consignadas_X_Monto { get; set; }
         public virtual DbSet<VstRetencionesModel> VstRetenciones { get; set; }
         public virtual DbSet<ZonasModel> Zonas { get; set; }

@@ -15,5 +15,9 @@ namespace QuataTia.DTOs.Tesoreria
         public string? Nomcaj { get; set; }
         public short Numest { get; set; }
         public int Numint { get; set; }
+        public string? Tadoct { get; set; }
+        public short? Punven { get; set; }
+        public int? CodCli { get; set; }
+        public string? NomCli { get; set; }
     }
 }
