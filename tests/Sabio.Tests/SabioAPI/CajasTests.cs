@@ -22,7 +22,7 @@ public class CajasTests : IClassFixture<CajasTests.Base>
         public const string Cadena = Servidor + ";Database=sabio_test_cajas";
         private static readonly string[] Tablas = { "MOVCAJAS", "ASIXCAJA", "ASIENTOS", "DETASIENTOS", "CTACAJA", "PLANCUENTAS", "MOVCONTABLES",
             "DETAPLICACIONES", "MOVCHEQUES3", "CHEQUES3", "MOVCHEQUESPRO", "CHEQUESPRO", "MOVCUPONES", "CUPONES", "CAJAS", "USUARIOS",
-            "MONEDAS", "FORPAGOS", "VENDEDORES" };
+            "MONEDAS", "FORPAGOS", "VENDEDORES", "PAGOCTACTE", "ASIXCOBREC" };
 
         public Base()
         {
@@ -137,6 +137,22 @@ public class CajasTests : IClassFixture<CajasTests.Base>
         Assert.Equal(450m, fila.Mone1);
         Assert.Equal(0m, fila.Mone2);
         Assert.Equal(650m, fila.TotVen);
+    }
+
+    [Fact]
+    public async Task El_cobro_masivo_no_graba_si_los_medios_no_balancean_con_las_facturas()
+    {
+        var r = await Servicio().CobrarMasivoAsync(new CajasCobrarMasivoRequestDTO
+        {
+            Asientos = { 5 },
+            Filtros = new CajasFiltrosDTO { Turno = 11, Caja = 1, Presup = 1 },
+            Operacion = new CajasOperacionDTO { Total = 300m, CuentaContable = "1301", Renglones = { new CajasTraspasoLineaDTO { TipCon = 1, Cuenta = "1101", Monto = 250m } } },
+        });
+
+        Assert.False(r.Success);
+        Assert.Equal("Los medios de cobro no balancean con las facturas seleccionadas.", r.Error!.Detail);
+        using var db = Base.Nuevo();
+        Assert.Equal(5, await db.Asientos.CountAsync());
     }
 
     [Fact]

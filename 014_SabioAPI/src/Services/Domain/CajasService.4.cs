@@ -340,7 +340,7 @@ namespace SabioAPI.Services.Domain
                     {
                         // An invoice not found among the pending ones keeps its default amount to
                         // collect.
-                        if (pendientes.TryGetValue(f.Nro, out FacturaACobrar? src))
+                        if (pendientes.TryGetValue(f.Nro, out FacturaACobrar? src) && src != null)
                             f.MontoACobrar = src.MontoACobrar;
                     }
 
