@@ -339,6 +339,7 @@ namespace SabioDbContext
         public virtual DbSet<PlancomisionModel> Plancomision { get; set; }
         public virtual DbSet<PlanctasModel> Planctas { get; set; }
         public virtual DbSet<PlancuentasModel> Plancuentas { get; set; }
+        public virtual DbSet<PlanModel> Plan { get; set; }
         public virtual DbSet<Planes_ProModel> Planes_Pro { get; set; }
         public virtual DbSet<PlanillasModel> Planillas { get; set; }
         public virtual DbSet<PlantillaModel> Plantilla { get; set; }

@@ -11,7 +11,7 @@ public class CargaFacturaImputacionDTO
     public string Motivo { get; set; } = string.Empty;
     public bool MueveStock { get; set; }
     public decimal Neto { get; set; }
-    public int NrocomOrigen { get; set; }
+    public string NrocomOrigen { get; set; } = string.Empty;
     public int NumintOrigen { get; set; }
     public string Origen { get; set; } = string.Empty;
 }

@@ -4,9 +4,9 @@ public class CargaFacturaOrigenPendienteDTO
 {
     public string Compro { get; set; } = string.Empty;
     public DateTime? Fecha { get; set; }
-    public string Moneda { get; set; } = string.Empty;
+    public short Moneda { get; set; }
     public int NroOcRaiz { get; set; }
-    public int Nrocom { get; set; }
+    public string Nrocom { get; set; } = string.Empty;
     public string NrocomCrudo { get; set; } = string.Empty;
     public int Numero { get; set; }
     public string OcRaiz { get; set; } = string.Empty;

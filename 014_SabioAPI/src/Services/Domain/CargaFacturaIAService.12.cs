@@ -164,5 +164,34 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
         }
     }
 
+    /// <summary>
+    /// Las facturas de compra no anuladas de la cuenta del proveedor (las últimas primero), con el
+    /// saldo que les queda según V_MOVCONTABLES_SALDOS, para elegir a cuál se aplica la nota.
+    /// </summary>
+    private static async Task<List<CargaFacturaCandidataAsociadoDTO>> CandidatasAsociadoAsync(SabioDbContext.SabioDbContext db, CargaFacturaLecturaDTO lectura, CancellationToken ct)
+    {
+        var facturas = await (from m in db.Movcontables.AsNoTracking()
+                              join c in db.Comprobantes.AsNoTracking() on m.Compro equals c.Codigo
+                              where m.Ctacte == lectura.CuentaProveedor && m.Fecanu == null && c.Tipo == 2
+                                  && m.Compro != "NCP" && m.Compro != "NDP"
+                              orderby m.Fecha descending, m.Asient descending
+                              select new { m.Asient, m.Nrocom, m.Fecha, m.Total })
+            .Take(10)
+            .ToListAsync(ct);
+        var asientos = facturas.Select(f => f.Asient).ToList();
+        var saldos = await db.V_Movcontables_Saldos.AsNoTracking()
+            .Where(s => asientos.Contains(s.Asient))
+            .Select(s => new { s.Asient, s.Saldo })
+            .ToListAsync(ct);
+        return facturas.Select(f => new CargaFacturaCandidataAsociadoDTO
+        {
+            Asiento = f.Asient,
+            Numero = NumeroLegible(f.Nrocom),
+            Fecha = f.Fecha,
+            Total = f.Total,
+            Saldo = saldos.Where(s => s.Asient == f.Asient).Select(s => s.Saldo ?? 0m).FirstOrDefault()
+        }).ToList();
+    }
+
     #endregion
 }

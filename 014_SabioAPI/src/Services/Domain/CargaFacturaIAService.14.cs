@@ -41,8 +41,9 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
             .Select(CodigoComprobanteNormaliza)
             .ToList();
 
+        await using SabioDbContext.SabioDbContext contexto = _dbFactory.CreateDbContext(alias);
         List<ReglaLineaDTO> lineas = await ReglasArticulosQuery
-            .ConsultarAsync(db, configDestino, new ObtenerReglasRequest
+            .ConsultarAsync(contexto, configDestino, new ObtenerReglasRequest
             {
                 CodigoComprobante = comproDestino.Trim(),
                 NroCuenta = cuenta
@@ -187,4 +188,69 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
         // The raw pending lines are returned alongside the rules.
         return (reglas, pendientes);
     }
+
+    // El código de comprobante como lo guarda COMPROBANTES: sin blancos y en mayúsculas.
+    private static string CodigoComprobanteNormaliza(string codigo) => (codigo ?? string.Empty).Trim().ToUpperInvariant();
+
+    private sealed class CabeceraDTO
+    {
+        public int Numint { get; set; }
+        public string Nrocom { get; set; } = string.Empty;
+        public short? Moneda { get; set; }
+    }
+
+    private sealed class AlbaranCabeceraMonedaDTO
+    {
+        public int Numint { get; set; }
+        public string? Compro { get; set; }
+        public string Nrocom { get; set; } = string.Empty;
+        public short? Moneda { get; set; }
+        public decimal? Tasa { get; set; }
+    }
+
+    private sealed class AlbaranCotizacion
+    {
+        public int Numint { get; set; }
+        public int Ctrcom { get; set; }
+    }
+
+    private sealed class RenglonCotizacion
+    {
+        public int Numint { get; set; }
+        public int Numero { get; set; }
+        public decimal? Preuni { get; set; }
+        public decimal? Valadi { get; set; }
+        public decimal? Descue { get; set; }
+    }
+
+    private sealed class CodigosArticulo
+    {
+        public string Codigo { get; set; } = string.Empty;
+        public string? Codpro { get; set; }
+        public string? Codbar { get; set; }
+    }
+
+    /// <summary>Cabeceras (MOVNOCONTABLES) de los orígenes pendientes, por su NUMINT.</summary>
+    private static class ConsultasDynamicHelper
+    {
+        // config: la configuración del comprobante; esta consulta no la usa (el llamador la pasa nula).
+        public static async Task<List<CabeceraDTO>> ObtenerCabecerasDynamicAsync(IDbConnection db, int[] numints, object? config) =>
+            (await db.QueryAsync<CabeceraDTO>("SELECT NUMINT, NROCOM, MONEDA FROM MOVNOCONTABLES WHERE NUMINT IN @numints", new { numints }).ConfigureAwait(false)).ToList();
+    }
+
+    // El renglón de origen (CTRCOM) de cada renglón pendiente.
+    private static async Task<List<AlbaranCotizacion>> ObtenerAlbaranACotizacionNumint(IDbConnection db, int[] numints) =>
+        (await db.QueryAsync<AlbaranCotizacion>("SELECT NUMINT, CTRCOM FROM DETMOVNOCONART WHERE NUMINT IN @numints", new { numints }).ConfigureAwait(false)).ToList();
+
+    // Los renglones de la cotización/OC por su NUMINT, con su precio.
+    private static async Task<List<RenglonCotizacion>> ObtenerRenglonesCotizacionPorNumint(IDbConnection db, int[] numints) =>
+        (await db.QueryAsync<RenglonCotizacion>("SELECT NUMINT, NUMERO, PREUNI, VALADI, DESCUE FROM DETMOVNOCONART WHERE NUMINT IN @numints", new { numints }).ConfigureAwait(false)).ToList();
+
+    // Las cabeceras de esas cotizaciones/OC, con su moneda y tasa.
+    private static async Task<List<AlbaranCabeceraMonedaDTO>> ObtenerCabecerasAlbaranPorNumint(IDbConnection db, int[] numints) =>
+        (await db.QueryAsync<AlbaranCabeceraMonedaDTO>("SELECT NUMINT, COMPRO, NROCOM, MONEDA, TASA FROM MOVNOCONTABLES WHERE NUMINT IN @numints", new { numints }).ConfigureAwait(false)).ToList();
+
+    // Código del proveedor y de barras de los artículos.
+    private static async Task<List<CodigosArticulo>> ObtenerCodigosArticulos(IDbConnection db, string[] codigos) =>
+        (await db.QueryAsync<CodigosArticulo>("SELECT CODIGO, CODPRO, CODBAR FROM ARTICULOS WHERE CODIGO IN @codigos", new { codigos }).ConfigureAwait(false)).ToList();
 }

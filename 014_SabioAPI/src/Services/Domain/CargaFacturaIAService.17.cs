@@ -81,9 +81,9 @@ namespace SabioAPI.Services.Domain
                 StrdesGeneral = precarga.StrdesGeneral ?? string.Empty,
                 PordesGeneral = precarga.DescuentoGeneralPorcentaje,
                 Obsolmedornes = (precarga.ObsolmedornPrefijo ?? string.Empty).Trim(),
-                TransporteSeleccionado = precarga.Transporte,
-                ChoferSeleccionado = precarga.Chofer,
-                VehiculoSeleccionado = precarga.Vehiculo,
+                TransporteSeleccionado = precarga.Transporte ?? 0,
+                ChoferSeleccionado = precarga.Chofer ?? 0,
+                VehiculoSeleccionado = precarga.Vehiculo ?? 0,
                 Lineas = precarga.Lineas,
                 OrigenIa = true,
             };

@@ -209,4 +209,88 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
             return null;
         return (mejor.Art.Codigo, mejor.Art.Descri, $"Descripción parecida a {mejor.Art.Descri} ({mejor.Puntos}%).", mejor.Art.MueveStock);
     }
+
+    // =============================================================
+    // 3) BORRADOR DE LA FACTURA
+    // =============================================================
+
+    /// <summary>
+    /// Arma el borrador de VenCom de una factura leída: sus renglones se aplican a los orígenes
+    /// pendientes del proveedor y lo que queda sin origen va al catálogo o al genérico. La nota sin
+    /// asociada en el papel se aplica al asiento que eligió el usuario.
+    /// </summary>
+    private async Task<CargaFacturaPreviewDTO> ImputarUnoAsync(SabioDbContext.SabioDbContext db, string alias, CargaFacturaLecturaDTO lectura,
+        int? origenNumero, int? asientoAsociado, Dictionary<int, decimal> consumido, CancellationToken ct)
+    {
+        if (asientoAsociado is > 0)
+            lectura.AsientoAsociado = asientoAsociado.Value;
+
+        var reglas = await ConsultarPendientesAsync(db, alias, lectura.CodigoComprobante, lectura.CuentaProveedor, ct);
+        var conciliacion = ConciliarConOrigenes(lectura, reglas, origenNumero, consumido);
+
+        var generico = await GenericoDelProveedorAsync(db, lectura.CuentaProveedor, ct);
+        if (generico.Codigo.Length == 0)
+            lectura.Advertencias.Add("El proveedor no tiene compras anteriores: los renglones sin artículo claro van sin código, elegilo en VenCom.");
+
+        var imputaciones = conciliacion.Aplicadas;
+        // Sin renglones en el papel, cada neto por alícuota va al genérico.
+        if (lectura.Renglones.Count == 0)
+        {
+            imputaciones.AddRange(lectura.NetoPorAlicuota.Where(a => a.Neto > 0).Select(a => new CargaFacturaImputacionDTO
+            {
+                Codart = generico.Codigo,
+                Descripcion = generico.Descripcion,
+                Neto = a.Neto,
+                Alicuota = a.Alicuota,
+                Origen = "generico",
+                Motivo = "La factura no trae renglones: el neto de la alícuota va al genérico.",
+                Cantidad = 1m
+            }));
+        }
+        else if (conciliacion.SinAplicar.Count > 0)
+        {
+            // Lo que no se aplicó a un origen se imputa renglón por renglón.
+            var renglones = lectura.Renglones;
+            lectura.Renglones = conciliacion.SinAplicar;
+            try
+            {
+                imputaciones.AddRange(await ImputarUsoCostoAsync(lectura, db, generico, ct));
+            }
+            finally
+            {
+                lectura.Renglones = renglones;
+            }
+        }
+
+        var draft = await ArmarDraftAsync(db, lectura, imputaciones, ct);
+        // Lo que el borrador no cubre del total impreso (percepciones, no gravado, redondeos).
+        var totalBorrador = imputaciones.Sum(i => i.Neto + decimal.Round(i.Neto * i.Alicuota / 100m, 2));
+        return new CargaFacturaPreviewDTO
+        {
+            Success = true,
+            Lectura = lectura,
+            Draft = draft,
+            Imputaciones = imputaciones,
+            Conciliacion = conciliacion.Conciliacion,
+            PendientesSinFacturar = conciliacion.Pendientes,
+            DiferenciaConElPapel = lectura.Total > 0 ? (int)decimal.Round(lectura.Total - totalBorrador) : 0,
+            Advertencias = lectura.Advertencias.Distinct().ToList()
+        };
+    }
+
+    /// <summary>
+    /// El genérico del proveedor: el artículo que más veces trajeron sus comprobantes anteriores
+    /// no anulados; sin historia, código vacío.
+    /// </summary>
+    private static async Task<(string Codigo, string Descripcion)> GenericoDelProveedorAsync(SabioDbContext.SabioDbContext db, int cuenta, CancellationToken ct)
+    {
+        var previo = await (from d in db.Detmovcontables.AsNoTracking()
+                            join m in db.Movcontables.AsNoTracking() on d.Asient equals m.Asient
+                            where m.Ctacte == cuenta && m.Fecanu == null && d.Codart != null && d.Codart != ""
+                            group d by d.Codart into g
+                            orderby g.Count() descending
+                            select new PriorArt(g.Key, g.Max(x => x.Descri), g.Count()))
+            .FirstOrDefaultAsync(ct);
+        return previo is null ? (string.Empty, "Sin artículo") : (previo.Codart.Trim(), (previo.Descri ?? string.Empty).Trim());
+    }
 }

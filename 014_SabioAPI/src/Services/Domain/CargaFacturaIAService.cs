@@ -96,6 +96,14 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
     }
 
     /// <summary>
+    /// Los orígenes pendientes del proveedor con sus renglones, sobre la conexión del contexto
+    /// (PendientesParaCargaAsync).
+    /// </summary>
+    private Task<(CargaFacturaReglasDTO Reglas, List<QuataTia.DTOs.ComprobantesNoCon.ReglaLineaDTO> OcPendientes)> ConsultarPendientesConLineasAsync(
+        SabioDbContext.SabioDbContext db, string? alias, string comproDestino, int cuenta, CancellationToken ct) =>
+        PendientesParaCargaAsync(comproDestino, cuenta, alias, Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions.GetDbConnection(db.Database), ct);
+
+    /// <summary>
     /// Concilia los renglones de la lectura contra los orígenes pendientes del proveedor y
     /// consume su saldo.
     /// </summary>
@@ -341,6 +349,6 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
         // Saldo is the pending quantity minus what this or an earlier reconciliation already used.
         // It drops to zero or below once the line is exhausted.
         decimal Saldo(CargaFacturaOrigenRenglonDTO renglon) =>
-            renglon.Resta - consumido.GetValueOrDefault(renglon.Numint);
+            renglon.Saldo - consumido.GetValueOrDefault(renglon.Numint);
     }
 }
