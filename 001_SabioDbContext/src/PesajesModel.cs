@@ -52,7 +52,7 @@ namespace SabioDbContext
 
         [Display(Name = "Lugcar")]
         [Column("LUGCAR")]
-        public string Lugcar { get; set; }
+        public int? Lugcar { get; set; }
 
         [Display(Name = "Fecbru")]
         [Column("FECBRU")]

@@ -4,5 +4,5 @@ namespace QuataTia.DTOs.Balanza;
 
 public class BalanzaBuscarResponse : ResponseModelDTO
 {
-    public string Items { get; set; } = string.Empty;
+    public List<BalanzaOpcionDTO> Items { get; set; } = new();
 }

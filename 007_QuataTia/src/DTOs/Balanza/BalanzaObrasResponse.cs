@@ -5,5 +5,5 @@ namespace QuataTia.DTOs.Balanza;
 public class BalanzaObrasResponse : ResponseModelDTO
 {
     public bool TieneObras { get; set; }
-    public string Vigentes { get; set; } = string.Empty;
+    public List<BalanzaOpcionDTO> Vigentes { get; set; } = new();
 }

@@ -4,4 +4,5 @@ namespace QuataTia.DTOs.Balanza;
 
 public class EntregaObraResponse : ResponseModelDTO
 {
+    public List<EntregaObraRenglonDTO> Renglones { get; set; } = new();
 }

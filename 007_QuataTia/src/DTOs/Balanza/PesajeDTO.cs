@@ -11,7 +11,7 @@ public class PesajeDTO
     public DateTime? Fectar { get; set; }
     public TimeSpan? Horbru { get; set; }
     public TimeSpan? Hortar { get; set; }
-    public string Lugcar { get; set; } = string.Empty;
+    public int? Lugcar { get; set; }
     public short? Numcho { get; set; }
     public int Numint { get; set; }
     public int Numobr { get; set; }

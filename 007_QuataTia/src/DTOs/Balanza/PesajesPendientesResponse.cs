@@ -4,4 +4,5 @@ namespace QuataTia.DTOs.Balanza;
 
 public class PesajesPendientesResponse : ResponseModelDTO
 {
+    public List<PesajeDTO> Pesajes { get; set; } = new();
 }

@@ -258,6 +258,35 @@ namespace SabioAPI.Services.Domain
         }
 
         /// <summary>
+        /// Clientes (cuentas deudoras): por número de cuenta cuando se pide el id; un número tecleado
+        /// también busca el CUIT, y el texto libre busca por nombre.
+        /// </summary>
+        private static async Task<List<BalanzaOpcionDTO>> BuscarClientesAsync(SabioDbContext.SabioDbContext db,
+            string busco, bool esNumero, int nro, string patron, bool porId)
+        {
+            IQueryable<CuentasModel> cuentas = db.Cuentas.AsNoTracking()
+                .Where(c => db.Tipocuenta.Any(t => t.Numero == c.Tipo && t.Esdeud == true));
+            if (porId)
+            {
+                cuentas = cuentas.Where(c => c.Numint == nro);
+            }
+            else if (esNumero)
+            {
+                cuentas = cuentas.Where(c => c.Numint == nro || c.Cuit == busco);
+            }
+            else if (busco.Length > 0)
+            {
+                cuentas = cuentas.Where(c => (c.Nombre ?? "").ToUpper().Contains(patron));
+            }
+            return await cuentas.OrderBy(c => c.Nombre).Take(TopeBuscador)
+                .Select(c => new BalanzaOpcionDTO
+                {
+                    Id = c.Numint, Numero = c.Numint,
+                    Nombre = c.Nombre ?? "", Detalle = c.Cuit ?? ""
+                }).ToListAsync();
+        }
+
+        /// <summary>
         /// Configuración de la balanza en el PARAME del caso de uso en curso: comprobante de los
         /// documentos, nro. de ticket, lugar de carga por defecto y clave OCC.
         /// </summary>
@@ -319,9 +348,9 @@ namespace SabioAPI.Services.Domain
                 using (SabioDbContext.SabioDbContext db = sabioDbContextFactory.CreateDbContext(Alias))
                 {
                     DateTime hoy = DateTime.Today;
-                    List<aia<int, string, DateTime?>> obras = await (from o in db.Obras.AsNoTracking()
+                    var obras = await (from o in db.Obras.AsNoTracking()
                                                                     where o.Cuenta == cuenta
-                                                                    select new aia<int, string, DateTime?>(o.Numint, o.Descri, o.Fecven)).ToListAsync();
+                                                                    select new { o.Numint, o.Descri, o.Fecven }).ToListAsync();
 
                     // TieneObras counts every work of the account, expired ones too, while
                     // Vigentes keeps only those with no expiry date or expiring today or later.
@@ -347,9 +376,117 @@ namespace SabioAPI.Services.Domain
         /// </summary>
         private sealed record RenglonFacturaObra(string Codart, decimal Facturado, decimal Remitado, decimal Acreditado);
 
+        /// <summary>
+        /// Entrega de la obra por artículo: lo facturado en la OCC de la obra, lo remitado y lo
+        /// acreditado (devuelto), para que el operario vea cuánto le queda por cargar.
+        /// </summary>
+        public async Task<EntregaObraResponse> ObtenerEntregaObraAsync(int obra, int cuenta)
+        {
+            EntregaObraResponse response = new EntregaObraResponse();
+            if (string.IsNullOrEmpty(Alias))
+            {
+                return Fallar(response, CreateUnauthorizedError());
+            }
+            if (obra <= 0)
+            {
+                return Fallar(response, CreateParameterError("Falta la obra."));
+            }
+
+            try
+            {
+                using (SabioDbContext.SabioDbContext db = sabioDbContextFactory.CreateDbContext(Alias))
+                {
+                    if (!await db.Obras.AsNoTracking().AnyAsync(o => o.Numint == obra && o.Cuenta == cuenta))
+                    {
+                        return Fallar(response, CreateNotFoundError($"La obra {obra} no es de la cuenta {cuenta}."));
+                    }
+
+                    string codOcc = (await LeerConfigAsync(db)).CodOcc;
+
+                    // OCC de la obra sin anular.
+                    var movimientos = db.Movnocontables.AsNoTracking()
+                        .Where(m => m.Prefijo == codOcc && m.Prenum == 0 && m.Fecanu == null && m.Asient != null)
+                        .Join(db.Movobras.AsNoTracking().Where(mo => mo.Numobr == obra), m => m.Numint, mo => mo.Nummov, (m, mo) => m.Asient);
+
+                    // Los renglones de la OCC son lo facturado; los demás, lo devuelto.
+                    var trasladado = await db.Moncmovvigenmple.AsNoTracking()
+                        .Where(m => m.Prefijo == codOcc && m.Numint == 0 && m.Prenum == 0 && m.Fecanu == null && m.Asient != null
+                            && m.Artcod != null && movimientos.Contains(m.Asient.Value))
+                        .Select(m => new { Codart = m.Artcod!, EsOcc = m.Grilla2 == "OCC", m.Cantid })
+                        .ToListAsync();
+
+                    // Lo entregado en remitos contra la OCC.
+                    var remitido = await db.Moncmovvigenpple.AsNoTracking()
+                        .Where(m => movimientos.Contains(m.Prenum!.Value) && m.Artcod != null)
+                        .Select(m => new { Codart = m.Artcod!, EsOcc = m.Grilla3 == "OCC", m.Cantid })
+                        .ToListAsync();
+
+                    Dictionary<string, RenglonFacturaObra> renglones = new Dictionary<string, RenglonFacturaObra>(StringComparer.OrdinalIgnoreCase);
+                    RenglonFacturaObra Renglon(string codart) => renglones.TryGetValue(codart.Trim(), out RenglonFacturaObra? r)
+                        ? r : renglones[codart.Trim()] = new RenglonFacturaObra(codart.Trim(), 0, 0, 0);
+                    foreach (var t in trasladado)
+                    {
+                        RenglonFacturaObra r = Renglon(t.Codart);
+                        renglones[r.Codart] = t.EsOcc
+                            ? r with { Facturado = r.Facturado + t.Cantid.GetValueOrDefault() }
+                            : r with { Acreditado = r.Acreditado + t.Cantid.GetValueOrDefault() };
+                    }
+                    foreach (var e in remitido)
+                    {
+                        RenglonFacturaObra r = Renglon(e.Codart);
+                        renglones[r.Codart] = e.EsOcc
+                            ? r with { Facturado = r.Facturado + e.Cantid.GetValueOrDefault() }
+                            : r with { Remitado = r.Remitado + e.Cantid.GetValueOrDefault() };
+                    }
+
+                    response.Renglones = renglones.Values.OrderBy(r => r.Codart)
+                        .Select(r => new EntregaObraRenglonDTO { Codart = r.Codart, Facturado = r.Facturado, Remitado = r.Remitado, Acreditado = r.Acreditado })
+                        .ToList();
+                }
+            }
+            catch (Exception ex)
+            {
+                Comunes.MyLogger.logger.Error(ex, "Error en Balanza.ObtenerEntregaObraAsync");
+                return Fallar(response, CreateGenericError("No se pudo leer la entrega de la obra.", ex));
+            }
+
+            return response;
+        }
+
         // =====================================================================
         // PESAJES: LEER / GRABAR
         // =====================================================================
+
+        /// <summary>
+        /// Pesajes abiertos: sin remito vinculado ni anulados, los más viejos primero.
+        /// </summary>
+        public async Task<PesajesPendientesResponse> ObtenerPendientesAsync()
+        {
+            PesajesPendientesResponse response = new PesajesPendientesResponse();
+            if (string.IsNullOrEmpty(Alias))
+            {
+                return Fallar(response, CreateUnauthorizedError());
+            }
+
+            try
+            {
+                using (SabioDbContext.SabioDbContext db = sabioDbContextFactory.CreateDbContext(Alias))
+                {
+                    List<PesajesModel> pesajes = await db.Pesajes.AsNoTracking()
+                        .Where(p => (p.Numrem ?? 0) == 0 && p.Anulad != true)
+                        .OrderBy(p => p.Fectar).ThenBy(p => p.Hortar).ThenBy(p => p.Numint)
+                        .ToListAsync();
+                    response.Pesajes = pesajes.Select(ADto).ToList();
+                }
+            }
+            catch (Exception ex)
+            {
+                Comunes.MyLogger.logger.Error(ex, "Error en Balanza.ObtenerPendientesAsync");
+                return Fallar(response, CreateGenericError("No se pudieron leer los pesajes pendientes.", ex));
+            }
+
+            return response;
+        }
 
         /// <summary>
         /// Lee un pesaje entero.
