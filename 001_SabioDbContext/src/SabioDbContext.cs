@@ -233,10 +233,12 @@ namespace SabioDbContext
         public virtual DbSet<Fae_TrozadoModel> Fae_Trozado { get; set; }
         public virtual DbSet<FallasModel> Fallas { get; set; }
         public virtual DbSet<Familias_ArticulosModel> Familias_Articulos { get; set; }
+        public virtual DbSet<Fechas_TiporecsModel> Fechas_Tiporecs { get; set; }
         public virtual DbSet<Familias_TipoModel> Familias_Tipo { get; set; }
         public virtual DbSet<FcontableModel> Fcontable { get; set; }
         public virtual DbSet<ForpagosModel> Forpagos { get; set; }
         public virtual DbSet<GanescModel> Ganesc { get; set; }
+        public virtual DbSet<GralasienModel> Gralasien { get; set; }
         public virtual DbSet<GruposModel> Grupos { get; set; }
         public virtual DbSet<Grupo_ArtModel> Grupo_Art { get; set; }
         public virtual DbSet<Grupo_CashModel> Grupo_Cash { get; set; }
@@ -290,6 +292,7 @@ namespace SabioDbContext
         public virtual DbSet<MovchequesproModel> Movchequespro { get; set; }
         public virtual DbSet<Movconta_1_1Model> Movconta_1_1 { get; set; }
         public virtual DbSet<MovcontablesModel> Movcontables { get; set; }
+        public virtual DbSet<MovctasModel> Movctas { get; set; }
         public virtual DbSet<MovcuponesModel> Movcupones { get; set; }
         public virtual DbSet<MovimientosModel> Movimientos { get; set; }
         public virtual DbSet<MovimvalorModel> Movimvalor { get; set; }
@@ -348,6 +351,7 @@ namespace SabioDbContext
         public virtual DbSet<Presup_CtasModel> Presup_Ctas { get; set; }
         public virtual DbSet<Procesos_ArtModel> Procesos_Art { get; set; }
         public virtual DbSet<ProserialesModel> Proseriales { get; set; }
+        public virtual DbSet<ProsalaesModel> Prosalaes { get; set; }
         public virtual DbSet<ProvinciasModel> Provincias { get; set; }
         public virtual DbSet<ProyectosModel> Proyectos { get; set; }
         public virtual DbSet<RegganModel> Reggan { get; set; }
