@@ -128,6 +128,7 @@ namespace SabioDbContext
         public virtual DbSet<Crm_Tipo_RelacionesModel> Crm_Tipo_Relaciones { get; set; }
         public virtual DbSet<Crm_VersionesModel> Crm_Versiones { get; set; }
         public virtual DbSet<CtacajaModel> Ctacaja { get; set; }
+        public virtual DbSet<CtacteModel> Ctacte { get; set; }
         public virtual DbSet<CuebancosModel> Cuebancos { get; set; }
         public virtual DbSet<CuentasModel> Cuentas { get; set; }
         public virtual DbSet<CuponesModel> Cupones { get; set; }

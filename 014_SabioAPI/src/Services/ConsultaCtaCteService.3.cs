@@ -91,9 +91,9 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
                                             Telefo = c.Telefo,
                                             Movil = c.Movil,
                                             Representante = c.Respon == null ? "" : c.Respon,
-                                            Localidad = c.Localidad == null ? "" : c.Localidad,
-                                            Categoria = c.Categoria == null ? "" : c.Categoria,
-                                            TipoCuenta = c.Tipcue == null ? "" : c.Tipcue
+                                            Localidad = db.Localidades.Where(l => l.Numero == c.Locali).Select(l => l.Nombre).FirstOrDefault() ?? "",
+                                            Categoria = db.Categorias.Where(k => k.Numero == c.Catego).Select(k => k.Nombre).FirstOrDefault() ?? "",
+                                            TipoCuenta = db.Tipocuenta.Where(t => t.Numero == c.Tipo).Select(t => t.Nombre).FirstOrDefault() ?? ""
                                         }).ToListAsync();
 
         // ToDictionary throws if Numint repeats, so Numint must be unique in Cuentas.

@@ -13,7 +13,7 @@ namespace SabioAPI.Services;
 // cada cuenta.
 public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteService
 {
-    public async Task<ConsultaCtaCteResponseDTO> ConsultarAsync(SabioDbContext.SabioDbContext db, ConsultaCtaCteFiltrosDTO filtros)
+    public async Task<ConsultaCtaCteResponseDTO> ConsultarSaldosAsync(SabioDbContext.SabioDbContext db, ConsultaCtaCteFiltrosDTO filtros)
     {
         var query = Movimientos(db, filtros, EsRoot());
 
