@@ -343,6 +343,7 @@ namespace SabioDbContext
         public virtual DbSet<PlanillasModel> Planillas { get; set; }
         public virtual DbSet<PlantillaModel> Plantilla { get; set; }
         public virtual DbSet<PlantranModel> Plantran { get; set; }
+        public virtual DbSet<PortalesBancariosModel> PortalesBancarios { get; set; }
         public virtual DbSet<Precios_X_ListapreModel> Precios_X_Listapre { get; set; }
         public virtual DbSet<PresentacionesModel> Presentaciones { get; set; }
         public virtual DbSet<Presup_CtasModel> Presup_Ctas { get; set; }

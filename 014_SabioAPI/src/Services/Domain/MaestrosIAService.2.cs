@@ -134,7 +134,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
         return cuentas.Count > 1
             ? (null,
                 $"Hay {cuentas.Count} cuentas que matchean «{pista}». Preguntá cuál.",
-                cuentas.Take(TopeParecidos).Select(c => $"#{c.Numint} {c.Nombre}").ToList())
+                cuentas.Take(TopeParecidos).Select(c => $"#{c.NumInt} {c.Nombre}").ToList())
             : (cuentas[0], null, []);
     }
 
@@ -163,42 +163,6 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
             ? (null, $"No existe la cuenta con número interno {numInt}. Buscala con `radiografia_cuenta` " +
                      "o `buscar_cuentas` y usá el #número que devuelven.")
             : (cuentas[0], null);
-    }
-
-    /// <summary>
-    /// Arma las fichas a partir de una consulta de cuentas: las rangueadas primero (los rangos
-    /// azules son la política comercial), después por número, que es el orden en el que el
-    /// operador piensa la cuenta y el mismo en el que recorre el maestro del ERP. Cuando el
-    /// tope corta, la respuesta lo delata con <c>TotalVisto</c> para no mentir.
-    /// </summary>
-    private static async Task<List<CuentaRadiografiaDTO>> FichasAsync(
-        SabioDbContext.SabioDbContext db, IQueryable<CuentasModel> consulta, int tope, CancellationToken ct)
-    {
-        // The count runs on the filtered query before Take, so TotalVisto holds every match. With
-        // 250 matches and a cap of 50, each of the 50 cards says 250, which shows the list was
-        // cut.
-        var totalVisto = await consulta.CountAsync(ct);
-
-        var filas = await consulta
-            .Include(c => c.Vendedor)
-            .OrderByDescending(c => c.ClienteRango.HasValue)
-            .ThenBy(c => c.Numint)
-            .Take(tope)
-            .ToListAsync(ct);
-
-        var cuentas = filas.Select(c => CuentaRadiografiaPublica.Ficha(c, mail =>
-            EjecucionTests.CopiaPortal(mail, Usuario))).ToList();
-
-        await MarcarChoquesAsync(db, cuentas, ct);
-
-        // Every card carries the same total. When nothing matches, the list is empty and no card
-        // holds the count.
-        foreach (var cuenta in cuentas)
-        {
-            cuenta.TotalVisto = totalVisto;
-        }
-
-        return cuentas;
     }
 
     /// <summary>
@@ -253,7 +217,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
         {
             // La propia se marca por el número interno, no por el mail: con dos ramas abiertas de
             // una misma cuenta el mail aparece en las dos y el marcador tiene que caer en las dos.
-            fila.SePuedeIngresarPortal = fila.Pasaria && quienTieneCuenta.ContainsKey(fila.Numint.ToString());
+            fila.SePuedeIngresarPortal = fila.EntraAlPortal && quienTieneCuenta.ContainsKey(fila.NumInt.ToString());
             // The mail is upper-cased to match how the keys were built, so " Ana@x " style spacing
             // in CtaWeb still matches once trimmed there.
             if (fila.Mail is { Length: > 0 } mail && quienTieneCuenta.TryGetValue(mail.ToUpperInvariant(), out var duena))
@@ -305,54 +269,6 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
                 $"Hay {porNumero.Count} vendedores que matchean «{pista}». Preguntá cuál.",
                 porNumero.Take(TopeParecidos).Select(v => $"#{v.Numero} {v.Nombre}").ToList())
             : (porNumero[0], null, []);
-    }
-
-    /// <summary>
-    /// Los vendedores del tenant por el alias de la sesión, con su <b>ÚLTIMA LIQUIDACIÓN</b>
-    /// para que el operador la mire, como el ERP, antes de decidir.
-    /// </summary>
-    public async Task<(List<VendedorRadiografiaDTO> Vendedores, string? Error)> ListarVendedoresAsync(
-        string alias, CancellationToken ct = default, bool operadorSupervisor = false)
-    {
-        if (!await PuedeVerCuentasAsync(alias, operadorSupervisor))
-        {
-            return ([], SinLectura(PermisoVerClientes, "el maestro de vendedores"));
-        }
-
-        await using var db = _db.CreateDbContext(alias);
-
-        // Los vendedores DADOS DE BAJA no existen para el operador: el soft delete de
-        // <c>ModernMaster</c> los manda fuera —el maestro del ERP en web también los oculta, es el
-        // mismo criterio—.
-        var vendedores = await db.Vendedores.AsNoTracking()
-            .Where(v => v.ModernMaster == true)
-            // La ÚLTIMA LIQUIDACIÓN del ERP, en la misma pasada que el vendedor.
-            .OrderBy(v => v.Numero)
-            .Select(v => new
-            {
-                v.Numero,
-                v.Apellido,
-                v.Nombre,
-                v.Email,
-                v.DesdeFec,
-                CC10 = v.Cc10,
-                v.Eliminado,
-                v.Comenelim,
-                UltFecBase = v.Liquifecha.Max(l => (DateTime?)l.Fec),
-                UltFecCc1 = v.Liquifecha.Max(l => (DateTime?)l.Fec1)
-            })
-            .ToListAsync(ct);
-
-        // UltimaLiquidacion is evaluated twice with the same inputs: once for the displayed date
-        // and once for the cut-off.
-        return (vendedores.Select(v => VendedorRadiografiaPublica.Ficha(
-            v.Numero, v.Apellido, v.Nombre, v.Email, v.DesdeFec, v.CC10,
-            v.Eliminado, v.Comenelim,
-            VendedorRadiografiaPublica.UltimaLiquidacion(
-                v.UltFecBase, v.UltFecCc1, v.DesdeFec)?.ToShortDateString(),
-            VendedorRadiografiaPublica.LiquidacionCorteEn(
-                VendedorRadiografiaPublica.UltimaLiquidacion(
-                    v.UltFecBase, v.UltFecCc1, v.DesdeFec)))).ToList(), null);
     }
 
     /// <summary>

@@ -30,6 +30,14 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
                                                    || EF.Functions.ILike(c.Cuit, patron) || EF.Functions.ILike(c.Mail, patron));
                 }
 
+        return await FichasAsync(db, consulta, tope, ct);
+    }
+
+    /// <summary>
+    /// Las fichas de las cuentas de una consulta ya filtrada, con los nombres de sus códigos.
+    /// </summary>
+    private static async Task<List<CuentaRadiografiaDTO>> FichasAsync(SabioDbContext.SabioDbContext db, IQueryable<CuentasModel> consulta, int tope, CancellationToken ct)
+    {
         // The cap is forced into 1..25, so zero or negative values still return one row and 100
         // returns 25.
         var crudas = await consulta.OrderBy(c => c.Nombre).Take(Math.Clamp(tope, 1, 25))

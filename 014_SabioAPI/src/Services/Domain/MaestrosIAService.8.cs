@@ -45,9 +45,26 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
         {
             // A status whose first non-blank character is '#', '~', 'x' or '*' marks the rep
             // inactive. A null status counts as active, because null never equals those marks.
+            var motivo = MotivoSinPortal(v.Mail, v.Passwd, v.Deshab == true, true);
             return new VendedorRadiografiaDTO
             {
                 NumInt = v.Numero,
+                Numero = v.Numero,
+                Nombre = (v.Nombre ?? "").Trim(),
+                Mail = Vacio(v.Mail),
+                Deshabilitado = v.Deshab == true,
+                Cartera = cartera.FirstOrDefault(c => c.Vended == v.Numero)?.Cuantas ?? 0,
+                Zona = Vacio(v.Zona),
+                Categoria = Vacio(v.Catego),
+                Tarea = Vacio(v.Tarea),
+                Ingreso = v.Fecing,
+                UsuarioInterno = Vacio(usuarios.FirstOrDefault(u => u.Numero == v.Usuari)?.Login),
+                Formula1 = Vacio(v.Formu1),
+                Formula2 = Vacio(v.Formu2),
+                Factor = v.Factor ?? 0,
+                PlantillaWeb = Vacio(usuarios.FirstOrDefault(u => u.Numero == v.Permiso)?.Login),
+                MotivoSinPortal = motivo,
+                EntraAlPortal = motivo == null,
                 Activo = v.Estatus?.TrimStart().Substring(0, 1) != "#"
                          && v.Estatus?.TrimStart().Substring(0, 1) != "~"
                          && v.Estatus?.TrimStart().Substring(0, 1) != "x"
@@ -55,6 +72,13 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
             };
         }
     }
+
+    /// <summary>
+    /// El maestro de vendedores que leen las tools: el mismo de <see cref="GetVendedoresAsync"/>.
+    /// </summary>
+    public Task<(List<VendedorRadiografiaDTO> Vendedores, string? Error)> ListarVendedoresAsync(
+        string alias, CancellationToken ct = default, bool operadorSupervisor = false)
+        => GetVendedoresAsync(alias, operadorSupervisor, ct);
 
     /// <summary>
     /// Si dos cuentas tienen mails que empiezan igual, chocan en la pantalla de login por el

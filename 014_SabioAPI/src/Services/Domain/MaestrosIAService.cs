@@ -410,47 +410,9 @@ namespace SabioAPI.Services.Domain
         private static string SinLectura(string codigo, string que)
             => $"Su usuario no tiene permiso para ver {que} (caso de uso {codigo}).";
 
-        public async Task<CuentaCatalogoDTO> CatalogoCuentasAsync(string alias, CancellationToken ct = default, bool operadorSupervisor = false)
-        {
-            if (!await PuedeVerCuentasAsync(alias, operadorSupervisor))
-                return new CuentaCatalogoDTO { Success = false, Error = SinLectura("ABMCUENTAS", "las cuentas") };
-            var dbContext = await _config.GetConfiguracionAsync(alias);
-            // Without a loaded configuration the process id defaults to 1.
-            int idProcesos = dbContext?.LastIdProceso ?? 1;
-            using var cn = _db.CreateConnection(alias);
-            int total = 0;
-            await using var reader = await cn.ExecuteReaderAsyncEnBD(new CommandDefinition("\"ConsultasIa_COBREBVE\"",
-                new { Usuario = alias, IdProcesos = idProcesos, GetCantidadTotalRows = true, IdDireccionamiento = -1 },
-                commandType: System.Data.CommandType.StoredProcedure, cancellationToken: ct));
-            var lector = new DbDataReaderLector(reader);
-            var filas = new List<CuentaRadiografiaDTO>();
-            while (await reader.ReadAsync(ct))
-            {
-                // Every row carries the grand total, so the last row read sets it. With no rows it
-                // stays 0.
-                total = lector.Int32("CantidadTotalRows");
-                var nombre = lector.TrimmedString("Nombre");
-                var fantasia = lector.TrimmedString("Fantasia");
-                // The trade name goes in front and the nickname in parentheses, each only when it
-                // is not blank and differs from the name ignoring case. For example "Acme / ACME
-                // SA (acme)".
-                if (fantasia != "" && !fantasia.Equals(nombre, StringComparison.OrdinalIgnoreCase))
-                    nombre = fantasia + " / " + nombre;
-                var apodo = lector.TrimmedString("Apodo");
-                if (apodo != "" && !apodo.Equals(nombre, StringComparison.OrdinalIgnoreCase))
-                    nombre += " (" + apodo + ")";
-                filas.Add(new CuentaRadiografiaDTO
-                {
-                    NumInt = lector.Int32("NumInt"), Nombre = nombre, Cuit = lector.TrimmedString("CUITCUIL"),
-                    Vendedor = lector.Int32Nullable("Vendedor")?.ToString(), Tipo = TipoDeCuenta(lector)
-                });
-            }
-            var catalogo = new CuentaCatalogoDTO { Success = true, Total = total, Cuentas = filas };
-            if (filas.Count > 0)
-                catalogo.Mensaje = "Así se escribe cada ficha en el ABM (es lo que graba CANIABMC). Copiala textual y cambiá solo lo que corresponda:\n"
-                    + string.Join("\n", filas.Take(40).Select(f => $"#{f.NumInt} {f.Nombre}" + (string.IsNullOrWhiteSpace(f.Cuit) ? "" : " · " + f.Cuit) + " · vendedor " + (f.Vendedor?.ToString() ?? "—") + " · " + f.Tipo));
-            return catalogo;
-        }
+        /// <summary>El catálogo de cuentas: el mismo que arma <see cref="ObtenerAsync"/>.</summary>
+        public Task<CuentaCatalogoDTO> CatalogoCuentasAsync(string alias, CancellationToken ct = default, bool operadorSupervisor = false)
+            => ObtenerAsync(alias, operadorSupervisor, ct);
 
         private static string Candidata(CuentaRadiografiaDTO f)
             => $"#{f.NumInt} {f.Nombre} ({f.Tipo}{(string.IsNullOrWhiteSpace(f.Cuit) ? "" : ", " + f.Cuit)})";
