@@ -73,5 +73,25 @@ namespace SabioAPI.Services.Domain
                 .ToList();
             return r;
         }
+
+        /// <summary>
+        /// Las localidades de LOCALIDADES con su provincia, por nombre: la localidad de entrega (LOCENT) del
+        /// comprobante es una de ellas, y su provincia decide las percepciones por jurisdicción.
+        /// </summary>
+        public async Task<List<LocalidadEntregaDTO>> ObtenerLocalidadesEntregaAsync()
+        {
+            await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(Alias);
+            return await db.Localidades.AsNoTracking()
+                .OrderBy(l => l.Nombre)
+                .Select(l => new LocalidadEntregaDTO
+                {
+                    Numero = l.Numero,
+                    Nombre = l.Nombre.Trim(),
+                    CodigoPostal = l.Codpos,
+                    Provincia = l.Provin,
+                    ProvinciaNombre = db.Provincias.Where(p => p.Numero == l.Provin).Select(p => p.Nombre).FirstOrDefault(),
+                })
+                .ToListAsync();
+        }
     }
 }
