@@ -105,6 +105,7 @@ namespace SabioDbContext
         public virtual DbSet<ContratosModel> Contratos { get; set; }
         public virtual DbSet<ConveniosModel> Convenios { get; set; }
         public virtual DbSet<Convenio_ProveedorModel> Convenio_Proveedor { get; set; }
+        public virtual DbSet<Cortes_RepartoModel> Cortes_Reparto { get; set; }
         public virtual DbSet<CotizacionesModel> Cotizaciones { get; set; }
         public virtual DbSet<Crm_AgentesModel> Crm_Agentes { get; set; }
         public virtual DbSet<Crm_Clics_AnunciosModel> Crm_Clics_Anuncios { get; set; }

@@ -54,6 +54,201 @@ public partial class EstadisticasComprasService : ServiceErrorBase, IEstadistica
         "Jul", "Ago", "Sep", "Oct", "Nov", "Dic"
     };
 
+    // Resumen del alcance: períodos, meses, desglose por canal y marca, y cortes de reparto.
+    public async Task<EstadisticasResponseDTO<ResumenComprasDTO>> ObtenerResumenAsync(
+        ResumenComprasFiltrosDTO filtros)
+    {
+        var stopwatch = Stopwatch.StartNew();
+        filtros ??= new ResumenComprasFiltrosDTO();
+
+        try
+        {
+            var authToken = Alias();
+            if (string.IsNullOrEmpty(authToken))
+            {
+                return new EstadisticasResponseDTO<ResumenComprasDTO>
+                {
+                    Success = false,
+                    Error = CreateUnauthorizedError()
+                };
+            }
+
+            var (alcance, errorAlcance) = await ResolverAlcanceAsync(filtros.ClienteId);
+            if (alcance == null)
+            {
+                return new EstadisticasResponseDTO<ResumenComprasDTO>
+                {
+                    Success = false,
+                    Error = errorAlcance!
+                };
+            }
+
+            var hoy = DateTime.Today;
+            var cacheKey = $"estadisticas:compras:resumen:{authToken}:{alcance.Clave}:{hoy:yyyyMMdd}:" +
+                           $"{filtros.CompTransferLaboratorio}:{filtros.DtoTransferDrogueria}:" +
+                           $"{filtros.DtoTransferAdicional}:{filtros.MarcasExcluidas}:{filtros.CompExcluidos}";
+
+            var cached = await _cacheService.GetAsync<ResumenComprasDTO>(cacheKey);
+            if (cached != null)
+            {
+                return Ok(cached, stopwatch, authToken, desdeCache: true);
+            }
+
+            using var db = _sabioDbContextFactory.CreateDbContext(authToken);
+            var codigos = await ObtenerCodigosVentaAsync(db, filtros.CompExcluidos);
+            var marcasFuera = await ResolverMarcasAsync(db, filtros.MarcasExcluidas);
+            var tipoDrogueria = await ResolverTipoDescuentoAsync(db, filtros.DtoTransferDrogueria);
+            var tipoAdicional = await ResolverTipoDescuentoAsync(db, filtros.DtoTransferAdicional);
+            var compLaboratorio = Lista(filtros.CompTransferLaboratorio);
+
+            // Desde el mismo mes del año anterior: lo piden "Este mes" contra el año pasado y los
+            // doce meses del gráfico.
+            var inicioMes = new DateTime(hoy.Year, hoy.Month, 1);
+            var desde = inicioMes.AddYears(-1);
+            var inicioDoceMeses = inicioMes.AddMonths(-11);
+
+            var cabeceras = await Cabeceras(db, codigos.Todos, alcance, desde)
+                .Where(m => m.Fecha < hoy.AddDays(1))
+                .Select(m => new { m.Asient, m.Fecha, m.Compro, m.Ctacte, m.Total })
+                .ToListAsync();
+            var lineas = await (from m in Cabeceras(db, codigos.Todos, alcance, desde)
+                                join d in db.Detmovcontables.AsNoTracking() on m.Asient equals d.Asient
+                                join a in db.Articulos.AsNoTracking() on d.Codart equals a.Codigo into arts
+                                from a in arts.DefaultIfEmpty()
+                                join mo in db.Modelo.AsNoTracking() on a.Modelo equals mo.Numero into mods
+                                from mo in mods.DefaultIfEmpty()
+                                select new
+                                {
+                                    d.Asient,
+                                    d.Codart,
+                                    d.Cantid,
+                                    d.Preuni,
+                                    d.Descue,
+                                    Subrub = (short?)a.Subrub,
+                                    Marca = mo.Marca
+                                })
+                .ToListAsync();
+            // Las marcas excluidas quedan fuera de las unidades y de los desgloses; el facturado
+            // sigue siendo el total del comprobante, como en el panorama de clientes.
+            lineas = lineas.Where(l => l.Marca == null || !marcasFuera.Contains(l.Marca.Value)).ToList();
+            var porAsiento = cabeceras.ToDictionary(c => c.Asient);
+
+            var unidadesPorAsiento = lineas.GroupBy(l => l.Asient)
+                .ToDictionary(g => g.Key, g => g.Sum(l => l.Cantid));
+            var dias = cabeceras
+                .GroupBy(c => c.Fecha.Date)
+                .Select(g => new Dia(g.Key,
+                    g.Sum(c => codigos.Signo(c.Compro) * c.Total),
+                    g.Count(c => codigos.Signo(c.Compro) > 0),
+                    g.Sum(c => codigos.Signo(c.Compro) * unidadesPorAsiento.GetValueOrDefault(c.Asient))))
+                .ToList();
+
+            var resumen = new ResumenComprasDTO();
+            var inicioMesAnterior = inicioMes.AddMonths(-1);
+            resumen.Periodos.Add(EsteMes(inicioMes, hoy, dias));
+            resumen.Periodos.Add(Periodo("Mes anterior", inicioMesAnterior, inicioMes.AddDays(-1), dias));
+            resumen.Periodos.Add(Periodo("Últimos 12 meses", inicioDoceMeses, hoy, dias));
+
+            for (var mes = inicioDoceMeses; mes <= inicioMes; mes = mes.AddMonths(1))
+            {
+                var delMes = Periodo(NombresMes[mes.Month - 1], mes, mes.AddMonths(1).AddDays(-1), dias);
+                resumen.Mensuales.Add(new MesComprasDTO
+                {
+                    Anio = mes.Year,
+                    Mes = mes.Month,
+                    NombreMes = delMes.Periodo,
+                    Facturado = delMes.Facturado,
+                    Unidades = delMes.Unidades,
+                    Comprobantes = delMes.Comprobantes
+                });
+            }
+
+            // El desglose mira los doce meses del gráfico.
+            var lineasDesglose = lineas
+                .Where(l => porAsiento.TryGetValue(l.Asient, out var c) && c.Fecha >= inicioDoceMeses)
+                .Select(l => new
+                {
+                    Linea = l,
+                    Cabecera = porAsiento[l.Asient],
+                    Importe = codigos.Signo(porAsiento[l.Asient].Compro) * l.Cantid * (l.Preuni ?? 0)
+                              * (1 - ((l.Descue ?? 0) / 100m))
+                })
+                .ToList();
+            resumen.Desglose.NotasCredito = cabeceras
+                .Where(c => c.Fecha >= inicioDoceMeses && codigos.Signo(c.Compro) < 0)
+                .Sum(c => c.Total);
+
+            var nombresMarca = await db.Marca.AsNoTracking()
+                .Select(m => new { m.Numero, m.Nombre })
+                .ToDictionaryAsync(m => m.Numero, m => m.Nombre);
+            var porMarca = lineasDesglose.Where(l => l.Linea.Marca != null)
+                .GroupBy(l => l.Linea.Marca!.Value)
+                .Select(g => new
+                {
+                    Numero = g.Key,
+                    Nombre = nombresMarca.GetValueOrDefault(g.Key)?.Trim() is { Length: > 0 } n ? n : $"Marca {g.Key}",
+                    Importe = g.Sum(l => l.Importe)
+                })
+                .OrderByDescending(m => m.Importe)
+                .ToList();
+            resumen.Marcas = porMarca.OrderBy(m => m.Nombre)
+                .Select(m => new OpcionEstadisticaDTO { Numero = m.Numero, Nombre = m.Nombre }).ToList();
+            resumen.Desglose.Marcas = porMarca
+                .Select(m => new ImporteEtiquetaDTO { Etiqueta = m.Nombre, Importe = m.Importe }).ToList();
+
+            // Canales: un comprobante de transfer de laboratorio, o un renglón cubierto por una
+            // regla de descuento del tipo de la droguería o del adicional; el resto, Resto.
+            resumen.Desglose.TieneCanales = compLaboratorio.Count > 0 || tipoDrogueria != null || tipoAdicional != null;
+            if (resumen.Desglose.TieneCanales)
+            {
+                var tipos = new[] { tipoDrogueria, tipoAdicional }.Where(t => t != null).Select(t => t!.Value).ToList();
+                var reglas = await db.V_Descuentos_X_Vta.AsNoTracking()
+                    .Where(r => tipos.Contains(r.Tipo))
+                    .Select(r => new { r.Tipo, r.Client, r.Codart, r.Marca, r.Subrub, r.Fecvig, r.Feccad })
+                    .ToListAsync();
+                bool Cubre(short? tipo, int ctacte, DateTime fecha, string? codart, int? marca, short? subrub) =>
+                    tipo != null && reglas.Any(r => r.Tipo == tipo
+                        && (r.Client == null || r.Client == ctacte)
+                        && (string.IsNullOrWhiteSpace(r.Codart) || string.Equals(r.Codart.Trim(), codart?.Trim(), StringComparison.OrdinalIgnoreCase))
+                        && (r.Marca == null || r.Marca == marca)
+                        && (r.Subrub == null || r.Subrub == subrub)
+                        && (r.Fecvig == null || r.Fecvig <= fecha)
+                        && (r.Feccad == null || r.Feccad >= fecha));
+
+                var canales = lineasDesglose.GroupBy(l =>
+                        compLaboratorio.Contains(l.Cabecera.Compro.Trim(), StringComparer.OrdinalIgnoreCase)
+                            ? CanalTransferLaboratorio
+                            : Cubre(tipoDrogueria, l.Cabecera.Ctacte, l.Cabecera.Fecha, l.Linea.Codart, l.Linea.Marca, l.Linea.Subrub)
+                                ? CanalTransferDrogueria
+                                : Cubre(tipoAdicional, l.Cabecera.Ctacte, l.Cabecera.Fecha, l.Linea.Codart, l.Linea.Marca, l.Linea.Subrub)
+                                    ? CanalTransferAdicional
+                                    : CanalResto)
+                    .ToDictionary(g => g.Key, g => g.Sum(l => l.Importe));
+                resumen.Desglose.Canales = new[] { CanalTransferLaboratorio, CanalTransferDrogueria, CanalTransferAdicional, CanalResto }
+                    .Where(c => canales.ContainsKey(c))
+                    .Select(c => new ImporteEtiquetaDTO { Etiqueta = c, Importe = canales[c] })
+                    .ToList();
+            }
+
+            if (alcance.ClienteId != null)
+            {
+                resumen.Cortes = await ObtenerCortesAsync(db, alcance.ClienteId.Value);
+            }
+
+            await _cacheService.SetAsync(cacheKey, resumen, CacheDuration);
+            return Ok(resumen, stopwatch, authToken, desdeCache: false);
+        }
+        catch (Exception ex)
+        {
+            MyLogger.logger.Error(ex, "EstadisticasComprasService.ObtenerResumenAsync cliente {ClienteId}", filtros.ClienteId);
+            return new EstadisticasResponseDTO<ResumenComprasDTO>
+            {
+                Success = false,
+                Error = CreateGenericError("Error al obtener el resumen de compras", ex, 500)
+            };
+        }
+    }
+
     // Clientes con su facturación en el período y su última compra.
     public async Task<EstadisticasResponseDTO<List<ClienteComprasDTO>>> ObtenerClientesAsync(
         DateTime? desde, DateTime? hasta, string? compExcluidos)
@@ -263,6 +458,37 @@ public partial class EstadisticasComprasService : ServiceErrorBase, IEstadistica
                     "Error al obtener los horarios de corte", ex, 500)
             };
         }
+    }
+
+    /// <summary>
+    /// Cortes de la zona de la cuenta, del más temprano al más tarde; una cuenta sin zona no
+    /// tiene cortes.
+    /// </summary>
+    private static async Task<List<CorteRepartoDTO>> ObtenerCortesAsync(SabioDbContext.SabioDbContext db,
+        int cliente)
+    {
+        var zona = await db.Cuentas.AsNoTracking()
+            .Where(c => c.Numint == cliente)
+            .Select(c => c.Zona)
+            .FirstOrDefaultAsync();
+        if (zona == null) return new List<CorteRepartoDTO>();
+
+        var filas = await (from c in db.Cortes_Reparto.AsNoTracking()
+                           join z in db.Zonas.AsNoTracking() on c.Zona equals z.Numero
+                           where c.Zona == zona.Value
+                           select new { z.Nombre, c.Turno, c.Hora })
+            .ToListAsync();
+        return filas
+            .Select(f => new CorteRepartoDTO
+            {
+                Zona = f.Nombre?.Trim() ?? string.Empty,
+                Turno = f.Turno?.Trim() ?? string.Empty,
+                HoraCorte = f.Hora?.Trim() ?? string.Empty,
+                Dias = LeerDias(f.Turno?.Trim() ?? string.Empty),
+                MinutoCorte = LeerHora(f.Hora?.Trim() ?? string.Empty)
+            })
+            .OrderBy(c => c.MinutoCorte ?? int.MaxValue)
+            .ToList();
     }
 
     // Días del turno: 1 = lunes ... 6 = sábado, 0 = domingo.
