@@ -109,6 +109,7 @@ namespace SabioDbContext
         public virtual DbSet<ContratosModel> Contratos { get; set; }
         public virtual DbSet<ConveniosModel> Convenios { get; set; }
         public virtual DbSet<Convenio_ProveedorModel> Convenio_Proveedor { get; set; }
+        public virtual DbSet<Cortes_RepartoModel> Cortes_Reparto { get; set; }
         public virtual DbSet<CotizacionesModel> Cotizaciones { get; set; }
         public virtual DbSet<Crm_AgentesModel> Crm_Agentes { get; set; }
         public virtual DbSet<Crm_Clics_AnunciosModel> Crm_Clics_Anuncios { get; set; }
@@ -132,6 +133,7 @@ namespace SabioDbContext
         public virtual DbSet<Crm_Tipo_RelacionesModel> Crm_Tipo_Relaciones { get; set; }
         public virtual DbSet<Crm_VersionesModel> Crm_Versiones { get; set; }
         public virtual DbSet<CtacajaModel> Ctacaja { get; set; }
+        public virtual DbSet<CtacteModel> Ctacte { get; set; }
         public virtual DbSet<CuebancosModel> Cuebancos { get; set; }
         public virtual DbSet<CuentasModel> Cuentas { get; set; }
         public virtual DbSet<CuponesModel> Cupones { get; set; }
@@ -238,10 +240,12 @@ namespace SabioDbContext
         public virtual DbSet<Fae_TrozadoModel> Fae_Trozado { get; set; }
         public virtual DbSet<FallasModel> Fallas { get; set; }
         public virtual DbSet<Familias_ArticulosModel> Familias_Articulos { get; set; }
+        public virtual DbSet<Fechas_TiporecsModel> Fechas_Tiporecs { get; set; }
         public virtual DbSet<Familias_TipoModel> Familias_Tipo { get; set; }
         public virtual DbSet<FcontableModel> Fcontable { get; set; }
         public virtual DbSet<ForpagosModel> Forpagos { get; set; }
         public virtual DbSet<GanescModel> Ganesc { get; set; }
+        public virtual DbSet<GralasienModel> Gralasien { get; set; }
         public virtual DbSet<GruposModel> Grupos { get; set; }
         public virtual DbSet<Grupo_ArtModel> Grupo_Art { get; set; }
         public virtual DbSet<Grupo_CashModel> Grupo_Cash { get; set; }
@@ -295,6 +299,7 @@ namespace SabioDbContext
         public virtual DbSet<MovchequesproModel> Movchequespro { get; set; }
         public virtual DbSet<Movconta_1_1Model> Movconta_1_1 { get; set; }
         public virtual DbSet<MovcontablesModel> Movcontables { get; set; }
+        public virtual DbSet<MovctasModel> Movctas { get; set; }
         public virtual DbSet<MovcuponesModel> Movcupones { get; set; }
         public virtual DbSet<MovimContaModel> Movimconta { get; set; }
         public virtual DbSet<MovimientosModel> Movimientos { get; set; }
@@ -346,15 +351,18 @@ namespace SabioDbContext
         public virtual DbSet<PlancomisionModel> Plancomision { get; set; }
         public virtual DbSet<PlanctasModel> Planctas { get; set; }
         public virtual DbSet<PlancuentasModel> Plancuentas { get; set; }
+        public virtual DbSet<PlanModel> Plan { get; set; }
         public virtual DbSet<Planes_ProModel> Planes_Pro { get; set; }
         public virtual DbSet<PlanillasModel> Planillas { get; set; }
         public virtual DbSet<PlantillaModel> Plantilla { get; set; }
         public virtual DbSet<PlantranModel> Plantran { get; set; }
+        public virtual DbSet<PortalesBancariosModel> PortalesBancarios { get; set; }
         public virtual DbSet<Precios_X_ListapreModel> Precios_X_Listapre { get; set; }
         public virtual DbSet<PresentacionesModel> Presentaciones { get; set; }
         public virtual DbSet<Presup_CtasModel> Presup_Ctas { get; set; }
         public virtual DbSet<Procesos_ArtModel> Procesos_Art { get; set; }
         public virtual DbSet<ProserialesModel> Proseriales { get; set; }
+        public virtual DbSet<ProsalaesModel> Prosalaes { get; set; }
         public virtual DbSet<ProvinciasModel> Provincias { get; set; }
         public virtual DbSet<ProyectosModel> Proyectos { get; set; }
         public virtual DbSet<RegganModel> Reggan { get; set; }
