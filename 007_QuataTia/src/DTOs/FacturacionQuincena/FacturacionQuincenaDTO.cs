@@ -42,6 +42,7 @@ namespace QuataTia.DTOs.FacturacionQuincena
         public List<FacturacionQuincenaClienteDTO> Clientes { get; set; } = new();
         public List<FacturacionQuincenaObraDTO> Obras { get; set; } = new();
         public List<FacturacionQuincenaArticuloDTO> Articulos { get; set; } = new();
+        public List<FacturacionQuincenaLookupsDTO> compras { get; set; } = new();
     }
 
     /// <summary>

@@ -1,10 +1,7 @@
 namespace QuataTia.DTOs.FacturacionQuincena;
 
-public class FacturacionQuincenaDetalleDTO
+public class FacturacionQuincenaDetalleDTO : FacturacionQuincenaConsultaDTO
 {
     public int AsientoAcopio { get; set; }
     public string Cantera { get; set; } = string.Empty;
-    public string CodOcc { get; set; } = string.Empty;
-    public int Cuenta { get; set; }
-    public string Obra { get; set; } = string.Empty;
 }

@@ -303,7 +303,7 @@ namespace SabioAPI.Services.Domain
 
             try
             {
-                byte[]? pdf = await afwv.ImprimirComprobante(Alias, generado.Asiento, true);
+                byte[]? pdf = await _reportesService.ImprimirComprobante(Alias, generado.Asiento, true);
                 if (pdf == null || pdf.Length == 0)
                 {
                     generado.MailError = "El comprobante no tiene diseño de impresión.";

@@ -33,7 +33,7 @@ namespace SabioAPI.Services.Domain
 
             DateTime fechaFactura = (pedido.FechaFactura ?? DateTime.Today).Date;
             o.PorCuit = new Dictionary<long, FceObligacion>(
-                await afip.ConsultarVariosAsync(db, Alias, cuitsConsultar, fechaFactura));
+                await _fceObligacionService.ConsultarVariosAsync(db, Alias, cuitsConsultar, fechaFactura));
         }
 
         private async Task<List<Emision>> ArmarEmisionesAsync(

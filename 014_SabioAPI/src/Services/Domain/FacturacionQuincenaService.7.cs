@@ -81,7 +81,7 @@ namespace SabioAPI.Services.Domain
                     }).ToList(),
                 };
 
-                var respuesta = await _serviceEnvolturaInterna.GrabarComprobanteVentaAsync(req);
+                var respuesta = await _comprobantesContablesService.GrabarComprobanteVentaAsync(req);
                 if (!respuesta.Success)
                 {
                     // Si ya quedó alguno (aunque éste no), lo digo.
