@@ -71,6 +71,15 @@ public sealed class ToolResult
     }
 
     /// <summary>
+    /// A normal outcome given as an object: the model sees it serialized as JSON.
+    /// </summary>
+    public static ToolResult Ok(object contenido) =>
+        Ok(System.Text.Json.JsonSerializer.Serialize(contenido, new System.Text.Json.JsonSerializerOptions
+        {
+            Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
+        }));
+
+    /// <summary>
     /// Use for an expected failure instead of throwing. The message goes to the model as its
     /// content, and IsError lets the loop tell the failure apart. Null facts become an empty
     /// dictionary here too, and Truncated stays false.

@@ -48,7 +48,7 @@ public sealed class CrmCasosParecidosTool : IAgentTool
         // Input that is all short words is rejected.
         List<string> palabras = [.. CrmHistoria.Normalizar(TraerTexto(arguments, "problema")).Split(' ').Where(p => p.Length > 2)];
         if (palabras.Count == 0) return ToolResult.Error("Falta el problema, en palabras clave.");
-        await using SabioDbContext.SabioDbContext db = dbFactory.Open();
+        await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(context.Principal.Alias);
         // Only the 3,000 most recent tickets (Revisados) are scanned. A ticket's score is how many
         // distinct keywords appear anywhere in its title plus text: 2 of 3 keywords found gives 2
         // points, however often each one repeats.

@@ -129,6 +129,62 @@ internal static class CrmHistoria
         ];
     }
 
+    /// <summary>El texto de un argumento, sin blancos alrededor; vacío si no vino.</summary>
+    public static string TraerTexto(System.Text.Json.JsonElement arguments, string nombre) =>
+        ToolArguments.GetString(arguments, nombre)?.Trim() ?? string.Empty;
+
+    /// <summary>Un ticket cerrado con su resumen de cierre (el detalle interno «[Resumen] …»).</summary>
+    public sealed record TicketReciente(int Numero, DateTime? Fechahora, string? Cliente, string Titulo, string Texto);
+
+    /// <summary>
+    /// Los <paramref name="tope"/> tickets más recientes (de una cuenta, si se pasa, y sin el
+    /// <paramref name="excluir"/>) que tienen resumen de cierre, con el último resumen de cada uno.
+    /// </summary>
+    public static async Task<List<TicketReciente>> TicketsRecientesDb(
+        SabioDbContext.SabioDbContext db,
+        int? cuenta,
+        int? excluir,
+        int tope,
+        CancellationToken ct)
+    {
+        var filas = await db.Crm_Relaciones
+            .AsNoTracking()
+            .Where(r => (cuenta == null || r.Cuenta == cuenta) && (excluir == null || r.Numero != excluir))
+            .OrderByDescending(r => r.Numero)
+            .Take(tope)
+            .Join(db.Crm_Mov_Relaciones.AsNoTracking(), r => r.Numero, m => m.Relacion, (r, m) => new { r, m })
+            .Join(db.Crm_Det_Mov_Relaciones.AsNoTracking(), x => x.m.Numero, d => d.Movrelacion, (x, d) => new { x.r, x.m, d })
+            .Where(x => x.m.Interno == 1 && x.d.Texto != null && EF.Functions.Like(x.d.Texto, "[Resumen] %"))
+            .Select(x => new { x.r.Numero, x.r.Cuenta, x.r.Titulo, x.m.Fechahora, Mov = x.m.Numero, x.d.Texto })
+            .ToListAsync(ct);
+
+        var numeros = filas.Select(f => f.Cuenta).Distinct().ToList();
+        var clientes = await db.Cuentas
+            .AsNoTracking()
+            .Where(c => numeros.Contains(c.Numint))
+            .Select(c => new { c.Numint, c.Nombre })
+            .ToDictionaryAsync(c => c.Numint, c => c.Nombre, ct);
+
+        // Varios resúmenes por ticket: el del último movimiento.
+        return [.. filas
+            .GroupBy(f => f.Numero)
+            .Select(g => g.OrderByDescending(f => f.Mov).First())
+            .OrderByDescending(f => f.Numero)
+            .Select(f => new TicketReciente(f.Numero, f.Fechahora, clientes.GetValueOrDefault(f.Cuenta)?.Trim(),
+                f.Titulo ?? string.Empty, f.Texto!))];
+    }
+
+    /// <summary>Lo que se le muestra al agente de una empresa o de un ticket.</summary>
+    public static class Empresa
+    {
+        /// <summary>En una línea (sin saltos ni blancos de más) y a lo sumo <paramref name="max"/> caracteres.</summary>
+        public static string Limpiar(string texto, int max)
+        {
+            var linea = string.Join(' ', (texto ?? string.Empty).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+            return linea.Length <= max ? linea : linea[..max] + "…";
+        }
+    }
+
     /// <summary>
     /// Minúsculas + sin acentos. "Garantía" pasa a "garantia".
     /// </summary>
