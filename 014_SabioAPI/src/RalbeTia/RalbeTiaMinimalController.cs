@@ -68,6 +68,42 @@ namespace SabioAPI.RalbeTia
             };
         }
 
+        /// <summary>
+        /// Lo que la pantalla del chat muestra de lo que el usuario puede hacer con el agente: las
+        /// capacidades concedidas, las tools del turno que abriría (las mismas que recorta el inicio del
+        /// turno por alcance), los especialistas cuyas capacidades tiene y las pantallas de sus casos de
+        /// uso. En modo equipo (el pase de la central validado) puede usarlo y no cuenta como externo.
+        /// </summary>
+        internal static async Task<QuataTia.DTOs.RalbeTia.AgentPerfilDTO> ResolverPerfilAsync(HttpContext context,
+            global::RalbeTia.Sdk.Configuration.RalbeTiaOptions options, SabioAPI.Services.IConfiguracionEmpresasService empresas,
+            IAgentCapabilityPolicy politica, global::RalbeTia.Sdk.Tools.AgentToolRegistry tools,
+            global::RalbeTia.Sdk.Specialists.SpecialistRegistry especialistas, global::RalbeTia.Sdk.UseCases.IUseCaseCatalog casos,
+            bool modoEquipo, CancellationToken ct)
+        {
+            var perfil = new QuataTia.DTOs.RalbeTia.AgentPerfilDTO();
+            var principal = ResolverPrincipal(context, null, empresas);
+            if (principal is null) return perfil;
+
+            await tools.EnsureDynamicToolsAsync(ct);
+            var granted = await politica.ResolveGrantedAsync(
+                tools.RequiredCapabilities.Append("agent.usar").Distinct(StringComparer.Ordinal).ToList(), ct);
+            bool empresa = principal.Alcance.VeTodaLaEmpresa;
+            perfil.Capacidades = granted.Order(StringComparer.Ordinal).ToList();
+            perfil.Tools = tools.BuildTurnToolset(granted)
+                .Where(t => empresa ? !t.Descriptor.RequiereAlcanceAcotado : !global::RalbeTia.Sdk.Init.TurnInitializer.FueraDeAlcanceExterno(t.Descriptor))
+                .Select(t => t.Descriptor.Name).ToList();
+            perfil.Especialistas = especialistas.Todos
+                .Where(e => e.Capacidades.All(granted.Contains) && (empresa || !e.RequiereAlcanceEmpresa))
+                .Select(e => e.Id).ToList();
+            perfil.Pantallas = (await casos.ListGrantedAsync(principal, null, ct))
+                .Where(c => c.EsPantalla && !c.Oculta).Select(c => c.Codigo).ToList();
+            perfil.PuedeUsar = modoEquipo || global::RalbeTia.Sdk.Init.TurnInitializer.CanOpenTurn(granted);
+            // Como al abrir el turno: el modo autónomo sólo lo pide el root o la empresa equipo.
+            perfil.PuedeModoAutonomo = modoEquipo || principal.EsRoot || principal.EsEmpresaEquipo;
+            perfil.Externo = !modoEquipo && !empresa;
+            return perfil;
+        }
+
         public static async ValueTask<object> SoloConPermisoDeSelrovikAsync(EndpointFilterInvocationContext context, EndpointFilterDelegate next)
         {
             // Si el pedido trae el pase de la central, se valida PRIMERO,
