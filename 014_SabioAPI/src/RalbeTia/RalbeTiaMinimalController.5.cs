@@ -110,7 +110,7 @@ public static partial class RalbeTiaMinimalController
 
         // `ModeloCentral` travels with the origin, so the run uses the central's model instead of
         // the server settings.
-        var origen = new OrigenDelTurno(principal, request.ChatId, request.ChatTitulo, llamanteId)
+        var origen = new OrigenDelTurno(principal, request.ChatId, request.ChatTitulo, llamanteId, null)
         {
             ModeloCentral = modeloCentral,
         };

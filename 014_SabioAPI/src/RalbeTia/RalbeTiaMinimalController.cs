@@ -104,6 +104,23 @@ namespace SabioAPI.RalbeTia
             return perfil;
         }
 
+        /// <summary>El resumen de una corrida para la pantalla: de qué charla y turno es, qué se preguntó,
+        /// quién la disparó, cuándo empezó y terminó, cómo terminó y cuántos eventos lleva.</summary>
+        internal static QuataTia.DTOs.RalbeTia.AgentTurnoEnCursoDTO MapearTurno(RalbeTiaRun run) => new()
+        {
+            RunId = run.RunId,
+            SessionId = run.SessionId,
+            TurnId = run.TurnId,
+            Pregunta = run.Pregunta,
+            Disparo = run.Origen?.Disparo ?? OrigenDelTurno.DisparoUsuario,
+            Inicio = run.Inicio,
+            Fin = run.Fin,
+            Terminado = run.Terminado,
+            Cancelado = run.Cancelado,
+            Eventos = run.Cantidad,
+            Motivo = run.Falla ?? run.Origen?.Motivo,
+        };
+
         public static async ValueTask<object> SoloConPermisoDeSelrovikAsync(EndpointFilterInvocationContext context, EndpointFilterDelegate next)
         {
             // Si el pedido trae el pase de la central, se valida PRIMERO,
