@@ -4,22 +4,22 @@ namespace QuataTia.DTOs.Articulos;
 
 public class ArticuloABMLookupsDTO : ResponseModelDTO
 {
-    public decimal AlicuotasIva { get; set; }
-    public string Categorias { get; set; } = string.Empty;
-    public decimal ListasPrecio { get; set; }
-    public string Marcas { get; set; } = string.Empty;
-    public string Modelos { get; set; } = string.Empty;
-    public string ModelosConAplicacion { get; set; } = string.Empty;
-    public string Monedas { get; set; } = string.Empty;
-    public string Perfiles { get; set; } = string.Empty;
-    public string Presentaciones { get; set; } = string.Empty;
-    public string Procesos { get; set; } = string.Empty;
-    public string Proveedores { get; set; } = string.Empty;
-    public string Rubros { get; set; } = string.Empty;
-    public string Subrubros { get; set; } = string.Empty;
-    public string TiposContables { get; set; } = string.Empty;
-    public string TiposFamilia { get; set; } = string.Empty;
-    public string TiposProducto { get; set; } = string.Empty;
-    public string Ubicaciones { get; set; } = string.Empty;
-    public string Unidades { get; set; } = string.Empty;
+    public List<decimal> AlicuotasIva { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Categorias { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> ListasPrecio { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Marcas { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Modelos { get; set; } = new();
+    public List<int> ModelosConAplicacion { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Monedas { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Perfiles { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Presentaciones { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Procesos { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Proveedores { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Rubros { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Subrubros { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> TiposContables { get; set; } = new();
+    public List<ArticuloABMTipoFamiliaDTO> TiposFamilia { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> TiposProducto { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Ubicaciones { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Unidades { get; set; } = new();
 }
