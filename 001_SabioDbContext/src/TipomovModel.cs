@@ -34,6 +34,6 @@ namespace SabioDbContext
 
         [Display(Name = "Centro de Costo")]
         [Column("CENCOS")]
-        public short? Cencos { get; set; }
+        public short Cencos { get; set; }
     }
 }

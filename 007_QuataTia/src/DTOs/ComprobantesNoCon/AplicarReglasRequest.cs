@@ -4,6 +4,6 @@ public class AplicarReglasRequest
 {
     public string CodigoComprobante { get; set; } = string.Empty;
     public short? Deposito { get; set; }
-    public string Lineas { get; set; } = string.Empty;
+    public List<ReglaLineaDTO> Lineas { get; set; } = new();
     public int NroCuenta { get; set; }
 }

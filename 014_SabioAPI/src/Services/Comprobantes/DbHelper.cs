@@ -46,5 +46,42 @@ namespace SabioAPI.Services.Comprobantes
                 if (abrir) await cn.CloseAsync();
             }
         }
+
+        /// <summary>Abre la conexión del contexto si todavía no está abierta.</summary>
+        public static async Task OpenAsync(DbConnection cn)
+        {
+            if (cn.State != ConnectionState.Open) await cn.OpenAsync();
+        }
+
+        public static void AddParameter(DbCommand cmd, string nombre, object? valor)
+        {
+            DbParameter p = cmd.CreateParameter();
+            p.ParameterName = nombre;
+            p.Value = valor ?? DBNull.Value;
+            cmd.Parameters.Add(p);
+        }
+
+        public static Task<DbDataReader> ExecuteReaderAsync(DbCommand cmd) => cmd.ExecuteReaderAsync();
+
+        /// <summary>Valor de la columna; un NULL da 0.</summary>
+        public static int GetInt32(DbDataReader r, string columna)
+        {
+            object v = r[columna];
+            return v is DBNull ? 0 : Convert.ToInt32(v);
+        }
+
+        /// <summary>Valor de la columna; un NULL da "".</summary>
+        public static string GetString(DbDataReader r, string columna)
+        {
+            object v = r[columna];
+            return v is DBNull ? string.Empty : Convert.ToString(v) ?? string.Empty;
+        }
+
+        /// <summary>Contenido binario de la columna; un NULL da un arreglo vacío.</summary>
+        public static byte[] GetBlobData(DbDataReader r, string columna)
+        {
+            object v = r[columna];
+            return v is byte[] b ? b : [];
+        }
     }
 }

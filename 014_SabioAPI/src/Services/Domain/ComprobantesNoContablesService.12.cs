@@ -121,7 +121,7 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
 
         // Alertas de stock: se controlan al grabar, salvo que se pida omitir los avisos.
         ConfirmacionRequeridaDTO? avisoStock = sinAvisosDelFormulario ? null :
-            await _alertasVenta.ControlarStockAsync(
+            await _avisosPreviosGrabacionService.ControlarStockAsync(
                 empresa, codigoComprobante, config,
                 lineasReq.Select(l => new RenglonControlStock(l.Codart, l.Descri, l.Cantid, l.Ctrcom)).ToList(),
                 deposUsado, cabReq.Numint, clavesAut, avisosOk);
@@ -136,7 +136,7 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
             };
         }
 
-        var controlObra = await _alertasObra.ControlarAlGrabarAsync(
+        var controlObra = await _obrasNoConService.ControlarAlGrabarAsync(
             empresa, config, request, lineasReq, sinAvisosDelFormulario);
         // A project error wins over a project confirmation for the main message. Only an error is
         // tied to the "obra" field.
@@ -170,7 +170,7 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
             : cabReq.Total;
         // Skipping form alerts gives an all-null result: no error, no confirmation and no forced
         // state. The save then goes ahead with the status the request sent.
-        var avisoCredito = sinAvisosDelFormulario ? new(null, null, null) : await _alertasVenta.ControlarLimiteCreditoAsync(
+        var avisoCredito = sinAvisosDelFormulario ? new(null, null, null) : await _avisosPreviosGrabacionService.ControlarLimiteCreditoAsync(
             empresa, config, cabReq.Ctacte, totalCreditoBase, cabReq.Numint,
             clavesAut, avisosOk);
         if (avisoCredito.Error != null)
@@ -202,8 +202,8 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
             // Existing vouchers leave here, before the user claims are read and before any context
             // is opened.
             return await ModificarNoAplicadoAsync(
-                empresa, codigoComprobante, request, config, lineasReq,
-                new GrabarNoConResponse(), avisoCredito.EstadoForzado);
+                request, codigoComprobante, config, empresa,
+                new GrabarNoConResponse(), lineasReq, avisoCredito.EstadoForzado);
         }
 
         int userId = 0;
@@ -285,49 +285,49 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
                 .FirstOrDefaultAsync();
         }
 
-        _errorNumeracion = null;
+        var grabacion = new GrabacionNoCon
+        {
+            servicio = this, db = db, config = config, cabReq = cabReq, lineasReq = lineasReq, request = request,
+            codigoComprobante = codigoComprobante, respon = respon, poliPreciActiva = poliPreciActiva,
+            idsDtosPorArt = idsDtosPorArt, hijosPorLinea = hijosPorLinea,
+        };
 
         // La grabación corre dentro de la estrategia de ejecución, así un corte se reintenta.
-        _errorGrabacion = null;
-        _errorSaldoRegla = null;
-        _confirmando = false;
-        _depositoMovido = 0;
         var strategy = db.Database.CreateExecutionStrategy();
-        _talonarioUsado = 0;
-        // The execution strategy may run GrabarComprobanteAsync more than once. It reports failure
+        // The execution strategy may run grabacion.GrabarAsync more than once. It reports failure
         // only through these fields and a non-positive number, so every field is reset before the
         // first attempt and read only after the strategy returns.
-        int numint = await strategy.ExecuteAsync(GrabarComprobanteAsync);
+        int numint = await strategy.ExecuteAsync(grabacion.GrabarAsync);
 
         // A number of zero or less means nothing was confirmed. The checks run in a fixed order:
         // balance rule, numbering, a cut during commit, then the generic message. The first one
         // that is set decides the response.
         if (numint <= 0)
         {
-            if (_errorSaldoRegla != null)
+            if (grabacion.errorSaldoRegla != null)
                 return new GrabarNoConResponse
                 {
-                    Error = _errorSaldoRegla,
+                    Error = grabacion.errorSaldoRegla,
                     ErroresCampos =
-                    [new GrabarNoConErrorCampoDTO { Campo = "lineas", Mensaje = _errorSaldoRegla, Tab = "lineas" }]
+                    [new GrabarNoConErrorCampoDTO { Campo = "lineas", Mensaje = grabacion.errorSaldoRegla, Tab = "lineas" }]
                 };
-            if (_errorNumeracion != null)
+            if (grabacion.errorNumeracion != null)
                 return new GrabarNoConResponse
                 {
-                    Error = _errorNumeracion,
+                    Error = grabacion.errorNumeracion,
                     ErroresCampos =
                     [
                         new GrabarNoConErrorCampoDTO
                         {
                             Campo = "talonario",
-                            Mensaje = _errorNumeracion,
+                            Mensaje = grabacion.errorNumeracion,
                             Tab = "general"
                         }
                     ]
                 };
 
             // Corta durante la confirmación (commit): puede haber grabado. No insistir a ciegas.
-            if (_confirmando)
+            if (grabacion.confirmando)
                 return new GrabarNoConResponse
                 {
                     ResultadoIncierto = true,
@@ -336,7 +336,7 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
 
             return new GrabarNoConResponse
             {
-                Error = _errorGrabacion ??
+                Error = grabacion.errorGrabacion ??
                         "No se pudo grabar el comprobante. Revisá cuenta, artículos y cabecera y volvé a intentar."
             };
         }
@@ -346,7 +346,7 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
         try
         {
             // Invalida el caché de stock de los artículos grabados.
-            var depForKey = _depositoMovido > 0 ? _depositoMovido.ToString() : "0";
+            var depForKey = grabacion.depositoMovido > 0 ? grabacion.depositoMovido.ToString() : "0";
             var prefijo = CachePorBase.Prefijo(db);
             foreach (var l in lineasReq)
             {
@@ -370,16 +370,16 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
         var resultado = new GrabarNoConResponse { Success = true, Numint = numint };
         // Impresión tras grabar.
         var imp = await ImpresionTrasGrabarHelper.ResolverAsync(
-            db, codigoComprobante, _talonarioUsado);
-        resultado.SeImprime = imp?.Seleccionado;
-        resultado.PreguntaSiImprime = imp?.Pregunta ?? false;
-        resultado.ReporteAdicionalTalonario = imp?.ReporteAdicional ?? 0;
+            db, codigoComprobante, grabacion.talonarioUsado);
+        resultado.SeImprime = imp?.Imprime;
+        resultado.PreguntaSiImprime = imp?.Preguntar ?? false;
+        resultado.ReporteAdicionalTalonario = imp?.Repeticiones ?? 0;
 
         // An overspend on the project does not block the save. The notice is issued only after the
         // voucher exists, using its new number.
         if (controlObra.Exceso != null)
         {
-            resultado.AvisoExcesoObra = await _alertasObra.AvisarExcesoAsync(
+            resultado.AvisoExcesoObra = await _obrasNoConService.AvisarExcesoAsync(
                 empresa, config, numint, controlObra.Exceso);
         }
 

@@ -135,6 +135,8 @@ public partial class ComprobantesNoContablesService
             // zero or negative. For example, currency 2 with rate 0 gives 1, and with rate 350.5
             // gives 350.5.
             var tasa = moneda == 1 || cabReq.Tasa <= 0 ? 1m : cabReq.Tasa;
+            var cob = new CobValues { moneda = moneda, tasa = tasa };
+            decimal AjustarImporte(decimal v, int dec) => ConvertirAMonedaLocal(v, dec, ref cob);
 
             cab.Fecha = fecha; cab.Fecven = fecven; cab.Ctacte = cabReq.Ctacte;
             cab.Moneda = moneda; cab.Tasa = tasa;
@@ -418,7 +420,7 @@ public partial class ComprobantesNoContablesService
             }
 
             // 7. Obra: se regraba según lo que trae la cabecera.
-            await _obrasService.GrabarMovObraAsync(ctx, config, numint, cabReq.Obra);
+            await _obrasNoConService.GrabarMovObraAsync(ctx, config, numint, cabReq.Obra);
 
             // Everything from the header rewrite onward is written in this save, apart from what
             // the origin-link block already saved.

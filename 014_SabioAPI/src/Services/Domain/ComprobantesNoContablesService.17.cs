@@ -59,7 +59,7 @@ namespace SabioAPI.Services.Domain
 
                 short sugerido = await ComprobanteLetraTalonarioHelper.SugerirTalonarioAsync(
                     db, candidatos, usuario?.Ptovta ?? 0, usuario?.Deposi ?? 0,
-                    config.TalonarioPorDefecto, soloEqQueNo: false);
+                    config.TalonarioPorDefecto, esContable: false);
 
                 // If the suggested number is not among the candidates, elegido stays null.
                 elegido = candidatos.FirstOrDefault(c => c.Numero == sugerido);

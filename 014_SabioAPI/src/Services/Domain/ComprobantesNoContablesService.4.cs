@@ -13,8 +13,6 @@ using System.Text;
 using System.Text.Json;
 using Comunes.Models.Stock;
 using SabioAPI.Services.Comprobantes;
-using static Comunes.Helpers.FirebirdDbHelper;
-using static RalbeTia.Sdk.Helpers.ParsersDto;
 
 namespace SabioAPI.Services.Domain
 {
@@ -54,7 +52,7 @@ namespace SabioAPI.Services.Domain
                     // When no direct rate exists, look for the rate stored in the opposite
                     // direction (Moneda 1 against this currency) and invert it; a stored 0.25
                     // gives a rate of 4.
-                    var tasaInv = await db.Cotizaciones.AsNoTracking()
+                    decimal? tasaInv = await db.Cotizaciones.AsNoTracking()
                         .Where(c => c.Moneda == 1 && c.Respec == moneda && c.Fecha <= fecha)
                         .OrderByDescending(c => c.Fecha)
                         .Select(c => c.Tasa)
@@ -175,6 +173,9 @@ ORDER BY B.BINTER";
         }
 
         /// <summary>Convierte importes de la moneda del comprobante a Moneda 1.</summary>
-        private static decimal afuy(decimal v, int dec, ref CobValues a) => a.moneda == 1 ? v : Math.Round(v * a.tasa, dec, MidpointRounding.AwayFromZero);
+        /// <summary>Moneda y tasa del comprobante que se graba.</summary>
+        private struct CobValues { public short moneda; public decimal tasa; }
+
+        private static decimal ConvertirAMonedaLocal(decimal v, int dec, ref CobValues a) => a.moneda == 1 ? v : Math.Round(v * a.tasa, dec, MidpointRounding.AwayFromZero);
     }
 }

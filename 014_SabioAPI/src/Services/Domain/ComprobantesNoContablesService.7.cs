@@ -13,6 +13,22 @@ namespace SabioAPI.Services.Domain
     {
         private sealed partial class GrabacionNoCon
         {
+            // Lo que GrabarNoConAsync le pasa a la grabación y lo que ésta le devuelve.
+            internal ComprobantesNoContablesService servicio;
+            internal SabioDbContext.SabioDbContext db;
+            internal ComprobanteNoContableConfigDTO config;
+            internal GrabarNoConRequest request;
+            internal GrabarNoConCabeceraDTO cabReq;
+            internal List<GrabarNoConLineaDTO> lineasReq;
+            internal string codigoComprobante;
+            internal short respon;
+            internal bool poliPreciActiva;
+            internal Dictionary<string, List<int>> idsDtosPorArt;
+            internal Dictionary<GrabarNoConLineaDTO, List<ComposicionComprobantesHelper.HijoAGrabar>> hijosPorLinea;
+            internal string? errorSaldoRegla, errorNumeracion, errorGrabacion;
+            internal bool confirmando;
+            internal short depositoMovido, talonarioUsado;
+
             /// <summary>
             /// Graba el comprobante no contable dentro de una transacción. Devuelve el número
             /// interno de la Movnocon, o 0 si no se grabó (el motivo queda en
@@ -50,7 +66,7 @@ namespace SabioAPI.Services.Domain
                     }
 
                     // ===== 2) Numeración del comprobante y número interno de la Movnocon. =====
-                    var numeracion = await servicio.ResolverNumeracionNoConAsync(db, codigoComprobante, config, cabReq, respon);
+                    var numeracion = await servicio.GenerarNumeracionNoConAsync(db, cabReq, respon, codigoComprobante, config);
                     // A numbering error returns before the Movnocon key is taken and before
                     // anything is written.
                     if (numeracion.Error != null)
@@ -83,6 +99,8 @@ namespace SabioAPI.Services.Domain
                     // The base currency (1) always has rate 1. Any other currency with no rate
                     // given also falls back to 1.
                     decimal tasa = moneda == 1 ? 1m : (cabReq.Tasa > 0 ? cabReq.Tasa : 1m);
+                    var cob = new CobValues { moneda = moneda, tasa = tasa };
+                    decimal AFU(decimal v, int dec) => ConvertirAMonedaLocal(v, dec, ref cob);
                     // An unset date (DateTime.MinValue) becomes the current time. That value also
                     // feeds the due date, Fecing and each line's Fecstk.
                     var fecha = cabReq.Fecha == DateTime.MinValue ? DateTime.Now : cabReq.Fecha;
@@ -202,7 +220,7 @@ namespace SabioAPI.Services.Domain
                     }
 
                     if (config.CargaPrecioXBulto)
-                        await SabioAPI.Services.Comprobantes.UnidadesPorBultoArticuloHelper.ActualizarAsync(
+                        await SabioAPI.Services.UnidadesPorBultoArticuloHelper.ActualizarAsync(
                             db, lineasReq.Select(l => (l.Codart, l.Unipre)));
 
                     // Las referencias al origen se graban con los renglones ya guardados.
@@ -268,7 +286,7 @@ namespace SabioAPI.Services.Domain
                     if (config.PideDomicilioCuenta && cabReq.DomicilioCuenta > 0)
                         db.Movnocon_Domicilios.Add(new Movnocon_DomiciliosModel { Nocon = numint, Domici = cabReq.DomicilioCuenta.Value });
 
-                    await servicio._obraService.GrabarMovObraAsync(db, config, numint, cabReq.Obra);
+                    await servicio._obrasNoConService.GrabarMovObraAsync(db, config, numint, cabReq.Obra);
 
                     // Imágenes adjuntas del comprobante, en base64 en el request.
                     if (request.Imagenes != null && request.Imagenes.Count > 0)
