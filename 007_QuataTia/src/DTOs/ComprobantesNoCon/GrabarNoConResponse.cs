@@ -16,6 +16,9 @@ public class GrabarNoConErrorCampoDTO
 
     public string Tab { get; set; } = "principal";
 
+    /// <summary>Clave de la fila de la grilla a la que apunta el error; vacía para un campo de cabecera.</summary>
+    public string FilaKey { get; set; } = string.Empty;
+
 }
 
 

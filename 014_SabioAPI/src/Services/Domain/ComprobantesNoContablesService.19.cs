@@ -204,7 +204,7 @@ namespace SabioAPI.Services.Domain
                     campos.Add(new GrabarNoConErrorCampoDTO
                     {
                         Campo = campo,
-                        Tabla = tabla ?? "",
+                        Tab = tabla ?? "",
                         FilaKey = ""
                     });
                 }
