@@ -10,7 +10,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Options;
 using static SabioAPI.Services.Comprobantes.ComposicionComprobantesHelper;
-using static SabioAPI.Services.Comprobantes.ConstantsHelper;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using SabioAPI.Helpers;
 using SabioAPI.Services.Comprobantes;
@@ -61,10 +60,10 @@ namespace SabioAPI.Services.Domain
         return (0, carritoResult.Error?.ErrorTitle ?? "El carrito está vacío o hubo un error al calcular el pedido.");
       }
 
-      GrabarNoConCabeceraDTO cab = carritoResult.Cabecera;
+      CabeceraComprobanteNoContableDTO cab = carritoResult.Cabecera;
       // The context stays open until the awaited save finishes, because the return happens inside
       // the using block.
-      using (SabioLibSqlServer db = this._sabioDbContextFactory.CreateDbContext(alias))
+      using (SabioDbContext.SabioDbContext db = this._sabioDbContextFactory.CreateDbContext(alias))
       {
         // el flete se evalúa sobre el total del carrito. Si hay flete se agrega como un renglón más y se recalcula la cabecera.
         decimal flete = entrega?.FleteDe(cab.Total, retiraXMostrador) ?? decimal.Zero;
@@ -82,7 +81,7 @@ namespace SabioAPI.Services.Domain
         {
           // The fee line reuses the first cart line's article. Index 0 is valid because an empty
           // cart already returned.
-          carritoResult.LineasArticulos.Add(await this.RenglonDeFleteAsync(db, entrega!, config, carritoResult.LineasArticulos[0].Articulo));
+          carritoResult.LineasArticulos.Add(await this.ConstruirRenglonFleteServicioTelefonoAsync(db, entrega!, carritoResult.LineasArticulos[0].Articulo));
           // The header is re-totalled so the credit check below and the saved document include the
           // delivery fee.
           TotalizarCarrito(cab, carritoResult.LineasArticulos);
