@@ -428,6 +428,10 @@ namespace SabioDbContext
         /// when queried.
         /// </summary>
         public virtual DbSet<V_AsientosModel> V_Asientos { get; set; }
+        public virtual DbSet<Cuenta_PlanModel> Cuenta_Plan { get; set; }
+        public virtual DbSet<ExcluirSucursalModel> ExcluirSucursal { get; set; }
+        public virtual DbSet<CtacteModel> Ctacte { get; set; }
+        public virtual DbSet<ClientesModel> Clientes { get; set; }
         public virtual DbSet<V_CatalogoModel> V_Catalogo { get; set; }
         public virtual DbSet<V_Cheques3_1Model> V_Cheques3_1 { get; set; }
         public virtual DbSet<V_Chequespro_1Model> V_Chequespro_1 { get; set; }

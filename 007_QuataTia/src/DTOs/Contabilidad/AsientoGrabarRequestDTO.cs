@@ -4,7 +4,7 @@ public class AsientoGrabarRequestDTO
 {
     public string? Concepto { get; set; }
     public DateTime Fecha { get; set; }
-    public string Oculta { get; set; } = string.Empty;
+    public bool Oculta { get; set; }
     public bool Presupuesto { get; set; }
     public List<AsientoRenglonRequestDTO> Renglones { get; set; } = new();
     public short Tipo { get; set; }

@@ -23,7 +23,7 @@ public class AsientosConsultaFiltrosDTO
     public int? NumeroDesde { get; set; }
     public int? NumeroHasta { get; set; }
     public int PageSize { get; set; }
-    public byte Pagina { get; set; }
+    public int Pagina { get; set; }
     public bool Pendientes { get; set; }
     public bool Presupuesto { get; set; }
     public bool SinPaginacion { get; set; }

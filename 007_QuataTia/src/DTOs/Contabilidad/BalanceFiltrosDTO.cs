@@ -11,8 +11,8 @@ public class BalanceFiltrosDTO
     public string ExcluirAsientosCierre { get; set; } = string.Empty;
     public List<short> ExcluirSucursales { get; set; } = new();
     public bool ExcluirTraspasos { get; set; }
-    public DateTime? FechaDesde { get; set; }
-    public DateTime? FechaHasta { get; set; }
+    public DateTime FechaDesde { get; set; }
+    public DateTime FechaHasta { get; set; }
     public bool MonedaLocal { get; set; }
     public bool OcultarSaldoCero { get; set; }
     public bool Presupuesto { get; set; }

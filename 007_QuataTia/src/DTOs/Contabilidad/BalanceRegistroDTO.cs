@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Contabilidad;
 
 public class BalanceRegistroDTO
 {
-    public string Anterior { get; set; } = string.Empty;
+    public decimal Anterior { get; set; }
     public short ComprobanteTipo { get; set; }
     public string CuentaAjuste { get; set; } = string.Empty;
     public short CuentaCenCos { get; set; }
@@ -16,4 +16,5 @@ public class BalanceRegistroDTO
     public short CuentaUniNeg { get; set; }
     public double? Debe { get; set; }
     public double? Haber { get; set; }
+    public short OrdenBalance { get; set; }
 }

@@ -1,9 +1,10 @@
+using QuataTia.DTOs.Configuration;
 namespace QuataTia.DTOs.Contabilidad;
 
 public class ContabilidadLookupsDTO
 {
-    public decimal CentrosCosto { get; set; }
-    public string Sucursales { get; set; } = string.Empty;
-    public string TiposAsiento { get; set; } = string.Empty;
-    public string UnidadesNegocio { get; set; } = string.Empty;
+    public List<FiltroOpcionDTO> CentrosCosto { get; set; } = new();
+    public List<FiltroOpcionDTO> Sucursales { get; set; } = new();
+    public List<FiltroOpcionDTO> TiposAsiento { get; set; } = new();
+    public List<FiltroOpcionDTO> UnidadesNegocio { get; set; } = new();
 }

@@ -8,7 +8,7 @@ public class MayorMovimientoDTO
     public string? Concepto { get; set; }
     public decimal Debe { get; set; }
     public string? Detalle { get; set; }
-    public string Fecha { get; set; } = string.Empty;
+    public DateTime Fecha { get; set; }
     public string GrupoId { get; set; } = string.Empty;
     public string GrupoNombre { get; set; } = string.Empty;
     public decimal Haber { get; set; }

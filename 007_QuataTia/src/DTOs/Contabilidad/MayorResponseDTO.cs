@@ -12,7 +12,7 @@ public class MayorResponseDTO : ResponseModelDTO
     public List<MayorCuentaDTO> Cuentas { get; set; } = new();
     public List<MayorMesDTO> Meses { get; set; } = new();
     public List<MayorMovimientoDTO> Movimientos { get; set; } = new();
-    public string PageSize { get; set; } = string.Empty;
+    public int PageSize { get; set; }
     public int Pagina { get; set; }
     public List<MayorRegistroDTO> Registros { get; set; } = new();
     public decimal Saldo { get; set; }

@@ -4,9 +4,9 @@ namespace QuataTia.DTOs.Contabilidad;
 
 public class VencimientosResponseDTO : ResponseModelDTO
 {
-    public string PageSize { get; set; } = string.Empty;
+    public int PageSize { get; set; }
     public int Pagina { get; set; }
-    public string Renglones { get; set; } = string.Empty;
+    public List<VencimientoClienteDTO> Renglones { get; set; } = new();
     public int TotalPaginas { get; set; }
-    public decimal TotalRenglones { get; set; }
+    public int TotalRenglones { get; set; }
 }

@@ -330,6 +330,12 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
         return query.Where(v => db.Movcontables.Any(m => m.Asient == v.Numero && m.Fecanu == null));
     }
 
+    // Los asientos ocultos quedan fuera salvo que se pidan verlos (y se pueda).
+    private static IQueryable<V_AsientosModel> FiltrarAsientosOcultos(IQueryable<V_AsientosModel> query, bool verOcultos)
+    {
+        return verOcultos ? query : query.Where(v => v.Oculta == null || v.Oculta == 0);
+    }
+
     private async Task<bool> ResolverFiltroPresupuestoAsync(string alias, bool presupuestoPedido)
     {
         // Budget mode is returned only when it is requested and CONTAPRESU is active. Otherwise

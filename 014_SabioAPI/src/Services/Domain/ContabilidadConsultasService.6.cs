@@ -14,6 +14,13 @@ namespace SabioAPI.Services.Domain;
 
 public partial class ContabilidadConsultasService : ServiceErrorBase, IContabilidadConsultasService
 {
+    // Tipos de cuenta corriente de la consulta de vencimientos: ventas, compras y otros.
+    private const string TipoCtaCteVentas = "V";
+    private const string TipoCtaCteCompras = "C";
+    private const string TipoCtaCteOtros = "O";
+    private const int DefaultPageSize = 25;
+    private const int MaxPageSize = 100;
+
     /// <summary>
     /// Lists journal entries page by page; a page holds whole entries, so every line of an entry
     /// lands on the same page. Failures come back as Success = false with an error, never as an

@@ -41,7 +41,7 @@ namespace SabioAPI.Services.Domain
                 if (!contaPresuActivo)
                     flagSeleccionado = await ResolverFiltroPresupuestoAsync(alias, filtros.Presupuesto);
 
-                using (SabioBDContext db = _factory.CreateDbContext(alias))
+                using (SabioDbContext.SabioDbContext db = _factory.CreateDbContext(alias))
                 {
                     IQueryable<V_AsientosModel> query = ConstruirQueryMayor(db, filtros, esSupervisor, flagSeleccionado);
                     decimal saldoInicial = 0m;

@@ -362,8 +362,8 @@ namespace SabioAPI.Services.Domain
             {
                 using SabioDbContext.SabioDbContext db = _factory.CreateDbContext(alias);
 
-                bool esRoot = await _sistemaConfigService.EsUsuarioRootAsync(alias);
-                bool verOcultos = filtros.VerAsientosOcultos && (await _sistemaConfigService.EsUsuarioSupervisorAsync(alias) || await _sistemaConfigService.EsUsuarioRootAsync(alias));
+                bool esRoot = await _sistemaConfigService.EsUsuarioSupervisorAsync(alias);
+                bool verOcultos = filtros.VerAsientosOcultos && (await _sistemaConfigService.EsUsuarioSupervisorAsync(alias) || await _sistemaConfigService.EsUsuarioSupervisorAsync(alias));
 
                 IQueryable<V_AsientosModel> query = db.V_Asientos.AsNoTracking();
 
@@ -382,9 +382,9 @@ namespace SabioAPI.Services.Domain
                     query = query.Where(v => v.Fecha >= desde && v.Fecha <= hasta);
                 }
 
-                if (filtros.Presupuesto.HasValue)
+                if (filtros.Presupuesto)
                 {
-                    query = query.Where(v => v.Presupuesto == filtros.Presupuesto.Value);
+                    query = query.Where(v => v.Presup == 1);
                 }
 
                 if (filtros.Sucursal > 0)
@@ -405,7 +405,7 @@ namespace SabioAPI.Services.Domain
 
                 if (filtros.ExcluirTraspasos)
                 {
-                    query = query.Where(v => v.Concepto == null || !v.Concepto.StartsWith(PrefijoTraspaso));
+                    query = query.Where(v => v.Concep == null || !v.Concep.StartsWith(PrefijoTraspaso));
                 }
 
                 List<V_AsientosModel> datos = await query.ToListAsync();
@@ -413,7 +413,7 @@ namespace SabioAPI.Services.Domain
                 // In the balance, flagged branch codes that are linked to the requested branch are
                 // collected once. Rows carrying them are removed, and rows with 0 or null are
                 // kept.
-                if (filtros.ExcluirSucursales)
+                if (filtros.ExcluirSucursales.Count > 0)
                 {
                     HashSet<int> excluibles = new HashSet<int>();
                     using IDbConnection connExcSuc = db.Database.GetDbConnection();
@@ -752,6 +752,22 @@ namespace SabioAPI.Services.Domain
             }
 
             return response;
+        }
+
+        /// <summary>
+        /// Orden de cada cuenta en el balance contable impreso, tomado de CUENTA_PLAN.BALCONTABLE.
+        /// </summary>
+        private static void AsignarOrdenBalancePorBalcontable(SabioDbContext.SabioDbContext db, List<BalanceRegistroDTO> registros)
+        {
+            List<string> cuentas = registros.Select(r => r.CuentaCuenta).Distinct().ToList();
+            Dictionary<string, short?> orden = db.Cuenta_Plan.AsNoTracking()
+                .Where(c => cuentas.Contains(c.Cuenta))
+                .Select(c => new { c.Cuenta, c.Balcontable })
+                .ToDictionary(c => c.Cuenta, c => c.Balcontable);
+            foreach (BalanceRegistroDTO r in registros)
+            {
+                r.OrdenBalance = orden.GetValueOrDefault(r.CuentaCuenta) ?? 0;
+            }
         }
 
         /// <summary>
