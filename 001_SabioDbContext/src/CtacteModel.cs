@@ -43,8 +43,5 @@ namespace SabioDbContext
         [Display(Name = "Nota de crédito")]
         [Column("NOTACR")]
         public decimal? Notacr { get; set; }
-
-        [ForeignKey(nameof(Codclie))]
-        public ClientesModel? Clientes { get; set; }
     }
 }

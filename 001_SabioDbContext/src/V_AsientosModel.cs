@@ -152,24 +152,5 @@ namespace SabioDbContext
         [Display(Name = "Excluirsucs")]
         [Column("EXCLUIRSUCS")]
         public int? Excluirsucs { get; set; }
-
-        private decimal? _debe;
-        private decimal? _haber;
-
-        /// <summary>Importe del renglón si va al debe (Tipo "D"), salvo que se asigne un total.</summary>
-        [NotMapped]
-        public decimal? Debe { get => _debe ?? (Tipo == "D" ? Monto : null); set => _debe = value; }
-
-        /// <summary>Importe del renglón si va al haber (Tipo "H"), salvo que se asigne un total.</summary>
-        [NotMapped]
-        public decimal? Haber { get => _haber ?? (Tipo == "H" ? Monto : null); set => _haber = value; }
-
-        /// <summary>Secuencia del renglón agrupado en el balance.</summary>
-        [NotMapped]
-        public int? Secuencia { get; set; }
-
-        /// <summary>Los importes de la vista están en moneda local.</summary>
-        [NotMapped]
-        public bool MonedaLocal { get; set; } = true;
     }
 }

@@ -220,7 +220,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                 {
                     x.Codclie,
                     x.Emision,
-                    RazonClie = x.Clientes != null ? x.Clientes.Razonsol : string.Empty
+                    RazonClie = factory.Clientes.Where(c => c.Codclie == x.Codclie).Select(c => c.Razonsol).FirstOrDefault() ?? string.Empty
                 })
                 .Select(g => new
                 {

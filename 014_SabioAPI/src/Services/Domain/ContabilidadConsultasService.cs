@@ -465,18 +465,18 @@ namespace SabioAPI.Services.Domain
                 // Movements are collapsed to one row per account. Date, sequence and currency come
                 // from the first movement in the group, and debit and credit are summed with null
                 // treated as 0.
-                List<V_AsientosModel> agrupados = new List<V_AsientosModel>();
+                List<FilaBalance> agrupados = new List<FilaBalance>();
                 foreach (IGrouping<string, V_AsientosModel> gr in datos.GroupBy(v => v.Cuenta))
                 {
                     V_AsientosModel base0 = gr.First();
-                    V_AsientosModel nuevo = new V_AsientosModel
+                    FilaBalance nuevo = new FilaBalance
                     {
                         Cuenta = gr.Key,
                         Fecha = base0.Fecha,
-                        Secuencia = base0.Secuencia,
-                        MonedaLocal = base0.MonedaLocal,
-                        Debe = gr.Sum(v => v.Debe ?? 0),
-                        Haber = gr.Sum(v => v.Haber ?? 0),
+                        Secuencia = base0.Reglon,
+                        MonedaLocal = filtros.MonedaLocal,
+                        Debe = gr.Sum(v => v.Tipo == "D" ? v.Monto ?? 0 : 0),
+                        Haber = gr.Sum(v => v.Tipo == "H" ? v.Monto ?? 0 : 0),
                     };
                     agrupados.Add(nuevo);
                 }
@@ -487,7 +487,7 @@ namespace SabioAPI.Services.Domain
                     balConn.Open();
                 }
 
-                foreach (V_AsientosModel a in agrupados)
+                foreach (FilaBalance a in agrupados)
                 {
                     string cuenta = a.Cuenta;
                     // The level is kept as text because later steps compare it against "1" and "2"
@@ -588,7 +588,7 @@ namespace SabioAPI.Services.Domain
 
                         // Anterior is debit minus credit. Example: 1,500 debit and 400 credit give
                         // 1,100.
-                        item.Anterior = otrosRegistros.Sum(v => v.Debe ?? 0) - otrosRegistros.Sum(v => v.Haber ?? 0);
+                        item.Anterior = otrosRegistros.Sum(v => v.Tipo == "D" ? v.Monto ?? 0 : 0) - otrosRegistros.Sum(v => v.Tipo == "H" ? v.Monto ?? 0 : 0);
                     }
                 }
 
@@ -752,6 +752,22 @@ namespace SabioAPI.Services.Domain
             }
 
             return response;
+        }
+
+        /// <summary>
+        /// Renglón del balance por cuenta: debe y haber sumados de sus movimientos.
+        /// </summary>
+        private sealed class FilaBalance
+        {
+            public string Cuenta { get; set; } = string.Empty;
+            public DateTime Fecha { get; set; }
+            public short Secuencia { get; set; }
+            public bool MonedaLocal { get; set; }
+            public decimal Debe { get; set; }
+            public decimal Haber { get; set; }
+            public short Numsuc { get; set; }
+            public short Unineg { get; set; }
+            public short Cencos { get; set; }
         }
 
         /// <summary>
