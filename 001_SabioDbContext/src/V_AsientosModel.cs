@@ -147,5 +147,10 @@ namespace SabioDbContext
         [Display(Name = "Fecing")]
         [Column("FECING")]
         public DateTime? Fecing { get; set; }
+
+        /// <summary>Sucursal que excluye el asiento del balance de otra (0 o nulo: ninguna).</summary>
+        [Display(Name = "Excluirsucs")]
+        [Column("EXCLUIRSUCS")]
+        public int? Excluirsucs { get; set; }
     }
 }
