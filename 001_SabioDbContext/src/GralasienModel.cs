@@ -8,41 +8,45 @@ namespace SabioDbContext;
 /// <summary>
 /// Renglones por cuenta de los asientos, como los lee CobrosPagosService (comprobantes pendientes
 /// de aplicar): CUENTA es la cuenta, ASIENT el asiento y DESFIN la fecha de desafectación. Sus
-/// consultas no nombran una clave.
+/// consultas no nombran una clave. Nombres de tabla y columnas como los escribe su SQL.
 /// </summary>
 [Keyless]
-[Table("GRALASIEN")]
+[Table("Gralasien")]
 public class GralasienModel
 {
     [Display(Name = "Cuenta")]
-    [Column("CUENTA")]
+    [Column("cuenta")]
     public short Cuenta { get; set; }
 
     [Display(Name = "Asiento")]
-    [Column("ASIENT")]
+    [Column("asient")]
     public int Asient { get; set; }
 
     [Display(Name = "Fecha")]
-    [Column("FECHA")]
+    [Column("fecha")]
     public DateTime? Fecha { get; set; }
 
     [Display(Name = "Fecha de desafectación")]
-    [Column("DESFIN")]
+    [Column("desfin")]
     public DateTime? Desfin { get; set; }
 
     [Display(Name = "Código")]
-    [Column("CODIGO")]
+    [Column("codigo")]
     public string? Codigo { get; set; }
 
     [Display(Name = "Estado")]
-    [Column("ESTADO")]
+    [Column("estado")]
     public int? Estado { get; set; }
 
     [Display(Name = "Signo")]
-    [Column("SIGNO")]
+    [Column("signo")]
     public string? Signo { get; set; }
 
     [Display(Name = "Total")]
-    [Column("TOTAL")]
+    [Column("total")]
     public decimal? Total { get; set; }
+
+    [Display(Name = "Descripción")]
+    [Column("despro")]
+    public string? Despro { get; set; }
 }
