@@ -17,7 +17,7 @@ public class CobrosPagosTests : IClassFixture<CobrosPagosTests.Base>
     {
         private const string Servidor = "Host=127.0.0.1;Username=postgres;Password=postgres";
         private const string Cadena = Servidor + ";Database=sabio_test_cobrospagos";
-        private static readonly string[] Tablas = { "Gralasien", "Prosalaes" };
+        private static readonly string[] Tablas = { "Gralasien", "Prosalaes", "MOVCAJAS", "CAJAS" };
 
         public Base()
         {
@@ -37,7 +37,14 @@ public class CobrosPagosTests : IClassFixture<CobrosPagosTests.Base>
                 if (s.StartsWith("CREATE TABLE") && Tablas.Any(t => s.StartsWith($"CREATE TABLE \"{t}\" ", StringComparison.Ordinal)))
                     db.Database.ExecuteSqlRaw(s.Replace("{", "{{").Replace("}", "}}"));
             }
+            db.Database.ExecuteSqlRaw(@"DO $$ DECLARE c record; BEGIN
+                FOR c IN SELECT table_name, column_name FROM information_schema.columns k WHERE table_schema = 'public' AND is_nullable = 'NO'
+                    AND NOT EXISTS (SELECT 1 FROM information_schema.key_column_usage u WHERE u.table_name = k.table_name AND u.column_name = k.column_name) LOOP
+                    EXECUTE format('ALTER TABLE %I ALTER COLUMN %I DROP NOT NULL', c.table_name, c.column_name);
+                END LOOP; END $$;");
             db.Database.ExecuteSqlRaw(@"
+                INSERT INTO ""CAJAS"" (""NUMERO"", ""NOMBRE"") VALUES (1, 'Mostrador'), (2, 'Tesorería');
+                INSERT INTO ""MOVCAJAS"" (""NROMOV"", ""NROCAJ"", ""FECCIE"") VALUES (10, 1, '2026-01-01'), (11, 1, NULL), (12, 1, NULL), (20, 2, NULL);
                 CREATE TABLE ""Comprobantes_A_Traspasar"" (asient integer, fecha timestamp, fecven timestamp, compro varchar(10), sucurs smallint,
                     signo varchar(1), numcom varchar(20), tipcom smallint, alicu1 numeric, neto1 numeric, tasa numeric, alicu2 numeric, neto2 numeric,
                     nograb numeric, retiva numeric, observ varchar(60), moneda smallint, nrodes varchar(20), compor varchar(200));
@@ -63,12 +70,13 @@ public class CobrosPagosTests : IClassFixture<CobrosPagosTests.Base>
         public Contexto CreateDbContext(string alias) => Base.Nuevo();
     }
 
-    private static CobrosPagosService Servicio() => new(
-        new HttpContextAccessor { HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("Alias", "test") }, "test")) } },
+    private static CobrosPagosService Servicio(int tipoUsuario = 0) => new(
+        new HttpContextAccessor { HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("Alias", "test"), new Claim("TipoUsuario", tipoUsuario.ToString()) }, "test")) } },
         new Fabrica(),
         ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new()
         {
             ["GetConfigComprobanteContableAsync"] = _ => Task.FromResult(new ComprobanteConfigDTO()),
+            ["GetPermisosUsuarioAsync"] = _ => Task.FromResult(new Dictionary<string, bool> { ["CAJA_00002"] = true }),
         }),
         null!, null!, null!);
 
@@ -80,5 +88,15 @@ public class CobrosPagosTests : IClassFixture<CobrosPagosTests.Base>
         var unico = Assert.Single(pendientes);
         Assert.Equal((1, "0001-00000001", 1000m, 700m), (unico.Asient, unico.NroCom, unico.Monto, unico.Saldo));
         Assert.Equal(50, unico.DiaFac);
+    }
+
+    [Fact]
+    public async Task Cajas_con_turno_abierto_el_administrador_las_ve_todas_y_el_resto_solo_las_permitidas()
+    {
+        var todas = await Servicio(tipoUsuario: 0).ObtenerCuentasCajaAsync();
+        Assert.Equal(new[] { (1, 12), (2, 20) }, todas.Select(c => ((int)c.Numero, c.NromovTurnoAbierto)).OrderBy(c => c.Item1));
+
+        var permitidas = await Servicio(tipoUsuario: 2).ObtenerCuentasCajaAsync();
+        Assert.Equal(new[] { 2 }, permitidas.Select(c => (int)c.Numero));
     }
 }
