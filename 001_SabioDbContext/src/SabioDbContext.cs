@@ -52,6 +52,8 @@ namespace SabioDbContext
         public virtual DbSet<AsientosModel> Asientos { get; set; }
         public virtual DbSet<AsientosmodelosModel> Asientosmodelos { get; set; }
         public virtual DbSet<AsixcajaModel> Asixcaja { get; set; }
+        public virtual DbSet<AsixcobrecModel> Asixcobrec { get; set; }
+        public virtual DbSet<AsixfacrecModel> Asixfacrec { get; set; }
         public virtual DbSet<AsixcancelatoriosModel> Asixcancelatorios { get; set; }
         public virtual DbSet<AsixmovbanModel> Asixmovban { get; set; }
         public virtual DbSet<AtributosModel> Atributos { get; set; }
@@ -105,6 +107,7 @@ namespace SabioDbContext
         public virtual DbSet<ContratosModel> Contratos { get; set; }
         public virtual DbSet<ConveniosModel> Convenios { get; set; }
         public virtual DbSet<Convenio_ProveedorModel> Convenio_Proveedor { get; set; }
+        public virtual DbSet<Cortes_RepartoModel> Cortes_Reparto { get; set; }
         public virtual DbSet<CotizacionesModel> Cotizaciones { get; set; }
         public virtual DbSet<Crm_AgentesModel> Crm_Agentes { get; set; }
         public virtual DbSet<Crm_Clics_AnunciosModel> Crm_Clics_Anuncios { get; set; }
@@ -164,6 +167,7 @@ namespace SabioDbContext
         public virtual DbSet<DetmovvaloresModel> Detmovvalores { get; set; }
         public virtual DbSet<DetofertaModel> Detoferta { get; set; }
         public virtual DbSet<DetplanesfacModel> Detplanesfac { get; set; }
+        public virtual DbSet<DetpagcajaModel> Detpagcaja { get; set; }
         public virtual DbSet<Detplanes_ProModel> Detplanes_Pro { get; set; }
         public virtual DbSet<DetprorrateosModel> Detprorrateos { get; set; }
         public virtual DbSet<DetrepuestosorModel> Detrepuestosor { get; set; }
@@ -295,6 +299,7 @@ namespace SabioDbContext
         public virtual DbSet<MovcontablesModel> Movcontables { get; set; }
         public virtual DbSet<MovctasModel> Movctas { get; set; }
         public virtual DbSet<MovcuponesModel> Movcupones { get; set; }
+        public virtual DbSet<MovimContaModel> Movimconta { get; set; }
         public virtual DbSet<MovimientosModel> Movimientos { get; set; }
         public virtual DbSet<MovimvalorModel> Movimvalor { get; set; }
         public virtual DbSet<MovnoconamplesModel> Movnoconamples { get; set; }
@@ -324,6 +329,7 @@ namespace SabioDbContext
         public virtual DbSet<OrientacionesModel> Orientaciones { get; set; }
         public virtual DbSet<OrigenesModel> Origenes { get; set; }
         public virtual DbSet<PagadoantModel> Pagadoant { get; set; }
+        public virtual DbSet<PagoctacteModel> Pagoctacte { get; set; }
         public virtual DbSet<PagosretencivaModel> Pagosretenciva { get; set; }
         public virtual DbSet<PagosretenigModel> Pagosretenig { get; set; }
         public virtual DbSet<PagosvalModel> Pagosval { get; set; }
@@ -343,10 +349,12 @@ namespace SabioDbContext
         public virtual DbSet<PlancomisionModel> Plancomision { get; set; }
         public virtual DbSet<PlanctasModel> Planctas { get; set; }
         public virtual DbSet<PlancuentasModel> Plancuentas { get; set; }
+        public virtual DbSet<PlanModel> Plan { get; set; }
         public virtual DbSet<Planes_ProModel> Planes_Pro { get; set; }
         public virtual DbSet<PlanillasModel> Planillas { get; set; }
         public virtual DbSet<PlantillaModel> Plantilla { get; set; }
         public virtual DbSet<PlantranModel> Plantran { get; set; }
+        public virtual DbSet<PortalesBancariosModel> PortalesBancarios { get; set; }
         public virtual DbSet<Precios_X_ListapreModel> Precios_X_Listapre { get; set; }
         public virtual DbSet<PresentacionesModel> Presentaciones { get; set; }
         public virtual DbSet<Presup_CtasModel> Presup_Ctas { get; set; }
@@ -424,6 +432,7 @@ namespace SabioDbContext
         public virtual DbSet<VersionesModel> Versiones { get; set; }
         public virtual DbSet<Versiones_ArcModel> Versiones_Arc { get; set; }
         public virtual DbSet<Versiones_DetModel> Versiones_Det { get; set; }
+        public virtual DbSet<VtoctacteModel> Vtoctacte { get; set; }
         public virtual DbSet<VisitasModel> Visitas { get; set; }
         public virtual DbSet<Visitas_MovModel> Visitas_Mov { get; set; }
         public virtual DbSet<Visita_X_TurnosModel> Visita_X_Turnos { get; set; }
