@@ -380,6 +380,7 @@ namespace SabioDbContext
         public virtual DbSet<SerialesModel> Seriales { get; set; }
         public virtual DbSet<Subrubros_ArtModel> Subrubros_Art { get; set; }
         public virtual DbSet<SucursalesModel> Sucursales { get; set; }
+        public virtual DbSet<SxZModel> SxZ { get; set; }
         public virtual DbSet<Tablas_ComproModel> Tablas_Compro { get; set; }
         public virtual DbSet<TalonariosModel> Talonarios { get; set; }
         public virtual DbSet<TarjetasModel> Tarjetas { get; set; }

@@ -45,6 +45,33 @@ namespace SabioDbContext
         [Descripcion(texto: "LBL:ID Mercado Pago")]
         public string Idmepa { get; set; }
 
+        // Columnas de logística de faenas (FaenasLogisticaService): depósito de la sucursal,
+        // código, marca (S/N), zona tarifaria, tipo de despacho y si es virtual (S/N).
+        [Display(Name = "Depósito")]
+        [Column("DEPOSI")]
+        [IsForeignKey(Tabla = "DEPOSITOS", Campo = "NUMERO")]
+        public Int16 Deposi { get; set; }
+
+        [Display(Name = "Código")]
+        [Column("CODSUC")]
+        public string Codsuc { get; set; }
+
+        [Display(Name = "Marca")]
+        [Column("MARCA")]
+        public string Marca { get; set; }
+
+        [Display(Name = "Zona")]
+        [Column("ZONA")]
+        public string Zona { get; set; }
+
+        [Display(Name = "Tipo de despacho")]
+        [Column("TIPDES")]
+        public string Tipdes { get; set; }
+
+        [Display(Name = "Es virtual")]
+        [Column("ESVIRT")]
+        public string Esvirt { get; set; }
+
         #endregion Properties
     }
 }

@@ -351,7 +351,7 @@ namespace SabioAPI.Services.Faenas
                     Deposito = f.Deposi,
                     Codigo = f.Codsuc ?? string.Empty,
                     Nombre = f.Nombre ?? f.Codsuc ?? string.Empty,
-                    Marca = f.Marca ?? string.Empty,
+                    Marca = f.Marca == "S",
                     Zona = f.Zona ?? string.Empty,
                     EsVirtual = f.Esvirt == "S"
                 },

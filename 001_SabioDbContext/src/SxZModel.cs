@@ -1,0 +1,27 @@
+#nullable disable
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using Comunes.Models;
+
+namespace SabioDbContext
+{
+    /// <summary>
+    /// Tarifa de flete por kilo de cada zona (SXZ), que la logística de faenas cruza con la
+    /// zona de cada sucursal (FaenasLogisticaService).
+    /// </summary>
+    [Table("SXZ")]
+    [Descripcion("Tarifa de flete por kilo de cada zona.")]
+    [ClavePrimaria("PK_SXZ")]
+    public class SxZModel
+    {
+        [IsPrimaryKey]
+        [Required]
+        [Display(Name = "Zona")]
+        [Column("ZONA")]
+        public string Zona { get; set; }
+
+        [Display(Name = "Precio por Kg")]
+        [Column("PREKG")]
+        public decimal? Prekg { get; set; }
+    }
+}
