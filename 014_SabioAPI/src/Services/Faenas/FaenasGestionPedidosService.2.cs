@@ -21,7 +21,7 @@ public partial class FaenasGestionPedidosService : FaenasServiceBase, IFaenasGes
         }
         try
         {
-            await using var db = afpw.CreateDbContext(GetAlias());
+            await using var db = _sabioDbContextFactory.CreateDbContext(GetAlias());
             // Mínimo y múltiplo viven en PARAMETROS.
             await UpsertParametro(db, "PEDMINMED", "Minimo medias pedido semanal",
                 Math.Max(1, request.Minimo));
@@ -70,7 +70,7 @@ public partial class FaenasGestionPedidosService : FaenasServiceBase, IFaenasGes
         var response = new CronogramaBocasPantallaResponseDTO { Success = true };
         try
         {
-            await using var db = afpw.CreateDbContext(GetAlias());
+            await using var db = _sabioDbContextFactory.CreateDbContext(GetAlias());
             await using var ped = FaePedidosContext.Desde(db);
             if (ped is null)
             {
@@ -91,7 +91,7 @@ public partial class FaenasGestionPedidosService : FaenasServiceBase, IFaenasGes
             response.Formas = await ListarFormasAsync(ped);
             response.Calidades = await ListarCalidadesAsync(ped);
             response.Bocas = await ListarBocasAsync(db, ped, false);
-            response.PuedeGrabar = await PuedeGrabarModuloAsync(afpx);
+            response.PuedeGrabar = await PuedeGrabarModuloAsync(_sistemaConfigService);
             return response;
         }
         catch (Exception ex)
@@ -114,7 +114,7 @@ public partial class FaenasGestionPedidosService : FaenasServiceBase, IFaenasGes
                 return FallarParametro(response, "Elegí una boca.");
             }
 
-            await using var db = afpw.CreateDbContext(GetAlias());
+            await using var db = _sabioDbContextFactory.CreateDbContext(GetAlias());
             await using var ped = FaePedidosContext.Desde(db);
             if (ped is null)
             {
@@ -188,7 +188,7 @@ public partial class FaenasGestionPedidosService : FaenasServiceBase, IFaenasGes
                 return FallarParametro(response, "Elegí una boca.");
             }
 
-            await using var db = afpw.CreateDbContext(GetAlias());
+            await using var db = _sabioDbContextFactory.CreateDbContext(GetAlias());
             await using var ped = FaePedidosContext.Desde(db);
             if (ped is null)
             {

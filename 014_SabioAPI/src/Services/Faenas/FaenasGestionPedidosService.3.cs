@@ -8,7 +8,7 @@ namespace SabioAPI.Services.Faenas;
 
 // ProcesamientoPedidos (ped/*.p 01431):
 // semana de trabajo Lun-Vie (qpeds/qpedh); pedido por boca y semana
-public partial class FaenasGestionPedidosService(ISabioDbContextFactory dbFactory) : FaenasServiceBase(dbFactory), IFaenasGestionPedidosService
+public partial class FaenasGestionPedidosService : FaenasServiceBase, IFaenasGestionPedidosService
 {
     // tab de encargado del DP11 copiar cronograma
     public async Task<PedidoAccionResponseDTO> CopiarCronogramaBocaAsync(CronogramaBocaCopiarRequestDTO request)
@@ -28,7 +28,7 @@ public partial class FaenasGestionPedidosService(ISabioDbContextFactory dbFactor
 
         try
         {
-            await using var db = dbFactory.CreateDbContext(this.GetAlias());
+            await using var db = _sabioDbContextFactory.CreateDbContext(this.GetAlias());
             await using var ped = FaePedidosContext.Desde(db);
 
             // A missing orders catalog is reported as a parameter failure, not as an exception.

@@ -35,7 +35,7 @@ namespace SabioAPI.Services.Faenas
                     return new PedidoPdfArchivo { Respuesta = FallarParametro(respuesta, "Elegí una boca.") };
                 }
 
-                SabioDbContext.SabioDbContext db = afpw.CreateDbContext(GetAlias());
+                SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(GetAlias());
                 string empresa;
                 Fae_SemanasModel? semanaRegistro;
                 try

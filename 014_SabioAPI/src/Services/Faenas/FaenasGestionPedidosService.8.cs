@@ -23,7 +23,7 @@ namespace SabioAPI.Services.Faenas
                 // With no week given, today is used; the time part is dropped so the lookup and
                 // the header filter match on the date alone.
                 DateTime inicio = (semana ?? DateTime.Today).Date;
-                await using SabioDbContext.SabioDbContext ctx = _dbFactory.CreateDbContext(GetAlias());
+                await using SabioDbContext.SabioDbContext ctx = _sabioDbContextFactory.CreateDbContext(GetAlias());
                 Fae_SemanasModel? semanaRow = await BuscarSemanaAsync(ctx, inicio);
                 // When a week row is found, its start date replaces the requested date, so a date
                 // in the middle of a week reports the whole week from its first day.

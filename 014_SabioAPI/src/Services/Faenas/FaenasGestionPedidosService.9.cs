@@ -23,14 +23,14 @@ namespace SabioAPI.Services.Faenas
                 // With no week given, today is used. The response week snaps to the operational
                 // week's start date when one is found.
                 var semanaTarget = semana?.Date ?? DateTime.Today.Date;
-                await using (var afp = _contextFactory.CreateDbContext(GetAlias()))
+                await using (var afp = _sabioDbContextFactory.CreateDbContext(GetAlias()))
                 {
                     var semanaOp = await BuscarSemanaAsync(afp, semanaTarget);
                     response.Semana =
                         semanaOp?.Fecdes.Date ?? semanaTarget;
                     response.EsAdmin = EsUsuarioRoot();
                     response.PuedeGrabar =
-                        await PuedeGrabarModuloAsync(_cuentaUsuario);
+                        await PuedeGrabarModuloAsync(_sistemaConfigService);
 
                     await using var d = FaePedidosContext.Desde(afp);
                     if (d == null)
