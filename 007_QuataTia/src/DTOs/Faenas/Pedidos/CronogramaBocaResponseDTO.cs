@@ -4,10 +4,10 @@ namespace QuataTia.DTOs.Faenas.Pedidos;
 
 public class CronogramaBocaResponseDTO : ResponseModelDTO
 {
-    public string Calidad { get; set; } = string.Empty;
-    public string Celdas { get; set; } = string.Empty;
+    public int Calidad { get; set; }
+    public List<PedidoDisponibleDTO> Celdas { get; set; } = new();
     public int Cuenta { get; set; }
     public bool EsPropio { get; set; }
-    public string FormasObligatorias { get; set; } = string.Empty;
+    public List<int> FormasObligatorias { get; set; } = new();
     public string Nombre { get; set; } = string.Empty;
 }

@@ -4,8 +4,8 @@ namespace QuataTia.DTOs.Faenas.Pedidos;
 
 public class CronogramaBocasPantallaResponseDTO : ResponseModelDTO
 {
-    public string Bocas { get; set; } = string.Empty;
-    public string Calidades { get; set; } = string.Empty;
-    public string Formas { get; set; } = string.Empty;
+    public List<PedidoBocaDTO> Bocas { get; set; } = new();
+    public List<PedidoCalidadDTO> Calidades { get; set; } = new();
+    public List<PedidoFormaDTO> Formas { get; set; } = new();
     public bool PuedeGrabar { get; set; }
 }

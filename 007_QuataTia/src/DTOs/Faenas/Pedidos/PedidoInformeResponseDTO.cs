@@ -5,7 +5,7 @@ namespace QuataTia.DTOs.Faenas.Pedidos;
 public class PedidoInformeResponseDTO : ResponseModelDTO
 {
     public List<short> DiasFaena { get; set; } = new();
-    public string OrigenesPendientes { get; set; } = string.Empty;
+    public List<FaenaOrigenHuecoDTO> OrigenesPendientes { get; set; } = new();
     public List<string> PlantaColumnasFaena { get; set; } = new();
     public List<PedidoInformeFilaDTO> PlantaPorCalidad { get; set; } = new();
     public List<PedidoInformeProduccionDTO> PlantaProduccion { get; set; } = new();

@@ -5,12 +5,12 @@ namespace QuataTia.DTOs.Faenas.Pedidos;
 public class PedidoPantallaResponseDTO : ResponseModelDTO
 {
     public List<string> Advertencias { get; set; } = new();
-    public string? Boca { get; set; }
+    public PedidoBocaDTO? Boca { get; set; }
     public List<PedidoBocaDTO> Bocas { get; set; } = new();
     public IReadOnlyList<short> Calendario { get; set; }
     public int Calidad { get; set; }
     public List<PedidoCalidadDTO> Calidades { get; set; } = new();
-    public string Complementos { get; set; } = string.Empty;
+    public List<PedidoComplementoDTO> Complementos { get; set; } = new();
     public List<short> DiasFaena { get; set; } = new();
     public List<string> Errores { get; set; } = new();
     public bool EsAdmin { get; set; }
@@ -19,7 +19,7 @@ public class PedidoPantallaResponseDTO : ResponseModelDTO
     public Dictionary<short, List<int>> FormasPorDia { get; set; } = new();
     public int MediasPedidas { get; set; }
     public Dictionary<short, decimal> MediasPorDia { get; set; } = new();
-    public bool? Minimo { get; set; }
+    public int? Minimo { get; set; }
     public int? Multiplo { get; set; }
     public List<PedidoDisponibleDTO> Origenes { get; set; } = new();
     public PedidoSemanaDTO Pedido { get; set; }
