@@ -19,6 +19,12 @@ public class GrabarNoConErrorCampoDTO
     /// <summary>Clave de la fila de la grilla a la que apunta el error; vacía para un campo de cabecera.</summary>
     public string FilaKey { get; set; } = string.Empty;
 
+    /// <summary>Nombre del campo obligatorio que falta, para mostrar.</summary>
+    public string Nombre { get; set; } = string.Empty;
+
+    /// <summary>Tipo de control del campo ("text", "lineas" ...).</summary>
+    public string Tipo { get; set; } = string.Empty;
+
 }
 
 

@@ -43,6 +43,16 @@ public class LineaCarritoConArticuloDTO
 
     public short CtrRegOrigen { get; set; }
 
+    /// <summary>
+    /// Código de la alícuota de IVA elegida en el combo de la línea (AlicuotaIvaDTO.Codigo).
+    /// </summary>
+    public string? AlicuotaIvaCodigo { get; set; }
+
+    /// <summary>
+    /// Presentación del artículo para mostrar: "CAJA X 12" o la unidad.
+    /// </summary>
+    public string? PresentacionArticulo { get; set; }
+
 
 
     /// <summary>

@@ -134,5 +134,51 @@ namespace SabioAPI.Services.Domain
         });
       }
     }
+
+    /// <summary>
+    /// Graba el comprobante armado desde el carrito: la cabecera y las líneas calculadas pasan a un
+    /// GrabarNoConRequest que graba GrabarNoConAsync; con limpiarCarrito, lo grabado sale del carrito de la cuenta.
+    /// Devuelve (número interno grabado, error).
+    /// </summary>
+    private async Task<(int nroComprobante, string error)> GrabarNoConCoreAsync(
+        SabioDbContext.SabioDbContext db, bool grabarDirecto, string alias, GrabarNoConRequest request, int cuentaId,
+        ComprobanteNoContableConfigDTO configParam, short responsable, string sesionId, int userId,
+        List<GrabarNoConLineaDTO> lineDTOs, List<LineaCarritoConArticuloDTO> lineDTOsConImpuestos, CabeceraComprobanteNoContableDTO cab,
+        short etapa, List<GrabarNoConLineaDTO> linesToDelete, List<GrabarNoConLineaDTO> LineasISalida, bool limpiarCarrito,
+        string obsolmedornes, string titula, bool forzarActPrecios)
+    {
+      request ??= new GrabarNoConRequest
+      {
+        CodigoComprobante = cab.Compro,
+        Cabecera = new GrabarNoConCabeceraDTO
+        {
+          Ctacte = cuentaId, Fecha = cab.Fecha, Fecven = cab.Fecven, Moneda = cab.Moneda, Tasa = cab.Tasa, Lispre = cab.Lispre,
+          Vended = cab.Vended, Estado = etapa, Deposi = cab.Deposi, Observ = string.IsNullOrWhiteSpace(obsolmedornes) ? cab.Observ : obsolmedornes,
+          Titula = string.IsNullOrWhiteSpace(titula) ? cab.Titula : titula, Atenci = cab.Atenci, Neto1 = cab.Neto1, Neto2 = cab.Neto2,
+          Nograb = cab.Nograb, Iva1 = cab.Iva1, Iva2 = cab.Iva2, Alicu1 = cab.Alicu1, Alicu2 = cab.Alicu2, Descue = cab.Descue,
+          Impint = cab.Impint, Pordes = cab.Pordes, Strdes = cab.Strdes, Cencos = cab.Cencos, Total = cab.Total, DomicilioCuenta = cab.DomicilioCuenta,
+          Transporte = cab.Transporte, Chofer = cab.Chofer, Vehiculo = cab.Vehiculo, Obra = cab.Obra
+        },
+        Lineas = lineDTOs ?? lineDTOsConImpuestos.Select((l, i) => new GrabarNoConLineaDTO
+        {
+          Orden = (short)(i + 1), Codart = l.CodArt, Descri = l.Descripcion, Cantid = l.Cantidad, Preuni = l.Articulo.PrecioUnitario,
+          Iva = l.Articulo.PorcentajeIVA, Descue = l.Articulo.Descuento, Strdes = l.Articulo.StringDescuentos, Cosrep = l.Articulo.CostoReposicion,
+          Impint = l.Articulo.MontoImpInt, Lispre = l.Articulo.ListaPreciosUsada, Ubicar = l.Articulo.Ubicacion, Presen = l.Presen == 0m ? 1m : l.Presen,
+          NoImprime = l.NoImprime, Peso = l.Articulo.Peso, BonificacionMaxima = l.Articulo.BonificacionMaxima
+        }).ToList()
+      };
+
+      GrabarNoConResponse grabado = await GrabarNoConAsync(request, grabarDirecto);
+      if (!grabado.Success)
+        return (0, grabado.Error ?? string.Join(" ", grabado.ErroresValidacion ?? new List<string>()));
+
+      if (limpiarCarrito)
+      {
+        var codigos = request.Lineas.Select(l => l.Codart.Trim()).ToList();
+        db.Carrito.RemoveRange(await db.Carrito.Where(c => c.Cliente == cuentaId && codigos.Contains(c.Codart)).ToListAsync());
+        await db.SaveChangesAsync();
+      }
+      return (grabado.Numint, string.Empty);
+    }
   }
 }

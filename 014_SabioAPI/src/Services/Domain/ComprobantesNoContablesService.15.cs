@@ -17,7 +17,7 @@ namespace SabioAPI.Services.Domain
     public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprobantesNoContablesService
     {
         public async Task<ComprobanteNoContableEnCarritoDTO> ObtenerComprobanteNoContableGrabadoAsync(
-            int numint, string codigoComprobante)
+            string codigoComprobante, int numint)
         {
             var response = new ComprobanteNoContableEnCarritoDTO { Success = false };
             try
@@ -126,21 +126,21 @@ namespace SabioAPI.Services.Domain
                     var linea = MapearDetalleNoConGrabado(row);
                     // VAT rate fields are cleared on every loaded line.
                     linea.AlicuotaIvaCodigo = null;
-                    linea.PorcentajeIva = null;
+                    linea.Articulo.PorcentajeIVA = 0m;
 
-                    if (!string.IsNullOrEmpty(row.Lista))
-                        linea.ListaUtilizada = row.Lista;
+                    if (row.Lispre > 0)
+                        linea.Articulo.ListaPreciosUsada = row.Lispre;
 
-                    if (!string.IsNullOrEmpty(linea.CodigoArticulo))
+                    if (!string.IsNullOrEmpty(linea.CodArt))
                     {
                         if (impintPorRenglon.TryGetValue(row.Numint, out var montoCalc))
                         {
-                            linea.MontoImpInt = montoCalc;
+                            linea.Articulo.MontoImpInt = montoCalc;
                         }
 
-                        if (presentacionPorCodigo.TryGetValue(linea.CodigoArticulo.Trim(), out var art))
+                        if (presentacionPorCodigo.TryGetValue(linea.CodArt.Trim(), out var art))
                         {
-                            linea.UnidadArticulo = art.Unidad;
+                            linea.Articulo.Unidad = art.Unidad;
                             var cantidadArticulo = art.Cantid ?? 0m;
                             // A pack quantity above 1 is shown as a box label, for example Cantid
                             // 12 gives "CAJA X 12". Otherwise the plain unit is shown, and a
@@ -233,6 +233,44 @@ namespace SabioAPI.Services.Domain
                 response.Error = new ErrorModelDTO { StatusCode = 500, ErrorTitle = ex.Message };
                 return response;
             }
+        }
+
+        /// <summary>
+        /// Un renglón grabado de Detmovnoconart como línea del carrito: Descue es porcentaje y el IVA
+        /// se suma sobre el neto (precio 100, descuento 10, IVA 21: neto 90, final 108,9).
+        /// </summary>
+        private static LineaCarritoConArticuloDTO MapearDetalleNoConGrabado(DetmovnoconartModel row)
+        {
+            decimal cantidad = row.Cantid ?? 0m, precio = row.Preuni ?? 0m, descuento = row.Descue ?? 0m, iva = row.Iva ?? 0m;
+            decimal neto = precio * (1m - descuento / 100m);
+            return new LineaCarritoConArticuloDTO
+            {
+                Cantidad = cantidad,
+                Presen = row.Presen ?? 0m,
+                UnidadesPorBulto = PresentacionLineaCalculo.UnidadesPorBultoGrabado(cantidad, row.Presen ?? 0m),
+                NoImprime = (row.Noimpr ?? 0) != 0,
+                Subtotal = cantidad * neto * (1m + iva / 100m),
+                Fecha = row.Fecent ?? DateTime.Today,
+                NumintRenglon = row.Numint,
+                Articulo = new LineaArticuloDTO
+                {
+                    CodigoArticulo = (row.Codart ?? string.Empty).Trim(),
+                    Descripcion = row.Descri ?? string.Empty,
+                    PrecioUnitario = precio,
+                    PrecioFinal = precio * (1m + iva / 100m),
+                    Descuento = descuento,
+                    PorcentajeIVA = iva,
+                    StringDescuentos = row.Strdes ?? string.Empty,
+                    CostoReposicion = row.Cosrep ?? 0m,
+                    MontoNeto = neto,
+                    MontoDtoLinea = precio - neto,
+                    ImpIvaUnitario = neto * iva / 100m,
+                    TotIvaUnitario = neto * (1m + iva / 100m),
+                    Peso = row.Peso ?? 0m,
+                    Ubicacion = row.Ubicar,
+                    ListaPreciosUsada = row.Lispre
+                }
+            };
         }
     }
 }

@@ -35,7 +35,7 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
         var camposFaltantes = new List<GrabarNoConErrorCampoDTO>();
 
         var cab = request.Cabecera!;
-        var codigo = cab.Codigo?.Trim() ?? string.Empty;
+        var codigo = request.CodigoComprobante?.Trim() ?? string.Empty;
 
         // Every required-field failure goes through here, so the message list and the field list
         // stay in step.
@@ -50,18 +50,18 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
             });
         }
 
-        if (string.IsNullOrWhiteSpace(cab.Codigo)) AddError("codigo", "Codigo");
+        if (string.IsNullOrWhiteSpace(request.CodigoComprobante)) AddError("codigo", "Codigo");
         if (cab.Nrocom == 0) AddError("nrocom", "Nrocom");
         if (cab.Fecha == default) AddError("fecha", "Fecha");
-        if (cab.Cuenta == 0) AddError("cuenta", "Cuenta");
+        if (cab.Ctacte == 0) AddError("cuenta", "Cuenta");
         // Warehouse is only demanded when it is shown and the Paiol flow is off. With Paiol the
         // Obra/Punvta pair below is required instead.
-        if ((cab.Deposito <= 0) && config.MuestraDeposito && !config.PidePaiol) AddError("deposito", "Deposito");
+        if ((cab.Deposi <= 0) && config.MuestraDepositos && !config.PidePaiol) AddError("deposito", "Deposito");
         if (cab.Cuit == 0) AddError("cuit", "Cuit");
 
         if (config.PidePaiol && RequierePaiol(config))
         {
-            if (cab.ObraId <= 0) AddError("idObra", "Obra");
+            if ((cab.Obra ?? 0) <= 0) AddError("idObra", "Obra");
             if (string.IsNullOrWhiteSpace(cab.Punvta)) AddError("punvta", "Paiol");
         }
 
@@ -238,32 +238,6 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
         short depositoCab)
     {
         return null;
-    }
-
-    public async Task<ComprobanteNoContableEnCarritoDTO?> ObtenerComprobanteNoContableGrabadoAsync(
-        string codigoComprobante,
-        int numint)
-    {
-        try
-        {
-            // The tenant database comes from the "Alias" claim, lowercased. Without it, the method
-            // returns null instead of failing.
-            var alias = _contextAccessor.HttpContext?.User?.Claims
-                .FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLowerInvariant();
-
-            if (string.IsNullOrEmpty(alias))
-            {
-                return null;
-            }
-
-            await using var db = _sabioDbContextFactory.CreateDbContext(alias);
-            return await db.ObtenerCargaComprobanteNoContableAsync(codigoComprobante, numint);
-        }
-        catch (Exception ex)
-        {
-            MyLogger.logger.Error(ex, "Error en ObtenerComprobanteNoContableGrabadoAsync");
-            return null;
-        }
     }
 
     public async Task<NoConCuentaInfoDTO?> ObtenerCuentaInfoNoConAsync(int cuentaId)
