@@ -42,4 +42,13 @@ public class FiltroArticulosModel
     public short? NOVEDADES { get; set; } = 0;
     public int? ATRIB_NUM { get; set; }
     public int? ATRIB_OPCION { get; set; }
+    public int Rid { get; set; }
+    public bool? SoloCodart { get; set; }
+    public bool? ConResultado { get; set; }
+    public bool? SoloNuevos { get; set; }
+    public bool? ConFoto { get; set; }
+    public bool? OfertaDelPeriodo { get; set; }
+    public bool? EsPromocion { get; set; }
+    public List<string>? Cod1List { get; set; }
+    public List<string>? Cod2List { get; set; }
 }

@@ -281,7 +281,7 @@ namespace SabioAPI.Services
                     Listas = new NomtasPreciosArticuloModel()
                 };
             }
-            var baseBlk = db.V_CatalogoModel.AsNoTracking()
+            var baseBlk = db.V_Catalogo.AsNoTracking()
                 .Where(a => list.Contains((a.Codart ?? "").ToUpper().Trim()))
                 .Select(x => new SabioAPI.Services.Domain.DatosBasePrecio
                 {
@@ -311,7 +311,7 @@ namespace SabioAPI.Services
             // The lookup ignores case and outer spaces. Only the first match is used, with query
             // filters turned off.
             var clave = codart.Trim().ToUpperInvariant();
-            var art = await db.V_CatalogoModel
+            var art = await db.V_Catalogo
                 .AsNoTracking()
                 .IgnoreQueryFilters()
                 .FirstOrDefaultAsync(a => (a.Codart ?? "").ToUpper().Trim() == clave);
@@ -328,7 +328,7 @@ namespace SabioAPI.Services
                 .IgnoreQueryFilters()
                 .Where(c => c.CODCOMP == art.Codart || c.CODCOMP == "*FAM*" + art.Rubro)
                 .Join(
-                    db.V_CatalogoModel.AsNoTracking().IgnoreQueryFilters(),
+                    db.V_Catalogo.AsNoTracking().IgnoreQueryFilters(),
                     comp => comp.CODART,
                     prod => prod.Codart,
                     (comp, prod) => new ArticuloABMAccesorioDTO

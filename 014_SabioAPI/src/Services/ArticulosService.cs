@@ -98,7 +98,7 @@ namespace SabioAPI.Services
 
                     if (ningunModificadorTerminoSecundario)
                     {
-                        // CODIGO.EXACTO changes the caller's filtros object. Its TextoArticulo is
+                        // CODIGO.EXACTO changes the caller's filtros object. Its DESCRI (article text) is
                         // cleared before paging, so later use of the same filtros sees the text
                         // filter removed.
                         if (etiquetaTrim == "CODIGO.EXACTO")
@@ -106,7 +106,7 @@ namespace SabioAPI.Services
                             // Con CODIGO.EXACTO se remueve el filtro de texto de artículo
                             // antes de resolver la paginación por código.
                             if (filtros != null)
-                                filtros.TextoArticulo = null;
+                                filtros.DESCRI = null;
                         }
                         else
                         {
@@ -144,7 +144,7 @@ namespace SabioAPI.Services
                 
                 // An empty page returns an empty product list with no totals and no pricing.
                 if (!codarts.Any())
-                    return new ProductoResponseDTO { Productos = new List<Producto>() };
+                    return new ProductoResponseDTO { ListaProductos = new List<Producto>() };
 
                 // ── Segunda query: traer solo los códigos de la página ───
                 var data = await query
@@ -155,12 +155,12 @@ namespace SabioAPI.Services
                 var productos = new List<Producto>();
 
                 // The paginator path runs only on page 0 or 1, with filtros present, no Rid, no
-                // promotion, SoloCodart not true, and a first entry in Codarts.
+                // promotion, SoloCodart not true, and a first entry in CODARTS.
                 if ((nroPagina == 0 || nroPagina == 1) && filtros != null && 
                     (filtros.Rid == 0 && filtros.EsPromocion != true && 
                     (filtros.SoloCodart == false || filtros.SoloCodart == null)))
                 {
-                    var encodart = filtros?.Codarts?.FirstOrDefault()?.ToUpper();
+                    var encodart = filtros?.CODARTS?.FirstOrDefault()?.ToUpper();
                     if (encodart != null)
                     {
                         PaginadorData paginadorData = new PaginadorData();
@@ -200,7 +200,7 @@ namespace SabioAPI.Services
                 productos.AddRange(productosModel);
 
                 // Quitar duplicados según código
-                productos = productos.GroupBy(p => p.CodArt)
+                productos = productos.GroupBy(p => p.CODART)
                                      .Select(g => g.First())
                                      .ToList();
 
@@ -218,8 +218,8 @@ namespace SabioAPI.Services
                 // whole filter. TotalPaginas is always 1.
                 return new ProductoResponseDTO
                 {
-                    Productos = productos,
-                    TotalRegistros = data.Count,
+                    ListaProductos = productos,
+                    TotalCount = data.Count,
                     PaginaActual = (int)nroPagina,
                     TotalPaginas = 1,
                 };
@@ -571,16 +571,16 @@ namespace SabioAPI.Services
                     // Codes are matched after trimming and uppercasing. A product with no forced
                     // price keeps its current values.
                     var match = preciosForzados.FirstOrDefault(k =>
-                        k.Codart != null && prod.CodArt != null &&
-                        k.Codart.Trim().ToUpperInvariant() == prod.CodArt.Trim().ToUpperInvariant());
+                        k.Codart != null && prod.CODART != null &&
+                        k.Codart.Trim().ToUpperInvariant() == prod.CODART.Trim().ToUpperInvariant());
 
                     if (match == null) continue;
 
                     var precioForzado = (decimal)match.Precio;
                     prod.FotoSinPrecio = false;
 
-                    if (prod.PrecioBase.HasValue)
-                        prod.Bonificacion = (float)(prod.PrecioBase.Value - precioForzado);
+                    if (((decimal?)prod.PRELIS).HasValue)
+                        prod.BONI = (prod.PRELIS - precioForzado);
 
                     foreach (var unidad in prod.Unidades)
                     {
@@ -608,8 +608,8 @@ namespace SabioAPI.Services
             foreach (var prod in productos)
             {
                 var prodUnidades = preciosUnidades
-                    .Where(k => k.Codart != null && prod.CodArt != null &&
-                                k.Codart.ToUpperInvariant().Trim() == prod.CodArt.ToUpperInvariant().Trim())
+                    .Where(k => k.Codart != null && prod.CODART != null &&
+                                k.Codart.ToUpperInvariant().Trim() == prod.CODART.ToUpperInvariant().Trim())
                     .ToList();
 
                 // A product with no price rows is skipped and does not change found.
@@ -633,11 +633,11 @@ namespace SabioAPI.Services
                     unidad.Modo = precioUnidad.ModoPrecio;
                     unidad.Detalle = precioUnidad.Detalle;
 
-                    if (prod.PrecioBase.HasValue)
+                    if (((decimal?)prod.PRELIS).HasValue)
                     {
-                        // Bonificacion is overwritten for each unit, so the last priced unit
+                        // BONI is overwritten for each unit, so the last priced unit
                         // decides it.
-                        prod.Bonificacion = (float)(prod.PrecioBase.Value - unidad.Precio);
+                        prod.BONI = (prod.PRELIS - unidad.Precio);
                     }
                 }
             }

@@ -111,6 +111,7 @@ namespace Comunes.Models.Stock
         /// The only string here defaulting to empty; the others start as null.
         /// </summary>
         public string CADENATRM { get; set; } = string.Empty;
+        public bool FotoSinPrecio { get; set; }
 
 
     }

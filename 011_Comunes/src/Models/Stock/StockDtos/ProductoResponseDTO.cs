@@ -12,5 +12,7 @@ namespace Comunes.Models.Stock.StockDtos
     {
         public int TotalCount { get; set; }
         public List<Producto> ListaProductos { get; set; } = new List<Producto>();
+        public int PaginaActual { get; set; }
+        public int TotalPaginas { get; set; }
     }
 }
