@@ -49,6 +49,7 @@ namespace SabioDbContext
         public virtual DbSet<Articulos_Meli_EventsModel> Articulos_Meli_Events { get; set; }
         public virtual DbSet<Articulos_X_ProveedorModel> Articulos_X_Proveedor { get; set; }
         public virtual DbSet<ArticulosBaseModel> ArticulosBase { get; set; }
+        public virtual DbSet<ArticulosUtilizaEnModel> ArticulosUtilizaEnModel { get; set; }
         public virtual DbSet<AsientosModel> Asientos { get; set; }
         public virtual DbSet<AsientosmodelosModel> Asientosmodelos { get; set; }
         public virtual DbSet<AsixcajaModel> Asixcaja { get; set; }
@@ -92,6 +93,7 @@ namespace SabioDbContext
         public virtual DbSet<CodbancosModel> Codbancos { get; set; }
         public virtual DbSet<Codigos_CashModel> Codigos_Cash { get; set; }
         public virtual DbSet<Codigos_RetencionesModel> Codigos_Retenciones { get; set; }
+        public virtual DbSet<ComposicionModel> Composicion { get; set; }
         public virtual DbSet<Composicion_ArtModel> Composicion_Art { get; set; }
         public virtual DbSet<ComprafisiModel> Comprafisi { get; set; }
         public virtual DbSet<ComprascabModel> Comprascab { get; set; }
@@ -272,6 +274,7 @@ namespace SabioDbContext
         public virtual DbSet<InformesModel> Informes { get; set; }
         public virtual DbSet<IntellireportModel> Intellireport { get; set; }
         public virtual DbSet<LetrasModel> Letras { get; set; }
+        public virtual DbSet<LinksXTipoModel> LinksXTipo { get; set; }
         public virtual DbSet<ListapreciosModel> Listaprecios { get; set; }
         public virtual DbSet<LocalidadesModel> Localidades { get; set; }
         public virtual DbSet<Lock_RequestModel> Lock_Request { get; set; }
@@ -282,6 +285,7 @@ namespace SabioDbContext
         public virtual DbSet<MarcaModel> Marca { get; set; }
         public virtual DbSet<Maximos_X_DepositosModel> Maximos_X_Depositos { get; set; }
         public virtual DbSet<ModeloModel> Modelo { get; set; }
+        public virtual DbSet<ModeloBarrasModel> ModeloBarras { get; set; }
         public virtual DbSet<MoncmovvigenmpleModel> Moncmovvigenmple { get; set; }
         public virtual DbSet<MoncmovvigenppleModel> Moncmovvigenpple { get; set; }
         public virtual DbSet<MonedasModel> Monedas { get; set; }
@@ -378,6 +382,7 @@ namespace SabioDbContext
         public virtual DbSet<Rutas_DetModel> Rutas_Det { get; set; }
         public virtual DbSet<SalidaexportacionesModel> Salidaexportaciones { get; set; }
         public virtual DbSet<SerialesModel> Seriales { get; set; }
+        public virtual DbSet<StockModel> Stock { get; set; }
         public virtual DbSet<Subrubros_ArtModel> Subrubros_Art { get; set; }
         public virtual DbSet<SucursalesModel> Sucursales { get; set; }
         public virtual DbSet<Tablas_ComproModel> Tablas_Compro { get; set; }
