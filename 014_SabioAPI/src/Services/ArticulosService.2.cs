@@ -210,5 +210,26 @@ namespace SabioAPI.Services
 				.ToListAsync();
 			return lista;
 		}
+
+		/// <summary>
+		/// Fila del listado ABM desde V_Catalogo: código, descripción, marca, rubro y alícuota de IVA.
+		/// </summary>
+		private static IQueryable<ArticuloABMListadoItemDTO> ProyectarListadoAbm(
+			IQueryable<SabioDbContext.V_CatalogoModel> query,
+			SabioDbContext.SabioDbContext db)
+			=> query.Select(x => new ArticuloABMListadoItemDTO
+			{
+				Codigo = x.Codart ?? string.Empty,
+				Descripcion = x.Descri ?? string.Empty,
+				MarcaNombre = x.Nommar ?? string.Empty,
+				RubroNombre = x.Nomrub ?? string.Empty,
+				AlicuotaIva = x.Iva ?? 0m
+			});
+
+		/// <summary>
+		/// Clave de caché del listado ABM por empresa y página (pagina y pageSize ya acotados).
+		/// </summary>
+		private static string BuildArticulosAbmCacheKey(string alias, ArticulosABMFiltrosDTO filtros, int pagina, int pageSize)
+			=> $"articulos:abm:{alias.ToLowerInvariant()}|{pagina}|{pageSize}";
     }
 }
