@@ -16,6 +16,7 @@ public class LinksXTipoModel
     [Required]
     [Display(Name = "Tipo")]
     [Column("TIPO")]
+    [DatabaseGenerated(DatabaseGeneratedOption.None)]
     public char Tipo { get; set; }
 
     [Display(Name = "Link")]
