@@ -97,7 +97,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
     // el grupo que sirve de molde, más lo que el pedido le sume
     if (!request.Todas && !string.IsNullOrWhiteSpace(request.CopiarDe))
     {
-      var (pack, mensaje) = await PackDeGrupoAsync(db, grupos, request.CopiarDe, ct);
+      var (pack, mensaje) = await ListarPantallasDeGrupoAsync(request.CopiarDe, grupos, db, ct);
       if (pack is null)
         return new UsuarioGrabarGrupoResultDTO { Success = false, Nombre = nombre, Mensaje = mensaje };
       // CopiarDe is ignored when Todas is set. The source group's screens are appended only where

@@ -145,7 +145,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
 
             if (aSacar.Count == 0 && gruposQueSaca.Count == 0)
             {
-                resultado.Mensaje = await DeDondeLoVeAsync(context, login, resuelto.Pantallas, gruposUsuario, ct);
+                resultado.Mensaje = await ExplicarAccesoPorGrupo(login, resuelto.Pantallas, gruposUsuario, context, ct);
                 return resultado;
             }
 

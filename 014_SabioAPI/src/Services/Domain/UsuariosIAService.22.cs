@@ -12,7 +12,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
     /// <summary>
     /// Resuelve las pistas en pantallas OTORGABLES de la base, de más directa a menos: capacidad explícita, código exacto (también el de una pantalla oculta en el menú), texto emparejado contra el nombre, la descripción y la carpeta, y por último, palabra a palabra, devolviendo las pantallas cuyo nombre, descripción, carpeta o código contiene todas. Las pantallas de bloque no se otorgan: se reportan aparte. Sin coincidencia, las pantallas similares que la base sí tiene.
     /// </summary>
-    private async Task<(List<UsuarioPantallaFilaDTO> resueltas, List<string> noEncontradas, List<string> reservadas)> ResolverPantallas(
+    private async Task<(List<UsuarioPantallaFilaDTO> resueltas, List<string> noEncontradas, List<string> reservadas)> ResolverPantallasEmpresaAsync(
         SabioDbContext.SabioDbContext db, IReadOnlyList<string> pistas, CancellationToken ct) {
         var todas = await db.Usecase.AsNoTracking().Select(u => new {
             u.Codigo, u.Label, u.Descri, u.Rama, u.Nodo,
@@ -20,7 +20,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
         }).ToListAsync(ct);
         // Hidden screens are left out of text matching, so they can only be reached by their exact
         // code.
-        var otorgables = todas.Where(u => !(u.Oculta ?? false) && EsPantallaOtorgable(u.Codigo)).ToList();
+        var otorgables = todas.Where(u => !(u.Oculta ?? false) && EsPantallaOtorgable(u.Codigo, u.Bloque)).ToList();
         var arboles = (await db.Arbol.AsNoTracking()
                 .Select(a => new { a.Codigo, a.Label, a.Padre }).ToListAsync(ct))
                 .Where(a => !string.IsNullOrWhiteSpace(a.Codigo))
@@ -47,7 +47,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
             var exacta = carpetas.FirstOrDefault(c => c.Codigo.Equals(pista.Trim(), StringComparison.OrdinalIgnoreCase));
             if (exacta is not null) { Agregar(exacta.Codigo, exacta.Label, exacta.Carpeta, $"código «{pista}»", exacta.Bloque); continue; }
             var oculta = todas.FirstOrDefault(u => (u.Codigo ?? "").Trim().Equals(pista.Trim(), StringComparison.OrdinalIgnoreCase)
-                                                    && u.Oculta == true && EsPantallaOtorgable(u.Codigo));
+                                                    && u.Oculta == true && EsPantallaOtorgable(u.Codigo, u.Bloque));
             if (oculta is not null) {
                 var codigoOculta = (oculta.Codigo ?? "").Trim();
                 var nombreOculta = string.IsNullOrWhiteSpace(oculta.Label) ? (oculta.Descri ?? "").Trim() : oculta.Label.Trim();

@@ -11,6 +11,7 @@ namespace SabioAPI.Services.Domain
         public async Task<List<UsuarioDiagnosticoFilaDTO>> DiagnosticarUsuariosAsync(
             List<short> numeros,
             bool incluirPantallas,
+            SabioDbContext.SabioDbContext db,
             CancellationToken ct)
         {
             // An empty list returns right away and skips every query.

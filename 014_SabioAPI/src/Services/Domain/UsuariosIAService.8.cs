@@ -17,7 +17,7 @@ namespace SabioAPI.Services.Domain
         /// <summary>
         /// Customers come first in the result, then salespeople, up to 30 in all.
         /// </summary>
-        private async Task<List<IdentidadExterna>> ObtenerIdentidadesExternasAsync(SabioDbContext.SabioDbContext db, string[] tokens, CancellationToken ct)
+        private static async Task<List<IdentidadExterna>> ObtenerIdentidadesExternasAsync(SabioDbContext.SabioDbContext db, string[] tokens, CancellationToken ct)
         {
             var salida = new List<IdentidadExterna>();
             var loginsInternos = await db.Usuarios.AsNoTracking().Select(u => new { u.Numero, u.Login }).ToListAsync(ct);

@@ -40,7 +40,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
         // Every user is loaded and scored in memory, so cost grows with the size of the table.
         List<UsuariosModel> todos = await usuarios.ToListAsync(ct);
         Dictionary<short, List<string>> gruposDe = await GruposPorUsuarioAsync(db, ct);
-        Dictionary<short, string> depositosDe = await DepositosPorNumeroAsync(db, ct);
+        Dictionary<short, string> depositosDe = await DiccionarioDepositos(db, ct);
 
         // Only scores of at least UmbralMejores are kept, sorted highest first, so the first entry
         // holds the top score.
@@ -49,7 +49,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
         List<UsuariosModel> internos = [.. puntajes.Select(x => x.U)];
         var top = puntajes.Count == 0 ? 0 : puntajes[0].Score;
         List<UsuariosModel> mejores = [.. puntajes.Where(x => x.Score == top).Select(x => x.U)];
-        var externos = await BuscarExternosAsync(db, upper, tokens, ct);
+        var externos = await ObtenerIdentidadesExternasAsync(db, tokens, ct);
         // A tie at the top score is broken only when exactly one tied user's collapsed login
         // equals the search text.
         if (mejores.Count > 1)

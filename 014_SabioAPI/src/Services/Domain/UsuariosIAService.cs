@@ -148,7 +148,7 @@ namespace SabioAPI.Services.Domain
                     CasoUsoAuditoria,
                     Left(obsolmedorn, 10000),
                     afectado == 0 ? null : afectado,
-                    ct: ct);
+                    cancellationToken: ct);
             }
             catch (Exception ex)
             {
