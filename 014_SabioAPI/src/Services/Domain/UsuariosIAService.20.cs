@@ -28,7 +28,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
 
         await using var db = _dbFactory.CreateDbContext(alias);
 
-        var hallada = await BuscarPersonaAsync(db, request.Login, request.Numero, soloInternos: true, ct);
+        var hallada = await BuscarPersonaAsync(db, request.Login, request.Numero, trackear: true, ct);
         if (hallada.Interno == null)
         {
             // With no single internal user found, the message covers exactly one external match,

@@ -8,11 +8,14 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
 {
     private const int UmbralMejores = 70;    // desde acá, candidato
 
+    /// <summary>El login como se compara con la pista en mayúsculas: sin blancos a los lados.</summary>
+    private static string Colapsa(string? login) => (login ?? "").Trim().ToUpperInvariant();
+
     /// <summary>
     /// Quién es esta persona (número o texto): identidad interna que mejor coincide, el resto de internos
     /// candidatos, las identidades externas, homónimos y duplicados. Solo consulta.
     /// </summary>
-    private static async Task<PersonaHallada> QuienEsAsync(SabioDbContext.SabioDbContext db, short? numero, string? texto, bool trackear, CancellationToken ct)
+    private static async Task<PersonaHallada> BuscarPersonaAsync(SabioDbContext.SabioDbContext db, string? texto, short? numero, bool trackear, CancellationToken ct)
     {
         IQueryable<UsuariosModel> usuarios = trackear ? db.Usuarios : db.Usuarios.AsNoTracking();
 
@@ -44,7 +47,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
 
         // Only scores of at least UmbralMejores are kept, sorted highest first, so the first entry
         // holds the top score.
-        List<(UsuariosModel U, int Score)> puntajes = [.. todos.Select(u => (u, Score: IdentScore(u, upper, tokens, gruposDe, depositosDe))).Where(x => x.Score >= UmbralMejores).OrderByDescending(x => x.Score)];
+        List<(UsuariosModel U, int Score)> puntajes = [.. todos.Select(u => (u, Score: ScoreInterno(u, upper, tokens, gruposDe.GetValueOrDefault(u.Numero, []), depositosDe.GetValueOrDefault(u.Deposi, "")))).Where(x => x.Score >= UmbralMejores).OrderByDescending(x => x.Score)];
 
         List<UsuariosModel> internos = [.. puntajes.Select(x => x.U)];
         var top = puntajes.Count == 0 ? 0 : puntajes[0].Score;
