@@ -11,6 +11,6 @@ public class UsuarioGrabarGrupoRequestDTO
     public string Quien { get; set; } = string.Empty;
     public List<string> Quienes { get; set; } = new();
     public IReadOnlyList<string> QuitaEtiquetas { get; set; }
-    public bool? SoloEsteGrupo { get; set; }
+    public bool SoloEsteGrupo { get; set; }
     public bool Todas { get; set; }
 }

@@ -9,7 +9,7 @@ public class UsuarioGrabarGrupoResultDTO
     public string Mensaje { get; set; } = string.Empty;
     public List<string> Miembros { get; set; } = new();
     public string Nombre { get; set; } = string.Empty;
-    public short Numero { get; set; }
+    public short? Numero { get; set; }
     public List<UsuarioPantallaFilaDTO> Pantallas { get; set; } = new();
     public List<string> Quita { get; set; } = new();
     public List<string> SinPersona { get; set; } = new();

@@ -88,7 +88,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
 
     (List<UsuarioPantallaFilaDTO> pantallas, List<string> noEncontradas, List<string> descartadas) resuelto;
     if (request.Todas)
-      resuelto = await ResolverTodasLasPantallasEmpresaAsync(db, ct);
+      resuelto = await ObtenerCatalogosProfundizadosAsync(db, ct);
     else if (pistas.Count == 0)
       resuelto = ([], [], []);
     else
@@ -327,4 +327,18 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
     return resultado;
   }
 
+  /// <summary>
+  /// El rótulo de cada código de pantalla: el del menú o, si no tiene, su descripción.
+  /// </summary>
+  private static async Task<Dictionary<string, string>> EtiquetasAsync(
+    SabioDbContext.SabioDbContext db, IEnumerable<string> codigos, CancellationToken ct)
+  {
+    var lista = codigos.ToList();
+    var filas = await db.Usecase.AsNoTracking()
+      .Where(u => lista.Contains(u.Codigo.Trim()))
+      .Select(u => new { u.Codigo, u.Label, u.Descri })
+      .ToListAsync(ct);
+    return filas.GroupBy(f => f.Codigo.Trim(), StringComparer.OrdinalIgnoreCase)
+      .ToDictionary(g => g.Key, g => EtiquetaODescripcion(g.First().Label, g.First().Descri), StringComparer.OrdinalIgnoreCase);
+  }
 }
