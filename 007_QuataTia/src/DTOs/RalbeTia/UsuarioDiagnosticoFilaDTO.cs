@@ -2,12 +2,12 @@ namespace QuataTia.DTOs.RalbeTia;
 
 public class UsuarioDiagnosticoFilaDTO
 {
-    public bool Activo { get; set; }
-    public string Area { get; set; } = string.Empty;
+    public DateTime? Activo { get; set; }
+    public short? Area { get; set; }
     public bool Bloqueado { get; set; }
     public bool ClaveVencidaPortal { get; set; }
     public int CuentasQueHeredan { get; set; }
-    public string Deposi { get; set; } = string.Empty;
+    public short Deposi { get; set; }
     public string? DeposiNombre { get; set; }
     public bool DepositoOk { get; set; }
     public int? DiasActivo { get; set; }
@@ -19,11 +19,11 @@ public class UsuarioDiagnosticoFilaDTO
     public List<string> Grupos { get; set; } = new();
     public string Login { get; set; } = string.Empty;
     public string Nombre { get; set; } = string.Empty;
-    public int Numero { get; set; }
+    public short Numero { get; set; }
     public List<string> PantallasSeguridad { get; set; } = new();
     public int PermisosParticulares { get; set; }
-    public string Ptovta { get; set; } = string.Empty;
+    public short Ptovta { get; set; }
     public bool TieneClaveUrl { get; set; }
-    public string Unineg { get; set; } = string.Empty;
+    public short? Unineg { get; set; }
     public int VendedoresQueHeredan { get; set; }
 }

@@ -8,11 +8,11 @@ namespace SabioAPI.Services.Domain
 {
     public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIAService
     {
-        public async Task<List<UsuarioDiagnosticoFilaDTO>> DiagnosticarUsuariosAsync(
-            List<short> numeros,
-            bool incluirPantallas,
+        public async Task<List<UsuarioDiagnosticoFilaDTO>> ArmarFilasAsync(
             SabioDbContext.SabioDbContext db,
-            CancellationToken ct)
+            List<short> numeros,
+            CancellationToken ct,
+            bool incluirPantallas = false)
         {
             // An empty list returns right away and skips every query.
             if (numeros.Count == 0)
