@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.RalbeTia;
 
 public class UsuarioPrepararWebRequestDTO
 {
-    public DateTime Activo { get; set; }
+    public DateTime? Activo { get; set; }
     public string? ClavePlano { get; set; }
     public short? Deposi { get; set; }
     public string Email { get; set; } = string.Empty;

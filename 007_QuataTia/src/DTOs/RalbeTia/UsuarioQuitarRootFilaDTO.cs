@@ -8,5 +8,5 @@ public class UsuarioQuitarRootFilaDTO
     public string Login { get; set; } = string.Empty;
     public string Motivo { get; set; } = string.Empty;
     public string Nombre { get; set; } = string.Empty;
-    public int Numero { get; set; }
+    public short Numero { get; set; }
 }

@@ -139,8 +139,8 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
                 // Template values fill only what the request left at zero. A depot, area or
                 // business unit that was named explicitly wins over the template's.
                 if (deposi == 0) deposi = p.Interno.Deposi;
-                if (area == 0) area = p.Interno.Area;
-                if (unineg == 0) unineg = p.Interno.Unineg;
+                if (area == 0) area = p.Interno.Area ?? 0;
+                if (unineg == 0) unineg = p.Interno.Unineg ?? 0;
 
                 var gruposCopiados = await _gestion.ConsultarGruposUsuarioAsync(alias, p.Interno.Numero, ct);
                 // Template groups come first and requested groups are appended. Distinct removes

@@ -25,6 +25,6 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
             .Select(u => new { u.Area, u.Unineg })
             .FirstOrDefaultAsync(ct);
 
-        return fila == null ? default : (fila.Area, fila.Unineg);
+        return fila == null ? default : (fila.Area ?? 0, fila.Unineg ?? 0);
     }
 }
