@@ -8,11 +8,14 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
 {
     private const int UmbralMejores = 70;    // desde acá, candidato
 
+    /// <summary>El login como se compara con la pista en mayúsculas: sin blancos a los lados.</summary>
+    private static string Colapsa(string? login) => (login ?? "").Trim().ToUpperInvariant();
+
     /// <summary>
     /// Quién es esta persona (número o texto): identidad interna que mejor coincide, el resto de internos
     /// candidatos, las identidades externas, homónimos y duplicados. Solo consulta.
     /// </summary>
-    private static async Task<PersonaHallada> QuienEsAsync(SabioDbContext.SabioDbContext db, short? numero, string? texto, bool trackear, CancellationToken ct)
+    private static async Task<PersonaHallada> BuscarPersonaAsync(SabioDbContext.SabioDbContext db, string? texto, short? numero, bool trackear, CancellationToken ct)
     {
         IQueryable<UsuariosModel> usuarios = trackear ? db.Usuarios : db.Usuarios.AsNoTracking();
 
@@ -40,16 +43,16 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
         // Every user is loaded and scored in memory, so cost grows with the size of the table.
         List<UsuariosModel> todos = await usuarios.ToListAsync(ct);
         Dictionary<short, List<string>> gruposDe = await GruposPorUsuarioAsync(db, ct);
-        Dictionary<short, string> depositosDe = await DepositosPorNumeroAsync(db, ct);
+        Dictionary<short, string> depositosDe = await DiccionarioDepositos(db, ct);
 
         // Only scores of at least UmbralMejores are kept, sorted highest first, so the first entry
         // holds the top score.
-        List<(UsuariosModel U, int Score)> puntajes = [.. todos.Select(u => (u, Score: IdentScore(u, upper, tokens, gruposDe, depositosDe))).Where(x => x.Score >= UmbralMejores).OrderByDescending(x => x.Score)];
+        List<(UsuariosModel U, int Score)> puntajes = [.. todos.Select(u => (u, Score: ScoreInterno(u, upper, tokens, gruposDe.GetValueOrDefault(u.Numero, []), depositosDe.GetValueOrDefault(u.Deposi, "")))).Where(x => x.Score >= UmbralMejores).OrderByDescending(x => x.Score)];
 
         List<UsuariosModel> internos = [.. puntajes.Select(x => x.U)];
         var top = puntajes.Count == 0 ? 0 : puntajes[0].Score;
         List<UsuariosModel> mejores = [.. puntajes.Where(x => x.Score == top).Select(x => x.U)];
-        var externos = await BuscarExternosAsync(db, upper, tokens, ct);
+        var externos = await ObtenerIdentidadesExternasAsync(db, tokens, ct);
         // A tie at the top score is broken only when exactly one tied user's collapsed login
         // equals the search text.
         if (mejores.Count > 1)
