@@ -213,31 +213,22 @@ namespace SabioAPI.Services.Tiendanube
 
 				// Validity counts from today's date, not from now, so a value of 0 makes the
 				// coupon end today.
-				var vence = DateTime.Today.AddDays(pedido.DiasDeValidez);
+				var vence = DateTime.Today.AddHours(pedido.Horas);
 
 				var cupon = await CrearCuponAsync(api, carrito, pedido, vence, ct);
 
 				// El mail lleva el link que el carrito ya trae, sin tocarlo.
-				dto.Destino = carrito.Url;
+				dto.Cupon = cupon;
+				dto.Mensaje = Mensaje(carrito.Nombre ?? carrito.Mail ?? string.Empty, conexion.Tienda.Nombre, carrito.Url!, cupon, pedido, vence);
 
-				var envio = await mailer.EjecutarAsync(
-					alias,
-					IdentificadorAgenda!,
-					Usuario!,
-					agregar: r => r.Mail != null,
-					campo: _ => null,
-					mensajePara: r => Mensaje(r.Cliente ?? r.Mail!, app.Tienda(alias), carrito.Url!, cupon, pedido, vence),
-					dto: Item(carrito.Mail!, cupon, vence));
+				// Sale por mail sólo si el carrito trae uno; si no, el mensaje queda para copiar.
+				var causa = carrito.Mail == null ? "el carrito no tiene mail"
+					: await mailer.EnviarComoEmpresaAsync(alias, carrito.Mail, null, "Tu carrito en " + conexion.Tienda.Nombre,
+						System.Net.WebUtility.HtmlEncode(dto.Mensaje).Replace("\n", "<br>"), [], ct);
 
-				// The cart counts as sent only if its own mail, compared case-insensitively, is
-				// among the successful sends.
-				dto.MensajeEnviadoA = envio.EnviadosOk.Contains(carrito.Mail!, StringComparer.OrdinalIgnoreCase)
-					? carrito.Mail
-					: null;
+				dto.Resultado = causa == null ? carrito.Mail : null;
 
-				dto.MensajesFallaron = envio.Fallaron;
-
-				if (dto.MensajeEnviadoA != null)
+				if (dto.Resultado != null)
 				{
 					// The send is recorded only once the mail actually went out. Cupon may be null
 					// if no coupon was created.
