@@ -183,7 +183,7 @@ public class TiendanubeSincronizacionTests
             => throw new NotSupportedException();
     }
 
-    private static async Task<(TiendanubeLinksService Links, Correo Correo)> LinksAsync(Respuestas h)
+    private static async Task<(Base Db, TiendanubeConexiones Conexiones, Contexto Http, TiendanubeApp App, Correo Correo)> ConectadaAsync(Respuestas h)
     {
         var cn = new SqliteConnection("Data Source=:memory:");
         cn.Open();
@@ -203,8 +203,63 @@ public class TiendanubeSincronizacionTests
         await conexiones.GuardarAsync(alias, new TiendanubeConexion { TiendaId = 1, Token = "t", Tienda = { Nombre = "La Tienda" } });
         var http = new Contexto(new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("Alias", alias)], "prueba")) });
         var app = App(h, "https://tienda.prueba/v1");
-        var correo = new Correo();
+        return (new Base(cn), conexiones, http, app, new Correo());
+    }
+
+    private static async Task<(TiendanubeLinksService Links, Correo Correo)> LinksAsync(Respuestas h)
+    {
+        var (_, conexiones, http, app, correo) = await ConectadaAsync(h);
         return (new TiendanubeLinksService(http, app, conexiones, new TiendanubeMapa(app), new TiendanubeActividad(null!), correo, null!), correo);
+    }
+
+    // --- los carritos abandonados ---
+
+    private static async Task<(TiendanubeClientesService Clientes, Correo Correo)> ClientesAsync(Respuestas h)
+    {
+        var (db, conexiones, http, app, correo) = await ConectadaAsync(h);
+        return (new TiendanubeClientesService(http, db, app, conexiones, null!, new TiendanubePedidosMapa(), new TiendanubeActividad(null!), correo), correo);
+    }
+
+    private static Respuestas Carrito(string mail, List<JsonNode?> cupones) => new(r =>
+    {
+        if (r.Method == HttpMethod.Get)
+            return Json(HttpStatusCode.OK, $$"""[{"id":9,"contact_name":"José Pérez","contact_email":{{mail}},"total":"100","abandoned_checkout_url":"https://tienda.prueba/carrito/9","products":[{"product_id":3,"price":"100"}]}]""");
+        cupones.Add(JsonNode.Parse(r.Content!.ReadAsStringAsync().Result));
+        return Json(HttpStatusCode.Created, "{\"id\":1}");
+    });
+
+    [Fact]
+    public async Task Recuperar_un_carrito_le_crea_un_cupon_de_sus_productos_y_le_manda_el_link_por_mail()
+    {
+        List<JsonNode?> cupones = [];
+        var (clientes, correo) = await ClientesAsync(Carrito("\"jose@prueba.com\"", cupones));
+
+        var dto = await clientes.RecuperarAsync(9, new TiendanubeRecuperarCarritoRequestDTO { Cupon = "porcentaje", Valor = 150, Horas = 48 });
+
+        Assert.True(dto.Success, dto.Error?.Detail);
+        var cupon = Assert.Single(cupones)!;
+        Assert.Equal("VUELVEJOSE", dto.Cupon);
+        Assert.Equal("90", TiendanubeApp.Texto(cupon["value"]));
+        Assert.Equal("3", TiendanubeApp.Texto(cupon["products"]![0]));
+        Assert.Equal(DateTime.Today.AddDays(2).ToString("yyyy-MM-dd"), TiendanubeApp.Texto(cupon["end_date"]));
+        Assert.Equal("jose@prueba.com", dto.Resultado);
+        var (para, html) = Assert.Single(correo.Mandados);
+        Assert.Equal("jose@prueba.com", para);
+        Assert.Contains("https://tienda.prueba/carrito/9", html);
+        Assert.Contains("VUELVEJOSE", dto.Mensaje);
+    }
+
+    [Fact]
+    public async Task Un_carrito_sin_mail_deja_el_mensaje_para_copiar_y_no_manda_nada()
+    {
+        var (clientes, correo) = await ClientesAsync(Carrito("null", []));
+
+        var dto = await clientes.RecuperarAsync(9, new TiendanubeRecuperarCarritoRequestDTO { Cupon = "envio" });
+
+        Assert.True(dto.Success, dto.Error?.Detail);
+        Assert.Null(dto.Resultado);
+        Assert.Empty(correo.Mandados);
+        Assert.Contains("el envío es gratis", dto.Mensaje);
     }
 
     [Fact]
