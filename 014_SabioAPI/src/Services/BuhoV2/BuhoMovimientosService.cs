@@ -138,7 +138,7 @@ namespace SabioAPI.Services.BuhoV2
                 var (deposito, ptoVta, _) = usuario.Value;
 
                 var (lineas, errorLineas) = await _grabacion.ResolverLineasAsync(
-                    db, Alias, codigo, req.Lineas, organizacionOrigen: null);
+                    db, Alias, codigo, req.Lineas, ubicar: null);
                 if (errorLineas is not null)
                     return new ComprobanteBuhoDTO { Success = false, Error = errorLineas };
 
@@ -146,17 +146,17 @@ namespace SabioAPI.Services.BuhoV2
                 // user deposit, and there is no destination.
                 return await _grabacion.GrabarAsync(db, Alias, new BuhoGrabacionStock.Pedido(
                     Origen: "pickeo",
-                    Comprobante: codigo,
-                    Formulario: param.Memo1,
-                    Put: ptoVta > 0 ? ptoVta : (short)(param.Numer1 ?? 0),
-                    DepositoPedido: deposito,
-                    Usuario: Usuario,
+                    Codigo: codigo,
+                    Letra: param.Memo1,
+                    PtoVta: ptoVta > 0 ? ptoVta : (short)(param.Numer1 ?? 0),
+                    Deposito: deposito,
+                    Respon: Usuario,
                     Obsolmedorn: Obsolmedorn(req.Obsolmedorn),
                     CasoUso: string.IsNullOrWhiteSpace(param.Texto1) ? codigo : param.Texto1.Trim(),
                     Lineas: lineas,
                     DepositoUsuario: deposito,
                     DepositoDestino: 0,
-                    NumeBuho: 0));
+                    UbicacionDestino: 0));
             }
             catch (Exception e)
             {
@@ -206,7 +206,7 @@ namespace SabioAPI.Services.BuhoV2
                     return Falla<ComprobanteBuhoDTO>("DATO_INVALIDO", "El origen y el destino son la misma posición.", 400);
 
                 var (lineas, errorLineas) = await _grabacion.ResolverLineasAsync(
-                    db, Alias, codigo, req.Lineas, organizacionOrigen: origen.Numero);
+                    db, Alias, codigo, req.Lineas, ubicar: origen.Numero);
                 if (errorLineas is not null)
                     return new ComprobanteBuhoDTO { Success = false, Error = errorLineas };
 
@@ -214,17 +214,17 @@ namespace SabioAPI.Services.BuhoV2
                 // quita acá y pone allá. El concepto de stock 10 de la máscara APR maneja los additem
                 var resultado = await _grabacion.GrabarAsync(db, Alias, new BuhoGrabacionStock.Pedido(
                     Origen: "reaprovisionamiento",
-                    Comprobante: codigo,
-                    Formulario: param.Memo1,
-                    Put: ptoVta > 0 ? ptoVta : (short)(param.Numer1 ?? 0),
-                    DepositoPedido: origen.Deposi,
-                    Usuario: Usuario,
+                    Codigo: codigo,
+                    Letra: param.Memo1,
+                    PtoVta: ptoVta > 0 ? ptoVta : (short)(param.Numer1 ?? 0),
+                    Deposito: origen.Deposi,
+                    Respon: Usuario,
                     Obsolmedorn: Obsolmedorn(req.Obsolmedorn),
                     CasoUso: string.IsNullOrWhiteSpace(param.Texto1) ? codigo : param.Texto1.Trim(),
                     Lineas: lineas,
                     DepositoUsuario: depUsuario,
                     DepositoDestino: destino.Deposi,
-                    NumeBuho: destino.Numero));
+                    UbicacionDestino: destino.Numero));
 
                 // lo que recibió avisa que vuelve a tener stock: la señal que el ahorro le estaba
                 // ocultando, y que el auditor no puede esperar mensajes pidiéndolo
@@ -245,7 +245,7 @@ namespace SabioAPI.Services.BuhoV2
 
         /// <summary>Compara lo contado en una posición contra lo que el sistema tiene (la cantidad de
         /// sus liberaciones); comparar no graba nada, y si corresponde graba las diferencias por el
-        /// comprobante de entradas. La posición cuyas repos se comparan va en <c>organizacionOrigen</c>:
+        /// comprobante de entradas. La posición cuyas repos se comparan va en <c>ubicar</c>:
         /// el stock 10 sólo toca esa, y el resto «queda a stock».</summary>
         private async Task<ConteoDiferenciasBuhoDTO> ConteoEnAsync(ConteoBuhoRequest req, bool grabar)
         {
@@ -266,15 +266,15 @@ namespace SabioAPI.Services.BuhoV2
                         "UBICACION_INEXISTENTE", $"No existe la posición «{req.Ubicacion}».", 404);
 
                 var (lineas, errorLineas) = await _grabacion.ResolverLineasAsync(
-                    db, Alias, ComprobanteConteo, req.Lineas, organizacionOrigen: ubi.Numero);
+                    db, Alias, ComprobanteConteo, req.Lineas, ubicar: ubi.Numero);
                 if (errorLineas is not null)
                     return new ConteoDiferenciasBuhoDTO { Success = false, Error = errorLineas };
 
                 // lo que el sistema tiene ahí: el saldo de las APOSI de esa organización en stock,
                 // no el FALTAN ni lo pedido
                 var enSistema = (await _stock.QueryMovimientosArticulos(
-                        db, depositos: [ubi.Deposi], tilde: null, auxilia: null,
-                        organizaciones: [ubi.Numero])
+                        db, depositos: [ubi.Deposi],
+                        ubicaciones: [ubi.Numero])
                     .GroupBy(v => v.Codart)
                     .Select(g => new { Codart = g.Key, Cantidad = g.Sum(v => v.Cantid ?? 0m) })
                     .ToListAsync())
@@ -322,7 +322,7 @@ namespace SabioAPI.Services.BuhoV2
                 var conDiferencia = resultado.Diferencias
                     .Where(d => d.Diferencia != 0)
                     .Select(d => new BuhoGrabacionStock.Linea(
-                        d.Codigo, d.Diferencia, organizacionOrigen: ubi.Numero))
+                        d.Codigo, d.Diferencia, ubi.Numero))
                     .ToList();
                 // When nothing differs, the comparison is returned without a voucher and nothing
                 // is written.
@@ -335,18 +335,18 @@ namespace SabioAPI.Services.BuhoV2
                     .TryGetValue("APIPOSTLEC", out var p) ? p : null;
                 var comprobante = await _grabacion.GrabarAsync(db, Alias, new BuhoGrabacionStock.Pedido(
                     Origen: "conteo",
-                    Comprobante: ComprobanteConteo,
-                    Formulario: CodigoComprobante(param?.Texto2) == ComprobanteConteo ? param?.Memo1 : null,
-                    Put: ptoVta > 0 ? ptoVta : (short)(param?.Numer1 ?? 0),
-                    DepositoPedido: ubi.Deposi,
-                    Usuario: Usuario,
+                    Codigo: ComprobanteConteo,
+                    Letra: CodigoComprobante(param?.Texto2) == ComprobanteConteo ? param?.Memo1 : null,
+                    PtoVta: ptoVta > 0 ? ptoVta : (short)(param?.Numer1 ?? 0),
+                    Deposito: ubi.Deposi,
+                    Respon: Usuario,
                     Obsolmedorn: Obsolmedorn(string.IsNullOrWhiteSpace(req.Obsolmedorn)
                         ? $"Conteo de {resultado.Ubicacion}" : req.Obsolmedorn),
                     CasoUso: CasoUsoConteo,
                     Lineas: conDiferencia,
                     DepositoUsuario: depUsuario,
                     DepositoDestino: 0,
-                    NumeBuho: 0));
+                    UbicacionDestino: 0));
                 // A failed booking discards the computed differences and returns only the error.
                 if (!comprobante.Success)
                     return new ConteoDiferenciasBuhoDTO { Success = false, Error = comprobante.Error };
@@ -371,7 +371,7 @@ namespace SabioAPI.Services.BuhoV2
             SabioDbContext.SabioDbContext db, string codigo, short depositoUsuario)
         {
             var c = codigo.Trim();
-            var posiciones = await db.PosicionesAlmacen.AsNoTracking()
+            var posiciones = await db.Ubicaciones_Art.AsNoTracking()
                 .Where(p => p.Codigo == c || p.Nombre == c)
                 .Select(p => new Posicion(p.Numero, p.Codigo, p.Nombre, p.Deposi))
                 .ToListAsync();
