@@ -293,5 +293,13 @@ namespace SabioDbContext
         [Display(Name = "Wooid")]
         [Column("WOOID")]
         public string Wooid { get; set; }
+
+        [Display(Name = "Fecha de baja")]
+        [Column("FECBAJ")]
+        public DateTime? Fecbaj { get; set; }
+
+        [Display(Name = "Nro. identificación")]
+        [Column("NUMIDE")]
+        public string Numide { get; set; }
     }
 }

@@ -30,4 +30,7 @@ public class LocalidadesModel
 
     [IsForeignKey(Tabla="PAISES", Campo="NUMERO")][Display(Name="Pais")][Required][Column("PAIS")]
     public short Pais { get; set; }
+
+    [Display(Name="Zona")][Column("ZONA")]
+    public short? Zona { get; set; }
 }

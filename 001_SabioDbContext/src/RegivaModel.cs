@@ -29,5 +29,9 @@ namespace SabioDbContext
         [Display(Name = "Disiva")]
         [Column("DISIVA")]
         public bool? Disiva { get; set; }
+
+        [Display(Name = "Identi")]
+        [Column("IDENTI")]
+        public short? Identi { get; set; }
     }
 }

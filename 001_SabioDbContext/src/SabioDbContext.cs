@@ -473,6 +473,14 @@ namespace SabioDbContext
         public virtual DbSet<V_Ventas_Consignadas_X_MontoModel> V_Ventas_Consignadas_X_Monto { get; set; }
         public virtual DbSet<VstRetencionesModel> VstRetenciones { get; set; }
         public virtual DbSet<ZonasModel> Zonas { get; set; }
+        public virtual DbSet<MA_IVAModel> MA_IVA { get; set; }
+        public virtual DbSet<MA_GE_TIP_DIRModel> MA_GE_TIP_DIR { get; set; }
+        public virtual DbSet<Mov_MA_GE_RETModel> Mov_MA_GE_RET { get; set; }
+        public virtual DbSet<Sistema_MA_GE_RUBModel> Sistema_MA_GE_RUB { get; set; }
+        public virtual DbSet<MA_IIBBModel> MA_IIBB { get; set; }
+        public virtual DbSet<MA_IIBB_CUENTASModel> MA_IIBB_CUENTAS { get; set; }
+        public virtual DbSet<DomiciliosFOModel> DomiciliosFO { get; set; }
+        public virtual DbSet<BonifiDescuModel> BonifiDescu { get; set; }
         /// <summary>
         /// This is the last set. A new table or view is added as another DbSet with a matching
         /// model class, and the loop in OnModelCreating maps it without further code.

@@ -51,10 +51,10 @@ namespace SabioAPI.Services
                     {
                         NUMINT = c.Numint,
                         NOMBRE = c.Nombre,
-                        NOMBRE2 = c.Nombre2,
-                        AFIP_CUIT = c.AfipCuit,
+                        NOMBRE2 = c.Denomi,
+                        AFIP_CUIT = c.Cuit,
                         NUMIDE = c.Numide,
-                        CALLE = c.Calle,
+                        CALLE = c.Domici,
                         NUMERO = c.Numero,
                         LOCALI = c.Locali.ToString(),
                         ZONA = c.Zona.ToString(),

@@ -67,7 +67,7 @@ namespace SabioAPI.Services
 
             // The cache is read before the JWT alias is checked, so a cached result can be
             // returned even when no alias can be resolved.
-            if (_cacheService.TryGetValue(cacheKey, out CuentaABMLookupsDTO? cached) && cached != null)
+            if (await _cacheService.GetAsync<CuentaABMLookupsDTO>(cacheKey) is CuentaABMLookupsDTO cached)
                 return cached;
 
             string? BdKey = TryGetAliasFromJwt();
@@ -167,7 +167,7 @@ namespace SabioAPI.Services
             }
 
             // Cache 5 min: el CacheService usa ServerIP, FAKEALIAS y ConnectionStrings.
-            _cacheService.Add(cacheKey, result, 300); // Cache for 5 minutes
+            await _cacheService.SetAsync(cacheKey, result, TimeSpan.FromSeconds(300)); // Cache for 5 minutes
             return result;
 
             // ---------- Inline helpers ----------
@@ -255,7 +255,7 @@ namespace SabioAPI.Services
             string cacheKey = $"padIIBB:{cuit}";
             // The key holds only the CUIT and not the company alias. Two companies asking about
             // the same CUIT within 2 minutes can share one entry, depending on the cache service.
-            if (_cacheService.TryGetValue(cacheKey, out List<CuentaABMPadronIibbItemDTO>? cachedPad) && cachedPad != null)
+            if (await _cacheService.GetAsync<List<CuentaABMPadronIibbItemDTO>>(cacheKey) is List<CuentaABMPadronIibbItemDTO> cachedPad)
                 return cachedPad;
 
             try
@@ -296,7 +296,7 @@ namespace SabioAPI.Services
                 }).ToList();
 
                 // Cache de 2 min
-                _cacheService.Add(cacheKey, result, 120);
+                await _cacheService.SetAsync(cacheKey, result, TimeSpan.FromSeconds(120));
 
                 // Only successful results are cached. An empty list from a CUIT with no
                 // registrations is cached too.

@@ -53,7 +53,7 @@ namespace SabioAPI.Services
                     dto.TRANSP_NOMBRE = tr.Nombre ?? "";
             }
 
-            if (c.Tipo == 1 && (c.Vended ?? 0) > 0)
+            if (c.Tipo == 1 && c.Vended > 0)
             {
                 var v = await db.Cuentas.AsNoTracking().FirstOrDefaultAsync(x => x.Numint == c.Vended);
                 if (v != null)

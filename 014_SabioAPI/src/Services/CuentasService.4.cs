@@ -321,9 +321,9 @@ namespace SabioAPI.Services
 
                 Func<IQueryable<CuentasModel>> buildQuery = () => db.Cuentas
                     .AsNoTracking()
-                    .Where(c => c.Tipcue == tipcue
+                    .Where(c => c.Tipo == tipcue
                         && c.Fecbaj == null
-                        && (mostrarInhabili || c.Inhabi != true));
+                        && (mostrarInhabili || c.Habili != false));
 
                 // Filtrado dinámico según tipo de usuario
                 List<CuentasModel> cuentasModel;
@@ -471,6 +471,11 @@ namespace SabioAPI.Services
         }
 
         /// <summary>
+        /// Texto de la bonificación que se muestra en la cuenta: su descripción sin espacios de más.
+        /// </summary>
+        private static string ExtractBonificacionDescrip(string? descrip) => (descrip ?? string.Empty).Trim();
+
+        /// <summary>
         /// Completa los nombres de Zona, Actividad, Localidad, Vendedor y Bonificación en las cuentas
         /// </summary>
         private static async Task CompletarNombresAsync(SabioDbContext.SabioDbContext db, List<CuentaClienteDTO> cuentas)
@@ -481,27 +486,27 @@ namespace SabioAPI.Services
             // Obtener IDs únicos
             var zonaIds = cuentas.Where(c => c.ZONA.HasValue).Select(c => (int)c.ZONA.Value).Distinct().ToList();
             var activiIds = cuentas.Where(c => c.ACTIVI.HasValue).Select(c => (int)c.ACTIVI.Value).Distinct().ToList();
-            var locaIds = cuentas.Where(c => !string.IsNullOrEmpty(c.LOCALI) && int.TryParse(c.LOCALI, out _)).Select(c => int.Parse(c.LOCALI!)).Distinct().ToList();
+            var locaIds = cuentas.Where(c => c.LOCALI.HasValue).Select(c => c.LOCALI.Value).Distinct().ToList();
             var vendedorIds = cuentas.Where(c => c.VENDED.HasValue).Select(c => (int)c.VENDED.Value).Distinct().ToList();
             var bonificaIds = cuentas.Where(c => c.BONIFI.HasValue).Select(c => (int)c.BONIFI.Value).Distinct().ToList();
 
             // Consultar nombres desde tablas de referencia
             var zonas = zonaIds.Any()
-                ? await db.Zonas.Where(z => zonaIds.Contains(z.Numint))
-                    .Select(z => new { z.Numint, Descrip = z.Descrip ?? string.Empty })
-                    .ToDictionaryAsync(z => z.Numint, x => x.Descrip)
+                ? await db.Zonas.Where(z => zonaIds.Contains(z.Numero))
+                    .Select(z => new { z.Numero, Descrip = z.Nombre ?? string.Empty })
+                    .ToDictionaryAsync(z => (int)z.Numero, x => x.Descrip)
                 : new Dictionary<int, string>();
 
             var actividades = activiIds.Any()
-                ? await db.Actividad.Where(a => activiIds.Contains(a.NUMINT))
-                    .Select(a => new { a.NUMINT, Descrip = a.DESCRIP ?? string.Empty })
-                    .ToDictionaryAsync(a => (int)a.NUMINT, x => x.Descrip)
+                ? await db.Actividades.Where(a => activiIds.Contains(a.Numero))
+                    .Select(a => new { a.Numero, Descrip = a.Nombre ?? string.Empty })
+                    .ToDictionaryAsync(a => (int)a.Numero, x => x.Descrip)
                 : new Dictionary<int, string>();
 
             var localidades = locaIds.Any()
-                ? await db.Localidades.Where(l => locaIds.Contains(l.Numint))
-                    .Select(l => new { l.Numint, Descrip = l.Nombre ?? string.Empty })
-                    .ToDictionaryAsync(l => l.Numint, x => x.Descrip)
+                ? await db.Localidades.Where(l => locaIds.Contains(l.Numero))
+                    .Select(l => new { l.Numero, Descrip = l.Nombre ?? string.Empty })
+                    .ToDictionaryAsync(l => l.Numero, x => x.Descrip)
                 : new Dictionary<int, string>();
 
             // Obtener nombres de Vendedores
@@ -527,13 +532,13 @@ namespace SabioAPI.Services
                 if (cuenta.ACTIVI.HasValue && actividades.TryGetValue((int)cuenta.ACTIVI.Value, out var activiNombre))
                     cuenta.ACTIVIDESCRIP = activiNombre;
 
-                if (!string.IsNullOrEmpty(cuenta.LOCALI) && int.TryParse(cuenta.LOCALI, out var locaId) && 
+                if (cuenta.LOCALI is int locaId && 
                     localidades.TryGetValue(locaId, out var locaNombre))
                     cuenta.LOCALIDESCRIP = locaNombre;
 
-                if (!string.IsNullOrEmpty(cuenta.LOCALI) && int.TryParse(cuenta.LOCALI, out var locaId2))
+                if (cuenta.LOCALI is int locaId2)
                 {
-                    var localidad = await db.Localidades.FirstOrDefaultAsync(l => l.Numint == locaId2);
+                    var localidad = await db.Localidades.FirstOrDefaultAsync(l => l.Numero == locaId2);
                     if (localidad?.Zona != null && zonas.TryGetValue(localidad.Zona.Value, out var zonaDescrip))
                         cuenta.ZONADESCRIP = zonaDescrip;
                 }

@@ -8,10 +8,10 @@ public class CuentaDTO
     public string? LOCALI { get; set; }
     public string NOMBRE { get; set; } = string.Empty;
     public string NOMBRE2 { get; set; } = string.Empty;
-    public string NUMERO { get; set; } = string.Empty;
+    public int? NUMERO { get; set; }
     public string NUMIDE { get; set; } = string.Empty;
-    public string NUMINT { get; set; } = string.Empty;
+    public int NUMINT { get; set; }
     public string REGIVA { get; set; } = string.Empty;
-    public int TIPO { get; set; }
+    public int? TIPO { get; set; }
     public string ZONA { get; set; } = string.Empty;
 }

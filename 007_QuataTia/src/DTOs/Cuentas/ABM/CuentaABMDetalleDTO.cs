@@ -53,9 +53,9 @@ public class CuentaABMDetalleDTO
     public string NROCAI { get; set; } = string.Empty;
     public string NROPRO { get; set; } = string.Empty;
     public string NUMDOCWEB { get; set; } = string.Empty;
-    public int? NUMER1 { get; set; }
-    public int? NUMER2 { get; set; }
-    public int NUMERO { get; set; }
+    public short? NUMER1 { get; set; }
+    public short? NUMER2 { get; set; }
+    public int? NUMERO { get; set; }
     public int NUMINT { get; set; }
     public int Numero { get; set; }
     public string OBSERV { get; set; } = string.Empty;

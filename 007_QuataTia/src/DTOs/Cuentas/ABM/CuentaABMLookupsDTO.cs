@@ -6,18 +6,18 @@ public class CuentaABMLookupsDTO
 {
     public List<MovimientosCtaCteLookupDTO> Actividades { get; set; } = new();
     public List<MovimientosCtaCteLookupDTO> Categorias { get; set; } = new();
-    public string DomiciliosFacturacionOrigen { get; set; } = string.Empty;
+    public List<CuentaABMDomiciliosFOItemDTO> DomiciliosFacturacionOrigen { get; set; } = new();
     public List<MovimientosCtaCteLookupDTO> Localidades { get; set; } = new();
-    public decimal PlanCuentasIVACompras { get; set; }
-    public decimal PlanCuentasIVAVentas { get; set; }
-    public decimal PlanCuentasRetencionGanancias { get; set; }
-    public decimal PlanCuentasRetencionIVA { get; set; }
-    public decimal PlanCuentasRetencionIngBrutos { get; set; }
-    public string Rubros { get; set; } = string.Empty;
-    public decimal TipoRetenciones { get; set; }
+    public List<CuentaABMPlanCuentaLookupItemDTO> PlanCuentasIVACompras { get; set; } = new();
+    public List<CuentaABMPlanCuentaLookupItemDTO> PlanCuentasIVAVentas { get; set; } = new();
+    public List<CuentaABMPlanCuentaLookupItemDTO> PlanCuentasRetencionGanancias { get; set; } = new();
+    public List<CuentaABMPlanCuentaLookupItemDTO> PlanCuentasRetencionIVA { get; set; } = new();
+    public List<CuentaABMPlanCuentaLookupItemDTO> PlanCuentasRetencionIngBrutos { get; set; } = new();
+    public List<CuentaABMLookupItemDTO> Rubros { get; set; } = new();
+    public List<CuentaABMLookupItemDTO> TipoRetenciones { get; set; } = new();
     public List<CuentaTipoDTO> Tipos { get; set; } = new();
-    public string TiposDomiciliosCobranza { get; set; } = string.Empty;
-    public string TiposIibb { get; set; } = string.Empty;
-    public decimal TiposIva { get; set; }
+    public List<CuentaABMLookupItemDTO> TiposDomiciliosCobranza { get; set; } = new();
+    public Dictionary<int, string?> TiposIibb { get; set; } = new();
+    public List<string> TiposIva { get; set; } = new();
     public List<MovimientosCtaCteLookupDTO> Zonas { get; set; } = new();
 }

@@ -5,13 +5,13 @@ public class CuentaABMPadronIibbItemDTO
     public decimal? ALICUO { get; set; }
     public string ALICUOTA { get; set; } = string.Empty;
     public string ALI_MONOT { get; set; } = string.Empty;
-    public string Alic { get; set; } = string.Empty;
+    public decimal Alic { get; set; }
     public string? CAMBIO { get; set; }
     public string CARACTER { get; set; } = string.Empty;
     public string COEF_MULT { get; set; } = string.Empty;
     public string CP { get; set; } = string.Empty;
     public string CUIT { get; set; } = string.Empty;
-    public string Codigo { get; set; } = string.Empty;
+    public int Codigo { get; set; }
     public decimal CoefDist { get; set; }
     public string DEPTO { get; set; } = string.Empty;
     public string DIRECCION { get; set; } = string.Empty;
@@ -27,7 +27,7 @@ public class CuentaABMPadronIibbItemDTO
     public DateTime FecCoVig { get; set; }
     public int? ID_CAJA { get; set; }
     public int? ID_CENTRAL { get; set; }
-    public string IIBBCodigo { get; set; } = string.Empty;
+    public int? IIBBCodigo { get; set; }
     public int JURISD { get; set; }
     public string LIM_EXEN { get; set; } = string.Empty;
     public string LOCALIDAD { get; set; } = string.Empty;
@@ -46,7 +46,7 @@ public class CuentaABMPadronIibbItemDTO
     public string? SUJETO { get; set; }
     public string? TIPCON { get; set; }
     public string TIPO { get; set; } = string.Empty;
-    public string TipoIibbDescri { get; set; } = string.Empty;
+    public string? TipoIibbDescri { get; set; }
     public DateTime VIGDSD { get; set; }
     public DateTime? VIGHST { get; set; }
     public string ZONA { get; set; } = string.Empty;

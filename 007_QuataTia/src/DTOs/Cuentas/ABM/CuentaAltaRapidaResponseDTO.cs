@@ -10,5 +10,5 @@ public class CuentaAltaRapidaResponseDTO : ResponseModelDTO
     public string NombreExistente { get; set; } = string.Empty;
     public int NumInt { get; set; }
     public int? NumIntExistente { get; set; }
-    public int Numero { get; set; }
+    public int? Numero { get; set; }
 }
