@@ -247,7 +247,7 @@ namespace SabioAPI.Services
             {
                 NUMINT = c.Numint,
                 TIPO = c.Tipo,
-                NUMERO = c.Numero,
+                NUMERO = c.Numero ?? 0,
                 NOMBRE = c.Nombre,
                 DENOMI = c.Denomi,
                 CATEGO = c.Catego,

@@ -120,8 +120,8 @@ namespace SabioAPI.Services
                 MONEDA = moneda,
                 VENDED = vended,
                 PERMISO = -101,
-                NUMER1  = numer1,
-                NUMER2  = numer2,
+                NUMER1  = (short?)numer1,
+                NUMER2  = (short?)numer2,
                 OBSERV = Norm(r.Observ, 1024),
             };
         }

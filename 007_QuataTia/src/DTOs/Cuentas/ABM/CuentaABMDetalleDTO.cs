@@ -55,7 +55,7 @@ public class CuentaABMDetalleDTO
     public string NUMDOCWEB { get; set; } = string.Empty;
     public short? NUMER1 { get; set; }
     public short? NUMER2 { get; set; }
-    public int? NUMERO { get; set; }
+    public int NUMERO { get; set; }
     public int NUMINT { get; set; }
     public int Numero { get; set; }
     public string OBSERV { get; set; } = string.Empty;
