@@ -39,5 +39,9 @@ namespace SabioDbContext
         [Display(Name = "Deshabilitado")]
         [Column("DESHAB")]
         public bool? Deshab { get; set; }
+
+        [Display(Name = "Exterior")]
+        [Column("EXTERIOR")]
+        public bool? Exterior { get; set; }
     }
 }

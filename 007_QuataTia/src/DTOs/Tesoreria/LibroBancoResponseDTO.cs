@@ -142,6 +142,10 @@ public class LibroBancoCuentaBancariaDTO
 
     /// <summary>Cuenta contable asociada a la cuenta bancaria (FK a Plc.Numero). Se usa para obtener la alícuota por defecto desde PLC_CTA de esa cuenta.</summary>
     public string CuentaContable { get; set; } = string.Empty;
+
+    public bool EsLocal { get; set; }
+
+    public bool EsExterior { get; set; }
 }
 
 public class LibroBancoTipoMovimientoDTO
@@ -174,6 +178,8 @@ public class LibroBancoCentroCostoDTO
     public short Numero { get; set; }
 
     public string Nombre { get; set; } = string.Empty;
+
+    public bool Deshabilitado { get; set; }
 }
 
 public class LibroBancoLookupsDTO : ResponseModelDTO
@@ -189,6 +195,12 @@ public class LibroBancoLookupsDTO : ResponseModelDTO
 
     /// <summary>Valores de alícuota IVA permitidos — LIBB00C → _E_DOMINIO (progiva).</summary>
     public List<decimal> AlicuotasIva { get; set; } = [];
+
+    public bool TipoCotizacionPredeterminado { get; set; }
+
+    public bool TasaCotizacionPredeterminado { get; set; }
+
+    public bool ConciliaFecha { get; set; }
 }
 
 public class LibroBancoPermisosDTO : ResponseModelDTO

@@ -93,15 +93,16 @@ public class LibroBancoService : TesoreriaBancosServiceBase, ILibroBancoService
                 .Where(c => c.Deshab == false)
                 .Select(c => new LibroBancoCuentaBancariaDTO
                 {
-                    Cuenta = c.Cuenta,
-                    Banco = c.Banco,
-                    Nombre = c.Nrocue == null
+                    Numero = c.Numero,
+                    CuentaContable = c.Cuenta,
+                    Banco = c.Banco.ToString(),
+                    Descripcion = c.Ctaban == null
                         ? c.Cuenta.ToString()
-                        : $"{c.Cuenta} - {c.Nrocue.Trim()}",
+                        : $"{c.Cuenta} - {c.Ctaban.Trim()}",
                     EsLocal = c.Exterior == false,
                     EsExterior = c.Exterior == true,
                 })
-                .OrderBy(c => c.Cuenta)
+                .OrderBy(c => c.CuentaContable)
                 .ToListAsync();
 
             var tiposTmp = await db.Codbancos.AsNoTracking()
@@ -118,7 +119,7 @@ public class LibroBancoService : TesoreriaBancosServiceBase, ILibroBancoService
                     x.t.Contra,
                     x.t.Afeiva,
                     x.t.Cuenta,
-                    CuentaNombre = p != null ? p.Nombre : null,
+                    CuentaNombre = p != null ? p.Descri : null,
                 })
                 .OrderBy(t => t.Numero)
                 .ToListAsync();
@@ -139,7 +140,7 @@ public class LibroBancoService : TesoreriaBancosServiceBase, ILibroBancoService
                 })
                 .ToList();
 
-            List<LibroBancoCentroCostoDTO> centrosCosto = await db.Cencos.AsNoTracking()
+            List<LibroBancoCentroCostoDTO> centrosCosto = await db.Centros_Costo.AsNoTracking()
                 .Select(c => new LibroBancoCentroCostoDTO
                 {
                     Numero = c.Numero,
@@ -1170,7 +1171,7 @@ public class LibroBancoService : TesoreriaBancosServiceBase, ILibroBancoService
                 return FallarNotFound(response, "El asiento no existe.");
             }
 
-            response.NumeroAsiento = asiento.Numero;
+            response.Numero = asiento.Numero;
             response.Fecha = asiento.Fecha;
             response.Concepto = asiento.Concep?.Trim();
 
@@ -1185,13 +1186,13 @@ public class LibroBancoService : TesoreriaBancosServiceBase, ILibroBancoService
     .Select(x => new LibroBancoAsientoRenglonDTO
     {
         Reglon = x.d.Reglon,
-        Cencos = x.d.Cencos,
+        Cencos = x.d.Cencos ?? 0,
         Cuenta = x.d.Cuenta,
-        Nombre = x.p.Nombre,
-        Tipo = x.d.Tipo,
-        Monto = x.d.Monto,
+        NombreCuenta = x.p.Descri,
+        Debe = x.d.Tipo == "D" ? x.d.Monto ?? 0 : 0,
+        Haber = x.d.Tipo == "H" ? x.d.Monto ?? 0 : 0,
         Tasa = x.d.Tasa,
-        Obsolmedornes = x.d.Observ
+        Observ = x.d.Observ
     })
     .ToListAsync();
 
