@@ -49,4 +49,41 @@ public class ChequerasModel
     [Display(Name = "Anulado")]
     [Column("ANULAD")]
     public DateTime? Anulad { get; set; }
+
+    [MaxLength(40)]
+    [Display(Name = "Nombre")]
+    [Column("NOMBRE")]
+    public string? Nombre { get; set; }
+
+    [Display(Name = "Presup")]
+    [Column("PRESUP")]
+    public short? Presup { get; set; }
+
+    [Display(Name = "Banco")]
+    [Column("BANCO")]
+    public short? Banco { get; set; }
+
+    [Display(Name = "Codbco")]
+    [Column("CODBCO")]
+    public short Codbco { get; set; }
+
+    [Display(Name = "Codcta")]
+    [Column("CODCTA")]
+    public short Codcta { get; set; }
+
+    [Display(Name = "Codpai")]
+    [Column("CODPAI")]
+    public string? Codpai { get; set; }
+
+    [Display(Name = "Codmon")]
+    [Column("CODMON")]
+    public string? Codmon { get; set; }
+
+    [Display(Name = "Clave")]
+    [Column("CLAVE")]
+    public string? Clave { get; set; }
+
+    [Display(Name = "Tbinum")]
+    [Column("TBINUM")]
+    public int? Tbinum { get; set; }
 }

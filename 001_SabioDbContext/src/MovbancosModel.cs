@@ -78,5 +78,9 @@ namespace SabioDbContext
         [Display(Name = "Extcon")]
         [Column("EXTCON")]
         public string Extcon { get; set; }
+
+        [Display(Name = "Tipoban")]
+        [Column("TIPOBAN")]
+        public short? Tipoban { get; set; }
     }
 }

@@ -41,5 +41,9 @@ namespace SabioDbContext
         [Display(Name = "Estado")]
         [Column("ESTADO")]
         public short? Estado { get; set; }
+
+        [Display(Name = "Fii")]
+        [Column("FII")]
+        public DateTime? Fii { get; set; }
     }
 }

@@ -595,5 +595,24 @@ public class MovcontablesModel
 		[Descripcion("LBL:Localidad de entrega\nDES:Localidad donde se entrega la mercadería o se presta el servicio (comportamiento LOCENTREGA). Las percepciones y retenciones provinciales sólo aplican si cae en la provincia del impuesto. Vacía: se calcula como siempre.")]
 		[IsForeignKey(Tabla = "LOCALIDADES", Campo = "NUMERO")]
 		public int? Locent { get; set; }
+
+		[Display(Name = "Destino")]
+		[Column("DESTIN")]
+		[Defecto("0")]
+		[IsForeignKey(Tabla = "TPARTICULARES", Campo = "PARTIC")]
+		public short Destin { get; set; }
+
+		[Display(Name = "Chequera")]
+		[Column("NUMCHE")]
+		[IsForeignKey(Tabla = "CHEQUERAS", Campo = "NUMERO")]
+		public short? Numche { get; set; }
+
+		[Display(Name = "Nromin")]
+		[Column("NROMIN")]
+		public int? Nromin { get; set; }
+
+		[Display(Name = "Nromax")]
+		[Column("NROMAX")]
+		public int? Nromax { get; set; }
 		#endregion
 	}

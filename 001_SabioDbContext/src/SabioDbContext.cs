@@ -394,6 +394,7 @@ namespace SabioDbContext
         public virtual DbSet<TipmonModel> Tipmon { get; set; }
         public virtual DbSet<TipoasientosModel> Tipoasientos { get; set; }
         public virtual DbSet<TipochequerasModel> Tipochequeras { get; set; }
+        public virtual DbSet<TparticularesModel> Tparticulares { get; set; }
         public virtual DbSet<TipocomModel> Tipocom { get; set; }
         public virtual DbSet<TipocuebancoModel> Tipocuebanco { get; set; }
         public virtual DbSet<TipocuentaModel> Tipocuenta { get; set; }

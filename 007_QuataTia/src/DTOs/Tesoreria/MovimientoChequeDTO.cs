@@ -18,6 +18,9 @@ namespace QuataTia.DTOs.Tesoreria
         /// </summary>
         public short Numest { get; set; }
         public int Numint { get; set; }
+        public short Destin { get; set; }
+        public string? Detail { get; set; }
+        public System.DateTime? Fii { get; set; }
     }
 
     public class MovimientosChequeResponseDTO : QuataTia.DTOs.DTOModels.ResponseModelDTO

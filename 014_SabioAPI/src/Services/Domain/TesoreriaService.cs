@@ -316,7 +316,7 @@ namespace SabioAPI.Services.Domain
                 {
                     Asient = z.mc.Asient,
                     Reglon = z.mc.Reglon,
-                    Estado = z.mc.Estado,
+                    Estado = z.mc.Estado.ToString(),
                     Fecha = z.m.Fecha,
                     Destin = z.m.Destin,
                     Detail = z.tp.Detail,
@@ -560,13 +560,13 @@ namespace SabioAPI.Services.Domain
                     {
                         Asient = z.mp.Asient,
                         Reglon = z.mp.Reglon,
-                        Estado = z.mp.Estado,
+                        Estado = z.mp.Estado.ToString(),
                         Fecha = z.m.Fecha,
                         Destin = z.m.Destin,
                         Detail = tp.Detail,
                         Fii = z.mp.Fecha
                     })
-                .Where(x => x.Estado == 5 && x.Asient != 0)
+                .Where(x => x.Estado == "5" && x.Asient != 0)
                 .OrderBy(x => x.Fecha)
                 .ThenBy(x => x.Fii)
                 .ThenBy(x => x.Asient)
@@ -755,11 +755,11 @@ namespace SabioAPI.Services.Domain
             bool contaPresu)
         {
             // This stays a query. Each use below runs its own SELECT with only these columns.
-            var chequesBase = db.Cheques
+            var chequesBase = db.Chequeras
                 .AsNoTracking()
                 .Select(c => new
                 {
-                    c.Numero, c.Banco, c.Nromin, c.Nromax,
+                    c.Numero, c.Banco, Nromin = c.Desde, Nromax = c.Hasta,
                     c.Codbco, c.Codcta, c.Codpai, c.Codmon, c.Clave, c.Tbinum
                 });
 
@@ -809,7 +809,7 @@ namespace SabioAPI.Services.Domain
             // Si el filtro colapsó el rango (Hasta < Desde), no hay cheques que renderizar.
             var asients = hastaNum < desdeNum
                 ? new List<int>()
-                : await db.Cheques
+                : await db.Chequeras
                     .AsNoTracking()
                     .Where(c => c.Codbco == codbco && c.Codcta == codcta
                              && c.Codpai == codpai  && c.Codmon == codmon)
