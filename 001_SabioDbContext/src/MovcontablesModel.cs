@@ -599,12 +599,10 @@ public class MovcontablesModel
 		[Display(Name = "Destino")]
 		[Column("DESTIN")]
 		[Defecto("0")]
-		[IsForeignKey(Tabla = "TPARTICULARES", Campo = "PARTIC")]
 		public short Destin { get; set; }
 
 		[Display(Name = "Chequera")]
 		[Column("NUMCHE")]
-		[IsForeignKey(Tabla = "CHEQUERAS", Campo = "NUMERO")]
 		public short? Numche { get; set; }
 
 		[Display(Name = "Nromin")]
