@@ -383,6 +383,7 @@ namespace SabioDbContext
         public virtual DbSet<Subrubros_ArtModel> Subrubros_Art { get; set; }
         public virtual DbSet<SucursalesModel> Sucursales { get; set; }
         public virtual DbSet<Tablas_ComproModel> Tablas_Compro { get; set; }
+        public virtual DbSet<TablasModel> Tablas { get; set; }
         public virtual DbSet<TalonariosModel> Talonarios { get; set; }
         public virtual DbSet<TarjetasModel> Tarjetas { get; set; }
         public virtual DbSet<Tbl_Compro_IvaModel> Tbl_Compro_Iva { get; set; }

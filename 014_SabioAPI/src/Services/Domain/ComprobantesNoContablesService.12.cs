@@ -90,8 +90,8 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
 
         // Every validation message is returned. The first one also fills Error, so a caller that
         // shows one message still gets something.
-        var (erroresValidacion, erroresCamposValidacion) = await ValidarGrabarNoConAsync(
-            request, config, lineasReq, empresa);
+        var (erroresValidacion, erroresCamposValidacion) = await ValidarPreGrabacionDinamicaAsync(
+            request, config, empresa, null, lineasReq);
         if (erroresValidacion.Count > 0)
         {
             return new GrabarNoConResponse

@@ -233,7 +233,7 @@ public partial class ComprobantesNoContablesService
             var numpadComposicion = existentes.Count > 0 ? existentes.Max(d => d.Numpad ?? 0) : 0;
             // Commissions are computed only for new lines. Existing lines keep their stored
             // Comisi.
-            var comisiones = await ComisionesDeLineasAsync(ctx, lineasReq.Where(l => l.Numint <= 0).ToList());
+            var comisiones = await ResolverComisionesAsync(ctx, lineasReq.Where(l => l.Numint <= 0).ToList());
             // Imp. Int. del renglón: % por código de origen de la línea × impuesto interno unitario
             // × cantidad. Ver ImpIntRenglon.
             var porcentajePorCodigo = await PorcentajesImpIntAsync(ctx, lineasReq);

@@ -149,7 +149,7 @@ namespace SabioAPI.Services.Domain
                     // an existing Movnocon row.
                     await db.SaveChangesAsync();
 
-                    var comisiones = await ComisionesDeLineasAsync(db, lineasReq);
+                    var comisiones = await ResolverComisionesAsync(db, lineasReq);
                     // Porcentaje de impuesto interno por artículo, para el Impint del renglón.
                     var internoPorArt = await PorcentajesImpIntAsync(db, lineasReq);
                     var filasPadre = new List<(GrabarNoConLineaDTO linea, int numint)>();
