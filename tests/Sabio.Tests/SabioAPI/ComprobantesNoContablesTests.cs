@@ -1,5 +1,10 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using QuataTia.DTOs.Configuration;
+using SabioAPI.Services;
+using SabioDbContext;
 using QuataTia.DTOs.ComprobantesNoCon;
 using SabioAPI.Services.Domain;
 
@@ -9,13 +14,19 @@ namespace Sabio.Tests.SabioAPI;
 // la base exige una cuenta y al menos una línea con artículo; las líneas sin código se descartan.
 public class ComprobantesNoContablesTests
 {
-    private static ComprobantesNoContablesService Servicio()
+    private sealed class Fabrica(SqliteConnection conexion) : ISabioDbContextFactory
+    {
+        public global::SabioDbContext.SabioDbContext CreateDbContext(string alias)
+            => new(new DbContextOptionsBuilder<global::SabioDbContext.SabioDbContext>().UseSqlite(conexion).Options);
+    }
+
+    private static ComprobantesNoContablesService Servicio(ISabioDbContextFactory? fabrica = null, ISistemaConfigService? sistema = null)
     {
         var http = new HttpContextAccessor
         {
             HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("Alias", "EMP")])) }
         };
-        return new ComprobantesNoContablesService(http, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
+        return new ComprobantesNoContablesService(http, fabrica!, sistema!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
     }
 
     private static GrabarNoConRequest Pedido(int ctacte, params string[] codigos) => new()
@@ -41,5 +52,29 @@ public class ComprobantesNoContablesTests
         Assert.Equal("Agregá al menos un artículo al comprobante.", res.Error);
         Assert.Equal("lineas", Assert.Single(res.ErroresCampos).Tab);
         Assert.Equal("PE", request.CodigoComprobante);
+    }
+
+    [Fact]
+    public async Task Valida_monto_limite_y_cuenta_deshabilitada_antes_de_grabar()
+    {
+        using var conexion = new SqliteConnection("Data Source=:memory:");
+        conexion.Open();
+        using (var cmd = conexion.CreateCommand())
+        {
+            cmd.CommandText = "CREATE TABLE CUENTAS (NUMINT INTEGER PRIMARY KEY, HABILI INTEGER, CAUSA TEXT); INSERT INTO CUENTAS VALUES (101, 1, 'MOROSO');";
+            cmd.ExecuteNonQuery();
+        }
+        var sistema = ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new()
+        {
+            ["GetConfigComprobanteNoContableAsync"] = _ => Task.FromResult(new ComprobanteNoContableConfigDTO { MontoLimite = 100, AceptaMontoCero = true }),
+            ["GetParametrosAsync"] = _ => Task.FromResult(new Dictionary<string, ParametrosModel>())
+        });
+        var request = Pedido(101, "A1");
+        request.Cabecera.Total = 150;
+
+        var res = await Servicio(new Fabrica(conexion), sistema).GrabarNoConAsync(request);
+
+        Assert.Equal([$"El total supera el monto límite permitido ({100m:N2}).", "¡Cuenta deshabilitada! MOROSO"], res.ErroresValidacion);
+        Assert.Equal("cuenta", res.ErroresCampos[1].Campo);
     }
 }

@@ -147,7 +147,7 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
                 Numer2 = c.Numer2 ?? 0,
                 Vended = c.Vended,
                 NombreVendedor = vendedor?.Trim() ?? string.Empty,
-                Deshabilitada = c.Habili == false,
+                Deshabilitada = c.Habili == true,
                 CausaDeshabilitada = c.Causa,
                 PedidosPendientesDeFacturar = await ObtenerPedidosPendientesDeFacturarAsync(cuentaId)
             };
