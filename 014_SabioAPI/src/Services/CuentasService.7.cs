@@ -196,7 +196,7 @@ namespace SabioAPI.Services
                 // failures. That is why entity is assigned inside it rather than returned.
                 await db.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
                 {
-                    entity = await CuentaAbmGrabacion.GrabarAltaCuentaAsync(
+                    entity = await GrabarAltaCuentaAsync(
                         db, detalle, empresa, useClienteMejorado: true, useCaseAbm);
                 });
                 // Runs only after a successful save, so cached account lists pick up the new
@@ -227,6 +227,39 @@ namespace SabioAPI.Services
             {
                 gate.Release();
             }
+        }
+            /// <summary>
+        /// Arma la cuenta a grabar con los datos del pedido de alta rápida ya validados.
+        /// </summary>
+        private Task<CuentaABMDetalleDTO> ArmarDetalleAltaRapidaAsync(SabioDbContext.SabioDbContext db,
+            string alias, CuentaAltaRapidaRequestDTO r, string nombre, short regiva, short identi, string cuit)
+        {
+            return Task.FromResult(new CuentaABMDetalleDTO
+            {
+                TIPO = r.Tipo, NOMBRE = nombre, DENOMI = r.Denomi, DOMICI = r.Domici, CODPOS = r.CodPos,
+                LOCALI = r.Locali > 0 ? r.Locali : null, TELEFO = r.Telefo, MOVIL = r.Movil, MAIL = r.Mail,
+                REGIVA = regiva, IDENTI = identi, CUIT = cuit ?? string.Empty, INGBRU = r.IngBru,
+                REGIBR = r.RegIbr, REGGAN = r.RegGan, CONGAN = r.ConGan, CATEGO = r.Catego, ACTIVI = r.Activi,
+                ZONA = r.Zona, VENDED = r.Vended, LIMCTA = r.LimCta, ALIIBR = r.AliIbr, OBSERV = r.Observ
+            });
+        }
+
+        /// <summary>
+        /// Graba la cuenta nueva como el alta del ABM: numeración dentro del tipo, fecha de alta y
+        /// registro del caso de uso.
+        /// </summary>
+        private async Task<CuentasModel> GrabarAltaCuentaAsync(SabioDbContext.SabioDbContext db,
+            CuentaABMDetalleDTO detalle, string empresa, bool useClienteMejorado, string useCaseAbm)
+        {
+            var entity = MapDetalleToEntity(detalle);
+            entity.Fecalt ??= DateTime.Today;
+            await AsignarNumerosAltaAsync(db, entity, detalle.NUMERO);
+            db.Cuentas.Add(entity);
+            await db.SaveChangesAsync();
+            if (!string.IsNullOrWhiteSpace(useCaseAbm))
+                await _useCaseEventLogService.AppendLogWithUseCaseCodeAsync(
+                    db, TryGetUsuariFromJwt(), useCaseAbm, ArmarObservLogAlta(entity), entity.Numint, entity.Cuit);
+            return entity;
         }
     }
 }

@@ -622,6 +622,19 @@ namespace SabioAPI.Services
             return dto;
         }
 
+        /// <summary>
+        /// Cuentas del ABM ordenadas por tipo y número, proyectadas al detalle que lista la grilla.
+        /// </summary>
+        private static IQueryable<CuentaABMDetalleDTO> BuildCuentasAbmQuery(SabioDbContext.SabioDbContext db, CuentaABMFiltrosDTO filtros)
+        {
+            return db.Cuentas.AsNoTracking().OrderBy(c => c.Tipo).ThenBy(c => c.Numero)
+                .Select(c => new CuentaABMDetalleDTO
+                {
+                    NUMINT = c.Numint, TIPO = c.Tipo, NUMERO = c.Numero ?? 0, NOMBRE = c.Nombre, DENOMI = c.Denomi,
+                    DOMICI = c.Domici, LOCALI = c.Locali, TELEFO = c.Telefo, MAIL = c.Mail, CUIT = c.Cuit
+                });
+        }
+
         #endregion
     }
 }

@@ -4,7 +4,7 @@ namespace QuataTia.DTOs.Cuentas.ABM;
 
 public class CuentaABMListadoResponseDTO : ResponseModelDTO
 {
-    public string Items { get; set; } = string.Empty;
+    public List<CuentaABMDetalleDTO> Items { get; set; } = new();
     public int PaginaActual { get; set; }
     public int TotalPaginas { get; set; }
     public double TotalRegistros { get; set; }
