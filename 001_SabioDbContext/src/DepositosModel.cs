@@ -51,5 +51,13 @@ namespace SabioDbContext
         [Display(Name = "Moneda")]
         [Column("MONEDA")]
         public short? Moneda { get; set; }
+
+        [Display(Name = "Es oficina")]
+        [Column("ESOFICINA")]
+        public bool? EsOficina { get; set; }
+
+        [Display(Name = "Días de entrega")]
+        [Column("DIAS")]
+        public int? Dias { get; set; }
     }
 }

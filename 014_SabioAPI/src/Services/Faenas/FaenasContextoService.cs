@@ -246,7 +246,7 @@ namespace SabioAPI.Services.Faenas
                 .OrderBy(c => c.Nombre)
                 .Select(c => new FaenaCuentaDTO
                 {
-                    Numint = c.Numint,
+                    Numint = c.Numint.ToString(),
                     Nombre = c.Nombre ?? string.Empty
                 })
                 .ToListAsync();

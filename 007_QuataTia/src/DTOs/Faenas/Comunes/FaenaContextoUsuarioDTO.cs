@@ -6,7 +6,7 @@ public class FaenaContextoUsuarioDTO : ResponseModelDTO
 {
     public short DepositoPropio { get; set; }
     public bool EsRoot { get; set; }
-    public bool NombreDepositoPropio { get; set; }
+    public string NombreDepositoPropio { get; set; } = string.Empty;
     public string NombreUsuario { get; set; } = string.Empty;
     public bool PuedeElegirSucursal { get; set; }
     public bool PuedeGrabar { get; set; }
