@@ -21,5 +21,7 @@ public class CalcularPercepcionesResponse
     public decimal RetDgr { get; set; }
     public decimal RetGan { get; set; }
     public decimal RetIva { get; set; }
+    /// <summary>Percepciones calculadas: IVA, ingresos brutos/municipal y ganancias.</summary>
+    public decimal TotalPercepciones => RetIva + RetDgr + RetGan;
     public bool Success { get; set; }
 }

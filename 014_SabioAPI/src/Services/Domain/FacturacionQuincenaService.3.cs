@@ -189,7 +189,7 @@ namespace SabioAPI.Services.Domain
                 }
                 // The customer register for all groups is loaded once, before the loop, rather
                 // than once per group.
-                await CargarPadronAsync(db, pedido, opciones, grupos);
+                await ConsultarFceAsync(db, pedido, grupos, opciones);
 
                 foreach (var g in grupos)
                 {
@@ -217,7 +217,7 @@ namespace SabioAPI.Services.Domain
                         response.Resultados.Add(r);
                         // El mail va por su cuenta: el OK del comprobante no depende de si el
                         // correo salió o no.
-                        if (r.Success) await EnviarMailFacturaAsync(pedido, turno, r, response, mailHelper);
+                        if (r.Success) await EnviarMailFacturaAsync(db, pedido, g.Cuenta, competenteDe, r, response, mailHelper);
                         // Counted after the mail step, so the progress reflects mails already sent
                         // for this invoice.
                         Cuenta(response, r, lineas.Count);
@@ -225,14 +225,14 @@ namespace SabioAPI.Services.Domain
 
                     if (lineas[0].EsAcopio)
                     {
-                        var r = await ArmarGrupoRpcAsync(db, pedido, g, lineas, opciones); // acopio: una sola factura
+                        var r = await AplicarAcopioAsync(db, lineas, CodigoOcc(pedido.CodOcc), g.AsientoAcopio); // acopio: una sola factura
                         await Emitir(r, opciones.ComproFac);
                     }
                     else
                     {
                         // No acopio: una factura por cada emisión que arma ClasificarAsync.
-                        foreach (var em in await ClasificarAsync(db, pedido, opciones, lineas))
-                            await Emitir(em.Puede ? await ArmarGrupoPartesAsync(db, pedido, em.ParaGrabar) : Bloqueado(em.ParaVer, em.Aviso), em.Compro);
+                        foreach (var em in await ArmarEmisionesAsync(db, pedido, lineas, opciones))
+                            await Emitir(em.Puede ? await EmitirAsync(pedido, em.Compro, em.Boca, em.EsFce ? opciones.ConfigFce : opciones.ConfigFac, em.ParaGrabar, db, em.EsFce ? opciones.LibivaFce : opciones.LibivaFac, turno) : Bloqueado(em.ParaVer, em.Aviso), em.Compro);
                     }
                     Publicar(progreso, response);
                 }
@@ -331,7 +331,7 @@ namespace SabioAPI.Services.Domain
                         response.Error = ServiceErrorBase.CreateNotFoundError(opciones.ErrorFac);
                         return response;
                     }
-                    await CargarPadronAsync(db, pedido, opciones, grupos);
+                    await ConsultarFceAsync(db, pedido, grupos, opciones);
                     var n = 0;
                     foreach (var g in grupos)
                     {
@@ -357,7 +357,7 @@ namespace SabioAPI.Services.Domain
                         else
                         {
                             // Mismo criterio que FacturarAsync: ClasificarAsync.
-                            foreach (var em in await ClasificarAsync(db, pedido, opciones, lineas))
+                            foreach (var em in await ArmarEmisionesAsync(db, pedido, lineas, opciones))
                             {
                                 var puede = em.Puede;
                                 var aviso = em.Aviso;
@@ -387,6 +387,25 @@ namespace SabioAPI.Services.Domain
                 response.Error = ServiceErrorBase.CreateGenericError("No se pudo armar la vista previa del lote.", ex);
                 return response;
             }
+        }
+            /// <summary>Mail del comprobante a la cuenta del grupo, solo si el lote pide mandar mails.</summary>
+        private async Task EnviarMailFacturaAsync(SabioDbContext.SabioDbContext db, FacturacionQuincenaFacturarDTO pedido, int cuenta, string compro,
+            FacturacionQuincenaResultadoDTO r, FacturacionQuincenaFacturarResponse response, FenriTecParametrosHelper mailHelper)
+        {
+            if (!pedido.EnviarMails) return;
+            await EnviarPdfAsync(AfipAmbienteHelper.EsTesting(db), mailHelper, r, await MailCuentaAsync(db, cuenta), response, compro);
+        }
+
+        /// <summary>Suma el comprobante a los contadores del lote según cómo terminó.</summary>
+        private static void Cuenta(FacturacionQuincenaFacturarResponse response, FacturacionQuincenaResultadoDTO r, int lineas)
+        {
+            if (r.Success)
+            {
+                response.Ok++;
+                if (r.Estado == "parcial") response.Parciales++;
+            }
+            else if (r.Estado == "bloqueado") response.Bloqueados++;
+            else response.ConError++;
         }
     }
 }

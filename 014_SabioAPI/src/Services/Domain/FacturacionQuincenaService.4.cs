@@ -63,8 +63,8 @@ namespace SabioAPI.Services.Domain
             List<int> listas = facturas.SelectMany(f => f.Lineas.Select(l => int.Parse(l.Lista))).Where(i => i > 0).Distinct().ToList();
             // With no lists to look up, the query is skipped, since an empty Contains would only
             // make a useless round trip.
-            Dictionary<int, string> nombres = listas.Count == 0 ? new() : await db.Lispre.AsNoTracking().Where(l => listas.Contains(l.Numint))
-                .Select(l => new { l.Numint, l.Nomlis }).ToDictionaryAsync(l => l.Numint, l => (l.Nomlis ?? "").Trim());
+            Dictionary<int, string> nombres = listas.Count == 0 ? new() : await db.Listaprecios.AsNoTracking().Where(l => listas.Contains(l.Numero))
+                .Select(l => new { l.Numero, l.Descri }).ToDictionaryAsync(l => (int)l.Numero, l => (l.Descri ?? "").Trim());
 
             foreach (FacturacionQuincenaVistaLineaDTO linea in facturas.SelectMany(f => f.Lineas))
             {
@@ -147,48 +147,6 @@ namespace SabioAPI.Services.Domain
             // did not fit are reported as pending, not dropped.
             Completar(resultado, lineas, aplicada: aplicables.Sum(l => l.Aplicable));
             return resultado;
-        }
-
-        async Task<FacturacionQuincenaResultadoDTO> GrabarFacturaNuevaAsync(SabioDbContext.SabioDbContext db, ComprobanteConfigDTO config, string compro, short boca, short? libiva, int turno, FacturacionQuincenaFacturarDTO pedido, List<Linea> todas)
-        {
-            return (await afwv.CrearFacturaSabioAsync(db, new()
-            {
-                Compro = compro,
-                Boca = boca,
-                Lp = config.Lp,
-                Codcco = config.Codcco,
-                Cuenta = pedido.CuentaFacturacion,
-                Moneda = config.Moneda,
-                Fecha = todas[0].Fecha ?? DateTime.Today,
-                Vence = DateTime.Today,
-                Gtacom = config.Gtacom,
-                Gtavta = config.Gtavta,
-                Impint = config.Impint,
-                Percep = config.Percep,
-                Eq = config.Eq,
-                Cotiza = config.Cotiza,
-                Vendedor = config.Vendedor,
-                Agencia = config.Agencia,
-                Zona = config.Zona,
-                Fletero = config.Fletero,
-                Docfoh = config.Docfoh,
-                Fcsucu = config.Fcsucu,
-                Fcrefe = Truncar(pedido.FactCttasReferencias ?? "", 200),
-                Fcdacl = pedido.FacturadoCliente ?? "",
-                Fcpeco = pedido.PedidoCompra ?? "",
-                Fcctve = CodigoOpcional(pedido.FactCttasVendedor),
-                Fcmesc = CodigoOpcional(pedido.FactCttasMesa),
-                Fccod1 = CodigoOpcional(pedido.FactCttasAdicional1),
-                Fccod2 = CodigoOpcional(pedido.FactCttasAdicional2),
-                Fccod3 = CodigoOpcional(pedido.FactCttasAdicional3),
-                Fccod4 = CodigoOpcional(pedido.FactCttasAdicional4),
-                Fcdev = pedido.RemitoDevolucion ?? "",
-                Fccosto = CodigoOpcional(pedido.FacturarCodigo),
-                Libiva = libiva ?? (short)0,
-                Turno = turno,
-                Lineas = todas.Select(linea => new CrearFacturaSabioLineaDTO(CodArt(linea.CodArt), linea.Descripcion, linea.CantidadTotal, linea.Precio, linea.Lispre, linea.NroRemito)).ToList(),
-            }, "FacturacionQuincena", default))
-                .ToResultado();
         }
 
         // Devuelve la línea del remito que cubre la cantidad: si no alcanza para toda la línea,

@@ -255,6 +255,14 @@ public partial class FacturacionQuincenaService : ServiceErrorBase, IFacturacion
         public string Motivo { get; set; } = "";
         public string MotivoCorto { get; set; } = "";
         public List<Pieza> Piezas { get; } = new();
+        // Lo que EmitirAsync pasa a la línea del comprobante de venta.
+        public string Articulo { get; set; } = "";
+        public decimal Importe { get; set; }
+        public decimal Ivaper { get; set; }
+        public string Tipodino { get; set; } = "";
+        public string Comproasoc { get; set; } = "";
+        public string Sitioaso { get; set; } = "";
+        public string Control { get; set; } = "";
     }
 
     private sealed class Pieza

@@ -107,8 +107,8 @@ namespace SabioAPI.Services.Domain
 
                 /* Total con impuestos, para compararlo con el monto de ARCA. */
                 decimal total;
-                if (o.ConfigFce == null) total = await TotalFacturaAsync(db, o.ConfigFac, cobrables, discriminaVenta, o.ComproFac, fechaFactura);
-                else total = await TotalFacturaAsync(db, o.ConfigFce, cobrables, discriminaCredito, o.ComproFce, fechaFactura);
+                if (o.ConfigFce == null) total = await CalcularTotalAsync(db, o.ComproFac, fechaFactura, cobrables, o.ConfigFac, discriminaVenta);
+                else total = await CalcularTotalAsync(db, o.ComproFce, fechaFactura, cobrables, o.ConfigFce, discriminaCredito);
 
                 // The threshold is checked on the whole sales point first; if it is not reached,
                 // nothing is split for credit invoicing and everything goes by FAC.
@@ -137,7 +137,7 @@ namespace SabioAPI.Services.Domain
                     // already computed is reused instead of querying again.
                     if (lote.Count == cobrables.Count) total2 = total;
                     else
-                        total2 = await TotalFacturaAsync(db, o.ConfigFce, lote, discriminaCredito, o.ComproFce, fechaFactura);
+                        total2 = await CalcularTotalAsync(db, o.ComproFce, fechaFactura, lote, o.ConfigFce, discriminaCredito);
 
                     // Each batch is checked again because splitting by line limit can leave a
                     // batch under the threshold; for example, with a threshold of 1000 and a total

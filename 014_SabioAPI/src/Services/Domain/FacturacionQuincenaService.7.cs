@@ -75,7 +75,7 @@ namespace SabioAPI.Services.Domain
                     },
                     Lineas = bloque.Select((l, j) => new GrabarVenComLineaDTO
                     {
-                        Orden = j + 1, Tipo = "Articulo", Articulo = l.Articulo, Cantidad = l.Aplicable, PrecioUnitario = l.Precio,
+                        Orden = (short)(j + 1), Tipo = "Articulo", Articulo = l.Articulo, Cantidad = l.Aplicable, PrecioUnitario = l.Precio,
                         TotalLinea = l.Importe, Alicuota = disiva ? 0 : l.Iva, AlicuotaPer = disiva ? 0 : l.Ivaper, TipoDinora = l.Tipodino,
                         Comproasoc = l.Comproasoc, SitioAso = l.Sitioaso, Controlaso = l.Control, PrecioOriginal = l.Precio,
                     }).ToList(),
@@ -104,6 +104,12 @@ namespace SabioAPI.Services.Domain
             r.Nrocom = string.Join(", ", numeros);
             Completar(r, todas, sel.Sum(l => l.Aplicable));
             return r;
+        }
+
+        /// <summary>Letra del talonario contra la del comprobante: sin espacios ni mayúsculas/minúsculas.</summary>
+        private static bool SonLetraIgual(string a, string b)
+        {
+            return string.Equals((a ?? "").Trim(), (b ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -164,4 +164,20 @@ public partial class FacturacionQuincenaService : ServiceErrorBase, IFacturacion
 
         return Math.Round(total, 2);
     }
+
+    /// <summary>Línea para el cálculo de percepciones: el neto unitario que dejó CalcularTotalAsync y los datos fiscales del artículo.</summary>
+    private static CalcularPercepcionesLineaDTO LineaPercepcion(
+        Linea l, int i, decimal[] netos, Dictionary<string, (short Tippro, string? Percep)> arts)
+    {
+        arts.TryGetValue(CodArt(l.CodArt), out var art);
+        return new CalcularPercepcionesLineaDTO
+        {
+            CodArt = CodArt(l.CodArt),
+            Cantidad = l.Cantidad,
+            Iva = l.Iva,
+            MontoNeto = netos[i],
+            Tippro = art.Tippro,
+            Percep = art.Percep
+        };
+    }
 }
