@@ -112,7 +112,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
             }).ToList();
 
             // Activity rows repeat the plain row fields and add the document count and the last
-            // date as yyyy-MM-dd.
+            // date.
             r.Filas = seleccion.Select(u =>
             {
                 var pu = porNumero.GetValueOrDefault(u.Numero);
@@ -123,21 +123,21 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
                     Nombre = (u.Nombre ?? "").Trim(),
                     Email = (u.Email ?? "").Trim(),
                     Bloqueado = u.Habili ?? false,
-                    Supervisor = u.Esroot ?? false,
-                    ClaveEnBD = !string.IsNullOrWhiteSpace(u.Url),
-                    MailCompartido = porMail.GetValueOrDefault(MailNorm(u.Email), 0) is var c && c > 2 ? c : 1,
+                    EsRoot = u.Esroot ?? false,
+                    SinClave = string.IsNullOrWhiteSpace(u.Url),
+                    CompartenElMail = porMail.GetValueOrDefault(MailNorm(u.Email), 0) is var c && c > 2 ? c : 1,
                     DobleDeNumero = todos.Any(x => x.Numero != u.Numero
                                                    && MismoMailQue(MailNorm(u.Email), x.Email)
                                                    && EsMismaPersona(u.Nombre, x.Nombre)),
                     Grupos = gruposDe.GetValueOrDefault(u.Numero, new List<string>()),
                     ComprobantesGenerados = pu?.Generados ?? 0,
-                    UltimoComprobante = pu?.Ultimo == null ? null : pu.Ultimo.Value.ToString("yyyy-MM-dd")
+                    UltimoComprobante = pu?.Ultimo
                 };
             }).ToList();
         }
         else
         {
-            r.Filas = seleccion.Select(u => AgentUsuariosUtils.Fila(u, porMail, todos, gruposDe)).ToList();
+            r.Filas = seleccion.Select(u => FilaDeListado(u, gruposDe, porMail, null)).ToList();
         }
 
         // This is the largest number of users sharing one normalised address; it is reported only

@@ -151,9 +151,10 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
 
     private static async Task<List<string>> FotoPantallasUsuarioAsync(SabioDbContext.SabioDbContext db, short numero, CancellationToken ct)
     {
-        List<string> titulos = await (from p in db.Pantallas.AsNoTracking()
-            where p.Usuario == numero
-            select p.Titulo).ToListAsync(ct);
+        // Las pantallas del usuario son sus PERUSUARIOS habilitados, nombradas por su rótulo.
+        HashSet<string> codigos = await CodigosPerfilAsync(db, numero, ct);
+        Dictionary<string, string> etiquetas = await EtiquetasAsync(db, codigos, ct);
+        List<string> titulos = codigos.Select(c => etiquetas.GetValueOrDefault(c, c)).ToList();
 
         // Titles are trimmed and deduplicated ignoring case, keeping the first spelling seen.
         return titulos
@@ -204,8 +205,8 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
 
     private static async Task<Dictionary<short, List<string>>> GruposPorUsuarioAsync(SabioDbContext.SabioDbContext db, CancellationToken ct)
     {
-        var filas = await db.B2BCategoriasInternos.AsNoTracking()
-            .Join(db.B2BCategorias.AsNoTracking(), ci => ci.IdCategoria, c => c.Id, (ci, c) => new { ci.Usuario, c.Nombre })
+        var filas = await db.Usuxgru.AsNoTracking()
+            .Join(db.Grupos.AsNoTracking(), ci => ci.Grupo, c => c.Numero, (ci, c) => new { Usuario = ci.Usuari, c.Nombre })
             .Where(x => x.Nombre != null && x.Nombre != "")
             .ToListAsync(ct);
 

@@ -132,13 +132,14 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
         short área = 1, función = 1;
         try
         {
-            var usuarios = await _repoUsuarios.FindAsync(u => u.Url == alias || u.Login.ToLower() == alias, ct);
+            await using var db = _dbFactory.CreateDbContext(alias);
+            var usuarios = await db.Usuarios.AsNoTracking().Where(u => u.Url == alias || u.Login.ToLower() == alias).ToListAsync(ct);
             // Root users are skipped, since their area and unit do not say where the operator
             // works.
             if (usuarios.FirstOrDefault(u => !(u.Esroot ?? false)) is { } than)
             {
                 área = than.Area ?? 1;
-                función = than.Unireg ?? 1;
+                función = than.Unineg ?? 1;
             }
         }
         catch (Exception) { /* sin datos del operador: quedan 1 y 1 */ }
@@ -317,6 +318,25 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
         // If 2 to 99 are all taken, the preferred one comes back unchanged even though it is
         // taken.
         return preferido;
+    }
+
+    /// <summary>La primera letra de una palabra, o nada si está vacía.</summary>
+    private static string Inicial(string palabra) =>
+        string.IsNullOrWhiteSpace(palabra) ? "" : palabra.Trim()[..1];
+
+    /// <summary>Lo que sigue a la primera palabra del texto (el nombre de pila puesto adelante);
+    /// si no queda nada, el nombre que el usuario ya tenía.</summary>
+    private static string NombreCompletoDesde(string texto, string guardado)
+    {
+        var partes = (texto ?? "").Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        return partes.Length > 1 ? partes[1] : (guardado ?? "").Trim();
+    }
+
+    /// <summary>Un nombre leído sin sus comas ("PEREZ, Juan" son dos palabras).</summary>
+    private static class UsuarioSinComas
+    {
+        public static int ContarPalabras(string? texto) =>
+            (texto ?? "").Replace(',', ' ').Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;
     }
 
     private static string LocalDeEmail(string email)
