@@ -78,4 +78,15 @@ public class UsuariosIATests : IClassFixture<UsuariosIATests.Base>
 
         Assert.Equal(new[] { "ANA" }, r.Filas.Select(f => f.Login).ToArray());
     }
+
+    [Fact]
+    public async Task ProponerLogin_Tomado_DaUnoLibreYQuienLoTiene()
+    {
+        using var db = Base.Nuevo();
+        var (login, tomado) = await Servicio().ProponerLoginLibreAsync(
+            new global::QuataTia.DTOs.GestionUsuarios.UsuarioDetalleDTO { Numero = 4, Login = "ANA", Nombre = "Ana Lopez" }, "beto", db, default);
+
+        Assert.Equal("AnaLopez", login);
+        Assert.Equal("BETO (BETO)", tomado);
+    }
 }
