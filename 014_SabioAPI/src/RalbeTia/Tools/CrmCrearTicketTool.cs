@@ -397,8 +397,9 @@ public sealed class CrmCrearTicketTool : IAgentTool
         await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
         // All contacts of the account are loaded once. The phone and name matches are done in
         // memory over this list.
-        var personas = await db.Personas.AsNoTracking()
-            .Where(p => p.Guia == cuenta)
+        var personas = await db.Crm_Contactos.AsNoTracking()
+            .Where(k => k.Cuenta == cuenta)
+            .Join(db.Cuentas.AsNoTracking(), k => k.Contacto, p => p.Numint, (k, p) => p)
             .Select(p => new ValueTuple<int, string?, string?, string?>(p.Numint, p.Nombre, p.Telefo, p.Movil))
             .ToListAsync(ct);
         // When no contact text is given, a contact is returned only if a ticket on screen has a
@@ -407,8 +408,8 @@ public sealed class CrmCrearTicketTool : IAgentTool
         {
             // Sin contacto, la persona del ticket que está en pantalla.
             if (ticketEnPantalla is { } pantalla
-                && await db.Tickets.AsNoTracking().Where(t => t.Numint == pantalla)
-                    .Select(t => new { t.Cliente })
+                && await db.Crm_Relaciones.AsNoTracking().Where(t => t.Numero == pantalla)
+                    .Select(t => new { Cliente = t.Cuenta })
                     .FirstOrDefaultAsync(ct) is { Cliente: { } cliente })
             {
                 var persona = personas.FirstOrDefault(p => p.Item1 == cliente);
@@ -416,7 +417,7 @@ public sealed class CrmCrearTicketTool : IAgentTool
                 // account's contacts. A placeholder that is not yet in the contacts is returned
                 // instead.
                 return persona.Item1 > 0
-                    ? new SelrovikTicketContactoDTO { Personaguia = persona.Item1, Nombre = persona.Item2 ?? "—", Telefono = persona.Item4 ?? persona.Item3, Agendado = true }
+                    ? new SelrovikTicketContactoDTO { Numint = persona.Item1, Nombre = persona.Item2 ?? "—", Telefono = persona.Item4 ?? persona.Item3, Agendado = true }
                     : new SelrovikTicketContactoDTO { Nombre = "Contacto del cliente", Telefono = null, Agendado = false };
             }
             return null;
@@ -432,7 +433,7 @@ public sealed class CrmCrearTicketTool : IAgentTool
         {
             return new SelrovikTicketContactoDTO
             {
-                Personaguia = porTelefono.Item1, Nombre = porTelefono.Item2 ?? "—", Telefono = porTelefono.Item4 ?? porTelefono.Item3, Agendado = true
+                Numint = porTelefono.Item1, Nombre = porTelefono.Item2 ?? "—", Telefono = porTelefono.Item4 ?? porTelefono.Item3, Agendado = true
             };
         }
 
@@ -448,7 +449,7 @@ public sealed class CrmCrearTicketTool : IAgentTool
             {
                 return new SelrovikTicketContactoDTO
                 {
-                    Personaguia = porNombre.Item1, Nombre = porNombre.Item2 ?? "—", Telefono = porNombre.Item4 ?? porNombre.Item3, Agendado = true
+                    Numint = porNombre.Item1, Nombre = porNombre.Item2 ?? "—", Telefono = porNombre.Item4 ?? porNombre.Item3, Agendado = true
                 };
             }
 
