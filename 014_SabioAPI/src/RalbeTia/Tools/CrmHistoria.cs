@@ -133,6 +133,14 @@ internal static class CrmHistoria
     public static string TraerTexto(System.Text.Json.JsonElement arguments, string nombre) =>
         ToolArguments.GetString(arguments, nombre)?.Trim() ?? string.Empty;
 
+    /// <summary>El número entero de un argumento; null si no vino o no es un entero.</summary>
+    public static int? TraerEntero(System.Text.Json.JsonElement arguments, string nombre) =>
+        int.TryParse(TraerTexto(arguments, nombre), out var n) ? n : null;
+
+    /// <summary>El nombre de la cuenta, sin blancos alrededor; null si no existe.</summary>
+    public static async Task<string?> NombreAsync(SabioDbContext.SabioDbContext db, int cuenta, CancellationToken ct) =>
+        (await db.Cuentas.AsNoTracking().Where(c => c.Numint == cuenta).Select(c => c.Nombre).FirstOrDefaultAsync(ct))?.Trim();
+
     /// <summary>Un ticket cerrado con su resumen de cierre (el detalle interno «[Resumen] …»).</summary>
     public sealed record TicketReciente(int Numero, DateTime? Fechahora, string? Cliente, string Titulo, string Texto);
 
