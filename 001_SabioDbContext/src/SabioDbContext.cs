@@ -483,6 +483,7 @@ namespace SabioDbContext
         public virtual DbSet<V_CuponesModel> V_Cupones { get; set; }
         public virtual DbSet<V_Ventas_Consignadas_X_MontoModel> V_Ventas_Consignadas_X_Monto { get; set; }
         public virtual DbSet<VstRetencionesModel> VstRetenciones { get; set; }
+        public virtual DbSet<SinpsModel> Sinps { get; set; }
         public virtual DbSet<ZonasModel> Zonas { get; set; }
         public virtual DbSet<MA_IVAModel> MA_IVA { get; set; }
         public virtual DbSet<MA_GE_TIP_DIRModel> MA_GE_TIP_DIR { get; set; }

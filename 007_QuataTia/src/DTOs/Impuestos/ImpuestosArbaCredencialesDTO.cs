@@ -2,4 +2,6 @@ namespace QuataTia.DTOs.Impuestos;
 
 public class ImpuestosArbaCredencialesDTO
 {
+    /// <summary>Clave de identificación tributaria de ARBA.</summary>
+    public string? Cit { get; set; }
 }

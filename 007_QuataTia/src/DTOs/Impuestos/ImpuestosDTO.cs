@@ -49,6 +49,15 @@ public class ImpuestosObligacionDTO
     public int Movimientos12 { get; set; }
 
     public string? Aviso { get; set; }
+
+    /// <summary>
+    /// Entidad, subentidad y modalidad de SINPS con que se controlan los CUITs del archivo; Sinpmes
+    /// "on" limita los movimientos al período.
+    /// </summary>
+    public int? Sinpentidad { get; set; }
+    public int? Sinpsubentidad { get; set; }
+    public int? Sinpmodalidad { get; set; }
+    public string? Sinpmes { get; set; }
 }
 
 public class ImpuestosObligacionesDTO : ResponseModelDTO

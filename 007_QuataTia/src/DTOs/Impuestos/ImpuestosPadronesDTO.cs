@@ -5,6 +5,6 @@ namespace QuataTia.DTOs.Impuestos;
 public class ImpuestosPadronesDTO : ResponseModelDTO
 {
     public bool ArbaConectado { get; set; }
-    public string Filas { get; set; } = string.Empty;
-    public string Importaciones { get; set; } = string.Empty;
+    public List<ImpuestosPadronFilaDTO> Filas { get; set; } = new();
+    public List<ImpuestosOpcionDTO> Importaciones { get; set; } = new();
 }

@@ -4,8 +4,9 @@ namespace QuataTia.DTOs.Impuestos;
 
 public class ImpuestosProveedorControlDTO : ResponseModelDTO
 {
-    public string Apocrifo { get; set; } = string.Empty;
+    /// <summary>true apócrifo, false no apócrifo, null sin respuesta de ARCA.</summary>
+    public bool? Apocrifo { get; set; }
     public string Cuit { get; set; } = string.Empty;
     public string DetalleApocrifo { get; set; } = string.Empty;
-    public string Diferencias { get; set; } = string.Empty;
+    public List<string> Diferencias { get; set; } = new();
 }

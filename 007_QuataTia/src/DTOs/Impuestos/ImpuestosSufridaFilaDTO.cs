@@ -10,6 +10,6 @@ public class ImpuestosSufridaFilaDTO
     public DateTime Fecha { get; set; }
     public decimal Importe { get; set; }
     public string Impuesto { get; set; } = string.Empty;
-    public int Nrocom { get; set; }
-    public string Numint { get; set; } = string.Empty;
+    public string? Nrocom { get; set; }
+    public int Numint { get; set; }
 }

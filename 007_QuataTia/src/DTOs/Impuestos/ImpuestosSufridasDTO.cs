@@ -5,6 +5,6 @@ namespace QuataTia.DTOs.Impuestos;
 public class ImpuestosSufridasDTO : ResponseModelDTO
 {
     public List<ImpuestosSufridaFilaDTO> Filas { get; set; } = new();
-    public int Total { get; set; }
+    public decimal Total { get; set; }
     public List<ImpuestosRegimenTotalDTO> Totales { get; set; } = new();
 }

@@ -18,7 +18,7 @@ namespace SabioAPI.Services.Impuestos
             var respuesta = new ImpuestosConexionRespuestaDTO();
             try
             {
-                await using var db = _contextFactory.CreateDbContext(Alias);
+                await using var db = dbFactory.CreateDbContext(Alias);
                 // An unknown service name ends here, before anything is called or stored.
                 var conexion = ConexionesBase().FirstOrDefault(x => x.Servicio == servicio);
                 if (conexion == null)
@@ -44,7 +44,7 @@ namespace SabioAPI.Services.Impuestos
                     else
                     {
                         // The company CUIT is passed as both parameters, with today's date.
-                        var (alicuotas, error) = await _impuestosClient.ArbaAlicuotasAsync(arba.Cit, Solo(cuit), Solo(cuit), DateTime.Today, AfipAmbienteHelper.EsTesting(db), ct);
+                        var (alicuotas, error) = await fiscales.ArbaAlicuotasAsync(arba.Cit, Solo(cuit), Solo(cuit), DateTime.Today, AfipAmbienteHelper.EsTesting(db), ct);
                         // Returned rates count as success even when an error came back too.
                         conexion.Estado = error == null || alicuotas.Count > 0 ? "Ok" : "Falla";
                         conexion.Mensaje = error ?? "Respondió.";
@@ -52,13 +52,13 @@ namespace SabioAPI.Services.Impuestos
                 }
                 else if (servicio == "constancia")
                 {
-                    var cuenta = await _padronAfip.ConsultarPersonaAsync(cuit ?? string.Empty, ct);
+                    var cuenta = await constancia.ConsultarPersonaAsync(cuit ?? string.Empty, ct);
                     conexion.Estado = cuenta.Success ? "Ok" : "Falla";
                     conexion.Mensaje = !cuenta.Success ? cuenta.Error?.Detail ?? cuenta.Mensaje ?? "ARCA no respondió." : $"Respondió: {cuenta.RazonSocial}.";
                 }
                 else
                 {
-                    var probada = await _impuestosClient.ProbarAsync(db, Alias, servicio, ct);
+                    var probada = await fiscales.ProbarAsync(db, Alias, servicio, ct);
                     conexion.Estado = probada.Estado;
                     conexion.Mensaje = probada.Mensaje;
                 }

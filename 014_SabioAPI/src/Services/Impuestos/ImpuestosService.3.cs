@@ -16,7 +16,7 @@ namespace SabioAPI.Services.Impuestos
             try
             {
                 await using var db = dbFactory.CreateDbContext(Alias);
-                r.Filas = await LeerPadronesAsync(db, ct);
+                r.Filas = await GetPadronFilas(db, ct);
                 r.Importaciones = await db.Importaciones.AsNoTracking()
                     .Where(i => i.Nombre.ToUpper().Contains("PADRON"))
                     .OrderBy(i => i.Numero)
@@ -146,7 +146,7 @@ namespace SabioAPI.Services.Impuestos
             try
             {
                 return JsonSerializer.Deserialize<ImpuestosArbaCredencialesDTO>(
-                    cifrado.Descifrar(cifrado, UsoArba, AtaduraArba()), Json);
+                    this.cifrado.Descifrar(cifrado, UsoArba, AtaduraArba()), Json);
             }
             catch (Exception ex)
             {

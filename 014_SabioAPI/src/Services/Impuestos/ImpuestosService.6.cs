@@ -30,7 +30,7 @@ public partial class ImpuestosService : ServiceErrorBase, IImpuestosService
 
             await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(this.Alias);
             List<ImpuestosObligacionDTO> obligaciones = await LeerObligacionesAsync(db, ct, null);
-            ImpuestosObligacionDTO? obligacion = obligaciones.FirstOrDefault(x => x.Clave == pedido.Organismo);
+            ImpuestosObligacionDTO? obligacion = obligaciones.FirstOrDefault(x => x.Clave == pedido.Clave);
             if (obligacion == null || obligacion.Exportacion == null)
             {
                 return Mal(resultado, "Esta obligación no tiene exportación asociada.");
@@ -57,7 +57,7 @@ public partial class ImpuestosService : ServiceErrorBase, IImpuestosService
             List<ArchivoExportacionDTO> archivos = ArchivosUsados(detalle, obligacion);
             // Fields can only be sliced by position in fixed-width files; any other type in the
             // set stops here.
-            if (archivos.Any(a => a.Tipo != TipoArchivo.AnchoFijo))
+            if (archivos.Any(a => a.Tipo != TipoArchivoTxt))
             {
                 resultado.ParaSelrovik = true;
                 resultado.Resumen = "Este archivo no es de ancho fijo: abrilo en la línea que dice el mensaje.";

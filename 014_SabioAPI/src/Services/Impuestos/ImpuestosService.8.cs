@@ -16,7 +16,7 @@ namespace SabioAPI.Services.Impuestos
         {
             var cacheKey = $"impuestos:padrones:{Alias}";
             // A cached null is treated as a miss and rebuilt.
-            if (_cache.TryGetValue(cacheKey, out List<ImpuestosPadronFilaDTO>? cached) && cached != null)
+            if (cache.TryGetValue(cacheKey, out List<ImpuestosPadronFilaDTO>? cached) && cached != null)
                 return cached;
 
             // Grouping and aggregation run in the database, so only one row per jurisdiction is
@@ -48,7 +48,7 @@ namespace SabioAPI.Services.Impuestos
                 .ToList();
 
             // Size = 1 counts against a size limit if the cache has one.
-            _cache.Set(cacheKey, result, new MemoryCacheEntryOptions { Size = 1, AbsoluteExpirationRelativeToNow = TimeSpan.FromHours(1) });
+            cache.Set(cacheKey, result, new MemoryCacheEntryOptions { Size = 1, AbsoluteExpirationRelativeToNow = TimeSpan.FromHours(1) });
             return result;
         }
     }

@@ -36,7 +36,7 @@ public partial class ImpuestosService : ServiceErrorBase, IImpuestosService
             TotalesRango totales = await TotalesDelRangoAsync(db, desde, hasta, ct);
             // The period is taken from the end date, so filing status and due dates follow the
             // month of "hasta", not "desde".
-            int periodo = Periodo(hasta);
+            string periodo = Periodo(hasta);
 
             panel.Retenido = totales.Retenciones.Values.Sum(x => x.Total);
             panel.Percibido = totales.Percepciones.Values.Sum(x => x.Total);
@@ -90,7 +90,7 @@ public partial class ImpuestosService : ServiceErrorBase, IImpuestosService
 
             int sinCertificado = await ContarSinCertificadoAsync(db, obligaciones, desde, hasta, ct);
             int noFiguran = await ContarNoFiguranAsync(db, desde, hasta, ct);
-            List<ImpuestosPadronFilaDTO> padrones = await LeerPadronesAsync(db, ct);
+            List<ImpuestosPadronFilaDTO> padrones = await GetPadronFilas(db, ct);
             int vencidos = padrones.Count(p => p.Vencido);
             int sugeridas = obligaciones.Count(o => o.Estado == "Sugerida");
 

@@ -142,8 +142,8 @@ namespace SabioAPI.Services.Impuestos
             r.Add(new ImpuestosPendienteDTO
             {
                Severidad = "aviso", Seccion = "padrones", Accion = "Actualizar",
-               Titulo = "Padrón vencido: " + p.Nombre,
-               Detalle = p.VigenciaHasta is DateTime vigencia
+               Titulo = "Padrón vencido: " + p.Impuesto,
+               Detalle = p.Hasta is DateTime vigencia
                   ? $"El cargado venció el {vigencia:dd/MM/yyyy}."
                   : "No tiene vigencia cargada."
             });
@@ -266,6 +266,91 @@ namespace SabioAPI.Services.Impuestos
          }
          // The reload skips the ARCA query so saving does not depend on ARCA responding.
          return await ObligacionesAsync(consultarArca: false, ct);
+      }
+
+      /// <summary>
+      /// Las confirmadas (guardadas en IMPOBLIG) y las que sugieren los movimientos de los últimos doce
+      /// meses, una vez cada clave con la marca de cada señal en Origen; con la inscripción de ARCA se
+      /// marcan también las que ARCA lista.
+      /// </summary>
+      private async Task<List<ImpuestosObligacionDTO>> LeerObligacionesAsync(SabioDbContext.SabioDbContext db, CancellationToken ct, List<string>? regimenesArca = null)
+      {
+         var r = await LeerParametroAsync<List<ImpuestosObligacionDTO>>(db, ParamObligaciones, ct) ?? new List<ImpuestosObligacionDTO>();
+
+         DateTime hoy = DateTime.Today;
+         TotalesRango anio = await TotalesDelRangoAsync(db, new DateTime(hoy.Year, hoy.Month, 1).AddMonths(-12), hoy, ct);
+
+         var nombresRet = await db.Comprobantes.AsNoTracking().Where(c => c.Tipo == TipoRetencionHecha)
+            .Select(c => new { c.Codigo, c.Descri }).ToListAsync(ct);
+         foreach (var (codigo, (cantidad, _)) in anio.Retenciones)
+         {
+            string nombre = LimpiarNombre(nombresRet.FirstOrDefault(c => c.Codigo.Trim() == codigo)?.Descri, codigo);
+            Sugerir(r, "RET:" + codigo, nombre, "Retencion", ViaRetencion(nombre, hoy), cantidad);
+         }
+
+         var numimps = anio.Percepciones.Keys.ToList();
+         var impuestos = await db.Impuestos.AsNoTracking().Where(i => numimps.Contains(i.Numero))
+            .Select(i => new { i.Numero, i.Nombre, i.Tipo }).ToListAsync(ct);
+         foreach (var i in impuestos)
+         {
+            string nombre = LimpiarNombre(i.Nombre, "Percepción " + i.Numero);
+            Sugerir(r, "PER:" + i.Numero, nombre, "Percepcion", ViaPercepcion(nombre, i.Tipo), anio.Percepciones[i.Numero].Cantidad);
+         }
+
+         if (regimenesArca is { Count: > 0 })
+            foreach (var o in r.Where(o => CoincideConArca(o, regimenesArca) && !o.Origen.Contains("ARCA")))
+               o.Origen.Add("ARCA");
+
+         foreach (var o in r)
+            o.PorApi = ViasConApi.Contains(o.Via);
+         return r;
+      }
+
+      private static void Sugerir(List<ImpuestosObligacionDTO> r, string clave, string nombre, string tipo, string via, int movimientos)
+      {
+         var o = r.FirstOrDefault(x => x.Clave == clave);
+         if (o == null)
+            r.Add(o = new ImpuestosObligacionDTO { Clave = clave, Nombre = nombre, Tipo = tipo, Via = via });
+         o.Movimientos12 = movimientos;
+         if (!o.Origen.Contains("Movimientos"))
+            o.Origen.Add("Movimientos");
+      }
+
+      /// <summary>
+      /// Lo que el rango registra en asientos no anulados: las retenciones hechas (comprobantes de tipo 7)
+      /// por código de retención y las percepciones de los comprobantes de venta por impuesto.
+      /// </summary>
+      private static async Task<TotalesRango> TotalesDelRangoAsync(SabioDbContext.SabioDbContext db, DateTime desde, DateTime hasta, CancellationToken ct)
+      {
+         var t = new TotalesRango();
+         var asientos = db.Movcontables.AsNoTracking()
+            .Where(m => m.Fecanu == null && m.Fecha >= desde.Date && m.Fecha <= hasta.Date);
+
+         var retenciones = await db.Detretenciones.AsNoTracking()
+            .Where(d => db.Comprobantes.Any(c => c.Codigo == d.Compro && c.Tipo == TipoRetencionHecha))
+            .Join(asientos, d => d.Asient, m => m.Asient, (d, m) => new { d.Compro, d.Total })
+            .GroupBy(x => x.Compro)
+            .Select(g => new { Compro = g.Key, Cantidad = g.Count(), Total = g.Sum(x => x.Total ?? 0) })
+            .ToListAsync(ct);
+         // Códigos que difieren sólo en el relleno suman en la misma clave.
+         foreach (var x in retenciones)
+         {
+            t.Retenciones.TryGetValue(x.Compro.Trim(), out var previo);
+            t.Retenciones[x.Compro.Trim()] = (previo.Cantidad + x.Cantidad, previo.Total + x.Total);
+         }
+
+         var percepciones = await db.Detimpuestos.AsNoTracking()
+            .Join(asientos, d => d.Asiento, m => m.Asient, (d, m) => new { d.Numimp, d.Monto, d.Baseim, m.Compro })
+            .Where(x => db.Comprobantes.Any(c => c.Codigo == x.Compro && c.Tipo == TipoVenta))
+            .GroupBy(x => x.Numimp)
+            .Select(g => new { Numimp = g.Key, Cantidad = g.Count(), Total = g.Sum(x => x.Monto ?? 0), Bruto = g.Sum(x => x.Baseim ?? 0) })
+            .ToListAsync(ct);
+         foreach (var x in percepciones)
+         {
+            t.Percepciones[x.Numimp] = (x.Cantidad, x.Total);
+            t.PercepcionesBrutas[x.Numimp] = x.Bruto;
+         }
+         return t;
       }
 
       /// <summary>
