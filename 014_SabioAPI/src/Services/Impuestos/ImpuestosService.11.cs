@@ -8,6 +8,70 @@ namespace SabioAPI.Services.Impuestos
     public partial class ImpuestosService : ServiceErrorBase, IImpuestosService
     {
         /// <summary>
+        /// Emite por ARCA (F.2005) el certificado de una retención hecha, con los datos del comprobante
+        /// que carga el pedido, y lo registra en Detretenciones.
+        /// </summary>
+        public async Task<ImpuestosCertificadoDTO> EmitirCertificadoAsync(int numint, ImpuestosCertificadoPedidoDTO pedido, CancellationToken ct = default)
+        {
+            ImpuestosCertificadoDTO respuesta = new ImpuestosCertificadoDTO { Numint = numint, Tipo = "F.2005" };
+            try
+            {
+                await using SabioDbContext.SabioDbContext db = this.dbFactory.CreateDbContext(this.Alias);
+                var detalle = await db.Detretenciones.FirstOrDefaultAsync(d => d.Numint == numint, ct);
+                DateTime? dia = await db.VstRetenciones.AsNoTracking().Where(v => v.Numint == numint).Select(v => (DateTime?)v.Fecha).FirstOrDefaultAsync(ct);
+                if (detalle == null || dia == null)
+                    return Mal(respuesta, "No se encontró la retención.");
+                if (detalle.Cerest == "Emitido")
+                    return Mal(respuesta, "La retención ya tiene el certificado emitido.");
+
+                RetencionesResponseDTO leido = await this.retenciones.ConsultarAsync(new RetencionesFiltrosDTO
+                {
+                    Tipo = TipoRetencionHecha,
+                    FechaDesde = dia.Value.Date,
+                    FechaHasta = dia.Value.Date
+                });
+                RetencionFilaDTO? fila = leido.Filas.FirstOrDefault(f => f.Numint == numint);
+                if (fila == null)
+                    return Mal(respuesta, "No se encontró la retención.");
+                ImpuestosObligacionDTO? obligacion = (await LeerObligacionesAsync(db, ct)).FirstOrDefault(x => x.Clave == "RET:" + fila.ComproRetencion.Trim());
+                if (obligacion?.RegimenSire == null)
+                    return Mal(respuesta, "El régimen de la retención no tiene régimen de ARCA.");
+                string? cuitEmpresa = await db.Empresas.AsNoTracking().Select(e => e.Cuit).FirstOrDefaultAsync(ct);
+
+                respuesta = await this.fiscales.EmitirF2005Async(db, this.Alias, new ImpuestosF2005RequestDTO
+                {
+                    Regimen = obligacion.RegimenSire.Value,
+                    CuitAgente = Solo(cuitEmpresa),
+                    CuitRetenido = Solo(fila.Cuit),
+                    Fecha = fila.Fecha,
+                    Base = fila.Base,
+                    Importe = fila.Total,
+                    Comprobante = pedido.Numero,
+                    FechaComprobante = pedido.Fecha,
+                    ImporteComprobante = pedido.Importe,
+                    TipoComprobante = long.TryParse(pedido.TipoComprobante, out long tipo) ? tipo : 0,
+                    Condicion = long.TryParse(pedido.Condicion, out long condicion) ? condicion : null
+                }, ct);
+                respuesta.Numint = numint;
+                respuesta.Tipo = "F.2005";
+                if (respuesta.Emitido)
+                {
+                    detalle.Certif = respuesta.Numero;
+                    detalle.Cercod = respuesta.Codigo;
+                    detalle.Cerest = "Emitido";
+                    detalle.Cerfec = DateTime.Today;
+                    await db.SaveChangesAsync(ct);
+                }
+            }
+            catch (Exception e)
+            {
+                MyLogger.logger.Error(e, "ImpuestosService.EmitirCertificadoAsync");
+                return Mal(respuesta, "No se pudo emitir el certificado.");
+            }
+            return respuesta;
+        }
+
+        /// <summary>
         /// Only the date part of both bounds is sent to the query, so any time of day is ignored.
         /// </summary>
         public async Task<ImpuestosRetencionesDTO> RetencionesAsync(DateTime desde, DateTime hasta, CancellationToken ct)

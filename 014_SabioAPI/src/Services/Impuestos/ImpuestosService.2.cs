@@ -471,6 +471,37 @@ public partial class ImpuestosService : ServiceErrorBase, IImpuestosService
     #region Proveedores
 
     /// <summary>
+    /// Los proveedores con comprobantes de compra no anulados en el período, hasta TopeProveedores.
+    /// </summary>
+    public async Task<ImpuestosProveedoresDTO> ProveedoresAsync(DateTime desde, DateTime hasta, CancellationToken ct = default)
+    {
+        var r = new ImpuestosProveedoresDTO();
+        try
+        {
+            await using var db = dbFactory.CreateDbContext(Alias);
+            r.Filas = await db.Movcontables.AsNoTracking()
+                .Where(m => m.Fecanu == null && m.Fecha >= desde.Date && m.Fecha <= hasta.Date
+                            && db.Comprobantes.Any(c => c.Codigo == m.Compro && c.Tipo == TipoCompra))
+                .Join(db.Cuentas.AsNoTracking(), m => m.Ctacte, c => c.Numero, (m, c) => new { m.Ctacte, c.Nombre, c.Cuit, m.Total })
+                .GroupBy(x => new { x.Ctacte, x.Nombre, x.Cuit })
+                .Select(g => new ImpuestosProveedorFilaDTO
+                {
+                    CtaCte = g.Key.Ctacte, Nombre = g.Key.Nombre, Cuit = g.Key.Cuit,
+                    Comprobantes = g.Count(), Total = g.Sum(x => x.Total)
+                })
+                .OrderByDescending(f => f.Total)
+                .Take(TopeProveedores)
+                .ToListAsync(ct);
+        }
+        catch (Exception ex)
+        {
+            logger.Error(ex, "ImpuestosService.ProveedoresAsync");
+            return Mal(r, "No se pudieron leer los proveedores.");
+        }
+        return r;
+    }
+
+    /// <summary>
     /// Controla el proveedor de la cuenta: CUIT válido, nombre igual al de la inscripción en ARCA y
     /// base de apócrifos.
     /// </summary>

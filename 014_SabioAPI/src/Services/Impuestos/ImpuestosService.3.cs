@@ -38,6 +38,50 @@ namespace SabioAPI.Services.Impuestos
             }
         }
 
+        /// <summary>
+        /// Las alícuotas vigentes hoy del CUIT en los padrones cargados y, si hay CIT, las de ARBA en
+        /// línea.
+        /// </summary>
+        public async Task<ImpuestosPadronConsultaDTO> ConsultarPadronAsync(string cuit, CancellationToken ct = default)
+        {
+            var r = new ImpuestosPadronConsultaDTO { Cuit = Solo(cuit) };
+            try
+            {
+                if (!CuitValido(r.Cuit)) return Mal(r, "El CUIT no es válido.");
+                await using var db = dbFactory.CreateDbContext(Alias);
+                DateTime hoy = DateTime.Today;
+                r.Alicuotas = await (
+                    from a in db.Alicuotasper.AsNoTracking()
+                    join i in db.Impuestos.AsNoTracking() on a.Jurisd equals i.Numero into ij
+                    from i in ij.DefaultIfEmpty()
+                    where a.Cuit == r.Cuit && a.Vigdsd <= hoy && (a.Vighst == null || a.Vighst >= hoy)
+                    orderby a.Jurisd
+                    select new ImpuestosAlicuotaDTO
+                    {
+                        Nombre = i != null && i.Nombre != null ? i.Nombre : a.Jurisd.ToString(),
+                        Alicuota = a.Alicuo,
+                        Desde = a.Vigdsd,
+                        Hasta = a.Vighst ?? DateTime.MaxValue,
+                        Origen = "Padrón"
+                    }).ToListAsync(ct);
+
+                var arba = await LeerArbaAsync(db, ct);
+                if (!string.IsNullOrWhiteSpace(arba?.Cit))
+                {
+                    var empresa = await db.Empresas.AsNoTracking().Select(e => e.Cuit).FirstOrDefaultAsync(ct);
+                    var (alicuotas, aviso) = await fiscales.ArbaAlicuotasAsync(arba.Cit, Solo(empresa), r.Cuit, hoy, AfipAmbienteHelper.EsTesting(db), ct);
+                    r.Alicuotas.AddRange(alicuotas);
+                    r.Aviso = aviso;
+                }
+                return r;
+            }
+            catch (Exception ex)
+            {
+                MyLogger.logger.Error(ex, "ImpuestosService.ConsultarPadronAsync");
+                return Mal(r, "No se pudo consultar el padrón.");
+            }
+        }
+
         /// <summary>Trae las comunicaciones que AFIP dio de alta en el período</summary>
         public async Task<ImpuestosComunicacionesDTO> ComunicacionesAsync(DateTime desde,
             DateTime hasta, CancellationToken ct = default)
@@ -289,6 +333,57 @@ namespace SabioAPI.Services.Impuestos
                 Controles = estado?.Controles ?? new List<ImpuestosControlDTO>()
             };
             return celda;
+        }
+
+        /// <summary>
+        /// Genera el archivo del período con la exportación de la obligación, lo controla contra lo
+        /// que el período registra y guarda el estado de la celda.
+        /// </summary>
+        public async Task<ImpuestosArchivoDTO> GenerarAsync(ImpuestosPeriodoRequestDTO pedido,
+            CancellationToken ct = default)
+        {
+            var r = new ImpuestosArchivoDTO();
+            try
+            {
+                if (!LeerPeriodo(pedido.Periodo, out var desde, out var hasta))
+                    return Mal(r, "El período no es válido.");
+                await using var db = dbFactory.CreateDbContext(Alias);
+                var o = (await LeerObligacionesAsync(db, ct)).FirstOrDefault(x => x.Clave == pedido.Clave);
+                if (o == null) return Mal(r, "No se encontró la obligación.");
+                if (o.Exportacion == null) return Mal(r, "Esta obligación no tiene exportación asociada.");
+                var (archivo, detalle, error) = await ArmarArchivoAsync(o, desde, hasta, pedido.Filtros,
+                    pedido.Codificacion, pedido.RecordarCodificacion);
+                if (error != null || archivo == null || detalle == null)
+                    return Mal(r, error ?? "No se pudo generar el archivo.");
+
+                var totales = await TotalesDelRangoAsync(db, desde, hasta, ct);
+                var (cantidad, importe) = TotalDe(o, totales);
+                string texto = ExportacionCodificacion.Leer(archivo.Content, archivo.Codificacion);
+                var estados = await LeerPresentacionesAsync(db, ct);
+                var clave = ClaveEstado(pedido.Periodo, pedido.Clave);
+                estados.TryGetValue(clave, out var estado);
+                estado ??= new EstadoPresentacion();
+                estado.Archivo = archivo.FileName;
+                estado.Filas = PartirLineas(texto).Count;
+                estado.Total = importe;
+                estado.Codificacion = archivo.Codificacion;
+                estado.GeneradoEl = DateTime.Now;
+                estado.Controles = await ControlarAsync(db, o, detalle, texto, cantidad, importe,
+                    BrutoDe(o, totales, importe), desde, hasta, ct, archivo.Codificacion);
+                estados[clave] = estado;
+                await GuardarPresentacionesAsync(db, estados, ct);
+
+                r.Nombre = archivo.FileName;
+                r.ContentType = string.IsNullOrEmpty(archivo.ContentType) ? r.ContentType : archivo.ContentType;
+                r.ContenidoBase64 = Convert.ToBase64String(archivo.Content);
+                r.Celda = ACelda(o, pedido.Periodo, cantidad, importe, estado);
+                return r;
+            }
+            catch (Exception ex)
+            {
+                MyLogger.logger.Error(ex, "ImpuestosService.GenerarAsync");
+                return Mal(r, "No se pudo generar el archivo.");
+            }
         }
 
         /// <summary>Marca o desmarca una celda como presentada</summary>
