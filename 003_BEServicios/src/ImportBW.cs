@@ -71,7 +71,7 @@ namespace BE_Servicios
 				archTransacHelper = new BEArchivosTransacc(ent);
 				// The transaction record is created before the download, so a failed download
 				// still leaves a row that can be marked Error.
-				idArchivoTransac = archTransacHelper.CrearArchivo(nombreArchivo_, FuncionesComunes.ETiposArchivoTransac.Producto, tareaActual_, config, null, ref msg);
+				idArchivoTransac = archTransacHelper.CrearArchivo(nombreArchivo_, FuncionesComunes.ETiposArchivoTransac.Productos, tareaActual_, config, null, ref msg);
 				if (!string.IsNullOrEmpty(msg)) WriteServiceLog(archLogImport_, msg);
 
 				ftpHelper.DownloadFTP(uriArchivo, config.DatosFtp, ref msg);
@@ -93,7 +93,7 @@ namespace BE_Servicios
 							WriteServiceLog(archLogImport_, @"No se pudo subir archivo comprobante de mail: " + msg);
 					}
 
-					if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.Error, msg, ref msg))
+					if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorDeDescarga, msg, ref msg))
 						WriteServiceLog(archLogImport_, msg);
 					// On a failed download nothing has been parsed and no local file exists, so
 					// the method stops here. The finally block still disconnects.
@@ -372,7 +372,7 @@ namespace BE_Servicios
 
 				if (idArchivoTransac != 0)
 				{
-					if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ProcesadoOk, resultado))
+					if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.FinalizadoOk, resultado))
 						WriteServiceLog(archLogImport_, msg);
 				}
 
@@ -412,7 +412,7 @@ namespace BE_Servicios
 				{
 					// Any exception after the record was created marks the file as ErrorParseo,
 					// whether the failure came from XML loading or from the database.
-					if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorParseo, ex.Message))
+					if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorGeneral, ex.Message))
 						WriteServiceLog(archLogImport_, msg);
 				}
 
@@ -487,7 +487,7 @@ namespace BE_Servicios
 						continue;
 
 					archTransacHelper = new BEArchivosTransacc(ent);
-					idArchivoTransac = archTransacHelper.CrearArchivo(nombreArchivoResp, FuncionesComunes.ETiposArchivoTransac.FacturacionDatosRta, tareaActual_, null, null, ref msg, 1);
+					idArchivoTransac = archTransacHelper.CrearArchivo(nombreArchivoResp, FuncionesComunes.ETiposArchivoTransac.RespuestaDeVenta, tareaActual_, null, null, ref msg, 1);
 					if (!string.IsNullOrEmpty(msg))
 						WriteServiceLog(archLogImport_, msg + @"\r\n");
 
@@ -495,7 +495,7 @@ namespace BE_Servicios
 
 					if (!string.IsNullOrEmpty(msg))
 					{
-						if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.Error, msg))
+						if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorDeDescarga, msg))
 							WriteServiceLog(archLogImport_, msg + @"\r\n");
 					};
 
@@ -543,7 +543,7 @@ namespace BE_Servicios
 
 				if (archTransacHelper != null && idArchivoTransac != 0)
 				{
-					if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorParseo, ex.Message))
+					if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorGeneral, ex.Message))
 						WriteServiceLog(archLogImport_, msg + @"\r\n");
 				}
 			}
@@ -637,14 +637,14 @@ namespace BE_Servicios
 					int idArchivoTransac = 0;
 
 					config.DatosFtp.Url = config.DatosFtp.UrlInicial + "/REM/" + archivoAProcesar;
-					idArchivoTransac = archTransacHelper.CrearArchivo(archivoAProcesar, FuncionesComunes.ETiposArchivoTransac.Remito, tareaActual_, config, null, ref msg, 1);
+					idArchivoTransac = archTransacHelper.CrearArchivo(archivoAProcesar, FuncionesComunes.ETiposArchivoTransac.RemitosValorizados, tareaActual_, config, null, ref msg, 1);
 					if (!string.IsNullOrEmpty(msg))
 						WriteServiceLog(archLogImport_, msg + @"\r\n");
 
 					ftpHelper.DownloadFTP(appPathImport_ + archivoAProcesar, config.DatosFtp, ref msg);
 					if (!string.IsNullOrEmpty(msg))
 					{
-						if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.Error, msg))
+						if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorDeDescarga, msg))
 							WriteServiceLog(archLogImport_, msg + @"\r\n");
 					};
 
@@ -977,7 +977,7 @@ namespace BE_Servicios
 						config.DatosFtp.Url = config.DatosFtp.UrlInicial + "/REM/" + archivoAProcesar.ToUpper().Replace(".XML", ".TXT");
 						ftpHelper.UploadFTP(@rutaArchivo_, config.DatosFtp);
 
-						if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ProcesadoOk, msgProc, ref msg))
+						if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.FinalizadoOk, msgProc, ref msg))
 							WriteServiceLog(archLogImport_, msg + @"\r\n");
 					}
 					catch (Exception ex)
@@ -990,7 +990,7 @@ namespace BE_Servicios
 
 						if (archTransacHelper != null && idArchivoTransac != 0)
 						{
-							if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorParseo, msg, ref msg))
+							if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorGeneral, msg, ref msg))
 								WriteServiceLog(archLogImport_, msg + @"\r\n");
 						}
 
@@ -1080,7 +1080,7 @@ namespace BE_Servicios
 									config.DatosFtp.Url = config.DatosFtp.UrlInicial + archivoXMLRut;
 									int idArchivoTransac = 0;
 									msg = "";
-									idArchivoTransac = archTransacHelper.CrearArchivo(archivoXMLRut, FuncionesComunes.ETiposArchivoTransac.PedidoMayorista, tareaActual_, config, null, ref msg);
+									idArchivoTransac = archTransacHelper.CrearArchivo(archivoXMLRut, FuncionesComunes.ETiposArchivoTransac.RemitosStock, tareaActual_, config, null, ref msg);
 									if (!string.IsNullOrEmpty(msg))
 										WriteServiceLog(archLogImport_, msg + @"\r\n");
 									ftpHelper.DownloadFTP(appPathImport_ + archivoXMLRut, config.DatosFtp);
@@ -1351,7 +1351,7 @@ namespace BE_Servicios
 											config.DatosFtp.Url = config.DatosFtp.UrlInicial + archivoXMLRut.ToUpper().Replace(".XML", ".TXT");
 											ftpHelper.UploadFTP(@rutaArchivo_, config.DatosFtp);
 
-											if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ProcesadoOk, msg, ref msg))
+											if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.FinalizadoOk, msg, ref msg))
 												WriteServiceLog(archLogImport_, msg + @"\r\n");
 										}
 										catch (Exception ex)
@@ -1362,7 +1362,7 @@ namespace BE_Servicios
 
 											if (archTransacHelper != null && idArchivoTransac != 0)
 											{
-												if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorParseo, msg, ref msg))
+												if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorGeneral, msg, ref msg))
 													WriteServiceLog(archLogImport_, msg + @"\r\n");
 											}
 
@@ -1394,7 +1394,7 @@ namespace BE_Servicios
 									{
 										msg = "Archivo Vacio o sin DetMov " + archivoXMLRut + @"\r\n";
 										WriteServiceLog(archLogImport_, msg + @"\r\n");
-										archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorParseo, msg);
+										archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorGeneral, msg);
 									}
 									// Eliminamos las referencias para que se borren de la memoria
 									encMov = null;
@@ -1463,7 +1463,7 @@ namespace BE_Servicios
 									config.DatosFtp.Url = archivoXMLRut;
 									int idArchivoTransac = 0;
 									msg = "";
-									idArchivoTransac = archTransacHelper.CrearArchivo(archivoXMLRut, FuncionesComunes.ETiposArchivoTransac.RemitoConfirmacion, tareaActual_, config, null, ref msg);
+									idArchivoTransac = archTransacHelper.CrearArchivo(archivoXMLRut, FuncionesComunes.ETiposArchivoTransac.NotificacionesDePedidos, tareaActual_, config, null, ref msg);
 									if (!string.IsNullOrEmpty(msg))
 										WriteServiceLog(archLogImport_, msg + "\r\n");
 									ftpHelper.DownloadFTP(appPathImport_ + archivoXMLRut, config.DatosFtp);
@@ -1514,7 +1514,7 @@ namespace BE_Servicios
 												config.DatosFtp.Url = config.DatosFtp.Path + archivoXMLRut;
 												ftpHelper.RenameFTP(config.DatosFtp.Url.ToUpper().Replace(".XML", ".PROCESADO"), config.DatosFtp);
 
-												if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ProcesadoOk, msg, ref msg))
+												if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.FinalizadoOk, msg, ref msg))
 													WriteServiceLog(archLogImport_, msg + "\r\n");
 											}
 											catch (Exception ex)
@@ -1522,7 +1522,7 @@ namespace BE_Servicios
 												msg = $@"Error en comprobante: {encMov.COMPRO_}-{encMov.NROCOM_}" + Comunes.FuncionesComunes.ObtenerStackExcepcion(ex) + "\r\n";
 												WriteServiceLog(archLogImport_, msg + "\r\n");
 
-												if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorParseo, msg, ref msg))
+												if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorGeneral, msg, ref msg))
 													WriteServiceLog(archLogImport_, msg + "\r\n");
 
 												// Enviamos email
@@ -1607,7 +1607,7 @@ namespace BE_Servicios
 							config.DatosFtp.Url = config.DatosFtp.UrlInicial + archivoXMLRut;
 							int idArchivoTransac = 0;
 							msg = "";
-							idArchivoTransac = archTransacHelper.CrearArchivo(archivoXMLRut, FuncionesComunes.ETiposArchivoTransac.Precio, tareaActual_, config, null, ref msg);
+							idArchivoTransac = archTransacHelper.CrearArchivo(archivoXMLRut, FuncionesComunes.ETiposArchivoTransac.Precios, tareaActual_, config, null, ref msg);
 							if (!string.IsNullOrEmpty(msg))
 								WriteServiceLog(archLogImport_, msg + @"\r\n");
 							ftpHelper.DownloadFTP(appPathImport_ + archivoXMLRut, config.DatosFtp, ref msg);
@@ -1615,7 +1615,7 @@ namespace BE_Servicios
 							{
 								if (config.Debug == 1)
 									WriteServiceLog(archLogImport_, $"No se pudo descargar archivo {archivoXMLRut}: {msg}\r\n");
-								if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.Error, msg, ref msg))
+								if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorDeDescarga, msg, ref msg))
 									WriteServiceLog(archLogImport_, msg + @"\r\n");
 
 								string rutaArchivo_ = appPathImport_ + archivoXMLRut.ToUpper().Replace(".XML", ".TXT");
@@ -1722,7 +1722,7 @@ namespace BE_Servicios
 														  $"<br/>Base: {ent.Base}" +
 														  @"<br/>";
 
-										if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ProcesadoOk, msg, ref msg))
+										if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.FinalizadoOk, msg, ref msg))
 											WriteServiceLog(archLogImport_, msg + @"\r\n");
 
 										if (enviarMail_)
@@ -1747,7 +1747,7 @@ namespace BE_Servicios
 
 										if (archTransacHelper != null && idArchivoTransac != 0)
 										{
-											if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorParseo, msg, ref msg))
+											if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorGeneral, msg, ref msg))
 												WriteServiceLog(archLogImport_, msg + @"\r\n");
 										}
 
@@ -1944,7 +1944,7 @@ namespace BE_Servicios
 														  $"<br/>Base: {ent.Base}" +
 														  @"<br/>";
 
-										if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ProcesadoOk, msg, ref msg))
+										if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.FinalizadoOk, msg, ref msg))
 											WriteServiceLog(archLogImport_, msg + @"\r\n");
 
 										if (enviarMail_)
@@ -1969,7 +1969,7 @@ namespace BE_Servicios
 
 										if (archTransacHelper != null && idArchivoTransac != 0)
 										{
-											if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorParseo, depurado, ref msg))
+											if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorGeneral, depurado, ref msg))
 												WriteServiceLog(archLogImport_, msg + @"\r\n");
 										}
 
@@ -2056,14 +2056,14 @@ namespace BE_Servicios
 					config.DatosFtp.Url = config.DatosFtp.UrlInicial + archivosFTP[i];
 					int idArchivoTransac = 0;
 					msg = "";
-					idArchivoTransac = archTransacHelper.CrearArchivo(nombreArchivo, FuncionesComunes.ETiposArchivoTransac.PedidoGolden, tareaActual_, config, null, ref msg, 31);
+					idArchivoTransac = archTransacHelper.CrearArchivo(nombreArchivo, FuncionesComunes.ETiposArchivoTransac.VentasDraleLia, tareaActual_, config, null, ref msg, 31);
 					if (!string.IsNullOrEmpty(msg))
 						WriteServiceLog(nombreArchivo, msg + @"\r\n");
 					ftpHelper.DownloadFTP(appPathImport_ + nombreArchivo, config.DatosFtp, ref msg);
 
 					if (!string.IsNullOrEmpty(msg))
 					{
-						if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.Error, msg, ref msg))
+						if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorDeDescarga, msg, ref msg))
 							WriteServiceLog(nombreArchivo, msg + @"\r\n");
 					}
 
@@ -2126,14 +2126,14 @@ namespace BE_Servicios
 
 											// por cada "Tipo de pack" se llenan las lineas de envases, solo para los que tengan codArticulos validos								
 
-											bEComproNoCon.StockHelper.Art.CODIGO_ = codArticulo;
+											bEComproNoCon.StockHelper.Article.CODIGO_ = codArticulo;
 
 											// Lines with unknown article codes are dropped and
 											// reported. The voucher is saved from the remaining
 											// lines.
-											if (bEComproNoCon.StockHelper.Art.Validar())
+											if (bEComproNoCon.StockHelper.Article.Validar())
 											{
-												bEComproNoCon.AddArt(bEComproNoCon.StockHelper.Art.CODIGO_, cantKilos, precPorKilo * (1 + 0 / 100), 0, 0,
+												bEComproNoCon.AddArt(bEComproNoCon.StockHelper.Article.CODIGO_, cantKilos, precPorKilo * (1 + 0 / 100), 0, 0,
 														"Lote: " + tipoEnvase + " Cod: " + fila[0], 0, 0, precPorKilo * (1 + 0 / 100),
 														false, 0, 0, 0, 0, 0, 0, 0, 0, 0, "", "");
 											}
@@ -2212,7 +2212,7 @@ namespace BE_Servicios
 								msg = $"Se importaron {cantImportadosMod} comprobante en {nombreArchivo}";
 								if (config.Debug == 1)
 									WriteServiceLog(archLogImport_, msg);
-								if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ProcesadoOk, msg, ref msg))
+								if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.FinalizadoOk, msg, ref msg))
 									WriteServiceLog(archLogImport_, msg + @"\r\n");
 							}
 						}
@@ -2220,7 +2220,7 @@ namespace BE_Servicios
 						{
 							msg = $"Rto: { cantImportadosMod } comprobantes en { nombreArchivo }, debo Archivos Procesados:{ cantImportados } comprobantes en { nombreArchivo }";
 							WriteServiceLog(archLogImport_, msg);
-							if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ProcesadoError, msg, ref msg))
+							if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.FinalizadoConError, msg, ref msg))
 								WriteServiceLog(archLogImport_, msg + @"\r\n");
 						}
 
@@ -2238,10 +2238,10 @@ namespace BE_Servicios
 					}
 					catch (Exception ex)
 					{
-						var errMsj = $"ArchivoADO: {ent.DB.FileName}<br/>Error en archivo {nombreArchivo}: {ex.Message} - {ent.DB.LastQueryIntentada}";
+						var errMsj = $"ArchivoADO: {ent.DB.GetDBName()}<br/>Error en archivo {nombreArchivo}: {ex.Message} - {ent.DB.LastQueryIntentada}";
 						WriteServiceLog(archLogImport_, errMsj);
 
-						if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorParseo, errMsj, ref msg))
+						if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorGeneral, errMsj, ref msg))
 							WriteServiceLog(archLogImport_, msg + @"\r\n");
 					}
 				}

@@ -50,6 +50,8 @@ namespace UtilData.SQL
         void CrearBase(string strCon);
         void BorrarBase(string strConn);
         string GetDBName();
+        /// <summary>Texto del último comando que se intentó ejecutar (para los mensajes de error).</summary>
+        string LastQueryIntentada { get; }
         decimal GetSize();
         DateTime FechaServer();
         TimeSpan HoraServer();

@@ -18,6 +18,8 @@ namespace UtilData.SQL
     {
         #region ISQL Members
 
+        public string LastQueryIntentada => cmd?.CommandText;
+
         bool ISQL.ConPool { get { return ConPool; } set { this.ConPool = value; } }
         /// <summary>
         /// Pooling is on by default. Turning it off also disables ephemeral mode through

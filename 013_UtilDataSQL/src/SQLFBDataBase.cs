@@ -46,6 +46,7 @@ namespace UtilData.SQL
         private Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction _transaction=null;
         private bool _disposedValue;
         public bool ConPool { get; set; } = true;
+        public string LastQueryIntentada { get; private set; }
         public int ConnectionTimeout { get; set; } = 15;
         public int MinPoolSize { get; set; } = 5;
         public int MaxPoolSize { get; set; } = 100;
@@ -218,6 +219,7 @@ namespace UtilData.SQL
         }
         public int GetNumber(string str)
         {
+            LastQueryIntentada = str;
             try
             {
 
@@ -259,6 +261,7 @@ namespace UtilData.SQL
 
         public decimal GetDecimal(string str)
         {
+            LastQueryIntentada = str;
             try
             {
 
@@ -293,6 +296,7 @@ namespace UtilData.SQL
 
         public string GetString(string str)
         {
+            LastQueryIntentada = str;
             try
             {
 
@@ -326,6 +330,7 @@ namespace UtilData.SQL
 
         public DateTime GetDate(string str)
         {
+            LastQueryIntentada = str;
             try
             {
                 DateTime? val = _dbContext.Database.GetDbConnection()
@@ -360,6 +365,7 @@ namespace UtilData.SQL
 
         public byte[] GetBytes(string str)
         {
+            LastQueryIntentada = str;
             try
             {
 
@@ -378,6 +384,7 @@ namespace UtilData.SQL
         }
         public async Task<byte[]> GetBytesAsync(string str)
         {
+            LastQueryIntentada = str;
             try
             {
 
@@ -395,6 +402,7 @@ namespace UtilData.SQL
 
         public DataTable Query(string str)
         {
+            LastQueryIntentada = str;
 
 
             var dataTable = new DataTable();
@@ -419,6 +427,7 @@ namespace UtilData.SQL
         }
         public void Query(string str, DataTable dt)
         {
+            LastQueryIntentada = str;
             try
             {
                 // Assigning a new table to the parameter is not seen by the caller. Passing null
@@ -459,6 +468,7 @@ namespace UtilData.SQL
 
         public bool Execute(string str)
         {
+            LastQueryIntentada = str;
             try
             {
 
@@ -492,6 +502,7 @@ namespace UtilData.SQL
         }
         public async Task<string> ExecuteAsync(string str)
         {
+            LastQueryIntentada = str;
             try
             {
                 await _dbContext.Database.GetDbConnection()
@@ -509,6 +520,7 @@ namespace UtilData.SQL
 
         public object ExecuteScalar(string str)
         {
+            LastQueryIntentada = str;
             try
             {
 
@@ -541,6 +553,7 @@ namespace UtilData.SQL
         }
         public async Task<object> ExecuteScalarAsync(string str)
         {
+            LastQueryIntentada = str;
             try
             {
 
@@ -557,6 +570,7 @@ namespace UtilData.SQL
 
         public int ExecuteWithRowsAffected(string str, ref string strErr)
         {
+            LastQueryIntentada = str;
             try
             {
 
@@ -753,6 +767,7 @@ namespace UtilData.SQL
 
         public IDataReader GetReader(string sQuery)
         {
+            LastQueryIntentada = sQuery;
             try
             {
                 IDataReader reader = _dbContext.Database.GetDbConnection()

@@ -26,6 +26,7 @@ namespace UtilData.SQL
         NpgsqlDataAdapter da;
         NpgsqlConnectionStringBuilder sb;
         DataSet dsXML;
+        public string LastQueryIntentada => cmd?.CommandText;
 
         #region ISQL implements
         bool ISQL.ConPool { get { return ConPool; } set { ConPool = value; } }
