@@ -304,6 +304,7 @@ namespace SabioDbContext
         public virtual DbSet<Movconta_1_1Model> Movconta_1_1 { get; set; }
         public virtual DbSet<MovcontablesModel> Movcontables { get; set; }
         public virtual DbSet<MovctasModel> Movctas { get; set; }
+        public virtual DbSet<PurchaseOrders> PurchaseOrders { get; set; }
         public virtual DbSet<MovcuponesModel> Movcupones { get; set; }
         public virtual DbSet<MovimContaModel> Movimconta { get; set; }
         public virtual DbSet<MovimientosModel> Movimientos { get; set; }

@@ -148,6 +148,10 @@ namespace QuataTia.DTOs.FacturacionQuincena
         /// Empty when the mail went out or none was attempted; read it together with MailEnviado.
         /// </summary>
         public string MailError { get; set; } = "";
+        /// <summary>Comprobante con que salió (o iba a salir): código y descripción.</summary>
+        public string Comprobante { get; set; } = "";
+        /// <summary>Cómo terminó, en una línea: emitido, aplicado, bloqueado o rechazado.</summary>
+        public string Aceptacion { get; set; } = "";
     }
 
     /// <summary>

@@ -2,4 +2,6 @@ namespace QuataTia.DTOs.FacturacionQuincena;
 
 public class FacturacionQuincenaLookupsDTO
 {
+    public string Id { get; set; } = string.Empty;
+    public string Label { get; set; } = string.Empty;
 }

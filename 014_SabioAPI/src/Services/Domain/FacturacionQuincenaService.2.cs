@@ -41,29 +41,33 @@ namespace SabioAPI.Services.Domain
                 return resultado;
 
             // Comprobantes de acopio de cada obra.
-            var occDets = await EnLotesAsync(obraIds, ids => db.orefer1
-                .Where(r => r.Idcompro == occ && r.Numobr != null && ids.Contains((int)r.Numobr))
-                .Select(r => new { r.Numint, Numobr = (int)r.Numobr }).ToListAsync());
+            var occDets = await EnLotesAsync(obraIds, ids => (from r in db.Movnocontables.AsNoTracking()
+                    join o in db.Movobras.AsNoTracking() on r.Numint equals o.Nummov
+                    where r.Compro == occ && ids.Contains(o.Numobr)
+                    select new { r.Numint, Numobr = o.Numobr }).ToListAsync());
             // Each empty step returns early. This skips the later queries and yields an empty
             // dictionary, never null.
             if (occDets.Count == 0)
                 return resultado;
 
-            // Los links remito → factura (floc1) traen el renglón del acopio.
+            // Los links remito → factura (DETCONXNOCONXART, ORICON = 1) traen el renglón del acopio.
             var nums = occDets.Select(x => x.Numint).Distinct().ToList();
-            var links = await EnLotesAsync(nums, ids => db.floc1
-                .Where(r => r.Idcompro == occ && r.Numint2 != null && ids.Contains(r.Numint))
-                .Select(r => new { r.Numint, Asient = (int)r.Numint2, Reglon = r.Det2 }).ToListAsync());
+            var links = await EnLotesAsync(nums, ids => (from d in db.Detmovnoconart.AsNoTracking()
+                    join r in db.Detconxnoconxart.AsNoTracking() on d.Numint equals r.Numint
+                    where r.Oricon == 1 && ids.Contains(d.Numero)
+                    select new { Numint = d.Numero, r.Asient, r.Reglon }).ToListAsync());
             if (links.Count == 0)
                 return resultado;
 
             var asients = links.Select(x => x.Asient).Distinct().ToList();
-            var fac = await EnLotesAsync(asients, ids => db.float1
-                .Where(r => r.Idcompro == occ && ids.Contains(r.Numint))
-                .Select(r => new { Asient = r.Numint, Reglon = r.Det, r.Cantid, r.Codart, r.Compro, r.Nrocom, r.Fecha }).ToListAsync());
-            var yaEntregado = await EnLotesAsync(asients, ids => db.cpcbte1
-                .Where(r => r.Debcre == Comunes.TipoMovimiento.CotDet && ids.Contains(r.Numint))
-                .Select(r => new { Asient = r.Numint, Reglon = r.Detalle, r.Cantid }).ToListAsync());
+            var fac = await EnLotesAsync(asients, ids => (from r in db.Detmovcontables.AsNoTracking()
+                    join m in db.Movcontables.AsNoTracking() on r.Asient equals m.Asient
+                    where ids.Contains(r.Asient)
+                    select new { r.Asient, r.Reglon, r.Cantid, r.Codart, m.Compro, m.Nrocom, m.Fecha }).ToListAsync());
+            var yaEntregado = await EnLotesAsync(asients, ids => (from r in db.Detconxnoconxart.AsNoTracking()
+                    join d in db.Detmovnoconart.AsNoTracking() on r.Numint equals d.Numint
+                    where r.Oricon == 0 && ids.Contains(r.Asient)
+                    select new { r.Asient, r.Reglon, Cantid = d.Cantid ?? 0 }).ToListAsync());
 
             // Entregado de cada renglón de la factura de acopio.
             var entregado = yaEntregado
@@ -141,6 +145,29 @@ namespace SabioAPI.Services.Domain
                 Saldo = porArt.TryGetValue(a.Cod, out var s) ? s : 0,
             }).ToList();
             return (texto, articulos);
+        }
+
+        /// <summary>
+        /// Saldo por artículo de las órdenes de compra (occ) de la cuenta en la obra (sin obra: las órdenes
+        /// que no tienen ninguna): lo pedido menos lo que ya entregaron los remitos, cuyo CTRCOM apunta al renglón.
+        /// </summary>
+        private static async Task<Dictionary<string, decimal>> SaldoOrdenCompraAsync(SabioDbContext.SabioDbContext db, int obra, int cuenta, string occ)
+        {
+            var ordenes = db.Movnocontables.AsNoTracking().Where(m => m.Compro == occ && m.Ctacte == cuenta && m.Fecanu == null);
+            ordenes = obra > 0
+                ? ordenes.Where(m => db.Movobras.Any(o => o.Nummov == m.Numint && o.Numobr == obra))
+                : ordenes.Where(m => !db.Movobras.Any(o => o.Nummov == m.Numint));
+            var renglones = await (from d in db.Detmovnoconart.AsNoTracking()
+                                   join m in ordenes on d.Numero equals m.Numint
+                                   select new { d.Numint, d.Codart, Cantid = d.Cantid ?? 0 }).ToListAsync();
+            var entregado = (await EnLotesAsync(renglones.Select(r => r.Numint).ToList(), ids => db.Detmovnoconart.AsNoTracking()
+                    .Where(d => ids.Contains(d.Ctrcom) && d.Ctrcom != d.Numint)
+                    .Select(d => new { d.Ctrcom, Cantid = d.Cantid ?? 0 }).ToListAsync()))
+                .GroupBy(d => d.Ctrcom).ToDictionary(g => g.Key, g => g.Sum(x => x.Cantid));
+            // An over-delivered line counts as 0, so it never takes balance from another line of the same article.
+            return renglones
+                .GroupBy(r => (r.Codart ?? "").Trim(), StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.Sum(r => Math.Max(0, r.Cantid - entregado.GetValueOrDefault(r.Numint))), StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>FCPs que todavía tienen artículos para entregar, más vieja primero.</summary>

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Comunes;
+using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Afip;
 using SabioAPI.Services.Mail;
@@ -394,6 +395,22 @@ namespace SabioAPI.Services.Domain
         {
             if (!pedido.EnviarMails) return;
             await EnviarPdfAsync(AfipAmbienteHelper.EsTesting(db), mailHelper, r, await MailCuentaAsync(db, cuenta), response, compro);
+        }
+
+        /// <summary>Anota el comprobante con que salió (o iba a salir) el resultado, con su descripción.</summary>
+        private static async Task AnotarCompetenteAsync(SabioDbContext.SabioDbContext db, FacturacionQuincenaResultadoDTO r, string compro)
+        {
+            string codigo = (compro ?? "").Trim();
+            string descri = await db.Comprobantes.AsNoTracking().Where(c => c.Codigo == codigo).Select(c => c.Descri).FirstOrDefaultAsync();
+            r.Comprobante = (codigo + " " + (descri ?? "").Trim()).Trim();
+        }
+
+        /// <summary>Anota cómo terminó el resultado, en una línea para la grilla del lote.</summary>
+        private static void AnotarAceptacion(FacturacionQuincenaResultadoDTO r)
+        {
+            r.Aceptacion = r.Success
+                ? (r.AplicadoAcopio ? "Aplicado a " : "Emitido ") + r.Nrocom
+                : (r.Estado == "bloqueado" ? "Bloqueado: " : "Rechazado: ") + r.Error;
         }
 
         /// <summary>Suma el comprobante a los contadores del lote según cómo terminó.</summary>

@@ -12,7 +12,7 @@ namespace SabioAPI.Services.Domain
 {
     public partial class FacturacionQuincenaService : ServiceErrorBase, IFacturacionQuincenaService
     {
-        static FacturacionQuincenaVistaFacturaDTO ArmarVista(List<Linea> lineas, int orden, bool esAcopio, string destino, bool puede, string aviso, bool esFce, short boca)
+        static FacturacionQuincenaVistaFacturaDTO ArmarVista(List<Linea> lineas, int orden, bool esAcopio, string destino, bool puede, string aviso, bool esFce = false, short boca = 0)
         {
             // Callers must pass at least one line. The first line supplies the client, site and
             // quarry for the whole invoice.

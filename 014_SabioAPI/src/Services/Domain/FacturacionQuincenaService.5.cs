@@ -257,7 +257,8 @@ public partial class FacturacionQuincenaService : ServiceErrorBase, IFacturacion
         public List<Pieza> Piezas { get; } = new();
         // Lo que EmitirAsync pasa a la línea del comprobante de venta.
         public string Articulo { get; set; } = "";
-        public decimal Importe { get; set; }
+        // Total del renglón en la factura: lo aplicable al precio, menos el descuento.
+        public decimal Importe => Math.Round(Aplicable * Precio * (1m - Descue / 100m), 2);
         public decimal Ivaper { get; set; }
         public string Tipodino { get; set; } = "";
         public string Comproasoc { get; set; } = "";

@@ -11,6 +11,7 @@ using Npgsql;
 using NpgsqlTypes;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Afip;
+using SabioAPI.Services.Comprobantes;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.FacturacionQuincena;
 using SabioDbContext;
@@ -212,6 +213,92 @@ namespace SabioAPI.Services.Domain
                 foreach (Linea linea in porLista)
                     linea.Precio = preciosPorCodigo.TryGetValue(linea.CodArt.Trim(), out decimal valor) ? valor : 0m;
             }
+        }
+
+        /// <summary>
+        /// Renglones de los remitos del período (MOVNOCONTABLES/DETMOVNOCONART de los comprobantes de venta
+        /// no contables que mueven stock). La cantera es el comprobante del remito; es acopio el remito que no
+        /// es de cuenta corriente (ForpagCtaCte). Un renglón está aplicado si ya se descontó de una FCP
+        /// (DETCONXNOCONXART, ORICON = 0) o no le queda saldo; sólo con VerTodos vienen los aplicados.
+        /// </summary>
+        private async Task<List<Linea>> CargarPendientesAsync(SabioDbContext.SabioDbContext db, FacturacionQuincenaConsultaDTO filtro,
+            string cantera, int cuenta, int obra, bool porCuenta, bool porObra)
+        {
+            DateTime desde = filtro.Desde.Date, hasta = filtro.Hasta.Date.AddDays(1);
+            string codArt = (filtro.CodArt ?? "").Trim();
+            var remitos = db.Comprobantes.AsNoTracking().Where(c => c.Tabla == "MOVNOCONTABLES" && c.Tipo == 1 && c.Afestk);
+            var filas = await (from m in db.Movnocontables.AsNoTracking()
+                               join k in remitos on m.Compro equals k.Codigo
+                               join d in db.Detmovnoconart.AsNoTracking() on m.Numint equals d.Numero
+                               join c in db.Cuentas.AsNoTracking() on m.Ctacte equals c.Numint
+                               where m.Fecanu == null && m.Fecha >= desde && m.Fecha < hasta
+                                  && (cantera == null || m.Compro == cantera) && (!porCuenta || m.Ctacte == cuenta)
+                                  && (codArt == "" || d.Codart == codArt)
+                               select new
+                               {
+                                   m.Numint, m.Compro, m.Nrocom, m.Fecha, m.Ctacte, c.Nombre, m.Forpag, m.Lispre, m.Vended, m.Deposi,
+                                   CanteraNombre = k.Descri, k.Libiva, Det = d.Numint, d.Codart, d.Descri, Cantid = d.Cantid ?? 0,
+                                   Iva = d.Iva ?? 0, Descue = d.Descue ?? 0, d.Cencos
+                               }).ToListAsync();
+
+            var obras = (await EnLotesAsync(filas.Select(f => f.Numint).Distinct().ToList(), ids =>
+                    (from o in db.Movobras.AsNoTracking()
+                     join b in db.Obras.AsNoTracking() on o.Numobr equals b.Numint
+                     where ids.Contains(o.Nummov)
+                     select new { o.Nummov, o.Numobr, b.Descri, b.Lispre }).ToListAsync()))
+                .GroupBy(o => o.Nummov).ToDictionary(g => g.Key, g => g.First());
+            Dictionary<int, short> listaObra = obras.Values.GroupBy(o => o.Numobr).ToDictionary(g => g.Key, g => g.First().Lispre ?? (short)0);
+            Dictionary<string, short> listaSinObra = await ListasPorComprobanteAsync(db, filas.Select(f => f.Compro));
+
+            List<int> dets = filas.Select(f => f.Det).Distinct().ToList();
+            var aplicaciones = (await EnLotesAsync(dets, ids =>
+                    (from x in db.Detconxnoconxart.AsNoTracking()
+                     join m in db.Movcontables.AsNoTracking() on x.Asient equals m.Asient
+                     where ids.Contains(x.Numint)
+                     select new { x.Numint, x.Asient, x.Oricon, m.Compro, m.Nrocom }).ToListAsync()))
+                .ToLookup(a => a.Numint);
+            Dictionary<int, decimal> saldos = await SaldoOrigenReglaHelper.SaldosNoContablesAsync(db, dets,
+                CodigoCompro((filtro as FacturacionQuincenaFacturarDTO)?.ComproFac));
+
+            // A remito whose voucher does not itemise VAT carries no rate; the article's rate is used.
+            List<string> sinIva = filas.Where(f => f.Libiva == LibIvaNinguno).Select(f => (f.Codart ?? "").Trim()).Distinct().ToList();
+            Dictionary<string, decimal> ivaArticulo = sinIva.Count == 0 ? new() : (await db.Articulos.AsNoTracking()
+                    .Where(a => sinIva.Contains(a.Codigo)).Select(a => new { a.Codigo, a.Iva }).ToListAsync())
+                .GroupBy(a => a.Codigo.Trim(), StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().Iva ?? 0m, StringComparer.OrdinalIgnoreCase);
+
+            List<Linea> lineas = new List<Linea>();
+            foreach (var f in filas)
+            {
+                var ob = obras.GetValueOrDefault(f.Numint);
+                int nroObra = ob?.Numobr ?? 0;
+                if (porObra && nroObra != obra)
+                    continue;
+                decimal saldo = saldos.GetValueOrDefault(f.Det, f.Cantid);
+                bool aplicado = aplicaciones[f.Det].Any(a => a.Oricon == 0) || saldo <= Tolerancia;
+                if (aplicado && !filtro.VerTodos)
+                    continue;
+                string compro = (f.Compro ?? "").Trim(), nrocom = (f.Nrocom ?? "").Trim();
+                Linea linea = new Linea
+                {
+                    Remito = f.Numint, Fecha = f.Fecha, NroRemito = NroMostrar(nrocom), Nrocom = nrocom,
+                    Cuenta = f.Ctacte, Cliente = (f.Nombre ?? "").Trim(), Obra = nroObra, ObraNombre = (ob?.Descri ?? "").Trim(),
+                    EsAcopio = f.Forpag != ForpagCtaCte, Cantera = compro, CanteraNombre = (f.CanteraNombre ?? "").Trim(),
+                    CodArt = f.Codart ?? "", Descripcion = (f.Descri ?? "").Trim(), Det = f.Det,
+                    Cantidad = aplicado ? 0m : saldo, Saldo = aplicado ? 0m : saldo, Aplicado = aplicado, CantidadOriginal = f.Cantid,
+                    Iva = f.Libiva == LibIvaNinguno ? ivaArticulo.GetValueOrDefault((f.Codart ?? "").Trim()) : f.Iva,
+                    Descue = f.Descue, Cencos = f.Cencos, Deposito = f.Deposi, Vendedor = f.Vended,
+                    Lispre = ListaDeLinea(nroObra, listaObra, listaSinObra, compro, f.Lispre),
+                    Articulo = CodArt(f.Codart), Comproasoc = compro, Sitioaso = nrocom, Control = f.Det.ToString(),
+                };
+                linea.Aplicaciones.AddRange(aplicaciones[f.Det].Select(a => new FacturacionQuincenaAplicacionDTO
+                {
+                    Asiento = a.Asient, Comprobante = ((a.Compro ?? "").Trim() + " " + NroMostrar(a.Nrocom)).Trim()
+                }));
+                lineas.Add(linea);
+            }
+
+            await AsignarPreciosAsync(db, lineas);
+            return lineas;
         }
 
         /// <summary>
