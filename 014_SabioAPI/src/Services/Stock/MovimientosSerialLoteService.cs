@@ -133,6 +133,49 @@ namespace SabioAPI.Services.Stock
             return rows;
         }
 
+        /// <summary>
+        /// Los brazos de movimientos de seriales y lotes: contables (MOVSERIALESCONTABLES) y no
+        /// contables (MOVSERIALESNOCON); con incluirAjustesStock también los movimientos de stock
+        /// (MOVSERIALESART, cantidad de su línea de DET_MOV_ARTICULOS). Cada fila lleva su cantidad
+        /// con el signo de stock de su comprobante (solo los que afectan stock) en CanLote si el
+        /// serial es lote, si no en CanSer.
+        /// </summary>
+        private static IQueryable<MovSerialLoteFila> QueryBrazos(SabioDbContext.SabioDbContext db, bool incluirAjustesStock)
+        {
+            var contables =
+                from m in db.Movserialescontables
+                join c in db.Movcontables on m.Asient equals c.Asient
+                join k in db.Comprobantes on c.Compro equals k.Codigo
+                join s in db.Seriales on m.Nroser equals s.Numint
+                where k.Afestk
+                select new { m.Nroser, Cantid = k.Sigstk == "-" ? -(m.Cantid ?? 0m) : (m.Cantid ?? 0m), s.Eslote };
+            var noContables =
+                from m in db.Movserialesnocon
+                join d in db.Detmovnoconart on m.Nocont equals d.Numint
+                join c in db.Movnocontables on d.Numero equals c.Numint
+                join k in db.Comprobantes on c.Compro equals k.Codigo
+                join s in db.Seriales on m.Nroser equals s.Numint
+                where k.Afestk
+                select new { m.Nroser, Cantid = k.Sigstk == "-" ? -(m.Cantid ?? 0m) : (m.Cantid ?? 0m), s.Eslote };
+            var brazos = contables.Concat(noContables);
+            if (incluirAjustesStock)
+                brazos = brazos.Concat(
+                    from m in db.Movserialesart
+                    join d in db.Det_Mov_Articulos on m.Movart equals d.Numero
+                    join c in db.Mov_Articulos on d.Nroint equals c.Nroint
+                    join k in db.Comprobantes on c.Compro equals k.Codigo
+                    join s in db.Seriales on m.Nroser equals s.Numint
+                    where k.Afestk
+                    select new { m.Nroser, Cantid = k.Sigstk == "-" ? -(d.Cantid ?? 0m) : (d.Cantid ?? 0m), s.Eslote });
+
+            return brazos.Select(x => new MovSerialLoteFila
+            {
+                Nroser = x.Nroser,
+                CanLote = x.Eslote == true ? x.Cantid : 0m,
+                CanSer = x.Eslote == true ? 0m : x.Cantid
+            });
+        }
+
         private sealed class MovSerialLoteFila
         {
             public int Nroser { get; set; }
