@@ -65,6 +65,7 @@ namespace SabioDbContext
         public virtual DbSet<Atributos_X_SubrubroModel> Atributos_X_Subrubro { get; set; }
         public virtual DbSet<Atributos_X_Tipo_ProductoModel> Atributos_X_Tipo_Producto { get; set; }
         public virtual DbSet<AutoasientoModel> Autoasiento { get; set; }
+        public virtual DbSet<AyudaModel> Ayuda { get; set; }
         public virtual DbSet<B2b_EventosModel> B2b_Eventos { get; set; }
         public virtual DbSet<B2b_SesionesModel> B2b_Sesiones { get; set; }
         public virtual DbSet<BancosModel> Bancos { get; set; }
@@ -216,6 +217,7 @@ namespace SabioDbContext
         public virtual DbSet<FacturaModel> Factura { get; set; }
         public virtual DbSet<Fae_Art_GrupModel> Fae_Art_Grup { get; set; }
         public virtual DbSet<Fae_Art_ParamModel> Fae_Art_Param { get; set; }
+        public virtual DbSet<Fae_AyudantesModel> Fae_Ayudantes { get; set; }
         public virtual DbSet<Fae_BolsasModel> Fae_Bolsas { get; set; }
         public virtual DbSet<Fae_CajasModel> Fae_Cajas { get; set; }
         public virtual DbSet<Fae_DesposteModel> Fae_Desposte { get; set; }

@@ -41,15 +41,19 @@ namespace SabioAPI.Services.Faenas
 
         public async Task<ConsolidadoResponseDTO> ObtenerAsync(int semana)
         {
-            await using SabioDbContext.SabioDbContext context = _sabioContextFactory.Create();
+            await using SabioDbContext.SabioDbContext context = _sabioContextFactory.CreateDbContext(GetAlias());
 
             // The week row is created if missing, so asking for a new week returns an empty
             // consolidado with the new row's state rather than failing.
-            Fae_SemanasModel semanaModel = await _semanasService.LeerOCrearSemanaAsync(context, semana);
+            Fae_SemanasModel semanaModel = await _semanasService.ResolverAsync(context, semana, GetUsuario());
+            if (semanaModel == null)
+            {
+                return FallarParametro(new ConsolidadoResponseDTO(), "La semana no existe.");
+            }
 
-            List<Fae_Plan_FaenaModel> planes = await context.Fae_Plan_FaenaModels
+            List<Fae_Plan_FaenaModel> planes = await context.Fae_Plan_Faena
                 .AsNoTracking()
-                .Where(p => p.IdSemana == semanaModel.Id)
+                .Where(p => p.Semana == semanaModel.Numero)
                 .OrderBy(p => p.Numero)
                 .ToListAsync();
 
@@ -70,35 +74,42 @@ namespace SabioAPI.Services.Faenas
 
             List<int> planIds = planes.Select(p => p.Numero).ToList();
 
-            List<FaenaDiaEntregaDTO> matriz = await _diasEntregaService.ObtenerMatrizAsync();
+            List<FaenaDiaEntregaDTO> matriz = await _diasEntregaService.ObtenerMatrizAsync(context);
 
-            var sucursales = await context.Fae_SucursalesModels
+            var sucursales = await context.Fae_Suc_Param
                 .AsNoTracking()
                 .OrderBy(s => s.Deposi)
-                .Select(s => new { s.Deposi, s.Codigo, s.Nombre, s.Marca, s.EsVirtual, s.TrabajaCarne })
+                .Select(s => new
+                {
+                    s.Deposi,
+                    Codigo = s.Codsuc,
+                    Nombre = context.Depositos.Where(d => d.Numero == s.Deposi).Select(d => d.Nombre).FirstOrDefault(),
+                    s.Marca,
+                    EsVirtual = s.Esvirt == "S",
+                    TrabajaCarne = s.Tracar == "S"
+                })
                 .ToListAsync();
 
             // With no planes the queries are skipped and every sucursal comes out with Cargado
             // false and all sums at zero.
             List<Fae_PedidosModel> pedidos = planIds.Count == 0
                 ? new List<Fae_PedidosModel>()
-                : await context.Fae_PedidosModels
+                : await context.Fae_Pedidos
                     .AsNoTracking()
                     .Where(p => planIds.Contains(p.Planfa))
                     .ToListAsync();
 
             List<Fae_Ped_StockModel> stock = planIds.Count == 0
                 ? new List<Fae_Ped_StockModel>()
-                : await context.Fae_Ped_StockModels
+                : await context.Fae_Ped_Stock
                     .AsNoTracking()
-                    .Where(s => planIds.Contains(s.Planfa))
+                    .Where(s => s.Semana == semanaModel.Numero)
                     .ToListAsync();
 
             ConsolidadoResponseDTO response = new ConsolidadoResponseDTO
             {
-                Semana = semana,
-                IdEstado = semanaModel.IdEstado,
-                FaenasPlanificadas = faenas,
+                Semana = _semanasService.Mapear(semanaModel),
+                Faenas = faenas,
                 Sucursales = sucursales.Select(s =>
                 {
                     // Pedidos of this depósito across all plans of the week; Cargado is true as
@@ -127,16 +138,16 @@ namespace SabioAPI.Services.Faenas
                 }).ToList()
             };
 
-            response.TotalMediasEnteras = response.Sucursales.Sum(s => s.MediasEnteras);
-            response.TotalCuarteado = response.Sucursales.Sum(s => s.Cuarteado);
-            response.TotalCostillar = response.Sucursales.Sum(s => s.Costillar);
-            response.TotalPulpas = response.Sucursales.Sum(s => s.Pulpas);
-            response.TotalCareConHueso = response.Sucursales.Sum(s => s.CareConHueso);
-            response.TotalCareSinHueso = response.Sucursales.Sum(s => s.CareSinHueso);
-            response.TotalMedias = response.Sucursales.Sum(s => s.SubtotalMedias);
+            response.Totales.MediasEnteras = response.Sucursales.Sum(s => s.MediasEnteras);
+            response.Totales.Cuarteado = response.Sucursales.Sum(s => s.Cuarteado);
+            response.Totales.Costillar = response.Sucursales.Sum(s => s.Costillar);
+            response.Totales.Pulpas = response.Sucursales.Sum(s => s.Pulpas);
+            response.Totales.CareConHueso = response.Sucursales.Sum(s => s.CareConHueso);
+            response.Totales.CareSinHueso = response.Sucursales.Sum(s => s.CareSinHueso);
+            response.Totales.SubtotalMedias = response.Sucursales.Sum(s => s.SubtotalMedias);
             // Virtual sucursales count in TotalMedias but not here; for example 120 medias real
             // plus 30 virtual give TotalMedias 150 and TotalMediasReales 120.
-            response.TotalMediasReales = response.Sucursales.Where(s => !s.EsVirtual).Sum(s => s.SubtotalMedias);
+            response.Totales.MediasBocasReales = response.Sucursales.Where(s => !s.EsVirtual).Sum(s => s.SubtotalMedias);
 
             // Matrix columns are only loaded, non-virtual sucursales, in depósito order. Reparto
             // items of virtual or unloaded sucursales still add to each row's Total but get no
@@ -149,21 +160,16 @@ namespace SabioAPI.Services.Faenas
             // Sucursales that trabajan carne, are not virtual and have no loaded pedido this week;
             // the same rule as the sinPedido query in CerrarSemanaAsync, so the count here matches
             // the steps listed when the week is closed.
-            response.SucursalesSinPedido = sucursales.Count(s =>
+            response.Totales.BocasPendientes = sucursales.Count(s =>
                 s.TrabajaCarne && !s.EsVirtual && !response.Sucursales.Any(r => r.Deposito == s.Deposi && r.Cargado));
 
             List<RepartoItem> reparto = ArmarReparto(planes, pedidos, stock, response.Sucursales, matriz);
 
             response.ResumenDiaTipo = ArmarResumenDiaTipo(reparto);
 
-            // One matriz per family that has at least one reparto item, ordered by family code;
-            // with an empty reparto the list is empty.
-            response.ConsolidadoMatriz = reparto
-                .Select(r => r.Familia)
-                .Distinct()
-                .OrderBy(f => f)
-                .Select(f => ArmarMatriz(f, codigos, reparto))
-                .ToList();
+            // One matriz per family: G (colgado) and J (cajas).
+            response.MatrizColgado = ArmarMatriz("G", codigos, reparto);
+            response.MatrizCajas = ArmarMatriz("J", codigos, reparto);
 
             return response;
         }
@@ -174,27 +180,31 @@ namespace SabioAPI.Services.Faenas
         /// </summary>
         public async Task<FaenaAccionResponseDTO> CerrarSemanaAsync(ConsolidadoCerrarSemanaRequestDTO request)
         {
-            await using SabioDbContext.SabioDbContext context = _sabioContextFactory.Create();
+            await using SabioDbContext.SabioDbContext context = _sabioContextFactory.CreateDbContext(GetAlias());
 
-            Fae_SemanasModel semanaModel = await _semanasService.LeerOCrearSemanaAsync(context, request.Semana);
+            Fae_SemanasModel semanaModel = await _semanasService.ResolverAsync(context, request.Semana, GetUsuario());
+            if (semanaModel == null)
+            {
+                return FallarParametro(new FaenaAccionResponseDTO(), "La semana no existe.");
+            }
 
-            List<int> planIds = await context.Fae_Plan_FaenaModels
-                .Where(p => p.IdSemana == semanaModel.Id)
+            List<int> planIds = await context.Fae_Plan_Faena
+                .Where(p => p.Semana == semanaModel.Numero)
                 .Select(p => p.Numero)
                 .ToListAsync();
 
             // Distinct depósitos with at least one pedido in any plan of the week; an empty
             // planIds list yields none, so every meat-working real sucursal is reported as sin
             // pedido.
-            List<short> cargados = await context.Fae_PedidosModels
+            List<short> cargados = await context.Fae_Pedidos
                 .Where(p => planIds.Contains(p.Planfa))
                 .Select(p => p.Deposi)
                 .Distinct()
                 .ToListAsync();
 
-            var sinPedido = await context.Fae_SucursalesModels
-                .Where(s => s.TrabajaCarne && !s.EsVirtual && !cargados.Contains(s.Deposi))
-                .Select(s => new { s.Codigo, s.Nombre })
+            var sinPedido = await context.Fae_Suc_Param
+                .Where(s => s.Tracar == "S" && s.Esvirt != "S" && !cargados.Contains(s.Deposi))
+                .Select(s => new { Codigo = s.Codsuc, Nombre = context.Depositos.Where(d => d.Numero == s.Deposi).Select(d => d.Nombre).FirstOrDefault() })
                 .ToListAsync();
 
             FaenaAccionResponseDTO response = new FaenaAccionResponseDTO
@@ -209,7 +219,7 @@ namespace SabioAPI.Services.Faenas
             // The state changes only after the missing sucursales have been read, so the steps
             // describe the week as it stood when it was closed. Closing an already closed week
             // just writes T again and repeats the list.
-            semanaModel.IdEstado = "T";
+            semanaModel.Estado = "T";
             await context.SaveChangesAsync();
 
             response.Pasos.Add("Semana cerrada: pasa a estado T (presentaciones conglomeradas).");

@@ -225,6 +225,56 @@ namespace SabioAPI.Services.Faenas
         }
 
         /// <summary>
+        /// Consulta los días de entrega configurados por cliente en AYUDA.
+        /// </summary>
+        /// <param name="db">Contexto SABIO vigente.</param>
+        /// <returns>Una fila por cliente y día, con su Numint.</returns>
+        private static async Task<List<FaenaDiaEntregaDTO>> ConsultarDiasEntregaAsync(SabioDbContext.SabioDbContext db)
+        {
+            return await db.Ayuda
+                .AsNoTracking()
+                .OrderBy(a => a.Numint)
+                .ThenBy(a => a.Diaent)
+                .Select(a => new FaenaDiaEntregaDTO
+                {
+                    Numero = a.Numero,
+                    Numint = a.Numint,
+                    DiaEntrega = a.Diaent
+                })
+                .ToListAsync();
+        }
+
+        /// <summary>
+        /// Consulta los ayudantes activos de faenas, por nombre.
+        /// </summary>
+        /// <param name="db">Contexto SABIO vigente.</param>
+        /// <returns>Número de ayudante y su nombre.</returns>
+        private static async Task<Dictionary<int, string>> ConsultarAyudantesAsync(SabioDbContext.SabioDbContext db)
+        {
+            return await db.Fae_Ayudantes
+                .AsNoTracking()
+                .Where(a => a.Activo != "N")
+                .OrderBy(a => a.Nombre)
+                .ToDictionaryAsync(a => a.Numero, a => a.Nombre ?? string.Empty);
+        }
+
+        /// <summary>
+        /// Consulta los artículos del módulo (FAE_ART_PARAM activos) con su descripción de ARTICULOS.
+        /// </summary>
+        /// <param name="db">Contexto SABIO vigente.</param>
+        /// <returns>Código de artículo y descripción; el código cuando el artículo no tiene descripción.</returns>
+        private static async Task<Dictionary<string, string>> ConsultarArticulosLiteAsync(SabioDbContext.SabioDbContext db)
+        {
+            return await db.Fae_Art_Param
+                .AsNoTracking()
+                .Where(ap => ap.Activo == "S")
+                .GroupJoin(db.Articulos.AsNoTracking(), ap => ap.Articu, a => a.Codigo, (ap, aj) => new { ap, aj })
+                .SelectMany(x => x.aj.DefaultIfEmpty(), (x, a) => new { x.ap.Articu, x.ap.Orden, Descripcion = a != null ? a.Descri : null })
+                .OrderBy(x => x.Orden)
+                .ToDictionaryAsync(x => x.Articu, x => x.Descripcion ?? x.Articu);
+        }
+
+        /// <summary>
         /// Consulta los clientes autorizados para el operario.
         /// </summary>
         /// <param name="db">Contexto SABIO vigente.</param>

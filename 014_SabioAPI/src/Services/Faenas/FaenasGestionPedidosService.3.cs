@@ -195,21 +195,11 @@ public partial class FaenasGestionPedidosService : FaenasServiceBase, IFaenasGes
             Forma = l.Forma,
             Calidad = l.Calidad,
             Cantidad = l.Cantidad,
-            Obligatoria = oblig.Contains(l.Forma),
-            EsAuto = false,
-            FaenaOrigen = origen.TryGetValue((l.DiaSemana, l.Forma), out var dia) ? dia : null
+            DiaFaena = origen.TryGetValue((l.DiaSemana, l.Forma), out var dia) ? dia.GetValueOrDefault() : (short)0
         }));
 
         var reglas = new List<PedidoFormaRegla>();
-        reglas.AddRange(response.Formas.Select(f => new PedidoFormaRegla
-        {
-            Forma = f.Forma,
-            Calidad = f.Calidad,
-            EsForzada = f.EsForzada,
-            DiasExigidos = f.DiasExigidos,
-            Obligatoria = f.Obligatoria,
-            Bloqueada = f.Bloqueada
-        }));
+        reglas.AddRange(response.Formas.Select(f => MapFormaRegla(f, oblig.Contains(f.Id))));
 
         var complementos = new List<PedidoComplementoRegla>();
         complementos.AddRange(comps.Select(c => new PedidoComplementoRegla

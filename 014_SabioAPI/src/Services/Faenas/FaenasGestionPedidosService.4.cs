@@ -293,6 +293,44 @@ namespace SabioAPI.Services.Faenas
 			return 0;
 		}
 
+		// Bocas habilitadas (FAE_BOCACFG activas) con sus dias, formas, calidades y formas de multiplo
+		// obligatorio, ordenadas por el nombre de la cuenta. Quien no es root ve las bocas sin encargado
+		// y aquellas de las que es encargado. incluirBocaId antepone el numero de la cuenta al nombre,
+		// que es la sigla de la boca en el informe y en el PDF.
+		private async Task<List<PedidoBocaDTO>> ListarBocasAsync(SabioDbContext.SabioDbContext db, FaePedidosContext ped, bool incluirBocaId)
+		{
+			List<FaeBocacfgFila> cfgs = await ped.Bocas.AsNoTracking().Where(b => b.Activo == "S").ToListAsync();
+			if (!EsUsuarioRoot())
+			{
+				short usuario = GetUsuario();
+				cfgs = cfgs.Where(b => b.Usuenc == null || b.Usuenc == usuario).ToList();
+			}
+
+			List<int> ids = cfgs.Select(b => b.Cuenta).ToList();
+			var cuentas = await db.Cuentas.AsNoTracking().Where(c => ids.Contains(c.Numint))
+				.Select(c => new { c.Numint, c.Numero, c.Nombre }).ToListAsync();
+			List<FaeBocadiaFila> dias = await ped.BocaDias.AsNoTracking().Where(x => ids.Contains(x.Cuenta)).ToListAsync();
+			List<FaeBocaforFila> formas = await ped.BocaFormas.AsNoTracking().Where(x => ids.Contains(x.Cuenta)).ToListAsync();
+			List<FaeBocacalFila> calidades = await ped.BocaCalidades.AsNoTracking().Where(x => ids.Contains(x.Cuenta)).ToListAsync();
+			List<FaeMuloblFila> obligatorias = await ped.MultiplosObligatorios.AsNoTracking().Where(x => ids.Contains(x.Cuenta)).ToListAsync();
+
+			return cfgs.Select(b =>
+			{
+				var cuenta = cuentas.FirstOrDefault(c => c.Numint == b.Cuenta);
+				string nombre = cuenta?.Nombre?.Trim() ?? $"Cuenta {b.Cuenta}";
+				return new PedidoBocaDTO
+				{
+					Cuenta = b.Cuenta,
+					Nombre = incluirBocaId && cuenta?.Numero != null ? $"{cuenta.Numero} - {nombre}" : nombre,
+					DiaInicial = b.Diaini,
+					Dias = dias.Where(x => x.Cuenta == b.Cuenta).Select(x => x.Diasem).Distinct().OrderBy(x => x).ToList(),
+					Formas = formas.Where(x => x.Cuenta == b.Cuenta).Select(x => x.Forped).Distinct().ToList(),
+					Calidades = calidades.Where(x => x.Cuenta == b.Cuenta).Select(x => x.Calmed).Distinct().ToList(),
+					FormasMultiploObligatorio = obligatorias.Where(x => x.Cuenta == b.Cuenta).Select(x => x.Forped).Distinct().ToList(),
+				};
+			}).OrderBy(b => b.Nombre).ToList();
+		}
+
 		private static async Task<List<PedidoCalidadDTO>> ListarCalidadesAsync(FaePedidosContext ped)
 		{
 			List<FaeCalmedFila> filas = await ped.Calidades.AsNoTracking()

@@ -4,6 +4,8 @@ using Microsoft.Extensions.Caching.Memory;
 using QuataTia.DTOs.DTOModels;
 using QuataTia.DTOs.Faenas.Pedidos;
 using SabioDbContext;
+using DorleLix.Services.Faenas;
+using QuataTia.Calculators.Faenas;
 
 namespace SabioAPI.Services.Faenas
 {
@@ -55,7 +57,7 @@ namespace SabioAPI.Services.Faenas
                     }
 
                     List<FaenasPedidoPdfBuilder.Dia> diasPdf = dias
-                        .Select(d => new FaenasPedidoPdfBuilder.Dia { DiaSemana = d, Fecha = pantalla.Semana.AddDays(d - 1) })
+                        .Select(d => new FaenasPedidoPdfBuilder.Dia { Numero = d, Etiqueta = $"{PedidoMediasCalculator.NombreDia(d)} {pantalla.Semana.AddDays(d - 1):dd/MM}", Medias = pantalla.MediasPorDia.GetValueOrDefault(d) })
                         .ToList();
 
                     List<FaenasPedidoPdfBuilder.Fila> filas = new List<FaenasPedidoPdfBuilder.Fila>();

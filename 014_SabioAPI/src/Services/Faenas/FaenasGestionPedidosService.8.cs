@@ -43,11 +43,11 @@ namespace SabioAPI.Services.Faenas
                 List<FaePedlinFila> lineas = await pc.Lineas.AsNoTracking().Where(l => ids.Contains(l.Pedcab)).ToListAsync();
                 List<PedidoFormaDTO> formas = await ListarFormasAsync(pc);
                 List<FaeForcompFila> complementos = await pc.Complementos.AsNoTracking().ToListAsync();
-                (int diaInicio, int diaOriginalPost) = await LeerReglasAsync(ctx);
+                (int diaInicio, int diaOriginalPost) = await CargarMinimoMultiploAsync(ctx);
 
                 // Zero means no week row was found; in that case the quotas are left empty and the
                 // origin-gap list is skipped.
-                short nroSemana = semanaRow?.Numero ?? 0;
+                int nroSemana = semanaRow?.Numero ?? 0;
                 List<FaeSemmedFila> medias = nroSemana == 0
                     ? new List<FaeSemmedFila>()
                     : await pc.SemMedias.AsNoTracking().Where(m => m.Semana == nroSemana).ToListAsync();
@@ -224,7 +224,7 @@ namespace SabioAPI.Services.Faenas
                         porDia[f.DiaFaena] = porDia.GetValueOrDefault(f.DiaFaena) + f.Medias;
                     }
 
-                    PedidoPlantaResultado programa = PedidoPlantaCalculator.CalcularPrograma(lineasPlanta, reglasPlazo,
+                    PedidoPlantaPrograma programa = PedidoPlantaCalculator.CalcularPrograma(lineasPlanta, reglasPlazo,
                         response.DiasFaena, null);
                     // This runs after CalcularPrograma and before its quality totals are read
                     // below, so the calidades rows use the adjusted figures.

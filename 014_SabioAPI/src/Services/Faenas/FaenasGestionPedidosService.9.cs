@@ -38,7 +38,7 @@ namespace SabioAPI.Services.Faenas
                         return FallarParametro(response, "No se pudo abrir el catálogo de pedidos.");
                     }
 
-                    var (minimo, multiplo) = await LeerReglasAsync(afp);
+                    var (minimo, multiplo) = await CargarMinimoMultiploAsync(afp);
                     response.Minimo = minimo;
                     response.Multiplo = multiplo;
 
@@ -77,7 +77,7 @@ namespace SabioAPI.Services.Faenas
                     }
 
                     response.Boca = boca;
-                    response.FormasPorDia = await FormasHabilitadasAsync(d, boca);
+                    response.FormasPorDia = await FormasPorDiaAsync(boca, d);
                     // The calendar starts at the outlet's first day and keeps only the days that
                     // have enabled forms.
                     response.Calendario = PedidoMediasCalculator.CalendarioDesde(boca.DiaInicial)

@@ -70,7 +70,7 @@ namespace SabioAPI.Services.Faenas
                 }
 
                 /* se fija que el día, la forma y la calidad de cada línea se puedan pedir en esta boca */
-                Dictionary<short, List<int>> formasDia = await FormasHabilitadasAsync(ped, boca);
+                Dictionary<short, List<int>> formasDia = await FormasPorDiaAsync(boca, ped);
                 // Lines with zero or negative quantity skip every check and are never stored.
                 foreach (PedidoLineaDTO linea in request.Lineas.Where(l => l.Cantidad > 0))
                 {
@@ -137,7 +137,7 @@ namespace SabioAPI.Services.Faenas
                     Origenes = request.Origenes ?? new List<PedidoDisponibleDTO>(),
                     MediasPedidas = request.MediasPedidas
                 };
-                (int minimo, int multiplo) = await LeerReglasAsync(db);
+                (int minimo, int multiplo) = await CargarMinimoMultiploAsync(db);
                 // The order is checked with the same calculation the order screen uses, fed with
                 // the request's lines and origins. Every error it finds is returned in one
                 // message, and nothing is saved.
@@ -320,7 +320,7 @@ namespace SabioAPI.Services.Faenas
                     return FallarParametro<PedidoConfigGlobalResponseDTO>(response, "No se pudo abrir el catálogo de pedidos.");
                 }
 
-                (int minimo, int multiplo) = await LeerReglasAsync(db);
+                (int minimo, int multiplo) = await CargarMinimoMultiploAsync(db);
                 List<FaeDispgloFila> global = await ped.Disponibles.AsNoTracking().ToListAsync();
 
                 response.Config.Minimo = minimo;

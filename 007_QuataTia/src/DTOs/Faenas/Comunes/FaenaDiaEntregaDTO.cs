@@ -6,6 +6,8 @@ public class FaenaDiaEntregaDTO
     public short DiaFaena { get; set; }
     public string Familia { get; set; } = string.Empty;
     public int Numero { get; set; }
+    /// <summary>Cliente (NUMINT de CUENTAS) al que se entrega ese día.</summary>
+    public int Numint { get; set; }
     public string Presentacion { get; set; } = string.Empty;
     public bool SemanaSiguiente { get; set; }
     /// <summary>Dia de entrega como lo rotula el consolidado: "(sem. sig.)" cuando cae en la semana siguiente.</summary>

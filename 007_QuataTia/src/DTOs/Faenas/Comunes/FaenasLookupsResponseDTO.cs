@@ -4,8 +4,10 @@ namespace QuataTia.DTOs.Faenas.Comunes;
 
 public class FaenasLookupsResponseDTO : ResponseModelDTO
 {
-    public string Articulos { get; set; } = string.Empty;
-    public string Ayudantes { get; set; } = string.Empty;
+    /// <summary>Código de artículo -> descripción.</summary>
+    public Dictionary<string, string> Articulos { get; set; } = new();
+    /// <summary>Número de ayudante -> nombre.</summary>
+    public Dictionary<int, string> Ayudantes { get; set; } = new();
     public List<FaenaCuentaDTO> Cuentas { get; set; } = new();
     public List<FaenaDiaEntregaDTO> DiasEntrega { get; set; } = new();
     public List<FaenaSucursalDTO> Sucursales { get; set; } = new();

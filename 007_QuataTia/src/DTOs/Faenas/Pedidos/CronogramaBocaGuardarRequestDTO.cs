@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.Faenas.Pedidos;
 public class CronogramaBocaGuardarRequestDTO
 {
     public int Calidad { get; set; }
-    public List<object> Celdas { get; set; } = new();
+    public List<PedidoDisponibleDTO> Celdas { get; set; } = new();
     public int Cuenta { get; set; }
-    public string FormasObligatorias { get; set; } = string.Empty;
+    public List<int>? FormasObligatorias { get; set; } = new();
 }

@@ -5,8 +5,8 @@ public class PedidoBocaGuardarRequestDTO
     public List<PedidoDisponibleDTO> Bloqueos { get; set; } = new();
     public List<int> Calidades { get; set; } = new();
     public int Cuenta { get; set; }
-    public int DiaInicial { get; set; }
+    public short DiaInicial { get; set; }
     public List<short> Dias { get; set; } = new();
     public List<int> Formas { get; set; } = new();
-    public int UsuEncargado { get; set; }
+    public short UsuEncargado { get; set; }
 }

@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Faenas.Pedidos;
 
 public class PedidoComplementoDTO
 {
-    public string FormaAlternativa { get; set; } = string.Empty;
-    public string FormaOrigen { get; set; } = string.Empty;
+    public int FormaAlternativa { get; set; }
+    public int FormaOrigen { get; set; }
     public string Grupo { get; set; } = string.Empty;
 }

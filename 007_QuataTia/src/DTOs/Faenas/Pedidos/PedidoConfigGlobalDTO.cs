@@ -3,6 +3,6 @@ namespace QuataTia.DTOs.Faenas.Pedidos;
 public class PedidoConfigGlobalDTO
 {
     public List<PedidoDisponibleDTO> Disponibles { get; set; } = new();
-    public byte Minimo { get; set; }
-    public byte Multiplo { get; set; }
+    public int Minimo { get; set; }
+    public int Multiplo { get; set; }
 }

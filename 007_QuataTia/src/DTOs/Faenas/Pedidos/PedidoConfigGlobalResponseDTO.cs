@@ -4,6 +4,6 @@ namespace QuataTia.DTOs.Faenas.Pedidos;
 
 public class PedidoConfigGlobalResponseDTO : ResponseModelDTO
 {
-    public bool Clientes { get; set; }
-    public string Config { get; set; } = string.Empty;
+    public List<PedidoClienteDTO> Clientes { get; set; } = new();
+    public PedidoConfigGlobalDTO Config { get; set; } = new();
 }

@@ -10,6 +10,6 @@ public class PedidoFormaDTO
     public string Nombre { get; set; } = string.Empty;
     public int Orden { get; set; }
     public int PartMedia { get; set; }
-    public string TipoDesposte { get; set; } = string.Empty;
+    public int? TipoDesposte { get; set; }
     public bool UsaMultiplo { get; set; }
 }

@@ -5,6 +5,6 @@ public class PedidoInformeFaenaGrupoDTO
     public short DiaFaena { get; set; }
     public List<PedidoInformeFilaDTO> Formas { get; set; } = new();
     public decimal Medias { get; set; }
-    public string MediasPorBoca { get; set; } = string.Empty;
+    public Dictionary<string, decimal> MediasPorBoca { get; set; } = new();
     public string Nombre { get; set; } = string.Empty;
 }

@@ -19,8 +19,8 @@ public class PedidoPantallaResponseDTO : ResponseModelDTO
     public Dictionary<short, List<int>> FormasPorDia { get; set; } = new();
     public int MediasPedidas { get; set; }
     public Dictionary<short, decimal> MediasPorDia { get; set; } = new();
-    public int? Minimo { get; set; }
-    public int? Multiplo { get; set; }
+    public int Minimo { get; set; }
+    public int Multiplo { get; set; }
     public List<PedidoDisponibleDTO> Origenes { get; set; } = new();
     public PedidoSemanaDTO Pedido { get; set; }
     public bool PuedeGrabar { get; set; }
