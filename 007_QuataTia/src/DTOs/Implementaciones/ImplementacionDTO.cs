@@ -27,6 +27,7 @@ public class ImplementacionDTO
     public int Numero { get; set; }
     public string OrigenDatos { get; set; } = string.Empty;
     public int PasoActual { get; set; }
+    public List<ImplementacionPasoDTO> Pasos { get; set; } = new();
     public string? Producto { get; set; }
     public DateTime? Salida { get; set; }
     public string UltimaAccion { get; set; } = string.Empty;

@@ -105,18 +105,18 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
                 Success = true,
                 Constancia = dato,
                 Sugerencias = ImplementacionesArca.Sugerir(dato)
-                    .Select(s => new ImplementacionArcaSugerenciaDTO(
-                        s.Campo,
-                        preguntas.TryGetValue(s.Campo, out var p) ? p.Pregunta : s.Campo,
-                        s.Valor,
-                        s.Origen,
-                        s.Evidencia,
-                        respondidas.TryGetValue(s.Campo, out var r) ? r.Valor : null,
-                        r is not null,
-                        r?.Origen == "ARCA"))
+                    .Select(s => new ImplementacionArcaSugerenciaDTO
+                    {
+                        Pregunta = s.Pregunta,
+                        Texto = preguntas.TryGetValue(s.Pregunta, out var p) ? p.Texto : s.Pregunta,
+                        Respuesta = s.Respuesta,
+                        Motivo = s.Motivo,
+                        Actual = respondidas.TryGetValue(s.Pregunta, out var r) ? r.Respuesta : null,
+                        ActualConfirmada = r?.Confirmada == true
+                    })
                     .ToList(),
-                RubroSugerido = rubro?.Plantilla,
-                RubroMotivo = rubro?.Motivo,
+                RubroSugerido = rubro?.Rubro,
+                RubroMotivo = rubro?.Actividad,
                 RubroActual = string.IsNullOrWhiteSpace(fila.Plantilla)
                     ? null : PlaygroundCatalogo.BuscarModelo(fila.Plantilla)?.Rubro,
             };
@@ -133,6 +133,53 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
     }
 
     private static ImplementacionArcaDTO FallaArca(ErrorModelDTO error) => new() { Success = false, Error = error };
+
+    /// <summary>
+    /// Las filas de la lista con sus pasos: la cuenta y el implementador con su nombre, la demo si
+    /// sigue en el Playground y el paso en curso (el primero en CURSO; sin ninguno, el primero sin
+    /// hacer; con todos hechos, el último).
+    /// </summary>
+    private static async Task<List<ImplementacionDTO>> ArmarAsync(SabioDbContext.SabioDbContext db,
+        List<ImplementacionesModel> filas, Dictionary<string, PlaygroundDemoDTO> demos, CancellationToken ct)
+    {
+        if (filas.Count == 0) return [];
+        var numeros = filas.Select(f => f.Numero).ToList();
+        var pasos = (await db.Impl_Pasos.AsNoTracking().Where(p => numeros.Contains(p.Implem)).ToListAsync(ct))
+            .ToLookup(p => p.Implem);
+        var cuentas = filas.Where(f => f.Cuenta > 0).Select(f => f.Cuenta!.Value).Distinct().ToList();
+        var deCuenta = (await db.Cuentas.AsNoTracking().Where(c => cuentas.Contains(c.Numint))
+            .Select(c => new { c.Numint, c.Nombre, c.Cuit }).ToListAsync(ct)).ToDictionary(c => c.Numint);
+        var usuarios = filas.Where(f => f.Implementador > 0).Select(f => f.Implementador!.Value).Distinct().ToList();
+        var deUsuario = (await db.Usuarios.AsNoTracking().Where(u => usuarios.Contains(u.Numero))
+            .Select(u => new { u.Numero, u.Nombre }).ToListAsync(ct)).ToDictionary(u => u.Numero, u => (u.Nombre ?? string.Empty).Trim());
+
+        return filas.Select(f =>
+        {
+            var suyos = pasos[f.Numero].OrderBy(p => p.Paso).Select(p => new ImplementacionPasoDTO
+            {
+                Paso = p.Paso, Nombre = ImplementacionPasos.Buscar(p.Paso)?.Nombre ?? p.Paso.ToString(),
+                Icono = ImplementacionPasos.Buscar(p.Paso)?.Icono ?? string.Empty,
+                Estado = ImplementacionPasoEstados.Normalizar(p.Estado), Desde = p.Desde, Hasta = p.Hasta
+            }).ToList();
+            var alias = AliasDe(f);
+            var cuenta = f.Cuenta is int c && deCuenta.TryGetValue(c, out var dc) ? dc : null;
+            return new ImplementacionDTO
+            {
+                Numero = f.Numero, Cliente = (f.Nombre ?? string.Empty).Trim(), Contacto = f.Contacto,
+                Alta = f.Fecalta, FechaAlta = f.Fecalta, Salida = f.Fecsalida,
+                Estado = ImplementacionEstados.Normalizar(f.Estado), Alias = alias,
+                Cuenta = f.Cuenta, CuentaNombre = (cuenta?.Nombre ?? string.Empty).Trim(), CuentaCuit = CuitONulo(cuenta?.Cuit),
+                Implementador = f.Implementador,
+                ImplementadorNombre = f.Implementador is short u && deUsuario.TryGetValue(u, out var n) ? n : null,
+                Demo = alias is not null && demos.TryGetValue(alias, out var d) ? d : null,
+                Pasos = suyos,
+                PasoActual = (suyos.FirstOrDefault(p => p.Estado == ImplementacionPasoEstados.EnCurso)
+                    ?? suyos.FirstOrDefault(p => p.Estado != ImplementacionPasoEstados.Hecho)
+                    ?? suyos.LastOrDefault())?.Paso ?? ImplementacionPasos.Prospecto,
+                Inicio = suyos.Select(p => p.Desde).Min() ?? f.Fecalta,
+            };
+        }).ToList();
+    }
 
     public ImplementacionesService(
         ISabioDbContextFactory dbFactory,
