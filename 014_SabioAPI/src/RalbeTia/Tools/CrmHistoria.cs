@@ -191,6 +191,49 @@ internal static class CrmHistoria
             var linea = string.Join(' ', (texto ?? string.Empty).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
             return linea.Length <= max ? linea : linea[..max] + "…";
         }
+
+        /// <summary>Las personas de las cuentas, "Nombre (DNI …)"; sin documento, sólo el nombre.</summary>
+        public static async Task<List<string>> PersonasConDniAsync(SabioDbContext.SabioDbContext db, List<int> cuentas, CancellationToken ct)
+        {
+            var personas = await db.Cuentas.AsNoTracking().Where(c => cuentas.Contains(c.Numint))
+                .Select(c => new { c.Nombre, c.Cuit }).ToListAsync(ct);
+            return [.. personas.Select(p => string.IsNullOrWhiteSpace(p.Cuit) ? (p.Nombre ?? string.Empty).Trim() : $"{(p.Nombre ?? string.Empty).Trim()} (DNI {p.Cuit.Trim()})")];
+        }
+    }
+
+    /// <summary>Los tickets anteriores de una empresa, con sus notas de cierre.</summary>
+    public static class HistorialTicket
+    {
+        /// <summary>Un ticket de la empresa: Fecha es la de su primer movimiento; Estado, Motivo y Cliente, nombres.</summary>
+        public sealed record Fila(int Numero, DateTime? Fecha, string? Estado, string? Motivo, string? Cliente);
+
+        /// <summary>Las cuentas de la empresa del ticket (la de su cuenta y sus similares); vacía si el ticket no existe.</summary>
+        public static async Task<List<int>> CuentasRelacionadasAsync(SabioDbContext.SabioDbContext db, int ticket, CancellationToken ct)
+        {
+            var cuenta = await db.Crm_Relaciones.AsNoTracking().Where(r => r.Numero == ticket).Select(r => (int?)r.Cuenta).FirstOrDefaultAsync(ct);
+            return cuenta is { } c ? await CuentasDeLaEmpresaAsync(db, c, ct) : [];
+        }
+
+        /// <summary>Todos los tickets de esas cuentas.</summary>
+        public static async Task<List<Fila>> TicketsPorFotocopiasAsync(SabioDbContext.SabioDbContext db, List<int> cuentas, CancellationToken ct) =>
+            await db.Crm_Relaciones.AsNoTracking()
+                .Where(r => cuentas.Contains(r.Cuenta))
+                .Select(r => new Fila(
+                    r.Numero,
+                    db.Crm_Mov_Relaciones.Where(m => m.Relacion == r.Numero).Min(m => m.Fechahora),
+                    db.Crm_Estados.Where(e => e.Numero == r.Estado).Select(e => e.Nombre).FirstOrDefault(),
+                    db.Crm_Motivos.Where(m => m.Numero == r.Motivo).Select(m => m.Nombre).FirstOrDefault(),
+                    db.Cuentas.Where(c => c.Numint == r.Cuenta).Select(c => c.Nombre).FirstOrDefault()))
+                .ToListAsync(ct);
+
+        /// <summary>
+        /// El resumen de cierre de cada ticket: la nota «[Resumen] …» más nueva (las notas vienen de
+        /// la más nueva a la más vieja), sin la marca. Los tickets sin resumen no están.
+        /// </summary>
+        public static Dictionary<int, string> NotasPorTicket(List<(int Ticket, string Texto)> notas) =>
+            notas.Where(n => n.Texto.StartsWith(SabioAPI.Services.CRM.CrmMarcas.Resumen, StringComparison.Ordinal))
+                .GroupBy(n => n.Ticket)
+                .ToDictionary(g => g.Key, g => g.First().Texto[SabioAPI.Services.CRM.CrmMarcas.Resumen.Length..].Trim());
     }
 
     /// <summary>

@@ -63,7 +63,7 @@ public sealed class CrmHistorialClienteTool : IAgentTool
         if (numero <= 0) return ToolResult.Error("Falta el número del ticket actual.");
         // The caller's scope is resolved once and reused below for every visibility check and for
         // the notes lookup.
-        IReadOnlyDictionary<string, string>? alcance = await tickets.AlcanceDel(context.Principal.Usuario, context.Memory, cancellationToken);
+        IReadOnlyDictionary<string, string>? alcance = await tickets.AlcanceDel(context.Principal.Usuario, context.Principal.Alcance, cancellationToken);
         if (numero > 0 && !await tickets.TicketEnAlcance(alcance, numero, cancellationToken))
             return ToolResult.Error("Ese ticket no existe o no lo ves.");
         await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(context.Principal.Alias);
