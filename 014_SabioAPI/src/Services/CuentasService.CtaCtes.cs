@@ -14,5 +14,11 @@ namespace SabioAPI.Services
         public bool REALES { get; set; }
         public bool PRESUP { get; set; }
         public short TIPCTA { get; set; }
+        /// <summary>Centro de costo (CuentasCorrientesService).</summary>
+        public short NroCtr { get; set; }
+        /// <summary>Si FECDSD/FECHST filtran los movimientos: los que llaman siempre pasan el período.</summary>
+        public bool FEstado { get; set; } = true;
+        /// <summary>Solo comprobantes vencidos con saldo pendiente.</summary>
+        public bool FVencidos { get; set; }
     }
 }

@@ -177,6 +177,22 @@ namespace Comunes.Models.Cuentas
         public decimal Tasa { get; set; }
         [Display(Name = "Neto")]
         public decimal Neto { get; set; }
+        public DateTime? Vencimiento { get; set; }
+        /// <summary>Saldo pendiente del comprobante (SALTOT de CTACTE).</summary>
+        public decimal TotalConsolidado { get; set; }
+        public short TipoMov { get; set; }
+        public int Recibo { get; set; }
+        public string CentroCostro { get; set; }
+        public bool Cancelado { get; set; }
+        public short TipoPago { get; set; }
+        public decimal MontoPago { get; set; }
+        public short Moneda { get; set; }
+        public List<ItemCtaCte> Items { get; set; }
+        public List<ReciboCtaCte> Recibos { get; set; }
+        public List<ContaReasig> Reasignaciones { get; set; }
+        public List<AdjuntoDto> Adjuntos { get; set; }
+        public List<Voucher> Vouchers { get; set; }
+        public List<Cheque> Cheques { get; set; }
     }
     /// <summary>
     /// Statement filter; by default it covers the last month, counted from when the filter is

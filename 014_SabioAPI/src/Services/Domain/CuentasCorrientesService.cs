@@ -49,17 +49,17 @@ public class CuentasCorrientesService : ICuentasCorrientesService
         var parametros = new List<object> { ccte, asuc };
 
         // Filtro por fecha
-        if (filtros.FEstado == true && filtros.FechaInicial != default)
+        if (filtros.FEstado == true && filtros.FECDSD != default)
         {
             // The placeholder index is taken from the list size before Add, so index and value
             // stay aligned.
             sql += " AND fecha >= {" + parametros.Count + "}";
-            parametros.Add(filtros.FechaInicial);
+            parametros.Add(filtros.FECDSD);
         }
-        if (filtros.FEstado == true && filtros.FechaFinal != null && filtros.FechaFinal != default)
+        if (filtros.FEstado == true && filtros.FECHST != default)
         {
             sql += " AND fecha <= {" + parametros.Count + "}";
-            parametros.Add(filtros.FechaFinal);
+            parametros.Add(filtros.FECHST);
         }
 
         // 🔑 Filtro por facturas vencidas
@@ -78,16 +78,21 @@ public class CuentasCorrientesService : ICuentasCorrientesService
             .ToListAsync();
 
         // The casts to int, DateTime and decimal assume these columns are never null in ctacte.
+        // Saldo corre sumando el saldo pendiente de cada movimiento, como la consulta de cuentas corrientes.
+        decimal saldoCorrido = 0m;
         return movimientos.Select(m => new MovimientoCtaCte
         {
-            NumCta = (int)m.Ctacte,
-            NumAsiento = m.Asient,
+            Cuenta = (int)m.Ctacte,
+            Asiento = m.Asient,
             Fecha = (DateTime)m.Fecha,
             Vencimiento = m.Fecven,
-            Total = (decimal)m.Total,
+            // Tipo 1: importe positivo va al DEBE; en los demás, el negativo.
+            Debe = (m.Tipo == 1 ? m.Total > 0 : m.Total < 0) ? Math.Abs(m.Total) : 0m,
+            Haber = (m.Tipo == 1 ? m.Total > 0 : m.Total < 0) ? 0m : Math.Abs(m.Total),
+            Saldo = saldoCorrido += m.Saltot,
             TotalConsolidado = m.Saltot,
             TipoMov = m.Tipo,
-            Obs = m.Observ,
+            Obsolmedorn = m.Observ,
             Recibo = m.Asient,
             CentroCostro = m.Retdgr.ToString(),
             Cancelado = m.Oculta == 1,
@@ -96,7 +101,7 @@ public class CuentasCorrientesService : ICuentasCorrientesService
             TipoPago = m.Forpag,
             MontoPago = m.Monto,
             Moneda = m.Moneda,
-            TasaPago = m.Tasa,
+            Tasa = m.Tasa,
             // Inicialización vacía para las listas
             Items = new List<ItemCtaCte>(),
             Recibos = new List<ReciboCtaCte>(),
@@ -144,7 +149,7 @@ public class CuentasCorrientesService : ICuentasCorrientesService
                 decimal result = await sumQuery.SumAsync(v => (decimal?)v.Total ?? 0);
                 return result;
             },
-            expiration: TimeSpan.FromMinutes(5)
+            absoluteExpiration: TimeSpan.FromMinutes(5)
         );
     }
 
