@@ -277,6 +277,8 @@ namespace SabioDbContext
         public virtual DbSet<IntellireportModel> Intellireport { get; set; }
         public virtual DbSet<LetrasModel> Letras { get; set; }
         public virtual DbSet<LinksXTipoModel> LinksXTipo { get; set; }
+        public virtual DbSet<ParamesModel> Parames { get; set; }
+        public virtual DbSet<DatoscomModel> Datoscom { get; set; }
         public virtual DbSet<ListapreciosModel> Listaprecios { get; set; }
         public virtual DbSet<LocalidadesModel> Localidades { get; set; }
         public virtual DbSet<Lock_RequestModel> Lock_Request { get; set; }

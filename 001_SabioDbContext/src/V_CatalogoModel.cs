@@ -186,5 +186,58 @@ namespace SabioDbContext
         [Display(Name = "Univta")]
         [Column("UNIVTA")]
         public Int32? Univta { get; set; }
+
+        // Columnas de códigos y estado por línea (una fila por código de barras del artículo) y los
+        // datos de la ficha, que leen las consultas de ArticulosService (QueryCatalogo).
+        [Column("TIPOBARRA")]
+        public Int32? tipoBarra { get; set; }
+
+        [Column("BARRASGTIN")]
+        public String? barrasGtin { get; set; }
+
+        [Column("BARRAS")]
+        public String? barras { get; set; }
+
+        [Column("BARRASPROPIETARIO")]
+        public String? barrasPropietario { get; set; }
+
+        [Column("COD1")]
+        public String? Cod1 { get; set; }
+
+        [Column("COD2")]
+        public String? Cod2 { get; set; }
+
+        [Column("REFERENCIA")]
+        public String? Referencia { get; set; }
+
+        [Column("CODARTOMAS")]
+        public String? CodartOmas { get; set; }
+
+        [Column("ESPACK")]
+        public Boolean? EsPack { get; set; }
+
+        [Column("ESTADO")]
+        public String? Estado { get; set; }
+
+        [Column("SFOTOART")]
+        public String? SFotoArt { get; set; }
+
+        [Column("DESLAR")]
+        public String? Deslar { get; set; }
+
+        [Column("PROVPART")]
+        public String? Provpart { get; set; }
+
+        [Column("STKCALC")]
+        public Decimal? Stkcalc { get; set; }
+
+        [Column("STOCK_P")]
+        public Decimal? Stock_P { get; set; }
+
+        [Column("FACSINST")]
+        public Int16? Facsinst { get; set; }
+
+        [Column("MERCTRANS")]
+        public Int16? Merctrans { get; set; }
     }
 }

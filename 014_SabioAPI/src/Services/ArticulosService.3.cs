@@ -6,6 +6,7 @@ using SabioAPI.Services.Domain;
 using QuataTia.DTOs.Articulos;
 using System.Linq.Expressions;
 using System.Security.Claims;
+using SistemaSabio.BLL;
 
 namespace SabioAPI.Services
 {
@@ -565,7 +566,7 @@ namespace SabioAPI.Services
                 // Building the public DTOs can drop rows (null results are filtered out), so the
                 // final list is put back into the database page order using the index each Codart
                 // had in base0; codes not found there go last.
-                articulos = articulos.OrderBy(a => orderMap.TryGetValue(a.Codart, out var idx) ? idx : int.MaxValue).ToList();
+                articulos = articulos.OrderBy(a => orderMap.TryGetValue(a.CodArt, out var idx) ? idx : int.MaxValue).ToList();
                 return (articulos, totalRegistros);
             }
             catch(Exception ex)

@@ -661,7 +661,7 @@ namespace SabioAPI.Services
                 var parame = await db.Parames
                     .AsNoTracking()
                     .Where(p => p.Categoria == "N" && p.Clave.ToUpper() == "PCATALOGOFORZADO")
-                    .Select(p => p.Valor.Valor)
+                    .Select(p => p.Valor)
                     .FirstOrDefaultAsync();
 
                 if (string.IsNullOrWhiteSpace(parame))

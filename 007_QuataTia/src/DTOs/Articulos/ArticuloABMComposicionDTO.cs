@@ -2,6 +2,6 @@ namespace QuataTia.DTOs.Articulos;
 
 public class ArticuloABMComposicionDTO
 {
-    public string Componentes { get; set; } = string.Empty;
+    public List<ArticuloABMComponenteEdicionDTO> Componentes { get; set; } = new();
     public bool EsFactorDeConversion { get; set; }
 }

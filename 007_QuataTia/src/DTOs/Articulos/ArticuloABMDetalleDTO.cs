@@ -2,16 +2,16 @@ namespace QuataTia.DTOs.Articulos;
 
 public class ArticuloABMDetalleDTO
 {
-    public string AtributosCaracteristicas { get; set; } = string.Empty;
+    public List<ArticuloABMAtributoEdicionDTO> AtributosCaracteristicas { get; set; } = new();
     public string Codart { get; set; } = string.Empty;
-    public string Competidores { get; set; } = string.Empty;
+    public List<ArticuloABMCompetidorDTO> Competidores { get; set; } = new();
     public ArticuloABMDatosGeneralesDTO DatosGenerales { get; set; } = new();
     public string Descri { get; set; } = string.Empty;
     public string DescriLarga { get; set; } = string.Empty;
     public bool FacturableSinStock { get; set; }
-    public string Familias { get; set; } = string.Empty;
+    public List<ArticuloABMFamiliaEdicionDTO> Familias { get; set; } = new();
     public bool MercaderiaEnTransito { get; set; }
-    public string Modelo { get; set; } = string.Empty;
+    public int Modelo { get; set; }
     public string NomMar { get; set; } = string.Empty;
     public string NomMod { get; set; } = string.Empty;
     public string NomRub { get; set; } = string.Empty;
@@ -19,8 +19,8 @@ public class ArticuloABMDetalleDTO
     public ArticuloABMPreciosDTO Precios { get; set; } = new();
     public string Proveedor { get; set; } = string.Empty;
     public ArticuloABMStockDTO Stock { get; set; } = new();
-    public string StockConsolidadoCentral { get; set; } = string.Empty;
-    public string StockConsolidadoVisualizacion { get; set; } = string.Empty;
+    public decimal StockConsolidadoCentral { get; set; }
+    public decimal StockConsolidadoVisualizacion { get; set; }
     public List<ArticuloABMStockDepositoDTO> StockPorDepositos { get; set; } = new();
-    public string Ubicacion { get; set; } = string.Empty;
+    public int Ubicacion { get; set; }
 }

@@ -19,7 +19,8 @@ public class ArticuloABMPreciosDTO
     public string IGNORAR_REDONDEO { get; set; } = string.Empty;
     public string IMPINT { get; set; } = string.Empty;
     public decimal IMPIVA { get; set; }
-    public string Listas { get; set; } = string.Empty;
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public NomtasPreciosArticuloModel Listas { get; set; } = new();
     public List<string> PRECIARIO { get; set; } = new();
     public decimal PRECIO { get; set; }
     public decimal PRECIO_ORIGINAL { get; set; }

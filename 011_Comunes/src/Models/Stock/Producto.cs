@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Comunes;
 using NetStandard.Comunes.Models;
 using System;
@@ -112,6 +113,16 @@ namespace Comunes.Models.Stock
         /// </summary>
         public string CADENATRM { get; set; } = string.Empty;
         public bool FotoSinPrecio { get; set; }
+        public string DESLAR { get; set; }
+        public string PROVPART { get; set; }
+        public decimal STKCALC { get; set; }
+        public decimal STOCK_P { get; set; }
+        public short FACSINST { get; set; }
+        public short MERCTRANS { get; set; }
+        /// <summary>
+        /// Las unidades de venta del artículo, cada una con su precio (lo completa el cálculo de precios).
+        /// </summary>
+        public List<UnidadProducto> Unidades { get; set; } = new();
 
 
     }

@@ -127,5 +127,11 @@ namespace SabioAPI.Services.Domain
             List<(string Codart, short Rubro, short Subrub, int Marca, short SinDto, decimal Cantidad)> articulosInfo,
             short categoriaLista,
             short tipoDescuentoFiltro = 0);
+
+        /// <summary>Precio de lista de cada unidad de los productos, con los descuentos de la cuenta.</summary>
+        Task<List<PrecioUnidadArticulo>> GetPrecio(SabioDbContext.SabioDbContext db, List<Comunes.Models.Stock.Producto> productos, int nroCuenta);
+
+        /// <summary>Precio de la lista número <paramref name="posicion"/> de cada producto (PCATALOGOFORZADO).</summary>
+        Task<List<PrecioUnidadArticulo>> GetPrecioDirecto(string alias, List<Comunes.Models.Stock.Producto> productos, int posicion);
     }
 }
