@@ -330,6 +330,17 @@ namespace SabioDbContext
         [Display(Name = "Nroser")]
         [Column("NROSER")]
         public int? Nroser { get; set; }
+
+        [Display(Name = "Cuenta")]
+        [Column("CUENTA")]
+        public int Cuenta { get; set; }
+
+        /// <summary>
+        /// Concepto del renglón (GOTICONCEPTOS.NUMINT).
+        /// </summary>
+        [Display(Name = "Concep")]
+        [Column("CONCEP")]
+        public int Concep { get; set; }
 	}
 
 }

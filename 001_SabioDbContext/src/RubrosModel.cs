@@ -38,6 +38,13 @@ namespace SabioDbContext
         [IsForeignKey(Tabla = "ARTICULOS", Campo = "CODIGO")]
         public string Codart { get; set; }
 
+        /// <summary>
+        /// Centro de división del rubro (CENDIVS.CENTRO).
+        /// </summary>
+        [Display(Name = "Cendiv")]
+        [Column("CENDIV")]
+        public short? Cendiv { get; set; }
+
         #endregion Properties
     }
 }

@@ -493,6 +493,15 @@ namespace SabioDbContext
         public virtual DbSet<MA_IIBB_CUENTASModel> MA_IIBB_CUENTAS { get; set; }
         public virtual DbSet<DomiciliosFOModel> DomiciliosFO { get; set; }
         public virtual DbSet<BonifiDescuModel> BonifiDescu { get; set; }
+        public virtual DbSet<MovcomprocModel> Movcomproc { get; set; }
+        public virtual DbSet<MovcomproModel> Movcompro { get; set; }
+        public virtual DbSet<V_Comprobantes_NoVinculados_PendientesModel> V_Comprobantes_NoVinculados_Pendientes { get; set; }
+        public virtual DbSet<ClavenModel> Claven { get; set; }
+        public virtual DbSet<StklibrosModel> Stklibros { get; set; }
+        public virtual DbSet<GoticonceptosModel> Goticonceptos { get; set; }
+        public virtual DbSet<DetaArticulosModel> DetaArticulos { get; set; }
+        public virtual DbSet<CendivsModel> Cendivs { get; set; }
+        public virtual DbSet<ConfigAdicionalModel> ConfigAdicional { get; set; }
         /// <summary>
         /// This is the last set. A new table or view is added as another DbSet with a matching
         /// model class, and the loop in OnModelCreating maps it without further code.
@@ -504,6 +513,11 @@ namespace SabioDbContext
             // The base call comes first so that the explicit calls in the loop override anything
             // configured before it, rather than being overridden by it.
             base.OnModelCreating(modelBuilder);
+
+            // V_COMPROBANTE_VINCU_DIRECTO(asient) is a table-valued function; registering it here,
+            // before the loop, also adds its row type so the loop maps its column names.
+            modelBuilder.HasDbFunction(typeof(SabioDbContext).GetMethod(nameof(V_Comprobante_Vincu_Directo), new[] { typeof(int) }))
+                .HasName("V_COMPROBANTE_VINCU_DIRECTO");
 
             // The loop runs over every entity type already in the model. Each DbSet property below
             // has registered its type by this point, so adding a DbSet is enough for the new model

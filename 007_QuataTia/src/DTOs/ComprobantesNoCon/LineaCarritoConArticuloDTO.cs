@@ -43,6 +43,12 @@ public class LineaCarritoConArticuloDTO
 
     public short CtrRegOrigen { get; set; }
 
+    /// <summary>Cuenta contable del renglón al importar un origen contable.</summary>
+    public int Cuenta { get; set; }
+
+    /// <summary>Centro de costo del renglón.</summary>
+    public short Cencos { get; set; }
+
     /// <summary>
     /// Código de la alícuota de IVA elegida en el combo de la línea (AlicuotaIvaDTO.Codigo).
     /// </summary>

@@ -93,4 +93,35 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
 
         return null;
     }
+
+    /// <summary>Origen de facturas de venta: FACTURA, VENTAS y las tablas FAC_*.</summary>
+    private static bool EsTablaComprobanteVentas(string? tabla)
+    {
+        var t = (tabla ?? string.Empty).Trim().ToUpperInvariant();
+        return t is "FACTURA" or "VENTAS" || t.StartsWith("FAC_", StringComparison.Ordinal);
+    }
+
+    /// <summary>Origen de notas de crédito: las tablas NCR_*.</summary>
+    private static bool EsTablaComprobanteNotaCredito(string? tabla)
+    {
+        return (tabla ?? string.Empty).Trim().ToUpperInvariant().StartsWith("NCR", StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// El rótulo empieza con el nombre del origen ("Factura__0003_-_00073983_(Misma_empresa) (4)"):
+    /// coincide cuando su primera palabra y la raíz de la tabla (lo anterior al primer '_') empiezan
+    /// una con la otra, sin distinguir mayúsculas (FACTURA y FAC_ con "Factura").
+    /// </summary>
+    private static bool TablaCoincideConRotulo(string? rotulo, string? tabla)
+    {
+        var palabra = (rotulo ?? string.Empty).Trim().Split('_', ' ')[0];
+        var raiz = (tabla ?? string.Empty).Trim().Split('_')[0];
+        if (palabra.Length == 0 || raiz.Length == 0)
+        {
+            return false;
+        }
+
+        return palabra.StartsWith(raiz, StringComparison.OrdinalIgnoreCase)
+               || raiz.StartsWith(palabra, StringComparison.OrdinalIgnoreCase);
+    }
 }

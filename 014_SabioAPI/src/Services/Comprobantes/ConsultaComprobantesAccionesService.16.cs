@@ -95,5 +95,41 @@ namespace SabioAPI.Services.Comprobantes
 
             return DeduplicarAplicaciones(lineas);
         }
+
+        /// <summary>
+        /// Una línea por aplicación: el otro lado de la aplicación visto desde el asiento consultado,
+        /// con su código y número, tipo y tabla del comprobante, y el cancelatorio del par si lo hay.
+        /// </summary>
+        private static ComprobanteAplicacionLineaDTO ArmarLinea(
+            DetaplicacionesModel a,
+            int asient,
+            Dictionary<int, (string Compro, string Nrocom)> movDict,
+            Dictionary<string, (short Tipo, string Tabla)> defDict,
+            Dictionary<(int Origen, int Destin), string> cancelDict)
+        {
+            // When the entry is the origin, the line shows the destination (a later document);
+            // otherwise it shows the origin it came from.
+            var esOrigen = a.Origen == asient;
+            var otro = esOrigen ? a.Destin : a.Origen;
+            movDict.TryGetValue(otro, out var mov);
+            var def = mov.Compro != null && defDict.TryGetValue(mov.Compro, out var d) ? d : default;
+
+            return new ComprobanteAplicacionLineaDTO
+            {
+                Asient = otro,
+                Tabla = string.IsNullOrWhiteSpace(def.Tabla) ? TablaContables : def.Tabla.Trim().ToUpperInvariant(),
+                Tipcom = def.Tipo,
+                Compro = mov.Compro ?? string.Empty,
+                Nrocom = FormatearNroCom(mov.Nrocom),
+                Importe = a.Monto,
+                Salto = esOrigen ? 1 : -1,
+                EsAnterior = !esOrigen,
+                Paso = esOrigen ? "Siguió a" : "Vino de",
+                TipoVinculo = esOrigen ? "Aplicado" : "Origen",
+                Cancelatorio = cancelDict.GetValueOrDefault((a.Origen, a.Destin), string.Empty),
+                Origen = FormatearComproNro(movDict.GetValueOrDefault(a.Origen).Compro, movDict.GetValueOrDefault(a.Origen).Nrocom),
+                Destino = FormatearComproNro(movDict.GetValueOrDefault(a.Destin).Compro, movDict.GetValueOrDefault(a.Destin).Nrocom)
+            };
+        }
     }
 }

@@ -52,7 +52,7 @@ namespace SabioAPI.Services.Comprobantes
             short tipoCpbte;
 
             List<(string tabla, string compro)> candidatos =
-                await OrigenesQueContienenAsync(db, asient);
+                await CargarLineasComprobanteContableAsync(db, asient);
             // An empty list means the number is in no origin; this returns null, which is distinct
             // from the ambiguous case below.
             if (candidatos.Count == 0)
@@ -91,6 +91,40 @@ namespace SabioAPI.Services.Comprobantes
                 .FirstOrDefault(x => x.Compro == compro);
 
             return new FilaContexto(compro, tablaEncontrada, tipoCpbte, cab?.Nrocom, cab?.Observ, cab?.Ctacte);
+        }
+
+        /// <summary>
+        /// Desempata los orígenes que comparten el número: primero por la tabla pedida; si no, se
+        /// queda con los orígenes cuya tabla es la que el tipo del comprobante declara
+        /// (COMPROBANTES.TABLA). Devuelve null cuando sigue habiendo más de uno (o ninguno).
+        /// </summary>
+        private static async Task<(string tabla, string compro)?> DesempatarPorComproAsync(
+            SabioDbContext.SabioDbContext db,
+            int asient,
+            string? tablaNorm,
+            List<(string tabla, string compro)> candidatos)
+        {
+            if (!string.IsNullOrEmpty(tablaNorm))
+            {
+                var pedidos = candidatos.Where(c => TablasIguales(c.tabla, tablaNorm)).ToList();
+                if (pedidos.Count == 1)
+                {
+                    return pedidos[0];
+                }
+            }
+
+            var codigos = candidatos.Select(c => c.compro.Trim()).Distinct().ToList();
+            var tablasPorCodigo = (await db.Comprobantes.AsNoTracking()
+                    .Where(c => codigos.Contains(c.Codigo))
+                    .Select(c => new { c.Codigo, c.Tabla })
+                    .ToListAsync())
+                .GroupBy(c => c.Codigo.Trim(), StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First().Tabla, StringComparer.OrdinalIgnoreCase);
+
+            var delTipo = candidatos
+                .Where(c => tablasPorCodigo.TryGetValue(c.compro.Trim(), out var t) && TablasIguales(t, c.tabla))
+                .ToList();
+            return delTipo.Count == 1 ? delTipo[0] : null;
         }
     }
 }

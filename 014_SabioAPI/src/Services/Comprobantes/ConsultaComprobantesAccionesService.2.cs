@@ -204,8 +204,8 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
 
         var comprobantes = await (
             from c in db.Movcomproc
-            join sc in db.SistconfComprobantes
-                on c.Compro equals sc.Compro
+            join sc in db.Comprobantes
+                on c.Compro equals sc.Codigo
             where nint1s.Contains(c.Nint1)
             select new
             {
@@ -661,8 +661,8 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
             // applications.
             var comprobantes = await (
                 from c in db.Movcomproc
-                join sc in db.SistconfComprobantes
-                    on c.Compro equals sc.Compro
+                join sc in db.Comprobantes
+                    on c.Compro equals sc.Codigo
                 where listaNumints.Contains(c.Nint1)
                 select new
                 {
@@ -715,7 +715,7 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
             .ToList();
     }
 
-    private static async Task<Dictionary<string, (short Tipo, string Descri)>> CargarDefinicionesComprobanteAsync(
+    private static async Task<Dictionary<string, (short Tipcom, string Tabla)>> CargarDefinicionesComprobanteAsync(
         SabioDbContext.SabioDbContext db,
         IEnumerable<string> codigos)
     {
@@ -731,17 +731,17 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
             return [];
         }
 
-        var definiciones = await db.SistconfComprobantes
+        var definiciones = await db.Comprobantes
             .AsNoTracking()
-            .Where(c => normalizados.Contains(c.Compro))
-            .Select(c => new { c.Compro, c.Tipo, c.Descri })
+            .Where(c => normalizados.Contains(c.Codigo))
+            .Select(c => new { Compro = c.Codigo, c.Tipo, c.Tabla })
             .ToListAsync();
 
         // ToDictionary throws if two configuration rows share a code after trimming and
         // upper-casing.
         return definiciones.ToDictionary(
             d => d.Compro.Trim().ToUpperInvariant(),
-            d => (d.Tipo, Descri: d.Descri ?? string.Empty));
+            d => (d.Tipo, Tabla: d.Tabla ?? string.Empty));
     }
 
     private static List<ComprobanteAplicacionLineaDTO> MapearHistorialDesdeCadena(
@@ -842,6 +842,247 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
             Vinculos = vinculosHistorial
         };
     }
+
+    #endregion
+
+    #region Vínculos del historial de aplicaciones
+
+    /// <summary>Datos de la cabecera de un comprobante vinculado, para armar su línea del historial.</summary>
+    private sealed record DatosCabecera(
+        string Compro,
+        string Nrocom,
+        DateTime Fecha,
+        decimal? Saldo,
+        string Nomcomer,
+        string Observ,
+        bool Anulado,
+        string Estado,
+        decimal Total);
+
+    /// <summary>
+    /// Identidad de trazabilidad de un asiento, leída de V_COMPROBANTES_BASE: Nbase1 es el asiento
+    /// base y Nbase2 su contra; '*' en Informatiny marca un asiento sin contra (él mismo es el origen).
+    /// </summary>
+    private static async Task<IdentidadContable?> ResolverIdentidadPorAsientAsync(
+        SabioDbContext.SabioDbContext db,
+        int asient)
+    {
+        var fila = await db.V_Comprobantes_Base.AsNoTracking()
+            .Where(v => v.Asient == asient)
+            .Select(v => new { v.Tabla, v.Contra, v.Nrocom })
+            .FirstOrDefaultAsync();
+        if (fila == null)
+        {
+            return null;
+        }
+
+        string? tablaContra = fila.Contra is > 0
+            ? await db.V_Comprobantes_Base.AsNoTracking()
+                .Where(v => v.Asient == fila.Contra)
+                .Select(v => v.Tabla)
+                .FirstOrDefaultAsync()
+            : null;
+
+        return IdentidadContable.Desde(fila.Tabla, tablaContra, asient, fila.Contra, fila.Nrocom);
+    }
+
+    /// <summary>
+    /// Identidades de la tabla dada vinculadas al número nbase (por asiento o por contra), vistas
+    /// desde su base: Nbase1 es la contra que apuntan y Nbase2 la fila misma. La primera que cumple
+    /// el filtro.
+    /// </summary>
+    private static async Task<IdentidadContable?> ResolverIdentidadContableAsync(
+        SabioDbContext.SabioDbContext db,
+        string tabla,
+        int? nbase,
+        Expression<Func<IdentidadContable, bool>> filtro)
+    {
+        if (nbase is not > 0)
+        {
+            return null;
+        }
+
+        var filas = await db.V_Comprobantes_Base.AsNoTracking()
+            .Where(v => v.Tabla == tabla && (v.Asient == nbase || v.Contra == nbase))
+            .Select(v => new { v.Tabla, v.Asient, v.Contra, v.Nrocom })
+            .ToListAsync();
+
+        var cumple = filtro.Compile();
+        return filas
+            .Select(f => IdentidadContable.Desde(f.Tabla, f.Tabla, f.Contra, f.Asient, f.Nrocom))
+            .FirstOrDefault(cumple);
+    }
+
+    /// <summary>
+    /// (esConsultado, esSiguiente, esAnterior) de un asiento contable: si está en su tabla de origen,
+    /// si otros comprobantes se le aplicaron (es Origen en DETAPLICACIONES) y si él se aplicó a otro
+    /// (es Destin).
+    /// </summary>
+    private static async Task<(bool EsConsultado, bool EsSiguiente, bool EsAnterior)> ClasificarVinculosContablesAsync(
+        SabioDbContext.SabioDbContext db,
+        string tablaOrigen,
+        string tablaDestino,
+        int asient)
+    {
+        var esConsultado = await db.V_Comprobantes_Base.AsNoTracking()
+            .AnyAsync(v => v.Asient == asient && (v.Tabla == tablaOrigen || v.Tabla == tablaDestino));
+        var esSiguiente = await db.Detaplicaciones.AsNoTracking().AnyAsync(d => d.Origen == asient);
+        var esAnterior = await db.Detaplicaciones.AsNoTracking().AnyAsync(d => d.Destin == asient);
+        return (esConsultado, esSiguiente, esAnterior);
+    }
+
+    /// <summary>
+    /// (esConsultado, esSiguiente, esAnterior) de un comprobante no contable: si existe, si otros
+    /// renglones (o, con la tabla contable, asientos) lo toman como origen, y si sus renglones vienen
+    /// de otro comprobante (Ctrcom).
+    /// </summary>
+    private static async Task<(bool EsConsultado, bool EsSiguiente, bool EsAnterior)> ClasificarVinculosNoContablesAsync(
+        SabioDbContext.SabioDbContext db,
+        string tablaContable,
+        int numint)
+    {
+        var esConsultado = await db.Movnocontables.AsNoTracking().AnyAsync(m => m.Numint == numint);
+        var renglones = await db.Detmovnoconart.AsNoTracking()
+            .Where(d => d.Numero == numint)
+            .Select(d => d.Numint)
+            .ToListAsync();
+
+        var esSiguiente = renglones.Count > 0
+            && (await db.Detmovnoconart.AsNoTracking().AnyAsync(d => renglones.Contains(d.Ctrcom) && d.Numero != numint)
+                || (tablaContable == TablaContables
+                    && await db.Detconxnoconxart.AsNoTracking().AnyAsync(c => renglones.Contains(c.Numint))));
+        var esAnterior = await db.Detmovnoconart.AsNoTracking()
+            .AnyAsync(d => d.Numero == numint && d.Ctrcom > 0 && d.Ctrcom != d.Numint);
+        return (esConsultado, esSiguiente, esAnterior);
+    }
+
+    /// <summary>
+    /// Aplicaciones entre asientos de la misma tabla (DETAPLICACIONES, en los dos sentidos): una línea
+    /// por comprobante del otro lado, con lo aplicado descontado del total de su factura.
+    /// </summary>
+    private static async Task<List<ComprobanteAplicacionLineaDTO>> ObtenerRelacionMismaTablaAsync(
+        SabioDbContext.SabioDbContext db,
+        int asient,
+        string tablaOrigen,
+        string tablaDestino,
+        bool esConsultado)
+    {
+        var apps = await db.Detaplicaciones.AsNoTracking()
+            .Where(d => d.Origen == asient || d.Destin == asient)
+            .ToListAsync();
+
+        List<ComprobanteAplicacionLineaDTO> lineas = [];
+        // Importe 0 makes the header's invoice amount stand in, so the line shows the applied sum
+        // capped at that amount. Documents applied to this one come after it (+1), the ones it was
+        // applied to come before it (-1).
+        await AgregarCabecerasContablesAsync(db, lineas, apps
+            .GroupBy(a => a.Origen == asient ? a.Destin : a.Origen)
+            .Where(g => g.Key != asient)
+            .Select(g => (Asient: g.Key, Importe: 0m, TotalVinculo: g.Sum(a => a.Monto), Salto: g.First().Origen == asient ? 1 : -1))
+            .ToList());
+
+        foreach (var l in lineas)
+        {
+            l.EsAnterior = l.Salto < 0;
+            l.Paso = l.Salto < 0 ? "Vino de" : "Siguió a";
+            l.TipoVinculo = l.Salto < 0 ? "Origen" : "Aplicado";
+        }
+
+        return lineas;
+    }
+
+    /// <summary>
+    /// Vínculos de un asiento con comprobantes de otra tabla: los no contables cuyos renglones
+    /// facturó (DETCONXNOCONXART), como los carga CargarAplicacionesPorAsientoBidireccionalAsync.
+    /// </summary>
+    private static Task<List<ComprobanteAplicacionLineaDTO>> ObtenerRelacionContableCruzadaAsync(
+        SabioDbContext.SabioDbContext db,
+        int asient,
+        string tablaOrigen,
+        string tablaDestino,
+        bool esConsultado)
+        => CargarAplicacionesPorAsientoBidireccionalAsync(db, asient);
+
+    /// <summary>
+    /// Comprobantes asociados a un movimiento de stock (MOV_ARTICULOS.NROCON, distinto de él mismo)
+    /// con la cantidad que el movimiento descontó.
+    /// </summary>
+    private static async Task<List<(long NintRef, decimal? Monto)>> ObtenerVinculosConsultaStockAsync(
+        SabioDbContext.SabioDbContext db,
+        int nroint)
+    {
+        var asociados = await db.Mov_Articulos.AsNoTracking()
+            .Where(m => m.Nroint == nroint && m.Nrocon != null && m.Nrocon > 0 && m.Nrocon != nroint)
+            .Select(m => m.Nrocon!.Value)
+            .Distinct()
+            .ToListAsync();
+        if (asociados.Count == 0)
+        {
+            return [];
+        }
+
+        var cantidad = await db.Det_Mov_Articulos.AsNoTracking()
+            .Where(d => d.Nroint == nroint)
+            .SumAsync(d => d.Cantid ?? 0m);
+        return asociados.Select(n => ((long)n, (decimal?)cantidad)).ToList();
+    }
+
+    private static async Task<Dictionary<int, DatosCabecera>> LeerDatosCabecerasContablesAsync(
+        SabioDbContext.SabioDbContext db,
+        IEnumerable<(int Asient, decimal Importe, decimal TotalVinculo, int Salto)> grupos)
+    {
+        var asientos = grupos.Select(g => g.Asient).Distinct().ToList();
+        if (asientos.Count == 0)
+        {
+            return [];
+        }
+
+        var filas = await db.Movcontables.AsNoTracking()
+            .Where(m => asientos.Contains(m.Asient))
+            .Select(m => new { m.Asient, m.Compro, m.Nrocom, m.Fecha, m.Titula, m.Observ, m.Fecanu, m.Total })
+            .ToListAsync();
+        return filas
+            .GroupBy(m => m.Asient)
+            .ToDictionary(g => g.Key, g =>
+            {
+                var m = g.First();
+                return new DatosCabecera(m.Compro ?? string.Empty, m.Nrocom ?? string.Empty, m.Fecha, null,
+                    m.Titula ?? string.Empty, m.Observ ?? string.Empty, m.Fecanu != null, string.Empty, m.Total);
+            });
+    }
+
+    private static async Task<Dictionary<int, DatosCabecera>> LeerDatosCabecerasNoContablesAsync(
+        SabioDbContext.SabioDbContext db,
+        IEnumerable<(int Asient, decimal Importe, decimal TotalVinculo, int Salto)> grupos)
+    {
+        var numints = grupos.Select(g => g.Asient).Distinct().ToList();
+        if (numints.Count == 0)
+        {
+            return [];
+        }
+
+        var filas = await db.Movnocontables.AsNoTracking()
+            .Where(m => numints.Contains(m.Numint))
+            .Select(m => new { m.Numint, m.Compro, m.Nrocom, m.Fecha, m.Saldo, m.Titula, m.Observ, m.Fecanu, m.Estado, m.Total })
+            .ToListAsync();
+        return filas
+            .GroupBy(m => m.Numint)
+            .ToDictionary(g => g.Key, g =>
+            {
+                var m = g.First();
+                return new DatosCabecera(m.Compro ?? string.Empty, m.Nrocom ?? string.Empty, m.Fecha ?? DateTime.MinValue, m.Saldo,
+                    m.Titula ?? string.Empty, m.Observ ?? string.Empty, m.Fecanu != null, m.Estado.ToString(), m.Total ?? 0m);
+            });
+    }
+
+    private static bool TryObtenerDatosCabecera(
+        Dictionary<int, DatosCabecera> datos,
+        int asient,
+        out DatosCabecera cabecera)
+        => datos.TryGetValue(asient, out cabecera!);
+
+    /// <summary>El importe total de la factura de la cabecera.</summary>
+    private static decimal ObtenerMontoFactura(DatosCabecera cabecera) => cabecera.Total;
 
     #endregion
 }

@@ -53,5 +53,40 @@ namespace SabioAPI.Services.Comprobantes
                 .ThenBy(c => c.UseCase, StringComparer.Ordinal)
                 .FirstOrDefault();
         }
+
+        /// <summary>El caso de uso leído de su PARAME, como lo lee la liquidación.</summary>
+        private static LiquiCasoDeUso CrearCasoDeUso(string codigo, string parame, string formulario, string compro,
+            List<int> negocios, List<decimal> ivas, int boca, Dictionary<int, decimal> alicuotas)
+            => LiquiCasoDeUso.Desde((codigo ?? string.Empty).Trim(), formulario, parame ?? string.Empty);
+
+        /// <summary>
+        /// El caso alcanza a alguno de los negocios del comprobante (sin negocios en el detalle
+        /// cualquiera sirve) y a su punto de venta: la boca del caso o una de sus PtosVtas (boca 0,
+        /// desconocida, no filtra).
+        /// </summary>
+        private static bool CoincideNegocioBoca(LiquiCasoDeUso caso, List<int> negocios, int boca)
+        {
+            var negocioOk = negocios.Count == 0 || caso.Negocios.Any(negocios.Contains);
+            var bocaOk = boca == 0 || caso.Boca == boca || caso.PtosVtas.Contains(boca);
+            return negocioOk && bocaOk;
+        }
+
+        /// <summary>El caso emite el comprobante (Compro1, Compro2 o Compro3) y su IVA alcanza al de la operación.</summary>
+        private static bool CoincideIva(LiquiCasoDeUso caso, string compro, List<decimal> ivas, Dictionary<int, decimal> alicuotas)
+        {
+            var c = (compro ?? string.Empty).Trim();
+            var emite = string.Equals(caso.Compro1, c, StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(caso.Compro2, c, StringComparison.OrdinalIgnoreCase)
+                        || caso.Compro3.Contains(c, StringComparer.OrdinalIgnoreCase);
+            return emite && MismoIva(caso, alicuotas, ivas);
+        }
+
+        /// <summary>Posición del primer negocio del caso en la lista del comprobante; menor gana.</summary>
+        private static int OrdenNegocio(LiquiCasoDeUso caso, List<int> negocios)
+            => caso.Negocios.Select(n => negocios.IndexOf(n)).Where(i => i >= 0).DefaultIfEmpty(int.MaxValue).Min();
+
+        /// <summary>Un caso con la alícuota exacta de la operación va antes que uno que no discrimina IVA.</summary>
+        private static int OrdenIva(LiquiCasoDeUso caso, List<decimal> ivas, Dictionary<int, decimal> alicuotas)
+            => alicuotas.TryGetValue(caso.PorIva, out var cuanto) && ivas.Contains(cuanto) ? 0 : 1;
     }
 }

@@ -8,6 +8,7 @@ using SabioAPI.Interfaces;
 using SabioDbContext;
 using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 using QuataTia.DTOs.DTOModels;
+using QuataTia.DTOs.ComprobantesNoCon;
 
 namespace SabioAPI.Services.Comprobantes;
 
@@ -213,7 +214,7 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
             // Accounting rows go as a settlement and carry the voucher code; any other table goes
             // as an order. The same test later picks which table stores the reply.
             var texto = EsTablaContable(ctx.Tabla)
-                ? await EnviarLiquidacionFriarAsync(alias, request.Asient, sap, nroAsociado, request.NroSucursal, ctx.Compro)
+                ? await SendDevolucionAsync(alias, request.Asient, ctx.Compro, nroAsociado, request.NroSucursal, sap)
                 : await EnviarPedidoFriarAsync(alias, request.Asient, sap, nroAsociado, request.NroSucursal);
 
             // The context is opened only after the SAP call returns, so the reply text is saved
@@ -401,5 +402,164 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
             MyLogger.logger.Error(ex, "ConsultaComprobantesAccionesService.ImportarOrigenAsync");
             return ErrorImportar("No se pudo importar el comprobante origen. Intentá de nuevo.");
         }
+    }
+
+    /// <summary>
+    /// Importa un comprobante contable como origen: la misma forma que el no contable, leída de
+    /// Movcontables/Detmovcontables, con la cuenta y el centro de costo de cada renglón resueltos
+    /// por CompletarCuentaYCentroCostoRenglonesAsync.
+    /// </summary>
+    private static async Task<ConsultaComprobanteImportarOrigenResponseDTO> ImportarDesdeContableAsync(
+        SabioDbContext.SabioDbContext db,
+        int asient,
+        FilaContexto ctx)
+    {
+        var cabDb = await db.Movcontables.AsNoTracking().FirstOrDefaultAsync(m => m.Asient == asient);
+        if (cabDb is null)
+        {
+            return ErrorImportar("No encontramos el comprobante origen.");
+        }
+
+        var detalleDb = await db.Detmovcontables.AsNoTracking()
+            .Where(d => d.Asient == asient && d.Eshijo != true)
+            .OrderBy(d => d.Reglon)
+            .ToListAsync();
+
+        decimal tasa = TasaParaMostrar(cabDb.Moneda, cabDb.Tasa);
+        var lineas = detalleDb.Select(d => MapearLinea(
+            d.Codart,
+            d.Descri,
+            d.Cantid,
+            EnMoneda(d.Preuni, tasa, 6),
+            d.Descue,
+            d.Iva,
+            d.Strdes,
+            d.Cosrep,
+            cabDb.Fecha,
+            d.Presen,
+            d.Noimpr)).ToList();
+
+        await CompletarPresentacionArticulosAsync(db, lineas);
+        short cencos = await CompletarCuentaYCentroCostoRenglonesAsync(db, asient, detalleDb, lineas);
+
+        string nrocom = string.IsNullOrWhiteSpace(cabDb.Nrocom) ? asient.ToString() : cabDb.Nrocom.Trim();
+        var cab = new CabeceraComprobanteNoContableDTO
+        {
+            Compro = cabDb.Compro,
+            Numint = cabDb.Asient,
+            Nrocom = cabDb.Nrocom,
+            Fecha = cabDb.Fecha,
+            Fecven = cabDb.Fecven,
+            Ctacte = cabDb.Ctacte,
+            Moneda = cabDb.Moneda,
+            Neto1 = EnMoneda(cabDb.Neto1, tasa),
+            Neto2 = EnMoneda(cabDb.Neto2, tasa),
+            Nograb = EnMoneda(cabDb.Nograb, tasa),
+            Iva1 = EnMoneda(cabDb.Iva1, tasa),
+            Iva2 = EnMoneda(cabDb.Iva2, tasa),
+            Descue = EnMoneda(cabDb.Descue, tasa),
+            Impint = EnMoneda(cabDb.Impint, tasa),
+            Alicu1 = cabDb.Alicu1 ?? 0,
+            Alicu2 = cabDb.Alicu2 ?? 0,
+            Pordes = cabDb.Pordes ?? 0,
+            Strdes = cabDb.Strdes,
+            Texto1 = cabDb.Texto1,
+            Texto2 = cabDb.Texto2,
+            Canti1 = cabDb.Canti1 ?? 0,
+            Canti2 = cabDb.Canti2 ?? 0,
+            // The header takes the first line's resolved cost centre, or 1 when none was found.
+            Cencos = cencos > 0 ? cencos : (short)1,
+            Lispre = cabDb.Lispre,
+            NroDespacho = cabDb.Nrodes,
+            Observ = cabDb.Observ,
+            Titula = cabDb.Titula,
+            Tasa = cabDb.Tasa ?? 1m,
+            Total = EnMoneda(cabDb.Total, tasa, 2)
+        };
+        cab.CantidadLineas = lineas.Count;
+
+        return OkImportar(ctx.Compro ?? cabDb.Compro, nrocom, true, cabDb.Forpag, cabDb.Titula, cab, lineas);
+    }
+
+    /// <summary>
+    /// Envía un pedido no contable a SAP como orden de venta (la misma forma que el envío de pedidos
+    /// de MelvaZa.Integraciones.BEIntegracionesFriar): cabecera, socios del asociado y la sucursal,
+    /// observación y un ítem por renglón con cantidad.
+    /// </summary>
+    private async Task<string> EnviarPedidoFriarAsync(string alias, int numint, ParametrosModel sap, long nroAsociado, long nroSucursal)
+    {
+        await using var db = _sabioDbContextFactory.CreateDbContext(alias);
+        var mov = await db.Movnocontables.AsNoTracking().FirstOrDefaultAsync(m => m.Numint == numint);
+        if (mov == null)
+        {
+            return "No se encontro el pedido para enviar.";
+        }
+
+        var renglones = await (
+            from d in db.Detmovnoconart.AsNoTracking()
+            join a in db.Articulos.AsNoTracking() on d.Codart equals a.Codigo
+            join u in db.Unidades.AsNoTracking() on a.Unidad equals u.Numero into us
+            from u in us.DefaultIfEmpty()
+            where d.Numero == numint && d.Cantid != null && d.Cantid != 0
+            orderby d.Orden
+            select new { d.Codart, Cantid = d.Cantid ?? 0m, Unidad = u != null ? u.Nombre : null })
+            .ToListAsync();
+        if (renglones.Count == 0)
+        {
+            return "El pedido no tiene renglones para enviar.";
+        }
+
+        var partners = new List<MelvaZa.Integraciones.PartnerItem>
+        {
+            new() { PARTN_ROLE = "AG", PARTN_NUMB = nroAsociado.ToString(), ITM_NUMBER = "0000000000" },
+            new() { PARTN_ROLE = "RE", PARTN_NUMB = nroAsociado.ToString(), ITM_NUMBER = "0000000000" },
+            new() { PARTN_ROLE = "RG", PARTN_NUMB = nroAsociado.ToString(), ITM_NUMBER = "0000000000" },
+            new() { PARTN_ROLE = "WE", PARTN_NUMB = nroAsociado.ToString(), ITM_NUMBER = "0000000000", ADDRESS = nroSucursal.ToString() }
+        };
+
+        // Item numbers go 10, 20, 30..., padded to ten digits.
+        var items = renglones.Select((r, i) => new MelvaZa.Integraciones.Item
+        {
+            ITM_NUMBER = ((i + 1) * 10).ToString("0000000000"),
+            MATERIAL = r.Codart,
+            PLANT = "F06",
+            TARGET_QTY = Math.Round(r.Cantid, 3),
+            TARGET_QU = (r.Unidad ?? string.Empty).ToLower().Contains('k') ? "KG" : "UN",
+            ITEM_CATEG = "CPMN"
+        }).ToList();
+
+        var data = new MelvaZa.Integraciones.ZBAPISalesOrderCreateFromData
+        {
+            ORDER_HEADER_IN = new()
+            {
+                DOC_TYPE = "ZVPI",
+                SALES_ORG = "3000",
+                DISTR_CHAN = "11",
+                DIVISION = "00",
+                PURCH_DATE = mov.Fecha ?? DateTime.Today,
+                PURCH_NO_C = mov.Compro + "-" + mov.Nrocom
+            },
+            ORDER_HEADER_INX = new()
+            {
+                UPDATEFLAG = "E",
+                DOC_TYPE = "X",
+                SALES_ORG = "X",
+                DISTR_CHAN = "X",
+                DIVISION = "X",
+                PURCH_DATE = "X",
+                PURCH_NO_C = "X"
+            },
+            ORDER_PARTNERS = new() { item = partners },
+            ORDER_TEXT = new()
+            {
+                item = new List<MelvaZa.Integraciones.OrderTextItem>
+                {
+                    new() { ITM_NUMBER = "0000000000", TEXT_ID = "0002", LANGU = "S", TEXT_LINE = mov.Observ }
+                }
+            },
+            ORDER_ITEMS_IN = new() { item = items }
+        };
+
+        return await PostSapAsync(sap.Texto1, sap.Memo1, sap.Memo2, data);
     }
 }

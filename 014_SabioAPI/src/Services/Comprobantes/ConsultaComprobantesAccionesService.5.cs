@@ -139,7 +139,7 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
     {
         ok.LocalidadEntrega = await db.Domicilios.AsNoTracking()
             .Where(d => d.Numero == domicilioDb.Value)
-            .Select(d => d.Locali)
+            .Select(d => d.Locali.ToString())
             .FirstOrDefaultAsync();
     }
 
@@ -215,7 +215,7 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
             : await db.Rubros
                 .AsNoTracking()
                 .Where(r => rubros.Contains(r.Numero))
-                .ToDictionaryAsync(r => r.Numero, r => r.Cendiv ?? (short)0);
+                .ToDictionaryAsync(r => (int)r.Numero, r => r.Cendiv ?? (short)0);
 
         var cuentasCendiv = cendivPorRubro.Count == 0
             ? new Dictionary<short, string?>()
@@ -460,7 +460,7 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
         {
             var esContable = EsTablaContable(ctx.Tabla);
             var bytes = await _reportesService.ImprimirComprobante(
-                alias, request.Asient, esContable, esTraspaso: 0);
+                alias, request.Asient, esContable, idtal: 0);
             // An empty or null result means the document has no print design, which is reported as
             // a user error rather than an exception.
             if (bytes is null || bytes.Length == 0)
@@ -502,7 +502,7 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
         {
             var esContable = EsTablaContable(ctx.Tabla);
             var (reporte, datos) = await _reportesService.ArmarDatosComprobanteAsync(
-                alias, request.Asient, esContable, esTraspaso: 0);
+                alias, request.Asient, esContable, idtal: 0);
             // A missing design, missing data or an empty DataSet are all treated as having no
             // print design.
             if (string.IsNullOrEmpty(reporte) || datos is null || datos.Tables.Count == 0)

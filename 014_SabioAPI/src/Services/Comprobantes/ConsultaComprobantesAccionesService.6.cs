@@ -209,7 +209,7 @@ namespace SabioAPI.Services.Comprobantes
                 var compro = (ctx.Compro ?? string.Empty).Trim();
                 // The point of sale comes from the first four characters of the visible number; a
                 // null or short number gives 0.
-                var caso = await ResolverCasoLiquidacionAsync(db, formulario, compro, negocios, ivas, PuntoDeVenta(ctx.Nrocom));
+                var caso = await ObtenerUseCasePorNegocioBocaIva(formulario, compro, negocios, ivas, PuntoDeVenta(ctx.Nrocom), db);
                 // A null case means no use case in the tree issues this voucher type for these
                 // businesses; the message lists the businesses only when there are any.
                 if (caso is null)
@@ -370,7 +370,7 @@ namespace SabioAPI.Services.Comprobantes
                 if (EsTablaContable(ctx.Tabla))
                     texto = await EnviarNotaLiquidoRalmevanAsync(alias, request.Asient, ralmevan!);
                 else
-                    texto = await EnviarPedidoRalmevanAsync(alias, request.Asient, ralmevan!);
+                    texto = await EnviarPedidoNoConRalmevan(alias, request.Asient, ralmevan!);
 
                 // The context is opened only after the send, so the reply is stored even though
                 // the external call has already happened; a failure here leaves the send done but
@@ -405,6 +405,59 @@ namespace SabioAPI.Services.Comprobantes
                 MyLogger.logger.Error(ex, "ConsultaComprobantesAccionesService.EnviarRalmevanAsync");
                 return ErrorRalmevan("No se pudo enviar a Ralmevan. Intentá de nuevo o revisá la configuración.");
             }
+        }
+
+        private static async Task<List<int>> NegociosConsignadosAsync(SabioDbContext.SabioDbContext db, int asiento)
+        {
+            var negocios = await db.V_Liquido_Consignados_Monto
+                .AsNoTracking()
+                .Where(v => v.Liqpro == asiento && v.Negoci != null)
+                .Select(v => v.Negoci!.Value)
+                .Distinct()
+                .ToListAsync();
+            return negocios.Select(n => (int)n).ToList();
+        }
+
+        /// <summary>
+        /// Envía a Ralmevan la nota de una liquidación contable: los remitos liquidados (por número,
+        /// con su neto) y los impuestos que arma ArmarImpuestosNotaLiquidadaAsync, que valida contra
+        /// el total de la nota. Devuelve la respuesta o el motivo por el que no se envió.
+        /// </summary>
+        private async Task<string> EnviarNotaLiquidoRalmevanAsync(string alias, int asiento, ConfigRalmevanApi cfg)
+        {
+            await using var db = _sabioDbContextFactory.CreateDbContext(alias);
+            var cab = await db.Movcontables.AsNoTracking().FirstOrDefaultAsync(m => m.Asient == asiento);
+            if (cab == null)
+                return "No se encontro la liquidacion para enviar.";
+
+            var remitos = (await db.V_Liquido_Producto.AsNoTracking()
+                    .Where(v => v.Liqpro == asiento)
+                    .Select(v => new { v.Nrocom, v.Totnet })
+                    .ToListAsync())
+                .GroupBy(v => v.Nrocom)
+                .Select(g => new { nroRemito = NroRemitoRalmevan(g.Key), importe = Math.Round((decimal)g.Sum(x => x.Totnet ?? 0d), 2) })
+                .Where(r => r.importe != 0m)
+                .ToList();
+            if (remitos.Count == 0)
+                return "La liquidacion no tiene remitos para enviar.";
+
+            var (impuestos, _, error) = await ArmarImpuestosNotaLiquidadaAsync(db, cfg, cab, asiento, remitos.Sum(r => r.importe));
+            if (error != null)
+                return error;
+
+            var payload = new
+            {
+                codEmp = cfg.CodEmp,
+                codFor = string.IsNullOrWhiteSpace(cfg.CodForNota) ? CodForNotaLiquidoRalmevan : cfg.CodForNota,
+                fecha = cab.Fecha.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+                cuenta = CuentaRalmevan(cfg, cab.Ctacte),
+                nroDireccion = cfg.NroDireccion,
+                referencia = ReferenciaSabio(cab.Nrocom),
+                remitos = remitos.Select(r => new { codFor = CodRxRemitoRalmevan, r.nroRemito, r.importe }),
+                impuestos = impuestos.Select(i => new { tipo = i.Tipo, codCpt = i.CodCpt, tasa = i.Tasa, importe = i.Importe })
+            };
+
+            return await PostRalmevanAsync(cfg, "/api/notas", payload);
         }
     }
 }

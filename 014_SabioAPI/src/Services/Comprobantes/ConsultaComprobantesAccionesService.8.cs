@@ -44,7 +44,7 @@ namespace SabioAPI.Services.Comprobantes
                 lineas.Add(new ComprobanteAplicacionLineaDTO
                 {
                     Asient = g.Asient,
-                    Tabla = string.IsNullOrWhiteSpace(def.Denominacionid) ? TablaContables : def.Denominacionid,
+                    Tabla = string.IsNullOrWhiteSpace(def.Tabla) ? TablaContables : def.Tabla,
                     Tipcom = def.Tipcom,
                     Compro = mc.Compro,
                     Nrocom = FormatearNroCom(mc.Nrocom),
@@ -85,7 +85,7 @@ namespace SabioAPI.Services.Comprobantes
                 lineas.Add(new ComprobanteAplicacionLineaDTO
                 {
                     Asient = g.Asient,
-                    Tabla = string.IsNullOrWhiteSpace(def.Denominacionid) ? TablaNoContables : def.Denominacionid,
+                    Tabla = string.IsNullOrWhiteSpace(def.Tabla) ? TablaNoContables : def.Tabla,
                     Tipcom = def.Tipcom,
                     Compro = mc.Compro,
                     Nrocom = FormatearNroCom(mc.Nrocom),

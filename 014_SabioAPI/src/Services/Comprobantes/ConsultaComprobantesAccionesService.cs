@@ -597,4 +597,37 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
             ReglasDestino = ComprobantesReglasConsultaHelper.ObtenerReglasDestino(reglaTexto, compro)
         };
     }
+
+    /// <summary>
+    /// Texto del log de eliminación, armado antes del borrado en cascada con los datos que después
+    /// ya no se pueden leer: comprobante, fecha, cuenta y total.
+    /// </summary>
+    private async Task<string> ArmarObsolmedornEliminarAsync(string alias, int asient, FilaContexto ctx)
+    {
+        var texto = $"Eliminación del comprobante {ctx.Compro} Nº {ctx.Nrocom ?? asient.ToString()} - Asiento: {asient} - Tabla: {ctx.Tabla}";
+        try
+        {
+            await using var db = _sabioDbContextFactory.CreateDbContext(alias);
+            // The same number can belong to several origins, so the row is matched on the voucher
+            // code, as ObtenerContextoFilaAsync does.
+            var cab = (await db.V_Comprobantes_Base.AsNoTracking()
+                    .Where(v => v.Asient == asient)
+                    .ToListAsync())
+                .FirstOrDefault(v => v.Compro == ctx.Compro);
+            if (cab == null)
+            {
+                return texto;
+            }
+
+            return texto +
+                   $"{Environment.NewLine}Fecha: {cab.Fecha:dd/MM/yyyy}" +
+                   $"{Environment.NewLine}Cuenta: {cab.Ctacte} {cab.Nomcta?.Trim()}" +
+                   $"{Environment.NewLine}Total: {cab.Total:N2}";
+        }
+        catch (Exception ex)
+        {
+            logger.Error(ex, "ConsultaComprobantesAccionesService.ArmarObsolmedornEliminarAsync");
+            return texto;
+        }
+    }
 }
