@@ -65,7 +65,8 @@ namespace SabioAPI.Services.Faenas
                     FaePedcabFila? cab = cabeceras.FirstOrDefault(c => c.Cuenta == boca.Cuenta);
                     List<FaePedlinFila> lin = cab == null ? new List<FaePedlinFila>() : lineas.Where(l => l.Pedcab == cab.Numero).ToList();
                     IReadOnlyList<PedidoCantidadDia> fCants =
-                        [.. lin.Select(l => new PedidoCantidadDia { DiaSemana = l.Diasem, Forma = l.Forped, Cantidad = l.Cantid })];
+                        [.. lin.Select(l => new PedidoCantidadDia { DiaSemana = l.Diasem, Forma = l.Forped, Cantidad = l.Cantid,
+                            DiaFaena = DiaFaenaPlanta(origenInforme.Origenes, origenInforme.Cronograma, origenInforme.Validos, boca.Cuenta, l.Diasem, l.Forped) ?? l.Diasem })];
                     // This holds the same rules as reglasInforme; the loop rebuilds them for every
                     // outlet.
                     IReadOnlyList<PedidoFormaRegla> fReglasInforme = [.. formas.Select(f => MapFormaRegla(f, false))];
@@ -194,7 +195,7 @@ namespace SabioAPI.Services.Faenas
                         // plan.
                         if (!formaPorId.TryGetValue(l.Forped, out PedidoFormaDTO? forma)) continue;
                         if (!cabPorNumero.TryGetValue(l.Pedcab, out FaePedcabFila? cabPedido)) continue;
-                        short? diaFaena = DiaFaenaPlanta(origenes, cronograma, origenValido, cabPedido.Cuenta, l.Diasem, l.Forped);
+                        short? diaFaena = DiaFaenaPlanta(origenes, cronograma, origenValido, cabPedido.Cuenta, l.Diasem, l.Forped) ?? l.Diasem;
                         // Feriado/error sin día de faena válido → queda fuera.
                         if (diaFaena < 1) continue;
                         string familia = (forma.Familia ?? string.Empty).Trim();
