@@ -37,13 +37,13 @@ public static class TiendaActividadTextos
             var cuentas = new Dictionary<int, TiendaCuentaInfo>();
             foreach (var tramo in buscados.Chunk(Tramo))
             {
-                var filas = await db.B2b_Ctables.AsNoTracking()
+                var filas = await db.Cuentas.AsNoTracking()
                     .Where(c => tramo.Contains((int)c.Numint))
-                    .Select(c => new { c.Numint, c.Ctacte, c.Nombre, c.Cuit, c.Codven, c.Epe })
+                    .Select(c => new { c.Numint, c.Numero, c.Nombre, c.Vended, c.Mail, c.Telefo })
                     .ToListAsync(ct);
                 // Database rows whose keys repeat after the cast keep the last one read.
                 foreach (var fila in filas)
-                    cuentas[(int)fila.Numint] = new TiendaCuentaInfo(fila.Ctacte, fila.Nombre.Trim(), Vacio(fila.Cuit), fila.Codven, fila.Epe);
+                    cuentas[(int)fila.Numint] = new TiendaCuentaInfo(fila.Numint, fila.Numero ?? 0, (fila.Nombre ?? "").Trim(), fila.Vended, Vacio(fila.Mail), Vacio(fila.Telefo));
             }
             
             return cuentas;
@@ -79,14 +79,14 @@ public static class TiendaActividadTextos
         // Código de artículo y descripcion ambos son chaes (strings)
         foreach (var tramo in buscados.Chunk(Tramo))
         {
-            var filas = await db.B2b_Artcoms.AsNoTracking()
-                .Where(a => tramo.Contains(a.Codart))
-                .Select(a => new { a.Codart, a.Descri })
+            var filas = await db.Articulos.AsNoTracking()
+                .Where(a => tramo.Contains(a.Codigo))
+                .Select(a => new { a.Codigo, a.Descri })
                 .ToListAsync(ct);
             // Two database codes that only differ by padding collapse into one key, and the last
             // one read wins.
             foreach (var fila in filas)
-                articulos[fila.Codart.Trim()] = fila.Descri.Trim();
+                articulos[fila.Codigo.Trim()] = (fila.Descri ?? "").Trim();
         }
 
         return articulos;
