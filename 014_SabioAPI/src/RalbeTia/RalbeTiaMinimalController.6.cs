@@ -7,13 +7,10 @@ using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using SabioAPI.Interfaces;
 using SabioAPI.Services.Domain;
-using SabioAPI.Services.Identity;
 using SabioAPI.RalbeTia.Tools;
-using SabioAPI.RalbeTia.Chat;
 using QuataTia.DTOs.RalbeTia;
 using QuataTia.DTOs.Tableros;
 using RalbeTia.Sdk;
-using RalbeTia.Sdk.Models;
 using RalbeTia.Sdk.Tools;
 
 namespace SabioAPI.RalbeTia;

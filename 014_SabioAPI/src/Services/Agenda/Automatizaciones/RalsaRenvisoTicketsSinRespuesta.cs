@@ -55,10 +55,10 @@ public sealed class RalsaRenvisoTicketsSinRespuesta : RalsaRenvisoListado
         DateTime hoy, CancellationToken ct)
     {
         int horas = Horas(config);
-        var reglas = await servicio.ObtenerAsync(alias, ct);
+        var reglas = servicio.Leer(alias);
 
         using var db = Db(alias);
-        var estados = await db.TicketEstados.AsNoTracking()
+        var estados = await db.Crm_Estados.AsNoTracking()
             .Select(e => new { e.Numero, e.Nombre })
             .ToListAsync(ct);
         // Which states count as closed is decided by the company's CRM rules, by number and name,
@@ -67,7 +67,9 @@ public sealed class RalsaRenvisoTicketsSinRespuesta : RalsaRenvisoListado
             .Select(e => e.Numero).ToList();
 
         // La condición va en la consulta: en un soporte grande los abiertos son miles.
-        var agenteCanal = Volatile.Read(ref CrmCanalIntegracion.IdAgenteCanal);
+        // El agente del canal (Settings:SabioIA:WhatsApp:AgenteIAId, 1111 si falta) es el que firma
+        // los mensajes que entran del contacto.
+        var agenteCanal = int.TryParse(configuration["Settings:SabioIA:WhatsApp:AgenteIAId"], out var id) && id > 0 ? id : 1111;
         // Tickets whose last customer message is at or before this instant qualify; with horas = 4
         // at 15:00, a message from 11:00 counts and one from 11:01 does not.
         var corte = DateTime.Now.AddHours(-horas);
@@ -75,15 +77,23 @@ public sealed class RalsaRenvisoTicketsSinRespuesta : RalsaRenvisoListado
 
         // Agent and account names are fetched as subqueries in the same round trip; ordering by
         // waiting time happens in memory after the fetch, oldest first.
-        var tickets = (await db.Tickets.AsNoTracking()
-            .Where(t => !cerrados.Contains(t.Estado) && t.UltimoMensajeAt != null
-                     && t.UltimoMensajeAt <= corte && t.UltimoMensajeDesde == TicketOrigen.Contacto)
+        // The last message is the ticket's latest non-internal movement; it is the contact's when
+        // the channel agent signs it.
+        var tickets = (await db.Crm_Relaciones.AsNoTracking()
+            .Where(t => !cerrados.Contains(t.Estado))
             .Select(t => new
             {
-                t.Numero, t.Titulo, t.Prioridad, t.Agente,
-                AgenteNombre = db.PersonalCrm.Where(pc => pc.Codigo == t.Agente).Select(pc => pc.Nombre).FirstOrDefault(),
-                Cliente = db.CuentasCrm.Where(c => c.Numero == t.Numero).Select(c => c.Nombre).FirstOrDefault(),
-                Desde = t.UltimoMensajeAt
+                t,
+                Ultimo = db.Crm_Mov_Relaciones.Where(m => m.Relacion == t.Numero && m.Interno != 1 && m.Fechahora != null)
+                    .OrderByDescending(m => m.Fechahora).ThenByDescending(m => m.Numero).FirstOrDefault()
+            })
+            .Where(x => x.Ultimo != null && x.Ultimo.Fechahora <= corte && x.Ultimo.Agente == agenteCanal)
+            .Select(x => new
+            {
+                x.t.Numero, x.t.Titulo, x.t.Prioridad, x.t.Agente,
+                AgenteNombre = db.Crm_Agentes.Where(pc => pc.Numero == x.t.Agente).Select(pc => pc.Nombre).FirstOrDefault(),
+                Cliente = db.Cuentas.Where(c => c.Numint == x.t.Cuenta).Select(c => c.Nombre).FirstOrDefault(),
+                Desde = x.Ultimo!.Fechahora
             })
             .ToListAsync(ct))
             .OrderBy(x => x.Desde)
