@@ -19,6 +19,8 @@ namespace Comunes.Models
         public bool SoloConsola { get; set; }
         public string ClaveAnthropic { get; set; } = "";
         public string ColorMarca { get; set; } = "";
+        [Description("Último día de la prueba gratis (aaaa-mm-dd); vacío: sin fecha de corte.")]
+        public string PruebaHasta { get; set; } = "";
         public FuncionesEmpresa Funciones { get; set; } = new FuncionesEmpresa();
     }
 }

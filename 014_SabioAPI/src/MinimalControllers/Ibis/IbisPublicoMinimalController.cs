@@ -67,7 +67,7 @@ public static class IbisPublicoMinimalController
             // The local in-use check runs only after the central accepts the alias. An alias that
             // is taken still passes when it is the one the central suggests for this ficha, so a
             // holder retrying the same link can reclaim it.
-            if (respuesta.Estado == 200 && empresas.AliasEnUso(alias) && !await EsLaSuyaAsync(alias, ficha, http, central, ct))
+            if (respuesta.Status == 200 && empresas.AliasEnUso(alias) && !await EsLaSuyaAsync(alias, ficha, http, central, ct))
                 return Falla(409, "Ese alias ya lo usa otra empresa. Probá con otro.", "alias");
             return Pasar(respuesta);
         }).WithDescription("Si un alias sirve y está libre.");
@@ -89,7 +89,7 @@ public static class IbisPublicoMinimalController
         {
             var alias = http.User.GetAlias();
             var resumen = await central.PedirAsync<IbisResumenDTO>(HttpMethod.Get, "mi-cuenta", null, http, ct, alias);
-            if (resumen.Datos == null) return Pasar((resumen.Estado, resumen.Cuerpo));
+            if (resumen.Datos == null) return Pasar((resumen.Status, resumen.Cuerpo));
             // The second argument is true only while the account is in trial or read-only.
             var uso = await empresas.UsoAsync(alias, resumen.Datos.Estado is "en_prueba" or "solo_lectura", ct);
             return Results.Json(uso, Json);
@@ -107,7 +107,7 @@ public static class IbisPublicoMinimalController
             // true. Any other reply is passed through unchanged.
             if (respuesta.Datos is { Contratado: true })
                 await empresas.TerminarPruebaAsync(alias, ct);
-            return Pasar((respuesta.Estado, respuesta.Cuerpo));
+            return Pasar((respuesta.Status, respuesta.Cuerpo));
         }).WithDescription("Contrata el plan.");
 
         cuenta.MapPost("empresa/arca", async (HttpContext http, [FromServices] IbisCentralCliente central, CancellationToken ct)
@@ -224,10 +224,10 @@ public static class IbisPublicoMinimalController
         // with an empty user and the failure text.
         var reporte = await central.PedirAsync(HttpMethod.Post, $"cuentas/{alta.Cuenta}/empresa",
             new IbisEmpresaCreadaDTO { Alias = alta.Alias, Usuario = usuario ?? "", Falla = fallaDelAlta }, http, ct);
-        if (fallaDelAlta != null || reporte.Estado != 200)
+        if (fallaDelAlta != null || reporte.Status != 200)
         {
             MyLogger.logger.Error("Ibis: la empresa {Alias} de la cuenta {Cuenta} no quedó creada: {Motivo}",
-                alta.Alias, alta.Cuenta, fallaDelAlta ?? "la central contestó " + reporte.Estado);
+                alta.Alias, alta.Cuenta, fallaDelAlta ?? "la central contestó " + reporte.Status);
             // A local failure and a non-200 report both end in 503. The message invites a retry
             // with the same link, which the alias reclaim in EsLaSuyaAsync allows.
             return Falla(503, "No pudimos crear tu empresa en este momento. Probá de nuevo en unos minutos " +
@@ -246,7 +246,7 @@ public static class IbisPublicoMinimalController
     {
         var alias = http.User.GetAlias();
         var resumen = await central.PedirAsync<IbisResumenDTO>(HttpMethod.Get, "mi-cuenta", null, http, ct, alias);
-        if (resumen.Datos == null) return Pasar((resumen.Estado, resumen.Cuerpo));
+        if (resumen.Datos == null) return Pasar((resumen.Status, resumen.Cuerpo));
 
         var portal = (configuracion["Settings:Ibis:UrlPortal"] ?? "").TrimEnd('/');
         // Erp and Acceso are filled only when a portal URL is configured. Otherwise they keep

@@ -32,6 +32,13 @@ public static class IbisDatos
             ? null
             : $"El alias tiene que tener de 3 a {LargoMaximoDelAlias} letras o números, sin espacios y empezando con una letra.";
 
+    /// <summary>
+    /// Lo que le falta a la contraseña que elige el titular, o null si le alcanza: la misma regla que el
+    /// cambio de clave (al menos 3 caracteres).
+    /// </summary>
+    public static string? LoQueLeFaltaALaClave(string? clave)
+        => clave is { Length: >= 3 } && !string.IsNullOrWhiteSpace(clave) ? null : "al menos 3 caracteres";
+
     /// <summary>Un alias armado con un texto: en minúsculas, sin acentos ni signos, desde la primera letra y con lugar para un número al final.</summary>
     public static string AliasDesde(string? texto)
     {
