@@ -80,8 +80,8 @@ namespace SabioAPI.Services
         }
 
         /// <summary>
-        /// Los códigos (en mayúsculas) de la página pedida: sin packs salvo que se pidan, con el texto
-        /// de DESCRI (cada palabra en código, descripción o códigos alternativos), en orden de código.
+        /// Los códigos (en mayúsculas) de la página pedida: sin packs salvo que se pidan, con la
+        /// etiqueta como código y el texto de DESCRI (cada palabra en código, descripción o códigos alternativos), en orden de código.
         /// Las páginas 0 y 1 son la primera.
         /// </summary>
         private static async Task<List<string>> ObtenerPaginadoCodartsAsync(SabioDbContext.SabioDbContext db, IQueryable<V_CatalogoModel> query,
@@ -90,6 +90,9 @@ namespace SabioAPI.Services
             var q = query.Where(x => x.Codart != null);
             if (!incluirCodigosPack)
                 q = q.Where(x => x.EsPack != true);
+            // La etiqueta (salvo CODIGO.EXACTO, que sólo quita el texto) se busca como código.
+            if (!string.IsNullOrEmpty(etiqueta) && etiqueta != "CODIGO.EXACTO")
+                q = AplicarFiltroEtiquetaCodigo(q, etiqueta);
             if (!string.IsNullOrWhiteSpace(filtros?.DESCRI))
             {
                 foreach (var palabra in filtros.DESCRI.Trim().ToUpper().Split(' ', StringSplitOptions.RemoveEmptyEntries))

@@ -53,10 +53,10 @@ public class ArticulosCatalogoTests
     }
 
     // Artículo A1 (habilitado) y el pack P1, los dos con el código propietario XYZ-9 en COD1.
-    private static string Fila(string codart, int esPack) =>
+    private static string Fila(string codart, int esPack, int rubro = 0, string cod1 = "XYZ-9") =>
         $"INSERT INTO V_CATALOGO ({Columnas}) VALUES ('{codart}', 'Artículo {codart}', 0, NULL, NULL, NULL, 0, 0, 0, 0, 1, 0, " +
-        $"200.0, 0.0, NULL, 0.0, NULL, 21.0, 0.0, 500.0, 1, 0, NULL, 0, NULL, 0, NULL, 0, NULL, 0, NULL, 0, 0, 1, 1, NULL, 'B{codart}', NULL, " +
-        $"'XYZ-9', NULL, NULL, NULL, {esPack}, 'TRUE', 'S', NULL, NULL, 0.0, 0.0, 0, 0);";
+        $"200.0, 0.0, NULL, 0.0, NULL, 21.0, 0.0, 500.0, 1, {rubro}, NULL, 0, NULL, 0, NULL, 0, NULL, 0, NULL, 0, 0, 1, 1, NULL, 'B{codart}', NULL, " +
+        $"'{cod1}', NULL, NULL, NULL, {esPack}, 'TRUE', 'S', NULL, NULL, 0.0, 0.0, 0, 0);";
 
     [Fact]
     public async Task Codigo_propietario_devuelve_la_linea_habilitada_sin_los_packs()
@@ -118,6 +118,20 @@ public class ArticulosCatalogoTests
             Assert.Equal(380m, unidad.Precio);
             Assert.Equal(ModoPrecioEnum.Especial, unidad.Modo);
             Assert.Equal(120m, producto.BONI);
+        }
+    }
+
+    [Fact]
+    public async Task Etiqueta_con_otros_filtros_busca_por_codigo_dentro_de_los_filtros()
+    {
+        var (servicio, conexion) = Armar(Fila("A1", 0, rubro: 1) + Fila("A2", 0, rubro: 2) + Fila("A3", 0, rubro: 1, cod1: "OTRO") + """
+            INSERT INTO ARTICULOS VALUES ('A1', 200, 450, 0, 21, 0, 0, 1), ('A2', 200, 450, 0, 21, 0, 0, 1), ('A3', 200, 450, 0, 21, 0, 0, 1);
+            """);
+        using (conexion)
+        {
+            var respuesta = await servicio.ObtenerCatalogoAsync(new FiltroArticulosModel { Rid = 1, RUBR = 1 }, etiqueta: "xyz-9");
+
+            Assert.Equal("A1", Assert.Single(respuesta.ListaProductos).CODART);
         }
     }
 }
