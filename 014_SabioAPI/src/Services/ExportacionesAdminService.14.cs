@@ -16,7 +16,7 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
     /// Lists export schemes; when soloConArchivos is set, only schemes with at least one
     /// Detexportaciones row (matched on Numexp), sorted by name instead of by number.
     /// </summary>
-    public async Task<List<ExportacionEsquemaDTO>> ObtenerEsquemasAsync(bool soloConArchivos)
+    public async Task<List<ExportacionEsquemaDTO>> ListarEsquemasAsync(bool soloConArchivos = false)
     {
         using var db = _dbFactory.CreateDbContext(GetAlias());
 
