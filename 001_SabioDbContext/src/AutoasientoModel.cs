@@ -85,6 +85,53 @@ namespace SabioDbContext
         [Column("DEFECT")]
         [Defecto("0")]
         public short? Defect { get; set; }
-        
+
+        [Display(Name = "Debe")]
+        [Column("DEBE")]
+        public string Debe { get; set; }
+
+        [Display(Name = "Haber")]
+        [Column("HABER")]
+        public string Haber { get; set; }
+
+        [Display(Name = "Vinculad")]
+        [Column("VINCULAD")]
+        public string Vinculad { get; set; }
+
+        [Display(Name = "Indice_Vin")]
+        [Column("INDICE_VIN")]
+        public short? Indice_Vin { get; set; }
+
+        [Display(Name = "Nrovinc")]
+        [Column("NROVINC")]
+        public short? Nrovinc { get; set; }
+
+        [Display(Name = "Nrorelig")]
+        [Column("NRORELIG")]
+        public short? Nrorelig { get; set; }
+
+        [Display(Name = "Dparc")]
+        [Column("DPARC")]
+        public string Dparc { get; set; }
+
+        [Display(Name = "Reemplaz")]
+        [Column("REEMPLAZ")]
+        public string Reemplaz { get; set; }
+
+        [Display(Name = "Disparad")]
+        [Column("DISPARAD")]
+        public string Disparad { get; set; }
+
+        [Display(Name = "Unidadreemp")]
+        [Column("UNIDADREEMP")]
+        public short? Unidadreemp { get; set; }
+
+        [Display(Name = "Cenilla")]
+        [Column("CENILLA")]
+        public string Cenilla { get; set; }
+
+        [Display(Name = "Referencia")]
+        [Column("REFERENCIA")]
+        public string Referencia { get; set; }
     }
 }

@@ -24,4 +24,11 @@ public class ImputacionesModel
 	[Display(Name = "Nombre")]
 	[Column("NOMBRE")]
 	public string Nombre { get; set; } = null!;
+
+	/// <summary>
+	/// Marca las imputaciones contables (AutoasientoItemDTO.Esconta).
+	/// </summary>
+	[Display(Name = "Esconta")]
+	[Column("ESCONTA")]
+	public bool? Esconta { get; set; }
 }

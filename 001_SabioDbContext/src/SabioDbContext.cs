@@ -502,6 +502,7 @@ namespace SabioDbContext
         public virtual DbSet<DetaArticulosModel> DetaArticulos { get; set; }
         public virtual DbSet<CendivsModel> Cendivs { get; set; }
         public virtual DbSet<ConfigAdicionalModel> ConfigAdicional { get; set; }
+        public virtual DbSet<ComproxunidnModel> Comproxunidn { get; set; }
         /// <summary>
         /// This is the last set. A new table or view is added as another DbSet with a matching
         /// model class, and the loop in OnModelCreating maps it without further code.

@@ -31,14 +31,14 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
       "MONEDAS" => ListComboAsync(db => db.Monedas.AsNoTracking()
         .Select(m => new ComboItemDTO { Codigo = m.Codigo.ToString(), Nombre = m.Nombre }), cancellationToken),
       "UNIDADES" => ListComboAsync(db => db.Unidades.AsNoTracking()
-        .Select(u => new ComboItemDTO { Codigo = u.Codigo, Nombre = u.Nombre }), cancellationToken),
+        .Select(u => new ComboItemDTO { Codigo = u.Numero.ToString(), Nombre = u.Nombre }), cancellationToken),
       "CAJAS" => ListComboAsync(db => db.Cajas.AsNoTracking()
         .Select(c => new ComboItemDTO { Codigo = c.Numero.ToString(), Nombre = c.Nombre })
         .OrderBy(c => c.Nombre), cancellationToken),
       "ESTADOSNOCON" => ListComboAsync(db => db.Estadosnocon.AsNoTracking()
-        .Select(e => new ComboItemDTO { Codigo = e.Codigo.ToString(), Nombre = e.Descri }), cancellationToken),
+        .Select(e => new ComboItemDTO { Codigo = e.Numero.ToString(), Nombre = e.Nombre }), cancellationToken),
       "EXPORTACIONES" => ListComboAsync(db => db.Exportaciones.AsNoTracking()
-        .Select(e => new ComboItemDTO { Codigo = e.Codigo.ToString(), Nombre = e.Nombre }), cancellationToken),
+        .Select(e => new ComboItemDTO { Codigo = e.Numero.ToString(), Nombre = e.Nombre }), cancellationToken),
       "CENTROSCOSTO" => ListComboAsync(db => db.Centros_Costo.AsNoTracking()
         .Select(c => new ComboItemDTO { Codigo = c.Numero.ToString(), Nombre = c.Nombre, Extra = c.Unineg }), cancellationToken),
       "TIPOIMPRESION" => ListComboAsync(db => db.Gen_Tab.AsNoTracking()
@@ -69,17 +69,17 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
   /// <inheritdoc />
   public Task<List<ComboItemDTO>> ListarUninegComboAsync(CancellationToken cancellationToken = default)
   {
-    return ListComboAsync(db => db.Unineg.AsNoTracking()
-      .OrderBy(u => u.Codigo)
-      .Select(u => new ComboItemDTO { Codigo = u.Codigo.ToString(), Nombre = u.Descri }), cancellationToken);
+    return ListComboAsync(db => db.Unidadnegocio.AsNoTracking()
+      .OrderBy(u => u.Numero)
+      .Select(u => new ComboItemDTO { Codigo = u.Numero.ToString(), Nombre = u.Nombre }), cancellationToken);
   }
 
   /// <inheritdoc />
   public Task<List<ComboItemDTO>> ListarImputacionesComboAsync(CancellationToken cancellationToken = default)
   {
-    return ListComboAsync(db => db.Imputacions.AsNoTracking()
-      .OrderBy(i => i.Codigo)
-      .Select(i => new ComboItemDTO { Codigo = i.Codigo, Nombre = i.Descri }), cancellationToken);
+    return ListComboAsync(db => db.Imputaciones.AsNoTracking()
+      .OrderBy(i => i.Numero)
+      .Select(i => new ComboItemDTO { Codigo = i.Numero.ToString(), Nombre = i.Nombre }), cancellationToken);
   }
 
   /// <inheritdoc />
@@ -168,19 +168,19 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
       .Where(c => c.Compro == comproNorm)
       .FirstOrDefaultAsync(cancellationToken);
 
-    // Rows with a null Unineg are the shared ones and are returned together with the rows of the
-    // requested unit.
+    // Rows of unit 0 (AUTOASIENTO.UNINEG is not null) are the shared ones and are returned together
+    // with the rows of the requested unit.
     List<AutoasientoModel> filas = await db.Autoasiento.AsNoTracking()
-      .Where(a => a.Compro == comproNorm && (a.Unineg == null || a.Unineg == unineg))
+      .Where(a => a.Compro == comproNorm && (a.Unineg == 0 || a.Unineg == unineg))
       .ToListAsync(cancellationToken);
 
     // Every imputation is loaded only to find the ones marked as accounting, which sets Esconta on
     // each line.
-    List<ImputacionModel> todasImp = await db.Imputacions.AsNoTracking().ToListAsync(cancellationToken);
-    HashSet<short> xconta = todasImp.Where(i => i.Esconta == true).Select(i => i.Codigo).ToHashSet();
+    List<ImputacionesModel> todasImp = await db.Imputaciones.AsNoTracking().ToListAsync(cancellationToken);
+    HashSet<short> xconta = todasImp.Where(i => i.Esconta == true).Select(i => i.Numero).ToHashSet();
 
     Dictionary<short, string> nombresCenCos = filas
-      .Select(f => f.Cencos.GetValueOrDefault())
+      .Select(f => f.Cencos)
       .Where(n => n > 0)
       .Distinct()
       .ToDictionary(n => n, n => (string)null);
@@ -200,22 +200,22 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
 
     return filas
       .OrderBy(a => a.Tipo)
-      .ThenBy(a => a.Unineg == null ? 0 : 1)
+      .ThenBy(a => a.Unineg == 0 ? 0 : 1)
       .ThenBy(a => a.Codimp)
       .Select(a =>
       {
-        short cencos = a.Cencos.GetValueOrDefault();
+        short cencos = a.Cencos;
         // A shared row is flagged as inherited only when the header that was found belongs to a
         // non-zero unit.
-        bool eraDeUnidad0AunCuandoTengoOtraDeEstaUnid = a.Unineg == null
+        bool eraDeUnidad0AunCuandoTengoOtraDeEstaUnid = a.Unineg == 0
           && comproxunidn != null
           && comproxunidn.Unineg != (short)0;
         return new AutoasientoItemDTO
         {
           Compro = a.Compro,
-          Unineg = a.Unineg.GetValueOrDefault(),
+          Unineg = a.Unineg,
           Tipo = (a.Tipo ?? "D").ToUpperInvariant(),
-          Codimp = a.Codimp.GetValueOrDefault(),
+          Codimp = a.Codimp,
           Cuenta = a.Cuenta,
           Cencos = cencos,
           Debe = Comun.BuleanoCer(a.Debe),
@@ -229,7 +229,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
           Disparador = a.Disparad,
           Unidadreemped = a.Unidadreemp,
           Cenilla = a.Cenilla,
-          Esconta = xconta.Contains(a.Codimp.GetValueOrDefault()),
+          Esconta = xconta.Contains(a.Codimp),
           Referencia = a.Referencia,
           NombreCenCos = nombresCenCos.GetValueOrDefault(cencos),
           RegistroHeredado = eraDeUnidad0AunCuandoTengoOtraDeEstaUnid
@@ -272,9 +272,8 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
       try
       {
         string compro = dto.Compro;
-        // A unit of 0 or null edits the master template. Master rows are stored with a null
-        // Unineg, while their header row uses unit 0.
-        bool esMasterMod = dto.Unineg.GetValueOrDefault() == 0;
+        // A unit of 0 edits the master template. Master rows and their header row both use unit 0.
+        bool esMasterMod = dto.Unineg == 0;
         // For non-master saves UninegAsignacion must be present; a missing value throws here and
         // is reported as a generic failure.
         short unidad = esMasterMod ? (short)0 : dto.UninegAsignacion!.Value;
@@ -306,7 +305,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
         // Every existing line of this document type and unit is removed first, so the save
         // replaces the whole set. An empty item list leaves the unit with no lines.
         await db.Autoasiento
-          .Where(a => a.Compro == compro && a.Unineg == (esMasterMod ? (short?)null : unidad))
+          .Where(a => a.Compro == compro && a.Unineg == unidad)
           .ExecuteDeleteAsync(cancellationToken);
 
         db.Autoasiento.AddRange(dto.Items.Select(i => new AutoasientoModel
@@ -314,14 +313,14 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
           Compro = compro,
           Tipo = i.Tipo,
           Codimp = i.Codimp,
-          Unineg = esMasterMod ? null : unidad,
+          Unineg = unidad,
           Cuenta = i.Cuenta,
           Debe = string.IsNullOrEmpty(i.Cuenta) ? "0" : (Comun.BuleenoCer(i.Debe ?? false)),
           Haber = string.IsNullOrEmpty(i.Cuenta) ? "0" : (Comun.BuleenoCer(i.Haber ?? false)),
           Vinculad = i.Vinculado,
           Indice_Vin = i.IndiceVinc == 0 ? null : i.IndiceVinc,
           Nrovinc = i.NroVinculado == 0 ? null : i.NroVinculado,
-          Cencos = i.Cencos == 0 ? null : i.Cencos,
+          Cencos = i.Cencos,
           Nrorelig = i.NroRelIgual == 0 ? null : i.NroRelIgual,
           Dparc = string.IsNullOrEmpty(i.OtrasDependencias) ? null : i.OtrasDependencias,
           Reemplaz = i.Reemplazar,
@@ -410,10 +409,9 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
         }
         await db.SaveChangesAsync(cancellationToken);
 
-        // Destination 0 deletes the shared null-unit rows; any other destination deletes the rows
-        // of that unit.
+        // The rows of the destination unit (0: the shared ones) are replaced.
         await db.Autoasiento
-          .Where(a => a.Compro == compro && a.Unineg == (destino == (short)0 ? (short?)null : destino))
+          .Where(a => a.Compro == compro && a.Unineg == destino)
           .ExecuteDeleteAsync(cancellationToken);
 
         // The copies always carry the destination number as their Unineg.

@@ -454,6 +454,22 @@ public class AutoasientoItemDTO
     public short Orden { get; set; }
     public short Cencos { get; set; }
     public string CencosNombre { get; set; } = string.Empty;
+    public bool Debe { get; set; }
+    public bool Haber { get; set; }
+    public string Vinculado { get; set; }
+    public short IndiceVinc { get; set; }
+    public short? NroVinculado { get; set; }
+    public short? NroRelIgual { get; set; }
+    public string OtrasDependencias { get; set; }
+    public string Reemplazar { get; set; }
+    public string Disparador { get; set; }
+    public short? Unidadreemped { get; set; }
+    public string Cenilla { get; set; }
+    public bool Esconta { get; set; }
+    public string Referencia { get; set; }
+    public string NombreCenCos { get; set; }
+    /// <summary>Línea compartida (sin unidad) mostrada para una unidad que tiene su propia cabecera.</summary>
+    public bool RegistroHeredado { get; set; }
 }
 
 // Línea del editor de autoasiento.
@@ -468,6 +484,18 @@ public class AutoasientoLineDTO
     public string Tipo { get; set; } = "D";
     public string Cuenta { get; set; } = string.Empty;
     public short Cencos { get; set; }
+    public bool? Debe { get; set; }
+    public bool? Haber { get; set; }
+    public string Vinculado { get; set; }
+    public short IndiceVinc { get; set; }
+    public short NroVinculado { get; set; }
+    public short NroRelIgual { get; set; }
+    public string OtrasDependencias { get; set; }
+    public string Reemplazar { get; set; }
+    public string Disparador { get; set; }
+    public short? Unidadreemped { get; set; }
+    public string Cenilla { get; set; }
+    public string Referencia { get; set; }
 }
 
 // Grabar el autoasiento de una (compro, unineg).
@@ -480,6 +508,11 @@ public class AutoasientoSaveDTO
     /// valid payload.
     /// </summary>
     public List<AutoasientoLineDTO> Items { get; set; } = new();
+    /// <summary>Unidad a la que se asigna el autoasiento cuando no es la plantilla maestra (Unineg 0).</summary>
+    public short? UninegAsignacion { get; set; }
+    public string Preguntar { get; set; }
+    public string Contabilid { get; set; }
+    public short? Ultnum { get; set; }
 }
 
 // Fila de la grilla de Configuración de talonarios.

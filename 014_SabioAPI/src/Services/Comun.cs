@@ -1,0 +1,14 @@
+namespace SabioAPI.Services;
+
+/// <summary>
+/// Conversiones de los campos lógicos que AUTOASIENTO guarda como texto "1"/"0" (DEBE, HABER).
+/// </summary>
+public static class Comun
+{
+    /// <summary>"1" (o cualquier número distinto de cero) es verdadero; vacío, null o "0" es falso.</summary>
+    public static bool BuleanoCer(string? valor)
+        => int.TryParse(valor?.Trim(), out var n) && n != 0;
+
+    /// <summary>Verdadero se guarda "1" y falso "0".</summary>
+    public static string BuleenoCer(bool valor) => valor ? "1" : "0";
+}
