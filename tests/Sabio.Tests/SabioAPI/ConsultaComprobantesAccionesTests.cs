@@ -88,4 +88,19 @@ public class ConsultaComprobantesAccionesTests
         await using var leer = Nuevo();
         Assert.Equal(3, await leer.Detaplicaciones.CountAsync());
     }
+
+    [Fact]
+    public async Task Un_numero_que_esta_en_dos_origenes_sin_tabla_que_desempate_no_se_opera()
+    {
+        await PrepararAsync();
+        await using (var db = Nuevo())
+            db.Database.ExecuteSqlRaw(@"INSERT INTO ""MOVNOCONTABLES"" (""NUMINT"", ""COMPRO"") VALUES (10, 'REC')");
+
+        var r = await Servicio().DesaplicarAsync(new ConsultaComprobanteAccionRequestDTO { Asient = 10, Tabla = "" });
+
+        Assert.False(r.Success);
+        Assert.StartsWith("El número interno 10 existe en más de un origen", r.Mensaje);
+        await using var leer = Nuevo();
+        Assert.Equal(3, await leer.Detaplicaciones.CountAsync());
+    }
 }
