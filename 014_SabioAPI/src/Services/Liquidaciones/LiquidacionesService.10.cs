@@ -21,7 +21,7 @@ namespace SabioAPI.Services.Liquidaciones
             SabioDbContext.SabioDbContext db, LiquiCasoDeUso caso,
             QuataTia.DTOs.Liquidaciones.LiquiNoConsigConsultaRequestDTO request, string nombre)
         {
-            var (consulta, _) = await ConsultarNoConsigEnAsync(db, caso, request);
+            var (consulta, _) = await ConsultarNoConsigAsync(db, caso, request);
             // A failed query returns a print failure carrying the query's error instead of an
             // empty report.
             if (!consulta.Success) return FalloImpresion(consulta.Error, nombre);
@@ -51,9 +51,8 @@ namespace SabioAPI.Services.Liquidaciones
                 new() { Nombre = "COMISI", Etiqueta = "Comis.", Ancho = 12, Formato = "c" },
                 new() { Nombre = "NETFAC", Etiqueta = "Liquida", Ancho = 12, Formato = "c" }
             };
-            var opciones = new OpcionesReporteTabular { Titulo = "Ventas NO Consignadas" };
             var nombresNegocios = await NombresNegociosAsync(db, caso);
-            opciones.Subtitulo = nombresNegocios;
+            var opciones = new OpcionesReporteTabular { Titulo = "Ventas NO Consignadas", Subtitulo = nombresNegocios };
             return await _reportesSistemaService.RenderizarTabularAsync(dt, columnas, opciones, FormatoPdf, nombre);
         }
 
@@ -64,9 +63,9 @@ namespace SabioAPI.Services.Liquidaciones
         {
             // Tax configuration is validated before any query so a missing setup fails the print
             // instead of producing empty tax columns.
-            var (_, errorImpuestos) = await ValidarImpuestosAsync(db, caso);
+            var (_, errorImpuestos) = await ConstruirImpuestosPreviewAsync(caso, db);
             if (errorImpuestos != null) return FalloImpresion(CreateParameterError(errorImpuestos), nombre);
-            var (query, _, nombrePlaza) = await FiltrarNoConsigAsync(db, caso, request);
+            var (query, _, nombrePlaza) = await CompilarAsync(request, db, caso);
             // Only the needed columns are fetched; grouping and rounding run in memory on doubles,
             // and missing values count as zero.
             var proyectado = await query.Select(v => new

@@ -26,7 +26,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
             // data.
             using var db = _sabioDbContextFactory.CreateDbContext(alias);
 
-            var (caso, error) = await ResolverCasoAsync(db, useCase);
+            var (caso, error) = await GetCasoDeUsoLiquidacionAsync(db, useCase, null);
             if (caso == null)
                 return new LiquiConfiguracionDTO { Success = false, Error = error! };
 
@@ -52,7 +52,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
                 ? null
                 : impuestos.FirstOrDefault(a => a.Codigo == $"PORIVA{caso.PorIva:0000}")?.Numer1 ?? 0;
 
-            var (impuesto, errorConfiguracion) = await ValidarImpuestosAsync(db, caso);
+            var (impuesto, errorConfiguracion) = await ConstruirImpuestosPreviewAsync(caso, db);
 
             var hoy = DateTime.Today;
             return new LiquiConfiguracionDTO

@@ -68,7 +68,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
     /// Returns the voucher config plus letter and client talonario; a non-null error string means
     /// numbering cannot be used and Config is null.
     /// </summary>
-    private async Task<(ComprobanteConfigDTO? Config, short Letra, short TloCli, string? ErrNumeracion)> ResolverNumeracionPuntoVentaAsync(
+    private async Task<(ComprobanteConfigDTO? Config, short Talonario, short Boca, string? ErrNumeracion)> ResolverNumeracionPuntoVentaAsync(
         string alias, string compro, SabioDbContext.SabioDbContext db, bool exigeGenerado, bool conCae)
     {
         var config = await _sistemaConfigService.GetConfigComprobanteContableAsync(alias, compro);
@@ -82,7 +82,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
         {
             if (tlo == null)
                 return (null, 0, 0, $"No hay talonario correlativo definido para el comprobante {compro}");
-            return (config, tlo.Value.Letra, tlo.Value.TloCli, null);
+            return (config, tlo.Value.Talonario, tlo.Value.Boca, null);
         }
         // Callers that require generated numbering fail here even when a talonario exists.
         if (exigeGenerado)
@@ -92,7 +92,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
             return (null, 0, 0, $"Debe tener un talonario correlativo definido para el comprobantes electronico {compro}");
 
         // Manual numbering accepts a missing talonario and reports letter and TloCli as 0.
-        return (config, tlo?.Letra ?? 0, tlo?.TloCli ?? 0, null);
+        return (config, tlo?.Talonario ?? 0, tlo?.Boca ?? 0, null);
     }
 
     /// <summary>

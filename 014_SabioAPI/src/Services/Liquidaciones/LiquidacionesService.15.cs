@@ -18,7 +18,7 @@ namespace SabioAPI.Services.Liquidaciones
         /// Lists the consigned sale lines for settlement number enLiq, ordered by date, entry and
         /// line so entries stay grouped and their lines stay in order.
         /// </summary>
-        public async Task<List<LiquiVentaConsigDTO>> ObtenerLiquidarConsigAsync(int enLiq)
+        public async Task<List<LiquiVentaConsigDTO>> ObtenerLiquidarConsigAsync(SabioDbContext.SabioDbContext db, int enLiq)
         {
             // Only the needed columns are fetched, without tracking. Mapping and trimming happen
             // after ToListAsync, so the query sends no trim calls to the database.

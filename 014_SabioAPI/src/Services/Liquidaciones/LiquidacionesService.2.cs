@@ -10,7 +10,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
 {
    public Task<QuataTia.DTOs.Liquidaciones.LiquiGrabacionResponseDTO> GrabarNoConsigAsync(string useCase, QuataTia.DTOs.Liquidaciones.LiquiNoConsigLiquidarRequestDTO request)
    {
-       return GrabarAsync(useCase, "frmLiquiNoConsig", (db, caso, alias) => ArmarNoConsigAsync(db, caso, alias, request), request.Liquidar);
+       return GrabarAsync(useCase, "frmLiquiNoConsig", (db, caso, alias) => ArmarLiquidacionACrearAsync(db, alias, caso, request), request.Liquidar);
    }
 
    /// <summary>
@@ -26,7 +26,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
            // Each call opens its own context on the tenant given by the alias and disposes it on
            // return.
            using var db = _sabioDbContextFactory.CreateDbContext(alias);
-           var (caso, error) = await ResolverCasoAsync(db, useCase, form);
+           var (caso, error) = await GetCasoDeUsoLiquidacionAsync(db, useCase, form);
            if (caso == null) return new() { Success = false, Error = error };
 
            var (armado, mensaje) = await armar(db, caso, alias);
@@ -224,12 +224,12 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
            if (string.IsNullOrEmpty(alias)) return FalloImpresion(ServiceErrorBase.CreateUnauthorizedError(), nombre);
 
            using var db = _sabioDbContextFactory.CreateDbContext(alias);
-           var (caso, error) = await ResolverCasoAsync(db, useCase, "frmLiquiConsig");
+           var (caso, error) = await GetCasoDeUsoLiquidacionAsync(db, useCase, "frmLiquiConsig");
            if (caso == null) return FalloImpresion(error, nombre);
 
            // The print runs the same query as the on-screen list, so the PDF matches what the user
            // sees. A failed query is returned as a print failure.
-           var (consulta, _) = await ConsultarConsigEnAsync(db, caso, request);
+           var (consulta, _) = await LiquiConsigConsultaAsync(db, caso, request);
            if (!consulta.Success) return FalloImpresion(consulta.Error, nombre);
 
            var filtros = await FiltrosConsigAsync(db, caso, request);

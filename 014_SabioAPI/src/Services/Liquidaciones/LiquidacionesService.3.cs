@@ -32,7 +32,7 @@ namespace SabioAPI.Services.Liquidaciones
             // on the case takes precedence over the one in the request, and if both are null the
             // entry is left empty.
             if (caso.IvaCero == 0)
-                filtros.Add(new KeyValuePair<string, string>("Iva", Numero(await IvaDelCasoAsync(db, caso) ?? request.Iva)));
+                filtros.Add(new KeyValuePair<string, string>("Iva", Numero(await IvaFijoAsync(db, caso) ?? request.Iva)));
             filtros.Add(new KeyValuePair<string, string>("Hasta", Fecha(request.Hasta)));
             // The settlement number appears only when it is positive. Invariant culture keeps it
             // free of thousands separators, for example 1234 rather than 1.234.
@@ -63,7 +63,7 @@ namespace SabioAPI.Services.Liquidaciones
             {
                 new("Desde", Fecha(request.Desde)),
                 new("Negocios", await NombresNegociosAsync(db, caso)),
-                new("Iva", Numero(await IvaDelCasoAsync(db, caso) ?? request.Iva)),
+                new("Iva", Numero(await IvaFijoAsync(db, caso) ?? request.Iva)),
                 new("Hasta", Fecha(request.Hasta))
             };
             if (request.EnLiquidacion is > 0)
@@ -230,6 +230,12 @@ namespace SabioAPI.Services.Liquidaciones
             public bool NumeroEditable { get; init; }
             public short Talonario { get; init; }
             public short Boca { get; init; }
+            /// <summary>Percepciones de las ventas que la liquidación informa y marca como liquidadas.</summary>
+            public List<PercepcionALiquidar> Percepciones { get; init; } = [];
+            /// <summary>Montos por remito aplicado: (remito, asiento, renglón, monto) para DET_LIQUIDACIONES_X_MONTO.</summary>
+            public List<(int Detrem, int Asient, short Reglon, decimal Monto)> PorMonto { get; } = [];
+            /// <summary>Renglones de venta (asiento, renglón) que quedan liquidados.</summary>
+            public List<(int Asient, short Reglon)> Renglones { get; } = [];
         }
 
         #endregion
@@ -257,14 +263,14 @@ namespace SabioAPI.Services.Liquidaciones
 
                 using var db = _sabioDbContextFactory.CreateDbContext(alias);
 
-                var (caso, errorCaso) = await ResolverCasoAsync(db, useCase, "frmLiquiNoConsig");
+                var (caso, errorCaso) = await GetCasoDeUsoLiquidacionAsync(db, useCase, "frmLiquiNoConsig");
                 // When the case is null, ResolverCasoAsync is expected to return the error
                 // explaining why. That error is passed on unchanged.
                 if (caso is null) return FalloImpresion(errorCaso!, nombre);
 
                 return listado == ListadoAgrupado
-                    ? await ImprimirAgrupadoNoConsigAsync(db, caso, request, nombre)
-                    : await ImprimirVentasNoConsigAsync(db, caso, request, nombre);
+                    ? await ReporteVentasNoConsigAsync(db, caso, request, nombre)
+                    : await ReporteNoConsigEnAsync(db, caso, request, nombre);
             }
             catch (Exception ex)
             {

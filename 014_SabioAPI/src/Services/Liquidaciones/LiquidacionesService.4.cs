@@ -15,6 +15,37 @@ namespace SabioAPI.Services.Liquidaciones;
 
 public partial class LiquidacionesService:ServiceErrorBase,ILiquidacionesService
 {
+    /// <summary>
+    /// Una grabación de la liquidación: resuelve el caso de uso, corre el intento con la estrategia de
+    /// reintentos del contexto y, si falló antes de confirmar y sin CAE autorizado, devuelve los números
+    /// de talonario tomados.
+    /// </summary>
+    private async Task<LiquiGrabacionResponseDTO> GrabarUnaVezAsync(string alias, string useCase, string form,
+        Func<SabioDbContext.SabioDbContext, LiquiCasoDeUso, string, Task<(ArmadoLiquidacion, string)>> armar)
+    {
+        try
+        {
+            using var db = _sabioDbContextFactory.CreateDbContext(alias);
+            var (caso, error) = await GetCasoDeUsoLiquidacionAsync(db, useCase, form);
+            if (caso == null) return new LiquiGrabacionResponseDTO { Success = false, Error = error };
+
+            var intento = new IntentoGrabacion
+            {
+                db = db, useCase = useCase, armar = armar, caso = caso, @alias = alias,
+                servicios = (_comprobantesContablesService, _pkSequenceService), tomados = []
+            };
+            var resultado = await db.Database.CreateExecutionStrategy().ExecuteAsync(intento.GrabarAsync);
+            if (!resultado.Success && !intento.confirmando && !RechazoChequeNotaDebitoHelper.CaeAutorizado(intento.grabado))
+                await RechazoChequeNotaDebitoHelper.DevolverNumerosAsync(_pkSequenceService, db, intento.tomados, $"Liquidación {useCase}");
+            return resultado;
+        }
+        catch (Exception ex)
+        {
+            MyLogger.logger.Error(ex, "Liquidaciones: grabación de la liquidación {UseCase}", useCase);
+            return new LiquiGrabacionResponseDTO { Success = false, Error = CreateGenericError("No se pudo grabar la liquidación.", ex, 500) };
+        }
+    }
+
     /// <summary>Estado de un intento de grabar la liquidación: lo que queda preparado adentro de
     /// la transacción y que el llamador necesita después (los VenCom tomados, lo grabado y si
     /// se llegó a confirmar).</summary>
@@ -23,10 +54,10 @@ public partial class LiquidacionesService:ServiceErrorBase,ILiquidacionesService
         public SabioDbContext.SabioDbContext db = null!;
         public string useCase = string.Empty;
         public Func<SabioDbContext.SabioDbContext, LiquiCasoDeUso, string, Task<(ArmadoLiquidacion? Armado, string Motivo)>> armar = null!;
-        public LiquiCasoDeUso caso = LiquiCasoDeUso.Nacional;
+        public LiquiCasoDeUso caso = null!;
         public string? @alias;
-        public (IFormFile? Archivo, SabioFile? Registro) adjunto;
-        public List<string> tomados = null!;
+        public (IComprobantesContablesService Motor, SabioAPI.Interfaces.IPkSequenceService Secuencias) servicios;
+        public List<NumeroTalonarioTomado> tomados = null!;
         public GrabarVenComResponse? grabado;
         /// <summary>True desde que se va a confirmar la transacción: si algo falla a partir de
         /// ahí, no se sabe si la liquidación quedó grabada.</summary>
@@ -66,8 +97,8 @@ public partial class LiquidacionesService:ServiceErrorBase,ILiquidacionesService
                 // The settlement is marked as settled through the callback, inside the same
                 // transaction as the voucher, so both commit or neither does.
                 grabado = await RechazoChequeNotaDebitoHelper.GrabarEnTransralsaRensync(
-                    adjunto.Archivo,
-                    adjunto.Registro,
+                    servicios.Motor,
+                    servicios.Secuencias,
                     db,
                     armado.Request,
                     tomados,
@@ -80,6 +111,10 @@ public partial class LiquidacionesService:ServiceErrorBase,ILiquidacionesService
                 confirmando = true;
                 await transaction.CommitAsync();
 
+                // La impresión tras grabar sale de la configuración del comprobante y su talonario.
+                var impresion = await SabioAPI.Services.Comprobantes.ImpresionTrasGrabarHelper.ResolverAsync(
+                    db, armado.Request.CodigoComprobante, armado.Request.Cabecera.Talonario);
+
                 return new LiquiGrabacionResponseDTO
                 {
                     Asiento = grabado.NumeroAsiento,
@@ -87,8 +122,8 @@ public partial class LiquidacionesService:ServiceErrorBase,ILiquidacionesService
                     Nrocom = grabado.Nrocom ?? string.Empty,
                     Total = grabado.Total,
                     Cae = grabado.Cae,
-                    SeImprime = grabado.SeImprime,
-                    PreguntaSiImprime = grabado.PreguntaSiImprime
+                    SeImprime = impresion?.Imprime,
+                    PreguntaSiImprime = impresion?.Preguntar ?? false
                 };
             }
             catch (Exception ex)

@@ -29,7 +29,7 @@ namespace SabioAPI.Services.Liquidaciones
             {
                 return (null, "La comisión debe ser mayor a cero.");
             }
-            var (consulta, percepciones) = await ConsultarConsigEnAsync(db, caso, request);
+            var (consulta, percepciones) = await LiquiConsigConsultaAsync(db, caso, request);
             if (!consulta.Success)
             {
                 return (null, consulta.Error?.Detail ?? "No se pudo consultar la liquidación.");
@@ -50,13 +50,13 @@ namespace SabioAPI.Services.Liquidaciones
             }
             // The rate tied to the case wins over the one in the request; a non-zero IvaCero
             // overrides both for the document.
-            var iva = await IvaDelCasoAsync(db, caso) ?? request.Iva;
+            var iva = await IvaFijoAsync(db, caso) ?? request.Iva;
             if ((caso.IvaCero != 0 ? caso.IvaCero : iva) is not decimal ivaDelDoc)
             {
                 return (null, "Elegí la alícuota de IVA de la liquidación.");
             }
             var (config, talonario, boca, errorTalonario) =
-                await TalonarioGeneradoAsync(db, alias, caso.Compro1, caso.ConCae, iva: true);
+                await ResolverNumeracionPuntoVentaAsync(alias, caso.Compro1, db, exigeGenerado: true, caso.ConCae);
             if (errorTalonario is not null)
             {
                 return (null, errorTalonario);

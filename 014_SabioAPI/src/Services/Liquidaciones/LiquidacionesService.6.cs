@@ -18,7 +18,7 @@ namespace SabioAPI.Services.Liquidaciones
         {
             if (request.EnLiquidacion is > 0)
                 return (null, "Es la consulta de una liquidación grabada.");
-            var (consulta, percepciones) = await ConsultarNoConsigEnAsync(db, caso, request);
+            var (consulta, percepciones) = await ConsultarNoConsigAsync(db, caso, request);
             if (!consulta.Success) return (null, consulta.Error?.Detail ?? "No se pudo consultar la liquidación.");
             if (consulta.MotivoNoLiquida != null) return (null, consulta.MotivoNoLiquida);
             var vendido = consulta.Totales.Vendido;
@@ -30,14 +30,14 @@ namespace SabioAPI.Services.Liquidaciones
                 return (null, "Las ventas cambiaron desde la consulta (otra liquidación pudo tomar parte). Volvé a consultar.");
             // The case's own VAT rate takes priority, and the request's rate is used only when the
             // case has none.
-            var iva = (await IvaDelCasoAsync(db, caso)) ?? request.Iva;
+            var iva = (await IvaFijoAsync(db, caso)) ?? request.Iva;
             if (iva == null) return (null, "Elegí la alícuota de IVA de la liquidación.");
             // A negative sold total uses Compro2 and zero or positive uses Compro1, so the voucher
             // type follows the sign of the net sales.
             var codigo = vendido < 0 ? caso.Compro2 : caso.Compro1;
             if (string.IsNullOrWhiteSpace(codigo))
                 return (null, $"No se pudo encontrar el código de comprobante {(vendido < 0 ? "Compro2" : "Compro1")} del caso de uso.");
-            var (config, talonario, boca, talError) = await TalonarioGeneradoAsync(db, alias, codigo, caso.ConCae, librito: false);
+            var (config, talonario, boca, talError) = await ResolverNumeracionPuntoVentaAsync(alias, codigo, db, exigeGenerado: false, caso.ConCae);
             if (talError != null) return (null, talError);
             string? numero = null;
             // A number is read from the request only when the book does not generate it. Input
@@ -97,7 +97,7 @@ namespace SabioAPI.Services.Liquidaciones
                 if (string.IsNullOrEmpty(alias))
                     return new LiquiGrabadasResponseDTO { Success = false, Error = CreateUnauthorizedError() };
                 await using var db = _sabioDbContextFactory.CreateDbContext(alias);
-                var (caso, caseError) = await ResolverCasoAsync(db, useCase);
+                var (caso, caseError) = await GetCasoDeUsoLiquidacionAsync(db, useCase, null);
                 if (caso == null)
                     return new LiquiGrabadasResponseDTO { Success = false, Error = caseError };
                 // Empty codes are dropped and equal codes are merged, so a case with one voucher

@@ -23,7 +23,7 @@ namespace SabioAPI.Services.Liquidaciones
         LiquiConsigConsultaAsync(SabioDbContext.SabioDbContext db, LiquiCasoDeUso caso, LiquiConsigConsultaRequestDTO request)
         {
             // Validación de impuestos del caso.
-            var (ok, error) = await ValidarImpuestosAsync(db, caso);
+            var (ok, error) = await ConstruirImpuestosPreviewAsync(caso, db);
             // Only the error decides failure; the ok flag is not checked. On failure an empty
             // perceptions list is returned so callers never get null.
             if (error != null)
@@ -38,7 +38,7 @@ namespace SabioAPI.Services.Liquidaciones
 
             // Si el caso no tiene tasa de Iva propia se usa la del caso o, en su defecto, la del request.
             decimal? ivaIndep = caso.IvaCero != 0
-                ? null : (await IvaDelCasoAsync(db, caso) ?? request.Iva);
+                ? null : (await IvaFijoAsync(db, caso) ?? request.Iva);
 
             List<LiquiVentaConsigDTO> ventas;
             // A saved settlement reads its sales as stored, so the request's period, rate and
@@ -46,16 +46,16 @@ namespace SabioAPI.Services.Liquidaciones
             if (enLiq > 0)
             {
                 // Liquidación grabada, modo consulta: abre lo ya grabado.
-                ventas = await VentasLiquidadasConsigAsync(db, enLiq);
+                ventas = await ObtenerLiquidarConsigAsync(db, enLiq);
             }
             else
             {
-                ventas = await VentasConsigAsync(db, caso, request, ivaIndep);
+                ventas = await ObtenerVentasConsignadasAsync(request, ivaIndep, caso, db);
             }
 
             // Remittances are loaded in both modes; the settlement number tells the loader which
             // set to return.
-            var remitosConsigResp = await RemitosConsigAsync(db, caso, request, ivaIndep, enLiq);
+            var remitosConsigResp = await ConsultarRemitosConsignados(request, caso, db, enLiq, ivaIndep);
 
             // Encabezado de la Consulta.
             var response = new LiquiConsigConsultaResponseDTO { ModoConsulta = enLiq > 0 };

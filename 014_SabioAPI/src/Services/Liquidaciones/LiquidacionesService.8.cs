@@ -21,7 +21,7 @@ namespace SabioAPI.Services.Liquidaciones
             var percepcionesEncontradas = new List<PercepcionALiquidar>();
 
             // Validación de impuestos del caso (002 y 024 deben ser válidos)
-            var (impuestosProblema, impuestosError) = await ValidarImpuestosAsync(db, caso);
+            var (impuestosProblema, impuestosError) = await ConstruirImpuestosPreviewAsync(caso, db);
             // Stops before querying sales, so a bad tax setup returns an empty collections list.
             if (impuestosError != null)
                 return (new LiquiNoConsigConsultaResponseDTO
@@ -31,7 +31,7 @@ namespace SabioAPI.Services.Liquidaciones
                 }, percepcionesEncontradas);
 
             // Query base sobre V_Liquido_Producto
-            var (q, modoConsulta, compraBuscada) = await FiltrarNoConsigAsync(db, caso, request);
+            var (q, modoConsulta, compraBuscada) = await CompilarAsync(request, db, caso);
 
             var paso1 = q.OrderBy(v => v.Fecha).ThenBy(v => v.Asient);
             var paso2 = await paso1.Select(v => new
@@ -119,6 +119,36 @@ namespace SabioAPI.Services.Liquidaciones
             response.PuedeLiquidar = response.MotivoNoLiquida == null;
 
             return (response, percepcionesEncontradas);
+        }
+
+        /// <summary>
+        /// Las percepciones de ventas (no anuladas) del período todavía sin liquidar, de los impuestos
+        /// provinciales y del municipal del caso (los números en cero no cuentan): los totales a informar
+        /// y cada percepción a marcar como liquidada.
+        /// </summary>
+        private static async Task<(LiquiPercepcionesInformadasDTO Percepciones, List<PercepcionALiquidar> ALiquidar)> PercepcionesAsync(
+            SabioDbContext.SabioDbContext db, DateTime desde, DateTime hasta, List<int> provinciales, int municipal)
+        {
+            var numeros = provinciales.Where(n => n != 0).Append(municipal).Where(n => n != 0).Distinct().ToList();
+            var filas = numeros.Count == 0 ? [] : await (
+                from d in db.Detimpuestos.AsNoTracking()
+                join m in db.Movcontables.AsNoTracking() on d.Asiento equals m.Asient
+                where numeros.Contains(d.Numimp) && (d.Liqpro == null || d.Liqpro == 0)
+                      && m.Fecanu == null && m.Fecha >= desde.Date && m.Fecha <= hasta.Date
+                      && db.Comprobantes.Any(c => c.Codigo == m.Compro && c.Tipo == 1)
+                select new { d.Asiento, d.Numimp, Base = d.Baseim ?? 0m, Monto = d.Monto ?? 0m }).ToListAsync();
+
+            var aLiquidar = filas.Select(f => new PercepcionALiquidar(f.Asiento, f.Numimp, f.Numimp == municipal)).ToList();
+            var iibb = filas.Where(f => f.Numimp != municipal).ToList();
+            var muni = filas.Where(f => f.Numimp == municipal).ToList();
+            return (new LiquiPercepcionesInformadasDTO
+            {
+                Iibb = iibb.Sum(f => f.Monto),
+                IibbBase = iibb.Sum(f => f.Base),
+                Municipal = muni.Sum(f => f.Monto),
+                MunicipalBase = muni.Sum(f => f.Base),
+                Cantidad = filas.Count
+            }, aLiquidar);
         }
     }
 }

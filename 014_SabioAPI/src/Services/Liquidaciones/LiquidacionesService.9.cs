@@ -22,7 +22,7 @@ namespace SabioAPI.Services.Liquidaciones
             // filter to the date range.
             int enLiq = (request.EnLiquidacion != null && request.EnLiquidacion > 0) ? (int)request.EnLiquidacion : 0;
 
-            decimal? iva = await IvaDelCasoAsync(db, caso);
+            decimal? iva = await IvaFijoAsync(db, caso);
             // The VAT rate set by the case wins; the request's rate is used only when the case
             // gives none.
             iva ??= request.Iva;

@@ -68,14 +68,14 @@ namespace SabioAPI.Services.Liquidaciones
                 using var db = _sabioDbContextFactory.CreateDbContext(alias);
                 // The form name picks which configured use cases are valid for this entry point; a
                 // null case means the use case was not resolved and the error explains why.
-                var (caso, error) = await ResolverCasoAsync(db, useCase, "frmLiquiConsig");
+                var (caso, error) = await GetCasoDeUsoLiquidacionAsync(db, useCase, "frmLiquiConsig");
                 if (caso == null)
                 {
                     return new LiquiConsigConsultaResponseDTO { Success = false, Error = error };
                 }
 
                 // The second tuple element is not needed for a plain query and is discarded.
-                var (respuesta, _) = await ConsultarConsigEnAsync(db, caso, request);
+                var (respuesta, _) = await LiquiConsigConsultaAsync(db, caso, request);
                 return respuesta;
             }
             catch (Exception ex)
@@ -107,13 +107,13 @@ namespace SabioAPI.Services.Liquidaciones
                 }
 
                 using var db = _sabioDbContextFactory.CreateDbContext(alias);
-                var (caso, error) = await ResolverCasoAsync(db, useCase, "frmLiquiNoConsig");
+                var (caso, error) = await GetCasoDeUsoLiquidacionAsync(db, useCase, "frmLiquiNoConsig");
                 if (caso == null)
                 {
                     return new LiquiNoConsigConsultaResponseDTO { Success = false, Error = error };
                 }
 
-                var (respuesta, _) = await ConsultarNoConsigEnAsync(db, caso, request);
+                var (respuesta, _) = await ConsultarNoConsigAsync(db, caso, request);
                 return respuesta;
             }
             catch (Exception ex)
@@ -327,21 +327,21 @@ namespace SabioAPI.Services.Liquidaciones
             // Preview and save share the same builder, so the previewed settlement is built
             // exactly as the one saved.
             return PrevisualizarAsync(useCase, "frmLiquiConsig",
-                (db, caso, alias) => ArmarConsigAsync(db, caso, alias, request), request.Liquidar);
+                (db, caso, alias) => ArmarLiquidacionAsync(db, alias, request, caso, 0), request.Liquidar);
         }
 
         public Task<LiquiGrabacionResponseDTO> GrabarConsigAsync(string useCase,
             LiquiConsigLiquidarRequestDTO request)
         {
             return GrabarAsync(useCase, "frmLiquiConsig",
-                (db, caso, alias) => ArmarConsigAsync(db, caso, alias, request), request.Liquidar);
+                (db, caso, alias) => ArmarLiquidacionAsync(db, alias, request, caso, 0), request.Liquidar);
         }
 
         public Task<LiquiPrevisualizacionDTO> PrevisualizarNoConsigAsync(string useCase,
             LiquiNoConsigLiquidarRequestDTO request)
         {
             return PrevisualizarAsync(useCase, "frmLiquiNoConsig",
-                (db, caso, alias) => ArmarNoConsigAsync(db, caso, alias, request), request.Liquidar);
+                (db, caso, alias) => ArmarLiquidacionACrearAsync(db, alias, caso, request), request.Liquidar);
         }
     }
 }
