@@ -23,7 +23,7 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
     /// </summary>
     public async Task<TiendaVendedorDetalleDTO> VendedorAsync(short vendedor, DateTime? desde, DateTime? hasta, CancellationToken ct = default)
     {
-        return await ConDbAsync(async (SabioDbContext.SabioDbContext db, string _) =>
+        return await ConBaseAsync(async (SabioDbContext.SabioDbContext db, string _) =>
         {
             Periodo p = Rango(desde, hasta);
             System.Collections.Generic.List<B2b_SesionesModel> visitas = await VisitasDelPeriodoAsync(db, p, ct);
@@ -83,7 +83,7 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
                 Cuentas = cuentas,
                 Visitas = await TiendaActividadTextos.VisitasAsync(db, recientes, ct: ct)
             };
-        });
+        }, "el detalle del vendedor");
     }
 
     #endregion Detalle de vendedor (vendedores y usuarios: lo que hicieron)

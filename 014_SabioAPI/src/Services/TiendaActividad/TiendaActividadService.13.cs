@@ -8,7 +8,7 @@ namespace SabioAPI.Services.TiendaActividad;
 public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaActividadService
 {
     public Task<TiendaRegistroDTO> RegistroAsync(DateTime? desde, DateTime? hasta, int tamanio, int pagina, string? tipo, string? texto, int? cuenta, int? visita, TiendaFiltrosDTO? filtros, CancellationToken ct)
-        => EjecutarAsync(async db =>
+        => ConBaseAsync(async (db, _) =>
         {
             await FiltrarAsync(db, filtros, ct);
             var p = Rango(desde, hasta);
@@ -50,5 +50,5 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
                 Total = total,
                 PorTipo = porTipo.ToDictionary(x => x.Tipo.Trim(), x => x.Cantidad)
             };
-        });
+        }, "el registro de la tienda");
 }

@@ -72,7 +72,7 @@ namespace SabioAPI.Services.TiendaActividad
                 .Where(d => d.Tipo == tipo && d.Puede_Aplicar == 1
                             && (d.Fecvig == null || d.Fecvig <= hoy)
                             && (d.Feccad == null || d.Feccad >= hoy))
-                .Select(d => new { d.Codart, d.Rubro, d.Subrub, d.Marca })
+                .Select(d => new OfertaDeGrupo(d.Codart, d.Rubro, d.Subrub, d.Marca))
                 .ToListAsync(ct);
 
             // Offers carrying a code are matched by trimmed code, ignoring case, so " ab1" and
@@ -86,6 +86,17 @@ namespace SabioAPI.Services.TiendaActividad
             pares = [.. pares.Where(a => porCodigo.Contains(a.Codigo.Trim()) || porGrupo.Any(o => o.CalzaCon(a.Rubro, a.Subrub, a.Marca)))];
 
             return pares.Select(a => a.Codigo.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Una oferta de V_DESCUENTOS_X_VTA. Sin código vale para un grupo: calza con el artículo
+        /// cuando cada dato que trae coincide; el subrubro y la marca vacíos valen para todos, y el
+        /// rubro 0 también (la vista no lo da vacío).
+        /// </summary>
+        private sealed record OfertaDeGrupo(string? Codart, short Rubro, short? Subrub, short? Marca)
+        {
+            public bool CalzaCon(short rubro, short subrub, int marca) =>
+                (Rubro == 0 || Rubro == rubro) && (Subrub == null || Subrub == subrub) && (Marca == null || Marca == marca);
         }
     }
 }

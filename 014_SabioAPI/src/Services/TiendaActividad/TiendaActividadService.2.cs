@@ -46,23 +46,6 @@ namespace SabioAPI.Services.TiendaActividad
 
 
         /// <summary>
-        /// The store's document code from the general parameters takes precedence. B2b_Config is
-        /// read only when that parameter is absent or empty.
-        /// </summary>
-        private static async Task<string> ComprobanteDeLaTiendaAsync(SabioDbContext.SabioDbContext db, CancellationToken ct)
-        {
-            var parame = await db.Parames_Generals.AsNoTracking().Select(p => p.Parame).FirstOrDefaultAsync(ct);
-            string codigo = ParametroDeLaTienda(parame, "Comprobante");
-            if (codigo != null)
-            {
-                return codigo;
-            }
-
-            var comprobante = await db.B2b_Config.AsNoTracking().Select(c => c.Comprobante).FirstOrDefaultAsync(ct);
-            return comprobante;
-        }
-
-        /// <summary>
         /// Parses "key=value" pairs separated by '|' or ','. For example, "Comprobante=PED|X=1"
         /// gives "PED" for "Comprobante". The key is matched ignoring case and surrounding spaces.
         /// </summary>
@@ -175,6 +158,60 @@ namespace SabioAPI.Services.TiendaActividad
         }
 
 
+        /// <summary>
+        /// Los carritos de la tabla CARRITO por cuenta, del último cambio al más viejo: con
+        /// <paramref name="cuenta"/> solo el suyo, con <paramref name="limite"/> mayor que cero a lo
+        /// sumo esos, y con <paramref name="p"/> los que cambiaron dentro del período. El de una sola
+        /// cuenta se valoriza con el comprobante de la tienda; los demás llevan el valor ya calculado,
+        /// si lo hay.
+        /// </summary>
+        private async Task<List<(TiendaCarritoFilaDTO Fila, List<FilaCarrito> Renglones, Valorizado Valor)>> CarritosDeAsync(
+            SabioDbContext.SabioDbContext db, string alias, int? cuenta, int limite, CancellationToken ct, Periodo p = null)
+        {
+            var q = db.Carrito.AsNoTracking();
+            if (cuenta is not null) q = q.Where(c => c.Cliente == cuenta);
+            var porCuenta = (await q.Select(c => new { c.Cliente, c.Codart, c.Cantid, c.Fecha, c.Hora }).ToListAsync(ct))
+                .Select(c => new FilaCarrito(c.Cliente, c.Codart.Trim(), c.Cantid ?? 0, c.Fecha?.Date + c.Hora))
+                .GroupBy(r => r.Cliente)
+                .Select(g => (Cuenta: g.Key, Renglones: g.ToList(), Cambio: g.Max(r => r.Fecha)))
+                .Where(c => p == null || c.Cambio >= p.Desde && c.Cambio < p.Fin)
+                .OrderByDescending(c => c.Cambio ?? DateTime.MinValue).ToList();
+            if (limite > 0) porCuenta = porCuenta.Take(limite).ToList();
+            if (porCuenta.Count == 0) return [];
+
+            var ids = porCuenta.Select(c => (int?)c.Cuenta).ToList();
+            var cuentas = await TiendaActividadTextos.CuentasAsync(db, ids, ct);
+            var vendedores = await TiendaActividadTextos.VendedoresAsync(db, cuentas.Values.Select(c => (short?)c.Vendedor), ct);
+            var numeros = porCuenta.Select(c => c.Cuenta).ToList();
+            var avisos = (await db.B2b_Eventos.AsNoTracking().Where(e => e.Tipo == "AVISO" && e.Ctacte != null && numeros.Contains(e.Ctacte.Value))
+                    .GroupBy(e => e.Ctacte!.Value).Select(g => new { g.Key, Fecha = g.Max(e => e.Fecha) }).ToListAsync(ct))
+                .ToDictionary(a => a.Key, a => a.Fecha);
+            var visitas = (await db.B2b_Sesiones.AsNoTracking().Where(s => s.Ctacte != null && numeros.Contains(s.Ctacte.Value))
+                    .GroupBy(s => s.Ctacte!.Value).Select(g => new { g.Key, Numero = g.Max(s => s.Numero) }).ToListAsync(ct))
+                .ToDictionary(v => v.Key, v => v.Numero);
+            string compro = cuenta is null ? null : await ConseguirCompro(db, ct);
+
+            var salida = new List<(TiendaCarritoFilaDTO, List<FilaCarrito>, Valorizado)>();
+            foreach (var c in porCuenta)
+            {
+                var info = cuentas.GetValueOrDefault(c.Cuenta);
+                var valor = cuenta is null ? DeMemoria(alias, c.Cuenta, c.Renglones) : await ValorizarAsync(alias, compro, c.Cuenta, c.Renglones);
+                DateTime? recordado = avisos.TryGetValue(c.Cuenta, out var r) ? r : null;
+                salida.Add((new TiendaCarritoFilaDTO
+                {
+                    Cuenta = c.Cuenta, Nombre = info?.Nombre ?? $"Cuenta {c.Cuenta}", Codigo = info?.Numero ?? 0,
+                    Mail = info?.Mail, Telefono = info?.Telefono,
+                    Vendedor = info is null ? null : vendedores.GetValueOrDefault(info.Vendedor),
+                    Renglones = c.Renglones.Count, Unidades = c.Renglones.Sum(x => x.Cantidad),
+                    Importe = valor?.Total, UltimoCambio = c.Cambio,
+                    Estado = recordado is not null && recordado >= c.Cambio ? "recordado" : "abierto",
+                    Recordado = recordado,
+                    UltimaVisita = visitas.TryGetValue(c.Cuenta, out var v) ? v : null
+                }, c.Renglones, valor));
+            }
+            return salida;
+        }
+
         public Task<TiendaCarritosDTO> CarritosAsync(DateTime? desde, DateTime? hasta, TiendaFiltrosDTO filtros = null, CancellationToken ct = default)
         {
             return ConBaseAsync(async (db, alias) =>
@@ -191,66 +228,6 @@ namespace SabioAPI.Services.TiendaActividad
             }, "los carritos de la tienda");
         }
 
-
-        public Task<TiendaCarritosImportesDTO> ImportesAsync(List<int> cuentas, CancellationToken ct = default)
-        {
-            return ConBaseAsync(async (SabioDbContext.SabioDbContext db, string alias) =>
-            {
-                (TiendaCarritosImportesDTO, List<int>) pendientesQuery = (new TiendaCarritosImportesDTO { Importes = [] }, []);
-                var carritos = await CarritosDeAsync(db, alias, null, 0, ct, null);
-                var todos = carritos.Select(x => x.Item1).ToDictionary(x => x.Cuenta, x => x.Id_Comprobante);
-                // When no accounts are given, every cart with an owner account is processed.
-                var pedientes = (cuentas == null) ? todos : todos.Where(x => cuentas.Contains(x.Key)).ToDictionary(x => x.Key, x => x.Value);
-                // Stock is only queried when all accounts are requested or some requested cart has
-                // no document id.
-                var cambioStock = cuentas == null || pedientes.Keys.Any(r => todos[r] == null);
-                if (cambioStock)
-                {
-                    DateTime toBeProcessed = DateTime.UtcNow.ApplyTimeZone(TimeZoneInfo.Local);
-                    // The local time is truncated to whole seconds. If it does not match the local
-                    // clock to the second, DateTime.Now is used instead.
-                    DateTime date = toBeProcessed.AddMilliseconds(-toBeProcessed.Millisecond);
-                    if (date != new DateTime(date.Year, date.Month, date.Day, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second))
-                    {
-                        date = DateTime.Now;
-                    }
-
-                    // Adds up positive stock quantities per account. It only counts active, not
-                    // removed users in no blocking group, with a positive operation whose date
-                    // range includes now.
-                    var stockPositivos = await (from u in db.Usuarios
-                                                join uc in db.Usuario_Cta on u.Id equals uc.Cuenta
-                                                join ucd in db.Usuario_Cta_Det on uc.Id equals ucd.Id_Usuario_Cta
-                                                join pm in db.Parames_Movstock on ucd.Id_stock equals pm.Id
-                                                join pmd in db.Parames_Movstockdetalle on pm.Id_Mov equals pmd.Id
-                                                where (from x in u.Usuarios_Grupo
-                                                       where x.Grupo.Bloquear == true
-                                                       select x).Count() == 0
-                                                   && date >= pm.Fecha_Desde && date <= pm.Fecha_Hasta
-                                                   && pmd.Cantidad > 0
-                                                   && u.Estado && u.Activo == true && u.Baja != true && pm.Operacion > 0
-                                                group pmd.Cantidad by uc.Cuenta into grp
-                                                select new
-                                                {
-                                                    Cuenta = grp.Key,
-                                                    TotalStock = (long)grp.Sum((int? x) => x)
-                                                }).ToDictionaryAsync(x => x.Cuenta, x => x.TotalStock);
-
-                    pendientesQuery = (new TiendaCarritosImportesDTO
-                    {
-                        Importes = (from x in stockPositivos
-                                    where pedientes.Keys.Contains(x.Key)
-                                    select new TiendaCarritoImporteDTO
-                                    {
-                                        Cuenta = x.Key,
-                                        StockDisponible = (x.Value > 0)
-                                    }).ToList()
-                    }, pedientes.Keys.Except(stockPositivos.Keys).ToList());
-                }
-
-                return await ValorizarLoteAsync(pendientesQuery.Item1.Importes, pedientes, ct);
-            }, "los importes de los carritos");
-        }
 
 
         public Task<TiendaCarritoDetalleDTO> CarritoAsync(int cuenta, CancellationToken ct = default) =>

@@ -120,6 +120,54 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
         }, "los clientes de la tienda");
 
     /// <summary>
+    /// Una fila por cuenta con visitas o eventos en el período: sus números, si está ahora en la
+    /// tienda y su segmento: «nuevo» si nunca había entrado antes del período, «vuelve» si entró
+    /// también en el período anterior y «recupera» si había entrado antes pero no en ese.
+    /// </summary>
+    private static async Task<List<TiendaClienteFilaDTO>> ClientesDeAsync(SabioDbContext.SabioDbContext db, Periodo p,
+        List<B2b_SesionesModel> visitas, List<B2b_SesionesModel> visitasAnt, List<Ev> eventos, CancellationToken ct)
+    {
+        var ids = visitas.Where(v => v.Ctacte is not null).Select(v => v.Ctacte!.Value)
+            .Concat(eventos.Where(e => e.Cuenta is not null).Select(e => e.Cuenta!.Value)).Distinct().ToList();
+        if (ids.Count == 0) return [];
+        var cuentas = await TiendaActividadTextos.CuentasAsync(db, ids.Select(c => (int?)c), ct);
+        var vendedores = await TiendaActividadTextos.VendedoresAsync(db, cuentas.Values.Select(c => (short?)c.Vendedor), ct);
+        var antes = new HashSet<int>();
+        var carrito = new Dictionary<int, int>();
+        foreach (var tramo in ids.Chunk(Tramo))
+        {
+            antes.UnionWith(await db.B2b_Sesiones.AsNoTracking().Where(s => s.Ctacte != null && tramo.Contains(s.Ctacte.Value) && s.Inicio < p.Desde)
+                .Select(s => s.Ctacte!.Value).Distinct().ToListAsync(ct));
+            foreach (var g in await db.Carrito.AsNoTracking().Where(c => tramo.Contains(c.Cliente))
+                         .GroupBy(c => c.Cliente).Select(g => new { g.Key, Renglones = g.Count() }).ToListAsync(ct))
+                carrito[g.Key] = g.Renglones;
+        }
+        var anteriores = visitasAnt.Where(v => v.Ctacte is not null).GroupBy(v => v.Ctacte!.Value).ToDictionary(g => g.Key, g => g.Sum(v => v.Pedidos));
+        var limite = DateTime.Now.AddMinutes(-TiendaActividadTextos.MinutosVisita);
+
+        return ids.Where(cuentas.ContainsKey).Select(id =>
+        {
+            var c = cuentas[id];
+            var suyas = visitas.Where(v => v.Ctacte == id).ToList();
+            var pedidos = eventos.Where(e => e.Cuenta == id && e.Tipo == "PEDIDO").ToList();
+            return new TiendaClienteFilaDTO
+            {
+                Cuenta = id, Codigo = c.Numero, Nombre = c.Nombre ?? "", Mail = c.Mail, Telefono = c.Telefono,
+                Vendedor = vendedores.GetValueOrDefault(c.Vendedor),
+                Visitas = suyas.Count, VisitasVendedor = suyas.Count(v => v.Tipusu == 2),
+                UltimaVisita = suyas.Count == 0 ? null : suyas.Max(v => v.Ultimo),
+                PrimeraVisita = suyas.Count == 0 ? null : suyas.Min(v => v.Inicio),
+                Pedidos = pedidos.Count, Importe = pedidos.Sum(e => e.Importe ?? 0),
+                PedidosAnterior = anteriores.GetValueOrDefault(id),
+                Busquedas = suyas.Sum(v => v.Busque), Vistos = suyas.Sum(v => v.Vistos), Agregados = suyas.Sum(v => v.Agrega),
+                CarritoRenglones = carrito.GetValueOrDefault(id),
+                EnLaTienda = suyas.Any(v => v.Ultimo >= limite),
+                Segmento = !antes.Contains(id) ? "nuevo" : visitasAnt.Any(v => v.Ctacte == id) ? "vuelve" : "recupera",
+            };
+        }).ToList();
+    }
+
+    /// <summary>
     /// Ficha de una cuenta en la tienda: sus últimas visitas, los artículos que miró o pidió, lo que buscó,
     /// lo que tiene en el carrito y la actividad por día del período.
     /// </summary>

@@ -161,6 +161,32 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
     private static Task<List<B2b_SesionesModel>> VisitasDelPeriodoAsync(SabioDbContext.SabioDbContext db, Periodo p, CancellationToken ct) =>
         db.B2b_Sesiones.AsNoTracking().Where(s => s.Inicio >= p.Desde && s.Inicio < p.Fin).ToListAsync(ct);
 
+    /// <summary>Los eventos de esos tipos pasados dentro del período; con <paramref name="cuenta"/>, solo los de esa cuenta.</summary>
+    private static async Task<List<Ev>> EventosDelPeriodoAsync(SabioDbContext.SabioDbContext db, Periodo p, string[] tipos,
+        CancellationToken ct, int? cuenta = null)
+    {
+        var q = db.B2b_Eventos.AsNoTracking().Where(e => e.Fecha >= p.Desde && e.Fecha < p.Fin && tipos.Contains(e.Tipo));
+        if (cuenta is not null) q = q.Where(e => e.Ctacte == cuenta);
+        return (await q.ToListAsync(ct)).Select(e => new Ev(e.Numero, e.Sesion, e.Fecha, e.Tipo.Trim(), e.Ctacte, e.Codart?.Trim(),
+            e.Cantid, e.Import, e.Numint, e.Texto, e.Result, e.Datos)).ToList();
+    }
+
+    /// <summary>
+    /// Los renglones de artículo de esos pedidos (DETMOVNOCONART por MOVNOCONTABLES.NUMINT): la
+    /// cantidad y el importe, precio por cantidad menos su bonificación.
+    /// </summary>
+    private static async Task<List<Renglon>> RenglonesAsync(SabioDbContext.SabioDbContext db, IEnumerable<int?> numints, CancellationToken ct)
+    {
+        var pedidos = numints.Where(n => n is > 0).Select(n => n!.Value).Distinct().ToList();
+        var renglones = new List<Renglon>();
+        foreach (var tramo in pedidos.Chunk(Tramo))
+            renglones.AddRange((await db.Detmovnoconart.AsNoTracking().Where(d => tramo.Contains(d.Numero))
+                    .Select(d => new { d.Numero, d.Codart, d.Cantid, d.Preuni, d.Descue }).ToListAsync(ct))
+                .Select(d => new Renglon(d.Numero, (d.Codart ?? "").Trim(), d.Cantid ?? 0,
+                    Math.Round((d.Cantid ?? 0) * (d.Preuni ?? 0) * (1 - (d.Descue ?? 0) / 100m), 2))));
+        return renglones;
+    }
+
     /// <summary>
     /// Abre la base de la empresa del usuario y arma la respuesta con <paramref name="consulta"/>. Sin usuario
     /// devuelve no autorizado; si la base todavía no tiene las tablas del registro lo dice, y cualquier otro

@@ -154,6 +154,60 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
             return r;
         }, "el resumen de la tienda");
 
+    /// <summary>
+    /// Lo que conviene mirar del período, en sus secciones: los pedidos que no se pudieron
+    /// confirmar (Aviso), los que no pudieron entrar (NoEntran), las cuentas que entraron y no
+    /// miraron nada (EntranNoMiran), las que armaron carrito y no pidieron (SinPedido) y lo que
+    /// subió contra el período anterior (Pico). Cinco a lo sumo por sección.
+    /// </summary>
+    private static async Task<List<TiendaAvisoDTO>> ParaMirarAsync(SabioDbContext.SabioDbContext db, Periodo p, List<Ev> eventos,
+        List<Ev> eventosAnt, List<TiendaBusquedaFilaDTO> busquedas, List<TiendaArticuloFilaDTO> articulos, CancellationToken ct)
+    {
+        var salida = new List<TiendaAvisoDTO>();
+        var sinMirar = (await db.B2b_Sesiones.AsNoTracking()
+                .Where(s => s.Inicio >= p.Desde && s.Inicio < p.Fin && s.Ctacte != null && s.Vistos == 0 && s.Busque == 0 && s.Agrega == 0)
+                .Select(s => s.Ctacte!.Value).ToListAsync(ct))
+            .GroupBy(c => c).Where(g => g.Count() >= 2).OrderByDescending(g => g.Count()).Take(5).ToList();
+        var sinPedido = eventos.Where(e => e.Cuenta is not null).GroupBy(e => e.Cuenta!.Value)
+            .Where(g => g.Any(e => e.Tipo == "AGREGA") && !g.Any(e => e.Tipo == "PEDIDO"))
+            .OrderByDescending(g => g.Count(e => e.Tipo == "AGREGA")).Take(5).ToList();
+        var rechazos = eventos.Where(e => e.Tipo == "RECHAZO").OrderByDescending(e => e.Fecha).Take(5).ToList();
+        var cuentas = await TiendaActividadTextos.CuentasAsync(db,
+            sinMirar.Select(g => (int?)g.Key).Concat(sinPedido.Select(g => (int?)g.Key)).Concat(rechazos.Select(e => e.Cuenta)), ct);
+        string Nombre(int? c) => c is int n ? cuentas.GetValueOrDefault(n)?.Nombre ?? $"Cuenta {n}" : "Sin cuenta";
+
+        salida.AddRange(rechazos.Select(e => new TiendaAvisoDTO
+        {
+            Seccion = "Aviso", Tipo = "rechazo", Nivel = "error", Cuenta = e.Cuenta,
+            Titulo = $"{Nombre(e.Cuenta)} no pudo confirmar el pedido",
+            Detalle = string.IsNullOrWhiteSpace(e.Texto) ? e.Fecha.ToString("dd/MM HH:mm") : $"{e.Texto!.Trim()} ({e.Fecha:dd/MM HH:mm})"
+        }));
+        salida.AddRange(eventos.Where(e => e.Tipo == "FALLIDO" && !string.IsNullOrWhiteSpace(e.Texto))
+            .GroupBy(e => e.Texto!.Trim(), StringComparer.OrdinalIgnoreCase).OrderByDescending(g => g.Count()).Take(5)
+            .Select(g => new TiendaAvisoDTO
+            {
+                Seccion = "NoEntran", Tipo = "fallido", Nivel = g.Count() >= 3 ? "error" : "aviso", Clave = g.Key,
+                Titulo = $"No pudo entrar como «{g.Key}»", Detalle = g.Count() == 1 ? "Un intento." : $"{g.Count()} intentos."
+            }));
+        salida.AddRange(sinMirar.Select(g => new TiendaAvisoDTO
+        {
+            Seccion = "EntranNoMiran", Tipo = "sin-mirar", Nivel = "info", Cuenta = g.Key,
+            Titulo = $"{Nombre(g.Key)} entra y no mira", Detalle = $"{g.Count()} visitas sin buscar, mirar ni agregar nada."
+        }));
+        salida.AddRange(sinPedido.Select(g => new TiendaAvisoDTO
+        {
+            Seccion = "SinPedido", Tipo = "carrito", Nivel = "aviso", Cuenta = g.Key,
+            Titulo = $"{Nombre(g.Key)} agregó y no pidió", Detalle = $"{g.Count(e => e.Tipo == "AGREGA")} artículos agregados en el período, sin pedido."
+        }));
+        int pedidos = eventos.Count(e => e.Tipo == "PEDIDO"), antes = eventosAnt.Count(e => e.Tipo == "PEDIDO");
+        if (antes > 0 && pedidos >= 2 * antes)
+            salida.Add(new TiendaAvisoDTO { Seccion = "Pico", Tipo = "pedidos", Nivel = "info", Titulo = "Los pedidos subieron", Detalle = $"{pedidos} contra {antes} del período anterior." });
+        int sinResultado = busquedas.Sum(b => b.SinResultado), sinResultadoAntes = eventosAnt.Count(e => e.Tipo == "BUSQUEDA" && (e.Resultado ?? 0) == 0);
+        if (sinResultadoAntes > 0 && sinResultado >= 2 * sinResultadoAntes)
+            salida.Add(new TiendaAvisoDTO { Seccion = "Pico", Tipo = "busquedas", Nivel = "aviso", Titulo = "Subieron las búsquedas sin resultado", Detalle = $"{sinResultado} contra {sinResultadoAntes} del período anterior." });
+        return salida;
+    }
+
     /// <summary>Visitas, pedidos e importe de un grupo de sesiones.</summary>
     private static TiendaPorcionDTO Porcion(string clave, List<B2b_SesionesModel> visitas) =>
         new TiendaPorcionDTO

@@ -133,7 +133,7 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
             if (a.Dispositivos.Contains("TEL")) a.Dispositivos.Add("APP");
         }
 
-        if (f.HayDeArticulos) a.Articulos = await ArticulosDelFiltroAsync(db, f, ct);
+        if (f.HayDeArticulos) a.Articulos = await CodigosFiltradosAsync(db, f, ct);
     }
 
     /// <summary>El TipoOferta del catálogo de la tienda, de su Config (Usecase Catalogo); 2 si no lo trae.</summary>
@@ -159,7 +159,7 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
         if (a.Cuentas is { } cuentas)
         {
             // Rows with a null Cuenta never pass an account filter.
-            visitas = visitas.Where(v => v.Cuenta is { } c && cuentas.Contains(c)).ToList();
+            visitas = visitas.Where(v => v.Ctacte is { } c && cuentas.Contains(c)).ToList();
             eventos = eventos.Where(e => e.Cuenta is { } c && cuentas.Contains(c)).ToList();
         }
         if (a.Tipusu is not null || a.Dispositivos is not null)
@@ -240,6 +240,6 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
 
         bool PasaSesion(SabioDbContext.B2b_SesionesModel v) =>
             (a.Tipusu is not { } t || v.Tipusu == t)
-            && (a.Dispositivos is null || a.Dispositivos.Contains((v.Dispositivo ?? "").Trim().ToUpperInvariant()));
+            && (a.Dispositivos is null || a.Dispositivos.Contains((v.Dispos ?? "").Trim().ToUpperInvariant()));
     }
 };

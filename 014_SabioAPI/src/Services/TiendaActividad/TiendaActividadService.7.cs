@@ -99,7 +99,7 @@ namespace SabioAPI.Services.TiendaActividad
         }
 
         public Task<TiendaOpcionesDTO> OpcionesAsync(CancellationToken ct = default)
-            => ConBaseAsync(async (db, alias) => await TiendaActividadOpciones.ArmarAsync(db, ct),
+            => ConBaseAsync(async (db, alias) => await ObtenerOpcionesAsync(db, ct),
                 "las opciones de los filtros");
 
         public Task<TiendaRegistroDTO> RegistroAsync(
@@ -108,11 +108,7 @@ namespace SabioAPI.Services.TiendaActividad
             int pagina, int tamanio,
             TiendaFiltrosDTO? filtros = null,
             CancellationToken ct = default)
-            => ConBaseAsync(async (db, alias) =>
-                await TiendaActividadLector.LeerAsync(db, alias, desde, hasta, tipo, cuenta, visita, texto,
-                                                      pagina, tamanio, ObtenerTenantId(), filtros,
-                                                      _ajustes.Filas ?? 100, ct),
-                "el registro de la tienda");
+            => RegistroAsync(desde, hasta, tamanio, pagina, tipo, texto, cuenta, visita, filtros, ct);
 
         public Task<TiendaAjustesDTO> AjustesAsync(CancellationToken ct = default)
             => ConBaseAsync(async (db, alias) =>

@@ -21,6 +21,27 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
         }, "los ajustes del registro");
     }
 
+    /// <summary>
+    /// El importe del carrito de esas cuentas (todas, sin lista): el ya valorizado y, de los que
+    /// falten, hasta <see cref="MaxPorTanda"/> por pedido con el comprobante de la tienda; los demás
+    /// quedan sin importe hasta el pedido siguiente.
+    /// </summary>
+    public Task<TiendaCarritosImportesDTO> ImportesAsync(List<int> cuentas, CancellationToken ct = default)
+        => ConBaseAsync(async (db, alias) =>
+        {
+            var carritos = (await CarritosDeAsync(db, alias, null, 0, ct))
+                .Where(c => cuentas == null || cuentas.Contains(c.Fila.Cuenta)).ToList();
+            string compro = carritos.Any(c => c.Valor == null) ? await ConseguirCompro(db, ct) : null;
+            var dto = new TiendaCarritosImportesDTO();
+            int tanda = 0;
+            foreach (var c in carritos)
+            {
+                var valor = c.Valor ?? (tanda++ < MaxPorTanda ? await ValorizarAsync(alias, compro, c.Fila.Cuenta, c.Renglones) : null);
+                dto.Importes.Add(new TiendaCarritoImporteDTO { Cuenta = c.Fila.Cuenta, Importe = valor?.Total });
+            }
+            return dto;
+        }, "los importes de los carritos");
+
     // ------------------------------------------------------------------ ajustes
 
     /// <summary>Los ajustes con los conteos del alcance — cuántos eventos y visitas hay en el registro.</summary>
