@@ -264,7 +264,7 @@ public static partial class RalbeTiaMinimalController
 
             var respuesta = await GrabarCargaFacturaAsync(
                 id, propuesta, pedido ?? new CargaFacturaGrabarRequest(), armador, grabacion,
-                persistir: () => propuestas.Guardar(alias, usuario, "carga_factura", propuesta, id));
+                guardarPropuesta: () => propuestas.Guardar(alias, usuario, "carga_factura", propuesta, id));
 
             return Results.Ok(respuesta);
         });
@@ -738,7 +738,7 @@ public static partial class RalbeTiaMinimalController
                 return Results.NotFound(new { error = "Ese archivo ya no está en la charla (los adjuntos se guardan una semana). Adjuntalo de nuevo." });
             }
 
-            return Results.Ok(new SelrovikArchivoDeAdjuntoDTO { FileId = adoptado.Value.FileId, Nombre = adoptado.Value.Nombre });
+            return Results.Ok(new SelrovikArchivoDeAdjuntoDTO { FileId = adoptado.Value.Id, Nombre = adoptado.Value.Nombre });
         });
 
         // Marcer interno: marca una pantalla sin pasar por el flujo del LLM.
