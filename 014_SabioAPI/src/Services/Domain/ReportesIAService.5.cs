@@ -14,7 +14,7 @@ namespace SabioAPI.Services.Domain
     /// </summary>
     public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIAService
     {
-        public async Task<InformeEliminado?> EliminarInformeAsync(int numero, CancellationToken ct)
+        public async Task<InformeEliminado?> EliminarInformeAsync(SabioDbContext.SabioDbContext db, int numero, CancellationToken ct)
         {
             // Clears tracked entities so only rows loaded here are tracked and written by the
             // saves below, all inside the transaction opened next.
