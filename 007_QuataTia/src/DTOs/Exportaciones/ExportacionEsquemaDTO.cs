@@ -27,6 +27,8 @@ namespace QuataTia.DTOs.Exportaciones
     public class ExportacionDetalleDTO
     {
         public int Numero { get; set; }
+        /// <summary>Código de la rama del menú de la que cuelga el informe.</summary>
+        public string? Rama { get; set; }
         public string Nombre { get; set; } = string.Empty;
         public string Descri { get; set; } = string.Empty;
         /// <summary>

@@ -98,6 +98,12 @@ public sealed class InformeBaseCandidatoDTO
     public string LabelMenu { get; set; }
     public bool OcultoEnMenu { get; set; }
     public List<EntradaExportacionDTO> Entradas { get; set; } = new();
+    /// <summary>Archivos vigentes del informe.</summary>
+    public int Archivos { get; set; }
+    /// <summary>Tablas que nombra el SQL de sus archivos.</summary>
+    public IReadOnlyList<string> Tablas { get; set; }
+    /// <summary>Código del nodo padre en el menú.</summary>
+    public string Padre { get; set; }
 }
 
 // Dónde colgar un informe nuevo, con un botón por rama.
@@ -109,6 +115,17 @@ public sealed class InformeRamaDTO
     /// How many published reports already hang from this branch.
     /// </summary>
     public int Informes { get; set; }
+    /// <summary>La ruta «Grupo › Carpeta › …» del nodo en el menú.</summary>
+    public string Ruta { get; set; }
+
+    public InformeRamaDTO() { }
+
+    public InformeRamaDTO(string codigo, string label, int informes)
+    {
+        Codigo = codigo;
+        Label = label;
+        Informes = informes;
+    }
 }
 
 public sealed class BuscarInformeBaseResultadoDTO
@@ -119,6 +136,10 @@ public sealed class BuscarInformeBaseResultadoDTO
     public bool PackLegal { get; set; }
     public string MotivoPackLegal { get; set; }
     public string Advertencia { get; set; }
+    /// <summary>El texto que se buscó.</summary>
+    public string Pedido { get; set; }
+    /// <summary>Por qué no se buscó (el pedido no tenía términos útiles).</summary>
+    public string Error { get; set; }
     public List<InformeBaseCandidatoDTO> Candidatos { get; set; } = new();
     public List<InformeRamaDTO> RamasConInformes { get; set; } = new();
 }

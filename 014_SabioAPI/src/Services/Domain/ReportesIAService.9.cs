@@ -22,7 +22,7 @@ namespace SabioAPI.Services.Domain
         {
             // The context is created per call for the given alias and disposed when the method
             // ends, so every query below runs against that one database.
-            await using var db = this.contextFactory.CreateDbContext(alias);
+            await using var db = this.dbFactory.CreateDbContext(alias);
 
             // Projects only a flag for Fastre instead of loading the column itself; if several
             // rows share the number, the first one returned is used.

@@ -106,7 +106,7 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
         // them. The tie check then sees the same scores that decided the order.
         string? aviso = AvisoDeEmpate(candidatos.Select(c => (puntuados.First(p => p.Candidato.Numero == c.Numero).Puntos, c)).ToList());
 
-        return new BuscarInformeBaseResultadoDTO { Pedido = pedido, Candidatos = candidatos, Aviso = aviso };
+        return new BuscarInformeBaseResultadoDTO { Pedido = pedido, Candidatos = candidatos, Advertencia = aviso };
     }
 
     /// <summary>
@@ -155,7 +155,7 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
             ? null
             : await db.Arbol.AsNoTracking()
                 .Where(a => a.Codigo != null && a.Codigo.Trim().ToLower() == detalle.Rama!.Trim().ToLower())
-                .Select(a => a.Padre != null ? a.Padre.Codigo : null).FirstOrDefaultAsync(ct);
+                .Select(a => a.Padre).FirstOrDefaultAsync(ct);
 
         // Only active nodes that have an order value are returned as menu options.
         List<InformeBaseCandidatoDTO> nodos = await db.Arbol.AsNoTracking()
@@ -164,7 +164,7 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
             {
                 Rama = a.Codigo ?? string.Empty,
                 RamaLabel = a.Label ?? string.Empty,
-                Padre = a.Padre != null ? a.Padre.Codigo ?? "" : "",
+                Padre = a.Padre ?? "",
             })
             .ToListAsync(ct);
 
