@@ -267,5 +267,16 @@ namespace SabioDbContext
         [Display(Name = "Collage")]
         [Column("COLLAGE")]
         public DateTime? Collage { get; set; }
+
+        [Display(Name = "Maxipos")]
+        [Column("MAXIPOS")]
+        public short? Maxipos { get; set; }
+
+        /// <summary>
+        /// "S" cuando el comprobante sigue el circuito de sus talonarios.
+        /// </summary>
+        [Display(Name = "Circom")]
+        [Column("CIRCOM")]
+        public string? Circom { get; set; }
     }
 }

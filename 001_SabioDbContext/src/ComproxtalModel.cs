@@ -41,5 +41,13 @@ namespace SabioDbContext
         [Display(Name = "Letra")]
         [Column("LETRA"), Firebird("CHAR(1)")]
         public string Letra { get; set; }
+
+        [Display(Name = "Formato fiscal")]
+        [Column("FORMATOFISCAL")]
+        public string FormatoFiscal { get; set; }
+
+        [Display(Name = "Cohabilitada")]
+        [Column("COHABILITADA")]
+        public bool? Cohabilitada { get; set; }
     }
 }

@@ -15,7 +15,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
             return new CaeCertMetaDTO { Success = false, Error = ServiceErrorBase.CreateUnauthorizedError("No se pudo identificar la empresa.") };
         // Identity is checked before authority: an empty alias yields 401, a non-supervisor 403.
         if (!await _sistemaConfigService.EsUsuarioSupervisorAsync(alias))
-            return new CaeCertMetaDTO { Success = false, Error = ServiceErrorBase.CreateGenericError("Solo un administrador puede realizar esta acción.", statusSugerido: 403) };
+            return new CaeCertMetaDTO { Success = false, Error = ServiceErrorBase.CreateGenericError("Solo un administrador puede realizar esta acción.", code: 403) };
 
         await using var ctx = _sabioDbContextFactory.CreateDbContext(alias);
         // OrderBy on Numero makes "first company" deterministic; without it FirstOrDefault could

@@ -184,8 +184,8 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
                 TryGetUsuarioFromJwt(),
                 casous,
                 observ.Length > 10000 ? observ[..10000] : observ,
-                pk: pkInt,
-                pk2: pkRef as string,
+                pknume: pkInt,
+                pktext: pkRef as string,
                 cancellationToken);
         }
         catch (Exception ex)

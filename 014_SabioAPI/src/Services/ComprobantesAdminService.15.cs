@@ -17,6 +17,9 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
   /// <summary>Largo máximo del circuito de aprobación (el mismo tope que el circuito comprobantes↔IA).</summary>
   private const int TopeCircuito = ComprobantesIaLimites.TopeCircuito;
 
+  /// <summary>Días hasta el vencimiento con que un CAE cuenta como "por vencer" (15, como dice ListarTalonariosAsync).</summary>
+  private const int DiasPorVencerCae = 15;
+
   public ComprobantesAdminService(
     ISabioDbContextFactory sabioDbContextFactory,
     IHttpContextAccessor contextAccessor,

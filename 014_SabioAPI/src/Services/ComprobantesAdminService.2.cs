@@ -326,7 +326,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
                     // the execution strategy will not retry it.
                     await SafeRollbackAsync(tx, cancellationToken);
                     Serilog.Log.Error(ex, "Error al importar el comprobante {Codigo}.", codigo);
-                    return new ComprobanteImportResultDTO { Success = false, Error = CreateErrorFromException(ex) };
+                    return new ComprobanteImportResultDTO { Success = false, Error = CreateGenericError($"No se pudo importar el comprobante {codigo}.", ex) };
                 }
             });
         }

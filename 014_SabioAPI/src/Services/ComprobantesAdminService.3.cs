@@ -447,7 +447,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
 
     internal static ComprobanteValidacionDTO AvisoComportamiento(string titulo, string detalle) => new()
     {
-        Nivel = ComprobanteValidacionNivel.Aviso,
+        Nivel = ComprobanteValidacionNivel.Info,
         Titulo = titulo,
         Detalle = detalle,
         Ambito = "Comportamientos",

@@ -109,7 +109,7 @@ namespace SabioAPI.Services
                 query = query.Where(t => supported.Contains(t.Numero));
             }
             var talonarios = await query.ToListAsync(cancellationToken);
-            var moneda = await context.Monedas.AsNoTracking().ToDictionaryAsync(m => m.Numero, m => m.Simbolo, cancellationToken);
+            var moneda = await context.Monedas.AsNoTracking().ToDictionaryAsync(m => m.Numero, m => m.Simbol, cancellationToken);
             var paisTalona = await context.PaisTalona.AsNoTracking().ToDictionaryAsync(p => p.Id, p => p.Descri, cancellationToken);
             // Currency symbol and document class fall back to an empty string when the lookup has
             // no entry. Disponibles is clamped at zero, so Hasta 500 and Usados 520 gives 0, not
@@ -130,5 +130,32 @@ namespace SabioAPI.Services
                 Disponibles = Math.Max(0, t.Hasta - t.Usados)
             }).OrderBy(t => t.Nombre).ToList();
         }
+
+        /// <summary>
+        /// Una línea de autoasiento como la lista ListarAutoasientosAsync, sin los nombres que esa
+        /// lista resuelve aparte (centro de costo, imputación contable, herencia de la unidad 0).
+        /// </summary>
+        private static AutoasientoItemDTO MapToItemDTO(AutoasientoModel a) => new()
+        {
+            Compro = a.Compro,
+            Unineg = a.Unineg,
+            Tipo = (a.Tipo ?? "D").ToUpperInvariant(),
+            Codimp = a.Codimp,
+            Cuenta = a.Cuenta,
+            Orden = a.Orden ?? 0,
+            Cencos = a.Cencos,
+            Debe = Comun.BuleanoCer(a.Debe),
+            Haber = Comun.BuleanoCer(a.Haber),
+            Vinculado = a.Vinculad,
+            IndiceVinc = a.Indice_Vin ?? 0,
+            NroVinculado = a.Nrovinc,
+            NroRelIgual = a.Nrorelig,
+            OtrasDependencias = a.Dparc,
+            Reemplazar = a.Reemplaz,
+            Disparador = a.Disparad,
+            Unidadreemped = a.Unidadreemp,
+            Cenilla = a.Cenilla,
+            Referencia = a.Referencia
+        };
     }
 }

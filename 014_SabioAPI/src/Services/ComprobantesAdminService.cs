@@ -527,7 +527,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
         Numero = t.Numero,
         Nombre = t.Nombre,
         Boca = t.Boca,
-        Numtal = gental?.Numtal,
+        Numtal = gental?.Numtal ?? 0,
         Activo = letras.ContainsKey(t.Numero),
         Letra = letras.GetValueOrDefault(t.Numero),
         TodasLasLetras = string.Join(", ", letrasDelTalonario),
@@ -914,7 +914,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
       {
         if (!encontrados.ContainsKey(x.Codigo))
         {
-          encontrados[x.Codigo] = new ComprobantePorComportamientoDTO { Compro = x.Codigo, Descri = x.Descri, Compor = x.Compor };
+          encontrados[x.Codigo] = new ComprobantePorComportamientoDTO { Codigo = x.Codigo, Descri = x.Descri, Valor = x.Compor };
         }
       }
     }

@@ -430,6 +430,8 @@ public class ComprobanteTipoDTO
     public bool? Aferea { get; set; }
     public string Sigrea { get; set; }
     public bool? Descpr { get; set; }
+    /// <summary>Posiciones máximas del comprobante (COMPROBANTES.MAXIPOS).</summary>
+    public short? Maxipos { get; set; }
 }
 
 public class ComprobanteTipoCopiarDTO
@@ -530,6 +532,34 @@ public class TalonarioListDTO
     public bool? Escaea { get; set; }
     public short Estilo { get; set; }
     public short Tipimp { get; set; }
+    public string TodasLasLetras { get; set; }
+    public string Nrocae { get; set; }
+    public DateTime? Feccaiven { get; set; }
+    public int? Reg { get; set; }
+    public int? Nroafip { get; set; }
+    public int CaesVencidos { get; set; }
+    public int CaesPorVencer { get; set; }
+    public int CaesTotal { get; set; }
+    public DateTime? Feccai { get; set; }
+    public short Diacai { get; set; }
+    public int DiasVencimientoCai { get; set; }
+    public bool CaiProximoVencimiento { get; set; }
+    public string Puerto { get; set; }
+    public short Copias { get; set; }
+    public bool Activoafip { get; set; }
+    public bool Eliimp { get; set; }
+    /// <summary>"R", "P" o "T" en la grilla; el tipo del talonario en la configuración del comprobante.</summary>
+    public string Tipo { get; set; }
+    /// <summary>Los nombres de los talonarios que comparten el punto de venta, cuando son varios.</summary>
+    public string ToWith { get; set; }
+    public int Ultnum { get; set; }
+    public bool PreguntarRecibosDestino { get; set; }
+    public bool Eslocal { get; set; }
+    public string Moneda { get; set; }
+    public string Classdoc { get; set; }
+    public string Origen { get; set; }
+    public int? Desde { get; set; }
+    public int? Hasta { get; set; }
 }
 
 public class TalonarioSaveDTO
@@ -687,6 +717,11 @@ public class ComprobanteExportTalonarioDTO
     public string Nombre { get; set; }
     public string Letra { get; set; }
     public short Boca { get; set; }
+    public short Numero { get; set; }
+    public string Formatofiscal { get; set; }
+    public bool? Cohabilitada { get; set; }
+    /// <summary>Circuito de comprobantes del talonario (COMPROBANTES.CIRCOM "S"/"N").</summary>
+    public bool Circom { get; set; }
 }
 
 // Resultado de importar un paquete de tipo de movimiento en otra empresa.
@@ -702,6 +737,10 @@ public class ComprobanteImportResultDTO
     public bool EraAlta { get; set; }
     public int AutoasientosImportados { get; set; }
     public int TalonariosVinculados { get; set; }
+    /// <summary>El código destino ya existía y no se pidió sobrescribir.</summary>
+    public bool YaExiste { get; set; }
+    public bool Sobrescrito { get; set; }
+    public string Mensaje { get; set; }
     public List<string> Avisos { get; set; } = new();
 }
 
