@@ -592,12 +592,14 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
         if (contrasPorTabla.TryGetValue("STKLIBROS", out var contrasStkLibros) && contrasStkLibros.Count > 0)
         {
             var listaAsientes = contrasStkLibros.Select(r => r.AsientContra);
+            // The normalised key, as the stored decimal, so the filter runs in SQL.
+            var clavesStock = listaAsientes.Where(a => a > 0).Select(a => (decimal?)a).ToList();
             // Stock book references are normalised before matching, and the header is then found
             // through the integral number, so one stock counterpart can yield a header with a
             // different number.
             var nrosIntegrados = await db.Stklibros
                 .AsNoTracking()
-                .Where(s => listaAsientes.Contains(IdentidadContable.NormalizarClaveStock(s.Nintrefer)))
+                .Where(s => clavesStock.Contains(s.Nintrefer))
                 .Select(s => new { Nint = IdentidadContable.NormalizarClaveStock(s.Nintrefer), s.Nintegral })
                 .ToListAsync();
 
