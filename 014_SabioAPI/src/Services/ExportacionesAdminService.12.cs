@@ -62,7 +62,7 @@ namespace SabioAPI.Services
             Dictionary<string, object?> filtros,
             int tipo,
             string? codificacion,
-            IReadOnlyList<FiltroAplicadoDTO> aplicados)
+            IReadOnlyList<FiltroAplicadoDTO>? aplicados = null)
         {
             // When no name is set, one is built from the export number and detail number, for
             // example Export_12_345.

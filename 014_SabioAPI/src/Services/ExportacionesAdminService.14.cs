@@ -73,7 +73,8 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
                 v.Usuari,
                 v.Origen,
                 v.Titulo,
-                v.Modelo
+                v.Modelo,
+                v.Numimp
             })
             .ToListAsync();
 
@@ -113,7 +114,7 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
             Hora = v.Hora,
             Usuario = v.Usuari,
             UsuarioNombre = usuarioPorId.GetValueOrDefault(v.Usuari),
-            Origen = v.Origen.ToOrigenTexto(),
+            Origen = SabioAPI.Services.Versiones.VersionesEtiquetas.Origen(v.Origen, v.Modelo, v.Numimp),
             Titulo = v.Titulo,
             ModeloJson = v.Modelo,
             TieneFoto = conFoto.Contains(v.Numero)

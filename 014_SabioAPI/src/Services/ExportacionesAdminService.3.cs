@@ -531,7 +531,7 @@ namespace SabioAPI.Services
                 // Without a code from the request or the access, the default for the file type is
                 // used.
                 string usada = codificacion ?? CodificacionesDeTexto.PorDefecto(tipo);
-                ArchivoGenerado generado = await GenerarArchivoAsync(db, connection, archivo, tipo, filtros, usada, request.FiltrosAplicados);
+                ArchivoGenerado generado = await GenerarArchivoAsync(db, connection, archivo, filtros, tipo, usada, request.FiltrosAplicados);
                 if (generado.Error != null)
                 {
                     return FallaExportacion(generado.Error);

@@ -31,7 +31,7 @@ namespace SabioAPI.Services
 
                 // Every file is generated in the same encoding, and the joined text is turned into
                 // bytes only once, at the end.
-                ArchivoGenerado g = await GenerarArchivoAsync(db, connection, arch, arch.Tipo, filtros, cod);
+                ArchivoGenerado g = await GenerarArchivoAsync(db, connection, arch, filtros, arch.Tipo, cod);
                 if (g.Error != null)
                 {
                     return FallaExportacion(g.Error);
@@ -120,7 +120,7 @@ namespace SabioAPI.Services
             return new ExportacionCombinadaResponse
             {
                 Success = true,
-                Content = GenerarXlsx(dt, columnas),
+                Content = GenerarXlsx(dt, columnas, false),
                 FileName = $"ExcelPlano_{numero}.xlsx",
                 ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
             };
