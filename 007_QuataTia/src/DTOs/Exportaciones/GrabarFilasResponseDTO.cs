@@ -11,5 +11,5 @@ public class GrabarFilasResponseDTO
     public string ErrorMessage { get; set; } = string.Empty;
     public List<string> Errores { get; set; } = new();
     public bool Success { get; set; }
-    public bool Version { get; set; }
+    public int? Version { get; set; }
 }

@@ -2,7 +2,7 @@ namespace QuataTia.DTOs.Exportaciones;
 
 public class TablaCrudDTO
 {
-    public string Clave { get; set; } = string.Empty;
+    public List<string> Clave { get; set; } = new();
     public List<string> Columnas { get; set; } = new();
     public bool Existe { get; set; }
     public List<string> Requeridas { get; set; } = new();
