@@ -65,6 +65,7 @@ namespace SabioDbContext
         public virtual DbSet<Atributos_X_SubrubroModel> Atributos_X_Subrubro { get; set; }
         public virtual DbSet<Atributos_X_Tipo_ProductoModel> Atributos_X_Tipo_Producto { get; set; }
         public virtual DbSet<AutoasientoModel> Autoasiento { get; set; }
+        public virtual DbSet<AyudaModel> Ayuda { get; set; }
         public virtual DbSet<B2b_EventosModel> B2b_Eventos { get; set; }
         public virtual DbSet<B2b_SesionesModel> B2b_Sesiones { get; set; }
         public virtual DbSet<BancosModel> Bancos { get; set; }
@@ -216,6 +217,7 @@ namespace SabioDbContext
         public virtual DbSet<FacturaModel> Factura { get; set; }
         public virtual DbSet<Fae_Art_GrupModel> Fae_Art_Grup { get; set; }
         public virtual DbSet<Fae_Art_ParamModel> Fae_Art_Param { get; set; }
+        public virtual DbSet<Fae_AyudantesModel> Fae_Ayudantes { get; set; }
         public virtual DbSet<Fae_BolsasModel> Fae_Bolsas { get; set; }
         public virtual DbSet<Fae_CajasModel> Fae_Cajas { get; set; }
         public virtual DbSet<Fae_DesposteModel> Fae_Desposte { get; set; }
@@ -277,6 +279,8 @@ namespace SabioDbContext
         public virtual DbSet<IntellireportModel> Intellireport { get; set; }
         public virtual DbSet<LetrasModel> Letras { get; set; }
         public virtual DbSet<LinksXTipoModel> LinksXTipo { get; set; }
+        public virtual DbSet<ParamesModel> Parames { get; set; }
+        public virtual DbSet<DatoscomModel> Datoscom { get; set; }
         public virtual DbSet<ListapreciosModel> Listaprecios { get; set; }
         public virtual DbSet<LocalidadesModel> Localidades { get; set; }
         public virtual DbSet<Lock_RequestModel> Lock_Request { get; set; }
@@ -304,6 +308,7 @@ namespace SabioDbContext
         public virtual DbSet<Movconta_1_1Model> Movconta_1_1 { get; set; }
         public virtual DbSet<MovcontablesModel> Movcontables { get; set; }
         public virtual DbSet<MovctasModel> Movctas { get; set; }
+        public virtual DbSet<PurchaseOrders> PurchaseOrders { get; set; }
         public virtual DbSet<MovcuponesModel> Movcupones { get; set; }
         public virtual DbSet<MovimContaModel> Movimconta { get; set; }
         public virtual DbSet<MovimientosModel> Movimientos { get; set; }
@@ -493,6 +498,15 @@ namespace SabioDbContext
         public virtual DbSet<MA_IIBB_CUENTASModel> MA_IIBB_CUENTAS { get; set; }
         public virtual DbSet<DomiciliosFOModel> DomiciliosFO { get; set; }
         public virtual DbSet<BonifiDescuModel> BonifiDescu { get; set; }
+        public virtual DbSet<MovcomprocModel> Movcomproc { get; set; }
+        public virtual DbSet<MovcomproModel> Movcompro { get; set; }
+        public virtual DbSet<V_Comprobantes_NoVinculados_PendientesModel> V_Comprobantes_NoVinculados_Pendientes { get; set; }
+        public virtual DbSet<ClavenModel> Claven { get; set; }
+        public virtual DbSet<StklibrosModel> Stklibros { get; set; }
+        public virtual DbSet<GoticonceptosModel> Goticonceptos { get; set; }
+        public virtual DbSet<DetaArticulosModel> DetaArticulos { get; set; }
+        public virtual DbSet<CendivsModel> Cendivs { get; set; }
+        public virtual DbSet<ConfigAdicionalModel> ConfigAdicional { get; set; }
         /// <summary>
         /// This is the last set. A new table or view is added as another DbSet with a matching
         /// model class, and the loop in OnModelCreating maps it without further code.
@@ -504,6 +518,11 @@ namespace SabioDbContext
             // The base call comes first so that the explicit calls in the loop override anything
             // configured before it, rather than being overridden by it.
             base.OnModelCreating(modelBuilder);
+
+            // V_COMPROBANTE_VINCU_DIRECTO(asient) is a table-valued function; registering it here,
+            // before the loop, also adds its row type so the loop maps its column names.
+            modelBuilder.HasDbFunction(typeof(SabioDbContext).GetMethod(nameof(V_Comprobante_Vincu_Directo), new[] { typeof(int) }))
+                .HasName("V_COMPROBANTE_VINCU_DIRECTO");
 
             // The loop runs over every entity type already in the model. Each DbSet property below
             // has registered its type by this point, so adding a DbSet is enough for the new model
