@@ -43,11 +43,11 @@ namespace SabioAPI.Services.Faenas
                 List<FaePedlinFila> lineas = await pc.Lineas.AsNoTracking().Where(l => ids.Contains(l.Pedcab)).ToListAsync();
                 List<PedidoFormaDTO> formas = await ListarFormasAsync(pc);
                 List<FaeForcompFila> complementos = await pc.Complementos.AsNoTracking().ToListAsync();
-                (int diaInicio, int diaOriginalPost) = await LeerReglasAsync(ctx);
+                (int diaInicio, int diaOriginalPost) = await CargarMinimoMultiploAsync(ctx);
 
                 // Zero means no week row was found; in that case the quotas are left empty and the
                 // origin-gap list is skipped.
-                short nroSemana = semanaRow?.Numero ?? 0;
+                int nroSemana = semanaRow?.Numero ?? 0;
                 List<FaeSemmedFila> medias = nroSemana == 0
                     ? new List<FaeSemmedFila>()
                     : await pc.SemMedias.AsNoTracking().Where(m => m.Semana == nroSemana).ToListAsync();
@@ -65,7 +65,8 @@ namespace SabioAPI.Services.Faenas
                     FaePedcabFila? cab = cabeceras.FirstOrDefault(c => c.Cuenta == boca.Cuenta);
                     List<FaePedlinFila> lin = cab == null ? new List<FaePedlinFila>() : lineas.Where(l => l.Pedcab == cab.Numero).ToList();
                     IReadOnlyList<PedidoCantidadDia> fCants =
-                        [.. lin.Select(l => new PedidoCantidadDia { DiaSemana = l.Diasem, Forma = l.Forped, Cantidad = l.Cantid })];
+                        [.. lin.Select(l => new PedidoCantidadDia { DiaSemana = l.Diasem, Forma = l.Forped, Cantidad = l.Cantid,
+                            DiaFaena = DiaFaenaPlanta(origenInforme.Origenes, origenInforme.Cronograma, origenInforme.Validos, boca.Cuenta, l.Diasem, l.Forped) ?? l.Diasem })];
                     // This holds the same rules as reglasInforme; the loop rebuilds them for every
                     // outlet.
                     IReadOnlyList<PedidoFormaRegla> fReglasInforme = [.. formas.Select(f => MapFormaRegla(f, false))];
@@ -194,7 +195,7 @@ namespace SabioAPI.Services.Faenas
                         // plan.
                         if (!formaPorId.TryGetValue(l.Forped, out PedidoFormaDTO? forma)) continue;
                         if (!cabPorNumero.TryGetValue(l.Pedcab, out FaePedcabFila? cabPedido)) continue;
-                        short? diaFaena = DiaFaenaPlanta(origenes, cronograma, origenValido, cabPedido.Cuenta, l.Diasem, l.Forped);
+                        short? diaFaena = DiaFaenaPlanta(origenes, cronograma, origenValido, cabPedido.Cuenta, l.Diasem, l.Forped) ?? l.Diasem;
                         // Feriado/error sin día de faena válido → queda fuera.
                         if (diaFaena < 1) continue;
                         string familia = (forma.Familia ?? string.Empty).Trim();
@@ -224,7 +225,7 @@ namespace SabioAPI.Services.Faenas
                         porDia[f.DiaFaena] = porDia.GetValueOrDefault(f.DiaFaena) + f.Medias;
                     }
 
-                    PedidoPlantaResultado programa = PedidoPlantaCalculator.CalcularPrograma(lineasPlanta, reglasPlazo,
+                    PedidoPlantaPrograma programa = PedidoPlantaCalculator.CalcularPrograma(lineasPlanta, reglasPlazo,
                         response.DiasFaena, null);
                     // This runs after CalcularPrograma and before its quality totals are read
                     // below, so the calidades rows use the adjusted figures.
