@@ -230,6 +230,38 @@ namespace SabioDbContext
 		[Firebird("MONTOS")]
 		public decimal? Prepar { get; set; }
 
+		[Display(Name = "Nnumlinea")]
+		[Column("NNUMLINEA")]
+		public int? Nnumlinea { get; set; }
+
+		[Display(Name = "Nroser")]
+		[Column("NROSER")]
+		public int? Nroser { get; set; }
+
+		[Display(Name = "Nrodep")]
+		[Column("NRODEP")]
+		public int? Nrodep { get; set; }
+
+		[Display(Name = "Obser")]
+		[Column("OBSER")]
+		public string Obser { get; set; }
+
+		[Display(Name = "Costo")]
+		[Column("COSTO")]
+		public decimal? Costo { get; set; }
+
+		[Display(Name = "Cantidad2")]
+		[Column("CANTIDAD2")]
+		public decimal? Cantidad2 { get; set; }
+
+		[Display(Name = "Detalle")]
+		[Column("DETALLE")]
+		public string Detalle { get; set; }
+
+		[Display(Name = "Timestamp_a")]
+		[Column("TIMESTAMP_A")]
+		public DateTime? Timestamp_a { get; set; }
+
 		#endregion
 
 	}

@@ -377,6 +377,34 @@ public class ComprobanteStockConfigDTO : ComprobanteConfigDTO
     public string ObsolmedornDefault { get; set; } = string.Empty;
     public string CodigoContra { get; set; } = string.Empty;
     public string DescripcionContra { get; set; } = string.Empty;
+    // Datos del comprobante que lee la grabación de movimientos de stock (MovimientosStockService).
+    public string Nrocom { get; set; } = string.Empty;
+    public string? Letra { get; set; }
+    public string? ModeloCbte { get; set; }
+    public string? Slogan { get; set; }
+    public string? Observ { get; set; }
+    public string? MensajeObservEnPrefijo { get; set; }
+    public string? Tx2 { get; set; }
+    public string? Tx3 { get; set; }
+    public string? Tx4 { get; set; }
+    public string? Tx5 { get; set; }
+    public string? UnidMedida { get; set; }
+    public string? CbtePedido { get; set; }
+    public string? EstactualPed { get; set; }
+    /// <summary>"VENTAS" or "COMPRAS"; any other value updates no document.</summary>
+    public string? ActualizarDocladr { get; set; }
+    public short? ActualizarNumero { get; set; }
+    public short Docladr { get; set; }
+    public short Estado { get; set; }
+    public short Stkpen { get; set; }
+    public short Contadoiva { get; set; }
+    public short Agencia { get; set; }
+    public short Contraasiento { get; set; }
+    public short VGenVale { get; set; }
+    public short VCte { get; set; }
+    public short VCbteResp { get; set; }
+    public short VMuestra { get; set; }
+    public short VerificarStockContraSalida { get; set; }
 }
 
 // Fila de la lista de tipos de movimiento.

@@ -164,6 +164,13 @@ namespace SabioAPI.Services.Stock
         private string ObtenerAlias() => _contextAccessor.HttpContext?.User?.Claims
             .FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLowerInvariant();
 
+        // Número del usuario logueado (claim UserId); sin claim numérico queda 0.
+        private short ObtenerUsuarioActual()
+        {
+            short.TryParse(_contextAccessor.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value, out short usuario);
+            return usuario;
+        }
+
         // Helpers privados
         private static MovStockConsultaResponseDTO ErrorConsulta(string detail) =>
             new() { Success = false, Error = detail };

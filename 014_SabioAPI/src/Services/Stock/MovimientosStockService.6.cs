@@ -14,12 +14,12 @@ public partial class MovimientosStockService : IMovimientosStockService
     private async Task<ResultadoGrabado> GrabarEnTransralsaRensync(
         SabioDbContext.SabioDbContext db,
         GrabarMovStockRequest request,
-        ComprobanteConfigDTO config,
+        ComprobanteStockConfigDTO config,
         string codigoComprobante,
         DateTime fecha,
         short deposito,
         string observ,
-        string respon,
+        short respon,
         int? nrodep,
         List<MovStockLineaDTO> lineas,
         string alias)
@@ -29,9 +29,9 @@ public partial class MovimientosStockService : IMovimientosStockService
         try
         {
             // ── 1. Número, adentro de la transacción.
-            var (nrocom, imprimirActual, errorNro) = await GenerarNrocomAsync(
-                db, codigoComprobante, request.Talonario, config.EsGenerado, request.NrocomManual,
-                config.Estilo);
+            var (nrocom, imprimirActual, errorNro) = await GenerarProximoComprobanteAsync(
+                codigoComprobante, config.EsGenerado, request.NrocomManual, db,
+                config.Estilo, request.Talonario);
             // An early return skips the commit, so disposing the transaction through await using
             // rolls back everything written so far. The same holds for every Fallo return below.
             if (errorNro is not null) return ResultadoGrabado.Fallo(errorNro);
@@ -56,9 +56,9 @@ public partial class MovimientosStockService : IMovimientosStockService
                     return ResultadoGrabado.Fallo("No encontré el comprobante de destino.");
                 // The paired voucher is always numbered as generated, never from a manual number,
                 // and it uses its own series.
-                var (nrocomContraCalculado, imprimirContraCalculado, errorNroContra) = await GenerarNrocomAsync(
-                    db, contra, request.TalonarioContra, true, null,
-                    estiloContraCombo.Estilo.GetValueOrDefault());
+                var (nrocomContraCalculado, imprimirContraCalculado, errorNroContra) = await GenerarProximoComprobanteAsync(
+                    contra, true, null, db,
+                    estiloContraCombo.Estilo.GetValueOrDefault(), request.TalonarioContra);
                 sigstkContra = estiloContraCombo.Sigstk;
                 if (errorNroContra is not null) return ResultadoGrabado.Fallo(errorNroContra);
                 nrocomContra = nrocomContraCalculado;
@@ -192,11 +192,11 @@ public partial class MovimientosStockService : IMovimientosStockService
             await InvalidarStockAsync(db, alias, lineas, deposito,
                 grabaContra ? request.DepositoDestino : (short)0);
 
-            var resultado = new ResultadoGrabado { Nroint = nroint, Nrocom = nrocom };
-            resultado.NrointContra = nrointContra;
-            resultado.NrocomContra = nrocomContra;
-            resultado.Imprimir = imprimirActual;
-            resultado.ImprimirContra = imprimirContra;
+            var resultado = new ResultadoGrabado { Nroint = nroint, Nrocom = nrocom,
+                NrointContra = nrointContra,
+                NrocomContra = nrocomContra,
+                Imprimir = imprimirActual,
+                ImprimirContra = imprimirContra };
             return resultado;
         }
         catch (Exception ex)

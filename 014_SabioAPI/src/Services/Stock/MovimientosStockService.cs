@@ -107,7 +107,7 @@ public partial class MovimientosStockService : IMovimientosStockService
     {
         // Null serial numbers count as entries here. The query is skipped only when there are no
         // detail lines.
-        int?[] nrosSer = detalles.Select(d => d.Nroser).Distinct().ToArray();
+        int[] nrosSer = detalles.Select(d => d.Nroser).Distinct().ToArray();
         if (nrosSer.Length == 0)
             return;
 
@@ -134,7 +134,7 @@ public partial class MovimientosStockService : IMovimientosStockService
         {
             // Lines without a serial, or with a serial not found, keep their Serial and
             // FechaGarantia values.
-            if (det.Nroser > 0 && serialesPorNro.TryGetValue(det.Nroser.Value, out SerialesArticulosModel? s))
+            if (det.Nroser > 0 && serialesPorNro.TryGetValue(det.Nroser, out SerialesArticulosModel? s))
             {
                 det.Serial = s.Serial;
                 det.FechaGarantia = s.FechaGarantia;
@@ -173,7 +173,7 @@ public partial class MovimientosStockService : IMovimientosStockService
         {
             // The next vale is the current maximum plus one. For example, a maximum of 41 gives
             // 42, and no vale yet gives 1.
-            int? mMax = await db.MovArticulos.Where(a => a.Nrovale > 0).MaxAsync(a => (int?)a.Nrovale);
+            int? mMax = await db.Mov_Articulos.Where(a => a.Nrovale > 0).MaxAsync(a => (int?)a.Nrovale);
             nrovale = (mMax ?? 0) + 1;
         }
 
@@ -183,7 +183,7 @@ public partial class MovimientosStockService : IMovimientosStockService
         int idLocal = await InicializarSecuencialLocalAsync(db);
 
         DateTime blankDate = default;
-        MovArticulosModel mov = new()
+        Mov_ArticulosModel mov = new()
         {
             Idlocal = idLocal,
             Ubicacion = null,
@@ -218,7 +218,7 @@ public partial class MovimientosStockService : IMovimientosStockService
         };
 
         string? comprobanteContrapartida = await ResolverComprobanteContrapartidaAsync(contraDb, config);
-        MovArticulosModel? movContra = comprobanteContrapartida == null ? null : new()
+        Mov_ArticulosModel? movContra = comprobanteContrapartida == null ? null : new()
         {
             Nroint = 0,
             Compro = comprobanteContrapartida,
@@ -327,7 +327,7 @@ public partial class MovimientosStockService : IMovimientosStockService
                 {
                     // Once a counter line with an ubicación has been built, later lines use the
                     // source deposit as destino.
-                    if (lineaContra.Ubicar > 0) depositoDestino = mov.Deposi ?? deposito;
+                    if (lineaContra.Ubicar > 0) depositoDestino = mov.Deposi;
                 }
             }
 
@@ -789,7 +789,7 @@ public partial class MovimientosStockService : IMovimientosStockService
         string? alias = ObtenerAlias();
         if (alias == null)
             return new();
-        ComprobanteConfigDTO? config = await _sistemaConfigService.GetConfigComprobanteAsync(alias, codigoComprobante.Trim());
+        ComprobanteConfigDTO? config = await _sistemaConfigService.GetConfigComprobanteStockAsync(alias, codigoComprobante.Trim());
         if (config == null)
             return new();
 
@@ -944,12 +944,12 @@ public partial class MovimientosStockService : IMovimientosStockService
         IMovimientosStockPreValidacionService preVal = _contextAccessor.HttpContext!.RequestServices.GetRequiredService<IMovimientosStockPreValidacionService>();
         await preVal.ValidarAsync(db, nroint, null, null);
 
-        MovArticulosModel? mov = await db.MovArticulos.AsNoTracking()
+        Mov_ArticulosModel? mov = await db.Mov_Articulos.AsNoTracking()
             .FirstOrDefaultAsync(m => m.Nroint == nroint);
         if (mov == null) return null;
 
         string codigoComprobante = mov.Compro ?? "";
-        ComprobanteConfigDTO? config = await _sistemaConfigService.GetConfigComprobanteAsync(alias, codigoComprobante);
+        ComprobanteConfigDTO? config = await _sistemaConfigService.GetConfigComprobanteStockAsync(alias, codigoComprobante);
         if (config != null)
             await CompletarTxtGalicianoPorCodigosAsync(db, config);
 
@@ -976,27 +976,27 @@ public partial class MovimientosStockService : IMovimientosStockService
         // Detalles
         List<MovStockLineaGrabadaDTO> detalles = await db.Det_Mov_Articulos.AsNoTracking()
             .Where(d => d.Nroint == nroint)
-            .Join(db.MovArticulos.AsNoTracking(), d => d.Nroint, m => m.Nroint, (d, m) => new { Det = d, Art = m.Articu })
-            .GroupJoin(db.Articulos.AsNoTracking(), x => x.Det.Articu, a => a.Codigo, (x, alias) => new { x.Det, x.Art, Alias = alias.Select(a => a.Nombre).FirstOrDefault() })
+            .Join(db.Mov_Articulos.AsNoTracking(), d => d.Nroint, m => m.Nroint, (d, m) => new { Det = d, Art = m.Articu })
+            .GroupJoin(db.Articulos.AsNoTracking(), x => x.Det.Articu, a => a.Codigo, (x, alias) => new { x.Det, x.Art, Alias = alias.Select(a => a.Descri).FirstOrDefault() })
             .Select(x => new MovStockLineaGrabadaDTO
             {
                 Nnumlinea = x.Det.Nnumlinea ?? 0,
                 Numero = x.Det.Numero,
                 Articu = x.Art != null ? x.Art.Trim() : "",
-                Arti = x.Det.Articu.Trim(),
-                Alias = (x.Alias ?? "").Trim(),
-                Cantid = x.Det.Cantid ?? 0,
+                Codart = x.Det.Articu.Trim(),
+                Descri = (x.Alias ?? "").Trim(),
+                Cantidad = x.Det.Cantid ?? 0,
                 Stkfis = x.Det.Stkfis ?? 0,
                 Ctrcom = x.Det.Ctrcom,
                 Tranid = x.Det.Tranid,
                 Ubicar = x.Det.Ubicar,
-                Nroser = x.Det.Nroser,
+                Nroser = x.Det.Nroser ?? 0,
                 Nrodep = x.Det.Nrodep,
                 Obser = x.Det.Obser != null ? x.Det.Obser.Trim() : null,
                 Costo = x.Det.Costo,
                 Cantidad2 = x.Det.Cantidad2,
                 Detalle = x.Det.Articu != null ? x.Det.Articu.Trim() : null,
-                Deposi = (int)(mov.Deposi ?? 0),
+                Deposi = mov.Deposi,
                 Hora = mov.Hora,
                 Timestamp_a = x.Det.Timestamp_a
             })
@@ -1016,8 +1016,8 @@ public partial class MovimientosStockService : IMovimientosStockService
             Compax = mov.Compax?.Trim() ?? "",
             Alfa = mov.Alfa?.Trim() ?? "",
             Respon = respon,
-            ResponNombre = (responNombre ?? "").Trim(),
-            Deposi = (int)(mov.Deposi ?? 0),
+            NomRespon = (responNombre ?? "").Trim(),
+            Deposi = mov.Deposi,
             Nrodep = nrodep,
             NrodepNombre = (nrodepNombre ?? "").Trim(),
             Entsal = mov.Entsal ?? 0,
@@ -1030,7 +1030,7 @@ public partial class MovimientosStockService : IMovimientosStockService
             Anulad = (mov.Anulad ?? "").Trim(),
             UltModif = mov.UltModif,
             Txtgall = mov.Txtgall?.Trim(),
-            Detalles = detalles,
+            Lineas = detalles,
             Config = config
         };
     }
@@ -1039,11 +1039,11 @@ public partial class MovimientosStockService : IMovimientosStockService
     {
         string? alias = ObtenerAlias();
         if (alias == null)
-            return new() { Mensaje = "No se pudo identificar la empresa." };
+            return new() { Error = "No se pudo identificar la empresa." };
 
         // A Take of zero or less gives 50, and any value above PageSizeMax is capped. For example,
         // 500 becomes 200.
-        int take = filtros.Take <= 0 ? 50 : Math.Min(filtros.Take, PageSizeMax);
+        int take = filtros.PageSize <= 0 ? 50 : Math.Min(filtros.PageSize, PageSizeMax);
 
         ComprobanteStockConfigDTO? config = null;
         if (filtros.VerConfig && !string.IsNullOrWhiteSpace(filtros.Compro))
@@ -1055,7 +1055,7 @@ public partial class MovimientosStockService : IMovimientosStockService
         using SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
 
         // --- Repositorio base (tracking + FK declarativa).
-        IQueryable<MovArticulosModel> baseQuery = db.MovArticulos;
+        IQueryable<Mov_ArticulosModel> baseQuery = db.Mov_Articulos;
         baseQuery = MovimientosStockConsultaHelper.AplicarFiltrosPrimarios(baseQuery, filtros);
 
         // --- Joins dinámicos según los campos de los criterios.
@@ -1067,7 +1067,7 @@ public partial class MovimientosStockService : IMovimientosStockService
         IQueryable<Nro_HabilitadosModel>? habNro = MovimientosStockConsultaFiltros.ConsultarNroHabilitado(db, config, filtros.Fecha, fechaEscogeComp, filtros.Anulado, null); // VerificaStkMeses ya no viene por filtros
         IQueryable<Prov_HabilitadosModel>? habProv = MovimientosStockConsultaFiltros.ConsultarProvHabilitado(db, config, filtros.Fecha, fechaEscogeComp, filtros.Anulado, null); // VerificaStkMeses ya no viene por filtros
 
-        IQueryable<MovArticulosModel>? ordenador = null;
+        IQueryable<Mov_ArticulosModel>? ordenador = null;
 
         // La ruta de "habilitados" proyecta a DTO y da por definitiva la vista
         // del proveedor aun cuando el criterio era por command.provis.
@@ -1102,7 +1102,7 @@ public partial class MovimientosStockService : IMovimientosStockService
         {
             List<int> pendientes = [];
             Dictionary<int, int> nrointADigitos = [];
-            foreach (MovArticulosModel m in response.Data)
+            foreach (Mov_ArticulosModel m in response.Data)
             {
                 string raw = ((m.Nrocom ?? "") ?? "").Trim();
                 string clean = new([.. raw.Where(char.IsDigit)]);
@@ -1129,7 +1129,7 @@ public partial class MovimientosStockService : IMovimientosStockService
 
             if (pendientes.Count > 0)
             {
-                List<MovSeqItem> lista = await db.MovArticulos
+                List<MovSeqItem> lista = await db.Mov_Articulos
                     .AsNoTracking()
                     .Where(a => pendientes.Contains(a.Nroint))
                     .Join(db.Comprob_Transa.AsNoTracking(), a => a.Compro, ct => ct.Compro, (a, ct) => new { a.Nroint, a.Compro, ct.Letra, Pref = ct.Prefix })

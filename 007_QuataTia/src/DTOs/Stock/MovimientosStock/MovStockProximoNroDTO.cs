@@ -11,4 +11,10 @@ public class MovStockProximoNroDTO
     public short Talonario { get; set; }
     public string? Letra { get; set; }
     public short PtoVta { get; set; }
+    /// <summary>Generated number; null when the number is typed in or the booklet cannot issue.</summary>
+    public string? Numero { get; set; }
+    public bool EsGenerado { get; set; }
+    /// <summary>Why the booklet cannot issue now.</summary>
+    public string? Motivo { get; set; }
+    public bool BloqueadoPorUsuario { get; set; }
 }
