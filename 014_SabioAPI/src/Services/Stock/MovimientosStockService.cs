@@ -105,7 +105,7 @@ public partial class MovimientosStockService : IMovimientosStockService
 
     private static async Task CompletarSerialesAsync(SabioDbContext db, List<MovStockLineaGrabadaDTO> detalles)
     {
-        // Null serial numbers count as entries here. The query is skipped only when there are no
+        // Lines without a serial (Nroser 0) count as entries here. The query is skipped only when there are no
         // detail lines.
         int[] nrosSer = detalles.Select(d => d.Nroser).Distinct().ToArray();
         if (nrosSer.Length == 0)
