@@ -28,20 +28,20 @@ public partial class EstadisticasMovService : ServiceErrorBase, IEstadisticasMov
             EstadisticasMovDimension.Proveedor     => query.Where(v => v.Numpro.ToString() == id),
             EstadisticasMovDimension.Zona          => query.Where(v => v.Numzon.ToString() == id),
             EstadisticasMovDimension.Actividad     => query.Where(v => v.Numact.ToString() == id),
-            EstadisticasMovDimension.Forma         => query.Where(v => v.Numfor.ToString() == id),
-            EstadisticasMovDimension.MonedaVenta   => query.Where(v => v.Nummon.ToString() == id),
+            EstadisticasMovDimension.FormaPago         => query.Where(v => v.Numfor.ToString() == id),
+            EstadisticasMovDimension.Moneda   => query.Where(v => v.Nummon.ToString() == id),
             EstadisticasMovDimension.Vendedor      => query.Where(v => v.Numven.ToString() == id),
-            EstadisticasMovDimension.ListaPrecios  => query.Where(v => v.Numvpe.ToString() == id),
-            EstadisticasMovDimension.Articulo      => query.Where(v => v.Codart == id),
+            EstadisticasMovDimension.Montador  => query.Where(v => v.Numvpe.ToString() == id),
+            EstadisticasMovDimension.Articulos      => query.Where(v => v.Codart == id),
             EstadisticasMovDimension.Rubro         => query.Where(v => v.Numrub.ToString() == id),
-            EstadisticasMovDimension.SubRubro      => query.Where(v => v.Numsub.ToString() == id),
-            EstadisticasMovDimension.TipoOperacion => query.Where(v => v.Numtim.ToString() == id),
-            EstadisticasMovDimension.Resultado     => query.Where(v => v.Numres.ToString() == id),
+            EstadisticasMovDimension.Subrubro      => query.Where(v => v.Numsub.ToString() == id),
+            EstadisticasMovDimension.TipoItem => query.Where(v => v.Numtim.ToString() == id),
+            EstadisticasMovDimension.Responsabilidad     => query.Where(v => v.Numres.ToString() == id),
             EstadisticasMovDimension.Comprobante   => query.Where(v => v.Codcom == id),
             EstadisticasMovDimension.Sucursal      => query.Where(v => v.Numsuc.ToString() == id),
             EstadisticasMovDimension.Deposito      => query.Where(v => v.Numdep.ToString() == id),
-            EstadisticasMovDimension.Marca         => query.Where(v => v.Nummar.ToString() == id),
-            EstadisticasMovDimension.Modulo        => query.Where(v => v.Nummod.ToString() == id),
+            EstadisticasMovDimension.Marcas         => query.Where(v => v.Nummar.ToString() == id),
+            EstadisticasMovDimension.Modelo        => query.Where(v => v.Nummod.ToString() == id),
             _                                      => query
         };
     }
@@ -57,12 +57,12 @@ public partial class EstadisticasMovService : ServiceErrorBase, IEstadisticasMov
         {
             EstadisticasMovDimension.Cuenta
                 or EstadisticasMovDimension.Vendedor
-                or EstadisticasMovDimension.ListaPrecios
+                or EstadisticasMovDimension.Montador
                 or EstadisticasMovDimension.Rubro
-                or EstadisticasMovDimension.SubRubro
-                or EstadisticasMovDimension.TipoOperacion
-                or EstadisticasMovDimension.Marca
-                or EstadisticasMovDimension.Modulo => $"{v.Codart} {v.Desart}",
+                or EstadisticasMovDimension.Subrubro
+                or EstadisticasMovDimension.TipoItem
+                or EstadisticasMovDimension.Marcas
+                or EstadisticasMovDimension.Modelo => $"{v.Codart} {v.Desart}",
             _                                      => v.Nomcta
         };
     }

@@ -25,7 +25,7 @@ public partial class EstadisticasMovService : ServiceErrorBase, IEstadisticasMov
         request.Filtros ??= new EstadisticasMovFiltrosDTO();
         // A best or worst listing needs a positive row count; zero or negative would make Take
         // return nothing, so it is rejected before any database work.
-        if ((request.ModoFilas == EstadisticasMovModoFilas.Mejores || request.ModoFilas == EstadisticasMovModoFilas.Peores)
+        if ((request.ModoFilas == EstadisticasMovModoFilas.Primeros || request.ModoFilas == EstadisticasMovModoFilas.Ultimos)
             && request.CantidadFilas <= 0)
         {
             return ErrorConsulta("La cantidad de filas debe ser mayor a 0.");
@@ -33,7 +33,7 @@ public partial class EstadisticasMovService : ServiceErrorBase, IEstadisticasMov
         // Without a company alias no context can be created; the error also tells the client to
         // disconnect.
         if (string.IsNullOrEmpty(empresa))
-            return ErrorConsulta("No se pudo identificar la empresa.", conOrdenDesconexion: true);
+            return ErrorConsulta("No se pudo identificar la empresa.", unauthorized: true);
         try
         {
             using var ctx = _sabioDbContextFactory.CreateDbContext(empresa);

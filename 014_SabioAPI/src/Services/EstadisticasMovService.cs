@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using SabioAPI.Interfaces;
 using QuataTia.DTOs.Estadisticas.Mov;
@@ -28,75 +29,50 @@ namespace SabioAPI.Services
         }
 
         /// <summary>
-        /// Detalle de líneas de movimiento para el grupo elegido, con los mismos filtros
-        /// (periodo, rubro, vendedor) que ConsultarAsync.
+        /// Detalle de los comprobantes detrás de una fila: los mismos filtros que ConsultarAsync,
+        /// el grupo elegido (Dimension + Id) y, en la vista mensual, el año y mes de la columna.
         /// </summary>
         public async Task<EstadisticasMovDetalleResponseDTO> ConsultarDetalleAsync(EstadisticasMovDetalleRequestDTO request)
         {
+            var empresa = _contextAccessor.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLower();
+            if (string.IsNullOrEmpty(empresa))
+                return new EstadisticasMovDetalleResponseDTO { Success = false, Error = CreateUnauthorizedError("No se pudo identificar la empresa.") };
             try
             {
-                string? codcom = EstadisticasMovAnclaService.ObtenerCodComprobanteVentasPipeSeparado();
-                if (string.IsNullOrWhiteSpace(codcom))
-                {
-                    return new EstadisticasMovDetalleResponseDTO { Success = false, Message = "No hay datos para el periodo consultado." };
-                }
-
-                string? codcomCruzado = EstadisticasMovService.TraducirCodComprobanteParaGenComGrupo(codcom);
-                if (string.IsNullOrWhiteSpace(codcomCruzado))
-                {
-                    return new EstadisticasMovDetalleResponseDTO { Success = false, Message = "No hay datos para el periodo consultado." };
-                }
-
-                List<string>? rubrosRequeridos = null;
-                if (request.FiltrosRubro?.Codrub?.Length > 0)
-                {
-                    rubrosRequeridos = new List<string>(request.FiltrosRubro.Codrub);
-                }
-
-                List<MovProjection>? rows;
-                string? datosIncompletos = null;
-
-
-                using ISabioDbContext sabioDbContext = _sabioDbContextFactory.CreateUsingFactory("GEN");
-                IDbConnection connection = sabioDbContext.GetConnection();
-
-                rows = await ObtenerMovProjectionsAsync(
-                                    connection,
-                                    request.Periodos,
-                                    codcomCruzado,
-                                    request.NumeroComprobante,
-                                    request.NumeroSucursal,
-                                    rubrosRequeridos,
-                                    request.FiltrosRubro?.Excluir,
-                                    request.FiltrosVendedor?.Ids,
-                                    request.FiltrosVendedor?.Etiquetas,
-                                    tipoSerieVendedor: request.FiltrosVendedor?.TipoSerie);
-            
-
-                var detalle = FiltrarPorGrupoDetalle(rows, request);
-
-                var data = new EstadisticasMovDetalleResponseDTO
+                using var ctx = _sabioDbContextFactory.CreateDbContext(empresa);
+                var query = AplicarFiltros(ctx, ctx.V_Estadismov_1.AsNoTracking(), request.Filtros ?? new EstadisticasMovFiltrosDTO());
+                query = AplicarFiltroDimensionId(query, request.Dimension, request.Id ?? string.Empty);
+                if (request.Anio > 0) query = query.Where(v => v.Fecha.Year == request.Anio);
+                if (request.Mes > 0) query = query.Where(v => v.Fecha.Month == request.Mes);
+                var filas = await query.OrderBy(v => v.Fecha).ThenBy(v => v.Asient).ToListAsync();
+                return new EstadisticasMovDetalleResponseDTO
                 {
                     Success = true,
-                    Lineas = detalle,
-                    DatosIncompletos = datosIncompletos
+                    Titulo = request.Nombre,
+                    Items = filas.Select(v => new EstadisticasMovDetalleItemDTO
+                    {
+                        Asient = v.Asient,
+                        Fecha = v.Fecha,
+                        Tipcom = v.Tipcom,
+                        CodCom = v.Codcom?.Trim() ?? string.Empty,
+                        NroCom = v.Nrocom,
+                        Nombre = ObtenerNombreDetalle(v, request.Dimension),
+                        Tabla = v.Tabla,
+                        Total = Math.Round(ObtenerImporte(new MovProjection { Total = v.Total, Monto = v.Monto }), 2)
+                    }).ToList()
                 };
-
-                if (data.Lineas == null || data.Lineas.Count == 0)
-                    data.Message = "No hay datos para el periodo consultado.";
-                else
-                    data.Message = null;
-                return data;
             }
             catch (Exception ex)
             {
-                return this.AddFailureException(new EstadisticasMovDetalleResponseDTO(), ex);
+                MyLogger.logger.Error(ex, "EstadisticasMovService.ConsultarDetalleAsync");
+                return new EstadisticasMovDetalleResponseDTO { Success = false, Error = CreateParameterError("Error al consultar el detalle de movimientos.") };
             }
         }
 
         /// <summary>
-        /// Ranking de los primeros <paramref name="top"/> grupos por monto total con IVA, con
-        /// filtros opcionales y resta opcional de notas de crédito.
+        /// Ranking de los primeros <paramref name="top"/> artículos por total; los comprobantes de
+        /// signo "-" (notas de crédito) no suman y, con <paramref name="restarNotasCredito"/>, se
+        /// restan del artículo (los que quedan en cero o menos salen del ranking).
         /// </summary>
         public async Task<EstadisticasMovConsultaResponseDTO> ObtenerTopArticulosVendidosAsync(
             int? vendedorId,
@@ -109,170 +85,57 @@ namespace SabioAPI.Services
             bool restarNotasCredito = false,
             string? compExcluidos = null)
         {
-            // Se mantiene la firma pública por compatibilidad con quien lo use.
+            var empresa = _contextAccessor.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLower();
+            if (string.IsNullOrEmpty(empresa))
+                return ErrorConsulta("No se pudo identificar la empresa.", unauthorized: true);
+            var filtros = new EstadisticasMovFiltrosDTO
+            {
+                FilVenAte = (short?)vendedorId,
+                FilFechaDesde = fechaDesde,
+                FilFechaHasta = fechaHasta,
+                FilRubro = (short?)rubroId,
+                FilMarca = marcaId,
+                FilCtaCte = clienteId
+            };
+            var excluidos = (compExcluidos ?? string.Empty).Split(new[] { ',', ';', '|' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             try
             {
-                // The dimension here is fixed to Cliente.
-                var dimensionAnterior = EstadisticasMovDimension.Cliente;
-
-                var request = new EstadisticasMovConsultaRequestDTO
-                {
-                    Dimension = dimensionAnterior,
-                    MetricaPrincipal = EstadisticasMovMetricaPrincipal.MontoTotalConIva,
-                    RankingPor = EstadisticasMovRankingPor.TopTurnosPorFecha,
-                    Turnos = top,
-                    FormatoSalida = EstadisticasMovFormatoSalida.Plano,
-                    Periodos = new PeriodoFiltroDTO
-                    {
-                        Fecha = fechaDesde.HasValue ? fechaDesde.Value.ToString("yyyyMMdd") : null,
-                        FechaHasta = fechaHasta.HasValue ? fechaHasta.Value.ToString("yyyyMMdd") : null
-                    },
-                    FiltrosVendedor = vendedorId.HasValue
-                        ? new FiltrosVendedorDTO { Ids = new List<int> { vendedorId.Value } }
-                        : null,
-                    FiltrosRubro = rubroId.HasValue
-                        ? new FiltroCondicionDTO { Condicion = "=", Codrub = new[] { rubroId.Value.ToString() } }
-                        : null,
-                    FiltrosMarca = marcaId.HasValue
-                        ? new FiltroCondicionDTO { Condicion = "=", Nummar = marcaId.Value }
-                        : null,
-                    FiltrosCliente = clienteId.HasValue
-                        ? new FiltroCondicionDTO { Condicion = "=", Codcta = clienteId.Value.ToString() }
-                        : null
-                };
-
-                // compExcluidos no se aplica a la dimensión cliente.
-                string? compExcluidosEfectivo = dimensionAnterior == EstadisticasMovDimension.Cliente ? null : compExcluidos;
-                (Dictionary<string, (int, string?, SqlValue)>? where, List<SqlValue>? parameters, string warn, List<string>? rubs) = await ProcesarFiltrosAsync(request, "gm", null);
-
+                using var ctx = _sabioDbContextFactory.CreateDbContext(empresa);
+                var query = AplicarFiltroNombreNoNulo(AplicarFiltros(ctx, ctx.V_Estadismov_1.AsNoTracking(), filtros), EstadisticasMovDimension.Articulos);
+                var movs = (await query
+                    .Select(v => new { v.Signo, Mov = new MovProjection { Codart = v.Codart, Desart = v.Desart, Codcom = v.Codcom, Numsuc = v.Numsuc, Asient = v.Asient, Cantid = v.Cantid, Total = v.Total, Monto = v.Monto, Fecha = v.Fecha } })
+                    .ToListAsync())
+                    .Where(x => !excluidos.Contains(x.Mov.Codcom?.Trim()))
+                    .ToList();
+                var ventas = AgruparTotalizado(movs.Where(x => x.Signo?.Trim() != "-").Select(x => x.Mov).ToList(), EstadisticasMovDimension.Articulos, EstadisticasMovValorMetrica.Total, false);
                 if (restarNotasCredito)
                 {
-                    decimal sumaSp = 0;
-                    decimal sumaSpConIva = 0;
-                    if (request.TipoValor == EstadisticasMovTipoValor.ValorRentaBruta)
-                    {
-                        sumaSp = await BelriZa.Daos.Repos.EstadisticasMovRepository.TotalizarPorTipoValorAsync(
-                            _sabioDbContextFactory, request.Periodos, request.NumeroComprobante,
-                            request.FiltrosVendedor?.Ids, where, EstadisticasMovTipoValor.ValorTotalConIva);
-                        sumaSpConIva = sumaSp;
-                    }
-                    else
-                    {
-                        sumaSp = await BelriZa.Daos.Repos.EstadisticasMovRepository.TotalizarPorTipoValorAsync(
-                            _sabioDbContextFactory, request.Periodos, request.NumeroComprobante,
-                            request.FiltrosVendedor?.Ids, where, request.TipoValor);
-                    }
-
-                    decimal validacionConNota = request.TipoValor == EstadisticasMovTipoValor.ValorRentaBruta
-                        ? sumaSpConIva
-                        : sumaSp;
-                    List<string> rubrosParaNC = rubs?.ToList() ?? new List<string>();
-                    EstadisticasMovConsultaResponseDTO? respCNC = null;
-                    bool calcularRentaParaNC = request.TipoValor == EstadisticasMovTipoValor.ValorRentaBruta;
-
-                    // Credit notes are only queried, and only subtracted further down, when the
-                    // reference total from the totalling query is exactly 0; any other value skips
-                    // the subtraction.
-                    if (validacionConNota == 0)
-                    {
-                        respCNC = await BelriZa.Daos.Repos.EstadisticasMovRepository.ConsultarAsync(
-                            _sabioDbContextFactory, request, where, parameters ?? new List<SqlValue>(),
-                            warn, rubrosParaNC, codcomNc: true, compExcluidos: compExcluidosEfectivo);
-                    }
-
-                    EstadisticasMovConsultaResponseDTO respSp = request.TipoValor == EstadisticasMovTipoValor.ValorRentaBruta
-                        ? await BelriZa.Daos.Repos.EstadisticasMovRepository.ConsultarAsync(
-                            _sabioDbContextFactory, request, where, parameters ?? new List<SqlValue>(), warn,
-                            EstadisticasMovTipoValor.ValorTotalConIva, request.BonifiRaw)
-                        : await BelriZa.Daos.Repos.EstadisticasMovRepository.ConsultarAsync(
-                            _sabioDbContextFactory, request, where, parameters ?? new List<SqlValue>(), warn, request.TipoValor);
-
-                    var filasSp = respSp.Filas ?? new List<EstadisticasMovFilaDTO>();
-
-                    if (validacionConNota == 0)
-                    {
-                        Dictionary<long, decimal> dicCNC = new Dictionary<long, decimal>();
-                        Dictionary<long, decimal> dicCNCconIVA = new Dictionary<long, decimal>();
-                        if (respCNC?.Filas != null)
-                        {
-                            foreach (EstadisticasMovFilaDTO fila in respCNC.Filas)
-                            {
-                                long key = long.TryParse(fila.Numero, out long n) ? n : 0L;
-                                // For ValorRentaBruta with a known nonzero cost, the credit note
-                                // value is its absolute total minus that cost. For example, Total
-                                // -150 with TotCos 100 gives 50. Otherwise it is just the absolute
-                                // total. A non-numeric Numero maps to key 0, and a repeated key
-                                // keeps the last row.
-                                dicCNC[key] = (request.TipoValor != EstadisticasMovTipoValor.ValorRentaBruta || fila.TotCos == null || fila.TotCos == 0)
-                                    ? Math.Abs(fila.Total)
-                                    : Math.Abs(fila.Total) - fila.TotCos.Value;
-                                dicCNCconIVA[key] = Math.Abs(fila.Total);
-                            }
-                        }
-
-                        var filasFinales = new List<EstadisticasMovFilaDTO>();
-                        foreach (EstadisticasMovFilaDTO filaSp in filasSp)
-                        {
-                            long key = long.TryParse(filaSp.Numero, out long n) ? n : 0L;
-                            decimal valorCNC = dicCNC.TryGetValue(key, out decimal v) ? v : 0m;
-                            decimal valorSp = filaSp.Total;
-                            decimal restado = valorSp - valorCNC;
-
-                            // Groups whose credit notes cancel or exceed the sale are dropped. For
-                            // example, 1000 - 300 = 700 is kept, while 300 - 300 is not.
-                            if (restado <= 0) continue;
-
-                            filasFinales.Add(new EstadisticasMovFilaDTO
-                            {
-                                Numero = filaSp.Numero,
-                                Nombre = filaSp.Nombre,
-                                Total = Math.Round(restado, 2),
-                                TotCos = filaSp.TotCos,
-                                Rentab = calcularRentaParaNC
-                                    ? (restado == 0 || filaSp.TotCos == null || filaSp.TotCos == 0
-                                        ? filaSp.Rentab
-                                        : Math.Round((restado / filaSp.TotCos.Value - 1m) * 100m, 2))
-                                    : filaSp.Rentab,
-                                Accion = filaSp.Accion,
-                                CanCom = filaSp.CanCom,
-                                CanArt = filaSp.CanArt,
-                                TotalNc = dicCNCconIVA.TryGetValue(key, out decimal tncc) ? tncc : (decimal?)null
-                            });
-                        }
-
-                        filasSp = filasFinales
-                            .OrderByDescending(f => f.Total)
-                            .Take(Math.Max(1, top))
-                            .ToList();
-                    }
-                    else
-                    {
-                        filasSp = filasSp
-                            .OrderByDescending(f => f.Total)
-                            .Take(Math.Max(1, top))
-                            .ToList();
-                    }
-
-                    // If subtraction or trimming leaves no rows, a "no data" failure is returned
-                    // instead of an empty success.
-                    if (filasSp.Count == 0)
-                        return new EstadisticasMovConsultaResponseDTO { Success = false, Message = "No hay datos para el periodo consultado." };
-
-                    respSp.Filas = filasSp;
-                    // Totals are rebuilt from the trimmed rows, so they match only what is
-                    // returned, not the whole period.
-                    respSp.Totales = EstadisticasMovAgregador.RecalcularTotales(filasSp, calcularRentaParaNC);
-                    return respSp;
+                    var notas = AgruparTotalizado(movs.Where(x => x.Signo?.Trim() == "-").Select(x => x.Mov).ToList(), EstadisticasMovDimension.Articulos, EstadisticasMovValorMetrica.Total, false)
+                        .ToDictionary(f => f.Numero, f => Math.Abs(f.Total));
+                    foreach (var fila in ventas)
+                        fila.Total -= notas.TryGetValue(fila.Numero, out var nc) ? nc : 0m;
+                    ventas = ventas.Where(f => f.Total > 0).ToList();
                 }
-
-                return await BelriZa.Daos.Repos.EstadisticasMovRepository.ConsultarAsync(
-                    _sabioDbContextFactory, request, where, parameters ?? new List<SqlValue>(), warn, request.TipoValor, request.BonifiRaw, compExcluidos: compExcluidosEfectivo);
+                var filas = OrdenarYLimitar(ventas, EstadisticasMovModoFilas.Primeros, Math.Max(1, top));
+                if (filas.Count == 0)
+                    return ErrorConsulta("No hay datos para el periodo consultado.");
+                return new EstadisticasMovConsultaResponseDTO
+                {
+                    Success = true,
+                    FilasTotalizado = filas,
+                    Totales = new EstadisticasMovTotalesDTO
+                    {
+                        CantidadComprobantes = filas.Sum(f => f.CanCom),
+                        CantidadArticulos = filas.Sum(f => f.CanArt),
+                        MontoTotal = filas.Sum(f => f.Total)
+                    },
+                    Subtitulo = ArmarSubtitulo(filtros)
+                };
             }
             catch (Exception ex)
             {
-                var data = new EstadisticasMovConsultaResponseDTO();
-                this.AddFailureException(data, ex);
-                return data;
+                MyLogger.logger.Error(ex, "EstadisticasMovService.ObtenerTopArticulosVendidosAsync");
+                return ErrorConsulta("Error al consultar los artículos más vendidos.");
             }
         }
 
@@ -286,7 +149,7 @@ namespace SabioAPI.Services
             string nombre;
             switch (dim)
             {
-                case EstadisticasMovDimension.Cliente:
+                case EstadisticasMovDimension.Clientes:
                     (numero, nombre) = (r.Numcta?.ToString() ?? "0", r.Nomcta ?? "");
                     break;
                 case EstadisticasMovDimension.Categoria:
@@ -318,7 +181,7 @@ namespace SabioAPI.Services
                 case EstadisticasMovDimension.Montador:
                     (numero, nombre) = (r.Numvpe?.ToString() ?? "0", r.Nomvpe ?? "");
                     break;
-                case EstadisticasMovDimension.Articulo:
+                case EstadisticasMovDimension.Articulos:
                     (numero, nombre) = (r.Codart, r.Desart ?? "");
                     break;
                 case EstadisticasMovDimension.Rubro:
@@ -339,10 +202,10 @@ namespace SabioAPI.Services
                 case EstadisticasMovDimension.Sucursal:
                     (numero, nombre) = (r.Numsuc.ToString(), r.Nomsuc ?? "");
                     break;
-                case EstadisticasMovDimension.Depósito:
+                case EstadisticasMovDimension.Deposito:
                     (numero, nombre) = (r.Numdep?.ToString() ?? "0", r.Nomdep ?? "");
                     break;
-                case EstadisticasMovDimension.Marca:
+                case EstadisticasMovDimension.Marcas:
                     (numero, nombre) = (r.Nummar?.ToString() ?? "0", r.Nommar ?? "");
                     break;
                 case EstadisticasMovDimension.Modelo:
@@ -467,13 +330,13 @@ namespace SabioAPI.Services
             EstadisticasMovModoFilas modo,
             int cantidad)
         {
-            IEnumerable<EstadisticasMovFilaDTO> q = modo == EstadisticasMovModoFilas.MenorAMayor
+            IEnumerable<EstadisticasMovFilaDTO> q = modo == EstadisticasMovModoFilas.Ultimos
                 ? filas.OrderBy(f => f.Total)
                 : filas.OrderByDescending(f => f.Total);
 
             // Only the two ranked modes cut the list. Any other mode returns every row, ordered
             // from highest to lowest total.
-            if (modo == EstadisticasMovModoFilas.MayorAMenor || modo == EstadisticasMovModoFilas.MenorAMayor)
+            if (modo == EstadisticasMovModoFilas.Primeros || modo == EstadisticasMovModoFilas.Ultimos)
             {
                 q = q.Take(cantidad);
             }
@@ -486,11 +349,11 @@ namespace SabioAPI.Services
             EstadisticasMovModoFilas modo,
             int cantidad)
         {
-            IEnumerable<EstadisticasMovMensualFilaDTO> q = modo == EstadisticasMovModoFilas.MenorAMayor
+            IEnumerable<EstadisticasMovMensualFilaDTO> q = modo == EstadisticasMovModoFilas.Ultimos
                 ? filas.OrderBy(f => f.Total)
                 : filas.OrderByDescending(f => f.Total);
 
-            if (modo == EstadisticasMovModoFilas.MayorAMenor || modo == EstadisticasMovModoFilas.MenorAMayor)
+            if (modo == EstadisticasMovModoFilas.Primeros || modo == EstadisticasMovModoFilas.Ultimos)
             {
                 q = q.Take(cantidad);
             }
@@ -502,7 +365,7 @@ namespace SabioAPI.Services
         {
             // Total is used when it is present and nonzero, otherwise Monto. For example, Total
             // null and Monto 80 give 80. A missing quantity or net counts as 0.
-            return ValorMetrica((decimal)(r.Cantid ?? 0), (decimal)(r.Neto ?? 0), (decimal)((r.Total is not null && r.Total != 0) ? r.Total : (r.Monto ?? 0)), metrica);
+            return ValorMetrica((decimal)(r.Cantid ?? 0), (decimal)(r.Neto ?? 0), ((r.Total is not null && r.Total != 0) ? (decimal)r.Total : (r.Monto ?? 0)), metrica);
         }
 
         private static decimal ValorMetrica(decimal cantid, decimal neto, decimal total, EstadisticasMovValorMetrica metrica)
@@ -510,7 +373,7 @@ namespace SabioAPI.Services
             return metrica switch
             {
                 EstadisticasMovValorMetrica.VentaNetaConIva => neto,
-                EstadisticasMovValorMetrica.CantidadIngresadaEnComprobante => cantid,
+                EstadisticasMovValorMetrica.Cantidad => cantid,
                 EstadisticasMovValorMetrica.Total => total,
                 _ => total
             };

@@ -11,23 +11,6 @@ public partial class EstadisticasMovService
 {
     #region Agrupación en memoria
 
-    private static List<(string? Key, string Nombre, List<MovProjection> Movs)> AgruparPorClave(
-        List<MovProjection> movs,
-        EstadisticasMovDimension dimension,
-        EstadisticasMovValorMetrica valorMetrica)
-    {
-        // Groups on both key and name, so one key with differently spelled names gives separate
-        // rows. For percentage-representation metrics, groups that add up to zero are dropped.
-        return [.. movs
-            .GroupBy(m => (Key: ClaveDimension(m, dimension), Nombre: NombreDimension(m, dimension)))
-            .Where(g => !valorMetrica.EsPorcentajeRepresentacion()
-                || MontoAgregado(g.ToList(), valorMetrica) != 0)
-            .Select(g => (
-                Key: g.Key.Key,
-                Nombre: string.IsNullOrWhiteSpace(g.Key.Nombre) ? "Sin datos" : g.Key.Nombre.Trim(),
-                Movs: g.ToList()))];
-    }
-
     private static List<EstadisticasMovMovimientoDimensionDTO> AgruparMovimientos(
         List<MovProjection> movs,
         EstadisticasMovDimension dimension,
@@ -76,23 +59,23 @@ public partial class EstadisticasMovService
         IQueryable<V_Estadismov_1Model> query,
         EstadisticasMovFiltrosDTO filtros)
     {
-        if (filtros.FechaDesde.HasValue)
+        if (filtros.FilFechaDesde.HasValue)
         {
             // The start date is inclusive and compared as given, time of day included.
-            query = query.Where(v => v.Fecha >= filtros.FechaDesde.Value);
+            query = query.Where(v => v.Fecha >= filtros.FilFechaDesde.Value);
         }
 
-        if (filtros.FechaHasta.HasValue)
+        if (filtros.FilFechaHasta.HasValue)
         {
             // The end date includes that whole day: a Hasta of 31/03 becomes a bound below 01/04
             // 00:00.
-            var hasta = filtros.FechaHasta.Value.Date.AddDays(1);
+            var hasta = filtros.FilFechaHasta.Value.Date.AddDays(1);
             query = query.Where(v => v.Fecha < hasta);
         }
 
-        if (!string.IsNullOrWhiteSpace(filtros.Codcom))
+        if (!string.IsNullOrWhiteSpace(filtros.FilCompro))
         {
-            var codcom = filtros.Codcom.Trim();
+            var codcom = filtros.FilCompro.Trim();
             query = query.Where(v => v.Codcom == codcom);
         }
 
@@ -102,47 +85,47 @@ public partial class EstadisticasMovService
             query = query.Where(v => v.Descom == descom);
         }
 
-        if (filtros.Numsuc.HasValue)
+        if (filtros.OfiSucurs.HasValue)
         {
-            query = query.Where(v => v.Numsuc == filtros.Numsuc.Value);
+            query = query.Where(v => v.Numsuc == filtros.OfiSucurs.Value);
         }
 
-        if (filtros.Numdep.HasValue)
+        if (filtros.FilDeposi.HasValue)
         {
-            query = query.Where(v => v.Numdep == filtros.Numdep.Value);
+            query = query.Where(v => v.Numdep == filtros.FilDeposi.Value);
         }
 
-        if (filtros.Catcue.HasValue)
+        if (filtros.FilCatego.HasValue)
         {
-            query = query.Where(v => v.Numcat == filtros.Catcue.Value);
+            query = query.Where(v => v.Numcat == filtros.FilCatego.Value);
         }
 
-        if (!string.IsNullOrWhiteSpace(filtros.Codcue))
+        if (!string.IsNullOrWhiteSpace(filtros.FilCtaCte?.ToString()))
         {
-            var codcue = filtros.Codcue.Trim();
+            var codcue = filtros.FilCtaCte?.ToString();
             // Numcta is compared as text, so the filter must match the number's plain digits
             // exactly; leading zeros or a sign will not match.
             query = query.Where(v => v.Numcta.ToString() == codcue);
         }
 
-        if (filtros.Numloc.HasValue)
+        if (filtros.FilLocali.HasValue)
         {
-            query = query.Where(v => v.Numloc == filtros.Numloc.Value);
+            query = query.Where(v => v.Numloc == filtros.FilLocali.Value);
         }
 
-        if (filtros.Numpro.HasValue)
+        if (filtros.OfiProvin.HasValue)
         {
-            query = query.Where(v => v.Numpro == filtros.Numpro.Value);
+            query = query.Where(v => v.Numpro == filtros.OfiProvin.Value);
         }
 
-        if (filtros.Numzon.HasValue)
+        if (filtros.OfiZona.HasValue)
         {
-            query = query.Where(v => v.Numzon == filtros.Numzon.Value);
+            query = query.Where(v => v.Numzon == filtros.OfiZona.Value);
         }
 
-        if (filtros.Numact.HasValue)
+        if (filtros.FilActivi.HasValue)
         {
-            query = query.Where(v => v.Numact == filtros.Numact.Value);
+            query = query.Where(v => v.Numact == filtros.FilActivi.Value);
         }
 
         if (filtros.Numfor.HasValue)
@@ -155,36 +138,36 @@ public partial class EstadisticasMovService
             query = query.Where(v => v.Nummon == filtros.Nummon.Value);
         }
 
-        if (filtros.Numven.HasValue)
+        if (filtros.FilVenAte.HasValue)
         {
-            query = query.Where(v => v.Numven == filtros.Numven.Value);
+            query = query.Where(v => v.Numven == filtros.FilVenAte.Value);
         }
 
-        if (filtros.Numvpe.HasValue)
+        if (filtros.FilVenPer.HasValue)
         {
-            query = query.Where(v => v.Numvpe == filtros.Numvpe.Value);
+            query = query.Where(v => v.Numvpe == filtros.FilVenPer.Value);
         }
 
-        if (!string.IsNullOrWhiteSpace(filtros.Codart))
+        if (!string.IsNullOrWhiteSpace(filtros.FilArticuloCodigo))
         {
-            var codart = filtros.Codart.Trim();
+            var codart = filtros.FilArticuloCodigo.Trim();
             // The article code is trimmed on both sides so padded stored codes still match.
             query = query.Where(v => v.Codart.Trim() == codart);
         }
 
-        if (filtros.Numrub.HasValue)
+        if (filtros.FilRubro.HasValue)
         {
-            query = query.Where(v => v.Numrub == filtros.Numrub.Value);
+            query = query.Where(v => v.Numrub == filtros.FilRubro.Value);
         }
 
-        if (filtros.Numsub.HasValue)
+        if (filtros.FilSubRub.HasValue)
         {
-            query = query.Where(v => v.Numsub == filtros.Numsub.Value);
+            query = query.Where(v => v.Numsub == filtros.FilSubRub.Value);
         }
 
-        if (filtros.Numtim.HasValue)
+        if (filtros.FilTipMov.HasValue)
         {
-            query = query.Where(v => v.Numtim == filtros.Numtim.Value);
+            query = query.Where(v => v.Numtim == filtros.FilTipMov.Value);
         }
 
         return query;
@@ -201,21 +184,21 @@ public partial class EstadisticasMovService
         {
             EstadisticasMovDimension.Cuenta => query.Where(v => v.Nomcta != null),
             EstadisticasMovDimension.Comprobante => query.Where(v => v.Nomcta != null),
-            EstadisticasMovDimension.Cliente => query.Where(v => v.Nompro != null),
+            EstadisticasMovDimension.Clientes => query.Where(v => v.Nompro != null),
             EstadisticasMovDimension.Proveedor => query.Where(v => v.Nompro != null),
-            EstadisticasMovDimension.Articulo => query.Where(v => v.Desart != null),
-            EstadisticasMovDimension.Rubros => query.Where(v => v.Nomrub != null),
+            EstadisticasMovDimension.Articulos => query.Where(v => v.Desart != null),
+            EstadisticasMovDimension.Rubro => query.Where(v => v.Nomrub != null),
             EstadisticasMovDimension.Subrubro => query.Where(v => v.Nomsub != null),
-            EstadisticasMovDimension.TipoDeArticulo => query.Where(v => v.Nomtim != null),
+            EstadisticasMovDimension.TipoItem => query.Where(v => v.Nomtim != null),
             EstadisticasMovDimension.Zona => query.Where(v => v.Nomzon != null),
             EstadisticasMovDimension.Localidad => query.Where(v => v.Nomloc != null),
             EstadisticasMovDimension.Actividad => query.Where(v => v.Nomact != null),
-            EstadisticasMovDimension.Forma => query.Where(v => v.Nomfor != null),
+            EstadisticasMovDimension.FormaPago => query.Where(v => v.Nomfor != null),
             EstadisticasMovDimension.Vendedor => query.Where(v => v.Nomven != null),
-            EstadisticasMovDimension.ResponsablDoIva => query.Where(v => v.Nomres != null),
+            EstadisticasMovDimension.Responsabilidad => query.Where(v => v.Nomres != null),
             EstadisticasMovDimension.Sucursal => query.Where(v => v.Nomsuc != null),
-            EstadisticasMovDimension.Departamento => query.Where(v => v.Nomdep != null),
-            EstadisticasMovDimension.Marca => query.Where(v => v.Nommar != null),
+            EstadisticasMovDimension.Deposito => query.Where(v => v.Nomdep != null),
+            EstadisticasMovDimension.Marcas => query.Where(v => v.Nommar != null),
             EstadisticasMovDimension.Modelo => query.Where(v => v.Nommod != null),
             EstadisticasMovDimension.Moneda => query.Where(v => v.Nommon != null),
             _ => query
@@ -230,12 +213,12 @@ public partial class EstadisticasMovService
     {
         // Both ends must be set for a date range; with only one end set, the subtitle still says
         // all history even though the query is filtered.
-        if (!filtros.FechaDesde.HasValue || !filtros.FechaHasta.HasValue)
+        if (!filtros.FilFechaDesde.HasValue || !filtros.FilFechaHasta.HasValue)
         {
             return "Desde el inicio de la historia hasta la fecha.";
         }
 
-        return $"Desde {filtros.FechaDesde.Value:dd/MM/yyyy} hasta {filtros.FechaHasta.Value:dd/MM/yyyy}";
+        return $"Desde {filtros.FilFechaDesde.Value:dd/MM/yyyy} hasta {filtros.FilFechaHasta.Value:dd/MM/yyyy}";
     }
 
     /// <summary>
@@ -247,21 +230,21 @@ public partial class EstadisticasMovService
         {
             EstadisticasMovDimension.Cuenta => mov.Numcta.ToString(),
             EstadisticasMovDimension.Comprobante => mov.Nomcta,
-            EstadisticasMovDimension.Cliente => mov.Numpro.ToString(),
+            EstadisticasMovDimension.Clientes => mov.Numpro.ToString(),
             EstadisticasMovDimension.Proveedor => mov.Numpro.ToString(),
-            EstadisticasMovDimension.Articulo => mov.Codart.Trim(),
-            EstadisticasMovDimension.Rubros => mov.Numrub.ToString(),
+            EstadisticasMovDimension.Articulos => mov.Codart.Trim(),
+            EstadisticasMovDimension.Rubro => mov.Numrub.ToString(),
             EstadisticasMovDimension.Subrubro => mov.Numsub?.ToString(),
-            EstadisticasMovDimension.TipoDeArticulo => mov.Numtim?.ToString(),
+            EstadisticasMovDimension.TipoItem => mov.Numtim?.ToString(),
             EstadisticasMovDimension.Zona => mov.Numzon?.ToString(),
             EstadisticasMovDimension.Localidad => mov.Numloc?.ToString(),
             EstadisticasMovDimension.Actividad => mov.Numact?.ToString(),
-            EstadisticasMovDimension.Forma => mov.Numfor?.ToString(),
+            EstadisticasMovDimension.FormaPago => mov.Numfor?.ToString(),
             EstadisticasMovDimension.Vendedor => mov.Numven?.ToString(),
-            EstadisticasMovDimension.ResponsablDoIva => mov.Numres?.ToString(),
+            EstadisticasMovDimension.Responsabilidad => mov.Numres?.ToString(),
             EstadisticasMovDimension.Sucursal => mov.Numsuc.ToString(),
-            EstadisticasMovDimension.Departamento => mov.Numdep?.ToString(),
-            EstadisticasMovDimension.Marca => mov.Nummar?.ToString(),
+            EstadisticasMovDimension.Deposito => mov.Numdep?.ToString(),
+            EstadisticasMovDimension.Marcas => mov.Nummar?.ToString(),
             EstadisticasMovDimension.Modelo => mov.Nummod?.ToString(),
             EstadisticasMovDimension.Moneda => mov.Nummon.ToString(),
             _ => null
@@ -272,16 +255,16 @@ public partial class EstadisticasMovService
         {
             EstadisticasMovDimension.Cuenta => mov.Nomcta?.Trim() ?? "Sin datos",
             EstadisticasMovDimension.Comprobante => mov.Nomcta?.Trim() ?? "Sin datos",
-            EstadisticasMovDimension.Cliente => mov.Nompro?.Trim()
+            EstadisticasMovDimension.Clientes => mov.Nompro?.Trim()
                            ?? "Sin datos",
             EstadisticasMovDimension.Proveedor => mov.Nompro?.Trim()
                              ?? "Sin datos",
-            EstadisticasMovDimension.Articulo => mov.Desart?.Trim()
+            EstadisticasMovDimension.Articulos => mov.Desart?.Trim()
                              ?? "Sin datos",
-            EstadisticasMovDimension.Rubros => mov.Nomrub?.Trim()
+            EstadisticasMovDimension.Rubro => mov.Nomrub?.Trim()
                           ?? "Sin datos",
             EstadisticasMovDimension.Subrubro => mov.Nomsub?.Trim() ?? "Sin datos",
-            EstadisticasMovDimension.TipoDeArticulo => mov.Nomtim?.Trim()
+            EstadisticasMovDimension.TipoItem => mov.Nomtim?.Trim()
                            ?? "Sin datos",
             EstadisticasMovDimension.Zona => mov.Nomzon?.Trim()
                        ?? "Sin datos",
@@ -289,16 +272,16 @@ public partial class EstadisticasMovService
                             ?? "Sin datos",
             EstadisticasMovDimension.Actividad => mov.Nomact?.Trim()
                             ?? "Sin datos",
-            EstadisticasMovDimension.Forma => mov.Nomfor?.Trim()
+            EstadisticasMovDimension.FormaPago => mov.Nomfor?.Trim()
                          ?? "Sin datos",
             EstadisticasMovDimension.Vendedor => mov.Nomven?.Trim()
                            ?? "Sin datos",
-            EstadisticasMovDimension.ResponsablDoIva => mov.Nomres?.Trim(),
+            EstadisticasMovDimension.Responsabilidad => mov.Nomres?.Trim(),
             EstadisticasMovDimension.Sucursal => mov.Nomsuc?.Trim()
                             ?? "Sin datos",
-            EstadisticasMovDimension.Departamento => mov.Nomdep?.Trim()
+            EstadisticasMovDimension.Deposito => mov.Nomdep?.Trim()
                                ?? "Sin datos",
-            EstadisticasMovDimension.Marca => mov.Nommar?.Trim()
+            EstadisticasMovDimension.Marcas => mov.Nommar?.Trim()
                           ?? "Sin datos",
             EstadisticasMovDimension.Modelo => mov.Nommod?.Trim()
                           ?? "Sin datos",
@@ -334,9 +317,9 @@ public partial class EstadisticasMovService
     /// Neto or Total, with null counting as 0.
     /// </summary>
     private static decimal ValorGestor(MovProjection mov, EstadisticasMovValorMetrica valorMetrica) =>
-        valorMetrica == EstadisticasMovValorMetrica.Cantid
+        valorMetrica == EstadisticasMovValorMetrica.Cantidad
             ? 1m
-            : valorMetrica == EstadisticasMovValorMetrica.CanNeto
+            : valorMetrica == EstadisticasMovValorMetrica.VentaNetaConIva
                 ? (decimal)(mov.Neto ?? 0)
                 : (decimal)(mov.Total ?? 0);
 
@@ -347,8 +330,8 @@ public partial class EstadisticasMovService
     private static decimal MontoAgregado(List<MovProjection> movs, EstadisticasMovValorMetrica valorMetrica) =>
         valorMetrica switch
         {
-            EstadisticasMovValorMetrica.Cantid => movs.Sum(m => ValorCantidad(m)),
-            EstadisticasMovValorMetrica.CanNeto => movs.Sum(m => (decimal)(m.Neto ?? 0)),
+            EstadisticasMovValorMetrica.Cantidad => movs.Sum(m => ValorCantidad(m)),
+            EstadisticasMovValorMetrica.VentaNetaConIva => movs.Sum(m => (decimal)(m.Neto ?? 0)),
             _ => movs.Sum(m => (decimal)(m.Total ?? 0))
         };
 

@@ -7,7 +7,26 @@ namespace QuataTia.DTOs.Estadisticas.Mov
     {
         Clientes,
         Articulos,
-        Marcas
+        Marcas,
+        // No source gives numbers for the dimensions below: next free values, in the order the service's switches list them.
+        Cuenta,
+        Comprobante,
+        Categoria,
+        Localidad,
+        Proveedor,
+        Zona,
+        Actividad,
+        FormaPago,
+        Moneda,
+        Vendedor,
+        Montador,
+        Rubro,
+        Subrubro,
+        TipoItem,
+        Responsabilidad,
+        Sucursal,
+        Deposito,
+        Modelo
     }
 
     /// <summary>
@@ -24,7 +43,10 @@ namespace QuataTia.DTOs.Estadisticas.Mov
     {
         Total,
         Comprobantes,
-        Cantidad
+        Cantidad,
+        // No source gives numbers for these: next free values.
+        VentaNetaConIva,
+        Movimientos
     }
 
     /// <summary>
@@ -75,6 +97,9 @@ namespace QuataTia.DTOs.Estadisticas.Mov
         public short? FilVenAte { get; set; }
         public DateTime? FilFechaDesde { get; set; }
         public DateTime? FilFechaHasta { get; set; }
+        public string? Descom { get; set; }
+        public int? Numfor { get; set; }
+        public int? Nummon { get; set; }
 
         /// <summary>
         /// Ofi* flags and values are further options; OfiContab and OfiReales default to true, so
