@@ -22,7 +22,7 @@ public partial class EstadisticasMovService : ServiceErrorBase, IEstadisticasMov
         // query unfiltered.
         return dim switch
         {
-            EstadisticasMovDimension.Cuenta        => query.Where(v => v.Numcta.ToString() == id),
+            EstadisticasMovDimension.Clientes        => query.Where(v => v.Numcta.ToString() == id),
             EstadisticasMovDimension.Categoria     => query.Where(v => v.Numcat.ToString() == id),
             EstadisticasMovDimension.Localidad     => query.Where(v => v.Numloc.ToString() == id),
             EstadisticasMovDimension.Proveedor     => query.Where(v => v.Numpro.ToString() == id),
@@ -55,7 +55,7 @@ public partial class EstadisticasMovService : ServiceErrorBase, IEstadisticasMov
     {
         return dim switch
         {
-            EstadisticasMovDimension.Cuenta
+            EstadisticasMovDimension.Clientes
                 or EstadisticasMovDimension.Vendedor
                 or EstadisticasMovDimension.Montador
                 or EstadisticasMovDimension.Rubro

@@ -102,7 +102,7 @@ public partial class EstadisticasMovService : ServiceErrorBase, IEstadisticasMov
             // Per-row movement detail exists only for the Movimientos metric when grouping by
             // Cuenta or Comprobante.
             var conMovimientos = request.ValorMetrica == EstadisticasMovValorMetrica.Movimientos
-                && (request.Dimension == EstadisticasMovDimension.Cuenta
+                && (request.Dimension == EstadisticasMovDimension.Clientes
                     || request.Dimension == EstadisticasMovDimension.Comprobante);
 
             // The monthly mode builds its own response and skips ranking, totals and percentages.

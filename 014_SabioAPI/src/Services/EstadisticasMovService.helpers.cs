@@ -19,15 +19,15 @@ public partial class EstadisticasMovService
         // Grouping by Cuenta lists one entry per voucher header. Grouping by Comprobante lists one
         // entry per account name. Any other dimension gives an empty list.
         var resultado = movs
-            .Where(m => dimension == EstadisticasMovDimension.Cuenta || dimension == EstadisticasMovDimension.Comprobante)
-            .GroupBy(m => dimension == EstadisticasMovDimension.Cuenta
+            .Where(m => dimension == EstadisticasMovDimension.Clientes || dimension == EstadisticasMovDimension.Comprobante)
+            .GroupBy(m => dimension == EstadisticasMovDimension.Clientes
                 ? CabeceraComprobante(m)
                 : m.Nomcta?.Trim() ?? string.Empty)
             .Select(g =>
             {
                 return new EstadisticasMovMovimientoDimensionDTO
                 {
-                    Detalle = dimension == EstadisticasMovDimension.Cuenta
+                    Detalle = dimension == EstadisticasMovDimension.Clientes
                         ? CabeceraComprobante(g.First())
                         : g.First().Nomcta?.Trim() ?? "Sin datos",
                     Monto = g.Sum(m => MontoMovimiento(m, valorMetrica)),
@@ -182,9 +182,8 @@ public partial class EstadisticasMovService
         // fallback.
         return dimension switch
         {
-            EstadisticasMovDimension.Cuenta => query.Where(v => v.Nomcta != null),
+            EstadisticasMovDimension.Clientes => query.Where(v => v.Nomcta != null),
             EstadisticasMovDimension.Comprobante => query.Where(v => v.Nomcta != null),
-            EstadisticasMovDimension.Clientes => query.Where(v => v.Nompro != null),
             EstadisticasMovDimension.Proveedor => query.Where(v => v.Nompro != null),
             EstadisticasMovDimension.Articulos => query.Where(v => v.Desart != null),
             EstadisticasMovDimension.Rubro => query.Where(v => v.Nomrub != null),
@@ -228,9 +227,8 @@ public partial class EstadisticasMovService
     private static string? ClaveDimension(MovProjection mov, EstadisticasMovDimension dimension) =>
         dimension switch
         {
-            EstadisticasMovDimension.Cuenta => mov.Numcta.ToString(),
+            EstadisticasMovDimension.Clientes => mov.Numcta.ToString(),
             EstadisticasMovDimension.Comprobante => mov.Nomcta,
-            EstadisticasMovDimension.Clientes => mov.Numpro.ToString(),
             EstadisticasMovDimension.Proveedor => mov.Numpro.ToString(),
             EstadisticasMovDimension.Articulos => mov.Codart.Trim(),
             EstadisticasMovDimension.Rubro => mov.Numrub.ToString(),
@@ -253,10 +251,8 @@ public partial class EstadisticasMovService
     private static string NombreDimension(MovProjection mov, EstadisticasMovDimension dimension) =>
         dimension switch
         {
-            EstadisticasMovDimension.Cuenta => mov.Nomcta?.Trim() ?? "Sin datos",
+            EstadisticasMovDimension.Clientes => mov.Nomcta?.Trim() ?? "Sin datos",
             EstadisticasMovDimension.Comprobante => mov.Nomcta?.Trim() ?? "Sin datos",
-            EstadisticasMovDimension.Clientes => mov.Nompro?.Trim()
-                           ?? "Sin datos",
             EstadisticasMovDimension.Proveedor => mov.Nompro?.Trim()
                              ?? "Sin datos",
             EstadisticasMovDimension.Articulos => mov.Desart?.Trim()

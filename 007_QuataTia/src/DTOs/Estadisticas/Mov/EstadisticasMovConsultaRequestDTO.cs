@@ -9,7 +9,6 @@ namespace QuataTia.DTOs.Estadisticas.Mov
         Articulos,
         Marcas,
         // No source gives numbers for the dimensions below: next free values, in the order the service's switches list them.
-        Cuenta,
         Comprobante,
         Categoria,
         Localidad,
