@@ -9,7 +9,7 @@ using System.Globalization;
 namespace SabioAPI.Services
 {
     /// <summary>
-    /// Estadísticas sobre movimientos históricos de ventas (<c>gen_movimi</c>): consulta agregada
+    /// Estadísticas sobre movimientos históricos de ventas (<c>V_ESTADISMOV_1</c>): consulta agregada
     /// por dimensión (totalizada o mensualizada), detalle de líneas por grupo, opciones de filtro
     /// y ranking de artículos vendidos.
     /// </summary>
