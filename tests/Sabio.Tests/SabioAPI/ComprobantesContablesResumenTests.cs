@@ -53,7 +53,7 @@ public class ComprobantesContablesResumenTests
             },
         });
         var fabrica = new Fabrica(conexion);
-        return (new ComprobantesContablesService(fabrica, config, percepciones, http), fabrica);
+        return (new ComprobantesContablesService(fabrica, config, percepciones, http, null!), fabrica);
     }
 
     private static GrabarVenComRequest Venta(decimal pordes) => new()

@@ -1,3 +1,4 @@
+using BE_Comprobantes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.CobrosPagos;
@@ -7,20 +8,22 @@ using QuataTia.DTOs.Configuration;
 
 namespace SabioAPI.Services.Domain;
 
-public partial class ComprobantesContablesService
+public partial class ComprobantesContablesService : IComprobantesContablesService
 {
     private readonly ISabioDbContextFactory _dbFactory;
     private readonly ISistemaConfigService _sistemaConfig;
     private readonly IPercepcionesService _percepciones;
     private readonly IHttpContextAccessor _httpContextAccessor;
+    private readonly IEntornoManager _entornoManager;
 
     public ComprobantesContablesService(ISabioDbContextFactory dbFactory, ISistemaConfigService sistemaConfig,
-        IPercepcionesService percepciones, IHttpContextAccessor httpContextAccessor)
+        IPercepcionesService percepciones, IHttpContextAccessor httpContextAccessor, IEntornoManager entornoManager)
     {
         _dbFactory = dbFactory;
         _sistemaConfig = sistemaConfig;
         _percepciones = percepciones;
         _httpContextAccessor = httpContextAccessor;
+        _entornoManager = entornoManager;
     }
 
     /// <summary>La empresa de la sesión, en minúsculas; vacía sin sesión.</summary>
@@ -156,5 +159,146 @@ public partial class ComprobantesContablesService
             AdmiteTarjetas = imputaciones.Contains((short)FuncionesComunes.EImputaciones.iTarjetas),
             AdmiteTransferencias = imputaciones.Contains((short)FuncionesComunes.EImputaciones.TRANSFERENCIAS),
         };
+    }
+    /// <summary>
+    /// Las líneas que salen de un renglón no contable (<c>NumintOrigen</c>) no pueden llevar más que lo que a ese
+    /// renglón le queda pendiente (el mismo corte que hace el motor al grabar, ObtenerSaldoLineaNoc). No toca el
+    /// stock; null si todo está bien.
+    /// </summary>
+    public async Task<string> ValidarLineasPantallaVenComAsync(GrabarVenComRequest request)
+    {
+        var alias = Alias;
+        var porOrigen = request.Lineas.Where(l => l.NumintOrigen > 0).GroupBy(l => l.NumintOrigen)
+            .ToDictionary(g => g.Key, g => (Cantidad: g.Sum(l => l.Cantid), Codart: (g.First().Codart ?? string.Empty).Trim()));
+        if (porOrigen.Count == 0 || string.IsNullOrEmpty(alias)) return null;
+
+        await using var db = _dbFactory.CreateDbContext(alias);
+        var saldos = await Comprobantes.SaldoOrigenReglaHelper.SaldosNoContablesAsync(db, porOrigen.Keys, request.CodigoComprobante);
+        foreach (var (numint, linea) in porOrigen)
+        {
+            decimal pendiente = saldos.GetValueOrDefault(numint);
+            if (pendiente - linea.Cantidad < 0m)
+                return $"La cantidad {linea.Cantidad:0.####} de {linea.Codart} supera lo pendiente ({pendiente:0.####}) del renglón de origen {numint}.";
+        }
+        return null;
+    }
+
+    /// <summary>Graba la venta con el motor de comprobantes (BEComproCon) sobre el entorno de la sesión.</summary>
+    public Task<GrabarVenComResponse> GrabarComprobanteVentaAsync(GrabarVenComRequest request) => GrabarVentaAsync(request, null);
+
+    /// <summary>
+    /// El motor graba con su propia conexión y su propia transacción, no con la de <paramref name="db"/>:
+    /// <paramref name="antesDelCae"/> recibe el asiento una vez grabado.
+    /// </summary>
+    public Task<GrabarVenComResponse> GrabarComprobanteVentaEnTransralsaRensync(GrabarVenComRequest request, SabioDbContext.SabioDbContext db, Func<int, Task>? antesDelCae = null)
+        => GrabarVentaAsync(request, antesDelCae);
+
+    private async Task<GrabarVenComResponse> GrabarVentaAsync(GrabarVenComRequest request, Func<int, Task>? antesDelCae)
+    {
+        var http = _httpContextAccessor.HttpContext;
+        var entorno = http == null ? null : await _entornoManager.ObtenerEntornoAsync(http);
+        if (entorno == null)
+            return new GrabarVenComResponse { Success = false, Error = new ErrorModelDTO { Detail = "Inicie sesión.", StatusCode = 401 } };
+        // Las transferencias van en filas del motor cuyas columnas no tienen nombre a la vista: no se pasan a medias.
+        if (request.Transferencias?.Count > 0)
+        {
+            var r = new GrabarVenComResponse { Success = false, Error = new ErrorModelDTO { Detail = "El motor no recibe transferencias desde la API.", StatusCode = 400 } };
+            r.ErroresCampos.Add(new() { Campo = "transferencias", Mensaje = r.Error.Detail, Tab = "pago" });
+            return r;
+        }
+
+        var cab = request.Cabecera ?? new GrabarVenComCabeceraDTO();
+        var co = new BEComproCon(entorno) { Codigo = (request.CodigoComprobante ?? string.Empty).Trim() };
+        if (co.Codigo == "")
+            return new GrabarVenComResponse { Success = false, Error = new ErrorModelDTO { Detail = $"El comprobante '{request.CodigoComprobante}' no existe.", StatusCode = 404 } };
+        co.NroCtaCte = cab.Cuenta > 0 ? cab.Cuenta : request.Cuenta;
+        if (cab.Talonario > 0) co.SetTalonario(cab.TalonarioLetra, 0, cab.Talonario);
+        co.Cab.FECHA_ = cab.Fecha == default ? DateTime.Today : cab.Fecha.Date;
+        co.Cab.FECVEN_ = cab.Fecven == default ? co.Cab.FECHA_ : cab.Fecven.Date;
+        co.Cab.MONEDA_ = cab.Moneda > 0 ? (short)cab.Moneda : co.MonedaXDefecto;
+        co.Cab.TASA_ = cab.Tasa > 0 ? cab.Tasa : 1m;
+        co.Cab.FORPAG_ = (short)cab.Forpag;
+        co.Cab.LISPRE_ = cab.Lispre;
+        co.Cab.OBSERV_ = cab.Obsolmedorn ?? string.Empty;
+        co.MV.VENDED_ = cab.Vendedor;
+        if (cab.Deposito > 0) co.Asi.DEPOSI_ = cab.Deposito;
+        co.TurnoCaja = cab.TurnoCaja;
+        foreach (var l in request.Lineas)
+        {
+            // El precio va como lo muestra el comprobante: sin IVA si lo discrimina, con IVA si no.
+            decimal preuni = l.DiscriminaIva == co.DiscrIVA() || l.Iva <= 0 ? l.Preuni
+                : co.DiscrIVA() ? l.Preuni / (1m + l.Iva / 100m) : l.Preuni * (1m + l.Iva / 100m);
+            co.AddArt((l.Codart ?? string.Empty).Trim(), l.Cantid, preuni, l.Iva, l.Descue, l.Descri ?? string.Empty, l.Impint,
+                APresen: l.Presen, nLisPre: l.Lispre > 0 ? l.Lispre : cab.Lispre, ACenCos: l.Cencos > 0 ? l.Cencos : (short)Math.Max(1, cab.Cencos));
+        }
+        foreach (var c in request.CuponesTarjeta ?? new())
+            co.AddCup(c.Tarjeta, c.Monto, c.NumeroCupon ?? string.Empty, "", c.TipoPago, c.Titular ?? string.Empty);
+        co.CalcTot();
+
+        string error = string.Empty;
+        if (request.SoloControlar)
+        {
+            bool valido = co.ValidarGrabacion(ref error);
+            return new GrabarVenComResponse { Success = valido, Total = co.Cab.TOTAL_, ErroresValidacion = valido ? new() : new() { error } };
+        }
+        int asiento = co.Grabar(ref error);
+        if (asiento <= 0)
+            return new GrabarVenComResponse { Success = false, Error = new ErrorModelDTO { Detail = error, StatusCode = 400 }, ErroresValidacion = new() { error } };
+        if (antesDelCae != null) await antesDelCae(asiento);
+        string cae = (co.Cab.NROCAE_ ?? string.Empty).Trim();
+        return new GrabarVenComResponse
+        {
+            Success = true, NumeroAsiento = asiento, Nrocom = (co.Cab.NROCOM_ ?? string.Empty).Trim(), Total = co.Cab.TOTAL_,
+            Cae = cae, CaeVencimiento = cae.Length > 0 ? co.Cab.FECCAE_ : null,
+        };
+    }
+
+    /// <summary>
+    /// Graba el cobro o pago con el motor de comprobantes (BEComproCon): efectivo, cupones y las aplicaciones a
+    /// los comprobantes de la cuenta. Los cheques, transferencias, cuentas contables y descuentos por línea van en
+    /// filas del motor cuyas columnas no tienen nombre a la vista, y el comprobante no se graba a medias.
+    /// </summary>
+    public async Task<GrabarComprobanteContableResponseDTO> GrabarComprobanteContableAsync(ComprobanteContableRequestDTO dto)
+    {
+        var http = _httpContextAccessor.HttpContext;
+        var entorno = http == null ? null : await _entornoManager.ObtenerEntornoAsync(http);
+        if (entorno == null)
+            return new GrabarComprobanteContableResponseDTO { Success = false, Error = new ErrorModelDTO { Detail = "Inicie sesión.", StatusCode = 401 } };
+        if (dto.ChequesPropios.Count + dto.ChequesTerceros.Count + dto.Transferencias.Count + dto.CuentasContables.Count + dto.Descuentos.Count > 0)
+            return new GrabarComprobanteContableResponseDTO { Success = false, Error = new ErrorModelDTO { Detail = "El motor no recibe cheques, transferencias, cuentas contables ni descuentos por línea desde la API.", StatusCode = 400 } };
+
+        var co = new BEComproCon(entorno) { Codigo = (dto.CodigoComprobante ?? string.Empty).Trim() };
+        if (co.Codigo == "")
+            return new GrabarComprobanteContableResponseDTO { Success = false, Error = new ErrorModelDTO { Detail = $"El comprobante '{dto.CodigoComprobante}' no existe.", StatusCode = 404 } };
+        co.NroCtaCte = dto.Cuenta;
+        co.Cab.FECHA_ = dto.Fecha == default ? DateTime.Today : dto.Fecha.Date;
+        co.Cab.FECVEN_ = co.Cab.FECHA_;
+        co.Cab.MONEDA_ = dto.Moneda > 0 ? (short)dto.Moneda : co.MonedaXDefecto;
+        co.Cab.TASA_ = dto.Tasa > 0 ? dto.Tasa : 1m;
+        co.Cab.OBSERV_ = dto.Obsolmedorn ?? string.Empty;
+        co.MV.VENDED_ = dto.Vendedor;
+        co.TurnoCaja = dto.TurnoCaja;
+        co.Descuento = dto.Descuento;
+        co.Recargo = dto.Recargo;
+        foreach (var e in dto.Efectivo)
+            co.AddEfe(e.CuentaCaja, e.Monto, (short)(e.Moneda > 0 ? e.Moneda : 1), e.Tasa > 0 ? e.Tasa : 1m, 0, dto.TurnoCaja);
+        foreach (var c in dto.CuponesTarjeta)
+            co.AddCup(c.Tarjeta, c.Monto, c.NumeroCupon ?? string.Empty, "", c.TipoPago, c.Titular ?? string.Empty);
+        // GrabarAplicaciones toma las filas con DESTIN_ > 0 y MONTO_ > 0 y graba APL_DESTININT / APL_MONTO.
+        var aplicaciones = co.DtApli();
+        foreach (var a in dto.Aplicaciones.Where(a => a.Asient > 0 && a.Aplica > 0))
+        {
+            var fila = aplicaciones.NewRow();
+            fila["DESTIN_"] = fila["APL_DESTININT"] = a.Asient;
+            fila["MONTO_"] = fila["APL_MONTO"] = a.Aplica;
+            aplicaciones.Rows.Add(fila);
+        }
+        co.CalcTot();
+
+        string error = string.Empty;
+        int asiento = co.Grabar(ref error);
+        if (asiento <= 0)
+            return new GrabarComprobanteContableResponseDTO { Success = false, Error = new ErrorModelDTO { Detail = error, StatusCode = 400 } };
+        return new GrabarComprobanteContableResponseDTO { Success = true, NumeroAsiento = asiento, NroComprobante = (co.Cab.NROCOM_ ?? string.Empty).Trim() };
     }
 }
