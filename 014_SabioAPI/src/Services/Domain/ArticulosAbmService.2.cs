@@ -215,7 +215,7 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
         var desc = await db.Articulos
             .AsNoTracking()
             .Where(a => a.Codigo == codart || filas.Select(f => f.Acom).Contains(a.Codigo))
-            .ToDictionaryAsync(a => a.Codigo, a => a.Desc);
+            .ToDictionaryAsync(a => a.Codigo, a => a.Descri);
 
         var lista = new List<ArticuloABMComponenteEdicionDTO>();
         // Fila virtual de la cabecera: el precio final incluye impositiva e impuesto interno.

@@ -27,7 +27,7 @@ namespace SabioAPI.Services.Domain
                 .ThenBy(a => a.Numero)
                 .ToListAsync(ct);
             var valores = await db.Atributos_Articulos
-                .Where(a => a.Codigo == art.Codigo)
+                .Where(a => a.Codart == art.Codigo)
                 .ToDictionaryAsync(a => a.Atributo, ct);
             var opciones = await db.Atributos_Opciones
                 .OrderBy(o => o.Numero)
@@ -38,7 +38,7 @@ namespace SabioAPI.Services.Domain
                 .Where(a => !a.Baja)
                 .Select(a => new { a.Atributo, a.Valor })
                 .ToListAsync(ct);
-            return new QuataTia.DTOs.Articulos.ArticuloABMAtributosDTO(art.Codigo, art.Nombre ?? "",
+            return new QuataTia.DTOs.Articulos.ArticuloABMAtributosDTO(art.Codigo, art.Descri ?? "",
                 [.. definiciones
                 .Select(d =>
                 {
