@@ -38,7 +38,7 @@ public class ArticuloABMFichaDTO
     public int Marca { get; set; }
     public decimal? Mermas { get; set; }
     public int Modelo { get; set; }
-    public int Moneda { get; set; }
+    public short Moneda { get; set; }
     public bool Muelis { get; set; }
     public bool Muestk { get; set; }
     public int? NivelDestacado { get; set; }
@@ -65,7 +65,7 @@ public class ArticuloABMFichaDTO
     public string Strbon { get; set; } = string.Empty;
     public string Struti { get; set; } = string.Empty;
     public short Subrub { get; set; }
-    public int Tipcom { get; set; }
+    public short Tipcom { get; set; }
     public short Tipmov { get; set; }
     public short Tippro { get; set; }
     public int Ubicac { get; set; }

@@ -5,19 +5,19 @@ public class ArticuloABMListaEdicionDTO
     public decimal Bonifi { get; set; }
     public string Codigo { get; set; } = string.Empty;
     public string CodigoLista { get; set; } = string.Empty;
-    public int Comisi { get; set; }
-    public int Cosrep { get; set; }
+    public decimal? Comisi { get; set; }
+    public decimal Cosrep { get; set; }
     public DateTime Fecvig { get; set; }
     public decimal Iva { get; set; }
     public short Lista { get; set; }
     public string ListaNombre { get; set; } = string.Empty;
-    public int Maxbon { get; set; }
+    public decimal? Maxbon { get; set; }
     public string Nombre { get; set; } = string.Empty;
     public int Numero { get; set; }
-    public int Poruti { get; set; }
+    public decimal Poruti { get; set; }
     public decimal Precio { get; set; }
     public decimal PrecioConIva { get; set; }
-    public int Prelis { get; set; }
+    public decimal Prelis { get; set; }
     public string Strbon { get; set; } = string.Empty;
     public string Struti { get; set; } = string.Empty;
     public string Vigencia { get; set; } = string.Empty;

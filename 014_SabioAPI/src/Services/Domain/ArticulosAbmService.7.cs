@@ -43,7 +43,7 @@ namespace SabioAPI.Services.Domain
             foreach (ArticuloLoteFila fila in filas)
             {
                 string codigo = fila.Codigo.Trim();
-                void Rechazar(string motivo) => resultado.Errores.Add($"{codigo}: {motivo}");
+                void Rechazar(string motivo) => resultado.Fallas.Add($"{codigo}: {motivo}");
 
                 if (fila.Modelo != null)
                 {
