@@ -24,7 +24,7 @@ public class ArticuloABMAtributoEdicionDTO
     public string ObsolmedornGrupo { get; set; } = string.Empty;
     public string Obsolmedornes { get; set; } = string.Empty;
     public int Opcion { get; set; }
-    public List<object> Opciones { get; set; } = new();
+    public List<ArticuloABMOpcionDTO> Opciones { get; set; } = new();
     public int Orden { get; set; }
     public int Rubro { get; set; }
     public string Subrub { get; set; } = string.Empty;

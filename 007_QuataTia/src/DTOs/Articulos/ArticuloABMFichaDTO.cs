@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.Articulos;
 public class ArticuloABMFichaDTO
 {
     public List<ArticuloABMAplicacionEdicionDTO> Aplicaciones { get; set; } = new();
-    public string Atributos { get; set; } = string.Empty;
+    public List<ArticuloABMAtributoEdicionDTO> Atributos { get; set; } = new();
     public decimal Bonifi { get; set; }
     public bool Calcan { get; set; }
     public decimal? Cantid { get; set; }

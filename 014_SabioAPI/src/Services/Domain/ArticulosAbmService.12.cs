@@ -39,7 +39,7 @@ namespace SabioAPI.Services.Domain
                 // DTO's option list, or from Valor if that list has no match.
                 if (tipo == TipoAtributoCombo && opcion < 0)
                 {
-                    var textoOpcion = n.Opciones.FirstOrDefault(o => o.Opcion == opcion)?.Nombre ?? n.Valor ?? "";
+                    var textoOpcion = n.Opciones.FirstOrDefault(o => o.Numero == opcion)?.Nombre ?? n.Valor ?? "";
                     var textoNormalizado = textoOpcion.Trim();
                     // Blank or whitespace-only text stores option 0 rather than creating an empty
                     // option.
@@ -57,7 +57,7 @@ namespace SabioAPI.Services.Domain
                 {
                     // Opcion guardada como Atributos_Opciones.Numero (PK única).
                     valor = opciones.FirstOrDefault(o => o.Numero == opcion)?.Valor
-                        ?? n.Opciones.FirstOrDefault(o => o.Opcion == opcion)?.Nombre
+                        ?? n.Opciones.FirstOrDefault(o => o.Numero == opcion)?.Nombre
                         ?? n.Valor;
                 }
                 else if (tipo == TipoAtributoTexto && opciones.Any(o => o.Atributo == n.Atributo))

@@ -36,5 +36,41 @@ namespace SabioAPI.Services.Domain
             var usuario = UsuarioNombre();
             return ArticulosListadoPdfBuilder.Generar(filas, string.Empty, string.IsNullOrWhiteSpace(usuario) ? string.Empty : $"Usuario: {usuario}");
         }
+    
+        /// <summary>
+        /// Una tanda de la planilla, grabada con AltaArticulosLoteAsync con el permiso de precios, el
+        /// bloqueo BLOQARTICU y los permisos de alta/modificación del caso de uso como rótulo del log.
+        /// El permiso de alta lo pide antes el llamador (SinPermisoAltaAsync).
+        /// </summary>
+        public async Task<LoteResultado> GrabarTandaAsync(IReadOnlyList<ArticuloLoteFila> filas, LoteEstado estado,
+            CancellationToken cancellationToken = default)
+        {
+            var resultado = new LoteResultado();
+            var alias = TryGetAlias();
+            if (string.IsNullOrEmpty(alias))
+            {
+                resultado.Error = "No se pudo identificar la empresa.";
+                return resultado;
+            }
+            if (filas.Count == 0)
+                return resultado;
+            try
+            {
+                var permisoAlta = await ResolverPermisoAsync(alias, "ALTA", null);
+                var permisoModi = await ResolverPermisoAsync(alias, "MODI", null);
+                var puedePrecios = await _sistemaConfig.TienePermisoAsync(alias, PermisoPrecios);
+                await using var db = _dbFactory.CreateDbContext(alias);
+                resultado = await AltaArticulosLoteAsync(db, filas, estado, puedePrecios, await LeerBloqueoAsync(alias),
+                    permisoAlta, permisoModi, alias, TryGetUsuari(), cancellationToken);
+                await InvalidarListadoAsync(alias);
+            }
+            catch (Exception ex)
+            {
+                Comunes.MyLogger.logger.Error(ex, "ArticulosAbmService.GrabarTandaAsync");
+                resultado.Grabados.Clear();
+                resultado.Error = "No se pudo grabar la tanda de artículos: " + MensajeRaiz(ex);
+            }
+            return resultado;
+        }
     }
 }

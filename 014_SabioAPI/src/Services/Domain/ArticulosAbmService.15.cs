@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Globalization;
 using System.Reflection;
+using Microsoft.EntityFrameworkCore;
 using SabioAPI.Interfaces;
 using SabioDbContext;
 
@@ -45,6 +46,53 @@ namespace SabioAPI.Services.Domain
             if (altas > 0)
                 return $"Alta de {altas:N0} {(altas == 1 ? "artículo" : "artículos")}";
             return $"Cambio de {cambios:N0} {(cambios == 1 ? "artículo" : "artículos")}";
+        }
+    
+        /// <summary>
+        /// La opción del atributo con ese texto (sin distinguir mayúsculas ni espacios extremos); si
+        /// no existe se da de alta y se graba, con el número siguiente (NUMERO es la clave de toda la
+        /// tabla) y el texto recortado al largo de una opción.
+        /// </summary>
+        private async Task<Atributos_OpcionesModel> BuscarOCrearOpcionAtributoAsync(int atributo, string texto)
+        {
+            var valor = texto.Trim();
+            if (valor.Length > LargoOpcionAtributo)
+                valor = valor[..LargoOpcionAtributo];
+            var clave = valor.ToUpper();
+            await using var db = _dbFactory.CreateDbContext(TryGetAlias());
+            var existente = await db.Atributos_Opciones.AsNoTracking()
+                .FirstOrDefaultAsync(o => o.Atributo == atributo && o.Valor != null && o.Valor.Trim().ToUpper() == clave);
+            if (existente != null)
+                return existente;
+            var nueva = new Atributos_OpcionesModel
+            {
+                Numero = (await db.Atributos_Opciones.MaxAsync(o => (int?)o.Numero) ?? 0) + 1,
+                Atributo = atributo,
+                Valor = valor
+            };
+            db.Atributos_Opciones.Add(nueva);
+            await db.SaveChangesAsync();
+            return nueva;
+        }
+    
+        /// <summary>
+        /// Por qué una fila de planilla no puede cambiar el artículo (bloqueo BLOQARTICU, como en
+        /// GuardarAsync): su código cae en el rango Desde-Hasta, su tipo no está entre los liberados y
+        /// cambia código, descripción, tipo de producto, unidad o IVA (la planilla no trae la clave).
+        /// null si puede.
+        /// </summary>
+        private static string? Bloqueado(ArticulosModel anterior, QuataTia.DTOs.Articulos.ArticuloABMFichaDTO ficha,
+            (long Desde, long Hasta, string Clave, List<int> RubrosBloqueados) bloqueo)
+        {
+            var valor = ValLegacy(anterior.Codigo);
+            if (!(bloqueo.Desde > 0 && bloqueo.Hasta > bloqueo.Desde && valor >= bloqueo.Desde && valor <= bloqueo.Hasta)
+                || bloqueo.RubrosBloqueados.Contains(anterior.Tippro))
+                return null;
+            var cambia = anterior.Codigo != ficha.Codigo || (anterior.Descri ?? "") != ficha.Descri || anterior.Tippro != ficha.Tippro
+                || anterior.Unidad != ficha.Unidad || (anterior.Iva ?? 0) != ficha.Iva;
+            return cambia
+                ? $"El código del artículo está bloqueado (códigos {bloqueo.Desde} a {bloqueo.Hasta}): no se pueden cambiar código, descripción, tipo de producto, unidad o IVA."
+                : null;
         }
     }
 }

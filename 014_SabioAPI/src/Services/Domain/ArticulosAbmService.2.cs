@@ -773,7 +773,7 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
     }
 
     // El bloqueo del artículo es un parámetro de instalación (BLOQARTICU).
-    private async Task<(long modCosto, long modArtCompleto, string modModifica, List<int> perfilesBase)> LeerBloqueoAsync(string alias)
+    private async Task<(long Desde, long Hasta, string Clave, List<int> RubrosBloqueados)> LeerBloqueoAsync(string alias)
     {
         var parametros = await _sistemaConfig.GetParametrosAsync(alias);
         // With no BLOQARTICU parameter there is no lock: both numbers are 0, the text is empty and
@@ -790,8 +790,8 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
             .ToList();
 
         return (
-            p.Numer1 ?? 0,
-            p.Numer2 ?? 0,
+            (long)(p.Numer1 ?? 0),
+            (long)(p.Numer2 ?? 0),
             (p.Texto1 ?? string.Empty).Trim(),
             perfilesBase);
     }

@@ -191,7 +191,7 @@ namespace SabioAPI.Services.Domain
                     // permission. For others those rows stay as stored.
                     if (puedePrecios)
                     {
-                        await SincronizarListasAsync(db, entity, ficha.Listas, ficha.ListasQuitadas ?? new List<ArticuloABMListaClaveDTO>(), usuari, permiso);
+                        await GuardarListasPrecioAsync(db, entity, ficha.Listas, ficha.ListasQuitadas ?? new List<ArticuloABMListaClaveDTO>(), usuari, permiso);
                         await SincronizarProveedoresAsync(db, entity.Codigo, ficha.Proveedores);
                     }
 
@@ -200,7 +200,7 @@ namespace SabioAPI.Services.Domain
                     await SincronizarComposicionAsync(db, entity.Codigo, ficha.Escomp ? ficha.Composicion : new List<ArticuloABMComponenteEdicionDTO>());
                     await SincronizarAplicacionesAsync(db, entity.Codigo, ficha.Aplicaciones);
                     await SincronizarFamiliasAsync(db, entity.Codigo, ficha.Familias);
-                    await SincronizarAtributosAsync(db, entity.Codigo, ficha.Atributos);
+                    await GuardarAtributos(db, entity.Codigo, ficha.Atributos);
                     await db.SaveChangesAsync();
                     // The numeric value of the code is capped at int.MaxValue so that casting a
                     // long value to int cannot overflow.

@@ -87,7 +87,7 @@ namespace SabioAPI.Services.Domain
                 var tx = await db.Database.BeginTransactionAsync(cancellationToken);
                 try
                 {
-                    var (altas, cambios) = await ArmarTandaAsync(db, filas, puedePrecios, bloqueo, resultado, cancellationToken);
+                    var (altas, cambios) = await GrabarFilasLoteAsync(db, filas, puedePrecios, bloqueo, resultado, cancellationToken);
                     // Nothing to save: the transaction is rolled back and no version or log entry
                     // is written for an empty batch.
                     if (altas + cambios == 0) { await tx.RollbackAsync(cancellationToken); return; }
@@ -112,6 +112,8 @@ namespace SabioAPI.Services.Domain
                 }
                 finally { if (tx != null) await tx.DisposeAsync(); }
             });
+            // Lo grabado suma al estado del lote, para el título y la versión de la tanda siguiente.
+            if (hecho is { } h) { estado.Altas += h.Altas; estado.Cambios += h.Cambios; estado.Version = h.Version ?? estado.Version; }
             return resultado;
         }
     }
