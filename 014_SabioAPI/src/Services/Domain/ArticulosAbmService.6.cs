@@ -27,7 +27,7 @@ namespace SabioAPI.Services.Domain
                 .ThenBy(a => a.Numero)
                 .ToListAsync(ct);
             var valores = await db.Atributos_Articulos
-                .Where(a => a.Codigo == art.Codigo)
+                .Where(a => a.Codart == art.Codigo)
                 .ToDictionaryAsync(a => a.Atributo, ct);
             var opciones = await db.Atributos_Opciones
                 .OrderBy(o => o.Numero)
@@ -38,7 +38,7 @@ namespace SabioAPI.Services.Domain
                 .Where(a => !a.Baja)
                 .Select(a => new { a.Atributo, a.Valor })
                 .ToListAsync(ct);
-            return new QuataTia.DTOs.Articulos.ArticuloABMAtributosDTO(art.Codigo, art.Nombre ?? "",
+            return new QuataTia.DTOs.Articulos.ArticuloABMAtributosDTO(art.Codigo, art.Descri ?? "",
                 [.. definiciones
                 .Select(d =>
                 {
@@ -87,7 +87,7 @@ namespace SabioAPI.Services.Domain
                 var tx = await db.Database.BeginTransactionAsync(cancellationToken);
                 try
                 {
-                    var (altas, cambios) = await ArmarTandaAsync(db, filas, puedePrecios, bloqueo, resultado, cancellationToken);
+                    var (altas, cambios) = await GrabarFilasLoteAsync(db, filas, puedePrecios, bloqueo, resultado, cancellationToken);
                     // Nothing to save: the transaction is rolled back and no version or log entry
                     // is written for an empty batch.
                     if (altas + cambios == 0) { await tx.RollbackAsync(cancellationToken); return; }
@@ -112,6 +112,8 @@ namespace SabioAPI.Services.Domain
                 }
                 finally { if (tx != null) await tx.DisposeAsync(); }
             });
+            // Lo grabado suma al estado del lote, para el título y la versión de la tanda siguiente.
+            if (hecho is { } h) { estado.Altas += h.Altas; estado.Cambios += h.Cambios; estado.Version = h.Version ?? estado.Version; }
             return resultado;
         }
     }
