@@ -75,8 +75,8 @@ namespace SabioAPI.Services.Domain
                     },
                     Lineas = bloque.Select((l, j) => new GrabarVenComLineaDTO
                     {
-                        Orden = (short)(j + 1), Tipo = "Articulo", Articulo = l.Articulo, Cantidad = l.Aplicable, PrecioUnitario = l.Precio,
-                        TotalLinea = l.Importe, Alicuota = disiva ? 0 : l.Iva, AlicuotaPer = disiva ? 0 : l.Ivaper, TipoDinora = l.Tipodino,
+                        Orden = (short)(j + 1), Tipo = "Articulo", Codart = l.Articulo, Cantid = l.Aplicable, Preuni = l.Precio,
+                        TotalLinea = l.Importe, Iva = disiva ? 0 : l.Iva, AlicuotaPer = disiva ? 0 : l.Ivaper, TipoDinora = l.Tipodino,
                         Comproasoc = l.Comproasoc, SitioAso = l.Sitioaso, Controlaso = l.Control, PrecioOriginal = l.Precio,
                     }).ToList(),
                 };
