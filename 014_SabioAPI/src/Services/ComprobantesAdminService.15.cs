@@ -13,6 +13,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
   private readonly IHttpContextAccessor _contextAccessor;
   private readonly ISistemaConfigService _sistemaConfigService;
   private readonly IUseCaseEventLogService _useCaseEventLog;
+  private readonly IPkSequenceService _generadores;
 
   /// <summary>Largo máximo del circuito de aprobación (el mismo tope que el circuito comprobantes↔IA).</summary>
   private const int TopeCircuito = ComprobantesIaLimites.TopeCircuito;
@@ -20,16 +21,41 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
   /// <summary>Días hasta el vencimiento con que un CAE cuenta como "por vencer" (15, como dice ListarTalonariosAsync).</summary>
   private const int DiasPorVencerCae = 15;
 
+  // Casos de uso de la configuración de comprobantes: ningún archivo da su código; siguen el esquema de los
+  // demás servicios (ALTA/MODI/ELIM + entidad, 10 letras: ALTAPLANCU, MODIASIENT, ELIMCAJAS).
+  private const string PermisoAltaComprobante = "ALTACOMPRO";
+  private const string PermisoModiComprobante = "MODICOMPRO";
+  private const string PermisoElimComprobante = "ELIMCOMPRO";
+  private const string PermisoAltaTalonario = "ALTATALONA";
+  private const string PermisoModiTalonario = "MODITALONA";
+  private const string PermisoElimTalonario = "ELIMTALONA";
+  private const string PermisoModiAutoasiento = "MODIAUTOAS";
+  private const string PermisoModiParametros = "MODIPARAME";
+
+  /// <summary>Parámetro del circuito de comprobantes (REGLACOMPR, el que leen los demás servicios).</summary>
+  private const string CircuitoCodigo = SabioAPI.Configuration.ParametrosCodigos.REGLAS_COMPROBANTES;
+
+  /// <summary>Parámetro del certificado de ARCA (CAECERT: Memo1 en base64, como lo leen los servicios Afip).</summary>
+  private const string CaeCertCodigo = "CAECERT";
+
+  /// <summary>Tamaño máximo del PFX (2 MB, como dice el mensaje de SubirCaeCertAsync).</summary>
+  private const int CaeCertMaxBytes = 2 * 1024 * 1024;
+
+  /// <summary>Clave con que se regraba el PFX: vacía, la que usan los servicios Afip al abrir CAECERT.</summary>
+  private const string CaeCertPasswordDefault = "";
+
   public ComprobantesAdminService(
     ISabioDbContextFactory sabioDbContextFactory,
     IHttpContextAccessor contextAccessor,
     ISistemaConfigService sistemaConfigService,
-    IUseCaseEventLogService useCaseEventLog)
+    IUseCaseEventLogService useCaseEventLog,
+    IPkSequenceService generadores)
   {
     _sabioDbContextFactory = sabioDbContextFactory;
     _contextAccessor = contextAccessor;
     _sistemaConfigService = sistemaConfigService;
     _useCaseEventLog = useCaseEventLog;
+    _generadores = generadores;
   }
 
   /// <summary>Alias de la empresa (claim "Alias", en minúsculas); null sin usuario o sin claim.</summary>
@@ -232,6 +258,27 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
     return ListComboAsync(db => db.Tipocom.AsNoTracking()
       .OrderBy(t => t.Numero)
       .Select(t => new ComboItemDTO { Codigo = t.Numero.ToString(), Nombre = t.Nombre }), cancellationToken);
+  }
+
+  /// <summary>Grilla de comprobantes (filas de COMPROBANTES con el nombre de su tipo), filtrada por código o descripción.</summary>
+  public async Task<List<ComprobanteTipoListDTO>> ListarAsync(string? search, CancellationToken cancellationToken = default)
+  {
+    var alias = TryGetAliasFromJwt();
+    if (string.IsNullOrEmpty(alias)) return new();
+    await using var db = _sabioDbContextFactory.CreateDbContext(alias);
+    var tipos = await db.Tipocom.AsNoTracking().ToDictionaryAsync(t => t.Numero, t => t.Nombre, cancellationToken);
+    var query = db.Comprobantes.AsNoTracking().AsQueryable();
+    if (!string.IsNullOrWhiteSpace(search))
+    {
+      var s = search.Trim().ToLower();
+      query = query.Where(c => c.Codigo.ToLower().Contains(s) || c.Descri.ToLower().Contains(s));
+    }
+    var filas = await query.OrderBy(c => c.Codigo).ToListAsync(cancellationToken);
+    return filas.Select(c => new ComprobanteTipoListDTO
+    {
+      Codigo = c.Codigo, Descri = c.Descri, Tipo = c.Tipo, Tabla = c.Tabla, Etique = c.Etique,
+      TipoNombre = tipos.TryGetValue(c.Tipo, out var n) ? n : string.Empty
+    }).ToList();
   }
 
   /// <inheritdoc />

@@ -364,12 +364,12 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
             return 0;
         }
 
-        if (!await aegg.ExisteAsync(db, name, cancellationToken))
+        if (!await _generadores.ExisteAsync(db, name, cancellationToken))
         {
             return 0;
         }
 
-        return await aegg.ActualAsync(db, name, cancellationToken);
+        return await _generadores.ActualAsync(db, name, cancellationToken);
     }
 
     /// <summary>

@@ -42,7 +42,13 @@ namespace SabioAPI.Services
                 {
                     Compro = codigo,
                     Unineg = g.Key,
-                    Items = g.Select(a => MapToItemDTO(a)).ToList()
+                    Items = g.Select(a => MapToItemDTO(a)).Select(i => new AutoasientoLineDTO
+                    {
+                        Codimp = i.Codimp, Orden = i.Orden, Tipo = i.Tipo, Cuenta = i.Cuenta, Cencos = i.Cencos, Debe = i.Debe, Haber = i.Haber,
+                        Vinculado = i.Vinculado, IndiceVinc = i.IndiceVinc, NroVinculado = i.NroVinculado ?? 0, NroRelIgual = i.NroRelIgual ?? 0,
+                        OtrasDependencias = i.OtrasDependencias, Reemplazar = i.Reemplazar, Disparador = i.Disparador,
+                        Unidadreemped = i.Unidadreemped, Cenilla = i.Cenilla, Referencia = i.Referencia
+                    }).ToList()
                 }).OrderBy(x => x.Unineg).ToList(),
                 Talonarios = talonLinks.Select(v => new ComprobanteExportTalonarioDTO
                 {
@@ -73,62 +79,12 @@ namespace SabioAPI.Services
             var alias = TryGetAliasFromJwt();
             if (string.IsNullOrEmpty(alias)) return new();
             await using var context = _sabioDbContextFactory.CreateDbContext(alias);
-            var logs = await context.Logs.AsNoTracking().Where(l => l.Compro == codigo).OrderByDescending(l => l.Hora).Take(max).ToListAsync(cancellationToken);
+            var logs = await context.Logs.AsNoTracking().Where(l => l.Pktext == codigo).OrderByDescending(l => l.Hora).Take(max).ToListAsync(cancellationToken);
             // Loads every user once so each log row's name is resolved in memory.
-            var usuarios = await context.Usuarios.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.Usuario, cancellationToken);
+            var usuarios = await context.Usuarios.AsNoTracking().ToDictionaryAsync(u => u.Numero, u => u.Nombre, cancellationToken);
             // A user id of zero or less, or one missing from the user table, shows as an empty
             // user name.
-            return logs.Select(l => new ComprobanteLogDTO { Hora = l.Hora, Datos = l.Datos, Usuario = l.Usuario > 0 && usuarios.TryGetValue(l.Usuario, out var usr) ? usr : string.Empty, Tipo = l.Tipo.ToString() }).ToList();
-        }
-
-        public async Task<List<ComprobanteTipoListDTO>> ListarAsync(string? search, CancellationToken cancellationToken = default)
-        {
-            var alias = TryGetAliasFromJwt();
-            if (string.IsNullOrEmpty(alias)) return new();
-            await using var context = _sabioDbContextFactory.CreateDbContext(alias);
-            var query = context.Tahasta.AsNoTracking().AsQueryable();
-            if (!string.IsNullOrWhiteSpace(search))
-            {
-                // Search is case-insensitive because both the term and each column are
-                // lower-cased; a blank search returns all types.
-                var s = search.Trim().ToLower();
-                query = query.Where(t => t.TipoComprobante.ToLower().Contains(s) || t.Descri.ToLower().Contains(s) || t.Tipi.ToLower().Contains(s));
-            }
-            return await query.Select(t => new ComprobanteTipoListDTO { TipoComprobante = t.TipoComprobante, Tipi = t.Tipi, Descri = t.Descri, LbaseInstrume = t.LbaseInstrume, TransferenciaConActivos = t.Htransfactivos }).OrderBy(t => t.TipoComprobante).ThenBy(t => t.Tipi).ToListAsync(cancellationToken);
-        }
-
-        public async Task<List<TalonarioListDTO>> GetTalonariosForComproConfigAsync(string compro, bool todos, CancellationToken cancellationToken = default)
-        {
-            var alias = TryGetAliasFromJwt();
-            if (string.IsNullOrEmpty(alias)) return new();
-            await using var context = _sabioDbContextFactory.CreateDbContext(alias);
-            var query = context.Talonarios.AsNoTracking().AsQueryable();
-            if (!todos)
-            {
-                var supported = await _taleproc.GetSupportedNumerosForComproAsync(compro, cancellationToken);
-                query = query.Where(t => supported.Contains(t.Numero));
-            }
-            var talonarios = await query.ToListAsync(cancellationToken);
-            var moneda = await context.Monedas.AsNoTracking().ToDictionaryAsync(m => m.Numero, m => m.Simbol, cancellationToken);
-            var paisTalona = await context.PaisTalona.AsNoTracking().ToDictionaryAsync(p => p.Id, p => p.Descri, cancellationToken);
-            // Currency symbol and document class fall back to an empty string when the lookup has
-            // no entry. Disponibles is clamped at zero, so Hasta 500 and Usados 520 gives 0, not
-            // -20; with Hasta 500 and Usados 120 it gives 380.
-            return talonarios.Select(t => new TalonarioListDTO
-            {
-                Numero = t.Numero,
-                Nombre = t.Nombre,
-                Tipo = t.Tipo.ToString(),
-                Moneda = moneda.TryGetValue(t.Moneda, out var me) ? me : string.Empty,
-                Letra = t.Letra,
-                Reemplazable = t.Reemplazable,
-                Classdoc = paisTalona.TryGetValue(t.Classdoc, out var p) ? p : string.Empty,
-                Origen = string.Empty,
-                Desde = t.Desde,
-                Hasta = t.Hasta,
-                Usados = t.Usados,
-                Disponibles = Math.Max(0, t.Hasta - t.Usados)
-            }).OrderBy(t => t.Nombre).ToList();
+            return logs.Select(l => new ComprobanteLogDTO { Hora = l.Hora, Observ = l.Observ, UsuarioNombre = l.Usuari > 0 && usuarios.TryGetValue(l.Usuari, out var usr) ? usr : string.Empty, Casous = l.Casous, Numero = l.Numero, Fecha = l.Fecha, Usuari = l.Usuari }).ToList();
         }
 
         /// <summary>
