@@ -508,6 +508,9 @@ namespace SabioDbContext
         public virtual DbSet<CendivsModel> Cendivs { get; set; }
         public virtual DbSet<ConfigAdicionalModel> ConfigAdicional { get; set; }
         public virtual DbSet<ComproxunidnModel> Comproxunidn { get; set; }
+        public virtual DbSet<ComproxcaesModel> Comproxcaes { get; set; }
+        public virtual DbSet<Gen_talModel> Gen_Tal { get; set; }
+        public virtual DbSet<V_Fac_AfipCaeModel> V_Fac_AfipCae { get; set; }
         /// <summary>
         /// This is the last set. A new table or view is added as another DbSet with a matching
         /// model class, and the loop in OnModelCreating maps it without further code.

@@ -41,9 +41,8 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
         .Select(e => new ComboItemDTO { Codigo = e.Numero.ToString(), Nombre = e.Nombre }), cancellationToken),
       "CENTROSCOSTO" => ListComboAsync(db => db.Centros_Costo.AsNoTracking()
         .Select(c => new ComboItemDTO { Codigo = c.Numero.ToString(), Nombre = c.Nombre, Extra = c.Unineg }), cancellationToken),
-      "TIPOIMPRESION" => ListComboAsync(db => db.Gen_Tab.AsNoTracking()
-        .Where(g => g.Clave == TabClaves.TipoImpresion)
-        .Select(g => new ComboItemDTO { Codigo = g.Codigo, Nombre = g.Descripcion, Extra = g.Numero }), cancellationToken),
+      "TIPOIMPRESION" => ListComboAsync(db => db.Tipoimpresion.AsNoTracking()
+        .Select(g => new ComboItemDTO { Codigo = g.Numero.ToString(), Nombre = g.Nombre }), cancellationToken),
       "ESTILOIMPRESION" => ListarEstilosImpresionAsync(cancellationToken),
       "COMPROBANTES" => ListarComprobantesComboAsync(cancellationToken),
       "UNIDADNEGOCIO" => ListarUninegComboAsync(cancellationToken),

@@ -520,6 +520,8 @@ public class AutoasientoSaveDTO
 // Fila de la grilla de Configuración de talonarios.
 public class TalonarioListDTO
 {
+    /// <summary>GEN_TAL.ULTIMA del talonario (tipo sin fuente en el árbol: entero).</summary>
+    public int? Ultima { get; set; }
     public short Numero { get; set; }
     public string Nombre { get; set; }
     public short Boca { get; set; }
