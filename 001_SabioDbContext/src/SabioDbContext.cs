@@ -28,6 +28,7 @@ namespace SabioDbContext
         /// The DbSet properties are virtual so that a derived class or a test double can replace
         /// them. Each one also adds its model type to the model that OnModelCreating walks.
         /// </summary>
+        public virtual DbSet<Act_Stock_SerialModel> Act_Stock_Serial { get; set; }
         public virtual DbSet<ActividadesModel> Actividades { get; set; }
         public virtual DbSet<AfectvaloresModel> Afectvalores { get; set; }
         public virtual DbSet<Afip_CortesModel> Afip_Cortes { get; set; }

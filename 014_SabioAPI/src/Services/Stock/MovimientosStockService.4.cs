@@ -85,14 +85,14 @@ namespace SabioAPI.Services.Stock
                     Compro = f.Compro ?? "",
                     Nroint = f.Nroint,
                     Nrocom = f.Nrocom,
-                    Fecha = f.Fecha?.Date.ToString("yyyy-MM-dd"),
+                    Fecha = f.Fecha?.Date,
                     Deposi = f.Deposi,
-                    DepositoDescripcion = f.Deposi > 0 && deps.TryGetValue(f.Deposi, out string? descDep) ? descDep : null,
+                    NomDep = f.Deposi > 0 && deps.TryGetValue(f.Deposi, out string? descDep) ? descDep : null,
                     Usuario = f.Usuario,
-                    UsuarioDescripcion = f.Usuario > 0 && usuarios.TryGetValue(f.Usuario, out string? descUsu) ? descUsu : null,
+                    NomRespon = f.Usuario > 0 && usuarios.TryGetValue(f.Usuario, out string? descUsu) ? descUsu : null,
                     Observ = f.Observ,
                     CantidadLineas = aggDict.TryGetValue(f.Nroint, out var a) ? a.Lineas : 0,
-                    TotalUnidades = aggDict.TryGetValue(f.Nroint, out a) ? a.Total : 0m
+                    TotalCantidad = aggDict.TryGetValue(f.Nroint, out a) ? a.Total : 0m
                 }).ToList();
 
                 return new MovStockConsultaResponseDTO
@@ -111,55 +111,5 @@ namespace SabioAPI.Services.Stock
                 return ErrorConsulta("Error al consultar movimientos de stock.");
             }
         }
-
-        #region Helpers privados
-        /// <summary>
-        /// Returns the voucher number to use, whether it came from a style, and an error message
-        /// that is null only on success.
-        /// </summary>
-        private async Task<(string Compro, bool EsGenerado, string? MensajeError)> ResolverCompro(
-            SabioDbContext.SabioDbContext db, string? codigo, bool esGenerado, string? manual, short talonario, int estilo)
-        {
-            string responsable = PathHelper.ObtenerValorConfig("RentividadStock", "ComproReponsable", PathHelper.ConfigType.ComprobantesApp);
-            string comproUsuario = PathHelper.ObtenerValorConfig("RentividadStock", "ComproUsuario", PathHelper.ConfigType.ComprobantesApp);
-            string compro;
-
-            if (esGenerado)
-            {
-                // A given code must exist for the style; otherwise a free number is reserved under
-                // the configured responsible and user.
-                if (!string.IsNullOrWhiteSpace(codigo))
-                {
-                    compro = codigo.Trim().ToUpper();
-                    if (!await db.Talonarios_Estilos.AnyAsync(te => te.Compro == compro && te.Estilonro == estilo))
-                        return (string.Empty, false, $"El comprobante '{compro}' no existe.");
-                }
-                else
-                {
-                    var hasta = SistemaHelper.ObtenerParametroDouble("RentividadStock-GenComproHastaIntentos", 99, ListaParametros);
-                    var desde = SistemaHelper.ObtenerParametroDouble("RentividadStock-GenComproDesdeIntentos", 1, ListaParametros);
-                    // The attempt range comes from system parameters, defaulting to 1 through 99,
-                    // and is truncated to int.
-                    if (!TalonariosHelper.Tryget_comprobante_disponible_y_reservar(
-                        db, talonario, estilo, resp: responsable, a_usuario: comproUsuario,
-                        out string comproTemp, vecesDesde: (int)desde, vecesHasta: (int)hasta))
-                        return (string.Empty, false, "No se pudo reservar un comprobante disponible.");
-                    compro = comproTemp;
-                }
-            }
-            else
-            {
-                if (string.IsNullOrWhiteSpace(manual))
-                    return (string.Empty, false, "Indique el número de comprobante manual.");
-                // Manual numbers are limited to 6 characters after trimming, and stored
-                // upper-cased.
-                if (manual.Trim().Length > 6)
-                    return (string.Empty, false, "El comprobante manual no puede exceder 6 caracteres.");
-                compro = manual.Trim().ToUpper();
-            }
-
-            return (compro, esGenerado, null);
-        }
-        #endregion
     }
 }

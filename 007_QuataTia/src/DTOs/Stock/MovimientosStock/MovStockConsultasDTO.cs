@@ -37,6 +37,8 @@ public class MovStockConsultaItemDTO
     /// Sum of the quantities across all lines, next to the count of lines.
     /// </summary>
     public decimal TotalCantidad { get; set; }
+    public string Compro { get; set; } = string.Empty;
+    public short Usuario { get; set; }
 }
 
 public class MovStockConsultaResponseDTO
