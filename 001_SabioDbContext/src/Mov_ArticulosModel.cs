@@ -10,6 +10,7 @@ namespace SabioDbContext
     /// </summary>
     [Table("MOV_ARTICULOS")]
     [ClavePrimaria("PK_MOV_ARTICULOS")]
+    [SabioPkGenerator("GEN_NUM_MOV_ARTICULOS")]
     public class Mov_ArticulosModel
     {
         [IsPrimaryKey]
