@@ -297,4 +297,36 @@ public class TiendanubeSincronizacionTests
         Assert.False(dto.Success);
         Assert.Empty(h.Pedidos);
     }
+
+    // --- los cupones ---
+
+    [Fact]
+    public async Task Un_cupon_nuevo_se_crea_con_el_ultimo_dia_ya_sumado_y_vuelve_como_se_cargo()
+    {
+        JsonObject? enviado = null;
+        var h = new Respuestas(r =>
+        {
+            enviado = JsonNode.Parse(r.Content!.ReadAsStringAsync().Result)!.AsObject();
+            enviado["id"] = 5;
+            return Json(HttpStatusCode.Created, enviado.ToJsonString());
+        });
+        var (_, conexiones, http, app, _) = await ConectadaAsync(h);
+        var promociones = new TiendanubePromocionesService(http, null!, null!, null!, app, conexiones, new TiendanubeMapa(app), null!, new TiendanubeActividad(null!));
+        var hasta = DateTime.Today.AddDays(10);
+
+        var dto = await promociones.GuardarCuponAsync(new TiendanubeCuponDTO
+        {
+            Codigo = "FDEZ15", Tipo = "percentage", Valor = 15m, Hasta = hasta, MaxUsos = 100, Activo = true, Productos = [3]
+        });
+
+        Assert.True(dto.Success, dto.Error?.Detail);
+        Assert.Equal(HttpMethod.Post, Assert.Single(h.Pedidos).Method);
+        Assert.EndsWith("/coupons", h.Pedidos[0].RequestUri!.AbsolutePath);
+        Assert.Equal(hasta.AddDays(1).ToString("yyyy-MM-dd"), TiendanubeApp.Texto(enviado!["end_date"]));
+        Assert.Equal("15", TiendanubeApp.Texto(enviado["value"]));
+        Assert.Equal(5, dto.Cupon.Id);
+        Assert.Equal(hasta, dto.Cupon.Hasta);
+        Assert.Equal([3L], dto.Cupon.Productos);
+        Assert.Equal("activo", dto.Cupon.Estado);
+    }
 }

@@ -224,6 +224,27 @@ namespace SabioAPI.Services.Tiendanube
             return cupon;
         }
 
+        /// <summary>Cuerpo del cupón para la tienda: lo que <see cref="Cupon(JsonObject)"/> lee, al revés.</summary>
+        private static Dictionary<string, object?> Cuerpo(TiendanubeCuponDTO cupon, bool fijado) => new()
+        {
+            // fijado: la API de cupones de Tiendanube no documenta ningún campo «fijo» (ni solo al crear): no se manda.
+            ["code"] = cupon.Codigo?.Trim(),
+            ["type"] = cupon.Tipo,
+            // El envío gratis no lleva valor.
+            ["value"] = cupon.Tipo == "shipping" ? null : cupon.Valor.ToString("0.##", CultureInfo.InvariantCulture),
+            ["start_date"] = cupon.Desde?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            // La tienda guarda el último día ya sumado: se le suma uno al que se muestra.
+            ["end_date"] = cupon.Hasta?.AddDays(1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            ["max_uses"] = cupon.MaxUsos,
+            ["valid"] = cupon.Activo,
+            ["min_price"] = cupon.CompraMinima is > 0 ? cupon.CompraMinima.Value.ToString("0.00", CultureInfo.InvariantCulture) : null,
+            ["combines_with_other_discounts"] = cupon.Combina,
+            ["first_consumer_purchase"] = cupon.PrimeraCompra,
+            ["includes_shipping"] = cupon.IncluyeEnvio,
+            ["products"] = cupon.Productos,
+            ["categories"] = cupon.Categorias
+        };
+
         /// <summary>Figura legible del cupón: lo que se le resta al precio.</summary>
         private static string Describir(TiendanubeCuponDTO c) => c.Tipo switch
         {
