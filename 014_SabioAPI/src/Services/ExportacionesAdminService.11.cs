@@ -69,7 +69,7 @@ public async Task<AccionFilasResponseDTO> EjecutarFuncionAsync(int numero, int f
                 return new AccionFilasResponseDTO { ErrorMessage = $"La función {funcion} no está configurada en el esquema." };
 
             var accion = NombreFuncion(parbt);
-            var filtros = await NormalizarFiltrosAsync(_dbContext, numero, request.Filtros);
+            var filtros = await ObtenerParametrosEntradaAsync(numero, FiltrosDeJson(request.Filtros), _dbContext);
             var filas = TiparFilas(request);
 
             // The connection belongs to the context and is disposed with it; it is opened here
@@ -125,18 +125,7 @@ public async Task<AccionFilasResponseDTO> EjecutarFuncionAsync(int numero, int f
                     argsJson = JsonSerializer.Serialize(al);
                 }
                 catch { }
-                auditoria.Add(new LogAuditoriaFila
-                {
-                    Grabacion = DateTime.Now,
-                    Exportacion = numero,
-                    TextoExportacion = $"{numero} {cab.Nombre}",
-                    Funcion = accion,
-                    FuncionSql = funcionSql,
-                    Sentencia = sentencia,
-                    Argumentos = argsJson,
-                    Ok = ok,
-                    ResultadOk = msg
-                });
+                auditoria.AddRange(PartesAuditoria(numero, cab.Nombre, accion, funcionSql, sentencia ?? string.Empty, ParametrosSentencia(filtros!, args), ok, msg));
             }
         }
         catch (Exception e)

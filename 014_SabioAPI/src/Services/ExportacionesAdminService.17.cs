@@ -29,7 +29,7 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
                     ? "El esquema no tiene configurado el comprobante contable (PARCON)."
                     : "El esquema no tiene configurado el comprobante no contable (PARNOC).");
             }
-            var filtrosNorm = await NormalizarFiltrosAsync(dbContext, numero, request.Filtros);
+            var filtrosNorm = await ObtenerParametrosEntradaAsync(numero, FiltrosDeJson(request.Filtros), dbContext);
 
             var filas = TiparFilas(request);
             var columnas = request.Columnas.Select(c => c.Nombre).ToHashSet(StringComparer.OrdinalIgnoreCase);

@@ -64,7 +64,7 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
             filtros[e.Key] = DateTime.Today;
         }
 
-        Dictionary<string, object?> parametros = await NormalizarFiltrosAsync(db, numero, filtros);
+        Dictionary<string, object?> parametros = await ObtenerParametrosEntradaAsync(numero, filtros, db);
         DbConnection conn = db.Database.GetDbConnection();
         // The connection is shared with the context; it is opened only when closed, so an already
         // open one is reused.
@@ -84,6 +84,6 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
                 dr[mod] = false;
         }
 
-        return await SubirTablaAsync(alias, numero, resultado);
+        return await EnviarPostAsync(numero, alias, resultado);
     }
 }

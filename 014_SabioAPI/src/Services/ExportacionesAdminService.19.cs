@@ -60,7 +60,7 @@ namespace SabioAPI.Services
                     // for export 12.
                     nombreArchivo = string.IsNullOrWhiteSpace(esquema.Nombre) ? $"Reporte_{numero}" : esquema.Nombre.Trim();
 
-                    filtros = await NormalizarFiltrosAsync(db, numero, request.Filtros);
+                    filtros = await ObtenerParametrosEntradaAsync(numero, request.Filtros, db);
                 }
 
                 // FastReport parameters take DBNull.Value rather than null for an unset filter, so

@@ -39,6 +39,7 @@ namespace SabioAPI.Services
 
         private string GetAlias()
         {
+            if (_aliasExplicito is not null) return _aliasExplicito;
             var alias = _ctx.HttpContext?.User?.Claims
                 .FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLower();
             // Every tenant-scoped operation depends on this claim; it is lower-cased so cache keys
@@ -238,7 +239,7 @@ namespace SabioAPI.Services
         {
             resp.Success = false;
             resp.ErrorMessage = mensaje;
-            resp.Renglones.Clear();
+            resp.Renglones = string.Empty;
             return resp;
         }
 

@@ -97,7 +97,7 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
             }
 
             // Build the effective params dictionary from the request filters.
-            var parametros = await NormalizarFiltrosAsync(dbContext, numero, request.Filtros);
+            var parametros = await ObtenerParametrosEntradaAsync(numero, request.Filtros, dbContext);
             var connection = dbContext.Database.GetDbConnection();
             // The context may already hold an open connection; opening only when closed avoids an
             // exception on a second open.

@@ -87,7 +87,7 @@ namespace SabioAPI.Services
                 string sql = request.Sql ?? string.Empty;
                 // Filters here are normalised against the stored access, unlike the free variants
                 // that use the inputs sent with the request.
-                Dictionary<string, object> filtros = await NormalizarFiltrosAsync(db, numero, request.Filtros);
+                Dictionary<string, object> filtros = await ObtenerParametrosEntradaAsync(numero, request.Filtros, db);
 
                 return await EjecutarPruebaSqlAsync(db, sql, filtros, request, resp, sw);
             }
@@ -501,7 +501,7 @@ namespace SabioAPI.Services
                         .Where(e => e.Numero == numero)
                         .Select(e => e.Codifi)
                         .FirstOrDefaultAsync());
-                Dictionary<string, object> filtros = await NormalizarFiltrosAsync(db, numero, request.Filtros);
+                Dictionary<string, object> filtros = await ObtenerParametrosEntradaAsync(numero, request.Filtros, db);
 
                 DbConnection connection = db.Database.GetDbConnection();
                 if (connection.State != ConnectionState.Open)

@@ -223,7 +223,7 @@ public partial class ExportacionesAdminService : IExportacionesAdminService {
 			.GroupBy(c => c.Nombre, StringComparer.OrdinalIgnoreCase)
 			.ToDictionary(g => g.Key, g => g.First().TipoClr, StringComparer.OrdinalIgnoreCase);
 		return request.Filas
-			.Select(f => f.ToDictionary(
+			.Select(f => FilaComoDiccionario(f).ToDictionary(
 				kv => kv.Key,
 				kv => ValorDeColumna(DbParameterExtensions.UnwrapForDb(kv.Value), tipos.GetValueOrDefault(kv.Key)),
 				StringComparer.OrdinalIgnoreCase))
@@ -320,7 +320,7 @@ public partial class ExportacionesAdminService : IExportacionesAdminService {
 		try {
 			// sinCheck=true drops the CHK_LIST_ selection column before uploading.
 			// ExcelPlanoDeFilas keeps it.
-			return await SubirTablaAsync(GetAlias(), numero, TablaDeFilas(request, true));
+			return await EnviarPostAsync(numero, GetAlias(), TablaDeFilas(request, true));
 		}
 		catch (Exception ex) {
 			MyLogger.logger.Error(ex, $"Error al subir por API la exportación {numero}");
@@ -424,10 +424,10 @@ public partial class ExportacionesAdminService : IExportacionesAdminService {
 		int limite = tope > 0 ? Math.Min(tope, TopeBuscadorCompleto) : TopeBuscador;
 		try {
 			return tabla switch {
-				"CUENTAS" => await BuscarCuentasAsync(db, texto, claveBuscada, plantilla, limite),
+				"CUENTAS" => await CuentasParaExportar(db, texto, claveBuscada, plantilla, limite),
 				"ARTICULOS" => await BuscarArticulosAsync(db, texto, claveBuscada, limite),
-				"MOVCONTABLES" => await BuscarMovimientosAsync(db, texto, claveBuscada, false),
-				"RECIBOS" => await BuscarMovimientosAsync(db, texto, claveBuscada, true),
+				"MOVCONTABLES" => await MovimientosParaExportar(texto, db, false, claveBuscada),
+				"RECIBOS" => await MovimientosParaExportar(texto, db, true, claveBuscada),
 				_ => await BuscarEnTablaAsync(db, tabla, campfo, texto, claveBuscada, padreCampo, padreValores, limite)
 			};
 		}
