@@ -452,7 +452,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
         // for the new source instead.
         if (actual == null)
         {
-            return await AsegurarUsecaseAsync(db, com, cancellationToken);
+            return await CreateIfMissingAsync(com, db, cancellationToken);
         }
 
         bool yaExiste = await db.Usecase.AsNoTracking()

@@ -11,4 +11,15 @@ public static class Comun
 
     /// <summary>Verdadero se guarda "1" y falso "0".</summary>
     public static string BuleenoCer(bool valor) => valor ? "1" : "0";
+
+    /// <summary>
+    /// Parte una clave de búsqueda de comportamientos (COMPROBANTES.COMPOR, texto "KEY=VAL;KEY2")
+    /// en sus entradas, como ComportamientoCatalog.Partir. Con <paramref name="soloClaves"/> deja
+    /// de cada entrada solo la clave (lo que va antes del '=').
+    /// </summary>
+    public static IEnumerable<string> SplitComprobEncriptado(string? clave, bool soloClaves)
+    {
+        IEnumerable<string> entradas = QuataTia.Tools.ComportamientoCatalog.Partir(clave);
+        return soloClaves ? entradas.Select(e => e.Split('=', 2)[0].Trim()) : entradas;
+    }
 }
