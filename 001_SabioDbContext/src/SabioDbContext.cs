@@ -509,6 +509,7 @@ namespace SabioDbContext
         public virtual DbSet<CendivsModel> Cendivs { get; set; }
         public virtual DbSet<ConfigAdicionalModel> ConfigAdicional { get; set; }
         public virtual DbSet<ComproxunidnModel> Comproxunidn { get; set; }
+        public virtual DbSet<ReferenciasBorradasModel> ReferenciasBorradas { get; set; }
         public virtual DbSet<ComproxcaesModel> Comproxcaes { get; set; }
         public virtual DbSet<Gen_talModel> Gen_Tal { get; set; }
         public virtual DbSet<V_Fac_AfipCaeModel> V_Fac_AfipCae { get; set; }

@@ -595,4 +595,73 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
     }
 
     #endregion
+
+    /// <summary>
+    /// Al sobrescribir, quita los vínculos COMPROXTAL actuales del comprobante (el paquete los trae
+    /// de nuevo) y devuelve el numerador (GEN_TAL) de cada talonario desvinculado.
+    /// </summary>
+    private async Task<Dictionary<short, int>> RegenerarTalonariosAsync(SabioDbContext.SabioDbContext db, string codigo,
+        List<ComprobanteExportTalonarioDTO> talonarios, CancellationToken cancellationToken)
+    {
+        List<short> actuales = await db.Comproxtal.Where(x => x.Compro == codigo).Select(x => x.Talona).ToListAsync(cancellationToken);
+        Dictionary<short, int> numeradores = await LeerGenTalBatchAsync(db, actuales, cancellationToken);
+        await db.Comproxtal.Where(x => x.Compro == codigo).ExecuteDeleteAsync(cancellationToken);
+        return numeradores;
+    }
+
+    /// <summary>
+    /// Graba lo que trae el paquete: los autoasientos por unidad (cabecera COMPROXUNIDN y renglones,
+    /// como GrabarAutoasientosAsync) y los vínculos con los talonarios locales del mismo nombre.
+    /// Los numeradores (GEN_TAL) no se tocan: un talonario que ya estaba vinculado
+    /// (<paramref name="regenerados"/>) sigue con su número local.
+    /// </summary>
+    private static async Task GuardarComprobantesAsync(SabioDbContext.SabioDbContext db, string codigo, ComprobanteExportDTO dto,
+        bool mantienePosLocal, bool mantienenNumLocal, TextoControlTextoBA maxiTipo, Dictionary<short, int> regenerados,
+        CancellationToken cancellationToken)
+    {
+        await db.Autoasiento.Where(a => a.Compro == codigo).ExecuteDeleteAsync(cancellationToken);
+        foreach (AutoasientoSaveDTO grupo in dto.Autoasientos)
+        {
+            ComproxunidnModel? cab = await db.Comproxunidn.FirstOrDefaultAsync(c => c.Compro == codigo && c.Unineg == grupo.Unineg, cancellationToken);
+            if (cab == null)
+            {
+                db.Comproxunidn.Add(new ComproxunidnModel { Compro = codigo, Unineg = grupo.Unineg, Pregun = grupo.Preguntar, Conta = grupo.Contabilid, Ultnro = grupo.Ultnum });
+            }
+            db.Autoasiento.AddRange(grupo.Items.Select(i => new AutoasientoModel
+            {
+                Compro = codigo,
+                Tipo = i.Tipo,
+                Codimp = i.Codimp,
+                Unineg = grupo.Unineg,
+                Cuenta = i.Cuenta,
+                Debe = string.IsNullOrEmpty(i.Cuenta) ? "0" : Comun.BuleenoCer(i.Debe ?? false),
+                Haber = string.IsNullOrEmpty(i.Cuenta) ? "0" : Comun.BuleenoCer(i.Haber ?? false),
+                Vinculad = i.Vinculado,
+                Indice_Vin = i.IndiceVinc == 0 ? null : i.IndiceVinc,
+                Nrovinc = i.NroVinculado == 0 ? null : i.NroVinculado,
+                Cencos = i.Cencos,
+                Nrorelig = i.NroRelIgual == 0 ? null : i.NroRelIgual,
+                Dparc = string.IsNullOrEmpty(i.OtrasDependencias) ? null : i.OtrasDependencias,
+                Reemplaz = i.Reemplazar,
+                Disparad = i.Disparador,
+                Unidadreemp = i.Unidadreemped,
+                Cenilla = i.Cenilla,
+                Referencia = string.IsNullOrEmpty(i.Cenilla) ? null : i.Referencia
+            }));
+        }
+
+        // Los números de talonario cambian de una empresa a otra: se vinculan por nombre.
+        List<string> nombres = dto.Talonarios.Select(t => t.Nombre).ToList();
+        Dictionary<string, short> locales = (await db.Talonarios.AsNoTracking().Where(t => nombres.Contains(t.Nombre))
+            .Select(t => new { t.Nombre, t.Numero }).ToListAsync(cancellationToken))
+            .GroupBy(t => t.Nombre).ToDictionary(g => g.Key, g => g.Min(t => t.Numero));
+        foreach (ComprobanteExportTalonarioDTO t in dto.Talonarios)
+        {
+            if (locales.TryGetValue(t.Nombre, out short numero) && !db.Comproxtal.Local.Any(x => x.Compro == codigo && x.Talona == numero))
+            {
+                db.Comproxtal.Add(new ComproxtalModel { Compro = codigo, Talona = numero, Letra = t.Letra, FormatoFiscal = t.Formatofiscal, Cohabilitada = t.Cohabilitada });
+            }
+        }
+    }
 }
+

@@ -735,6 +735,8 @@ public class ComprobanteExportDTO
     public ComprobanteTipoDTO Cabecera { get; set; } = new();
     public List<AutoasientoSaveDTO> Autoasientos { get; set; } = new();
     public List<ComprobanteExportTalonarioDTO> Talonarios { get; set; } = new();
+    /// <summary>Circuitos de comprobantes (REGLACOMPR) en que figura el comprobante; el importador solo los cuenta.</summary>
+    public List<string> Circuitos { get; set; } = new();
 }
 
 // Cómo viene cada talonario de un paquete. Solo lo identifica.
