@@ -4,6 +4,6 @@ namespace QuataTia.DTOs.Contabilidad;
 
 public class RetencionesLookupsDTO : ResponseModelDTO
 {
-    public string Organismos { get; set; } = string.Empty;
-    public string Tipos { get; set; } = string.Empty;
+    public List<PercepcionOpcionDTO> Organismos { get; set; } = new();
+    public List<PercepcionOpcionDTO> Tipos { get; set; } = new();
 }

@@ -174,6 +174,21 @@ public partial class RetencionesConsultaService : ServiceErrorBase, IRetenciones
         return response;
     }
 
+    /// <summary>
+    /// "T": los tipos de código de retención (TIPOSCODRET: 1 Entrada, 2 Salida); "O": los organismos,
+    /// los impuestos del maestro IMPUESTOS (nacional, provincial o municipal según su Tipo).
+    /// </summary>
+    private static async Task<List<PercepcionOpcionDTO>> LeerLookupAsync(SabioDbContext.SabioDbContext db, string lookup)
+    {
+        return lookup == "T"
+            ? await db.Tiposcodret.AsNoTracking().OrderBy(t => t.Numero)
+                .Select(t => new PercepcionOpcionDTO { Valor = t.Numero.ToString(), Texto = t.Nombre ?? t.Numero.ToString() })
+                .ToListAsync()
+            : await db.Impuestos.AsNoTracking().OrderBy(i => i.Nombre)
+                .Select(i => new PercepcionOpcionDTO { Valor = i.Numero.ToString(), Texto = i.Nombre ?? i.Numero.ToString() })
+                .ToListAsync();
+    }
+
     private static async Task<List<CabeceraRetencion>> LeerCabecerasAsync(SabioDbContext.SabioDbContext db, RetencionesFiltrosDTO filtros)
     {
         // The cap applies after ordering, so when grouping it keeps the first holders
