@@ -4,9 +4,9 @@ namespace QuataTia.DTOs.Contabilidad;
 
 public class PercepcionesLookupsDTO : ResponseModelDTO
 {
-    public bool Comprobantes { get; set; }
-    public string Cuentas { get; set; } = string.Empty;
-    public bool CuentasPercepcion { get; set; }
-    public bool Impuestos { get; set; }
+    public List<PercepcionOpcionDTO> Comprobantes { get; set; } = new();
+    public List<PercepcionOpcionDTO> Cuentas { get; set; } = new();
+    public List<PercepcionOpcionDTO> CuentasPercepcion { get; set; } = new();
+    public List<PercepcionOpcionDTO> Impuestos { get; set; } = new();
     public string NombreTipo { get; set; } = string.Empty;
 }
