@@ -30,7 +30,6 @@ public class CuentaRadiografiaDTO
     public string Nombre { get; set; } = string.Empty;
     public int NumInt { get; set; }
     public int? Numero { get; set; }
-    public int Numint { get; set; }
     public int OficinaId { get; set; }
     public string Oportunidades { get; set; } = string.Empty;
     public bool Pasaria { get; set; }

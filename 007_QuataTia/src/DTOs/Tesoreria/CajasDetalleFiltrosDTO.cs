@@ -14,7 +14,6 @@ public class CajasDetalleFiltrosDTO
     public int SinPropios { get; set; }
     public int cajaDestinoId { get; set; }
     public int cajaOrigenId { get; set; }
-    public string nroTurno { get; set; } = string.Empty;
     public string pagoID { get; set; } = string.Empty;
     public string soloPresup { get; set; } = string.Empty;
     public string soloReales { get; set; } = string.Empty;

@@ -18,7 +18,6 @@ public class CuentaABMDetalleDTO
     public string CUENTA { get; set; } = string.Empty;
     public bool CUENTA_LEGACY_CREATE { get; set; }
     public string CUIT { get; set; } = string.Empty;
-    public int Cuenta { get; set; }
     public string DENOMI { get; set; } = string.Empty;
     public string DOMICI { get; set; } = string.Empty;
     public string Domicilios { get; set; } = string.Empty;
@@ -57,7 +56,6 @@ public class CuentaABMDetalleDTO
     public short? NUMER2 { get; set; }
     public int NUMERO { get; set; }
     public int NUMINT { get; set; }
-    public int Numero { get; set; }
     public string OBSERV { get; set; } = string.Empty;
     public string PASSWD { get; set; } = string.Empty;
     public short PERMISO { get; set; }

@@ -7,7 +7,6 @@ public class CuentaAltaRapidaRequestDTO
     public int AliIbr { get; set; }
     public string? CALLE { get; set; }
     public string? CIUDAD { get; set; }
-    public string? CODPOS { get; set; }
     public short CODPRO { get; set; }
     public string CUIT { get; set; } = string.Empty;
     public short Catego { get; set; }
