@@ -8,7 +8,6 @@ public class CuentaAltaRapidaRequestDTO
     public string? CALLE { get; set; }
     public string? CIUDAD { get; set; }
     public short CODPRO { get; set; }
-    public string CUIT { get; set; } = string.Empty;
     public short Catego { get; set; }
     public string Clave { get; set; } = string.Empty;
     public string CodPos { get; set; } = string.Empty;
@@ -19,7 +18,6 @@ public class CuentaAltaRapidaRequestDTO
     public bool DuplicarCuit { get; set; }
     public string EMAIL { get; set; } = string.Empty;
     public string EMAILPER { get; set; } = string.Empty;
-    public short IDENTI { get; set; }
     public short Identi { get; set; }
     public string IngBru { get; set; } = string.Empty;
     public decimal LimCta { get; set; }
@@ -28,15 +26,12 @@ public class CuentaAltaRapidaRequestDTO
     public string Mail { get; set; } = string.Empty;
     public string Movil { get; set; } = string.Empty;
     public string? NOMAPEPER { get; set; }
-    public string? NOMBRE { get; set; }
     public string? NUMERO { get; set; }
     public string Nombre { get; set; } = string.Empty;
-    public string? OBSERV { get; set; }
     public string Observ { get; set; } = string.Empty;
     public string? PISODTO { get; set; }
     public int PRINCI { get; set; }
     public string RAZESO { get; set; } = string.Empty;
-    public short REGIVA { get; set; }
     public short RegGan { get; set; }
     public short RegIbr { get; set; }
     public short RegIva { get; set; }
