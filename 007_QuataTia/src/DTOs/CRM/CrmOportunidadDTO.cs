@@ -20,7 +20,7 @@ namespace QuataTia.DTOs.CRM
         /// <summary>El responsable por su nombre, además del número (se traduce a sus alias).</summary>
         public string? ResponsableNombre { get; set; }
         /// <summary>Los números de responsable que cuentan para el filtro (el pedido y sus alias).</summary>
-        public List<int>? Responsables { get; set; }
+        public int[]? Responsables { get; set; }
         /// <summary>El número que marca «sin responsable» en la columna heredada, que es un short.</summary>
         public const int SinResponsable = short.MaxValue;
     }

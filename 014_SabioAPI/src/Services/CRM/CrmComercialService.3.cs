@@ -113,7 +113,7 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
             .Distinct().ToListAsync(ct);
         // The alias ids that match the name are combined with the numeric Responsable, so the
         // filter keeps both forms, and Distinct only removes repeats among the aliases.
-        f.Responsables = aliases.Append((int)f.Responsable).ToList();
+        f.Responsables = aliases.Append((int)f.Responsable).ToArray();
     }
 
     /// <summary>Detalle por número.</summary>
