@@ -308,6 +308,7 @@ namespace SabioDbContext
         public virtual DbSet<MovchequesproModel> Movchequespro { get; set; }
         public virtual DbSet<Movconta_1_1Model> Movconta_1_1 { get; set; }
         public virtual DbSet<MovcontablesModel> Movcontables { get; set; }
+        public virtual DbSet<MovtesModel> Movtes { get; set; }
         public virtual DbSet<MovctasModel> Movctas { get; set; }
         public virtual DbSet<PurchaseOrders> PurchaseOrders { get; set; }
         public virtual DbSet<MovcuponesModel> Movcupones { get; set; }
@@ -393,6 +394,7 @@ namespace SabioDbContext
         public virtual DbSet<StockModel> Stock { get; set; }
         public virtual DbSet<Subrubros_ArtModel> Subrubros_Art { get; set; }
         public virtual DbSet<SucursalesModel> Sucursales { get; set; }
+        public virtual DbSet<SucursalModel> Sucursal { get; set; }
         public virtual DbSet<SxZModel> SxZ { get; set; }
         public virtual DbSet<Tablas_ComproModel> Tablas_Compro { get; set; }
         public virtual DbSet<TablasModel> Tablas { get; set; }

@@ -8,8 +8,8 @@ public class PercepcionFilaDTO
     public string? Compro { get; set; }
     public string CtaCte { get; set; } = string.Empty;
     public string? Cuit { get; set; }
-    public string Dedali { get; set; } = string.Empty;
-    public string Dednet { get; set; } = string.Empty;
+    public decimal Dedali { get; set; }
+    public decimal Dednet { get; set; }
     public string? Domicilio { get; set; }
     public bool EsLibroBanco { get; set; }
     public DateTime Fecha { get; set; }
@@ -22,7 +22,7 @@ public class PercepcionFilaDTO
     public decimal PercepcionIibb { get; set; }
     public decimal PercepcionIva { get; set; }
     public string? Signo { get; set; }
-    public string TipoComprobante { get; set; } = string.Empty;
+    public int TipoComprobante { get; set; }
     public string? Titular { get; set; }
     public decimal Total { get; set; }
 }

@@ -271,8 +271,19 @@ namespace SabioAPI.Services.Domain
             var cuenta = string.IsNullOrWhiteSpace(filtros.Cuenta) ? null : filtros.Cuenta.Trim();
             var comprobante = string.IsNullOrWhiteSpace(filtros.Comprobante) ? null : filtros.Comprobante.Trim();
 
-            var filasRaw = await db.Comprobantes
-                .AsNoTracking()
+            // La cabecera del movimiento es MOVCONTABLES; el tipo, la marca de percepción y el signo salen del
+            // comprobante (COMPROBANTES) y los datos fiscales de la cuenta corriente (CUENTAS). La sucursal del
+            // movimiento es su unidad de negocio.
+            var filasRaw = await (from m in db.Movcontables.AsNoTracking()
+                                  join t in db.Comprobantes.AsNoTracking() on m.Compro equals t.Codigo
+                                  join cta in db.Cuentas.AsNoTracking() on m.Ctacte equals cta.Numint
+                                  select new
+                                  {
+                                      m.Asient, m.Numtit, Ctacte = m.Ctacte.ToString(), m.Titula, m.Fecha, m.Compro, m.Nrocom,
+                                      m.Neto1, m.Neto2, m.Nograb, m.Iva1, m.Iva2, m.Total, Cuitmov = m.Cuit, m.Dednet, m.Dedali,
+                                      m.Retiva, m.Retdgr, m.Retgan, Sucurs = m.Unineg, t.Tipo, t.Percep, t.Signo,
+                                      cta.Identi, cta.Cuit, cta.Domici, cta.Ingbru, cta.Codpos
+                                  })
                 .Where(c => c.Tipo == tipo
                     && c.Percep == 1
                     && c.Numtit > 0
@@ -461,7 +472,7 @@ namespace SabioAPI.Services.Domain
 
             // Keys are unique because the query grouped by Numero, so ToDictionary cannot meet a
             // duplicate.
-            return agrupado.ToDictionary(r => r.Asiento, r => r.Monto);
+            return agrupado.ToDictionary(r => r.Asiento, r => r.Monto ?? 0);
         }
 
         /// <summary>
@@ -485,10 +496,10 @@ namespace SabioAPI.Services.Domain
 
             // El código del comprobante de los movimientos de banco se toma del parámetro IVABANCOS de la
             // empresa; si no está cargado se usa LIB.
-            var comproBanco = await db.Paramemp
+            var comproBanco = await db.Parametros
                 .AsNoTracking()
                 .Where(p => p.Codigo == ParametroComproBancos)
-                .Select(p => p.Valor)
+                .Select(p => p.Texto1)
                 .FirstOrDefaultAsync();
             // A missing parameter row, a null value or a blank value all fall back to LIB; any
             // other value is trimmed.
