@@ -329,6 +329,7 @@ namespace QuataTia.DTOs.MercadoLibre
         public int? StockErp { get; set; }
         public DateTime? Actualizada { get; set; }
         public DateTime? UltimoEnvio { get; set; }
+        public decimal? Cargo { get; set; }
         public List<string> SubEstados { get; set; } = [];
         public List<MercadoLibreVarianteDTO> Variantes { get; set; } = [];
         public List<string> Problemas { get; set; } = [];

@@ -235,6 +235,12 @@ public sealed class MercadoLibreMapa
                 {
                     Id = long.TryParse(MercadoLibreApp.Texto(nodo["id"]), out var vid) ? vid : 0,
                     Combinacion = string.Join(" · ", combinacion),
+                    Atributos = (nodo["attribute_combinations"] as JsonArray)?.Select(a => new MercadoLibreAtributoMapa
+                    {
+                        Atributo = MercadoLibreApp.Texto(a?["id"]),
+                        Id = MercadoLibreApp.Texto(a?["value_id"]),
+                        Valor = MercadoLibreApp.Texto(a?["value_name"])
+                    }).ToList() ?? [],
                     Sku = Sku(nodo),
                     Gtin = Atributo(nodo["attributes"], "GTIN"),
                     Stock = (int)(MercadoLibreApp.Numero(nodo["available_quantity"]) ?? 0),

@@ -75,6 +75,17 @@ public sealed class MercadoLibreVarianteMapa
     /// Talla: S. Color: Negro
     /// </summary>
     public string Combinacion { get; set; } = string.Empty;
+
+    /// <summary>Los atributos de la combinación (attribute_combinations), para volver a mandarlos tal cual.</summary>
+    public List<MercadoLibreAtributoMapa> Atributos { get; set; } = new();
+}
+
+/// <summary>Un atributo de la combinación de una variante: el atributo, el id de su valor y el valor.</summary>
+public sealed class MercadoLibreAtributoMapa
+{
+    public string? Atributo { get; set; }
+    public string? Id { get; set; }
+    public string? Valor { get; set; }
 }
 
 public sealed class MercadoLibreMapaCuenta

@@ -10,7 +10,7 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
     /// Validation runs in order (company, connected account, field rules, ERP lookups), and the
     /// first failure is returned in the DTO without saving anything.
     /// </summary>
-    public async Task<MercadoLibreAjustesDTO> GuardarReglasAsync(MercadoLibreReglasDTO reglas, CancellationToken ct = default)
+    public async Task<MercadoLibreAjustesDTO> GuardarAjustesAsync(MercadoLibreReglasDTO reglas, CancellationToken ct = default)
     {
         MercadoLibreAjustesDTO dto = new();
         string alias = Alias();
@@ -126,7 +126,7 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
         // The response is filled with the ERP options after saving, so the caller sees the stored
         // rules with current choices.
         await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
-        await OpcionesAsync(db, dto, ct);
+        await ObtenerCatalogosAsync(dto, db, ct);
 
         dto.Mensaje = reglas.Manda == MercadoLibreManda.Nada
             ? "Listo: el ERP sólo trae las ventas."

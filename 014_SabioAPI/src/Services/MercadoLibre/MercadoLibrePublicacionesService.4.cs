@@ -9,7 +9,7 @@ namespace SabioAPI.Services.MercadoLibre
         : ServiceErrorBase, IMercadoLibrePublicacionesService
     {
         public async Task ObtenerCatalogosAsync(
-            MercadoLibreCatalogosDTO dto,
+            MercadoLibreAjustesDTO dto,
             SabioDbContext.SabioDbContext db,
             CancellationToken ct = default)
         {

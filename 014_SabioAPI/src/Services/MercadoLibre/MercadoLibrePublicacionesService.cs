@@ -75,7 +75,7 @@ namespace SabioAPI.Services.MercadoLibre
                 await ProponerDesdeLoQueHayAsync(db, dto.Reglas, ct);
             }
 
-            await OpcionesAsync(db, dto, ct);
+            await ObtenerCatalogosAsync(dto, db, ct);
 
             return dto;
         }
@@ -136,7 +136,7 @@ namespace SabioAPI.Services.MercadoLibre
             {
                 // This query returns a plain int, so when no account matches, FirstOrDefault
                 // stores 0 rather than leaving the value unset.
-                reglas.CuentaBancariaCobro = (await db.Database.SqlQueryRaw<int>(
+                reglas.CuentaBancariaCobro = (short)(await db.Database.SqlQueryRaw<int>(
                     "SELECT FIRST 1 CName FROM CB_Cuentas"
                     // Se propone donde Mercado Libre acredita.
                     + " WHERE " + MercadoLibreLiquidaciones.CondicionAcredita
@@ -147,100 +147,10 @@ namespace SabioAPI.Services.MercadoLibre
             {
                 // This query returns a nullable int, so when no cash box with an id above zero
                 // exists, the value stays null and the rule check later asks for one.
-                reglas.CajaCobro = (await db.Database.SqlQueryRaw<int?>(
+                reglas.CajaCobro = (short?)(await db.Database.SqlQueryRaw<int?>(
                     "SELECT FIRST 1 CAJAID FROM CB_CajasTarifa WHERE CAJAID > 0 ORDER BY NOMBRE")
                     .ToListAsync(ct)).FirstOrDefault();
             }
-        }
-
-        /// <summary>
-        /// Las opciones que se eligen en Configuración: respuestas rápidas,
-        /// perfil, depósitos, partes contables, etiquetas, formas de cobro,
-        /// vendedores y bases contables.
-        /// </summary>
-        private static async Task OpcionesAsync(
-            SabioDbContext.SabioDbContext db, MercadoLibreAjustesDTO dto, CancellationToken ct)
-        {
-            dto.RespuestasRapidas = await MercadoLibreVinculos.RespuestasRapidasAsync(db, ct);
-            dto.Perfil = await MercadoLibreVinculos.PerfilCargadoAsync(db, ct);
-            dto.Depositos = await db.Depositos.OrderBy(d => d.Nombre).Select(d => d.Nombre).ToListAsync(ct);
-            dto.PartesContables = await db.PartesContables.OrderBy(p => p.Nombre).Select(p => p.Nombre).ToListAsync(ct);
-            dto.Etiquetas = await MercadoLibreVinculos.EtiquetasAsync(db, ct);
-
-            // The marketplace's own gateway is left out, and only payment methods whose Nocaja
-            // value is "N" or "S" are offered. Dollar methods show "en dólares" in place of their
-            // code.
-            dto.FormasCobro = await db.CfFormulasc
-                .Where(f => f.Pasarela != "mercadolibre" && (f.Nocaja == "N" || f.Nocaja == "S"))
-                .OrderBy(f => f.Detalle)
-                .Select(f => f.Detalle + " (" + (f.Moneda == "USD" ? "en dólares" : f.Codigo) + ")")
-                .ToListAsync(ct);
-
-            dto.Vendedores = await db.Vendedores
-                .Where(v => v.Baja == null)
-                .OrderBy(v => v.Nombre)
-                .Select(v => v.Nombre)
-                .ToListAsync(ct);
-
-            dto.BasesContables = await db.Bascontas
-                .Where(b => b.Inactiva == null || b.Inactiva != "S")
-                .OrderBy(b => b.Detalle)
-                .Select(b => b.Detalle)
-                .ToListAsync(ct);
-        }
-
-        /// <summary>
-        /// Las reglas se validan antes de guardar.
-        /// </summary>
-        public async Task<MercadoLibreAjustesDTO> GuardarAjustesAsync(MercadoLibreReglasDTO? reglas, CancellationToken ct = default)
-        {
-            var dto = new MercadoLibreAjustesDTO();
-            var alias = Alias();
-            if (alias is null)
-                return Fallar(dto, CreateUnauthorizedError("No se pudo identificar la empresa."));
-
-            // The incoming rules are serialized and read back through the same parser used for
-            // stored rules. The checks and the save then see the same normalized shape that is
-            // later read from storage.
-            var r = MercadoLibreVinculos.Reglas(JsonSerializer.Serialize(reglas));
-            if (Problema(r) is { } problema)
-                return Fallar(dto, CreateParameterError(problema));
-
-            var anterior = await conexiones.LeerReglasAsync(alias, ct);
-            var trab = MercadoLibreVinculos.Reglas(anterior);
-
-            // Cambiar la regla del vínculo (por código del ERP o por valor
-            // único) cambia el significado de los vínculos ya guardados.
-            string? enUso = null;
-            // Any value other than "Valor", including null, counts as "Clave". Two unknown values
-            // therefore never count as a change of rule.
-            var reglaNueva = r.Regla == "Valor" ? "Valor" : "Clave";
-            var reglaVieja = trab.Regla == "Valor" ? "Valor" : "Clave";
-            if (reglaNueva != reglaVieja)
-            {
-                using var db = dbFactory.CreateDbContext(alias);
-                // This lists the keys of links created under the old rule. Distinct and Take(25)
-                // keep the warning message short when hundreds of links exist.
-                var usados = (from v in db.MercadoLibreVinculos
-                              join c in db.MercadoLibreCuentas on v.MercadoLibreCuentaId equals c.MercadoLibreCuentaId
-                              where c.Alias == alias || c.Alias.ToUpper() == alias.ToUpper()
-                              select reglaVieja == "Valor"
-                                  ? (v.Fuente == "valor" ? v.Clave : null)
-                                  : (v.Fuente == "erp" ? v.Clave : null)).Distinct().Take(25).ToList();
-                if (usados.Count > 0)
-                    enUso = $"Hay publicaciones vinculadas por esta regla: {string.Join(", ", usados)}. "
-                        + "Cambiarla las deja sin vínculo; confirmá el cambio para seguir.";
-            }
-
-            await conexiones.GuardarReglasAsync(alias, JsonSerializer.Serialize(r), ct);
-
-            await mapa.AlPublicarAsync(alias, 0, "ERP", "REGLAS_PUBLICACION", $"Guardar: regla {r.Regla ?? "C&oacute;digo"}", null, anterior, System.Text.Json.JsonSerializer.Serialize(r), null, null, ct);
-
-            if (enUso is not null)
-                return Fallar(dto, CreateParameterError(enUso));
-
-            dto.Reglas = r;
-            return dto;
         }
 
         /// <summary>
@@ -468,8 +378,8 @@ namespace SabioAPI.Services.MercadoLibre
             if (dto.Variantes.Count > 0 && dto.Variantes.All(v => v.StockErp.HasValue))
                 dto.StockErp = dto.Variantes.Sum(v => v.StockErp!.Value);
 
-            if (vinculo == MercadoLibreVinculo.Sin) dto.Problemas.Add("Sin vincular");
-            else if (vinculo == MercadoLibreVinculo.Variante) dto.Problemas.Add("Variantes sin vincular");
+            if (vinculo == MercadoLibreVinculo.SinVinculo) dto.Problemas.Add("Sin vincular");
+            else if (vinculo == MercadoLibreVinculo.VariantesParciales) dto.Problemas.Add("Variantes sin vincular");
 
             // One message is added even when several substates apply, in this order: missing data,
             // then taken down, then under review.
@@ -581,7 +491,7 @@ namespace SabioAPI.Services.MercadoLibre
 
             // Only one job per company runs at a time. The slot is taken before the background
             // task starts, so a second request is refused.
-            if (!actividad.EmpezarTrabajo(alias, "Leyendo las publicaciones de Mercado Libre"))
+            if (!actividad.EmpezarTrabajo(alias, "Leyendo las publicaciones de Mercado Libre", 0))
                 return Fallar(dto, CreateParameterError("Ya hay un trabajo en marcha. Esperá a que termine."));
 
             // The task gets only the alias, not the request's token. Closing or cancelling the
