@@ -44,6 +44,20 @@ public class MercadoLibrePublicacionesTests
         Assert.Equal(["Sin vincular"], sinVincular.Problemas);
     }
 
+    [Fact]
+    public void Las_herramientas_masivas_piden_una_conocida_precios_positivos_y_de_a_300_por_vez()
+    {
+        var http = new HttpContextAccessor { HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("Alias", "demo")], "test")) } };
+        var s = new MercadoLibrePublicacionesService(http, null!, null!, null!, null!, null!, null!, null!, null!);
+        MercadoLibrePrecioMasivoDTO Precio(int n, decimal precio) => new() { Id = "MLA" + n, Precio = precio };
+
+        Assert.Equal("Herramienta desconocida.", s.Masivo(new() { Que = "borrar", Ids = ["MLA1"] }).Error.Detail);
+        Assert.Equal("Elegí al menos una publicación.", s.Masivo(new() { Que = "stock" }).Error.Detail);
+        Assert.Equal("Poné el precio de MLA2.", s.Masivo(new() { Que = "precios", Precios = [Precio(1, 10m), Precio(2, 0m)] }).Error.Detail);
+        Assert.Equal("De a 300 publicaciones por vez.",
+            s.Masivo(new() { Que = "precios", Precios = Enumerable.Range(1, 301).Select(n => Precio(n, 10m)).ToList() }).Error.Detail);
+    }
+
     // Mercado Libre's fees: 13 % for Clásica and 17 % for Premium, on the price asked for.
     private sealed class Tarifas : HttpMessageHandler
     {
