@@ -30,6 +30,65 @@ namespace SabioAPI.RalbeTia
             return ext == ".xlsx" || ext == ".xlsm" || ext == ".csv";
         }
 
+        /// <summary>la tanda de la hoja pedida (o la primera) de un Excel o de un CSV, desde la fila de datos
+        /// <paramref name="desde"/> y hasta <paramref name="cantidad"/> filas (0: las de una tanda, con tope);
+        /// si no hay planilla que abrir, null y el motivo</summary>
+        internal static (SelrovikPlanillaDTO? Leida, string? Complemento) Leer(byte[] datos, string nombre, string? hoja, int desde, int cantidad)
+        {
+            if (!EsPlanilla(nombre)) return (null, "El archivo no es una planilla (Excel o CSV).");
+            desde = Math.Max(0, desde);
+            cantidad = cantidad <= 0 ? SelrovikPlanillaDTO.FilasPorTramo : Math.Min(cantidad, SelrovikPlanillaDTO.MaxFilasPorTramo);
+            if (Path.GetExtension(nombre).Equals(".csv", StringComparison.OrdinalIgnoreCase)) return (LeerCsv(datos, desde, cantidad), null);
+
+            ExcelPackage.LicenseContext = LicenseContext.Commercial;
+            using var paquete = new ExcelPackage(new MemoryStream(datos));
+            ExcelWorksheets libro;
+            try { libro = paquete.Workbook.Worksheets; }
+            catch (Exception error) when (error is InvalidDataException or IOException or InvalidOperationException)
+            {
+                return (null, $"No se pudo abrir «{nombre}»: {error.Message}");
+            }
+            // como PlanillaSelrovik: sin nombre, la primera hoja con datos; con nombre, la que lo contiene
+            var hojaExcel = string.IsNullOrWhiteSpace(hoja)
+                ? libro.FirstOrDefault(w => w.Dimension is not null) ?? libro.FirstOrDefault()
+                : libro.FirstOrDefault(w => w.Name.Contains(hoja.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (hojaExcel is null) return (null, $"No hay una hoja «{hoja}». Hojas: {string.Join(", ", libro.Select(h => h.Name))}.");
+            var resultado = new SelrovikPlanillaDTO { Hojas = libro.Select(h => h.Name).ToList(), Hoja = hojaExcel.Name, Desde = desde };
+            var marco = PlanillaSelrovik.Medir(hojaExcel);
+            if (marco is null) return (resultado, null);
+
+            resultado.TotalFilas = marco.Filas;
+            int primeraFila = marco.FilaEncabezado + 1 + desde;
+            int ultimaFila = Math.Min(marco.UltimaFila, primeraFila + cantidad - 1);
+            var filas = new List<object[]>();
+            for (int f = primeraFila; f <= ultimaFila; f++)
+                filas.Add(Enumerable.Range(0, marco.Columnas.Count).Select(c => hojaExcel.GetValue(f, marco.PrimeraColumna + c)).ToArray());
+
+            for (int c = 0; c < marco.Columnas.Count; c++)
+            {
+                int columnaExcel = marco.PrimeraColumna + c;
+                // una columna de fechas trae las seriales de Excel como numeros: pasan a ser fechas
+                if (EsColumnaDeFechas(hojaExcel, marco, c))
+                    foreach (object[] fila in filas)
+                        if (Fecha(fila[c]) is { } fecha) fila[c] = fecha;
+                Clase clase = ClaseDe(filas, c);
+                int decimales = Decimales(FormatoDeLaColumna(hojaExcel, filas, primeraFila, columnaExcel, c));
+                resultado.Columnas.Add(new SqlColumnMetaDTO { Name = marco.Columnas[c], ClrTypeName = TipoDe(clase), IsNullable = true });
+                for (int f = 0; f < filas.Count; f++)
+                    filas[f][c] = Celda(filas[f][c], clase, decimales, hojaExcel, primeraFila + f, columnaExcel);
+            }
+            resultado.Filas = filas;
+            return (resultado, null);
+        }
+
+        /// <summary>los decimales que muestra el formato de la columna: sin formato, -1 (el valor entero)</summary>
+        private static int Decimales(string formato)
+        {
+            if (formato.Length == 0) return -1;
+            Match m = DecimalesDelFormato.Match(Literales.Replace(formato, string.Empty));
+            return m.Success ? m.Groups[1].Length : 0;
+        }
+
         /// <summary>la grilla de un CSV recortada desde la fila pedida: la primera linea da los
         /// encabezados y todas las columnas son texto</summary>
         private static SelrovikPlanillaDTO LeerCsv(byte[] datos, int desde, int cantidad)

@@ -15,4 +15,7 @@ public sealed class CrmRespuestaPropuestaDTO
     public string Texto { get; set; } = string.Empty;
 
     public List<CrmRespuestaAccionDTO> Acciones { get; set; } = new();
+
+    /// <summary>Vendedor (usuario de UserSecurity) elegido en el pie de la ficha, a cuyo nombre se graba la respuesta.</summary>
+    public int CodigoVendedor { get; set; }
 }
