@@ -134,6 +134,8 @@ namespace QuataTia.DTOs.Tiendanube {
         /// </summary>
         public bool? Marcados { get; set; }
         public bool? Agrupados { get; set; }
+        public bool? GruposParciales { get; set; }
+        public bool? Publicar { get; set; }
     }
     public class TiendanubeCodigosErpDTO : QuataTia.DTOs.DTOModels.ResponseModelDTO {
         public List<string> Codigos { get; set; } = [];

@@ -20,17 +20,17 @@ namespace SabioAPI.Services.Tiendanube{
 			var (alias, conexion, error) = await TiendaAsync(ct);
 			if (error is not null) return Fallar(dto, error);
 			try{
-				var nodo = (await App.Api(conexion.TiendaId, conexion.Token).LeerAsync($"products/{id}", ct)) as JsonObject;
+				var nodo = (await app.Api(conexion.TiendaId, conexion.Token).LeerAsync($"products/{id}", ct)) as JsonObject;
 				var producto = nodo is null ? null : TiendanubeMapa.Producto(nodo);
 				if (producto is null) return Fallar(dto, ServiceErrorBase.CreateNotFoundError("Esa publicación ya no está en la tienda."));
-				await Mapa.AnotarAsync(alias, nodo!, ct);
-				var catalogo = Mapa.Leer(alias);
+				await mapa.AnotarAsync(alias, nodo!, ct);
+				var catalogo = mapa.Leer(alias);
 				var reglas = await Conexiones.LeerReglasAsync(alias, ct);
 				var skus = producto.Variantes.Select(v => TiendanubeMapa.Clave(v.Sku)).OfType<string>().ToList();
-				await using var db = FabricaContextos.CreateDbContext(alias);
+				await using var db = dbFactory.CreateDbContext(alias);
 				var articulos = await TiendanubeErp.ArticulosAsync(db, skus, ct);
 				// Prices are calculated with the alias's current reservations taken into account.
-				var precios = await Calculo.CalcularAsync(db, reglas, articulos.Keys.ToList(), ct, true, PedidosMapa.Reservados(alias));
+				var precios = await calculo.CalcularAsync(db, reglas, articulos.Keys.ToList(), ct, true, pedidos.Reservados(alias));
 				dto.Publicacion = Publicacion(producto, articulos, precios, catalogo.Repetidos());
 				dto.Descripcion = TiendanubeAvisos.Nombre(nodo!["description"]);
 				dto.Marca = TiendanubeApp.Texto(nodo["brand"]);
@@ -52,7 +52,7 @@ namespace SabioAPI.Services.Tiendanube{
 				// Activity matches when any comma-separated resource equals a SKU or the product
 				// id, ignoring case. Only today and yesterday are read, up to 30 entries.
 				var claves = skus.Append(id.ToString()).ToHashSet(StringComparer.OrdinalIgnoreCase);
-				dto.Historial = new[]{DateTime.Today, DateTime.Today.AddDays(-1)}.SelectMany(d => Actividad.Listar(alias, d).Items).Where(a => a.Recurso != null && a.Recurso.Split(',').Any(r => claves.Contains(r.Trim()))).Take(30).ToList();
+				dto.Historial = new[]{DateTime.Today, DateTime.Today.AddDays(-1)}.SelectMany(d => actividad.Listar(alias, d).Items).Where(a => a.Recurso != null && a.Recurso.Split(',').Any(r => claves.Contains(r.Trim()))).Take(30).ToList();
 				return dto;
 			}
 			catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException or TiendanubeApiException) && !ct.IsCancellationRequested){
@@ -84,10 +84,10 @@ namespace SabioAPI.Services.Tiendanube{
 				// Marks the product as our own change for EcoDeUnCambio before sending it, so the
 				// webhook echo of this same update, which can arrive before the call returns, is
 				// recognised as ours.
-				Mapa.MarcarPropio(alias, $"producto:{id}", EcoDeUnCambio);
-				var respuesta = await App.Api(conexion.TiendaId, conexion.Token).CambiarAsync($"products/{id}", datos, ct);
-				if (respuesta is JsonObject nodo) await Mapa.AnotarAsync(alias, nodo, ct);
-				Actividad.Registrar(alias, new TiendanubeActividadDTO{Sentido = TiendanubeSentido.SalienteYo, Resultado = TiendanubeResultado.Enviada, Que = $"Producto «{pedido.Nombre.Trim()}»", Detalle = "Se grabaron los datos de la tienda (nombre, descripción, SEO y visibilidad).", Evento = "products/update", Recurso = id.ToString()});
+				mapa.MarcarPropio(alias, $"producto:{id}", EcoDeUnCambio);
+				var respuesta = await app.Api(conexion.TiendaId, conexion.Token).CambiarAsync($"products/{id}", datos, ct);
+				if (respuesta is JsonObject nodo) await mapa.AnotarAsync(alias, nodo, ct);
+				actividad.Registrar(alias, new TiendanubeActividadDTO{Sentido = TiendanubeSentido.SalienteYo, Resultado = TiendanubeResultado.Enviada, Que = $"Producto «{pedido.Nombre.Trim()}»", Detalle = "Se grabaron los datos de la tienda (nombre, descripción, SEO y visibilidad).", Evento = "products/update", Recurso = id.ToString()});
 				// Reads the product again so the returned data reflects what the store kept.
 				return await FichaAsync(id, ct);
 			}
@@ -110,7 +110,7 @@ namespace SabioAPI.Services.Tiendanube{
 		/// <summary>Busca la categoría por nombre y padre en el mapa y, si no está, la crea.</summary>
 		private async Task<long> AsegurarCategoriaAsync(string alias, TiendanubeApiTienda api, string nombre, long padre, CancellationToken ct){
 			var buscado = AtributoEtiquetas.Normalizar(nombre);
-			var existente = Mapa.Leer(alias).Categorias.FirstOrDefault(c => c.Value.Padre == padre && AtributoEtiquetas.Normalizar(c.Value.Nombre) == buscado);
+			var existente = mapa.Leer(alias).Categorias.FirstOrDefault(c => c.Value.Padre == padre && AtributoEtiquetas.Normalizar(c.Value.Nombre) == buscado);
 			// When nothing matches, FirstOrDefault yields a default pair whose Key is 0, so a key
 			// above 0 means a real category was found.
 			if (existente.Key > 0) return existente.Key;
@@ -118,12 +118,12 @@ namespace SabioAPI.Services.Tiendanube{
 			if (padre > 0) datos["parent"] = padre;
 			// Marked before the create call so the echo is recognised. The key uses the parent and
 			// the normalized name, the same pair the map lookup above compares.
-			Mapa.MarcarPropio(alias, $"categoria:{padre}:{buscado}");
+			mapa.MarcarPropio(alias, $"categoria:{padre}:{buscado}");
 			var creada = await api.CrearAsync("categories", datos, ct) as JsonObject;
 			// If the response carries no usable id, this returns 0 and the map is left unchanged.
 			// A later call will try to create the category again.
 			var id = long.TryParse(TiendanubeApp.Texto(creada?["id"]), out var n) ? n : 0;
-			if (id > 0) await Mapa.CambiarAsync(alias, m => m.Categorias[id] = new TiendanubeCategoriaMapa(nombre, padre), ct);
+			if (id > 0) await mapa.CambiarAsync(alias, m => m.Categorias[id] = new TiendanubeCategoriaMapa(nombre, padre), ct);
 			return id;
 		}
 		private static string RutaCategoria(TiendanubeMapaTienda catalogo, long id){

@@ -9,7 +9,7 @@ namespace SabioAPI.Services.Tiendanube
 {
     public sealed partial class TiendanubeCatalogoService : TiendanubeServicioBase, ITiendanubeCatalogoService
     {
-        public async Task<TiendanubeResultadoDTO> AgruparAsync(string cabeza, CancellationToken ct)
+        public async Task<TiendanubeResultadoDTO> DesagruparAsync(string cabeza, CancellationToken ct)
         {
             TiendanubeResultadoDTO resultado = new();
             string? alias = Alias(); if (alias is null) return Fallar(resultado, ServiceErrorBase.CreateUnauthorizedError("No se pudo identificar la empresa o el usuario."));
@@ -58,7 +58,7 @@ namespace SabioAPI.Services.Tiendanube
             if (skus.Count == 0) return (propiedades, variantes);
             // cada variante cae en un solo grupo del armado: una sola entrada por codigo.
             Dictionary<string, TiendanubeGrupoErp> grupos = await TiendanubeVariantes.GruposAsync(db, reglas, null, false, ct);
-            Dictionary<string, string> armados = GrupoDe(grupos);
+            Dictionary<string, TiendanubeGrupoErp> armados = GrupoDe(grupos);
             // skus holds keys from TiendanubeMapa.Clave, compared here against the uppercased
             // code, so a match depends on Clave producing the same form.
             List<string> codigos = await db.Articulos.AsNoTracking().Where(a => skus.Contains(a.Codigo.ToUpper())).Select(a => a.Codigo).ToListAsync(ct);
@@ -72,8 +72,8 @@ namespace SabioAPI.Services.Tiendanube
             // Batch variants already in a group take that group's code from armados; then store
             // variants whose SKU is in vendiendo are added. DistinctBy keeps the first entry per
             // code, ignoring case, so batch values win over store values.
-            List<TiendanubeVarianteErp> juntas = variantes.Select(v => armados.TryGetValue(v.Codigo, out string? mio) ? new TiendanubeVarianteErp { Codigo = mio, Valores = v.Valores } : v)
-                .Concat(producto.Variantes.Where(v => vendiendo.ContainsKey(v.Sku.Trim())).Select(v => new TiendanubeVarianteErp { Codigo = v.Sku.Trim(), Valores = v.Valores }))
+            List<TiendanubeVarianteErp> juntas = variantes.Select(v => armados.TryGetValue(v.Codigo, out TiendanubeGrupoErp? mio) ? new TiendanubeVarianteErp(mio.Variantes.First(x => string.Equals(x.Codigo, v.Codigo.Trim(), StringComparison.OrdinalIgnoreCase)).Codigo, v.Valores) : v)
+                .Concat(producto.Variantes.Where(v => vendiendo.ContainsKey(v.Sku.Trim())).Select(v => new TiendanubeVarianteErp(v.Sku.Trim(), v.Valores)))
                 .DistinctBy(v => v.Codigo, StringComparer.OrdinalIgnoreCase).ToList();
             return (todas, juntas);
         }

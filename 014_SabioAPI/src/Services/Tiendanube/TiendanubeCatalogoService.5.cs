@@ -41,17 +41,17 @@ public sealed partial class TiendanubeCatalogoService : TiendanubeServicioBase, 
 
         TiendanubeReglasDTO reglas = await Conexiones.LeerReglasAsync(alias!, ct);
 
-        SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias!);
+        SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias!);
         try
         {
-            Armado armado = await ArmarAsync(alias!, db, reglas, _opciones.Leer(alias!), ct);
+            Armado armado = await ArmarAsync(alias!, db, reglas, mapa.Leer(alias!), ct);
             // Each requested code is resolved through the assembled catalogue into the keys
             // actually recorded, so one code can expand to several keys and different codes can
-            // meet on the same key. Keys listed in Omitidos are dropped, and repeats are removed
+            // meet on the same key. Keys already in the store (Indice) are dropped, and repeats are removed
             // again after that expansion.
             List<string> aGrabar = codigos
                 .SelectMany(c => ResolverClavesAccion(armado, c))
-                .Where(clave => !armado.Omitidos.ContainsKey(clave))
+                .Where(clave => !armado.Indice.ContainsKey(clave))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
             string forma;
@@ -59,17 +59,15 @@ public sealed partial class TiendanubeCatalogoService : TiendanubeServicioBase, 
             // el proceso pesado de poner etiquetas.
             if (string.IsNullOrWhiteSpace(reglas.Etiqueta))
             {
-                // In this branch only the code is sent on each row, and pedido.Habilitar is never
-                // passed along. The outcome therefore depends on what GrabarTandaAsync does with a
-                // bare code.
+                // In this branch each row sets «Venta web» in the article's record to pedido.Habilitar.
                 LoteEstado estado = new();
                 // Codes are saved in batches of 200, all sharing one LoteEstado. If any batch
                 // reports an Error, the method returns at once. Batches saved before it stay
                 // saved, and Hechos only counts the rows from those earlier batches.
                 foreach (string[] tanda in aGrabar.Chunk(200))
                 {
-                    LoteResultado resultado = await _articulosAbm.GrabarTandaAsync(
-                        tanda.Select(codigo => new ArticuloLoteFila { Codigo = codigo }).ToList(),
+                    LoteResultado resultado = await articulosAbm.GrabarTandaAsync(
+                        tanda.Select(codigo => new ArticuloLoteFila(codigo, null, ficha => ficha.Vtaweb = pedido.Habilitar)).ToList(),
                         estado,
                         ct);
                     if (resultado.Error is not null)

@@ -41,7 +41,7 @@ namespace SabioAPI.Services.Tiendanube
                     resultado.Fallidos.Add($"{sugerencia.Nombre}: {falta}");
                     // When a product cannot be built, all of its variant codes are dropped, not
                     // only the code that was chosen.
-                    codigos.RemoveAll(c => sugerencia.Articulos.Contains(c));
+                    codigos.RemoveAll(c => sugerencia.Articulos.Any(v => string.Equals(v.Codigo, c, StringComparison.OrdinalIgnoreCase)));
                 }
             }
 
@@ -58,6 +58,7 @@ namespace SabioAPI.Services.Tiendanube
             _ = Task.Run(async () =>
             {
                 var hechos = 0;
+                var fallas = new List<string>();
                 foreach (var codigo in codigos)
                 {
                     try
@@ -66,11 +67,11 @@ namespace SabioAPI.Services.Tiendanube
                         // whose DbContext is already disposed here.
                         var armado = await LeerArmadoAsync(alias);
                         var productoId = await PublicarAsync(alias, codigo, armado, visibilidad);
-                        actividad.LLevo(alias, ++hechos, $"{productoId}: {codigo}");
+                        actividad.AvanzarTrabajo(alias, ++hechos);
                     }
-                    catch (Exception e) { actividad.LLevo(alias, ++hechos, $"{codigo}: {Mensaje(e)}"); }
+                    catch (Exception e) { fallas.Add($"{codigo}: {Mensaje(e)}"); actividad.AvanzarTrabajo(alias, ++hechos); }
                 }
-                actividad.Termino(alias);
+                actividad.TerminarTrabajo(alias, fallas.Count == 0 ? $"{titulo}: listo." : $"{titulo}: no se subieron {fallas.Count}. " + string.Join(" ", fallas.Take(3)), fallas.Count > 0);
             });
 
             resultado.Mensaje = $"{titulo}: el avance se ve acá y en Actividad." + (resultado.Fallidos.Count > 0 ? " No se subieron: " + string.Join(" ", resultado.Fallidos.Take(3)) : string.Empty);

@@ -100,7 +100,7 @@ public sealed partial class TiendanubeCatalogoService(
 
     // El universo de venta del ERP, el índice por SKU de la tienda, los grupos
     // del ERP y las sugerencias para lo que no está agrupado.
-    private record Armado(
+    private partial record Armado(
         List<TiendanubeArticuloVenta> Universo,
         Dictionary<string, (TiendanubeProductoMapa Producto, TiendanubeVarianteMapa Variante)> Indice,
         Dictionary<string, TiendanubeGrupoErp> GrupoDe,
@@ -159,7 +159,7 @@ public sealed partial class TiendanubeCatalogoService(
 
         List<FilaErp> filas = [];
         HashSet<string> vistos = new(StringComparer.OrdinalIgnoreCase);
-        foreach (TiendanubeArticuloVenta articulo in armado.Universo.Where(a => (filtro.SoloENJ == null || a.Enj == filtro.SoloENJ.Value)
+        foreach (TiendanubeArticuloVenta articulo in armado.Universo.Where(a => (filtro.Marcados == null || deLaTienda.Contains(a.Codigo) == filtro.Marcados.Value)
             && (filtro.Rubro == null || a.Rubro == filtro.Rubro.Value)
             && (filtro.Subrubro == null || a.Subrubro == filtro.Subrubro.Value)
             && (filtro.Marca == null || a.Marca == filtro.Marca.Value)))
@@ -205,7 +205,7 @@ public sealed partial class TiendanubeCatalogoService(
             .Where(f => filtro.Publicar == null
                 || f.Plan == null
                 || SinVariantes(f.Plan)
-                || f.Propuesto)
+                || f.Sugerido)
             .OrderBy(f => f.Nombre, StringComparer.OrdinalIgnoreCase)];
     }
 
@@ -241,7 +241,7 @@ public sealed partial class TiendanubeCatalogoService(
             response.Total = filas.Count;
             // Total and SinHabilitar are counted over the full filtered list, before the display
             // cap.
-            response.SinHabilitar = filas.Count(f => f.Plan == null && !f.PuedePublicar);
+            response.SinHabilitar = filas.Count(f => f.Plan == null && !f.Marcado(deLaTienda));
             // Only the first TopeArticulosErp rows (300) are detailed. With 450 matches, Total is
             // 450 and Items holds 300.
             filas = [.. filas.Take(TopeArticulosErp)];

@@ -417,4 +417,33 @@ public static class TiendanubeErp
     } );
     return ( cambiados, null );
   }
+
+  /// <summary>
+  /// Lo que el ERP dice de esos códigos (sin distinguir mayúsculas ni los espacios de relleno): descripción,
+  /// observaciones, marca, rubro, subrubro, código de barras y cuántas fotos tiene. Por código recortado.
+  /// </summary>
+  public static async Task<Dictionary<string, TiendanubeArticuloErp>> ArticulosAsync(
+      SabioDbContext.SabioDbContext db, IEnumerable<string> codigos, CancellationToken ct = default )
+  {
+    var claves = codigos.Select( c => c.Trim( ).ToUpper( ) ).Distinct( ).ToList( );
+    var articulos = await (
+        from a in db.Articulos.AsNoTracking( )
+        where claves.Contains( a.Codigo.Trim( ).ToUpper( ) )
+        from s in db.Subrubros_Art.AsNoTracking( ).Where( s => s.Numero == a.Subrub ).DefaultIfEmpty( )
+        from r in db.Rubros_Art.AsNoTracking( ).Where( r => r.Numero == s.Rubro ).DefaultIfEmpty( )
+        from o in db.Modelo.AsNoTracking( ).Where( o => o.Numero == a.Modelo ).DefaultIfEmpty( )
+        from m in db.Marca.AsNoTracking( ).Where( m => m.Numero == o.Marca ).DefaultIfEmpty( )
+        select new
+        {
+          a.Codigo, a.Descri, a.Observ, a.Codbar,
+          Nomrub = r.Nombre, Nomsub = s.Nombre, Nommar = m.Nombre,
+          Fotos = db.Img_Art.Count( ia => ia.Codart == a.Codigo ),
+        } )
+        .ToListAsync( ct );
+    return articulos
+          .Select( a => new TiendanubeArticuloErp( a.Codigo.Trim( ), Limpio( a.Descri ) ?? a.Codigo.Trim( ), Limpio( a.Observ ),
+              Limpio( a.Nommar ), Limpio( a.Nomrub ), Limpio( a.Nomsub ), Limpio( a.Codbar ), a.Fotos ) )
+          .DistinctBy( a => a.Codigo, StringComparer.OrdinalIgnoreCase )
+          .ToDictionary( a => a.Codigo, StringComparer.OrdinalIgnoreCase );
+  }
 }
