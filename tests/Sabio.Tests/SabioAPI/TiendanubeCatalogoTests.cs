@@ -31,11 +31,11 @@ public class TiendanubeCatalogoTests
         public HttpContext? HttpContext { get => http; set { } }
     }
 
-    // La tienda, vacía: ningún producto ni categoría.
-    private sealed class TiendaVacia : HttpMessageHandler
+    // La tienda con esos productos y ninguna categoría.
+    private sealed class Tienda(string productos) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-            => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("[]", Encoding.UTF8, "application/json") });
+            => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(request.RequestUri!.AbsolutePath.EndsWith("/products") ? productos : "[]", Encoding.UTF8, "application/json") });
     }
 
     private sealed class Fabrica(HttpMessageHandler handler) : IHttpClientFactory
@@ -43,7 +43,7 @@ public class TiendanubeCatalogoTests
         public HttpClient CreateClient(string name) => new(handler, disposeHandler: false);
     }
 
-    private static async Task<(TiendanubeCatalogoService Servicio, Base Db, TiendanubeConexiones Conexiones, string Alias)> ServicioAsync()
+    private static async Task<(TiendanubeCatalogoService Servicio, Base Db, TiendanubeConexiones Conexiones, string Alias)> ServicioAsync(string productos = "[]")
     {
         var cn = new SqliteConnection("Data Source=:memory:");
         cn.Open();
@@ -60,7 +60,7 @@ public class TiendanubeCatalogoTests
             ["Settings:Llave"] = "llave-de-prueba",
             ["Settings:Tiendanube:UrlApi"] = "https://tienda.prueba/v1",
         }).Build();
-        var fabrica = new Fabrica(new TiendaVacia());
+        var fabrica = new Fabrica(new Tienda(productos));
         var conexiones = new TiendanubeConexiones(db, new AgendaOAuth(config, fabrica), new TiendanubeActivas());
         string alias = "catalogo-" + Guid.NewGuid().ToString("N");
         await conexiones.GuardarAsync(alias, new TiendanubeConexion { TiendaId = 1, Token = "t" });
@@ -117,5 +117,18 @@ public class TiendanubeCatalogoTests
         Assert.False(dto.Success);
         await using var c = db.CreateDbContext(alias);
         Assert.Empty(await TiendanubeVariantes.GruposAsync(c, await conexiones.LeerReglasAsync(alias), null, true, default));
+    }
+
+    [Fact]
+    public async Task De_un_grupo_que_la_tienda_ya_tiene_en_parte_solo_falta_subir_lo_que_no_esta()
+    {
+        var (servicio, _, _, _) = await ServicioAsync("""
+            [{"id":5,"name":{"es":"Remera"},"attributes":[{"es":"Color"}],"variants":[{"id":51,"sku":"REM-A","values":[{"es":"Azul"}]}]}]
+            """);
+        await servicio.GuardarGrupoAsync(Remera());
+
+        var dto = await servicio.CodigosErpAsync(new TiendanubeFiltroArticulosDTO());
+
+        Assert.Equal(["REM-R", "TAZA"], dto.Codigos);
     }
 }
