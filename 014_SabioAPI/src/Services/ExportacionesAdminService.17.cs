@@ -11,7 +11,7 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
     {
         // This is built before the try so that every failure response still carries the number,
         // the filters and the file. Null filters become an empty list.
-        var resp = new PrecargaComprobanteDTO { NroExportacion = numero, Contable = contable, Filtros = request.Filtros ?? [], NroArchivo = request.NroArchivo };
+        var resp = new PrecargaComprobanteDTO { NroExportacion = numero, Contable = contable, Filtros = FiltrosDeJson(request.Filtros).Select(f => $"{f.Key}={f.Value}").ToList(), NroArchivo = request.NroArchivo };
         try
         {
             var alias = GetAlias();
@@ -76,5 +76,49 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
             .Select(a => new { a.Codigo, a.Label }).ToListAsync();
         // A null Label falls back to Codigo, and both are trimmed.
         return menu.Select(m => new RamaMenuDTO { Codigo = m.Codigo.Trim(), Etiqueta = (m.Label ?? m.Codigo).Trim() }).ToList();
+    }
+    // Renglones de la precarga, uno por fila de la grilla, con las columnas del informe: CODART, CANTID,
+    // PRESEN, DESCRI y, si el informe las trae, PRECIO, DESCUE e IVA (sin la columna quedan null y el
+    // comprobante toma los del artículo). El origen es NUMINT (renglón no contable) o ASIENT/REGLON
+    // (renglón contable), como PasarReglasCalculo.CrearLinea. Devuelve el error que impide la precarga, o null.
+    private static Task<string?> ArmarRenglonesContableAsync(SabioDbContext.SabioDbContext db, string compro,
+        List<Dictionary<string, object?>> filas, HashSet<string> columnas, PrecargaComprobanteDTO resp) =>
+        ArmarRenglonesAsync(db, filas, columnas, resp, null);
+
+    // Un informe no contable filtrado por un artículo puede no traer CODART: se toma el del filtro.
+    private static Task<string?> ArmarRenglonesNoContableAsync(SabioDbContext.SabioDbContext db, string compro,
+        Dictionary<string, object> filtros, List<Dictionary<string, object?>> filas, HashSet<string> columnas, PrecargaComprobanteDTO resp) =>
+        ArmarRenglonesAsync(db, filas, columnas, resp, filtros.TryGetValue("CODART", out var codart) ? Convert.ToString(codart)?.Trim() : null);
+
+    private static async Task<string?> ArmarRenglonesAsync(SabioDbContext.SabioDbContext db, List<Dictionary<string, object?>> filas,
+        HashSet<string> columnas, PrecargaComprobanteDTO resp, string? codartFiltro)
+    {
+        if (filas.Count == 0)
+            return "No hay filas para armar el comprobante.";
+        foreach (var fila in filas)
+        {
+            var codart = HayTexto(Texto(fila!, "CODART")) ? Texto(fila!, "CODART") : codartFiltro;
+            if (!HayTexto(codart))
+                return "Hay filas sin artículo (columna CODART).";
+            var numint = (int)Numero(fila!, "NUMINT", columnas);
+            var reglon = (short)Numero(fila!, "REGLON", columnas);
+            resp.Renglones.Add(new RenglonPrecargaDTO
+            {
+                CodArt = codart!,
+                Cantidad = Numero(fila!, "CANTID", columnas),
+                Presen = Numero(fila!, "PRESEN", columnas),
+                Precio = columnas.Contains("PRECIO") ? Numero(fila!, "PRECIO", columnas) : null,
+                Descuento = columnas.Contains("DESCUE") ? Numero(fila!, "DESCUE", columnas) : null,
+                Iva = columnas.Contains("IVA") ? Numero(fila!, "IVA", columnas) : null,
+                Descripcion = Texto(fila!, "DESCRI"),
+                NumintOrigen = numint,
+                CtrAsiOrigen = numint == 0 && reglon > 0 ? (int)Numero(fila!, "ASIENT", columnas) : 0,
+                CtrRegOrigen = numint == 0 && reglon > 0 ? reglon : (short)0
+            });
+        }
+        var codigos = resp.Renglones.Select(r => r.CodArt).Distinct().ToList();
+        var existen = await db.Articulos.AsNoTracking().Where(a => codigos.Contains(a.Codigo!)).Select(a => a.Codigo!.Trim()).ToListAsync();
+        var faltan = codigos.Where(c => !existen.Contains(c, StringComparer.OrdinalIgnoreCase)).ToList();
+        return faltan.Count == 0 ? null : "Artículos inexistentes: " + string.Join(", ", faltan);
     }
 }

@@ -239,7 +239,7 @@ namespace SabioAPI.Services
         {
             resp.Success = false;
             resp.ErrorMessage = mensaje;
-            resp.Renglones = string.Empty;
+            resp.Renglones.Clear();
             return resp;
         }
 

@@ -11,6 +11,6 @@ public class PrecargaComprobanteDTO
     public string Id { get; set; } = string.Empty;
     public int NroArchivo { get; set; }
     public int NroExportacion { get; set; }
-    public string Renglones { get; set; } = string.Empty;
+    public List<RenglonPrecargaDTO> Renglones { get; set; } = new();
     public bool Success { get; set; }
 }
