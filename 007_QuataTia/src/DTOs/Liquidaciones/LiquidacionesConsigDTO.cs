@@ -56,6 +56,9 @@ public class LiquiConsigConsultaRequestDTO
 
     /// <summary>Remitos excluidos a mano por su número interno.</summary>
     public List<int> RemitosExcluidos { get; set; } = [];
+
+    /// <summary>Todas las ventas del caso, sin separar las de Ralmevan (CasoDeUsoLiqui.CorrespondeAlCaso).</summary>
+    public bool DesdeCeroKm { get; set; }
 }
 
 /// <summary>
