@@ -97,22 +97,22 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
             return "No hay filas para armar el comprobante.";
         foreach (var fila in filas)
         {
-            var codart = HayTexto(Texto(fila!, "CODART")) ? Texto(fila!, "CODART") : codartFiltro;
+            var codart = HayTexto(Texto(fila, "CODART")) ? Texto(fila, "CODART") : codartFiltro;
             if (!HayTexto(codart))
                 return "Hay filas sin artículo (columna CODART).";
-            var numint = (int)Numero(fila!, "NUMINT", columnas);
-            var reglon = (short)Numero(fila!, "REGLON", columnas);
+            var numint = (int)Numero(fila, "NUMINT", columnas);
+            var reglon = (short)Numero(fila, "REGLON", columnas);
             resp.Renglones.Add(new RenglonPrecargaDTO
             {
                 CodArt = codart!,
-                Cantidad = Numero(fila!, "CANTID", columnas),
-                Presen = Numero(fila!, "PRESEN", columnas),
-                Precio = columnas.Contains("PRECIO") ? Numero(fila!, "PRECIO", columnas) : null,
-                Descuento = columnas.Contains("DESCUE") ? Numero(fila!, "DESCUE", columnas) : null,
-                Iva = columnas.Contains("IVA") ? Numero(fila!, "IVA", columnas) : null,
-                Descripcion = Texto(fila!, "DESCRI"),
+                Cantidad = Numero(fila, "CANTID", columnas),
+                Presen = Numero(fila, "PRESEN", columnas),
+                Precio = columnas.Contains("PRECIO") ? Numero(fila, "PRECIO", columnas) : null,
+                Descuento = columnas.Contains("DESCUE") ? Numero(fila, "DESCUE", columnas) : null,
+                Iva = columnas.Contains("IVA") ? Numero(fila, "IVA", columnas) : null,
+                Descripcion = Texto(fila, "DESCRI"),
                 NumintOrigen = numint,
-                CtrAsiOrigen = numint == 0 && reglon > 0 ? (int)Numero(fila!, "ASIENT", columnas) : 0,
+                CtrAsiOrigen = numint == 0 && reglon > 0 ? (int)Numero(fila, "ASIENT", columnas) : 0,
                 CtrRegOrigen = numint == 0 && reglon > 0 ? reglon : (short)0
             });
         }
