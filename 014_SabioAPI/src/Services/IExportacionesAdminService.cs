@@ -14,6 +14,8 @@ public interface IExportacionesAdminService
     /// Returns null when the schema number does not exist.
     /// </summary>
     Task<ExportacionDetalleDTO?> ObtenerDetalleAsync(int numero);
+    /// <summary>El mismo detalle, con el alias explícito (el agente de reportes no corre con el claim).</summary>
+    Task<ExportacionDetalleDTO?> DetalleAsync(string alias, int numero, CancellationToken ct = default);
 
     /// <summary>Cascada del legacy: canDesign = ADMIN_GLOBAL || canInvokeAbm(EXP.ENTRADA)
     /// || owner. Autoriza el modo diseño de /edicion y el check interno del POST con un

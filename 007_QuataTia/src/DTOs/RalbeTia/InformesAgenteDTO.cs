@@ -104,6 +104,8 @@ public sealed class InformeBaseCandidatoDTO
     public IReadOnlyList<string> Tablas { get; set; }
     /// <summary>Código del nodo padre en el menú.</summary>
     public string Padre { get; set; }
+    /// <summary>Qué clase de rama es el nodo (una de las constantes Rama* de ExportacionesDiseno).</summary>
+    public string RamaEs { get; set; }
 }
 
 // Dónde colgar un informe nuevo, con un botón por rama.

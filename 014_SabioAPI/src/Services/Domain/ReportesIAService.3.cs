@@ -201,14 +201,14 @@ namespace SabioAPI.Services.Domain
 
             if (string.IsNullOrEmpty(valor)) return 0;
 
-            if (tipo == ((int)QuataTia.DTOs.Enums.Accion.TipoUsuario.Usuario).ToString())
+            if (tipo == ((int)TipoUsuario.Interno).ToString())
             {
                 // Plain users carry their permission number directly in the UserId claim.
                 return short.TryParse(valor, out var u) ? u : (short)0;
             }
 
-            if (tipo == ((int)QuataTia.DTOs.Enums.Accion.TipoUsuario.Admin).ToString()
-                || tipo == ((int)QuataTia.DTOs.Enums.Accion.TipoUsuario.Tercero).ToString())
+            if (tipo == ((int)TipoUsuario.Cliente).ToString()
+                || tipo == ((int)TipoUsuario.Proveedor).ToString())
             {
                 if (!int.TryParse(valor, out var numint)) return 0;
                 // Admin and third-party users look up Permiso in Cuentas by internal number;
@@ -217,7 +217,7 @@ namespace SabioAPI.Services.Domain
                     .FirstOrDefaultAsync(ct);
             }
 
-            if (tipo == ((int)QuataTia.DTOs.Enums.Accion.TipoUsuario.Vendedor).ToString())
+            if (tipo == ((int)TipoUsuario.Vendedor).ToString())
             {
                 if (!short.TryParse(valor, out var numVend)) return 0;
                 return await db.Vendedores.AsNoTracking().Where(v => v.Numero == numVend).Select(v => v.Permiso)

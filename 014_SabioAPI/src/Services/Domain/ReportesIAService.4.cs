@@ -198,45 +198,13 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
         return recortado.Length > max ? recortado[..max] : recortado;
     }
 
-    /// <summary>Lee las «ramas» (la ruta de carpetas) de cada informe del resultado, con una consulta chica sólo a la
-    /// columna <c>rama</c> de los IDs que quedaron. <c>null</c>: la consulta falló; en ese caso no se muestra nada y la
-    /// búsqueda no se cae.</summary>
-    private static async Task<Dictionary<string, string>?> TryCargarRamasAsync(SabioDbContext.SabioDbContext db, BuscarInformeBaseResultadoDTO resultado, CancellationToken ct)
-    {
-        try
-        {
-            List<(string Id, string Rama)> filas = new List<(string Id, string Rama)>();
-            if (resultado.Items is { Count: > 0 })
-            {
-                // Blank and repeated ids are removed so the IN list stays small. With no ids, the
-                // result is an empty dictionary rather than null.
-                List<string> ids = resultado.Items.Select(x => x.IdExportacion).Where(id => !string.IsNullOrWhiteSpace(id)).Distinct().ToList();
-                if (ids.Count > 0)
-                {
-                    filas = await db.exportacionesramas.AsNoTracking()
-                        .Where(r => ids.Contains(r.IdExportacion))
-                        .Select(r => ValueTuple.Create(r.IdExportacion, r.Rama))
-                        .ToListAsync(ct);
-                }
-            }
-
-            // A duplicate IdExportacion in the rows makes ToDictionary throw, and the catch then
-            // returns null as for any other failure.
-            return filas.ToDictionary(f => f.Id, f => f.Rama, StringComparer.OrdinalIgnoreCase);
-        }
-        catch
-        {
-            return null;
-        }
-    }
-
     /// <summary>Las rutas «Grupo › Carpeta › …» de cada nodo activo del menú de informes.</summary>
     private static async Task<Dictionary<string, string>> CargarRutasAsync(SabioDbContext.SabioDbContext db, CancellationToken ct)
     {
         // Sólo las entradas activas del menú.
-        var filas = await db.exportacionesmenu.AsNoTracking()
-            .Where(m => m.Activo == null || m.Activo.ToLower() == "s")
-            .Select(m => new { m.Id, m.Label, m.Parent })
+        var filas = await db.Arbol.AsNoTracking()
+            .Where(m => m.Activo == null || m.Activo == true)
+            .Select(m => new { Id = m.Codigo, m.Label, Parent = m.Padre })
             .ToListAsync(ct);
         // A null label or parent becomes an empty string. An empty parent marks a root.
         return RutasDeArbol(filas.Select(m => ValueTuple.Create(m.Id, m.Label ?? string.Empty, m.Parent ?? string.Empty)));

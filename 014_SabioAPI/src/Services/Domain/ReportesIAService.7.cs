@@ -7,7 +7,7 @@ namespace SabioAPI.Services.Domain
   public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIAService
   {
     public async Task<BuscarInformeBaseResultadoDTO> BuscarInformeBaseAsync(
-      string? alias, string pedido, bool permitirLegal, CancellationToken ct)
+      string alias, string pedido, CancellationToken ct, bool permitirLegal = false)
     {
       var res = new BuscarInformeBaseResultadoDTO();
       var legal = DetectarPackLegal(pedido);
@@ -40,7 +40,7 @@ namespace SabioAPI.Services.Domain
         // When the menu cannot be read, the branches are still loaded so the caller has a tree to
         // propose into; no candidates are returned.
         res.Advertencia = "No pude listar los informes de esta empresa. Seguí con `Agente/ReportesIndice.md` y `proponer_informe` igual: si no hay rama, el servicio elige una de ARBOL.";
-        await TryCargarRamasAsync(db, res, ct);
+        await ObtenerRutasArbolAsync(db, res, ct);
         return res;
       }
 
@@ -77,7 +77,7 @@ namespace SabioAPI.Services.Domain
         res.Advertencia = (res.Advertencia + " No pude leer el SQL de los vecinos; usá el índice.").Trim();
       }
 
-      var ramas = await TryCargarRamasAsync(db, res, ct);
+      var ramas = await ObtenerRutasArbolAsync(db, res, ct);
 
       var usecaseExport = new List<(string Codigo, string Label, string Rama, string Parame, bool Oculta)>();
       try

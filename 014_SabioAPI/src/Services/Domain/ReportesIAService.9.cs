@@ -133,12 +133,27 @@ namespace SabioAPI.Services.Domain
             // fields come last without changing the order within each group. A null Oculta is not
             // true, so it sorts with the visible fields.
             var candidatos = campos
-                .Where(this.EsCampoNumericoOrdinario)
+                .Where(u => EsCampoNumericoOrdinario(u.Formul, u.Parame))
                 .OrderBy(u => u.Oculta == true)
-                .Select(this.MapearCampoCandidato)
+                .Select(u => MapearCampoCandidato(u.Codigo, u.Label, u.Parame, u.Rama, u.Oculta))
                 .ToList();
 
             return (exportacion, candidatos);
         }
+
+        /// <summary>Un nodo del menú que abre un informe: formulario frmExportaciones con un nroexportacion numérico en su PARAME.</summary>
+        private static bool EsCampoNumericoOrdinario(string? formul, string? parame) =>
+            string.Equals(formul, "frmExportaciones", StringComparison.OrdinalIgnoreCase) && ParsearNroExportacion(parame).HasValue;
+
+        /// <summary>El nodo del menú como candidato: el informe que abre, su caso de uso, su rama y si está oculto.</summary>
+        private static InformeBaseCandidatoDTO MapearCampoCandidato(string? codigo, string? label, string? parame, string? rama, bool? oculta) => new InformeBaseCandidatoDTO
+        {
+            Numero = ParsearNroExportacion(parame) ?? 0,
+            Nombre = (string.IsNullOrWhiteSpace(label) ? codigo : label.Trim()) ?? string.Empty,
+            CodigoUseCase = codigo,
+            Rama = rama,
+            LabelMenu = string.IsNullOrWhiteSpace(label) ? codigo : label.Trim(),
+            OcultoEnMenu = oculta == true,
+        };
     }
 }

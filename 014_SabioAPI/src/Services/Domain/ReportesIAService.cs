@@ -26,90 +26,6 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
     }
 
     /// <summary>
-    /// Busca a los informes vecinos antes de escribir uno: por parecido de nombre y de descripción y
-    /// por los nombres de tabla del SQL. Devuelve los mejores candidatos con la etiqueta de su rama
-    /// de menú y, si hay empate en el puntaje más alto, un aviso.
-    /// </summary>
-    public async Task<BuscarInformeBaseResultadoDTO> BuscarInformeBaseAsync(string alias, string pedido,
-        CancellationToken ct, bool permitirLegal = false)
-    {
-        // A request whose words all drop out as empty returns an error before any database context
-        // is opened.
-        List<string> terminos = InformeBaseDetector.Terminos(pedido);
-        if (terminos.Count == 0)
-            return new BuscarInformeBaseResultadoDTO { Error = "El texto no tiene ningún término útil (todo eran palabras vacías o de una letra)." };
-
-        await using SabioDbContext.SabioDbContext db = dbFactory.CreateDbContext(alias);
-
-        var puntuados = new List<(int Puntos, InformeBaseCandidatoDTO Candidato, IReadOnlyList<string> Tablas, string Codigo)>();
-        // Every report is read and scored in memory. The code and system filters below run per
-        // row, not in the query.
-        await foreach (ExportacionesModel? modelo in db.Exportaciones.AsNoTracking().AsAsyncEnumerable().WithCancellation(ct))
-        {
-            string codigo = modelo.UseCase ?? string.Empty;
-            // The code check comes first. A report whose code is not allowed is never scored,
-            // whatever its name.
-            if (!InformeBaseDetector.CodigoPermitido(codigo)) continue;
-            // Un informe del sistema no se ofrece como vecino, sea cual sea el parecido.
-            if (modelo.Sistema == true) continue;
-            // REPS queda afuera por cualquiera de sus tres marcas.
-            if (modelo.UseCase == "01B-PROCESADOR-REPS" || modelo.NombreMenu == "Procesador REPS" || modelo.Label == "Procesador REPS") continue;
-
-            // No vivos: no se ofrecen ni sus tablas cuentan.
-            int archivosNoVivos = modelo.Archivos.Count(a => !a.EsVigente || a.Eliminado == true || ExportacionesDiferidasReleaseGate.TipoDiferidoPorRelease(a.Tipo == 3, a.Sql, permitirLegal));
-            // One non-live file is enough to drop the whole report, even if its other files are
-            // current. This covers a file that is not current, one marked deleted, or one of type
-            // 3 held back by the release gate unless permitirLegal is set.
-            if (archivosNoVivos > 0)
-                continue;
-
-            int puntos = InformeBaseDetector.PuntosPorNombre(modelo.Nombre, terminos)
-                + InformeBaseDetector.PuntosPorTexto(modelo.Descri, terminos)
-                + (modelo.Archivos.Count > 1 ? 4 : 0);
-            // Table names come only from current, non-deleted files. Since reports with any
-            // non-live file were already skipped, this takes every file of the remaining reports.
-            IReadOnlyList<string> tablas = InformeBaseDetector.Tablas(modelo.Archivos.Where(a => a.EsVigente && a.Eliminado != true).Select(a => a.Sql));
-
-            puntuados.Add((puntos, new InformeBaseCandidatoDTO
-            {
-                Numero = modelo.Numero,
-                Nombre = modelo.Nombre ?? string.Empty,
-                Descri = modelo.Descri,
-                Archivos = modelo.Archivos.Count(a => a.EsVigente),
-                CodigoUseCase = codigo,
-                Rama = modelo.Rama,
-                Tablas = tablas,
-            }, tablas, codigo));
-        }
-
-        // Empate de puntos: primero los que tienen más tablas con descripción, después más tablas y
-        // por último el nombre.
-        List<InformeBaseCandidatoDTO> candidatos = puntuados
-            .OrderByDescending(c => c.Puntos)
-            .ThenByDescending(c => c.Tablas.Count(t => InformeBaseDetector.DescripcionTabla(t).Length > 0))
-            .ThenByDescending(c => c.Tablas.Count)
-            .ThenBy(c => c.Candidato.Nombre)
-            .Take(16)
-            .Select(c => c.Candidato with { Descri = c.Candidato.Descri ?? ReportesPromptTokens.DescripcionMenu(c.Codigo) })
-            .ToList();
-
-        // Keys are trimmed and matched without regard to case, so a report branch that differs
-        // only in case still finds its label.
-        Dictionary<string, string> rutasPorRama = await db.Arbol.AsNoTracking()
-            .Where(a => a.Codigo != null && a.Codigo.Trim() != "")
-            .ToDictionaryAsync(a => a.Codigo!.Trim(), a => a.Label ?? string.Empty, StringComparer.OrdinalIgnoreCase, ct);
-
-        // A branch with no menu node gets an empty label instead of being dropped.
-        candidatos = candidatos.Select(c => c with { RamaLabel = rutasPorRama.GetValueOrDefault(c.Rama, string.Empty) }).ToList();
-
-        // Points are looked up again by report number because the ordered list no longer carries
-        // them. The tie check then sees the same scores that decided the order.
-        string? aviso = AvisoDeEmpate(candidatos.Select(c => (puntuados.First(p => p.Candidato.Numero == c.Numero).Puntos, c)).ToList());
-
-        return new BuscarInformeBaseResultadoDTO { Pedido = pedido, Candidatos = candidatos, Advertencia = aviso };
-    }
-
-    /// <summary>
     /// Puntaje más alto compartido por dos o más candidatos: en ese caso se avisa al agente que
     /// pregunte cuál antes de seguir, si el pedido es cambiar un informe existente.
     /// </summary>
@@ -174,10 +90,8 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
             // The two fixed labels are matched exactly and win first. Every other node gets its
             // type from the report's parent code, so all of them share the same type within one
             // call.
-            nodos[i] = nodo with
-            {
-                Nombre = nodo.RamaLabel ?? string.Empty,
-                RamaEs = string.Equals(nodo.RamaLabel, "Menú General", StringComparison.Ordinal)
+            nodo.Nombre = nodo.RamaLabel ?? string.Empty;
+            nodo.RamaEs = string.Equals(nodo.RamaLabel, "Menú General", StringComparison.Ordinal)
                     ? ExportacionesDiseno.RamaMenuGeneral
                     : string.Equals(nodo.RamaLabel, "Gran Padre", StringComparison.Ordinal)
                         ? ExportacionesDiseno.RamaGranPadre
@@ -185,8 +99,7 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
                             ? ExportacionesDiseno.RamaRaiz
                             : codigoPadre == "maestros" ? ExportacionesDiseno.RamaMaestros
                             : codigoPadre == "ayuda" ? ExportacionesDiseno.RamaAyuda
-                            : ExportacionesDiseno.RamaReportes,
-            };
+                            : ExportacionesDiseno.RamaReportes;
         }
 
         return (detalle, nodos);
@@ -465,26 +378,19 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
     /// </summary>
     private static async Task<List<SalidaExportacionDTO>> SalidasDeArchivoAsync(SabioDbContext.SabioDbContext db, int numdet, CancellationToken ct)
     {
-        // Outputs come back ordered by position. A null position reads as 0, and a null Incluir
-        // counts as included.
-        return await db.ExportacionesSalida.Where(s => s.Numdet == numdet).OrderBy(s => s.Posicion)
+        // Outputs come back ordered by their Orden, as SALIDAEXPORTACIONES holds them.
+        return await db.Salidaexportaciones.Where(s => s.Numdet == numdet).OrderBy(s => s.Orden)
             .Select(s => new SalidaExportacionDTO
             {
+                Numero = s.Numero,
+                Numdet = s.Numdet,
                 Campo = s.Campo ?? string.Empty,
-                Alias = s.Alias,
-                Ancho = s.Ancho,
-                Decimales = s.Decimales,
-                Mascara = s.Mascara,
-                Posicion = s.Posicion.GetValueOrDefault(),
-                Incluir = s.Incluir != false,
-                Oculto = s.Oculto == true,
+                Nombre = s.Nombre ?? string.Empty,
+                Tipo = s.Tipo ?? string.Empty,
+                Desde = s.Desde,
+                Hasta = s.Hasta,
                 Orden = s.Orden,
-                Formato = s.Formato ?? 0,
-                Totaliza = s.Totaliza == true,
-                Titulo = s.Titulo,
-                TituloGrupo = s.TituloGrupo,
-                CorteReporte = s.CorteReporte == true,
-                Omitir = s.Omitir == true,
+                Format = s.Format,
             })
             .ToListAsync(ct);
     }
