@@ -475,5 +475,16 @@ namespace SabioDbContext
 		[Column("UNIVTA")]
 		[Descripcion("LBL:Unidad de Venta\nDES:Multiplo de cantidad de venta permitida.")]
 		public int? Univta { get; set; }
+
+		// Costo que la ficha del ABM muestra en la fila de cabecera de la composición.
+		[Display(Name = "Cosrein")]
+		[Column("COSREIN")]
+		[Firebird("MONTOS")]
+		public decimal? Cosrein { get; set; }
+
+		// Artículo en proceso: la hoja de atributos del ABM se lo indica al cliente.
+		[Display(Name = "En proceso")]
+		[Column("ARTENPROCES")]
+		public bool ArtEnProces { get; set; }
 	}
 }

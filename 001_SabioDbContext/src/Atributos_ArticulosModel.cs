@@ -45,5 +45,12 @@ namespace SabioDbContext
         [Descripcion("DES:Aca va el numero de opcion del combo de opciones cuando el control del atributo es un combo.")]
         public int? Opcion { get; set; }
 
+        /// <summary>
+        /// Valor dado de baja: no alimenta las sugerencias de la hoja de atributos.
+        /// </summary>
+        [Display(Name = "Baja")]
+        [Column("BAJA")]
+        public bool Baja { get; set; }
+
     }
 }

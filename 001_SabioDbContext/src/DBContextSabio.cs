@@ -361,5 +361,24 @@ namespace SabioDbContext
         [Column("MELI_ID")]
         [Descripcion("DES:ID de atributo de MELI")]
         public string Meli_Id { get; set; }
+
+        // Alcance de la definición, como lo filtra la hoja de atributos del ABM de artículos
+        // (ArticulosAbmService.ArmarAtributosAsync): activa para artículos, paquete/objeto/tipo de
+        // objeto al que se aplica y secuencia en la hoja.
+        [Display(Name = "Activo en artículos")]
+        [Column("ACTIVOART")]
+        public bool Activoart { get; set; }
+        [Display(Name = "Paquete")]
+        [Column("PAQUETE")]
+        public short Paquete { get; set; }
+        [Display(Name = "Objeto")]
+        [Column("OBJETO")]
+        public short Objeto { get; set; }
+        [Display(Name = "Tipo de objeto")]
+        [Column("TIPOOBJETO")]
+        public short Tipoobjeto { get; set; }
+        [Display(Name = "Secuencia")]
+        [Column("SECUENCIA")]
+        public short Secuencia { get; set; }
     }
 }

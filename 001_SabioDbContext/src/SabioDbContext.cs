@@ -518,6 +518,16 @@ namespace SabioDbContext
         /// model class, and the loop in OnModelCreating maps it without further code.
         /// </summary>
         public virtual DbSet<Zonas_TvModel> Zonas_Tv { get; set; }
+        public virtual DbSet<ArtiprModel> Artipr { get; set; }
+        public virtual DbSet<DefmonModel> Defmon { get; set; }
+        public virtual DbSet<ArtilisModel> Artilis { get; set; }
+        public virtual DbSet<Tablas_ParametricasModel> Tablas_Parametricas { get; set; }
+        public virtual DbSet<ArtcomModel> Artcom { get; set; }
+        public virtual DbSet<ArtaplModel> Artapl { get; set; }
+        public virtual DbSet<ArtvehiModel> Artvehi { get; set; }
+        public virtual DbSet<ArticuloXFamiliasModel> ArticuloXFamilias { get; set; }
+        public virtual DbSet<FamiliasModel> Familias { get; set; }
+        public virtual DbSet<BuscarArticulosInventaModel> BuscarArticulosInventa { get; set; }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {

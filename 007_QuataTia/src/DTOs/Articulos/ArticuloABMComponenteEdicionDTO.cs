@@ -7,15 +7,15 @@ public class ArticuloABMComponenteEdicionDTO
     public string CodArt { get; set; } = string.Empty;
     public string CodartHijo { get; set; } = string.Empty;
     public string Codigo { get; set; } = string.Empty;
-    public int Cosrep { get; set; }
+    public decimal Cosrep { get; set; }
     public string Desc { get; set; } = string.Empty;
     public string Descri { get; set; } = string.Empty;
     public string DescripcionHijo { get; set; } = string.Empty;
     public bool EsCabecera { get; set; }
-    public int Impint { get; set; }
+    public decimal Impint { get; set; }
     public decimal Iva { get; set; }
     public int Numero { get; set; }
     public string Opcional { get; set; } = string.Empty;
-    public int Prelis { get; set; }
+    public decimal Prelis { get; set; }
     public decimal Total { get; set; }
 }

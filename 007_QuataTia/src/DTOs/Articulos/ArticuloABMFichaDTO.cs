@@ -61,7 +61,7 @@ public class ArticuloABMFichaDTO
     public bool Sindto { get; set; }
     public bool Siniva { get; set; }
     public bool Sinpre { get; set; }
-    public string StockActual { get; set; } = string.Empty;
+    public ArticuloABMStockDTO? StockActual { get; set; }
     public string Strbon { get; set; } = string.Empty;
     public string Struti { get; set; } = string.Empty;
     public short Subrub { get; set; }

@@ -3,7 +3,7 @@ namespace QuataTia.DTOs.Articulos;
 public class ArticuloABMListaEdicionDTO
 {
     public decimal Bonifi { get; set; }
-    public string Codigo { get; set; } = string.Empty;
+    public int Codigo { get; set; }
     public string CodigoLista { get; set; } = string.Empty;
     public decimal? Comisi { get; set; }
     public decimal Cosrep { get; set; }

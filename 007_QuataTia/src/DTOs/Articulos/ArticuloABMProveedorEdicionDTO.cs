@@ -10,7 +10,7 @@ public class ArticuloABMProveedorEdicionDTO
     public int Compra { get; set; }
     public bool EsLocal { get; set; }
     public string Moneda { get; set; } = string.Empty;
-    public string Monprov { get; set; } = string.Empty;
+    public short? Monprov { get; set; }
     public string Nombre { get; set; } = string.Empty;
     public int Numero { get; set; }
     public decimal Porc1 { get; set; }

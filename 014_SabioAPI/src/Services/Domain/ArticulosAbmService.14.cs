@@ -6,6 +6,36 @@ namespace SabioAPI.Services.Domain
     public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmService
     {
         /// <summary>
+        /// Permisos efectivos del caso de uso (como los demás métodos, por ResolverPermisoAsync): modificar
+        /// con MODI; cambiar imágenes con PONEIMAGEN, ALTA o MODI (el aviso de ImagenesMinimalController).
+        /// Sin empresa o con error, Success queda false y los llamadores lo toman como sin permiso.
+        /// </summary>
+        public async Task<ArticuloABMConfigDTO> ObtenerConfigAsync(string useCaseCodigo = null)
+        {
+            var config = new ArticuloABMConfigDTO { UseCaseCodigo = ResolverUseCase(useCaseCodigo) };
+            var alias = TryGetAlias();
+            if (string.IsNullOrEmpty(alias))
+            {
+                config.Error = "No se pudo identificar la empresa.";
+                return config;
+            }
+            try
+            {
+                config.PuedeModificar = await _sistemaConfig.TienePermisoAsync(alias, await ResolverPermisoAsync(alias, "MODI", useCaseCodigo));
+                config.PuedeImagenes = config.PuedeModificar
+                    || await _sistemaConfig.TienePermisoAsync(alias, "PONEIMAGEN")
+                    || await _sistemaConfig.TienePermisoAsync(alias, await ResolverPermisoAsync(alias, "ALTA", useCaseCodigo));
+                config.Success = true;
+            }
+            catch (Exception ex)
+            {
+                Comunes.MyLogger.logger.Error(ex, "ArticulosAbmService.ObtenerConfigAsync");
+                config.Error = "No se pudo leer la configuración del ABM de artículos: " + MensajeRaiz(ex);
+            }
+            return config;
+        }
+
+        /// <summary>
         /// null si el usuario puede dar de alta artículos (permiso ALTA del caso de uso); si no, el
         /// mensaje para el llamador.
         /// </summary>

@@ -44,7 +44,7 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
             ficha.Marca = await db.Modelo.AsNoTracking()
                 .Where(m => m.Numero == articulo.Modelo).Select(m => m.Marca).FirstOrDefaultAsync() ?? 0;
             ficha.Rubro = await db.Subrubros_Art.AsNoTracking()
-                .Where(s => s.Numero == articulo.Subrub).Select(s => s.Rubro).FirstOrDefaultAsync() ?? 0;
+                .Where(s => s.Numero == articulo.Subrub).Select(s => s.Rubro).FirstOrDefaultAsync();
 
             // The permission is checked per company alias. Supplier and price-list collections are
             // only loaded when it is granted. Without it they keep whatever MapEntityToFicha left
@@ -76,8 +76,7 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
             // cargar los atributos.
             await AsegurarTipoComboAsync(db, alias);
 
-            ficha.Atributos = await CargarAtributosAsync(db, codart, ficha.Rubro, articulo.Subrub,
-                articulo.Tippro);
+            ficha.Atributos = (await ArmarAtributosAsync(db, articulo, CancellationToken.None))?.Atributos ?? new();
 
             // A null detail leaves StockActual null rather than 0, so "unknown" stays distinct
             // from "no stock".
@@ -119,12 +118,12 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
 
         // Suppliers with a null or 0 number are left out of the map. Rows pointing to them fall
         // back to an empty name unless Nompro is filled.
-        var proveedores = await db.Proveedor
+        var proveedores = await db.Cuentas
             .AsNoTracking()
-            .Where(p => p.Numero != null && p.Numero != 0)
-            .ToDictionaryAsync(p => p.Numero!.Value, p => p.Nombre);
+            .Where(p => p.Tipo == TipoCuentaProveedor && p.Numint != 0)
+            .ToDictionaryAsync(p => p.Numint, p => p.Nombre);
 
-        var monedas = await db.Moneda.AsNoTracking().ToDictionaryAsync(m => m.Numero, m => m.Simbolo);
+        var monedas = await db.Monedas.AsNoTracking().ToDictionaryAsync(m => m.Numero, m => m.Simbol);
 
         // With no Defmon row the reference currency is 0.
         var defMon = await db.Defmon.AsNoTracking().Select(d => d.Porcen).FirstOrDefaultAsync() ?? 0;
@@ -163,8 +162,8 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
     {
         // The interpolated FromSql turns codart into a SQL parameter, not literal text.
         var filas = await db.Artilis
-            .AsNoTracking()
             .FromSql($"SELECT * FROM artilis WHERE codart = {codart} ORDER BY numero ASC")
+            .AsNoTracking()
             .ToListAsync();
 
         if (filas.Count == 0)
@@ -253,8 +252,8 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
     private static async Task<List<ArticuloABMAplicacionEdicionDTO>> CargarAplicacionesAsync(SabioDbContext.SabioDbContext db, string codart)
     {
         var filas = await db.Artapl
-            .AsNoTracking()
             .FromSql($"SELECT * FROM artapl WHERE artapl.codigo = {codart} ORDER BY numero ASC")
+            .AsNoTracking()
             .ToListAsync();
 
         if (filas.Count == 0)
@@ -314,111 +313,6 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
         }).ToList();
     }
 
-    private static async Task<List<ArticuloABMAtributoEdicionDTO>> CargarAtributosAsync(
-        SabioDbContext.SabioDbContext db, string codart, short rubro, short subrubro, short tippro)
-    {
-        // Grupos aplicables: los del artículo, los del rubro, los del subrubro y los generales del tipo
-        // de producto.
-        var grupos = await db.GruposAtributos
-            .AsNoTracking()
-            .Where(g => (g.Codart != null && g.Codart == codart)
-                || (g.Codsub == null && g.Codrub != null && rubro == g.Codrub)
-                || (g.Codsub != null && g.Codsub == subrubro)
-                || (g.Codsub == null && g.Codrub == null && g.Codart == null
-                    && (g.Tipprod == null || g.Tipprod == -1 || g.Tipprod == tippro)))
-            .OrderBy(g => g.Codsub == null ? 1 : 0)
-            .ThenBy(g => g.Codigo)
-            .Select(g => new { g.Codigo, g.Descri, g.Descri2, g.Marca, g.Rubro, g.Subrub, g.Artprin, g.Usuario, g.Fecha })
-            .ToListAsync();
-
-        if (grupos.Count == 0)
-        {
-            return new List<ArticuloABMAtributoEdicionDTO>();
-        }
-
-        // Groups whose Marca points to a "NO MOSTRAR" group are skipped. The comparison ignores
-        // case.
-        var noMarca = await db.Atributos_Grupos
-            .AsNoTracking()
-            .Where(t => t.Descri.ToUpper() == "NO MOSTRAR")
-            .Select(t => t.Codigo)
-            .ToListAsync();
-
-        var tipos = await db.Atributos_Tipos.AsNoTracking().ToDictionaryAsync(t => t.Numero, t => t.Nombre);
-
-        var lista = new List<ArticuloABMAtributoEdicionDTO>();
-        foreach (var grupo in grupos)
-        {
-            if (grupo.Marca.HasValue && noMarca.Contains(grupo.Marca.Value))
-            {
-                continue;   // el grupo existe pero no se muestra
-            }
-
-            // One query per group. Only the first record by Orden is shown, but every record feeds
-            // the suggestions.
-            var registros = await db.Atributos
-                .AsNoTracking()
-                .Where(a => a.Codigo == grupo.Codigo && a.Codart == codart)
-                .OrderBy(a => a.Orden)
-                .ToListAsync();
-
-            // Grupo sin registros del artículo: se arma un registro vacío.
-            var reg = registros.Count == 0
-                ? new SabioDbContext.AtributosModel
-                {
-                    Codigo = grupo.Codigo,
-                    Codart = codart,
-                    Valor1 = ArticuloABMAtributoEdicionDTO.VoidBase,
-                    Fecalt = DateTime.Now,
-                    Tipo = 0,
-                    Orden = 1,
-                    Usuario = (short)-1
-                }
-                : registros[0];
-
-            var obsolmedorn = (grupo.Descri2 ?? string.Empty).Trim();
-            var obsolmedornVacia = obsolmedorn.Length == 0;
-            // A group with an empty Descri2 is always treated as the observation type, whatever
-            // Artprin holds.
-            var tipo = obsolmedornVacia ? (int)AtributoEdicionTipo.Obsolmedorn : grupo.Artprin ?? 0;
-            // An empty or placeholder value in an observation group is replaced by the default
-            // observation text before composing.
-            if (obsolmedornVacia &&
-                (string.IsNullOrWhiteSpace(reg.Valor1) || reg.Valor1 == ArticuloABMAtributoEdicionDTO.VoidBase))
-            {
-                reg.Valor1 = ArticuloABMAtributoEdicionDTO.ObsolmedornPorDefecto;
-            }
-
-            var obs = ArticuloABMAtributoEdicionDTO.ComponerObsolmedorn(obsolmedorn, reg.Valor1);
-
-            lista.Add(new ArticuloABMAtributoEdicionDTO
-            {
-                Numero = tipo == (int)AtributoEdicionTipo.Obsolmedorn ? 0 : reg.Numero,
-                CodigoGrupo = grupo.Codigo,
-                NombreAtributo = grupo.Descri ?? string.Empty,
-                Descri2 = grupo.Descri2 ?? string.Empty,
-                Valor = obs,
-                Fecha = reg.Fecha,
-                Orden = reg.Orden ?? grupo.Codigo,
-                Tipo = tipo,
-                Unidad = tipo == (int)AtributoEdicionTipo.Unidad ? reg.Unidad.GetValueOrDefault() : null,
-                Usuario = reg.Usuario.GetValueOrDefault(),
-                Obsolmedornes = tipo == (int)AtributoEdicionTipo.Obsolmedorn ? tipo : null,
-                ObsolmedornGrupo = grupo.Descri2 ?? string.Empty,
-                Sugerencias = SugerenciasDeTexto(registros.Select(a => (a.Valor1 ?? string.Empty).Trim()),
-                    new(), AtributoEtiquetas.EsMultiple(obsolmedorn)),
-                Rubro = grupo.Rubro ?? 0,
-                Subrub = grupo.Subrub,
-                Tipo12 = grupo.Artprin == (int)ArticuloABMAtributoArtprin.TipoEspecial12,
-                Tipo14 = grupo.Artprin == (int)ArticuloABMAtributoArtprin.TipoEspecial14,
-                TipoDescri = tipos.GetValueOrDefault(grupo.Artprin ?? 0)
-            });
-        }
-
-        // Un solo atributo por grupo.
-        return lista.GroupBy(a => a.CodigoGrupo).Select(g => g.First()).OrderBy(a => a.Orden).ToList();
-    }
-
     /// <summary>
     /// Suggestions are the distinct non-empty values, compared after Normalizar. Values that match
     /// an existing option are left out. They are sorted ignoring case in the current culture and
@@ -437,6 +331,21 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
             .Take(TopeSugerenciasPorAtributo)
             .ToList();
     }
+
+    // Empresas (alias) cuyo catálogo ya tiene el tipo de atributo combo.
+    private static readonly ConcurrentDictionary<string, bool> _tipoComboRevisado = new();
+
+    // Tipos de aplicación con nombre auxiliar propio: el nombre paramétrico del tipo dice cuál es.
+    private enum AuxiliarNombres { Ninguno = 0, Vehiculo = 1 }
+
+    // El nombre auxiliar de un tipo de aplicación, por su descripción en TABLAS_PARAMETRICAS.
+    private static int correr(Dictionary<int, string> nombres, int? tipo) =>
+        tipo != null && nombres.TryGetValue(tipo.Value, out var nombre)
+            && Enum.TryParse<AuxiliarNombres>((nombre ?? string.Empty).Trim(), true, out var auxiliar)
+            ? (int)auxiliar : (int)AuxiliarNombres.Ninguno;
+
+    // Un código numérico de la aplicación como texto; sin código (null o 0), vacío.
+    private static string CodigoAlf(int? codigo) => codigo is null or 0 ? string.Empty : codigo.Value.ToString(CultureInfo.InvariantCulture);
 
     private static async Task AsegurarTipoComboAsync(SabioDbContext.SabioDbContext db, string alias)
     {

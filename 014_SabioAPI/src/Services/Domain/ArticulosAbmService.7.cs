@@ -172,7 +172,7 @@ namespace SabioAPI.Services.Domain
 
             // Default attributes are set once for all created articles after the loop, not per
             // row.
-            await AtributosPorDefectoAsync(db, nuevos, ct);
+            await PersistirAtributosAlAltaAsync(nuevos, db, ct);
             return (creados, modificados);
         }
     }

@@ -11,7 +11,7 @@ namespace SabioAPI.Services.Domain
         /// Queues one attribute row per applicable attribute for each new product, holding that
         /// attribute's default value; nothing is saved here, so the caller must save the context.
         /// </summary>
-        private async Task PersistirAtributosAlAltaAsync(List<ArticulosModel> nuevos, SabioDbContext.SabioDbContext db, CancellationToken ct)
+        private static async Task PersistirAtributosAlAltaAsync(List<ArticulosModel> nuevos, SabioDbContext.SabioDbContext db, CancellationToken ct)
         {
             if (nuevos.Count == 0) return;
 

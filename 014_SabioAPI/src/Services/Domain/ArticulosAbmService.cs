@@ -8,10 +8,8 @@ using QuataTia.DTOs;
 using QuataTia.DTOs.Articulos;
 using QuataTia.DTOs.DTOModels;
 using SabioDbContext;
-using static SabioAPI.Utils.EmpresaAliasHelper;
 using System.Data;
 using System.Linq.Expressions;
-using static Comunes.Extensions.MapperExtensions;
 
 namespace SabioAPI.Services.Domain
 {
@@ -49,6 +47,15 @@ namespace SabioAPI.Services.Domain
         private const int TopeSugerenciasPorAtributo = 500;
         // Largo máximo de una opción de atributo.
         private const int LargoOpcionAtributo = 250;
+        // Largo máximo del valor de un atributo (ATRIBUTOS_ARTICULOS.VALOR).
+        private const int LargoValorAtributo = 4096;
+        // Alcance de una definición de ATRIBUTOS (PAQUETE, OBJETO, TIPOOBJETO) que lista la hoja de
+        // atributos: ningún archivo da estos números; se tomaron los primeros libres (a revisar).
+        private const short ObjetoAtributoPaquete = 1;
+        private const short ObjetoAtributoArticulo = 1;
+        private const short ObjetoAtributoExpo = 2;
+        private const short TipoAtributoArticulo = 1;
+        private const short TipoAtributoSustituto = 2;
 
         public ArticulosAbmService(
             ISabioDbContextFactory sabioDbContextFactory,
