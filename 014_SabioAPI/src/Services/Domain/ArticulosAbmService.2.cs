@@ -40,7 +40,7 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
 
             var ficha = MapEntityToFicha(articulo);
             // An article whose model or subrubro has no matching row gets brand or rubro 0, not an
-            // error. The rubro found here also selects which attribute groups load further down.
+            // error.
             ficha.Marca = await db.Modelo.AsNoTracking()
                 .Where(m => m.Numero == articulo.Modelo).Select(m => m.Marca).FirstOrDefaultAsync() ?? 0;
             ficha.Rubro = await db.Subrubros_Art.AsNoTracking()
