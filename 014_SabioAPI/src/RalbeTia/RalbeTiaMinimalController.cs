@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using RalbeTia.Sdk.Permissions;
+using RalbeTia.Sdk.Providers;
 using System.Text.Json;
 
 #endregion
@@ -120,6 +121,101 @@ namespace SabioAPI.RalbeTia
             Eventos = run.Cantidad,
             Motivo = run.Falla ?? run.Origen?.Motivo,
         };
+
+        /// <summary>
+        /// La clave del botón que abrió este turno: el historial del cliente es el JSON de sus globos (como el
+        /// documento del chat: text, isUser); si el último es del agente y trae "opciones" (las de una tarjeta
+        /// de elegir: id y texto) y la pregunta es el texto de una, su id. Si no, null.
+        /// </summary>
+        private static string? BotonTocado(string? historial, string? pregunta)
+        {
+            var ultimo = GlobosDelCliente(historial).LastOrDefault();
+            if (ultimo.Texto is null || ultimo.EsUsuario || string.IsNullOrWhiteSpace(pregunta)) return null;
+            return ultimo.Opciones.FirstOrDefault(o => string.Equals(o.Texto, pregunta.Trim(), StringComparison.OrdinalIgnoreCase)).Id;
+        }
+
+        /// <summary>
+        /// El historial del turno: el de la sesión guardada; si el servidor no la tiene (venció o se
+        /// reinició), los globos que manda el cliente, empezando por uno del usuario. Lo viejo se pliega
+        /// con <see cref="Compactar"/>.
+        /// </summary>
+        private static IReadOnlyList<ModelMessage> ResolverHistorial(RalbeTiaSessionStore sessions, AgentPrincipal principal,
+            string sessionId, string? historial)
+        {
+            var guardado = sessions.GetHistory(principal.Alias, SelrovikTurnos.Duenio(principal), sessionId);
+            if (guardado.Count > 0) return Compactar(guardado.ToList());
+            return Compactar(GlobosDelCliente(historial)
+                .Select(g => g.EsUsuario ? ModelMessage.UserText(g.Texto) : ModelMessage.AssistantText(g.Texto))
+                .SkipWhile(m => m.Role != ModelRole.User).ToList());
+        }
+
+        /// <summary>Los globos con texto del historial del cliente (un arreglo, o el documento con "messages");
+        /// un texto que no es ese JSON no trae ninguno.</summary>
+        private static List<(string Texto, bool EsUsuario, List<(string Id, string Texto)> Opciones)> GlobosDelCliente(string? historial)
+        {
+            var globos = new List<(string Texto, bool EsUsuario, List<(string Id, string Texto)> Opciones)>();
+            if (string.IsNullOrWhiteSpace(historial)) return globos;
+            try
+            {
+                using var doc = JsonDocument.Parse(historial);
+                var mensajes = doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("messages", out var m)
+                    ? m : doc.RootElement;
+                if (mensajes.ValueKind != JsonValueKind.Array) return globos;
+                foreach (var g in mensajes.EnumerateArray())
+                {
+                    if (g.ValueKind != JsonValueKind.Object) continue;
+                    var texto = g.TryGetProperty("text", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString()!.Trim() : "";
+                    if (texto.Length == 0) continue;
+                    globos.Add((texto, g.TryGetProperty("isUser", out var u) && u.ValueKind == JsonValueKind.True, OpcionesDelGlobo(g)));
+                }
+            }
+            catch (JsonException) { globos.Clear(); }
+            return globos;
+        }
+
+        /// <summary>Las opciones del globo: un arreglo de {id, texto} o ese arreglo como texto, como lo manda la tarjeta de elegir.</summary>
+        private static List<(string Id, string Texto)> OpcionesDelGlobo(JsonElement globo)
+        {
+            if (!globo.TryGetProperty("opciones", out var o)) return new();
+            using var texto = o.ValueKind == JsonValueKind.String ? JsonDocument.Parse(o.GetString()!) : null;
+            var lista = texto?.RootElement ?? o;
+            if (lista.ValueKind != JsonValueKind.Array) return new();
+            return lista.EnumerateArray()
+                .Where(x => x.ValueKind == JsonValueKind.Object && x.TryGetProperty("id", out var i) && i.ValueKind == JsonValueKind.String
+                    && x.TryGetProperty("texto", out var tx) && tx.ValueKind == JsonValueKind.String)
+                .Select(x => (x.GetProperty("id").GetString()!, x.GetProperty("texto").GetString()!.Trim()))
+                .ToList();
+        }
+
+        /// <summary>
+        /// Las tarjetas que este hilo modeló (las del plan) vuelven a ser los borradores vigentes, cada
+        /// una por el RetomarDraft de su pestaña; la que no se puede (otro borrador sin grabar) queda en el log.
+        /// </summary>
+        private static void RetomarBorradoresDelHilo(IServiceProvider servicios, PlanIAStore planes, AgentPrincipal principal, string sessionId)
+        {
+            var registro = planes.PorSesion(principal.Alias, principal.Usuario, sessionId);
+            if (registro is null) return;
+            foreach (var (tipo, propuestaId) in registro.Tarjetas)
+            {
+                try
+                {
+                    string? motivo = tipo switch
+                    {
+                        "comprobantes" => servicios.GetRequiredService<SabioAPI.Interfaces.IComprobantesIAService>().RetomarDraft(principal.Alias, principal.Usuario, propuestaId),
+                        "configuracion" => servicios.GetRequiredService<SabioAPI.Services.Domain.ConfiguracionIAService>().RetomarDraft(principal.Alias, principal.Usuario, propuestaId),
+                        "maestros" => servicios.GetRequiredService<SabioAPI.Interfaces.IMaestrosIAService>().RetomarDraft(principal.Alias, principal.Usuario, propuestaId),
+                        "usuarios" => servicios.GetRequiredService<SabioAPI.Interfaces.IUsuariosIAService>().RetomarDraft(principal.Alias, principal.Usuario, propuestaId),
+                        _ => null,
+                    };
+                    if (motivo is not null)
+                        Comunes.MyLogger.logger.Information("Selrovik: no se retomó la tarjeta {Tipo} {Id} del hilo {Sesion}: {Motivo}", tipo, propuestaId, sessionId, motivo);
+                }
+                catch (Exception ex)
+                {
+                    Comunes.MyLogger.logger.Warning(ex, "Selrovik: no se pudo retomar la tarjeta {Tipo} {Id} del hilo {Sesion}", tipo, propuestaId, sessionId);
+                }
+            }
+        }
 
         public static async ValueTask<object> SoloConPermisoDeSelrovikAsync(EndpointFilterInvocationContext context, EndpointFilterDelegate next)
         {
