@@ -177,14 +177,19 @@ namespace SabioAPI.RalbeTia
         private static List<(string Id, string Texto)> OpcionesDelGlobo(JsonElement globo)
         {
             if (!globo.TryGetProperty("opciones", out var o)) return new();
-            using var texto = o.ValueKind == JsonValueKind.String ? JsonDocument.Parse(o.GetString()!) : null;
-            var lista = texto?.RootElement ?? o;
-            if (lista.ValueKind != JsonValueKind.Array) return new();
-            return lista.EnumerateArray()
-                .Where(x => x.ValueKind == JsonValueKind.Object && x.TryGetProperty("id", out var i) && i.ValueKind == JsonValueKind.String
-                    && x.TryGetProperty("texto", out var tx) && tx.ValueKind == JsonValueKind.String)
-                .Select(x => (x.GetProperty("id").GetString()!, x.GetProperty("texto").GetString()!.Trim()))
-                .ToList();
+            try
+            {
+                using var texto = o.ValueKind == JsonValueKind.String ? JsonDocument.Parse(o.GetString()!) : null;
+                var lista = texto?.RootElement ?? o;
+                if (lista.ValueKind != JsonValueKind.Array) return new();
+                return lista.EnumerateArray()
+                    .Where(x => x.ValueKind == JsonValueKind.Object && x.TryGetProperty("id", out var i) && i.ValueKind == JsonValueKind.String
+                        && x.TryGetProperty("texto", out var tx) && tx.ValueKind == JsonValueKind.String)
+                    .Select(x => (x.GetProperty("id").GetString()!, x.GetProperty("texto").GetString()!.Trim()))
+                    .ToList();
+            }
+            // Unas opciones ilegibles dejan el globo sin botones, no el historial sin globos.
+            catch (JsonException) { return new(); }
         }
 
         /// <summary>
