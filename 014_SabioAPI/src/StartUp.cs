@@ -394,6 +394,8 @@ namespace SabioAPI
                 options.AddPolicy("RequireInterno", policy => policy.Requirements.Add(new Filters.RequireRolesAttribute(Services.TipoUsuario.Interno)));
                 options.AddPolicy("RequireInternoOVendedor", policy => policy.Requirements.Add(new Filters.RequireRolesAttribute(Services.TipoUsuario.Interno, Services.TipoUsuario.Vendedor)));
                 options.AddPolicy("RequireAutenticado", policy => policy.Requirements.Add(new Filters.RequireRolesAttribute(Services.TipoUsuario.Interno, Services.TipoUsuario.Vendedor, Services.TipoUsuario.Cliente)));
+                // The assistant's routes (RalbeTiaMinimalController): any signed-in user; the handlers read alias and user from the token.
+                options.AddPolicy("RalbeTiaPolicy", policy => policy.RequireAuthenticatedUser());
             });
             // Handler de autorización: lee RequireRolesAttribute del endpoint y aplica RequireRoles.
             services.AddSingleton<Microsoft.AspNetCore.Authorization.IAuthorizationHandler, Filters.RequireRolesAuthorizationHandler>();
