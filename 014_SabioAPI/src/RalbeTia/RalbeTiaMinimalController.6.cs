@@ -783,6 +783,8 @@ public static partial class RalbeTiaMinimalController
             });
         }).RequireAuthorization("RalbeTiaPolicy");
 
+        // Las rutas /ralbetia/... de los handlers del chat, los borradores y los adjuntos.
+        Map(app);
         return app;
     }
 }
