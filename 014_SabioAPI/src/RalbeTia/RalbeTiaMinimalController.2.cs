@@ -34,7 +34,7 @@ public static partial class RalbeTiaMinimalController
 			.WithTags("RalbeTia")
 			.WithName("GetRalbeTiaFondo");
 
-		agentesGroup.MapGet("/ralbetia/en-vivo", async (SelrovikEnVivo registry, IConfiguracionEmpresasService empresas, HttpContext ctx, CancellationToken ct) =>
+		agentesGroup.MapGet("/ralbetia/en-vivo", async ([FromServices] SelrovikEnVivo registry, [FromServices] IConfiguracionEmpresasService empresas, HttpContext ctx, CancellationToken ct) =>
 			{
 				string? claimBase = ApiUseCaseAuthorization.GetAliasFromClaims(ctx);
 
