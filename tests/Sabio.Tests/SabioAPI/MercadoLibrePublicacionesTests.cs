@@ -35,11 +35,11 @@ public class MercadoLibrePublicacionesTests
         Assert.Equal(["Stock distinto del ERP"], soloStock.Problemas);
 
         var todo = MercadoLibrePublicacionesService.Publicacion(vinculada, vinculos, publicables, descripciones,
-            new MercadoLibreReglasDTO { Manda = MercadoLibreManda.Todo });
+            new MercadoLibreReglasDTO { Manda = MercadoLibreManda.SoloStockYPrecio });
         Assert.Equal(["Stock distinto del ERP", "Precio distinto del ERP"], todo.Problemas);
 
         var sinVincular = MercadoLibrePublicacionesService.Publicacion(suelta, vinculos, publicables, descripciones,
-            new MercadoLibreReglasDTO { Manda = MercadoLibreManda.Todo });
+            new MercadoLibreReglasDTO { Manda = MercadoLibreManda.SoloStockYPrecio });
         Assert.Null(sinVincular.Neto);                       // el cargo guardado es de otro precio
         Assert.Equal(["Sin vincular"], sinVincular.Problemas);
     }

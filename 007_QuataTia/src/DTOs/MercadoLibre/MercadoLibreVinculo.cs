@@ -5,7 +5,5 @@ public enum MercadoLibreVinculo
     SinVinculo = 0,
     PorSku = 1,
     VariantesParciales = 2,
-    PorTabla = 3,
-    Sin = 4,
-    Variante = 5
+    PorTabla = 3
 }

@@ -243,7 +243,7 @@ namespace SabioAPI.Services.MercadoLibre
 
             _actividad.Registrar(alias, new MercadoLibreActividadDTO
             {
-                Sentido = MercadoLibreSentido.De,
+                Sentido = MercadoLibreSentido.Entrada,
                 Resultado = agoto ? MercadoLibreResultado.Falla : MercadoLibreResultado.Reintenta,
                 Evento = aviso.Tema,
                 Recurso = aviso.Recurso,
@@ -307,7 +307,7 @@ namespace SabioAPI.Services.MercadoLibre
                 await _conexiones.MarcarCortadaAsync(alias, "Mercado Libre ya no le da acceso a MelvaZa: hay que volver a conectar la cuenta.");
                 _actividad.Registrar(alias, new MercadoLibreActividadDTO
                 {
-                    Sentido = MercadoLibreSentido.Sin,
+                    Sentido = MercadoLibreSentido.Interno,
                     Resultado = MercadoLibreResultado.Falla,
                     Que = "Cuenta sin permiso",
                     Detalle = "Mercado Libre ya no le da acceso a MelvaZa a la cuenta.",
@@ -331,7 +331,7 @@ namespace SabioAPI.Services.MercadoLibre
             }
             Recordar(recurrencia, anotar.Detalle, ahora);
 
-            anotar.Sentido = MercadoLibreSentido.De;
+            anotar.Sentido = MercadoLibreSentido.Entrada;
             anotar.Evento ??= aviso.Tema;
             anotar.Recurso ??= aviso.Recurso;
             // Ms is measured from before the handler lookup to the dedup check, unless the handler

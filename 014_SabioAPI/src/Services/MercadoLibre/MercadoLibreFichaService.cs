@@ -1245,7 +1245,7 @@ namespace SabioAPI.Services.MercadoLibre
                 _actividad.TerminarTrabajo(alias, dto.Mensaje, dto.Fallas.Count > 0);
                 _actividad.Registrar(alias, new MercadoLibreActividadDTO
                 {
-                    Sentido = MercadoLibreSentido.HaciaMl,
+                    Sentido = MercadoLibreSentido.HaciaMercadoLibre,
                     Resultado = dto.Fallas.Count == 0 ? MercadoLibreResultado.Hecho : MercadoLibreResultado.Reintentar,
                     Que = dto.Hechos == 1 ? "Artículo publicado" : $"{dto.Hechos} artículos publicados",
                     Detalle = $"{usuario ?? "Un usuario"} publicó " + string.Join(", ", publicados.Take(5))

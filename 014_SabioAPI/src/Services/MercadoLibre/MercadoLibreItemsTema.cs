@@ -85,7 +85,7 @@ public sealed class MercadoLibreItemsTema : IMercadoLibreTema
 
                 // Only when the ERP has priority and a price was sent from it does a differing
                 // price count as a manual override; a null sent price means no comparison is made.
-                if (reglas.Manda == MercadoLibreManda.Meli
+                if (reglas.Manda == MercadoLibreManda.SoloStockYPrecio
                    && ahora.PrecioEnviado != null
                    && ahora.Precio != ahora.PrecioEnviado)
                 {

@@ -561,7 +561,7 @@ namespace SabioAPI.Services.MercadoLibre
             _actividad.TerminarTrabajo(alias, mensaje, fallas.Count > 0);
             _actividad.Registrar(alias, new MercadoLibreActividadDTO
             {
-                Sentido = MercadoLibreSentido.Aparte,
+                Sentido = MercadoLibreSentido.Interno,
                 Que = pedido.Accion is "sumar" or "quitar" ? "Promoción de Mercado Libre" : "Descuento propio",
                 Detalle = (usuario ?? "Un usuario") + ": " + mensaje + (fallas.Count > 1 ? $" (y {fallas.Count - 1} más con problemas)" : string.Empty),
                 Evento = "promociones",

@@ -34,7 +34,7 @@ namespace SabioAPI.Services.MercadoLibre
             var reglas = MercadoLibreVinculos.Reglas(await conexiones.LeerReglasAsync(alias, ct));
 
             // Sin el precio en manos no hay nada que guardar.
-            if (reglas.Manda != MercadoLibreManda.Nosotros) return null;
+            if (reglas.Manda != MercadoLibreManda.SoloStockYPrecio) return null;
 
             var cuenta = mapa.Leer(alias, conexion.VendedorId);
             var db = dbFactory.CreateDbContext(alias);

@@ -216,10 +216,10 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
             reglas.Manda = manda;
             await this.conexiones.GuardarReglasAsync(alias, JsonSerializer.Serialize(reglas, Json), ct);
 
-            this.activas.Marcar(alias, manda != MercadoLibreManda.Ninguno);
+            this.activas.Marcar(alias, manda != MercadoLibreManda.Nada);
 
             // Pasar a sincronizar, también, encola de entrada todos los artículos.
-            if (manda != MercadoLibreManda.Ninguno)
+            if (manda != MercadoLibreManda.Nada)
             {
                 this.salida.EncolarTodo(alias);
             }
@@ -237,7 +237,7 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
 
         this.actividad.Registrar(alias, new MercadoLibreActividadDTO
         {
-            Sentido = MercadoLibreSentido.Ninguno,
+            Sentido = MercadoLibreSentido.Interno,
             Resultado = mal.Fallas.Count == 0 ? MercadoLibreResultado.Ok : MercadoLibreResultado.Falla,
             Que = sueltos ? "Publicaciones desvinculadas" : "Publicaciones vinculadas",
             Detalle = $"{this.Usuario() ?? "Un usuario"} {detalle} {mal.Hechos} "

@@ -316,7 +316,7 @@ public sealed partial class MercadoLibrePublicacionesService
         actividad.TerminarTrabajo(alias, mensaje, fallas.Count > 0);
         actividad.Registrar(alias, new MercadoLibreActividadDTO
         {
-            Sentido = MercadoLibreSentido.EnviadoML,
+            Sentido = MercadoLibreSentido.HaciaMercadoLibre,
             Resultado = fallas.Count == 0 ? MercadoLibreResultado.Ok : MercadoLibreResultado.ConError,
             Que = pedido.Que switch { "precios" => "Precios a mano", "stock" => "Stock del ERP", _ => "Cantidades a mano" },
             Detalle = $"{usuario ?? "Un usuario"}: {mensaje}",

@@ -225,7 +225,7 @@ namespace SabioAPI.Services.MercadoLibre
         private static string TextoManda(MercadoLibreManda m) => m switch
         {
             MercadoLibreManda.Stock => "el ERP manda el stock",
-            MercadoLibreManda.Todo => "el ERP manda el stock y el precio",
+            MercadoLibreManda.SoloStockYPrecio => "el ERP manda el stock y el precio",
             _ => "sólo se traen las ventas"
         };
 
@@ -394,10 +394,10 @@ namespace SabioAPI.Services.MercadoLibre
 
             // Stock is compared only when the ERP sends stock, and never for fulfillment listings,
             // whose stock the account itself reports.
-            if (reglas.Manda != MercadoLibreManda.Ventas && item.Logistica != "fulfillment" && dto.StockErp is not null
+            if (reglas.Manda != MercadoLibreManda.Nada && item.Logistica != "fulfillment" && dto.StockErp is not null
                 && dto.StockErp != item.Stock)
                 dto.Problemas.Add("Stock distinto del ERP");
-            if (reglas.Manda == MercadoLibreManda.Todo && dto.PrecioErp is not null && dto.PrecioErp != item.Precio)
+            if (reglas.Manda == MercadoLibreManda.SoloStockYPrecio && dto.PrecioErp is not null && dto.PrecioErp != item.Precio)
                 dto.Problemas.Add("Precio distinto del ERP");
 
             return dto;

@@ -41,7 +41,7 @@ public sealed partial class MercadoLibrePublicador
         var ar = CultureInfo.GetCultureInfo("es-AR");
         _actividad.Registrar(alias, new MercadoLibreActividadDTO
         {
-            Sentido = MercadoLibreSentido.EnviadoML,
+            Sentido = MercadoLibreSentido.HaciaMercadoLibre,
             Resultado = MercadoLibreResultado.Ok,
             Que = item is null ? $"Precio de {itemId}"
                 : $"«{MercadoLibreDescriptor.Recortar(item.Titulo, 60)}»",

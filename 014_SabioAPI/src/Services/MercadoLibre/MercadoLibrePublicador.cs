@@ -90,7 +90,7 @@ public sealed partial class MercadoLibrePublicador
                 {
                     _actividad.Registrar(alias, new MercadoLibreActividadDTO
                     {
-                        Sentido = MercadoLibreSentido.EnviadoML,
+                        Sentido = MercadoLibreSentido.HaciaMercadoLibre,
                         Resultado = MercadoLibreResultado.Error,
                         Que = $"«{MercadoLibreDescriptor.Recortar(envio.Item.Titulo, 60)}»",
                         Detalle = $"Mercado Libre no aceptó {envio.Resumen}: {ex.Mensaje}",
@@ -107,7 +107,7 @@ public sealed partial class MercadoLibrePublicador
             if (bien.Count > 0)
                 _actividad.Registrar(alias, new MercadoLibreActividadDTO
                 {
-                    Sentido = MercadoLibreSentido.EnviadoML,
+                    Sentido = MercadoLibreSentido.HaciaMercadoLibre,
                     Resultado = MercadoLibreResultado.Ok,
                     Que = bien.Count == 1
                         ? $"«{MercadoLibreDescriptor.Recortar(bien[0].Item.Titulo, 60)}»"
@@ -291,7 +291,7 @@ public sealed partial class MercadoLibrePublicador
                     if (Avisados.TryAdd($"{alias}|{item.Id}|{nuevo}|promo", true))
                         _actividad.Registrar(alias, new MercadoLibreActividadDTO
                         {
-                            Sentido = MercadoLibreSentido.EnviadoML,
+                            Sentido = MercadoLibreSentido.HaciaMercadoLibre,
                             Resultado = MercadoLibreResultado.Avisa,
                             Que = $"Precio para confirmar: «{MercadoLibreDescriptor
                                 .Recortar(item.Titulo, 50)}»",
@@ -321,7 +321,7 @@ public sealed partial class MercadoLibrePublicador
                 if (Avisados.TryAdd($"{alias}|{item.Id}|{nuevo}", true))
                     _actividad.Registrar(alias, new MercadoLibreActividadDTO
                     {
-                        Sentido = MercadoLibreSentido.EnviadoML,
+                        Sentido = MercadoLibreSentido.HaciaMercadoLibre,
                         Resultado = MercadoLibreResultado.Avisa,
                         Que = $"Precio para confirmar: «{MercadoLibreDescriptor
                             .Recortar(item.Titulo, 50)}»",

@@ -137,7 +137,7 @@ public sealed class MercadoLibreService : ServiceErrorBase, IMercadoLibreService
             Direccion = app.DireccionAvisos,
             Registrada = string.Equals(destino?.Alias, alias, StringComparison.OrdinalIgnoreCase),
             UltimoAviso = actividad.UltimoAviso(alias) ?? hoy.Items
-                .FirstOrDefault(a => a.Sentido == MercadoLibreSentido.Entro)?.Fecha,
+                .FirstOrDefault(a => a.Sentido == MercadoLibreSentido.Entrada)?.Fecha,
             EnCola = avisos.EnCola(alias)
         };
 
@@ -336,14 +336,14 @@ public sealed class MercadoLibreService : ServiceErrorBase, IMercadoLibreService
         await conexiones.GuardarAsync(alias, conexion, ct);
         // The company is marked active only if its rules give control to someone other than Nadie.
         activas.Marcar(alias,
-            MercadoLibreVinculos.Reglas(await conexiones.LeerReglasAsync(alias, ct)).Manda != MercadoLibreManda.Nadie);
+            MercadoLibreVinculos.Reglas(await conexiones.LeerReglasAsync(alias, ct)).Manda != MercadoLibreManda.Nada);
 
         // y se anota la cuenta para los avisos: si no, los avisos de la cuenta llegan a otro servidor
         string? aviso = await AnotarAsync(alias, conexion, urlApi, ct);
 
         actividad.Registrar(alias, new MercadoLibreActividadDTO
         {
-            Sentido = MercadoLibreSentido.Aqui,
+            Sentido = MercadoLibreSentido.Interno,
             Resultado = aviso == null ? MercadoLibreResultado.Ok : MercadoLibreResultado.Error,
             Que = "Cuenta conectada",
             Detalle = $"{nombre ?? "Un usuario"} conectó la cuenta {conexion.Cuenta.Nickname} de Mercado Libre.",
@@ -399,7 +399,7 @@ public sealed class MercadoLibreService : ServiceErrorBase, IMercadoLibreService
 
         actividad.Registrar(alias, new MercadoLibreActividadDTO
         {
-            Sentido = MercadoLibreSentido.Aqui,
+            Sentido = MercadoLibreSentido.Interno,
             Resultado = MercadoLibreResultado.Error,
             Que = "Cuenta desconectada",
             Detalle = $"{nombre ?? "Un usuario"} desconectó la cuenta {conexion.Cuenta.Nickname}.",
@@ -509,7 +509,7 @@ public sealed class MercadoLibreService : ServiceErrorBase, IMercadoLibreService
                 ServiceErrorBase.CreateParameterError("Este movimiento no se puede reintentar."))!;
 
         // un aviso entrante: se vuelve a procesar como si llegara ahora (el aviso original ya pasó)
-        if (movimiento.Sentido == MercadoLibreSentido.Entro && movimiento.Recurso.StartsWith('/'))
+        if (movimiento.Sentido == MercadoLibreSentido.Entrada && movimiento.Recurso.StartsWith('/'))
         {
             avisos.Encolar(alias, new MercadoLibreAviso
             {
@@ -522,7 +522,7 @@ public sealed class MercadoLibreService : ServiceErrorBase, IMercadoLibreService
             return dto;
         }
 
-        if (movimiento.Sentido != MercadoLibreSentido.Salio)
+        if (movimiento.Sentido != MercadoLibreSentido.HaciaMercadoLibre)
             return Fallar(dto,
                 ServiceErrorBase.CreateParameterError("Este movimiento no se puede reintentar."))!;
 
