@@ -37,6 +37,8 @@ public class MercadoLibrePublicacionesTests
         var todo = MercadoLibrePublicacionesService.Publicacion(vinculada, vinculos, publicables, descripciones,
             new MercadoLibreReglasDTO { Manda = MercadoLibreManda.SoloStockYPrecio });
         Assert.Equal(["Stock distinto del ERP", "Precio distinto del ERP"], todo.Problemas);
+        Assert.Empty(MercadoLibrePublicacionesService.Publicacion(vinculada, vinculos, publicables, descripciones,
+            new MercadoLibreReglasDTO { Manda = MercadoLibreManda.Nada }).Problemas);   // sólo trae las ventas: nada que comparar
 
         var sinVincular = MercadoLibrePublicacionesService.Publicacion(suelta, vinculos, publicables, descripciones,
             new MercadoLibreReglasDTO { Manda = MercadoLibreManda.SoloStockYPrecio });
