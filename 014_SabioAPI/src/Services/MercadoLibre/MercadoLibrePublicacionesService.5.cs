@@ -208,7 +208,7 @@ public sealed partial class MercadoLibrePublicacionesService : ServiceErrorBase,
         // earlier removals in this same batch to be saved anyway.
         await dbContext.SaveChangesAsync(ct);
 
-        // Setting who leads replaces the per-link queueing below. Any mode other than Ninguno
+        // Setting who leads replaces the per-link queueing below. Any mode other than Nada
         // turns sync on and queues every article.
         if (pedido.Manda is { } manda)
         {

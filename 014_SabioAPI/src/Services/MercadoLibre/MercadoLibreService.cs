@@ -334,7 +334,7 @@ public sealed class MercadoLibreService : ServiceErrorBase, IMercadoLibreService
         conexion.UsuarioLogin = nombre;
 
         await conexiones.GuardarAsync(alias, conexion, ct);
-        // The company is marked active only if its rules give control to someone other than Nadie.
+        // The company is marked active only if its rules give control to someone other than Nada.
         activas.Marcar(alias,
             MercadoLibreVinculos.Reglas(await conexiones.LeerReglasAsync(alias, ct)).Manda != MercadoLibreManda.Nada);
 
