@@ -1,3 +1,8 @@
+using System.Reflection;
+using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
+using QuataTia.DTOs.Tiendanube;
+using SabioAPI.Interfaces;
+using SabioAPI.Services.Diagnostics;
 using SabioAPI.Services.Tiendanube;
 
 namespace Sabio.Tests.SabioAPI;
@@ -56,5 +61,28 @@ public class TiendanubeTests
     public void El_descuento_que_ajusta_al_total_cobrado_es_la_diferencia_sobre_el_renglon_y_nunca_cero(decimal sobra, decimal importe, decimal paso)
     {
         Assert.Equal(paso, TiendanubePedidosErp.PasoDeDescuento(sobra, importe));
+    }
+
+    public class ErpQueNoAnula : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? metodo, object?[]? args)
+            => Task.FromResult(new ConsultaComprobanteAccionResponseDTO { Success = false, Mensaje = "el comprobante está cerrado" });
+    }
+
+    [Fact]
+    public async Task El_pedido_cancelado_que_el_ERP_no_anula_cuenta_como_error_del_dia()
+    {
+        string alias = "tn-anular-" + Guid.NewGuid().ToString("N")[..8];
+        var pedidos = new TiendanubePedidosMapa();
+        pedidos.Todos(alias)[5] = new TiendanubePedidoErp { Id = 5, Numero = 105, Numint = 77, Estado = TiendanubePedidoEnErp.EnErp, Comprobante = "PED", Nrocom = "0001" };
+        var actividad = new TiendanubeActividad(new EventosEnLogs(null!, null!, null!));
+        var erp = new TiendanubePedidosErp(null!, null!, null!, null!, null!, DispatchProxy.Create<IConsultaComprobantesAccionesService, ErpQueNoAnula>(),
+            null!, null!, pedidos, actividad);
+
+        await erp.AnularAsync(alias, 5, 105);
+
+        var hoy = actividad.Listar(alias, DateTime.Today);
+        Assert.Equal(TiendanubeResultado.Error, Assert.Single(hoy.Items).Resultado);
+        Assert.Equal(1, hoy.Errores);
     }
 }

@@ -4,7 +4,6 @@ public enum TiendanubePedidoEnErp
 {
     SinEntrar = 0,
     EnErp = 1,
-    EnElErp = 2,
     Facturado = 3,
     ConProblema = 4,
     Anulado = 5

@@ -102,7 +102,7 @@ namespace SabioAPI.Services.Tiendanube
             // only when someone listens for TNPEDIDO.
             if (a.Resultado is TiendanubeResultado.Error or TiendanubeResultado.Omitido)
                 _eventos.AnotarDelSistema(alias, "TNERROR", texto, a.Evento, null);
-            else if (a.Resultado == TiendanubeResultado.Atendido
+            else if (a.Resultado == TiendanubeResultado.Ok
                      && a.Evento == "order/created"
                      && _eventos.Escuchan(alias, "TNPEDIDO"))
                 _eventos.AnotarDelSistema(alias, "TNPEDIDO", texto, a.Recurso, null);

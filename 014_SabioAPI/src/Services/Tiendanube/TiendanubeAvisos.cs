@@ -330,7 +330,7 @@ namespace SabioAPI.Services.Tiendanube
             bool agotado = aviso.Intentos > Esperas.Length;
             _actividad.Registrar(@alias, new TiendanubeActividadDTO
             {
-                Sentido = TiendanubeSentido.RecibioTienda,
+                Sentido = TiendanubeSentido.Entrada,
                 Resultado = agotado ? TiendanubeResultado.Error : TiendanubeResultado.EnProceso,
                 Evento = aviso.Evento,
                 Recurso = aviso.Id,
@@ -406,7 +406,7 @@ namespace SabioAPI.Services.Tiendanube
                 _actividad.Registrar(@alias, conexion.Suspendida
                     ? Sistema(TiendanubeResultado.Atencion, "Tienda suspendida", "Tiendanube suspendió el acceso a la tienda hasta que se pague su plan.",
                         "Revisá el plan en el panel de Tiendanube: al pagarlo se reanuda solo.", aviso.Evento)
-                    : Sistema(TiendanubeResultado.OK, "Tienda reanudada", "Tiendanube volvió a dar acceso a la tienda.", null, aviso.Evento));
+                    : Sistema(TiendanubeResultado.Ok, "Tienda reanudada", "Tiendanube volvió a dar acceso a la tienda.", null, aviso.Evento));
                 _actividad.AvisarEstado(@alias);
                 return;
             }
@@ -462,8 +462,8 @@ namespace SabioAPI.Services.Tiendanube
 
             _actividad.Registrar(@alias, new TiendanubeActividadDTO
             {
-                Sentido = TiendanubeSentido.RecibioTienda,
-                Resultado = queHacer is not null ? TiendanubeResultado.Atencion : TiendanubeResultado.OK,
+                Sentido = TiendanubeSentido.Entrada,
+                Resultado = queHacer is not null ? TiendanubeResultado.Atencion : TiendanubeResultado.Ok,
                 Que = que,
                 Detalle = detalle,
                 QueHacer = queHacer,
@@ -769,7 +769,7 @@ namespace SabioAPI.Services.Tiendanube
 
         private static TiendanubeActividadDTO DelPedido(long id, string que, string detalle, string queHacer) => new()
         {
-            Sentido = TiendanubeSentido.HaciaErp,
+            Sentido = TiendanubeSentido.Entrada,
             Resultado = TiendanubeResultado.Error,
             Que = que,
             Detalle = detalle,
@@ -780,7 +780,7 @@ namespace SabioAPI.Services.Tiendanube
 
         private static TiendanubeActividadDTO Sistema(TiendanubeResultado resultado, string que, string detalle, string? queHacer, string evento) => new()
         {
-            Sentido = TiendanubeSentido.Sistema,
+            Sentido = TiendanubeSentido.Interno,
             Resultado = resultado,
             Que = que,
             Detalle = detalle,

@@ -162,7 +162,7 @@ public sealed partial class TiendanubeCatalogoService : TiendanubeServicioBase, 
             var variantes = catalogo.Productos.Values.Sum(p => p.Variantes.Count);
             dto.Hechos = catalogo.Productos.Count;
             dto.Mensaje = $"Se leyó la tienda: {catalogo.Productos.Count} productos y {variantes} variantes. No se cambió nada en la tienda.";
-            actividad.Registrar(alias!, new TiendanubeActividadDTO { Sentido = TiendanubeSentido.Una, Resultado = TiendanubeResultado.Todo, Que = "Catálogo de la tienda", Detalle = dto.Mensaje, Ms = (int)(DateTime.UtcNow - inicio).TotalMilliseconds });
+            actividad.Registrar(alias!, new TiendanubeActividadDTO { Sentido = TiendanubeSentido.Salida, Resultado = TiendanubeResultado.Ok, Que = "Catálogo de la tienda", Detalle = dto.Mensaje, Ms = (int)(DateTime.UtcNow - inicio).TotalMilliseconds });
 
             return dto;
         }

@@ -87,7 +87,7 @@ namespace SabioAPI.Services.Tiendanube{
 				mapa.MarcarPropio(alias, $"producto:{id}", EcoDeUnCambio);
 				var respuesta = await app.Api(conexion.TiendaId, conexion.Token).CambiarAsync($"products/{id}", datos, ct);
 				if (respuesta is JsonObject nodo) await mapa.AnotarAsync(alias, nodo, ct);
-				actividad.Registrar(alias, new TiendanubeActividadDTO{Sentido = TiendanubeSentido.SalienteYo, Resultado = TiendanubeResultado.Enviada, Que = $"Producto «{pedido.Nombre.Trim()}»", Detalle = "Se grabaron los datos de la tienda (nombre, descripción, SEO y visibilidad).", Evento = "products/update", Recurso = id.ToString()});
+				actividad.Registrar(alias, new TiendanubeActividadDTO{Sentido = TiendanubeSentido.Salida, Resultado = TiendanubeResultado.Ok, Que = $"Producto «{pedido.Nombre.Trim()}»", Detalle = "Se grabaron los datos de la tienda (nombre, descripción, SEO y visibilidad).", Evento = "products/update", Recurso = id.ToString()});
 				// Reads the product again so the returned data reflects what the store kept.
 				return await FichaAsync(id, ct);
 			}

@@ -325,7 +325,7 @@ public sealed partial class TiendanubeCatalogoService
             await mapa.ReleerProductoAsync(alias, conexion, id, ct);
         }
 
-        actividad.Registrar(alias, new TiendanubeActividadDTO { Sentido = TiendanubeSentido.SalienteYo, Resultado = TiendanubeResultado.Enviada, Que = $"Producto «{grupo.Nombre}»", Detalle = $"Se subieron {codigos.Count} variantes: {string.Join(", ", codigos)}.", Evento = plan.Destino != null ? "products/update" : "products/created", Recurso = string.Join(",", codigos.Append(id.ToString())) });
+        actividad.Registrar(alias, new TiendanubeActividadDTO { Sentido = TiendanubeSentido.Salida, Resultado = TiendanubeResultado.Ok, Que = $"Producto «{grupo.Nombre}»", Detalle = $"Se subieron {codigos.Count} variantes: {string.Join(", ", codigos)}.", Evento = plan.Destino != null ? "products/update" : "products/created", Recurso = string.Join(",", codigos.Append(id.ToString())) });
         return id;
     }
 }

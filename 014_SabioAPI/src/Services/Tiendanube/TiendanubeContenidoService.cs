@@ -593,8 +593,8 @@ public sealed class TiendanubeContenidoService : TiendanubeServicioBase, ITienda
     private void Anotar(string alias, string que, string detalle)
         => _actividad.Registrar(alias, new TiendanubeActividadDTO
         {
-            Sentido = TiendanubeSentido.Envio,
-            Resultado = TiendanubeResultado.Exito,
+            Sentido = TiendanubeSentido.Salida,
+            Resultado = TiendanubeResultado.Ok,
             Que = que,
             Detalle = detalle,
             Evento = "contenido",

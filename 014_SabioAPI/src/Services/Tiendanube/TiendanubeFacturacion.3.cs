@@ -340,8 +340,8 @@ public sealed partial class TiendanubeFacturacion
 
         _actividad.Registrar(alias, new TiendanubeActividadDTO
         {
-            Sentido = TiendanubeSentido.OPC,
-            Resultado = TiendanubeResultado.Exitoso,
+            Sentido = TiendanubeSentido.Salida,
+            Resultado = TiendanubeResultado.Ok,
             Que = $"Pedido #{registro.Numero}: factura ajustada",
             Detalle = $"Por {motivo} en la tienda: {string.Join("; ", noComprado)}.",
             Evento = "order/ajuste",

@@ -248,7 +248,7 @@ public sealed partial class TiendanubeFacturacion
         // differences of at least 0.01 are still mentioned in the detail.
         _actividad.Registrar(alias, new TiendanubeActividadDTO
         {
-            Sentido = TiendanubeSentido.ErpATienda,
+            Sentido = TiendanubeSentido.Salida,
             Resultado = sinCobrar || Math.Abs(diferencia) > 1m ? TiendanubeResultado.Parcial : TiendanubeResultado.Ok,
             Que = $"Pedido #{registro.Numero} facturado",
             Detalle = $"{registro.Factura}{(venta.Cae is { Length: > 0 } cae ? $" (CAE {cae})" : string.Empty)}, "

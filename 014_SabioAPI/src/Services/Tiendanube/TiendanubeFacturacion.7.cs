@@ -162,7 +162,7 @@ public sealed partial class TiendanubeFacturacion
 
         _actividad.Registrar(alias, new TiendanubeActividadDTO
         {
-            Sentido = TiendanubeSentido.ErpATn,
+            Sentido = TiendanubeSentido.Salida,
             Resultado = TiendanubeResultado.Ok,
             Que = $"Pedido #{registro.Numero}: nota de crédito",
             Detalle = $"{registro.NotaCredito} por {TiendanubeVistaErp.Pesos(grabado.Total)}"

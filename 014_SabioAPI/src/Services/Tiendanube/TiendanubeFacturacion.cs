@@ -327,8 +327,8 @@ public sealed partial class TiendanubeFacturacion
 		{
 			_actividad.Registrar(alias, new TiendanubeActividadDTO
 			{
-				Sentido = TiendanubeSentido.Pedidos,
-				Resultado = TiendanubeResultado.Omitidas,
+				Sentido = TiendanubeSentido.Salida,
+				Resultado = TiendanubeResultado.Omitido,
 				Que = "Factura del pedido #" + registro.Numero,
 				Detalle = "No se le mandó el PDF al comprador: la empresa no tiene el correo listo.",
 				QueHacer = aviso,
@@ -345,7 +345,7 @@ public sealed partial class TiendanubeFacturacion
 			string? causa = await _mailer.EnviarComoEmpresaAsync(alias, mail, null, "Factura de tu pedido #" + registro.Numero, html, [new AgendaAdjunto("Factura " + registro.Factura + ".pdf", pdf, "application/pdf")], ct);
 			_actividad.Registrar(alias, new TiendanubeActividadDTO
 			{
-				Sentido = TiendanubeSentido.Pedidos,
+				Sentido = TiendanubeSentido.Salida,
 				Resultado = causa == null ? TiendanubeResultado.Ok : TiendanubeResultado.Error,
 				Que = "Factura del pedido #" + registro.Numero,
 				Detalle = causa == null ? "Se le mandó el PDF a " + mail + "." : "No salió el mail a " + mail + ": " + causa,

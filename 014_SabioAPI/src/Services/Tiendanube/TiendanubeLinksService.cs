@@ -213,7 +213,7 @@ namespace SabioAPI.Services.Tiendanube
                 _actividad.Registrar(alias, new TiendanubeActividadDTO
                 {
                     Sentido = TiendanubeSentido.Salida,
-                    Resultado = TiendanubeResultado.Listo,
+                    Resultado = TiendanubeResultado.Ok,
                     Que = $"Link de pago para {dto.Link.Comprador}",
                     Detalle = $"{dto.Link.Productos} · {TiendanubeVistaErp.Pesos(dto.Link.Total)}" + (Quien() is { } quien ? ", " + quien : "") + ".",
                     Evento = "draft_order/link",
@@ -279,7 +279,7 @@ namespace SabioAPI.Services.Tiendanube
             _actividad.Registrar(alias, new TiendanubeActividadDTO
             {
                 Sentido = TiendanubeSentido.Salida,
-                Resultado = TiendanubeResultado.Listo,
+                Resultado = TiendanubeResultado.Ok,
                 Que = $"Pedido directo para {dto.Link.Comprador}",
                 Detalle = $"{dto.Link.Productos} · {TiendanubeVistaErp.Pesos(dto.Link.Total)}, pagado: quedó como el pedido #{dto.PedidoNumero}.",
                 Evento = "draft_order/pedido",

@@ -233,8 +233,8 @@ public sealed class TiendanubeMayoristas
         _actividad.TerminarTrabajo(alias, problema ?? $"Tabla «{nombre}»: {precios} precios y {clientes} clientes.", problema != null);
         _actividad.Registrar(alias, new TiendanubeActividadDTO
         {
-            Sentido = TiendanubeSentido.SabioATienda,
-            Resultado = problema == null ? TiendanubeResultado.Ok : TiendanubeResultado.Problema,
+            Sentido = TiendanubeSentido.Salida,
+            Resultado = problema == null ? TiendanubeResultado.Ok : TiendanubeResultado.Error,
             Que = "Tabla mayorista «" + nombre + "»",
             Detalle = problema ?? $"{precios} precios de la lista {regla.Lista} y {clientes} clientes aprobados.",
             QueHacer = problema == null ? null : "Abrí la tabla en Promociones y grabala de nuevo.",

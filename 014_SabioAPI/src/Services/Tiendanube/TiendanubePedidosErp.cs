@@ -97,7 +97,7 @@ public sealed class TiendanubePedidosErp
             registro.Numint = enErp.Numint;
             registro.Nrocom = enErp.Nrocom?.Trim();
             registro.Comprobante = enErp.Compro?.Trim();
-            registro.Estado = TiendanubePedidoEnErp.EnElErp;
+            registro.Estado = TiendanubePedidoEnErp.EnErp;
             registro.Problema = registro.QueHacer = null;
             await pedidos.GuardarAsync(alias, registro, ct);
             return new Resultado(registro, false);
@@ -282,7 +282,7 @@ public sealed class TiendanubePedidosErp
             .Select(m => m.Nrocom).FirstOrDefaultAsync(ct))?.Trim();
         registro.CuentaNumint = cuenta.Numint;
         registro.Cuenta = $"{cuenta.Numero} · {cuenta.Nombre}";
-        registro.Estado = TiendanubePedidoEnErp.EnElErp;
+        registro.Estado = TiendanubePedidoEnErp.EnErp;
         registro.Grabado = DateTime.Now;
         registro.Problema = registro.QueHacer = null;
         // Once the order is in the ERP its stock is held by the document, so the pending
@@ -293,7 +293,7 @@ public sealed class TiendanubePedidosErp
         string plata = TiendanubeVistaErp.Pesos(t.Total);
         actividad.Registrar(alias, new TiendanubeActividadDTO
         {
-            Sentido = TiendanubeSentido.ErpATienda,
+            Sentido = TiendanubeSentido.Salida,
             Resultado = TiendanubeResultado.Ok,
             Que = $"Pedido #{numero}",
             Detalle = $"Entró al ERP como {registro.Comprobante} {registro.Nrocom}, a nombre de {cuenta.Nombre}" + (cuenta.Nueva ? " (cuenta nueva)" : "") + $": {plata}.",
@@ -366,8 +366,8 @@ public sealed class TiendanubePedidosErp
         {
             actividad.Registrar(alias, new TiendanubeActividadDTO
             {
-                Sentido = TiendanubeSentido.ErpATienda,
-                Resultado = TiendanubeResultado.Aviso,
+                Sentido = TiendanubeSentido.Salida,
+                Resultado = TiendanubeResultado.Atencion,
                 Que = $"Pedido #{numero} cancelado",
                 Detalle = $"Se canceló en la tienda pero ya está facturado ({registro.Factura}).",
                 QueHacer = "Hacé la nota de crédito desde Pedidos.",
@@ -390,7 +390,7 @@ public sealed class TiendanubePedidosErp
             await pedidos.GuardarAsync(alias, registro, ct);
             actividad.Registrar(alias, new TiendanubeActividadDTO
             {
-                Sentido = TiendanubeSentido.ErpATienda, Resultado = TiendanubeResultado.Problema, Que = que,
+                Sentido = TiendanubeSentido.Salida, Resultado = TiendanubeResultado.Error, Que = que,
                 Detalle = registro.Problema, QueHacer = registro.QueHacer,
                 Evento = "order/cancelled", Recurso = id.ToString(CultureInfo.InvariantCulture),
             });
@@ -402,7 +402,7 @@ public sealed class TiendanubePedidosErp
         await pedidos.GuardarAsync(alias, registro, ct);
         actividad.Registrar(alias, new TiendanubeActividadDTO
         {
-            Sentido = TiendanubeSentido.ErpATienda, Resultado = TiendanubeResultado.Ok, Que = que,
+            Sentido = TiendanubeSentido.Salida, Resultado = TiendanubeResultado.Ok, Que = que,
             Detalle = paraRehacer
                 ? $"Se anuló {registro.Comprobante} {registro.Nrocom} para hacerlo de nuevo con lo que cambió."
                 : $"Se anuló {registro.Comprobante} {registro.Nrocom} en el ERP: el stock comprometido quedó libre.",
@@ -427,8 +427,8 @@ public sealed class TiendanubePedidosErp
         {
             actividad.Registrar(alias, new TiendanubeActividadDTO
             {
-                Sentido = TiendanubeSentido.ErpATienda,
-                Resultado = TiendanubeResultado.Aviso,
+                Sentido = TiendanubeSentido.Salida,
+                Resultado = TiendanubeResultado.Atencion,
                 Que = $"Pedido #{numero} editado",
                 Detalle = $"Se editó en la tienda pero ya está facturado ({registro.Factura}).",
                 QueHacer = "Si cambió lo que se entrega, hacé la nota de crédito o la factura de la diferencia.",
@@ -579,7 +579,7 @@ public sealed class TiendanubePedidosErp
         if (!repetido)
             actividad.Registrar(alias, new TiendanubeActividadDTO
             {
-                Sentido = TiendanubeSentido.ErpATienda, Resultado = TiendanubeResultado.Problema,
+                Sentido = TiendanubeSentido.Salida, Resultado = TiendanubeResultado.Error,
                 Que = $"Pedido #{registro.Numero}", Detalle = "No entró al ERP: " + problema, QueHacer = queHacer,
                 Evento = "order/erp", Recurso = registro.Id.ToString(CultureInfo.InvariantCulture),
             });

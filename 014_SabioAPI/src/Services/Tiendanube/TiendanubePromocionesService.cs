@@ -648,7 +648,7 @@ namespace SabioAPI.Services.Tiendanube
         private void Anotar(string alias, string que, string detalle)
             => _actividad.Registrar(alias, new TiendanubeActividadDTO
             {
-                Sentido = TiendanubeSentido.Publicaciones, Resultado = TiendanubeResultado.Hecho,
+                Sentido = TiendanubeSentido.Salida, Resultado = TiendanubeResultado.Ok,
                 Que = que, Detalle = detalle, Evento = "promociones"
             });
     }

@@ -313,7 +313,7 @@ public sealed partial class TiendanubePublicador
         if (!AvisosDeUbicacion.TryGetValue(alias, out DateTime aviso) || DateTime.Now - aviso > TimeSpan.FromHours(6))
         {
             AvisosDeUbicacion[alias] = DateTime.Now;
-            _actividad.Registrar(alias, new TiendanubeActividadDTO { Sentido = TiendanubeSentido.Salida, Resultado = TiendanubeResultado.Aviso,
+            _actividad.Registrar(alias, new TiendanubeActividadDTO { Sentido = TiendanubeSentido.Salida, Resultado = TiendanubeResultado.Atencion,
                 Que = "Stock sin mandar",
                 Detalle = string.Join(", ", sobran.Select(u => $"«{u.Nombre}»")) + " no existe en la tienda conectada: su stock no se manda.",
                 QueHacer = "Entrá a Ajustes › Depósitos, elegí los depósitos de las ubicaciones de esta tienda y grabá.",

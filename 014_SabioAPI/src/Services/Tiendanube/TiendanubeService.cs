@@ -464,12 +464,12 @@ namespace SabioAPI.Services.Tiendanube
             // Los avisos se piden recién cuando la tienda quedó guardada.
             var pedidos = await AnotarAsync(alias, conexion, urlApi, ct);
 
-            // The connection result counts as ConProblema whenever registering the notices
+            // The connection result counts as Atencion whenever registering the notices
             // reported a problem, even if some were registered.
             _actividad.Registrar(alias, new TiendanubeActividadDTO
             {
                 Sentido = TiendanubeSentido.Salida,
-                Resultado = pedidos.Problema == null ? TiendanubeResultado.Listo : TiendanubeResultado.ConProblema,
+                Resultado = pedidos.Problema == null ? TiendanubeResultado.Ok : TiendanubeResultado.Atencion,
                 Que = "Tienda conectada",
                 Detalle = $"{nombre ?? "Un usuario"} conectó {conexion.Tienda.Nombre} ({conexion.Tienda.Url}). Avisos anotados: {pedidos.Anotados} de {TiendanubeAvisos.Necesarios.Length}.",
                 QueHacer = pedidos.Problema
@@ -588,7 +588,7 @@ namespace SabioAPI.Services.Tiendanube
             _actividad.Registrar(alias, new TiendanubeActividadDTO
             {
                 Sentido = TiendanubeSentido.Salida,
-                Resultado = TiendanubeResultado.ConProblema,
+                Resultado = TiendanubeResultado.Atencion,
                 Que = "Tienda desconectada",
                 Detalle = detalle,
                 QueHacer = conexion.Tienda.UrlAdmin != null
