@@ -26,6 +26,7 @@ namespace SabioDbContext
 
         [Display(Name = "Stock")]
         [Column("STOCK")]
+        [Firebird("MONTOS")]
         public decimal Stock { get; set; }
     }
 }

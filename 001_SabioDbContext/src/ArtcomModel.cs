@@ -33,22 +33,27 @@ namespace SabioDbContext
 
         [Display(Name = "Cantidad")]
         [Column("CUANTO")]
+        [Firebird("MONTOS")]
         public decimal Cuanto { get; set; }
 
         [Display(Name = "Costo")]
         [Column("COSCOM")]
+        [Firebird("MONTOS")]
         public decimal? Coscom { get; set; }
 
         [Display(Name = "Precio")]
         [Column("PRECOM")]
+        [Firebird("MONTOS")]
         public decimal? Precom { get; set; }
 
         [Display(Name = "Iva")]
         [Column("IVA")]
+        [Firebird("PORCENTAJES")]
         public decimal? Iva { get; set; }
 
         [Display(Name = "Impuesto interno")]
         [Column("IMPINT")]
+        [Firebird("TASAS")]
         public decimal? Impint { get; set; }
     }
 }

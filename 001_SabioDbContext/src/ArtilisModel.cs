@@ -42,18 +42,22 @@ namespace SabioDbContext
 
         [Display(Name = "Bonifi")]
         [Column("BONIFI")]
+        [Firebird("PORCENTAJES")]
         public decimal? Bonifi { get; set; }
 
         [Display(Name = "Cosrep")]
         [Column("COSREP")]
+        [Firebird("MONTOS")]
         public decimal? Cosrep { get; set; }
 
         [Display(Name = "Poruti")]
         [Column("PORUTI")]
+        [Firebird("MONTOS")]
         public decimal? Poruti { get; set; }
 
         [Display(Name = "Prelis")]
         [Column("PRELIS")]
+        [Firebird("MONTOS")]
         public decimal? Prelis { get; set; }
 
         [MaxLength(30)]

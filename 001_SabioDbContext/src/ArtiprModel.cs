@@ -47,30 +47,37 @@ namespace SabioDbContext
 
         [Display(Name = "Porc1")]
         [Column("PORC1")]
+        [Firebird("PORCENTAJES")]
         public decimal? Porc1 { get; set; }
 
         [Display(Name = "Porc2")]
         [Column("PORC2")]
+        [Firebird("PORCENTAJES")]
         public decimal? Porc2 { get; set; }
 
         [Display(Name = "Porc3")]
         [Column("PORC3")]
+        [Firebird("PORCENTAJES")]
         public decimal? Porc3 { get; set; }
 
         [Display(Name = "Porc4")]
         [Column("PORC4")]
+        [Firebird("PORCENTAJES")]
         public decimal? Porc4 { get; set; }
 
         [Display(Name = "Porc5")]
         [Column("PORC5")]
+        [Firebird("PORCENTAJES")]
         public decimal? Porc5 { get; set; }
 
         [Display(Name = "Porc6")]
         [Column("PORC6")]
+        [Firebird("PORCENTAJES")]
         public decimal? Porc6 { get; set; }
 
         [Display(Name = "Precio")]
         [Column("PRECIO")]
+        [Firebird("MONTOS")]
         public decimal? Precio { get; set; }
 
         [MaxLength(250)]

@@ -26,6 +26,7 @@ public class DatoscomModel
 
     [Display(Name = "Precio")]
     [Column("PRECIO")]
+    [Firebird("MONTOS")]
     public decimal? Precio { get; set; }
 
     [Display(Name = "Fecha")]

@@ -27,6 +27,7 @@ namespace SabioDbContext
 
         [Display(Name = "Total")]
         [Column("total")]
+        [Firebird("MONTOS")]
         public decimal? Total { get; set; }
     }
 }

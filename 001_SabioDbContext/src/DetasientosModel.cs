@@ -83,6 +83,7 @@ namespace SabioDbContext
 
         [Display(Name = "Importe")]
         [Column("IMPORTE")]
+        [Firebird("MONTOS")]
         public decimal? Importe { get; set; }
 
         [Display(Name = "Observa")]

@@ -34,6 +34,7 @@ namespace SabioDbContext
 
         [Display(Name = "Costo de reposición")]
         [Column("COSREP")]
+        [Firebird("MONTOS")]
         public decimal? Cosrep { get; set; }
     }
 }

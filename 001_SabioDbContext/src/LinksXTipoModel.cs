@@ -17,6 +17,7 @@ public class LinksXTipoModel
     [Display(Name = "Tipo")]
     [Column("TIPO")]
     [DatabaseGenerated(DatabaseGeneratedOption.None)]
+    [Firebird("CHAR(1)")]
     public char Tipo { get; set; }
 
     [Display(Name = "Link")]

@@ -20,6 +20,7 @@ public class MA_IIBB_CUENTASModel
     public int NROCONVENIO { get; set; }
 
     [Display(Name = "Alícuota")][Column("ALIC")]
+    [Firebird("PORCENTAJES")]
     public decimal ALIC { get; set; }
 
     [Display(Name = "Vigencia convenio")][Column("FECCOVIG")]
@@ -29,6 +30,7 @@ public class MA_IIBB_CUENTASModel
     public int NROLOTE { get; set; }
 
     [Display(Name = "Coef. distribución")][Column("COEFDIST")]
+    [Firebird("TASAS")]
     public decimal COEFDIST { get; set; }
 
     [Display(Name = "Tipo IIBB")][Column("IIBBCODIGO")]

@@ -249,6 +249,7 @@ namespace SabioDbContext
 
         [Display(Name = "Saldo")]
         [Column("SALDO")]
+        [Firebird("MONTOS")]
         public decimal? Saldo { get; set; }
 
         [Display(Name = "Codcli")]
@@ -258,17 +259,21 @@ namespace SabioDbContext
         /// <summary>'T' en las operaciones de compra, 'F' en las de venta (EstadisticasService).</summary>
         [Display(Name = "Compra")]
         [Column("COMPRA")]
+        [Firebird("CHAR(1)")]
         public char? Compra { get; set; }
         [Display(Name = "Valor")]
         [Column("VALOR")]
+        [Firebird("MONTOS")]
         public decimal? Valor { get; set; }
 
         [Display(Name = "Cantidad")]
         [Column("CANTIDAD")]
+        [Firebird("MONTOS")]
         public decimal? Cantidad { get; set; }
 
         [Display(Name = "Costtot")]
         [Column("COSTTOT")]
+        [Firebird("MONTOS")]
         public decimal? Costtot { get; set; }
 
         [Display(Name = "Anular")]

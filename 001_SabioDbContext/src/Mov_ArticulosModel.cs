@@ -107,6 +107,7 @@ namespace SabioDbContext
 
         [Display(Name = "Cantid")]
         [Column("CANTID")]
+        [Firebird("MONTOS")]
         public decimal? Cantid { get; set; }
 
         [Display(Name = "Nroint4")]

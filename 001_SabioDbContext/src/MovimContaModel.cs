@@ -36,6 +36,7 @@ namespace SabioDbContext
 
         [Display(Name = "Origfl")]
         [Column("ORIGFL")]
+        [Firebird("MONTOS")]
         public decimal Origfl { get; set; }
 
         [Display(Name = "Tipoorigfl")]
@@ -86,10 +87,12 @@ namespace SabioDbContext
 
         [Display(Name = "TasaConversion")]
         [Column("TASACONVERSION")]
+        [Firebird("TASAS")]
         public decimal TasaConversion { get; set; }
 
         [Display(Name = "TasaConversionFic")]
         [Column("TASACONVERSIONFIC")]
+        [Firebird("TASAS")]
         public decimal TasaConversionFic { get; set; }
 
         [Column("REFAUXILIAR1")]

@@ -248,10 +248,12 @@ namespace SabioDbContext
 
 		[Display(Name = "Costo")]
 		[Column("COSTO")]
+		[Firebird("MONTOS")]
 		public decimal? Costo { get; set; }
 
 		[Display(Name = "Cantidad2")]
 		[Column("CANTIDAD2")]
+		[Firebird("MONTOS")]
 		public decimal? Cantidad2 { get; set; }
 
 		[Display(Name = "Detalle")]

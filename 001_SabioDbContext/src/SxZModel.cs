@@ -22,6 +22,7 @@ namespace SabioDbContext
 
         [Display(Name = "Precio por Kg")]
         [Column("PREKG")]
+        [Firebird("MONTOS")]
         public decimal? Prekg { get; set; }
     }
 }

@@ -28,10 +28,12 @@ namespace SabioDbContext
 
         [Display(Name = "Peso total")]
         [Column("PESTOT")]
+        [Firebird("MONTOS")]
         public decimal? Pestot { get; set; }
 
         [Display(Name = "Volumen total")]
         [Column("VOLTOT")]
+        [Firebird("MONTOS")]
         public decimal? Voltot { get; set; }
     }
 }

@@ -39,4 +39,13 @@ public class ModeloTests
         var cuit = Modelo().FindEntityType(typeof(global::SabioDbContext.MovcontablesModel))!.FindProperty("Cuit")!;
         Assert.True(cuit.IsNullable);
     }
+
+    [Fact]
+    public void El_modelo_en_codigo_da_el_tipo_Firebird_de_cada_columna_de_cada_tabla()
+    {
+        // The schema tool (--esquema postgres) builds the company database from this description.
+        var tablas = global::SabioDbContext.Esquema.ModeloEnCodigo.Tablas();
+        var serial = tablas.Single(t => t.Nombre == "ACT_STOCK_SERIAL");
+        Assert.Equal("MONTOS", serial.Columnas.Single(c => c.Nombre == "STOCK").TipoFirebird);
+    }
 }
