@@ -101,6 +101,8 @@ namespace SabioAPI.Services
         {
             var opciones = (DbContextOptions<SabioDbContext.SabioDbContext>)db.GetService<IDbContextOptions>();
             var builder = buildProvider(db.Database.GetConnectionString(), new DbContextOptionsBuilder<SabioDbContext.SabioDbContext>(opciones));
+            // El temporal trabaja todo dentro de su transacción, y una estrategia que reintenta no admite consultas en ella.
+            builder.ReplaceService<Microsoft.EntityFrameworkCore.Storage.IExecutionStrategyFactory, SinReintentos>();
             var scratch = new SabioDbContext.SabioDbContext(builder.Options);
             try
             {
@@ -113,6 +115,13 @@ namespace SabioAPI.Services
             }
 
             return scratch;
+        }
+
+        /// <summary>Estrategia del temporal: ejecuta una sola vez, sin reintentos.</summary>
+        private sealed class SinReintentos(Microsoft.EntityFrameworkCore.Storage.ExecutionStrategyDependencies dependencias)
+            : Microsoft.EntityFrameworkCore.Storage.IExecutionStrategyFactory
+        {
+            public Microsoft.EntityFrameworkCore.Storage.IExecutionStrategy Create() => new Microsoft.EntityFrameworkCore.Storage.NonRetryingExecutionStrategy(dependencias);
         }
 
         /// <summary>
