@@ -10,6 +10,7 @@ namespace SabioDbContext
     /// </summary>
     [Table("LOGS")]
     [ClavePrimaria("PK_LOGS")]
+    [SabioPkGenerator("GEN_LOG")]
     public class LogsModel
     {
         [IsPrimaryKey]
