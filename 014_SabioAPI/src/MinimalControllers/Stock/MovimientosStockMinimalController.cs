@@ -52,8 +52,8 @@ public class MovimientosStockMinimalController
             async (int nroint, [FromServices] IMovimientosStockService service) =>
             {
                 var resp = await service.ObtenerPorNrointAsync(nroint);
-                // Any failure is reported as 404, whatever the cause.
-                return resp.Success ? Results.Ok(resp) : Results.NotFound(resp);
+                // Any failure is reported as 404, whatever the cause; a movement that is not there comes back null.
+                return resp is { Success: true } ? Results.Ok(resp) : Results.NotFound(resp);
             });
 
         app.MapPost("/stock/movimientos/consultar", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
