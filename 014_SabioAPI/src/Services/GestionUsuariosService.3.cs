@@ -1197,11 +1197,11 @@ namespace SabioAPI.Services
         {
             // SoloCriticos takes precedence. When both flags are set, the Gravedad filter is not
             // applied.
-            if (filtros.SoloCriticos)
+            if (filtros.SoloCriticos == true)
                 return q.Where(x => x.Critico == true);
 
             // The detailed mode keeps entries with Gravedad 20 or higher.
-            if (filtros.SoloDetallados)
+            if (filtros.SoloDetallados == true)
                 return q.Where(x => x.Gravedad >= 20);
 
             return q;

@@ -113,8 +113,8 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
 
         // Page is at least 1 and page size is kept between 1 and 200. Example: page 3, size 50
         // skips 100 rows.
-        var page = Math.Max(1, filtros.Page);
-        var pageSize = Math.Clamp(filtros.PageSize, 1, 200);
+        var page = Math.Max(1, filtros.Page ?? 0);
+        var pageSize = Math.Clamp(filtros.PageSize ?? 0, 1, 200);
 
         // The total is counted on the filtered query before paging, so it is the full number of
         // matches, not the page length.
