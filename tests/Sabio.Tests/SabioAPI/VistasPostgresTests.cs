@@ -1,0 +1,60 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Npgsql;
+using SabioAPI.Services;
+using SabioAPI.Services.Comprobantes;
+using SabioAPI.Services.Esquema;
+using Contexto = SabioDbContext.SabioDbContext;
+
+namespace Sabio.Tests.SabioAPI;
+
+/// <summary>
+/// Las vistas de la biblioteca (recursos migracion-postgres/) sobre una base de PostgreSQL armada por la
+/// herramienta de esquema: las pantallas las leen con los nombres del modelo.
+/// </summary>
+[Collection("Pools de Npgsql")]
+public class VistasPostgresTests
+{
+    private const string Servidor = "Host=127.0.0.1;Username=postgres;Password=postgres";
+
+    private static async Task<Contexto> BaseConVistasAsync(string nombre)
+    {
+        await using (var con = new NpgsqlConnection(Servidor + ";Database=postgres"))
+        {
+            await con.OpenAsync();
+            await new NpgsqlCommand($"DROP DATABASE IF EXISTS {nombre} WITH (FORCE)", con).ExecuteNonQueryAsync();
+            await new NpgsqlCommand($"CREATE DATABASE {nombre} TEMPLATE template0 ENCODING 'UTF8' LC_COLLATE 'C' LC_CTYPE 'C'", con).ExecuteNonQueryAsync();
+        }
+        await using (var cn = new NpgsqlConnection(Servidor + ";Database=" + nombre))
+        {
+            await cn.OpenAsync();
+            var cambios = await PuestaAlDiaPostgres.PlanAsync(cn, EsquemaPostgres.Armar(), default);
+            await PuestaAlDiaPostgres.AplicarAsync(cn, cambios, default);
+            Assert.Empty(await PuestaAlDiaPostgres.AplicarBibliotecaAsync(cn, default));
+        }
+        return new Contexto(new DbContextOptionsBuilder<Contexto>().UseNpgsql(Servidor + ";Database=" + nombre)
+            .ReplaceService<IModelCustomizer, SabioModelCustomizer>().Options);
+    }
+
+    [Fact]
+    public async Task La_consulta_de_comprobantes_lee_la_cabecera_con_el_signo_de_su_tipo()
+    {
+        await using var db = await BaseConVistasAsync("sabio_test_vistas_comprobantes");
+        // Sin las claves foráneas: las tablas de códigos que piden no hacen a la vista.
+        db.Database.ExecuteSqlRaw(@"SET session_replication_role = replica;
+            INSERT INTO comprobantes (codigo, descri, signo, tipo, afesal, tipnum, forpag, aplica, detall, tipcue, deducc, libiva, sigstk, afestk)
+                VALUES ('FAA', 'Factura A', '+', 1, 1, 0, 0, 0, 0, 0, 0, 0, '+', 0), ('NCA', 'Nota de crédito A', '-', 1, 1, 0, 0, 0, 0, 0, 0, 0, '+', 0);
+            INSERT INTO cuentas (numint, tipo, nombre, regiva, vended, permiso) VALUES (7, 1, 'Cliente Siete', 1, 0, 0);
+            INSERT INTO movcontables (asient, unineg, fecha, compro, nrocom, ctacte, forpag, total, moneda, numtit) VALUES
+                (1, 0, '2026-01-05', 'FAA', '0001-00000001', 7, 0, 100, 0, 0), (2, 0, '2026-01-06', 'NCA', '0001-00000001', 7, 0, 30, 0, 0);");
+
+        var filas = await db.V_Comprobantes_Base.AsNoTracking().OrderBy(v => v.Asient).ToListAsync();
+        var (cantidad, totales) = await new ConsultaComprobantesService(null!, null!, null!, null!, null!, null!)
+            .BuscarTotalesDashboard(db, db.V_Comprobantes_Base);
+
+        Assert.Equal(["Cliente Siete", "Cliente Siete"], filas.Select(f => f.Nomcta));
+        Assert.All(filas, f => Assert.Equal("MOVCONTABLES", f.Tabla));
+        Assert.Equal(2, cantidad);
+        Assert.Equal(70m, totales.MontoTotal);
+    }
+}
