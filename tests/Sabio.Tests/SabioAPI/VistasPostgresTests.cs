@@ -57,4 +57,25 @@ public class VistasPostgresTests
         Assert.Equal(2, cantidad);
         Assert.Equal(70m, totales.MontoTotal);
     }
+
+    [Fact]
+    public async Task El_catalogo_trae_rubro_marca_una_fila_por_barra_y_el_stock_de_sus_depositos()
+    {
+        await using var db = await BaseConVistasAsync("sabio_test_vistas_catalogo");
+        db.Database.ExecuteSqlRaw(@"SET session_replication_role = replica;
+            INSERT INTO rubros_art (numero, nombre) VALUES (3, 'Bebidas');
+            INSERT INTO subrubros_art (numero, nombre, rubro) VALUES (4, 'Gaseosas', 3);
+            INSERT INTO marca (numero, nombre) VALUES (5, 'Burbuja');
+            INSERT INTO modelo (numero, nombre, marca) VALUES (6, 'Lata', 5);
+            INSERT INTO articulos (codigo, descri, subrub, tipmov, modelo, iva) VALUES ('A1', 'Gaseosa lata', 4, 0, 6, 21), ('B2', 'Agua', 4, 0, NULL, 21);
+            INSERT INTO modelobarras (id, codart, tipo, barras) VALUES (1, 'A1', 1, '779001'), (2, 'A1', 1, '779002');
+            INSERT INTO stock (codart, numdep, cant) VALUES ('A1', 1, 10), ('A1', 2, 5);");
+
+        var filas = await db.V_Catalogo.AsNoTracking().OrderBy(v => v.Codart).ThenBy(v => v.barras).ToListAsync();
+
+        Assert.Equal(["779001", "779002", null], filas.Select(f => f.barras));
+        Assert.All(filas, f => Assert.Equal(("Bebidas", 3), (f.Nomrub, (int)f.Rubro)));
+        Assert.Equal(["Burbuja", "Burbuja", null], filas.Select(f => f.Nommar));
+        Assert.Equal(15m, filas[0].Stkcalc);
+    }
 }
