@@ -1,8 +1,10 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.Extensions.Caching.Memory;
 using Npgsql;
 using SabioAPI.Services;
 using SabioAPI.Services.Comprobantes;
+using SabioAPI.Services.Domain;
 using SabioAPI.Services.Esquema;
 using Contexto = SabioDbContext.SabioDbContext;
 
@@ -77,5 +79,20 @@ public class VistasPostgresTests
         Assert.All(filas, f => Assert.Equal(("Bebidas", 3), (f.Nomrub, (int)f.Rubro)));
         Assert.Equal(["Burbuja", "Burbuja", null], filas.Select(f => f.Nommar));
         Assert.Equal(15m, filas[0].Stkcalc);
+    }
+
+    [Fact]
+    public async Task El_saldo_de_la_cuenta_resta_los_comprobantes_de_signo_menos()
+    {
+        await using var db = await BaseConVistasAsync("sabio_test_vistas_saldo");
+        db.Database.ExecuteSqlRaw(@"SET session_replication_role = replica;
+            INSERT INTO comprobantes (codigo, descri, signo, tipo, afesal, tipnum, forpag, aplica, detall, tipcue, deducc, libiva, sigstk, afestk)
+                VALUES ('FAA', 'Factura A', '+', 1, 1, 0, 0, 0, 0, 0, 0, 0, '+', 0), ('NCA', 'Nota de crédito A', '-', 1, 1, 0, 0, 0, 0, 0, 0, 0, '+', 0);
+            INSERT INTO movcontables (asient, unineg, fecha, compro, nrocom, ctacte, forpag, total, moneda, numtit) VALUES
+                (1, 0, '2026-01-05', 'FAA', '1', 7, 0, 100, 0, 0), (2, 0, '2026-01-06', 'NCA', '2', 7, 0, 30, 0, 0), (3, 0, '2026-01-06', 'FAA', '3', 8, 0, 5, 0, 0);");
+
+        var saldo = await new CuentasCorrientesService(new CacheService(new MemoryCache(new MemoryCacheOptions()))).ObtenerSaldoAsync(db, 7);
+
+        Assert.Equal(70m, saldo);
     }
 }
