@@ -95,4 +95,21 @@ public class VistasPostgresTests
 
         Assert.Equal(70m, saldo);
     }
+
+    [Fact]
+    public async Task El_stock_por_deposito_suma_las_entradas_y_resta_las_salidas_de_los_tipos_que_mueven_stock()
+    {
+        await using var db = await BaseConVistasAsync("sabio_test_vistas_mov_art");
+        db.Database.ExecuteSqlRaw(@"SET session_replication_role = replica;
+            INSERT INTO comprobantes (codigo, descri, signo, tipo, afesal, tipnum, forpag, aplica, detall, tipcue, deducc, libiva, sigstk, afestk) VALUES
+                ('RCP', 'Remito de compra', '+', 1, 0, 0, 0, 0, 0, 0, 0, 0, '+', 1), ('RVT', 'Remito de venta', '+', 1, 0, 0, 0, 0, 0, 0, 0, 0, '-', 1),
+                ('PED', 'Pedido', '+', 1, 0, 0, 0, 0, 0, 0, 0, 0, '-', 0);
+            INSERT INTO depositos (numero, nombre, numsuc, deposi) VALUES (1, 'Central', 1, 1);
+            INSERT INTO movnocontables (numint, compro, fecha, ctacte, respon, deposi) VALUES (1, 'RCP', '2026-01-05', 7, 0, 1), (2, 'RVT', '2026-01-06', 7, 0, 1), (3, 'PED', '2026-01-06', 7, 0, 1);
+            INSERT INTO detmovnoconart (numint, numero, codart, cantid, ctrcom, cencos) VALUES (1, 1, 'A1', 10, 0, 0), (2, 2, 'A1', 4, 0, 0), (3, 3, 'A1', 100, 0, 0);");
+
+        var stock = await new ArticulosService(null!, null!, null!, null!, null!, null!, null!, null!).ObtenerStockPorDepositoAsync("A1", db);
+
+        Assert.Equal([(1, "Central", 6m)], stock.Select(s => (s.Numdep, s.NombreDeposito, s.Cantidad)));
+    }
 }
