@@ -112,4 +112,20 @@ public class VistasPostgresTests
 
         Assert.Equal([(1, "Central", 6m)], stock.Select(s => (s.Numdep, s.NombreDeposito, s.Cantidad)));
     }
+
+    [Fact]
+    public async Task Los_equipos_del_crm_cuentan_sus_avisos_de_7_y_30_dias()
+    {
+        await using var db = await BaseConVistasAsync("sabio_test_vistas_crm_equipos");
+        db.Database.ExecuteSqlRaw(@"SET session_replication_role = replica;
+            INSERT INTO cuentas (numint, tipo, nombre, regiva, vended, permiso) VALUES (7, 1, 'Cliente Siete', 1, 0, 0);
+            INSERT INTO crm_estados_comerciales (numero, nombre) VALUES (2, 'Activo');
+            INSERT INTO crm_expediente (cuenta, estado) VALUES (7, 2);
+            INSERT INTO crm_equipos_events (numero, fechahora, equipo_id, cuenta, sucursal, nroser) VALUES
+                (1, now(), 'EQ1', 7, 1, 3), (2, now() - interval '20 days', 'EQ1', 7, 1, 3), (3, now() - interval '60 days', 'EQ1', 7, 1, 3);");
+
+        var equipo = Assert.Single(await db.V_Crm_Equipos.AsNoTracking().ToListAsync());
+
+        Assert.Equal((7, "EQ1", 1L, 2L, "Activo"), (equipo.Numint, equipo.Id_Equipo, equipo.Cant7, equipo.Cant30, equipo.Estado_Comercial));
+    }
 }
