@@ -128,4 +128,20 @@ public class VistasPostgresTests
 
         Assert.Equal((7, "EQ1", 1L, 2L, "Activo"), (equipo.Numint, equipo.Id_Equipo, equipo.Cant7, equipo.Cant30, equipo.Estado_Comercial));
     }
+
+    [Fact]
+    public async Task Las_estadisticas_de_movimientos_dan_el_monto_con_el_signo_del_comprobante()
+    {
+        await using var db = await BaseConVistasAsync("sabio_test_vistas_estadismov");
+        db.Database.ExecuteSqlRaw(@"SET session_replication_role = replica;
+            INSERT INTO comprobantes (codigo, descri, signo, tipo, afesal, tipnum, forpag, aplica, detall, tipcue, deducc, libiva, sigstk, afestk) VALUES
+                ('FAA', 'Factura A', '+', 1, 1, 0, 0, 0, 0, 0, 0, 0, '-', 1), ('NCA', 'Nota de crédito A', '-', 1, 1, 0, 0, 0, 0, 0, 0, 0, '+', 1);
+            INSERT INTO movnocontables (numint, compro, fecha, ctacte, respon, deposi) VALUES (1, 'FAA', '2026-01-05', 7, 0, 1), (2, 'NCA', '2026-01-06', 7, 0, 1);
+            INSERT INTO detmovnoconart (numint, numero, codart, cantid, preuni, iva, ctrcom, cencos) VALUES (1, 1, 'A1', 2, 50, 21, 0, 0), (2, 2, 'A1', 1, 50, 21, 0, 0);");
+
+        var filas = await db.V_Estadismov_1.AsNoTracking().OrderBy(v => v.Asient).ToListAsync();
+
+        Assert.Equal([121m, -60.5m], filas.Select(f => f.Monto));
+        Assert.Equal([100d, 50d], filas.Select(f => f.Neto));
+    }
 }
