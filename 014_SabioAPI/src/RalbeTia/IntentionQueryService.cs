@@ -1,6 +1,3 @@
-using System.Globalization;
-using System.Text;
-
 namespace SabioAPI.RalbeTia;
 
 /// <summary>
@@ -11,7 +8,7 @@ public static class IntentionQueryService
 {
     public static IntentionQueryDecision Detect(string? mensaje)
     {
-        var texto = SinTildes(mensaje ?? string.Empty);
+        var texto = ApiErp.CatalogoApi.Normalizar(mensaje ?? string.Empty);
         bool Dice(params string[] palabras) => palabras.Any(p => texto.Contains(p, StringComparison.Ordinal));
 
         var informes = Dice("informe", "reporte");
@@ -21,14 +18,6 @@ public static class IntentionQueryService
         var exportDatos = Dice("export", "excel", "csv", "txt", "planilla");
         return new IntentionQueryDecision(informes || tableros || procesosGrid || cargaFactura || exportDatos,
             informes, tableros, procesosGrid, cargaFactura, exportDatos);
-    }
-
-    private static string SinTildes(string texto)
-    {
-        var sb = new StringBuilder(texto.Length);
-        foreach (var c in texto.ToLowerInvariant().Normalize(NormalizationForm.FormD))
-            if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark) sb.Append(c);
-        return sb.ToString();
     }
 }
 
