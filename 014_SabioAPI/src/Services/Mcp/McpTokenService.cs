@@ -138,6 +138,8 @@ public sealed class McpTokenService : ServiceErrorBase, IMcpTokenService
             new("TipoUsuario", ((int)TipoUsuario.Interno).ToString(), ClaimValueTypes.Integer32),
             new("UserId", usuario.Numero.ToString(), ClaimValueTypes.Integer32),
             new("role", "Interno"),
+            // Las sesiones del MCP son de un usuario: el SDK pide este claim.
+            new(ClaimTypes.NameIdentifier, $"{usuario.Alias}.{usuario.Numero}"),
         };
         if (usuario.EsRoot)
             claims.Add(new Claim("role", "InternoRoot"));
