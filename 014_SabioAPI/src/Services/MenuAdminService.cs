@@ -303,7 +303,7 @@ public sealed class MenuAdminService : ServiceErrorBase, IMenuAdminService
                 Nombre = string.IsNullOrWhiteSpace(u.Nombre) ? (u.Login ?? string.Empty).Trim() : u.Nombre.Trim(),
                 Login = u.Login?.Trim() ?? string.Empty,
                 EsRoot = esRoot,
-                Deshabilitado = u.Habili == false,
+                Deshabilitado = u.Habili == true,
                 Grupos = grupos,
                 Estados = estados,
             });

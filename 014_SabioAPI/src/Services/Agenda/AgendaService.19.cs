@@ -52,7 +52,7 @@ namespace SabioAPI.Services.Agenda
                 // The user row is read only after the key matches.
                 var usuarioModel = await db.Usuarios.AsNoTracking().Where(x => x.Numero == u).Select(x => new { x.Nombre, x.Habili }).FirstOrDefaultAsync();
 
-                if (usuarioModel == null || usuarioModel.Habili != true)
+                if (usuarioModel == null || usuarioModel.Habili == true)
                     return null;
 
                 bool crm = UsaCrm(alias);
