@@ -37,7 +37,7 @@ public class SabioIASettings
     /// that is about 3.5 minutes.
     /// </summary>
     [Description("Tamaño máximo en bytes de un audio en un solo pedido de transcripción; también es lo más que dura un dictado (unos 3 minutos y medio con 10 MB). Un audio o video más pesado que se le pasa a Selrovik va en pedazos. Default 10 MB.")]
-    public int AudioTranscriptionMaxBytes { get; set; }
+    public int AudioTranscriptionMaxBytes { get; set; } = 10 * 1024 * 1024;
 
     [Description("Máximo de tokens de la respuesta del modelo de MercadoLibre (OpenAIModel); el piso es 2000. No tiene que ver con los topes de Selrovik (Agents:Presupuestos).")]
     public int MaxTokens { get; set; }
