@@ -133,6 +133,13 @@ public partial class CRMTicketsService : ICRMTicketsService
 
                 // A set-based delete skips the change tracker. It still joins the open
                 // transaction, so it is undone if the commit is never reached.
+                // Primero el detalle y las interacciones del ticket, que apuntan a su fila.
+                await db.Crm_Det_Mov_Relaciones
+                    .Where(d => db.Crm_Mov_Relaciones.Any(m => m.Numero == d.Movrelacion && m.Relacion == ticketNumero))
+                    .ExecuteDeleteAsync();
+                await db.Crm_Mov_Relaciones
+                    .Where(m => m.Relacion == ticketNumero)
+                    .ExecuteDeleteAsync();
                 await db.Crm_Relaciones
                     .Where(r => r.Numero == ticketNumero)
                     .ExecuteDeleteAsync();
