@@ -154,7 +154,7 @@ namespace SabioAPI.Services
                         // machine's Estado is 0. A newly created machine always starts at 0, so
                         // its first check is valid whenever the service is running.
                         GlobalUsings.eTipoRespuesta respuesta =
-                            servicio.Parado == 0 && equipo.Estado == 0
+                            (servicio.Parado ?? 0) == 0 && equipo.Estado == 0
                                 ? GlobalUsings.eTipoRespuesta.SuscripcionValida
                                 : GlobalUsings.eTipoRespuesta.SuscripcionNoValida;
 
