@@ -10,6 +10,7 @@ namespace SabioDbContext
     /// </summary>
     [Table("ASIENTOS")]
     [ClavePrimaria("PK_ASIENTOS")]
+    [SabioPkGenerator("GEN_ASI")]
     public class AsientosModel
     {
         [IsPrimaryKey]

@@ -10,6 +10,7 @@ namespace SabioDbContext
     /// </summary>
     [Table("CUENTAS")]
     [ClavePrimaria("PK_CUENTAS")]
+    [SabioPkGenerator("GEN_CTA")]
     public class CuentasModel
     {
         [IsPrimaryKey]

@@ -10,6 +10,7 @@ namespace SabioDbContext
     /// </summary>
     [Table("CUPONES")]
     [ClavePrimaria("PK_CUPONES")]
+    [SabioPkGenerator("GEN_CUP")]
     public class CuponesModel
     {
         [IsPrimaryKey]

@@ -34,7 +34,7 @@ namespace SabioDbContext
         /// </summary>
         [Required] [Display(Name = "Feccar")] [Column("FECCAR")] [Firebird("TIMESTAMP")] [Defecto("CURRENT_TIMESTAMP")] public DateTime Feccar { get; set; }
         [Display(Name = "Usucar")] [Column("USUCAR")] [IsForeignKey(Tabla = "USUARIOS", Campo = "NUMERO")] public short Usucar { get; set; }
-        [Display(Name = "Turcaj")] [Column("TURCAJ")] [IsForeignKey(Tabla = "MOVCAJAS", Campo = "NROMOV")] public int Turcaj { get; set; }
+        [Display(Name = "Turcaj")] [Column("TURCAJ")] [IsForeignKey(Tabla = "MOVCAJAS", Campo = "NROMOV")] public int? Turcaj { get; set; }
         [Display(Name = "Moneda")] [Column("MONEDA")] [IsForeignKey(Tabla = "MONEDAS", Campo = "NUMERO")] public short Moneda { get; set; }
         /// <summary>
         /// Nullable, with a database default of 1 when no rate is given on insert.
@@ -56,10 +56,10 @@ namespace SabioDbContext
         /// when the database fills the default.
         /// </summary>
         [Required] [MaxLength(1)] [Display(Name = "Estado")] [Column("ESTADO")] [Firebird("CHAR(1)")] [Defecto("'P'")] public string Estado { get; set; }
-        [Display(Name = "Asiento")] [Column("ASIENT")] [IsForeignKey(Tabla = "ASIENTOS", Campo = "NUMERO")] public int Asient { get; set; }
-        [Display(Name = "Usuuso")] [Column("USUUSO")] [IsForeignKey(Tabla = "USUARIOS", Campo = "NUMERO")] public short Usuuso { get; set; }
+        [Display(Name = "Asiento")] [Column("ASIENT")] [IsForeignKey(Tabla = "ASIENTOS", Campo = "NUMERO")] public int? Asient { get; set; }
+        [Display(Name = "Usuuso")] [Column("USUUSO")] [IsForeignKey(Tabla = "USUARIOS", Campo = "NUMERO")] public short? Usuuso { get; set; }
         [Display(Name = "Fecuso")] [Column("FECUSO")] [Firebird("TIMESTAMP")] public DateTime? Fecuso { get; set; }
-        [Display(Name = "Usuanu")] [Column("USUANU")] [IsForeignKey(Tabla = "USUARIOS", Campo = "NUMERO")] public short Usuanu { get; set; }
+        [Display(Name = "Usuanu")] [Column("USUANU")] [IsForeignKey(Tabla = "USUARIOS", Campo = "NUMERO")] public short? Usuanu { get; set; }
         [Display(Name = "Fecanu")] [Column("FECANU")] [Firebird("TIMESTAMP")] public DateTime? Fecanu { get; set; }
         [MaxLength(250)] [Display(Name = "Motanu")] [Column("MOTANU")] public string Motanu { get; set; }
 

@@ -10,6 +10,7 @@ namespace SabioDbContext
     /// </summary>
     [Table("ESTILOIMPRESION")]
     [ClavePrimaria("PK_ESTILOIMPRESION")]
+    [SabioPkGenerator("GEN_ESI")]
     public class EstiloimpresionModel
     {
         [IsPrimaryKey]

@@ -10,6 +10,7 @@ namespace SabioDbContext
     /// </summary>
     [Table("MOVCAJAS")]
     [ClavePrimaria("PK_MOVCAJAS")]
+    [SabioPkGenerator("GEN_NROCAJ")]
     public class MovcajasModel
     {
         [IsPrimaryKey]

@@ -10,6 +10,7 @@ namespace SabioDbContext
     /// </summary>
     [Table("MOVTRANSPORTE")]
     [ClavePrimaria("PK_MOVTRANSPORTE")]
+    [SabioPkGenerator("GEN_MTR")]
     public class MovtransporteModel
     {
         [IsPrimaryKey]

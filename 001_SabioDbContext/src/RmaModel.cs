@@ -10,6 +10,7 @@ namespace SabioDbContext
     /// </summary>
     [Table("RMA")]
     [ClavePrimaria("PK_RMA")]
+    [SabioPkGenerator("GEN_RMA")]
     public class RmaModel
     {
         [IsPrimaryKey]

@@ -30,13 +30,12 @@ namespace SabioDbContext
         public string Nombre { get; set; }
 
         /// <summary>
-        /// Non-nullable, so every row must name a business unit that exists in
-        /// UNIDADNEGOCIO.NUMERO.
+        /// Null when the rubro has no business unit; otherwise a UNIDADNEGOCIO.NUMERO.
         /// </summary>
         [Display(Name = "U.Negocio")]
         [Column("UNINEG")]
         [IsForeignKey(Tabla = "UNIDADNEGOCIO", Campo = "NUMERO")]
-        public Int16 Unineg { get; set; }
+        public Int16? Unineg { get; set; }
 
         #endregion Properties
     }

@@ -10,6 +10,7 @@ namespace SabioDbContext
     /// </summary>
     [Table("TRANSPORTES")]
     [ClavePrimaria("PK_TRANSPORTES")]
+    [SabioPkGenerator("GEN_TRA")]
     public class TransportesModel
     {
         [IsPrimaryKey]

@@ -666,6 +666,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
     {
       try
       {
+        await using var tx = await db.Database.BeginTransactionAsync(cancellationToken);
         TalonariosModel entity = dto.Numero == 0 ? new TalonariosModel() : (await db.Talonarios.FirstOrDefaultAsync(x => x.Numero == dto.Numero, cancellationToken));
         if (entity == null)
         {
@@ -700,6 +701,9 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
         entity.Nrorep = dto.Nrorep;
         entity.Puerep = dto.Puerep;
         entity.Pregu_Rep = dto.PreguRep;
+        // The book is saved first: the model declares no relationship, so one save would write
+        // COMPROXTAL and COMPROXCAES before TALONARIOS and their foreign keys would refuse them.
+        await db.SaveChangesAsync(cancellationToken);
 
         if (dto.Activo)
         {
@@ -720,8 +724,8 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
         }
         else
         {
-          // Deactivating runs an immediate delete, before SaveChanges and outside the tracked
-          // changes.
+          // Deactivating runs an immediate delete, outside the tracked changes but inside the
+          // transaction.
           await db.Comproxtal.Where(c => c.Compro == (dto.Compro ?? "") && c.Talona == entity.Numero)
             .ExecuteDeleteAsync(cancellationToken);
         }
@@ -749,6 +753,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
         }
 
         await db.SaveChangesAsync(cancellationToken);
+        await tx.CommitAsync(cancellationToken);
 
         // The message reflects the requested operation, because dto.Numero is never modified.
         return ComprobanteOpResultDTO.Ok(dto.Numero == 0 ? "El alta del talonario" : "La modificación del talonario");

@@ -15,85 +15,94 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
     {
         using var db = _dbFactory.CreateDbContext(GetAlias());
 
-        // A positive number from the caller is used as it is; zero or a negative value gets the
-        // next free number.
-        var numero = dto.Numero > 0 ? dto.Numero : await ObtenerSiguienteNumero(db);
-
-        var model = new ExportacionesModel
+        // Both saves run in one transaction inside the execution strategy, so if any row fails,
+        // none of the schema, inputs, files or outputs are stored.
+        var strategy = db.Database.CreateExecutionStrategy();
+        return await strategy.ExecuteAsync(async () =>
         {
-            Numero = numero,
-            Nombre = dto.Nombre ?? string.Empty,
-            Descri = dto.Descri ?? string.Empty,
-            Sistema = dto.Sistema,
-            Tiprep = dto.Tiprep,
-            Parnoc = dto.Parnoc,
-            Parcon = dto.Parcon,
-            Conchk = dto.Conchk,
-            Ismodi = dto.Ismodi,
-            Edicam = dto.Edicam,
-            Combexp = dto.Combexp,
-            Codifi = CodificacionesDeTexto.Normalizar(dto.Codificacion)
-        };
+            await using var tx = await db.Database.BeginTransactionAsync();
+            // A positive number from the caller is used as it is; zero or a negative value gets the
+            // next free number.
+            var numero = dto.Numero > 0 ? dto.Numero : await ObtenerSiguienteNumero(db);
 
-        db.Exportaciones.Add(model);
-
-        foreach (var entradaDto in dto.Entradas ?? new List<EntradaExportacionDTO>())
-        {
-            // Each number is taken while looping, before SaveChangesAsync, so the pending rows are
-            // not in the database yet. Repeated calls to ObtenerSiguienteNumeroEntrada must still
-            // give distinct values for the same context, or the rows will clash on save.
-            db.Entradaexportaciones.Add(new EntradaexportacionesModel
+            var model = new ExportacionesModel
             {
-                Numero = await ObtenerSiguienteNumeroEntrada(db),
-                Numexp = numero,
-                Nombre = entradaDto.Nombre ?? string.Empty,
-                Key = entradaDto.Key ?? string.Empty,
-                Tipo = entradaDto.Tipo ?? "10",
-                Tablafo = entradaDto.Tablafo,
-                Campfo = entradaDto.Campfo,
-                Opcion = entradaDto.Opcion,
-                Valdef = entradaDto.Valdef
-            });
-        }
+                Numero = numero,
+                Nombre = dto.Nombre ?? string.Empty,
+                Descri = dto.Descri ?? string.Empty,
+                Sistema = dto.Sistema,
+                Tiprep = dto.Tiprep,
+                Parnoc = dto.Parnoc,
+                Parcon = dto.Parcon,
+                Conchk = dto.Conchk,
+                Ismodi = dto.Ismodi,
+                Edicam = dto.Edicam,
+                Combexp = dto.Combexp,
+                Codifi = CodificacionesDeTexto.Normalizar(dto.Codificacion)
+            };
 
-        foreach (var archivoDto in dto.Archivos ?? new List<ArchivoExportacionDTO>())
-        {
-            // The file number is kept in a variable because its output rows below need it as
-            // Numdet before anything is saved.
-            var numArchivo = await ObtenerSiguienteNumeroArchivo(db);
-            db.Detexportaciones.Add(new DetexportacionesModel
-            {
-                Numero = numArchivo,
-                Numexp = numero,
-                Nombre = archivoDto.Nombre ?? string.Empty,
-                Archiv = archivoDto.Archiv ?? string.Empty,
-                Tipo = archivoDto.Tipo,
-                Sql = archivoDto.Sql,
-                Separa = archivoDto.Separa,
-                Sincab = archivoDto.Sincab
-            });
+            db.Exportaciones.Add(model);
+            // The header is saved first: the model declares no relationship, so one save would write
+            // the inputs and files (FK_ENT_EXP, FK_DET_EXP) before their schema.
+            await db.SaveChangesAsync();
 
-            foreach (var salidaDto in archivoDto.Salidas ?? new List<SalidaExportacionDTO>())
+            foreach (var entradaDto in dto.Entradas ?? new List<EntradaExportacionDTO>())
             {
-                db.Salidaexportaciones.Add(new SalidaexportacionesModel
+                // Each number is taken while looping, before SaveChangesAsync, so the pending rows are
+                // not in the database yet. Repeated calls to ObtenerSiguienteNumeroEntrada must still
+                // give distinct values for the same context, or the rows will clash on save.
+                db.Entradaexportaciones.Add(new EntradaexportacionesModel
                 {
-                    Numero = await ObtenerSiguienteNumeroSalida(db),
-                    Numdet = numArchivo,
-                    Campo = salidaDto.Campo ?? string.Empty,
-                    Nombre = salidaDto.Nombre ?? string.Empty,
-                    Tipo = salidaDto.Tipo ?? string.Empty,
-                    Orden = salidaDto.Orden,
-                    Desde = salidaDto.Desde,
-                    Hasta = salidaDto.Hasta,
-                    Format = salidaDto.Format
+                    Numero = await ObtenerSiguienteNumeroEntrada(db),
+                    Numexp = numero,
+                    Nombre = entradaDto.Nombre ?? string.Empty,
+                    Key = entradaDto.Key ?? string.Empty,
+                    Tipo = entradaDto.Tipo ?? "10",
+                    Tablafo = entradaDto.Tablafo,
+                    Campfo = entradaDto.Campfo,
+                    Opcion = entradaDto.Opcion,
+                    Valdef = entradaDto.Valdef
                 });
             }
-        }
 
-        // Everything in the schema is written in one save, so if any row fails, none of the
-        // schema, inputs, files or outputs are stored.
-        await db.SaveChangesAsync();
-        return numero;
+            foreach (var archivoDto in dto.Archivos ?? new List<ArchivoExportacionDTO>())
+            {
+                // The file number is kept in a variable because its output rows below need it as
+                // Numdet before anything is saved.
+                var numArchivo = await ObtenerSiguienteNumeroArchivo(db);
+                db.Detexportaciones.Add(new DetexportacionesModel
+                {
+                    Numero = numArchivo,
+                    Numexp = numero,
+                    Nombre = archivoDto.Nombre ?? string.Empty,
+                    Archiv = archivoDto.Archiv ?? string.Empty,
+                    Tipo = archivoDto.Tipo,
+                    Sql = archivoDto.Sql,
+                    Separa = archivoDto.Separa,
+                    Sincab = archivoDto.Sincab
+                });
+
+                foreach (var salidaDto in archivoDto.Salidas ?? new List<SalidaExportacionDTO>())
+                {
+                    db.Salidaexportaciones.Add(new SalidaexportacionesModel
+                    {
+                        Numero = await ObtenerSiguienteNumeroSalida(db),
+                        Numdet = numArchivo,
+                        Campo = salidaDto.Campo ?? string.Empty,
+                        Nombre = salidaDto.Nombre ?? string.Empty,
+                        Tipo = salidaDto.Tipo ?? string.Empty,
+                        Orden = salidaDto.Orden,
+                        Desde = salidaDto.Desde,
+                        Hasta = salidaDto.Hasta,
+                        Format = salidaDto.Format
+                    });
+                }
+            }
+
+            await db.SaveChangesAsync();
+            await tx.CommitAsync();
+            return numero;
+        });
     }
 
     /// <summary>

@@ -100,7 +100,7 @@ namespace SabioAPI.Services
 			{
 				Numero = r.Numero,
 				Nombre = r.Nombre ?? "",
-				Unineg = (int)r.Unineg
+				Unineg = r.Unineg ?? 0
 			};
 		}
 

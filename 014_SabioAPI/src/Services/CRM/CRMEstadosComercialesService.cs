@@ -88,8 +88,8 @@ namespace SabioAPI.Services.CRM
         }
 
         /// <summary>
-        /// Only Nombre is set. Numero is left for the database to assign, so it must not be
-        /// required from the caller.
+        /// Only Nombre comes from the caller. Numero is the current maximum plus one, or 1 when
+        /// the table is empty.
         /// </summary>
         public async Task<bool> CrearAsync(CrearEstadoComercialRequestDTO dto)
         {
@@ -105,6 +105,7 @@ namespace SabioAPI.Services.CRM
                 using var context = _dbContextFactory.CreateDbContext(alias);
                 var entity = new Crm_Estados_ComercialesModel
                 {
+                    Numero = (await context.Crm_Estados_Comerciales.MaxAsync(e => (int?)e.Numero) ?? 0) + 1,
                     Nombre = dto.Nombre
                 };
 

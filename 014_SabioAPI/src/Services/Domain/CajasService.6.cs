@@ -157,6 +157,7 @@ namespace SabioAPI.Services.Domain
                         // Encabezado (lembcj.movcajas). Importes en pesos; MonedaCaj=1: la caja es en pesos.
                         var encabezado = SadAsientos.AgregarEncabezadoCaja(db, new MovcajasModel
                         {
+                            Nromov = await _pkSequenceService.GetNextAsync<MovcajasModel>(db),
                             Nrocaj = turno.Nrocaj,
                             Fecha = fecha,
                             Tipcaj = ingreso ? (short)1 : (short)2,
@@ -167,9 +168,8 @@ namespace SabioAPI.Services.Domain
                             Detalle = request.Concepto,
                             RefAuxiliar1 = request.CodReferencia
                         });
-                        // The header is saved first so the database assigns encabezado.Nromov. The
-                        // debit line stores that number as its origin reference, so the save must
-                        // come before building the movement.
+                        // The header is saved first: the debit line stores encabezado.Nromov (from
+                        // GEN_NROCAJ) as its origin reference.
                         await db.SaveChangesAsync();
 
                         var movimiento = new MovimContaModel

@@ -991,6 +991,8 @@ public partial class PlanFacService : ServiceErrorBase, IPlanFacService
         // untouched; the caller rolls back anyway.
         var existentes = await db.Detplanesfac.Where(d => d.Ctacte == cuenta).ToListAsync();
         db.Detplanesfac.RemoveRange(existentes);
+        // NUMINT: el máximo más uno (Proximo), como numera DETPLANESFAC el escritorio.
+        int numint = await db.Detplanesfac.MaxAsync(d => (int?)d.Numint) ?? 0;
 
         foreach (var l in lineas)
         {
@@ -1000,6 +1002,7 @@ public partial class PlanFacService : ServiceErrorBase, IPlanFacService
             if (concep.Length > 250) concep = concep.Substring(0, 250);
             db.Detplanesfac.Add(new DetplanesfacModel
             {
+                Numint = ++numint,
                 Ctacte = cuenta,
                 Codart = Truncar(cod, 20),
                 Concep = concep,

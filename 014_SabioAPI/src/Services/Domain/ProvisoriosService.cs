@@ -170,7 +170,7 @@ namespace SabioAPI.Services.Domain {
                             Vended = vended,
                             Feccar = DateTime.Now,
                             Usucar = usuCar,
-                            Turcaj = 0, // se completa cuando el escritorio lo aplique y resuelva caja
+                            Turcaj = null, // se completa cuando el escritorio lo aplique y resuelva caja
                             // Divisa siempre pesos (1) y cotizacion 1: la cuenta corriente
                             // del CRM ya viene unificada en $ y el clearing tambien.
                             Moneda = 1,
@@ -182,9 +182,9 @@ namespace SabioAPI.Services.Domain {
                                 : dto.Snapshot.Obsolmedorn,
                             Datos = json,
                             Estado = "P",
-                            Asient = 0,
-                            Usuuso = 0,
-                            Usuanu = 0,
+                            Asient = null,
+                            Usuuso = null,
+                            Usuanu = null,
                         };
                         db.Contables_Provisorios.Add(prov);
                         // The header is saved before any image is added, because each image row

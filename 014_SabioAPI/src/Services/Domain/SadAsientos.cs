@@ -17,7 +17,7 @@ namespace SabioAPI.Services.Domain
             ToAgn = 1,
         }
 
-        /// <summary>Agrega el encabezado; su Nromov queda asignado al grabar.</summary>
+        /// <summary>Agrega el encabezado, con su Nromov ya tomado de GEN_NROCAJ.</summary>
         public static MovcajasModel AgregarEncabezadoCaja(SabioDbContext.SabioDbContext db, MovcajasModel encabezado)
         {
             db.Movcajas.Add(encabezado);

@@ -1026,6 +1026,7 @@ public sealed partial class IbisCuentasService : ServiceErrorBase
 
         renglon = new DetplanesfacModel
         {
+            Numint = (await db.Detplanesfac.MaxAsync(d => (int?)d.Numint, ct) ?? 0) + 1,
             Ctacte = cuenta,
             Codart = articulo,
             Concep = ConceptoDelPlan,

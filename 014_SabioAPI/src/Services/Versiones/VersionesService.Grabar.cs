@@ -39,7 +39,7 @@ public sealed partial class VersionesService
             Fecha = ahora.Date,
             Hora = ahora.ToString("HH:mm:ss"),
             Usuari = version.Usuario ?? 0,
-            Origen = Recortar(version.Origen, 10) ?? "",
+            Origen = Recortar(version.Origen ?? OrigenDeLaAccion.Actual?.Origen ?? OrigenDeLaAccion.Pantalla, 10),
             Modelo = Recortar(version.Modelo, 60),
             Tipo = Recortar(version.Tipo, 20) ?? "",
             Accion = "APLICA",
