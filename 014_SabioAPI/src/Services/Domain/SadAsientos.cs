@@ -27,6 +27,7 @@ namespace SabioAPI.Services.Domain
         /// <summary>Agrega el renglón al debe del encabezado (tipo de flujo 1).</summary>
         public static void AgregarMovimientoCajaDebe(SabioDbContext.SabioDbContext db, MovcajasModel encabezado, MovimContaModel movimiento)
         {
+            movimiento.Id = ProximoId(db);
             movimiento.Nromov = encabezado.Nromov;
             movimiento.Importe = movimiento.ImporteOri;
             db.Movimconta.Add(movimiento);
@@ -39,6 +40,7 @@ namespace SabioAPI.Services.Domain
         {
             db.Movimconta.Add(new MovimContaModel
             {
+                Id = ProximoId(db),
                 Nromov = encabezado.Nromov,
                 Asiento = asiento,
                 Nrocaja = nrocaja,
@@ -61,5 +63,9 @@ namespace SabioAPI.Services.Domain
             });
             return Task.CompletedTask;
         }
+
+        /// <summary>El próximo ID de MOVIMCONTA (Proximo): el mayor grabado o agregado sin grabar, más uno.</summary>
+        private static int ProximoId(SabioDbContext.SabioDbContext db) =>
+            Math.Max(db.Movimconta.Max(m => (int?)m.Id) ?? 0, db.Movimconta.Local.Max(m => (int?)m.Id) ?? 0) + 1;
     }
 }
