@@ -15,7 +15,7 @@ namespace SabioDbContext
         [IsPrimaryKey]
         [Required]
         [Display(Name = "Usuario")]
-        [Column("USUARI")]
+        [Column("NUMERO")]
         public short Usuari { get; set; }
 
         [IsPrimaryKey]

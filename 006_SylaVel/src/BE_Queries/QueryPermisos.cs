@@ -34,9 +34,9 @@ namespace BE_Queries
                 // PERUSUARIOS decide (HABILI); sin ella, entra si lo da alguno de sus grupos (PERGRUPO).
                 q.Where(w => w.WhereNull("U.BLOQUE").OrWhere("U.BLOQUE", false))
                  .Where(w => w
-                    .WhereIn("U.CODIGO", new Query("PERUSUARIOS").Where("USUARI", usuario).Where("HABILI", true).Select("CASOUS"))
+                    .WhereIn("U.CODIGO", new Query("PERUSUARIOS").Where("NUMERO", usuario).Where("HABILI", true).Select("CASOUS"))
                     .OrWhere(g => g
-                        .WhereNotIn("U.CODIGO", new Query("PERUSUARIOS").Where("USUARI", usuario).Select("CASOUS"))
+                        .WhereNotIn("U.CODIGO", new Query("PERUSUARIOS").Where("NUMERO", usuario).Select("CASOUS"))
                         .WhereIn("U.CODIGO", new Query("PERGRUPO AS PG")
                             .Join("USUXGRU AS UG", "UG.GRUPO", "PG.GRUPO")
                             .Where("UG.USUARI", usuario)

@@ -35,7 +35,7 @@ namespace SylaVel
             DataTable dt = Consultar("SELECT BLOQUE FROM USECASE WHERE CODIGO = @CASOUS", casoUso);
             if (dt != null && dt.Rows.Count > 0 && FuncionesComunes.NNBoolean(dt.Rows[0][0]))
                 return false;
-            dt = Consultar("SELECT HABILI FROM PERUSUARIOS WHERE USUARI = @USUARIO AND CASOUS = @CASOUS", casoUso);
+            dt = Consultar("SELECT HABILI FROM PERUSUARIOS WHERE NUMERO = @USUARIO AND CASOUS = @CASOUS", casoUso);
             if (dt != null && dt.Rows.Count > 0)
                 return FuncionesComunes.NNBoolean(dt.Rows[0][0]);
             dt = Consultar("SELECT COUNT(*) FROM PERGRUPO PG INNER JOIN USUXGRU UG ON UG.GRUPO = PG.GRUPO WHERE UG.USUARI = @USUARIO AND PG.CASOUS = @CASOUS", casoUso);

@@ -5,7 +5,7 @@ using Comunes;
 namespace SylaVel;
 
 /// <summary>
-/// Permisos de cada usuario sobre los casos de uso. Keyed by USUARI_ and CASOUS_.
+/// Permisos de cada usuario sobre los casos de uso. Keyed by the user (column NUMERO_, property USUARI_) and CASOUS_.
 /// </summary>
 public class PERUSUARIOS : Tabla
 {
@@ -19,7 +19,7 @@ public class PERUSUARIOS : Tabla
 	{
 		base.Rows.Clear();
 		DataRow row = NewRow();
-		row["USUARI_"] = USUARI_;
+		row["NUMERO_"] = USUARI_;
 		row["CASOUS_"] = CASOUS_;
 		row["HABILI_"] = HABILI_;
 		base.Rows.Add(row);
@@ -36,7 +36,7 @@ public class PERUSUARIOS : Tabla
 			{
 				r = base.Rows[0];
 			}
-			USUARI_ = FuncionesComunes.NNInt16(r["USUARI_"]);
+			USUARI_ = FuncionesComunes.NNInt16(r["NUMERO_"]);
 			CASOUS_ = FuncionesComunes.NNString(r["CASOUS_"]);
 			HABILI_ = FuncionesComunes.NNBoolean(r["HABILI_"]);
 		}
@@ -54,13 +54,13 @@ public class PERUSUARIOS : Tabla
 	private void Nueva()
 	{
 		base.TableName = "PERUSUARIOS";
-		DataColumn dataColumn = base.Columns.Add("USUARI_", typeof(short));
+		DataColumn dataColumn = base.Columns.Add("NUMERO_", typeof(short));
 		dataColumn.AllowDBNull = false;
 		DataColumn dataColumn2 = base.Columns.Add("CASOUS_", typeof(string));
 		CASOUS_ = string.Empty;
 		dataColumn2.AllowDBNull = false;
 		DataColumn dataColumn3 = base.Columns.Add("HABILI_", typeof(bool));
 		dataColumn3.AllowDBNull = false;
-		base.PrimaryKey = new DataColumn[2] { base.Columns["USUARI_"], base.Columns["CASOUS_"] };
+		base.PrimaryKey = new DataColumn[2] { base.Columns["NUMERO_"], base.Columns["CASOUS_"] };
 	}
 }
