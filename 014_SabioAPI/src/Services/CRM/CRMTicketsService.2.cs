@@ -443,8 +443,13 @@ CROSS JOIN (
                 if (conn.State != System.Data.ConnectionState.Open)
                     await conn.OpenAsync();
 
-                var row = await conn.QueryFirstOrDefaultAsync<QuataTia.DTOs.CRM.CrmDashboardStatsDTO>(sql, param);
-                return row ?? new CrmDashboardStatsDTO();
+                // Las columnas del SQL no llevan los nombres del DTO: se pasa la de los finalizados,
+                // la única que tiene su campo (las demás cuentan por canal y por quién atiende).
+                var row = (IDictionary<string, object>?)await conn.QueryFirstOrDefaultAsync(sql, param);
+                return row == null ? new CrmDashboardStatsDTO() : new CrmDashboardStatsDTO
+                {
+                    TicketsFinalizados = Convert.ToInt32(new Dictionary<string, object>(row, StringComparer.OrdinalIgnoreCase)["FINALIZADOS"])
+                };
             }
             catch
             {
