@@ -7,20 +7,19 @@ using Microsoft.EntityFrameworkCore;
 namespace SabioDbContext
 {
     /// <summary>
-    /// Precios de un artículo por tipo de lista, como los lee la ficha del ABM (SELECT * FROM artilis).
+    /// Precios de un artículo por tipo de lista, como los lee la ficha del ABM (SELECT * FROM artilis). Es una vista
+    /// (migracion-postgres/ARTILIS.sql) sobre lo que graba el ABM en PRECIOS_X_LISTAPRE.
     /// </summary>
+    [Keyless]
     [Table("ARTILIS")]
-    [ClavePrimaria("PK_ARTILIS")]
     public class ArtilisModel
     {
-        [IsPrimaryKey]
         [Required]
         [MaxLength(20)]
         [Display(Name = "Artículo")]
         [Column("CODART")]
         public string Codart { get; set; }
 
-        [IsPrimaryKey]
         [Required]
         [Display(Name = "Número")]
         [Column("NUMERO")]

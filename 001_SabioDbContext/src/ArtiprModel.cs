@@ -8,20 +8,19 @@ namespace SabioDbContext
 {
     /// <summary>
     /// Proveedores de cada artículo como los lee la ficha del ABM (ArticulosAbmService.CargarProveedoresAsync):
-    /// proveedor (CUENTAS.NUMINT), su código del artículo, moneda del proveedor, porcentajes y precio.
+    /// proveedor (CUENTAS.NUMINT), su código del artículo, moneda del proveedor, porcentajes y precio. Es una vista
+    /// (migracion-postgres/ARTIPR.sql) sobre lo que graba el ABM en ARTICULOS_X_PROVEEDOR.
     /// </summary>
+    [Keyless]
     [Table("ARTIPR")]
-    [ClavePrimaria("PK_ARTIPR")]
     public class ArtiprModel
     {
-        [IsPrimaryKey]
         [Required]
         [MaxLength(20)]
         [Display(Name = "Artículo")]
         [Column("CODART")]
         public string Codart { get; set; }
 
-        [IsPrimaryKey]
         [Required]
         [Display(Name = "Número")]
         [Column("NUMERO")]

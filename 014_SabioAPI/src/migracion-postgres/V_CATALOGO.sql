@@ -2,6 +2,8 @@
 -- RUBROS_ART), modelo y marca (MODELO, MARCA) y tipo de producto (TIPO_PRODUCTO), una fila por código de barras
 -- del artículo (MODELOBARRAS; una sola, sin barras, si no tiene) y el stock que suman sus depósitos (STOCK).
 -- Lo que ninguna de esas tablas guarda queda en NULL.
+-- ESPACK es smallint, como el modelo guarda los booleanos; una versión anterior lo tenía boolean.
+DROP VIEW IF EXISTS v_catalogo CASCADE;
 CREATE OR REPLACE VIEW v_catalogo AS
 SELECT a.codigo AS codart, a.descri, COALESCE(a.ubicac, 0) AS ubicac, a.codbar, a.codabr, a.observ, a.esliqui,
        a.nivel_destacado, COALESCE(a.perfil, 0)::smallint AS perfil, a.muelis, a.vtaweb, a.sindto, a.cosrep, a.bonifi,
@@ -11,7 +13,7 @@ SELECT a.codigo AS codart, a.descri, COALESCE(a.ubicac, 0) AS ubicac, a.codbar, 
        mo.nombre AS nommod, COALESCE(a.tippro, 0)::smallint AS tippro, t.nombre AS nomtip, NULL::integer AS numimg,
        NULL::bigint AS numimg_size, a.univta, b.tipo::integer AS tipobarra, b.gtin AS barrasgtin, b.barras,
        NULL::varchar AS barraspropietario, NULL::varchar AS cod1, NULL::varchar AS cod2, NULL::varchar AS referencia,
-       NULL::varchar AS codartomas, NULL::boolean AS espack, NULL::varchar AS estado, NULL::varchar AS sfotoart,
+       NULL::varchar AS codartomas, NULL::smallint AS espack, NULL::varchar AS estado, NULL::varchar AS sfotoart,
        NULL::varchar AS deslar, NULL::varchar AS provpart,
        (SELECT SUM(st.cant) FROM stock st WHERE st.codart = a.codigo) AS stkcalc, NULL::numeric AS stock_p,
        NULL::smallint AS facsinst, NULL::smallint AS merctrans

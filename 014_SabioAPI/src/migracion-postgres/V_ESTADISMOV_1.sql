@@ -23,7 +23,7 @@ SELECT n.ctacte AS numcta, c.nombre AS nomcta, n.vended::integer AS numven, v.no
        NULL::integer AS numcaj, 0 AS turcaj, k.presup::integer AS presup, a.muestk::integer AS muestk,
        COALESCE(a.tippro, 0)::smallint AS tippro, (d.cantid * a.peso)::float8 AS kilos
 FROM detmovnoconart d
-JOIN movnocontables n ON n.numint = d.numint
+JOIN movnocontables n ON n.numint = d.numero
 LEFT JOIN comprobantes k ON k.codigo = n.compro
 LEFT JOIN cuentas c ON c.numint = n.ctacte
 LEFT JOIN vendedores v ON v.numero = n.vended

@@ -34,7 +34,8 @@ public class ArticulosAbmTests
             db.Modelo.Add(new ModeloModel { Numero = 5, Nombre = "M5", Marca = 2 });
             db.Subrubros_Art.Add(new Subrubros_ArtModel { Numero = 3, Nombre = "Bulonería", Rubro = 4 });
             db.Cuentas.Add(new CuentasModel { Numint = 7, Tipo = 2, Nombre = "Proveedor Uno" });
-            db.Artipr.Add(new ArtiprModel { Codart = "A1", Numero = 1, Codpro = 7, Codigo = "T-1", Precio = 90 });
+            // ARTIPR es una vista sin clave (en PostgreSQL, sobre ARTICULOS_X_PROVEEDOR): aquí, una fila a mano.
+            db.Database.ExecuteSqlRaw("INSERT INTO ARTIPR (CODART, NUMERO, CODPRO, CODIGO, PRECIO) VALUES ('A1', 1, 7, 'T-1', 90)");
             db.Atributos.AddRange(
                 new AtributosModel { Numero = 1, Nombre = "Color", Tipoctrl = 10, Valdef = "Negro", Activoart = true, Paquete = 1, Objeto = 1, Tipoobjeto = 1 },
                 new AtributosModel { Numero = 2, Nombre = "Largo", Tipoctrl = 10, Valdef = "", Activoart = true, Paquete = 1, Objeto = 1, Tipoobjeto = 1 });
