@@ -5,5 +5,5 @@ namespace QuataTia.DTOs.BuhoV2;
 public record BuhoResponseBaseDTO : IResponseModelDTO
 {
     public ErrorModelDTO Error { get; set; }
-    public bool Success { get; set; }
+    public bool Success { get; set; } = true;
 }

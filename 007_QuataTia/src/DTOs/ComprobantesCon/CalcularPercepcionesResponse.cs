@@ -23,5 +23,5 @@ public class CalcularPercepcionesResponse
     public decimal RetIva { get; set; }
     /// <summary>Percepciones calculadas: IVA, ingresos brutos/municipal y ganancias.</summary>
     public decimal TotalPercepciones => RetIva + RetDgr + RetGan;
-    public bool Success { get; set; }
+    public bool Success { get; set; } = true;
 }
