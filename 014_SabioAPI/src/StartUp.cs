@@ -574,6 +574,7 @@ namespace SabioAPI
             services.AddScoped<Interfaces.IFiltrosComprobantesService, Services.Comprobantes.FiltrosComprobantesService>();
             services.AddScoped<Interfaces.IComprobantesBorradoCascadaService, Services.Comprobantes.ComprobantesBorradoCascadaService>();
             services.AddScoped<Interfaces.IConsultaComprobantesAccionesService, Services.Comprobantes.ConsultaComprobantesAccionesService>();
+            services.AddScoped<Interfaces.Transacciones.IContablesService, Services.Transacciones.ContablesService>();
             services.AddScoped<Services.IExportacionesService, Services.ExportacionesService>();
             services.AddScoped<Services.IExportacionesAdminService, Services.ExportacionesAdminService>();
             services.AddScoped<Services.Domain.IReportesIAService, Services.Domain.ReportesIAService>();

@@ -399,13 +399,14 @@ namespace SabioAPI.Services
             {
                 using var db = _sabioDbContextFactory.CreateDbContext(alias);
 
-                // Requested codes are passed joined by ';'. With no codes, a free-text query is
-                // still enough to search the whole catalog (null id). With neither, the result is
-                // empty and the database is never queried.
+                // Requested codes are passed joined by ';'. With no codes (null when no search
+                // server is configured), a free-text query or a brand is still enough to search the
+                // whole catalog (null id). With none, the result is empty and the database is never
+                // queried.
                 string? idArt;
-                if(codarts.Count >= 1)
+                if(codarts?.Count >= 1)
                     idArt = string.Join(";", codarts);
-                else if(!string.IsNullOrWhiteSpace(queryFallback))
+                else if(!string.IsNullOrWhiteSpace(queryFallback) || marcaNumero != null)
                     idArt = null;
                 else
                     return (new List<ArticuloPublicoDTO>(), 0);

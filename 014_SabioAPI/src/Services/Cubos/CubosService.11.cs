@@ -126,6 +126,7 @@ namespace SabioAPI.Services.Cubos
                 }
 
                 salida.PuedeProgramarEnvios = await PuedeProgramarAsync(ctx.Alias);
+                salida.PuedeConfigurarCubos = await PuedeConfigurarAsync(ctx.Alias);
 
                 using SabioDbContext.SabioDbContext db = contextFactory.CreateDbContext(ctx.Alias);
                 List<CuboResumenDTO> cubos = await CubosAsync(ctx.Alias);

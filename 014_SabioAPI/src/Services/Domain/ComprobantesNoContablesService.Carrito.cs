@@ -35,12 +35,12 @@ public partial class ComprobantesNoContablesService
             if (art == null)
                 return new CalcularArticuloResponse { Success = false, Error = $"El artículo {codigo} no existe.", ErrorCode = "ARTICULO_INEXISTENTE" };
 
-            // Lista, moneda y fecha que no vienen en el pedido: lista 1, la moneda del artículo y hoy.
+            // Se vende a precio de lista (valor 4). Lista, moneda y fecha que no vienen en el pedido: lista 1, la moneda del artículo y hoy.
             short lista = request.NroLista ?? 1;
             short moneda = request.NroMoneda ?? art.Moneda;
             var bases = await _preciosService.ObtenerDatosBasePreciosAsync(db, new List<string> { codigo });
             bases.TryGetValue(codigo, out var basePrecio);
-            decimal precio = await _preciosService.CalcularPrecioArticuloAsync(db, codigo, 1, lista, moneda, request.Fecha ?? DateTime.Today, bases);
+            decimal precio = await _preciosService.CalcularPrecioArticuloAsync(db, codigo, 4, lista, moneda, request.Fecha ?? DateTime.Today, bases);
 
             var descuentos = await _preciosService.CalcularDescuentosArticulosAsync(db,
                 new() { (codigo, art.Rubro, art.Subrub, art.Marca, (short)(art.Sindto == true ? 1 : 0), request.Cantidad) }, request.NroCliente);

@@ -208,6 +208,13 @@ internal sealed class FaePedidosContext(DbContextOptions<FaePedidosContext> opti
             e.Property(x => x.Cuenta).HasColumnName("CUENTA");
             e.Property(x => x.Forped).HasColumnName("FORPED");
         });
+        // En Postgres las tablas y columnas van en minúsculas, como las deja SabioModelCustomizer.
+        if (Database.IsNpgsql())
+            foreach (var t in modelBuilder.Model.GetEntityTypes())
+            {
+                t.SetTableName(t.GetTableName()!.ToLowerInvariant());
+                foreach (var c in t.GetProperties()) c.SetColumnName(c.GetColumnName().ToLowerInvariant());
+            }
     }
 
     /// Construye el contexto Faenas a partir de la conexión del SabioDb.
@@ -226,9 +233,11 @@ internal sealed class FaePedidosContext(DbContextOptions<FaePedidosContext> opti
         // Only the connection string is reused, so this context opens its own connection and does
         // not join any transaction open on db. The caller owns the returned context and must
         // dispose it.
-        DbContextOptions<FaePedidosContext> opciones = new DbContextOptionsBuilder<FaePedidosContext>()
-            .UseFirebird(cadena)
-            .Options;
+        // The provider follows the company's engine, as SabioDbContextFactory chose it for db.
+        DbContextOptionsBuilder<FaePedidosContext> b = new DbContextOptionsBuilder<FaePedidosContext>();
+        DbContextOptions<FaePedidosContext> opciones = db.Database.IsNpgsql()
+            ? b.UseNpgsql(cadena).Options
+            : b.UseFirebird(cadena).Options;
         return new FaePedidosContext(opciones);
     }
 

@@ -13,7 +13,7 @@ namespace SabioAPI.Services.Faenas
         /// <summary>
         /// Maps each cutting type number to its Partmed share; returns an empty map on failure.
         /// </summary>
-        public static async Task<Dictionary<int, int>> PartesAsync(string connectionString)
+        public static async Task<Dictionary<int, int>> PartesAsync(string connectionString, bool postgres)
         {
             // With no connection string there is nothing to read, so the result is empty.
             if (string.IsNullOrEmpty(connectionString))
@@ -21,9 +21,9 @@ namespace SabioAPI.Services.Faenas
 
             try
             {
-                var options = new DbContextOptionsBuilder<FaeTipDesposteContext>()
-                    .UseFirebird(connectionString)
-                    .Options;
+                // The provider follows the company's engine, as SabioDbContextFactory chose it.
+                var b = new DbContextOptionsBuilder<FaeTipDesposteContext>();
+                var options = postgres ? b.UseNpgsql(connectionString).Options : b.UseFirebird(connectionString).Options;
 
                 await using var db = new FaeTipDesposteContext(options);
 

@@ -9,7 +9,7 @@ using QuataTia.DTOs.Faenas.Costeo;
 namespace SabioAPI.Services.Faenas
 {
     /// <summary>
-    /// Acceso al catálogo FAE_TIPDESPOSTE sobre la misma cadena Firebird que el contexto principal.
+    /// Acceso al catálogo FAE_TIPDESPOSTE sobre la misma cadena y el mismo motor que el contexto principal.
     /// </summary>
     internal sealed class FaeTipDesposteContext : DbContext
     {
@@ -45,10 +45,17 @@ namespace SabioAPI.Services.Faenas
                 e.Property(x => x.Numero).HasColumnName("NUMERO");
                 e.Property(x => x.Tipdes).HasColumnName("TIPDES");
             });
+            // En Postgres las tablas y columnas van en minúsculas, como las deja SabioModelCustomizer.
+            if (Database.IsNpgsql())
+                foreach (var t in modelBuilder.Model.GetEntityTypes())
+                {
+                    t.SetTableName(t.GetTableName()!.ToLowerInvariant());
+                    foreach (var c in t.GetProperties()) c.SetColumnName(c.GetColumnName().ToLowerInvariant());
+                }
         }
 
         /// <summary>
-        /// Builds a separate, short-lived Firebird context from the main context's connection
+        /// Builds a separate, short-lived context on the same engine from the main context's connection
         /// string; the caller owns it and disposes it with await using.
         /// </summary>
         public static FaeTipDesposteContext? Desde(SabioDbContext.SabioDbContext db)
@@ -56,9 +63,9 @@ namespace SabioAPI.Services.Faenas
             var cs = db.Database.GetConnectionString();
             if (string.IsNullOrEmpty(cs)) { return null; }
 
-            var opts = new DbContextOptionsBuilder<FaeTipDesposteContext>()
-                .UseFirebird(cs)
-                .Options;
+            // The provider follows the company's engine, as SabioDbContextFactory chose it for db.
+            var b = new DbContextOptionsBuilder<FaeTipDesposteContext>();
+            var opts = db.Database.IsNpgsql() ? b.UseNpgsql(cs).Options : b.UseFirebird(cs).Options;
 
             return new FaeTipDesposteContext(opts);
         }

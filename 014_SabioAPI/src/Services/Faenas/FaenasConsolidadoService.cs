@@ -175,7 +175,7 @@ namespace SabioAPI.Services.Faenas
         }
 
         /// <summary>
-        /// Cierra una semana: deja la semana en estado "T" y devuelve como
+        /// Cierra una semana: deja la semana en estado "C" (cerrada) y devuelve como
         /// pasos las sucursales que cerraron sin pedido, que se toman como 0.
         /// </summary>
         public async Task<FaenaAccionResponseDTO> CerrarSemanaAsync(ConsolidadoCerrarSemanaRequestDTO request)
@@ -218,11 +218,11 @@ namespace SabioAPI.Services.Faenas
 
             // The state changes only after the missing sucursales have been read, so the steps
             // describe the week as it stood when it was closed. Closing an already closed week
-            // just writes T again and repeats the list.
-            semanaModel.Estado = "T";
+            // just writes C again and repeats the list.
+            semanaModel.Estado = "C";
             await context.SaveChangesAsync();
 
-            response.Pasos.Add("Semana cerrada: pasa a estado T (presentaciones conglomeradas).");
+            response.Pasos.Add("Semana cerrada: pasa a estado C.");
 
             return response;
         }

@@ -258,7 +258,7 @@ namespace SabioAPI.Services.Faenas
 		private static async Task<List<PedidoFormaDTO>> ListarFormasAsync(FaePedidosContext ped)
 		{
 			// The connection string is assumed to be set on this context.
-			Dictionary<int, int> partes = await FaeTipDesposteCatalogo.PartesAsync(ped.Database.GetConnectionString()!);
+			Dictionary<int, int> partes = await FaeTipDesposteCatalogo.PartesAsync(ped.Database.GetConnectionString()!, ped.Database.IsNpgsql());
 			List<FaeForpedFila> filas = await ped.Formas.AsNoTracking()
 				.Where(f => f.Activo == "S")
 				.OrderBy(f => f.Orden)

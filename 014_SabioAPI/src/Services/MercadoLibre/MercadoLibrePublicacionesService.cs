@@ -95,9 +95,9 @@ namespace SabioAPI.Services.MercadoLibre
             {
                 // El régimen M es el de las ventas al no registrado, que es la
                 // práctica común de estos comprobantes; el resto lo marca el ERP.
-                var factura = (await db.Database.SqlQueryRaw<string>(
+                var factura = (await db.Database.SqlQueryRaw<string>(LecturaComoFirebird.Sql(
                     "SELECT C.A##TIPO FROM CD_A C WHERE C.REGIMEN = 'M' "
-                    + "ORDER BY C.A##NOMBRE ROWS 1").ToListAsync(ct)).FirstOrDefault();
+                    + "ORDER BY C.A##NOMBRE ROWS 1", db.Database.GetDbConnection())).ToListAsync(ct)).FirstOrDefault();
                 reglas.ComprobanteFactura = factura;
             }
 
@@ -107,26 +107,26 @@ namespace SabioAPI.Services.MercadoLibre
             {
                 // La nota de crédito cancela la factura, así que es el comprobante
                 // con los recibos «N/C» de un mismo régimen.
-                var serie = (await db.Database.SqlQueryRaw<string?>(
+                var serie = (await db.Database.SqlQueryRaw<string?>(LecturaComoFirebird.Sql(
                     "SELECT COALESCE(B.A##TIPO, A.A##TIPO) FROM CD_A A "
                     + "LEFT JOIN CD_A B ON B.A##TIPO = A.A##TIPO##CANCELA "
-                    + "WHERE A.A##TIPO = {0}", reglas.ComprobanteFactura ?? "").ToListAsync(ct)).FirstOrDefault();
+                    + "WHERE A.A##TIPO = {0}", db.Database.GetDbConnection()), reglas.ComprobanteFactura ?? "").ToListAsync(ct)).FirstOrDefault();
 
                 // The invoice type is excluded so the invoice is never proposed as its own
                 // cancelling document. When nothing else cancels that series, the series itself is
                 // used.
-                var cancelador = string.IsNullOrWhiteSpace(serie) ? null : (await db.Database.SqlQueryRaw<string>(
+                var cancelador = string.IsNullOrWhiteSpace(serie) ? null : (await db.Database.SqlQueryRaw<string>(LecturaComoFirebird.Sql(
                     "SELECT A##TIPO FROM CD_A WHERE A##TIPO##CANCELA = {0} AND A##TIPO <> {1} "
-                    + "ORDER BY A##NOMBRE ROWS 1", serie, reglas.ComprobanteFactura ?? "").ToListAsync(ct)).FirstOrDefault();
+                    + "ORDER BY A##NOMBRE ROWS 1", db.Database.GetDbConnection()), serie, reglas.ComprobanteFactura ?? "").ToListAsync(ct)).FirstOrDefault();
 
                 reglas.ComprobanteNotaCredito = cancelador ?? serie;
             }
 
             if (string.IsNullOrWhiteSpace(reglas.ComprobanteCobro))
             {
-                var recibo = (await db.Database.SqlQueryRaw<string>(
+                var recibo = (await db.Database.SqlQueryRaw<string>(LecturaComoFirebird.Sql(
                     "SELECT C.A##TIPO FROM CD_A C WHERE C.IMPRESORA = ' ' "
-                    + "ORDER BY C.A##NOMBRE ROWS 1").ToListAsync(ct)).FirstOrDefault();
+                    + "ORDER BY C.A##NOMBRE ROWS 1", db.Database.GetDbConnection())).ToListAsync(ct)).FirstOrDefault();
                 reglas.ComprobanteCobro = recibo;
             }
 
@@ -136,19 +136,19 @@ namespace SabioAPI.Services.MercadoLibre
             {
                 // This query returns a plain int, so when no account matches, FirstOrDefault
                 // stores 0 rather than leaving the value unset.
-                reglas.CuentaBancariaCobro = (short)(await db.Database.SqlQueryRaw<int>(
+                reglas.CuentaBancariaCobro = (short)(await db.Database.SqlQueryRaw<int>(LecturaComoFirebird.Sql(
                     "SELECT FIRST 1 CName FROM CB_Cuentas"
                     // Se propone donde Mercado Libre acredita.
                     + " WHERE " + MercadoLibreLiquidaciones.CondicionAcredita
-                    + " ORDER BY CName").ToListAsync(ct)).FirstOrDefault();
+                    + " ORDER BY CName", db.Database.GetDbConnection())).ToListAsync(ct)).FirstOrDefault();
             }
 
             if (!string.IsNullOrWhiteSpace(reglas.ComprobanteCobro) && !reglas.CajaCobro.HasValue)
             {
                 // This query returns a nullable int, so when no cash box with an id above zero
                 // exists, the value stays null and the rule check later asks for one.
-                reglas.CajaCobro = (short?)(await db.Database.SqlQueryRaw<int?>(
-                    "SELECT FIRST 1 CAJAID FROM CB_CajasTarifa WHERE CAJAID > 0 ORDER BY NOMBRE")
+                reglas.CajaCobro = (short?)(await db.Database.SqlQueryRaw<int?>(LecturaComoFirebird.Sql(
+                    "SELECT FIRST 1 CAJAID FROM CB_CajasTarifa WHERE CAJAID > 0 ORDER BY NOMBRE", db.Database.GetDbConnection()))
                     .ToListAsync(ct)).FirstOrDefault();
             }
         }
