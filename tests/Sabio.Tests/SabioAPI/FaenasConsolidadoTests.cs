@@ -98,7 +98,7 @@ public class FaenasConsolidadoTests : IClassFixture<FaenasConsolidadoTests.Base>
     }
 
     [Fact]
-    public async Task Cerrar_la_semana_la_deja_en_T_y_avisa_las_sucursales_sin_pedido()
+    public async Task Cerrar_la_semana_la_deja_cerrada_y_avisa_las_sucursales_sin_pedido()
     {
         var r = await Servicio().CerrarSemanaAsync(new ConsolidadoCerrarSemanaRequestDTO { Semana = 5 });
 
@@ -106,6 +106,6 @@ public class FaenasConsolidadoTests : IClassFixture<FaenasConsolidadoTests.Base>
         Assert.Contains(r.Pasos, p => p.StartsWith("C - Oeste cerró sin pedido"));
         Assert.DoesNotContain(r.Pasos, p => p.StartsWith("B"));
         using var db = Base.Nuevo();
-        Assert.Equal("T", db.Fae_Semanas.Single(s => s.Numero == 5).Estado);
+        Assert.Equal("C", db.Fae_Semanas.Single(s => s.Numero == 5).Estado);
     }
 }
