@@ -13,9 +13,10 @@ public static class TraductorFirebird
 {
     /// <summary>
     /// SQL directo de Firebird, tal como lo traduce el motor Postgres de UtilData
-    /// (FIRST/SKIP a LIMIT/OFFSET, backticks a comillas dobles).
+    /// (FIRST/SKIP a LIMIT/OFFSET, backticks a comillas dobles), y el ROWS n del final a LIMIT n.
     /// </summary>
-    public static string ParaPostgres(string sql) => SQLPostgreSQL.ConvertFirebirdToPostgreSql(sql);
+    public static string ParaPostgres(string sql) =>
+        Regex.Replace(SQLPostgreSQL.ConvertFirebirdToPostgreSql(sql), @"\bROWS\s+(\d+)\s*$", "LIMIT $1", RegexOptions.IgnoreCase);
 
     /// <summary>Lo que la traducción necesita saber de la base: qué procedimientos devuelven filas y el texto de cada excepción.</summary>
     public sealed class Contexto
