@@ -23,7 +23,8 @@ public class ArticuloABMProveedorEdicionDTO
     public int Preferido { get; set; }
     public bool Principal { get; set; }
     public short Proces { get; set; }
-    public int Provee { get; set; }
+    // El proveedor que la ficha lee en Codigo es el que la grabación lee en Provee: uno solo.
+    public int Provee { get => Codigo; set => Codigo = value; }
     public string? Strdes { get; set; }
     public string UltimaCompra { get; set; } = string.Empty;
 }
