@@ -43,7 +43,7 @@ public class SabioIASettings
     public int MaxTokens { get; set; }
 
     [Description("Tamaño máximo por imagen en bytes para análisis con visión. Default 10 MB.")]
-    public int VisionMaxImageBytes { get; set; }
+    public int VisionMaxImageBytes { get; set; } = 10 * 1024 * 1024;
 
     [Description("Máximo de tokens de salida al leer una imagen de un documento (la conciliación y la carga de facturas pasan el suyo).")]
     public int VisionMaxTokens { get; set; }
