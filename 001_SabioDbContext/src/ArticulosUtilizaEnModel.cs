@@ -14,12 +14,14 @@ public class ArticulosUtilizaEnModel
 {
     [IsPrimaryKey]
     [Required]
+    [MaxLength(20)]
     [Display(Name = "Artículo")]
     [Column("CODART")]
     public string CODART { get; set; }
 
     [IsPrimaryKey]
     [Required]
+    [MaxLength(20)]
     [Display(Name = "Utilizado en")]
     [Column("CODCOMP")]
     public string CODCOMP { get; set; }

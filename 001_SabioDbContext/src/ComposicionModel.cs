@@ -14,12 +14,14 @@ public class ComposicionModel
 {
     [IsPrimaryKey]
     [Required]
+    [MaxLength(20)]
     [Display(Name = "Artículo")]
     [Column("CODART")]
     public string CODART { get; set; }
 
     [IsPrimaryKey]
     [Required]
+    [MaxLength(20)]
     [Display(Name = "Componente")]
     [Column("CODCOMP")]
     public string CODCOMP { get; set; }

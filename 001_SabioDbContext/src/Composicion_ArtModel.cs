@@ -14,12 +14,14 @@ namespace SabioDbContext
     {
         [IsPrimaryKey]
         [Required]
+        [MaxLength(20)]
         [Display(Name = "Artículo")]
         [Column("CODART")]
         public string Codart { get; set; }
 
         [IsPrimaryKey]
         [Required]
+        [MaxLength(20)]
         [Display(Name = "Codins")]
         [Column("CODINS")]
         public string Codins { get; set; }

@@ -14,12 +14,14 @@ public class DatoscomModel
 {
     [IsPrimaryKey]
     [Required]
+    [MaxLength(20)]
     [Display(Name = "Artículo")]
     [Column("CODART")]
     public string Codart { get; set; }
 
     [IsPrimaryKey]
     [Required]
+    [MaxLength(40)]
     [Display(Name = "Competidor")]
     [Column("COMPET")]
     public string Compet { get; set; }

@@ -26,6 +26,7 @@ namespace SabioDbContext
 
         [IsPrimaryKey]
         [Required]
+        [MaxLength(20)]
         [Display(Name = "Código")]
         [Column("CODIGO")]
         public string Codigo { get; set; }

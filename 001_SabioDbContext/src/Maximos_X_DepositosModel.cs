@@ -14,6 +14,7 @@ namespace SabioDbContext
     {
         [IsPrimaryKey]
         [Required]
+        [MaxLength(20)]
         [Display(Name = "Artículo")]
         [Column("CODART")]
         public string Codart { get; set; }

@@ -20,12 +20,14 @@ namespace SabioDbContext
 
         [IsPrimaryKey]
         [Required]
+        [MaxLength(20)]
         [Display(Name = "Artículo")]
         [Column("CODART")]
         public string Codart { get; set; }
 
         [IsPrimaryKey]
         [Required]
+        [MaxLength(100)]
         [Display(Name = "Nrodes")]
         [Column("NRODES")]
         public string Nrodes { get; set; }

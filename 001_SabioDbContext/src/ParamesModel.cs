@@ -14,12 +14,14 @@ public class ParamesModel
 {
     [IsPrimaryKey]
     [Required]
+    [MaxLength(40)]
     [Display(Name = "Categoría")]
     [Column("CATEGORIA")]
     public string Categoria { get; set; }
 
     [IsPrimaryKey]
     [Required]
+    [MaxLength(40)]
     [Display(Name = "Clave")]
     [Column("CLAVE")]
     public string Clave { get; set; }

@@ -20,6 +20,7 @@ namespace SabioDbContext
 
         [IsPrimaryKey]
         [Required]
+        [MaxLength(10)]
         [Display(Name = "Código")]
         [Column("CODIGO")]
         public string Codigo { get; set; }

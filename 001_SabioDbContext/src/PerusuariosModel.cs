@@ -20,6 +20,7 @@ namespace SabioDbContext
 
         [IsPrimaryKey]
         [Required]
+        [MaxLength(10)]
         [Display(Name = "Casous")]
         [Column("CASOUS")]
         public string Casous { get; set; }

@@ -14,6 +14,7 @@ public class StockModel
 {
     [IsPrimaryKey]
     [Required]
+    [MaxLength(20)]
     [Display(Name = "Artículo")]
     [Column("CODART")]
     public string CODART { get; set; }

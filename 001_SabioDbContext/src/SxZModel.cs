@@ -16,6 +16,7 @@ namespace SabioDbContext
     {
         [IsPrimaryKey]
         [Required]
+        [MaxLength(30)]
         [Display(Name = "Zona")]
         [Column("ZONA")]
         public string Zona { get; set; }
