@@ -115,7 +115,7 @@ public static class DdlFirebird
     public static string CrearTabla(TablaFisica t)
     {
         StringBuilder sql = new();
-        sql.Append("CREATE TABLE ").Append(t.Nombre).Append(" (\n");
+        sql.Append("CREATE TABLE ").Append(Nombre(t.Nombre)).Append(" (\n");
         sql.Append(string.Join(
             ",\n",
             t.Columnas.Select(c => "    " + Columna(c))));
@@ -126,7 +126,7 @@ public static class DdlFirebird
     public static string Columna(ColumnaFisica c)
     {
         StringBuilder sql = new();
-        sql.Append(c.Nombre).Append(' ').Append(c.TipoFirebird);
+        sql.Append(Nombre(c.Nombre)).Append(' ').Append(c.TipoFirebird);
         if (c.Defecto != null)
         {
             sql.Append(" DEFAULT ").Append(c.Defecto);
@@ -184,6 +184,10 @@ public static class DdlFirebird
             ? cabecera + " COMPUTED BY " + i.Expresion
             : cabecera + " (" + string.Join(", ", i.Columnas) + ")";
     }
+
+    // Firebird 3 reserves these words, which the model uses as names (table PLAN, its column RELEASE):
+    // they go between double quotes, bare they are refused.
+    private static string Nombre(string n) => n is "PLAN" or "RELEASE" ? $"\"{n}\"" : n;
 
     public static string Texto(string s)
     {
