@@ -30,6 +30,7 @@ namespace FirebirdSql.EntityFrameworkCore.Firebird
                 .TryAdd<IUpdateSqlGenerator, FbUpdateSqlGenerator>()
                 .TryAdd<IModificationCommandBatchFactory, FbModificationCommandBatchFactory>()
                 .TryAdd<IQuerySqlGeneratorFactory, FbQuerySqlGeneratorFactory>()
+                .TryAdd<IMethodCallTranslatorProvider, FbMethodCallTranslatorProvider>()
                 .TryAdd<ISingletonOptions, IFbOptions>(p => p.GetRequiredService<IFbOptions>())
                 .TryAddProviderSpecificServices(b => b.TryAddSingleton<IFbOptions, FbOptions>())
                 .TryAddCoreServices();

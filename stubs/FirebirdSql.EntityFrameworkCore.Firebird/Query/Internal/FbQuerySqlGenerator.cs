@@ -1,6 +1,9 @@
-// Stand-in for FirebirdSql.EntityFrameworkCore.Firebird (not served): the SELECT generator; the relational one, whose OFFSET/FETCH Firebird 3 reads.
+// Stand-in for FirebirdSql.EntityFrameworkCore.Firebird (not served): the SELECT generator; the relational one, whose OFFSET/FETCH Firebird 3 reads,
+// with FROM RDB$DATABASE for a SELECT without tables (Any/Exists) and CONTAINING / STARTING WITH for FbMethodCallTranslatorProvider's functions.
 using FirebirdSql.EntityFrameworkCore.Firebird.Infrastructure.Internal;
+using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore.Query;
+using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
 
 namespace FirebirdSql.EntityFrameworkCore.Firebird.Query.Internal
 {
@@ -12,6 +15,23 @@ namespace FirebirdSql.EntityFrameworkCore.Firebird.Query.Internal
             : base(dependencies)
         {
             _fbOptions = fbOptions;
+        }
+
+        // Firebird wants a FROM: SELECT CASE WHEN EXISTS (...) ... END FROM RDB$DATABASE.
+        protected override void GeneratePseudoFromClause() => Sql.Append(" FROM RDB$DATABASE");
+
+        protected override Expression VisitSqlFunction(SqlFunctionExpression funcion)
+        {
+            if (funcion.Instance != null || funcion.Name is not (FbMethodCallTranslatorProvider.Containing or FbMethodCallTranslatorProvider.StartingWith))
+            {
+                return base.VisitSqlFunction(funcion);
+            }
+            Sql.Append("(");
+            Visit(funcion.Arguments[0]);
+            Sql.Append(" " + funcion.Name + " ");
+            Visit(funcion.Arguments[1]);
+            Sql.Append(")");
+            return funcion;
         }
     }
 }
