@@ -36,7 +36,7 @@ namespace SabioDbContext
 
         [Display(Name = "Localidad")]
         [Column("LOCALI")]
-        public int Locali { get; set; }
+        public int? Locali { get; set; }
 
         [Display(Name = "Regiva")]
         [Column("REGIVA")]

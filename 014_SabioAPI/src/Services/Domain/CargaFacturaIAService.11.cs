@@ -59,7 +59,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
             string cuitEmpresaDig = Digitos(empresa?.Cuit);
             // Se usa la localidad de la empresa; si la empresa no tiene, 1.
             int localiEmisor = empresa is { Locali: > 0 }
-                ? empresa.Locali
+                ? empresa.Locali.Value
                 : 1;
             string? codpostal = empresa?.Codpos?.Trim();
             // Existing accounts are read once, before the loop. Accounts created below are not
