@@ -10,7 +10,7 @@ public class MovimientosCtaCteResponseDTO
     public decimal SaldoAnterior { get; set; }
     public decimal SaldoFinal { get; set; }
     public decimal SaldoPeriodo { get; set; }
-    public bool Success { get; set; }
+    public bool Success { get; set; } = true;
     public decimal TotDebe { get; set; }
     public decimal TotHaber { get; set; }
     public decimal Total { get; set; }
