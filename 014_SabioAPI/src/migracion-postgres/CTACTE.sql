@@ -2,7 +2,8 @@
 -- TOTAL firmado por el tipo de comprobante (COMPROBANTES), SALTOT lo que le queda después de sus aplicaciones
 -- (DETAPLICACIONES, como V_MOVCONTABLES_SALDOS), el asiento (ASIENTOS: oculto, concepto) y la cuenta (CUENTAS:
 -- nombre y TIPO, la clase de cuenta); y un subtotal por cuenta (SUBTOT 1, sin CTACTE) con el saldo en TOTAL.
--- TERCERO es la cuenta en los dos; lo que ninguna tabla guarda queda en NULL.
+-- TERCERO es la cuenta en los dos; lo que ninguna tabla guarda queda en NULL (en los movimientos, los textos
+-- sin valor van vacíos).
 CREATE OR REPLACE VIEW ctacte AS
 SELECT 0::smallint AS subtot, 0::smallint AS canjeado, m.ctacte AS tercero, m.ctacte, m.asient, m.fecha,
        CASE WHEN k.signo = '-' THEN -1 ELSE 1 END * COALESCE(m.total, 0) AS total,
@@ -10,7 +11,8 @@ SELECT 0::smallint AS subtot, 0::smallint AS canjeado, m.ctacte AS tercero, m.ct
        COALESCE(a.oculta, 0)::smallint AS oculta, COALESCE(c.tipo, 0)::smallint AS tipo,
        COALESCE(m.forpag, 0)::smallint AS forpag, COALESCE(m.total, 0) AS monto, m.fecven,
        COALESCE(m.moneda, 0)::smallint AS moneda, COALESCE(m.tasa, 0) AS tasa, COALESCE(m.retdgr, 0) AS retdgr,
-       c.nombre, TRIM(m.compro) || ' ' || COALESCE(m.nrocom, '') AS concepto, m.observ, m.asient AS idefact,
+       COALESCE(c.nombre, '') AS nombre, TRIM(m.compro) || ' ' || COALESCE(m.nrocom, '') AS concepto,
+       COALESCE(m.observ, '') AS observ, m.asient AS idefact,
        m.ctacte AS codclie, m.fecha AS emision, m.total AS importe, NULL::numeric AS cobro, NULL::numeric AS notacr
 FROM movcontables m
 LEFT JOIN comprobantes k ON k.codigo = m.compro

@@ -1,13 +1,13 @@
 -- V_TARJETAS: los cupones de tarjeta (CUPONES), una fila por cada movimiento (MOVCUPONES: el estado que tomó en
 -- un asiento), con la tarjeta (TARJETAS: descripción, clase, cuenta contable y proveedor), el nombre de su clase
--- (TIPO_TARJETA, en TIPPAG), el del estado (ESTADOS_TAR), el asiento (ASIENTOS: fecha, presupuesto; su depósito da
--- la sucursal, DEPOSITOS), el comprobante (MOVCONTABLES: código, número y cuenta) y el turno de caja
--- (MOVCUPONES.CAJA, MOVCAJAS) con su caja (CAJAS).
+-- (TIPO_TARJETA, en TIPPAG), el del estado (ESTADOS_TAR), el asiento (ASIENTOS: fecha y presupuesto, 0 sin marca;
+-- su depósito da la sucursal, DEPOSITOS), el comprobante (MOVCONTABLES: código, número y cuenta) y el turno de
+-- caja (MOVCUPONES.CAJA, MOVCAJAS) con su caja (CAJAS).
 CREATE OR REPLACE VIEW v_tarjetas AS
 SELECT c.numint, COALESCE(c.tarjet, 0)::smallint AS tarjet, c.tipo AS tipcup, c.numtar, c.autori, c.monto,
        tt.nombre AS tippag, c.titula, c.telefo, t.tipo AS tiptar, t.descri, t.ctacon, COALESCE(t.cuenta, 0) AS cuenta,
        mc.asient, mc.reglon, COALESCE(mc.estado, 0)::smallint AS numest, e.nombre AS nomest,
-       COALESCE(mc.fecha, a.fecha) AS fecha, m.compro, m.nrocom, mc.caja AS movcaj, a.presup::integer AS presup,
+       COALESCE(mc.fecha, a.fecha) AS fecha, m.compro, m.nrocom, mc.caja AS movcaj, COALESCE(a.presup, 0)::integer AS presup,
        COALESCE(m.ctacte, 0) AS ctacte, COALESCE(dp.numsuc, 0)::smallint AS numsuc, cj.nombre AS nomcaj,
        COALESCE(tu.nrocaj, 0)::smallint AS nrocaj
 FROM movcupones mc
