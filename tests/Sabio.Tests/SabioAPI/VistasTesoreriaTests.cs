@@ -135,20 +135,35 @@ public class VistasTesoreriaTests
     }
 
     [Fact]
-    public async Task Los_renglones_de_asiento_traen_cuenta_comprobante_y_sucursal()
+    public async Task El_mayor_trae_los_asientos_de_comprobantes_y_los_manuales_pero_no_los_de_comprobantes_anulados()
     {
         await using var db = await BaseConVistasAsync("sabio_test_v26a_asientos");
+        // El asiento 4 es manual (sin comprobante); el comprobante del asiento 2 está anulado.
         db.Database.ExecuteSqlRaw(DosFacturasYUnRecibo + @"
             INSERT INTO plancuentas (cuenta, descri) VALUES ('1101', 'Caja'), ('4101', 'Ventas');
             INSERT INTO sucursales (numero, nombre) VALUES (2, 'Norte');
             INSERT INTO depositos (numero, nombre, numsuc, deposi) VALUES (1, 'Central', 2, 1);
-            UPDATE asientos SET deposi = 1, tipo = 1;
-            INSERT INTO detasientos (numero, reglon, cuenta, tipo, monto, cencos, acuenta) VALUES (1, 1, '1101', 'D', 1210, 1, 0), (1, 2, '4101', 'H', 1210, 1, 0);");
+            INSERT INTO asientos (numero, asidep, fecha, concep) VALUES (4, 1, '2026-01-12', 'Pago de flete');
+            UPDATE asientos SET deposi = 1;
+            UPDATE movcontables SET fecanu = '2026-01-07' WHERE asient = 2;
+            INSERT INTO detasientos (numero, reglon, cuenta, tipo, monto, cencos, acuenta) VALUES
+                (1, 1, '1101', 'D', 1210, 1, 0), (1, 2, '4101', 'H', 1210, 1, 0), (2, 1, '1101', 'D', 605, 1, 0), (4, 1, '1101', 'H', 200, 1, 0);");
+        var servicio = new ContabilidadConsultasService(new Fabrica("sabio_test_v26a_asientos"), ConAlias(),
+            ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new()
+            {
+                ["GetComprobantesAsync"] = _ => Task.FromResult(new Dictionary<string, global::SabioDbContext.ComprobantesModel>())
+            }),
+            ContabilidadAsientosTests.Doble<IPkSequenceService>.Con(new()),
+            ContabilidadAsientosTests.Doble<IUseCaseEventLogService>.Con(new()));
 
-        var renglones = await db.V_Asientos.AsNoTracking().OrderBy(v => v.Reglon).ToListAsync();
+        var mayor = await servicio.ConsultarMayorAsync(new MayorFiltrosDTO
+        {
+            Cuenta = "1101", FechaDesde = new DateTime(2026, 1, 1), FechaHasta = new DateTime(2026, 1, 31), Reales = true
+        });
+        var renglon = await db.V_Asientos.AsNoTracking().SingleAsync(v => v.Numero == 1 && v.Reglon == 2);
 
-        Assert.Equal([("1101", "Caja", "D"), ("4101", "Ventas", "H")], renglones.Select(r => (r.Cuenta, r.Descri, r.Tipo)));
-        Assert.All(renglones, r => Assert.Equal(("FAC", "0001-00000001", "Cliente Siete", (short)2, "Norte", 2), (r.Compro, r.Nrocom, r.Nombre, r.Numsuc, r.Sucursal, r.Excluirsucs ?? 0)));
+        Assert.Equal([(1, 1210m, 0m), (4, 0m, 200m)], mayor.Movimientos.Select(m => (m.Asiento, m.Debe, m.Haber)));
+        Assert.Equal(("Ventas", "FAC", "Cliente Siete", (short)2, "Norte"), (renglon.Descri, renglon.Compro, renglon.Nombre, renglon.Numsuc, renglon.Sucursal));
     }
 
     [Fact]

@@ -325,9 +325,9 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
         {
             query = query.Where(v => !excluirSucursales.Contains(v.Numsuc));
         }
-        // An entry is listed only if it has at least one accounting movement with no cancellation
-        // date. Entries whose movements are all cancelled, or that have none, are left out.
-        return query.Where(v => db.Movcontables.Any(m => m.Asient == v.Numero && m.Fecanu == null));
+        // An entry with a cancelled movement is left out; a manual entry (no movement) is listed,
+        // as in the entry list.
+        return query.Where(v => !db.Movcontables.Any(m => m.Asient == v.Numero && m.Fecanu != null));
     }
 
     // Los asientos ocultos quedan fuera salvo que se pidan verlos (y se pueda).
