@@ -11,8 +11,7 @@ using Contexto = SabioDbContext.SabioDbContext;
 namespace Sabio.Tests.SabioAPI;
 
 // Order management per outlet on PostgreSQL (FaenasGestionPedidosService): the checks that run on the company
-// database before the FAE_* order catalogue is opened (that catalogue goes through the Firebird EF provider,
-// a stand-in here). An order dated any day of a closed week is refused, and only a client account can be an
+// database before the FAE_* order catalogue is opened. An order dated any day of a closed week is refused, and only a client account can be an
 // outlet.
 public class FaenasGestionPedidosTests : IClassFixture<FaenasGestionPedidosTests.Base>
 {
