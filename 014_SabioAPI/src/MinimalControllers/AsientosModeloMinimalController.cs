@@ -39,6 +39,8 @@ public static class AsientosModeloMinimalController
         async ([FromRoute] int numero, [FromServices] IAsientosModeloService service) =>
         {
             var result = await service.ObtenerDetalleAsync(numero);
+            // A model that is not there (or unreadable) comes back null.
+            if (result == null) return Results.NotFound();
             return result.Success
                 ? Results.Ok(result)
                 : Results.Json(result, statusCode: result.Error?.StatusCode ?? StatusCodes.Status400BadRequest);
