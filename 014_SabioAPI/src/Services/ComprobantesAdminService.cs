@@ -273,9 +273,8 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
         string compro = dto.Compro;
         // A unit of 0 edits the master template. Master rows and their header row both use unit 0.
         bool esMasterMod = dto.Unineg == 0;
-        // For non-master saves UninegAsignacion must be present; a missing value throws here and
-        // is reported as a generic failure.
-        short unidad = esMasterMod ? (short)0 : dto.UninegAsignacion!.Value;
+        // For non-master saves the lines go to UninegAsignacion; without it, to the unit edited.
+        short unidad = esMasterMod ? (short)0 : dto.UninegAsignacion ?? dto.Unineg;
         string pregun = esMasterMod ? null : dto.Preguntar;
         string conta = esMasterMod ? null : dto.Contabilid;
         short? ultnum = esMasterMod ? null : dto.Ultnum;
@@ -704,6 +703,14 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
         // The book is saved first: the model declares no relationship, so one save would write
         // COMPROXTAL and COMPROXCAES before TALONARIOS and their foreign keys would refuse them.
         await db.SaveChangesAsync(cancellationToken);
+
+        // Each book numbers with its own generator GEN_TAL{n}, created here (the schema tool leaves
+        // them out); a higher Numtal advances it, numbering never goes back.
+        var aegg = $"GEN_TAL{entity.Numero}";
+        if (!await _generadores.ExisteAsync(db, aegg, cancellationToken))
+          await _generadores.CrearAsync(db, aegg, cancellationToken);
+        if (dto.Numtal > await _generadores.ActualAsync(db, aegg, cancellationToken))
+          await _generadores.FijarAsync(db, aegg, dto.Numtal, cancellationToken);
 
         if (dto.Activo)
         {
