@@ -486,7 +486,7 @@ namespace SabioAPI.Services.Domain
                         }
                         else
                         {
-                            int max = await db.Archivosimp.MaxAsync(x => (int?)x.Numero) ?? 0;
+                            int max = Math.Max(await db.Archivosimp.MaxAsync(x => (int?)x.Numero) ?? 0, db.Archivosimp.Local.Max(x => (int?)x.Numero) ?? 0);
                             entity = new SabioDbContext.ArchivosimpModel { Numero = max + 1 };
                             db.Archivosimp.Add(entity);
                         }
