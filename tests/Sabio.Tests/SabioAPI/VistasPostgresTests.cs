@@ -97,6 +97,22 @@ public class VistasPostgresTests
     }
 
     [Fact]
+    public async Task La_marca_de_presupuesto_del_movimiento_es_la_de_su_asiento_no_la_de_su_tipo()
+    {
+        await using var db = await BaseConVistasAsync("sabio_test_vistas_presup");
+        db.Database.ExecuteSqlRaw(@"SET session_replication_role = replica;
+            INSERT INTO comprobantes (codigo, descri, signo, tipo, afesal, tipnum, forpag, aplica, detall, tipcue, deducc, libiva, sigstk, afestk, presup)
+                VALUES ('FAA', 'Factura A', '+', 1, 1, 0, 0, 0, 0, 0, 0, 0, '+', 0, 1);
+            INSERT INTO asientos (numero, asidep, fecha, concep, presup) VALUES (1, 1, '2026-01-05', 'Real', 0), (2, 1, '2026-01-06', 'Presupuesto', 1);
+            INSERT INTO movcontables (asient, unineg, fecha, compro, nrocom, ctacte, forpag, total, moneda, numtit) VALUES
+                (1, 0, '2026-01-05', 'FAA', '1', 7, 0, 100, 0, 0), (2, 0, '2026-01-06', 'FAA', '2', 7, 0, 30, 0, 0);");
+
+        var marcas = await db.V_Movcontables_1.AsNoTracking().OrderBy(v => v.Asient).Select(v => v.Presup).ToListAsync();
+
+        Assert.Equal([0, 1], marcas);
+    }
+
+    [Fact]
     public async Task El_stock_por_deposito_suma_las_entradas_y_resta_las_salidas_de_los_tipos_que_mueven_stock()
     {
         await using var db = await BaseConVistasAsync("sabio_test_vistas_mov_art");
