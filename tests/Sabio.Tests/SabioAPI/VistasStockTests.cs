@@ -108,13 +108,20 @@ public class VistasStockTests
         await using var db = await BaseConVistasAsync("sabio_test_v25a_artipr", @"SET session_replication_role = replica;
             INSERT INTO ubicaciones_art (numero, nombre, deposi) VALUES (3, 'Estante 3', 1);
             INSERT INTO articulos (codigo, descri, subrub, tippro, modelo, perfil, unidad, tipmov, moneda, presen, iva, cosrep, ubicac, artenproces)
-                VALUES ('A1', 'Tornillo', 4, 0, 0, 0, 0, 0, 0, 0, 21, 100, 3, 0);
+                VALUES ('A1', 'Tornillo', 4, 1, 5, 1, 1, 1, 1, 1, 21, 100, 3, 0);
+            INSERT INTO modelo (numero, nombre, marca) VALUES (5, 'Modelo Cinco', 1);
+            INSERT INTO monedas (numero) VALUES (1);
             INSERT INTO subrubros_art (numero, nombre, rubro) VALUES (4, 'Bulonería', 2);
             INSERT INTO cuentas (numint, tipo, nombre, regiva, vended, permiso) VALUES (7, 2, 'Proveedor Siete', 1, 0, 0);
             INSERT INTO articulos_x_proveedor (articu, provee, proces, precio) VALUES ('A1', 7, 1, 90);
             INSERT INTO precios_x_listapre (lista, codart, precio, fecvig) VALUES (2, 'A1', 160, '2026-12-01'), (1, 'A1', 181.5, '2026-12-01');");
-        var sistema = ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new() { ["TienePermisoAsync"] = _ => Task.FromResult(true) });
-        var servicio = new ArticulosAbmService(new Fabrica("sabio_test_v25a_artipr"), Usuario(), sistema, null!, null!,
+        var sistema = ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new()
+        {
+            ["TienePermisoAsync"] = _ => Task.FromResult(true),
+            ["GetParametrosAsync"] = _ => Task.FromResult(new Dictionary<string, global::SabioDbContext.ParametrosModel>())
+        });
+        var servicio = new ArticulosAbmService(new Fabrica("sabio_test_v25a_artipr"), Usuario(), sistema,
+            ContabilidadAsientosTests.Doble<IUseCaseEventLogService>.Con(new()), ContabilidadAsientosTests.Doble<ICacheService>.Con(new()),
             ContabilidadAsientosTests.Doble<IArticulosService>.Con(new()), null!);
 
         var respuesta = await servicio.ObtenerFichaAsync("A1");
@@ -127,6 +134,14 @@ public class VistasStockTests
         Assert.Equal([(1, 181.5m, 100m), (2, 160m, 100m)], ficha.Listas.Select(l => (l.Codigo, l.Prelis, l.Cosrep)));
         var fila = Assert.Single(busqueda);
         Assert.Equal(("A1", "Tornillo", "Estante 3", (short)2), (fila.Codigo, fila.Desc, fila.Lugar, fila.Rubro));
+
+        // La ficha grabada tal cual vuelve conserva el costo del proveedor y los precios por lista.
+        var guardado = await servicio.GuardarAsync(new global::QuataTia.DTOs.Articulos.ArticuloABMGuardarRequestDTO { Operacion = "M", Ficha = ficha });
+        Assert.True(guardado.Success, guardado.Error?.Detail ?? guardado.Mensaje);
+        await using var despues = Contexto("sabio_test_v25a_artipr");
+        Assert.Equal([(7, (short)1, 90m)], despues.Articulos_X_Proveedor.Select(p => new { p.Provee, p.Proces, p.Precio }).AsEnumerable().Select(p => (p.Provee, p.Proces, p.Precio ?? 0)));
+        Assert.Equal([((short)1, 181.5m, new DateTime(2026, 12, 1)), ((short)2, 160m, new DateTime(2026, 12, 1))],
+            despues.Precios_X_Listapre.OrderBy(p => p.Lista).Select(p => new { p.Lista, p.Precio, p.Fecvig }).AsEnumerable().Select(p => (p.Lista, p.Precio ?? 0, p.Fecvig)));
     }
 
     [Fact]
