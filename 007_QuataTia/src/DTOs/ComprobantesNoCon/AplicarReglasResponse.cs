@@ -11,7 +11,7 @@ public class AplicarReglasResponse
     public string? NroDespacho { get; set; }
     public string ObsolmedornPrefijo { get; set; } = string.Empty;
     public string? StrdesGeneral { get; set; }
-    public bool Success { get; set; }
+    public bool Success { get; set; } = true;
     public int? Transporte { get; set; }
     public short? Vehiculo { get; set; }
     public short Vendedor { get; set; }

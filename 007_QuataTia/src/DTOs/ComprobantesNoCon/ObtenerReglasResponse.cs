@@ -4,5 +4,5 @@ public class ObtenerReglasResponse
 {
     public string Error { get; set; } = string.Empty;
     public List<ReglaLineaDTO> Lineas { get; set; } = new();
-    public bool Success { get; set; }
+    public bool Success { get; set; } = true;
 }

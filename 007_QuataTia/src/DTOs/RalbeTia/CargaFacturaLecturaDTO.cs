@@ -67,7 +67,7 @@ public class CargaFacturaLecturaDTO
     public List<string> Remitos { get; set; } = new();
     public List<CargaFacturaRenglonDTO> Renglones { get; set; } = new();
     public bool SinCotizacion { get; set; }
-    public bool Success { get; set; }
+    public bool Success { get; set; } = true;
     public string TelefonoEmisor { get; set; } = string.Empty;
     public string TextoExtraido { get; set; } = string.Empty;
     public short TipoAfip { get; set; }

@@ -19,7 +19,7 @@ public class CargaFacturaPreviewDTO
     public List<CargaFacturaOmitidaDTO> Omitidas { get; set; } = new();
     public List<CargaFacturaPreviewDTO> Otras { get; set; } = new();
     public List<string> PendientesSinFacturar { get; set; } = new();
-    public bool Success { get; set; }
+    public bool Success { get; set; } = true;
     public decimal TotalGrabado { get; set; }
     public int VersionHoja { get; set; }
 }

@@ -6,5 +6,5 @@ public class CuentaABMImagenResponseDTO
     public string Mensaje { get; set; } = string.Empty;
     public string MimeType { get; set; } = string.Empty;
     public string NombreArchivo { get; set; } = string.Empty;
-    public bool Success { get; set; }
+    public bool Success { get; set; } = true;
 }

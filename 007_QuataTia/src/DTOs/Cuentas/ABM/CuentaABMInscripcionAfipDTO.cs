@@ -23,5 +23,5 @@ public class CuentaABMInscripcionAfipDTO
     public short RegIva { get; set; }
     public string? Regimenes { get; set; }
     public string? RegistroMinero { get; set; }
-    public bool Success { get; set; }
+    public bool Success { get; set; } = true;
 }
