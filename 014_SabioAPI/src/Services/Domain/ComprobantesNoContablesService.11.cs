@@ -24,7 +24,7 @@ namespace SabioAPI.Services.Domain
     /// Returns (document number, null-or-message). Every early exit returns 0 with a message for
     /// the user and writes nothing.
     /// </summary>
-    public async Task<(int nroComprobante, string error)> GrabarComprobanteNoContableDesdeCarritoAsync(string codigoComprobante, int nroCuenta, string obsolmedornes, string? titula, bool retiraXMostrador, EntregaCarritoDTO? entrega, bool limpiarCarrito)
+    public async Task<(int nroComprobante, string error)> GrabarComprobanteNoContableDesdeCarritoAsync(string codigoComprobante, int nroCuenta, string obsolmedornes, string? titula, bool limpiarCarrito, EntregaCarritoDTO? entrega, bool retiraXMostrador)
     {
       // el alias sale de los claims del token del usuario
       string? alias = this._contextAccessor.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLowerInvariant();
