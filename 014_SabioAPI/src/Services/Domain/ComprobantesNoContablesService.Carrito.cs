@@ -122,9 +122,10 @@ public partial class ComprobantesNoContablesService
                 Ctacte = nroCuenta,
                 Fecha = DateTime.Today,
                 Lispre = resultado.LineasArticulos.Select(l => l.Articulo.ListaPreciosUsada).FirstOrDefault((short)1),
-                Total = resultado.LineasArticulos.Sum(l => l.Subtotal),
                 CantidadLineas = resultado.LineasArticulos.Count
             };
+            // Netos, IVA, alícuotas y total de la cabecera salen de las líneas como en el resto del carrito.
+            TotalizarCarrito(resultado.Cabecera, resultado.LineasArticulos);
             return resultado;
         }
         catch (Exception ex)
