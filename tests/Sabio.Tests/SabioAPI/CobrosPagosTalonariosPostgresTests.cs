@@ -57,22 +57,26 @@ public class CobrosPagosTalonariosPostgresTests
     public async Task Los_pendientes_del_recibo_dan_cada_factura_con_lo_que_le_queda_despues_de_sus_aplicaciones()
     {
         const string nombre = "sabio_test_rest_cobrospagos";
-        // Dos facturas (1210 y 605) de la cuenta 7 y un recibo que aplicó 800 a la primera y 200 a la segunda.
+        // Dos facturas (1210 y 605) de la cuenta 7 y un recibo que aplicó 800 a la primera y 200 a la segunda; una
+        // tercera (300) que ningún recibo tocó y una cuarta (100) que otro recibo aplicó del todo.
         await BaseAsync(nombre, @"SET session_replication_role = replica;
             INSERT INTO comprobantes (codigo, descri, signo, tipo, afesal, tipnum, forpag, aplica, detall, tipcue, deducc, libiva, sigstk, afestk)
                 VALUES ('FAC', 'Factura', '+', 1, 1, 0, 0, 1, 0, 1, 0, 0, '+', 0), ('REC', 'Recibo', '-', 4, 1, 0, 0, 1, 0, 1, 0, 0, '+', 0);
             INSERT INTO monedas (numero, nombre) VALUES (1, 'Pesos');
             INSERT INTO movcontables (asient, unineg, fecha, compro, nrocom, ctacte, forpag, total, moneda, numtit, tasa) VALUES
                 (1, 1, '2026-01-05', 'FAC', '0001-00000001', 7, 0, 1210, 1, 7, 1), (2, 1, '2026-01-06', 'FAC', '0001-00000002', 7, 0, 605, 1, 7, 1),
-                (3, 1, '2026-01-10', 'REC', '0001-00000001', 7, 0, 1000, 1, 7, 1), (4, 1, '2026-01-07', 'FAC', '0001-00000003', 8, 0, 99, 1, 8, 1);
-            INSERT INTO detaplicaciones (origen, destin, monto) VALUES (3, 1, 800), (3, 2, 200);");
+                (3, 1, '2026-01-10', 'REC', '0001-00000001', 7, 0, 1000, 1, 7, 1), (4, 1, '2026-01-07', 'FAC', '0001-00000003', 8, 0, 99, 1, 8, 1),
+                (5, 1, '2026-01-08', 'FAC', '0001-00000004', 7, 0, 300, 1, 7, 1), (6, 1, '2026-01-09', 'FAC', '0001-00000005', 7, 0, 100, 1, 7, 1),
+                (7, 1, '2026-01-11', 'REC', '0001-00000002', 7, 0, 100, 1, 7, 1);
+            INSERT INTO cuentas (numint, tipo, regiva, vended, permiso) VALUES (7, 1, 1, 1, 0), (8, 1, 1, 1, 0);
+            INSERT INTO detaplicaciones (origen, destin, monto) VALUES (3, 1, 800), (3, 2, 200), (7, 6, 100);");
         var servicio = new CobrosPagosService(ConAlias(), new Fabrica(nombre),
             ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new() { ["GetConfigComprobanteContableAsync"] = _ => Task.FromResult(new ComprobanteConfigDTO()) }),
             null!, null!, null!);
 
         var pendientes = await servicio.ObtenerComprobantesPendientesAsync("rec", 7, 0, new DateTime(2026, 3, 1));
 
-        Assert.Equal([(1, 1210m, 410m, "Pesos"), (2, 605m, 405m, "Pesos")], pendientes.Select(p => (p.Asient, p.Monto, p.Saldo, p.NomMon)));
+        Assert.Equal([(1, 1210m, 410m, "Pesos"), (2, 605m, 405m, "Pesos"), (5, 300m, 300m, "Pesos")], pendientes.Select(p => (p.Asient, p.Monto, p.Saldo, p.NomMon)));
     }
 
     [Fact]
