@@ -6,8 +6,8 @@ using System.ComponentModel.DataAnnotations.Schema;
 namespace SabioDbContext
 {
     /// <summary>
-    /// Movimientos contables de planilla de caja: cada renglón (debe/haber) de un encabezado de
-    /// MOVCAJAS (columnas de CajasService.AgregarMovimientoAsync y SadAsientos).
+    /// Movimientos contables de planilla de caja: cada renglón (debe/haber) de un encabezado (el
+    /// asiento del movimiento, NROMOV) (columnas de CajasService.AgregarMovimientoAsync y SadAsientos).
     /// </summary>
     [Table("MOVIMCONTA")]
     public class MovimContaModel

@@ -157,7 +157,7 @@ namespace SabioAPI.Services.Domain
                         // Encabezado (lembcj.movcajas). Importes en pesos; MonedaCaj=1: la caja es en pesos.
                         var encabezado = SadAsientos.AgregarEncabezadoCaja(db, new MovcajasModel
                         {
-                            Nromov = await _pkSequenceService.GetNextAsync<MovcajasModel>(db),
+                            Nromov = await _pkSequenceService.GetNextAsync<AsientosModel>(db),
                             Nrocaj = turno.Nrocaj,
                             Fecha = fecha,
                             Tipcaj = ingreso ? (short)1 : (short)2,
@@ -168,8 +168,8 @@ namespace SabioAPI.Services.Domain
                             Detalle = request.Concepto,
                             RefAuxiliar1 = request.CodReferencia
                         });
-                        // The header is saved first: the debit line stores encabezado.Nromov (from
-                        // GEN_NROCAJ) as its origin reference.
+                        // The header is saved first: the debit line stores encabezado.Nromov (the
+                        // entry number, from GEN_ASI) as its origin reference.
                         await db.SaveChangesAsync();
 
                         var movimiento = new MovimContaModel
