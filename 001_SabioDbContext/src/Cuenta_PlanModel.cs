@@ -1,17 +1,18 @@
 using Comunes.Models;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
 
 namespace SabioDbContext
 {
     /// <summary>
-    /// Plan de cuentas que leen el buscador de cuentas y el balance de contabilidad (CUENTA_PLAN).
+    /// Plan de cuentas que leen el buscador de cuentas y el balance de contabilidad (CUENTA_PLAN). Es una vista
+    /// (migracion-postgres/CUENTA_PLAN.sql) sobre lo que graba el plan de cuentas en PLANCUENTAS.
     /// </summary>
+    [Keyless]
     [Table("CUENTA_PLAN")]
-    [ClavePrimaria("PK_CUENTA_PLAN")]
     public class Cuenta_PlanModel
     {
-        [IsPrimaryKey]
         [Required]
         [MaxLength(20)]
         [Display(Name = "Cuenta")]
