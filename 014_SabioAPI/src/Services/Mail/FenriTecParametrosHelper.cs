@@ -27,8 +27,8 @@ namespace SabioAPI.Services.Mail
 
         public short EMPRES_ { get; }
         /// <summary>
-        /// This is the fixed code of the SMTP row. Setear accepts only this code, case-insensitive,
-        /// and nothing else exists to load, which is why Reset does nothing.
+        /// This is the fixed code of the SMTP row. Setear accepts only "MAIL", case-insensitive, the code
+        /// FuncionesComunes.EnviarFenriTec asks for; nothing else exists to load, which is why Reset does nothing.
         /// </summary>
         public string CODIGO_ => "SMTPSERVER";
         public string DESCRI_ { get; }
@@ -43,7 +43,7 @@ namespace SabioAPI.Services.Mail
         public bool BOOLE1_ { get; }
         public bool BOOLE2_ { get; }
 
-        public bool Setear(string sCodigo) => string.Equals(sCodigo, "SMTPSERVER", System.StringComparison.OrdinalIgnoreCase);
+        public bool Setear(string sCodigo) => string.Equals(sCodigo, "MAIL", System.StringComparison.OrdinalIgnoreCase);
 
         public void Reset() { }
     }
