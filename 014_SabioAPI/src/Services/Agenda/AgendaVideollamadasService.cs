@@ -204,7 +204,7 @@ public sealed class AgendaVideollamadasService : ServiceErrorBase, IAgendaVideol
         if (datos is null)
             return new AgendaVideoVuelta(false, "El pedido de conexión venció o no es válido. Volvé a la agenda y tocá Conectar de nuevo.", null);
         if (datos["m"]?.GetValue<string>() == AgendaConexionPendiente.TipoMail)
-            return await mail.VolverAsync(datos, code, state, error, urlApi);
+            return await mail.VolverAsync(datos, urlApi, error, code, state);
         string volver = oauth.Vuelta(datos["v"]?.GetValue<string>(), urlApi);
         var plataforma = AgendaVideo.Plataforma(datos["p"]?.GetValue<string>());
         if (plataforma is null || plataforma.Clave != clave)
