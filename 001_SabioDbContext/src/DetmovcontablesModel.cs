@@ -307,10 +307,6 @@ namespace SabioDbContext
         [Defecto("0")]
         public short Descpr { get; set; } // DESCPR
 
-        [Display(Name = "Numint")]
-        [Column("NUMINT")]
-        public int Numint { get; set; }
-
         [Display(Name = "Arnused")]
         [Column("ARNUSED")]
         public string Arnused { get; set; }

@@ -43,7 +43,7 @@ public class ComprobantesBorradoCascadaTests
                     EXECUTE format('ALTER TABLE %I ALTER COLUMN %I DROP NOT NULL', c.table_name, c.column_name);
                 END LOOP; END $$;");
             db.Database.ExecuteSqlRaw(@"INSERT INTO ""MOVCONTABLES"" (""ASIENT"") VALUES (5), (6);
-                INSERT INTO ""DETMOVCONTABLES"" (""ASIENT"", ""REGLON"", ""NUMINT"") VALUES (5, 1, 5), (5, 2, 5), (6, 1, 6);
+                INSERT INTO ""DETMOVCONTABLES"" (""ASIENT"", ""REGLON"") VALUES (5, 1), (5, 2), (6, 1);
                 INSERT INTO ""PAGADOANT"" (""ASIENT"") VALUES (5), (6);
                 INSERT INTO ""IMPRONETOS"" (""ASIENT"") VALUES (5);");
         }
@@ -53,7 +53,7 @@ public class ComprobantesBorradoCascadaTests
         Assert.Null(resultado);
         await using var leer = Nuevo();
         Assert.Equal([6], await leer.Movcontables.Select(m => m.Asient).ToListAsync());
-        Assert.Equal([6], await leer.Detmovcontables.Select(d => d.Numint).ToListAsync());
+        Assert.Equal([6], await leer.Detmovcontables.Select(d => d.Asient).ToListAsync());
         Assert.Equal([6], await leer.Pagadoant.Select(p => p.Asient).ToListAsync());
         Assert.Empty(await leer.Impronetos.ToListAsync());
     }

@@ -138,7 +138,7 @@ namespace SabioAPI.Services.Comprobantes
             // Clearing Liqpro on the detail lines and taxes must happen before Detmovcontables is
             // deleted below, while the rows still exist.
             await db.Detmovcontables.AsNoTracking()
-                .Where(d => d.Numint == asient && d.Arnused == "1" && d.Nrooti == 220 && d.Conemi)
+                .Where(d => d.Asient == asient && d.Arnused == "1" && d.Nrooti == 220 && d.Conemi)
                 .ExecuteUpdateAsync(u => u.SetProperty(d => d.Liqpro, 0));
 
             await db.Detimpuestos.AsNoTracking()
@@ -161,7 +161,7 @@ namespace SabioAPI.Services.Comprobantes
             var proseriales = await (
                 from se in db.Proseriales
                 join d in db.Detmovcontables.AsNoTracking() on new { se.Nrodoc, se.Nroser } equals new { d.Nrodoc, d.Nroser }
-                where d.Numint == asient
+                where d.Asient == asient
                 select se.Numint).Distinct().ToListAsync();
 
             if (proseriales.Count > 0)
@@ -179,7 +179,7 @@ namespace SabioAPI.Services.Comprobantes
             await db.Movconta_1_1.Where(x => x.Numint == asient).ExecuteDeleteAsync();
             await db.Impronetos.Where(i => i.Asient == asient).ExecuteDeleteAsync();
             await db.Eccons.Where(e => e.Movconta == asient).ExecuteDeleteAsync();
-            await db.Detmovcontables.Where(d => d.Numint == asient).ExecuteDeleteAsync();
+            await db.Detmovcontables.Where(d => d.Asient == asient).ExecuteDeleteAsync();
 
             await db.Movcontables.Where(m => m.Asient == asient).ExecuteDeleteAsync();
 
@@ -426,7 +426,7 @@ END $$;");
             await db.Movconta_1_1.Where(m => m.Numint == numero).ExecuteDeleteAsync();
             await db.Impronetos.Where(i => i.Asient == numero).ExecuteDeleteAsync();
             await db.Movcontables.Where(m => m.Asient == numero).ExecuteDeleteAsync();
-            await db.Detmovcontables.Where(d => d.Numint == numero).ExecuteDeleteAsync();
+            await db.Detmovcontables.Where(d => d.Asient == numero).ExecuteDeleteAsync();
             await db.Eccons.Where(e => e.Movconta == numero).ExecuteDeleteAsync();
 
             return null;
