@@ -632,6 +632,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
                 Compro = codigo,
                 Tipo = i.Tipo,
                 Codimp = i.Codimp,
+                Orden = i.Orden,
                 Unineg = grupo.Unineg,
                 Cuenta = i.Cuenta,
                 Debe = string.IsNullOrEmpty(i.Cuenta) ? "0" : Comun.BuleenoCer(i.Debe ?? false),
