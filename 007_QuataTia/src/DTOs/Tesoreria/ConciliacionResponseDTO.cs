@@ -470,7 +470,7 @@ public class ConciliacionTotalesBloqueDTO
 
     public decimal Creditos { get; set; }
 
-    /// <summary>Saldo del bloque: Debitos - Creditos (positivo = sobre de fondos del lado deudor; negativo = descubierto del lado acreedor).</summary>
+    /// <summary>Saldo del bloque: Creditos - Debitos, con el signo del saldo del libro banco.</summary>
     public decimal Saldo { get; set; }
 }
 

@@ -197,19 +197,13 @@ namespace SabioAPI.Services.Domain
 
 				var conciliados = (await LibroBancoQuery.Proyectar(db, query).ToListAsync())
 					.Select(LibroBancoQuery.MapearFila)
-					.Select(f => (f.Debe, f.Haber))
+					.Select(f => new ConciliacionFilaTotalesDTO { Concil = true, Debe = f.Debe, Haber = f.Haber })
 					.ToList();
 
-				response.YaConciliados = Bloque(conciliados);
-				response.ConciliadosAhora = Bloque(request.Filas.Where(f => f.Concil).Select(f => (f.Debe, f.Haber)));
-				response.NoConciliados = Bloque(request.Filas.Where(f => !f.Concil).Select(f => (f.Debe, f.Haber)));
-				response.TotalGeneral = new ConciliacionTotalesBloqueDTO
-				{
-					Cantidad = response.YaConciliados.Cantidad + response.ConciliadosAhora.Cantidad + response.NoConciliados.Cantidad,
-					Debitos = response.YaConciliados.Debitos + response.ConciliadosAhora.Debitos + response.NoConciliados.Debitos,
-					Creditos = response.YaConciliados.Creditos + response.ConciliadosAhora.Creditos + response.NoConciliados.Creditos,
-				};
-				response.TotalGeneral.Saldo = response.TotalGeneral.Debitos - response.TotalGeneral.Creditos;
+				response.YaConciliados = CalcularBloque(conciliados);
+				response.ConciliadosAhora = CalcularBloque(request.Filas.Where(f => f.Concil));
+				response.NoConciliados = CalcularBloque(request.Filas.Where(f => !f.Concil));
+				response.TotalGeneral = CalcularBloque(conciliados.Concat(request.Filas));
 				return response;
 			}
 			catch (Exception ex)
@@ -219,19 +213,6 @@ namespace SabioAPI.Services.Domain
 					request.CuentaBancaria);
 				return FallarGenerico(response, "No se pudieron calcular los totales de la conciliación.");
 			}
-		}
-
-		private static ConciliacionTotalesBloqueDTO Bloque(IEnumerable<(decimal Debe, decimal Haber)> filas)
-		{
-			var bloque = new ConciliacionTotalesBloqueDTO();
-			foreach (var (debe, haber) in filas)
-			{
-				bloque.Cantidad++;
-				bloque.Debitos += debe;
-				bloque.Creditos += haber;
-			}
-			bloque.Saldo = bloque.Debitos - bloque.Creditos;
-			return bloque;
 		}
 
 		// -------------------------------------------------------------------
