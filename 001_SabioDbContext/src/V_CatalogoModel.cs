@@ -187,7 +187,7 @@ namespace SabioDbContext
         [Column("UNIVTA")]
         public Int32? Univta { get; set; }
 
-        // Columnas de códigos y estado por línea (una fila por código de barras del artículo) y los
+        // Columnas de códigos (los códigos de barras del artículo juntos, separados por espacio) y estado, y los
         // datos de la ficha, que leen las consultas de ArticulosService (QueryCatalogo).
         [Column("TIPOBARRA")]
         public Int32? tipoBarra { get; set; }

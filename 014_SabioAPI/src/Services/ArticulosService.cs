@@ -299,6 +299,7 @@ namespace SabioAPI.Services
                             esPack = x.EsPack == true,
                             estado = x.Estado == "TRUE",
                             sFotoArt = x.SFotoArt == "N",
+                            x.Descri,
                             x.barrasGtin,
                             x.barrasPropietario,
                             x.barras
@@ -401,6 +402,9 @@ namespace SabioAPI.Services
                     return new ArticuloCatalogoMatchDTO
                     {
                         Codigo = codigo,
+                        Codart = lineasFiltradas[0].codart,
+                        Descri = lineasFiltradas[0].Descri,
+                        MetodoBusqueda = esGtinPuro ? "Código de barras" : "Código propietario",
                         Total = lineasFiltradas.Count,
                         Lineas = lineasFiltradas.Select(l => new ArticuloCatalogoMatchLineaDTO
                         {

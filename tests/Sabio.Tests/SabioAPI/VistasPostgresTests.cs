@@ -61,7 +61,7 @@ public class VistasPostgresTests
     }
 
     [Fact]
-    public async Task El_catalogo_trae_rubro_marca_una_fila_por_barra_y_el_stock_de_sus_depositos()
+    public async Task El_catalogo_trae_rubro_marca_una_fila_por_articulo_con_sus_barras_y_el_stock_de_sus_depositos()
     {
         await using var db = await BaseConVistasAsync("sabio_test_vistas_catalogo");
         db.Database.ExecuteSqlRaw(@"SET session_replication_role = replica;
@@ -73,11 +73,12 @@ public class VistasPostgresTests
             INSERT INTO modelobarras (id, codart, tipo, barras) VALUES (1, 'A1', 1, '779001'), (2, 'A1', 1, '779002');
             INSERT INTO stock (codart, numdep, cant) VALUES ('A1', 1, 10), ('A1', 2, 5);");
 
-        var filas = await db.V_Catalogo.AsNoTracking().OrderBy(v => v.Codart).ThenBy(v => v.barras).ToListAsync();
+        var filas = await db.V_Catalogo.AsNoTracking().OrderBy(v => v.Codart).ToListAsync();
 
-        Assert.Equal(["779001", "779002", null], filas.Select(f => f.barras));
-        Assert.All(filas, f => Assert.Equal(("Bebidas", 3), (f.Nomrub, (int)f.Rubro)));
-        Assert.Equal(["Burbuja", "Burbuja", null], filas.Select(f => f.Nommar));
+        // Una fila por artículo (el catálogo y la búsqueda pública la leen así) y ESTADO 'TRUE', el que la búsqueda por código deja.
+        Assert.Equal([("A1", "779001 779002", "A1 779001 779002"), ("B2", null, "B2")], filas.Select(f => (f.Codart, f.barras, f.barrasPropietario)));
+        Assert.All(filas, f => Assert.Equal(("Bebidas", 3, "TRUE"), (f.Nomrub, (int)f.Rubro, f.Estado)));
+        Assert.Equal(["Burbuja", null], filas.Select(f => f.Nommar));
         Assert.Equal(15m, filas[0].Stkcalc);
     }
 
