@@ -195,6 +195,7 @@ public partial class RetencionesConsultaService : ServiceErrorBase, IRetenciones
         // alphabetically; otherwise it keeps the lowest internal numbers.
         return await db.VstRetenciones
             .Where(V => TiposDeRetencion.Contains(V.Coachi))
+            .Where(V => filtros.Tipo == null || V.Coachi == filtros.Tipo.Value)
             .Where(V => V.Coanit == 0 && V.Coaidi == 0 && V.Coaidg == 0)
             .Where(V => V.Compro != null && V.Compro.Trim() != string.Empty)
             .Where(V => filtros.FechaDesde == null || V.Fecha >= filtros.FechaDesde.Value)
