@@ -15,7 +15,7 @@ public class CrmCobrosSaldoTests : IClassFixture<CrmCobrosSaldoTests.Base>
     {
         private const string Servidor = "Host=127.0.0.1;Username=postgres;Password=postgres";
         private const string Cadena = Servidor + ";Database=sabio_test_crmcobros";
-        private static readonly string[] Tablas = { "CUENTAS", "MOVCTAS", "PARAMETROS", "USECASE" };
+        private static readonly string[] Tablas = { "CUENTAS", "MOVCTAS", "PARAMETROS", "USECASE", "COMPROBANTES" };
 
         public Base()
         {
@@ -42,6 +42,7 @@ public class CrmCobrosSaldoTests : IClassFixture<CrmCobrosSaldoTests.Base>
                 END LOOP; END $$;");
             db.Database.ExecuteSqlRaw(@"
                 INSERT INTO ""CUENTAS"" (""NUMINT"", ""TIPO"", ""NUMERO"", ""NOMBRE"", ""SALDO"", ""REGIVA"", ""VENDED"", ""PERMISO"") VALUES (10, 1, 10, 'Almacén Sur ', 1500, 1, 0, 0);
+                INSERT INTO ""COMPROBANTES"" (""CODIGO"", ""TIPO"", ""SIGNO"") VALUES ('FA', 1, '+'), ('REC', 4, '-');
                 INSERT INTO ""MOVCTAS"" (""CONTRAC"", ""VENCTO"", ""COMPRANT"", ""DEBE"", ""HABER"") VALUES
                     (10, CURRENT_DATE - 30, 'fa', 1000, 0),
                     (10, CURRENT_DATE - 5, 'REC', 0, 400),

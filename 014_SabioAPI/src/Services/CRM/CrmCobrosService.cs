@@ -603,6 +603,9 @@ public sealed class CrmCobrosService : ServiceErrorBase, ICrmCobrosService
         List<MovctasModel> vencidos = await dbContext.Movctas.AsNoTracking()
             .Where(m => m.Contrac == cuenta && m.Vencto != null && m.Vencto < hoy)
             .ToListAsync(ct);
+        // The company's invoice/debit-note and receipt codes from its COMPROBANTES; the checks below
+        // read them through this local, named as its class.
+        CajaCuentaCorrienteServicio CajaCuentaCorrienteServicio = await CajaCuentaCorrienteServicio.LeerAsync(dbContext, ct);
 
         // Buscado sin importar mayúsculas: en el ERP los códigos andan en los dos casos.
         bool EsFactura(string? comp)

@@ -1,14 +1,22 @@
+using Microsoft.EntityFrameworkCore;
+
 namespace SabioAPI.Services.Domain;
 
 /// <summary>
 /// Códigos de comprobante con que la cuenta corriente separa lo que debe la cuenta de lo que
-/// paga, como los usa CrmCobrosService para el saldo vencido: las facturas y notas de débito
-/// (familias FAC y NDB, con sus códigos canónicos FA y ND) y el recibo (REC, el que toma el CRM
-/// cuando no se eligió otro).
+/// paga, como los usa CrmCobrosService para el saldo vencido: los de la empresa en COMPROBANTES,
+/// las facturas y notas de débito (ventas, TIPO 1 con signo "+") y los recibos (cobros, TIPO 4),
+/// como los distingue el buscador de comprobantes.
 /// </summary>
-public static class CajaCuentaCorrienteServicio
+public sealed class CajaCuentaCorrienteServicio
 {
-    public static readonly string[] CodigosFactura = ["FA", "FAC", "ND", "NDB"];
+    public List<string> CodigosFactura { get; private init; } = [];
 
-    public static readonly string[] CodigosCobro = ["REC"];
+    public List<string> CodigosCobro { get; private init; } = [];
+
+    public static async Task<CajaCuentaCorrienteServicio> LeerAsync(SabioDbContext.SabioDbContext db, CancellationToken ct) => new()
+    {
+        CodigosFactura = await db.Comprobantes.AsNoTracking().Where(c => c.Tipo == 1 && c.Signo == "+").Select(c => c.Codigo.Trim()).ToListAsync(ct),
+        CodigosCobro = await db.Comprobantes.AsNoTracking().Where(c => c.Tipo == 4).Select(c => c.Codigo.Trim()).ToListAsync(ct),
+    };
 }
