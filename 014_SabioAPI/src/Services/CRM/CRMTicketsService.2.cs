@@ -149,11 +149,12 @@ namespace SabioAPI.Services.CRM
             // Same numbering rule as the person variant: never below 10000, otherwise MAX+1.
             int nuevoId = Math.Max(maxNumint + 1, 10000);
 
-            // Tipo 2 is fixed here, while the person variant takes its type from the caller.
+            // Tipo 1 (Clientes, as the CUIT lookups read companies) is fixed here, while the person
+            // variant takes its type from the caller.
             db.Cuentas.Add(new SabioDbContext.CuentasModel
             {
                 Numint = nuevoId,
-                Tipo = 2, // EMPRESA
+                Tipo = 1, // EMPRESA (cliente)
                 Numero = nuevoId,
                 Nombre = ResolverNombreCuentaContacto(null, nombre),
                 Cuenta = template.Cuenta,
