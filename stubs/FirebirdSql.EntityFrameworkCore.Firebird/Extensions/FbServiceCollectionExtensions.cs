@@ -31,6 +31,7 @@ namespace FirebirdSql.EntityFrameworkCore.Firebird
                 .TryAdd<IModificationCommandBatchFactory, FbModificationCommandBatchFactory>()
                 .TryAdd<IQuerySqlGeneratorFactory, FbQuerySqlGeneratorFactory>()
                 .TryAdd<IMethodCallTranslatorProvider, FbMethodCallTranslatorProvider>()
+                .TryAdd<IMemberTranslatorProvider, FbMemberTranslatorProvider>()
                 .TryAdd<ISingletonOptions, IFbOptions>(p => p.GetRequiredService<IFbOptions>())
                 .TryAddProviderSpecificServices(b => b.TryAddSingleton<IFbOptions, FbOptions>())
                 .TryAddCoreServices();

@@ -1,5 +1,5 @@
 // Stand-in for FirebirdSql.EntityFrameworkCore.Firebird (not served): string.Contains / StartsWith as Firebird's CONTAINING / STARTING WITH
-// (FbQuerySqlGenerator writes the two functions as those predicates).
+// (FbQuerySqlGenerator writes the two functions as those predicates), and DateTime.AddDays (FbMemberTranslatorProvider).
 using System.Collections.Generic;
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
@@ -17,7 +17,8 @@ namespace FirebirdSql.EntityFrameworkCore.Firebird.Query.Internal
         public FbMethodCallTranslatorProvider(RelationalMethodCallTranslatorProviderDependencies dependencies)
             : base(dependencies)
         {
-            AddTranslators(new IMethodCallTranslator[] { new FbStringTranslator(dependencies.SqlExpressionFactory) });
+            AddTranslators(new IMethodCallTranslator[] { new FbStringTranslator(dependencies.SqlExpressionFactory),
+                new FbMemberTranslatorProvider.FbDateTimeTranslator(dependencies.SqlExpressionFactory) });
         }
 
         class FbStringTranslator : IMethodCallTranslator

@@ -1,5 +1,6 @@
 // Stand-in for FirebirdSql.EntityFrameworkCore.Firebird (not served): the SELECT generator; the relational one, whose OFFSET/FETCH Firebird 3 reads,
-// with FROM RDB$DATABASE for a SELECT without tables (Any/Exists) and CONTAINING / STARTING WITH for FbMethodCallTranslatorProvider's functions.
+// with FROM RDB$DATABASE for a SELECT without tables (Any/Exists), CONTAINING / STARTING WITH for FbMethodCallTranslatorProvider's functions
+// and EXTRACT(part FROM x) for FbMemberTranslatorProvider's.
 using FirebirdSql.EntityFrameworkCore.Firebird.Infrastructure.Internal;
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore.Query;
@@ -22,13 +23,15 @@ namespace FirebirdSql.EntityFrameworkCore.Firebird.Query.Internal
 
         protected override Expression VisitSqlFunction(SqlFunctionExpression funcion)
         {
-            if (funcion.Instance != null || funcion.Name is not (FbMethodCallTranslatorProvider.Containing or FbMethodCallTranslatorProvider.StartingWith))
+            if (funcion.Instance != null || funcion.Name is not (FbMethodCallTranslatorProvider.Containing or FbMethodCallTranslatorProvider.StartingWith
+                or FbMemberTranslatorProvider.Extract))
             {
                 return base.VisitSqlFunction(funcion);
             }
-            Sql.Append("(");
+            bool extrae = funcion.Name == FbMemberTranslatorProvider.Extract;
+            Sql.Append(extrae ? "EXTRACT(" : "(");
             Visit(funcion.Arguments[0]);
-            Sql.Append(" " + funcion.Name + " ");
+            Sql.Append(extrae ? " FROM " : " " + funcion.Name + " ");
             Visit(funcion.Arguments[1]);
             Sql.Append(")");
             return funcion;

@@ -14,7 +14,7 @@ namespace FirebirdSql.EntityFrameworkCore.Firebird.Storage.Internal
             { typeof(int), new IntTypeMapping("INTEGER", DbType.Int32) },
             { typeof(long), new LongTypeMapping("BIGINT", DbType.Int64) },
             { typeof(byte), new ByteTypeMapping("SMALLINT", DbType.Byte) },
-            { typeof(bool), new BoolTypeMapping("BOOLEAN", DbType.Boolean) },
+            { typeof(bool), new FbBoolTypeMapping() },
             { typeof(decimal), new DecimalTypeMapping("DECIMAL(18,4)", DbType.Decimal) },
             { typeof(double), new DoubleTypeMapping("DOUBLE PRECISION", DbType.Double) },
             { typeof(float), new FloatTypeMapping("FLOAT", DbType.Single) },
@@ -70,6 +70,19 @@ namespace FirebirdSql.EntityFrameworkCore.Firebird.Storage.Internal
                 return porNombre;
             }
             return base.FindMapping(mappingInfo);
+        }
+
+        // Firebird 3 writes a boolean constant as TRUE / FALSE: 1 / 0 is no condition (an empty list's Contains is WHERE FALSE).
+        // The model's bool properties are stored as SMALLINT through their converters, so their constants stay 1 / 0.
+        class FbBoolTypeMapping : BoolTypeMapping
+        {
+            public FbBoolTypeMapping() : base("BOOLEAN", System.Data.DbType.Boolean) { }
+
+            FbBoolTypeMapping(RelationalTypeMappingParameters parametros) : base(parametros) { }
+
+            protected override RelationalTypeMapping Clone(RelationalTypeMappingParameters parametros) => new FbBoolTypeMapping(parametros);
+
+            protected override string GenerateNonNullSqlLiteral(object value) => (bool)value ? "TRUE" : "FALSE";
         }
     }
 }
