@@ -483,8 +483,10 @@ namespace SabioDbContext
 		public decimal? Cosrein { get; set; }
 
 		// Artículo en proceso: la hoja de atributos del ABM se lo indica al cliente.
+		[Required]
 		[Display(Name = "En proceso")]
 		[Column("ARTENPROCES")]
+		[Defecto("0")]
 		public bool ArtEnProces { get; set; }
 	}
 }

@@ -1,6 +1,9 @@
 using FirebirdSql.Data.FirebirdClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using System.Security.Claims;
+using Microsoft.AspNetCore.Http;
+using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.Playground;
 using SabioAPI.Interfaces;
 using SabioAPI.Services;
@@ -13,7 +16,7 @@ namespace Sabio.Tests.SabioAPI;
 /// <summary>
 /// The EF Firebird provider (stubs/FirebirdSql.EntityFrameworkCore.Firebird) on the CI's Firebird 3 server, as FirebirdServidorTests
 /// reaches it, over a database the schema tool builds: an empty list's Contains is the constant FALSE (Firebird takes no 1/0 as a
-/// condition) and DateTime's Year/Month (EXTRACT), Today and AddDays are translated.
+/// condition), DateTime's Year/Month (EXTRACT), Today and AddDays and string.Substring (SUBSTRING ... FROM start + 1) are translated.
 /// </summary>
 public class FirebirdProveedorTests
 {
@@ -55,6 +58,9 @@ public class FirebirdProveedorTests
                 "INSERT INTO MOVCONTABLES (ASIENT, UNINEG, FECHA, COMPRO, NROCOM, CTACTE, FORPAG, TOTAL, NUMTIT, MONEDA) VALUES (1, 1, '2026-09-15', 'FAC', '1', 1, 1, 100, 1, 1)",
                 "INSERT INTO MOVCONTABLES (ASIENT, UNINEG, FECHA, COMPRO, NROCOM, CTACTE, FORPAG, TOTAL, NUMTIT, MONEDA) VALUES (2, 1, '2026-11-02', 'FAC', '2', 1, 1, 100, 1, 1)",
                 "INSERT INTO IMPLEMENTACIONES (NUMERO, NOMBRE, ESTADO, FECALTA) VALUES (1, 'Sin cuenta SA', 'CURSO', CURRENT_TIMESTAMP)",
+                "INSERT INTO TIPOCOM (NUMERO, NOMBRE) SELECT 1, 'Ventas' FROM RDB$DATABASE UNION ALL SELECT 2, 'Compras' FROM RDB$DATABASE",
+                "INSERT INTO USECASE (CODIGO, DESCRI, RAMA, NODO, LABEL, ESNODO, FORMUL) SELECT 'COMPRO-AAA', 'Compra', 'COMPRAS', 'COMPRO-AAA', 'A', 0, 'frmVenCom' "
+                    + "FROM RDB$DATABASE UNION ALL SELECT 'COMPRO-FAA', 'Factura', 'VENTAS', 'COMPRO-FAA', 'F', 0, 'frmVenCom' FROM RDB$DATABASE",
             })
                 await new FbCommand(sql, cn).ExecuteNonQueryAsync();
         }
@@ -68,5 +74,22 @@ public class FirebirdProveedorTests
         Assert.True(resumen.Success, resumen.Error?.Detail);
         Assert.Equal(new[] { 6, 7, 8, 9, 10, 11 }, resumen.PorMes.Select(m => m.Mes.Month));
         Assert.Equal(new[] { 0, 0, 0, 1, 0, 1 }, resumen.PorMes.Select(m => m.Contables));
+
+        // A new sales document type copies the menu entry of one of its Tipo: USECASE joined to COMPROBANTES on Codigo.Substring(7).
+        var admin = new ComprobantesAdminService(new Fabrica(),
+            new HttpContextAccessor { HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("Alias", "fb")])) } },
+            ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new() { ["TienePermisoAsync"] = _ => Task.FromResult(true) }),
+            ContabilidadAsientosTests.Doble<IUseCaseEventLogService>.Con(new()), ContabilidadAsientosTests.Doble<IPkSequenceService>.Con(new()));
+        foreach (var (codigo, tipo) in new[] { ("AAA", (short)2), ("FAA", (short)1), ("FAB", (short)1) })
+        {
+            var alta = await admin.CrearAsync(new ComprobanteTipoDTO { Codigo = codigo, Descri = "Tipo " + codigo, Signo = "+", Tipo = tipo, Sigstk = "+", Tabla = "MOVCONTABLES",
+                Libiva = 1, Detall = 1, Aplica = 1, Forpag = 1, Tipnum = 2 });
+            Assert.True(alta.Success, alta.Error?.Detail);
+        }
+        await using (var cn = new FbConnection(Cadena))
+        {
+            await cn.OpenAsync();
+            Assert.Equal("VENTAS", await new FbCommand("SELECT TRIM(RAMA) FROM USECASE WHERE CODIGO = 'COMPRO-FAB'", cn).ExecuteScalarAsync());
+        }
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for FirebirdSql.EntityFrameworkCore.Firebird (not served): string.Contains / StartsWith as Firebird's CONTAINING / STARTING WITH
-// (FbQuerySqlGenerator writes the two functions as those predicates), and DateTime.AddDays (FbMemberTranslatorProvider).
+// (FbQuerySqlGenerator writes the two functions as those predicates), string.Substring as SUBSTRING(x FROM start + 1 [FOR length])
+// (Firebird counts from 1), and DateTime.AddDays (FbMemberTranslatorProvider).
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
@@ -13,6 +15,7 @@ namespace FirebirdSql.EntityFrameworkCore.Firebird.Query.Internal
     {
         public const string Containing = "CONTAINING";
         public const string StartingWith = "STARTING WITH";
+        public const string Substring = "SUBSTRING";
 
         public FbMethodCallTranslatorProvider(RelationalMethodCallTranslatorProviderDependencies dependencies)
             : base(dependencies)
@@ -25,12 +28,19 @@ namespace FirebirdSql.EntityFrameworkCore.Firebird.Query.Internal
         {
             static readonly MethodInfo Contiene = typeof(string).GetMethod(nameof(string.Contains), new[] { typeof(string) });
             static readonly MethodInfo EmpiezaCon = typeof(string).GetMethod(nameof(string.StartsWith), new[] { typeof(string) });
+            static readonly MethodInfo Desde = typeof(string).GetMethod(nameof(string.Substring), new[] { typeof(int) });
+            static readonly MethodInfo DesdeLargo = typeof(string).GetMethod(nameof(string.Substring), new[] { typeof(int), typeof(int) });
             readonly ISqlExpressionFactory _sql;
 
             public FbStringTranslator(ISqlExpressionFactory sql) => _sql = sql;
 
             public SqlExpression Translate(SqlExpression instance, MethodInfo method, IReadOnlyList<SqlExpression> arguments, IDiagnosticsLogger<DbLoggerCategory.Query> logger)
             {
+                if ((method.Equals(Desde) || method.Equals(DesdeLargo)) && instance != null)
+                {
+                    return _sql.Function(Substring, new[] { instance, _sql.Add(arguments[0], _sql.Constant(1)) }.Concat(arguments.Skip(1)),
+                        nullable: true, argumentsPropagateNullability: arguments.Select(_ => true).Append(true), method.ReturnType, instance.TypeMapping);
+                }
                 string nombre = method.Equals(Contiene) ? Containing : method.Equals(EmpiezaCon) ? StartingWith : null;
                 if (nombre == null || instance == null)
                 {

@@ -1,6 +1,6 @@
 // Stand-in for FirebirdSql.EntityFrameworkCore.Firebird (not served): the SELECT generator; the relational one, whose OFFSET/FETCH Firebird 3 reads,
-// with FROM RDB$DATABASE for a SELECT without tables (Any/Exists), CONTAINING / STARTING WITH for FbMethodCallTranslatorProvider's functions
-// and EXTRACT(part FROM x) for FbMemberTranslatorProvider's.
+// with FROM RDB$DATABASE for a SELECT without tables (Any/Exists), CONTAINING / STARTING WITH and SUBSTRING(x FROM start FOR length) for
+// FbMethodCallTranslatorProvider's functions and EXTRACT(part FROM x) for FbMemberTranslatorProvider's.
 using FirebirdSql.EntityFrameworkCore.Firebird.Infrastructure.Internal;
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore.Query;
@@ -24,15 +24,20 @@ namespace FirebirdSql.EntityFrameworkCore.Firebird.Query.Internal
         protected override Expression VisitSqlFunction(SqlFunctionExpression funcion)
         {
             if (funcion.Instance != null || funcion.Name is not (FbMethodCallTranslatorProvider.Containing or FbMethodCallTranslatorProvider.StartingWith
-                or FbMemberTranslatorProvider.Extract))
+                or FbMemberTranslatorProvider.Extract or FbMethodCallTranslatorProvider.Substring))
             {
                 return base.VisitSqlFunction(funcion);
             }
-            bool extrae = funcion.Name == FbMemberTranslatorProvider.Extract;
-            Sql.Append(extrae ? "EXTRACT(" : "(");
+            bool extrae = funcion.Name == FbMemberTranslatorProvider.Extract, corta = funcion.Name == FbMethodCallTranslatorProvider.Substring;
+            Sql.Append(extrae ? "EXTRACT(" : corta ? "SUBSTRING(" : "(");
             Visit(funcion.Arguments[0]);
-            Sql.Append(extrae ? " FROM " : " " + funcion.Name + " ");
+            Sql.Append(extrae || corta ? " FROM " : " " + funcion.Name + " ");
             Visit(funcion.Arguments[1]);
+            if (funcion.Arguments.Count > 2)
+            {
+                Sql.Append(" FOR ");
+                Visit(funcion.Arguments[2]);
+            }
             Sql.Append(")");
             return funcion;
         }
