@@ -27,19 +27,19 @@ public class VistasComprobantesContablesTests
 {
     private const string Servidor = "Host=127.0.0.1;Username=postgres;Password=postgres";
 
-    private sealed class Fabrica(string nombre) : ISabioDbContextFactory
+    internal sealed class Fabrica(string nombre) : ISabioDbContextFactory
     {
         public Contexto CreateDbContext(string alias) => new(new DbContextOptionsBuilder<Contexto>()
             .UseNpgsql(Servidor + ";Database=" + nombre).ReplaceService<IModelCustomizer, SabioModelCustomizer>().Options);
     }
 
-    private static IHttpContextAccessor Usuario => new HttpContextAccessor
+    internal static IHttpContextAccessor Usuario => new HttpContextAccessor
     {
         HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("Alias", "test")], "test")) }
     };
 
     // Dos facturas (FAA) de los clientes 1 y 2 como las graba la factura: asiento, cabecera, renglones y vendedor.
-    private static async Task<Fabrica> BaseAsync(string nombre, string sql)
+    internal static async Task<Fabrica> BaseAsync(string nombre, string sql)
     {
         AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         await using (var con = new NpgsqlConnection(Servidor + ";Database=postgres"))

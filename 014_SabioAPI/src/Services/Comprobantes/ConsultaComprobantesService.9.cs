@@ -137,10 +137,8 @@ namespace SabioAPI.Services.Comprobantes
             ComprobanteDetalleRequestDTO request,
             string aliasEmpresa)
         {
-            // Only Tabla "1" or "2" is accepted; anything else yields null with no query run.
-            if (request.Tabla != "1" && request.Tabla != "2")
-                return null;
-            if (request.Tipcom == null)
+            // Only the tables the consult's rows carry are accepted; anything else yields null with no query run.
+            if (request.Tabla != TablaContables && request.Tabla != TablaNoContables)
                 return null;
 
             string alias = ResolverAlias(aliasEmpresa);
@@ -156,16 +154,16 @@ namespace SabioAPI.Services.Comprobantes
                 ConsultaComprobantesFiltrosDTO filtrosConsultar = BuildFiltrosCabeceraDesdeDetalle(request);
                 await ResolverRegistracionAsync(alias, filtrosConsultar);
 
-                // The five request keys select one header; if several rows match,
-                // FirstOrDefaultAsync takes the first with no ordering.
+                // Asient and Tabla select one header; Aplica, Ctacte and Tipcom narrow it only when
+                // given (the assistant's tool sends Asient and Tabla alone).
                 var soloCabecera = await sabioDbContext.Set<V_Comprobantes_BaseModel>()
                     .AsNoTracking()
                     .Where(v =>
-                        v.Aplica == request.Aplica
+                        (request.Aplica == 0 || v.Aplica == request.Aplica)
                         && v.Asient == request.Asient
-                        && v.Ctacte == request.Ctacte
+                        && (request.Ctacte == 0 || v.Ctacte == request.Ctacte)
                         && v.Tabla == request.Tabla
-                        && v.Tipcom == request.Tipcom)
+                        && (request.Tipcom == null || v.Tipcom == request.Tipcom))
                     .Select(v => new ComprobanteConsultaFila
                     {
                         Fecanu = v.Fecanu,
@@ -351,15 +349,15 @@ namespace SabioAPI.Services.Comprobantes
         }
 
         /// <summary>
-        /// Renglones de artículos del comprobante: de DETMOVCONTABLES por asiento (tabla "1") o de
-        /// DETMOVNOCONART por número interno de la cabecera (tabla "2"), en su orden, con la divisa
+        /// Renglones de artículos del comprobante: de DETMOVCONTABLES por asiento (tabla MOVCONTABLES) o de
+        /// DETMOVNOCONART por número interno de la cabecera (tabla MOVNOCONTABLES), en su orden, con la divisa
         /// de la cabecera cuando su moneda es divisa. El resto de la clave ya eligió la cabecera.
         /// </summary>
         private static async Task<List<ComprobanteDetalleRenglonDTO>> ObtenerRenglonesAsync(
             SabioDbContext.SabioDbContext db, string alias, int asient, int aplica, short? tipcom, string tabla,
             DateTime fechaHastaEti, string compro, string cuenta, string? codart, ConsultaComprobantesFiltrosDTO filtros)
         {
-            bool contable = tabla == "1";
+            bool contable = tabla == TablaContables;
             short? moneda = contable
                 ? await db.Movcontables.AsNoTracking().Where(m => m.Asient == asient).Select(m => (short?)m.Moneda).FirstOrDefaultAsync()
                 : await db.Movnocontables.AsNoTracking().Where(m => m.Numint == asient).Select(m => m.Moneda).FirstOrDefaultAsync();

@@ -1,0 +1,58 @@
+using System.Text.Json;
+using Microsoft.Extensions.Caching.Memory;
+using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
+using RalbeTia.Sdk.Permissions;
+using RalbeTia.Sdk.Tools;
+using RalbeTia.Sdk.UseCases;
+using SabioAPI.Interfaces;
+using SabioAPI.RalbeTia.Tools;
+using SabioAPI.Services;
+using SabioAPI.Services.Comprobantes;
+using SabioDbContext;
+using Base = Sabio.Tests.SabioAPI.VistasComprobantesContablesTests;
+
+namespace Sabio.Tests.SabioAPI;
+
+/// <summary>
+/// El detalle de un comprobante (ConsultaComprobantesService.ObtenerDetalleAsync) con la tabla que traen las filas de la
+/// consulta (MOVCONTABLES): desde la consulta y desde la tool flujo_comprobante, que lo busca por número y no manda Tipcom.
+/// </summary>
+[Collection("Pools de Npgsql")]
+public class ConsultaComprobanteDetalleTests
+{
+    private static ConsultaComprobantesService Consulta(ISabioDbContextFactory fabrica) => new(fabrica, Base.Usuario,
+        ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new() { ["GetParametrosAsync"] = _ => Task.FromResult(new Dictionary<string, ParametrosModel>()) }),
+        new PkSequenceService(), ContabilidadAsientosTests.Doble<IUseCaseEventLogService>.Con(new()), new CacheService(new MemoryCache(new MemoryCacheOptions())));
+
+    [Fact]
+    public async Task El_detalle_de_una_fila_de_la_consulta_trae_su_cabecera_y_sus_renglones()
+    {
+        var consulta = Consulta(await Base.BaseAsync("sabio_test_detalle_consulta", ""));
+        var fila = (await consulta.ConsultarAsync(new ConsultaComprobantesFiltrosDTO
+        {
+            FechaDesde = new DateTime(2026, 1, 1), FechaHasta = new DateTime(2026, 12, 31), TablaGrupo = 1, Pagina = 1, PageSize = 20,
+        }, "test")).Items.Single(i => i.Asient == 9001);
+
+        var detalle = await consulta.ObtenerDetalleAsync(new ComprobanteDetalleRequestDTO
+            { Asient = fila.Asient, Tabla = fila.Tabla, Aplica = fila.Aplica ?? 0, Ctacte = fila.Ctacte, Tipcom = fila.Tipcom }, "test");
+
+        Assert.Equal("000100000101A", detalle?.Cabecera.Nrocom);
+        Assert.Equal([("A001", 3m), ("A002", 2m)], detalle!.Renglones.Select(r => (r.Codigo, r.Cantidad)));
+    }
+
+    [Fact]
+    public async Task La_tool_flujo_comprobante_halla_por_numero_el_comprobante_con_sus_renglones()
+    {
+        var fabrica = await Base.BaseAsync("sabio_test_detalle_flujo", "");
+        var tool = new FlujoComprobanteTool(Consulta(fabrica), ContabilidadAsientosTests.Doble<IConsultaComprobantesAccionesService>.Con(new()),
+            new TrazabilidadComprobantesService(fabrica, Base.Usuario),
+            ContabilidadAsientosTests.Doble<IUseCaseCatalog>.Con(new() { ["ListGrantedAsync"] = _ => Task.FromResult<IReadOnlyList<UseCaseEntry>>([]) }));
+
+        var r = await tool.ExecuteAsync(JsonDocument.Parse("""{"numero":"101","compro":"FAA"}""").RootElement,
+            new ToolExecutionContext(new AgentPrincipal("test", "usuario", "0") { Alcance = AgentDataScope.Empresa }, null!, new HashSet<string>()), default);
+
+        Assert.False(r.IsError, r.ModelContent);
+        Assert.StartsWith("## Circuito de FAA 000100000101A", r.ModelContent);
+        Assert.Contains("- A002 Articulo A002", r.ModelContent);
+    }
+}
