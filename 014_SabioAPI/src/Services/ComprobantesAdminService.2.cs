@@ -265,6 +265,9 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
                         ComprobantesModel nuevo = new ComprobantesModel { Codigo = codigo };
                         db.Comprobantes.Add(nuevo);
                         VolcarCabecera(nuevo, dto.Cabecera, codigo);
+                        // The header is saved first: the model declares no relationship, so one save would write
+                        // AUTOASIENTO, COMPROXUNIDN and COMPROXTAL before COMPROBANTES and their foreign keys would refuse them.
+                        await db.SaveChangesAsync(cancellationToken);
                     }
                     else
                     {

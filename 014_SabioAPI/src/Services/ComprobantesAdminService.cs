@@ -377,7 +377,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
         // Los vinculados (Indice_Vin/Nrovinc) son relaciones internas de la unidad de origen; en una
         // unidad de negocio distinta no tienen validez.
         List<AutoasientoModel> nuevas = origenLineas
-          .Where(a => string.IsNullOrEmpty(a.Indice_Vin.GetValueOrDefault().ToString()))
+          .Where(a => a.Indice_Vin == null)
           .Select(a => new AutoasientoModel
           {
             Compro = a.Compro,

@@ -20,7 +20,7 @@ public class AutoasientoOrdenConciliacionTests
 {
     private const string Servidor = "Host=127.0.0.1;Username=postgres;Password=postgres";
 
-    private static async Task<ISabioDbContextFactory> BaseAsync(string nombre, string datos = "SELECT 1")
+    internal static async Task<ISabioDbContextFactory> BaseAsync(string nombre, string datos = "SELECT 1")
     {
         await using (var con = new NpgsqlConnection(Servidor + ";Database=postgres"))
         {
@@ -43,7 +43,7 @@ public class AutoasientoOrdenConciliacionTests
             .ReplaceService<IModelCustomizer, SabioModelCustomizer>().Options);
     }
 
-    private static HttpContextAccessor ConAlias() =>
+    internal static HttpContextAccessor ConAlias() =>
         new() { HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("Alias", "demo")])) } };
 
     [Fact]
