@@ -70,13 +70,14 @@ namespace SabioAPI.Services
             return q;
         }
 
-        /// <summary>La etiqueta como código: el del artículo o cualquiera de sus códigos (barras, alternativos, referencia).</summary>
+        /// <summary>La etiqueta como código: el del artículo o cualquiera de sus códigos (uno de sus barras, separados por espacio; alternativos, referencia).</summary>
         private static IQueryable<V_CatalogoModel> AplicarFiltroEtiquetaCodigo(IQueryable<V_CatalogoModel> query, string etiqueta)
         {
             var e = etiqueta.ToUpper();
+            var uno = " " + e + " ";
             return query.Where(x => x.Codart.ToUpper() == e || x.Cod1.ToUpper() == e || x.Cod2.ToUpper() == e
-                || x.Referencia.ToUpper() == e || x.Codbar.ToUpper() == e || x.barras.ToUpper() == e
-                || x.barrasGtin.ToUpper() == e || x.barrasPropietario.ToUpper() == e);
+                || x.Referencia.ToUpper() == e || x.Codbar.ToUpper() == e || (" " + x.barras + " ").ToUpper().Contains(uno)
+                || (" " + x.barrasGtin + " ").ToUpper().Contains(uno) || (" " + x.barrasPropietario + " ").ToUpper().Contains(uno));
         }
 
         /// <summary>

@@ -70,13 +70,13 @@ public class VistasPostgresTests
             INSERT INTO marca (numero, nombre) VALUES (5, 'Burbuja');
             INSERT INTO modelo (numero, nombre, marca) VALUES (6, 'Lata', 5);
             INSERT INTO articulos (codigo, descri, subrub, tipmov, modelo, iva) VALUES ('A1', 'Gaseosa lata', 4, 0, 6, 21), ('B2', 'Agua', 4, 0, NULL, 21);
-            INSERT INTO modelobarras (id, codart, tipo, barras) VALUES (1, 'A1', 1, '779001'), (2, 'A1', 1, '779002');
+            INSERT INTO modelobarras (id, codart, tipo, barras, habilitado) VALUES (1, 'A1', 1, '779001', 'S'), (2, 'A1', 1, '779002', 'S');
             INSERT INTO stock (codart, numdep, cant) VALUES ('A1', 1, 10), ('A1', 2, 5);");
 
         var filas = await db.V_Catalogo.AsNoTracking().OrderBy(v => v.Codart).ToListAsync();
 
         // Una fila por artículo (el catálogo y la búsqueda pública la leen así) y ESTADO 'TRUE', el que la búsqueda por código deja.
-        Assert.Equal([("A1", "779001 779002", "A1 779001 779002"), ("B2", null, "B2")], filas.Select(f => (f.Codart, f.barras, f.barrasPropietario)));
+        Assert.Equal([("A1", "779001 779002", "A1 779001 779002"), ("B2", "", "B2")], filas.Select(f => (f.Codart, f.barras, f.barrasPropietario)));
         Assert.All(filas, f => Assert.Equal(("Bebidas", 3, "TRUE"), (f.Nomrub, (int)f.Rubro, f.Estado)));
         Assert.Equal(["Burbuja", null], filas.Select(f => f.Nommar));
         Assert.Equal(15m, filas[0].Stkcalc);
