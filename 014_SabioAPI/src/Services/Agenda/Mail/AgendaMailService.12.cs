@@ -43,9 +43,9 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
 
     private sealed partial record ConexionMail
     {
-        public AgendaOAuthTokens? Tokens { get; init; }
-        public bool Compartidos { get; init; }
-        public bool Google { get; init; }
+        public AgendaOAuthTokens? Tokens { get; init; } = Tokens;
+        public bool Compartidos { get; init; } = Compartidos;
+        public bool Google { get; init; } = Google;
     }
 
     /// <summary>
