@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
+using QuataTia.DTOs.CobrosPagos;
 using SabioAPI.Services;
 using SabioAPI.Services.CRM;
 using Contexto = SabioDbContext.SabioDbContext;
@@ -60,7 +61,8 @@ public class CrmCobrosSaldoTests : IClassFixture<CrmCobrosSaldoTests.Base>
     }
 
     private static CrmCobrosService Servicio() => new(new Fabrica(), new MercadoPagoConexiones(new Fabrica(), null!, null!, null!),
-        null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
+        null!, null!, null!, null!, null!, null!, null!, null!, new CrmFacturacion(null!, null!, ContabilidadAsientosTests.Doble<ICobrosPagosService>.Con(new()
+        { ["ObtenerComprobantesPendientesAsync"] = _ => Task.FromResult(new List<ComprobantePendienteAplicacionDTO>()) }), null!, null!), null!, null!, null!, null!, null!, null!);
 
     [Fact]
     public async Task Vencido_suma_facturas_vencidas_menos_cobros_vencidos()

@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Configuration;
 using Npgsql;
+using QuataTia.DTOs.CobrosPagos;
 using QuataTia.DTOs.Ibis;
 using SabioAPI.Services;
 using SabioAPI.Services.CRM;
@@ -81,7 +82,8 @@ public class SufridasSaldoVencidoIbisCuitTests
             INSERT INTO movcontables (asient, unineg, fecha, compro, nrocom, ctacte, forpag, total, numtit, moneda, fecven)
                 SELECT a, 1, CURRENT_DATE - 10, c, '0001-1', 1, 2, t, 1, 1, CURRENT_DATE - d FROM (VALUES (1, 'FAA', 1500, 5), (2, 'FAC', 500, 3), (3, 'REC', 300, 4), (4, 'PRS', 900, 4)) v(a, c, t, d);");
         var servicio = new CrmCobrosService(fabrica, new MercadoPagoConexiones(fabrica, null!, null!, null!),
-            null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
+            null!, null!, null!, null!, null!, null!, null!, null!, new CrmFacturacion(null!, null!, ContabilidadAsientosTests.Doble<ICobrosPagosService>.Con(new()
+            { ["ObtenerComprobantesPendientesAsync"] = _ => Task.FromResult(new List<ComprobantePendienteAplicacionDTO>()) }), null!, null!), null!, null!, null!, null!, null!, null!);
 
         Assert.Equal(1700m, (await servicio.SaldoAsync("demo", 1)).Vencido);
     }

@@ -641,6 +641,8 @@ public sealed class CrmCobrosService : ServiceErrorBase, ICrmCobrosService
             Nombre = cta.Nombre?.Trim() ?? $"Cuenta {cuenta}",
             Total = cta.Saldo ?? 0,
             Vencido = Math.Round(Math.Max(0, vencido), 2),
+            // The overdue invoices one by one, from the account's pending documents (CrmFacturacion).
+            Vencidos = (await _facturacion.SaldoAsync(cuenta, reglas)).Vencidos,
             PuedeCobrar = cobraConMercadoPago && conexion != null
                 && !string.IsNullOrWhiteSpace(reglas.ComprobanteRecibo)
                 && reglas.CuentaBancaria != null && reglas.Caja != null,
