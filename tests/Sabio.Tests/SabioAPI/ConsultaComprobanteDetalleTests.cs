@@ -7,7 +7,9 @@ using RalbeTia.Sdk.UseCases;
 using SabioAPI.Interfaces;
 using SabioAPI.RalbeTia.Tools;
 using SabioAPI.Services;
+using SabioAPI.Services.Afip;
 using SabioAPI.Services.Comprobantes;
+using SabioAPI.Services.Domain;
 using SabioDbContext;
 using Base = Sabio.Tests.SabioAPI.VistasComprobantesContablesTests;
 
@@ -54,5 +56,24 @@ public class ConsultaComprobanteDetalleTests
         Assert.False(r.IsError, r.ModelContent);
         Assert.StartsWith("## Circuito de FAA 000100000101A", r.ModelContent);
         Assert.Contains("- A002 Articulo A002", r.ModelContent);
+    }
+
+    [Fact]
+    public async Task El_historial_de_una_factura_trae_el_recibo_que_se_le_aplico()
+    {
+        var fabrica = await Base.BaseAsync("sabio_test_aplic_historial", @"
+            INSERT INTO asientos (numero, fecha, concep, asidep, deposi, respon, unineg, presup, compro) VALUES (9003, '2026-12-10', 'REC', 1, 1, 1, 1, 0, 'REC');
+            INSERT INTO movcontables (asient, unineg, fecha, fecven, compro, nrocom, ctacte, numtit, forpag, moneda, lispre, tasa, total) VALUES
+                (9003, 1, '2026-12-10', '2026-12-10', 'REC', '000100000050X', 1, 1, 1, 1, 1, 1, 500);
+            INSERT INTO detaplicaciones (origen, destin, monto) VALUES (9003, 9001, 500);");
+        var acciones = new ConsultaComprobantesAccionesService(fabrica, Base.Usuario, ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new()),
+            ContabilidadAsientosTests.Doble<IComprobantesBorradoCascadaService>.Con(new()), ContabilidadAsientosTests.Doble<IUseCaseEventLogService>.Con(new()),
+            ContabilidadAsientosTests.Doble<IReportesConDbContextService>.Con(new()), ContabilidadAsientosTests.Doble<ICaeWslspAjusteService>.Con(new()),
+            new TrazabilidadComprobantesService(fabrica, Base.Usuario), ContabilidadAsientosTests.Doble<IArchivoTemporalService>.Con(new()));
+
+        var historial = await acciones.ObtenerAplicacionesAsync(9001, "MOVCONTABLES", "test");
+
+        Assert.True(historial.Success, historial.Error);
+        Assert.Contains(historial.Pasos, p => p.Asient == 9003 && p.Compro == "REC" && p.Importe == 500m);
     }
 }
