@@ -26,6 +26,12 @@ public class ConsultaComprobanteDetalleTests
         ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new() { ["GetParametrosAsync"] = _ => Task.FromResult(new Dictionary<string, ParametrosModel>()) }),
         new PkSequenceService(), ContabilidadAsientosTests.Doble<IUseCaseEventLogService>.Con(new()), new CacheService(new MemoryCache(new MemoryCacheOptions())));
 
+    private static ConsultaComprobantesAccionesService Acciones(ISabioDbContextFactory fabrica) => new(fabrica, Base.Usuario,
+        ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new()), ContabilidadAsientosTests.Doble<IComprobantesBorradoCascadaService>.Con(new()),
+        ContabilidadAsientosTests.Doble<IUseCaseEventLogService>.Con(new()), ContabilidadAsientosTests.Doble<IReportesConDbContextService>.Con(new()),
+        ContabilidadAsientosTests.Doble<ICaeWslspAjusteService>.Con(new()), new TrazabilidadComprobantesService(fabrica, Base.Usuario),
+        ContabilidadAsientosTests.Doble<IArchivoTemporalService>.Con(new()));
+
     [Fact]
     public async Task El_detalle_de_una_fila_de_la_consulta_trae_su_cabecera_y_sus_renglones()
     {
@@ -66,14 +72,27 @@ public class ConsultaComprobanteDetalleTests
             INSERT INTO movcontables (asient, unineg, fecha, fecven, compro, nrocom, ctacte, numtit, forpag, moneda, lispre, tasa, total) VALUES
                 (9003, 1, '2026-12-10', '2026-12-10', 'REC', '000100000050X', 1, 1, 1, 1, 1, 1, 500);
             INSERT INTO detaplicaciones (origen, destin, monto) VALUES (9003, 9001, 500);");
-        var acciones = new ConsultaComprobantesAccionesService(fabrica, Base.Usuario, ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new()),
-            ContabilidadAsientosTests.Doble<IComprobantesBorradoCascadaService>.Con(new()), ContabilidadAsientosTests.Doble<IUseCaseEventLogService>.Con(new()),
-            ContabilidadAsientosTests.Doble<IReportesConDbContextService>.Con(new()), ContabilidadAsientosTests.Doble<ICaeWslspAjusteService>.Con(new()),
-            new TrazabilidadComprobantesService(fabrica, Base.Usuario), ContabilidadAsientosTests.Doble<IArchivoTemporalService>.Con(new()));
-
-        var historial = await acciones.ObtenerAplicacionesAsync(9001, "MOVCONTABLES", "test");
+        var historial = await Acciones(fabrica).ObtenerAplicacionesAsync(9001, "MOVCONTABLES", "test");
 
         Assert.True(historial.Success, historial.Error);
         Assert.Contains(historial.Pasos, p => p.Asient == 9003 && p.Compro == "REC" && p.Importe == 500m);
+    }
+
+    [Fact]
+    public async Task El_historial_de_un_pedido_trae_su_cabecera_y_los_comprobantes_que_lo_tomaron()
+    {
+        var fabrica = await Base.BaseAsync("sabio_test_movcomproc_pedido", @"
+            INSERT INTO movnocontables (numint, compro, nrocom, fecha, ctacte, respon, deposi, total) VALUES
+                (2, 'PED', '000100000002X', '2026-11-30', 1, 1, 1, 968), (3, 'REM', '000100000003X', '2026-12-01', 1, 1, 1, 363);
+            INSERT INTO detmovnoconart (numint, numero, cantid, codart, ctrcom, cencos) VALUES
+                (1, 2, 3, 'A001', 1, 1), (2, 2, 2, 'A002', 2, 1), (3, 3, 3, 'A001', 1, 1);
+            INSERT INTO detconxnoconxart (asient, reglon, numint) VALUES (9001, 1, 1), (9001, 2, 2);");
+
+        var historial = await Acciones(fabrica).ObtenerAplicacionesAsync(2, "MOVNOCONTABLES", "test");
+
+        Assert.True(historial.Success, historial.Error);
+        Assert.Contains(historial.Pasos, p => p.Tabla == "MOVCOMPROC" && p.EsConsultado && p.Compro == "PED" && p.Nombre == "Cliente Uno" && p.Total == 968m);
+        Assert.Contains(historial.Pasos, p => p.Asient == 9001 && p.Compro == "FAA");
+        Assert.Contains(historial.Pasos, p => p.Asient == 3 && p.Compro == "REM");
     }
 }
