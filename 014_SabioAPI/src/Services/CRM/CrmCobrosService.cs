@@ -641,8 +641,9 @@ public sealed class CrmCobrosService : ServiceErrorBase, ICrmCobrosService
             Nombre = cta.Nombre?.Trim() ?? $"Cuenta {cuenta}",
             Total = cta.Saldo ?? 0,
             Vencido = Math.Round(Math.Max(0, vencido), 2),
-            // The overdue invoices one by one, from the account's pending documents (CrmFacturacion).
-            Vencidos = (await _facturacion.SaldoAsync(cuenta, reglas)).Vencidos,
+            // The overdue invoices one by one, from the account's pending documents (CrmFacturacion),
+            // whose SQL is PostgreSQL's: a Firebird company's balance names none, as before.
+            Vencidos = dbContext.Database.IsNpgsql() ? (await _facturacion.SaldoAsync(cuenta, reglas)).Vencidos : [],
             PuedeCobrar = cobraConMercadoPago && conexion != null
                 && !string.IsNullOrWhiteSpace(reglas.ComprobanteRecibo)
                 && reglas.CuentaBancaria != null && reglas.Caja != null,

@@ -1,6 +1,6 @@
 // Stand-in for FirebirdSql.EntityFrameworkCore.Firebird (not served): string.Contains / StartsWith as Firebird's CONTAINING / STARTING WITH
 // (FbQuerySqlGenerator writes the two functions as those predicates), string.Substring as SUBSTRING(x FROM start + 1 [FOR length])
-// (Firebird counts from 1), and DateTime.AddDays (FbMemberTranslatorProvider).
+// (Firebird counts from 1), string.ToUpper as UPPER(x), and DateTime.AddDays (FbMemberTranslatorProvider).
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -30,6 +30,7 @@ namespace FirebirdSql.EntityFrameworkCore.Firebird.Query.Internal
             static readonly MethodInfo EmpiezaCon = typeof(string).GetMethod(nameof(string.StartsWith), new[] { typeof(string) });
             static readonly MethodInfo Desde = typeof(string).GetMethod(nameof(string.Substring), new[] { typeof(int) });
             static readonly MethodInfo DesdeLargo = typeof(string).GetMethod(nameof(string.Substring), new[] { typeof(int), typeof(int) });
+            static readonly MethodInfo Mayusculas = typeof(string).GetMethod(nameof(string.ToUpper), System.Type.EmptyTypes);
             readonly ISqlExpressionFactory _sql;
 
             public FbStringTranslator(ISqlExpressionFactory sql) => _sql = sql;
@@ -40,6 +41,10 @@ namespace FirebirdSql.EntityFrameworkCore.Firebird.Query.Internal
                 {
                     return _sql.Function(Substring, new[] { instance, _sql.Add(arguments[0], _sql.Constant(1)) }.Concat(arguments.Skip(1)),
                         nullable: true, argumentsPropagateNullability: arguments.Select(_ => true).Append(true), method.ReturnType, instance.TypeMapping);
+                }
+                if (method.Equals(Mayusculas) && instance != null)
+                {
+                    return _sql.Function("UPPER", new[] { instance }, nullable: true, argumentsPropagateNullability: new[] { true }, method.ReturnType, instance.TypeMapping);
                 }
                 string nombre = method.Equals(Contiene) ? Containing : method.Equals(EmpiezaCon) ? StartingWith : null;
                 if (nombre == null || instance == null)

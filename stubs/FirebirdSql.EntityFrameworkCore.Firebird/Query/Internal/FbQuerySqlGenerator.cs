@@ -1,6 +1,6 @@
 // Stand-in for FirebirdSql.EntityFrameworkCore.Firebird (not served): the SELECT generator; the relational one, whose OFFSET/FETCH Firebird 3 reads,
 // with FROM RDB$DATABASE for a SELECT without tables (Any/Exists), CONTAINING / STARTING WITH and SUBSTRING(x FROM start FOR length) for
-// FbMethodCallTranslatorProvider's functions and EXTRACT(part FROM x) for FbMemberTranslatorProvider's.
+// FbMethodCallTranslatorProvider's functions, EXTRACT(part FROM x) for FbMemberTranslatorProvider's and || for string concatenation.
 using FirebirdSql.EntityFrameworkCore.Firebird.Infrastructure.Internal;
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore.Query;
@@ -20,6 +20,10 @@ namespace FirebirdSql.EntityFrameworkCore.Firebird.Query.Internal
 
         // Firebird wants a FROM: SELECT CASE WHEN EXISTS (...) ... END FROM RDB$DATABASE.
         protected override void GeneratePseudoFromClause() => Sql.Append(" FROM RDB$DATABASE");
+
+        // Firebird joins strings with ||; + is arithmetic only (dialect 3).
+        protected override string GetOperator(SqlBinaryExpression binaria)
+            => binaria.OperatorType == ExpressionType.Add && binaria.Type == typeof(string) ? " || " : base.GetOperator(binaria);
 
         protected override Expression VisitSqlFunction(SqlFunctionExpression funcion)
         {
