@@ -65,6 +65,26 @@ public class ConsultaComprobanteDetalleTests
     }
 
     [Fact]
+    public async Task La_tool_flujo_comprobante_escribe_el_recorrido_de_una_factura_con_el_recibo_despues()
+    {
+        var fabrica = await Base.BaseAsync("sabio_test_recorrido_x", @"
+            INSERT INTO asientos (numero, fecha, concep, asidep, deposi, respon, unineg, presup, compro) VALUES (9003, '2026-12-10', 'REC', 1, 1, 1, 1, 0, 'REC');
+            INSERT INTO movcontables (asient, unineg, fecha, fecven, compro, nrocom, ctacte, numtit, forpag, moneda, lispre, tasa, total) VALUES
+                (9003, 1, '2026-12-10', '2026-12-10', 'REC', '000100000050X', 1, 1, 1, 1, 1, 1, 500);
+            INSERT INTO detaplicaciones (origen, destin, monto) VALUES (9003, 9001, 500);");
+        var tool = new FlujoComprobanteTool(Consulta(fabrica), ContabilidadAsientosTests.Doble<IConsultaComprobantesAccionesService>.Con(new()),
+            new TrazabilidadComprobantesService(fabrica, Base.Usuario),
+            ContabilidadAsientosTests.Doble<IUseCaseCatalog>.Con(new() { ["ListGrantedAsync"] = _ => Task.FromResult<IReadOnlyList<UseCaseEntry>>([]) }));
+
+        var r = await tool.ExecuteAsync(JsonDocument.Parse("""{"numero":"101","compro":"FAA"}""").RootElement,
+            new ToolExecutionContext(new AgentPrincipal("test", "usuario", "0") { Alcance = AgentDataScope.Empresa }, null!, new HashSet<string>()), default);
+
+        Assert.Contains("### Recorrido\n- [consultado] FAA 000100000101A", r.ModelContent);
+        Assert.Contains("- [después] REC 000100000050X", r.ModelContent);
+        Assert.Contains("- 9001 → 9003 (cobrado", r.ModelContent);
+    }
+
+    [Fact]
     public async Task El_historial_de_una_factura_trae_el_recibo_que_se_le_aplico()
     {
         var fabrica = await Base.BaseAsync("sabio_test_aplic_historial", @"

@@ -302,7 +302,7 @@ namespace SabioAPI.RalbeTia.Tools
             //
             // Pedido → remito → factura → cobro, en los dos sentidos: desde un eslabón
             // intermedio se ve también lo que lo antecede y lo que lo continúa.
-            if (cadena != null && cadena.Error == null)
+            if (cadena != null && string.IsNullOrEmpty(cadena.Error))
             {
                 sb.Append("\n### Recorrido\n");
 
