@@ -224,7 +224,7 @@ namespace SabioAPI.Services.Domain
                 response.Configuracion = configComprobante;
                 response.Cabecera = cabecera;
                 response.LineasArticulos = lineas;
-                response.Imagenes = await CargarImagenesNoConAsync(context, numint);
+                response.Imagenes = await ObtenerImagenesMovAsync(context, numint);
                 return response;
             }
             catch (Exception ex)
