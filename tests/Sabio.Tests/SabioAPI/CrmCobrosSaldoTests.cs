@@ -7,8 +7,8 @@ using Contexto = SabioDbContext.SabioDbContext;
 
 namespace Sabio.Tests.SabioAPI;
 
-// The CRM balance of an account on PostgreSQL (CrmCobrosService.SaldoAsync): the total is the account's
-// balance, the overdue part adds the overdue invoices and takes off the overdue collections of its
+// The CRM balance of an account on PostgreSQL (CrmCobrosService.SaldoAsync): the total is that of its pending
+// documents (CrmFacturacion; none in the stand-in here), not CUENTAS.SALDO; the overdue part adds the overdue invoices and takes off the overdue collections of its
 // movements (MOVCTAS by counterpart); without Mercado Pago the balance cannot be charged by link.
 public class CrmCobrosSaldoTests : IClassFixture<CrmCobrosSaldoTests.Base>
 {
@@ -69,7 +69,7 @@ public class CrmCobrosSaldoTests : IClassFixture<CrmCobrosSaldoTests.Base>
     {
         var saldo = await Servicio().SaldoAsync("test", 10);
 
-        Assert.Equal((10, "Almacén Sur", 1500m, 600m), (saldo.Cuenta, saldo.Nombre, saldo.Total, saldo.Vencido));
+        Assert.Equal((10, "Almacén Sur", 0m, 600m), (saldo.Cuenta, saldo.Nombre, saldo.Total, saldo.Vencido));
         Assert.False(saldo.PuedeCobrar);
     }
 

@@ -64,5 +64,7 @@ public class CrmCobrosVencidosTests
         var saldo = await servicio.SaldoAsync("demo", 7);
 
         Assert.Equal([("FAC 0001-00000001", 1210m), ("FAC 0001-00000002", 605m)], saldo.Vencidos.Select(v => (v.Comprobante, v.Saldo)));
+        // El total, de los mismos pendientes (vencidos y por vencer), no de CUENTAS.SALDO, que nada escribe.
+        Assert.Equal(2115m, saldo.Total);
     }
 }

@@ -634,16 +634,17 @@ public sealed class CrmCobrosService : ServiceErrorBase, ICrmCobrosService
         CrmCobrosReglasDTO reglas = await _conexiones.LeerReglasAsync(alias, ct);
         bool cobraConMercadoPago = await CobraConMercadoPagoAsync(alias, ct);
         MercadoPagoConexion? conexion = await _conexiones.VigenteAsync(alias, ct);
+        // The total and the overdue invoices one by one, from the account's pending documents (CrmFacturacion),
+        // whose SQL is PostgreSQL's: a Firebird company's balance keeps CUENTAS.SALDO and names none, as before.
+        CrmSaldoCuentaDTO? pendientes = dbContext.Database.IsNpgsql() ? await _facturacion.SaldoAsync(cuenta, reglas) : null;
 
         return new CrmSaldoCuentaDTO
         {
             Cuenta = cuenta,
             Nombre = cta.Nombre?.Trim() ?? $"Cuenta {cuenta}",
-            Total = cta.Saldo ?? 0,
+            Total = pendientes?.Total ?? cta.Saldo ?? 0,
             Vencido = Math.Round(Math.Max(0, vencido), 2),
-            // The overdue invoices one by one, from the account's pending documents (CrmFacturacion),
-            // whose SQL is PostgreSQL's: a Firebird company's balance names none, as before.
-            Vencidos = dbContext.Database.IsNpgsql() ? (await _facturacion.SaldoAsync(cuenta, reglas)).Vencidos : [],
+            Vencidos = pendientes?.Vencidos ?? [],
             PuedeCobrar = cobraConMercadoPago && conexion != null
                 && !string.IsNullOrWhiteSpace(reglas.ComprobanteRecibo)
                 && reglas.CuentaBancaria != null && reglas.Caja != null,
