@@ -49,7 +49,8 @@ public class CrmCobrosVencidosTests
                 INSERT INTO movcontables (asient, unineg, fecha, compro, nrocom, ctacte, forpag, total, moneda, numtit, tasa, fecven) VALUES
                     (1, 1, CURRENT_DATE - 40, 'FAC', '0001-00000001', 7, 2, 1210, 1, 7, 1, CURRENT_DATE - 10),
                     (2, 1, CURRENT_DATE - 20, 'FAC', '0001-00000002', 7, 2, 605, 1, 7, 1, CURRENT_DATE - 5),
-                    (3, 1, CURRENT_DATE - 1, 'FAC', '0001-00000003', 7, 2, 300, 1, 7, 1, CURRENT_DATE + 10);", cn).ExecuteNonQueryAsync();
+                    (3, 1, CURRENT_DATE - 1, 'FAC', '0001-00000003', 7, 2, 300, 1, 7, 1, CURRENT_DATE + 10),
+                    (4, 1, CURRENT_DATE - 1, 'REC', '0001-00000001', 7, 2, 200, 1, 7, 1, CURRENT_DATE - 1);", cn).ExecuteNonQueryAsync();
         }
         var alias = new HttpContextAccessor
         {
@@ -64,7 +65,7 @@ public class CrmCobrosVencidosTests
         var saldo = await servicio.SaldoAsync("demo", 7);
 
         Assert.Equal([("FAC 0001-00000001", 1210m), ("FAC 0001-00000002", 605m)], saldo.Vencidos.Select(v => (v.Comprobante, v.Saldo)));
-        // El total, de los mismos pendientes (vencidos y por vencer), no de CUENTAS.SALDO, que nada escribe.
-        Assert.Equal(2115m, saldo.Total);
+        // El total, de los mismos pendientes (vencidos y por vencer, menos el recibo a cuenta), no de CUENTAS.SALDO.
+        Assert.Equal(1915m, saldo.Total);
     }
 }
