@@ -1,13 +1,13 @@
 -- "Gralasien": los comprobantes de cada cuenta (MOVCONTABLES) como los lee CobrosPagosService (comprobantes pendientes
 -- de aplicar), con los nombres entre comillas de su SQL: la cuenta, el asiento, la fecha, el signo de su tipo
--- (COMPROBANTES) y el TOTAL (sin signo: el saldo que leen CrmFacturacion y ConciliacionIAService lo toma de SIGNO); CODIGO (el código que lo aplica) va en NULL en este
--- renglón. ESTADO es validado (1), más baja (4) si el comprobante está anulado. DESFIN es el día en que quedó aplicado del todo (la fecha del último comprobante que
--- lo aplicó, DETAPLICACIONES); mientras tiene saldo, 0001-01-01 (DateTime.MinValue, que Npgsql escribe y lee como
--- '-infinity').
+-- (COMPROBANTES) y el TOTAL, sin signo (CrmFacturacion y ConciliacionIAService toman el sentido de SIGNO); CODIGO
+-- (el código que lo aplica) va en NULL en este renglón. ESTADO es validado (1), más baja (4) si el comprobante está
+-- anulado. DESFIN es el día en que quedó aplicado del todo (la fecha del último comprobante que lo aplicó,
+-- DETAPLICACIONES); mientras tiene saldo, 0001-01-01 (DateTime.MinValue, que Npgsql escribe y lee como '-infinity').
 -- Además, un renglón por cada código que puede aplicarlo (CODIGO): los cobros y pagos (TIPO 4 y 5) que arman grilla de
 -- aplicaciones (APLICA <> 2), de signo contrario al suyo (o del mismo, si es un cobro o pago a cuenta: de tipo 4 o 5 y
--- sin aplicar nada, el crédito que CrmFacturacion resta del saldo) y del tipo de cuenta de la cuenta (TIPCUE: el suyo, todas -1,
--- deudoras -2, acreedoras -3). Esos renglones no son comprobantes: ESTADO 0 (ni validado ni facturado, así la
+-- sin aplicar nada, el crédito que CrmFacturacion resta del saldo) y del tipo de cuenta de la cuenta (TIPCUE: el suyo,
+-- todas -1, deudoras -2, acreedoras -3). Esos renglones no son comprobantes: ESTADO 0 (ni validado ni facturado, así la
 -- consulta no los lista) o cancelado (8) si el comprobante está anulado.
 CREATE OR REPLACE VIEW "Gralasien" AS
 WITH g AS (

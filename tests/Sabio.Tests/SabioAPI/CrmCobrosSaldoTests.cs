@@ -8,8 +8,9 @@ using Contexto = SabioDbContext.SabioDbContext;
 namespace Sabio.Tests.SabioAPI;
 
 // The CRM balance of an account on PostgreSQL (CrmCobrosService.SaldoAsync): the total is that of its pending
-// documents (CrmFacturacion; none in the stand-in here), not CUENTAS.SALDO; the overdue part adds the overdue invoices and takes off the overdue collections of its
-// movements (MOVCTAS by counterpart); without Mercado Pago the balance cannot be charged by link.
+// documents (CrmFacturacion; none in the stand-in here), not CUENTAS.SALDO; the overdue part adds the overdue
+// invoices and takes off the overdue collections of its movements (MOVCTAS by counterpart); without Mercado Pago
+// the balance cannot be charged by link.
 public class CrmCobrosSaldoTests : IClassFixture<CrmCobrosSaldoTests.Base>
 {
     public sealed class Base
