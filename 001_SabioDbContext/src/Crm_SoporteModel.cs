@@ -46,7 +46,7 @@ namespace SabioDbContext
         [Display(Name = "Cuenta"), Column("CUENTA")]
         [Descripcion("Cuenta del CRM resuelta por el CUIT o vinculada a mano.")]
         [Comunes.Models.IsForeignKey(Tabla = "CUENTAS", Campo = "NUMINT")]
-        public int Cuenta { get; set; }
+        public int? Cuenta { get; set; }
         /// <summary>
         /// sucursal del cliente de la que el equipo es invitado; se toma del equipo de Sabio si esta vinculado, o se elige en el portal
         /// </summary>

@@ -156,6 +156,21 @@ public class UsuarioActivoMcpVozCrmSuscripcionTests : IClassFixture<UsuarioActiv
         Assert.Equal("Suscripción NO Valida", (await servicio.ValidarSuscripcionAsync(Pedido(2))).EstadoSuscripcion);
     }
 
+    [Fact]
+    public async Task El_directorio_de_soporte_lista_tambien_la_PC_que_quedo_sin_cuenta()
+    {
+        await using (var db = Base.Nuevo())
+        {
+            await db.Database.ExecuteSqlRawAsync(@"INSERT INTO crm_soporte (rustid, nombre, cuit, cuenta, estado) VALUES
+                ('123456789', 'Caja 1', '30-70000001-1', 1, 0), ('987654321', 'Caja vieja', '30-70000001-1', NULL, 0)");
+        }
+
+        var lista = await new SoporteRemotoService(new Fabrica(), Usuario(1), Doble.Doble<IConfiguracionEmpresasService>.Con(new()))
+            .ListarAsync(null, null, false);
+
+        Assert.Equal([("123456789", 1), ("987654321", 0)], lista.Select(s => (s.RustDeskId, s.Cuenta)).OrderBy(s => s.RustDeskId));
+    }
+
     /// <summary>Responde como ElevenLabs y guarda el pedido que le llegó.</summary>
     private sealed class Proveedor : HttpMessageHandler
     {
