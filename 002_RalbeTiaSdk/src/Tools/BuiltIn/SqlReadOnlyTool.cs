@@ -141,6 +141,13 @@ public sealed class SqlReadOnlyTool : IAgentTool
                 });
         }
 
+        // Un alias o una expresión cambian el nombre de la columna del resultado, así que sin el permiso también se mira el texto de la consulta:
+        // una columna de costo que no llega con su propio nombre no se puede tapar.
+        if (!context.GrantedCapabilities.Contains("agent.datos.costos")
+            && ColumnasDeCosto(Regex.Matches(Regex.Replace(sql, "'[^']*'", " "), @"[A-Za-z_$][\w$]*").Select(m => m.Value)
+                .Where(t => !result.Columns.Any(c => string.Equals(c.Trim(), t, StringComparison.OrdinalIgnoreCase))).ToList()).Count > 0)
+            return ToolResult.Error("Este usuario no tiene el permiso de ver costos y rentabilidad, y la consulta usa una columna de costo. No la estimes ni la reconstruyas por otro camino: decile que ese dato necesita un permiso que no tiene.");
+
         // El usuario sin el permiso de costos no puede recibir el dato: el filtro va acá, en la tool, que conoce al principal; no se confía en que el modelo se aguante de pedirlo.
         var costColumns = context.GrantedCapabilities.Contains("agent.datos.costos") ? new List<int>() : ColumnasDeCosto(result.Columns);
         var resultData = new Dictionary<string, object?>
