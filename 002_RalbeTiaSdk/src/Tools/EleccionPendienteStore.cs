@@ -83,7 +83,7 @@ public sealed class EleccionPendienteStore : IEleccionPendiente
         {
             // The question is removed on every exit path, whether answered, timed out or
             // cancelled. A late answer then finds no entry and Responder returns false.
-            _abiertas.TryRemove(id, out _);
+            _abiertas.TryRemove(new KeyValuePair<string, Pendiente>(id, pendiente));
         }
     }
 
@@ -123,24 +123,33 @@ public sealed class EleccionPendienteStore : IEleccionPendiente
             return false;
         }
 
-        // Se deja hecho antes de despertar a nadie, para que cuando el turno siga y la recoja ya
-        // esté.
-        _resueltas[id] = new Resuelta(
-            pendiente.Sesion,
-            pendiente.Usuario,
-            elegidas,
-            DateTimeOffset.UtcNow);
-
-        // The task completes only once. If an earlier answer, text or choice, got there first,
-        // this call loses.
-        if (pendiente.Listo.TrySetResult(new RespuestaEleccion(elegidas)))
+        lock (pendiente)
         {
-            return true;
-        }
+            if (pendiente.Listo.Task.IsCompleted)
+            {
+                return false;
+            }
 
-        // La pregunta ya tenía respuesta, así que esta no se guarda.
-        _resueltas.TryRemove(id, out _);
-        return false;
+            // Se deja hecho antes de despertar a nadie, para que cuando el turno siga y la recoja ya
+            // esté.
+            var resuelta = new Resuelta(
+                pendiente.Sesion,
+                pendiente.Usuario,
+                elegidas,
+                DateTimeOffset.UtcNow);
+            _resueltas[id] = resuelta;
+
+            // The task completes only once. If an earlier answer, text or choice, got there first,
+            // this call loses.
+            if (pendiente.Listo.TrySetResult(new RespuestaEleccion(elegidas)))
+            {
+                return true;
+            }
+
+            // La pregunta ya tenía respuesta, así que esta no se guarda.
+            _resueltas.TryRemove(new KeyValuePair<string, Resuelta>(id, resuelta));
+            return false;
+        }
     }
 
     /// <inheritdoc />
