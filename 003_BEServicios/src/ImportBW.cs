@@ -497,6 +497,7 @@ namespace BE_Servicios
 					{
 						if (!archTransacHelper.CrearLogArchivo(idArchivoTransac, FuncionesComunes.EEstadosArchivoTransac.ErrorDeDescarga, msg))
 							WriteServiceLog(archLogImport_, msg + @"\r\n");
+						continue;
 					};
 
 					// The remote file is deleted before the local copy is read, so this voucher's
@@ -608,7 +609,7 @@ namespace BE_Servicios
 						// name ends in .XML are taken. Everything from BRFACT onward is the file
 						// name.
 						int posArchivo = archivo.ToUpper().IndexOf("BRFACT");
-						if (posArchivo > 0 & archivo.Substring(posArchivo).ToUpper().EndsWith(".XML"))
+						if (posArchivo > 0 && archivo.Substring(posArchivo).ToUpper().EndsWith(".XML"))
 						{
 							Array.Resize(ref archivosXML, cantArchivosXML + 1);
 							archivosXML[cantArchivosXML] = archivo.Substring(posArchivo);
@@ -887,7 +888,7 @@ namespace BE_Servicios
 							// minus the discount, rounded to 2 decimals, and IVA is that rounded
 							// net times the rate. For example, 1000 with 10% discount at 21% gives
 							// NETO 900.00 and IVA 189.00.
-							string sqlRecalcularIva = @"SELECT AC.ALICUOTA AS ALICUOTA, Round(Sum(DC.PREUNI * (DC.CANTID+DC.PRESEN))-(Sum(DC.PREUNI * (DC.CANTID+DC.PRESEN)) * DC.DESCUE / 100), 2) AS NETO,  
+							string sqlRecalcularIva = @"SELECT AC.ALICUOTA AS ALICUOTA, Round(Sum(DC.PREUNI * (DC.CANTID+DC.PRESEN)) * DC.DESCUE / 100, 2) AS DESCUE, Round(Sum(DC.PREUNI * (DC.CANTID+DC.PRESEN))-(Sum(DC.PREUNI * (DC.CANTID+DC.PRESEN)) * DC.DESCUE / 100), 2) AS NETO,  
 													Round(Round(Sum(DC.PREUNI * (DC.CANTID+DC.PRESEN))-(Sum(DC.PREUNI * (DC.CANTID+DC.PRESEN)) * DC.DESCUE / 100), 2) * AC.ALICUOTA / 100, 2) AS IVA
 													FROM DETMOVNOCONART Dc 
                                                     LEFT OUTER JOIN ARTICULOS Art ON Art.CODIGO = DC.CODART 
@@ -932,8 +933,8 @@ namespace BE_Servicios
 										encMov.IVA2_ = Comunes.FuncionesComunes.NNDecimal(fila["IVA"]);
 										encMov.NETO2_ = Comunes.FuncionesComunes.NNDecimal(fila["NETO"]);
 									}
-									// The query does not return a DESCUE column, yet NNDecimal is
-									// applied to fila["DESCUE"] here.
+									// The discount amount of each taxed group is added to the
+									// header discount here.
 									encMov.DESCUE_ = encMov.DESCUE_ + Comunes.FuncionesComunes.NNDecimal(fila["DESCUE"]);
 									nroAlic = nroAlic + 1;
 								}
@@ -1177,7 +1178,7 @@ namespace BE_Servicios
 
 											if (!encMov.Agregar(true, ref msg))
 											{
-												WriteServiceLog(archLogImport_, $"No se pudo agregar Encabezado: {encMov.COMPRO_}/{encMov.NROCOM_}" + msg + "\r\n");
+												throw new Exception($"No se pudo agregar Encabezado: {encMov.COMPRO_}/{encMov.NROCOM_} " + msg);
 											}
 											else
 											{
@@ -1262,9 +1263,9 @@ namespace BE_Servicios
 
 												if (encMov.Validar())
 												{
-													// The ALICUOTA column here is the article's IVA
-													// code, not the rate that the IVA calculation uses.
-													var nodoPie = @"SELECT IVA AS ALICUOTA, 
+													// The ALICUOTA column here is the rate from
+													// ALICUOTAS, the same one the IVA calculation uses.
+													var nodoPie = @"SELECT AC.ALICUOTA AS ALICUOTA, Round(Sum(DC.PREUNI * (DC.CANTID+DC.PRESEN)) * DC.DESCUE / 100, 2) AS DESCUE, 
 														Round(Sum(DC.PREUNI * (DC.CANTID+DC.PRESEN))-(Sum(DC.PREUNI * (DC.CANTID+DC.PRESEN)) * DC.DESCUE / 100), 2) AS NETO,  
 														Round(Round(Sum(DC.PREUNI * (DC.CANTID+DC.PRESEN))-(Sum(DC.PREUNI * (DC.CANTID+DC.PRESEN)) * DC.DESCUE / 100), 2) * AC.ALICUOTA / 100, 2) AS IVA
 														FROM DETMOVNOCONART Dc 
@@ -1655,7 +1656,8 @@ namespace BE_Servicios
 									SIND_GUIDARTICULOS_XITEM guidArt = new SIND_GUIDARTICULOS_XITEM(ent);
 									SIND_GUIDARTICULOS_XITEM guidArtGUID = new SIND_GUIDARTICULOS_XITEM(ent);
 
-									datosMailGUID.Cuerpo = @"";
+									if (datosMailGUID != null)
+										datosMailGUID.Cuerpo = @"";
 
 									try
 									{
@@ -1679,7 +1681,8 @@ namespace BE_Servicios
 											if (guidArtGUIDValido &&
 												(guidArtGUID.GUID_ != guidArt.GUID_ || guidArtGUID.CODART_ != guidArt.CODART_))
 											{
-												datosMailGUID.Cuerpo = datosMailGUID.Cuerpo + guidArtGUID.CODART_;
+												if (datosMailGUID != null)
+													datosMailGUID.Cuerpo = datosMailGUID.Cuerpo + guidArtGUID.CODART_;
 												if (guidArtGUID.Eliminar())
 												{
 													guidArtGUIDValido = false;
@@ -1910,10 +1913,7 @@ namespace BE_Servicios
 																	}
 																	else
 																	{
-																		cantImportadosMod = cantImportadosMod + 1;
-																		descripRtaMail += "Se actualizó, Articulo: " + lisArt.CODART_ + " - Lista: " + lisPrecio.DESCRI_
-																						+ " - Precio: " + lisArt.PRECIO_
-																						+ " - Fecha: " + fechaNrocomD3 + "\r\n";
+																		WriteServiceLog(archLogImport_, $"No se pudo insertar precio, Articulo: {lisArt.CODART_} - Lista: {lisPrecio.DESCRI_}: {msg}\r\n");
 																	}
 																}
 															}
