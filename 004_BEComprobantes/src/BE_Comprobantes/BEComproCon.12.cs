@@ -688,6 +688,7 @@ namespace BE_Comprobantes
                             {
                                 arrayRet[i]["PARAM"] = Tit.NUMINT_;
                                 sFormula = FormatQuery(sFormula, true, ref valor).Replace("#", "?");
+                                arrayRet[i]["NUMINT_HABITUAL"] = valor;
                             }
                             else
                             {
