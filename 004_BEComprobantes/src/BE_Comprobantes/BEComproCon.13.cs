@@ -624,7 +624,7 @@ namespace BE_Comprobantes
                                 // entry table.
                                 var str = new System.Net.Http.StringContent(estructuradata.Replace("#VALUE", json),
                                                                  System.Text.Encoding.UTF8, "application/json");
-                                System.Net.Http.HttpResponseMessage res = await cli.PostAsync("/json", str);
+                                System.Net.Http.HttpResponseMessage res = await cli.PostAsync(url + "/json", str);
                                 if (res.IsSuccessStatusCode)
                                 {
                                     // The voucher upload runs only after the JSON post succeeds.
