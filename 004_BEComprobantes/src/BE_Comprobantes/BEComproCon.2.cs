@@ -812,10 +812,10 @@ namespace BE_Comprobantes
             // The liquidation date is the local machine time, not the server date used for rates.
             r[fec] = FuncionesComunes.NNDateTime(System.DateTime.Now);
             string pTasa = TASA;
-            // The default rate is written to TASAMON, but the rate lookup and the PESOS
-            // calculation below use TASA. If the currency is local, PESOS reads whatever TASA
-            // already holds.
+            // The default rate of 1 is written to TASAMON and TASA. The rate lookup and the PESOS
+            // calculation below use TASA, so a local currency keeps the rate of 1.
             r[TASAMON] = 1;
+            r[pTasa] = 1;
             string nMoneda = MONEDA_;
             r[nMoneda] = 1;
             var banco = new CUEBANCOS(EN)
