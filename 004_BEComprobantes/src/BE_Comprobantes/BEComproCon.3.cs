@@ -96,10 +96,10 @@ namespace BE_Comprobantes
                         if (FuncionesComunes.NNString(r[Cons.RetCod]) == FuncionesComunes.NNString(rDet[Cons.RetCod]))
                         {
                             encontre = true;
-                            rDet[Cons.IMPORT] = null;
+                            rDet[Cons.IMPORT] = DBNull.Value;
                             rDet[Cons.MONIMPORT] = DBNull.Value;
                             rDet[Cons.MONTASA] = 0;
-                            rDet[Cons.FECRET] = null;
+                            rDet[Cons.FECRET] = DBNull.Value;
                         }
                     }
                     // A detail row is created only for codes that had none; existing rows are
@@ -666,7 +666,7 @@ namespace BE_Comprobantes
                     Cab.DEDNET_ += InfoPerIBRVtasNeto;
                     // The rate is recovered from the totals. For example, 30 of perception over a
                     // net of 1000 gives 3.
-                    Cab.DEDALI_ = Math.Round((Cab.RETDGR_ / Cab.DEDNET_) * 100, 2);
+                    Cab.DEDALI_ = Cab.DEDNET_ == 0 ? 0 : Math.Round((Cab.RETDGR_ / Cab.DEDNET_) * 100, 2);
                 }
 
                 InfoPerMunVtas = 0;
@@ -680,7 +680,7 @@ namespace BE_Comprobantes
                     }
                     Cab.RETGAN_ += InfoPerMunVtas;
                     Cab.DEDNE2_ += InfoPerMunVtasNeto;
-                    Cab.DEDAL2_ = Math.Round((Cab.RETGAN_ / Cab.DEDNE2_) * 100, 2);
+                    Cab.DEDAL2_ = Cab.DEDNE2_ == 0 ? 0 : Math.Round((Cab.RETGAN_ / Cab.DEDNE2_) * 100, 2);
                 }
             }
             //Remitos / Sin NETO
