@@ -361,7 +361,7 @@ namespace BE_Comprobantes
             {
                 // AND binds more tightly than OR here, so the automatic-list filter and the
                 // budget-type limit apply only to the "0 = idCat" branch.
-                LIS.Consultar(dtGet, " WHERE LIST_CATGRAL = " + idCat.ToString() + " OR 0 = " + idCat.ToString() + " AND LIST_AUTOMATICO = 1 " + LimiteTipoPTO + " ORDER BY " + OrdenListas);
+                LIS.Consultar(dtGet, " WHERE LIST_CATGRAL = " + idCat.ToString() + " OR 0 = " + idCat.ToString() + " AND LIST_AUTOMATICO = 1 " + LimiteTipoPTO + (string.IsNullOrWhiteSpace(OrdenListas) ? "" : " ORDER BY " + OrdenListas));
             } else
             {
                 LIS.Consultar(dtGet, " WHERE (LIST_CATGRAL = " + idCat.ToString() + ")" + LimiteTipoPTO);
@@ -380,7 +380,7 @@ namespace BE_Comprobantes
             if (SoloSubePrecio)
             {
                 toRet.SQLWhereFijo = " WHERE LIST_CATGRAL = " + idCat.ToString() + " OR 0 = " + idCat.ToString() + " AND LIST_AUTOMATICO = 1 ";
-                toRet.SQLOrden = " ORDER BY " + OrdenListas;
+                toRet.SQLOrden = OrdenListas;
             }
             else
             {
