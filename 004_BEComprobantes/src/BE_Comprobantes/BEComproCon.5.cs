@@ -838,7 +838,7 @@ namespace BE_Comprobantes
         /// </summary>
         public bool YaExiste()
         {
-            if (string.IsNullOrEmpty(Codigo) || string.IsNullOrEmpty(NroComGraba))
+            if (string.IsNullOrEmpty(Codigo) || string.IsNullOrEmpty(NroComGraba) || (EsCompras && Cab.CTACTE_ == 0))
             {
                 return false;
             }
