@@ -517,9 +517,9 @@ namespace BE_Comprobantes
                         foreach (DataRow dr in DtApli().Rows)
                         {
                             // An application row is rejected when both of its amounts are non-zero
-                            // and the current balance of the applied document differs from the
-                            // destination amount. Equality is required here, not just coverage.
-                            if ((FuncionesComunes.NNDecimal(dr[Varios.IMPORT]) != 0) && (FuncionesComunes.NNDecimal(dr[Varios.CL_IMPDESTINO]) != 0) && (Saldo(FuncionesComunes.NNInt32(dr[Varios.NUMINT])) != FuncionesComunes.NNDecimal(dr[Varios.CL_IMPDESTINO])))
+                            // and the current balance of the applied document is lower than the
+                            // destination amount. Coverage is enough here, not equality.
+                            if ((FuncionesComunes.NNDecimal(dr[Varios.IMPORT]) != 0) && (FuncionesComunes.NNDecimal(dr[Varios.CL_IMPDESTINO]) != 0) && (Saldo(FuncionesComunes.NNInt32(dr[Varios.NUMINT])) < FuncionesComunes.NNDecimal(dr[Varios.CL_IMPDESTINO])))
                             {
                                 strErr = "El comprobante a imputar " + FuncionesComunes.NNString(dr[Varios.COMPROR]) + " tiene un saldo menor a lo que se quiere cancelar";
                                 return false;
