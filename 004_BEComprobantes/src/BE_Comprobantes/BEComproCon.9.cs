@@ -233,9 +233,9 @@ namespace BE_Comprobantes
             try
             {
                 DataTable dt = CrearColumnasDtAfip();
-                // Only five rows of the receipt-type table are read, so types beyond those five
-                // never match and their rows keep COM_CODIGO, ASICTACTE and YAEXISTE empty.
-                DataTable dtTipoCom = EN.Query(@"SELECT TOP 5 COM_COD,COM_GRMVAFIP
+                // The whole receipt-type table is read; rows whose type does not match keep
+                // COM_CODIGO, ASICTACTE and YAEXISTE empty.
+                DataTable dtTipoCom = EN.Query(@"SELECT COM_COD,COM_GRMVAFIP,COM_LETRA
                                            FROM SC_COMPRO_DEF");
                 LlenarDtDesdeCsv(filePath, dt);
 
@@ -282,7 +282,7 @@ namespace BE_Comprobantes
                 row["FECVTO"] = row["FCT_FECHA"];
                 // Extraer el tipo y la letra del código
                 row["COM_CODIGO"] = tipoCom["COM_COD"].ToString();
-                // This reads COM_LETRA from a row selected only with COM_COD and COM_GRMVAFIP.
+                // This reads COM_LETRA from a row selected with COM_COD, COM_GRMVAFIP and COM_LETRA.
                 row["COM_LETRA"] = tipoCom["COM_LETRA"].ToString();
 
                 // Convertir el UMO a cuenta contable
@@ -581,9 +581,9 @@ namespace BE_Comprobantes
                     EN.AddParameter("FCT_MONID", NNString(row["FCT_MONID"]));
                     int idMoneda = EN.DB.GetNumber("BuscarMoneda");
                     objBEComproComEncOld.Cab.MONEDA_ = NNInt16(idMoneda);
-                    // The exchange rate is truncated to a 16-bit integer here, so fractional rates
-                    // lose their decimals.
-                    objBEComproComEncOld.Cab.TASA_ = NNInt16(row["FCT_TCAMB"]);
+                    // The exchange rate is kept as a decimal, so fractional rates keep their
+                    // decimals.
+                    objBEComproComEncOld.Cab.TASA_ = NNDecimal(row["FCT_TCAMB"]);
                     // Obtengo datos de parámetros de la bd
                     if (!EN.PH.Setear("IMP-CA-FD")) throw new Exception("Parámetro no encontrado ('IMP-CA-FD') ");
                     // TEXTO2_ must hold at least two comma-separated codes; the first is the
