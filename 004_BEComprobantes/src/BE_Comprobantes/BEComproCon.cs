@@ -586,7 +586,7 @@ namespace BE_Comprobantes
             {
                 return;
             }
-            string select = "SELECT DESC_, IV_ FROM DTOS WHERE DIAS <= @DIAS AND (DIAS >= @DIAS1 OR DIAS1 >= @DIAS1) AND NUMINT = @numint AND CODIGO = @CODIGO AND @TIPO = TIPO_";
+            string select = "SELECT DESC_, IV_, APLICA_ FROM DTOS WHERE DIAS <= @DIAS AND (DIAS >= @DIAS1 OR DIAS1 >= @DIAS1) AND NUMINT = @numint AND CODIGO = @CODIGO AND @TIPO = TIPO_";
             EN.DB.AddParameter("@DIAS", dias);
             EN.DB.AddParameter("@DIAS1", diasVencido);
             EN.DB.AddParameter("@numint", ctacte);
