@@ -1082,7 +1082,7 @@ namespace BE_Comprobantes
                 r[ConstantesDB.SUBTOT] = NNDecimal(r[ConstantesDB.PARTECASA]);
             if (MuestraRentabilidad)
             {
-                decimal costo = Math.Round(Math.Round(NNDecimal(r[ConstantesDB.SUBTOT]), 6) * cant, 2);
+                decimal costo = Math.Round(Math.Round(NNDecimal(r["PRECIOSINDTO"]), 6) * cant, 2);
                 // A zero cost would mean dividing by zero, so the profitability column is left
                 // blank instead.
                 if (costo == 0)
@@ -1141,7 +1141,7 @@ namespace BE_Comprobantes
             return null;
         }
         /// <summary>
-        /// Profitability in percent is (cost / net − 1) × 100, using PRECIOSINDTO as the cost and
+        /// Profitability in percent is (net / cost − 1) × 100, using PRECIOSINDTO as the cost and
         /// applying the header discount. Lines with no quantity, price or article are skipped. A
         /// zero total on either side leaves 0.
         /// </summary>
@@ -1168,7 +1168,7 @@ namespace BE_Comprobantes
                 }
                 if (netoTot != 0 && costoTot != 0)
                 {
-                    Rentabilidad = Math.Round(((costoTot / netoTot) - 1) * 100, 2);
+                    Rentabilidad = Math.Round(((netoTot / costoTot) - 1) * 100, 2);
                 }
                 else
                 {
@@ -1977,8 +1977,8 @@ namespace BE_Comprobantes
             return ModificarAplicado(ref strErr, null);
         }
         /// <summary>
-        /// Only header-level data is updated. The lines are not touched. Log is read without a
-        /// check, so it must not be null.
+        /// Only header-level data is updated. The lines are not touched. When Log is null, no
+        /// log entry is written.
         /// </summary>
         public bool ModificarAplicado(ref string strErr, LOGS Log)
         {
@@ -2004,7 +2004,8 @@ namespace BE_Comprobantes
                 }
                 this.GrabarDomicilioCuenta(ref strErr);
                 this.GrabarObra(ref strErr);
-                EN.GrabarLog(Log.CASOUS_, Log.OBSERV_, Log.PKNUME_, Log.PKTEXT_);
+                if (Log != null)
+                    EN.GrabarLog(Log.CASOUS_, Log.OBSERV_, Log.PKNUME_, Log.PKTEXT_);
                 EN.DB.FinTransaccion();
                 return true;
             }
@@ -2748,7 +2749,7 @@ namespace BE_Comprobantes
                             }
                             if (NNInt16(dr[ConstantesDB.LISPRE]) == 0) // Me aseguro que tenga una lista valida
                             {
-                                dr[ConstantesDB.PRECIOINI] = Cab.LISPRE_;
+                                dr[ConstantesDB.LISPRE] = Cab.LISPRE_;
                             }
                             if (NNInt16(dr[ConstantesDB.LISPRE]) == 0) // Me aseguro que tenga una lista valida
                             {
