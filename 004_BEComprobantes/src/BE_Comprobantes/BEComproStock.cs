@@ -386,7 +386,7 @@ namespace BE_Comprobantes
                         talonario.dt = this.ConsultarTalonarios(MovArticulos.COMPRO_, FuncionesComunes.Right(MovArticulos.NROCOM_, 1), Comunes.FuncionesComunes.NNInt32(FuncionesComunes.Left(MovArticulos.NROCOM_, 4)), 0);
                         if (talonario.dt.Rows.Count > 0)
                         {
-                            sQuery = "SELECT GEN_ID ( GN_" + Comunes.FuncionesComunes.NNString(talonario.dt.Rows[0]["COMPRO_"]);
+                            sQuery = "GN_" + Comunes.FuncionesComunes.NNString(talonario.dt.Rows[0]["COMPRO_"]);
                             if (EN.DB.Gen_ID(sQuery, 1) <= 0)
                             {
                                 throw new Exception("Error al querer obtener el generador " + sQuery);
@@ -907,10 +907,9 @@ namespace BE_Comprobantes
                             return false;
                         }
 
-                        // The quantity is always read from the first detail row, not from the
-                        // current row. For example, with FISICO 0 and a first-row quantity of 1,
-                        // the result is 1, which passes the 0..1 check.
-                        decimal? cantidad = FuncionesComunes.NNDecimal(this.Serial.dt.Rows[0]["FISICO"]) + FuncionesComunes.NNDecimal(this.DtDetalles().Rows[0]["COLCANTID_"]);
+                        // The quantity is read from the current row. For example, with FISICO 0
+                        // and a quantity of 1, the result is 1, which passes the 0..1 check.
+                        decimal? cantidad = FuncionesComunes.NNDecimal(this.Serial.dt.Rows[0]["FISICO"]) + FuncionesComunes.NNDecimal(row["COLCANTID_"]);
                         if (this.Com.SIGSTK_ == "+" && !FuncionesComunes.ValEntre(FuncionesComunes.NNDouble(cantidad), 0, 1))
                         {
                             strErr = "El serial del artículo " + this.Articulo.CODIGO_ + " generará el valor " + cantidad.ToString() +
@@ -921,7 +920,7 @@ namespace BE_Comprobantes
 
                         // This is the outgoing case. FISICO 1 minus a quantity of 1 gives 0, which
                         // is allowed, and a second unit would give -1, which is rejected.
-                        cantidad = FuncionesComunes.NNDecimal(this.Serial.dt.Rows[0]["FISICO"]) - FuncionesComunes.NNDecimal(this.DtDetalles().Rows[0]["COLCANTID_"]);
+                        cantidad = FuncionesComunes.NNDecimal(this.Serial.dt.Rows[0]["FISICO"]) - FuncionesComunes.NNDecimal(row["COLCANTID_"]);
                         if (this.Com.SIGSTK_ == "-" && !FuncionesComunes.ValEntre(FuncionesComunes.NNDouble(cantidad), 0, 1))
                         {
                             strErr = "El serial del artículo " + this.Articulo.CODIGO_ + " generará el valor " + cantidad.ToString() +
@@ -977,7 +976,7 @@ namespace BE_Comprobantes
             DataTable dtDespachos = new DataTable();
             try
             {
-                string sWhere = "where ARTICU_ = :ARTICU_ and DEPOSI_ = :DEPOSI_ and CANTID_ > 0";
+                string sWhere = "where CODART_ = :ARTICU_ and DEPOSI_ = :DEPOSI_ and CANTID_ > 0";
                 EN.DB.ClearAllParameters();
                 EN.DB.AddParameter("ARTICU_", codArt, null);
                 EN.DB.AddParameter("DEPOSI_", depOrigen, null);
@@ -1015,9 +1014,9 @@ namespace BE_Comprobantes
                             }
 
                             // Alta del despacho en el depósito destino
-                            despacho = new NROSDESPACHOS(EN) { DEPOSI_ = FuncionesComunes.NNInt16(depDestino), CANTID_ = cantMovida };
-                            // The new destination lot only gets a warehouse and a quantity. The
-                            // article and the other fields are not copied from the source.
+                            despacho = new NROSDESPACHOS(EN) { CODART_ = codArt, DEPOSI_ = FuncionesComunes.NNInt16(depDestino), CANTID_ = cantMovida };
+                            // The new destination lot gets the article, a warehouse and a
+                            // quantity. The other fields are not copied from the source.
                             if (!despacho.Agregar(false, ref strErr))
                             {
                                 strErr = "Error al querer agregar el despacho en el depósito destino.";
@@ -1168,7 +1167,7 @@ namespace BE_Comprobantes
             EN.DB.AddParameter("NUMINT_", idPedido, null);
             // This restores the preparation rows from VDETMOV back into DETMOVNC. The column list
             // must match in both tables, and the preparation quantities are then reset to 0.
-            EN.DB.Execute($@"INSERT INTO DETMOVNC (NUMINT_, CODART_, DESCRI_, CANTID_, UNIDAD_, PREUNI_, 
+            if (!EN.DB.Execute($@"INSERT INTO DETMOVNC (NUMINT_, CODART_, DESCRI_, CANTID_, UNIDAD_, PREUNI_, 
                 PREBON_, IMPINT_, PORDES_, IMPDES_, PORIVA_, IMPIVA_, BRUTO_, IMPORT_, DESTXT_, OBSERV_, PREPAR_, 
                 CTRCOM_, UBICAR_, ESTADO_, TRANID_, CODIGO_, PENDEN_, CODALI_, TIVANR_, IMPNET_, STKFIS_, CODRET_, 
                 IMPRET_, DEPOSI_, IVARP_, IVARG_, NUMINTSAL_, YAPREP_, AJUSTE_, CTRPRO_, MOVHORA_, SERTIP_)
@@ -1176,7 +1175,12 @@ namespace BE_Comprobantes
                 PREBON_, IMPINT_, PORDES_, IMPDES_, PORIVA_, IMPIVA_, BRUTO_, IMPORT_, DESTXT_, OBSERV_, PREPAR_, 
                 CTRCOM_, UBICAR_, ESTADO_, TRANID_, CODIGO_, PENDEN_, CODALI_, TIVANR_, IMPNET_, STKFIS_, CODRET_, 
                 IMPRET_, DEPOSI_, IVARP_, IVARG_, NUMINTSAL_, YAPREP_, AJUSTE_, CTRPRO_, MOVHORA_, SERTIP_ FROM VDETMOV 
-                WHERE NUMINT_ = :NUMINT_");
+                WHERE NUMINT_ = :NUMINT_"))
+            {
+                mNoCon.ESTADO_ = (short)estados.NUMERO_;
+                mNoCon.Modificar();
+                throw new Exception("Error al querer recuperar el detalle del pedido.");
+            }
 
             EN.DB.Execute($@"UPDATE DETMOVNC SET PREPAR_ = 0 WHERE NUMINT_ = :NUMINT_");
 
