@@ -2266,6 +2266,9 @@ namespace BE_Comprobantes
                         MNC.MONEDA_ = 1;
                         MNC.LISPRE_ = 1;
                         MNC.OBSERV_ = "";
+                        MNC.FECHA_ = EN.FechaServer();
+                        MNC.FECANU_ = EN.FechaServer();
+                        MNC.NROCOM_ = NroComGrabacion;
                         if (!MNC.Agregar(false, ref sErr))
                         {
                             throw new Exception(sErr);
@@ -2467,6 +2470,10 @@ namespace BE_Comprobantes
             dtTal = EN.Query(vSelect);
             if (dtTal.Rows.Count > 0)
             {
+                if (!dtTal.Columns.Contains("ULT_NUMERO"))
+                {
+                    dtTal.Columns.Add("ULT_NUMERO", typeof(int));
+                }
                 foreach (DataRow dr in dtTal.Rows)
                 {
                     var vGen = "CREG_" + FuncionesComunes.NNString(dr["TAL_NUMERO_"]);
