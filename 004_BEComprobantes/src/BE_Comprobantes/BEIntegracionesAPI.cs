@@ -104,7 +104,7 @@ namespace BE_Comprobantes
                         // unchanged and the rows are dropped.
                         var content2 = new StringContent(exp.JSON_MODEL_POST_.Replace("#JSON_DATA#", json2), Encoding.UTF8, "application/json");
                         //Aqui se debe de raizar el token a la API bajo la propiedad Authorization con el valor brindado en la KEY_HEADERS ... Debe ser as? x defecto
-                        if (exp.KEY_HEADER_TOKEN_.Contains("Authorization"))
+                        if (!string.IsNullOrEmpty(exp.KEY_HEADER_TOKEN_) && exp.KEY_HEADER_TOKEN_.Contains("Authorization"))
                         {
                             if (!string.IsNullOrEmpty(exp.KEY_HEADER_TOKEN_))
                             {
