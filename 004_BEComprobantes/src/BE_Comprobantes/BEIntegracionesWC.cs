@@ -153,6 +153,12 @@ namespace BE_Comprobantes
                 foreach (Order pedido in allorders)
                 {
                     ComproNoCon.Numero = Comunes.FuncionesComunes.NNInt32(pedido.id);
+                    if (pedido.customer_id.GetValueOrDefault() == 0)
+                    {
+                        cantError++;
+                        sErrores = sErrores + "Cliente no Encontrado; ID TiendaWeb: " + pedido.customer_id.ToString();
+                        continue;
+                    }
                     Customer c = await wc.Customer.Get(pedido.customer_id.Value);
                     // Setting NroCuenta is expected to load the account, and CTACTE_ stays 0 when
                     // no account matches.
@@ -963,7 +969,7 @@ namespace BE_Comprobantes
                 while (masCategorias)
                 {
                     SyncOutput?.Invoke(Comunes.FuncionesComunes.Now().ToShortTimeString() + " Consultando categorias página: " + page.ToString() + " del " + (page * 100).ToString(), 0, 0);
-                    var categorias = await wc.Category.GetAll(new Dictionary<string, string> { { "orderby", "name" }, { "page", page.ToString() } });
+                    var categorias = await wc.Category.GetAll(new Dictionary<string, string> { { "orderby", "name" }, { "per_page", "100" }, { "page", page.ToString() } });
                     if (categorias.Count > 0)
                     {
                         _Categorias.AddRange(categorias);
@@ -1267,7 +1273,7 @@ namespace BE_Comprobantes
                 while (hayMas)
                 {
                     SyncOutput?.Invoke(Comunes.FuncionesComunes.Now().ToShortTimeString() + " Página: " + page.ToString() + " del " + (page * 100).ToString(), 0, 0);
-                    List<Customer> prods = await wc.Customer.GetAll(new Dictionary<string, string> { { "roles", "administrator" }, { "orderby", "id" }, { "page", page.ToString() } });
+                    List<Customer> prods = await wc.Customer.GetAll(new Dictionary<string, string> { { "role", "vendedor" }, { "orderby", "id" }, { "page", page.ToString() } });
                     if (prods.Count <= 0)
                     {
                         hayMas = false;
@@ -1416,7 +1422,7 @@ namespace BE_Comprobantes
                     SyncOutput?.Invoke(Comunes.FuncionesComunes.Now().ToShortTimeString() + " Email definido para más de un cliente: Email(" + FuncionesComunes.NNString(r["MAIL"]) + ")", 0, 0);
                     SyncOutput?.Invoke(FuncionesComunes.Space(50).Replace(' ', '-'), 0, 0);
                 }
-                sqlstring = "Select NUMINT,NOMBRE,MAIL,VENDED,WOOID FROM CUENTACORRIENTE WHERE CODIGO = 0 ORDER BY BAJA DESC";
+                sqlstring = "Select NUMINT,NOMBRE,MAIL,VENDED,WOOID,BAJA,ROL,PASSWORD FROM CUENTACORRIENTE WHERE CODIGO = 0 ORDER BY BAJA DESC";
                 dt = EN.Query(sqlstring);
                 CustomerBatch cb = new CustomerBatch();
                 List<Customer> update = new List<Customer>();
@@ -1427,12 +1433,25 @@ namespace BE_Comprobantes
                     var info = FuncionesComunes.NNString(r["MAIL"]).Trim().Replace(';', ',').Split(',')[0];
                     var idWoo = FuncionesComunes.NNInt64(r["WOOID"]);
                     bool isBaja = FuncionesComunes.NNInt32(r["BAJA"]) != 0;
-                    // Deactivated accounts that exist in the store are sent for deletion. They
-                    // then fall through to the update branch below as well, because the create
-                    // check fails for them.
-                    if ((idWoo != 0) && isBaja)
+                    // Deactivated accounts that exist in the store are sent for deletion.
+                    // Deactivated accounts are never created or updated.
+                    if (isBaja)
                     {
-                        deletes.Add((ulong)idWoo);
+                        if (idWoo != 0)
+                        {
+                            deletes.Add((ulong)idWoo);
+                            if ((update.Count + deletes.Count) == 100)
+                            {
+                                page++;
+                                SyncOutput?.Invoke(Comunes.FuncionesComunes.Now().ToShortTimeString() + " Página: " + page.ToString() + ".Desactivados: " + deletes.Count().ToString(), 0, 0);
+                                cb.update = update;
+                                cb.delete = deletes;
+                                var wrtd = await wc.Customer.UpdateRange(cb);
+                                update.Clear();
+                                deletes.Clear();
+                            }
+                        }
+                        continue;
                     }
                     else if (!FuncionesComunes.IsValidEmail(info))
                     {
@@ -1519,15 +1538,16 @@ namespace BE_Comprobantes
                         await SetearVendedorAClienteEnTiendaAsync(newven, idv);
                         //12/01/2022 - Como no tenía ID en la aplicación web parece que no le importaba actualizar los existentes.
                         update.Add(newven);
-                        // Updates go out in batches of 100. The deletes are held back and sent
-                        // only with the final batch.
-                        if (update.Count == 100)
+                        // Updates and deletes go out together in batches of 100.
+                        if ((update.Count + deletes.Count) == 100)
                         {
                             page++;
                             SyncOutput?.Invoke(Comunes.FuncionesComunes.Now().ToShortTimeString() + " Página: " + page.ToString() + " del " + (page * 100).ToString(), 0, 0);
                             cb.update = update;
+                            cb.delete = deletes;
                             var wrtu = await wc.Customer.UpdateRange(cb);
                             update.Clear();
+                            deletes.Clear();
                         }
                     }
                 }
