@@ -139,7 +139,7 @@ namespace BE_Comprobantes
 
         public string WSREMCARNE_RegistrarRecepcion(long codRem)
         {
-            return WSREMCARNE_RegistrarRecepcion(codRem);
+            return WSREMCARNE_RegistrarRecepcion(codRem, "I");
         }
 
         public string WSREMCARNE_RegistrarRecepcion(long codRem, string newEstado, ref bool aceptado)
