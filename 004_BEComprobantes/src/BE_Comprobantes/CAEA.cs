@@ -156,7 +156,7 @@ namespace BE_Comprobantes
 								case 208:
 								case 212:
 								case 213:
-									CAEDBantesA = this.CCon.ObtenerContablesAplicadosAfip(CCon.Cab.ASIENT_);
+									CAEDBantesA = this.CCon.ObtenerContablesAplicadosAfip(movconta.ASIENT_);
 
 									if (CAEDBantesA != null)
 									{
@@ -382,6 +382,8 @@ namespace BE_Comprobantes
 							detalleSalida.Add(reg);
 						}
 					}
+
+					cabecera.CantReg = detalleSalida.Count;
 
 					FECAEARequest encabezado = new FECAEARequest()
 					{
