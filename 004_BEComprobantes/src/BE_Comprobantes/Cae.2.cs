@@ -547,7 +547,7 @@ namespace BE_Comprobantes
                 }
 
                 mov.CAE_ID_ = FuncionesComunes.NNInt32(detResp.CbteDesde);
-                HayAviso("Comprobante", "Aprobado " + mov.COMPRO_ + "-" + mov.NROCOM_ + ", CAEA: " + mov.NROCAE_);
+                HayAviso?.Invoke("Comprobante", "Aprobado " + mov.COMPRO_ + "-" + mov.NROCOM_ + ", CAEA: " + mov.NROCAE_);
                 if (ConDebug)
                     FuncionesComunes.WriteServiceLog(ArchLog, "Aprobado " + mov.COMPRO_ + "-" + mov.NROCOM_ + "|CAEA " + mov.NROCAE_ + "∏", false);
                 mov.Modificar();
