@@ -171,7 +171,7 @@ namespace BE_Comprobantes
                             // Every amount is divided by the exchange rate and rounded to 2
                             // decimals, so amounts are sent in the voucher's currency. Example:
                             // IVA1 210 plus IVA2 0 at a rate of 2 gives 105.00.
-                            FeDet.ImpIVA = Math.Round((Double)(M.IVA1_ + M.IVA2_) / FeDet.MonCotiz, 2); //Importes IVA 10.5 y 21
+                            FeDet.ImpIVA = Math.Round(Math.Round((Double)M.IVA1_ / FeDet.MonCotiz, 2) + Math.Round((Double)M.IVA2_ / FeDet.MonCotiz, 2), 2); //Importes IVA 10.5 y 21
                             // For this letter the no-tax amount is folded into the taxed net and
                             // nothing is reported as untaxed, so the parts still add up to the
                             // total.
@@ -184,7 +184,7 @@ namespace BE_Comprobantes
                             {
                                 // The taxed net must equal the sum of the bases in the Iva array
                                 // built below.
-                                FeDet.ImpNeto = Math.Round((Double)(M.NETO1_ + M.NETO2_) / FeDet.MonCotiz, 2);  // Neto Gravado (Nota: Debe coincidir con la suma de los netos de IVA discriminado)
+                                FeDet.ImpNeto = Math.Round(Math.Round((Double)M.NETO1_ / FeDet.MonCotiz, 2) + Math.Round((Double)M.NETO2_ / FeDet.MonCotiz, 2), 2);  // Neto Gravado (Nota: Debe coincidir con la suma de los netos de IVA discriminado)
                                 FeDet.ImpTotConc = Math.Round((Double)M.NOGRAB_ / FeDet.MonCotiz, 2); // Importe neto no gravado (El total del comprobante DEBE ser igual a neto gravado + neto no gravado + imp. Operaciones exentas  + impuestos tributos + iva)
                             }
                             FeDet.ImpTrib = Math.Round((Double)(M.RETDGR_ + M.RETGAN_ + M.RETIVA_) / FeDet.MonCotiz, 2);  // Importe total de tributos
@@ -288,7 +288,7 @@ namespace BE_Comprobantes
                                 // 2024, 03, 15.
                                 M.FECCAE_ = new DateTime(FuncionesComunes.NNInt32(FuncionesComunes.Val(FuncionesComunes.Left(FECAEResult_.FeDetResp[0].CAEFchVto, 4))), FuncionesComunes.NNInt32(FuncionesComunes.Val(FuncionesComunes.Mid(FECAEResult_.FeDetResp[0].CAEFchVto, 5, 2))), FuncionesComunes.NNInt32(FuncionesComunes.Val(FuncionesComunes.Right(FECAEResult_.FeDetResp[0].CAEFchVto, 2))));
                                 M.CAE_ID_ = FuncionesComunes.NNInt32(FECAEResult_.FeDetResp[0].CbteDesde);
-                                HayAviso.Invoke(b.dl.꽳꾘(), b.dl.꽳꾏() + M.COMPRO_ + b.dl.꿀() + M.NROCOM_ + b.dl.꽳꿍() + M.NROCAE_);
+                                HayAviso?.Invoke(b.dl.꽳꾘(), b.dl.꽳꾏() + M.COMPRO_ + b.dl.꿀() + M.NROCOM_ + b.dl.꽳꿍() + M.NROCAE_);
                                 if (ConDebug)
                                     FuncionesComunes.WriteServiceLog(ArchLog, b.dl.꽳꾏() + M.COMPRO_ + b.dl.꿀() + M.NROCOM_ + b.dl.꽳꾂() + M.NROCAE_ + b.dl.꾊꾇(), false);
                                 // The code and expiry are stored only through this save; its
