@@ -426,10 +426,9 @@ namespace BE_Comprobantes
                     // "12.05" gives 12. NNInt32 handles a segment that is not numeric.
                     var t = NNInt32(cod.Split('.')[0]);
 
-                    // The match is a substring test on the configured list. Type 2 therefore
-                    // matches a list containing "12". Matching types report kilos with a fixed
-                    // tropa of 1, and all others report units.
-                    if (TipProd.Contains(t.ToString()))
+                    // The match compares whole numbers in the configured list. Matching types
+                    // report kilos with a fixed tropa of 1, and all others report units.
+                    if (Array.Exists(System.Text.RegularExpressions.Regex.Split(TipProd, @"\D+"), s => s.Length > 0 && NNInt32(s) == t))
                     {
                         prod.tropa = 1;
                         prod.tropaSpecified = true;
