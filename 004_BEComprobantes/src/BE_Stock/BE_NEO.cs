@@ -84,7 +84,7 @@ namespace BE_Stock
         /// </summary>
         public async Task<DataTable> GetStockNEO(string ID = "")
         {
-            string Query = @"SELECT DISTINCT EXPROD,EXUNRC ";
+            string Query = @"SELECT DISTINCT EXPROD,EXUNRC,EXCD ";
             if (ID != string.Empty)
             {
                 Query += ",'" + ID.Replace("'", "''") + "' AS ID";
@@ -94,14 +94,15 @@ namespace BE_Stock
         }
 
         /// <summary>
-        /// Returns 0 when the query gives no rows. Only the first row is read.
+        /// Returns 0 when the query gives no rows for the product. Only the first row of the product is read.
         /// </summary>
         public async Task<int> GetStockNEOForID(string ID)
         {
             DataTable dt = await GetStockNEO(ID);
-            if (dt.Rows.Count>0)
+            DataRow fila = dt.AsEnumerable().FirstOrDefault(r => FuncionesComunes.NNString(r["EXPROD"]) == ID);
+            if (fila != null)
             {
-                return FuncionesComunes.NNInt32(dt.Rows[0]["EXCD"]);
+                return FuncionesComunes.NNInt32(fila["EXCD"]);
             }
             return 0;
         }
@@ -319,7 +320,7 @@ namespace BE_Stock
 
                             string Codigo = ddet.CODART_;
                             decimal PREPARdec = ddet.PREPAR_;
-                            string Cantidad = PREPARdec.ToString();
+                            string Cantidad = PREPARdec.ToString(CultureInfo.InvariantCulture);
                             // Lines are marked as state 2 inside the same transaction that writes
                             // the file, so a failure rolls the marks back.
                             ddet.ESTADO_ = 2;
@@ -346,7 +347,7 @@ namespace BE_Stock
 
                                 string Codigo = ddet.CODART_;
                                 decimal AJUSTEdec = ddet.AJUSTE_;
-                                string Cantidad = AJUSTEdec.ToString();
+                                string Cantidad = AJUSTEdec.ToString(CultureInfo.InvariantCulture);
                                 productos.Add(new Producto
                                 {
                                     FechaHora = Fechahora,
@@ -437,12 +438,14 @@ namespace BE_Stock
 
                         MyLogger.logger.Information("Lista de los productos a solicitar {Fecha} {idPedido} {@ProductoLista}", Fechahora, idAjuste, productos);
                         EN.GrabarLog("NOCONT", "Se envio al Robot la Operacion " + mmov.COMPRO_ + mmov.NROCOM_ + "\n" + ProdYCant, idAjuste, string.Empty);
+                        EN.FinTransaccion();
                         ret = true;
                     }
                     catch (System.Exception ex)
                     {
                         EN.GrabarLog("NOCONT", "No se pudo enviar la Operacion " + mmov.COMPRO_ + mmov.NROCOM_ + "\n", idAjuste, string.Empty);
                         MyLogger.logger.Error("{idPedido} - {@Exception}" + gmensaje + "\n" + gdetalle + "\n", idAjuste, ex);
+                        EN.RollbackTransaccion();
                         StateChange?.Invoke(gmensaje + "\n" + gdetalle + "\n" + ex.Message);
                     }
                 }
@@ -546,7 +549,7 @@ namespace BE_Stock
                                 {
                                     // The prepared amount is the robot quantity minus the
                                     // shortage. For example, Cantidad 10 and Faltante 3 gives 7.
-                                    decimal Digitado = FuncionesComunes.NNDecimal(p.Cantidad) - FuncionesComunes.NNDecimal(p.Faltante);
+                                    decimal Digitado = cantidadRobot - FuncionesComunes.NNDecimal(p.Faltante);
                                     ddet.PREPAR_ = Digitado;
                                     ddet.ESTADO_ = 2;
                                     ddet.Modificar();
@@ -562,7 +565,7 @@ namespace BE_Stock
                                     ddet.NUMINT_ = FuncionesComunes.NNInt32(ddet.dt.Rows[0]["NUMINT"]);
                                     if (ddet.Validar())
                                     {
-                                        decimal Digitado = FuncionesComunes.NNDecimal(p.Cantidad) - FuncionesComunes.NNDecimal(p.Faltante);
+                                        decimal Digitado = cantidadRobot - FuncionesComunes.NNDecimal(p.Faltante);
                                         ddet.AJUSTE_ = Digitado;
                                         ddet.Modificar();
                                         mensajeDetalle += "+" +ddet.AJUSTE_.ToString() + " x " + ddet.CODART_ + " " + ddet.DESCRI_ + "\n";
