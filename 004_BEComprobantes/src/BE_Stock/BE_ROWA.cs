@@ -409,10 +409,10 @@ namespace BE_Stock
                                     DTNC.SetProperty(row);
                                     Art.CODIGO_ = DTNC.CODART_;
                                     Art.Validar();
-                                    // AJUSTE_ is negative here, while the same cast elsewhere is
-                                    // applied only to positive values.
-                                    if (Art.REMCAR_ != "") output.AddCriteria(Art.REMCAR_, (UInt32)DTNC.AJUSTE_.NNInt64());
-                                    else output.AddCriteria(Art.CODIGO_, (UInt32)DTNC.AJUSTE_.NNInt64());
+                                    // AJUSTE_ is negative here, so it is negated into a positive
+                                    // quantity before the cast.
+                                    if (Art.REMCAR_ != "") output.AddCriteria(Art.REMCAR_, (UInt32)(-1 * DTNC.AJUSTE_).NNInt64());
+                                    else output.AddCriteria(Art.CODIGO_, (UInt32)(-1 * DTNC.AJUSTE_).NNInt64());
                                     output.Criteria[i].AddLabel("[faltante]", "[faltante]");
                                     i++;
                                     DetHis += "Faltante: " + DTNC.AJUSTE_ + "-" + Art.CODIGO_ + "-" + Art.DESCRI_ + "\r\n";
