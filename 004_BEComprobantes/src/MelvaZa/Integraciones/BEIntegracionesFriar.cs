@@ -214,7 +214,7 @@ namespace MelvaZa.Integraciones
 
         /// <summary>
         /// Finds the branch for NroSucursal and fills Asociado, NroAsociado and
-        /// AsociadosSucursales. It returns display text, and the callers compare that text to
+        /// AsociadosSucursales. It returns display text, and the callers check HayAsociado to
         /// detect failure.
         /// </summary>
         public async Task<string> GetAsociadoAsync()
@@ -304,10 +304,9 @@ namespace MelvaZa.Integraciones
                     {
                         resultado = await GetAsociadoAsync();
                         SyncOutput?.Invoke(FuncionesComunes.Now().ToShortTimeString() + resultado, 0, 0);
-                        // Only this exact text stops the caller. Other failure texts from
-                        // GetAsociadoAsync, such as a missing token or an HTTP error, let
-                        // processing continue with Asociado still null.
-                        if (resultado == T._("No se encontró el asociado"))
+                        // Any failure text from GetAsociadoAsync, such as a missing token or an
+                        // HTTP error, leaves Asociado null and stops the caller here.
+                        if (!HayAsociado)
                             return resultado;
                     }
                     using (var cli = new HttpClient())
@@ -552,9 +551,8 @@ namespace MelvaZa.Integraciones
                                 }
                             }
                             resultado = resultado + T._(", ") + cantModif.ToString() + T._(" modifcados, ") + cantAlta.ToString() + T._(" altas y ") + cantErr.ToString() + T._(" errores") + T._("|");
-                            // Asociado is dereferenced in every log call. GetAsociadoAsync having
-                            // returned something other than the exact "not found" text does not
-                            // guarantee that it is set.
+                            // Asociado is dereferenced in every log call. A failed lookup has
+                            // already returned above, so it is set here.
                             MyLogger.logger.Information(T._("Asociado {Asociado} Sucursal {Sucursal} ") + resultado, Asociado.Codigo, NroSucursal);
                         }
                         else
@@ -567,13 +565,13 @@ namespace MelvaZa.Integraciones
                 else
                 {
                     resultado = T._("No se encontró el token");
-                    MyLogger.logger.Error(T._("Asociado {Asociado} Sucursal {Sucursal} ") + resultado, Asociado.Codigo, NroSucursal);
+                    MyLogger.logger.Error(T._("Asociado {Asociado} Sucursal {Sucursal} ") + resultado, Asociado?.Codigo, NroSucursal);
                 }
             }
             catch (Exception e)
             {
                 resultado = resultado + T._("Error ") + e.Message + T._(". Cadena recibida: ") + (strRespuesta.Length > 1000 ? strRespuesta.Substring(0, 1000) : strRespuesta);
-                MyLogger.logger.Error(e, T._("Asociado {Asociado} Sucursal {Sucursal} ") + resultado, Asociado.Codigo, NroSucursal);
+                MyLogger.logger.Error(e, T._("Asociado {Asociado} Sucursal {Sucursal} ") + resultado, Asociado?.Codigo, NroSucursal);
             }
             return resultado;
         }
@@ -594,7 +592,7 @@ namespace MelvaZa.Integraciones
                     {
                         resultado = await GetAsociadoAsync();
                         SyncOutput?.Invoke(FuncionesComunes.Now().ToShortTimeString() + resultado, 0, 0);
-                        if (resultado == T._("No se encontró el asociado"))
+                        if (!HayAsociado)
                             return resultado;
                     }
                     using (var cli = new HttpClient())
@@ -766,7 +764,7 @@ namespace MelvaZa.Integraciones
                 {
                     resultado = await GetAsociadoAsync();
                     SyncOutput?.Invoke(FuncionesComunes.Now().ToShortTimeString() + resultado, 0, 0);
-                    if (resultado == T._("No se encontró el asociado"))
+                    if (!HayAsociado)
                         return resultado;
                 }
                 // Each branch is downloaded with the same token. Results are concatenated in the
@@ -920,7 +918,7 @@ namespace MelvaZa.Integraciones
                 // The parameters are added before the query on every iteration, because they are
                 // consumed by each GetNumber call. If no line matches, NUMINT_ becomes 0 and
                 // Validar takes the insert branch.
-                detmov.NUMINT_ = EN.GetNumber(T._("SELECT NUMINT FROM DETMOVNOCONART WHERE NUMINT=? AND TRANID_=?"));
+                detmov.NUMINT_ = EN.GetNumber(T._("SELECT NUMINT FROM DETMOVNOCONART WHERE NUMERO=? AND TRANID_=?"));
                 if (detmov.Validar())
                 {
                     // Existe tengo que modificar si cambio el precio o la cantidad
