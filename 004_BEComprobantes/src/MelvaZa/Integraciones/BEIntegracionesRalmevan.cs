@@ -382,7 +382,7 @@ namespace MelvaZa.Integraciones
         private List<PedidoRenglonRalmevan> ObtenerRenglonesPedido(int numint)
         {
             FirebirdCompiler compiler = new FirebirdCompiler();
-            Query q = new Query("STOCKGO01").Select("codart", "cantidad", "precio")
+            Query q = new Query("STOCKGO01").Select("codart as ArticuloSG", "cantidad", "precio")
                 .Where("numint", numint).Where("status", "<>", 0).OrderBy("idlinea");
             SqlResult sqlresult = compiler.Compile(q);
 
@@ -410,8 +410,8 @@ namespace MelvaZa.Integraciones
             Query q = new Query("CTA_CTE_O_GO")
                 .Join("DOF002", "DOF002.numint", "CTA_CTE_O_GO.numrem")
                 .Join("DOF003", "DOF003.numint", "DOF002.numint")
-                .Select("DOF003.codart", "DOF003.cantidad", "DOF003.precio", "DOF003.idlinea", "DOF002.nrocom")
-                .Where("CTA_CTE_O_GO.asient", asient).Distinct().OrderBy("DOF003.kilos", "DOF003.idlinea");
+                .Select("DOF003.codart as ArticuloSG", "DOF003.cantidad", "DOF003.precio", "DOF003.idlinea", "DOF002.nrocom as NroComRem")
+                .Where("CTA_CTE_O_GO.asient", asient).Distinct().OrderBy("DOF003.idlinea");
             SqlResult sqlresult = compiler.Compile(q);
 
             IEnumerable<RenglonRemitoLiq> rows = EN.DB.connection.Query<RenglonRemitoLiq>(
