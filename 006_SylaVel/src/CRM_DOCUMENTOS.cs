@@ -109,9 +109,9 @@ public class CRM_DOCUMENTOS : SylaVel.Tabla
 		DataColumn[] key = new DataColumn[1];
 		key[0] = this.Columns[d.crm_documentos.numero];
 		this.PrimaryKey = key;
-		// cuenta carries the incremental flag although it is not a key column, and tipomedia is
+		// numero carries the incremental flag as the key column, and tipomedia is
 		// tagged as a reference to CRM_TIPOS_MEDIAS.
-		this.Columns[d.crm_documentos.cuenta].ExtendedProperties.Add(d.crm_documentos.jINCREMENTAL, d.crm_documentos.SIINCREMENTALTRUE);
+		this.Columns[d.crm_documentos.numero].ExtendedProperties.Add(d.crm_documentos.jINCREMENTAL, d.crm_documentos.SIINCREMENTALTRUE);
 		this.Columns[d.crm_documentos.tipomedia].ExtendedProperties.Add(d.crm_documentos.jREFERENCIA, d.crm_documentos.CRM_TIPOS_MEDIAS);
 	}
 }
