@@ -65,14 +65,16 @@ namespace SylaVel
             set => EN2_ = value;
         }
 
+        private bool SalidaEN2_ = false;
+
         /// <summary>
-        /// These outputs are read from EN.DB even after the cleanup step, which runs its backup and
-        /// restore through EN2.DB.
+        /// These outputs are read from EN.DB, or from EN2.DB once the cleanup step has run its
+        /// backup and restore through EN2.DB.
         /// </summary>
-        public string LastBackupOutput { get => EN.DB.LastBackupOutput; }
-        public string LastErrorBackupOutput { get => EN.DB.LastErrorBackupOutput; }
-        public string LastRestoreOutput { get => EN.DB.LastRestoreOutput; }
-        public string LastErrorRestoreOutput { get => EN.DB.LastErrorRestoreOutput; }
+        public string LastBackupOutput { get => (SalidaEN2_ ? EN2 : EN).DB.LastBackupOutput; }
+        public string LastErrorBackupOutput { get => (SalidaEN2_ ? EN2 : EN).DB.LastErrorBackupOutput; }
+        public string LastRestoreOutput { get => (SalidaEN2_ ? EN2 : EN).DB.LastRestoreOutput; }
+        public string LastErrorRestoreOutput { get => (SalidaEN2_ ? EN2 : EN).DB.LastErrorRestoreOutput; }
 
         public event CloneProgressEventHandler CloneProgress;
 
@@ -87,6 +89,7 @@ namespace SylaVel
 
         public void DoClonarDB()
         {
+            SalidaEN2_ = false;
             try
             {
                 // Connecting and disconnecting right away checks the source settings before the
@@ -150,6 +153,7 @@ namespace SylaVel
                     EN2.DesConectar();
                     // Ahora, volvemos hacer el backup
                     CloneProgress?.Invoke(CLEANING_DB);
+                    SalidaEN2_ = true;
                     // After cleanup the target is backed up and restored onto itself using the
                     // same temporary file, so the restored database holds the data the scripts
                     // left.
@@ -173,7 +177,7 @@ namespace SylaVel
             {
                 // Any exception is stored as the backup error, so callers must check
                 // LastErrorBackupOutput and not expect an exception.
-                EN.DB.LastErrorBackupOutput = ex.Message;
+                (SalidaEN2_ ? EN2 : EN).DB.LastErrorBackupOutput = ex.Message;
             }
             finally
             {
