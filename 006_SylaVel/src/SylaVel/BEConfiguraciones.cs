@@ -451,6 +451,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = compro.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -548,6 +550,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = autoa.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -625,6 +629,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = taloua.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -699,6 +705,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = compoxtal.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -774,6 +782,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = imp.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -848,6 +858,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = ctiva.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -923,6 +935,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = arb.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -996,6 +1010,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = use.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -1071,6 +1087,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = parame.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -1145,6 +1163,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = dtExp.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -1217,6 +1237,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = detdtExp.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -1289,6 +1311,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = ent.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -1362,6 +1386,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = esti.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -1434,6 +1460,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = det.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -1506,6 +1534,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = dtt.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
@@ -1578,6 +1608,8 @@ namespace SylaVel
                             {
                                 //busca y compara
                                 DataRow drW = dtpt.dt.Rows[0];
+                                Antes = "";
+                                Despues = "";
                                 Boolean isChanged = false;
                                 foreach (DataColumn dc in dt.Columns)
                                 {
