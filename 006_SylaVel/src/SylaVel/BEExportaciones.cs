@@ -264,8 +264,8 @@ namespace SylaVel
                 }
                 else
                 {
-                    // This returns without committing or rolling back the transaction opened
-                    // above.
+                    // The transaction opened above is rolled back before returning.
+                    EN.DB.RollbackTransaccion();
                     return false;
                 }
                 EN.DB.FinTransaccion();
@@ -481,7 +481,8 @@ namespace SylaVel
                 }
                 else
                 {
-                    // Here too, false is returned without ending the transaction that was opened.
+                    // Here too, the transaction that was opened is rolled back before returning false.
+                    EN.DB.RollbackTransaccion();
                     return false;
                 }
                 EN.DB.FinTransaccion();
