@@ -130,7 +130,8 @@ namespace SylaVel
                             // example, after 500 rows with 250 in the batch, it is 251.
                             StringBuilder instrucBloque = await GenerateDinamicInsertQueries(resultList,
                                 filasAgregadas - resultList.Count + 1);
-                            await EjecutarBloque(instrucBloque.ToString());
+                            if (!await EjecutarBloque(instrucBloque.ToString()))
+                                throw new Exception(bloqueDemo);
                             resultList.Clear();
                             ImportOutput?.Invoke("Filas subidas: " + filasAgregadas);
                         }
@@ -145,7 +146,8 @@ namespace SylaVel
                 // an exact multiple of 250, the list is empty here and the block has no
                 // statements.
                 StringBuilder inst1000 = await GenerateDinamicInsertQueries(resultList, filasAgregadas - resultList.Count + 1);
-                await EjecutarBloque(inst1000.ToString());
+                if (!await EjecutarBloque(inst1000.ToString()) && resultList.Count > 0)
+                    throw new Exception(bloqueDemo);
                 ImportOutput?.Invoke("Filas subidas: " + filasAgregadas);
                 EN.FinTransaccion();
                 return filasAgregadas;
@@ -182,17 +184,15 @@ namespace SylaVel
                     var fileRow = data[i];
 
                     // Construir la lista de columnas
-                    string insertQuery = "INSERT INTO TEMP(";
+                    string insertQuery = "INSERT INTO TEMP(NROLINEA";
                     for (int j = 0; j < fileRow.Length; j++)
                     {
                         string stringCol = string.Format("DATO{0}", j + 1);
                         insertQuery += string.Format(",{0}", stringCol);
                     }
 
-                    // The format argument is unused here: the template has no placeholder, so
-                    // NROLINEA gets no value of its own, and each row's values start right after
-                    // this opening parenthesis.
-                    insertQuery += string.Format(",NROLINEA) VALUES (", FilaDesde + i);
+                    // NROLINEA takes the row number, and each row's values follow it.
+                    insertQuery += string.Format(") VALUES ({0}", FilaDesde + i);
 
                     // Construir la lista de valores
                     foreach (var col in fileRow)
@@ -200,13 +200,13 @@ namespace SylaVel
                         // Each cell is wrapped in single quotes and inner quotes are doubled, so a
                         // value such as O'Brien is written as 'O''Brien'. A null cell is written
                         // as an empty string.
-                        insertQuery += string.Format("{0}{1}{0},", "'", col?.Replace("'", "''"));
+                        insertQuery += string.Format(",{0}{1}{0}", "'", col?.Replace("'", "''"));
                     }
 
                     FilasTotales++;
                     ContadorBatch ++;
-                    // The empty comment closes the value list after the trailing comma of the last
-                    // value. A row with more than nine cells names DATO10 and up, which TEMP does
+                    // The empty comment precedes the parenthesis that closes the value list.
+                    // A row with more than nine cells names DATO10 and up, which TEMP does
                     // not have, and that block then fails.
                     insertQuery += "/**/);\n";
                     batchInserts.AppendLine(insertQuery);
@@ -273,15 +273,17 @@ namespace SylaVel
                         {
                             StringBuilder instrucBloque = await GenerateDinamicInsertQueries(resultList,
                                 filasAgregadas - resultList.Count + 1);
-                            // When a block fails, only the progress message changes and the import
-                            // carries on. Those rows are absent from TEMP, yet they are still
-                            // counted in the returned total.
+                            // When a block fails, the progress message reports the error and the
+                            // import is abandoned.
                             bool termino = await EjecutarBloque(instrucBloque.ToString());
                             resultList.Clear();
                             if (termino)
                                 ImportOutput?.Invoke("Filas subidas: " + filasAgregadas);
                             else
+                            {
                                 ImportOutput?.Invoke("Filas con error al ssubir: " + filasAgregadas);
+                                throw new Exception(bloqueDemo);
+                            }
                         }
                     }
                 }
@@ -293,7 +295,11 @@ namespace SylaVel
                 if (ultimoProc)
                     ImportOutput?.Invoke("Filas subidas: " + filasAgregadas);
                 else
+                {
                     ImportOutput?.Invoke("Filas con error al ssubir: " + filasAgregadas);
+                    if (resultList.Count > 0)
+                        throw new Exception(bloqueDemo);
+                }
                 EN.FinTransaccion();
                 return filasAgregadas;
             }
@@ -339,22 +345,26 @@ namespace SylaVel
                 {
                     // Fields accumulate in the camposNodo and resultList members, so two imports
                     // running at the same time on one instance would mix their rows.
+                    int filasPrevias = resultList.Count;
                     GetDataListAsync(row, breakNode);
                     // Without a break node, each rNode match is one row. With a break node, rows
-                    // are added inside GetDataListAsync and filasAgregadas stays at 0, so the
-                    // returned count and the line numbers do not reflect those rows.
+                    // are added inside GetDataListAsync and counted here by how much resultList
+                    // grew.
                     if (breakNode == "")
                     {
                         resultList.Add(camposNodo.ToArray());
                         camposNodo.Clear();
                         filasAgregadas++;
                     }
+                    else
+                        filasAgregadas += resultList.Count - filasPrevias;
 
                     if (resultList.Count == 250)
                     {
                         StringBuilder instrucBloque = await GenerateDinamicInsertQueries(resultList,
                             filasAgregadas - resultList.Count + 1);
-                        await EjecutarBloque(instrucBloque.ToString());
+                        if (!await EjecutarBloque(instrucBloque.ToString()))
+                            throw new Exception(bloqueDemo);
                         resultList.Clear();
                         ImportOutput?.Invoke("Filas subidas: " + filasAgregadas);
                     }
@@ -363,7 +373,8 @@ namespace SylaVel
                 }
 
                 StringBuilder inst1000 = await GenerateDinamicInsertQueries(resultList, filasAgregadas - resultList.Count + 1);
-                await EjecutarBloque(inst1000.ToString());
+                if (!await EjecutarBloque(inst1000.ToString()) && resultList.Count > 0)
+                    throw new Exception(bloqueDemo);
                 ImportOutput?.Invoke("Filas subidas: " + filasAgregadas); EN.FinTransaccion();
                 return filasAgregadas;
             }
@@ -484,7 +495,8 @@ namespace SylaVel
 
                             if (cantBloque >= 250)
                             {
-                                await EjecutarBloque(instrucBloque);
+                                if (!await EjecutarBloque(instrucBloque))
+                                    throw new Exception(bloqueDemo);
                                 instrucBloque = "";
                                 cantBloque = 0;
                                 ImportOutput?.Invoke("Filas subidas: " + fila);
@@ -496,7 +508,8 @@ namespace SylaVel
                         }
                         if (instrucBloque.Length > 0)
                         {
-                            await EjecutarBloque(instrucBloque);
+                            if (!await EjecutarBloque(instrucBloque))
+                                throw new Exception(bloqueDemo);
                             ImportOutput?.Invoke("Filas subidas: " + fila);
                         }
                     }
@@ -510,9 +523,8 @@ namespace SylaVel
             {
                 EN.RollbackTransaccion();
                 Comunes.MyLogger.logger.Error(ex, "Error al importar Stock TXT.", sPath);
-                // Unlike the other imports, this returns how many lines had been read so far, even
-                // though they were rolled back.
-                return fila;
+                // As in the other imports, 0 is returned because the lines were rolled back.
+                return 0;
             }
         }
 
@@ -523,9 +535,9 @@ namespace SylaVel
         /// <returns>Data Table con todos los campos de la tabla temporal.</returns>
         public DataTable GetTemp()
         {
-            // This reads IMPORTLOG_, which the CREATE in sqlTemp does not define, so the query
-            // relies on that column existing in TEMP some other way.
-            string sql = @"SELECT NROLINEA,DATO1,DATO2,DATO3,DATO4,DATO5,DATO6,DATO7,DATO8,DATO9, DATONUM1,DATONUM2,DATONUM3,DATONUM4,DATONUM5,DATONUM6,DATONUM7,DATONUM8,DATONUM9, IMPORTLOG_, USERNAME_  
+            // IMPORTLOG_ is not defined by the CREATE in sqlTemp, so it is returned as an empty
+            // column.
+            string sql = @"SELECT NROLINEA,DATO1,DATO2,DATO3,DATO4,DATO5,DATO6,DATO7,DATO8,DATO9, DATONUM1,DATONUM2,DATONUM3,DATONUM4,DATONUM5,DATONUM6,DATONUM7,DATONUM8,DATONUM9, NULL AS IMPORTLOG_, USERNAME_  
                    FROM TEMP ORDER BY NROLINEA ";
             return EN.Query(sql);
         }
@@ -579,9 +591,9 @@ namespace SylaVel
                 string resultado = await EN.ExecuteAsync(string.Format(bloque, instrucBloque));
                 // bloqueDemo ends up holding the result or the error text of the last block run.
                 bloqueDemo = resultado;
-                // Success means the result is exactly the OK text. Any other returned text counts
-                // as failure, even when no exception was thrown.
-                return resultado == Comunes.Publicos.OKAgregado;
+                // Success is the empty text ExecuteAsync returns on success, or the OK text. Any
+                // other returned text is the error, even when no exception was thrown.
+                return string.IsNullOrEmpty(resultado) || resultado == Comunes.Publicos.OKAgregado;
             }
             catch (Exception ex)
             {
