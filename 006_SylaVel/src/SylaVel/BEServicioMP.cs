@@ -147,10 +147,10 @@ namespace SylaVel
             //response
             try
             {
-                // When an id is given, the single-POS path is requested but "results" is still
+                // When an id is given, the search is filtered by external_id and "results" is
                 // read from its reply. IMPQR is an empty local column added for callers.
                 dtRetorno = FuncionesHTTP.JsonToDataTable(((JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(NNString(FuncionesHTTP.HttpGet(string.IsNullOrEmpty(posExternalId) ? MP_URL_BASE + MP_URL_CAJAS_GET_POST : MP_URL_BASE +
-                    string.Format(MP_URL_CAJAS_PUT_DELETE, posExternalId), null, mpHeaders))))["results"]);
+                    MP_URL_CAJAS_GET_POST + "?external_id=" + Uri.EscapeDataString(posExternalId), null, mpHeaders))))["results"]);
                 if (dtRetorno != null && !dtRetorno.Columns.Contains("external_id"))
                     dtRetorno.Columns.Add("external_id", typeof(string), "");
                 if (dtRetorno != null && !dtRetorno.Columns.Contains("IMPQR"))
@@ -228,7 +228,7 @@ namespace SylaVel
                     dictBodyAttributes.Add("name", name);
 
                 if (storeExternalId != null)
-                    dictBodyAttributes.Add("external_id", storeExternalId);
+                    dictBodyAttributes.Add("external_store_id", storeExternalId);
 
                 if (dictBodyAttributes.Properties().Count() == 0)
                     return true;
