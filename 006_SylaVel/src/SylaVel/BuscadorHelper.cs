@@ -125,7 +125,7 @@ namespace SylaVel {
 										break;
 									case "System.String":
 										cWhereLocal =
-											cWhereLocal + "UPPER(" + Nc(c) + ") like '%'+@PARAM_" + i.ToString() + "+'%' or ";
+											cWhereLocal + "UPPER(" + Nc(c) + ") like '%'||@PARAM_" + i.ToString() + "||'%' or ";
 										break;
 								}
 							}
