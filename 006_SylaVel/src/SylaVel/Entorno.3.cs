@@ -43,8 +43,8 @@ namespace SylaVel
 
             bool existeTabla = dsDes?.Tables["tables"] != null &&
                 dsDes.Tables["tables"].Select("stable = '" + fkName.Replace("'", "''") + "'").Length > 0;
-            bool existeIdx = dsDes?.Tables["columns_pk"] != null &&
-                dsDes.Tables["columns_pk"].Select("idxname = '" + fkName.Replace("'", "''") + "'").Length > 0;
+            bool existeIdx = dsDes?.Tables["columns_idx"] != null &&
+                dsDes.Tables["columns_idx"].Select("idxname = '" + fkName.Replace("'", "''") + "'").Length > 0;
             bool existePk = dsDes?.Tables["pks"] != null &&
                 dsDes.Tables["pks"].Select("pkname = '" + fkName.Replace("'", "''") + "'").Length > 0;
 
@@ -52,7 +52,7 @@ namespace SylaVel
             // destination, so those objects are never targeted by it.
             if (existeTabla && !existeIdx && !existePk)
             {
-                EstructuraScript?.Invoke("DROP CONSTRAINT IF EXISTS " + fkName + ";");
+                EstructuraScript?.Invoke("ALTER TABLE " + tabla + " DROP CONSTRAINT IF EXISTS " + fkName + ";");
             }
 
             EstructuraScript?.Invoke("ALTER TABLE " + tabla + " ADD CONSTRAINT " + fkName + " " + cuerpoFk + ";");
