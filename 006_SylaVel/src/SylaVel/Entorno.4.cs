@@ -256,7 +256,7 @@ namespace SylaVel
                     // If the target has no key, the source key is added after its columns are made
                     // NOT NULL, since the key cannot be added over nullable columns. The continue
                     // skips the mismatch branch.
-                    if (string.IsNullOrEmpty(pkD) == true)
+                    if (string.IsNullOrEmpty(pkD) == true && string.IsNullOrEmpty(pkO) == false)
                     {
                         EstructuraOutput?.Invoke(FuncionesComunes.Now().ToShortTimeString() + 꾢꾲 + tabla + 꾢꾓, 0, 0);
                         // Garantizar NOT NULL de las columnas PK antes de añadirla.
@@ -265,7 +265,7 @@ namespace SylaVel
                         EstructuraScript?.Invoke(sSql);
                         continue;
                     }
-                    else if (pkO != pkD)
+                    else if (string.IsNullOrEmpty(pkO) == false && pkO != pkD)
                     {
                         EstructuraOutput?.Invoke(FuncionesComunes.Now().ToShortTimeString() + 꾢꾟 + tabla + 꾢꾓, 0, 0);
                         // Garantizar NOT NULL de las columnas PK antes de añadirla.
