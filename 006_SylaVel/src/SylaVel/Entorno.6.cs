@@ -112,7 +112,7 @@ namespace SylaVel
                                 if (sTipo != FuncionesComunes.NNString(dr[0]["TIPO"]).ToUpper() || sCharSet != FuncionesComunes.NNString(dr[0]["CHARSET"]) || sPrecision != FuncionesComunes.NNString(dr[0]["PRECISION"]) || sEscala != FuncionesComunes.NNString(dr[0]["ESCALA"]))
                                 {
                                     EstructuraOutput?.Invoke(FuncionesComunes.Now().ToShortTimeString() + " - " + "Definition of the field " + sTabla + " " + sCharSet + " " + sPrecision, 0, 0);
-                                    EstructuraScript?.Invoke("COMMIT; ALTER TABLE " + sTabla + " TYPE " + TypeDDL(sTipo, sEscala, sCharSet, sPrecision) + ";");
+                                    EstructuraScript?.Invoke("COMMIT; ALTER DOMAIN " + sTabla + " TYPE " + TypeDDL(sTipo, sEscala, sCharSet, sPrecision) + ";");
                                     // sw is never set to true anywhere, so the inconsistency
                                     // exception after this loop never fires.
                                     sw = false;
@@ -121,9 +121,9 @@ namespace SylaVel
                             else
                             {
                                 EstructuraOutput?.Invoke(FuncionesComunes.Now().ToShortTimeString() + " - " + "TABLE DOES NOT EXIST, CREATING IT: " + sTabla, 0, 0);
-                                // A missing item of this kind is emitted as CREATE ... AS with its
-                                // type, which is domain syntax, not table syntax.
-                                EstructuraScript?.Invoke("COMMIT; CREATE TABLE " + sTabla + " AS " + TypeDDL(sTipo, sEscala, sCharSet, sPrecision) + ";");
+                                // A missing item of this kind is a domain, created with CREATE DOMAIN
+                                // ... AS its type.
+                                EstructuraScript?.Invoke("COMMIT; CREATE DOMAIN " + sTabla + " AS " + TypeDDL(sTipo, sEscala, sCharSet, sPrecision) + ";");
                             }
                         }
                     }
@@ -221,7 +221,7 @@ namespace SylaVel
 
                         // A table with no key in the target gets the source key added under the
                         // source name.
-                        if (string.IsNullOrEmpty(sPkDst))
+                        if (string.IsNullOrEmpty(sPkDst) && !string.IsNullOrEmpty(sPk))
                         {
                             EstructuraOutput?.Invoke(FuncionesComunes.Now().ToShortTimeString() + " - " + "Creating PRIMARY KEY for table: " + sTabla + " ...", 0, 0);
                             // The source key columns must be NOT NULL before the constraint can be
@@ -230,7 +230,7 @@ namespace SylaVel
                             sScript = "commit; ALTER TABLE " + sTabla + " ADD CONSTRAINT " + sPkOrg + " PRIMARY KEY " + sPk + ";";
                             EstructuraScript?.Invoke(sScript);
                         }
-                        else if (sPk != sPkDst)
+                        else if (!string.IsNullOrEmpty(sPk) && sPk != sPkDst)
                         {
                             EstructuraOutput?.Invoke(FuncionesComunes.Now().ToShortTimeString() + " - " + "PRIMARY KEY has changed for table: " + sTabla + " ...", 0, 0);
 
