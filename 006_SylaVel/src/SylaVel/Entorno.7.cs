@@ -239,7 +239,7 @@ namespace SylaVel
 				{
 					CASOUS_ = sCaso,
 					FECHA_ = DB.FechaServer(),
-					HORA_ = DB.HoraServer().ToString("hh:mm:ss"),
+					HORA_ = DB.HoraServer().ToString("HH:mm:ss"),
 					NUMERO_ = 0,
 					OBSERV_ = sObse + "<BRK>" + Version + "<BRK>" + FuncionesComunes.SysInfo,
 					PKNUME_ = nPK,
@@ -516,6 +516,10 @@ namespace SylaVel
 						return "Usuario no encontrado...";
 					}
 					Usuario.CLAVE_ = codigo.ToString();
+					if (!string.IsNullOrEmpty(Usuario.EMAIL_))
+					{
+						correo = Usuario.EMAIL_;
+					}
 					if (!Usuario.Modificar())
 					{
 						return "Problemas al recordar tus datos...";
@@ -534,6 +538,7 @@ namespace SylaVel
 					{
 						CuentaB2B.MAIL_ = correo;
 					}
+					correo = CuentaB2B.MAIL_;
 										
 					if (!CuentaB2B.Modificar())
 					{
@@ -548,6 +553,10 @@ namespace SylaVel
 						return "Cuenta no encontrada...";
 					}
 					VendedorB2B.PASSWD_ = codigo.ToString();
+					if (!string.IsNullOrEmpty(VendedorB2B.MAIL_))
+					{
+						correo = VendedorB2B.MAIL_;
+					}
 					if (!VendedorB2B.Modificar())
 					{
 						return "Problemas al recordar tus datos...";
