@@ -941,7 +941,11 @@ namespace SylaVel
             {
                 try
                 {                    
-                    var result = e.DB.Execute("CREATE TABLE FBLOCK (ID VARCHAR(64) NOT NULL CONSTRAINT PK_FBLOCK PRIMARY KEY,CREATED_AT DATETIME NOT NULL)");
+                    // The lock table is created only when the database does not have it yet.
+                    if (e.DB.GetNumber("SELECT COUNT(*) FROM RDB$RELATIONS WHERE RDB$RELATION_NAME = 'FBLOCK'") == 0)
+                    {
+                        e.DB.Execute("CREATE TABLE FBLOCK (ID VARCHAR(64) NOT NULL CONSTRAINT PK_FBLOCK PRIMARY KEY,CREATED_AT TIMESTAMP NOT NULL)");
+                    }
                     e.DB.AddParameter("@ID", requestId);
                     return e.DB.Execute("INSERT INTO FBLOCK (ID, CREATED_AT) VALUES (@ID, current_timestamp)");
                 }
