@@ -799,7 +799,7 @@ namespace SylaVel
                                     }
                                     while (!string.IsNullOrEmpty(marr));
 
-                                    cp = " (" + FuncionesComunes.Left(cp, FuncionesComunes.Len(cp) - 3) + ")";
+                                    cp = " (" + FuncionesComunes.Left(cp, FuncionesComunes.Len(cp) - 14) + ")";
                                     ph15.SQLWhereFijo = " AND" + cp;
                                     break;
                                 default:
@@ -869,6 +869,7 @@ namespace SylaVel
                     ph17.Campos_[0].ExtendedProperties.Add(StringRes.WIDTH, 100);
                     ph17.Campos_[0].Caption = StringRes.NOMBRE_Cabecera_Columna;
                     ph17.SQLSelect = StringRes.REGLA_CORTESORIGEN_SELECT;
+                    ph17.SQLWhereFijo = SQLW2;
 
                     ph17.Ancho_ = 500;
                     ph17.CampoAMostrar = StringRes.NOMBRE;
@@ -3007,6 +3008,7 @@ namespace SylaVel
                     }
                 }
                 EN.DB.FinTransaccion();
+                retorno = true;
             }
             catch (Exception ex)
             {
@@ -3065,6 +3067,7 @@ namespace SylaVel
                     }
                 }
                 EN.DB.FinTransaccion();
+                retorno = true;
             }
             catch (Exception ex)
             {
