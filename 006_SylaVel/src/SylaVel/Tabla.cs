@@ -140,9 +140,10 @@ namespace SylaVel
                     if (TieneValor(c))
                     {
                         string sValor = ObtenerValor(Rows[0][c.ColumnName], c);
-                        if (c.MaxLength != -1 && c.MaxLength != 0 && sValor.Length > c.MaxLength)
+                        string sTexto = FuncionesComunes.NNString(Rows[0][c.ColumnName]);
+                        if (c.MaxLength != -1 && c.MaxLength != 0 && c.DataType == Type.GetType("System.String") && sTexto.Length > c.MaxLength)
                         {
-                            sValor = sValor.Substring(0, c.MaxLength - 1);
+                            sValor = ObtenerValor(sTexto.Substring(0, c.MaxLength), c);
                         }
                         str += c.ColumnName + "=" + sValor + ", ";
                     }
@@ -588,16 +589,16 @@ namespace SylaVel
                         {
                             if (c.DataType == Type.GetType("System.Int32") || c.DataType == Type.GetType("System.Int64"))
                             {
-                                if (string.IsNullOrEmpty(FuncionesComunes.NNString(Rows[0][c.ColumnName])))
-                                {
-                                    Rows[0][c.ColumnName] = EN.DB.Proximo(TableName, c.ColumnName);
-                                }
-                                else
+                                if (FuncionesComunes.NNInt32(Rows[0][c.ColumnName]) == 0)
                                 {
                                     if (c.ExtendedProperties.ContainsKey("GEN_ID"))
                                     {
                                         pk = EN.DB.Gen_ID(c.ExtendedProperties["GEN_ID"].ToString(), 1);
                                         Rows[0][c.ColumnName] = pk;
+                                    }
+                                    else
+                                    {
+                                        Rows[0][c.ColumnName] = EN.DB.Proximo(TableName, c.ColumnName);
                                     }
                                 }
                                 SetProperty(Rows[0]);
@@ -770,7 +771,7 @@ namespace SylaVel
                         string table = str.ToString().Replace("FK_", "");
                         string field = FuncionesComunes.NNString(Columns[c.ColumnName].ExtendedProperties[str]);
 
-                        d.Add(table, field);
+                        d[table] = field;
                     }
                 }
             }
