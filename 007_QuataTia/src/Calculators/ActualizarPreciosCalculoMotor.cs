@@ -326,6 +326,12 @@ public static class ActualizarPreciosCalculoMotor
                     fijaCosto: false,
                     fijaLista: false,
                     fijaTotal: true);
+
+                if (usaLista)
+                    item.LStruti = struti;
+                else
+                    item.Struti = struti;
+                item.Otruti = null;
             }
         }
         else if (campoEditado == campoUtilidad)
@@ -492,6 +498,7 @@ public static class ActualizarPreciosCalculoMotor
         }
         else
         {
+            AplicarBonificacion(cosRep, strBon, ref porBon, ref valBon, ref subTot);
             valBon = Redondear(cosRep / 100m * porBon, 4);
             // totalBonificaciones is still 0 on this path, so the internal tax is taken on the
             // undiscounted cost.
@@ -501,9 +508,9 @@ public static class ActualizarPreciosCalculoMotor
             preLis = Redondear((total - totIIn) / (1m + porIva / 100m), 4);
             valIva = Redondear(preLis / 100m * porIva, 4);
 
-            if (cosRep != 0m)
+            if (cosRep != 0m && cosRep - valBon != 0m)
             {
-                porUti = Redondear(((preLis / (cosRep - totalBonificaciones)) - 1m) * 100m, 6);
+                porUti = Redondear(((preLis / (cosRep - valBon)) - 1m) * 100m, 6);
                 strUti = Redondear(((preLis / (cosRep - valBon)) - 1m) * 100m, 4)
                     .ToString("0.####", CultureInfo.GetCultureInfo("es-AR"));
             }

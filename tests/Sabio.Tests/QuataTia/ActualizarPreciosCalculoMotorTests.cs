@@ -40,6 +40,14 @@ public class ActualizarPreciosCalculoMotorTests
     }
 
     [Fact]
+    public void Recalcular_con_total_editado_respeta_la_bonificacion_y_guarda_la_utilidad()
+    {
+        var item = new ArticuloPrecioItemDTO { Cosrep = 100m, Strbon = "10", Struti = "20", Iva = 21m, Total = 145.2m };
+        ActualizarPreciosCalculoMotor.Recalcular(item, "Total", new ActualizarPreciosCalculoOptions());
+        Assert.Equal((120m, 10m, 33.33m, "33,3333"), (item.Prelis, item.Bonifi, item.Poruti, item.Struti));
+    }
+
+    [Fact]
     public void Modo_bloqueo_deriva_precio_del_total_y_aumenta_solo_las_filas_libres()
     {
         var item = new ArticuloPrecioItemDTO { Iva = 21m, Total = 121m };
