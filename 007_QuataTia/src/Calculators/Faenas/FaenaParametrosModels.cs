@@ -68,7 +68,7 @@ namespace QuataTia.Calculators.Faenas;
                 }
 
                 using var doc = JsonDocument.Parse(valor);
-                if (doc.RootElement.TryGetProperty("rangos", out var rangos))
+                if (doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("rangos", out var rangos))
                 {
                     return JsonSerializer.Deserialize<List<FaenaTramoTipificacionDTO>>(rangos.GetRawText(), JsonOpciones)
                         ?? new List<FaenaTramoTipificacionDTO>();
