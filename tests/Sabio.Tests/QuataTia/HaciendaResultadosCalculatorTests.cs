@@ -49,6 +49,13 @@ public class HaciendaResultadosCalculatorTests
     }
 
     [Fact]
+    public void Con_care_en_el_desposte_el_care_no_se_vende_tambien_al_gancho()
+    {
+        var c = HaciendaResultadosCalculator.Calcular(Carga("S"), Parametros).Conclusiones;
+        Assert.Equal((192m, 576m), (c.KgGanchoMix, c.KgPonderadoTotal));
+    }
+
+    [Fact]
     public void Desposte_con_care_o_con_merma_cargada()
     {
         var conCare = HaciendaResultadosCalculator.Calcular(Carga("S"), Parametros).Desposte;

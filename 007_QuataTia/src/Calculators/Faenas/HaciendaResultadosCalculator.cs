@@ -88,9 +88,9 @@ namespace QuataTia.Calculators.Faenas
             var cuKgGondola = SafeDiv(cuostoCuarteo + cuFleteEntrega, kgCanalTotalCosteo);
             var despoKgGondola = SafeDiv(despoCostoTotal + despoFleteEntrega, despoNobles);
 
-            // The hook-sold weight is care plus costillar as cut from the carcass, with no boning
-            // loss applied; care counts here even when it also enters boning.
-            var despoGancho = howCare + howCost;
+            // The hook-sold weight is costillar, plus care when it does not enter boning, as cut
+            // from the carcass, with no boning loss applied.
+            var despoGancho = incluyeCare ? howCost : howCare + howCost;
             var despoNobles2 = despoGancho + despoNobles;
             // The two shares add up to 1 unless both weights are zero, in which case both are 0
             // and the weighted final cost is 0.
@@ -188,7 +188,7 @@ namespace QuataTia.Calculators.Faenas
         public static decimal PrecioGanchoEfectivo(HaciendaCargaDetalleDTO carga)
         {
             // Without a positive second price the base price is used even when DosCalidades is
-            // set, while CostoCompra still prices the second quality at that zero price.
+            // set, and CostoCompra does the same.
             if (!carga.DosCalidades || carga.PrecioGancho2 <= 0m) return carga.PrecioGancho;
             var k1 = carga.KgCalidad1;
             var k2 = carga.KgMamiTotal;
@@ -215,7 +215,7 @@ namespace QuataTia.Calculators.Faenas
         /// Con dos calidades, cada una a su precio; si no, el precio por el kg total.
         /// </summary>
         private static decimal CostoCompra(HaciendaCargaDetalleDTO carga, decimal kgCanal, decimal precioGancho)
-            => carga.DosCalidades
+            => carga.DosCalidades && carga.PrecioGancho2 > 0m
                 ? carga.PrecioGancho * carga.KgCalidad1 + carga.PrecioGancho2 * carga.KgMamiTotal
                 : precioGancho * kgCanal;
 
