@@ -59,5 +59,5 @@ public static class SelrovikTicketReglas
     public const long MaxBytesArchivo = 15 * 1024 * 1024;
 
     /// <summary>Total de todos los archivos juntos de un ticket.</summary>
-    public const long MaxBytesArchivos = 25 * 1024 * 1024;
+    public const long MaxBytesArchivos = MaxBytesArchivo;
 }
