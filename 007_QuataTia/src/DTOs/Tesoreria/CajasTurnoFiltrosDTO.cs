@@ -113,7 +113,7 @@ public class CajasTurnoFilaDTO
     public decimal ChePro { get; set; }
 
     /// <summary>Suma en memoria del desglose de arriba.</summary>
-    public decimal TotVen => Mone1 + TarCre + CtaCte;
+    public decimal TotVen => Mone1 + Mone2 + Otras + Cheque + TarCre + Tranfe + CtaCte + ChePro;
 
     public bool Arqueo { get; set; }
 
