@@ -66,6 +66,6 @@ public static class TiendaEventoTipo
     /// <summary>Lo que el portal puede mandar: el resto se registra solo en el backend.</summary>
     public static readonly IReadOnlySet<string> DelPortal = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
-        Pantalla, Filtro, Ficha, Cotiza, Cliente, Importa, Anuncio, Descarga, Error,
+        Pantalla, Filtro, Ficha, Rechazo, Cotiza, Cliente, Importa, Anuncio, Descarga, Error,
     };
 }
