@@ -83,7 +83,7 @@ namespace QuataTia.Tools
                     // For any known screen the code returned is always Consultando, even when
                     // Consulta reports another state. Only the text comes from Consulta.
                     var cons = Consulta(vivo.Pantalla);
-                    return cons is null ? (Libre, "Libre") : (Consultando, cons.Value.Codigo);
+                    return cons is null ? (Libre, "Libre") : (Consultando, cons.Value.Texto);
             }
         }
 
