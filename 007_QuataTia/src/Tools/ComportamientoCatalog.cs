@@ -315,8 +315,8 @@ namespace QuataTia.Tools
 
         public static bool EsVerdadero(string valor)
         {
-            // Null, empty or blank input is false. This is the path a bare Checkbox key follows in
-            // Decodificar.
+            // Null, empty or blank input is false. Decodificar treats a bare Checkbox key as
+            // active before calling this.
             if (string.IsNullOrWhiteSpace(valor)) return false;
             // The input is trimmed here, so " si " passes. The word forms compare without case,
             // but "1" and "-1" must match exactly. "01", "+1", "0", "NO" and "FALSE" are all
@@ -364,16 +364,16 @@ namespace QuataTia.Tools
                 // The lookup ignores case, so a flag stored in lower case still gets its
                 // definition and Kind.
                 var def = Buscar(clave);
-                // A Checkbox flag is active only when its value reads as true through EsVerdadero,
-                // so a bare key such as "CERRAR" gives Activo false and only a form like
-                // "CERRAR=SI" or "CERRAR=1" turns it on. Every other kind, and any key missing
+                // A Checkbox flag is active when it is a bare key such as "CERRAR", or when its
+                // value reads as true through EsVerdadero, as in "CERRAR=SI" or "CERRAR=1".
+                // Every other kind, and any key missing
                 // from the catalog (def is null, so the Kind test fails), counts as active as soon
                 // as some text follows the '='. "LIMLINEAS=0" is therefore active with value "0",
                 // while a bare "LIMLINEAS" is inactive. When valor is empty, EsVerdadero also
                 // returns false, so for these kinds the result depends only on whether a value is
                 // present.
                 var activo = def?.Kind == ComportamientoUiKind.Checkbox
-                    ? EsVerdadero(valor)
+                    ? valor.Length == 0 || EsVerdadero(valor)
                     : valor.Length > 0 || EsVerdadero(valor);
                 // Unknown keys are added too, with a null Def. Rebuilding the string from this
                 // list keeps flags the catalog does not list.
