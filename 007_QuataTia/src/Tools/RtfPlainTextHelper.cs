@@ -32,8 +32,10 @@ public static class RtfPlainTextHelper
         text = LineBreak.Replace(text, "\n");
         text = TabBreak.Replace(text, "\t");
         // Each pass removes only innermost groups, so eight passes unwrap nesting up to eight
-        // levels; anything deeper leaves stray text, and the outer {\rtf group is removed with its
-        // content only if nothing nested remains.
+        // levels; anything deeper leaves stray text. The outer {\rtf group is unwrapped first so
+        // its body text is kept.
+        text = text.Substring(1);
+        if (text.EndsWith("}")) text = text.Substring(0, text.Length - 1);
         for (var i = 0; i < 8; i++) text = BracedGroup.Replace(text, string.Empty);
         text = ControlWord.Replace(text, string.Empty);
         text = Braces.Replace(text, string.Empty);
