@@ -309,6 +309,16 @@ namespace BE_Contabilidad
                 if (!Environment.DB.Execute("UPDATE BIENXDEP SET CUEACUMU_ = @CTANUE_ WHERE CUEACUMU_ = @CUENTA_"))
                     throw new Exception("Error actualizando bienes x dep:");
 
+                foreach (var col in new[] { "CUEGTO_", "CUEING_", "CTAIMP1_", "CTAIMP2_", "CTAIMP3_", "CTAIMP4_", "CTAIMP5_", "CTAIMP6_" })
+                    if (!Environment.DB.Execute("UPDATE COMPROBANTES SET " + col + " = @CTANUE_ WHERE " + col + " = @CUENTA_"))
+                        throw new Exception("Error actualizando comprobantes:");
+
+                if (!Environment.DB.Execute("UPDATE CAJAS SET CUECOD_ = @CTANUE_ WHERE CUECOD_ = @CUENTA_"))
+                    throw new Exception("Error actualizando cajas:");
+
+                if (!Environment.DB.Execute("UPDATE IVA_OPCIONES SET CUENTA_ = @CTANUE_ WHERE CUENTA_ = @CUENTA_"))
+                    throw new Exception("Error actualizando iva opciones:");
+
                 if (!Cuenta.Eliminar("", false, ref strErr))
                     throw new Exception("Error al quitar la cuenta del plan de cuentas. ");
 
@@ -366,10 +376,11 @@ namespace BE_Contabilidad
         public long GrabarAsiento(DataTable dtDet, ref string strErr)
         {
             long intRet;
+            var seTransaccion = Environment.DB.HayTransralsaRenctiva();
 
             try
             {
-                if (!Environment.DB.HayTransralsaRenctiva())
+                if (!seTransaccion)
                     Environment.DB.InicioTransaccion();
 
                 var intCom = Environment.DB.Gen_ID("ASIENTOS", 1);
@@ -500,7 +511,7 @@ namespace BE_Contabilidad
                 if (CurrentEntry.TIPO_ == 2)
                     Environment.GraboTran("DELETEINS", "D", CurrentEntry.ASIDEP_, CurrentEntry.NUMERO_, "", E.NNInt32(E.IIf(CurrentEntry.PRESUP_, 1, 0)), E.Trim(CurrentEntry.CONCEP_), 0, 0);
 
-                if (Environment.DB.HayTransralsaRenctiva())
+                if (!seTransaccion)
                     Environment.DB.FinTransaccion();
 
                 intRet = intCom;
@@ -508,7 +519,7 @@ namespace BE_Contabilidad
             }
             catch (Exception)
             {
-                if (Environment.DB.HayTransralsaRenctiva())
+                if (!seTransaccion && Environment.DB.HayTransralsaRenctiva())
                     Environment.DB.RollbackTransaccion();
 
                 intRet = 0;
@@ -629,19 +640,20 @@ namespace BE_Contabilidad
 
                     dtDetAsiento.DefaultView.Sort = "REGLON_";
 
-                    short reglon = 0;
-                    foreach (DataRow dr in dtDetAsiento.Rows)
+                    if (dtDetAsiento.Columns.Contains("NROMOV_"))
                     {
-                        reglon = E.NNInt16(dr["REGLON_"]);
-                        if (reglon > 0 && _NROMOV != reglon)
+                        foreach (DataRow dr in dtDetAsiento.Rows)
                         {
-                            _NROMOV = reglon;
+                            if (E.NNInt64(dr["NROMOV_"]) > 0 && _NROMOV != E.NNInt64(dr["NROMOV_"]))
+                            {
+                                _NROMOV = E.NNInt64(dr["NROMOV_"]);
 
-                            asixcaja.ASIENT_ = CurrentEntry.NUMERO_;
-                            asixcaja.NROMOV_ = reglon;
+                                asixcaja.ASIENT_ = CurrentEntry.NUMERO_;
+                                asixcaja.NROMOV_ = E.NNInt32(dr["NROMOV_"]);
 
-                            if (!asixcaja.Agregar(false, ref strErr))
-                                throw new Exception("Error al intentar grabar la relacion entre asiento y caja: " + strErr);
+                                if (!asixcaja.Agregar(false, ref strErr))
+                                    throw new Exception("Error al intentar grabar la relacion entre asiento y caja: " + strErr);
+                            }
                         }
                     }
                 }
@@ -799,9 +811,10 @@ namespace BE_Contabilidad
         public long GrabarAsientoWOWO(ASIENTOS Asient, DataTable podtDet, ref string strErr)
         {
             long intRet;
+            var seTransaccion = Environment.DB.HayTransralsaRenctiva();
             try
             {
-                if (!Environment.DB.HayTransralsaRenctiva())
+                if (!seTransaccion)
                     Environment.DB.InicioTransaccion();
 
                 var intCom = Environment.DB.Gen_ID("ASIENTOS", 1);
@@ -933,16 +946,16 @@ namespace BE_Contabilidad
                 if (Asient.TIPO_ == 2)
                 {
                     Environment.GraboTran("DELETEINS", "D", Asient.ASIDEP_, Asient.NUMERO_, "", E.NNInt32(E.IIf(!Asient.PRESUP_, 0, 1)), E.Trim(Asient.CONCEP_), 0, 0);
-
-                    if (Environment.DB.HayTransralsaRenctiva())
-                        Environment.DB.FinTransaccion();
                 }
+
+                if (!seTransaccion)
+                    Environment.DB.FinTransaccion();
 
                 intRet = intCom;
             }
             catch (Exception)
             {
-                if (Environment.DB.HayTransralsaRenctiva())
+                if (!seTransaccion && Environment.DB.HayTransralsaRenctiva())
                     Environment.DB.RollbackTransaccion();
 
                 intRet = 0;
@@ -1432,13 +1445,13 @@ namespace BE_Contabilidad
                 if (!ReordenarAsiento(CurrentEntry.NUMERO_))
                     throw new Exception("Error al reordenar el asiento contable");
 
+                retNum = CurrentEntry.NUMERO_;
+
                 if (GrabAper)
                 {
                     if (!ReversarAsiento(CurrentEntry.NUMERO_, "APERTURA: " + CurrentEntry.CONCEP_, CurrentEntry.FECHA_.AddDays(1), (int)Comunes.FuncionesComunes.ETipoAsientos.Apertura))
                         throw new Exception("No se pudo General el asiento de apertura.");
                 }
-
-                retNum = CurrentEntry.NUMERO_;
 
                 Environment.DB.FinTransaccion();
             }
@@ -1767,6 +1780,8 @@ namespace BE_Contabilidad
                         + E.NNString(E.IIf(!string.IsNullOrEmpty(concepN), " AND (ASIENTOS.CONCEP_ LIKE @CONCEP_ + '%'" + E.NNString(E.IIf(conAnul, " OR ASIENTOS.CONCEP_ LIKE 'REV: ' + @CONCEP_ + '%')", ")")), ""))
                         + E.NNString(E.IIf(conInfo & conOtrasSuc, "", E.NNString(E.IIf(conInfo, " AND ASIENTOS.TIPO_ = 2", E.NNString(E.IIf(conOtrasSuc, " AND ASIENTOS.TIPO_ = 0", ""))))))
                         + E.NNString(E.IIf(vig != 0, " AND ASIENTOS.VIGENCIA_ = " + vig.ToString(), ""))
+                        + E.NNString(E.IIf(cp.ContainsKey("FECDSD_"), " AND ASIENTOS.FECHA_ >= @FECDSD_", ""))
+                        + E.NNString(E.IIf(cp.ContainsKey("FECHST_"), " AND ASIENTOS.FECHA_ <= @FECHST_", ""))
                         + E.NNString(E.IIf(!string.IsNullOrEmpty(E.Trim(Exclu_Sucu)), sValor, ""))
                         + E.NNString(E.IIf(ContaPresu & TConta, "", " AND ASIENTOS.PRESUP_ = 0"))
                         + " ORDER BY ASIENTOS.NUMERO_";
@@ -1897,7 +1912,7 @@ namespace BE_Contabilidad
         {
             DataTable Dt = new DataTable();
 
-            var strQ = "SELECT DM.NUMERO_, DM.REGLON_, DM.CENCOS_, DM.CUENTA_, IIF(DM.TIPO_='D', DM.MONTO_, NULL) AS DEBE_, IIF(DM.TIPO_='H', DM.MONTO_, NULL) AS HABER_, DM.OBSERV_ FROM DETASIENTOSMODELOS DM WHERE DM.NUMERO_ = @NUMERO_";
+            var strQ = "SELECT DM.NUMERO_, DM.REGLON_, DM.CENCOS_, DM.CUENTA_, IIF(DM.TIPO_='D', DM.MONTO_, NULL) AS DEBE_, IIF(DM.TIPO_='H', DM.MONTO_, NULL) AS HABER_, DM.OBSERV_, DM.MONTO_ FROM DETASIENTOSMODELOS DM WHERE DM.NUMERO_ = @NUMERO_";
 
             try
             {
@@ -2101,6 +2116,10 @@ namespace BE_Contabilidad
                 Environment.DB.AddParameter("RFHST", strRfDateHasta.Trim().Trim('\''));
                 var strPeriodos = ParametrosLista("RFPER", strRfPeriodo);
                 var strProyecciones = ParametrosLista("RFPRY", strRfProyeccion);
+                if (string.IsNullOrEmpty(strPeriodos))
+                    strPeriodos = "NULL";
+                if (string.IsNullOrEmpty(strProyecciones))
+                    strProyecciones = "NULL";
 
                 var strRef = " LEFT JOIN (SELECT REF_INDIC_INDICES, SUM(REF_INDIC_VALORMAT) AS REF_INDIC_VALORMAT FROM REF_INDIC WHERE REF_INDIC_FECHA >= @RFDSD AND REF_INDIC_FECHA <= @RFHST GROUP BY REF_INDIC_INDICES) REF ON IND.NUMERO_ = REF.REF_INDIC_INDICES";
 
@@ -2566,7 +2585,7 @@ namespace BE_Contabilidad
                         break;
 
                     case "PROVNRO_LIST":
-                        strProvNumList = E.NNString(cp[key]).Substring(0, 3);
+                        strProvNumList = E.NNString(cp[key]);
                         break;
 
                     case "FECDSD_":
@@ -3537,6 +3556,7 @@ namespace BE_Contabilidad
                                 }
 
                                 var dri = 0;
+                                var bSerieOk = true;
                                 foreach (DataRow dr1 in dtResult.Rows)
                                 {
                                     dri = dri + 1;
@@ -3556,8 +3576,12 @@ namespace BE_Contabilidad
                                         strMsg = " Error de SERIES " + sie.NOMBRE_ + " Del Indicador " + indSite.NOMBRE_ + " Al insertar en INDISERIES Fecha " + indReg.FECHA_.ToShortDateString() + " Hora " + indReg.HORA_.ToString();
                                         E.WriteServiceLog(pathArchivoLog, tarea + " - " + strMsg + " - " + strErr, true);
                                         Environment.RollbackTransaccion();
+                                        bSerieOk = false;
+                                        break;
                                     }
                                 }
+                                if (!bSerieOk)
+                                    continue;
                                 Environment.FinTransaccion();
                                 iIndicActualizados = iIndicActualizados + 1;
                                 break;
