@@ -121,14 +121,14 @@ namespace BE_Stock
                 {
                     CODART = row["COD_ART"]?.ToString(),
                     DESCRI = row["DESCRIPCION"]?.ToString(),
-                    STOCKS = Convert.ToDecimal(row["STOCK"] ?? 0),
-                    PVP = Convert.ToDecimal(row["PVP"] ?? 0),
+                    STOCKS = row.IsNull("STOCK") ? 0 : Convert.ToDecimal(row["STOCK"]),
+                    PVP = row.IsNull("PVP") ? 0 : Convert.ToDecimal(row["PVP"]),
                     STRDES = row["strdes"]?.ToString(),
-                    DESCUE = Convert.ToDecimal(row["descuento"] ?? 0),
-                    PREIVA = Convert.ToDecimal(row["precioxiva"] ?? 0),
-                    IVA = Convert.ToDecimal(row["PORCEN"] ?? 0),
+                    DESCUE = row.IsNull("descuento") ? 0 : Convert.ToDecimal(row["descuento"]),
+                    PREIVA = row.IsNull("precioxiva") ? 0 : Convert.ToDecimal(row["precioxiva"]),
+                    IVA = row.IsNull("PORCEN") ? 0 : Convert.ToDecimal(row["PORCEN"]),
                     NOMDES = row["nomdes"]?.ToString(),
-                    PRECIO = Convert.ToDecimal(row["PRECIO"] ?? 0),
+                    PRECIO = row.IsNull("PRECIO") ? 0 : Convert.ToDecimal(row["PRECIO"]),
                     MINIMOS = row["cant_min_vta"].ToString()
                 };
 
@@ -166,7 +166,7 @@ namespace BE_Stock
             {
                 iDias = FuncionesComunes.NNInt32(Environment.PH.NUMER1_);
             }
-            cp["FEMISI"] = FuncionesComunes.NNDateTime(cp["FEMISI"]).AddDays(-1 * iDias);
+            cp["FEMISI"] = (cp.ContainsKey("FEMISI") ? FuncionesComunes.NNDateTime(cp["FEMISI"]) : DateTime.Today).AddDays(-1 * iDias);
             string sFiltro = "";
             foreach (string c in cp.Keys)
             {
@@ -185,18 +185,21 @@ namespace BE_Stock
                         {
                             break;
                         }
-                        sFiltro = sFiltro + " AND M.NUMINT IN ";
+                        sFiltro = sFiltro + " AND M.NUMINT IN (SELECT NUMINT FROM MOVCOMC WHERE COD_INGE IN (";
                         while (!string.IsNullOrEmpty(sArts))
                         {
-                            sFiltro = sFiltro + "(SELECT NUMINT FROM MOVCOMC WHERE COD_INGE = " + FuncionesComunes.ExtractValor(ref sArts) + ")";
+                            sFiltro = sFiltro + FuncionesComunes.ExtractValor(ref sArts) + " , ";
                         }
                         sFiltro = FuncionesComunes.Left(sFiltro, FuncionesComunes.Len(sFiltro) - 3) + "))";
+                        break;
+                    case "FEMISI":
+                        sFiltro = sFiltro + " AND M.FEMISI >= @" + c;
                         break;
                     case "SERIAL":
                         sFiltro = sFiltro + " AND D.NROSER = @" + c;
                         break;
                     case "COD_CLIE":
-                        sFiltro = sFiltro + " AND M." + c + " = @" + c + ";";
+                        sFiltro = sFiltro + " AND M." + c + " = @" + c;
                         break;
                     case "S_REM_C":
                         string[] sArs = cp[c].ToString().Split(',');
@@ -212,9 +215,9 @@ namespace BE_Stock
 
                         if (!string.IsNullOrEmpty(sParte))
                         {
-                            sParte = "M.REM_C IN (" + sParte.Remove(sParte.LastIndexOf(",")) + ");";
+                            sParte = "M.REM_C IN (" + sParte.Remove(sParte.LastIndexOf(",")) + ")";
+                            sFiltro = sFiltro + " AND (" + sParte + ")";
                         }
-                        sFiltro = sFiltro + " AND (" + sParte + ")";
                         break;
                     case "S_COIN":
                         string[] sArtss = cp[c].ToString().Split(';');
@@ -227,7 +230,7 @@ namespace BE_Stock
                                 sPartes = sPartes + "'" + s2.Replace("'", "''") + "',";
                             }
                         }
-                        sPartes = sPartes.Substring(0, sPartes.Length - 1) + ");";
+                        sPartes = sPartes.Substring(0, sPartes.Length - 1) + ")";
                         sFiltro = sFiltro + " AND M.COD_INGE IN (" + sPartes;
                         break;
                 }
@@ -357,12 +360,12 @@ namespace BE_Stock
                     {
                         if (arrFiltro[i] != string.Empty)
                         {
-                            sFiltroDeposito += " OR C.FOOTER like '%" + arrFiltro[i].Replace("'", "''") + "%' ";
+                            sFiltroDeposito += "C.FOOTER like '%" + arrFiltro[i].Replace("'", "''") + "%' OR ";
                         }
                     }
 
-                    sFiltroDeposito = FuncionesComunes.Ucase(FuncionesComunes.Left(sFiltroDeposito,
-                        FuncionesComunes.Len(sFiltroDeposito) - 4));
+                    sFiltroDeposito = FuncionesComunes.Ucase("(" + FuncionesComunes.Left(sFiltroDeposito,
+                        FuncionesComunes.Len(sFiltroDeposito) - 4) + ")");
                 }
 
                 string FiltroIN = string.Empty;
@@ -374,11 +377,11 @@ namespace BE_Stock
                     {
                         if (arrCom[i] != string.Empty)
                         {
-                            FiltroIN += " OR UPPER(C.ESTADO) like '%" + arrCom[i].Replace("'", "''") + "%' ";
+                            FiltroIN += "UPPER(C.ESTADO) like '%" + arrCom[i].Replace("'", "''") + "%' OR ";
                         }
                     }
 
-                    FiltroIN = FuncionesComunes.Ucase("AND (" + FuncionesComunes.Mid(FiltroIN, 1, FuncionesComunes.Len(FiltroIN) - 3) + ")");
+                    FiltroIN = FuncionesComunes.Ucase("(" + FuncionesComunes.Mid(FiltroIN, 1, FuncionesComunes.Len(FiltroIN) - 4) + ")");
                 }
                 var query = new SqlKata.Query("MOVNOCONCAB")
                     .Select(
@@ -484,7 +487,8 @@ namespace BE_Stock
 
 
                 query.WhereRaw("1=1");
-                query.WhereRaw(FiltroIN);
+                if (FiltroIN != string.Empty)
+                    query.WhereRaw(FiltroIN);
                 if (SoloPicking)
                 {
                     query.WhereRaw(
@@ -495,28 +499,28 @@ namespace BE_Stock
                 {
                     if (filtros.ContainsKey("OBSOLMEDORNPICKING"))
                     {
-                        query.WhereRaw("UPPER(C.OBSOLMEDORNPICKING) " + Convert.ToString(filtros["OBSOLMEDORNPICKING"]) + " ");
+                        query.WhereRaw("UPPER(MOVNOCONCAB.OBSOLMEDORNPICKING) " + Convert.ToString(filtros["OBSOLMEDORNPICKING"]) + " ");
                     }
                     if (filtros.ContainsKey("FEMISI"))
-                        query.Where("C.FEMISI", filtros["FEMISI"]);
+                        query.Where("MOVNOCONCAB.FEMISI", filtros["FEMISI"]);
                     if (filtros.ContainsKey("FOOTER"))
                         query.WhereRaw(sFiltroDeposito);
                     if (filtros.ContainsKey("NP"))
-                        query.WhereRaw("C.NROPED = " + Convert.ToInt32(filtros["NP"]).ToString());
+                        query.WhereRaw("MOVNOCONCAB.NROPED = " + Convert.ToInt32(filtros["NP"]).ToString());
                     if (filtros.ContainsKey("IMPORTE"))
-                        query.Where("C.IMPORTE", filtros["IMPORTE"]);
+                        query.Where("MOVNOCONCAB.IMPORTE", filtros["IMPORTE"]);
                     if (filtros.ContainsKey("ESTADO"))
-                        query.Where("C.ESTADO_", filtros["ESTADO"]);
+                        query.Where("MOVNOCONCAB.ESTADO_", filtros["ESTADO"]);
                     else if (EstadosPermitidos != string.Empty)
                         query.WhereRaw("MOVNOCONESTADOS.CODIGO IN " + EstadosPermitidos + " ");
                     if (filtros.ContainsKey("TOTLINEAS"))
-                        query.Where("C.NLINEA", "=", filtros["TOTLINEAS"]);
+                        query.Where("MOVNOCONCAB.NLINEA", "=", filtros["TOTLINEAS"]);
                     if (filtros.ContainsKey("NLINEA"))
-                        query.Where("C.NLINEA", "=", filtros["NLINEA"]);
+                        query.Where("MOVNOCONCAB.NLINEA", "=", filtros["NLINEA"]);
                     if (filtros.ContainsKey("FASIGN"))
-                        query.Where("C.FASIGN", "=", filtros["FASIGN"]);
+                        query.Where("MOVNOCONCAB.FASIGN", "=", filtros["FASIGN"]);
                     if (filtros.ContainsKey("REM_C"))
-                        query.Where("C.REM_C", filtros["REM_C"]);
+                        query.Where("MOVNOCONCAB.REM_C", filtros["REM_C"]);
                     if (filtros.ContainsKey("RAZON"))
                     {
                         query.WhereRaw(FuncionesComunes.NNString(filtros["RAZON"]) + " ");
@@ -524,7 +528,7 @@ namespace BE_Stock
                 }
                 if (sucu != 0)
                 {
-                    query.WhereRaw("C.SUCURSAL = " + sucu.ToString());
+                    query.WhereRaw("MOVNOCONCAB.SUCURSAL = " + sucu.ToString());
                 }
                 if (OrdenXTrans)
                 {
@@ -761,6 +765,7 @@ namespace BE_Stock
                     if (!detalle.Validar())
                     {
                         MyLogger.logger.Error("No se encontró la línea del pedido");
+                        Environment.RollbackTransaccion();
                         return false;
                     }
 
@@ -775,6 +780,7 @@ namespace BE_Stock
                     if (!detalle.Modificar())
                     {
                         MyLogger.logger.Error("No se puedo actualizar el estado de la línea");
+                        Environment.RollbackTransaccion();
                         return false;
                     }
 
@@ -792,6 +798,7 @@ namespace BE_Stock
                             if (!nuevoSerie.Validar() && !nuevoSerie.Agregar())
                             {
                                 MyLogger.logger.Error("No se puedo actualizar el estado de la línea");
+                                Environment.RollbackTransaccion();
                                 return false;
                             }
                         }
