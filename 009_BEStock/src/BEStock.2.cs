@@ -329,7 +329,14 @@ namespace BE_Stock
                                         if (DPValores.ContainsKey("IpPrLi") && FuncionesComunes.NNBoolean(DPValores["IpPrLi"]))
                                         {
                                             //P.Utilidad
-                                            objArt.PORUTI_ = (100 / PrecioEnPesos) * (objArt.PRELIS_ - PrecioEnPesos);
+                                            if (PrecioEnPesos == 0)
+                                            {
+                                                objArt.PORUTI_ = objArt.PRELIS_;
+                                            }
+                                            else
+                                            {
+                                                objArt.PORUTI_ = (100 / PrecioEnPesos) * (objArt.PRELIS_ - PrecioEnPesos);
+                                            }
                                             // STRUTI holds the margin rounded to 2 decimals, while
                                             // PORUTI keeps full precision.
                                             objArt.STRUTI_ = FuncionesComunes.NNString(Math.Round(objArt.PORUTI_, 2));
@@ -572,7 +579,10 @@ namespace BE_Stock
                     objGA.HIJO_ = FuncionesComunes.NNString(item["Codigo"]);
 
                     string strErr = FuncionesComunes.QTB();
-                    objGA.Eliminar("|Eliminar grupo art", false, ref strErr, null);
+                    if (!objGA.Eliminar("|Eliminar grupo art", false, ref strErr, null))
+                    {
+                        throw new Exception("[EXCEPTION]Error al eliminar grupo art " + strErr);
+                    }
                 }
                 if (dtComp != null)
                 {
@@ -584,7 +594,10 @@ namespace BE_Stock
                         objGA.CANTID_ = FuncionesComunes.NNDecimal(item["Cantid"]);
 
                         string strErr = FuncionesComunes.QTB();
-                        objGA.Agregar(false, ref strErr, null);
+                        if (!objGA.Agregar(false, ref strErr, null))
+                        {
+                            throw new Exception("[EXCEPTION]Error al agregar grupo art " + strErr);
+                        }
                     }
                 }
                 Environment.DB.FinTransaccion();
@@ -705,7 +718,7 @@ namespace BE_Stock
                             // With BOOLE2_ the list price is kept and the margin is recomputed.
                             // For example, list 150 over cost 100 with no bonus gives 50%. A zero
                             // cost makes this divide by zero, and the catch below returns false.
-                            Article.PORUTI_ = Math.Round((Article.PRELIS_ / Article.COSREP_ * (1 - Article.BONIFI_ / 100) - 1) * 100, 2);
+                            Article.PORUTI_ = Math.Round((Article.PRELIS_ / (Article.COSREP_ * (1 - Article.BONIFI_ / 100)) - 1) * 100, 2);
                             Article.STRUTI_ = FuncionesComunes.NNString(Article.PORUTI_);
                         }
                         else
@@ -891,6 +904,8 @@ namespace BE_Stock
                 Query += "LEFT JOIN WEBIMG W ON I.NUMERO=W.NUMERO   ";
             // Filters on the article code through the @CODART parameter set below.
             Query += "WHERE ARTICU=@CODART";
+            if (SoloNuevos)
+                Query += " AND W.NUMERO IS NULL";
 
             Environment.AddParameter("@CODART", codart);
             return Environment.Query(Query);
