@@ -57,7 +57,7 @@ namespace BE_Stock
             Environment.DB.AddParameter<string>("@COD_ARTICULO", codArt);
             var img = new IMAGENES(Environment);
             img.dt = Environment.Query("SELECT * FROM IMAGENES WHERE COD_ARTICULO=@COD_ARTICULO ORDER BY NRO_IMAGEN");
-            if (img.dt.Rows.Count == 1)
+            if (img.dt.Rows.Count >= 1)
             {
                 img.SetProperty(img.dt.Rows[0]);
                 return img;
@@ -276,7 +276,7 @@ namespace BE_Stock
                     M.NUM_DIB, M.FDH  FROM MAEART M " +
                         "WHERE WEB={0} AND (ANULADO='{1}') AND (ACTIVO={2}) AND (D LIKE '%{4}%' OR COD_ARTICULO LIKE '{5}' OR TITULO LIKE '{4}' OR DESCRIPCION LIKE '{6}' OR IDENTIFICACION LIKE '{7}' OR COD_GENERICO LIKE '{8}'";
 
-                SQL = string.Format(SQL, Codigo, Modelo, Marca, TakeRegistros, CodBar, CodGen, Anulado, Activo, Orden) + ")" + tecdoc.ToUpper();
+                SQL = string.Format(SQL, Orden, Anulado, Activo, TakeRegistros, Marca, Codigo, Modelo, CodBar, CodGen) + tecdoc.ToUpper() + ")";
 
                 if (cp != null)
                     Environment.DB.ImportParameters(cp);
@@ -334,19 +334,19 @@ namespace BE_Stock
                                 if (AmpliarBusqueda)
                                 {
                                     codg = codg.Substring(0, checked((codg.Length) - 3));
-                                    codg = codg + " Union all " + (from d in (cp[Param.autogen] == null ? null : Comunes.FuncionesComunes.NNString(cp[Param.autogen])).Split('+') select d).Aggregate("",
+                                    codg = codg + " OR " + (from d in (cp[Param.autogen] == null ? null : Comunes.FuncionesComunes.NNString(cp[Param.autogen])).Split('+') select d).Aggregate("",
                                     (current, c) => current + string.Format(
                                             @" ((COD_ARTICULO LIKE '{1}%') OR (COD_GENERICO LIKE '{1}%') OR 
                                              (COD_BARRA LIKE '{1}%') OR (COD_BARRA2 LIKE '{1}%') OR 
                                              (COD_ARTICULO_PROV LIKE '{1}%') OR (IDENTIFICACION LIKE '{1}%')) OR", (cp.Keys.Contains(Param.deccasi) && Comunes.FuncionesComunes.NNBoolean(cp[Param.deccasi]) ? "OR" : "AND"), c.Replace("'", "''")));
                                     codg = codg.Substring(0, checked((codg.Length) - 3));
-                                    codg = codg + " Union all " + (from d in (cp[Param.autogen] == null ? null : Comunes.FuncionesComunes.NNString(cp[Param.autogen])).Split('+') select d).Aggregate("",
+                                    codg = codg + " OR " + (from d in (cp[Param.autogen] == null ? null : Comunes.FuncionesComunes.NNString(cp[Param.autogen])).Split('+') select d).Aggregate("",
                                     (current, c) => current + string.Format(
                                             @" ((COD_ARTICULO LIKE '%{1}') OR (COD_GENERICO LIKE '%{1}') OR 
                                              (COD_BARRA LIKE '%{1}') OR (COD_BARRA2 LIKE '%{1}') OR 
                                              (COD_ARTICULO_PROV LIKE '%{1}') OR (IDENTIFICACION LIKE '%{1}')) OR", (cp.Keys.Contains(Param.deccasi) && Comunes.FuncionesComunes.NNBoolean(cp[Param.deccasi]) ? "OR" : "AND"), c.Replace("'", "''")));
                                     codg = codg.Substring(0, checked((codg.Length) - 3));
-                                    codg = codg + " Union all " + (from d in (cp[Param.autogen] == null ? null : Comunes.FuncionesComunes.NNString(cp[Param.autogen])).Split('+') select d).Aggregate("",
+                                    codg = codg + " OR " + (from d in (cp[Param.autogen] == null ? null : Comunes.FuncionesComunes.NNString(cp[Param.autogen])).Split('+') select d).Aggregate("",
                                     (current, c) => current + string.Format(
                                             @" ((COD_ARTICULO LIKE '%{1}%') OR (COD_GENERICO LIKE '%{1}%') OR 
                                              (COD_BARRA LIKE '%{1}%') OR (COD_BARRA2 LIKE '%{1}%') OR 
