@@ -47,7 +47,7 @@ namespace BE_Stock
                             li.NUMERO_ = cp[key].NNInt16();
                             li.Validar();
                             if (li.EXCLUS_)
-                                Wheres += " AND ART.`LINEA_`=" + CustomMySqlHelper.ParameterName + nameof(Comunes.Models.Stock.ConsultarArticulosListaPrecio.VariableNUMERO) + ", ART.`CATEGOR_`=" + CustomMySqlHelper.ParameterName + nameof(Comunes.Models.Stock.ConsultarArticulosListaPrecio.VariableLISTAPRECIOS);
+                                Wheres += " AND ART.`LINEA_`=" + CustomMySqlHelper.ParameterName + nameof(Comunes.Models.Stock.ConsultarArticulosListaPrecio.VariableNUMERO) + " AND ART.`CATEGOR_`=" + CustomMySqlHelper.ParameterName + nameof(Comunes.Models.Stock.ConsultarArticulosListaPrecio.VariableLISTAPRECIOS);
                             break;
 
                         case nameof(Comunes.Models.Stock.ConsultarArticulosListaPrecio.TipoBusqueda): // @TipBus,
@@ -162,15 +162,15 @@ namespace BE_Stock
                     + "FROM `dranodor`.reactxml "
                     + "JOIN `dranodor`.article on(reactxml.subart = article.codigo_) "
                     + "LEFT JOIN `dranodor`.articucard on article.codigo_ = articucard.codigo_ "
-                    + " left join(SELECT lispre_, articu_, precio, utilidadx, imp1ivax, imp2ivax, imp3ivax, imp4ivax, unimed_, not_dto FROM `dranodor`.articulos_X_ListasPrecio WHERE lispre_ = @Precio) AS lisart ON article.codigo_ = lisart.articu_ "
+                    + " left join(SELECT lispre_, articu_, precio, utilidadx, imp1ivax, imp2ivax, imp3ivax, imp4ivax, unimed_, not_dto FROM `dranodor`.articulos_X_ListasPrecio WHERE lispre_ = @listaPrecios) AS lisart ON article.codigo_ = lisart.articu_ "
                     + "WHERE REACT = @CodArt";
                 if (!string.IsNullOrEmpty(strWhere))
                     Query += " AND " + strWhere;
 
-                Query += " GROUP BY reactxml, article.codigo_, descri, rasgo_, articprec.precio_, ubicac, con_comision, fecha_act, massiv, stock_, unmini_, unmaxi_, "
+                Query += " GROUP BY reactxml, article.codigo_, descri, rasgo_, precio_, ubicac, con_comision, fecha_act, massiv, stock_, unmini_, unmaxi_, "
                     + "detur_, detpv_, index_, appvtoiva, appvtotasas, recocant, recocada, preniv1, preniv2, tipart, kitart, codaplica, oferta, pordto,  "
-                    + "rubro, subrubro1, subrubro2, subrubro3, tipconiva, article.unimed_, contmarg, CODIGO, articucard.UTILIDADX, articprec.IMP1IVAX, article.iva2por, article.iva3por, cedula, contribu,   "
-                    + "articprec.IMP2IVAX, inttot, description1, caja, lispre_ ";
+                    + "rubro, subrubro1, subrubro2, subrubro3, tipconiva, article.unimed_, contmarg, CODIGO, articucard.UTILIDADX, lisart.imp1ivax, article.iva2por, article.iva3por, cedula, contribu,   "
+                    + "lisart.imp2ivax, inttot, description1, caja, lispre_ ";
 
                 Environment.DB.ClearAllParameters();
                 Environment.DB.AddParameter<string>(nameof(Article.CODIGO_), codArt);
@@ -518,7 +518,7 @@ namespace BE_Stock
                 if (!string.IsNullOrEmpty(codart))
                 {
                     query += " WHERE " + Comunes.PostGreComunes.PostGreHelper.CodigoArticulosTSELECT();
-                    query += codart
+                    query += EscaparLiteral(codart)
                     + "'";
                 }
                 else
@@ -530,7 +530,7 @@ namespace BE_Stock
                 if (!string.IsNullOrEmpty(codart))
                 {
                     query += Comunes.PostGreComunes.PostGreHelper.CodigoArticulosSELECT();
-                    query += codart
+                    query += EscaparLiteral(codart)
                     + "'";
                 }
                 else
@@ -541,7 +541,7 @@ namespace BE_Stock
                 if (!string.IsNullOrEmpty(codart))
                 {
                     query += Comunes.PostGreComunes.PostGreHelper.CodigoArticulosDepositoSELECT();
-                    query += codart
+                    query += EscaparLiteral(codart)
                     + "'";
                 }
                 else
@@ -554,6 +554,10 @@ namespace BE_Stock
             {
                 return null;
             }
+        }
+        private static string EscaparLiteral(string valor)
+        {
+            return valor.Replace("\\", "\\\\").Replace("'", "''");
         }
         #endregion
         public decimal ConsultarStockFisico(string codart, int deposi = 0, DateTime fecha = default(DateTime), int pos = 0)
