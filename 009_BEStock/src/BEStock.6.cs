@@ -420,14 +420,14 @@ namespace BE_Stock
                 if (!string.IsNullOrEmpty(FuncionesComunes.Trim(ListaDepo)))
                 {
                     int Desde = 1;
-                    Filtro = "' AND ('";
+                    Filtro = " AND (";
                     int Long = FuncionesComunes.Len(ListaDepo);
                     for (int i = 1; i <= Long; i++)
                     {
                         int Hasta = FuncionesComunes.InStr(Desde, FuncionesComunes.Trim(ListaDepo), ";");
                         if (Hasta == 0)
                             Hasta = Desde;
-                        Filtro = Filtro + "WAR_CODE='" + FuncionesComunes.Mid(FuncionesComunes.Trim(ListaDepo), Desde, FuncionesComunes.NNInt32(FuncionesComunes.IIf(Hasta - Desde == 0, 2, Hasta - Desde))) + "' OR ";
+                        Filtro = Filtro + "WAR_CODE=''" + FuncionesComunes.Mid(FuncionesComunes.Trim(ListaDepo), Desde, FuncionesComunes.NNInt32(FuncionesComunes.IIf(Hasta - Desde == 0, 2, Hasta - Desde))).Replace("'", "''''") + "'' OR ";
                         if (Hasta == Desde)
                             break;
                         Desde = Hasta + 1;
