@@ -350,7 +350,10 @@ namespace BE_Stock
                         preXLis.FECVIG_ = Comunes.FuncionesComunes.NNDateTime(row["FECVIG_"]);
 
                         var msj = "";
-                        preXLis.Agregar(false, ref msj);
+                        if (!preXLis.Agregar(false, ref msj))
+                        {
+                            throw new Exception("Error al agregar Precio por Lista. " + msj);
+                        }
                     }
                 }
                 Environment.DB.FinTransaccion();
