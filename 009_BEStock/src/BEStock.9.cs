@@ -153,7 +153,7 @@ namespace BE_Stock
                                 j = FuncionesComunes.NNInt32((object)FuncionesComunes.Val((object)FuncionesComunes.Mid(PszTexto, lgPosDel, checked(lgPos - lgPosDel))));
                                 pszTemp = pszTemp + " " + j.ToString() + ",";
                             }
-                            lgPosDel = checked(lgPosDel + 1);
+                            lgPosDel = checked(lgPos + 1);
                         }
                         else
                         {
@@ -207,7 +207,7 @@ namespace BE_Stock
                     string pszTemp = null;
                     if (PlgRubArt2 != 0)
                     {
-                        string sRef = FuncionesComunes.ExtractValor(ref PszTexto, "-");
+                        string sRef = FuncionesComunes.ExtractValor(ref PszBusqueda, "-");
                         string sBus = FuncionesComunes.ExtractValor(ref PszBusqueda, "-");
                         pszTemp = " ((UPPER(SUBSTR(it.ITEREF, " + PlgRubArt1.ToString() + "," + PlgRubArt2.ToString() + ")) LIKE UPPER('%" + FuncionesComunes.Replace(sRef, "'", "''") + "%')) OR (UPPER(it.ITEDESCRIP) LIKE UPPER('%" + FuncionesComunes.Replace(sBus, "'", "''") + "%'))) ";
                         sqlFiltros = sqlFiltros + " AND " + pszTemp;
@@ -283,7 +283,7 @@ namespace BE_Stock
                 }
                 else
                 {
-                    Environment.DB.AddParameter<string>("pnimoneda", "NULL");
+                    Environment.DB.AddParameter<object>("pnimoneda", DBNull.Value);
                 }
 
                 dt = Environment.Query(sql);
@@ -439,6 +439,7 @@ namespace BE_Stock
             else
             {
                 ValBon = System.Math.Round((CosRep / 100m) * PorBon, 4);
+                PorBonC = ValBon;
                 TotIIn = System.Math.Round((CosRep - PorBonC) / 100m * ImpInt, 4);
                 PreLis = System.Math.Round((Total - TotIIn) / (1 + PorIva / 100), 4);
                 ValIva = System.Math.Round((PreLis / 100m) * PorIva, 4);
@@ -457,6 +458,7 @@ namespace BE_Stock
             if (!string.IsNullOrEmpty(StrBon))
             {
                 string[] RuBon = StrBon.Split('+');
+                ValBon = 0;
                 for (int i2 = 0, loopTo = FuncionesComunes.NNInt32((object)RuBon.GetUpperBound(0)); i2 <= loopTo; i2++)
                 {
                     decCos = System.Math.Round(((FuncionesComunes.NNDecimal((object)RuBon[i2]) * SubTot) / 100), 4);
@@ -534,16 +536,16 @@ namespace BE_Stock
                     return Negoci;
                 }
             }
-            string Sql = "select * from itegrales_consultar_plista(0,0,'01.01.1900',CURRENT_DATE,0)";
+            string Sql = "select * from itegrales_consultar_plista(0,0,'01.01.1900',CURRENT_DATE,0) it where 1 = 1";
             if (id != 0)
             {
                 Environment.DB.AddParameter<int>("Codart", id);
-                Sql += " where it.ITEMCODIGO = :Codart";
+                Sql += " and it.ITEMCODIGO = :Codart";
             }
             if (!string.IsNullOrEmpty(sCod))
             {
                 Environment.DB.AddParameter<string>("sCod", sCod);
-                Sql += " where it.ITEMCODIGO = :sCod";
+                Sql += " and it.ITEMCODIGO = :sCod";
             }
 
             Sql += " order by val_str";
