@@ -27,7 +27,7 @@ namespace BE_Stock
                                     .Select("UBICING_")
                                     .Where("ARTICULO_", Articulo)
                                     .Where("DEPOSI_", Deposito)
-                                    .Where("SINUSO_", 1)
+                                    .Where("SINUSO_", 0)
                                     .OrderBy("TIPOORD_")
                                     .Limit(1);
                     var result = compiler.Compile(_Query);
@@ -52,7 +52,7 @@ namespace BE_Stock
                 if (mRes == 0)
                 {
                     var _Query = new Query("UBICACIONES_ART")
-                                    .Select("NUMERO")
+                                    .Select("NUMERO_")
                                     .Where("DEPOSI_", Deposito)
                                     .OrderBy("ORDEN_")
                                     .Limit(1);
@@ -125,7 +125,7 @@ namespace BE_Stock
                     return false;
                 }
                 int r = await Environment.DB.connection.ExecuteAsync
-                ("UPDATE BENEXMAR SET  CUENTA=@CUENTA, BENEFI=@BENEFI WHERE MARCA=@MARCA",
+                ("UPDATE BENEXMAR SET  CUENTA=@CUENTA, BENEFI=@BENEFI WHERE CUENTA=@CUENTA AND MARCA=@MARCA",
                     new { MARCA = b.MARCA, CUENTA = b.CUENTA, BENEFI = b.BENEFI });
                 return r > 0;
             }
@@ -204,7 +204,7 @@ namespace BE_Stock
                     return false;
                 }
                 int r = await Environment.DB.connection.ExecuteAsync
-                ("UPDATE BENEXRUB SET  CUENTA=@CUENTA, BENEFI=@BENEFI WHERE RUBRO=@RUBRO",
+                ("UPDATE BENEXRUB SET  CUENTA=@CUENTA, BENEFI=@BENEFI WHERE CUENTA=@CUENTA AND RUBRO=@RUBRO",
                     new { RUBRO = b.RUBRO, CUENTA = b.CUENTA, BENEFI = b.BENEFI });
                 return r > 0;
             }
