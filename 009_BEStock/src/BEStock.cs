@@ -100,10 +100,10 @@ namespace BE_Stock
 
         if (sOpera == FuncionesComunes.cOPERACIONMODIFICAR)
         {
-          // When oldCod is empty the filter becomes CODIGO_=CODIGO_, which matches every row; with
+          // When oldCod is empty the filter uses the article's current code; with
           // a value, the row under the old code is updated, which lets the code itself change.
           string strFiltro = " CODIGO_=";
-          strFiltro += FuncionesComunes.NNString(FuncionesComunes.IIf(string.IsNullOrEmpty(oldCod), "CODIGO_", FuncionesComunes.SQLTexto(oldCod)));
+          strFiltro += FuncionesComunes.NNString(FuncionesComunes.IIf(string.IsNullOrEmpty(oldCod), FuncionesComunes.SQLTexto(Article.CODIGO_), FuncionesComunes.SQLTexto(oldCod)));
           if (!Article.Modificar(strFiltro, ref sMsg))
             throw new Exception("Error al modificar codigo:" + sMsg);
 
@@ -160,10 +160,12 @@ namespace BE_Stock
         }
 
 
-        // Delete removes child rows (components, prices, applications, families, attributes)
+        // Delete removes child rows (suppliers, components, prices, applications, families, attributes)
         // before the article row itself.
         if (sOpera == FuncionesComunes.cOPERACIONELIMINAR)
         {
+          if (!aprove.Eliminar(" ARTICU_= " + FuncionesComunes.SQLTexto(Article.CODIGO_), false, ref sMsg))
+            throw new Exception("Error en la Eliminación de la relacion art_prove:" + sMsg);
           if (!grupoArt.Eliminar(" PADRE_= " + FuncionesComunes.SQLTexto(Article.CODIGO_), false, ref sMsg))
             throw new Exception("Error en la Eliminación:" + sMsg);
 
