@@ -277,9 +277,10 @@ namespace BE_Cuentas
                 string strWhere = "";
 
                 // Agregamos los filtros exigidos por el tipo de cuenta
+                strWhere = " WHERE (1=1)";
                 if (tipoCta > 0)
                 {
-                    strWhere += " WHERE CUENTAS.TIPO=" + tipoCta + " ";
+                    strWhere += " AND CUENTAS.TIPO=" + tipoCta + " ";
                 }
 
                 // preparamos el where de la busqueda
@@ -521,7 +522,11 @@ namespace BE_Cuentas
                 // definimos que campos queremos obtener
                 query.SelectRaw("CUENTAS.NUMERO, CUENTAS.NCUENT, CUENTAS.DIREC,  CUENTAS.COD_POS, CUENTAS.CUIT, CUENTAS.SITCREDITO, CTARTIPRECIOS.DTO_FORMU_PRINCIO, " +
                                 "CTARTIPRECIOS.DTO_FORMU_FINANCIERO, CTARTIPRECIOS.INCREMENTOPRECIO, CTARTIPRECIOS.INICIO_USO, CUENTAS.TELE1, " +
-                                "CUENTAS.EMAIL, CTARTI2.CONT1, CTARTI2.CONT2, CTARTI2.CONT4, OBSERV.OBSERV,");
+                                "CUENTAS.EMAIL, CTARTI2.CONT1, CTARTI2.CONT2, CTARTI2.CONT4, OBSERV.OBSERV");
+
+                query.Join("CTARTIPRECIOS", "CUENTAS.NUMERO", "CTARTIPRECIOS.NUMERO", "=", "left")
+                     .Join("CTARTI2", "CUENTAS.NUMERO", "CTARTI2.NUMERO", "=", "left")
+                     .Join("OBSERV", "CUENTAS.NUMERO", "OBSERV.INTERNO", "=", "left");
 
                 // seleccionamos la cuenta cuyo id sea el enviado en los parametros
                 query.Where("CUENTAS.NUMERO", idcliente);
@@ -990,7 +995,7 @@ namespace BE_Cuentas
                           strWhere1 +
                           " WHERE (CUENTAS.NUMERO=MOVCTA.CTACTE)" +
                           (!string.IsNullOrEmpty(FuncionesComunes.Trim(ExcluSucu)) ? strDivision : "") +
-                          (bDiaMar ? " AND MOVCTA.VTOREAL<='" + FuncionesComunes.Now().ToShortDateString() + "'" : "") +
+                          (bDiaMar ? " AND MOVCTA.VTOREAL<='" + FuncionesComunes.Now().ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture) + "'" : "") +
                           (!string.IsNullOrEmpty(strWhere) ? " " + strWhere : "") +
                           " " +
                           strWhereSum +
@@ -1193,7 +1198,7 @@ namespace BE_Cuentas
             int monOri, int cenCos, DateTime? desde, DateTime? hasta, bool invierto)
         {
             string sPres = ((reales & presup) != 0 ? "1" : presup.ToString());
-            string sCenCos = cenCos != 0 ? ", IIF(MOVCTA.CENCOS=" + cenCos + ",1,0) AS CENCOS" : " ";
+            string sCenCos = cenCos != 0 ? ", IIF(MOVCTA.CENCOS=" + cenCos + ",1,0) AS CENCOS_FILTRO" : " ";
             string oSql = forPag
                 ? "SELECT MOVCTA.*" + sCenCos + " FROM MOVIMIENTOS_PAGOS(" + CtaCte + "," + sPres + ") MOVCTA"
                 : "SELECT MOVCTA.*" + sCenCos + " FROM MOVIMIENTOS_CTACTE(" + CtaCte + "," + sPres + "," + moneda + "," + sucurs + "," + monOri + ") MOVCTA INNER JOIN CUENTAS ON CUENTAS.NUMERO=MOVCTA.CTACTE";
@@ -1225,14 +1230,14 @@ namespace BE_Cuentas
                 var cur = fila["FECHAD"].NNDateTime().Date;
                 if (desde != null && cur < desde.Value) continue;
                 if (hasta != null && cur > hasta.Value) continue;
-                if (cenCos != 0 && fila["CENCOS"].NNInt32() == 0) continue;
+                if (cenCos != 0 && fila["CENCOS_FILTRO"].NNInt32() == 0) continue;
                 object[] row = fila.ItemArray;
                 row[colSaldo] = invierto ? -saldoAcum : saldoAcum;
                 tablaOrdenada.Rows.Add(row);
             }
             if (cenCos != 0)
             {
-                tablaOrdenada.Columns.Remove("CENCOS");
+                tablaOrdenada.Columns.Remove("CENCOS_FILTRO");
             }
             return tablaOrdenada;
         }
@@ -1378,7 +1383,7 @@ namespace BE_Cuentas
 
                 usuarioInfo ??= new Comunes.Models.Cuentas.UsuarioInfoModel();
 
-                usuarioInfo.DTOGENERAL = ventasHelper.GetDto_x_Cliente(Environment.CuentaB2B.NUMINT_);
+                usuarioInfo.DTOGENERAL = ventasHelper.GetDto_x_Cliente(cuentaParaConsulta);
 
                 return usuarioInfo;
             }
