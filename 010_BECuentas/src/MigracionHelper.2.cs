@@ -243,14 +243,19 @@ namespace BE_Cuentas
 
                             if (RequiereComma)
                             {
-                                // The result of a sequential copy is stored in Ret and not checked
-                                // here, unlike the parallel results checked after WaitAll; the
-                                // next EjecutarQuery call overwrites it.
+                                // The result of a sequential copy is stored in Ret and checked
+                                // below with the same error marker used for the parallel results
+                                // after WaitAll.
                                 Ret = PasaTablaAFB4(tname_Ori, ENOri, ENDes);
                             }
                             else
                             {
                                 Ret = PasaTablaAFB4PorBloque(tname_Ori, ENOri, ENDes);
+                            }
+                            if (Ret.Contains(StringTable.꽼꽦()))
+                            {
+                                EstructuraOutput?.Invoke(FuncionesComunes.Now().ToShortTimeString() + StringTable.꽼꾶() + Ret, 0, 0);
+                                throw new Exception(StringTable.꽼꿇());
                             }
                         }
                     }
