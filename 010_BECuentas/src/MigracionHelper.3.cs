@@ -370,9 +370,9 @@ namespace BE_Cuentas
 
                     // FK names not starting with "FK_" are rebuilt from the table and the column
                     // list before the first ")". Example: table T and FK "(A,B) REFERENCES X (C)"
-                    // give FK_T_A,B.
+                    // give FK_T_A_B.
                     if (!Constraint_Name.StartsWith("FK_"))
-                        Constraint_Name = "FK_" + Table_Name_Ref + "_" + FK.Split(Convert.ToChar(")"))[0].Replace("\"", "_").Replace("(", "").Replace(")", "").Trim();
+                        Constraint_Name = "FK_" + Table_Name_Ref + "_" + FK.Split(Convert.ToChar(")"))[0].Replace("\"", "_").Replace("(", "").Replace(")", "").Trim().Replace(",", "_");
 
                     qry = "ALTER TABLE " + Table_Name_Ref + " ADD CONSTRAINT " + Constraint_Name + " FOREIGN KEY " + FK + " ";
 
@@ -947,7 +947,7 @@ namespace BE_Cuentas
                         {
                             EstructuraOutput?.Invoke(Now().ToShortTimeString() + " Procedimiento " + PName + " Ok...", 0, 0);
                         }
-                        else if (res.Contains("current batch") || res.Contains("is in use"))
+                        else if ((res.Contains("current batch") || res.Contains("is in use")) && veces < 3)
                         {
                             repetir = true;
                         }
