@@ -28,9 +28,9 @@ namespace BE_Cuentas
                 string strCountOrigen = "select COUNT(1) as TOTAL from " + Tabla + " ";
                 if (HaceCorte)
                 {
-                    // Single quotes are doubled here because the count text comes out of the
-                    // cutoff filter, which puts the date between single quotes.
-                    strCountOrigen = PreparoSelectDeCorte(Tabla, strCountOrigen, esHistorico, FechaCorte).Replace("'", "''");
+                    // The count text comes out of the cutoff filter, which puts the date
+                    // between single quotes.
+                    strCountOrigen = PreparoSelectDeCorte(Tabla, strCountOrigen, esHistorico, FechaCorte);
                 }
                 //veo si la tabla tiene registros
                 int trRegsMigracion = EntOrigen.DB.GetNumber(strCountOrigen);
@@ -100,10 +100,10 @@ namespace BE_Cuentas
                         strInsertB += strField + ", ";
                         strFieldsConex += ":" + strField + ", ";
                     }
-                    strFieldsDML = strFieldsDML.Substring(0, strFieldsDML.Length - 1);
+                    strFieldsDML = strFieldsDML.Substring(0, strFieldsDML.Length - 2);
                     strFieldsDML = strFieldsDML + " from " + Tabla + " ";
-                    strInsertB = strInsertB.Substring(0, strInsertB.Length - 1);
-                    strFieldsConex = strFieldsConex.Substring(0, strFieldsConex.Length - 1);
+                    strInsertB = strInsertB.Substring(0, strInsertB.Length - 2);
+                    strFieldsConex = strFieldsConex.Substring(0, strFieldsConex.Length - 2);
                     // The cutoff filter is added after "from Tabla", so the copied rows match the
                     // rows counted above.
                     if (HaceCorte)
@@ -172,7 +172,7 @@ namespace BE_Cuentas
                                 // counter is not touched.
                                 if (trResult > 0)
                                 {
-                                    EntNuevo.Execute("alter sequence GEN_MNC_INTERNO restart with ");
+                                    EntNuevo.Execute("alter sequence GEN_MNC_INTERNO restart with " + trResult.ToString());
                                     strRta += "\r\nmax(MNC_INTERNO) " + trResult.ToString();
                                 }
                             }
@@ -187,7 +187,7 @@ namespace BE_Cuentas
                                 int trResult = EntNuevo.GetNumber("select max(MTS_INTERNOMNC) from DETMOVNOCONTABLES");
                                 if (trResult > 0)
                                 {
-                                    EntNuevo.Execute("alter sequence GEN_MTS_INTERNOMNC restart with ");
+                                    EntNuevo.Execute("alter sequence GEN_MTS_INTERNOMNC restart with " + trResult.ToString());
                                     strRta += "\r\nmax(MTS_INTERNOMNC) " + trResult.ToString();
                                 }
                             }
