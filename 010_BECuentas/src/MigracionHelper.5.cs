@@ -493,6 +493,21 @@ namespace BE_Cuentas
 
                         }//Fin WHILE drOrigen.Read
 
+                        //Graba el bloque pendiente si quedaron filas sin enviar
+                        if (k > 0)
+                        {
+                            if (EntNuevo.EjecutarQuery(string.Format(Texto, sParam)))
+                            {
+                                RegistrosMigrados += k;
+                            }
+                            else
+                            {
+                                RegistrosNoMigrados += k;
+                            }
+                            k = 0;
+                            sParam = StringTable.Inicial();
+                        }
+
                         //Finaliza y libera recursos
                         drOrigen.Close();
                         dtCampos.Rows.Clear();
