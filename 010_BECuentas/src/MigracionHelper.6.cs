@@ -388,7 +388,7 @@ namespace BE_Cuentas
             foreach (DataRow row in dt.Rows)
             {
                 var codigo = Convert.ToInt32(row[SisHlp.flEMP_CODCTA]);
-                var nombre = Convert.ToString(row["NOMBRE"]) ?? "";
+                var nombre = dt.Columns.Contains("NOMBRE") ? (Convert.ToString(row["NOMBRE"]) ?? "") : "";
                 // Rounding to cents happens before the zero test, so a residue such as 0.004
                 // counts as no balance and the account is left out of both the count and the
                 // comparison.
