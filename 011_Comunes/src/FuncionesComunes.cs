@@ -484,7 +484,7 @@ namespace Comunes
         bool flag2 = FuncionesComunes.Len(text) > 3;
         if (flag2)
         {
-          text = FuncionesComunes.Left(text, FuncionesComunes.Len(text) - 3);
+          text = FuncionesComunes.Left(text, FuncionesComunes.Len(text) - 1);
         }
       }
       catch (Exception ex)
@@ -513,7 +513,12 @@ namespace Comunes
       {
         foreach (ZipArchiveEntry zipArchiveEntry in zipArchive.Entries)
         {
-          string text = Path.Combine(archivoSalida, zipArchiveEntry.FullName);
+          string text = Path.GetFullPath(Path.Combine(archivoSalida, zipArchiveEntry.FullName));
+          string destino = Path.GetFullPath(archivoSalida).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+          if (!text.StartsWith(destino, StringComparison.Ordinal))
+          {
+            throw new IOException("Entrada fuera del directorio de destino: " + zipArchiveEntry.FullName);
+          }
           bool flag = string.IsNullOrEmpty(zipArchiveEntry.Name);
           if (flag)
           {
@@ -567,7 +572,7 @@ namespace Comunes
                     bool flag6 = xmlNode3.Name == "C0";
                     if (flag6)
                     {
-                      xmlNode3.InnerText = EncriptadorWS.EncriptarCadena("C0");
+                      xmlNode3.InnerText = EncriptadorWS.EncriptarCadena(text.Substring(text.IndexOf("=") + 1));
                     }
                     else
                     {
@@ -831,7 +836,7 @@ namespace Comunes
         trie.Add(text.ToUpper());
       }
       trie.Build();
-      return trie.Find(texto).Any<string>();
+      return trie.Find(texto.ToUpper()).Any<string>();
     }
 
     public static string DataTableACsv(DataTable dt, bool incluyeHeaders, string filaDelimitador = "\r\n", string campoDelimitador = ";")
@@ -1099,7 +1104,7 @@ namespace Comunes
           {
             obj = new TimeSpan(FuncionesComunes.NNDateTime(obj).Hour, FuncionesComunes.NNDateTime(obj).Minute, FuncionesComunes.NNDateTime(obj).Second);
           }
-          bool flag4 = obj.GetType().Name.Contains("Int");
+          bool flag4 = obj.GetType().Name.Contains("Int") || obj.GetType().Name.Contains("String");
           if (flag4)
           {
             TimeSpan timeSpan;
@@ -1772,7 +1777,7 @@ namespace Comunes
           else if (seccion == encabezado)
           {
             seccionActual = seccion;
-            if (sClave == resto.Substring(0, resto.IndexOf("=")))
+            if (resto.IndexOf("=") >= 0 && sClave == resto.Substring(0, resto.IndexOf("=")))
             {
               streamWriter.WriteLine(sClave + "=" + sValor);
               grabado = true;
