@@ -154,9 +154,8 @@ namespace Comunes
                 {
                     foreach (string key in @params.Keys)
                     {
-                        // Keys and values are appended without URL encoding, so values containing
-                        // & = ? or spaces reach the server unescaped.
-                        vParams = vParams + key + "=" + FuncionesComunes.NNString(@params[key]) + "&";
+                        // Values are URL-encoded; keys are appended as given.
+                        vParams = vParams + key + "=" + Uri.EscapeDataString(FuncionesComunes.NNString(@params[key])) + "&";
                     }
                     // Drops the trailing "&"; e.g. {a:1,b:2} becomes "a=1&b=2".
                     vParams = vParams.Substring(0, vParams.LastIndexOf("&"));
