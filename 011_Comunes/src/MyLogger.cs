@@ -17,7 +17,7 @@ namespace Comunes
         public static Serilog.Core.Logger logger
         {
             // Every read of this property builds a new logger and replaces the stored one, and the
-            // earlier logger is not disposed.
+            // earlier logger is disposed first.
             get
             {
                 var logPath = "";
@@ -34,6 +34,7 @@ namespace Comunes
 
                 // Enriched values are read once at build time, so later changes to the active user
                 // or company show up only in loggers built afterwards.
+                logger_?.Dispose();
                 logger_ = new LoggerConfiguration()
                 .MinimumLevel
                     .Information()
