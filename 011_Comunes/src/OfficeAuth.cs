@@ -17,7 +17,7 @@ namespace Comunes
         private readonly string clientId;
         private readonly string[] scopes;
         private readonly string authority;
-        private readonly CancellationTokenSource cancellationTokenSource;
+        private CancellationTokenSource cancellationTokenSource;
 
         public OfficeAuth(IAuthManager authManager, string clientId, string[] scopes, string authority)
         {
@@ -84,7 +84,7 @@ namespace Comunes
                         result = await app.AcquireTokenInteractive(scopes)
                         .WithUseEmbeddedWebView(false)
                         .WithSystemWebViewOptions(GetSystemWebViewOptions())
-                        .ExecuteAsync();
+                        .ExecuteAsync(cancellationTokenSource.Token);
                     }
                 }
                 else
@@ -93,12 +93,12 @@ namespace Comunes
                     result = await app.AcquireTokenInteractive(scopes)
                         .WithUseEmbeddedWebView(false)
                         .WithSystemWebViewOptions(GetSystemWebViewOptions())
-                        .ExecuteAsync();
+                        .ExecuteAsync(cancellationTokenSource.Token);
                 }
 
                 //set cache
 
-                var serializedCacheB64 = Convert.ToBase64String(SerializeCacheAsync(app).GetAwaiter().GetResult());
+                var serializedCacheB64 = Convert.ToBase64String(await SerializeCacheAsync(app));
 
                 // The base64 text is capped at 20 * 1024 = 20480 characters, the stated storage
                 // limit for AccessInfo.
@@ -126,8 +126,9 @@ namespace Comunes
                 }
 
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
+                cancellationTokenSource = new CancellationTokenSource();
                 throw new Exception("Se canceló la autenticacion");
             }
             catch (MsalException ex)
