@@ -40,9 +40,9 @@ namespace Comunes.PatronObservador
         private List<Object> Observers { get; set; }
         public void Notify()
         {
-            // An observer that subscribes or unsubscribes during its own UpdateState changes the
-            // list while it is being walked, and the loop throws.
-            foreach (var observer in Observers)
+            // The loop walks a copy of the list, so an observer may subscribe or unsubscribe
+            // during its own UpdateState.
+            foreach (var observer in Observers.ToArray())
             {
                 ((IObserver)observer).UpdateState(this);
             }
