@@ -25,15 +25,14 @@ namespace Comunes
         }
         public DateTime TODAY()
         {
-            // Returns the current time, not midnight, so comparisons with a DATE(...) value rarely
+            // Returns the current date at midnight, so comparisons with a DATE(...) value can
             // match exactly.
-            return DateTime.Now;
+            return DateTime.Today;
         }
         public double RND()
         {
-            // Random.Next() is 0 to Int32.MaxValue, so the result can reach about 2.1e11, not a
-            // 0–100 range.
-            return (new Random()).Next() * 100.0;
+            // Random.NextDouble() is 0 to below 1, so the result is in a 0–100 range.
+            return (new Random()).NextDouble() * 100.0;
         }
         public Matter Matter()
         {
