@@ -274,6 +274,7 @@ namespace BE_Tesoreria
                                     WHERE A.NUMERO_ = @" + Parametros.pnumeroasiento +
                                      @" AND M.NROMOV_ = @" + Parametros.pmnromov +
                                     @" GROUP BY DA.REGLON_,DA.INGRESO_, CASE WHEN INGRESO_ = 0 THEN DA.EGRESO_ ELSE 0 END,
+                                                CASE WHEN INGRESO_ = 0 THEN 0 ELSE DA.EGRESO_ END,
                                                 CASE WHEN INGRESO_ = 0 THEN CASE WHEN EGRESO_ >= 0 THEN -1 * CAST(PARAMETRO_ AS int)
 								                                                                        ELSE CAST(PARAMETRO_ AS int)
                                                                                                         END
@@ -299,7 +300,7 @@ namespace BE_Tesoreria
                     // This GetString runs with the parameters of the journal query still set,
                     // which is where @numeroasiento comes from. Clearing them between the two
                     // calls would leave that name unbound.
-                    hasta += " Transferencia " + this.Environment.DB.GetString("SELECT REGLON_ from ASIENTOS WHERE NUMERO_ = @" + Parametros.pnumeroasiento) + ((Turno1.Rows.Count > 0) ? (" Nro Asiento " + Convert.ToString(Turno1.Rows[0]["NUMERO_"])) : "");
+                    hasta += " Transferencia " + this.Environment.DB.GetString("SELECT REGLON_ from ASIENTOS WHERE NUMERO_ = @" + Parametros.pnumeroasiento) + ((Turno1.Rows.Count > 0) ? (" Nro Asiento " + Convert.ToString(nroAsiento)) : "");
                 }
 
                 Datos.TableName = "Empresa";
@@ -457,14 +458,14 @@ namespace BE_Tesoreria
                         string ssbalance = "CAJA";
                         // The permission menu key is "CAJA" followed by the last five characters
                         // of BALANCE_, left-padded with zeros. For example, BALANCE_ "12" gives
-                        // "CAJA00012", and LEFT(MENU_,7) is compared against it.
+                        // "CAJA00012", and LEFT(MENU_,9) is compared against it.
                         ssbalance += FuncionesComunes.Right("0000000" + Convert.ToString(sbalance), 5);
                         this.Environment.DB.ClearAllParameters();
                         this.Environment.DB.AddParameter(Parametros.pmenu, ssbalance);
                         // Root users skip the PERMISOSPNU existence test, so for them only the
                         // first query part filters rows.
                         string querypermisos = Parametros.SELECT + sbalance + Parametros.ASTERISCO + (this.Environment.Usuario.ESROOT_ == false ? (Parametros.CLOSEAPRE + @" EXISTS(SELECT TOP 1 USUARIO_ FROM " + Parametros.PERMISOSPNU + @" WHERE USUARIO_ = "
-                                        + this.Environment.Usuario.NUMERO_ + " AND PROYECTO_ = " + Parametros.puntodato + @" AND MODULO_ LIKE '2000'  AND LEFT(MENU_,7) = @" + Parametros.pmenu
+                                        + this.Environment.Usuario.NUMERO_ + " AND PROYECTO_ = " + Parametros.puntodato + @" AND MODULO_ LIKE '2000'  AND LEFT(MENU_,9) = @" + Parametros.pmenu
                                         + @" AND TASPECTO_ = " + Parametros.comilla + Parametros.INFORME + Parametros.comilla + Parametros.CLOSECIERRE) : string.Empty);
                         DataTable dt = this.Environment.Query(querypermisos);
                         if (dt.Rows.Count > 0)
@@ -629,9 +630,8 @@ namespace BE_Tesoreria
                             dtTraspasos.Rows.InsertAt(dr, dtTraspasos.Rows.Count);
 
                             dr = dtTraspasos.NewRow();
-                            // Counterpart columns such as totalapo are not created in
-                            // CrearDataTableTraspasos. The destination table must already have
-                            // them when cheques or cards are passed in.
+                            // Counterpart columns such as totalapo are created in
+                            // CrearDataTableTraspasos together with the booking columns.
                             dr[Parametros.totalapo] = row[Parametros.total02];
                             dr[Parametros.tssolapo] = FuncionesComunes.Left(row[Parametros.banconombre].NNString() + Parametros.espacio + row[Parametros.bancocuenta].NNString() + Parametros.comaespacio + row[Parametros.bancotipocta].NNString(), 200);
                             dr[Parametros.tisolapo] = row[Parametros.tinintsol];
@@ -716,7 +716,18 @@ namespace BE_Tesoreria
                     {Parametros.tissolimp,System.Type.GetType(Parametros.puntodato)},
                     {Parametros.tissolcuot,System.Type.GetType(Parametros.puntodato)},
                     {Parametros.tissolit,System.Type.GetType(Parametros.puntodato)},
-                    {Parametros.pcaja,System.Type.GetType(Parametros.puntodatotexto)}
+                    {Parametros.pcaja,System.Type.GetType(Parametros.puntodatotexto)},
+                    {Parametros.totalapo,System.Type.GetType(Parametros.puntodatotexto)},
+                    {Parametros.tssolapo,System.Type.GetType(Parametros.puntodatotexto)},
+                    {Parametros.tisolapo,System.Type.GetType(Parametros.puntodatonumeric)},
+                    {Parametros.totalsap,System.Type.GetType(Parametros.puntodatonumeric)},
+                    {Parametros.tcontapot,System.Type.GetType(Parametros.puntodato)},
+                    {Parametros.totalapost,System.Type.GetType(Parametros.puntodato)},
+                    {Parametros.ti03pot,System.Type.GetType(Parametros.puntodatotexto)},
+                    {Parametros.tbimapo,System.Type.GetType(Parametros.puntodato)},
+                    {Parametros.timpapo,System.Type.GetType(Parametros.puntodato)},
+                    {Parametros.tcuotapo,System.Type.GetType(Parametros.puntodato)},
+                    {Parametros.titapo,System.Type.GetType(Parametros.puntodato)}
                 }
             };
         }
