@@ -342,6 +342,7 @@ namespace BE_Tesoreria
                     if (!Environment.SetearParametro("MERCADO"))
                     {
                         motivo = "Errores al obtener el mercado";
+                        Environment.DB.RollbackTransaccion();
                         return false;
                     }
 
@@ -406,6 +407,10 @@ namespace BE_Tesoreria
             }
             catch (Exception eX)
             {
+                if (Environment.DB.HayTransralsaRenctiva())
+                {
+                    Environment.DB.RollbackTransaccion();
+                }
                 return false;
             }
         }
@@ -474,6 +479,10 @@ namespace BE_Tesoreria
             }
             catch (Exception eX)
             {
+                if (Environment.DB.HayTransralsaRenctiva())
+                {
+                    Environment.DB.RollbackTransaccion();
+                }
                 return false;
             }
         }
