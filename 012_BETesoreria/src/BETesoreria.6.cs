@@ -166,7 +166,7 @@ namespace BE_Tesoreria
                 // Tail of the query. CONTRA counts movements that are neither deleted nor annulled
                 // and point to each entry. An @NROCUEBCO of 0 shows every account.
                 strSQLFA = ") Balance " +
-                        "GROUP BY ASIENT_, REGLON_, FECHA_, COMPRO_, CUENTAS, CUENTAS_ID, ANUAS_, NROCUE, INDCONFECHA_, INDCONASI_ ) Asiento LEFT OUTER JOIN (SELECT DISTINCT NUMINNCON_, NUMERO_ FROM CONCILIACION) CONCIL ON CONCIL.NUMINNCON_ = Asiento.ASIENT_ LEFT JOIN (SELECT DISTINCT ASIENTO_CONTRA_, COUNT(NUMERO_) AS NUMERO_ FROM MOVBANCOS WHERE MOVBANCOS.INDBORRADO_ = 0 AND MOVBANCOS.INDANULADO_ = 0  GROUP BY ASIENTO_CONTRA_) CONTRA ON Asiento.ASIENT_ = CONTRA.ASIENTO_CONTRA_ WHERE (Asiento.NROCUE = @NROCUEBCO OR @NROCUEBCO = 0)";
+                        "GROUP BY ASIENT_, REGLON_, FECHA_, COMPRO_, CUENTAS, CUENTAS_ID, ANUAS_, NROCUE, INDCONFECHA_, INDCONASI_ ) Asiento LEFT OUTER JOIN (SELECT DISTINCT NUMINNCON_, NUMERO_ FROM CONCILIACION) CONCIL ON CONCIL.NUMINNCON_ = Asiento.ASIENT_ LEFT JOIN (SELECT DISTINCT ASIENTO_CONTRA_, COUNT(NUMERO_) AS NUMERO_ FROM MOVBANCOS WHERE MOVBANCOS.INDBORRADO_ = 0 AND MOVBANCOS.INDANULADO_ = 0  GROUP BY ASIENTO_CONTRA_) CONTRA ON Asiento.ASIENT_ = CONTRA.ASIENTO_CONTRA_ WHERE (Asiento.NROCUE2 = @NROCUEBCO OR @NROCUEBCO = 0)";
                 // The date arguments are passed only when tipFec is not -1 and the date was given,
                 // otherwise NULL. The third argument is 1 when annulled entries are included,
                 // otherwise -1 when INCSON is set, otherwise 0, so INCANU wins over INCSON. Users
