@@ -78,14 +78,15 @@ namespace BE_Tesoreria
                 // the result false without fetching the answer.
                 if (FuncionesComunes.NNInt32(answer["StatusCode"]) ==  -1) 
                 {
-            // The result is set to true before the answer is fetched, so it stays true even if the
-            // answer's own status code differs.
+            // The result is set to true before the answer is fetched, then replaced by whether the
+            // answer's own status code is also -1.
             blnControla = true;
             // RequestKey comes from the authorization response; session is sent as null in this
             // second call.
             Dictionary<string,string> optionsGAA = new Dictionary<string,string>(){{"security", u.getApiKey().Substring(u.getApiKey().LastIndexOf("_") + 1)}, {"session", null}, {"MERCHANT", u.getMerchant()}, {"RequestKey", FuncionesComunes.NNString(answer["RequestKey"])}, {"AuthorizationKey", FuncionesComunes.NNString(answer["REPLACED"])}};
            answer = (Dictionary<string,object>)connector.GetAuthorizeAnswer(optionsGAA);
            string statusCode = answer["StatusCode"].ToString();
+           blnControla = FuncionesComunes.NNInt32(answer["StatusCode"]) == -1;
        }
             }
             catch (TodoPagoConnector.Exceptions.EmptyFieldException e)
