@@ -488,12 +488,13 @@ namespace BE_Tesoreria
                     WHERE DIACAJAS.USUARIO_=@CODUSUAR  AND NROCAJAS.NROMOV_ = @NROMOV_";
             }
 
-            // All three parameters are always bound, even when the chosen SQL does not use them.
+            // All parameters are always bound, even when the chosen SQL does not use them.
             Environment.DB.ClearAllParameters();
 
             Environment.DB.AddParameter("CODUSUAR", this.Environment.Usuario.NUMERO_, null);
             Environment.DB.AddParameter("NROCAJA_", nCaja, null);
             Environment.DB.AddParameter("NROMOV_", nAsi, null);
+            Environment.DB.AddParameter("FECHA_HT", DateTime.Now, null);
 
             return this.Environment.Query(sql);
         }
@@ -664,7 +665,7 @@ namespace BE_Tesoreria
                             (SELECT COUNT(*) FROM MOVINTER Cheque INNER JOIN NROASIS USIENTO ON Cheque.NROASIEN_=USIENTO.NROASIE_ WHERE N.CTAASOC_=Cheque.CODCTA_ AND USIENTO.NROCAJA_=0) AS CANT_CHQ_POR_VENC "
                     + @", N.CTAASOC_ FROM NROCAJAS N "
                     + Comunes.FuncionesComunes.IIf(UniNeg != 0, " WHERE ((N.UNINEG_ = @UNINEG_) OR (N.UNINEG_ = 0))", "")
-                    + Comunes.FuncionesComunes.IIf(Caja != 0, " WHERE CTAASOC_ = @NROCAJA_", "") + @"  order by 1
+                    + Comunes.FuncionesComunes.IIf(Caja != 0, (UniNeg != 0 ? " AND" : " WHERE") + " CTAASOC_ = @NROCAJA_", "") + @"  order by 1
                           ";
                 this.Environment.DB.ClearAllParameters();
                 this.Environment.DB.AddParameter("UNINEG_", UniNeg, null);
@@ -715,6 +716,7 @@ namespace BE_Tesoreria
             int INCLUIRDACFIJ = 0, INCLUIRHABERD = 0;
             bool INCLUIRSALDOCERO = false, CONSALDOFINAL = false;
             string filtrosAdicionales = "";
+            string agrupacion = "";
 
             // Every criterion is also imported as a parameter below, so keys used in the SQL, such
             // as FECDESDE and INCLUIRDACFIJ, bind by name.
@@ -736,7 +738,7 @@ namespace BE_Tesoreria
                         break;
                     case "INCLUIRSALDO":
                         if (criterios[key].NNBoolean())
-                            filtrosAdicionales += " GROUP BY XIMPOR.CNROCTA";
+                            agrupacion = " GROUP BY XIMPOR.CNROCTA";
                         break;
                     case "SOLOFONDOS":
                         filtrosAdicionales += " AND XIMPOR.INSTITUCION_>0";
@@ -773,13 +775,13 @@ namespace BE_Tesoreria
                         + ") AND (@NROMOV_=0 OR XIMPOR.NROMOV_= @NROMOV_) AND (@NROCAJA_=0 OR XIMPOR.NROCAJA_= @NROCAJA_)) XIMPOR" +
                         " LEFT JOIN CUENTAS ON XIMPOR.CNROCTA=CUENTAS.CODCTA_" +
                         " LEFT JOIN CONCPPR ON cast(XIMPOR.NRODEF_ AS INT)=CONCPPR.COD_CPR " +
-                        " LEFT JOIN MONEDA ON CUENTAS.CMONE_=MONEDA.MON_NROMON WHERE 1=1 "
+                        " LEFT JOIN MONEDA ON CUENTAS.CMONE_=MONEDA.MON_NROMON WHERE (1=1 "
                         + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(INCLUIRDACFIJ != 0, " OR XIMPOR.NRODEF_=@INCLUIRDACFIJ", ""))
-                        + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(INCLUIRHABERD != 0, " OR XIMPOR.NRODEF_=@INCLUIRHABERD", ""))
+                        + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(INCLUIRHABERD != 0, " OR XIMPOR.NRODEF_=@INCLUIRHABERD", "")) + ")"
                         + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(SinCtaCte == 1, " AND XIMPOR.INSTITUCION_=0", " "))
                         + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(criterios.ContainsKey("FECDESDE"), " AND XIMPOR.FCIERRE>=@FECDESDE", ""))
                         + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(criterios.ContainsKey("FECHASTA"), " AND XIMPOR.FCIERRE<=@FECHASTA", ""))
-                        + filtrosAdicionales + " ORDER BY 1";
+                        + filtrosAdicionales + agrupacion + " ORDER BY 1";
 
                     this.Environment.DB.AddParameter("NROMOV_", NroMov, null);
                     this.Environment.DB.AddParameter("NROCAJA_", NroCaj, null);
@@ -815,13 +817,13 @@ namespace BE_Tesoreria
                         + ") AND (" + turnosCadena + ")) XIMPOR" +
                         " LEFT JOIN CUENTAS ON XIMPOR.CNROCTA=CUENTAS.CODCTA_" +
                         " LEFT JOIN CONCPPR ON cast(XIMPOR.NRODEF_ AS INT)=CONCPPR.COD_CPR " +
-                        " LEFT JOIN MONEDA ON CUENTAS.CMONE_=MONEDA.MON_NROMON WHERE 1=1 "
+                        " LEFT JOIN MONEDA ON CUENTAS.CMONE_=MONEDA.MON_NROMON WHERE (1=1 "
                         + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(INCLUIRDACFIJ != 0, " OR XIMPOR.NRODEF_=@INCLUIRDACFIJ", ""))
-                        + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(INCLUIRHABERD != 0, " OR XIMPOR.NRODEF_=@INCLUIRHABERD", ""))
+                        + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(INCLUIRHABERD != 0, " OR XIMPOR.NRODEF_=@INCLUIRHABERD", "")) + ")"
                         + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(SinCtaCte == 1, " AND XIMPOR.INSTITUCION_=0", " "))
                         + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(criterios.ContainsKey("FECDESDE"), " AND XIMPOR.FCIERRE>=@FECDESDE", ""))
                         + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(criterios.ContainsKey("FECHASTA"), " AND XIMPOR.FCIERRE<=@FECHASTA", ""))
-                        + filtrosAdicionales + " ORDER BY 1";
+                        + filtrosAdicionales + agrupacion + " ORDER BY 1";
                 }
 
                 dt = Environment.Query(strSql);
