@@ -57,9 +57,10 @@ namespace BE_Tesoreria
                 dtLog.Columns.Add("IMPORTE");
                 dtLog.Columns.Add("BANCO");
                 dtLog.Columns.Add("NUMERO");
+                dtLog.Columns.Add("PROPIO");
 
-                // Staging rows in the column layout GrabarTraspaso reads. Rows are only ever
-                // appended, so each call receives every row added so far.
+                // Staging rows in the column layout GrabarTraspaso reads. Rows are cleared after
+                // each transfer, so each call receives only the rows added since the previous one.
                 DataTable dtTemporal = new DataTable();
                 dtTemporal.Columns.Add("NUMINT_");
                 dtTemporal.Columns.Add("OBSOLMEDORN");
@@ -130,6 +131,7 @@ namespace BE_Tesoreria
                                 // exchange is aborted.
                                 if (GrabarTraspaso(dtTemporal, roAnt, 0, presup, "", (int)nroTurnoDest) == 0)
                                     throw new Exception("Error al grabar el traspaso."); // Acá tengo el origen de los cheques para hacer un traspaso entre cajas.
+                                dtTemporal.Rows.Clear();
                             }
                         }
 
@@ -140,6 +142,7 @@ namespace BE_Tesoreria
                         drNuevo["IMPORTE"] = FuncionesComunes.NNDecimal(drper["MONTO"]);
                         drNuevo["BANCO"] = FuncionesComunes.NNInt32(drper["BANCO"]);
                         drNuevo["NUMERO"] = FuncionesComunes.NNInt32(drper["NUMERO"]);
+                        drNuevo["PROPIO"] = FuncionesComunes.NNInt32(drper["PROPIO"]);
                         dtLog.Rows.Add(drNuevo);
                     }
                     // Grabo en tabla MOVCHEQUES a cierre de caja origen.
@@ -156,7 +159,7 @@ namespace BE_Tesoreria
                             registro["HABER"] = 0;
                             registro["TIPOMOV"] = FuncionesComunes.EEstadosCheques.Cuentas_Corrientes;
                             registro["CENCOS"] = 1;
-                            registro["PROPIO"] = FuncionesComunes.NNInt32(dro["BANCO"]);
+                            registro["PROPIO"] = FuncionesComunes.NNInt32(dro["PROPIO"]);
                             registro["BANCO"] = FuncionesComunes.NNInt32(dro["BANCO"]);
                             registro["NUMERO"] = FuncionesComunes.NNInt32(dro["NUMERO"]);
                             registro["NROMOV"] = 0;
@@ -170,7 +173,7 @@ namespace BE_Tesoreria
                             registro["HABER"] = dro["IMPORTE"];
                             registro["TIPOMOV"] = Environment.CTZ._TIPMOV_.MOVIMIENTO_NEGATIVO_CHEQUE_TERCEROS;
                             registro["CENCOS"] = 1;
-                            registro["PROPIO"] = dro["BANCO"];
+                            registro["PROPIO"] = dro["PROPIO"];
                             registro["BANCO"] = dro["BANCO"];
                             registro["NUMERO"] = dro["NUMERO"];
                             registro["NROMOV"] = 0;
@@ -520,9 +523,10 @@ namespace BE_Tesoreria
                                 // The difference line takes Reglon+1. Reglon is advanced by two
                                 // below, so the next row skips past both lines.
                                 dAsien.REGLON_ = (short)(Reglon+1);
-                                // The absolute amount received minus TASA. For example, RECIBIDO
-                                // -200 and TASA 1.2 give 200 - 1.2 = 198.8.
-                                dAsien.MONTO_ = Math.Abs(FuncionesComunes.NNDecimal(drTransferencia["RECIBIDO"])) - FuncionesComunes.NNDecimal(drTransferencia["TASA"]);
+                                // The absolute amount received times TASA, minus that amount, rounded
+                                // to cents. For example, RECIBIDO -200 and TASA 1.2 give 240 - 200 = 40.
+                                dAsien.MONTO_ = Math.Round(Math.Abs(FuncionesComunes.NNDecimal(drTransferencia["RECIBIDO"])) * FuncionesComunes.NNDecimal(drTransferencia["TASA"]) -
+                                    Math.Abs(FuncionesComunes.NNDecimal(drTransferencia["RECIBIDO"])), 2);
                                 dAsien.OBSERV_ = "Transferencia Nro: " + FuncionesComunes.NNString(drTransferencia["COMPROBANTE"]);
                                 if (!dAsien.Agregar(false, ref Msg))
                                     throw new Exception("Error al Grabar detalle de asiento " + Msg);
@@ -535,7 +539,7 @@ namespace BE_Tesoreria
 
                             // Advances past one or two lines, depending on whether a difference
                             // line was written.
-                            if (FuncionesComunes.NNInt32(drTransferencia["MONTAR"]) != 1 && FuncionesComunes.NNInt32(drTransferencia["TASA"]) != 1)
+                            if (FuncionesComunes.NNInt32(drTransferencia["MONTAR"]) != 1 && FuncionesComunes.NNDecimal(drTransferencia["TASA"]) != 1)
                                 Reglon = (short)((int)Reglon + 2); // Incremento los dos renglones por diferencia de cambio.
                             else
                                 Reglon = (short)((int)Reglon + 1); // Incremento el siguiente renglon.
@@ -547,8 +551,8 @@ namespace BE_Tesoreria
                     {
                         foreach (DataRow drCheque in dtChequesCanje.Rows)
                         {
-                            // Obtengo el centro de costo de la caja según el último movimiento del cheque. Solo el primero sino habria error.
-                            dtHistoria = UltimoMov(FuncionesComunes.NNInt32(dtChequesCanje.Rows[0]["NUMINT_"]), FuncionesComunes.EEstadosCheques.Caja_Ingresado);
+                            // Obtengo el centro de costo de la caja según el último movimiento de cada cheque.
+                            dtHistoria = UltimoMov(FuncionesComunes.NNInt32(drCheque["NUMINT_"]), FuncionesComunes.EEstadosCheques.Caja_Ingresado);
                             if (dtHistoria != null && dtHistoria.Rows.Count > 0)
                             {
                                 DataRow drHistoria = dtHistoria.Rows[0];
