@@ -82,7 +82,7 @@ namespace UtilData.SQL
                 // Values whose text ends in "Z" are taken as dates and sent as "dd.MM.yyyy"
                 // strings, with the time part dropped. Keys get an "@" prefix unless they already
                 // contain one.
-                if (kvp.Value != null && kvp.Value.ToString().EndsWith("Z"))
+                if (kvp.Value != null && kvp.Value.ToString().EndsWith("Z") && DateTime.TryParse(kvp.Value.ToString(), out _))
                 {
                     this.AddParameter<string>((kvp.Key.Contains("@") ? "" : "@") + kvp.Key, FuncionesComunes.NNDate(kvp.Value).ToString("dd.MM.yyyy"));
                 }
@@ -316,9 +316,9 @@ namespace UtilData.SQL
                         {
                             dtc.Columns.Add("DOMAIN_NAME", Type.GetType("System.String"));
                             string strSQL = Sql.QryFieldAttributes;
-                            // COALESCE(...) IS NOT NULL is always true, so every column row is
+                            // ISNULL(...) IS NOT NULL is always true, so every column row is
                             // queried.
-                            foreach (DataRow dr in dtc.Select("COALESCE(DOMAIN,'') IS NOT NULL"))
+                            foreach (DataRow dr in dtc.Select("ISNULL(DOMAIN,'') IS NOT NULL"))
                             {
                                 AddParameter("@FIELD_NAME", dr["Column"]);
                                 dr["DOMAIN_NAME"] = GetString(strSQL);
