@@ -365,12 +365,15 @@ namespace UtilData.SQL
             }
             catch (Exception ex)
             {
+                FuncionesComunes.WriteLog(ex, "Error al ejecutar el siguiente SQL: " + str);
+                strErr = ex.Message;
                 // UA-013: descartar la conexion COMPARTIDA solo cuando se rompio.
                 if (EsErrorDeConexion(ex))
                 {
                     DescartarConexionRota();
                     RaiseConexionException();
                 }
+                if (!NoParar) throw;
                 return null;
             }
             finally { LiberarCnSiEfimera(); }
@@ -504,12 +507,15 @@ namespace UtilData.SQL
             }
             catch (Exception ex)
             {
+                FuncionesComunes.WriteLog(ex, "Error al ejecutar el siguiente SQL: " + str);
+                strErr = ex.Message;
                 // UA-013: descartar la conexion COMPARTIDA solo cuando se rompio.
                 if (EsErrorDeConexion(ex))
                 {
                     DescartarConexionRota();
                     RaiseConexionException();
                 }
+                if (!NoParar) throw;
                 return;
             }
             finally { LiberarCnSiEfimera(); }
