@@ -392,9 +392,9 @@ namespace UtilData.SQL
                 System.Diagnostics.Process prc = new Process();
                 string ss;
                 if (Restore)
-                    ss = string.Format("-c {0} {1} -USER {2} -PASS {3}", Source, Destination, User, Pass);
+                    ss = string.Format("-c \"{0}\" \"{1}\" -USER \"{2}\" -PASS \"{3}\"", Source, Destination, User, Pass);
                 else
-                    ss = string.Format("-backup_database {0} {1} -USER {2} -PASS {3}", Source, Destination, User, Pass);
+                    ss = string.Format("-backup_database \"{0}\" \"{1}\" -USER \"{2}\" -PASS \"{3}\"", Source, Destination, User, Pass);
                 prc.StartInfo.FileName = GBAK;
                 prc.StartInfo.UseShellExecute = false;
                 prc.StartInfo.Arguments = ss;
@@ -455,6 +455,7 @@ namespace UtilData.SQL
             FbBack.Verbose = true;
             // The service call runs on its own thread so this thread can poll CancelarHilo every 2
             // seconds. BackUp itself still blocks until the backup and restore finish.
+            backupFallido = false;
             Thread aux = new System.Threading.Thread(DoBackup);
             if (BackupServiceOutput != null) BackupServiceOutput("Comienzo de BackUp:" + FuncionesComunes.Now().ToLongTimeString());
             aux.Start();
@@ -472,6 +473,8 @@ namespace UtilData.SQL
             if (BackupServiceOutput != null) BackupServiceOutput("Fin de BackUp:" + FuncionesComunes.Now().ToLongTimeString());
             aux = null;
             FbBack = null;
+            if (backupFallido)
+                return;
 
             // The target database is dropped before the restore unless NoBorrar is set. Drop
             // errors, such as the database not existing, are ignored.
@@ -492,7 +495,7 @@ namespace UtilData.SQL
             FbRest.ConnectionString = strRes;
             FbRest.Verbose = true;
             // The restore always uses 8 KB pages and Replace, which overwrites strRes if it
-            // exists. It runs even if the backup thread reported an error.
+            // exists. It is skipped if the backup thread reported an error.
             FbRest.PageSize = 8192;
             FbRest.Options = FbRestoreFlags.Replace;
             aux = new System.Threading.Thread(DoRestore);
@@ -512,6 +515,7 @@ namespace UtilData.SQL
             FbRest = null;
             BackFile = null;
         }
+        private volatile bool backupFallido;
         private void DoBackup()
         {
             try
@@ -525,6 +529,7 @@ namespace UtilData.SQL
                 // Backup errors are raised through the RestoreServiceOutput event, not
                 // BackupServiceOutput. Listeners have to subscribe to the restore event to see
                 // them.
+                backupFallido = true;
                 if (RestoreServiceOutput != null) RestoreServiceOutput("! Error del backup:" + ex.Message);
             }
         }
