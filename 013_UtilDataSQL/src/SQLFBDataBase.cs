@@ -107,8 +107,11 @@ namespace UtilData.SQL
                 if (!string.IsNullOrEmpty(strConn)) _defaultConnectionString = strConn;
                 var optionsBuilder = new DbContextOptionsBuilder<DbContextLite>();
                 optionsBuilder.UseFirebird(strF);
-                // A new context is created on every call without disposing the previous one. Any
-                // transaction held in _transaction belongs to the old context.
+                // Any previous context and its transaction are released before the new context is
+                // created.
+                _transaction?.Dispose();
+                _transaction = null;
+                _dbContext?.Dispose();
                 _dbContext = new DbContextLite(optionsBuilder.Options);
                 if (_dbContext.Database.GetDbConnection().State != ConnectionState.Open)
                 {
@@ -245,11 +248,12 @@ namespace UtilData.SQL
         }
         public int GetNumber(string str, bool NoParar, ref string strErr)
         {
+            LastQueryIntentada = str;
             try
             {
-                // GetNumber already catches and logs its own errors, so this catch and strErr only
-                // see exceptions raised outside the query itself.
-                return GetNumber(str);
+                // The query runs here directly so that its errors reach this catch and strErr.
+                return _dbContext.Database.GetDbConnection()
+                .QueryFirstOrDefault<int?>(str, _parameters) ?? 0;
 
             }
             catch (Exception ex)
@@ -282,9 +286,11 @@ namespace UtilData.SQL
         }
         public decimal GetDecimal(string str, bool NoParar, ref string strErr)
         {
+            LastQueryIntentada = str;
             try
             {
-                return GetDecimal(str);
+                return _dbContext.Database.GetDbConnection()
+                .QueryFirstOrDefault<decimal?>(str, _parameters) ?? 0;
 
             }
             catch (Exception ex)
@@ -316,9 +322,11 @@ namespace UtilData.SQL
         }
         public string GetString(string str, bool NoParar, ref string strErr)
         {
+            LastQueryIntentada = str;
             try
             {
-                return GetString(str);
+                return _dbContext.Database.GetDbConnection()
+                    .QueryFirstOrDefault<string>(str, _parameters) ?? "";
 
             }
             catch (Exception ex)
@@ -351,9 +359,12 @@ namespace UtilData.SQL
         }
         public DateTime GetDate(string str, bool NoParar, ref string strErr)
         {
+            LastQueryIntentada = str;
             try
             {
-                return GetDate(str);
+                DateTime? val = _dbContext.Database.GetDbConnection()
+                .QueryFirstOrDefault<DateTime?>(str, _parameters);
+                return val.HasValue ? val.Value : DateTime.Now;
 
             }
             catch (Exception ex)
@@ -454,14 +465,20 @@ namespace UtilData.SQL
         }
         public void Query(string str, DataTable dt, bool NoParar, ref string strErr)
         {
+            LastQueryIntentada = str;
             try
             {
-                Query(str, dt);
+                if (dt == null) dt = new DataTable();
+                else dt.Clear();
+                using (var reader = _dbContext.Database.GetDbConnection()
+                    .ExecuteReader(str, _parameters))
+                    dt.Load(reader); // Carga datos en el DataTable
 
             }
             catch (Exception ex)
             {
                 strErr = ex.Message;
+                dt?.Clear();
                 dt = null;
             }
         }
@@ -489,9 +506,12 @@ namespace UtilData.SQL
         }
         public bool Execute(string str, bool NoParar, ref string strErr)
         {
+            LastQueryIntentada = str;
             try
             {
-                return Execute(str);
+                _dbContext.Database.GetDbConnection()
+                .Execute(str, _parameters);
+                return true;
 
             }
             catch (Exception ex)
@@ -540,9 +560,11 @@ namespace UtilData.SQL
         }
         public object ExecuteScalar(string str, bool NoParar, ref string strErr)
         {
+            LastQueryIntentada = str;
             try
             {
-                return ExecuteScalar(str);
+                return _dbContext.Database.GetDbConnection()
+                .ExecuteScalar(str, _parameters);
 
             }
             catch (Exception ex)
@@ -756,7 +778,7 @@ namespace UtilData.SQL
         {
             // Free space in MB is (allocated pages − used pages) × page size / 1 MiB. For example,
             // 1000 free pages × 8192 bytes / 1048576 = 7.8 MB.
-            return GetDecimal(@"SELECT (MON$PAGE_SIZE * (S.MON$ALLOCATED_PAGES - S.MON$PAGES)) / (1024 * 1024) AS FREE_MB 
+            return GetDecimal(@"SELECT (S.MON$PAGE_SIZE * (S.MON$ALLOCATED_PAGES - S.MON$PAGES)) / (1024 * 1024) AS FREE_MB 
                                 FROM MON$DATABASE, MON$DATABASE S;");
         }
 
