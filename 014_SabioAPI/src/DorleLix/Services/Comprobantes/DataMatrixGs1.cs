@@ -126,20 +126,14 @@ public static class DataMatrixGs1
 
         if (!AisLongitudVariable.Contains(ai)) return;
 
-        // A real or normalized separator ends the value exactly, so no other length is tried.
+        // A real or normalized separator bounds the value; shorter lengths are still tried.
         var gs = s.IndexOf(Gs, pos);
-        if (gs >= 0)
-        {
-            var valor = s.Substring(pos, gs - pos);
-            if (ValorValido(ai, valor))
-                Avanzar(s, gs, ai, valor, actual, usados, ref mejor);
-            return;
-        }
+        var fin = gs >= 0 ? gs : s.Length;
 
-        // With no separator, every length from 20 down to 1 is tried. Longest-first only orders
-        // the search; EsMejor picks the result. For example, "21ABC17270527" can be read as serial
-        // "ABC" followed by a (17) date.
-        var max = Math.Min(20, s.Length - pos);
+        // Every length from 20 (or up to the next separator) down to 1 is tried. Longest-first only
+        // orders the search; EsMejor picks the result. For example, "21ABC17270527" can be read as
+        // serial "ABC" followed by a (17) date.
+        var max = Math.Min(20, fin - pos);
         for (var n = max; n >= 1; n--)
         {
             var valor = s.Substring(pos, n);
