@@ -69,15 +69,19 @@ namespace SabioAPI.Extensions
                     // real stream, which adds the full body to memory.
                     using var responseBody = new MemoryStream();
                     context.Response.Body = responseBody;
+                    try
+                    {
+                        await _next(context);
 
-                    await _next(context);
-
-                    responseSize = responseBody.Length;
-                    responseBody.Seek(0, SeekOrigin.Begin);
-                    await responseBody.CopyToAsync(originalBodyStream);
-                    // The original stream is restored only on success; an exception from the next
-                    // handler skips this line.
-                    context.Response.Body = originalBodyStream;
+                        responseSize = responseBody.Length;
+                        responseBody.Seek(0, SeekOrigin.Begin);
+                        await responseBody.CopyToAsync(originalBodyStream);
+                    }
+                    finally
+                    {
+                        // The original stream is restored whether or not the next handler throws.
+                        context.Response.Body = originalBodyStream;
+                    }
                 }
                 else
                 {
@@ -118,9 +122,10 @@ namespace SabioAPI.Extensions
             }
             catch (Exception ex)
             {
-                // Exceptions from later middleware are logged and not rethrown, so they do not
+                // Exceptions from later middleware are logged and rethrown, so they still
                 // propagate further.
                 MyLogger.logger.Error(ex, "Error en GCMemoryMiddleware");
+                throw;
             }
         }
     }
