@@ -416,6 +416,10 @@ namespace SabioAPI.MinimalControllers.Articulos
             if (string.IsNullOrEmpty(dominioCliente))
                 return Results.Unauthorized();
 
+            // Solo vendedores/internos pueden incluir artículos web = 'N'
+            if (!httpContext.User.IsInRole("Interno") && !httpContext.User.IsInRole("Vendedor"))
+                request = request with { IncluirNoWeb = false };
+
             var page = Math.Max(1, request.Page);
             if (registrarUsoProveedor)
             {
