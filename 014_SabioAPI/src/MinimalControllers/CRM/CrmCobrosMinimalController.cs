@@ -233,11 +233,12 @@ public static class CrmCobrosMinimalController
                     // AcreditarAsync.
                     config = await conexiones.LeerAsync(alias.Trim().ToLowerInvariant());
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // A failed connection lookup is swallowed and answered with 200. The notice is
-                    // then not retried and nothing is logged here.
-                    return Results.Ok(); // 200 a Mercado Pago: reintentarlo no cambia nada
+                    // A failed connection lookup is logged and answered with 500, so the notice is
+                    // sent again later.
+                    MyLogger.logger.Error(ex, "[CRM-Cobros] No se pudo leer la conexión de {Alias} para la orden {Orden}", alias, id);
+                    return Results.StatusCode(StatusCodes.Status500InternalServerError);
                 }
                 // An alias with no stored connection is also acknowledged with 200, not 404. This
                 // keeps the answer the same as for any other ignored notice.
