@@ -51,7 +51,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 .Produces(StatusCodes.Status401Unauthorized);
 
             // El dueño de la cuenta, cuando dio el permiso; la central le pasa la vuelta al servidor de la empresa
-            app.MapGet("mercadopago/volver", async (string code, string state, string error, HttpContext http, IMercadoPagoConexionService conexion, CancellationToken ct) =>
+            app.MapGet("mercadopago/volver", async (string? code, string? state, string? error, HttpContext http, IMercadoPagoConexionService conexion, CancellationToken ct) =>
             {
                 // When Reenviar is set, this is the central receiving a return that belongs to
                 // another server, and the browser is sent there before any headers or page are
