@@ -156,7 +156,7 @@ namespace SabioAPI.MinimalControllers.SabioWeb
 				[FromRoute] string compro,
 				[FromRoute] int nrocuenta,
 				[FromRoute] string observ,
-				[FromQuery] string titula,
+				[FromQuery] string? titula,
 				[FromServices] ICarritoService carritoService) =>
 				{
 					var result = await carritoService.FinalizarPedidoDelCarrito(compro, nrocuenta, observ, titula ?? "");
@@ -168,7 +168,7 @@ namespace SabioAPI.MinimalControllers.SabioWeb
 				[Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno,Cliente,Vendedor")] async (
 				[FromRoute] string compro,
 				[FromRoute] int nrocuenta,
-				[FromQuery] string titula,
+				[FromQuery] string? titula,
 				[FromServices] ICarritoService carritoService) =>
 				{
 					var result = await carritoService.FinalizarPedidoDelCarrito(compro, nrocuenta, "", titula ?? "");
@@ -180,8 +180,8 @@ namespace SabioAPI.MinimalControllers.SabioWeb
 				[Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno,Cliente,Vendedor")] async (
 				[FromRoute] string compro,
 				[FromRoute] int nrocuenta,
-				[FromQuery] string observ,
-				[FromQuery] string titula,
+				[FromQuery] string? observ,
+				[FromQuery] string? titula,
 				[FromQuery] bool validaStock,
 				[FromQuery] bool? retiraMostrador,
 				[FromServices] ICarritoService carritoService) =>
