@@ -265,7 +265,7 @@ namespace SabioAPI.MinimalControllers.SabioWeb
                 .Produces(StatusCodes.Status400BadRequest);
 
             app.MapDelete("/estadisticas/cache/{patron}",
-                [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno,Cliente,Vendedor")]
+                [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno,Vendedor")]
                 async ([Microsoft.AspNetCore.Mvc.FromRoute] string patron, [Microsoft.AspNetCore.Mvc.FromServices] IEstadisticasService service) =>
                 {
                     await service.InvalidarCacheEstadisticasAsync(patron);
