@@ -51,7 +51,7 @@ public class EstadisticasMovMinimalController
 
         app.MapGet("/estadisticas/top-articulos-vendidos", [Authorize(Roles = "Interno,Cliente,Vendedor", AuthenticationSchemes = "Bearer")]
         async (
-            [FromQuery] int top,
+            [FromQuery] int? top,
             [FromQuery] DateTime? fechaDesde,
             [FromQuery] DateTime? fechaHasta,
             [FromQuery] int? rubroId,
@@ -98,7 +98,7 @@ public class EstadisticasMovMinimalController
             // twenty items; credit notes are only subtracted when asked for.
             var response = await service.ObtenerTopArticulosVendidosAsync(
                 vendedorId: vendedorId,
-                top: top > 0 ? top : 20,
+                top: top > 0 ? top.Value : 20,
                 fechaDesde: fechaDesde,
                 fechaHasta: fechaHasta,
                 rubroId: rubroId,
