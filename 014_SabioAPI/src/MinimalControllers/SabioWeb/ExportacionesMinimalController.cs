@@ -64,7 +64,7 @@ namespace SabioAPI.MinimalControllers.SabioWeb
                 // The quoted filename is for older clients; the RFC 5987 filename* form carries
                 // the UTF-8 escaped name, e.g. "año 1.pdf" becomes a%C3%B1o%201.pdf.
                 http.Response.Headers.ContentDisposition =
-                $"attachment; filename=\"{result.FileName}\"; filename*=UTF-8''{Uri.EscapeDataString(result.FileName)}";
+                $"attachment; filename=\"{System.Text.RegularExpressions.Regex.Replace(result.FileName, @"[^\x20-\x7E]", "_")}\"; filename*=UTF-8''{Uri.EscapeDataString(result.FileName)}";
 
                 // Body bytes are written directly, so ContentType and Content-Disposition must be
                 // set before this first write starts the response.
