@@ -50,7 +50,7 @@ public class FamiliasMinimalController
 
         // Obtener familias por tipo y artículo
         app.MapGet("familias/tipo/{tipoFamilia}/articulo/{codArt}", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno,Cliente,Vendedor")]
-        async ([FromRoute] string codArt, [FromRoute] string tipoFamilia, [FromQuery] string depo, IFamiliasService familiasService) =>
+        async ([FromRoute] string codArt, [FromRoute] string tipoFamilia, [FromQuery] string? depo, IFamiliasService familiasService) =>
         {
             // Decoded the same way as in the applications endpoint; tipoFamilia is not decoded.
             codArt = Uri.UnescapeDataString(codArt);
