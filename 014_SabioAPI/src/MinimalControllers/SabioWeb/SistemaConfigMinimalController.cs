@@ -45,7 +45,7 @@ namespace SabioAPI.MinimalControllers.SabioWeb
                 // its own.
                 var response = await sistemaConfigService.GetArbolAsync();
 
-                return response != null || response.Count > 0
+                return response != null && response.Count > 0
                     ? Results.Ok(response)
                     : Results.NotFound();
             });
@@ -57,7 +57,7 @@ namespace SabioAPI.MinimalControllers.SabioWeb
                 // When escritorio is omitted, the nodes are loaded as if it were false.
                 var response = await sistemaConfigService.LoadNodosAsync(escritorio ?? false);
 
-                return response != null || response.Count > 0
+                return response != null && response.Count > 0
                     ? Results.Ok(response)
                     : Results.NotFound();
             });
