@@ -258,10 +258,11 @@ public sealed partial class CatalogoApi
             // An empty relative path ends up as "/" and is skipped just below.
             string ruta = "/" + (d.RelativePath ?? string.Empty).Split('?')[0].Trim('/');
             string rutaMin = ruta.TrimStart('/').ToLowerInvariant();
+            string sinApi = rutaMin.StartsWith("api/", StringComparison.Ordinal) ? rutaMin["api/".Length..] : rutaMin;
 
-            // Vedadas is matched as a prefix of the route without its leading slash. Sensibles
-            // matches anywhere in it.
-            if (ruta == "/" || Vedadas.Any(v => rutaMin.StartsWith(v, StringComparison.Ordinal)) || Sensibles().IsMatch(rutaMin))
+            // Vedadas is matched as a prefix of the route without its leading slash, and also
+            // without a leading "api/" segment. Sensibles matches anywhere in it.
+            if (ruta == "/" || Vedadas.Any(v => rutaMin.StartsWith(v, StringComparison.Ordinal) || sinApi.StartsWith(v, StringComparison.Ordinal)) || Sensibles().IsMatch(rutaMin))
             {
                 continue;
             }
