@@ -514,7 +514,7 @@ namespace SabioAPI.RalbeTia.Codigo
             }
             var copia = new CopiaDeCodigo(candidatas.Carpeta, Version(candidatas.Version.Rama, candidatas.Version.Sha),
                 Directory.EnumerateFiles(candidatas.Carpeta, "*", SearchOption.AllDirectories)
-                    .Select(f => GetRelativePath(candidatas.Carpeta, f))
+                    .Select(f => GetRelativePath(candidatas.Carpeta, f).Replace(DirectorySeparatorChar, '/'))
                     .Where(r => !r.Equals(ArchivoVersion, StringComparison.Ordinal)));
             return (copia, candidatas.Version.Sha);
         }
