@@ -29,7 +29,7 @@ public static class ConsumoIaMinimalController
 
     public static void Map(WebApplication app)
     {
-        _ = app.MapGet("/ralbetia/uso", [Authorize(AuthenticationSchemes = "Bearer")] async ([FromQuery] string mes,
+        _ = app.MapGet("/ralbetia/uso", [Authorize(AuthenticationSchemes = "Bearer")] async ([FromQuery] string? mes,
                 [FromServices] CupoIa cupo, [FromServices] SabioAPI.Services.ISistemaConfigService sistema,
                 [FromServices] IConfiguration configuration, HttpContext context) =>
             {
@@ -71,7 +71,7 @@ public static class ConsumoIaMinimalController
             .WithName("GetRalbeTiaUso");
 
         // Quién de la empresa usó cuánto.
-        _ = app.MapGet("/ralbetia/uso/empresa", [Authorize(AuthenticationSchemes = "Bearer")] async ([FromQuery] string mes,
+        _ = app.MapGet("/ralbetia/uso/empresa", [Authorize(AuthenticationSchemes = "Bearer")] async ([FromQuery] string? mes,
                 [FromServices] ConsumoIaMensual consumo, [FromServices] CupoIa cupo,
                 [FromServices] SabioAPI.Services.ISistemaConfigService sistema, [FromServices] ISabioDbContextFactory bases,
                 [FromServices] RepartoCupoIa reparto, [FromServices] MiembrosTienda tienda,
