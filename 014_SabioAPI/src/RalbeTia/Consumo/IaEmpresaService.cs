@@ -253,9 +253,9 @@ public sealed class IaEmpresaService : ServiceErrorBase
         }
 
         var actual = await _reparto.LeerAsync(alias, ct);
-        // Keys starting with 'I' are kept from what is stored, and so are the templates; every
-        // other key is rebuilt from this request, so a user who is not sent loses any cap they
-        // had.
+        // Keys not starting with 'I' (other user types, which this request does not carry) are
+        // kept from what is stored, and so are the templates; every 'I' key is rebuilt from this
+        // request, so a user who is not sent loses any cap they had.
         foreach (var (clave, valor) in actual.Usuarios.Where(x => !x.Key.StartsWith('I')))
             f.Usuarios[clave] = valor;
         f.Plantillas = actual.Plantillas;
