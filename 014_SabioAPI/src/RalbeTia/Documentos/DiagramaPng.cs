@@ -59,10 +59,9 @@ public static class DiagramaPng
         {
             // When the render fails with the document's classes appended, it is retried without
             // them. If that retry also fails, its exception (the diagram's own error, as it came
-            // in) escapes. If the retry succeeds, the original exception is rethrown, so the
-            // failure still surfaces.
-            Dibujado(fuente);
-            throw;
+            // in) escapes. If the retry succeeds, the diagram is drawn without the classes.
+            (Svg, AnchoPx, AltoPx) = Dibujado(fuente);
+            fuenteConTonos = fuente;
         }
 
         // Only a left-to-right or right-to-left flowchart that fits less than 80% of the page is
