@@ -248,7 +248,7 @@ public static class DocumentoMarkdown
         // A fence with no language that holds a JSON object with a "type" key is also read as a
         // view.
         var esVista = lenguaje.StartsWith("sabio-view", StringComparison.OrdinalIgnoreCase)
-                      || (texto.TrimStart().StartsWith('{') && texto.Contains("\"type\"", StringComparison.Ordinal));
+                      || (lenguaje.Length == 0 && texto.TrimStart().StartsWith('{') && texto.Contains("\"type\"", StringComparison.Ordinal));
 
         if (esVista)
         {
@@ -400,7 +400,7 @@ public static class DocumentoMarkdown
                 var texto = v.GetString() ?? string.Empty;
                 // Una fecha sigue siendo una fecha aunque venga envuelta (2026-05-07T00:00:00Z).
                 if (string.Equals(formato, "date", StringComparison.OrdinalIgnoreCase)
-                    && DateTime.TryParse(texto, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var fecha))
+                    && DateTime.TryParse(texto, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AdjustToUniversal, out var fecha))
                     return fecha.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
                 // A numeric column whose value came as a string is still formatted when it parses
                 // with invariant culture, a dot as decimal.
