@@ -99,9 +99,8 @@ public static class GraficoPng
         {
             if (s.Values is { Count: > 0 } vs)
             {
-                // Values are padded with nulls or cut to the category count, so every series array
-                // has exactly one slot per category.
-                series.Add(new Serie(s.Name, [.. Enumerable.Range(0, categorias.Count).Select(i =>
+                // Values are kept whole here; they are padded or cut once the categories are final.
+                series.Add(new Serie(s.Name, [.. Enumerable.Range(0, vs.Count).Select(i =>
                     i < s.Values.Count ? s.Values[i] : (decimal?)null)]));
             }
             else if (s.Points is { Count: > 0 } ps)
@@ -117,6 +116,14 @@ public static class GraficoPng
                 series.Add(new Serie(s.Name, [.. categorias.Select(c =>
                     s.Points.FirstOrDefault(p => p.Label == c)?.Number)]));
             }
+        }
+        // Every series is padded with nulls or cut to the final category count, so each array
+        // has exactly one slot per category.
+        for (var j = 0; j < series.Count; j++)
+        {
+            var previos = series[j].Valores;
+            series[j] = series[j] with { Valores = [.. Enumerable.Range(0, categorias.Count).Select(i =>
+                i < previos.Length ? previos[i] : (decimal?)null)] };
         }
 
         // Flat items are used only when no series produced data. Only items that have both a
