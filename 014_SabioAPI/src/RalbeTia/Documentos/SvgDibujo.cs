@@ -120,6 +120,11 @@ namespace SabioAPI.RalbeTia.Documentos
                 var nombre = nodo.Name.LocalName;
                 if (nombre == "script" || nombre == "foreignObject" || nombre == "iframe")
                     return "El SVG trae <" + nombre + ">: no va en un logo.";
+                // una animación no puede cambiar un href (xlink:href o href)
+                if ((nombre == "set" || nombre.StartsWith("animate", StringComparison.Ordinal)) &&
+                    (nodo.Attribute("attributeName")?.Value ?? "").Split(':').Last().Trim()
+                        .Equals("href", StringComparison.OrdinalIgnoreCase))
+                    return "El SVG trae <" + nombre + "> que cambia un href: no va en un logo.";
                 foreach (var atributo in nodo.Attributes())
                 {
                     // Every attribute whose local name starts with "on" is rejected, in any
