@@ -77,10 +77,10 @@ public sealed class ImportacionesExcelStore(IMemoryCache cache, ArchivosSelrovik
             // La misma lista enviada otra vez en el chat no duplica, sustituye.
             var i = bolsa.Archivos.FindIndex(a =>
                 string.Equals(a.FileName, archivo.FileName, StringComparison.OrdinalIgnoreCase));
-            // Replacing in place keeps the file's original position, so a resent list is not
-            // treated as newest for trimming.
-            if (i >= 0) bolsa.Archivos[i] = archivo;
-            else bolsa.Archivos.Add(archivo);
+            // The previous copy is removed and the resent list goes to the end, so it counts as
+            // newest for trimming.
+            if (i >= 0) bolsa.Archivos.RemoveAt(i);
+            bolsa.Archivos.Add(archivo);
             // Removing from the front drops the oldest additions: with 21 files, index 0 goes.
             while (bolsa.Archivos.Count > Tope)
                 bolsa.Archivos.RemoveAt(0);
