@@ -239,7 +239,7 @@ namespace BE_Comprobantes
 
 							reg.CondicionIVAReceptorId = (int)regiva.CODIVA_;
 
-							reg.ImpIVA = Math.Round((double)(movconta.IVA1_ + movconta.IVA2_) / reg.MonCotiz, 2);
+							reg.ImpIVA = Math.Round(Math.Round((double)movconta.IVA1_ / reg.MonCotiz, 2) + Math.Round((double)movconta.IVA2_ / reg.MonCotiz, 2), 2);
 
 							// Vouchers with this letter include the untaxed amount in the net
 							// amount and report zero as not taxed. All other vouchers send the
@@ -251,7 +251,7 @@ namespace BE_Comprobantes
 							}
 							else
 							{
-								reg.ImpNeto = Math.Round((double)(movconta.NETO1_ + movconta.NETO2_) / reg.MonCotiz, 2);
+								reg.ImpNeto = Math.Round(Math.Round((double)movconta.NETO1_ / reg.MonCotiz, 2) + Math.Round((double)movconta.NETO2_ / reg.MonCotiz, 2), 2);
 								reg.ImpTotConc = Math.Round((double)movconta.NOGRAB_ / reg.MonCotiz, 2);
 							}
 
