@@ -46,7 +46,7 @@ public static class ArchivosTemporalesMinimalController
             var disposition = descargar ? "attachment" : "inline";
 
             http.Response.ContentType = item.ContentType;
-            http.Response.Headers.ContentDisposition = $"{disposition}; filename=\"{item.NombreArchivo}\"";
+            http.Response.Headers.ContentDisposition = $"{disposition}; filename=\"{System.Text.RegularExpressions.Regex.Replace(item.NombreArchivo, @"[^\x20-\x7E]", "_")}\"; filename*=UTF-8''{Uri.EscapeDataString(item.NombreArchivo)}";
             await http.Response.Body.WriteAsync(item.Contenido);
         });
 
