@@ -608,6 +608,7 @@ namespace UtilData.SQL
             }
             catch (Exception ex)
             {
+                strErr = ex.Message;
                 if (ex.Message.Contains(@"connected") | ex.GetType().ToString().Contains(@"Postgres"))
                 {
                     RaiseConexionException();
@@ -651,6 +652,7 @@ namespace UtilData.SQL
             }
             catch (Exception ex)
             {
+                strErr = ex.Message;
                 if (ex.Message.Contains(@"connected") | ex.GetType().ToString().Contains(@"Postgres"))
                 {
                     RaiseConexionException();
