@@ -387,10 +387,10 @@ namespace UtilData.SQL
         {
             foreach (var param in cp)
             {
-                // A value whose text ends in "Z" is treated as a date. It is reformatted as
+                // A value whose text ends in "Z" and parses as a date is treated as a date. It is reformatted as
                 // "yyyy-MM-dd HH:mm:ss.fff" and sent as a string, so it is typed Text, not Date. A
                 // key with no "@" anywhere gets one in front, so "fecha" becomes "@fecha".
-                if (param.Value != null && param.Value.ToString().EndsWith(@"Z"))
+                if (param.Value != null && param.Value.ToString().EndsWith(@"Z") && DateTime.TryParse(param.Value.ToString(), out _))
                 {
                     this.AddParameter((param.Key.Contains(@"@") ? string.Empty : @"@") + param.Key, Comunes.FuncionesComunes.NNDate(param.Value).ToString(@"yyyy-MM-dd HH:mm:ss.fff"));
                 }

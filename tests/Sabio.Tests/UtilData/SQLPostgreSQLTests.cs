@@ -50,6 +50,15 @@ public class SQLPostgreSQLTests
         }
     }
 
+    [Fact]
+    public void ImportParameters_deja_como_texto_un_apellido_que_termina_en_Z()
+    {
+        using var motor = Abrir();
+        motor.ImportParameters(new Dictionary<string, object> { { "nombre", "GONZALEZ" } });
+        Assert.Equal(1, motor.GetNumber("SELECT count(*) FROM (SELECT CAST('GONZALEZ' AS varchar(20)) AS n) t WHERE n = @nombre"));
+        motor.ClearAllParameters();
+    }
+
     [Theory]
     [InlineData("SELECT FIRST 10 SKIP 20 codigo FROM cuentas", "SELECT\ncodigo FROM cuentas LIMIT 10 OFFSET 20")]
     [InlineData("SELECT FIRST 5 codigo FROM cuentas", "SELECT\ncodigo FROM cuentas LIMIT 5")]
