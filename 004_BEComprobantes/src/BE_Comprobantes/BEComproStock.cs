@@ -1014,9 +1014,9 @@ namespace BE_Comprobantes
                             }
 
                             // Alta del despacho en el depósito destino
-                            despacho = new NROSDESPACHOS(EN) { CODART_ = codArt, DEPOSI_ = FuncionesComunes.NNInt16(depDestino), CANTID_ = cantMovida };
-                            // The new destination lot gets the article, a warehouse and a
-                            // quantity. The other fields are not copied from the source.
+                            despacho = new NROSDESPACHOS(EN) { CODART_ = codArt, NRODES_ = despacho.NRODES_, DEPOSI_ = FuncionesComunes.NNInt16(depDestino), CANTID_ = cantMovida };
+                            // The new destination lot gets the article and the source's dispatch number, a
+                            // warehouse and a quantity. The other fields are not copied from the source.
                             if (!despacho.Agregar(false, ref strErr))
                             {
                                 strErr = "Error al querer agregar el despacho en el depósito destino.";
