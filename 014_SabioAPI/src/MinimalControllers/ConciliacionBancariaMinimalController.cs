@@ -46,7 +46,7 @@ namespace SabioAPI.MinimalControllers
 
             app.MapPost("/tesoreria/conciliacion/imprimir", async (
                 [FromBody] ConciliacionFiltrosDTO filtros,
-                [FromQuery] string formato,
+                [FromQuery] string? formato,
                 [FromServices] IImpresionTesoreriaService service) =>
             {
                 // A missing "formato" query value falls back to "pdf".
