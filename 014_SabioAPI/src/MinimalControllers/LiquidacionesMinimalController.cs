@@ -97,7 +97,7 @@ namespace SabioAPI.MinimalControllers
                     [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
                     async (HttpContext httpContext,
                            [FromBody] LiquiConsigConsultaRequestDTO request,
-                           [FromQuery] string listado,
+                           [FromQuery] string? listado,
                            [FromServices] ISistemaConfigService sistemaConfig,
                            [FromServices] ILiquidacionesService service) =>
                     {
@@ -115,7 +115,7 @@ namespace SabioAPI.MinimalControllers
                     [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
                     async (HttpContext httpContext,
                            [FromBody] LiquiNoConsigConsultaRequestDTO request,
-                           [FromQuery] string listado,
+                           [FromQuery] string? listado,
                            [FromServices] ISistemaConfigService sistemaConfig,
                            [FromServices] ILiquidacionesService service) =>
                     {
