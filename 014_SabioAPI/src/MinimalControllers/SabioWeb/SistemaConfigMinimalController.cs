@@ -209,7 +209,7 @@ namespace SabioAPI.MinimalControllers.SabioWeb
 
             // Permisos por comprobante; los códigos llegan separados por coma en la query «?codigos=».
             app.MapGet("sistemaconfig/permisos", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
-            async (HttpContext httpContext, ISistemaConfigService sistemaConfigService, string codigos) =>
+            async (HttpContext httpContext, ISistemaConfigService sistemaConfigService, string? codigos) =>
             {
                 // This endpoint reads the claim from the injected HttpContext and lowercases it
                 // with the invariant culture.
