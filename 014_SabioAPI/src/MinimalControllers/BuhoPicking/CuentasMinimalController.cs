@@ -86,7 +86,7 @@ namespace SabioAPI.MinimalControllers.BuhoPicking
 		// Imprimir movimientos: replica `/cuentas/movctacte/consultar` y devuelve PDF/Excel base64.
 		app.MapPost("/cuentas/movctacte/imprimir", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno,Cliente,Vendedor")] async (
 			[Microsoft.AspNetCore.Mvc.FromBody] MovimientosCtaCteFiltrosDTO filtros,
-			[Microsoft.AspNetCore.Mvc.FromQuery] string formato,
+			[Microsoft.AspNetCore.Mvc.FromQuery] string? formato,
 			[Microsoft.AspNetCore.Mvc.FromServices] IMovimientosCtaCteService service) =>
 		{
 			var result = await service.ImprimirAsync(filtros, formato ?? "pdf");
@@ -101,7 +101,7 @@ namespace SabioAPI.MinimalControllers.BuhoPicking
 			[Microsoft.AspNetCore.Mvc.FromQuery] int diasVence,
 			[Microsoft.AspNetCore.Mvc.FromQuery] bool conNetos,
 			[Microsoft.AspNetCore.Mvc.FromQuery] bool inviertoSigno,
-			[Microsoft.AspNetCore.Mvc.FromQuery] string subTit,
+			[Microsoft.AspNetCore.Mvc.FromQuery] string? subTit,
 			[Microsoft.AspNetCore.Mvc.FromServices] IMovimientosCtaCteService service) =>
 		{
 			var result = await service.ObtenerConfigAsync(nrocta, diasVence, conNetos, inviertoSigno, subTit ?? "");
@@ -144,7 +144,7 @@ namespace SabioAPI.MinimalControllers.BuhoPicking
 		// Imprimir Cuentas Corrientes: replica la consulta y devuelve PDF/Excel base64.
 		app.MapPost("/cuentas/ctacte/imprimir", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno,Cliente,Vendedor")] async (
 			[Microsoft.AspNetCore.Mvc.FromBody] ConsultaCtaCteFiltrosDTO filtros,
-			[Microsoft.AspNetCore.Mvc.FromQuery] string formato,
+			[Microsoft.AspNetCore.Mvc.FromQuery] string? formato,
 			[Microsoft.AspNetCore.Mvc.FromServices] IConsultaCtaCteService service) =>
 		{
 			var result = await service.ImprimirAsync(filtros, formato ?? "pdf");
