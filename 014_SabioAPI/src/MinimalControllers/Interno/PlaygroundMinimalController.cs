@@ -315,7 +315,7 @@ namespace SabioAPI.MinimalControllers.Interno
 
             group.MapGet("trabajos-largos",
                 [Authorize(AuthenticationSchemes = "Bearer", Roles = "InternoRoot")]
-                ([FromQuery] string origen, [FromServices] PlaygroundMotor motor) =>
+                ([FromQuery] string? origen, [FromServices] PlaygroundMotor motor) =>
                     Results.Ok(new PlaygroundTrabajosLargosResponseDTO
                         { Success = true, Trabajos = motor.Listar(origen) }));
 
@@ -441,9 +441,9 @@ namespace SabioAPI.MinimalControllers.Interno
 
             group.MapPost("plantillas/subidas/{id}/listo",
                 [Authorize(AuthenticationSchemes = "Bearer", Roles = "InternoRoot")]
-                (string id, [FromQuery] bool? armar, [FromQuery] string perfil,
-                 [FromQuery] string demo, [FromQuery] string prospecto, [FromQuery] bool? copia,
-                 [FromQuery] string tipo, HttpContext ctx,
+                (string id, [FromQuery] bool? armar, [FromQuery] string? perfil,
+                 [FromQuery] string? demo, [FromQuery] string? prospecto, [FromQuery] bool? copia,
+                 [FromQuery] string? tipo, HttpContext ctx,
                  [FromServices] IPlaygroundFabricaService fabrica,
                  [FromServices] IConfiguration configuracion,
                  [FromServices] IConfiguracionEmpresasService empresas,
