@@ -72,7 +72,7 @@ public static class CrmMailMinimalController
 
         // Lectura barata: si el ticket de un mail ya existe, devuelve su número (si no, 0).
         app.MapGet("crm/tickets/de-mail", (
-                [FromQuery] string conversacion,
+                [FromQuery] string? conversacion,
                 HttpContext http,
                 IConfiguration configuration,
                 ICrmMailCanal canalMail) =>
