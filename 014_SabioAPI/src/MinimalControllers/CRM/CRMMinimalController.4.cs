@@ -519,7 +519,7 @@ public partial class CRMMinimalController
                 }
             }
 
-    private async Task<IResult> ObtenerFichaContacto(int? cuenta, string telefono, ICRMFichaContactoService service)
+    private async Task<IResult> ObtenerFichaContacto(int? cuenta, string? telefono, ICRMFichaContactoService service)
     {
         // A null account is sent to the service as 0. How the service treats 0 together with the
         // phone number is decided there. Exceptions are not caught here, so errors follow the
@@ -530,7 +530,7 @@ public partial class CRMMinimalController
 
     // Búsqueda de cuentas para agenda: con contactos=true busca para
     // ticket y sin él busca cuentas para agendar. Mínimo 2 letras.
-    private async Task<IResult> BuscarCuentasAgenda(string q, bool? contactos, ICRMTicketsService service)
+    private async Task<IResult> BuscarCuentasAgenda(string? q, bool? contactos, ICRMTicketsService service)
     {
         // Queries shorter than two characters after trimming, including null and blank ones,
         // return an empty list with 200 instead of an error, so the search box can call this on
