@@ -206,8 +206,8 @@ namespace SabioAPI.MinimalControllers.CRM
         /// </summary>
         private static async Task<IResult> ListarEmpresasHub(
             ICRMEmpresasHubService service,
-            [FromQuery] string nombre,
-            [FromQuery] string cuit,
+            [FromQuery] string? nombre,
+            [FromQuery] string? cuit,
             [FromQuery] int? numint,
             [FromQuery] int? estado,
             [FromQuery] bool? test,
@@ -229,8 +229,8 @@ namespace SabioAPI.MinimalControllers.CRM
         private static async Task<IResult> ObtenerEquipos(
             ICRMVEquiposService service,
             HttpContext context,
-            [FromQuery] string nombre,
-            [FromQuery] string cuit,
+            [FromQuery] string? nombre,
+            [FromQuery] string? cuit,
             [FromQuery] int? nrosuc,
             [FromQuery] int? estado,
             [FromQuery] bool? test,
