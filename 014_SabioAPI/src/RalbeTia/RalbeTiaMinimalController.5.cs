@@ -124,7 +124,7 @@ public static partial class RalbeTiaMinimalController
     // Las corridas recientes del que llama, resumen por resumen.
     [Authorize(AuthenticationSchemes = "Bearer")]
     public static IResult Corridas(
-        [FromQuery] string sessionId, [FromServices] RalbeTiaRunStore runs,
+        [FromQuery] string? sessionId, [FromServices] RalbeTiaRunStore runs,
         [FromServices] PlanIAStore planes, [FromServices] SabioAPI.Services.IConfiguracionEmpresasService empresas,
         HttpContext context)
     {
@@ -141,7 +141,7 @@ public static partial class RalbeTiaMinimalController
     // Los trabajos de fondo del que llama, del chat pedido o de todos, los más nuevos primero.
     [Authorize(AuthenticationSchemes = "Bearer")]
     public static IResult TrabajosDeFondo(
-        [FromQuery] string chatId, [FromServices] RalbeTiaRunStore runs,
+        [FromQuery] string? chatId, [FromServices] RalbeTiaRunStore runs,
         [FromServices] SabioAPI.Services.IConfiguracionEmpresasService empresas,
         HttpContext context)
     {
