@@ -56,7 +56,7 @@ public static class SoporteRemotoMinimalController
                 "soporte",
                 async (
                     int? cuenta,
-                    string buscar,
+                    string? buscar,
                     bool? bajas,
                     [FromServices] ISoporteRemotoService soporte) =>
                 {
