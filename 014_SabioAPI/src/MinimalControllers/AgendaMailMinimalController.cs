@@ -109,8 +109,8 @@ public static class AgendaMailMinimalController
         return Resenhar(r);
     }
 
-    private static async Task<IResult> Conectar(string volver, string cuenta,
-        bool? compartidos, string proveedor, HttpContext http, [FromServices] IAgendaMailService s) =>
+    private static async Task<IResult> Conectar(string volver, string? cuenta,
+        bool? compartidos, string? proveedor, HttpContext http, [FromServices] IAgendaMailService s) =>
         Resenhar(await s.ConectarAsync(UrlApi(http), volver, cuenta, compartidos == true, proveedor == "google"));
 
     private static async Task<IResult> Desconectar(string cuenta, [FromServices] IAgendaMailService s) =>
