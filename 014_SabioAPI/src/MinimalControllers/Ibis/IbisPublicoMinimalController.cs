@@ -53,7 +53,7 @@ public static class IbisPublicoMinimalController
             return Pasar(respuesta);
         }).WithDescription("A quién le llegó un enlace de confirmación, y el alias que se le propone.");
 
-        registro.MapGet("alias", async (string alias, string ficha, HttpContext http,
+        registro.MapGet("alias", async (string alias, string? ficha, HttpContext http,
             [FromServices] IbisCentralCliente central, [FromServices] IbisEmpresasService empresas, CancellationToken ct) =>
         {
             // The alias is trimmed and lower-cased the same way in ConfirmarAsync, so the
