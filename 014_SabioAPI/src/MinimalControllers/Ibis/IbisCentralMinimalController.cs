@@ -48,7 +48,7 @@ public static class IbisCentralMinimalController
                 "que se le propone.");
 
         parteLoAhijado.MapGet("registro/alias", async (
-                string @alias, string ficha,
+                string @alias, string? ficha,
                 [FromServices] IbisCuentasService s, CancellationToken ct) =>
             Responder(await s.AliasAsync(alias, ficha, ct)))
             .WithDescription("Si un alias sirve y está libre.");
