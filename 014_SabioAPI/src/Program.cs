@@ -424,12 +424,12 @@ public class Program
             });
 
             // Speedtest Endpoints (Smart Hosting Diagnostics)
-            app.MapGet("/speedtest/download", async (HttpContext context, int size) =>
+            app.MapGet("/speedtest/download", async (HttpContext context, int? size) =>
             {
                 // A missing, zero or negative size falls back to 1 MiB (1048576 bytes).
                 if (size <= 0) size = 1048576;
                 // Limit size to 10MB max
-                var chunkSize = Math.Min(size, 10485760);
+                var chunkSize = Math.Min(size ?? 1048576, 10485760);
                 var data = new byte[chunkSize];
                 // Random bytes keep compression along the path from shrinking the payload and
                 // distorting the measured speed.
