@@ -29,9 +29,9 @@ public class MovimientosStockMinimalController
                 }
             });
 
-        // letra comes from the query string and is required, since it is a non-nullable string.
+        // letra comes from the query string and is optional; without it every letter is listed.
         app.MapGet("/stock/movimientos/talonarios/{codigo}", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
-            async (string codigo, string letra, [FromServices] IMovimientosStockService service) =>
+            async (string codigo, string? letra, [FromServices] IMovimientosStockService service) =>
             {
                 var talonarios = await service.ObtenerTalonariosAsync(codigo, letra);
                 return Results.Ok(talonarios);
