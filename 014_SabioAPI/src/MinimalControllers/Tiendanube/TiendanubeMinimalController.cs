@@ -174,7 +174,7 @@ public static class TiendanubeMinimalController
             Responder(await s.MayoristasAsync(ct)))
             .WithDescription("Las tablas mayoristas de la tienda con su lista del ERP (o por qué el plan no las tiene).");
 
-        grupo.MapGet("mayoristas/ficha", async (string id, short? lista,
+        grupo.MapGet("mayoristas/ficha", async (string? id, short? lista,
             [Microsoft.AspNetCore.Mvc.FromServices] ITiendanubePromocionesService s, CancellationToken ct) =>
             Responder(await s.MayoristaFichaAsync(id, lista, ct)))
             .WithDescription("Cómo queda una tabla (o quedaría, con otra lista): precios de muestra y las cuentas del ERP con esa lista.");
