@@ -27,7 +27,7 @@ public static class ImportacionesMinimalController {
         // Every endpoint below needs a bearer token with the "Interno" role. Actions that change
         // or run things also make an explicit permission check inside the handler.
         app.MapGet("/importaciones", [Authorize(AuthenticationSchemes = Auth, Roles = Rol)]
-                async (string filtro, [FromServices] IImportacionesAsistService svc) => {
+                async (string? filtro, [FromServices] IImportacionesAsistService svc) => {
                 var r = await svc.ListarAsync(filtro);
                 return Results.Ok(r);
             });
