@@ -43,9 +43,9 @@ public static class ImplementacionesMinimalController
         })
             .WithDescription("Lo que necesitan los formularios: implementadores, puntos de partida, tipos del Planner y demos sin vincular.");
 
-        // The search text comes from a required query parameter. A request without "texto" is
-        // rejected during binding and never reaches the service.
-        grupo.MapGet("cuentas", async ([FromQuery] string texto, HttpContext http,
+        // The search text comes from an optional query parameter. A request without "texto"
+        // reaches the service with null, which answers with no accounts.
+        grupo.MapGet("cuentas", async ([FromQuery] string? texto, HttpContext http,
             [FromServices] IImplementacionesService s, CancellationToken ct) =>
             Responder(await s.BuscarCuentasAsync(http.User.GetAlias(), texto, ct)))
             .WithDescription("Cuentas del CRM por nombre, CUIT o número.");
