@@ -20,9 +20,9 @@ public static class BalanzaMinimalController
             .RequireAuthorization(p => p.AddAuthenticationSchemes("Bearer").RequireRole("Interno"));
 
         // Missing "padre" or "id" query values reach the service as 0, so the service cannot tell
-        // an absent filter from an explicit 0. "texto" has no default and is bound from the query
-        // as required.
-        app.MapGet("balanza/buscar/{entidad}", async (string entidad, [Microsoft.AspNetCore.Mvc.FromQuery] string texto, [Microsoft.AspNetCore.Mvc.FromQuery] int? padre,
+        // an absent filter from an explicit 0. A missing "texto" reaches the service as null,
+        // which searches by id alone or by empty text.
+        app.MapGet("balanza/buscar/{entidad}", async (string entidad, [Microsoft.AspNetCore.Mvc.FromQuery] string? texto, [Microsoft.AspNetCore.Mvc.FromQuery] int? padre,
             [Microsoft.AspNetCore.Mvc.FromQuery] int? id, HttpContext http, [Microsoft.AspNetCore.Mvc.FromServices] ISistemaConfigService sistemaConfig,
             [Microsoft.AspNetCore.Mvc.FromServices] IBalanzaService service) =>
             await ConPermisoAsync(http, sistemaConfig, () => service.BuscarAsync(entidad, texto, padre ?? 0, id ?? 0)))
