@@ -152,7 +152,7 @@ public static class VenComMinimalController
         // Resuelve un serial escaneado. compro = NroComprobante de la compra; codart = articulo del renglon.
         app.MapGet("comprobantes-con/venta/seriales/buscar",
             [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
-            async (string texto, string compro, string codart, [FromServices] ISerialesComprobanteService service) =>
+            async (string texto, string compro, string? codart, [FromServices] ISerialesComprobanteService service) =>
             {
                 // The third argument is always the literal true on this route. Only texto, compro
                 // and codart vary with the request.
@@ -172,14 +172,12 @@ public static class VenComMinimalController
         // GET /comprobantes-con/venta/stock-detalle/{codart}?deposito=1&cuenta=201&tipoComprobante=1
         app.MapGet("comprobantes-con/venta/stock-detalle/{codart}",
             [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
-            async (string codart, short deposito, int cuenta, short tipoComprobante, [FromServices] INoConStockDetalleService stockDetalleService) =>
+            async (string codart, short deposito, int cuenta, short? tipoComprobante, [FromServices] INoConStockDetalleService stockDetalleService) =>
             {
-                // A zero or negative tipoComprobante is replaced by 1 before the query. The
-                // parameter is a non-nullable short, so omitting it fails binding with 400 and
-                // never reaches this line. Only an explicit value such as 0 or -3 is turned into
-                // 1.
+                // A zero, negative or omitted tipoComprobante is replaced by 1 before the query;
+                // for example 0 or -3 is turned into 1.
                 NoConStockDetalleDTO resultado = await stockDetalleService
-                    .ConsultarAsync(codart, deposito, cuenta, tipoComprobante <= 0 ? (short)1 : tipoComprobante);
+                    .ConsultarAsync(codart, deposito, cuenta, tipoComprobante is null or <= 0 ? (short)1 : tipoComprobante.Value);
 
                 // A null from the stock-detail service becomes 404, so the client can tell "no
                 // data" apart from a binding or auth failure.
