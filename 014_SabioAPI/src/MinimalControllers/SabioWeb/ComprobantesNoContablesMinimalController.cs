@@ -47,7 +47,7 @@ public static class ComprobantesNoContablesMinimalController
 
         app.MapGet("comprobantes-nocon/seriales/buscar",
             [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
-            async (string texto, string compro, string codart, [FromServices] ISerialesComprobanteService service) =>
+            async (string texto, string compro, string? codart, [FromServices] ISerialesComprobanteService service) =>
             {
                 // The false argument is fixed for every call from this endpoint.
                 SerialEscaneadoDTO RES = await service.BuscarAsync(texto, compro, false, codart);
@@ -253,13 +253,13 @@ public static class ComprobantesNoContablesMinimalController
 
         app.MapGet("comprobantes-nocon/stock-detalle/{codart}",
             [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
-            async (string codart, short deposito, int cuenta, short tipoComprobante,
+            async (string codart, short deposito, int cuenta, short? tipoComprobante,
                    [FromServices] INoConStockDetalleService stockDetalleService) =>
             {
                 // A tipoComprobante of zero, negative or omitted is sent as 1; for example -3
                 // becomes 1 and 4 stays 4.
                 NoConStockDetalleDTO? detalle = await stockDetalleService
-                    .ConsultarAsync(codart, deposito, cuenta, tipoComprobante <= 0 ? (short)1 : tipoComprobante);
+                    .ConsultarAsync(codart, deposito, cuenta, tipoComprobante is null or <= 0 ? (short)1 : tipoComprobante.Value);
 
                 // A null detail maps to 404 rather than an empty 200.
                 return detalle is null ? Results.NotFound() : Results.Ok(detalle);
