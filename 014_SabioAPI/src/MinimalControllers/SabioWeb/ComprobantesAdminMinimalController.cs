@@ -122,10 +122,10 @@ namespace SabioAPI.MinimalControllers.SabioWeb
                 return dto is null ? Microsoft.AspNetCore.Http.Results.NotFound() : Microsoft.AspNetCore.Http.Results.Ok(dto);
             });
 
-            // destino and sobrescribir are non-nullable query parameters, so a request that omits
-            // either one is rejected with 400 during binding.
+            // sobrescribir is a non-nullable query parameter, so a request that omits it is rejected
+            // with 400 during binding. A missing destino keeps the code in the file.
             app.MapPost("comprobantes-admin/importar", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
-            async ([FromBody] ComprobanteExportDTO dto, [FromQuery] string destino, [FromQuery] bool sobrescribir,
+            async ([FromBody] ComprobanteExportDTO dto, [FromQuery] string? destino, [FromQuery] bool sobrescribir,
                    [FromServices] IComprobantesAdminService svc, CancellationToken ct) =>
             {
                 // Whether an existing type is replaced depends entirely on sobrescribir. Passing
