@@ -22,7 +22,7 @@ public static class FaenasCosteoMinimalController
     public static void Map(WebApplication app)
     {
         app.MapGet("/faenas/costeo/panel", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
-        async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasPanelService service, DateTime? desde, DateTime? hasta, string? estado, int top) =>
+        async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasPanelService service, DateTime? desde, DateTime? hasta, string? estado, int? top) =>
         {
             // A non-null result is the ready-made denial response and is returned as is. Null
             // means the caller may proceed.
@@ -30,7 +30,7 @@ public static class FaenasCosteoMinimalController
             if (authResult is not null) return authResult;
             var response = await service.ObtenerAsync(new FaenasPanelFiltrosDTO
             {
-                FechaDesde = desde, FechaHasta = hasta, Estado = estado, Top = top > 0 ? top : 20
+                FechaDesde = desde, FechaHasta = hasta, Estado = estado, Top = top > 0 ? top.Value : 20
             });
             // All service responses go through the shared Responder, so status-code mapping stays
             // uniform across the module.
@@ -40,7 +40,7 @@ public static class FaenasCosteoMinimalController
         // ---- T3 — Romaneo (#3395 + #3486) ----
         app.MapGet("/faenas/costeo/romaneo", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasRomaneoService service,
-            int faena, string? busqueda, int pagina, int registros) =>
+            int faena, string? busqueda, int? pagina, int? registros) =>
         {
             var authResult = await ApiUseCaseAuthorization.RequireUseCaseContextPermissionAsync(httpContext, sistemaConfig);
             if (authResult is not null) return authResult;
@@ -49,7 +49,7 @@ public static class FaenasCosteoMinimalController
             var response = await service.ObtenerAsync(new FaenaRomaneoFiltrosDTO
             {
                 Faena = faena, Busqueda = busqueda,
-                Pagina = pagina > 0 ? pagina : 1, RegistrosPorPagina = registros >= 0 ? registros : 50
+                Pagina = pagina > 0 ? pagina.Value : 1, RegistrosPorPagina = registros >= 0 ? registros.Value : 50
             });
             return FaenasComunesMinimalController.Responder(response);
         });
@@ -81,14 +81,14 @@ public static class FaenasCosteoMinimalController
         // ---- T4 — Trozado (#4319) ----
         app.MapGet("/faenas/costeo/trozado", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasTrozadoService service,
-            int faena, decimal umbral, bool excedidas, int pagina, int registros) =>
+            int faena, decimal? umbral, bool excedidas, int? pagina, int? registros) =>
         {
             var authResult = await ApiUseCaseAuthorization.RequireUseCaseContextPermissionAsync(httpContext, sistemaConfig);
             if (authResult is not null) return authResult;
             var response = await service.ObtenerAsync(new FaenaTrozadoFiltrosDTO
             {
-                Faena = faena, UmbralMerma = umbral > 0 ? umbral : 3m, SoloExcedidas = excedidas,
-                Pagina = pagina > 0 ? pagina : 1, RegistrosPorPagina = registros >= 0 ? registros : 50
+                Faena = faena, UmbralMerma = umbral > 0 ? umbral.Value : 3m, SoloExcedidas = excedidas,
+                Pagina = pagina > 0 ? pagina.Value : 1, RegistrosPorPagina = registros >= 0 ? registros.Value : 50
             });
             return FaenasComunesMinimalController.Responder(response);
         });
