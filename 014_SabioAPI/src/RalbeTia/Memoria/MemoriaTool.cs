@@ -215,6 +215,8 @@ public sealed class MemoriaTool(SelrovikMemoria memoria, IHttpContextAccessor ht
                 ?? todos.FirstOrDefault(x => grupo.Length > 2 && x.Nombre.Contains(grupo, StringComparison.OrdinalIgnoreCase));
             if (g is null)
                 return (null, "`grupo`: no hay un grupo de permisos así. Los de la empresa: " + string.Join(", ", todos.Select(x => $"{x.Nombre.Trim()} ({x.Numero})")) + ".");
+            if (!principal.Alcance.VeTodaLaEmpresa && !suyos.Any(x => x.Numero == g.Numero))
+                return (null, "`grupo`: este usuario no está en ese grupo de permisos. Los suyos: " + string.Join(", ", suyos.Select(x => $"{x.Nombre.Trim()} ({x.Numero})")) + ".");
         }
 
         return g is null
