@@ -210,7 +210,20 @@ public sealed class SelrovikMemoria
     public async Task IncorporarPropuestosAsync(
         string alias, List<Recuerdo> propuestos, CancellationToken ct)
     {
-        var empresa = await LeerAsync(alias, CodigoEmpresa, ct);
+        List<Recuerdo> empresa;
+        try
+        {
+            await using var db = _dbFactory.CreateDbContext(alias);
+            empresa = Recuerdos(await db.Parametros.AsNoTracking()
+                .Where(p => p.Codigo == CodigoEmpresa)
+                .Select(p => p.Memo1)
+                .FirstOrDefaultAsync(ct));
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            Comunes.MyLogger.logger.Warning(ex, "Selrovik: no se pudo leer la memoria de {Alias}", alias);
+            return;
+        }
         // Duplicates are matched on the whole text ignoring case, not on the six-character id, and
         // only against memory already stored, so two identical proposals in the same batch are
         // both added.
