@@ -434,7 +434,7 @@ internal static class PlanillaEdicion
 				if (numeros.Any(n => n < 1 || n > marco.Filas))
 					return (null!, string.Empty, $"las filas van de 1 a {marco.Filas} (la 1 es la primera debajo de los encabezados).");
 				// Row 1 is the first row under the header, so sheet row = header row + n.
-				return (numeros.Select(n => marco.FilaEncabezado + n).OrderBy(n => n).ToList(),
+				return (numeros.Select(n => marco.FilaEncabezado + n).ToList(),
 					numeros.Count == 1 ? "el número " + numeros[0] : "los números " + string.Join(", ", numeros.Take(12)),
 					null);
 			}

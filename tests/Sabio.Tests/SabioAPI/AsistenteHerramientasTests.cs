@@ -130,6 +130,16 @@ public class AsistenteHerramientasTests
         Assert.StartsWith("cambio 2:", porQue);
     }
 
+    [Fact]
+    public void Editar_planilla_con_filas_fuera_de_orden_pone_cada_valor_en_su_fila()
+    {
+        var csv = System.Text.Encoding.UTF8.GetBytes("codigo;nombre;precio\r\nA1;Tornillo;10\r\nA2;Tuerca;5\r\n");
+        var cambio = JsonDocument.Parse("""[{"op":"cambiar","columna":"precio","filas":[2,1],"valores":[50,7]}]""").RootElement;
+        var (resultado, motivo) = global::SabioAPI.RalbeTia.PlanillaEdicion.Aplicar(csv, "lista.csv", null, cambio);
+        Assert.Null(motivo);
+        Assert.StartsWith("codigo;nombre;precio\r\nA1;Tornillo;7\r\nA2;Tuerca;50", System.Text.Encoding.UTF8.GetString(resultado!.Datos));
+    }
+
     /// <summary>Un ICuentasService que sólo responde la cartera de clientes.</summary>
     private static ICuentasService CarteraDe(params CuentaClienteDTO[] clientes)
     {
