@@ -509,7 +509,7 @@ public static partial class RalbeTiaMinimalController
                     return resultado is not null && resultado.Success && resultado.Tablero is not null
                         ? Results.Ok(TablerosSelrovik.Propuesta(resultado.Tablero, resultado.Avisos,
                             resultado.Publicado && !resultado.EsBorrador, aliasDestino))
-                        : Results.NotFound(new { error = resultado.Error?.Detail ?? "El tablero ya no está." });
+                        : Results.NotFound(new { error = resultado?.Error?.Detail ?? "El tablero ya no está." });
                 }
             }));
 
@@ -624,7 +624,8 @@ public static partial class RalbeTiaMinimalController
 
             foreach (var cola in preguntasArchivo.Values)
             {
-                while (cola.TryDequeue(out var entrada))
+                var pendientes = cola.Count;
+                while (pendientes-- > 0 && cola.TryDequeue(out var entrada))
                 {
                     if (string.Equals(entrada.Id, preguntaId, StringComparison.Ordinal))
                     {
