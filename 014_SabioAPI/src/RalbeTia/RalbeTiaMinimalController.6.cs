@@ -120,9 +120,9 @@ public static partial class RalbeTiaMinimalController
             var queryDecision = IntentionQueryService.Detect(request.Message);
             var entornoTools = EnvironmentQueryService.ToolsSegun(request.EstadoEntorno);
             // Umbral opt-in (timestamp en el límite del contrato): cromos ./attach que no tocan → sin panel.
-            var runtimeTools = request.EstadoEntorno!.TocaHojaDetalle(request.RunStartedUtc, DateTime.UtcNow)
+            var runtimeTools = request.EstadoEntorno is not null && request.EstadoEntorno.TocaHojaDetalle(request.RunStartedUtc, DateTime.UtcNow)
                 ? RuntimeEnvironmentTools.HojaDetalle()
-                : (request.EstadoEntorno!.Hayako ? RuntimeEnvironmentTools.Hayako() : null);
+                : (request.EstadoEntorno is not null && request.EstadoEntorno.Hayako ? RuntimeEnvironmentTools.Hayako() : null);
             var tools = entornoTools ?? UnifiedPlatformTools.TodosSegun(alias, queryDecision, alsoIncluir: runtimeTools);
             var visibleToolNames = tools
                 .Select(t => t.Name)
@@ -507,7 +507,7 @@ public static partial class RalbeTiaMinimalController
                     return resultado is not null && resultado.Success && resultado.Tablero is not null
                         ? Results.Ok(TablerosSelrovik.Propuesta(resultado.Tablero, resultado.Avisos,
                             resultado.Publicado && !resultado.EsBorrador, aliasDestino))
-                        : Results.NotFound(new { error = resultado.Error?.Detail ?? "El tablero ya no está." });
+                        : Results.NotFound(new { error = resultado?.Error?.Detail ?? "El tablero ya no está." });
                 }
             }));
 
@@ -622,7 +622,8 @@ public static partial class RalbeTiaMinimalController
 
             foreach (var cola in preguntasArchivo.Values)
             {
-                while (cola.TryDequeue(out var entrada))
+                var pendientes = cola.Count;
+                while (pendientes-- > 0 && cola.TryDequeue(out var entrada))
                 {
                     if (string.Equals(entrada.Id, preguntaId, StringComparison.Ordinal))
                     {
