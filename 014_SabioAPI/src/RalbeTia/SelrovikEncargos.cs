@@ -317,7 +317,7 @@ public sealed class SelrovikEncargos : IAutomatizacionEncargos
             var cancelado = run.Cancelado && !vencio;
             // A timed-out run was cancelled by us, so it is never ok, even if some reply text
             // exists.
-            var ok = !run.Cancelado && !string.IsNullOrWhiteSpace(respuesta);
+            var ok = !run.Cancelado && string.IsNullOrWhiteSpace(falla) && !string.IsNullOrWhiteSpace(respuesta);
             var aviso = ok ? null
                 : cancelado ? "La corrida se frenó antes de terminar."
                 : vencio ? "La corrida tardó demasiado y se cortó."
