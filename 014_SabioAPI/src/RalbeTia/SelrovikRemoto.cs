@@ -95,6 +95,8 @@ public sealed class PaseDeLaCentral(ConfiguracionRemotaCentral central, IHttpCli
 
     private readonly ConcurrentDictionary<string, DateTime> _validos = new(StringComparer.Ordinal);
 
+    private static string Clave(string pase, string alias) => pase + "\n" + alias;
+
     private static string PaseDe(HttpContext contexto)
     {
         var pase = contexto?.Request.Headers[Encabezado].ToString();
@@ -141,7 +143,7 @@ public sealed class PaseDeLaCentral(ConfiguracionRemotaCentral central, IHttpCli
             }
             // The cache keeps the expiry the central server returned, so this side never keeps a
             // pass beyond what the central server allows.
-            _validos[pase] = resultado.Vence;
+            _validos[Clave(pase, alias)] = resultado.Vence;
             return true;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
@@ -157,7 +159,9 @@ public sealed class PaseDeLaCentral(ConfiguracionRemotaCentral central, IHttpCli
         // Repeats the root check so a cached pass cannot be reused by a call without that role.
         if (contexto?.User.IsInRole("InternoRoot") is not true) return false;
         var pase = PaseDe(contexto);
-        return pase is not null && _validos.TryGetValue(pase, out var vence) && vence > DateTime.UtcNow;
+        var alias = ApiUseCaseAuthorization.GetAliasFromClaims(contexto);
+        return pase is not null && !string.IsNullOrWhiteSpace(alias)
+            && _validos.TryGetValue(Clave(pase, alias), out var vence) && vence > DateTime.UtcNow;
     }
 
     /// <summary>Sin pase vigente, nada sobre qué abrir.</summary>
