@@ -20,9 +20,10 @@ public sealed class TextoDeAdjuntosStore : ITextoDeAdjuntos
     {
         string carpeta = Carpeta(alias, usuario, sessionId);
         Directory.CreateDirectory(carpeta);
+        Directory.SetLastWriteTimeUtc(carpeta, DateTime.UtcNow);
         // Runs on every save, so stale sessions of this user are pruned only when the same user
-        // saves again; the current session folder was just created, so it is never old enough to
-        // be deleted here.
+        // saves again; the current session folder was just created or touched, so it is never old
+        // enough to be deleted here.
         BorrarVencidos(Path.GetDirectoryName(carpeta)!);
         File.WriteAllText(Path.Combine(carpeta, Seguro(archivo) + ".txt"), texto, System.Text.Encoding.UTF8);
         // The original name is kept beside the text because Seguro is lossy: different names can
@@ -107,6 +108,7 @@ public sealed class TextoDeAdjuntosStore : ITextoDeAdjuntos
         foreach (char ch in s) sb.Append(char.IsLetterOrDigit(ch) || ch is '-' or '_' or '.' or '@' ? ch : '_');
         // Lowercasing makes names that differ only in case share the same file, for example
         // "Informe.PDF" and "informe.pdf".
-        return sb.ToString().ToLowerInvariant();
+        string r = sb.ToString().ToLowerInvariant();
+        return r.Trim('.').Length == 0 ? new string('_', r.Length) : r;
     }
 }

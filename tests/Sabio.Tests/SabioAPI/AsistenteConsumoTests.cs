@@ -59,4 +59,17 @@ public class AsistenteConsumoTests
         Assert.Equal("hola", store.Leer(alias, "ana", sesion, "Factura Nº 1.pdf"));
         Assert.Empty(store.Archivos(alias, "otro", sesion));
     }
+
+    [Fact]
+    public void Guardar_en_una_sesion_sin_cambios_hace_mas_de_una_semana_no_la_borra()
+    {
+        ITextoDeAdjuntos store = new TextoDeAdjuntosStore();
+        string alias = "test" + Guid.NewGuid().ToString("N")[..8], sesion = Guid.NewGuid().ToString("N");
+        store.Guardar(alias, "ana", sesion, "uno.pdf", "hola");
+        Directory.SetLastWriteTimeUtc(Path.Combine(global::Comunes.FuncionesComunes.PUBLIC_PATH, "ralbetia", "adjuntos-texto", alias, "ana", sesion),
+            DateTime.UtcNow.AddDays(-8));
+        store.Guardar(alias, "ana", sesion, "dos.pdf", "chau");
+        Assert.Equal("hola", store.Leer(alias, "ana", sesion, "uno.pdf"));
+        Assert.Equal("chau", store.Leer(alias, "ana", sesion, "dos.pdf"));
+    }
 }
