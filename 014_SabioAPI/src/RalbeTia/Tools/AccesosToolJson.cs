@@ -20,7 +20,7 @@ internal static class AccesosToolJson
     /// </summary>
     public static int Entero(JsonElement args, string nombre, int defecto) =>
         args.ValueKind == JsonValueKind.Object && args.TryGetProperty(nombre, out JsonElement e)
-            && e.TryGetInt32(out int v) ? v : defecto;
+            && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out int v) ? v : defecto;
 
     /// <summary>
     /// Schema fragment for a string parameter with its description.
