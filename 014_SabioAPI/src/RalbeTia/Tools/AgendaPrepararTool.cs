@@ -176,7 +176,7 @@ public sealed class AgendaPrepararTool : IAgentTool
       var anteriores = datos.Items
          .Where(i => i.Numero != item.Numero && i.FechaHora < item.FechaHora &&
                      (i.Vinculos.Any(v => v.Tipo != AgendaVinculo.Evento && item.Vinculos.Any(w => w.Tipo == v.Tipo && w.Id == v.Id)) ||
-                      Claves(i.Titulo).Intersect(claves).Count() >= Math.Min(2, claves.Count)))
+                      (claves.Count > 0 && Claves(i.Titulo).Intersect(claves).Count() >= Math.Min(2, claves.Count))))
          .Where(_ => claves.Count > 0 || item.Vinculos.Count > 0)
          .OrderByDescending(i => i.FechaHora).Take(3).ToList();
       if (anteriores.Count > 0)
