@@ -331,10 +331,13 @@ namespace SabioAPI.RalbeTia.Tools
                 if (hilo is "yo" or "mi" or "me" or "vos" or "a mi" or "conmigo") { nums.Add(datos.Usuario); continue; }
                 if (int.TryParse(hilo, out var num))
                 {
-                    // A number is accepted for the current user or any enabled user, and this
-                    // check runs before the delegation permission check.
+                    // A number is accepted for the current user or any enabled user; another
+                    // user's number also needs the delegation permission.
                     if (num != datos.Usuario && datos.Usuarios.All(u => u.Numero != num))
                         return ([], $"No hay un usuario habilitado con el número {num}.", notas);
+                    if (num != datos.Usuario && !datos.PuedeDelegar)
+                        return ([], "Este usuario no tiene el permiso «Agenda: recordar a otros y otros mails»: sólo puede agendarse " +
+                            "cosas a sí mismo. Decíselo; no lo intentes de nuevo con otra persona.", notas);
                     nums.Add(num);
                     continue;
                 }
