@@ -126,7 +126,7 @@ public sealed class CrmPlannerTareaTool : IAgentTool
                 }
                 if (coinciden.Count > 1)
                 {
-                    return ToolResult.Error($"«{buscado}» coincide con varios pasos: {string.Join(" | ", coinciden.Select(p => p.Texto))}. Precisá cuál.");
+                    return ToolResult.Error($"«{buscado}» coincide con varios pasos: {DatosNoConfiables.Envolver("pasos de la tarea", string.Join(" | ", coinciden.Select(p => p.Texto)))}. Precisá cuál.");
                 }
                 // A search text that maps to a step already picked is added again, and that step
                 // is marked twice.
