@@ -435,12 +435,15 @@ public sealed class CuentaCorrienteTool : IAgentTool
         }
 
         // Zero and negative numbers fall through to the name search.
-        if (int.TryParse(digitos, out var numero) && numero > 0)
+        if (long.TryParse(digitos, out var largo) && largo > 0 && (largo <= int.MaxValue || !conNumeral))
         {
+            // A number beyond int (such as an 11-digit CUIT) can only be a CUIT.
+            var esInt = largo <= int.MaxValue;
+            var numero = esInt ? (int)largo : 0;
             // El "#" explícito es el NUMINT y nada más; sin él, el número puede ser NUMINT de
             // una, número de cuenta de otra o un CUIT.
             var porNumero = !conNumeral
-                ? maestro.Where(c => c.Numint == numero || c.Numero == numero || c.Cuit == digitos)
+                ? maestro.Where(c => (esInt && (c.Numint == numero || c.Numero == numero)) || c.Cuit == digitos)
                 : db.Cuentas.AsNoTracking().Where(c => c.Numint == numero);
             // Candidates are capped before loading the joined rows, so a common number cannot
             // return an unbounded list.
@@ -456,7 +459,7 @@ public sealed class CuentaCorrienteTool : IAgentTool
             // The NUMINT match goes first and the rest keep the order the database returned them
             // in.
             return (encontradas
-                    .OrderBy(x => x.Numint == numero ? 0 : 1)
+                    .OrderBy(x => esInt && x.Numint == numero ? 0 : 1)
                     .Select(x => new CuentaHallada(x.Numint, x.Nombre ?? "", x.Cuit, x.Tipo, x.Esdeud == true))
                     .ToList(),
                 false);
