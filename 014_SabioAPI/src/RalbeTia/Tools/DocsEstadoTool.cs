@@ -86,10 +86,11 @@ public sealed class DocsEstadoTool(IDocsService docs, IEleccionPendiente eleccio
 
         var (lote, faltante) = await ElegirAsync(arguments, context, cancellationToken);
         if (faltante != null) return ToolResult.Error(faltante);
-        // Entries already in the target state are dropped before asking for confirmation, so the
-        // confirmation card and the final count only cover entries that really change; if all
-        // already match, the tool returns Ok instead of an error.
-        lote = lote.Where(e => e.Estado != estado).ToList();
+        // Entries already in the target state are dropped before asking for confirmation (except
+        // programada, whose date may change), so the confirmation card and the final count only
+        // cover entries that really change; if all already match, the tool returns Ok instead of
+        // an error.
+        lote = lote.Where(e => e.Estado != estado || estado == "programada").ToList();
         if (lote.Count == 0) return ToolResult.Ok($"No hay nada que cambiar: ya están {DocsEstados.Nombre(estado).ToLowerInvariant()}.");
 
         var frase = Accion(estado, lote, programada);
