@@ -231,7 +231,7 @@ public sealed class MailAdjuntosTool : IAgentTool
         {
             throw;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
             // Un archivo ilegible vuelve como un «no se pudo» puntual en la respuesta, no tumba la charla.
             lectura = AttachmentReading.Failed(ex.Message);
