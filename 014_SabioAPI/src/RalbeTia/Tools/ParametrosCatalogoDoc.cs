@@ -156,7 +156,7 @@ internal static class ParametrosCatalogoDoc
 
             // A line made only of codes, middle dots, commas and spaces counts as a plain fossil
             // list. Any other word on the line sends it to the bullet handling instead.
-            if (eraFosiles && Codigos.Replace(l, "").Replace("·", "").Trim().Length == 0)
+            if (eraFosiles && Codigos.Replace(l, "").Replace("·", "").Replace(",", "").Trim().Length == 0)
             {
                 // Lista corrida de fósiles: `LIMITE`, `MAXGIRO`, · `CANTODR`.
                 foreach (var código in codigos)
