@@ -221,7 +221,8 @@ public sealed class ProponerParametroTool : IAgentTool
     /// current value.
     /// </summary>
     private static decimal? Numero(JsonElement args, string nombre)
-        => args.TryGetProperty(nombre, out var v) && v.TryGetDecimal(out var n)
+        => args.TryGetProperty(nombre, out var v) && v.ValueKind == JsonValueKind.Number &&
+           v.TryGetDecimal(out var n)
             ? n
             : null;
 
