@@ -62,7 +62,8 @@ public sealed class TiendanubeAplicarTool(
 
         // The preview is removed before any operation runs, so a retry after partial failures
         // cannot apply the same operations twice.
-        TiendanubeAgente.Previas.TryRemove(clave, out _);
+        if (!TiendanubeAgente.Previas.TryRemove(KeyValuePair.Create(clave, previa)))
+            return ToolResult.Error("No apliqué: esa vista previa ya se aplicó o se está aplicando.");
 
         var sb = new System.Text.StringBuilder("## Hecho en la tienda\n\n");
         var fallaron = 0;
