@@ -241,11 +241,20 @@ public class FileProcessorService
                 // because decompression has already happened.
                 sumaReal += copiado;
 
-                var contenido = ExtraerPiezaZip(contentMs.ToArray(), entry.Name, ext);
+                string contenido;
+                try
+                {
+                    contenido = ExtraerPiezaZip(contentMs.ToArray(), entry.Name, ext);
+                }
+                catch (Exception)
+                {
+                    continue;
+                }
                 // Empty or failed extractions are left out of the output and do not count toward
                 // the 30-entry limit.
                 if (string.IsNullOrWhiteSpace(contenido) ||
-                    contenido.StartsWith("[Error al procesar archivo", StringComparison.OrdinalIgnoreCase))
+                    contenido.StartsWith("[Error al procesar archivo", StringComparison.OrdinalIgnoreCase) ||
+                    contenido.StartsWith("Error procesando", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
