@@ -192,7 +192,7 @@ public sealed class SabioAIDictadoEnVivoRelay
         {
             // Little-endian 16-bit sample; Math.Abs of -32768 as an int gives 32768, so it does
             // not overflow.
-            var valor = Math.Abs((short)(muestras[i] | muestras[i + 1] << 8));
+            var valor = Math.Abs((int)(short)(muestras[i] | muestras[i + 1] << 8));
             if (valor > pico) pico = valor;
         }
         return pico;
