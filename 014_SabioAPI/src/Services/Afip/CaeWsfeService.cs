@@ -243,7 +243,7 @@ public partial class CaeWsfeService : ICaeWsfeService
                         "ARCA ya había autorizado este comprobante en un intento anterior que se cortó: se usó ese mismo CAE."));
                     // The rate is 1 for PES, otherwise Tasa or 1, the same rule ConstruirRequest
                     // uses for cotiz.
-                    resp.QrUrl = BuildQrUrl(cuit, mov.Fecha, ptoVta, cbteTipo, numero, mov.Total, monId, monId == "PES" ? 1 : mov.Tasa ?? 1, docTipo, (long)Val(cuenta.Cuit), Val(recuperado.Value.Cae));
+                    resp.QrUrl = BuildQrUrl(cuit, mov.Fecha, ptoVta, cbteTipo, numero, (decimal)request.FeDetReq[0].ImpTotal, monId, monId == "PES" ? 1 : mov.Tasa ?? 1, docTipo, (long)Val(cuenta.Cuit), Val(recuperado.Value.Cae));
                     return resp;
                 }
 
@@ -293,7 +293,7 @@ public partial class CaeWsfeService : ICaeWsfeService
 
                 resp.CaeVencimiento = mov.Feccae;
 
-                resp.QrUrl = BuildQrUrl(cuit, mov.Fecha, ptoVta, cbteTipo, numero, mov.Total, monId, monId == "PES" ? 1 : mov.Tasa ?? 1, docTipo, (long)Val(cuenta.Cuit), Val(det.CAE));
+                resp.QrUrl = BuildQrUrl(cuit, mov.Fecha, ptoVta, cbteTipo, numero, (decimal)request.FeDetReq[0].ImpTotal, monId, monId == "PES" ? 1 : mov.Tasa ?? 1, docTipo, (long)Val(cuenta.Cuit), Val(det.CAE));
             }
             else if (raiz.FeDetResp is { Length: > 0 })
             {
@@ -362,9 +362,9 @@ public partial class CaeWsfeService : ICaeWsfeService
         catch (Exception ex)
         {
             MyLogger.logger.Warning(ex, "No se pudo consultar en ARCA el comprobante {Numero} (pv {Pv}, tipo {Tipo}).", numero, ptoVta, cbteTipo);
-            // Any failure while querying means "do not adopt". The caller then reports the number
-            // as taken by another document.
-            return null;
+            // A failure while querying is passed on to the caller, so it is not taken as "not
+            // authorized".
+            throw;
         }
     }
 
@@ -1004,7 +1004,7 @@ public partial class CaeWsfeService : ICaeWsfeService
         // Los importes se escriben en InvariantCulture (punto decimal).
         var inv = CultureInfo.InvariantCulture;
 
-        // The amount is the pesos total from Movcontables, not the converted ImpTotal. The CAE is
+        // The amount is the converted ImpTotal in the document's currency. The CAE is
         // written as a number, not a string.
         var json = "{\"ver\":1," +
                    $"\"fecha\":\"{fecha:yyyy-MM-dd}\"," +
