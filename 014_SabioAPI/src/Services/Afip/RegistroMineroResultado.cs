@@ -60,7 +60,7 @@ public sealed class RegistroMineroService : ServiceErrorBase, IRegistroMineroSer
                 // next call tries again.
                 _bajadoEl = DateTime.Now;
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 // Una caída de ARCA no corta la consulta: queda anotado y se
                 // devuelve lo que haya en memoria.
