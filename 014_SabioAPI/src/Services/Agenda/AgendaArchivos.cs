@@ -102,15 +102,24 @@ namespace SabioAPI.Services.Agenda
                 byte[] buffer = new byte[81920];
                 long total = 0;
                 int leido;
-                // A cancelled token throws out of here and leaves the partial file on disk,
-                // because only the over-limit path deletes it.
-                while ((leido = await contenido.ReadAsync(buffer, ct)) > 0)
+                // A cancelled token or a failing stream throws out of here; the partial file is
+                // closed and deleted before the exception goes on.
+                try
                 {
-                    total += leido;
-                    // The chunk that crosses the limit is never written, so the partial file stays
-                    // at or under 10 MB before it is deleted.
-                    if (total > BytesMaxArchivo) { pasado = true; break; }
-                    await fs.WriteAsync(buffer.AsMemory(0, leido), ct);
+                    while ((leido = await contenido.ReadAsync(buffer, ct)) > 0)
+                    {
+                        total += leido;
+                        // The chunk that crosses the limit is never written, so the partial file stays
+                        // at or under 10 MB before it is deleted.
+                        if (total > BytesMaxArchivo) { pasado = true; break; }
+                        await fs.WriteAsync(buffer.AsMemory(0, leido), ct);
+                    }
+                }
+                catch
+                {
+                    await fs.DisposeAsync();
+                    File.Delete(destino);
+                    throw;
                 }
             }
             if (!pasado) return null;
