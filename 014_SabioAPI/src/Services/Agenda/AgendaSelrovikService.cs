@@ -43,7 +43,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 	{
 		var claim = _http.HttpContext?.User?.Claims.FirstOrDefault(c => c.Type == "UserId")?.Value;
 		// A missing or non-numeric claim gives 0.
-		return short.TryParse(claim, out var id) ? id : 0;
+		return int.TryParse(claim, out var id) ? id : 0;
 	}
 
 	/// <summary>Crea el evento y guarda su registro; a los demás se les avisa pasado el margen para deshacer.</summary>
