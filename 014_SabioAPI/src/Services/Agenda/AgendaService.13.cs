@@ -139,7 +139,7 @@ namespace SabioAPI.Services.Agenda
                     AgendaVinculo.Cliente =>
                         clientes.FirstOrDefault(
                             c => c.Numint == v.Id)
-                            ?.Nombre.Trim()
+                            ?.Nombre?.Trim()
                         ?? $"Cliente #{v.Id}",
 
                     AgendaVinculo.Usuario =>
