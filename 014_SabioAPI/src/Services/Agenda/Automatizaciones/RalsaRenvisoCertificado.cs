@@ -90,9 +90,9 @@ public sealed class RalsaRenvisoCertificado : RalsaRenvisoListado
 
         using var db = Db(alias);
         // Several companies can hold the parameter; ordering by Empres makes the chosen row
-        // stable, always the lowest one.
+        // stable, always the lowest one with a date or a PFX loaded.
         var parametro = await db.Parametros.AsNoTracking()
-            .Where(p => p.Codigo == CodigoCertificado)
+            .Where(p => p.Codigo == CodigoCertificado && (p.Fecha2 != null || p.Memo1 != null))
             .OrderBy(p => p.Empres)
             .Select(p => new { p.Texto1, p.Fecha2, p.Memo1 })
             .FirstOrDefaultAsync(ct);
