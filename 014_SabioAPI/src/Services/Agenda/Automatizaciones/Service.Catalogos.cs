@@ -38,10 +38,10 @@ public sealed partial class AutomatizacionesService
             .Select(u => new { u.Numero, u.Nombre, u.Login })
             .ToListAsync();
 
-        // A user is kept when its Numero appears among the collected Permiso values, or when that
-        // set is empty.
+        // A user is kept when its Numero does not appear among the collected Permiso values, or when
+        // that set is empty.
         var opciones = usuarios
-            .Where(u => plantillas is not { Count: > 0 } || plantillas.Contains(u.Numero))
+            .Where(u => plantillas is not { Count: > 0 } || !plantillas.Contains(u.Numero))
             .ToList();
 
         // A blank Nombre falls back to the trimmed Login, then to "Usuario {Numero}", so the sort
