@@ -69,7 +69,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
         {
             // Storage is read again here so the Gmail pass sees what was just saved above.
             vivos += await AsegurarGmailAsync(alias, usuario, await LeerAsync(alias, usuario, true),
-                url.EndsWith(RutaAvisos, StringComparison.Ordinal) ? url[..^RutaAvisos.Length] : null, ct);
+                url is not null && url.EndsWith(RutaAvisos, StringComparison.Ordinal) ? url[..^RutaAvisos.Length] : null, ct);
         }
         catch (Exception e) when ((e is HttpRequestException or JsonException or TaskCanceledException)
                                   && !ct.IsCancellationRequested)
