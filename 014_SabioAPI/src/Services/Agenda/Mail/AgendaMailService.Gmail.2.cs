@@ -243,7 +243,7 @@ namespace SabioAPI.Services.Agenda.Mail
                         foreach (var poner in h?["labelsAdded"]?.AsArray() ?? new JsonArray())
                             anotar(poner?["message"]?["id"]?.GetValue<string>(), (poner?["labelIds"]?.AsArray() ?? new JsonArray()).Any(e => e?.GetValue<string>() == "INBOX") ? "created" : "updated");
                         foreach (var quitar in h?["labelsRemoved"]?.AsArray() ?? new JsonArray())
-                            anotar(quitar?["message"]?["id"]?.GetValue<string>(), (quitar?["labelIds"]?.AsArray() ?? new JsonArray()).Any(e => e?.GetValue<string>() is "INBOX" or "TRASH") ? "deleted" : "updated");
+                            anotar(quitar?["message"]?["id"]?.GetValue<string>(), (quitar?["labelIds"]?.AsArray() ?? new JsonArray()).Any(e => e?.GetValue<string>() == "INBOX") ? "deleted" : "updated");
                         foreach (var borrar in h?["messagesDeleted"]?.AsArray() ?? new JsonArray())
                             anotar(borrar?["message"]?["id"]?.GetValue<string>(), "deleted");
                     }
