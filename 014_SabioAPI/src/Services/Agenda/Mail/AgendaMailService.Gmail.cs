@@ -79,16 +79,13 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
                         && m.Html.Contains("cid:" + cid, StringComparison.OrdinalIgnoreCase);
                     if (!referenciado)
                     {
-                        if (conImagenes)
+                        m.Archivos.Add(new MailAdjuntoDTO
                         {
-                            m.Archivos.Add(new MailAdjuntoDTO
-                            {
-                                Id = p["partId"]?.GetValue<string>() ?? string.Empty,
-                                Nombre = p["filename"]!.GetValue<string>(),
-                                Tipo = mime,
-                                Bytes = tamano,
-                            });
-                        }
+                            Id = p["partId"]?.GetValue<string>() ?? string.Empty,
+                            Nombre = p["filename"]!.GetValue<string>(),
+                            Tipo = mime,
+                            Bytes = tamano,
+                        });
                     }
                     else if (conImagenes && bajarIncrustadas && hayCid
                         && attachmentId is not null && incrustadas + tamano <= MaxBytesIncrustadas)
