@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,6 +16,8 @@ public sealed class SelrovikMailService : ServiceErrorBase
     private readonly RalbeTiaPropuestaStore _propuestas;
     private readonly IAgendaMailService _mail;
     private readonly IHttpContextAccessor _http;
+    // Ids whose send is in progress in this process.
+    private static readonly ConcurrentDictionary<string, byte> EnCurso = new(StringComparer.Ordinal);
     public SelrovikMailService(RalbeTiaPropuestaStore propuestas, IAgendaMailService mail, IHttpContextAccessor http)
     { _propuestas = propuestas; _mail = mail; _http = http; }
 
@@ -40,6 +43,11 @@ public sealed class SelrovikMailService : ServiceErrorBase
     public async Task<SelrovikMailDTO> EnviarAsync(string id, MailEnviarRequestDTO pedido, CancellationToken ct)
     {
         var dto = new SelrovikMailDTO();
+        var clave = id ?? string.Empty;
+        if (!EnCurso.TryAdd(clave, 0))
+            return Fallar(dto, CreateParameterError("Este mail ya se está mandando."));
+        try
+        {
         var r = Recuperar(id, dto);
         if (r is null) return dto;
         // Only a pending proposal can go out; sent, drafted or discarded ones return an error
@@ -92,6 +100,11 @@ public sealed class SelrovikMailService : ServiceErrorBase
             : "Mandado" + (destino.Length > 0 ? " a " + destino : string.Empty) + ".";
         Regrabar(r);
         return Vista(r, dto);
+        }
+        finally
+        {
+            EnCurso.TryRemove(clave, out _);
+        }
     }
 
     // SELROVIK MAIL) Lo cancelan: no sale nada y queda anotado.
