@@ -508,10 +508,11 @@ namespace SabioAPI.Services
                         Poruti = a.Poruti ?? decimal.Zero,
                         Iva = a.Iva ?? decimal.Zero,
                         Bonifi = a.Bonifi ?? decimal.Zero,
-                        Impint = a.Impint ?? decimal.Zero
+                        Impint = a.Impint ?? decimal.Zero,
+                        Moneda = a.Moneda
                     };
                     // When no special price came back for this code, the catalog's own price
-                    // fields are used instead. That fallback leaves Moneda at its default and
+                    // fields are used instead. That fallback keeps the article's Moneda and
                     // carries no code.
                     var precio = precioLookup.TryGetValue(NormalizarCodigoParaComparacion(a.Codart), out var p)
                         ? p
