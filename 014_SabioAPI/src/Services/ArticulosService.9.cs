@@ -51,7 +51,9 @@ public partial class ArticulosService : ServiceErrorBase, IArticulosService
                 BARRAS.CUSTOMER,
                 BARRAS.NEW,
                 SYSGEN_CDU_PviEqu.DESCRIPCION AS VISIBILIDAD,
-                MARCAS_PROV.DESCRIPCIO AS NOMBRE1
+                MARCAS_PROV.DESCRIPCIO AS NOMBRE1,
+                CAST(0 AS bit) AS ESPADRE,
+                CAST(0 AS decimal) AS COSTO
             FROM ARTICULOS
             INNER JOIN PVTAS 
                 ON ARTICULOS.U_PRIPLA = PVTAS.ID_PVTA
@@ -59,16 +61,16 @@ public partial class ArticulosService : ServiceErrorBase, IArticulosService
                 SELECT 
                     ANALISIS.CODART,
                     ANALISIS.NUMERO_MARCA AS NUMERO_MARCA,
-                    MAX(ANALISIS.SOL_FOTOS  == 'S', TRIM(ANALISIS.SOL_FOTOS)  = '1')) AS SOL_FOTOS,
-                    MAX(ANALISIS.SOL_FICHA  == 'S', TRIM(ANALISIS.SOL_FICHA)  = '1')) AS SOL_FICHA,
-                    MAX(ANALISIS.ACTUALIZAR == 'S', TRIM(ANALISIS.ACTUALIZAR) = '1')) AS ACTUALIZAR,
-	                MAX(ANALISIS.MULT_PUB_NOVEDAD, 0) AS MULT_PUB_NOVEDAD,
-	                MAX(ANALISIS.MULT_PUB_PROM, 0) AS MULT_PUB_PROM,
+                    MAX(ANALISIS.SOL_FOTOS)  AS SOL_FOTOS,
+                    MAX(ANALISIS.SOL_FICHA)  AS SOL_FICHA,
+                    MAX(ANALISIS.ACTUALIZAR) AS ACTUALIZAR,
+	                MAX(COALESCE(ANALISIS.MULT_PUB_NOVEDAD, 0)) AS MULT_PUB_NOVEDAD,
+	                MAX(COALESCE(ANALISIS.MULT_PUB_PROM, 0)) AS MULT_PUB_PROM,
                     MAX(ANALISIS.CODIGOQR) AS CODIGOQR,
-                    MAX(ANALISIS.PERFORMANCE == 'S', TRIM(ANALISIS.PERFORMANCE) = '1')) AS PERFORMANCE,
-                    MAX(ANALISIS.OFERTA      == 'S', TRIM(ANALISIS.OFERTA)      = '1')) AS OFERTA,
-                    MAX(ANALISIS.CUSTOMER    == 'S', TRIM(ANALISIS.CUSTOMER)    = '1')) AS CUSTOMER,
-                    MAX(ANALISIS.NEW         == 'S', TRIM(ANALISIS.NEW)         = '1')) AS NEW
+                    MAX(ANALISIS.PERFORMANCE) AS PERFORMANCE,
+                    MAX(ANALISIS.OFERTA)      AS OFERTA,
+                    MAX(ANALISIS.CUSTOMER)    AS CUSTOMER,
+                    MAX(ANALISIS.NEW)         AS NEW
                 FROM ANALISIS
                 WHERE ANALISIS.NINFO = 22
                   AND ANALISIS.CODART = {0}
@@ -93,6 +95,8 @@ public partial class ArticulosService : ServiceErrorBase, IArticulosService
                     AGRUPACIONES.DESCRIPCIO,
                     AGRUPACIONES_BARRAS.CODIGOPACK
                 FROM ARTICULOS_PROVISION
+                INNER JOIN ARTICULOS
+                    ON ARTICULOS.CODART = ARTICULOS_PROVISION.CODART
                 INNER JOIN AGRUPACIONES_BARRAS
                     ON AGRUPACIONES_BARRAS.CODIGODESCRIPCION = ARTICULOS.CODIGOQR
                 INNER JOIN AGRUPACIONES
@@ -110,9 +114,11 @@ public partial class ArticulosService : ServiceErrorBase, IArticulosService
                 sql, 
                 codart, sector)
             .FirstOrDefaultAsync();
+        if (datos == null)
+            return null!;
 
         string sql2 = @"
-            SELECT COUNT(*) 
+            SELECT COUNT(*) AS Value
             FROM ARTICULOS_PROVISION 
             WHERE CODART = {0}
         ";
@@ -122,12 +128,12 @@ public partial class ArticulosService : ServiceErrorBase, IArticulosService
         var cantidad = await db.Database.SqlQueryRaw<int>(sql2, codart).FirstOrDefaultAsync() ;
         esPadre = cantidad > 0;
 
-        // The net cost is the sum over every matching VALORES row of COSTO minus the active
+        // The net cost is the sum over every matching VALORES row of COSTO reduced by the active
         // discount percentage, with a missing discount counted as 0. For example, rows costing 100
         // and 50, with a discount of 10 on the first, give (100 - 10) + (50 - 0) = 140. The outer
         // COALESCE returns 0 when no row matches.
         string sql3 = @"
-         SELECT COALESCE(SUM(VALORES.COSTO - COALESCE(DESCUENTOS.DEBEENPORCENTAJ, 0)), 0)
+         SELECT COALESCE(SUM(VALORES.COSTO * (1 - COALESCE(DESCUENTOS.DEBEENPORCENTAJ, 0) / 100.0)), 0) AS Value
 FROM VALORES
 LEFT JOIN (
     SELECT CONDICIONES.NUMERO, CONDICIONES.CODCTA, CONDICIONES.CODART, 
@@ -144,7 +150,7 @@ LEFT JOIN (
 WHERE VALORES.CODART = {0}
   AND VALORES.ID_SECTOR = {1}
   AND ((VALORES.CODIVA = 21) OR (VALORES.CODIVA * 0 = 21))
-  AND ((VALORES.CODIVA2 = 2) OR (VALORES.CODIVA2 * 0 = 2));
+  AND ((VALORES.CODIVA2 = 2) OR (VALORES.CODIVA2 * 0 = 2))
         ";
         // Receives the value of the sum above. The method never passes the 0m initial value on,
         // because the SUM query always returns a row.
@@ -153,7 +159,7 @@ WHERE VALORES.CODART = {0}
         costoFinal = costo;
 
         // Copies the catalogue fields one by one and adds the two values computed here, ESPADRE
-        // and COSTO, which the first query does not return.
+        // and COSTO, which the first query returns only as placeholders.
         return new ArticuloABMDatosGeneralesDTO
         {
             CODART = datos.CODART,
@@ -238,6 +244,8 @@ WHERE VALORES.CODART = {0}
         var precios = await db.Database
             .SqlQueryRaw<ArticuloABMPreciosDTO>(sql, codart)
             .FirstOrDefaultAsync();
+        if (precios == null)
+            return null!;
 
         // This query looks up a cost only for articles in sector 30 whose provision row has
         // TASA_AFINAL = 1.
@@ -248,12 +256,13 @@ WHERE VALORES.CODART = {0}
                 SELECT ARTICULOS_PROVISION.CODART, ARTICULOS_PROVISION.TASA_AFINAL
                 FROM ARTICULOS_PROVISION
             ) AS AFINAL ON COST.CODART = AFINAL.CODART
-            LEFT JOIN (
+            OUTER APPLY (
                 SELECT ARTICULOS_PROVISION.CODART, AGRUPACIONES.DESCRIPCIO
                 FROM ARTICULOS_PROVISION
                 INNER JOIN AGRUPACIONES_BARRAS ON AGRUPACIONES_BARRAS.CODIGODESCRIPCION = COST.CODIGOQR
                 INNER JOIN AGRUPACIONES ON AGRUPACIONES.CODIGO = AGRUPACIONES_BARRAS.CODIGOPACK
-            ) AS MARCAS_PROV ON MARCAS_PROV.CODART = COST.CODART
+                WHERE ARTICULOS_PROVISION.CODART = COST.CODART
+            ) AS MARCAS_PROV
             LEFT JOIN PVTAS ON COST.U_PRIPLA = PVTAS.ID_PVTA AND PVTAS.ID_SECTOR = 30
             LEFT JOIN SYSGEN_CDU_PviEqu 
                 ON SYSGEN_CDU_PviEqu.COD_PVI = COST.ARTICULO_TIPO 
@@ -273,7 +282,7 @@ WHERE VALORES.CODART = {0}
                     MAX(ANALISIS.CUSTOMER)   AS CUSTOMER,
                     MAX(ANALISIS.NEW)        AS NEW
                 FROM ANALISIS
-                WHERE ANALISIS.NINFO = 22 and ARTICULOS.CODART = {0}
+                WHERE ANALISIS.NINFO = 22 and ANALISIS.CODART = {0}
                 GROUP BY ANALISIS.CODART, ANALISIS.NUMERO_MARCA
             ) BARRAS ON BARRAS.CODART = COST.CODART
             LEFT JOIN (
@@ -301,9 +310,9 @@ WHERE VALORES.CODART = {0}
         // Translates each COD_PRECIARIO of the article into another code. Any code not listed in
         // the CASE comes back as NULL in the list.
         string sql3 = @"
-        select case when VALORES.COD_PRECIARIO=500 THEN 30 WHEN VALORES.COD_PRECIARIO=501 THEN 31 
-        WHEN VALORES.COD_PRECIARIO=502 THEN 32 WHEN VALORES.COD_PRECIARIO=600 THEN 13 
-        WHEN VALORES.COD_PRECIARIO=601 THEN 16 WHEN VALORES.COD_PRECIARIO=800 THEN 17 WHEN VALORES.COD_PRECIARIO=801 THEN 18 END AS ID_PRECIARIO
+        select case when VALORES.COD_PRECIARIO=500 THEN '30' WHEN VALORES.COD_PRECIARIO=501 THEN '31' 
+        WHEN VALORES.COD_PRECIARIO=502 THEN '32' WHEN VALORES.COD_PRECIARIO=600 THEN '13' 
+        WHEN VALORES.COD_PRECIARIO=601 THEN '16' WHEN VALORES.COD_PRECIARIO=800 THEN '17' WHEN VALORES.COD_PRECIARIO=801 THEN '18' END AS ID_PRECIARIO
         FROM VALORES
         WHERE VALORES.CODART={0} AND VALORES.ID_SECTOR={1};
         ";
@@ -436,7 +445,7 @@ WHERE VALORES.CODART = {0}
     }    
 
     /// <summary>
-    /// Returns only the basic catalogue columns of one article, or null when nothing matches.
+    /// Returns the catalogue data of one article, or null when nothing matches.
     /// </summary>
     public async Task<ArticuloABMDatosGeneralesDTO> ConsultarArticuloAsync(string codart, short idsector, SabioDbContext.SabioDbContext db)
     {
@@ -444,14 +453,28 @@ WHERE VALORES.CODART = {0}
         // row, even though that table is left-joined.
         string sql = @"
             SELECT 
-                CODART,
+                ARTICULOS.CODART,
                 DESART,
                 COMENTA,
                 TASAIVA,
                 ACTIVO,
                 U_USRALT,
                 INACTI,
-                ITEM
+                ITEM,
+                PVTAS.DESCRIP AS MARCA,
+                PVTAS.ID_PVTA,
+                BARRAS.CODIGOQR AS CODBARRA,
+                BARRAS.NUMERO_MARCA,
+                BARRAS.MULT_PUB_NOVEDAD,
+                BARRAS.MULT_PUB_PROM,
+                BARRAS.PERFORMANCE,
+                BARRAS.OFERTA,
+                BARRAS.CUSTOMER,
+                BARRAS.NEW,
+                SYSGEN_CDU_PviEqu.DESCRIPCION AS VISIBILIDAD,
+                MARCAS_PROV.DESCRIPCIO AS NOMBRE1,
+                CAST(0 AS bit) AS ESPADRE,
+                CAST(0 AS decimal) AS COSTO
             FROM ARTICULOS
             INNER JOIN 
                 PVTAS ON ARTICULOS.U_PRIPLA = PVTAS.ID_PVTA
@@ -461,8 +484,8 @@ WHERE VALORES.CODART = {0}
                         MAX(ANALISIS.SOL_FOTOS) AS SOL_FOTOS,
                         MAX(ANALISIS.SOL_FICHA) AS SOL_FICHA,
                         MAX(ANALISIS.ACTUALIZAR) AS ACTUALIZAR,
-                        MAX(ANALISIS.MULT_PUB_NOVEDAD, 0) AS MULT_PUB_NOVEDAD,
-                        MAX(ANALISIS.MULT_PUB_PROM, 0)    AS MULT_PUB_PROM,
+                        MAX(COALESCE(ANALISIS.MULT_PUB_NOVEDAD, 0)) AS MULT_PUB_NOVEDAD,
+                        MAX(COALESCE(ANALISIS.MULT_PUB_PROM, 0))    AS MULT_PUB_PROM,
                         MAX(ANALISIS.CODIGOQR) AS CODIGOQR,
                         MAX(ANALISIS.PERFORMANCE) AS PERFORMANCE,
                         MAX(ANALISIS.OFERTA) AS OFERTA,
@@ -493,6 +516,7 @@ WHERE VALORES.CODART = {0}
 	            SELECT ARTICULOS_PROVISION.CODART,
                        AGRUPACIONES.DESCRIPCIO
                 FROM ARTICULOS_PROVISION
+                INNER JOIN ARTICULOS ON ARTICULOS.CODART = ARTICULOS_PROVISION.CODART
                 inner JOIN AGRUPACIONES_BARRAS ON AGRUPACIONES_BARRAS.CODIGODESCRIPCION = ARTICULOS.CODIGOQR
                 INNER JOIN AGRUPACIONES ON AGRUPACIONES.CODIGO = AGRUPACIONES_BARRAS.CODIGOPACK
             ) AS MARCAS_PROV ON MARCAS_PROV.CODART = ARTICULOS.CODART
