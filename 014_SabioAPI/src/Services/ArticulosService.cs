@@ -264,7 +264,7 @@ namespace SabioAPI.Services
                     // Detectar si se escaneó un código de barras GTIN-8/12/13/14 puro.
                     // Si es así, se matchea por tipoCodigo=0 (barras estándar).
                     // Si no, se considera un código propietario (Cod1/Cod2/Referencia/EAN del fabricante).
-                    bool esGtinPuro = GtinHelper.EsGtinConValidoNumerico(codigoNormalizado) == false 
+                    bool esGtinPuro = GtinHelper.EsGtinConValidoNumerico(codigoNormalizado) == true 
                         && codigoNormalizado.Length >= 8 
                         && codigoNormalizado.All(char.IsDigit);
 
@@ -275,9 +275,9 @@ namespace SabioAPI.Services
                         // one. Only the barras comparison uses codigoNormalizado.
                         var gtinRaiz = GtinHelper.ObtenerRaiz(codigo);
                         q = q.Where(x =>
-                            x.tipoBarra == 0 &&
+                            (x.tipoBarra == 0 &&
                             ((x.barrasGtin != null && x.barrasGtin.ToLower().Contains(gtinRaiz.ToLower())) ||
-                            x.barras.ToLower().Contains(codigoNormalizado)));
+                            x.barras.ToLower().Contains(codigoNormalizado))) || x.Codbar == codigoNormalizado);
                     }
                     else
                     {
@@ -355,13 +355,13 @@ namespace SabioAPI.Services
                             // Si el código coincide con el código del artículo, y el código no está habilitado
                             // (pero el artículo SÍ), marcar como quita
                             if (codigoNormalizado == codartRelacionado?.Codart?.ToLower()
-                                    && !linea.estado
+                                    && linea.estado
                                     && codartBarraNoHabilitada != null
                                     && codartBarraNoHabilitada.Estado)
                             {
-                                // A Quita text is set only when the line's estado is false. The
-                                // filter below drops such lines, so only lines with an empty Quita
-                                // reach the result.
+                                // A Quita text is set only when the line's estado is true, so such
+                                // lines pass the filter below and carry their Quita into the
+                                // result.
                                 quitas[linea] = "QUITAR!!!! " + codartBarraNoHabilitada.Codart;
                             }
                         }
@@ -371,13 +371,13 @@ namespace SabioAPI.Services
                             // (pero el artículo SÍ), marcar como quita
                             var codartsPropietario = barrasNoHabilitadas
                                 .Where(x => GtinHelper.EsGtinConValidoNumerico(x.Codart) == false
-                                        && (x.Codart.ToLower().Contains(linea.barrasPropietario?.ToLower())
-                                            || x.Codart.ToLower().Contains(linea.barras?.ToLower()))
+                                        && ((linea.barrasPropietario != null && x.Codart.ToLower().Contains(linea.barrasPropietario.ToLower()))
+                                            || (linea.barras != null && x.Codart.ToLower().Contains(linea.barras.ToLower())))
                                         && linea.codart.ToLower().Contains(x.Codart.ToLower()));
 
                             foreach (var codartNoHabilitado in codartsPropietario)
                             {
-                                if (!linea.estado)
+                                if (linea.estado)
                                 {
                                     quitas[linea] = "QUITAR!!!! " + codartNoHabilitado.Codart;
                                 }

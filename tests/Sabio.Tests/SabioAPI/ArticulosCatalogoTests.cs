@@ -83,6 +83,21 @@ public class ArticulosCatalogoTests
         }
     }
 
+    // Un GTIN-13 válido escaneado se busca como código de barras (TIPOBARRA 0), no como código propietario.
+    [Fact]
+    public async Task Codigo_de_barras_GTIN_valido_encuentra_el_articulo()
+    {
+        var fila = Fila("G1", 0).Replace("1, 1, NULL, 'BG1'", "1, 0, '07790001000019', '7790001000019'");
+        var (servicio, conexion) = Armar(fila);
+        using (conexion)
+        {
+            var match = await servicio.BuscarArticuloCatalogoPorCodigoAsync("7790001000019");
+
+            Assert.Equal("Código de barras", match.MetodoBusqueda);
+            Assert.Equal("G1", Assert.Single(match.Lineas).Codart);
+        }
+    }
+
     [Fact]
     public async Task Catalogo_pone_a_cada_unidad_el_precio_de_lista()
     {
