@@ -172,6 +172,8 @@ namespace SabioAPI.Services.BuhoV2
 
                 await using var db = _dbFactory.CreateDbContext(Alias);
 
+                string real = null;
+
                 var guardado = await EnTransralsaRensync(db, async tx =>
                 {
                     // Con seguimiento: la modificación va por EF Core, así que
@@ -182,6 +184,8 @@ namespace SabioAPI.Services.BuhoV2
                     {
                         return Falla<ArticuloBuhoDTO>("ARTICULO_INEXISTENTE", $"No hay ningún artículo con el código {codigo?.Trim()}.", 404);
                     }
+
+                    real = fila.Codigo;
 
                     // Ningún código puede repetirse contra otro artículo: se
                     // corta antes con un mensaje.
@@ -273,7 +277,7 @@ namespace SabioAPI.Services.BuhoV2
 
                 // The updated record is read back fresh, so the response reflects what was stored,
                 // including the zeroed quantities.
-                return await ObtenerAsync(codigo);
+                return await ObtenerAsync(real ?? codigo);
             }
             catch (Exception ex)
             {
