@@ -20,7 +20,8 @@ namespace SabioAPI.Services.BuhoV2
                     return new { numero, locus };
                 })
                 .Where(x => x.numero.HasValue && x.locus.HasValue)
-                .ToDictionary(x => x.numero!.Value, x => x.locus!.Value);
+                .GroupBy(x => x.numero!.Value)
+                .ToDictionary(g => g.Key, g => g.First().locus!.Value);
             // Lines are loaded for both the documents themselves and their counterpart documents,
             // so later lookups for either side can use the same list; Distinct avoids fetching a
             // shared id twice.
