@@ -92,7 +92,7 @@ namespace SabioAPI.Services.CRM
                 // ---- 2. Sucursales propias de la cuenta ---------------
                 var propias = await context.Crm_Sucursales.AsNoTracking()
                     .Where(s => s.Cuenta == cuenta)
-                    .Select(s => new { s.Numero, s.Nombre })
+                    .Select(s => new { s.Cuenta, s.Numero, s.Nombre })
                     .ToListAsync();
 
                 // Normalized once here so the containment test below compares both sides in the
@@ -133,7 +133,7 @@ namespace SabioAPI.Services.CRM
 
                 // Se toman las sucursales cuyo nombre coincide con un único
                 // concepto buscado y que no figuran ya en la respuesta
-                var encolados = propias.Select(s => s.Numero).ToHashSet();
+                var encolados = propias.Select(s => (s.Cuenta, s.Numero)).ToHashSet();
                 // Groups by normalized name and keeps only names that occur once among the other
                 // accounts' branches. An ambiguous name, e.g. two branches both normalizing to the
                 // same text, yields nothing rather than guessing which one belongs to the plan.
@@ -143,9 +143,9 @@ namespace SabioAPI.Services.CRM
                              && g.Count() == 1))
                 {
                     var e = grupo.Single();
-                    // Add returns false for a number already taken, so a branch whose Numero
-                    // matches one of the account's own branches, or one already added, is skipped.
-                    if (encolados.Add(e.Sucursal.Numero))
+                    // Add returns false for an account and number pair already taken, so a branch
+                    // that is one of the account's own branches, or one already added, is skipped.
+                    if (encolados.Add((e.Sucursal.Cuenta, e.Sucursal.Numero)))
                     {
                         var encontrado = ADto(e.Sucursal);
                         encontrado.RazonSocial = e.Nombre;
