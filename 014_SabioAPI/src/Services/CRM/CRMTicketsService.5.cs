@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SabioAPI.Extensions;
@@ -11,6 +12,8 @@ namespace SabioAPI.Services.CRM
 {
     public partial class CRMTicketsService : ICRMTicketsService
     {
+        /// <summary>Un candado por alias para buscar y crear el ticket de chat de a uno.</summary>
+        private static readonly ConcurrentDictionary<string, SemaphoreSlim> _candadosTicketChat = new();
         /// <summary>Resuelve el agente del usuario actual (1:1 por patrón UserId=Crm_Agentes.Usuario, guardado en el JWT).</summary>
         private async Task<int> ResolverAgenteActualAsync(SabioDbContext.SabioDbContext db)
         {
@@ -84,6 +87,7 @@ namespace SabioAPI.Services.CRM
             string? conversacionId = null, string? contactoRed = null)
         {
             var db = _dbContextFactory.CreateDbContext(alias);
+            SemaphoreSlim? candadoChat = null;
             try
             {
                 // Las reparaciones previas escriben con el candado.
@@ -94,6 +98,11 @@ namespace SabioAPI.Services.CRM
                     await AsegurarBaseDelCrmAsync(db);
                     await AsegurarAgenteDelCanalAsync(db);
                 }
+
+            // Buscar y crear el ticket se hace de a uno por alias.
+            var candado = _candadosTicketChat.GetOrAdd(alias, _ => new SemaphoreSlim(1, 1));
+            await candado.WaitAsync();
+            candadoChat = candado;
 
             // Reusar ticket existente: no cerrado
             var cerrados = await ObtenerEstadosCerradosAsync(db, alias);
@@ -154,6 +163,7 @@ namespace SabioAPI.Services.CRM
             }
             finally
             {
+                candadoChat?.Release();
                 db.Dispose();
             }
         }
