@@ -184,6 +184,7 @@ public partial class CRMTicketsService : ICRMTicketsService
                 '…' => '.',
                 '\u00A0' => ' ',
                 _ when c > 127 && char.GetUnicodeCategory(c) == System.Globalization.UnicodeCategory.OtherSymbol => ' ',
+                _ when char.IsSurrogate(c) => ' ',
                 _ => c
             });
         }
