@@ -100,7 +100,7 @@ namespace SabioAPI.Services.CRM
                 // Pages count distinct tax IDs, not rows, so one page can hold more devices than
                 // registros. With registros=50 and pagina=3, tax IDs 101–150 are kept along with
                 // every device that shares them.
-                var distinctCuits = allResults.Select(e => e.Cuit).Distinct().ToList();
+                var distinctCuits = allResults.Select(e => e.Cuit).Distinct().OrderBy(c => c, StringComparer.Ordinal).ToList();
                 int totalCuits = distinctCuits.Count;
 
                 // A page of zero or less is treated as the first page.
