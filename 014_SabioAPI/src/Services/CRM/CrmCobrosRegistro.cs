@@ -27,9 +27,10 @@ public sealed class CrmCobrosRegistro
     public void Pagado(string alias, string referencia, string pago, decimal importe, DateTime fecha, Func<CrmCobroDTO> nuevo) => Cambiar(alias, lista =>
     {
         // If several pendings share the reference, the newest by Creado is confirmed. The factory
-        // runs only when none is pending, so a repeated delivery finds nothing pending and adds
-        // another charge.
-        var cobro = lista.Where(c => c.Referencia == referencia && c.PagoId == null).MaxBy(c => c.Creado);
+        // runs only when none is pending, and a repeated delivery finds the charge already
+        // confirmed with the same payment and reuses it.
+        var cobro = lista.FirstOrDefault(c => c.PagoId == pago)
+            ?? lista.Where(c => c.Referencia == referencia && c.PagoId == null).MaxBy(c => c.Creado);
         if (cobro == null)
         {
             cobro = nuevo();
@@ -184,7 +185,7 @@ public sealed class CrmCobrosRegistro
                     ? []
                     : JsonSerializer.Deserialize<List<CrmCobroDTO>>(File.ReadAllText(ruta), Json) ?? [];
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException)
             {
                 Comunes.MyLogger.logger.Warning(ex, "[CRM-Cobros] No se pudieron leer los cobros de {Alias}", a);
                 return [];
