@@ -149,4 +149,15 @@ public class VistasRepartosTests
         Assert.Equal([(4, "JOSE PEREZ"), (5, "ANA")], usuarios.Select(u => (u.Idsc002!.Value, u.Sc002u)));
         Assert.Equal(4, usuarios.First(u => u.Sc002u == clave).Idsc002);
     }
+
+    [Fact]
+    public async Task Un_usuario_que_pasa_a_responsable_reusa_el_responsable_de_su_nombre_y_no_el_de_su_numero()
+    {
+        var fabrica = await BaseAsync("sabio_test_v25b_altaresponsable", @"
+            INSERT INTO usuarios (numero, nombre, deposi) VALUES (1, 'Ana Gómez', 1);
+            INSERT INTO responsables_relaciones (numero, nombre) VALUES (1, 'Juan'), (2, 'ANA GOMEZ');");
+        await using var db = fabrica.CreateDbContext("test");
+
+        Assert.Equal(2, await CrmComercialService.AltaResponsableAsync(db, "test", -1, default));
+    }
 }

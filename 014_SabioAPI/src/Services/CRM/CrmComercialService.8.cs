@@ -98,8 +98,8 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
             var existentes = await db.Responsables_Relaciones.AsNoTracking()
                 .Select(r => new { r.Numero, r.Nombre, r.Deshab })
                 .ToListAsync(ct);
-            // An owner already holding the user's number is reused instead of creating a new one.
-            var existente = existentes.FirstOrDefault(r => r.Numero == numeroUsuario);
+            // An owner already holding the user's name key is reused instead of creating a new one.
+            var existente = existentes.FirstOrDefault(r => ClaveNombre(r.Nombre) == clave);
             var estrategia = db.Database.CreateExecutionStrategy();
             if (existente != null)
             {
