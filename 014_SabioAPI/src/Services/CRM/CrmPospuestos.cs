@@ -83,7 +83,10 @@ namespace SabioAPI.Services.CRM
             try
             {
                 using var doc = JsonDocument.Parse(detall);
-                if (doc.RootElement.TryGetProperty("T", out var t) && t.TryGetInt32(out var n))
+                if (doc.RootElement.ValueKind == JsonValueKind.Object
+                    && doc.RootElement.TryGetProperty("T", out var t)
+                    && t.ValueKind == JsonValueKind.Number
+                    && t.TryGetInt32(out var n))
                     return n;
             }
             catch (JsonException)
