@@ -101,7 +101,7 @@ public class CrmRecordatoriosService : ServiceErrorBase, Interfaces.CRM.ICrmReco
         };
 
         db.Alertas.Add(alerta);
-        await db.SaveChangesAsync();
+        await GuardarConNumeroNuevoAsync(db, alerta);
 
         AgendaService.AvisarCambioExterno(alias, [usuario]);
 
@@ -325,7 +325,10 @@ public class CrmRecordatoriosService : ServiceErrorBase, Interfaces.CRM.ICrmReco
         alerta.Detall = FirebirdIso88591Text.Sanear(JsonSerializer.Serialize(payload));
         alerta.Leido = 0;
 
-        await db.SaveChangesAsync();
+        if (dto.Numero > 0)
+            await db.SaveChangesAsync();
+        else
+            await GuardarConNumeroNuevoAsync(db, alerta);
         var dtoResultado = Mapear(alerta, payload);
         await HidratarNombresAsync(db, new[] { dtoResultado });
         return dtoResultado;
@@ -420,6 +423,31 @@ public class CrmRecordatoriosService : ServiceErrorBase, Interfaces.CRM.ICrmReco
     }
 
     #endregion
+
+    /// <summary>
+    /// Guarda una alerta nueva; si otro ya tomó su número, toma el siguiente libre y vuelve a guardar.
+    /// </summary>
+    private static async Task GuardarConNumeroNuevoAsync(SabioDbContext.SabioDbContext db, AlertasModel alerta)
+    {
+        while (true)
+        {
+            try
+            {
+                await db.SaveChangesAsync();
+                return;
+            }
+            catch (DbUpdateException)
+            {
+                var numero = alerta.Numero;
+                if (!await db.Alertas.AsNoTracking().AnyAsync(a => a.Numero == numero))
+                    throw;
+
+                db.Entry(alerta).State = EntityState.Detached;
+                alerta.Numero = (await db.Alertas.MaxAsync(a => (int?)a.Numero)).GetValueOrDefault() + 1;
+                db.Alertas.Add(alerta);
+            }
+        }
+    }
 
     /// <summary>
     /// El usuario asociado a un agente de CRM_AGENTES, o null si el agente no existe.
