@@ -106,7 +106,7 @@ public class GraylogSearchService : IGraylogSearchService
 
             paginado.Items = LeerMensajes(raiz);
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             // No se registra la respuesta completa: puede contener datos del cliente.
