@@ -70,18 +70,18 @@ public sealed class MercadoPagoPagosAtendidos
             try
             {
                 var ruta = Ruta(a);
-                // A missing, empty-list or unreadable file counts as no payments handled, so that
-                // empty set is cached for the tenant.
+                // A missing or empty-list file counts as no payments handled, so that empty set is
+                // cached for the tenant; an unreadable file is not cached and the error propagates.
                 if (!File.Exists(ruta))
                     return [];
                 return JsonSerializer.Deserialize<List<CrmPagoAcreditado>>(File.ReadAllText(ruta))
-                                         ?.ToDictionary(p => p.Id)
+                                         ?.DistinctBy(p => p.Id).ToDictionary(p => p.Id)
                     ?? [];
             }
             catch (Exception ex)
             {
                 MyLogger.logger.Warning(ex, "[CRM-Cobros] No se pudieron leer los pagos atendidos de {Alias}", a);
-                return [];
+                throw;
             }
         });
 
