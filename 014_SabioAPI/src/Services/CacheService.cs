@@ -61,6 +61,7 @@ namespace SabioAPI.Services
                         if (item is byte[] payload)
                             cacheEntryOptions.Size = System.Math.Max(1, payload.Length / 1024);
 
+                        QuitarClaveAlSalir(cacheEntryOptions);
                         _memoryCache.Set(cacheKey, item, cacheEntryOptions);
                         // Recorded only after Set, so RemoveDeAlias and RemoveByPrefixAsync can
                         // find this key even though IMemoryCache itself lists none.
@@ -97,6 +98,16 @@ namespace SabioAPI.Services
             return false;
         }
 
+        // Cuando una entrada expira o se desaloja, deja de seguirse su clave.
+        private void QuitarClaveAlSalir(MemoryCacheEntryOptions options)
+        {
+            options.RegisterPostEvictionCallback((key, value, reason, state) =>
+            {
+                if (reason != EvictionReason.Replaced && key is string clave && !_memoryCache.TryGetValue(clave, out _))
+                    _claves.TryRemove(clave, out _);
+            });
+        }
+
         private static CacheItemPriority GetCachePriority<T>()
         {
             // Resultados potencialmente grandes → prioridad alta
@@ -129,6 +140,7 @@ namespace SabioAPI.Services
             if (value is byte[] payload)
                 options.Size = System.Math.Max(1, payload.Length / 1024);
 
+            QuitarClaveAlSalir(options);
             _memoryCache.Set(key, value, options);
             _claves.TryAdd(key, 0);
             return Task.CompletedTask;
