@@ -26,8 +26,9 @@ namespace SabioAPI.Services.Comprobantes
                 "Controlar_Comprobantes_X_Nro_Interno",
                 ("Asient_Input", asient),
                 ("Tr_Integridad", sql.Trim()));
-            // A failed procedure call is treated the same as having no references.
-            return r.WasSuccessful && !string.IsNullOrWhiteSpace(r.Item1) ? r.Item1 : null;
+            // A failed procedure call blocks the delete, the same as having references.
+            if (!r.WasSuccessful) return "No se pudieron verificar las referencias del comprobante.";
+            return !string.IsNullOrWhiteSpace(r.Item1) ? r.Item1 : null;
         }
 
         /// <summary>Borra las hijas web del asiento (Dtos_X_Cont y Caea_X_Movcontables).</summary>
