@@ -30,6 +30,7 @@ namespace SabioAPI.Services.Comprobantes
         // Los intentos fallidos se llevan por usuario y por parámetro. Son 5
         // y después, 5 minutos de bloqueo.
         private static readonly MemoryCache Intentos = new MemoryCache(new MemoryCacheOptions());
+        private static readonly object CandadoIntentos = new object();
         private static readonly TimeSpan VentanaBloqueo = TimeSpan.FromMinutes(5);
         private const int IntentosMaximos = 5;
 
@@ -80,7 +81,18 @@ namespace SabioAPI.Services.Comprobantes
             // The counter is kept per alias, user and upper-cased parameter. Without the user
             // claims every caller shares the "?-?" user part.
             var claveBloqueo = $"claves-autorizacion:{alias}:{UsuarioActual()}:{parametro.ToUpperInvariant()}";
-            var fallidos = Intentos.Get<int?>(claveBloqueo) ?? 0;
+            int fallidos;
+
+            // Each try takes its place in the counter before the password is compared. The expiry
+            // counts from this try, so each try starts a new five-minute window.
+            lock (CandadoIntentos)
+            {
+                fallidos = Intentos.Get<int?>(claveBloqueo) ?? 0;
+                if (fallidos < IntentosMaximos)
+                {
+                    Intentos.Set(claveBloqueo, fallidos + 1, VentanaBloqueo);
+                }
+            }
 
             // The lockout is checked before the password is read, so a blocked user gets no answer
             // about the password even when it is right.
@@ -96,6 +108,15 @@ namespace SabioAPI.Services.Comprobantes
             // Sin clave cargada no se pide nada: el parametro pasa solo.
             if (string.IsNullOrEmpty(claveEsperada))
             {
+                lock (CandadoIntentos)
+                {
+                    var actuales = Intentos.Get<int?>(claveBloqueo) ?? 0;
+                    if (actuales > 0)
+                    {
+                        Intentos.Set(claveBloqueo, actuales - 1, VentanaBloqueo);
+                    }
+                }
+
                 return new ResultadoClave(true);
             }
 
@@ -109,9 +130,7 @@ namespace SabioAPI.Services.Comprobantes
                 return new ResultadoClave(true);
             }
 
-            // The expiry counts from this failure, so each wrong try starts a new five-minute
-            // window.
-            Intentos.Set(claveBloqueo, fallidos + 1, VentanaBloqueo);
+            // The counter already holds this failure.
 
             // For example, with 4 earlier failures the counter becomes 5 and quedan is 0, so the
             // next call is refused as blocked.
