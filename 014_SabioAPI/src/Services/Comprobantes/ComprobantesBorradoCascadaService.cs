@@ -289,11 +289,11 @@ END $$;");
                     where c.Asient == asient && e.Conser == false && c.Estado != 12
                     select new { c.Codemi, c.Codigo, c.Nrochq, c.Codban, c.Codcue, c.Codlibrado, c.Nrolibrado }).ToListAsync();
 
-                // The matched Destcheq rows are read with AsNoTracking, so these property
-                // assignments are not saved by any SaveChanges.
+                // The matched Destcheq rows are tracked, so these property assignments are
+                // saved by the SaveChanges after the loop.
                 foreach (var v in cheqVal)
                 {
-                    var des = await db.Destcheq.AsNoTracking()
+                    var des = await db.Destcheq
                         .Where(x => x.Codemi == v.Codemi && x.Codigo == v.Codigo)
                         .FirstOrDefaultAsync();
                     if (des != null)
@@ -303,6 +303,7 @@ END $$;");
                         des.Coniniciador = false;
                     }
                 }
+                await db.SaveChangesAsync();
 
                 await db.Cheqvalores.Where(x => x.Asient == asient).ExecuteDeleteAsync();
 
