@@ -39,7 +39,7 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
         {
             // Lines whose code has no matching article keep their current unit and package
             // quantity.
-            if (mapArt.TryGetValue(linea.Articulo.CodigoArticulo, out (string Codigo, short Unidad, decimal? Cantid) art))
+            if (mapArt.TryGetValue(linea.Articulo.CodigoArticulo.Trim(), out (string Codigo, short Unidad, decimal? Cantid) art))
             {
                 linea.Articulo.Unidad = art.Unidad;
                 // A missing package quantity is stored as 0.
@@ -76,9 +76,9 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        // Continues only when the entry has exactly one distinct non-empty sales or credit-note
-        // document, compared ignoring case. Zero or several such documents give null.
-        if (comprosPantalla.Count != 1)
+        // Continues only when the entry has at least one distinct non-empty sales or credit-note
+        // document, compared ignoring case. Zero such documents give null.
+        if (comprosPantalla.Count == 0)
         {
             return null;
         }
