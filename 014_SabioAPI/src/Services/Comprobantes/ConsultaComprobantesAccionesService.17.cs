@@ -49,17 +49,18 @@ namespace SabioAPI.Services.Comprobantes
                         {
                             Asient = hijo.Asient,
                             Destino = hijo.Numint,
+                            Reglon = hijo.Reglon,
                             Origen = fac?.Cantid ?? 0m
                         };
                     }).ToList();
 
-                    // Each entry's total is the largest linked entry quantity, not a sum, so
-                    // several lines sharing one entry line are not counted twice. Applied is the
+                    // Each entry's total sums the quantity of each distinct linked entry line once,
+                    // so several lines sharing one entry line are not counted twice. Applied is the
                     // sum of this document's quantities, e.g. lines of 3 and 2 against an entry of
                     // 5 give total 5, applied 5.
                     await AgregarCabecerasContablesAsync(db, lineas, join.GroupBy(x => x.Asient).Select(g => (
                         Key: g.Key,
-                        Total: g.Max(x => x.Origen),
+                        Total: g.GroupBy(x => x.Reglon).Sum(r => r.First().Origen),
                         Aplica: g.Sum(x => cantPorRenglon.GetValueOrDefault(x.Destino)),
                         Origen: -1
                         )));
