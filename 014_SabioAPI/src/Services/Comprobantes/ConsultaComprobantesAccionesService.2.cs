@@ -194,12 +194,13 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
             .Distinct()
             .ToList();
 
-        // ToDictionary throws on a repeated NintRef, so each stock link must point at a distinct
-        // associated document; the list above is deduplicated but this map is not.
+        // Links that point at the same associated document are added together, so each
+        // NintRef appears once in this map.
         var montos = vinculos
+            .GroupBy(v => v.NintRef)
             .ToDictionary(
-                v => v.NintRef,
-                v => v.Monto ?? 0,
+                g => g.Key,
+                g => g.Sum(v => v.Monto ?? 0),
                 EqualityComparer<long>.Default);
 
         var comprobantes = await (
@@ -603,7 +604,7 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
                 .Select(s => new { Nint = IdentidadContable.NormalizarClaveStock(s.Nintrefer), s.Nintegral })
                 .ToListAsync();
 
-            var listaNumints = nrosIntegrados.Where(mapa => mapa.Nint.HasValue).Select(mapa => (int)mapa.Nint!.Value).ToList();
+            var listaNumints = nrosIntegrados.Where(mapa => mapa.Nint.HasValue).Select(mapa => Convert.ToInt32(mapa.Nintegral)).ToList();
 
             var datosCabecera = await db.Movcomproc
                 .AsNoTracking()
