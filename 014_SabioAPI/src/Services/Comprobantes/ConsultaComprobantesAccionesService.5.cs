@@ -326,7 +326,7 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
                 x => new { x.Codigo, x.FechaDesde },
                 d => new { d.Codigo, d.FechaDesde },
                 (_, d) => new { d.Codigo, d.Unibul })
-            .ToDictionaryAsync(x => x.Codigo, x => x.Unibul ?? 1m);
+            .ToDictionaryAsync(x => x.Codigo.Trim(), x => x.Unibul ?? 1m, StringComparer.OrdinalIgnoreCase);
 
         foreach (var linea in lineas)
         {
