@@ -60,8 +60,8 @@ public partial class ConsultaComprobantesService : IConsultaComprobantesService
             }
         }
 
-        // Only items from the non-accounting table are queried, but the loop below matches every
-        // non-accounting item by Asient against the fetched rows.
+        // Only items from the non-accounting table are queried, and the loop below matches only
+        // those items by Asient against the fetched rows.
         var asientosNoCon = items
             .Where(i => !i.EsContable && i.Tabla.Equals(TablaNoContables, StringComparison.OrdinalIgnoreCase) && i.Asient > 0)
             .Select(i => i.Asient)
@@ -76,7 +76,7 @@ public partial class ConsultaComprobantesService : IConsultaComprobantesService
             .Select(m => new { m.Numint, m.Texto1, m.Nrodes, m.Deposi, m.Vended, m.Neto1, m.Neto2, m.Nograb, m.Descue })
             .ToListAsync();
 
-        foreach (var item in items.Where(i => !i.EsContable))
+        foreach (var item in items.Where(i => !i.EsContable && i.Tabla.Equals(TablaNoContables, StringComparison.OrdinalIgnoreCase)))
         {
             var row = filasNoCon.FirstOrDefault(x => x.Numint == item.Asient);
             if (row is null)
