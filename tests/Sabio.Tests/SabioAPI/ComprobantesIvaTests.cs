@@ -79,4 +79,16 @@ public class ComprobantesIvaTests
         Assert.Equal(12m, repartido.ImpintUnitario[1]);
         Assert.Equal(18m, repartido.ImpintUnitario[2]);
     }
+
+    [Fact]
+    public void Impuesto_interno_como_porcentaje_del_precio_grabado_con_iva_incluido()
+    {
+        // Precios de 60.5 y 121 con IVA incluido y 10 % de impuesto interno: 6.05 + 12.1 = 18.15, el total.
+        var lectura = LecturaVentaGrabadaHelper.Armar(Cabecera(168.15m, 31.5m, impint: 18.15m),
+            [Renglon(1, 1, 60.5m, impint: 10m), Renglon(2, 1, 121m, impint: 10m)], discriminaIva: false);
+
+        Assert.True(lectura.PrecioConIvaGrabado);
+        Assert.True(lectura.ImpintEsPorcentaje);
+        Assert.Equal(12.1m, lectura.ImpintUnitario[2]);
+    }
 }

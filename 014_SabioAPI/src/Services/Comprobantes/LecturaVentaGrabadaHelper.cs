@@ -72,7 +72,7 @@ internal static class LecturaVentaGrabadaHelper
         var impintEmbebido = !discriminaIva && !precioPantallaConIva;
 
         //Obtenemos el impuesto interno unitario de cada renglón
-        var (unitario, esPorc) = ImpintPorRenglon(cab, renglones, precioPantallaConIva || impintEmbebido);
+        var (unitario, esPorc) = ImpintPorRenglon(cab, renglones, impintEmbebido);
 
         //Armamos la lectura y la retornamos
         return new Lectura(
