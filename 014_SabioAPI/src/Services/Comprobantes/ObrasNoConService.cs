@@ -182,9 +182,9 @@ public sealed class ObrasNoConService : ServiceErrorBase, IObrasNoConService
         var asientosConSaldo = await movimientosObra
             .Join(movimientosContables, mo => mo.Nummov, m => m.Numint, (mo, m) => new { mo, m })
             .Where(x => x.mo.Numobr == nroObra && x.m.Compro == codOcc && x.m.Fecanu == null)
-            .Select(x => new { x.m.Numint, x.m.Nrocom })
+            .Select(x => new { x.m.Asient, x.m.Nrocom })
             .ToListAsync();
-        List<int> asientos = asientosConSaldo.Select(o => o.Numint).ToList();
+        List<int> asientos = asientosConSaldo.Where(o => o.Asient != null).Select(o => o.Asient!.Value).ToList();
 
         var facturas = await FacturasAplicadasALaObraAsync(db, asientos, codOcc, cantidadPorArticulo.Keys.ToList());
 
