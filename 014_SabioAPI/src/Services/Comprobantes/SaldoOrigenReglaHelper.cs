@@ -52,7 +52,6 @@ public static class SaldoOrigenReglaHelper
             // Lines that point back at their own voucher are not counted as consumption.
             var porMov = await db.Detmovcontables.AsNoTracking()
                 .Where(d => ids.Contains(d.Ctrasi) && d.Ctrasi != d.Asient
-                    && d.Ctrreg != d.Reglon
                     && d.Descpr == descpr)
                 .GroupBy(d => new { d.Ctrasi, d.Ctrreg })
                 .Select(g => new { g.Key.Ctrasi, g.Key.Ctrreg, Cant = g.Sum(x => x.Cantid) })
