@@ -385,6 +385,7 @@ SabioDbContext.SabioDbContext db, IPkSequenceService pkSequence, SerialesContext
         {
             string cod = codart!.Trim();
             List<(int Nroser, decimal Cant, bool EsLote)> resultado = [];
+            HashSet<string> altas = [];
 
             // Existing serials are loaded in a single query before the loop, so an id that was
             // deleted in the meantime is reported as no longer existing.
@@ -441,6 +442,11 @@ SabioDbContext.SabioDbContext db, IPkSequenceService pkSequence, SerialesContext
                     throw new InvalidOperationException($"El número de serie {normal} es demasiado largo (máximo 100 caracteres).");
                 }
 
+                if (altas.Contains(normal))
+                {
+                    throw new InvalidOperationException($"El número de serie {normal} está dos veces en {cod}.");
+                }
+
                 // Serial text is compared after normalisation, so stored serials are expected to
                 // be in the same normalised form.
                 var yaExistente = await db.Seriales.AsNoTracking().Where(s => s.Serial == normal)
@@ -469,6 +475,7 @@ SabioDbContext.SabioDbContext db, IPkSequenceService pkSequence, SerialesContext
                     Gtavta = art.Gtavta,
                     Eslote = false,
                 });
+                altas.Add(normal);
                 resultado.Add((numintAlta, 1m, false));
             }
 
