@@ -74,25 +74,27 @@ public static class ConfigJson
     internal static void SetByPath(JObject root, string path, JToken value)
     {
         var tramos = path.Split(':', StringSplitOptions.RemoveEmptyEntries);
-        var actual = root;
+        JContainer actual = root;
         for (var i = 0; i < tramos.Length - 1; i++)
         {
-            // Any step that is not an object, including an array or a scalar, is replaced by a new
-            // empty object, and what was there is lost.
-            if (actual[tramos[i]] is JObject hijo)
+            // Any step that is neither an object nor an array, such as a scalar, is replaced by a
+            // new empty object, and what was there is lost.
+            object clave = actual is JArray && int.TryParse(tramos[i], out var indice) ? indice : tramos[i];
+            if (actual[clave] is JContainer hijo)
             {
                 actual = hijo;
             }
             else
             {
                 var nuevo = new JObject();
-                actual[tramos[i]] = nuevo;
+                actual[clave] = nuevo;
                 actual = nuevo;
             }
         }
 
         // An empty path leaves tramos empty, and tramos[^1] then throws.
-        actual[tramos[^1]] = value;
+        object ultima = actual is JArray && int.TryParse(tramos[^1], out var ultimoIndice) ? ultimoIndice : tramos[^1];
+        actual[ultima] = value;
     }
     private static Dictionary<string, Type> BuildRootTypeMap(string rootPath, Type type)
     {
