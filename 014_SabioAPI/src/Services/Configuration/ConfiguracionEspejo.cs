@@ -161,6 +161,7 @@ public static class ConfiguracionEspejo
             switch (dondeVoy)
             {
                 case JObject dictado:
+                    pedazos[i] = dictado.Property(pedazos[i], StringComparison.OrdinalIgnoreCase)?.Name ?? pedazos[i];
                     if (esLaUltima)
                     {
                         dictado[pedazos[i]] = valor;
