@@ -81,4 +81,15 @@ public class ConfiguracionCapasTests : IDisposable
             Environment.SetEnvironmentVariable(ConfiguracionViva.VariableApagado, antes);
         }
     }
+
+    [Fact]
+    public void La_base_viva_no_queda_abierta_a_los_demas_usuarios()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        Escribir("appsettings.json", """{ "Settings": { "Llave": "k" } }""");
+
+        Armar(conViva: true);
+        UnixFileMode modo = File.GetUnixFileMode(Path.Combine(_carpeta, ConfiguracionViva.Archivo));
+        Assert.Equal(UnixFileMode.None, modo & (UnixFileMode.OtherRead | UnixFileMode.OtherWrite));
+    }
 }

@@ -419,21 +419,20 @@ public sealed class ConfiguracionViva
 
     // --- lo privado ---
 
-    // Fuera de Windows, el archivo y sus -wal/-shm quedan de lectura y escritura para todos.
+    // Fuera de Windows, el archivo y sus -wal/-shm quedan de lectura y escritura para el usuario y su grupo.
     private void DarPermisos()
     {
         if (OperatingSystem.IsWindows()) return;
 
         const UnixFileMode todos = UnixFileMode.UserRead | UnixFileMode.UserWrite
-                                 | UnixFileMode.GroupRead | UnixFileMode.GroupWrite
-                                 | UnixFileMode.OtherRead | UnixFileMode.OtherWrite;
+                                 | UnixFileMode.GroupRead | UnixFileMode.GroupWrite;
         foreach (string ruta in new[] { _ruta, _ruta + "-wal", _ruta + "-shm" })
         {
             try
             {
-                // Sets the mode only when bits are missing, so a run that can't change modes has
-                // nothing to fail on when they are already right.
-                if (File.Exists(ruta) && (File.GetUnixFileMode(ruta) & todos) != todos)
+                // Sets the mode only when it differs, so a run that can't change modes has
+                // nothing to fail on when it is already right.
+                if (File.Exists(ruta) && File.GetUnixFileMode(ruta) != todos)
                     File.SetUnixFileMode(ruta, todos);
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
