@@ -106,10 +106,6 @@ public sealed class ConfiguracionVivaProvider : ConfigurationProvider, IDisposab
                 // the stored version describe the same state.
                 _version = base_.Version();
                 Data = Datos(base_, _version);
-                // The ??= ensures repeated calls to Load never register a second file watcher or
-                // start a second timer.
-                _aviso ??= ChangeToken.OnChange(_archivos.GetReloadToken, AlGuardarseUnArchivo);
-                _reloj ??= new Timer(_ => Revisar(), null, CadaCuanto, CadaCuanto);
                 _fallando = false;
             }
             catch (Exception ex)
@@ -117,7 +113,15 @@ public sealed class ConfiguracionVivaProvider : ConfigurationProvider, IDisposab
                 // On failure the data is emptied so that a partial or stale read never overrides
                 // the earlier providers.
                 Data = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                _version = -1;
                 Avisar(ex);
+            }
+            finally
+            {
+                // The ??= ensures repeated calls to Load never register a second file watcher or
+                // start a second timer.
+                _aviso ??= ChangeToken.OnChange(_archivos.GetReloadToken, AlGuardarseUnArchivo);
+                _reloj ??= new Timer(_ => Revisar(), null, CadaCuanto, CadaCuanto);
             }
         }
     }
@@ -204,6 +208,18 @@ public sealed class ConfiguracionVivaProvider : ConfigurationProvider, IDisposab
     /// <summary>Mira la versión de la base y, si cambió, recarga los datos y avisa a los consumidores.</summary>
     private void Revisar()
     {
+        if (Interlocked.Read(ref _version) < 0)
+        {
+            // One retry at a time: a tick that finds one still running (Load may wait a minute
+            // for the file lock) leaves it be instead of queueing behind it.
+            if (!Monitor.TryEnter(_candado))
+                return;
+            try { Load(); }
+            finally { Monitor.Exit(_candado); }
+            if (Interlocked.Read(ref _version) >= 0)
+                OnReload();
+            return;
+        }
         bool recargar = false;
         lock (_candado)
         {
