@@ -1,5 +1,6 @@
 using System;
 using System.Data.Common;
+using System.Text;
 using Microsoft.Extensions.Options;
 using Npgsql;
 using SabioAPI.Configuration;
@@ -56,9 +57,13 @@ public class ConnectionPoolConfigurationService : IConnectionPoolConfiguration
         string server,
         int port)
     {
-        // Values are inserted unescaped, so a password containing ';' or '=' changes the meaning
-        // of the string.
-        return $"User={user};Password={pass};Database={database};DataSource={server};Port={port};" +
+        // User-supplied values are quoted by the builder so ';' or '=' keep their literal meaning.
+        var sb = new StringBuilder();
+        DbConnectionStringBuilder.AppendKeyValuePair(sb, "User", user);
+        DbConnectionStringBuilder.AppendKeyValuePair(sb, "Password", pass);
+        DbConnectionStringBuilder.AppendKeyValuePair(sb, "Database", database);
+        DbConnectionStringBuilder.AppendKeyValuePair(sb, "DataSource", server);
+        return sb + $";Port={port};" +
                $"Charset={_o.Charset};" +
                $"Pooling={_o.Pooling.ToString().ToLowerInvariant()};" +
                $"MinPoolSize={_o.MinPoolSize};" +
