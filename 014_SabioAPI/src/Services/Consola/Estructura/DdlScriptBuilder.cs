@@ -247,7 +247,9 @@ public static class DdlScriptBuilder
     {
         var sb = new StringBuilder();
         sb.Append("SET TERM ^ ;").Append(Nl);
-        sb.Append("CREATE OR ALTER TRIGGER ").Append(t.Name).Append(" FOR ").Append(t.Table).Append(Nl);
+        sb.Append("CREATE OR ALTER TRIGGER ").Append(t.Name);
+        if (!string.IsNullOrWhiteSpace(t.Table)) sb.Append(" FOR ").Append(t.Table);
+        sb.Append(Nl);
         // Trigger activity comes before the moment, then POSITION, matching the header order of
         // the statement.
         sb.Append(t.Inactive ? "INACTIVE " : "ACTIVE ");
