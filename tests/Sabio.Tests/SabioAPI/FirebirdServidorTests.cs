@@ -11,6 +11,8 @@ using SabioAPI.Interfaces;
 using SabioAPI.Services;
 using SabioAPI.Services.Consola;
 using SabioAPI.Services.Consola.Catalog;
+using SabioAPI.Services.Consola.Estructura;
+using SabioAPI.Services.Consola.Estructura.Modelo;
 using SabioAPI.Services.Consola.Executors;
 using SabioAPI.Services.Esquema;
 
@@ -128,5 +130,22 @@ public class FirebirdServidorTests
         var leidos = JsonSerializer.Deserialize<EstructuraAplicarRequestDTO>(escritos, new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
         Assert.Equal(EstructuraCategoria.Generador, leidos.Items[0].Categoria);
         Assert.Equal(EstructuraAccion.Modificar, leidos.Items[0].Accion);
+    }
+
+    [Fact]
+    public void Analizar_repone_la_foranea_igual_que_borra_el_cambio_de_clave_primaria()
+    {
+        // B's foreign key to A is the same in both schemas; A's primary key changes, and its script drops it.
+        DbSchemaModel Esquema(params string[] pk) => new()
+        {
+            Tables = [new("A"), new("B")],
+            PrimaryKeys = [.. pk.Select((c, i) => new PkColumnaInfo("A", c, "PK_A", i + 1))],
+            ForeignKeys = [new("B", "FK_B_A")],
+            ForeignKeyColumns = [new("B", "FK_B_A", "COD", "A", "COD", 1)],
+        };
+        var items = SchemaDiffEngine.Comparar(Esquema("ID"), Esquema("ID", "SUC"), CancellationToken.None)
+            .Select(e => e.Item).OfType<EstructuraDiffItemDTO>().ToList();
+        Assert.Contains(items, i => i.Categoria == EstructuraCategoria.PrimaryKey && i.Script.Contains("DROP CONSTRAINT FK_B_A"));
+        Assert.Contains(items, i => i.Categoria == EstructuraCategoria.ForeignKey && i.Accion == EstructuraAccion.Crear && i.Objeto == "FK_B_A");
     }
 }

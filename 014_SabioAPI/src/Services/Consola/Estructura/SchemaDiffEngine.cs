@@ -183,6 +183,12 @@ public static partial class SchemaDiffEngine
                         ? $"ALTER TABLE {fk.Table} ADD CONSTRAINT {fk.ConstraintName} FOREIGN KEY {oriFk} USING INDEX {fk.ConstraintName}_IX;\r\n"
                         : DdlScriptBuilder.CrearForeignKey(fk.Table, fk.ConstraintName, oriFk));
             }
+            else if (string.Equals(fk.ConstraintName, matchName, StringComparison.OrdinalIgnoreCase) && ReferidaCambiaDePk(ori, des, oriFk))
+            {
+                // Si coincide pero la tabla referida cambia de PK, ese cambio la borra y se vuelve a crear (con otro nombre la repone FksPropiasQueReferencian)
+                yield return Diferencia(EstructuraCategoria.ForeignKey, fk.ConstraintName, EstructuraAccion.Crear, $"Clave foránea de {fk.Table} que sacó el cambio de clave primaria de la tabla referida",
+                    DdlScriptBuilder.CrearForeignKey(fk.Table, fk.ConstraintName, oriFk + Reglas(fk)));
+            }
             else if (fk.ConstraintName != matchName && !fk.ConstraintName.StartsWith("INTE", StringComparison.OrdinalIgnoreCase))
             {
                 // Si encuentra una foránea que coincide en columna, pero no tiene el mismo nombre
