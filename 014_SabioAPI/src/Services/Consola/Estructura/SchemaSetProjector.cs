@@ -41,7 +41,7 @@ namespace SabioAPI.Services.Consola.Estructura
                     S(r, "NUMERIC_PRECISION"),
                     S(r, "NUMERIC_SCALE"),
                     I(r, "COLUMN_SIZE"),
-                    S(r, "COLUMN_DEFAULT").ToUpperInvariant(),
+                    S(r, "COLUMN_DEFAULT"),
                     B(r, "IS_NULLABLE"),
                     I(r, "ORDINAL_POSITION")))
                     .ToList(),
