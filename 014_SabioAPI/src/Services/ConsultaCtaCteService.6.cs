@@ -66,7 +66,7 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
         {
             ReporteTabularBuilder.TextoFiltros(filtros.FiltrosAplicados),
             "Fecha: " + DateTime.Today.ToString("d", cultura),
-            "Total: " + consulta.Saldos.Count.ToString(cultura),
+            "Total: " + saldos.Count.ToString(cultura),
         };
 
         return await aegp.RenderizarTabularAsync(dt, columnas,
