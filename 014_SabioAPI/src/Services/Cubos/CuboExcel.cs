@@ -359,7 +359,7 @@ internal static class CuboExcel
         public uint Etiqueta(uint sangria, bool negrita) => Registrar(
             fuente: negrita ? 1u : 0u,
             relleno: negrita ? 3u : 0u,
-            alineacion: new Alignment { Indent = sangria });
+            alineacion: new Alignment { Horizontal = HorizontalAlignmentValues.Left, Indent = sangria });
 
         public uint Numero(string formato, Tono tono, bool negrita)
         {
