@@ -93,7 +93,7 @@ where fecha>=?F1 and fecha<=?F2
                 Sql = @"select
 mc.fecha,mc.nrocom,mc.compro,mc.titula as cliente,v.nombre as vendedor,
        l.nombre as localidad, z.nombre as zona, suc.nombre as sucursal,
-       (iif(c.signo='-',-1,1)*(mc.iva1+mc.iva2)) as iva, (iif(c.signo='-',-1,1)*(mc.neto1+ mc.neto2+mc.nograb)) as neto, (iif(c.signo='-',-1,1)* mc.total) as total, cast(1 as FLOAT ) as tickets
+       (iif(c.signo='-',-1,1)*(mc.iva1+mc.iva2)) as iva, (iif(c.signo='-',-1,1)*(mc.neto1+ mc.neto2+mc.nograb)) as neto, (iif(c.signo='-',-1,1)* mc.total) as total, cast(iif(c.signo='-',-1,1) as FLOAT ) as tickets
 from movcontables mc
     inner join asientos a on mc.asient=a.numero
     inner join depositos dep on a.asidep=dep.numero
