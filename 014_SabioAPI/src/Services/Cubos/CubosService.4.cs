@@ -264,7 +264,7 @@ public sealed partial class CubosService : ServiceErrorBase, ICubosService
 					? -1                                                                           // sin filas (grafico serie: lo fija el motor)
 					: t.Nivel is >= -1 and < 0 ? nivelesFilas - 1                                   // -1 (los demas niveles): el ultimo
 					: nivelesFilas == 1 ? 0                                                         // solo hay nivel 0: significa ese nivel
-					: Math.Clamp(t.Nivel <= 0 ? nivelesFilas + t.Nivel : t.Nivel, 0, nivelesFilas - 2),
+					: Math.Clamp(t.Nivel < 0 ? nivelesFilas + t.Nivel : t.Nivel, 0, nivelesFilas - 2),
 			})
 			.OrderBy(t => t.Nivel)
 			.ToList();
