@@ -87,9 +87,17 @@ public sealed partial class CubosService
                 else
                 {
                     // A new number is max plus one, or 1 for an empty table: with designs 3 and 7
-                    // the new one gets 8. It is computed inside the transaction next to the
-                    // insert.
+                    // the new one gets 8. Numbers whose shortcut still exists (kept hidden after
+                    // deleting its design) are skipped. It is computed inside the transaction next
+                    // to the insert.
                     numero = (await db.Detcubos.MaxAsync(d => (int?)d.Numero) ?? 0) + 1;
+                    while (true)
+                    {
+                        var codigoPrevio = CodigoAcceso(numero);
+                        if (!await db.Usecase.AnyAsync(u => u.Codigo == codigoPrevio))
+                            break;
+                        numero++;
+                    }
                     db.Detcubos.Add(new DetcubosModel
                     {
                         Numero = numero,
