@@ -160,10 +160,10 @@ namespace SabioAPI.Services
             }
             catch (Exception ex)
             {
-                // On failure, result stays as the empty DTO built earlier, and that empty DTO is
-                // still cached for 300 seconds below. Later calls will get empty lists until the
-                // cache entry expires.
+                // On failure, the empty DTO built earlier is returned without being cached, so the
+                // next call tries the database again.
                 MyLogger.logger.Error(ex, "Error en ObtenerLookupsABMAsync");
+                return result;
             }
 
             // Cache 5 min: el CacheService usa ServerIP, FAKEALIAS y ConnectionStrings.
