@@ -48,7 +48,7 @@ namespace SabioAPI.Services
 
             if (c.Tipo == 0)
             {
-                var tr = await db.Transportes.AsNoTracking().FirstOrDefaultAsync(x => x.Cuenta == c.Numint);
+                var tr = await db.Transportes.AsNoTracking().FirstOrDefaultAsync(x => x.Cuenta == c.Transp);
                 if (tr != null)
                     dto.TRANSP_NOMBRE = tr.Nombre ?? "";
             }
