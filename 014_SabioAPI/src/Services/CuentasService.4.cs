@@ -81,6 +81,9 @@ namespace SabioAPI.Services
                 db.Cuentas.Add(model);
                 await db.SaveChangesAsync();
 
+                // Invalidar cache de clientes porque agregaron uno
+                await InvalidarCacheCuentasAsync(alias);
+
                 return response;
             }
             catch (Exception ex)
@@ -139,6 +142,9 @@ namespace SabioAPI.Services
                 entity.Permiso = 29;
 
                 await db.SaveChangesAsync();
+
+                // Invalidar cache de clientes porque modificaron uno
+                await InvalidarCacheCuentasAsync(alias);
 
                 return response;
             }
