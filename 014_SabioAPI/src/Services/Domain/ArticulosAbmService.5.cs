@@ -35,7 +35,7 @@ namespace SabioAPI.Services.Domain
             // link row is deleted, never the supplier.
             db.Articulos_X_Proveedor.RemoveRange(
                 anteriores.Where(a => !clavesNuevas.Contains((a.Provee, a.Proces))));
-            foreach (ArticuloABMProveedorEdicionDTO n in nuevos.Where(n => n.Provee > 0))
+            foreach (ArticuloABMProveedorEdicionDTO n in nuevos.Where(n => n.Provee > 0).GroupBy(n => (n.Provee, n.Proces == 0 ? (short)1 : n.Proces)).Select(g => g.Last()))
             {
                 // Must match the normalization at line 30, or the lookup below misses and a
                 // duplicate link is added.
@@ -101,7 +101,7 @@ namespace SabioAPI.Services.Domain
             // instead of replacing it.
             HashSet<int> modelosNuevos = nuevas.Select(n => n.Modelo).ToHashSet();
             db.Articulos_Aplicaciones.RemoveRange(anteriores.Where(a => !modelosNuevos.Contains(a.Modelo)));
-            foreach (ArticuloABMAplicacionEdicionDTO n in nuevas)
+            foreach (ArticuloABMAplicacionEdicionDTO n in nuevas.GroupBy(n => n.Modelo).Select(g => g.Last()))
             {
                 Articulos_AplicacionesModel? ex = anteriores.FirstOrDefault(a => a.Modelo == n.Modelo);
                 if (ex == null)
