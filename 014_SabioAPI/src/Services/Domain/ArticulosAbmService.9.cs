@@ -75,7 +75,7 @@ namespace SabioAPI.Services.Domain
 
                 var atributosTipoPro = await db.Tipos_Atributos
                     .AsNoTracking()
-                    .Where(t => t.Codigo == tippro)
+                    .Where(t => t.Codigo == tippro && t.Codigo_Atri != -1)
                     .Select(t => t.Codigo_Atri)
                     .ToListAsync();
 
