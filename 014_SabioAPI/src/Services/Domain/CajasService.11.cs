@@ -78,8 +78,6 @@ namespace SabioAPI.Services.Domain
 
             // ========== órdenes de cobro (recibos de caja) ==========
             var ocQ = (from oc in db.Oc.AsNoTracking()
-                       join cc in db.Ctacaja.AsNoTracking() on oc.Caja equals cc.Caja
-                       join cp in db.Plancuentas.AsNoTracking() on cc.Ctacaj equals cp.Cuenta
                        where oc.Movi != "n"
                              && movsPermitidos.Contains(oc.Mov)
                              && oc.Fecha > desde
@@ -88,14 +86,17 @@ namespace SabioAPI.Services.Domain
                            // Cliente is the first matching emDescri for this Nro, or null if none
                            // matches.
                            oc.Nro, oc.Usuario, oc.Cumpli, oc.Caja, oc.Fecha, oc.Movi, oc.MonedaCp, oc.Mov,
-                           CtaCaja = cp.Descri,
+                           CtaCaja = (from cc in db.Ctacaja
+                                      join cp in db.Plancuentas on cc.Ctacaj equals cp.Cuenta
+                                      where cc.Caja == oc.Caja
+                                      select cp.Descri).FirstOrDefault(),
                            CamCp = oc.CamCp,
                            Cliente = db.Vw_Tesoreria_MovGenerales.Where(c => c.opNro == oc.Nro && c.opOc == "c").Select(x => x.emDescri).FirstOrDefault()
                        }).ToList();
 
             // filtro estricto de fecha fin (si hay turno con CierreFec) + descarte fantasmas
             var ocRows = ocQ
-                .Where(o => string.IsNullOrWhiteSpace(o.Caja) == false)
+                .Where(o => o.Caja != null)
                 .Where(o => hastaEstricto == null || o.Fecha <= hastaEstricto.Value);
 
             // ========== notas de crédito ==========
