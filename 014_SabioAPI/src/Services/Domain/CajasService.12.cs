@@ -128,7 +128,7 @@ namespace SabioAPI.Services.Domain
                     Resumen = new CajasTurnoResumenDTO
                     {
                         NroActual = r?.Nromov ?? 0,
-                        NroAnterior = (await ExistAsync(db, r?.Nromov ?? 0)) ? r!.Nromov : r?.Nromov ?? 0,
+                        NroAnterior = (await ExistAsync(db, (r?.Nromov ?? 0) - 1)) ? r!.Nromov - 1 : r?.Nromov ?? 0,
                         Fecha = r?.Fecha,
                         Total = totalAnteriorReal,
                         Efectivo = r?.Efectivo ?? 0,
