@@ -89,7 +89,7 @@ public class CajasTests : IClassFixture<CajasTests.Base>
         public Contexto CreateDbContext(string alias) => Base.Nuevo();
     }
 
-    private static CajasService Servicio() => new(
+    private static CajasService Servicio(Func<object?[]?, object?>? permisoCaja = null) => new(
         new HttpContextAccessor
         {
             HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("Alias", "test"), new Claim("UserId", "7") }, "test")) }
@@ -98,7 +98,7 @@ public class CajasTests : IClassFixture<CajasTests.Base>
         ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new()
         {
             ["EsUsuarioSupervisorAsync"] = _ => Task.FromResult(true),
-            ["TienePermisoCajaAsync"] = _ => Task.FromResult(true),
+            ["TienePermisoCajaAsync"] = permisoCaja ?? (_ => Task.FromResult(true)),
             ["TienePermisoAsync"] = _ => Task.FromResult(true),
             ["GetPermisosUsuarioAsync"] = _ => Task.FromResult(new Dictionary<string, bool>()),
         }),
@@ -162,5 +162,34 @@ public class CajasTests : IClassFixture<CajasTests.Base>
 
         Assert.False(r.Success);
         Assert.Contains("sin cerrar", r.Error!.Detail);
+    }
+
+    [Fact]
+    public async Task No_borra_un_asiento_manual_que_tambien_es_de_un_turno_de_otra_caja_sin_permiso()
+    {
+        // Manual entry 90 belongs to turn 10 of desk 1 and to turn 20 of desk 2; the user may only use desk 1.
+        using (var db = Base.Nuevo())
+        {
+            db.Movcajas.Add(new MovcajasModel { Nromov = 20, Nrocaj = 2, Usuari = 7, Fecape = DateTime.Today.AddDays(-1), Feccie = DateTime.Today.AddDays(-1), Arqueo = 0 });
+            db.Asientos.Add(new AsientosModel { Numero = 90, Asinum = 90, Fecha = DateTime.Today, Concep = "AJUSTE", Tipo = 2, Respon = 7, Presup = false });
+            db.Asixcaja.AddRange(new AsixcajaModel { Asient = 90, Nromov = 10 }, new AsixcajaModel { Asient = 90, Nromov = 20 });
+            db.SaveChanges();
+        }
+        try
+        {
+            var r = await Servicio(a => Task.FromResult((short)a![1]! == 1))
+                .EliminarMovimientoAsync(new CajasEliminarMovimientoRequestDTO { Asiento = 90, NroTurno = 10 });
+
+            Assert.False(r.Success);
+            using var db = Base.Nuevo();
+            Assert.True(await db.Asientos.AnyAsync(a => a.Numero == 90));
+        }
+        finally
+        {
+            using var db = Base.Nuevo();
+            await db.Asixcaja.Where(a => a.Asient == 90).ExecuteDeleteAsync();
+            await db.Asientos.Where(a => a.Numero == 90).ExecuteDeleteAsync();
+            await db.Movcajas.Where(m => m.Nromov == 20).ExecuteDeleteAsync();
+        }
     }
 }

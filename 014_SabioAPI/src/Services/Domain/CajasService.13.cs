@@ -73,7 +73,16 @@ namespace SabioAPI.Services.Domain
 
                 // Every drawer the entry touches must pass; one denied drawer blocks the whole
                 // deletion.
-                foreach (short nrocaj in cajasAsiento)
+                var cajasTodas = await db.Asixcaja.AsNoTracking()
+                    .Join(db.Movcajas.AsNoTracking(),
+                          ax => ax.Nromov,
+                          mc => mc.Nromov,
+                          (ax, mc) => new { ax, mc })
+                    .Where(x => x.ax.Asient == request.Asiento)
+                    .Select(x => x.mc.Nrocaj)
+                    .Distinct()
+                    .ToListAsync();
+                foreach (short nrocaj in cajasTodas)
                 {
                     if (!await _sistemaConfigService.TienePermisoCajaAsync(alias, nrocaj))
                     {
