@@ -140,6 +140,9 @@ namespace SabioAPI.Services.Domain
                 // not read again on a retry.
                 return await strategy.ExecuteAsync(async () =>
                 {
+                    // Each attempt starts from a clean context and an empty list of entries.
+                    db.ChangeTracker.Clear();
+                    response.Asientos.Clear();
                     var tx = await db.Database.BeginTransactionAsync();
                     try
                     {
