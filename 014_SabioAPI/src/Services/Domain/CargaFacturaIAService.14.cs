@@ -31,7 +31,7 @@ public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFact
             .GetConfigComprobanteNoContableAsync(alias, comproDestino.Trim())
             .ConfigureAwait(false);
         // Without declared rules there is no source document to match, so nothing is queried.
-        if (string.IsNullOrWhiteSpace(configDestino.ReglasComprobantes))
+        if (configDestino is null || string.IsNullOrWhiteSpace(configDestino.ReglasComprobantes))
         {
             return (reglas, []);
         }
