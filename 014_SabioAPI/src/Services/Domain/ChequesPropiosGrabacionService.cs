@@ -175,14 +175,16 @@ public class ChequesPropiosGrabacionService
                 if (movAnulado is null)
                     return (false, "Error al validar el movimiento del cheque propio.");
 
-                // The movement and the cheque record are both removed in the one SaveChanges
-                // below.
+                // The movement, and the cheque record when it only backed the annulment, are
+                // removed in the one SaveChanges below.
                 db.Movchequespro.Remove(movAnulado);
 
                 var ficha = await db.Chequespro.FirstOrDefaultAsync(
                     c => c.Cheque == dto.Cheque && c.Numero == dto.Numero, ct);
+                var tieneOtrosMovimientos = await db.Movchequespro.AnyAsync(
+                    m => m.Cheque == dto.Cheque && m.Numero == dto.Numero && m.Asient != -1, ct);
                 // A missing cheque record is no error; only the movement is removed in that case.
-                if (ficha is not null)
+                if (ficha is not null && !tieneOtrosMovimientos)
                     db.Chequespro.Remove(ficha);
 
                 await db.SaveChangesAsync(ct);
@@ -363,11 +365,12 @@ public class ChequesPropiosGrabacionService
     private static async Task<short> ObtenerUltimoEstadoAsync(
         SabioDbContext.SabioDbContext db, short chequera, int numero, CancellationToken ct)
     {
-        // On the same date, the annulment movement on entry -1 ranks below any movement with a
-        // positive entry number.
+        // On the same date, the annulment movement on entry -1 ranks above any other movement;
+        // the rest rank by entry number.
         var ultimo = await db.Movchequespro.AsNoTracking()
             .Where(m => m.Cheque == chequera && m.Numero == numero)
             .OrderByDescending(m => m.Fecha)
+            .ThenByDescending(m => m.Asient == -1 && m.Estado == 7)
             .ThenByDescending(m => m.Asient)
             .FirstOrDefaultAsync(ct);
 
