@@ -60,8 +60,8 @@ namespace SabioAPI.Services.Domain
                     AddError($"El comprobante {codigoComprobante} requiere comprobante original antes de grabar");
                     return response;
                 }
-                // Any error found here is only recorded and does not stop the method. The lookup
-                // of subjects on the original document below still runs.
+                // Any error found here is recorded and ends the save after the lookup of subjects
+                // on the original document below.
                 await ValidarComprobanteOriginalAsync(config, request.Comprobante.ComprobanteOriginal);
 
                 // Validar que todos los sujetos del comprobante original sean válidos
@@ -71,6 +71,10 @@ namespace SabioAPI.Services.Domain
                 if (sujetosOriginales.Count == 0)
                 {
                     AddError($"No se encontraron sujetos en el comprobante original: {request.Comprobante.ComprobanteOriginal}");
+                    return response;
+                }
+                if (_erroresValidacion.Count > 0)
+                {
                     return response;
                 }
             }
@@ -87,6 +91,7 @@ namespace SabioAPI.Services.Domain
             }
 
             var lineasReq = request.Comprobante.Lineas ?? new List<GrabarNoConLineaDTO>();
+            var guardadoConfirmado = false;
 
             try
             {
@@ -249,6 +254,7 @@ namespace SabioAPI.Services.Domain
                     // This is the only SaveChanges in this method, and everything tracked by the
                     // context is committed here at once.
                     dbContext.SaveChanges();
+                    guardadoConfirmado = true;
 
                     // The printable copy is generated after the commit. If it fails, a warning is
                     // logged and the save still counts as successful.
@@ -327,10 +333,17 @@ namespace SabioAPI.Services.Domain
                     }
                 }
                 
-                // This message is also added when the exception happens after SaveChanges, for
-                // example while reloading predefined data or in the second FacturaParagSave. In
-                // those cases the document is already committed.
-                AddError("Nada se guardó ni afectó la Base de datos de Sabio");
+                // This message is only added when the exception happens before SaveChanges. After
+                // it, for example while reloading predefined data or in the second
+                // FacturaParagSave, the document is already committed.
+                if (!guardadoConfirmado)
+                {
+                    AddError("Nada se guardó ni afectó la Base de datos de Sabio");
+                }
+                else
+                {
+                    AddError("El comprobante se guardó en la Base de datos de Sabio, pero ocurrió un error posterior");
+                }
                 return response;
             }
         }
