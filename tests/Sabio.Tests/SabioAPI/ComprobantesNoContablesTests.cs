@@ -4,11 +4,13 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
+using Npgsql;
 using QuataTia.DTOs.CobrosPagos;
 using QuataTia.DTOs.Configuration;
 using SabioAPI.Interfaces;
 using SabioAPI.Services;
 using SabioAPI.Services.Comprobantes;
+using SabioAPI.Services.Esquema;
 using SabioDbContext;
 using QuataTia.DTOs.ComprobantesNoCon;
 using SabioAPI.Services.Domain;
@@ -134,5 +136,68 @@ public class ComprobantesNoContablesTests
         Assert.Single(reabierto.LineasArticulos);
         Assert.Equal([($"{grabado.Numint}_1_a.png", "AQID"), ($"{grabado.Numint}_2_b.jpg", "BAUG")],
             reabierto.Imagenes.Select(i => (i.NombreArchivo, i.Base64)));
+    }
+
+    // Un pedido cuyo renglón trae su vínculo de origen (detconxnoconxart, ORICON 0, como lo graba el alta desde una factura)
+    // no está aplicado: se sigue pudiendo modificar.
+    [Fact]
+    public async Task El_pedido_con_vinculo_de_origen_se_puede_modificar()
+    {
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+        var fabrica = await AutoasientoOrdenConciliacionTests.BaseAsync("sabio_test_nocon_modifica", @"SET session_replication_role = replica;
+            INSERT INTO monedas (numero, nombre, codigo, simbol, esdivisa) VALUES (1, 'Pesos', 'PES', '$', 0);
+            INSERT INTO depositos (numero, nombre, numsuc, deposi) VALUES (1, 'Central', 1, 1);
+            INSERT INTO ubicaciones_art (numero, nombre, codigo, deposi) VALUES (1, 'General', 'GEN', 1);
+            INSERT INTO centros_costo (numero, nombre, unineg, cuenta) VALUES (1, 'General', 1, 1);
+            INSERT INTO estadosnocon (numero, nombre) VALUES (0, 'Pendiente'), (1, 'Validado');
+            INSERT INTO listaprecios (numero, descri, factor) VALUES (1, 'Lista 1', 1);
+            INSERT INTO forpagos (numero, nombre) VALUES (1, 'Contado');
+            INSERT INTO vendedores (numero, nombre, permiso) VALUES (1, 'Vendedor Uno', 0);
+            INSERT INTO usuarios (numero, login, nombre, esroot, deposi, habili) VALUES (1, 'admin', 'Administrador', 1, 1, 0);
+            INSERT INTO cuentas (numint, tipo, numero, nombre, cuit, regiva, vended, permiso, habili, activo) VALUES (1, 1, 100, 'Cliente Uno', '20123456786', 1, 1, 0, 0, CURRENT_DATE);
+            INSERT INTO comprobantes (codigo, descri, tipo, afesal, signo, afestk, sigstk, etique, titulo, libiva, deducc, tipcue, detall, aplica, forpag, tipnum, tabla, cprstk, sigcpr, presup)
+                VALUES ('PED', 'Pedido', 6, 0, '+', 0, '+', 'PED', 'PEDIDO', 3, 0, 1, 1, 1, 1, 2, 'MOVNOCONTABLES', 1, '+', 1);
+            INSERT INTO talonarios (numero, nombre, boca, unineg, estilo, tipimp, nrorep, copias, diacai, concae, escaea, eslocal, eliimp, imprim, nopcop, pregun, pregu_rep, vispre)
+                VALUES (1, 'Tal PED', 1, 1, 1, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0);
+            INSERT INTO comproxtal (compro, talona, letra) VALUES ('PED', 1, 'X');
+            CREATE SEQUENCE gen_tal1;
+            INSERT INTO articulos (codigo, descri, subrub, tippro, modelo, perfil, unidad, tipmov, moneda, presen, iva, cosrep, prelis, ubicac, artenproces)
+                VALUES ('A1', 'Tornillo', 1, 1, 1, 1, 1, 1, 1, 1, 21, 60, 100, 1, 0);");
+        await using (var cn = new NpgsqlConnection("Host=127.0.0.1;Username=postgres;Password=postgres;Database=sabio_test_nocon_modifica"))
+        {
+            await cn.OpenAsync();
+            await PuestaAlDiaPostgres.AplicarBibliotecaAsync(cn, default);
+        }
+        var http = new HttpContextAccessor
+        {
+            HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("Alias", "emp"), new Claim("UserId", "1"), new Claim("TipoUsuario", "0")], "test")) }
+        };
+        var cache = new CacheService(new MemoryCache(new MemoryCacheOptions()));
+        var sistema = new SistemaConfigService(http, fabrica, cache, new PkSequenceService(), new ConfigurationBuilder().Build());
+        var servicio = new ComprobantesNoContablesService(http, fabrica, sistema, new PreciosService(), ContabilidadAsientosTests.Doble<IStockService>.Con(new()),
+            ContabilidadAsientosTests.Doble<IStockReglasService>.Con(new()), cache, ContabilidadAsientosTests.Doble<ICuentasCorrientesService>.Con(new()),
+            ContabilidadAsientosTests.Doble<ITesoreriaService>.Con(new()), new PkSequenceService(), ContabilidadAsientosTests.Doble<IStockDisponibleSnapshotService>.Con(new()),
+            ContabilidadAsientosTests.Doble<IAvisosPreviosGrabacionService>.Con(new() { ["ControlarLimiteCreditoAsync"] = _ => Task.FromResult(new ResultadoLimiteCredito(null, null, null)) }),
+            ContabilidadAsientosTests.Doble<IObrasNoConService>.Con(new() { ["ControlarAlGrabarAsync"] = _ => Task.FromResult(new ResultadoControlObra(null, null)) }),
+            null!, ContabilidadAsientosTests.Doble<IUseCaseEventLogService>.Con(new()));
+        var request = Pedido(1, "A1");
+        request.CodigoComprobante = "PED"; request.Cabecera.Vended = 1; request.Cabecera.Deposi = 1; request.Cabecera.Forpag = 1; request.Cabecera.Talonario = 1; request.Cabecera.Total = 100;
+        var grabado = await servicio.GrabarNoConAsync(request);
+        Assert.True(grabado.Success, grabado.Error);
+        int renglon;
+        using (var db = fabrica.CreateDbContext("emp"))
+        {
+            renglon = await db.Detmovnoconart.Where(d => d.Numero == grabado.Numint).Select(d => d.Numint).SingleAsync();
+            await db.Database.ExecuteSqlRawAsync($"SET session_replication_role = replica; INSERT INTO detconxnoconxart (asient, reglon, numint, oricon) VALUES (900, 1, {renglon}, 0)");
+        }
+
+        var cambio = Pedido(1, "A1");
+        cambio.CodigoComprobante = "PED"; cambio.Cabecera.Numint = grabado.Numint; cambio.Cabecera.Vended = 1; cambio.Cabecera.Deposi = 1; cambio.Cabecera.Forpag = 1; cambio.Cabecera.Total = 300;
+        cambio.Lineas[0].Numint = renglon; cambio.Lineas[0].Cantid = 3;
+        var modificado = await servicio.GrabarNoConAsync(cambio);
+
+        Assert.Null(modificado.Error);
+        using var leer = fabrica.CreateDbContext("emp");
+        Assert.Equal(3m, await leer.Detmovnoconart.Where(d => d.Numint == renglon).Select(d => d.Cantid).SingleAsync());
     }
 }

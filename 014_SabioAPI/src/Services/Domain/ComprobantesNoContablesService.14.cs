@@ -72,13 +72,13 @@ public partial class ComprobantesNoContablesService
                     lineasReq.Select(l => (l.Codart.Trim(), l.Cantid)).ToList())
                 : new Dictionary<string, List<int>>(StringComparer.OrdinalIgnoreCase);
 
-            // 1b. Detalles que ya figuran en detconxnoconxart: el comprobante se considera aplicado.
+            // 1b. Detalles que ya figuran en detconxnoconxart como aplicación (oricon = 1): el comprobante se considera aplicado.
             var detIds = await ctx.Detmovnoconart.AsNoTracking().Where(d => d.Numero == numint)
                 .Select(d => d.Numint).ToListAsync();
-            // A detail row that already appears in detconxnoconxart blocks the change, even when
-            // the view's Aplica flag is not 1.
+            // A detail row that already appears in detconxnoconxart as an application (Oricon 1)
+            // blocks the change, even when the view's Aplica flag is not 1.
             if (detIds.Count > 0 && await ctx.Detconxnoconxart.AsNoTracking()
-                    .AnyAsync(x => detIds.Contains(x.Numint)))
+                    .AnyAsync(x => detIds.Contains(x.Numint) && (x.Oricon ?? 0) == 1))
             {
                 response.Error = "Este comprobante ya está aplicado. Solo se pueden cambiar datos de cabecera desde la consulta.";
                 return response;
