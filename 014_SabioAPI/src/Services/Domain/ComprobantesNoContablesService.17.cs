@@ -11,6 +11,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http.Headers;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using static SabioAPI.Services.Domain.ComprobantesNoContablesService;
 
@@ -74,10 +75,16 @@ namespace SabioAPI.Services.Domain
                     return new NumeracionNoCon(null, elegido?.Numero ?? 0,
                         $"Este comprobante lleva el número que figura en el papel: completá punto de venta y número.");
 
-                // Left-padding to 12 digits makes "1-25" and "00010000025" the same stored number.
+                // Left-padding makes "1-25" and "000100000025" the same stored number: with a
+                // separator the point of sale and the number are padded on their own, otherwise
+                // all digits are padded to 12.
                 // The first 4 digits are the point of sale and the last 8 are the number, as the
                 // duplicate message splits them.
-                dig = dig.PadLeft(12, '0');
+                string[] grupos = Regex.Matches(cabReq.NrocomManual ?? string.Empty, @"\d+").Select(m => m.Value).ToArray();
+                if (grupos.Length == 2 && grupos[0].Length <= 4 && grupos[1].Length <= 8)
+                    dig = grupos[0].PadLeft(4, '0') + grupos[1].PadLeft(8, '0');
+                else
+                    dig = dig.PadLeft(12, '0');
                 string letraManual = (cabReq.NrocomManual ?? string.Empty).Trim();
                 // A trailing letter typed on the paper number overrides the account's letter.
                 string letraEncabezado = letraManual.Length > 0 && char.IsLetter(letraManual[letraManual.Length - 1])
