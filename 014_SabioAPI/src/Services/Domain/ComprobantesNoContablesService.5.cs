@@ -73,23 +73,22 @@ namespace SabioAPI.Services.Domain
         {
             // Buscar TMP vínculo activo (NroMov=-1, Detalle=1) para este código
             const string tmpVinculoSql =
-                "SELECT NroCuenta, Tipo, Fecha, Codigo, Num " +
+                "SELECT NroCuenta AS \"NroCuenta\", Tipo AS \"Tipo\", Fecha AS \"Fecha\", Codigo AS \"Codigo\", Num AS \"Num\" " +
                 "FROM Tablas.ComprobantesTemporales " +
                 "WHERE Codigo = @p0 AND NroMov = -1 AND Detalle = 1";
             // Only the active TMP link row (NroMov = -1, Detalle = 1) is read; its Tipo, NroCuenta
             // and Num seed the final code.
             var tmpRows = await db.Database
-                .SqlQueryRaw<(int NroCuenta, short Tipo, DateTime Fecha, string Codigo, short Num)>(
+                .SqlQueryRaw<TmpVinculoFila>(
                     tmpVinculoSql, codigoTmp)
                 .ToListAsync();
-            // On a value tuple FirstOrDefault yields a default tuple, not null, so emptiness is
-            // checked with Count on the next line.
-            var tmpModel = tmpRows.FirstOrDefault();
+            // Emptiness is checked with Count on the next line.
+            var tmpModel = tmpRows.FirstOrDefault()!;
             if (tmpRows.Count == 0) return null;
 
             // Detectar categoría activa del comprobante para tomar la letra del código
             const string catSql =
-                "SELECT c.Catego FROM Cuentas.movnocon c " +
+                "SELECT c.Catego AS \"Value\" FROM Cuentas.movnocon c " +
                 "JOIN Cuentas.detmovnocon d ON d.Nroasi = c.Nroasi AND d.Movcue = 1 " +
                 "WHERE d.Clavmo = @p0 " +
                 "UNION ALL " +
@@ -121,7 +120,7 @@ namespace SabioAPI.Services.Domain
             const string verificarSql =
                 "SELECT (SELECT COUNT(*) FROM Cuentas.detmovnocon   WHERE Clavmo = @p0) " +
                 "     + (SELECT COUNT(*) FROM Cuentas.detmovnoconlib WHERE Clavmo = @p0) " +
-                "     + (SELECT COUNT(*) FROM Tablas.ComprobantesTemporales WHERE Codigo = @p0)";
+                "     + (SELECT COUNT(*) FROM Tablas.ComprobantesTemporales WHERE Codigo = @p0) AS \"Value\"";
             // The code counts as taken if it appears in either detail table or in the temporary
             // table; any positive total triggers renumbering.
             int ocupado = await db.Database.SqlQueryRaw<int>(verificarSql, codigoDefinitivo).FirstOrDefaultAsync();
@@ -130,7 +129,7 @@ namespace SabioAPI.Services.Domain
                 // COALESCE makes the next number 1 when no rows match, otherwise MAX(Num) + 1
                 // across the three sources.
                 const string maxNumSql =
-                    "SELECT COALESCE(MAX(Num), 0) + 1 FROM " +
+                    "SELECT COALESCE(MAX(Num), 0) + 1 AS \"Value\" FROM " +
                     "(SELECT Num FROM Cuentas.detmovnocon   WHERE Ficha = @p0 AND Clinea = @p1 AND Tipodet = @p2 " +
                     "  UNION ALL " +
                     " SELECT Num FROM Cuentas.detmovnoconlib WHERE Ficha = @p0 AND Clinea = @p1 AND Tipodet = @p2 " +
@@ -146,6 +145,15 @@ namespace SabioAPI.Services.Domain
             }
 
             return codigoDefinitivo;
+        }
+
+        private sealed class TmpVinculoFila
+        {
+            public int NroCuenta { get; set; }
+            public short Tipo { get; set; }
+            public DateTime Fecha { get; set; }
+            public string Codigo { get; set; } = "";
+            public short Num { get; set; }
         }
 
         // ─────────────────────────────────────────────────────────────────
@@ -262,7 +270,7 @@ namespace SabioAPI.Services.Domain
         {
             // The category is looked up first through the movnocon detail row with Movcue = 1.
             const string sqlCat = """
-                SELECT c."Catego"
+                SELECT c."Catego" AS "Value"
                 FROM "Cuentas"."movnocon"    c
                 JOIN "Cuentas"."detmovnocon" d ON d."Nroasi" = c."Nroasi" AND d."Movcue" = 1
                 WHERE d."Clavmo" = @codigo
@@ -275,7 +283,7 @@ namespace SabioAPI.Services.Domain
             if (cat == null)
             {
                 const string sqlCatLib = """
-                    SELECT c."Catego"
+                    SELECT c."Catego" AS "Value"
                     FROM "Cuentas"."movnoconlib"    c
                     JOIN "Cuentas"."detmovnoconlib" d ON d."Nroasi" = c."Nroasi" AND d."Movcue" = 1
                     WHERE d."Clavmo" = @codigo
