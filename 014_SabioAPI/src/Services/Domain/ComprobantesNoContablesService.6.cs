@@ -32,6 +32,7 @@ namespace SabioAPI.Services.Domain
 			bool poliPreciActiva = false,
 			bool retiraXMostrador = false)
 		{
+			config ??= new ConfiguracionDTO();
 			await using var db = CachePorBase.Contexto(alias);
 			await using var tx = await db.Database.BeginTransactionAsync();
 
@@ -339,19 +340,26 @@ namespace SabioAPI.Services.Domain
 				await tx.CommitAsync();
 
 				// Invalidar caches por cada artículo del pedido (fuera de la transacción)
-				if (limpiarCarrito)
-					_stockDisponibleChequeoService.Avisar(alias, nroCuenta);
-				string deposId = deposito > 0 ? deposito.ToString() : "0";
-				string pfx = CachePorBase.Prefijo(db);
-				// This loops over all cart lines, including zero-quantity ones skipped when
-				// saving, so their stock keys are cleared as well.
-				foreach (var linea in carritoResult.LineasArticulos)
+				try
 				{
-					string codArt = linea.Articulo?.CodigoArticulo;
-					if (string.IsNullOrEmpty(codArt)) continue;
-					await _cacheService.RemoveAsync(StockService.ClaveFisico(pfx, codArt, deposId));
-					await _cacheService.RemoveAsync(ClaveComprometido(pfx, codArt, 0));
-					_stockDisponibleSnapshotService.MarcarArticuloDesactualizado(alias, codArt);
+					if (limpiarCarrito)
+						_stockDisponibleChequeoService.Avisar(alias, nroCuenta);
+					string deposId = deposito > 0 ? deposito.ToString() : "0";
+					string pfx = CachePorBase.Prefijo(db);
+					// This loops over all cart lines, including zero-quantity ones skipped when
+					// saving, so their stock keys are cleared as well.
+					foreach (var linea in carritoResult.LineasArticulos)
+					{
+						string codArt = linea.Articulo?.CodigoArticulo;
+						if (string.IsNullOrEmpty(codArt)) continue;
+						await _cacheService.RemoveAsync(StockService.ClaveFisico(pfx, codArt, deposId));
+						await _cacheService.RemoveAsync(ClaveComprometido(pfx, codArt, 0));
+						_stockDisponibleSnapshotService.MarcarArticuloDesactualizado(alias, codArt);
+					}
+				}
+				catch (Exception exCache)
+				{
+					MyLogger.logger.Error(exCache, "GrabarComprobanteNoContableDesdeCarritoAsync: error al invalidar caches tras grabar comprobante {Numint}, cuenta {NroCuenta}", numint, nroCuenta);
 				}
 
 				return (numint, null);
