@@ -299,7 +299,7 @@ namespace SabioAPI.Services.Domain
             catch (Exception ex)
             {
                 MyLogger.logger.Error(ex, "Error en LimiteCuentaSuperadoAsync");
-                return false;
+                return true;
             }
 
         }
