@@ -454,8 +454,9 @@ public class ConciliacionArcaService : ServiceErrorBase, IConciliacionArcaServic
         string totalTxt = Valor("imp. total", "importe total");
         // If the total parses in neither culture, it stays 0. The row is then reported as a total
         // mismatch unless the Sabio total is within the tolerance of zero.
-        if (!decimal.TryParse(totalTxt, NumberStyles.Number, CulturaAr, out decimal total))
-            decimal.TryParse(totalTxt, NumberStyles.Number, CultureInfo.InvariantCulture, out total);
+        if (!(totalTxt.Contains(',') && decimal.TryParse(totalTxt, NumberStyles.Number, CulturaAr, out decimal total))
+            && !decimal.TryParse(totalTxt, NumberStyles.Number, CultureInfo.InvariantCulture, out total))
+            decimal.TryParse(totalTxt, NumberStyles.Number, CulturaAr, out total);
 
         string denominacion = Valor("denominacion receptor", "denominacion emisor", "denominacion");
         string cuit = SoloDigitos(Valor("nro. doc. receptor", "nro. doc. emisor", "nro. doc"));
