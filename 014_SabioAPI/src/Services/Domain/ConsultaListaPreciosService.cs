@@ -343,7 +343,7 @@ namespace SabioAPI.Services.Domain
                     .FirstOrDefaultAsync() ?? 1m;
 
                 // Oferta vigente del artículo (si aplica, su precio mayorista sobreescribe cosrepFinal)
-                var hoy = DateTime.Today;
+                var hoy = fechaVig;
                 var cosrepOferta = await (
                     from d in db.Detoferta.AsNoTracking()
                     join o in db.Oferta.AsNoTracking() on d.Numofe equals o.Numero
