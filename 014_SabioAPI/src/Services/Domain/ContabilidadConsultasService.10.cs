@@ -174,17 +174,18 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
         // Calcular saldos acumulados según lógica PHP
         for (int i = 0; i < filas.Count; i++)
         {
-            // The first row starts from the helper's saldoAnterior for the start date, not from
-            // the Ctasldos value read earlier.
+            // The first row starts from the same prior balance that is reported for the start
+            // date, not from the Ctasldos value read earlier.
             if (i == 0)
             {
                 // Primer movimiento: sumar al saldoAnterior
-                filas[i].Mov.Saldo = runSaldoAnterioreIvaBononificado(
+                var previo = runSaldoAnterioreIvaBononificado(
                     db,
                     cabeceraData.CajaBanco,
                     cabeceraData.Cuenta,
                     dto.Fchas
-                ).saldoAnterior
+                );
+                filas[i].Mov.Saldo = (cabeceraData.CajaBanco ? previo.saldoAnterior : previo.sumSaldoAnterior)
                     + filas[i].Saldo;
             }
             else
@@ -198,7 +199,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                 else
                 {
                     // Mismo asiento: solo acumular el movimiento actual
-                    filas[i].Mov.Saldo = filas[i].Mov.Saldo + filas[i].Saldo;
+                    filas[i].Mov.Saldo = filas[i-1].Mov.Saldo + filas[i].Saldo;
                 }
             }
 
