@@ -129,6 +129,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                     // committing. The rethrow reaches the outer catch, which logs the error and
                     // turns it into a failed response.
                     await transaction.RollbackAsync();
+                    db.ChangeTracker.Clear();
                     throw;
                 }
             });
@@ -167,10 +168,10 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
             if (erVal is not null) return Fallo(response, erVal);
 
             // La fecha anterior también debe pertenecer a un ejercicio abierto.
-            if (request.Fecha.Date != cabecera.Fecha.Date)
             {
-                var erFechaActual = await ValidarFechaEjercicioAsync(alias, cabecera.Fecha)
-                    ?? await ValidarFechaEjercicioAsync(alias, request.Fecha);
+                var erFechaActual = await ValidarFechaEjercicioAsync(alias, cabecera.Fecha);
+                if (erFechaActual is null && request.Fecha.Date != cabecera.Fecha.Date)
+                    erFechaActual = await ValidarFechaEjercicioAsync(alias, request.Fecha);
                 if (erFechaActual is not null) return Fallo(response, erFechaActual);
             }
 
