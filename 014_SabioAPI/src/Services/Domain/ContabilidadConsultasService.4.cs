@@ -92,7 +92,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                         Oculta = original.Oculta,
                         Deposi = original.Deposi,
                         Asidep = deposiUsuario,
-                        Respon = original.Respon,
+                        Respon = respon,
                         Unineg = original.Unineg,
                         Fecing = DateTime.Now,
                         Presup = original.Presup
