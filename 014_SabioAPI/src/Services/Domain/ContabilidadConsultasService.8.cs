@@ -76,29 +76,33 @@ namespace SabioAPI.Services.Domain
                 // empty year, and the log then shows the error text even though no exception was
                 // thrown.
                 var executeConsulta = vviab.AnyAsync(filtros.CancellationToken);
+                await executeConsulta;
 
-                // Only debit ("D") lines are summed for asset groups 1.1 and 1.2. Credit lines on
-                // those accounts never reduce the balance, so SaldoFinal is total debits. For
-                // example, debits of 500 and 200 with a credit of 300 give 700, not 400.
+                // For asset groups 1.1 and 1.2, debit ("D") lines add to the balance and credit
+                // ("C") lines reduce it, so SaldoFinal is the net balance. For
+                // example, debits of 500 and 200 with a credit of 300 give 400.
                 var executeActivoCorriente = vviab
-                    .Where(v => v.CodigoCuenta.StartsWith("1.1") && v.DetAsientoD == "D")
+                    .Where(v => v.CodigoCuenta.StartsWith("1.1") && (v.DetAsientoD == "D" || v.DetAsientoD == "C"))
                     .GroupBy(v => v.CodigoCuenta)
                     .Select(g => new
                     {
                         Codigo = g.Key,
-                        Saldo = g.Sum(v => v.DetAsientoMonto)
+                        Saldo = g.Sum(v => v.DetAsientoD == "C" ? -v.DetAsientoMonto : v.DetAsientoMonto)
                     })
                     .ToListAsync(filtros.CancellationToken);
 
+                await executeActivoCorriente;
                 var executeActivoNoCorriente = vviab
-                    .Where(v => v.CodigoCuenta.StartsWith("1.2") && v.DetAsientoD == "D")
+                    .Where(v => v.CodigoCuenta.StartsWith("1.2") && (v.DetAsientoD == "D" || v.DetAsientoD == "C"))
                     .GroupBy(v => v.CodigoCuenta)
                     .Select(g => new
                     {
                         Codigo = g.Key,
-                        Saldo = g.Sum(v => v.DetAsientoMonto)
+                        Saldo = g.Sum(v => v.DetAsientoD == "C" ? -v.DetAsientoMonto : v.DetAsientoMonto)
                     })
                     .ToListAsync(filtros.CancellationToken);
+
+                await executeActivoNoCorriente;
 
                 // Liability and equity groups (2.x, 3.1) sum only credit ("C") lines, so debits on
                 // them never lower SaldoFinal.
@@ -112,6 +116,7 @@ namespace SabioAPI.Services.Domain
                     })
                     .ToListAsync(filtros.CancellationToken);
 
+                await executePasivoCorriente;
                 var executePasivoNoCorriente = vviab
                     .Where(v => v.CodigoCuenta.StartsWith("2.2") && v.DetAsientoD == "C")
                     .GroupBy(v => v.CodigoCuenta)
@@ -122,6 +127,7 @@ namespace SabioAPI.Services.Domain
                     })
                     .ToListAsync(filtros.CancellationToken);
 
+                await executePasivoNoCorriente;
                 var executeCapital = vviab
                     .Where(v => v.CodigoCuenta.StartsWith("3.1") && v.DetAsientoD == "C")
                     .GroupBy(v => v.CodigoCuenta)
@@ -131,6 +137,8 @@ namespace SabioAPI.Services.Domain
                         Saldo = g.Sum(v => v.DetAsientoMonto)
                     })
                     .ToListAsync(filtros.CancellationToken);
+
+                await executeCapital;
 
                 // StartsWith("4") also matches codes such as "40" or "4.9". Any account whose code
                 // begins with the character 4 is counted as revenue, and the same holds for "5"
@@ -145,6 +153,7 @@ namespace SabioAPI.Services.Domain
                     })
                     .ToListAsync(filtros.CancellationToken);
 
+                await executeIngresos;
                 var executeGastos = vviab
                     .Where(v => v.CodigoCuenta.StartsWith("5") && v.DetAsientoD == "D")
                     .GroupBy(v => v.CodigoCuenta)
@@ -155,8 +164,8 @@ namespace SabioAPI.Services.Domain
                     })
                     .ToListAsync(filtros.CancellationToken);
 
-                // Every query runs on the same db instance, so all eight are awaited together here
-                // before any result is read. GetResult below is only called on tasks that have
+                // Every query runs on the same db instance, so each is awaited before the next one
+                // starts, and all eight have finished here before any result is read. GetResult below is only called on tasks that have
                 // already completed, so it never blocks.
                 await Task.WhenAll(
                     executeConsulta, executeActivoCorriente, executeActivoNoCorriente, executePasivoCorriente, executePasivoNoCorriente,
@@ -284,6 +293,7 @@ namespace SabioAPI.Services.Domain
                 // As in GetCuentasMayorAsync, false only means the year has no entries, and it
                 // selects the error text in the log entry.
                 var executeConsulta = viab.AnyAsync(filtros.CancellationToken);
+                await executeConsulta;
 
                 // Obtener los documentos que se consolidan, y su ID de sucursal asociado
                 var executeDocumentos = db.ComprobantesModel
