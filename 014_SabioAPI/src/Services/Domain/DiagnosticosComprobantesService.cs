@@ -401,10 +401,16 @@ namespace SabioAPI.Services.Domain
 
             if (Pide("pagos") || Pide("cobros"))
             {
-                // With both payments and collections requested, only payments are checked, because
-                // the type chosen is payments whenever it is requested.
-                await RetencionesAsync(r, alias, comprobantes,
-                    Pide("pagos") ? TipoPagos : TipoCobros, operadorSupervisor, ct);
+                // Payments and collections are each checked when requested.
+                if (Pide("pagos"))
+                {
+                    await RetencionesAsync(r, alias, comprobantes, TipoPagos, operadorSupervisor, ct);
+                }
+
+                if (Pide("cobros"))
+                {
+                    await RetencionesAsync(r, alias, comprobantes, TipoCobros, operadorSupervisor, ct);
+                }
             }
 
             // Sólo importa si hay moneda extranjera.
