@@ -1591,11 +1591,7 @@ public class ImportacionesEjecucionService
         {
             foreach (KeyValuePair<string, string> p in parametros)
             {
-                sql = sql.Replace(
-                    "@" + p.Key,
-                    (p.Value ?? "").Replace("'", "''", StringComparison.Ordinal),
-                    StringComparison.Ordinal
-                );
+                sql = ReemplazarParametro(sql, "@" + p.Key, p.Value ?? "");
             }
         }
 
@@ -1622,6 +1618,35 @@ public class ImportacionesEjecucionService
         );
         sql = sql.Replace("@var_temp", varTemp?.ToString() ?? "", StringComparison.Ordinal);
         return sql;
+    }
+
+    /// <summary>Reemplaza la marca por el valor: dentro de comillas va escapado, fuera de comillas
+    /// va tal cual si es un número y si no, como texto entre comillas.</summary>
+    private static string ReemplazarParametro(string sql, string marca, string valor)
+    {
+        string escapado = valor.Replace("'", "''", StringComparison.Ordinal);
+        bool esNumero = decimal.TryParse(valor, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+        System.Text.StringBuilder sb = new();
+        int desde = 0;
+        int comillas = 0;
+        int i;
+        while ((i = sql.IndexOf(marca, desde, StringComparison.Ordinal)) >= 0)
+        {
+            for (int k = desde; k < i; k++)
+            {
+                if (sql[k] == '\'')
+                {
+                    comillas++;
+                }
+            }
+
+            sb.Append(sql, desde, i - desde);
+            sb.Append(comillas % 2 == 1 || esNumero ? escapado : "'" + escapado + "'");
+            desde = i + marca.Length;
+        }
+
+        sb.Append(sql, desde, sql.Length - desde);
+        return sb.ToString();
     }
 
     private string? TryGetAlias()
