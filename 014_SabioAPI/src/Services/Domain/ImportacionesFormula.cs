@@ -54,7 +54,7 @@ internal static class ImportacionesFormula
     /// </summary>
     public static string Concatenar(string? formula, Func<string, string> texto)
     {
-        var partes = (formula ?? "").Split('&');
+        var partes = Partir(formula ?? "");
         var sb = new StringBuilder();
         foreach (var cruda in partes)
         {
@@ -70,6 +70,25 @@ internal static class ImportacionesFormula
                 sb.Append(texto(parte));
         }
         return sb.ToString();
+    }
+
+    /// <summary>Separa la fórmula por '&amp;', sin cortar dentro de un literal entre comillas.</summary>
+    private static List<string> Partir(string formula)
+    {
+        var partes = new List<string>();
+        var inicio = 0;
+        var enComillas = false;
+        for (var i = 0; i < formula.Length; i++)
+        {
+            if (formula[i] == '"') enComillas = !enComillas;
+            else if (formula[i] == '&' && !enComillas)
+            {
+                partes.Add(formula[inicio..i]);
+                inicio = i + 1;
+            }
+        }
+        partes.Add(formula[inicio..]);
+        return partes;
     }
 
     /// <summary>Recorrido descendente de la expresión: suma y resta; multiplica y divide; paréntesis y términos.</summary>
