@@ -86,10 +86,10 @@ namespace SabioAPI.Services.Domain
                 // missing fields are read into elegidos first. Without that step, a second pass
                 // would forget those choices and suggest the most used value again.
                 g.DatosMolde = new List<ListaPreciosDatoDTO>();
-                // This match uses string ==, which is ordinal and case-sensitive, even though
-                // moldes was built ignoring case. A code stored with different case is treated as
-                // not found.
-                var molde = articulos.FirstOrDefault(a => a.Codigo == g.Molde);
+                // This match ignores case and surrounding spaces, like moldes, so a code stored
+                // with different case or padding is still found.
+                var molde = articulos.FirstOrDefault(a =>
+                    string.Equals(a.Codigo?.Trim(), g.Molde?.Trim(), StringComparison.OrdinalIgnoreCase));
 
                 if (molde is null)
                 {
