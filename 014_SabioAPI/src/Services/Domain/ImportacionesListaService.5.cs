@@ -183,8 +183,8 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
         {
             // Reading is capped at 8000 rows and LargoSubrubro columns per sheet; an empty sheet
             // has no Dimension and yields no rows.
-            var filas = Math.Min(ws.Dimension?.Rows ?? 0, 8000);
-            var columnas = Math.Min(ws.Dimension?.Columns ?? 0, LargoSubrubro);
+            var filas = Math.Min(ws.Dimension?.End.Row ?? 0, 8000);
+            var columnas = Math.Min(ws.Dimension?.End.Column ?? 0, LargoSubrubro);
             var grilla = new List<Celda[]>(filas);
             for (var r = 1; r <= filas; r++)
             {
