@@ -124,12 +124,13 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
         try
         {
             var limpio = nombre.Trim().ToUpperInvariant();
+            var guardado = (limpio.Length <= LargoSubrubro ? limpio : limpio[..LargoSubrubro]).Trim();
             var existentes = await db.Subrubros_Art.AsNoTracking()
                 .Where(s => s.Rubro == nroRubro).ToListAsync(ct);
-            // Names are compared after trimming and ignoring case. A list name that matches an
+            // Names are compared after cutting to the stored length, trimming and ignoring case. A list name that matches an
             // existing subrubro in the same rubro reuses its number instead of adding a duplicate.
             var igual = existentes.FirstOrDefault(s =>
-                string.Equals((s.Nombre ?? "").Trim(), limpio, StringComparison.OrdinalIgnoreCase));
+                string.Equals((s.Nombre ?? "").Trim(), guardado, StringComparison.OrdinalIgnoreCase));
             if (igual != null) return igual.Numero;
             // The new number is the table-wide maximum plus one, not the maximum within the rubro,
             // so numbers stay unique across all rubros. An empty table gives 1. The cast to short
