@@ -90,6 +90,7 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
             // Clearing here is what keeps the result consistent after a retry: a failed attempt
             // rolls back its transaction, so nothing it collected may survive into the next one.
             escritas.Clear(); faltan = 0; yaEstaban = 0; movidas = 0; numeroVersion = null;
+            db.ChangeTracker.Clear();
             await using IDbContextTransaction tx = await db.Database.BeginTransactionAsync(cancellationToken);
             // Se cuentan las filas que ya no están, las que ya tenían el
             // valor y las que se movieron desde el borrador.
@@ -288,8 +289,12 @@ public sealed partial class ImportacionesListaService : ServiceErrorBase
         // medias y la próxima lista vuelve a intentarlo entera.
         IExecutionStrategy estrategia = db.Database.CreateExecutionStrategy();
         Int32 creado = 0;
+        Boolean reintento = false;
         await estrategia.ExecuteAsync(async () =>
         {
+            // A repeated attempt starts without the entities tracked by the rolled-back one.
+            if (reintento) db.ChangeTracker.Clear();
+            reintento = true;
             await using IDbContextTransaction tx = await db.Database.BeginTransactionAsync(cancellationToken);
             // New numbers are MAX+1 of each table, or 1 when it is empty; this relies on the
             // semaphore and the transaction to avoid collisions.
