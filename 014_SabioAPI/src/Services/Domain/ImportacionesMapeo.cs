@@ -241,7 +241,7 @@ namespace SabioAPI.Services.Domain
             }
 
             // sin columna, el FORMATO se lee del valor de fórmula, no dos veces de la celda vacía
-            if (!string.IsNullOrWhiteSpace(campo.Format) && (conColumna || combinado))
+            if (!string.IsNullOrWhiteSpace(campo.Format) && (conColumna || combinado || !string.IsNullOrWhiteSpace(campo.Formul)))
             {
                 // The formatted value for a column field is read again from the cell, so anything
                 // the formula produced is discarded. For a COMBINADO it formats the joined value
@@ -381,8 +381,8 @@ namespace SabioAPI.Services.Domain
             using ExcelPackage paquete = new(new FileInfo(path));
             // Only the first worksheet is read.
             var hoja = paquete.Workbook.Worksheets[0];
-            int filas = hoja.Dimension?.Rows ?? 0;
-            int cols = hoja.Dimension?.Columns ?? 0;
+            int filas = hoja.Dimension?.End.Row ?? 0;
+            int cols = hoja.Dimension?.End.Column ?? 0;
             List<string[]> todas = new();
             for (int r = 1; r <= filas; r++)
             {
