@@ -451,8 +451,8 @@ internal static class ImportacionesMasivoEf
         using var package = new ExcelPackage(new FileInfo(path));
         var ws = package.Workbook.Worksheets[0];
         // Dimension is null on an empty sheet, which yields zero rows and zero columns.
-        var filas = ws.Dimension?.Rows ?? 0;
-        var columnas = ws.Dimension?.Columns ?? 0;
+        var filas = ws.Dimension?.End.Row ?? 0;
+        var columnas = ws.Dimension?.End.Column ?? 0;
 
         for (int fila = 1; fila <= filas; fila++)
         {
