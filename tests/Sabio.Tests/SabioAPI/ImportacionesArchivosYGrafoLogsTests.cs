@@ -69,6 +69,39 @@ public class ImportacionesArchivosYGrafoLogsTests
             leer.Archivosimp.OrderBy(a => a.Numero).AsEnumerable().Select(a => (a.Numero, a.Nombre)).ToArray());
     }
 
+    // An UPDATE import that sets an existing row's column to zero writes the zero, though it equals the blank row's value.
+    [Fact]
+    public async Task Actualizar_una_columna_a_cero_la_graba()
+    {
+        const string cadena = Servidor + ";Database=sabio_test_misc_importaciones_tabla";
+        using (var con = new NpgsqlConnection(Servidor + ";Database=postgres"))
+        {
+            con.Open();
+            new NpgsqlCommand("DROP DATABASE IF EXISTS sabio_test_misc_importaciones_tabla WITH (FORCE)", con).ExecuteNonQuery();
+            new NpgsqlCommand("CREATE DATABASE sabio_test_misc_importaciones_tabla", con).ExecuteNonQuery();
+        }
+        Contexto Abrir() => new(new DbContextOptionsBuilder<Contexto>().UseNpgsql(cadena).Options);
+        using (var db = Abrir())
+        {
+            var s = db.Database.GenerateCreateScript().Split(";\n").Select(x => x.Trim())
+                .First(x => x.StartsWith("CREATE TABLE \"BANCOS\" "));
+            db.Database.ExecuteSqlRaw(s.Replace("{", "{{").Replace("}", "}}"));
+            db.Database.ExecuteSqlRaw("INSERT INTO \"BANCOS\" (\"NUMERO\", \"NOMBRE\", \"CUENTA\") VALUES (1, 'Nacion', 5)");
+        }
+        var plan = new ImportacionesMapeo.Plan { Tabla = "BANCOS", Accion = "UPDATE" };
+        var fila = new ImportacionesMapeo.Fila { Numero = 1, Clave = "1" };
+        fila.Valores["CUENTA"] = "0";
+        plan.Filas.Add(fila);
+
+        using (var db = Abrir())
+        {
+            Assert.Equal((0, 1, 0), await ImportacionesTabla.AplicarAsync(db, ImportacionesTabla.Entidad(db, "BANCOS")!, plan));
+            await db.SaveChangesAsync();
+        }
+        using var leer = Abrir();
+        Assert.Equal(0, leer.Bancos.Single(b => b.Numero == 1).Cuenta);
+    }
+
     // Graylog stand-in: the aggregation answers an empty document (so the graph samples), the search two messages.
     private sealed class Graylog : HttpMessageHandler
     {

@@ -120,7 +120,9 @@ internal static class ImportacionesTabla
                 {
                     if (existe && pks.Any(p => NombreColumna(p).Equals(columna, StringComparison.OrdinalIgnoreCase)))
                         continue; // la clave no se toca
-                    Asignar(entidad, destino, columna, await ResolverSqlAsync(db, texto));
+                    var resuelto = await ResolverSqlAsync(db, texto);
+                    Asignar(entidad, destino, columna, resuelto);
+                    if (existe) MarcarModificado(db, entidad, destino, columna, resuelto);
                 }
 
                 if (!existe) db.Add(destino);
@@ -396,6 +398,21 @@ internal static class ImportacionesTabla
         if (valor is null && tipo != typeof(string)) return; // no se graba un texto no convertible sobre una columna que no es de texto
 
         info.SetValue(destino, valor);
+    }
+
+    /// <summary>
+    /// En un registro adjuntado vacío, un valor igual al de por defecto no se ve
+    /// como cambio: se marca la columna a mano cuando Asignar la grabó.
+    /// </summary>
+    private static void MarcarModificado(DbContext db, IEntityType entidad, object destino, string columna, string texto)
+    {
+        var propiedad = entidad.GetProperties()
+            .FirstOrDefault(p => NombreColumna(p).Equals(columna, StringComparison.OrdinalIgnoreCase));
+        var info = propiedad?.PropertyInfo;
+        if (propiedad is null || info is null || string.IsNullOrWhiteSpace(texto)) return;
+        var tipo = Nullable.GetUnderlyingType(info.PropertyType) ?? info.PropertyType;
+        if (Convertir(info.PropertyType, texto) is null && tipo != typeof(string)) return;
+        db.Entry(destino).Property(propiedad.Name).IsModified = true;
     }
 
     private static readonly CultureInfo EsAr = CultureInfo.GetCultureInfo("es-AR");
