@@ -568,7 +568,7 @@ public class LibroBancoService : TesoreriaBancosServiceBase, ILibroBancoService
 
                 ctaMovi = contra.Cuenta;
 
-                monedaContra = contra.Moneda;
+                monedaContra = contra.Moneda == 0 ? (short)1 : contra.Moneda;
                 numeroContra = contra.Numero;
             }
             else if (EsCuentaNoImputable(tipo.Cuenta))
@@ -1096,6 +1096,12 @@ public class LibroBancoService : TesoreriaBancosServiceBase, ILibroBancoService
                         .ToListAsync();
 
                     db.Detasientos.RemoveRange(detalles);
+
+                    List<AsixcajaModel> enlacesCaja = await db.Asixcaja
+                        .Where(x => x.Asient == mov.Asient)
+                        .ToListAsync();
+
+                    db.Asixcaja.RemoveRange(enlacesCaja);
 
                     await db.SaveChangesAsync();
 
