@@ -96,4 +96,17 @@ public class LibroIvaTests : IClassFixture<LibroIvaTests.Base>
         Assert.Equal(10.5m, r.TotalIva);
         Assert.Equal(60.5m, r.TotalGeneral);
     }
+
+    [Fact]
+    public async Task El_punto_de_venta_filtra_por_la_boca_del_numero_formateado()
+    {
+        var r = await Servicio().ConsultarAsync(new LibroIvaFiltrosDTO
+        {
+            TipoLibro = 1, FechaDesde = new DateTime(2026, 3, 1), FechaHasta = new DateTime(2026, 3, 31), PtoVta = "1"
+        });
+
+        // "000100000001A" shows as letter, point of sale and number, and point of sale 1 keeps all three rows.
+        Assert.Equal(new[] { 1, 2, 4 }, r.Filas.Select(f => f.Asiento));
+        Assert.Equal("A-0001-00000001", r.Filas[0].Nrocom);
+    }
 }

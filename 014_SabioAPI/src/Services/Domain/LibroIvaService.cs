@@ -210,6 +210,10 @@ namespace SabioAPI.Services.Domain
 
                 string vcompro = NormalizarVCompro(filtros.VCompro);
                 List<RenglonIva> renglones = await LeerLibroAsync(db, filtros, vcompro);
+                if (!await afye.EsUsuarioSupervisorAsync(alias))
+                {
+                    renglones = renglones.Where(r => !r.Oculta).ToList();
+                }
                 List<RenglonIva> expandidos = ExpandirPorAlicuota(renglones);
 
                 //El pivote, como la intranet, usa solo los renglones sin anular.
@@ -869,7 +873,7 @@ namespace SabioAPI.Services.Domain
             if (bocas.Count == 0) return renglones;
             // The point of sale is read from characters 3 to 6 of the number (1-based), which must
             // match the four-digit padded codes from ParsearBocas.
-            return renglones.Where(r => bocas.Contains(Substr1(r.Nrocom, 3, 6))).ToList();
+            return renglones.Where(r => bocas.Contains(Substr1(r.Nrocom, 3, 4))).ToList();
         }
 
         /// <summary>
@@ -903,10 +907,10 @@ namespace SabioAPI.Services.Domain
             // only when nrocai has text.
             string tercer = (tipoLibro == 1 && tipoCompro == 1 && !string.IsNullOrWhiteSpace(nrocai))
                 ? Substr1(nrocai, 1, 17)
-                : Substr1(s, 5, 12);
+                : Substr1(s, 5, 8);
 
             // The result is the 13th character, then characters 1 to 4, then the last part; for
-            // example "0001000001234A" gives "A-0001-00000123".
+            // example "000100000123A" gives "A-0001-00000123".
             return Substr1(s, 13, 13) + "-" + Substr1(s, 1, 4) + "-" + tercer;
         }
 
