@@ -55,9 +55,10 @@ namespace SabioAPI.Services.Domain
             { } if (cuentas.Count == 0) { return lista; } /// Paro
 
             /// 2) Combos
+            List<int> clienteIds = cuentas.Select(x => x.ClienteId).Distinct().ToList();
             List<ClienteContactoDTO> contactos = await db.ClienteContactos
                 .AsNoTracking()
-                .Where(c => c.Cliente.CuentasModels.Any(m => m.CuentaId == db.Cuentas.OrderBy(cc => cc.CuentaId).Select(cc => cc.CuentaId).First()))
+                .Where(c => clienteIds.Contains(c.ClienteId))
                 .Select(c => new ClienteContactoDTO
                 {
                     ClienteContactoId = c.ClienteContactoId,
@@ -99,7 +100,6 @@ namespace SabioAPI.Services.Domain
                 }).ToListAsync(ct);
 
             /// 3) Productos: ClienteId -> dto con FechaSolicitud
-            List<int> clienteIds = cuentas.Select(x => x.ClienteId).Distinct().ToList();
 
             // Only products of the clients in this page are read. AD is the most recent mechanics
             // row by FechaCreado, or null when the product has none.
@@ -136,7 +136,7 @@ namespace SabioAPI.Services.Domain
                         ProductoId = p.ProductoId,
                         ProductoGAId = p.ProductoGAId,
                         TipoCampanaId = p.TipoCampanaId,
-                        FechaSolicitud = p.AD.FechaCreado
+                        FechaSolicitud = p.AD != null ? p.AD.FechaCreado : default
                     }).ToList()
                 );
 
@@ -165,13 +165,16 @@ namespace SabioAPI.Services.Domain
                 }).ToList();
 
             /// 5) Las Oportunidades Vigentes de la cuenta
-            var ops = await db.Oportunidads
+            var opsPorCuenta = new Dictionary<int, List<OportunidadMinDTO>>();
+            foreach (var cu in cuentas)
+            {
+            opsPorCuenta[cu.CuentaId] = await db.Oportunidads
                 .AsNoTracking()
-                .Where(o => o.TerritorioId == (short)cuentas.First().TerritorioId)
-                .Where((o => o.AsignadoA == 0 || o.AsignadoA == (short)cuentas.First().AsignadoAId))
-                .Where(o => o.ClienteId == cuentas.First().ClienteId ||
-                  (o.Cliente.RazonSocial == cuentas.First().RazonSocial
-                   && o.Cliente.Codigo == cuentas.First().Codigo))
+                .Where(o => o.TerritorioId == (short)cu.TerritorioId)
+                .Where((o => o.AsignadoA == 0 || o.AsignadoA == (short)cu.AsignadoAId))
+                .Where(o => o.ClienteId == cu.ClienteId ||
+                  (o.Cliente.RazonSocial == cu.RazonSocial
+                   && o.Cliente.Codigo == cu.Codigo))
                 .OrderBy((o => o.OportunidadId))
                 .Take(tope)
                 .Select(o => new OportunidadMinDTO
@@ -183,6 +186,7 @@ namespace SabioAPI.Services.Domain
                     EsActivo = o.EsActivo == null ? false : (bool)o.EsActivo
                 })
                 .ToListAsync(ct);
+            }
 
             /// 6) Cargar
             foreach (var item in cuentas)
@@ -215,7 +219,7 @@ namespace SabioAPI.Services.Domain
                 };
 
                 // The Cuenta key reads like "3-12-45-900_" for territory 3, office 12, assignee 45
-                // and client 900. Contacts, the combos and the opportunities are the same list
+                // and client 900. The combos are the same list
                 // instances for every account, so changing one changes all.
                 lista.Add(new CuentaRadiografiaDTO
                 {
@@ -237,7 +241,7 @@ namespace SabioAPI.Services.Domain
                     Rating = (double?)item.Rating,
                     EsActivo = item.EsActivo ?? false,
 
-                    Contactos = contactos,
+                    Contactos = contactos.Where(c => c.ClienteId == item.ClienteId).ToList(),
                     TipoCampanas = tipoCampanaCombo,
                     Productos = productoCombo,
                     ProductosCuenta = pDict.TryGetValue(item.ClienteId, out var list) ? list : new List<ProductoDTO>(),
@@ -247,7 +251,7 @@ namespace SabioAPI.Services.Domain
                         .ToList(),
 
                     EntityFacturacion = entityFacturacion,
-                    Oportunidades = ops
+                    Oportunidades = opsPorCuenta[item.CuentaId]
                 });
             }
 
