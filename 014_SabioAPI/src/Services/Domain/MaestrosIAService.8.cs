@@ -65,10 +65,10 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
                 PlantillaWeb = Vacio(usuarios.FirstOrDefault(u => u.Numero == v.Permiso)?.Login),
                 MotivoSinPortal = motivo,
                 EntraAlPortal = motivo == null,
-                Activo = v.Estatus?.TrimStart().Substring(0, 1) != "#"
-                         && v.Estatus?.TrimStart().Substring(0, 1) != "~"
-                         && v.Estatus?.TrimStart().Substring(0, 1) != "x"
-                         && v.Estatus?.TrimStart().Substring(0, 1) != "*"
+                Activo = v.Estatus?.TrimStart().PadRight(1).Substring(0, 1) != "#"
+                         && v.Estatus?.TrimStart().PadRight(1).Substring(0, 1) != "~"
+                         && v.Estatus?.TrimStart().PadRight(1).Substring(0, 1) != "x"
+                         && v.Estatus?.TrimStart().PadRight(1).Substring(0, 1) != "*"
             };
         }
     }
