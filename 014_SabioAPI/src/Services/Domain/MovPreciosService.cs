@@ -55,7 +55,7 @@ namespace SabioAPI.Services.Domain
                 Pedido = alta.Pedido,
                 Borrador = alta.Borrador,
                 Usuario = alta.Usuario,
-                Cantidad = alta.Lineas.Select(l => l.Articulo.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).Count(),
+                Cantidad = alta.Lineas.Select(l => (l.Articulo ?? "").Trim()).Where(k => k.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).Count(),
             };
             foreach (var l in alta.Lineas)
             {
