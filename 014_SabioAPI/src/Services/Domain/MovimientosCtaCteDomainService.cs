@@ -73,8 +73,8 @@ namespace SabioAPI.Services.Domain
                     // For debtors the whole amount goes to debit and the balance grows by it. For
                     // creditors the balance drops by the amount and then rises by the payment-form
                     // sum, so a fully covered row leaves the balance unchanged.
-                    if (filtros.EsDeud){deb=montoIn;hab=efec+cheq+tarj+reten+otro;saldoAcum+=montoIn;}
-                    else{deb=efec+cheq+tarj+reten+otro;hab=montoIn;saldoAcum-=montoIn;saldoAcum+=deb;}
+                    if (filtros.EsDeud){deb=montoIn;hab=efec+cheq+tarj+tran+reten+otro;saldoAcum+=montoIn;}
+                    else{deb=efec+cheq+tarj+tran+reten+otro;hab=montoIn;saldoAcum-=montoIn;saldoAcum+=deb;}
                     decimal sM=filtros.InviertoSigno?-saldoAcum:saldoAcum; bool ir=EstaEnRango(row,filtros,fDes,fHas);
                     if(ir)items.Add(new MovimientosCtaCteItemDTO{Asient=row.Asient,FecAsi=row.FecAsi,Fecha=row.FechaOperacion,Concepto=row.Concepto,Compro=row.Compro,Tipcom=row.Tipcom,Efecti=efec,Cheque=cheq,Tartrf=tarj,Trf991=tran,Retenc=reten,Otros=otro,Monto=montoIn,Saldo=Math.Round(sM,2),Observ=row.Observ});
                 }
@@ -102,7 +102,7 @@ namespace SabioAPI.Services.Domain
             // Pending cheques are converted to the requested currency using today's rate from
             // currency amon to currency 1. If no rate is found, or the rate is zero, the amounts
             // stay unconverted.
-            if (amon > 1) { decimal? t = await ObtenerTasaAsync(db, amon, 1, DateTime.Today, cancellationToken); if (t.HasValue && t.Value != 0) { cheq1 /= t.Value; cheq2 /= t.Value; } }
+            if (amon > 1) { decimal? t = await ObtenerTasaAsync(db, amon, 1, DateTime.Today, cancellationToken); if (t.HasValue && t.Value != 0) { cheq1 *= t.Value; cheq2 *= t.Value; } }
             response.ChequesPropios = Math.Round(cheq1, 2); response.ChequesTerceros = Math.Round(cheq2, 2); response.TotalCheques = Math.Round(cheq1+cheq2, 2);
             // The final balance adds pending cheques on top of the period total, so it can differ
             // from the last row's Saldo.
@@ -143,7 +143,7 @@ namespace SabioAPI.Services.Domain
                     if (filtros.EsDeud)
                     {
                         tDebe += row.Monto;
-                        tHaber += row.Efecti + row.Cheque + row.Tartrf + row.Retenc + row.Otros;
+                        tHaber += row.Efecti + row.Cheque + row.Tartrf + row.Trf991 + row.Retenc + row.Otros;
                         // This runs only on the first row, where tHaber still holds just that
                         // row's payment forms. It rebuilds the balance that existed before the
                         // row.
@@ -151,7 +151,7 @@ namespace SabioAPI.Services.Domain
                     }
                     else
                     {
-                        tDebe += row.Efecti + row.Cheque + row.Tartrf + row.Retenc + row.Otros;
+                        tDebe += row.Efecti + row.Cheque + row.Tartrf + row.Trf991 + row.Retenc + row.Otros;
                         tHaber += row.Monto;
                         if (i == 0)
                         {
@@ -165,8 +165,8 @@ namespace SabioAPI.Services.Domain
                 response.SaldoAnterior = Math.Round(sAnt, 2);
                 response.TotDebe = Math.Round(tDebe, 2);
                 response.TotHaber = Math.Round(tHaber, 2);
-                // Debit and credit are added together here rather than subtracted.
-                response.SaldoPeriodo = Math.Round(tDebe + tHaber, 2);
+                // Debit and credit are netted here, as in the movements view.
+                response.SaldoPeriodo = Math.Round(filtros.EsDeud ? (tDebe - tHaber) : (tHaber - tDebe), 2);
                 response.Total = Math.Round(sAnt + response.SaldoPeriodo, 2);
             }
         }
