@@ -48,8 +48,8 @@ public class PercepcionesConsultaTests : IClassFixture<PercepcionesConsultaTests
             db.Comprobantes.Add(new ComprobantesModel { Codigo = "FCO", Descri = "FACTURA COMPRA", Tipo = 2, Percep = 1, Signo = "+" });
             db.Comprobantes.Add(new ComprobantesModel { Codigo = "NCC", Descri = "CREDITO COMPRA", Tipo = 2, Percep = 1, Signo = "-" });
             db.Comprobantes.Add(new ComprobantesModel { Codigo = "RCO", Descri = "REMITO COMPRA", Tipo = 2, Percep = 0, Signo = "+" });
-            db.Impuestos.Add(new ImpuestosModel { Numero = 2, Nombre = "IIBB BS.AS.", Tipo = 2, Cuenta = "113102" });
-            db.Impuestos.Add(new ImpuestosModel { Numero = 5, Nombre = "PERC. IVA", Tipo = 1, Cuenta = "113101" });
+            db.Impuestos.Add(new ImpuestosModel { Numero = 2, Nombre = "IIBB BS.AS.", Tipo = 2, Tipcom = 2, Cuenta = "113102" });
+            db.Impuestos.Add(new ImpuestosModel { Numero = 5, Nombre = "PERC. IVA", Tipo = 1, Tipcom = 2, Cuenta = "113101" });
             db.Plancuentas.Add(new PlancuentasModel { Cuenta = "113101", Descri = "PERCEPCION IVA", Percep = true });
             db.Parametros.Add(new ParametrosModel { Empres = 1, Codigo = "IVABANCOS", Texto1 = "IVB " });
             Mov(db, 1, "FCO", 10, 1, 1000m);

@@ -325,8 +325,7 @@ namespace SabioAPI.Services.Domain
 
             // Percepciones desde Detimpuestos (lo contabilizado), clasificadas por el tipo del maestro Impuestos.
             var asientos = filasRaw.Select(f => f.Asient).Distinct().ToList();
-            // The movement type (1 or 2) is passed as the value compared against
-            // Detimpuestos.Numimp.
+            // The movement type (1 or 2) selects the taxes whose Impuestos.Tipcom matches it.
             var porImpuesto = await LeerDetalleImpuestoAsync(db, tipo, asientos);
 
             // Importe contabilizado en la cuenta de percepción; respalda la percepción de IIBB cuando no
@@ -341,11 +340,10 @@ namespace SabioAPI.Services.Domain
                 var signo = SignoDe(x.Signo);
 
                 MontosPercepcion porImp;
-                if (porImpuesto != null)
+                if (porImpuesto.TryGetValue(x.Asient, out var lmp))
                 {
-                    // An asiento with no Detimpuestos rows gets a fresh MontosPercepcion, so all
-                    // three percepciones are 0 rather than coming from the header retentions.
-                    porImp = porImpuesto.TryGetValue(x.Asient, out var lmp) ? lmp : new();
+                    // An asiento with Detimpuestos rows takes its percepciones from them.
+                    porImp = lmp;
                 }
                 else
                 {
@@ -399,7 +397,7 @@ namespace SabioAPI.Services.Domain
         /// separado por tipo de impuesto.
         /// </summary>
         /// <param name="db">Contexto de la empresa.</param>
-        /// <param name="numeroImpuesto">Impuesto (Detimpuestos.Numimp) que se quiere agrupar.</param>
+        /// <param name="numeroImpuesto">Tipo de movimiento (Impuestos.Tipcom) cuyos impuestos se quieren agrupar.</param>
         /// <param name="asientos">Asientos a considerar.</param>
         /// <returns>Diccionario asiento → montos de percepción por tipo de impuesto.</returns>
         private static async Task<Dictionary<int, MontosPercepcion>> LeerDetalleImpuestoAsync(
@@ -418,7 +416,7 @@ namespace SabioAPI.Services.Domain
                     di => di.Numimp,
                     i => i.Numero,
                     (di, i) => new { di, i })
-                .Where(x => (int)x.di.Numimp == numeroImpuesto
+                .Where(x => x.i.Tipcom == numeroImpuesto
                     && asientos.Contains(x.di.Asiento))
                 .Select(x => new
                 {
