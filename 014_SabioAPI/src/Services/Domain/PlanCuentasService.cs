@@ -553,9 +553,9 @@ namespace SabioAPI.Services.Domain
             }
 
             // A posting account, one whose last four digits are not "0000", must sit under a full
-            // header chain. Any empty group in its code is rejected. The check cuenta[1..] == "0"
-            // compares an 11-character slice with one character, so it can never be true.
-            if (cuenta[8..] != "0000" && (cuenta[1..] == "0" || cuenta[2..4] == "00" || cuenta[4..6] == "00" || cuenta[6..9] == "000"))
+            // header chain. Any empty group in its code is rejected. The slices follow the
+            // 1-2-2-3-4 groups used by FormatearCuenta.
+            if (cuenta[8..] != "0000" && (cuenta[..1] == "0" || cuenta[1..3] == "00" || cuenta[3..5] == "00" || cuenta[5..8] == "000"))
             {
                 return "El número de cuenta imputable debe pertenecer a una cuenta título.";
             }
@@ -757,6 +757,8 @@ namespace SabioAPI.Services.Domain
 
                         await db.Detasientosmodelos.Where(x => x.Cuenta == cta).ExecuteUpdateAsync(s => s.SetProperty(x => x.Cuenta, reemplazo));
                         await db.Detinformes.Where(x => x.Cuenta == cta).ExecuteUpdateAsync(s => s.SetProperty(x => x.Cuenta, reemplazo));
+                        await db.Detprorrateos.Where(x => x.Cuenta == cta).ExecuteUpdateAsync(s => s.SetProperty(x => x.Cuenta, reemplazo));
+                        await db.Presup_Ctas.Where(x => x.Cuenta == cta).ExecuteUpdateAsync(s => s.SetProperty(x => x.Cuenta, reemplazo));
                         await db.Tarjetas.Where(x => x.Ctacon == cta).ExecuteUpdateAsync(s => s.SetProperty(x => x.Ctacon, reemplazo));
                         await db.Tipocuenta.Where(x => x.Cuenta == cta).ExecuteUpdateAsync(s => s.SetProperty(x => x.Cuenta, reemplazo));
                         await db.Tipomov.Where(x => x.Ctaing == cta).ExecuteUpdateAsync(s => s.SetProperty(x => x.Ctaing, reemplazo));
