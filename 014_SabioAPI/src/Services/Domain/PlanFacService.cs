@@ -463,8 +463,12 @@ public partial class PlanFacService : ServiceErrorBase, IPlanFacService
         }
 
         // Un solo lote por organización, comprobante y período a la vez.
-        var claveLote = $"{alias}|{p.Compro}|{ArmarNrodes(request.AnoFac, request.MesFac)}";
-        // The key uses the raw AnoFac and MesFac, while ObtenerProgreso builds it the same way;
+        var fechaEmi = (request.FechaEmision != default ? request.FechaEmision.Date : DateTime.Today);
+        var ano = request.AnoFac > 0 ? request.AnoFac : fechaEmi.Year;
+        var mes = request.MesFac is >= 1 and <= 12 ? request.MesFac : fechaEmi.Month;
+        var nrodes = ArmarNrodes(ano, mes);
+        var claveLote = $"{alias}|{p.Compro}|{nrodes}";
+        // The key uses the resolved year and month, while ObtenerProgreso builds it the same way;
         // both must keep the same format or the progress query never finds the batch. Example:
         // alias "demo", FAC, 2025 and 3 give "demo|FAC|2025-03".
         var progreso = new ProgresoLote { Total = cuentasIds.Count };
@@ -473,7 +477,7 @@ public partial class PlanFacService : ServiceErrorBase, IPlanFacService
         if (!LotesEnCurso.TryAdd(claveLote, progreso))
         {
             MyLogger.logger.Warning("PlanFac: se rechazó un lote duplicado en curso. Alias {Alias}, compro {Compro}, período {Nrodes}.",
-                alias, p.Compro, ArmarNrodes(request.AnoFac, request.MesFac));
+                alias, p.Compro, nrodes);
             resp.Success = false;
             resp.Error = CreateParameterError("Ya hay una generación en curso para este comprobante y período. Esperá a que termine.");
             return resp;
@@ -493,11 +497,7 @@ public partial class PlanFacService : ServiceErrorBase, IPlanFacService
                 resp.Error = CreateParameterError(MensajeSinCajaPtoVta(p.Compro));
                 return resp;
             }
-            var fechaEmi = (request.FechaEmision != default ? request.FechaEmision.Date : DateTime.Today);
             var fechaVen = (request.FechaVencimiento != default ? request.FechaVencimiento.Date : fechaEmi);
-            var ano = request.AnoFac > 0 ? request.AnoFac : fechaEmi.Year;
-            var mes = request.MesFac is >= 1 and <= 12 ? request.MesFac : fechaEmi.Month;
-            var nrodes = ArmarNrodes(ano, mes);
 
             var resumen = request.Resumen?.Trim() ?? string.Empty;
             if (string.Equals(resumen, "SIN RESUMEN", StringComparison.OrdinalIgnoreCase))
