@@ -56,12 +56,11 @@ namespace SabioAPI.Services.Domain
                 .GroupBy(a => a.Codigo, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
-            // Repeated codes collapse to one item with the last line's quantity; quantities are
-            // not added.
+            // Repeated codes collapse to one item whose quantity is the sum of their lines.
             var cantidades = lineas
                 .Where(l => !string.IsNullOrWhiteSpace(l.Codart))
                 .GroupBy(l => l.Codart.Trim(), StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(g => g.Key, g => g.Last().CantPedi, StringComparer.OrdinalIgnoreCase);
+                .ToDictionary(g => g.Key, g => g.Sum(l => l.CantPedi), StringComparer.OrdinalIgnoreCase);
 
             var items = new List<(string Codart, short Rubro, short Subrub, int Marca, short SinDto, decimal Cantidad)>();
             foreach (var kv in cantidades)
