@@ -132,6 +132,7 @@ namespace SabioAPI.Services.Domain
             if (valu != 4)
             {
                 decimal impuestoInterno = cosrep / 100 * datosBase.Impint;
+                impuestoInterno = await ConvertirMonedaAsync(db, impuestoInterno, datosBase.Moneda, moneDest, fecvig);
                 precioFinal += impuestoInterno;
             }
 
