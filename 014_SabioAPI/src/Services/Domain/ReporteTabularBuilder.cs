@@ -397,8 +397,8 @@ public static class ReporteTabularBuilder
     private static void EscribirCabeceraGrupo(StringBuilder sb, DataTable tabla, IReadOnlyList<ColumnaReporteTabular> grupos, float anchoBanda, float fuente)
     {
         // Every group field is concatenated into one condition, so a new group starts whenever any
-        // of them changes. Example: `[dt.A][dt.B]`.
-        string condicion = string.Concat(grupos.Select(g => $"[dt.{g.Nombre}]"));
+        // of them changes. Example: `Convert.ToString([dt.A]) + "|" + Convert.ToString([dt.B])`.
+        string condicion = string.Join(" + \"|\" + ", grupos.Select(g => $"Convert.ToString([dt.{g.Nombre}])"));
 
         sb.Append("    <GroupHeaderBand Name=\"CabeceraGrupo\"");
         Numero(sb, "Width", anchoBanda);
@@ -424,8 +424,7 @@ public static class ReporteTabularBuilder
             sb.Append($" Font=\"Arial, {Fmt(fuente + 3f)}pt, style=Bold\"/>\r\n");
 
             // Each label takes 3 cm and its value starts 0.5 cm later. With several groups, the
-            // next label begins right after that 3 cm, overlapping the 10 cm value box of the
-            // previous group.
+            // next label begins after the 10 cm value box of the previous group.
             posicionCm += 3f;
 
             sb.Append($"      <TextObject Name=\"grpDato{i}\"");
@@ -438,6 +437,7 @@ public static class ReporteTabularBuilder
             sb.Append($" HorzAlign=\"{alineacionDato}\" VertAlign=\"Center\" CanGrow=\"true\" CanShrink=\"true\"");
             sb.Append($" Font=\"Arial, {Fmt(fuente + 2f)}pt, style=Bold\"/>\r\n");
 
+            posicionCm += 10.5f;
             i++;
         }
     }
