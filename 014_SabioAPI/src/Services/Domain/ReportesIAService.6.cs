@@ -3,7 +3,7 @@ using SabioAPI.Interfaces.Domain;
 using QuataTia.DTOs.RalbeTia;
 using SabioDbContext;
 namespace SabioAPI.Services.Domain;
-public sealed class ReportesIAService:
+public sealed partial class ReportesIAService:
     ServiceErrorBase,
     IReportesIAService
 {
@@ -222,9 +222,9 @@ public sealed class ReportesIAService:
             .Distinct()
             .OrderBy(n => n)
             .ToList();
-        // Throws ArgumentOutOfRangeException when no use case passes the filter, for example when
+        // Takes the default value when no use case passes the filter, for example when
         // every visible use case needs legal approval and permitirLegal is false.
-        bundle.UseCasesPrimero = bundle.UseCasesPermitidos[0];
+        bundle.UseCasesPrimero = bundle.UseCasesPermitidos.FirstOrDefault();
         // A null, empty or whitespace alias skips the lookup entirely.
         if(!string.IsNullOrWhiteSpace(alias))
         {
