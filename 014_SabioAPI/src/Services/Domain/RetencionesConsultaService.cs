@@ -314,14 +314,13 @@ public partial class RetencionesConsultaService : ServiceErrorBase, IRetenciones
     {
         string valor = nrocom ?? string.Empty;
         // Values shorter than 17 characters are shown trimmed as they are. Longer ones are split
-        // by position into a trailing segment (12 onward), the first 4 characters, and characters
-        // 4 to 15, then rejoined as trailing-first-middle. The 12..16 range overlaps the middle
-        // segment.
+        // by position into a trailing segment (16 onward), the first 4 characters, and characters
+        // 4 to 15, then rejoined as trailing-first-middle.
         if (valor.Length < 17)
         {
             return valor.Trim();
         }
-        string sucursal = valor[12..].Trim();
+        string sucursal = valor[16..].Trim();
         string anio = valor[..4].Trim();
         string numero = valor[4..16].Trim();
         return $"{sucursal}-{anio}-{numero}";
