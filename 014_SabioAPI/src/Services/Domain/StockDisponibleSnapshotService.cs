@@ -85,6 +85,12 @@ namespace SabioAPI.Services.Domain
                     return snapshot;
                 }
 
+                // O puede haber fallado mientras esperábamos: se respeta la misma pausa.
+                if (HuboFalloReciente(clave))
+                {
+                    return null;
+                }
+
                 // Only one caller per key reaches this line at a time, so a slow query makes the
                 // others wait rather than run it again.
                 return await CalcularYGuardarAsync(clave, alias, depositos);
