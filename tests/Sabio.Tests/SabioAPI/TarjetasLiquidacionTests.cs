@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
+using QuataTia.DTOs.Tesoreria;
 using SabioAPI.Services.Domain;
 using SabioDbContext;
 using Contexto = SabioDbContext.SabioDbContext;
@@ -14,7 +15,7 @@ public class TarjetasLiquidacionTests : IClassFixture<TarjetasLiquidacionTests.B
     {
         private const string Servidor = "Host=127.0.0.1;Username=postgres;Password=postgres";
         public const string Cadena = Servidor + ";Database=sabio_test_tarjetas";
-        private static readonly string[] Tablas = { "CUPONES", "COBRANZAS", "CABCOBRANZAS", "MOVCUPONES", "MOVCONTABLES", "DETASIENTOS" };
+        private static readonly string[] Tablas = { "CUPONES", "COBRANZAS", "CABCOBRANZAS", "MOVCUPONES", "MOVCONTABLES", "DETASIENTOS", "V_TARJETAS" };
 
         public Base()
         {
@@ -50,6 +51,9 @@ public class TarjetasLiquidacionTests : IClassFixture<TarjetasLiquidacionTests.B
             foreach (short r in new short[] { 2, 3, 4, 5 })
                 db.Detasientos.Add(new DetasientosModel { Numero = 90, Reglon = r, Cuenta = "1105", Tipo = r % 2 == 0 ? "D" : "H", Monto = 100m });
             db.SaveChanges();
+            // A coupon taken in the afternoon of 10 March.
+            db.Database.ExecuteSqlRaw(@"INSERT INTO ""V_TARJETAS"" (""NUMINT"", ""TARJET"", ""CUENTA"", ""ASIENT"", ""REGLON"", ""NUMEST"", ""FECHA"", ""CTACTE"", ""NUMSUC"", ""NROCAJ"", ""PRESUP"")
+                VALUES (1, 1, 0, 90, 3, 1, '2026-03-10 15:30', 0, 1, 0, 0)");
         }
 
         public static Contexto Nuevo() => new(new DbContextOptionsBuilder<Contexto>().UseNpgsql(Cadena).Options);
@@ -67,6 +71,16 @@ public class TarjetasLiquidacionTests : IClassFixture<TarjetasLiquidacionTests.B
         Assert.Equal(700, m.CodCli);
         Assert.Equal("CLIENTE UNO", m.NomCli);
         Assert.Equal((short)2, m.Punven);
+    }
+
+    [Fact]
+    public async Task La_consulta_hasta_un_dia_incluye_los_cupones_de_ese_dia_con_hora()
+    {
+        using var db = Base.Nuevo();
+        var dia = new DateTime(2026, 3, 10);
+        var r = await new TarjetasLiquidacionService().ConsultarTarjetasAsync(db, new ConsultaTarjetasFiltrosDTO { FechaDesde = dia, FechaHasta = dia });
+
+        Assert.Equal(1, r.TotalCount);
     }
 
     [Fact]

@@ -159,13 +159,13 @@ namespace SabioAPI.Services.Domain
                 q = q.Where(v => v.Numtar != null && v.Numtar.Contains(nro));
             }
 
-            // Only the date part of each bound is used. A Fecha carrying a time on the FechaHasta
-            // day is excluded by the <= comparison.
+            // Only the date part of each bound is used. The whole FechaHasta day is included,
+            // whatever the time carried by Fecha.
             if (filtros.FechaDesde.HasValue)
                 q = q.Where(v => v.Fecha >= filtros.FechaDesde.Value.Date);
 
             if (filtros.FechaHasta.HasValue)
-                q = q.Where(v => v.Fecha <= filtros.FechaHasta.Value.Date);
+                q = q.Where(v => v.Fecha < filtros.FechaHasta.Value.Date.AddDays(1));
 
             if (soloReales)
                 q = q.Where(v => v.Presup == 0);
@@ -310,11 +310,10 @@ namespace SabioAPI.Services.Domain
                 await using IDbContextTransaction tx = await db.Database.BeginTransactionAsync();
                 try
                 {
-                    // Deletes every movement of this coupon under the seat, not just the row
-                    // matching reglon; the reglon check above only proves that one such row exists
-                    // and is in portfolio.
+                    // Deletes only the movement of this coupon under the seat matching reglon; the
+                    // check above proves that this row exists and is in portfolio.
                     await db.Movcupones
-                        .Where(m => m.Numint == numint && m.Asient == asient)
+                        .Where(m => m.Numint == numint && m.Asient == asient && m.Reglon == reglon)
                         .ExecuteDeleteAsync();
 
                     // A coupon movement owns two consecutive ledger lines in the seat, reglon and
