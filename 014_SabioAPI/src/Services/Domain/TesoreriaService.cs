@@ -812,7 +812,7 @@ namespace SabioAPI.Services.Domain
                 : await db.Chequeras
                     .AsNoTracking()
                     .Where(c => c.Codbco == codbco && c.Codcta == codcta
-                             && c.Codpai == codpai  && c.Codmon == codmon)
+                             && (c.Codpai ?? "") == codpai  && (c.Codmon ?? "") == codmon)
                     .SelectMany(c => db.Movcontables.AsNoTracking()
                         .Where(m => m.Numche == c.Numero
                                  && m.Nromin >= desdeNum
