@@ -64,6 +64,12 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
         // ===========================================================
         if (crear)
         {
+            if (requeridos[0] != "ALTAUSUARI")
+            {
+                var faltaAlta = await FaltaPermisoAsync(alias, new[] { "ALTAUSUARI" });
+                if (faltaAlta is not null) return new UsuarioGrabarResultDTO { Success = false, Mensaje = faltaAlta };
+            }
+
             var nombre = (request.Nombre ?? "").Trim();
             if (nombre.Length == 0)
                 return new UsuarioGrabarResultDTO { Success = false, Mensaje = "Para crear hace falta el nombre." };
