@@ -302,7 +302,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
                 if (!string.IsNullOrWhiteSpace(req?.Balance)) v.Detalles.Add(req!.Balance!);
                 // A null SoloEsteGrupo counts as true, so the "only this group" warning appears by
                 // default whenever there is at least one target user.
-                if ((req?.SoloEsteGrupo ?? true) && (req?.Quien is not null || (req?.Quienes.Count ?? 0) > 0))
+                if ((req?.SoloEsteGrupo ?? true) && (req?.Quien is not null || (req?.Quienes?.Count ?? 0) > 0))
                     v.Detalles.Add("Quedan SOLO en este grupo: se les sacan los demás, los particulares y el supervisor.");
                 v.PayloadJson = item.PayloadJson;
                 break;
