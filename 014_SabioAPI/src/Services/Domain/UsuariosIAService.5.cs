@@ -279,7 +279,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
             // "Juan Carlos" and surname "Perez" give "JCPEREZ".
             if (ap is not null) armado = Left((Inicial(p1) + (p2 is null ? "" : Inicial(p2)) + ap).ToUpperInvariant(), 10);
         }
-        var conDato = NombreCompletoDesde($"Pedro {armado ?? pedido}", actual.Nombre);
+        var conDato = NombreCompletoDesde(armado ?? pedido, actual.Nombre);
 
         var preferido = LoginCorto(conDato);
         var alternativo = LoginCorto(NombreCompletoDesde(conDato, actual.Nombre));
@@ -291,9 +291,9 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
             // El número que el operador puso a la par, o uno del mismo tipo: uno suelto perdido
             // dentro del nombre no quiere decir que sea un número de login.
             var numerico = que.Length > 0 && que.All(char.IsDigit);
-            // Precedence makes this numerico == (actual login non-empty and all digits): a
+            // This is numerico == (actual login non-empty and all digits): a
             // proposal counts as the same type only when both are all digits or both are not.
-            var mismoTipo = numerico == actual.Login.Length > 0 && actual.Login.All(char.IsDigit);
+            var mismoTipo = numerico == (actual.Login.Length > 0 && actual.Login.All(char.IsDigit));
             // The alternative is left empty when the type differs from the current login or the
             // proposal is shorter than it; the preferred one always goes back.
             return (que, !mismoTipo || que.Length < actual.Login.Length ? "" : que);
