@@ -216,12 +216,12 @@ namespace SabioAPI.Services.Domain
                 return resultado;
             }
 
-            // Removing a supervisor is refused unless another Esroot user remains. Numbers -100
-            // and -101 never count as that other supervisor.
+            // Removing a supervisor is refused unless another enabled Esroot user remains. Numbers
+            // -100 and -101 never count as that other supervisor.
             if (u.Esroot == true)
             {
                 var hayOtroSupervisor = await db.Usuarios.AsNoTracking()
-                    .AnyAsync(x => x.Esroot == true && x.Numero != u.Numero && x.Numero != -100 && x.Numero != -101, ct);
+                    .AnyAsync(x => x.Esroot == true && x.Habili != true && x.Numero != u.Numero && x.Numero != -100 && x.Numero != -101, ct);
                 if (!hayOtroSupervisor)
                 {
                     resultado.Success = false;
