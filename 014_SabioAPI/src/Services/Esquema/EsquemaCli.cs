@@ -161,7 +161,7 @@ public static class EsquemaCli
     foreach (string f in r.Fallidos)
       Console.WriteLine("  " + f);
 
-    return 0;
+    return r.Fallidos.Count == 0 ? 0 : 1;
   }
 
   /// <summary>Arma el modelo de Postgres desde el código y planifica la puesta al día de una base con él; con --aplicar la hace.</summary>
