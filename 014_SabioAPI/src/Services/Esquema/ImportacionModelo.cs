@@ -387,11 +387,10 @@ public static partial class ImportacionModelo
     /// columna 0).</summary>
     private static string InsertarPropiedad(string modelo, string tabla, string propiedad)
     {
-        Match clase = Regex.Match(modelo, @"\[Table\(""" + Regex.Escape(tabla) + @"""\)\]");
-        // The property is inserted just after the first "\n" of the class's closing "\n}\n", so
-        // the new line sits before the brace. This relies on the class ending with '}' in column 0
-        // followed by a newline.
-        int cierre = modelo.IndexOf("\n}\n", clase.Index, StringComparison.Ordinal);
+        Match clase = Regex.Match(modelo, @"\[Table\(""" + Regex.Escape(tabla) + @"""\)\]", RegexOptions.IgnoreCase);
+        // The property is inserted just after the "\n" that precedes the class's closing '}', so
+        // the new line sits before the brace. This relies on the class ending with '}' in column 0.
+        int cierre = modelo.IndexOf("\n}", clase.Index, StringComparison.Ordinal);
         return modelo[..(cierre + 1)] + propiedad + modelo[(cierre + 1)..];
     }
 
