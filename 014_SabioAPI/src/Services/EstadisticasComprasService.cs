@@ -281,7 +281,15 @@ public partial class EstadisticasComprasService : ServiceErrorBase, IEstadistica
             }
 
             int? clienteId = null;
-            var alcance = new Alcance(clienteId, _alcanceCuentaService.VendedorLogueado());
+            var (alcance, errorAlcance) = await ResolverAlcanceAsync(clienteId);
+            if (alcance == null)
+            {
+                return new EstadisticasResponseDTO<List<ClienteComprasDTO>>
+                {
+                    Success = false,
+                    Error = errorAlcance!
+                };
+            }
 
             // Defaults: los últimos 30 días hasta hoy.
             var desdeFecha = (desde ?? DateTime.Today.AddDays(-30)).Date;
