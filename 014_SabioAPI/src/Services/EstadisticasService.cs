@@ -174,8 +174,8 @@ namespace SabioAPI.Services
                 var inicioMes = new DateTime(hoy.Year, hoy.Month, 1);
                 var primerDiaMesPasado = inicioMes.AddMonths(-1);
                 // ultimoDiaMesPasado is midnight at the start of the last day. The "Mes Pasado"
-                // filters compare p.Fecha <= that value, so sales timestamped later that same day
-                // are left out of last month's figures, while they still count toward the 12-month
+                // filters compare p.Fecha < inicioMes, so sales timestamped later that same day
+                // are included in last month's figures, and they also count toward the 12-month
                 // total.
                 var ultimoDiaMesPasado = inicioMes.AddDays(-1);
                 var inicio12Meses = inicioMes.AddMonths(-12);
@@ -207,8 +207,8 @@ namespace SabioAPI.Services
                         Periodo = "Mes Pasado",
                         FechaDesde = primerDiaMesPasado,
                         FechaHasta = ultimoDiaMesPasado,
-                        CantidadPedidos = ventasBase.Count(p => p.Fecha >= primerDiaMesPasado && p.Fecha <= ultimoDiaMesPasado),
-                        MontoTotal = ventasBase.Where(p => p.Fecha >= primerDiaMesPasado && p.Fecha <= ultimoDiaMesPasado).Sum(p => p.Total)
+                        CantidadPedidos = ventasBase.Count(p => p.Fecha >= primerDiaMesPasado && p.Fecha < inicioMes),
+                        MontoTotal = ventasBase.Where(p => p.Fecha >= primerDiaMesPasado && p.Fecha < inicioMes).Sum(p => p.Total)
                     },
                     new EstadisticasPedidosDTO
                     {
@@ -408,7 +408,7 @@ namespace SabioAPI.Services
 
                 var pedidosHoyList = ventasBase.Where(p => p.Fecha?.Date == hoy).ToList();
                 var pedidosMesList = ventasBase.Where(p => p.Fecha >= inicioMes).ToList();
-                var pedidosMesPasadoList = ventasBase.Where(p => p.Fecha >= primerDiaMesPasado && p.Fecha <= ultimoDiaMesPasado).ToList();
+                var pedidosMesPasadoList = ventasBase.Where(p => p.Fecha >= primerDiaMesPasado && p.Fecha < inicioMes).ToList();
                 var totalPedidos12Meses = ventasBase.Count;
                 var total12Meses = ventasBase.Sum(p => p.Total);
 
@@ -550,8 +550,8 @@ namespace SabioAPI.Services
                         Periodo = "Mes Pasado",
                         FechaDesde = primerDiaMesPasado,
                         FechaHasta = ultimoDiaMesPasado,
-                        CantidadPedidos = ventasBase.Count(p => p.Fecha >= primerDiaMesPasado && p.Fecha <= ultimoDiaMesPasado),
-                        MontoTotal = ventasBase.Where(p => p.Fecha >= primerDiaMesPasado && p.Fecha <= ultimoDiaMesPasado).Sum(p => p.Total)
+                        CantidadPedidos = ventasBase.Count(p => p.Fecha >= primerDiaMesPasado && p.Fecha < inicioMes),
+                        MontoTotal = ventasBase.Where(p => p.Fecha >= primerDiaMesPasado && p.Fecha < inicioMes).Sum(p => p.Total)
                     },
                     new EstadisticasPedidosDTO
                     {

@@ -56,6 +56,9 @@ public class EstadisticasTests : IClassFixture<EstadisticasTests.Base>
                 (1, 0, 'F', 'F', 10, 5, 1000m), (1, 7, 'F', 'F', 20, 6, 1000m),
             })
                 db.Database.ExecuteSql($"INSERT INTO \"MOVIMIENTOS\" (\"OPERAC\", \"NUMERO\", \"CANCELADO\", \"COMPRA\", \"FECHA\", \"CTACTE\", \"VENDEDOR\", \"TOTAL\") VALUES ({operac}, {numero}, {cancelado}, {compra}, {hoy}, {ctacte}, {vendedor}, {total})");
+            // Seller 7 sold once, in the afternoon of last month's last day.
+            var ultimoDiaMesPasado = new DateTime(hoy.Year, hoy.Month, 1).AddDays(-1).AddHours(15);
+            db.Database.ExecuteSql($"INSERT INTO \"MOVIMIENTOS\" (\"OPERAC\", \"NUMERO\", \"CANCELADO\", \"COMPRA\", \"FECHA\", \"CTACTE\", \"VENDEDOR\", \"TOTAL\") VALUES (1, 8, 'F', 'F', {ultimoDiaMesPasado}, 10, 7, 70)");
         }
 
         public static Contexto Nuevo() => new(new DbContextOptionsBuilder<Contexto>().UseNpgsql(Cadena).Options);
@@ -79,5 +82,17 @@ public class EstadisticasTests : IClassFixture<EstadisticasTests.Base>
         Assert.True(r.Success);
         Assert.Equal(new[] { (1, 20, "BETA", 1, 300m), (2, 10, "ALFA", 2, 150m) },
             r.Data!.Select(x => (x.Posicion, x.IdCliente, x.NombreCliente, x.CantidadPedidos, x.MontoTotal)).ToArray());
+    }
+
+    [Fact]
+    public async Task EstadisticasVendedor_MesPasado_IncluyeLasVentasConHoraDelUltimoDia()
+    {
+        var servicio = new EstadisticasService(new Fabrica(), ContabilidadAsientosTests.Doble<ICacheService>.Con(new()),
+            new HttpContextAccessor { HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("Alias", "test") }, "test")) } });
+
+        var r = await servicio.ObtenerEstadisticasVendedorAsync(7);
+
+        Assert.True(r.Success);
+        Assert.Equal((1, 70m), r.Data!.Where(p => p.Periodo == "Mes Pasado").Select(p => (p.CantidadPedidos, p.MontoTotal)).Single());
     }
 }
