@@ -224,7 +224,7 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
                 // while scrolling.
                 worksheet.Append(new SheetViews(new SheetView(new Pane
                 {
-                    HorizontalSplit = firstColumnHeader,
+                    VerticalSplit = firstColumnHeader,
                     TopLeftCell = $"A{firstColumnHeader + 1}",
                     ActivePane = PaneValues.BottomLeft,
                     State = PaneStateValues.Frozen
