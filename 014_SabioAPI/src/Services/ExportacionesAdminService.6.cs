@@ -161,72 +161,83 @@ public partial class ExportacionesAdminService : IExportacionesAdminService
         model.Combexp = dto.Combexp;
         model.Codifi = CodificacionesDeTexto.Normalizar(dto.Codificacion);
 
-        // This query is not run until after the outputs and files are removed, and the schema's
-        // header changes above go out with the first of those saves.
-        var entradasActuales = db.Entradaexportaciones.Where(e => e.Numexp == numero);
-        // The file ids are read into memory because the new files will get new numbers, and only
-        // the outputs of the old ids are to be removed.
-        var archivosActuales = await db.Detexportaciones.Where(a => a.Numexp == numero).ToListAsync();
-        var archivoIdsActuales = archivosActuales.Select(a => a.Numero).ToList();
-        var salidasActuales = await db.Salidaexportaciones.Where(s => archivoIdsActuales.Contains(s.Numdet)).ToListAsync();
-
-        // Outputs go first, then files, then inputs, and each level is saved before the next, so
-        // no row is deleted while rows that reference it by Numdet or Numexp still exist.
-        if (salidasActuales.Count > 0) { db.Salidaexportaciones.RemoveRange(salidasActuales); await db.SaveChangesAsync(); }
-        if (archivosActuales.Count > 0) { db.Detexportaciones.RemoveRange(archivosActuales); await db.SaveChangesAsync(); }
-        var entradasALiminar = await entradasActuales.ToListAsync();
-        if (entradasALiminar.Count > 0) { db.Entradaexportaciones.RemoveRange(entradasALiminar); await db.SaveChangesAsync(); }
-
-        foreach (var entradaDto in dto.Entradas ?? new List<EntradaExportacionDTO>())
+        // The deletes and the new rows go in one transaction inside the execution strategy, so a
+        // failed save leaves the schema as it was.
+        var strategy = db.Database.CreateExecutionStrategy();
+        return await strategy.ExecuteAsync(async () =>
         {
-            db.Entradaexportaciones.Add(new EntradaexportacionesModel
-            {
-                Numero = await ObtenerSiguienteNumeroEntrada(db),
-                Numexp = numero,
-                Nombre = entradaDto.Nombre ?? string.Empty,
-                Key = entradaDto.Key ?? string.Empty,
-                Tipo = string.IsNullOrWhiteSpace(entradaDto.Tipo) ? "10" : entradaDto.Tipo,
-                Tablafo = entradaDto.Tablafo,
-                Campfo = entradaDto.Campfo,
-                Opcion = entradaDto.Opcion,
-                Valdef = entradaDto.Valdef
-            });
-        }
+            using var tx = await db.Database.BeginTransactionAsync();
 
-        foreach (var archivoDto in dto.Archivos ?? new List<ArchivoExportacionDTO>())
-        {
-            var nuevoArchivoId = await ObtenerSiguienteNumeroArchivo(db);
-            db.Detexportaciones.Add(new DetexportacionesModel
-            {
-                Numero = nuevoArchivoId,
-                Numexp = numero,
-                Nombre = archivoDto.Nombre ?? string.Empty,
-                Archiv = archivoDto.Archiv ?? string.Empty,
-                Tipo = archivoDto.Tipo,
-                Sql = archivoDto.Sql,
-                Separa = archivoDto.Separa,
-                Sincab = archivoDto.Sincab
-            });
+            // This query is not run until after the outputs and files are removed, and the schema's
+            // header changes above go out with the first of those saves.
+            var entradasActuales = db.Entradaexportaciones.Where(e => e.Numexp == numero);
+            // The file ids are read into memory because the new files will get new numbers, and only
+            // the outputs of the old ids are to be removed.
+            var archivosActuales = await db.Detexportaciones.Where(a => a.Numexp == numero).ToListAsync();
+            var archivoIdsActuales = archivosActuales.Select(a => a.Numero).ToList();
+            var salidasActuales = await db.Salidaexportaciones.Where(s => archivoIdsActuales.Contains(s.Numdet)).ToListAsync();
 
-            foreach (var salidaDto in archivoDto.Salidas ?? new List<SalidaExportacionDTO>())
+            // Outputs go first, then files, then inputs, and each level is saved before the next, so
+            // no row is deleted while rows that reference it by Numdet or Numexp still exist.
+            if (salidasActuales.Count > 0) { db.Salidaexportaciones.RemoveRange(salidasActuales); await db.SaveChangesAsync(); }
+            if (archivosActuales.Count > 0) { db.Detexportaciones.RemoveRange(archivosActuales); await db.SaveChangesAsync(); }
+            var entradasALiminar = await entradasActuales.ToListAsync();
+            if (entradasALiminar.Count > 0) { db.Entradaexportaciones.RemoveRange(entradasALiminar); await db.SaveChangesAsync(); }
+
+            foreach (var entradaDto in dto.Entradas ?? new List<EntradaExportacionDTO>())
             {
-                db.Salidaexportaciones.Add(new SalidaexportacionesModel
+                db.Entradaexportaciones.Add(new EntradaexportacionesModel
                 {
-                    Numero = await ObtenerSiguienteNumeroSalida(db),
-                    Numdet = nuevoArchivoId,
-                    Campo = salidaDto.Campo ?? string.Empty,
-                    Nombre = salidaDto.Nombre ?? string.Empty,
-                    Tipo = salidaDto.Tipo ?? string.Empty,
-                    Orden = salidaDto.Orden,
-                    Desde = salidaDto.Desde,
-                    Hasta = salidaDto.Hasta,
-                    Format = salidaDto.Format
+                    Numero = await ObtenerSiguienteNumeroEntrada(db),
+                    Numexp = numero,
+                    Nombre = entradaDto.Nombre ?? string.Empty,
+                    Key = entradaDto.Key ?? string.Empty,
+                    Tipo = string.IsNullOrWhiteSpace(entradaDto.Tipo) ? "10" : entradaDto.Tipo,
+                    Tablafo = entradaDto.Tablafo,
+                    Campfo = entradaDto.Campfo,
+                    Opcion = entradaDto.Opcion,
+                    Valdef = entradaDto.Valdef,
+                    Configweb = ConfigWebJson.Escribir(entradaDto.Web)
                 });
             }
-        }
 
-        await db.SaveChangesAsync();
-        return true;
+            foreach (var archivoDto in dto.Archivos ?? new List<ArchivoExportacionDTO>())
+            {
+                var nuevoArchivoId = await ObtenerSiguienteNumeroArchivo(db);
+                db.Detexportaciones.Add(new DetexportacionesModel
+                {
+                    Numero = nuevoArchivoId,
+                    Numexp = numero,
+                    Nombre = archivoDto.Nombre ?? string.Empty,
+                    Archiv = archivoDto.Archiv ?? string.Empty,
+                    Tipo = archivoDto.Tipo,
+                    Sql = archivoDto.Sql,
+                    Separa = archivoDto.Separa,
+                    Sincab = archivoDto.Sincab
+                });
+
+                foreach (var salidaDto in archivoDto.Salidas ?? new List<SalidaExportacionDTO>())
+                {
+                    db.Salidaexportaciones.Add(new SalidaexportacionesModel
+                    {
+                        Numero = await ObtenerSiguienteNumeroSalida(db),
+                        Numdet = nuevoArchivoId,
+                        Campo = salidaDto.Campo ?? string.Empty,
+                        Nombre = salidaDto.Nombre ?? string.Empty,
+                        Tipo = salidaDto.Tipo ?? string.Empty,
+                        Orden = salidaDto.Orden,
+                        Desde = salidaDto.Desde,
+                        Hasta = salidaDto.Hasta,
+                        Format = salidaDto.Format,
+                        Configweb = ConfigWebJson.Escribir(salidaDto.Web)
+                    });
+                }
+            }
+
+            await db.SaveChangesAsync();
+            await tx.CommitAsync();
+            return true;
+        });
     }
 
     /// <summary>
