@@ -157,7 +157,8 @@ internal static class FaeOrigenFaenaHelper
 
       var existentes = await ped.OrigenesFaena
          .Where(o => o.Semana == semana).ToListAsync();
-      var porClave = existentes.ToDictionary(o => (o.Cuenta, o.Diasem, o.Forped));
+      var porClave = existentes.GroupBy(o => (o.Cuenta, o.Diasem, o.Forped))
+                               .ToDictionary(g => g.Key, g => g.First());
 
       foreach (var o in origenes)
       {
