@@ -250,7 +250,7 @@ public class FaenasCosteoService : FaenasServiceBase, IFaenasCosteoService
             // Faenas en rango, cerradas o abiertas (una abierta muestra su costeo
             // como va).
             var faenas = await db.Fae_Faenas.AsNoTracking()
-                .Where(f => f.Fecha >= desde && f.Fecha <= hasta && f.Estado != "4")
+                .Where(f => f.Fecha >= desde && f.Fecha <= hasta && f.Estado != "4" && f.Estado != "A")
                 .OrderBy(f => f.Fecha)
                 .ToListAsync();
 
