@@ -12,6 +12,7 @@ public class FaenasDiasEntregaService : IFaenasDiasEntregaService
             .AsNoTracking()
             .OrderBy(d => d.Diafae)
             .ThenBy(d => d.Presen)
+            .ThenBy(d => d.Numero)
             .Select(d => new FaenaDiaEntregaDTO
             {
                 Numero = d.Numero,
