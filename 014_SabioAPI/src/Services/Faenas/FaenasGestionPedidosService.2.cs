@@ -215,6 +215,7 @@ public partial class FaenasGestionPedidosService : FaenasServiceBase, IFaenasGes
                 .ToList();
 
             // Borra el cronograma, los días y las formas de esa boca y los reemplaza.
+            await using var tx = await ped.Database.BeginTransactionAsync();
             ped.Cronogramas.RemoveRange(await ped.Cronogramas.Where(c => c.Cuenta == request.Cuenta).ToListAsync());
             ped.BocaDias.RemoveRange(await ped.BocaDias.Where(x => x.Cuenta == request.Cuenta).ToListAsync());
             ped.BocaFormas.RemoveRange(await ped.BocaFormas.Where(x => x.Cuenta == request.Cuenta).ToListAsync());
@@ -266,6 +267,7 @@ public partial class FaenasGestionPedidosService : FaenasServiceBase, IFaenasGes
                 });
             }
             await ped.SaveChangesAsync();
+            await tx.CommitAsync();
 
             response.Id = cfg.Numero;
             return response;
