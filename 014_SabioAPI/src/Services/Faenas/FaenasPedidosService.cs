@@ -643,8 +643,7 @@ public class FaenasPedidosService : FaenasServiceBase, IFaenasPedidosService
             }
 
             // El care c/hueso y el care s/hueso cierran exacto contra la cantidad de costillar.
-            if (faena.Costillar > 0 && faena.CareConHueso + faena.CareSinHueso
-                                        != faena.Costillar)
+            if (faena.CareConHueso + faena.CareSinHueso != faena.Costillar)
             {
                 return $"Faena {nombreDia}: el Care c/Hueso más el Care s/Hueso tiene que "
                        + $"cerrar contra el costillar ({faena.Costillar}).";
