@@ -86,7 +86,7 @@ public sealed class PlaygroundEsperarTool : IAgentTool
         // not an object; otherwise it is clamped to 1..25, so 0 becomes 1 and 90 becomes 25.
         var minutos = arguments.ValueKind == JsonValueKind.Object
             && arguments.TryGetProperty("minutos", out var minutosElement)
-            && minutosElement.TryGetInt32(out var porDefecto)
+            && minutosElement.ValueKind == JsonValueKind.Number && minutosElement.TryGetInt32(out var porDefecto)
                 ? Math.Clamp(porDefecto, 1, MaxMinutos)
                 : 15;
 
