@@ -118,7 +118,7 @@ public sealed class BuscarConfiguracionTool : IAgentTool
 
         // Zero, negative or non-integer values fall back to 20; larger values are capped at 60, so
         // 100 becomes 60.
-        var tope = arguments.TryGetProperty("tope", out var t) && t.TryGetInt32(out var n) && n > 0
+        var tope = arguments.TryGetProperty("tope", out var t) && t.ValueKind == JsonValueKind.Number && t.TryGetInt32(out var n) && n > 0
             ? Math.Min(n, 60)
             : 20;
 
