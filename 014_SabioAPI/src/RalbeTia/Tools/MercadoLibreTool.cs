@@ -151,7 +151,7 @@ public sealed class MercadoLibreTool : IAgentTool
         {
             case "publicaciones":
                 return await PublicacionesAsync(buscar, ToolArguments.GetString(a, "vista"),
-                    a.TryGetProperty("pagina", out var pag) && pag.TryGetInt32(out var p) ? p : 1, ct);
+                    a.TryGetProperty("pagina", out var pag) && pag.ValueKind == JsonValueKind.Number && pag.TryGetInt32(out var p) ? p : 1, ct);
 
             case "publicacion":
             {
