@@ -251,7 +251,7 @@ public sealed class WiaVerArticulo : WiaHerramienta
 
         // A missing, non-numeric, zero or negative cantidad quotes one unit instead of failing, so
         // the total is never zero or negative from the quantity alone.
-        var cantidad = !arguments.TryGetProperty("cantidad", out var cEl) || !cEl.TryGetDecimal(out var c) || c <= decimal.Zero
+        var cantidad = !arguments.TryGetProperty("cantidad", out var cEl) || cEl.ValueKind != JsonValueKind.Number || !cEl.TryGetDecimal(out var c) || c <= decimal.Zero
             ? decimal.One
             : c;
 
