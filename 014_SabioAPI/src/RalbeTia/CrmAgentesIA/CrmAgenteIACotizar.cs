@@ -94,7 +94,7 @@ public sealed class CrmAgenteIACotizar : CrmAgenteIAHerramienta
                 var codigo = x.TryGetProperty("codigo", out var c) ? c.GetString()?.Trim() : null;
                 // A missing or non-numeric quantity becomes 0 and is then refused below, rather
                 // than being skipped.
-                var cantidad = x.TryGetProperty("cantidad", out var q) && q.TryGetDecimal(out var qq) ? qq : 0m;
+                var cantidad = x.TryGetProperty("cantidad", out var q) && q.ValueKind == JsonValueKind.Number && q.TryGetDecimal(out var qq) ? qq : 0m;
                 if (string.IsNullOrWhiteSpace(codigo)) continue;
                 // Truncate check rejects fractions: 2.5 fails because Truncate gives 2, while 3.0
                 // passes.
