@@ -128,7 +128,7 @@ public sealed class ProponerListaPreciosTool : IAgentTool
             CampoDestino = Texto(arguments, "campoDestino"),
             Rubro = Vacio(Texto(arguments, "rubro")),
             CodigoPor = Vacio(Texto(arguments, "codigoPor")) ?? "",
-            Factor = arguments.TryGetProperty("factor", out var f) && f.TryGetDecimal(out var dec) ? dec : 1m,
+            Factor = arguments.TryGetProperty("factor", out var f) && f.ValueKind == JsonValueKind.Number && f.TryGetDecimal(out var dec) ? dec : 1m,
             Hoja = Vacio(Texto(arguments, "hoja")),
             Modo = Vacio(Texto(arguments, "modo")),
             ColumnaCodigo = Vacio(Texto(arguments, "columnaCodigo")),
