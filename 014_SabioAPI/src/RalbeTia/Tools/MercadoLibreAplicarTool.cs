@@ -92,7 +92,10 @@ public sealed class MercadoLibreAplicarTool : IAgentTool
         }
 
         // Solo tras el sí del usuario: la previa se consume ahora.
-        MercadoLibreAgente.Previas.TryRemove(clave, out _);
+        if (!MercadoLibreAgente.Previas.TryRemove(KeyValuePair.Create(clave, previa)))
+        {
+            return ToolResult.Error("No apliqué: esa vista previa ya se aplicó o se está aplicando.");
+        }
 
         var sb = new StringBuilder("## Hecho en Mercado Libre\n\n");
         int fallaron = 0;
