@@ -402,7 +402,8 @@ public sealed class ApiErpGrabarTool(
         if (plan is not null) return plan;
 
         // Cada operación va por la API, que la deja en el log de la empresa.
-        Previas.TryRemove(Clave(context), out _);
+        if (!Previas.TryRemove(KeyValuePair.Create(Clave(context), previa)))
+            return ToolResult.Error("No grabé: esa vista previa ya se grabó o se está grabando.");
         var hechas = new List<string>();
         var grabadas = new List<Operacion>();
         var fallas = new List<string>();
