@@ -89,7 +89,8 @@ public sealed class ImportarArchivoTool : IAgentTool
 
         // The preview is consumed before execution, so a retry or a repeated call needs a new
         // preview and a new yes.
-        ImportacionMasiva.Previas.TryRemove(ImportacionMasiva.Clave(context), out var _);
+        if (!ImportacionMasiva.Previas.TryRemove(KeyValuePair.Create(ImportacionMasiva.Clave(context), previa)))
+            return ToolResult.Error("No importé: esa importación ya se corrió o se está corriendo.");
 
         var stream = new MemoryStream(bytes);
         await using var _ = stream.ConfigureAwait(false);
