@@ -132,7 +132,13 @@ public sealed class MemoriaTool(SelrovikMemoria memoria, IHttpContextAccessor ht
         var (destino, error) = await ResolverDestinoAsync(alca, grupo, principal, cancellationToken);
         if (destino is null)
             return ToolResult.Error(error!);
-        var recuerdos = await memoria.LeerAsync(principal.Alias, destino.Codigo, cancellationToken);
+        List<SelrovikMemoria.Recuerdo> recuerdos;
+        try { recuerdos = await memoria.LeerAsync(principal.Alias, destino.Codigo, cancellationToken); }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            Comunes.MyLogger.logger.Warning(ex, "Selrovik: no se pudo leer la memoria de {Alias}", principal.Alias);
+            return ToolResult.Error("No se pudo leer la memoria en la base de la empresa: no toqué nada.");
+        }
 
         switch (accion)
         {

@@ -105,11 +105,11 @@ public sealed class SelrovikMemoria
     /// <summary>Cola de recuerdos propuestos por Selrovik (auditoría: guardado con confirmación).</summary>
     public const string CodigoPropuestos = "HKMPROPUES";
 
-    /// <summary>Lee los recuerdos guardados de un alcance; vacío si no hay nada.</summary>
+    /// <summary>Lee los recuerdos guardados de un alcance; vacío si no hay nada. Un error de la base se propaga.</summary>
     public async Task<List<Recuerdo>> LeerAsync(string alias, string codigo, CancellationToken ct)
     {
-        var memos = await LeerMemosAsync(alias, [codigo], ct);
-        return Recuerdos(memos.GetValueOrDefault(codigo));
+        await using var db = _dbFactory.CreateDbContext(alias);
+        return Recuerdos(await db.Parametros.AsNoTracking().Where(p => p.Codigo == codigo).Select(p => p.Memo1).FirstOrDefaultAsync(ct));
     }
 
     /// <summary>
