@@ -87,7 +87,7 @@ public sealed class TurnAttachmentReader
             {
                 lectura = await _interpreter.ReadAsync(archivo, question, cancellationToken).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 // An unreadable file becomes a stated failure in the question, not a failed turn.
                 _logger?.LogWarning(ex, "No se pudo leer el adjunto {Archivo}.", archivo.FileName);
