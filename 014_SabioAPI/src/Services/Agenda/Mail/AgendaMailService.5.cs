@@ -77,7 +77,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
 
         try
         {
-            var adjuntos = conImagenes ? "&$expand=attachments($select=id,name,contentType,size,isInline)" : string.Empty;
+            var adjuntos = "&$expand=attachments($select=id,name,contentType,size,isInline)";
             var uno = await GraphAsync(cuenta.Token, HttpMethod.Get, $"{cuenta.Base}/messages/{Uri.EscapeDataString(mensaje)}?$select={CamposMensaje}{adjuntos}", null, ct, true, false, false);
             if (!uno.Ok || uno.Json == null)
                 return Fallar(dto, ErrorGraph(uno, "abrir el mensaje"));
@@ -138,7 +138,7 @@ public sealed partial class AgendaMailService : ServiceErrorBase, IAgendaMailSer
                     };
                     if (!(ag["isInline"]?.GetValue<bool>() ?? false))
                         e.Archivos.Add(aj);
-                    else if (bajarIncrustadas && conCid && bytesIncrustadas + aj.Bytes <= MaxBytesIncrustadas)
+                    else if (conImagenes && bajarIncrustadas && conCid && bytesIncrustadas + aj.Bytes <= MaxBytesIncrustadas)
                     {
                         bytesIncrustadas += aj.Bytes;
                         incrustadas.Add((e, aj));
