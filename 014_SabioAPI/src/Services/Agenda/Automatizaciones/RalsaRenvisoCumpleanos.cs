@@ -85,7 +85,7 @@ public sealed class RalsaRenvisoCumpleanos : RalsaRenvisoListado
         var filas = proximos.Select(c => new object[]
         {
             c.Cumple,
-            c.Nombre.Trim(),
+            c.Nombre?.Trim(),
             c.Numero,
             c.Cumple.Year - c.Nacio.Year,
             c.Telefo?.Trim(),

@@ -105,7 +105,7 @@ public sealed class RalsaRenvisoLimiteCredito : RalsaRenvisoListado
         };
 
         var valores = filasOrdenadas
-            .Select(c => (object?[])[c.Nombre.Trim(), c.Numero, c.Limite, c.Saldo, c.Usado, c.Disponible])
+            .Select(c => (object?[])[c.Nombre?.Trim(), c.Numero, c.Limite, c.Saldo, c.Usado, c.Disponible])
             .ToList();
 
         // A negative Disponible means the balance is over the limit. That only happens when
