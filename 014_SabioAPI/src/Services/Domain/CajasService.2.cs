@@ -248,6 +248,10 @@ namespace SabioAPI.Services.Domain
                 // is opened inside the lambda so that each replay gets a fresh one.
                 var result = await es.ExecuteAsync(async () =>
                 {
+                    // Each attempt starts from a clean context, the shift as stored and an empty list of entries.
+                    db.ChangeTracker.Clear();
+                    response.Asientos.Clear();
+                    turno = await db.Movcajas.FirstAsync(m => m.Nromov == request.NroTurno);
                     await using var tx = await db.Database.BeginTransactionAsync();
                     // Cerrar turno si queda marcado.
                     if (request.CerrarCaja == true)
