@@ -247,6 +247,9 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                 catch (Exception)
                 {
                     await transaction.RollbackAsync();
+                    // A retry starts over with only the header tracked, to be written whole.
+                    db.ChangeTracker.Clear();
+                    db.Asientos.Update(cabecera);
                     throw;
                 }
             });

@@ -131,6 +131,7 @@ public partial class ContabilidadConsultasService : ServiceErrorBase, IContabili
                     // The exception is rethrown after the rollback so the execution strategy can
                     // judge whether to retry and the outer handler can log it.
                     await transaction.RollbackAsync();
+                    db.ChangeTracker.Clear();
                     throw;
                 }
             });
