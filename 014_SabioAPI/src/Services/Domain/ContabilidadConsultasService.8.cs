@@ -312,7 +312,7 @@ namespace SabioAPI.Services.Domain
                     .ToDictionary(c => c.NumComprobante, c => c);
 
                 var activoCorriente = viab
-                    .Where(v => v.CodigoCuenta.StartsWith("1.1") && v.DetAsientoD == "D") // Prefijos de cuentas que comprenden a Activo Corriente
+                    .Where(v => v.CodigoCuenta.StartsWith("1.1") && (v.DetAsientoD == "D" || v.DetAsientoD == "C")) // Prefijos de cuentas que comprenden a Activo Corriente
                     .GroupBy(v => v.NumComprobante); // Agrupar por el numero interno del documento, para obtener a que sucursal se le asoció
 
                 // Each group key is a NumComprobante, and its branch is found through the
@@ -330,13 +330,13 @@ namespace SabioAPI.Services.Domain
                                                 SucursalId = b.SucursalId
                                             })
                                             .FirstOrDefault(),
-                            Saldo = g.Sum(v => v.DetAsientoMonto)
+                            Saldo = g.Sum(v => v.DetAsientoD == "C" ? -v.DetAsientoMonto : v.DetAsientoMonto)
                         }
                     )
                     .ToList();
 
                 var activoNoCorriente = viab
-                    .Where(v => v.CodigoCuenta.StartsWith("1.2") && v.DetAsientoD == "D")
+                    .Where(v => v.CodigoCuenta.StartsWith("1.2") && (v.DetAsientoD == "D" || v.DetAsientoD == "C"))
                     .GroupBy(v => v.NumComprobante);
 
                 var listActivoNoCorriente = activoNoCorriente
@@ -350,7 +350,7 @@ namespace SabioAPI.Services.Domain
                                                 SucursalId = b.SucursalId
                                             })
                                             .FirstOrDefault(),
-                            Saldo = g.Sum(v => v.DetAsientoMonto)
+                            Saldo = g.Sum(v => v.DetAsientoD == "C" ? -v.DetAsientoMonto : v.DetAsientoMonto)
                         }
                     )
                     .ToList();
