@@ -249,10 +249,10 @@ namespace SabioAPI.Services.Faenas
         /// </summary>
         private static async Task ArmarSugeridoAsync(SabioDbContext.SabioDbContext db, SimulacionResponseDTO response)
         {
-            // Batches in state "4" and batches with no head are excluded, so they don't skew the
+            // Annulled batches ("4" or "A") and batches with no head are excluded, so they don't skew the
             // averages. Only the six most recent by date are sampled.
             var faenas = await db.Fae_Faenas.AsNoTracking()
-                .Where(f => f.Estado != "4" && f.Cabeza > 0)
+                .Where(f => f.Estado != "4" && f.Estado != "A" && f.Cabeza > 0)
                 .OrderByDescending(f => f.Fecha)
                 .Take(6)
                 .ToListAsync();
