@@ -79,6 +79,9 @@ namespace SabioAPI.Services.Cubos
                             // The new number is the highest existing one plus one. With an empty
                             // table the null max becomes 0, so the first design gets 1.
                             var nuevoNumero = (await db.Detcubos.MaxAsync(d => (int?)d.Numero) ?? 0) + 1;
+                            // Se saltea el número cuyo acceso directo quedó oculto al borrar su diseño.
+                            while (await db.Usecase.AnyAsync(u => u.Codigo == CodigoAcceso(nuevoNumero)))
+                                nuevoNumero++;
                             db.Detcubos.Add(new DetcubosModel { Numero = nuevoNumero, Cubo = fila.Cubo, Nombre = nombre, Diseno = fila.Diseno });
                             descripcion = $"duplicó el diseño «{fila.Nombre.Trim()}» (N° {numero}) como «{nombre}» (N° {nuevoNumero})";
                             break;
