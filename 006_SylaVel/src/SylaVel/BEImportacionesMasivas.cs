@@ -102,8 +102,8 @@ namespace SylaVel
                     // Only the first worksheet is read. Dimension is null on an empty sheet, so
                     // that case ends in the catch and returns 0.
                     ExcelWorksheet worksheet = package.Workbook.Worksheets[0];
-                    int rows = worksheet.Dimension.Rows;
-                    int columns = worksheet.Dimension.Columns;
+                    int rows = worksheet.Dimension.End.Row;
+                    int columns = worksheet.Dimension.End.Column;
 
                     for (int row = 1; row <= rows; row++)
                     {
