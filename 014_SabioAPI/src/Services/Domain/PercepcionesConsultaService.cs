@@ -557,23 +557,22 @@ namespace SabioAPI.Services.Domain
 
         /// <summary>
         /// Compone el número del comprobante a partir del valor crudo de la columna Nrocom: el tramo desde
-        /// la posición 12, el prefijo de las posiciones 0..3 y el tramo de las posiciones 4..15.
+        /// la posición 16, el prefijo de las posiciones 0..3 y el tramo de las posiciones 4..15.
         /// </summary>
         /// <param name="nrocom">Valor crudo de la columna Nrocom.</param>
         /// <returns>Número formateado, o el valor recortado si no alcanza 17 caracteres.</returns>
         private static string FormatearNumero(string? nrocom)
         {
             var crudo = nrocom ?? string.Empty;
-            // At exactly 17 characters every slice below is in range: [12..] gives 5 characters
+            // At exactly 17 characters every slice below is in range: [16..] gives 1 character
             // and [4..16] stays under the length. Shorter values are returned only trimmed, with
             // no dashes.
             if (crudo.Length < 17)
                 return crudo.Trim();
 
-            // The three slices overlap: for a 20-character value, numero takes characters 12 to
-            // 19, letra takes 0 to 3 and bifurcacion takes 4 to 15. Characters 12 to 15 therefore
-            // appear both in numero and in bifurcacion.
-            var numero = crudo[12..].Trim();
+            // For a 20-character value, numero takes characters 16 to 19, letra takes 0 to 3 and
+            // bifurcacion takes 4 to 15, so no character appears twice.
+            var numero = crudo[16..].Trim();
             var letra = crudo[0..4].Trim();
             var bifurcacion = crudo[4..16].Trim();
 
