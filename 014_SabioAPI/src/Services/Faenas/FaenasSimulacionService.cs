@@ -278,7 +278,15 @@ namespace SabioAPI.Services.Faenas
 
             var cabezasTotales = faenas.Sum(f => f.Cabeza);
 
-            var kilosVivo = faenas.Sum(f => f.Kgvivo ?? 0);
+            // Live weight is only averaged over the batches that recorded it, and the slaughter
+            // loss compares it against the carcass kilos of those same batches.
+            var faenasConVivo = faenas.Where(f => (f.Kgvivo ?? 0) > 0).ToList();
+            var cabezasConVivo = faenasConVivo.Sum(f => f.Cabeza);
+            var kilosVivo = faenasConVivo.Sum(f => f.Kgvivo ?? 0);
+            var numerosConVivo = faenasConVivo.Select(f => f.Numero).ToList();
+            var kilosCanalConVivo = await db.Fae_Medias.AsNoTracking()
+                .Where(m => numerosConVivo.Contains(m.Faena))
+                .SumAsync(m => m.Kilos);
 
             var trozados = await (from t in db.Fae_Trozado.AsNoTracking()
                                   join m in db.Fae_Medias.AsNoTracking() on t.Media equals m.Numero
@@ -297,8 +305,8 @@ namespace SabioAPI.Services.Faenas
             var sugerido = new SimulacionParametrosDTO
             {
                 Cabezas = cabezasTotales / faenas.Count,
-                PesoPromedio = cabezasTotales > 0 && kilosVivo > 0
-                    ? decimal.Round(kilosVivo / cabezasTotales, 2)
+                PesoPromedio = cabezasConVivo > 0 && kilosVivo > 0
+                    ? decimal.Round(kilosVivo / cabezasConVivo, 2)
                     : 400m,
                 PrecioKgCanal = kilosCanal > 0 ? decimal.Round((canal?.Importe ?? 0) / kilosCanal, 2) : 0
             };
@@ -306,8 +314,8 @@ namespace SabioAPI.Services.Faenas
             // Slaughter loss is the share of live weight not recovered as carcass. For example,
             // 10,000 kg live and 5,800 kg carcass gives 42.00. It is left unset unless both totals
             // are positive, which avoids dividing by zero.
-            if (kilosVivo > 0 && kilosCanal > 0)
-                sugerido.MermaFaena = decimal.Round((kilosVivo - kilosCanal) / kilosVivo * 100m, 2);
+            if (kilosVivo > 0 && kilosCanalConVivo > 0)
+                sugerido.MermaFaena = decimal.Round((kilosVivo - kilosCanalConVivo) / kilosVivo * 100m, 2);
             var kilosEntradaCuarteo = trozados.Sum(t => t.Kgent);
             // Quartering loss compares kilos going in against kilos obtained across all cuts of
             // the sampled batches. For example, 5,800 in and 5,510 out gives 5.00.
