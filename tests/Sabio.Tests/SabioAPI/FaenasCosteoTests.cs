@@ -2,7 +2,10 @@ using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using QuataTia.Calculators.Faenas;
 using QuataTia.DTOs.Faenas.Comunes;
+using QuataTia.DTOs.Faenas.Costeo;
 using QuataTia.DTOs.Faenas.Parametros;
+using SabioAPI.Interfaces;
+using SabioAPI.Services;
 using SabioAPI.Services.Faenas;
 using SabioDbContext;
 using Contexto = SabioDbContext.SabioDbContext;
@@ -87,6 +90,39 @@ public class FaenasCosteoTests : IClassFixture<FaenasCosteoTests.Base>
         // Los subproductos (ESSUBP = S) van aparte de los kilos nobles.
         Assert.Equal(26m, r.KgNoble);
         Assert.Equal(9m, r.KgSubproducto);
+    }
+
+    private sealed class Fabrica : ISabioDbContextFactory
+    {
+        public Contexto CreateDbContext(string alias) => Base.Nuevo();
+    }
+
+    [Fact]
+    public async Task El_trozado_que_repite_una_media_sin_fila_graba_una_sola_fila()
+    {
+        using (var db = Base.Nuevo())
+        {
+            db.Fae_Faenas.Add(new Fae_FaenasModel { Numero = 3, Fecha = new DateTime(2026, 3, 4), Cabeza = 1, Modcom = "K", Estado = "1", Feccar = new DateTime(2026, 3, 4) });
+            db.Fae_Medias.Add(new Fae_MediasModel { Numero = 13, Faena = 3, Correl = 1, Kilos = 100m, Destin = "E" });
+            await db.SaveChangesAsync();
+        }
+        int numero = 40;
+        var servicio = new FaenasTrozadoService(
+            new Microsoft.AspNetCore.Http.HttpContextAccessor { HttpContext = new Microsoft.AspNetCore.Http.DefaultHttpContext { User = new System.Security.Claims.ClaimsPrincipal(new System.Security.Claims.ClaimsIdentity([new System.Security.Claims.Claim("Alias", "demo")], "test")) } },
+            new Fabrica(),
+            ContabilidadAsientosTests.Doble<IPkSequenceService>.Con(new() { ["GetNextAsync"] = _ => Task.FromResult(++numero) }),
+            new Parametros(),
+            ContabilidadAsientosTests.Doble<IFaenasRomaneoService>.Con(new()));
+
+        var r = await servicio.GuardarAsync(new FaenaTrozadoGuardarRequestDTO
+        {
+            Faena = 3,
+            Items = [new FaenaTrozadoItemDTO { Correlativo = 1, KgCortito = 20m }, new FaenaTrozadoItemDTO { Correlativo = 1, KgCortito = 30m }],
+        });
+
+        Assert.True(r.Success, r.Error?.Detail);
+        using var leer = Base.Nuevo();
+        Assert.Equal([30m], await leer.Fae_Trozado.Where(t => t.Media == 13).Select(t => t.Kgcort ?? 0).ToListAsync());
     }
 
     [Fact]

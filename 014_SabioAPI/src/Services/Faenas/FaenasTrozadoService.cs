@@ -212,6 +212,7 @@ namespace SabioAPI.Services.Faenas
                         // place.
                         trozado = new Fae_TrozadoModel { Numero = await _pkSequenceService.GetNextAsync<Fae_TrozadoModel>(db), Media = media.Numero };
                         db.Fae_Trozado.Add(trozado);
+                        existentes.Add(trozado);
                     }
 
                     // An input weight of zero or less means "not entered", so the half's own
