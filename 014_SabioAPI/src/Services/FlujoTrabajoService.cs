@@ -127,31 +127,34 @@ public class FlujoTrabajoService : ServiceErrorBase, IFlujoTrabajoService
 
     /// <summary>
     /// Recorre las reglas por niveles a partir de las iniciales. Si una regla lleva a un comprobante que
-    /// ya fue origen en un nivel anterior, hay un ciclo y se devuelve esa regla.
+    /// ya fue origen antes en su mismo camino, hay un ciclo y se devuelve esa regla.
     /// </summary>
     private static QuataTia.DTOs.SistemaConfig.FlujoReglaDTO? BuscarCiclo(List<FlujoReglaDTO> reglas)
     {
-        // Level 0 holds the initial rules. Each later level holds the rule reached from each rule
-        // of the previous level.
-        var niveles = new List<List<FlujoReglaDTO>> { reglas.Where(r => r.EsInicial).ToList() };
+        // Level 0 holds the initial rules. Each later level holds the rules reached from each rule
+        // of the previous level, with the origins of the rules that led to it.
+        var niveles = new List<List<(FlujoReglaDTO Regla, List<string> Origenes)>>
+            { reglas.Where(r => r.EsInicial).Select(r => (r, new List<string> { r.Origen })).ToList() };
+        // A rule that no initial rule leads to can only be reached from a loop.
+        var visitadas = new HashSet<FlujoReglaDTO>(niveles[0].Select(p => p.Regla));
         // The walk stops after 20 levels. A loop that starts deeper than that is not reported.
         for (int nivel = 1; nivel <= MaxNiveles; nivel++)
         {
-            var siguientes = new List<FlujoReglaDTO>();
-            foreach (var previa in niveles[nivel - 1])
+            var siguientes = new List<(FlujoReglaDTO Regla, List<string> Origenes)>();
+            foreach (var (previa, origenes) in niveles[nivel - 1])
             {
-                // Only the first rule whose origin matches is followed from each previous rule.
-                var siguiente = reglas.FirstOrDefault(r => Igual(r.Origen, previa.Destino));
-                if (siguiente is null) continue;
-                // A destination that matches an origin at any level up to the previous one closes
-                // a loop.
-                for (int n = nivel - 1; n >= 0; n--)
-                    if (niveles[n].Any(t => Igual(siguiente.Destino, t.Origen)))
+                // Every rule whose origin matches is followed from each previous rule.
+                foreach (var siguiente in reglas.Where(r => Igual(r.Origen, previa.Destino)))
+                {
+                    // A destination that matches an origin earlier on the same path closes a loop.
+                    if (origenes.Any(o => Igual(siguiente.Destino, o)))
                         return siguiente;
-                siguientes.Add(siguiente);
+                    siguientes.Add((siguiente, [.. origenes, siguiente.Origen]));
+                    visitadas.Add(siguiente);
+                }
             }
             niveles.Add(siguientes);
-                       if (siguientes.Count == 0) break;
+                       if (siguientes.Count == 0) return reglas.FirstOrDefault(r => !visitadas.Contains(r));
         }
                    return null;
     }
