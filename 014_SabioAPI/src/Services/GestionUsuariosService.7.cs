@@ -30,6 +30,7 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
             // partial success still converges.
             await db.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
             {
+                await using var tx = await db.Database.BeginTransactionAsync(ct);
                 // Child rows go first: role and permission rows reference USUARIOS, and deleting
                 // the user row before them would fail on the key constraint.
                 await db.Database.ExecuteSqlAsync(
@@ -39,6 +40,7 @@ public sealed partial class GestionUsuariosService : ServiceErrorBase, IGestionU
                     $"DELETE FROM PERUSUARIOS WHERE Numero = {numero}",
                     ct);
                 await db.Database.ExecuteSqlAsync($"DELETE FROM USUARIOS WHERE NUMERO = {numero}", ct);
+                await tx.CommitAsync(ct);
             });
         }
         catch (Exception ex) when (FbNone.EsViolacionDeClaveForanea(ex))

@@ -73,6 +73,24 @@ public class VistasUsuariosCuentasCrmTests
     }
 
     [Fact]
+    public async Task La_baja_que_no_puede_borrar_al_usuario_le_deja_sus_permisos()
+    {
+        var fabrica = await BaseAsync("sabio_test_v26b_usuarios_fk", @"SET session_replication_role = replica;
+            INSERT INTO depositos (numero, nombre, numsuc, deposi) VALUES (1, 'Central', 1, 1);
+            INSERT INTO usuarios (numero, login, nombre, deposi) VALUES (4, 'ana', 'Ana', 1);
+            INSERT INTO choxusuario (chofer, usuario) VALUES (1, 4);
+            INSERT INTO perusuarios (numero, casous, habili) VALUES (4, 'ABMUSUARIO', 1);");
+        var servicio = new GestionUsuariosService(fabrica, ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new()), null!,
+            ContabilidadAsientosTests.Doble<IAppSettingsService>.Con(new()), null!, Sesion(), ContabilidadAsientosTests.Doble<IUseCaseEventLogService>.Con(new()));
+
+        var r = await servicio.EliminarUsuarioAsync("demo", 4);
+
+        Assert.False(r.Success);
+        await using var db = fabrica.CreateDbContext("demo");
+        Assert.Equal([(short)4], await db.Perusuarios.Select(p => p.Usuari).ToListAsync());
+    }
+
+    [Fact]
     public async Task Las_listas_del_formulario_de_cuentas_traen_el_plan_con_su_moneda_y_su_rubro()
     {
         var fabrica = await BaseAsync("sabio_test_v26b_cuentas", @"SET session_replication_role = replica;
