@@ -109,7 +109,16 @@ namespace SabioAPI.Services
 
             foreach (var archivo in archivos)
             {
-                var resultadoIA = await ExtraerConIAAsync(archivo, instrucciones);
+                ResultadoExtraccionIA resultadoIA;
+                try
+                {
+                    resultadoIA = await ExtraerConIAAsync(archivo, instrucciones);
+                }
+                catch (Exception ex)
+                {
+                    MyLogger.logger.Error(ex, "Error al extraer items del archivo: {Archivo}", archivo.FileName);
+                    resultadoIA = new ResultadoExtraccionIA { Mensaje = $"No se pudo procesar el archivo '{archivo.FileName}'." };
+                }
 
                 // Messages from several files are joined with " | " in upload order. Items from
                 // all files are combined into one flat list without merging duplicates.
