@@ -164,7 +164,7 @@ namespace SabioAPI.Services.Impuestos
 
                 // The outcome is saved whether it was Emitido, Incierto or Error. A failed attempt
                 // therefore also leaves a state, number, code and time on the row.
-                await context.SaveChangesAsync(ct);
+                await context.SaveChangesAsync(CancellationToken.None);
 
                 return certificado;
             }
