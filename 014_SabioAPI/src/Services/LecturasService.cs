@@ -101,6 +101,7 @@ namespace SabioAPI.Services
                         Detail = "No se pudo setear el talonario."
                     };
                     MyLogger.logger.Error("No se pudo setear el talonario.");
+                    return response;
                 }
                 // NroComGrabacion is read after GetProximoNro, so the line picks up the number
                 // just assigned from the series.
@@ -172,7 +173,7 @@ namespace SabioAPI.Services
                 ResponseModelDTO response = new ResponseModelDTO();
                 BEComproNoCon comproNoCon = new BEComproNoCon(_entorno);
                 comproNoCon.Codigo = _entorno.PH.TEXTO2_.Substring(_entorno.PH.TEXTO2_.Length - 3);
-                _entorno.UseCase = _entorno.PH.TEXTO2_;
+                _entorno.UseCase = _entorno.PH.TEXTO1_;
                 comproNoCon.PtoVta = _entorno.Usuario.PTOVTA_;
                 comproNoCon.Letra = _entorno.PH.MEMO1_;
                 // Unlike the stock adjustment, the voucher is dated today. The date sent in the
@@ -183,8 +184,8 @@ namespace SabioAPI.Services
                 comproNoCon.Cab.COMPRO_ = comproNoCon.Codigo;
                 comproNoCon.Cab.DEPOSI_ = _entorno.Usuario.DEPOSI_;
                 comproNoCon.NroCuenta = _entorno.CuentaB2B.NUMINT_;
-                comproNoCon.Cab.NROCOM_ = comproNoCon.NroComGrabacion;
                 comproNoCon.GetProximoNro();
+                comproNoCon.Cab.NROCOM_ = comproNoCon.NroComGrabacion;
                 if (comproNoCon.Numero == 0)
                 {
                     response.Success = false;
@@ -195,6 +196,7 @@ namespace SabioAPI.Services
                         Detail = "No se pudo setear el talonario."
                     };
                     MyLogger.logger.Error("No se pudo setear el talonario.");
+                    return response;
                 }
 
                 if (dto.DetalleLectura.Any())
