@@ -347,6 +347,11 @@ public class LoginService : ILoginService
 
             if (cuentas.Count > 1)
             {
+                if (!ClaveCoincideConAlguna(cuentas.Select(c => c.Passwd), dto.CLAVE))
+                {
+                    Comunes.MyLogger.logger.Warning("Login cliente: clave incorrecta para {usuario}", dto.NOMBRE);
+                    return Rechazo(401, DatosIncorrectos);
+                }
                 Comunes.MyLogger.logger.Warning("El cliente {usuario} esta duplicado", dto.NOMBRE);
                 return Rechazo(409, $"Hay {cuentas.Count} cuentas de cliente con ese e-mail y no podemos saber cuál es la tuya. Pedile a la empresa que deje el e-mail en una sola cuenta.", $"{cuentas.Count} DUPLICADOS");
             }
