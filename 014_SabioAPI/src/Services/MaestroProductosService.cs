@@ -213,9 +213,10 @@ namespace SabioAPI.Services
                         // 3 and 100 per page, rows 200 to 299 are returned.
                         int paginacion = (int)(paramPaginacion?.Numer1 ?? 100);
 
-                        // This page query has no OrderBy, so the rows in a given page depend on
-                        // the database's own ordering.
+                        // This page query is ordered by code, so each page is a stable, contiguous
+                        // range of products.
                         response.maestroproductos = await articulos
+                            .OrderBy(p => p.Codigo)
                             .Select(aDto)
                             .Skip((page - 1) * paginacion)
                             .Take(paginacion)
