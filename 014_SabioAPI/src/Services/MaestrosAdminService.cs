@@ -66,6 +66,11 @@ public sealed partial class MaestrosAdminService : ServiceErrorBase, IMaestrosAd
         try
         {
             bool esAlta = dto.NumInt <= 0;
+            if (esAlta && string.IsNullOrWhiteSpace(dto.Nombre))
+            {
+                return ("Una cuenta nueva necesita nombre.", 0);
+            }
+
             CuentasModel? hoy = esAlta
                 ? null
                 : await db.Cuentas.AsNoTracking().FirstOrDefaultAsync(c => c.Numint == dto.NumInt, ct);

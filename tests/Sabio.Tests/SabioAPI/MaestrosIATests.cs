@@ -1,5 +1,9 @@
 using Microsoft.Data.Sqlite;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
+using QuataTia.DTOs.Cuentas.ABM;
+using QuataTia.DTOs.RalbeTia;
+using SabioAPI.Interfaces;
 using SabioAPI.Services;
 using SabioAPI.Services.Domain;
 
@@ -78,5 +82,25 @@ public class MaestrosIATests
         Assert.Equal(("PEDRO", 2, "NORTE", "web"), (vendedor.Nombre, vendedor.Cartera, vendedor.Zona, vendedor.PlantillaWeb));
         Assert.False(vendedor.EntraAlPortal);
         Assert.Equal("no tiene clave", vendedor.MotivoSinPortal);
+    }
+
+    [Fact]
+    public async Task Una_cuenta_nueva_sin_nombre_no_se_graba_con_el_nombre_del_molde()
+    {
+        using var conexion = new SqliteConnection("Data Source=:memory:");
+        Servicio(conexion);
+        using (var cmd = conexion.CreateCommand()) { cmd.CommandText = "ALTER TABLE TIPOCUENTA ADD COLUMN CUENTA TEXT"; cmd.ExecuteNonQuery(); }
+        CuentaABMGrabarRequestDTO? grabada = null;
+        var cuentas = ContabilidadAsientosTests.Doble<ICuentasService>.Con(new()
+        {
+            ["ObtenerDetalleABMAsync"] = _ => Task.FromResult<CuentaABMDetalleDTO?>(new CuentaABMDetalleDTO { NOMBRE = "BETO" }),
+            ["GrabarABMAsync"] = a => { grabada = (CuentaABMGrabarRequestDTO)a![0]!; return Task.FromResult(new CuentaABMResponseDTO()); },
+        });
+        var admin = new MaestrosAdminService(new HttpContextAccessor(), new Fabrica(conexion), ContabilidadAsientosTests.Doble<IAbmPermisoGuard>.Con(new()), cuentas);
+
+        var (error, _) = await admin.GrabarCuentaAsync("EMP", new CuentaGrabarRequestDTO { Tipo = 1, Cuit = "30-2" });
+
+        Assert.NotNull(error);
+        Assert.Null(grabada);
     }
 }
