@@ -194,8 +194,11 @@ namespace SabioAPI.Services.Mail
                 ? Destinatarios(evento.Bounce?.BouncedRecipients)
                 : Destinatarios(evento.Complaint?.ComplainedRecipients);
 
-            // When the event lists no recipients, the To header is used instead. Those addresses
-            // may include people who never bounced, and they are suppressed as well.
+            // Only the recipients listed in the event are suppressed.
+            List<string> aSuprimir = destinatarios;
+
+            // When the event lists no recipients, the To header is used instead for the notice.
+            // Those addresses may include people who never bounced, so they are not suppressed.
             if (destinatarios.Count == 0)
             {
                 destinatarios = DestinatariosDeHeaders(evento.Mail);
@@ -228,7 +231,7 @@ namespace SabioAPI.Services.Mail
                 // Complaints carry no short reason, and the store receives null for them.
                 string? motivoCorto = esSpam ? null : MotivoCorto(evento.Bounce);
 
-                foreach (string dest in destinatarios)
+                foreach (string dest in aSuprimir)
                 {
                     // Suppression happens before the checks for own notices and AvisosEnabled, so
                     // it applies even when no notice is sent.
@@ -334,7 +337,9 @@ namespace SabioAPI.Services.Mail
                     : "No se pudo entregar un mail que enviaste",
                 Cuerpo = porSpam
                     ? CuerpoComplaint(dests, asunto)
-                    : CuerpoBounce(dests, asunto, motivo),
+                    : suprimir && aSuprimir.Count > 0
+                        ? CuerpoBounce(dests, asunto, motivo)
+                        : CuerpoBounceSinSupresion(dests, asunto, motivo),
                 EsHtml = false,
                 Empresa = empresa,
                 Cuit = PrimerTag(evento.Mail?.Tags, "cuit")
@@ -364,6 +369,16 @@ namespace SabioAPI.Services.Mail
                 "MelvaZa no le va a volver a mandar a esa dirección (queda en la lista de supresión): " +
                 "si un envío programado lo incluye, queda afuera y se avisa en su resumen.\r\n" +
                 "Revisá el mail en la ficha de la cuenta y volvé a enviar.";
+        }
+
+        private static string CuerpoBounceSinSupresion(string dest, string asunto, string motivo)
+        {
+            return
+                "El mail que enviaste desde MelvaZa no se pudo entregar.\r\n\r\n" +
+                "Destinatario: " + dest + "\r\n" +
+                "Asunto: " + (string.IsNullOrWhiteSpace(asunto) ? "(sin asunto)" : asunto) + "\r\n" +
+                "Motivo: " + (string.IsNullOrWhiteSpace(motivo) ? "rebote" : motivo) + "\r\n\r\n" +
+                "Revisá el mail y el contenido del mensaje, y volvé a enviar.";
         }
 
         private static string CuerpoComplaint(string dest, string asunto)
