@@ -82,8 +82,11 @@ namespace SabioAPI.Services.Mail
                     Empresa = Recortar(empresa, 100)
                 };
                 // If writing fails, the change stays in memory until restart but is lost from the
-                // file.
-                Grabar(lista);
+                // file. If the file could not be read, nothing is written so the stored list is kept.
+                if (_lista is not null)
+                {
+                    Grabar(lista);
+                }
             }
         }
 
@@ -147,8 +150,8 @@ namespace SabioAPI.Services.Mail
             }
             try
             {
-                // On a read or parse error the list starts empty and stays empty in memory; the
-                // next write replaces the file with only the new entries.
+                // On a read or parse error an empty list is returned without keeping it in memory,
+                // so the next call reads the file again.
                 _lista = File.Exists(Archivo)
                     ? (JsonSerializer.Deserialize<List<FenriTecSuprimidoDTO>>(File.ReadAllText(Archivo)) ?? new List<FenriTecSuprimidoDTO>())
                         .Where(s => !string.IsNullOrWhiteSpace(s.Mail))
@@ -159,7 +162,7 @@ namespace SabioAPI.Services.Mail
             catch (Exception ex)
             {
                 MyLogger.logger.Error(ex, "FenriTec: no se pudo leer la lista de supresión {Archivo}", Archivo);
-                _lista = new Dictionary<string, FenriTecSuprimidoDTO>();
+                return new Dictionary<string, FenriTecSuprimidoDTO>();
             }
             return _lista;
         }
