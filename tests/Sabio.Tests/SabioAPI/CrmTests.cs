@@ -1,6 +1,10 @@
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using QuataTia.DTOs.CRM;
+using RalbeTia.Sdk.Events;
+using RalbeTia.Sdk.Permissions;
+using RalbeTia.Sdk.Tools;
 using SabioAPI.Services.CRM;
 using static SabioAPI.Services.CRM.CrmSeguimientoReglas;
 
@@ -92,6 +96,28 @@ public class CrmTests
         var conLista = new CrmServicioConfigDTO { EstadosCierre = [9] };
         Assert.True(conLista.EsCierre(9, "En espera"));
         Assert.False(conLista.EsCierre(7, "Finalizado"));
+    }
+
+    [Fact]
+    public async Task Una_etiqueta_nueva_del_Planner_se_graba_con_la_confirmacion_del_usuario()
+    {
+        CrmPlannerConfigDTO? guardada = null;
+        var planner = ContabilidadAsientosTests.Doble<ICrmPlannerService>.Con(new()
+        {
+            ["LeerConfig"] = _ => new CrmPlannerConfigDTO { Etiquetas = [new() { Id = "a1", Nombre = "Urgente", Color = "#ff0000" }] },
+            ["GuardarConfigAsync"] = a => Task.FromResult(guardada = (CrmPlannerConfigDTO)a![1]!),
+        });
+        var elecciones = new EleccionPendienteStore();
+        var tool = new global::SabioAPI.Services.Mcp.PlannerEtiquetasTool(planner, elecciones);
+        var contexto = new ToolExecutionContext(new AgentPrincipal("E", "u", "0") { Alcance = AgentDataScope.Empresa }, new AgentEventEmitter("s", "t", []), new HashSet<string>());
+        var argumentos = JsonSerializer.SerializeToElement(new { etiquetas = new[] { new { nombre = "Urgente" }, new { nombre = "Cliente VIP" } } });
+
+        var pedido = await tool.ExecuteAsync(argumentos, contexto, CancellationToken.None);
+        elecciones.ConfirmarPorOtroCanal("s", "u", (string)pedido.Facts[ConfirmacionHumana.FactClave]);
+        var resultado = await tool.ExecuteAsync(argumentos, contexto, CancellationToken.None);
+
+        Assert.False(resultado.IsError);
+        Assert.Equal(["Urgente", "Cliente VIP"], guardada!.Etiquetas.Select(e => e.Nombre));
     }
 }
 

@@ -115,10 +115,11 @@ public sealed class PlannerEtiquetasTool : IAgentTool
                 "dejar las etiquetas del Planner así: " + string.Join(", ", nuevas.Select(n => n.Nombre)) +
                 (quedanFuera.Count > 0 ? ". Se borran: " + string.Join(", ", quedanFuera) : string.Empty);
 
-            // The signature hashes the complete new list, including ids, so the confirmation
-            // applies only to exactly that list. Example: "planner_etiquetas:" followed by the
+            // The signature hashes the complete new list, including the ids of stored labels, so the
+            // confirmation applies only to exactly that list. Example: "planner_etiquetas:" followed by the
             // first 10 hex characters of the SHA-256 hash.
-            string firma = "planner_etiquetas:" + Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(nuevas)))).Substring(0, 10);
+            string firma = "planner_etiquetas:" + Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(
+                nuevas.Select(n => new { Id = config.Etiquetas.Any(x => x.Id == n.Id) ? n.Id : null, n.Nombre, n.Color }))))).Substring(0, 10);
             // A non-null result means confirmation is still pending, and it is returned before
             // anything is saved.
             ToolResult? bloqueada = ConfirmacionHumana.Exigir(_elecciones, context, firma, descripcion);
