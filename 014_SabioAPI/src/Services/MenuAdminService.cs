@@ -533,7 +533,7 @@ public sealed class MenuAdminService : ServiceErrorBase, IMenuAdminService
         var directo = await db.Perusuarios.AsNoTracking()
             .Where(p => p.Usuari == yo)
             .ToListAsync(ct);
-        if (directo.Any(p => string.Equals(
+        if (directo.Any(p => p.Habili == true && string.Equals(
             (p.Casous ?? string.Empty).Trim(), codigo, StringComparison.OrdinalIgnoreCase)))
         {
             return null;
