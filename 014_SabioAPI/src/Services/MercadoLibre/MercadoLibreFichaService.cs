@@ -1221,12 +1221,16 @@ namespace SabioAPI.Services.MercadoLibre
                     }
                 }
             }
-            catch (Exception ex) when (ex is MercadoLibreSinConexionException or HttpRequestException or TaskCanceledException)
+            catch (Exception ex) when (ex is MercadoLibreSinConexionException or HttpRequestException or TaskCanceledException
+                or MercadoLibreApiException or DbUpdateException)
             {
                 dto.Fallas.Add(new MercadoLibreOpcionDTO
                 {
                     Clave = "-",
-                    Texto = ex is MercadoLibreSinConexionException s ? s.Message : "Mercado Libre no respondió.",
+                    Texto = ex is MercadoLibreSinConexionException s ? s.Message
+                        : ex is MercadoLibreApiException a ? a.ParaElUsuario
+                        : ex is DbUpdateException ? "No se pudo guardar el vínculo con la publicación."
+                        : "Mercado Libre no respondió.",
                 });
             }
 
