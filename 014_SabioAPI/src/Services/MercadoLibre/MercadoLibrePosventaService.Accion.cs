@@ -19,7 +19,7 @@ namespace SabioAPI.Services.MercadoLibre
                 "allow_return"  => ("expected-resolutions/allow-return", (object?)null,                            "aceptó la devolución"),
                 "allow_replace" => ("expected-resolutions/allow-replace", (object?)null,                            "ofreció el cambio por el mismo artículo"),
                 "refund"        => ("expected-resolutions/refund", (object?)null,                                   "devolvió el dinero"),
-                "partial_refund" when porcentaje is > 0 and < 100
+                "allow_partial_refund" or "partial_refund" when porcentaje is > 0 and < 100
                                 => ("expected-resolutions/partial-refund", (object?)new { porcentaje_reembolso = porcentaje }, $"ofreció un reintegro del {porcentaje:0.#} %"),
                 "open_dispute"  => ("actions/open-dispute", (object?)null,                                          "pidió que intervenga Mercado Libre"),
                 _               => (null, null, null)
