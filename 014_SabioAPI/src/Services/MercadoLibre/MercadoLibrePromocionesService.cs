@@ -532,11 +532,20 @@ namespace SabioAPI.Services.MercadoLibre
                     _actividad.AvanzarTrabajo(alias, hechos + fallas.Count);
                 }
             }
-            catch (Exception exception) when (exception is MercadoLibreSinConexionException or HttpRequestException or TaskCanceledException)
+            catch (Exception exception)
             {
-                // A lost connection or timeout stops the remaining listings and is reported as a
-                // single failure with key "-".
-                fallas.Add(new MercadoLibreOpcionDTO { Clave = "-", Texto = exception is MercadoLibreSinConexionException sin ? sin.Message : "Mercado Libre no respondió." });
+                // A lost connection, a timeout or any other error stops the remaining listings and
+                // is reported as a single failure with key "-".
+                fallas.Add(new MercadoLibreOpcionDTO
+                {
+                    Clave = "-",
+                    Texto = exception switch
+                    {
+                        MercadoLibreSinConexionException sin => sin.Message,
+                        MercadoLibreApiException rechazo => Rechazo(rechazo),
+                        _ => "Mercado Libre no respondió.",
+                    },
+                });
             }
 
             // Lo leído de esta cuenta ya no vale: se olvida para que la próxima entrada
