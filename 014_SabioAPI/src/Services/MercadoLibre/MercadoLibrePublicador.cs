@@ -33,12 +33,12 @@ public sealed partial class MercadoLibrePublicador
         IReadOnlyCollection<string> pendientes, CancellationToken ct = default)
     {
         // Returning true means the run is over and nothing is retried; a missing or cut
-        // connection, a stock-only rule or an unread account map all end here as done.
+        // connection or an unread account map end here as done.
         var conexion = await _conexiones.LeerAsync(alias, ct);
         if (conexion is null || conexion.Cortada) return true;
 
         var reglas = MercadoLibreVinculos.Reglas(await _conexiones.LeerReglasAsync(alias, ct));
-        if (reglas.Manda == MercadoLibreManda.SoloStock) return true;
+        bool soloStock = reglas.Manda == MercadoLibreManda.SoloStock;
 
         var cuenta = _mapa.Leer(alias, conexion.VendedorId);
         if (cuenta.LeidaEl is null) return true;
@@ -54,7 +54,7 @@ public sealed partial class MercadoLibrePublicador
             if (codigos.Count == 0) return true;
 
             var publicables = await _calculo.CalcularAsync(db, reglas, codigos, ct);
-            var envios = Armar(alias, reglas, cuenta, vinculos, publicables);
+            var envios = Armar(alias, reglas, cuenta, vinculos, publicables, soloStock: soloStock);
             if (envios.Count == 0) return true;
 
             var (api, _) = await _conexiones.ApiAsync(alias, ct);
@@ -380,6 +380,18 @@ public sealed partial class MercadoLibrePublicador
             {
                 await api.CambiarAsync($"items/{Uri.EscapeDataString(envio.Item.Id)}", envio.Cuerpo, ct);
                 _mapa.AnotarEnvio(alias, conexion.VendedorId, envio.Item.Id, null, envio.Stock);
+                if (envio.StockVariantes.Count > 0)
+                {
+                    var item = _mapa.Item(alias, conexion.VendedorId, envio.Item.Id);
+                    if (item is not null)
+                    {
+                        foreach (var variante in item.Variantes)
+                            if (envio.StockVariantes.TryGetValue(variante.Id, out int stock))
+                                variante.Stock = stock;
+                        item.Stock = item.Variantes.Sum(v => v.Stock);
+                        _mapa.Guardar(alias, conexion.VendedorId, item);
+                    }
+                }
                 hechos++;
             }
             catch (MercadoLibreApiException ex) when (ex.Definitivo)
