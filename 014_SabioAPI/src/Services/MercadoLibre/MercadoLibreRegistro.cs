@@ -1,6 +1,8 @@
 using IOFile = System.IO.File;
 
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -138,6 +140,8 @@ public sealed class MercadoLibreRegistro
         if (!Uri.TryCreate(pedido.Servidor, UriKind.Absolute, out Uri servidor) || servidor.Scheme != Uri.UriSchemeHttps
             || servidor.IsLoopback || (!string.IsNullOrEmpty(servidor.UserInfo)) || string.IsNullOrWhiteSpace(pedido.Token))
             return "El servidor tiene que ser una dirección https pública.";
+        if (await EsInternoAsync(servidor, ct))
+            return "El servidor tiene que ser una dirección https pública.";
 
         // El dueño del token tiene que ser la cuenta que se va a anotar: así nadie anota la de otro.
         long dueño;
@@ -165,6 +169,29 @@ public sealed class MercadoLibreRegistro
         else AnotarRemoto(dueño, raiz);
 
         return null;
+    }
+
+    private static async Task<bool> EsInternoAsync(Uri servidor, CancellationToken ct)
+    {
+        IPAddress[] direcciones;
+        if (IPAddress.TryParse(servidor.DnsSafeHost, out IPAddress ip)) direcciones = [ip];
+        else
+        {
+            try { direcciones = await Dns.GetHostAddressesAsync(servidor.DnsSafeHost, ct); }
+            catch (SocketException) { return true; }
+        }
+        return direcciones.Length == 0 || direcciones.Any(EsDireccionInterna);
+    }
+
+    private static bool EsDireccionInterna(IPAddress a)
+    {
+        if (a.IsIPv4MappedToIPv6) a = a.MapToIPv4();
+        if (IPAddress.IsLoopback(a) || a.IsIPv6LinkLocal || a.IsIPv6SiteLocal || a.IsIPv6UniqueLocal
+            || a.Equals(IPAddress.Any) || a.Equals(IPAddress.IPv6Any)) return true;
+        if (a.AddressFamily != AddressFamily.InterNetwork) return false;
+        byte[] b = a.GetAddressBytes();
+        return b[0] == 10 || b[0] == 0 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168)
+            || (b[0] == 169 && b[1] == 254) || (b[0] == 100 && b[1] >= 64 && b[1] <= 127);
     }
 
     // ----- archivo: { "<vendedor>": { "alias": ..., "servidor": ..., "cuando": ... } } ------------
