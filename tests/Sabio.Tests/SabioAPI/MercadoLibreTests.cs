@@ -97,4 +97,19 @@ public class MercadoLibreTests
         Assert.Equal((short)3, MercadoLibreVentasErp.ListaDelPedido(3, ofrecidas));      // sin defecto queda la de la regla
         Assert.Equal((short)1, MercadoLibreVentasErp.ListaDelPedido(null, new() { Cabecera = [] }));
     }
+
+    [Fact]
+    public void Una_orden_guardada_suelta_le_pasa_al_pack_su_factura_y_su_recibo()
+    {
+        var mapa = new MercadoLibreVentasMapa();
+        var alias = "test-absorber-" + Guid.NewGuid().ToString("N");
+        mapa.Guardar(alias, new MercadoLibreVentaDTO { Id = "5", Ordenes = ["5"], Fecha = DateTime.Now,
+            Factura = "000100000007B", FacturaAsiento = 70, FacturaSubida = true, Recibo = "R-1", ReciboAsiento = 71 });
+
+        mapa.Guardar(alias, new MercadoLibreVentaDTO { Id = "900", Ordenes = ["5", "6"], Fecha = DateTime.Now });
+
+        var pack = mapa.Venta(alias, "900")!;
+        Assert.Equal(("000100000007B", 70, true, "R-1", 71), (pack.Factura, pack.FacturaAsiento, pack.FacturaSubida, pack.Recibo, pack.ReciboAsiento));
+        Assert.Same(pack, mapa.Venta(alias, "5"));
+    }
 }

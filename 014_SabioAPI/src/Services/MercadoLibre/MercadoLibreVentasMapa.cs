@@ -87,12 +87,19 @@ namespace SabioAPI.Services.MercadoLibre
                 // ésta se queda con su pedido y la vieja ya no existe.
                 foreach (string id in venta.Ordenes.Where(o => o != venta.Id && ventas.ContainsKey(o)).ToList())
                 {
-                    // An order saved on its own before its pack was known hands its local order
-                    // link to the pack, then its own entry is dropped so the order lives under
-                    // only one key.
+                    // An order saved on its own before its pack was known hands its local order,
+                    // invoice, receipt and credit note links to the pack, then its own entry is
+                    // dropped so the order lives under only one key.
                     MercadoLibreVentaDTO absorbida = ventas[id];
                     venta.Pedido ??= absorbida.Pedido;
                     venta.PedidoNumint ??= absorbida.PedidoNumint;
+                    venta.Factura ??= absorbida.Factura;
+                    venta.FacturaAsiento ??= absorbida.FacturaAsiento;
+                    venta.FacturaSubida |= absorbida.FacturaSubida;
+                    venta.Recibo ??= absorbida.Recibo;
+                    venta.ReciboAsiento ??= absorbida.ReciboAsiento;
+                    venta.NotaCredito ??= absorbida.NotaCredito;
+                    venta.NotaCreditoAsiento ??= absorbida.NotaCreditoAsiento;
                     ventas.Remove(id);
                 }
 
