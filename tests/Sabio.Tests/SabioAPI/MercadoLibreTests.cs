@@ -112,4 +112,14 @@ public class MercadoLibreTests
         Assert.Equal(("000100000007B", 70, true, "R-1", 71), (pack.Factura, pack.FacturaAsiento, pack.FacturaSubida, pack.Recibo, pack.ReciboAsiento));
         Assert.Same(pack, mapa.Venta(alias, "5"));
     }
+
+    [Fact]
+    public void La_respuesta_de_una_calificacion_se_lee_como_objeto_o_como_texto()
+    {
+        var leer = typeof(MercadoLibreVentasService).GetMethod("Calificacion", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        MercadoLibreCalificacionDTO Leer(string json) => (MercadoLibreCalificacionDTO)leer.Invoke(null, [System.Text.Json.Nodes.JsonNode.Parse(json)])!;
+
+        Assert.Equal("Gracias", Leer("""{"id":5,"reply":{"text":"Gracias"}}""").Respuesta);
+        Assert.Equal("Gracias", Leer("""{"id":5,"reply":"Gracias"}""").Respuesta);
+    }
 }

@@ -683,7 +683,7 @@ public sealed class MercadoLibreVentasService : ServiceErrorBase, IMercadoLibreV
             Calificacion = MercadoLibreApp.Texto(nodo["rating"]),
             Mensaje = MercadoLibreApp.Texto(nodo["message"]),
             Motivo = motivo is null ? null : MotivosNoConcretada.FirstOrDefault((m) => m.Clave == motivo).Texto ?? motivo.Replace('_', ' ').ToLowerInvariant(),
-            Respuesta = MercadoLibreApp.Texto(nodo["reply"]?["text"]) ?? MercadoLibreApp.Texto(nodo["reply"]),
+            Respuesta = MercadoLibreApp.Texto((nodo["reply"] as JsonObject)?["text"]) ?? MercadoLibreApp.Texto(nodo["reply"]),
             Fecha = MercadoLibreVentasMapa.Fecha(nodo["date_created"]),
         };
     }
