@@ -2119,9 +2119,9 @@ namespace SabioAPI.Services
                     else
                     {
                         // Para números, intentar parsear el searchTerm a número primero
-                        if (TryParseNumeric(searchTerm, out var numericValue))
+                        if (TryParseNumeric(searchTerm, out var numericValue)
+                            && ConstanteNumerica(numericValue, prop.PropertyType) is Expression numericConstant)
                         {
-                            var numericConstant = Expression.Constant(numericValue, prop.PropertyType);
                             var numericEquals = Expression.Equal(propertyAccess, numericConstant);
                             if (orExpression == null)
                                 orExpression = numericEquals;
@@ -2311,10 +2311,10 @@ namespace SabioAPI.Services
                                 }
                             }
                         }
-                        else if (isNumericSearch && TryParseNumeric(searchTerm, out var numericValue))
+                        else if (isNumericSearch && TryParseNumeric(searchTerm, out var numericValue)
+                            && ConstanteNumerica(numericValue, prop.PropertyType) is Expression numericConstant)
                         {
                             // Si NO es string pero el searchTerm es numérico, comparación exacta directa
-                            var numericConstant = Expression.Constant(numericValue, prop.PropertyType);
                             var numericEquals = Expression.Equal(propertyAccess, numericConstant);
                             
                             if (orExpression == null)
@@ -2394,6 +2394,23 @@ namespace SabioAPI.Services
             }
             
             return false;
+        }
+
+        /// <summary>
+        /// Constante del tipo de la propiedad para un valor numérico; null si no entra en el tipo.
+        /// </summary>
+        private static Expression? ConstanteNumerica(object numericValue, Type propertyType)
+        {
+            var tipoBase = Nullable.GetUnderlyingType(propertyType) ?? propertyType;
+            try
+            {
+                var convertido = Convert.ChangeType(numericValue, tipoBase, CultureInfo.InvariantCulture);
+                return Expression.Constant(convertido, propertyType);
+            }
+            catch (OverflowException)
+            {
+                return null;
+            }
         }
 
         private IQueryable ApplySearchFilterWithContains(
