@@ -43,6 +43,7 @@ namespace SabioAPI.Services
 
                 if (entorno == null)
                 {
+                    response.Success = false;
                     response.Error = ServiceErrorBase.CreateUnauthorizedError(null);
                     return response;
                 }
@@ -115,6 +116,7 @@ namespace SabioAPI.Services
                 string? alias = httpContextAccessor.HttpContext?.User?.Claims?.FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLower();
                 if (string.IsNullOrEmpty(alias))
                 {
+                    response.Success = false;
                     response.Error = new QuataTia.DTOs.DTOModels.ErrorModelDTO { ErrorTitle = "Unauthorized", StatusCode = 401, Detail = "No se pudo obtener el entorno del usuario. Asegúrese de que el usuario esté autenticado." };
                     return response;
                 }

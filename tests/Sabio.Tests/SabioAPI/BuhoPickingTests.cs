@@ -89,6 +89,26 @@ public class BuhoPickingTests
         Assert.Equal("SIN_CONFIG_PICKING", tomar.Error!.ErrorTitle);
     }
 
+    // IEntornoManager que no resuelve el entorno: sesión vencida o sin empresa.
+    public class SinEntorno : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? metodo, object?[]? args) => Task.FromResult<SylaVel.Entorno>(null!);
+    }
+
+    [Fact]
+    public async Task Los_pedidos_de_la_v1_sin_entorno_ni_alias_no_salen_bien()
+    {
+        var http = new HttpContextAccessor { HttpContext = new DefaultHttpContext() };
+        var v1 = new PedidosService(http, DispatchProxy.Create<IEntornoManager, SinEntorno>(), null!, null!);
+
+        var cabeceras = await v1.ObtenerCabeceraPedidosAsync();
+        Assert.False(cabeceras.Success);
+        Assert.Equal(401, cabeceras.Error!.StatusCode);
+        var chequeo = await v1.CheckearPedidoAsync(1);
+        Assert.False(chequeo.Success);
+        Assert.Equal(401, chequeo.Error!.StatusCode);
+    }
+
     [Theory]
     [InlineData("000100000123A", "A-0001-00000123")]
     [InlineData(" 0001000001 ", "0001000001")]
