@@ -242,7 +242,7 @@ public sealed partial class PkSequenceService : IPkSequenceService
         string sql = EsPostgres(db)
             ? $"SELECT COUNT(*) FROM pg_class WHERE relkind = 'S' AND relname = @G"
             : $"SELECT COUNT(*) FROM RDB$GENERATORS WHERE RDB$GENERATOR_NAME = @G";
-        string nombre = EsPostgres(db) ? generatorName.ToLowerInvariant() : generatorName;
+        string nombre = EsPostgres(db) ? generatorName.ToLowerInvariant() : generatorName.ToUpperInvariant();
         int cantidad = await ExecuteScalarIntAsync(db, sql, cancellationToken, new { G = nombre });
         return cantidad > 0;
     }
