@@ -90,8 +90,8 @@ namespace SabioAPI.Services.Playground.Fabrica
                         entra ? "ENT" : "SAL",                       // {1}
                         val,                                         // {2}
                         c.Inicio,                                    // {3}: mismo día
-                        entra ? decimal.Zero : monto,                // {4}: debit
-                        entra ? monto : decimal.Zero,                // {5}: credit
+                        debito,                                      // {4}: debit
+                        credito,                                     // {5}: credit
                         monto,                                       // {6}: monto total
                         observ                                       // {7}
                     }, ct);
