@@ -100,7 +100,7 @@ public sealed partial class PlaygroundMigracion : IProcesoLargo
             .Select(f => DdlScriptBuilder.CrearOModificarFuncion(f, args.GetValueOrDefault(f.Name) ?? []))
             .Concat(copia.Procedures.Where(p => !p.IsExternal && !delProducto.Contains(p.Name) && Mayusculas(pars, p) && delAnexo.Contains(p.Name) == false && !MayusculasSalida(pars, p))
                 .Select(p => DdlScriptBuilder.CrearOModificarProcedimiento(p, pars.GetValueOrDefault(p.Name) ?? [])))
-            .Concat(copia.Views.Where(v => !delProducto.Contains(v.Name) && Mayusculas(cols, v) && delAnexo.Contains(v.Name))
+            .Concat(copia.Views.Where(v => !delProducto.Contains(v.Name) && Mayusculas(cols, v) && delAnexo.Contains(v.Name) == false)
                 .Select(v => DdlScriptBuilder.CrearOModificarVista(v, cols.GetValueOrDefault(v.Name) ?? [])))
             .ToList();
         List<TraductorFirebird.Objeto> faltan = new();
