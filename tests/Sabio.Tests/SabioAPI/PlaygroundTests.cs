@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using SabioAPI.Services.Playground;
@@ -56,5 +57,26 @@ public class PlaygroundTests
         {
             foreach (var a in archivos) File.Delete(a);
         }
+    }
+
+    [Fact]
+    public void Volver_a_un_punto_posterior_deja_en_el_script_lo_que_ese_punto_tenia()
+    {
+        var vigentes = typeof(PlaygroundBaseDeTrabajo).GetMethod("Vigentes", BindingFlags.NonPublic | BindingFlags.Static)!;
+        EntradaDiarioDeTrabajo E(string hora, string sql, string punto) =>
+            new(DateTime.Parse("2026-12-14 " + hora), "admin", sql, 1, null, "20261214-" + punto);
+        var diario = new List<EntradaDiarioDeTrabajo>
+        {
+            E("10:00:05", "UPDATE A", "100000"),
+            E("10:01:05", "UPDATE B", "100100"),
+            E("10:02:05", "UPDATE C", "100200"),
+            E("10:03:00", "-- volvió al punto 20261214-100100 (antes de: UPDATE B)", "100100"),
+            E("10:04:05", "UPDATE D", "100400"),
+            // The point before UPDATE C was taken after UPDATE B: B is back in the base.
+            E("10:05:00", "-- volvió al punto 20261214-100200 (antes de: UPDATE C)", "100200"),
+        };
+
+        var r = (List<EntradaDiarioDeTrabajo>)vigentes.Invoke(null, [diario])!;
+        Assert.Equal(new[] { "UPDATE A", "UPDATE B" }, r.Select(e => e.Sentencia));
     }
 }

@@ -293,6 +293,7 @@ private const int MaxPuntos = 10;
     static List<EntradaDiarioDeTrabajo> Vigentes(IReadOnlyList<EntradaDiarioDeTrabajo> diario)
     {
         var vigentes = new List<EntradaDiarioDeTrabajo>();
+        var todas = new List<EntradaDiarioDeTrabajo>();
         foreach (var entrada in diario)
         {
             // Only the marker written by VolverAsync starts with this exact text; any other entry
@@ -300,14 +301,17 @@ private const int MaxPuntos = 10;
             if (!entrada.Sentencia.StartsWith("-- volvió al punto ", StringComparison.Ordinal))
             {
                 vigentes.Add(entrada);
+                todas.Add(entrada);
                 continue;
             }
             // The point id is its creation time to the second, so parsing it back gives the
-            // instant the point was taken; every entry logged at or after that instant was undone
-            // by the restore and is dropped. An id that does not parse leaves the list untouched.
+            // instant the point was taken; the restore brings back exactly what was in effect at
+            // that instant, worked out from the journal logged before it. An id that does not
+            // parse leaves the list untouched.
             if (DateTime.TryParseExact(entrada.Punto, "yyyyMMdd-HHmmss", CultureInfo.InvariantCulture,
                     DateTimeStyles.None, out var marcado))
-                vigentes.RemoveAll(v => v.Fecha >= marcado);
+                vigentes = Vigentes(todas.Where(v => v.Fecha < marcado).ToList());
+            todas.Add(entrada);
         }
         return vigentes;
     }
