@@ -84,13 +84,14 @@ public sealed class PlaygroundMotor
             return null;
         }
         // Resuming a live job would queue a second run over the same state.
-        if (_vivos.ContainsKey(id))
+        if (!_vivos.TryAdd(id, g))
         {
             error = "Ese trabajo ya está corriendo o en la cola.";
             return null;
         }
         if (!PlaygroundEstadoTrabajo.SeRetoma(g.Trabajo.Estado))
         {
+            _vivos.TryRemove(id, out _);
             error = "Un trabajo " + g.Trabajo.Estado + " no se retoma.";
             return null;
         }
@@ -191,7 +192,7 @@ public sealed class PlaygroundMotor
                         contexto.Avance("arrancando", 0);
                         await proceso.EjecutarPasoAsync(paso.Id, contexto, ct);
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested)
                     {
                         // A cut step goes back to pending so a resume repeats it.
                         paso.Estado = "pendiente";
@@ -236,7 +237,7 @@ public sealed class PlaygroundMotor
                     return $"Listo: histórica {r.AliasHistorica} y producción {r.AliasProduccion}{(r.Cuadra ? ", cuadra" : "")}.";
                 return "Listo.";
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 // Una pausa deja todo como está; una cancelación descarta lo armado.
                 var pausado = _pausar.TryRemove(t.Id, out _);
