@@ -195,7 +195,17 @@ namespace SabioAPI.Services.Playground
                 // The alias is passed only once RegistrarAlias has run, so undo never removes a
                 // registry entry that this call did not add. destino is still null if the failure
                 // came before line 114.
-                await DeshacerAsync(aliasCreado ? AliasDeBase(destino) : null, destino, servidor);
+                // A client copy that was moved in goes back to where it came from instead of being dropped.
+                var movida = destino != null && plantilla == destino;
+                await DeshacerAsync(aliasCreado ? AliasDeBase(destino) : null, movida ? null : destino, servidor);
+                if (movida)
+                {
+                    var origen = Path.Combine(carpeta, modelo.Plantilla);
+                    if (PlaygroundFabricaService.MoverBase(destino!, origen))
+                    {
+                        PlaygroundEstructura.TrasladarSello(destino!, origen);
+                    }
+                }
                 return Falla(ServiceErrorBase.CreateGenericError("No se pudo crear la demo. No quedó nada a medias.", ex));
             }
             finally
@@ -300,6 +310,10 @@ namespace SabioAPI.Services.Playground
             }
 
             var vieja = ficha.Base;
+            if (string.Equals(vieja, nuevaBase, StringComparison.OrdinalIgnoreCase))
+            {
+                return null; // ya usa esa base: no hay nada que cambiar ni borrar
+            }
             await Escritura.WaitAsync(ct);
             try
             {
