@@ -32,8 +32,10 @@ public sealed class TypesenseAvailabilityService : ITypesenseAvailability
         {
             // Concurrent callers share the check already in progress instead of each sending its
             // own request.
-            _ongoingCheck ??= RunCheckAsync(cancellationToken);
-            return _ongoingCheck;
+            var check = _ongoingCheck ?? RunCheckAsync(cancellationToken);
+            if (!check.IsCompleted)
+                _ongoingCheck = check;
+            return check;
         }
     }
 
