@@ -181,7 +181,7 @@ namespace SabioAPI.Services.Search
             foreach (var sf in searchFields)
             {
                 fields.Add(new Field(sf.Name, FieldType.String,
-                    facet: false, optional: true, index: true, store: false, infix: sf.Infix));
+                    facet: false, optional: true, index: true, store: true, infix: sf.Infix));
             }
 
             // Campos de filtrado (facets) — exactos, no textuales (p.ej. tippro, rubro, marca, modelo)
