@@ -698,7 +698,7 @@ public sealed class TypesenseCoreService : ICoreSearchService
             return (
                 "label,codigo,descri,rama,nodo,formul,parame,parame_keys",
                 "20,10,6,5,4,3,2,2",
-                "always,always,off,always,always,always,off,off");
+                "off,always,off,always,always,always,off,off");
         if (collection.Contains("_comprobantes_", StringComparison.OrdinalIgnoreCase))
             return ("codigo,descri,titulo,label,compor_keys", "10,6,4,5,3", "always,off,off,off,off");
         if (collection.Contains("_parametros_", StringComparison.OrdinalIgnoreCase))
