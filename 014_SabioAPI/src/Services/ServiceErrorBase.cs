@@ -185,9 +185,10 @@ namespace SabioAPI.Services
                 return "La base de datos no tiene una columna requerida. Verifique que la estructura esté actualizada.";
             }
 
-            // Checked before the duplicate branch, so a message such as "violation of PRIMARY or
-            // UNIQUE KEY" maps to the related-data message, not to the duplicate one.
-            if (resolved.Contains("violation of", StringComparison.OrdinalIgnoreCase) ||
+            // Checked before the duplicate branch; a message such as "violation of PRIMARY or
+            // UNIQUE KEY" is left to the duplicate branch below.
+            if ((resolved.Contains("violation of", StringComparison.OrdinalIgnoreCase) &&
+                 !resolved.Contains("UNIQUE KEY", StringComparison.OrdinalIgnoreCase)) ||
                 resolved.Contains("FOREIGN KEY", StringComparison.OrdinalIgnoreCase) ||
                 resolved.Contains("foreign key", StringComparison.OrdinalIgnoreCase))
             {
