@@ -70,12 +70,18 @@ namespace SabioAPI.Services
             var usecases = await db.Usecase.AsNoTracking().ToListAsync();
 
             var usuarios = await db.Usuarios.AsNoTracking().ToListAsync();
+            var directos = await db.Perusuarios.AsNoTracking().ToListAsync();
+            var usuxgru = await db.Usuxgru.AsNoTracking().ToListAsync();
+            var pergrupo = await db.Pergrupo.AsNoTracking().ToListAsync();
 
             foreach (var u in usuarios)
             {
-                // Each user's entry covers the whole catalogue and depends only on the root flag
-                // and the block flag, since the direct and group inputs passed here are empty.
-                resultado[u.Numero] = usecases.ToDictionary(uc => uc.Codigo, uc => CalcularPermiso(u.Esroot ?? false, uc.Bloque, uc.Codigo, new Dictionary<string, bool>(), new HashSet<string>()) == 1);
+                // Each user's entry covers the requested catalogue codes and combines the root
+                // flag, the block flag and the user's direct and group grants.
+                var permisosDirectos = directos.Where(pu => pu.Usuari == u.Numero).ToDictionary(pu => pu.Casous, pu => pu.Habili);
+                var grupos = usuxgru.Where(ug => ug.Usuari == u.Numero).Select(ug => ug.Grupo).ToList();
+                var permisosGrupo = pergrupo.Where(pg => grupos.Contains(pg.Grupo)).Select(pg => pg.Casous).ToHashSet();
+                resultado[u.Numero] = usecases.Where(uc => codigos.Contains(uc.Codigo)).ToDictionary(uc => uc.Codigo, uc => CalcularPermiso(u.Esroot ?? false, uc.Bloque, uc.Codigo, permisosDirectos, permisosGrupo) == 1);
             }
 
             return resultado;
@@ -282,10 +288,9 @@ namespace SabioAPI.Services
                 }
             }
 
-            // On the NOCON route the prefix test runs against "CAJ100NOCON" or "CAJ200NOCON",
-            // which do not start with "CAJ100-" or "CAJ200-", so this route returns false at the
-            // prefix check.
-            var unviaCaso = soloNocon ?? codigoCasoUso;
+            // On the NOCON route the prefix test runs against the base code followed by "-", so
+            // "CAJ100" and "CAJ200" resolve to their suffixed family prefix.
+            var unviaCaso = soloNocon != null ? codigoCasoUso + "-" : codigoCasoUso;
             var prefijo = unviaCaso.StartsWith(prefijoCaja, StringComparison.OrdinalIgnoreCase)
                 ? prefijoCaja
                 : unviaCaso.StartsWith(prefijoRemito, StringComparison.OrdinalIgnoreCase)
@@ -308,8 +313,8 @@ namespace SabioAPI.Services
                     return false;
                 }
 
-                // Access needs both an enabled suffixed entry and a requested code equal to it.
-                return habilitadoSuf && string.Equals(unviaCodigo, codigoCasoUso, StringComparison.OrdinalIgnoreCase);
+                // Access needs an enabled suffixed entry for the resolved scale.
+                return habilitadoSuf;
             }
 
             // La balanza convocada es la ÚLTIMA en ORDEN (no la de casos de uso Caju NOCON).
@@ -344,11 +349,10 @@ namespace SabioAPI.Services
             // The highest number is padded to five digits, so 3 becomes "CAJ100-00003" under the
             // cash prefix.
             unviaCodigo = prefijo + numeros[^1].ToString("00000");
-            // When the requested code is the highest scale's code itself, it is enabled here
-            // without checking the stored flag.
+            // When the requested code is the highest scale's code itself, its stored flag decides.
             if (string.Equals(unviaCodigo, unviaCaso, StringComparison.OrdinalIgnoreCase))
             {
-                return true;
+                return permisos.TryGetValue(unviaCodigo, out bool habilitadoMax) && habilitadoMax;
             }
 
             // A lower-numbered scale code defers to a full permission check of the highest scale's
