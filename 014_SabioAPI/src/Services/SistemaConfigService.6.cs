@@ -220,9 +220,7 @@ namespace SabioAPI.Services
             parametros.Add(new qp<short, short>(4, opciClie2));
 
             var opciVend = seq;
-            respuesta = await db.FormSaveRunAsync(id, 46, ref opciVend);
-            respuesta = db.FormSaveRun((short)(opciClie2 + 1), 46, ref opciVend);
-            respuesta = await db.FormSaveRunAsync((short)(opciClie2 + 1), 46, ref opciVend);
+            respuesta = db.FormSaveRun(id, 46, ref opciVend);
             var opciVend2 = (short)opciVend;
             parametros.Add(new qp<short, short>(5, opciVend2));
 
