@@ -228,7 +228,7 @@ public partial class SistemaConfigService : ISistemaConfigService
                         Parame = usecase.Parame,
                         Image1 = usecase.Image1?.ToUpper(),
                         Image2 = usecase.Image2?.ToUpper(),
-                        Oculta = sabioOcultoPorPortal || (ocultaEnWeb && !esCustomSabio ? false : ocultaEnWeb), // portal COMPRO-* oculto aun siendo sabio; custom visible
+                        Oculta = sabioOcultoPorPortal || (ocultaEnWeb && esCustomSabio ? false : ocultaEnWeb), // portal COMPRO-* oculto aun siendo sabio; custom visible
                         Permis = permiso,
                         TipCom = tipCom,
                         Presup = presup,
