@@ -406,8 +406,8 @@ namespace SabioAPI.Services
             AvisarInvalidacion("menu");
             // Both variants of the tree key are removed because GetArbolAsync caches internal and
             // external trees separately.
-            await _cacheService.RemoveAsync($"{CACHE_PREFIX_ARBOL}{alias}:interno");
-            await _cacheService.RemoveAsync($"{CACHE_PREFIX_ARBOL}{alias}:externo");
+            await _cacheService.RemoveAsync($"{CACHE_PREFIX_ARBOL}{alias.ToLower()}:interno");
+            await _cacheService.RemoveAsync($"{CACHE_PREFIX_ARBOL}{alias.ToLower()}:externo");
         }
 
         /// <summary>
