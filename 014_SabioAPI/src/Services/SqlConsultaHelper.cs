@@ -110,7 +110,7 @@ internal static class SqlConsultaHelper
     /// </summary>
     internal static string NormalizarSqlParaAnalisis(string sql)
     {
-        var sinBloques = Regex.Replace(sql, @"/\*.*?\*/", " ", RegexOptions.Singleline);
+        var sinBloques = Regex.Replace(sql, @"'(?:[^']|'')*'|/\*.*?\*/|--[^\n]*", m => m.Value.StartsWith('\'') ? "''" : " ", RegexOptions.Singleline);
         var sinComentariosLinea = Regex.Replace(sinBloques, @"--.*?$", " ", RegexOptions.Multiline);
         // Doubled quotes ('') are consumed inside the literal, so 'it''s' collapses into one empty
         // literal instead of two. An unclosed quote is left as it is.

@@ -88,6 +88,7 @@ public class AsistenteSqlYCuposTests
     [InlineData("select 1; delete from comprobantes", ConsolaSqlIaReglas.RiesgoEscritura)]
     [InlineData("select 1; drop table comprobantes", ConsolaSqlIaReglas.RiesgoDdl)]
     [InlineData("/* drop table x */ select 'delete'", ConsolaSqlIaReglas.RiesgoLectura)]
+    [InlineData("select '--' as guion; delete from comprobantes", ConsolaSqlIaReglas.RiesgoEscritura)]
     [InlineData("  ;  ", null)]
     public void Consola_ia_clasifica_el_riesgo_del_sql(string sql, string? riesgo)
         => Assert.Equal(riesgo, ConsolaSqlIaReglas.Clasificar(sql));
