@@ -65,7 +65,7 @@ public class MovimientosStockTests : IClassFixture<MovimientosStockTests.Base>
         public Contexto CreateDbContext(string alias) => Base.Nuevo();
     }
 
-    private static MovimientosStockService Servicio() => new(
+    private static MovimientosStockService Servicio(Func<object?[]?, object?>? quitarCache = null) => new(
         new Fabrica(),
         Doble<ISistemaConfigService>.Con(new()
         {
@@ -83,7 +83,7 @@ public class MovimientosStockTests : IClassFixture<MovimientosStockTests.Base>
                 User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("Alias", "demo"), new Claim("UserId", "5"), new Claim("TipoUsuario", "0") }, "test"))
             }
         },
-        Doble<ICacheService>.Con(new()),
+        Doble<ICacheService>.Con(quitarCache is null ? new() : new() { ["RemoveAsync"] = quitarCache }),
         Doble<IStockDisponibleSnapshotService>.Con(new()),
         Doble<IUseCaseEventLogService>.Con(new()));
 
@@ -120,5 +120,15 @@ public class MovimientosStockTests : IClassFixture<MovimientosStockTests.Base>
         Assert.Equal("No encontré el artículo NOEXISTE.", r.Error);
         using var db = Base.Nuevo();
         Assert.False(db.Mov_Articulos.AsNoTracking().Any(m => m.Nrocom == "0002"));
+    }
+
+    [Fact]
+    public async Task Un_fallo_del_cache_despues_del_commit_no_anula_lo_grabado()
+    {
+        var r = await Servicio(_ => throw new InvalidOperationException("cache caído")).GrabarAsync(Pedido("0003", "A1"));
+
+        Assert.True(r.Success, r.Error);
+        using var db = Base.Nuevo();
+        Assert.True(db.Mov_Articulos.AsNoTracking().Any(m => m.Nroint == r.Nroint && m.Nrocom == "0003"));
     }
 }

@@ -189,8 +189,15 @@ public partial class MovimientosStockService : IMovimientosStockService
             await transaccion.CommitAsync();
             // This runs only after the commit, so cached stock is rebuilt from committed rows. A
             // destination of 0 means only the origin warehouse is refreshed.
-            await InvalidarStockAsync(db, alias, lineas, deposito,
-                grabaContra ? request.DepositoDestino : (short)0);
+            try
+            {
+                await InvalidarStockAsync(db, alias, lineas, deposito,
+                    grabaContra ? request.DepositoDestino : (short)0);
+            }
+            catch (Exception exStock)
+            {
+                Comunes.MyLogger.logger.Error(exStock, "MovimientosStockService.GrabarEnTransralsaRensync");
+            }
 
             var resultado = new ResultadoGrabado { Nroint = nroint, Nrocom = nrocom,
                 NrointContra = nrointContra,
