@@ -24,7 +24,7 @@ public class MovimientosStockTests : IClassFixture<MovimientosStockTests.Base>
     {
         private const string Servidor = "Host=127.0.0.1;Username=postgres;Password=postgres";
         public const string Cadena = Servidor + ";Database=sabio_test_movstock";
-        private static readonly string[] Tablas = { "MOV_ARTICULOS", "DET_MOV_ARTICULOS", "ARTICULOS", "USUARIOS" };
+        private static readonly string[] Tablas = { "MOV_ARTICULOS", "DET_MOV_ARTICULOS", "ARTICULOS", "USUARIOS", "SERIALES" };
 
         public Base()
         {
@@ -52,6 +52,8 @@ public class MovimientosStockTests : IClassFixture<MovimientosStockTests.Base>
             db.Database.ExecuteSqlRaw("CREATE SEQUENCE gen_num_mov_articulos; CREATE SEQUENCE gen_num_det_mov_articulos;");
             db.Usuarios.Add(new UsuariosModel { Numero = 5, Nombre = "OPERARIO", Deposi = 1 });
             db.Articulos.Add(new ArticulosModel { Codigo = "A1", Descri = "ARTICULO UNO", Ubicac = 4 });
+            db.Articulos.Add(new ArticulosModel { Codigo = "S1", Descri = "CON SERIE", Ubicac = 4, Conser = true });
+            db.Seriales.Add(new SerialesModel { Numint = 7, Serial = "X7", Codart = "B1" });
             db.SaveChanges();
         }
 
@@ -71,7 +73,7 @@ public class MovimientosStockTests : IClassFixture<MovimientosStockTests.Base>
         {
             ["GetConfigComprobanteStockAsync"] = a => Task.FromResult(new ComprobanteStockConfigDTO
             {
-                Codigo = (string)a![1]!, Tabla = "MOV_ARTICULOS", Tipo = 3, SignoStock = "+"
+                Codigo = (string)a![1]!, Tabla = "MOV_ARTICULOS", Tipo = 3, SignoStock = "+", ExigeNrosSeries = true
             }),
         }),
         new PkSequenceService(),
@@ -130,5 +132,15 @@ public class MovimientosStockTests : IClassFixture<MovimientosStockTests.Base>
         Assert.True(r.Success, r.Error);
         using var db = Base.Nuevo();
         Assert.True(db.Mov_Articulos.AsNoTracking().Any(m => m.Nroint == r.Nroint && m.Nrocom == "0003"));
+    }
+
+    [Fact]
+    public async Task Un_serial_de_otro_articulo_no_se_acepta_en_la_linea()
+    {
+        var pedido = Pedido("0004", "S1");
+        pedido.Lineas[0].Nroser = 7;
+        var r = await Servicio().GrabarAsync(pedido);
+
+        Assert.Equal("No encontré el serial del artículo S1.", r.Error);
     }
 }

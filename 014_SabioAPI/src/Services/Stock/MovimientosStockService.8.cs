@@ -79,10 +79,14 @@ public partial class MovimientosStockService : IMovimientosStockService
         if (nroser <= 0)
             return (0, null); // artículo sin serialización
 
-        // A direct Nroser is still checked to exist, because it skipped the text lookup above.
-        var delCodigo = await db.Seriales
+        // A direct Nroser is still checked to exist for this article, because it skipped the text
+        // lookup above.
+        var delCodigo = (await db.Seriales
             .AsNoTracking()
-            .AnyAsync(s => s.Numint == nroser);
+            .Where(s => s.Numint == nroser)
+            .Select(s => s.Codart)
+            .ToListAsync())
+            .Any(c => string.Equals(c, codart, StringComparison.OrdinalIgnoreCase));
 
         if (!delCodigo)
             return (0, $"No encontré el serial del artículo {codart}.");
