@@ -92,4 +92,20 @@ public class TablerosTests
             Assert.Empty((await servicio.VisiblesAsync(lector, default)).Tableros);
         }
     }
+
+    [Fact]
+    public async Task Un_tablero_de_mas_de_20000_caracteres_se_lee_entero()
+    {
+        var (servicio, conexion) = Armar();
+        using (conexion)
+        {
+            var autor = Quien(true);
+            var codigo = (await servicio.NuevoAsync(autor, "Ventas", default)).Tablero!.Codigo;
+            var sql = "SELECT 1 AS X" + string.Concat(Enumerable.Range(2, 2000).Select(n => $" UNION ALL SELECT {n}"));
+            await servicio.GuardarAsync(autor, new TableroDefinicionDTO { Codigo = codigo, Nombre = "Ventas",
+                Paginas = [new TableroPaginaDTO { Id = "p1", Nombre = "Mes", Consulta = new TableroConsultaDTO { Sql = sql } }] }, default);
+
+            Assert.Equal(sql, (await servicio.DisenoAsync(autor, codigo, default)).Tablero!.Paginas.Single().Consulta.Sql);
+        }
+    }
 }

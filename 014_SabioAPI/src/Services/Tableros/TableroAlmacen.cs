@@ -56,12 +56,13 @@ public sealed class TableroAlmacen(ISabioDbContextFactory dbFactory)
 
         // The database filter is wider than needed (it also brings TB rows) so the continuation
         // rows arrive in the same query; the exact header filter runs in memory.
-        var filas = (await db.Parametros.AsNoTracking()
+        var todas = await db.Parametros.AsNoTracking()
             .Where(p => p.Codigo.StartsWith("TABLERO-") || p.Codigo.StartsWith("TB"))
             // Proyección y no entidad: solo el código, las dos memos y el campo que
             // marca el archivado.
             .Select(p => new { p.Codigo, p.Memo1, p.Memo2, p.Boole1 })
-            .ToListAsync(ct))
+            .ToListAsync(ct);
+        var filas = todas
             // Solo las cabeceras "TABLERO-NN"; las filas de continuación se
             // reúnen abajo.
             .Where(p => p.Codigo.Trim().StartsWith("TABLERO-", StringComparison.OrdinalIgnoreCase))
@@ -77,7 +78,7 @@ public sealed class TableroAlmacen(ISabioDbContextFactory dbFactory)
             // Continuation rows are gathered by the TBNN- prefix and joined in numeric order, so
             // TB07-10 follows TB07-9 rather than TB07-1; suffixes that are not numbers count as 0
             // and are dropped.
-            var de = filas
+            var de = todas
                 .Where(p => p.Codigo.Trim().StartsWith(prefijo, StringComparison.OrdinalIgnoreCase))
                 .Select(p => (n: int.TryParse(p.Codigo.Trim()[prefijo.Length..], out int x) ? x : 0, p.Memo1, p.Memo2))
                 .Where(t => t.n > 1)
