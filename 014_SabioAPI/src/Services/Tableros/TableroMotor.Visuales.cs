@@ -114,7 +114,8 @@ internal sealed partial class TableroMotor
 
         var claves = new List<int>();
         // Capped at 400 points; Distinct guards against steps landing on the same key.
-        for (DateOnly d = desde; d <= hasta && claves.Count < 400;
+        for (DateOnly d = diario ? desde : new DateOnly(desde.Year, desde.Month, 1);
+             d <= hasta && claves.Count < 400;
              d = diario ? d.AddDays(1) : d.AddMonths(1))
         {
             claves.Add(TableroFechas.Clave(nivel, d.DayNumber));
