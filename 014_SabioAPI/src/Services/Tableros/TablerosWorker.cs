@@ -47,8 +47,8 @@ public sealed class TablerosWorker : BackgroundService
         Pedidos.ContainsKey(alias + "|" + codigo + "|");
 
     /// <summary>
-    /// Only the exact key is removed; the whole-board key is cleared separately in LeerAsync once
-    /// no other page still has it pending.
+    /// Only the exact key is removed; the whole-board key is handed on separately in LeerAsync as
+    /// requests of the other pages that have their own query.
     /// </summary>
     static void Atendido(string alias, string codigo, string? pagina) =>
         Pedidos.TryRemove($"{alias}|{codigo}|{pagina}", out _);
@@ -87,6 +87,7 @@ public sealed class TablerosWorker : BackgroundService
         // Keyed by alias so a company whose previous pass has not finished is skipped, never
         // started twice; it is touched only from the loop, so a plain dictionary suffices.
         var enCurso = new Dictionary<string, Task>(StringComparer.OrdinalIgnoreCase);
+        Task? espera = null;
         try
         {
             // El bucle no espera a que terminen las lecturas: mira cada
@@ -103,7 +104,11 @@ public sealed class TablerosWorker : BackgroundService
                 // Un pedido hecho en los segundos después de una pasada
                 // no debe esperar lo que falta del medio minuto: el await
                 // reralsaren al tiempo o al pedido.
-                try { await Task.WhenAny(Task.Delay(Tick, stoppingToken), Senal.WaitAsync(stoppingToken)); }
+                try
+                {
+                    espera ??= Senal.WaitAsync(stoppingToken);
+                    if (await Task.WhenAny(Task.Delay(Tick, stoppingToken), espera) == espera) espera = null;
+                }
                 catch (OperationCanceledException) { break; }
             }
 
@@ -247,12 +252,12 @@ public sealed class TablerosWorker : BackgroundService
             // page never stays marked as in progress.
             _instantaneas.Terminar(alias, tablero.Codigo, pagina);
             Atendido(alias, tablero.Codigo, pagina);
-            // El pedido del tablero completo se quita cuando ninguna otra
-            // página con datos propios lo sigue teniendo pendiente.
-            if (!tablero.Paginas.Any(p =>
-                    p.Id != pagina && string.IsNullOrWhiteSpace(p.Consulta.Pagina) &&
-                    Pedido(alias, tablero.Codigo, p.Id)))
-                Pedidos.TryRemove(alias + "|" + tablero.Codigo + "|", out _);
+            // El pedido del tablero completo se quita y queda como pedido
+            // propio de cada otra página con datos propios.
+            if (Pedidos.TryRemove(alias + "|" + tablero.Codigo + "|", out _))
+                foreach (var p in tablero.Paginas.Where(p =>
+                    p.Id != pagina && string.IsNullOrWhiteSpace(p.Consulta.Pagina)))
+                    Pedidos.TryAdd($"{alias}|{tablero.Codigo}|{p.Id}", 0);
             Avisar(alias, tablero, pagina, CubosService.AhoraArgentina(DateTime.UtcNow));
         }
     }
