@@ -15,6 +15,9 @@ public sealed class TiendaActividadEnVivo
     private readonly ConcurrentDictionary<string, ConcurrentDictionary<Guid, Channel<TiendaStreamDTO>>> _pantallas = new(
         StringComparer.OrdinalIgnoreCase);
 
+    // Serializa el alta de un puesto con el borrado del alias vacío.
+    private readonly object _cerrojo = new();
+
     /// <summary>
     /// Abre un canal para un puesto nuevo del cliente y devuelve su id y el lector.
     /// </summary>
@@ -30,7 +33,7 @@ public sealed class TiendaActividadEnVivo
                 SingleReader = true,
             });
         // A second subscription never replaces the first, because each one gets a new Guid.
-        _pantallas.GetOrAdd(alias, _ => new ConcurrentDictionary<Guid, Channel<TiendaStreamDTO>>())[id] = canal;
+        lock (_cerrojo) _pantallas.GetOrAdd(alias, _ => new ConcurrentDictionary<Guid, Channel<TiendaStreamDTO>>())[id] = canal;
         return (id, canal.Reader);
     }
 
@@ -44,7 +47,8 @@ public sealed class TiendaActividadEnVivo
             canal.Writer.TryComplete();
             // Removes the alias only if it still maps to this same inner dictionary and it is
             // empty.
-            if (puestos.IsEmpty) _pantallas.TryRemove(new KeyValuePair<string, ConcurrentDictionary<Guid, Channel<TiendaStreamDTO>>>(alias, puestos));
+            lock (_cerrojo)
+                if (puestos.IsEmpty) _pantallas.TryRemove(new KeyValuePair<string, ConcurrentDictionary<Guid, Channel<TiendaStreamDTO>>>(alias, puestos));
         }
     }
 
