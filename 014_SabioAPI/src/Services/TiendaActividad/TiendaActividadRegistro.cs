@@ -174,19 +174,19 @@ namespace SabioAPI.Services.TiendaActividad
         }
 
         /// <summary>
-        /// Detrás de un proxy la IP verdadera viene en la cabecera de reenvío; sin ella queda la del
-        /// socket. Pasa por <c>IPAddress.TryParse</c> para no grabar basura en una columna que espera
-        /// una IP.
+        /// Detrás de un proxy local la IP verdadera viene en la cabecera de reenvío (la última entrada,
+        /// que es la que añade el proxy); en otro caso queda la del socket. Pasa por
+        /// <c>IPAddress.TryParse</c> para no grabar basura en una columna que espera una IP.
         /// </summary>
         private static string? Ip(HttpContext http)
         {
+            var conexion = http.Connection.RemoteIpAddress;
             var reenvio = http.Request.Headers["X-Forwarded-For"].ToString()
                 .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                .FirstOrDefault();
-            if (reenvio is not null && IPAddress.TryParse(reenvio, out var desdeReenvio))
+                .LastOrDefault();
+            if (conexion is not null && IPAddress.IsLoopback(conexion)
+                && reenvio is not null && IPAddress.TryParse(reenvio, out var desdeReenvio))
                 return desdeReenvio.ToString();
-
-            var conexion = http.Connection.RemoteIpAddress;
             return conexion?.IsIPv4MappedToIPv6 == true ? conexion.MapToIPv4().ToString() : conexion?.ToString();
         }
 
