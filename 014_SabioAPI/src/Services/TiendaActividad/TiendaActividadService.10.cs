@@ -563,7 +563,8 @@ public sealed partial class TiendaActividadService : ServiceErrorBase, ITiendaAc
         var conCuenta = (await new global::SabioDbContext.TiendaActividad.TiendaActividadServices(db)
             .ObtenerErroresPedidoFiltradosAsync(desde, hasta, b => b.Ctacte is not null, verPrueba,
                 filtro.Reales.ToArray(), ct))
-            .ToDictionary(b => b.Ctacte!.Value, MapErrorPedido);
+            .GroupBy(b => b.Ctacte!.Value)
+            .ToDictionary(g => g.Key, g => g.Select(MapErrorPedido).ToList());
         return conCuenta;
     }
 
