@@ -91,9 +91,12 @@ namespace SabioAPI.Services.TiendaActividad
                 .ToListAsync(ct);
 
             var porCuenta = filas.GroupBy(f => f.Cuenta).ToDictionary(g => g.Key, g => g.ToList());
-            // The previous-window order counts come from the same filtered query, so they obey the
-            // same app, address and reseller restrictions as the current window.
-            var porCuentaAnt = (await mQ
+            // The previous-window order counts come from the sessions without the current date
+            // range, so they obey the same app, address and reseller restrictions as the current window.
+            var (mQAnt, _) = AplicarFiltroRalneVelevendedorB2bSesiones(
+                db.B2bLogin.AsNoTracking().Where(x => x.Verapp == 3).ExcluirDireccionesB2bSesiones(),
+                cuentaActivaDb);
+            var porCuentaAnt = (await mQAnt
                 .AnteriorVentanaDias((desde, hasta), 2)
                 .Select(x => new { x.Cuenta, x.Pedidos })
                 .ToListAsync(ct)).GroupBy(x => x.Cuenta).ToDictionary(g => g.Key, g => g.ToList());
