@@ -131,4 +131,17 @@ public class TiendanubeCatalogoTests
 
         Assert.Equal(["REM-R", "TAZA"], dto.Codigos);
     }
+
+    [Fact]
+    public async Task Un_grupo_cuya_variante_publicada_viene_despues_da_una_sola_fila()
+    {
+        var (servicio, _, _, _) = await ServicioAsync("""
+            [{"id":5,"name":{"es":"Remera"},"attributes":[{"es":"Color"}],"variants":[{"id":51,"sku":"REM-R","values":[{"es":"Rojo"}]}]}]
+            """);
+        await servicio.GuardarGrupoAsync(Remera());
+
+        var dto = await servicio.CodigosErpAsync(new TiendanubeFiltroArticulosDTO());
+
+        Assert.Equal(["REM-A", "TAZA"], dto.Codigos);
+    }
 }

@@ -186,9 +186,13 @@ public sealed partial class TiendanubeCatalogoService(
             // through the same planning as an ERP group.
             grupo ??= new TiendanubeGrupoErp(sugerencia!.Articulos[0].Codigo, sugerencia.Nombre, sugerencia.Propiedades, sugerencia.Articulos);
             TiendanubeCatalogoService.Plan plan = Planear(grupo, armado.Indice);
-            // Every missing member is marked as seen here, so later members of the same group are
-            // skipped by the check above instead of producing duplicate rows.
+            // Every member of the group, missing or already published, is marked as seen here, so
+            // later members of the same group are skipped by the check above instead of producing
+            // duplicate rows.
             vistos.UnionWith(plan.Faltan.Select(v => v.Codigo));
+            vistos.UnionWith(sugerencia != null
+                ? sugerencia.Articulos.Select(v => v.Codigo)
+                : armado.GrupoDe.Where(kv => kv.Value == grupo).Select(kv => kv.Key));
 
             // A un equipo del que falta algún artículo de venta se lo reconoce por
             // uno que forme parte de él.
