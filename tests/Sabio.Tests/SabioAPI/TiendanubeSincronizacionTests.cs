@@ -250,6 +250,16 @@ public class TiendanubeSincronizacionTests
     }
 
     [Fact]
+    public async Task El_mensaje_del_carrito_promete_el_descuento_que_lleva_el_cupon()
+    {
+        var (clientes, _) = await ClientesAsync(Carrito("\"jose@prueba.com\"", []));
+
+        var dto = await clientes.RecuperarAsync(9, new TiendanubeRecuperarCarritoRequestDTO { Cupon = "porcentaje", Valor = 150, Horas = 48 });
+
+        Assert.Contains("90 % de descuento", dto.Mensaje);
+    }
+
+    [Fact]
     public async Task Un_carrito_sin_mail_deja_el_mensaje_para_copiar_y_no_manda_nada()
     {
         var (clientes, correo) = await ClientesAsync(Carrito("null", []));

@@ -321,7 +321,7 @@ namespace SabioAPI.Services.Tiendanube
 				? string.Empty
 				: pedido.Cupon == "envio"
 					? $" Si lo terminás antes del {vence.ToString("dd/MM", Ar)}, con el cupón {cupon} el envío es gratis."
-					: $" Si lo terminás antes del {vence.ToString("dd/MM", Ar)}, con el cupón {cupon} tenés {pedido.Valor.ToString("0.##", Ar)} % de descuento.";
+					: $" Si lo terminás antes del {vence.ToString("dd/MM", Ar)}, con el cupón {cupon} tenés {Math.Clamp(pedido.Valor, 1, 90).ToString("0.##", Ar)} % de descuento.";
 
 			return $"{saludo}, te guardamos el carrito en {tienda}.{descuento}\nTerminalo acá: {url}";
 		}
