@@ -65,13 +65,13 @@ public sealed class TiendanubeContenidoService : TiendanubeServicioBase, ITienda
                 var raiz = await api.LeerAsync($"pages?page={pagina}&per_page=15", ct);
                 // The list may come wrapped as 'pages.results' (with 'lastPage' beside it) or as a
                 // bare array; a missing or empty list yields no pages instead of failing.
-                var paginas = (raiz?["pages"]?["results"] as JsonArray ?? raiz as JsonArray)
+                var paginas = ((raiz as JsonObject)?["pages"]?["results"] as JsonArray ?? raiz as JsonArray)
                     ?.OfType<JsonObject>().ToList() ?? [];
                 dto.Paginas.AddRange(paginas.Select(Pagina));
                 // Stops on an empty batch or once 'lastPage' is reached; with no 'lastPage' the
                 // first batch is taken as the last. The loop never asks for more than 30 batches,
                 // 450 pages at 15 each.
-                if (paginas.Count == 0 || pagina >= (TiendanubeMapa.Entero(raiz?["pages"]?["lastPage"]) ?? 1)) break;
+                if (paginas.Count == 0 || pagina >= (TiendanubeMapa.Entero((raiz as JsonObject)?["pages"]?["lastPage"]) ?? 1)) break;
             }
             // Pages are sorted by title here, after all batches are in, so the order the store
             // returns them in does not matter.
