@@ -168,10 +168,23 @@ public static class TiendanubeErp
         .FirstOrDefault( e => AtributoEtiquetas.Normalizar( e.Clave ) == buscada );
     if ( existente != null )
       return ( existente.Clave, false );
+    // Tags beyond the 300 most used are looked up among the options of text or combo attributes.
+    var opcionExistente = ( await db.Atributos_Opciones.AsNoTracking( )
+            .Join( db.Atributos.AsNoTracking( ), o => o.Atributo, a => a.Numero,
+                ( o, a ) => new { o.Valor, a.Tipoctrl } )
+            .Where( o => ( o.Tipoctrl == TipoTexto || o.Tipoctrl == TipoCombo )
+                         && o.Valor != null && o.Valor != "" )
+            .Select( o => o.Valor )
+            .ToListAsync( ct ) )
+        .FirstOrDefault( v => AtributoEtiquetas.Normalizar( v ) == buscada );
+    if ( opcionExistente != null )
+      return ( opcionExistente.Trim( ), false );
 
     // Atributo, tipo y opción van juntos: si algo falla a la mitad, no queda nada.
     await db.Database.CreateExecutionStrategy( ).ExecuteAsync( async ( ) =>
     {
+      // Si un intento anterior falló, sus entidades nuevas siguen en el tracker.
+      db.ChangeTracker.Clear( );
       await using var tx = await db.Database.BeginTransactionAsync( ct );
       var atributos = await db.Atributos
           .Where( a => a.Tipoctrl == TipoTexto )
