@@ -227,6 +227,29 @@ public sealed partial class TiendanubeFacturacion
             });
         }
 
+        // In a total annulment, the refund notes still current are taken off this note, so the
+        // amount they already credited is not credited again.
+        if (total && lineasNc.Count > 0)
+        {
+            foreach (var d in renglones.Where(d => registro.Ajustes.Any(a => a.Tipo == "reembolso" && a.Asiento == d.Asient)
+                         && cabeceras.TryGetValue(d.Asient, out var n) && n.Fecanu is null))
+            {
+                lineasNc.Add(new GrabarVenComLineaDTO
+                {
+                    Codart = d.Codart.Trim(),
+                    Descri = d.Descri,
+                    Cantid = -d.Cantid,
+                    Preuni = lecturas[d.Asient].PrecioPantalla(d),
+                    Iva = d.Iva ?? 0m,
+                    Lispre = d.Lispre > 0 ? d.Lispre : (short)1,
+                    Ubicar = 1,
+                    Presen = 1m,
+                    DiscriminaIva = discrimina,
+                    MueveStock = false,
+                });
+            }
+        }
+
         // Reembolso parcial hecho en la tienda sin tocar los productos: se acredita lo que falta
         // acreditar de él, según el historial del pedido.
         var reembolso = 0m;
