@@ -114,6 +114,23 @@ public class TiendanubeSincronizacionTests
     }
 
     [Fact]
+    public async Task Una_pagina_de_productos_que_no_es_una_lista_deja_el_mapa_como_estaba()
+    {
+        string Pagina(int desde, int cuantos) => "[" + string.Join(",", Enumerable.Range(desde, cuantos).Select(i => $"{{\"id\":{i}}}")) + "]";
+        bool falla = false;
+        var h = new Respuestas(r => Json(HttpStatusCode.OK, !r.RequestUri!.AbsolutePath.EndsWith("/products") ? "[]"
+            : r.RequestUri.Query.Contains("page=1&") ? Pagina(1, 200) : falla ? "{\"code\":500}" : Pagina(201, 1)));
+        var mapa = new TiendanubeMapa(App(h));
+        string alias = "mapa-" + Guid.NewGuid().ToString("N");
+        await mapa.LeerTiendaAsync(alias, new TiendanubeConexion { TiendaId = 1, Token = "t" });
+        falla = true;
+
+        await mapa.LeerTiendaAsync(alias, new TiendanubeConexion { TiendaId = 1, Token = "t" });
+
+        Assert.Equal(201, mapa.Leer(alias).Productos.Count);
+    }
+
+    [Fact]
     public async Task El_trafico_se_vuelve_a_pedir()
     {
         int n = 0;

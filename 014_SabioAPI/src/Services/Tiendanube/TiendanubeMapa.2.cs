@@ -158,8 +158,10 @@ public sealed class TiendanubeMapa
         {
             JsonNode? raiz = await api.LeerAsync(
                 $"products?per_page=200&page={pagina}&fields={Campos}", ct);
-            // Anything that is not an array ends the reading, including null or an error object.
-            // The map is then saved with whatever pages were read before that.
+            // An error object means the store could not be read whole: the map in memory and on
+            // disk is kept as it was. Null (a 404 past the last page) or an empty array ends the
+            // reading.
+            if (raiz is not null and not JsonArray) return Leer(alias);
             if (raiz is not JsonArray productos || productos.Count == 0) break;
 
             foreach (JsonObject p in productos.OfType<JsonObject>())
@@ -310,10 +312,18 @@ public sealed class TiendanubeMapa
         await candado.WaitAsync(ct);
         try
         {
-            // The change applies to the same object held in memory. Code reading it at the same
-            // time without the lock can see it half changed.
-            TiendanubeMapaTienda mapa = Leer(alias);
+            // The change applies to a copy that then replaces the one held in memory, so code
+            // reading the previous map without the lock never sees it half changed.
+            TiendanubeMapaTienda actual = Leer(alias);
+            TiendanubeMapaTienda mapa = new()
+            {
+                TiendaId = actual.TiendaId,
+                LeidaEl = actual.LeidaEl,
+                Productos = new(actual.Productos),
+                Categorias = new(actual.Categorias)
+            };
             cambio(mapa);
+            _enMemoria[alias] = mapa;
 
             await GrabarAsync(alias, mapa);
         }
