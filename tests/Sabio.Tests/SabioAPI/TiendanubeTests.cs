@@ -1,9 +1,16 @@
 using System.Reflection;
+using System.Text.Json.Nodes;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using QuataTia.DTOs.ComprobantesNoCon;
 using QuataTia.DTOs.Comprobantes.ConsultaComprobantes;
 using QuataTia.DTOs.Tiendanube;
 using SabioAPI.Interfaces;
+using SabioAPI.Services;
+using SabioAPI.Services.Domain;
 using SabioAPI.Services.Diagnostics;
 using SabioAPI.Services.Tiendanube;
+using SabioDbContext;
 
 namespace Sabio.Tests.SabioAPI;
 
@@ -84,5 +91,47 @@ public class TiendanubeTests
         var hoy = actividad.Listar(alias, DateTime.Today);
         Assert.Equal(TiendanubeResultado.Error, Assert.Single(hoy.Items).Resultado);
         Assert.Equal(1, hoy.Errores);
+    }
+
+    private sealed class Base(SqliteConnection conexion) : ISabioDbContextFactory
+    {
+        public global::SabioDbContext.SabioDbContext CreateDbContext(string alias)
+            => new(new DbContextOptionsBuilder<global::SabioDbContext.SabioDbContext>().UseSqlite(conexion).Options);
+    }
+
+    // Anota el pedido que se manda a grabar y contesta lo de siempre a lo demás.
+    public class ErpQueAnota : DispatchProxy
+    {
+        public static GrabarNoConRequest? Grabado;
+
+        protected override object? Invoke(MethodInfo? metodo, object?[]? args)
+        {
+            if (args?.FirstOrDefault() is GrabarNoConRequest pedido) Grabado = pedido;
+            Type tipo = metodo!.ReturnType.GetGenericArguments()[0];
+            return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(tipo).Invoke(null, [Activator.CreateInstance(tipo)]);
+        }
+    }
+
+    [Fact]
+    public async Task El_pedido_sin_documento_no_entra_a_la_cuenta_cuyo_mail_solo_contiene_el_del_comprador()
+    {
+        var cn = new SqliteConnection("Data Source=:memory:");
+        cn.Open();
+        var db = new Base(cn);
+        await using (var c = db.CreateDbContext("x"))
+        {
+            c.Database.EnsureCreated();
+            c.Articulos.Add(new ArticulosModel { Codigo = "BAL-01", Descri = "Balanza", Perfil = 1 });
+            c.Cuentas.Add(new CuentasModel { Numint = 10, Numero = 1, Tipo = 1, Nombre = "Consumidor final", Regiva = 3 });
+            c.Cuentas.Add(new CuentasModel { Numint = 20, Numero = 2, Tipo = 1, Nombre = "Mariana", Mail = "mariana@example.com", Regiva = 1 });
+            await c.SaveChangesAsync();
+        }
+        var orden = JsonNode.Parse("""{"id":3001,"number":101,"contact_email":"ana@example.com","total":"100","products":[{"sku":"BAL-01","price":"100","quantity":1}]}""")!.AsObject();
+        var erp = new TiendanubePedidosErp(db, DispatchProxy.Create<ISistemaConfigService, ErpQueAnota>(), DispatchProxy.Create<IComprobantesNoContablesService, ErpQueAnota>(),
+            null!, null!, null!, null!, new TiendanubeMapa(null!), new TiendanubePedidosMapa(), new TiendanubeActividad(new EventosEnLogs(null!, null!, null!)));
+
+        await erp.ImportarAsync("tn-cuenta-" + Guid.NewGuid().ToString("N")[..8], new TiendanubeReglasDTO { ComprobantePedido = "PED", CuentaConsumidorFinal = 1 }, orden, 1);
+
+        Assert.Equal(10, ErpQueAnota.Grabado!.Cabecera.Ctacte);
     }
 }

@@ -477,11 +477,14 @@ public sealed class TiendanubePedidosErp
         if (!string.IsNullOrWhiteSpace(mail))
         {
             string buscado = mail.ToUpperInvariant();
-            // A partial match on the mail, ignoring case, finds accounts whose mail field holds
-            // several addresses. The lowest account number wins.
-            var c = await desde.Where(c => c.Mail != null && c.Mail.ToUpper().Contains(buscado))
-                .OrderBy(c => c.Numero).Select(c => new { c.Numint, c.Numero, c.Nombre, c.Regiva, c.Vended })
-                .FirstOrDefaultAsync(ct);
+            // The mail field can hold several addresses; the order's mail must equal one of them,
+            // ignoring case. The lowest account number wins.
+            var candidatos = await desde.Where(c => c.Mail != null && c.Mail.ToUpper().Contains(buscado))
+                .OrderBy(c => c.Numero).Select(c => new { c.Numint, c.Numero, c.Nombre, c.Regiva, c.Vended, c.Mail })
+                .ToListAsync(ct);
+            var c = candidatos.FirstOrDefault(x => x.Mail!.ToUpperInvariant()
+                .Split(new[] { ';', ',', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                .Contains(buscado));
             if (c != null)
                 return new CuentaPedido(c.Numint, c.Numero, c.Nombre.Trim(), c.Regiva, c.Vended, false, false, null);
         }
