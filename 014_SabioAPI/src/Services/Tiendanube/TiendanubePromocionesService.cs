@@ -284,7 +284,7 @@ namespace SabioAPI.Services.Tiendanube
                 JsonNode? nodo = await api.LeerAsync($"products/price-tables?per_page=10&page={pagina}", ct);
                 // The list may come wrapped under "price_tables" or as a bare array; either shape
                 // is accepted, anything else gives an empty page.
-                List<JsonObject> lote = (nodo?["price_tables"] as JsonArray ?? nodo as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
+                List<JsonObject> lote = ((nodo as JsonObject)?["price_tables"] as JsonArray ?? nodo as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
                 tablas.AddRange(lote);
                 // Pages of 10 up to 5 pages: at most 50 tables are read.
                 if (lote.Count < 10) break;
