@@ -38,6 +38,7 @@ namespace SabioAPI.Services.Tiendanube
         /// is scheduled once.
         /// </summary>
         private readonly ConcurrentDictionary<string, bool> _programadas = new(StringComparer.OrdinalIgnoreCase);
+        private readonly ConcurrentDictionary<string, string> _todoTomado = new(StringComparer.OrdinalIgnoreCase);
 
         public TiendanubeSalida(IServiceScopeFactory scopes)
         {
@@ -202,8 +203,8 @@ namespace SabioAPI.Services.Tiendanube
             lock (_lock)
             {
                 Directory.CreateDirectory(_raiz);
-                // Flags carry only their existence; the timestamp inside is not read by this
-                // class.
+                // Flags carry their existence; the timestamp inside is read only to tell a
+                // rewritten todo flag apart.
                 File.WriteAllText(Archivo(alias, tipo), DateTime.Now.ToString("O"));
             }
 
@@ -267,6 +268,7 @@ namespace SabioAPI.Services.Tiendanube
             }
             catch (Exception ex)
             {
+                _fallas.AddOrUpdate(alias, 1, (_, n) => n + 1);
                 MyLogger.logger.Error(ex, "Tiendanube: falló el envío a la tienda de {Alias}; queda en la cola para el próximo cambio", alias);
             }
             finally
@@ -286,6 +288,7 @@ namespace SabioAPI.Services.Tiendanube
             {
                 // Read under the lock so the snapshot is consistent with Confirmar, which removes
                 // exactly these codes later.
+                if (File.Exists(Archivo(alias, "todo"))) _todoTomado[alias] = File.ReadAllText(Archivo(alias, "todo"));
                 return new(File.Exists(Archivo(alias, "todo")), Leer(alias, "pend"), File.Exists(Archivo(alias, "aldia")), Leer(alias, "pedi"), File.Exists(Archivo(alias, "stock")))
                 {
                     PedidosStock = Leer(alias, "pedis"),
@@ -302,9 +305,10 @@ namespace SabioAPI.Services.Tiendanube
         {
             lock (_lock)
             {
-                // Flags set again while the batch was being sent are deleted too, since a flag
-                // file holds no per-request record.
-                if (lote.Todo) File.Delete(Archivo(alias, "todo"));
+                // The aldia and stock flags set again while the batch was being sent are deleted
+                // too, since those files hold no per-request record; a rewritten todo flag stays.
+                if (lote.Todo && _todoTomado.TryRemove(alias, out var marca) && File.Exists(Archivo(alias, "todo"))
+                    && File.ReadAllText(Archivo(alias, "todo")) == marca) File.Delete(Archivo(alias, "todo"));
                 if (lote.AlDia) File.Delete(Archivo(alias, "aldia"));
                 if (lote.Stock) File.Delete(Archivo(alias, "stock"));
 
