@@ -126,4 +126,12 @@ public class ImportacionesArchivosYGrafoLogsTests
         Assert.Equal(2, grafo.Analizados);
         Assert.Equal((1, 1, 2), (grafo.Conteo.Error, grafo.Conteo.Info, grafo.Conteo.Total));
     }
+
+    [Fact]
+    public void Fenvilin_fila_corta_sin_proveedor_se_importa()
+    {
+        var lineas = global::SabioAPI.Services.VentasFenvilin.VentasFenvilinImportService.ParsearArchivo("20240305|Centro|A1|Yerba|21|2|100");
+
+        Assert.Equal(("A1", ""), (Assert.Single(lineas).Codigo, lineas[0].Proveedor));
+    }
 }

@@ -679,9 +679,9 @@ public class VentasFenvilinImportService : ServiceErrorBase, IVentasFenvilinImpo
         foreach (var fila in filas)
         {
             var campos = fila.Split('|');
-            // Rows with fewer than 8 fields are skipped. A header row is known by "Fecha" in the
+            // Rows with fewer than 7 fields are skipped. A header row is known by "Fecha" in the
             // first field.
-            if (campos.Length < 8)
+            if (campos.Length < 7)
                 continue;
             if (string.Equals(campos[0].Trim(), "Fecha", StringComparison.OrdinalIgnoreCase))
                 continue;
