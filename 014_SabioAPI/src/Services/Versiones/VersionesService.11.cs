@@ -35,9 +35,9 @@ public sealed partial class VersionesService : ServiceErrorBase, IVersionesServi
 			// normalize the same way.
 			var tabla = (i.Tabla ?? "").Trim().ToUpperInvariant();
 			var clave = (i.Clave ?? "").Trim();
-			// TryAdd keeps the first row seen for a pair. The query has no ordering, so which
-			// revision wins among duplicates is not fixed here.
-			dict.TryAdd((tabla, clave), i.Numver);
+			// Keeps the highest revision seen for a pair, so the latest revision wins among duplicates.
+			if (!dict.TryGetValue((tabla, clave), out var actual) || i.Numver > actual)
+				dict[(tabla, clave)] = i.Numver;
 		}
 
 		return dict;
