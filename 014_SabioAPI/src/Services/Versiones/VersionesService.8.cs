@@ -38,16 +38,13 @@ public sealed partial class VersionesService : ServiceErrorBase, IVersionesServi
 				// so each attempt reads the row fresh; numero is set only after a save succeeds.
 				await estrategia.ExecuteAsync(async () =>
 					{
-						// A row matches either on creator, site and local guid together, or on
-						// title alone; the first match found is updated.
+						// A row matches on creator, site and local guid together; the first match
+						// found is updated.
 						VersionesModel? registro = await db.Versiones.FirstOrDefaultAsync(
 							v =>
-								(
-									v.IdUsuarioCreador == version.IdUsuarioCreador
-									&& v.IdSede == version.IdSede
-									&& v.GuidLocal == version.GuidLocal
-								)
-								|| v.Titulo == version.Titulo,
+								v.IdUsuarioCreador == version.IdUsuarioCreador
+								&& v.IdSede == version.IdSede
+								&& v.GuidLocal == version.GuidLocal,
 							cancellationToken
 						);
 						if (registro is null)
