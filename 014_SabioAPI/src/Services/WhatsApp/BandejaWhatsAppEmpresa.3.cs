@@ -150,11 +150,12 @@ internal sealed partial class BandejaWhatsAppEmpresa : IBandejaWhatsAppService
 
             var fechaConv = conv.UpdatedTime?.ToLocalTime();
             // The previous preview is kept when the snapshot already has a newer date, or when the
-            // listing's last message text matches the stored one after trimming. Equal text alone
-            // is enough, even if the listing reports a newer time.
+            // listing's last message text matches the stored one after trimming. Equal text is
+            // enough only while the listing reports no newer time.
             if (_chats.TryGetValue(clave, out var previoEstado)
                 && (EsFechaMasNueva(previoEstado.UltimoMensajeFecha, fechaConv)
-                    || string.Equals((previoEstado.UltimoMensaje ?? string.Empty).Trim(), (conv.LastMessage ?? string.Empty).Trim(), StringComparison.Ordinal)))
+                    || (!EsFechaMasNueva(fechaConv, previoEstado.UltimoMensajeFecha)
+                        && string.Equals((previoEstado.UltimoMensaje ?? string.Empty).Trim(), (conv.LastMessage ?? string.Empty).Trim(), StringComparison.Ordinal))))
             {
                 // Messenger/Instagram a veces llegan con el UpdatedTime de creación aunque haya mensajes posteriores.
                 // Si el snapshot ya tiene un mensaje más reciente, no se degrada al preview antiguo del listado.
