@@ -101,6 +101,7 @@ namespace SabioAPI.Services.WhatsApp
             ChatEstado canonico = new ChatEstado
             {
                 Clave = clave, ConversacionId = conversacionId ?? origen.ConversacionId, Telefono = telefono ?? origen.Telefono,
+                Plataforma = origen.Plataforma, Origen = origen.Origen,
                 Nombre = !string.IsNullOrWhiteSpace(origen.Nombre) ? origen.Nombre : telefono ?? clave, FotoUrl = origen.FotoUrl,
                 UltimoMensaje = origen.UltimoMensaje, UltimoMensajeFecha = origen.UltimoMensajeFecha, UltimoMensajeMio = origen.UltimoMensajeMio,
                 UltimoMensajeId = origen.UltimoMensajeId, SinLeer = origen.SinLeer, EsperaAtencion = origen.EsperaAtencion, Rechazado = origen.Rechazado,
