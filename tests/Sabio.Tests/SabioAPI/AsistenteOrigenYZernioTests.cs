@@ -103,4 +103,18 @@ public class AsistenteOrigenYZernioTests
         Assert.True(r.IsError);
         Assert.Contains("una sola cosa por llamada", r.ModelContent);
     }
+
+    [Fact]
+    public void Comentarios_que_no_se_pueden_leer_no_se_pisan_al_guardar_uno_nuevo()
+    {
+        string ruta = Path.Combine(global::Comunes.FuncionesComunes.PUBLIC_PATH, "crm-comentarios-prueba-ilegible.json");
+        File.WriteAllText(ruta, "[{\"Id\":\"c1\"");
+        try
+        {
+            Assert.ThrowsAny<Exception>(() => new CrmComentariosStore().Agregar("prueba-ilegible", new() { Id = "c2" }));
+            Assert.Equal("[{\"Id\":\"c1\"", File.ReadAllText(ruta));
+            Assert.Null(new CrmComentariosStore().ContestadoPorPrivadoA("prueba-ilegible", "instagram", "a1", null));
+        }
+        finally { File.Delete(ruta); }
+    }
 }

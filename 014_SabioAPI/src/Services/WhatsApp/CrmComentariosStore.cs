@@ -107,8 +107,19 @@ namespace SabioAPI.Services.WhatsApp
             DateTime desde = DateTime.Now.AddDays(-30);
             lock (_lock)
             {
+                List<ComentarioRedDTO> lista;
+                try
+                {
+                    lista = Cargar(alias);
+                }
+                catch (Exception)
+                {
+                    // Cargar already logged it; an unreadable file only leaves the chat without
+                    // this origin, and the inbox refresh that asks goes on.
+                    return null;
+                }
                 // Una respuesta pública atendida no llama: ahí la respuesta del agente salió pública.
-                return Cargar(alias).FirstOrDefault(c =>
+                return lista.FirstOrDefault(c =>
                     c.Plataforma == plataforma
                     && (c.RespuestaPrivada || c.MensajePrivado is not null)
                     && c.AtendidoEn is { } atendido && atendido >= desde
@@ -138,9 +149,9 @@ namespace SabioAPI.Services.WhatsApp
                 catch (Exception ex)
                 {
                     MyLogger.logger.Error(ex, "[CRM-Redes] No se pudieron leer los comentarios de {Alias}", a);
-                    // A file that cannot be read is cached as empty, so the next save rewrites it
-                    // with only the new comments.
-                    return new List<ComentarioRedDTO>();
+                    // A file that cannot be read is not cached; the error goes up so no save
+                    // overwrites the stored comments, and the next call reads the file again.
+                    throw;
                 }
             });
         }
