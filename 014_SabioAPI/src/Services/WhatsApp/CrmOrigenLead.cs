@@ -24,17 +24,15 @@ namespace SabioAPI.Services.WhatsApp
             }
             if (!string.IsNullOrWhiteSpace(anuncio.AdId))
             {
-                // An ad id always means "Anuncio", even with no name, and then the line is just
-                // the type.
+                // An ad id always means "Anuncio"; with no name there is no line.
                 return Texto("Anuncio", anuncio.Name);
             }
             if (!string.IsNullOrWhiteSpace(anuncio.Name))
             {
                 return Texto("Publicación", anuncio.Name);
             }
-            // Non-null attribution with neither an id nor a name still means the contact came from
-            // a tagged link.
-            return "Link con referencia";
+            // Non-null attribution with neither an id nor a name gives no readable origin.
+            return null;
         }
 
         /// <summary>A la altura del mensaje (respuesta a historia, mención) el origen trae el
@@ -109,7 +107,11 @@ namespace SabioAPI.Services.WhatsApp
 
         private static string Texto(string tipo, string detalle)
         {
-            string linea = string.IsNullOrWhiteSpace(detalle) ? tipo : $"{tipo} · {detalle.Trim()}";
+            if (string.IsNullOrWhiteSpace(detalle))
+            {
+                return null;
+            }
+            string linea = $"{tipo} · {detalle.Trim()}";
             // The result is at most 120 characters: 119 plus the ellipsis.
             return linea.Length <= Largo ? linea : linea[..(Largo - 1)] + "…";
         }
