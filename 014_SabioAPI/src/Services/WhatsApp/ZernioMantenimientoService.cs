@@ -174,6 +174,10 @@ namespace SabioAPI.Services.WhatsApp
                         resueltos.Add(pendiente.Alias);
                     }
                 }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    throw;
+                }
                 catch (Exception ex)
                 {
                     _eventos.MarcarFallido(pendiente.Alias, pendiente.Id);
