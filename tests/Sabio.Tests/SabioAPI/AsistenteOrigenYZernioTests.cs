@@ -117,4 +117,30 @@ public class AsistenteOrigenYZernioTests
         }
         finally { File.Delete(ruta); }
     }
+
+    [Fact]
+    public async Task La_politica_de_una_linea_se_guarda_aunque_la_config_de_lineas_no_se_lea()
+    {
+        using var conexion = new SqliteConnection("Data Source=:memory:");
+        conexion.Open();
+        using (var cmd = conexion.CreateCommand())
+        {
+            cmd.CommandText = """
+                CREATE TABLE EMPRESAS (NUMERO INTEGER PRIMARY KEY);
+                INSERT INTO EMPRESAS VALUES (1);
+                CREATE TABLE PARAMETROS (EMPRES INTEGER, CODIGO TEXT, DESCRI TEXT, TIPO TEXT, CONFIG TEXT, TEXTO1 TEXT, TEXTO2 TEXT,
+                    MEMO1 TEXT, MEMO2 TEXT, NUMER1 TEXT, NUMER2 TEXT, FECHA1 TEXT, FECHA2 TEXT, BOOLE1 INTEGER, BOOLE2 INTEGER, PRIMARY KEY (EMPRES, CODIGO));
+                """;
+            cmd.ExecuteNonQuery();
+        }
+        var empresas = ContabilidadAsientosTests.Doble<IConfiguracionEmpresasService>.Con(new()
+        {
+            ["ListarAliasesLogin"] = _ => (IReadOnlyCollection<string>)Array.Empty<string>(),
+        });
+        var wia = new global::SabioAPI.Services.WhatsAppIA.WiaConfig(new Fabrica(conexion), empresas, null!);
+
+        await wia.GuardarPoliticaAsync("EMPRESA", "linea1", new() { NombreAsistente = "Sofi" });
+
+        Assert.Equal("Sofi", new global::SabioAPI.Services.WhatsAppIA.WiaConfig(new Fabrica(conexion), empresas, null!).Politica("EMPRESA", "linea1").NombreAsistente);
+    }
 }

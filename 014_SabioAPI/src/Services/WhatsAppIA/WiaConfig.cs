@@ -131,10 +131,10 @@ namespace SabioAPI.Services.WhatsAppIA
             };
 
             // Las que ya no están en la config (quitaron la línea) sobran: no se dejan colgadas.
-            var lineas = Leer(alias)?.Lineas.Select(l => l.Id).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? [];
+            var lineas = Leer(alias)?.Lineas.Select(l => l.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // The orphan keys are materialised with ToList because removing from a dictionary
             // while enumerating its keys would throw.
-            foreach (var huerfana in politicas.Keys.Where(k => !lineas.Contains(k)).ToList())
+            foreach (var huerfana in politicas.Keys.Where(k => lineas != null && !lineas.Contains(k)).ToList())
             {
                 politicas.Remove(huerfana);
             }
