@@ -142,7 +142,16 @@ public sealed class WiaZernio
 		}
 
 		HttpClient client = _httpClients.CreateClient(ClienteHttp);
-		using HttpResponseMessage respuesta = await client.SendAsync(pedido, ct);
+		HttpResponseMessage enviado;
+		try
+		{
+			enviado = await client.SendAsync(pedido, ct);
+		}
+		catch (Exception error) when (error is HttpRequestException || (error is TaskCanceledException && !ct.IsCancellationRequested))
+		{
+			return null;
+		}
+		using HttpResponseMessage respuesta = enviado;
 
 		// Any non-success status returns null, just like a bad link, so the caller cannot tell the
 		// two apart.
