@@ -1031,10 +1031,12 @@ namespace SabioAPI
             // Middleware de timeout global para diagnóstico de requests colgados/lentos
             app.Use(async (context, next) =>
             {
-                // The path is read before UsePathBase runs further down, so it still carries any
-                // configured path base; the prefix checks below only match when no path base is
-                // set or the prefix is part of the path.
+                // The path is read before UsePathBase runs further down, so any configured path
+                // base is taken off here before the prefix checks below.
                 var endpoint = context.Request.Path.Value ?? string.Empty;
+                var baseDelPath = app.ApplicationServices.GetRequiredService<IOptions<PathBaseOptions>>().Value.Path?.TrimEnd('/');
+                if (!string.IsNullOrEmpty(baseDelPath) && context.Request.Path.StartsWithSegments(baseDelPath, StringComparison.OrdinalIgnoreCase, out var resto))
+                    endpoint = resto.Value ?? string.Empty;
 
                 // Streams, webhooks and agent routes skip the timeout and the in-flight registry
                 // entirely, so they are never cut and never appear in the timeout report.
@@ -1057,8 +1059,8 @@ namespace SabioAPI
                 var pedido = Services.Diagnostics.ConsultasEnCurso.Empezar($"{context.Request.Method} {context.Request.Path}{context.Request.QueryString}");
 
                 // The rest of the pipeline starts without being awaited so it can race against the
-                // delay. When the delay wins, the request keeps running in the background; this
-                // middleware does not abort it.
+                // delay. When the delay wins, the request gets a grace period; if it is still
+                // running after that, the connection is aborted and this middleware waits for it.
                 var execTask = next(); // ejecutar siguiente middleware/enrutado
                 var timeoutTsk = Task.Delay(TimeSpan.FromMinutes(timeoutMinutes));
 
@@ -1077,8 +1079,8 @@ namespace SabioAPI
                     Services.Diagnostics.ConsultasEnCurso.Cortar(pedido);
 
                     // After the cut, the request gets up to EsperaTrasCortar (15 seconds) to
-                    // finish before the 504 is written. If it finishes in that window and has
-                    // already started the response, nothing more is written.
+                    // finish; only then can the 504 be written. If it finishes in that window and
+                    // has already started the response, nothing more is written.
                     await Task.WhenAny(execTask, Task.Delay(EsperaTrasCortar));
 
                     // Si el pedido termina después del corte, se registra cómo terminó
@@ -1102,7 +1104,7 @@ namespace SabioAPI
                     // A 504 can only be set while no headers have been sent. Once the response has
                     // started, the client just sees whatever the request wrote, with no timeout
                     // status.
-                    if (!context.Response.HasStarted)
+                    if (execTask.IsCompleted && !context.Response.HasStarted)
                     {
                         context.Response.StatusCode = StatusCodes.Status504GatewayTimeout;
                         // The full diagnostic report goes only to users in the "Interno" role,
@@ -1110,6 +1112,13 @@ namespace SabioAPI
                         // Everyone else gets a fixed text.
                         await context.Response.WriteAsync(
                             context.User.IsInRole("Interno") ? informe : "Request timeout.");
+                    }
+                    else if (!execTask.IsCompleted)
+                    {
+                        // The pipeline still owns the context, so the connection is closed and
+                        // the context is kept alive until the pipeline ends.
+                        context.Abort();
+                        await Task.WhenAny(execTask);
                     }
                 }
                 else
