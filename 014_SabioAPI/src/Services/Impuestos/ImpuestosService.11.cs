@@ -60,7 +60,7 @@ namespace SabioAPI.Services.Impuestos
                     detalle.Cercod = respuesta.Codigo;
                     detalle.Cerest = "Emitido";
                     detalle.Cerfec = DateTime.Today;
-                    await db.SaveChangesAsync(ct);
+                    await db.SaveChangesAsync(CancellationToken.None);
                 }
             }
             catch (Exception e)
