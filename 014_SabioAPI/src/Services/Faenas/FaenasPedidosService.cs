@@ -491,6 +491,7 @@ public class FaenasPedidosService : FaenasServiceBase, IFaenasPedidosService
                     Feccar = DateTime.Now
                 };
                 db.Fae_Pedidos.Add(pedido);
+                existentes.Add(pedido);
             }
             else
             {
@@ -549,6 +550,7 @@ public class FaenasPedidosService : FaenasServiceBase, IFaenasPedidosService
                     Feccar = DateTime.Now
                 };
                 db.Fae_Ped_Stock.Add(pedido);
+                existentes.Add(pedido);
             }
 
             pedido.Cantid = item.Cantidad;
