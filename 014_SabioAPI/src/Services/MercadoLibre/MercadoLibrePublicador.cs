@@ -437,6 +437,12 @@ public sealed partial class MercadoLibrePublicador
                 // quantity itself.
                 _mapa.AnotarEnvio(alias, conexion.VendedorId, stock.Id, null,
                     stock.Cantidad * Math.Max(1, item?.Variantes.Count ?? 0));
+                if (item is { Variantes.Count: > 0 })
+                {
+                    foreach (var variante in item.Variantes) variante.Stock = stock.Cantidad;
+                    item.Stock = item.Variantes.Sum(v => v.Stock);
+                    _mapa.Guardar(alias, conexion.VendedorId, item);
+                }
                 hechos++;
             }
             catch (MercadoLibreApiException ex) when (ex.Definitivo)
