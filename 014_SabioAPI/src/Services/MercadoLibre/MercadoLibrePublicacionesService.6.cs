@@ -305,9 +305,10 @@ public sealed partial class MercadoLibrePublicacionesService
                     break;
             }
         }
-        catch (Exception ex) when (ex is MercadoLibreSinConexionException or HttpRequestException or TaskCanceledException or MercadoLibreApiException)
+        catch (Exception ex) when (ex is MercadoLibreSinConexionException or HttpRequestException or TaskCanceledException or MercadoLibreApiException or DbUpdateException)
         {
-            fallas.Add(new MercadoLibreOpcionDTO { Clave = "-", Texto = ex is MercadoLibreSinConexionException sin ? sin.Message : "Mercado Libre no respondió." });
+            fallas.Add(new MercadoLibreOpcionDTO { Clave = "-", Texto = ex is MercadoLibreSinConexionException sin ? sin.Message
+                : ex is DbUpdateException ? "No se pudo guardar el vínculo con la publicación." : "Mercado Libre no respondió." });
         }
 
         var mensaje = (fallas.Count == 0
