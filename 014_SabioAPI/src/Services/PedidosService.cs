@@ -177,6 +177,7 @@ namespace SabioAPI.Services
 
                 if (entorno == null)
                 {
+                    response.Success = false;
                     response.Error = ServiceErrorBase.CreateUnauthorizedError(null);
                     return response;
                 }
@@ -329,6 +330,7 @@ namespace SabioAPI.Services
 
                 if (entorno == null)
                 {
+                    response.Success = false;
                     response.Error = ServiceErrorBase.CreateUnauthorizedError(null);
                     return response;
                 }
@@ -382,6 +384,7 @@ namespace SabioAPI.Services
 
                 if (entorno == null)
                 {
+                    response.Success = false;
                     response.Error = ServiceErrorBase.CreateUnauthorizedError(null);
                     return response;
                 }
@@ -433,6 +436,7 @@ namespace SabioAPI.Services
 
                 if (entorno == null)
                 {
+                    response.Success = false;
                     response.Error = ServiceErrorBase.CreateUnauthorizedError(null);
                     return response;
                 }
