@@ -104,6 +104,7 @@ namespace SabioAPI.Services
             {
                 if (!TryObtenerAlias(out var alias))
                 {
+                    respuesta.Success = false;
                     respuesta.Error = CreateUnauthorizedError("No se pudo identificar la empresa del usuario.");
                     return respuesta;
                 }
@@ -144,6 +145,7 @@ namespace SabioAPI.Services
             {
                 if (!TryObtenerAlias(out var alias))
                 {
+                    respuesta.Success = false;
                     respuesta.Error = CreateUnauthorizedError("No se pudo identificar la empresa del usuario.");
                     return respuesta;
                 }
@@ -238,6 +240,7 @@ namespace SabioAPI.Services
             {
                 if (!TryObtenerAlias(out var alias))
                 {
+                    respuesta.Success = false;
                     respuesta.Error = CreateUnauthorizedError("No se pudo identificar la empresa del usuario.");
                     return respuesta;
                 }
@@ -410,6 +413,7 @@ namespace SabioAPI.Services
             {
                 if (!TryObtenerAlias(out var alias))
                 {
+                    respuesta.Success = false;
                     respuesta.Error = CreateUnauthorizedError("No se pudo identificar la empresa del usuario.");
                 }
                 else
