@@ -423,7 +423,7 @@ namespace SabioAPI.Services
             // Nodos keys are only known through the in-memory index per alias. Keys written by
             // another process, or before a restart, are not in it and stay in the cache until they
             // expire.
-            if (!_nodosCacheKeysByAlias.TryRemove(alias, out var keys))
+            if (!_nodosCacheKeysByAlias.TryRemove(alias.ToLower(), out var keys))
                 return;
 
             foreach (var key in keys)
