@@ -24,6 +24,9 @@ public sealed class CarritoEnVivo
     /// </summary>
     private static string Clave(string alias, int cuenta) => $"{alias}|{cuenta}";
 
+    // Serializa el alta de un oyente con el borrado de la cuenta vacía.
+    private readonly object _cerrojo = new();
+
     /// <summary>Abre un oyente: devuelve su id (para cerrarlo después) y
     /// el lector del bus. Capacidad de uno con DropOldest: solo importa
     /// que hubo un cambio, no cada aviso por separado.</summary>
@@ -34,9 +37,10 @@ public sealed class CarritoEnVivo
         var id = Guid.NewGuid();
         var canal = Channel.CreateBounded<CarritoEventoDTO>(
             new BoundedChannelOptions(1) { FullMode = BoundedChannelFullMode.DropOldest, SingleReader = true });
-        _oyentes
-            .GetOrAdd(Clave(alias, cuenta),
-                      _ => new ConcurrentDictionary<Guid, Channel<CarritoEventoDTO>>())[id] = canal;
+        lock (_cerrojo)
+            _oyentes
+                .GetOrAdd(Clave(alias, cuenta),
+                          _ => new ConcurrentDictionary<Guid, Channel<CarritoEventoDTO>>())[id] = canal;
         return (id, canal.Reader);
     }
 
@@ -50,9 +54,10 @@ public sealed class CarritoEnVivo
             canal.Writer.TryComplete();
             // Se limpia el diccionario de la cuenta cuando queda vacío:
             // sin esto, las cuentas cuyos oyentes ya se cerraron se acumulan.
-            if (dispositivos.IsEmpty)
-                _oyentes.TryRemove(new KeyValuePair<string,
-                    ConcurrentDictionary<Guid, Channel<CarritoEventoDTO>>>(clave, dispositivos));
+            lock (_cerrojo)
+                if (dispositivos.IsEmpty)
+                    _oyentes.TryRemove(new KeyValuePair<string,
+                        ConcurrentDictionary<Guid, Channel<CarritoEventoDTO>>>(clave, dispositivos));
         }
     }
 
