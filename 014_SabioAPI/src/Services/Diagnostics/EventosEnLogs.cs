@@ -104,8 +104,8 @@ public sealed class EventosEnLogs(IServiceScopeFactory scopes, IHttpContextAcces
 
     public static string Origen(HttpContext? context) {
         if (context == null) return "origen desconocido";
-        var ip = context.Request.Headers["X-Forwarded-For"].FirstOrDefault()?.Split(',')[0].Trim()
-                 ?? context.Connection.RemoteIpAddress?.ToString() ?? "?";
+        // UseForwardedHeaders already applied a trusted proxy's header; the raw header is the client's.
+        var ip = context.Connection.RemoteIpAddress?.ToString() ?? "?";
         var navegador = context.Request.Headers.UserAgent.FirstOrDefault() ?? string.Empty;
         // The browser text is cut to 160 characters.
         return $"IP {ip}{(navegador.Length == 0 ? string.Empty : $", {(navegador.Length <= 160 ? navegador : navegador[..160])}")}";
