@@ -466,13 +466,16 @@ namespace SabioAPI.Services.Tiendanube
 				{
 					var mail = comprador.Mail.Trim().ToUpperInvariant();
 
-					// The mail match is a case-insensitive "contains". When several accounts
-					// match, the lowest account number wins. It runs one query per buyer without a
-					// document match.
-					cuenta = await cuentas.Where(c => c.Mail != null && c.Mail.ToUpper().Contains(mail))
+					// The mail field can hold several addresses; the buyer's mail must equal one of
+					// them, ignoring case. When several accounts match, the lowest account number
+					// wins. It runs one query per buyer without a document match.
+					cuenta = (await cuentas.Where(c => c.Mail != null && c.Mail.ToUpper().Contains(mail))
 						.OrderBy(c => c.Numero)
+						.Select(c => new { c.Numero, c.Nombre, c.Cuit, c.Mail })
+						.ToListAsync(ct))
+						.Where(c => c.Mail!.ToUpperInvariant().Split(new[] { ';', ',', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Contains(mail))
 						.Select(c => new { c.Numero, c.Nombre, c.Cuit })
-						.FirstOrDefaultAsync(ct);
+						.FirstOrDefault();
 				}
 
 				if (cuenta != null)
