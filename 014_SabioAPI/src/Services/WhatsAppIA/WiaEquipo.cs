@@ -120,7 +120,8 @@ public sealed class WiaEquipo(
         }
         // The list is read from whichever of "numbers", "availableNumbers" or "data" is present,
         // or from a bare array body. If none is found, the result is an empty list.
-        var numeros = r.Json?["numbers"] ?? r.Json?["availableNumbers"] ?? r.Json?["data"];
+        var objeto = r.Json as JsonObject;
+        var numeros = objeto?["numbers"] ?? objeto?["availableNumbers"] ?? objeto?["data"];
         var arr = numeros as JsonArray ?? r.Json as JsonArray ?? [];
         // Numbers flagged bestEffort are dropped, and entries without a number are discarded. At
         // most 10 are returned, matching the limit sent to Zernio.
