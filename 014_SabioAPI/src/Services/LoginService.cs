@@ -547,6 +547,11 @@ public class LoginService : ILoginService
 
             if (vendedores.Count > 1)
             {
+                if (!ClaveCoincideConAlguna(vendedores.Select(v => v.Passwd), dto.CLAVE))
+                {
+                    Comunes.MyLogger.logger.Warning("Login vendedor: clave incorrecta para {usuario}", dto.NOMBRE);
+                    return Rechazo(401, DatosIncorrectos);
+                }
                 Comunes.MyLogger.logger.Warning("El vendedor {usuario} esta duplicado", dto.NOMBRE);
                 return Rechazo(409, $"Hay {vendedores.Count} vendedores con ese e-mail y no podemos saber cuál sos. Pedile a la empresa que deje el e-mail en un solo vendedor.", $"{vendedores.Count} DUPLICADOS");
             }
@@ -620,6 +625,11 @@ public class LoginService : ILoginService
 
             if (cuentasProv.Count > 1)
             {
+                if (!ClaveCoincideConAlguna(cuentasProv.Select(c => c.Passwd), dto.CLAVE))
+                {
+                    Comunes.MyLogger.logger.Warning("Login proveedor: clave incorrecta para {usuario}", dto.NOMBRE);
+                    return Rechazo(401, DatosIncorrectos);
+                }
                 Comunes.MyLogger.logger.Warning("El proveedor {usuario} esta duplicado", dto.NOMBRE);
                 return Rechazo(409, $"Hay {cuentasProv.Count} cuentas de proveedor con ese e-mail y no podemos saber cuál es la tuya. Pedile a la empresa que deje el e-mail en una sola cuenta.", $"{cuentasProv.Count} DUPLICADOS");
             }
