@@ -155,6 +155,11 @@ public sealed partial class MaestrosAdminService : ServiceErrorBase, IMaestrosAd
                     string clave = !esAlta
                         ? dto.NumInt.ToString()
                         : string.IsNullOrWhiteSpace(dto.Nombre) ? $"fila {desde + i + 1}" : dto.Nombre.Trim();
+                    if (esAlta && string.IsNullOrWhiteSpace(dto.Nombre))
+                    {
+                        resultado.Fallas.Add(clave + ": una cuenta nueva necesita nombre");
+                        continue;
+                    }
 
                     short tipo = dto.Tipo ?? (esAlta
                         ? (short)0
