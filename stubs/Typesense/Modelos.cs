@@ -32,21 +32,24 @@ public class Field
     [JsonPropertyName("facet")] public bool? Facet { get; set; }
     [JsonPropertyName("optional")] public bool? Optional { get; set; }
     [JsonPropertyName("index")] public bool? Index { get; set; }
+    [JsonPropertyName("sort")] public bool? Sort { get; set; }
     [JsonPropertyName("store")] public bool? Store { get; set; }
     [JsonPropertyName("infix")] public bool? Infix { get; set; }
 
     public Field() { }
 
+    // The sixth value is "sort", as TypesenseCoreService passes it by position; "store" is only named.
     public Field(string name, FieldType type, bool? facet = null, bool? optional = null, bool? index = null,
-        bool? store = null, bool? infix = null)
+        bool? sort = null, bool? infix = null, bool? store = null)
     {
         Name = name;
         Type = type;
         Facet = facet;
         Optional = optional;
         Index = index;
-        Store = store;
+        Sort = sort;
         Infix = infix;
+        Store = store;
     }
 }
 
