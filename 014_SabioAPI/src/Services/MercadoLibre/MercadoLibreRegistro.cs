@@ -180,18 +180,7 @@ public sealed class MercadoLibreRegistro
             try { direcciones = await Dns.GetHostAddressesAsync(servidor.DnsSafeHost, ct); }
             catch (SocketException) { return true; }
         }
-        return direcciones.Length == 0 || direcciones.Any(EsDireccionInterna);
-    }
-
-    private static bool EsDireccionInterna(IPAddress a)
-    {
-        if (a.IsIPv4MappedToIPv6) a = a.MapToIPv4();
-        if (IPAddress.IsLoopback(a) || a.IsIPv6LinkLocal || a.IsIPv6SiteLocal || a.IsIPv6UniqueLocal
-            || a.Equals(IPAddress.Any) || a.Equals(IPAddress.IPv6Any)) return true;
-        if (a.AddressFamily != AddressFamily.InterNetwork) return false;
-        byte[] b = a.GetAddressBytes();
-        return b[0] == 10 || b[0] == 0 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168)
-            || (b[0] == 169 && b[1] == 254) || (b[0] == 100 && b[1] >= 64 && b[1] <= 127);
+        return direcciones.Length == 0 || direcciones.Any(ip => !Tiendanube.TiendanubeCentral.Publica(ip));
     }
 
     // ----- archivo: { "<vendedor>": { "alias": ..., "servidor": ..., "cuando": ... } } ------------

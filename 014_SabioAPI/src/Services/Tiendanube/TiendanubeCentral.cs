@@ -325,7 +325,7 @@ public sealed class TiendanubeCentral
     /// <summary>
     /// Si la IP, ya resuelta, es pública: ni local, ni privada, ni de enlace, ni de multidifusión.
     /// </summary>
-    private static bool Publica(IPAddress ip)
+    internal static bool Publica(IPAddress ip)
     {
         if (ip.IsIPv4MappedToIPv6) ip = ip.MapToIPv4();
         // The IPv4-mapped form is unwrapped first, so private IPv4 ranges cannot slip through as
