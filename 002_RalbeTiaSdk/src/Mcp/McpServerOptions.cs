@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace RalbeTia.Sdk.Mcp;
 
 /// <summary>
-/// Un servidor MCP que el agente puede consultar (issue #2365).
+/// Un servidor MCP que el agente puede consultar.
 ///
 /// MCP es para <b>consultar sistemas externos</b>, no para hacer lo que las tools propias de Selrovik ya
 /// hacen. Si el servidor prende código, referencias o ejecución, el aislamiento de Selrovik deja de ser

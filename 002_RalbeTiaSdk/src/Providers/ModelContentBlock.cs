@@ -18,7 +18,7 @@ public abstract record ModelContentBlock
     /// <param name="Id">Identificador único del pedido dentro del mensaje; lo devolverá el
     /// <see cref="ToolResultBlock.ToolUseId"/> correspondiente.</param>
     /// <param name="Input">Los argumentos, como documento JSON crudo: validarlo contra la cáscara de la
-    /// herramienta y operarlo pasan del lado de <c>Brimetro.Aries</c> (H1.G5).</param>
+    /// herramienta y operarlo pasan del lado de <c>Brimetro.Aries</c>.</param>
     public sealed record ToolUse(string Id, string Name, JsonElement Input, string? Grupo = null, bool ArgumentosInvalidos = false) : ModelContentBlock;
 
     /// <summary>

@@ -11,8 +11,8 @@ namespace RalbeTia.Sdk.Tools.BuiltIn;
 /// cada vez que actualiza; se guarda en el <c>ITurnTaskList</c> del turno (por trabajo,
 /// para que un segundo trabajo a la par en el mismo padre no se la pise) y se emite un
 /// hecho <c>TaskList</c> para que el BFF la pinte como un panel fijo, sin burbuja.
-/// Lo escribe el cerebro diseñado (decisión D1): es liviana, nunca pasa por el specialist.
-/// Solo reemplaza el estado entero; el código no decide qué tarea viene (decisión D10).
+/// Lo escribe el cerebro diseñado: es liviana, nunca pasa por el specialist.
+/// Solo reemplaza el estado entero; el código no decide qué tarea viene.
 /// </summary>
 public sealed class TareasTool : IAgentTool
 {
