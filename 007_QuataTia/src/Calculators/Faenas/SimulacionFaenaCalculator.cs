@@ -56,8 +56,7 @@ public static class SimulacionFaenaCalculator
             : parametros.TarifaCuarteo * kgCuarteado, 2);
 
         // 4) Costo de producción: mano de obra (Anatómico) a razón de su precio sobre los KG noble —
-        //    el total por media del documento es REFERENCIAL, no se usa de fórmula
-        //    (ver PEDIDO_FAENA_COSTEO_PLAN.md §13).
+        //    el total por media del documento es REFERENCIAL, no se usa de fórmula.
         r.ImporteProduccion = decimal.Round(kgNoble * parametros.ManoObra.Anatomico, 2);
 
         // 5) Totales y costos derivados.

@@ -68,7 +68,7 @@ public enum AgendaNotaEstilo
 }
 
 /// <summary>Acciones editoriales sobre un evento de Agenda Selrovik, sin GestionSabio
-/// (2.63.5 fase 13). El cliente arma la acción + un campo de texto y la manda a
+/// (2.63.5). El cliente arma la acción + un campo de texto y la manda a
 /// /SelrovikApi/Agenda/Accion (preflight + audit + journal).</summary>
 public enum AgendaSelrovikAccion
 {
