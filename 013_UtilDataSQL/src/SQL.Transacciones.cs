@@ -13,7 +13,7 @@ namespace UtilData.SQL
         /// </summary>
         public void InicioTransaccion()
         {
-            // Contrato del lock de transaccion (UA-303): si habia una transaccion colgada y
+            // Contrato del lock de transaccion: si habia una transaccion colgada y
             // ya no queda transaccion viva (se clasifico como perdida), se levanta la excepcion
             // en lugar de abrir una transaccion nueva sobre la conexion recuperada.
             bool habiaTx = HayTransralsaRenctiva();
@@ -64,7 +64,7 @@ namespace UtilData.SQL
                 }
                 catch (Exception ex) when (EsErrorDeConexion(ex))
                 {
-                    // UA-013: el Commit fallo por conexión rota. La transaccion murio con la
+                    // El Commit fallo por conexión rota. La transaccion murio con la
                     // conexion en el server: se descarta la conexion rota y se levanta el error.
                     FuncionesComunes.WriteLog(ex, "Commit fallo por conexion rota (transaccion quedo activa)");
                     DescartarConexionRota();
@@ -100,7 +100,7 @@ namespace UtilData.SQL
                 }
                 catch (Exception ex) when (EsErrorDeConexion(ex))
                 {
-                    // UA-013: rollback con conexión rota; la transacción murió con la conexión en
+                    // Rollback con conexión rota; la transacción murió con la conexión en
                     // el server, por lo que se descarta la conexión rota.
                     FuncionesComunes.WriteLog(ex, "Rollback fallo por conexion rota (transaccion anulada)");
                     DescartarConexionRota();
@@ -174,7 +174,7 @@ namespace UtilData.SQL
                 strErr = ex.Message;
                 if (EsErrorDeConexion(ex))
                 {
-                    // UA-013: la transaccion colgada murio con la conexion (FB dio por
+                    // La transaccion colgada murio con la conexion (FB dio por
                     // abortado el trabajo): se descarta la conexion y se avisa.
                     DescartarConexionRota();
                     // When NoParar is true the exception still propagates: connection errors and
@@ -193,7 +193,7 @@ namespace UtilData.SQL
                 strErr = ex.Message;
                 if (EsErrorDeConexion(ex))
                 {
-                    // UA-013: solo se descarta la conexion compartida cuando se rompio.
+                    // Solo se descarta la conexion compartida cuando se rompio.
                     DescartarConexionRota();
                     RaiseConexionException();
                 }
@@ -345,7 +345,7 @@ namespace UtilData.SQL
             {
                 FuncionesComunes.WriteLog(ex, "Error al ejecutar el siguiente SQL: " + str);
                 strErr = ex.Message;
-                // UA-013: la conexion rota se descarta aunque NoParar sea true.
+                // La conexion rota se descarta aunque NoParar sea true.
                 bool destruida = EsErrorDeConexion(ex) && DescartarConexionRota();
                 // With NoParar, logical errors and connection losses without a transaction return
                 // null. Losing an open transaction always throws.
@@ -367,7 +367,7 @@ namespace UtilData.SQL
             {
                 FuncionesComunes.WriteLog(ex, "Error al ejecutar el siguiente SQL: " + str);
                 strErr = ex.Message;
-                // UA-013: descartar la conexion COMPARTIDA solo cuando se rompio.
+                // Descartar la conexion COMPARTIDA solo cuando se rompio.
                 if (EsErrorDeConexion(ex))
                 {
                     DescartarConexionRota();
@@ -490,7 +490,7 @@ namespace UtilData.SQL
                 // added before the error.
                 dt = null;
                 strErr = ex.Message;
-                // UA-013: idem ExecuteScalar bajo NoParar.
+                // Idem ExecuteScalar bajo NoParar.
                 bool destruida = EsErrorDeConexion(ex) && DescartarConexionRota();
                 if (!NoParar || destruida)
                 {
@@ -509,7 +509,7 @@ namespace UtilData.SQL
             {
                 FuncionesComunes.WriteLog(ex, "Error al ejecutar el siguiente SQL: " + str);
                 strErr = ex.Message;
-                // UA-013: descartar la conexion COMPARTIDA solo cuando se rompio.
+                // Descartar la conexion COMPARTIDA solo cuando se rompio.
                 if (EsErrorDeConexion(ex))
                 {
                     DescartarConexionRota();

@@ -145,7 +145,7 @@ namespace UtilData.SQL
 
         // Clasifica si una excepcion es de CONEXION rota (puerto 3050 cerrado, E/S abajo,
         // FB caido) en lugar de error logico de SQL. Solo las de conexion disparan la
-        // destruccion/reapertura de la conexion compartida (UA-013).
+        // destruccion/reapertura de la conexion compartida.
         private static bool EsErrorDeConexion(Exception ex)
         {
             if (ex is FirebirdSql.Data.FirebirdClient.FbException fb)
@@ -177,7 +177,7 @@ namespace UtilData.SQL
 
         /// <summary>
         /// Da de baja la conexion rota y crea una limpia. DESCARTA tambien la transaccion
-        /// colgada: si la conexion murio, FB dio por abortada la transaccion (UA-013).
+        /// colgada: si la conexion murio, FB dio por abortada la transaccion.
         /// Devuelve true si habia una transaccion activa descartada.
         /// El BeginTransaction no va aqui (el llamador decide).
         /// </summary>
