@@ -7,7 +7,7 @@ namespace SabioAPI.Interfaces;
 public interface IBuscadorArticulosComprobanteService
 {
     /// <summary>
-    /// Buscador de ARTÍCULOS de un comprobante por descripción o código (TIT#44). Una sola
+    /// Buscador de ARTÍCULOS de un comprobante por descripción o código. Una sola
     /// consulta y un único resultado (sin paginar), separado del buscador multicampo: junta
     /// el membrete de la caja MovimientosCajaDetalle (columnas reales NetoNetoFin/AlicuotaIVA),
     /// las etiquetas del criterio desde <c>Etiquetas</c> y el nombre de la familia desde

@@ -7,7 +7,7 @@ namespace SabioAPI.Interfaces;
 public interface IBuscadorComprobantesService
 {
     /// <summary>
-    /// Buscador multicampo (TIT#18): arma el filtro SQL inferido y muestra los comprobantes
+    /// Buscador multicampo: arma el filtro SQL inferido y muestra los comprobantes
     /// que coinciden en cualquiera de los campos, junto con su importe total y estado.
     /// </summary>
     Task<QuataTia.DTOs.Comprobantes.Buscador.BuscadorComprobantesResponseDTO> BuscarAsync(

@@ -2,7 +2,7 @@ using QuataTia.DTOs.Configuration;
 
 namespace SabioAPI.Interfaces;
 
-/// <summary>Cajas de medios de cobro/pago (tabla Cajas, PK Numero) por alias — TIT#15.</summary>
+/// <summary>Cajas de medios de cobro/pago (tabla Cajas, PK Numero) por alias.</summary>
 public interface ICajasAdminService
 {
     /// <summary>

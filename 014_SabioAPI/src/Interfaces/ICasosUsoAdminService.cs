@@ -2,7 +2,7 @@ using QuataTia.DTOs.Configuration;
 
 namespace SabioAPI.Interfaces;
 
-/// <summary>Escritura de casos de uso y ramas (CRUD) por alias — TIT#21.</summary>
+/// <summary>Escritura de casos de uso y ramas (CRUD) por alias.</summary>
 public interface ICasosUsoAdminService
 {
     /// <summary>

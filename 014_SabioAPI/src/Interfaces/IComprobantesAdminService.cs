@@ -3,7 +3,7 @@ using QuataTia.DTOs.Configuration;
 namespace SabioAPI.Interfaces;
 
 /// <summary>
-/// Administración de comprobantes (Tipos Com) — TIT#10.
+/// Administración de comprobantes (Tipos Com).
 /// </summary>
 public interface IComprobantesAdminService
 {
@@ -23,10 +23,10 @@ public interface IComprobantesAdminService
     Task<ComprobanteOpResultDTO> EliminarAsync(string codigo, CancellationToken cancellationToken = default);
     /// <summary>Copia TODOS los comportamientos del origen al destino antes de grabar.</summary>
     Task<ComprobanteOpResultDTO> CopiarAsync(ComprobanteTipoCopiarDTO dto, CancellationToken cancellationToken = default);
-    /// <summary>Flags de insert/update/delete de la sesión activa sobre la tabla TiposCom (gate de pestañas y botones — TIT#88).</summary>
+    /// <summary>Flags de insert/update/delete de la sesión activa sobre la tabla TiposCom (gate de pestañas y botones).</summary>
     Task<ComprobantePermisosDTO> ObtenerPermisosAsync(CancellationToken cancellationToken = default);
 
-    // Navegación y combos de listas fijas — TIT#17
+    // Navegación y combos de listas fijas
     Task<List<ComboItemDTO>> ListarTiposComAsync(CancellationToken cancellationToken = default);
     /// <summary>
     /// Lookup lists that feed fixed combos.
@@ -42,7 +42,7 @@ public interface IComprobantesAdminService
     /// </summary>
     Task<List<ComboItemDTO>> ListarLookupAsync(string tabla, CancellationToken cancellationToken = default);
 
-    // Autoasientos (grilla maestro/detalle) — TIT#18
+    // Autoasientos (grilla maestro/detalle)
     Task<List<AutoasientoItemDTO>> ListarAutoasientosAsync(string compro, short unineg, CancellationToken cancellationToken = default);
     /// <summary>
     /// Saves the master/detail auto-entry grid in a single call.
@@ -61,7 +61,7 @@ public interface IComprobantesAdminService
     /// </summary>
     Task<string> ObtenerNombreCentroCostoAsync(short unineg, short cencos, CancellationToken cancellationToken = default);
 
-    // Talonarios (TIT#28)
+    // Talonarios
     /// <summary><c>todos=false</c> sigue la regla clásica: solo talonarios no vencidos en las bocas autorizadas.</summary>
     Task<List<TalonarioListDTO>> ListarTalonariosAsync(string compro, bool todos, CancellationToken cancellationToken = default);
     /// <summary>
@@ -79,26 +79,26 @@ public interface IComprobantesAdminService
     /// <summary>Lee el próximo número de cada talonario en Parametros1 (operación de solo lectura).</summary>
     Task<Dictionary<short, int>> LeerNumeradoresAsync(IEnumerable<short> numeros, CancellationToken cancellationToken = default);
 
-    // Circuito de aprobación (TIT#62)
+    // Circuito de aprobación
     /// <summary>Graba el circuito sobre UnidadesTipoCom.Circuito; vacío SIN CONFIRMAR lo limpia.</summary>
     Task<ComprobanteOpResultDTO> GrabarCircuitoAsync(string? circuito, CancellationToken cancellationToken = default);
 
-    // Comportamientos encadenados (TIT#55)
+    // Comportamientos encadenados
     Task<ComportamientosDTO> ObtenerComportamientosAsync(string codigo, CancellationToken cancellationToken = default);
     /// <summary>Valida contra los hechos de comprobantes.asp y PERSISTE en <c>Comportamientos</c> (DELETE+INSERT del código).</summary>
     Task<ComprobanteOpResultDTO> GrabarComportamientosAsync(ComportamientosDTO dto, CancellationToken cancellationToken = default);
-    /// <summary>Lista de comprobantes que tienen un comportamiento (panel de totales — TIT#86 hecho 5).</summary>
+    /// <summary>Lista de comprobantes que tienen un comportamiento (panel de totales).</summary>
     Task<List<ComprobantePorComportamientoDTO>> BuscarPorComportamientoAsync(string clave, CancellationToken cancellationToken = default);
 
-    // Pestaña Uso — TIT#84
+    // Pestaña Uso
     /// <summary>Análisis de uso del comprobante en <c>Movimientos</c> + diccionario de números de asiento (TIPOS_CAJA/PP/PED).</summary>
     Task<ComprobanteUsoDTO> ObtenerUsoAsync(string codigo, CancellationToken cancellationToken = default);
 
-    // Validación transversal — TIT#96 (fachada de PuedeBorrar → Borrador de tablas internas → FiguraEn)
+    // Validación transversal (fachada de PuedeBorrar → Borrador de tablas internas → FiguraEn)
     /// <summary>Verifica que el comprobante se pueda borrar y lista cada problema encontrado. Lista vacía = seguro.</summary>
     Task<List<ComprobanteValidacionDTO>> ValidarAsync(string codigo, CancellationToken cancellationToken = default);
 
-    // Historial y Export/Import — TIT#94
+    // Historial y Export/Import
     /// <summary>Log de cambios de <c>TiposCom</c>, más reciente primero (máximo <paramref name="max"/> filas).</summary>
     Task<List<ComprobanteLogDTO>> ListarHistorialAsync(string codigo, int max = 100, CancellationToken cancellationToken = default);
 
@@ -109,7 +109,7 @@ public interface IComprobantesAdminService
     /// <returns>Resultado con el detalle por pestaña. <c>Ok</c> es false si ya existía (con <paramref name="sobrescribir"/> false) o si falló el alta.</returns>
     Task<ComprobanteImportResultDTO> ImportarAsync(ComprobanteExportDTO dto, string? codigoDestino, bool sobrescribir, CancellationToken cancellationToken = default);
 
-    // Certificado CAE/FE — TIT#93
+    // Certificado CAE/FE
     /// <summary>Datos del .pfx como están en Config (contraseña solo si el usuario la marca). Completa Vigencia si falta.</summary>
     Task<CaeCertMetaDTO> ObtenerCaeCertAsync(CancellationToken cancellationToken = default);
 

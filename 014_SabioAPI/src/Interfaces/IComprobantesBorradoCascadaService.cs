@@ -1,6 +1,6 @@
 namespace SabioAPI.Interfaces;
 
-/// <summary>TIT#9 — borrado en cascada del Buscador de Comprobantes (hechos de comprobantes.asp clase 3).</summary>
+/// <summary>Borrado en cascada del Buscador de Comprobantes (hechos de comprobantes.asp clase 3).</summary>
 public interface IComprobantesBorradoCascadaService
 {
     /// <returns>"OK" o el texto del aviso que el cliente le pregunta al operador.</returns>

@@ -3,29 +3,29 @@ using QuataTia.DTOs.RalbeTia;
 namespace SabioAPI.Interfaces;
 
 /// <summary>
-/// Servicio de IA de Comprobantes (TIT#63): permisos + radiografía del tipo de comprobante.
-/// Sigue el patrón de TIT#47: lee la BASE E INTERPRETA, nunca ejecuta código del cliente.
+/// Servicio de IA de Comprobantes: permisos + radiografía del tipo de comprobante.
+/// Sigue el patrón de IConfiguracionIAService: lee la BASE E INTERPRETA, nunca ejecuta código del cliente.
 /// </summary>
 public interface IComprobantesIAService
 {
-    /// <summary>Radiografía la FICHA del tipo ENTERA en UNA respuesta (TIT#68): cabecera, destino/cuenta/
+    /// <summary>Radiografía la FICHA del tipo ENTERA en UNA respuesta: cabecera, destino/cuenta/
     /// mov-cta, numeración (bocas), circuito de aprobación, obsolmedornes de comprobantes y retenciones.
     /// Lista vacía en una sección = falta configurar (es información, no problema).</summary>
     Task<ComprobanteTipoRadiografiaDTO> RadiografiaTipoAsync(string alias, string codigo, CancellationToken ct, bool operadorSupervisor = false);
 
-    /// <summary>TIT#63 — inventario de comprobantes de la empresa: los "conceptos" (TIT#70:
-    /// gestión/expresión/asiento+%IVA, de lo tildado en comportamientos) que la empresa USA,
+    /// <summary>Inventario de comprobantes de la empresa: los "conceptos"
+    /// (gestión/expresión/asiento+%IVA, de lo tildado en comportamientos) que la empresa USA,
     /// modelos de impresión E impresoras usados, y tipos asignados a usuarios.</summary>
     Task<ComprobanteInventarioDTO> InventarioAsync(string alias, CancellationToken ct, bool operadorSupervisor = false);
 
-    /// <summary>TIT#62 — captura de diagnóstico: caja/boca definida y talonario válido en
+    /// <summary>Captura de diagnóstico: caja/boca definida y talonario válido en
     /// BocaTalonarios, vencimiento y numerador en Parametros1 del comprobante (y del PVCM de
     /// las familias si las tiene asignadas).</summary>
     Task<ComprobanteNumeracionDiagnosticoDTO> DiagnosticarNumeracionAsync(
         string alias, string codigo, string? letra, short? boca,
         IReadOnlyList<string>? retenciones, short? unineg, CancellationToken ct, bool operadorSupervisor = false);
 
-    /// <summary>TIT#62 — comprobantes configurados por cada familia (ComprobantesPorVendedorClienteMoneda).</summary>
+    /// <summary>Comprobantes configurados por cada familia (ComprobantesPorVendedorClienteMoneda).</summary>
     Task<IReadOnlyDictionary<string, string>> ComprobantesDeFamiliasAsync(
         string alias, IReadOnlyCollection<string> familias, CancellationToken ct);
 
@@ -33,18 +33,18 @@ public interface IComprobantesIAService
     /// letras que emite la empresa (después de cambiar su condición frente al IVA).</summary>
     Task<(List<string> Ejemplos, string? Error)> AlinearNumeracionAsync(string alias, CancellationToken ct);
 
-    /// <summary>TIT#64 — propone el circuito de aprobación al borrador (descamada objetos,
+    /// <summary>Propone el circuito de aprobación al borrador (descamada objetos,
     /// cadena unineg→revisor→autorizador→superior→director, opción 1/2 como supuestos).</summary>
     Task<ComprobanteBorradorResultDTO> ProponerFlujoAsync(string alias, ComprobanteFlujoRequestDTO pedido,
         ComprobanteWriteSesion sesion, CancellationToken ct);
 
-    /// <summary>TIT#64 — propone los TRAMOS de un circuito existente (tabla Circuitos), al mismo
-    /// borrador TIT#62/#67/#68: talonario, itinerario, seguimiento por cuotas, texto, encabezado
+    /// <summary>Propone los TRAMOS de un circuito existente (tabla Circuitos), al mismo
+    /// borrador: talonario, itinerario, seguimiento por cuotas, texto, encabezado
     /// e imputaciones presupuestarias.</summary>
     Task<ComprobanteBorradorResultDTO> ProponerTramosAsync(string alias, ComprobanteTramosRequestDTO pedido,
         ComprobanteWriteSesion sesion, CancellationToken ct);
 
-    /// <summary>TIT#66 — propone en el borrador la FICHA del tipo (cabecera pestaña 1): nombre,
+    /// <summary>Propone en el borrador la FICHA del tipo (cabecera pestaña 1): nombre,
     /// letra, AFIP, acciones, el llamado/circuito como campos de primer nivel, FiscalPuc,
     /// tildes AFIP (respetando lo ya tildado) y calificación mov-cta. Candados: letra/AFIP no
     /// se tocan con datos. Aplica tablas
@@ -53,7 +53,7 @@ public interface IComprobantesIAService
     Task<ComprobanteBorradorResultDTO> ProponerTipoAsync(string alias, ComprobanteTipoRequestDTO pedido,
         ComprobanteWriteSesion sesion, CancellationToken ct);
 
-    /// <summary>TIT#84 — Propone la grilla de COMPORTAMIENTOS del comprobante al borrador: el lote
+    /// <summary>Propone la grilla de COMPORTAMIENTOS del comprobante al borrador: el lote
     /// entero o una regla suelta (FacturarA, MinTotalComprobantesMoneda, AfectaCajaComprobanteProyecto,
     /// TransferenciaBancaria/FE) hacia las tablas de datos (Comportamientos, FacturarA, ComprobantesPorProyecto,
     /// ComprobantesByMonedas, TiposComDatos.DatosExternosFE) y el resumen en RegistroConfiguracion.</summary>
@@ -78,10 +78,10 @@ public interface IComprobantesIAService
     /// Removes only the draft entries that match the given hints and leaves the rest pending.
     /// </summary>
     ComprobanteBorradorResultDTO SacarDelBorrador(string alias, ComprobanteWriteSesion sesion, IReadOnlyList<string> pistas);
-    /// <summary>TIT#66 — renombre del comprobante en el borrador (sobre lo pendiente).</summary>
+    /// <summary>Renombre del comprobante en el borrador (sobre lo pendiente).</summary>
     Task<ComprobanteBorradorResultDTO> RenombrarEnBorradorAsync(string alias, ComprobanteWriteSesion sesion,
         string viejo, string nuevo, CancellationToken ct);
-    /// <summary>TIT#69 — asienta la descripción detallada del tipo (tabla ObjetosDescripciones) en el borrador.</summary>
+    /// <summary>Asienta la descripción detallada del tipo (tabla ObjetosDescripciones) en el borrador.</summary>
     ComprobanteBorradorResultDTO DescribirEnBorrador(string alias, ComprobanteWriteSesion sesion, string codigo, string descripcion);
     /// <summary>
     /// Empties the whole draft for this session.

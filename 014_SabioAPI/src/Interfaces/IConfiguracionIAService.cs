@@ -4,7 +4,7 @@ using QuataTia.DTOs.RalbeTia;
 namespace SabioAPI.Interfaces;
 
 /// <summary>
-/// Servicio de IA de Configuración del Sistema (TIT#47): búsqueda por el texto crudo del
+/// Servicio de IA de Configuración del Sistema: búsqueda por el texto crudo del
 /// cliente (parámetros + casos de uso, sin fraseo del agente) + rama/nodo del menú completo.
 /// Las tools del agente son wrappers finos sobre estos métodos; pueden reemplazarse por MCP.
 /// </summary>
@@ -27,35 +27,35 @@ public interface IConfiguracionIAService
     /// </summary>
     Task<ParametroGeneralDetalleDTO> RadiografiaParametroAsync(string alias, string codigo, CancellationToken ct);
 
-    /// <summary>TIT#61 — propone el alta/cambio del caso de uso en el borrador: la cabecera en
+    /// <summary>Propone el alta/cambio del caso de uso en el borrador: la cabecera en
     /// tiposcasouso (destacado y estado del caso) + el lote del detalle (opciones
     /// web multiidioma, descripcionsolicitado y los CHECKs de acceso desmarcados). Deja el resumen
     /// en RegistroConfiguracion. La radiografía devuelve la descripción DESTACADA separada.</summary>
     Task<ConfiguracionBorradorResultDTO> ProponerCasoUsoAsync(string alias, CasoUsoPedidoDTO pedido,
         ConfiguracionWriteSesion sesion, CancellationToken ct);
 
-    /// <summary>TIT#133: propone el alta/actualización del parámetro general en el borrador y deja
+    /// <summary>Propone el alta/actualización del parámetro general en el borrador y deja
     /// actualizado el resumen de RegistroConfiguracion. Respeta candados y reintentos del SP 9706.</summary>
     Task<ConfiguracionBorradorResultDTO> ProponerParametroAsync(string alias, ParametroPedidoDTO pedido,
         ConfiguracionWriteSesion sesion, CancellationToken ct);
 
-    /// <summary>TIT#61 — propone la baja de una rama del menú, con el usuario de la SESIÓN:
+    /// <summary>Propone la baja de una rama del menú, con el usuario de la SESIÓN:
     /// usuarios distintos no comparten borradores.</summary>
     Task<ConfiguracionBorradorResultDTO> ProponerBajaRamaAsync(string alias, string codigo,
         ConfiguracionWriteSesion sesion, CancellationToken ct);
 
-    /// <summary>TIT#61 — propone el alta o actualización de la rama padre en SistemaDeMenu al borrador,
+    /// <summary>Propone el alta o actualización de la rama padre en SistemaDeMenu al borrador,
     /// más su fila de resumen en RegistroConfiguracion.</summary>
     Task<ConfiguracionBorradorResultDTO> ProponerRamaAsync(string alias, RamaMenuDTO pedido,
         ConfiguracionWriteSesion sesion, CancellationToken ct);
 
-    /// <summary>TIT#136 hecho 4 — el grupo al que se otorgan los casos de uso resuelto
+    /// <summary>El grupo al que se otorgan los casos de uso resuelto
     /// contra el alias real: un control mal escrito NO puede colgar los casos de uso
     /// de un grupo inventado.</summary>
     Task<ConfiguracionBorradorResultDTO> ProponerOtorgarGrupoAsync(string alias, string grupo,
         IReadOnlyList<string> codigos, ConfiguracionWriteSesion sesion, CancellationToken ct);
 
-    /// <summary>TIT#136 hecho 5 — visibilidad WEB de UN caso de uso o VARIOS, resuelta contra el
+    /// <summary>Visibilidad WEB de UN caso de uso o VARIOS, resuelta contra el
     /// alias real (Ocultar4web). Opera sobre
     /// <c>tiposcasouso</c>/<c>CasosUsoIdiomas</c>/<c>ObjetosHistoricoCUidi</c>, tablas del alias
     /// del cliente.</summary>

@@ -32,12 +32,12 @@ public interface IConsultaComprobantesAccionesService
     /// </summary>
     Task<List<ComprobanteAsientoLineaDTO>> ObtenerAsientoAsync(int asient, string? tabla = null);
 
-    /// <summary>TIT#144: resuelve el número de asiento a partir del <c>Asient</c> entrante del cliente.
+    /// <summary>Resuelve el número de asiento a partir del <c>Asient</c> entrante del cliente.
     /// No inventa el número: los que no existen siguen fallando.</summary>
     Task<int> ResolverNumeroAsientoAsync(int asient, string? tabla = null);
 
     /// <summary>
-    /// TIT#7: de qué registros viene el comprobante (ImportarOrigen/aplicación a liquidación) y
+    /// De qué registros viene el comprobante (ImportarOrigen/aplicación a liquidación) y
     /// adónde aplica a su vez (Aplicaciones/liquidación). El receptor de la factura ve sus
     /// RECIBOS, procesa sus REMITOS y los SALDOS de un RESUMEN. Los ORDENES_DE_* no figuran:
     /// nunca se consultan.
@@ -46,7 +46,7 @@ public interface IConsultaComprobantesAccionesService
     Task<ComprobanteHistorialDTO> ObtenerAplicacionesAsync(int asient, string? tabla = null, string? aliasEmpresa = null);
 
     /// <summary>
-    /// TIT#15: qué comprobantes distintos del suyo aceptan a este como ORIGEN (los que lo traen por su
+    /// Qué comprobantes distintos del suyo aceptan a este como ORIGEN (los que lo traen por su
     /// importación). Una consulta a la tabla <c>Comportamientos</c>, <c>clave='ImportarOrigen'</c>, excluyendo a TESTING y
     /// al propio comprobante. Solo lectura: el verbo de la flecha es "destino lo acepta".
     /// </summary>
@@ -55,7 +55,7 @@ public interface IConsultaComprobantesAccionesService
     Task<ConsultaComprobanteReglasDestinoDTO> ObtenerReglasDestinoAsync(string compro, string? aliasEmpresa = null);
 
     /// <summary>
-    /// TIT#58 — destinos que la matriz de compañeros habilita para el comprobante
+    /// Destinos que la matriz de compañeros habilita para el comprobante
     /// de origen, junto con la etiqueta nombre→titulo3en→codigo.
     /// </summary>
     /// <param name="cruzado">true = hermanos SIN instancias (matriz);
@@ -77,7 +77,7 @@ public interface IConsultaComprobantesAccionesService
     Task<ConsultaComprobanteReimprimirResponseDTO> ReimprimirAsync(ConsultaComprobanteAccionRequestDTO request);
 
     /// <summary>
-    /// TIT#30: el dialog "Enviar mail" mezcla DOS fuentes. Sale de dos querys aparte y se las
+    /// El dialog "Enviar mail" mezcla DOS fuentes. Sale de dos querys aparte y se las
     /// junta acá para que la UI vea una sola colección:
     ///   - EDITABLE: los agregados a mano en <c>MailDestinatario</c>.
     ///   - VIGENTE:  los configurados en la solapa Avisos (las claves del mail), que

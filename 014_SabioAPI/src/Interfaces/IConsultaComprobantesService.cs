@@ -8,7 +8,7 @@ namespace SabioAPI.Interfaces;
 public interface IConsultaComprobantesService
 {
     /// <summary>
-    /// TIT#58: consulta de comprobantes con filtros por código/veces impresos/usuario/fecha
+    /// Consulta de comprobantes con filtros por código/veces impresos/usuario/fecha
     /// e histórico por código de operación (campo Copias de la tabla Movimientos).
     /// </summary>
     /// <param name="aliasEmpresa">Alias a consultar explícito (el de la barra superior); si es vacío o

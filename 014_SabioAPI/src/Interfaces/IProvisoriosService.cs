@@ -40,7 +40,7 @@ public interface IProvisoriosService
     Task<ProvisorioDetalleDTO?> ObtenerAsync(int id);
 
     /// <summary>
-    /// Anula (borra) un provisorio libre — PI-3C-12.
+    /// Anula (borra) un provisorio libre.
     /// True = borrado. False = NK (aplicado, por id inexistente o a medias): nada se borró.
     /// El motivo lo escribe el controlador al bitácora ANTES del Borrar (un provisorio anulado
     /// no deja log: el log cuelga del comprobante y a este ya no lo tocaron).
@@ -48,8 +48,8 @@ public interface IProvisoriosService
     Task<bool> AnularAsync(int id, string motivo);
 
     /// <summary>
-    /// Marca un provisorio como aplicado apuntándolo al comprobante generado
-    /// (PI-3C-11). provnumago=0  ⇒  está libre;  ago=&lt;n&gt;  ⇒  aplicado al comprobante ago.
+    /// Marca un provisorio como aplicado apuntándolo al comprobante generado.
+    /// provnumago=0  ⇒  está libre;  ago=&lt;n&gt;  ⇒  aplicado al comprobante ago.
     /// El comprobante NO se borra — es evidencia del circulante.
     /// </summary>
     Task<int> MarcarAplicadoAsync(SabioDbContext.SabioDbContext db, int idProvisorio, int asiNumero, short usuUso);

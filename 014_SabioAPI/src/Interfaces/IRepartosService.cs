@@ -39,14 +39,14 @@ public interface IRepartosService
     Task<ActualizarRepartoResponseDTO> ActualizarRepartoAsync(int numero, ActualizarRepartoRequestDTO request);
 
     /// <summary>
-    /// Obtiene las entregas del repartidor actual (PN-403).
-    /// Solo muestra remitos (ag2.ccont = 0) — Hard Rule #49.
+    /// Obtiene las entregas del repartidor actual.
+    /// Solo muestra remitos (ag2.ccont = 0).
     /// </summary>
     Task<ObtenerMisEntregasResponseDTO> ObtenerMisEntregasAsync();
 
     /// <summary>
-    /// Confirma la entrega de un remito por el repartidor (PN-404).
-    /// Incluye validación de límite de crédito (Hard Rule #46).
+    /// Confirma la entrega de un remito por el repartidor.
+    /// Incluye validación de límite de crédito.
     /// </summary>
     Task<ConfirmarEntregaResponseDTO> ConfirmarEntregaAsync(ConfirmarEntregaRequestDTO request);
 }

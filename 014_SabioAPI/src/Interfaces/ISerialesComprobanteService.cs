@@ -3,7 +3,7 @@ using QuataTia.DTOs.ComprobantesCon;
 
 namespace SabioAPI.Interfaces;
 
-/// <summary>Números de serie de los artículos de un comprobante (PI-32): consultas de
+/// <summary>Números de serie de los artículos de un comprobante: consultas de
 /// los disponibles y búsqueda de un serial escaneado.</summary>
 public interface ISerialesComprobanteService
 {

@@ -3,7 +3,7 @@ using QuataTia.DTOs.Consola;
 namespace SabioAPI.Interfaces;
 
 /// <summary>
-/// PN-278 — Catálogo de objetos de la base por alias (vistas y tablas).
+/// Catálogo de objetos de la base por alias (vistas y tablas).
 /// SOLO LECTURA — nunca se construye SQL dinámico con los inputs.
 /// </summary>
 public interface ISqlCatalogService
@@ -23,7 +23,6 @@ public interface ISqlCatalogService
     /// <summary>
     /// Columnas de una tabla o vista del catálogo por alias,
     /// resueltas desde el information_schema de la base de ese alias.
-    /// PN-279.
     /// </summary>
     Task<IReadOnlyList<SqlColumnDTO>> ObtenerColumnasAsync(string alias, string objeto, CancellationToken cancellationToken = default);
 
@@ -35,7 +34,6 @@ public interface ISqlCatalogService
     /// <summary>
     /// DDL completo del objeto en la base indicada.
     /// Si no se indica tipo, resuelve la descripción del catálogo primero.
-    /// PN-280.
     /// </summary>
     Task<string> ObtenerDdlAsync(
         string alias,
@@ -45,7 +43,6 @@ public interface ISqlCatalogService
 
     /// <summary>
     /// Detalle completo del objeto por alias: descripción + columnas + DDL.
-    /// PN-280.
     /// </summary>
     Task<SqlObjectDetailDTO> ObtenerDetalleAsync(
         string alias,

@@ -3,9 +3,9 @@ using QuataTia.DTOs.Consola;
 namespace SabioAPI.Interfaces;
 
 /// <summary>
-/// PN-280 · PN-264 — Motor de ejecución de la consola SQL.
+/// Motor de ejecución de la consola SQL.
 ///
-/// Reglas (PN-264):
+/// Reglas:
 ///   - Cada ejecución abre su PROPIA transacción (EjecutarAsync) salvo que la sesión
 ///     tenga una transacción manual abierta.
 ///   - Respeta COMMIT/ROLLBACK explícitos del usuario por separado mediante la sesión
@@ -38,10 +38,10 @@ public interface ISqlConsoleService
     /// </summary>
     Task<SqlTransactionStatusDTO> CerrarTransralsaRensync(Guid sessionId, bool confirmar);
 
-    /// <summary>Catálogo recortado (schema padron + sabio_prompts) consumible por la consola. PN-278.</summary>
+    /// <summary>Catálogo recortado (schema padron + sabio_prompts) consumible por la consola.</summary>
     Task<SqlCatalogDTO> ObtenerCatalogoAsync(string alias, bool refrescar, CancellationToken cancellationToken);
 
-    /// <summary>Columnas de un objeto, resueltas por alias. PN-279.</summary>
+    /// <summary>Columnas de un objeto, resueltas por alias.</summary>
     Task<IReadOnlyList<SqlColumnDTO>> ObtenerColumnasAsync(string alias, string objeto, CancellationToken cancellationToken);
 
     /// <summary>

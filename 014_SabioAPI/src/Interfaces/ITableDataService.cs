@@ -3,7 +3,7 @@ using QuataTia.DTOs.Consola;
 namespace SabioAPI.Interfaces;
 
 /// <summary>
-/// PN-281 — Acceso a datos de tablas publicadas del catálogo de un alias:
+/// Acceso a datos de tablas publicadas del catálogo de un alias:
 ///   - Schema de la tabla física del catálogo (agente_tablas).
 ///   - Datos paginados con búsqueda y orden (solo lectura).
 ///   - CRUD por PRIMARY KEY detectada en el schema de esa base.

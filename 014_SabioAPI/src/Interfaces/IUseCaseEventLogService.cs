@@ -20,7 +20,7 @@ public interface IUseCaseEventLogService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// PN-399 — Inserta un evento del bitácora usando un código explícito del catálogo
+    /// Inserta un evento del bitácora usando un código explícito del catálogo
     /// (en lugar del inferido por la URI del request actual). Útil para acciones derivadas
     /// que corren en el mismo endpoint que el código base — ej: Avanzar de remitos genera
     /// un Presupuesto pero necesita que el evento aparezca en "Presupuestos > Nuevo" del

@@ -8,13 +8,13 @@ namespace SabioAPI.Interfaces.BuhoV2
     /// </summary>
     public interface IBuhoStockService
     {
-        /// <summary>Dónde hay un artículo (#91 / Stock Q).</summary>
+        /// <summary>Dónde hay un artículo (Stock Q).</summary>
         Task<DondeHayBuhoDTO> DondeHayAsync(string codigo);
 
-        /// <summary>Dónde está una posición o una ubicación (#92 / §2.6 Q).</summary>
+        /// <summary>Dónde está una posición o una ubicación (§2.6 Q).</summary>
         Task<StockUbicacionBuhoDTO> UbicacionAsync(string codigo);
 
-        /// <summary>Productividad por operario (#95 y #97 / §2.8 Q).</summary>
+        /// <summary>Productividad por operario (§2.8 Q).</summary>
         Task<ProductividadBuhoDTO> ProductividadAsync(int dias);
     }
 }
