@@ -21,7 +21,7 @@ using QuataTia.DTOs.DTOModels;
 namespace SabioAPI.MinimalControllers.BuhoV2;
 
 /// <summary>
-/// Búho V2 — MI4260 · Pantalla de Equipos.
+/// Búho V2 — Pantalla de Equipos.
 /// La foto de los equipos de la empresa, lo que hacen ahora y su productividad.
 ///
 /// Solo para personal interno, en empresas que tengan habilitada la función "BuhoPicking",

@@ -8,7 +8,7 @@ using QuataTia.DTOs.Faenas.Costeo;
 namespace SabioAPI.MinimalControllers.Faenas;
 
 /// <summary>
-/// Endpoints del Módulo de Costeo — Historia #4465 (Épica #4318). Todos los endpoints son
+/// Endpoints del Módulo de Costeo. Todos los endpoints son
 /// internos (policy "Bearer + role Interno") y exigen el contexto de caso de uso.
 /// </summary>
 public static class FaenasCosteoMinimalController
@@ -37,7 +37,7 @@ public static class FaenasCosteoMinimalController
             return FaenasComunesMinimalController.Responder(response);
         });
 
-        // ---- T3 — Romaneo (#3395 + #3486) ----
+        // ---- Romaneo ----
         app.MapGet("/faenas/costeo/romaneo", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasRomaneoService service,
             int faena, string? busqueda, int? pagina, int? registros) =>
@@ -78,7 +78,7 @@ public static class FaenasCosteoMinimalController
             return FaenasComunesMinimalController.Responder(await service.GuardarMediasAsync(request));
         });
 
-        // ---- T4 — Trozado (#4319) ----
+        // ---- Trozado ----
         app.MapGet("/faenas/costeo/trozado", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasTrozadoService service,
             int faena, decimal? umbral, bool excedidas, int? pagina, int? registros) =>
@@ -101,7 +101,7 @@ public static class FaenasCosteoMinimalController
             return FaenasComunesMinimalController.Responder(await service.GuardarAsync(request));
         });
 
-        // ---- T5 — Desposte (#4320) ----
+        // ---- Desposte ----
         app.MapGet("/faenas/costeo/desposte", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasDesposteService service, int faena) =>
         {
@@ -120,7 +120,7 @@ public static class FaenasCosteoMinimalController
             return FaenasComunesMinimalController.Responder(await service.GuardarAsync(request));
         });
 
-        // ---- T2 — Resumen de costo + snapshot por faena (#3396 / #4321) ----
+        // ---- Resumen de costo + snapshot por faena ----
         app.MapGet("/faenas/costeo/resumen", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasCosteoService service, int faena) =>
         {
@@ -132,7 +132,7 @@ public static class FaenasCosteoMinimalController
         app.MapPost("/faenas/costeo/resumen/snapshot", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasCosteoService service, [FromBody] FaenaResumenSnapshotRequestDTO request) =>
         {
-            // ⭐ acción de cierre: vigilada por el registro de cierre (#4322) — usecase
+            // ⭐ acción de cierre: vigilada por el registro de cierre — usecase
             // declarado ("Faenas: congelar el resumen de costos", BRIBUSRAMFAE aparte).
             var authResult = await ApiUseCaseAuthorization.RequireDeclaredUsecasePermissionAsync(
                 httpContext, sistemaConfig, "FAECIEFAE", "Faenas: congelar el resumen de costos");
@@ -140,7 +140,7 @@ public static class FaenasCosteoMinimalController
             return FaenasComunesMinimalController.Responder(await service.GenerarSnapshotAsync(request));
         });
 
-        // ---- T8 — Análisis de costo (#4325) ----
+        // ---- Análisis de costo ----
         app.MapGet("/faenas/costeo/analisis", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasCosteoService service,
             DateTime? desde, DateTime? hasta, int faena) =>
@@ -156,7 +156,7 @@ public static class FaenasCosteoMinimalController
             return FaenasComunesMinimalController.Responder(response);
         });
 
-        // ---- T6 — Logística: distribución de costos (#4323) ----
+        // ---- Logística: distribución de costos ----
         app.MapGet("/faenas/costeo/logistica", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasLogisticaService service, int faena) =>
         {
@@ -168,7 +168,7 @@ public static class FaenasCosteoMinimalController
         app.MapPost("/faenas/costeo/logistica", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasLogisticaService service, [FromBody] LogisticaGuardarRequestDTO request) =>
         {
-            // ⭐ acción de cierre: vigilada por el registro de cierre (#4322) — usecase
+            // ⭐ acción de cierre: vigilada por el registro de cierre — usecase
             // declarado ("Faenas: confirmar el plan de distribución", BRIBUSRAMFAE aparte).
             var authResult = request.Confirmar
                 ? await ApiUseCaseAuthorization.RequireDeclaredUsecasePermissionAsync(
@@ -178,7 +178,7 @@ public static class FaenasCosteoMinimalController
             return FaenasComunesMinimalController.Responder(await service.GuardarAsync(request));
         });
 
-        // ---- T7 — Simulación de escenarios comercial, superficie liviana (#4324) ----
+        // ---- Simulación de escenarios comercial, superficie liviana ----
         app.MapGet("/faenas/costeo/simulacion", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasSimulacionService service) =>
         {
@@ -207,7 +207,7 @@ public static class FaenasCosteoMinimalController
             return FaenasComunesMinimalController.Responder(await service.GuardarAsync(request));
         });
 
-        // ---- T9 — Facturación y auditoría de costos, superficie liviana (#4326) ----
+        // ---- Facturación y auditoría de costos, superficie liviana ----
         app.MapGet("/faenas/costeo/auditoria", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasAuditoriaService service, int faena) =>
         {
@@ -230,7 +230,7 @@ public static class FaenasCosteoMinimalController
         async (HttpContext httpContext, ISistemaConfigService sistemaConfig, IFaenasAuditoriaService service, int numero) =>
         {
             // ⭐ acción irreversible de la auditoría de costos: vigilada por el
-            // registro de cierre (#4322) — usecase declarado ("Faenas: eliminar
+            // registro de cierre — usecase declarado ("Faenas: eliminar
             // una factura de la auditoría", BRIBUSRAMFAE aparte).
             var authResult = await ApiUseCaseAuthorization.RequireDeclaredUsecasePermissionAsync(
                 httpContext, sistemaConfig, "FAEELIFAC", "Faenas: eliminar una factura de la auditoría");

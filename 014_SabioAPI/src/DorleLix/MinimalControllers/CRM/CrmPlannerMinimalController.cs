@@ -46,7 +46,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 .WithSummary("Elimina una tarea con sus extras, adjuntos y grabaciones; quien dirige el plan")
                 .Produces<string>();
 
-            // Etiquetas y líderes (GOYA-98 y GOYA-140). Las manejan el dueño del plan o quien
+            // Etiquetas y líderes. Las manejan el dueño del plan o quien
             // lo dirige, pues donde dirige ya no hay uno solo.
             grupo.MapGet("config", (HttpContext http, ICrmPlannerService planner) =>
                 http.EjecutarAsync("leer las etiquetas", alias => Task.FromResult(planner.LeerConfig(alias))))
@@ -60,7 +60,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 .WithSummary("Guarda las etiquetas (supervisor o PLANDIRIGE)")
                 .Produces<CrmPlannerConfigDTO>();
 
-            // Qué puede hacer quien llega al Planner (GOYA-140): el front saca de aquí quién
+            // Qué puede hacer quien llega al Planner: el front saca de aquí quién
             // elige al líder y quién se esconde del Plan.
             grupo.MapGet("permisos", async (HttpContext http, ICrmPlannerAccesoService acceso, CancellationToken ct) =>
                 await http.EjecutarAsync("leer tus permisos del Planner", alias => acceso.PermisosAsync(alias, ct)))
@@ -109,7 +109,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 .WithSummary("Marca, desmarca o saca un paso")
                 .Produces<CrmPlannerExtraDTO>();
 
-            // Etiquetas y prioridad de la tarea (GOYA-98). No caben en el editar de la tarea:
+            // Etiquetas y prioridad de la tarea. No caben en el editar de la tarea:
             // ese lo llama el LLM y puede llevarse una etiqueta que no existe.
             grupo.MapPut("tareas/{numero:int}/marcas", async (int numero, [FromBody] CrmPlannerMarcasDTO pedido, HttpContext http, ICrmPlannerService planner, CancellationToken ct) =>
                 await http.EjecutarAsync("cambiar las etiquetas", alias => planner.MarcarAsync(alias, numero, pedido, ct)))
@@ -117,7 +117,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 .WithSummary("Etiquetas y prioridad de la tarea")
                 .Produces<CrmPlannerExtraDTO>();
 
-            // Adjuntos de la tarea (GOYA-2). Miden el avance tanto como las grabaciones, que
+            // Adjuntos de la tarea. Miden el avance tanto como las grabaciones, que
             // ya llevan su propio par de endpoints.
             grupo.MapPost("tareas/{numero:int}/adjuntos", async (int numero, HttpContext http, ICrmPlannerService planner, CancellationToken ct) =>
             {
@@ -185,7 +185,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 .WithSummary("Cierra en tanda las tareas vencidas antes de una fecha (supervisor)")
                 .Produces<int>();
 
-            // El correo como fuente: Selrovik lee el hilo y propone el plan (GOYA-191). Streaming
+            // El correo como fuente: Selrovik lee el hilo y propone el plan. Streaming
             // por ndjson igual que el generador de listas: el front pinta lo que va haciendo.
             grupo.MapPost("desde-mail/propuesta", async ([FromBody] CrmPlannerDesdeMailDTO pedido, HttpContext context, ICrmPlannerMailService planificar, CancellationToken ct) =>
             {
@@ -262,7 +262,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 .WithSummary("Crea en el plan del cliente las tareas confirmadas del mail")
                 .Produces<CrmPlannerCreadasDTO>();
 
-            // Los cambios del Planner en vivo (GOYA-1): quien abre el crm/planner se suscribe
+            // Los cambios del Planner en vivo: quien abre el crm/planner se suscribe
             // aquí y los eventos llegan por el mismo ndjson del generador de listas.
             grupo.MapGet("stream", async (HttpContext context, ICrmPlannerService planner, CancellationToken ct) =>
             {
@@ -333,7 +333,7 @@ namespace SabioAPI.MinimalControllers.CRM
             .WithSummary("Cambios del Planner en vivo");
         }
 
-        // Las grabaciones de la reunión (GOYA-3) y lo que saca Selrovik de ellas (GOYA-4). Se
+        // Las grabaciones de la reunión y lo que saca Selrovik de ellas. Se
         // ven con los mismos permisos de la tarea que todo el Planner.
         private static void MapGrabaciones(WebApplication app, RouteGroupBuilder grupo)
         {
@@ -363,7 +363,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 .WithSummary("Una parte de la grabación (hasta 8 MB)")
                 .Produces<bool>();
 
-            // El audio para sacar la transcripción (GOYA-114), pedazo tras pedazo como el
+            // El audio para sacar la transcripción, pedazo tras pedazo como el
             // video. Se separa del partes: al terminar, ese solo recibe el video.
             grupo.MapPut("grabaciones/subidas/{id}/audio/{indice:int}", async (string id, int indice, HttpContext http, ICrmPlannerGrabacionesService grabaciones, CancellationToken ct) =>
                 await http.EjecutarAsync("subir el audio de la grabación", async alias =>
@@ -403,7 +403,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 .WithSummary("Dirección firmada para ver o escuchar la grabación")
                 .Produces<CrmGrabacionUrlDTO>();
 
-            // Marcas de tiempo y quién habló (GOYA-113). 404 cuando la grabación no se
+            // Marcas de tiempo y quién habló. 404 cuando la grabación no se
             // transcribió: el front lo trata como "no hay transcripción" y deja videoteca
             // funcionando sola.
             grupo.MapGet("tareas/{numero:int}/grabaciones/{id}/transcripcion", async (int numero, string id, HttpContext http, ICrmPlannerGrabacionesService grabaciones, CancellationToken ct) =>
@@ -418,7 +418,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 .WithSummary("Vuelve a transcribir una grabación cuya transcripción falló")
                 .Produces<CrmPlannerExtraDTO>();
 
-            // Selrovik sobre la reunión (GOYA-4): el resumen, las decisiones y más.
+            // Selrovik sobre la reunión: el resumen, las decisiones y más.
             grupo.MapGet("tareas/{numero:int}/grabaciones/{id}/analisis", async (int numero, string id, HttpContext http, ICrmPlannerGrabacionesService grabaciones, CancellationToken ct) =>
                 await http.EjecutarAsync("leer el análisis de la reunión", alias => grabaciones.AnalisisAsync(alias, numero, id, ct)))
                 .WithName("CrmPlannerGrabacionAnalisis")
@@ -431,7 +431,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 .WithSummary("Vuelve a analizar una reunión cuyo análisis falló")
                 .Produces<CrmPlannerExtraDTO>();
 
-            // Lo propuesto, con los permisos de quien aprueba (GOYA-115). Al descartarlo se
+            // Lo propuesto, con los permisos de quien aprueba. Al descartarlo se
             // lo quitamos a Selrovik; no puede volver a ofrecerlo.
             grupo.MapPost("tareas/{numero:int}/grabaciones/{id}/propuestas/{propuesta}/aplicar", async (int numero, string id, string propuesta, HttpContext http, ICrmPlannerGrabacionesService grabaciones, CancellationToken ct) =>
                 await http.EjecutarAsync("aplicar la propuesta", alias => grabaciones.AplicarPropuestaAsync(alias, numero, id, propuesta, ct)))
@@ -451,7 +451,7 @@ namespace SabioAPI.MinimalControllers.CRM
                 .WithSummary("Saca la grabación de la tarea y borra el archivo")
                 .Produces<CrmPlannerExtraDTO>();
 
-            // El video (GOYA-3). Anónimo porque lo pide una etiqueta <video>, que no manda
+            // El video. Anónimo porque lo pide una etiqueta <video>, que no manda
             // encabezados; va la dirección firmada y se revisa la tarea de ahí.
             app.MapGet("crm/planner/tareas/{numero:int}/grabaciones/{id}/ver", (int numero, string id, HttpContext http, ICrmMediaUrlSigner firmador) =>
             {

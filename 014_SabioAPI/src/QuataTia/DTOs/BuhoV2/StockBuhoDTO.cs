@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace QuataTia.DTOs.BuhoV2
 {
     /// <summary>
-    /// Dónde hay un artículo (#91 / Stock Q). El artículo se puede consultar por
+    /// Dónde hay un artículo (Stock Q). El artículo se puede consultar por
     /// código interno, código de barras o código abreviado.
     /// </summary>
     public record DondeHayBuhoDTO : BuhoResponseBaseDTO
@@ -62,7 +62,7 @@ namespace QuataTia.DTOs.BuhoV2
         public decimal Cantidad { get; init; }
     }
 
-    /// <summary>Dónde está una posición / una ubicación (#92 / §2.6 Q).</summary>
+    /// <summary>Dónde está una posición / una ubicación (§2.6 Q).</summary>
     public record StockUbicacionBuhoDTO : BuhoResponseBaseDTO
     {
         public int Ubicacion { get; init; }
@@ -87,7 +87,7 @@ namespace QuataTia.DTOs.BuhoV2
         public decimal Cantidad { get; init; }
     }
 
-    /// <summary>Productividad por operario (#95 y #97 / §2.8 Q).</summary>
+    /// <summary>Productividad por operario (§2.8 Q).</summary>
     public record ProductividadBuhoDTO : BuhoResponseBaseDTO
     {
         public DateTime Desde { get; init; }
