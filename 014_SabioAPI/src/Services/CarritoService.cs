@@ -138,7 +138,7 @@ namespace SabioAPI.Services
                     return CarritoCambio.Fallo;
                 }
 
-                // ─── #141 Chequeos previos antes de grabar: cuenta bloqueada, tope de
+                // ─── Chequeos previos antes de grabar: cuenta bloqueada, tope de
                 // artículos distintos (sólo al SUMAR un artículo nuevo, no al actualizar
                 // cantidad) o sin stock visible. ───
                 using var db = _sabioDbContextFactory.CreateDbContext(alias);
@@ -229,7 +229,7 @@ namespace SabioAPI.Services
             return CarritoCambio.Fallo;
         }
 
-        // Máximo de artículos DISTINTOS por carrito (#141 M1); 0 = sin tope.
+        // Máximo de artículos DISTINTOS por carrito; 0 = sin tope.
         private async Task<int> TopeDeArticulosAsync()
         {
             var parame = await ParametrosDelCatalogoAsync();
@@ -242,7 +242,7 @@ namespace SabioAPI.Services
                     : 0;
         }
 
-        /// <summary>Los parámetros del nodo del catálogo (#141)</summary>
+        /// <summary>Los parámetros del nodo del catálogo</summary>
         private async Task<Dictionary<string, string>> ParametrosDelCatalogoAsync()
         {
             var nodos = await _sistemaConfigService.LoadNodosAsync(false);
@@ -256,7 +256,7 @@ namespace SabioAPI.Services
         }
 
         /// <summary>
-        /// Lee las reglas de entrega que vienen como parámetros del nodo del catálogo (#89 M8)
+        /// Lee las reglas de entrega que vienen como parámetros del nodo del catálogo
         /// y arma lo que la landing le muestra al cliente. El costo de flete y el mínimo de
         /// compra salen de la cuenta. El transporte sólo se acepta si está cargado en la
         /// empresa; si falta o no existe, no se ofrece nada.
@@ -606,7 +606,7 @@ namespace SabioAPI.Services
 
                 var alias = user?.Claims.FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLower();
 
-                // ─── #141 Chequeo de suspensión ANTES del SP ───
+                // ─── Chequeo de suspensión ANTES del SP ───
                 // Un carrito ya poblado no debe poder firmarse si la cuenta quedó
                 // bloqueada después de agregar artículos.
                 if (!string.IsNullOrEmpty(alias))
@@ -636,7 +636,7 @@ namespace SabioAPI.Services
                     return ResultadoConError($"Está superando el límite de crédito de {carritoData.Cabecera.LimiteCta}", StatusCodes.Status400BadRequest);
                 }
 
-                // Tope de artículos por comprobante (#141-M1). Cuenta los CODIGOS DISTINTOS —
+                // Tope de artículos por comprobante. Cuenta los CODIGOS DISTINTOS —
                 // el tope es de "líneas", no de unidades.
                 var tope = await TopeDeArticulosAsync();
                 // Codes are trimmed and compared case-insensitively, so "ab1" and "AB1 " count as
@@ -701,7 +701,7 @@ namespace SabioAPI.Services
                     }
                 }
 
-                // Política de entrega (#89 F1). Sólo cuando la pantalla manda la decisión
+                // Política de entrega. Sólo cuando la pantalla manda la decisión
                 // del mostrador; en el resto llega null.
                 EntregaCarritoDTO? entrega =
                     retiraXMostrador.HasValue && !string.IsNullOrEmpty(alias)
@@ -961,7 +961,7 @@ namespace SabioAPI.Services
                     return CarritoCambio.Fallo;
                 }
 
-                // ─── #141 chequeos previos: cuenta bloqueada; tope sólo si el artículo es
+                // ─── Chequeos previos: cuenta bloqueada; tope sólo si el artículo es
                 // nuevo en el carrito; stock visible sólo si la cantidad sube. ───
                 using var db = _sabioDbContextFactory.CreateDbContext(alias);
 

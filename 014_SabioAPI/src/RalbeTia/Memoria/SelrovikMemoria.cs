@@ -10,7 +10,7 @@ public sealed class SelrovikMemoria
 {
     private readonly SabioAPI.Services.ISabioDbContextFactory _dbFactory;
 
-    // Auditoría B1: topes de la memoria (defensa en profundidad), centralizados para que
+    // Topes de la memoria (defensa en profundidad), centralizados para que
     // la herramienta pública y la MCP no diverjan. La cantidad de recuerdos, el texto de
     // un recuerdo y su detalle.
     public const int MaxRecuerdos = 150;
@@ -23,7 +23,7 @@ public sealed class SelrovikMemoria
     public const string AlcanceGrupo = "grupo";
 
     /// <summary>
-    /// Tipos de recuerdo (auditoría B6, Memoria_Selrovik.md): quedan unidos en la misma caja —
+    /// Tipos de recuerdo (Memoria_Selrovik.md): quedan unidos en la misma caja —
     /// cada uno donde mejor es para el consumo al que va.
     /// </summary>
     public const string TipoPreferencia = "preferencia";
@@ -47,7 +47,7 @@ public sealed class SelrovikMemoria
         _dbFactory = dbFactory;
     }
 
-    /// <summary>Un recuerdo tal como está serializado — con identificador y breve explicación (auditoría B6).</summary>
+    /// <summary>Un recuerdo tal como está serializado — con identificador y breve explicación.</summary>
     public sealed record Recuerdo(
         string Texto,
         DateTime Fecha,
@@ -113,7 +113,7 @@ public sealed class SelrovikMemoria
     }
 
     /// <summary>
-    /// Lee varias memorias (empresa + usuario + memorias de los grupos efectivos, auditoría B7)
+    /// Lee varias memorias (empresa + usuario + memorias de los grupos efectivos)
     /// en una sola consulta: código → texto tal cual. Los códigos sin memoria no aparecen.
     /// </summary>
     public async Task<Dictionary<string, string>> LeerMemosAsync(
@@ -143,7 +143,7 @@ public sealed class SelrovikMemoria
         try
         {
             // Los recuerdos de trabajo en curso que pasaron los 30 días sin repetirse no se
-            // muestran (auditoría B6).
+            // muestran.
             var hoy = DateTime.Now;
             // Expired work notes are filtered on read, not deleted, so they stay in the stored
             // text until the next save rewrites the list without them.

@@ -105,7 +105,7 @@ namespace SabioAPI.RalbeTia.Tools
             }
 
             // Si la nota apunta a un diagnóstico, al agente no le queda casi nada que inventar: va el
-            // nombre concreto y los datos conocidos ya valen (MC-1254: aplicaciones duplicadas).
+            // nombre concreto y los datos conocidos ya valen (aplicaciones duplicadas).
             var toolDeLaNota = ToolDeLaNota(notas, context);
 
             // Un mensaje suele estar en varios archivos (el mismo método en v3 y v4, referencias de
@@ -191,7 +191,7 @@ namespace SabioAPI.RalbeTia.Tools
         /// <summary>
         /// La tool concreta que indica la nota entre sus tools disponibles ("Tools a usar: crm_diag_aplicaciones
         /// y crm_empresa_detalle"). De ahí sale el siguiente paso: si la nota ya nombra el diagnóstico, el
-        /// agente no tiene que adivinar cuál correr entre 80 (MC-1254).
+        /// agente no tiene que adivinar cuál correr entre 80.
         /// </summary>
         private static string ToolDeLaNota(
             IReadOnlyList<(string Titulo, string Cuerpo)> notas,

@@ -20,7 +20,7 @@ namespace SabioAPI.Services.Afip
 	/// <c>generarLiquidacionAvicola</c> y guarda el CAE sobre el movimiento
 	/// contable del asiento.
 	///
-	/// <para>WSLSP NO acepta reintento en falla (#10236): correlativo estricto con
+	/// <para>WSLSP NO acepta reintento en falla: correlativo estricto con
 	/// ARCA. Por eso antes de pedir se consulta al último número del punto de venta
 	/// y, si tiene autorizado el número del asiento, se toma ese mismo comprobante
 	/// como válido en vez de pedir otro.</para>
@@ -120,7 +120,7 @@ namespace SabioAPI.Services.Afip
 				var auth = new WSLSP.Auth { cuit = cuit, token = ticket.Token, sign = ticket.Sign };
 				var ws = new LspPortTypeClient(LspPortTypeClient.EndpointConfiguration.LSP, config.UrlService);
 
-				// WSLSP no acepta reintento en falla (#10236): correlativo estricto con
+				// WSLSP no acepta reintento en falla: correlativo estricto con
 				// ARCA. Antes de pedir se consulta el último número del punto de venta;
 				// si tiene autorizado exactamente el número de este asiento, se toma
 				// ese mismo comprobante como válido.
@@ -206,7 +206,7 @@ namespace SabioAPI.Services.Afip
 			{
 				// Si ARCA ya devolvió el CAE, un fallo _después_ no puede pasar por
 				// "no se emitió, reintentá": el comprobante es válido y WSLSP no
-				// vuelve a dejar pedirlo (#10236). Se devuelve el CAE para imprimir.
+				// vuelve a dejar pedirlo. Se devuelve el CAE para imprimir.
 				Comunes.MyLogger.logger.Error(ex, "CAE {Cae} de la liquidación autorizado por ARCA (asiento {Asiento}, alias {Alias}), pero no se pudo guardar.", response.Cae, asiento, alias);
 				// Authorized stays true here: the document is valid with the authority and cannot
 				// be requested again, so the caller must print it even though the entry was not

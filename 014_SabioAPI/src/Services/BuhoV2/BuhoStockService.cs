@@ -7,8 +7,8 @@ using SabioDbContext;
 namespace SabioAPI.Services.BuhoV2
 {
     /// <summary>
-    /// Consultas de stock y productividad de BuhoV2 (Q §2.6 y §2.8) — #91, #92,
-    /// #95 y #97. Solo lectura: nadie mueve un artículo desde esta API.
+    /// Consultas de stock y productividad de BuhoV2 (Q §2.6 y §2.8).
+    /// Solo lectura: nadie mueve un artículo desde esta API.
     /// </summary>
     public class BuhoStockService : BuhoServiceBase, IBuhoStockService
     {
@@ -54,7 +54,7 @@ namespace SabioAPI.Services.BuhoV2
                 // No user data leaves this at 0, and depot 0 would then be marked as the user's.
                 short depUsuario = datosUsuario?.Item1 ?? 0;
 
-                // Stock (#95) = Mov_Art + Detmovart sin fecha límite, una sola vez
+                // Stock = Mov_Art + Detmovart sin fecha límite, una sola vez
                 // por (depósito, ubicación) — no por cada línea.
                 var stock = await _stock.QueryMovimientosArticulos(db, codigosArticulos: new List<string> { articulo.Codigo })
                     .GroupBy(v => new { v.Deposi, v.Ubicar })

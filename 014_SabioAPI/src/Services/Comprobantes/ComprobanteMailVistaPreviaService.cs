@@ -13,7 +13,7 @@ using QuataTia.DTOs.Comprobantes;
 namespace SabioAPI.Services.Comprobantes
 {
 	/// <summary>
-	/// Servicios del mail de un comprobante (#36): qué habría salido para preparar el
+	/// Servicios del mail de un comprobante: qué habría salido para preparar el
 	/// modal del mail (asunto, cuerpo y nombre del PDF adjunto sugeridos), y el envío real
 	/// cuando el usuario lo confirma.
 	///
@@ -156,7 +156,7 @@ namespace SabioAPI.Services.Comprobantes
 					return Fallo<ComprobanteMailEnviadoDTO>("No encontramos el comprobante.");
 				}
 
-				// #36 T1.4: el adjunto sigue a la presentación elegida, igual que el PDF
+				// El adjunto sigue a la presentación elegida, igual que el PDF
 				// descargable: el Excel si se eligió, el mismo PDF de Imprimir en otro caso.
 				var empresa = await NombreEmpresaAsync(db);
 				string titulo = (com.DescriCorta + " " + com.NroMostrar).Trim();
@@ -186,7 +186,7 @@ namespace SabioAPI.Services.Comprobantes
 					? TipoExcel
 					: "application/pdf";
 
-				// Pruebas (#36 T1.7): lo que tiene ambiente pruebas y la Agenda también
+				// Pruebas: lo que tiene ambiente pruebas y la Agenda también
 				// tiene que cumplirlo, no solo el correo aparte de la empresa.
 				bool esPruebas = SabioAPI.Services.Afip.AfipAmbienteHelper.EsTesting(db);
 				var desdeLaVista = new List<string>(para);
@@ -483,7 +483,7 @@ namespace SabioAPI.Services.Comprobantes
 				{
 					Nombre = nombreArchivo,
 					// application/pdf o el MIME de xlsx según la presentación elegida
-					// en #36 T1.4 (con el tipo genérico el correo no ofrece abrirlo).
+					// (con el tipo genérico el correo no ofrece abrirlo).
 					Tipo = tipoArchivo,
 					Base64 = Convert.ToBase64String(archivo)
 				}]

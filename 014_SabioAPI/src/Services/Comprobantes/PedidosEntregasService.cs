@@ -10,7 +10,7 @@ using QuataTia.DTOs.Pedidos;
 namespace SabioAPI.Services.Comprobantes;
 
 /// <summary>
-/// Cuánto se entregó de cada renglón de los pedidos (FACTURA-020 RF-016/RF-017) —el mismo cálculo del detalle del PDF de pedido, sin el contable.
+/// Cuánto se entregó de cada renglón de los pedidos —el mismo cálculo del detalle del PDF de pedido, sin el contable.
 /// </summary>
 public partial class PedidosEntregasService : ServiceErrorBase, IPedidosEntregasService
 {
@@ -92,7 +92,7 @@ public partial class PedidosEntregasService : ServiceErrorBase, IPedidosEntregas
     }
 
     /// <summary>
-    /// Detalle de lo entregado de un pedido, renglón por renglón (FACTURA-022 RF-009) — el mismo cálculo que el bloque "ENTREGADO" del PDF del pedido, separado en cuánto se entregó y cuánto falta de cada art\u00edculo.
+    /// Detalle de lo entregado de un pedido, renglón por renglón — el mismo cálculo que el bloque "ENTREGADO" del PDF del pedido, separado en cuánto se entregó y cuánto falta de cada art\u00edculo.
     /// </summary>
     public async Task<PedidoEntregasResponseDTO> DetalleAsync(int numint, bool conStock = false)
     {
@@ -188,7 +188,7 @@ public partial class PedidosEntregasService : ServiceErrorBase, IPedidosEntregas
     }
 
     /// <summary>
-    /// Marca, renglón por renglón del detalle, si el depósito del pedido tiene lo que falta — mismo criterio que la lista de "Preparar entrega": se comparte un solo stock entre los renglones del mismo artículo (FACTURA-026 RF-010).
+    /// Marca, renglón por renglón del detalle, si el depósito del pedido tiene lo que falta — mismo criterio que la lista de "Preparar entrega": se comparte un solo stock entre los renglones del mismo artículo.
     /// </summary>
     private async Task MarcarStockDeFaltantesAsync(SabioDbContext.SabioDbContext db, string alias, int numint,
         List<PedidoRenglonEntregaDTO> lineas)

@@ -168,7 +168,7 @@ namespace SabioAPI.Services.Domain
                 response.NroInterno = movNoConModel.Numeroint;
                 var idsHijosCreados = resultadoProcesamiento.IdsHijosCreados;
 
-                // Fase 5: Composición y Huérfanos
+                // Composición y Huérfanos
                 await ComposicionComprobantesHelper.ProcesarComposicionAsync(
                     dbContext,
                     pkMovnocon,

@@ -29,7 +29,7 @@ namespace SabioAPI.Services.Domain
             int numTer = -2);
 
         // ============================================
-        // CHEQUES DE TERCEROS (Fase 2.1)
+        // CHEQUES DE TERCEROS
         // ============================================
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace SabioAPI.Services.Domain
             short numEst);
 
         // ============================================
-        // CHEQUES PROPIOS (Fase 2.2)
+        // CHEQUES PROPIOS
         // ============================================
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace SabioAPI.Services.Domain;
 /// variantes de <c>minifun</c> —ni <c>'</c> ni <c>''</c>—: la conexión ES la base del cliente, y
 /// togglear eso sería perder la que les viene andando.
 ///
-/// Las dos leen por EF Core (encacha lo entendido y deja el resto, asunto <c>#365</c>): un alias
+/// Las dos leen por EF Core (encacha lo entendido y deja el resto): un alias
 /// sin base sigue dando <c>SinTenant</c> y uno que no se entiende queda para <c>migracion</c>. A
 /// diferencia del bloque anterior, estos maestros <b>también se escriben</b> —el titular ya está
 /// hecho, se aplica con su endpoint al detalle—, y por ese lado no hay <c>EF</c> que valga: el DB
@@ -35,8 +35,8 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
         string alias, string? pista, short? tipo, bool soloConPortal, int tope,
         CancellationToken ct = default, bool operadorSupervisor = false)
     {
-        // Sin el permiso de lectura no se devuelve ningún dato de la cuenta (#931, asumir no
-        // confiar). El agente lo refleja frenando la herramienta antes de llegar acá (#932), pero
+        // Sin el permiso de lectura no se devuelve ningún dato de la cuenta (asumir no
+        // confiar). El agente lo refleja frenando la herramienta antes de llegar acá, pero
         // esto no depende del agente.
         if (!await PuedeVerCuentasAsync(alias, operadorSupervisor))
         {
@@ -144,7 +144,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
     private async Task<(CuentaRadiografiaDTO? Cuenta, string? Error)> FichaPorNumIntAsync(
         string alias, int numInt, CancellationToken ct, bool operadorSupervisor = false)
     {
-        // Mismo cerrojo que buscar_cuentas/radiografia (#931, asumir no confiar): sin
+        // Mismo cerrojo que buscar_cuentas/radiografia (asumir no confiar): sin
         // ABMCLIENTE no se devuelve ningún dato de la cuenta.
         if (!await PuedeVerCuentasAsync(alias, operadorSupervisor))
         {
@@ -296,7 +296,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
         => string.IsNullOrWhiteSpace(valor) ? null : valor.Trim();
 
     // ================================================================
-    // ESCRITURA por CHAT (/#937 + /#938 + /#939)
+    // ESCRITURA por CHAT
     // ================================================================
 
     /// <summary>
@@ -304,7 +304,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
     /// renglones quedan EN la sesión —no se limpian al aplicar— porque el ciclo del chat
     /// apila segundos renglones después de que el operador ya está mirando la tarjeta.
     /// Lo que ya está HECHO sale tildado y los vencidos sin resultado quedan marcados
-    /// para que un "aplicarlos" los reintente sin repetir los que sí entraron (#937).
+    /// para que un "aplicarlos" los reintente sin repetir los que sí entraron.
     /// </summary>
     public MaestroPreviaPropuestaDTO? PublicarDraft(MaestroWriteSesion sesion, string aliasDatos, string aliasClaims)
     {
@@ -328,7 +328,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
 
     /// <summary>
     /// La tarjeta de una propuesta guardada —el endpoint de aplicar la re-lee de acá y no
-    /// confía en una lista que andaba por el browser (#938, asumir no confiar)—.
+    /// confía en una lista que andaba por el browser (asumir no confiar)—.
     /// </summary>
     public MaestroPreviaPropuestaDTO? ObtenerDraft(string aliasClaims, string usuario, string id)
         => _propuestas.Recuperar<MaestroPreviaPropuestaDTO>(aliasClaims, usuario, "maestros", id);

@@ -23,7 +23,7 @@ namespace SabioAPI.Services.Implementaciones;
 /// </summary>
 /// <remarks>
 /// Por lo que la cartera guarda de más —el cuestionario, las respuestas y los anexos— ver
-/// DEUDA-TECNICA-CRM.md (§Fase 4, paso 5). Acá está sólo lo que se sigue usando.
+/// DEUDA-TECNICA-CRM.md. Acá está sólo lo que se sigue usando.
 /// </remarks>
 public sealed partial class ImplementacionesService : ServiceErrorBase, IImplementacionesService
 {

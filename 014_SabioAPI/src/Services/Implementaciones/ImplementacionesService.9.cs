@@ -14,7 +14,7 @@ using SabioDbContext;
 namespace SabioAPI.Services.Implementaciones;
 
 /// <summary>
-/// Las implementaciones de productos a clientes (GEN-8041).
+/// Las implementaciones de productos a clientes.
 /// </summary>
 public sealed partial class ImplementacionesService : ServiceErrorBase, IImplementacionesService
 {

@@ -16,7 +16,7 @@ namespace SabioAPI.Services.Search;
 /// El SP ya ordena el resultado para que la coincidencia caiga primera;
 /// esto es el cinturón: la marca — no el orden — es el criterio de
 /// descarga automática, así que por poco que cambie el SP el botón no se
-/// activaría a remolque del orden. Ver ADT-11400.
+/// activaría a remolque del orden.
 ///
 /// Todo el ancho de tabla (010): el SP lo comparte Artículos, donde el
 /// usuario tipea frases enteras. Cualquier espacio o ruido → sin marca.

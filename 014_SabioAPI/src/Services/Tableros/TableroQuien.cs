@@ -5,8 +5,8 @@ using SabioAPI.Extensions;
 namespace SabioAPI.Services.Tableros;
 
 /// <summary>
-/// Lo que <c>TablerosController</c> resuelve del request: quién está editando (US 3.3)
-/// y el contexto de la sesión (UC activo, US 9.1) — leído UNA vez y reutilizado en la
+/// Lo que <c>TablerosController</c> resuelve del request: quién está editando
+/// y el contexto de la sesión (UC activo) — leído UNA vez y reutilizado en la
 /// vista y en el editor, para no repetirlo en cada acción.
 /// </summary>
 public sealed record TableroQuien(
