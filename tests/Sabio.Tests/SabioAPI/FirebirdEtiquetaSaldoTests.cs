@@ -15,7 +15,7 @@ using SabioDbContext;
 namespace Sabio.Tests.SabioAPI;
 
 /// <summary>
-/// Issue 38 on a Firebird company (the EF Firebird provider stand-in on the CI's Firebird 3 server, as FirebirdProveedorTests
+/// On a Firebird company (the EF Firebird provider stand-in on the CI's Firebird 3 server, as FirebirdProveedorTests
 /// reaches it, over a database the schema tool builds; V_CATALOGO and MOVCTAS, which it does not build, stand in as a table
 /// and a view): an article's second barcode as ETIQUETA (UPPER and || translated), and the collections balance, whose pending
 /// list is PostgreSQL SQL.
