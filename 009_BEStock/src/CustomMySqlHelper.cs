@@ -1,7 +1,7 @@
 namespace BE_Stock
 {
     /// <summary>
-    /// Textos ocultos (nombres de parametro), que leen: 009_BEStock/src/BEStock.10.cs, 009_BEStock/src/BEStock.2.cs, 009_BEStock/src/BEStock.3.cs, 009_BEStock/src/BEStock.4.cs, 009_BEStock/src/BEStock.5.cs, 009_BEStock/src/BEStock.6.cs, 009_BEStock/src/BEStock.7.cs, 009_BEStock/src/BEStock.8.cs, 009_BEStock/src/BEStock.9.cs, 009_BEStock/src/BEStock.Metodos.cs, 009_BEStock/src/BEStock.cs, 009_BEStock/src/Param.cs, 009_BEStock/src/SqlXmlDao.cs, 009_BEStock/src/TipoValor.cs, 009_BEStock/src/Variables.cs.
+    /// Textos ocultos (nombres de parametro), que leen: 009_BEStock/src/BEStock.Pedidos.cs, 009_BEStock/src/BEStock.EdicionArticulos.cs, 009_BEStock/src/BEStock.ConsultaArticulos.cs, 009_BEStock/src/BEStock.DatosArticulo.cs, 009_BEStock/src/BEStock.Picking.cs, 009_BEStock/src/BEStock.Elementos.cs, 009_BEStock/src/BEStock.MovimientosRepartos.cs, 009_BEStock/src/BEStock.Precios.cs, 009_BEStock/src/BEStock.ListasPrecios.cs, 009_BEStock/src/BEStock.Metodos.cs, 009_BEStock/src/BEStock.cs, 009_BEStock/src/Param.cs, 009_BEStock/src/SqlXmlDao.cs, 009_BEStock/src/TipoValor.cs, 009_BEStock/src/Variables.cs.
     /// Se declaran sin su texto: sus valores no forman parte del código, así que lo que los usa no se arma
     /// hasta que se carguen.
     /// </summary>

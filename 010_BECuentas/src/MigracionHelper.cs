@@ -21,7 +21,7 @@ namespace BE_Cuentas
         private const string ObservSaldoInicialBanco = "Saldo inicial corte";
 
         /// <summary>
-        /// NROCOM_ the opening bank balance movement is written with (MigracionHelper.7: empty), which
+        /// NROCOM_ the opening bank balance movement is written with (MigracionHelper.SaldosCuentas: empty), which
         /// YaExisteSaldoInicialBanco looks for so a second run does not write it again.
         /// </summary>
         private const string SALDO_INICIAL_BANCO = "";

@@ -45,7 +45,7 @@ namespace Comunes
     /// <summary>Salto de línea (como vbCrLf), que usan los comprobantes al armar textos.</summary>
     public const string vbCrLf = "\r\n";
 
-    // Textos ocultos (mensaje de proceso cancelado y formato de fecha de los parámetros, que leen BEComproCon.8.cs y BEComproCon.12.cs):
+    // Textos ocultos (mensaje de proceso cancelado y formato de fecha de los parámetros, que leen BEComproCon.Grabacion.cs y BEComproCon.Percepciones.cs):
     // se declaran sin su texto.
     public static readonly string gsPROCESO_CANCELADO;
     public static readonly string FormatoFecha;
@@ -3428,7 +3428,7 @@ namespace Comunes
       iPercepciones_Ganancias,
       iPercepciones_Varias,
       iImpuestosInternos,
-      // Imputation kinds the automatic-entry rules (AUTOASIENTOS CODIMP) name in BEComproCon.9/.11; no file
+      // Imputation kinds the automatic-entry rules (AUTOASIENTOS CODIMP) name in BEComproCon.ImportacionAfip/.11; no file
       // gives their numbers (the code compares them by name), so they follow the ones above without clashing.
       ARTICULOS = 101,
       PrecioFinal,
@@ -3608,7 +3608,7 @@ namespace Comunes
       tcCosIndep_PreSumar = 21,
       tcCosSumar_PreIndep = 12,
       tcCosSumar_PreSumar = 22,
-      // Composition kinds (ARTICLE TIPCOM_) BEComproCon.5 and BEComproNoCon switch on; no file gives their
+      // Composition kinds (ARTICLE TIPCOM_) BEComproCon.Detalles and BEComproNoCon switch on; no file gives their
       // numbers (the code compares them by name), so they take values that don't clash with the ones above.
       Combo = 30,
       CodigosBarraGS1,
@@ -3735,7 +3735,7 @@ namespace Comunes
       etPresentado,
       etLiquidado,
       etEntregado,
-      // Coupon states BEComproCon.11 writes; no file gives their numbers.
+      // Coupon states BEComproCon.GenerarDetalleAutoAsiento writes; no file gives their numbers.
       PENDIENTE = 10,
       COBRADO
     }

@@ -1,4 +1,4 @@
-// Stand-in for BE_Ws_Afip's AFIPDefs (AFIP/ARCA client library definitions): only the enums the vouchers read (BEComproCon.7); values as the library's are not known, so members carry none.
+// Stand-in for BE_Ws_Afip's AFIPDefs (AFIP/ARCA client library definitions): only the enums the vouchers read (BEComproCon.EliminarAnular); values as the library's are not known, so members carry none.
 namespace BE_Ws_Afip;
 
 public static class AFIPDefs

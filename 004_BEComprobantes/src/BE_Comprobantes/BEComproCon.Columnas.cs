@@ -2,7 +2,7 @@ namespace BE_Comprobantes
 {
     public partial class BEComproCon
     {
-        // Textos ocultos (nombres de columna y consultas SQL que leen BEComproCon.2.cs, BEComproCon.9.cs):
+        // Textos ocultos (nombres de columna y consultas SQL que leen BEComproCon.Lineas.cs, BEComproCon.ImportacionAfip.cs):
         // se declaran sin su texto.
         private static readonly string APE;
         private static readonly string OFERTA;

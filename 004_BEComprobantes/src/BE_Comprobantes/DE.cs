@@ -1,7 +1,7 @@
 namespace BE_Comprobantes
 {
     /// <summary>
-    /// Textos ocultos (nombres de las tablas de remitos y de sus columnas), que lee: BE_Comprobantes/BEComproCon.12.cs.
+    /// Textos ocultos (nombres de las tablas de remitos y de sus columnas), que lee: BE_Comprobantes/BEComproCon.Percepciones.cs.
     /// Se declaran sin su texto: sus valores no forman parte del código, así que lo que los usa no se arma
     /// hasta que se carguen.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace BE_Comprobantes
 {
     /// <summary>
-    /// Textos ocultos (mensajes, columnas y SQL), que leen: 004_BEComprobantes/src/BE_Comprobantes/BEComproCon.10.cs, 004_BEComprobantes/src/BE_Comprobantes/BEComproCon.11.cs.
+    /// Textos ocultos (mensajes, columnas y SQL), que leen: 004_BEComprobantes/src/BE_Comprobantes/BEComproCon.GrabarDetalles.cs, 004_BEComprobantes/src/BE_Comprobantes/BEComproCon.GenerarDetalleAutoAsiento.cs.
     /// Se declaran sin su texto: sus valores no forman parte del código, así que lo que los usa no se arma
     /// hasta que se carguen.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace BE_Comprobantes
 {
     /// <summary>
-    /// Textos ocultos (formato del nombre de la tabla de detalle de cada remito y sus columnas), que lee: BE_Comprobantes/BEComproCon.12.cs.
+    /// Textos ocultos (formato del nombre de la tabla de detalle de cada remito y sus columnas), que lee: BE_Comprobantes/BEComproCon.Percepciones.cs.
     /// Se declaran sin su texto: sus valores no forman parte del código, así que lo que los usa no se arma
     /// hasta que se carguen.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace BE_Comprobantes
 {
     /// <summary>
-    /// Textos ocultos (consultas SQL de centros de costo), que leen: 004_BEComprobantes/src/BE_Comprobantes/BEComproCon.8.cs.
+    /// Textos ocultos (consultas SQL de centros de costo), que leen: 004_BEComprobantes/src/BE_Comprobantes/BEComproCon.Grabacion.cs.
     /// Se declaran sin su texto: sus valores no forman parte del código, así que lo que los usa no se arma
     /// hasta que se carguen.
     /// </summary>

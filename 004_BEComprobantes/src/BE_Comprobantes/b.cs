@@ -3,7 +3,7 @@ using SylaVel;
 namespace BE_Comprobantes
 {
     /// <summary>
-    /// Textos ocultos de columnas (ver <see cref="SylaVel.dl"/>), que lee Cae.6 por b.dl.
+    /// Textos ocultos de columnas (ver <see cref="SylaVel.dl"/>), que lee Cae.Remcarne por b.dl.
     /// </summary>
     public static class b
     {

@@ -1,7 +1,7 @@
 namespace App
 {
     /// <summary>
-    /// Textos ocultos (sentencias SQL, nombres de tabla y columna, mensajes de la migracion), que leen: 010_BECuentas/src/MigracionHelper.2.cs, 010_BECuentas/src/MigracionHelper.5.cs, 010_BECuentas/src/MigracionHelper.8.cs.
+    /// Textos ocultos (sentencias SQL, nombres de tabla y columna, mensajes de la migracion), que leen: 010_BECuentas/src/MigracionHelper.MigrarBase.cs, 010_BECuentas/src/MigracionHelper.CopiaTablas.cs, 010_BECuentas/src/MigracionHelper.AjustesCorte.cs.
     /// Se declaran sin su texto: sus valores no forman parte del código, así que lo que los usa no se arma
     /// hasta que se carguen.
     /// </summary>

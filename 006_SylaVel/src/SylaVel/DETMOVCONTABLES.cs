@@ -21,7 +21,7 @@ public class DETMOVCONTABLES : Tabla
 
 	/// <summary>
 	/// Texto oculto: el nombre de la columna del importe en las filas de Sistema.GetProductosLiquidadosXCorte
-	/// (su SQL es un texto oculto), que lee Cae.5. Se declara sin su texto.
+	/// (su SQL es un texto oculto), que lee Cae.Lsp. Se declara sin su texto.
 	/// </summary>
 	public string ENUMERO_ { get; }
 

@@ -1,7 +1,7 @@
 namespace SylaVel
 {
     /// <summary>
-    /// Textos ocultos (sentencias DDL, nombres de columnas de esquema y mensajes), que leen: SylaVel/Entorno.4.cs.
+    /// Textos ocultos (sentencias DDL, nombres de columnas de esquema y mensajes), que leen: SylaVel/Entorno.VerEstructura.cs.
     /// Se declaran sin su texto: sus valores no forman parte del código, así que la comparación de estructura no arma sus sentencias
     /// hasta que se carguen.
     /// </summary>

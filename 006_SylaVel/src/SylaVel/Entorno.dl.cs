@@ -3,7 +3,7 @@ namespace SylaVel
     public partial class Entorno
     {
         /// <summary>
-        /// Textos ocultos de columnas (ver <see cref="SylaVel.dl"/>), que lee BEComproCon.11 por EN.dl.
+        /// Textos ocultos de columnas (ver <see cref="SylaVel.dl"/>), que lee BEComproCon.GenerarDetalleAutoAsiento por EN.dl.
         /// </summary>
         public dl dl { get; } = new dl();
     }

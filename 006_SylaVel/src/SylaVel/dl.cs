@@ -1,7 +1,7 @@
 namespace SylaVel
 {
     /// <summary>
-    /// Textos ocultos (nombres de columnas), que leen por Entorno.dl y BE_Comprobantes.b.dl: BE_Comprobantes/BEComproCon.11.cs, BE_Comprobantes/BEIntegracionesWC.cs, BE_Comprobantes/Cae.3.cs, BE_Comprobantes/Cae.6.cs (004_BEComprobantes).
+    /// Textos ocultos (nombres de columnas), que leen por Entorno.dl y BE_Comprobantes.b.dl: BE_Comprobantes/BEComproCon.GenerarDetalleAutoAsiento.cs, BE_Comprobantes/BEIntegracionesWC.cs, BE_Comprobantes/Cae.Wsfe.cs, BE_Comprobantes/Cae.Remcarne.cs (004_BEComprobantes).
     /// Se declaran sin su texto: sus valores no forman parte del código, así que lo que los usa no se arma
     /// hasta que se carguen.
     /// </summary>

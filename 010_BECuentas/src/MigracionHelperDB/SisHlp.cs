@@ -1,7 +1,7 @@
 namespace BE_Cuentas.MigracionHelperDB
 {
     /// <summary>
-    /// Textos ocultos (codigo de comprobante y nombres de campos), que leen: 010_BECuentas/src/MigracionHelper.6.cs.
+    /// Textos ocultos (codigo de comprobante y nombres de campos), que leen: 010_BECuentas/src/MigracionHelper.SaldosStock.cs.
     /// Se declaran sin su texto: sus valores no forman parte del codigo, asi que lo que los usa no se arma
     /// hasta que se carguen.
     /// </summary>

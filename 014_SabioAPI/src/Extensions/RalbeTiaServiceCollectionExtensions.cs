@@ -102,7 +102,7 @@ public static class RalbeTiaServiceCollectionExtensions
         services.AddSingleton<RalbeTiaSessionStore>();
         services.AddSingleton<RalbeTiaRunStore>();
         services.AddSingleton<RalbeTiaPropuestaStore>();
-        // El pie de la ficha CRM y el marcer interno de las rutas /ralbetia/minimal (RalbeTiaMinimalController.6).
+        // El pie de la ficha CRM y el marcer interno de las rutas /ralbetia/minimal (RalbeTiaMinimalController.RutasMinimal).
         services.AddScoped<SabioAPI.Interfaces.ICrmFichaSelrovikService, SabioAPI.Services.CRM.CrmFichaSelrovikService>();
         services.AddScoped<SabioAPI.Services.Motores.Medidor.IMarcadorInterno, SabioAPI.Services.Motores.Medidor.MarcadorInterno>();
         services.AddSingleton<UsuariosIAPreviaStore>();

@@ -7,7 +7,7 @@ namespace SabioAPI.Services
     {
         /// <summary>
         /// Primer tipo que el alta rápida ya no ofrece. No file gives its number: 1..6 are the types
-        /// CuentasService.4 lists (Cliente .. Caja), so it takes the next free value.
+        /// CuentasService.Clientes lists (Cliente .. Caja), so it takes the next free value.
         /// </summary>
         public const short PROVEEDOR_OTROS_PAISES = 7;
     }

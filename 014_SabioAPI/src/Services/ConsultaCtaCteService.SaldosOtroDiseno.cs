@@ -4,7 +4,7 @@ using QuataTia.DTOs.Cuentas;
 namespace SabioAPI.Services;
 
 // Another design of the balance query of ConsultaCtaCteService, moved here from ConsultaCtaCteService.cs
-// (ConsultaCtaCteService.5 holds ConsultarSaldosAsync, the same query over
+// (ConsultaCtaCteService.ConsultarSaldos holds ConsultarSaldosAsync, the same query over
 // this schema); kept out of the build (see SabioAPI.csproj).
 public partial class ConsultaCtaCteService
 {

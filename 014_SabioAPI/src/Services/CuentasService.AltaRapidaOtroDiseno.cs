@@ -17,8 +17,8 @@
 
   namespace SabioAPI.Services;
 
-  // Otro diseño del alta rápida (movido de CuentasService.3.cs, fuera de la compilación): el alta rápida
-  // pública y más completa es la de CuentasService.7.cs; este par graba por AgregarCuentaABMAsync y relee
+  // Otro diseño del alta rápida (movido de CuentasService.PadronIibb.cs, fuera de la compilación): el alta rápida
+  // pública y más completa es la de CuentasService.AltaRapida.cs; este par graba por AgregarCuentaABMAsync y relee
   // la cuenta por ObtenerCuentasListAsync, nombres que ningún archivo tiene.
   public partial class CuentasService
   {

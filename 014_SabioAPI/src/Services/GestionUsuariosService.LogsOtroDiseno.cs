@@ -6,7 +6,7 @@ using System.Linq.Expressions;
 
 namespace SabioAPI.Services;
 
-// Another design of GestionUsuariosService.ConsultarLogsPaginadoAsync, moved here from GestionUsuariosService.4.cs;
+// Another design of GestionUsuariosService.ConsultarLogsPaginadoAsync, moved here from GestionUsuariosService.ConsultarGruposUsuario.cs;
 // kept out of the build (see SabioAPI.csproj).
 public sealed partial class GestionUsuariosService
 {

@@ -1,4 +1,4 @@
-// Stand-in for BE_Ws_Afip.Afip.CLAVES_P_H (AFIP/ARCA client library: parameter keys read through EN.PH.Setear, BEComproCon.11): declared without its text, which is not part of this code.
+// Stand-in for BE_Ws_Afip.Afip.CLAVES_P_H (AFIP/ARCA client library: parameter keys read through EN.PH.Setear, BEComproCon.GenerarDetalleAutoAsiento): declared without its text, which is not part of this code.
 namespace BE_Ws_Afip.Afip;
 
 public static class CLAVES_P_H

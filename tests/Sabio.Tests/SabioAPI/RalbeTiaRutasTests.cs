@@ -12,7 +12,7 @@ using SabioAPI.Services;
 
 namespace Sabio.Tests.SabioAPI;
 
-/// <summary>The /ralbetia routes of RalbeTiaMinimalController.2 (mapped from MapRalbeTiaMinimalController): a route
+/// <summary>The /ralbetia routes of RalbeTiaMinimalController.Rutas (mapped from MapRalbeTiaMinimalController): a route
 /// reaches its handler only for a user granted "agent.usar".</summary>
 public class RalbeTiaRutasTests
 {

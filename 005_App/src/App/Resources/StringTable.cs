@@ -1,7 +1,7 @@
 namespace App.Resources
 {
     /// <summary>
-    /// Textos ocultos (sentencias SQL, nombres de columna y parametros, mensajes), que leen: 009_BEStock/src/BEStock.5.cs.
+    /// Textos ocultos (sentencias SQL, nombres de columna y parametros, mensajes), que leen: 009_BEStock/src/BEStock.Picking.cs.
     /// Se declaran sin su texto: sus valores no forman parte del código, así que lo que los usa no se arma
     /// hasta que se carguen.
     /// </summary>

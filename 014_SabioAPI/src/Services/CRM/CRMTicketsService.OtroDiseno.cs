@@ -1,4 +1,4 @@
-// The first form of these members of CRMTicketsService.2 (another ticket-detail projection and the mail reply over a notification design no file holds), kept out of the build: see its Compile Remove line.
+// The first form of these members of CRMTicketsService.Implementacion (another ticket-detail projection and the mail reply over a notification design no file holds), kept out of the build: see its Compile Remove line.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Otro diseño de piezas de ComprobantesNoContablesService.16.cs, fuera del build (ver SabioAPI.csproj).
+// Otro diseño de piezas de ComprobantesNoContablesService.PedidosBasePrecio.cs, fuera del build (ver SabioAPI.csproj).
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;

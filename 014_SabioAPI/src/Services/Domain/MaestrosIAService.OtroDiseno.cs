@@ -8,7 +8,7 @@ using SabioDbContext;
 
 namespace SabioAPI.Services.Domain;
 
-// Another design of three MaestrosIAService members, moved here from MaestrosIAService.2.cs (FichasAsync,
+// Another design of three MaestrosIAService members, moved here from MaestrosIAService.Radiografia.cs (FichasAsync,
 // ListarVendedoresAsync) and MaestrosIAService.cs (CatalogoCuentasAsync); kept out of the build (see SabioAPI.csproj).
 public sealed partial class MaestrosIAService
 {

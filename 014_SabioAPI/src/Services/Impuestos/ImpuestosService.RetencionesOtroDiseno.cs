@@ -18,7 +18,7 @@ using static Comunes.MyLogger;
 namespace SabioAPI.Services.Impuestos;
 
 // Another design of ImpuestosService.RetencionesAsync, EmitirCertificadoAsync, ContarSinCertificadoAsync and
-// ContarNoFiguranAsync (over the Retenciones entity and MRP), moved here from ImpuestosService.2.cs;
+// ContarNoFiguranAsync (over the Retenciones entity and MRP), moved here from ImpuestosService.Consultas.cs;
 // kept out of the build (see SabioAPI.csproj).
 public partial class ImpuestosService
 {

@@ -6,7 +6,7 @@ namespace SabioAPI.Services.Playground;
 // Otro diseño del crédito global de PlaygroundAjustes, sacado de PlaygroundAjustes.cs: lee el alta de
 // la demo con IPlaygroundService.Demos, PreguntasAsync y EscenarioAsync y el monto de
 // PlaygroundAjusteDTO.Importe/Quien, que ningún archivo tiene. «credito» lo hace AjustarLimiteAsync
-// (PlaygroundAjustes.6.cs). Queda fuera de la compilación (ver SabioAPI.csproj).
+// (PlaygroundAjustes.LimiteCredito.cs). Queda fuera de la compilación (ver SabioAPI.csproj).
 public sealed partial class PlaygroundAjustes
 {
     /// <summary>
