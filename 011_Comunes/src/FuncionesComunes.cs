@@ -3428,7 +3428,7 @@ namespace Comunes
       iPercepciones_Ganancias,
       iPercepciones_Varias,
       iImpuestosInternos,
-      // Imputation kinds the automatic-entry rules (AUTOASIENTOS CODIMP) name in BEComproCon.ImportacionAfip/.11; no file
+      // Imputation kinds the automatic-entry rules (AUTOASIENTOS CODIMP) name in BEComproCon.ImportacionAfip/.GenerarDetalleAutoAsiento; no file
       // gives their numbers (the code compares them by name), so they follow the ones above without clashing.
       ARTICULOS = 101,
       PrecioFinal,

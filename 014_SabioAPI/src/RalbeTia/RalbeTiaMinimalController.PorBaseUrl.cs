@@ -11,8 +11,8 @@ using SabioAPI.Services;
 using SabioAPI.Services.Diagnostics;
 using QuataTia.DTOs.RalbeTia;
 
-// Otro diseño de las rutas de .2 (fuera del build; ver su línea en SabioAPI.csproj): la empresa por la
-// base URL del pedido y las rutas de propuestas/archivos que .6 mapea bajo /ralbetia/minimal.
+// Otro diseño de las rutas de RalbeTiaMinimalController.Rutas.cs (fuera del build; ver su línea en SabioAPI.csproj): la empresa por la
+// base URL del pedido y las rutas de propuestas/archivos que RalbeTiaMinimalController.RutasMinimal.cs mapea bajo /ralbetia/minimal.
 namespace SabioAPI.RalbeTia;
 
 public static partial class RalbeTiaMinimalController

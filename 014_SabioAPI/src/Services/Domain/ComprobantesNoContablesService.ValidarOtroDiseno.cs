@@ -1,4 +1,4 @@
-// Another design of ComprobantesNoContablesService's pre-save validation and account lookup, moved here from .3 so the class builds (see its Compile Remove line).
+// Another design of ComprobantesNoContablesService's pre-save validation and account lookup, moved here from ComprobantesNoContablesService.Validaciones.cs so the class builds (see its Compile Remove line).
 using Comunes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;

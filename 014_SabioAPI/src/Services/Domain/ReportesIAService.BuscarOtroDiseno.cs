@@ -6,7 +6,7 @@ using SabioDbContext;
 namespace SabioAPI.Services.Domain;
 
 // Otro diseño (fuera del build, ver SabioAPI.csproj): BuscarInformeBaseAsync sobre columnas que EXPORTACIONES no tiene
-// (movido de ReportesIAService.cs) y TryCargarRamasAsync sobre exportacionesramas (movido de .4).
+// (movido de ReportesIAService.cs) y TryCargarRamasAsync sobre exportacionesramas (movido de ReportesIAService.Auxiliares.cs).
 public sealed partial class ReportesIAService
 {
     /// <summary>

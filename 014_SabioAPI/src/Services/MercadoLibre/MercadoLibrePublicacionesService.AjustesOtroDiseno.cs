@@ -1,7 +1,7 @@
 // Otro diseño (fuera del build; ver su línea en SabioAPI.csproj): OpcionesAsync y GuardarAjustesAsync tal como
 // estaban en MercadoLibrePublicacionesService.cs, escritos sobre tablas y miembros que ningún archivo tiene
 // (PartesContables, CfFormulasc, Bascontas, MercadoLibreVinculos/MercadoLibreCuentas, MercadoLibreReglasDTO.Regla,
-// MercadoLibreMapa.AlPublicarAsync). La clase compilada usa las piezas .3 (GuardarAjustesAsync) y .4 (ObtenerCatalogosAsync).
+// MercadoLibreMapa.AlPublicarAsync). La clase compilada usa las piezas .GuardarAjustes (GuardarAjustesAsync) y .Catalogos (ObtenerCatalogosAsync).
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.MercadoLibre;

@@ -1021,7 +1021,7 @@ public partial class MovimientosStockService
     }
 
 
-    // De MovimientosStockService.Consultar.cs: otra forma de resolver el número (la que usa el grabado es la de .5).
+    // De MovimientosStockService.Consultar.cs: otra forma de resolver el número (la que usa el grabado es la de MovimientosStockService.ProximoComprobante.cs).
         #region Helpers privados
         /// <summary>
         /// Returns the voucher number to use, whether it came from a style, and an error message
