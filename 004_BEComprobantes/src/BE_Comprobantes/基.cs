@@ -1,7 +1,7 @@
 namespace BE_Comprobantes
 {
     /// <summary>
-    /// Textos ocultos (nombres de columnas), que leen: 004_BEComprobantes/src/BE_Comprobantes/BEComproCon.5.cs.
+    /// Textos ocultos (nombres de columnas), que leen: 004_BEComprobantes/src/BE_Comprobantes/BEComproCon.Detalles.cs.
     /// Se declaran sin su texto: sus valores no forman parte del código, así que lo que los usa no se arma
     /// hasta que se carguen.
     /// </summary>
