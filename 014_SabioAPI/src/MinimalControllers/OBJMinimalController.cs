@@ -25,7 +25,7 @@ namespace SabioAPI.MinimalControllers
             var alias = ApiUseCaseAuthorization.GetAliasFromClaims(httpContext);
             if (string.IsNullOrEmpty(alias))
             {
-                return Results.Json(new ab<bool, string>(false, "No se identificó la empresa del usuario."), statusCode: StatusCodes.Status401Unauthorized);
+                return Results.Json(new RespuestaAbm<bool, string>(false, "No se identificó la empresa del usuario."), statusCode: StatusCodes.Status401Unauthorized);
             }
             // The use case code comes only from the X-Sabio-UseCase-Context header. The
             // ALTA/MODI/ELIM permission code is derived from this normalized value, so two
@@ -37,7 +37,7 @@ namespace SabioAPI.MinimalControllers
             var permiso = ObjAbmPermisos.DerivarCodigo(prefijo, codigoUseCase);
             if (string.IsNullOrEmpty(permiso))
             {
-                return Results.Json(new ab<bool, string>(false, "Falta la cabecera HTTP X-Sabio-UseCase-Context con el código del caso de uso del ABM."), statusCode: StatusCodes.Status400BadRequest);
+                return Results.Json(new RespuestaAbm<bool, string>(false, "Falta la cabecera HTTP X-Sabio-UseCase-Context con el código del caso de uso del ABM."), statusCode: StatusCodes.Status400BadRequest);
             }
 
             // El alcance se verifica antes del bypass de supervisor.
@@ -62,7 +62,7 @@ namespace SabioAPI.MinimalControllers
             // unknown permission denies rather than allows.
             if (!permisos.GetValueOrDefault(permiso))
             {
-                return Results.Json(new ab<bool, string>(false, $"No posee permisos para {accion} en este caso de uso ({permiso})."), statusCode: StatusCodes.Status403Forbidden);
+                return Results.Json(new RespuestaAbm<bool, string>(false, $"No posee permisos para {accion} en este caso de uso ({permiso})."), statusCode: StatusCodes.Status403Forbidden);
             }
             return null;
         }
@@ -73,7 +73,7 @@ namespace SabioAPI.MinimalControllers
             var alias = ApiUseCaseAuthorization.GetAliasFromClaims(httpContext);
             if (string.IsNullOrEmpty(alias))
             {
-                return Results.Json(new ab<bool, string>(false, "No se identificó la empresa del usuario."), statusCode: StatusCodes.Status401Unauthorized);
+                return Results.Json(new RespuestaAbm<bool, string>(false, "No se identificó la empresa del usuario."), statusCode: StatusCodes.Status401Unauthorized);
             }
             // Reads use the use case code itself as the permission, not a derived ALTA/MODI/ELIM
             // code.
@@ -82,7 +82,7 @@ namespace SabioAPI.MinimalControllers
             // whose emptiness would catch a missing header.
             if (string.IsNullOrEmpty(codigoUseCase))
             {
-                return Results.Json(new ab<bool, string>(false, "Falta la cabecera HTTP X-Sabio-UseCase-Context con el código del caso de uso del ABM."), statusCode: StatusCodes.Status400BadRequest);
+                return Results.Json(new RespuestaAbm<bool, string>(false, "Falta la cabecera HTTP X-Sabio-UseCase-Context con el código del caso de uso del ABM."), statusCode: StatusCodes.Status400BadRequest);
             }
             // For reads, the supervisor bypass comes before the scope check. Scope still runs for
             // everyone at the return below.
@@ -92,7 +92,7 @@ namespace SabioAPI.MinimalControllers
                 var permisos = await sistemaConfig.CheckPermisosAsync(alias, [codigoUseCase]);
                 if (!permisos.GetValueOrDefault(codigoUseCase))
                 {
-                    return Results.Json(new ab<bool, string>(false, $"No tiene permiso para el caso de uso {codigoUseCase}."), statusCode: StatusCodes.Status403Forbidden);
+                    return Results.Json(new RespuestaAbm<bool, string>(false, $"No tiene permiso para el caso de uso {codigoUseCase}."), statusCode: StatusCodes.Status403Forbidden);
                 }
             }
             // The scope result is returned directly. Null means the read is allowed.
@@ -123,7 +123,7 @@ namespace SabioAPI.MinimalControllers
             // Scope rejections are logged as warnings with alias and action, since the 403 body
             // alone does not say who was refused.
             MyLogger.logger.Warning("OBJ rechazado: {Motivo} (alias {Alias}, acción {Accion})", motivo, alias, accion);
-            return Results.Json(new ab<bool, string>(false, motivo), statusCode: StatusCodes.Status403Forbidden);
+            return Results.Json(new RespuestaAbm<bool, string>(false, motivo), statusCode: StatusCodes.Status403Forbidden);
         }
 
         public static void Map(WebApplication app)
@@ -158,13 +158,13 @@ namespace SabioAPI.MinimalControllers
                 catch (ArgumentException ex)
                 {
                     // The service signals bad input with ArgumentException, which becomes 400.
-                    return Results.BadRequest(new ab<bool, string>(false, ex.Message));
+                    return Results.BadRequest(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (InvalidOperationException ex)
                 {
                     // InvalidOperationException is read as "entity not configured or not found"
                     // and becomes 404 on the read endpoints.
-                    return Results.NotFound(new ab<bool, string>(false, ex.Message));
+                    return Results.NotFound(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (Exception ex)
                 {
@@ -179,9 +179,9 @@ namespace SabioAPI.MinimalControllers
             .WithTags("OBJ - CRUD Genérico")
             .WithDescription("Obtiene todos los registros de una entidad con su metadata completa. Soporta paginación opcional mediante query parameters ?page=1&pageSize=50&search=termino")
             .Produces<OBJGenericResponseDTO<object>>(StatusCodes.Status200OK)
-            .Produces<ab<bool, string>>(StatusCodes.Status400BadRequest)
-            .Produces<ab<bool, string>>(StatusCodes.Status401Unauthorized)
-            .Produces<ab<bool, string>>(StatusCodes.Status404NotFound)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status400BadRequest)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status401Unauthorized)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status404NotFound)
             .Produces(StatusCodes.Status500InternalServerError)
             .RequireAuthorization("RequireInterno");
 
@@ -201,11 +201,11 @@ namespace SabioAPI.MinimalControllers
                 }
                 catch (ArgumentException ex)
                 {
-                    return Results.BadRequest(new ab<bool, string>(false, ex.Message));
+                    return Results.BadRequest(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (InvalidOperationException ex)
                 {
-                    return Results.NotFound(new ab<bool, string>(false, ex.Message));
+                    return Results.NotFound(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (Exception ex)
                 {
@@ -220,9 +220,9 @@ namespace SabioAPI.MinimalControllers
             .WithTags("OBJ - CRUD Genérico")
             .WithDescription("Consulta con paginación, búsqueda global y filtros por columna. Devuelve además los permisos ALTA/MODI/ELIM del caso de uso.")
             .Produces<OBJGenericResponseDTO<object>>(StatusCodes.Status200OK)
-            .Produces<ab<bool, string>>(StatusCodes.Status400BadRequest)
-            .Produces<ab<bool, string>>(StatusCodes.Status401Unauthorized)
-            .Produces<ab<bool, string>>(StatusCodes.Status404NotFound)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status400BadRequest)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status401Unauthorized)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status404NotFound)
             .Produces(StatusCodes.Status500InternalServerError)
             .RequireAuthorization("RequireInterno");
 
@@ -241,11 +241,11 @@ namespace SabioAPI.MinimalControllers
                 }
                 catch (ArgumentException ex)
                 {
-                    return Results.BadRequest(new ab<bool, string>(false, ex.Message));
+                    return Results.BadRequest(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (InvalidOperationException ex)
                 {
-                    return Results.NotFound(new ab<bool, string>(false, ex.Message));
+                    return Results.NotFound(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (Exception ex)
                 {
@@ -276,11 +276,11 @@ namespace SabioAPI.MinimalControllers
                 }
                 catch (ArgumentException ex)
                 {
-                    return Results.BadRequest(new ab<bool, string>(false, ex.Message));
+                    return Results.BadRequest(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (InvalidOperationException ex)
                 {
-                    return Results.NotFound(new ab<bool, string>(false, ex.Message));
+                    return Results.NotFound(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (Exception ex)
                 {
@@ -327,18 +327,18 @@ namespace SabioAPI.MinimalControllers
                     // rather than an empty 200.
                     if (resultado.Data.Count == 0)
                     {
-                        return Results.NotFound(new ab<bool, string>(false, "No se encontró registro con ID: " + id));
+                        return Results.NotFound(new RespuestaAbm<bool, string>(false, "No se encontró registro con ID: " + id));
                     }
                     
                     return Results.Ok(resultado);
                 }
                 catch (ArgumentException ex)
                 {
-                    return Results.BadRequest(new ab<bool, string>(false, ex.Message));
+                    return Results.BadRequest(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (InvalidOperationException ex)
                 {
-                    return Results.NotFound(new ab<bool, string>(false, ex.Message));
+                    return Results.NotFound(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (Exception ex)
                 {
@@ -353,9 +353,9 @@ namespace SabioAPI.MinimalControllers
             .WithTags("OBJ - CRUD Genérico")
             .WithDescription("Obtiene un registro específico por su ID. Para PKs compuestas, enviar JSON en el ID")
             .Produces<OBJGenericResponseDTO<object>>(StatusCodes.Status200OK)
-            .Produces<ab<bool, string>>(StatusCodes.Status400BadRequest)
-            .Produces<ab<bool, string>>(StatusCodes.Status401Unauthorized)
-            .Produces<ab<bool, string>>(StatusCodes.Status404NotFound)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status400BadRequest)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status401Unauthorized)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status404NotFound)
             .Produces(StatusCodes.Status500InternalServerError)
             .RequireAuthorization("RequireInterno");
 
@@ -366,7 +366,7 @@ namespace SabioAPI.MinimalControllers
                     // Validar que entityName no esté vacío
                     if (string.IsNullOrWhiteSpace(entityName))
                     {
-                        return Results.BadRequest(new ab<bool, string>(false, "El nombre de entidad no puede estar vacío"));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "El nombre de entidad no puede estar vacío"));
                     }
                     // Authorization runs before the body is read. A caller without ALTA or outside
                     // scope is refused without the payload being parsed.
@@ -390,14 +390,14 @@ namespace SabioAPI.MinimalControllers
                     catch (Exception ex)
                     {
                         MyLogger.logger.Error(ex, "Error al leer el body en POST obj/" + entityName + "");
-                        return Results.BadRequest(new ab<bool, string>(false, "Error al leer el body de la solicitud: " + ex.Message));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "Error al leer el body de la solicitud: " + ex.Message));
                     }
 
                     // A whitespace-only body is rejected here, before the parser would raise a
                     // less descriptive JsonException.
                     if (string.IsNullOrWhiteSpace(bodyString))
                     {
-                        return Results.BadRequest(new ab<bool, string>(false, "El body de la solicitud no puede estar vacío"));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "El body de la solicitud no puede estar vacío"));
                     }
 
                     object? data;
@@ -416,19 +416,19 @@ namespace SabioAPI.MinimalControllers
                         // Verificar si es un array
                         if (jsonElement.ValueKind == JsonValueKind.Array)
                         {
-                            return Results.BadRequest(new ab<bool, string>(false, "El body debe ser un objeto JSON, no un array. Use POST para crear un solo registro."));
+                            return Results.BadRequest(new RespuestaAbm<bool, string>(false, "El body debe ser un objeto JSON, no un array. Use POST para crear un solo registro."));
                         }
                         
                         // Verificar si es null
                         if (jsonElement.ValueKind == JsonValueKind.Null)
                         {
-                            return Results.BadRequest(new ab<bool, string>(false, "El body no puede ser null"));
+                            return Results.BadRequest(new RespuestaAbm<bool, string>(false, "El body no puede ser null"));
                         }
                         
                         // Verificar si es un objeto
                         if (jsonElement.ValueKind != JsonValueKind.Object)
                         {
-                            return Results.BadRequest(new ab<bool, string>(false, $"El body debe ser un objeto JSON. Tipo recibido: {jsonElement.ValueKind}"));
+                            return Results.BadRequest(new RespuestaAbm<bool, string>(false, $"El body debe ser un objeto JSON. Tipo recibido: {jsonElement.ValueKind}"));
                         }
                         
                         // Deserializar como object para mantener la flexibilidad
@@ -438,18 +438,18 @@ namespace SabioAPI.MinimalControllers
                     {
                         MyLogger.logger.Warning($"JSON inválido en POST obj/{entityName}: {jsonEx.Message}. " +
                             $"Body: {bodyString.Substring(0, Math.Min(200, bodyString.Length))}...");
-                        return Results.BadRequest(new ab<bool, string>(false, "El body no es un JSON válido: " + jsonEx.Message));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "El body no es un JSON válido: " + jsonEx.Message));
                     }
                     catch (Exception ex)
                     {
                         MyLogger.logger.Error(ex, "Error al deserializar JSON en POST obj/" + entityName + "");
-                        return Results.BadRequest(new ab<bool, string>(false, "Error al procesar el JSON: " + ex.Message));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "Error al procesar el JSON: " + ex.Message));
                     }
                     
                     // Validar que data no sea null o vacío
                     if (data is null)
                     {
-                        return Results.BadRequest(new ab<bool, string>(false, "No se pudo deserializar el body. Asegúrese de enviar un objeto JSON válido."));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "No se pudo deserializar el body. Asegúrese de enviar un objeto JSON válido."));
                     }
 
                     // An empty object such as {} passes the root-type checks above but is rejected
@@ -457,21 +457,21 @@ namespace SabioAPI.MinimalControllers
                     if ((data is Dictionary<string, object> dict && dict.Count == 0)
                         || (data is JsonElement element && element.ValueKind == JsonValueKind.Object && !element.EnumerateObject().Any()))
                     {
-                        return Results.BadRequest(new ab<bool, string>(false, "El objeto no puede estar vacío. Debe contener al menos una propiedad."));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "El objeto no puede estar vacío. Debe contener al menos una propiedad."));
                     }
 
                     // A false result with no exception is reported as 400, not 404.
                     var success = await service.CreateAsync(entityName, data);
                     if (success)
                     {
-                        return Results.Ok(new ab<bool, string>(true, "Registro creado exitosamente"));
+                        return Results.Ok(new RespuestaAbm<bool, string>(true, "Registro creado exitosamente"));
                     }
-                    return Results.BadRequest(new ab<bool, string>(false, "No se pudo crear el registro"));
+                    return Results.BadRequest(new RespuestaAbm<bool, string>(false, "No se pudo crear el registro"));
                 }
                 catch (ArgumentException ex)
                 {
                     MyLogger.logger.Warning("Error de validación en POST obj/" + entityName + ": " + ex.Message);
-                    return Results.BadRequest(new ab<bool, string>(false, ex.Message));
+                    return Results.BadRequest(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (InvalidOperationException ex)
                 {
@@ -479,9 +479,9 @@ namespace SabioAPI.MinimalControllers
                     // Verificar si es un error de entidad no encontrada
                     if (ex.Message.Contains("No se encontró la entidad") || ex.Message.Contains("No se encontró"))
                     {
-                        return Results.NotFound(new ab<bool, string>(false, ex.Message));
+                        return Results.NotFound(new RespuestaAbm<bool, string>(false, ex.Message));
                     }
-                    return Results.BadRequest(new ab<bool, string>(false, ex.Message));
+                    return Results.BadRequest(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (Exception ex)
                 {
@@ -495,11 +495,11 @@ namespace SabioAPI.MinimalControllers
             .WithName("OBJ_Create")
             .WithTags("OBJ - CRUD Genérico")
             .WithDescription("Crea un nuevo registro en la entidad especificada. Requiere el permiso ALTA del caso de uso. Valida Foreign Keys, campos requeridos y constraints automáticamente.")
-            .Produces<ab<bool, string>>(StatusCodes.Status200OK)
-            .Produces<ab<bool, string>>(StatusCodes.Status400BadRequest)
-            .Produces<ab<bool, string>>(StatusCodes.Status401Unauthorized)
-            .Produces<ab<bool, string>>(StatusCodes.Status403Forbidden)
-            .Produces<ab<bool, string>>(StatusCodes.Status404NotFound)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status200OK)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status400BadRequest)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status401Unauthorized)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status403Forbidden)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status404NotFound)
             .Produces(StatusCodes.Status500InternalServerError)
             .RequireAuthorization("RequireInterno");
 
@@ -510,13 +510,13 @@ namespace SabioAPI.MinimalControllers
                     // Validar que entityName e id no estén vacíos
                     if (string.IsNullOrWhiteSpace(entityName))
                     {
-                        return Results.BadRequest(new ab<bool, string>(false, "El nombre de entidad no puede estar vacío"));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "El nombre de entidad no puede estar vacío"));
                     }
                     
                     // The id check runs before authorization, like the entity name check.
                     if (string.IsNullOrWhiteSpace(id))
                     {
-                        return Results.BadRequest(new ab<bool, string>(false, "El ID no puede estar vacío"));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "El ID no puede estar vacío"));
                     }
                     var autorizacion = await RequirePermisoAbmAsync(httpContext, sistemaConfig, "MODI", "modificar", entityName);
                     if (autorizacion != null)
@@ -538,12 +538,12 @@ namespace SabioAPI.MinimalControllers
                     catch (Exception ex)
                     {
                         MyLogger.logger.Error(ex, "Error al leer el body en PUT obj/" + entityName + "/" + id);
-                        return Results.BadRequest(new ab<bool, string>(false, "Error al leer el body de la solicitud: " + ex.Message));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "Error al leer el body de la solicitud: " + ex.Message));
                     }
 
                     if (string.IsNullOrWhiteSpace(bodyString))
                     {
-                        return Results.BadRequest(new ab<bool, string>(false, "El body de la solicitud no puede estar vacío"));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "El body de la solicitud no puede estar vacío"));
                     }
 
                     object? data;
@@ -560,19 +560,19 @@ namespace SabioAPI.MinimalControllers
                         // Verificar si es un array
                         if (jsonElement.ValueKind == JsonValueKind.Array)
                         {
-                            return Results.BadRequest(new ab<bool, string>(false, "El body debe ser un objeto JSON, no un array. Use PUT para actualizar un solo registro."));
+                            return Results.BadRequest(new RespuestaAbm<bool, string>(false, "El body debe ser un objeto JSON, no un array. Use PUT para actualizar un solo registro."));
                         }
                         
                         // Verificar si es null
                         if (jsonElement.ValueKind == JsonValueKind.Null)
                         {
-                            return Results.BadRequest(new ab<bool, string>(false, "El body no puede ser null"));
+                            return Results.BadRequest(new RespuestaAbm<bool, string>(false, "El body no puede ser null"));
                         }
                         
                         // Verificar si es un objeto
                         if (jsonElement.ValueKind != JsonValueKind.Object)
                         {
-                            return Results.BadRequest(new ab<bool, string>(false, $"El body debe ser un objeto JSON. Tipo recibido: {jsonElement.ValueKind}"));
+                            return Results.BadRequest(new RespuestaAbm<bool, string>(false, $"El body debe ser un objeto JSON. Tipo recibido: {jsonElement.ValueKind}"));
                         }
                         
                         // Deserializar como object para mantener la flexibilidad
@@ -582,24 +582,24 @@ namespace SabioAPI.MinimalControllers
                     {
                         MyLogger.logger.Warning($"JSON inválido en PUT obj/{entityName}/{id}: {jsonEx.Message}. " +
                             $"Body: {bodyString.Substring(0, Math.Min(200, bodyString.Length))}...");
-                        return Results.BadRequest(new ab<bool, string>(false, "El body no es un JSON válido: " + jsonEx.Message));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "El body no es un JSON válido: " + jsonEx.Message));
                     }
                     catch (Exception ex)
                     {
                         MyLogger.logger.Error(ex, "Error al deserializar JSON en PUT obj/" + entityName + "/" + id);
-                        return Results.BadRequest(new ab<bool, string>(false, "Error al procesar el JSON: " + ex.Message));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "Error al procesar el JSON: " + ex.Message));
                     }
                     
                     // Validar que data no sea null o vacío
                     if (data is null)
                     {
-                        return Results.BadRequest(new ab<bool, string>(false, "No se pudo deserializar el body. Asegúrese de enviar un objeto JSON válido."));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "No se pudo deserializar el body. Asegúrese de enviar un objeto JSON válido."));
                     }
 
                     if ((data is Dictionary<string, object> dict && dict.Count == 0)
                         || (data is JsonElement element && element.ValueKind == JsonValueKind.Object && !element.EnumerateObject().Any()))
                     {
-                        return Results.BadRequest(new ab<bool, string>(false, "El objeto no puede estar vacío. Debe contener al menos una propiedad para actualizar."));
+                        return Results.BadRequest(new RespuestaAbm<bool, string>(false, "El objeto no puede estar vacío. Debe contener al menos una propiedad para actualizar."));
                     }
 
                     // Intentar deserializar ID como JSON para PKs compuestas
@@ -621,16 +621,16 @@ namespace SabioAPI.MinimalControllers
                     var success = await service.UpdateAsync(entityName, pkValue, data);
                     if (success)
                     {
-                        return Results.Ok(new ab<bool, string>(true, "Registro actualizado exitosamente"));
+                        return Results.Ok(new RespuestaAbm<bool, string>(true, "Registro actualizado exitosamente"));
                     }
                     // A false result from the service is treated as "no row with that key", which
                     // gives 404.
-                    return Results.NotFound(new ab<bool, string>(false, "No se encontró el registro con ID: " + id));
+                    return Results.NotFound(new RespuestaAbm<bool, string>(false, "No se encontró el registro con ID: " + id));
                 }
                 catch (ArgumentException ex)
                 {
                     MyLogger.logger.Warning($"Error de validación en PUT obj/{entityName}/{id}: {ex.Message}");
-                    return Results.BadRequest(new ab<bool, string>(false, ex.Message));
+                    return Results.BadRequest(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (InvalidOperationException ex)
                 {
@@ -638,9 +638,9 @@ namespace SabioAPI.MinimalControllers
                     // Si es un error de registro no encontrado, retornar 404
                     if (ex.Message.Contains("No se encontró registro") || ex.Message.Contains("No se encontró"))
                     {
-                        return Results.NotFound(new ab<bool, string>(false, ex.Message));
+                        return Results.NotFound(new RespuestaAbm<bool, string>(false, ex.Message));
                     }
-                    return Results.BadRequest(new ab<bool, string>(false, ex.Message));
+                    return Results.BadRequest(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (Exception ex)
                 {
@@ -654,11 +654,11 @@ namespace SabioAPI.MinimalControllers
             .WithName("OBJ_Update")
             .WithTags("OBJ - CRUD Genérico")
             .WithDescription("Actualiza un registro existente en la entidad especificada. Requiere el permiso MODI del caso de uso.")
-            .Produces<ab<bool, string>>(StatusCodes.Status200OK)
-            .Produces<ab<bool, string>>(StatusCodes.Status400BadRequest)
-            .Produces<ab<bool, string>>(StatusCodes.Status401Unauthorized)
-            .Produces<ab<bool, string>>(StatusCodes.Status403Forbidden)
-            .Produces<ab<bool, string>>(StatusCodes.Status404NotFound)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status200OK)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status400BadRequest)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status401Unauthorized)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status403Forbidden)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status404NotFound)
             .Produces(StatusCodes.Status500InternalServerError)
             .RequireAuthorization("RequireInterno");
 
@@ -689,19 +689,19 @@ namespace SabioAPI.MinimalControllers
                     var success = await service.DeleteAsync(entityName, pkValue);
                     if (success)
                     {
-                        return Results.Ok(new ab<bool, string>(true, "Registro eliminado exitosamente"));
+                        return Results.Ok(new RespuestaAbm<bool, string>(true, "Registro eliminado exitosamente"));
                     }
-                    return Results.NotFound(new ab<bool, string>(false, "No se encontró el registro con ID: " + id));
+                    return Results.NotFound(new RespuestaAbm<bool, string>(false, "No se encontró el registro con ID: " + id));
                 }
                 catch (ArgumentException ex)
                 {
-                    return Results.BadRequest(new ab<bool, string>(false, ex.Message));
+                    return Results.BadRequest(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (InvalidOperationException ex)
                 {
                     // On delete, every InvalidOperationException maps to 400, with no 404 case
                     // based on the message.
-                    return Results.BadRequest(new ab<bool, string>(false, ex.Message));
+                    return Results.BadRequest(new RespuestaAbm<bool, string>(false, ex.Message));
                 }
                 catch (Exception ex)
                 {
@@ -715,11 +715,11 @@ namespace SabioAPI.MinimalControllers
             .WithName("OBJ_Delete")
             .WithTags("OBJ - CRUD Genérico")
             .WithDescription("Elimina un registro específico por su ID. Requiere el permiso ELIM del caso de uso.")
-            .Produces<ab<bool, string>>(StatusCodes.Status200OK)
-            .Produces<ab<bool, string>>(StatusCodes.Status400BadRequest)
-            .Produces<ab<bool, string>>(StatusCodes.Status401Unauthorized)
-            .Produces<ab<bool, string>>(StatusCodes.Status403Forbidden)
-            .Produces<ab<bool, string>>(StatusCodes.Status404NotFound)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status200OK)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status400BadRequest)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status401Unauthorized)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status403Forbidden)
+            .Produces<RespuestaAbm<bool, string>>(StatusCodes.Status404NotFound)
             .Produces(StatusCodes.Status500InternalServerError)
             .RequireAuthorization("RequireInterno");
         }

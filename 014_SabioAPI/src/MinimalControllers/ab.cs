@@ -4,9 +4,9 @@ namespace SabioAPI.MinimalControllers
     /// Body of the ABM endpoints' answers: whether the operation went through and the message
     /// that tells it (e.g. (true, "Registro creado exitosamente") or (false, the refusal)).
     /// </summary>
-    public class ab<TExito, TMensaje>
+    public class RespuestaAbm<TExito, TMensaje>
     {
-        public ab(TExito success, TMensaje mensaje)
+        public RespuestaAbm(TExito success, TMensaje mensaje)
         {
             Success = success;
             Mensaje = mensaje;

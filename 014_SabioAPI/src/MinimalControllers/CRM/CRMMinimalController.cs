@@ -22,7 +22,7 @@ namespace SabioAPI.MinimalControllers.CRM
 
         /// <summary>403 estándar cuando el caso de uso no autoriza la acción.</summary>
         private static IResult SinPermiso(string codigo, string accion) =>
-            Results.Json(new ab<bool, string>(false, $"Su usuario no tiene permiso para {accion} (caso de uso {codigo})."),
+            Results.Json(new RespuestaAbm<bool, string>(false, $"Su usuario no tiene permiso para {accion} (caso de uso {codigo})."),
                 statusCode: 403);
     }
 }
