@@ -28,11 +28,11 @@ namespace SabioAPI.Services
             // permissions are per company.
             var alias = ApiUseCaseAuthorization.GetAliasFromClaims(http);
             if (string.IsNullOrEmpty(alias))
-                return Results.Json(new be<string>("No se identificó la empresa del usuario."), statusCode: 401);
+                return Results.Json(new RespuestaError<string>("No se identificó la empresa del usuario."), statusCode: 401);
             // Null means allowed. Callers return the IResult only when it is non-null.
             return await config.TienePermisoAsync(alias, codigo)
                 ? null
-                : Results.Json(new be<string>($"No tenés permiso para {queHace} (caso de uso {codigo})."), statusCode: 403);
+                : Results.Json(new RespuestaError<string>($"No tenés permiso para {queHace} (caso de uso {codigo})."), statusCode: 403);
         }
 
         // El asistente se usa para definir importaciones nuevas o editar las existentes: cualquiera
@@ -41,14 +41,14 @@ namespace SabioAPI.Services
         {
             var alias = ApiUseCaseAuthorization.GetAliasFromClaims(http);
             if (string.IsNullOrEmpty(alias))
-                return Results.Json(new be<string>("No se identificó la empresa del usuario."), statusCode: 401);
+                return Results.Json(new RespuestaError<string>("No se identificó la empresa del usuario."), statusCode: 401);
             await using var db = dbFactory.CreateDbContext(alias);
             // The assistant codes always include Administrar, so the list checked is never empty
             // even with no matching rows.
             var codigos = CodigosAsistente(await CasosAsync(db, http.RequestAborted));
             return await AlgunoAsync(alias, config, codigos)
                 ? null
-                : Results.Json(new be<string>("No tenés permiso para cambiar definiciones de importación: hace falta el caso de uso del asistente de importaciones."), statusCode: 403);
+                : Results.Json(new RespuestaError<string>("No tenés permiso para cambiar definiciones de importación: hace falta el caso de uso del asistente de importaciones."), statusCode: 403);
         }
 
         // Ejecutar una importacion (analizar o confirmar un lote). La abre el asistente o el menu de
@@ -57,7 +57,7 @@ namespace SabioAPI.Services
         {
             var alias = ApiUseCaseAuthorization.GetAliasFromClaims(http);
             if (string.IsNullOrEmpty(alias))
-                return Results.Json(new be<string>("No se identificó la empresa del usuario."), statusCode: 401);
+                return Results.Json(new RespuestaError<string>("No se identificó la empresa del usuario."), statusCode: 401);
             await using var db = dbFactory.CreateDbContext(alias);
             var casos = await CasosAsync(db, http.RequestAborted);
             var delMenu = casos.Where( c => string.Equals(c.Item2, FormImportaciones, StringComparison.OrdinalIgnoreCase))
@@ -74,7 +74,7 @@ namespace SabioAPI.Services
             // them.
             return await AlgunoAsync(alias, config, CodigosAsistente(casos).Concat(delMenu))
                 ? null
-                : Results.Json(new be<string>($"No tenés permiso para ejecutar la importación {numero}: hace falta el caso de uso del menú que la abre."), statusCode: 403);
+                : Results.Json(new RespuestaError<string>($"No tenés permiso para ejecutar la importación {numero}: hace falta el caso de uso del menú que la abre."), statusCode: 403);
         }
 
         // Los casos de uso que dan acceso al asistente.

@@ -4,9 +4,9 @@ namespace SabioAPI.Services
     /// Cuerpo de una respuesta de error: el mensaje para el usuario, como "message" en el JSON
     /// (igual que las compuertas de ApiUseCaseAuthorization).
     /// </summary>
-    public sealed class be<T>
+    public sealed class RespuestaError<T>
     {
-        public be(T message)
+        public RespuestaError(T message)
         {
             Message = message;
         }
