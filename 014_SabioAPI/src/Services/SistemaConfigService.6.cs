@@ -208,29 +208,29 @@ namespace SabioAPI.Services
             // The value from FormSaveNuevoId is offset by 10 before use; a returned 3 becomes 13.
             seq += 10;
 
-            List<qp<short, short>> parametros = [];
+            List<ParametroFormulario<short, short>> parametros = [];
 
-            parametros.Add(new qp<short, short>(1, (short)dto.Habil));
-            parametros.Add(new qp<short, short>(2, (short)dto.OpciCuen));
-            parametros.Add(new qp<short, short>(3, (short)dto.OpciProv));
+            parametros.Add(new ParametroFormulario<short, short>(1, (short)dto.Habil));
+            parametros.Add(new ParametroFormulario<short, short>(2, (short)dto.OpciCuen));
+            parametros.Add(new ParametroFormulario<short, short>(3, (short)dto.OpciProv));
 
             var opciClie = seq;
             var respuesta = db.FormSaveRun(id, 46, ref opciClie);
             var opciClie2 = (short)opciClie;
-            parametros.Add(new qp<short, short>(4, opciClie2));
+            parametros.Add(new ParametroFormulario<short, short>(4, opciClie2));
 
             var opciVend = seq;
             respuesta = db.FormSaveRun(id, 46, ref opciVend);
             var opciVend2 = (short)opciVend;
-            parametros.Add(new qp<short, short>(5, opciVend2));
+            parametros.Add(new ParametroFormulario<short, short>(5, opciVend2));
 
-            foreach (var qp in parametros)
+            foreach (var parametro in parametros)
             {
                 var formParam = new FormulariosParamModel()
                 {
                     Id = id,
-                    Nro = qp!.Item1,
-                    Valor = qp.Item2
+                    Nro = parametro!.Item1,
+                    Valor = parametro.Item2
                 };
 
                 formsDB.Add(formParam);
