@@ -3,4 +3,4 @@ namespace QuataTia.DTOs;
 /// <summary>
 /// Par número y nombre de una fila de un maestro.
 /// </summary>
-public record dv<TNumero, TNombre>(TNumero Numero, TNombre Nombre);
+public record NumeroNombre<TNumero, TNombre>(TNumero Numero, TNombre Nombre);

@@ -42,7 +42,7 @@ namespace SabioAPI.Services
                 var estados = await db.Estadosnocon
                     .AsNoTracking()
                     .OrderBy(e => e.Nombre)
-                    .Select(e => new QuataTia.DTOs.dv<short, string>(e.Numero, e.Nombre))
+                    .Select(e => new QuataTia.DTOs.NumeroNombre<short, string>(e.Numero, e.Nombre))
                     .ToListAsync();
 
                 var dic = new System.Collections.Generic.Dictionary<string, string>();
