@@ -12,16 +12,16 @@ namespace SabioAPI.Services.Domain;
 
 public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprobantesNoContablesService
 {
-    private sealed partial class lwu
+    private sealed partial class AsyncLambdaScope
     {
-        internal partial struct uro : System.Runtime.CompilerServices.IAsyncStateMachine
+        internal partial struct AsyncLambdaStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
         {
             [System.Diagnostics.DebuggerHidden]
             void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(
                 System.Runtime.CompilerServices.IAsyncStateMachine stateMachine)
             {
                 // Hands the state machine to the builder so it can resume after an await.
-                exni.SetStateMachine(stateMachine);
+                builder.SetStateMachine(stateMachine);
             }
         }
     }
@@ -316,7 +316,7 @@ public partial class ComprobantesNoContablesService : ServiceErrorBase, IComprob
     }
 
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-    private partial struct lyh : System.Runtime.CompilerServices.IAsyncStateMachine
+    private partial struct AplicarReglasStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
     {
         public int state;
         public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<QuataTia.DTOs.ComprobantesNoCon.AplicarReglasResponse> builder;
