@@ -282,7 +282,7 @@ namespace SabioAPI.Services.MercadoLibre
         }
 
         /// <summary>Si la descripción nombra a Mercado Libre (ML, MELI o la palabra mercado).</summary>
-        internal static bool afjh(string? descri) =>
+        internal static bool NombraMercadoLibre(string? descri) =>
             descri is not null && (Regex.IsMatch(descri, @"\b(ML|MELI)\b", RegexOptions.IgnoreCase) || descri.Contains("mercado", StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -158,7 +158,7 @@ public sealed partial class MercadoLibrePublicacionesService
         // Libre en la descripción son del ERP para sus cargos, no para publicar.
         var propuestos = dto.Propuestas.Select(p => p.Codart).OfType<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
         var sinPublicar = articulos
-            .Where(a => !vinculos.PorCodart.ContainsKey(a.Codigo) && !propuestos.Contains(a.Codigo) && !afjh(a.Descri))
+            .Where(a => !vinculos.PorCodart.ContainsKey(a.Codigo) && !propuestos.Contains(a.Codigo) && !NombraMercadoLibre(a.Descri))
             .DistinctBy(a => a.Codigo, StringComparer.OrdinalIgnoreCase)
             .OrderBy(a => a.Descri, StringComparer.CurrentCultureIgnoreCase)
             .Take(TopeSinPublicar)
