@@ -130,23 +130,23 @@ namespace SabioAPI.Services.Agenda.Mail
                 .Take(60)
                 .ToListAsync();
 
-            var katal = candidatas.FirstOrDefault(x => x.Mail
+            var cuenta = candidatas.FirstOrDefault(x => x.Mail
                 .Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
                 .Any(m => m.Trim().ToLowerInvariant() == dir));
-            if (katal == null)
+            if (cuenta == null)
                 return dto;
 
             dto.Encontrado = true;
-            dto.Numero = katal.Numint;
-            dto.Nombre = katal.Nombre?.Trim();
-            dto.Tipo = katal.Tipo switch
+            dto.Numero = cuenta.Numint;
+            dto.Nombre = cuenta.Nombre?.Trim();
+            dto.Tipo = cuenta.Tipo switch
             {
                 1 => "Cliente",
                 2 => "Proveedor",
                 _ => "Cuenta"
             };
-            dto.Telefono = katal.Telefo?.Trim();
-            dto.Cuit = katal.Cuit?.Trim();
+            dto.Telefono = cuenta.Telefo?.Trim();
+            dto.Cuit = cuenta.Cuit?.Trim();
             return dto;
         }
     }
