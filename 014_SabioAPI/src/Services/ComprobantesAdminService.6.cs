@@ -94,15 +94,15 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
             // already exists inside the transaction.
             await db.SaveChangesAsync(cancellationToken);
 
-            var aegg = $"GEN_TAL{numero}";
+            var generador = $"GEN_TAL{numero}";
             string? aviso = null;
-            if (!await _generadores.ExisteAsync(db, aegg, cancellationToken))
-                await _generadores.CrearAsync(db, aegg, cancellationToken);
-            var actualGen = await _generadores.ActualAsync(db, aegg, cancellationToken);
+            if (!await _generadores.ExisteAsync(db, generador, cancellationToken))
+                await _generadores.CrearAsync(db, generador, cancellationToken);
+            var actualGen = await _generadores.ActualAsync(db, generador, cancellationToken);
             // Numbering only moves forward: a higher Numtal advances the generator, a lower one
             // leaves it where it is and sets a warning for the caller instead of failing.
             if (dto.Numtal > actualGen)
-                await _generadores.FijarAsync(db, aegg, dto.Numtal, cancellationToken);
+                await _generadores.FijarAsync(db, generador, dto.Numtal, cancellationToken);
             else if (dto.Numtal < actualGen)
                 aviso = $"El último número se mantuvo en {actualGen}: no se retrocede la numeración emitida.";
 

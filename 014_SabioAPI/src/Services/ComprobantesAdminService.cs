@@ -709,11 +709,11 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
 
         // Each book numbers with its own generator GEN_TAL{n}, created here (the schema tool leaves
         // them out); a higher Numtal advances it, numbering never goes back.
-        var aegg = $"GEN_TAL{entity.Numero}";
-        if (!await _generadores.ExisteAsync(db, aegg, cancellationToken))
-          await _generadores.CrearAsync(db, aegg, cancellationToken);
-        if (dto.Numtal > await _generadores.ActualAsync(db, aegg, cancellationToken))
-          await _generadores.FijarAsync(db, aegg, dto.Numtal, cancellationToken);
+        var generador = $"GEN_TAL{entity.Numero}";
+        if (!await _generadores.ExisteAsync(db, generador, cancellationToken))
+          await _generadores.CrearAsync(db, generador, cancellationToken);
+        if (dto.Numtal > await _generadores.ActualAsync(db, generador, cancellationToken))
+          await _generadores.FijarAsync(db, generador, dto.Numtal, cancellationToken);
 
         if (dto.Activo)
         {
