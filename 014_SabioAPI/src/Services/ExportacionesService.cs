@@ -480,8 +480,8 @@ public partial class ExportacionesService : IExportacionesService
 
                             if (!string.IsNullOrEmpty(mask))
                             {
-                                bool berak = double.TryParse(stringData, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dbl);
-                                if (berak)
+                                bool esNumero = double.TryParse(stringData, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dbl);
+                                if (esNumero)
                                 {
                                     fields[field_num] = string.Format(System.Globalization.CultureInfo.InvariantCulture, mask.Replace(",", "."), dbl);
                                     if (isNumeric)
@@ -558,14 +558,14 @@ public partial class ExportacionesService : IExportacionesService
                     // Missing values become whatever NNInt32 returns.
                     int nLongCampo = FuncionesComunes.NNInt32(item2["HASTA"].ToString()) - FuncionesComunes.NNInt32(item2["DESDE"].ToString()) + 1; // Archivo de salida.
 
-                    bool berak = false;
+                    bool sinPuntoDecimal = false;
                     string mask = FuncionesComunes.NNString(item2["FORMAT"].ToString());
                     if (!string.IsNullOrEmpty(mask))
                     {
                         var formats = mask.Split('|');
                         if (formats.Length > 1)
                         {
-                            berak = FuncionesComunes.NNString(formats[0]) == "s";
+                            sinPuntoDecimal = FuncionesComunes.NNString(formats[0]) == "s";
                             mask = FuncionesComunes.NNString(formats[1]);
                         }
                         else
@@ -591,13 +591,13 @@ public partial class ExportacionesService : IExportacionesService
                                 // With the "s" flag the decimal point is removed after padding, so
                                 // one extra character is reserved first and the final width still
                                 // equals HASTA-DESDE+1.
-                                if (berak && mask.Contains("."))
+                                if (sinPuntoDecimal && mask.Contains("."))
                                 {
                                     nLongCampo++;
                                 }
 
                                 fieldDbl = PadL(string.Format(System.Globalization.CultureInfo.InvariantCulture, mask.Replace(",", "."), dbl), nLongCampo, "0");
-                                if (berak)
+                                if (sinPuntoDecimal)
                                 {
                                     fieldDbl = fieldDbl.Replace(".", "");
                                 }
@@ -614,7 +614,7 @@ public partial class ExportacionesService : IExportacionesService
                             string fieldDec;
                             if (!string.IsNullOrEmpty(mask))
                             {
-                                if (berak && mask.Contains("."))
+                                if (sinPuntoDecimal && mask.Contains("."))
                                 {
                                     nLongCampo++;
                                 }
@@ -625,7 +625,7 @@ public partial class ExportacionesService : IExportacionesService
                                     fieldDec = fieldDec.Replace(".", ",");
                                 }
 
-                                if (berak)
+                                if (sinPuntoDecimal)
                                 {
                                     fieldDec = fieldDec.Replace(".", "");
                                 }
@@ -644,13 +644,13 @@ public partial class ExportacionesService : IExportacionesService
                             // integers are always zero-padded from their raw text.
                             if (!string.IsNullOrEmpty(mask) && rank.ToString().Contains("."))
                             {
-                                if (berak && mask.Contains("."))
+                                if (sinPuntoDecimal && mask.Contains("."))
                                 {
                                     nLongCampo++;
                                 }
 
                                 fieldInt = PadL(string.Format(System.Globalization.CultureInfo.InvariantCulture, mask.Replace(",", "."), rank), nLongCampo, "0");
-                                if (berak)
+                                if (sinPuntoDecimal)
                                 {
                                     fieldInt = fieldInt.Replace(".", "");
                                 }
@@ -675,7 +675,7 @@ public partial class ExportacionesService : IExportacionesService
                                 string fieldNum;
                                 if (!string.IsNullOrEmpty(mask))
                                 {
-                                    if (berak && sCampo.Contains(".") && mask.Contains("."))
+                                    if (sinPuntoDecimal && sCampo.Contains(".") && mask.Contains("."))
                                     {
                                         nLongCampo++;
                                     }
@@ -684,7 +684,7 @@ public partial class ExportacionesService : IExportacionesService
                                     // not apply. Only literal text in the mask and the padding
                                     // change the value.
                                     fieldNum = PadL(string.Format(System.Globalization.CultureInfo.InvariantCulture, mask.Replace(",", "."), sCampo), nLongCampo, "0");
-                                    if (berak)
+                                    if (sinPuntoDecimal)
                                     {
                                         fieldNum = fieldNum.Replace(".", "");
                                     }
