@@ -68,20 +68,20 @@ namespace SabioAPI.Services.Domain
 
                 // FechaEmision.Year is compared with AnioFiscal, so the fiscal year is treated as
                 // the calendar year of the emission date.
-                var vviab = db.V_AsientosModel
+                var asientosDelAnio = db.V_AsientosModel
 
                     .Where(a => a.FechaEmision.Year == filtros.AnioFiscal);
 
                 // AnyAsync only reports whether the year has any entries at all. False means an
                 // empty year, and the log then shows the error text even though no exception was
                 // thrown.
-                var executeConsulta = vviab.AnyAsync(filtros.CancellationToken);
+                var executeConsulta = asientosDelAnio.AnyAsync(filtros.CancellationToken);
                 await executeConsulta;
 
                 // For asset groups 1.1 and 1.2, debit ("D") lines add to the balance and credit
                 // ("C") lines reduce it, so SaldoFinal is the net balance. For
                 // example, debits of 500 and 200 with a credit of 300 give 400.
-                var executeActivoCorriente = vviab
+                var executeActivoCorriente = asientosDelAnio
                     .Where(v => v.CodigoCuenta.StartsWith("1.1") && (v.DetAsientoD == "D" || v.DetAsientoD == "C"))
                     .GroupBy(v => v.CodigoCuenta)
                     .Select(g => new
@@ -92,7 +92,7 @@ namespace SabioAPI.Services.Domain
                     .ToListAsync(filtros.CancellationToken);
 
                 await executeActivoCorriente;
-                var executeActivoNoCorriente = vviab
+                var executeActivoNoCorriente = asientosDelAnio
                     .Where(v => v.CodigoCuenta.StartsWith("1.2") && (v.DetAsientoD == "D" || v.DetAsientoD == "C"))
                     .GroupBy(v => v.CodigoCuenta)
                     .Select(g => new
@@ -106,7 +106,7 @@ namespace SabioAPI.Services.Domain
 
                 // Liability and equity groups (2.x, 3.1) sum only credit ("C") lines, so debits on
                 // them never lower SaldoFinal.
-                var executePasivoCorriente = vviab
+                var executePasivoCorriente = asientosDelAnio
                     .Where(v => v.CodigoCuenta.StartsWith("2.1") && v.DetAsientoD == "C")
                     .GroupBy(v => v.CodigoCuenta)
                     .Select(g => new
@@ -117,7 +117,7 @@ namespace SabioAPI.Services.Domain
                     .ToListAsync(filtros.CancellationToken);
 
                 await executePasivoCorriente;
-                var executePasivoNoCorriente = vviab
+                var executePasivoNoCorriente = asientosDelAnio
                     .Where(v => v.CodigoCuenta.StartsWith("2.2") && v.DetAsientoD == "C")
                     .GroupBy(v => v.CodigoCuenta)
                     .Select(g => new
@@ -128,7 +128,7 @@ namespace SabioAPI.Services.Domain
                     .ToListAsync(filtros.CancellationToken);
 
                 await executePasivoNoCorriente;
-                var executeCapital = vviab
+                var executeCapital = asientosDelAnio
                     .Where(v => v.CodigoCuenta.StartsWith("3.1") && v.DetAsientoD == "C")
                     .GroupBy(v => v.CodigoCuenta)
                     .Select(g => new
@@ -143,7 +143,7 @@ namespace SabioAPI.Services.Domain
                 // StartsWith("4") also matches codes such as "40" or "4.9". Any account whose code
                 // begins with the character 4 is counted as revenue, and the same holds for "5"
                 // and expenses.
-                var executeIngresos = vviab
+                var executeIngresos = asientosDelAnio
                     .Where(v => v.CodigoCuenta.StartsWith("4") && v.DetAsientoD == "C")
                     .GroupBy(v => v.CodigoCuenta)
                     .Select(g => new
@@ -154,7 +154,7 @@ namespace SabioAPI.Services.Domain
                     .ToListAsync(filtros.CancellationToken);
 
                 await executeIngresos;
-                var executeGastos = vviab
+                var executeGastos = asientosDelAnio
                     .Where(v => v.CodigoCuenta.StartsWith("5") && v.DetAsientoD == "D")
                     .GroupBy(v => v.CodigoCuenta)
                     .Select(g => new
@@ -287,12 +287,12 @@ namespace SabioAPI.Services.Domain
             {
                 var db = await this._context.GetDbContextAsync();
 
-                var viab = db.V_AsientosModel
+                var asientosDelAnio = db.V_AsientosModel
                     .Where(a => a.FechaEmision.Year == filtros.AnioFiscal);
 
                 // As in GetCuentasMayorAsync, false only means the year has no entries, and it
                 // selects the error text in the log entry.
-                var executeConsulta = viab.AnyAsync(filtros.CancellationToken);
+                var executeConsulta = asientosDelAnio.AnyAsync(filtros.CancellationToken);
                 await executeConsulta;
 
                 // Obtener los documentos que se consolidan, y su ID de sucursal asociado
@@ -311,7 +311,7 @@ namespace SabioAPI.Services.Domain
                 var documentosPorId = executeDocumentos.ConfigureAwait(true).GetAwaiter().GetResult()
                     .ToDictionary(c => c.NumComprobante, c => c);
 
-                var activoCorriente = viab
+                var activoCorriente = asientosDelAnio
                     .Where(v => v.CodigoCuenta.StartsWith("1.1") && (v.DetAsientoD == "D" || v.DetAsientoD == "C")) // Prefijos de cuentas que comprenden a Activo Corriente
                     .GroupBy(v => v.NumComprobante); // Agrupar por el numero interno del documento, para obtener a que sucursal se le asoció
 
@@ -335,7 +335,7 @@ namespace SabioAPI.Services.Domain
                     )
                     .ToList();
 
-                var activoNoCorriente = viab
+                var activoNoCorriente = asientosDelAnio
                     .Where(v => v.CodigoCuenta.StartsWith("1.2") && (v.DetAsientoD == "D" || v.DetAsientoD == "C"))
                     .GroupBy(v => v.NumComprobante);
 
@@ -355,7 +355,7 @@ namespace SabioAPI.Services.Domain
                     )
                     .ToList();
 
-                var pasivoCorriente = viab
+                var pasivoCorriente = asientosDelAnio
                         .Where(v => v.CodigoCuenta.StartsWith("2.1") && v.DetAsientoD == "C")
                         .GroupBy(v => v.NumComprobante);
 
@@ -375,7 +375,7 @@ namespace SabioAPI.Services.Domain
                     )
                     .ToList();
 
-                var pasivoNoCorriente = viab
+                var pasivoNoCorriente = asientosDelAnio
                     .Where(v => v.CodigoCuenta.StartsWith("2.2") && v.DetAsientoD == "C")
                     .GroupBy(v => v.NumComprobante);
 
@@ -395,7 +395,7 @@ namespace SabioAPI.Services.Domain
                     )
                     .ToList();
 
-                var capital = viab
+                var capital = asientosDelAnio
                     .Where(v => v.CodigoCuenta.StartsWith("3.1") && v.DetAsientoD == "C")
                     .GroupBy(v => v.NumComprobante);
 
@@ -492,13 +492,13 @@ namespace SabioAPI.Services.Domain
             {
                 var db = await this._context.GetDbContextAsync();
                 
-                var viab = db.V_AsientosModel
+                var asientosDelAnio = db.V_AsientosModel
                     .Where(a => a.FechaEmision.Year == filtros.AnioFiscal);
 
                 // Revenue sums credit lines under "4" and expenses sum debit lines under "5". The
                 // result leaves netting the two to the caller; for example, revenue 1000 and
                 // expenses 600 give 400.
-                var ingresos = viab
+                var ingresos = asientosDelAnio
                     .Where(v => v.CodigoCuenta.StartsWith("4") && v.DetAsientoD == "C") // Prefijos de cuentas que comprenden a Ingresos
                     .GroupBy(v => v.CodigoCuenta)
                     .Select(g => new
@@ -507,7 +507,7 @@ namespace SabioAPI.Services.Domain
                         Saldo = g.Sum(v => v.DetAsientoMonto)
                     });
 
-                var gastos = viab
+                var gastos = asientosDelAnio
                     .Where(v => v.CodigoCuenta.StartsWith("5") && v.DetAsientoD == "D")
                     .GroupBy(v => v.CodigoCuenta)
                     .Select(g => new
