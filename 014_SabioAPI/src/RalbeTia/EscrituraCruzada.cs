@@ -23,9 +23,9 @@ namespace SabioAPI.RalbeTia
         internal const string LoginSoporte = "seldetia";
 
         /// <param name="dbFactory">Para leer, en las bases ajenas, quién es el soporte: su número es el que va en "procesadopor".</param>
-        public EscrituraCruzada(ISabioDbContextFactory dbFactory) => aden = dbFactory;
+        public EscrituraCruzada(ISabioDbContextFactory dbFactory) => _dbFactory = dbFactory;
 
-        private readonly ISabioDbContextFactory aden;
+        private readonly ISabioDbContextFactory _dbFactory;
 
         /// <summary>
         /// Prefijos de las herramientas que trabajan sobre la sesión y no sobre la base de la otra empresa.
@@ -111,7 +111,7 @@ namespace SabioAPI.RalbeTia
             var aliasDatos = context.Principal.AliasDatos;
             // A null result means either the support user does not exist in that database or the
             // lookup failed. Both cases are handled the same way below.
-            var numero = await NumeroSeldetiaAsync(aden, aliasDatos, cancellationToken).ConfigureAwait(false);
+            var numero = await NumeroSeldetiaAsync(_dbFactory, aliasDatos, cancellationToken).ConfigureAwait(false);
             if (numero is not short soporte)
             {
                 //

@@ -22,11 +22,11 @@ public sealed class CambioMasivoArticulosTool : IAgentTool
 {
     public const string ToolName = "cambio_masivo_articulos";
 
-    private readonly IActualizarArticulosService admw;
+    private readonly IActualizarArticulosService _actualizar;
 
     public CambioMasivoArticulosTool(IActualizarArticulosService actualizar)
     {
-        admw = actualizar;
+        _actualizar = actualizar;
 
         Descriptor = new ToolDescriptor
         {
@@ -123,7 +123,7 @@ public sealed class CambioMasivoArticulosTool : IAgentTool
         }
 
         // La consulta da el alcance y una muestra chica.
-        ActualizarArticulosConsultaDTO consulta = await admw.ConsultarAsync(filtros, pagina: 1, tamano: 12).ConfigureAwait(false);
+        ActualizarArticulosConsultaDTO consulta = await _actualizar.ConsultarAsync(filtros, pagina: 1, tamano: 12).ConfigureAwait(false);
         if (!consulta.Success)
         {
             return ToolResult.Error(consulta.Error?.Detail ?? "No se pudo consultar los artículos.");
@@ -171,7 +171,7 @@ public sealed class CambioMasivoArticulosTool : IAgentTool
         // edita la vigente en su fecha, no crea una nueva.
         if (cambios.AplicarLista && cambios.Lista is short lista && cambios.PorcentajeLista is decimal porcentaje)
         {
-            ActualizarArticulosListaResumenDTO resumen2 = await admw.ResumirListaAsync(filtros, lista).ConfigureAwait(false);
+            ActualizarArticulosListaResumenDTO resumen2 = await _actualizar.ResumirListaAsync(filtros, lista).ConfigureAwait(false);
             // If the summary fails, the preview still goes ahead and shows a general warning
             // instead of the row details.
             sb.Append(resumen2.Success
@@ -198,15 +198,15 @@ public sealed class AplicarCambioMasivoArticulosTool : IAgentTool
 {
     public const string ToolName = "aplicar_cambio_masivo_articulos";
 
-    private readonly IActualizarArticulosService admx;
-    private readonly ISistemaConfigService admy;
-    private readonly ISabioDbContextFactory admz;
+    private readonly IActualizarArticulosService _actualizar;
+    private readonly ISistemaConfigService _config;
+    private readonly ISabioDbContextFactory _dbFactory;
 
     public AplicarCambioMasivoArticulosTool(IActualizarArticulosService actualizar, ISistemaConfigService config, ISabioDbContextFactory dbFactory)
     {
-        admx = actualizar;
-        admy = config;
-        admz = dbFactory;
+        _actualizar = actualizar;
+        _config = config;
+        _dbFactory = dbFactory;
 
         Descriptor = new ToolDescriptor
         {
@@ -268,7 +268,7 @@ public sealed class AplicarCambioMasivoArticulosTool : IAgentTool
         }
 
         // Permiso para la pantalla Actualizar artículos.
-        if (!await ArticulosMasivo.PuedeActualizarAsync(admy, admz, context.Principal.AliasDatos, cancellationToken).ConfigureAwait(false))
+        if (!await ArticulosMasivo.PuedeActualizarAsync(_config, _dbFactory, context.Principal.AliasDatos, cancellationToken).ConfigureAwait(false))
         {
             return ToolResult.Error("No tiene permiso para la pantalla Actualizar artículos. Lo da Seguridad.");
         }
@@ -277,7 +277,7 @@ public sealed class AplicarCambioMasivoArticulosTool : IAgentTool
         // AplicarAsync fails or the call is repeated.
         ArticulosMasivo.Cambios.TryRemove(clave, out _);
 
-        ActualizarArticulosAplicarDTO resultado = await admx.AplicarAsync(cambio.Filtros, cambio.Cambios).ConfigureAwait(false);
+        ActualizarArticulosAplicarDTO resultado = await _actualizar.AplicarAsync(cambio.Filtros, cambio.Cambios).ConfigureAwait(false);
         if (!resultado.Success)
         {
             // Prefers the error detail and falls back to the service message.

@@ -20,17 +20,17 @@ namespace SabioAPI.RalbeTia.Tools;
 /// </summary>
 public sealed class AgendaAccionTool : IAgentTool
 {
-    private readonly IAgendaService adls;
-    private readonly AgendaSelrovikService adlt;
-    private readonly IEleccionPendiente adlu;
+    private readonly IAgendaService _agenda;
+    private readonly AgendaSelrovikService _selrovik;
+    private readonly IEleccionPendiente _elecciones;
 
     public const string ToolName = "agenda_accion";
 
     public AgendaAccionTool(IAgendaService agenda, AgendaSelrovikService selrovik, IEleccionPendiente elecciones)
     {
-        adls = agenda;
-        adlt = selrovik;
-        adlu = elecciones;
+        _agenda = agenda;
+        _selrovik = selrovik;
+        _elecciones = elecciones;
         Descriptor = new ToolDescriptor
         {
             Name = ToolName,
@@ -78,7 +78,7 @@ public sealed class AgendaAccionTool : IAgentTool
     {
         // The blocking check runs before any argument is read, so a blocked call never looks up
         // the event.
-        ToolResult? bloqueo = AgendaToolComun.Cortar(adlt, context, true);
+        ToolResult? bloqueo = AgendaToolComun.Cortar(_selrovik, context, true);
         if (bloqueo is not null)
         {
             return bloqueo;
@@ -86,7 +86,7 @@ public sealed class AgendaAccionTool : IAgentTool
 
         int? numero = ToolArguments.GetInt(arguments, "numero");
         // A missing or non-integer `numero` gives the same error as an unknown event.
-        AgendaItemDTO? evento = numero is not null ? await adls.EventoAsync(numero.Value) : null;
+        AgendaItemDTO? evento = numero is not null ? await _agenda.EventoAsync(numero.Value) : null;
 
         if (evento is null)
         {
@@ -146,11 +146,11 @@ public sealed class AgendaAccionTool : IAgentTool
                 }
 
                 // Si lo mandó el usuario por mail, antes de moverlo se confirma con los mails de afuera.
-                if (evento.CreadoPor == adlt.Yo()
+                if (evento.CreadoPor == _selrovik.Yo()
                     && evento.PorMail
                     && evento.Mails.Count > 0)
                 {
-                    AgendaDTO config = await adls.ObtenerAsync();
+                    AgendaDTO config = await _agenda.ObtenerAsync();
 
                     // Without the agenda settings, outside addresses can't be told apart, so the
                     // move stops instead of going ahead unconfirmed.
@@ -160,7 +160,7 @@ public sealed class AgendaAccionTool : IAgentTool
                     }
 
                     ToolResult? pregunta = AgendaToolComun.ConfirmarMailsDeAfuera(
-                        adlu, context, ToolName,
+                        _elecciones, context, ToolName,
                         AgendaToolComun.MailsDeAfuera(evento.Mails, config),
                         evento.Titulo, $"{evento.Numero}|{pedido.Hasta:yyyyMMddHHmm}");
 
@@ -225,7 +225,7 @@ public sealed class AgendaAccionTool : IAgentTool
                 return ToolResult.Error("`accion`: hecho | reabrir | posponer | responder | asistencia | tildar.");
         }
 
-        AgendaSelrovikService.Resultado resultado = await adlt.RalsaRensync(evento, pedido);
+        AgendaSelrovikService.Resultado resultado = await _selrovik.RalsaRensync(evento, pedido);
 
         // Both a reported error and a missing record count as failure; only a record is emitted to
         // the card.
@@ -238,7 +238,7 @@ public sealed class AgendaAccionTool : IAgentTool
         await AgendaToolComun.EmitirAsync(context, resultado.Registro, evento.Titulo, cancellationToken);
 
         return ToolResult.Ok(
-            $"Hecho y guardado: {resultado.Registro.Cambio}. {AgendaToolComun.Linea(resultado.Items[0], adlt.Yo(), null, false)}." +
+            $"Hecho y guardado: {resultado.Registro.Cambio}. {AgendaToolComun.Linea(resultado.Items[0], _selrovik.Yo(), null, false)}." +
             "\n\nLa tarjeta del portal ya muestra el evento completo, con Deshacer. Tu respuesta: UNA oración en negrita que diga qué quedó hecho, con el día y la hora como los devolvió esta tool (\"mañana, viernes 3/10, a las 10:00\"), y lo que no se pudo, si algo. Sin listas de fecha, hora ni personas, y sin bloques sabio-view.",
             new Dictionary<string, object> { ["evento"] = evento.Numero });
     }

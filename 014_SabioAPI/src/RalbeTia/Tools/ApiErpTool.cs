@@ -22,13 +22,13 @@ namespace SabioAPI.RalbeTia.Tools
 	/// </summary>
 	public sealed class ApiErpTool : IAgentTool
 	{
-		private readonly CatalogoApi admp;
+		private readonly CatalogoApi _catalogo;
 
-		private readonly ApiLocal admq;
+		private readonly ApiLocal _api;
 
-		private readonly AbmGenerico admr;
+		private readonly AbmGenerico _abm;
 
-		private readonly ArchivosSelrovikStore adms;
+		private readonly ArchivosSelrovikStore _archivos;
 
 		public const string ToolName = "api_erp";
 		public ToolDescriptor Descriptor { get; }
@@ -38,10 +38,10 @@ namespace SabioAPI.RalbeTia.Tools
 
 		public ApiErpTool(CatalogoApi catalogo, ApiLocal api, AbmGenerico abm, ArchivosSelrovikStore archivos)
 		{
-			admp = catalogo;
-			admq = api;
-			admr = abm;
-			adms = archivos;
+			_catalogo = catalogo;
+			_api = api;
+			_abm = abm;
+			_archivos = archivos;
 
 			Descriptor = new ToolDescriptor
 			{
@@ -106,7 +106,7 @@ namespace SabioAPI.RalbeTia.Tools
 			if (ruta.Length == 0)
 				return ToolResult.Error("Falta `ruta`. Buscala antes con `buscar`.");
 
-			var endpoint = admp.Encontrar(metodo, ruta);
+			var endpoint = _catalogo.Encontrar(metodo, ruta);
 			if (endpoint is null)
 				return ToolResult.Error($"No hay un endpoint {metodo} {ruta} disponible. Buscalo con `buscar`.");
 
@@ -114,7 +114,7 @@ namespace SabioAPI.RalbeTia.Tools
 			if (!endpoint.Lee)
 				return ToolResult.Error($"{metodo} {endpoint.Ruta} graba: desde acá sólo se consulta. Para cambiar datos usá el oficio que corresponde (borrador con tarjeta) o decile al usuario en qué pantalla se hace.");
 
-			if (!admq.ConSesion)
+			if (!_api.ConSesion)
 				return ToolResult.Error("En este canal no hay una sesión del portal para llamar a la API: usá sql_readonly.");
 
 			var casoDeUso = ToolArguments.GetString(arguments, "caso_de_uso")?.Trim();
@@ -129,7 +129,7 @@ namespace SabioAPI.RalbeTia.Tools
 				// For a generic ABM route the screen that administers the table is resolved first.
 				// If none is found but the caller gave caso_de_uso, the call goes ahead with that
 				// code; only without one does it fail with the resolver's reason.
-				var (pantalla, motivo) = await admr.ResolverAsync(context.Principal.Alias, entidad, null, casoDeUso, cancellationToken).ConfigureAwait(false);
+				var (pantalla, motivo) = await _abm.ResolverAsync(context.Principal.Alias, entidad, null, casoDeUso, cancellationToken).ConfigureAwait(false);
 				if (pantalla is not null)
 				{
 					// La pantalla que lee la tabla es la misma que le habla al API: el cuerpo del POST de
@@ -153,7 +153,7 @@ namespace SabioAPI.RalbeTia.Tools
 			{
 				// The route loses its leading slash before the query string is added, so the call
 				// goes as a path relative to what ApiLocal sends it to.
-				respuesta = await admq.EnviarAsync(metodo, ruta.TrimStart('/') + Query(arguments), cuerpo, casoDeUso, cancellationToken).ConfigureAwait(false);
+				respuesta = await _api.EnviarAsync(metodo, ruta.TrimStart('/') + Query(arguments), cuerpo, casoDeUso, cancellationToken).ConfigureAwait(false);
 			}
 			catch (Exception ex) when ((ex is System.Net.Http.HttpRequestException or TaskCanceledException) && !cancellationToken.IsCancellationRequested)
 			{
@@ -221,17 +221,17 @@ namespace SabioAPI.RalbeTia.Tools
 			if (que.Trim().StartsWith('/'))
 			{
 				// Por ruta: los endpoints cuya ruta empieza con lo pedido.
-				var cuantos = admp.Endpoints.Where(e => e.Ruta.StartsWith(que.Trim().Split('?', StringSplitOptions.None)[0], StringComparison.OrdinalIgnoreCase)).Take(10).ToList();
+				var cuantos = _catalogo.Endpoints.Where(e => e.Ruta.StartsWith(que.Trim().Split('?', StringSplitOptions.None)[0], StringComparison.OrdinalIgnoreCase)).Take(10).ToList();
 				if (cuantos.Count > 0)
 					return ToolResult.Ok(string.Concat(cuantos.Select(CatalogoApi.Describir)));
 			}
 
 			// The word search is limited to endpoints that read, at most 10.
-			var buscados = admp.Buscar(que, incluirEscritura: false, 10);
+			var buscados = _catalogo.Buscar(que, incluirEscritura: false, 10);
 			if (buscados.Count == 0)
 				return ToolResult.Error("No encontré endpoints para «" + que + "». Probá con otras palabras (la entidad: cuentas, comprobantes, articulos, stock, precios, cheques…) o con el comienzo de la ruta.");
 
-			var sb = new StringBuilder($"## Endpoints para «{que}» ({admp.Endpoints.Count} en la API)\n");
+			var sb = new StringBuilder($"## Endpoints para «{que}» ({_catalogo.Endpoints.Count} en la API)\n");
 			foreach (var e in buscados)
 				sb.Append("- ").Append(CatalogoApi.Describir(e));
 			sb.Append("\nLlamá a uno que lee con `llamar` (ruta con los valores). Los que GRABAN no se llaman desde acá: el ABM genérico, con api_erp_grabar.");
@@ -269,7 +269,7 @@ namespace SabioAPI.RalbeTia.Tools
 			if (string.IsNullOrWhiteSpace(nombre))
 				nombre = ruta.Trim('/').Replace('/', '_') + (tipo == "application/pdf" ? ".pdf" : "");
 
-			var id = adms.Guardar(context.Principal.Alias, context.Principal.Usuario, nombre, tipo, bytes);
+			var id = _archivos.Guardar(context.Principal.Alias, context.Principal.Usuario, nombre, tipo, bytes);
 			// Size in whole KB by integer division, so a file under 1024 bytes shows "0 KB". The
 			// url is the id returned by the store, not a path.
 			var bloque = JsonSerializer.Serialize(new { type = "file", name = nombre, size = $"{bytes.Length / 1024:N0} KB", url = id });

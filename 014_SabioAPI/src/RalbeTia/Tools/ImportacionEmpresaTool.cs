@@ -17,11 +17,11 @@ public sealed class ImportacionEmpresaTool : IAgentTool
 {
     public const string ToolName = "importacion_empresa";
 
-    private readonly IImportacionesAsistService adpi;
-    private readonly IImportacionesEjecucionService adpj;
-    private readonly ImportacionesExcelStore adpk;
-    private readonly IHttpContextAccessor adpl;
-    private readonly IServiceProvider adpm;
+    private readonly IImportacionesAsistService _asistente;
+    private readonly IImportacionesEjecucionService _ejecucion;
+    private readonly ImportacionesExcelStore _archivos;
+    private readonly IHttpContextAccessor _http;
+    private readonly IServiceProvider _servicios;
 
     public ImportacionEmpresaTool(
         IImportacionesAsistService asistente,
@@ -30,11 +30,11 @@ public sealed class ImportacionEmpresaTool : IAgentTool
         IHttpContextAccessor http,
         IServiceProvider servicios)
     {
-        adpi = asistente;
-        adpj = ejecucion;
-        adpk = archivos;
-        adpl = http;
-        adpm = servicios;
+        _asistente = asistente;
+        _ejecucion = ejecucion;
+        _archivos = archivos;
+        _http = http;
+        _servicios = servicios;
 
         Descriptor = new ToolDescriptor
         {
@@ -111,17 +111,17 @@ public sealed class ImportacionEmpresaTool : IAgentTool
             return ToolResult.Error("Falta `numero`: listá primero y elegí la importación.");
         // Permission is checked per import number before the file is touched, so a user without
         // access never gets a preview.
-        var falta = await ImportacionMasiva.FaltaPermisoAsync(adpm, adpl, numero)
+        var falta = await ImportacionMasiva.FaltaPermisoAsync(_servicios, _http, numero)
             .ConfigureAwait(false);
         if (falta != null)
             return ToolResult.Error(falta);
 
         // When no file can be picked, the error is enriched with the import's final script so the
         // agent can tell the user which columns to prepare.
-        if (!ImportacionMasiva.TryArchivo(context, adpk, ToolArguments.GetString(arguments, "archivo"),
+        if (!ImportacionMasiva.TryArchivo(context, _archivos, ToolArguments.GetString(arguments, "archivo"),
                 out var adjunto, out var error))
         {
-            var config = await adpi.ObtenerConfigAsync(numero).ConfigureAwait(false);
+            var config = await _asistente.ObtenerConfigAsync(numero).ConfigureAwait(false);
             // Config may be null here (unknown number), so the null-conditional chain yields no
             // hint instead of throwing.
             var script = config?.Cabecera.Sqlfin?.Trim()?.Length > 0
@@ -135,7 +135,7 @@ public sealed class ImportacionEmpresaTool : IAgentTool
             return ToolResult.Error("El archivo llegó dañado y no se pudo leer. Pedile que lo adjunte de nuevo.");
 
         // El cabezal manda: si la importación pide elegir el tipo y no llega, no hay TEMP donde cargar.
-        var config2 = await adpi.ObtenerConfigAsync(numero).ConfigureAwait(false);
+        var config2 = await _asistente.ObtenerConfigAsync(numero).ConfigureAwait(false);
         if (config2 is null)
             return ToolResult.Error($"La importación {numero} no existe en esta empresa. Listá las que hay.");
         var varTemp = ToolArguments.GetInt(arguments, "var_temp");
@@ -143,7 +143,7 @@ public sealed class ImportacionEmpresaTool : IAgentTool
         // lists the valid codes instead of previewing.
         if (config2.Cabecera.Tipvar > 0 && (varTemp is null or <= 0))
         {
-            var tipos = await adpj.ListarVarTempAsync(config2.Cabecera.Tipvar!.Value).ConfigureAwait(false);
+            var tipos = await _ejecucion.ListarVarTempAsync(config2.Cabecera.Tipvar!.Value).ConfigureAwait(false);
             return ToolResult.Error(
                 $"«{config2.Cabecera.Nombre}» pide elegir el tipo de archivo (`var_temp`): " +
                 string.Join(" · ", tipos.Select(t => t.Codigo + " " + t.Nombre)) +
@@ -154,7 +154,7 @@ public sealed class ImportacionEmpresaTool : IAgentTool
         await using var _ = stream.ConfigureAwait(false);
         // The preview reads at most 30 rows; only the first 12 are shown below, so the counts come
         // from the service, not the table.
-        var response = await adpj.PrevisualizarAsync(
+        var response = await _ejecucion.PrevisualizarAsync(
             numero, 0, stream, adjunto.FileName, 30, pedidos: null, filtro: null)
             .ConfigureAwait(false);
         if (!response.Success)
@@ -202,7 +202,7 @@ public sealed class ImportacionEmpresaTool : IAgentTool
 
     private async Task<ToolResult> ListarAsync(string? filtro)
     {
-        var response = await adpi.ListarAsync(filtro).ConfigureAwait(false);
+        var response = await _asistente.ListarAsync(filtro).ConfigureAwait(false);
         if (!response.Success)
             return ToolResult.Error(response.Error?.Detail ?? "No se pudieron leer las importaciones.");
         if (response.Items.Count == 0)

@@ -20,10 +20,10 @@ public sealed class ImportarArchivoTool : IAgentTool
     /// </summary>
     private static readonly TimeSpan Vigencia = TimeSpan.FromHours(2);
 
-    private readonly IImportacionesEjecucionService adpn;
-    private readonly ImportacionesExcelStore adpo;
-    private readonly IHttpContextAccessor adpp;
-    private readonly IServiceProvider adpq;
+    private readonly IImportacionesEjecucionService _ejecucion;
+    private readonly ImportacionesExcelStore _archivos;
+    private readonly IHttpContextAccessor _http;
+    private readonly IServiceProvider _servicios;
 
     public ImportarArchivoTool(
         IImportacionesEjecucionService ejecucion,
@@ -31,10 +31,10 @@ public sealed class ImportarArchivoTool : IAgentTool
         IHttpContextAccessor http,
         IServiceProvider servicios)
     {
-        adpn = ejecucion;
-        adpo = archivos;
-        adpp = http;
-        adpq = servicios;
+        _ejecucion = ejecucion;
+        _archivos = archivos;
+        _http = http;
+        _servicios = servicios;
 
         Descriptor = new ToolDescriptor
         {
@@ -76,13 +76,13 @@ public sealed class ImportarArchivoTool : IAgentTool
             return pedido;
         // Permission is checked again at run time, since rights may have changed since the
         // preview.
-        var falta = await ImportacionMasiva.FaltaPermisoAsync(adpq, adpp, previa.Numero)
+        var falta = await ImportacionMasiva.FaltaPermisoAsync(_servicios, _http, previa.Numero)
             .ConfigureAwait(false);
         if (falta != null)
             return ToolResult.Error(falta);
         // The same file name captured at preview time is looked up again, so the run uses the file
         // the user saw.
-        if (!ImportacionMasiva.TryArchivo(context, adpo, previa.Archivo, out var adjunto, out var error))
+        if (!ImportacionMasiva.TryArchivo(context, _archivos, previa.Archivo, out var adjunto, out var error))
             return ToolResult.Error(error);
         if (ImportacionMasiva.Bytes(adjunto) is not { } bytes)
             return ToolResult.Error("El archivo llegó dañado y no se pudo leer. Pedile que lo adjunte de nuevo.");
@@ -94,7 +94,7 @@ public sealed class ImportarArchivoTool : IAgentTool
 
         var stream = new MemoryStream(bytes);
         await using var _ = stream.ConfigureAwait(false);
-        var response = await adpn.EjecutarMasivoAsync(
+        var response = await _ejecucion.EjecutarMasivoAsync(
             previa.Numero, stream, adjunto.FileName, parametros: null,
             previa.VarTemp, pedidos: null, numArchivo: 0, filtro: null).ConfigureAwait(false);
 

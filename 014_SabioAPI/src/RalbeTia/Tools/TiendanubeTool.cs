@@ -17,15 +17,15 @@ namespace SabioAPI.RalbeTia.Tools;
 /// antes de aplicar nada; <c>tiendanube_aplicar</c> graba lo mismo que haría la app a mano.</summary>
 public sealed class TiendanubeTool : IAgentTool
 {
-    private readonly IHttpContextAccessor advl;
-    private readonly ISistemaConfigService advm;
-    private readonly ITiendanubeService advn;
-    private readonly ITiendanubePedidosService advo;
-    private readonly ITiendanubeCatalogoService advp;
-    private readonly ITiendanubePromocionesService advq;
-    private readonly ITiendanubeClientesService advr;
-    private readonly ITiendanubeLinksService advs;
-    private readonly ITiendanubeContenidoService advt;
+    private readonly IHttpContextAccessor _http;
+    private readonly ISistemaConfigService _sistema;
+    private readonly ITiendanubeService _tienda;
+    private readonly ITiendanubePedidosService _pedidos;
+    private readonly ITiendanubeCatalogoService _catalogo;
+    private readonly ITiendanubePromocionesService _promociones;
+    private readonly ITiendanubeClientesService _clientes;
+    private readonly ITiendanubeLinksService _links;
+    private readonly ITiendanubeContenidoService _contenido;
 
     /// <summary>Nombre de la herramienta.</summary>
     public const string ToolName = "tiendanube";
@@ -35,15 +35,15 @@ public sealed class TiendanubeTool : IAgentTool
     /// </summary>
     public TiendanubeTool(IHttpContextAccessor http, ISistemaConfigService sistema, ITiendanubeService tienda, ITiendanubePedidosService pedidos, ITiendanubeCatalogoService catalogo, ITiendanubePromocionesService promociones, ITiendanubeClientesService clientes, ITiendanubeLinksService links, ITiendanubeContenidoService contenido)
     {
-        advl = http;
-        advm = sistema;
-        advn = tienda;
-        advo = pedidos;
-        advp = catalogo;
-        advq = promociones;
-        advr = clientes;
-        advs = links;
-        advt = contenido;
+        _http = http;
+        _sistema = sistema;
+        _tienda = tienda;
+        _pedidos = pedidos;
+        _catalogo = catalogo;
+        _promociones = promociones;
+        _clientes = clientes;
+        _links = links;
+        _contenido = contenido;
 
         // Marked read-only because this tool itself never writes. Writes happen only through
         // `tiendanube_aplicar`, using a stored preview.
@@ -124,7 +124,7 @@ public sealed class TiendanubeTool : IAgentTool
     public async Task<ToolResult> ExecuteAsync(JsonElement arguments, ToolExecutionContext context, CancellationToken cancellationToken)
     {
         // Permission is checked before any argument is read. A denial is returned as it comes.
-        ToolResult? negado = await TiendanubeAgente.SinPermisoAsync(advl, advm, context);
+        ToolResult? negado = await TiendanubeAgente.SinPermisoAsync(_http, _sistema, context);
         if (negado != null) return negado;
         try
         {
@@ -152,19 +152,19 @@ public sealed class TiendanubeTool : IAgentTool
         {
             case "estado":
                 {
-                    HttpRequest req = advl.HttpContext!.Request;
+                    HttpRequest req = _http.HttpContext!.Request;
                     string baseUrl = $"{req.Scheme}://{req.Host}{req.PathBase}";
-                    TiendanubeEstadoDTO estado = await advn.EstadoAsync(baseUrl, ct);
+                    TiendanubeEstadoDTO estado = await _tienda.EstadoAsync(baseUrl, ct);
                     // A store that is not connected gets only its status. The daily summary is
                     // read only when connected.
                     if (estado.Estado != TiendanubeEstado.Conectada) return TiendanubeAgente.Responder(estado, "Estado de la tienda");
-                    TiendanubeResumenDTO resumen = await advo.ResumenAsync(ct);
+                    TiendanubeResumenDTO resumen = await _pedidos.ResumenAsync(ct);
                     // Joins the text of both responses with a blank line between them.
                     return ToolResult.Ok(Texto(TiendanubeAgente.Responder(estado, "Estado de la tienda")) + "\n\n" + Texto(TiendanubeAgente.Responder(resumen, "Hoy")));
                 }
             case "pedidos":
                 {
-                    TiendanubePedidosDTO r = await advo.ListarAsync(new TiendanubePedidosFiltroDTO
+                    TiendanubePedidosDTO r = await _pedidos.ListarAsync(new TiendanubePedidosFiltroDTO
                     {
                         Vista = ToolArguments.GetString(a, "vista") ?? "todos",
                         Desde = Fecha(a, "desde"),
@@ -174,43 +174,43 @@ public sealed class TiendanubeTool : IAgentTool
                     return TiendanubeAgente.Responder(r, "Pedidos");
                 }
             case "pedido":
-                return TiendanubeAgente.Responder(await advo.FichaAsync(Numero(id, "el pedido"), ct), "Pedido");
+                return TiendanubeAgente.Responder(await _pedidos.FichaAsync(Numero(id, "el pedido"), ct), "Pedido");
             case "publicaciones":
                 {
                     // "sin_publicar" lists ERP articles, not store listings. Every other view
                     // filters the store listings locally.
                     if (string.Equals(ToolArguments.GetString(a, "vista")?.Trim(), "sin_publicar", StringComparison.OrdinalIgnoreCase))
                     {
-                        TiendanubeArticulosErpDTO sin = await advp.ArticulosErpAsync(new TiendanubeFiltroArticulosDTO { Buscar = ToolArguments.GetString(a, "buscar") }, ct);
+                        TiendanubeArticulosErpDTO sin = await _catalogo.ArticulosErpAsync(new TiendanubeFiltroArticulosDTO { Buscar = ToolArguments.GetString(a, "buscar") }, ct);
                         return TiendanubeAgente.Responder(sin, $"Artículos del ERP sin publicar ({sin.Total})");
                     }
-                    TiendanubePublicacionesDTO todas = await advp.PublicacionesAsync(ct);
+                    TiendanubePublicacionesDTO todas = await _catalogo.PublicacionesAsync(ct);
                     return Publicaciones(todas, ToolArguments.GetString(a, "buscar"), ToolArguments.GetString(a, "vista"));
                 }
             case "publicacion":
-                return TiendanubeAgente.Responder(await advp.FichaAsync(Numero(id, "la publicación"), ct), "Publicación");
+                return TiendanubeAgente.Responder(await _catalogo.FichaAsync(Numero(id, "la publicación"), ct), "Publicación");
             case "cupones":
-                return TiendanubeAgente.Responder(await advq.CuponesAsync(ct), "Cupones");
+                return TiendanubeAgente.Responder(await _promociones.CuponesAsync(ct), "Cupones");
             case "mayoristas":
-                return TiendanubeAgente.Responder(await advq.MayoristasAsync(ct), "Tablas mayoristas");
+                return TiendanubeAgente.Responder(await _promociones.MayoristasAsync(ct), "Tablas mayoristas");
             case "ofertas":
-                return TiendanubeAgente.Responder(await advq.OfertasErpAsync(ct), "Ofertas del ERP en la tienda");
+                return TiendanubeAgente.Responder(await _promociones.OfertasErpAsync(ct), "Ofertas del ERP en la tienda");
             case "carritos":
-                return TiendanubeAgente.Responder(await advr.CarritosAsync(ct), "Carritos abandonados");
+                return TiendanubeAgente.Responder(await _clientes.CarritosAsync(ct), "Carritos abandonados");
             case "compradores":
-                return TiendanubeAgente.Responder(await advr.CompradoresAsync(ToolArguments.GetString(a, "buscar"), Math.Max(1, ToolArguments.GetInt(a, "pagina") ?? 1), ct), "Compradores");
+                return TiendanubeAgente.Responder(await _clientes.CompradoresAsync(ToolArguments.GetString(a, "buscar"), Math.Max(1, ToolArguments.GetInt(a, "pagina") ?? 1), ct), "Compradores");
             case "links":
-                return TiendanubeAgente.Responder(await advs.LinksAsync(ct), "Links de pago");
+                return TiendanubeAgente.Responder(await _links.LinksAsync(ct), "Links de pago");
             case "paginas":
-                return TiendanubeAgente.Responder(await advt.PaginasAsync(ct), "Páginas");
+                return TiendanubeAgente.Responder(await _contenido.PaginasAsync(ct), "Páginas");
             case "blog":
-                return TiendanubeAgente.Responder(await advt.BlogAsync(ct), "Blog");
+                return TiendanubeAgente.Responder(await _contenido.BlogAsync(ct), "Blog");
             case "nota":
-                return TiendanubeAgente.Responder(await advt.NotaAsync(id ?? throw new ArgumentException("Falta `id` de la nota."), ct), "Nota del blog");
+                return TiendanubeAgente.Responder(await _contenido.NotaAsync(id ?? throw new ArgumentException("Falta `id` de la nota."), ct), "Nota del blog");
             case "mails":
-                return TiendanubeAgente.Responder(await advt.MailsAsync(ct), "Mails de la tienda");
+                return TiendanubeAgente.Responder(await _contenido.MailsAsync(ct), "Mails de la tienda");
             case "actividad":
-                return TiendanubeAgente.Responder(advn.Actividad(Fecha(a, "dia")), "Actividad");
+                return TiendanubeAgente.Responder(_tienda.Actividad(Fecha(a, "dia")), "Actividad");
             case "formas":
                 return ToolResult.Ok(Formas());
             default:
@@ -306,20 +306,20 @@ public sealed class TiendanubeTool : IAgentTool
                     // only the orders that were unbilled when the preview was built. One order
                     // goes through FacturarAsync and several through FacturarVariosAsync.
                     return new TiendanubeAgente.Operacion(hacer, etiqueta, async t => sin.Count == 1
-                        ? TiendanubeTool.Resultado(await advo.FacturarAsync(elegidos[0], t))
-                        : TiendanubeTool.Resultado(await advo.FacturarVariosAsync(new TiendanubeFacturarRequestDTO { Ids = elegidos }, t)));
+                        ? TiendanubeTool.Resultado(await _pedidos.FacturarAsync(elegidos[0], t))
+                        : TiendanubeTool.Resultado(await _pedidos.FacturarVariosAsync(new TiendanubeFacturarRequestDTO { Ids = elegidos }, t)));
                 }
             case "nota_credito":
                 {
                     // Single requires exactly one order here. Passing several ids fails instead of
                     // picking one.
                     TiendanubePedidoFichaDTO f = (await FichasAsync(ids, ct)).Single();
-                    return new TiendanubeAgente.Operacion(hacer, $"Nota de crédito de la factura del pedido {TiendanubeAgente.Pedido(f)}", async t => TiendanubeTool.Resultado(await advo.NotaCreditoAsync(f.Pedido.Id, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"Nota de crédito de la factura del pedido {TiendanubeAgente.Pedido(f)}", async t => TiendanubeTool.Resultado(await _pedidos.NotaCreditoAsync(f.Pedido.Id, t)));
                 }
             case "pasar_al_erp":
                 {
                     TiendanubePedidoFichaDTO f = (await FichasAsync(ids, ct)).Single();
-                    return new TiendanubeAgente.Operacion(hacer, $"Pasar al ERP el pedido {TiendanubeAgente.Pedido(f)}", async t => TiendanubeTool.Resultado(await advo.PasarAlErpAsync(f.Pedido.Id, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"Pasar al ERP el pedido {TiendanubeAgente.Pedido(f)}", async t => TiendanubeTool.Resultado(await _pedidos.PasarAlErpAsync(f.Pedido.Id, t)));
                 }
             case "envio":
                 {
@@ -333,7 +333,7 @@ public sealed class TiendanubeTool : IAgentTool
                     {
                         if (pedido.Accion is not ("preparar" or "empaquetar")) throw new ArgumentException("De a varios pedidos sólo se puede preparar o empaquetar; el resto, de a uno.");
                         TiendanubeEnvioVariosRequestDTO varios = new() { Ids = fichas.Select(x => x.Pedido.Id).ToList(), Accion = pedido.Accion };
-                        return new TiendanubeAgente.Operacion(hacer, $"Envío: {pedido.Accion} {fichas.Count} pedidos ({string.Join(", ", fichas.Select(x => "#" + x.Pedido.Numero))})", async t => TiendanubeTool.Resultado(await advo.EnvioVariosAsync(varios, t)));
+                        return new TiendanubeAgente.Operacion(hacer, $"Envío: {pedido.Accion} {fichas.Count} pedidos ({string.Join(", ", fichas.Select(x => "#" + x.Pedido.Numero))})", async t => TiendanubeTool.Resultado(await _pedidos.EnvioVariosAsync(varios, t)));
                     }
                     TiendanubePedidoFichaDTO f = fichas.Single();
                     // An unknown action throws here, before any operation exists, so a bad preview
@@ -345,14 +345,14 @@ public sealed class TiendanubeTool : IAgentTool
                         "preparar" or "entregar" or "deshacer" or "empaquetar" or "retirar" => pedido.Accion,
                         _ => throw new ArgumentException("`datos.accion` del envío: preparar, empaquetar, despachar, retirar, entregar, no-entregado o deshacer.")
                     };
-                    return new TiendanubeAgente.Operacion(hacer, $"Envío del pedido {TiendanubeAgente.Pedido(f)}: {accion}", async t => TiendanubeTool.Resultado(await advo.EnvioAsync(f.Pedido.Id, pedido, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"Envío del pedido {TiendanubeAgente.Pedido(f)}: {accion}", async t => TiendanubeTool.Resultado(await _pedidos.EnvioAsync(f.Pedido.Id, pedido, t)));
                 }
             case "publicar":
                 {
                     TiendanubePublicarRequestDTO pedido = TiendanubeAgente.Mezclar(new TiendanubePublicarRequestDTO(), datos);
                     // Publishing needs at least one ERP code. The label shows the first 10 codes.
                     if (pedido.Codigos.Count == 0) throw new ArgumentException("Falta `datos.codigos` (los códigos del ERP a publicar).");
-                    return new TiendanubeAgente.Operacion(hacer, $"Publicar {pedido.Codigos.Count} artículo(s) del ERP ({string.Join(", ", pedido.Codigos.Take(10))}{(pedido.Codigos.Count > 10 ? "…" : "")}) como {pedido.Visibilidad}", async t => TiendanubeTool.Resultado(await advp.PublicarAsync(pedido, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"Publicar {pedido.Codigos.Count} artículo(s) del ERP ({string.Join(", ", pedido.Codigos.Take(10))}{(pedido.Codigos.Count > 10 ? "…" : "")}) como {pedido.Visibilidad}", async t => TiendanubeTool.Resultado(await _catalogo.PublicarAsync(pedido, t)));
                 }
             case "visibilidad":
             case "reenviar":
@@ -364,12 +364,12 @@ public sealed class TiendanubeTool : IAgentTool
                     // Also checks that each id exists. The first unknown one throws.
                     string sobre = await NombresAsync(ids, ct);
                     return hacer == "reenviar"
-                        ? new TiendanubeAgente.Operacion(hacer, $"Volver a mandar precio y stock de {sobre}", async t => TiendanubeTool.Resultado(await advp.ReenviarAsync(pedido, t)))
-                        : new TiendanubeAgente.Operacion(hacer, $"Poner {pedido.Visibilidad ?? throw new ArgumentException("Falta `datos.visibilidad` (visible, unlisted u hidden).")} {sobre}", async t => TiendanubeTool.Resultado(await advp.VisibilidadAsync(pedido, t)));
+                        ? new TiendanubeAgente.Operacion(hacer, $"Volver a mandar precio y stock de {sobre}", async t => TiendanubeTool.Resultado(await _catalogo.ReenviarAsync(pedido, t)))
+                        : new TiendanubeAgente.Operacion(hacer, $"Poner {pedido.Visibilidad ?? throw new ArgumentException("Falta `datos.visibilidad` (visible, unlisted u hidden).")} {sobre}", async t => TiendanubeTool.Resultado(await _catalogo.VisibilidadAsync(pedido, t)));
                 }
             case "ficha":
                 {
-                    TiendanubeFichaDTO actual = await advp.FichaAsync(Numero(id, "la publicación"), ct);
+                    TiendanubeFichaDTO actual = await _catalogo.FichaAsync(Numero(id, "la publicación"), ct);
                     TiendanubeTool.Fallo(actual);
                     // A snapshot of the current listing. Mezclar then overwrites only the fields
                     // present in `datos`, and Cambios can compare before against after.
@@ -390,10 +390,10 @@ public sealed class TiendanubeTool : IAgentTool
                     // A change that leaves everything equal is rejected, so the preview never
                     // offers a no-op.
                     if (cambios.Length == 0) throw new ArgumentException("`datos` no cambia nada de la publicación.");
-                    return new TiendanubeAgente.Operacion(hacer, $"Cambiar en «{actual.Publicacion.Nombre}»: {cambios}", async t => TiendanubeTool.Resultado(await advp.GuardarFichaAsync(actual.Publicacion.Id, despues, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"Cambiar en «{actual.Publicacion.Nombre}»: {cambios}", async t => TiendanubeTool.Resultado(await _catalogo.GuardarFichaAsync(actual.Publicacion.Id, despues, t)));
                 }
             case "leer_tienda":
-                return new TiendanubeAgente.Operacion(hacer, "Leer la tienda entera de nuevo (sólo lee: no cambia nada en la tienda)", async t => TiendanubeTool.Resultado(await advp.LeerTiendaAsync(t)));
+                return new TiendanubeAgente.Operacion(hacer, "Leer la tienda entera de nuevo (sólo lee: no cambia nada en la tienda)", async t => TiendanubeTool.Resultado(await _catalogo.LeerTiendaAsync(t)));
             case "cupon":
                 {
                     // A positive numeric `datos.id` edits that existing coupon. Otherwise a new
@@ -407,38 +407,38 @@ public sealed class TiendanubeTool : IAgentTool
                     // absolute amount always shows two decimals. Any other type is refused.
                     string tipo = cupon.Tipo switch { "percentage" => $"{cupon.Valor:0.##} %", "absolute" => $"$ {cupon.Valor:N2}", "shipping" => "envío gratis", _ => throw new ArgumentException("`datos.tipo`: percentage, absolute o shipping.") };
                     string etiqueta = $"{(cupon.Id > 0 ? "Cambiar" : "Crear")} el cupón {cupon.Codigo}: {tipo}{(cupon.Hasta is { } hasta ? $", hasta el {hasta:dd/MM/yyyy}" : "")}{(cupon.MaxUsos is { } mu ? $", {mu} usos" : "")}{(cupon.CompraMinima is { } cm ? $", compra mínima $ {cm:N2}" : "")}";
-                    return new TiendanubeAgente.Operacion(hacer, etiqueta, async t => TiendanubeTool.Resultado(await advq.GuardarCuponAsync(cupon, t)));
+                    return new TiendanubeAgente.Operacion(hacer, etiqueta, async t => TiendanubeTool.Resultado(await _promociones.GuardarCuponAsync(cupon, t)));
                 }
             case "borrar_cupon":
             case "activar_cupon":
                 {
                     long ico = TiendanubeTool.Numero(id, "el cupón");
                     TiendanubeCuponDTO actual = (await CuponesAsync(ct)).FirstOrDefault(x => x.Id == ico) ?? throw new ArgumentException($"No hay un cupón con id {ico}.");
-                    if (hacer == "borrar_cupon") return new TiendanubeAgente.Operacion(hacer, $"Borrar el cupón {actual.Codigo} (usado {actual.Usos} veces)", async t => TiendanubeTool.Resultado(await advq.BorrarCuponAsync(ico, t)));
+                    if (hacer == "borrar_cupon") return new TiendanubeAgente.Operacion(hacer, $"Borrar el cupón {actual.Codigo} (usado {actual.Usos} veces)", async t => TiendanubeTool.Resultado(await _promociones.BorrarCuponAsync(ico, t)));
                     // An explicit boolean `datos.activo` is used as given. Without one, the
                     // coupon's current state is toggled.
                     bool activo = datos is { } ca && ca.TryGetProperty("activo", out JsonElement av) && av.ValueKind is JsonValueKind.True or JsonValueKind.False ? av.GetBoolean() : !actual.Activo;
-                    return new TiendanubeAgente.Operacion(hacer, $"{(activo ? "Reanudar" : "Pausar")} el cupón {actual.Codigo}", async t => TiendanubeTool.Resultado(await advq.ActivarCuponAsync(ico, activo, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"{(activo ? "Reanudar" : "Pausar")} el cupón {actual.Codigo}", async t => TiendanubeTool.Resultado(await _promociones.ActivarCuponAsync(ico, activo, t)));
                 }
             case "mayorista":
                 {
-                    TiendanubeMayoristasDTO tablas = await advq.MayoristasAsync(ct);
+                    TiendanubeMayoristasDTO tablas = await _promociones.MayoristasAsync(ct);
                     TiendanubeTool.Fallo(tablas);
                     // Table ids are strings. A missing or empty id creates a new table.
                     string? idTabla = datos is { } dt && dt.TryGetProperty("id", out JsonElement it) ? it.GetString() : null;
                     TiendanubeMayoristaDTO actual = idTabla is { Length: > 0 } ? (tablas.Tablas.FirstOrDefault(t => t.Id == idTabla) ?? throw new ArgumentException($"No hay una tabla con id {idTabla}.")) : new TiendanubeMayoristaDTO();
                     TiendanubeMayoristaDTO tabla = TiendanubeAgente.Mezclar(actual, datos);
-                    return new TiendanubeAgente.Operacion(hacer, $"{(string.IsNullOrEmpty(tabla.Id) ? "Crear" : "Cambiar")} la tabla mayorista «{tabla.Nombre}» con la lista {tabla.Lista}{(tabla.Activa ? "" : " (apagada)")}", async t => TiendanubeTool.Resultado(await advq.GuardarMayoristaAsync(tabla, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"{(string.IsNullOrEmpty(tabla.Id) ? "Crear" : "Cambiar")} la tabla mayorista «{tabla.Nombre}» con la lista {tabla.Lista}{(tabla.Activa ? "" : " (apagada)")}", async t => TiendanubeTool.Resultado(await _promociones.GuardarMayoristaAsync(tabla, t)));
                 }
             case "recuperar_carrito":
                 {
                     long ico = TiendanubeTool.Numero(id, "el carrito");
-                    TiendanubeCarritosDTO todos = await advr.CarritosAsync(ct);
+                    TiendanubeCarritosDTO todos = await _clientes.CarritosAsync(ct);
                     TiendanubeTool.Fallo(todos);
                     TiendanubeCarritoDTO carrito = todos.Carritos.FirstOrDefault(x => x.Id == ico) ?? throw new ArgumentException($"No hay un carrito abandonado con id {ico}.");
                     TiendanubeRecuperarCarritoRequestDTO pedido = TiendanubeAgente.Mezclar(new TiendanubeRecuperarCarritoRequestDTO(), datos);
                     // The cart total is formatted with the current culture's currency format.
-                    return new TiendanubeAgente.Operacion(hacer, $"Recuperar el carrito de {carrito.Nombre ?? carrito.Mail} ({carrito.Total:C2}): cupón {pedido.Cupon}{(pedido.Cupon == "porcentaje" ? $" {pedido.Valor:0.##} %" : "")}, por {pedido.Canal}", async t => TiendanubeTool.Resultado(await advr.RecuperarAsync(ico, pedido, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"Recuperar el carrito de {carrito.Nombre ?? carrito.Mail} ({carrito.Total:C2}): cupón {pedido.Cupon}{(pedido.Cupon == "porcentaje" ? $" {pedido.Valor:0.##} %" : "")}, por {pedido.Canal}", async t => TiendanubeTool.Resultado(await _clientes.RecuperarAsync(ico, pedido, t)));
                 }
             case "link_de_pago":
                 {
@@ -448,24 +448,24 @@ public sealed class TiendanubeTool : IAgentTool
                     // A direct order forces the channel to "directo", overriding whatever
                     // `datos.canal` said.
                     if (pedido.Directo) pedido.Canal = "directo";
-                    return new TiendanubeAgente.Operacion(hacer, $"{(pedido.Directo ? "Pedido pagado (directo, sin link)" : "Link de pago")} para {pedido.Nombre} {pedido.Apellido} ({pedido.Mail}): {pedido.Renglones.Sum(r => r.Cantidad)} unidades{(pedido.Descuento is { } descuento ? $", {descuento:0.##} % de descuento" : "")}{(pedido.Directo ? "" : $", por {pedido.Canal}")}", async t => TiendanubeTool.Resultado(await advs.CrearAsync(pedido, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"{(pedido.Directo ? "Pedido pagado (directo, sin link)" : "Link de pago")} para {pedido.Nombre} {pedido.Apellido} ({pedido.Mail}): {pedido.Renglones.Sum(r => r.Cantidad)} unidades{(pedido.Descuento is { } descuento ? $", {descuento:0.##} % de descuento" : "")}{(pedido.Directo ? "" : $", por {pedido.Canal}")}", async t => TiendanubeTool.Resultado(await _links.CrearAsync(pedido, t)));
                 }
             case "pagina":
                 {
-                    TiendanubePaginasDTO paginas = await advt.PaginasAsync(ct);
+                    TiendanubePaginasDTO paginas = await _contenido.PaginasAsync(ct);
                     TiendanubeTool.Fallo(paginas);
                     // A missing or non-numeric `datos.id` gives 0, which means a new page.
                     long idPagina = datos is { } dp && dp.TryGetProperty("id", out JsonElement ip) && ip.TryGetInt64(out long vp) ? vp : 0;
                     TiendanubePaginaDTO actual = idPagina > 0 ? (paginas.Paginas.FirstOrDefault(p => p.Id == idPagina) ?? throw new ArgumentException($"No hay una página con id {idPagina}.")) : new TiendanubePaginaDTO();
                     TiendanubePaginaDTO pagina = TiendanubeAgente.Mezclar(actual, datos);
-                    return new TiendanubeAgente.Operacion(hacer, $"{(pagina.Id > 0 ? "Cambiar" : "Crear")} la página «{pagina.Titulo}»{(pagina.Publicada ? "" : " (oculta)")}", async t => TiendanubeTool.Resultado(await advt.GuardarPaginaAsync(pagina, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"{(pagina.Id > 0 ? "Cambiar" : "Crear")} la página «{pagina.Titulo}»{(pagina.Publicada ? "" : " (oculta)")}", async t => TiendanubeTool.Resultado(await _contenido.GuardarPaginaAsync(pagina, t)));
                 }
             case "borrar_pagina":
                 {
                     long idPagina = TiendanubeTool.Numero(id, "la página");
-                    TiendanubePaginasDTO paginas = await advt.PaginasAsync(ct);
+                    TiendanubePaginasDTO paginas = await _contenido.PaginasAsync(ct);
                     TiendanubePaginaDTO actual = paginas.Paginas.FirstOrDefault(p => p.Id == idPagina) ?? throw new ArgumentException($"No hay una página con id {idPagina}.");
-                    return new TiendanubeAgente.Operacion(hacer, $"Borrar la página «{actual.Titulo}»", async t => TiendanubeTool.Resultado(await advt.BorrarPaginaAsync(idPagina, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"Borrar la página «{actual.Titulo}»", async t => TiendanubeTool.Resultado(await _contenido.BorrarPaginaAsync(idPagina, t)));
                 }
             case "nota_blog":
                 {
@@ -475,22 +475,22 @@ public sealed class TiendanubeTool : IAgentTool
                     TiendanubeNotaBlogDTO actual = new TiendanubeNotaBlogDTO();
                     if (idNota is { Length: > 0 })
                     {
-                        TiendanubeNotaGrabadaDTO grabada = await advt.NotaAsync(idNota, ct);
+                        TiendanubeNotaGrabadaDTO grabada = await _contenido.NotaAsync(idNota, ct);
                         TiendanubeTool.Fallo(grabada);
                         actual = grabada.Nota;
                     }
                     TiendanubeNotaBlogDTO nota = TiendanubeAgente.Mezclar(actual, datos);
-                    return new TiendanubeAgente.Operacion(hacer, $"{(string.IsNullOrEmpty(nota.Id) ? "Escribir" : "Cambiar")} la nota del blog «{nota.Titulo}» ({(nota.Publicada ? "publicada" : "borrador")})", async t => TiendanubeTool.Resultado(await advt.GuardarNotaAsync(nota, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"{(string.IsNullOrEmpty(nota.Id) ? "Escribir" : "Cambiar")} la nota del blog «{nota.Titulo}» ({(nota.Publicada ? "publicada" : "borrador")})", async t => TiendanubeTool.Resultado(await _contenido.GuardarNotaAsync(nota, t)));
                 }
             case "borrar_nota":
                 {
-                    TiendanubeNotaGrabadaDTO nota = await advt.NotaAsync(id ?? throw new ArgumentException("Falta `id` de la nota."), ct);
+                    TiendanubeNotaGrabadaDTO nota = await _contenido.NotaAsync(id ?? throw new ArgumentException("Falta `id` de la nota."), ct);
                     TiendanubeTool.Fallo(nota);
-                    return new TiendanubeAgente.Operacion(hacer, $"Borrar la nota del blog «{nota.Nota.Titulo}»", async t => TiendanubeTool.Resultado(await advt.BorrarNotaAsync(id, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"Borrar la nota del blog «{nota.Nota.Titulo}»", async t => TiendanubeTool.Resultado(await _contenido.BorrarNotaAsync(id, t)));
                 }
             case "mail":
                 {
-                    TiendanubeMailsTiendaDTO mails = await advt.MailsAsync(ct);
+                    TiendanubeMailsTiendaDTO mails = await _contenido.MailsAsync(ct);
                     TiendanubeTool.Fallo(mails);
                     long idMail = datos is { } dm && dm.TryGetProperty("id", out JsonElement im) && im.TryGetInt64(out long vm) ? vm : 0;
                     string? tipo = datos is { } dm2 && dm2.TryGetProperty("tipo", out JsonElement it) ? it.GetString() : null;
@@ -504,7 +504,7 @@ public sealed class TiendanubeTool : IAgentTool
                     // appear in the label.
                     string cambios = TiendanubeTool.Cambios(actual, mail);
                     if (cambios.Length == 0) throw new ArgumentException("`datos` no cambia nada del mail.");
-                    return new TiendanubeAgente.Operacion(hacer, $"Cambiar el mail «{actual.Nombre}»: {cambios}", async t => TiendanubeTool.Resultado(await advt.GuardarMailAsync(mail, t)));
+                    return new TiendanubeAgente.Operacion(hacer, $"Cambiar el mail «{actual.Nombre}»: {cambios}", async t => TiendanubeTool.Resultado(await _contenido.GuardarMailAsync(mail, t)));
                 }
             default:
                 throw new ArgumentException("`hacer` no es ninguno de estos: facturar, nota_credito, pasar_al_erp, envio, publicar, visibilidad, reenviar, ficha, leer_tienda, cupon, activar_cupon, borrar_cupon, mayorista, recuperar_carrito, link_de_pago, pagina, borrar_pagina, nota_blog, borrar_nota, mail.");
@@ -518,7 +518,7 @@ public sealed class TiendanubeTool : IAgentTool
         List<TiendanubePedidoFichaDTO> fichas = [];
         foreach (long id in ids)
         {
-            TiendanubePedidoFichaDTO ficha = await advo.FichaAsync(id, ct);
+            TiendanubePedidoFichaDTO ficha = await _pedidos.FichaAsync(id, ct);
             // Each order is read on its own. The first one that fails stops the preview, and the
             // message names that order.
             Fallo(ficha, $"el pedido {id}");
@@ -529,14 +529,14 @@ public sealed class TiendanubeTool : IAgentTool
 
     private async Task<List<TiendanubeCuponDTO>> CuponesAsync(CancellationToken ct)
     {
-        TiendanubeCuponesDTO r = await advq.CuponesAsync(ct);
+        TiendanubeCuponesDTO r = await _promociones.CuponesAsync(ct);
         Fallo(r);
         return r.Cupones;
     }
 
     private async Task<string> NombresAsync(List<long> ids, CancellationToken ct)
     {
-        TiendanubePublicacionesDTO todas = await advp.PublicacionesAsync(ct);
+        TiendanubePublicacionesDTO todas = await _catalogo.PublicacionesAsync(ct);
         // Up to 8 names are listed, with "…" when there are more. A single listing is shown by its
         // name alone.
         List<string> nombres = ids.Select(id => todas.Publicaciones.FirstOrDefault(p => p.Id == id)?.Nombre ?? throw new ArgumentException($"No hay una publicación con id {id}.")).ToList();
