@@ -145,7 +145,7 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
         {
             // The context lives until the report is rendered, because both branches query through
             // it.
-            using var db = aegm.CreateDbContext(GetAlias());
+            using var db = _sabioDbContextFactory.CreateDbContext(GetAlias());
 
             if (filtros.VerSaldos)
             {
@@ -155,7 +155,7 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
 
             var pendientes = await CalcularPendientesAsync(db, filtros);
             var tabla = await TablaPendientesAsync(db, pendientes, filtros.ConMarca);
-            return await aegp.RenderizarAsync(FuncionesComunes.EReportesSistema.CtaCtePendientes, tabla,
+            return await _reportes.RenderizarAsync(FuncionesComunes.EReportesSistema.CtaCtePendientes, tabla,
                 filtros.FiltrosAplicados, formato, "cuentas-corrientes", null);
         }
         catch (Exception ex)
@@ -187,7 +187,7 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
         if (string.IsNullOrEmpty(alias))
             return "";
 
-        using var db = aegm.CreateDbContext(alias);
+        using var db = _sabioDbContextFactory.CreateDbContext(alias);
         var nombre = await db.Tipocuenta.AsNoTracking()
             .Where(t => t.Numero == tipCta)
             .Select(t => t.Nombre)

@@ -69,7 +69,7 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
             "Total: " + saldos.Count.ToString(cultura),
         };
 
-        return await aegp.RenderizarTabularAsync(dt, columnas,
+        return await _reportes.RenderizarTabularAsync(dt, columnas,
             new OpcionesReporteTabular
             {
                 Titulo = "Listado de Saldos: " + await TituloTipoAsync(filtros.TipCta),

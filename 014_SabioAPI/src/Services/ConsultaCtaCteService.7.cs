@@ -30,9 +30,9 @@ namespace SabioAPI.Services
 
             try
             {
-                CuentaABMLookupsDTO lookups = await aego.ObtenerLookupsABMAsync();
+                CuentaABMLookupsDTO lookups = await _cuentasService.ObtenerLookupsABMAsync();
 
-                using SabioDbContext.SabioDbContext db = aegm.CreateDbContext(alias);
+                using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
 
                 // Salespeople, cost centres and branches are read in full from this tenant's
                 // database rather than taken from the account lookups.
@@ -45,7 +45,7 @@ namespace SabioAPI.Services
 
                 // Missing parameters are not an error: TryGetValue leaves the model null and the
                 // later code falls back to false or to empty strings.
-                Dictionary<string, SabioDbContext.ParametrosModel> parametros = await aegn.GetParametrosAsync(alias);
+                Dictionary<string, SabioDbContext.ParametrosModel> parametros = await _sistemaConfigService.GetParametrosAsync(alias);
                 parametros.TryGetValue("CONTAPRESU", out SabioDbContext.ParametrosModel? contaPresu);
                 parametros.TryGetValue("COM_COBRO", out SabioDbContext.ParametrosModel? comCobroParam);
                 parametros.TryGetValue("COM_PAGO", out SabioDbContext.ParametrosModel? comPagoParam);
@@ -93,11 +93,11 @@ namespace SabioAPI.Services
 
                 // Presupuestado + sucursal del usuario.
                 config.ContaPresu = contaPresu?.Boole1 == true
-                    && await aegn.TienePermisoAsync(alias, "CONTAPRESU");
+                    && await _sistemaConfigService.TienePermisoAsync(alias, "CONTAPRESU");
 
                 // Branch change depends only on the user's permission, whereas the budget flag
                 // also needs the parameter's Boole1 to be set.
-                config.PuedeCambiarSucursal = await aegn.TienePermisoAsync(alias, "CAMBIASUCU");
+                config.PuedeCambiarSucursal = await _sistemaConfigService.TienePermisoAsync(alias, "CAMBIASUCU");
                 config.SucursalUsuario = await SucursalDelUsuarioAsync(db);
 
                 // Codes are trimmed and upper-cased so the client can compare them with document

@@ -15,7 +15,7 @@ public partial class ConsultaCtaCteService
         ConsultaCtaCteFiltrosDTO filtros)
     {
         var response = new ConsultaCtaCteResponseDTO { VerSaldos = true };
-        decimal cotiz = await aego.GetCotizAsync(filtros.Moneda, filtros.Fecha);
+        decimal cotiz = await _cuentasService.GetCotizAsync(filtros.Moneda, filtros.Fecha);
 
         bool saldoDeTodo = filtros.ApTodoMenorA != 0 || filtros.ApTodoMayorA != 0;
 

@@ -18,12 +18,12 @@ namespace SabioAPI.Services;
 /// </summary>
 public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteService
 {
-    private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor aegl;
-    private readonly ISabioDbContextFactory aegm;
-    private readonly ISistemaConfigService aegn;
-    private readonly ICuentasService aego;
-    private readonly IReportesSistemaService aegp;
-    private readonly IAlcanceCuentaService aegq;
+    private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor _httpContextAccessor;
+    private readonly ISabioDbContextFactory _sabioDbContextFactory;
+    private readonly ISistemaConfigService _sistemaConfigService;
+    private readonly ICuentasService _cuentasService;
+    private readonly IReportesSistemaService _reportes;
+    private readonly IAlcanceCuentaService _alcanceCuenta;
 
     private const short TodosDeudores = -2;
     private const short TodosAcreedores = -3;
@@ -38,23 +38,23 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
         IReportesSistemaService reportes,
         IAlcanceCuentaService alcanceCuenta)
     {
-        aegl = httpContextAccessor;
-        aegm = sabioDbContextFactory;
-        aegn = sistemaConfigService;
-        aego = cuentasService;
-        aegp = reportes;
-        aegq = alcanceCuenta;
+        _httpContextAccessor = httpContextAccessor;
+        _sabioDbContextFactory = sabioDbContextFactory;
+        _sistemaConfigService = sistemaConfigService;
+        _cuentasService = cuentasService;
+        _reportes = reportes;
+        _alcanceCuenta = alcanceCuenta;
     }
 
     private string GetAlias() =>
-        aegl.HttpContext?.User?.Claims
+        _httpContextAccessor.HttpContext?.User?.Claims
             .FirstOrDefault(c => c.Type == "Alias")?.Value?.ToLowerInvariant();
 
     private string Claim(string tipo) =>
-        aegl.HttpContext?.User?.Claims
+        _httpContextAccessor.HttpContext?.User?.Claims
             .FirstOrDefault(c => c.Type == tipo)?.Value;
 
-    private bool EsRoot() => aegl.HttpContext?.User?.IsInRole("InternoRoot") == true;
+    private bool EsRoot() => _httpContextAccessor.HttpContext?.User?.IsInRole("InternoRoot") == true;
 
     /// <summary>
     /// Lookups are sorted by name ignoring case, and a null name is sent as an empty string.
@@ -88,7 +88,7 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
 
         try
         {
-            using var db = aegm.CreateDbContext(GetAlias());
+            using var db = _sabioDbContextFactory.CreateDbContext(GetAlias());
             return filtros.VerSaldos
                 ? await ConsultarSaldosAsync(db, filtros)
                 : await ConsultarPendientesAsync(db, filtros);
@@ -122,13 +122,13 @@ public partial class ConsultaCtaCteService : ServiceErrorBase, IConsultaCtaCteSe
     {
         // An own account takes priority over a salesperson; the filter is overwritten whatever the
         // client sent, and a value of zero or less means the profile exists but has no access.
-        int? propia = aegq.CuentaPropia();
+        int? propia = _alcanceCuenta.CuentaPropia();
         if (propia.HasValue)
         {
             filtros.Cuenta = propia.Value;
             return propia.Value > 0;
         }
-        short? vendedor = aegq.VendedorLogueado();
+        short? vendedor = _alcanceCuenta.VendedorLogueado();
         if (vendedor.HasValue)
         {
             filtros.Vendedor = vendedor.Value;
