@@ -18,25 +18,25 @@ namespace SabioAPI.Services.Playground;
 /// el primero con precio; si no hay ninguno, el perfil dice por qué no probó el carrito.</summary>
 public sealed class PlaygroundProbador
 {
-    private readonly IPlaygroundService afcv;
-    private readonly ISabioDbContextFactory afcw;
-    private readonly ISistemaConfigService afcx;
-    private readonly RalbeTia.ApiErp.ApiLocal afcy;
-    private readonly Microsoft.Extensions.Configuration.IConfiguration afcz;
+    private readonly IPlaygroundService _playground;
+    private readonly ISabioDbContextFactory _dbFactory;
+    private readonly ISistemaConfigService _sistemaConfig;
+    private readonly RalbeTia.ApiErp.ApiLocal _api;
+    private readonly Microsoft.Extensions.Configuration.IConfiguration _configuracion;
     private const int MaxMotivo = 240;
 
     public PlaygroundProbador(IPlaygroundService playground, ISabioDbContextFactory dbFactory, ISistemaConfigService sistemaConfig, RalbeTia.ApiErp.ApiLocal api, Microsoft.Extensions.Configuration.IConfiguration configuracion)
     {
-        afcv = playground;
-        afcw = dbFactory;
-        afcx = sistemaConfig;
-        afcy = api;
-        afcz = configuracion;
+        _playground = playground;
+        _dbFactory = dbFactory;
+        _sistemaConfig = sistemaConfig;
+        _api = api;
+        _configuracion = configuracion;
     }
 
     public async Task<PlaygroundProbador.Resultado> ProbarAsync(string alias, string? articulo, CancellationToken ct)
     {
-        var demo = afcv.Obtener(alias);
+        var demo = _playground.Obtener(alias);
         if (!demo.Success || demo.Demo == null)
         {
             return new PlaygroundProbador.Resultado(alias, Array.Empty<PlaygroundProbador.Perfil>(), demo.Error?.Detail ?? $"No hay una demo «{alias}».");
@@ -48,13 +48,13 @@ public sealed class PlaygroundProbador
         }
 
         // El stack en el que corre la API de las demos; sin stack propio corren en esta misma API.
-        var stack = PlaygroundRutas.HayStack ? PlaygroundRutas.Config(afcz).Stack?.UrlApi : null;
+        var stack = PlaygroundRutas.HayStack ? PlaygroundRutas.Config(_configuracion).Stack?.UrlApi : null;
 
         // Corriendo en esta API, el menú de la demo se lee fresco: se invalida su cache antes de recorrerlo.
         if (stack == null)
         {
             // Lowercased alias, so the cache key matches regardless of how the alias was typed.
-            await afcx.InvalidateNodosCacheAsync(demo.Demo.Alias.ToLowerInvariant());
+            await _sistemaConfig.InvalidateNodosCacheAsync(demo.Demo.Alias.ToLowerInvariant());
         }
 
         var perfiles = new List<PlaygroundProbador.Perfil>
@@ -85,7 +85,7 @@ public sealed class PlaygroundProbador
     /// mira que tenga la tienda y hace la vuelta de carrito.</summary>
     private async Task<PlaygroundProbador.Perfil> ProbarPerfilAsync(string alias, int tipo, string? stack, string? articulo, string? sinArticulo, int? cuentaDelCliente, CancellationToken ct)
     {
-        var acceso = await afcv.AccesoAsync(alias, tipo);
+        var acceso = await _playground.AccesoAsync(alias, tipo);
         var nombre = tipo switch
         {
             1 => $"cliente ({acceso.Login})",
@@ -110,7 +110,7 @@ public sealed class PlaygroundProbador
         List<PlaygroundProbador.NodoDelMenu> nodos;
         try
         {
-            var respuesta = await afcy.EnviarComoAsync(acceso.Token, stack, "GET", "sistemaconfig/getnodos", null, ct);
+            var respuesta = await _api.EnviarComoAsync(acceso.Token, stack, "GET", "sistemaconfig/getnodos", null, ct);
             nodos = respuesta.Ok
                 ? System.Text.Json.JsonSerializer.Deserialize<List<PlaygroundProbador.NodoDelMenu>>(respuesta.Texto, PlaygroundProbador.Json) ?? new List<PlaygroundProbador.NodoDelMenu>()
                 : new List<PlaygroundProbador.NodoDelMenu>();
@@ -191,7 +191,7 @@ public sealed class PlaygroundProbador
                 return new PlaygroundProbador.Paso(false, "el carrito no se pudo leer");
             }
 
-            var put = await afcy.EnviarComoAsync(token, stack, "POST", $"carrito/post/{cod}/1/{cuenta}", null, ct);
+            var put = await _api.EnviarComoAsync(token, stack, "POST", $"carrito/post/{cod}/1/{cuenta}", null, ct);
             if (!put.Ok)
             {
                 return new PlaygroundProbador.Paso(false, $"no pudo agregar {articulo} al carrito ({PlaygroundProbador.Motivo(put)})");
@@ -204,7 +204,7 @@ public sealed class PlaygroundProbador
                 cuerpo["COMPROBANTE"] = compro;
             }
 
-            var completo = await afcy.EnviarComoAsync(token, stack, "POST", "carrito/comprobante-no-contable", JsonSerializer.Serialize(cuerpo), ct);
+            var completo = await _api.EnviarComoAsync(token, stack, "POST", "carrito/comprobante-no-contable", JsonSerializer.Serialize(cuerpo), ct);
             // The price is only parsed when the full-cart call succeeded, but the undo below still
             // runs in every case, so the cart is restored even when the price check fails.
             var precio = completo.Ok ? PlaygroundProbador.PrecioDe(completo.Texto, articulo) : null;
@@ -213,8 +213,8 @@ public sealed class PlaygroundProbador
             // other count is written back with carrito/put, so an article already present at 3
             // ends at 3 again instead of being removed.
             var deshacer = antes == 0
-                ? await afcy.EnviarComoAsync(token, stack, "DELETE", $"carrito/delete/{cuenta}/{cod}", null, ct)
-                : await afcy.EnviarComoAsync(token, stack, "POST", $"carrito/put/{cod}/{antes}/{cuenta}", null, ct);
+                ? await _api.EnviarComoAsync(token, stack, "DELETE", $"carrito/delete/{cuenta}/{cod}", null, ct)
+                : await _api.EnviarComoAsync(token, stack, "POST", $"carrito/put/{cod}/{antes}/{cuenta}", null, ct);
             // The cart is reread after the undo; the step only passes when the undo call succeeded
             // and this count equals the earlier one, so a failed reread (null) also shows as not
             // restored.
@@ -253,7 +253,7 @@ public sealed class PlaygroundProbador
     /// que no esté y el null es que la API no contestó).</summary>
     private async Task<int?> CantidadEnCarritoAsync(string token, string? stack, string articulo, int cuenta, CancellationToken ct)
     {
-        var resumen = await afcy.EnviarComoAsync(token, stack, "GET", $"carrito/resumen/{cuenta}", null, ct);
+        var resumen = await _api.EnviarComoAsync(token, stack, "GET", $"carrito/resumen/{cuenta}", null, ct);
         if (!resumen.Ok)
         {
             return null;
@@ -311,7 +311,7 @@ public sealed class PlaygroundProbador
     /// primero con precio, en orden de código. Si no hay ninguno se devuelve el motivo.</summary>
     private async Task<(string? Articulo, string? Motivo)> ArticuloAsync(string alias, string? pedido, CancellationToken ct)
     {
-        await using var db = afcw.CreateDbContext(alias);
+        await using var db = _dbFactory.CreateDbContext(alias);
         if (!string.IsNullOrWhiteSpace(pedido))
         {
             // A requested code is trimmed and must exist exactly; it is used even if it has no

@@ -18,7 +18,7 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
     /// Falls back to the alias when the demo or its name is missing or empty.
     /// </summary>
     public string NombreDe(string alias) =>
-        afeu.Obtener(alias).Demo?.Nombre is { Length: > 0 } nombre ? nombre : alias;
+        _playground.Obtener(alias).Demo?.Nombre is { Length: > 0 } nombre ? nombre : alias;
 
     /// <summary>
     /// Nombre de origen de una demo, legible: las palabras de más de cuatro caracteres escritas
@@ -26,7 +26,7 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
     /// </summary>
     private string NombreOrigen(string alias)
     {
-        var demo = afeu.Obtener(alias).Demo;
+        var demo = _playground.Obtener(alias).Demo;
         // Prefers the origin, then the name, then the alias, so the result is never null.
         var origen = demo?.Origen ?? demo?.Nombre ?? alias;
         var culturaAr = CultureInfo.GetCultureInfo("es-AR").TextInfo;
@@ -125,9 +125,9 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
         var foto = LeerFoto(ctx);
         // Both balance loads run inside one call under the seldetia identity and share one context
         // for this alias, so accounts are done before banks.
-        var (cuentas, bancos) = await afew.ComoSeldetiaAsync(alias, async servicios =>
+        var (cuentas, bancos) = await _operador.ComoSeldetiaAsync(alias, async servicios =>
         {
-            await using var db = afev.CreateDbContext(alias);
+            await using var db = _dbFactory.CreateDbContext(alias);
             var enCuentas = await CuentasCorrientesAsync(
                 db, servicios, ctx, foto, c, ct);
             var enBancos = await GenerarLibroBanco(

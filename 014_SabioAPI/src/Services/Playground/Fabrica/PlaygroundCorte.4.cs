@@ -21,7 +21,7 @@ namespace SabioAPI.Services.Playground.Fabrica
                 res.TamanoOrigenMb = v;
             else
             {
-                string archivoOrigen = afet.ObtenerConfigPorAlias(d.Origen)?.Database;
+                string archivoOrigen = _empresas.ObtenerConfigPorAlias(d.Origen)?.Database;
                 if (archivoOrigen != null && File.Exists(archivoOrigen))
                     res.TamanoOrigenMb = new FileInfo(archivoOrigen).Length / (1024L * 1024L);
             }
@@ -38,7 +38,7 @@ namespace SabioAPI.Services.Playground.Fabrica
                 // reuses the same alias and target file instead of reserving another one.
                 if (ctx.Dato("reserva_h") == null)
                 {
-                    (string alias, string archivo, string aviso) = await afeu.ReservarBaseAsync(nombre, ct);
+                    (string alias, string archivo, string aviso) = await _playground.ReservarBaseAsync(nombre, ct);
                     if (alias == null || archivo == null)
                         throw new InvalidOperationException(aviso ?? "No se pudo reservar el alias de la histórica.");
                     ctx.Anotar("reserva_h", alias + "|" + archivo);
@@ -58,7 +58,7 @@ namespace SabioAPI.Services.Playground.Fabrica
                 // argument reflects whether a previous attempt already left the target file.
                 await PlaygroundFabricaService.RestaurarAsync(d.Servidor, fbk, partes[1], File.Exists(partes[1]), false);
 
-                PlaygroundDemoDTO demo = await afeu.RegistrarBaseAsync(
+                PlaygroundDemoDTO demo = await _playground.RegistrarBaseAsync(
                     partes[0], nombre, partes[1], "corte", d.Nombre, d.Id, "historica", ctx.Trabajo.Creador, ct);
                 if (demo == null)
                     throw new InvalidOperationException("No se pudo registrar la histórica.");
@@ -92,7 +92,7 @@ namespace SabioAPI.Services.Playground.Fabrica
 
                 // Production keeps its alias and only has its file switched to the compacted copy;
                 // a non-null return is an error message.
-                string aviso = await afeu.CambiarBaseAsync(aliasP, dirP, ct);
+                string aviso = await _playground.CambiarBaseAsync(aliasP, dirP, ct);
                 if (aviso != null) throw new InvalidOperationException(aviso);
 
                 // Marked done only after the switch, so a failed switch repeats backup and
@@ -124,7 +124,7 @@ namespace SabioAPI.Services.Playground.Fabrica
             res.AliasHistorica = ctx.Dato("alias_h");
             res.AliasProduccion = aliasP;
 
-            string baseH = afeu.Obtener(res.AliasHistorica).Demo?.Base;
+            string baseH = _playground.Obtener(res.AliasHistorica).Demo?.Base;
             string archH = baseH != null ? Path.Combine(d.Carpeta, baseH) : null;
             if (archH != null && File.Exists(archH))
                 res.TamanoHistoricaMb = new FileInfo(archH).Length / (1024L * 1024L);
@@ -136,7 +136,7 @@ namespace SabioAPI.Services.Playground.Fabrica
             // normal context; true is historical, false production.
             foreach (bool esH in new[] { true, false })
             {
-                SabioDbContext.SabioDbContext ctxDb = afev.CreateDbContext(esH ? res.AliasHistorica : aliasP);
+                SabioDbContext.SabioDbContext ctxDb = _dbFactory.CreateDbContext(esH ? res.AliasHistorica : aliasP);
                 await using (ctxDb)
                 {
                     int n = await ctxDb.Asientos.CountAsync(ct);

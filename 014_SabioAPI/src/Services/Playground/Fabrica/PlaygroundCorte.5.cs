@@ -20,7 +20,7 @@ namespace SabioAPI.Services.Playground.Fabrica
                 FechaCorte = fecha?.Date ?? default
             };
 
-            PlaygroundDemoResponseDTO respuesta = this.afeu.Obtener(alias);
+            PlaygroundDemoResponseDTO respuesta = this._playground.Obtener(alias);
             if (!respuesta.Success || respuesta.Demo == null)
             {
                 diag.Problemas.Add(respuesta.Error?.Detail ?? $"No hay una base «{alias}» en el Playground.");
@@ -50,7 +50,7 @@ namespace SabioAPI.Services.Playground.Fabrica
                 return diag;
             }
 
-            GlobalUsings.EmpresaConfig? conexion = this.afet.ObtenerConfigPorAlias(alias);
+            GlobalUsings.EmpresaConfig? conexion = this._empresas.ObtenerConfigPorAlias(alias);
             if (conexion != null && File.Exists(conexion.Database))
             {
                 // Size is in whole megabytes, rounded down; a file under 1 MB gives 0, which skips
@@ -58,7 +58,7 @@ namespace SabioAPI.Services.Playground.Fabrica
                 diag.TamanoMb = new FileInfo(conexion.Database).Length / (1024 * 1024);
             }
 
-            await using SabioDbContext.SabioDbContext contextoOrigen = this.afev.CreateDbContext(alias);
+            await using SabioDbContext.SabioDbContext contextoOrigen = this._dbFactory.CreateDbContext(alias);
             // Fills the movement range and suggested dates even when no date was given, so the
             // caller can offer one.
             await CompletarAsientosAsync(diag, contextoOrigen, ct);
@@ -167,7 +167,7 @@ namespace SabioAPI.Services.Playground.Fabrica
                 diag.Avisos.Add("No hay asientos posteriores al corte: la producción va a arrancar sólo con los saldos iniciales.");
             }
 
-            PlaygroundDemosResponseDTO estado = this.afeu.Listar();
+            PlaygroundDemosResponseDTO estado = this._playground.Listar();
             // Only client bases count against the client quota.
             int bases = estado.Demos.Count(d => PlaygroundTipos.EsDeCliente(d.Tipo));
             // A production source yields only the historical base as new, any other source yields
@@ -177,7 +177,7 @@ namespace SabioAPI.Services.Playground.Fabrica
             {
                 diag.Problemas.Add($"El corte deja {(nuevas == 1 ? "una base nueva" : "dos bases nuevas")} y ya hay {bases} de {estado.MaxBasesClientes} bases de clientes. Borrá alguna antes.");
             }
-            string? raizDatos = PlaygroundRutas.Carpeta(this.afes, this.afet, out string explicacionDatos);
+            string? raizDatos = PlaygroundRutas.Carpeta(this._configuracion, this._empresas, out string explicacionDatos);
             if (raizDatos != null && diag.TamanoMb > 0)
             {
                 // Room is reserved as whole copies of the source file: two for a production

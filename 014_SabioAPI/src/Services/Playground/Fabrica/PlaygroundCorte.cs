@@ -30,18 +30,18 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
         ISabioDbContextFactory dbFactory,
         PlaygroundOperador operador)
     {
-        afes = configuracion;
-        afet = empresas;
-        afeu = playground;
-        afev = dbFactory;
-        afew = operador;
+        _configuracion = configuracion;
+        _empresas = empresas;
+        _playground = playground;
+        _dbFactory = dbFactory;
+        _operador = operador;
     }
 
-    private readonly IConfiguration afes;
-    private readonly IConfiguracionEmpresasService afet;
-    private readonly IPlaygroundService afeu;
-    private readonly ISabioDbContextFactory afev;
-    private readonly PlaygroundOperador afew;
+    private readonly IConfiguration _configuracion;
+    private readonly IConfiguracionEmpresasService _empresas;
+    private readonly IPlaygroundService _playground;
+    private readonly ISabioDbContextFactory _dbFactory;
+    private readonly PlaygroundOperador _operador;
 
     public string Tipo => "corte";
 
@@ -130,13 +130,13 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
         foreach (var clave in new[] { "alias_p", "alias_h" })
         {
             if (!datos.TryGetValue(clave, out var alias) ||
-                afeu.Obtener(alias).Demo is not { } demo ||
+                _playground.Obtener(alias).Demo is not { } demo ||
                 demo.Trabajo != trabajo.Id)
             {
                 continue;
             }
 
-            var borrada = await afeu.BorrarAsync(alias, ct);
+            var borrada = await _playground.BorrarAsync(alias, ct);
             if (!borrada.Success)
             {
                 Comunes.MyLogger.logger.Warning(
@@ -147,8 +147,8 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
 
         // Without a server or folder the copy files cannot be reached, so the cleanup stops after
         // removing the registrations.
-        var servidor = PlaygroundRutas.Servidor(afes, afet, out _);
-        var carpeta = PlaygroundRutas.Carpeta(afes, afet, out _);
+        var servidor = PlaygroundRutas.Servidor(_configuracion, _empresas, out _);
+        var carpeta = PlaygroundRutas.Carpeta(_configuracion, _empresas, out _);
         if (servidor == null || carpeta == null)
         {
             return;
@@ -190,10 +190,10 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
             ? JsonSerializer.Deserialize<Dictionary<string, string>>(json) ?? []
             : [];
 
-        var servidor = PlaygroundRutas.Servidor(afes, afet, out var problema)
+        var servidor = PlaygroundRutas.Servidor(_configuracion, _empresas, out var problema)
                        ?? throw new InvalidOperationException(problema ?? "No hay servidor del Playground.");
 
-        var carpeta = PlaygroundRutas.Carpeta(afes, afet, out problema)
+        var carpeta = PlaygroundRutas.Carpeta(_configuracion, _empresas, out problema)
                       ?? throw new InvalidOperationException(problema ?? "No hay carpeta de bases.");
 
         var oculta = PlaygroundRutas.Trabajo(carpeta);
@@ -225,10 +225,10 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
         // after the origin was moved.
         if (ctx.Dato("p_es_origen") == null)
         {
-            ctx.Anotar("p_es_origen", afeu.Obtener(c.Origen).Demo?.ParaCortar ?? false ? "1" : "0");
+            ctx.Anotar("p_es_origen", _playground.Obtener(c.Origen).Demo?.ParaCortar ?? false ? "1" : "0");
         }
 
-        var origen = afet.ObtenerConfigPorAlias(c.Origen)?.Database;
+        var origen = _empresas.ObtenerConfigPorAlias(c.Origen)?.Database;
         if (ctx.Dato("fbk") == null)
         {
             if (origen == null)
@@ -323,7 +323,7 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
         await RegistrarProduccionAsync(c, ctx, ct);
         // Once the origin file is gone, its registration is released; the discard step never
         // removes it because it belongs to no job.
-        await afeu.SoltarBaseAsync(c.Origen, ct);
+        await _playground.SoltarBaseAsync(c.Origen, ct);
         (ctx.Trabajo.Resultado ??= new PlaygroundCorteResultadoDTO()).OrigenEsProduccion = true;
         ctx.Bitacora("La base subida pasó a ser la producción (una copia menos).");
         return true;
@@ -526,13 +526,13 @@ public sealed partial class PlaygroundCorte : IProcesoLargo
 
         var nombre = $"{c.Nombre} producción desde {c.Inicio:dd/MM/yyyy}";
         // Without a reserved alias the run stops here, so no production copy is registered twice.
-        var (alias, _, error) = await afeu.ReservarBaseAsync(nombre, ct);
+        var (alias, _, error) = await _playground.ReservarBaseAsync(nombre, ct);
         if (alias == null)
         {
             throw new InvalidOperationException(error ?? "No se pudo reservar el alias de la producción.");
         }
 
-        var demo = await afeu.RegistrarBaseAsync(
+        var demo = await _playground.RegistrarBaseAsync(
                        alias, nombre, c.ArchivoP, "corte", c.Nombre, c.Id, "produccion", ctx.Trabajo.Creador, ct)
                    ?? throw new InvalidOperationException("No se pudo registrar la producción.");
         ctx.Anotar("alias_p", demo.Alias);
