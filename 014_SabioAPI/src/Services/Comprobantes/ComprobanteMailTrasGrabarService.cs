@@ -26,10 +26,10 @@ namespace SabioAPI.Services.Comprobantes;
 /// </summary>
 public sealed class ComprobanteMailTrasGrabarService : ServiceErrorBase, IComprobanteMailTrasGrabarService
 {
-    private readonly IHttpContextAccessor agss;
-    private readonly ISabioDbContextFactory agst;
-    private readonly ISistemaConfigService agsu;
-    private readonly IReportesConDbContextService agsv;
+    private readonly IHttpContextAccessor _httpContextAccessor;
+    private readonly ISabioDbContextFactory _sabioDbContextFactory;
+    private readonly ISistemaConfigService _sistemaConfigService;
+    private readonly IReportesConDbContextService _reportesService;
 
     private const short TipnumGenerado = 2;
     private const short TipimpFiscalHasar = 1;
@@ -43,10 +43,10 @@ public sealed class ComprobanteMailTrasGrabarService : ServiceErrorBase, ICompro
         ISistemaConfigService sistemaConfigService,
         IReportesConDbContextService reportesService)
     {
-        agss = httpContextAccessor;
-        agst = sabioDbContextFactory;
-        agsu = sistemaConfigService;
-        agsv = reportesService;
+        _httpContextAccessor = httpContextAccessor;
+        _sabioDbContextFactory = sabioDbContextFactory;
+        _sistemaConfigService = sistemaConfigService;
+        _reportesService = reportesService;
     }
 
     /// <summary>Qué mails corresponden y si hay que preguntar por alguno que falte.</summary>
@@ -54,7 +54,7 @@ public sealed class ComprobanteMailTrasGrabarService : ServiceErrorBase, ICompro
     {
         // The company alias from the claims chooses which database is opened. Without it, nothing
         // is read.
-        var alias = ApiUseCaseAuthorization.GetAliasFromClaims(agss.HttpContext);
+        var alias = ApiUseCaseAuthorization.GetAliasFromClaims(_httpContextAccessor.HttpContext);
         if (string.IsNullOrEmpty(alias))
             return new ComprobanteMailDestinosDTO
             {
@@ -64,7 +64,7 @@ public sealed class ComprobanteMailTrasGrabarService : ServiceErrorBase, ICompro
 
         try
         {
-            await using var db = agst.CreateDbContext(alias);
+            await using var db = _sabioDbContextFactory.CreateDbContext(alias);
             var ctx = await ArmarContextoAsync(db, alias, asiento);
             if (ctx.Error != null)
                 return new ComprobanteMailDestinosDTO { Success = false, Error = CreateParameterError(ctx.Error) };
@@ -84,7 +84,7 @@ public sealed class ComprobanteMailTrasGrabarService : ServiceErrorBase, ICompro
     /// <summary>Manda el PDF del comprobante a los destinos y, si la ficha no tenía casilla, se la guarda.</summary>
     public async Task<ComprobanteMailEnviarResponse> EnviarAsync(ComprobanteMailEnviarRequest request)
     {
-        var alias = ApiUseCaseAuthorization.GetAliasFromClaims(agss.HttpContext);
+        var alias = ApiUseCaseAuthorization.GetAliasFromClaims(_httpContextAccessor.HttpContext);
         if (string.IsNullOrEmpty(alias))
             return Fallo("No se pudo identificar la empresa.");
         if (request == null || request.Asiento <= 0)
@@ -92,7 +92,7 @@ public sealed class ComprobanteMailTrasGrabarService : ServiceErrorBase, ICompro
 
         try
         {
-            await using var db = agst.CreateDbContext(alias);
+            await using var db = _sabioDbContextFactory.CreateDbContext(alias);
             var ctx = await ArmarContextoAsync(db, alias, request.Asiento);
             if (ctx.Error != null)
                 return Fallo(ctx.Error);
@@ -148,13 +148,13 @@ public sealed class ComprobanteMailTrasGrabarService : ServiceErrorBase, ICompro
                     : "No se mandó el mail: el vendedor de la cuenta no tiene un correo válido.");
             var casilla = string.Join(";", casillas);
 
-            var pdf = await agsv.ImprimirComprobante(alias, request.Asiento, true, ctx.Talonario);
+            var pdf = await _reportesService.ImprimirComprobante(alias, request.Asiento, true, ctx.Talonario);
             // A null or empty PDF means the series has no print layout. In that case the mail is
             // not attempted.
             if (pdf == null || pdf.Length == 0)
                 return Fallo("No se mandó el mail: el comprobante no tiene diseño de impresión en su talonario.");
 
-            var arrayParm = await agsu.GetParametrosAsync(alias);
+            var arrayParm = await _sistemaConfigService.GetParametrosAsync(alias);
             // A missing SMTPSERVER leaves smtp null. ResolverReplyTo then decides the reply
             // address, and a blank result stops the send.
             arrayParm!.TryGetValue("SMTPSERVER", out var smtp);
@@ -274,7 +274,7 @@ public sealed class ComprobanteMailTrasGrabarService : ServiceErrorBase, ICompro
                 .FirstOrDefaultAsync()
             : null;
 
-        var arrayParm = await agsu.GetParametrosAsync(alias);
+        var arrayParm = await _sistemaConfigService.GetParametrosAsync(alias);
         arrayParm!.TryGetValue("ENVIAR-PDF", out var parm);
 
         // Se manda si el parámetro lo habilita, el comprobante es generado y el talonario tiene CAE;

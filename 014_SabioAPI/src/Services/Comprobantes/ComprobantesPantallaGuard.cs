@@ -11,17 +11,17 @@ namespace SabioAPI.Services.Comprobantes;
 /// </summary>
 public sealed class ComprobantesPantallaGuard : IComprobantesPantallaGuard
 {
-    private readonly IHttpContextAccessor agtc;
-    private readonly ISabioDbContextFactory agtd;
-    private readonly ISistemaConfigService agte;
-    private readonly SabioAPI.Services.Afip.IAfipConstanciaService agtf;
+    private readonly IHttpContextAccessor _httpContextAccessor;
+    private readonly ISabioDbContextFactory _sabioDbContextFactory;
+    private readonly ISistemaConfigService _sistemaConfigService;
+    private readonly SabioAPI.Services.Afip.IAfipConstanciaService _afipConstanciaService;
 
     public ComprobantesPantallaGuard(IHttpContextAccessor httpContextAccessor, ISabioDbContextFactory sabioDbContextFactory, ISistemaConfigService sistemaConfigService, Afip.IAfipConstanciaService afipConstanciaService)
     {
-        agtc = httpContextAccessor;
-        agtd = sabioDbContextFactory;
-        agte = sistemaConfigService;
-        agtf = afipConstanciaService;
+        _httpContextAccessor = httpContextAccessor;
+        _sabioDbContextFactory = sabioDbContextFactory;
+        _sistemaConfigService = sistemaConfigService;
+        _afipConstanciaService = afipConstanciaService;
     }
 
     private const string TablaNoContables = "MOVNOCONTABLES";
@@ -30,7 +30,7 @@ public sealed class ComprobantesPantallaGuard : IComprobantesPantallaGuard
     /// <inheritdoc />
     public async Task<string?> ValidarGrabacionAsync(PantallaComprobante pantalla, string codigoComprobante, CancellationToken ct = default)
     {
-        string? alias = ApiUseCaseAuthorization.GetAliasFromClaims(agtc.HttpContext);
+        string? alias = ApiUseCaseAuthorization.GetAliasFromClaims(_httpContextAccessor.HttpContext);
         if (string.IsNullOrEmpty(alias)) return "No se identificó la empresa del usuario. Volvé a iniciar sesión.";
 
         // Normalized to trimmed upper case because the lookup below compares with == against the
@@ -38,7 +38,7 @@ public sealed class ComprobantesPantallaGuard : IComprobantesPantallaGuard
         string codigo = (codigoComprobante ?? string.Empty).Trim().ToUpperInvariant();
         if (codigo.Length == 0) return "Falta el código del comprobante. Abrí la pantalla desde el menú.";
 
-        using SabioDbContext.SabioDbContext db = agtd.CreateDbContext(alias);
+        using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
 
         // Only the first row with this code is used; if several exist, which one wins is not fixed
         // by any ordering.
@@ -71,7 +71,7 @@ public sealed class ComprobantesPantallaGuard : IComprobantesPantallaGuard
             .Where(c => c.Length >= 3 && c[^3..].Equals(codigo, StringComparison.OrdinalIgnoreCase))
             .ToList();
 
-        Dictionary<string, bool> permisos = await agte.GetPermisosUsuarioAsync(alias);
+        Dictionary<string, bool> permisos = await _sistemaConfigService.GetPermisosUsuarioAsync(alias);
         // A use case missing from the permissions dictionary counts as not granted; one granted
         // candidate is enough to allow the save.
         if (candidatos.Any(u => permisos.GetValueOrDefault(u, false))) return null;
@@ -86,7 +86,7 @@ public sealed class ComprobantesPantallaGuard : IComprobantesPantallaGuard
         // 4) En la pantalla de no contables alcanza con el permiso específico
         //    `CNOCON-<codigo>` del comprobante.
         bool cuentasCorrientes = pantalla == PantallaComprobante.NoCon
-            && await agte.TienePermisoAsync(alias, $"CNOCON-{codigo}");
+            && await _sistemaConfigService.TienePermisoAsync(alias, $"CNOCON-{codigo}");
         if (cuentasCorrientes) return null;
 
         // With no candidate use case the message asks for one to be created; otherwise it lists
@@ -102,10 +102,10 @@ public sealed class ComprobantesPantallaGuard : IComprobantesPantallaGuard
         // A zero or negative account means none was chosen, so there is nothing to check here.
         if (cuenta <= 0) return null;
 
-        string? alias = ApiUseCaseAuthorization.GetAliasFromClaims(agtc.HttpContext);
+        string? alias = ApiUseCaseAuthorization.GetAliasFromClaims(_httpContextAccessor.HttpContext);
         if (string.IsNullOrEmpty(alias)) return "No se identificó la empresa del usuario. Volvé a iniciar sesión.";
 
-        using SabioDbContext.SabioDbContext db = agtd.CreateDbContext(alias);
+        using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
         var cta = await db.Cuentas.AsNoTracking()
             .Where(c => c.Numint == cuenta).Select(c => new { c.Habili, c.Causa }).FirstOrDefaultAsync(ct);
 
@@ -118,18 +118,18 @@ public sealed class ComprobantesPantallaGuard : IComprobantesPantallaGuard
     /// <inheritdoc />
     public async Task<string?> ValidarPadronArcaAsync(string codigoComprobante, int cuenta, CancellationToken ct = default)
     {
-        string? alias = ApiUseCaseAuthorization.GetAliasFromClaims(agtc.HttpContext);
+        string? alias = ApiUseCaseAuthorization.GetAliasFromClaims(_httpContextAccessor.HttpContext);
         // Missing company, voucher or account skips this check instead of failing; the other
         // validations report those cases.
         if (string.IsNullOrEmpty(alias) || string.IsNullOrWhiteSpace(codigoComprobante) || cuenta <= 0) return null;
 
         // Sólo los comprobantes configurados para validar la cuenta en ARCA.
-        var comprobante = await agte.GetConfigComprobanteContableAsync(alias, codigoComprobante!);
+        var comprobante = await _sistemaConfigService.GetConfigComprobanteContableAsync(alias, codigoComprobante!);
         // Only vouchers configured with ValidaCtaAFIP query the registry, so other vouchers never
         // depend on its availability.
         if (!comprobante.ValidaCtaAFIP) return null;
 
-        using SabioDbContext.SabioDbContext db = agtd.CreateDbContext(alias);
+        using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
 
         var cta = await db.Cuentas.AsNoTracking()
             .Where(c => c.Numint == cuenta)
@@ -138,7 +138,7 @@ public sealed class ComprobantesPantallaGuard : IComprobantesPantallaGuard
         if (cta is null) return null; // "no existe" ya lo informa ValidarCuentaHabilitadaAsync.
 
         // La condición de IVA se lee del padrón y se cruza con la ficha.
-        var constancia = await agtf.ConsultarPersonaAsync(cta.Cuit ?? string.Empty, ct);
+        var constancia = await _afipConstanciaService.ConsultarPersonaAsync(cta.Cuit ?? string.Empty, ct);
         // Any registry failure blocks the save, including timeouts, since validation could not be
         // completed.
         if (!constancia.Success)
