@@ -15,9 +15,9 @@ namespace SabioAPI.Services.Domain
     /// </summary>
     public partial class LibroIvaService : ServiceErrorBase, ILibroIvaService
     {
-        private readonly ISabioDbContextFactory afyc;
-        private readonly IHttpContextAccessor afyd;
-        private readonly ISistemaConfigService afye;
+        private readonly ISabioDbContextFactory _sabioDbContextFactory;
+        private readonly IHttpContextAccessor _httpContextAccessor;
+        private readonly ISistemaConfigService _sistemaConfigService;
 
         private const short TipoVentas = 1;
         private const short TipoCompras = 2;
@@ -35,9 +35,9 @@ namespace SabioAPI.Services.Domain
             IHttpContextAccessor httpContextAccessor,
             ISistemaConfigService sistemaConfigService)
         {
-            afyc = sabioDbContextFactory;
-            afyd = httpContextAccessor;
-            afye = sistemaConfigService;
+            _sabioDbContextFactory = sabioDbContextFactory;
+            _httpContextAccessor = httpContextAccessor;
+            _sistemaConfigService = sistemaConfigService;
         }
 
         #region Privados
@@ -45,7 +45,7 @@ namespace SabioAPI.Services.Domain
         /// <summary>Lee la empresa (alias) del token del usuario.</summary>
         private string? ObtenerAlias()
         {
-            HttpContext? ctx = afyd.HttpContext;
+            HttpContext? ctx = _httpContextAccessor.HttpContext;
             ClaimsPrincipal? user = ctx?.User;
             return user?.Claims.FirstOrDefault(c => c.Type == "Alias")?.Value;
         }
@@ -68,7 +68,7 @@ namespace SabioAPI.Services.Domain
 
             try
             {
-                using SabioDbContext.SabioDbContext db = afyc.CreateDbContext(alias);
+                using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
 
                 //Próxima hoja y último período cerrado salen de Parametros (FECIVA).
                 var parametro = await db.Parametros.AsNoTracking()
@@ -88,7 +88,7 @@ namespace SabioAPI.Services.Domain
 
                 dto.FechaCierreDesde = parametro?.Fecha1;
 
-                dto.PuedeVerDetalleComprobante = await afye.TienePermisoAsync(alias, PermisoVerDetalle);
+                dto.PuedeVerDetalleComprobante = await _sistemaConfigService.TienePermisoAsync(alias, PermisoVerDetalle);
 
                 dto.UnidadesNegocio = await db.Unidadnegocio.AsNoTracking()
                     .OrderBy(u => u.Numero)
@@ -134,9 +134,9 @@ namespace SabioAPI.Services.Domain
             try
             {
                 //Si el usuario no es supervisor se ocultan los renglones marcados como ocultos.
-                bool esRoot = await afye.EsUsuarioSupervisorAsync(alias);
+                bool esRoot = await _sistemaConfigService.EsUsuarioSupervisorAsync(alias);
 
-                using SabioDbContext.SabioDbContext db = afyc.CreateDbContext(alias);
+                using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
                 List<RenglonIva> renglones = await LeerLibroAsync(db, filtros, null);
 
                 if (!esRoot)
@@ -206,11 +206,11 @@ namespace SabioAPI.Services.Domain
 
             try
             {
-                using SabioDbContext.SabioDbContext db = afyc.CreateDbContext(alias);
+                using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
 
                 string vcompro = NormalizarVCompro(filtros.VCompro);
                 List<RenglonIva> renglones = await LeerLibroAsync(db, filtros, vcompro);
-                if (!await afye.EsUsuarioSupervisorAsync(alias))
+                if (!await _sistemaConfigService.EsUsuarioSupervisorAsync(alias))
                 {
                     renglones = renglones.Where(r => !r.Oculta).ToList();
                 }
@@ -272,7 +272,7 @@ namespace SabioAPI.Services.Domain
 
             try
             {
-                using SabioDbContext.SabioDbContext db = afyc.CreateDbContext(alias);
+                using SabioDbContext.SabioDbContext db = _sabioDbContextFactory.CreateDbContext(alias);
 
                 // This query tracks the entity, unlike the others, so SaveChangesAsync writes the
                 // changes below.
@@ -294,7 +294,7 @@ namespace SabioAPI.Services.Domain
                 await db.SaveChangesAsync();
                 // The cache is cleared after saving so the next read of the parameters sees the
                 // new page and date.
-                await afye.InvalidateParametrosCacheAsync(alias);
+                await _sistemaConfigService.InvalidateParametrosCacheAsync(alias);
 
                 dto.FechaDesde = parametro.Fecha1.Value;
                 dto.ProximaHoja = (int)parametro.Numer1.Value;

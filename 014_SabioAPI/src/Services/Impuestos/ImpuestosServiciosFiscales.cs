@@ -30,13 +30,13 @@ namespace SabioAPI.Services.Impuestos
 
     public class ImpuestosServiciosFiscales : ServiceErrorBase, IImpuestosServiciosFiscales
     {
-        private ISistemaConfigService afnv;
-        private IAfipTokenCache afnw;
+        private ISistemaConfigService _sistemaConfigService;
+        private IAfipTokenCache _tokenCache;
 
         public ImpuestosServiciosFiscales(ISistemaConfigService sistemaConfigService, IAfipTokenCache tokenCache)
         {
-            afnv = sistemaConfigService;
-            afnw = tokenCache;
+            _sistemaConfigService = sistemaConfigService;
+            _tokenCache = tokenCache;
         }
         private const long CuitTesting = 20251416088L;
         private const string WsaaHomologacion = "https://wsaahomo.afip.gov.ar/ws/services/LoginCms";
@@ -252,7 +252,7 @@ namespace SabioAPI.Services.Impuestos
             // the others.
             if (SinTicket.TryGetValue(clave, out var previo) && previo.Hasta > DateTime.Now) return Sesion.Mal(previo.Error);
 
-            Dictionary<string, ParametrosModel> parametros = await afnv.GetParametrosAsync(alias);
+            Dictionary<string, ParametrosModel> parametros = await _sistemaConfigService.GetParametrosAsync(alias);
             if (!parametros.TryGetValue("CAECERT", out ParametrosModel cert) || string.IsNullOrWhiteSpace(cert.Memo1))
                 return Sesion.Mal("No hay certificado de ARCA (CAECERT) para usar " + destino.Nombre + ".");
 
@@ -267,7 +267,7 @@ namespace SabioAPI.Services.Impuestos
                 string urlAuth = testing ? WsaaHomologacion : WsaaProduccion;
                 // The cache is keyed by alias, CUIT and service. The login lambda runs only when
                 // the cache needs a new ticket.
-                Task<AfipTokenInfo> pedido = afnw.GetAsync(alias, cuit, destino.Id, () => PedirTicketAsync(cert.Memo1, urlAuth, destino.Id, cuit));
+                Task<AfipTokenInfo> pedido = _tokenCache.GetAsync(alias, cuit, destino.Id, () => PedirTicketAsync(cert.Memo1, urlAuth, destino.Id, cuit));
                 // The wait on the ticket is capped at TopeTicket, 12 seconds. The cache's own task
                 // is not cancelled, so a slow login may still finish and fill the cache for the
                 // next call.
