@@ -85,8 +85,7 @@ public class TarjetasLiquidacionOrchestratorService : ServiceErrorBase, ITarjeta
         var context = _contextFactory.CreateDbContext(alias);
         try
         {
-            var result = await _service.ObtenerCuponesPendientesAsync(context, filtros, soloReales);
-            return result;
+            return await _service.ObtenerCuponesPendientesAsync(context, filtros, soloReales);
         }
         finally
         {
@@ -102,8 +101,7 @@ public class TarjetasLiquidacionOrchestratorService : ServiceErrorBase, ITarjeta
         var context = _contextFactory.CreateDbContext(alias);
         try
         {
-            var result = await _service.ObtenerCuponesLiquidadosAsync(context, asiento);
-            return result;
+            return await _service.ObtenerCuponesLiquidadosAsync(context, asiento);
         }
         finally
         {
@@ -119,8 +117,7 @@ public class TarjetasLiquidacionOrchestratorService : ServiceErrorBase, ITarjeta
         var context = _contextFactory.CreateDbContext(alias);
         try
         {
-            var result = await _service.ObtenerMarcasTarjetaAsync(context);
-            return result;
+            return await _service.ObtenerMarcasTarjetaAsync(context);
         }
         finally
         {
@@ -147,8 +144,7 @@ public class TarjetasLiquidacionOrchestratorService : ServiceErrorBase, ITarjeta
         var context = _contextFactory.CreateDbContext(alias);
         try
         {
-            var result = await _service.ConsultarTarjetasAsync(context, filtros, soloReales);
-            return result;
+            return await _service.ConsultarTarjetasAsync(context, filtros, soloReales);
         }
         finally
         {
@@ -163,8 +159,7 @@ public class TarjetasLiquidacionOrchestratorService : ServiceErrorBase, ITarjeta
         var context = _contextFactory.CreateDbContext(alias);
         try
         {
-            var result = await _service.ObtenerMovimientosCuponAsync(context, numint);
-            return result;
+            return await _service.ObtenerMovimientosCuponAsync(context, numint);
         }
         finally
         {
@@ -199,8 +194,7 @@ public class TarjetasLiquidacionOrchestratorService : ServiceErrorBase, ITarjeta
         var context = _contextFactory.CreateDbContext(alias);
         try
         {
-            var result = await _service.EliminarMovimientoCuponAsync(context, numint, asient, reglon);
-            return result;
+            return await _service.EliminarMovimientoCuponAsync(context, numint, asient, reglon);
         }
         finally
         {
@@ -235,8 +229,7 @@ public class TarjetasLiquidacionOrchestratorService : ServiceErrorBase, ITarjeta
         var context = _contextFactory.CreateDbContext(alias);
         try
         {
-            var result = await _service.ModificarCuponAsync(context, request);
-            return result;
+            return await _service.ModificarCuponAsync(context, request);
         }
         finally
         {

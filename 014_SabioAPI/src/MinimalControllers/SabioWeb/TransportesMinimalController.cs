@@ -18,15 +18,13 @@ public static class TransportesMinimalController
         app.MapGet("transportes", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (HttpContext http, [FromServices] ISistemaConfigService sistemaConfig, [FromServices] ITransportesService service) =>
         {
-            var lista = await ConPermisoAsync(http, sistemaConfig, null, () => service.ListarAsync());
-            return lista;
+            return await ConPermisoAsync(http, sistemaConfig, null, () => service.ListarAsync());
         });
 
         app.MapGet("transportes/{cuenta:int}/detalle", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (int cuenta, HttpContext http, [FromServices] ISistemaConfigService sistemaConfig, [FromServices] ITransportesService service) =>
         {
-            var detalle = await ConPermisoAsync(http, sistemaConfig, null, () => service.ObtenerDetalleAsync(cuenta));
-            return detalle;
+            return await ConPermisoAsync(http, sistemaConfig, null, () => service.ObtenerDetalleAsync(cuenta));
         });
 
         // The route accepts any int, but the value binds to short, so numbers outside the short
@@ -34,37 +32,32 @@ public static class TransportesMinimalController
         app.MapGet("transportes/vehiculos/{numero:int}", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (short numero, HttpContext http, [FromServices] ISistemaConfigService sistemaConfig, [FromServices] ITransportesService service) =>
         {
-            var veh = await ConPermisoAsync(http, sistemaConfig, null, () => service.ObtenerVehiculoAsync(numero));
-            return veh;
+            return await ConPermisoAsync(http, sistemaConfig, null, () => service.ObtenerVehiculoAsync(numero));
         });
 
         app.MapGet("transportes/choferes/{numero:int}", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (short numero, HttpContext http, [FromServices] ISistemaConfigService sistemaConfig, [FromServices] ITransportesService service) =>
         {
-            var ch = await ConPermisoAsync(http, sistemaConfig, null, () => service.ObtenerChoferAsync(numero));
-            return ch;
+            return await ConPermisoAsync(http, sistemaConfig, null, () => service.ObtenerChoferAsync(numero));
         });
 
         app.MapPost("transportes", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async ([FromBody] GrabarTransporteRequest request, HttpContext http, [FromServices] ISistemaConfigService sistemaConfig, [FromServices] ITransportesService service) =>
         {
             // Writes also require the named action permission, checked against the caller's alias.
-            var r = await ConPermisoAsync(http, sistemaConfig, "ALTATRANSP", () => service.CrearAsync(request));
-            return r;
+            return await ConPermisoAsync(http, sistemaConfig, "ALTATRANSP", () => service.CrearAsync(request));
         });
 
         app.MapPut("transportes/{cuenta:int}", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (int cuenta, [FromBody] GrabarTransporteRequest request, HttpContext http, [FromServices] ISistemaConfigService sistemaConfig, [FromServices] ITransportesService service) =>
         {
-            var r = await ConPermisoAsync(http, sistemaConfig, "MODITRANSP", () => service.ModificarAsync(cuenta, request));
-            return r;
+            return await ConPermisoAsync(http, sistemaConfig, "MODITRANSP", () => service.ModificarAsync(cuenta, request));
         });
 
         app.MapDelete("transportes/{cuenta:int}", [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
         async (int cuenta, HttpContext http, [FromServices] ISistemaConfigService sistemaConfig, [FromServices] ITransportesService service) =>
         {
-            var r = await ConPermisoAsync(http, sistemaConfig, "ELIMTRANSP", () => service.EliminarAsync(cuenta));
-            return r;
+            return await ConPermisoAsync(http, sistemaConfig, "ELIMTRANSP", () => service.EliminarAsync(cuenta));
         });
     }
 
