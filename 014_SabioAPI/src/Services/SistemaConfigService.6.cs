@@ -210,18 +210,18 @@ namespace SabioAPI.Services
 
             List<ParametroFormulario<short, short>> parametros = [];
 
-            parametros.Add(new ParametroFormulario<short, short>(1, (short)dto.Habil));
-            parametros.Add(new ParametroFormulario<short, short>(2, (short)dto.OpciCuen));
-            parametros.Add(new ParametroFormulario<short, short>(3, (short)dto.OpciProv));
+            parametros.Add(new ParametroFormulario<short, short>(1, dto.Habil));
+            parametros.Add(new ParametroFormulario<short, short>(2, dto.OpciCuen));
+            parametros.Add(new ParametroFormulario<short, short>(3, dto.OpciProv));
 
             var opciClie = seq;
             var respuesta = db.FormSaveRun(id, 46, ref opciClie);
-            var opciClie2 = (short)opciClie;
+            var opciClie2 = opciClie;
             parametros.Add(new ParametroFormulario<short, short>(4, opciClie2));
 
             var opciVend = seq;
             respuesta = db.FormSaveRun(id, 46, ref opciVend);
-            var opciVend2 = (short)opciVend;
+            var opciVend2 = opciVend;
             parametros.Add(new ParametroFormulario<short, short>(5, opciVend2));
 
             foreach (var parametro in parametros)
