@@ -216,13 +216,11 @@ namespace SabioAPI.Services
 
             var opciClie = seq;
             var respuesta = db.FormSaveRun(id, 46, ref opciClie);
-            var opciClie2 = opciClie;
-            parametros.Add(new ParametroFormulario<short, short>(4, opciClie2));
+            parametros.Add(new ParametroFormulario<short, short>(4, opciClie));
 
             var opciVend = seq;
             respuesta = db.FormSaveRun(id, 46, ref opciVend);
-            var opciVend2 = opciVend;
-            parametros.Add(new ParametroFormulario<short, short>(5, opciVend2));
+            parametros.Add(new ParametroFormulario<short, short>(5, opciVend));
 
             foreach (var parametro in parametros)
             {
