@@ -376,7 +376,7 @@ namespace BE_Contabilidad
         public long GrabarAsiento(DataTable dtDet, ref string strErr)
         {
             long intRet;
-            var seTransaccion = Environment.DB.HayTransralsaRenctiva();
+            var seTransaccion = Environment.DB.HayTransaccionActiva();
 
             try
             {
@@ -519,7 +519,7 @@ namespace BE_Contabilidad
             }
             catch (Exception)
             {
-                if (!seTransaccion && Environment.DB.HayTransralsaRenctiva())
+                if (!seTransaccion && Environment.DB.HayTransaccionActiva())
                     Environment.DB.RollbackTransaccion();
 
                 intRet = 0;
@@ -811,7 +811,7 @@ namespace BE_Contabilidad
         public long GrabarAsientoWOWO(ASIENTOS Asient, DataTable podtDet, ref string strErr)
         {
             long intRet;
-            var seTransaccion = Environment.DB.HayTransralsaRenctiva();
+            var seTransaccion = Environment.DB.HayTransaccionActiva();
             try
             {
                 if (!seTransaccion)
@@ -955,7 +955,7 @@ namespace BE_Contabilidad
             }
             catch (Exception)
             {
-                if (!seTransaccion && Environment.DB.HayTransralsaRenctiva())
+                if (!seTransaccion && Environment.DB.HayTransaccionActiva())
                     Environment.DB.RollbackTransaccion();
 
                 intRet = 0;
@@ -2009,7 +2009,7 @@ namespace BE_Contabilidad
         {
             var detAsi = new DETASIENTOS(Environment);
             var dt = new DataTable();
-            var seTransaccion = Environment.DB.HayTransralsaRenctiva();
+            var seTransaccion = Environment.DB.HayTransaccionActiva();
             var strErr = "";
 
             bool ret;

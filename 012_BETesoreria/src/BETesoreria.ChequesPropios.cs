@@ -192,7 +192,7 @@ namespace BE_Tesoreria
             }
             catch (Exception eX)
             {
-                if (Environment.DB.HayTransralsaRenctiva())
+                if (Environment.DB.HayTransaccionActiva())
                 {
                     Environment.DB.RollbackTransaccion();
                 }
@@ -407,7 +407,7 @@ namespace BE_Tesoreria
             }
             catch (Exception eX)
             {
-                if (Environment.DB.HayTransralsaRenctiva())
+                if (Environment.DB.HayTransaccionActiva())
                 {
                     Environment.DB.RollbackTransaccion();
                 }
@@ -479,7 +479,7 @@ namespace BE_Tesoreria
             }
             catch (Exception eX)
             {
-                if (Environment.DB.HayTransralsaRenctiva())
+                if (Environment.DB.HayTransaccionActiva())
                 {
                     Environment.DB.RollbackTransaccion();
                 }

@@ -897,7 +897,7 @@ namespace BE_Tesoreria
 
                 // The commit happens only if the transaction is still active. Without an active
                 // transaction the method returns false without throwing.
-                if (this.Environment.DB.HayTransralsaRenctiva())
+                if (this.Environment.DB.HayTransaccionActiva())
                 {
                     this.Environment.DB.FinTransaccion();
                     r = true;
@@ -906,7 +906,7 @@ namespace BE_Tesoreria
             catch (Exception e)
             {
                 // Every failure rolls back the partial deletions before it is rethrown.
-                if (this.Environment.DB.HayTransralsaRenctiva())
+                if (this.Environment.DB.HayTransaccionActiva())
                 {
                     this.Environment.DB.RollbackTransaccion();
                 }

@@ -121,7 +121,7 @@ namespace BE_Tesoreria
                     throw new Exception("El asiento no esta cerrado");
                 // AsiNum is set only after a successful commit, so callers get 0 unless the
                 // deposit was saved.
-                if (Environment.DB.HayTransralsaRenctiva())
+                if (Environment.DB.HayTransaccionActiva())
                 {
                     Environment.DB.FinTransaccion();
                     AsiNum = ASI.NUMERO_;
@@ -131,7 +131,7 @@ namespace BE_Tesoreria
             {
                 // The rollback, the error log and the rethrow happen only while a transaction is
                 // still active. Otherwise the exception is not rethrown and the method returns 0.
-                if (Environment.DB.HayTransralsaRenctiva())
+                if (Environment.DB.HayTransaccionActiva())
                 {
                     Environment.DB.RollbackTransaccion();
                     Environment.GrabarLog(Environment.UseCase, "Error al grabar deposito cheques:" + ex.Message, 0, "");

@@ -464,7 +464,7 @@ namespace BE_Tesoreria
     public bool CerrarTurnoCaja(int nroTurno, ref string errores)
     {
       errores = "";
-      bool flag1 = this.Environment.DB.HayTransralsaRenctiva();
+      bool flag1 = this.Environment.DB.HayTransaccionActiva();
       try
       {
         if (!flag1)
@@ -530,7 +530,7 @@ namespace BE_Tesoreria
     /// </summary>
     public int GrabarTraspaso(DataTable dtDetTrasp, int nroTurnoOrig, int nroCajaDest, bool presup, string observAsi = "", int nroTurnoDest = 0, int nroUsuario = 0)
     {
-      bool flag1 = this.Environment.DB.HayTransralsaRenctiva();
+      bool flag1 = this.Environment.DB.HayTransaccionActiva();
       if (nroUsuario == 0)
         nroUsuario = this.Environment.Usuario.NUMERO_;
       if (dtDetTrasp.Rows.Count == 0)

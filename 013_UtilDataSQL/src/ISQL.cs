@@ -101,7 +101,7 @@ namespace UtilData.SQL
         void InicioTransaccion();
         void FinTransaccion();
         void RollbackTransaccion();
-        bool HayTransralsaRenctiva();
+        bool HayTransaccionActiva();
         #endregion
 
         #region Generadores y esquema

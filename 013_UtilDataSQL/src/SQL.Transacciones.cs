@@ -16,11 +16,11 @@ namespace UtilData.SQL
             // Contrato del lock de transaccion: si habia una transaccion colgada y
             // ya no queda transaccion viva (se clasifico como perdida), se levanta la excepcion
             // en lugar de abrir una transaccion nueva sobre la conexion recuperada.
-            bool habiaTx = HayTransralsaRenctiva();
+            bool habiaTx = HayTransaccionActiva();
             // habiaTx is read before recovery because DescartarConexionRota clears
             // cmd.Transaction. A change from true to false means the open transaction was lost.
             RecuperarSiPerdida();
-            if (habiaTx && !HayTransralsaRenctiva())
+            if (habiaTx && !HayTransaccionActiva())
             {
                 throw ErrorTransaccionPerdida();
             }
@@ -29,7 +29,7 @@ namespace UtilData.SQL
             AbrirCn();
             // Calling this while a transaction is already open keeps the existing transaction and
             // does not nest a new one.
-            if (!HayTransralsaRenctiva())
+            if (!HayTransaccionActiva())
             {
                 // Vigilante tambien en el BeginTransaction.
                 using (Vigilar("Begin transaccion"))
@@ -46,14 +46,14 @@ namespace UtilData.SQL
         {
             // GENTE PRIMERO (BDA-TX-PERDIDA): si la transaccion se clasifico como perdida y ya no
             // hay transaccion viva, no hay nada que confirmar: se levanta el error.
-            if (transaccionPerdidaEn.HasValue && !HayTransralsaRenctiva())
+            if (transaccionPerdidaEn.HasValue && !HayTransaccionActiva())
             {
                 // The lock-out is cleared before throwing, so only the first FinTransaccion after
                 // a loss reports it and the next cycle starts clean.
                 transaccionPerdidaEn = null;
                 throw ErrorTransaccionPerdida();
             }
-            if (HayTransralsaRenctiva())
+            if (HayTransaccionActiva())
             {
                 try
                 {
@@ -89,7 +89,7 @@ namespace UtilData.SQL
             // A rollback is the caller acknowledging the loss, so the lock-out is cleared first
             // and later operations run without waiting 60 seconds.
             transaccionPerdidaEn = null;
-            if (HayTransralsaRenctiva())
+            if (HayTransaccionActiva())
             {
                 try
                 {
@@ -117,7 +117,7 @@ namespace UtilData.SQL
         /// Informa si hay una transacción activa
         /// </summary>
         /// <returns></returns>
-        public bool HayTransralsaRenctiva()
+        public bool HayTransaccionActiva()
         {
             return cmd.Transaction != null;
         }

@@ -626,7 +626,7 @@ namespace UtilData.SQL
             if (_transaction != null)
             {
                 // The reference is cleared only after Commit succeeds. If Commit throws, the
-                // transaction stays set, and HayTransralsaRenctiva keeps reporting true.
+                // transaction stays set, and HayTransaccionActiva keeps reporting true.
                 _transaction.Commit();
                 _transaction.Dispose();
                 _transaction = null;
@@ -643,7 +643,7 @@ namespace UtilData.SQL
                 MyLogger.logger.Debug("Transacción rollback correctamente.");
             }
         }
-        public bool HayTransralsaRenctiva()
+        public bool HayTransaccionActiva()
         {
             return _transaction != null;
         }

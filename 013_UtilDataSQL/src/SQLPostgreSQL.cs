@@ -408,7 +408,7 @@ namespace UtilData.SQL
         public void InicioTransaccion()
         {
             if (cn.State == ConnectionState.Closed) { cn.Open(); }
-            if (!HayTransralsaRenctiva())
+            if (!HayTransaccionActiva())
             {
                 cmd.Transaction = cn.BeginTransaction();
             }
@@ -417,7 +417,7 @@ namespace UtilData.SQL
 
         public void FinTransaccion()
         {
-            if (HayTransralsaRenctiva())
+            if (HayTransaccionActiva())
             {
                 cmd.Transaction.Commit();
             }
@@ -428,7 +428,7 @@ namespace UtilData.SQL
 
         public void RollbackTransaccion()
         {
-            if (HayTransralsaRenctiva())
+            if (HayTransaccionActiva())
             {
                 cmd.Transaction.Rollback();
             }
@@ -438,7 +438,7 @@ namespace UtilData.SQL
         /// <summary>
         /// A transaction counts as active only if it is attached to the shared command.
         /// </summary>
-        public bool HayTransralsaRenctiva()
+        public bool HayTransaccionActiva()
         {
             return cmd.Transaction != null;
         }

@@ -2023,7 +2023,7 @@ namespace BE_Comprobantes
         /// </summary>
         public bool Eliminar(int NInt, DateTime FecAnu = default(DateTime), bool SoloAnular = false, bool ConSeriales = false)
         {
-            bool IniciaTransaccion = !(EN.DB.HayTransralsaRenctiva());
+            bool IniciaTransaccion = !(EN.DB.HayTransaccionActiva());
             try
             {
                 if (IniciaTransaccion)
