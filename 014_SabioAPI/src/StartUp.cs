@@ -911,16 +911,16 @@ namespace SabioAPI
             services.AddScoped<Services.Agenda.Automatizaciones.AutomatizacionConsultas>();
             services.AddScoped<Services.Agenda.Automatizaciones.AutomatizacionAudiencias>();
             services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.AccionMiDia>();
-            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.RalsaRenlertaCubo>();
-            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.RalsaRenvisoChequesTerceros>();
-            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.RalsaRenvisoChequesPropios>();
-            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.RalsaRenvisoCertificado>();
-            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.RalsaRenvisoCaePendiente>();
-            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.RalsaRenvisoLimiteCredito>();
-            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.RalsaRenvisoUsuariosSinUso>();
-            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.RalsaRenvisoTicketsSinRespuesta>();
+            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.AccionAlertaCubo>();
+            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.AccionAvisoChequesTerceros>();
+            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.AccionAvisoChequesPropios>();
+            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.AccionAvisoCertificado>();
+            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.AccionAvisoCaePendiente>();
+            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.AccionAvisoLimiteCredito>();
+            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.AccionAvisoUsuariosSinUso>();
+            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.AccionAvisoTicketsSinRespuesta>();
             services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.AccionResumenSoporte>();
-            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.RalsaRenvisoCumpleanos>();
+            services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.AccionAvisoCumpleanos>();
             services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.AccionVigia>();
             services.AddScoped<Services.Agenda.Automatizaciones.IAutomatizacionAccion, Services.Agenda.Automatizaciones.AccionEncargoSelrovik>();
             // Encargos de la Agenda: según el rol del proceso

@@ -6,7 +6,7 @@ using SabioAPI.Services.Agenda.Automatizaciones;
 
 namespace Sabio.Tests.SabioAPI;
 
-// Aviso de CAE pendiente (RalsaRenvisoCaePendiente): lista los comprobantes electrónicos (tipo 1/2,
+// Aviso de CAE pendiente (AccionAvisoCaePendiente): lista los comprobantes electrónicos (tipo 1/2,
 // libro de IVA 1/2) de los últimos días cuyo NROCAE sigue en «Pendiente», sin los anulados.
 public class AvisoCaePendienteTests
 {
@@ -38,7 +38,7 @@ public class AvisoCaePendienteTests
             cmd.ExecuteNonQuery();
         }
         var config = new AutomatizacionConfigDTO { Horizonte = 7 };
-        var armado = await new RalsaRenvisoCaePendiente(new Fabrica(conexion)).ArmarAsync("EMP", config, new DateTime(2026, 3, 1), false, CancellationToken.None);
+        var armado = await new AccionAvisoCaePendiente(new Fabrica(conexion)).ArmarAsync("EMP", config, new DateTime(2026, 3, 1), false, CancellationToken.None);
 
         Assert.EndsWith(": 1 comprobante espera el CAE (el más viejo es del 25/02)", armado.Asunto);
         Assert.Contains(">ANA<", armado.Html);

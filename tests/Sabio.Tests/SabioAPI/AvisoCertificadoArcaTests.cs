@@ -6,7 +6,7 @@ using SabioAPI.Services.Agenda.Automatizaciones;
 
 namespace Sabio.Tests.SabioAPI;
 
-// Aviso del certificado de ARCA (RalsaRenvisoCertificado): un solo renglón con los días que faltan
+// Aviso del certificado de ARCA (AccionAvisoCertificado): un solo renglón con los días que faltan
 // para que venza (FECHA2 del parámetro CAECERT), sólo si vence dentro del horizonte o ya venció.
 public class AvisoCertificadoArcaTests
 {
@@ -28,7 +28,7 @@ public class AvisoCertificadoArcaTests
             cmd.ExecuteNonQuery();
         }
         var config = new AutomatizacionConfigDTO { Horizonte = horizonte };
-        return await new RalsaRenvisoCertificado(new Fabrica(conexion)).ArmarAsync("EMP", config, new DateTime(2026, 3, 1, 9, 0, 0), false, CancellationToken.None);
+        return await new AccionAvisoCertificado(new Fabrica(conexion)).ArmarAsync("EMP", config, new DateTime(2026, 3, 1, 9, 0, 0), false, CancellationToken.None);
     }
 
     [Fact]

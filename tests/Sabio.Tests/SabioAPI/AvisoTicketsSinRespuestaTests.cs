@@ -9,7 +9,7 @@ using SabioAPI.Services.CRM;
 
 namespace Sabio.Tests.SabioAPI;
 
-// Aviso de tickets sin respuesta (RalsaRenvisoTicketsSinRespuesta): los tickets abiertos cuyo último mensaje (no
+// Aviso de tickets sin respuesta (AccionAvisoTicketsSinRespuesta): los tickets abiertos cuyo último mensaje (no
 // interno) es del contacto, firmado por el agente del canal, hace más horas que el horizonte.
 public class AvisoTicketsSinRespuestaTests
 {
@@ -51,7 +51,7 @@ public class AvisoTicketsSinRespuestaTests
                 """;
             cmd.ExecuteNonQuery();
         }
-        var aviso = new RalsaRenvisoTicketsSinRespuesta(new Fabrica(conexion), new Servicio(), new ConfigurationBuilder().Build());
+        var aviso = new AccionAvisoTicketsSinRespuesta(new Fabrica(conexion), new Servicio(), new ConfigurationBuilder().Build());
 
         var armado = await aviso.ArmarAsync("EMP", new AutomatizacionConfigDTO { Horizonte = 4 }, DateTime.Today, false, CancellationToken.None);
 

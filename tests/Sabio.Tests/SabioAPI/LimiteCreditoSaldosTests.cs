@@ -6,7 +6,7 @@ using SabioAPI.Services.Agenda.Automatizaciones;
 
 namespace Sabio.Tests.SabioAPI;
 
-// Credit-limit alert (RalsaRenvisoLimiteCredito over SaldosCtaCte.Pendientes): each customer's balance
+// Credit-limit alert (AccionAvisoLimiteCredito over SaldosCtaCte.Pendientes): each customer's balance
 // is the sum of its pending movements (a leftover within half a cent is settled), and a customer is
 // listed from the configured share of its limit up to the limit, or beyond it with IncluirSuperados.
 public class LimiteCreditoSaldosTests
@@ -34,7 +34,7 @@ public class LimiteCreditoSaldosTests
             cmd.ExecuteNonQuery();
         }
         var config = new AutomatizacionConfigDTO { Porcentaje = 80, IncluirSuperados = incluirSuperados };
-        return await new RalsaRenvisoLimiteCredito(new Fabrica(conexion)).ArmarAsync("EMP", config, new DateTime(2026, 3, 2), false, CancellationToken.None);
+        return await new AccionAvisoLimiteCredito(new Fabrica(conexion)).ArmarAsync("EMP", config, new DateTime(2026, 3, 2), false, CancellationToken.None);
     }
 
     [Fact]

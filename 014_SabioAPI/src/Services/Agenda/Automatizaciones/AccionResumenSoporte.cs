@@ -14,7 +14,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones;
 /// <summary>
 /// Cómo anduvo la mesa de ayuda respecto del período anterior, con los números del tablero del CRM.
 /// </summary>
-public sealed class AccionResumenSoporte : RalsaRenvisoListado
+public sealed class AccionResumenSoporte : AccionAvisoListado
 {
     private readonly ICrmTableroService tablero;
     private const int DiasPorDefecto = 7;

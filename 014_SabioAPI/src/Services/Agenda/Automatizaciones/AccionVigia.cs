@@ -72,7 +72,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
                           (r.Recortada ? $" (o más: se leyeron los primeros {n:N0})" : string.Empty);
 
             var lista = new AvisoListado(Columnas(r), r.Filas, resumen);
-            var armado = RalsaRenvisoListado.Armar(Titulo(config), Detalle(config), lista, config, turno, prueba);
+            var armado = AccionAvisoListado.Armar(Titulo(config), Detalle(config), lista, config, turno, prueba);
 
             // The fingerprint is always set, even with no cases, so a later run can tell whether
             // the result changed; the assistant text is null when there are no rows.

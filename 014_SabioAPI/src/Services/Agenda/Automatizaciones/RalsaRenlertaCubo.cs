@@ -11,7 +11,7 @@ using QuataTia.DTOs.Cubos;
 namespace SabioAPI.Services.Agenda.Automatizaciones;
 
 // ALERTA CUBO) La acción agendada "alerta sobre un cubo". No calcula nada distinto: reusa el compare de los Diseños de Cubos contra el mismo período del año anterior y, solo si alguna medida se movió más del porcentaje que eligió el usuario, le manda el mail con el Excel completo del diseño. Si nada se movió, el flujo sigue sin mandar nada: un aviso que avisa siempre no es un aviso.
-public sealed class RalsaRenlertaCubo : IAutomatizacionAccion
+public sealed class AccionAlertaCubo : IAutomatizacionAccion
 {
     private static readonly CultureInfo Ar = CultureInfo.GetCultureInfo("es-AR");
     private static readonly AutomatizacionUsuario SinPermisos = new() { Nombre = "quien la creó", EsRoot = true, Habilitado = true };   //ALERTA CUBO) Al armar no hay usuario de la sesión: la descripción se pide con todos los permisos.
@@ -19,7 +19,7 @@ public sealed class RalsaRenlertaCubo : IAutomatizacionAccion
     private readonly AccionEnvioCubo Mail;            //ALERTA CUBO) Da el catálogo y la descripción del envío de un cubo, que la alerta reusa.
     private readonly ICubosService Cubos;
 
-    public RalsaRenlertaCubo(AccionEnvioCubo cubo, ICubosService cubos) { Mail = cubo; Cubos = cubos; }
+    public AccionAlertaCubo(AccionEnvioCubo cubo, ICubosService cubos) { Mail = cubo; Cubos = cubos; }
 
     public string Plantilla => "ALERTACUBO";
 
@@ -68,7 +68,7 @@ public sealed class RalsaRenlertaCubo : IAutomatizacionAccion
         // With nothing moved, an empty listing is returned so the flow stops without a mail, yet
         // title and detail stay filled.
         if (movidas.Count == 0)
-            return RalsaRenvisoListado.Armar(descripcion.Titulo, descripcion.Detalle,
+            return AccionAvisoListado.Armar(descripcion.Titulo, descripcion.Detalle,
                 new AvisoListado(Array.Empty<AvisoColumna>(), Array.Empty<object[]>(), string.Empty), config, turno, prueba);
         // The design's Excel is built only after a measure is confirmed moved, so a quiet period
         // never pays for it.

@@ -8,7 +8,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones;
 /// cargados en los ultimos N dias que siguen SIN el CAE (NROCAE que empieza
 /// con "Pendiente"). Da la chance de pedirlo antes de que se complique.
 /// </summary>
-public sealed class RalsaRenvisoCaePendiente : RalsaRenvisoListado
+public sealed class AccionAvisoCaePendiente : AccionAvisoListado
 {
     /// <summary>Sabio marca el NROCAE en "Pendiente" hasta cargarlo.</summary>
     private const string Pendiente = "Pendiente";
@@ -16,7 +16,7 @@ public sealed class RalsaRenvisoCaePendiente : RalsaRenvisoListado
     /// <summary>Tres meses: si la empresa no pidio CAE en ese tiempo, el aviso no la aplica.</summary>
     private const int DiasCaeReciente = 90;
 
-    public RalsaRenvisoCaePendiente(ISabioDbContextFactory dbFactory) : base(dbFactory)
+    public AccionAvisoCaePendiente(ISabioDbContextFactory dbFactory) : base(dbFactory)
     {
     }
 
@@ -45,9 +45,9 @@ public sealed class RalsaRenvisoCaePendiente : RalsaRenvisoListado
     protected override async Task<string?> NoAplicaEnEmpresaAsync(string alias)
     {
         using SabioDbContext.SabioDbContext db = Db(alias);
-        // The recent-CAE check is shared with RalsaRenvisoCertificado, so the DiasCaeReciente in
+        // The recent-CAE check is shared with AccionAvisoCertificado, so the DiasCaeReciente in
         // this message is not what that check uses.
-        return await RalsaRenvisoCertificado.PidioCaeRecienteAsync(db)
+        return await AccionAvisoCertificado.PidioCaeRecienteAsync(db)
             ? null
             : $"La empresa no pidió CAE en los últimos {DiasCaeReciente} días.";
     }

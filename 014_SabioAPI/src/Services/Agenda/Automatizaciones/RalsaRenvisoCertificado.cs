@@ -16,7 +16,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones;
 /// certificado. Por eso presenta UN solo item, y el <b>Horizonte</b> se compara contra
 /// los días que faltan al vencimiento.</para>
 /// </summary>
-public sealed class RalsaRenvisoCertificado : RalsaRenvisoListado
+public sealed class AccionAvisoCertificado : AccionAvisoListado
 {
     /// <summary>
     /// Parameter code shared by the existence check and the lookup; both must use the same value or
@@ -24,7 +24,7 @@ public sealed class RalsaRenvisoCertificado : RalsaRenvisoListado
     /// </summary>
     private const string CodigoCertificado = "CAECERT";
 
-    public RalsaRenvisoCertificado(ISabioDbContextFactory dbFactory) : base(dbFactory) { }
+    public AccionAvisoCertificado(ISabioDbContextFactory dbFactory) : base(dbFactory) { }
 
     public override string Plantilla => "CERTARCA";
 

@@ -11,11 +11,11 @@ namespace SabioAPI.Services.Agenda.Automatizaciones;
 /// de quién y el importe, y el total en el resumen. Se toman los estado 5 (Propio
 /// Emitido) con fecha de pago dentro del horizonte.
 /// </summary>
-public sealed class RalsaRenvisoChequesPropios : RalsaRenvisoListado
+public sealed class AccionAvisoChequesPropios : AccionAvisoListado
 {
     private readonly ITesoreriaService _tesoreria;
 
-    public RalsaRenvisoChequesPropios(ISabioDbContextFactory dbFactory, ITesoreriaService tesoreria) : base(dbFactory)
+    public AccionAvisoChequesPropios(ISabioDbContextFactory dbFactory, ITesoreriaService tesoreria) : base(dbFactory)
     {
         _tesoreria = tesoreria;
     }

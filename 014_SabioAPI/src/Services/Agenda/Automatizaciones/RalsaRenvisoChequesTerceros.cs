@@ -14,11 +14,11 @@ namespace SabioAPI.Services.Agenda.Automatizaciones;
 /// <para>Se toman los que están en Cartera (estado 1) y se consultan con
 /// <i>ConsultarChequesTercerosAsync</i>, que trae el cliente y la moneda de cada cheque.</para>
 /// </summary>
-public sealed class RalsaRenvisoChequesTerceros : RalsaRenvisoListado
+public sealed class AccionAvisoChequesTerceros : AccionAvisoListado
 {
     private readonly ITesoreriaService _tesoreria;
 
-    public RalsaRenvisoChequesTerceros(ISabioDbContextFactory dbFactory, ITesoreriaService tesoreria) : base(dbFactory)
+    public AccionAvisoChequesTerceros(ISabioDbContextFactory dbFactory, ITesoreriaService tesoreria) : base(dbFactory)
     {
         _tesoreria = tesoreria;
     }

@@ -15,7 +15,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones;
 /// El año de nacimiento se ignora: el cumple es el próximo, con los nacidos el 29 de febrero llevados a 28
 /// cuando el año no es bisiesto.
 /// </summary>
-public sealed class RalsaRenvisoCumpleanos : RalsaRenvisoListado
+public sealed class AccionAvisoCumpleanos : AccionAvisoListado
 {
     private const short Clientes = 1;
 
@@ -24,7 +24,7 @@ public sealed class RalsaRenvisoCumpleanos : RalsaRenvisoListado
     /// </summary>
     private static readonly DateTime FechaDeRelleno = new(1901, 1, 1);
 
-    public RalsaRenvisoCumpleanos(ISabioDbContextFactory dbFactory) : base(dbFactory) { }
+    public AccionAvisoCumpleanos(ISabioDbContextFactory dbFactory) : base(dbFactory) { }
 
     public override string Plantilla => "CUMPLE";
     protected override string Nombre => "Cumpleaños de clientes";

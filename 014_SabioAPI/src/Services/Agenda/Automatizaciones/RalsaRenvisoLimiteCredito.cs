@@ -4,9 +4,9 @@ using QuataTia.DTOs.Agenda;
 
 namespace SabioAPI.Services.Agenda.Automatizaciones;
 
-public sealed class RalsaRenvisoLimiteCredito : RalsaRenvisoListado
+public sealed class AccionAvisoLimiteCredito : AccionAvisoListado
 {
-    public RalsaRenvisoLimiteCredito(ISabioDbContextFactory dbFactory) : base(dbFactory)
+    public AccionAvisoLimiteCredito(ISabioDbContextFactory dbFactory) : base(dbFactory)
     {
     }
 

@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace SabioAPI.Services.Agenda.Automatizaciones;
 
-public abstract partial class RalsaRenvisoListado
+public abstract partial class AccionAvisoListado
 {
     /// <summary>
     /// Los códigos de los casos de uso que abren <see cref="Formularios"/> en la empresa: tener

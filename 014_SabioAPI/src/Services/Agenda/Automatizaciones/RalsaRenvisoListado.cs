@@ -10,14 +10,14 @@ namespace SabioAPI.Services.Agenda.Automatizaciones;
 /// Una automatizacion que solo AVISA un listado: arma el resumen, un Excel con el detalle y un
 /// mail. Lo que cambia entre un aviso y otro es la consulta y el detalle que describe el aviso.
 /// </summary>
-public abstract partial class RalsaRenvisoListado : IAutomatizacionAccion
+public abstract partial class AccionAvisoListado : IAutomatizacionAccion
 {
     private static readonly CultureInfo Ar = CultureInfo.GetCultureInfo("es-AR");
 
     private readonly ISabioDbContextFactory _dbFactory;
     private readonly Dictionary<string, List<string>> _casos;
 
-    protected RalsaRenvisoListado(ISabioDbContextFactory dbFactory)
+    protected AccionAvisoListado(ISabioDbContextFactory dbFactory)
     {
         _dbFactory = dbFactory;
         // Case keys are compared ignoring case.

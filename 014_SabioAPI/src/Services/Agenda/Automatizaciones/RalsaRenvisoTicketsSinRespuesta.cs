@@ -17,7 +17,7 @@ namespace SabioAPI.Services.Agenda.Automatizaciones;
 ///
 /// "Sin respuesta" no es "sin mirar": alcanza con que el último mensaje sea del contacto.
 /// </summary>
-public sealed class RalsaRenvisoTicketsSinRespuesta : RalsaRenvisoListado
+public sealed class AccionAvisoTicketsSinRespuesta : AccionAvisoListado
 {
     private readonly ICrmServicioConfig servicio;
     private readonly Microsoft.Extensions.Configuration.IConfiguration configuration;
@@ -25,7 +25,7 @@ public sealed class RalsaRenvisoTicketsSinRespuesta : RalsaRenvisoListado
     /// <summary>Si la plantilla no trae horizonte, se avisa de los de más de cuatro horas.</summary>
     private const int HorasPorDefecto = 4;
 
-    public RalsaRenvisoTicketsSinRespuesta(ISabioDbContextFactory dbFactory, ICrmServicioConfig servicio,
+    public AccionAvisoTicketsSinRespuesta(ISabioDbContextFactory dbFactory, ICrmServicioConfig servicio,
         Microsoft.Extensions.Configuration.IConfiguration configuration)
         : base(dbFactory)
     {

@@ -6,14 +6,14 @@ namespace SabioAPI.Services.Agenda.Automatizaciones
     /// <summary>
     /// Avisa qué usuarios siguen habilitados pero no generan comprobantes hace tiempo, para depurarlos.
     /// </summary>
-    public sealed class RalsaRenvisoUsuariosSinUso : RalsaRenvisoListado
+    public sealed class AccionAvisoUsuariosSinUso : AccionAvisoListado
     {
         /// <summary>
         /// Used when Horizonte is zero or negative.
         /// </summary>
         private const int DiasPorDefecto = 60;
 
-        public RalsaRenvisoUsuariosSinUso(ISabioDbContextFactory dbFactory) : base(dbFactory) { }
+        public AccionAvisoUsuariosSinUso(ISabioDbContextFactory dbFactory) : base(dbFactory) { }
 
         public override string Plantilla => "USRSINUSO";
         protected override string Nombre => "Usuarios con acceso sin uso";
