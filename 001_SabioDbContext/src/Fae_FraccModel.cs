@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SabioDbContext
 {
     /// <summary>
-    /// Opciones de frralsarendo por cuarto: articulo, tipo de proceso, bolsa asociada y mano de obra.
+    /// Opciones de fraccionado por cuarto: articulo, tipo de proceso, bolsa asociada y mano de obra.
     /// GEN: GEN_FAE_FRACC
     /// </summary>
     [Table("FAE_FRACC")]

@@ -208,10 +208,10 @@ namespace BE_Comprobantes
 													throw new Exception(EN.dl.CDESCUENTOMUYALTO());
 												}
 
-												// Si es venta, es minorista, setea cantidades y precios frralsarendos
+												// Si es venta, es minorista, setea cantidades y precios fraccionados
 												if (EsVentas && EN.PH.Setear(CLAVES_P_H.RegX) && EN.PH.BOOLE1_)
 												{
-													//Solo si es venta, cuando quito stock, le setco lo frralsarendo.se asume que tambien en remitos
+													//Solo si es venta, cuando quito stock, le setco lo fraccionado.se asume que tambien en remitos
 													if (Com.SIGNO_ == EN.dl.CSIGNOPOSITIVO() || EN.PH.BOOLE2_)
 													{
 														StockHelper.Article.CODIGO_ = FuncionesComunes.NNString(vFila[EN.dl.CXCODART()]);

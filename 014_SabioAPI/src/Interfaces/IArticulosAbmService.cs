@@ -8,7 +8,7 @@ namespace SabioAPI.Interfaces;
 public interface IArticulosAbmService
 {
     /// <summary>
-    /// Permisos efectivos del use case (HEB02363) y variantes seleccionadas para frralsarendos (HEPON0016).
+    /// Permisos efectivos del use case (HEB02363) y variantes seleccionadas para fraccionados (HEPON0016).
     /// </summary>
     /// <remarks>
     /// Lo consume el dispatcher <c>artDispatcher</c> (ver <c>ArticulosAbmApiClient.ObtenerConfigAsync</c>
@@ -17,7 +17,7 @@ public interface IArticulosAbmService
     Task<ArticuloABMConfigDTO> ObtenerConfigAsync(string useCaseCodigo = null);
 
     /// <summary>
-    /// Combos del ABM (rubros, marcas, unidades, ivas, etc.) usando los parámetros configurados para frralsarendos y depósito por defecto.
+    /// Combos del ABM (rubros, marcas, unidades, ivas, etc.) usando los parámetros configurados para fraccionados y depósito por defecto.
     /// </summary>
     /// <remarks>
     /// Lo consume <c>ArticulosAbmApiClient.ObtenerLookupsAsync</c>

@@ -88,7 +88,7 @@ namespace SabioAPI.Interfaces
 
         /// <summary>
         /// Ficha detallada del artículo: cabecera + campos paralelos (silos) + parámetros / balanzas /
-        /// packs frralsarendos? / composición (hijos COMPOSARIT) / sustitutos (EQUIVART) / códigos de
+        /// packs fraccionados? / composición (hijos COMPOSARIT) / sustitutos (EQUIVART) / códigos de
         /// barra / códigos especiales / códigos por cuenta / códigos alternativos / códigos alfa /
         /// códigos por marca / códigos de proveedor. Reusa
         /// <c>DataBase.ESP_OBTENER_CAMPOS_PARALELOS</c> (infraestructura legacy compartida).

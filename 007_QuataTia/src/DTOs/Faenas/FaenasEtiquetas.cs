@@ -68,7 +68,7 @@ public static class FaenasEtiquetas
         _ => codigo ?? string.Empty
     };
 
-    public static string NivelFrralsarendo(string? codigo) => codigo switch
+    public static string NivelFraccionado(string? codigo) => codigo switch
     {
         "N1" => "Anatómico",
         "N2" => "Porcionado",

@@ -259,7 +259,7 @@ namespace SabioAPI.Services.Faenas
         }
 
         /// <summary>
-        /// Valoriza un egreso comercial: mano de obra por kilo según nivel frralsarendo
+        /// Valoriza un egreso comercial: mano de obra por kilo según nivel fraccionado
         /// (0 en cuartos de gancho y artículos 4515/4516), más bolsas y cajas según unidades/cantidad.
         /// Ingresos y subproductos no llevan valorización.
         /// </summary>

@@ -15,7 +15,7 @@ namespace SabioAPI.Services.Faenas
 {
     /// <summary>
     /// Servicio de Logística: planificación de la distribución del desposte de una faena
-    /// entre las dependencias receptoras. Permite frralsarenr un mismo producto entre varias
+    /// entre las dependencias receptoras. Permite fraccionar un mismo producto entre varias
     /// dependencias, precarga el reparto según la proporción de los pedidos de la semana y
     /// calcula el costo de flete por dependencia según su zona tarifaria.
     /// </summary>

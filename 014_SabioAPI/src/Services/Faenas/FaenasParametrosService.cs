@@ -127,7 +127,7 @@ public class FaenasParametrosService : FaenasServiceBase, IFaenasParametrosServi
             response.Frralsarendos = await db.Fae_Fracc.AsNoTracking()
                 .OrderBy(f => f.Articu == null || f.Articu == string.Empty ? 1 : 0)
                 .ThenBy(f => f.Articu).ThenBy(f => f.Cuarto).ThenBy(f => f.Numero)
-                .Select(f => new FrralsarendoDTO
+                .Select(f => new FraccionadoDTO
                 {
                     Numero = f.Numero,
                     Cuarto = f.Cuarto,
@@ -286,7 +286,7 @@ public class FaenasParametrosService : FaenasServiceBase, IFaenasParametrosServi
     }
 
     /// <summary>
-    /// Guarda los catálogos (bolsas, cajas, frralsarendos, días de entrega, sucursales). Cada
+    /// Guarda los catálogos (bolsas, cajas, fraccionados, días de entrega, sucursales). Cada
     /// grilla modificada se manda entera: los ítems que no se encuentran por su número son
     /// nuevos y reciben número del secuencial global. Lo que sale de la grilla no se toca.
     /// </summary>
@@ -317,7 +317,7 @@ public class FaenasParametrosService : FaenasServiceBase, IFaenasParametrosServi
 
             if (request.Frralsarendos is not null)
             {
-                await GuardarFrralsarendosAsync(db, request.Frralsarendos);
+                await GuardarFraccionadosAsync(db, request.Frralsarendos);
             }
 
             if (request.DiasEntrega is not null)
@@ -481,12 +481,12 @@ public class FaenasParametrosService : FaenasServiceBase, IFaenasParametrosServi
         }
     }
 
-    private async Task GuardarFrralsarendosAsync(SabioDbContext.SabioDbContext db, List<FrralsarendoDTO> frralsarendos)
+    private async Task GuardarFraccionadosAsync(SabioDbContext.SabioDbContext db, List<FraccionadoDTO> fraccionados)
     {
-        List<int> numeros = frralsarendos.Where(f => f.Numero > 0).Select(f => f.Numero).ToList();
+        List<int> numeros = fraccionados.Where(f => f.Numero > 0).Select(f => f.Numero).ToList();
         List<Fae_FraccModel> existentes = await db.Fae_Fracc.Where(f => numeros.Contains(f.Numero)).ToListAsync();
 
-        foreach (FrralsarendoDTO dto in frralsarendos)
+        foreach (FraccionadoDTO dto in fraccionados)
         {
             Fae_FraccModel? fila = existentes.FirstOrDefault(f => f.Numero == dto.Numero);
             if (fila is null)

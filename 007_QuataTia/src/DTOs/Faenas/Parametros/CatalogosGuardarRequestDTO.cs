@@ -7,6 +7,6 @@ public class CatalogosGuardarRequestDTO
     public List<BolsaDTO> Bolsas { get; set; } = new();
     public List<CajaDTO> Cajas { get; set; } = new();
     public List<FaenaDiaEntregaDTO> DiasEntrega { get; set; } = new();
-    public List<FrralsarendoDTO> Frralsarendos { get; set; } = new();
+    public List<FraccionadoDTO> Frralsarendos { get; set; } = new();
     public List<SucursalParametroDTO> Sucursales { get; set; } = new();
 }

@@ -10,7 +10,7 @@ public class FaenasParametrosResponseDTO : ResponseModelDTO
     public List<BolsaDTO> Bolsas { get; set; } = new();
     public List<CajaDTO> Cajas { get; set; } = new();
     public List<FaenaDiaEntregaDTO> DiasEntrega { get; set; } = new();
-    public List<FrralsarendoDTO> Frralsarendos { get; set; } = new();
+    public List<FraccionadoDTO> Frralsarendos { get; set; } = new();
     public List<SucursalParametroDTO> Sucursales { get; set; } = new();
     public List<FaenaSucursalDTO> SucursalesAltavan { get; set; } = new();
     public List<ParametroVersionDTO> Versiones { get; set; } = new();

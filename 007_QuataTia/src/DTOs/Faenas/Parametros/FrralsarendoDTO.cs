@@ -1,6 +1,6 @@
 namespace QuataTia.DTOs.Faenas.Parametros;
 
-public class FrralsarendoDTO
+public class FraccionadoDTO
 {
     public bool Activo { get; set; }
     public string Articulo { get; set; } = string.Empty;
