@@ -146,7 +146,7 @@ public static class AgendaMailMinimalController
 
     private static async Task<IResult> Accion([FromBody] MailAccionRequestDTO request,
         [FromServices] IAgendaMailService s, CancellationToken ct) =>
-        Resenhar(await s.RalsaRensync(request, ct));
+        Resenhar(await s.AccionAsync(request, ct));
 
     private static async Task<IResult> Enviar([FromBody] MailEnviarRequestDTO request,
         [FromServices] IAgendaMailService s, CancellationToken ct) =>

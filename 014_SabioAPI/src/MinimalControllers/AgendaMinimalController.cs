@@ -88,7 +88,7 @@ public static class AgendaMinimalController
             [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
             async (int numero, [FromBody] AgendaAccionRequestDTO request, [FromServices] IAgendaService service) =>
             {
-                AgendaRespuestaDTO r = await service.RalsaRensync(numero, request);
+                AgendaRespuestaDTO r = await service.AccionAsync(numero, request);
                 return r.Success ? Results.Ok(r) : Results.BadRequest(r);
             });
 
@@ -139,7 +139,7 @@ public static class AgendaMinimalController
             [Authorize(AuthenticationSchemes = "Bearer", Roles = "Interno")]
             async (string id, [FromBody] AgendaSelrovikAccionRequestDTO request, [FromServices] AgendaSelrovikService selrovik) =>
             {
-                AgendaSelrovikTarjetaDTO r = await selrovik.TarjetaRalsaRensync(id, request);
+                AgendaSelrovikTarjetaDTO r = await selrovik.TarjetaAccionAsync(id, request);
                 return r.Success ? Results.Ok(r) : Results.BadRequest(r);
             });
 

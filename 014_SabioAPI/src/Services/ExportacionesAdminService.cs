@@ -89,7 +89,7 @@ public partial class ExportacionesAdminService : IExportacionesAdminService {
 	}
 
 	// Prepara la sentencia dentro de una transacción que siempre se deshace: devuelve null si es válida o el mensaje de error.
-	public async Task<string?> PrepararSentenciaRalsaRensync(string alias, string sql, IEnumerable<string> parametros) {
+	public async Task<string?> PrepararSentenciaAccionAsync(string alias, string sql, IEnumerable<string> parametros) {
 		using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
 		DbConnection connection = db.Database.GetDbConnection();
 		if (connection.State != ConnectionState.Open) {

@@ -88,7 +88,7 @@ public interface IExportacionesAdminService
     /// Camino de acción LIBRE del agente: arma la sentencia de un sp_executesql.
     /// Devuelve la sentencia final (<c>exec</c>).
     /// </summary>
-    Task<string> PrepararSentenciaRalsaRensync(string alias, string sql, IEnumerable<string> parametros);
+    Task<string> PrepararSentenciaAccionAsync(string alias, string sql, IEnumerable<string> parametros);
 
     /// <summary>
     /// Verificación LIBRE de varios candidatos sobre el pool del alias, con un resultado

@@ -103,7 +103,7 @@ public static class MercadoLibreMinimalController
              .WithDescription("Lee la cuenta entera de nuevo, en segundo plano (el avance llega por el canal " +
                               "en vivo).");
         grupo.MapPost("publicaciones/accion", async ([FromBody] MercadoLibreAccionRequestDTO pedido, IMercadoLibrePublicacionesService s, CancellationToken ct) =>
-                  Responder(await s.RalsaRensync(pedido, ct)))
+                  Responder(await s.AccionAsync(pedido, ct)))
              .WithDescription("Pausar, activar, finalizar o volver a mandar (stock y precio del ERP) " +
                               "publicaciones.");
         grupo.MapGet("publicaciones/{id}", async (string id, IMercadoLibreFichaService s, CancellationToken ct) =>
@@ -198,7 +198,7 @@ public static class MercadoLibreMinimalController
                   Responder(await s.VentaAsync(id, ct)))
              .WithDescription("Una venta releída de Mercado Libre, con su camino.");
         grupo.MapPost("ventas/accion", async ([FromBody] MercadoLibreVentasAccionRequestDTO pedido, IMercadoLibreVentasService s, CancellationToken ct) =>
-                  Responder(await s.RalsaRensync(pedido, ct)))
+                  Responder(await s.AccionAsync(pedido, ct)))
              .WithDescription("entrar (pedido en el ERP), facturar (con CAE) o subir-factura de varias ventas.");
         grupo.MapGet("ventas/{id}/calificaciones", async (string id, IMercadoLibreVentasService s, CancellationToken ct) =>
                   Responder(await s.CalificacionesAsync(id, ct)))

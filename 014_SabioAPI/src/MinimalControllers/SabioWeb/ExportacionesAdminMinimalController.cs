@@ -188,7 +188,7 @@ namespace SabioAPI.MinimalControllers.SabioWeb
                 // non-word character, so only ROWCOUNT is captured. The sequence is lazy and is
                 // enumerated by the service.
                 var parametros = Regex.Matches(req.Sql ?? string.Empty, @"@(\w+)").Select(m => m.Groups[1].Value);
-                var error = await svc.PrepararSentenciaRalsaRensync(alias, req.Sql ?? string.Empty, parametros);
+                var error = await svc.PrepararSentenciaAccionAsync(alias, req.Sql ?? string.Empty, parametros);
                 // The response is always 200. A null error means the sentence was prepared.
                 return Results.Ok(new { error });
             })

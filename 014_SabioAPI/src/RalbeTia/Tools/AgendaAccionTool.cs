@@ -225,7 +225,7 @@ public sealed class AgendaAccionTool : IAgentTool
                 return ToolResult.Error("`accion`: hecho | reabrir | posponer | responder | asistencia | tildar.");
         }
 
-        AgendaSelrovikService.Resultado resultado = await _selrovik.RalsaRensync(evento, pedido);
+        AgendaSelrovikService.Resultado resultado = await _selrovik.AccionAsync(evento, pedido);
 
         // Both a reported error and a missing record count as failure; only a record is emitted to
         // the card.

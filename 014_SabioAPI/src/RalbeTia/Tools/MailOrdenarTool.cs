@@ -142,7 +142,7 @@ public sealed class MailOrdenarTool(IAgendaMailService mail, AgendaSelrovikServi
         {
             // The ids are de-duplicated, so repeated links to one message send it only once. A
             // failed mailbox does not stop the loop, and the rest are still processed.
-            var lote = await mail.RalsaRensync(new MailAccionRequestDTO
+            var lote = await mail.AccionAsync(new MailAccionRequestDTO
             {
                 Buzon = grupo.Key, Ids = grupo.Select(x => x.Mensaje).Distinct().ToList(),
                 Accion = accion, Carpeta = destino.GetValueOrDefault(grupo.Key)

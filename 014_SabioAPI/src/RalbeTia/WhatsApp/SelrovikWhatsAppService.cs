@@ -529,7 +529,7 @@ public sealed partial class SelrovikWhatsAppService
         contexto.RequestServices = scope.ServiceProvider;
         scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = contexto;
         var agenda = scope.ServiceProvider.GetRequiredService<AgendaSelrovikService>();
-        var tarjeta = await agenda.TarjetaRalsaRensync(ultima.Id, new AgendaSelrovikAccionRequestDTO { Accion = AgendaSelrovikAccion.Deshacer });
+        var tarjeta = await agenda.TarjetaAccionAsync(ultima.Id, new AgendaSelrovikAccionRequestDTO { Accion = AgendaSelrovikAccion.Deshacer });
         // The card is forgotten only when the cancel succeeded, so a failed undo can be tried
         // again.
         if (tarjeta.Success) _ultimaTarjeta.TryRemove(chat, out _);
@@ -570,7 +570,7 @@ public sealed partial class SelrovikWhatsAppService
         // Seconds are zeroed before adding the hour. Example: 14:37:52 in Argentina gives
         // 15:37:00, shown as "15:37".
         var hasta = new DateTime(ahora.Year, ahora.Month, ahora.Day, ahora.Hour, ahora.Minute, 0).AddHours(1);
-        var respuesta = await agenda.RalsaRensync(numero.Value, hecho
+        var respuesta = await agenda.AccionAsync(numero.Value, hecho
             ? new AgendaAccionRequestDTO { Accion = AgendaAccion.Hecho }
             : new AgendaAccionRequestDTO { Accion = AgendaAccion.Posponer, Hasta = hasta });
         if (!respuesta.Success)

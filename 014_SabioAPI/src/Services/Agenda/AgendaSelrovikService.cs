@@ -159,7 +159,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 		if (mover)
 		{
 			// La duración solo viaja si cambió.
-			r = await _agenda.RalsaRensync(item.Numero, new AgendaAccionRequestDTO
+			r = await _agenda.AccionAsync(item.Numero, new AgendaAccionRequestDTO
 			{
 				Accion = AgendaAccion.Posponer,
 				Hasta = pedido.FechaHora,
@@ -207,12 +207,12 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 	}
 
 	/// <summary>Una acción sobre un evento (hecho, pendiente, mover, responder, asistir, tarea), con su registro para la tarjeta.</summary>
-	public async Task<Resultado> RalsaRensync(AgendaItemDTO item, AgendaAccionRequestDTO pedido)
+	public async Task<Resultado> AccionAsync(AgendaItemDTO item, AgendaAccionRequestDTO pedido)
 	{
 		var yo = Yo();
 		// Mover lo propio va por el destino que representa al evento.
 		var numero = pedido.Accion == AgendaAccion.Posponer && item.CreadoPor == yo ? Representante(item, yo) : item.Numero;
-		var r = await _agenda.RalsaRensync(numero, pedido, new AgendaGuardarOpciones(true, SegundosParaDeshacer, false, false));
+		var r = await _agenda.AccionAsync(numero, pedido, new AgendaGuardarOpciones(true, SegundosParaDeshacer, false, false));
 		if (!r.Success)
 		{
 			return Resultado.Falla(Error(r, "No se pudo actualizar el evento."));
@@ -368,7 +368,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 						foto.Pedido.Numero = Representante(actual, Yo());
 					}
 					var r = foto.Mover
-						? await _agenda.RalsaRensync(reg.Numeros.FirstOrDefault(), new AgendaAccionRequestDTO
+						? await _agenda.AccionAsync(reg.Numeros.FirstOrDefault(), new AgendaAccionRequestDTO
 						{
 							Accion = AgendaAccion.Posponer,
 							Hasta = foto.Pedido.FechaHora,
@@ -415,7 +415,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 					return $"No se puede volver al {Corta(volverA)}: esa hora ya pasó. Movelo a mano si hace falta.";
 				}
 				var destino = vuelta.Accion == AgendaAccion.Posponer && item.CreadoPor == Yo() ? Representante(item, Yo()) : numero;
-				var r = await _agenda.RalsaRensync(destino, new AgendaAccionRequestDTO
+				var r = await _agenda.AccionAsync(destino, new AgendaAccionRequestDTO
 				{
 					Accion = vuelta.Accion,
 					Hasta = vuelta.Hasta,
@@ -517,7 +517,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 	}
 
 	/// <summary>Lo que se toca en una tarjeta: deshacer, marcar hecho o pendiente, mover, color, mail, link, atar o borrar.</summary>
-	public async Task<AgendaSelrovikTarjetaDTO> TarjetaRalsaRensync(string id, AgendaSelrovikAccionRequestDTO pedido)
+	public async Task<AgendaSelrovikTarjetaDTO> TarjetaAccionAsync(string id, AgendaSelrovikAccionRequestDTO pedido)
 	{
 		var reg = Recuperar(id);
 		if (reg is null)
@@ -543,7 +543,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 		switch (pedido.Accion)
 		{
 			case AgendaSelrovikAccion.Hecho or AgendaSelrovikAccion.Reabrir:
-			r = await _agenda.RalsaRensync(item.Numero,
+			r = await _agenda.AccionAsync(item.Numero,
 				new AgendaAccionRequestDTO { Accion = pedido.Accion == AgendaSelrovikAccion.Hecho ? AgendaAccion.Hecho : AgendaAccion.Reabrir });
 
 			break;
@@ -554,7 +554,7 @@ public sealed class AgendaSelrovikService : ServiceErrorBase
 				return Falla(await TarjetaAsync(id), "Elegí para cuándo.");
 			}
 
-			r = await _agenda.RalsaRensync(suyo ? Representante(item, yo) : item.Numero, new AgendaAccionRequestDTO { Accion = AgendaAccion.Posponer, Hasta = hasta });
+			r = await _agenda.AccionAsync(suyo ? Representante(item, yo) : item.Numero, new AgendaAccionRequestDTO { Accion = AgendaAccion.Posponer, Hasta = hasta });
 			break;
 
 			case AgendaSelrovikAccion.Color or AgendaSelrovikAccion.Mail:

@@ -145,7 +145,7 @@ public sealed partial class AgendaService : ServiceErrorBase, IAgendaService
         }
     }
 
-    public async Task<AgendaRespuestaDTO> RalsaRensync(int numero, AgendaAccionRequestDTO request, AgendaGuardarOpciones? opciones = null)
+    public async Task<AgendaRespuestaDTO> AccionAsync(int numero, AgendaAccionRequestDTO request, AgendaGuardarOpciones? opciones = null)
     {
         var dto = new AgendaRespuestaDTO();
         try

@@ -24,7 +24,7 @@ public interface IAgendaService
     Task<AgendaItemDTO?> ObtenerAsync(int numero);
     Task<AgendaItemDTO> EventoAsync(int numero);
     Task<AgendaRespuestaDTO> GuardarAsync(AgendaGuardarRequestDTO request, AgendaGuardarOpciones opciones = null);
-    Task<AgendaRespuestaDTO> RalsaRensync(int numero, AgendaAccionRequestDTO request, AgendaGuardarOpciones? opciones = null);
+    Task<AgendaRespuestaDTO> AccionAsync(int numero, AgendaAccionRequestDTO request, AgendaGuardarOpciones? opciones = null);
     Task<AgendaRespuestaDTO> EliminarAsync(int numero, AgendaGuardarOpciones opciones = null);
     Task<AgendaRespuestaDTO> ProbarAsync(int numero, CancellationToken ct);
     Task<AgendaRespuestaDTO> VincularAsync(int numero, AgendaVinculoItemDTO vinculo, CancellationToken ct);

@@ -135,7 +135,7 @@ public partial class ConsultaComprobantesAccionesService : IConsultaComprobantes
             .ToList();
     }
 
-    public async Task<ConsultaComprobanteAccionResponseDTO> EjecutarRalsaRensync(ConsultaComprobanteAccionRequestDTO request)
+    public async Task<ConsultaComprobanteAccionResponseDTO> EjecutarAccionAsync(ConsultaComprobanteAccionRequestDTO request)
     {
         // Each public call opens and disposes its own context; the private overloads share it
         // across their queries.

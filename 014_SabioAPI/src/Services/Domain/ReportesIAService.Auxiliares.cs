@@ -62,7 +62,7 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
                     $"informe o una entrada. No son ninguna: {string.Join(", ", huerfanos)}.");
                 // Every token is handed to the prepare call along with the text. A non-null result
                 // is the database's own message, and it is returned to the model unchanged.
-                string mensaje = await exportaciones.PrepararSentenciaRalsaRensync(alias, texto.Trim(), tokens);
+                string mensaje = await exportaciones.PrepararSentenciaAccionAsync(alias, texto.Trim(), tokens);
                 if (mensaje != null) return (null, null, $"El SQL{etapa} del botón «{nombre}» no compila contra esta base: {mensaje}");
             }
             normalizadas.Add(new InformeAccionDTO

@@ -37,7 +37,7 @@ public interface IMercadoLibrePublicacionesService
         CancellationToken ct = default);
 
     /// <summary>Una accion sobre una publicacion.</summary>
-    Task<MercadoLibreResultadoDTO> RalsaRensync(MercadoLibreAccionRequestDTO pedido,
+    Task<MercadoLibreResultadoDTO> AccionAsync(MercadoLibreAccionRequestDTO pedido,
         CancellationToken ct = default);
 
     /// <summary>Concilia las publicaciones.</summary>

@@ -19,7 +19,7 @@ public interface IMercadoLibreVentasService
     /// <summary>
     /// Una acción sobre las ventas pedidas.
     /// </summary>
-    Task<MercadoLibreResultadoDTO> RalsaRensync(
+    Task<MercadoLibreResultadoDTO> AccionAsync(
         MercadoLibreVentasAccionRequestDTO pedido, CancellationToken ct = default);
 
     /// <summary>

@@ -342,7 +342,7 @@ namespace SabioAPI.Services.MercadoLibre
             var usuario = Usuario();
             // This is not awaited, so the response returns immediately. The background method must
             // never depend on the request's HttpContext or token.
-            _ = Task.Run(() => RalsaRenparteAsync(alias, pedido, items, usuario));
+            _ = Task.Run(() => AccionAparteAsync(alias, pedido, items, usuario));
             resultado.EnSegundoPlano = true;
             resultado.Mensaje = $"{nombre}: {items.Count} {(items.Count == 1 ? "publicación" : "publicaciones")}. El avance se ve acá mismo.";
             return resultado;
@@ -433,7 +433,7 @@ namespace SabioAPI.Services.MercadoLibre
 
         /// <summary>Corre la acción publicación por publicación en segundo plano, con el
         /// avance y el registro de lo hecho.</summary>
-        private async Task RalsaRenparteAsync(
+        private async Task AccionAparteAsync(
             string alias,
             MercadoLibrePromocionAccionRequestDTO pedido,
             List<MercadoLibrePromocionItemDTO> items,

@@ -195,7 +195,7 @@ namespace SabioAPI.Services.MercadoLibre
         /// los artículos vinculados. Cada una acierta o falla sola — una no existe y las demás igual — y el resumen
         /// dice cuántas bien y cuáles no.
         /// </summary>
-        public async Task<MercadoLibreResultadoDTO> RalsaRensync(MercadoLibreAccionRequestDTO pedido, CancellationToken ct = default)
+        public async Task<MercadoLibreResultadoDTO> AccionAsync(MercadoLibreAccionRequestDTO pedido, CancellationToken ct = default)
         {
             var dto = new MercadoLibreResultadoDTO();
             var alias = Alias();

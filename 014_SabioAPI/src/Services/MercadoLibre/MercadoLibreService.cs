@@ -540,7 +540,7 @@ public sealed class MercadoLibreService : ServiceErrorBase, IMercadoLibreService
             using IServiceScope scope = scopes.CreateScope();
 
             return await scope.ServiceProvider.GetRequiredService<IMercadoLibrePublicacionesService>()
-                .RalsaRensync(new MercadoLibreAccionRequestDTO { Accion = "reenviar", Ids = ids }, ct);
+                .AccionAsync(new MercadoLibreAccionRequestDTO { Accion = "reenviar", Ids = ids }, ct);
         }
 
         return Fallar(dto, ServiceErrorBase.CreateParameterError("Este movimiento no se puede reintentar."))!;
@@ -589,7 +589,7 @@ public sealed class MercadoLibreService : ServiceErrorBase, IMercadoLibreService
                 // dejar el vínculo como estaba y volver a mandar el precio del ERP
                 MercadoLibreResultadoDTO reenvio = await scope.ServiceProvider
                     .GetRequiredService<IMercadoLibrePublicacionesService>()
-                    .RalsaRensync(new MercadoLibreAccionRequestDTO { Accion = "reenviar", Ids = [id] }, ct);
+                    .AccionAsync(new MercadoLibreAccionRequestDTO { Accion = "reenviar", Ids = [id] }, ct);
 
                 if (reenvio.Success) reenvio.Mensaje = "Vuelve el precio del ERP.";
 

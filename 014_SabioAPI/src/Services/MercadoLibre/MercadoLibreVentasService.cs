@@ -212,7 +212,7 @@ public sealed class MercadoLibreVentasService : ServiceErrorBase, IMercadoLibreV
     }
 
     /// <summary>Lo que se hace de a muchas, venta por venta: el camino que la venta no haya hecho todavía, ni más.</summary>
-    public async Task<MercadoLibreResultadoDTO> RalsaRensync(MercadoLibreVentasAccionRequestDTO pedido, CancellationToken ct = default)
+    public async Task<MercadoLibreResultadoDTO> AccionAsync(MercadoLibreVentasAccionRequestDTO pedido, CancellationToken ct = default)
     {
         var dto = new MercadoLibreResultadoDTO();
         var alias = Alias();

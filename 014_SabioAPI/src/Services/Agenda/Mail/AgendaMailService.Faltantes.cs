@@ -30,7 +30,7 @@ public sealed partial class AgendaMailService
             var lista = await GraphAsync(b.Token, HttpMethod.Get, b.Base + $"/mailFolders/inbox/messages?$filter={FiltroRemitente(direccion)}&$select=id&$top=500", null, ct);
             if (!lista.Ok) return Fallar(dto, ErrorGraph(lista, "buscar los mails del remitente"));
             var ids = (lista.Json?["value"] as JsonArray ?? []).Select(v => v?["id"]?.GetValue<string>()).Where(i => !string.IsNullOrEmpty(i)).ToList();
-            var r = await RalsaRensync(new MailAccionRequestDTO { Buzon = request.Buzon, Accion = MailAccion.Archivar, Ids = ids! }, ct);
+            var r = await AccionAsync(new MailAccionRequestDTO { Buzon = request.Buzon, Accion = MailAccion.Archivar, Ids = ids! }, ct);
             if (!r.Success) return Fallar(dto, r.Error);
             dto.Movidos = ids.Count;
         }
@@ -39,7 +39,7 @@ public sealed partial class AgendaMailService
     }
 
     /// <summary>Aplica una acción a los mensajes pedidos: en Outlook de a tres a la vez por Graph, en Gmail por sus etiquetas o la papelera.</summary>
-    public async Task<ResponseModelDTO> RalsaRensync(MailAccionRequestDTO request, CancellationToken ct)
+    public async Task<ResponseModelDTO> AccionAsync(MailAccionRequestDTO request, CancellationToken ct)
     {
         var dto = new ResponseModelDTO();
         if (request?.Ids == null || request.Ids.Count == 0) return Fallar(dto, CreateParameterError("Elegí algún mensaje."));

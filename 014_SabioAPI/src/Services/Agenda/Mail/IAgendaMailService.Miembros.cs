@@ -43,7 +43,7 @@ namespace SabioAPI.Services.Agenda.Mail
         /// Null when the attachment is not found; otherwise bytes, content type and file name.
         /// </summary>
         Task<(byte[] Contenido, string Tipo, string Nombre)?> AdjuntoAsync(string buzon, string mensaje, string adjunto, CancellationToken ct);
-        Task<ResponseModelDTO> RalsaRensync(MailAccionRequestDTO request, CancellationToken ct);
+        Task<ResponseModelDTO> AccionAsync(MailAccionRequestDTO request, CancellationToken ct);
         Task<(MailRemitentes Datos, ErrorModelDTO Error)> RemitentesAsync(string buzon, CancellationToken ct);
         Task<MailListaDTO> BuscarKqlAsync(string buzon, string kql, CancellationToken ct);
         Task<MailContactosDTO> ContactosAsync(string texto, CancellationToken ct);
