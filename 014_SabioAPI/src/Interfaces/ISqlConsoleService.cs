@@ -9,7 +9,7 @@ namespace SabioAPI.Interfaces;
 ///   - Cada ejecución abre su PROPIA transacción (EjecutarAsync) salvo que la sesión
 ///     tenga una transacción manual abierta.
 ///   - Respeta COMMIT/ROLLBACK explícitos del usuario por separado mediante la sesión
-///     (CerrarTransralsaRensync / EstadoTransaccion).
+///     (CerrarTransaccionAsync / EstadoTransaccion).
 ///   - Sintaxis Postgres ($1, ::jsonb).
 /// </summary>
 public interface ISqlConsoleService
@@ -36,7 +36,7 @@ public interface ISqlConsoleService
     /// Cierra la transacción manual de una sesión con ROLLBACK (confirmar=false) o
     /// COMMIT (confirmar=true). Devuelve el estado resultante.
     /// </summary>
-    Task<SqlTransactionStatusDTO> CerrarTransralsaRensync(Guid sessionId, bool confirmar);
+    Task<SqlTransactionStatusDTO> CerrarTransaccionAsync(Guid sessionId, bool confirmar);
 
     /// <summary>Catálogo recortado (schema padron + sabio_prompts) consumible por la consola.</summary>
     Task<SqlCatalogDTO> ObtenerCatalogoAsync(string alias, bool refrescar, CancellationToken cancellationToken);

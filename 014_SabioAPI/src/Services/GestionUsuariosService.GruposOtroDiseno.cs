@@ -1081,7 +1081,7 @@ namespace SabioAPI.Services
 
         // Borra en una transacción las filas de USUXGRU, PERUSUARIOS y USUARIOS
         // del usuario indicado.
-        private static async Task BorrarUsuarioEnTransralsaRensync(
+        private static async Task BorrarUsuarioEnTransaccionAsync(
             SabioDbContext.SabioDbContext db,
             short numero,
             CancellationToken ct)

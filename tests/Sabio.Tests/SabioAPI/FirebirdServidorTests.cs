@@ -71,9 +71,9 @@ public class FirebirdServidorTests
             Statements = [new() { Sql = "INSERT INTO RUBROS VALUES (901, 'uno')" }, new() { Sql = "INSERT INTO RUBROS VALUES (902, 'dos')" }],
         }, CancellationToken.None);
         Assert.Equal(2, consola.EstadoTransaccion(conCommit).PendingStatements);
-        Assert.True((await consola.CerrarTransralsaRensync(conCommit, confirmar: true)).Success);
+        Assert.True((await consola.CerrarTransaccionAsync(conCommit, confirmar: true)).Success);
         await consola.EjecutarAsync(new SqlExecRequestDTO { Alias = "fbconsola", TransactionSessionId = conRollback, Sql = "INSERT INTO RUBROS VALUES (903, 'tres')" }, CancellationToken.None);
-        Assert.True((await consola.CerrarTransralsaRensync(conRollback, confirmar: false)).Success);
+        Assert.True((await consola.CerrarTransaccionAsync(conRollback, confirmar: false)).Success);
 
         var filas = await consola.EjecutarAsync(new SqlExecRequestDTO { Alias = "fbconsola", Sql = "SELECT NUMERO FROM RUBROS ORDER BY NUMERO" }, CancellationToken.None);
         Assert.Equal(new[] { 901, 902 }, filas.Rows.Select(r => Convert.ToInt32(r[0])));

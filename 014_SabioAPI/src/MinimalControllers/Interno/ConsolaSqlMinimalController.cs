@@ -290,11 +290,11 @@ namespace SabioAPI.MinimalControllers.Interno
             })
             .WithTags("ConsolaSql");
 
-            // Commit and rollback share CerrarTransralsaRensync, so both produce the same response
+            // Commit and rollback share CerrarTransaccionAsync, so both produce the same response
             // shape and logging, differing only in confirmar.
             grupo.MapPost("transaccion/{sessionId:guid}/commit", async ([FromRoute] Guid sessionId,
                                                                           [FromServices] ISqlConsoleService svc) =>
-                await CerrarTransralsaRensync(svc, sessionId, confirmar: true))
+                await CerrarTransaccionAsync(svc, sessionId, confirmar: true))
             .RequireAuthorization(new AuthorizeAttribute
             {
                 AuthenticationSchemes = "Bearer",
@@ -304,7 +304,7 @@ namespace SabioAPI.MinimalControllers.Interno
 
             grupo.MapPost("transaccion/{sessionId:guid}/rollback", async ([FromRoute] Guid sessionId,
                                                                             [FromServices] ISqlConsoleService svc) =>
-                await CerrarTransralsaRensync(svc, sessionId, confirmar: false))
+                await CerrarTransaccionAsync(svc, sessionId, confirmar: false))
             .RequireAuthorization(new AuthorizeAttribute
             {
                 AuthenticationSchemes = "Bearer",
@@ -573,13 +573,13 @@ namespace SabioAPI.MinimalControllers.Interno
         /// Closes the session's open transaction by committing when confirmar is true and rolling
         /// back when it is false. Errors never surface as an HTTP error status.
         /// </summary>
-        private static async Task<IResult> CerrarTransralsaRensync(ISqlConsoleService svc,
+        private static async Task<IResult> CerrarTransaccionAsync(ISqlConsoleService svc,
                                                                    Guid sessionId,
                                                                    bool confirmar)
         {
             try
             {
-                SqlTransactionStatusDTO estado = await svc.CerrarTransralsaRensync(sessionId, confirmar);
+                SqlTransactionStatusDTO estado = await svc.CerrarTransaccionAsync(sessionId, confirmar);
                 return Results.Ok(estado);
             }
             catch (Exception ex)

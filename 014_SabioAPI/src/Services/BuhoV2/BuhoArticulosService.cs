@@ -174,7 +174,7 @@ namespace SabioAPI.Services.BuhoV2
 
                 string real = null;
 
-                var guardado = await EnTransralsaRensync(db, async tx =>
+                var guardado = await EnTransaccionAsync(db, async tx =>
                 {
                     // Con seguimiento: la modificación va por EF Core, así que
                     // las columnas que la pantalla no toca no se mencionan.
@@ -259,7 +259,7 @@ namespace SabioAPI.Services.BuhoV2
                     // Commit happens only after the save and the log append have both succeeded.
                     // An exception before this point leaves nothing committed.
                     await tx.CommitAsync();
-                    // The cast gives the lambda a concrete result type, so EnTransralsaRensync is
+                    // The cast gives the lambda a concrete result type, so EnTransaccionAsync is
                     // inferred as returning ArticuloBuhoDTO.
                     return (ArticuloBuhoDTO)null;
                 });

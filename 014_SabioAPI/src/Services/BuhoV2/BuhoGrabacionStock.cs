@@ -225,7 +225,7 @@ public class BuhoGrabacionStock
         if (hayContra && contra.Length == 0)
             return Falla("SIN_CONFIG", $"El comprobante {pedido.Codigo} no tiene contracomprobante de entrada.", 422);
 
-        var resultado = await BuhoServiceBase.EnTransralsaRensync(db, async tx =>
+        var resultado = await BuhoServiceBase.EnTransaccionAsync(db, async tx =>
         {
             var (nrocom, error) = await NumeroAsync(db, pedido.Codigo, pedido.Letra, pedido.PtoVta);
             if (error != null) return Falla("SIN_TALONARIO", error, 422);

@@ -188,7 +188,7 @@ namespace SabioAPI.Services.BuhoV2
                 SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(Alias);
                 try
                 {
-                    PedidoDetalleBuhoDTO? resultado = await EnTransralsaRensync(db, async tx =>
+                    PedidoDetalleBuhoDTO? resultado = await EnTransaccionAsync(db, async tx =>
                     {
                         MovnocontablesModel? cab = await db.Movnocontables
                             .AsNoTracking().FirstOrDefaultAsync(v => v.Numint == pedido);
@@ -376,7 +376,7 @@ namespace SabioAPI.Services.BuhoV2
                     // bitácora recién cuando el commit volvió bien.
                     (string Texto, string Codart)? sinStock = null;
 
-                    ResponseModelDTO resultado = await EnTransralsaRensync(db, async tx =>
+                    ResponseModelDTO resultado = await EnTransaccionAsync(db, async tx =>
                     {
                         // This is cleared at the start of the delegate, so only the run that
                         // reaches the commit leaves a pending log entry.
@@ -595,7 +595,7 @@ namespace SabioAPI.Services.BuhoV2
                 SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(Alias);
                 try
                 {
-                    FinalizarPedidoBuhoDTO resultado = await EnTransralsaRensync(db, async tx =>
+                    FinalizarPedidoBuhoDTO resultado = await EnTransaccionAsync(db, async tx =>
                     {
                         MovnocontablesModel? cab = await db.Movnocontables
                             .AsNoTracking().FirstOrDefaultAsync(v => v.Numint == pedido);
@@ -721,7 +721,7 @@ namespace SabioAPI.Services.BuhoV2
                 SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(Alias);
                 try
                 {
-                    await EnTransralsaRensync(db, async tx =>
+                    await EnTransaccionAsync(db, async tx =>
                     {
                         List<DetmovnoconartModel> lineas = await LineasPickingAsync(db, pedido, true);
                         // Only this operator's EnProceso and Salteada lines go back to Pendiente.

@@ -181,7 +181,7 @@ public abstract class BuhoServiceBase : ServiceErrorBase
     /// entidades de un intento anterior, y al terminar siempre libera la
     /// transacción. El cuerpo recibe la transacción y hace commit al final.
     /// </summary>
-    public static Task<T> EnTransralsaRensync<T>(
+    public static Task<T> EnTransaccionAsync<T>(
         SabioDbContext.SabioDbContext db,
         Func<IDbContextTransaction?, Task<T>> trabajo)
     {

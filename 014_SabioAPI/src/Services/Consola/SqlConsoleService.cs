@@ -24,7 +24,7 @@ namespace SabioAPI.Services.Consola;
 ///    <see cref="SqlExecRequestDTO.DryRun"/>, se simula en vez de commitear.
 ///  - <see cref="SqlExecRequestDTO.TransactionSessionId"/> migra la sesión a
 ///    transacción manual (<see cref="ConsoleTransactionRegistry"/>): los
-///    cambios se acumulan y se cierran con CerrarTransralsaRensync
+///    cambios se acumulan y se cierran con CerrarTransaccionAsync
 ///    (commit/rollback). El timeout no mata la transacción.
 /// DDL dispara refresco del catálogo del alias al cerrar; la conexión aislada
 /// y la transacción manual fuerzan pooling desactivado; cada escritura se
@@ -92,7 +92,7 @@ public sealed class SqlConsoleService : ServiceErrorBase, ISqlConsoleService
             return Fail(CreateParameterError(
                 $"El script tiene {sentencias.Count} sentencias; el máximo es {_opts.MaxScriptStatements}."));
         // A simulation needs to end in a rollback, and a manual transaction only closes through
-        // CerrarTransralsaRensync. That is why the two are rejected together before any connection
+        // CerrarTransaccionAsync. That is why the two are rejected together before any connection
         // is opened.
         if (request.TransactionSessionId.HasValue && request.DryRun)
             return Fail(CreateParameterError(
@@ -339,7 +339,7 @@ public sealed class SqlConsoleService : ServiceErrorBase, ISqlConsoleService
 
     /// <summary>
     /// Transacción manual: la sesión se reusa entre llamadas y sólo el
-    /// Commit/Rollback de CerrarTransralsaRensync la cierra (o el Watchdog).
+    /// Commit/Rollback de CerrarTransaccionAsync la cierra (o el Watchdog).
     /// </summary>
     private async Task<List<SqlExecResponseDTO>> EjecutarEnTransaccionManualAsync(
         Guid sessionId, string cs, List<SqlStatementDTO> sentencias, Contexto ctx)
@@ -579,7 +579,7 @@ public sealed class SqlConsoleService : ServiceErrorBase, ISqlConsoleService
     public SqlTransactionStatusDTO EstadoTransaccion(Guid sessionId)
         => _transacciones.Estado(sessionId, Dueno);
 
-    public async Task<SqlTransactionStatusDTO> CerrarTransralsaRensync(Guid sessionId, bool confirmar)
+    public async Task<SqlTransactionStatusDTO> CerrarTransaccionAsync(Guid sessionId, bool confirmar)
     {
         var (estado, alias, invalidar) = await _transacciones.CerrarAsync(sessionId, Dueno, confirmar)
             .ConfigureAwait(false);

@@ -357,7 +357,7 @@ public partial class CajasService
 
         // La caja destino nunca comparte turno con la de origen.
         var nroTurnoDest = turnoDest == nroTurnoOrig
-            ? await AbrirTurnoEnTransralsaRensync(db, alias, nroCajaDest, usuario)
+            ? await AbrirTurnoEnTransaccionAsync(db, alias, nroCajaDest, usuario)
             : turnoDest;
 
         db.Asixcaja.Add(new AsixcajaModel { Asient = numAsi, Nromov = nroTurnoDest });

@@ -584,7 +584,7 @@ namespace SabioAPI.Services.Domain
                 return await strategy.ExecuteAsync(async () =>
                 {
                     await using var tx = await db.Database.BeginTransactionAsync();
-                    var nroTurno = await AbrirTurnoEnTransralsaRensync(db, alias, request.NroCaja, usuario);
+                    var nroTurno = await AbrirTurnoEnTransaccionAsync(db, alias, request.NroCaja, usuario);
                     await tx.CommitAsync();
                     response.Success = true;
                     response.NroTurno = nroTurno;
@@ -607,7 +607,7 @@ namespace SabioAPI.Services.Domain
             }
         }
 
-        private async Task<int> AbrirTurnoEnTransralsaRensync(
+        private async Task<int> AbrirTurnoEnTransaccionAsync(
             SabioDbContext.SabioDbContext db, string alias, short nroCaja, short usuario)
         {
             // The turn number is taken from the key sequence within the same context and

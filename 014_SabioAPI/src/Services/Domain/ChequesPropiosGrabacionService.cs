@@ -252,7 +252,7 @@ public class ChequesPropiosGrabacionService
     /// Rechazo de un cheque propio (codeunit cheProPropuestaGrabacionServicio::rechazar):
     /// en una transacción graba la nota de débito (TOMENUMCOMPROB_PRO), el
     /// movimiento del cheque propio en estado 6 rechazo y el reverso
-    /// bancario. Transralsarenl por imposición: o todo o nada.
+    /// bancario. Transaccional por imposición: o todo o nada.
     /// </summary>
     public async Task<RechazoChequeResultado> RechazarAsync(
         SabioDbContext.SabioDbContext db,
@@ -283,7 +283,7 @@ public class ChequesPropiosGrabacionService
             {
                 // The debit note is written first, because its entry number is needed for the
                 // cheque movement and for the bank reversal.
-                nd = await RechazoChequeNotaDebitoHelper.GrabarEnTransralsaRensync(
+                nd = await RechazoChequeNotaDebitoHelper.GrabarEnTransaccionAsync(
                     comprobantesContablesService, pkSequenceService, db, notaDebito, tomados, ct, "del rechazo", null);
 
                 db.Movchequespro.Add(new MovchequesproModel

@@ -337,7 +337,7 @@ public class ChequesTercerosGrabacionService
 
                 // La nota de débito al proveedor, si corresponde, va primero.
                 if (notaProveedor != null)
-                    vtaProv = await RechazoChequeNotaDebitoHelper.GrabarEnTransralsaRensync(
+                    vtaProv = await RechazoChequeNotaDebitoHelper.GrabarEnTransaccionAsync(
                         _comprobantesContablesService, _pkSequenceService, db, notaProveedor, tomados, ct, "del rechazo", null);
 
                 // El reverso del depósito: asiento espejo entre la cuenta de cheques rechazados y la del banco.
@@ -400,7 +400,7 @@ public class ChequesTercerosGrabacionService
                 }
 
                 // Nota de débito al cliente.
-                vta = await RechazoChequeNotaDebitoHelper.GrabarEnTransralsaRensync(
+                vta = await RechazoChequeNotaDebitoHelper.GrabarEnTransaccionAsync(
                     _comprobantesContablesService, _pkSequenceService, db, notaCliente, tomados, ct, "del rechazo", null);
 
                 // El cheque queda rechazado (estado 6), imputado al asiento de la nota al cliente.

@@ -190,7 +190,7 @@ public partial class ComprobantesContablesService : IComprobantesContablesServic
     /// El motor graba con su propia conexión y su propia transacción, no con la de <paramref name="db"/>:
     /// <paramref name="antesDelCae"/> recibe el asiento una vez grabado.
     /// </summary>
-    public Task<GrabarVenComResponse> GrabarComprobanteVentaEnTransralsaRensync(GrabarVenComRequest request, SabioDbContext.SabioDbContext db, Func<int, Task>? antesDelCae = null)
+    public Task<GrabarVenComResponse> GrabarComprobanteVentaEnTransaccionAsync(GrabarVenComRequest request, SabioDbContext.SabioDbContext db, Func<int, Task>? antesDelCae = null)
         => GrabarVentaAsync(request, antesDelCae);
 
     private async Task<GrabarVenComResponse> GrabarVentaAsync(GrabarVenComRequest request, Func<int, Task>? antesDelCae)

@@ -40,7 +40,7 @@ public interface IComprobantesContablesService
     Task<ResumenVentaCalculado> CalcularResumenVentaAsync(GrabarVenComRequest request, SabioDbContext.SabioDbContext db);
 
     /// <summary>Equivalente al <see cref="GrabarComprobanteVentaAsync"/> trabajando sobre una transacción del contexto que llama.</summary>
-    Task<GrabarVenComResponse> GrabarComprobanteVentaEnTransralsaRensync(GrabarVenComRequest request, SabioDbContext.SabioDbContext db, Func<int, Task>? antesDelCae = null);
+    Task<GrabarVenComResponse> GrabarComprobanteVentaEnTransaccionAsync(GrabarVenComRequest request, SabioDbContext.SabioDbContext db, Func<int, Task>? antesDelCae = null);
 
     /// <summary>Reconstruye el asiento contable que generó un cobro/pago para mostrarlo en la grilla "Datos grabados a continuación". Devuelve null si no existe.</summary>
     Task<CobPagGrabadoResponseDTO?> ObtenerComprobanteContableGrabadoAsync(string codigoComprobante, int asiento);

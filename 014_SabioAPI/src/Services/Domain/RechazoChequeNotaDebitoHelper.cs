@@ -224,7 +224,7 @@ namespace SabioAPI.Services.Domain
         /// <paramref name="tomados"/> para que el llamador pueda devolverlo.
         /// </para>
         /// </summary>
-        public static async Task<GrabarVenComResponse> GrabarEnTransralsaRensync(
+        public static async Task<GrabarVenComResponse> GrabarEnTransaccionAsync(
             IComprobantesContablesService motor, IPkSequenceService pkSequenceService, SabioDbContext.SabioDbContext db,
             GrabarVenComRequest request, List<NumeroTalonarioTomado> tomados, CancellationToken ct,
             string queGraba = "del rechazo", Func<int, Task>? antesDelCae = null)
@@ -256,7 +256,7 @@ namespace SabioAPI.Services.Domain
             GrabarVenComResponse response;
             try
             {
-                response = await motor.GrabarComprobanteVentaEnTransralsaRensync(request, db, antesDelCae);
+                response = await motor.GrabarComprobanteVentaEnTransaccionAsync(request, db, antesDelCae);
             }
             catch (Exception)
             {

@@ -96,7 +96,7 @@ public partial class LiquidacionesService:ServiceErrorBase,ILiquidacionesService
 
                 // The settlement is marked as settled through the callback, inside the same
                 // transaction as the voucher, so both commit or neither does.
-                grabado = await RechazoChequeNotaDebitoHelper.GrabarEnTransralsaRensync(
+                grabado = await RechazoChequeNotaDebitoHelper.GrabarEnTransaccionAsync(
                     servicios.Motor,
                     servicios.Secuencias,
                     db,

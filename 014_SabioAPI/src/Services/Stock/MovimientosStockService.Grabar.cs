@@ -11,7 +11,7 @@ public partial class MovimientosStockService : IMovimientosStockService
 {
     // Transacción atómica línea por línea. NROINT se reserva con la secuencia compartida
     // dentro de la misma transacción.
-    private async Task<ResultadoGrabado> GrabarEnTransralsaRensync(
+    private async Task<ResultadoGrabado> GrabarEnTransaccionAsync(
         SabioDbContext.SabioDbContext db,
         GrabarMovStockRequest request,
         ComprobanteStockConfigDTO config,

@@ -109,7 +109,7 @@ public partial class MovimientosStockService
         }
     }
 
-    private async Task<ResultadoGrabado> GrabarEnTransralsaRensync(
+    private async Task<ResultadoGrabado> GrabarEnTransaccionAsync(
         SabioDbContext db,
         GrabarMovStockRequest request,
         ComprobanteStockConfigDTO config,

@@ -373,7 +373,7 @@ public partial class MovimientosStockService : IMovimientosStockService
         // The execution strategy may run the whole write again after a transient failure, so the
         // delegate must be able to start over on the same context.
         ResultadoGrabado resultado = await estrategia.ExecuteAsync(
-            () => GrabarEnTransralsaRensync(
+            () => GrabarEnTransaccionAsync(
                 db, request, config, codigoComprobante, fecha, deposito, observ, respon, nrodep, lineasReq, alias));
 
         if (resultado.Nroint <= 0)
