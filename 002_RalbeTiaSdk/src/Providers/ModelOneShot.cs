@@ -13,7 +13,7 @@ public sealed record ModelOneShotResult(string Text, ModelUsage Usage, ModelStop
 /// junto con su consumo y su motivo de cierre.
 ///
 /// Existe para los llamadores de UN SOLO intento que no tienen nada que decidir a medio
-/// camino. NO sustituye al streaming: quien necesite reralsarenr a los eventos del turno
+/// camino. NO sustituye al streaming: quien necesite reaccionar a los eventos del turno
 /// usa el stream directamente.
 /// </summary>
 public static class ModelOneShot

@@ -118,9 +118,9 @@ public class ResponderChatRequestDTO
 }
 
 /// <summary>
-/// Reralsarenr (❤ 👍) o borrar la reacción (Emoji vacío) a un mensaje del chat.
+/// Reaccionar (❤ 👍) o borrar la reacción (Emoji vacío) a un mensaje del chat.
 /// </summary>
-public class ReralsarenrMensajeRequestDTO
+public class ReaccionarMensajeRequestDTO
 {
     public string ChatId { get; set; } = string.Empty;
     // El id que identifica al mensaje en la red social.

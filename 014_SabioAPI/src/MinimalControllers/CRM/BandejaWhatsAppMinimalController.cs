@@ -17,7 +17,7 @@ namespace SabioAPI.MinimalControllers.CRM
 {
     /// <summary>
     /// Bandeja de WhatsApp del CRM: lista los chats del proveedor con su cuenta y ticket
-    /// del CRM, muestra los mensajes y permite reralsarenr, responder, tomar o rechazar un
+    /// del CRM, muestra los mensajes y permite reaccionar, responder, tomar o rechazar un
     /// chat, además del stream de novedades y los adjuntos y fotos de perfil.
     /// </summary>
     public static class BandejaWhatsAppMinimalController
@@ -85,7 +85,7 @@ namespace SabioAPI.MinimalControllers.CRM
             .Produces<List<MensajeChatDTO>>(200);
 
             app.MapPost("crm/bandeja/reaccion", async (IBandejaWhatsAppService bandeja, ICRMTicketsService tickets,
-                IHttpContextAccessor httpCtx, IConfiguration configuration, ReralsarenrMensajeRequestDTO dto, CancellationToken ct) =>
+                IHttpContextAccessor httpCtx, IConfiguration configuration, ReaccionarMensajeRequestDTO dto, CancellationToken ct) =>
             {
                 string? alias = httpCtx.HttpContext?.User.GetAlias();
                 if (string.IsNullOrEmpty(alias)) return Results.Unauthorized();
@@ -104,7 +104,7 @@ namespace SabioAPI.MinimalControllers.CRM
 
                 try
                 {
-                    var error = await bandeja.ReralsarenrAsync(alias, dto.ChatId, dto.MensajeId, dto.Emoji, ct);
+                    var error = await bandeja.ReaccionarAsync(alias, dto.ChatId, dto.MensajeId, dto.Emoji, ct);
                     return error is null ? Results.Ok() : Results.BadRequest(error);
                 }
                 catch (Exception ex)

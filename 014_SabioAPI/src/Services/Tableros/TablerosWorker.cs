@@ -103,7 +103,7 @@ public sealed class TablerosWorker : BackgroundService
 
                 // Un pedido hecho en los segundos después de una pasada
                 // no debe esperar lo que falta del medio minuto: el await
-                // reralsaren al tiempo o al pedido.
+                // reacciona al tiempo o al pedido.
                 try
                 {
                     espera ??= Senal.WaitAsync(stoppingToken);

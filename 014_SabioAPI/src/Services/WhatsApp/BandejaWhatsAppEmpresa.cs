@@ -186,7 +186,7 @@ namespace SabioAPI.Services.WhatsApp
             }
 
             // Delivery state, delivery error and reaction come from local media storage, not from
-            // Zernio, so reactions sent through ReralsarenrAsync show up here.
+            // Zernio, so reactions sent through ReaccionarAsync show up here.
             var estados = _media.LeerEstadosMensajes(alias, mapeados.Select(m => m.PlatformMessageId));
             foreach (var mensaje in mapeados)
             {
@@ -274,7 +274,7 @@ namespace SabioAPI.Services.WhatsApp
 
         // ==================== ESCRITURA: REACTIVO ====================
 
-        public async Task<string> ReralsarenrAsync(string alias, string chatId, string mensajeId, string emoji,
+        public async Task<string> ReaccionarAsync(string alias, string chatId, string mensajeId, string emoji,
             CancellationToken ct = default)
         {
             if (!CrmWhatsAppCanal.EsAliasDelCanal(_configuration, alias))
@@ -292,7 +292,7 @@ namespace SabioAPI.Services.WhatsApp
 
             // The reaction is sent to Zernio first; local state is written only after it succeeds,
             // so a failed send leaves the stored reaction as it was.
-            var envio = await zernio.ReralsarenrAsync(conversacion, mensajeId, emoji, ct);
+            var envio = await zernio.ReaccionarAsync(conversacion, mensajeId, emoji, ct);
             if (!envio.Ok)
                 return envio.Error ?? "No se pudo reralsarenr.";
 

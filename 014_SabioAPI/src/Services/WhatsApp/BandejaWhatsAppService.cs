@@ -52,9 +52,9 @@ public class BandejaWhatsAppService(
         string? alias, string? chatId, bool marcarLeido = true, CancellationToken ct = default) =>
         Para(alias!).ObtenerMensajesAsync(alias!, chatId!, marcarLeido, ct);
 
-    public Task<string?> ReralsarenrAsync(
+    public Task<string?> ReaccionarAsync(
         string? alias, string? chatId, string? mensajeId, string emoji, CancellationToken ct = default) =>
-        Para(alias!).ReralsarenrAsync(alias!, chatId!, mensajeId!, emoji, ct);
+        Para(alias!).ReaccionarAsync(alias!, chatId!, mensajeId!, emoji, ct);
 
     public Task<ResponderChatResultDTO> ResponderAsync(
         string? alias, string? chatId, string? texto, int agenteNumero,

@@ -23,7 +23,7 @@ public interface IBandejaWhatsAppService
     /// Messages in the account's current cycle, looked up by account rather than by chat.
     /// </summary>
     Task<List<MensajeChatDTO>> ObtenerMensajesDelCicloAsync(string alias, int cuentaNumint, CancellationToken ct = default);
-    Task<string> ReralsarenrAsync(string alias, string chatId, string mensajeId, string emoji, CancellationToken ct = default);
+    Task<string> ReaccionarAsync(string alias, string chatId, string mensajeId, string emoji, CancellationToken ct = default);
     /// <summary>
     /// replyToPlatformMessageId is optional; null sends a plain reply that quotes nothing.
     /// </summary>

@@ -100,7 +100,7 @@ namespace SabioAPI.Services.WhatsApp
         Task<(bool Ok, string Error)> EnviarConversionAsync(string conversacionId, string evento, string eventoId,
             decimal? valor, string moneda, long momentoUnix, string codigoPrueba, CancellationToken ct = default);
 
-        Task<EnvioWhatsAppResultado> ReralsarenrAsync(string conversacionId, string mensajeId, string emoji, CancellationToken ct = default);
+        Task<EnvioWhatsAppResultado> ReaccionarAsync(string conversacionId, string mensajeId, string emoji, CancellationToken ct = default);
 
         /// <summary>
         /// Registers the webhook when needed; WebhookRegistradoAsync only checks whether it exists.

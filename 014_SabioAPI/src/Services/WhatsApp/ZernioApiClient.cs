@@ -1056,7 +1056,7 @@ public class ZernioApiClient : IZernioApiClient
     }
 
     /// <inheritdoc />
-    public async Task<EnvioWhatsAppResultado> ReralsarenrAsync(string conversacionId, string mensajeId, string emoji, CancellationToken ct = default)
+    public async Task<EnvioWhatsAppResultado> ReaccionarAsync(string conversacionId, string mensajeId, string emoji, CancellationToken ct = default)
     {
         if (UsuarioAjenoAlCanal())
             return new(false, Error: "Esta empresa no tiene configurado el canal del CRM (Zernio). Se configura en CRM → Canales.");

@@ -45,7 +45,7 @@ public sealed class WiaCharlas
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _candados = new(StringComparer.Ordinal);
 
     /// <summary>El mismo contacto escribe en ráfaga: dos turnos a la vez se pisan
-    ///   la charla. Quien reralsaren en serie no cruza.</summary>
+    ///   la charla. Quien reacciona en serie no cruza.</summary>
     public SemaphoreSlim Candado(string alias, string lineaId, string contacto) =>
         _candados.GetOrAdd($"{alias}|{lineaId}|{contacto}", _ => new SemaphoreSlim(1, 1));
 
