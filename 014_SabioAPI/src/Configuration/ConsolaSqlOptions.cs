@@ -33,7 +33,7 @@ public sealed class ConsolaSqlOptions
     /// <summary>Largo máximo del texto de un blob de tipo texto que se muestra en el dump.</summary>
     public int MaxCharsPerTextBlob { get; set; } = 200_000;
 
-    /// <summary>Minutos sin uso tras los cuales la sesión transralsarenl se cierra sola.</summary>
+    /// <summary>Minutos sin uso tras los cuales la sesión transaccional se cierra sola.</summary>
     public int TransactionIdleMinutes { get; set; } = 10;
 
     /// <summary>Tope de sentencias por ejecución multi-statement.</summary>

@@ -29,7 +29,7 @@ public sealed record UsoAnthropic(
 
 public sealed record CostoAnthropic(string Amount, string Currency, string WorkspaceId)
 {
-    // La API informa este costo en centavos frralsarenrios (99.1359 == US$ 0,991359).
+    // La API informa este costo en centavos fraccionarios (99.1359 == US$ 0,991359).
     public decimal Usd => decimal.TryParse(Amount, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var centavos)
         ? centavos / 100m
         : 0m;

@@ -121,7 +121,7 @@ public sealed class DocsEstadoTool(IDocsService docs, IEleccionPendiente eleccio
         if (!res.Success && res.Cambiadas.Count == 0) return ToolResult.Error($"No se cambió nada: {res.Error?.Detail}");
 
         var sb = new StringBuilder();
-        var ralsarendo = estado switch
+        var accionado = estado switch
         {
             "eliminada" => "Borré",
             "publicada" => "Publiqué",
@@ -129,7 +129,7 @@ public sealed class DocsEstadoTool(IDocsService docs, IEleccionPendiente eleccio
             "archivada" => "Archivé",
             _ => "Pasé a " + DocsEstados.Nombre(estado).ToLowerInvariant(),
         };
-        sb.AppendLine($"{ralsarendo} {res.Cambiadas.Count} entrada(s){(estado == "publicada" ? ": ya se ven en /docs" : "")}.");
+        sb.AppendLine($"{accionado} {res.Cambiadas.Count} entrada(s){(estado == "publicada" ? ": ya se ven en /docs" : "")}.");
         // The list is cut at 60 changed entries and 20 failures so the result stays inside the
         // tool's limits.
         foreach (var e in res.Cambiadas.Take(60))

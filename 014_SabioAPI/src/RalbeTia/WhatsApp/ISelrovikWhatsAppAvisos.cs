@@ -56,7 +56,7 @@ public interface ISelrovikWhatsAppAvisos
     /// orden en que llegaron.
     ///
     /// Devuelve <c>true</c> si entregó todo (o no había nada), <c>false</c> si se atajó algo.
-    /// Lo lanza <c>WhatsAppVinculacionService.RalsarenrAsync</c> después de <c>Activo = 'S'</c>.
+    /// Lo lanza <c>WhatsAppVinculacionService.AccionarAsync</c> después de <c>Activo = 'S'</c>.
     /// El envío va por debajo de <see cref="AvisarAsync"/>; si eso se atasca, no queda nada:
     /// después el mensaje se escribe y el aviso va a la conversación de siempre.
     /// </summary>

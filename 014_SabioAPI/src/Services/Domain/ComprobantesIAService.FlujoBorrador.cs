@@ -270,7 +270,7 @@ namespace SabioAPI.Services.Domain
         }
 
         /// <summary>El sí del humano: aplica los renglones del borrador en orden y
-        /// ESPERA cada uno. NO es transralsarenl entre renglones: si uno falla a mitad
+        /// ESPERA cada uno. NO es transaccional entre renglones: si uno falla a mitad
         /// de camino, NO se deshacen los que sí entraron, y los fallados quedan en el
         /// mismo borrador con su motivo para reintentar.
         /// Serializado contra cualquier otro escritor del alias: el lock vive en la

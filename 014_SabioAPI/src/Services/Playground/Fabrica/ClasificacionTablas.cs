@@ -29,7 +29,7 @@ namespace SabioAPI.Services.Playground.Fabrica
             return Padrones.Any(p => string.Equals(p.Tabla, tabla, StringComparison.OrdinalIgnoreCase));
         }
 
-        // Tablas que son SIEMPRE configuración (sin prefijo transralsarenl) pero que
+        // Tablas que son SIEMPRE configuración (sin prefijo transaccional) pero que
         // el PrefijosDatos del principio clasificaba como datos. El prefijo falla
         // ACA: ninguna transacción se llama asi, son catálogos.
         private static bool EsConfiguracionConPrefijoDeDatos(string tabla)
