@@ -336,7 +336,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
         var descripcion = await nombres.DescribirAsync(ev, true);
         // The repeat window is reserved only after the condition has passed. A jump filtered out
         // earlier does not use up the window.
-        var reservar = await AhkkIntentarDispararAsync(fila, alias, evento.NoRepetirMinutos, clave);
+        var reservar = await IntentarDispararAsync(fila, alias, evento.NoRepetirMinutos, clave);
         if (!reservar)
         {
             return;

@@ -11,7 +11,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
     /// el tiempo de espera desde su último salto.
     /// Devuelve true si registró el disparo, false si no.
     /// </summary>
-    private async Task<bool> AhkkIntentarDispararAsync(Fila fila, string? alias, int esperaMinutos, string? clave)
+    private async Task<bool> IntentarDispararAsync(Fila fila, string? alias, int esperaMinutos, string? clave)
     {
         // candado por tenant + automatización: dos disparos del mismo alias no se atropellan
         var candado = Candado(alias, fila.Codigo);
@@ -104,7 +104,7 @@ public sealed partial class AutomatizacionesService : ServiceErrorBase, IAutomat
     /// (número, nombre, login) de los usuarios habilitados del tenant actual, para el cálculo de
     /// condiciones. El nombre cae al login si falta.
     /// </summary>
-    private async Task<IReadOnlyList<(int numero, string nombre, string? login)>> AhkkListarUsuariosAsync()
+    private async Task<IReadOnlyList<(int numero, string nombre, string? login)>> ListarUsuariosAsync()
     {
         var tenant = Contexto().Item1;
         // Without a current tenant, the list is empty and no query runs.

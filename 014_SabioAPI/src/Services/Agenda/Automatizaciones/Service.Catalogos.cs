@@ -58,5 +58,5 @@ public sealed partial class AutomatizacionesService
 
     /// <summary>Los usuarios habilitados de la empresa del que pregunta: número, nombre y login.</summary>
     public async Task<IReadOnlyList<(int NUMERO, string NOMBRE, string LOGIN)>> UsuariosAsync()
-        => [.. (await AhkkListarUsuariosAsync()).Select(u => (u.numero, u.nombre, u.login ?? string.Empty))];
+        => [.. (await ListarUsuariosAsync()).Select(u => (u.numero, u.nombre, u.login ?? string.Empty))];
 }
