@@ -65,23 +65,23 @@ public class CONVENIO_PROVEEDOR : SylaVel.Tabla
 	private void Nueva()
 	{
 		this.TableName = d.convenio_proveedor.Name;
-		DataColumn Adfb;
-		Adfb = this.Columns.Add(d.convenio_proveedor.convenio, System.Type.GetType(d.pais.numerico));
-		Adfb.Caption = d.convenio_proveedor.convenio_description;
-		Adfb.AllowDBNull = false;
-		DataColumn tbfa;
-		tbfa = this.Columns.Add(d.convenio_proveedor.codigo_laboratorio, System.Type.GetType(d.pais.numerico));
-		tbfa.Caption = d.convenio_proveedor.codigo_laboratorio_description;
-		tbfa.AllowDBNull = false;
-		DataColumn znqc;
-		znqc = this.Columns.Add(d.convenio_proveedor.proveedor, System.Type.GetType(d.pais.numerico));
-		znqc.Caption = d.convenio_proveedor.proveedor_description;
-		znqc.AllowDBNull = false;
-		DataColumn AAAA;
-		AAAA = this.Columns.Add(d.convenio_proveedor.laboratorio, System.Type.GetType(d.pais.alfa));
-		AAAA.Caption = d.convenio_proveedor.laboratorio_description;
+		DataColumn C_CONVEN_;
+		C_CONVEN_ = this.Columns.Add(d.convenio_proveedor.convenio, System.Type.GetType(d.pais.numerico));
+		C_CONVEN_.Caption = d.convenio_proveedor.convenio_description;
+		C_CONVEN_.AllowDBNull = false;
+		DataColumn C_CODLAB_;
+		C_CODLAB_ = this.Columns.Add(d.convenio_proveedor.codigo_laboratorio, System.Type.GetType(d.pais.numerico));
+		C_CODLAB_.Caption = d.convenio_proveedor.codigo_laboratorio_description;
+		C_CODLAB_.AllowDBNull = false;
+		DataColumn C_PROVEE_;
+		C_PROVEE_ = this.Columns.Add(d.convenio_proveedor.proveedor, System.Type.GetType(d.pais.numerico));
+		C_PROVEE_.Caption = d.convenio_proveedor.proveedor_description;
+		C_PROVEE_.AllowDBNull = false;
+		DataColumn C_LABORA_;
+		C_LABORA_ = this.Columns.Add(d.convenio_proveedor.laboratorio, System.Type.GetType(d.pais.alfa));
+		C_LABORA_.Caption = d.convenio_proveedor.laboratorio_description;
 		// Keep this in step with the Left(..., 40) in SetTable.
-		AAAA.MaxLength = 40;
+		C_LABORA_.MaxLength = 40;
 		this.LABORA_ = d.pais.cDefault;
 		// The key is convenio plus codigo_laboratorio, so one convenio number can repeat across
 		// laboratories. The columns must already be added, because Columns[name] returns null for

@@ -59,23 +59,23 @@ public class COTIZACIONES : SylaVel.Tabla
 	private void Nueva()
 	{
 		this.TableName = d.cotizaciones.Name;
-		DataColumn Adfb;
-		Adfb = this.Columns.Add(d.cotizaciones.moneda, System.Type.GetType(d.cotizaciones.numerico16));
-		Adfb.Caption = d.cotizaciones.moneda_description;
-		Adfb.AllowDBNull = false;
-		DataColumn tbfa;
-		tbfa = this.Columns.Add(d.cotizaciones.fecha, System.Type.GetType(d.pais.fecha));
-		tbfa.Caption = d.cotizaciones.fecha_description;
-		tbfa.AllowDBNull = false;
-		DataColumn znqc;
-		znqc = this.Columns.Add(d.cotizaciones.tasa, System.Type.GetType(d.cotizaciones.MoNeDa));
-		znqc.Caption = d.cotizaciones.tasa_description;
-		znqc.AllowDBNull = false;
-		DataColumn AAAA;
+		DataColumn C_MONEDA_;
+		C_MONEDA_ = this.Columns.Add(d.cotizaciones.moneda, System.Type.GetType(d.cotizaciones.numerico16));
+		C_MONEDA_.Caption = d.cotizaciones.moneda_description;
+		C_MONEDA_.AllowDBNull = false;
+		DataColumn C_FECHA_;
+		C_FECHA_ = this.Columns.Add(d.cotizaciones.fecha, System.Type.GetType(d.pais.fecha));
+		C_FECHA_.Caption = d.cotizaciones.fecha_description;
+		C_FECHA_.AllowDBNull = false;
+		DataColumn C_TASA_;
+		C_TASA_ = this.Columns.Add(d.cotizaciones.tasa, System.Type.GetType(d.cotizaciones.MoNeDa));
+		C_TASA_.Caption = d.cotizaciones.tasa_description;
+		C_TASA_.AllowDBNull = false;
+		DataColumn C_RESPEC_;
 		// Unlike the other three columns, respecto accepts DBNull. SetTable still always writes a
 		// short, so rows built here never carry a null.
-		AAAA = this.Columns.Add(d.cotizaciones.respecto, System.Type.GetType(d.cotizaciones.numerico16));
-		AAAA.Caption = d.cotizaciones.respecto_description;
+		C_RESPEC_ = this.Columns.Add(d.cotizaciones.respecto, System.Type.GetType(d.cotizaciones.numerico16));
+		C_RESPEC_.Caption = d.cotizaciones.respecto_description;
 		// One rate per currency and date. A second row with the same pair would break the key, but
 		// SetTable clears the table before adding.
 		DataColumn[] key = new DataColumn[2];

@@ -59,22 +59,22 @@ public class CRM_AGENTES : SylaVel.Tabla
 	private void Nueva()
 	{
 		this.TableName = d.crm_agentes.Name;
-		DataColumn Adfb;
-		Adfb = this.Columns.Add(d.crm_agentes.numero, System.Type.GetType(d.crm_agentes.numerico));
-		Adfb.Caption = d.crm_agentes.numero_description;
-		Adfb.AllowDBNull = false;
-		DataColumn tbfa;
-		tbfa = this.Columns.Add(d.crm_agentes.nombre, System.Type.GetType(d.crm_agentes.alfa));
-		tbfa.Caption = d.crm_agentes.nombre_description;
-		tbfa.MaxLength = 40;
+		DataColumn C_NUMERO_;
+		C_NUMERO_ = this.Columns.Add(d.crm_agentes.numero, System.Type.GetType(d.crm_agentes.numerico));
+		C_NUMERO_.Caption = d.crm_agentes.numero_description;
+		C_NUMERO_.AllowDBNull = false;
+		DataColumn C_NOMBRE_;
+		C_NOMBRE_ = this.Columns.Add(d.crm_agentes.nombre, System.Type.GetType(d.crm_agentes.alfa));
+		C_NOMBRE_.Caption = d.crm_agentes.nombre_description;
+		C_NOMBRE_.MaxLength = 40;
 		// This default is set before AllowDBNull is turned off. Both steps must precede the first
 		// SetTable call.
 		this.NOMBRE_ = d.crm_agentes.cDefault;
-		tbfa.AllowDBNull = false;
-		DataColumn znqc;
-		znqc = this.Columns.Add(d.crm_agentes.usuario, System.Type.GetType(d.crm_agentes.numerico16));
-		znqc.Caption = d.crm_agentes.usuario_description;
-		znqc.AllowDBNull = false;
+		C_NOMBRE_.AllowDBNull = false;
+		DataColumn C_USUARIO_;
+		C_USUARIO_ = this.Columns.Add(d.crm_agentes.usuario, System.Type.GetType(d.crm_agentes.numerico16));
+		C_USUARIO_.Caption = d.crm_agentes.usuario_description;
+		C_USUARIO_.AllowDBNull = false;
 		DataColumn[] key = new DataColumn[1];
 		key[0] = this.Columns[d.crm_agentes.numero];
 		this.PrimaryKey = key;

@@ -57,19 +57,19 @@ public class CRM_CONTACTOS : SylaVel.Tabla
 	private void Nueva()
 	{
 		this.TableName = d.crm_contactos.Name;
-		DataColumn Adfb;
-		Adfb = this.Columns.Add(d.crm_contactos.cuenta, System.Type.GetType(d.crm_contactos.numerico));
-		Adfb.Caption = d.crm_contactos.cuenta_description;
-		Adfb.AllowDBNull = false;
-		DataColumn tbfa;
-		tbfa = this.Columns.Add(d.crm_contactos.contacto, System.Type.GetType(d.crm_contactos.numerico));
-		tbfa.Caption = d.crm_contactos.contacto_description;
-		tbfa.AllowDBNull = false;
-		DataColumn znqc;
+		DataColumn C_CUENTA_;
+		C_CUENTA_ = this.Columns.Add(d.crm_contactos.cuenta, System.Type.GetType(d.crm_contactos.numerico));
+		C_CUENTA_.Caption = d.crm_contactos.cuenta_description;
+		C_CUENTA_.AllowDBNull = false;
+		DataColumn C_CONTACTO_;
+		C_CONTACTO_ = this.Columns.Add(d.crm_contactos.contacto, System.Type.GetType(d.crm_contactos.numerico));
+		C_CONTACTO_.Caption = d.crm_contactos.contacto_description;
+		C_CONTACTO_.AllowDBNull = false;
+		DataColumn C_ROL_;
 		// rol accepts DBNull, unlike the key columns, yet SetTable always writes ROL_, so 0 stands
 		// for "no role".
-		znqc = this.Columns.Add(d.crm_contactos.rol, System.Type.GetType(d.crm_contactos.numerico));
-		znqc.Caption = d.crm_contactos.rol_description;
+		C_ROL_ = this.Columns.Add(d.crm_contactos.rol, System.Type.GetType(d.crm_contactos.numerico));
+		C_ROL_.Caption = d.crm_contactos.rol_description;
 		// A contact is identified by account plus contact number. The same contact number may
 		// appear under different accounts.
 		DataColumn[] key = new DataColumn[2];

@@ -78,33 +78,33 @@ public class CRM_DOCUMENTOS : SylaVel.Tabla
 	private void Nueva()
 	{
 		this.TableName = d.crm_documentos.Name;
-		DataColumn Adfb;
-		Adfb = this.Columns.Add(d.crm_documentos.numero, System.Type.GetType(d.crm_documentos.numerico));
-		Adfb.Caption = d.crm_documentos.numero_description;
-		Adfb.AllowDBNull = false;
-		DataColumn tbfa;
-		tbfa = this.Columns.Add(d.crm_documentos.cuenta, System.Type.GetType(d.crm_documentos.numerico));
-		tbfa.Caption = d.crm_documentos.cuenta_description;
-		tbfa.AllowDBNull = false;
-		DataColumn znqc;
-		znqc = this.Columns.Add(d.crm_documentos.nombre, System.Type.GetType(d.crm_documentos.alfa));
-		znqc.Caption = d.crm_documentos.nombre_description;
-		znqc.MaxLength = 100;
+		DataColumn C_NUMERO_;
+		C_NUMERO_ = this.Columns.Add(d.crm_documentos.numero, System.Type.GetType(d.crm_documentos.numerico));
+		C_NUMERO_.Caption = d.crm_documentos.numero_description;
+		C_NUMERO_.AllowDBNull = false;
+		DataColumn C_CUENTA_;
+		C_CUENTA_ = this.Columns.Add(d.crm_documentos.cuenta, System.Type.GetType(d.crm_documentos.numerico));
+		C_CUENTA_.Caption = d.crm_documentos.cuenta_description;
+		C_CUENTA_.AllowDBNull = false;
+		DataColumn C_NOMBRE_;
+		C_NOMBRE_ = this.Columns.Add(d.crm_documentos.nombre, System.Type.GetType(d.crm_documentos.alfa));
+		C_NOMBRE_.Caption = d.crm_documentos.nombre_description;
+		C_NOMBRE_.MaxLength = 100;
 		this.NOMBRE_ = d.crm_documentos.cDefault;
-		DataColumn AAAA;
-		AAAA = this.Columns.Add(d.crm_documentos.tipomedia, System.Type.GetType(d.crm_documentos.numerico));
-		AAAA.Caption = d.crm_documentos.tipomedia_description;
-		DataColumn nmac;
-		nmac = this.Columns.Add(d.crm_documentos.data, System.Type.GetType(d.crm_documentos.byts));
-		nmac.Caption = d.crm_documentos.data_description;
-		DataColumn yjti;
+		DataColumn C_TIPOMEDIA_;
+		C_TIPOMEDIA_ = this.Columns.Add(d.crm_documentos.tipomedia, System.Type.GetType(d.crm_documentos.numerico));
+		C_TIPOMEDIA_.Caption = d.crm_documentos.tipomedia_description;
+		DataColumn C_DATA_;
+		C_DATA_ = this.Columns.Add(d.crm_documentos.data, System.Type.GetType(d.crm_documentos.byts));
+		C_DATA_.Caption = d.crm_documentos.data_description;
+		DataColumn C_INTERNO_;
 		// interno is Int16 to match the short property. Changing one type without the other breaks
 		// SetProperty's NNInt16 read.
-		yjti = this.Columns.Add(d.crm_documentos.interno, System.Type.GetType(d.crm_documentos.numerico16));
-		yjti.Caption = d.crm_documentos.interno_description;
-		DataColumn kmqf;
-		kmqf = this.Columns.Add(d.crm_documentos.fechahora, System.Type.GetType(d.crm_documentos.fecha));
-		kmqf.Caption = d.crm_documentos.fechahora_description;
+		C_INTERNO_ = this.Columns.Add(d.crm_documentos.interno, System.Type.GetType(d.crm_documentos.numerico16));
+		C_INTERNO_.Caption = d.crm_documentos.interno_description;
+		DataColumn C_FECHAHORA_;
+		C_FECHAHORA_ = this.Columns.Add(d.crm_documentos.fechahora, System.Type.GetType(d.crm_documentos.fecha));
+		C_FECHAHORA_.Caption = d.crm_documentos.fechahora_description;
 		// numero alone is the key, so one account can own many documents.
 		DataColumn[] key = new DataColumn[1];
 		key[0] = this.Columns[d.crm_documentos.numero];
