@@ -333,7 +333,7 @@ namespace BE_Stock
             try
             {
                 var p = Environment.Queries.Familias.PConsultarFamiliasXTipoXArticulo(codArt, tipoFamilia, numcli, depo);
-                var res = await Environment.DB.connection.QueryAsync<FamiliaXTipoXArticulo>(p.Query, (Dictionary<string, object>)p.Parametros);
+                var res = await Environment.DB.connection.QueryAsync<FamiliaXTipoXArticulo>(p.Query, p.Parametros);
                 return res.ToList();
             }
             catch (Exception ex)

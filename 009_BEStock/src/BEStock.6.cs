@@ -299,9 +299,9 @@ namespace BE_Stock
                 var _consulta  = Environment.Queries.Articulos.PConsultarElementos(Filtros, nroPagina, nRegistros);
 
                 if (System.Diagnostics.Debugger.IsAttached)
-                    MyLogger.logger.Information($"Consulta: {_consulta.Query} {Environment.ObtenerParametrosComoString((Dictionary<string, object>)_consulta.Parametros)}" );
+                    MyLogger.logger.Information($"Consulta: {_consulta.Query} {Environment.ObtenerParametrosComoString(_consulta.Parametros)}" );
 
-                var dt = Environment.Query(_consulta.Query, (Dictionary<string, object>)_consulta.Parametros);
+                var dt = Environment.Query(_consulta.Query, _consulta.Parametros);
 
                 AplicarPrecioListaVigenteHoy(dt, Filtros, nroPagina, nRegistros);
 
@@ -343,7 +343,7 @@ namespace BE_Stock
             filtros2.Remove("PreListServDesde");
 
             var consulta2 = Environment.Queries.Articulos.PConsultarElementos(filtros2, nroPagina, nRegistros);
-            var dt2 = Environment.Query(consulta2.Query, (Dictionary<string, object>)consulta2.Parametros);
+            var dt2 = Environment.Query(consulta2.Query, consulta2.Parametros);
             if (dt2 == null || dt2.Rows.Count == 0)
                 return;
 
@@ -391,7 +391,7 @@ namespace BE_Stock
                 // Dapper mapea cada fila a la propiedad del mismo nombre (case-insensitive).
                 // Las columnas que sobren se ignoran.
                 var productos = await Environment.DB.connection.QueryAsync<Comunes.Models.Stock.Producto>(
-                    consulta.Query, (Dictionary<string, object>)consulta.Parametros);
+                    consulta.Query, consulta.Parametros);
 
                 return productos;
             }

@@ -819,7 +819,7 @@ namespace Comunes
     public static DateTime UltimoDia(DayOfWeek dow)
     {
       DateTime today = DateTime.Today;
-      int num = (int)(today.DayOfWeek - dow);
+      int num = today.DayOfWeek - dow;
       bool flag = num < 0;
       if (flag)
       {

@@ -226,7 +226,7 @@ namespace BE_Tesoreria
                             centroCosto = FuncionesComunes.NNInt16(dtHistoria.Rows[0]["CENCOS"]);
                         tablaParms = new DataTable();
                         aTipoMov.Consultar(tablaParms, "SELECT *.AUTOASIENTO FROM AUTOASIENTO WHERE UNINEG = " +
-                            FuncionesComunes.NNString(UniNeg) + " AND AUTONUM = " + ((int)Environment.CTZ._TIPMOV_.CANJEADO).ToString()); // CTZ.TIPMOV = 10 Canjeado.
+                            FuncionesComunes.NNString(UniNeg) + " AND AUTONUM = " + Environment.CTZ._TIPMOV_.CANJEADO.ToString()); // CTZ.TIPMOV = 10 Canjeado.
                         if (tablaParms != null && tablaParms.Rows.Count > 0)
                         {
                             tipoCuentaAux = FuncionesComunes.NNString(tablaParms.Rows[0]["TIPO"]); // Tipo de cuenta para debe y haber
@@ -328,7 +328,7 @@ namespace BE_Tesoreria
                         // Only the side (TIPO) is taken from this configuration. The account is
                         // the CueDif passed in.
                         aTipoMov.Consultar(tablaParms, "SELECT *.AUTOASIENTO FROM AUTOASIENTO WHERE UNINEG = " +
-                            FuncionesComunes.NNString(UniNeg) + " AND AUTONUM = " + ((int)Environment.CTZ._TIPMOV_.DIFERENCIA_CANJE).ToString()); //CTZ.TIPMOV = 9 Diferencia Canje.
+                            FuncionesComunes.NNString(UniNeg) + " AND AUTONUM = " + Environment.CTZ._TIPMOV_.DIFERENCIA_CANJE.ToString()); //CTZ.TIPMOV = 9 Diferencia Canje.
                         if (tablaParms != null && tablaParms.Rows.Count > 0)
                         {
                             tipoCuentaAux = FuncionesComunes.NNString(tablaParms.Rows[0]["TIPO"]); // Cuenta para renglon de debe y haber.
@@ -365,7 +365,7 @@ namespace BE_Tesoreria
                         if (dtHistoria != null && dtHistoria.Rows.Count > 0)
                             centroCosto = FuncionesComunes.NNInt16(dtHistoria.Rows[0]["CENCOS"]);
                         aTipoMov.Consultar(tablaParms, "SELECT *.AUTOASIENTO FROM AUTOASIENTO WHERE UNINEG = " +
-                            FuncionesComunes.NNString(UniNeg) + " AND AUTONUM = " + ((int)Environment.CTZ._TIPMOV_.DIFERENCIA_CANJE).ToString()); //CTZ.TIPMOV = 9 Diferencia Canje.
+                            FuncionesComunes.NNString(UniNeg) + " AND AUTONUM = " + Environment.CTZ._TIPMOV_.DIFERENCIA_CANJE.ToString()); //CTZ.TIPMOV = 9 Diferencia Canje.
                         if (tablaParms != null && tablaParms.Rows.Count > 0)
                         {
                             tipoCuentaAux = FuncionesComunes.NNString(tablaParms.Rows[0]["TIPO"]); // Tipo de cuenta para debe y haber
@@ -449,7 +449,7 @@ namespace BE_Tesoreria
                         if (dtHistoria != null && dtHistoria.Rows.Count > 0)
                             centroCosto = FuncionesComunes.NNInt16(dtHistoria.Rows[0]["CENCOS"]);
                         aTipoMov.Consultar(tablaParms, "SELECT *.AUTOASIENTO FROM AUTOASIENTO WHERE UNINEG = " +
-                            FuncionesComunes.NNString(UniNeg) + " AND AUTONUM = " + ((int)Environment.CTZ._TIPMOV_.DIFERENCIA_CANJE).ToString()); //CTZ.TIPMOV = 9 Diferencia Canje.
+                            FuncionesComunes.NNString(UniNeg) + " AND AUTONUM = " + Environment.CTZ._TIPMOV_.DIFERENCIA_CANJE.ToString()); //CTZ.TIPMOV = 9 Diferencia Canje.
                         if (tablaParms != null && tablaParms.Rows.Count > 0)
                         {
                             tipoCuentaAux = FuncionesComunes.NNString(tablaParms.Rows[0]["TIPO"]); // Tipo de cuenta para debe y haber

@@ -97,7 +97,7 @@ namespace BE_Comprobantes
 
 												// Each article consumes one line number before its
 												// amount is known.
-												detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+												detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 												// Imputation 99 forces the rule's account on every
 												// article. Otherwise each article posts to its own
 												// account.
@@ -170,7 +170,7 @@ namespace BE_Comprobantes
 
 												//Si es muestra gratis
 												// y es ajuste de no compras tengo que guardar el valor del descuento en VALADI_ para generar el mov contable de la mercadería
-												if (FuncionesComunes.NNInt16(vFila[EN.dl.CLF_TRANSE()]) == (int)1)
+												if (FuncionesComunes.NNInt16(vFila[EN.dl.CLF_TRANSE()]) == 1)
 												{
 													det.VALADI_ = vDescu * Cab.TASA_;
 												}
@@ -433,7 +433,7 @@ namespace BE_Comprobantes
 													{
 														foreach (DataRow vHojita in DsComposiciones.Tables[EN.dl.CSTRTABLA() + det.REGPAD_].Rows)
 														{
-															detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+															detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 															detAsi.MONTO_ = 0;
 															// The observation uses whatever article
 															// StockHelper.Art currently holds, not the
@@ -494,7 +494,7 @@ namespace BE_Comprobantes
 														throw new Exception(EN.dl.CTAASETESERIANOIMPETADAADEFINIR());
 													}
 
-													detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+													detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 													detAsi.CUENTA_ = (FuncionesComunes.NNInt16(vFilaAuto[EN.dl.CIMP_AUTOASIENTOS()]) == 99 ? FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()]) : ctaAseteseria).ToString();
 													detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 
@@ -565,7 +565,7 @@ namespace BE_Comprobantes
 
 								// Single-line alternative: the whole net (both taxed nets plus
 								// untaxed) converted by rate goes to the rule account.
-								detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+								detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 								detAsi.CUENTA_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()]);
 								detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 								detAsi.MONTO_ = (Cab.NETO1_ + Cab.NETO2_ + Cab.NOGRAB_) * Cab.TASA_;
@@ -616,7 +616,7 @@ namespace BE_Comprobantes
 									{
 										foreach (DataRow vFila in DtCuentasCon().Rows)
 										{
-											detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+											detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 											detAsi.CUENTA_ = FuncionesComunes.NNString(vFila[EN.dl.CXCUENTA()]);
 											detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 											// Row totals are taken as already converted. Each row
@@ -656,7 +656,7 @@ namespace BE_Comprobantes
 													throw new Exception(EN.dl.CCTADIFCAMBIONOESTADEFINIDA());
 												}
 
-												detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+												detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 												detAsi.CUENTA_ = CtaXDifCambio;
 												detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 												// The difference is rate × total − total. Example:
@@ -691,7 +691,7 @@ namespace BE_Comprobantes
 										break;
 									}
 
-									detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+									detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 
 									//Primero busco en el auto asiento pero deberia ser siempre cta de proveedor la que esta en el comprobabte
 									//Puede que esté mal en el auto asiento por eso busco la que esta en el comprobante que es la que existe mejor dicho la que necesariamente debe existir.
@@ -750,7 +750,7 @@ namespace BE_Comprobantes
 							{
 								foreach (DataRow vFila in DtCuentasCon().Rows)
 								{
-									detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+									detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 									detAsi.CUENTA_ = FuncionesComunes.NNString(vFila[EN.dl.CXCUENTA()]);
 									detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 									detAsi.MONTO_ = FuncionesComunes.NNDecimal(vFila[EN.dl.CXITEMTOTAL()]);
@@ -785,7 +785,7 @@ namespace BE_Comprobantes
 											throw new Exception(EN.dl.CCTADIFCAMBIONOESTADEFINIDA());
 										}
 
-										detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+										detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 										detAsi.CUENTA_ = CtaXDifCambio;
 										detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 										detAsi.MONTO_ = Round(FuncionesComunes.NNDecimal(vFila[EN.dl.CXTASA()]) * FuncionesComunes.NNDecimal(vFila[EN.dl.CXITEMTOTAL()]) - FuncionesComunes.NNDecimal(vFila[EN.dl.CXITEMTOTAL()]), 4);
@@ -825,7 +825,7 @@ namespace BE_Comprobantes
 								// El de venta, cobranza y provision 'TAL
 								if (EsVentas || EsCobros)
 								{
-									detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+									detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 
 									//Primero busco en el auto asiento  --TOTAL-- pero deberia ser siempre cta de cliente la que esta en el comprobabte
 									//Puede que esté mal en el auto asiento por eso busco la que esta en el comprobante que es la que existe mejor dicho la que necesariamente debe existir.
@@ -893,7 +893,7 @@ namespace BE_Comprobantes
 												throw new Exception(EN.dl.CANULARSEEJECUCION());
 											}
 
-											detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+											detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 											// An imputable rule account overrides the account on
 											// each cash row.
 											detAsi.CUENTA_ = (Esimputable(FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()])) ? FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()]) 
@@ -943,7 +943,7 @@ namespace BE_Comprobantes
 													throw new Exception(EN.dl.CCTADIFCAMBIONOESTADEFINIDA());
 												}
 
-												detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+												detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 												detAsi.CUENTA_ = CtaXDifCambio;
 												detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 												detAsi.MONTO_ = Round(FuncionesComunes.NNDecimal(vFila[EN.dl.CXTASA()]) * FuncionesComunes.NNDecimal(vFila[EN.dl.CXITEMTOTAL()]) - FuncionesComunes.NNDecimal(vFila[EN.dl.CXITEMTOTAL()]), 4);
@@ -995,7 +995,7 @@ namespace BE_Comprobantes
 										// Sales and collections post every row.
 										if (EsCobros || EsVentas || FuncionesComunes.NNBoolean(vFila[EN.dl.CXACRED()]))
 										{
-											detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+											detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 											detAsi.CUENTA_ = (Esimputable(FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()])) ? FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()]) : FuncionesComunes.NNString(vFila[EN.dl.CCU_CUENTA()])).ToString();
 											detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 											detAsi.MONTO_ = Round(FuncionesComunes.NNDecimal(vFila[EN.dl.CXITEMTOTAL()]), 4);
@@ -1095,14 +1095,14 @@ namespace BE_Comprobantes
 							// Tax is posted when the rule account is imputable and the tax-book
 							// type is not 3, or when the voucher is of type 1 or 2 or accepts
 							// discounts with tax.
-							if ((Esimputable(FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()])) && Com.LIBIVA_ != (int)3) ||
+							if ((Esimputable(FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()])) && Com.LIBIVA_ != 3) ||
 								(AceptaDtosConIVA || Com.TIPO_ == 2 || Com.TIPO_ == 1)) //0-Compra,1-Venta o si está Discriminando o es Liquidacion IVA
 							{
 								#region IMPUTACIÓN IVA
 
 								if ((Cab.IVA1_ + Cab.IVA2_) != 0)
 								{
-									detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+									detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 									detAsi.CUENTA_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()]);
 									detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 									detAsi.CENCOS_ = FuncionesComunes.NNInt16(CentroDeCostoGral == 0 ? FuncionesComunes.NNInt16(vFilaAuto[EN.dl.CXCENCOS()]) : CentroDeCostoGral);
@@ -1144,7 +1144,7 @@ namespace BE_Comprobantes
 							{
 								if (Esimputable(FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()])))
 								{
-									detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+									detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 									detAsi.CUENTA_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()]);
 									detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 									detAsi.CENCOS_ = FuncionesComunes.NNInt16(CentroDeCostoGral == 0 ? FuncionesComunes.NNInt16(vFilaAuto[EN.dl.CXCENCOS()]) : CentroDeCostoGral);
@@ -1178,7 +1178,7 @@ namespace BE_Comprobantes
 									{
 										foreach (DataRow vFila in DtPer().Select(EN.dl.CSTRFILTRORG()))
 										{
-											detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+											detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 											detAsi.CUENTA_ = FuncionesComunes.NNString(vFila[EN.dl.CXCUENTA()]);
 											detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 											detAsi.CENCOS_ = FuncionesComunes.NNInt16(CentroDeCostoGral == 0 ? FuncionesComunes.NNInt16(vFilaAuto[EN.dl.CXCENCOS()]) : CentroDeCostoGral);
@@ -1223,7 +1223,7 @@ namespace BE_Comprobantes
 
 												if (impPercepcuion.Validar() && impPercepcuion.TIPO_ == 2)//Percepción
 												{
-													detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+													detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 													detAsi.CUENTA_ = impPercepcuion.CUENTA_;
 													detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 													detAsi.CENCOS_ = FuncionesComunes.NNInt16(CentroDeCostoGral == 0 ? FuncionesComunes.NNInt16(vFilaAuto[EN.dl.CXCENCOS()]) : CentroDeCostoGral);
@@ -1264,7 +1264,7 @@ namespace BE_Comprobantes
 							{
 								if (Esimputable(FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()])))
 								{
-									detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+									detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 									detAsi.CUENTA_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()]);
 									detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 									detAsi.CENCOS_ = FuncionesComunes.NNInt16(CentroDeCostoGral == 0 ? FuncionesComunes.NNInt16(vFilaAuto[EN.dl.CXCENCOS()]) : CentroDeCostoGral);
@@ -1301,7 +1301,7 @@ namespace BE_Comprobantes
 							{
 								if (Esimputable(FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()])))
 								{
-									detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+									detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 									detAsi.CUENTA_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()]);
 									detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 									detAsi.CENCOS_ = FuncionesComunes.NNInt16(CentroDeCostoGral == 0 ? FuncionesComunes.NNInt16(vFilaAuto[EN.dl.CXCENCOS()]) : CentroDeCostoGral);
@@ -1342,7 +1342,7 @@ namespace BE_Comprobantes
 
 											if (impPercepcuion.Validar() && impPercepcuion.TIPO_ == 3)//Impuestos nacionales
 											{
-												detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+												detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 												detAsi.CUENTA_ = impPercepcuion.CUENTA_;
 												detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 												detAsi.CENCOS_ = FuncionesComunes.NNInt16(CentroDeCostoGral == 0 ? FuncionesComunes.NNInt16(vFilaAuto[EN.dl.CXCENCOS()]) : CentroDeCostoGral);
@@ -1382,7 +1382,7 @@ namespace BE_Comprobantes
 							// as &&.
 							if ((Cab.IMPINT_ != 0) & Esimputable(FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()])))
 							{
-								detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+								detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 								detAsi.CUENTA_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()]);
 								detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 								detAsi.CENCOS_ = FuncionesComunes.NNInt16(CentroDeCostoGral == 0 ? FuncionesComunes.NNInt16(vFilaAuto[EN.dl.CXCENCOS()]) : CentroDeCostoGral);
@@ -1425,7 +1425,7 @@ namespace BE_Comprobantes
 											throw new Exception(EN.dl.CANULARSEEJECUCION());
 										}
 
-										detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+										detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 										detAsi.CUENTA_ = (Esimputable(FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()])) ? FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()]) : FuncionesComunes.NNString(vFila[EN.dl.CXCUENTA()])).ToString();
 										detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 										detAsi.MONTO_ = Round(FuncionesComunes.NNDecimal(vFila[EN.dl.CXITEMTOTAL()]), 4);
@@ -1468,7 +1468,7 @@ namespace BE_Comprobantes
 												throw new Exception(EN.dl.CCTADIFCAMBIONOESTADEFINIDA());
 											}
 
-											detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+											detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 											detAsi.CUENTA_ = CtaXDifCambio;
 											detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 											detAsi.MONTO_ = Round(FuncionesComunes.NNDecimal(vFila[EN.dl.CXTASA()]) * FuncionesComunes.NNDecimal(vFila[EN.dl.CXITEMTOTAL()]) - FuncionesComunes.NNDecimal(vFila[EN.dl.CXITEMTOTAL()]), 4);
@@ -1530,7 +1530,7 @@ namespace BE_Comprobantes
 											throw new Exception(EN.dl.CANULARSEEJECUCION());
 										}
 
-										detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+										detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 										detAsi.CUENTA_ = (Esimputable(FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()])) ? FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()]) : FuncionesComunes.NNString(vFila[EN.dl.CXCUENTA()])).ToString();
 										detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 										detAsi.MONTO_ = Round(FuncionesComunes.NNDecimal(vFila[EN.dl.CXITEMTOTAL()]), 4);
@@ -1633,7 +1633,7 @@ namespace BE_Comprobantes
 									// credited rows otherwise.
 									if (EsCobros || FuncionesComunes.NNBoolean(vFila[EN.dl.CXACRED()]))
 									{
-										detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+										detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 										detAsi.CUENTA_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()]);
 										detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 										detAsi.MONTO_ = Round(FuncionesComunes.NNDecimal(vFila[EN.dl.CXITEMTOTAL()]), 4);
@@ -1732,7 +1732,7 @@ namespace BE_Comprobantes
 									// written.
 									if (FuncionesComunes.NNDecimal(vFila[EN.dl.CXITEMTOTAL()]) != 0)
 									{
-										detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+										detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 										detAsi.CUENTA_ = FuncionesComunes.NNString(vFila[EN.dl.CXCUENTA()]);
 										detAsi.TIPO_ = FuncionesComunes.NNString(vFilaAuto[EN.dl.CTIPO_MOVIMIENTO()]);
 										detAsi.MONTO_ = Round(FuncionesComunes.NNDecimal(vFila[EN.dl.CXITEMTOTAL()]), 4);
@@ -1806,7 +1806,7 @@ namespace BE_Comprobantes
 										{
 											DataRow r = ic.Rows[0];
 
-											detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+											detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 
 											if (Esimputable(FuncionesComunes.NNString(vFilaAuto[EN.dl.CXCUENTA()])))
 											{
@@ -1909,7 +1909,7 @@ namespace BE_Comprobantes
 							// listed coupon as collected against it.
 							if (EnModoLiqTar && DtCupLiq().Rows.Count > 0)
 							{
-								detAsi.REGLON_ += FuncionesComunes.NNInt16((int)1);
+								detAsi.REGLON_ += FuncionesComunes.NNInt16(1);
 								string ctaAAcargar = EN.dl.CVACIO();
 
 								//Primero busco en el auto asiento  --EFECTIVO-- pero deberia ser siempre la de efect que esta en el comprobante

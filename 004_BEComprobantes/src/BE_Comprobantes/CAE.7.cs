@@ -154,7 +154,7 @@ namespace BE_Comprobantes
                 // which case NUMER1_ is narrowed to short.
                 var tipoProceso = (short)5;
                 if (EN.PH.Setear("AFIP_CARNE_NUMER1_"))
-                    tipoProceso = (short)Comunes.FuncionesComunes.NNInt16(EN.PH.NUMER1_);
+                    tipoProceso = Comunes.FuncionesComunes.NNInt16(EN.PH.NUMER1_);
                 // Only "I" and "T" map to a reception state. Any other value, including null,
                 // throws here, and the catch below returns that exception's message as the
                 // method's text.

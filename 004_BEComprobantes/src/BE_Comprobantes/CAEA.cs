@@ -468,7 +468,7 @@ namespace BE_Comprobantes
 
 				// Filters and paging are turned into SQL by the query builder, and Dapper maps
 				// each row to EstadoCAEA by column name.
-				return await ((System.Data.IDbConnection)this.EN.DB.connection).QueryAsync<EstadoCAEA>(query.Query, param: (Dictionary<string, object>)query.Parametros);
+				return await ((System.Data.IDbConnection)this.EN.DB.connection).QueryAsync<EstadoCAEA>(query.Query, param: query.Parametros);
 			}
 			catch (Exception ex)
 			{
@@ -481,7 +481,7 @@ namespace BE_Comprobantes
 			try
 			{
 				SQLResult query = EN.Queries.Contables.QObtenerComprobantesConCAEA(filtros, nroPagina, nRegistros);
-				List<ComprobanteCAEA> comprobantes = (await ((System.Data.IDbConnection)this.EN.DB.connection).QueryAsync<ComprobanteCAEA>(query.Query, param: (Dictionary<string, object>)query.Parametros)).ToList();
+				List<ComprobanteCAEA> comprobantes = (await ((System.Data.IDbConnection)this.EN.DB.connection).QueryAsync<ComprobanteCAEA>(query.Query, param: query.Parametros)).ToList();
 				// Batch assignment is filled in here too, so listed vouchers carry the same
 				// grouping used when reporting.
 				AsignarLotesInformativo(comprobantes);
