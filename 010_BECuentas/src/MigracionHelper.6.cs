@@ -304,8 +304,7 @@ namespace BE_Cuentas
             var sql = MigracionHelperComandos.STOCKSUMASIENTOS_A_FECHA;
             EntOri.Conectar();
             EntOri.AddParameter("@FECHA", fechaCorte);
-            var DT = EntOri.Query(sql);
-            return DT;
+            return EntOri.Query(sql);
         }
 
         private decimal ObtenerAVGSaldosStockAFecha(Entorno EntOri, DateTime fechaCorte)
@@ -313,8 +312,7 @@ namespace BE_Cuentas
             var sql = MigracionHelperComandos.STOCKSUM_AVG_COSTO_A_FECHA;
             EntOri.Conectar();
             EntOri.AddParameter("@FECHA", fechaCorte);
-            decimal Sum = EntOri.GetDecimal(sql);
-            return Sum;
+            return EntOri.GetDecimal(sql);
         }
 
         /// <summary>
@@ -327,8 +325,7 @@ namespace BE_Cuentas
             EntOri.AddParameter("@FECHA", fechaCorte);
             EntOri.AddParameter("@ESDEUDOR", EsDeudor);
             EntOri.AddParameter("@ESPRESUPUESTO", EsPresupuesto);
-            var DT = EntOri.Query(sql);
-            return DT;
+            return EntOri.Query(sql);
         }
 
         /// <summary>

@@ -353,8 +353,7 @@ namespace BE_Tesoreria
         /// </summary>
         public string ConsultarDiferenciaCambio()
         {
-            string Cuenta_ = Environment.DB.GetString("SELECT DIFCAMBIO_ FROM PARAMETROS");
-            return Cuenta_;
+            return Environment.DB.GetString("SELECT DIFCAMBIO_ FROM PARAMETROS");
         }
 
         /// <summary>

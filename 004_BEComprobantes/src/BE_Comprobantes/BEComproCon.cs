@@ -106,24 +106,21 @@ namespace BE_Comprobantes
             {
                 // Uses the non-short-circuit | so both Contains calls always run; a null OBSERV_
                 // would throw.
-                var resultado = Cab.OBSERV_.ToUpper().Contains("CARNE") | Cab.OBSERV_.ToUpper().Contains("GANADO");
-                return resultado;
+                return Cab.OBSERV_.ToUpper().Contains("CARNE") | Cab.OBSERV_.ToUpper().Contains("GANADO");
             }
         }
         public bool EsLiquidacionDePOLLO
         {
             get
             {
-                var resultado = Cab.OBSERV_.ToUpper().Contains("AVES") | Cab.OBSERV_.ToUpper().Contains("POLLO");
-                return resultado;
+                return Cab.OBSERV_.ToUpper().Contains("AVES") | Cab.OBSERV_.ToUpper().Contains("POLLO");
             }
         }
         public bool EsLiquidacionDeCERDO
         {
             get
             {
-                var resultado = Cab.OBSERV_.ToUpper().Contains("VIVO") | Cab.OBSERV_.ToUpper().Contains("MEDIA RES");
-                return resultado;
+                return Cab.OBSERV_.ToUpper().Contains("VIVO") | Cab.OBSERV_.ToUpper().Contains("MEDIA RES");
             }
         }
         /// <summary>

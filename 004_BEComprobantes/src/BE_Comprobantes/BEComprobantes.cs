@@ -2680,8 +2680,7 @@ namespace BE_Comprobantes
             }
             try
             {
-                var vRdo = EN.GetEscalar(vSQL);
-                return vRdo;
+                return EN.GetEscalar(vSQL);
             } catch (Exception)
             {
                 throw;

@@ -338,8 +338,7 @@ namespace BE_Comprobantes
         public System.Data.DataTable ObtenerComprobantesConCAE(int ptoVta = 0, int tipo = 0, string letra = "")
         {
             SylaVel.Sistema sis = new SylaVel.Sistema(EN);
-            var CompConCAE = sis.ObtenerComprobantesConCAE(ptoVta, tipo, letra);
-            return CompConCAE;
+            return sis.ObtenerComprobantesConCAE(ptoVta, tipo, letra);
         }
 
         /// <summary>

@@ -1408,8 +1408,7 @@ namespace MelvaZa.Integraciones
                     T._("FROM odetnclips JOIN ODETLIQUIPS ON ODETLIQUIPS.LP_NROLIQ = ODETNCLIPS.NC_NROLIQ WHERE ODETNCLIPS.NC_NROLIQ = @nroliq")
                     + T._(" ORDER BY TIPOREM, LP_NROREM, NC_CODCONCEPTOTARJETA  ASC");
 
-                var rs = (await EN.DB.connection.QueryAsync<Liquidacion>(query, new { nroliq })).ToList();
-                return rs;
+                return (await EN.DB.connection.QueryAsync<Liquidacion>(query, new { nroliq })).ToList();
             }
             catch (Exception e)
             {
