@@ -299,7 +299,7 @@ namespace SabioAPI.Services.Domain
             {
                 await using (await PasoAsync(emitter, "carga_controles", prefijoPaso + "Validando el remito", ct))
                 {
-                    await ContratarAgenteLectura(lectura, db, contenido, nombreArchivo, ct);
+                    await ContrastarLectura(lectura, db, contenido, nombreArchivo, ct);
                     await MarcarYaCargadoAsync(lectura, db, ct);
                 }
                 ExtraerContactoDelTexto(lectura);
@@ -309,7 +309,7 @@ namespace SabioAPI.Services.Domain
 
             await using (await PasoAsync(emitter, "carga_controles", prefijoPaso + "Validando que sea de la empresa y no esté cargado", ct))
             {
-                await ContratarAgenteLectura(lectura, db, contenido, nombreArchivo, ct);
+                await ContrastarLectura(lectura, db, contenido, nombreArchivo, ct);
                 await ResolverCotizacionAsync(lectura, db, ct);
                 await NormalizarTipoComprobanteAsync(lectura, db, ct);
                 await MarcarSiYaCargadoAsync(lectura, db, ct);

@@ -9,14 +9,14 @@ namespace SabioAPI.Services.Domain;
 
 public sealed partial class CargaFacturaIAService : ServiceErrorBase, ICargaFacturaIAService
 {
-    #region ContratarAgenteLectura
+    #region ContrastarLectura
 
     /// <summary>
     /// Confirma lo que dijo el modelo sobre quién EMITIÓ la factura y a
     /// QUIÉN está dirigida, contra el CUIT y la razón social de la empresa,
     /// y busca la cuenta del proveedor por el CUIT del emisor.
     /// </summary>
-    private static async Task ContratarAgenteLectura(CargaFacturaLecturaDTO lectura, SabioDbContext.SabioDbContext db, byte[] contenido, string nombreArchivo, CancellationToken ct)
+    private static async Task ContrastarLectura(CargaFacturaLecturaDTO lectura, SabioDbContext.SabioDbContext db, byte[] contenido, string nombreArchivo, CancellationToken ct)
     {
         // The company with the lowest Numero is taken. If there is none, every company value below
         // is null and CuitEmpresa comes from Digitos(null).
