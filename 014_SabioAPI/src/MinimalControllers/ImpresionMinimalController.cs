@@ -297,7 +297,7 @@ namespace SabioAPI.MinimalControllers
                     // A missing body is treated as default settings rather than rejected.
                     body ??= new ImpresionSesionRequestDTO();
                     var (bytes, desdeCache, error) = await sesion.ImprimirReporteSesionAsync(
-                        nroReporte, body.Formato, (Dictionary<string, object?>)body.Filtros, body.SinCache);
+                        nroReporte, body.Formato, body.Filtros, body.SinCache);
                     return ResultadoArchivo(http, nroReporte, body.Formato, bytes, desdeCache, error);
                 });
         }

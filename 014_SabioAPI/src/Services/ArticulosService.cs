@@ -220,7 +220,7 @@ namespace SabioAPI.Services
                 {
                     ListaProductos = productos,
                     TotalCount = data.Count,
-                    PaginaActual = (int)nroPagina,
+                    PaginaActual = nroPagina,
                     TotalPaginas = 1,
                 };
                 } // cierre del using — DbContext se libera cuando la query ya terminó
@@ -580,7 +580,7 @@ namespace SabioAPI.Services
 
                     if (match == null) continue;
 
-                    var precioForzado = (decimal)match.Precio;
+                    var precioForzado = match.Precio;
                     prod.FotoSinPrecio = false;
 
                     if (((decimal?)prod.PRELIS).HasValue)
@@ -633,7 +633,7 @@ namespace SabioAPI.Services
                         break;
                     }
 
-                    unidad.Precio = (decimal)precioUnidad.Precio;
+                    unidad.Precio = precioUnidad.Precio;
                     unidad.Modo = precioUnidad.ModoPrecio;
                     unidad.Detalle = precioUnidad.Detalle;
 

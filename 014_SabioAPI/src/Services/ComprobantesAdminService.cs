@@ -187,7 +187,7 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
     {
       Dictionary<(short Unineg, short Numero), string> cc = await db.Centros_Costo.AsNoTracking()
         .Where(c => nombresCenCos.Keys.Contains(c.Numero))
-        .ToDictionaryAsync(c => (c.Unineg, c.Numero), c => (string)c.Nombre, cancellationToken);
+        .ToDictionaryAsync(c => (c.Unineg, c.Numero), c => c.Nombre, cancellationToken);
       // Cost-centre numbers repeat across units. The name of the requested unit is preferred,
       // otherwise the first unit that has that number, otherwise null.
       foreach (short numero in nombresCenCos.Keys.ToList())

@@ -490,8 +490,8 @@ namespace SabioAPI.Services
                 return;
 
             // Obtener IDs únicos
-            var zonaIds = cuentas.Where(c => c.ZONA.HasValue).Select(c => (int)c.ZONA.Value).Distinct().ToList();
-            var activiIds = cuentas.Where(c => c.ACTIVI.HasValue).Select(c => (int)c.ACTIVI.Value).Distinct().ToList();
+            var zonaIds = cuentas.Where(c => c.ZONA.HasValue).Select(c => c.ZONA.Value).Distinct().ToList();
+            var activiIds = cuentas.Where(c => c.ACTIVI.HasValue).Select(c => c.ACTIVI.Value).Distinct().ToList();
             var locaIds = cuentas.Where(c => c.LOCALI.HasValue).Select(c => c.LOCALI.Value).Distinct().ToList();
             var vendedorIds = cuentas.Where(c => c.VENDED.HasValue).Select(c => (int)c.VENDED.Value).Distinct().ToList();
             var bonificaIds = cuentas.Where(c => c.BONIFI.HasValue).Select(c => (int)c.BONIFI.Value).Distinct().ToList();
@@ -519,23 +519,23 @@ namespace SabioAPI.Services
             var vendedores = vendedorIds.Any()
                 ? await db.Cuentas.Where(c => vendedorIds.Contains(c.Numint))
                     .Select(c => new { c.Numint, Nombre = c.Nombre ?? string.Empty })
-                    .ToDictionaryAsync(c => (int)c.Numint, x => x.Nombre)
+                    .ToDictionaryAsync(c => c.Numint, x => x.Nombre)
                 : new Dictionary<int, string>();
 
             // Obtener nombres de Bonificaciones
             var bonificaciones = bonificaIds.Any()
                 ? await db.BonifiDescu.Where(c => bonificaIds.Contains(c.NUMINT))
                     .Select(c => new { c.NUMINT, c.DESCRIP })
-                    .ToDictionaryAsync(c => (int)c.NUMINT, x => x.DESCRIP)
+                    .ToDictionaryAsync(c => c.NUMINT, x => x.DESCRIP)
                 : new Dictionary<int, string>();
 
             // Completar las propiedades en las cuentas
             foreach (var cuenta in cuentas)
             {
-                if (cuenta.ZONA.HasValue && zonas.TryGetValue((int)cuenta.ZONA.Value, out var zonaNombre))
+                if (cuenta.ZONA.HasValue && zonas.TryGetValue(cuenta.ZONA.Value, out var zonaNombre))
                     cuenta.ZONADESCRIP = zonaNombre;
 
-                if (cuenta.ACTIVI.HasValue && actividades.TryGetValue((int)cuenta.ACTIVI.Value, out var activiNombre))
+                if (cuenta.ACTIVI.HasValue && actividades.TryGetValue(cuenta.ACTIVI.Value, out var activiNombre))
                     cuenta.ACTIVIDESCRIP = activiNombre;
 
                 if (cuenta.LOCALI is int locaId && 

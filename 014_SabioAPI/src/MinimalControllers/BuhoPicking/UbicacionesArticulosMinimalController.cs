@@ -19,7 +19,7 @@ namespace SabioAPI.MinimalControllers.BuhoPicking
                 // The response is cast to ObtenerUbicacionesArticulosResponseDTO before
                 // serialization, so the JSON follows that type's shape. On failure only the Error
                 // value is returned.
-                return response.Success ? Microsoft.AspNetCore.Http.Results.Ok((ObtenerUbicacionesArticulosResponseDTO)response) : Microsoft.AspNetCore.Http.Results.BadRequest(response.Error);
+                return response.Success ? Microsoft.AspNetCore.Http.Results.Ok(response) : Microsoft.AspNetCore.Http.Results.BadRequest(response.Error);
             });
         }
     }

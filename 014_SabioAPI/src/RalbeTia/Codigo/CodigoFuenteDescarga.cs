@@ -414,7 +414,7 @@ namespace SabioAPI.RalbeTia.Codigo
                 // commit; dropping the first segment keeps the paths equal to those the compare
                 // endpoint reports, which ActualizarAsync relies on.
                 var ruta = entrada.Name[(union + 1)..];
-                if (!Entra(ruta, (long)entrada.Length))
+                if (!Entra(ruta, entrada.Length))
                 {
                     continue;
                 }

@@ -121,7 +121,7 @@ public partial class CaeWsfeService : ICaeWsfeService
             .FirstOrDefaultAsync(ct);
 
         // With no identifier or no Codiva, the document type is sent as 0.
-        short docTipo = (short)(ident ?? 0);
+        short docTipo = ident ?? 0;
 
         // Moneda, por la moneda de la factura y la tabla de monedas.
         var monedaCodiva = await db.Monedas

@@ -93,7 +93,7 @@ namespace SabioAPI.Services.Agenda
                         var (destinos, errorDestino) = await DestinosAsync(context, grupos, personas, usuariosAux);
                         if (errorDestino != null) return Fallar<AgendaRespuestaDTO>(respuesta, CreateParameterError(errorDestino));
                         agregar = destinos.Where(d => filas.All(f => f.Usuari != d)).ToList();
-                        sacar = filas.Where(f => !destinos.Contains((short)f.Usuari)).ToList();
+                        sacar = filas.Where(f => !destinos.Contains(f.Usuari)).ToList();
                     }
                     var quedan = filas.Except(sacar).ToList();
                     var delPedido = LeerPayload(grabado.Detall);

@@ -27,7 +27,7 @@ namespace SabioAPI.Services.Agenda
             {
                 // The acting user is added to the lookup so the sender's name and address come
                 // from the same query as the row owners.
-                var nums = leidas.Select(y => (short)y.fila.Usuari).Append((short)usuario).Distinct().ToList();
+                var nums = leidas.Select(y => y.fila.Usuari).Append((short)usuario).Distinct().ToList();
                 var lista = await db.Usuarios.AsNoTracking().Where(x => nums.Contains(x.Numero))
                     .Select(x => new { x.Numero, x.Nombre, x.Email }).ToListAsync();
                 datos = lista.Select(x => (x.Numero, Nombre: x.Nombre?.Trim() ?? $"Usuario {x.Numero}", Email: MailValido(x.Email))).ToList();

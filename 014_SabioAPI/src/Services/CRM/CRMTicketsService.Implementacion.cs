@@ -435,7 +435,7 @@ CROSS JOIN (
 
             // A null alias is sent as empty text, so the LEFT JOIN simply finds no agent.
             var param = new { alias = alias ?? string.Empty };
-            var conn = (DbConnection)db.Database.GetDbConnection();
+            var conn = db.Database.GetDbConnection();
 
             try
             {

@@ -376,7 +376,7 @@ namespace SabioAPI.Services.Comprobantes
                     Canti2 = origen.Canti2 ?? 0m,
                     DomicilioCuenta = domicilio,
                     Total = EnMoneda(origen.Total, tasa, 2),
-                    Transporte = transporte != null ? (int?)transporte.Numtra : null,
+                    Transporte = transporte != null ? transporte.Numtra : null,
                     Chofer = transporte?.Numcho,
                     Vehiculo = transporte?.Numveh,
                     Cencos = renglones.Count > 0 && renglones[0].Cencos > 0 ? renglones[0].Cencos : (short)1,

@@ -87,7 +87,7 @@ public sealed class ListasPreciosComprobanteService : ServiceErrorBase, IListasP
                 // LISXCLI 0 means the account suggests no list. A value of 1 takes NUMER1, and any
                 // other value takes NUMER2. A missing account gives 0, so the default falls back
                 // to the first available list.
-                deLaCuenta = lisxcli switch { 0 => (short)0, 1 => (short)(cuentaInfo?.Numer1 ?? 0), _ => (short)(cuentaInfo?.Numer2 ?? 0) };
+                deLaCuenta = lisxcli switch { 0 => (short)0, 1 => cuentaInfo?.Numer1 ?? 0, _ => cuentaInfo?.Numer2 ?? 0 };
             }
 
             // 4) Cabecera: disponibles + las del renglón.
@@ -111,7 +111,7 @@ public sealed class ListasPreciosComprobanteService : ServiceErrorBase, IListasP
                 Renglon = exclusivas.Select(ListasPreciosComprobanteService.Opcion).ToList(),
                 // El número temporal manda si está disponible en el comprobante; si no (al día de hoy
                 // vencida o no permitida), cae al primero de la lista.
-                PorDefecto = deLaCuenta > 0 && disponibles.Any(l => l.Numero == deLaCuenta) ? deLaCuenta : disponibles.FirstOrDefault()?.Numero ?? (deLaCuenta > 0 ? deLaCuenta : (short)Presupuesto)
+                PorDefecto = deLaCuenta > 0 && disponibles.Any(l => l.Numero == deLaCuenta) ? deLaCuenta : disponibles.FirstOrDefault()?.Numero ?? (deLaCuenta > 0 ? deLaCuenta : Presupuesto)
             };
         }
         catch (Exception ex)

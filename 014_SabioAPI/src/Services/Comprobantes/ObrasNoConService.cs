@@ -504,8 +504,8 @@ public sealed class ObrasNoConService : ServiceErrorBase, IObrasNoConService
         short claveCta = config.CampoCtaParaListaPorDefecto switch
         {
             0 => (short)0,
-            1 => (short)(cue.Numer1 ?? 0),
-            _ => (short)(cue.Numer2 ?? 0),
+            1 => cue.Numer1 ?? 0,
+            _ => cue.Numer2 ?? 0,
         };
         List<ListapreciosModel> permitidas = await ListasPreciosComprobanteService.PermitidasAsync(db,
             cue.Catego ?? 0,

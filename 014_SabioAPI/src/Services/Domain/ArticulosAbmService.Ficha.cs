@@ -183,7 +183,7 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
         {
             Numero = f.Numero,
             Codigo = f.Tipo,
-            Nombre = nombres.GetValueOrDefault((int)f.Tipo, string.Empty),
+            Nombre = nombres.GetValueOrDefault(f.Tipo, string.Empty),
             Struti = f.Struti,
             Strbon = f.Strbon,
             Bonifi = f.Bonifi ?? 0,

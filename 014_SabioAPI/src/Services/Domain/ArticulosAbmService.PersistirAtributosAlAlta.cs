@@ -32,7 +32,7 @@ namespace SabioAPI.Services.Domain
             var subrubroARubro = await db.Subrubros_Art
                 .AsNoTracking()
                 .Where(s => subrubros.Contains(s.Numero))
-                .ToDictionaryAsync(s => (short)s.Numero, s => (short)s.Rubro, ct);
+                .ToDictionaryAsync(s => s.Numero, s => s.Rubro, ct);
 
             var rubros = subrubroARubro.Values.Distinct().ToList();
 
@@ -42,19 +42,19 @@ namespace SabioAPI.Services.Domain
                 .ToListAsync(ct);
             // Lookups return an empty sequence for a missing key, so a product whose category has
             // no attribute links adds nothing instead of throwing.
-            var mapRubro = xRubros.ToLookup(x => (short)x.Rubro, x => (int)x.Atributo);
+            var mapRubro = xRubros.ToLookup(x => x.Rubro, x => x.Atributo);
 
             var xSubrubros = await db.Atributos_X_Subrubro
                 .AsNoTracking()
                 .Where(x => subrubros.Contains((short)x.Subrubro) && ids.Contains(x.Atributo))
                 .ToListAsync(ct);
-            var mapSub = xSubrubros.ToLookup(x => (short)x.Subrubro, x => (int)x.Atributo);
+            var mapSub = xSubrubros.ToLookup(x => x.Subrubro, x => x.Atributo);
 
             var xTipos = await db.Atributos_X_Tipo_Producto
                 .AsNoTracking()
                 .Where(x => tipos.Contains(x.Tippro) && ids.Contains(x.Atributo))
                 .ToListAsync(ct);
-            var mapTipo = xTipos.ToLookup(x => (short)x.Tippro, x => (int)x.Atributo);
+            var mapTipo = xTipos.ToLookup(x => x.Tippro, x => x.Atributo);
 
             var aplicaArt = atributosDefault
                 .Where(a => a.Articu.GetValueOrDefault())
@@ -66,8 +66,8 @@ namespace SabioAPI.Services.Domain
             foreach (var nuevo in nuevos)
             {
                 var atributosAplicables = aplicaArt
-                    .Concat(mapSub[(short)nuevo.Subrub])
-                    .Concat(mapTipo[(short)nuevo.Tippro]);
+                    .Concat(mapSub[nuevo.Subrub])
+                    .Concat(mapTipo[nuevo.Tippro]);
 
                 // A subcategory missing from Subrubros_Art has no known category, so category
                 // attributes are skipped for that product.

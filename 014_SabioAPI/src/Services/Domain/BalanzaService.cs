@@ -311,7 +311,7 @@ namespace SabioAPI.Services.Domain
 
             return new ConfigCaso(
                 compro,
-                (int)FuncionesComunes.NNInt32(clave.GetValueOrDefault("NROTICKET", "0")),
+                FuncionesComunes.NNInt32(clave.GetValueOrDefault("NROTICKET", "0")),
                 (short)FuncionesComunes.NNInt32(clave.GetValueOrDefault("LUGARCARGADEF", "0")),
                 codocc.Length == 0 ? "OCC" : codocc);
         }

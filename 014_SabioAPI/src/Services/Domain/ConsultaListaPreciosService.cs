@@ -517,7 +517,7 @@ namespace SabioAPI.Services.Domain
                 if (!short.TryParse(userIdRaw, out var usuarioNum) || usuarioNum <= 0) usuarioNum = 1;
                 await _useCaseEventLogService.AppendLogForCurrentRequestAsync(
                     db,
-                    (short)usuarioNum,
+                    usuarioNum,
                     $"Se modificó la observación del artículo {codart}",
                     0,
                     codart);

@@ -22,9 +22,9 @@ public class CuentasCorrientesService : ICuentasCorrientesService
     {
         // Parameter {1} (asuc) is passed but not referenced by the base SQL. This keeps later
         // placeholder indexes equal to parametros.Count.
-        int ccte = (int)numCta;
+        int ccte = numCta;
         short asuc = (short)2;
-        short ccos = (short)filtros.NroCtr;
+        short ccos = filtros.NroCtr;
 
         var sql = @"
             SELECT c.ctacte,
@@ -82,9 +82,9 @@ public class CuentasCorrientesService : ICuentasCorrientesService
         decimal saldoCorrido = 0m;
         return movimientos.Select(m => new MovimientoCtaCte
         {
-            Cuenta = (int)m.Ctacte,
+            Cuenta = m.Ctacte,
             Asiento = m.Asient,
-            Fecha = (DateTime)m.Fecha,
+            Fecha = m.Fecha,
             Vencimiento = m.Fecven,
             // Tipo 1: importe positivo va al DEBE; en los demás, el negativo.
             Debe = (m.Tipo == 1 ? m.Total > 0 : m.Total < 0) ? Math.Abs(m.Total) : 0m,

@@ -94,7 +94,7 @@ namespace SabioAPI.Services.Domain {
                 }
                 // Vended is narrowed to short so it compares with VendedorLogueado and the Vended
                 // column.
-                var vended = (short)cuenta.Vended;
+                var vended = cuenta.Vended;
                 // Repartidor: no puede cargarse un provisorio a una cuenta que el
                 // sistema asigna a otro vendedor (tiene rutas mas que de venta).
                 var vendLogP = _alcanceCuenta.VendedorLogueado();

@@ -185,7 +185,7 @@ public static class VolcadoEsquema
             // A default taken from the domain wins. Without one, the parameter's own default is
             // prefixed with "TYPE OF" and either the relation.column or the domain name. When
             // nothing is found, an empty string is stored.
-            fila["DEFAULT_SOURCE"] = (object) await TextoAsync(cn,
+            fila["DEFAULT_SOURCE"] = await TextoAsync(cn,
     "select first 1\r\n       coalesce(f.rdb$default_source, coalesce( 'TYPE OF '||trim(p.rdb$relation_name)||'.'||trim(p.rdb$field_name)||' '||trim(p.rdb$default_source) ,\r\n                                        'TYPE OF '||trim(f.rdb$field_name)||' '||trim(p.rdb$default_source) )) as default_source\r\n  from RDB$PROCEDURE_PARAMETERS p\r\n       inner join rdb$fields f on p.rdb$field_source=f.rdb$field_name\r\n where p.rdb$procedure_name=@1 and p.rdb$parameter_name=@2",
     ct, fila["PROCEDURE_NAME"], fila["PARAMETER_NAME"]);
         }
@@ -201,7 +201,7 @@ public static class VolcadoEsquema
         // System functions are skipped, so their SOURCE stays DBNull.
         foreach (DataRow fila in dt.Select("IS_SYSTEM_FUNCTION=0"))
         {
-            fila["SOURCE"] = (object) await TextoAsync(cn,
+            fila["SOURCE"] = await TextoAsync(cn,
                 "select first 1 f.rdb$function_source from RDB$FUNCTIONS f where f.rdb$function_name=@1",
                 ct,
                 fila["FUNCTION_NAME"]);
@@ -224,10 +224,10 @@ public static class VolcadoEsquema
             // with "argument_name is null" because comparing with = null would never match.
             var nombreArg = arg is null || arg == DBNull.Value ? "" : Convert.ToString(arg)!.Trim();
             fila["DEFAULT_SOURCE"] = (nombreArg.Length == 0)
-                ? (object) await TextoAsync(cn,
+                ? await TextoAsync(cn,
     "select first 1 (case when p.rdb$argument_name is null then p.rdb$field_source else\r\n       coalesce(f.rdb$default_source, coalesce( 'TYPE OF '||trim(p.rdb$relation_name)||'.'||trim(p.rdb$field_name)||' '||trim(p.rdb$default_source) ,\r\n                                                'TYPE OF '||trim(f.rdb$field_name)||' '||trim(p.rdb$default_source) )) end) as default_source\r\n  from RDB$FUNCTION_ARGUMENTS p\r\n       inner join rdb$fields f on p.rdb$field_source=f.rdb$field_name\r\n where p.rdb$function_name=@1 and p.rdb$argument_name is null",
     ct, fila["FUNCTION_NAME"])
-                : (object) await TextoAsync(cn,
+                : await TextoAsync(cn,
     "select first 1 (case when p.rdb$argument_name is null then p.rdb$field_source else\r\n       coalesce(f.rdb$default_source, coalesce( 'TYPE OF '||trim(p.rdb$relation_name)||'.'||trim(p.rdb$field_name)||' '||trim(p.rdb$default_source) ,\r\n                                                'TYPE OF '||trim(f.rdb$field_name)||' '||trim(p.rdb$default_source) )) end) as default_source\r\n  from RDB$FUNCTION_ARGUMENTS p\r\n       inner join rdb$fields f on p.rdb$field_source=f.rdb$field_name\r\n where p.rdb$function_name=@1 and p.rdb$argument_name =@2",
     ct, fila["FUNCTION_NAME"], fila["ARGUMENT_NAME"]);
         }

@@ -35,7 +35,7 @@ public partial class LiquidacionesService : ServiceErrorBase, ILiquidacionesServ
         // Narrows the database results further in memory, since CorrespondeAlCaso cannot be
         // translated to SQL. A missing rubro or product type is passed as zero.
         return modelos
-            .Where(v => CasoDeUsoLiqui.CorrespondeAlCaso(v.Numrub.GetValueOrDefault(), (short)v.Tippro.GetValueOrDefault(), request.DesdeCeroKm, esRalmevan))
+            .Where(v => CasoDeUsoLiqui.CorrespondeAlCaso(v.Numrub.GetValueOrDefault(), v.Tippro.GetValueOrDefault(), request.DesdeCeroKm, esRalmevan))
             .Select(v =>
             {
                 // Preuni is neto / cantid, so 150 over 3 units gives 50. A zero quantity yields a

@@ -294,7 +294,7 @@ public partial class MovimientosStockService : IMovimientosStockService
             Deposi = mov.Deposi,
             Observ = mov.Observ?.Trim(),
             Respon = mov.Respon ?? 0,
-            Nrodep = (int)(mov.Nrodep ?? 0),
+            Nrodep = mov.Nrodep ?? 0,
             Lineas = lineas
         };
     }

@@ -43,7 +43,7 @@ public static class TiendaActividadTextos
                     .ToListAsync(ct);
                 // Database rows whose keys repeat after the cast keep the last one read.
                 foreach (var fila in filas)
-                    cuentas[(int)fila.Numint] = new TiendaCuentaInfo(fila.Numint, fila.Numero ?? 0, (fila.Nombre ?? "").Trim(), fila.Vended, Vacio(fila.Mail), Vacio(fila.Telefo));
+                    cuentas[fila.Numint] = new TiendaCuentaInfo(fila.Numint, fila.Numero ?? 0, (fila.Nombre ?? "").Trim(), fila.Vended, Vacio(fila.Mail), Vacio(fila.Telefo));
             }
             
             return cuentas;
