@@ -99,11 +99,10 @@ namespace BE_Stock
                 {
                     porcRow = Math.Round(pesos, 4);
                 }
-                else if (comisi != 0)
+                else if (comisi != 0 && Comunes.FuncionesComunes.NNDecimal(row["CANTID"]) != 0)
                 {
-                    // This branch is reached only when pesos is 0, so the product, and therefore
-                    // the added amount, is 0; a zero CANTID would throw a division error.
-                    porcRow = Math.Round(Comunes.FuncionesComunes.NNDecimal(row["BONIFI_"]) * pesos /
+                    // BONIFI_ times the flag, spread over the line quantity; a line without quantity adds nothing.
+                    porcRow = Math.Round(Comunes.FuncionesComunes.NNDecimal(row["BONIFI_"]) * comisi /
                         Comunes.FuncionesComunes.NNDecimal(row["CANTID"]), 4);
                 }
                 row["PESOS_"] = porcRow;

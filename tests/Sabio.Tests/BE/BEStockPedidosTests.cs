@@ -88,4 +88,47 @@ public class BEStockPedidosTests : IDisposable
         // Los seriales (MOVSERIALESNOCON) no se prueban: la tabla nombra sus columnas con textos
         // ocultos (SylaVel.Enumeracion), que no tienen valor aqui.
     }
+
+    // VAL_ADIC answers only the commission flag (FLGPRO_ 1): no percentage, no amount.
+    private DataRow LineaConValorAdicional(decimal cantid)
+    {
+        Ejecutar(Base, """
+            CREATE OR REPLACE FUNCTION VAL_ADIC(smallint, integer, text, smallint, smallint, integer, smallint, smallint, smallint)
+              RETURNS TABLE (BONVEN_ numeric, STRBON_ varchar, FLGPRO_ numeric, POSPOR_ numeric, PRECIO_ numeric)
+              AS $$ SELECT 0::numeric, 'Flete'::varchar, 1::numeric, 0::numeric, 0::numeric $$ LANGUAGE sql;
+            """);
+        var dt = new DataTable();
+        foreach (string c in new[] { "STRBON_", "POSPOR_", "BONVEN_", "PRECIO_", "FLGPRO_", "PESOS_", "BONIFI_", "CANTID" })
+            dt.Columns.Add(c, c == "STRBON_" ? typeof(string) : typeof(decimal));
+        DataRow row = dt.NewRow();
+        row["BONIFI_"] = 30m;
+        row["CANTID"] = cantid;
+        return row;
+    }
+
+    [Fact]
+    public void AgregarValoresAdicionales_con_solo_la_marca_suma_la_bonificacion_repartida_en_la_cantidad()
+    {
+        var be = new BEStock(EN);
+        DataRow row = LineaConValorAdicional(3);
+        decimal precio = 100;
+
+        be.AgregarValoresAdicionales(row, ref precio, 1, 1, "A1");
+
+        Assert.Equal(10m, Convert.ToDecimal(row["PESOS_"]));
+        Assert.Equal(110m, precio);
+    }
+
+    [Fact]
+    public void AgregarValoresAdicionales_con_la_marca_y_linea_sin_cantidad_no_suma_nada()
+    {
+        var be = new BEStock(EN);
+        DataRow row = LineaConValorAdicional(0);
+        decimal precio = 100;
+
+        be.AgregarValoresAdicionales(row, ref precio, 1, 1, "A1");
+
+        Assert.Equal(0m, Convert.ToDecimal(row["PESOS_"]));
+        Assert.Equal(100m, precio);
+    }
 }
