@@ -234,7 +234,7 @@ namespace BE_Stock
                     sqlFiltros += " AND it.ITEMANUAL = 0";
 
                 if (!string.IsNullOrEmpty(PszListos))
-                    sqlFiltros = sqlFiltros + " AND COALESCE(" + FuncionesComunes.Trim(PszListos) + ",0) = " + PszIDsListos;
+                    sqlFiltros = sqlFiltros + " AND COALESCE(\"" + FuncionesComunes.Ucase(FuncionesComunes.Trim(PszListos)).Replace("\"", "\"\"") + "\",0) = @pszidslistos";
 
                 string PszRefArts = "";
                 string PszRefArts1 = "";
@@ -277,6 +277,7 @@ namespace BE_Stock
                 Environment.DB.AddParameter<string>("@pszrubro1", PszRefArts1);
                 Environment.DB.AddParameter<string>("@pszrubro2", PszRefArts2);
                 Environment.DB.AddParameter<string>("@pszrubro3", PszRefArts3);
+                Environment.DB.AddParameter<string>("@pszidslistos", PszIDsListos);
                 if (Pnum_nue_plis != 0)
                 {
                     Environment.DB.AddParameter<int>("pnimoneda", Pnum_nue_plis);
