@@ -271,13 +271,20 @@ namespace BE_Stock
                 if (filtroIdItmCode != 0)
                     Sql = Sql + " AND SYS_ITMCODE='" + filtroIdItmCode.ToString() + "'";
 
-                Sql += Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(!string.IsNullOrEmpty(filtroCampo2), " AND " + filtroCampo2 + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(comparacion2 == 0, valorComparar2, CampoAComparar(comparacion2))), ""));
-                Sql += Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(!string.IsNullOrEmpty(filtroCampo1), " AND " + filtroCampo1 + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(comparacion1 == 0, valorComparar1, CampoAComparar(comparacion1))), ""));
-                Sql += Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(!string.IsNullOrEmpty(filtroCampo3), " AND " + filtroCampo3 + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(comparacion3 == 0, valorComparar3, CampoAComparar(comparacion3))), ""));
+                // A filter field is SQL text: only a column name, with or without its comparison, is taken.
+                foreach (string campo in new[] { filtroCampo1, filtroCampo2, filtroCampo3 })
+                    if (!string.IsNullOrEmpty(campo) && !System.Text.RegularExpressions.Regex.IsMatch(campo, @"^\s*\w+\s*(=|<>|<|>|<=|>=)?\s*$"))
+                        throw new ArgumentException("Campo de filtro no valido: " + campo);
+                Sql += Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(!string.IsNullOrEmpty(filtroCampo2), " AND " + filtroCampo2 + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(comparacion2 == 0, "@ValorComparar2", CampoAComparar(comparacion2))), ""));
+                Sql += Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(!string.IsNullOrEmpty(filtroCampo1), " AND " + filtroCampo1 + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(comparacion1 == 0, "@ValorComparar1", CampoAComparar(comparacion1))), ""));
+                Sql += Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(!string.IsNullOrEmpty(filtroCampo3), " AND " + filtroCampo3 + Comunes.FuncionesComunes.NNString(Comunes.FuncionesComunes.IIf(comparacion3 == 0, "@ValorComparar3", CampoAComparar(comparacion3))), ""));
 
                 Environment.DB.ClearAllParameters();
                 Environment.DB.AddParameter<int>("@Dep1", Dep1);
                 Environment.DB.AddParameter<int>("@Dep2", Dep2);
+                Environment.DB.AddParameter<string>("@ValorComparar1", valorComparar1);
+                Environment.DB.AddParameter<string>("@ValorComparar2", valorComparar2);
+                Environment.DB.AddParameter<string>("@ValorComparar3", valorComparar3);
 
                 if (System.Diagnostics.Debugger.IsAttached)
                     MyLogger.logger.Information($"Consulta: {Sql} {Environment.DB.ObtenerParametrosComoString()}" );
