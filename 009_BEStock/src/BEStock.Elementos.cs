@@ -468,13 +468,13 @@ namespace BE_Stock
             DataTable dt = new DataTable();
             try
             {
-                string Sql = @"SELECT (C.APP_COD || '-' || C.WAR_CODE || ' ' || C.LOC_CODE) AS ITEM,
+                string Sql = @"SELECT (APP_COD || '-' || WAR_CODE || ' ' || LOC_CODE) AS ITEM,
 	                                        SUM(APP_STOCK) AS STKCOMPRO 
-                                            FROM SP_STKWHLOC(@CODART, '', '', '', " + FijarDeposito.ToString() + ", '', '', '" + (DepoSTKCompro ? "WITH STOCK)" : ", ERASE)") +
-                               " WHERE E.TRX_TYPE" + (EsSaliente ? "<>0" : "=0") + " AND DATEDIFF(DAY, B.TRX_DATE, TODAY)<=USE.SYS_PENDIENTES_STA";
+                                            FROM SP_STKWHLOC(@CODART, '', '', '', " + FijarDeposito.ToString() + ", '', '', '" + (DepoSTKCompro ? "WITH STOCK')" : ", ERASE')") +
+                               " WHERE TRX_TYPE" + (EsSaliente ? "<>0" : "=0") + " AND DATEDIFF(DAY, TRX_DATE, CURRENT_DATE)<=SYS_PENDIENTES_STA";
 
                 if (ExceptoYo != 0)
-                    Sql = Sql + " AND DET_ID<>" + ExceptoYo.ToString().Trim() + "'";
+                    Sql = Sql + " AND DET_ID<>" + ExceptoYo.ToString().Trim();
                 Sql = Sql + @" GROUP BY APP_COD,WAR_CODE,LOC_CODE";
 
                 Environment.DB.ClearAllParameters();
