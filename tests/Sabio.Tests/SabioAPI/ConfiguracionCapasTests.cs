@@ -92,4 +92,15 @@ public class ConfiguracionCapasTests : IDisposable
         UnixFileMode modo = File.GetUnixFileMode(Path.Combine(_carpeta, ConfiguracionViva.Archivo));
         Assert.Equal(UnixFileMode.None, modo & (UnixFileMode.OtherRead | UnixFileMode.OtherWrite));
     }
+
+    [Fact]
+    public void El_json_reescrito_no_queda_abierto_a_los_demas_usuarios()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        string archivo = Path.Combine(_carpeta, "appsettings.json");
+
+        ConfigJson.Reescribir<global::Comunes.Models.AppSettings>(archivo, Newtonsoft.Json.Linq.JObject.Parse("""{ "Settings": { "Llave": "k" } }"""));
+        UnixFileMode modo = File.GetUnixFileMode(archivo);
+        Assert.Equal(UnixFileMode.None, modo & (UnixFileMode.OtherRead | UnixFileMode.OtherWrite));
+    }
 }

@@ -21,12 +21,10 @@ namespace SabioAPI.Services.Configuration;
 public static class AtomicConfigWriter
 {
     /// <summary>
-    /// Todos los permisos POSIX, los del dueño, del grupo y de los demás.
+    /// Los permisos POSIX del archivo: lectura y escritura sólo para el dueño (la API), que guarda ahí
+    /// llaves y contraseñas.
     /// </summary>
-    private const UnixFileMode TodosLosPermisos =
-        UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute
-        | UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.GroupExecute
-        | UnixFileMode.OtherRead | UnixFileMode.OtherWrite | UnixFileMode.OtherExecute;
+    private const UnixFileMode PermisosDelDueno = UnixFileMode.UserRead | UnixFileMode.UserWrite;
 
     private static readonly object EscrituraLock = new();
 
@@ -103,31 +101,31 @@ public static class AtomicConfigWriter
     }
 
     /// <summary>
-    /// Le deja todos los permisos al archivo de configuración: en Windows con una regla de control total
-    /// para "Todos"; en el resto con todos los bits POSIX.<br/>
+    /// Deja el archivo de configuración sólo para la API: en Windows con una regla de control total para
+    /// el usuario de la API; en el resto con lectura y escritura sólo para el dueño.<br/>
     /// <br/>
     /// Si no se le pueden dar (por ejemplo, porque el archivo es de otro usuario), lo vuelve a crear con
     /// el mismo contenido, de modo que pase a ser de la API, y deja un aviso en el log.
     /// </summary>
-    public static void DejarConTodosLosPermisos(string path)
+    public static void DejarConPermisosDelDueno(string path)
     {
         lock (EscrituraLock)
         {
-            if (!File.Exists(path) || DarTodosLosPermisos(path))
+            if (!File.Exists(path) || DarPermisosDelDueno(path))
                 return;
 
             var contenido = File.ReadAllBytes(path);
             Grabar(path, contenido);
 
-            if (TieneTodosLosPermisos(path))
+            if (TienePermisosDelDueno(path))
             {
                 var aviso = "[Configuración] {Archivo} era de otro usuario y la API no le podía dar permisos: se volvió a crear " +
-                    "con la API de dueña y todos los permisos para todos.";
+                    "con la API de dueña, la única que lo lee y escribe.";
                 Log.Warning(aviso, Path.GetFileName(path));
             }
             else
             {
-                var aviso = "[Configuración] No se le pudieron dar todos los permisos a {Archivo}: el administrador de " +
+                var aviso = "[Configuración] No se le pudieron dar a la API los permisos de {Archivo}: el administrador de " +
                     "archivos puede no poder guardarlo.";
                 Log.Warning(aviso, Path.GetFileName(path));
             }
@@ -137,7 +135,7 @@ public static class AtomicConfigWriter
     /// <summary>
     /// Escribe en un temporal con flush y lo mueve sobre el destino: nunca queda un archivo a medias si se
     /// corta la luz. Si no se puede crear o mover el temporal, escribe encima del archivo. Al final intenta
-    /// dejarle todos los permisos. Se llama dentro del EscrituraLock.
+    /// dejarlo sólo para la API. Se llama dentro del EscrituraLock.
     /// </summary>
     private static void Grabar(string path, byte[] contenido)
     {
@@ -179,7 +177,7 @@ public static class AtomicConfigWriter
             if (File.Exists(pathTemporal))
                 File.Delete(pathTemporal);
 
-            DarTodosLosPermisos(path);
+            DarPermisosDelDueno(path);
         }
     }
 
@@ -196,29 +194,29 @@ public static class AtomicConfigWriter
     }
 
     /// <summary>
-    /// Da todos los permisos al archivo, si no los tiene ya.
+    /// Deja el archivo sólo para la API, si no lo está ya.
     /// </summary>
     /// <returns>
-    /// true si el archivo no existe, ya tenía todos los permisos o se le pudieron dar; false si el sistema
+    /// true si el archivo no existe, ya tenía esos permisos o se le pudieron dar; false si el sistema
     /// lo negó.
     /// </returns>
-    private static bool DarTodosLosPermisos(string path)
+    private static bool DarPermisosDelDueno(string path)
     {
         try
         {
-            if (!File.Exists(path) || TieneTodosLosPermisos(path))
+            if (!File.Exists(path) || TienePermisosDelDueno(path))
                 return true;
 
             if (OperatingSystem.IsWindows())
             {
                 var archivo = new FileInfo(path);
                 var seguridad = FileSystemAclExtensions.GetAccessControl(archivo);
-                seguridad.AddAccessRule(new FileSystemAccessRule(Todos, FileSystemRights.FullControl, AccessControlType.Allow));
+                seguridad.AddAccessRule(new FileSystemAccessRule(Dueno, FileSystemRights.FullControl, AccessControlType.Allow));
                 FileSystemAclExtensions.SetAccessControl(archivo, seguridad);
             }
             else
             {
-                File.SetUnixFileMode(path, File.GetUnixFileMode(path) | TodosLosPermisos);
+                File.SetUnixFileMode(path, PermisosDelDueno);
             }
 
             return true;
@@ -230,28 +228,28 @@ public static class AtomicConfigWriter
     }
 
     /// <summary>
-    /// ¿Tiene el archivo todos los permisos? Fuera de Windows, todos los bits POSIX; en Windows, una regla
-    /// de control total para "Todos".
+    /// ¿Es el archivo sólo de la API? Fuera de Windows, lectura y escritura sólo para el dueño; en Windows,
+    /// una regla de control total para el usuario de la API.
     /// </summary>
-    private static bool TieneTodosLosPermisos(string path)
+    private static bool TienePermisosDelDueno(string path)
     {
         if (!OperatingSystem.IsWindows())
         {
-            return (File.GetUnixFileMode(path) & TodosLosPermisos) == TodosLosPermisos;
+            return File.GetUnixFileMode(path) == PermisosDelDueno;
         }
 
-        return TodosTienenControlTotal(path);
+        return DuenoTieneControlTotal(path);
     }
 
     [SupportedOSPlatform("windows")]
-    private static bool TodosTienenControlTotal(string path)
+    private static bool DuenoTieneControlTotal(string path)
     {
         var seguridad = FileSystemAclExtensions.GetAccessControl(new FileInfo(path));
-        var todos = Todos;
+        var dueno = Dueno;
 
         foreach (FileSystemAccessRule regla in seguridad.GetAccessRules(true, true, typeof(SecurityIdentifier)))
         {
-            if (regla.AccessControlType == AccessControlType.Allow && regla.IdentityReference.Equals(todos)
+            if (regla.AccessControlType == AccessControlType.Allow && regla.IdentityReference.Equals(dueno)
                 && (regla.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl)
             {
                 return true;
@@ -261,9 +259,9 @@ public static class AtomicConfigWriter
         return false;
     }
 
-    /// <summary>El SID de "Todos" (S-1-1-0).</summary>
+    /// <summary>El SID del usuario con el que corre la API.</summary>
     [SupportedOSPlatform("windows")]
-    private static SecurityIdentifier Todos => new(WellKnownSidType.WorldSid, null);
+    private static SecurityIdentifier Dueno => WindowsIdentity.GetCurrent().User!;
 
     /// <summary>
     /// La versión de un contenido: los primeros 16 caracteres de su SHA-256, suficientes para distinguir

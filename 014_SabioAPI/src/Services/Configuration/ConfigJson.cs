@@ -531,7 +531,7 @@ public static class ConfigJson
         // Output is UTF-8 without a BOM. The comments make the file JSON-with-comments, which
         // ParseLenient is expected to read back.
         AtomicConfigWriter.Reescribir(filePath, Utf8SinBom.GetBytes(SerializeWithComments(raiz, BuildRootTypeMap(rootPath, typeof(T)))));
-        AtomicConfigWriter.DejarConTodosLosPermisos(filePath);
+        AtomicConfigWriter.DejarConPermisosDelDueno(filePath);
     }
 
     internal static bool EsLista(Type tipo)
