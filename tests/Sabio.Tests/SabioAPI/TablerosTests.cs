@@ -2,6 +2,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using QuataTia.DTOs.Tableros;
 using SabioAPI.Services;
+using SabioAPI.Services.Cubos;
 using SabioAPI.Services.Tableros;
 
 namespace Sabio.Tests.SabioAPI;
@@ -107,5 +108,16 @@ public class TablerosTests
 
             Assert.Equal(sql, (await servicio.DisenoAsync(autor, codigo, default)).Tablero!.Paginas.Single().Consulta.Sql);
         }
+    }
+
+    [Fact]
+    public void Una_regla_de_seguridad_sobre_un_campo_que_el_cubo_no_trae_no_deja_ver_filas()
+    {
+        var datos = new CuboDatos([new CuboColumnaDimension("CLIENTE", [0, 1], ["Uno", "Dos"], null!)], 2, 0);
+        TableroMotor Motor(string campo) => new(datos, new TableroPaginaDTO(), DateOnly.FromDateTime(DateTime.Today),
+            [new TableroFiltroDTO { Campo = campo, Operador = "en", Valores = ["Uno"] }]);
+
+        Assert.Equal(1, Motor("CLIENTE").FilasVisibles);
+        Assert.Equal(0, Motor("VENDEDOR").FilasVisibles);
     }
 }

@@ -76,10 +76,12 @@ internal sealed partial class TableroMotor
         // security rules it is the base as is.
         int[] translada = [.. Enumerable.Range(0, datos.Filas)];
         // Security is applied once here, so every later filter starts from _base and can never see
-        // rows security removed.
+        // rows security removed. A rule over a column this cube lacks leaves no row to see.
         _base = seguridad.Count == 0
             ? translada
-            : Filtrar(translada, seguridad, null, null);
+            : seguridad.Any(s => !string.IsNullOrWhiteSpace(s.Campo) && datos.Columna(s.Campo.Split('|', 2)[0].Trim()) is null)
+                ? []
+                : Filtrar(translada, seguridad, null, null);
     }
 
     /// <summary>Cuántas filas llegan a los visuales.</summary>
