@@ -40,6 +40,7 @@ public class ArticulosAbmTests
                 new AtributosModel { Numero = 1, Nombre = "Color", Tipoctrl = 10, Valdef = "Negro", Activoart = true, Paquete = 1, Objeto = 1, Tipoobjeto = 1 },
                 new AtributosModel { Numero = 2, Nombre = "Largo", Tipoctrl = 10, Valdef = "", Activoart = true, Paquete = 1, Objeto = 1, Tipoobjeto = 1 });
             db.Atributos_Articulos.Add(new Atributos_ArticulosModel { Codart = "A1", Atributo = 2, Valor = "30 mm", Opcion = 0 });
+            db.Artcom.Add(new ArtcomModel { Ppal = "A1", Numero = 1, Acom = "B1", Cuanto = 2, Coscom = 40, Precom = 60 });
             // Columns the rows above leave empty get the empty value of their type (NOT NULL in the model).
             foreach (var p in db.ChangeTracker.Entries().SelectMany(e => e.Properties).Where(p => p.CurrentValue == null && !p.Metadata.IsNullable))
                 p.CurrentValue = p.Metadata.ClrType == typeof(string) ? "" : Activator.CreateInstance(Nullable.GetUnderlyingType(p.Metadata.ClrType) ?? p.Metadata.ClrType);
@@ -77,6 +78,15 @@ public class ArticulosAbmTests
 
         Assert.Equal(0m, ficha.Cosrep);
         Assert.Empty(ficha.Proveedores);
+    }
+
+    [Fact]
+    public async Task Sin_permiso_de_precios_la_composicion_tampoco_muestra_costo_ni_precio()
+    {
+        var ficha = await Ficha(permisoPrecios: false);
+
+        Assert.Equal(new[] { "A1", "B1" }, ficha.Composicion.Select(c => c.Codigo));
+        Assert.All(ficha.Composicion, c => Assert.Equal((0m, 0m, 0m), (c.Cosrep, c.Prelis, c.Total)));
     }
 
     [Fact]

@@ -67,8 +67,11 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
             }
 
             // Composition, applications, families and stock load whatever the price permission
-            // says. The component rows carry their own cost and price figures.
+            // says. The component rows carry their own cost and price figures, blanked like the
+            // article's without the permission.
             ficha.Composicion = await CargarComposicionAsync(db, codart);
+            if (!puedeVerPrecios)
+                ficha.Composicion.ForEach(c => { c.Cosrep = 0; c.Prelis = 0; c.Total = 0; });
             ficha.Aplicaciones = await CargarAplicacionesAsync(db, codart);
             ficha.Familias = await CargarFamiliasAsync(db, codart);
 
