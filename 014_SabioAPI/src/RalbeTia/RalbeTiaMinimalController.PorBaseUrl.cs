@@ -99,7 +99,7 @@ public static partial class RalbeTiaMinimalController
 				if (!string.IsNullOrWhiteSpace(baseMost))
 				{
 					bool autorizado = string.Equals(claimBase, baseMost, StringComparison.OrdinalIgnoreCase)
-						|| (!string.IsNullOrWhiteSpace(reqOrigen)
+						|| (string.IsNullOrWhiteSpace(claimBase) && !string.IsNullOrWhiteSpace(reqOrigen)
 							&& string.Equals(empresas.ResolverBaseActual(reqOrigen), baseMost, StringComparison.OrdinalIgnoreCase));
 					if (!autorizado)
 					{
