@@ -177,14 +177,14 @@ namespace UtilData.SQL
                     // La transaccion colgada murio con la conexion (FB dio por
                     // abortado el trabajo): se descarta la conexion y se avisa.
                     DescartarConexionRota();
-                    // When NoParar is true the exception still propagates: connection errors and
-                    // logical Firebird errors both throw here. Only non-Firebird, non-connection
-                    // errors return false.
+                    // A connection error throws even when NoParar is true. A logical Firebird
+                    // error throws only without NoParar; with it, false comes back and strErr
+                    // holds the message.
                     RaiseConexionException(ref strErr);
                 }
                 else
                 {
-                    ProcesarExcepcionesFirebird(ex, ref strErr);
+                    ProcesarExcepcionesFirebird(ex, ref strErr, NoParar);
                 }
                 return false;
             }
@@ -282,11 +282,11 @@ namespace UtilData.SQL
         }
 
         /// <summary>
-        /// Traduce la excepción de Firebird a un mensaje para el usuario y la relanza
+        /// Traduce la excepción de Firebird a un mensaje para el usuario y la relanza (salvo con NoParar)
         /// </summary>
         /// <param name="ex"></param>
         /// <param name="strErr"></param>
-        private void ProcesarExcepcionesFirebird(FbException ex, ref string strErr)
+        private void ProcesarExcepcionesFirebird(FbException ex, ref string strErr, bool NoParar)
         {
             strErr = "Ingreso de datos incompletos o incorrectos. " + ex.Message;
             if (ex.Message.Contains("NOT NULL constraint"))
@@ -304,7 +304,7 @@ namespace UtilData.SQL
                 // text.
                 strErr = "La clave " + ex.Message.Split('.')[1].Split(',')[0] + " ya se encuentra en la base, por favor ingrese otra";
             }
-            throw new Exception(strErr, ex);
+            if (!NoParar) throw new Exception(strErr, ex);
         }
 
         #region Queries que devuelven objecto
