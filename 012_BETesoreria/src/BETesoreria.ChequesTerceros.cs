@@ -39,33 +39,38 @@ public partial class BETesoreria
       string sqlConsulta = "";
       string sqlFiltro = "";
       string sqlEntregados = "";
+      this.Environment.DB.ClearAllParameters();
       foreach (string key in cp.Keys)
       {
         switch (key)
         {
           case "NUMEND":
             str1 = FuncionesComunes.NNString(cp[key]);
+            this.Environment.DB.AddParameter("@NUMEND", str1);
             break;
           case "ABIERT":
             cuenta = "'" + FuncionesComunes.NNString(cp[key]).Replace("'", "''") + "'";
             break;
           case "ACEPTA":
-            sucursales = FuncionesComunes.NNString(cp[key]);
+            sucursales = this.ListaParametros("@ACEPTA", FuncionesComunes.NNString(cp[key]));
             break;
           case "ESTCHQ":
-            str4 = "(" + FuncionesComunes.NNString(cp[key]).Trim() + ")";
+            str4 = "(" + this.ListaParametros("@ESTCHQ", FuncionesComunes.NNString(cp[key]).Trim()) + ")";
             break;
           case "APLICA":
             aplica = FuncionesComunes.NNString(cp[key]);
+            this.Environment.DB.AddParameter("@APLICA", aplica);
             break;
           case "RECHA":
             rechazo = FuncionesComunes.NNString(cp[key]);
+            this.Environment.DB.AddParameter("@RECHA", rechazo);
             break;
           case "IS_RES":
             resguardo = FuncionesComunes.NNString(cp[key]);
+            this.Environment.DB.AddParameter("@IS_RES", resguardo);
             break;
           case "CTACTE":
-            str5 = "(" + FuncionesComunes.NNString(cp[key]).ToUpper() + ")";
+            str5 = "(" + this.ListaParametros("@CTACTE", FuncionesComunes.NNString(cp[key]).ToUpper()) + ")";
             break;
           case "VERACE_T":
             TACerrado = FuncionesComunes.NNBoolean(cp[key]);
@@ -112,11 +117,11 @@ public partial class BETesoreria
         }
       }
       sqlConsulta = "SELECT * FROM [dbo].[FN_ChequesTerceros]("
-        + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(str1), (object) str1, (object) "NULL")) + ", "
-        + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(aplica), (object) aplica, (object) "NULL")) + ", "
+        + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(str1), (object) "@NUMEND", (object) "NULL")) + ", "
+        + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(aplica), (object) "@APLICA", (object) "NULL")) + ", "
         + FuncionesComunes.NNString(FuncionesComunes.IIf(ContaPresu, FuncionesComunes.IIf(aplicado == finEst, (object) "NULL", FuncionesComunes.IIf(aplicado, (object) 1, (object) 0)), (object) 0)) + ", "
-        + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(rechazo), (object) rechazo, (object) "NULL")) + ", "
-        + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(resguardo), (object) resguardo, (object) "NULL")) + ", "
+        + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(rechazo), (object) "@RECHA", (object) "NULL")) + ", "
+        + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(resguardo), (object) "@IS_RES", (object) "NULL")) + ", "
         + FuncionesComunes.NNString(FuncionesComunes.IIf(Clearing, (object) fechaHasta, (object) "NULL")) + ") C2";
       sqlFiltro = " WHERE 1 = 1"
         + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(cuenta), (object) (" AND C2.NROCTA = " + cuenta), (object) ""))
@@ -134,11 +139,11 @@ public partial class BETesoreria
       if (Entregado)
       {
         sqlEntregados = "SELECT C2.* FROM [dbo].[FN_ChequesTerceros]("
-          + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(str1), (object) str1, (object) "NULL")) + ", "
-          + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(aplica), (object) aplica, (object) "NULL")) + ", "
+          + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(str1), (object) "@NUMEND", (object) "NULL")) + ", "
+          + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(aplica), (object) "@APLICA", (object) "NULL")) + ", "
           + FuncionesComunes.NNString(FuncionesComunes.IIf(ContaPresu, FuncionesComunes.IIf(aplicado == finEst, (object) "NULL", FuncionesComunes.IIf(aplicado, (object) 1, (object) 0)), (object) 0)) + ", "
-          + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(rechazo), (object) rechazo, (object) "NULL")) + ", "
-          + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(resguardo), (object) resguardo, (object) "NULL")) + ", NULL) C2 WHERE 1 = 1"
+          + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(rechazo), (object) "@RECHA", (object) "NULL")) + ", "
+          + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(resguardo), (object) "@IS_RES", (object) "NULL")) + ", NULL) C2 WHERE 1 = 1"
           + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(cuenta), (object) (" AND C2.NROCTA = " + cuenta), (object) ""))
           + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(fechaDesde), (object) (" AND " + FuncionesComunes.NNString(FuncionesComunes.IIf(TACerrado, (object) "C2.FECHAEST", (object) "C2.FECHA")) + " >= " + fechaDesde), (object) ""))
           + FuncionesComunes.NNString(FuncionesComunes.IIf(!string.IsNullOrEmpty(fechaHasta), (object) (" AND " + FuncionesComunes.NNString(FuncionesComunes.IIf(TACerrado, (object) "C2.FECHAEST", (object) "C2.FECHA")) + " <= " + fechaHasta), (object) ""))
@@ -158,6 +163,19 @@ public partial class BETesoreria
     {
       throw new Exception("ChequesTBLL.ConsultarChequesTerceros", ex);
     }
+  }
+
+  // Una lista separada por comas va como un parámetro por valor ("@NOMBRE0, @NOMBRE1, ..."), cada uno sin los
+  // espacios ni las comillas de alrededor; una lista vacía no agrega ninguno.
+  private string ListaParametros(string nombre, string lista)
+  {
+    List<string> nombres = new List<string>();
+    foreach (string valor in lista.Split(',', StringSplitOptions.RemoveEmptyEntries))
+    {
+      nombres.Add(nombre + nombres.Count.ToString());
+      this.Environment.DB.AddParameter(nombres[nombres.Count - 1], valor.Trim().Trim('\''));
+    }
+    return string.Join(", ", nombres);
   }
 
   public DataTable ConsultarChequesTerceros(int NumAsi = 0, FuncionesComunes.EEstadosCheques Estado = FuncionesComunes.EEstadosCheques.Aceptado)
