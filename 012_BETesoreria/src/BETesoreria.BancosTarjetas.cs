@@ -175,7 +175,7 @@ namespace BE_Tesoreria
                 strSQL = "SELECT Asiento.*, CONTRA.NUMERO_ AS CONTRA FROM (SELECT ASIENT_, REGLON_, dbo.strfecha(FECHA_) AS FECHA_EN, FECHA_, COMPRO_, CUENTAS, CUENTAS_ID, SUM(DOLARESDEBE_) AS DOLARESDEBE_, SUM(DOLARESHABER_) AS DOLARESHABER_, " +
                          "SUM(PESOSDEBE_) AS PESOSDEBE_, SUM(PESOSHABER_) AS PESOSHABER_, ANUAS_, NROCUE AS NROCUE2, INDCONFECHA_, INDCONASI_ FROM (" +
                          "SELECT MC.ASIENT_, MC.REGLON_, ASIENTOS.FECHA_, ASIENTOS.COMPRO_, CUENTAS.CUENTAS, CUENTAS.CUENTAS_ID, MC.DOLARESDEBE_,MC.DOLARESHABER_, MC.PESOSDEBE_,MC.PESOSHABER_, " +
-                         "ANUAS_, NROCUE, INDCONFECHA_, INDCONASI_ FROM " + (bIncSal ? "[dbo].[FGETCONVERSIONMONEDA]" : "") + "(" +
+                         "ANUAS_, NROCUE, INDCONFECHA_, INDCONASI_ FROM [dbo].[FGETCONVERSIONMONEDA](" +
                          FuncionesComunes.NNString(FuncionesComunes.IIf((tipFec != -1 && !string.IsNullOrEmpty(fecDes)), fecDes, "NULL")) + ", " +
                          FuncionesComunes.NNString(FuncionesComunes.IIf((tipFec != -1 && !string.IsNullOrEmpty(fecHas)), fecHas, "NULL")) + ", " +
                          FuncionesComunes.NNString(FuncionesComunes.IIf(incAnu, "1", FuncionesComunes.IIf(incSon, "-1", "0"))) +
