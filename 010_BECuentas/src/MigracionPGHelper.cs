@@ -213,10 +213,10 @@ namespace BE_Cuentas
                         
                         string numprec = NNString(row1["NUMER_PREC"]);
                         string numscal = NNString(row1["NUMER_SCALE"]);
-                        // When a default exists, it is passed as the type argument to TypeDDLFB4
-                        // in place of cdef_ori. Nullability comes from IS_NULLED: only "YES"
-                        // leaves the column nullable.
-                        SQL += cname_ori + " " + TypeDDLFB4(tname_Ori, cname_ori, (string.IsNullOrEmpty(column_default) ? cdef_ori : column_default) , ctype_ori, numprec, numscal) + " " + (Comunes.FuncionesComunes.IIf(NNString(row1["IS_NULLED"]).ToUpper() == "YES", " ", " NOT NULL")).ToString() + ", ";
+                        // The column type is TypeDDLFB4's type argument and NUMER_PREC its size;
+                        // the default goes only into the SET DEFAULT statements above.
+                        // Nullability comes from IS_NULLED: only "YES" leaves the column nullable.
+                        SQL += cname_ori + " " + TypeDDLFB4(tname_Ori, cname_ori, ctype_ori, numprec, numprec, numscal) + " " + (Comunes.FuncionesComunes.IIf(NNString(row1["IS_NULLED"]).ToUpper() == "YES", " ", " NOT NULL")).ToString() + ", ";
                     }
                     // This removes the trailing comma left by the last column, for example "... C2
                     // INTEGER ," becomes "... C2 INTEGER". A table with no columns would lose the
@@ -776,7 +776,7 @@ namespace BE_Cuentas
 
                         string numprec = NNString(row1["NUMER_PREC"]);
                         string numscal = NNString(row1["NUMER_SCALE"]);
-                        SQL += cname_ori + " " + TypeDDLFB4(tname_Ori, cname_ori, (string.IsNullOrEmpty(column_default) ? cdef_ori : column_default) , ctype_ori, numprec, numscal) + " " + (Comunes.FuncionesComunes.IIf(NNString(row1["IS_NULLED"]).ToUpper() == "YES", " ", " NOT NULL")).ToString() + ", ";
+                        SQL += cname_ori + " " + TypeDDLFB4(tname_Ori, cname_ori, ctype_ori, numprec, numprec, numscal) + " " + (Comunes.FuncionesComunes.IIf(NNString(row1["IS_NULLED"]).ToUpper() == "YES", " ", " NOT NULL")).ToString() + ", ";
                     }
                     SQL = Left(SQL.Trim(), (Len(SQL.Trim()) - 1));
                     SQL += ")";
