@@ -258,7 +258,7 @@ namespace BE_Cuentas
                         {
                             pk_name_ori = "PK_" + tname_Ori;
                         }
-                        SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + pk_name_ori + " PRIMARY KEY (" + pk_ori + ");";
+                        SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + pk_name_ori + " PRIMARY KEY " + pk_ori + ";";
                         if (ENDes.EjecutarQuery(SQL, true, ref txt))
                         {
                             EstructuraOutput?.Invoke(Comunes.FuncionesComunes.Now().ToShortTimeString() + ": Primary Key de " + tname_Ori + " Exitosa", 0, 0);
@@ -455,7 +455,7 @@ namespace BE_Cuentas
                             // MakeUK receives key_name by ref and may change it before the
                             // statement is built.
                             string columns_ori = ENOri.MakeUK(dsOri, tname_Ori, ref key_name);
-                            SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + key_name + "  UNIQUE (" + columns_ori + ")";
+                            SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + key_name + "  UNIQUE " + columns_ori;
 
                             if (ENDes.EjecutarQuery(SQL, true, ref txt))
                             {
@@ -817,7 +817,7 @@ namespace BE_Cuentas
                         {
                             pk_name_ori = "PK_" + tname_Ori;
                         }
-                        SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + pk_name_ori + " PRIMARY KEY (" + pk_ori + ");";
+                        SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + pk_name_ori + " PRIMARY KEY " + pk_ori + ";";
                         if (ENDes.EjecutarQuery(SQL, true, ref txt))
                         {
                             EstructuraOutput?.Invoke(Comunes.FuncionesComunes.Now().ToShortTimeString() + ": Primary Key de " + tname_Ori + " Exitosa", 0, 0);
@@ -988,7 +988,7 @@ namespace BE_Cuentas
                                 throw new Exception("Cancelado por el usuario");
                             }
                             string columns_ori = ENOri.MakeUK(dsOri, tname_Ori, ref key_name);
-                            SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + key_name + "  UNIQUE (" + columns_ori + ")";
+                            SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + key_name + "  UNIQUE " + columns_ori;
 
                             if (ENDes.EjecutarQuery(SQL, true, ref txt))
                             {
