@@ -397,9 +397,9 @@ namespace BE_Cuentas
 
                     if (!fk_name_Ori.StartsWith("FK_"))
                     {
-                        // The fallback name uses the text before the first comma, with FOREIGN
-                        // KEY, REFERENCES and "(" removed, appended to "FK_table_".
-                        fk_name_Ori = "FK_" + tname_Ori + "_" + foreigndef_ori.Split(Convert.ToChar(","))[0].Replace("FOREIGN KEY", "").Replace("REFERENCES", "").Replace("(", "").Trim();
+                        // The fallback name uses the text before the first comma or ")", that
+                        // is the first column, appended to "FK_table_".
+                        fk_name_Ori = "FK_" + tname_Ori + "_" + foreigndef_ori.Split(',', ')')[0].Replace("FOREIGN KEY", "").Replace("REFERENCES", "").Replace("(", "").Trim();
                     }
 
                     SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + fk_name_Ori + "  FOREIGN KEY (" + fk_field_from + ") REFERENCES " + pktable_name + " (" + pkcolumn_name + ")";
@@ -940,7 +940,7 @@ namespace BE_Cuentas
 
                     if (!fk_name_Ori.StartsWith("FK_"))
                     {
-                        fk_name_Ori = "FK_" + tname_Ori + "_" + foreigndef_ori.Split(Convert.ToChar(","))[0].Replace("FOREIGN KEY", "").Replace("REFERENCES", "").Replace("(", "").Trim();
+                        fk_name_Ori = "FK_" + tname_Ori + "_" + foreigndef_ori.Split(',', ')')[0].Replace("FOREIGN KEY", "").Replace("REFERENCES", "").Replace("(", "").Trim();
                     }
 
                     SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + fk_name_Ori + "  FOREIGN KEY (" + fk_field_from + ") REFERENCES " + pktable_name + " (" + pkcolumn_name + ")";
