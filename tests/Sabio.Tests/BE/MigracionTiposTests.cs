@@ -1,12 +1,18 @@
+using System.Data;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using BE_Cuentas;
+using Comunes;
+using FirebirdSql.Data.FirebirdClient;
+using SylaVel;
+using UtilData.SQL;
 
 namespace Sabio.Tests.BE;
 
 /// <summary>
 /// El mapeo de tipos de la migracion (TypeDDLFB4 de MigracionHelper, Firebird a Firebird 4, y de
-/// MigracionPGHelper, al destino PostgreSQL): tipo de origen, tabla y columna dan el tipo del DDL.
+/// MigracionPGHelper, al destino PostgreSQL): tipo de origen, tabla y columna dan el tipo del DDL; y la
+/// estructura que MigrarBase de MigracionPGHelper arma con ese mapeo (tablas, claves, foraneas, unicas).
 /// </summary>
 public class MigracionTiposTests
 {
@@ -61,5 +67,79 @@ public class MigracionTiposTests
         Assert.Equal("BINARY(1)", Tipo<MigracionPGHelper>("T", "C", "BINARY", "16", "", ""));
         Assert.Equal("CHAR(2)", Tipo<MigracionPGHelper>("T", "C", "VARCHAR", "2", "", ""));
         Assert.Equal("VARCHAR(10)", Tipo<MigracionPGHelper>("T", "C", "VARCHAR", "10", "", ""));
+    }
+
+    /// <summary>El origen de MigrarBase: solo su esquema; las demas lecturas no traen filas.</summary>
+    public class Origen : DispatchProxy
+    {
+        public DataSet Esquema = new();
+        protected override object? Invoke(MethodInfo? m, object?[]? a) => m!.Name == "GetSchemaXML" ? Esquema
+            : m.ReturnType.IsValueType && m.ReturnType != typeof(void) ? Activator.CreateInstance(m.ReturnType) : null;
+    }
+
+    private static DataTable Tabla(string nombre, string columnas, params string[][] filas)
+    {
+        var t = new DataTable(nombre);
+        foreach (var c in columnas.Split(',')) t.Columns.Add(c);
+        foreach (var f in filas) t.Rows.Add(f);
+        return t;
+    }
+
+    /// <summary>
+    /// El destino es el servidor Firebird de .ci/run: CREATE GENERATOR, el primer paso, no corre en PostgreSQL.
+    /// </summary>
+    [Fact]
+    public void MigracionPGHelper_MigrarBase_crea_las_tablas_con_sus_tipos_claves_y_foranea_sin_nombre()
+    {
+        string host = Environment.GetEnvironmentVariable("SABIO_FB_HOST") ?? "localhost";
+        string usuario = Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA";
+        string clave = Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? throw new InvalidOperationException("Falta ISC_PASSWORD (.ci/run).");
+        string ruta = Path.Combine(Environment.GetEnvironmentVariable("SABIO_FB_DIR") ?? throw new InvalidOperationException("Falta SABIO_FB_DIR (.ci/run)."), "sabio_test_migracion_pg.fdb");
+        string cadena = new FbConnectionStringBuilder { DataSource = host, Database = ruta, UserID = usuario, Password = clave }.ToString();
+        FbConnection.CreateDatabase(cadena, overwrite: true);
+
+        var origen = DispatchProxy.Create<ISQL, Origen>();
+        ((Origen)(object)origen).Esquema.Tables.AddRange(new[]
+        {
+            Tabla("TableNames", "name,trigger_name,trigger_source,trigger_sequence,trigger_incremento", ["CLIENTES", "", "", "", ""], ["FACTURAS", "", "", "", ""]),
+            Tabla("Tabledata", "TABLE_NAME,column_name,column_type,default_val,NUMER_PREC,NUMER_SCALE,IS_NULLED,NUM_COLUMN",
+                ["CLIENTES", "NUMERO", "INTEGER", "", "", "", "NO", "1"], ["CLIENTES", "NOMBRE", "VARCHAR", "", "40", "", "YES", "2"],
+                ["FACTURAS", "NUMERO", "INTEGER", "", "", "", "NO", "1"], ["FACTURAS", "CLIENTE", "INTEGER", "", "", "", "NO", "2"],
+                ["FACTURAS", "TOTAL", "DECIMAL", "0", "18", "4", "YES", "3"]),
+            Tabla("columns_pk", "stable,pkname,sName,icol", ["CLIENTES", "PK_CLIENTES", "NUMERO", "1"], ["FACTURAS", "PK_FACTURAS", "NUMERO", "1"]),
+            // Una foranea con el nombre que Firebird da a la que se declara sin nombre.
+            Tabla("Tablefk", "table_name_fk,key_name,colum_from,pktable_name,pkcolumn_name,deleterule,updaterule", ["FACTURAS", "INTEG_12", "CLIENTE", "CLIENTES", "NUMERO", "NO_ACTION", "NO_ACTION"]),
+            Tabla("columns_fks", "stable,fkname,icol,sName,rName,rrName", ["FACTURAS", "INTEG_12", "1", "CLIENTE", "CLIENTES", "NUMERO"]),
+            Tabla("Tablekey", "key_name,TABLE_NAME", ["UK_CLIENTES_NOMBRE", "CLIENTES"]),
+            Tabla("pks", "stable,pkname,sName,icol", ["CLIENTES", "UK_CLIENTES_NOMBRE", "NOMBRE", "1"]),
+            Tabla("TableIDX", "index_name,table_name"),
+        });
+        var enOri = new Entorno { DB = origen };
+        var enDes = new Entorno(FuncionesComunes.EMotores.Firebird_3) { EntornoUnico = true };
+        enDes.Server = host; enDes.Base = ruta; enDes.User = usuario; enDes.Pass = clave; enDes.Port = 3050;
+        try
+        {
+            string r = new MigracionPGHelper().MigrarBase(enOri, enDes, SinDatos: true);
+            Assert.DoesNotContain("ERROR", r);
+            using var cn = new FbConnection(cadena);
+            cn.Open();
+            var columnas = new Dictionary<string, string>();
+            using (var rd = new FbCommand("SELECT TRIM(RF.RDB$RELATION_NAME) || '.' || TRIM(RF.RDB$FIELD_NAME), F.RDB$FIELD_TYPE, F.RDB$CHARACTER_LENGTH, F.RDB$FIELD_PRECISION, F.RDB$FIELD_SCALE "
+                + "FROM RDB$RELATION_FIELDS RF JOIN RDB$FIELDS F ON F.RDB$FIELD_NAME = RF.RDB$FIELD_SOURCE WHERE RF.RDB$SYSTEM_FLAG = 0", cn).ExecuteReader())
+                while (rd.Read()) columnas[rd.GetString(0)] = $"{rd[1]}/{rd[2]}/{rd[3]}/{rd[4]}";
+            Assert.Equal("8//0/0", columnas["CLIENTES.NUMERO"]);       // INTEGER
+            Assert.Equal("37/40//0", columnas["CLIENTES.NOMBRE"]);    // VARCHAR(40)
+            Assert.Equal("16//18/-4", columnas["FACTURAS.TOTAL"]);    // DECIMAL(18,4)
+            var claves = new List<string>();
+            using (var rd = new FbCommand("SELECT TRIM(RDB$CONSTRAINT_TYPE) || ' ' || TRIM(RDB$CONSTRAINT_NAME) FROM RDB$RELATION_CONSTRAINTS WHERE RDB$RELATION_NAME IN ('CLIENTES', 'FACTURAS') AND RDB$CONSTRAINT_TYPE <> 'NOT NULL' ORDER BY 1", cn).ExecuteReader())
+                while (rd.Read()) claves.Add(rd.GetString(0));
+            Assert.Equal(["FOREIGN KEY FK_FACTURAS_CLIENTE", "PRIMARY KEY PK_CLIENTES", "PRIMARY KEY PK_FACTURAS", "UNIQUE UK_CLIENTES_NOMBRE"], claves);
+        }
+        finally
+        {
+            try { enDes.DB.CerrarConexion(); } catch { }
+            FbConnection.ClearAllPools();
+            FbConnection.DropDatabase(cadena);
+        }
     }
 }
