@@ -213,10 +213,10 @@ namespace BE_Cuentas
                         
                         string numprec = NNString(row1["NUMER_PREC"]);
                         string numscal = NNString(row1["NUMER_SCALE"]);
-                        // When a default exists, it is passed as the type argument to TypeDDLFB4
-                        // in place of cdef_ori. Nullability comes from IS_NULLED: only "YES"
-                        // leaves the column nullable.
-                        SQL += cname_ori + " " + TypeDDLFB4(tname_Ori, cname_ori, (string.IsNullOrEmpty(column_default) ? cdef_ori : column_default) , ctype_ori, numprec, numscal) + " " + (Comunes.FuncionesComunes.IIf(NNString(row1["IS_NULLED"]).ToUpper() == "YES", " ", " NOT NULL")).ToString() + ", ";
+                        // The column type is TypeDDLFB4's type argument and NUMER_PREC its size;
+                        // the default goes only into the SET DEFAULT statements above.
+                        // Nullability comes from IS_NULLED: only "YES" leaves the column nullable.
+                        SQL += cname_ori + " " + TypeDDLFB4(tname_Ori, cname_ori, ctype_ori, numprec, numprec, numscal) + " " + (Comunes.FuncionesComunes.IIf(NNString(row1["IS_NULLED"]).ToUpper() == "YES", " ", " NOT NULL")).ToString() + ", ";
                     }
                     // This removes the trailing comma left by the last column, for example "... C2
                     // INTEGER ," becomes "... C2 INTEGER". A table with no columns would lose the
@@ -258,7 +258,7 @@ namespace BE_Cuentas
                         {
                             pk_name_ori = "PK_" + tname_Ori;
                         }
-                        SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + pk_name_ori + " PRIMARY KEY (" + pk_ori + ");";
+                        SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + pk_name_ori + " PRIMARY KEY " + pk_ori + ";";
                         if (ENDes.EjecutarQuery(SQL, true, ref txt))
                         {
                             EstructuraOutput?.Invoke(Comunes.FuncionesComunes.Now().ToShortTimeString() + ": Primary Key de " + tname_Ori + " Exitosa", 0, 0);
@@ -397,9 +397,9 @@ namespace BE_Cuentas
 
                     if (!fk_name_Ori.StartsWith("FK_"))
                     {
-                        // The fallback name uses the text before the first comma, with FOREIGN
-                        // KEY, REFERENCES and "(" removed, appended to "FK_table_".
-                        fk_name_Ori = "FK_" + tname_Ori + "_" + foreigndef_ori.Split(Convert.ToChar(","))[0].Replace("FOREIGN KEY", "").Replace("REFERENCES", "").Replace("(", "").Trim();
+                        // The fallback name uses the text before the first comma or ")", that
+                        // is the first column, appended to "FK_table_".
+                        fk_name_Ori = "FK_" + tname_Ori + "_" + foreigndef_ori.Split(',', ')')[0].Replace("FOREIGN KEY", "").Replace("REFERENCES", "").Replace("(", "").Trim();
                     }
 
                     SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + fk_name_Ori + "  FOREIGN KEY (" + fk_field_from + ") REFERENCES " + pktable_name + " (" + pkcolumn_name + ")";
@@ -455,7 +455,7 @@ namespace BE_Cuentas
                             // MakeUK receives key_name by ref and may change it before the
                             // statement is built.
                             string columns_ori = ENOri.MakeUK(dsOri, tname_Ori, ref key_name);
-                            SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + key_name + "  UNIQUE (" + columns_ori + ")";
+                            SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + key_name + "  UNIQUE " + columns_ori;
 
                             if (ENDes.EjecutarQuery(SQL, true, ref txt))
                             {
@@ -776,7 +776,7 @@ namespace BE_Cuentas
 
                         string numprec = NNString(row1["NUMER_PREC"]);
                         string numscal = NNString(row1["NUMER_SCALE"]);
-                        SQL += cname_ori + " " + TypeDDLFB4(tname_Ori, cname_ori, (string.IsNullOrEmpty(column_default) ? cdef_ori : column_default) , ctype_ori, numprec, numscal) + " " + (Comunes.FuncionesComunes.IIf(NNString(row1["IS_NULLED"]).ToUpper() == "YES", " ", " NOT NULL")).ToString() + ", ";
+                        SQL += cname_ori + " " + TypeDDLFB4(tname_Ori, cname_ori, ctype_ori, numprec, numprec, numscal) + " " + (Comunes.FuncionesComunes.IIf(NNString(row1["IS_NULLED"]).ToUpper() == "YES", " ", " NOT NULL")).ToString() + ", ";
                     }
                     SQL = Left(SQL.Trim(), (Len(SQL.Trim()) - 1));
                     SQL += ")";
@@ -817,7 +817,7 @@ namespace BE_Cuentas
                         {
                             pk_name_ori = "PK_" + tname_Ori;
                         }
-                        SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + pk_name_ori + " PRIMARY KEY (" + pk_ori + ");";
+                        SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + pk_name_ori + " PRIMARY KEY " + pk_ori + ";";
                         if (ENDes.EjecutarQuery(SQL, true, ref txt))
                         {
                             EstructuraOutput?.Invoke(Comunes.FuncionesComunes.Now().ToShortTimeString() + ": Primary Key de " + tname_Ori + " Exitosa", 0, 0);
@@ -940,7 +940,7 @@ namespace BE_Cuentas
 
                     if (!fk_name_Ori.StartsWith("FK_"))
                     {
-                        fk_name_Ori = "FK_" + tname_Ori + "_" + foreigndef_ori.Split(Convert.ToChar(","))[0].Replace("FOREIGN KEY", "").Replace("REFERENCES", "").Replace("(", "").Trim();
+                        fk_name_Ori = "FK_" + tname_Ori + "_" + foreigndef_ori.Split(',', ')')[0].Replace("FOREIGN KEY", "").Replace("REFERENCES", "").Replace("(", "").Trim();
                     }
 
                     SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + fk_name_Ori + "  FOREIGN KEY (" + fk_field_from + ") REFERENCES " + pktable_name + " (" + pkcolumn_name + ")";
@@ -988,7 +988,7 @@ namespace BE_Cuentas
                                 throw new Exception("Cancelado por el usuario");
                             }
                             string columns_ori = ENOri.MakeUK(dsOri, tname_Ori, ref key_name);
-                            SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + key_name + "  UNIQUE (" + columns_ori + ")";
+                            SQL = "ALTER TABLE " + tname_Ori + " ADD CONSTRAINT " + key_name + "  UNIQUE " + columns_ori;
 
                             if (ENDes.EjecutarQuery(SQL, true, ref txt))
                             {
