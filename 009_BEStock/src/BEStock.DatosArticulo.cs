@@ -307,15 +307,17 @@ namespace BE_Stock
             try
             {
                 var query = Comunes.PostGreComunes.PostGreHelper.values()
-                    + depo + ", " + numcli
+                    + "@depo, @numcli"
                     + ") AS 'StockArticulo', " + Comunes.PostGreComunes.PostGreHelper.SPAtributosArticulo()
-                    + depo + ", " + numcli
+                    + "@depo, @numcli"
                     + Comunes.PostGreComunes.PostGreHelper.PrecioFinalDelArticulo()
-                    + depo + ", " + numcli
+                    + "@depo, @numcli"
                     + ") SELECT * FROM `dranodor`.articulos ART where ART.CODIGO_ = @CodArt";
                 Environment.DB.ClearAllParameters();
                 Environment.DB.AddParameter<string>(nameof(Article.CODIGO_), codArt);
                 Environment.DB.AddParameter<string>(nameof(tipoFamilia), tipoFamilia);
+                Environment.DB.AddParameter<string>(nameof(depo), depo);
+                Environment.DB.AddParameter<string>(nameof(numcli), numcli);
                 return Environment.Query(query);
             }
             catch (Exception ex)
