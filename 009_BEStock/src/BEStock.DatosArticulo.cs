@@ -173,7 +173,7 @@ namespace BE_Stock
                     + "lisart.imp2ivax, inttot, description1, caja, lispre_ ";
 
                 Environment.DB.ClearAllParameters();
-                Environment.DB.AddParameter<string>(nameof(Article.CODIGO_), codArt);
+                Environment.DB.AddParameter<string>(nameof(codArt), codArt);
                 Environment.DB.AddParameter(nameof(listaPrecios), listaPrecios);
                 Environment.DB.AddParameter<decimal>(nameof(can), can);
                 if (idComposicion.HasValue) Environment.DB.AddParameter<int>(nameof(idComposicion), idComposicion.Value);
@@ -315,6 +315,7 @@ namespace BE_Stock
                     + ") SELECT * FROM `dranodor`.articulos ART where ART.CODIGO_ = @CodArt";
                 Environment.DB.ClearAllParameters();
                 Environment.DB.AddParameter<string>(nameof(Article.CODIGO_), codArt);
+                Environment.DB.AddParameter<string>(nameof(codArt), codArt);
                 Environment.DB.AddParameter<string>(nameof(tipoFamilia), tipoFamilia);
                 Environment.DB.AddParameter<string>(nameof(depo), depo);
                 Environment.DB.AddParameter<string>(nameof(numcli), numcli);
