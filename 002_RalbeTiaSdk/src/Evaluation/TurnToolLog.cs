@@ -90,9 +90,11 @@ public sealed class TurnToolLog
         }
     }
 
-    /// <summary>¿Se ejecutó con éxito una ESCRITURA (tool de aplicación/publicación) desde la entrada <c>desde</c>?</summary>
-    public bool HuboGrabacion(int desde = 0)
-        => Snapshot().Skip(desde).Any(static e => !e.IsError && EsGrabacion(e.Tool));
+    /// <summary>¿Se ejecutó con éxito una ESCRITURA (tool de aplicación/publicación) desde la entrada <c>desde</c>? Con
+    /// <c>perfil</c>, sólo una de ese perfil, sin distinguir mayúsculas.</summary>
+    public bool HuboGrabacion(int desde = 0, string? perfil = null)
+        => Snapshot().Skip(desde).Any(e => !e.IsError && EsGrabacion(e.Tool)
+            && (perfil is null || string.Equals(e.Perfil, perfil, StringComparison.OrdinalIgnoreCase)));
 
     /// <summary>¿Se anotó una tarjeta <b>propia del perfil</b> desde la entrada <c>desde</c>? La comparación del perfil no
     /// distingue mayúsculas.</summary>

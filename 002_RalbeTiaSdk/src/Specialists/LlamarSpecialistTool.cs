@@ -451,8 +451,8 @@ public sealed class LlamarSpecialistTool : IAgentTool
 		}
 
 		var runner = _services.GetRequiredService<SpecialistRunner>();
-		// The record count is taken before the run so HuboGrabacion and HuboTarjeta see only
-		// entries this call added, even when parallel parts share the record.
+		// The record count is taken before the run, and both checks below are keyed by this
+		// instance's thread key, so parallel parts sharing the record see only their own entries.
 		var antes = context.Registro?.Snapshot().Count ?? 0;
 		var resultado = await runner.RunAsync(especialista, encargo.Trim(), context, cancellationToken, hilo).ConfigureAwait(false);
 		var informe = new Dictionary<string, object?>
@@ -474,7 +474,7 @@ public sealed class LlamarSpecialistTool : IAgentTool
 			return ToolResult.Error(txt.ToString(), informe);
 		}
 
-		var huboGrabacion = context.Registro?.HuboGrabacion(antes) ?? false;
+		var huboGrabacion = context.Registro?.HuboGrabacion(antes, hilo.Trim()) ?? false;
 		// The card check is keyed by this instance's thread key, so one occurrence of a repeated
 		// specialist does not take credit for another's card.
 		var huboTarjeta = context.Registro?.HuboTarjeta(antes, hilo.Trim()) ?? false;
