@@ -181,7 +181,7 @@ internal static class PlanillaEdicion
 		var nombre = Texto(cambio, "nombre")?.Trim();
 		if (string.IsNullOrEmpty(nombre)) return "falta `nombre`: cómo se va a llamar la columna.";
 
-		var existe = PlanillaSelrovik.IndiceDeColumna(marco.Columnas, nombre);
+		var existe = PlanillaSelrovik.IndiceDeColumna(marco.Columnas, nombre, marco.PrimeraColumna);
 		if (existe >= 0 && existe != indice) return "ya hay una columna «" + marco.Columnas[existe] + "».";
 
 		hoja.Cells[marco.FilaEncabezado, marco.PrimeraColumna + indice].Value = nombre;
@@ -195,7 +195,7 @@ internal static class PlanillaEdicion
 		var nombre = Texto(cambio, "nombre")?.Trim();
 		if (string.IsNullOrEmpty(nombre)) return "falta `nombre`: cómo se llama la columna nueva.";
 
-		var existe = PlanillaSelrovik.IndiceDeColumna(marco.Columnas, nombre);
+		var existe = PlanillaSelrovik.IndiceDeColumna(marco.Columnas, nombre, marco.PrimeraColumna);
 		if (existe >= 0) return "ya hay una columna «" + marco.Columnas[existe] + "»: para cambiar sus valores usá la op `cambiar`.";
 
 		// Y DESPUÉS dónde va. Sin nada va al final.
@@ -453,7 +453,7 @@ internal static class PlanillaEdicion
 	/// <summary>Lo que HAY en la columna: para decirle al que pidió qué habría podido pedir.</summary>
 	private static string ValoresQueHay(ExcelWorksheet hoja, PlanillaSelrovik.Marco marco, JsonElement cambio)
 	{
-		var indice = PlanillaSelrovik.IndiceDeColumna(marco.Columnas, Texto(cambio, "columna"));
+		var indice = PlanillaSelrovik.IndiceDeColumna(marco.Columnas, Texto(cambio, "columna"), marco.PrimeraColumna);
 		if (indice < 0) return string.Empty;
 
 		var leer = Lector(hoja, marco, indice);
@@ -493,7 +493,7 @@ internal static class PlanillaEdicion
 			{
 				var nombre = m.Groups[1].Value.Trim();
 				if (!nombre.Equals("fila", StringComparison.OrdinalIgnoreCase)
-					&& PlanillaSelrovik.IndiceDeColumna(marco.Columnas, nombre) < 0)
+					&& PlanillaSelrovik.IndiceDeColumna(marco.Columnas, nombre, marco.PrimeraColumna) < 0)
 					return (0, "la fórmula nombra «" + nombre + "» y no hay una columna así. " + ColumnasQueHay(marco));
 			}
 
@@ -507,7 +507,7 @@ internal static class PlanillaEdicion
 					var nombre = m.Groups[1].Value.Trim();
 					return nombre.Equals("fila", StringComparison.OrdinalIgnoreCase)
 						? fila.ToString(CultureInfo.InvariantCulture)
-						: ExcelCellBase.GetAddress(fila, marco.PrimeraColumna + PlanillaSelrovik.IndiceDeColumna(marco.Columnas, nombre));
+						: ExcelCellBase.GetAddress(fila, marco.PrimeraColumna + PlanillaSelrovik.IndiceDeColumna(marco.Columnas, nombre, marco.PrimeraColumna));
 				});
 
 			// Tells the caller that formulas were written, so the sheet is worth calculating.
@@ -740,7 +740,7 @@ internal static class PlanillaEdicion
 		if (string.IsNullOrWhiteSpace(pedida))
 			return (-1, "falta `columna`. " + ColumnasQueHay(marco));
 
-		var indice = PlanillaSelrovik.IndiceDeColumna(marco.Columnas, pedida);
+		var indice = PlanillaSelrovik.IndiceDeColumna(marco.Columnas, pedida, marco.PrimeraColumna);
 		return indice >= 0 ? (indice, null) : (-1, "no hay una columna «" + pedida.Trim() + "». " + ColumnasQueHay(marco));
 	}
 
@@ -767,7 +767,7 @@ internal static class PlanillaEdicion
 
 	private static string ColumnasQueHay(PlanillaSelrovik.Marco marco)
 	{
-		return "Columnas: " + string.Join(", ", marco.Columnas.Select((c, i) => PlanillaSelrovik.Letra(i) + " «" + c + "»")) + ".";
+		return "Columnas: " + string.Join(", ", marco.Columnas.Select((c, i) => PlanillaSelrovik.Letra(marco.PrimeraColumna - 1 + i) + " «" + c + "»")) + ".";
 	}
 
 	private static string Lista(IEnumerable<string> nombres)

@@ -102,7 +102,7 @@ internal static class PlanillaSelrovik
                     filas.Add(fila);
                 }
             }
-            return (new Planilla(elegida.Name, todas, columnas, filas), null);
+            return (new Planilla(elegida.Name, todas, columnas, filas, marco.Start.Column), null);
         }
         catch (Exception error) when (error is InvalidDataException or IOException or InvalidOperationException)
         {
@@ -122,9 +122,9 @@ internal static class PlanillaSelrovik
         {
             return valor;
         }
-        // The letter is treated as a position in Columnas, and out-of-range letters give an empty
-        // string.
-        var indice = IndiceDeLetra(columna.Trim());
+        // The letter is the sheet's own column letter, taken from the sheet's first used column
+        // onward, and letters outside the used range give an empty string.
+        var indice = IndiceDeLetra(columna.Trim()) - planilla.PrimeraColumna + 1;
         return indice >= 0 && indice < planilla.Columnas.Count &&
                fila.TryGetValue(planilla.Columnas[indice], out var porLetra)
             ? porLetra
@@ -139,7 +139,7 @@ internal static class PlanillaSelrovik
         var buscada = columna.Trim();
         return planilla.Columnas.Any(
                    x => string.Equals(x, buscada, StringComparison.OrdinalIgnoreCase)) ||
-               IndiceDeLetra(buscada) is { } indice and >= 0 &&
+               IndiceDeLetra(buscada) - planilla.PrimeraColumna + 1 is { } indice and >= 0 &&
                indice < planilla.Columnas.Count;
     }
 
@@ -156,7 +156,7 @@ internal static class PlanillaSelrovik
         }
         texto.Append($", {planilla.Filas.Count} filas. Columnas: ");
         texto.Append(string.Join(", ",
-                planilla.Columnas.Select((c, i) => $"{Letra(i)} «{c}»")))
+                planilla.Columnas.Select((c, i) => $"{Letra(planilla.PrimeraColumna - 1 + i)} «{c}»")))
             .Append('\n');
         foreach (var fila in planilla.Filas.Take(filas))
         {
@@ -296,9 +296,10 @@ internal static class PlanillaSelrovik
 
     /// <summary>
     /// Índice de la columna pedida — nombre exacto, ignorando mayúsculas y tildes, o el alias
-    /// de letra (D, E, AH…) —; -1 si no existe. El nombre se busca antes que el alias.
+    /// de letra (D, E, AH…) de la hoja, cuyas columnas empiezan en <paramref name="primera"/> —; -1 si no
+    /// existe. El nombre se busca antes que el alias.
     /// </summary>
-    internal static int IndiceDeColumna(IReadOnlyList<string> columnas, string pedida)
+    internal static int IndiceDeColumna(IReadOnlyList<string> columnas, string pedida, int primera = 1)
     {
         var modo = CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace;
         // Surrounding guillemets or double quotes are stripped, so a name copied from Muestra's
@@ -319,7 +320,7 @@ internal static class PlanillaSelrovik
                 return i;
             }
         }
-        var letra = IndiceDeLetra(buscada);
+        var letra = IndiceDeLetra(buscada) - primera + 1;
         return letra >= 0 && letra < columnas.Count ? letra : -1;
     }
 
@@ -438,10 +439,10 @@ internal static class PlanillaSelrovik
     /// <summary>
     /// Hoja: la hoja leída; Hojas: todas las hojas del libro — para pedir otra sin reenviar
     /// el archivo; Columnas: los encabezados en orden (la letra de la columna sirve de alias);
-    /// Filas: cada celda por encabezado.
+    /// Filas: cada celda por encabezado; PrimeraColumna: la columna de la hoja donde empieza.
     /// </summary>
     internal sealed record Planilla(string Hoja, List<string> Hojas, List<string> Columnas,
-        List<Dictionary<string, string>> Filas);
+        List<Dictionary<string, string>> Filas, int PrimeraColumna = 1);
 
     /// <summary>
     /// Las líneas del CSV partidas en celdas, el separador, si el texto era UTF-8 y si

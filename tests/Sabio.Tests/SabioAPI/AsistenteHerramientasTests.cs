@@ -140,6 +140,29 @@ public class AsistenteHerramientasTests
         Assert.StartsWith("codigo;nombre;precio\r\nA1;Tornillo;7\r\nA2;Tuerca;50", System.Text.Encoding.UTF8.GetString(resultado!.Datos));
     }
 
+    [Fact]
+    public void Planilla_que_empieza_en_la_columna_C_lee_y_edita_por_la_letra_de_la_hoja()
+    {
+        using var libro = new OfficeOpenXml.ExcelPackage();
+        var hoja = libro.Workbook.Worksheets.Add("Lista");
+        hoja.Cells["C1"].Value = "codigo"; hoja.Cells["D1"].Value = "precio";
+        hoja.Cells["C2"].Value = "A1"; hoja.Cells["D2"].Value = 10;
+        var datos = libro.GetAsByteArray();
+        var adjunto = new global::RalbeTia.Sdk.Multimodal.AgentAttachment(global::RalbeTia.Sdk.Multimodal.AgentAttachmentKind.Excel, "lista.xlsx",
+            "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", Convert.ToBase64String(datos));
+
+        var (planilla, _) = global::SabioAPI.RalbeTia.PlanillaSelrovik.Leer(adjunto, null);
+        Assert.True(global::SabioAPI.RalbeTia.PlanillaSelrovik.Existe(planilla!, "D"));
+        Assert.Equal("10", global::SabioAPI.RalbeTia.PlanillaSelrovik.Valor(planilla!, planilla!.Filas[0], "D"));
+        Assert.Contains("C «codigo», D «precio»", global::SabioAPI.RalbeTia.PlanillaSelrovik.Muestra(planilla));
+
+        var cambio = JsonDocument.Parse("""[{"op":"cambiar","columna":"D","valor":7}]""").RootElement;
+        var (resultado, motivo) = global::SabioAPI.RalbeTia.PlanillaEdicion.Aplicar(datos, "lista.xlsx", null, cambio);
+        Assert.Null(motivo);
+        using var editado = new OfficeOpenXml.ExcelPackage(new MemoryStream(resultado!.Datos));
+        Assert.Equal("7", editado.Workbook.Worksheets[0].Cells["D2"].Text);
+    }
+
     /// <summary>Un ICuentasService que sólo responde la cartera de clientes.</summary>
     private static ICuentasService CarteraDe(params CuentaClienteDTO[] clientes)
     {
