@@ -3157,7 +3157,7 @@ namespace BE_Contabilidad
         /// <summary>
         /// Agrega un parametro por cada valor de una lista separada por comas y devuelve sus nombres
         /// </summary>
-        private string ParametrosLista(string prefijo, string lista)
+        public string ParametrosLista(string prefijo, string lista)
         {
             var nombres = new List<string>();
             foreach (var item in (lista ?? "").Split(','))

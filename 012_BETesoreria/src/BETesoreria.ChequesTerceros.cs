@@ -1,5 +1,6 @@
 using SylaVel;
 using Comunes;
+using BE_Contabilidad;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -52,10 +53,10 @@ public partial class BETesoreria
             cuenta = "'" + FuncionesComunes.NNString(cp[key]).Replace("'", "''") + "'";
             break;
           case "ACEPTA":
-            sucursales = this.ListaParametros("@ACEPTA", FuncionesComunes.NNString(cp[key]));
+            sucursales = new BEContabilidad(this.Environment).ParametrosLista("ACEPTA", FuncionesComunes.NNString(cp[key]));
             break;
           case "ESTCHQ":
-            str4 = "(" + this.ListaParametros("@ESTCHQ", FuncionesComunes.NNString(cp[key]).Trim()) + ")";
+            str4 = "(" + new BEContabilidad(this.Environment).ParametrosLista("ESTCHQ", FuncionesComunes.NNString(cp[key]).Trim()) + ")";
             break;
           case "APLICA":
             aplica = FuncionesComunes.NNString(cp[key]);
@@ -70,7 +71,7 @@ public partial class BETesoreria
             this.Environment.DB.AddParameter("@IS_RES", resguardo);
             break;
           case "CTACTE":
-            str5 = "(" + this.ListaParametros("@CTACTE", FuncionesComunes.NNString(cp[key]).ToUpper()) + ")";
+            str5 = "(" + new BEContabilidad(this.Environment).ParametrosLista("CTACTE", FuncionesComunes.NNString(cp[key]).ToUpper()) + ")";
             break;
           case "VERACE_T":
             TACerrado = FuncionesComunes.NNBoolean(cp[key]);
@@ -163,19 +164,6 @@ public partial class BETesoreria
     {
       throw new Exception("ChequesTBLL.ConsultarChequesTerceros", ex);
     }
-  }
-
-  // Una lista separada por comas va como un parámetro por valor ("@NOMBRE0, @NOMBRE1, ..."), cada uno sin los
-  // espacios ni las comillas de alrededor; una lista vacía no agrega ninguno.
-  private string ListaParametros(string nombre, string lista)
-  {
-    List<string> nombres = new List<string>();
-    foreach (string valor in lista.Split(',', StringSplitOptions.RemoveEmptyEntries))
-    {
-      nombres.Add(nombre + nombres.Count.ToString());
-      this.Environment.DB.AddParameter(nombres[nombres.Count - 1], valor.Trim().Trim('\''));
-    }
-    return string.Join(", ", nombres);
   }
 
   public DataTable ConsultarChequesTerceros(int NumAsi = 0, FuncionesComunes.EEstadosCheques Estado = FuncionesComunes.EEstadosCheques.Aceptado)
