@@ -16,7 +16,7 @@ public class UsuariosIATests : IClassFixture<UsuariosIATests.Base>
     {
         private const string Servidor = "Host=127.0.0.1;Username=postgres;Password=postgres";
         public const string Cadena = Servidor + ";Database=sabio_test_usuariosia";
-        private static readonly string[] Tablas = { "USUARIOS", "USUXGRU", "GRUPOS" };
+        private static readonly string[] Tablas = { "USUARIOS", "USUXGRU", "GRUPOS", "V_COMPROBANTES_BASE" };
 
         public Base()
         {
@@ -69,6 +69,15 @@ public class UsuariosIATests : IClassFixture<UsuariosIATests.Base>
         Assert.Equal(new[] { "VENTAS" }, r.Filas.Single(f => f.Numero == 5).Grupos);
         Assert.Equal(2, r.Filas.Single(f => f.Numero == 4).CompartenElMail);
         Assert.Contains(r.Excluidos, e => e.StartsWith("tecnico"));
+    }
+
+    [Fact]
+    public async Task Listar_ConActividad_DaElMailCompartidoPorDos()
+    {
+        var r = await Servicio().ListarAsync("test", new UsuarioListarRequestDTO { SinActividadMeses = 3 }, default, true);
+
+        Assert.True(r.ConActividad);
+        Assert.Equal(2, r.Filas.Single(f => f.Numero == 4).CompartenElMail);
     }
 
     [Fact]

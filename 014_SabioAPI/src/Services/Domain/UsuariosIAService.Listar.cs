@@ -125,7 +125,7 @@ public sealed partial class UsuariosIAService : ServiceErrorBase, IUsuariosIASer
                     Bloqueado = u.Habili ?? false,
                     EsRoot = u.Esroot ?? false,
                     SinClave = string.IsNullOrWhiteSpace(u.Url),
-                    CompartenElMail = porMail.GetValueOrDefault(MailNorm(u.Email), 0) is var c && c > 2 ? c : 1,
+                    CompartenElMail = porMail.GetValueOrDefault(MailNorm(u.Email)),
                     DobleDeNumero = todos.Any(x => x.Numero != u.Numero
                                                    && MismoMailQue(MailNorm(u.Email), x.Email)
                                                    && EsMismaPersona(u.Nombre, x.Nombre)),
