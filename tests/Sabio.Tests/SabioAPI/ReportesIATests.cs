@@ -1,5 +1,7 @@
+using System.Reflection;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using QuataTia.DTOs.Exportaciones;
 using QuataTia.DTOs.RalbeTia;
 using SabioAPI.Services;
 using SabioAPI.Services.Domain;
@@ -83,5 +85,32 @@ public class ReportesIATests
 
         Assert.Null(propuesta);
         Assert.StartsWith("El SQL supera 10242 caracteres", error);
+    }
+
+    // El informe 1 con su único archivo, y una prueba de SQL que sale bien.
+    public class Exportaciones : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? metodo, object?[]? args) => metodo!.Name == "DetalleAsync"
+            ? Task.FromResult<ExportacionDetalleDTO?>(new ExportacionDetalleDTO { Numero = 1, Nombre = "Ventas por cliente", Archivos = { new ArchivoExportacionDTO { Numero = 10, Numexp = 1, Tipo = 3, Sql = "SELECT 1" } } })
+            : Task.FromResult(new SqlReportePreviewResponseDTO { Ok = true });
+    }
+
+    [Fact]
+    public async Task La_edicion_lleva_el_acceso_del_menu_del_mismo_informe()
+    {
+        using var conexion = new SqliteConnection("Data Source=:memory:");
+        Servicio(conexion);
+        using (var cmd = conexion.CreateCommand())
+        {
+            cmd.CommandText = "ALTER TABLE ARBOL ADD COLUMN ORDEN INTEGER DEFAULT 1; ALTER TABLE ARBOL ADD COLUMN ACTIVO INTEGER DEFAULT 1; " +
+                "CREATE TABLE SALIDAEXPORTACIONES (NUMERO INTEGER PRIMARY KEY, NUMDET INTEGER, CAMPO TEXT, NOMBRE TEXT, TIPO TEXT, DESDE INTEGER, HASTA INTEGER, ORDEN INTEGER, FORMAT TEXT);";
+            cmd.ExecuteNonQuery();
+        }
+        var servicio = new ReportesIAService(new Fabrica(conexion), DispatchProxy.Create<IExportacionesAdminService, Exportaciones>(), null!, null!);
+
+        var (propuesta, error) = await servicio.ArmarPropuestaAsync("test", new InformePropuestaDTO { NumeroEditar = 1, Sql = "SELECT 2" }, CancellationToken.None);
+
+        Assert.Null(error);
+        Assert.Equal(("VTACLI", "Ventas x cliente", "VENTAS", "Informes › Ventas"), (propuesta.CodigoUseCase, propuesta.LabelUseCase, propuesta.Rama, propuesta.RamaLabel));
     }
 }

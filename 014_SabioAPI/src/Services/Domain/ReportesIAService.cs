@@ -254,7 +254,7 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
         // Reaching here means NumeroEditar is positive, so Value is present.
         int numero = pedido.NumeroEditar!.Value;
 
-        (ExportacionDetalleDTO? detalle, IReadOnlyList<InformeBaseCandidatoDTO> nodos) = await LeerEsquemaAsync(alias, numero, ct);
+        (ExportacionDetalleDTO? detalle, _) = await LeerEsquemaAsync(alias, numero, ct);
         if (detalle == null)
             return (null, $"No hay un informe número {numero} en esta empresa. Buscalo con buscar_informe_base.");
         if (detalle.Sistema == true)
@@ -341,9 +341,13 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
         if (errorAcciones != null)
             return (null, errorAcciones);
 
-        // Code, label and branch come from the first active menu node read. With no nodes, code
-        // and branch are empty and the label falls back to the name.
-        InformeBaseCandidatoDTO? nodo = nodos.FirstOrDefault();
+        // Code, label and branch come from the report's own menu entry (a visible one first). With
+        // none, code and branch are empty and the label falls back to the name.
+        InformeBaseCandidatoDTO? nodo = (await db.Usecase.AsNoTracking().Where(u => u.Formul != null)
+                .Select(u => new { u.Codigo, u.Label, u.Formul, u.Parame, u.Rama, u.Esnodo, u.Oculta }).ToListAsync(ct))
+            .Where(u => u.Esnodo == true && EsCampoNumericoOrdinario(u.Formul, u.Parame) && ParsearNroExportacion(u.Parame) == numero)
+            .OrderBy(u => u.Oculta == true)
+            .Select(u => MapearCampoCandidato(u.Codigo, u.Label, u.Parame, u.Rama, u.Oculta)).FirstOrDefault();
 
         return (new InformePropuestaDTO
         {
@@ -355,7 +359,7 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
             CodigoUseCase = nodo?.CodigoUseCase ?? string.Empty,
             LabelUseCase = nodo?.Nombre ?? nombre,
             Rama = nodo?.Rama ?? string.Empty,
-            RamaLabel = nodo?.RamaLabel,
+            RamaLabel = nodo == null ? null : (await CargarRutasAsync(db, ct)).GetValueOrDefault(nodo.Rama?.Trim() ?? string.Empty),
             NumeroBase = numero,
             NombreBase = detalle.Nombre,
             Sql = pedido.Sql.Trim(),
