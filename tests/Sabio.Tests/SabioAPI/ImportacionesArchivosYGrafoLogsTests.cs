@@ -69,6 +69,39 @@ public class ImportacionesArchivosYGrafoLogsTests
             leer.Archivosimp.OrderBy(a => a.Numero).AsEnumerable().Select(a => (a.Numero, a.Nombre)).ToArray());
     }
 
+    // A header whose number is no longer in the database is saved under that number, and its lines with it.
+    [Fact]
+    public async Task Grabar_cabecera_con_numero_que_ya_no_existe_la_da_de_alta()
+    {
+        using (var con = new NpgsqlConnection(Servidor + ";Database=postgres"))
+        {
+            con.Open();
+            new NpgsqlCommand("DROP DATABASE IF EXISTS sabio_test_misc_importaciones WITH (FORCE)", con).ExecuteNonQuery();
+            new NpgsqlCommand("CREATE DATABASE sabio_test_misc_importaciones", con).ExecuteNonQuery();
+        }
+        NpgsqlConnection.ClearAllPools();
+        using (var db = Nuevo())
+            foreach (var s in db.Database.GenerateCreateScript().Split(";\n").Select(x => x.Trim())
+                .Where(x => x.StartsWith("CREATE TABLE \"IMPORTACIONES\" ") || x.StartsWith("CREATE TABLE \"DETIMPORTACIONES\" ")))
+                db.Database.ExecuteSqlRaw(s.Replace("{", "{{").Replace("}", "}}"));
+        var usuario = new HttpContextAccessor
+        {
+            HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("Alias", "test") }, "test")) }
+        };
+        var servicio = new ImportacionesAsistService(new Fabrica(), usuario, Doble<IUseCaseEventLogService>.Con(new()));
+
+        var r = await servicio.GrabarAsync(new ImportacionGrabarRequestDTO
+        {
+            Cabecera = new ImportacionCabeceraDTO { Numero = 7, Nombre = "Rubros", Sistema = 0 },
+            Detalles = new List<ImportacionDetalleDTO> { new() { Numero = 0, Numarc = 1, Tabla = "RUBROS", Accion = "INSERT", Orden = 1 } }
+        });
+
+        Assert.True(r.Success, r.Error?.ToString());
+        using var leer = Nuevo();
+        Assert.Equal((7, "Rubros"), leer.Importaciones.AsEnumerable().Select(i => (i.Numero, i.Nombre)).Single());
+        Assert.Equal(7, leer.Detimportaciones.Single().Numimp);
+    }
+
     // An UPDATE import that sets an existing row's column to zero writes the zero, though it equals the blank row's value.
     [Fact]
     public async Task Actualizar_una_columna_a_cero_la_graba()

@@ -155,6 +155,10 @@ namespace SabioAPI.Services.Comprobantes
                         return "No se pudo obtener la cuenta a clientes autogenerada en los cupones.";
                 }
 
+                await db.Database.ExecuteSqlRawAsync(
+                    "update movcupones set ctacan = @ctacan where origen = @origen and cuentaductort = 0 and visible = 1 and ctacan is null",
+                    new NpgsqlParameter("@origen", numcan),
+                    new NpgsqlParameter("@ctacan", ctacan));
                 // Only rows from this settlement that are unlinked, not annulled and visible are
                 // tied to the entry. Each row's linmov is set to its line number.
                 await db.Database.ExecuteSqlRawAsync(
@@ -164,10 +168,6 @@ namespace SabioAPI.Services.Comprobantes
                     new NpgsqlParameter("@asiento", asiento.Numero),
                     new NpgsqlParameter("@origen", numcan),
                     new NpgsqlParameter("@renglones", renglonesCupon.ToArray()),
-                    new NpgsqlParameter("@ctacan", ctacan));
-                await db.Database.ExecuteSqlRawAsync(
-                    "update movcupones set ctacan = @ctacan where origen = @origen and cuentaductort = 0 and visible = 1 and ctacan is null",
-                    new NpgsqlParameter("@origen", numcan),
                     new NpgsqlParameter("@ctacan", ctacan));
             }
 

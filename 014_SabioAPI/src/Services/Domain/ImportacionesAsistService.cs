@@ -200,7 +200,7 @@ namespace SabioAPI.Services.Domain
                         if (cab.Numero > 0)
                         {
                             entity = await db.Importaciones.FirstOrDefaultAsync(i => i.Numero == cab.Numero)
-                                ?? new SabioDbContext.ImportacionesModel();
+                                ?? db.Importaciones.Add(new SabioDbContext.ImportacionesModel { Numero = cab.Numero }).Entity;
                         }
                         else
                         {
