@@ -69,5 +69,7 @@ public class CuentaPlanVistaTests
         var balance = await consultas.ConsultarBalanceAsync(new BalanceFiltrosDTO { FechaDesde = new DateTime(2026, 1, 1), FechaHasta = new DateTime(2026, 12, 31), Reporte = true });
         Assert.Equal([("110101001001", "Caja Mostrador"), ("120101001001", "Rodados")],
             balance.Registros.Select(r => (r.CuentaCuenta, r.CuentaNombre)).OrderBy(r => r.CuentaCuenta));
+        var excluyendo = await consultas.ConsultarBalanceAsync(new BalanceFiltrosDTO { FechaDesde = new DateTime(2026, 1, 1), FechaHasta = new DateTime(2026, 12, 31), ExcluirSucursales = [9] });
+        Assert.Equal(["110101001001", "120101001001"], excluyendo.Registros.Select(r => r.CuentaCuenta).Order());
     }
 }

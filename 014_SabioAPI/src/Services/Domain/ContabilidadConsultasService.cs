@@ -416,7 +416,7 @@ namespace SabioAPI.Services.Domain
                 if (filtros.ExcluirSucursales.Count > 0)
                 {
                     HashSet<int> excluibles = new HashSet<int>();
-                    using IDbConnection connExcSuc = db.Database.GetDbConnection();
+                    IDbConnection connExcSuc = db.Database.GetDbConnection();
                     if (connExcSuc.State != ConnectionState.Open)
                     {
                         connExcSuc.Open();
