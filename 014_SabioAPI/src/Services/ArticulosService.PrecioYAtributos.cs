@@ -68,6 +68,7 @@ namespace SabioAPI.Services
                 .Where(aa => aa.Valor != null && aa.Valor != "")
                 .Where(aa => db.Atributos.Any(a =>
                     a.Numero == aa.Atributo
+                    && a.Nombre == etiqueta
                     && (a.Tipoctrl == 10 || a.Tipoctrl == 110)))
                 .Select(aa => aa.Valor)
                 .Distinct()

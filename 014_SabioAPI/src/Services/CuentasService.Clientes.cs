@@ -30,6 +30,10 @@ namespace SabioAPI.Services
                 return response;
             }
 
+            // Same per-company lock as the other account creations: the max+1 numbers below and
+            // the insert run inside it, so two registrations never take the same Numint/Numero.
+            var semaforo = AltasPorEmpresa.GetOrAdd(alias, _ => new SemaphoreSlim(1, 1));
+            await semaforo.WaitAsync();
             try
             {
                 using var db = _sabioDbContextFactory.CreateDbContext(alias);
@@ -92,6 +96,10 @@ namespace SabioAPI.Services
                 response.Success = false;
                 response.Error = CreateGenericError("No se pudo agregar la cuenta.", ex, 500);
                 return response;
+            }
+            finally
+            {
+                semaforo.Release();
             }
         }
 

@@ -41,6 +41,7 @@ public class ArticulosAbmTests
                 new AtributosModel { Numero = 2, Nombre = "Largo", Tipoctrl = 10, Valdef = "", Activoart = true, Paquete = 1, Objeto = 1, Tipoobjeto = 1 });
             db.Atributos_Articulos.Add(new Atributos_ArticulosModel { Codart = "A1", Atributo = 2, Valor = "30 mm", Opcion = 0 });
             db.Artcom.Add(new ArtcomModel { Ppal = "A1", Numero = 1, Acom = "B1", Cuanto = 2, Coscom = 40, Precom = 60 });
+            db.Artapl.Add(new ArtaplModel { Codigo = "A1", Numero = 1 });
             // Columns the rows above leave empty get the empty value of their type (NOT NULL in the model).
             foreach (var p in db.ChangeTracker.Entries().SelectMany(e => e.Properties).Where(p => p.CurrentValue == null && !p.Metadata.IsNullable))
                 p.CurrentValue = p.Metadata.ClrType == typeof(string) ? "" : Activator.CreateInstance(Nullable.GetUnderlyingType(p.Metadata.ClrType) ?? p.Metadata.ClrType);
@@ -69,6 +70,14 @@ public class ArticulosAbmTests
         Assert.Equal("T-1", proveedor.Codint);
         Assert.Equal(90m, proveedor.Precio);
         Assert.Equal(new[] { ("Color", "Negro"), ("Largo", "30 mm") }, ficha.Atributos.Select(a => (a.Nombre, a.Valor)));
+    }
+
+    [Fact]
+    public async Task Una_aplicacion_sin_tipo_sale_con_tipo_cero_y_la_ficha_carga()
+    {
+        var ficha = await Ficha(permisoPrecios: true);
+
+        Assert.Equal(0, Assert.Single(ficha.Aplicaciones).Tipo);
     }
 
     [Fact]

@@ -2,13 +2,16 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using QuataTia.DTOs.Cuentas;
 using SabioAPI.Services;
 using SabioDbContext;
 using Contexto = SabioDbContext.SabioDbContext;
 
 namespace Sabio.Tests.SabioAPI;
 
-// ABM de cuentas (CuentasService) sobre SQLite en memoria: el número sugerido para una cuenta nueva.
+// ABM de cuentas (CuentasService) sobre SQLite en memoria: el número sugerido para una cuenta nueva;
+// sobre PostgreSQL, altas a la vez con números distintos.
+[Collection("Pools de Npgsql")]
 public class CuentasServiceTests
 {
     private sealed class Fabrica(SqliteConnection conexion) : ISabioDbContextFactory
@@ -35,5 +38,19 @@ public class CuentasServiceTests
 
         Assert.Equal(458, await servicio.ObtenerProximoNumeroABMAsync(1));
         Assert.Equal(1, await servicio.ObtenerProximoNumeroABMAsync(3));
+    }
+
+    [Fact]
+    public async Task Altas_a_la_vez_toman_numeros_distintos()
+    {
+        var fabrica = await AutoasientoOrdenConciliacionTests.BaseAsync("sabio_test_cuentas_altas");
+        var servicio = new CuentasService(AutoasientoOrdenConciliacionTests.ConAlias(), fabrica, null!, ContabilidadAsientosTests.Doble<ICacheService>.Con(new()),
+            ContabilidadAsientosTests.Doble<ISistemaConfigService>.Con(new()), null!, null!, null!, null!, null!);
+
+        var respuestas = await Task.WhenAll(Enumerable.Range(1, 8).Select(i => servicio.RegistrarCuentaAsync(new CuentaDTO { TIPO = 1, NOMBRE = "Cliente " + i })));
+
+        Assert.All(respuestas, r => Assert.True(r.Success, r.Error?.Detail));
+        await using var db = fabrica.CreateDbContext("demo");
+        Assert.Equal(Enumerable.Range(1, 8), (await db.Cuentas.Select(c => c.Numero ?? 0).ToListAsync()).Order());
     }
 }

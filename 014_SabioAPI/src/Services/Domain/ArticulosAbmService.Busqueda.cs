@@ -11,7 +11,7 @@ namespace SabioAPI.Services.Domain
         /// </summary>
         public async Task<List<ArticuloABMBusquedaItemDTO>> BuscarAsync(string texto, int take, CancellationToken ct)
         {
-            using var db = new SabioDbContext.SabioDbContext();
+            using var db = _dbFactory.CreateDbContext(TryGetAlias());
             // The token is not passed to ToListAsync, so this query is not cancelled through ct.
             return await ArticulosQueryHelper.Proyectar(db, texto, take).ToListAsync();
         }

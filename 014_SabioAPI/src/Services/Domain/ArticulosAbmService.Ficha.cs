@@ -266,7 +266,7 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
 
         var nombres = await db.Tablas_Parametricas
             .AsNoTracking()
-            .Where(t => filas.Select(f => (long)f.Tipo).Contains(t.Codigo))
+            .Where(t => filas.Select(f => (long?)f.Tipo).Contains(t.Codigo))
             .ToDictionaryAsync(t => (int)t.Codigo, t => t.Descripcion);
 
         var catalogo = await db.Artvehi
