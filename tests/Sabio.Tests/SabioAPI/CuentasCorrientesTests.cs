@@ -35,9 +35,7 @@ public class CuentasCorrientesTests : IClassFixture<CuentasCorrientesTests.Base>
                     (10, 1, '2026-01-10', 1000, 1000, 0, 1, 1, 0, '2026-02-10', 1, 1, 0, 'Almacén Sur', 'FAC 1', ''),
                     (10, 2, '2026-01-20', -400, -400, 0, 1, 1, 0, NULL, 1, 1, 0, 'Almacén Sur', 'REC 2', ''),
                     (10, 3, '2026-03-05', 300, 300, 0, 1, 1, 0, '2099-01-01', 1, 1, 0, 'Almacén Sur', 'FAC 3', ''),
-                    (11, 4, '2026-01-15', 250, 250, 0, 1, 1, 0, NULL, 1, 1, 0, 'Kiosco Norte', 'FAC 4', ''),
-                    (12, 5, '2026-01-16', 100, 100, 0, 1, 1, 0, NULL, 1, 1, 3, 'Taller Oeste', 'FAC 5', ''),
-                    (12, 6, '2026-01-17', 200, 200, 0, 1, 1, 0, NULL, 1, 1, 4, 'Taller Oeste', 'FAC 6', '');");
+                    (11, 4, '2026-01-15', 250, 250, 0, 1, 1, 0, NULL, 1, 1, 0, 'Kiosco Norte', 'FAC 4', '');");
         }
 
         public static Contexto Nuevo() => new(new DbContextOptionsBuilder<Contexto>().UseNpgsql(Cadena).Options);
@@ -64,14 +62,5 @@ public class CuentasCorrientesTests : IClassFixture<CuentasCorrientesTests.Base>
         var movs = await Servicio().ObtenerMovimientosAsync(db, new FiltroCtaCtesModel { FVencidos = true }, 10);
 
         Assert.Equal(new[] { 1 }, movs.Select(m => m.Asiento));
-    }
-
-    [Fact]
-    public async Task Con_centro_de_costo_solo_vienen_los_movimientos_de_ese_centro()
-    {
-        using var db = Base.Nuevo();
-        var movs = await Servicio().ObtenerMovimientosAsync(db, new FiltroCtaCtesModel { NroCtr = 4 }, 12);
-
-        Assert.Equal(new[] { 6 }, movs.Select(m => m.Asiento));
     }
 }

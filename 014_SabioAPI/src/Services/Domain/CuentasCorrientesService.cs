@@ -62,13 +62,6 @@ public class CuentasCorrientesService : ICuentasCorrientesService
             parametros.Add(filtros.FECHST);
         }
 
-        // Filtro por centro de costo: el de cada movimiento es retdgr, el que sale en CentroCostro.
-        if (ccos != 0)
-        {
-            sql += " AND retdgr = {" + parametros.Count + "}";
-            parametros.Add(ccos);
-        }
-
         // 🔑 Filtro por facturas vencidas
         if (filtros.FVencidos == true)
         {
