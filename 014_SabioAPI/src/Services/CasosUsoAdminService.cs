@@ -490,7 +490,7 @@ namespace SabioAPI.Services
             var original = dto.Original!;
             var soyRaiz = string.Equals(rama.Padre?.Trim(), codigo, StringComparison.Ordinal);
             var label = Recortar(dto.Label, LargoDescri);
-            var padrePedido = soyRaiz ? null : Recortar(dto.Padre, LargoRama);
+            var padrePedido = soyRaiz || dto.Padre is null ? null : Recortar(dto.Padre, LargoRama);
             var image1 = dto.Image1 is null ? null : Recortar(dto.Image1, LargoDescri);
             var edicio = dto.Edicio is null ? null : Recortar(dto.Edicio, LargoRama);
 

@@ -11,6 +11,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Protocol;
 using Npgsql;
+using QuataTia.DTOs.Configuration;
 using QuataTia.DTOs.Suscripcion;
 using SabioAPI.Interfaces;
 using SabioAPI.Interfaces.CRM;
@@ -125,6 +126,26 @@ public class UsuarioActivoMcpVozCrmSuscripcionTests : IClassFixture<UsuarioActiv
 
         Assert.Null(error);
         Assert.Equal([(1, false), (2, true), (3, false)], model!.Usuarios.OrderBy(u => u.Numero).Select(u => ((int)u.Numero, u.Deshabilitado)));
+    }
+
+    [Fact]
+    public async Task Una_rama_cambia_su_etiqueta_sin_mandar_de_que_rama_cuelga()
+    {
+        await using (var db = Base.Nuevo())
+        {
+            db.Arbol.AddRange(new ArbolModel { Codigo = "R33", Padre = "R33", Label = "Raíz" }, new ArbolModel { Codigo = "H33", Padre = "R33", Label = "Hija" });
+            await db.SaveChangesAsync();
+        }
+        var sistema = Doble.Doble<ISistemaConfigService>.Con(new() { ["EsUsuarioSupervisorAsync"] = _ => Task.FromResult(true) });
+        var servicio = new CasosUsoAdminService(Usuario(1), new Fabrica(), sistema, Doble.Doble<IUseCaseEventLogService>.Con(new()), null!);
+
+        var r = await servicio.ModificarRamaAsync(System.Text.Json.JsonSerializer.Deserialize<RamaMenuCambioDTO>(
+            """{"Codigo":"H33","Label":"Hija nueva","Original":{"Codigo":"H33","Label":"Hija","Padre":"R33"}}""")!);
+
+        Assert.True(r.Success, r.Error);
+        await using var leer = Base.Nuevo();
+        var rama = await leer.Arbol.SingleAsync(a => a.Codigo == "H33");
+        Assert.Equal(("R33", "Hija nueva"), (rama.Padre.Trim(), rama.Label.Trim()));
     }
 
     [Fact]
