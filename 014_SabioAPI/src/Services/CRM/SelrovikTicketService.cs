@@ -239,24 +239,33 @@ public sealed class SelrovikTicketService : ServiceErrorBase
         var autor = reg.AgenteNumero > 0 ? reg.AgenteNumero :
             _configuration.GetValue("Settings:SabioIA:WhatsApp:AgenteIAId", 1111);
 
-        // La descripción se cortó: no se pierde, va completa aparte como nota.
-        if (cortada)
-            await _crm.EnviarMensajeAgenteAsync(numero, "Descripción completa:\n\n" + descripcion, autor, notaInterna: true);
-
-        // Los adjuntos: cada archivo va como mensaje propio en el ticket; la apertura se
-        // guarda con los detalles de los adjuntos.
-        foreach (var (nom, tipo, b64) in archivos)
+        // The ticket already exists: a failure from here on is recorded as a note, so the card is
+        // still saved as created and a retry does not file it twice.
+        try
         {
-            var resultado = await _crm.EnviarMensajeAgenteConMediaAsync(
-                numero, null, autor, Convert.FromBase64String(b64),
-                nom, TipomediaDe(tipo), notaInterna: true);
-            // Only media messages that return a detail number are linked to the opening record.
-            // The opening is saved only if at least one was linked and the opening carries a
-            // detail.
-            if (resultado.Detalle > 0) apertura.Adjuntos.Add(resultado.Detalle);
+            // La descripción se cortó: no se pierde, va completa aparte como nota.
+            if (cortada)
+                await _crm.EnviarMensajeAgenteAsync(numero, "Descripción completa:\n\n" + descripcion, autor, notaInterna: true);
+
+            // Los adjuntos: cada archivo va como mensaje propio en el ticket; la apertura se
+            // guarda con los detalles de los adjuntos.
+            foreach (var (nom, tipo, b64) in archivos)
+            {
+                var resultado = await _crm.EnviarMensajeAgenteConMediaAsync(
+                    numero, null, autor, Convert.FromBase64String(b64),
+                    nom, TipomediaDe(tipo), notaInterna: true);
+                // Only media messages that return a detail number are linked to the opening record.
+                // The opening is saved only if at least one was linked and the opening carries a
+                // detail.
+                if (resultado.Detalle > 0) apertura.Adjuntos.Add(resultado.Detalle);
+            }
+            if (apertura.Adjuntos.Count > 0 && apertura.Detalle > 0)
+                await _media.GuardarAperturaAsync(k.Alias, apertura.Detalle, apertura);
         }
-        if (apertura.Adjuntos.Count > 0 && apertura.Detalle > 0)
-            await _media.GuardarAperturaAsync(k.Alias, apertura.Detalle, apertura);
+        catch (Exception ex) when (ex is FormatException or ArgumentNullException or InvalidOperationException or DbUpdateException)
+        {
+            notas.Add($"no se pudieron agregar la descripción completa o los adjuntos: {ex.Message}");
+        }
 
         // Queda el registro con el resumen; los bytes no.
         reg.Titulo = titulo;
