@@ -898,11 +898,10 @@ namespace SabioAPI.Services
             short rootBypass,
             CancellationToken ct)
         {
-            // Removal needs the row's sum, rejected and accepted groups to each share at least one
-            // group with the effective set.
-            bool quitarNada     = set.Overlaps(fila.GruposLaSuma) && fila.GruposRechazados.Overlaps(set) && fila.GruposAceptados.Overlaps(set);
-            // Insertion needs only the accepted and rejected groups to overlap the set. When both
-            // conditions hold, insertion wins, because marcado follows insertarPermit.
+            // Removal needs the row's sum and accepted groups to each share at least one group with
+            // the effective set, and its rejected groups none.
+            bool quitarNada     = set.Overlaps(fila.GruposLaSuma) && !fila.GruposRechazados.Overlaps(set) && fila.GruposAceptados.Overlaps(set);
+            // Insertion needs only the accepted and rejected groups to overlap the set.
             bool insertarPermit = set.Overlaps(fila.GruposAceptados) && set.Overlaps(fila.GruposRechazados);
 
             // A row that meets neither condition is left exactly as it is in USUXGRU.
