@@ -50,4 +50,27 @@ public class ImplementacionesTests
         Assert.Equal("Curso Sociedad Anonima", curso.CuentaNombre);
         Assert.Equal("Ana", curso.ImplementadorNombre);
     }
+
+    [Fact]
+    public async Task Guardar_anota_en_la_bitacora_el_valor_nuevo_como_el_de_ahora()
+    {
+        using var conexion = new SqliteConnection("Data Source=:memory:");
+        conexion.Open();
+        using (var cmd = conexion.CreateCommand())
+        {
+            cmd.CommandText =
+                "CREATE TABLE IMPLEMENTACIONES (NUMERO INTEGER, NOMBRE TEXT, CUENTA INTEGER, CONTACTO TEXT, ESTADO TEXT, ORIGEN TEXT, PLANTILLA TEXT, SUBPLANTILLA TEXT, MOTOR TEXT, ALIAS TEXT, IMPLEMENTADOR INTEGER, TICKET INTEGER, TIPOPLAN INTEGER, FECALTA TEXT, FECSALIDA TEXT, PEDIDO TEXT, USUARI INTEGER, CUIT TEXT);"
+                + "CREATE TABLE IMPL_EVENTOS (NUMERO INTEGER, IMPLEM INTEGER, FECHA TEXT, TIPO TEXT, DETALLE TEXT, USUARI INTEGER);"
+                + "INSERT INTO IMPLEMENTACIONES (NUMERO, NOMBRE, CONTACTO, ESTADO, ORIGEN, FECALTA) VALUES (1, 'Almacén Sur', 'viejo@example.com', 'CURSO', 'EQUIPO', '2026-01-05 00:00:00');";
+            cmd.ExecuteNonQuery();
+        }
+        var servicio = new ImplementacionesService(new Fabrica(conexion),
+            ContabilidadAsientosTests.Doble<global::SabioAPI.Interfaces.IPkSequenceService>.Con(new() { ["GetNextAsync"] = _ => Task.FromResult(5) }), null, null, null, null, null, null, null, null);
+
+        await servicio.GuardarAsync("EMP", 1, new() { Nombre = "Almacén del Sur", Contacto = "viejo@example.com" }, 0, default);
+
+        using var leer = conexion.CreateCommand();
+        leer.CommandText = "SELECT DETALLE FROM IMPL_EVENTOS";
+        Assert.Equal("Cambió el nombre (ahora: Almacén del Sur).", leer.ExecuteScalar());
+    }
 }

@@ -67,7 +67,7 @@ public sealed partial class ImplementacionesService : ServiceErrorBase, IImpleme
             // Lo que cambió vive y muere acá, no fuera del try/catch.
             var cambios = new List<string>();
             void Anotar(bool cambio, string campo, string? de)
-                { if (cambio) cambios.Add(de is null ? campo : $"{campo} (antes: {de})"); }
+                { if (cambio) cambios.Add(de is null ? campo : $"{campo} (ahora: {de})"); }
 
             Anotar(!string.Equals(impl.Nombre.Trim(), nombre, StringComparison.Ordinal), "el nombre", nombre);
             Anotar(!Nullable.Equals(nueva, impl.Cuenta), "la cuenta del CRM",
