@@ -103,6 +103,8 @@ public class ReportesIATests
         using (var cmd = conexion.CreateCommand())
         {
             cmd.CommandText = "ALTER TABLE ARBOL ADD COLUMN ORDEN INTEGER DEFAULT 1; ALTER TABLE ARBOL ADD COLUMN ACTIVO INTEGER DEFAULT 1; " +
+                string.Concat("FASTRE TIPREP PARNOC PARCON CONCHK ISMODI EDICAM COMBEXP".Split(' ').Select(c => $"ALTER TABLE EXPORTACIONES ADD COLUMN {c} DEFAULT 0; ")) +
+                string.Concat("ARCHIV TIPO SEPARA SINCAB".Split(' ').Select(c => $"ALTER TABLE DETEXPORTACIONES ADD COLUMN {c} DEFAULT 0; ")) +
                 "CREATE TABLE SALIDAEXPORTACIONES (NUMERO INTEGER PRIMARY KEY, NUMDET INTEGER, CAMPO TEXT, NOMBRE TEXT, TIPO TEXT, DESDE INTEGER, HASTA INTEGER, ORDEN INTEGER, FORMAT TEXT);";
             cmd.ExecuteNonQuery();
         }

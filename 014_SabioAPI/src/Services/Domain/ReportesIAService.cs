@@ -343,11 +343,7 @@ public sealed partial class ReportesIAService : ServiceErrorBase, IReportesIASer
 
         // Code, label and branch come from the report's own menu entry (a visible one first). With
         // none, code and branch are empty and the label falls back to the name.
-        InformeBaseCandidatoDTO? nodo = (await db.Usecase.AsNoTracking().Where(u => u.Formul != null)
-                .Select(u => new { u.Codigo, u.Label, u.Formul, u.Parame, u.Rama, u.Esnodo, u.Oculta }).ToListAsync(ct))
-            .Where(u => u.Esnodo == true && EsCampoNumericoOrdinario(u.Formul, u.Parame) && ParsearNroExportacion(u.Parame) == numero)
-            .OrderBy(u => u.Oculta == true)
-            .Select(u => MapearCampoCandidato(u.Codigo, u.Label, u.Parame, u.Rama, u.Oculta)).FirstOrDefault();
+        InformeBaseCandidatoDTO? nodo = (await ObtenerCandidatosInformeBaseAsync(numero, alias, ct)).Campos.FirstOrDefault(c => c.Numero == numero);
 
         return (new InformePropuestaDTO
         {
