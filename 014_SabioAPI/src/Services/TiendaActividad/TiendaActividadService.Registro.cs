@@ -44,11 +44,10 @@ namespace SabioAPI.Services.TiendaActividad
             baseQ = baseQ.WhereIf(hasta.HasValue, x => x.FechaCarga <= hasta!.Value);
             baseQ = baseQ.WhereIf(cuenta.HasValue, x => x.Cuenta == cuenta!.Value);
             baseQ = baseQ.WhereIf(visita.HasValue, x => x.Visita == visita!.Value);
-            baseQ = baseQ.WhereIf(!string.IsNullOrWhiteSpace(tipo), x => x.Tipo == tipo!);
             baseQ = baseQ.WhereIf(!string.IsNullOrWhiteSpace(texto), x => x.Texto != null && x.Texto.Contains(texto!));
 
-            // The per-type counts use all filtered rows, not just the current page. Only the 50
-            // most frequent types are kept.
+            // The per-type counts use all filtered rows but the type filter, not just the current
+            // page. Only the 50 most frequent types are kept.
             var tipos = await baseQ
                 .GroupBy(x => x.Tipo)
                 .Select(g => new
