@@ -17,6 +17,13 @@ namespace BE_Comprobantes
 			try
 			{
 				EN.DB.InicioTransaccion();
+				// The cheque must have a collection on record (COBRAN not zero) before it can be
+				// rejected. It is checked before any voucher is saved, since a fiscal print or an
+				// electronic authorization cannot be rolled back.
+				if (DrCheRec == null || DrCheRec["COBRAN"].NNInt32() == 0)
+				{
+					throw new Exception( "No existe el cobro del cheque a rechazar." );
+				}
 				if (YaExiste())
 				{
 					throw new Exception( "El Comprobante " + DescriCorta + " ya existe." );
@@ -41,13 +48,6 @@ namespace BE_Comprobantes
 					}
 				}
 				
-				// The cheque must have a collection on record (COBRAN not zero) before it can be
-				// rejected. This check runs after both vouchers are saved, so a missing collection
-				// rolls them back.
-				if (DrCheRec == null || DrCheRec["COBRAN"].NNInt32() == 0)
-				{
-					throw new Exception( "No existe el cobro del cheque a rechazar." );
-				}
 				RechazarCheque3ro();
 				EN.DB.FinTransaccion();
 				return true;
@@ -76,6 +76,10 @@ namespace BE_Comprobantes
 			try
 			{
 				EN.DB.InicioTransaccion();
+				if (DrCheRec == null || DrCheRec["PAGCHQ"].NNInt32() == 0)
+				{
+					throw new Exception( "No existe el pago del cheque a rechazar." );
+				}
 				if (YaExiste())
 				{
 					throw new Exception( "El Comprobante " + DescriCorta + " ya existe." );
@@ -85,10 +89,6 @@ namespace BE_Comprobantes
 					throw new Exception( "Error al grabar el comprobante:" + strErr);
 				}
 				
-				if (DrCheRec == null || DrCheRec["PAGCHQ"].NNInt32() == 0)
-				{
-					throw new Exception( "No existe el pago del cheque a rechazar." );
-				}
 				RechazarChequePropio();
 				EN.DB.FinTransaccion();
 				return true;

@@ -8,8 +8,9 @@ namespace Sabio.Tests.BE;
 
 /// <summary>
 /// Las reglas de BEComproStock/BEComproNoCon en que se apoya LecturasService (el codigo del comprobante y
-/// el numero que se graba), por Entorno sobre el PostgreSQL que .ci/run arranca. Las tablas
-/// se crean con las columnas de las clases de SylaVel que las leen.
+/// el numero que se graba), y el corte de BEComproCon antes de grabar un rechazo de cheque, por Entorno
+/// sobre el PostgreSQL que .ci/run arranca. Las tablas se crean con las columnas de las clases de SylaVel
+/// que las leen.
 /// </summary>
 // These clear Npgsql's pools when they end: not run beside one another.
 [Collection("Pools de Npgsql")]
@@ -79,5 +80,15 @@ public class BEComprobantesLecturasTests : IDisposable
         // Los formatos de punto de venta y numero son textos ocultos (FormatosDatos): solo se mira el orden.
         Assert.StartsWith(3.ToString(FormatosDatos.PtoVta), noCon.NroComGrabacion);
         Assert.EndsWith(45.ToString(FormatosDatos.NumeroComprobante) + "R", noCon.NroComGrabacion);
+    }
+
+    [Fact]
+    public void GrabarRechazoCheque_sin_cobro_del_cheque_corta_antes_de_grabar()
+    {
+        var con = new BEComproCon(EN);
+        string err = "";
+
+        Assert.False(con.GrabarRechazoCheque(null, ref err));
+        Assert.Equal("No existe el cobro del cheque a rechazar.", err);
     }
 }
