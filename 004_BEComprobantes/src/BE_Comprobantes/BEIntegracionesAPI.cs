@@ -109,7 +109,7 @@ namespace BE_Comprobantes
                             if (!string.IsNullOrEmpty(exp.KEY_HEADER_TOKEN_))
                             {
                                 cli.DefaultRequestHeaders.Authorization =
-                                    new AuthenticationHeaderValue(exp.KEY_HEADER_TOKEN_, MiToken.Token);
+                                    new AuthenticationHeaderValue("Bearer", MiToken.Token);
                             }
                         }
                         else
