@@ -218,6 +218,7 @@ namespace BE_Comprobantes
                 if (EN.DB.GetNumber(statement1) != 0)
                 {
                     stError = $"El remito nro {compro.Cab.NRODES_} está duplicado con otro remito del mismo cliente en otra fecha.";
+                    return;
                 }
 
                 // ARMA EL DETALLE DEL COMPROBANTE
