@@ -335,7 +335,7 @@ namespace BE_Stock
         {
             List<DET_MOV_ARTICULOS> Items = new List<DET_MOV_ARTICULOS>();
             DETMOVNOCONART DTNC = new DETMOVNOCONART(this.EN);
-            DTNC.Consultar(DTNC.dt, "NUMINT_ = " + idPedido.ToString() + " and UBICACN_ = " + this.Ubicacion.ToString() + " and AJUSTE_ < 0");
+            DTNC.Consultar(DTNC.dt, "NUMERO_ = " + idPedido.ToString() + " and UBICACN_ = " + this.Ubicacion.ToString() + " and AJUSTE_ < 0");
             if ((DTNC.dt != null) && (DTNC.dt.Rows.Count > 0))
             {
                 foreach (DataRow row in DTNC.dt.Rows)
@@ -361,7 +361,7 @@ namespace BE_Stock
             if (!MN.Validar())
                 throw new Exception("No existe el Pedido");
             DETMOVNOCONART DTNC = new DETMOVNOCONART(this.EN);
-            DTNC.Consultar(DTNC.dt, "NUMINT_ = " + idPedido.ToString() + " and UBICACN_ = " + this.Ubicacion.ToString() + " and PREPAR_ > 0");
+            DTNC.Consultar(DTNC.dt, "NUMERO_ = " + idPedido.ToString() + " and UBICACN_ = " + this.Ubicacion.ToString() + " and PREPAR_ > 0");
             ARTICULOS Art = new ARTICULOS(this.EN);
             if ((DTNC.dt != null) && (DTNC.dt.Rows.Count > 0))
             {
@@ -401,7 +401,7 @@ namespace BE_Stock
                                 i++;
                                 DetHis += DTNC.PREPAR_ + "-" + Art.CODIGO_ + "-" + Art.DESCRI_ + "\r\n";
                             }
-                            DTNC.Consultar(DTNC.dt, "NUMINT_ = " + idPedido.ToString() + " and UBICACN_ = " + this.Ubicacion.ToString() + " and AJUSTE_ < 0");
+                            DTNC.Consultar(DTNC.dt, "NUMERO_ = " + idPedido.ToString() + " and UBICACN_ = " + this.Ubicacion.ToString() + " and AJUSTE_ < 0");
                             if ((DTNC.dt != null) && (DTNC.dt.Rows.Count > 0))
                             {
                                 foreach (DataRow row in DTNC.dt.Rows)
@@ -518,7 +518,7 @@ namespace BE_Stock
                         DETMOVNOCONART DTNC = new DETMOVNOCONART(TEN);
                         if ((output.State.ToString() == "Removed") || (output.State.ToString() == "Removing"))
                         {
-                            DTNC.Consultar(DTNC.dt, "NUMINT_ = " + mNC.NUMINT_ + " and UBICACN_ = " + this.Ubicacion.ToString() + " and PREPAR_ > 0");
+                            DTNC.Consultar(DTNC.dt, "NUMERO_ = " + mNC.NUMINT_ + " and UBICACN_ = " + this.Ubicacion.ToString() + " and PREPAR_ > 0");
                             if ((DTNC.dt != null) && (DTNC.dt.Rows.Count > 0))
                             {
                                 foreach (DataRow row in DTNC.dt.Rows)
@@ -528,7 +528,7 @@ namespace BE_Stock
                                     DTNC.Modificar();
                                 }
                             }
-                            DTNC.Consultar(DTNC.dt, "NUMINT_ = " + mNC.NUMINT_ + " and UBICACN_ = " + this.Ubicacion.ToString() + " and AJUSTE_ < 0");
+                            DTNC.Consultar(DTNC.dt, "NUMERO_ = " + mNC.NUMINT_ + " and UBICACN_ = " + this.Ubicacion.ToString() + " and AJUSTE_ < 0");
                             if ((DTNC.dt != null) && (DTNC.dt.Rows.Count > 0))
                             {
                                 foreach (DataRow row in DTNC.dt.Rows)
