@@ -425,43 +425,43 @@ namespace BE_Stock
 
                     .SelectRaw("""
                         CAST(
-                        STUFF(
-                            COALESCE(MOVNOCONCAB.DOMENT, '') +
+                        OVERLAY(
+                            COALESCE(MOVNOCONCAB.DOMENT, '') ||
                             CASE 
-                                WHEN MOVNOCONCAB.PISO IS NOT NULL THEN ' Piso:' + CAST(MOVNOCONCAB.PISO AS VARCHAR) + ' ' 
+                                WHEN MOVNOCONCAB.PISO IS NOT NULL THEN ' Piso:' || CAST(MOVNOCONCAB.PISO AS VARCHAR(30)) || ' ' 
                                 ELSE '' 
-                            END +
+                            END ||
                             CASE 
-                                WHEN MOVNOCONCAB.PUERTA IS NOT NULL THEN 'Dpto:' + CAST(MOVNOCONCAB.PUERTA AS VARCHAR) + ' ' 
+                                WHEN MOVNOCONCAB.PUERTA IS NOT NULL THEN 'Dpto:' || CAST(MOVNOCONCAB.PUERTA AS VARCHAR(30)) || ' ' 
                                 ELSE '' 
-                            END +
+                            END ||
                             CASE 
-                                WHEN MOVNOCONCAB.NUMEROPUERTA IS NOT NULL THEN 'Nro:' + CAST(MOVNOCONCAB.NUMEROPUERTA AS VARCHAR) + ' ' 
+                                WHEN MOVNOCONCAB.NUMEROPUERTA IS NOT NULL THEN 'Nro:' || CAST(MOVNOCONCAB.NUMEROPUERTA AS VARCHAR(30)) || ' ' 
                                 ELSE '' 
-                            END +
+                            END ||
                             CASE 
-                                WHEN MOVNOCONCAB.CALLES IS NOT NULL THEN '(Ent: ' + CAST(MOVNOCONCAB.CALLES AS VARCHAR) + ')' 
+                                WHEN MOVNOCONCAB.CALLES IS NOT NULL THEN '(Ent: ' || CAST(MOVNOCONCAB.CALLES AS VARCHAR(30)) || ')' 
                                 ELSE '' 
-                            END,
-                            1, 0, ''
-                        ) AS VARCHAR(65536)) AS FOOTER
+                            END
+                            PLACING '' FROM 1 FOR 0
+                        ) AS VARCHAR(32765)) AS FOOTER
                         """)
                     .SelectRaw("""
                         CASE 
                             WHEN MOVNOCONCAB.HORAS IS NULL OR MOVNOCONCAB.HORASH IS NULL THEN NULL
                             ELSE
                                 CASE 
-                                    WHEN LEFT(MOVNOCONCAB.HORAS, 2) = '12' AND RIGHT(MOVNOCONCAB.HORAS, 2) = 'am' THEN '00' + SUBSTRING(MOVNOCONCAB.HORAS, 3, LEN(MOVNOCONCAB.HORAS) - 4)
-                                    WHEN RIGHT(MOVNOCONCAB.HORAS, 2) = 'am' THEN LEFT(MOVNOCONCAB.HORAS, LEN(MOVNOCONCAB.HORAS) - 3)
-                                    WHEN LEFT(MOVNOCONCAB.HORAS, 2) = '12' AND RIGHT(MOVNOCONCAB.HORAS, 2) = 'pm' THEN LEFT(MOVNOCONCAB.HORAS, LEN(MOVNOCONCAB.HORAS) - 3)
-                                    WHEN RIGHT(MOVNOCONCAB.HORAS, 2) = 'pm' THEN LEFT(MOVNOCONCAB.HORAS, 2) + ':' + SUBSTRING(MOVNOCONCAB.HORAS, LEN(MOVNOCONCAB.HORAS) - 4)
+                                    WHEN LEFT(MOVNOCONCAB.HORAS, 2) = '12' AND RIGHT(MOVNOCONCAB.HORAS, 2) = 'am' THEN '00' || SUBSTRING(MOVNOCONCAB.HORAS FROM 3 FOR CHAR_LENGTH(MOVNOCONCAB.HORAS) - 4)
+                                    WHEN RIGHT(MOVNOCONCAB.HORAS, 2) = 'am' THEN LEFT(MOVNOCONCAB.HORAS, CHAR_LENGTH(MOVNOCONCAB.HORAS) - 3)
+                                    WHEN LEFT(MOVNOCONCAB.HORAS, 2) = '12' AND RIGHT(MOVNOCONCAB.HORAS, 2) = 'pm' THEN LEFT(MOVNOCONCAB.HORAS, CHAR_LENGTH(MOVNOCONCAB.HORAS) - 3)
+                                    WHEN RIGHT(MOVNOCONCAB.HORAS, 2) = 'pm' THEN LEFT(MOVNOCONCAB.HORAS, 2) || ':' || SUBSTRING(MOVNOCONCAB.HORAS FROM CHAR_LENGTH(MOVNOCONCAB.HORAS) - 4)
                                     ELSE MOVNOCONCAB.HORAS
-                                END + '-' + 
+                                END || '-' || 
                                 CASE 
-                                    WHEN LEFT(MOVNOCONCAB.HORASH, 2) = '12' AND RIGHT(MOVNOCONCAB.HORASH, 2) = 'am' THEN '00' + SUBSTRING(MOVNOCONCAB.HORASH, 3, LEN(MOVNOCONCAB.HORASH) - 4)
-                                    WHEN RIGHT(MOVNOCONCAB.HORASH, 2) = 'am' THEN LEFT(MOVNOCONCAB.HORASH, LEN(MOVNOCONCAB.HORASH) - 3)
-                                    WHEN LEFT(MOVNOCONCAB.HORASH, 2) = '12' AND RIGHT(MOVNOCONCAB.HORASH, 2) = 'pm' THEN LEFT(MOVNOCONCAB.HORASH, LEN(MOVNOCONCAB.HORASH) - 3)
-                                    WHEN RIGHT(MOVNOCONCAB.HORASH, 2) = 'pm' THEN LEFT(MOVNOCONCAB.HORASH, 2) + ':' + SUBSTRING(MOVNOCONCAB.HORASH, LEN(MOVNOCONCAB.HORASH) - 4)
+                                    WHEN LEFT(MOVNOCONCAB.HORASH, 2) = '12' AND RIGHT(MOVNOCONCAB.HORASH, 2) = 'am' THEN '00' || SUBSTRING(MOVNOCONCAB.HORASH FROM 3 FOR CHAR_LENGTH(MOVNOCONCAB.HORASH) - 4)
+                                    WHEN RIGHT(MOVNOCONCAB.HORASH, 2) = 'am' THEN LEFT(MOVNOCONCAB.HORASH, CHAR_LENGTH(MOVNOCONCAB.HORASH) - 3)
+                                    WHEN LEFT(MOVNOCONCAB.HORASH, 2) = '12' AND RIGHT(MOVNOCONCAB.HORASH, 2) = 'pm' THEN LEFT(MOVNOCONCAB.HORASH, CHAR_LENGTH(MOVNOCONCAB.HORASH) - 3)
+                                    WHEN RIGHT(MOVNOCONCAB.HORASH, 2) = 'pm' THEN LEFT(MOVNOCONCAB.HORASH, 2) || ':' || SUBSTRING(MOVNOCONCAB.HORASH FROM CHAR_LENGTH(MOVNOCONCAB.HORASH) - 4)
                                     ELSE MOVNOCONCAB.HORASH
                                 END
                         END AS compdt
@@ -492,7 +492,7 @@ namespace BE_Stock
                 if (SoloPicking)
                 {
                     query.WhereRaw(
-                      "ISNULL(MOVNOCONCAB.PICKING_TERMINADO, '') = '' AND ISNULL(MOVNOCONCAB.ARMADO_EN, '') = '' AND MOVNOCONCAB.PICKING_EN IS NULL AND MOVNOCONCAB.OPCION <> 9 and (MOVNOCONCAB.ESTADO_ = 1 or MOVNOCONCAB.ESTADO_ = 3)"
+                      "COALESCE(MOVNOCONCAB.PICKING_TERMINADO, '') = '' AND COALESCE(MOVNOCONCAB.ARMADO_EN, '') = '' AND MOVNOCONCAB.PICKING_EN IS NULL AND MOVNOCONCAB.OPCION <> 9 and (MOVNOCONCAB.ESTADO_ = 1 or MOVNOCONCAB.ESTADO_ = 3)"
                       );
                 }
                 if (filtros != null)

@@ -1,6 +1,7 @@
 using System.Data;
 using BE_Stock;
 using Comunes;
+using FirebirdSql.Data.FirebirdClient;
 using Npgsql;
 using SylaVel;
 
@@ -130,5 +131,48 @@ public class BEStockPedidosTests : IDisposable
 
         Assert.Equal(0m, Convert.ToDecimal(row["PESOS_"]));
         Assert.Equal(100m, precio);
+    }
+    // The order list runs on the Firebird engine (FirebirdCompiler); its address and hours columns are
+    // built with Firebird's || and SUBSTRING ... FROM, not another engine's + and LEN.
+    [Fact]
+    public void ConsultarPedidos_en_Firebird_arma_el_domicilio_y_el_horario_del_pedido()
+    {
+        string ruta = Path.Combine(Environment.GetEnvironmentVariable("SABIO_FB_DIR") ?? throw new InvalidOperationException("Falta SABIO_FB_DIR (.ci/run)."),
+            "be-pedidos-" + Guid.NewGuid().ToString("N")[..8] + ".fdb");
+        var fb = new Entorno(FuncionesComunes.EMotores.Firebird_3) { Server = Environment.GetEnvironmentVariable("SABIO_FB_HOST") ?? "localhost", Base = ruta,
+            User = Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Pass = Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "", Port = 3050 };
+        string cadena = new FbConnectionStringBuilder { DataSource = fb.Server, Database = ruta, UserID = fb.User, Password = fb.Pass }.ToString();
+        FbConnection.CreateDatabase(cadena, overwrite: true);
+        using (var cn = new FbConnection(cadena))
+        {
+            cn.Open();
+            foreach (string sql in new[] {
+                "CREATE TABLE MOVNOCONCAB (CODCLI integer, COMENTARIO varchar(60), RAZON varchar(60), ENTREGA date, IMPORTE numeric(18,2), NROPED integer, OBSOLMEDORNPICKING varchar(60), ALMACE integer, ALMADY integer, ALMDDY integer, NPENDIENTES integer, ESTADO_ integer, VENDEDOR integer, PROVIN integer, COD_ZONA integer, LOCALI varchar(60), DOMENT varchar(60), PISO integer, PUERTA varchar(10), NUMEROPUERTA integer, CALLES varchar(60), HORAS varchar(10), HORASH varchar(10), TIPO_COMP varchar(3), LETRA char(1), NUMERO integer, COD_TRANSPORTE integer, KOD integer, SUCURSAL integer, TRAN_EMPRESA integer, FORMA_PAGO integer)",
+                "CREATE TABLE CLIENTES (CODIGO integer)", "CREATE TABLE MOVNOCONESTADOS (ID integer, CODIGO integer, DESCRI varchar(40))", "CREATE TABLE TRANSP (CODIGO integer)",
+                "CREATE TABLE VENDEDORES (CODIGO integer, DESCRI varchar(40))", "CREATE TABLE PROVINCIAS (CODIGO integer, DESCRI varchar(40))", "CREATE TABLE ZONAS (CODIGO integer, DESCRI varchar(40))",
+                "CREATE TABLE MOVNOCONTIPOS (KOD integer, DESCRI varchar(40))", "CREATE TABLE SUCURSALES (CODIGO integer)", "CREATE TABLE TRANSPORTE_EMPRESA (ID integer)", "CREATE TABLE PAGOS (COD_VTA integer)" })
+                new FbCommand(sql, cn).ExecuteNonQuery();
+            foreach (string sql in new[] {
+                "INSERT INTO MOVNOCONCAB (CODCLI, NROPED, ESTADO_, VENDEDOR, PROVIN, COD_ZONA, LOCALI, DOMENT, PISO, PUERTA, NUMEROPUERTA, CALLES, HORAS, HORASH, COD_TRANSPORTE, KOD, SUCURSAL) VALUES (1, 7, 1, 1, 1, 1, 'Centro', 'San Martin', 2, 'B', 100, 'Mitre y Belgrano', '09:00 am', '12:30 pm', 1, 1, 1)",
+                "INSERT INTO CLIENTES VALUES (1)", "INSERT INTO MOVNOCONESTADOS VALUES (1, 1, 'Pendiente')", "INSERT INTO TRANSP VALUES (1)", "INSERT INTO VENDEDORES VALUES (1, 'Ana')",
+                "INSERT INTO PROVINCIAS VALUES (1, 'Cordoba')", "INSERT INTO ZONAS VALUES (1, 'Norte')", "INSERT INTO MOVNOCONTIPOS VALUES (1, 'Pedido')", "INSERT INTO SUCURSALES VALUES (1)" })
+                new FbCommand(sql, cn).ExecuteNonQuery();
+        }
+        fb.Conectar();
+        try
+        {
+            DataTable? dt = new BEStock(fb).ConsultarPedidos(null, false, "", null, 0, 0);
+
+            Assert.NotNull(dt);
+            DataRow r = Assert.Single(dt!.Rows.Cast<DataRow>());
+            Assert.Equal("San Martin Piso:2 Dpto:B Nro:100 (Ent: Mitre y Belgrano)", r["FOOTER"]);
+            Assert.Equal("09:00-12:30", r["COMPDT"]);
+        }
+        finally
+        {
+            fb.DB.CerrarConexion();
+            FbConnection.ClearAllPools();
+            FbConnection.DropDatabase(cadena);
+        }
     }
 }
