@@ -2072,15 +2072,14 @@ namespace BE_Servicios
 						var cantImportados = 0;
 						var cantImportadosMod = 0;
 						ent.DB.ClearAllParameters();
-						// '@NROCOM' is inside quotes, so it is compared as literal text and no
-						// parameter is bound.
-						string sql = @"SELECT TC.CODINT, TC.BCGOLDEN, BE.NROCTACTE FROM TIPOCOMP TC LEFT OUTER JOIN BWORLDEXPORT_NRO_CTACTE BE ON TC.BCGOLDEN = BE.FACTURA WHERE TC.BCGOLDEN = '@NROCOM'";
+						ent.DB.AddParameter("NROCOM", nroCom);
+						string sql = @"SELECT TC.CODINT, TC.BCGOLDEN, BE.NROCTACTE FROM TIPOCOMP TC LEFT OUTER JOIN BWORLDEXPORT_NRO_CTACTE BE ON TC.BCGOLDEN = BE.FACTURA WHERE TC.BCGOLDEN = @NROCOM";
 						foreach (DataRow dtFila in ent.Query(sql).Rows)
 						{
 							var codInt = NNString(dtFila["CODINT"]);
 							var NroCom = NNString(dtFila["BCGOLDEN"]);
 							var ctaCteInt = NNInt32(dtFila["NROCTACTE"]);
-							var depOrigen = NNInt16(dtFila["NUMERO_"]);
+							var depOrigen = config.Deposi;
 
 							bEComproNoCon.Resetear();
 							bEComproNoCon.Codigo = codInt;
@@ -2099,7 +2098,7 @@ namespace BE_Servicios
 							// file seen again does not create a second voucher.
 							if (bEComproNoCon.YaExiste() == false)
 							{
-								using (TextFieldParser parser = new TextFieldParser(Comunes.FuncionesComunes.PUBLIC_PATH + @"\Liquidaciones\" + nombreArchivo))
+								using (TextFieldParser parser = new TextFieldParser(appPathImport_ + nombreArchivo))
 								{
 									parser.TextFieldType = FieldType.Delimited;
 									parser.SetDelimiters(";");
