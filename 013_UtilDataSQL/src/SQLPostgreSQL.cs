@@ -545,7 +545,8 @@ namespace UtilData.SQL
         /// </summary>
         public static string ConvertFirebirdToPostgreSql(string firebirdQuery)
         {
-            // Paso 1: Convertir comillas simples (') a comillas dobles (") para los campos y valores
+            // Paso 1: los literales entre comillas simples (') y CURRENT_TIMESTAMP quedan como están:
+            // en Postgres dicen lo mismo que en Firebird
             string result = Regex.Replace(firebirdQuery, @"(?<=\s|^)('[^']+'|\bCURRENT_TIMESTAMP\b)(?=\s|$)", match =>
             {
                 string value = match.Groups[1].Value;
@@ -556,8 +557,7 @@ namespace UtilData.SQL
                 }
                 else
                 {
-                    // Convertir comillas simples a comillas dobles para los campos y valores
-                    return $" \"{value.Substring(1, value.Length - 2)}\" ";
+                    return value;
                 }
             }, RegexOptions.IgnoreCase);
 

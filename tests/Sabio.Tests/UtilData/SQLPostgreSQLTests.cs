@@ -59,6 +59,13 @@ public class SQLPostgreSQLTests
         motor.ClearAllParameters();
     }
 
+    [Fact]
+    public void ExecuteScalar_deja_los_literales_de_texto_y_CURRENT_TIMESTAMP()
+    {
+        using var motor = Abrir();
+        Assert.Equal(1, motor.GetNumber("SELECT count(*) FROM (SELECT CAST('A' AS varchar(5)) AS t) x WHERE t = 'A' AND CURRENT_TIMESTAMP IS NOT NULL"));
+    }
+
     [Theory]
     [InlineData("SELECT FIRST 10 SKIP 20 codigo FROM cuentas", "SELECT\ncodigo FROM cuentas LIMIT 10 OFFSET 20")]
     [InlineData("SELECT FIRST 5 codigo FROM cuentas", "SELECT\ncodigo FROM cuentas LIMIT 5")]
