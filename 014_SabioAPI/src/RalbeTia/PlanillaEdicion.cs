@@ -803,10 +803,14 @@ internal static class PlanillaEdicion
 	{
 		var package = new ExcelPackage();
 		var hoja = package.Workbook.Worksheets.Add("CSV");
+		// The number is read in the culture ACsv writes it back in; a code with a leading zero
+		// stays text, so it keeps its zeros.
+		var cultura = csv.Separador == ';' ? Ar : CultureInfo.InvariantCulture;
 		for (var fila = 0; fila < csv.Lineas.Count; fila++)
 			for (var columna = 0; columna < csv.Lineas[fila].Count; columna++)
-				if (csv.Lineas[fila][columna].Length > 0)
-					hoja.SetValue(fila + 1, columna + 1, csv.Lineas[fila][columna]);
+				if (csv.Lineas[fila][columna] is { Length: > 0 } campo)
+					hoja.SetValue(fila + 1, columna + 1, decimal.TryParse(campo, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, cultura, out var numero)
+						&& !Regex.IsMatch(campo, @"^-?0\d") ? numero : campo);
 		return package;
 	}
 

@@ -141,6 +141,16 @@ public class AsistenteHerramientasTests
     }
 
     [Fact]
+    public void Editar_planilla_csv_ordena_los_precios_como_numeros()
+    {
+        var csv = System.Text.Encoding.UTF8.GetBytes("codigo;precio\r\nA1;10\r\nA2;9,5\r\n");
+        var cambio = JsonDocument.Parse("""[{"op":"ordenar","columna":"precio"}]""").RootElement;
+        var (resultado, motivo) = global::SabioAPI.RalbeTia.PlanillaEdicion.Aplicar(csv, "lista.csv", null, cambio);
+        Assert.Null(motivo);
+        Assert.StartsWith("codigo;precio\r\nA2;9,5\r\nA1;10", System.Text.Encoding.UTF8.GetString(resultado!.Datos));
+    }
+
+    [Fact]
     public void Planilla_que_empieza_en_la_columna_C_lee_y_edita_por_la_letra_de_la_hoja()
     {
         using var libro = new OfficeOpenXml.ExcelPackage();
