@@ -1,6 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using System.Text.Json;
 using QuataTia.DTOs.WhatsApp;
 using RalbeTia.Sdk.Permissions;
@@ -78,6 +79,74 @@ public class AsistenteOrigenYZernioTests
         habilitado = false;
         Assert.False(await servicio.ProcesarEventoAsync("EMPRESA", evento));
         Assert.Equal(0, alBuzon);
+    }
+
+    [Fact]
+    public async Task Un_mensaje_cancelado_mientras_espera_su_turno_se_vuelve_a_procesar_al_reintentarlo()
+    {
+        IZernioApiClient zernio = null!;
+        zernio = ContabilidadAsientosTests.Doble<IZernioApiClient>.Con(new()
+        {
+            ["get_Habilitado"] = _ => true,
+            ["ParaAlias"] = _ => zernio,
+            ["ResolverCuentaAsync"] = _ => Task.FromResult("cuenta-propia"),
+        });
+        var servicio = new ZernioInboxService(null!, zernio, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
+        var evento = new ZernioWebhookEventoDTO
+        {
+            Event = "message.received",
+            Account = new ZernioWebhookCuentaDTO { Cuenta = "cuenta-propia" },
+            Message = new ZernioWebhookMensajeDTO { Id = Guid.NewGuid().ToString(), ConversationId = "conv-cancelada", Platform = "whatsapp", Direction = "incoming", Text = "hola" },
+        };
+        using var cancelado = new CancellationTokenSource();
+        cancelado.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => servicio.ProcesarEventoAsync("EMPRESA", evento, cancelado.Token));
+        // The retry is not dropped as a duplicate: it gets as far as the turn again.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => servicio.ProcesarEventoAsync("EMPRESA", evento, cancelado.Token));
+    }
+
+    [Fact]
+    public async Task Tomar_un_chat_con_telefono_ya_vinculado_a_una_cuenta_usa_esa_cuenta_sin_crear_otra()
+    {
+        // The default alias keeps its inbox snapshot in the shared folder, so that file is put back.
+        string snapshot = Path.Combine(global::Comunes.FuncionesComunes.PUBLIC_PATH, "crm-whatsapp-bandeja.json");
+        string? previo = File.Exists(snapshot) ? File.ReadAllText(snapshot) : null;
+        try
+        {
+            IZernioApiClient zernio = null!;
+            zernio = ContabilidadAsientosTests.Doble<IZernioApiClient>.Con(new()
+            {
+                ["ParaAlias"] = _ => zernio,
+                ["ListarConversacionesAsync"] = _ => Task.FromResult(new List<ZernioConversacionDTO>
+                    { new() { Id = "conv1", Platform = "whatsapp", ParticipantId = "5493515551234", UnreadCount = 1 } }),
+            });
+            var creadas = 0;
+            var tickets = ContabilidadAsientosTests.Doble<global::SabioAPI.Interfaces.CRM.ICRMTicketsService>.Con(new()
+            {
+                ["BuscarOCrearCuentaContactoAsync"] = _ => { creadas++; return Task.FromResult(99); },
+                ["ObtenerOCrearTicketDeChatAsync"] = _ => Task.FromResult((7, false)),
+            });
+            var vinculos = ContabilidadAsientosTests.Doble<IVinculoChatCuentaStore>.Con(new() { ["ObtenerCuenta"] = _ => 42 });
+            var servicios = new ServiceCollection()
+                .AddSingleton(zernio).AddSingleton(tickets).BuildServiceProvider();
+            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+                { [CrmWhatsAppCanal.ClaveAlias] = "bandeja-prueba" }).Build();
+            var bandeja = new BandejaWhatsAppService(
+                ContabilidadAsientosTests.Doble<ISabioDbContextFactory>.Con(new()), vinculos,
+                servicios.GetRequiredService<IServiceScopeFactory>(),
+                config, null!, ContabilidadAsientosTests.Doble<global::SabioAPI.Interfaces.CRM.ICrmMediaStorageService>.Con(new()), null!, null!);
+
+            var r = await bandeja.TomarAsync("bandeja-prueba", "3515551234", 1);
+
+            Assert.Null(r.Error);
+            Assert.Equal(42, r.CuentaNumint);
+            Assert.Equal(0, creadas);
+        }
+        finally
+        {
+            if (previo != null) File.WriteAllText(snapshot, previo); else File.Delete(snapshot);
+        }
     }
 
     [Fact]

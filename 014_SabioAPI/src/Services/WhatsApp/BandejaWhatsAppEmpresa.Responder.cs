@@ -69,9 +69,9 @@ internal sealed partial class BandejaWhatsAppEmpresa : IBandejaWhatsAppService
             PersistirSnapshot();
 
             int cuentaNumint;
-            // A chat with no phone can only reuse an already linked account with a positive id. In
-            // every other case the account is found or created from the phone and name.
-            if (chat.Telefono == null && cuentaChat != null && cuentaChat.Value > 0)
+            // An account already known from the link or the phone index, with a positive id, is
+            // reused. Otherwise the account is found or created from the phone and name.
+            if (cuentaChat != null && cuentaChat.Value > 0)
                 cuentaNumint = cuentaChat.Value;
             else
             {

@@ -61,9 +61,9 @@ internal sealed partial class BandejaWhatsAppEmpresa : IBandejaWhatsAppService
         chat.Rechazado = false;
         PersistirSnapshot();
 
-        // A known account number is reused directly only when the chat has no phone; with a phone,
-        // the account is always looked up or created by phone.
-        var numero = chat.Telefono == null && numeroExistente is > 0
+        // A known account number, from the link or the phone index, is reused directly; only
+        // without one is the account looked up or created by phone.
+        var numero = numeroExistente is > 0
                      ? numeroExistente.Value
                      : await ticketsService.BuscarOCrearCuentaContactoAsync(
                          alias, TelefonoWhatsApp.DelCanal(chat.Telefono), chat.Nombre);

@@ -309,10 +309,9 @@ public const string EventoAutomatico = "whatsapp.automatic_event";
             // evento hacía su propio «buscar chat abierto → no hay → crear»: los dos veían nada y
             // se abrían dos chats duplicados. Ahora entran de a uno por conversación, y el segundo
             // encuentra el que ya creó el primero.
-            using var turno = await TurnosConversacion.TomarAsync(mensaje.ConversationId, ct);
-
             try
             {
+                using var turno = await TurnosConversacion.TomarAsync(mensaje.ConversationId, ct);
                 await ProcesarMensajeAsync(alias, evento, mensaje, ct);
                 return true;
             }
