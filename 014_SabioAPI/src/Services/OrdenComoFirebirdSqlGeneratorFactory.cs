@@ -38,13 +38,15 @@ public sealed class OrdenComoFirebirdSqlGeneratorFactory : IQuerySqlGeneratorFac
 
         /// <summary>
         /// Agrega al final del ORDER BY las columnas de la clave primaria de la primera tabla que no
-        /// figuren ya en el orden. No aplica sin orden, con DISTINCT ni con GROUP BY.
+        /// figuren ya en el orden. No aplica cuando la base no escribió ORDER BY (sin orden, o sólo
+        /// por constantes sin límite), con DISTINCT ni con GROUP BY.
         /// </summary>
         /// <param name="selectExpression">La consulta cuyo orden se genera.</param>
         protected override void GenerateOrderings(Microsoft.EntityFrameworkCore.Query.SqlExpressions.SelectExpression selectExpression)
         {
+            var antes = Sql.CommandTextLength;
             base.GenerateOrderings(selectExpression);
-            if (selectExpression.Orderings.Count == 0 || selectExpression.IsDistinct || selectExpression.GroupBy.Count > 0) return;
+            if (Sql.CommandTextLength == antes || selectExpression.IsDistinct || selectExpression.GroupBy.Count > 0) return;
 
             if (selectExpression.Tables is not [Microsoft.EntityFrameworkCore.Query.SqlExpressions.TableExpression { Table: Microsoft.EntityFrameworkCore.Metadata.ITable { PrimaryKey: { } clave }, } tabla, ..])
                 return;

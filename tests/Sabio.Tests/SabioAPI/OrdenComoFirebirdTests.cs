@@ -51,4 +51,12 @@ public class OrdenComoFirebirdTests
         var distinto = db.Filas.Select(f => f.Nombre).Distinct().OrderBy(n => n).ToQueryString();
         Assert.DoesNotContain("\"Id\"", distinto);
     }
+
+    [Fact]
+    public void OrdenSoloPorConstanteSinLimite_SinOrderByNoAgregaClave()
+    {
+        using var db = Nuevo();
+        var constante = db.Filas.OrderBy(f => 1).ToQueryString();
+        Assert.EndsWith("FROM \"Filas\" AS f", constante.TrimEnd());
+    }
 }
