@@ -90,12 +90,13 @@ public sealed class EstructuraPostgres
         var r = await PuestaAlDiaPostgres.AplicarAsync(cn, plan, ct);
 
         /// Lo que no entró en esta pasada, más lo que no entró de la biblioteca de objetos
-        /// cuando ésta es nueva para la base: cambiada la biblioteca se reintenta, incluso
-        /// con el modelo igual.
+        /// cuando ésta es nueva para la base o no entró entera la vez anterior: cambiada la
+        /// biblioteca se reintenta, incluso con el modelo igual.
         var fallidos = r.Fallidos.ToList();
-        // With no stamp, a different OID or a changed library fingerprint, the library is
-        // reapplied, even when the model is unchanged.
-        var bibliotecaNueva = sello is null || sello.Base != oid || sello.HuellaBiblioteca != huellaBiblioteca;
+        // With no stamp, a different OID, a changed library fingerprint or library failures in the
+        // stamp, the library is reapplied, even when the model is unchanged.
+        var bibliotecaNueva = sello is null || sello.Base != oid || sello.HuellaBiblioteca != huellaBiblioteca
+            || sello.Fallidos.Any(f => f.StartsWith("[biblioteca]", StringComparison.Ordinal) || f.StartsWith("[propio]", StringComparison.Ordinal));
         if (bibliotecaNueva)
             fallidos.AddRange(await PuestaAlDiaPostgres.AplicarBibliotecaAsync(cn, ct));
 
