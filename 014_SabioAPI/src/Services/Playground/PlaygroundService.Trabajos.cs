@@ -225,7 +225,8 @@ public sealed partial class PlaygroundService : ServiceErrorBase, SabioAPI.Inter
         if (_trabajos.Pendiente("datos", ficha.Alias))
             return FallaTrabajo(ServiceErrorBase.CreateParameterError("Ya se están cargando datos en esta demo: esperá a que termine."));
         var (rubro, notas) = RubroYNotas(ficha, pedido.Rubro);
-        var articulos = Math.Clamp(pedido.Articulos, MaxAlias, MuestraStockTienda);
+        // Articles are kept between 10 and 300.
+        var articulos = Math.Clamp(pedido.Articulos, 10, 300);
         // Clients are kept between 5 and 100.
         var clientes = Math.Clamp(pedido.Clientes, 5, 100);
         var nombre = (excel is not null ? "Excel del prospecto a " : "Datos de prueba para ") + ficha.Nombre;
