@@ -132,6 +132,7 @@ public class BEStockPedidosTests : IDisposable
         Assert.Equal(0m, Convert.ToDecimal(row["PESOS_"]));
         Assert.Equal(100m, precio);
     }
+
     // The order list runs on the Firebird engine (FirebirdCompiler); its address and hours columns are
     // built with Firebird's || and SUBSTRING ... FROM, not another engine's + and LEN.
     [Fact]
