@@ -177,6 +177,7 @@ namespace BE_Comprobantes
                 if (!EN.PH.Setear("ZENRIVEX-IMPCOMP-D"))
                 {
                     stError = "Falta setear Parametro Importación de Integración ZENRIVEX.";
+                    return;
                 }
 
                 // PH holds the values of the last parameter passed to Setear, so TEXTO2_ must be
@@ -259,6 +260,7 @@ namespace BE_Comprobantes
                         if (!compro.StockHelper.Article.Validar())
                         {
                             stError = $"El articulo {compro.StockHelper.Article.CODIGO_} no se puede utilizar, verifique.. ";
+                            return;
                         }
                     }
                     

@@ -9,8 +9,8 @@ namespace Sabio.Tests.BE;
 /// <summary>
 /// Las reglas de BEComproStock/BEComproNoCon en que se apoya LecturasService (el codigo del comprobante y
 /// el numero que se graba), y el corte de BEComproCon antes de grabar un rechazo de cheque, por Entorno
-/// sobre el PostgreSQL que .ci/run arranca. Las tablas se crean con las columnas de las clases de SylaVel
-/// que las leen.
+/// sobre el PostgreSQL que .ci/run arranca, y el corte de la importacion ZENRIVEX sin su parametro, sobre
+/// su Firebird. Las tablas se crean con las columnas de las clases de SylaVel que las leen.
 /// </summary>
 // These clear Npgsql's pools when they end: not run beside one another.
 [Collection("Pools de Npgsql")]
@@ -90,5 +90,29 @@ public class BEComprobantesLecturasTests : IDisposable
 
         Assert.False(con.GrabarRechazoCheque(null, ref err));
         Assert.Equal("No existe el cobro del cheque a rechazar.", err);
+    }
+
+    [Fact]
+    public void Transfer_ZENRIVEX_sin_parametro_de_importacion_corta_con_ese_error()
+    {
+        // Firebird devuelve las columnas en mayusculas, como las busca el filtro de ParametrosHelper.
+        string ruta = Path.Combine(Environment.GetEnvironmentVariable("SABIO_FB_DIR") ?? throw new InvalidOperationException("Falta SABIO_FB_DIR (.ci/run)."), "be-zenrivex.fdb");
+        var fb = new Entorno(FuncionesComunes.EMotores.Firebird_3) { Server = Environment.GetEnvironmentVariable("SABIO_FB_HOST") ?? "localhost", Base = ruta, User = Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Pass = Environment.GetEnvironmentVariable("ISC_PASSWORD"), Port = 3050 };
+        FirebirdSql.Data.FirebirdClient.FbConnection.CreateDatabase($"DataSource={fb.Server};Database={ruta};User={fb.User};Password={fb.Pass}", overwrite: true);
+        fb.Conectar();
+        fb.DB.Execute(CrearTabla(new PARAMETROS(fb)).Replace(" text", " VARCHAR(200)").TrimEnd(';', '\n'));
+        fb.PH.Reset();
+        string xml = Path.Combine(Path.GetTempPath(), Base + ".xml");
+        File.WriteAllText(xml, "<Remitos><Remito><Codcliente>1</Codcliente><CodReferencia>7</CodReferencia><Fecha>2026-12-01</Fecha></Remito></Remitos>");
+        var archivos = new DataTable();
+        archivos.Columns.Add("FILENAME", typeof(string));
+        archivos.Rows.Add(xml);
+        var zen = new BEIntegracionesZENRIVEX(fb);
+
+        zen.ProcesarXMLTransfer(archivos, "TRANSFER");
+        fb.DB.CerrarConexion();
+
+        Assert.Equal(1, zen.cantidadMal);
+        Assert.EndsWith(": Falta setear Parametro Importación de Integración ZENRIVEX.", zen.stErrores);
     }
 }
