@@ -139,7 +139,7 @@ namespace BE_Stock
                     int lgId1 = 0;
                     int lgId2 = 0;
 
-                    pszTemp = "nvs.itemcodigo in (";
+                    pszTemp = "itemcodigo in (";
                     lgPos = 0;
                     lgPosDel = 1;
                     while (lgPosDel <= FuncionesComunes.Len(FuncionesComunes.Trim(PszTexto)))
@@ -175,7 +175,7 @@ namespace BE_Stock
                         {
                             break;
                         }
-                        if (lgPosDel == 1 && pszTemp != "nvs.itemcodigo in (" && FuncionesComunes.Mid(pszTemp, FuncionesComunes.Len(pszTemp), 1) != ",")
+                        if (lgPosDel == 1 && pszTemp != "itemcodigo in (" && FuncionesComunes.Mid(pszTemp, FuncionesComunes.Len(pszTemp), 1) != ",")
                         {
                             pszTemp = pszTemp + ",";
                         }
@@ -209,29 +209,29 @@ namespace BE_Stock
                     {
                         string sRef = FuncionesComunes.ExtractValor(ref PszBusqueda, "-");
                         string sBus = FuncionesComunes.ExtractValor(ref PszBusqueda, "-");
-                        pszTemp = " ((UPPER(SUBSTR(it.ITEREF, " + PlgRubArt1.ToString() + "," + PlgRubArt2.ToString() + ")) LIKE UPPER('%" + FuncionesComunes.Replace(sRef, "'", "''") + "%')) OR (UPPER(it.ITEDESCRIP) LIKE UPPER('%" + FuncionesComunes.Replace(sBus, "'", "''") + "%'))) ";
+                        pszTemp = " ((UPPER(SUBSTR(ITEREF, " + PlgRubArt1.ToString() + "," + PlgRubArt2.ToString() + ")) LIKE UPPER('%" + FuncionesComunes.Replace(sRef, "'", "''") + "%')) OR (UPPER(ITEDESCRIP) LIKE UPPER('%" + FuncionesComunes.Replace(sBus, "'", "''") + "%'))) ";
                         sqlFiltros = sqlFiltros + " AND " + pszTemp;
                     }
                     else
                     {
                         string sRef = FuncionesComunes.ExtractValor(ref PszBusqueda, "-");
                         string sBus = FuncionesComunes.ExtractValor(ref PszBusqueda, "-");
-                        pszTemp = " ((UPPER(it.ITEREF) LIKE UPPER('%" + FuncionesComunes.Replace(sRef, "'", "''") + "%')) OR (UPPER(it.ITEDESCRIP) LIKE UPPER('%" + FuncionesComunes.Replace(sBus, "'", "''") + "%'))) ";
+                        pszTemp = " ((UPPER(ITEREF) LIKE UPPER('%" + FuncionesComunes.Replace(sRef, "'", "''") + "%')) OR (UPPER(ITEDESCRIP) LIKE UPPER('%" + FuncionesComunes.Replace(sBus, "'", "''") + "%'))) ";
                         sqlFiltros = sqlFiltros + " AND " + pszTemp;
                     }
                 }
 
                 if (PlgRubArt8 != 0 && !PbooSinPrecio)
-                    sqlFiltros += " AND SD.STKACTUAL > 0";
+                    sqlFiltros += " AND STKACTUAL > 0";
 
                 if (PBooConStockPed)
-                    sqlFiltros += " AND SD.STKPEDIENTE > 0";
+                    sqlFiltros += " AND STKPEDIENTE > 0";
 
                 if (PbooVerInt)
-                    sqlFiltros += " AND it.ITEBACOMRA = 'CO'";
+                    sqlFiltros += " AND ITEBACOMRA = 'CO'";
 
                 if (PbooNoSolManual)
-                    sqlFiltros += " AND it.ITEMANUAL = 0";
+                    sqlFiltros += " AND ITEMANUAL = 0";
 
                 if (!string.IsNullOrEmpty(PszListos))
                     sqlFiltros = sqlFiltros + " AND COALESCE(\"" + FuncionesComunes.Ucase(FuncionesComunes.Trim(PszListos)).Replace("\"", "\"\"") + "\",0) = @pszidslistos";
