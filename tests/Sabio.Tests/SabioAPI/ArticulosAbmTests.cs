@@ -30,7 +30,7 @@ public class ArticulosAbmTests
         using (var db = fabrica.CreateDbContext("emp"))
         {
             db.Database.EnsureCreated();
-            db.Articulos.Add(new ArticulosModel { Codigo = "A1", Descri = "Tornillo", Modelo = 5, Subrub = 3, Iva = 21, Cosrep = 100 });
+            db.Articulos.Add(new ArticulosModel { Codigo = "A1", Descri = "Tornillo", Modelo = 5, Subrub = 3, Iva = 21, Cosrep = 100, Prelis = 150 });
             db.Modelo.Add(new ModeloModel { Numero = 5, Nombre = "M5", Marca = 2 });
             db.Subrubros_Art.Add(new Subrubros_ArtModel { Numero = 3, Nombre = "Bulonería", Rubro = 4 });
             db.Cuentas.Add(new CuentasModel { Numint = 7, Tipo = 2, Nombre = "Proveedor Uno" });
@@ -96,6 +96,14 @@ public class ArticulosAbmTests
 
         Assert.Equal(new[] { "A1", "B1" }, ficha.Composicion.Select(c => c.Codigo));
         Assert.All(ficha.Composicion, c => Assert.Equal((0m, 0m, 0m), (c.Cosrep, c.Prelis, c.Total)));
+    }
+
+    [Fact]
+    public async Task La_cabecera_de_la_composicion_muestra_el_precio_de_lista_y_su_total()
+    {
+        var cabecera = (await Ficha(permisoPrecios: true)).Composicion[0];
+
+        Assert.Equal((150m, 181.5m), (cabecera.Prelis, cabecera.Total));
     }
 
     [Fact]

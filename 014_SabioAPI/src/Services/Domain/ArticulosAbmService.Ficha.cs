@@ -227,9 +227,9 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
             Codigo = codart,
             Desc = desc.GetValueOrDefault(codart, string.Empty),
             Cosrep = ppal?.Cosrein ?? 0,
-            Prelis = ppal?.Cosrep ?? 0,
-            Total = (ppal?.Cosrep ?? 0) + (ppal?.Impint ?? 0)
-                + Math.Round((ppal?.Cosrep ?? 0) / 100 * (ppal?.Iva ?? 0), 2),
+            Prelis = ppal?.Prelis ?? 0,
+            Total = (ppal?.Prelis ?? 0) + (ppal?.Impint ?? 0)
+                + Math.Round((ppal?.Prelis ?? 0) / 100 * (ppal?.Iva ?? 0), 2),
             Iva = ppal?.Iva ?? 0,
             Impint = ppal?.Impint ?? 0,
             EsCabecera = true
