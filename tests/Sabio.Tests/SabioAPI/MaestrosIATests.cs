@@ -41,7 +41,7 @@ public class MaestrosIATests
                                        (2, 2, 201, 'ANALIA PROVEEDORA', NULL, NULL, 1, 5, 7, 'analia@x.com', 9, '0', 0, 'clave'),
                                        (3, 1, 301, 'BETO', NULL, NULL, 1, 0, 7, NULL, 9, '0', 0, NULL);
             INSERT INTO MOVCONTABLES VALUES (1, '2026-01-10 00:00:00'), (1, '2026-02-20 00:00:00');
-            INSERT INTO PORTALES_BANCARIOS VALUES (4, 'ANA@X.COM ', 3);
+            INSERT INTO PORTALES_BANCARIOS VALUES (4, 'ANA@X.COM ', 3), (5, 'ventas@ana.com', 1);
             INSERT INTO VENDEDORES VALUES (5, 'PEDRO', 'pedro@x.com', NULL, NULL, 'NORTE', NULL, NULL, NULL, NULL, NULL, 9, NULL, NULL, NULL, 0, NULL, NULL);
             """;
         cmd.ExecuteNonQuery();
@@ -70,6 +70,15 @@ public class MaestrosIATests
         var (cuentas, _) = await Servicio(conexion).BuscarCuentasAsync("EMP", "ana srl", null, false, 10, operadorSupervisor: true);
 
         Assert.StartsWith("El mail lo usa la cuenta #3 en el portal #4", Assert.Single(cuentas).EnPortalTieneCuenta);
+    }
+
+    [Fact]
+    public async Task La_cuenta_con_la_que_entra_un_portal_se_marca_por_su_numero_interno()
+    {
+        using var conexion = new SqliteConnection("Data Source=:memory:");
+        var (cuentas, _) = await Servicio(conexion).BuscarCuentasAsync("EMP", "ana srl", null, false, 10, operadorSupervisor: true);
+
+        Assert.True(Assert.Single(cuentas).SePuedeIngresarPortal);
     }
 
     [Fact]

@@ -217,7 +217,7 @@ public sealed partial class MaestrosIAService : ServiceErrorBase, IMaestrosIASer
         {
             // La propia se marca por el número interno, no por el mail: con dos ramas abiertas de
             // una misma cuenta el mail aparece en las dos y el marcador tiene que caer en las dos.
-            fila.SePuedeIngresarPortal = fila.EntraAlPortal && quienTieneCuenta.ContainsKey(fila.NumInt.ToString());
+            fila.SePuedeIngresarPortal = fila.EntraAlPortal && enPortales.Any(p => p.Numint == fila.NumInt);
             // The mail is upper-cased to match how the keys were built, so " Ana@x " style spacing
             // in CtaWeb still matches once trimmed there.
             if (fila.Mail is { Length: > 0 } mail && quienTieneCuenta.TryGetValue(mail.ToUpperInvariant(), out var duena))
