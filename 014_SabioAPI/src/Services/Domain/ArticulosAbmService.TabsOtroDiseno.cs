@@ -154,7 +154,8 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
             {
                 ArticuloCodigo = codigo,
                 TipoAtributoCodigo = (int)Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.Join(
-                    db.Atributos_Articulos.AsNoTracking().Where(ata => ata.Codart.Trim() == codigo.Trim()),
+                    db.Atributos_Articulos.AsNoTracking().Where(ata => ata.Codart.Trim() == codigo.Trim()
+                        && ata.Codtat == dto.TipoAtributoCodigo && ata.Codato == dto.ValorAtributoCodigo && ata.Fecha_hora_Alta == dto.Fecha_hora_Alta),
                     db.Atributos_Opciones.AsNoTracking(),
                     ata => new { ata.Codart, ata.Codato },
                     ato => new { ato.Codart, ato.Codato },
@@ -162,7 +163,8 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
                     .OrderByDescending(x => x.ata.Fecha_hora_Alta).ThenByDescending(x => x.ata.Numcor)
                     .Select(x => x.ata.Codtat).FirstOrDefault(),
                 ValorAtributoCodigo = Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.Join(
-                    db.Atributos_Articulos.AsNoTracking().Where(ata => ata.Codart.Trim() == codigo.Trim()),
+                    db.Atributos_Articulos.AsNoTracking().Where(ata => ata.Codart.Trim() == codigo.Trim()
+                        && ata.Codtat == dto.TipoAtributoCodigo && ata.Codato == dto.ValorAtributoCodigo && ata.Fecha_hora_Alta == dto.Fecha_hora_Alta),
                     db.Atributos_Opciones.AsNoTracking(),
                     ata => new { ata.Codart, ata.Codato },
                     ato => new { ato.Codart, ato.Codato },
@@ -170,7 +172,8 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
                     .OrderByDescending(x => x.ata.Fecha_hora_Alta).ThenByDescending(x => x.ata.Numcor)
                     .Select(x => x.ato.Codato).FirstOrDefault(),
                 Fecha_hora_Alta = (DateTime)Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.Join(
-                    db.Atributos_Articulos.AsNoTracking().Where(ata => ata.Codart.Trim() == codigo.Trim()),
+                    db.Atributos_Articulos.AsNoTracking().Where(ata => ata.Codart.Trim() == codigo.Trim()
+                        && ata.Codtat == dto.TipoAtributoCodigo && ata.Codato == dto.ValorAtributoCodigo && ata.Fecha_hora_Alta == dto.Fecha_hora_Alta),
                     db.Atributos_Opciones.AsNoTracking(),
                     ata => new { ata.Codart, ata.Codato },
                     ato => new { ato.Codart, ato.Codato },
@@ -178,7 +181,8 @@ public partial class ArticulosAbmService : ServiceErrorBase, IArticulosAbmServic
                     .OrderByDescending(x => x.ata.Fecha_hora_Alta).ThenByDescending(x => x.ata.Numcor)
                     .Select(x => x.ata.Fecha_hora_Alta).FirstOrDefault()!,
                 Obsolmedorn = Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.Join(
-                    db.Atributos_Articulos.AsNoTracking().Where(ata => ata.Codart.Trim() == codigo.Trim()),
+                    db.Atributos_Articulos.AsNoTracking().Where(ata => ata.Codart.Trim() == codigo.Trim()
+                        && ata.Codtat == dto.TipoAtributoCodigo && ata.Codato == dto.ValorAtributoCodigo && ata.Fecha_hora_Alta == dto.Fecha_hora_Alta),
                     db.Atributos_Opciones.AsNoTracking(),
                     ata => new { ata.Codart, ata.Codato },
                     ato => new { ato.Codart, ato.Codato },
