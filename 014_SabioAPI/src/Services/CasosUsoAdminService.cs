@@ -141,7 +141,8 @@ namespace SabioAPI.Services
             Config = f.Config
         };
 
-        // El caso con los mismos recortes que se aplican al grabar. Un NODO
+        // El caso con los mismos recortes que se aplican al grabar, salvo el
+        // PARAME, que va entero para que la validación rechace uno largo. Un NODO
         // vacío o igual al propio código apunta al propio código.
         private static CasoUsoDTO NormalizarCaso(CasoUsoDTO d, string codigo)
         {
@@ -153,7 +154,7 @@ namespace SabioAPI.Services
                 Label = Opcional(d.Label, LargoDescri),
                 EsNodo = d.EsNodo,
                 Formul = Opcional(d.Formul, LargoDescri),
-                Parame = Opcional(d.Parame, LargoParame),
+                Parame = string.IsNullOrWhiteSpace(d.Parame) ? null : d.Parame.Trim(),
                 Rama = Recortar(d.Rama, LargoRama),
                 Nodo = nodo.Length == 0 || string.Equals(nodo, codigo, StringComparison.OrdinalIgnoreCase)
                     ? codigo

@@ -149,6 +149,22 @@ public class UsuarioActivoMcpVozCrmSuscripcionTests : IClassFixture<UsuarioActiv
     }
 
     [Fact]
+    public async Task Un_PARAME_de_mas_de_2048_caracteres_se_rechaza_al_modificar_y_no_se_graba_cortado()
+    {
+        var sistema = Doble.Doble<ISistemaConfigService>.Con(new() { ["EsUsuarioSupervisorAsync"] = _ => Task.FromResult(true) });
+        var servicio = new CasosUsoAdminService(Usuario(1), new Fabrica(), sistema, Doble.Doble<IUseCaseEventLogService>.Con(new()), null!);
+
+        var r = await servicio.ModificarAsync(new CasoUsoCambioDTO
+        {
+            Codigo = "VENTAS", Descri = "Ventas", Parame = "CLAVE=" + new string('X', 2043), Original = new CasoUsoDTO { Codigo = "VENTAS", Descri = "Ventas" }
+        });
+
+        Assert.False(r.Success);
+        await using var leer = Base.Nuevo();
+        Assert.Null((await leer.Usecase.SingleAsync(u => u.Codigo == "VENTAS")).Parame);
+    }
+
+    [Fact]
     public async Task Un_ticket_con_respuestas_se_elimina_con_sus_interacciones()
     {
         var servicio = new CRMTicketsService(new Fabrica(), Usuario(1), new ConfigurationBuilder().Build(),
