@@ -725,11 +725,16 @@ public sealed partial class ComprobantesAdminService : ServiceErrorBase, ICompro
           {
             return Fallo(CreateParameterError($"La letra {dto.Letra} ya está asignada a otro talonario: este solo se activa para derivarse."));
           }
-          // The link is added only if it does not already exist. An existing link with a different
-          // letter is left in place next to the new one.
-          if (!await db.Comproxtal.AnyAsync(c => c.Compro == (dto.Compro ?? "") && c.Talona == entity.Numero && c.Letra == dto.Letra, cancellationToken))
+          // The link is added only if the book has none for this type. The key is the type and the
+          // book, so an existing link takes the new letter instead of a second link beside it.
+          ComproxtalModel vinculo = await db.Comproxtal.FirstOrDefaultAsync(c => c.Compro == (dto.Compro ?? "") && c.Talona == entity.Numero, cancellationToken);
+          if (vinculo == null)
           {
             db.Comproxtal.Add(new ComproxtalModel { Compro = dto.Compro ?? "", Talona = entity.Numero, Letra = dto.Letra });
+          }
+          else
+          {
+            vinculo.Letra = dto.Letra;
           }
         }
         else

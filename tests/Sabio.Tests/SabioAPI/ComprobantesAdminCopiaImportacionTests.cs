@@ -53,4 +53,18 @@ public class ComprobantesAdminCopiaImportacionTests
         Assert.True(r.Success, r.Error?.Detail);
         Assert.Equal([(6, 1)], (await servicio.ListarAutoasientosAsync("NUE", 1)).Select(i => ((int)i.Codimp, (int)i.Orden)));
     }
+
+    [Fact]
+    public async Task Un_talonario_activo_grabado_con_otra_letra_cambia_la_de_su_vinculo()
+    {
+        var fabrica = await AutoasientoOrdenConciliacionTests.BaseAsync("sabio_test_cadmin_letra", Datos + @"
+            INSERT INTO talonarios (numero, nombre, boca, unineg, estilo, tipimp) VALUES (1, 'Tal FAA', 1, 1, 1, 0);
+            INSERT INTO comproxtal (compro, talona, letra) VALUES ('FAA', 1, 'A');");
+
+        var r = await Servicio(fabrica).GrabarTalonarioAsync(new TalonarioSaveDTO { Compro = "FAA", Numero = 1, Nombre = "Tal FAA", Boca = 1, Unineg = 1, Activo = true, Letra = "C", Copias = 1, Estilo = 1 });
+
+        Assert.True(r.Success, r.Error?.Detail);
+        await using var db = fabrica.CreateDbContext("demo");
+        Assert.Equal(["C"], await db.Comproxtal.Where(c => c.Compro == "FAA").Select(c => c.Letra).ToListAsync());
+    }
 }
