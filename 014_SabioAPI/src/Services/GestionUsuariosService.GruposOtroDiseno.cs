@@ -238,12 +238,11 @@ namespace SabioAPI.Services
 
                 AplicarCamposBasicosGrupo(request, entidad);
 
-                // MFA defaults apply only on creation. Updates go through the Set* flags only, so
-                // an update never resets MFA to the defaults.
+                // MFA defaults apply only on creation, before the sent Set* fields. Updates go
+                // through the Set* flags only, so an update never resets MFA to the defaults.
                 if (esNuevo)
                     ConfigurarMfaDefaultsSiNoEnviado(request, entidad);
-                else
-                    AplicarConjuntosMfaGrupo(request, entidad);
+                AplicarConjuntosMfaGrupo(request, entidad);
 
                 // The entity is added after all fields are set, so the insert carries the full
                 // state.
