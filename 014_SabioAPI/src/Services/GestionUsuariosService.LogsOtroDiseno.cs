@@ -90,10 +90,10 @@ public sealed partial class GestionUsuariosService
                 Tabla = x.l.Tabla,
                 Fecha = x.l.Fecha,
 
-                Usuario = x.u.Numero,
+                Usuario = x.u == null ? 0 : x.u.Numero,
                 Nombre = (x.u.Alias ?? "").Trim(),
 
-                Usecase = (int)x.uc.NumUsecase,
+                Usecase = x.uc == null ? 0 : (int)x.uc.NumUsecase,
                 Programa = x.uc.Programa ?? "",
                 Titulo = x.uc.Nombre ?? "",
 
