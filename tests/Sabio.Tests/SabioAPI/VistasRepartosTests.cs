@@ -160,4 +160,17 @@ public class VistasRepartosTests
 
         Assert.Equal(2, await CrmComercialService.AltaResponsableAsync(db, "test", -1, default));
     }
+
+    [Fact]
+    public async Task El_catalogo_ofrece_al_usuario_que_aun_no_es_responsable_con_su_numero_en_negativo()
+    {
+        var fabrica = await BaseAsync("sabio_test_v25b_catalogoresp", @"
+            INSERT INTO usuarios (numero, nombre, deposi) VALUES (1, 'Ana Gómez', 1);
+            INSERT INTO responsables_relaciones (numero, nombre) VALUES (1, 'Juan');");
+        await using var db = fabrica.CreateDbContext("test");
+
+        var catalogos = await new CrmComercialService(fabrica, null!, null!, null!, null!).ArmarCatalogosAsync(db, "test", default);
+
+        Assert.Equal([(-1, "Ana Gómez"), (1, "Juan")], catalogos.Responsables.Select(r => (r.Numero, r.Nombre)));
+    }
 }

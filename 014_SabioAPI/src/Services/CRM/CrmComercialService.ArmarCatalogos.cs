@@ -28,9 +28,10 @@ public partial class CrmComercialService : ServiceErrorBase, ICrmComercialServic
             .Where(u => u.Habili != true && u.Numero > 0)
             .Select(u => new { u.Numero, u.Nombre }).ToListAsync(ct);
         // Duplicates are detected by name, not by number, so a user already listed under another
-        // key is skipped.
+        // key is skipped. A user not yet responsible goes with the number negated, as
+        // AltaResponsableAsync takes it, so it cannot be read as a responsible's number.
         responsables.AddRange(usuarios.Where(u => !yaEstan.Contains(u.Nombre))
-            .Select(u => new CrmOpcionDTO(u.Numero, u.Nombre)));
+            .Select(u => new CrmOpcionDTO(-u.Numero, u.Nombre)));
 
         List<CrmOpcionDTO> estados = cats.Estados
             .Select(e => new CrmOpcionDTO(e.Key, e.Value)).ToList();

@@ -152,8 +152,9 @@ namespace SabioAPI.Services.CRM
 
             await using SabioDbContext.SabioDbContext db = _dbFactory.CreateDbContext(alias);
             // The responsible person and the reason are resolved before the permission check. That
-            // way the check compares against the final responsible person, not the raw input.
-            dto.Responsable = await ResolverResponsableAsync(db, alias, dto.Responsable, ct);
+            // way the check compares against the final responsible person, not the raw input. A user
+            // picked from the catalogue (a negative number) is first registered as responsible.
+            dto.Responsable = await ResolverResponsableAsync(db, alias, await AltaResponsableAsync(db, alias, dto.Responsable, ct), ct);
             dto.Motivo = await MotivoAsync(db, alias, dto.Motivo, ct);
 
             // Sólo quien dirige el plan le asigna tareas a otros.
@@ -257,7 +258,7 @@ namespace SabioAPI.Services.CRM
             Fila? actual = await Base(db).FirstOrDefaultAsync(f => f.Numero == numero, ct)
                 ?? throw new KeyNotFoundException($"No existe la oportunidad {numero}.");
 
-            dto.Responsable = await ResolverResponsableAsync(db, alias, dto.Responsable, ct);
+            dto.Responsable = await ResolverResponsableAsync(db, alias, await AltaResponsableAsync(db, alias, dto.Responsable, ct), ct);
 
             // Reasignar el responsable o cambiar el plan lo hace quien dirige ese plan.
             bool otroPlan = dto.Cuenta != actual.Cuenta.GetValueOrDefault()
