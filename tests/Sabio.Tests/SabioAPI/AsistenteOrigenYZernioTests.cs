@@ -150,6 +150,61 @@ public class AsistenteOrigenYZernioTests
     }
 
     [Fact]
+    public async Task Dos_agentes_que_toman_a_la_vez_un_chat_sin_telefono_crean_una_sola_cuenta()
+    {
+        string snapshot = Path.Combine(global::Comunes.FuncionesComunes.PUBLIC_PATH, "crm-whatsapp-bandeja.json");
+        string? previo = File.Exists(snapshot) ? File.ReadAllText(snapshot) : null;
+        try
+        {
+            IZernioApiClient zernio = null!;
+            zernio = ContabilidadAsientosTests.Doble<IZernioApiClient>.Con(new()
+            {
+                ["ParaAlias"] = _ => zernio,
+                ["ListarConversacionesAsync"] = _ => Task.FromResult(new List<ZernioConversacionDTO>
+                    { new() { Id = "conv9", Platform = "whatsapp", ParticipantId = "usuario-sin-numero", UnreadCount = 1 } }),
+            });
+            // The first agent creates its account only once the second one has read the chat's link.
+            var lecturas = 0;
+            var leyoElSegundo = new TaskCompletionSource();
+            var creadas = 0;
+            var tickets = ContabilidadAsientosTests.Doble<global::SabioAPI.Interfaces.CRM.ICRMTicketsService>.Con(new()
+            {
+                ["BuscarOCrearCuentaContactoAsync"] = _ => Task.Run(async () =>
+                    { await Task.WhenAny(leyoElSegundo.Task, Task.Delay(5000)); return 100 + Interlocked.Increment(ref creadas); }),
+                ["ObtenerOCrearTicketDeChatAsync"] = _ => Task.FromResult((7, false)),
+            });
+            var links = new System.Collections.Concurrent.ConcurrentDictionary<string, int>();
+            var vinculos = ContabilidadAsientosTests.Doble<IVinculoChatCuentaStore>.Con(new()
+            {
+                ["ObtenerCuenta"] = a =>
+                {
+                    if (Interlocked.Increment(ref lecturas) == 2) leyoElSegundo.TrySetResult();
+                    return links.TryGetValue((string)a![1]!, out var c) ? (int?)c : null;
+                },
+                ["Vincular"] = a => links[(string)a![1]!] = (int)a[2]!,
+            });
+            var servicios = new ServiceCollection()
+                .AddSingleton(zernio).AddSingleton(tickets).BuildServiceProvider();
+            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+                { [CrmWhatsAppCanal.ClaveAlias] = "bandeja-prueba" }).Build();
+            var bandeja = new BandejaWhatsAppService(
+                ContabilidadAsientosTests.Doble<ISabioDbContextFactory>.Con(new()), vinculos,
+                servicios.GetRequiredService<IServiceScopeFactory>(),
+                config, null!, ContabilidadAsientosTests.Doble<global::SabioAPI.Interfaces.CRM.ICrmMediaStorageService>.Con(new()), null!, null!);
+
+            var r = await Task.WhenAll(Task.Run(() => bandeja.TomarAsync("bandeja-prueba", "wa:usuario-sin-numero", 1)),
+                Task.Run(() => bandeja.TomarAsync("bandeja-prueba", "wa:usuario-sin-numero", 2)));
+
+            Assert.Equal(1, creadas);
+            Assert.Equal([101, 101], r.Select(x => x.CuentaNumint));
+        }
+        finally
+        {
+            if (previo != null) File.WriteAllText(snapshot, previo); else File.Delete(snapshot);
+        }
+    }
+
+    [Fact]
     public async Task Configurar_servidores_solo_el_root_de_la_central_y_cada_cambio_con_valor_o_borrar_y_un_modo_por_llamada()
     {
         var tool = new ServidorConfigurarTool(null!, null!, null!);

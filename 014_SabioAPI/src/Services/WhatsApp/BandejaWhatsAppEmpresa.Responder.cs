@@ -58,8 +58,10 @@ internal sealed partial class BandejaWhatsAppEmpresa : IBandejaWhatsAppService
 
         // The chat lock is taken only after hydration and the index refresh, so those slow reads
         // don't hold it. Everything from here to the return runs under the lock, which the same
-        // chat's turn start also uses.
+        // chat's turn start also uses. The link is read again under it, so an account linked by
+        // another agent while this one waited is reused.
         using var candado = await _candadosChat.TomarAsync(chat.Clave, ct);
+        cuentaChat ??= _vinculos.ObtenerCuenta(alias, chat.Clave);
         // This keeps the waiting flag so it can be put back if any later step throws.
         var esperaPrevia = chat.EsperaAtencion;
         try

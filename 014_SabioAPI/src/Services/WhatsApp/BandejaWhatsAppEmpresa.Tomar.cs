@@ -52,8 +52,10 @@ internal sealed partial class BandejaWhatsAppEmpresa : IBandejaWhatsAppService
         }
 
         // The per-chat lock is taken only after the reads above, so two agents taking the same
-        // chat run the writes below one at a time.
+        // chat run the writes below one at a time; the link is read again under it, so the second
+        // one reuses the account the first one linked while it waited.
         using var candado = await _candadosChat.TomarAsync(chat.Clave, ct);
+        numeroExistente ??= _vinculos.ObtenerCuenta(alias, chat.Clave);
 
         // Both flags are cleared and persisted before the ticket work, so the chat leaves the
         // waiting state even if a later step returns an error.

@@ -339,8 +339,10 @@ namespace SabioAPI.Services.WhatsApp
             }
 
             // The per-chat lock covers account creation, linking and ticket creation, so two
-            // agents taking the same chat at once cannot create two accounts or two tickets.
+            // agents taking the same chat at once cannot create two accounts or two tickets; the
+            // link is read again under it, as the other one may have linked the chat meanwhile.
             using var candado = await _candadosChat.TomarAsync(estado.Clave, ct);
+            cuentaId ??= _vinculos.ObtenerCuenta(alias, estado.Clave);
             var cuenta = cuentaId ?? await crm.BuscarOCrearCuentaContactoAsync(
                 alias, TelefonoWhatsApp.DelCanal(estado.Telefono), estado.Nombre);
             // Linked every time, so later calls find the account without the phone index.
