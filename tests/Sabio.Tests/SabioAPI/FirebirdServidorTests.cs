@@ -148,4 +148,17 @@ public class FirebirdServidorTests
         Assert.Contains(items, i => i.Categoria == EstructuraCategoria.PrimaryKey && i.Script.Contains("DROP CONSTRAINT FK_B_A"));
         Assert.Contains(items, i => i.Categoria == EstructuraCategoria.ForeignKey && i.Accion == EstructuraAccion.Crear && i.Objeto == "FK_B_A");
     }
+
+    [Fact]
+    public void Importar_la_columna_foranea_que_admite_nulos_es_de_tipo_nullable()
+    {
+        var tabla = new ConversionModelo.TablaBase { Nombre = "FACTURAS" };
+        tabla.Columnas.Add(new("CLIENTE", "INTEGER", false, null, null));
+        tabla.Foraneas.Add(new("FK_FACTURAS_CLIENTE", ["CLIENTE"], "CLIENTES", ["NUMERO"], "RESTRICT", "RESTRICT", null));
+        var ds = new System.Data.DataSet();
+        ds.Tables.Add("Columns");
+        string propiedad = (string)typeof(ImportacionModelo).GetMethod("Propiedad", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .Invoke(null, [ds, tabla, tabla.Columnas[0]])!;
+        Assert.Contains("public int? Cliente { get; set; }", propiedad);
+    }
 }

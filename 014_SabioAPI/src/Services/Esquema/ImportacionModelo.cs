@@ -305,9 +305,8 @@ public static partial class ImportacionModelo
             // foreign key, so multi-column keys pair up column by column.
             s.Append($"  [IsForeignKey(Tabla = \"{fk.TablaReferida}\", Campo = \"{fk.ColumnasReferidas[idx]}\")]\n");
         }
-        // Primary key and foreign key columns never get the nullable '?', even when the database
-        // allows nulls.
-        bool nullable = !c.NoNula && !esPk && fk == null;
+        // Primary key columns never get the nullable '?', even when the database allows nulls.
+        bool nullable = !c.NoNula && !esPk;
         s.Append($"  public {tipoCs}{(nullable ? "?" : "")} {FuncionesComunes.Proper(c.Nombre)} {{ get; set; }}\n");
         return s.ToString();
     }
