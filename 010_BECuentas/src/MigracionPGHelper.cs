@@ -101,6 +101,7 @@ namespace BE_Cuentas
                     string tmp = row["NAME"].ToString().ToUpper();
                     switch (tmp)
                     {
+                        case "ASIENTOS":
                         case "USUARIOSLOG":
                         case "TRXCOMPROBANTESLET":
                         case "INTCOMPROBANTESLET":
@@ -113,10 +114,9 @@ namespace BE_Cuentas
                         case "RCVCMP_IDGENERATOR":
                         case "CUOTAS_FAC_IDGENERATOR":
                         case "COMPROBANTES_ECHEQ":
-                                // The two lists differ. ASIENTOS and the DETASIENTOS_ tables are
-                                // excluded from the second pass, but they are queued only when
-                                // they start with "D". USUARIOSLOG, TRXCOMPROBANTESLET and
-                                // INTCOMPROBANTESLET are added in both passes.
+                                // The second pass excludes every table queued here and the
+                                // DETASIENTOS_ tables, which are queued here because they start
+                                // with "D", so no table is queued twice.
                                 listaOrdenada.Add(row);
                             break;
                         default:
@@ -137,6 +137,9 @@ namespace BE_Cuentas
                         case "DETASIENTOS_DEPARTAMENTOS":
                         case "DETASIENTOS_IMPARTIC":
                         case "DETASIENTOS_PROYECTOS":
+                        case "USUARIOSLOG":
+                        case "TRXCOMPROBANTESLET":
+                        case "INTCOMPROBANTESLET":
                         case "MOVCONTABLES":
                         case "DETMOVCONTABLES":
                         case "ARTICULOS_X_OPERSTOCK":
@@ -670,6 +673,7 @@ namespace BE_Cuentas
                     string tmp = row["NAME"].ToString().ToUpper();
                     switch (tmp)
                     {
+                        case "ASIENTOS":
                         case "USUARIOSLOG":
                         case "TRXCOMPROBANTESLET":
                         case "INTCOMPROBANTESLET":
@@ -701,6 +705,9 @@ namespace BE_Cuentas
                         case "DETASIENTOS_DEPARTAMENTOS":
                         case "DETASIENTOS_IMPARTIC":
                         case "DETASIENTOS_PROYECTOS":
+                        case "USUARIOSLOG":
+                        case "TRXCOMPROBANTESLET":
+                        case "INTCOMPROBANTESLET":
                         case "MOVCONTABLES":
                         case "DETMOVCONTABLES":
                         case "ARTICULOS_X_OPERSTOCK":

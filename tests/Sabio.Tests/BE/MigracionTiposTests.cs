@@ -142,4 +142,46 @@ public class MigracionTiposTests
             FbConnection.DropDatabase(cadena);
         }
     }
+
+    /// <summary>USUARIOSLOG va en la primera pasada y no en la segunda; ASIENTOS, que la segunda deja afuera, en la primera.</summary>
+    [Fact]
+    public void MigracionPGHelper_MigrarBase_crea_USUARIOSLOG_una_vez_y_tambien_ASIENTOS()
+    {
+        string host = Environment.GetEnvironmentVariable("SABIO_FB_HOST") ?? "localhost";
+        string usuario = Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA";
+        string clave = Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? throw new InvalidOperationException("Falta ISC_PASSWORD (.ci/run).");
+        string ruta = Path.Combine(Environment.GetEnvironmentVariable("SABIO_FB_DIR") ?? throw new InvalidOperationException("Falta SABIO_FB_DIR (.ci/run)."), "sabio_test_migracion_pg_pasadas.fdb");
+        string cadena = new FbConnectionStringBuilder { DataSource = host, Database = ruta, UserID = usuario, Password = clave }.ToString();
+        FbConnection.CreateDatabase(cadena, overwrite: true);
+
+        var origen = DispatchProxy.Create<ISQL, Origen>();
+        ((Origen)(object)origen).Esquema.Tables.AddRange(new[]
+        {
+            Tabla("TableNames", "name,trigger_name,trigger_source,trigger_sequence,trigger_incremento", ["ASIENTOS", "", "", "", ""], ["USUARIOSLOG", "", "", "", ""]),
+            Tabla("Tabledata", "TABLE_NAME,column_name,column_type,default_val,NUMER_PREC,NUMER_SCALE,IS_NULLED,NUM_COLUMN",
+                ["ASIENTOS", "NUMERO", "INTEGER", "", "", "", "NO", "1"], ["USUARIOSLOG", "NUMERO", "INTEGER", "", "", "", "NO", "1"]),
+            Tabla("columns_pk", "stable,pkname,sName,icol"),
+            Tabla("Tablefk", "table_name_fk,key_name,colum_from,pktable_name,pkcolumn_name,deleterule,updaterule"),
+            Tabla("columns_fks", "stable,fkname,icol,sName,rName,rrName"),
+            Tabla("Tablekey", "key_name,TABLE_NAME"),
+            Tabla("pks", "stable,pkname,sName,icol"),
+            Tabla("TableIDX", "index_name,table_name"),
+        });
+        var enOri = new Entorno { DB = origen };
+        var enDes = new Entorno(FuncionesComunes.EMotores.Firebird_3) { EntornoUnico = true };
+        enDes.Server = host; enDes.Base = ruta; enDes.User = usuario; enDes.Pass = clave; enDes.Port = 3050;
+        try
+        {
+            Assert.DoesNotContain("ERROR", new MigracionPGHelper().MigrarBase(enOri, enDes, SinDatos: true));
+            using var cn = new FbConnection(cadena);
+            cn.Open();
+            Assert.Equal(2, Convert.ToInt32(new FbCommand("SELECT COUNT(*) FROM RDB$RELATIONS WHERE RDB$RELATION_NAME IN ('ASIENTOS', 'USUARIOSLOG')", cn).ExecuteScalar()));
+        }
+        finally
+        {
+            try { enDes.DB.CerrarConexion(); } catch { }
+            FbConnection.ClearAllPools();
+            FbConnection.DropDatabase(cadena);
+        }
+    }
 }
