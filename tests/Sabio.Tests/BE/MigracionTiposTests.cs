@@ -86,20 +86,45 @@ public class MigracionTiposTests
     }
 
     /// <summary>
+    /// Migra el esquema dado a una base nueva del servidor Firebird de .ci/run, sin datos, y la revisa abierta;
+    /// la base se borra al terminar.
+    /// </summary>
+    private static void Migrar(string archivo, DataTable[] esquema, Action<FbConnection> revisar)
+    {
+        string host = Environment.GetEnvironmentVariable("SABIO_FB_HOST") ?? "localhost";
+        string usuario = Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA";
+        string clave = Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? throw new InvalidOperationException("Falta ISC_PASSWORD (.ci/run).");
+        string ruta = Path.Combine(Environment.GetEnvironmentVariable("SABIO_FB_DIR") ?? throw new InvalidOperationException("Falta SABIO_FB_DIR (.ci/run)."), archivo);
+        string cadena = new FbConnectionStringBuilder { DataSource = host, Database = ruta, UserID = usuario, Password = clave }.ToString();
+        FbConnection.CreateDatabase(cadena, overwrite: true);
+
+        var origen = DispatchProxy.Create<ISQL, Origen>();
+        ((Origen)(object)origen).Esquema.Tables.AddRange(esquema);
+        var enOri = new Entorno { DB = origen };
+        var enDes = new Entorno(FuncionesComunes.EMotores.Firebird_3) { EntornoUnico = true };
+        enDes.Server = host; enDes.Base = ruta; enDes.User = usuario; enDes.Pass = clave; enDes.Port = 3050;
+        try
+        {
+            Assert.DoesNotContain("ERROR", new MigracionPGHelper().MigrarBase(enOri, enDes, SinDatos: true));
+            using var cn = new FbConnection(cadena);
+            cn.Open();
+            revisar(cn);
+        }
+        finally
+        {
+            try { enDes.DB.CerrarConexion(); } catch { }
+            FbConnection.ClearAllPools();
+            FbConnection.DropDatabase(cadena);
+        }
+    }
+
+    /// <summary>
     /// El destino es el servidor Firebird de .ci/run: CREATE GENERATOR, el primer paso, no corre en PostgreSQL.
     /// </summary>
     [Fact]
     public void MigracionPGHelper_MigrarBase_crea_las_tablas_con_sus_tipos_claves_y_foranea_sin_nombre()
     {
-        string host = Environment.GetEnvironmentVariable("SABIO_FB_HOST") ?? "localhost";
-        string usuario = Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA";
-        string clave = Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? throw new InvalidOperationException("Falta ISC_PASSWORD (.ci/run).");
-        string ruta = Path.Combine(Environment.GetEnvironmentVariable("SABIO_FB_DIR") ?? throw new InvalidOperationException("Falta SABIO_FB_DIR (.ci/run)."), "sabio_test_migracion_pg.fdb");
-        string cadena = new FbConnectionStringBuilder { DataSource = host, Database = ruta, UserID = usuario, Password = clave }.ToString();
-        FbConnection.CreateDatabase(cadena, overwrite: true);
-
-        var origen = DispatchProxy.Create<ISQL, Origen>();
-        ((Origen)(object)origen).Esquema.Tables.AddRange(new[]
+        Migrar("sabio_test_migracion_pg.fdb", new[]
         {
             Tabla("TableNames", "name,trigger_name,trigger_source,trigger_sequence,trigger_incremento", ["CLIENTES", "", "", "", ""], ["FACTURAS", "", "", "", ""]),
             Tabla("Tabledata", "TABLE_NAME,column_name,column_type,default_val,NUMER_PREC,NUMER_SCALE,IS_NULLED,NUM_COLUMN",
@@ -113,16 +138,8 @@ public class MigracionTiposTests
             Tabla("Tablekey", "key_name,TABLE_NAME", ["UK_CLIENTES_NOMBRE", "CLIENTES"]),
             Tabla("pks", "stable,pkname,sName,icol", ["CLIENTES", "UK_CLIENTES_NOMBRE", "NOMBRE", "1"]),
             Tabla("TableIDX", "index_name,table_name"),
-        });
-        var enOri = new Entorno { DB = origen };
-        var enDes = new Entorno(FuncionesComunes.EMotores.Firebird_3) { EntornoUnico = true };
-        enDes.Server = host; enDes.Base = ruta; enDes.User = usuario; enDes.Pass = clave; enDes.Port = 3050;
-        try
+        }, cn =>
         {
-            string r = new MigracionPGHelper().MigrarBase(enOri, enDes, SinDatos: true);
-            Assert.DoesNotContain("ERROR", r);
-            using var cn = new FbConnection(cadena);
-            cn.Open();
             var columnas = new Dictionary<string, string>();
             using (var rd = new FbCommand("SELECT TRIM(RF.RDB$RELATION_NAME) || '.' || TRIM(RF.RDB$FIELD_NAME), F.RDB$FIELD_TYPE, F.RDB$CHARACTER_LENGTH, F.RDB$FIELD_PRECISION, F.RDB$FIELD_SCALE "
                 + "FROM RDB$RELATION_FIELDS RF JOIN RDB$FIELDS F ON F.RDB$FIELD_NAME = RF.RDB$FIELD_SOURCE WHERE RF.RDB$SYSTEM_FLAG = 0", cn).ExecuteReader())
@@ -134,28 +151,14 @@ public class MigracionTiposTests
             using (var rd = new FbCommand("SELECT TRIM(RDB$CONSTRAINT_TYPE) || ' ' || TRIM(RDB$CONSTRAINT_NAME) FROM RDB$RELATION_CONSTRAINTS WHERE RDB$RELATION_NAME IN ('CLIENTES', 'FACTURAS') AND RDB$CONSTRAINT_TYPE <> 'NOT NULL' ORDER BY 1", cn).ExecuteReader())
                 while (rd.Read()) claves.Add(rd.GetString(0));
             Assert.Equal(["FOREIGN KEY FK_FACTURAS_CLIENTE", "PRIMARY KEY PK_CLIENTES", "PRIMARY KEY PK_FACTURAS", "UNIQUE UK_CLIENTES_NOMBRE"], claves);
-        }
-        finally
-        {
-            try { enDes.DB.CerrarConexion(); } catch { }
-            FbConnection.ClearAllPools();
-            FbConnection.DropDatabase(cadena);
-        }
+        });
     }
 
     /// <summary>USUARIOSLOG va en la primera pasada y no en la segunda; ASIENTOS, que la segunda deja afuera, en la primera.</summary>
     [Fact]
     public void MigracionPGHelper_MigrarBase_crea_USUARIOSLOG_una_vez_y_tambien_ASIENTOS()
     {
-        string host = Environment.GetEnvironmentVariable("SABIO_FB_HOST") ?? "localhost";
-        string usuario = Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA";
-        string clave = Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? throw new InvalidOperationException("Falta ISC_PASSWORD (.ci/run).");
-        string ruta = Path.Combine(Environment.GetEnvironmentVariable("SABIO_FB_DIR") ?? throw new InvalidOperationException("Falta SABIO_FB_DIR (.ci/run)."), "sabio_test_migracion_pg_pasadas.fdb");
-        string cadena = new FbConnectionStringBuilder { DataSource = host, Database = ruta, UserID = usuario, Password = clave }.ToString();
-        FbConnection.CreateDatabase(cadena, overwrite: true);
-
-        var origen = DispatchProxy.Create<ISQL, Origen>();
-        ((Origen)(object)origen).Esquema.Tables.AddRange(new[]
+        Migrar("sabio_test_migracion_pg_pasadas.fdb", new[]
         {
             Tabla("TableNames", "name,trigger_name,trigger_source,trigger_sequence,trigger_incremento", ["ASIENTOS", "", "", "", ""], ["USUARIOSLOG", "", "", "", ""]),
             Tabla("Tabledata", "TABLE_NAME,column_name,column_type,default_val,NUMER_PREC,NUMER_SCALE,IS_NULLED,NUM_COLUMN",
@@ -166,22 +169,9 @@ public class MigracionTiposTests
             Tabla("Tablekey", "key_name,TABLE_NAME"),
             Tabla("pks", "stable,pkname,sName,icol"),
             Tabla("TableIDX", "index_name,table_name"),
-        });
-        var enOri = new Entorno { DB = origen };
-        var enDes = new Entorno(FuncionesComunes.EMotores.Firebird_3) { EntornoUnico = true };
-        enDes.Server = host; enDes.Base = ruta; enDes.User = usuario; enDes.Pass = clave; enDes.Port = 3050;
-        try
+        }, cn =>
         {
-            Assert.DoesNotContain("ERROR", new MigracionPGHelper().MigrarBase(enOri, enDes, SinDatos: true));
-            using var cn = new FbConnection(cadena);
-            cn.Open();
             Assert.Equal(2, Convert.ToInt32(new FbCommand("SELECT COUNT(*) FROM RDB$RELATIONS WHERE RDB$RELATION_NAME IN ('ASIENTOS', 'USUARIOSLOG')", cn).ExecuteScalar()));
-        }
-        finally
-        {
-            try { enDes.DB.CerrarConexion(); } catch { }
-            FbConnection.ClearAllPools();
-            FbConnection.DropDatabase(cadena);
-        }
+        });
     }
 }

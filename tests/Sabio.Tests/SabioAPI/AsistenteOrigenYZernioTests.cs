@@ -106,10 +106,13 @@ public class AsistenteOrigenYZernioTests
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => servicio.ProcesarEventoAsync("EMPRESA", evento, cancelado.Token));
     }
 
-    [Fact]
-    public async Task Tomar_un_chat_con_telefono_ya_vinculado_a_una_cuenta_usa_esa_cuenta_sin_crear_otra()
+    /// <summary>
+    /// Runs a step on the default alias's inbox over a single WhatsApp chat, with the given ticket service and chat links.
+    /// The default alias keeps its inbox snapshot in the shared folder, so that file is put back.
+    /// </summary>
+    private static async Task<T> EnBandeja<T>(string conversacion, string participante, global::SabioAPI.Interfaces.CRM.ICRMTicketsService tickets,
+        IVinculoChatCuentaStore vinculos, Func<BandejaWhatsAppService, Task<T>> paso)
     {
-        // The default alias keeps its inbox snapshot in the shared folder, so that file is put back.
         string snapshot = Path.Combine(global::Comunes.FuncionesComunes.PUBLIC_PATH, "crm-whatsapp-bandeja.json");
         string? previo = File.Exists(snapshot) ? File.ReadAllText(snapshot) : null;
         try
@@ -119,29 +122,16 @@ public class AsistenteOrigenYZernioTests
             {
                 ["ParaAlias"] = _ => zernio,
                 ["ListarConversacionesAsync"] = _ => Task.FromResult(new List<ZernioConversacionDTO>
-                    { new() { Id = "conv1", Platform = "whatsapp", ParticipantId = "5493515551234", UnreadCount = 1 } }),
+                    { new() { Id = conversacion, Platform = "whatsapp", ParticipantId = participante, UnreadCount = 1 } }),
             });
-            var creadas = 0;
-            var tickets = ContabilidadAsientosTests.Doble<global::SabioAPI.Interfaces.CRM.ICRMTicketsService>.Con(new()
-            {
-                ["BuscarOCrearCuentaContactoAsync"] = _ => { creadas++; return Task.FromResult(99); },
-                ["ObtenerOCrearTicketDeChatAsync"] = _ => Task.FromResult((7, false)),
-            });
-            var vinculos = ContabilidadAsientosTests.Doble<IVinculoChatCuentaStore>.Con(new() { ["ObtenerCuenta"] = _ => 42 });
             var servicios = new ServiceCollection()
                 .AddSingleton(zernio).AddSingleton(tickets).BuildServiceProvider();
             var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
                 { [CrmWhatsAppCanal.ClaveAlias] = "bandeja-prueba" }).Build();
-            var bandeja = new BandejaWhatsAppService(
+            return await paso(new BandejaWhatsAppService(
                 ContabilidadAsientosTests.Doble<ISabioDbContextFactory>.Con(new()), vinculos,
                 servicios.GetRequiredService<IServiceScopeFactory>(),
-                config, null!, ContabilidadAsientosTests.Doble<global::SabioAPI.Interfaces.CRM.ICrmMediaStorageService>.Con(new()), null!, null!);
-
-            var r = await bandeja.TomarAsync("bandeja-prueba", "3515551234", 1);
-
-            Assert.Null(r.Error);
-            Assert.Equal(42, r.CuentaNumint);
-            Assert.Equal(0, creadas);
+                config, null!, ContabilidadAsientosTests.Doble<global::SabioAPI.Interfaces.CRM.ICrmMediaStorageService>.Con(new()), null!, null!));
         }
         finally
         {
@@ -150,58 +140,50 @@ public class AsistenteOrigenYZernioTests
     }
 
     [Fact]
+    public async Task Tomar_un_chat_con_telefono_ya_vinculado_a_una_cuenta_usa_esa_cuenta_sin_crear_otra()
+    {
+        var creadas = 0;
+        var tickets = ContabilidadAsientosTests.Doble<global::SabioAPI.Interfaces.CRM.ICRMTicketsService>.Con(new()
+        {
+            ["BuscarOCrearCuentaContactoAsync"] = _ => { creadas++; return Task.FromResult(99); },
+            ["ObtenerOCrearTicketDeChatAsync"] = _ => Task.FromResult((7, false)),
+        });
+        var vinculos = ContabilidadAsientosTests.Doble<IVinculoChatCuentaStore>.Con(new() { ["ObtenerCuenta"] = _ => 42 });
+        var r = await EnBandeja("conv1", "5493515551234", tickets, vinculos, b => b.TomarAsync("bandeja-prueba", "3515551234", 1));
+
+        Assert.Null(r.Error);
+        Assert.Equal(42, r.CuentaNumint);
+        Assert.Equal(0, creadas);
+    }
+
+    [Fact]
     public async Task Dos_agentes_que_toman_a_la_vez_un_chat_sin_telefono_crean_una_sola_cuenta()
     {
-        string snapshot = Path.Combine(global::Comunes.FuncionesComunes.PUBLIC_PATH, "crm-whatsapp-bandeja.json");
-        string? previo = File.Exists(snapshot) ? File.ReadAllText(snapshot) : null;
-        try
+        // The first agent creates its account only once the second one has read the chat's link.
+        var lecturas = 0;
+        var leyoElSegundo = new TaskCompletionSource();
+        var creadas = 0;
+        var tickets = ContabilidadAsientosTests.Doble<global::SabioAPI.Interfaces.CRM.ICRMTicketsService>.Con(new()
         {
-            IZernioApiClient zernio = null!;
-            zernio = ContabilidadAsientosTests.Doble<IZernioApiClient>.Con(new()
-            {
-                ["ParaAlias"] = _ => zernio,
-                ["ListarConversacionesAsync"] = _ => Task.FromResult(new List<ZernioConversacionDTO>
-                    { new() { Id = "conv9", Platform = "whatsapp", ParticipantId = "usuario-sin-numero", UnreadCount = 1 } }),
-            });
-            // The first agent creates its account only once the second one has read the chat's link.
-            var lecturas = 0;
-            var leyoElSegundo = new TaskCompletionSource();
-            var creadas = 0;
-            var tickets = ContabilidadAsientosTests.Doble<global::SabioAPI.Interfaces.CRM.ICRMTicketsService>.Con(new()
-            {
-                ["BuscarOCrearCuentaContactoAsync"] = _ => Task.Run(async () =>
-                    { await Task.WhenAny(leyoElSegundo.Task, Task.Delay(5000)); return 100 + Interlocked.Increment(ref creadas); }),
-                ["ObtenerOCrearTicketDeChatAsync"] = _ => Task.FromResult((7, false)),
-            });
-            var links = new System.Collections.Concurrent.ConcurrentDictionary<string, int>();
-            var vinculos = ContabilidadAsientosTests.Doble<IVinculoChatCuentaStore>.Con(new()
-            {
-                ["ObtenerCuenta"] = a =>
-                {
-                    if (Interlocked.Increment(ref lecturas) == 2) leyoElSegundo.TrySetResult();
-                    return links.TryGetValue((string)a![1]!, out var c) ? (int?)c : null;
-                },
-                ["Vincular"] = a => links[(string)a![1]!] = (int)a[2]!,
-            });
-            var servicios = new ServiceCollection()
-                .AddSingleton(zernio).AddSingleton(tickets).BuildServiceProvider();
-            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-                { [CrmWhatsAppCanal.ClaveAlias] = "bandeja-prueba" }).Build();
-            var bandeja = new BandejaWhatsAppService(
-                ContabilidadAsientosTests.Doble<ISabioDbContextFactory>.Con(new()), vinculos,
-                servicios.GetRequiredService<IServiceScopeFactory>(),
-                config, null!, ContabilidadAsientosTests.Doble<global::SabioAPI.Interfaces.CRM.ICrmMediaStorageService>.Con(new()), null!, null!);
-
-            var r = await Task.WhenAll(Task.Run(() => bandeja.TomarAsync("bandeja-prueba", "wa:usuario-sin-numero", 1)),
-                Task.Run(() => bandeja.TomarAsync("bandeja-prueba", "wa:usuario-sin-numero", 2)));
-
-            Assert.Equal(1, creadas);
-            Assert.Equal([101, 101], r.Select(x => x.CuentaNumint));
-        }
-        finally
+            ["BuscarOCrearCuentaContactoAsync"] = _ => Task.Run(async () =>
+                { await Task.WhenAny(leyoElSegundo.Task, Task.Delay(5000)); return 100 + Interlocked.Increment(ref creadas); }),
+            ["ObtenerOCrearTicketDeChatAsync"] = _ => Task.FromResult((7, false)),
+        });
+        var links = new System.Collections.Concurrent.ConcurrentDictionary<string, int>();
+        var vinculos = ContabilidadAsientosTests.Doble<IVinculoChatCuentaStore>.Con(new()
         {
-            if (previo != null) File.WriteAllText(snapshot, previo); else File.Delete(snapshot);
-        }
+            ["ObtenerCuenta"] = a =>
+            {
+                if (Interlocked.Increment(ref lecturas) == 2) leyoElSegundo.TrySetResult();
+                return links.TryGetValue((string)a![1]!, out var c) ? (int?)c : null;
+            },
+            ["Vincular"] = a => links[(string)a![1]!] = (int)a[2]!,
+        });
+        var r = await EnBandeja("conv9", "usuario-sin-numero", tickets, vinculos, b => Task.WhenAll(
+            Task.Run(() => b.TomarAsync("bandeja-prueba", "wa:usuario-sin-numero", 1)), Task.Run(() => b.TomarAsync("bandeja-prueba", "wa:usuario-sin-numero", 2))));
+
+        Assert.Equal(1, creadas);
+        Assert.Equal([101, 101], r.Select(x => x.CuentaNumint));
     }
 
     [Fact]
